@@ -1,0 +1,255 @@
+using Cyrivel.Api.Services;
+using Cyrivel.Api.Common;
+using Cyrivel.Api.Common.Mqtt;
+using Cyrivel.Api.Middleware;
+using Cyrivel.Api.Models;
+using Cyrivel.Core.Helpers;
+using Cyrivel.Core.V2.Models;
+using Cyrivel.Data.Model;
+using Cyrivel.Sync.Class;
+using Dapper;
+using JsonDataClass;
+using Microsoft.AspNetCore.Mvc;
+using Swashbuckle.AspNetCore.Annotations;
+using System;
+using System.Data;
+using System.Data.Entity;
+using System.Linq;
+using System.Threading.Tasks;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using MongoDB.Driver.Linq;
+
+namespace Cyrivel.Api.Controllers.V1.BRIDENIX
+{
+    public partial class ReceivingController : ControllerBase
+    {
+        [Authorize]
+        [SwaggerOperation(Summary = "API to login and retrieve token")]
+        [Route("UpdateDiscrepancyOrderSerialBin")]
+        [HttpPut]
+        public async Task<JsonResult> UpdateDiscrepancyOrderSerialBin(JsonItemSerialList putawayList)
+        {
+            var resp = new JsonBatchResponse();
+            var Logger = new LogHelper {Controller = "Receiving", ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = nameof(UpdateDiscrepancyOrderSerialBin)};
+            
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.Serial.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                using (var db = new CyrivelDataEntities())
+                {
+                    var serialList = putawayList.ItemSerialList;
+                    var serials = await db.a_item_serial.ToListAsync();
+                    var discrepancyOrders = await db.a_discrepancy.ToListAsync();
+                    var packings = await db.a_packing.ToListAsync();
+                    var pickingSerials = await db.a_picking_serial.ToListAsync();
+
+                    var wareHouse = StandardHelper.GetWarehouse(putawayList.Warehouse);
+                    if (wareHouse == null)
+                    {
+                        resp.Success = false;
+                        resp.Message = $"Warehouse: {putawayList.Warehouse.Code} not found";
+                        _ = _userService.GetUserCompany().EnableDebugMode;
+                        return new JsonResult(resp);
+                    }
+
+                    var compId = wareHouse.a_entity.a_entity_group.CompanyId;
+
+                    var bin = StandardHelper.GetBinLocationByWarehouse(putawayList.BinCode, wareHouse.WarehouseId);
+                    if (bin == null)
+                    {
+                        resp.Success = false;
+                        resp.Message = $"Bin: {putawayList.BinCode} not found";
+                        _ = _userService.GetUserCompany().EnableDebugMode;
+                        return new JsonResult(resp);
+                    }
+
+                    if (serialList != null)
+                    {
+                        var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+
+                        foreach (var serial in serialList)
+                        {
+                            var discrepancyOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled);
+                            if (discrepancyOrder != null)
+                            {
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                if (sn != null)
+                                {
+                                    if (_userService.GetUserCompany().EnableDebugMode)
+                                    {
+                                        Logger.Log(compId, "Discrepancy Putaway", $"Serial Processing [Serial: {sn.Serial}]");
+                                    }
+                                    var discrepancyDetail = discrepancyOrder.a_discrepancy_detail.FirstOrDefault(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive && x.ReceivedQty - x.PutawayQty > 0);
+                                    if (discrepancyDetail != null)
+                                    {
+                                        a_discrepancy_serial discrepancySerial = null;
+                                        
+                                        discrepancySerial = !serial.IsPackage ? discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway) :
+                                            discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
+                                        
+                                        if (discrepancySerial != null)
+                                        {
+                                            discrepancySerial.IsPutaway = true;
+                                            discrepancySerial.PutawayDate = DateTime.Now;
+                                            discrepancySerial.PutawayBy = _userService.GetUserId();
+                                            discrepancySerial.a_discrepancy_detail.PutawayQty += sn.Qty;
+
+                                            db.Entry(discrepancySerial).State = EntityState.Modified;
+
+                                            var originBin = sn.BinId;
+                                            var zoneId = sn.a_bin.ZoneId;
+                                            InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
+                                            InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
+                                            InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
+
+                                            sn.BinId = bin.BinId;
+
+                                            db.Entry(sn).State = EntityState.Modified;
+
+                                            await db.SaveChangesAsync();
+
+                                            InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
+                                            InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
+                                            InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
+                                            InventoryHelper.UpdateSerialBinTransaction(transactionId, "Putaway", sn.ItemSerialId, (sn.IsPallet ? sn.Packages.Value : 0), originBin, sn.BinId, sn.Qty, sn.a_bin.a_zone.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.DiscrepancyOrder, discrepancySerial.DiscrepancySerialId, null, null);
+                                            Logger.Log(compId, "Discrepancy Putaway", $"Serial Putaway [Serial: {sn.Serial}; Location: {sn.a_bin.Code}; Qty: {sn.Qty}; SKU: {sn.a_item_master.Code}; UOM: {sn.a_item_uom.Code}; Discrepancy Order: {discrepancyOrder.DiscrepancyRefNo}]");
+
+                                            if (sn.IsPallet)
+                                            {
+                                                UpdatePalletBin(sn.ItemSerialId, sn.BinId);
+                                            }
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    resp.Success = false;
+                                    resp.Message = $"Serial: {serial.SerialNo} not found";
+                                    _ = _userService.GetUserCompany().EnableDebugMode;
+                                    return new JsonResult(resp);
+                                }
+
+                                if (!discrepancyOrder.IsPutaway && (discrepancyOrder.IsReceived || discrepancyOrder.IsClosed))
+                                {
+                                    var isReceivable = discrepancyOrder.a_discrepancy_detail.Any(x => x.ReceivedQty - x.PutawayQty > 0);
+                                    if (!isReceivable)
+                                    {
+                                        discrepancyOrder.IsPutaway = true;
+                                        discrepancyOrder.PutawayDate = DateTime.Now;
+                                        db.Entry(discrepancyOrder).State = EntityState.Modified;
+                                        await db.SaveChangesAsync();
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                resp.Success = false;
+                                resp.Message = $"Delivery order {serial.OrderNo} not found";
+                                _ = _userService.GetUserCompany().EnableDebugMode;
+                                return new JsonResult(resp);
+                            }
+                        }
+
+                        resp.Success = true;
+                        resp.Message = "Serials have done receiving";
+                    }
+                    else
+                    {
+                        resp.Success = false;
+                        resp.Message = "No items found";
+                        _ = _userService.GetUserCompany().EnableDebugMode;
+                    }
+                }
+            }
+            else
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                _ = _userService.GetUserCompany().EnableDebugMode;
+            }
+            return new JsonResult(resp);
+        }
+
+        private async void UpdatePalletReceiving(long serialId)
+        {
+            using (var db = new CyrivelDataEntities())
+            {
+                var serials = await db.a_item_serial.ToListAsync();
+                var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
+                foreach (var childSerial in childSerials)
+                {
+                    childSerial.IsReceived = true;
+                    childSerial.IsPicked = false;
+                    childSerial.IsIssued = false;
+                    childSerial.IsTransferTransit = false;
+
+                    db.Entry(childSerial).State = EntityState.Modified;
+                    await db.SaveChangesAsync();
+
+                    if (childSerial.IsPallet)
+                    {
+                        UpdatePalletReceiving(childSerial.ItemSerialId);
+                    }
+                }
+            }
+        }
+
+        private async void UpdatePalletBin(long serialId, int binId)
+        {
+            using (var db = new CyrivelDataEntities())
+            {
+                var serials = await db.a_item_serial.ToListAsync();
+                var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
+                var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                foreach (var childSerial in childSerials)
+                {
+                    var originBin = childSerial.BinId;
+                    childSerial.BinId = binId;
+
+                    db.Entry(childSerial).State = EntityState.Modified;
+                    await db.SaveChangesAsync();
+
+
+                    var putawaySerial = childSerial.a_receiving_serial.FirstOrDefault(x => x.IsReceived && !x.IsPutaway && x.IsActive);
+
+                    if (putawaySerial != null)
+                    {
+                        putawaySerial.IsPutaway = true;
+                        putawaySerial.PutawayBy = _userService.GetUserId();
+                        putawaySerial.PutawayDate = DateTime.Now;
+                        putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
+
+                        db.Entry(putawaySerial).State = EntityState.Modified;
+                        await db.SaveChangesAsync();
+
+                        var receiving = putawaySerial.a_receiving_detail.a_receiving;
+                        if(!receiving.IsPutaway)
+                        {
+                            if (receiving.IsReceived || receiving.IsClosed)
+                            {
+                                if (!receiving.a_receiving_detail.Any(x => x.ReceivedQty - x.PutawayQty > 0 && x.IsActive))
+                                {
+                                    receiving.IsPutaway = true;
+                                    receiving.PutawayBy = _userService.GetUserId();
+                                    receiving.PutawayDate = DateTime.Now;
+                                    receiving.UpdatedBy = _userService.GetUserId();
+                                    receiving.UpdatedDate = DateTime.Now;
+
+                                    db.Entry(receiving).State = EntityState.Modified;
+                                    await db.SaveChangesAsync();
+                                }
+                            }
+                        }
+
+                        InventoryHelper.UpdateSerialBinTransaction(transactionId, "Putaway", childSerial.ItemSerialId, (childSerial.IsPallet ? childSerial.Packages.Value : 0), originBin, childSerial.BinId, childSerial.Qty, childSerial.a_bin.a_zone.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Receiving, putawaySerial.ReceivingSerialId, null, null);
+                    }
+
+                    if (childSerial.IsPallet)
+                    {
+                        UpdatePalletBin(childSerial.ItemSerialId, binId);
+                    }
+                }
+            }
+        }
+    }
+}

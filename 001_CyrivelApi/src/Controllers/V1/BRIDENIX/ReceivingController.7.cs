@@ -1,0 +1,287 @@
+using Cyrivel.Core.Helpers;
+using Cyrivel.Core.V2.Models;
+using JsonDataClass;
+using Swashbuckle.AspNetCore.Annotations;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Mvc;
+using Cyrivel.Data.Model;
+using JsonDataClass.Warehouse;
+using System.Data.Entity;
+
+namespace Cyrivel.Api.Controllers.V1.BRIDENIX
+{
+    public partial class ReceivingController : ControllerBase
+    {
+        public async Task<JsonResult> UpdateReceivingOrderV1([FromBody] JsonItemSerialList receivingList)
+        {
+            var json = new JsonBatchResponse();
+            var log = new LogHelper();
+            log.Controller = "Receiving";
+            log.ClientIP = HttpContext.Connection.RemoteIpAddress.ToString();
+            log.Username = _userService.GetUsername();
+            log.Action = "UpdateReceivingOrder";
+
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                using (var dbx = new CyrivelDataEntities())
+                {
+                    var serialList = receivingList.ItemSerialList;
+                    var lstSerial = await dbx.a_item_serial.ToListAsync();
+
+                    var wareHouse = StandardHelper.GetWarehouse(receivingList.Warehouse);
+                    var summaries = new List<SummaryModel>();
+                    if (wareHouse is null)
+                    {
+                        json.Success = false;
+                        json.Message = "Warehouse: " + receivingList.Warehouse.Code + " not found";
+
+                        if (_userService.GetUserCompany().EnableDebugMode)
+                        {
+
+                        }
+                        return new JsonResult(json);
+                    }
+
+                    var compId = wareHouse.a_entity.a_entity_group.CompanyId;
+                    var receivingBin = StandardHelper.GetStagingBinLocation(wareHouse.WarehouseId);
+
+                    if (serialList is not null)
+                    {
+                        if (receivingList.IsPairing)
+                        {
+                            var receivingBinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId);
+                            if (receivingBinId.HasValue)
+                            {
+                                var receiving = await dbx.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == receivingList.OrderNo && x.IsActive == true && x.IsReceived == false && x.IsCancelled == false && x.IsClosed == false);
+                                if (receiving is not null)
+                                {
+                                    var item = await dbx.a_item_master.FirstOrDefaultAsync(x => x.Code == receivingList.ReceivingDetail.ItemMasterCode && x.IsActive == true);
+                                    if (item is not null)
+                                    {
+                                        var uom = await dbx.a_item_uom.FirstOrDefaultAsync(x => x.Code == receivingList.ReceivingDetail.ItemUomCode && x.IsActive == true && x.ItemMasterId == item.ItemMasterId);
+                                        if (uom is not null)
+                                        {
+                                            var rd = receiving.a_receiving_detail.FirstOrDefault(x => x.ItemMasterId == item.ItemMasterId && x.ItemUomId == uom.ItemUomId && x.IsActive == true);
+                                            if (rd is not null)
+                                            {
+                                                var serialNow = DateTime.Now;
+                                                var transId = serialNow.ToString("yyyyMMddHHmmssfff");
+
+                                                foreach (var serial in serialList)
+                                                {
+                                                    if (_userService.GetUserCompany().EnableDebugMode)
+                                                    {
+                                                        log.Log(compId, "Pairing Receiving", "Serial Processing [Serial: " + serial.SerialNo + "]");
+                                                    }
+
+                                                    var sn = new a_item_serial
+                                                    {
+                                                        Serial = serial.SerialNo,
+                                                        EncodedEPC = serial.SerialNo,
+                                                        Qty = serial.Qty,
+                                                        IsReceived = true,
+                                                        ReceivedBy = _userService.GetUserId(),
+                                                        ReceivedDate = DateTime.Now,
+                                                        BinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId).Value,
+                                                        ItemMasterId = item.ItemMasterId,
+                                                        ItemUomId = uom.ItemUomId,
+                                                        CreatedBy = _userService.GetUserId(),
+                                                        CreatedDate = DateTime.Now,
+                                                        PrintedCount = 0,
+                                                        IsActive = true
+                                                    };
+                                                    summaries.Add(new SummaryModel() { ItemMasterId = item.ItemMasterId });
+                                                    dbx.a_item_serial.Add(sn);
+                                                    await dbx.SaveChangesAsync();
+
+                                                    var rds = new a_receiving_serial
+                                                    {
+                                                        ReceivingDetailId = rd.ReceivingDetailId,
+                                                        ItemSerialId = sn.ItemSerialId,
+                                                        Qty = serial.Qty,
+                                                        IsActive = true,
+                                                        IsPrinted = true,
+                                                        IsReceived = true,
+                                                        CreatedBy = _userService.GetUserId(),
+                                                        CreatedDate = DateTime.Now,
+                                                        ReceivedDate = sn.ReceivedDate,
+                                                        ReceivedBy = _userService.GetUserId(),
+                                                    };
+                                                    dbx.a_receiving_serial.Add(rds);
+                                                    await dbx.SaveChangesAsync();
+
+                                                    InventoryHelper.UpdateSerialBinTransaction(transId, "Receiving", sn.ItemSerialId,
+                                                        sn.IsPallet ? sn.Packages!.Value : 0, null,
+                                                        sn.BinId, sn.Qty, StandardHelper.GetWarehouseIdByBin(sn.BinId), _userService.GetUserId(), string.Empty, TransactionType.Receiving, rds.ReceivingSerialId);
+
+                                                    log.Log(compId, "Pairing Receiving", "Serial Received [Serial: " + sn.Serial + "; Qty: " + sn.Qty + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "; Receiving Order: " + receiving.ReceivingRefNo + "]");
+
+                                                    rd.GeneratedQty += serial.Qty;
+
+                                                    if (!receiving.IsReceived)
+                                                    {
+                                                        var hasNotReceived = receiving.a_receiving_detail.Any(x => x.Qty - x.GeneratedQty > 0 && x.IsActive == true);
+                                                        if (hasNotReceived == false)
+                                                        {
+                                                            receiving.IsReceived = true;
+                                                            receiving.IsGenerated = true;
+                                                            receiving.ReceivedBy = _userService.GetUserId();
+                                                            receiving.ReceivedDate = rds.ReceivedDate;
+                                                            receiving.UpdatedBy = null;
+                                                            receiving.UpdatedDate = DateTime.Now;
+                                                            log.Log(compId, "Pairing Receiving", "Order Received [Order No: " + receiving.ReceivingRefNo + "]");
+                                                        }
+                                                    }
+                                                }
+                                            }
+                                        }
+                                        else
+                                        {
+                                            json.Success = false;
+                                            json.Message = "Item UOM: " + receivingList.ReceivingDetail.ItemUomCode + " not found";
+
+                                            if (_userService.GetUserCompany().EnableDebugMode)
+                                            {
+
+                                            }
+                                            return new JsonResult(json);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        json.Success = false;
+                                        json.Message = "Item code: " + receivingList.ReceivingDetail.ItemMasterCode + " not found";
+
+                                        if (_userService.GetUserCompany().EnableDebugMode)
+                                        {
+
+                                        }
+                                        return new JsonResult(json);
+                                    }
+                                }
+                                else
+                                {
+                                    json.Success = false;
+                                    json.Message = "Receiving order: " + receivingList.OrderNo + " not found";
+
+                                    if (_userService.GetUserCompany().EnableDebugMode)
+                                    {
+
+                                    }
+                                    return new JsonResult(json);
+                                }
+                            }
+                            else
+                            {
+                                json.Success = false;
+                                json.Message = "Receiving bin not found";
+
+                                if (_userService.GetUserCompany().EnableDebugMode)
+                                {
+
+                                }
+                                return new JsonResult(json);
+                            }
+                        }
+                        else
+                        {
+                            var serialNow = DateTime.Now;
+                            var transId = serialNow.ToString("yyyyMMddHHmmssfff");
+
+                            foreach (var serial in serialList)
+                            {
+                                var x = lstSerial.FirstOrDefault(x => x.Serial == serial.SerialNo);
+                                if (x is not null)
+                                {
+                                    if (_userService.GetUserCompany().EnableDebugMode)
+                                    {
+                                        log.Log(compId, "Normal Receiving", "Serial Processing [Serial: " + x.Serial + "]");
+                                    }
+
+                                    x.IsReceived = true;
+                                    x.ReceivedBy = _userService.GetUserId();
+                                    x.ReceivedDate = DateTime.Now;
+                                    summaries.Add(new SummaryModel() { ItemMasterId = x.ItemMasterId });
+
+                                    var detail = x.a_receiving_serial.FirstOrDefault(x => x.IsReceived == false && x.IsDiscrepancy == false && x.IsActive == true);
+                                    if (detail is not null)
+                                    {
+                                        detail.IsReceived = true;
+                                        detail.ReceivedBy = _userService.GetUserId();
+                                        detail.ReceivedDate = DateTime.Now;
+                                        detail.a_receiving_detail.ReceivedQty += detail.Qty;
+
+                                        dbx.Entry(detail).State = EntityState.Modified;
+                                        await dbx.SaveChangesAsync();
+
+                                        var receiving = detail.a_receiving_detail.a_receiving;
+                                        if (!receiving.IsReceived)
+                                        {
+                                            var hasNotReceived = receiving.a_receiving_detail.Any(x => x.Qty - x.ReceivedQty > 0 && x.IsActive == true);
+                                            if (hasNotReceived == false)
+                                            {
+                                                receiving.IsReceived = true;
+                                                receiving.ReceivedBy = _userService.GetUserId();
+                                                receiving.ReceivedDate = detail.ReceivedDate;
+                                                receiving.UpdatedBy = null;
+                                                receiving.UpdatedDate = x.ReceivedDate;
+                                                log.Log(compId, "Normal Receiving", "Order Received [Order No: " + receiving.ReceivingRefNo + "]");
+                                            }
+                                        }
+                                        log.Log(compId, "Normal Receiving", "Serial Received [Serial: " + x.Serial + "; Qty: " + x.Qty + "; SKU: " + x.a_item_master.Code + "; UOM: " + x.a_item_uom.Code + "; Receiving Order: " + receiving.ReceivingRefNo + "]");
+                                    }
+
+                                    InventoryHelper.UpdateSerialBinTransaction(transId, "Receiving", x.ItemSerialId,
+                                        x.IsPallet ? x.Packages!.Value : 0, null,
+                                        x.BinId, x.Qty, x.a_bin.a_zone.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Receiving, detail.ReceivingSerialId);
+                                }
+                                else
+                                {
+                                    json.Success = false;
+                                    json.Message = "Serial: " + serial.SerialNo + " not found";
+
+                                    if (_userService.GetUserCompany().EnableDebugMode)
+                                    {
+
+                                    }
+                                    return new JsonResult(json);
+                                }
+                            }
+                        }
+                        dbx.ChangeTracker.DetectChanges();
+                        await dbx.SaveChangesAsync();
+                        _ = Task.Run(() => SaveSummaries(summaries));
+
+                        json.Success = true;
+                        json.Message = "Serials have done receiving";
+                    }
+                    else
+                    {
+                        json.Success = false;
+                        json.Message = "No items found";
+
+                        if (_userService.GetUserCompany().EnableDebugMode)
+                        {
+
+                        }
+                    }
+                }
+            }
+            else
+            {
+                json.Success = false;
+                json.Message = "Not authenticated!";
+
+                if (_userService.GetUserCompany().EnableDebugMode)
+                {
+
+                }
+            }
+
+            return new JsonResult(json);
+        }
+    }
+}

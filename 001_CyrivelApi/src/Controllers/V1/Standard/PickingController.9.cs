@@ -1,0 +1,17 @@
+using Cyrivel.Api.Configuration;
+using Cyrivel.Api.Services;
+using Cyrivel.Core.Services.WarehouseManagement;
+using Cyrivel.Data.Contexts;
+using Cyrivel.Data.Models.WarehouseManagement.BusinessLogic.Picking;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Logging;
+
+namespace Cyrivel.Api.Controllers.V1.Standard
+{
+    [ApiController]
+    [ApiExplorerSettings(IgnoreApi = true)]
+    [Route("api/v1/[controller]")]
+    public partial class PickingController : ControllerBase
+    {
+    }
+}

@@ -1,0 +1,31 @@
+using Cyrivel.Api.Controllers.V1.Bulk;
+using Cyrivel.Api.Models;
+using Cyrivel.Api.Models.Bulk;
+using Cyrivel.Api.Models.LogVendor;
+using Cyrivel.Sync.Pelvilix;
+using Cyrivel.Sync.Pelvilix.Contract;
+using Cyrivel.Sync.Pelvilix.Model;
+using Dapper;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using System.Collections.Concurrent;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using Z.Dapper.Plus;
+
+namespace Cyrivel.Api.Controllers.V2.Pelvilix
+{
+    /// <summary>
+    /// Routes under api/v2/pelvilix/data, and IgnoreApi keeps every action here out of generated
+    /// API descriptions. Class has no actions yet, so nothing is reachable.
+    /// </summary>
+    [Route("api/v2/pelvilix/[controller]")]
+    [ApiController]
+    [ApiExplorerSettings(IgnoreApi = true)]
+    public class DataController : ControllerBase
+    {
+        
+    }
+}

@@ -1,0 +1,279 @@
+using Cyrivel.Core.V2.DeadlockResilience;
+using Cyrivel.Core.V2.Helpers;
+using Cyrivel.Core.V2.Models;
+using Cyrivel.Data.Model;
+using Dapper;
+using JsonDataClass;
+using JsonDataClass.HHT;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Data.Entity;
+using System.Linq;
+using System.Threading.Tasks;
+using Z.Dapper.Plus;
+#nullable disable
+namespace Cyrivel.Core.V2.Logics;
+
+public static partial class Receiving
+{
+  /// <summary>
+  /// Receives a batch of scanned RFID serials against receiving order lines in separate steps:
+  /// validation, saving serials, then updating orders, each in its own committed transaction. A
+  /// failure after the serial save leaves those serials stored while the order quantities stay
+  /// unchanged.
+  /// </summary>
+  public static async Task<JsonBatchResponse> UpdateGS1PairingReceiving(
+    int compId,
+    int userId,
+    string userName,
+    string ipAddress,
+    JsonItemSerialList receivingList)
+  {
+    JsonBatchResponse resp = new JsonBatchResponse();
+    LogHelper Logger = new LogHelper()
+    {
+      Controller = nameof (Receiving),
+      ClientIP = ipAddress,
+      Username = userName,
+      Action = nameof (UpdateGS1PairingReceiving),
+      CompId = compId
+    };
+    StandardHelper.GetCompany(compId);
+    using (DbConnection connection = new CyrivelDataEntities().Database.Connection)
+    {
+      DapperExtensions.pipeline.Execute(() => connection.Open());
+      // The timestamp to the millisecond acts as the transaction id shared by every transaction
+      // row built in this call.
+      string TransactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+      // The receiving date is captured once as a string and parsed back for each record, so all
+      // rows in the batch get the same received time. The format follows the current culture, so
+      // parsing depends on the culture staying the same between the two calls.
+      string rcvDate = DateTime.Now.ToString();
+      List<string> logDescription = new List<string>();
+      List<a_item_serial> dapper_item_serial = new List<a_item_serial>();
+      List<TransactionModel> transactions = new List<TransactionModel>();
+      List<SummaryModel> summary = new List<SummaryModel>();
+      List<long> rcvSerialIds = new List<long>();
+      List<a_item_serial> result = null;
+      List<a_item_serial> serials = (List<a_item_serial>) null;
+      DapperPlusContext context = new DapperPlusContext((IDbConnection) connection);
+      // After Dapper Plus inserts or merges an item serial, its new identity is copied onto each
+      // child receiving serial. This has to happen before the children are saved, or they would
+      // carry ItemSerialId 0.
+      context.Entity<a_item_serial>((string) null).Identity(x => x.ItemSerialId).AfterAction((ActionType, x) =>
+      {
+        if (ActionType == DapperPlusActionKind.Insert || ActionType == DapperPlusActionKind.Merge)
+          x.a_receiving_serial.ToList<a_receiving_serial>().ForEach(s => s.ItemSerialId = x.ItemSerialId);
+      });
+      // Collects the ids of receiving serials as they are saved. Those ids are the only input used
+      // later to find the affected orders, so serials that are not saved never mark an order as
+      // received.
+      context.Entity<a_receiving_serial>((string) null).Identity(x => x.ReceivingSerialId).AfterAction((ActionType, x) => OnReceivingSerialSaved(ActionType, x, rcvSerialIds));
+      a_bin receivingBin = await StandardHelper.GetStagingBinLocationWithConnAsync(receivingList.Warehouse.WarehouseId, true, false, false, false);
+      List<JsonItemSerial> rfidSerials = receivingList.ItemSerialList;
+      DapperExtensions.pipeline.Execute(() => { result = GetExistingItemSerials(connection, rfidSerials); });
+      if (result != null && result.Count > 0)
+      {
+        // The query returns one row per item serial and receiving serial pair. Each row holds a
+        // single child, so rows are grouped by ItemSerialId and their children merged, with
+        // duplicate ReceivingSerialIds removed. For example, three rows for serial 10 with
+        // receiving serials 5, 5 and 7 give one serial with children 5 and 7.
+        serials = result.GroupBy<a_item_serial, long>(x => x.ItemSerialId).Select<IGrouping<long, a_item_serial>, a_item_serial>(g =>
+        {
+          a_item_serial first = g.First<a_item_serial>();
+          if (first.a_receiving_serial.Count != 0)
+            first.a_receiving_serial = (ICollection<a_receiving_serial>) g.Select<a_item_serial, a_receiving_serial>(p => p.a_receiving_serial.Single<a_receiving_serial>()).ToList<a_receiving_serial>().GroupBy<a_receiving_serial, long>(a => a.ReceivingSerialId).Select<IGrouping<long, a_receiving_serial>, a_receiving_serial>(v => v.First<a_receiving_serial>()).ToList<a_receiving_serial>();
+          return first;
+        }).ToList<a_item_serial>();
+      }
+      if (rfidSerials != null && rfidSerials.Count != 0)
+      {
+        using (DbTransaction transaction = connection.BeginTransaction())
+        {
+          DapperExtensions.pipeline.Execute(() => ValidateReceivingSerials(connection, receivingList, rfidSerials));
+          transaction.Commit();
+        }
+        foreach (JsonItemSerial serial in rfidSerials)
+        {
+          // A tag is matched to a known serial only by EncodedEPC. If nothing matches, a new
+          // serial and receiving link are built. If a match exists, the tag is flagged as a
+          // duplicate and only the regrade fields are stamped.
+          a_item_serial itemSerial = serials != null && serials.Count > 0 ? serials.FirstOrDefault<a_item_serial>(s => s.EncodedEPC == serial.EpcNo) : (a_item_serial) null;
+          if (itemSerial == null)
+          {
+            itemSerial = new a_item_serial()
+            {
+              Serial = serial.EpcNo,
+              EncodedEPC = serial.EpcNo,
+              Qty = serial.Qty,
+              IsReceived = true,
+              ReceivedBy = new int?(userId),
+              ReceivedDate = new DateTime?(DateTime.Parse(rcvDate)),
+              BinId = receivingBin.BinId,
+              ItemMasterId = serial.ItemMasterId,
+              ItemUomId = serial.ItemUomId,
+              CreatedBy = userId,
+              CreatedDate = DateTime.Now,
+              PrintedCount = 0,
+              IsActive = true,
+              UpdatedDate = new DateTime?(DateTime.Now)
+            };
+            a_receiving_serial receivingSerial = new a_receiving_serial()
+            {
+              ReceivingDetailId = serial.DetailId,
+              Qty = serial.Qty,
+              IsActive = true,
+              IsPrinted = true,
+              IsReceived = true,
+              CreatedBy = userId,
+              CreatedDate = DateTime.Now,
+              ReceivedDate = new DateTime?(DateTime.Parse(rcvDate)),
+              ReceivedBy = new int?(userId),
+              a_item_serial = itemSerial,
+              LastSyncedDate = new DateTime?(DateTime.Now)
+            };
+            // Linking the child through the navigation collection is what lets the AfterAction
+            // above fill in its ItemSerialId once the parent is saved.
+            itemSerial.a_receiving_serial.Add(receivingSerial);
+          }
+          else
+          {
+            serial.IsDuplicate = true;
+            itemSerial.RegradedBy = new int?(userId);
+            itemSerial.RegradedDate = new DateTime?(DateTime.Now);
+          }
+          dapper_item_serial.Add(itemSerial);
+        }
+      }
+      dapper_item_serial.ForEach(itemSerial => BuildReceivingTransaction(itemSerial, transactions, summary, userName, ipAddress, userId, compId, TransactionId, rcvDate));
+      using (DbTransaction transaction = connection.BeginTransaction())
+      {
+        DapperExtensions.pipeline.Execute(() => SaveItemSerials(context, dapper_item_serial));
+        transaction.Commit();
+      }
+      List<a_receiving> rcv_header = null;
+      DapperExtensions.pipeline.Execute(() => { rcv_header = GetReceivingHeaders(connection, rcvSerialIds); });
+      // A null result means no headers were found. In that case the call reports failure even
+      // though serials may already have been saved above.
+      if (rcv_header != null)
+      {
+        // Same flattening as for serials, one level deeper: the rows are grouped into headers,
+        // then details, then the receiving serials of each detail. Duplicate receiving serials
+        // under a detail are not removed here.
+        List<a_receiving> orders = rcv_header.GroupBy<a_receiving, long>(x => x.ReceivingId).Select<IGrouping<long, a_receiving>, a_receiving>(g =>
+        {
+          a_receiving header = g.First<a_receiving>();
+          header.a_receiving_detail = (ICollection<a_receiving_detail>) g.Select<a_receiving, a_receiving_detail>(p => p.a_receiving_detail.Single<a_receiving_detail>()).ToList<a_receiving_detail>().GroupBy<a_receiving_detail, long>(a => a.ReceivingDetailId).Select<IGrouping<long, a_receiving_detail>, a_receiving_detail>(v =>
+          {
+            a_receiving_detail detail = v.First<a_receiving_detail>();
+            if (detail.a_receiving_serial.Count != 0)
+              detail.a_receiving_serial = (ICollection<a_receiving_serial>) v.Select<a_receiving_detail, a_receiving_serial>(b => b.a_receiving_serial.Single<a_receiving_serial>()).ToList<a_receiving_serial>();
+            return detail;
+          }).ToList<a_receiving_detail>();
+          return header;
+        }).ToList<a_receiving>();
+        foreach (a_receiving order in orders)
+        {
+          order.a_receiving_detail.ToList<a_receiving_detail>().ForEach(detail => UpdateReceivingDetail(detail, order, dapper_item_serial, userId));
+          // An order counts as complete only when every active detail has ReceivedQty at or above
+          // Qty. Inactive details are ignored, and an order with no active details also counts as
+          // complete, because All() returns true on an empty sequence.
+          if (order.a_receiving_detail.Where<a_receiving_detail>(x => x.IsActive).All<a_receiving_detail>(x => x.Qty - x.ReceivedQty <= 0M))
+          {
+            order.IsReceived = true;
+            order.IsGenerated = true;
+            order.ReceivedBy = new int?(userId);
+            order.ReceivedDate = new DateTime?(DateTime.Now);
+            logDescription.Add("PO/ASN Receiving: [" + order.ReceivingRefNo + "] received by " + userName + "!");
+          }
+        }
+        using (DbTransaction transaction = connection.BeginTransaction())
+        {
+          DapperExtensions.pipeline.Execute(() => SaveReceivingOrders(context, orders));
+          transaction.Commit();
+        }
+        // The push runs in the background and is not awaited. The response is returned before it
+        // finishes, and any exception it throws is not seen by the caller.
+        Task.Run(() => PushReceivingUpdatesAsync(Logger, receivingList, transactions, summary, logDescription, TransactionId));
+        resp.Success = true;
+        resp.Message = "Serials have done receiving";
+      }
+      else
+      {
+        resp.Success = false;
+        resp.Message = "Order/orders not found!";
+      }
+    }
+    return resp;
+  }
+
+  /// <summary>
+  /// Lists open receiving or transfer orders for a handheld, filtered by Type. Any unrecognised or
+  /// null Type falls back to the Pairing query.
+  /// </summary>
+  public static async Task<JsonOrdersResponse> GetPendingReceivingOrdersHHT(
+    int WarehouseId,
+    string Type)
+  {
+    JsonOrdersResponse resp = new JsonOrdersResponse();
+    string sql = string.Empty;
+    using (DbConnection connection = new CyrivelDataEntities().Database.Connection)
+    {
+      switch (Type)
+      {
+        case "Generate":
+          // Generate orders stay pending while generated tags outnumber received ones. Pairing
+          // orders compare against the ordered Qty instead.
+          sql = "     \r\n                                        SELECT\r\n                                            rcv.ReceivingId AS OrderId,\r\n                                            rcv.ReceivingRefNo AS OrderNo\r\n                                        FROM a_receiving rcv\r\n                                        INNER JOIN a_receiving_detail rdtl\r\n                                            ON rcv.ReceivingId = rdtl.ReceivingId\r\n                                        WHERE rcv.IsActive AND NOT rcv.IsReceived AND NOT rcv.IsClosed AND NOT rcv.IsCancelled\r\n                                            AND rcv.WarehouseId = @Warehouse AND rcv.DocType = 'Generate'\r\n                                            AND rdtl.IsActive AND rdtl.Qty > 0 AND rdtl.GeneratedQty > rdtl.ReceivedQty \r\n                                        GROUP BY rcv.ReceivingId\r\n                        ";
+          break;
+        case "Pairing":
+          sql = "\r\n                                        SELECT\r\n                                            rcv.ReceivingId AS OrderId,\r\n                                            rcv.ReceivingRefNo AS OrderNo\r\n                                        FROM a_receiving rcv\r\n                                        INNER JOIN a_receiving_detail rdtl\r\n                                            ON rcv.ReceivingId = rdtl.ReceivingId\r\n                                        WHERE rcv.IsActive AND NOT rcv.IsReceived AND NOT rcv.IsClosed AND NOT rcv.IsCancelled\r\n                                            AND rcv.WarehouseId = @Warehouse AND rcv.DocType = 'Pairing'\r\n                                            AND rdtl.IsActive AND rdtl.Qty > 0 AND rdtl.Qty > rdtl.ReceivedQty\r\n                                        GROUP BY rcv.ReceivingId\r\n                        ";
+          break;
+        case "Transfer":
+          // Transfer returns delivery order ids and numbers rather than receiving ids, for issued
+          // transfers whose destination is this warehouse.
+          sql = "\r\n                                        SELECT\r\n                                            dord.DeliveryOrderId AS OrderId,\r\n                                            dord.DeliveryRefNo AS OrderNo\r\n                                        FROM a_order ord\r\n                                        INNER JOIN a_delivery_order dord\r\n                                            ON ord.OrderId = dord.OrderId\r\n                                        INNER JOIN a_delivery_order_detail ddtl\r\n                                            ON dord.DeliveryOrderId = ddtl.DeliveryOrderId\r\n                                        WHERE ord.IsTransfer AND ord.IsActive AND ord.IsIssued AND NOT ord.IsClosed AND NOT ord.IsCancelled\r\n                                            AND ord.DestinationWarehouseId = @Warehouse\r\n                                            AND dord.IsTransfer AND dord.IsActive AND dord.IsIssued AND NOT dord.IsReceived AND NOT dord.IsClosed AND NOT dord.IsCancelled\r\n                                            AND ddtl.Qty > ddtl.ReceivedQty\r\n                                        GROUP BY dord.DeliveryOrderId\r\n                        ";
+          break;
+        default:
+          sql = "\r\n                                        SELECT\r\n                                            rcv.ReceivingId AS OrderId,\r\n                                            rcv.ReceivingRefNo AS OrderNo\r\n                                        FROM a_receiving rcv\r\n                                        INNER JOIN a_receiving_detail rdtl\r\n                                            ON rcv.ReceivingId = rdtl.ReceivingId\r\n                                        WHERE rcv.IsActive AND NOT rcv.IsReceived AND NOT rcv.IsClosed AND NOT rcv.IsCancelled\r\n                                            AND rcv.WarehouseId = @Warehouse AND rcv.DocType = 'Pairing'\r\n                                            AND rdtl.IsActive AND rdtl.Qty > 0 AND rdtl.Qty > rdtl.ReceivedQty\r\n                                        GROUP BY rcv.ReceivingId\r\n                        ";
+          break;
+      }
+      JsonOrdersResponse jsonOrdersResponse = resp;
+      List<JsonOrder> jsonOrderList = (await SqlMapper.QueryAsync<JsonOrder>((IDbConnection) connection, sql, (object) new
+      {
+        Warehouse = WarehouseId
+      }).ConfigureAwait(false)).ToList<JsonOrder>();
+      jsonOrdersResponse.Orders = jsonOrderList;
+      resp.Success = true;
+      // An empty list is still a success. Only the message changes.
+      if (!resp.Orders.Any<JsonOrder>())
+        resp.Message = "No Orders Found";
+    }
+    return resp;
+  }
+
+  /// <summary>
+  /// Lists orders that have been received but are not fully put away, that is, where some active
+  /// line has ReceivedQty greater than PutawayQty.
+  /// </summary>
+  public static async Task<JsonOrdersResponse> GetPendingPutawayOrdersHHT(int WarehouseId)
+  {
+    JsonOrdersResponse resp = new JsonOrdersResponse();
+    using (DbConnection connection = new CyrivelDataEntities().Database.Connection)
+    {
+      string sql = "\r\n                                            SELECT\r\n                                                rcv.ReceivingId AS OrderId,\r\n                                                rcv.ReceivingRefNo AS OrderNo\r\n                                            FROM a_receiving rcv\r\n                                            INNER JOIN a_receiving_detail rdtl\r\n                                                ON rcv.ReceivingId = rdtl.ReceivingId\r\n                                            WHERE rcv.IsActive AND NOT rcv.IsPutaway AND NOT rcv.IsClosed AND NOT rcv.IsCancelled\r\n                                                AND rcv.WarehouseId = @Warehouse\r\n                                                AND rdtl.IsActive AND rdtl.Qty > 0 AND rdtl.ReceivedQty > rdtl.PutawayQty \r\n                                            GROUP BY rcv.ReceivingId\r\n                ";
+      JsonOrdersResponse jsonOrdersResponse = resp;
+      List<JsonOrder> jsonOrderList = (await SqlMapper.QueryAsync<JsonOrder>((IDbConnection) connection, sql, (object) new
+      {
+        Warehouse = WarehouseId
+      }).ConfigureAwait(false)).ToList<JsonOrder>();
+      jsonOrdersResponse.Orders = jsonOrderList;
+      resp.Success = true;
+      if (!resp.Orders.Any<JsonOrder>())
+        resp.Message = "No Orders Found";
+    }
+    return resp;
+  }
+}

@@ -1,0 +1,161 @@
+using Cyrivel.Data.Model;
+using System.Collections.Generic;
+
+namespace Cyrivel.Core.V2.Models
+{
+    public class SummaryModel
+    {
+        /// <summary>
+        /// Bin is the full a_bin entity; SummaryModelSimple carries only the bin fields it needs in
+        /// BinDetailSimple.
+        /// </summary>
+        public a_bin Bin { get; set; }
+        /// <summary>
+        /// Item and UOM ids are nullable here but plain int in SummaryModelSimple, so copying needs
+        /// a rule for null.
+        /// </summary>
+        public int? ItemMasterId { get; set; }
+        public int? ItemUomId { get; set; }
+        public decimal TotalQty { get; set; }
+        public string Batch { get; set; }
+    }
+
+    /// <summary>
+    /// All four summary levels start as empty lists, so a level with no rows is empty rather than
+    /// null.
+    /// </summary>
+    public class SummariesCollectionModel
+    {
+        public SummariesCollectionModel()
+        {
+            WarehouseSummary = new List<a_warehouse_summary>();
+            ZoneSummary = new List<a_zone_summary>();
+            BinSummary = new List<a_bin_summary>();
+            ItemMasterSummary = new List<a_item_master_summary>();
+        }
+
+        public List<a_warehouse_summary> WarehouseSummary { get; set; }
+        public List<a_zone_summary> ZoneSummary { get; set; }
+        public List<a_bin_summary> BinSummary { get; set; }
+        public List<a_item_master_summary> ItemMasterSummary { get; set; }
+    }
+
+    public class SummaryModelSimple
+    {
+        public BinDetailSimple BinDetail { get; set; }
+        public int ItemMasterId { get; set; }
+        public int ItemUomId { get; set; }
+        public string Batch { get; set; }
+        public decimal TotalQty { get; set; }
+    }
+
+    public class PatchSummaryModel
+    {
+        public PatchSummaryModel()
+        {
+            Details = new List<SummaryModelSimple>();
+        }
+        public List<SummaryModelSimple> Details { get; set; }
+        /// <summary>
+        /// BatchSize is not set by the constructor and so defaults to 0 until a caller sets it.
+        /// </summary>
+        public int BatchSize { get; set; }
+    }
+
+    public class BinDetailSimple
+    {
+        public int BinId { get; set; }
+        public string BinCode { get; set; }
+        public int ZoneId { get; set; }
+        public int WarehouseId { get; set; }
+        public string WarehouseCode { get; set; }
+        public string Batch { get; set; }
+        public decimal Qty { get; set; }
+    }
+
+    public class InventorySummary
+    {
+        public InventorySummary()
+        {
+            ItemMasterSummaryList = new List<a_item_master_summary>();
+            WarehouseSummaryList = new List<a_warehouse_summary>();
+            ZoneSummaryList = new List<a_zone_summary>();
+            BinSummaryList = new List<a_bin_summary>();
+        }
+
+        public List<a_item_master_summary> ItemMasterSummaryList { get; set; }
+        public List<a_warehouse_summary> WarehouseSummaryList { get; set; }
+        public List<a_zone_summary> ZoneSummaryList { get; set; }
+        public List<a_bin_summary> BinSummaryList { get; set; }
+    }
+
+    public class TransactionModel
+    {
+        /// <summary>
+        /// A new transaction counts as an inventory transaction by default; every serial or entry
+        /// flag starts false, so a caller sets the one flag that fits.
+        /// </summary>
+        public TransactionModel()
+        {
+            IsInventoryTransaction = true;
+            IsReceivingSerial = false;
+            IsPickingSerial = false;
+            IsPackingSerial = false;
+            IsDeliveryOrderSerial = false;
+            IsStockCountEntry = false;
+            IsDisposalSerial = false;
+            IsWriteOffSerial = false;
+            IsDiscrepancySerial = false;
+            IsQcOrderSerial = false;
+            IsAdjustmentSerial = false;
+            IsLoanSerial = false;
+        }
+
+        public long ItemSerialId { get; set; }
+        public long? TransactionId { get; set; }
+        /// <summary>
+        /// Qty and Value are decimal, matching the summary totals they feed.
+        /// </summary>
+        public decimal Qty { get; set; }
+        public decimal Value { get; set; }
+        public int? ItemMasterId { get; set; }
+        public int? ItemUomId { get; set; }
+        public string Batch { get; set; }
+        public int WarehouseId { get; set; }
+        public JsonDataClass.TransactionType TransactionType { get; set; }
+        public string Remark { get; set; }
+        /// <summary>
+        /// Origin and destination ids are nullable, so a movement may carry only one side; each id
+        /// has its matching code field next to it.
+        /// </summary>
+        public int? OriginWarehouse { get; set; }
+        public string OriginWarehouseCode { get; set; }
+        public int? DestinationWarehouse { get; set; }
+        public string DestinationWarehouseCode { get; set; }
+        public int? OriginZone { get; set; }
+        public string OriginZoneCode { get; set; }
+        public int? DestinationZone { get; set; }
+        public string DestinationZoneCode { get; set; }
+        public int? OriginBin { get; set; }
+        public string OriginBinCode { get; set; }
+        public int? DestinationBin { get; set; }
+        public string DestinationBinCode { get; set; }
+        /// <summary>
+        /// Timestamp is a non-nullable DateTime and is DateTime.MinValue unless set.
+        /// </summary>
+        public System.DateTime Timestamp { get; set; }
+
+        public bool IsInventoryTransaction { get; set; }
+        public bool IsReceivingSerial { get; set; }
+        public bool IsPickingSerial { get; set; }
+        public bool IsPackingSerial { get; set; }
+        public bool IsDeliveryOrderSerial { get; set; }
+        public bool IsStockCountEntry { get; set; }
+        public bool IsDisposalSerial { get; set; }
+        public bool IsWriteOffSerial { get; set; }
+        public bool IsDiscrepancySerial { get; set; }
+        public bool IsQcOrderSerial { get; set; }
+        public bool IsAdjustmentSerial { get; set; }
+        public bool IsLoanSerial { get; set; }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace Cyrivel.Sync.Model
+{
+    /// <summary>
+    /// Custom field value for an item brand, keyed by CustomFieldDetailId.
+    /// </summary>
+    public class j_item_brand_ext
+    {
+        public int ItemBrandExtId { get; set; }
+        public int ItemBrandId { get; set; }
+        public int CustomFieldDetailId { get; set; }
+        public string StringValue { get; set; }
+        public decimal? IntValue { get; set; }
+        public DateTime? DateTimeValue { get; set; }
+        public bool? BitValue { get; set; }
+        public j_item_brand_ext() 
+        { }
+    }
+}
