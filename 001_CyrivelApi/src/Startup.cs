@@ -225,7 +225,7 @@ namespace Cyrivel.Api
                   });
 
                 swagger.OrderActionsBy((apiDesc) => $"{controllerOrder.SortKey(apiDesc.ActionDescriptor.RouteValues["controller"])}");
-                swagger.IncludeXmlComments($@"{AppDomain.CurrentDomain.BaseDirectory}\Cyrivel.Api.XML", includeControllerXmlComments: false);
+                swagger.IncludeXmlComments(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cyrivel.Api.XML"), includeControllerXmlComments: false);
             });
             #endregion --Swagger--
 

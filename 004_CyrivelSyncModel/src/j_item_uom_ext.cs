@@ -1,5 +1,4 @@
 using System;
-using Utility.ADODB;
 
 namespace Cyrivel.Sync.Model
 {

@@ -1,4 +1,3 @@
-using Utility.ADODB;
 
 namespace Cyrivel.Sync.Model
 {

@@ -48,6 +48,21 @@ namespace JsonDataClass
         [Description("PGR Cancelled")]
         DorvanixCancelPGR,
         [Description("Posted")]
-        DorvanixPost
+        DorvanixPost,
+        CloseOrder,
+        Complete,
+        Create,
+        CreateDispatch,
+        EDIT,
+        Picking,
+        PickingList,
+        PickingReverse,
+        Put,
+        Receiving,
+        TransactionUpdate,
+        Unclosed,
+        Update,
+        UpdateOrder,
+        Upsert
     }
 }

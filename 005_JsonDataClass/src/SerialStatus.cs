@@ -25,6 +25,18 @@ namespace JsonDataClass
         [Description("Mark Sold")]
         MarkSold,
         [Description("Missing from Stock Take")]
-        MissingStockTake
+        MissingStockTake,
+        Deleted,
+        Inactive,
+        Inbound,
+        NewlyCreated,
+        PurchaseMissing,
+        Sold,
+        Stagnant,
+        TransferCompleted,
+        TransferIn,
+        TransferInDiscrepant,
+        TransferInTransit,
+        TransferMissing
     }
 }

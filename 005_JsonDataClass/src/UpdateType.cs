@@ -23,6 +23,19 @@ namespace JsonDataClass
         /// by their member names.
         /// </summary>
         Deactivate,
-        Reactivate
+        Reactivate,
+        Activate,
+        CANCEL,
+        CLOSE,
+        Closed,
+        Create,
+        Delete,
+        Edit,
+        Field,
+        OrderHeader,
+        Post,
+        Quantity,
+        UPDATE,
+        User
     }
 }

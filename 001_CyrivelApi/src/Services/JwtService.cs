@@ -1,6 +1,5 @@
 using Cyrivel.Api.Models;
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Models;
 using Microsoft.IdentityModel.Tokens;
 using System;
 using System.IdentityModel.Tokens.Jwt;

@@ -67,5 +67,20 @@ namespace Cyrivel.Api.Services
             }
 
         }
+
+        /// <summary>
+        /// Read the local data of this request's api from a_local_pending_data that is not synced yet
+        /// </summary>
+        public List<j_local_pending_data> GetMultiLocalData(HttpContext context)
+        {
+            var localApi = context.Request.Path.HasValue ? context.Request.Path.ToString() : "";
+
+            using (var connection = new CyrivelDataEntities().Database.Connection)
+            {
+                return connection.Query<j_local_pending_data>(
+                    "select * from a_local_pending_data where LocalApi = @LocalApi and SyncSuccess = 0",
+                    new { LocalApi = localApi }).AsList();
+            }
+        }
     }
 }

@@ -1,6 +1,4 @@
 using MQTTnet;
-using MQTTnet.Client;
-using MQTTnet.Server;
 using System;
 using System.Threading.Tasks;
 
@@ -21,7 +19,7 @@ namespace Cyrivel.Api.Services
                     .WithTcpServer(brokerAddr, port)
                     .Build();
 
-                mqttClient = new MqttFactory().CreateMqttClient();
+                mqttClient = new MqttClientFactory().CreateMqttClient();
                 await mqttClient.ConnectAsync(options);
 
                 return mqttClient.IsConnected;

@@ -1,6 +1,4 @@
 using System.Web;
-using System.Web.Mvc;
-using System.Web.Hosting;
 
 using System.Text.Json;
 using System.Configuration;

@@ -10,7 +10,6 @@ using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
-using Cyrivel.Core.Resources;
 
 namespace Cyrivel.Core.Logics
 {

@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 using Z.Dapper.Plus;
 namespace Cyrivel.Core.Logics
 {
-    public class Picking
+    public partial class Picking
     {
         public static async Task<JsonDefaultResponse> CreateWELVELIA(List<ReservationOrderFormat> data, int userid, int compid)
         {

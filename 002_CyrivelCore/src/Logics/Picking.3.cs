@@ -22,7 +22,7 @@ using HttpClient = System.Net.Http.HttpClient;
 
 namespace Cyrivel.Core.Logics
 {
-    public class Picking
+    public partial class Picking
     {
         public static async Task<JsonDefaultResponse> CancelWELVELIA(List<ReservationOrderFormat> data, int userid, int compid)
         {

@@ -1,5 +1,4 @@
 using Cyrivel.Data.Model;
-using FirebaseAdmin.Messaging;
 using JsonDataClass;
 using JsonDataClass.Standard;
 using LicenseManager.Model;
@@ -13,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.Logics
 {
-    public class Picking
+    public partial class Picking
     {
         #region HQ View details
         public async static Task<JsonReservationListing> Read(string order_number, bool? serialPicked ,DateTime? CreatedDate, bool? isactive, bool? istransfer, bool? isreserved, bool? ispicked, bool? isissueddo, bool? isissued, bool? isclosed, bool? iscancelled, bool? isposted, bool includedetail, int offset = 0, int limit = 0)

@@ -6,19 +6,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Resources;
-using Cyrivel.Core.Managers;
 using Cyrivel.Core.Helpers;
 using System.Data;
 using System.Data.Common;
 using System.Data.Entity;
-using Cyrivel.Core.Excels;
-using Cyrivel.Core.ExtensionMethods;
 using Cyrivel.Sync.Firebase;
 using Z.Dapper.Plus;
 using Dapper;
 
 namespace Cyrivel.Core.Logics {
-    public class Picking {
+    public partial class Picking {
         /// <summary>
         /// Edits one line of an active reservation order, chosen by data.Type (Update, Add or
         /// Delete). Entity, warehouse and order must all resolve and be active. The order must not

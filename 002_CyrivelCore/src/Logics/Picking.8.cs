@@ -6,11 +6,10 @@ using System.Threading.Tasks;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
 using JsonDataClass;
-using Cyrivel.Core.Models.JD.OrderDoq;
 
 namespace Cyrivel.Core.Logics
 {
-    public class Picking
+    public partial class Picking
     {
         /// <summary>
         /// Applies one line change to an open pick list: Update sets the quantity of an existing

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.Logics
 {
-    public class Picking
+    public partial class Picking
     {
         /// <summary>
         /// Validates one reservation or pick order in a fixed order (warehouse and entity codes,

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.Services
 {
-    public class AnalyticService
+    public partial class AnalyticService
     {
         /// <summary>
         /// Returns one summary per item, batch and route. It uses the caller's connection and does

@@ -22,7 +22,7 @@ namespace Cyrivel.Core.Services
     /// Month and Day. A zero Month or Day marks a monthly or yearly rollup, and Year, Month and Day
     /// all zero mark the warehouse's current stock snapshot.
     /// </summary>
-    public class AnalyticService
+    public partial class AnalyticService
     {
         /// <summary>
         /// The analyticProcessType argument decides which of selectedMonth and selectedDay are

@@ -1,4 +1,3 @@
-using Cyrivel.Core.Extensions;
 using Cyrivel.Data.Model;
 using Dapper;
 using System;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using System.Web.Mvc;
+using Microsoft.AspNetCore.Mvc.Rendering;
 
 namespace Cyrivel.Data.Models
 {
@@ -10,7 +10,7 @@ namespace Cyrivel.Data.Models
     public class AclManageModel
     {
         public int GroupId { get; set; }
-        public List<aclinfo> aclinfo { get; set; }
+        public List<aclinfo2> aclinfo { get; set; }
 
     }
     /// <summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Web;
+using Microsoft.AspNetCore.Http;
 
 namespace Cyrivel.Data.Models
 {
@@ -90,6 +90,14 @@ namespace Cyrivel.Data.Models
         public int approvalLevel { get; set; }
     }
 
+    /// <summary>
+    /// One row of the adjustment listing and of the pending-approval listing. No caller reads a
+    /// member of a row yet, so it holds none.
+    /// </summary>
+    public class AdjustmentList
+    {
+    }
+
     public class AdjustmentSerialList
     {
         public long AdjustmentSerialId { get; set; }
@@ -123,6 +131,6 @@ namespace Cyrivel.Data.Models
         public int AdjustmentSerialId { get; set; }
         public string Serial { get; set; }
         public List<long> AdjustmentSerialImageId { get; set; }
-        public HttpPostedFileBase[] Images { get; set; }
+        public IFormFile[] Images { get; set; }
     }
 }

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Web;
-using System.Web.Mvc;
 
 namespace Cyrivel.Data.Models
 {

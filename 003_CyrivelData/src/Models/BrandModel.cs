@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Web;
-using System.Web.Mvc;
 using System.Data.SqlClient;
 
 namespace Cyrivel.Data.Models

@@ -1,5 +1,4 @@
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Util;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Cyrivel.Data.Model;
 using System.Web;
-using System.Web.Mvc;
 
 namespace Cyrivel.Data.Models
 {

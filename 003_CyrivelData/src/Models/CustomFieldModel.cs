@@ -1,9 +1,8 @@
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Util;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using System.Web.Mvc;
+using Microsoft.AspNetCore.Mvc.Rendering;
 
 namespace Cyrivel.Data.Models
 {

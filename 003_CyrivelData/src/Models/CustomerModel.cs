@@ -1,10 +1,8 @@
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Util;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using Resources;
-using System.Web.Mvc;
 
 namespace Cyrivel.Data.Models
 {

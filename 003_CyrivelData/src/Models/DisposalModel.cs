@@ -4,9 +4,7 @@ using System.Linq;
 using Cyrivel.Data.Model;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using System.Web;
-using System.Web.Security;
-using System.Web.Mvc;
+using Microsoft.AspNetCore.Http;
 
 namespace Cyrivel.Data.Models
 {
@@ -142,7 +140,7 @@ namespace Cyrivel.Data.Models
         public int DisposalSerialId { get; set; }
         public string Serial { get; set; }
         public List<int> DisposalSerialImageId { get; set; }
-        public HttpPostedFileBase[] Images { get; set; }
+        public IFormFile[] Images { get; set; }
     }
 
 }

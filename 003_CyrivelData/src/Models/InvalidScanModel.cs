@@ -3,8 +3,6 @@ using Cyrivel.Data.Model;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Web;
-using System.Web.Security;
-using System.Web.Mvc;
 
 namespace Cyrivel.Data.Models
 {

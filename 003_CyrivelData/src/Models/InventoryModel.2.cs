@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Collections.Generic;
 using System.Web;
 using Resources;
-using System.Web.Mvc;
 
 namespace Cyrivel.Data.Models
 {

@@ -1,4 +1,4 @@
-using Cyrivel.Data.Resources;
+using Resources;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

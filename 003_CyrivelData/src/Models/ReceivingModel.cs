@@ -38,9 +38,9 @@ namespace Cyrivel.Data.Models
         /// <summary>
         /// Built per request and not posted back; only PrinterId returns on submit.
         /// </summary>
-        public System.Web.Mvc.SelectList PrinterList { get; set; }
+        public Microsoft.AspNetCore.Mvc.Rendering.SelectList PrinterList { get; set; }
 
-        [Display(Name = "PrintTo", ResourceType = typeof(Cyrivel.Data.Resources.Localization))]
+        [Display(Name = "PrintTo", ResourceType = typeof(Resources.Localization))]
         public int PrinterId { get; set; }
         public List<a_receiving> ReceivingList { get; set; }
         public List<ReceivingList> ReceivingOrderList { get; set; }
@@ -73,35 +73,35 @@ namespace Cyrivel.Data.Models
         /// </summary>
         [Display(Name = "Receiving ID")]
         public long ReceivingId { get; set; }
-        [Display(Name = "a_receiving_DocType", ResourceType = typeof(Cyrivel.Data.Resources.Localization))]
-        [Required(ErrorMessageResourceName = "a_receiving_DocType_E1", ErrorMessageResourceType = typeof(Cyrivel.Data.Resources.Localization))]
+        [Display(Name = "a_receiving_DocType", ResourceType = typeof(Resources.Localization))]
+        [Required(ErrorMessageResourceName = "a_receiving_DocType_E1", ErrorMessageResourceType = typeof(Resources.Localization))]
         public string DocType { get; set; }
-        [Display(Name = "a_receiving_ReceivingRefNo", ResourceType = typeof(Cyrivel.Data.Resources.Localization))]
-        [MaxLength(50, ErrorMessageResourceName = "a_receiving_ReceivingRefNo_E1", ErrorMessageResourceType = typeof(Cyrivel.Data.Resources.Localization))]
+        [Display(Name = "a_receiving_ReceivingRefNo", ResourceType = typeof(Resources.Localization))]
+        [MaxLength(50, ErrorMessageResourceName = "a_receiving_ReceivingRefNo_E1", ErrorMessageResourceType = typeof(Resources.Localization))]
         public string DocNo { get; set; }
-        [MaxLength(100, ErrorMessageResourceName = "a_receiving_Remark_E1", ErrorMessageResourceType = typeof(Cyrivel.Data.Resources.Localization))]
+        [MaxLength(100, ErrorMessageResourceName = "a_receiving_Remark_E1", ErrorMessageResourceType = typeof(Resources.Localization))]
         public string Remark { get; set; }
 
-        [Display(Name = "a_item_master_Code", ResourceType = typeof(Cyrivel.Data.Resources.Localization))]
+        [Display(Name = "a_item_master_Code", ResourceType = typeof(Resources.Localization))]
         public int itemMasterId { get; set; }
 
         public string itemMasterCode { get; set; }
 
-        [Display(Name = "Qty", ResourceType = typeof(Cyrivel.Data.Resources.Localization))]
+        [Display(Name = "Qty", ResourceType = typeof(Resources.Localization))]
         [DisplayFormat(DataFormatString = "{0:N0}", ApplyFormatInEditMode = true)]
         public int quantity { get; set; }
 
-        [Display(Name = "a_item_serial_Serial", ResourceType = typeof(Cyrivel.Data.Resources.Localization))]
+        [Display(Name = "a_item_serial_Serial", ResourceType = typeof(Resources.Localization))]
         public int itemSerialId { get; set; }
 
-        [Display(Name = "a_item_uom_Code", ResourceType = typeof(Cyrivel.Data.Resources.Localization))]
+        [Display(Name = "a_item_uom_Code", ResourceType = typeof(Resources.Localization))]
         public int ItemUomId { get; set; }
         public string ItemUomCode { get; set; }
 
-        [Display(Name = "a_item_serial_Serial", ResourceType = typeof(Cyrivel.Data.Resources.Localization))]
+        [Display(Name = "a_item_serial_Serial", ResourceType = typeof(Resources.Localization))]
         public string serialNo { get; set; }
         
-        [Display(Name = "a_vendor_Code", ResourceType = typeof(Cyrivel.Data.Resources.Localization))]
+        [Display(Name = "a_vendor_Code", ResourceType = typeof(Resources.Localization))]
         public int vendorID { get; set; }
 
         public String SupplierSerial { get; set; }

@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Cyrivel.Data.Model;
-using System.Web.Mvc;
 
 namespace Cyrivel.Data.Models
 {

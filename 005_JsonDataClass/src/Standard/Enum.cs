@@ -2,7 +2,10 @@ namespace JsonDataClass.Standard
 {
     public enum AnalyticProcessType
     {
-        Daily,Monthly,Yearly
+        Daily,Monthly,Yearly,
+        Day,
+        Month,
+        Year
     }
 
     public enum StagingType

@@ -12,8 +12,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Web;
-using System.Web.Mvc;
-using System.Web.Security;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
 using Dapper;

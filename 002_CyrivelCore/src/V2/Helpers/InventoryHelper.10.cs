@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// This adds each input's TotalQty to four running totals for the item: warehouse, zone,

@@ -14,7 +14,7 @@ namespace Cyrivel.Core.V2.Helpers
     /// summaries to save. Nothing is written to the database here, so the caller must persist the
     /// returned objects.
     /// </summary>
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// Matches on bin, item and unit of measure only. Batch is ignored when finding an existing

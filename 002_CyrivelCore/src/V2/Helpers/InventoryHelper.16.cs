@@ -9,7 +9,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// Saves one warehouse transaction as one a_item_tran header per item, each with one

@@ -9,11 +9,10 @@ using System.Data.Common;
 using System.Linq;
 using System.Web;
 using Z.Dapper.Plus;
-using static Cyrivel.Core.V2.Enum.Enumeration;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         public static void UpdateSerialTransaction(string TransactionId, IEnumerable<TransactionModel> serials, int userId, DbConnection connection, DapperPlusContext context)
         {

@@ -10,7 +10,7 @@ namespace Cyrivel.Core.V2.Helpers
     /// <summary>
     /// Builds unsaved entity graphs. Persisting them is left to the caller.
     /// </summary>
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// The result is one a_item_tran per distinct item, in order of first appearance. Each

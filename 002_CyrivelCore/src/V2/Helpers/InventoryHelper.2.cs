@@ -8,7 +8,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// Each SummaryModel is one item in one bin; the warehouse and zone are reached through

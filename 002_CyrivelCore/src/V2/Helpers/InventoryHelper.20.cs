@@ -1,6 +1,5 @@
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.DeadlockResilience;
-using Cyrivel.Core.V2.ExtendedModels;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using JsonDataClass;
@@ -21,7 +20,7 @@ using static JsonDataClass.Ecommerce.Enums;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// Saves each serial movement as a detail line under an a_item_tran header, all inside one

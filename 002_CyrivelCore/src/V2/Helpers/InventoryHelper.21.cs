@@ -28,7 +28,7 @@ using System.Data.Entity.Core.Common.EntitySql;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
 
         /// <summary>

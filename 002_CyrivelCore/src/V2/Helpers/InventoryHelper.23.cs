@@ -1,8 +1,6 @@
 using Z.Dapper.Plus;
-using Cyrivel.Core.V2.Constants;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Core.V3.MessageProcessing;
 using Cyrivel.Data.Model;
 using System;
 using System.Collections.Generic;
@@ -11,11 +9,10 @@ using TransactionType = JsonDataClass.TransactionType;
 using System.Linq;
 using System.Threading.Tasks;
 using static JsonDataClass.ApiClasses;
-using static Cyrivel.Core.V2.Helpers.SignalRHelper;
 using static JsonDataClass.EventClasses;
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// Builds grouped movement headers with per-serial details from the scanned lines, then

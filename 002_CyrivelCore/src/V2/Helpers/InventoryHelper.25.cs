@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// Builds a before-change snapshot of one warehouse document for the audit trail. Only the

@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// Builds the current JSON snapshot of one document and its lines into orderTran, and marks

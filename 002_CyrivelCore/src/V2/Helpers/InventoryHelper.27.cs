@@ -13,7 +13,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         public async static Task UpdateOrderTransactionWithConnAsync(IEnumerable<Models.OrderTransactionModel> orderTransaction, int userId, string username, string ipAddress, int compId, OperationType operationType)
         {

@@ -1,9 +1,5 @@
-using Cyrivel.Core.V2.DB;
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Core.V2.Models.Logger;
 using Cyrivel.Data.Model;
-using Common.Extensions;
-using Common.Helpers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using System.Data.SqlTypes;
 using System.Linq;
 using System.Threading.Tasks;
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Core.V2.DailyBackgroundTasks.ScheduledTasks;
 using Dapper;
 using Z.Dapper.Plus;
 

@@ -10,7 +10,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         public static void UpdateSummaryWithConn2(IEnumerable<SummaryModel> summaries, int compId, DbConnection connection)
         {

@@ -11,7 +11,7 @@ using Cyrivel.Core.V2.Models;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// Recomputes bin, zone, warehouse and item-level stock for every item and location touched

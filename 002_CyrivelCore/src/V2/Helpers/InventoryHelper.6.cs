@@ -9,7 +9,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// Computes and attaches new or changed summary rows and logs without saving them. The

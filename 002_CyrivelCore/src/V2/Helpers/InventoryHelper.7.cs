@@ -13,7 +13,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         public static JsonSimpleResponse UpdateSummaryDorvanix(IEnumerable<SummaryModel> summaries, int compId)
         {

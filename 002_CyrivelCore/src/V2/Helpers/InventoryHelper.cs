@@ -7,7 +7,7 @@ using System.Web;
 
 namespace Cyrivel.Core.V2.Helpers
 {
-    public class InventoryHelper
+    public partial class InventoryHelper
     {
         /// <summary>
         /// Adds Count to the company's counter for TranType on today's date. One row is kept per

@@ -12,7 +12,7 @@ using System.Data.Common;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Adjustment
+    public static partial class Adjustment
     {
         public static async Task<JsonResponse> UpdateAdjustInLooseAps(JsonSerialAdjustPosting requestBody, int compId, int userId)
         {

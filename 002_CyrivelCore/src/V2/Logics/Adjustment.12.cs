@@ -16,7 +16,7 @@ using System.Data.Entity;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Adjustment
+    public static partial class Adjustment
     {
         public static async Task<JsonResponse> UpdateAdjustOutPartialAps(JsonSerialAdjustPosting requestBody, int compId, int userId)
         {

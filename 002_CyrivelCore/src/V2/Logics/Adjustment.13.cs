@@ -14,7 +14,7 @@ namespace Cyrivel.Core.V2.Logics
     /// <summary>
     /// Adjustment posting logic that runs against the database through Dapper and Dapper Plus.
     /// </summary>
-    public static class Adjustment
+    public static partial class Adjustment
     {
         /// <summary>
         /// Creates an adjust-out order for loose stock of one item and UOM in a warehouse. It

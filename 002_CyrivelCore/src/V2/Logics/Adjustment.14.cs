@@ -13,7 +13,7 @@ using System.Data;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Adjustment
+    public static partial class Adjustment
     {
         /// <summary>
         /// This raises one adjust-out request for loose stock. It checks, in order: that the

@@ -15,15 +15,12 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web.Mvc;
 using Microsoft.AspNet.SignalR.Client.Http;
 using Cyrivel.Core.Services;
-using Cyrivel.Core.V2.Data.Commons;
-using static Cyrivel.Core.V2.Data.Queries.Queries;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Adjustment
+    public static partial class Adjustment
     {
         public static async Task<JsonBatchResponse> AdjustAsync(JsonItemSerialList adjustmentList, int userId, string userName, string ipAddress, int compId)
         {

@@ -18,7 +18,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Adjustment
+    public static partial class Adjustment
     {
         public static async Task<JsonResponse> UpdatePartialDisposalAps(JsonSerialAdjustPosting requestBody, int compId, int userId)
         {

@@ -15,7 +15,7 @@ using System.Transactions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Adjustment
+    public static partial class Adjustment
     {
         /// <summary>
         /// Moves NewQty of an item's loose stock from the bin type named by requestBody.Code into

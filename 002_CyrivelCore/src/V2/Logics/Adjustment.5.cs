@@ -14,7 +14,7 @@ namespace Cyrivel.Core.V2.Logics
     /// Builds an adjustment order for serial-tracked items and writes it in a single transaction
     /// with a one-minute timeout.
     /// </summary>
-    public static class Adjustment
+    public static partial class Adjustment
     {
         public static async Task<JsonResponse> UpdateTransferToProductionAps(JsonSerialAdjustPosting requestBody, int compId, int userId)
         {

@@ -21,7 +21,7 @@ namespace Cyrivel.Core.V2.Logics
     /// <summary>
     /// Request logic for warehouse stock adjustments, keyed by company and user.
     /// </summary>
-    public static class Adjustment
+    public static partial class Adjustment
     {
         /// <summary>
         /// Validates the request, then writes serial status and the adjustment order in one

@@ -11,7 +11,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Adjustment
+    public static partial class Adjustment
     {
         public static async Task<JsonResponse> UpdateLooseTransferAps(JsonSerialAdjustPosting requestBody, int compId, int userId)
         {

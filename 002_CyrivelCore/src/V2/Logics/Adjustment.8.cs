@@ -11,7 +11,7 @@ using System.Transactions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Adjustment
+    public static partial class Adjustment
     {
         /// <summary>
         /// Raises one disposal request against the first loose, unbatched serial of the product in

@@ -19,7 +19,7 @@ namespace Cyrivel.Core.V2.Logics
     /// update and the order insert inside one ambient transaction, and only commits when every step
     /// succeeds.
     /// </summary>
-    public static class Adjustment
+    public static partial class Adjustment
     {
         /*
          * Start Adjust Surplus and Adjust Deficit

@@ -5,8 +5,6 @@ using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
-using Cyrivel.Core.V2.Constants;
-using Cyrivel.Core.V2.Logics.ExceptionHandling;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Dapper;
@@ -14,11 +12,10 @@ using Z.Dapper.Plus;
 using JsonDataClass;
 using JsonDataClass.HHT;
 using JsonDataClass.Dorvanix.V2;
-using Cyrivel.Core.V2.Common;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Adjustment
+    public static partial class Adjustment
     {
         /// <summary>
         /// Create stock adjustment

@@ -13,7 +13,7 @@ using Cyrivel.Core.V2.Helpers;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class General
+    public static partial class General
     {
         /// <summary>
         /// Load-test entry point that receives random available serials against an open receiving

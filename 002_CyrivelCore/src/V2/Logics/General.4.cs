@@ -13,7 +13,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class General
+    public static partial class General
     {
         public static async Task<JsonResponse> ReceivingTranLoadTestingV2(int userId, int orderLineNumLimit, int serialCountPerLine)
         {

@@ -1,5 +1,4 @@
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.Interfaces;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Dapper;
@@ -18,7 +17,7 @@ namespace Cyrivel.Core.V2.Logics
     /// Backend operations for the gantry reader. Each method opens its own connection from a new
     /// CyrivelDataEntities context and disposes it when done.
     /// </summary>
-    public static class General
+    public static partial class General
     {
         public static async Task<JsonUserListResponse> GetUserListObrinor()
         {

@@ -8,7 +8,7 @@ using Dapper;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class General
+    public static partial class General
     {
         /// <summary>
         /// Looks up scanned EPCs and groups the matched serials under their item and UOM. An EPC

@@ -4,7 +4,6 @@ using System.Configuration;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
-using Cyrivel.Core.V2.Caches;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
@@ -15,7 +14,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class General
+    public static partial class General
     {
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace Cyrivel.Core.V2.Logics
     using System.Linq;
     using System.Threading.Tasks;
 
-    public static class General
+    public static partial class General
     {
         public static async Task<JsonOrderPendingCountResponse> GetPendingOrderCount(int WarehouseId)
         {

@@ -1,4 +1,3 @@
-using Cyrivel.Core.V1.Manager.Integration.Accpac.Requests;
 using JsonDataClass;
 using JsonDataClass.Sync;
 using JsonDataClass.V2;
@@ -22,7 +21,7 @@ namespace Cyrivel.Core.V2.Logics
     /// Issues picked serials against delivery orders in one transaction, then notifies the outside
     /// logistics system once the transaction has committed.
     /// </summary>
-    public static class Issuance
+    public static partial class Issuance
     {
         public static async Task<JsonPostingResponse> UpdateAPSDeliveryOrders(int userId, string userName, int compId, string ipAddress, JsonSerialPosting requestBody)
         {

@@ -11,7 +11,7 @@ using Dapper;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Issuance
+    public static partial class Issuance
     {
         public static void UpdateDeliveryOrderBySerialsNew(int userId, string userName, int compId, string ipAddress, JsonItemSerialList issueList)
         {

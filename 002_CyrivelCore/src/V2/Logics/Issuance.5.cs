@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Issuance
+    public static partial class Issuance
     {
         public static async Task<JsonResponse> UpdateIssuance(JsonIssuancePosting requestBody, int userId, int compId)
         {

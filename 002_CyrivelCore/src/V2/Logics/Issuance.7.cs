@@ -3,7 +3,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using JsonDataClass;
 using Cyrivel.Data.Model.MetaData;
-using System.Web.Routing;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Cyrivel.Data.Model;
@@ -16,15 +15,12 @@ using Cyrivel.Data.Sync.Models;
 using Serilog;
 using Serilog.Events;
 using Z.Dapper.Plus;
-using Cyrivel.Core.V2.Processes;
 using System.Transactions;
-using Cyrivel.Core.Helpers.CommonHelper;
 using NPOI.Util;
 using JsonDataClass.HHT;
 using Dapper;
 using output = JsonDataClass.HHT;
 using System.Data.Common;
-using Cyrivel.Core.V2.Extensions;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -9,7 +9,6 @@ using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;
 using Z.Dapper.Plus;
-using Cyrivel.Core.V2.Enums;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Sync.Models;
@@ -20,7 +19,7 @@ using Cyrivel.Core.V1.Logics.Integration.APS;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Issuance
+    public static partial class Issuance
     {
         #region Bulk Issuance
 

@@ -6,7 +6,7 @@ using System.Web;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Issuance
+    public static partial class Issuance
     {
         #region "DELIVERY ORDER"
 

@@ -9,7 +9,6 @@ using System.Data.Entity;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web.Mvc;
 using Dapper;
 using Z.Dapper.Plus;
 using Cyrivel.Core.Helpers;

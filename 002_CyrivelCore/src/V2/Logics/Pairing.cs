@@ -2,7 +2,6 @@ namespace Cyrivel.Core.V2.Logics
 {
     using Cyrivel.Data;
     using Cyrivel.Data.Model;
-    using Cyrivel.Core.V2.Utils;
     using Dapper;
     using JsonDataClass;
     using JsonDataClass.HHT;

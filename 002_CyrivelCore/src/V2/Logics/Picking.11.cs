@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         #region ----------HHT----------
         /// <summary>

@@ -3,7 +3,6 @@
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.Helpers.Enums;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using JsonDataClass;
@@ -26,7 +25,7 @@ namespace Cyrivel.Core.V2.Logics
 {
 	#region Picking
 
-	public static class Picking
+	public static partial class Picking
 	{
 		#region CreatePelvilixTransferPicking
 

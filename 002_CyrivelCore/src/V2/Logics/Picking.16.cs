@@ -3,7 +3,6 @@ using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Cyrivel.Sync;
-using FirebaseAdmin.Messaging;
 using JsonDataClass;
 using MongoDB.Driver;
 
@@ -16,16 +15,12 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Transactions;
-using System.Web.UI.WebControls;
 using System.Data;
 using System.Data.Entity.ModelConfiguration;
 using IsolationLevel = System.Data.IsolationLevel;
-using Cyrivel.Core.V2.Applications;
 using System.Dynamic;
 using System.Data.Common;
 using System.Threading.Tasks;
-using LicenseContext = Cyrivel.Core.Licensing.LicenseContext;
-using License = Cyrivel.Core.Licensing.License;
 using MySqlConnection = MySql.Data.MySqlClient.MySqlConnection;
 using MySqlCommand = MySql.Data.MySqlClient.MySqlCommand;
 using MySqlDataReader = MySql.Data.MySqlClient.MySqlDataReader;
@@ -34,16 +29,11 @@ using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
 using ErrorHelper = Cyrivel.Core.Helpers.ErrorHelper;
 using LogHelper2 = Cyrivel.Core.Helpers.LogHelper;
 //V2
-using ErrorHelper2 = Cyrivel.Core.V2.Helpers.ErrorHelper;
-using Outb = Cyrivel.Core.V2.Applications.Outbound;
-using Um = Cyrivel.Core.V2.Master.UomMaster;
-using Validator = Cyrivel.Core.V2.Helpers.Validator;
 using Z.Dapper.Plus;
-using ZebraXuUtil = Cyrivel.Core.V2.Helpers.ZebraXuUtil;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         public static JsonBatchResponse CreatePelvilixTransferPicking_V2(int userId, int compId, string ipAddress, string userName, JsonItemSerialList pickingList)
         {

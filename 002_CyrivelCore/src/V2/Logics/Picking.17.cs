@@ -1,7 +1,6 @@
 using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Core.V2.SyncApis;
 using Cyrivel.Data.Model;
 using JsonDataClass;
 using MySql.Data.MySqlClient;

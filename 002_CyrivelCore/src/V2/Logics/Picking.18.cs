@@ -18,7 +18,7 @@ using static Cyrivel.Core.V2.DeadlockResilience.DapperExtensions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         public static JsonBatchResponse CreatePelvilixSubWarehouseTransferPicking_V2(int userId, int compId, string ipAddress, string userName, JsonItemSerialList pickingList)
         {

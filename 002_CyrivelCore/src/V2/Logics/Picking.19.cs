@@ -15,7 +15,7 @@ using JsonDataClass.V2;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         public static async Task CreateValritoTransferPicking(int userId, int compId, string ipAddress, string userName, JsonItemSerialList pickingList)
         {

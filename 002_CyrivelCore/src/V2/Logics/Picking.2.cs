@@ -13,7 +13,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         /// <summary>
         /// Update picking order serial when scanned by PDA

@@ -11,7 +11,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         /// <summary>
         /// Returns one row per picking that has at least one detail line, open in the given

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         #region Queries
         /// <summary>

@@ -1,7 +1,5 @@
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.HttpClients;
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Core.V2.Repositories;
 using Cyrivel.Data.Entity.Repositories;
 using Cyrivel.Data.Entity.Repositories.Custom;
 using Cyrivel.Data.Model;
@@ -22,7 +20,7 @@ using static JsonDataClass.Action.postAction;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         public static async Task<JsonResponse> UpdateDorvanixPickingOrderPairing(
             JsonSerialPosting requestBody,

@@ -22,7 +22,7 @@ using TransactionType = JsonDataClass.TransactionType;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         public static async Task<bool> UpdateDorvanixPickingOrderContainer(
             JsonOutboundCartonAmendPosting requestBody,

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using JsonDataClass;
 using Z.Dapper.Plus;
-using Cyrivel.Core.V2.Controllers;
 using Newtonsoft.Json;
 using System.Data.Common;
 using JsonDataClass.Dorvanix.V2;
@@ -25,7 +24,7 @@ namespace Cyrivel.Core.V2.Logics
     /// Static logic for amending the picking of an outbound outlet order carton by carton, inside
     /// one transaction scope.
     /// </summary>
-    public static class Picking
+    public static partial class Picking
     {
         /// <summary>
         /// Amends picking order requestBody.OrderId, plus any other picking orders named by

@@ -11,12 +11,10 @@ using System.Threading.Tasks;
 using Cyrivel.Core.V2.Models;
 using System.Transactions;
 using Cyrivel.Data;
-using Cyrivel.Core.Model.Ant;
-using static Cyrivel.Core.V2.Models.OrderFormModel;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         public static async Task<bool> UpdateDorvanixPickingOrderContainer2(
          JsonCartonAmendPosting requestBody, int userId, string userName, string ipAddress, int compId)

@@ -11,20 +11,17 @@ using System.Transactions;
 using static Cyrivel.Core.V2.Helpers.InventoryHelper;
 using Dapper;
 using JsonDataClass.Dorvanix.V2;
-using Cyrivel.Core.V2.Middleware;
 using static JsonDataClass.RefType;
 using System.Net.Http;
 using System.Data;
 using System.Threading;
 using System.Collections.Concurrent;
-using static Cyrivel.Core.V2.Controllers.PickingController;
 using Cyrivel.Data.Model.Dorvanix.V2;
 using System.Net.WebSockets;
-using System.Web.UI.WebControls;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         public static async Task<JsonResponse> UpdateDorvanixEcommSalesReturn(JsonSerialPosting requestBody, int userId, string userName, string ipAddress, int compId)
         {

@@ -1,5 +1,4 @@
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.V2.Controllers;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
@@ -32,10 +31,11 @@ using MongoDB.Bson.Serialization.Attributes;
 using System.Security.Claims;
 using System.Data.Common;
 using System.Net.Http;
+using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         public static async Task<JsonResponse> CreateDorvanixTransferPicking(JsonSerialPosting requestBody, int userId, string userName, string ipAddress, int compId, LogHelper logger)
         {

@@ -1,4 +1,3 @@
-using Cyrivel.Common;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Dapper;
@@ -17,7 +16,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Z.Common;
 using Z.Dapper.Plus;
-using static Cyrivel.Common.DataConstant;
 
 namespace Cyrivel.Core.V2.Logics
 {

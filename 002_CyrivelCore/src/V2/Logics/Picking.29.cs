@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         /// <summary>
         /// Lists the open pick lines of a picking. When suggestions are enabled, each line gets a

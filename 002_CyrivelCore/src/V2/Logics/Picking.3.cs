@@ -10,12 +10,11 @@ namespace Cyrivel.Core.V2.Logics
     using System.Linq;
     using System.Data;
     using System.Web;
-    using System.Web.Mvc;
     using System.Threading.Tasks;
     using System.Transactions;
     using Z.Dapper.Plus;   
 
-    public static class Picking
+    public static partial class Picking
     {
         /// <summary>
         /// Moves the requested serials to staging and marks them picked. It then refreshes

@@ -8,9 +8,6 @@ using JsonDataClass.NVR;
 using LicenseManager;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using OpenNETCF.IO.Serial;
-using Cyrivel.Core.Data;
-using Cyrivel.Core.TOs;
 using System;
 using System.Data.SqlClient;
 using System.Diagnostics.Eventing.Reader;
@@ -20,19 +17,17 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Data.Common;
 using RestSharp;
-using Utils;
 using JsonDataClass.Payloads;
 using RestSharp.Extensions;
 using Serilog;
 using JsonDataClass.Payloads.Ant;
 using Cyrivel.Data.Context;
-using Cyrivel.Core.V2.TOs;
 using JsonDataClass.Payloads.Cyrivel.v2;
 using Dapper;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         #region HHT
         /// <summary>

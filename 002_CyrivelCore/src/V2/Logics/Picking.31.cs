@@ -13,11 +13,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
-using static Cyrivel.Core.V1.Logics.Outbound.PickingLogic;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         /// <summary>
         /// Records one picking submission in a single ambient transaction: validates the picking

@@ -14,7 +14,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         public static async Task<JsonResponse> UpdateEcommPickingOrderAps(JsonPickingPosting requestBody, int userId, int compId)
         {

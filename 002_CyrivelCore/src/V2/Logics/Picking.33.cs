@@ -1,7 +1,6 @@
 using Cyrivel.Data.Model;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
-using CookComputing.XmlRpc;
 using Dapper;
 using JsonDataClass.HHT;
 using MySql.Data.MySqlClient;
@@ -18,7 +17,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         public static async System.Threading.Tasks.Task<JsonResponse> UpdateUnpickAps(JsonUnpickPosting requestBody, int userId)
         {

@@ -5,7 +5,6 @@ using LicenseManager.Entity.Data;
 using LicenseManager.Entity.Repositories;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.Models;
-using Cyrivel.Core.Models.Common;
 using Cyrivel.Core.Models.Pelvilix;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;

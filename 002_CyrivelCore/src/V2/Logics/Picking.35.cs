@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web.Mvc;
 using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics

@@ -4,21 +4,13 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
-using Cyrivel.Core.V1.Logics.Common;
-using Cyrivel.Core.V1.Logics.HHT;
 using Cyrivel.Data;
 using Cyrivel.Data.Model;
 using static JsonDataClass.Enums;
-using Cyrivel.Core.V1.Models;
-using Cyrivel.Core.V1.Logics.LabelPrinting;
 using JsonDataClass.Document.Outbound;
 using Cyrivel.Core.V1.Logics.Integration.DORVANIX;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.Logics.HHT;
-using Cyrivel.Core.V2.Logics.Integration;
-using Cyrivel.Core.V2.Logics.Integration.PM;
-using Cyrivel.Core.V2.Logics.Integration.Solritix;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -11,12 +11,11 @@ using System.Data.Common;
 using static JsonDataClass.Definations;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using static Cyrivel.Core.V2.Helpers.HubHelpers;
 using System.Transactions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         /// <summary>
         /// Update picking order with delivery order

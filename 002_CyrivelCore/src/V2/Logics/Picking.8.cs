@@ -12,7 +12,7 @@ using System.Transactions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {
         public static void UpdatePickingOrderPairingWithDO_Lannedor(int userId, int compId, int warehouseId, string ipAddress, string userName, JsonItemSerialList pickingList)
         {

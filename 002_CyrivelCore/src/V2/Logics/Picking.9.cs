@@ -5,7 +5,6 @@ using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Context;
 using Cyrivel.Data.Model;
 using Dapper;
-using FirebaseAdmin.Messaging;
 using JsonDataClass;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -23,7 +22,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Picking
+    public static partial class Picking
     {       
         public static async Task<JsonBatchResponse> CreateTransferPicking(int userId, int compId, string ipAddress, string userName, JsonItemSerialList pickingList)
         {

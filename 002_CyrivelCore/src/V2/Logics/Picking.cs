@@ -12,7 +12,7 @@ namespace Cyrivel.Core.V2.Logics
     /// multi-map query on the connection of a new CyrivelDataEntities and returns a fully
     /// materialised list.
     /// </summary>
-    public static class Picking
+    public static partial class Picking
     {
         public static List<a_picking> GetPickingOrders(int warehouseid, bool IsPack, bool UnPick, bool IsTransfer)
         {

@@ -11,8 +11,6 @@ using JsonDataClass.HHT;
 using Cyrivel.Core.V2.Models;
 
 using static Cyrivel.Data.Enums;
-using Cyrivel.Core.V2.Processors;
-using Cyrivel.Core.V2.Constants;
 using System.Data.Common;
 using Cyrivel.Core.V2.Helpers;
 using System.Threading.Tasks;
@@ -23,7 +21,7 @@ namespace Cyrivel.Core.V2.Logics
     /// Handheld receiving steps. Each runs its SQL on one connection inside one transaction and
     /// updates serial, line and order state for a list of scanned serial ids.
     /// </summary>
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> UpdateGenerateReceivingDetailsHHT(int compId, int warehouseId, int userId, string userName, string ipAddress, List<ulong> serials)
         {

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// This moves the given serials to binId in one transaction, then records the transaction,

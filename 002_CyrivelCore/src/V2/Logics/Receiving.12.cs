@@ -1,4 +1,3 @@
-using Cyrivel.Core.Utils;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;
@@ -18,7 +17,7 @@ using JsonDataClass.Web.Receiving;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
 
         /// <summary>

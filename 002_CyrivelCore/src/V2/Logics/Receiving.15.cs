@@ -13,7 +13,7 @@ using System.Transactions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> UpdateGenerateReceiving(JsonReceivingPosting requestBody, int userId, int compId)
         {

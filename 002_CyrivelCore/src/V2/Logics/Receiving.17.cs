@@ -1,9 +1,7 @@
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.V2.Confluent_Kafka;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Data.Model;
-using ConfluentKafkaNetStandard.Helpers;
 using Dapper;
 using JsonDataClass;
 using MySql.Data.MySqlClient;
@@ -15,7 +13,6 @@ using System.Linq;
 using System.Web;
 using Cyrivel.Core.Models.Pelvilix;
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Core.Enumeration;
 using System.Data;
 using RestSharp;
 using System.Threading.Tasks;

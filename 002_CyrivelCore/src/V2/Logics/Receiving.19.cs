@@ -10,12 +10,10 @@ using JsonDataClass;
 using System.Linq;
 using System.Data.Entity.Core.Objects;
 using System.Data.Common;
-using Cyrivel.Core.V2.ExtensionMethods;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Dapper;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
-using System.Web.UI.WebControls;
 
 namespace Cyrivel.Core.V2.Logics
 {

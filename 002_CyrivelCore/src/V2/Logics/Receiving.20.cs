@@ -21,7 +21,7 @@ using static Cyrivel.Core.V2.DeadlockResilience.DapperExtensions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonBatchResponse> UpdatePelvilixPairingSerials_Dev(int compId, int userId, string userName, string ipAddress, JsonItemSerialList receivingList)
         {

@@ -20,7 +20,7 @@ namespace Cyrivel.Core.V2.Logics
     /// Receiving logic that matches scanned barcodes and RFID tags to purchase order or shipment
     /// notice lines.
     /// </summary>
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Matches one scan batch against the order whose Code equals receivingList.OrderNo. It

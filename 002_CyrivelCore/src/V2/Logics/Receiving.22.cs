@@ -6,30 +6,19 @@ using System.Data;
 using System.Data.Entity;
 using Cyrivel.Data.Model;
 using Dapper;
-using Cyrivel.Core.Client;
-using Cyrivel.Core.Models.Receiving;
-using Cyrivel.Core.Models.AuditTrail;
 using System.Data.Common;
-using Cyrivel.Core.Enum;
-using Cyrivel.Core.Models.Option;
-using Cyrivel.Core.Models.Pick;
 using JsonDataClass;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.ViewModels.Sync;
-using Cyrivel.Core.Sync;
-using Cyrivel.Core.ViewModels.Vsfa;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Polly.Retry;
 using Cyrivel.Core.Models.Pelvilix;
-using Cyrivel.Master.Client;
 using System.Threading.Tasks;
-using Cyrivel.Core.Models.Stock;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
 
         /// <summary>

@@ -9,7 +9,6 @@ using Cyrivel.Data.Model;
 using JsonDataClass;
 using System.Threading.Tasks;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.Entity;
 using Cyrivel.Core.Models;
 using Cyrivel.Core.Models.Pelvilix;
 using Cyrivel.Core.V2.DeadlockResilience;

@@ -2,8 +2,6 @@ using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
-using Cyrivel.Integration.Helpers;
-using Cyrivel.SharedModels.Constants;
 using Dapper;
 using JsonDataClass;
 using Z.Dapper.Plus;

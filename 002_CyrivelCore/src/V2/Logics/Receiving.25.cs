@@ -1,9 +1,5 @@
 using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.Logics.Picking.Models;
-using Cyrivel.Core.V2.Logics.Receiving.RequestModel;
-using Cyrivel.Core.V2.LogicsV3.Dispatch.Models;
-using Cyrivel.Core.V2.LogicsV3.ItemMasters.Models;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Dapper;
@@ -20,7 +16,7 @@ using Z.Dapper.Plus;
 namespace Cyrivel.Core.V2.Logics
 {
     //! MIGRATION BATCH REGISTRATION
-    public static class Receiving
+    public static partial class Receiving
     {
 
         /// <summary>

@@ -14,7 +14,7 @@ using Cyrivel.Core.V2.Helpers;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         #region PELVILIX
 

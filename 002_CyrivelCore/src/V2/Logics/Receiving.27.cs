@@ -1,10 +1,6 @@
 using Cyrivel.Core.Models;
 using Cyrivel.Core.Models.Pelvilix;
-using Cyrivel.Core.V2.Enums;
-using Cyrivel.Core.V2.Exceptions;
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.Jobs;
-using Cyrivel.Core.V2.Mapper;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Helper;
 using Cyrivel.Data.Model;
@@ -18,13 +14,10 @@ using System.Linq;
 using System.Web;
 using System.Data.Entity;
 using System.Transactions;
-using Cyrivel.Core.V2.Extensions;
 using Cyrivel.Data.DAO;
 using Z.Dapper.Plus;
 using System.Threading.Tasks;
-using static Cyrivel.Core.V2.Helpers.StandardHelper;
-using Cyrivel.Core.V2.Processor;
-using Cyrivel.Core.V2.Processor.FireBase;
+using static Cyrivel.Core.Helpers.StandardHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -11,7 +11,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Applies one receiving scan batch to a warehouse. It marks delivered serials as received,

@@ -12,7 +12,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static void UpdatePelvilixSerialBin(int compId, int userId, string userName, string ipAddress, JsonItemSerialList putawayList)
         {

@@ -14,7 +14,7 @@ using System.Transactions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static bool UpdatePairingSerials(int compId, int userId, string userName, string ipAddress, JsonItemSerialList receivingList)
         {

@@ -10,12 +10,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Transactions;
 using System.Web;
-using System.Web.UI;
 using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static void UpdateRennotraSerialBin(int compId, int userId, string userName, string ipAddress, JsonItemSerialList putawayList)
         {

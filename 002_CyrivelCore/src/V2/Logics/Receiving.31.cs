@@ -14,7 +14,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Lists the outstanding product records stored as JSON for one receiving detail.

@@ -1,7 +1,6 @@
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Core.V2.Models.Objects;
 using Cyrivel.Data.Model;
 using Cyrivel.Sync;
 using Dapper;
@@ -15,7 +14,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Orders is a comma-separated list of receiving ids; any entry that is not an integer

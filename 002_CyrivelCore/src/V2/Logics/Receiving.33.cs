@@ -5,7 +5,6 @@ using System.Linq;
 using Cyrivel.Data.Model;
 using System.Transactions;
 using Dapper;
-using Cyrivel.Core.V2.Services;
 using Cyrivel.Sync.HttpClients;
 using FireData = Cyrivel.Sync.Models.FirebaseModel;
 using Cyrivel.Data.Helpers;
@@ -15,14 +14,11 @@ using Cyrivel.Core.V2.Models;
 using Cyrivel.Core.V2.Helpers;
 using System.Dynamic;
 using System.Data;
-using Cyrivel.Core.GlobalModel.Shopify;
-using Cyrivel.Core.V2.Services.Shopify;
 using Newtonsoft.Json;
-using Cyrivel.Core.V2.Functions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static JsonBatchResponse UpdateDorvanixUnPairSerials(a_company company, int userId, string userName, string ipAddress, JsonItemSerialList receivingList)
         {

@@ -14,7 +14,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
 		public static async Task<JsonBatchResponse> UpdateDorvanixPairingSerials_V2(
 			a_company company,

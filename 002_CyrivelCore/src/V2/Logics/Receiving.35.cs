@@ -14,7 +14,7 @@ using Cyrivel.Core.V2.Models;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static JsonBatchResponse UpdateDorvanixPairingSerials_Old(int compId, int userId, string userName, string ipAddress, JsonDataClass.JsonItemSerialList receivingList)
         {

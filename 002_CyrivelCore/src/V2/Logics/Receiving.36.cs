@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static JsonBatchResponse UpdateDorvanixUnPairSerials_Old(int compId, int userId, string userName, string ipAddress, JsonItemSerialList receivingList)
         {

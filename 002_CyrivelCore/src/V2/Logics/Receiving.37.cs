@@ -11,10 +11,8 @@ using System.Data.Common;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
-using Cyrivel.Core.Cloud;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.InterCompany;
 using Cyrivel.Core.V2.Models;
 using Z.Dapper.Plus;
 

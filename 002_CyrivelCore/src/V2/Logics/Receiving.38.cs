@@ -1,6 +1,5 @@
 using Cyrivel.Data.Model;
 using Cyrivel.Data.Model.Entities;
-using Cyrivel.Globalization;
 using Cyrivel.Sync.SignalR;
 using Cyrivel.Sync.WMS;
 using Cyrivel.Sync.WMS.Entities;
@@ -20,7 +19,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         #region Option 02 - Receiving
 

@@ -14,7 +14,7 @@ using LogHelperV1 = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Unpairs serials from the details of a receiving order

@@ -8,14 +8,12 @@ using System.Data;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using System.Web.Mvc;
-using static Cyrivel.Core.V2.Utils.GlobalEnum;
 using static Cyrivel.Sync.API.SyncModLogics;
 
 namespace Cyrivel.Core.V2.Logics
 {
     // mainly used by HHT
-    public static class Receiving
+    public static partial class Receiving
     {
         // used only for dorvanix & extended for carton amendment
         public async static Task<List<JsonSKU>> CheckDorvanixCartonAmendEpc(List<string> epcList)

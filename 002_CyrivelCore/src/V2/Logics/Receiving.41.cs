@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
 
         public async static Task<JsonSkuResponse> QueryDorvanixReceivingSkuByContainer(string containerId)

@@ -17,7 +17,7 @@ using JsonDataClass.HHT;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> UpdateDorvanixFactoryPairing(JsonFactoryReceivingPosting requestBody, int userId)
         {

@@ -1,4 +1,3 @@
-using Cyrivel.Core.Common;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;

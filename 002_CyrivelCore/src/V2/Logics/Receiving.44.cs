@@ -15,7 +15,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Posts one handheld goods receipt for a factory-to-outlet order. Any early return leaves

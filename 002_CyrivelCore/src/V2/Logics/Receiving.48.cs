@@ -15,7 +15,7 @@ using System.Transactions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> UpdateDorvanixZonePutaway(JsonPutawayPosting requestBody, int userId, int compId)
         {

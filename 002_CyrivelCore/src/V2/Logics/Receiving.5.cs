@@ -11,7 +11,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static void UpdateSerialBin(int compId, int userId, string userName, string ipAddress, int binId, JsonItemSerialList putawaySerials)
         {

@@ -16,7 +16,7 @@ using JsonDataClass.HHT;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<V2JsonClass.JsonResponse> UpdateDorvanixTagConversion(V2JsonClass.JsonTagConvertPosting requestBody, int userId, int compId)
         {

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using Z.Dapper.Plus;
 using System.Transactions;
 using System.Resources;
-using System.Runtime.Remoting.Contexts;
 using System.Data.SqlClient;
 using System.Net.Http;
 using Cyrivel.Core.Logics;
@@ -24,7 +23,7 @@ using System.Net.NetworkInformation;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
        
 

@@ -15,7 +15,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> UpdateDorvanixMigration(JsonSerialAdjustPosting requestBody, int userId)
         {

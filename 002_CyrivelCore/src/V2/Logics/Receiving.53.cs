@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    using Cyrivel.Core.V2.Constants;
     using Cyrivel.Core.V2.Helpers;
     using Cyrivel.Core.V2.Models;
     using Cyrivel.Data.Model;
@@ -23,7 +22,7 @@ namespace Cyrivel.Core.V2.Logics
     using System.Transactions;
     using static Dapper.SqlMapper;
 
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> UpdateDorvanixCrossWarehouseMigration(JsonCrossWarehouseAdjustPosting requestBody, int userId)
         {

@@ -5,7 +5,6 @@ using Cyrivel.Sync.Services;
 using Dapper;
 using JsonDataClass.Masters;
 using JsonDataClass.Dorvanix.V2;
-using OpenNETCF;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -17,7 +16,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         #region Container Migration
 

@@ -2,7 +2,6 @@ using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Dapper;
-using Extensions;
 using JsonDataClass.Cyrivel;
 using JsonDataClass.Extensions;
 using JsonDataClass.HHT;
@@ -22,7 +21,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> DorvanixMigrationLoadTesting(int entityId, int userId, int minSerialQuantity, int maxSerialQuantity)
         {

@@ -15,7 +15,7 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Splits one serial adjustment posting into queued a_api_queue rows of at most 500 serials

@@ -26,7 +26,7 @@ namespace Cyrivel.Core.V2.Logics
      * 
      *    
     */
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> UpdateDorvanixContainerTransfer_V2(JsonSerialTransferPosting requestBody, int userId, int compId)
         {

@@ -17,7 +17,7 @@ using System.Data;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         #region Check Serial/Pallet Serial
         /// <summary>

@@ -12,7 +12,7 @@ namespace Cyrivel.Core.V2.Logics
     /// Putaway suggestions for receiving. The class holds no state, and each call reads current
     /// stock levels from the database.
     /// </summary>
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Returns up to five putaway bins for a serial in one warehouse. isPallet decides whether

@@ -12,7 +12,7 @@ using System.Transactions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Moves the serials whose EncodedEPC is in serials into binId, records putaway against the

@@ -16,7 +16,7 @@ using Dapper;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> UpdateTagRegisterAps(JsonSerialGeneratePosting requestBody, int compId, int userId)
         {

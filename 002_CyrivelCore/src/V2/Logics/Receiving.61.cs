@@ -10,13 +10,12 @@ using static Dapper.SqlMapper;
 using JsonDataClass.HHT;
 using Z.Dapper.Plus;
 using JsonDataClass.InventoryCount;
-using Cyrivel.Core.ExceptionHandling;
 using System.Transactions;
 using Serilog;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> UpdatePalletizeAps(JsonPalletizePosting requestBody, int userId)
         {

@@ -18,7 +18,7 @@ using System.Transactions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> UpdateReceivingPutawayAps(JsonPutawayPosting requestBody, int compId, int userId)
         {

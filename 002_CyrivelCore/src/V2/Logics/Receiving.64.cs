@@ -1,8 +1,6 @@
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
-using Cyrivel.Framework.Common;
-using Cyrivel.Framework.Utilities;
 using Dapper;
 using Z.Dapper.Plus;
 using JsonDataClass.HHT;
@@ -13,12 +11,11 @@ using System.Threading.Tasks;
 using System.Transactions;
 using System.Data.SqlClient;
 using System.Data;
-using Cyrivel.Framework.Common.Log;
 
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> UpdateIssuancePutawayAps(JsonPutawayPosting requestBody, int userId)
         {

@@ -16,11 +16,10 @@ using System.Data.SqlClient;
 using Cyrivel.Sync;
 using System.Linq;
 using System.Net.Http;
-using LicenseContext = Cyrivel.Core.V2.Common.LicenseContext;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonResponse> GeneratePallet(JsonPalletizePosting requestBody, int userId, int compId)
         {

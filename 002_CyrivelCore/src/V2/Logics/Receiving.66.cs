@@ -9,7 +9,7 @@ using Dapper;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving{
+    public static partial class Receiving{
 
             public static async void UpdateSerialBinWithFiltering(int compId, int userId, string userName, string ipAddress, int binId, JsonItemSerialList putawaySerials)
             {

@@ -22,7 +22,7 @@ using System.Reflection;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonBatchResponse> CreateReceivingOrder(JsonItemSerialList receivingList, int userId, string userName, string ipAddress, int compId)
         {

@@ -1,5 +1,4 @@
 using Cyrivel.Core.V1.Logics.Integration.PELVILIX;
-using Cyrivel.Core.V2.Comparer;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;

@@ -1,9 +1,6 @@
 using Cyrivel.Core.V1;
-using Cyrivel.Core.V2.Comparer;
-using Cyrivel.Core.V2.Extensions;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Core.V2.Status;
 using Cyrivel.Data;
 using Cyrivel.Data.Model;
 using Cyrivel.Sync;

@@ -1,6 +1,5 @@
 using Cyrivel.Core.Models.Pelvilix;
 using Cyrivel.Core.V1.Logics.Integration.PELVILIX;
-using Cyrivel.Core.V2.Controllers;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;

@@ -21,7 +21,7 @@ namespace Cyrivel.Core.V2.Logics
     /// a JsonStatus and catch every exception into status 0 with the exception message, so callers
     /// never see a throw.
     /// </summary>
-    public static class Receiving
+    public static partial class Receiving
     {
         public static async Task<JsonStatus<JsonDataTable>> ReceiveAsync(this JsonItemSerialList receivingList, int userId, string userName, string ipAddress, int compId)
         {

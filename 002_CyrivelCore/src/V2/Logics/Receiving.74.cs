@@ -1,6 +1,5 @@
 using Cyrivel.Core.Models.Pelvilix;
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.MongoLog;
 using Cyrivel.Core.V2.Models;
 using Dapper;
 using JsonDataClass;
@@ -13,7 +12,6 @@ using Cyrivel.Data.Model;
 using System.Transactions;
 using Newtonsoft.Json;
 using Cyrivel.Core.V1.Logics.Integration.PELVILIX;
-using static Cyrivel.Core.Models.ReportCenter.ProdBinFilter;
 using Cyrivel.Core.V1.Logics;
 using Z.Dapper.Plus;
 
@@ -24,7 +22,7 @@ namespace Cyrivel.Core.V2.Logics
     /// serials, and confirming delivery-order transfers in and reporting them to the external sales
     /// system.
     /// </summary>
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Loads the receiving order, matches each scanned item to stock in the same warehouse,

@@ -9,7 +9,7 @@ using JsonDataClass.HHT;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Returns the pending lines of the given orders for tag generation, each line carrying the

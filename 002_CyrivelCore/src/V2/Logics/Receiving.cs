@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using JsonDataClass;
 using System.Data.Entity;
-using Cyrivel.Core.V2.App;
 using Dapper;
 using Cyrivel.Data;
 
@@ -14,7 +13,7 @@ namespace Cyrivel.Core.V2.Logics
     /// Read-only receiving lookups. Each method opens its own connection from a new entities
     /// context and disposes it when it returns, so no connection or state is shared between calls.
     /// </summary>
-    public static class Receiving
+    public static partial class Receiving
     {
         /// <summary>
         /// Returns every receiving header that matches the warehouse and all of the status flags

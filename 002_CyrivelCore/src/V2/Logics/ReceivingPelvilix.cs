@@ -12,7 +12,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
-using static Cyrivel.Core.Helpers.ExceptionHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -6,11 +6,6 @@ using System.Data.Entity;
 using System.Linq;
 using System.Transactions;
 using Z.Dapper.Plus;
-using static Cyrivel.Core.V2.Logics.SyncLogs;
-using static Cyrivel.Function.ConvertFunction;
-using static Cyrivel.Function.CoreFunction;
-using static Cyrivel.Function.CryptoFunction;
-using static Cyrivel.Function.ValidationFunction;
 using static Dapper.SqlMapper;
 using static JsonDataClass.ProcessLogging;
 

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Transactions;
 using System.Data.SqlClient;
 using Transaction = System.Transactions.Transaction;
-using Cyrivel.Core.Constant;
 
 namespace Cyrivel.Core.V2.Logics
 {

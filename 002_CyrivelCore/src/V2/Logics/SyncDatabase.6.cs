@@ -16,7 +16,7 @@ namespace Cyrivel.Core.V2.Logics
     /// is compared differs per table, and some tables ignore LastSyncDate entirely, so check each
     /// method before relying on incremental behaviour.
     /// </summary>
-    public class SyncDatabase
+    public partial class SyncDatabase
     {
         /// <summary>
         /// Get Data from DB Server and push to Copy Server - a_rfid_reader_cfg

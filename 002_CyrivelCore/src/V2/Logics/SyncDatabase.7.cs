@@ -4,8 +4,6 @@ using Dapper;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Web.Mvc;
-using System.Web.UI.WebControls;
 
 namespace Cyrivel.Core.V2.Logics
 {

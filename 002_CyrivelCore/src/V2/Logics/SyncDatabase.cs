@@ -18,11 +18,7 @@ using RestSharp;
 
 
 
-using System.Web.Mvc;
 
-using Google.Apis.Auth.OAuth2;
-using Google.Apis.Services;
-using Cyrivel.Core.V2.ViewModels;
 using Polly;
 
 using System.Data.SqlClient;

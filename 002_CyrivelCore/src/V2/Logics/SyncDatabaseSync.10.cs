@@ -8,15 +8,8 @@ using System.Transactions;
 
 namespace Cyrivel.Core.V2.Logics
 {
-    public class SyncDatabaseSync
+    public partial class SyncDatabaseSync
     {
-        #region Properties
-
-        public static bool IsMaster { get; set; }
-        public static bool AllowOverride { get; set; }
-
-        #endregion
-
         #region bulk merge
 
         public static JsonDefaultResponse BulkMergeTableData(object data)

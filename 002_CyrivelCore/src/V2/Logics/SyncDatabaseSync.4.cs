@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Cyrivel.Sync.Model;
-using static Cyrivel.Core.V2.Handlers.JsonResponseHandler;
-using Cyrivel.Core.V2.Handlers;
 using Dapper;
 using Cyrivel.Data.Model;
 using System.Linq;

@@ -4,7 +4,6 @@ using Cyrivel.Sync;
 using Cyrivel.Sync.Model;
 using Dapper;
 using Newtonsoft.Json;
-using OpenNETCF.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

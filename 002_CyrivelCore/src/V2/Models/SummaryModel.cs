@@ -18,6 +18,13 @@ namespace Cyrivel.Core.V2.Models
         public int? ItemUomId { get; set; }
         public decimal TotalQty { get; set; }
         public string Batch { get; set; }
+
+        /// <summary>The bin's id, read from Bin (0 when no bin is set).</summary>
+        public int BinId { get { return Bin != null ? Bin.BinId : 0; } }
+        /// <summary>The quantity of the row: the same value as TotalQty.</summary>
+        public decimal Qty { get { return TotalQty; } }
+        /// <summary>The stock status of the row (Available, Blocked, Booking, Booked).</summary>
+        public string Status { get; set; }
     }
 
     /// <summary>

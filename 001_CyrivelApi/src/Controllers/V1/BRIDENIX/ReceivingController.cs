@@ -17,7 +17,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
     [Route("api/v1/bridenix/[controller]")]
     [ApiController]
     [ApiExplorerSettings(IgnoreApi = true)]
-    public class ReceivingController : ControllerBase
+    public partial class ReceivingController : ControllerBase
     {
         private readonly IUserService _userService;
 

@@ -1147,6 +1147,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
             return new JsonResult(resp);
         }
 
+        [NonAction]
         public async Task<double[]> GetGeocodeAsync(string address)
         {
             if (string.IsNullOrEmpty(address))
@@ -1176,6 +1177,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
             }
         }
 
+        [NonAction]
         public int GetNearestOutlet(List<int> filtered_warehouseid, double buyer_geocode_lat, double buyer_geocode_lon)
         {
             using (IDbConnection connection = new CyrivelDataEntities().Database.Connection)

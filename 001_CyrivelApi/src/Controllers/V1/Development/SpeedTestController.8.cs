@@ -26,11 +26,7 @@ using Cyrivel.Core.V2.Logics.Inventory_Adjust;
 
 namespace Cyrivel.Api.Controllers.V1.Development
 { 
-    [Route("api/v1/development/[controller]")]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    [ApiController]
-    [SwaggerTag(2)]
-    public class SpeedTestController : Controller
+    public partial class SpeedTestController : Controller
     {
         [Route("DeadlockSimulation")]
         [HttpPost]

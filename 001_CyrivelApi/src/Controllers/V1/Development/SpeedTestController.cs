@@ -24,7 +24,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
     [ApiExplorerSettings(IgnoreApi = true)]
     [ApiController]
     [Middleware.SwaggerTag(2)]
-    public class SpeedTestController : Controller
+    public partial class SpeedTestController : Controller
     {
         private readonly IUserService _userService;
 

@@ -16,7 +16,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
     [Route("api/v1/garvonia/[controller]")]
     [ApiController]
     [ApiExplorerSettings(IgnoreApi = true)]
-    public class ReceivingController : ControllerBase
+    public partial class ReceivingController : ControllerBase
     {
         #region Variables
 

@@ -6,6 +6,7 @@ using JsonDataClass;
 using JsonDataClass.Standard;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
+using SwaggerTagAttribute = Cyrivel.Api.Middleware.SwaggerTagAttribute;
 using System;
 using System.Threading.Tasks;
 

@@ -6,6 +6,7 @@ using JsonDataClass;
 using JsonDataClass.Standard;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
+using SwaggerTagAttribute = Cyrivel.Api.Middleware.SwaggerTagAttribute;
 using System;
 using System.Threading.Tasks;
 
@@ -17,7 +18,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
     [Route("api/v1/Integration/[controller]")]
     [ApiController]
     [SwaggerTag(2)]
-    public class MasterDataController : ControllerBase
+    public partial class MasterDataController : ControllerBase
     {
 
         #region Constructors

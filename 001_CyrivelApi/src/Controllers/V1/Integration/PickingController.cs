@@ -7,6 +7,7 @@ using Cyrivel.Core.Helpers;
 using Cyrivel.Core.Logics;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
+using SwaggerTagAttribute = Cyrivel.Api.Middleware.SwaggerTagAttribute;
 using System;
 using System.Threading.Tasks;
 using System.Collections.Generic;

@@ -11,6 +11,7 @@ using JsonDataClass.Custom;
 using JsonDataClass.Standard;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
+using SwaggerTagAttribute = Cyrivel.Api.Middleware.SwaggerTagAttribute;
 
 namespace Cyrivel.Api.Controllers.V1.Integration
 {

@@ -5,6 +5,7 @@ using JsonDataClass;
 using JsonDataClass.Standard;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
+using SwaggerTagAttribute = Cyrivel.Api.Middleware.SwaggerTagAttribute;
 using System.Threading.Tasks;
 
 namespace Cyrivel.Api.Controllers.V1.Integration

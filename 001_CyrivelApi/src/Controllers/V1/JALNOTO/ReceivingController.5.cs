@@ -20,12 +20,8 @@ using IDbTransaction = System.Data.IDbTransaction;
 
 namespace Cyrivel.Api.Controllers.V1.JALNOTO
 {
-    [Route("api/v1/jalnoto/[controller]")]
-    [ApiController]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    public class ReceivingController : ControllerBase
+    public partial class ReceivingController : ControllerBase
     {
-        private readonly IUserService _userService;
 
         /// <summary>
         /// Marks the listed serials as received and updates their receiving orders

@@ -20,12 +20,8 @@ using System.Data.Common;
 
 namespace Cyrivel.Api.Controllers.V1.JALNOTO
 {
-    [Route("api/v1/jalnoto/[controller]")]
-    [ApiController]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    public class ReceivingController : ControllerBase
+    public partial class ReceivingController : ControllerBase
     {
-        private readonly IUserService _userService;
 
         [Authorize]
         [SwaggerOperation(Summary = "API to login and retrieve token")]

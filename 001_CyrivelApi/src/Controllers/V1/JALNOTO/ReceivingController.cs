@@ -17,7 +17,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
     [Route("api/v1/jalnoto/[controller]")]
     [ApiController]
     [ApiExplorerSettings(IgnoreApi = true)]
-    public class ReceivingController : ControllerBase
+    public partial class ReceivingController : ControllerBase
     {
         private readonly IUserService _userService;
         public ReceivingController(IUserService userService)

@@ -18,10 +18,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Api.Controllers.V1.Standard
 {
-    [Route("api/v1/[controller]")]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    [ApiController]
-    public class PickingController : ControllerBase
+    public partial class PickingController : ControllerBase
     {
         /// <summary>
         /// GetActivePickingDetailList: Get Active Picking Detail for User List

@@ -17,9 +17,6 @@ using JsonConvert = Newtonsoft.Json.JsonConvert;
 
 namespace Cyrivel.Api.Controllers.V1.Standard
 {
-    [Route("api/v1/[controller]")]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    [ApiController]
     public partial class PickingController : ControllerBase
     {
         /// <summary>

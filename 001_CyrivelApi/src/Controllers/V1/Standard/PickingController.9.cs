@@ -8,9 +8,6 @@ using Microsoft.Extensions.Logging;
 
 namespace Cyrivel.Api.Controllers.V1.Standard
 {
-    [ApiController]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    [Route("api/v1/[controller]")]
     public partial class PickingController : ControllerBase
     {
     }

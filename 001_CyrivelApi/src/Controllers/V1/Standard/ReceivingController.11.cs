@@ -21,9 +21,6 @@ using static Cyrivel.Core.Helpers.StandardHelper;
 
 namespace Cyrivel.Api.Controllers.V1.Standard
 {
-    [Route("api/v1/[controller]")]
-    [ApiController]
-    [ApiExplorerSettings(IgnoreApi = true)]
     public partial class ReceivingController : ControllerBase
     {
         public async Task<JsonResult> PutawayOriginalReceivingAsync([FromBody] JsonItemSerialList receivingList)

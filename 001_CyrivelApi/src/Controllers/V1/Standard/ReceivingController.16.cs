@@ -20,10 +20,7 @@ using Microsoft.AspNetCore.Authorization;
 
 namespace Cyrivel.Api.Controllers.V1.Standard
 {
-    [Route("api/v1/[controller]")]
-    [ApiController]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    public class ReceivingController : ControllerBase
+    public partial class ReceivingController : ControllerBase
     {
         [NonAction]
         private async Task RUpdateDiscrepancyPaway(JsonItemSerialList putawayList, LogHelper Logger, List<OrderTransactionModel> orderTran, int userId, string userName, string ipAddress, int compId, a_bin bin)

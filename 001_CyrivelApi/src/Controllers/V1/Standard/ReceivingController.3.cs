@@ -15,12 +15,8 @@ using System.Linq.Expressions;
 
 namespace Cyrivel.Api.Controllers.V1.Standard
 {
-    [Route("api/v1/[controller]")]
-    [ApiController]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    public class ReceivingController : ControllerBase
+    public partial class ReceivingController : ControllerBase
     {
-        private readonly IUserService _userService;
         [Authorize]
         [SwaggerOperation(Summary = "API to login and retrieve token")]
         [Route("GetMultiReceivingOrderSerialsByVendor")]

@@ -16,7 +16,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
     [Route("api/v1/[controller]")]
     [ApiController]
     [ApiExplorerSettings(IgnoreApi = true)]
-    public class ReceivingController : ControllerBase
+    public partial class ReceivingController : ControllerBase
     {
         #region Init
 

@@ -75,7 +75,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
         private static SemaphoreSlim _patchSummarySemaphore = new SemaphoreSlim(5);
 
         [Authorize]
-        [Route("GetSerialDetails")]
+        [Route("CheckReceivingSerial")]
         [HttpGet]
         public async Task<JsonResult> GetSerialDetails(string serialNo, long orderId)
         {

@@ -7,6 +7,7 @@ using Cyrivel.Data.Model;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Swashbuckle.AspNetCore.Annotations;
+using SwaggerTagAttribute = Swashbuckle.AspNetCore.Annotations.SwaggerTagAttribute;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -145,7 +145,7 @@ namespace Cyrivel.Api.Controllers.V2.HHT
         }
 
         [ApiKeyOrTokenAuthorize]
-        [Route("GetUnpickOrders")]
+        [Route("GetPendingUnpickOrders")]
         [HttpGet]
         public async Task<JsonResult> GetUnpickOrders(ulong WarehouseId, string Type = "")
         {

@@ -15,7 +15,7 @@ using Cyrivel.Core.Helpers;
 using Swashbuckle.AspNetCore.Annotations;
 using AllowAnonymousAttribute = Cyrivel.Api.Middleware.AllowAnonymousAttribute;
 using AuthorizeAttribute = Cyrivel.Api.Middleware.AuthorizeAttribute;
-using SwaggerTagAttribute = Cyrivel.Api.Middleware.SwaggerTagAttribute;
+using SwaggerTagAttribute = Swashbuckle.AspNetCore.Annotations.SwaggerTagAttribute;
 using System.Data.Entity;
 using Microsoft.Extensions.Primitives;
 using System.Runtime;

@@ -20,12 +20,8 @@ using Cyrivel.Core.V2.Helpers;
 
 namespace Cyrivel.Api.Controllers.V2.Pelvilix
 {
-    [Route("api/v2/pelvilix/[controller]")]
-    [ApiController]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    public class DataController : ControllerBase
+    public partial class DataController : ControllerBase
     {
-        private readonly IUserService _userService;
 
         [Authorize]
         [HttpPost]

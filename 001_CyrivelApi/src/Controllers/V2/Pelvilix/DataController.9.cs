@@ -21,10 +21,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
     /// Routes under api/v2/pelvilix/data, and IgnoreApi keeps every action here out of generated
     /// API descriptions. Class has no actions yet, so nothing is reachable.
     /// </summary>
-    [Route("api/v2/pelvilix/[controller]")]
-    [ApiController]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    public class DataController : ControllerBase
+    public partial class DataController : ControllerBase
     {
         
     }

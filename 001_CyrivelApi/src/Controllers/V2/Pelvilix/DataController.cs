@@ -25,7 +25,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
     [Route("api/v2/pelvilix/[controller]")]
     [ApiController]
     [ApiExplorerSettings(IgnoreApi = true)]
-    public class DataController : ControllerBase
+    public partial class DataController : ControllerBase
     {
         #region Simple settings
 

@@ -1,5 +1,6 @@
 using System;
 using Swashbuckle.AspNetCore.Annotations;
+using SwaggerTagAttribute = Swashbuckle.AspNetCore.Annotations.SwaggerTagAttribute;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Core.Enumerables;

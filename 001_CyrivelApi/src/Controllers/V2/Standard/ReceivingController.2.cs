@@ -17,12 +17,8 @@ using Logics = Cyrivel.Core.V2.Logics;
 
 namespace Cyrivel.Api.Controllers.V2.Standard
 {
-    [Route("api/v2/[controller]")]
-    [ApiController]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    public class ReceivingController : ControllerBase
+    public partial class ReceivingController : ControllerBase
     {
-        private readonly IUserService _userService;
 
 
         [Authorize]

@@ -21,13 +21,9 @@ using Z.Dapper.Plus;
 
 namespace Cyrivel.Api.Controllers.V2.Standard
 {
-    [Microsoft.AspNetCore.Mvc.Route("api/v2/[controller]")]
-    [ApiController]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    public class ReceivingController : ControllerBase
+    public partial class ReceivingController : ControllerBase
     {
         #region Initialization
-        private readonly Services.IUserService _userService;
 
         #endregion
 

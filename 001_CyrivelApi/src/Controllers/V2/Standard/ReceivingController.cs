@@ -15,7 +15,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
     [Route("api/v2/[controller]")]
     [ApiController]
     [ApiExplorerSettings(IgnoreApi = true)]
-    public class ReceivingController : ControllerBase
+    public partial class ReceivingController : ControllerBase
     {
         private readonly IUserService _userService;
         private ILocalDataService _localDataService;

@@ -2,7 +2,6 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
-using Cyrivel.Core.Constants;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data;
 using Cyrivel.Data.Model;

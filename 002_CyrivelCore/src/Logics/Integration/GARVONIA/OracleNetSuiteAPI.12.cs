@@ -15,12 +15,10 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using System.Web.Mvc;
-using System.Web.UI.WebControls;
 
 namespace Cyrivel.Core.Logics.Integration.GARVONIA
 {
-    public class OracleNetSuiteAPI
+    public partial class OracleNetSuiteAPI
     {
 
         public async Task<JsonDefaultResponse> SyncOrderToOracle(OrderFormat data, int userId)

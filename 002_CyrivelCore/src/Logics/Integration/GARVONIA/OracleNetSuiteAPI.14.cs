@@ -8,16 +8,9 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Web;
-using System.Web.Http;
-using Cyrivel.Core.Logics.Integration.Framework;
 using Cyrivel.Data.Model;
 using Cyrivel.Data.Util;
 using Cyrivel.Sync.Logics.Guna.RealTime;
-using DotNetOpenAuth.OAuth;
-using DotNetOpenAuth.OAuth.ChannelElements;
-using DotNetOpenAuth.OAuth.Messages;
-using DotNetOpenAuth.OpenId;
-using DotNetOpenAuth.OpenId.RelyingParty;
 using JsonDataClass;
 using JsonDataClass.CjPacket;
 using log4net;
@@ -30,13 +23,12 @@ using NPOI.OpenXmlFormats.Dml;
 using RestSharp;
 using Polly;
 using Polly.Retry;
-using static Org.BouncyCastle.Asn1.Cms.Time;
 using JsonDataClass.Garvonia;
 using Z.EntityFramework.Plus;
 
 namespace Cyrivel.Core.Logics.Integration.GARVONIA
 {
-    public class OracleNetSuiteAPI
+    public partial class OracleNetSuiteAPI
 #pragma warning restore IDE0079 
     {
 		[IntegratedApiMethod(

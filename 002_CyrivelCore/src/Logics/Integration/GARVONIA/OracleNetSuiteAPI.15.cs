@@ -9,7 +9,6 @@ using Cyrivel.Data.Model;
 using Newtonsoft.Json;
 using JsonDataClass;
 using JsonDataClass.Garvonia;
-using Cyrivel.Core.Logics.Addons;
 using Cyrivel.Core.Helpers;
 
 namespace Cyrivel.Core.Logics.Integration.GARVONIA {

@@ -10,7 +10,6 @@ using JsonDataClass.Garvonia;
 using JsonDataClass.ServiceResponse;
 using JsonDataClass.CyrivelLog;
 using JsonDataClass;
-using Cyrivel.Logic.Business;
 using Cyrivel.Data.Model;
 using System.Data.Entity;
 using JsonDataClass.LEO;

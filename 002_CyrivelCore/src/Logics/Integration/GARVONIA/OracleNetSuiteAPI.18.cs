@@ -1,4 +1,3 @@
-using Cyrivel.Core.Logics.Integration.GARVONIA.PP;
 
 using Cyrivel.Data.Model;
 using JsonDataClass;

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web;
-using System.Web.Mvc;
 using JsonDataClass;
 using JsonDataClass.Garvonia;
 using System.Data.Entity;
@@ -15,7 +14,6 @@ using Cyrivel.Data.Model;
 using Cyrivel.Sync.JsonData.Data;
 using Cyrivel.Sync;
 using Cyrivel.Sync.ViewModel;
-using Cyrivel.Core.Wms;
 using System.Data.Entity.Migrations;
 
 namespace Cyrivel.Core.Logics.Integration.GARVONIA

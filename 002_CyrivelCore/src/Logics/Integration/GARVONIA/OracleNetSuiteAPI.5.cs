@@ -12,7 +12,7 @@ using Resources;
 
 namespace Cyrivel.Core.Logics.Integration.GARVONIA
 {
-    public class OracleNetSuiteAPI
+    public partial class OracleNetSuiteAPI
     {
 
         /// <summary>

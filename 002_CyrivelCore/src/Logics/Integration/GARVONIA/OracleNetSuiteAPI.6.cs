@@ -1,10 +1,7 @@
 using Cyrivel.Core;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.Logics.Master;
-using Cyrivel.Core.Logics.Warehouse;
 using Cyrivel.Data.Model;
 using Dapper;
-using Google.Apis.Auth.OAuth2;
 using JsonDataClass;
 using System;
 using System.Data.Entity;

@@ -3,12 +3,6 @@ using System.Linq;
 using System.Runtime.ConstrainedExecution;
 using System.Security.Principal;
 using System.Threading.Tasks;
-using Cyrivel.Core.Links.CoreIntegration;
-using Cyrivel.Core.Repository.Core;
-using Cyrivel.Core.Repository.Integration;
-using Cyrivel.Core.Repository.LogAPIIntegration;
-using Cyrivel.Core.Repository.SyncQueue;
-using Cyrivel.Core.Repository.Garvonia;
 using Cyrivel.Data.Model;
 using JsonDataClass;
 using JsonDataClass.Garvonia;
@@ -17,7 +11,7 @@ using static NPOI.HSSF.Util.HSSFColor;
 
 namespace Cyrivel.Core.Logics.Integration.GARVONIA
 {
-    public class OracleNetSuiteAPI
+    public partial class OracleNetSuiteAPI
     {
         /// <summary>
         /// Imports one purchase order as a receiving header plus one detail row per item. Any

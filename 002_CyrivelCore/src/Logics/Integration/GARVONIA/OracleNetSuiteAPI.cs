@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using Cyrivel.Core.Logics.Options.Garvonia;
 using static System.Collections.Specialized.BitVector32;
 
 namespace Cyrivel.Core.Logics.Integration.GARVONIA
@@ -24,7 +23,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
     /// pair and the consumer pair must all be set before any post method runs, because each call
     /// reads them afresh.
     /// </summary>
-    public class OracleNetSuiteAPI
+    public partial class OracleNetSuiteAPI
     {
         /// <summary>
         /// Account id. It is used both in the host name and, after normalising, as the OAuth realm.

@@ -16,7 +16,6 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Policy;
-using System.Web.Mvc;
 #endregion
 
 namespace Cyrivel.Core.Logics.Integration.KEYSIGHT

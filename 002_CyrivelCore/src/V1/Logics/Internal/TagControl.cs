@@ -13,7 +13,6 @@ using JsonDataClass.Standard;
 using Dapper;
 using Serilog;
 using System.Security.Policy;
-using Cyrivel.Core.V1.Functions;
 using System.ComponentModel.Design.Serialization;
 
 namespace Cyrivel.Core.V1.Logics.Internal

@@ -10,14 +10,11 @@ using static Dapper.SqlMapper;
 using JsonDataClass.APS;
 using Z.Dapper.Plus;
 using Cyrivel.Data.Model;
-using static Cyrivel.Core.Logics.Outbound.OutboundSharedLogic;
 using Dapper;
 using System.Transactions;
 using Cyrivel.Core.V2;
 using Cyrivel.Core.V2.Logics;
-using Cyrivel.Core.V2.Logics.Inbound;
 using Cyrivel.Core.V2.DeadlockResilience;
-using static Cyrivel.Core.V2.Logics.Inbound.InboundSharedLogic;
 
 namespace Cyrivel.Core.V1.Logics.Integration.APS
 {

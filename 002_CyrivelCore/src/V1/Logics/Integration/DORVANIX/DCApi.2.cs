@@ -1,5 +1,4 @@
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.V1.Logics.Integration.Common;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Models;

@@ -1,7 +1,6 @@
 #pragma warning disable CS0472
 
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Core.V3.RepositoryAndService.Interface;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass.Dorvanix.DC;
@@ -11,7 +10,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
-using static Cyrivel.Core.V2.Models.DataTableV2;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 {

@@ -1,4 +1,3 @@
-using Cyrivel.Core.V1.Config;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;

@@ -1,14 +1,5 @@
-using Cyrivel.Core.V1.Logics.Commons;
-using Cyrivel.Core.V1.Logics.Commons.Sync;
-using Cyrivel.Core.V1.Logics.Commons.Web;
 using Cyrivel.Data.Model;
-using Cyrivel.Framework;
-using Cyrivel.Framework.Extension;
-using Cyrivel.Framework.Utility;
-using Cyrivel.Model;
-using Cyrivel.ORM;
 using Cyrivel.Sync.Service.Model;
-using CookComputing.XmlRpc;
 using Dapper;
 using JsonDataClass;
 using JsonDataClass.auto;
@@ -27,9 +18,7 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
-using System.Web.UI.WebControls;
 using Z.Dapper.Plus;
-using static Cyrivel.Core.V1.Logics.Integration.DORVANIX.ProjectBasic;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 {

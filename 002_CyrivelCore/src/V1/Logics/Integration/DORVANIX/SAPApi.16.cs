@@ -1,11 +1,6 @@
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.V1.Logics.Inbounds;
-using Cyrivel.Core.V1.Logics.Outbounds;
-using Cyrivel.Core.V1.Logics.Utilities;
-using Cyrivel.Core.V2.Logics.Outbounds;
 using Cyrivel.Data.DataModel;
 using Cyrivel.Data.Model;
-using Cyrivel.Integration;
 using Cyrivel.Sync.DataModel;
 using JsonDataClass;
 using JsonDataClass.Dorvanix.SAP;
@@ -26,7 +21,6 @@ using System.Linq.Expressions;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Transactions;
-using System.Web.Mvc;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 {

@@ -1,5 +1,3 @@
-using Cyrivel.Core.CyrivelService;
-using Cyrivel.Core.CyrivelService.PickingService;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
 using Dapper;

@@ -1,5 +1,4 @@
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.V1.Models.Integration.DORVANIX;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Data.Model;
 using JsonDataClass;

@@ -16,8 +16,6 @@ using Cyrivel.Core.Helpers;
 using Serilog;
 using System.Threading;
 using Dapper;
-using Cyrivel.Core.Helpers.Integration.DORVANIX;
-using System.Web.Mvc;
 using System.Security.Cryptography;
 using JsonDataClass.Base;
 using System.Data.SqlClient;
@@ -32,7 +30,7 @@ using Cyrivel.Sync.DORVANIX.DataModel.Functional;
 using System.Web;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX {
-    public class SAPApi {
+    public partial class SAPApi {
 
         /// <summary>
         /// Cancels an inbound order: marks the receiving cancelled, deactivates its active lines

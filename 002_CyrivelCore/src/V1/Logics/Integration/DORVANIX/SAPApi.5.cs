@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.DeadlockResilience;
-using Cyrivel.Core.V2.Handlers;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Data;
 using Cyrivel.Data.Enums;
@@ -17,9 +16,7 @@ using Cyrivel.Data.ViewModel;
 using LicenseManager;
 using Newtonsoft.Json;
 using Dapper;
-using static Cyrivel.Core.V2.Helpers.CoreStagingHelper;
-using static Cyrivel.Core.V2.Helpers.StandardHelper;
-using static Cyrivel.Core.V2.Helpers.StatusHelper;
+using static Cyrivel.Core.Helpers.StandardHelper;
 using Microsoft.AspNet.SignalR;
 using Cyrivel.Sync;
 using Cyrivel.Sync.Models;
@@ -32,7 +29,7 @@ using Cyrivel.Core.V2.Models;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 {
-    public class SAPApi
+    public partial class SAPApi
     {
 
         private async Task<DetailedResponseFormat> ClosePO(int compId, int userId, DorvanixOrderStatusJson data, Cyrivel.Core.V2.Helpers.LogHelper logger, CyrivelDataEntities db, a_receiving existReceiving)

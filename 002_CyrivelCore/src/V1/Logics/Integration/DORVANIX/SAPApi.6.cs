@@ -1,6 +1,5 @@
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V1.Helpers;
-using Cyrivel.Core.V1.Logics.Integration.DORVANIX.SAP;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;

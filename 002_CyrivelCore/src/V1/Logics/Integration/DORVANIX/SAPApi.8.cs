@@ -1,10 +1,7 @@
 #region Namespaces
 
-using Cyrivel.Core.Handlers;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.V1.Logics.SolbeNor;
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.Integration.DORVANIX.FIP.Models;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Dapper;
@@ -22,9 +19,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
 using JsonDataClass.Template;
-using Cyrivel.Core.V1.Logics.DAO;
-using static Cyrivel.Core.V1.Logics.Material.MaterialApi;
-using Cyrivel.Core.V1.Logics.Integration.ZENRINO;
 using Newtonsoft.Json;
 using JsonDataClass.Attributes;
 using Serilog.Context;

@@ -1,5 +1,4 @@
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Core.DataHandler;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Data.Model;
 using Cyrivel.Sync;
@@ -15,7 +14,6 @@ using System.Data;
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using System.Web.Mvc;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Z.Dapper.Plus;
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX

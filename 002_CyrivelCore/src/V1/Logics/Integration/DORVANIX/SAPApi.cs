@@ -2,7 +2,6 @@
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
 using Cyrivel.Data.Repository;
-using Cyrivel.Repository;
 using JsonDataClass;
 using JsonDataClass.Model;
 using JsonDataClass.Outbound;
@@ -25,7 +24,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
     /// Turns ERP work orders into "PO" receivings and enriches their items from the ERP lookup
     /// endpoints. Missing master data is created on the way.
     /// </summary>
-    public class SAPApi
+    public partial class SAPApi
     {
         private readonly HttpClient _httpClient;
         /// <summary>

@@ -1,6 +1,4 @@
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.Models.Material;
-using Cyrivel.Core.Models.Lannedor;
 using Cyrivel.Core.Services;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;

@@ -1,4 +1,3 @@
-using Cyrivel.Core.V1.JsonData;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;

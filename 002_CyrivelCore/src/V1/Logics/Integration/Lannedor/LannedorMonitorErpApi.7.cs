@@ -17,10 +17,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
-using Cyrivel.Core.Clients.System;
-using static Cyrivel.Core.V1.Controllers.Integration.LannedorApiController;
 using Dapper;
-using Cyrivel.Core.V2.Helper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 {

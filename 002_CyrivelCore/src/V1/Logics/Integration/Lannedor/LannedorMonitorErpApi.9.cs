@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
 
-using static Cyrivel.Core.V1.Logics.Integration.Lannedor.LannedorCommon;
 
 namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 {

@@ -1,6 +1,5 @@
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.Services;
-using Cyrivel.Core.V1.Enums;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
@@ -16,6 +15,7 @@ using System.Threading.Tasks;
 using System.Transactions;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Z.Dapper.Plus;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 {

@@ -1,6 +1,3 @@
-using Cyrivel.Core.V1.Logics.Inventory.Stock;
-using Cyrivel.Library;
-using Cyrivel.Models.G;
 using JsonDataClass;
 using JsonDataClass.Models;
 using Newtonsoft.Json;
@@ -9,7 +6,6 @@ using RestSharp;
 using RestSharp.Extensions;
 using Serilog;
 using Z.BulkOperations;
-using static Cyrivel.Library.clsSalesInvoices;
 
 namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
 {

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
 {
-    public class SmartApi
+    public partial class SmartApi
     {
         /// <summary>
         /// These fields are static and shared across every call. Each request overwrites

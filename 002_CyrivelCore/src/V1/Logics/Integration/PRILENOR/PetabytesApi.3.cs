@@ -1,11 +1,6 @@
 using Cyrivel.Core;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.Helpers.Extensions;
 using Cyrivel.Data.Model;
-using Cyrivel.Integration.Logics;
-using Cyrivel.Integration.V1.Logics;
-using Cyrivel.MetQ.V1.Logics;
-using Cyrivel.Resources.Message;
 using Cyrivel.Sync.V1.Logics;
 using Dapper;
 using JsonDataClass;
@@ -25,7 +20,6 @@ using System.Transactions;
 using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static Cyrivel.Core.V1.Logics.PickingApi;
 using DeliveryOrder = JsonDataClass.PRILENOR.DeliveryOrder;
 
 namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR

@@ -13,6 +13,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using JsonSerializer = System.Text.Json.JsonSerializer;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 {

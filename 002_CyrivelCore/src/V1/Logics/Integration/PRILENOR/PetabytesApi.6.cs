@@ -9,12 +9,10 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.SQL.Data;
 using Cyrivel.Data.Model;
-using Event = Cyrivel.Core.Helpers.Event;
 using Serilog;
 using JsonDataClass.PRILENOR;
-using Cyrivel.Core.V2.SQL.App;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 {

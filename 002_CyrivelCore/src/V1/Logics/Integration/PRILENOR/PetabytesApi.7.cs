@@ -1,4 +1,3 @@
-using Cyrivel.Core.Global;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
 using Cyrivel.Data.ModelExtension;
@@ -14,9 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using System.Web.Mvc;
-using static Cyrivel.Core.Global.Constant;
-using static Cyrivel.Core.Global.Constant.Integration.PRILENOR.Petabytes;
 
 
 namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 {

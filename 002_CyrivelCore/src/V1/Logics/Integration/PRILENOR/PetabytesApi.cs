@@ -11,7 +11,6 @@ using RestSharp;
 using Polly;
 using Polly.Retry;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.V1.Logics.Integration.ProPartner;
 
 namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 {

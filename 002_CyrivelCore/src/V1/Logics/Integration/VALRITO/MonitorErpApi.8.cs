@@ -1,6 +1,3 @@
-using Cyrivel.Core.BaseClass;
-using Cyrivel.Core.Common.Configuration;
-using Cyrivel.Core.Constant;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
 using JsonDataClass;
@@ -15,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
 {
-    public class MonitorErpApi
+    public partial class MonitorErpApi
     {
         /// <summary>
         /// Gathers the delivery order's lines, serials and part locations and posts them as JSON to

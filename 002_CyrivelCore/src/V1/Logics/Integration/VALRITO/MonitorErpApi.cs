@@ -2,7 +2,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Net.Http;
 using System.Web;
-using System.Web.Mvc;
 using System.Net.Http.Headers;
 using System.Text;
 using JsonDataClass;

@@ -1,0 +1,559 @@
+// Every file of this part names the shared look-ups as StandardHelper, whichever Helpers namespace it imports.
+global using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
+using Cyrivel.Data;
+using Cyrivel.Data.Model;
+using Dapper;
+using JsonDataClass;
+using MySql.Data.MySqlClient;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Cyrivel.Core.Helpers
+{
+    /// <summary>
+    /// Look-ups that every logic and controller shares: warehouses, bins and their staging bins,
+    /// companies, system parameters, item masters, UOMs and serials. Each method reads straight
+    /// from the database with Dapper; where a connection is passed in, that connection is used
+    /// (and opened if it is closed), otherwise a new one is opened on the data layer's connection
+    /// string.
+    ///
+    /// The staging flags follow the columns of a_bin: IsReceivingStaging, IsPutawayStaging,
+    /// IsPickingStaging, IsIssuanceStaging and IsLoan. A look-up with no flag set returns the
+    /// receiving staging bin.
+    /// </summary>
+    public class StandardHelper
+    {
+        #region --Connection--
+
+        private static DbConnection NewConnection()
+        {
+            return new MySqlConnection(GlobalVariables.ConnectionStrings);
+        }
+
+        private static void EnsureOpen(IDbConnection connection)
+        {
+            if (connection.State != ConnectionState.Open)
+                connection.Open();
+        }
+
+        private static T WithConnection<T>(IDbConnection connection, Func<IDbConnection, T> action)
+        {
+            if (connection != null)
+            {
+                EnsureOpen(connection);
+                return action(connection);
+            }
+
+            using (var conn = NewConnection())
+            {
+                conn.Open();
+                return action(conn);
+            }
+        }
+
+        private static async Task<T> WithConnectionAsync<T>(IDbConnection connection, Func<IDbConnection, Task<T>> action)
+        {
+            if (connection != null)
+            {
+                EnsureOpen(connection);
+                return await action(connection);
+            }
+
+            using (var conn = NewConnection())
+            {
+                await conn.OpenAsync();
+                return await action(conn);
+            }
+        }
+
+        #endregion --Connection--
+
+        #region --System parameter--
+
+        /// <summary>
+        /// Reads a_system_parameter by company and parameter name, converted to T from the column
+        /// that its type uses (BitValue for bool, IntValue for numbers, DateTimeValue for dates,
+        /// StringValue otherwise). A missing row or an empty value gives defaultValue; without
+        /// one, the DefaultValue attribute of the SystemParameter member (unless
+        /// fallbackToDefault is false); without that, default(T).
+        /// </summary>
+        public static T GetSystemParameter<T>(int companyId, SystemParameter parameter, object defaultValue = null, IDbConnection connection = null, IDbTransaction transaction = null, bool? fallbackToDefault = null)
+        {
+            string name = parameter.ToString();
+            var row = WithConnection(connection, conn => conn.QueryFirstOrDefault<a_system_parameter>(
+                "SELECT * FROM a_system_parameter WHERE CompanyId = @CompanyId AND Name = @Name LIMIT 1",
+                new { CompanyId = companyId, Name = name }, transaction));
+
+            if (defaultValue == null && fallbackToDefault != false)
+            {
+                var member = typeof(SystemParameter).GetMember(name).FirstOrDefault();
+                var attribute = member != null ? (DefaultValueAttribute)Attribute.GetCustomAttribute(member, typeof(DefaultValueAttribute)) : null;
+                if (attribute != null)
+                    defaultValue = attribute.Value;
+            }
+
+            return ConvertParameter<T>(row, defaultValue);
+        }
+
+        private static T ConvertParameter<T>(a_system_parameter parameter, object defaultValue)
+        {
+            Type target = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            object value = null;
+
+            if (parameter != null)
+            {
+                if (target == typeof(bool))
+                {
+                    if (parameter.BitValue.HasValue)
+                        value = parameter.BitValue.Value;
+                    else if (parameter.IntValue.HasValue)
+                        value = parameter.IntValue.Value != 0;
+                    else if (!string.IsNullOrWhiteSpace(parameter.StringValue))
+                        value = parameter.StringValue.Trim() == "1" || parameter.StringValue.Trim().Equals("true", StringComparison.OrdinalIgnoreCase);
+                }
+                else if (target == typeof(DateTime))
+                {
+                    if (parameter.DateTimeValue.HasValue)
+                        value = parameter.DateTimeValue.Value;
+                    else if (!string.IsNullOrWhiteSpace(parameter.StringValue))
+                        value = DateTime.Parse(parameter.StringValue, CultureInfo.InvariantCulture);
+                }
+                else if (target == typeof(string))
+                {
+                    if (parameter.StringValue != null)
+                        value = parameter.StringValue;
+                    else if (parameter.IntValue.HasValue)
+                        value = parameter.IntValue.Value.ToString(CultureInfo.InvariantCulture);
+                    else if (parameter.BitValue.HasValue)
+                        value = parameter.BitValue.Value ? "1" : "0";
+                    else if (parameter.DateTimeValue.HasValue)
+                        value = parameter.DateTimeValue.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                }
+                else
+                {
+                    if (parameter.IntValue.HasValue)
+                        value = parameter.IntValue.Value;
+                    else if (!string.IsNullOrWhiteSpace(parameter.StringValue))
+                        value = parameter.StringValue.Trim();
+                }
+            }
+
+            if (value == null)
+                value = defaultValue;
+
+            if (value == null)
+                return default(T);
+
+            if (target.IsEnum)
+                return (T)Enum.Parse(target, value.ToString());
+
+            return (T)Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The rows that tell how often and how far apart an outgoing integration call is retried
+        /// (IntegrationRetryAttempt, IntegrationRetryDelayMS).
+        /// </summary>
+        public static List<a_system_parameter> GetIntegrationRetryConfig()
+        {
+            return WithConnection(null, conn => conn.Query<a_system_parameter>(
+                "SELECT * FROM a_system_parameter WHERE Name IN @Names",
+                new { Names = new[] { "IntegrationRetryAttempt", "IntegrationRetryDelayMS" } }).ToList());
+        }
+
+        #endregion --System parameter--
+
+        #region --Company--
+
+        public static a_company GetCompany(int companyId)
+        {
+            return GetCompany(companyId, null);
+        }
+
+        public static a_company GetCompany(int companyId, IDbConnection connection)
+        {
+            return WithConnection(connection, conn => conn.QueryFirstOrDefault<a_company>(
+                "SELECT * FROM a_company WHERE CompanyId = @CompanyId", new { CompanyId = companyId }));
+        }
+
+        #endregion --Company--
+
+        #region --Warehouse--
+
+        private const string WarehouseSelect = "SELECT * FROM a_warehouse";
+
+        /// <summary>
+        /// A warehouse by its code (the code is matched first; an active warehouse wins over an
+        /// inactive one with the same code).
+        /// </summary>
+        public static a_warehouse GetWarehouse(string warehouseCode)
+        {
+            return GetWarehouse(warehouseCode, null);
+        }
+
+        public static a_warehouse GetWarehouse(string warehouseCode, IDbConnection connection)
+        {
+            if (string.IsNullOrWhiteSpace(warehouseCode))
+                return null;
+
+            return WithConnection(connection, conn => conn.QueryFirstOrDefault<a_warehouse>(
+                WarehouseSelect + " WHERE Code = @Code ORDER BY IsActive DESC, WarehouseId LIMIT 1", new { Code = warehouseCode.Trim() }));
+        }
+
+        public static a_warehouse GetWarehouse(int warehouseId)
+        {
+            return GetWarehouse(warehouseId, null);
+        }
+
+        public static a_warehouse GetWarehouse(int warehouseId, IDbConnection connection)
+        {
+            return WithConnection(connection, conn => LoadWarehouse(conn, warehouseId));
+        }
+
+        /// <summary>
+        /// The warehouse with its entity and entity group, so that callers can reach
+        /// warehouse.a_entity.a_entity_group.CompanyId.
+        /// </summary>
+        private static a_warehouse LoadWarehouse(IDbConnection conn, int warehouseId)
+        {
+            var warehouse = conn.QueryFirstOrDefault<a_warehouse>(WarehouseSelect + " WHERE WarehouseId = @WarehouseId", new { WarehouseId = warehouseId });
+            if (warehouse == null)
+                return null;
+
+            var entity = conn.QueryFirstOrDefault<a_entity>("SELECT * FROM a_entity WHERE EntityId = @EntityId", new { warehouse.EntityId });
+            if (entity != null)
+            {
+                entity.a_entity_group = conn.QueryFirstOrDefault<a_entity_group>("SELECT * FROM a_entity_group WHERE EntityGroupId = @EntityGroupId", new { entity.EntityGroupId });
+                warehouse.a_entity = entity;
+            }
+            return warehouse;
+        }
+
+        public static string GetWarehouseCode(int warehouseId)
+        {
+            return WithConnection(null, conn => conn.QueryFirstOrDefault<string>(
+                "SELECT Code FROM a_warehouse WHERE WarehouseId = @WarehouseId", new { WarehouseId = warehouseId }));
+        }
+
+        public static a_warehouse GetWarehouseByBin(int binId)
+        {
+            return WithConnection(null, conn =>
+            {
+                int? warehouseId = conn.QueryFirstOrDefault<int?>(
+                    "SELECT z.WarehouseId FROM a_bin b INNER JOIN a_zone z ON z.ZoneId = b.ZoneId WHERE b.BinId = @BinId", new { BinId = binId });
+                return warehouseId.HasValue ? LoadWarehouse(conn, warehouseId.Value) : null;
+            });
+        }
+
+        public static int GetWarehouseIdByBin(int binId)
+        {
+            return WithConnection(null, conn => conn.QueryFirstOrDefault<int>(
+                "SELECT z.WarehouseId FROM a_bin b INNER JOIN a_zone z ON z.ZoneId = b.ZoneId WHERE b.BinId = @BinId", new { BinId = binId }));
+        }
+
+        public static int GetZoneIdByBin(int binId)
+        {
+            return WithConnection(null, conn => conn.QueryFirstOrDefault<int>(
+                "SELECT ZoneId FROM a_bin WHERE BinId = @BinId", new { BinId = binId }));
+        }
+
+        public static int GetCompanyIdByBin(int binId)
+        {
+            return WithConnection(null, conn => conn.QueryFirstOrDefault<int>(
+                @"SELECT eg.CompanyId FROM a_bin b
+                  INNER JOIN a_zone z ON z.ZoneId = b.ZoneId
+                  INNER JOIN a_warehouse w ON w.WarehouseId = z.WarehouseId
+                  INNER JOIN a_entity e ON e.EntityId = w.EntityId
+                  INNER JOIN a_entity_group eg ON eg.EntityGroupId = e.EntityGroupId
+                  WHERE b.BinId = @BinId", new { BinId = binId }));
+        }
+
+        /// <summary>
+        /// The brands mapped to a warehouse (active rows of a_warehouse_brand_map).
+        /// </summary>
+        public static List<a_warehouse_brand_map> GetWarehouseBrand(int warehouseId, IDbConnection connection)
+        {
+            return WithConnection(connection, conn => conn.Query<a_warehouse_brand_map>(
+                "SELECT * FROM a_warehouse_brand_map WHERE WarehouseId = @WarehouseId AND IsActive = 1", new { WarehouseId = warehouseId }).ToList());
+        }
+
+        public static a_sub_warehouse GetSubWarehouse(int subWarehouseId)
+        {
+            return WithConnection(null, conn => conn.QueryFirstOrDefault<a_sub_warehouse>(
+                "SELECT * FROM a_sub_warehouse WHERE SubWarehouseId = @SubWarehouseId", new { SubWarehouseId = subWarehouseId }));
+        }
+
+        public static a_sub_warehouse GetSubWarehouse(string code, int warehouseId, IDbConnection connection)
+        {
+            return WithConnection(connection, conn => conn.QueryFirstOrDefault<a_sub_warehouse>(
+                "SELECT * FROM a_sub_warehouse WHERE Code = @Code AND WarehouseId = @WarehouseId AND IsActive = 1 LIMIT 1",
+                new { Code = code, WarehouseId = warehouseId }));
+        }
+
+        #endregion --Warehouse--
+
+        #region --Bin--
+
+        private const string BinSelect = "SELECT b.* FROM a_bin b INNER JOIN a_zone z ON z.ZoneId = b.ZoneId";
+
+        /// <summary>Attaches the zone so that bin.a_zone.WarehouseId can be read.</summary>
+        private static a_bin WithZone(IDbConnection conn, a_bin bin)
+        {
+            if (bin != null)
+                bin.a_zone = conn.QueryFirstOrDefault<a_zone>("SELECT * FROM a_zone WHERE ZoneId = @ZoneId", new { bin.ZoneId });
+            return bin;
+        }
+
+        public static a_bin GetBinLocation(string binCode, int warehouseId)
+        {
+            return GetBinLocationByWarehouse(binCode, warehouseId);
+        }
+
+        /// <summary>An active bin by its code within one warehouse.</summary>
+        public static a_bin GetBinLocationByWarehouse(string binCode, int warehouseId)
+        {
+            if (string.IsNullOrWhiteSpace(binCode))
+                return null;
+
+            return WithConnection(null, conn => WithZone(conn, conn.QueryFirstOrDefault<a_bin>(
+                BinSelect + " WHERE b.Code = @Code AND z.WarehouseId = @WarehouseId AND b.IsActive = 1 LIMIT 1",
+                new { Code = binCode.Trim(), WarehouseId = warehouseId })));
+        }
+
+        public static a_bin GetBinLocationByWarehouse_Dapper(string binCode, int warehouseId)
+        {
+            return GetBinLocationByWarehouse(binCode, warehouseId);
+        }
+
+        public static a_bin GetBinLocationById(int binId)
+        {
+            return WithConnection(null, conn => WithZone(conn, conn.QueryFirstOrDefault<a_bin>(
+                "SELECT * FROM a_bin WHERE BinId = @BinId", new { BinId = binId })));
+        }
+
+        /// <summary>Every active bin with its zone.</summary>
+        public static List<a_bin> GetBinLocationList()
+        {
+            return WithConnection(null, conn => QueryBinsWithZone(conn, BinSelect + " WHERE b.IsActive = 1", null));
+        }
+
+        public static List<a_bin> GetBinLocationListByWarehouse(int warehouseId)
+        {
+            return WithConnection(null, conn => QueryBinsWithZone(conn, BinSelect + " WHERE b.IsActive = 1 AND z.WarehouseId = @WarehouseId", new { WarehouseId = warehouseId }));
+        }
+
+        private static List<a_bin> QueryBinsWithZone(IDbConnection conn, string sql, object param)
+        {
+            var bins = conn.Query<a_bin>(sql, param).ToList();
+            var zoneIds = bins.Select(b => b.ZoneId).Distinct().ToList();
+            if (zoneIds.Count > 0)
+            {
+                var zones = conn.Query<a_zone>("SELECT * FROM a_zone WHERE ZoneId IN @ZoneIds", new { ZoneIds = zoneIds }).ToDictionary(z => z.ZoneId);
+                foreach (var bin in bins)
+                {
+                    a_zone zone;
+                    if (zones.TryGetValue(bin.ZoneId, out zone))
+                        bin.a_zone = zone;
+                }
+            }
+            return bins;
+        }
+
+        #endregion --Bin--
+
+        #region --Staging bin--
+
+        private static string StagingCondition(bool receiving, bool putaway, bool picking, bool issuance, bool loan)
+        {
+            var conditions = new List<string>();
+            if (receiving) conditions.Add("b.IsReceivingStaging = 1");
+            if (putaway) conditions.Add("b.IsPutawayStaging = 1");
+            if (picking) conditions.Add("b.IsPickingStaging = 1");
+            if (issuance) conditions.Add("b.IsIssuanceStaging = 1");
+            if (loan) conditions.Add("b.IsLoan = 1");
+            if (conditions.Count == 0) conditions.Add("b.IsReceivingStaging = 1");
+            return "(" + string.Join(" OR ", conditions) + ")";
+        }
+
+        private static a_bin FindStagingBin(IDbConnection conn, int warehouseId, bool receiving, bool putaway, bool picking, bool issuance, bool loan, bool onlyActive = true, IDbTransaction transaction = null)
+        {
+            string sql = BinSelect + " WHERE z.WarehouseId = @WarehouseId AND " + StagingCondition(receiving, putaway, picking, issuance, loan)
+                + (onlyActive ? " AND b.IsActive = 1" : "") + " ORDER BY b.IsActive DESC, b.BinId LIMIT 1";
+            var bin = conn.QueryFirstOrDefault<a_bin>(sql, new { WarehouseId = warehouseId }, transaction);
+            if (bin != null)
+                bin.a_zone = conn.QueryFirstOrDefault<a_zone>("SELECT * FROM a_zone WHERE ZoneId = @ZoneId", new { bin.ZoneId }, transaction);
+            return bin;
+        }
+
+        /// <summary>
+        /// The staging bin of a warehouse: the first flag asks for the receiving staging bin, the
+        /// second for the putaway staging bin, the third for the issuance staging bin.
+        /// </summary>
+        public static a_bin GetStagingBinLocation(int warehouseId, bool isGoodReceive = false, bool isTransfer = false, bool isLoan = false)
+        {
+            return WithConnection(null, conn => FindStagingBin(conn, warehouseId, isGoodReceive, isTransfer, false, isLoan, false));
+        }
+
+        public static a_bin GetStagingBinLocation(int warehouseId, IDbConnection connection, bool isReceving = false, bool isPutaway = false, bool isIssuance = false)
+        {
+            return WithConnection(connection, conn => FindStagingBin(conn, warehouseId, isReceving, isPutaway, false, isIssuance, false));
+        }
+
+        /// <summary>
+        /// The id of a staging bin, or null when the warehouse has none of that kind.
+        /// isLoanTransit asks for the loan bin; cleared asks for the putaway staging bin, where
+        /// received stock waits once it is cleared.
+        /// </summary>
+        public static int? GetStagingBinLocationId(int warehouseId, bool isReceiving = false, bool isPutaway = false, bool isIssuanceBin = false, bool isLoanTransit = false, bool cleared = false)
+        {
+            var bin = WithConnection(null, conn => FindStagingBin(conn, warehouseId, isReceiving, isPutaway || cleared, false, isIssuanceBin, isLoanTransit));
+            return bin != null ? (int?)bin.BinId : null;
+        }
+
+        /// <summary>
+        /// The receiving staging bin of a warehouse; with createIfNothing, a warehouse without
+        /// one gets a receiving staging bin (code RECEIVING) in its first zone.
+        /// </summary>
+        public static a_bin GetStagingBinLocationWithConn(int warehouseId, bool createIfNothing = false, bool validateItemTransaction = false, bool validateStockCount = false)
+        {
+            return GetStagingBinLocationWithConn(warehouseId, null, createIfNothing, validateItemTransaction, validateStockCount);
+        }
+
+        public static a_bin GetStagingBinLocationWithConn(int warehouseId, IDbConnection connection, bool createIfNothing = false, bool validateItemTransaction = false, bool validateStockCount = false)
+        {
+            return WithConnection(connection, conn =>
+            {
+                var bin = FindStagingBin(conn, warehouseId, true, false, false, false, false);
+                if (bin == null && createIfNothing)
+                {
+                    int? zoneId = conn.QueryFirstOrDefault<int?>(
+                        "SELECT ZoneId FROM a_zone WHERE WarehouseId = @WarehouseId ORDER BY IsActive DESC, ZoneId LIMIT 1", new { WarehouseId = warehouseId });
+                    int? binTypeId = conn.QueryFirstOrDefault<int?>("SELECT BinTypeId FROM a_bin_type ORDER BY IsActive DESC, BinTypeId LIMIT 1");
+                    if (zoneId.HasValue && binTypeId.HasValue)
+                    {
+                        conn.Execute(
+                            @"INSERT INTO a_bin (ZoneId, BinTypeId, Code, Description, CurrentQty, OccupiedPercentage, CapacityActivated, IsRack,
+                                IsReceivingStaging, IsPutawayStaging, IsPickingStaging, IsIssuanceStaging, IsLoan, IsActive, CreatedBy, CreatedDate)
+                              VALUES (@ZoneId, @BinTypeId, @Code, @Description, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, @CreatedDate)",
+                            new { ZoneId = zoneId.Value, BinTypeId = binTypeId.Value, Code = "RECEIVING", Description = "Receiving staging", CreatedDate = DateTime.Now });
+                        bin = FindStagingBin(conn, warehouseId, true, false, false, false, false);
+                    }
+                }
+                return bin;
+            });
+        }
+
+        public static async Task<a_bin> GetStagingBinLocationWithConnAsync(int warehouseId, bool onlyActive = true, bool isReceiving = false, bool isIssuance = false, bool isStocktake = false)
+        {
+            return await WithConnectionAsync(null, conn => Task.FromResult(FindStagingBin(conn, warehouseId, isReceiving, false, isStocktake, isIssuance, false, onlyActive)));
+        }
+
+        public static a_bin GetReceivingBin(int warehouseId)
+        {
+            return GetStagingBinLocation(warehouseId, true);
+        }
+
+        /// <summary>
+        /// The staging bin for an item of a brand: when the entity has a warehouse dedicated to
+        /// that brand (a_warehouse.ItemBrandId), its staging bin is used, otherwise the staging bin
+        /// of the given warehouse. fromDock asks for the receiving staging bin, issuance for the
+        /// picking staging bin, receiving for the issuance staging bin (the names follow the
+        /// callers, which fetch the outbound bin with receiving: true).
+        /// </summary>
+        public static a_bin GetStagingLocationByBrand(IDbConnection connection, int warehouseId, int entityId, int? item, bool fromDock, bool issuance, bool receiving)
+        {
+            return WithConnection(connection, conn =>
+            {
+                int targetWarehouseId = warehouseId;
+                if (item.HasValue)
+                {
+                    int? brandWarehouseId = conn.QueryFirstOrDefault<int?>(
+                        "SELECT WarehouseId FROM a_warehouse WHERE EntityId = @EntityId AND ItemBrandId = @ItemBrandId AND IsActive = 1 ORDER BY WarehouseId LIMIT 1",
+                        new { EntityId = entityId, ItemBrandId = item.Value });
+                    if (brandWarehouseId.HasValue)
+                        targetWarehouseId = brandWarehouseId.Value;
+                }
+
+                var bin = FindStagingBin(conn, targetWarehouseId, fromDock, false, issuance, receiving, false);
+                if (bin == null && targetWarehouseId != warehouseId)
+                    bin = FindStagingBin(conn, warehouseId, fromDock, false, issuance, receiving, false);
+                return bin;
+            });
+        }
+
+        #endregion --Staging bin--
+
+        #region --Item--
+
+        public static a_item_master GetItemMaster(int itemMasterId)
+        {
+            return WithConnection(null, conn => conn.QueryFirstOrDefault<a_item_master>(
+                "SELECT * FROM a_item_master WHERE ItemMasterId = @ItemMasterId", new { ItemMasterId = itemMasterId }));
+        }
+
+        /// <summary>
+        /// A UOM by its id; when no UOM has that id, the id is taken as an item master id and the
+        /// item's base UOM is returned (callers pass either).
+        /// </summary>
+        public static a_item_uom GetItemUom(int id)
+        {
+            return WithConnection(null, conn =>
+                conn.QueryFirstOrDefault<a_item_uom>("SELECT * FROM a_item_uom WHERE ItemUomId = @Id", new { Id = id })
+                ?? conn.QueryFirstOrDefault<a_item_uom>("SELECT * FROM a_item_uom WHERE ItemMasterId = @Id AND IsActive = 1 ORDER BY IsBase DESC, ItemUomId LIMIT 1", new { Id = id }));
+        }
+
+        /// <summary>
+        /// An active serial by serial number or encoded EPC, optionally only in one bin.
+        /// </summary>
+        public static a_item_serial GetSerial(string serialNo, int binId, IDbConnection connection)
+        {
+            return WithConnection(connection, conn => conn.QueryFirstOrDefault<a_item_serial>(
+                "SELECT * FROM a_item_serial WHERE (Serial = @SerialNo OR EncodedEPC = @SerialNo) AND BinId = @BinId AND IsActive = 1 ORDER BY ItemSerialId DESC LIMIT 1",
+                new { SerialNo = serialNo, BinId = binId }));
+        }
+
+        public static a_item_serial GetSerial(string serialNo, IDbConnection connection)
+        {
+            return WithConnection(connection, conn => conn.QueryFirstOrDefault<a_item_serial>(
+                "SELECT * FROM a_item_serial WHERE (Serial = @SerialNo OR EncodedEPC = @SerialNo) AND IsActive = 1 ORDER BY ItemSerialId DESC LIMIT 1",
+                new { SerialNo = serialNo }));
+        }
+
+        #endregion --Item--
+
+        #region --RFID--
+
+        /// <summary>An active reader by its station name and reader name.</summary>
+        public static a_rfid_reader GetRfidReader(string stationName, string readerName)
+        {
+            return WithConnection(null, conn => conn.QueryFirstOrDefault<a_rfid_reader>(
+                @"SELECT r.* FROM a_rfid_reader r INNER JOIN a_rfid_station s ON s.RfidStationId = r.RfidStationId
+                  WHERE s.Name = @StationName AND r.ReaderName = @ReaderName AND r.IsActive = 1 LIMIT 1",
+                new { StationName = stationName, ReaderName = readerName }));
+        }
+
+        #endregion --RFID--
+    }
+}
+
+namespace Cyrivel.Core.V2.Helpers
+{
+    /// <summary>The V2 name of the shared look-ups; see Cyrivel.Core.Helpers.StandardHelper.</summary>
+    public class StandardHelper : Cyrivel.Core.Helpers.StandardHelper
+    {
+    }
+}
+
+namespace Cyrivel.Core.V1.Helpers
+{
+    /// <summary>The V1 name of the shared look-ups; see Cyrivel.Core.Helpers.StandardHelper.</summary>
+    public class StandardHelper : Cyrivel.Core.Helpers.StandardHelper
+    {
+    }
+}

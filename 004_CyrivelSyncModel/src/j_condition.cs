@@ -1,0 +1,26 @@
+using System;
+
+namespace Cyrivel.Sync.Model
+{
+    /// <summary>
+    /// Item condition code of a company, such as new or damaged.
+    /// </summary>
+    public class j_condition
+    {
+        public j_condition()
+        {
+        }
+
+        public int ConditionId { get; set; }
+        public int CompanyId { get; set; }
+        public string Code { get; set; }
+        public string Description { get; set; }
+        public bool IsActive { get; set; }
+        public int CreatedBy { get; set; }
+        public System.DateTime CreatedDate { get; set; }
+        public Nullable<int> UpdatedBy { get; set; }
+        public Nullable<System.DateTime> UpdatedDate { get; set; }
+        public Nullable<int> DeactivatedBy { get; set; }
+        public Nullable<System.DateTime> DeactivatedDate { get; set; }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+
+namespace Cyrivel.Sync.Model
+{
+    /// <summary>
+    /// Reason a company gives for a QC result.
+    /// </summary>
+    public class j_qc_reason
+    {
+        public j_qc_reason()
+        {
+        }
+
+        public int QcReasonId { get; set; }
+        public int CompanyId { get; set; }
+        public string Code { get; set; }
+        public string Description { get; set; }
+        public bool IsActive { get; set; }
+        public int CreatedBy { get; set; }
+        public System.DateTime CreatedDate { get; set; }
+        public Nullable<int> UpdatedBy { get; set; }
+        public Nullable<System.DateTime> UpdatedDate { get; set; }
+        public Nullable<int> DeactivatedBy { get; set; }
+        public Nullable<System.DateTime> DeactivatedDate { get; set; }
+    }
+}

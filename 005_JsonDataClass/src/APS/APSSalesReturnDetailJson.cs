@@ -1,0 +1,6 @@
+namespace JsonDataClass.APS
+{
+    public class APSSalesReturnDetailJson
+    {
+    }
+}

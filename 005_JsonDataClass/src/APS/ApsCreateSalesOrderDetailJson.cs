@@ -1,0 +1,10 @@
+namespace JsonDataClass.APS
+{
+    public class ApsCreateSalesOrderDetailJson
+    {
+        public string ItemCode { get; set; }
+        public long? Qty { get; set; }
+        public decimal UnitPrice { get; set; }
+        public string UOM { get; set; }
+    }
+}

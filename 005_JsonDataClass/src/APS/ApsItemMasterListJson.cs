@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.APS
+{
+    public class ApsItemMasterListJson
+    {
+        public List<ApsItemMasterListDetailJson> Details { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Custom
+{
+    public class JsonReceivingDetailsCreate
+    {
+        public List<JsonDataClass.Standard.ReceivingCreateOrderFormat> Orders { get; set; }
+    }
+}

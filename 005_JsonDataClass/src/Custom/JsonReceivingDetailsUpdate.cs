@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Custom
+{
+    public class JsonReceivingDetailsUpdate
+    {
+        public List<JsonDataClass.Standard.ReceivingUpdateOrderFormat> Orders { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.DSR
+{
+    public class DSRDataUserInfoJson
+    {
+        public string address { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Document.Outbound
+{
+    public class PickingProcessingBatchScannedJson
+    {
+        public List<PickingProcessingBatchScannedSerialJson> Serials { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Document.Outbound
+{
+    public class PickingProcessingBatchScannedSerialJson
+    {
+        public long PickingStatusId { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Dorvanix.DC
+{
+    public class DorvanixDcInboundJson
+    {
+        public string CyrivelReferenceNumber { get; set; }
+        public List<DorvanixDcInboundDetailJson> Details { get; set; }
+        public string ExternPOKey { get; set; }
+        public string ExternRDOKey { get; set; }
+        public string StorerKey { get; set; }
+    }
+}

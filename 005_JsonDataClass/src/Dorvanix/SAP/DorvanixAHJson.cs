@@ -1,0 +1,11 @@
+namespace JsonDataClass.Dorvanix.SAP
+{
+    public class DorvanixAHJson
+    {
+        public string AHBrand { get; set; }
+        public string AHCategory { get; set; }
+        public string AHDepartment { get; set; }
+        public string AHProductGroup { get; set; }
+        public string AHSubCategory { get; set; }
+    }
+}

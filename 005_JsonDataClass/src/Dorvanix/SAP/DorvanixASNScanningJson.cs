@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+namespace JsonDataClass.Dorvanix.SAP
+{
+    public class DorvanixASNScanningJson
+    {
+        public string AsnNumber { get; set; }
+        public List<string> Details { get; set; }
+        public DateTime ReceiptDate { get; set; }
+        public int WarehouseId { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace JsonDataClass.Dorvanix.SAP
+{
+    public class DorvanixInventoryContainerTransferJson
+    {
+        public string Details { get; set; }
+        public string FromContainer { get; set; }
+        public string ToContainer { get; set; }
+        public int WarehouseId { get; set; }
+    }
+}

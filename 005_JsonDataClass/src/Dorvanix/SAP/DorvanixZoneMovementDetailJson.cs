@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Dorvanix.SAP
+{
+    public class DorvanixZoneMovementDetailJson
+    {
+        public List<DorvanixZoneMovementDetailMovementDetailJson> MovementDetails { get; set; }
+    }
+}

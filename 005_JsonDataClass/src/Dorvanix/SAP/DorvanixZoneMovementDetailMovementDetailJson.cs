@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Dorvanix.SAP
+{
+    public class DorvanixZoneMovementDetailMovementDetailJson
+    {
+        public List<string> Details { get; set; }
+        public string FromZone { get; set; }
+        public string OperatingSite { get; set; }
+        public string ToZone { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Dorvanix.V2
+{
+    public class JsonCrossWarehouseAdjustPosting
+    {
+        public string Container { get; set; }
+        public List<JsonCrossWarehouseAdjustDetailPosting> Details { get; set; }
+        public string PostingMethod { get; set; }
+        public string PostingName { get; set; }
+        public string PostingPath { get; set; }
+        public int UserId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Garvonia
+{
+    public class OrderEntityFormat
+    {
+        public string name { get; set; }
+    }
+}

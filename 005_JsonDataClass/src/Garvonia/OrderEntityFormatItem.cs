@@ -1,0 +1,7 @@
+namespace JsonDataClass.Garvonia
+{
+    public class OrderEntityFormatItem
+    {
+        public string name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Garvonia
+{
+    public class OrderWarehouseFormat
+    {
+        public string name { get; set; }
+    }
+}

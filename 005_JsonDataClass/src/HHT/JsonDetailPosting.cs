@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.HHT
+{
+    public class JsonDetailPosting
+    {
+        public int ItemMasterId { get; set; }
+        public List<JsonSKU> SkuDetailList { get; set; }
+        public int WarehouseId { get; set; }
+    }
+}

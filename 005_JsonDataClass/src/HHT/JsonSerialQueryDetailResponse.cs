@@ -1,0 +1,7 @@
+namespace JsonDataClass.HHT
+{
+    public class JsonSerialQueryDetailResponse
+    {
+        public ulong ItemSerialId { get; set; }
+    }
+}

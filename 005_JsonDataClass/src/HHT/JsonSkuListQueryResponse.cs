@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.HHT
+{
+    public class JsonSkuListQueryResponse
+    {
+        public List<string> Details { get; set; }
+        public string Message { get; set; }
+        public bool Success { get; set; }
+    }
+}

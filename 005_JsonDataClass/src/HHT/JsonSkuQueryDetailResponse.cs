@@ -1,0 +1,7 @@
+namespace JsonDataClass.HHT
+{
+    public class JsonSkuQueryDetailResponse
+    {
+        public ulong ItemMasterId { get; set; }
+    }
+}

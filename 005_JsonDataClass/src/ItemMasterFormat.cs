@@ -1,0 +1,18 @@
+namespace JsonDataClass
+{
+    public class ItemMasterFormat
+    {
+        public string Code { get; set; }
+        public string Description { get; set; }
+        public string description { get; set; }
+        public long? IntegrationKey { get; set; }
+        public bool IsBase { get; set; }
+        public string ItemBrand { get; set; }
+        public string ItemGroup { get; set; }
+        public string ItemUOM { get; set; }
+        public decimal Multiplier { get; set; }
+        public string name { get; set; }
+        public bool SerialEnabled { get; set; }
+        public string unit { get; set; }
+    }
+}

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonAuth
+    {
+        public string Apk2Version { get; set; }
+        public string ApkLink { get; set; }
+        public string ApkLink2 { get; set; }
+        public bool ApkUpdate { get; set; }
+        public string ApkVersion { get; set; }
+        public string ClientVer { get; set; }
+        public string CompanyCode { get; set; }
+        public int CompanyId { get; set; }
+        public string CompanyName { get; set; }
+        public string DeviceId { get; set; }
+        public string DeviceManufacturer { get; set; }
+        public string DeviceModel { get; set; }
+        public string DeviceName { get; set; }
+        public string DeviceType { get; set; }
+        public string DeviceVer { get; set; }
+        public bool EnableAdHocPairing { get; set; }
+        public bool EnableAdjustment { get; set; }
+        public bool EnableAmendment { get; set; }
+        public bool EnableAutoMarkSold { get; set; }
+        public bool EnableBinStockTake { get; set; }
+        public bool EnableCartonPairing { get; set; }
+        public bool EnableChargeOut { get; set; }
+        public bool EnableContainerAmendment { get; set; }
+        public bool EnableContainerMigration { get; set; }
+        public bool EnableCrossWarehouseMigration { get; set; }
+        public bool EnableCsrPcr { get; set; }
+        public bool EnableDisposal { get; set; }
+        public bool EnableECOMAmend { get; set; }
+        public bool EnableECOMIssuance { get; set; }
+        public bool EnableECOMSalesReturn { get; set; }
+        public bool EnableExcessPicking { get; set; }
+        public bool EnableFreePairing { get; set; }
+        public bool EnableFullStockTake { get; set; }
+        public bool EnableGenerate { get; set; }
+        public bool EnableGIAmend { get; set; }
+        public bool EnableGIIssuance { get; set; }
+        public bool EnableGS1Pairing { get; set; }
+        public bool EnableIssuance { get; set; }
+        public bool EnableLoanReturn { get; set; }
+        public bool EnableLocalSync { get; set; }
+        public bool EnableMarkSold { get; set; }
+        public bool EnableMerge { get; set; }
+        public bool EnableMergeSplit { get; set; }
+        public bool EnableMigration { get; set; }
+        public bool EnableMovementStockTake { get; set; }
+        public bool EnableOutletRPOAmend { get; set; }
+        public bool EnableOutletRPOIssuance { get; set; }
+        public bool EnablePacking { get; set; }
+        public bool EnablePairing { get; set; }
+        public bool EnablePallet { get; set; }
+        public bool EnablePicking { get; set; }
+        public bool EnablePosReceiving { get; set; }
+        public bool EnableProofOfDelivery { get; set; }
+        public bool EnablePutaway { get; set; }
+        public bool EnableRDOAmend { get; set; }
+        public bool EnableRDOIssuance { get; set; }
+        public bool EnableReceiving { get; set; }
+        public bool EnableReceivingAmend { get; set; }
+        public bool EnableReceivingPutaway { get; set; }
+        public bool EnableRegister { get; set; }
+        public bool EnableReturnReceiving { get; set; }
+        public bool EnableRfidQuery { get; set; }
+        public bool EnableSalesReturn { get; set; }
+        public bool EnableSkuSearch { get; set; }
+        public bool EnableSKUStockTake { get; set; }
+        public bool EnableSold { get; set; }
+        public bool EnableSpaceUtilization { get; set; }
+        public bool EnableSplit { get; set; }
+        public bool EnableSplitPairing { get; set; }
+        public bool EnableSTOAmend { get; set; }
+        public bool EnableStockTake { get; set; }
+        public bool EnableSTOIssuance { get; set; }
+        public bool EnableSubWhTransfer { get; set; }
+        public bool EnableSuggestion { get; set; }
+        public bool EnableTagConversion { get; set; }
+        public bool EnableTransfer { get; set; }
+        public bool EnableTransferPairing { get; set; }
+        public bool EnableTransferPicking { get; set; }
+        public bool EnableTransferPutaway { get; set; }
+        public bool EnableUOMConversion { get; set; }
+        public bool EnableVendorReturn { get; set; }
+        public bool EnableWHRPOAmend { get; set; }
+        public bool EnableWHRPOIssuance { get; set; }
+        public string FirebaseToken { get; set; }
+        public bool IsBinSuggestionPutaway { get; set; }
+        public bool IsLannedor { get; set; }
+        public bool IsMLB { get; set; }
+        public bool IsNike { get; set; }
+        public bool IsRFID { get; set; }
+        public bool IsVS { get; set; }
+        public List<JsonLocation> Locations { get; set; }
+        public string Password { get; set; }
+        public string Token { get; set; }
+        public int UserId { get; set; }
+        public string Username { get; set; }
+        public DateTime ValidTill { get; set; }
+        public string Warehouse { get; set; }
+    }
+}

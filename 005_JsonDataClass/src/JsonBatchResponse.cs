@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonBatchResponse
+    {
+        public string DoneOrder { get; set; }
+        public string Message { get; set; }
+        public List<string> OrderList { get; set; }
+        public List<JsonItemSerial> SerialList { get; set; }
+        public bool Success { get; set; }
+        public List<JsonSyncItemSerialPelvilix> SyncSerial { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonCustomerList
+    {
+        public List<JsonCustomerListCustomer> Customers { get; set; }
+    }
+}

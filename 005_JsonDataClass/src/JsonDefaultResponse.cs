@@ -1,0 +1,21 @@
+namespace JsonDataClass
+{
+    public class JsonDefaultResponse
+    {
+        public object data { get; set; }
+        public string EResponseType { get; set; }
+        public string ErrorCode { get; set; }
+        public bool isSuccess { get; set; }
+        public bool ItemMasterSuccess { get; set; }
+        public string Message { get; set; }
+        public string RefNo { get; set; }
+        public int ResponseCode { get; set; }
+        public string ResponseMessage { get; set; }
+        public string ResponseType { get; set; }
+        public string statecode { get; set; }
+        public string statedesc { get; set; }
+        public string statename { get; set; }
+        public bool Status { get; set; }
+        public bool Success { get; set; }
+    }
+}

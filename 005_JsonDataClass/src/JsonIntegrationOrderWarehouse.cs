@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIntegrationOrderWarehouse
+    {
+        public string Code { get; set; }
+    }
+}

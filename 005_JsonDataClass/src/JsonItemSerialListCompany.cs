@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListCompany
+    {
+        public bool EnableIntegration { get; set; }
+    }
+}

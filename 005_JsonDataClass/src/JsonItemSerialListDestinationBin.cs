@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListDestinationBin
+    {
+        public string BinCode { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListDestinationLocation
+    {
+        public bool IsVSFA { get; set; }
+        public int? WarehouseId { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListDestinationSubWarehouse
+    {
+        public string Code { get; set; }
+        public string WarehouseCode { get; set; }
+        public int? WarehouseId { get; set; }
+    }
+}

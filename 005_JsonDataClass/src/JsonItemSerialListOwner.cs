@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListOwner
+    {
+        public long Id { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListPickingWarehouse
+    {
+        public int CountryId { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonItemSerialListReceivedDetail
+    {
+        public List<JsonItemSerialListReceivedDetailItemSerial> ItemSerialList { get; set; }
+    }
+}

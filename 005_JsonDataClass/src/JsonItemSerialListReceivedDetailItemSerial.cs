@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListReceivedDetailItemSerial
+    {
+        public bool IsSelected { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListReceiving
+    {
+        public string CyrivelReceivingNumber { get; set; }
+        public string ReceivedBy { get; set; }
+        public int ReceivingBinId { get; set; }
+    }
+}

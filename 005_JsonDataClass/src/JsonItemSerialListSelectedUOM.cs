@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListSelectedUOM
+    {
+        public string Code { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListSourceBin
+    {
+        public string BinCode { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListSubWarehouse
+    {
+        public string Code { get; set; }
+        public string WarehouseCode { get; set; }
+        public int? WarehouseId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace JsonDataClass
+{
+    public class JsonItemSerialListZone
+    {
+        public string SubWarehouse { get; set; }
+        public int ZoneId { get; set; }
+    }
+}

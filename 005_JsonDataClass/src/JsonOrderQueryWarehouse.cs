@@ -1,0 +1,9 @@
+namespace JsonDataClass
+{
+    public class JsonOrderQueryWarehouse
+    {
+        public string Code { get; set; }
+        public string GetWarehouse { get; set; }
+        public int WarehouseId { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonReceivingResponse
+    {
+        public string ErrorMessage { get; set; }
+        public bool IsError { get; set; }
+        public string message { get; set; }
+        public string responseDetail { get; set; }
+        public List<string> ResultList { get; set; }
+        public bool success { get; set; }
+    }
+}

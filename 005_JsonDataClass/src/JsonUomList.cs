@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonUomList
+    {
+        public List<JsonUomListUomList> UomLists { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.LorveDex
+{
+    public class JsonUnpairReceivingCancelItem
+    {
+        public long ItemSerialId { get; set; }
+    }
+}

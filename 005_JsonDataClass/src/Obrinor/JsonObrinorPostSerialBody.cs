@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Obrinor
+{
+    public class JsonObrinorPostSerialBody
+    {
+        public List<int> SerialList { get; set; }
+        public int UserId { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Obrinor
+{
+    public class JsonUserListResponse
+    {
+        public string Message { get; set; }
+        public bool Success { get; set; }
+        public List<string> UserList { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Ocean
+{
+    public class JsonOceanGetCustomerSalesOrdersBody
+    {
+        public List<JsonOceanGetCustomerSalesOrdersSalesOrderBody> SalesOrders { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Ocean
+{
+    public class JsonOceanPostCreateCustomerInvoice
+    {
+        public CustomerInvoice CustomerInvoice { get; set; }
+    }
+}

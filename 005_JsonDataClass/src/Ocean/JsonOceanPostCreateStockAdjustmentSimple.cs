@@ -1,0 +1,7 @@
+namespace JsonDataClass.Ocean
+{
+    public class JsonOceanPostCreateStockAdjustmentSimple
+    {
+        public StockAdjustmentSimple StockAdjustment { get; set; }
+    }
+}

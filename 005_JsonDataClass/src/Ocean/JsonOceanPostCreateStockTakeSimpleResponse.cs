@@ -1,0 +1,6 @@
+namespace JsonDataClass.Ocean
+{
+    public class JsonOceanPostCreateStockTakeSimpleResponse
+    {
+    }
+}

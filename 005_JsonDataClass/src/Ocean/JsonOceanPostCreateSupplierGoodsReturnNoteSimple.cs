@@ -1,0 +1,7 @@
+namespace JsonDataClass.Ocean
+{
+    public class JsonOceanPostCreateSupplierGoodsReturnNoteSimple
+    {
+        public SupplierGoodsReturnNoteSimple SupplierGoodsReturnNote { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace JsonDataClass.Ocean
+{
+    public class JsonResponse
+    {
+        public string Message { get; set; }
+        public bool Success { get; set; }
+    }
+}

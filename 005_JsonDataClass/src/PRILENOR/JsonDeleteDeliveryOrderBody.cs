@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonDeleteDeliveryOrderBody
+    {
+        public List<JsonDeleteDeliveryOrderOrderBody> Orders { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonGetDeliveryOrderBody
+    {
+        public string RefNo { get; set; }
+        public int TripID { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPostDeliveryOrderOrderBody
+    {
+        public string EntityCode { get; set; }
+        public string RefNo { get; set; }
+        public string Transporter { get; set; }
+        public int TripID { get; set; }
+        public string WarehouseCode { get; set; }
+    }
+}

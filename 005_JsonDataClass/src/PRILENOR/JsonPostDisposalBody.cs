@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPostDisposalBody
+    {
+        public List<JsonPostDisposalOrderBody> Orders { get; set; }
+    }
+}

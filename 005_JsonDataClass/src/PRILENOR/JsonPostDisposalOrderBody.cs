@@ -1,0 +1,7 @@
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPostDisposalOrderBody
+    {
+        public string RefNo { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPostItemMasterBody
+    {
+        public List<JsonPostItemMasterItemMasterBody> ItemMasters { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPostReturnBody
+    {
+        public List<JsonPostReturnOrderBody> Orders { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPostReturnOrderBody
+    {
+        public string RefNo { get; set; }
+    }
+}

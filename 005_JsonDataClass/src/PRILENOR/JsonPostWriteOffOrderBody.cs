@@ -1,0 +1,7 @@
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPostWriteOffOrderBody
+    {
+        public string RefNo { get; set; }
+    }
+}

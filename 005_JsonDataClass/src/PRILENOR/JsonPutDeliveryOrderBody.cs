@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPutDeliveryOrderBody
+    {
+        public List<JsonPutDeliveryOrderOrderBody> Orders { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPutDeliveryOrderOrderBody
+    {
+        public string RefNo { get; set; }
+    }
+}

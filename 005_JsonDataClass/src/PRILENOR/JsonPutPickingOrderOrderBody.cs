@@ -1,0 +1,7 @@
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPutPickingOrderOrderBody
+    {
+        public string RefNo { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPutReceivingOrderBody
+    {
+        public List<JsonPutReceivingOrderOrderBody> Orders { get; set; }
+    }
+}

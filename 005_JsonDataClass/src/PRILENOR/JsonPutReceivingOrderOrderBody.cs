@@ -1,0 +1,7 @@
+namespace JsonDataClass.PRILENOR
+{
+    public class JsonPutReceivingOrderOrderBody
+    {
+        public string RefNo { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Pelvilix
+{
+    public class PelvilixJsonDODN
+    {
+        public List<DODNDetailFormat> Details { get; set; }
+        public string DocDate { get; set; }
+        public string DocType { get; set; }
+        public string OrderDate { get; set; }
+        public string ReceivingRefNo { get; set; }
+        public string Remark { get; set; }
+        public string VendorId { get; set; }
+        public string WarehouseId { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Pelvilix
+{
+    public class PelvilixJsonDOResponse
+    {
+        public List<PelvilixJsonDODetailResponse> Details { get; set; }
+        public string Message { get; set; }
+        public string RETRIEVAL_STATUS { get; set; }
+        public bool Success { get; set; }
+        public string TOKEN_STATUS { get; set; }
+        public string TRAN_STATUS { get; set; }
+    }
+}

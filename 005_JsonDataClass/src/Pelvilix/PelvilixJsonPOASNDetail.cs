@@ -1,0 +1,7 @@
+namespace JsonDataClass.Pelvilix
+{
+    public class PelvilixJsonPOASNDetail
+    {
+        public string ItemCode { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace JsonDataClass.Pelvilix
+{
+    public class PelvilixJsonSubLocationMaster
+    {
+        public string StoreCode { get; set; }
+        public string SubLocationCode { get; set; }
+        public string SubLocationDesc { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Rfid
+{
+    public class RfidReaderStatusPostReader
+    {
+        public long ReaderId { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace JsonDataClass.Standard
+{
+    public class AgingItemSummaryDetail
+    {
+        public string AgingPeriod { get; set; }
+        public string Code { get; set; }
+        public string Description { get; set; }
+        public int ItemMasterId { get; set; }
+        public decimal TotalQty { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class ApproveTransferReservationOrderFormat
+    {
+        public string RefNo { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class CancelDeliveryOrderFormat
+    {
+        public string DeliveryRefNo { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class CancelIssuanceFormat
+    {
+        public string DeliveryRefNo { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class CancelPickingOrderFormat
+    {
+        public string RefNo { get; set; }
+    }
+}

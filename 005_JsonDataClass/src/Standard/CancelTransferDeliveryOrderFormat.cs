@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class CancelTransferDeliveryOrderFormat
+    {
+        public string DeliveryRefNo { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class CancelTransferIssuanceFormat
+    {
+        public string DeliveryRefNo { get; set; }
+    }
+}

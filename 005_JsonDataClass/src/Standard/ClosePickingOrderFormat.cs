@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class ClosePickingOrderFormat
+    {
+        public string RefNo { get; set; }
+    }
+}

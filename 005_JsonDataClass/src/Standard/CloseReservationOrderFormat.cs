@@ -1,0 +1,9 @@
+namespace JsonDataClass.Standard
+{
+    public class CloseReservationOrderFormat
+    {
+        public string Entity { get; set; }
+        public string RefNo { get; set; }
+        public string Warehouse { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class DisposalUpdateOrderFormat
+    {
+        public string OrderNo { get; set; }
+    }
+}

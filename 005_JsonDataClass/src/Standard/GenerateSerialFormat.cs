@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class GenerateSerialFormat
+    {
+        public List<GenerateSerialGenerateSerialFormat> GenerateSerialList { get; set; }
+        public string RefNo { get; set; }
+    }
+}

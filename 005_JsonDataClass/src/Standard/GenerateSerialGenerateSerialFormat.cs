@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class GenerateSerialGenerateSerialFormat
+    {
+        public string Serial { get; set; }
+    }
+}

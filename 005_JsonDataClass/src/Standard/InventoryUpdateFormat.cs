@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class InventoryUpdateFormat
+    {
+        public List<string> Serials { get; set; }
+        public string WarehouseCode { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class IssuanceOrderFormat
+    {
+        public string DeliveryRefNo { get; set; }
+        public List<string> IssuanceDetails { get; set; }
+        public string ReservationRefNo { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonBrand
+    {
+        public List<BrandFormat> Brands { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonCancelTransferIssuance
+    {
+        public List<string> CancelTransferIssuance { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonCustomers
+    {
+        public List<CustomerFormat> Customers { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonDisposalListing
+    {
+        public string Message { get; set; }
+        public List<string> Orders { get; set; }
+        public bool Success { get; set; }
+    }
+}

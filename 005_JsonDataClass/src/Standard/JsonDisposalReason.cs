@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonDisposalReason
+    {
+        public List<DisposalReasonFormat> DisposalReasons { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonInventory
+    {
+        public List<InventoryUpdateFormat> Updates { get; set; }
+    }
+}

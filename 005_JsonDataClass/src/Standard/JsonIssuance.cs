@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonIssuance
+    {
+        public List<IssuanceOrderFormat> IssuanceOrders { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonItemGroup
+    {
+        public List<ItemGroupFormat> ItemGroups { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonItemGroupsListing
+    {
+        public List<string> ItemGroupListing { get; set; }
+        public string Message { get; set; }
+        public bool Success { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonItemMastersListing
+    {
+        public List<string> ItemMasterListing { get; set; }
+        public string Message { get; set; }
+        public bool Success { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonItemSize
+    {
+        public List<JsonItemSizeItemSize> ItemSize { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonItemSizeListing
+    {
+        public List<string> ItemSizeListing { get; set; }
+        public string Message { get; set; }
+        public bool Success { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonMarkSold
+    {
+        public List<SerialUpdateFormat> Listing { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonPicking
+    {
+        public List<ReservationOrderFormat> ReservationOrders { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonPickingClose
+    {
+        public List<ClosePickingOrderFormat> ClosePickingOrders { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonPickingGenerateSerial
+    {
+        public List<GenerateSerialFormat> GenerateSerial { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonPickingListing
+    {
+        public string Message { get; set; }
+        public List<string> PickingListing { get; set; }
+        public bool Success { get; set; }
+    }
+}

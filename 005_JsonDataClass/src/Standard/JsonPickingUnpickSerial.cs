@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonPickingUnpickSerial
+    {
+        public List<UnpickSerialFormat> UnpickSerial { get; set; }
+    }
+}

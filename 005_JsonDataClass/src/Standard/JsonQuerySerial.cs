@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonQuerySerial
+    {
+        public List<JsonQuerySerialListing> listing { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class JsonQuerySerialListing
+    {
+        public string identifier { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonRegion
+    {
+        public List<RegionFormat> Regions { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonRegionListing
+    {
+        public string Message { get; set; }
+        public List<string> RegionListing { get; set; }
+        public bool Success { get; set; }
+    }
+}

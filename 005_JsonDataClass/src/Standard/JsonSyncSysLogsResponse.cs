@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonSyncSysLogsResponse
+    {
+        public List<JsonSyncSysLogsSysLogResponse> SysLogs { get; set; }
+    }
+}

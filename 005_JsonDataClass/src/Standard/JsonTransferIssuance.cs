@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonTransferIssuance
+    {
+        public List<string> TransferIssuanceOrders { get; set; }
+    }
+}

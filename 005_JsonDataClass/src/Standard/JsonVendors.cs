@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonVendors
+    {
+        public List<VendorFormat> Vendors { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonWarehouse
+    {
+        public List<WarehouseFormat> Warehouses { get; set; }
+    }
+}

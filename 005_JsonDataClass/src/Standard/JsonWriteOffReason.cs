@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonWriteOffReason
+    {
+        public List<WriteOffReasonFormat> WriteOffReasons { get; set; }
+    }
+}

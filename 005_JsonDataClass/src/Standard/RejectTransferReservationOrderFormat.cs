@@ -1,0 +1,8 @@
+namespace JsonDataClass.Standard
+{
+    public class RejectTransferReservationOrderFormat
+    {
+        public string RefNo { get; set; }
+        public string RejectRemark { get; set; }
+    }
+}

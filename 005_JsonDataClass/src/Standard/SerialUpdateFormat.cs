@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class SerialUpdateFormat
+    {
+        public string EntityCode { get; set; }
+        public List<string> Serials { get; set; }
+        public string WarehouseCode { get; set; }
+    }
+}

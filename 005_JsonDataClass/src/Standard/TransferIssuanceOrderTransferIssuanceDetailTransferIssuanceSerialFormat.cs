@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class TransferIssuanceOrderTransferIssuanceDetailTransferIssuanceSerialFormat
+    {
+        public string Serials { get; set; }
+    }
+}

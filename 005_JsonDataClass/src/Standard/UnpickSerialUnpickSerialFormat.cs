@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class UnpickSerialUnpickSerialFormat
+    {
+        public string Serial { get; set; }
+    }
+}

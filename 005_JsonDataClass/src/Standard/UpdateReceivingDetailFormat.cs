@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class UpdateReceivingDetailFormat
+    {
+        public List<string> Details { get; set; }
+        public string EntityCode { get; set; }
+        public string RefNo { get; set; }
+        public string WarehouseCode { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class TokenResponse
+    {
+        public string AccessToken { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace JsonDataClass.V2
+{
+    public class JsonRackResponse
+    {
+        public string Message { get; set; }
+        public string Rack { get; set; }
+        public bool Success { get; set; }
+    }
+}
