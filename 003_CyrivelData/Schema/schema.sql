@@ -293,7 +293,7 @@ CREATE TABLE IF NOT EXISTS `a_assistant_conversation` (
   `AssistantConversationId` bigint NOT NULL AUTO_INCREMENT,
   `WarehouseId` int NOT NULL,
   `UserId` int NOT NULL,
-  `Question` varchar(255) NULL,
+  `Question` longtext NULL,
   `ResponseSql` longtext NULL,
   PRIMARY KEY (`AssistantConversationId`),
   KEY `IX_UserId` (`UserId`),
@@ -440,7 +440,7 @@ CREATE TABLE IF NOT EXISTS `a_company` (
   `CompanyId` int NOT NULL AUTO_INCREMENT,
   `Code` varchar(255) NULL,
   `Name` varchar(255) NULL,
-  `LicenseKey` varchar(255) NULL,
+  `LicenseKey` longtext NULL,
   `SystemLanguage` varchar(255) NULL,
   `ApkVersion` varchar(255) NULL,
   `Apk2Version` varchar(255) NULL,
@@ -457,7 +457,7 @@ CREATE TABLE IF NOT EXISTS `a_company` (
   `UpdatedDate` datetime(3) NULL,
   `DeactivatedBy` int NULL,
   `DeactivatedDate` datetime(3) NULL,
-  `DbConnStr` varchar(255) NULL,
+  `DbConnStr` longtext NULL,
   `IsSplitDb` tinyint(1) NOT NULL,
   `StartTime` time NOT NULL,
   `EndTime` time NOT NULL,
@@ -1383,7 +1383,7 @@ CREATE TABLE IF NOT EXISTS `a_item_master` (
   `ItemMasterId` int NOT NULL AUTO_INCREMENT,
   `Code` varchar(255) NULL,
   `Description` longtext NULL,
-  `LongDesription` varchar(255) NULL,
+  `LongDesription` longtext NULL,
   `ItemGroupId` int NOT NULL,
   `ItemSubGroupId` int NULL,
   `ItemSubGroup2Id` int NULL,
@@ -4786,7 +4786,7 @@ ALTER TABLE `a_asap_location`
 ALTER TABLE `a_assistant_conversation`
   ADD COLUMN IF NOT EXISTS `WarehouseId` int NOT NULL,
   ADD COLUMN IF NOT EXISTS `UserId` int NOT NULL,
-  ADD COLUMN IF NOT EXISTS `Question` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `Question` longtext NULL,
   ADD COLUMN IF NOT EXISTS `ResponseSql` longtext NULL;
 
 ALTER TABLE `a_bin`
@@ -4887,7 +4887,7 @@ ALTER TABLE `a_calendar`
 ALTER TABLE `a_company`
   ADD COLUMN IF NOT EXISTS `Code` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `Name` varchar(255) NULL,
-  ADD COLUMN IF NOT EXISTS `LicenseKey` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `LicenseKey` longtext NULL,
   ADD COLUMN IF NOT EXISTS `SystemLanguage` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `ApkVersion` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `Apk2Version` varchar(255) NULL,
@@ -4904,7 +4904,7 @@ ALTER TABLE `a_company`
   ADD COLUMN IF NOT EXISTS `UpdatedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `DeactivatedBy` int NULL,
   ADD COLUMN IF NOT EXISTS `DeactivatedDate` datetime(3) NULL,
-  ADD COLUMN IF NOT EXISTS `DbConnStr` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `DbConnStr` longtext NULL,
   ADD COLUMN IF NOT EXISTS `IsSplitDb` tinyint(1) NOT NULL,
   ADD COLUMN IF NOT EXISTS `StartTime` time NOT NULL,
   ADD COLUMN IF NOT EXISTS `EndTime` time NOT NULL,
@@ -5526,7 +5526,7 @@ ALTER TABLE `a_item_info2`
 ALTER TABLE `a_item_master`
   ADD COLUMN IF NOT EXISTS `Code` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `Description` longtext NULL,
-  ADD COLUMN IF NOT EXISTS `LongDesription` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `LongDesription` longtext NULL,
   ADD COLUMN IF NOT EXISTS `ItemGroupId` int NOT NULL,
   ADD COLUMN IF NOT EXISTS `ItemSubGroupId` int NULL,
   ADD COLUMN IF NOT EXISTS `ItemSubGroup2Id` int NULL,

@@ -99,5 +99,15 @@ namespace JsonDataClass
         public int WarehouseId { get; set; }
         public List<JsonItemSerial> WrongSerialList { get; set; }
         public JsonItemSerialListZone Zone { get; set; }
+
+        public bool HasItemSerialList()
+        {
+            return ItemSerialList != null && ItemSerialList.Count > 0;
+        }
+
+        public bool CheckAdmin()
+        {
+            return ItemSerialList != null && ItemSerialList.Exists(x => x.IsAdmin);
+        }
     }
 }

@@ -3,5 +3,6 @@ namespace JsonDataClass
     public class JsonItemSerialListReceivedDetailItemSerial
     {
         public bool IsSelected { get; set; }
+        public long ItemSerialId { get; set; }
     }
 }

@@ -161,6 +161,9 @@ namespace MongoServer
                     foreach (var e in v.AsBsonArray) AppendKey(sb, e);
                     sb.Append("]");
                     return;
+                case 8: sb.Append("O").Append(v.AsObjectId.ToString()).Append(';'); return;
+                case 9: sb.Append(v.AsBoolean ? "T;" : "F;"); return;
+                case 10: sb.Append("T").Append(v.AsBsonDateTime.MillisecondsSinceEpoch).Append(';'); return;
                 default:
                     sb.Append(TypeOrder(v)).Append(':').Append(v.ToJson()).Append(';');
                     return;

@@ -31,6 +31,7 @@ namespace MongoServer
             public string Ns;
             public List<BsonDocument> Docs;
             public int Position;
+            public DateTime LastUsed = DateTime.UtcNow;
         }
 
         public CommandHandler(ServerOptions options, Store store, Session session)
@@ -87,6 +88,12 @@ namespace MongoServer
             {
                 if (e.Name == "$db" || e.Name == "lsid" || e.Name == "$clusterTime" || e.Name == "client") continue;
                 if (e.Name == "payload" || e.Name == "speculativeAuthenticate") { shown[e.Name] = "..."; continue; }
+                if (e.Value.IsBsonArray && e.Value.AsBsonArray.Count > 2)
+                {
+                    var a = e.Value.AsBsonArray;
+                    shown[e.Name] = new BsonArray { a[0], "... " + a.Count + " items" };
+                    continue;
+                }
                 shown[e.Name] = e.Value;
             }
             string text = shown.ToJson();
@@ -319,6 +326,9 @@ namespace MongoServer
             long id = 0;
             if (take < docs.Count && !singleBatch)
             {
+                // Like the server's cursor timeout: cursors left idle for 10 minutes are dropped.
+                var cutoff = DateTime.UtcNow.AddMinutes(-10);
+                foreach (var stale in Cursors.Where(k => k.Value.LastUsed < cutoff).Select(k => k.Key).ToList()) Cursors.Remove(stale);
                 id = Interlocked.Increment(ref nextCursorId);
                 Cursors[id] = new CursorState { Ns = ns, Docs = docs, Position = take };
             }
@@ -347,6 +357,7 @@ namespace MongoServer
             CursorState cursor;
             if (!Cursors.TryGetValue(id, out cursor))
                 throw new MongoCommandException(43, "CursorNotFound", "cursor id " + id + " not found");
+            cursor.LastUsed = DateTime.UtcNow;
             int take = TakeCount(cursor.Docs, cursor.Position, BatchSizeOf(cmd));
             var batch = cursor.Docs.Skip(cursor.Position).Take(take).ToList();
             cursor.Position += take;
@@ -503,7 +514,7 @@ namespace MongoServer
         private List<BsonDocument> Matching(Collection c, BsonDocument filter)
         {
             if (c == null) return new List<BsonDocument>();
-            return c.Documents.Where(d => Matcher.Matches(d, filter)).ToList();
+            return (c.CandidatesFor(filter) ?? c.Documents).Where(d => Matcher.Matches(d, filter)).ToList();
         }
 
         private static BsonDocument DocArg(BsonDocument cmd, string name)
@@ -606,9 +617,11 @@ namespace MongoServer
                     c.Insert(documents[i].AsBsonDocument);
                     n++;
                 }
-                catch (MongoCommandException ex)
+                catch (Exception ex) when (ex is MongoCommandException || ex is InvalidCastException || ex is KeyNotFoundException
+                                           || ex is FormatException || ex is ArgumentException)
                 {
-                    errors.Add(WriteError(i, ex));
+                    var error = ex as MongoCommandException ?? new MongoCommandException(14, "TypeMismatch", ex.Message);
+                    errors.Add(WriteError(i, error));
                     if (ordered) break;
                 }
             }
@@ -683,15 +696,7 @@ namespace MongoServer
                     if (multi && IsReplacement(update))
                         throw new MongoCommandException(9, "FailedToParse", "multi update is not supported for replacement-style update");
 
-                    var positions = new List<int>();
-                    for (int p = 0; p < c.Documents.Count; p++)
-                    {
-                        if (Matcher.Matches(c.Documents[p], filter))
-                        {
-                            positions.Add(p);
-                            if (!multi) break;
-                        }
-                    }
+                    var positions = c.MatchingPositions(filter, multi);
                     if (positions.Count == 0)
                     {
                         if (upsert)
@@ -714,9 +719,11 @@ namespace MongoServer
                         }
                     }
                 }
-                catch (MongoCommandException ex)
+                catch (Exception ex) when (ex is MongoCommandException || ex is InvalidCastException || ex is KeyNotFoundException
+                                           || ex is FormatException || ex is ArgumentException)
                 {
-                    errors.Add(WriteError(i, ex));
+                    var error = ex as MongoCommandException ?? new MongoCommandException(14, "TypeMismatch", ex.Message);
+                    errors.Add(WriteError(i, error));
                     if (ordered) break;
                 }
             }
@@ -743,20 +750,15 @@ namespace MongoServer
                     if (c == null) continue;
                     var filter = DocArg(d, "q") ?? new BsonDocument();
                     long limit = BsonUtil.ToLong(d.GetValue("limit", 0), 0);
-                    for (int p = 0; p < c.Documents.Count;)
-                    {
-                        if (Matcher.Matches(c.Documents[p], filter))
-                        {
-                            c.RemoveAt(p);
-                            n++;
-                            if (limit == 1) break;
-                        }
-                        else p++;
-                    }
+                    var positions = c.MatchingPositions(filter, limit != 1);
+                    c.RemovePositions(positions);
+                    n += positions.Count;
                 }
-                catch (MongoCommandException ex)
+                catch (Exception ex) when (ex is MongoCommandException || ex is InvalidCastException || ex is KeyNotFoundException
+                                           || ex is FormatException || ex is ArgumentException)
                 {
-                    errors.Add(WriteError(i, ex));
+                    var error = ex as MongoCommandException ?? new MongoCommandException(14, "TypeMismatch", ex.Message);
+                    errors.Add(WriteError(i, error));
                     if (ordered) break;
                 }
             }
@@ -802,7 +804,7 @@ namespace MongoServer
             }
             else
             {
-                int position = c.Documents.IndexOf(target);
+                int position = c.PositionOf(target);
                 if (remove)
                 {
                     c.RemoveAt(position);

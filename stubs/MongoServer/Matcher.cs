@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using MongoDB.Bson;
 
@@ -76,11 +77,11 @@ namespace MongoServer
                     case "$lte": if (!MatchCompare(values, op.Value, c => c <= 0)) return false; break;
                     case "$in":
                         if (!op.Value.IsBsonArray) throw new MongoCommandException(2, "BadValue", "$in needs an array");
-                        if (!op.Value.AsBsonArray.Any(v => MatchEq(values, v))) return false;
+                        if (!MatchIn(values, op.Value.AsBsonArray)) return false;
                         break;
                     case "$nin":
                         if (!op.Value.IsBsonArray) throw new MongoCommandException(2, "BadValue", "$nin needs an array");
-                        if (op.Value.AsBsonArray.Any(v => MatchEq(values, v))) return false;
+                        if (MatchIn(values, op.Value.AsBsonArray)) return false;
                         break;
                     case "$exists":
                         if ((values.Count > 0) != BsonUtil.IsTruthy(op.Value)) return false;
@@ -152,6 +153,32 @@ namespace MongoServer
                 }
             }
             return true;
+        }
+
+        private class InSet
+        {
+            public bool Simple;
+            public HashSet<string> Keys;
+        }
+
+        // Long $in lists of plain values are matched through a hash set, built once per list.
+        private static readonly ConditionalWeakTable<BsonArray, InSet> InSets = new ConditionalWeakTable<BsonArray, InSet>();
+
+        private static bool MatchIn(List<BsonValue> values, BsonArray operand)
+        {
+            if (operand.Count < 8) return operand.Any(v => MatchEq(values, v));
+            var set = InSets.GetValue(operand, a =>
+            {
+                var s = new InSet { Simple = true, Keys = new HashSet<string>(StringComparer.Ordinal) };
+                foreach (var v in a)
+                {
+                    if (v.IsBsonNull || v.IsBsonRegularExpression || v.IsBsonArray || v.IsBsonDocument) { s.Simple = false; break; }
+                    s.Keys.Add(BsonUtil.KeyString(v));
+                }
+                return s;
+            });
+            if (!set.Simple) return operand.Any(v => MatchEq(values, v));
+            return AnyValue(values, v => set.Keys.Contains(BsonUtil.KeyString(v)));
         }
 
         /// <summary>True if any value, or any element of an array value, satisfies the test.</summary>

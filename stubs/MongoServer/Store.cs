@@ -22,7 +22,7 @@ namespace MongoServer
         public Store(string dataFile)
         {
             this.dataFile = dataFile;
-            if (dataFile != null) saveTimer = new Timer(_ => { if (dirty) Save(); }, null, 1000, 1000);
+            if (dataFile != null) saveTimer = new Timer(_ => { if (dirty) Save(); }, null, 2000, 2000);
         }
 
         public void MarkDirty()
@@ -113,6 +113,7 @@ namespace MongoServer
         public BsonDocument PartialFilter;
         public BsonDocument Spec;
         public Dictionary<string, BsonDocument> Entries; // unique indexes only: key string -> document
+        public bool HasArrayKeys; // some document holds an array under the key, so lookups by one value are not exact
     }
 
     public class Collection
@@ -149,6 +150,7 @@ namespace MongoServer
             {
                 var v = BsonUtil.GetPath(doc, k.Name);
                 if (v != null) anyPresent = true;
+                if (v != null && v.IsBsonArray) index.HasArrayKeys = true;
                 parts.Add(v ?? BsonNull.Value);
             }
             if (index.Sparse && !anyPresent) return null;
@@ -166,27 +168,32 @@ namespace MongoServer
             return ex;
         }
 
-        /// <summary>Throws a duplicate key error if the document would break a unique index (ignoring 'self').</summary>
-        private void CheckUnique(BsonDocument doc, BsonDocument self)
+        /// <summary>
+        /// The document's key in each unique index (null where the index does not cover it); throws a duplicate
+        /// key error if the document would break a unique index (ignoring 'self', the document it replaces).
+        /// </summary>
+        private string[] CheckUnique(BsonDocument doc, BsonDocument self)
         {
-            foreach (var index in Indexes)
+            var keys = new string[Indexes.Count];
+            for (int i = 0; i < Indexes.Count; i++)
             {
+                var index = Indexes[i];
                 if (!index.Unique) continue;
                 string key = IndexKey(index, doc);
+                keys[i] = key;
                 if (key == null) continue;
                 BsonDocument existing;
                 if (index.Entries.TryGetValue(key, out existing) && !ReferenceEquals(existing, self))
                     throw DuplicateKey(index, doc);
             }
+            return keys;
         }
 
-        private void AddEntries(BsonDocument doc)
+        private void AddEntries(BsonDocument doc, string[] keys)
         {
-            foreach (var index in Indexes)
+            for (int i = 0; i < Indexes.Count; i++)
             {
-                if (!index.Unique) continue;
-                string key = IndexKey(index, doc);
-                if (key != null) index.Entries[key] = doc;
+                if (keys[i] != null) Indexes[i].Entries[keys[i]] = doc;
             }
         }
 
@@ -208,24 +215,101 @@ namespace MongoServer
             else BsonUtil.WithIdFirst(doc);
             if (doc["_id"].IsBsonArray)
                 throw new MongoCommandException(2, "BadValue", "can't use an array for _id");
-            CheckUnique(doc, null);
+            var keys = CheckUnique(doc, null);
             Documents.Add(doc);
-            AddEntries(doc);
+            AddEntries(doc, keys);
         }
 
         public void ReplaceAt(int position, BsonDocument newDoc)
         {
             var old = Documents[position];
-            CheckUnique(newDoc, old);
+            var keys = CheckUnique(newDoc, old);
             RemoveEntries(old);
             Documents[position] = newDoc;
-            AddEntries(newDoc);
+            AddEntries(newDoc, keys);
         }
 
         public void RemoveAt(int position)
         {
             RemoveEntries(Documents[position]);
             Documents.RemoveAt(position);
+        }
+
+        /// <summary>
+        /// The only documents that can match a filter pinning a uniquely indexed field to one value (found through
+        /// the index), or null when the filter gives no such shortcut and every document must be tested.
+        /// </summary>
+        public List<BsonDocument> CandidatesFor(BsonDocument filter)
+        {
+            if (filter == null) return null;
+            foreach (var e in filter)
+            {
+                if (e.Name.StartsWith("$")) continue;
+                BsonValue v = e.Value;
+                if (Matcher.IsOperatorDocument(v))
+                {
+                    var ops = v.AsBsonDocument;
+                    if (ops.ElementCount != 1 || !ops.Contains("$eq")) continue;
+                    v = ops["$eq"];
+                }
+                if (v.IsBsonNull || v.IsBsonRegularExpression || v.IsBsonArray || v.IsBsonDocument) continue;
+                var index = Indexes.FirstOrDefault(i => i.Unique && i.Entries != null && !i.HasArrayKeys && i.PartialFilter == null
+                                                        && i.Key.ElementCount == 1 && i.Key.GetElement(0).Name == e.Name);
+                if (index == null) continue;
+                BsonDocument doc;
+                return index.Entries.TryGetValue(BsonUtil.KeyString(new BsonArray { v }), out doc)
+                    ? new List<BsonDocument> { doc } : new List<BsonDocument>();
+            }
+            return null;
+        }
+
+        /// <summary>Positions of the documents matching the filter, in natural order (at most one unless 'all').</summary>
+        public List<int> MatchingPositions(BsonDocument filter, bool all)
+        {
+            var positions = new List<int>();
+            var candidates = CandidatesFor(filter);
+            if (candidates != null)
+            {
+                foreach (var doc in candidates)
+                {
+                    if (!Matcher.Matches(doc, filter)) continue;
+                    positions.Add(PositionOf(doc));
+                    if (!all) break;
+                }
+                positions.Sort();
+                return positions;
+            }
+            for (int p = 0; p < Documents.Count; p++)
+            {
+                if (!Matcher.Matches(Documents[p], filter)) continue;
+                positions.Add(p);
+                if (!all) break;
+            }
+            return positions;
+        }
+
+        /// <summary>The position of this very document (by reference, not by value).</summary>
+        public int PositionOf(BsonDocument doc)
+        {
+            for (int p = 0; p < Documents.Count; p++)
+                if (ReferenceEquals(Documents[p], doc)) return p;
+            return -1;
+        }
+
+        /// <summary>Removes the documents at the given ascending positions.</summary>
+        public void RemovePositions(List<int> positions)
+        {
+            if (positions.Count == 0) return;
+            if (positions.Count == 1) { RemoveAt(positions[0]); return; }
+            var remove = new HashSet<int>(positions);
+            var kept = new List<BsonDocument>(Documents.Count - positions.Count);
+            for (int p = 0; p < Documents.Count; p++)
+            {
+                if (remove.Contains(p)) RemoveEntries(Documents[p]);
+                else kept.Add(Documents[p]);
+            }
+            Documents.Clear();
+            Documents.AddRange(kept);
         }
 
         public void Clear()

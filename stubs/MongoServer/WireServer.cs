@@ -164,10 +164,13 @@ namespace MongoServer
             foreach (var seq in sequences) command[seq.Key] = seq.Value;
 
             string db = command.GetValue("$db", "admin").AsString;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             BsonDocument result = handler.Execute(db, command);
             if (moreToCome) return null;
 
             byte[] doc = result.ToBson();
+            if (options.Verbose)
+                Console.WriteLine("    -> ok " + result.GetValue("ok", 0) + ", " + doc.Length + " bytes, " + watch.ElapsedMilliseconds + " ms");
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
             w.Write(16 + 4 + 1 + doc.Length);

@@ -94,11 +94,8 @@ namespace MySql.Data.EntityFramework
             var primitive = type == null ? null : type.EdmType as PrimitiveType;
             if (primitive != null)
             {
+                // No Size from the column's MaxLength: an over-long value should fail, not be cut.
                 parameter.DbType = GetDbType(primitive.PrimitiveTypeKind);
-                int maxLength;
-                if ((primitive.PrimitiveTypeKind == PrimitiveTypeKind.String || primitive.PrimitiveTypeKind == PrimitiveTypeKind.Binary)
-                    && MySqlProviderManifest.TryGetInt(type, "MaxLength", out maxLength) && maxLength > 0)
-                    parameter.Size = maxLength;
                 if (primitive.PrimitiveTypeKind == PrimitiveTypeKind.Guid)
                 {
                     // GUIDs are kept as char(36) text.
@@ -154,22 +151,24 @@ namespace MySql.Data.EntityFramework
         {
             if (connection == null)
                 throw new ArgumentNullException("connection");
-            var builder = new MySqlConnectionStringBuilder(connection.ConnectionString);
-            var database = builder.Database;
-            if (string.IsNullOrEmpty(database))
+            if (connection.State == ConnectionState.Open)
                 return true;
-            builder.Database = "";
-            using (var serverConnection = new MySqlConnection(builder.ConnectionString))
+            // Opening the connection tells: the server refuses an unknown database (error 1049).
+            try
             {
-                serverConnection.Open();
-                using (var command = serverConnection.CreateCommand())
-                {
-                    command.CommandText = "SELECT COUNT(*) FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = @name";
-                    command.Parameters.AddWithValue("@name", database);
-                    if (commandTimeout.HasValue)
-                        command.CommandTimeout = commandTimeout.Value;
-                    return Convert.ToInt64(command.ExecuteScalar()) > 0;
-                }
+                connection.Open();
+                return true;
+            }
+            catch (MySqlException e)
+            {
+                if (e.Number == 1049)
+                    return false;
+                throw;
+            }
+            finally
+            {
+                if (connection.State != ConnectionState.Closed)
+                    connection.Close();
             }
         }
 

@@ -113,6 +113,7 @@ namespace MySql.Data.EntityFramework
         public List<SqlPredicate> Where = new List<SqlPredicate>();
         public HashSet<string> LocalAliases = new HashSet<string>();
         public List<string> TieBreakers = new List<string>(); // orderings of joined inputs, kept after EF's sort keys
+        public List<string> UniqueKey;  // expressions that identify a row of the FROM (null: unknown)
         public List<string> GroupBy;  // non-null: grouped (possibly with no keys)
         public List<string> OrderBy;
         public string Limit;
@@ -464,14 +465,32 @@ namespace MySql.Data.EntityFramework
         /// A statement whose FROM can be joined with others: only FROM and WHERE are set. The caller
         /// puts its WHERE conjuncts in the joined statement's WHERE or in the join's ON clause.
         /// </summary>
-        private SqlStatement Joinable(SqlStatement statement)
+        private SqlStatement Joinable(SqlStatement statement, bool nullable = false)
         {
             if (statement.From == null || statement.IsGrouped || statement.Limit != null || statement.Offset != null || statement.Distinct)
                 statement = Wrap(statement);
+            else if (nullable && !IsPlainColumns(statement))
+                statement = Wrap(statement); // computed columns must turn NULL with an unmatched row
             if (statement.OrderBy != null)
                 statement.TieBreakers.AddRange(statement.OrderBy);
             statement.OrderBy = null;
             return statement;
+        }
+
+        private static readonly Regex PlainColumn = new Regex(@"^`(t\d+)`\.`[^`]*`$", RegexOptions.Compiled);
+
+        /// <summary>True when every column of the row is a column of the statement's own tables.</summary>
+        private static bool IsPlainColumns(SqlStatement statement)
+        {
+            var leaves = new List<KeyValuePair<string, string>>();
+            statement.Row.Leaves("X", leaves);
+            foreach (var leaf in leaves)
+            {
+                var m = PlainColumn.Match(leaf.Value);
+                if (!m.Success || !statement.LocalAliases.Contains(m.Groups[1].Value))
+                    return false;
+            }
+            return true;
         }
 
         private static string WithConditions(string condition, List<SqlPredicate> more)
@@ -484,6 +503,7 @@ namespace MySql.Data.EntityFramework
         private static SqlStatement Joined(string from, SqlValue row, params SqlStatement[] parts)
         {
             var statement = new SqlStatement { From = from, FromIsJoin = true, Row = row };
+            statement.UniqueKey = parts.All(p => p.UniqueKey != null) ? parts.SelectMany(p => p.UniqueKey).ToList() : null;
             foreach (var part in parts)
             {
                 statement.LocalAliases.UnionWith(part.LocalAliases);
@@ -563,6 +583,7 @@ namespace MySql.Data.EntityFramework
             }
             var statement = new SqlStatement { From = from, Row = row };
             statement.LocalAliases.Add(alias);
+            statement.UniqueKey = set.ElementType.KeyMembers.Select(k => QuoteIdentifier(alias) + "." + QuoteIdentifier(k.Name)).ToList();
             return statement;
         }
 
@@ -654,6 +675,7 @@ namespace MySql.Data.EntityFramework
                 statement = Wrap(statement);
             statement.OrderBy = null;
             statement.TieBreakers.Clear();
+            statement.UniqueKey = null;
             statement.Distinct = true;
             return statement;
         }
@@ -685,6 +707,7 @@ namespace MySql.Data.EntityFramework
                 i++;
             }
             statement.GroupBy = groupBy;
+            statement.UniqueKey = groupBy.Count > 0 ? new List<string>(groupBy) : new List<string>();
             statement.Row = row;
             if (groupBy.Count == 0)
                 statement.SingleRow = true;
@@ -724,8 +747,9 @@ namespace MySql.Data.EntityFramework
 
         public override object Visit(DbJoinExpression expression)
         {
-            var left = Joinable(Relational(expression.Left.Expression));
-            var right = Joinable(Relational(expression.Right.Expression));
+            bool full = expression.ExpressionKind == DbExpressionKind.FullOuterJoin;
+            var left = Joinable(Relational(expression.Left.Expression), full);
+            var right = Joinable(Relational(expression.Right.Expression), full || expression.ExpressionKind == DbExpressionKind.LeftOuterJoin);
             Bind(expression.Left.VariableName, left.Row);
             Bind(expression.Right.VariableName, right.Row);
             var condition = Scalar(expression.JoinCondition);
@@ -825,7 +849,7 @@ namespace MySql.Data.EntityFramework
             // 1. Not correlated: a plain join.
             if (!FreeVariables.References(applied, expression.Input.VariableName))
             {
-                var right = Joinable(Relational(applied));
+                var right = Joinable(Relational(applied), outer);
                 row.Add(expression.Apply.VariableName, right.Row);
                 var joined = Joined(left.From + (outer ? " LEFT OUTER JOIN " : " INNER JOIN ") + Parenthesize(right)
                     + " ON " + WithConditions("1 = 1", right.Where), row, left, right);
@@ -838,16 +862,9 @@ namespace MySql.Data.EntityFramework
             // 2. A correlated input giving at most one row: one scalar subquery per column.
             if (applyStatement.SingleRow)
             {
-                var leaves = new List<KeyValuePair<string, string>>();
-                applyStatement.Row.Leaves("X", leaves);
-                var subqueries = new List<string>();
-                foreach (var leaf in leaves)
-                {
-                    var column = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>(null, leaf.Value) };
-                    subqueries.Add("(" + applyStatement.ToSql(column) + ")");
-                }
+                var subqueries = PerColumnSubqueries(applyStatement);
                 row.Add(expression.Apply.VariableName, applyStatement.Row.Rebuild(subqueries.GetEnumerator()));
-                var statement = new SqlStatement { From = left.From, FromIsJoin = left.FromIsJoin, Row = row };
+                var statement = new SqlStatement { From = left.From, FromIsJoin = left.FromIsJoin, Row = row, UniqueKey = left.UniqueKey };
                 statement.LocalAliases.UnionWith(left.LocalAliases);
                 statement.TieBreakers.AddRange(left.TieBreakers);
                 statement.Where.AddRange(left.Where);
@@ -858,7 +875,7 @@ namespace MySql.Data.EntityFramework
 
             // 3. Otherwise a join whose ON clause holds the correlation (lifted out of derived tables).
             {
-                var right = Joinable(applyStatement);
+                var right = Joinable(applyStatement, outer);
                 row.Add(expression.Apply.VariableName, right.Row);
                 var joined = Joined(left.From + (outer ? " LEFT OUTER JOIN " : " INNER JOIN ") + Parenthesize(right)
                     + " ON " + WithConditions("1 = 1", right.Where), row, left, right);
@@ -973,17 +990,43 @@ namespace MySql.Data.EntityFramework
 
         // ----------------------------------------------------------------- subqueries as values
 
-        public override object Visit(DbElementExpression expression)
+        /// <summary>
+        /// One scalar subquery per column of a statement giving at most one row. When a LIMIT picks
+        /// that row, the row's key (or, when unknown, every selected column) is added to the ORDER BY
+        /// so that all the subqueries pick the same row.
+        /// </summary>
+        private static List<string> PerColumnSubqueries(SqlStatement statement)
         {
-            var statement = Relational(expression.Argument);
             var leaves = new List<KeyValuePair<string, string>>();
             statement.Row.Leaves("X", leaves);
+            var savedOrder = statement.OrderBy;
+            if (leaves.Count > 1 && (statement.Limit != null || statement.Offset != null))
+            {
+                var order = new List<string>(statement.OrderBy ?? new List<string>());
+                var tieBreakers = statement.UniqueKey ?? leaves.Select(l => l.Value).ToList();
+                foreach (var tieBreaker in tieBreakers)
+                {
+                    if (IsBareLiteral(tieBreaker) || tieBreaker == "NULL")
+                        continue;
+                    if (!order.Contains(tieBreaker + " ASC") && !order.Contains(tieBreaker + " DESC"))
+                        order.Add(tieBreaker + " ASC");
+                }
+                statement.OrderBy = order;
+            }
             var subqueries = new List<string>();
             foreach (var leaf in leaves)
             {
                 var column = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>(null, leaf.Value) };
                 subqueries.Add("(" + statement.ToSql(column) + ")");
             }
+            statement.OrderBy = savedOrder;
+            return subqueries;
+        }
+
+        public override object Visit(DbElementExpression expression)
+        {
+            var statement = Relational(expression.Argument);
+            var subqueries = PerColumnSubqueries(statement);
             var value = statement.Row.Rebuild(subqueries.GetEnumerator());
             if (!(expression.ResultType.EdmType is StructuralType) && value.IsRecord)
             {

@@ -651,7 +651,7 @@ namespace Cyrivel.Core.Helpers
                     // the company of the order is.
                     var path = StandardHelper.GetSystemParameter<string>(1, SystemParameter.CurrentSystemURL);
                     newemail.Subject = subject;
-                    newemail.Body = await EmailHelper.RenderViewToStringAsync("OrderTemplate.html");
+                    newemail.Body = await Cyrivel.Core.V2.Helpers.EmailHelper.RenderViewToStringAsync("OrderTemplate.html");
                     newemail.Body = newemail.Body.Replace("@Model.Title", "Adjustment")
                                                  .Replace("@Model.Header", WebUtility.HtmlEncode(subject))
                                                  .Replace("@Model.DetailTable", detailTable.ToString())
@@ -744,7 +744,7 @@ namespace Cyrivel.Core.Helpers
 
                     #region email
                     newemail.Subject = subject;
-                    newemail.Body = await EmailHelper.RenderViewToStringAsync("OrderTemplate.html");
+                    newemail.Body = await Cyrivel.Core.V2.Helpers.EmailHelper.RenderViewToStringAsync("OrderTemplate.html");
                     newemail.Body = newemail.Body.Replace("@Model.Title", "Loan")
                                                  .Replace("@Model.Header", WebUtility.HtmlEncode(subject))
                                                  .Replace("@Model.DetailTable", detailTable.ToString())
@@ -1113,7 +1113,7 @@ namespace Cyrivel.Core.Helpers
 
                     var path = StandardHelper.GetSystemParameter<string>(1, SystemParameter.CurrentSystemURL);
                     newemail.Subject = subject;
-                    newemail.Body = await EmailHelper.RenderViewToStringAsync("OrderTemplate.html");
+                    newemail.Body = await Cyrivel.Core.V2.Helpers.EmailHelper.RenderViewToStringAsync("OrderTemplate.html");
                     newemail.Body = newemail.Body.Replace("@Model.Title", "Transfer Order")
                                                  .Replace("@Model.Header", WebUtility.HtmlEncode(subject))
                                                  .Replace("@Model.DetailTable", detailTable.ToString())
@@ -1193,7 +1193,7 @@ namespace Cyrivel.Core.Helpers
 
                     var path = StandardHelper.GetSystemParameter<string>(1, SystemParameter.CurrentSystemURL);
                     newemail.Subject = subject;
-                    newemail.Body = await EmailHelper.RenderViewToStringAsync("OrderTemplate.html");
+                    newemail.Body = await Cyrivel.Core.V2.Helpers.EmailHelper.RenderViewToStringAsync("OrderTemplate.html");
                     // Offline readers fill the DetailTable slot of the template, and offline
                     // antennas fill the ItemTable slot.
                     newemail.Body = newemail.Body.Replace("@Model.Title", "RFID Device Offline")
@@ -1237,7 +1237,7 @@ namespace Cyrivel.Core.Helpers
                     newemail.Subject = $"{Localization.a_warehouse_Code} Sync Alert | " + destWarehouse.Code + " - " + destWarehouse.Description;
                     // This type uses the StockCountAction template, whose Name placeholder is left
                     // blank.
-                    newemail.Body = await EmailHelper.RenderViewToStringAsync("StockCountAction.html");
+                    newemail.Body = await Cyrivel.Core.V2.Helpers.EmailHelper.RenderViewToStringAsync("StockCountAction.html");
                     newemail.Body = newemail.Body.Replace("@Model.Title", $"{Localization.a_warehouse_Code} Sync Alert")
                                                  .Replace("@Model.Name", "")
                                                  .Replace("@Model.Type", "No syncing activity has been detected since " + date + ". Please check the system to ensure that synchronization is running as expected.")

@@ -79,18 +79,35 @@ namespace Cyrivel.Core.Helpers
         /// <summary>
         /// Reads a_system_parameter by company and parameter name, converted to T from the column
         /// that its type uses (BitValue for bool, IntValue for numbers, DateTimeValue for dates,
-        /// StringValue otherwise). A missing row or an empty value gives defaultValue; without
-        /// one, the DefaultValue attribute of the SystemParameter member (unless
-        /// fallbackToDefault is false); without that, default(T).
+        /// StringValue otherwise). A missing row or an empty value gives defaultValue, or without
+        /// one the DefaultValue attribute of the SystemParameter member, or default(T).
         /// </summary>
-        public static T GetSystemParameter<T>(int companyId, SystemParameter parameter, object defaultValue = null, IDbConnection connection = null, IDbTransaction transaction = null, bool? fallbackToDefault = null)
+        public static T GetSystemParameter<T>(int companyId, SystemParameter parameter, object defaultValue = null)
+        {
+            return ReadSystemParameter<T>(null, companyId, parameter, defaultValue);
+        }
+
+        /// <summary>
+        /// The same read on a given connection (null opens a new one), with a default per value
+        /// column: defaultNumber for IntValue, defaultString for StringValue, defaultBit for BitValue.
+        /// </summary>
+        public static T GetSystemParameter<T>(int companyId, SystemParameter parameter, IDbConnection connection, decimal? defaultNumber, string defaultString, bool? defaultBit)
+        {
+            object defaultValue = null;
+            if (defaultBit.HasValue) defaultValue = defaultBit.Value;
+            else if (defaultNumber.HasValue) defaultValue = defaultNumber.Value;
+            else if (defaultString != null) defaultValue = defaultString;
+            return ReadSystemParameter<T>(connection, companyId, parameter, defaultValue);
+        }
+
+        private static T ReadSystemParameter<T>(IDbConnection connection, int companyId, SystemParameter parameter, object defaultValue)
         {
             string name = parameter.ToString();
             var row = WithConnection(connection, conn => conn.QueryFirstOrDefault<a_system_parameter>(
                 "SELECT * FROM a_system_parameter WHERE CompanyId = @CompanyId AND Name = @Name LIMIT 1",
-                new { CompanyId = companyId, Name = name }, transaction));
+                new { CompanyId = companyId, Name = name }));
 
-            if (defaultValue == null && fallbackToDefault != false)
+            if (defaultValue == null)
             {
                 var member = typeof(SystemParameter).GetMember(name).FirstOrDefault();
                 var attribute = member != null ? (DefaultValueAttribute)Attribute.GetCustomAttribute(member, typeof(DefaultValueAttribute)) : null;
@@ -526,6 +543,51 @@ namespace Cyrivel.Core.Helpers
         }
 
         #endregion --Item--
+
+        #region --Reference number--
+
+        /// <summary>
+        /// The next reference number of an order (isOrder), an adjustment (isAdjustment) or a
+        /// picking (isPicking): the prefix parameter, then the date written with the format
+        /// parameter, whose 'c' characters give the width of the running count of documents of that
+        /// kind created this month plus 1 ("ORD" + "yyyyMMcccc" gives ORD2025110007). The first
+        /// flag set decides; the settings of company 1 apply.
+        /// </summary>
+        public static string GetOrderNumber(bool isOrder, bool isAdjustment = false, bool isPicking = false)
+        {
+            const int companyId = 1;
+            SystemParameter prefixParameter = SystemParameter.OrderPrefix;
+            SystemParameter formatParameter = SystemParameter.OrderFormat;
+            string table = "a_order";
+            if (!isOrder && isAdjustment)
+            {
+                prefixParameter = SystemParameter.AdjustmentPrefix;
+                formatParameter = SystemParameter.AdjustmentFormat;
+                table = "a_adjustment";
+            }
+            else if (!isOrder && isPicking)
+            {
+                prefixParameter = SystemParameter.PickingPrefix;
+                formatParameter = SystemParameter.PickingFormat;
+                table = "a_picking";
+            }
+
+            string prefix = GetSystemParameter<string>(companyId, prefixParameter) ?? string.Empty;
+            string format = GetSystemParameter<string>(companyId, formatParameter) ?? string.Empty;
+
+            DateTime now = DateTime.Now;
+            int padding = format.Count(c => c == 'c' || c == 'C');
+            string datePart = now.ToString(format.Replace("c", string.Empty).Replace("C", string.Empty), CultureInfo.InvariantCulture);
+
+            DateTime monthStart = new DateTime(now.Year, now.Month, 1);
+            int count = WithConnection(null, conn => conn.ExecuteScalar<int>(
+                "SELECT COUNT(*) FROM " + table + " WHERE CreatedDate >= @From AND CreatedDate < @To",
+                new { From = monthStart, To = monthStart.AddMonths(1) })) + 1;
+
+            return prefix + datePart + count.ToString(CultureInfo.InvariantCulture).PadLeft(padding, '0');
+        }
+
+        #endregion --Reference number--
 
         #region --RFID--
 

@@ -5,7 +5,6 @@ using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;
 using JsonDataClass.HHT;
-using JsonDataClass.Masters;
 using JsonDataClass.Mongo;
 using MongoDB.Driver;
 using MySql.Data.MySqlClient;

@@ -10,6 +10,7 @@ using Z.Dapper.Plus;
 using Cyrivel.Core.V2.Helpers;
 using System.Data.Common;
 using System.Data;
+using JsonDataClass.Standard;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -11,6 +11,7 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass.HHT;
+using JsonDataClass.Standard;
 
 namespace Cyrivel.Core.V2.Logics
 {

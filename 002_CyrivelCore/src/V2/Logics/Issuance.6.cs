@@ -13,6 +13,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
+using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
+using JsonDataClass.Standard;
 
 namespace Cyrivel.Core.V2.Logics
 {

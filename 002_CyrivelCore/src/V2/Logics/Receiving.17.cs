@@ -16,6 +16,7 @@ using Cyrivel.Core.V2.Models;
 using System.Data;
 using RestSharp;
 using System.Threading.Tasks;
+using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -14,6 +14,7 @@ using Cyrivel.Core.Models.Pelvilix;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
 using Dapper;
+using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

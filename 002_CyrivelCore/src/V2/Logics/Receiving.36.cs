@@ -14,6 +14,7 @@ using System.Linq;
 using System.Transactions;
 using Z.Dapper.Plus;
 using System.Threading.Tasks;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -1,3 +1,4 @@
+using JsonDataClass.Standard;
 namespace Cyrivel.Core.V2.Logics
 {
     using System;

@@ -13,6 +13,7 @@ using Z.Dapper.Plus;
 using System.Data.Entity;
 using System.Collections.Generic;
 using Dapper;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -16,6 +16,7 @@ using JsonDataClass.APS;
 using Cyrivel.Core.V1.Logics.Integration.APS;
 using Serilog;
 using Cyrivel.Core.Helpers;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

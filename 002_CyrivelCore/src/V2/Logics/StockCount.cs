@@ -14,6 +14,7 @@ using Z.Dapper.Plus;
 using System.Transactions;
 using System.Data;
 using JsonDataClass;
+using JsonDataClass.Standard;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -164,5 +164,17 @@ namespace Cyrivel.Core.V2.Models
         public bool IsQcOrderSerial { get; set; }
         public bool IsAdjustmentSerial { get; set; }
         public bool IsLoanSerial { get; set; }
+
+        /// <summary>
+        /// The mark-sold flow fills the row under these names: ReceivedQty is the row's Qty and
+        /// TimeStampDate its Timestamp, so the transaction writers read what it set.
+        /// </summary>
+        public decimal ReceivedQty { get { return Qty; } set { Qty = value; } }
+        public System.DateTime TimeStampDate { get { return Timestamp; } set { Timestamp = value; } }
+        public decimal OrderQty { get; set; }
+        public int InsertedBy { get; set; }
+        public System.DateTime InsertedDate { get; set; }
+        public string IpAddress { get; set; }
+        public bool IsLoaded { get; set; }
     }
 }

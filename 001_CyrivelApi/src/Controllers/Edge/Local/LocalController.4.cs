@@ -4,7 +4,6 @@ using JsonDataClass;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Data.Mp;
 using Cyrivel.Data.Sync;
 using Cyrivel.Sync.Helpers;
 using Cyrivel.Sync.Model;

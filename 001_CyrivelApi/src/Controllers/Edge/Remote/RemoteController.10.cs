@@ -5,8 +5,6 @@ using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Logics;
-using Cyrivel.Data.Data;
-using Cyrivel.Data.Helper;
 using Cyrivel.Sync.Helpers;
 using Cyrivel.Sync.Model;
 using Microsoft.AspNetCore.Http;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Cyrivel.Core.V2.Logics;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.V2.Extensions.ModelExtension;
 using Cyrivel.Sync.Helpers;
 using Cyrivel.Sync.Model;
 using Swashbuckle.AspNetCore.Annotations;

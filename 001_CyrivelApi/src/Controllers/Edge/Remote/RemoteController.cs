@@ -2,7 +2,6 @@ using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Logics;
-using Cyrivel.Core.V2.Repositories;
 using Cyrivel.Sync.Helpers;
 using Cyrivel.Sync.Model;
 using Microsoft.AspNetCore.Mvc;

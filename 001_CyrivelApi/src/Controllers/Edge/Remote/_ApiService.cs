@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Cyrivel.Api.Middleware;
-using Cyrivel.Api.Models.Common;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2;

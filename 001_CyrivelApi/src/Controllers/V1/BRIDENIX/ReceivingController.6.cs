@@ -1,12 +1,9 @@
 using Cyrivel.Api.Services;
-using Cyrivel.Api.Common;
-using Cyrivel.Api.Common.Mqtt;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Models;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
-using Cyrivel.Sync.Class;
 using Dapper;
 using JsonDataClass;
 using Microsoft.AspNetCore.Mvc;

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Linq;
 using JsonDataClass;
 using Microsoft.AspNetCore.Mvc;
-using Cyrivel.Data.Interface;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
 using Cyrivel.Core.Models;

@@ -14,7 +14,6 @@ using System.Transactions;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.Settings;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;

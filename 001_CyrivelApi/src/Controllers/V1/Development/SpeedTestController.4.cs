@@ -4,7 +4,6 @@ using JsonDataClass;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
-using Cyrivel.Api.ViewModels;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
 using Cyrivel.Api.Middleware;

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
-using Cyrivel.Core.Enums.Entity;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
 using Serilog;

@@ -1,6 +1,5 @@
 using Cyrivel.Api.Middleware;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.Utilities;
 using Cyrivel.Data.Model;
 using Dapper;
 using Microsoft.AspNetCore.Mvc;

@@ -1,6 +1,5 @@
 using Cyrivel.Api.Middleware;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.Logic;
 using Cyrivel.Core.V2.Logics;
 using Cyrivel.Data.Model;
 using JsonDataClass;
@@ -11,8 +10,6 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
-using Cyrivel.Sync.Receiving;
-using Cyrivel.Sync.DeliveryOrder;
 using System.Data.Entity.Infrastructure;
 using Microsoft.AspNetCore.Http.Features;
 using System.IO.Compression;
@@ -22,7 +19,6 @@ using System.ComponentModel;
 using Microsoft.AspNetCore.Authorization;
 using System.Data.Common;
 using Dapper;
-using Cyrivel.Core.V2.Logics.Inventory_Adjust;
 
 namespace Cyrivel.Api.Controllers.V1.Development
 { 

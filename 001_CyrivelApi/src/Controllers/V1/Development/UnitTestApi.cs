@@ -1,6 +1,5 @@
 using Cyrivel.Api.Middleware;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.Logic;
 using Cyrivel.Core.V2.Logics;
 using Cyrivel.Data.Model;
 using JsonDataClass;

@@ -13,7 +13,6 @@ using Cyrivel.Api.Middleware;
 using JsonDataClass;
 using Cyrivel.Data.Models;
 using Cyrivel.Core.Models;
-using Cyrivel.Core.ViewModels;
 
 namespace Cyrivel.Api.Controllers.V1.GARVONIA
 {

@@ -1,7 +1,6 @@
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.Model;
 using Cyrivel.Data.Model;
 using JsonDataClass;
 using Microsoft.AspNetCore.Mvc;

@@ -2,7 +2,6 @@ using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.Logics;
-using Cyrivel.Data.CustomModel;
 using Cyrivel.Data.Model;
 using JsonDataClass;
 using JsonDataClass.Standard;

@@ -1,6 +1,5 @@
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.Params.Integration.MasterData.ItemSize;
 using Cyrivel.Core.V1.Logics;
 using JsonDataClass;
 using JsonDataClass.Standard;

@@ -8,8 +8,6 @@ using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
 using System;
 using System.Threading.Tasks;
-using Cyrivel.Data.Manager;
-using Cyrivel.Data.Logic;
 
 namespace Cyrivel.Api.Controllers.V1.Integration
 {

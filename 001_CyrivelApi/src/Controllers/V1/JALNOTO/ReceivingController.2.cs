@@ -14,7 +14,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Swashbuckle.AspNetCore.Annotations;
 using System.ComponentModel.DataAnnotations;
-using static Cyrivel.Core.Helpers.DapperPlusHelpers;
 using Z.Dapper.Plus;
 
 namespace Cyrivel.Api.Controllers.V1.JALNOTO

@@ -1,5 +1,7 @@
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
+using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Cyrivel.Api.Middleware;
@@ -14,8 +16,6 @@ using JsonDataClass;
 using Microsoft.AspNetCore.Mvc;
 using Cyrivel.Api.Services;
 using Swashbuckle.AspNetCore.Annotations;
-using Cyrivel.Core.Enums;
-using Cyrivel.Core.V2.Extensions;
 using System.Data.Common;
 
 namespace Cyrivel.Api.Controllers.V1.JALNOTO

@@ -6,20 +6,16 @@ using System.Threading.Tasks;
 using Cyrivel.Api.Middleware;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
-using Cyrivel.Data.DataMapper;
 using Cyrivel.Data.Model;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Api.Services;
-using Cyrivel.Core.DataModel;
 using System.Data;
 using System.Data.Entity;
 using MySql.Data.MySqlClient;
 using Dapper;
-using Cyrivel.Core.Constants;
 using Z.Dapper.Plus;
 using Microsoft.AspNetCore.Mvc.Formatters;
 using JsonDataClass;
-using Cyrivel.Core.Settings;
 using Microsoft.AspNetCore.Builder;
 
 namespace Cyrivel.Api.Controllers.V1.JALNOTO

@@ -10,7 +10,6 @@ using Cyrivel.Core.Helpers;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.V1.Logics.Integration.PELVILIX;
 using Cyrivel.Api.Middleware;
-using Cyrivel.Api.Helpers;
 using JsonDataClass.Pelvilix;
 using JsonDataClass;
 

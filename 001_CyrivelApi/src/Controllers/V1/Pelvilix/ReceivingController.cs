@@ -1,6 +1,7 @@
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;

@@ -1,6 +1,4 @@
-using Cyrivel.Core.V2.Data;
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.Master;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Dapper;

@@ -1,8 +1,4 @@
-using Cyrivel.Api.Configuration;
 using Cyrivel.Api.Services;
-using Cyrivel.Core.Services.WarehouseManagement;
-using Cyrivel.Data.Contexts;
-using Cyrivel.Data.Models.WarehouseManagement.BusinessLogic.Picking;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 

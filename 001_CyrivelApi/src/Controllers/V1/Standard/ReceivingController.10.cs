@@ -2,18 +2,15 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Security.Claims;
-using Cyrivel.Api.Helpers;
 using Cyrivel.Api.Models;
 using Cyrivel.Api.Services;
 using Cyrivel.Data.Model;
-using Cyrivel.Api.Services.Module.Orders;
 using Cyrivel.Core.V2;
 using Newtonsoft.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Serilog;
-using static Cyrivel.Core.Const;
-using static JsonDataClass;
+using JsonDataClass;
 using static Cyrivel.Api.Services.UserService;
 
 namespace Cyrivel.Api.Controllers.V1.Standard

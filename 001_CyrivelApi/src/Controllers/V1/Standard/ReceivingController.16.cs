@@ -1,13 +1,12 @@
-using Cyrivel.Data.Repository.Helper;
 using System;
 using System.Collections.Generic;
 using JsonDataClass;
 using System.Linq;
 using System.Threading.Tasks;
 using Cyrivel.Core.V2.Helpers;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Repository;
 using System.Data.Common;
 using Dapper;
 using Microsoft.AspNetCore.Mvc;

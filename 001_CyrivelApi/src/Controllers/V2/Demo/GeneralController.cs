@@ -1,8 +1,6 @@
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.V2.Interfaces;
 using Cyrivel.Core.V2.Logics;
-using Cyrivel.Core.V2.MessageQueue;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data;
 using Cyrivel.Data.Model;

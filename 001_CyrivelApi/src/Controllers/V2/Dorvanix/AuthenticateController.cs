@@ -1,4 +1,3 @@
-using Cyrivel.Api.Helpers;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;

@@ -2,10 +2,8 @@ using Cyrivel.Data.Model;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Models;
 using Cyrivel.Api.Services;
-using Cyrivel.Core.Factories;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Sync.Helpers;
-using Cyrivel.Sync.Services.V2.Stor;
 using JsonDataClass;
 using Microsoft.AspNetCore.Mvc;
 using MySql.Data.MySqlClient;
@@ -16,12 +14,9 @@ using Dapper;
 using System.Linq;
 using System.Threading.Tasks;
 using JsonDataClass.HHT;
-using Cyrivel.Core.Helpers.V2.ORM;
 using JsonDataClass.Dorvanix.V2;
 using JsonDataClass.Dorvanix;
 using JsonDataClass.Dorvanix.V2.Query;
-using Cyrivel.Core.Helpers.V2;
-using Cyrivel.Core.Factories.V2;
 
 namespace Cyrivel.Api.Controllers.V2.Dorvanix
 {

@@ -1,6 +1,5 @@
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
-using Cyrivel.Core.Model;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;

@@ -1,7 +1,6 @@
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Core.V2.Models.DapperModel;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;

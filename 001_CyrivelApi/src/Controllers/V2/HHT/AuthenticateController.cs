@@ -1,5 +1,4 @@
 using Cyrivel.Api.Middleware;
-using Cyrivel.Api.Helper;
 using JsonDataClass;
 using Cyrivel.Api.Models;
 using Cyrivel.Core.Helpers;

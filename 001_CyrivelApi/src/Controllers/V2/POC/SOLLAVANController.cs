@@ -8,7 +8,6 @@ using Cyrivel.Api.Services;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass.HHT;
-using JsonDataClass.Dorvanix.V2;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Cyrivel.Api.Controllers.V2.POC

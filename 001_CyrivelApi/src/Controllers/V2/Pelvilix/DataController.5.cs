@@ -1,4 +1,3 @@
-using Cyrivel.Api.InternalClient;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;

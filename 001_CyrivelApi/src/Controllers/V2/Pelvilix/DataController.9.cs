@@ -1,10 +1,4 @@
-using Cyrivel.Api.Controllers.V1.Bulk;
 using Cyrivel.Api.Models;
-using Cyrivel.Api.Models.Bulk;
-using Cyrivel.Api.Models.LogVendor;
-using Cyrivel.Sync.Pelvilix;
-using Cyrivel.Sync.Pelvilix.Contract;
-using Cyrivel.Sync.Pelvilix.Model;
 using Dapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -8,6 +8,8 @@ using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Logics;
 using Cyrivel.Core.V2.Helpers;
+using InventoryHelper = Cyrivel.Core.Helpers.InventoryHelper;
+using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Data.Model;
 using JsonDataClass;
 using JsonDataClass.V2;

@@ -1,6 +1,5 @@
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
-using Cyrivel.Core.Extensions;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
 using JsonDataClass;

@@ -1,6 +1,8 @@
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
+using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Cyrivel.Data.Models;

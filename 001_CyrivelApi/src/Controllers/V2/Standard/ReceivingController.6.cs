@@ -11,6 +11,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using JsonDataClass;
 using Cyrivel.Core.V2.Helpers;
+using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using JsonDataClass.V2;
 
 namespace Cyrivel.Api.Controllers.V2.Standard

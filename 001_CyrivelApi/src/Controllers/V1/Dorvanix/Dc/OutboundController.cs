@@ -3,7 +3,6 @@
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.V1.Logics.Integration.DORVANIX;
-using Cyrivel.Core.V1.Logics.Profile;
 using Cyrivel.Core.V2.Helpers;
 using JsonDataClass;
 using JsonDataClass.Dorvanix.DC;

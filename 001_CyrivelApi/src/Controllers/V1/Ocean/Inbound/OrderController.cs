@@ -1,10 +1,8 @@
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
-using Cyrivel.Core.V2.AppCode;
 using Cyrivel.Core.V2.Helpers;
-using Cyrivel.Data.v2.AppCode.Struct;
-using Cyrivel.Data.v2.Model;
+using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Data;
 using Cyrivel.Data.Model;
 using Microsoft.AspNetCore.Http;

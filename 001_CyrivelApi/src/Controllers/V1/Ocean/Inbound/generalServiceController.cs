@@ -1,9 +1,7 @@
 using Microsoft.AspNetCore.SignalR.Protocol;
 using Cyrivel.Api.Services;
 using Cyrivel.Api.Middleware;
-using Cyrivel.Api.Structs;
 using Cyrivel.Api.Models;
-using Cyrivel.Api.ViewModels;
 using Cyrivel.Core.V1.Logics.Integration.OCEAN;
 using Microsoft.AspNetCore.Mvc;
 using Cyrivel.Core.Helpers;

@@ -18,7 +18,6 @@ using Cyrivel.Data.Models;
 using Cyrivel.Data.Model;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V1.Logics.Integration.OCEAN;
-using Cyrivel.Core.V2.Logics.Integration.Ocean;
 using Z.Dapper.Plus;
 using JsonDataClass;
 using Cyrivel.Core.V1.Logics.Integration.Lannedor;

@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.APS
 {

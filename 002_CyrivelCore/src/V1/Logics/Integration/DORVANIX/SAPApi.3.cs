@@ -8,6 +8,7 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 {

@@ -14,6 +14,7 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 {

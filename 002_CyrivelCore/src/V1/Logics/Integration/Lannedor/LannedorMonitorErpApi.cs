@@ -16,6 +16,7 @@ using System.Transactions;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Z.Dapper.Plus;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 {

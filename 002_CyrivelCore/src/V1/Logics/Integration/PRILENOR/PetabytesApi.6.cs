@@ -13,6 +13,7 @@ using Cyrivel.Data.Model;
 using Serilog;
 using JsonDataClass.PRILENOR;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 {

@@ -11,6 +11,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
 {

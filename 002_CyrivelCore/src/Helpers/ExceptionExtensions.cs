@@ -1,0 +1,15 @@
+using System;
+
+namespace Cyrivel.Core.Helpers
+{
+    public static class ExceptionExtensions
+    {
+        /// <summary>
+        /// The message of the exception and of the exceptions it wraps, as LogHelper writes it.
+        /// </summary>
+        public static string GetExceptionMessage(this Exception ex)
+        {
+            return LogHelper.GetExceptionMessage(ex);
+        }
+    }
+}

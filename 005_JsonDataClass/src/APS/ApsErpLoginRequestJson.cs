@@ -1,0 +1,7 @@
+namespace JsonDataClass.APS
+{
+    public class ApsErpLoginRequestJson
+    {
+        public string Data { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.APS
+{
+    public class ApsErpLoginResponseDataJson
+    {
+        public string FSessionId { get; set; }
+    }
+}

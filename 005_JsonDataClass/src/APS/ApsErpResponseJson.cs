@@ -1,0 +1,7 @@
+namespace JsonDataClass.APS
+{
+    public class ApsErpResponseJson
+    {
+        public int Result { get; set; }
+    }
+}

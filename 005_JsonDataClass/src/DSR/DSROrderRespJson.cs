@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.DSR
+{
+    public class DSROrderRespJson
+    {
+        public string code { get; set; }
+        public List<OrderResp> Data { get; set; }
+        public string msg { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.DSR
+{
+    public class DeliveryTracking
+    {
+        public int updateTime { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.DSR
+{
+    public class GoogleAPIResponseResultGeometryJson
+    {
+        public GoogleAPIResponseResultGeometryLocationJson Location { get; set; }
+    }
+}

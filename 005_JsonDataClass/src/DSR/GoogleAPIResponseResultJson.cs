@@ -1,0 +1,7 @@
+namespace JsonDataClass.DSR
+{
+    public class GoogleAPIResponseResultJson
+    {
+        public GoogleAPIResponseResultGeometryJson Geometry { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.DSR
+{
+    public class OrderResp
+    {
+        public List<DeliveryTracking> Data { get; set; }
+        public string description { get; set; }
+        public int state { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace JsonDataClass.Dorvanix.DC
+{
+    public class GRNDetails
+    {
+        public string CartonId { get; set; }
+        public string EPC { get; set; }
+        public string ExternLineNo { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace JsonDataClass.Dorvanix.SAP
+{
+    public class RespFormat
+    {
+    }
+}

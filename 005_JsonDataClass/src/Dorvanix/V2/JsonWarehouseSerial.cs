@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Dorvanix.V2
+{
+    public class JsonWarehouseSerial
+    {
+        public List<JsonCrossWarehouseAdjustDetailSerialIdPosting> SerialIdList { get; set; }
+        public int WarehouseId { get; set; }
+    }
+}

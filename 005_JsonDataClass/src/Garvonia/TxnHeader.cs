@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Garvonia
+{
+    public class TxnHeader
+    {
+        public string endpoint { get; set; }
+        public Dictionary<string, string> headers { get; set; }
+        public string payload { get; set; }
+    }
+}

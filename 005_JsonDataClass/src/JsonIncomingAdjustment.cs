@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingAdjustment
+    {
+        public string Adjustments { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingAdjustmentSerialImage
+    {
+        public string AdjustmentSerialImages { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingAdjustmentType
+    {
+        public string AdjustmentTypes { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingApiRetry
+    {
+        public string ApiRetries { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingArea
+    {
+        public string Areas { get; set; }
+    }
+}

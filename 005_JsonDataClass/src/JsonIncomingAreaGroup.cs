@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingAreaGroup
+    {
+        public string AreaGroups { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingBin
+    {
+        public string Bins { get; set; }
+    }
+}

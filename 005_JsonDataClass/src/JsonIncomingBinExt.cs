@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingBinExt
+    {
+        public string BinExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingBinSummary
+    {
+        public string BinSummaries { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingBinSummaryLog
+    {
+        public string BinSummaryLogs { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingBinType
+    {
+        public string BinTypes { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingBloomStatus
+    {
+        public string BloomStatuses { get; set; }
+    }
+}

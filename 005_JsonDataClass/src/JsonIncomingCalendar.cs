@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingCalendar
+    {
+        public string Calendars { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingCompany
+    {
+        public string Companies { get; set; }
+    }
+}

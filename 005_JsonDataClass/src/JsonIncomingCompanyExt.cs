@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingCompanyExt
+    {
+        public string CompanyExts { get; set; }
+    }
+}

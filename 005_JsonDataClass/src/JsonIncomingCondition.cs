@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingCondition
+    {
+        public string Conditions { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingContainer
+    {
+        public string Containers { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingCountry
+    {
+        public string Countries { get; set; }
+    }
+}

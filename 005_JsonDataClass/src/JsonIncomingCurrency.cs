@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingCurrency
+    {
+        public string Currencies { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingCustomField
+    {
+        public string CustomFields { get; set; }
+    }
+}

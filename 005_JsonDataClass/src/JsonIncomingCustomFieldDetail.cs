@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonIncomingCustomFieldDetail
+    {
+        public List<string> CustomFieldDetails { get; set; }
+    }
+}

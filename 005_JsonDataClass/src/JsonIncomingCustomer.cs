@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingCustomer
+    {
+        public string Customers { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingCustomerExt
+    {
+        public string CustomerExts { get; set; }
+    }
+}

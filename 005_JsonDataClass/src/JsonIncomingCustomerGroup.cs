@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingCustomerGroup
+    {
+        public string CustomerGrps { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingCustomerSpecialReq
+    {
+        public string CustomerSpecialReqs { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingDeliveryOrder
+    {
+        public string DeliveryOrders { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingDeliveryOrderExt
+    {
+        public string DeliveryOrderExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingDiscrepancy
+    {
+        public string Discrepancies { get; set; }
+    }
+}

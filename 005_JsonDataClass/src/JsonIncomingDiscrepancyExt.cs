@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingDiscrepancyExt
+    {
+        public string DiscrepancyExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingEntity
+    {
+        public string Entity { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingEntityExt
+    {
+        public string EntityExt { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingEntityGroup
+    {
+        public string EntityGroup { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingEntityGroupExt
+    {
+        public string EntityGroupExt { get; set; }
+    }
+}

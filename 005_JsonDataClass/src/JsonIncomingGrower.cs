@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingGrower
+    {
+        public string Growers { get; set; }
+    }
+}

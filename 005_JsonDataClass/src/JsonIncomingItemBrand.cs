@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemBrand
+    {
+        public string Brands { get; set; }
+    }
+}

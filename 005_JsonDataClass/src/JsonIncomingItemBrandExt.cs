@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemBrandExt
+    {
+        public string BrandExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemColor
+    {
+        public string Colors { get; set; }
+    }
+}

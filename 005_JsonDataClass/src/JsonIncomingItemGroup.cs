@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemGroup
+    {
+        public string ItemGroups { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemGroupExt
+    {
+        public string ItemGroupExts { get; set; }
+    }
+}

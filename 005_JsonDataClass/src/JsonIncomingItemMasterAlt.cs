@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemMasterAlt
+    {
+        public string ItemMasterAlts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemMasterAltExt
+    {
+        public string ItemMasterAltExts { get; set; }
+    }
+}

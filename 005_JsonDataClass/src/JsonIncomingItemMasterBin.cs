@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemMasterBin
+    {
+        public string ItemMasterBins { get; set; }
+    }
+}

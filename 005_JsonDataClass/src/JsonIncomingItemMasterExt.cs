@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemMasterExt
+    {
+        public string ItemMasterExts { get; set; }
+    }
+}

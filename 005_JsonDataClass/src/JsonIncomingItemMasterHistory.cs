@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemMasterHistory
+    {
+        public string ItemMasterHistories { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemMasters
+    {
+        public string ItemMasters { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonIncomingItemSerials
+    {
+        public List<string> ItemSerials { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemSize
+    {
+        public string ItemSizes { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemSubGroup
+    {
+        public string ItemSubGrps { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemSubGroup2
+    {
+        public string ItemSubGrps { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemTran
+    {
+        public string ItemTrans { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemUom
+    {
+        public string Uoms { get; set; }
+    }
+}

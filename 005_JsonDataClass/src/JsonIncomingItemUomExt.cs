@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingItemUomExt
+    {
+        public string UomExts { get; set; }
+    }
+}

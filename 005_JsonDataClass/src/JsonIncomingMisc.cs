@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingMisc
+    {
+        public string Miscs { get; set; }
+    }
+}

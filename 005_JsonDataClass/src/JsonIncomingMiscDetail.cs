@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonIncomingMiscDetail
+    {
+        public List<string> MiscDetails { get; set; }
+    }
+}

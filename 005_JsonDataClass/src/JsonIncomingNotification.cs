@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingNotification
+    {
+        public string Notifications { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingNotificationExt
+    {
+        public string NotificationExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingNotificationMessage
+    {
+        public string NotificationMessages { get; set; }
+    }
+}

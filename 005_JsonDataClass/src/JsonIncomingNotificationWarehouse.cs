@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingNotificationWarehouse
+    {
+        public string NotificationWarehouses { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingNotificationWarehouseRecipient
+    {
+        public string NotificationWarehouseRecipients { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingOrder
+    {
+        public string Orders { get; set; }
+    }
+}

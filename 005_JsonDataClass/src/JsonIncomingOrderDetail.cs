@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonIncomingOrderDetail
+    {
+        public List<string> OrderDetails { get; set; }
+    }
+}

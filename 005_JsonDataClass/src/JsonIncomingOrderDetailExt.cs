@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingOrderDetailExt
+    {
+        public string OrderDetailExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingOrderExt
+    {
+        public string OrderExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingPacking
+    {
+        public string Packings { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingPackingExt
+    {
+        public string PackingExts { get; set; }
+    }
+}

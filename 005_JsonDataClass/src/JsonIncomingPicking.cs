@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingPicking
+    {
+        public string Pickings { get; set; }
+    }
+}

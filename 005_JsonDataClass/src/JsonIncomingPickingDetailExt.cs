@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingPickingDetailExt
+    {
+        public string PickingDetailExts { get; set; }
+    }
+}

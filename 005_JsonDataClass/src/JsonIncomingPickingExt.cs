@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingPickingExt
+    {
+        public string PickingExts { get; set; }
+    }
+}

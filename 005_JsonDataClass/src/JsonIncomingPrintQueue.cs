@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingPrintQueue
+    {
+        public string PrintQueues { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingQcOrder
+    {
+        public string QcOrders { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonIncomingQcOrderSerial
+    {
+        public List<string> QcOrderSerials { get; set; }
+    }
+}

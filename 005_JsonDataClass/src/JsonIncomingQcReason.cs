@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingQcReason
+    {
+        public string QcReasons { get; set; }
+    }
+}

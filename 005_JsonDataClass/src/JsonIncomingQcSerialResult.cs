@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingQcSerialResult
+    {
+        public string QcSerialResults { get; set; }
+    }
+}

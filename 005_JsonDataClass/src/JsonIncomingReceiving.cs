@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingReceiving
+    {
+        public string Receivings { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonIncomingReceivingDetail
+    {
+        public List<string> ReceivingDetails { get; set; }
+    }
+}

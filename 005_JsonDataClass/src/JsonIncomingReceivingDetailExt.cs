@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingReceivingDetailExt
+    {
+        public string ReceivingDetailExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingReceivingExt
+    {
+        public string ReceivingExts { get; set; }
+    }
+}

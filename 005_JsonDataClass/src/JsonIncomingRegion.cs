@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingRegion
+    {
+        public string Regions { get; set; }
+    }
+}

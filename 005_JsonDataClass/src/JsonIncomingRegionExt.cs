@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingRegionExt
+    {
+        public string RegionExts { get; set; }
+    }
+}

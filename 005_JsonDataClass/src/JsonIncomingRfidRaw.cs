@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingRfidRaw
+    {
+        public string RfidRaws { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingRfidReader
+    {
+        public string Readers { get; set; }
+    }
+}

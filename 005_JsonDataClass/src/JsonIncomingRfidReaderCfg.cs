@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingRfidReaderCfg
+    {
+        public string ReaderCfgs { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingRfidReaderLog
+    {
+        public string ReaderLogs { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingRfidSettings
+    {
+        public string RfidSettings { get; set; }
+    }
+}

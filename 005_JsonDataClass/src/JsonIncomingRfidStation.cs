@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingRfidStation
+    {
+        public string RfidStations { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingSkuBarcodeMap
+    {
+        public string SkuBarcodeMap { get; set; }
+    }
+}

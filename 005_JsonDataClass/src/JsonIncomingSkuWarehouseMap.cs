@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingSkuWarehouseMap
+    {
+        public string SkuWarehouseMap { get; set; }
+    }
+}

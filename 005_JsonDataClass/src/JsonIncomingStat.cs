@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingStat
+    {
+        public string Stats { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingStockCount
+    {
+        public string StockCounts { get; set; }
+    }
+}

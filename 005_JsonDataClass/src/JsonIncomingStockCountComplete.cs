@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingStockCountComplete
+    {
+        public string StockCountCompletes { get; set; }
+    }
+}

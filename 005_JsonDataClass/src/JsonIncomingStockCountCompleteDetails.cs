@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonIncomingStockCountCompleteDetails
+    {
+        public List<string> StockCountCompleteDetails { get; set; }
+    }
+}

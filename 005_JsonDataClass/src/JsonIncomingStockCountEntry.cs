@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingStockCountEntry
+    {
+        public string StockCountEntries { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingStockCountExt
+    {
+        public string StockCountExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingStockCountParameter
+    {
+        public string StockCountParams { get; set; }
+    }
+}

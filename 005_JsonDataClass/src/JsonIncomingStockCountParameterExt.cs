@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingStockCountParameterExt
+    {
+        public string StockCountParamExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingStockCountSummary
+    {
+        public string StockCountSummaries { get; set; }
+    }
+}

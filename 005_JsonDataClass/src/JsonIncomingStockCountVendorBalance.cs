@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingStockCountVendorBalance
+    {
+        public string StockCountVendorBals { get; set; }
+    }
+}

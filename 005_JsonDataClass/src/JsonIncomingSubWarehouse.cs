@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingSubWarehouse
+    {
+        public string SubWarehouses { get; set; }
+    }
+}

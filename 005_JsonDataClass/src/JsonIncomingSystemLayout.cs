@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingSystemLayout
+    {
+        public string SystemLayouts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingSystemParameter
+    {
+        public string SystemParams { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingTransferType
+    {
+        public long TransferType { get; set; }
+    }
+}

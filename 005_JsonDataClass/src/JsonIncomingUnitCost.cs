@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingUnitCost
+    {
+        public string UnitCosts { get; set; }
+    }
+}

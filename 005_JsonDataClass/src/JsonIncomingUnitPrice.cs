@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingUnitPrice
+    {
+        public string UnitPrices { get; set; }
+    }
+}

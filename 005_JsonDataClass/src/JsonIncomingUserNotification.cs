@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingUserNotification
+    {
+        public string UserNotifications { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingUserSkuMap
+    {
+        public string UserSkuMaps { get; set; }
+    }
+}

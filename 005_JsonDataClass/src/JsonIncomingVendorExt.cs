@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingVendorExt
+    {
+        public string VendorExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingWarehouse
+    {
+        public string Warehouses { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingWarehouseEntityMap
+    {
+        public string WarehouseEntityMaps { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingWarehouseExt
+    {
+        public string WarehouseExts { get; set; }
+    }
+}

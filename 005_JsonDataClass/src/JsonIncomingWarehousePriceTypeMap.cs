@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingWarehousePriceTypeMap
+    {
+        public string WarehousePriceTypeMaps { get; set; }
+    }
+}

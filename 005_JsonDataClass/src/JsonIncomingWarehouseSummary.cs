@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingWarehouseSummary
+    {
+        public string WarehouseSummaries { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingWarehouseSummaryLog
+    {
+        public string WarehouseSummaryLogs { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingWriteOff
+    {
+        public string WriteOffs { get; set; }
+    }
+}

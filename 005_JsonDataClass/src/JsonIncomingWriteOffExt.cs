@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingWriteOffExt
+    {
+        public string WriteOffExts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingWriteOffReason
+    {
+        public string WriteOffReasons { get; set; }
+    }
+}

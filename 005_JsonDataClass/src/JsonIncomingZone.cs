@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingZone
+    {
+        public string Zones { get; set; }
+    }
+}

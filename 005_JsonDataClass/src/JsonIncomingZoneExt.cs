@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingZoneExt
+    {
+        public string ZoneExts { get; set; }
+    }
+}

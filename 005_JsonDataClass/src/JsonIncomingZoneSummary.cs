@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingZoneSummary
+    {
+        public string ZoneSummaries { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass
+{
+    public class JsonIncomingZoneSummaryLog
+    {
+        public string ZoneSummaryLogs { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonItemLocationResponse
+    {
+        public int Attempts { get; set; }
+        public JsonLocation Location { get; set; }
+        public List<JsonLocation> Locations { get; set; }
+        public string Message { get; set; }
+        public bool Success { get; set; }
+        public List<string> VirtualZones { get; set; }
+    }
+}

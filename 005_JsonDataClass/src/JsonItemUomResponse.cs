@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonItemUomResponse
+    {
+        public string Message { get; set; }
+        public bool Success { get; set; }
+        public List<JsonUom> Uoms { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass
+{
+    public class JsonTransRef
+    {
+        public List<string> ReferenceList { get; set; }
+    }
+}

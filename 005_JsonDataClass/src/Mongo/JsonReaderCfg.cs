@@ -1,0 +1,6 @@
+namespace JsonDataClass.Mongo
+{
+    public class JsonReaderCfg
+    {
+    }
+}

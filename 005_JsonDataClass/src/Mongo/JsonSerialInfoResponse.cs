@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Mongo
+{
+    public class JsonSerialInfoResponse
+    {
+        public string Message { get; set; }
+        public List<JsonDataClass.Sync.JsonSerialInfo> Serials { get; set; }
+        public bool Success { get; set; }
+    }
+}

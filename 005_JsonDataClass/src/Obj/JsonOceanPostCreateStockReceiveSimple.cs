@@ -1,0 +1,7 @@
+namespace JsonDataClass.Obj
+{
+    public class JsonOceanPostCreateStockReceiveSimple
+    {
+        public StockReceiveSimple StockReceive { get; set; }
+    }
+}

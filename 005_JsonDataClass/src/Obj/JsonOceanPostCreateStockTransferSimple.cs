@@ -1,0 +1,7 @@
+namespace JsonDataClass.Obj
+{
+    public class JsonOceanPostCreateStockTransferSimple
+    {
+        public StockTransferSimple StockTransfer { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Obj
+{
+    public class JsonOceanPostCreateStockTransitSimple
+    {
+        public StockTransitSimple StockTransit { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Obj
+{
+    public class StockTransitSimple
+    {
+        public List<AcStockTransitDSimple> DocumentDetails { get; set; }
+        public StockTransitSimpleDocumentHeader DocumentHeader { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace JsonDataClass.Ocean
+{
+    public class AcCusSalesOrderD
+    {
+        public string AcStockID { get; set; }
+        public string AcStockUOMID { get; set; }
+        public int ItemDiscountAmount { get; set; }
+        public int ItemGrossTotal { get; set; }
+        public string ItemRemark1 { get; set; }
+        public int ItemTotalPrice { get; set; }
+        public int ItemUnitPrice { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Ocean
+{
+    public class JsonOceanPostCreateCustomerDeliveryOrderSimple
+    {
+        public CustomerDeliveryOrderSimple CustomerDeliveryOrder { get; set; }
+    }
+}

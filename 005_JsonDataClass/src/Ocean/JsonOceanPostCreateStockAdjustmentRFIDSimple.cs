@@ -1,0 +1,7 @@
+namespace JsonDataClass.Ocean
+{
+    public class JsonOceanPostCreateStockAdjustmentRFIDSimple
+    {
+        public StockAdjustmentRFIDPOSTSimple StockAdjustment { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Ocean
+{
+    public class JsonOceanPostCreateStockTakeSimple
+    {
+        public StockTakeSimple StockTake { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Ocean
+{
+    public class JsonOceanPostCreateSupplierGoodsReceiveNoteSimple
+    {
+        public SupplierGoodsReceiveNoteSimple SupplierGoodsReceiveNote { get; set; }
+    }
+}

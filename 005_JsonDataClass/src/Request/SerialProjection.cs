@@ -1,0 +1,7 @@
+namespace JsonDataClass.Request
+{
+    public class SerialProjection
+    {
+        public bool IsPallet { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Request
+{
+    public class ZoneBinProjection
+    {
+        public List<SerialProjection> Zone_Bin_Serial { get; set; }
+    }
+}

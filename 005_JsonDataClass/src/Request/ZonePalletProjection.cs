@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Request
+{
+    public class ZonePalletProjection
+    {
+        public long ItemSerialId { get; set; }
+        public string PalletNo { get; set; }
+        public List<SerialProjection> Zone_Pallet_Serial { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace JsonDataClass.Request
+{
+    public class ZoneProjection
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Rfid
+{
+    public class JsonRfidSettingsList
+    {
+        public string Message { get; set; }
+        public List<JsonRfidSettings> Settings { get; set; }
+        public bool Success { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Rfid
+{
+    public class JsonTagData
+    {
+        public string Epc { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+namespace JsonDataClass.Rfid
+{
+    public class RFIDReadersConfig
+    {
+        public bool AlarmOnFault { get; set; }
+        public bool AllowClose { get; set; }
+        public string Brand { get; set; }
+        public string Configs { get; set; }
+        public bool Enable { get; set; }
+        public string Gpios { get; set; }
+        public string IPAddress { get; set; }
+        public string MacAddress { get; set; }
+        public string Model { get; set; }
+        public int Port { get; set; }
+        public int ReaderId { get; set; }
+        public string ReaderName { get; set; }
+        public string SiteName { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace JsonDataClass.Rfid
+{
+    public class RfidAntennaStatus
+    {
+        public int AntNo { get; set; }
+        public bool IsOnline { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class DeliveryDetailsViewFormat
+    {
+        public List<DeliverySerialsViewFormat> DeliverySerialsListing { get; set; }
+        public string ItemMaster { get; set; }
+        public decimal Quantity { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class GenerateSerialListingFormat
+    {
+        public string Serial { get; set; }
+    }
+}

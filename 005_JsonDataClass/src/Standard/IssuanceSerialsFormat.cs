@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class IssuanceSerialsFormat
+    {
+        public string Serials { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class JitterBitResp
+    {
+        public string TYP { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class JsonSqlDeliveryOrderSerial
+    {
+        public decimal Qty { get; set; }
+    }
+}

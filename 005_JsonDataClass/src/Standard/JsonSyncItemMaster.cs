@@ -1,0 +1,6 @@
+namespace JsonDataClass.Standard
+{
+    public class JsonSyncItemMaster
+    {
+    }
+}

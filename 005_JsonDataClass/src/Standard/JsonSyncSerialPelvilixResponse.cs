@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class JsonSyncSerialPelvilixResponse
+    {
+        public string Message { get; set; }
+        public List<JsonSyncItemSerialPelvilix> SerialLists { get; set; }
+        public bool Success { get; set; }
+    }
+}

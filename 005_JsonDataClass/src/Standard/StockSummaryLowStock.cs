@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace JsonDataClass.Standard
+{
+    public class StockSummaryLowStock
+    {
+        public List<StockSummaryDetailItem> Details { get; set; }
+        public int Qty { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace JsonDataClass.Standard
+{
+    public class TopSellingSku
+    {
+        public string Code { get; set; }
+        public int ItemMasterId { get; set; }
+        public int Qty { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.Standard
+{
+    public class TransferIssuanceSerialsFormat
+    {
+        public string Serials { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace JsonDataClass.Subscription
+{
+    public class LocationDetails
+    {
+    }
+}

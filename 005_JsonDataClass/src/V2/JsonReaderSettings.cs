@@ -1,0 +1,6 @@
+namespace JsonDataClass.V2
+{
+    public class JsonReaderSettings
+    {
+    }
+}

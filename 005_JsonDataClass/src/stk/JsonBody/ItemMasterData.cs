@@ -1,0 +1,6 @@
+namespace JsonDataClass.stk.JsonBody
+{
+    public class ItemMasterData
+    {
+    }
+}

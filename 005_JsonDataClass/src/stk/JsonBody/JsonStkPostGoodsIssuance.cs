@@ -1,0 +1,7 @@
+namespace JsonDataClass.stk.JsonBody
+{
+    public class JsonStkPostGoodsIssuance
+    {
+        public JsonStkPostGoodsIssuanceSalesOrder SalesOrder { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JsonDataClass.stk.JsonBody
+{
+    public class JsonStkPostStockAdjustment
+    {
+        public JsonStkPostStockAdjustmentStocksTakeTitle StocksTakeTitle { get; set; }
+    }
+}

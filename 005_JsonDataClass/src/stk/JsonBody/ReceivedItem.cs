@@ -1,0 +1,10 @@
+namespace JsonDataClass.stk.JsonBody
+{
+    public class ReceivedItem
+    {
+        public string ItemCode { get; set; }
+        public string ItemName { get; set; }
+        public string QuantityReceived { get; set; }
+        public string Uom { get; set; }
+    }
+}
