@@ -19,6 +19,7 @@ using Microsoft.IdentityModel.Tokens;
 using Cyrivel.Api.Middleware;
 using System.Data.Entity.Core.EntityClient;
 using System.Configuration;
+using ConfigurationManager = System.Configuration.ConfigurationManager;
 using Serilog.Sinks.MariaDB;
 using Serilog.Sinks.MariaDB.Extensions;
 using Serilog.Ui.Web;

@@ -5,7 +5,8 @@
 --   {"Username":"admin","Password":"Cyrivel#Admin1"}.
 --   UserService.GetUser looks the user up by Username, by Password equal to
 --   UtilitiesHelper.Encrypt(<password given>) and by IsActive, so a_user.Password below holds
---   UtilitiesHelper.Encrypt('Cyrivel#Admin1') (see @admin_password). The company is reached
+--   UtilitiesHelper.Encrypt('Cyrivel#Admin1'): the SHA-256 digest of the UTF-8 password as 64
+--   upper-case hex characters (see @admin_password; recompute it if Encrypt changes). The company is reached
 --   through the user's entity -> entity group -> company, and the user's company id through its
 --   warehouse -> entity -> entity group, so all of these rows are needed.
 --   The company requires a licence (RequireLicense = 1) and has no licence key: the licence check
@@ -16,7 +17,8 @@
 --   Further modules can be made with POST api/v1/Data/GenerateModules.
 SET NAMES utf8mb4;
 
-SET @admin_password = '__ADMIN_PASSWORD_CIPHER__';
+-- = UPPER(SHA2('Cyrivel#Admin1', 256))
+SET @admin_password = '954F16EE50E7A8F43EE2AD8061219AA2EC1BDD286EC5CCA6BABE2B28C5024C62';
 
 INSERT IGNORE INTO `a_company`
   (`CompanyId`, `Code`, `Name`, `LicenseKey`, `SystemLanguage`, `ApkVersion`, `Apk2Version`, `RequireLicense`, `IsInternal`,

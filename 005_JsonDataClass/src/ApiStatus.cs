@@ -2,5 +2,16 @@ namespace JsonDataClass
 {
     public class ApiStatus
     {
+        public class OK : ApiStatus
+        {
+        }
+
+        public class NoContent : ApiStatus
+        {
+        }
+
+        public class BadRequest : ApiStatus
+        {
+        }
     }
 }

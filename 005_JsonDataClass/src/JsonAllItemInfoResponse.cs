@@ -4,7 +4,7 @@ namespace JsonDataClass
 {
     public class JsonAllItemInfoResponse
     {
-        public List<JsonDataClass.HHT.JsonItemMaster> ItemMasters { get; set; }
+        public List<JsonItemMaster> ItemMasters { get; set; }
         public List<JsonUom> ItemUoms { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }

@@ -6,7 +6,7 @@ namespace JsonDataClass
     {
         public string DoneOrder { get; set; }
         public string Message { get; set; }
-        public List<string> OrderList { get; set; }
+        public List<JsonDataClass.PRILENOR.JsonBatchResponseOrder> OrderList { get; set; }
         public List<JsonItemSerial> SerialList { get; set; }
         public bool Success { get; set; }
         public List<JsonSyncItemSerialPelvilix> SyncSerial { get; set; }

@@ -12,7 +12,7 @@ namespace JsonDataClass
         public string http_status_code { get; set; }
         public List<DetailedResponseFormat> responseDetail { get; set; }
         public object result { get; set; }
-        public string status { get; set; }
+        public ApiStatus status { get; set; }
         public string user_message { get; set; }
     }
 }

@@ -6,9 +6,9 @@ namespace JsonDataClass
     {
         public bool Cancelled { get; set; }
         public string Customer { get; set; }
-        public string DocType { get; set; }
+        public DeliveryDocType DocType { get; set; }
         public bool IsPosted { get; set; }
-        public List<string> OrderDetails { get; set; }
+        public List<JsonIntegationDeliveryOrderDetails> OrderDetails { get; set; }
         public string OrderNo { get; set; }
         public string Remark { get; set; }
         public UpdateType UpdateType { get; set; }

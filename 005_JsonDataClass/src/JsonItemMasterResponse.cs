@@ -2,7 +2,7 @@ namespace JsonDataClass
 {
     public class JsonItemMasterResponse
     {
-        public JsonDataClass.HHT.JsonItemMaster Item { get; set; }
+        public JsonItemMaster Item { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,7 +4,7 @@ namespace JsonDataClass
 {
     public class JsonItemMastersResponse
     {
-        public List<JsonDataClass.HHT.JsonItemMaster> Items { get; set; }
+        public List<JsonItemMaster> Items { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

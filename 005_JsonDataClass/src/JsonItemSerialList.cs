@@ -17,7 +17,7 @@ namespace JsonDataClass
         public JsonItemSerialListDestinationBin DestinationBin { get; set; }
         public JsonItemSerialListDestinationLocation DestinationLocation { get; set; }
         public JsonItemSerialListDestinationSubWarehouse DestinationSubWarehouse { get; set; }
-        public List<long> DetailIds { get; set; }
+        public List<string> DetailIds { get; set; }
         public List<JsonItemSerialListDetail> Details { get; set; }
         public DateTime DocDateTimestamp { get; set; }
         public long DocId { get; set; }

@@ -3,6 +3,15 @@ namespace JsonDataClass
     public class JsonItemSerialQueryDestinationLocation
     {
         public string Code { get; set; }
-        public int WarehouseId { get; set; }
+        public string WarehouseId { get; set; }
+
+        /// <summary>
+        /// Callers also hand this object where a warehouse code is expected; it then stands for
+        /// its Code.
+        /// </summary>
+        public static implicit operator string(JsonItemSerialQueryDestinationLocation value)
+        {
+            return value == null ? null : value.Code;
+        }
     }
 }

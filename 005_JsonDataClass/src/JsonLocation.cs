@@ -11,7 +11,7 @@ namespace JsonDataClass
         public string Description { get; set; }
         public string Entity { get; set; }
         public int EntityId { get; set; }
-        public long Id { get; set; }
+        public int? Id { get; set; }
         public bool IsOutlet { get; set; }
         public bool IsVirtual { get; set; }
         public bool IsVSFA { get; set; }

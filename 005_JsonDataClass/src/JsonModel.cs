@@ -1,8 +1,10 @@
+using System.Collections.Generic;
+
 namespace JsonDataClass
 {
     public class JsonModel
     {
-        public string ItemMaster { get; set; }
+        public List<JsonItemMasterObj> ItemMaster { get; set; }
         public string ResponseString { get; set; }
     }
 }

@@ -5,11 +5,11 @@ namespace JsonDataClass
     public class JsonOrderQuery
     {
         public string BinCode { get; set; }
-        public List<JsonItemSerial> DetailList { get; set; }
+        public List<JsonItemOrderDetails> DetailList { get; set; }
         public string Details { get; set; }
         public string DocType { get; set; }
         public string Group { get; set; }
-        public string GroupType { get; set; }
+        public GroupType GroupType { get; set; }
         public bool IsDeliver { get; set; }
         public bool IsIssuance { get; set; }
         public bool IsIssued { get; set; }

@@ -4,7 +4,7 @@ namespace JsonDataClass
 {
     public class JsonPalletItems
     {
-        public List<string> AttachedItems { get; set; }
+        public List<AttachedItem> AttachedItems { get; set; }
         public string PalletSerial { get; set; }
     }
 }

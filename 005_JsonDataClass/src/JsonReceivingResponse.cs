@@ -7,8 +7,8 @@ namespace JsonDataClass
         public string ErrorMessage { get; set; }
         public bool IsError { get; set; }
         public string message { get; set; }
-        public string responseDetail { get; set; }
-        public List<string> ResultList { get; set; }
+        public List<JsonDataClass.LorveDex.JsonReceivingResponseDetail> responseDetail { get; set; }
+        public List<JsonItemSerial> ResultList { get; set; }
         public bool success { get; set; }
     }
 }

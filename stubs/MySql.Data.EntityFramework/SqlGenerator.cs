@@ -337,6 +337,9 @@ namespace MySql.Data.EntityFramework
                 inner.Limit = saved.Limit;
                 inner.Offset = saved.Offset;
             }
+            if (RefersOutside(sql, new HashSet<string>()))
+                throw new NotSupportedException("This query needs a derived table that refers to the enclosing query (a correlated subquery "
+                    + "whose correlation is not an equality, or sits in its projection), which MariaDB does not allow.");
             outer.From = "(" + sql + ") AS " + qualifiedAlias;
             return outer;
         }

@@ -22,6 +22,8 @@ using System.Data;
 using System.Text.RegularExpressions;
 using System.Net.Http;
 using Newtonsoft.Json;
+using System.Web.Security;
+using Controller = Microsoft.AspNetCore.Mvc.ControllerBase;
 
 namespace Cyrivel.Core.Helpers
 {

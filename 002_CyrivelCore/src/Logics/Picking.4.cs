@@ -1,7 +1,6 @@
 using Cyrivel.Data.Model;
 using JsonDataClass;
 using JsonDataClass.Standard;
-using LicenseManager.Model;
 using MySqlX.XDevAPI.Relational;
 using Resources;
 using System;

@@ -10,7 +10,6 @@ using Cyrivel.Core.Helpers;
 using System.Data;
 using System.Data.Common;
 using System.Data.Entity;
-using Cyrivel.Sync.Firebase;
 using Z.Dapper.Plus;
 using Dapper;
 

@@ -1,4 +1,3 @@
-using Cyrivel.Data.Helper;
 using Cyrivel.Data.Model;
 using Dapper;
 using System;

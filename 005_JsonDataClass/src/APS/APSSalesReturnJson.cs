@@ -1,12 +1,10 @@
-using System;
-
 namespace JsonDataClass.APS
 {
     public class APSSalesReturnJson
     {
         public string Branch__Code { get; set; }
         public string CustomerAC__Code { get; set; }
-        public DateTime Date { get; set; }
+        public string Date { get; set; }
         public string DocNo { get; set; }
         public string Invoice_No { get; set; }
         public string Salesman__Code { get; set; }

@@ -1,7 +1,9 @@
+using System.Collections.Generic;
+
 namespace JsonDataClass.APS
 {
     public class ApsErpLoginRequestJson
     {
-        public string Data { get; set; }
+        public List<ApsErpLoginRequestDetailJson> Data { get; set; }
     }
 }

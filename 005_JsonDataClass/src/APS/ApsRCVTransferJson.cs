@@ -1,11 +1,9 @@
-using System;
-
 namespace JsonDataClass.APS
 {
     public class ApsRCVTransferJson
     {
         public string Branch__Code { get; set; }
-        public DateTime Date { get; set; }
+        public string Date { get; set; }
         public string DocNo { get; set; }
         public string InvTag2__Code { get; set; }
         public string InvTag__Code { get; set; }

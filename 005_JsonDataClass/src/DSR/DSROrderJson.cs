@@ -9,7 +9,7 @@ namespace JsonDataClass.DSR
         public string orderId { get; set; }
         public int orderState { get; set; }
         public string orderType { get; set; }
-        public List<DSROrderProductJson> Products { get; set; }
+        public List<Products> Products { get; set; }
         public DSROrderStoreInfoJson StoreInfo { get; set; }
         public DSROrderUserInfoJson UserInfo { get; set; }
     }

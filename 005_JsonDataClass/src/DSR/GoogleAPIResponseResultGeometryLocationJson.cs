@@ -2,7 +2,7 @@ namespace JsonDataClass.DSR
 {
     public class GoogleAPIResponseResultGeometryLocationJson
     {
-        public string Lat { get; set; }
-        public string Lng { get; set; }
+        public double Lat { get; set; }
+        public double Lng { get; set; }
     }
 }

@@ -26,7 +26,7 @@ namespace JsonDataClass.Garvonia
         public bool is_cancelled { get; set; }
         public bool is_nominate_partial { get; set; }
         public decimal item_quantity { get; set; }
-        public List<OrderItemFormat> items { get; set; }
+        public List<OrderDetailsFormat> items { get; set; }
         public string location { get; set; }
         public string memo { get; set; }
         public string name { get; set; }

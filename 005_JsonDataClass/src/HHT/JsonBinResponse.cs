@@ -4,7 +4,7 @@ namespace JsonDataClass.HHT
 {
     public class JsonBinResponse
     {
-        public List<JsonDataClass.Standard.JsonBin> Bins { get; set; }
+        public List<JsonBin> Bins { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

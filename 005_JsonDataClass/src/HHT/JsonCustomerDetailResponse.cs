@@ -4,7 +4,7 @@ namespace JsonDataClass.HHT
 {
     public class JsonCustomerDetailResponse
     {
-        public List<string> CustomerDetailList { get; set; }
+        public List<JsonCustomerDetail> CustomerDetailList { get; set; }
         public bool Success { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace JsonDataClass.HHT
 {
     public class JsonDisposeReasonResponse
     {
-        public List<string> DisposeReasonList { get; set; }
+        public List<JsonDisposeReason> DisposeReasonList { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -1,8 +1,10 @@
+using System.Collections.Generic;
+
 namespace JsonDataClass.HHT
 {
     public class JsonEntityWarehouseBrandResponse
     {
         public bool Success { get; set; }
-        public object WarehouseBrandMapList { get; set; }
+        public List<JsonWarehouseBrandMap> WarehouseBrandMapList { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.HHT
 {
     public class JsonIssuanceDetailPosting
     {
-        public List<string> OrderSerialList { get; set; }
+        public List<JsonOrderSerial> OrderSerialList { get; set; }
     }
 }

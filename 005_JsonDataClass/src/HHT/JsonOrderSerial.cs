@@ -196,6 +196,11 @@ namespace JsonDataClass.HHT
         public long DetailId { get; set; }
         public long OrderId { get; set; }
         public string OrderNo { get; set; }
+        public bool IsClaimed { get; set; }
+        public bool IsOld { get; set; }
+        public decimal Qty { get; set; }
+        public int UpdatedBy { get; set; }
+        public DateTime? UpdatedDate { get; set; }
         #endregion
 
         #region Event

@@ -4,7 +4,7 @@ namespace JsonDataClass.HHT
 {
     public class JsonReasonResponse
     {
-        public List<string> ReasonList { get; set; }
+        public List<JsonReason> ReasonList { get; set; }
         public bool Success { get; set; }
     }
 }

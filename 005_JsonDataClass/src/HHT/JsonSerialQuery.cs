@@ -2,5 +2,6 @@ namespace JsonDataClass.HHT
 {
     public class JsonSerialQuery
     {
+        public ulong ItemSerialId { get; set; }
     }
 }

@@ -1,9 +1,11 @@
+using System.Collections.Generic;
+
 namespace JsonDataClass.HHT
 {
     public class JsonSerialQueryResponse
     {
-        public JsonSerialQueryDetailResponse Detail { get; set; }
+        public JsonSerialQuery Detail { get; set; }
         public bool Success { get; set; }
-        public object TranDetail { get; set; }
+        public List<JsonSerialTran> TranDetail { get; set; }
     }
 }

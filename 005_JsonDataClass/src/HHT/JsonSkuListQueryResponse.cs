@@ -4,7 +4,7 @@ namespace JsonDataClass.HHT
 {
     public class JsonSkuListQueryResponse
     {
-        public List<string> Details { get; set; }
+        public List<JsonSkuQuery> Details { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

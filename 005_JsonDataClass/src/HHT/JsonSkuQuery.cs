@@ -2,5 +2,6 @@ namespace JsonDataClass.HHT
 {
     public class JsonSkuQuery
     {
+        public ulong ItemMasterId { get; set; }
     }
 }

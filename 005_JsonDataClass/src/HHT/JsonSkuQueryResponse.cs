@@ -2,7 +2,7 @@ namespace JsonDataClass.HHT
 {
     public class JsonSkuQueryResponse
     {
-        public JsonSkuQueryDetailResponse Detail { get; set; }
+        public JsonSkuQuery Detail { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,6 +4,6 @@ namespace JsonDataClass.Mongo
 {
     public class PelvilixJsonAntiTheftLoggingUpdate
     {
-        public List<string> Details { get; set; }
+        public List<AntiTheftLog> Details { get; set; }
     }
 }

@@ -6,6 +6,6 @@ namespace JsonDataClass.Obrinor
     {
         public string Message { get; set; }
         public bool Success { get; set; }
-        public List<string> UserList { get; set; }
+        public List<JsonUser> UserList { get; set; }
     }
 }

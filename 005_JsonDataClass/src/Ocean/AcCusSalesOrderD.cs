@@ -6,6 +6,7 @@ namespace JsonDataClass.Ocean
         public string AcStockUOMID { get; set; }
         public int ItemDiscountAmount { get; set; }
         public int ItemGrossTotal { get; set; }
+        public double ItemQuantity { get; set; }
         public string ItemRemark1 { get; set; }
         public int ItemTotalPrice { get; set; }
         public int ItemUnitPrice { get; set; }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Ocean
 {
     public class JsonOceanGetCustomerSalesOrdersSalesOrderBody
     {
-        public List<string> DocumentDetails { get; set; }
+        public List<AcCusSalesOrderD> DocumentDetails { get; set; }
         public JsonOceanGetCustomerSalesOrdersSalesOrderDocumentHeaderBody DocumentHeader { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.Ocean
 {
     public class JsonOceanPostSerialBody
     {
-        public List<JsonOceanPostSerialListingBody> Listing { get; set; }
+        public List<detail> Listing { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.PRILENOR
 {
     public class JsonPostDeliveryOrderBody
     {
-        public List<JsonPostDeliveryOrderOrderBody> Orders { get; set; }
+        public List<DeliveryOrder> Orders { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.PRILENOR
 {
     public class JsonPostDisposalBody
     {
-        public List<JsonPostDisposalOrderBody> Orders { get; set; }
+        public List<DisposalOrder> Orders { get; set; }
     }
 }

@@ -4,10 +4,10 @@ namespace JsonDataClass.PRILENOR
     {
         public string Code { get; set; }
         public string Description { get; set; }
-        public bool IsBased { get; set; }
+        public bool? IsBased { get; set; }
         public string ItemBrand { get; set; }
         public string ItemGroup { get; set; }
         public string ItemUOM { get; set; }
-        public decimal Multiplier { get; set; }
+        public decimal? Multiplier { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.PRILENOR
 {
     public class JsonPostPickingOrderBody
     {
-        public List<string> Orders { get; set; }
+        public List<PickingOrder> Orders { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.PRILENOR
 {
     public class JsonPostReturnBody
     {
-        public List<JsonPostReturnOrderBody> Orders { get; set; }
+        public List<ReturnReceivingOrder> Orders { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.PRILENOR
 {
     public class JsonPostWriteOffBody
     {
-        public List<JsonPostWriteOffOrderBody> Orders { get; set; }
+        public List<WriteOffOrder> Orders { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.PRILENOR
 {
     public class JsonPutDeliveryOrderBody
     {
-        public List<JsonPutDeliveryOrderOrderBody> Orders { get; set; }
+        public List<DeliveryOrder> Orders { get; set; }
     }
 }

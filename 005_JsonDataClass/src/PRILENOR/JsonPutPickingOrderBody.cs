@@ -4,6 +4,6 @@ namespace JsonDataClass.PRILENOR
 {
     public class JsonPutPickingOrderBody
     {
-        public List<JsonPutPickingOrderOrderBody> Orders { get; set; }
+        public List<PickingOrder> Orders { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.PRILENOR
 {
     public class JsonPutReceivingOrderBody
     {
-        public List<JsonPutReceivingOrderOrderBody> Orders { get; set; }
+        public List<ReceivingOrder> Orders { get; set; }
     }
 }

@@ -5,7 +5,7 @@ namespace JsonDataClass.PRILENOR
     public class ReceivingOrder
     {
         public int CollectionID { get; set; }
-        public List<string> Details { get; set; }
+        public List<ReceivingOrderDetail> Details { get; set; }
         public string RefNo { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Pelvilix
 {
     public class PelvilixJsonDOResponse
     {
-        public List<PelvilixJsonDODetailResponse> Details { get; set; }
+        public List<ResponseList> Details { get; set; }
         public string Message { get; set; }
         public string RETRIEVAL_STATUS { get; set; }
         public bool Success { get; set; }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace JsonDataClass.Rfid
 {
     public class RFIDReadersConfig
@@ -5,9 +7,9 @@ namespace JsonDataClass.Rfid
         public bool AlarmOnFault { get; set; }
         public bool AllowClose { get; set; }
         public string Brand { get; set; }
-        public string Configs { get; set; }
+        public List<AntConfig> Configs { get; set; }
         public bool Enable { get; set; }
-        public string Gpios { get; set; }
+        public List<ReaderGpio> Gpios { get; set; }
         public string IPAddress { get; set; }
         public string MacAddress { get; set; }
         public string Model { get; set; }

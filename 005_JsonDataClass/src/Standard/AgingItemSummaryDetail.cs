@@ -1,8 +1,10 @@
+using System.Collections.Generic;
+
 namespace JsonDataClass.Standard
 {
     public class AgingItemSummaryDetail
     {
-        public string AgingPeriod { get; set; }
+        public List<AgingPeriod> AgingPeriod { get; set; }
         public string Code { get; set; }
         public string Description { get; set; }
         public int ItemMasterId { get; set; }

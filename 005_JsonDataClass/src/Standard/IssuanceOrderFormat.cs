@@ -5,7 +5,7 @@ namespace JsonDataClass.Standard
     public class IssuanceOrderFormat
     {
         public string DeliveryRefNo { get; set; }
-        public List<string> IssuanceDetails { get; set; }
+        public List<IssuanceDetailFormat> IssuanceDetails { get; set; }
         public string ReservationRefNo { get; set; }
     }
 }

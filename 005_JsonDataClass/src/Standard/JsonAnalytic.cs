@@ -16,7 +16,7 @@ namespace JsonDataClass.Standard
         public KpiDetail IssuanceKpi { get; set; }
         public decimal IssuedQty { get; set; }
         public LastStockCount LastStockCount { get; set; }
-        public string LeastPerformingSku { get; set; }
+        public List<LeastPerformingSku> LeastPerformingSku { get; set; }
         public decimal MarkSoldQty { get; set; }
         public OrderCycleTimeDetail OrderCycleTime { get; set; }
         public decimal OrderQty { get; set; }

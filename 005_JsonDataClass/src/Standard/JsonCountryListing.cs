@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonCountryListing
     {
-        public List<string> countryListing { get; set; }
+        public List<CountryViewFormat> countryListing { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

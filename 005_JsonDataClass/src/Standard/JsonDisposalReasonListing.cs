@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonDisposalReasonListing
     {
-        public List<string> DisposalReasonListing { get; set; }
+        public List<DisposalReasonViewFormat> DisposalReasonListing { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonEntityListing
     {
-        public List<string> EntityListing { get; set; }
+        public List<EntityViewFormat> EntityListing { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonItemMastersListing
     {
-        public List<string> ItemMasterListing { get; set; }
+        public List<ItemMastersViewFormat> ItemMasterListing { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -1,10 +1,12 @@
+using System.Collections.Generic;
+
 namespace JsonDataClass.Standard
 {
     public class JsonReceivingListing
     {
-        public string Details { get; set; }
+        public List<ReceivingDetailViewFormat> Details { get; set; }
         public string Message { get; set; }
-        public string Orders { get; set; }
+        public List<ReceivingViewFormat> Orders { get; set; }
         public bool Success { get; set; }
     }
 }

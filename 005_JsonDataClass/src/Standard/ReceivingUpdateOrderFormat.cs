@@ -2,7 +2,7 @@ namespace JsonDataClass.Standard
 {
     public class ReceivingUpdateOrderFormat
     {
-        public string DocType { get; set; }
+        public int? DocType { get; set; }
         public string EntityCode { get; set; }
         public string OrderNo { get; set; }
         public string RefNo { get; set; }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class UpdateReceivingDetailFormat
     {
-        public List<string> Details { get; set; }
+        public List<ReceivingUpdateDetailFormat> Details { get; set; }
         public string EntityCode { get; set; }
         public string RefNo { get; set; }
         public string WarehouseCode { get; set; }

@@ -9,6 +9,6 @@ namespace JsonDataClass.Sync
         public string ItemMasterCode { get; set; }
         public string Remark { get; set; }
         public string SerialNumber { get; set; }
-        public string TransactionType { get; set; }
+        public TransactionType TransactionType { get; set; }
     }
 }

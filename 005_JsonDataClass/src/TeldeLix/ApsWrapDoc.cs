@@ -14,7 +14,7 @@ namespace JsonDataClass.TeldeLix
         public long PickingId { get; set; }
         public long? Qty { get; set; }
         public string Refno { get; set; }
-        public List<string> serialInfoList { get; set; }
+        public List<serialInfo> serialInfoList { get; set; }
         public string Sku { get; set; }
         public string TransporterName { get; set; }
         public string Uom { get; set; }

@@ -8,7 +8,7 @@ namespace JsonDataClass.Valrito
         public string PartNumber { get; set; }
         public int ProductRecordId { get; set; }
         public int Quantity { get; set; }
-        public int ReceivedQty { get; set; }
+        public decimal ReceivedQty { get; set; }
         public string StockOrderNumber { get; set; }
     }
 }

@@ -16,5 +16,7 @@ namespace Cyrivel.Core.Models.Pelvilix
         public string T_RORN { get; set; }
         public int ANTZDOId { get; set; }
         public string TOKEN_STATUS { get; set; }
+        public string TRAN_STATUS { get; set; }
+        public string RETRIEVAL_STATUS { get; set; }
     }
 }

@@ -7,6 +7,7 @@ using System.Data.Entity;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using TokenResponse = Cyrivel.Core.Models.Pelvilix.TokenResponse;
 
 namespace Cyrivel.Core.Models.Pelvilix
 {

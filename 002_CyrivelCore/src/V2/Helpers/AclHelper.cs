@@ -15,6 +15,8 @@ using System.Web;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
 using Dapper;
+using System.Web.Security;
+using Controller = Microsoft.AspNetCore.Mvc.ControllerBase;
 
 namespace Cyrivel.Core.V2.Helpers
 {

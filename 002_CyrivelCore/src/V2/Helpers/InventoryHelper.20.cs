@@ -3,8 +3,6 @@ using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using JsonDataClass;
-using JsonDataClass.Ecommerce;
-using JsonDataClass.Response;
 using MongoDB.Driver;
 using Serilog;
 using System;
@@ -16,7 +14,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
-using static JsonDataClass.Ecommerce.Enums;
 
 namespace Cyrivel.Core.V2.Helpers
 {

@@ -8,8 +8,6 @@ using DapperExtensions = Cyrivel.Core.V2.DeadlockResilience.DapperExtensions;
 using TransactionType = JsonDataClass.TransactionType;
 using System.Linq;
 using System.Threading.Tasks;
-using static JsonDataClass.ApiClasses;
-using static JsonDataClass.EventClasses;
 namespace Cyrivel.Core.V2.Helpers
 {
     public partial class InventoryHelper

@@ -10,7 +10,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
-using JsonDataClass.Settings;
 using IsolationLevel = System.Transactions.IsolationLevel;
 using System.Data.Entity;
 

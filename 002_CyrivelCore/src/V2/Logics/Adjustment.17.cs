@@ -3,8 +3,6 @@ using Cyrivel.Core.V2.Models;
 using Cyrivel.Data;
 using Cyrivel.Data.Model;
 using Cyrivel.Data.Models;
-using Cyrivel.Data.Models.Commons;
-using Cyrivel.Data.Repositories;
 using Cyrivel.Sync;
 using Dapper;
 using JsonDataClass;

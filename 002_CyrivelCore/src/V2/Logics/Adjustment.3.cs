@@ -2,7 +2,6 @@ using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Cyrivel.Sync;
-using Cyrivel.Sync.Push;
 using JsonDataClass.HHT;
 using Z.Dapper.Plus;
 using Dapper;

@@ -12,6 +12,7 @@ using Z.Dapper.Plus;
 using JsonDataClass;
 using JsonDataClass.HHT;
 using JsonDataClass.Dorvanix.V2;
+using JsonSerialAdjustPosting = JsonDataClass.Dorvanix.V2.JsonSerialAdjustPosting;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -1,8 +1,6 @@
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
-using Cyrivel.Sync.Model.Misc;
-using Cyrivel.Sync.Model.v3;
 using Dapper;
 using JsonDataClass.HHT;
 using Newtonsoft.Json;

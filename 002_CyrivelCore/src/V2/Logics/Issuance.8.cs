@@ -11,8 +11,6 @@ using JsonDataClass;
 using Z.Dapper.Plus;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Sync.Models;
-using JsonDataClass.Mobile;
 using JsonDataClass.HHT;
 using Cyrivel.Core.V1.Logics.Integration.APS;
 

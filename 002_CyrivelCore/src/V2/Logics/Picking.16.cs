@@ -26,7 +26,6 @@ using MySqlCommand = MySql.Data.MySqlClient.MySqlCommand;
 using MySqlDataReader = MySql.Data.MySqlClient.MySqlDataReader;
 using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
 //V1
-using ErrorHelper = Cyrivel.Core.Helpers.ErrorHelper;
 using LogHelper2 = Cyrivel.Core.Helpers.LogHelper;
 //V2
 using Z.Dapper.Plus;

@@ -1,13 +1,9 @@
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Data.Entity.Repositories;
-using Cyrivel.Data.Entity.Repositories.Custom;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;
-using JsonDataClass.Action;
 using JsonDataClass.HHT;
-using JsonDataClass.oldHHT;
 using JsonDataClass.Dorvanix.V2;
 using Newtonsoft.Json;
 using Polly.Timeout;
@@ -16,7 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
-using static JsonDataClass.Action.postAction;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
 namespace Cyrivel.Core.V2.Logics
 {

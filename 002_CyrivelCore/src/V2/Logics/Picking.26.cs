@@ -11,12 +11,10 @@ using System.Transactions;
 using static Cyrivel.Core.V2.Helpers.InventoryHelper;
 using Dapper;
 using JsonDataClass.Dorvanix.V2;
-using static JsonDataClass.RefType;
 using System.Net.Http;
 using System.Data;
 using System.Threading;
 using System.Collections.Concurrent;
-using Cyrivel.Data.Model.Dorvanix.V2;
 using System.Net.WebSockets;
 
 namespace Cyrivel.Core.V2.Logics

@@ -32,6 +32,7 @@ using System.Security.Claims;
 using System.Data.Common;
 using System.Net.Http;
 using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -4,17 +4,12 @@ using Dapper;
 using JsonDataClass;
 using JsonDataClass.APS;
 using JsonDataClass.HHT;
-using JsonDataClass.WebModel;
-using JsonDataClass.WebModel.Order;
-using JsonDataClass.WebModel.Picking;
-using JsonDataClass.WebModel.Stock;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
-using Z.Common;
 using Z.Dapper.Plus;
 
 namespace Cyrivel.Core.V2.Logics

@@ -1,10 +1,6 @@
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Utils;
 using Cyrivel.Sync;
-using JsonDataClass.Cyrivel;
-using JsonDataClass.Backup;
 using JsonDataClass.HHT;
-using JsonDataClass.NVR;
 using LicenseManager;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -17,12 +13,8 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Data.Common;
 using RestSharp;
-using JsonDataClass.Payloads;
 using RestSharp.Extensions;
 using Serilog;
-using JsonDataClass.Payloads.Ant;
-using Cyrivel.Data.Context;
-using JsonDataClass.Payloads.Cyrivel.v2;
 using Dapper;
 
 namespace Cyrivel.Core.V2.Logics

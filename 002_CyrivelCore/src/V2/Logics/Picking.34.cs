@@ -1,8 +1,6 @@
 using JsonDataClass;
 using JsonDataClass.HHT;
 using Z.Dapper.Plus;
-using LicenseManager.Entity.Data;
-using LicenseManager.Entity.Repositories;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.Models;
 using Cyrivel.Core.Models.Pelvilix;

@@ -12,6 +12,7 @@ using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V1.Logics.Integration.PELVILIX;
 using Cyrivel.Core.Models.Pelvilix;
 using Cyrivel.Core.Helpers;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -8,7 +8,6 @@ using System.Linq;
 using Z.Dapper.Plus;
 using static Dapper.SqlMapper;
 using System.Data.Common;
-using static JsonDataClass.Definations;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Transactions;

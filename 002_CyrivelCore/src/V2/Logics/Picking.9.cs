@@ -2,7 +2,6 @@ using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
-using Cyrivel.Data.Context;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;

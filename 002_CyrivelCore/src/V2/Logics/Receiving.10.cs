@@ -10,7 +10,6 @@ using JsonDataClass;
 using JsonDataClass.HHT;
 using Cyrivel.Core.V2.Models;
 
-using static Cyrivel.Data.Enums;
 using System.Data.Common;
 using Cyrivel.Core.V2.Helpers;
 using System.Threading.Tasks;

@@ -1,8 +1,6 @@
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;
-using JsonDataClass.Shared;
-using JsonDataClass.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -13,7 +11,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
 using JsonDataClass.HHT;
-using JsonDataClass.Web.Receiving;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -17,6 +17,7 @@ using System.Data;
 using RestSharp;
 using System.Threading.Tasks;
 using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
+using IntegrationHelper = Cyrivel.Core.V2.Helpers.IntegrationHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -12,7 +12,6 @@ using Cyrivel.Sync;
 using Dapper;
 using Cyrivel.Core.V2.Models;
  
-using Cyrivel.Data.Entity;
 using System.Transactions;
 using Cyrivel.Core.Models;
 using Cyrivel.Core.Models.Pelvilix;

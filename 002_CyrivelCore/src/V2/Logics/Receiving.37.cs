@@ -1,5 +1,4 @@
 using Cyrivel.Data.Model;
-using Cyrivel.Sync.EventHandlers;
 using Dapper;
 using JsonDataClass;
 using JsonDataClass.HHT;

@@ -1,8 +1,4 @@
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Model.Entities;
-using Cyrivel.Sync.SignalR;
-using Cyrivel.Sync.WMS;
-using Cyrivel.Sync.WMS.Entities;
 using Dapper;
 using JsonDataClass.HHT;
 using Z.Dapper.Plus;

@@ -8,7 +8,6 @@ using System.Data;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using static Cyrivel.Sync.API.SyncModLogics;
 
 namespace Cyrivel.Core.V2.Logics
 {

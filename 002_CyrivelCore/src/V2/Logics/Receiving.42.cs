@@ -14,6 +14,7 @@ using Polly;
 using Cyrivel.Core.V2.Helpers;
 using JsonDataClass.Dorvanix.V2;
 using JsonDataClass.HHT;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
 namespace Cyrivel.Core.V2.Logics
 {

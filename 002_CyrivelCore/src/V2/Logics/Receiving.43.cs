@@ -1,11 +1,9 @@
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
-using Cyrivel.Sync.RestSharpClient;
 using Dapper;
 using JsonDataClass;
 using JsonDataClass.HHT;
-using JsonDataClass.MVC;
 using JsonDataClass.Dorvanix.SAP;
 using JsonDataClass.Dorvanix.V2;
 using Newtonsoft.Json;
@@ -19,6 +17,7 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
 namespace Cyrivel.Core.V2.Logics
 {

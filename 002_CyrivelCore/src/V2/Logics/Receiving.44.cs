@@ -12,6 +12,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using System.Transactions;
 using V2Models = Cyrivel.Core.V2.Models;
 using Z.Dapper.Plus;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -12,6 +12,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
+using JsonPutawayPosting = JsonDataClass.Dorvanix.V2.JsonPutawayPosting;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -14,7 +14,7 @@ using System.Data.Entity;
 using Cyrivel.Core.V2.Helpers;
 using Dapper;
 using Z.Dapper.Plus;
-using Cyrivel.Sync.Master;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
 namespace Cyrivel.Core.V2.Logics
 {

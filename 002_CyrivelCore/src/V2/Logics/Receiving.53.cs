@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
 namespace Cyrivel.Core.V2.Logics
 {
@@ -12,7 +13,6 @@ namespace Cyrivel.Core.V2.Logics
     using Cyrivel.Data.Model;
     using Dapper;
     using JsonDataClass.HHT;
-    using JsonDataClass.MongoDB;
     using JsonDataClass.Dorvanix;
     using JsonDataClass.Dorvanix.V2;
     using MongoDB.Driver;

@@ -1,9 +1,7 @@
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
-using Cyrivel.Sync.Services;
 using Dapper;
-using JsonDataClass.Masters;
 using JsonDataClass.Dorvanix.V2;
 using System;
 using System.Collections.Generic;

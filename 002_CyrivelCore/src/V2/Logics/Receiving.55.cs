@@ -2,12 +2,8 @@ using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Dapper;
-using JsonDataClass.Cyrivel;
-using JsonDataClass.Extensions;
 using JsonDataClass.HHT;
 using JsonDataClass.Dorvanix.V2;
-using JsonDataClass.Shared.V2;
-using JsonDataClass.WMS;
 using NPOI.SS.Formula.Functions;
 using System;
 using System.Collections.Generic;
@@ -18,6 +14,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using Z.Dapper.Plus;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -12,6 +12,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
+using JsonSerialAdjustPosting = JsonDataClass.Dorvanix.V2.JsonSerialAdjustPosting;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -16,6 +16,7 @@ using System.Collections.Concurrent;
 using JsonDataClass.Dorvanix.V2;
 using JsonDataClass.HHT;
 using Z.Dapper.Plus;
+using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
 namespace Cyrivel.Core.V2.Logics
 {

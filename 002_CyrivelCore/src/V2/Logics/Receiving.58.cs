@@ -7,7 +7,6 @@ using System.Web;
 using Cyrivel.Data.Model;
 
 using Cyrivel.Sync;
-using Cyrivel.Sync.Data;
 using CyrivelData = Cyrivel.Data;
 using Z.BulkOperations;
 using Dapper;

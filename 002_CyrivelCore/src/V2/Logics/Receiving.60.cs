@@ -14,6 +14,7 @@ using System.Data.Entity;
 using System.Collections.Generic;
 using Dapper;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
+using IntegrationHelper = Cyrivel.Core.V2.Helpers.IntegrationHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

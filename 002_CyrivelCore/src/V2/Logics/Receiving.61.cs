@@ -9,7 +9,6 @@ using Dapper;
 using static Dapper.SqlMapper;
 using JsonDataClass.HHT;
 using Z.Dapper.Plus;
-using JsonDataClass.InventoryCount;
 using System.Transactions;
 using Serilog;
 

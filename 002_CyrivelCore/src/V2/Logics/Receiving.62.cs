@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
+using IntegrationHelper = Cyrivel.Core.V2.Helpers.IntegrationHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -16,6 +16,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
+using IntegrationHelper = Cyrivel.Core.V2.Helpers.IntegrationHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

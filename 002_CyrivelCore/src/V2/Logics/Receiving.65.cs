@@ -16,6 +16,7 @@ using System.Data.SqlClient;
 using Cyrivel.Sync;
 using System.Linq;
 using System.Net.Http;
+using IntegrationHelper = Cyrivel.Core.V2.Helpers.IntegrationHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -1,7 +1,6 @@
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
-using Cyrivel.Sync.Queries;
 using Cyrivel.Sync;
 using Dapper;
 using JsonDataClass;
@@ -15,9 +14,7 @@ using System.Transactions;
 using MySql.Data.MySqlClient;
 using IsolationLevel = System.Transactions.IsolationLevel;
 using Z.Dapper.Plus;
-using Z.Dapper.Plus.Config;
 using System.Configuration;
-using Cyrivel.Sync.QueriesV2;
 using System.Reflection;
 
 namespace Cyrivel.Core.V2.Logics

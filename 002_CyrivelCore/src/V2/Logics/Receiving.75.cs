@@ -5,7 +5,6 @@ using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Cyrivel.Sync.Helpers;
-using Cyrivel.Sync.Models;
 using Dapper;
 using JsonDataClass;
 using System;

@@ -17,6 +17,7 @@ using Cyrivel.Core.V1.Logics.Integration.APS;
 using Serilog;
 using Cyrivel.Core.Helpers;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
+using IntegrationHelper = Cyrivel.Core.V2.Helpers.IntegrationHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Transactions;
 using Z.Dapper.Plus;
 using static Dapper.SqlMapper;
-using static JsonDataClass.ProcessLogging;
 
 namespace Cyrivel.Core.V2.Logics
 {

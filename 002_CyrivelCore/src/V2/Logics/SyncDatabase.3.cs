@@ -1,6 +1,5 @@
 using Cyrivel.Data.Model;
 using Cyrivel.Sync.Model;
-using Cyrivel.Sync.V2.Model;
 using Dapper;
 using JsonDataClass.Sync;
 using System;

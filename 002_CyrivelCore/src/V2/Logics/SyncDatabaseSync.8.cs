@@ -1,5 +1,4 @@
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Repository;
 using Cyrivel.Sync;
 using Cyrivel.Sync.Model;
 using Dapper;

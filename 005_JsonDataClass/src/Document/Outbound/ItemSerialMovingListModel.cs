@@ -2,9 +2,9 @@ namespace JsonDataClass.Document.Outbound
 {
     public class ItemSerialMovingListModel
     {
-        public string Action { get; set; }
+        public int Action { get; set; }
         public string DestinationBinCode { get; set; }
-        public long ItemSerialId { get; set; }
+        public ulong ItemSerialId { get; set; }
         public string OriginBinCode { get; set; }
     }
 }

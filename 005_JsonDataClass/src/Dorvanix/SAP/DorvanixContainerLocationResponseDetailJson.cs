@@ -5,6 +5,6 @@ namespace JsonDataClass.Dorvanix.SAP
         public bool Active { get; set; }
         public string Location_code { get; set; }
         public string Message { get; set; }
-        public bool Success { get; set; }
+        public bool? Success { get; set; }
     }
 }

@@ -1,8 +1,10 @@
+using System.Collections.Generic;
+
 namespace JsonDataClass.Dorvanix.SAP
 {
     public class DorvanixInventoryContainerTransferJson
     {
-        public string Details { get; set; }
+        public List<DorvanixInventoryContainerTransferDetailJson> Details { get; set; }
         public string FromContainer { get; set; }
         public string ToContainer { get; set; }
         public int WarehouseId { get; set; }

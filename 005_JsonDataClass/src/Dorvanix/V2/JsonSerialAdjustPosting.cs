@@ -11,6 +11,7 @@ namespace JsonDataClass.Dorvanix.V2
         public string Reason { get; set; }
         public string Remark { get; set; }
         public List<ulong> SerialIdDetails { get; set; }
+        public int UserId { get; set; }
         public int WarehouseId { get; set; }
     }
 }

@@ -5,7 +5,7 @@ namespace JsonDataClass.Dorvanix.V2
     public class JsonSerialPosting
     {
         public List<JsonSerialCartonPosting> Cartons { get; set; }
-        public int? DestinationWarehouseId { get; set; }
+        public string DestinationWarehouseId { get; set; }
         public List<JsonDataClass.HHT.JsonSKU> Details { get; set; }
         public ulong OrderId { get; set; }
         public string Remark { get; set; }

@@ -11,7 +11,6 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
-using static Cyrivel.Api.Models.JsonModel;
 
 namespace Cyrivel.Api.Controllers.V1.GARVONIA
 {

@@ -15,7 +15,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Transactions;
-using static JsonDataClass.StandardClass;
 
 namespace Cyrivel.Api.Controllers.V1.Integration
 {

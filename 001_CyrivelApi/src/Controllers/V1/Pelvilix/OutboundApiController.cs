@@ -12,6 +12,9 @@ using Cyrivel.Core.V1.Logics.Integration.PELVILIX;
 using Cyrivel.Api.Middleware;
 using JsonDataClass.Pelvilix;
 using JsonDataClass;
+using GetM3DOModel = Cyrivel.Core.Models.Pelvilix.GetM3DOModel;
+using GoodsReceivingModel = Cyrivel.Core.Models.Pelvilix.GoodsReceivingModel;
+using DODNAdjustmentModel = Cyrivel.Core.Models.Pelvilix.DODNAdjustmentModel;
 
 namespace Cyrivel.Api.Controllers.V1.Pelvilix
 {

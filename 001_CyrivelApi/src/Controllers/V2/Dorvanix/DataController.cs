@@ -6,7 +6,6 @@ using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;
 using JsonDataClass.HHT;
-using JsonDataClass.V2.Response;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
 using System;

@@ -6,7 +6,6 @@ using Dapper;
 using JsonDataClass;
 using JsonDataClass.HHT;
 using JsonDataClass.Mongo;
-using JsonDataClass.Report;
 using JsonDataClass.Sync;
 using Microsoft.AspNetCore.Mvc;
 using MiniProfiler.Integrations;

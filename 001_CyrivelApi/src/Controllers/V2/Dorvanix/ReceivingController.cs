@@ -19,6 +19,9 @@ using Serilog;
 using Newtonsoft.Json;
 using Swashbuckle.AspNetCore.Annotations;
 using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
+using JsonPutawayPosting = JsonDataClass.Dorvanix.V2.JsonPutawayPosting;
+using JsonSerialAdjustPosting = JsonDataClass.Dorvanix.V2.JsonSerialAdjustPosting;
+using JsonSerialPosting = JsonDataClass.Dorvanix.V2.JsonSerialPosting;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using LogHelperV2 = Cyrivel.Core.V2.Helpers.LogHelper;
 

@@ -14,7 +14,6 @@ using Swashbuckle.AspNetCore.Annotations;
 using System.Data;
 using Dapper;
 using Cyrivel.Core;
-using JsonDataClass.QueryModel;
 
 namespace Cyrivel.Api.Controllers.V2.Pelvilix
 {

@@ -3,7 +3,6 @@ using Cyrivel.Api.Services;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Logics;
 using Cyrivel.Data.Model;
-using EntityFramework.Extensions;
 using JsonDataClass;
 using JsonDataClass.V2;
 using Microsoft.AspNetCore.Http;
@@ -16,7 +15,6 @@ using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
-using static JsonDataClass.ResourceExtention;
 
 namespace Cyrivel.Api.Controllers.V2.Pelvilix
 {

@@ -7,7 +7,6 @@ using Cyrivel.Core.V2.Logics;
 using Cyrivel.Data.Model;
 using JsonDataClass;
 using JsonDataClass.Development;
-using JsonDataClass.Support;
 using JsonDataClass.V2;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;

@@ -12,7 +12,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using static JsonDataClass.JsonLogin;
 
 namespace Cyrivel.Api.Controllers.V2.Standard
 {

@@ -1,9 +1,5 @@
-using Cyrivel.Data.Interface;
-using Cyrivel.Data.Logics.Masters;
 using Cyrivel.Data.Model;
-using Cyrivel.Sync.Logics;
 using JsonDataClass;
-using JsonDataClass.Masters;
 using JsonDataClass.Garvonia;
 using Microsoft.AspNet.SignalR.Client.Http;
 using Newtonsoft.Json;

@@ -9,10 +9,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Web;
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Util;
-using Cyrivel.Sync.Logics.Guna.RealTime;
 using JsonDataClass;
-using JsonDataClass.CjPacket;
 using log4net;
 using log4net.Util;
 using Microsoft.Extensions.Logging;
@@ -24,7 +21,6 @@ using RestSharp;
 using Polly;
 using Polly.Retry;
 using JsonDataClass.Garvonia;
-using Z.EntityFramework.Plus;
 
 namespace Cyrivel.Core.Logics.Integration.GARVONIA
 {

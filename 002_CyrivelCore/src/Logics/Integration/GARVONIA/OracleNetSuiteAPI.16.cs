@@ -5,14 +5,10 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Dynamic;
 using Cyrivel.Data;
-using JsonDataClass.Http;
 using JsonDataClass.Garvonia;
-using JsonDataClass.ServiceResponse;
-using JsonDataClass.CyrivelLog;
 using JsonDataClass;
 using Cyrivel.Data.Model;
 using System.Data.Entity;
-using JsonDataClass.LEO;
 
 namespace Cyrivel.Core.Logics.Integration.GARVONIA
 {

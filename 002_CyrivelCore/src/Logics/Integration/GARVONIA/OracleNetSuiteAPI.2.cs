@@ -11,9 +11,7 @@ using Cyrivel.Core.Helpers;
 using System.Data;
 using Cyrivel.Data;
 using Cyrivel.Data.Model;
-using Cyrivel.Sync.JsonData.Data;
 using Cyrivel.Sync;
-using Cyrivel.Sync.ViewModel;
 using System.Data.Entity.Migrations;
 
 namespace Cyrivel.Core.Logics.Integration.GARVONIA

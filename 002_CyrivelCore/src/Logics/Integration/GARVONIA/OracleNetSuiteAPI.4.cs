@@ -4,10 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Cyrivel.Data.Model;
 using JsonDataClass;
-using static JsonDataClass.Garvonia;
+using JsonDataClass.Garvonia;
 using Cyrivel.Core.Helpers;
-using static JsonDataClass.CommonJson;
-using static JsonDataClass.JsonResponse;
 using System.Threading;
 
 namespace Cyrivel.Core.Logics.Integration.GARVONIA

@@ -1,7 +1,6 @@
 #region namespace
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Repository;
 using JsonDataClass;
 using JsonDataClass.Standard;
 using Newtonsoft.Json;

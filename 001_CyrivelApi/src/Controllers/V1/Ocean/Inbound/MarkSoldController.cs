@@ -41,7 +41,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                 Username = _userService.GetUsername(),
                 Action = "Post"
             };
-            var result = await Service.StockService.UpdateTransactionAndSummary(Logger, requestBody, userId, userCompanyId, Controller);
+            var result = await StockService.UpdateTransactionAndSummary(Logger, requestBody, userId, userCompanyId, Controller);
             return result;
         }
     }

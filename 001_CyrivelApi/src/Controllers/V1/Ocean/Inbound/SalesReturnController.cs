@@ -14,7 +14,6 @@ using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;
-using JsonDataClass.Outbound.SalesOrder;
 using JsonDataClass.Ocean;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -6,8 +6,6 @@ using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;
 using JsonDataClass.Dorvanix.DC;
-using JsonDataClass.Dorvanix.ECOM;
-using JsonDataClass.Dorvanix.PO;
 using JsonDataClass.Dorvanix.SAP;
 using Serilog;
 using System;

@@ -1,12 +1,6 @@
 using Cyrivel.Data.Model;
-using Cyrivel.Sync.Service.Model;
 using Dapper;
 using JsonDataClass;
-using JsonDataClass.auto;
-using JsonDataClass.Bill;
-using JsonDataClass.Integration.Master;
-using JsonDataClass.Master;
-using JsonDataClass.SAP;
 using MySql.Data.MySqlClient;
 using NPOI.XSSF.UserModel;
 using RestSharp;

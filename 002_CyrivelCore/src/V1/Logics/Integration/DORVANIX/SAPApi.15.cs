@@ -2,7 +2,6 @@ using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V1.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
-using Cyrivel.Data.ViewModel;
 using Dapper;
 using JsonDataClass;
 using JsonDataClass.Dorvanix.SAP;

@@ -1,15 +1,8 @@
 using Cyrivel.Core.Helpers;
-using Cyrivel.Data.DataModel;
 using Cyrivel.Data.Model;
-using Cyrivel.Sync.DataModel;
 using JsonDataClass;
 using JsonDataClass.Dorvanix.SAP;
 using JsonDataClass.Dorvanix.SAP.Functions.ASN;
-using JsonDataClass.Dorvanix.SAP.Functions.Warehouse;
-using JsonDataClass.V1.Base;
-using JsonDataClass.V1.Inbounds;
-using JsonDataClass.V1.Outbounds;
-using JsonDataClass.V2.Base;
 using Newtonsoft.Json;
 using NPOI.SS.Formula.Functions;
 using Serilog;

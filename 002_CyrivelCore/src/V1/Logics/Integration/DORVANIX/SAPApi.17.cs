@@ -11,7 +11,6 @@ using JsonDataClass;
 using JsonDataClass.Dorvanix.SAP;
 using Serilog;
 using Dapper;
-using Cyrivel.Data.Core;
 using System.Web;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX

@@ -17,16 +17,12 @@ using Serilog;
 using System.Threading;
 using Dapper;
 using System.Security.Cryptography;
-using JsonDataClass.Base;
 using System.Data.SqlClient;
-using Cyrivel.Data.Model.SP.Results;
 using System.Net.Http;
 using System.Data;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Net.Http.Headers;
-using Cyrivel.Sync.DORVANIX.DataModel;
 using System.Data.Entity;
-using Cyrivel.Sync.DORVANIX.DataModel.Functional;
 using System.Web;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX {

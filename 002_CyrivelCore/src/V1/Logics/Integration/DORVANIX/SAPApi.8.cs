@@ -8,8 +8,6 @@ using Dapper;
 using JsonDataClass;
 using JsonDataClass.Dorvanix.SAP;
 using CyrivelEnums = Cyrivel.Data.Model.Enums;
-using JsonDataClass.Dorvanix.SAP.Inbound;
-using JsonDataClass.Enum;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -18,13 +16,9 @@ using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
-using JsonDataClass.Template;
 using Newtonsoft.Json;
-using JsonDataClass.Attributes;
 using Serilog.Context;
-using JsonDataClass.Dorvanix.SAP.DORevamp;
 using Cyrivel.Core.V2.DeadlockResilience;
-using FilterType = Cyrivel.Data.Model.FilterType;
 
 #endregion
 

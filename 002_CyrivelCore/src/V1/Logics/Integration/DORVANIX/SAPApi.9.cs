@@ -2,8 +2,6 @@ using Cyrivel.Core.V2.Models;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Data.Model;
 using Cyrivel.Sync;
-using Cyrivel.Sync.V1.API.Facade;
-using Cyrivel.Sync.V2.API.Facade;
 using Dapper;
 using JsonDataClass;
 using JsonDataClass.Dorvanix.SAP;

@@ -1,10 +1,7 @@
 #nullable enable
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Repository;
 using JsonDataClass;
-using JsonDataClass.Model;
-using JsonDataClass.Outbound;
 using JsonDataClass.Dorvanix.SAP;
 using Newtonsoft.Json;
 using Serilog;

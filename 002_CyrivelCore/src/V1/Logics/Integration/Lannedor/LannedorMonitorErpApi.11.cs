@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using JsonDataClass;
 using Cyrivel.Data;
 using System.Net;
-using Cyrivel.Sync.SyncRefs;
 using System.Data.Entity;
 using Cyrivel.Core.Helpers;
 

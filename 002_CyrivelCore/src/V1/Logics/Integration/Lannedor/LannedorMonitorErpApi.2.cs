@@ -4,7 +4,6 @@ using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
-using Cyrivel.Data.V2.Logics.Services.Lannedor;
 using Dapper;
 using JsonDataClass;
 using Newtonsoft.Json;

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json;
 using System.Threading;
-using Cyrivel.Data.Repo;
 using Cyrivel.Core.Helpers;
 using Serilog;
 

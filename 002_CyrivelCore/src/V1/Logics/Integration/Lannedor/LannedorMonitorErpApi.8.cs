@@ -10,8 +10,6 @@ using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using JsonDataClass;
 using System.Data.SqlClient;
-using Cyrivel.Sync.Lib.Class;
-using Cyrivel.Sync.Lib.Repository;
 using Z.Dapper.Plus;
 using Newtonsoft.Json;
 using System.Transactions;

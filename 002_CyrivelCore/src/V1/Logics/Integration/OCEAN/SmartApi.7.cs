@@ -1,5 +1,4 @@
 using JsonDataClass;
-using JsonDataClass.Models;
 using Newtonsoft.Json;
 using Polly;
 using RestSharp;

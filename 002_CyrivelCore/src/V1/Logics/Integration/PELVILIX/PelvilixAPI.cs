@@ -18,6 +18,13 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Xml.Linq;
 using Z.Dapper.Plus;
+using TokenResponse = Cyrivel.Core.Models.Pelvilix.TokenResponse;
+using GetM3DOModel = Cyrivel.Core.Models.Pelvilix.GetM3DOModel;
+using GoodsReceivingModel = Cyrivel.Core.Models.Pelvilix.GoodsReceivingModel;
+using GoodsReceivingDetails = Cyrivel.Core.Models.Pelvilix.GoodsReceivingDetails;
+using DODNAdjustmentModel = Cyrivel.Core.Models.Pelvilix.DODNAdjustmentModel;
+using DODNAdjustmentDetails = Cyrivel.Core.Models.Pelvilix.DODNAdjustmentDetails;
+using DODNAdjustmentConfirmationModel = Cyrivel.Core.Models.Pelvilix.DODNAdjustmentConfirmationModel;
 
 namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
 {

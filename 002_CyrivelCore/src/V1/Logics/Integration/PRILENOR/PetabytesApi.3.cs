@@ -1,7 +1,6 @@
 using Cyrivel.Core;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
-using Cyrivel.Sync.V1.Logics;
 using Dapper;
 using JsonDataClass;
 using JsonDataClass.PRILENOR;

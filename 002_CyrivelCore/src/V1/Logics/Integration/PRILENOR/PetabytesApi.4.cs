@@ -1,9 +1,7 @@
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V1.Helpers;
 using Cyrivel.Data.Model;
-using Cyrivel.Data.Task;
 using Cyrivel.Sync.Helpers;
-using Cyrivel.Sync.Model.PRILENOR;
 using Dapper;
 using JsonDataClass.PRILENOR;
 using Newtonsoft.Json;

@@ -1,8 +1,5 @@
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
-using Cyrivel.Data.ModelExtension;
-using Cyrivel.Sync.V1.Helpers;
-using Cyrivel.Sync.V1.Models.PrilenorApiModels;
 using JsonDataClass.PRILENOR;
 using Newtonsoft.Json;
 using RestSharp;

@@ -1,4 +1,3 @@
-using Cyrivel.Data.Common.Model.Monitor.Request;
 using Dapper;
 using JsonDataClass;
 using Newtonsoft.Json;

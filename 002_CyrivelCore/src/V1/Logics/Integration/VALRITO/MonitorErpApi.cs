@@ -14,7 +14,6 @@ using Newtonsoft.Json;
 using Cyrivel.Core.Helpers;
 using Serilog;
 using System.Collections.Generic;
-using Cyrivel.Data.Dao;
 using Cyrivel.Core.Services;
 
 namespace Cyrivel.Core.V1.Logics.Integration.VALRITO

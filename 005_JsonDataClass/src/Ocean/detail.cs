@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace JsonDataClass.Ocean
 {
-    public class JsonOceanPostSerialListingBody
+    public class detail
     {
         public List<string> Serials { get; set; }
         public string WarehouseCode { get; set; }

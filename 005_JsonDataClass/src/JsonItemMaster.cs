@@ -1,4 +1,4 @@
-namespace JsonDataClass.HHT
+namespace JsonDataClass
 {
     public class JsonItemMaster
     {

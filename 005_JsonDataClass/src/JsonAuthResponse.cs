@@ -1,7 +1,8 @@
-namespace JsonDataClass.Standard
+namespace JsonDataClass
 {
     public class JsonAuthResponse
     {
+        public JsonAuth AuthHeader { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -1,9 +1,0 @@
-namespace JsonDataClass.Dorvanix.DC
-{
-    public class DorvanixDcInboundDetailJson
-    {
-        public string CartonId { get; set; }
-        public string EPC { get; set; }
-        public string ExternLineNo { get; set; }
-    }
-}

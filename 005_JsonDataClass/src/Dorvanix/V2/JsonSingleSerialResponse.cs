@@ -1,0 +1,9 @@
+namespace JsonDataClass.Dorvanix.V2
+{
+    public class JsonSingleSerialResponse
+    {
+        public string Message { get; set; }
+        public JsonSerial SerialNo { get; set; }
+        public bool Success { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace JsonDataClass
+{
+    public class Entity
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace JsonDataClass.HHT
+{
+    public class JsonBin
+    {
+    }
+}

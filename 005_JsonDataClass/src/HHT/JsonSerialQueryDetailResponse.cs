@@ -1,7 +1,0 @@
-namespace JsonDataClass.HHT
-{
-    public class JsonSerialQueryDetailResponse
-    {
-        public ulong ItemSerialId { get; set; }
-    }
-}

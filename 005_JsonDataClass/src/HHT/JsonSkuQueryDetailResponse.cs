@@ -1,7 +1,0 @@
-namespace JsonDataClass.HHT
-{
-    public class JsonSkuQueryDetailResponse
-    {
-        public ulong ItemMasterId { get; set; }
-    }
-}

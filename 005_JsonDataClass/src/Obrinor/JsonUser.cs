@@ -1,0 +1,6 @@
+namespace JsonDataClass.Obrinor
+{
+    public class JsonUser
+    {
+    }
+}

@@ -1,7 +1,0 @@
-namespace JsonDataClass.PRILENOR
-{
-    public class JsonPostDisposalOrderBody
-    {
-        public string RefNo { get; set; }
-    }
-}

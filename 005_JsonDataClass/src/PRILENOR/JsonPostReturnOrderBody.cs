@@ -1,7 +1,0 @@
-namespace JsonDataClass.PRILENOR
-{
-    public class JsonPostReturnOrderBody
-    {
-        public string RefNo { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass.PRILENOR
-{
-    public class JsonPostWriteOffOrderBody
-    {
-        public string RefNo { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass.PRILENOR
-{
-    public class JsonPutDeliveryOrderOrderBody
-    {
-        public string RefNo { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass.PRILENOR
-{
-    public class JsonPutPickingOrderOrderBody
-    {
-        public string RefNo { get; set; }
-    }
-}

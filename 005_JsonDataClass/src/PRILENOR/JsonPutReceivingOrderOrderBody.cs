@@ -1,7 +1,0 @@
-namespace JsonDataClass.PRILENOR
-{
-    public class JsonPutReceivingOrderOrderBody
-    {
-        public string RefNo { get; set; }
-    }
-}

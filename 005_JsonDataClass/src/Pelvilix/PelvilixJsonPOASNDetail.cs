@@ -1,7 +1,0 @@
-namespace JsonDataClass.Pelvilix
-{
-    public class PelvilixJsonPOASNDetail
-    {
-        public string ItemCode { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass.Rfid
-{
-    public class RfidReaderStatusPostReader
-    {
-        public long ReaderId { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass.Standard
-{
-    public class GenerateSerialGenerateSerialFormat
-    {
-        public string Serial { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass.Standard
-{
-    public class TransferIssuanceOrderTransferIssuanceDetailTransferIssuanceSerialFormat
-    {
-        public string Serials { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class TokenResponse
-    {
-        public string AccessToken { get; set; }
-    }
-}
