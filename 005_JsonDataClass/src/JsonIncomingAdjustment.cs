@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingAdjustment
     {
-        public string Adjustments { get; set; }
+        public object Adjustments { get; set; }
     }
 }

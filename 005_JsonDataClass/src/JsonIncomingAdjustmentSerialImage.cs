@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingAdjustmentSerialImage
     {
-        public string AdjustmentSerialImages { get; set; }
+        public object AdjustmentSerialImages { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingAdjustmentType
     {
-        public string AdjustmentTypes { get; set; }
+        public object AdjustmentTypes { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingApiRetry
     {
-        public string ApiRetries { get; set; }
+        public object ApiRetries { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingArea
     {
-        public string Areas { get; set; }
+        public object Areas { get; set; }
     }
 }

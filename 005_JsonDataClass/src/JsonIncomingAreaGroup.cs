@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingAreaGroup
     {
-        public string AreaGroups { get; set; }
+        public object AreaGroups { get; set; }
     }
 }

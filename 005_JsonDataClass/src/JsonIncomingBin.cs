@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingBin
     {
-        public string Bins { get; set; }
+        public object Bins { get; set; }
     }
 }

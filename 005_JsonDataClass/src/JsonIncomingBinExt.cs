@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingBinExt
     {
-        public string BinExts { get; set; }
+        public object BinExts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingBinSummary
     {
-        public string BinSummaries { get; set; }
+        public object BinSummaries { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingBinSummaryLog
     {
-        public string BinSummaryLogs { get; set; }
+        public object BinSummaryLogs { get; set; }
     }
 }

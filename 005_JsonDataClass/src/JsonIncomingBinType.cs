@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingBinType
     {
-        public string BinTypes { get; set; }
+        public object BinTypes { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingBloomStatus
     {
-        public string BloomStatuses { get; set; }
+        public object BloomStatuses { get; set; }
     }
 }

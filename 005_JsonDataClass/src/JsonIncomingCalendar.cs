@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingCalendar
     {
-        public string Calendars { get; set; }
+        public object Calendars { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingCompany
     {
-        public string Companies { get; set; }
+        public object Companies { get; set; }
     }
 }

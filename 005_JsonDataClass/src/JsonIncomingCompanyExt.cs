@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingCompanyExt
     {
-        public string CompanyExts { get; set; }
+        public object CompanyExts { get; set; }
     }
 }

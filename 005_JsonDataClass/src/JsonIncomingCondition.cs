@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingCondition
     {
-        public string Conditions { get; set; }
+        public object Conditions { get; set; }
     }
 }

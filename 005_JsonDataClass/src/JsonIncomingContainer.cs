@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingContainer
     {
-        public string Containers { get; set; }
+        public object Containers { get; set; }
     }
 }

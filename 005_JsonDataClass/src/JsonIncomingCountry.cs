@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingCountry
     {
-        public string Countries { get; set; }
+        public object Countries { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingCurrency
     {
-        public string Currencies { get; set; }
+        public object Currencies { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingCustomField
     {
-        public string CustomFields { get; set; }
+        public object CustomFields { get; set; }
     }
 }

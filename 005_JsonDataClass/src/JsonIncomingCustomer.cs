@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingCustomer
     {
-        public string Customers { get; set; }
+        public object Customers { get; set; }
     }
 }

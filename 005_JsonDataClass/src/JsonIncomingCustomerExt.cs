@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingCustomerExt
     {
-        public string CustomerExts { get; set; }
+        public object CustomerExts { get; set; }
     }
 }

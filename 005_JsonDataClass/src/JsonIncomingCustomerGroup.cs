@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingCustomerGroup
     {
-        public string CustomerGrps { get; set; }
+        public object CustomerGrps { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingCustomerSpecialReq
     {
-        public string CustomerSpecialReqs { get; set; }
+        public object CustomerSpecialReqs { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingDeliveryOrder
     {
-        public string DeliveryOrders { get; set; }
+        public object DeliveryOrders { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingDeliveryOrderExt
     {
-        public string DeliveryOrderExts { get; set; }
+        public object DeliveryOrderExts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingDiscrepancy
     {
-        public string Discrepancies { get; set; }
+        public object Discrepancies { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingDiscrepancyExt
     {
-        public string DiscrepancyExts { get; set; }
+        public object DiscrepancyExts { get; set; }
     }
 }

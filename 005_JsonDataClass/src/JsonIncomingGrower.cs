@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingGrower
     {
-        public string Growers { get; set; }
+        public object Growers { get; set; }
     }
 }

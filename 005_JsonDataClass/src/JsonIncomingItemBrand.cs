@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemBrand
     {
-        public string Brands { get; set; }
+        public object Brands { get; set; }
     }
 }

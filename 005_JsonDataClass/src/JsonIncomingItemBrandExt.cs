@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemBrandExt
     {
-        public string BrandExts { get; set; }
+        public object BrandExts { get; set; }
     }
 }

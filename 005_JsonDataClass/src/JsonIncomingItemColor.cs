@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemColor
     {
-        public string Colors { get; set; }
+        public object Colors { get; set; }
     }
 }

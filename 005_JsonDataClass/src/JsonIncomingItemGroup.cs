@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemGroup
     {
-        public string ItemGroups { get; set; }
+        public object ItemGroups { get; set; }
     }
 }

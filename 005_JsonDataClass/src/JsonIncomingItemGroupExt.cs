@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemGroupExt
     {
-        public string ItemGroupExts { get; set; }
+        public object ItemGroupExts { get; set; }
     }
 }

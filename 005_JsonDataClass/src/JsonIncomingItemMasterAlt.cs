@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemMasterAlt
     {
-        public string ItemMasterAlts { get; set; }
+        public object ItemMasterAlts { get; set; }
     }
 }

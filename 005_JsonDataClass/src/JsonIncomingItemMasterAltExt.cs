@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemMasterAltExt
     {
-        public string ItemMasterAltExts { get; set; }
+        public object ItemMasterAltExts { get; set; }
     }
 }

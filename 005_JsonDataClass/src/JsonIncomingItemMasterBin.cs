@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemMasterBin
     {
-        public string ItemMasterBins { get; set; }
+        public object ItemMasterBins { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemMasterExt
     {
-        public string ItemMasterExts { get; set; }
+        public object ItemMasterExts { get; set; }
     }
 }

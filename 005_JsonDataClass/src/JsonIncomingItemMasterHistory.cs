@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemMasterHistory
     {
-        public string ItemMasterHistories { get; set; }
+        public object ItemMasterHistories { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemMasters
     {
-        public string ItemMasters { get; set; }
+        public object ItemMasters { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemSize
     {
-        public string ItemSizes { get; set; }
+        public object ItemSizes { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemSubGroup2
     {
-        public string ItemSubGrps { get; set; }
+        public object ItemSubGrps { get; set; }
     }
 }

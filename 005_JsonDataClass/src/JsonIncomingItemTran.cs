@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemTran
     {
-        public string ItemTrans { get; set; }
+        public object ItemTrans { get; set; }
     }
 }

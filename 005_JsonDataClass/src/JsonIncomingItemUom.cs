@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemUom
     {
-        public string Uoms { get; set; }
+        public object Uoms { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingItemUomExt
     {
-        public string UomExts { get; set; }
+        public object UomExts { get; set; }
     }
 }

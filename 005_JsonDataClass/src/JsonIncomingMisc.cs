@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingMisc
     {
-        public string Miscs { get; set; }
+        public object Miscs { get; set; }
     }
 }

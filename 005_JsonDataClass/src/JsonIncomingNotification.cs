@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingNotification
     {
-        public string Notifications { get; set; }
+        public object Notifications { get; set; }
     }
 }

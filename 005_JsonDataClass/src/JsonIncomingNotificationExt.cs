@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingNotificationExt
     {
-        public string NotificationExts { get; set; }
+        public object NotificationExts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingNotificationMessage
     {
-        public string NotificationMessages { get; set; }
+        public object NotificationMessages { get; set; }
     }
 }

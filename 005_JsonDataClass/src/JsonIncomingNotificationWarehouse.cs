@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingNotificationWarehouse
     {
-        public string NotificationWarehouses { get; set; }
+        public object NotificationWarehouses { get; set; }
     }
 }

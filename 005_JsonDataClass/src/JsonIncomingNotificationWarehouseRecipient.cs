@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingNotificationWarehouseRecipient
     {
-        public string NotificationWarehouseRecipients { get; set; }
+        public object NotificationWarehouseRecipients { get; set; }
     }
 }

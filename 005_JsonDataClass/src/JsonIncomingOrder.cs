@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingOrder
     {
-        public string Orders { get; set; }
+        public object Orders { get; set; }
     }
 }

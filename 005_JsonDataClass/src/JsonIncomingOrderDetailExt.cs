@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingOrderDetailExt
     {
-        public string OrderDetailExts { get; set; }
+        public object OrderDetailExts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingOrderExt
     {
-        public string OrderExts { get; set; }
+        public object OrderExts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingPacking
     {
-        public string Packings { get; set; }
+        public object Packings { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingPackingExt
     {
-        public string PackingExts { get; set; }
+        public object PackingExts { get; set; }
     }
 }

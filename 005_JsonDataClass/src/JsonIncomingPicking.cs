@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingPicking
     {
-        public string Pickings { get; set; }
+        public object Pickings { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingPickingDetailExt
     {
-        public string PickingDetailExts { get; set; }
+        public object PickingDetailExts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingPickingExt
     {
-        public string PickingExts { get; set; }
+        public object PickingExts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingPrintQueue
     {
-        public string PrintQueues { get; set; }
+        public object PrintQueues { get; set; }
     }
 }

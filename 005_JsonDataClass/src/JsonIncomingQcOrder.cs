@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingQcOrder
     {
-        public string QcOrders { get; set; }
+        public object QcOrders { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingQcReason
     {
-        public string QcReasons { get; set; }
+        public object QcReasons { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingQcSerialResult
     {
-        public string QcSerialResults { get; set; }
+        public object QcSerialResults { get; set; }
     }
 }

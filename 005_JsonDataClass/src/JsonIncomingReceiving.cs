@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingReceiving
     {
-        public string Receivings { get; set; }
+        public object Receivings { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingReceivingDetailExt
     {
-        public string ReceivingDetailExts { get; set; }
+        public object ReceivingDetailExts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingReceivingExt
     {
-        public string ReceivingExts { get; set; }
+        public object ReceivingExts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingRegion
     {
-        public string Regions { get; set; }
+        public object Regions { get; set; }
     }
 }

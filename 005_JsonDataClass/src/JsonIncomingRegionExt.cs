@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingRegionExt
     {
-        public string RegionExts { get; set; }
+        public object RegionExts { get; set; }
     }
 }

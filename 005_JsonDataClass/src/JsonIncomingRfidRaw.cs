@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingRfidRaw
     {
-        public string RfidRaws { get; set; }
+        public object RfidRaws { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingRfidReader
     {
-        public string Readers { get; set; }
+        public object Readers { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingRfidReaderCfg
     {
-        public string ReaderCfgs { get; set; }
+        public object ReaderCfgs { get; set; }
     }
 }

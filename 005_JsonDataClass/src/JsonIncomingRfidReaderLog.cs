@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingRfidReaderLog
     {
-        public string ReaderLogs { get; set; }
+        public object ReaderLogs { get; set; }
     }
 }

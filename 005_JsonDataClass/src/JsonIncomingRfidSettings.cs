@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingRfidSettings
     {
-        public string RfidSettings { get; set; }
+        public object RfidSettings { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingRfidStation
     {
-        public string RfidStations { get; set; }
+        public object RfidStations { get; set; }
     }
 }

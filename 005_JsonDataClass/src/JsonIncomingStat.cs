@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingStat
     {
-        public string Stats { get; set; }
+        public object Stats { get; set; }
     }
 }

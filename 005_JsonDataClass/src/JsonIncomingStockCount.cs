@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingStockCount
     {
-        public string StockCounts { get; set; }
+        public object StockCounts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingStockCountComplete
     {
-        public string StockCountCompletes { get; set; }
+        public object StockCountCompletes { get; set; }
     }
 }

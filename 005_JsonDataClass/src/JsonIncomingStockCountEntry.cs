@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingStockCountEntry
     {
-        public string StockCountEntries { get; set; }
+        public object StockCountEntries { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingStockCountExt
     {
-        public string StockCountExts { get; set; }
+        public object StockCountExts { get; set; }
     }
 }

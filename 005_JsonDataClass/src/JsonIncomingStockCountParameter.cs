@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingStockCountParameter
     {
-        public string StockCountParams { get; set; }
+        public object StockCountParams { get; set; }
     }
 }

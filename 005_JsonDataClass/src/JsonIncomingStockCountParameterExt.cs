@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingStockCountParameterExt
     {
-        public string StockCountParamExts { get; set; }
+        public object StockCountParamExts { get; set; }
     }
 }

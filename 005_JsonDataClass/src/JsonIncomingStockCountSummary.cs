@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingStockCountSummary
     {
-        public string StockCountSummaries { get; set; }
+        public object StockCountSummaries { get; set; }
     }
 }

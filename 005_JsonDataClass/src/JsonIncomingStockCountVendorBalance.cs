@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingStockCountVendorBalance
     {
-        public string StockCountVendorBals { get; set; }
+        public object StockCountVendorBals { get; set; }
     }
 }

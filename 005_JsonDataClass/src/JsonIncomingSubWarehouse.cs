@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingSubWarehouse
     {
-        public string SubWarehouses { get; set; }
+        public object SubWarehouses { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingSystemLayout
     {
-        public string SystemLayouts { get; set; }
+        public object SystemLayouts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingSystemParameter
     {
-        public string SystemParams { get; set; }
+        public object SystemParams { get; set; }
     }
 }

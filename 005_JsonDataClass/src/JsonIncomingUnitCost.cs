@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingUnitCost
     {
-        public string UnitCosts { get; set; }
+        public object UnitCosts { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingUnitPrice
     {
-        public string UnitPrices { get; set; }
+        public object UnitPrices { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingUserNotification
     {
-        public string UserNotifications { get; set; }
+        public object UserNotifications { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingUserSkuMap
     {
-        public string UserSkuMaps { get; set; }
+        public object UserSkuMaps { get; set; }
     }
 }

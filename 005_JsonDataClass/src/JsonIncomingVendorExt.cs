@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingVendorExt
     {
-        public string VendorExts { get; set; }
+        public object VendorExts { get; set; }
     }
 }

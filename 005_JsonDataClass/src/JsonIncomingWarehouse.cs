@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingWarehouse
     {
-        public string Warehouses { get; set; }
+        public object Warehouses { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingWarehouseEntityMap
     {
-        public string WarehouseEntityMaps { get; set; }
+        public object WarehouseEntityMaps { get; set; }
     }
 }

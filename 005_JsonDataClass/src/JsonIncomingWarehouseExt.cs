@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingWarehouseExt
     {
-        public string WarehouseExts { get; set; }
+        public object WarehouseExts { get; set; }
     }
 }

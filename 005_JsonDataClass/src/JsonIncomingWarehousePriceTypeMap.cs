@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingWarehousePriceTypeMap
     {
-        public string WarehousePriceTypeMaps { get; set; }
+        public object WarehousePriceTypeMaps { get; set; }
     }
 }

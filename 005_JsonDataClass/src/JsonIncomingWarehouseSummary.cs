@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingWarehouseSummary
     {
-        public string WarehouseSummaries { get; set; }
+        public object WarehouseSummaries { get; set; }
     }
 }

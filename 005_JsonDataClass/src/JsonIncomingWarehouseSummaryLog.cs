@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingWarehouseSummaryLog
     {
-        public string WarehouseSummaryLogs { get; set; }
+        public object WarehouseSummaryLogs { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingWriteOff
     {
-        public string WriteOffs { get; set; }
+        public object WriteOffs { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingWriteOffExt
     {
-        public string WriteOffExts { get; set; }
+        public object WriteOffExts { get; set; }
     }
 }

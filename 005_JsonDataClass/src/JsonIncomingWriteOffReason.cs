@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingWriteOffReason
     {
-        public string WriteOffReasons { get; set; }
+        public object WriteOffReasons { get; set; }
     }
 }

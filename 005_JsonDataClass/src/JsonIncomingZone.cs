@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingZone
     {
-        public string Zones { get; set; }
+        public object Zones { get; set; }
     }
 }

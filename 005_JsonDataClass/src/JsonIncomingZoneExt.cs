@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingZoneExt
     {
-        public string ZoneExts { get; set; }
+        public object ZoneExts { get; set; }
     }
 }

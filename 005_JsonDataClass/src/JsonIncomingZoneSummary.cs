@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingZoneSummary
     {
-        public string ZoneSummaries { get; set; }
+        public object ZoneSummaries { get; set; }
     }
 }

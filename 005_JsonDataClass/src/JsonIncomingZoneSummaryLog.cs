@@ -2,6 +2,6 @@ namespace JsonDataClass
 {
     public class JsonIncomingZoneSummaryLog
     {
-        public string ZoneSummaryLogs { get; set; }
+        public object ZoneSummaryLogs { get; set; }
     }
 }

@@ -41,9 +41,6 @@ namespace JsonDataClass
         public bool IsReceiving { get; set; }
         public bool IsSerial { get; set; }
         public JsonItemSerialListIssuanceDetail IssuanceDetail { get; set; }
-        public System.Func<JsonDataClass.Valrito.JsonRecord, bool> isValritoChargeNumber { get; set; }
-        public System.Func<JsonDataClass.Valrito.JsonRecord, bool> isValritoProduct { get; set; }
-        public System.Func<JsonDataClass.Valrito.JsonRecord, bool> isValritoRecord { get; set; }
         public List<JsonItemSerial> ItemList { get; set; }
         public JsonItemSerial ItemSerial { get; set; }
         public List<JsonItemSerial> ItemSerialList { get; set; }
@@ -108,6 +105,25 @@ namespace JsonDataClass
         public bool CheckAdmin()
         {
             return ItemSerialList != null && ItemSerialList.Exists(x => x.IsAdmin);
+        }
+
+        /// <summary>
+        /// The Valrito product record that matches the scanned receiving detail. The batch, the
+        /// charge number and the received quantity are all taken from or added to that record.
+        /// </summary>
+        public Func<Valrito.JsonRecord, bool> isValritoRecord
+        {
+            get { return x => ReceivingDetail != null && x.ProductRecordId == ReceivingDetail.ProductRecordId; }
+        }
+
+        public Func<Valrito.JsonRecord, bool> isValritoChargeNumber
+        {
+            get { return isValritoRecord; }
+        }
+
+        public Func<Valrito.JsonRecord, bool> isValritoProduct
+        {
+            get { return isValritoRecord; }
         }
     }
 }

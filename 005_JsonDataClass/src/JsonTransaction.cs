@@ -12,5 +12,17 @@ namespace JsonDataClass
         public string TransType { get; set; }
         public JsonTransactionUserMaster UserMaster { get; set; }
         public int WarehouseId { get; set; }
+
+        public JsonTransaction()
+        {
+        }
+
+        public JsonTransaction(JsonModel model)
+        {
+            if (model != null)
+            {
+                ItemMaster = model.ItemMaster;
+            }
+        }
     }
 }

@@ -46,11 +46,13 @@ namespace ErpServer
             try { return JsonNode.Parse(Body); } catch (JsonException) { return null; }
         }
 
+        static readonly JsonSerializerOptions Plain = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
         public Task SendJson(int status, JsonNode node)
         {
             Http.Response.StatusCode = status;
             Http.Response.ContentType = "application/json; charset=utf-8";
-            return Http.Response.WriteAsync(node == null ? "null" : node.ToJsonString());
+            return Http.Response.WriteAsync(node == null ? "null" : node.ToJsonString(Plain));
         }
 
         public Task SendText(int status, string contentType, string text)
@@ -253,7 +255,7 @@ namespace ErpServer
             if (n is JsonObject o)
                 foreach (var kv in o.ToList()) { visit(kv.Key, kv.Value); Walk(kv.Value, visit); }
             else if (n is JsonArray a)
-                foreach (var x in a.ToList()) Walk(x, visit);
+                foreach (var x in a.ToList()) { visit(null, x); Walk(x, visit); }
         }
 
         /// <summary>Compares two scalars as numbers when both are numbers, else as text.</summary>

@@ -203,6 +203,7 @@ namespace ErpServer
             var kept = (JsonObject)body.DeepClone();
             kept.Remove("Id");
             c.Store.Add(command, kept);
+            Book(c, command, body);
             var answer = new JsonObject { ["EntityId"] = Json.Get(kept, "Id").DeepClone() };
             if (command == "ReportDeliveries")
             {
@@ -211,6 +212,36 @@ namespace ErpServer
                 answer["CustomerOrderInvoiceIds"] = new JsonArray(Json.Get(invoice, "Id").DeepClone());
             }
             return c.SendJson(200, answer);
+        }
+
+        /// <summary>
+        /// Arrivals add to, deliveries and withdrawals take from, the Balance of each part location named
+        /// (PartLocationId + Quantity); delivered quantities are added to the customer order rows named.
+        /// </summary>
+        static void Book(Ctx c, string command, JsonObject body)
+        {
+            int sign = command.Contains("Arrival") ? 1 : (command.Contains("Deliver") || command.Contains("Withdrawal") ? -1 : 0);
+            if (sign == 0) return;
+            var objects = new List<JsonObject>();
+            if (body != null) objects.Add(body);
+            Json.Walk(body, (k, v) => { if (v is JsonObject o) objects.Add(o); });
+            lock (c.Store.Lock)
+                foreach (var o in objects)
+                {
+                    if (!decimal.TryParse(Json.Str(o, "Quantity"), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal qty)) continue;
+                    var location = Json.Get(o, "PartLocationId") == null ? null : c.Store.Find("PartLocations", "Id", Json.Str(o, "PartLocationId"));
+                    if (location != null)
+                    {
+                        decimal.TryParse(Json.Str(location, "Balance"), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal balance);
+                        Json.Set(location, "Balance", balance + sign * qty);
+                    }
+                    var row = sign < 0 && Json.Get(o, "CustomerOrderRowId") != null ? c.Store.Find("CustomerOrderRows", "Id", Json.Str(o, "CustomerOrderRowId")) : null;
+                    if (row != null)
+                    {
+                        decimal.TryParse(Json.Str(row, "DeliveredQuantity"), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal delivered);
+                        Json.Set(row, "DeliveredQuantity", delivered + qty);
+                    }
+                }
         }
 
         static string Plural(string s) { return s.EndsWith("s") ? s : s + "s"; }

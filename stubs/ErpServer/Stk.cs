@@ -97,8 +97,12 @@ namespace ErpServer
             lock (c.Store.Lock)
             {
                 var poItems = Json.Get(po, "PoItems") as JsonArray ?? new JsonArray();
-                foreach (var item in (Json.Get(body, "ReceivedItems") as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                foreach (var entry in Json.Get(body, "ReceivedItems") as JsonArray ?? new JsonArray())
                 {
+                    // lines may come as objects or as JSON text
+                    var item = entry as JsonObject;
+                    if (item == null && entry is JsonValue v && v.TryGetValue(out string text)) { try { item = JsonNode.Parse(text) as JsonObject; } catch (System.Text.Json.JsonException) { } }
+                    if (item == null) continue;
                     var line = poItems.OfType<JsonObject>().FirstOrDefault(p => string.Equals(Json.Str(p, "ItemCode"), Json.Str(item, "ItemCode"), StringComparison.OrdinalIgnoreCase));
                     if (line == null) continue;
                     decimal.TryParse(Json.Str(line, "ReceivedQuantity"), out decimal had);

@@ -101,6 +101,20 @@ namespace Cyrivel.Core.Helpers
         }
 
         /// <summary>
+        /// Logs like LogAsync(compId, operation, description), with the request and response
+        /// objects written after the description as JSON (a null object is left out).
+        /// </summary>
+        public async Task LogAsync(int compId, string operation, string description, object incomingData, object outgoingData)
+        {
+            string text = description;
+            if (incomingData != null)
+                text += " | Incoming: " + JsonConvert.SerializeObject(incomingData);
+            if (outgoingData != null)
+                text += " | Outgoing: " + JsonConvert.SerializeObject(outgoingData);
+            await LogAsync(compId, operation, text);
+        }
+
+        /// <summary>
         /// Unlike GetExceptionMessage, this stores only the top-level message for non-validation
         /// exceptions and adds no location.
         /// </summary>

@@ -1,8 +1,10 @@
+using System.Collections.Generic;
+
 namespace JsonDataClass.Mongo
 {
     public class PelvilixJsonGetPOSResp_V2
     {
-        public string Details { get; set; }
+        public List<JsonDataClass.Pelvilix.POSRawRespDetails_V2> Details { get; set; }
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Pelvilix
 {
     public class PelvilixJsonPOASN
     {
-        public List<PelvilixJsonPOASNDetail> Details { get; set; }
+        public List<POASNDetailFormat> Details { get; set; }
         public string DocDate { get; set; }
         public string DocType { get; set; }
         public string OrderDate { get; set; }

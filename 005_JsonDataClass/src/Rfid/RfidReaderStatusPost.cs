@@ -5,7 +5,7 @@ namespace JsonDataClass.Rfid
 {
     public class RfidReaderStatusPost
     {
-        public List<RfidReaderStatusPostReader> Readers { get; set; }
+        public List<RfidReaderStatus> Readers { get; set; }
         public DateTime? SyncDate { get; set; }
     }
 }

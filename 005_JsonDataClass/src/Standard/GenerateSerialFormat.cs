@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class GenerateSerialFormat
     {
-        public List<GenerateSerialGenerateSerialFormat> GenerateSerialList { get; set; }
+        public List<GenerateSerialListingFormat> GenerateSerialList { get; set; }
         public string RefNo { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.Standard
 {
     public class JsonPickingDetailsUpdate
     {
-        public List<UpdateReservationOrderFormat> PickingOrdersDetailsUpdates { get; set; }
+        public List<UpdatePickingOrderDetailsFormat> PickingOrdersDetailsUpdates { get; set; }
     }
 }

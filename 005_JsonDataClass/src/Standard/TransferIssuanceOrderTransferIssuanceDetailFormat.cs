@@ -5,6 +5,6 @@ namespace JsonDataClass.Standard
     public class TransferIssuanceOrderTransferIssuanceDetailFormat
     {
         public string PickingRefNo { get; set; }
-        public List<TransferIssuanceOrderTransferIssuanceDetailTransferIssuanceSerialFormat> TransferIssuanceSerials { get; set; }
+        public List<TransferIssuanceSerialsFormat> TransferIssuanceSerials { get; set; }
     }
 }

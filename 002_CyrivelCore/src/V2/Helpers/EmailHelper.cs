@@ -14,6 +14,8 @@ using System.Linq;
 using System.Net;
 using System.Collections.Generic;
 using Cyrivel.Core.Models.Pelvilix;
+using InvalidItem = Cyrivel.Core.Models.Pelvilix.InvalidItem;
+using InvalidScanModel = Cyrivel.Core.Models.Pelvilix.InvalidScanModel;
 
 namespace Cyrivel.Core.V2.Helpers
 {
@@ -44,7 +46,7 @@ namespace Cyrivel.Core.V2.Helpers
         /// </summary>
         public static async Task<bool> SendEmail(ModelEmailTask theTask, int compId)
         {
-            LogHelper Logger = new LogHelper();
+            Cyrivel.Core.Helpers.LogHelper Logger = new Cyrivel.Core.Helpers.LogHelper();
             try
             {
                 MailMessage mailMessage = new MailMessage();
@@ -105,7 +107,7 @@ namespace Cyrivel.Core.V2.Helpers
         public static async Task<bool> SendEmail(ModelEmailTask theTask, int compId, int warehouseId, string docType,
                                                     long? docId = null, int? destWarehouseId = null)
         {
-            LogHelper Logger = new LogHelper();
+            Cyrivel.Core.Helpers.LogHelper Logger = new Cyrivel.Core.Helpers.LogHelper();
             try
             {
                 MailMessage mailMessage = new MailMessage();

@@ -14,6 +14,8 @@ using Z.Dapper.Plus;
 using Cyrivel.Core.Helpers;
 using MySql.Data.MySqlClient;
 using System.Data.Entity.Core.EntityClient;
+using HttpPostAttribute = Microsoft.AspNetCore.Mvc.HttpPostAttribute;
+using AuthorizeAttribute = Microsoft.AspNetCore.Authorization.AuthorizeAttribute;
 
 namespace Cyrivel.Core.V2.Logics
 {

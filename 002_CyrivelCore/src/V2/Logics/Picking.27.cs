@@ -33,6 +33,7 @@ using System.Data.Common;
 using System.Net.Http;
 using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
 using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

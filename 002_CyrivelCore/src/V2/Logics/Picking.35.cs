@@ -11,6 +11,7 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
+using ControllerBase = Microsoft.AspNetCore.Mvc.ControllerBase;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -13,6 +13,7 @@ using Cyrivel.Core.V1.Logics.Integration.PELVILIX;
 using Cyrivel.Core.Models.Pelvilix;
 using Cyrivel.Core.Helpers;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
+using EmailHelper = Cyrivel.Core.V2.Helpers.EmailHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

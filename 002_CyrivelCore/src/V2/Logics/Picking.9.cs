@@ -17,6 +17,7 @@ using System.Security.Claims;
 using System.Security.Policy;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 
 namespace Cyrivel.Core.V2.Logics

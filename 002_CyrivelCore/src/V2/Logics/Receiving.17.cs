@@ -18,6 +18,7 @@ using RestSharp;
 using System.Threading.Tasks;
 using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
 using IntegrationHelper = Cyrivel.Core.V2.Helpers.IntegrationHelper;
+using EmailHelper = Cyrivel.Core.V2.Helpers.EmailHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -15,6 +15,7 @@ using Cyrivel.Core.V2.DeadlockResilience;
 using Polly.Retry;
 using Cyrivel.Core.Models.Pelvilix;
 using System.Threading.Tasks;
+using EmailHelper = Cyrivel.Core.V2.Helpers.EmailHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -15,6 +15,7 @@ using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
 using Dapper;
 using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
+using EmailHelper = Cyrivel.Core.V2.Helpers.EmailHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

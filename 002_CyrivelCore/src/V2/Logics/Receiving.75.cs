@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using Z.Dapper.Plus;
 using eSync = Cyrivel.Sync.Helpers.Enumerator;
 using Logger = Cyrivel.Core.V2.Helpers.LogHelper;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -6,6 +6,7 @@ namespace JsonDataClass.Dorvanix.V2
     {
         public int DestinationBinId { get; set; }
         public List<string> EpcDetails { get; set; }
+        public List<JsonDataClass.HHT.JsonSKU> SkuDetails { get; set; }
         public int WarehouseId { get; set; }
     }
 }

@@ -8,6 +8,9 @@ namespace JsonDataClass.Dorvanix.V2
         public List<string> EpcDetails { get; set; }
         public int ItemMasterId { get; set; }
         public int ItemUomId { get; set; }
+        public string PostingMethod { get; set; }
+        public string PostingName { get; set; }
+        public string PostingPath { get; set; }
         public string Reason { get; set; }
         public string Remark { get; set; }
         public List<ulong> SerialIdDetails { get; set; }

@@ -16,6 +16,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
 using TransactionScope = System.Transactions.TransactionScope;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 {

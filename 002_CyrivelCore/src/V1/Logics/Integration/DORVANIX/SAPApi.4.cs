@@ -24,6 +24,7 @@ using System.Data.Entity.Core.Metadata.Edm;
 using System.Net.Http.Headers;
 using System.Data.Entity;
 using System.Web;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX {
     public partial class SAPApi {

@@ -22,6 +22,7 @@ using JsonDataClass.Dorvanix.SAP;
 using JsonDataClass;
 using System.Transactions;
 using Cyrivel.Core.V2.Models;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 {

@@ -1,0 +1,8 @@
+namespace JsonDataClass.Garvonia
+{
+    public enum enumResponse
+    {
+        SUCCESSFUL,
+        ERROR
+    }
+}
