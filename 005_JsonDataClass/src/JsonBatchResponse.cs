@@ -4,7 +4,7 @@ namespace JsonDataClass
 {
     public class JsonBatchResponse
     {
-        public string DoneOrder { get; set; }
+        public bool DoneOrder { get; set; }
         public string Message { get; set; }
         public List<JsonDataClass.PRILENOR.JsonBatchResponseOrder> OrderList { get; set; }
         public List<JsonItemSerial> SerialList { get; set; }

@@ -4,6 +4,6 @@ namespace JsonDataClass
     {
         public string Code { get; set; }
         public string WarehouseCode { get; set; }
-        public int? WarehouseId { get; set; }
+        public int WarehouseId { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace JsonDataClass
         public int? CompanyId { get; set; }
         public long Id { get; set; }
         public string WarehouseCode { get; set; }
-        public int? WarehouseId { get; set; }
+        public int WarehouseId { get; set; }
 
         /// <summary>
         /// Callers also hand this object where a warehouse code is expected; it then stands for

@@ -2,5 +2,12 @@ namespace JsonDataClass
 {
     public class JsonSoHeader
     {
+        public JsonSoHeader()
+        {
+        }
+
+        public JsonSoHeader(JsonSoHeader source)
+        {
+        }
     }
 }

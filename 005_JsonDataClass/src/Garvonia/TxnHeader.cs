@@ -6,6 +6,6 @@ namespace JsonDataClass.Garvonia
     {
         public string endpoint { get; set; }
         public Dictionary<string, string> headers { get; set; }
-        public string payload { get; set; }
+        public object payload { get; set; }
     }
 }

@@ -5,6 +5,6 @@ namespace JsonDataClass.Standard
         public long? EndQty { get; set; }
         public int ItemMasterId { get; set; }
         public long? StartQty { get; set; }
-        public decimal Value { get; set; }
+        public int Value { get; set; }
     }
 }

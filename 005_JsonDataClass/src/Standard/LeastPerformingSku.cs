@@ -4,6 +4,6 @@ namespace JsonDataClass.Standard
     {
         public string Code { get; set; }
         public int ItemMasterId { get; set; }
-        public int Qty { get; set; }
+        public decimal Qty { get; set; }
     }
 }

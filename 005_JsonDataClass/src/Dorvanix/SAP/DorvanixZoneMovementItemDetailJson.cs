@@ -2,7 +2,7 @@ namespace JsonDataClass.Dorvanix.SAP
 {
     public class DorvanixZoneMovementItemDetailJson
     {
-        public decimal Qty { get; set; }
+        public int Qty { get; set; }
         public string Sku { get; set; }
     }
 }

@@ -13,7 +13,7 @@ namespace JsonDataClass.Dorvanix.V2
         public string PostingPath { get; set; }
         public string Reason { get; set; }
         public string Remark { get; set; }
-        public List<ulong> SerialIdDetails { get; set; }
+        public List<string> SerialIdDetails { get; set; }
         public int UserId { get; set; }
         public int WarehouseId { get; set; }
     }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Dorvanix.V2
 {
     public class JsonWarehouseSerial
     {
-        public List<ulong> SerialIdList { get; set; }
+        public List<string> SerialIdList { get; set; }
         public int WarehouseId { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace JsonDataClass.stk.JsonBody
     {
         public string ItemCode { get; set; }
         public string ItemName { get; set; }
-        public string QuantityReceived { get; set; }
+        public decimal QuantityReceived { get; set; }
         public string Uom { get; set; }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;

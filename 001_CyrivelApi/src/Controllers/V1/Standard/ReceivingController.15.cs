@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;

@@ -15,6 +15,7 @@ using Cyrivel.Api.Services;
 using Dapper;
 using Z.Dapper.Plus;
 using Cyrivel.Core.V2.Helpers;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Api.Controllers.V2.Pelvilix
 {

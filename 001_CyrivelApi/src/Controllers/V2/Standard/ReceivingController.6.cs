@@ -11,6 +11,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using JsonDataClass;
 using Cyrivel.Core.V2.Helpers;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using JsonDataClass.V2;
 

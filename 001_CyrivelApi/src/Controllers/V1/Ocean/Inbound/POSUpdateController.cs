@@ -4,6 +4,7 @@ using Cyrivel.Api.Services;
 using Cyrivel.Core;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Data;
 using Cyrivel.Data.Model;

@@ -27,7 +27,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
         {
             try
             {
-                var token = await Login();
+                var token = await GetMonitorSessionIdFromLoginApiAsync();
 
                 // A failed login returns null without making any request, the same result a caught
                 // exception gives. Callers cannot tell the two apart.
@@ -39,9 +39,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                 };
 
                 var httpClient = new HttpClient(handler);
-                httpClient.BaseAddress = new Uri(_baseUrl);
+                httpClient.BaseAddress = new Uri($"{Scheme}://{Host}:{Port}");
 
-                var urlBuilder_ = new UriBuilder(_baseUrl + "/api/orders/orders/");
+                var urlBuilder_ = new UriBuilder($"{Scheme}://{Host}:{Port}" + "/api/orders/orders/");
 
                 if (cutoffDateTime.HasValue)
                 {

@@ -121,7 +121,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                             purchaseReceiving.Add(logList);
                             if (purchaseReceiving.Any())
                             {
-                                await InventoryHelper.UpdateOrderTransactionWithConnAsync(purchaseReceiving, _userId, _logger.Username, _logger.ClientIP, _compId);
+                                await InventoryHelper.UpdateOrderTransactionWithConnAsync(purchaseReceiving, _userId, _logger.Username, _logger.ClientIP, _compId, OperationType.Create);
                             }
                             await _logger.LogAsync(_compId, "CreateReceiving", $"Receiving Order ({newReceiving.ReceivingRefNo}) has been created successfully.");
                         }
