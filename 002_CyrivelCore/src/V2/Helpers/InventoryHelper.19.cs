@@ -10,6 +10,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Helpers
 {

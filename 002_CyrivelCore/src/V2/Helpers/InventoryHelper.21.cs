@@ -23,6 +23,7 @@ using System.Security;
 using Z.BulkOperations;
 using System.Data.Common;
 using System.Data.Entity.Core.Common.EntitySql;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Helpers
 {

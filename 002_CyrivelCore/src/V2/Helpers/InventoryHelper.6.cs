@@ -263,7 +263,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                     //endregion
 
-                    log.Log(title: "Update Bin Summary", data: new List<string>
+                    log.Log(operation: "Update Bin Summary", descriptions: new List<string>
                     {
                         $"Bin summary processed and added into list [BinId: {bin.Bin.BinId}, ItemMasterId: {bin.ItemMasterId}]"
                     });
@@ -369,7 +369,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                     #endregion
 
-                    log.Log(title: "Update Zone Summary", data: new List<string>
+                    log.Log(operation: "Update Zone Summary", descriptions: new List<string>
                     {
                         $"Zone summary processed and added into list [ZoneId: {zone.Bin.ZoneId}, ItemMasterId: {zone.ItemMasterId}]"
                     });
@@ -475,7 +475,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                     #endregion
 
-                    log.Log(title: "Update Warehouse Summary", data: new List<string>
+                    log.Log(operation: "Update Warehouse Summary", descriptions: new List<string>
                     {
                         $"Warehouse summary processed and added into list [WarehouseId: {war.Bin.a_zone.WarehouseId}, ItemMasterId: {war.ItemMasterId}]"
                     });
@@ -577,7 +577,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                     #endregion
 
-                    log.Log(title: "Update Item Master Summary", data: new List<string>
+                    log.Log(operation: "Update Item Master Summary", descriptions: new List<string>
                     {
                         $"Item master summary processed and added into list [ItemMasterId: {item.ItemMasterId}]"
                     });

@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
-using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Logics
 {

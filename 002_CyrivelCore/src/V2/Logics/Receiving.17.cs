@@ -19,6 +19,7 @@ using System.Threading.Tasks;
 using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
 using IntegrationHelper = Cyrivel.Core.V2.Helpers.IntegrationHelper;
 using EmailHelper = Cyrivel.Core.V2.Helpers.EmailHelper;
+using InvalidItem = Cyrivel.Core.Models.Pelvilix.InvalidItem;
 
 namespace Cyrivel.Core.V2.Logics
 {

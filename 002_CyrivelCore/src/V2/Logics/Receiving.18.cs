@@ -13,6 +13,7 @@ using static Cyrivel.Core.V2.DeadlockResilience.DapperExtensions;
 using RestSharp;
 using Newtonsoft.Json;
 using Cyrivel.Core.Models.Pelvilix;
+using InvalidItem = Cyrivel.Core.Models.Pelvilix.InvalidItem;
 
 namespace Cyrivel.Core.V2.Logics
 {

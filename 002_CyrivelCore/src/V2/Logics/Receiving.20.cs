@@ -17,6 +17,7 @@ using Cyrivel.Core.Models;
 using Cyrivel.Core.Models.Pelvilix;
 using Cyrivel.Core.V2.DeadlockResilience;
 using static Cyrivel.Core.V2.DeadlockResilience.DapperExtensions;
+using InvalidItem = Cyrivel.Core.Models.Pelvilix.InvalidItem;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -13,6 +13,7 @@ using System.Data;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
+using InvalidItem = Cyrivel.Core.Models.Pelvilix.InvalidItem;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -16,6 +16,7 @@ using Polly.Retry;
 using Cyrivel.Core.Models.Pelvilix;
 using System.Threading.Tasks;
 using EmailHelper = Cyrivel.Core.V2.Helpers.EmailHelper;
+using InvalidItem = Cyrivel.Core.Models.Pelvilix.InvalidItem;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -16,6 +16,7 @@ using Cyrivel.Core.V2.Helpers;
 using Dapper;
 using LogHelper = Cyrivel.Core.V2.Helpers.LogHelper;
 using EmailHelper = Cyrivel.Core.V2.Helpers.EmailHelper;
+using InvalidItem = Cyrivel.Core.Models.Pelvilix.InvalidItem;
 
 namespace Cyrivel.Core.V2.Logics
 {

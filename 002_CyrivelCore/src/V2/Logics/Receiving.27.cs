@@ -16,6 +16,7 @@ using System.Transactions;
 using Z.Dapper.Plus;
 using System.Threading.Tasks;
 using static Cyrivel.Core.Helpers.StandardHelper;
+using InvalidItem = Cyrivel.Core.Models.Pelvilix.InvalidItem;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -13,6 +13,7 @@ using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.Models.Pelvilix;
 using Newtonsoft.Json.Linq;
 using Z.Dapper.Plus;
+using InvalidItem = Cyrivel.Core.Models.Pelvilix.InvalidItem;
 
 namespace Cyrivel.Core.V2.Logics
 {

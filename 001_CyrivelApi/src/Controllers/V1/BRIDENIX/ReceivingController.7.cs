@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Cyrivel.Data.Model;
-using JsonDataClass.Warehouse;
 using System.Data.Entity;
 
 namespace Cyrivel.Api.Controllers.V1.BRIDENIX

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
-using Cyrivel.Core.Entities;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.Models;
 using Cyrivel.Core.V2.Helpers;

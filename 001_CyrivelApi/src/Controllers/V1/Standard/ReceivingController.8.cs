@@ -7,9 +7,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
     using Cyrivel.Api.Models;
     using Microsoft.AspNetCore.Mvc;
     using Cyrivel.Api.Services;
-    using Cyrivel.Api.Models.Response;
     using Swashbuckle.AspNetCore.Annotations;
-    using Cyrivel.Api.Models.Request;
     using Cyrivel.Data.Model;
     using Cyrivel.Core.Helpers;
     using Cyrivel.Api.Middleware;

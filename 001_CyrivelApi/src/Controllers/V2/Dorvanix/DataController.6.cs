@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using JsonDataClass.HHT;
 using JsonDataClass.Dorvanix.V2;
 using JsonDataClass.Dorvanix;
-using JsonDataClass.Dorvanix.V2.Query;
 
 namespace Cyrivel.Api.Controllers.V2.Dorvanix
 {

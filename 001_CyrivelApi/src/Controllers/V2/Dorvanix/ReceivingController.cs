@@ -19,6 +19,7 @@ using Serilog;
 using Newtonsoft.Json;
 using Swashbuckle.AspNetCore.Annotations;
 using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
+using JsonSerialResponse = JsonDataClass.HHT.JsonSerialResponse;
 using JsonPutawayPosting = JsonDataClass.Dorvanix.V2.JsonPutawayPosting;
 using JsonSerialAdjustPosting = JsonDataClass.Dorvanix.V2.JsonSerialAdjustPosting;
 using JsonSerialPosting = JsonDataClass.Dorvanix.V2.JsonSerialPosting;

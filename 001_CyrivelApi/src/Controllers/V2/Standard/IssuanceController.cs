@@ -21,8 +21,6 @@ using Cyrivel.Core.V1.Logics.Integration.OCEAN;
 using System.Data.Entity;
 using Cyrivel.Core.Services;
 using Cyrivel.Data.Models;
-using Cyrivel.Data.Repository;
-using Cyrivel.Data.Models.V2;
 using Dapper;
 using Z.Dapper.Plus;
 using System.Threading.Channels;

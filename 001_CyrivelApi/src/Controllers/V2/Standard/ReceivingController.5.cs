@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
-using Cyrivel.Core.BusinessObject;
-using Cyrivel.Core.Filter;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Logics;

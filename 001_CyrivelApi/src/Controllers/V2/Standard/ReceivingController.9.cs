@@ -6,6 +6,8 @@ using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V1.Logics.Integration.OCEAN;
 using Cyrivel.Core.V2;
 using Cyrivel.Core.V2.Helpers;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
+using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Models;
 using JsonDataClass;

@@ -425,7 +425,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
             }
         }
 
-        private static async Task<int> GetItemUomId(int compId, int userId, int itemMasterId, string uom)
+        private static async Task<int> GetItemUomId(int compId, int userId, int itemMasterId, string uom = null)
         {
             // A blank unit of measure falls back to "EA".
             if (string.IsNullOrWhiteSpace(uom)) uom = "EA";

@@ -6,6 +6,7 @@ using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V1.Logics;
 using Serilog;
 using Cyrivel.Data.Model;
+using RestSharp;
 
 namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
 
