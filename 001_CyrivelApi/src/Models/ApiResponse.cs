@@ -28,7 +28,7 @@ namespace Cyrivel.Api.Models
 
     public class OkResponse : ApiResponse
     {
-        public OkResponse(string identifier, string message, object data = null) : base(200, identifier, true, message)
+        public OkResponse(string refKey = null, string message = null, object data = null) : base(200, refKey, true, message)
         {
             Data = data;
         }
@@ -50,7 +50,7 @@ namespace Cyrivel.Api.Models
 
     public class BadRequestResponse : ApiResponse
     {
-        public BadRequestResponse(string identifier, string message, object errors = null) : base(400, identifier, false, message)
+        public BadRequestResponse(string refKey = null, string message = null, object errors = null) : base(400, refKey, false, message)
         {
             Errors = errors;
         }
@@ -68,7 +68,7 @@ namespace Cyrivel.Api.Models
 
     public class InternalServerErrorResponse : ApiResponse
     {
-        public InternalServerErrorResponse(string identifier, string message, object errors = null) : base(500, identifier, false, message)
+        public InternalServerErrorResponse(string refKey = null, string message = null, object errors = null) : base(500, refKey, false, message)
         {
             Errors = errors;
         }

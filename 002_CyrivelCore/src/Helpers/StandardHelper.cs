@@ -292,12 +292,17 @@ namespace Cyrivel.Core.Helpers
         }
 
         /// <summary>
-        /// The brands mapped to a warehouse (active rows of a_warehouse_brand_map).
+        /// The brand of a warehouse: the brand set on the warehouse itself (a_warehouse.ItemBrandId),
+        /// otherwise the first active brand mapped to it in a_warehouse_brand_map; null when neither.
         /// </summary>
-        public static List<a_warehouse_brand_map> GetWarehouseBrand(int warehouseId, IDbConnection connection)
+        public static a_item_brand GetWarehouseBrand(int warehouseId, IDbConnection connection)
         {
-            return WithConnection(connection, conn => conn.Query<a_warehouse_brand_map>(
-                "SELECT * FROM a_warehouse_brand_map WHERE WarehouseId = @WarehouseId AND IsActive = 1", new { WarehouseId = warehouseId }).ToList());
+            return WithConnection(connection, conn => conn.QueryFirstOrDefault<a_item_brand>(
+                @"SELECT b.* FROM a_item_brand b
+                  WHERE b.ItemBrandId = (SELECT w.ItemBrandId FROM a_warehouse w WHERE w.WarehouseId = @WarehouseId)
+                     OR b.ItemBrandId = (SELECT m.ItemBrandId FROM a_warehouse_brand_map m WHERE m.WarehouseId = @WarehouseId AND m.IsActive = 1 ORDER BY m.WarehouseBrandMapId LIMIT 1)
+                  ORDER BY (b.ItemBrandId = (SELECT w.ItemBrandId FROM a_warehouse w WHERE w.WarehouseId = @WarehouseId)) DESC
+                  LIMIT 1", new { WarehouseId = warehouseId }));
         }
 
         public static a_sub_warehouse GetSubWarehouse(int subWarehouseId)

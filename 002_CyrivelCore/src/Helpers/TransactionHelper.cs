@@ -45,11 +45,3 @@ namespace Cyrivel.Core.Helpers
         }
     }
 }
-
-namespace Cyrivel.Core.V1.Helpers
-{
-    /// <summary>The V1 name of the transaction helper; see Cyrivel.Core.Helpers.TransactionHelper.</summary>
-    public class TransactionHelper : Cyrivel.Core.Helpers.TransactionHelper
-    {
-    }
-}

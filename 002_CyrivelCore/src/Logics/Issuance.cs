@@ -10,6 +10,7 @@ using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
+using Resources;
 
 namespace Cyrivel.Core.Logics
 {

@@ -5,9 +5,9 @@ namespace JsonDataClass.Pelvilix
         public long DocId { get; set; }
         public string DocNo { get; set; }
         public string DocType { get; set; }
-        public long? OrderQty { get; set; }
-        public long? PostedQty { get; set; }
-        public long? ReceivedQty { get; set; }
+        public decimal OrderQty { get; set; }
+        public decimal PostedQty { get; set; }
+        public decimal ReceivedQty { get; set; }
         public string Warehouse { get; set; }
         public int WarehouseId { get; set; }
     }

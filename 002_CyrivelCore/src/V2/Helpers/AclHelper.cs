@@ -214,17 +214,17 @@ namespace Cyrivel.Core.V2.Helpers
                     // and all other types are parsed as short, so an integer default must lie
                     // between -32768 and 32767.
                     custom_field.Type = (int)short.Parse(systemParameter[i, 1]);
-                    if (custom_field.Type == (int)Cyrivel.Data.Model.Type.DateTimeType)
+                    if (custom_field.Type == (int)Cyrivel.Data.Model.SystemParameterType.DateTimeType)
                     {
                         var d = DateTime.Parse(systemParameter[i, 2]);
                         custom_field.DateTimeValue = d;
                     }
-                    else if (custom_field.Type == (int)Cyrivel.Data.Model.Type.BooleanType)
+                    else if (custom_field.Type == (int)Cyrivel.Data.Model.SystemParameterType.BooleanType)
                     {
                         // Boolean defaults are true only for the exact text "1".
                         custom_field.BitValue = systemParameter[i, 2] == "1" ? true : false;
                     }
-                    else if (custom_field.Type == (int)Cyrivel.Data.Model.Type.StringType)
+                    else if (custom_field.Type == (int)Cyrivel.Data.Model.SystemParameterType.StringType)
                     {
                         custom_field.StringValue = systemParameter[i, 2];
                     }

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
-using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Helpers
 {
@@ -24,7 +23,7 @@ namespace Cyrivel.Core.V2.Helpers
         /// </summary>
         public static async Task UpdateSerialTransactionWithConnAsync(string TransactionId, IEnumerable<TransactionModel> serials, int userId, string username, string ipAddress, int compId, TransactionType type)
         {
-            LogHelper log = new LogHelper()
+            Cyrivel.Core.Helpers.LogHelper log = new Cyrivel.Core.Helpers.LogHelper()
             {
                 Controller = "InventoryHelper",
                 ClientIP = ipAddress,

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
 using Z.Dapper.Plus;
-using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Helpers
 {
@@ -28,7 +27,7 @@ namespace Cyrivel.Core.V2.Helpers
         public static async Task UpdateMarkSoldSerialTransactionWithConnAsync(IEnumerable<TransactionModel> serials,
             int userId, string username, string ipAddress, int compId, TransactionType type)
         {
-            LogHelper lh = new LogHelper()
+            Cyrivel.Core.Helpers.LogHelper lh = new Cyrivel.Core.Helpers.LogHelper()
             {
                 Controller = "InventoryHelper",
                 ClientIP = ipAddress,

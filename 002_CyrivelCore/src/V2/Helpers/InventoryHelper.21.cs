@@ -23,7 +23,6 @@ using System.Security;
 using Z.BulkOperations;
 using System.Data.Common;
 using System.Data.Entity.Core.Common.EntitySql;
-using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Helpers
 {
@@ -38,7 +37,7 @@ namespace Cyrivel.Core.V2.Helpers
         /// </summary>
         public static async Task UpdateMarkSoldSerialTransactionWithConnAsync(IEnumerable<TransactionModel> serials, int userId, string username, string ipAddress, int compId, TransactionType type, DbConnection connection)
         {
-            LogHelper log = new LogHelper
+            Cyrivel.Core.Helpers.LogHelper log = new Cyrivel.Core.Helpers.LogHelper
             {
                 Controller = "InventoryHelper",
                 ClientIP = ipAddress,

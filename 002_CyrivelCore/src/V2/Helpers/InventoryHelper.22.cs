@@ -12,7 +12,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNet.SignalR.Client;
-using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Core.V2.Helpers
 {
@@ -22,7 +21,7 @@ namespace Cyrivel.Core.V2.Helpers
         public static async Task<List<a_item_tran>> UpdateSerialTransactionWithConnAsync2(string TransactionId, IEnumerable<TransactionModel> serials,
             int userId, string username, string ipAddress, int compId, TransactionType type, DapperPlusContext context, DbConnection connection, DateTime? date = null)
         {
-            var logHelper = new LogHelper()
+            var logHelper = new Cyrivel.Core.Helpers.LogHelper()
             {
                 Controller = "InventoryHelper",
                 ClientIP = ipAddress,

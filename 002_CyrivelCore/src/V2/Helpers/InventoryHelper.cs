@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Web;
+using ModelEmailTask = Cyrivel.Core.Helpers.ModelEmailTask;
 
 namespace Cyrivel.Core.V2.Helpers
 {

@@ -10,6 +10,7 @@ using System.Data.Common;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using ModelEmailTask = Cyrivel.Core.Helpers.ModelEmailTask;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -208,7 +208,7 @@ namespace Cyrivel.Core.V2.Logics
                         // The bin summaries are merged before the zone summaries are read, so the
                         // zone totals are built from bin figures that are already updated in this
                         // transaction.
-                        inventorySumary.BinSummaryList = await binSummaries.GetBinSummarySerialCount(connection).ConfigureAwait(false);
+                        inventorySumary.BinSummaryList = await InventoryHelper.GetBinSummarySerialCount(binSummaries, connection).ConfigureAwait(false);
 
                         // Bulk calls are skipped when a list is empty, so no empty batch is sent.
                         if (inventorySumary.BinSummaryList.Any())
@@ -217,7 +217,7 @@ namespace Cyrivel.Core.V2.Logics
                                 .AlsoBulkMerge(summary => summary.a_bin_summary_log);
                         }
 
-                        inventorySumary.ZoneSummaryList = await binSummaries.GetZoneSumaryFromBinSummary(connection).ConfigureAwait(false);
+                        inventorySumary.ZoneSummaryList = await InventoryHelper.GetZoneSumaryFromBinSummary(binSummaries, connection).ConfigureAwait(false);
 
                         if (inventorySumary.ZoneSummaryList.Any())
                         {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
 namespace Cyrivel.Core.V2.Logics
 {
@@ -21,6 +20,7 @@ namespace Cyrivel.Core.V2.Logics
     using System.Data.Entity;
     using System.Transactions;
     using static Dapper.SqlMapper;
+    using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 
     public static partial class Receiving
     {

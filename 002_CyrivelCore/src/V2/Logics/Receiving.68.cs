@@ -11,6 +11,7 @@ using Dapper;
 using MySql.Data.MySqlClient;
 using JsonDataClass.HHT;
 using JsonOrderSerial = JsonDataClass.HHT.JsonOrderSerial;
+using Cyrivel.Core.V2.Comparer;
 
 namespace Cyrivel.Core.V2.Logics
 {

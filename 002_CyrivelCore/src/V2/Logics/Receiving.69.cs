@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
+using Cyrivel.Core.V2.Comparer;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -214,7 +214,7 @@ namespace Cyrivel.Core.V2.Logics
                                 var erp = new MonitorErpApi();
                                 foreach (var item in deliveryOrders)
                                 {
-                                    await erp.PostTransferReceiving(compId, userId, item.DeliveryOrderId);
+                                    await erp.PostTransferReceiving(item.DeliveryOrderId, compId, userId);
                                 }
                             });
                         }

@@ -14,6 +14,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
+using Cyrivel.Core.V2.Comparer;
 
 namespace Cyrivel.Core.V2.Logics
 {

@@ -1,6 +1,7 @@
 namespace JsonDataClass.Dorvanix.SAP
 {
-    public class DorvanixResponseJson
+    public class DorvanixResponseJson<T>
     {
+        public T Response { get; set; }
     }
 }

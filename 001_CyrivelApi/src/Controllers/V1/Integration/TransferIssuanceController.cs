@@ -44,7 +44,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 {
                     if (data != null && data.TransferIssuanceOrders.Count > 0)
                     {
-                        foreach (Standard.TransferIssuanceOrderFormat record in data.TransferIssuanceOrders)
+                        foreach (JsonDataClass.Standard.TransferIssuanceOrderFormat record in data.TransferIssuanceOrders)
                         {
                             var resp1 = await Core.Logics.TransferIssuance.Create(record, _userService.GetUserId());
                             result = new DetailedResponseFormat();
@@ -148,7 +148,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 {
                     if (data != null && data.CancelTransferDeliveryOrders.Count > 0)
                     {
-                        foreach (Standard.CancelTransferDeliveryOrderFormat record in data.CancelTransferDeliveryOrders)
+                        foreach (JsonDataClass.Standard.CancelTransferDeliveryOrderFormat record in data.CancelTransferDeliveryOrders)
                         {
                             var resp1 = await Core.Logics.TransferIssuance.Cancel(record, _userService.GetUserId());
                             result = new DetailedResponseFormat();
@@ -212,7 +212,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 {
                     if (data != null && data.CancelTransferIssuance.Count > 0)
                     {
-                        foreach (Standard.CancelTransferIssuanceFormat record in data.CancelTransferIssuance)
+                        foreach (JsonDataClass.Standard.CancelTransferIssuanceFormat record in data.CancelTransferIssuance)
                         {
                             var resp1 = await Core.Logics.TransferIssuance.CancelIssuance(record, _userService.GetUserId(), _userService.GetUserCompanyId());
                             result = new DetailedResponseFormat();

@@ -45,7 +45,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 {
                     if (data != null && data.Users.Count > 0)
                     {
-                        foreach (Standard.UserFormat record in data.Users)
+                        foreach (JsonDataClass.Standard.UserFormat record in data.Users)
                         {
                             var resp1 = await Core.Logics.User.Create(record, _userService.GetUserId());
                             result = new DetailedResponseFormat();

@@ -4,6 +4,7 @@ using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Cyrivel.Sync;

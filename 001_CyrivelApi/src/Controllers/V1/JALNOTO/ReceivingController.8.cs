@@ -5,6 +5,7 @@ using Cyrivel.Core.V2.Helpers;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Cyrivel.Sync;

@@ -9,6 +9,7 @@ using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
 using Dapper;

@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Core.V2.Helpers;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
+using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Core.V2.Models;
 using System.Data.Entity.Core.Objects;
 using Cyrivel.Core.Services;

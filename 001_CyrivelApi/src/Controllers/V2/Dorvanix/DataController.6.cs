@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using JsonDataClass.HHT;
 using JsonDataClass.Dorvanix.V2;
 using JsonDataClass.Dorvanix;
+using JsonOrderDetailPendingCountResponse = JsonDataClass.Dorvanix.V2.JsonOrderDetailPendingCountResponse;
 
 namespace Cyrivel.Api.Controllers.V2.Dorvanix
 {

@@ -13,6 +13,7 @@ using Cyrivel.Api.Middleware;
 using Cyrivel.Core.V2.Logics;
 using Cyrivel.Core.V2.Helpers;
 using Z.Dapper.Plus;
+using Cyrivel.Sync.Helpers;
 using Cyrivel.Data.Model;
 using JsonDataClass.V2;
 using Serilog;

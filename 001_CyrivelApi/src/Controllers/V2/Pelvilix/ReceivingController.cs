@@ -12,6 +12,7 @@ using Newtonsoft.Json;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Data.Model;
 using Cyrivel.Core.V2;
+using Logics = Cyrivel.Core.V2.Logics;
 using System.Data.Common;
 using System.Data.Entity;
 using Dapper;

@@ -14,6 +14,7 @@ using System.Data.Entity;
 using Cyrivel.Api.Services;
 using Dapper;
 using Z.Dapper.Plus;
+using Cyrivel.Sync.Helpers;
 using Cyrivel.Core.V2.Helpers;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 

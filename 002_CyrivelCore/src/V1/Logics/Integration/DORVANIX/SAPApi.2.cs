@@ -398,7 +398,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
             // The context lives for the whole transaction scope, so every save below commits or
             // rolls back together.
             Data.Model.CyrivelDataEntities context = new Data.Model.CyrivelDataEntities();
-            using ( var transaction = Helpers.TransactionHelper.NewTransactionScope(context) )
+            using ( var transaction = Core.Helpers.TransactionHelper.NewTransactionScope(context) )
             {
                 try
                 {
