@@ -13,3 +13,15 @@ namespace Cyrivel.Core.Helpers
         }
     }
 }
+
+namespace Cyrivel.Core.Helpers
+{
+    public static class NumberExtensions
+    {
+        /// <summary>The number as a decimal (0.ToDecimal() compares with decimal quantities).</summary>
+        public static decimal ToDecimal(this int value)
+        {
+            return value;
+        }
+    }
+}

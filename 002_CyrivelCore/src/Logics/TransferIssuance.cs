@@ -89,7 +89,7 @@ namespace Cyrivel.Core.Logics
                                                 // A serial qualifies only as a top-level serial,
                                                 // with no parent, that is active, reserved, received
                                                 // and picked but not yet issued.
-                                                var check_serial = await db.a_item_serial.AnyAsync(x => x.Serial == serials.Serials && x.ParentSerialId is null
+                                                var check_serial = await db.a_item_serial.AnyAsync(x => x.Serial == serials.Serials && x.ParentSerialId == null
                                                 && x.IsActive && x.IsReserved && x.IsReceived && x.IsPicked && x.IsIssued == false);
                                                 if(!check_serial)
                                                 {
@@ -144,7 +144,7 @@ namespace Cyrivel.Core.Logics
                                                     // This uses the same filter as the validation pass,
                                                     // so each serial fetched here is one that passed the
                                                     // check above.
-                                                    var serial_id = db.a_item_serial.FirstOrDefault(x => x.Serial == serial.Serials && x.IsActive && x.IsReceived && x.IsReserved && x.IsPicked && x.IsIssued == false && x.ParentSerialId is null);
+                                                    var serial_id = db.a_item_serial.FirstOrDefault(x => x.Serial == serial.Serials && x.IsActive && x.IsReceived && x.IsReserved && x.IsPicked && x.IsIssued == false && x.ParentSerialId == null);
 
                                                     item_serial.Add(serial_id);
                                                 }

@@ -13,11 +13,22 @@ namespace Cyrivel.Core.V2.Helpers
                 connection.Open();
         }
 
+    }
+
+    public static class EnumerableExtensions
+    {
         /// <summary>Runs the action on every element, in order.</summary>
         public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
         {
             foreach (T item in source)
                 action(item);
+        }
+
+        /// <summary>Adds every element to the collection (an entity's navigation collection).</summary>
+        public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+        {
+            foreach (T item in items)
+                collection.Add(item);
         }
     }
 }

@@ -21,6 +21,7 @@ namespace Cyrivel.Core.V2.Logics
     using System.Transactions;
     using static Dapper.SqlMapper;
     using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
+    using TransactionOptions = System.Transactions.TransactionOptions;
 
     public static partial class Receiving
     {

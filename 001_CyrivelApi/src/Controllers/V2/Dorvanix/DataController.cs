@@ -318,7 +318,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                     // Inner joins drop serials whose bin or its zone is missing. The query result
                     // is buffered, so every joined row is held in memory.
                     var data = connection.Query<a_item_serial, a_bin, a_zone, a_item_serial>("select * from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId"
-                        , function: (header, bin, zone) =>
+                        , map: (header, bin, zone) =>
                         {
                             header.a_bin = bin;
                             bin.a_zone = zone;
