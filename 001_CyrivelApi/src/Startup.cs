@@ -226,7 +226,7 @@ namespace Cyrivel.Api
                   });
 
                 swagger.OrderActionsBy((apiDesc) => $"{controllerOrder.SortKey(apiDesc.ActionDescriptor.RouteValues["controller"])}");
-                swagger.IncludeXmlComments(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cyrivel.Api.XML"), includeControllerXmlComments: false);
+                swagger.IncludeXmlComments(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cyrivel.Api.xml"), includeControllerXmlComments: false);
             });
             #endregion --Swagger--
 

@@ -405,7 +405,7 @@ namespace Cyrivel.Core.V2.Logics
                             // The ERP call runs in the background and is not awaited. Its outcome
                             // does not affect the response or the transaction, and it may start
                             // before the scope completes.
-                            _ = Task.Run(() => erpCaller.ErpReceivingEndpoint(integrationDetails));
+                            _ = Task.Run(() => erpCaller.PostReceiving(compId, userId, integrationDetails));
                         }
                         else
                         {
@@ -462,7 +462,7 @@ namespace Cyrivel.Core.V2.Logics
                             };
 
                             // Also fire-and-forget. Its result is not awaited or reported back.
-                            _ = Task.Run(() => erpCaller.ErpRCVTransferEndpoint(integrationDetails));
+                            _ = Task.Run(() => erpCaller.PostRCVTransfer(compId, userId, integrationDetails));
                         }
                         else
                         {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;

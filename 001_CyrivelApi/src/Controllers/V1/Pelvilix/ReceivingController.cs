@@ -1,6 +1,8 @@
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
+using EmailHelper = Cyrivel.Core.V2.Helpers.EmailHelper;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Data.Model;

@@ -9,6 +9,7 @@ using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.Models;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
 using InventoryHelper = Cyrivel.Core.Helpers.InventoryHelper;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using Cyrivel.Core.V2.Models;

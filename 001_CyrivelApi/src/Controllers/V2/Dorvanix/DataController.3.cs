@@ -11,6 +11,7 @@ using Cyrivel.Core.Helpers;
 using Microsoft.AspNetCore.Mvc;
 using Dapper;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using LogHelperV2 = Cyrivel.Core.V2.Helpers.LogHelper;

@@ -12,6 +12,7 @@ using Cyrivel.Core.Helpers;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Core.V2.Logics;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
 using Z.Dapper.Plus;
 using Cyrivel.Sync.Helpers;
 using Cyrivel.Data.Model;

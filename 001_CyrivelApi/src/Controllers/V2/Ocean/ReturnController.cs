@@ -11,6 +11,7 @@ using Swashbuckle.AspNetCore.Annotations;
 using JsonDataClass;
 using Cyrivel.Core.Logics;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using System.Collections.Generic;
 using System.Data.Entity;

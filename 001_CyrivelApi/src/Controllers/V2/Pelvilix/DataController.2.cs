@@ -17,6 +17,8 @@ using Cyrivel.Core.Helpers;
 using Newtonsoft.Json;
 using Cyrivel.Core.Models.Pelvilix;
 using Cyrivel.Core.V2.Helpers;
+using EmailHelper = Cyrivel.Core.V2.Helpers.EmailHelper;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Api.Controllers.V2.Pelvilix
 {

@@ -2,6 +2,8 @@ using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using Cyrivel.Core.V1.Logics.Integration.PELVILIX;
 using Cyrivel.Data.Model;
 using Dapper;

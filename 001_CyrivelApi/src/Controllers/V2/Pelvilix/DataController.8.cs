@@ -20,6 +20,7 @@ using Microsoft.Extensions.Configuration;
 using JsonDataClass;
 using static Cyrivel.Core.V2.Helpers.EmailHelper;
 using Cyrivel.Core.V2.Helpers;
+using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Api.Controllers.V2.Pelvilix
 {

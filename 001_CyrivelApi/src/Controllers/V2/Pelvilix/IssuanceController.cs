@@ -8,6 +8,7 @@ using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Logics;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using InventoryHelper = Cyrivel.Core.Helpers.InventoryHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;

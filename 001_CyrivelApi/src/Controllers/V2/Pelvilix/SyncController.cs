@@ -16,6 +16,7 @@ using Dapper;
 using Z.Dapper.Plus;
 using Cyrivel.Sync.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 
 namespace Cyrivel.Api.Controllers.V2.Pelvilix

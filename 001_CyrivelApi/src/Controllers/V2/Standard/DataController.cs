@@ -1,6 +1,8 @@
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
+using IntegrationHelper = Cyrivel.Core.Helpers.IntegrationHelper;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using UtilitiesHelper = Cyrivel.Core.Helpers.UtilitiesHelper;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;

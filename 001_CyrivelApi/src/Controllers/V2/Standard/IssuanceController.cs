@@ -16,6 +16,8 @@ using Cyrivel.Data.Model;
 using System.Data;
 using Newtonsoft.Json;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
+using IntegrationHelper = Cyrivel.Core.Helpers.IntegrationHelper;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Core.V1.Logics.Integration.Lannedor;

@@ -6,6 +6,7 @@ using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V1.Logics.Integration.OCEAN;
 using Cyrivel.Core.V2;
 using Cyrivel.Core.V2.Helpers;
+using IntegrationHelper = Cyrivel.Core.Helpers.IntegrationHelper;
 using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Core.V2.Models;

@@ -2,6 +2,8 @@ using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
+using IntegrationHelper = Cyrivel.Core.Helpers.IntegrationHelper;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Core.V2.Logics;

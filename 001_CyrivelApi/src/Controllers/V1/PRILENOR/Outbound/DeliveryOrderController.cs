@@ -17,6 +17,8 @@ using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Models;
 using Cyrivel.Data.Model;
 using Cyrivel.Core.V2.Helpers;
+using AclHelper = Cyrivel.Core.Helpers.AclHelper;
+using IntegrationHelper = Cyrivel.Core.Helpers.IntegrationHelper;
 using LogHelper = Cyrivel.Core.Helpers.LogHelper;
 using StandardHelper = Cyrivel.Core.Helpers.StandardHelper;
 using Cyrivel.Core.V1.Logics.Integration.OCEAN;
