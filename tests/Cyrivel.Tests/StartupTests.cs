@@ -1,21 +1,53 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Cyrivel.Api;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Cyrivel.Tests
 {
-    /// <summary>Starts the program through its own Program and Startup against the local MariaDB (seeded by scripts/mariadb.sh).</summary>
-    public class StartupTests : IClassFixture<WebApplicationFactory<Program>>
+    /// <summary>
+    /// Starts the program once through its own Program and Startup against the local MariaDB (seeded by
+    /// scripts/mariadb.sh). The test server has no socket, so the client address that the controllers log
+    /// is set as Kestrel would.
+    /// </summary>
+    public class CyrivelFactory : WebApplicationFactory<Program>
     {
-        private readonly WebApplicationFactory<Program> _factory;
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.ConfigureServices(services => services.AddSingleton<IStartupFilter>(new LoopbackClientFilter()));
+        }
 
-        public StartupTests(WebApplicationFactory<Program> factory)
+        private class LoopbackClientFilter : IStartupFilter
+        {
+            public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next)
+            {
+                return app =>
+                {
+                    app.Use((context, nextMiddleware) =>
+                    {
+                        context.Connection.RemoteIpAddress = IPAddress.Loopback;
+                        return nextMiddleware();
+                    });
+                    next(app);
+                };
+            }
+        }
+    }
+
+    public class StartupTests : IClassFixture<CyrivelFactory>
+    {
+        private readonly CyrivelFactory _factory;
+
+        public StartupTests(CyrivelFactory factory)
         {
             _factory = factory;
         }
@@ -34,16 +66,24 @@ namespace Cyrivel.Tests
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("/api/v1/Authenticate/ApiLogin", body);
-            Assert.Contains("/api/v1/Data/GetAllWarehouse", body);
+            Assert.Contains("/api/v1/PRILENOR/Data/GetSerialByEpcList", body);
         }
 
         [Fact]
-        public async Task Authorized_route_refuses_a_call_without_token()
+        public async Task Authorized_route_refuses_a_call_without_token_and_lets_a_token_through()
         {
             HttpClient client = _factory.CreateClient();
-            HttpResponseMessage response = await client.PutAsync("/api/v1/Data/GetAllWarehouse", Json("{\"Warehouse\":{\"Code\":\"WH01\"}}"));
+            const string route = "/api/v1/PRILENOR/Data/GetSerialByEpcList";
+            const string query = "{\"Warehouse\":{\"Code\":\"WH01\"},\"ItemSerials\":[]}";
 
-            Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+            HttpResponseMessage refused = await client.PutAsync(route, Json(query));
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+
+            HttpResponseMessage login = await client.PostAsync("/api/v1/Authenticate/ApiLogin", Json("{\"Username\":\"admin\",\"Password\":\"Cyrivel#Admin1\"}"));
+            var request = new HttpRequestMessage(HttpMethod.Put, route) { Content = Json(query) };
+            request.Headers.Add("Authorization", "Bearer " + login.Headers.GetValues("Token").Single());
+            HttpResponseMessage passed = await client.SendAsync(request);
+            Assert.NotEqual(HttpStatusCode.Unauthorized, passed.StatusCode);
         }
 
         [Fact]
