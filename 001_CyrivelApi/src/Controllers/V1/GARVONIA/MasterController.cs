@@ -61,7 +61,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                     {
                         // The service's response replaces the default one entirely, so Success and
                         // Message come only from RegisterEntity.
-                        resp = await OracleNetSuiteAPI.RegisterEntity(data: data, userId: _userService.GetUserId());
+                        resp = await OracleNetSuiteAPI.RegisterEntity(data: data, userid: _userService.GetUserId());
 
                         // The service's message is logged under Create whether the registration
                         // succeeded or not.
@@ -117,7 +117,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                     {
                         // Unlike RegisterItemMaster, no company id is passed here, so the service
                         // works from the user id alone.
-                        resp = await OracleNetSuiteAPI.RegisterWarehouse(data: data, userId: _userService.GetUserId());
+                        resp = await OracleNetSuiteAPI.RegisterWarehouse(data: data, userid: _userService.GetUserId());
 
                         Logger.Log(_userService.GetUserCompanyId(), LogInfoType.Create.ToString(), resp.Message, null);
                     }
@@ -167,7 +167,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                     {
                         // Item master registration is the only master call that also receives the
                         // company id.
-                        resp = await OracleNetSuiteAPI.RegisterItemMaster(data: data, userId: _userService.GetUserId(), compId: _userService.GetUserCompanyId());
+                        resp = await OracleNetSuiteAPI.RegisterItemMaster(data: data, userid: _userService.GetUserId(), compid: _userService.GetUserCompanyId());
 
                         Logger.Log(_userService.GetUserCompanyId(), LogInfoType.Create.ToString(), resp.Message, null);
                     }
