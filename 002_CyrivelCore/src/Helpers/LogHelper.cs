@@ -26,6 +26,28 @@ namespace Cyrivel.Core.Helpers
         public string ClientIP { get; set; }
 
         /// <summary>
+        /// Operation name CreateLog entries are written under when they only inform.
+        /// </summary>
+        public const string LOG_INFO = "Info";
+
+        /// <summary>
+        /// Modules whose names are written as the operation of an entry.
+        /// </summary>
+        public enum LogType
+        {
+            Picking,
+            Receiving
+        }
+
+        /// <summary>
+        /// Writes one entry with the given level as its operation, under company 0.
+        /// </summary>
+        public void CreateLog(string description, string level)
+        {
+            Log(0, level, description);
+        }
+
+        /// <summary>
         /// Writes one activity entry and, when textpath is given, also saves the description to a
         /// new text file in that folder.
         /// </summary>
