@@ -14,7 +14,7 @@ namespace Cyrivel.Core.Models.Pelvilix
         public string MGRORN { get; set; }
         public string F_RORN { get; set; }
         public string T_RORN { get; set; }
-        public int ANTZDOId { get; set; }
+        public long ANTZDOId { get; set; }
         public string TOKEN_STATUS { get; set; }
         public string TRAN_STATUS { get; set; }
         public string RETRIEVAL_STATUS { get; set; }

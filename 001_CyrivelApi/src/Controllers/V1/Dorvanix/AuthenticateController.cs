@@ -101,8 +101,8 @@ namespace Cyrivel.Api.Controllers.V1.Dorvanix
 
                             await Logger.LogAsync(
                                 company.CompanyId,
-                                messageType: "API Login",
-                                message: "User Login Successful [Username :" + username + "]");
+                                operation: "API Login",
+                                description: "User Login Successful [Username :" + username + "]");
                         }
                         else
                         {
@@ -112,15 +112,15 @@ namespace Cyrivel.Api.Controllers.V1.Dorvanix
                             Logger.Username = username;
                             await Logger.LogAsync(
                                 0, 
-                                messageType: "HHT Login", 
-                                message: "User Login Failed [Username :" + username + "; Message : " + user.LoginMessage + " ]");
+                                operation: "HHT Login", 
+                                description: "User Login Failed [Username :" + username + "; Message : " + user.LoginMessage + " ]");
                         }
                     }
                     else
                     {
                         resp.Success = false;
                         resp.Message = "Failed to login";
-                        await Logger.LogAsync(0, messageType: "API Login", message: "User login failed [Username :" + username + "]");
+                        await Logger.LogAsync(0, operation: "API Login", description: "User login failed [Username :" + username + "]");
                     }
                 }
             }

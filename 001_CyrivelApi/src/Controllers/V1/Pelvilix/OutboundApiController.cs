@@ -160,7 +160,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
 
             // Force fetch is on only when ANTZDOId is positive. Zero or a negative id leaves it
             // off.
-            var json = await PelvilixAPI.GetDONumber(CompId, UserId, Username, model, true, "DONumberRetrieval", forcefetch: model.ANTZDOId > 0 ? true : false);
+            var json = await PelvilixAPI.GetDONumber(CompId, UserId, Username, model, true, "DONumberRetrieval", UpdateCYRIVEL: model.ANTZDOId > 0 ? true : false);
 
             return json;
         }
@@ -179,7 +179,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
             string Username = _userService.GetUsername();
 
             // Multiple-destination variant of GetM3DO, with the same force-fetch rule on ANTZDOId.
-            var json = await PelvilixAPI.GetDONumber2(CompId, UserId, Username, model, true, "DONumberRetrieval", forcefetch: model.ANTZDOId > 0 ? true : false);
+            var json = await PelvilixAPI.GetDONumber2(CompId, UserId, Username, model, true, "DONumberRetrieval", UpdateCYRIVEL: model.ANTZDOId > 0 ? true : false);
 
             return json;
         }

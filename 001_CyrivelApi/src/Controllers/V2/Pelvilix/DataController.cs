@@ -301,7 +301,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
 
                 Logger.Log(1, TransactionType.COMPLETE.ToString(), $"M3 DODNRequest initiated", null);
 
-                JsonDefaultResponse DODNRequestResponse = await PelvilixAPI.DODNRequest(userCompanyId: _userService.GetUserCompanyId(), userId: _userService.GetUserId(), username: _userService.GetUsername(), model: dodn, trans: true, transType: "TransferIssuance", orderId: order.OrderId);
+                JsonDefaultResponse DODNRequestResponse = await PelvilixAPI.DODNRequest(CompId: _userService.GetUserCompanyId(), UserId: _userService.GetUserId(), Username: _userService.GetUsername(), model: dodn, EnableDebugMode: true, type: "TransferIssuance", id: order.OrderId);
 
                 Logger.Log(1, TransactionType.COMPLETE.ToString(), $"M3 DODNRequest completed", null);
 
@@ -319,8 +319,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             ANTZDOId = order.OrderId
                         };
 
-                        PelvilixJsonDOResponse vsfa_2_non_vsfa = await PelvilixAPI.GetDONumber2(userCompanyId: _userService.GetUserCompanyId(), userId: _userService.GetUserId(), username: _userService.GetUsername(),
-                                model: v_2_nv, trans: true, transType: "DONumberRetrieval");
+                        PelvilixJsonDOResponse vsfa_2_non_vsfa = await PelvilixAPI.GetDONumber2(CompId: _userService.GetUserCompanyId(), UserId: _userService.GetUserId(), Username: _userService.GetUsername(),
+                                model: v_2_nv, EnableDebugMode: true, type: "DONumberRetrieval");
 
                         if (vsfa_2_non_vsfa.Success)
                         {
