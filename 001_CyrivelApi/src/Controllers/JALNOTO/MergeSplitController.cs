@@ -154,9 +154,9 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                 db.Entry(sn).State = EntityState.Modified;
                                 await db.SaveChangesAsync();
 
-                                InventoryHelper.UpdateSerialTransaction(transactionId, "Split To", newSerial.ItemSerialId, newSerial.IsPallet ? (long)newSerial.Packages : 0, newSerial.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, newSerial.ItemSerialId, sn.ItemSerialId);
+                                InventoryHelper.UpdateSerialTransaction(transactionId, "Split To", newSerial.ItemSerialId, newSerial.IsPallet ? (int)newSerial.Packages : 0, newSerial.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, newSerial.ItemSerialId, sn.ItemSerialId);
                                 Logger.Log(compId, "Split", "Serial Split [Mother Serial: " + sn.Serial + "; Qty: " + sn.Qty.ToString() + " Split Serial: " + newSerial.Serial + "; Split Qty: " + newSerial.Qty.ToString() + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "]");
-                                InventoryHelper.UpdateSerialTransaction(transactionId, "Split From", sn.ItemSerialId, sn.IsPallet ? (long)sn.Packages : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, sn.ItemSerialId, newSerial.ItemSerialId);
+                                InventoryHelper.UpdateSerialTransaction(transactionId, "Split From", sn.ItemSerialId, sn.IsPallet ? (int)sn.Packages : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, sn.ItemSerialId, newSerial.ItemSerialId);
 
                                 var jsonSerial = new JsonItemSerial
                                 {
@@ -238,9 +238,9 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                             db.Entry(sn).State = EntityState.Modified;
                             await db.SaveChangesAsync();
 
-                            InventoryHelper.UpdateSerialTransaction(transactionId, "Split To", newSerial.ItemSerialId, newSerial.IsPallet ? (long)newSerial.Packages : 0, newSerial.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, newSerial.ItemSerialId, sn.ItemSerialId);
+                            InventoryHelper.UpdateSerialTransaction(transactionId, "Split To", newSerial.ItemSerialId, newSerial.IsPallet ? (int)newSerial.Packages : 0, newSerial.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, newSerial.ItemSerialId, sn.ItemSerialId);
                             Logger.Log(compId, "Split", "Serial Split [Mother Serial: " + sn.Serial + "; Qty: " + sn.Qty.ToString() + " Split Serial: " + newSerial.Serial + "; Split Qty: " + newSerial.Qty.ToString() + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "]");
-                            InventoryHelper.UpdateSerialTransaction(transactionId, "Split From", sn.ItemSerialId, sn.IsPallet ? (long)sn.Packages : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, sn.ItemSerialId, newSerial.ItemSerialId);
+                            InventoryHelper.UpdateSerialTransaction(transactionId, "Split From", sn.ItemSerialId, sn.IsPallet ? (int)sn.Packages : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, sn.ItemSerialId, newSerial.ItemSerialId);
 
                             var jsonSerial = new JsonItemSerial
                             {
@@ -357,9 +357,9 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                 db.Entry(sn).State = EntityState.Modified;
                                 await db.SaveChangesAsync();
 
-                                InventoryHelper.UpdateSerialTransaction(transactionId, "Merge To", sn.ItemSerialId, sn.IsPallet ? (long)sn.Packages : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Merge, sn.ItemSerialId, existSerial.ItemSerialId);
+                                InventoryHelper.UpdateSerialTransaction(transactionId, "Merge To", sn.ItemSerialId, sn.IsPallet ? (int)sn.Packages : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Merge, sn.ItemSerialId, existSerial.ItemSerialId);
                                 Logger.Log(compId, "Merge", "Serial Merge [Existing Serial: " + existSerial.Serial + "; Qty: " + existSerial.Qty.ToString() + " Merge Serial: " + sn.Serial + "; Merge Qty: " + sn.Qty.ToString() + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "]");
-                                InventoryHelper.UpdateSerialTransaction(transactionId, "Merge From", existSerial.ItemSerialId, existSerial.IsPallet ? (long)existSerial.Packages : 0, existSerial.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Merge, existSerial.ItemSerialId, sn.ItemSerialId);
+                                InventoryHelper.UpdateSerialTransaction(transactionId, "Merge From", existSerial.ItemSerialId, existSerial.IsPallet ? (int)existSerial.Packages : 0, existSerial.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Merge, existSerial.ItemSerialId, sn.ItemSerialId);
                             }
                             else
                             {
@@ -515,9 +515,9 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                     db.Entry(sn).State = EntityState.Modified;
                                     await db.SaveChangesAsync();
 
-                                    InventoryHelper.UpdateSerialTransaction(transactionId, "SplitPicked", newSerial.ItemSerialId, newSerial.IsPallet ? (long)newSerial.Packages : 0, newSerial.Qty, wareHouse.WarehouseId, _userService.GetUserId(), "Split To", TransactionType.Split, newSerial.ItemSerialId, sn.ItemSerialId);
+                                    InventoryHelper.UpdateSerialTransaction(transactionId, "SplitPicked", newSerial.ItemSerialId, newSerial.IsPallet ? (int)newSerial.Packages : 0, newSerial.Qty, wareHouse.WarehouseId, _userService.GetUserId(), "Split To", TransactionType.Split, newSerial.ItemSerialId, sn.ItemSerialId);
                                     Logger.Log(compId, "SplitPicked", "Serial Split [Mother Serial: " + sn.Serial + "; Qty: " + sn.Qty.ToString() + " Split Serial: " + newSerial.Serial + "; Split Qty: " + newSerial.Qty.ToString() + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "]");
-                                    InventoryHelper.UpdateSerialTransaction(transactionId, "SplitPicked", sn.ItemSerialId, sn.IsPallet ? (long)sn.Packages : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), "Split From", TransactionType.Split, sn.ItemSerialId, newSerial.ItemSerialId);
+                                    InventoryHelper.UpdateSerialTransaction(transactionId, "SplitPicked", sn.ItemSerialId, sn.IsPallet ? (int)sn.Packages : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), "Split From", TransactionType.Split, sn.ItemSerialId, newSerial.ItemSerialId);
 
                                     var jsonSerial = new JsonItemSerial
                                     {
@@ -585,9 +585,9 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                 db.Entry(sn).State = EntityState.Modified;
                                 await db.SaveChangesAsync();
 
-                                InventoryHelper.UpdateSerialTransaction(transactionId, "Split To", newSerial.ItemSerialId, newSerial.IsPallet ? (long)newSerial.Packages : 0, newSerial.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, newSerial.ItemSerialId, sn.ItemSerialId);
+                                InventoryHelper.UpdateSerialTransaction(transactionId, "Split To", newSerial.ItemSerialId, newSerial.IsPallet ? (int)newSerial.Packages : 0, newSerial.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, newSerial.ItemSerialId, sn.ItemSerialId);
                                 Logger.Log(compId, "Split", "Serial Split [Mother Serial: " + sn.Serial + "; Qty: " + sn.Qty.ToString() + " Split Serial: " + newSerial.Serial + "; Split Qty: " + newSerial.Qty.ToString() + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "]");
-                                InventoryHelper.UpdateSerialTransaction(transactionId, "Split From", sn.ItemSerialId, sn.IsPallet ? (long)sn.Packages : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, sn.ItemSerialId, newSerial.ItemSerialId);
+                                InventoryHelper.UpdateSerialTransaction(transactionId, "Split From", sn.ItemSerialId, sn.IsPallet ? (int)sn.Packages : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Split, sn.ItemSerialId, newSerial.ItemSerialId);
 
                                 var jsonSerial = new JsonItemSerial
                                 {

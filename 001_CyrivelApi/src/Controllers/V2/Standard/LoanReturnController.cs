@@ -339,7 +339,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                     InventoryHelper.UpdateItemMasterSummary(sn.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
 
                                     InventoryHelper.UpdateSerialTransaction(transactionId, "Loan", sn.ItemSerialId, (sn.IsPallet ? sn.Packages.Value : 0), sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), "", JsonDataClass.TransactionType.Loan,
-                                        deliveryOrderSerialId: deliveryserial.DeliveryOrderSerialId
+                                        id: deliveryserial.DeliveryOrderSerialId
                                         );
                                     #endregion
 
@@ -502,7 +502,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                         InventoryHelper.UpdateItemMasterSummary(sn.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
 
                                         InventoryHelper.UpdateSerialTransaction(transactionId, "Loan Return", sn.ItemSerialId, (sn.IsPallet ? sn.Packages.Value : 0), sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), "", JsonDataClass.TransactionType.ReturnLoan,
-                                            deliveryOrderSerialId: loanserial.DeliveryOrderSerialId
+                                            id: loanserial.DeliveryOrderSerialId
                                             );
 
                                         if (sn.IsPallet) { UpdatePallet(sn.ItemSerialId, true, sn.BinId); }
