@@ -1001,10 +1001,10 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                     Cyrivel.Core.V2.Logics.Picking.UpdatePickingOrderPairing(
                         userId: _userService.GetUserId(),
                         compId: _userService.GetUserCompanyId(),
-                        whId: pickingList.Warehouse.WarehouseId,
-                        clientIp: HttpContext.Connection.RemoteIpAddress.ToString(),
-                        username: _userService.GetUsername(),
-                        pickList: pickingList
+                        warehouseId: pickingList.Warehouse.WarehouseId,
+                        ipAddress: HttpContext.Connection.RemoteIpAddress.ToString(),
+                        userName: _userService.GetUsername(),
+                        pickingList: pickingList
                     );
                 }
                 else
@@ -1012,10 +1012,10 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                     Cyrivel.Core.V2.Logics.Picking.UpdatePickingOrderSerials(
                         userId: _userService.GetUserId(),
                         compId: _userService.GetUserCompanyId(),
-                        whId: pickingList.Warehouse.WarehouseId,
-                        clientIp: HttpContext.Connection.RemoteIpAddress.ToString(),
-                        username: _userService.GetUsername(),
-                        pickList: pickingList
+                        warehouseId: pickingList.Warehouse.WarehouseId,
+                        ipAddress: HttpContext.Connection.RemoteIpAddress.ToString(),
+                        userName: _userService.GetUsername(),
+                        pickingList: pickingList
                     );
                 }
 
@@ -1128,7 +1128,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
 
                                             if (sn.a_bin.ZoneId != toZoneId)
                                             {
-                                                InventoryHelper.UpdateSerialZoneTransaction(transactionId, "Picking", sn.ItemSerialId, sn.IsPallet ? (int)sn.Packages : 0, toZoneId, sn.a_bin.ZoneId, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId());
+                                                InventoryHelper.UpdateSerialZoneTransaction(transactionId, "Picking", sn.ItemSerialId, sn.IsPallet ? (int)sn.Packages : 0, toZoneId, sn.a_bin.ZoneId, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), string.Empty);
                                             }
 
                                             if (sn.IsPallet)

@@ -152,9 +152,9 @@ namespace Cyrivel.Api.Controllers.V1.Lannedor
             var lannedorMonitorErpApi = new LannedorMonitorErpApi(companyId, userId, Logger);
 
             var resp = await lannedorMonitorErpApi.PostReportArrivals(
-                docId: receiving.ReceivingId,
-                supplierDoNo: request.SupplierDONo,
-                recordDateTime: DateTime.Now
+                receivingId: receiving.ReceivingId,
+                supplierDONo: request.SupplierDONo,
+                arrivalDate: DateTime.Now
             );
 
             if (resp.success)
@@ -208,7 +208,7 @@ namespace Cyrivel.Api.Controllers.V1.Lannedor
             var lannedorMonitorErpApi = new LannedorMonitorErpApi(companyId, userId, Logger);
 
             var resp = await lannedorMonitorErpApi.PostReportDeliveries(
-                docId: delivery.DeliveryOrderId
+                deliveryOrderId: delivery.DeliveryOrderId
             );
 
             if (resp.success)
@@ -250,7 +250,7 @@ namespace Cyrivel.Api.Controllers.V1.Lannedor
             var lannedorMonitorErpApi = new LannedorMonitorErpApi(companyId, userId, Logger);
 
             var resp = await lannedorMonitorErpApi.PostUnplannedWithdrawalStockMovement(
-                docId: id
+                adjustmentId: id
             );
 
             if (resp.success)
