@@ -20,6 +20,14 @@ namespace Cyrivel.Core.Helpers
     /// </summary>
     public class LogHelper
     {
+        public enum SUBMIT_ACTION
+        {
+            Create,
+            Read,
+            Update,
+            Delete
+        }
+
         public string Username { get; set; }
         public string Controller { get; set; }
         public string Action { get; set; }

@@ -4,6 +4,6 @@ namespace JsonDataClass.Standard
 {
     public class JsonCancelTransferDeliveryOrder
     {
-        public List<string> CancelTransferDeliveryOrders { get; set; }
+        public List<CancelTransferDeliveryOrderFormat> CancelTransferDeliveryOrders { get; set; }
     }
 }

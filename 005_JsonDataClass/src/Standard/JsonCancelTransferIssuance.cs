@@ -4,6 +4,6 @@ namespace JsonDataClass.Standard
 {
     public class JsonCancelTransferIssuance
     {
-        public List<string> CancelTransferIssuance { get; set; }
+        public List<CancelTransferIssuanceFormat> CancelTransferIssuance { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.Standard
 {
     public class JsonTransferIssuance
     {
-        public List<string> TransferIssuanceOrders { get; set; }
+        public List<TransferIssuanceOrderFormat> TransferIssuanceOrders { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace JsonDataClass.Standard
 {
     public class JsonUser
     {
-        public List<string> Users { get; set; }
+        public List<UserFormat> Users { get; set; }
     }
 }

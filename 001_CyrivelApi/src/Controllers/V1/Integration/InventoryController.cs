@@ -10,7 +10,7 @@ using SwaggerTagAttribute = Cyrivel.Api.Middleware.SwaggerTagAttribute;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using static JsonDataClass.Enum;
+using static JsonDataClass.DataClass;
 
 namespace Cyrivel.Api.Controllers.V1.Integration
 {

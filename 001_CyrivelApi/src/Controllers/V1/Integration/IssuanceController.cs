@@ -69,8 +69,8 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 // rather than the status code.
                 if (AclHelper.hasApiAccess(_userService.GetUsername(),
                                         _userService.GetUserCompanyId(),
-                                        JsonDataClass.DataClass.ActionType.Create.ToString(),
-                                        JsonDataClass.DataClass.ControllerType.Issuance.ToString(),
+                                        JsonDataClass.ActionType.Create.ToString(),
+                                        JsonDataClass.ControllerType.Issuance.ToString(),
                                         HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     // An empty list gets the same single "No data!" entry as a missing body.
@@ -170,8 +170,8 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 // this controller.
                 if (AclHelper.hasApiAccess(_userService.GetUsername(),
                                         _userService.GetUserCompanyId(),
-                                        JsonDataClass.DataClass.ActionType.Create.ToString(),
-                                        JsonDataClass.DataClass.ControllerType.Issuance.ToString(),
+                                        JsonDataClass.ActionType.Create.ToString(),
+                                        JsonDataClass.ControllerType.Issuance.ToString(),
                                         HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     // Offset and limit are passed through unchanged. Their defaults of 0 are
@@ -220,8 +220,8 @@ namespace Cyrivel.Api.Controllers.V1.Integration
             {
                 if (AclHelper.hasApiAccess(_userService.GetUsername(),
                                         _userService.GetUserCompanyId(),
-                                        JsonDataClass.DataClass.ActionType.Create.ToString(),
-                                        JsonDataClass.DataClass.ControllerType.Issuance.ToString(),
+                                        JsonDataClass.ActionType.Create.ToString(),
+                                        JsonDataClass.ControllerType.Issuance.ToString(),
                                         HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     // The response object is replaced by the one Issuance.ReadSql returns. If that
@@ -269,8 +269,8 @@ namespace Cyrivel.Api.Controllers.V1.Integration
             {
                 if (AclHelper.hasApiAccess(_userService.GetUsername(),
                                         _userService.GetUserCompanyId(),
-                                        JsonDataClass.DataClass.ActionType.Create.ToString(),
-                                        JsonDataClass.DataClass.ControllerType.Issuance.ToString(),
+                                        JsonDataClass.ActionType.Create.ToString(),
+                                        JsonDataClass.ControllerType.Issuance.ToString(),
                                         HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     // A single result covers the whole serial list. There is no per-serial
@@ -324,8 +324,8 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 
                 if (AclHelper.hasApiAccess(_userService.GetUsername(),
                                         _userService.GetUserCompanyId(),
-                                        JsonDataClass.DataClass.ActionType.Create.ToString(),
-                                        JsonDataClass.DataClass.ControllerType.Issuance.ToString(),
+                                        JsonDataClass.ActionType.Create.ToString(),
+                                        JsonDataClass.ControllerType.Issuance.ToString(),
                                         HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     if (data != null && data.CancelDeliveryOrders.Count > 0)
@@ -410,8 +410,8 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 
                 if (AclHelper.hasApiAccess(_userService.GetUsername(),
                                         _userService.GetUserCompanyId(),
-                                        JsonDataClass.DataClass.ActionType.Create.ToString(),
-                                        JsonDataClass.DataClass.ControllerType.Issuance.ToString(),
+                                        JsonDataClass.ActionType.Create.ToString(),
+                                        JsonDataClass.ControllerType.Issuance.ToString(),
                                         HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     // The guard mirrors the create endpoint. A null body or an empty

@@ -509,7 +509,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Summary = "Create")]
         [Route("CreateWELVELIABin")]
         [HttpPost]
-        public async Task<JsonResult> CreateWELVELIABin([FromBody] JsonBin data)
+        public async Task<JsonResult> CreateWELVELIABin([FromBody] JsonDataClass.HHT.JsonBin data)
         {
             JsonDetailedResponse resp = new JsonDetailedResponse();
             DetailedResponseFormat res = new DetailedResponseFormat();

@@ -95,7 +95,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
         [HttpPost]
         [Route("Bins")]
         [SwaggerOperation(Summary = "Create")]
-        public async Task<JsonResult> CreateBins(JsonBin data)
+        public async Task<JsonResult> CreateBins(JsonDataClass.HHT.JsonBin data)
         {
             JsonDetailedResponse resp = new JsonDetailedResponse();
             DetailedResponseFormat respDetails = new DetailedResponseFormat();
@@ -239,7 +239,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
         [HttpPut]
         [Route("Bins")]
         [SwaggerOperation(Summary = "Update")]
-        public async Task<JsonResult> UpdateBins(JsonBin data)
+        public async Task<JsonResult> UpdateBins(JsonDataClass.HHT.JsonBin data)
         {
             JsonDetailedResponse resp = new JsonDetailedResponse();
             DetailedResponseFormat respDetails = new DetailedResponseFormat();
