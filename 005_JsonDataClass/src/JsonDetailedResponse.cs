@@ -4,7 +4,7 @@ namespace JsonDataClass
 {
     public class JsonDetailedResponse
     {
-        public string data { get; set; }
+        public object data { get; set; }
         public List<string> detailed_error { get; set; }
         public string developer_message { get; set; }
         public string http_message { get; set; }

@@ -264,7 +264,7 @@ namespace Cyrivel.Core.V2.Logics
                                     IsLoan = false,
                                     IsApproved = true,
                                     IsRejected = false,
-                                    DestinationWarehouseId = requestBody.DestinationWarehouseId,
+                                    DestinationWarehouseId = warehouse.WarehouseId,
                                     DocType = orderdoc,
                                     IsActive = true,
                                     IsReserved = false,
