@@ -24,6 +24,6 @@ namespace JsonDataClass
         public string Status { get; set; }
         public string TransactionTime { get; set; }
         public string WarehouseCode { get; set; }
-        public int WarehouseId { get; set; }
+        public int? WarehouseId { get; set; }
     }
 }
