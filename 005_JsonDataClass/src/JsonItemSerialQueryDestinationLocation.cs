@@ -3,7 +3,7 @@ namespace JsonDataClass
     public class JsonItemSerialQueryDestinationLocation
     {
         public string Code { get; set; }
-        public string WarehouseId { get; set; }
+        public int WarehouseId { get; set; }
 
         /// <summary>
         /// Callers also hand this object where a warehouse code is expected; it then stands for

@@ -647,7 +647,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                         if (query.IsLoanTransit)
                         {
                             wareHouse = StandardHelper.GetWarehouse(query.DestinationLocation.WarehouseId);
-                            warehouseNo = wareHouse.WarehouseId;
+                            warehouseNo = query.DestinationLocation.WarehouseId;
                         }
                         else
                         {
