@@ -87,6 +87,21 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Warehouse_read_reaches_the_seeded_rows_through_ef6()
+        {
+            HttpClient client = _factory.CreateClient();
+            HttpResponseMessage login = await client.PostAsync("/api/v1/Authenticate/ApiLogin", Json("{\"Username\":\"admin\",\"Password\":\"Cyrivel#Admin1\"}"));
+            var request = new HttpRequestMessage(HttpMethod.Put, "/api/v1/Data/GetAllWarehouse") { Content = Json("{\"Warehouse\":{\"Code\":\"WH01\"}}") };
+            request.Headers.Add("Authorization", "Bearer " + login.Headers.GetValues("Token").Single());
+
+            JObject body = JObject.Parse(await (await client.SendAsync(request)).Content.ReadAsStringAsync());
+
+            Assert.True((bool)body["success"], body.ToString());
+            JToken location = body["locations"].Single(x => (string)x["code"] == "WH01");
+            Assert.Equal("HQ", (string)location["entity"]);
+        }
+
+        [Fact]
         public async Task Api_login_returns_a_token_for_the_seeded_user_and_refuses_a_wrong_password()
         {
             HttpClient client = _factory.CreateClient();
