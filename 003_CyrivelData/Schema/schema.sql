@@ -59,6 +59,7 @@ CREATE TABLE IF NOT EXISTS `a_adjustment` (
   `PostedDate` datetime(3) NULL,
   `PostedCount` int NULL,
   `LastPostedDate` datetime(3) NULL,
+  `CountingReferenceCode` varchar(255) NULL,
   PRIMARY KEY (`AdjustmentId`),
   KEY `IX_AdjustmentTypeId` (`AdjustmentTypeId`),
   KEY `IX_ApprovedBy` (`ApprovedBy`),
@@ -1950,6 +1951,7 @@ CREATE TABLE IF NOT EXISTS `a_misc` (
   `PostedDate` datetime(3) NULL,
   `PostedCount` int NULL,
   `LastPostedDate` datetime(3) NULL,
+  `ExternPoNo` varchar(50) NULL,
   PRIMARY KEY (`MiscId`),
   KEY `IX_CancelledBy` (`CancelledBy`),
   KEY `IX_ClosedBy` (`ClosedBy`),
@@ -2382,6 +2384,10 @@ CREATE TABLE IF NOT EXISTS `a_order` (
   `IntegrationKey2` bigint NULL,
   `OrderStatus` int NULL,
   `TransTypeId` int NULL,
+  `VendorId` int NULL,
+  `AreaId` int NULL,
+  `TargetOrderNo` varchar(255) NULL,
+  `PickerUserId` int NULL,
   PRIMARY KEY (`OrderId`),
   KEY `IX_ApprovalBy` (`ApprovalBy`),
   KEY `IX_CancelledBy` (`CancelledBy`),
@@ -2440,6 +2446,7 @@ CREATE TABLE IF NOT EXISTS `a_order_detail` (
   `IntegrationKey` bigint NULL,
   `IntegrationKey2` bigint NULL,
   `LocationCode` varchar(255) NULL,
+  `ExternLineNo` varchar(255) NULL,
   PRIMARY KEY (`OrderDetailId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
   KEY `IX_CustomerSpecialRequestId` (`CustomerSpecialRequestId`),
@@ -2650,6 +2657,8 @@ CREATE TABLE IF NOT EXISTS `a_picking` (
   `PostedDate` datetime(3) NULL,
   `PostedCount` int NULL,
   `LastPostedDate` datetime(3) NULL,
+  `AreaId` int NULL,
+  `PickerUserId` int NULL,
   PRIMARY KEY (`PickingId`),
   KEY `IX_CancelledBy` (`CancelledBy`),
   KEY `IX_ClosedBy` (`ClosedBy`),
@@ -3028,6 +3037,10 @@ CREATE TABLE IF NOT EXISTS `a_receiving` (
   `LastPostedDate` datetime(3) NULL,
   `Code` varchar(255) NULL,
   `DocStatus` varchar(255) NULL,
+  `ReceivingDate` datetime(3) NULL,
+  `ReceivingMode` varchar(255) NULL,
+  `ReceivingStatus` int NOT NULL DEFAULT 0,
+  `InvStatusId` int NULL,
   PRIMARY KEY (`ReceivingId`),
   KEY `IX_AreaId` (`AreaId`),
   KEY `IX_CancelledBy` (`CancelledBy`),
@@ -3085,6 +3098,10 @@ CREATE TABLE IF NOT EXISTS `a_receiving_detail` (
   `PostedCount` int NULL,
   `LastPostedDate` datetime(3) NULL,
   `IntegrationKey` bigint NULL,
+  `ExpectedQty` decimal(20,6) NOT NULL DEFAULT 0,
+  `RejectedQty` decimal(20,6) NOT NULL DEFAULT 0,
+  `RecordStatus` int NOT NULL DEFAULT 0,
+  `NsPOLineID` bigint NULL,
   PRIMARY KEY (`ReceivingDetailId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
   KEY `IX_DeactivatedBy` (`DeactivatedBy`),
@@ -3470,6 +3487,15 @@ CREATE TABLE IF NOT EXISTS `a_stat` (
   KEY `IX_CompanyId` (`CompanyId`),
   KEY `IX_WarehouseId` (`WarehouseId`),
   KEY `IX_ZoneId` (`ZoneId`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
+
+CREATE TABLE IF NOT EXISTS `a_submission_log` (
+  `SubmissionId` varchar(255) NOT NULL,
+  `UserId` int NOT NULL,
+  `Status` varchar(10) NOT NULL,
+  `CreatedDate` datetime(3) NOT NULL,
+  `UpdatedDate` datetime(3) NULL,
+  PRIMARY KEY (`SubmissionId`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
 
 CREATE TABLE IF NOT EXISTS `a_stock_count` (
@@ -4471,6 +4497,14 @@ CREATE TABLE IF NOT EXISTS `a_write_off_serial` (
   KEY `IX_WriteOffReasonId` (`WriteOffReasonId`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
 
+CREATE TABLE IF NOT EXISTS `a_inventory_status` (
+  `InventoryStatusId` int NOT NULL AUTO_INCREMENT,
+  `WarehouseId` int NOT NULL,
+  `Code` varchar(255) NULL,
+  PRIMARY KEY (`InventoryStatusId`),
+  KEY `IX_WarehouseId` (`WarehouseId`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
+
 CREATE TABLE IF NOT EXISTS `a_zone` (
   `ZoneId` int NOT NULL AUTO_INCREMENT,
   `WarehouseId` int NOT NULL,
@@ -4625,7 +4659,8 @@ ALTER TABLE `a_adjustment`
   ADD COLUMN IF NOT EXISTS `PostedBy` int NULL,
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `PostedCount` int NULL,
-  ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL;
+  ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL,
+  ADD COLUMN IF NOT EXISTS `CountingReferenceCode` varchar(255) NULL;
 
 ALTER TABLE `a_adjustment_attachment`
   ADD COLUMN IF NOT EXISTS `AdjustmentId` bigint NOT NULL,
@@ -5923,7 +5958,8 @@ ALTER TABLE `a_misc`
   ADD COLUMN IF NOT EXISTS `PostedBy` int NULL,
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `PostedCount` int NULL,
-  ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL;
+  ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL,
+  ADD COLUMN IF NOT EXISTS `ExternPoNo` varchar(50) NULL;
 
 ALTER TABLE `a_misc_detail`
   ADD COLUMN IF NOT EXISTS `MiscId` bigint NOT NULL,
@@ -6219,7 +6255,11 @@ ALTER TABLE `a_order`
   ADD COLUMN IF NOT EXISTS `IntegrationKey` bigint NULL,
   ADD COLUMN IF NOT EXISTS `IntegrationKey2` bigint NULL,
   ADD COLUMN IF NOT EXISTS `OrderStatus` int NULL,
-  ADD COLUMN IF NOT EXISTS `TransTypeId` int NULL;
+  ADD COLUMN IF NOT EXISTS `TransTypeId` int NULL,
+  ADD COLUMN IF NOT EXISTS `VendorId` int NULL,
+  ADD COLUMN IF NOT EXISTS `AreaId` int NULL,
+  ADD COLUMN IF NOT EXISTS `TargetOrderNo` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `PickerUserId` int NULL;
 
 ALTER TABLE `a_order_detail`
   ADD COLUMN IF NOT EXISTS `OrderId` bigint NOT NULL,
@@ -6256,7 +6296,8 @@ ALTER TABLE `a_order_detail`
   ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `IntegrationKey` bigint NULL,
   ADD COLUMN IF NOT EXISTS `IntegrationKey2` bigint NULL,
-  ADD COLUMN IF NOT EXISTS `LocationCode` varchar(255) NULL;
+  ADD COLUMN IF NOT EXISTS `LocationCode` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `ExternLineNo` varchar(255) NULL;
 
 ALTER TABLE `a_order_detail_ext`
   ADD COLUMN IF NOT EXISTS `OrderDetailId` bigint NOT NULL,
@@ -6392,7 +6433,9 @@ ALTER TABLE `a_picking`
   ADD COLUMN IF NOT EXISTS `PostedBy` int NULL,
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `PostedCount` int NULL,
-  ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL;
+  ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL,
+  ADD COLUMN IF NOT EXISTS `AreaId` int NULL,
+  ADD COLUMN IF NOT EXISTS `PickerUserId` int NULL;
 
 ALTER TABLE `a_picking_detail`
   ADD COLUMN IF NOT EXISTS `PickingId` bigint NOT NULL,
@@ -6654,7 +6697,11 @@ ALTER TABLE `a_receiving`
   ADD COLUMN IF NOT EXISTS `IntegrationKey` bigint NULL,
   ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `Code` varchar(255) NULL,
-  ADD COLUMN IF NOT EXISTS `DocStatus` varchar(255) NULL;
+  ADD COLUMN IF NOT EXISTS `DocStatus` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `ReceivingDate` datetime(3) NULL,
+  ADD COLUMN IF NOT EXISTS `ReceivingMode` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `ReceivingStatus` int NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `InvStatusId` int NULL;
 
 ALTER TABLE `a_receiving_detail`
   ADD COLUMN IF NOT EXISTS `ReceivingId` bigint NOT NULL,
@@ -6693,7 +6740,11 @@ ALTER TABLE `a_receiving_detail`
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `PostedCount` int NULL,
   ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL,
-  ADD COLUMN IF NOT EXISTS `IntegrationKey` bigint NULL;
+  ADD COLUMN IF NOT EXISTS `IntegrationKey` bigint NULL,
+  ADD COLUMN IF NOT EXISTS `ExpectedQty` decimal(20,6) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `RejectedQty` decimal(20,6) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `RecordStatus` int NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `NsPOLineID` bigint NULL;
 
 ALTER TABLE `a_receiving_detail_ext`
   ADD COLUMN IF NOT EXISTS `ReceivingDetailId` bigint NOT NULL,

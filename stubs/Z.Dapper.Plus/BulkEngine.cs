@@ -28,6 +28,7 @@ namespace Z.Dapper.Plus
         private static readonly ConcurrentDictionary<string, TableInfo> Tables = new ConcurrentDictionary<string, TableInfo>();
         private static readonly ConcurrentDictionary<string, long> Steps = new ConcurrentDictionary<string, long>();
         private static readonly ConcurrentDictionary<Type, PropertyInfo[]> Scalars = new ConcurrentDictionary<Type, PropertyInfo[]>();
+        private static readonly ConcurrentDictionary<Type, PropertyInfo[]> Navs = new ConcurrentDictionary<Type, PropertyInfo[]>();
 
         private class TableInfo
         {
@@ -95,14 +96,11 @@ namespace Z.Dapper.Plus
             return result;
         }
 
-        /// <summary>Writes the rows, grouped by class in the order they come, then calls each row's AfterAction.</summary>
-        public static void Execute(DapperPlusContext context, DapperPlusActionKind kind, List<object> rows, BulkSettings callSettings)
+        /// <summary>Runs the work on the context's connection (opened for it when closed, and closed after) and transaction.</summary>
+        private static void OnConnection(DapperPlusContext context, Action<IDbConnection, IDbTransaction> work)
         {
-            if (rows == null || rows.Count == 0) return;
             var conn = context.Connection;
-            var tran = context.Transaction;
-            if (conn == null) throw new InvalidOperationException("The bulk action has no connection.");
-
+            if (conn == null) throw new InvalidOperationException("The bulk action has no connection: give the context one.");
             var opened = false;
             if (conn.State != ConnectionState.Open)
             {
@@ -111,37 +109,155 @@ namespace Z.Dapper.Plus
             }
             try
             {
-                foreach (var group in rows.GroupBy(r => EntityType(r.GetType())))
-                {
-                    var plan = MakePlan(context, group.Key, conn, tran, callSettings);
-                    var list = group.ToList();
-                    switch (kind)
-                    {
-                        case DapperPlusActionKind.Insert:
-                            Insert(plan, conn, tran, list, DapperPlusActionKind.Insert);
-                            break;
-                        case DapperPlusActionKind.Update:
-                            foreach (var row in list)
-                            {
-                                Update(plan, conn, tran, row, false);
-                                After(plan, DapperPlusActionKind.Update, row);
-                            }
-                            break;
-                        case DapperPlusActionKind.Merge:
-                            foreach (var row in list) Merge(plan, conn, tran, row);
-                            break;
-                        case DapperPlusActionKind.Delete:
-                            foreach (var row in list) Delete(plan, conn, tran, row);
-                            break;
-                        default:
-                            throw new ArgumentException("Not a bulk action: " + kind);
-                    }
-                }
+                work(conn, context.Transaction);
             }
             finally
             {
                 if (opened) conn.Close();
             }
+        }
+
+        /// <summary>Writes the rows, grouped by class in the order they come, then calls each row's AfterAction.</summary>
+        public static void Execute(DapperPlusContext context, DapperPlusActionKind kind, List<object> rows, BulkSettings callSettings)
+        {
+            if (rows == null || rows.Count == 0) return;
+            OnConnection(context, (conn, tran) => Write(context, kind, rows, callSettings, conn, tran));
+        }
+
+        private static void Write(DapperPlusContext context, DapperPlusActionKind kind, List<object> rows, BulkSettings callSettings, IDbConnection conn, IDbTransaction tran)
+        {
+            foreach (var group in rows.GroupBy(r => EntityType(r.GetType())))
+            {
+                var plan = MakePlan(context, group.Key, conn, tran, callSettings);
+                var list = group.ToList();
+                switch (kind)
+                {
+                    case DapperPlusActionKind.Insert:
+                        Insert(plan, conn, tran, list, DapperPlusActionKind.Insert);
+                        break;
+                    case DapperPlusActionKind.Update:
+                        foreach (var row in list)
+                        {
+                            Update(plan, conn, tran, row, false);
+                            After(plan, DapperPlusActionKind.Update, row);
+                        }
+                        break;
+                    case DapperPlusActionKind.Merge:
+                        foreach (var row in list) Merge(plan, conn, tran, row);
+                        break;
+                    case DapperPlusActionKind.Delete:
+                        foreach (var row in list) Delete(plan, conn, tran, row);
+                        break;
+                    default:
+                        throw new ArgumentException("Not a bulk action: " + kind);
+                }
+            }
+        }
+
+        // ---- graphs ----
+
+        /// <summary>
+        /// Writes the given rows and every row reached from them through their navigation properties
+        /// (rows and lists of rows of the entity classes' assembly, not ignored in the mapping, read
+        /// without lazy loading), one class after the other, parents first: a row in another's list
+        /// is its child, a row another names alone is its parent. So each parent's AfterAction can
+        /// set its children's keys before they are written. An insert writes the given rows and the
+        /// reached rows that have no identity yet (the others are in the table already).
+        /// </summary>
+        public static void ExecuteGraph(DapperPlusContext context, DapperPlusActionKind kind, List<object> roots)
+        {
+            if (roots.Count == 0) return;
+            var assembly = EntityType(roots[0].GetType()).Assembly;
+            var rows = new List<object>(roots);
+            var seen = new HashSet<object>(roots, ReferenceEqualityComparer.Instance);
+            var parentsOf = new Dictionary<Type, HashSet<Type>>();
+            for (var i = 0; i < rows.Count; i++)
+            {
+                var row = rows[i];
+                var type = EntityType(row.GetType());
+                var map = context.FindMap(type);
+                foreach (var nav in Navigations(type, assembly))
+                {
+                    if (map != null && map.Ignored.Contains(nav.Name)) continue;
+                    var value = ReadNavigation(nav, type, row);
+                    if (value == null) continue;
+                    var many = value is IEnumerable;
+                    foreach (var other in many ? ((IEnumerable)value).Cast<object>() : new[] { value })
+                    {
+                        if (other == null) continue;
+                        var otherType = EntityType(other.GetType());
+                        if (otherType != type)
+                        {
+                            var child = many ? otherType : type;
+                            if (!parentsOf.TryGetValue(child, out var parents)) parentsOf[child] = parents = new HashSet<Type>();
+                            parents.Add(many ? type : otherType);
+                        }
+                        if (seen.Add(other)) rows.Add(other);
+                    }
+                }
+            }
+
+            var given = new HashSet<object>(roots, ReferenceEqualityComparer.Instance);
+            OnConnection(context, (conn, tran) =>
+            {
+                foreach (var type in ParentsFirst(rows.Select(r => EntityType(r.GetType())).Distinct().ToList(), parentsOf))
+                {
+                    var list = rows.Where(r => EntityType(r.GetType()) == type).ToList();
+                    if (kind == DapperPlusActionKind.Insert)
+                    {
+                        var plan = MakePlan(context, type, conn, tran, null);
+                        list = list.Where(r => given.Contains(r) || plan.Identity == null || IsDefault(plan.Identity.Property.GetValue(r), plan.Identity.Property.PropertyType)).ToList();
+                    }
+                    if (list.Count > 0) Write(context, kind, list, null, conn, tran);
+                }
+            });
+        }
+
+        /// <summary>The value of the row's identity (its mapped one, else the table's auto-increment column), or null.</summary>
+        public static object IdentityOf(DapperPlusContext context, object row)
+        {
+            object identity = null;
+            OnConnection(context, (conn, tran) => identity = MakePlan(context, EntityType(row.GetType()), conn, tran, null).Identity?.Property.GetValue(row));
+            return identity;
+        }
+
+        /// <summary>The classes in an order where each comes after its parents (in the order found when they form a circle).</summary>
+        private static List<Type> ParentsFirst(List<Type> types, Dictionary<Type, HashSet<Type>> parentsOf)
+        {
+            var done = new List<Type>();
+            var left = new List<Type>(types);
+            while (left.Count > 0)
+            {
+                var next = left.FirstOrDefault(t => !parentsOf.TryGetValue(t, out var parents) || parents.All(p => done.Contains(p) || !left.Contains(p))) ?? left[0];
+                done.Add(next);
+                left.Remove(next);
+            }
+            return done;
+        }
+
+        private static IEnumerable<PropertyInfo> Navigations(Type type, Assembly assembly)
+        {
+            return Navs.GetOrAdd(type, t => t.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.CanRead && p.GetIndexParameters().Length == 0 && !IsScalar(p.PropertyType) && RowClass(p.PropertyType) != null)
+                .Where(p => !p.GetCustomAttributes(true).Any(a => a.GetType().Name == "NotMappedAttribute"))
+                .ToArray()).Where(p => RowClass(p.PropertyType).Assembly == assembly);
+        }
+
+        /// <summary>The row class a navigation property holds: its own type, or the element type of a list.</summary>
+        private static Type RowClass(Type t)
+        {
+            if (t.IsClass && !typeof(IEnumerable).IsAssignableFrom(t)) return t;
+            var list = t.IsGenericType && t.GetGenericTypeDefinition() == typeof(IEnumerable<>) ? t
+                : t.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
+            var element = list?.GetGenericArguments()[0];
+            return element != null && element.IsClass && element != typeof(string) ? element : null;
+        }
+
+        /// <summary>A navigation's value, read from its field when it has one, so no lazy loading is started.</summary>
+        private static object ReadNavigation(PropertyInfo nav, Type type, object row)
+        {
+            var field = type.GetField("<" + nav.Name + ">k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
+            return field != null ? field.GetValue(row) : nav.GetValue(row);
         }
 
         private static Type EntityType(Type type)

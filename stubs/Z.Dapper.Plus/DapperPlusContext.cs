@@ -16,7 +16,11 @@ namespace Z.Dapper.Plus
     {
         private readonly Dictionary<string, EntityMap> _mappings = new Dictionary<string, EntityMap>();
 
+        /// <summary>The newest context made on each connection: actions made on the connection itself use its mappings.</summary>
+        private static readonly ConditionalWeakTable<IDbConnection, DapperPlusContext> OnConnection = new ConditionalWeakTable<IDbConnection, DapperPlusContext>();
+
         private readonly bool _ownsConnection;
+        private readonly DapperPlusContext _lender;
         private BulkOperation _options;
 
         public IDbConnection Connection { get; set; }
@@ -29,6 +33,11 @@ namespace Z.Dapper.Plus
             _ownsConnection = true;
         }
 
+        /// <summary>A context with no connection yet: set Connection (or call BeginTransaction(connection)) before its first action.</summary>
+        public DapperPlusContext()
+        {
+        }
+
         public DapperPlusContext(IDbConnection connection)
             : this(connection, null)
         {
@@ -38,6 +47,25 @@ namespace Z.Dapper.Plus
         {
             Connection = connection ?? transaction?.Connection;
             Transaction = transaction;
+            if (Connection != null) OnConnection.AddOrUpdate(Connection, this);
+        }
+
+        private DapperPlusContext(IDbConnection connection, IDbTransaction transaction, DapperPlusContext lender)
+        {
+            Connection = connection;
+            Transaction = transaction;
+            _lender = lender;
+        }
+
+        /// <summary>
+        /// The context of an action made on a connection or transaction itself: it uses the mappings
+        /// of the newest context made on that connection, else the process-wide ones.
+        /// </summary>
+        internal static DapperPlusContext For(IDbConnection connection, IDbTransaction transaction)
+        {
+            connection = connection ?? transaction.Connection;
+            OnConnection.TryGetValue(connection, out var lender);
+            return new DapperPlusContext(connection, transaction, lender);
         }
 
         /// <summary>Options applied to every later action of this context.</summary>
@@ -60,10 +88,25 @@ namespace Z.Dapper.Plus
         /// <summary>This context's mapping of T; every call for the same T returns the same mapping.</summary>
         public DapperPlusEntityMapper<T> Entity<T>()
         {
-            return Entity<T>(null);
+            return Entity<T>((string)null);
+        }
+
+        /// <summary>Another name of Entity&lt;T&gt;().</summary>
+        public DapperPlusEntityMapper<T> EntityMap<T>()
+        {
+            return Entity<T>((string)null);
+        }
+
+        /// <summary>This context's mapping of T, set up by the given callback.</summary>
+        public DapperPlusEntityMapper<T> Entity<T>(Action<DapperPlusEntityMapper<T>> configure)
+        {
+            var mapper = Entity<T>((string)null);
+            configure(mapper);
+            return mapper;
         }
 
         /// <summary>This context's mapping of T under a mapping name (null is the default mapping).</summary>
+        [OverloadResolutionPriority(1)]
         public DapperPlusEntityMapper<T> Entity<T>(string mapperKey)
         {
             var key = DapperPlusManager.MapKey(typeof(T), mapperKey);
@@ -78,7 +121,7 @@ namespace Z.Dapper.Plus
             }
         }
 
-        /// <summary>The mapping of a class: this context's, else the process-wide one, else none.</summary>
+        /// <summary>The mapping of a class: this context's, else its lender's, else the process-wide one, else none.</summary>
         internal EntityMap FindMap(Type type)
         {
             var key = DapperPlusManager.MapKey(type, null);
@@ -86,7 +129,79 @@ namespace Z.Dapper.Plus
             {
                 if (_mappings.TryGetValue(key, out var map)) return map;
             }
+            if (_lender != null) return _lender.FindMap(type);
             return DapperPlusManager.Mappings.TryGetValue(key, out var global) ? global : null;
+        }
+
+        /// <summary>
+        /// Inserts the row (or the rows of a list) and the rows reached from it through its navigation
+        /// properties that are not in the table yet, parents first, identities set back.
+        /// </summary>
+        public void Insert<T>(T item)
+        {
+            BulkEngine.ExecuteGraph(this, DapperPlusActionKind.Insert, BulkEngine.Flatten(new object[] { item }));
+        }
+
+        /// <summary>As Insert; returns the identity the database gave the row.</summary>
+        public long InsertGetIdentity<T>(T item)
+        {
+            Insert(item);
+            return Convert.ToInt64(BulkEngine.IdentityOf(this, item));
+        }
+
+        /// <summary>Updates by key the row (or the rows of a list) and the rows reached from it through its navigation properties.</summary>
+        public void Update<T>(T item)
+        {
+            BulkEngine.ExecuteGraph(this, DapperPlusActionKind.Update, BulkEngine.Flatten(new object[] { item }));
+        }
+
+        /// <summary>
+        /// Merges the row (or the rows of a list) and the rows reached from it through its navigation
+        /// properties, parents first: new rows are inserted, existing ones updated by key.
+        /// </summary>
+        public void BulkSave<T>(T item)
+        {
+            BulkEngine.ExecuteGraph(this, DapperPlusActionKind.Merge, BulkEngine.Flatten(new object[] { item }));
+        }
+
+        /// <summary>Inserts the given rows of any classes, each with its mapping; with none given it writes nothing.</summary>
+        public void BulkInsert(params object[] items)
+        {
+            BulkEngine.Execute(this, DapperPlusActionKind.Insert, BulkEngine.Flatten(items), null);
+        }
+
+        /// <summary>The actions of this context are written when called, so nothing is left to save.</summary>
+        public void SaveChanges()
+        {
+        }
+
+        /// <summary>Starts a transaction on the connection for this context's next actions; when one is open already, they go on in it.</summary>
+        public void BeginTransaction()
+        {
+            if (Transaction != null) return;
+            if (Connection == null) throw new InvalidOperationException("The context has no connection to start a transaction on.");
+            if (Connection.State != ConnectionState.Open) Connection.Open();
+            Transaction = Connection.BeginTransaction();
+        }
+
+        /// <summary>As BeginTransaction(), on the given connection, which becomes this context's.</summary>
+        public void BeginTransaction(IDbConnection connection)
+        {
+            if (Connection != connection)
+            {
+                Connection = connection;
+                Transaction = null;
+                OnConnection.AddOrUpdate(connection, this);
+            }
+            BeginTransaction();
+        }
+
+        /// <summary>Commits the transaction the context's actions ran in, if one is open.</summary>
+        public void CommitTransaction()
+        {
+            if (Transaction == null) return;
+            Transaction.Commit();
+            Transaction = null;
         }
 
         public DapperPlusActionSet<T> BulkInsert<T>(T item, params Func<T, object>[] selectors)
@@ -219,6 +334,7 @@ namespace Z.Dapper.Plus
 
         public void Dispose()
         {
+            if (Connection != null && OnConnection.TryGetValue(Connection, out var current) && current == this) OnConnection.Remove(Connection);
             if (_ownsConnection) Connection?.Dispose();
         }
     }

@@ -86,6 +86,12 @@ namespace Z.Dapper.Plus
             return this;
         }
 
+        /// <summary>Another name of AfterAction.</summary>
+        public DapperPlusEntityMapper<T> AfterCRUD(Action<DapperPlusActionKind, T> action)
+        {
+            return AfterAction(action);
+        }
+
         /// <summary>Options applied to every action on this class.</summary>
         public DapperPlusEntityMapper<T> UseBulkOptions(Action<BulkOperation<T>> options)
         {

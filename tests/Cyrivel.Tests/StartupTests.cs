@@ -43,7 +43,8 @@ namespace Cyrivel.Tests
         }
     }
 
-    public class StartupTests : IClassFixture<CyrivelFactory>
+    [Collection("Cyrivel")]
+    public class StartupTests
     {
         private readonly CyrivelFactory _factory;
 

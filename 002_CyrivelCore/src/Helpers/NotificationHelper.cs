@@ -1434,9 +1434,10 @@ namespace Cyrivel.Core.Helpers
 
         /// <summary>
         /// Sends one FCM push to the device token stored on the user's first session. If the user
-        /// id is unknown, nothing is sent and the method still reports success.
+        /// id is unknown, nothing is sent and the method still reports success. A type (for
+        /// example "Receiving") is sent with the push as its data.
         /// </summary>
-        private static async Task<NotificationResponse> PushNotification(int userId, string title, string body)
+        public static async Task<NotificationResponse> PushNotification(int userId, string title, string body, string type = null)
         {
             List<MessageModel> listMessageModelObj = new List<MessageModel>();
             using (var db = new CyrivelDataEntities())
@@ -1451,6 +1452,7 @@ namespace Cyrivel.Core.Helpers
                             message = new NotificationModel
                             {
                                 token = user.a_user_session.FirstOrDefault().Token,
+                                data = type == null ? null : new Dictionary<string, string> { { "type", type } },
                                 notification = new NotificationBody
                                 {
                                     body = body,
@@ -1488,7 +1490,7 @@ namespace Cyrivel.Core.Helpers
                     if (result.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         await GetAccessTokenAsync();
-                        await PushNotification(userId, title, body);
+                        await PushNotification(userId, title, body, type);
                     }
                     else if (!result.IsSuccessful)
                     {
@@ -1512,6 +1514,8 @@ namespace Cyrivel.Core.Helpers
         internal class NotificationModel
         {
             public string token { get; set; }
+            [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+            public Dictionary<string, string> data { get; set; }
             public NotificationBody notification { get; set; }
         }
 

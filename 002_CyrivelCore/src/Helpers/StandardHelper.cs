@@ -219,8 +219,9 @@ namespace Cyrivel.Core.Helpers
             if (string.IsNullOrWhiteSpace(warehouseCode))
                 return null;
 
-            return WithConnection(connection, conn => conn.QueryFirstOrDefault<a_warehouse>(
-                WarehouseSelect + " WHERE Code = @Code ORDER BY IsActive DESC, WarehouseId LIMIT 1", new { Code = warehouseCode.Trim() }));
+            // With its entity and entity group, as callers read warehouse.a_entity.a_entity_group.CompanyId.
+            return WithConnection(connection, conn => conn.QueryFirstOrDefault<int?>(
+                "SELECT WarehouseId FROM a_warehouse WHERE Code = @Code ORDER BY IsActive DESC, WarehouseId LIMIT 1", new { Code = warehouseCode.Trim() }) is int id ? LoadWarehouse(conn, id) : null);
         }
 
         public static a_warehouse GetWarehouse(int warehouseId)
@@ -247,6 +248,8 @@ namespace Cyrivel.Core.Helpers
             if (entity != null)
             {
                 entity.a_entity_group = conn.QueryFirstOrDefault<a_entity_group>("SELECT * FROM a_entity_group WHERE EntityGroupId = @EntityGroupId", new { entity.EntityGroupId });
+                if (entity.a_entity_group != null) // callers also read warehouse.a_entity.a_entity_group.a_company
+                    entity.a_entity_group.a_company = conn.QueryFirstOrDefault<a_company>("SELECT * FROM a_company WHERE CompanyId = @CompanyId", new { entity.a_entity_group.CompanyId });
                 warehouse.a_entity = entity;
             }
             return warehouse;
@@ -606,6 +609,91 @@ namespace Cyrivel.Core.Helpers
         }
 
         #endregion --RFID--
+
+        #region --Submission--
+
+        /// <summary>
+        /// The status last logged for a handheld submission id ("1" started, "2" done, as the
+        /// callers log it), or "0" when the id has not been seen (or is empty), so a resent
+        /// submission can be answered without processing it twice.
+        /// </summary>
+        public static string CheckDuplicateSubmission(string submissionId)
+        {
+            if (string.IsNullOrEmpty(submissionId))
+                return "0";
+
+            return WithConnection(null, conn => conn.QueryFirstOrDefault<string>(
+                "SELECT Status FROM a_submission_log WHERE SubmissionId = @SubmissionId",
+                new { SubmissionId = submissionId })) ?? "0";
+        }
+
+        /// <summary>
+        /// Records the status of a handheld submission id, keeping one row per id.
+        /// </summary>
+        public static void LogSubmission(string submissionId, int userId, string status)
+        {
+            if (string.IsNullOrEmpty(submissionId))
+                return;
+
+            WithConnection(null, conn => conn.Execute(
+                @"INSERT INTO a_submission_log (SubmissionId, UserId, Status, CreatedDate) VALUES (@SubmissionId, @UserId, @Status, NOW(3))
+                  ON DUPLICATE KEY UPDATE UserId = @UserId, Status = @Status, UpdatedDate = NOW(3)",
+                new { SubmissionId = submissionId, UserId = userId, Status = status }));
+        }
+
+        #endregion --Submission--
+
+        #region --Picking notification and integration--
+
+        /// <summary>
+        /// Pushes (FCM) to the handhelds of the "Transfer Order" recipients of the order's
+        /// warehouse and destination warehouse that the order has been picked, with its picked
+        /// quantity.
+        /// </summary>
+        public static async Task SendPickingFCMNotification(int compId, a_order order, List<a_picking_detail> pickingDetails)
+        {
+            var recipients = await NotificationHelper.GetNotififyRecipients("Transfer Order", order.WarehouseId, order.DestinationWarehouseId);
+            if (recipients == null)
+                return;
+
+            string title = "Transfer Picking Completed";
+            string body = $"Order {order.RefNo} has been picked. [Picked Qty: {pickingDetails.Sum(x => x.PickedQty):0.##}, Picked Date: {DateTime.Now:yyyy-MM-dd HH:mm:ss}]";
+            foreach (int userId in recipients.HHTRecipients.Distinct())
+            {
+                await NotificationHelper.PushNotification(userId, title, body, "Picking");
+            }
+        }
+
+        /// <summary>
+        /// Sends the picked lines of a DODN order to the ERP as a DO/DN request (from the order's
+        /// sub-warehouse to its destination sub-warehouse), on behalf of the order's creator.
+        /// </summary>
+        public static async Task<JsonDefaultResponse> SendPickingIntegrationAsync(int compId, a_order order, List<a_picking_detail> pickingDetails)
+        {
+            string username = WithConnection(null, conn => conn.QueryFirstOrDefault<string>(
+                "SELECT Username FROM a_user WHERE UserId = @UserId", new { UserId = order.CreatedBy }));
+
+            var model = new Cyrivel.Core.Models.Pelvilix.DODNAdjustmentModel
+            {
+                WHSL = order.SubWarehouseId.HasValue ? GetSubWarehouse(order.SubWarehouseId.Value)?.Code : null,
+                TWSL = order.DestinationSubWarehouseId.HasValue ? GetSubWarehouse(order.DestinationSubWarehouseId.Value)?.Code : null,
+                WHLO = GetWarehouse(order.WarehouseId).Code,
+                RPDT = DateTime.Now.ToString("yyyyMMdd"),
+                RORN = order.RefNo,
+                MSGN = "",
+                DODNAdjustmentDetails = pickingDetails.GroupBy(x => x.a_order_detail.ItemMasterId).Select(x => new Cyrivel.Core.Models.Pelvilix.DODNAdjustmentDetails
+                {
+                    ITNO = GetItemMaster(x.Key).Code,
+                    ALQT = ((int)x.Sum(y => y.PickedQty)).ToString(),
+                    DLQT = ((int)x.Sum(y => y.PickedQty)).ToString(),
+                    TRTP = "MVL"
+                }).ToList()
+            };
+
+            return await Cyrivel.Core.V1.Logics.Integration.PELVILIX.PelvilixAPI.DODNRequest(compId, order.CreatedBy, username, model, true, "TransferIssuance", order.OrderId);
+        }
+
+        #endregion --Picking notification and integration--
     }
 }
 

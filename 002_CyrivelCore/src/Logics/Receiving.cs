@@ -841,7 +841,7 @@ namespace Cyrivel.Core.Logics
                                                 // quantity stay active.
                                                 foreach (a_receiving_detail existDetail in existDetailsList)
                                                 {
-                                                    ReceivingDetailFormat existingDetail = order.Details.FirstOrDefault(x => x.IntegrationKey == existDetail.LineNo);
+                                                    ReceivingCreateOrderDetailFormat existingDetail = order.Details.FirstOrDefault(x => x.IntegrationKey == existDetail.LineNo);
                                                     if (existingDetail == null)
                                                     {
                                                         if (existDetail.GeneratedQty <= 0 && existDetail.IsActive)

@@ -132,6 +132,7 @@ namespace Cyrivel.Core.Logics
                     order.CompanyId = compid;
                     order.WarehouseId = warehouseId;
                     order.DestinationWarehouseId = destinationWarehouseId;
+                    order.IsTransfer = true; // the transfer reservation's other actions (read, update, approve, reject, cancel) look it up by IsTransfer
                     order.RefNo = order_number;
                     order.DocType = data.DocType.ToString();
                     order.CustomerId = customerId;

@@ -242,6 +242,7 @@ namespace Cyrivel.Data.Model
         public virtual DbSet<a_write_off_ext> a_write_off_ext { get; set; }
         public virtual DbSet<a_write_off_reason> a_write_off_reason { get; set; }
         public virtual DbSet<a_write_off_serial> a_write_off_serial { get; set; }
+        public virtual DbSet<a_inventory_status> a_inventory_status { get; set; }
         public virtual DbSet<a_zone> a_zone { get; set; }
         public virtual DbSet<a_zone_ext> a_zone_ext { get; set; }
         public virtual DbSet<a_zone_summary> a_zone_summary { get; set; }

@@ -65,6 +65,7 @@ namespace Cyrivel.Data.Model
         public Nullable<System.DateTime> PostedDate { get; set; }
         public Nullable<int> PostedCount { get; set; }
         public Nullable<System.DateTime> LastPostedDate { get; set; }
+        public string CountingReferenceCode { get; set; }
         public virtual System.Collections.Generic.ICollection<a_adjustment_attachment> a_adjustment_attachment { get; set; }
         public virtual System.Collections.Generic.ICollection<a_adjustment_serial> a_adjustment_serial { get; set; }
         public virtual System.Collections.Generic.ICollection<a_order_tran> a_order_tran { get; set; }

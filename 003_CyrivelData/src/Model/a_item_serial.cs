@@ -61,6 +61,7 @@ namespace Cyrivel.Data.Model
         public bool HasChild { get; set; }
         public Nullable<long> OriginSerialId { get; set; }
         public Nullable<long> ParentSerialId { get; set; }
+        public string ParentSerial { get; set; }
         public int PrintedCount { get; set; }
         public int SplitCount { get; set; }
         public bool IsActive { get; set; }

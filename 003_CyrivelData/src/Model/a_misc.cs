@@ -72,6 +72,7 @@ namespace Cyrivel.Data.Model
         public Nullable<System.DateTime> PostedDate { get; set; }
         public Nullable<int> PostedCount { get; set; }
         public Nullable<System.DateTime> LastPostedDate { get; set; }
+        public string ExternPoNo { get; set; }
     
         public virtual a_customer a_customer { get; set; }
         public virtual ICollection<a_misc_detail> a_misc_detail { get; set; }

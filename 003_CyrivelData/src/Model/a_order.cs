@@ -110,6 +110,10 @@ namespace Cyrivel.Data.Model
         /// </summary>
         public Nullable<long> IntegrationKey { get; set; }
         public Nullable<long> IntegrationKey2 { get; set; }
+        public Nullable<int> VendorId { get; set; }
+        public Nullable<int> AreaId { get; set; }
+        public string TargetOrderNo { get; set; }
+        public Nullable<int> PickerUserId { get; set; }
     
         public virtual a_company a_company { get; set; }
         public virtual a_customer a_customer { get; set; }

@@ -66,6 +66,7 @@ namespace Cyrivel.Data.Model
         public Nullable<System.DateTime> LastPostedDate { get; set; }
         public Nullable<long> IntegrationKey { get; set; }
         public Nullable<long> IntegrationKey2 { get; set; }
+        public string ExternLineNo { get; set; }
     
         public virtual a_customer_special_request a_customer_special_request { get; set; }
         public virtual a_item_master a_item_master { get; set; }

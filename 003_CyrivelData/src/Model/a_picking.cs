@@ -75,6 +75,8 @@ namespace Cyrivel.Data.Model
         public Nullable<System.DateTime> PostedDate { get; set; }
         public Nullable<int> PostedCount { get; set; }
         public Nullable<System.DateTime> LastPostedDate { get; set; }
+        public Nullable<int> AreaId { get; set; }
+        public Nullable<int> PickerUserId { get; set; }
     
         public virtual a_delivery_order a_delivery_order { get; set; }
         public virtual ICollection<a_invalid_scan> a_invalid_scan { get; set; }

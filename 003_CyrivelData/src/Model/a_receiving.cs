@@ -92,6 +92,10 @@ namespace Cyrivel.Data.Model
         public Nullable<int> PostedCount { get; set; }
         public Nullable<long> IntegrationKey { get; set; }
         public Nullable<System.DateTime> LastPostedDate { get; set; }
+        public Nullable<System.DateTime> ReceivingDate { get; set; }
+        public string ReceivingMode { get; set; }
+        public int ReceivingStatus { get; set; }
+        public Nullable<int> InvStatusId { get; set; }
     
         public virtual a_area a_area { get; set; }
         public virtual a_company a_company { get; set; }

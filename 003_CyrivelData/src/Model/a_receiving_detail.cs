@@ -69,6 +69,10 @@ namespace Cyrivel.Data.Model
         public Nullable<int> PostedCount { get; set; }
         public Nullable<System.DateTime> LastPostedDate { get; set; }
         public Nullable<long> IntegrationKey { get; set; }
+        public decimal ExpectedQty { get; set; }
+        public decimal RejectedQty { get; set; }
+        public int RecordStatus { get; set; }
+        public Nullable<long> NsPOLineID { get; set; }
     
         public virtual a_item_master a_item_master { get; set; }
         public virtual a_item_uom a_item_uom { get; set; }

@@ -5,7 +5,7 @@ namespace JsonDataClass.Standard
     public class JsonSqlDeliveryOrderDetails
     {
         public long DetailId { get; set; }
-        public uint PendingQty { get; set; }
+        public decimal PendingQty { get; set; }
         public List<JsonSqlDeliveryOrderSerial> SerialList { get; set; }
     }
 }

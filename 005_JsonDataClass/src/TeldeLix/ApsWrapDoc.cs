@@ -12,7 +12,7 @@ namespace JsonDataClass.TeldeLix
         public string Description { get; set; }
         public long OrderId { get; set; }
         public long PickingId { get; set; }
-        public long? Qty { get; set; }
+        public decimal Qty { get; set; }
         public string Refno { get; set; }
         public List<serialInfo> serialInfoList { get; set; }
         public string Sku { get; set; }

@@ -8,7 +8,7 @@ namespace JsonDataClass.V2
         public string Batch { get; set; }
         public int BinId { get; set; }
         public string Brand { get; set; }
-        public string ChildEpcs { get; set; }
+        public List<string> ChildEpcs { get; set; }
         public string ChildSerial { get; set; }
         public string Color { get; set; }
         public long DeliveryOrderSerialId { get; set; }

@@ -13,5 +13,13 @@ namespace Cyrivel.Core.V2.Helpers
         {
             return value / 1.000000000000000000000000000000000m;
         }
+
+        /// <summary>
+        /// The display text of an enum member (its Description attribute, or its name).
+        /// </summary>
+        public static string GetEnumDescription(System.Enum value)
+        {
+            return EnumHelper.GetEnumDescription(value);
+        }
     }
 }

@@ -205,7 +205,7 @@ namespace Cyrivel.Core.V2.Helpers
                             {
                                 try
                                 {
-                                    bcp.BulkMerge<List<a_bin_summary>>(binSummaries)
+                                    bcp.BulkMerge(binSummaries)
                                         .ThenBulkMerge(x => x.a_bin_summary_log);
                                     sbm.Commit();
                                     _log.Log("Bulk Merge Bin Summary", new List<string> { string.Format("Bin summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, batch * 3000) });
@@ -236,7 +236,7 @@ namespace Cyrivel.Core.V2.Helpers
                         {
                             try
                             {
-                                bcp.BulkMerge<List<a_bin_summary>>(binSummaries).ThenBulkMerge(x => x.a_bin_summary_log);
+                                bcp.BulkMerge(binSummaries).ThenBulkMerge(x => x.a_bin_summary_log);
                                 db2.Commit();
                                 _log.Log("Bulk Merge Bin Summary", new List<string> {
                                     string.Format("Bin summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, ((batch - 1) * 3000) + binSummaries.Count),
@@ -346,7 +346,7 @@ namespace Cyrivel.Core.V2.Helpers
                             {
                                 try
                                 {
-                                    bcp.BulkMerge<List<a_zone_summary>>(zoneSummaries)
+                                    bcp.BulkMerge(zoneSummaries)
                                         .ThenBulkMerge(x => x.a_zone_summary_log);
                                     sbm.Commit();
                                     _log.Log("Bulk Merge Zone Summary", new List<string> { string.Format("Zone summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, batch * 3000) });
@@ -370,7 +370,7 @@ namespace Cyrivel.Core.V2.Helpers
                         {
                             try
                             {
-                                bcp.BulkMerge<List<a_zone_summary>>(zoneSummaries).ThenBulkMerge(x => x.a_zone_summary_log);
+                                bcp.BulkMerge(zoneSummaries).ThenBulkMerge(x => x.a_zone_summary_log);
                                 db2.Commit();
                                 _log.Log("Bulk Merge Zone Summary", new List<string> {
                                     string.Format("Zone summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, ((batch - 1) * 3000) + zoneSummaries.Count),
@@ -482,7 +482,7 @@ namespace Cyrivel.Core.V2.Helpers
                             {
                                 try
                                 {
-                                    bcp.BulkMerge<List<a_warehouse_summary>>(whSummaries)
+                                    bcp.BulkMerge(whSummaries)
                                         .ThenBulkMerge(x => x.a_warehouse_summary_log);
                                     sbm.Commit();
                                     _log.Log("Bulk Merge Warehouse Summary", new List<string> { string.Format("Warehouse summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, batch * 3000) });
@@ -506,7 +506,7 @@ namespace Cyrivel.Core.V2.Helpers
                         {
                             try
                             {
-                                bcp.BulkMerge<List<a_warehouse_summary>>(whSummaries).ThenBulkMerge(x => x.a_warehouse_summary_log);
+                                bcp.BulkMerge(whSummaries).ThenBulkMerge(x => x.a_warehouse_summary_log);
                                 db2.Commit();
                                 _log.Log("Bulk Merge Warehouse Summary", new List<string> {
                                     string.Format("Warehouse summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, ((batch - 1) * 3000) + whSummaries.Count),

@@ -232,7 +232,7 @@ namespace Cyrivel.Core.V2.Logics
                         };
                         var adjSerial = new a_adjustment_serial()
                         {
-                            ItemSerialId = virtualCarton.ItemSerialId,
+                            ItemSerialId = (long)virtualCarton.ItemSerialId,
                             OriginalQty = virtualCarton.BaseQty,
                             NewQty = (virtualCarton.BaseQty - requestBody.NewQty),
                             QtyToAdjust = requestBody.NewQty,
@@ -269,7 +269,7 @@ namespace Cyrivel.Core.V2.Logics
                             // The email task is started and not awaited. The response and the
                             // transaction do not wait for it, and its outcome is not reported to
                             // the caller.
-                            Task.Run(async () => await Helpers.EmailHelper.SendAdjustmentEmail(compId: compId, adjId: selectedAdj.AdjustmentId, type: type));
+                            Task.Run(async () => await Helpers.EmailHelper.SendAdjustmentEmail(compId: compId, id: selectedAdj.AdjustmentId, type: type));
                         }
                     }
                 }

@@ -317,7 +317,7 @@ namespace Cyrivel.Core.V2.Logics
                                 Serial = $"VQ{requestBody.ItemMasterId}W{quarBin.WarehouseId}",
                                 EncodedEPC = $"VQ{requestBody.ItemMasterId}W{quarBin.WarehouseId}",
                                 ItemUomId = (int)requestBody.ItemUomId,
-                                Qty = requestBody.NewQty,
+                                Qty = (decimal)requestBody.NewQty,
                                 PrintedCount = 1,
                                 IsActive = true,
                                 IsReceived = true,

@@ -256,7 +256,7 @@ namespace Cyrivel.Core.V2.Logics
                                 IEnumerable<TransactionModel> data = await ctx.Database.Connection.QueryAsync<TransactionModel>(serialQuery, new
                                 {
                                     Warehouse = selectedRcv.WarehouseId,
-                                    Type = (int)InventoryTransactionType.Receiving,
+                                    Type = (int)JsonDataClass.TransactionType.Receiving,
                                     SerialId = rcvSerialList.Select(x => x.ItemSerialId)
                                 }).ConfigureAwait(false);
 

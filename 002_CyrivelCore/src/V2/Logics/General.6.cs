@@ -251,7 +251,7 @@ namespace Cyrivel.Core.V2.Logics
                     sqlGetSerialDetails.Append("SELECT ItemSerialId, NULL AS TransactionId, Qty, ItemMasterId, @Warehouse AS WarehouseId, @Type AS TransactionType, BinId as OriginBin ");
                     sqlGetSerialDetails.Append("FROM a_item_serial ");
                     sqlGetSerialDetails.Append("WHERE ItemSerialId IN @Serial");
-                    var serialDetailList = await connection.QueryAsync<TransactionModel>(sqlGetSerialDetails.ToString(), new { Warehouse = binWarehouseId, Type = (int)InventoryHelper.TransactionTypeList.IssueOut, Serial = itemSerialList }).ConfigureAwait(false);
+                    var serialDetailList = await connection.QueryAsync<TransactionModel>(sqlGetSerialDetails.ToString(), new { Warehouse = binWarehouseId, Type = (int)JsonDataClass.TransactionType.Issuance, Serial = itemSerialList }).ConfigureAwait(false);
 
                     // The transaction id is a local timestamp to the millisecond, 17 digits long,
                     // so two calls in the same millisecond share an id.

@@ -99,7 +99,7 @@ namespace Cyrivel.Core.V2.Logics
                     IEnumerable<TransactionModel> serialDetailList = await conn.QueryAsync<TransactionModel>(serialSql.ToString(),
                         new {
                             Warehouse = ((int)InventoryHelper.InventoryDefaultValue.WarehouseId),
-                            Type = ((int)InventoryHelper.TransactionType.PUTAWAY),
+                            Type = ((int)JsonDataClass.TransactionType.Putaway),
                             Destination = selectedBinId,
                             SerialId = requestBody.SerialId
                         }).ConfigureAwait(false);
@@ -144,7 +144,7 @@ namespace Cyrivel.Core.V2.Logics
                     // for the transaction record to be written.
                     Task.Run(() =>
                     {
-                        InventoryHelper.UpdateSerialTransaction(TransactionId, serialDetailList);
+                        InventoryHelper.UpdateSerialTransaction(TransactionId, serialDetailList, (int)InventoryHelper.InventoryDefaultValue.CreatedById);
                     });
 
                     List<SummaryModel> summaries = new List<SummaryModel>();

@@ -275,7 +275,7 @@ namespace Cyrivel.Core.V2.Logics
                 {
                     Warehouse = requestBody.WarehouseId,
                     SerialId = selectedSerialList,
-                    Type = (int)InventoryTransactionType.Picking
+                    Type = (int)JsonDataClass.TransactionType.Picking
                 }).ConfigureAwait(false);
 
                 const string pickingDetailUpdateSQL = @"

@@ -210,7 +210,7 @@ namespace Cyrivel.Core.V2.Logics
 
 								//add into transaction
 								await Cyrivel.Core.V2.Helpers.InventoryHelper.UpdateSerialTransactionWithConnAsync(
-									DateTime.Now.ToString("yyyyMMddHHmmssfff"), transactions, userId, userName, ipAddress, company.CompanyId, type: TransactionType.PairingIn, db: connection);
+									DateTime.Now.ToString("yyyyMMddHHmmssfff"), transactions, userId, userName, ipAddress, company.CompanyId, type: TransactionType.PairingIn, connection: connection);
 
 								resp.Success = true;
 								resp.Message = $"Scanned serials paired successfully";
@@ -371,7 +371,7 @@ update a_receiving_serial set IsActive = b'0', DeactivatedBy = @User, Deactivate
 
 							//add into transaction
 							await Cyrivel.Core.V2.Helpers.InventoryHelper.UpdateSerialTransactionWithConnAsync(
-								DateTime.Now.ToString("yyyyMMddHHmmssfff"), transactions, userId, userName, ipAddress, company.CompanyId, type: TransactionType.UnlinkIn, db: connection);
+								DateTime.Now.ToString("yyyyMMddHHmmssfff"), transactions, userId, userName, ipAddress, company.CompanyId, type: TransactionType.UnlinkIn, connection: connection);
 
 							resp.Success = true;
 							resp.Message = $"Scanned serials un-paired successfully";

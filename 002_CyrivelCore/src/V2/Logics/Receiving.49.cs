@@ -260,7 +260,7 @@ namespace Cyrivel.Core.V2.Logics
                         var items = (await connection.QueryAsync<V2.Models.TransactionModel>(trans, new
                         {
                             Warehouse = requestBody.WarehouseId,
-                            Type = (int)V2.Models.TRANSACTION_TYPE.TRANSFERRED_IN,
+                            Type = (int)JsonDataClass.TransactionType.TransferIn,
                             SerialId = requestBody.NewEpcDetails.Select(x => x.ItemSerialId)
                         }).ConfigureAwait(false)).ToList();
 

@@ -1,6 +1,7 @@
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
+using JsonDataClass;
 using JsonDataClass.Dorvanix.V2;
 using MySql.Data.MySqlClient;
 using Dapper;
@@ -445,7 +446,7 @@ namespace Cyrivel.Core.V2.Logics
                             ";
 
                                 var adserialList = await connection.QueryAsync<TransactionModel>(query,
-                                    new { Warehouse = requestBody.WarehouseId, Type = (int)TransactionType.Adjustment_Positive, EPC = requestBody.EpcDetails, AdjRef = adjOrder.RefNo }).ConfigureAwait(false);
+                                    new { Warehouse = requestBody.WarehouseId, Type = (int)TransactionType.AdjustmentPlus, EPC = requestBody.EpcDetails, AdjRef = adjOrder.RefNo }).ConfigureAwait(false);
 
                                 // This passes true where free pairing passes false.
                                 List<a_item_tran> itemTranList = Helpers.InventoryHelper.GetItemTran(DateTime.Now.ToString("yyyyMMddHHmmssfff"), adserialList, true, userId);

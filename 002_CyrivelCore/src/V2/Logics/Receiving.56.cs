@@ -488,7 +488,7 @@ namespace Cyrivel.Core.V2.Logics
                     // The timestamp reference has millisecond precision and is shared by every
                     // transaction row produced in this call.
                     var tranRef = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                    tran.AddRange(InventoryHelper.GetItemTran(tranRef, transactions, newTran: false, userId: userId));
+                    tran.AddRange(InventoryHelper.GetItemTran(tranRef, transactions, IsInventoryTransaction: false, userId: userId));
 
                     // If no active serials matched, no transaction rows are written.
                     if (tran.Any())

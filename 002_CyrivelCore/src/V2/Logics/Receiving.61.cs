@@ -90,7 +90,7 @@ namespace Cyrivel.Core.V2.Logics
                 var serialDetailListPutaway = await connection.QueryAsync<TransactionModel>(backupOriginBinJoinQuery, new
                 {
                     Warehouse = requestBody.WarehouseId,
-                    Type = (int)TransactionTypeEnum.PUTAWAY,
+                    Type = (int)JsonDataClass.TransactionType.Putaway,
                     Destination = checkPalletResult.BinId,
                     SerialId = requestBody.SerialList
                 }).ConfigureAwait(false);
@@ -114,7 +114,7 @@ namespace Cyrivel.Core.V2.Logics
                 var serialDetailListPalletize = await connection.QueryAsync<TransactionModel>(serialDetailListJoinQuery, new
                 {
                     Warehouse = requestBody.WarehouseId,
-                    Type = (int)TransactionTypeEnum.PALLET_PALLETIZE,
+                    Type = (int)JsonDataClass.TransactionType.Palletization,
                     Remark = checkPalletResult.Serial,
                     SerialId = requestBody.SerialList
                 }).ConfigureAwait(false);
@@ -282,7 +282,7 @@ namespace Cyrivel.Core.V2.Logics
                 var serialTranDetailList = await connection.QueryAsync<TransactionModel>(serialDetailListJoinQuery, new
                 {
                     Warehouse = requestBody.WarehouseId,
-                    Type = (int)TransactionTypeEnum.PALLET_DEPALLETIZE,
+                    Type = (int)JsonDataClass.TransactionType.DePalletization,
                     Remark = checkPalletResult.Serial,
                     SerialId = requestBody.SerialList
                 }).ConfigureAwait(false);

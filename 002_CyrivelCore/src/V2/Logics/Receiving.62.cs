@@ -394,7 +394,7 @@ namespace Cyrivel.Core.V2.Logics
                                 // The call is fire-and-forget: it is not awaited, runs outside the
                                 // transaction scope, and may start before the local writes commit;
                                 // its failure does not roll back this posting.
-                                Task.Run(async () => await erpCaller.PostErpApsAsync(isEnableIntegration, "ErpRCVTransferEndpoint", integrationDetails));
+                                Task.Run(async () => await erpCaller.PostRCVTransfer(compId, userId, integrationDetails));
                             }
                             else
                             {
@@ -440,6 +440,37 @@ namespace Cyrivel.Core.V2.Logics
             }           
                         
             return resp;
+        }
+
+        /// <summary>
+        /// One origin summary per group: the bin is the serial's current bin, looked up by
+        /// OriginBin in binDetails (null when that bin was not read).
+        /// </summary>
+        private static SummaryModelSimple ToOriginBinSummary<TKey>(IGrouping<TKey, TransactionModel> group, IEnumerable<BinDetailSimple> binDetails)
+        {
+            var first = group.First();
+            return new SummaryModelSimple
+            {
+                BinDetail = binDetails.FirstOrDefault(x => x.BinId == first.OriginBin),
+                ItemMasterId = first.ItemMasterId.Value,
+                ItemUomId = first.ItemUomId.Value,
+                Batch = first.Batch
+            };
+        }
+
+        /// <summary>
+        /// One destination summary per group, all in the bin the serials are moved to.
+        /// </summary>
+        private static SummaryModelSimple ToDestinationBinSummary<TKey>(IGrouping<TKey, TransactionModel> group, a_bin binLocation)
+        {
+            var first = group.First();
+            return new SummaryModelSimple
+            {
+                BinDetail = new BinDetailSimple { BinId = binLocation.BinId, ZoneId = binLocation.ZoneId, WarehouseId = binLocation.a_zone.WarehouseId },
+                ItemMasterId = first.ItemMasterId.Value,
+                ItemUomId = first.ItemUomId.Value,
+                Batch = first.Batch
+            };
         }
     }
 }

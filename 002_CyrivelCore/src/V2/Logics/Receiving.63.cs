@@ -356,7 +356,7 @@ namespace Cyrivel.Core.V2.Logics
                                 // The ERP call is started without being awaited. The response
                                 // returns without waiting for it, and its outcome does not change
                                 // resp.Success.
-                                var _ = Task.Run(() => erpCaller.ApsRCVTransferIntegration(integrationDetails));
+                                var _ = Task.Run(() => erpCaller.PostRCVTransfer(compId, userId, integrationDetails));
                             }
                             else
                             {

@@ -149,7 +149,7 @@ namespace Cyrivel.Core.V2.Logics
                         var serialTranDetailList = await connection.QueryAsync<TransactionModel>(serialSql, new
                         {
                             Warehouse = requestBody.WarehouseId,
-                            Type = (int)StockTransactionType.PutAway,
+                            Type = (int)JsonDataClass.TransactionType.Putaway,
                             Destination = issuanceStagingBin.BinId,
                             Serial = requestBody.SerialId
                         }).ConfigureAwait(false);

@@ -214,7 +214,7 @@ namespace Cyrivel.Core.V2.Logics
                                     {
                                         
 
-                                        return await erpCaller.ApsReceivingPosting(integrationDetails).ConfigureAwait(false);
+                                        return await erpCaller.PostReceiving(compId, userId, integrationDetails).ConfigureAwait(false);
 
                                     }).ConfigureAwait(false);
 

@@ -19,6 +19,14 @@ namespace Cyrivel.Core.V2.Logics
 {
     public static partial class Receiving
     {
+        private sealed class ScopeContext
+        {
+            public int compId;
+            public int userId;
+            public string userName;
+            public LogHelper Logger;
+        }
+
         /// <summary>
         /// Sends one transfer-in confirmation per order id to the ERP. When orderids is null or
         /// empty, nothing is sent and only a "not initiated" entry is logged. Any exception,

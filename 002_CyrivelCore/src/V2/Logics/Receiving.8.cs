@@ -147,12 +147,12 @@ public static partial class Receiving
           dapper_item_serial.Add(itemSerial);
         }
       }
-      dapper_item_serial.ForEach(itemSerial => BuildReceivingTransaction(itemSerial, transactions, summary, userName, ipAddress, userId, compId, TransactionId, rcvDate));
       using (DbTransaction transaction = connection.BeginTransaction())
       {
         DapperExtensions.pipeline.Execute(() => SaveItemSerials(context, dapper_item_serial));
         transaction.Commit();
       }
+      dapper_item_serial.ForEach(itemSerial => BuildReceivingTransaction(itemSerial, transactions, summary, userName, ipAddress, userId, compId, TransactionId, rcvDate));
       List<a_receiving> rcv_header = null;
       DapperExtensions.pipeline.Execute(() => { rcv_header = GetReceivingHeaders(connection, rcvSerialIds); });
       // A null result means no headers were found. In that case the call reports failure even
@@ -275,5 +275,173 @@ public static partial class Receiving
         resp.Message = "No Orders Found";
     }
     return resp;
+  }
+
+  /// <summary>
+  /// Collects the id of a receiving serial once Dapper Plus has inserted or merged it.
+  /// </summary>
+  private static void OnReceivingSerialSaved(DapperPlusActionKind actionType, a_receiving_serial x, List<long> rcvSerialIds)
+  {
+    if (actionType == DapperPlusActionKind.Insert || actionType == DapperPlusActionKind.Merge)
+      rcvSerialIds.Add(x.ReceivingSerialId);
+  }
+
+  /// <summary>
+  /// Loads the active item serials whose EncodedEPC was scanned, one row per item serial and
+  /// receiving serial pair (a serial with no receiving serial comes back once with none).
+  /// </summary>
+  private static List<a_item_serial> GetExistingItemSerials(DbConnection connection, List<JsonItemSerial> rfidSerials)
+  {
+    return connection.Query<a_item_serial, a_receiving_serial, a_item_serial>(
+      "select * from a_item_serial a left join a_receiving_serial g on g.ItemSerialId = a.ItemSerialId where a.EncodedEPC in @Epcs and a.IsActive",
+      (header, rcvserial) =>
+      {
+        if (rcvserial != null)
+          header.a_receiving_serial.Add(rcvserial);
+        return header;
+      },
+      new { Epcs = rfidSerials.Select(x => x.EpcNo).ToList() },
+      splitOn: "ReceivingSerialId").ToList();
+  }
+
+  /// <summary>
+  /// Flags the item masters of the scanned RFID serials as tracked by RFID before the serials
+  /// are written. ItemMasterId &gt; 0 leaves out placeholder rows.
+  /// </summary>
+  private static void ValidateReceivingSerials(DbConnection connection, JsonItemSerialList receivingList, List<JsonItemSerial> rfidSerials)
+  {
+    connection.Execute("update a_item_master set TrackByRfid = b'1', UpdatedDate = now() where Code in @Masters and ItemMasterId > 0", new
+    {
+      Masters = rfidSerials.Select(x => x.ItemMasterCode).Distinct().ToList()
+    });
+  }
+
+  /// <summary>
+  /// Adds the stock transaction and bin summary of one item serial received in this batch. A
+  /// serial counts as received here when one of its receiving serials carries this batch's
+  /// received time (rcvDate); duplicates only stamped as regraded add nothing.
+  /// </summary>
+  private static void BuildReceivingTransaction(a_item_serial itemSerial, List<TransactionModel> transactions, List<SummaryModel> summary, string userName, string ipAddress, int userId, int compId, string TransactionId, string rcvDate)
+  {
+    DateTime receivedDate = DateTime.Parse(rcvDate);
+    a_receiving_serial rcvSerial = itemSerial.a_receiving_serial.FirstOrDefault(x => x.IsReceived && x.ReceivedDate == receivedDate);
+    if (rcvSerial == null)
+      return;
+    transactions.Add(new TransactionModel()
+    {
+      ItemSerialId = itemSerial.ItemSerialId,
+      TransactionId = rcvSerial.ReceivingSerialId,
+      ItemMasterId = itemSerial.ItemMasterId,
+      ItemUomId = itemSerial.ItemUomId,
+      Qty = rcvSerial.Qty,
+      Batch = itemSerial.Batch,
+      DestinationBin = itemSerial.BinId,
+      TransactionType = TransactionType.Receiving,
+      Timestamp = receivedDate,
+      IsReceivingSerial = true
+    });
+    SummaryModel binSummary = summary.FirstOrDefault(x => x.BinId == itemSerial.BinId && x.ItemMasterId == itemSerial.ItemMasterId);
+    if (binSummary == null)
+    {
+      binSummary = new SummaryModel()
+      {
+        Bin = itemSerial.a_bin ?? new a_bin() { BinId = itemSerial.BinId },
+        ItemMasterId = itemSerial.ItemMasterId,
+        ItemUomId = itemSerial.ItemUomId
+      };
+      summary.Add(binSummary);
+    }
+    binSummary.TotalQty += rcvSerial.Qty;
+  }
+
+  /// <summary>
+  /// Merges the item serials, then their receiving serials. The item serial AfterAction copies
+  /// each new ItemSerialId onto its children before they are merged.
+  /// </summary>
+  private static void SaveItemSerials(DapperPlusContext context, List<a_item_serial> dapper_item_serial)
+  {
+    if (dapper_item_serial.Count == 0)
+      return;
+    context.BulkMerge(dapper_item_serial).ThenBulkMerge(x => x.SelectMany(a => a.a_receiving_serial).ToList());
+  }
+
+  /// <summary>
+  /// Loads every order that holds one of the saved receiving serials, with all of its details
+  /// and their receiving serials: one row per header, detail and receiving serial. Returns null
+  /// when no order is found.
+  /// </summary>
+  private static List<a_receiving> GetReceivingHeaders(DbConnection connection, List<long> rcvSerialIds)
+  {
+    List<a_receiving> headers = connection.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_receiving>(
+      @"select * from a_receiving a
+        inner join a_receiving_detail b on a.ReceivingId = b.ReceivingId
+        left join a_receiving_serial c on c.ReceivingDetailId = b.ReceivingDetailId
+        where a.ReceivingId in (select d.ReceivingId from a_receiving_detail d
+                                inner join a_receiving_serial e on e.ReceivingDetailId = d.ReceivingDetailId
+                                where e.ReceivingSerialId in @ReceivingSerialIds)",
+      (header, detail, serial) =>
+      {
+        header.a_receiving_detail.Add(detail);
+        if (serial != null)
+          detail.a_receiving_serial.Add(serial);
+        return header;
+      },
+      new { ReceivingSerialIds = rcvSerialIds },
+      splitOn: "ReceivingDetailId, ReceivingSerialId").ToList();
+    return headers.Count > 0 ? headers : null;
+  }
+
+  /// <summary>
+  /// Recalculates the received quantity of a detail from all of its receiving serials, so a
+  /// repeated call gives the same value. A detail holding a serial of this batch stamps the
+  /// detail and its order as updated by the user.
+  /// </summary>
+  private static void UpdateReceivingDetail(a_receiving_detail detail, a_receiving order, List<a_item_serial> dapper_item_serial, int userId)
+  {
+    detail.ReceivedQty = detail.a_receiving_serial.Sum(s => s.Qty);
+    if (detail.a_receiving_serial.Any(s => dapper_item_serial.Any(i => i.ItemSerialId == s.ItemSerialId)))
+    {
+      detail.UpdatedBy = userId;
+      detail.UpdatedDate = DateTime.Now;
+      order.UpdatedBy = userId;
+      order.UpdatedDate = DateTime.Now;
+    }
+  }
+
+  /// <summary>
+  /// Updates the order headers, then all of their details.
+  /// </summary>
+  private static void SaveReceivingOrders(DapperPlusContext context, List<a_receiving> orders)
+  {
+    context.BulkUpdate(orders).AlsoBulkUpdate(x => x.SelectMany(a => a.a_receiving_detail).ToList());
+  }
+
+  /// <summary>
+  /// Writes the batch's stock transactions (in the receiving warehouse), the bin summaries and
+  /// the log entries. Runs in the background, so failures are only logged.
+  /// </summary>
+  private static async Task PushReceivingUpdatesAsync(LogHelper Logger, JsonItemSerialList receivingList, List<TransactionModel> transactions, List<SummaryModel> summary, List<string> logDescription, string TransactionId)
+  {
+    try
+    {
+      if (transactions.Count > 0)
+      {
+        int userId;
+        using (DbConnection connection = new CyrivelDataEntities().Database.Connection)
+        {
+          userId = await connection.QueryFirstOrDefaultAsync<int>("SELECT UserId FROM a_user WHERE Username = @Username", new { Username = Logger.Username }).ConfigureAwait(false);
+        }
+        transactions.ForEach(x => x.WarehouseId = receivingList.Warehouse.WarehouseId);
+        await InventoryHelper.UpdateSerialTransactionWithConnAsync(TransactionId, transactions, userId, Logger.Username, Logger.ClientIP, Logger.CompId, TransactionType.Receiving).ConfigureAwait(false);
+      }
+      if (summary.Count > 0)
+        await InventoryHelper.UpdateBinSummaryWithConnAsync(summary, Logger.CompId).ConfigureAwait(false);
+      if (logDescription.Count > 0)
+        await Logger.LogWithConnAsync(TransactionType.Receiving.ToString(), logDescription).ConfigureAwait(false);
+    }
+    catch (Exception ex)
+    {
+      Logger.ExceptionLog(Logger.CompId, nameof(PushReceivingUpdatesAsync), ex);
+    }
   }
 }

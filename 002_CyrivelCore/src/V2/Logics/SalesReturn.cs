@@ -839,7 +839,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             ItemMasterId = (int)requestBody.ItemMasterId,
                             ItemUomId = (int)requestBody.ItemUomId,
-                            Qty = requestBody.NewQty,
+                            Qty = (decimal)requestBody.NewQty,
                             Remark = requestBody.BatchNo,
                             IsActive = true,
                             CreatedBy = userId,
@@ -851,7 +851,7 @@ namespace Cyrivel.Core.V2.Logics
                         a_misc_serial miscSerial = new()
                         {
                             ItemSerialId = (long)virtualCarton.ItemSerialId,
-                            Qty = requestBody.NewQty,
+                            Qty = (decimal)requestBody.NewQty,
                             IsActive = true,
                             CreatedBy = userId,
                             CreatedDate = DateTime.Now
@@ -1148,7 +1148,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             ItemMasterId = (int)requestBody.ItemMasterId,
                             ItemUomId = (int)requestBody.ItemUomId,
-                            Qty = requestBody.NewQty,
+                            Qty = (decimal)requestBody.NewQty,
                             Remark = requestBody.BatchNo,
                             IsActive = true,
                             CreatedBy = userId,
@@ -1159,7 +1159,7 @@ namespace Cyrivel.Core.V2.Logics
                         a_misc_serial miscSerial = new()
                         {
                             ItemSerialId = (long)virtualCarton.ItemSerialId,
-                            Qty = requestBody.NewQty,
+                            Qty = (decimal)requestBody.NewQty,
                             IsActive = true,
                             CreatedBy = userId,
                             CreatedDate = DateTime.Now
@@ -1630,7 +1630,7 @@ namespace Cyrivel.Core.V2.Logics
                             {
                                 MiscDetailId = selectedSerial.DetailId,
                                 ItemSerialId = (long)selectedSerial.ItemSerialId,
-                                Qty = requestBody.NewQty,
+                                Qty = (decimal)requestBody.NewQty,
                                 Remark = requestBody.Reason,
                                 IsActive = true,
                                 IsSynced = true,

@@ -22,7 +22,10 @@ namespace Cyrivel.Core.V2.Models
         /// <summary>The bin's id, read from Bin (0 when no bin is set).</summary>
         public int BinId { get { return Bin != null ? Bin.BinId : 0; } }
         /// <summary>The quantity of the row: the same value as TotalQty.</summary>
-        public decimal Qty { get { return TotalQty; } }
+        public decimal Qty { get { return TotalQty; } set { TotalQty = value; } }
+        /// <summary>Item code and unit of measure, for summaries listed by item.</summary>
+        public string ItemCode { get; set; }
+        public string UOM { get; set; }
         /// <summary>The stock status of the row (Available, Blocked, Booking, Booked).</summary>
         public string Status { get; set; }
     }

@@ -9,7 +9,7 @@ namespace JsonDataClass.Dorvanix.SAP
         public string ContractReferenceNumber { get; set; }
         public string ContractStatus { get; set; }
         public List<DorvanixContractDetailJson> Details { get; set; }
-        public DateTime OrderDate { get; set; }
+        public DateTime? OrderDate { get; set; }
         public string OrderId { get; set; }
         public string StoreCode { get; set; }
         public string SupplierDescription { get; set; }

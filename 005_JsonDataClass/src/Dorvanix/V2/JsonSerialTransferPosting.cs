@@ -7,7 +7,7 @@ namespace JsonDataClass.Dorvanix.V2
         public string Carton { get; set; }
         public string OriginCarton { get; set; }
         public string OriginCartonSerial { get; set; }
-        public IEnumerable<long> Serials { get; set; }
+        public List<long> Serials { get; set; }
         public int WarehouseId { get; set; }
     }
 }

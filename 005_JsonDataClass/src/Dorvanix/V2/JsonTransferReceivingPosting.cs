@@ -4,7 +4,7 @@ namespace JsonDataClass.Dorvanix.V2
 {
     public class JsonTransferReceivingPosting
     {
-        public List<JsonItemSerial> AcceptedInvalidSerialList { get; set; }
+        public List<JsonDataClass.HHT.JsonOrderSerial> AcceptedInvalidSerialList { get; set; }
         public string ContainerId { get; set; }
         public bool HasIntegration { get; set; }
         public ulong OrderId { get; set; }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Dorvanix.V2
 {
     public class JsonWarehouseSerial
     {
-        public List<string> SerialIdList { get; set; }
+        public List<ulong> SerialIdList { get; set; } = new List<ulong>();
         public int WarehouseId { get; set; }
     }
 }

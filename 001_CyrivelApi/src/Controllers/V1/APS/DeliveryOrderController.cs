@@ -78,9 +78,9 @@ namespace Cyrivel.Api.Controllers.V1.APS
 
             var serilog = SerilogHelper.CreateLogContext(
                 requestType: "Incoming",
-                serviceName: username,
+                requestBy: username,
                 username: username,
-                requestData: requestData
+                requestMessage: requestData
             );
 
             var refNo = request.DORefNo;
@@ -239,9 +239,9 @@ namespace Cyrivel.Api.Controllers.V1.APS
 
             var serilog = SerilogHelper.CreateLogContext(
                 requestType: "Incoming",
-                serviceName: username,
+                requestBy: username,
                 username: username,
-                requestData: requestData
+                requestMessage: requestData
             );
 
             var vehicleNo = request.VehicleNo;

@@ -101,7 +101,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
 
                         //Update Serial Inventory history
                         var receiving = sn.a_receiving_serial.OrderByDescending(x => x.ReceivedDate).FirstOrDefault();
-                        InventoryHelper.UpdateSerialTransaction(
+                        Cyrivel.Core.Helpers.InventoryHelper.UpdateSerialTransaction(
                             transactionId,
                             serial.Reason,
                             sn.ItemSerialId,

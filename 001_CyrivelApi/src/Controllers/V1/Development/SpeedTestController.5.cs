@@ -861,7 +861,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                         // Only pallets pass their package count, and every other
                                         // serial passes 0. .Value throws for a pallet with null
                                         // Packages.
-                                        InventoryHelper.UpdateSerialBinTransaction(TransactionId, nameof(TransactionType.Receiving), serial.ItemSerialId, serial.IsPallet ? serial.Packages.Value : 0, null, serial.BinId, serial.Qty, serial.a_bin.a_zone.WarehouseId, _userService.GetUserId());
+                                        InventoryHelper.UpdateSerialBinTransaction(TransactionId, nameof(TransactionType.Receiving), serial.ItemSerialId, serial.IsPallet ? serial.Packages.Value : 0, null, serial.BinId, serial.Qty, serial.a_bin.a_zone.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Receiving, rcv_serial?.ReceivingSerialId);
 
                                         var a_log = new a_system_log
                                         {

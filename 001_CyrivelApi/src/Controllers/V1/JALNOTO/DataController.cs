@@ -1359,7 +1359,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
-                    var wrhs = Core.Helpers.StandardHelper.GetWarehouse(warehouse);
+                    var wrhs = Core.Helpers.StandardHelper.GetWarehouse(warehouse.Code);
 
                     if (wrhs == null)
                     {
@@ -1507,7 +1507,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
 
                 if (bin != null)
                 {
-                    resp.Location = bin;
+                    resp.Location = new JsonLocation { Code = bin.Code, Description = bin.Description };
                     resp.Success = true;
                 }
                 else

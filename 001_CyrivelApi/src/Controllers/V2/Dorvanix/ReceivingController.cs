@@ -22,6 +22,7 @@ using Newtonsoft.Json;
 using Swashbuckle.AspNetCore.Annotations;
 using JsonResponse = JsonDataClass.Dorvanix.V2.JsonResponse;
 using JsonSerialResponse = JsonDataClass.HHT.JsonSerialResponse;
+using JsonSkuResponse = JsonDataClass.HHT.JsonSkuResponse;
 using JsonPutawayPosting = JsonDataClass.Dorvanix.V2.JsonPutawayPosting;
 using JsonSerialAdjustPosting = JsonDataClass.Dorvanix.V2.JsonSerialAdjustPosting;
 using JsonSerialPosting = JsonDataClass.Dorvanix.V2.JsonSerialPosting;

@@ -100,7 +100,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                 // Only pallets report a package count, so Packages must be set on
                                 // any pallet. Loose serials post 0 packages.
                                 InventoryHelper.UpdateSerialTransaction(transactionId, "Mark Sold", sn.ItemSerialId, (sn.IsPallet == true ? sn.Packages.Value : 0), sn.Qty,
-                                    wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.MarkSold, objrefitem: sn.ItemSerialId);
+                                    wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.MarkSold, id: sn.ItemSerialId);
 
                                 Logger.Log(compId, "Mark Sold", "Serial Mark Sold [Serial: " + sn.Serial + "; Qty: " + sn.Qty.ToString() + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "]");
 
@@ -198,7 +198,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                 // Recorded under the shared transaction id with the SalesReturn
                                 // type, mirroring the sale entry.
                                 InventoryHelper.UpdateSerialTransaction(transactionId, "Sales Return", sn.ItemSerialId, (sn.IsPallet == true ? sn.Packages.Value : 0), sn.Qty,
-                                    wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.SalesReturn, objrefitem: sn.ItemSerialId);
+                                    wareHouse.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.SalesReturn, id: sn.ItemSerialId);
 
                                 Logger.Log(compId, "Sales Return", "Serial Return [Serial: " + sn.Serial + "; Qty: " + sn.Qty.ToString() + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "]");
 

@@ -35,7 +35,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                 {
                     using (CyrivelDataEntities db = new CyrivelDataEntities())
                     {
-                        a_warehouse wareHouse = query.Warehouse.GetWarehouse();
+                        a_warehouse wareHouse = StandardHelper.GetWarehouse(query.Warehouse);
                         // The warehouse must belong to the caller's company; otherwise it is
                         // reported as not found.
                         if (wareHouse != null && wareHouse.a_entity.a_entity_group.CompanyId == _userService.GetUserCompanyId())
@@ -150,7 +150,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                     {
                         // The null-conditional means a missing warehouse yields the not-found
                         // message with an empty code instead of throwing.
-                        a_warehouse wareHouse = orderQuery.Warehouse?.GetWarehouse();
+                        a_warehouse wareHouse = StandardHelper.GetWarehouse(orderQuery.Warehouse);
                         if (wareHouse == null || wareHouse.a_entity.a_entity_group.CompanyId != _userService.GetUserCompanyId())
                         {
                             resp.Success = false;
@@ -312,7 +312,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         List<a_packing> packages = await db.a_packing.ToListAsync();
                         List<a_picking_serial> pickingSerials = await db.a_picking_serial.ToListAsync();
 
-                        a_warehouse wareHouse = receivingList.Warehouse.GetWarehouse();
+                        a_warehouse wareHouse = StandardHelper.GetWarehouse(receivingList.Warehouse);
                         if (wareHouse != null && wareHouse.a_entity.a_entity_group.CompanyId == _userService.GetUserCompanyId())
                         {
                             int compId = wareHouse.a_entity.a_entity_group.CompanyId;

@@ -415,8 +415,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     // Orders arrive pre-approved and are stamped with the calling user and the
                     // current local time.
                     order.IsApproved = true;
-                    order.ApprovedBy = userId;
-                    order.ApprovedDate = DateTime.Now;
+                    order.ApprovalBy = userId;
+                    order.ApprovalDate = DateTime.Now;
 
                     // DestinationWarehouseId is set only for internal transfers that have a
                     // resolved target warehouse.
@@ -685,8 +685,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     order.TargetOrderNo = null;
                     order.PickerUserId = null;
                     order.IsApproved = true;
-                    order.ApprovedBy = userId;
-                    order.ApprovedDate = DateTime.Now;
+                    order.ApprovalBy = userId;
+                    order.ApprovalDate = DateTime.Now;
 
                     if (data.so_type == "Internal" && targetWarehouse != null)
                         order.DestinationWarehouseId = targetWarehouse.WarehouseId;

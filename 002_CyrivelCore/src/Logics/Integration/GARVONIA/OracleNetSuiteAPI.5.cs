@@ -506,8 +506,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         order.IsIssued = false;
                         order.IsPicked = false;
                         order.IsClosed = false;
-                        order.ModifiedBy = userId;
-                        order.ModifiedDate = DateTime.Now;
+                        order.UpdatedBy = userId;
+                        order.UpdatedDate = DateTime.Now;
                         db.Entry(order).State = System.Data.Entity.EntityState.Modified;
 
                         // All existing lines are removed and then rebuilt from data.items, so the

@@ -285,7 +285,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                 {
                                     Serial = serials,
                                     Warehouse = warehouses,
-                                    Type = tranType == "MarkSold" ? (int)Common.HistTransType.MarkSold : (int)Common.HistTransType.SalesReturn
+                                    Type = tranType == "MarkSold" ? (int)TransactionType.MarkSold : (int)TransactionType.SalesReturn
                                 })
                                 .ConfigureAwait(false);
 

@@ -249,7 +249,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Putaway
                                         }
                                         if (orderTran.Count > 0)
                                         {
-                                            await Cyrivel.Core.V2.Helpers.InventoryHelper.UpdateOrderTransactionWithConnAsync(orderTran,userId,userName,ipAddress,compId);
+                                            await Cyrivel.Core.V2.Helpers.InventoryHelper.UpdateOrderTransactionWithConnAsync(orderTran,userId,userName,ipAddress,compId, OperationType.Putaway);
                                         }
                                     }
                                 }

@@ -263,7 +263,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     resp.responseDetail.Add(new DetailedResponseFormat { Identifier = data.OrderNumber, Success = false, Message = $"{data.DocType} Order ({data.OrderNumber}) already issued" });
                                     return resp;
                                 }
-                                var respDetail = await CloseDO(compId, userId, data, logger, db, existDO);
+                                var respDetail = await CloseDO(compId, userId, data, logger, db, existDO, existDO.DeliveryRefNo);
                                 resp.responseDetail.Add(respDetail);
                                 return resp;
                             }

@@ -40,7 +40,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
             // The staging bin is resolved once, in the order's source warehouse, with only the
             // production flag set. Every received serial that gets reversed is moved into this
             // bin.
-            var originIssuanceStagingBin = await StandardHelper.GetStagingBinLocationWithConnAsync(existDO.a_order.WarehouseId, isReceiving: false, isDispatch: false, isProduction: true, isReturnStaging: false);
+            var originIssuanceStagingBin = await StandardHelper.GetStagingBinLocationWithConnAsync(existDO.a_order.WarehouseId, false, false, true, false);
 
             foreach (var deliverySerial in deliverySerialList)
             {

@@ -19,6 +19,7 @@ using Z.Dapper.Plus;
 using Newtonsoft.Json;
 using Serilog.Context;
 using Cyrivel.Core.V2.DeadlockResilience;
+using InventoryHelper = Cyrivel.Core.V2.Helpers.InventoryHelper;
 
 #endregion
 

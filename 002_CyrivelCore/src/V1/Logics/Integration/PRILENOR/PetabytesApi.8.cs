@@ -96,7 +96,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 
                         // The query-string parameters are joined with '&'. DefaultIfEmpty keeps
                         // Aggregate from throwing when there are none, giving an empty string.
-                        bf<string, Method, string, string, Dictionary<string, string>, string> requestMessage = new bf<string, Method, string, string, Dictionary<string, string>, string>(Logger.ClientIP?.ToString(), restRequest.Method, restRequest.Resource, restRequest.Parameters.Where(s => s.Type == ParameterType.QueryString).Select(s => $"{s.Name}={s.Value}").DefaultIfEmpty("").Aggregate((current, next) => $"{current}&{next}"), restRequest.Parameters.Where(s => s.Type == ParameterType.HttpHeader).ToDictionary(s => s.Name, s => s.Value?.ToString()), body);
+                        var requestMessage = new { UserIp = Logger.ClientIP?.ToString(), Method = restRequest.Method, ApiUri = restRequest.Resource, QueryParameter = restRequest.Parameters.Where(s => s.Type == ParameterType.QueryString).Select(s => $"{s.Name}={s.Value}").DefaultIfEmpty("").Aggregate((current, next) => $"{current}&{next}"), HeaderParameter = restRequest.Parameters.Where(s => s.Type == ParameterType.HttpHeader).ToDictionary(s => s.Name, s => s.Value?.ToString()), RequestBody = body };
                         if (response.IsSuccessful)
                         {
                             var jsonObject = response.Content;

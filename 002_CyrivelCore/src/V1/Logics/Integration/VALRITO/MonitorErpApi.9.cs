@@ -66,7 +66,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                 {
                     // A missing delivery, order, warehouse or part key fails here with an
                     // exception, which the catch below reports.
-                    long? partLocationId = await GetTextranPartLocationId(compId, userId, delivery.a_order.DestinationWarehouseId.Value, partId.Value);
+                    long? partLocationId = await GetValritoPartLocationId(compId, userId, delivery.a_order.DestinationWarehouseId.Value, partId.Value);
                     if(partLocationId == null)
                     {
                         response.Success = false;

@@ -1,0 +1,18 @@
+namespace Cyrivel.Core.Logics
+{
+    /// <summary>
+    /// One grouped total: the group's item master and the quantity summed over the group
+    /// (used where picked serials are totalled per item master).
+    /// </summary>
+    public class dg<TKey, TValue>
+    {
+        public dg(TKey itemMaster, TValue qty)
+        {
+            ItemMaster = itemMaster;
+            Qty = qty;
+        }
+
+        public TKey ItemMaster { get; set; }
+        public TValue Qty { get; set; }
+    }
+}

@@ -1,0 +1,104 @@
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>Inventory jobs inside a warehouse: disposal, stock count, inventory update, sync to devices.</summary>
+    [Collection("Cyrivel")]
+    public class InventoryTests : JobTest
+    {
+        public InventoryTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        [Fact]
+        public async Task Disposal_order_is_created_for_a_serial_in_stock()
+        {
+            Grant("Disposal", "Enquiry");
+            string wh = Unique("WH"), serial = Unique("SN"), reason = Unique("RS");
+            long warehouseId = Warehouse(wh);
+            long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), warehouseId));
+            long reasonId = Insert("a_dispose_reason", new { CompanyId, Code = reason, Description = reason, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/Disposal/CreateDisposalOrder", new
+            {
+                Warehouse = new { Code = wh },
+                Reason = reason,
+                Remark = "broken",
+                ItemSerialList = new[] { new { SerialNo = serial, DisposeQty = 1 } }
+            });
+
+            Assert.True((bool)created["success"], created.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_disposal d JOIN a_disposal_serial s ON s.DisposalId = d.DisposalId WHERE d.WarehouseId = @warehouseId AND s.ItemSerialId = @serialId AND s.DisposeReasonId = @reasonId AND d.RefNo <> ''", new { warehouseId, serialId, reasonId }));
+        }
+
+        [Fact]
+        public async Task Sync_lists_every_serial_with_its_bin_and_warehouse()
+        {
+            Grant("Data", "Synchronize");
+            string wh = Unique("WH"), serial = Unique("SN"), bin = Unique("BIN");
+            long warehouseId = Warehouse(wh);
+            long serialId = Serial(serial, Sku(Unique("SKU")), Bin(bin, warehouseId));
+            HttpClient client = await LoginAsync();
+
+            JObject synced = await CallAsync(client, HttpMethod.Get, "/api/v1/Sync/SyncAllSerials");
+
+            Assert.True((bool)synced["success"], synced.ToString());
+            JToken row = synced["serials"].Single(x => (string)x["serial"] == serial);
+            Assert.Equal(serialId, (long)row["itemSerialId"]);
+            Assert.Equal(bin, (string)row["binCode"]);
+            Assert.Equal(wh, (string)row["warehouseCode"]);
+        }
+        [Fact]
+        public async Task Inventory_update_sets_the_counted_qty_and_records_an_adjustment()
+        {
+            Grant("Inventory", "UpdateInventory");
+            string wh = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            var sku = Sku(Unique("SKU"));
+            long bin = Bin(Unique("BIN"), warehouseId);
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 10, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject updated = await CallAsync(client, HttpMethod.Put, "/api/v1/Inventory/UpdateInventory", new
+            {
+                Warehouse = new { Code = wh },
+                ItemSerialList = new[] { new { SerialNo = serial, AdjustedQty = 7, ItemMasterId = sku.Item, BinId = bin } }
+            });
+
+            Assert.True((bool)updated["success"], updated.ToString());
+            Assert.Equal(7m, Scalar("SELECT Qty FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran WHERE TranType = 'Inventory Adjustment' AND ItemMasterId = @item AND TransactionWarehouseId = @warehouseId", new { item = sku.Item, warehouseId }));
+        }
+
+        [Fact]
+        public async Task Stock_count_records_an_entry_for_a_counted_serial_of_the_open_count()
+        {
+            Grant("Stock_Take", "GET");
+            string wh = Unique("WH"), serial = Unique("SN"), type = Unique("T");
+            long warehouseId = Warehouse(wh);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            long serialId = Serial(serial, Sku(Unique("SKU")), bin);
+            long countId = Insert("a_stock_count", new { CompanyId, WarehouseId = warehouseId, Type = type, RefNo = Unique("SC"), IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject posted = await CallAsync(client, HttpMethod.Post, "/api/v1/StockCount/UpdateStockCount", new
+            {
+                Warehouse = new { Code = wh },
+                StockCountType = type,
+                ItemSerialList = new[] { new { SerialNo = serial, CountedQty = 1 } }
+            });
+            Assert.True((bool)posted["success"], posted.ToString());
+
+            // The count is written by a background thread after the answer.
+            const string entry = "SELECT COUNT(*) FROM a_stock_count_entry WHERE StockCountId = @countId AND ItemSerialId = @serialId AND BinId = @bin AND Count = 1";
+            for (int i = 0; i < 50 && Count(entry, new { countId, serialId, bin }) == 0; i++)
+                await Task.Delay(200);
+            Assert.Equal(1L, Count(entry, new { countId, serialId, bin }));
+        }
+    }
+}

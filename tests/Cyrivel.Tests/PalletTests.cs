@@ -1,0 +1,67 @@
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>Serials grouped into pallets, split and packed.</summary>
+    [Collection("Cyrivel")]
+    public class PalletTests : JobTest
+    {
+        public PalletTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        [Fact]
+        public async Task Palletizing_two_serials_makes_one_pallet_serial_with_their_qty_and_an_sgtin_epc()
+        {
+            Grant("Standard", "Upd");
+            string wh = Unique("WH"), first = Unique("SN"), second = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            long template = Insert("a_printing_template", new { CompanyId, Code = Unique("TPL"), EPCPrefix = "1234567", EPCRef = "123456", EPCDigit = 10, IsActive = 1, CreatedBy = 1 });
+            var sku = Sku(Unique("SKU"));
+            Scalar("UPDATE a_item_master SET PrintingTemplateId = @template WHERE ItemMasterId = @item", new { template, item = sku.Item });
+            long firstId = Serial(first, sku, bin), secondId = Serial(second, sku, bin);
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/Pallet/CreatePallet", new
+            {
+                Warehouse = new { Code = wh },
+                ItemSerialList = new[] { new { SerialNo = first }, new { SerialNo = second } }
+            });
+
+            Assert.True((bool)created["success"], created.ToString());
+            long palletId = (long)Scalar("SELECT ParentSerialId FROM a_item_serial WHERE ItemSerialId = @firstId", new { firstId });
+            Assert.Equal(palletId, (long)Scalar("SELECT ParentSerialId FROM a_item_serial WHERE ItemSerialId = @secondId", new { secondId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @palletId AND IsPallet = 1 AND Qty = 2 AND Packages = 2 AND BinId = @bin AND Serial = @serial AND EncodedEPC LIKE '3014%' AND LENGTH(EncodedEPC) = 24",
+                new { palletId, bin, serial = "A" + palletId.ToString().PadLeft(7, '0') }));
+        }
+        [Fact]
+        public async Task Split_takes_the_qty_off_the_mother_serial_into_the_paired_serial_and_refuses_more_than_it_holds()
+        {
+            Grant("Split", "C");
+            string wh = Unique("WH"), mother = Unique("SN"), paired = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long motherId = Insert("a_item_serial", new { Serial = mother, EncodedEPC = mother, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 10, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject tooMuch = await CallAsync(client, HttpMethod.Post, "/api/v1/MergeSplit/CreateSplitSerial", new
+            {
+                Warehouse = new { Code = wh }, Serial = mother, IsPairing = true, PairingSerial = paired, Qty = 11
+            });
+            Assert.False((bool)tooMuch["success"]);
+
+            JObject split = await CallAsync(client, HttpMethod.Post, "/api/v1/MergeSplit/CreateSplitSerial", new
+            {
+                Warehouse = new { Code = wh }, Serial = mother, IsPairing = true, PairingSerial = paired, Qty = 3
+            });
+            Assert.True((bool)split["success"], split.ToString());
+            Assert.Equal(7m, Scalar("SELECT Qty FROM a_item_serial WHERE ItemSerialId = @motherId", new { motherId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @paired AND Qty = 3 AND OriginSerialId = @motherId AND BinId = @bin AND IsReceived = 1", new { paired, motherId, bin }));
+        }
+    }
+}

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Cyrivel.Data;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>The program builds its host once per process reliably, so every test class shares one.</summary>
+    [CollectionDefinition("Cyrivel")]
+    public class CyrivelCollection : ICollectionFixture<CyrivelFactory>
+    {
+    }
+
+    /// <summary>
+    /// What the job tests share: a logged-in client of the started program, and direct access to its
+    /// MariaDB to put in the rows a job needs and to read what the job wrote. Codes are unique per test.
+    /// </summary>
+    public abstract class JobTest
+    {
+        public const int CompanyId = 1, WarehouseId = 1, UserGroupId = 1;
+        public const string ApiKey = "local-api-key";
+        protected readonly CyrivelFactory Factory;
+
+        protected JobTest(CyrivelFactory factory)
+        {
+            Factory = factory;
+        }
+
+        protected static string Unique(string prefix)
+        {
+            return prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant();
+        }
+
+        protected async Task<HttpClient> LoginAsync()
+        {
+            HttpClient client = Factory.CreateClient();
+            HttpResponseMessage login = await client.PostAsync("/api/v1/Authenticate/ApiLogin", Json(new { Username = "admin", Password = "Cyrivel#Admin1" }));
+            client.DefaultRequestHeaders.Add("Authorization", "Bearer " + login.Headers.GetValues("Token").Single());
+            return client;
+        }
+
+        protected static StringContent Json(object body)
+        {
+            return new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+        }
+
+        protected static async Task<JObject> CallAsync(HttpClient client, HttpMethod method, string route, object body = null)
+        {
+            var request = new HttpRequestMessage(method, route);
+            if (body != null)
+                request.Content = Json(body);
+            HttpResponseMessage response = await client.SendAsync(request);
+            string text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, route + " answered " + (int)response.StatusCode + ": " + text);
+            return JObject.Parse(text);
+        }
+
+        private static string ConnectionString
+        {
+            get
+            {
+                if (GlobalVariables.ConnectionStrings == null)
+                    GlobalVariables.Congfigure("CyrivelDataEntities");
+                return GlobalVariables.ConnectionStrings;
+            }
+        }
+
+        /// <summary>
+        /// Inserts one row with the given values; NOT NULL columns without a default that are not given
+        /// get 0, '' or now, so a test names only what its job reads. Returns the generated id.
+        /// </summary>
+        protected static long Insert(string table, object values)
+        {
+            var given = values.GetType().GetProperties().ToDictionary(p => p.Name, p => p.GetValue(values), StringComparer.OrdinalIgnoreCase);
+            using (var conn = new MySqlConnection(ConnectionString))
+            {
+                conn.Open();
+                var fill = new MySqlCommand("SELECT COLUMN_NAME, DATA_TYPE FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND BINARY TABLE_NAME = @t AND IS_NULLABLE = 'NO' AND COLUMN_DEFAULT IS NULL AND EXTRA NOT LIKE '%auto_increment%'", conn);
+                fill.Parameters.AddWithValue("@t", table);
+                using (var reader = fill.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        string column = reader.GetString(0), type = reader.GetString(1);
+                        if (!given.ContainsKey(column))
+                            given[column] = type.Contains("date") || type.Contains("time") ? (object)DateTime.Now : type.Contains("char") || type.Contains("text") ? "" : 0;
+                    }
+                }
+                var insert = new MySqlCommand("INSERT INTO `" + table + "` (" + string.Join(", ", given.Keys.Select(k => "`" + k + "`")) + ") VALUES (" + string.Join(", ", given.Keys.Select(k => "@" + k)) + ")", conn);
+                foreach (var pair in given)
+                    insert.Parameters.AddWithValue("@" + pair.Key, pair.Value ?? DBNull.Value);
+                insert.ExecuteNonQuery();
+                return insert.LastInsertedId;
+            }
+        }
+
+        protected static object Scalar(string sql, object parameters = null)
+        {
+            using (var conn = new MySqlConnection(ConnectionString))
+            {
+                conn.Open();
+                var command = new MySqlCommand(sql, conn);
+                if (parameters != null)
+                    foreach (var p in parameters.GetType().GetProperties())
+                        command.Parameters.AddWithValue("@" + p.Name, p.GetValue(parameters) ?? DBNull.Value);
+                object value = command.ExecuteScalar();
+                return value == DBNull.Value ? null : value;
+            }
+        }
+
+        protected static long Count(string sql, object parameters = null)
+        {
+            return Convert.ToInt64(Scalar(sql, parameters));
+        }
+
+        /// <summary>Gives the seeded ADMIN group the API permission (module controller + action name) a route checks.</summary>
+        protected static void Grant(string controller, string action)
+        {
+            object moduleId = Scalar("SELECT ModuleId FROM a_module WHERE CompanyId = @c AND Controller = @m AND IsActive = 1 LIMIT 1", new { c = CompanyId, m = controller })
+                ?? Insert("a_module", new { CompanyId, Name = controller, Controller = controller, IsActive = 1, CreatedBy = 1 });
+            object actionId = Scalar("SELECT ActionId FROM a_action WHERE ModuleId = @m AND Name = @a LIMIT 1", new { m = moduleId, a = action })
+                ?? Insert("a_action", new { CompanyId, ModuleId = moduleId, Name = action, Description = action, IsActive = 1, CreatedBy = 1 });
+            if (Scalar("SELECT UserActionId FROM a_user_action WHERE UserGroupId = @g AND ActionId = @a AND IsActive = 1 LIMIT 1", new { g = UserGroupId, a = actionId }) == null)
+                Insert("a_user_action", new { UserGroupId, ActionId = actionId, IsActive = 1, CreatedBy = 1 });
+        }
+
+        /// <summary>An active SKU with one UOM; returns (ItemMasterId, ItemUomId).</summary>
+        protected static (long Item, long Uom) Sku(string code, string uom = "PCS")
+        {
+            long item = Insert("a_item_master", new { Code = code, Description = code, EntityId = 1, IsActive = 1, IsStockItem = 1, CreatedBy = 1 });
+            long itemUom = Insert("a_item_uom", new { CompanyId, ItemMasterId = item, Code = uom, Description = uom, Multiplier = 1, IsBase = 1, IsDefaultInbound = 1, IsDefaultOutbound = 1, IsActive = 1, CreatedBy = 1 });
+            return (item, itemUom);
+        }
+
+        /// <summary>A new active warehouse of the seeded entity and region; returns its WarehouseId.</summary>
+        protected static long Warehouse(string code)
+        {
+            long id = Insert("a_warehouse", new { EntityId = 1, RegionId = 1, Code = code, Description = code, IsActive = 1, IsTrackInventory = 1, CreatedBy = 1 });
+            Insert("a_user_warehouse_map", new { CompanyId, UserId = 1, WarehouseId = id, CreatedBy = 1 });
+            return id;
+        }
+
+        /// <summary>A new active bin in a new zone of the warehouse (a staging bin when a flag says so); returns its BinId.</summary>
+        protected static long Bin(string code, long warehouseId = WarehouseId, bool receiving = false, bool putaway = false, bool picking = false, bool issuance = false)
+        {
+            long zone = Insert("a_zone", new { WarehouseId = warehouseId, Code = code, Description = code, IsActive = 1, CreatedBy = 1 });
+            return Insert("a_bin", new { ZoneId = zone, BinTypeId = 1, Code = code, Description = code, IsActive = 1, CreatedBy = 1, CompanyId,
+                IsReceivingStaging = receiving, IsPutawayStaging = putaway, IsPickingStaging = picking, IsIssuanceStaging = issuance });
+        }
+
+        /// <summary>A received serial of one piece in a bin (in stock); returns its ItemSerialId.</summary>
+        protected static long Serial(string serial, (long Item, long Uom) sku, long binId, string epc = null)
+        {
+            return Insert("a_item_serial", new { Serial = serial, EncodedEPC = epc ?? serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = binId, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+        }
+    }
+}
