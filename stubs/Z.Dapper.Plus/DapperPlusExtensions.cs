@@ -74,23 +74,6 @@ namespace Z.Dapper.Plus
             return DapperPlusContext.For(connection, null).BulkMerge(items, selectors);
         }
 
-        public static DapperPlusActionSet<T> BulkDelete<T>(this IDbConnection connection, T item, params Func<T, object>[] selectors)
-        {
-            return DapperPlusContext.For(connection, null).BulkDelete(item, selectors);
-        }
-
-        [OverloadResolutionPriority(1)]
-        public static DapperPlusActionSet<T> BulkDelete<T>(this IDbConnection connection, IEnumerable<T> items, params Func<T, object>[] selectors)
-        {
-            return DapperPlusContext.For(connection, null).BulkDelete(items, selectors);
-        }
-
-        /// <summary>Runs the actions the callback makes, on the caller's thread, before the returned task.</summary>
-        public static Task BulkActionAsync(this IDbConnection connection, Action<DapperPlusContext> action)
-        {
-            return DapperPlusContext.For(connection, null).BulkActionAsync(action);
-        }
-
         public static DapperPlusActionSet<T> BulkInsert<T>(this IDbTransaction transaction, T item, params Func<T, object>[] selectors)
         {
             return DapperPlusContext.For(null, transaction).BulkInsert(item, selectors);
@@ -122,17 +105,6 @@ namespace Z.Dapper.Plus
         public static DapperPlusActionSet<T> BulkMerge<T>(this IDbTransaction transaction, IEnumerable<T> items, params Func<T, object>[] selectors)
         {
             return DapperPlusContext.For(null, transaction).BulkMerge(items, selectors);
-        }
-
-        public static DapperPlusActionSet<T> BulkDelete<T>(this IDbTransaction transaction, T item, params Func<T, object>[] selectors)
-        {
-            return DapperPlusContext.For(null, transaction).BulkDelete(item, selectors);
-        }
-
-        [OverloadResolutionPriority(1)]
-        public static DapperPlusActionSet<T> BulkDelete<T>(this IDbTransaction transaction, IEnumerable<T> items, params Func<T, object>[] selectors)
-        {
-            return DapperPlusContext.For(null, transaction).BulkDelete(items, selectors);
         }
 
         /// <summary>Runs the actions the callback makes, on the caller's thread, before the returned task.</summary>

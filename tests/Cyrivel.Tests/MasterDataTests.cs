@@ -38,5 +38,24 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_bin WHERE ZoneId = @zoneId AND Code = @first AND IsIssuanceStaging = 1 AND IsActive = 1", new { zoneId, first }));
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_bin WHERE Code = @second", new { second }));
         }
+        [Fact]
+        public async Task Integration_user_is_created_with_a_password_it_can_then_log_in_with()
+        {
+            Grant("TransferIssuanceController", "Create");
+            string username = Unique("user"), password = Unique("Pw#");
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/Integration/User/User", new
+            {
+                Users = new[] { new { Username = username, Password = password, EntityCode = "HQ", WarehouseCode = "WH01", UserGroup = "ADMIN" } }
+            });
+            Assert.True((bool)created["responseDetail"].Single()["success"], created.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_user WHERE Username = @username AND Password <> @password AND WarehouseId = 1 AND UserGroupId = 1 AND IsActive = 1", new { username, password }));
+
+            HttpResponseMessage login = await Factory.CreateClient().PostAsync("/api/v1/Authenticate/ApiLogin", Json(new { Username = username, Password = password }));
+            JObject answer = JObject.Parse(await login.Content.ReadAsStringAsync());
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.True(login.Headers.Contains("Token"));
+        }
     }
 }

@@ -49,11 +49,7 @@ namespace Cyrivel.Tests
             long staging = Bin(Unique("STG"), warehouseId, issuance: true);
             var sku = Sku(Unique("SKU"));
             long serialId = Serial(serial, sku, Bin(Unique("BIN"), warehouseId));
-            long orderId = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("SO"), IsActive = 1, IsReserved = 1, CreatedBy = 1 });
-            long orderDetailId = Insert("a_order_detail", new { OrderId = orderId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, ReservedQty = 1, IsActive = 1, CreatedBy = 1 });
-            long pickingId = Insert("a_picking", new { WarehouseId = warehouseId, OrderId = orderId, RefNo = Unique("PK"), IsActive = 1, CreatedBy = 1 });
-            long pickingDetailId = Insert("a_picking_detail", new { PickingId = pickingId, OrderDetailId = orderDetailId, Qty = 1, IsActive = 1, CreatedBy = 1 });
-            Insert("a_picking_serial", new { PickingDetailId = pickingDetailId, ItemSerialId = serialId, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            var (orderId, pickingId, _, _) = PickingFor(warehouseId, sku, serialId, picked: false);
             HttpClient client = await LoginAsync();
 
             JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/Picking/UpdatePickingOrder", new
@@ -69,6 +65,55 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking_serial WHERE ItemSerialId = @serialId AND IsPicked = 1 AND PickedBy = 1", new { serialId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail d ON d.PickingId = p.PickingId WHERE p.PickingId = @pickingId AND p.IsPicked = 1 AND d.PickedQty = 1", new { pickingId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.OrderId = @orderId AND o.IsPicked = 1 AND d.PickedQty = 1", new { orderId }));
+        }
+        [Fact]
+        public async Task Issuing_a_picked_serial_on_its_delivery_order_issues_the_serial_picking_order_and_delivery_order()
+        {
+            Grant("issuance", "view");
+            string wh = Unique("WH"), serial = Unique("SN"), doNo = Unique("DO");
+            long warehouseId = Warehouse(wh);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("STG"), warehouseId, issuance: true), Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, CreatedBy = 1 });
+            var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
+            long deliveryOrderId = Insert("a_delivery_order", new { OrderId = orderId, DeliveryRefNo = doNo, IsActive = 1, CreatedBy = 1 });
+            long deliveryDetailId = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrderId, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 });
+            Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = deliveryDetailId, PickingSerialId = pickingSerialId, ItemSerialId = serialId });
+            HttpClient client = await LoginAsync();
+
+            JObject issued = await CallAsync(client, HttpMethod.Put, "/api/v1/Issuance/UpdateDeliveryOrderBySerials", new
+            {
+                Warehouse = new { Code = wh },
+                ItemSerialList = new[] { new { SerialNo = serial, OrderNo = doNo, OrderId = deliveryOrderId, PickingId = pickingId } }
+            });
+
+            Assert.NotEqual(false, (bool?)issued["success"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsIssued = 1", new { serialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking_serial WHERE PickingSerialId = @pickingSerialId AND IsIssued = 1 AND IssuedBy = 1", new { pickingSerialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail d ON d.PickingId = p.PickingId WHERE p.PickingId = @pickingId AND p.IsIssued = 1 AND d.IssuedQty = 1", new { pickingId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.OrderId = @orderId AND o.IsIssued = 1 AND d.IssuedQty = 1", new { orderId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order WHERE DeliveryOrderId = @deliveryOrderId AND IsIssued = 1 AND IssuedBy = 1", new { deliveryOrderId }));
+        }
+        [Fact]
+        public async Task Packing_picked_serials_makes_a_numbered_package_holding_them()
+        {
+            Grant("Standard", "Change");
+            string wh = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("STG"), warehouseId, issuance: true), Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, CreatedBy = 1 });
+            long pickingSerialId = PickingFor(warehouseId, sku, serialId, picked: true).PickingSerial;
+            HttpClient client = await LoginAsync();
+
+            JObject packed = await CallAsync(client, HttpMethod.Post, "/api/v1/Packing/CreatePacking", new
+            {
+                Warehouse = new { Code = wh },
+                ItemSerialList = new[] { new { SerialNo = serial } }
+            });
+
+            Assert.True((bool)packed["success"], packed.ToString());
+            long packingId = (long)Scalar("SELECT PackingId FROM a_picking_serial WHERE PickingSerialId = @pickingSerialId AND IsPacked = 1", new { pickingSerialId });
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_packing p JOIN a_packing_serial s ON s.PackingId = p.PackingId WHERE p.PackingId = @packingId AND p.TotalPackages = 1 AND p.PackingSerial = @no AND s.PickingSerialId = @pickingSerialId",
+                new { packingId, pickingSerialId, no = "PACK#" + packingId.ToString().PadLeft(7, '0') }));
         }
     }
 }

@@ -155,6 +155,20 @@ namespace Cyrivel.Tests
                 IsReceivingStaging = receiving, IsPutawayStaging = putaway, IsPickingStaging = picking, IsIssuanceStaging = issuance });
         }
 
+        /// <summary>
+        /// A customer order of one line for the serial, with its picking order reserving that serial
+        /// (already picked when <paramref name="picked"/>).
+        /// </summary>
+        protected static (long Order, long Picking, long PickingDetail, long PickingSerial) PickingFor(long warehouseId, (long Item, long Uom) sku, long serialId, bool picked)
+        {
+            long order = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("SO"), IsActive = 1, IsReserved = 1, IsPicked = picked, CreatedBy = 1 });
+            long orderDetail = Insert("a_order_detail", new { OrderId = order, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, ReservedQty = 1, PickedQty = picked ? 1 : 0, IsActive = 1, CreatedBy = 1 });
+            long picking = Insert("a_picking", new { WarehouseId = warehouseId, OrderId = order, RefNo = Unique("PK"), IsActive = 1, IsPicked = picked, CreatedBy = 1 });
+            long pickingDetail = Insert("a_picking_detail", new { PickingId = picking, OrderDetailId = orderDetail, Qty = 1, PickedQty = picked ? 1 : 0, IsActive = 1, CreatedBy = 1 });
+            long pickingSerial = Insert("a_picking_serial", new { PickingDetailId = pickingDetail, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPicked = picked, CreatedBy = 1 });
+            return (order, picking, pickingDetail, pickingSerial);
+        }
+
         /// <summary>A received serial of one piece in a bin (in stock); returns its ItemSerialId.</summary>
         protected static long Serial(string serial, (long Item, long Uom) sku, long binId, string epc = null)
         {

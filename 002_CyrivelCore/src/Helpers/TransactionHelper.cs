@@ -19,10 +19,15 @@ namespace Cyrivel.Core.Helpers
             _scope = NewTransactionScope();
         }
 
-        /// <summary>Marks the work as done; the changes are committed when the helper is disposed.</summary>
+        /// <summary>
+        /// Commits the work now: the scope is completed and closed, so what runs after this call
+        /// (including tasks started from here) is no longer inside the transaction.
+        /// </summary>
         public Task CommitAsync()
         {
             _scope?.Complete();
+            _scope?.Dispose();
+            _scope = null;
             return Task.CompletedTask;
         }
 

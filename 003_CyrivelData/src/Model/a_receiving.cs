@@ -34,6 +34,7 @@ namespace Cyrivel.Data.Model
         public string DocType { get; set; }
         public string ReceivingRefNo { get; set; }
         public string SupplierRefNo { get; set; }
+        public string SupplierName { get; set; }
         public Nullable<System.DateTime> DocDate { get; set; }
         public Nullable<System.DateTime> ETD { get; set; }
         public Nullable<System.DateTime> ETA { get; set; }

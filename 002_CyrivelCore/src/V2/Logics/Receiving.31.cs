@@ -189,6 +189,7 @@ namespace Cyrivel.Core.V2.Logics
                 a_receiving_serial receivedSerial = new a_receiving_serial
                 {
                     ReceivingDetailId = receivingList.ReceivingDetail.DetailId,
+                    a_item_serial = item,
                     Qty = itemSerial.Qty,
                     IsActive = true,
                     IsPrinted = true,
@@ -244,21 +245,21 @@ namespace Cyrivel.Core.V2.Logics
                 // so the quantities add up per item.
                 var transactionSummaries = dapper_item_serial.GroupBy(x => new { x.ItemMasterId, x.BinId }).Select(x => new SummaryModel
                 {
-                    Bin = x.Key.BinId,
-                    ItemMaster = x.Key.ItemMasterId.Value,
-                    Quantity = x.Sum(s => s.Qty)
+                    Bin = receivingBin,
+                    ItemMasterId = x.Key.ItemMasterId,
+                    TotalQty = x.Sum(s => s.Qty)
                 }).ToList();
                 // Creates one goods-received transaction per scanned item serial. Each is based on
                 // the first receiving serial linked to that item.
                 var transactionRecords = dapper_item_serial.Select(x => x.a_receiving_serial.FirstOrDefault()).ToList().Select(x => new TransactionModel
                 {
-                    ItemserialId = x.a_item_serial.ItemSerialId,
-                    BinId = x.a_item_serial.BinId,
+                    ItemSerialId = x.a_item_serial.ItemSerialId,
+                    DestinationBin = x.a_item_serial.BinId,
                     ItemMasterId = x.a_item_serial.ItemMasterId,
                     ReceivingDetailId = x.ReceivingDetailId,
                     Serial = x.a_item_serial.Serial,
                     Qty = x.Qty,
-                    TransactionType = TransactionType.GoodsReceived.ToString()
+                    TransactionType = TransactionType.GoodsReceived
                 }).ToList();
 
                 transactions.AddRange(transactionRecords);

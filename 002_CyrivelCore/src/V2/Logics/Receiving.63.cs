@@ -212,6 +212,8 @@ namespace Cyrivel.Core.V2.Logics
                         // pulls in child serials of the scanned ids, and serials already in the
                         // destination give no row.
                         var serialTranDetailList = await connection.QueryAsync<TransactionModel>(serialTranDetailListQuery, param: parameters).ConfigureAwait(false);
+                        var itemUoms = (await connection.QueryAsync<a_item_uom>("SELECT * FROM a_item_uom WHERE ItemUomId IN @Ids", new { Ids = serialTranDetailList.Select(x => x.ItemUomId).Distinct() }).ConfigureAwait(false)).ToList();
+                        foreach (var tranDetail in serialTranDetailList) { tranDetail.ItemUom = itemUoms.FirstOrDefault(u => u.ItemUomId == tranDetail.ItemUomId); }
 
                         // * Update serial's Bin
                         var updateSerialsQuery = @"
@@ -265,12 +267,13 @@ namespace Cyrivel.Core.V2.Logics
                                     var qty = ugf is object ? ugf.Sum(x => x.Qty) : 0;
                                     var values = ugf is object ? ugf.Sum(x => x.Value) : 0;
                                     var containUomIds = ugf is object ? ugf.Select(x => x.ItemUomId ?? 0).Distinct() : new List<int>();
-                                    var piece_qty = ugf is object ? ugf.Sum(x => x.Qty * x.ItemUom.BaseConversion) : 0;
+                                    var piece_qty = ugf is object ? ugf.Sum(x => x.Qty * x.ItemUom.Multiplier) : 0;
 
                                     return new SummaryModelSimple
                                     {
-                                        ItemMasterId = ugf.Key.ItemMasterId,
-                                        ItemUomId = ugf.Key.ItemUomId,
+                                        BinDetail = putawayStagingBin,
+                                        ItemMasterId = (int)ugf.Key.ItemMasterId,
+                                        ItemUomId = (int)ugf.Key.ItemUomId,
                                         Batch = ugf.Key.Batch,
                                         Qty = Math.Round(qty, 2),
                                         Value = Math.Round(values, 2),

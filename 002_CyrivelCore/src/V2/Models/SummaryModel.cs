@@ -57,6 +57,16 @@ namespace Cyrivel.Core.V2.Models
         public int ItemUomId { get; set; }
         public string Batch { get; set; }
         public decimal TotalQty { get; set; }
+        /// <summary>
+        /// The putaway receiving fills the row under these names: Qty is the same value as
+        /// TotalQty; Value and Amt the summed unit cost; ContainUomIds the units grouped in;
+        /// PieceQty the quantity in base units.
+        /// </summary>
+        public decimal Qty { get { return TotalQty; } set { TotalQty = value; } }
+        public decimal Value { get; set; }
+        public decimal Amt { get; set; }
+        public List<int> ContainUomIds { get; set; }
+        public decimal PieceQty { get; set; }
     }
 
     public class PatchSummaryModel
@@ -179,5 +189,10 @@ namespace Cyrivel.Core.V2.Models
         public System.DateTime InsertedDate { get; set; }
         public string IpAddress { get; set; }
         public bool IsLoaded { get; set; }
+        /// <summary>The unit of measure of the row, for converting its Qty to base units.</summary>
+        public a_item_uom ItemUom { get; set; }
+        /// <summary>The Valrito receiving notes the receiving detail and serial of the row.</summary>
+        public long ReceivingDetailId { get; set; }
+        public string Serial { get; set; }
     }
 }

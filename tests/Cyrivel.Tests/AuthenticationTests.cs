@@ -1,0 +1,46 @@
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>Device sign-in beyond the first login, and the licence the company runs under.</summary>
+    [Collection("Cyrivel")]
+    public class AuthenticationTests : JobTest
+    {
+        public AuthenticationTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        [Fact]
+        public async Task Auto_login_refreshes_the_device_session_and_answers_the_granted_modules_and_warehouses()
+        {
+            Grant("Receiving", "POST");
+            string device = Unique("HHT");
+            HttpClient client = await LoginAsync();
+
+            JObject login = await CallAsync(client, HttpMethod.Put, "/api/v1/Authenticate/UpdateLogin", new { Username = "admin", DeviceName = device, DeviceType = "Android" });
+
+            Assert.True((bool)login["success"], login.ToString());
+            JToken header = login["authHeader"];
+            Assert.True((bool)header["enableReceiving"]);
+            Assert.Equal("CYRIVEL", (string)header["companyCode"]);
+            Assert.Contains(header["locations"], x => (string)x["code"] == "WH01");
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_user_session WHERE UserId = 1 AND DeviceName = @device AND DeviceType = 'Android' AND Token = 'UNKNOWN'", new { device }));
+        }
+
+        [Fact]
+        public async Task Licence_renewal_is_refused_and_makes_no_key()
+        {
+            HttpClient client = Factory.CreateClient();
+
+            HttpResponseMessage response = await client.PostAsync("/api/Subscription/RenewLicense", Json(new { DaysToRenew = 365, EndDate = "2030-01-01", LastGracePeriod = 0, IdUser = "1" }));
+            JObject renewed = JObject.Parse(await response.Content.ReadAsStringAsync());
+
+            Assert.False((bool)renewed["success"], renewed.ToString());
+            Assert.Null(Scalar("SELECT LicenseKey FROM a_company WHERE CompanyId = @CompanyId", new { CompanyId }));
+        }
+    }
+}
