@@ -36,5 +36,58 @@ namespace Cyrivel.Tests
             Assert.False((bool)again["success"]);
             Assert.Equal(1, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingRefNo = @orderNo", new { orderNo }));
         }
+        [Fact]
+        public async Task Handheld_receiving_posts_generated_serials_into_the_order_stock_and_summaries_once()
+        {
+            string serial = Unique("SN");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, IsReceived = 0, CreatedBy = 1 });
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), DocType = "Generate", IsActive = 1, IsGenerated = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, GeneratedQty = 1, IsActive = 1, CreatedBy = 1 });
+            long receivingSerialId = Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPrinted = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+            var posting = new
+            {
+                WarehouseId = warehouseId,
+                OrderId = receivingId,
+                Details = new[] { new { DetailId = detailId, OrderSerialList = new[] { new { ItemSerialId = serialId, OrderSerialId = receivingSerialId, IsScan = true } } } }
+            };
+
+            JObject received = await CallAsync(client, HttpMethod.Post, "/api/v2/hht/Receiving/UpdateGenerateReceiving", posting);
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_receiving_serial r ON r.ItemSerialId = s.ItemSerialId WHERE s.ItemSerialId = @serialId AND s.IsReceived = 1 AND r.IsReceived = 1", new { serialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingId = @receivingId AND r.IsReceived = 1 AND d.ReceivedQty = 1", new { receivingId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran WHERE ItemMasterId = @item AND TransactionWarehouseId = @warehouseId", new { item = sku.Item, warehouseId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_bin_summary WHERE BinId = @staging AND ItemMasterId = @item AND Count = 1", new { staging, item = sku.Item }));
+
+            JObject again = await CallAsync(client, HttpMethod.Post, "/api/v2/hht/Receiving/UpdateGenerateReceiving", posting);
+            Assert.False((bool)again["success"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran WHERE ItemMasterId = @item AND TransactionWarehouseId = @warehouseId", new { item = sku.Item, warehouseId }));
+        }
+        [Fact]
+        public async Task Putaway_moves_received_serials_to_the_bin_and_completes_the_order_putaway()
+        {
+            string serial = Unique("SN");
+            long warehouseId = Warehouse(Unique("WH"));
+            long shelf = Bin(Unique("A1"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(serial, sku, Bin(Unique("RCV"), warehouseId, receiving: true));
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), DocType = "Generate", IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPrinted = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject putaway = await CallAsync(client, HttpMethod.Post, "/api/v2/Receiving/UpdateSerialBin", new
+            {
+                BinCode = shelf.ToString(),
+                ItemSerialList = new[] { new { ItemSerialId = serialId, SerialNo = serial } }
+            });
+
+            Assert.True((bool)putaway["success"], putaway.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_receiving_serial r ON r.ItemSerialId = s.ItemSerialId WHERE s.ItemSerialId = @serialId AND s.BinId = @shelf AND r.IsPutaway = 1", new { serialId, shelf }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingId = @receivingId AND r.IsPutaway = 1 AND d.PutawayQty = 1", new { receivingId }));
+        }
     }
 }

@@ -100,5 +100,30 @@ namespace Cyrivel.Tests
                 await Task.Delay(200);
             Assert.Equal(1L, Count(entry, new { countId, serialId, bin }));
         }
+        [Fact]
+        public async Task Stock_adjustment_is_recorded_with_its_serial_lines_under_the_new_adjustment()
+        {
+            Grant("Stock", "Adjustment");
+            if (Scalar("SELECT AdjustmentTypeId FROM a_adjustment_type WHERE Code = 'SA' AND IsActive = 1") == null)
+                Insert("a_adjustment_type", new { Code = "SA", Description = "Stock adjustment", ApprovalLevel = 2, IsActive = 1, CreatedBy = 1 });
+            string serial = Unique("SN"), counting = Unique("CNT");
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long bin = Bin(Unique("BIN"), warehouseId);
+            long missing = Serial(serial, sku, bin), found = Serial(Unique("SN"), sku, bin);
+            HttpClient client = await LoginAsync();
+
+            JObject adjusted = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Adjustment/CreateStockAdjustment", new
+            {
+                WarehouseId = warehouseId,
+                CountingReferenceCode = counting,
+                SerialList = new object[] { new { ItemSerialId = missing, Serial = serial, Qty = 1, IsDeleted = true }, new { ItemSerialId = found, Qty = 1, IsDeleted = false } }
+            });
+
+            Assert.True((bool)adjusted["success"], adjusted.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_adjustment WHERE CountingReferenceCode = @counting AND WarehouseId = @warehouseId AND CurrentApprovalLevel = 0 AND TotalApprovalLevel = GREATEST((SELECT ApprovalLevel FROM a_adjustment_type WHERE Code = 'SA' AND IsActive = 1 LIMIT 1), 1)", new { counting, warehouseId }));
+            Assert.Equal("0,1", Scalar(@"SELECT GROUP_CONCAT(CAST(s.NewQty AS UNSIGNED) ORDER BY s.ItemSerialId) FROM a_adjustment a JOIN a_adjustment_serial s ON s.AdjustmentId = a.AdjustmentId
+                WHERE a.CountingReferenceCode = @counting AND s.ItemSerialId IN (@missing, @found)", new { counting, missing, found }));
+        }
     }
 }

@@ -75,9 +75,7 @@ namespace Cyrivel.Tests
             var sku = Sku(Unique("SKU"));
             long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("STG"), warehouseId, issuance: true), Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, CreatedBy = 1 });
             var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
-            long deliveryOrderId = Insert("a_delivery_order", new { OrderId = orderId, DeliveryRefNo = doNo, IsActive = 1, CreatedBy = 1 });
-            long deliveryDetailId = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrderId, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 });
-            Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = deliveryDetailId, PickingSerialId = pickingSerialId, ItemSerialId = serialId });
+            long deliveryOrderId = DeliveryOrderFor(doNo, orderId, sku, serialId, pickingSerialId).DeliveryOrder;
             HttpClient client = await LoginAsync();
 
             JObject issued = await CallAsync(client, HttpMethod.Put, "/api/v1/Issuance/UpdateDeliveryOrderBySerials", new
@@ -114,6 +112,77 @@ namespace Cyrivel.Tests
             long packingId = (long)Scalar("SELECT PackingId FROM a_picking_serial WHERE PickingSerialId = @pickingSerialId AND IsPacked = 1", new { pickingSerialId });
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_packing p JOIN a_packing_serial s ON s.PackingId = p.PackingId WHERE p.PackingId = @packingId AND p.TotalPackages = 1 AND p.PackingSerial = @no AND s.PickingSerialId = @pickingSerialId",
                 new { packingId, pickingSerialId, no = "PACK#" + packingId.ToString().PadLeft(7, '0') }));
+        }
+        [Fact]
+        public async Task Integration_sales_order_becomes_a_reserved_order_with_its_picking_order()
+        {
+            Grant("DeliveryOrder", "Create");
+            string wh = Unique("WH"), customer = Unique("C"), sku = Unique("SKU"), orderNo = Unique("SO");
+            long warehouseId = Warehouse(wh);
+            long customerId = Insert("a_customer", new { CompanyId, CustomerGroupId = 1, Code = customer, Description = customer, IsActive = 1, CreatedBy = 1 });
+            Sku(sku);
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/integration/IssuanceIntegration/CreateDeliveryOrderDocIntg", new
+            {
+                OrderNo = orderNo, WarehouseCode = wh, Customer = customer, DocType = "DO",
+                OrderDetails = new[] { new { ItemMasterCode = sku, ItemUomCode = "PCS", OrderQty = 3 } }
+            });
+
+            Assert.True((bool)created["success"], created.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId
+                JOIN a_picking p ON p.OrderId = o.OrderId JOIN a_picking_detail pd ON pd.PickingId = p.PickingId AND pd.OrderDetailId = d.OrderDetailId
+                WHERE o.RefNo = @orderNo AND o.WarehouseId = @warehouseId AND o.CustomerId = @customerId AND o.IsReserved = 1 AND d.Qty = 3 AND d.ReservedQty = 3 AND pd.Qty = 3 AND p.WarehouseId = @warehouseId",
+                new { orderNo, warehouseId, customerId }));
+        }
+        [Fact]
+        public async Task Handheld_picking_of_a_reserved_serial_completes_the_picking_and_refuses_a_second_post()
+        {
+            string serial = Unique("SN");
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("PST"), warehouseId, picking: true);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(serial, sku, Bin(Unique("BIN"), warehouseId));
+            var (orderId, pickingId, pickingDetailId, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: false);
+            HttpClient client = await LoginAsync();
+            var posting = new
+            {
+                WarehouseId = warehouseId,
+                PickingId = pickingId,
+                Details = new[] { new { DetailId = pickingDetailId, OrderSerialList = new[] { new { ItemSerialId = serialId, OrderSerialId = pickingSerialId, IsScan = true, IsReserved = true, BaseQty = 1 } } } }
+            };
+
+            JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/hht/Picking/UpdatePicking", posting);
+            Assert.True((bool)picked["success"], picked.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking_serial WHERE PickingSerialId = @pickingSerialId AND IsPicked = 1 AND PickedBy = 1", new { pickingSerialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail d ON d.PickingId = p.PickingId WHERE p.PickingId = @pickingId AND p.IsPicked = 1 AND d.PickedQty = 1", new { pickingId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE OrderId = @orderId AND IsPicked = 1", new { orderId }));
+
+            JObject again = await CallAsync(client, HttpMethod.Post, "/api/v2/hht/Picking/UpdatePicking", posting);
+            Assert.False((bool)again["success"]);
+        }
+        [Fact]
+        public async Task Handheld_issuance_issues_the_scanned_serial_its_picking_order_and_delivery_order()
+        {
+            string serial = Unique("SN");
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("STG"), warehouseId, picking: true), Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, CreatedBy = 1 });
+            var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
+            var (deliveryOrderId, deliveryOrderSerialId) = DeliveryOrderFor(Unique("DO"), orderId, sku, serialId, pickingSerialId);
+            HttpClient client = await LoginAsync();
+
+            JObject issued = await CallAsync(client, HttpMethod.Post, "/api/v2/hht/Issuance/UpdateIssuance", new
+            {
+                WarehouseId = warehouseId,
+                IssuanceId = deliveryOrderId,
+                Details = new[] { new { OrderSerialList = new[] { new { ItemSerialId = serialId, OrderSerialId = deliveryOrderSerialId, IsScan = true } } } }
+            });
+
+            Assert.True((bool)issued["success"], issued.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_picking_serial p ON p.ItemSerialId = s.ItemSerialId WHERE s.ItemSerialId = @serialId AND s.IsIssued = 1 AND p.IsIssued = 1", new { serialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail d ON d.PickingId = p.PickingId WHERE p.PickingId = @pickingId AND p.IsIssued = 1 AND d.IssuedQty = 1", new { pickingId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_delivery_order d ON d.OrderId = o.OrderId WHERE o.OrderId = @orderId AND o.IsIssued = 1 AND d.DeliveryOrderId = @deliveryOrderId AND d.IsIssued = 1", new { orderId, deliveryOrderId }));
         }
     }
 }

@@ -169,6 +169,14 @@ namespace Cyrivel.Tests
             return (order, picking, pickingDetail, pickingSerial);
         }
 
+        /// <summary>A delivery order (its number given) for the picked serial of the picking; returns (DeliveryOrderId, DeliveryOrderSerialId).</summary>
+        protected static (long DeliveryOrder, long DeliveryOrderSerial) DeliveryOrderFor(string deliveryNo, long orderId, (long Item, long Uom) sku, long serialId, long pickingSerialId)
+        {
+            long deliveryOrder = Insert("a_delivery_order", new { OrderId = orderId, DeliveryRefNo = deliveryNo, IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 });
+            return (deliveryOrder, Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = detail, PickingSerialId = pickingSerialId, ItemSerialId = serialId }));
+        }
+
         /// <summary>A received serial of one piece in a bin (in stock); returns its ItemSerialId.</summary>
         protected static long Serial(string serial, (long Item, long Uom) sku, long binId, string epc = null)
         {

@@ -45,5 +45,30 @@ namespace Cyrivel.Tests
             Assert.True((bool)rejected["responseDetail"].Single()["success"], rejected.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.RefNo = @refNo AND o.IsRejected = 1 AND o.RejectedRemark = 'no stock' AND d.IsActive = 0", new { refNo }));
         }
+        [Fact]
+        public async Task Transfer_picking_sends_a_serial_out_on_a_transfer_order_picking_and_delivery_order()
+        {
+            Grant("Picking", "Edit");
+            string from = Unique("WH"), to = Unique("WH"), serial = Unique("SN");
+            long fromId = Warehouse(from), toId = Warehouse(to);
+            long issuanceBin = Bin(Unique("ISS"), fromId, issuance: true);
+            long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), fromId));
+            HttpClient client = await LoginAsync();
+
+            JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v1/Picking/CreateTransferPicking", new
+            {
+                Warehouse = new { Code = from },
+                DestinationLocation = new { Code = to },
+                ItemSerialList = new[] { new { SerialNo = serial } }
+            });
+
+            Assert.True((bool)picked["success"], picked.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsPicked = 1 AND BinId = @issuanceBin", new { serialId, issuanceBin }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_picking_detail pd ON pd.PickingDetailId = ps.PickingDetailId JOIN a_picking p ON p.PickingId = pd.PickingId
+                JOIN a_order o ON o.OrderId = p.OrderId JOIN a_delivery_order d ON d.DeliveryOrderId = p.DeliveryOrderId AND d.OrderId = o.OrderId
+                JOIN a_delivery_order_detail dd ON dd.DeliveryOrderId = d.DeliveryOrderId JOIN a_delivery_order_serial ds ON ds.DeliveryOrderDetailId = dd.DeliveryOrderDetailId AND ds.PickingSerialId = ps.PickingSerialId
+                WHERE ps.ItemSerialId = @serialId AND ps.IsPicked = 1 AND pd.PickedQty = 1 AND o.IsTransfer = 1 AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId AND d.IsTransfer = 1 AND d.IsIssued = 1",
+                new { serialId, fromId, toId }));
+        }
     }
 }

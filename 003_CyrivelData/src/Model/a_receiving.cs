@@ -35,6 +35,11 @@ namespace Cyrivel.Data.Model
         public string ReceivingRefNo { get; set; }
         public string SupplierRefNo { get; set; }
         public string SupplierName { get; set; }
+        public string SourceBin { get; set; }
+        public Nullable<int> ReceivingTypeId { get; set; }
+        public Nullable<int> ReceivingStatusId { get; set; }
+        public Nullable<bool> IsNotified { get; set; }
+        public Nullable<long> ReceivingParentId { get; set; }
         public Nullable<System.DateTime> DocDate { get; set; }
         public Nullable<System.DateTime> ETD { get; set; }
         public Nullable<System.DateTime> ETA { get; set; }

@@ -40,6 +40,7 @@ namespace Cyrivel.Data.Model
         public decimal UnitCost3 { get; set; }
         public decimal GeneratedQty { get; set; }
         public decimal ReceivedQty { get; set; }
+        public bool IsReceived { get; set; }
         public decimal PutawayQty { get; set; }
         public decimal DiscrepancyQty { get; set; }
         public decimal PostedQty { get; set; }

@@ -25,6 +25,12 @@ namespace Cyrivel.Core.Models.Pelvilix
         public string RIDN { get; set; }
         public string TOKEN_STATUS { get; set; }
         public List<GoodsReceivingDetails> GoodsReceivingDetails { get; set; }
+
+        public GoodsReceivingModel()
+        {
+            // Starts with an empty list so lines can be added without a null check.
+            GoodsReceivingDetails = new List<GoodsReceivingDetails>();
+        }
     }
 
     public class GoodsReceivingDetails

@@ -143,5 +143,17 @@ namespace Cyrivel.Core.V2.Helpers
             return isEnableIntegration;
         }
 
+        /// <summary>
+        /// Posts the goods receipts of a receiving to the ERP, one receipt after another, as the
+        /// integration user. A receipt is matched to its receiving by SUDO and WHLO.
+        /// </summary>
+        public static async Task CreateGoodsReceivedTask(int compId, List<Cyrivel.Core.Models.Pelvilix.GoodsReceivingModel> models, bool enableDebugMode)
+        {
+            foreach (var model in models)
+            {
+                await Cyrivel.Core.V1.Logics.Integration.PELVILIX.PelvilixAPI.GoodsReceiving(compId, 1, "integration.user", model, enableDebugMode, "POASNReceiving").ConfigureAwait(false);
+            }
+        }
+
     }
 }

@@ -174,7 +174,7 @@ namespace Cyrivel.Core.V2.Logics
                 {
                     PickingDetailId = requestBody.Details.Select(x => x.DetailId)
                 }).ConfigureAwait(false);
-                List<ulong> selectedRsvSerialList = requestBody.Details.SelectMany(x => x.OrderSerialList).Where(x => x.IsScan && x.IsReserved).Select(x => x.ItemSerialId).ToList();
+                List<ulong> selectedRsvSerialList = requestBody.Details.SelectMany(x => x.OrderSerialList).Where(x => x.IsScan && x.IsReserved).Select(x => x.OrderSerialId).ToList(); // the reserved line is matched by its PickingSerialId (OrderSerialId)
 
                 if (selectedRsvSerialList.Any())
                 {

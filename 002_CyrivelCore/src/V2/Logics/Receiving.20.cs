@@ -131,19 +131,59 @@ namespace Cyrivel.Core.V2.Logics
                     var orders = rcv_header.GroupBy(x => x.ReceivingId).Select(g =>
                     {
                         var user = g.First();
-                        user.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single())
+                        user.a_receiving_detail = g.SelectMany(p => p.a_receiving_detail)
                             .GroupBy(a => a.ReceivingDetailId)
                             .Select(v =>
                             {
                                 var a = v.First();
                                 if (a.a_receiving_serial.Count > 0)
                                 {
-                                    a.a_receiving_serial = v.Select(b => b.a_receiving_serial.Single()).ToList();
+                                    a.a_receiving_serial = v.SelectMany(b => b.a_receiving_serial).ToList();
                                 }
                                 return a;
                             }).ToList();
                         return user;
                     }).ToList();
+
+                    // The item serials created for item codes with none at the staging bin.
+                    void InsertItemSerials()
+                    {
+                        context.BulkInsert(dapper_item_serial);
+                    }
+
+                    // Writes the receiving serials of the orders, the new ones inserted and the
+                    // topped-up ones updated, with the invalid scans of this batch.
+                    void SaveReceivingSerials()
+                    {
+                        context.BulkMerge(orders.SelectMany(x => x.a_receiving_detail).SelectMany(x => x.a_receiving_serial).ToList());
+                        if (dapper_invalid_scan.Count > 0)
+                        {
+                            context.BulkInsert(dapper_invalid_scan);
+                        }
+                    }
+
+                    // Reads the same orders back as one row per header, detail and serial, so the
+                    // received quantities are summed from the stored serials.
+                    void ReloadReceivingHeaders()
+                    {
+                        var receivingIds = rcv_header.Where(x => x != null).Select(x => x.ReceivingId).Distinct().ToList();
+                        rcv_header = conn.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_receiving>(
+                            "select * from a_receiving a inner join a_receiving_detail b on a.receivingid = b.receivingid left join a_receiving_serial c on c.receivingdetailid = b.receivingdetailid where a.receivingid in @Ids",
+                            (header, detail, serial) =>
+                            {
+                                header.a_receiving_detail = new List<a_receiving_detail> { detail };
+                                detail.a_receiving_serial = new List<a_receiving_serial>();
+                                if (serial != null) detail.a_receiving_serial.Add(serial);
+                                return header;
+                            },
+                            new { Ids = receivingIds }, splitOn: "ReceivingDetailId, ReceivingSerialId").ToList();
+                    }
+
+                    // Saves the headers and their lines with the received quantities and flags.
+                    void SaveReceivingHeaders()
+                    {
+                        context.BulkUpdate(orders).AlsoBulkUpdate(x => x.a_receiving_detail);
+                    }
 
                     var validSerials = receivingList.ItemSerialList.Where(x => x.IsRfid).ToList();
                     var invalidSerials = receivingList.ItemSerialList.Where(x => !x.IsRfid).ToList();

@@ -72,10 +72,39 @@ namespace Cyrivel.Core.V2.Logics
                 List<a_receiving> rcv_header = null;
                 // The staging bin is both the lookup bin for existing serials and the bin new
                 // serials are placed in.
-                a_storage_type stageType = StandardHelper.GetStagingBinLocationWithConn(receivingList.Warehouse.WarehouseId, connection, true, false, false);
-                a_storage_type receivingBin = stageType;
+                a_bin stageType = StandardHelper.GetStagingBinLocationWithConn(receivingList.Warehouse.WarehouseId, connection, true, false, false);
+                a_bin receivingBin = stageType;
                 a_sub_warehouse subWareHouseReceived = StandardHelper.GetSubWarehouse("M1APRV", receivingList.Warehouse.WarehouseId, connection);
                 DapperExtensions.pipeline.Execute(LoadReceivingHeaders);
+
+                // Receiving serials record each generated id, the same way as the other pairing
+                // flows.
+                void ReceivingSerialAfterAction(Z.Dapper.Plus.DapperPlusActionKind actionType, a_receiving_serial x)
+                {
+                    TrackMergedReceivingSerial(rcvSerialIds, actionType, x);
+                }
+
+                // Loads the scanned order as one row per header, detail and serial, with its vendor
+                // and each detail's item master, as the grouping below expects.
+                void LoadReceivingHeaders()
+                {
+                    rcv_header = connection.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_vendor, a_item_master, a_receiving>(
+                        "select * from a_receiving a inner join a_receiving_detail b on a.receivingid = b.receivingid left join a_receiving_serial c on c.receivingdetailid = b.receivingdetailid " +
+                        "inner join a_vendor d on d.vendorid = a.vendorid inner join a_item_master e on e.itemmasterid = b.itemmasterid where a.receivingid = @OrderId and b.IsActive",
+                        (header, detail, serial, vendor, itemmaster) =>
+                        {
+                            header.a_receiving_detail = header.a_receiving_detail ?? new List<a_receiving_detail>();
+                            header.a_receiving_detail.Add(detail);
+                            header.a_vendor = vendor;
+                            detail.a_item_master = itemmaster;
+                            detail.a_receiving_serial = detail.a_receiving_serial ?? new List<a_receiving_serial>();
+                            if (serial != null) detail.a_receiving_serial.Add(serial);
+                            return header;
+                        },
+                        new { OrderId = (long)receivingList.OrderId },
+                        splitOn: "ReceivingDetailId, ReceivingSerialId, VendorId, ItemMasterId").ToList();
+                }
+
                 if (rcv_header != null)
                 {
                     // The header query returns one row per header, detail and serial combination,
@@ -96,6 +125,102 @@ namespace Cyrivel.Core.V2.Logics
                         }).ToList();
                         return h;
                     }).ToList();
+
+                    // A line still short of its quantity for the scanned item.
+                    bool IsOpenDetailForSerial(a_receiving_detail detail, JsonItemSerial serial)
+                    {
+                        return IsDetailForSerial(detail, serial) && detail.Qty - detail.ReceivedQty > 0;
+                    }
+
+                    // A line of the scanned item.
+                    bool IsDetailForSerial(a_receiving_detail detail, JsonItemSerial serial)
+                    {
+                        return detail.ItemMasterId == serial.ItemMasterId;
+                    }
+
+                    // One export model per order: the model whose SUDO is the detail's order number.
+                    bool IsModelForDetail(GoodsReceivingModel model, a_receiving_detail detail)
+                    {
+                        return model.SUDO == orders.FirstOrDefault(x => IsOrderOfDetail(x, detail))?.ReceivingRefNo;
+                    }
+
+                    // One export line per detail: same line number and item code.
+                    bool IsLineForDetail(GoodsReceivingDetails line, a_receiving_detail detail)
+                    {
+                        return line.RIDL == detail.LineNo.ToString() && line.ITNO == detail.a_item_master.Code;
+                    }
+
+                    bool IsOrderOfDetail(a_receiving order, a_receiving_detail detail)
+                    {
+                        return order.ReceivingId == detail.ReceivingId;
+                    }
+
+                    // The bulk serials created for item codes with none at the staging bin.
+                    void InsertItemSerials()
+                    {
+                        context.BulkInsert(dapper_item_serial);
+                    }
+
+                    // The new receiving serials of this batch, after their new tagged item serials
+                    // so the after-action hook has set ItemSerialId on each.
+                    void InsertReceivingSerials()
+                    {
+                        dapper_receiving_serials = orders.SelectMany(x => x.a_receiving_detail).SelectMany(x => x.a_receiving_serial).Where(x => x.ReceivingSerialId == 0).ToList();
+                        var newItemSerials = dapper_receiving_serials.Select(x => x.a_item_serial).Where(x => x != null && x.ItemSerialId == 0).Distinct().ToList();
+                        if (newItemSerials.Count > 0) context.BulkInsert(newItemSerials);
+                        if (dapper_receiving_serials.Count > 0) context.BulkInsert(dapper_receiving_serials);
+                    }
+
+                    void RefreshReceivingHeaders()
+                    {
+                        LoadReceivingHeaders();
+                    }
+
+                    // Saves the headers and their lines with the received quantities and flags.
+                    void UpdateReceivingOrders()
+                    {
+                        context.BulkUpdate(orders).AlsoBulkUpdate(x => x.a_receiving_detail);
+                    }
+
+                    // After the response: the invalid scans are saved, the goods receipts posted to
+                    // the ERP when the company integrates, and the completion e-mail sent for each
+                    // order closed in this call, on a connection of its own.
+                    async Task RunPostReceivingTasksAsync()
+                    {
+                        try
+                        {
+                            using (var postConnection = new CyrivelDataEntities().Database.Connection)
+                            {
+                                if (dapper_invalid_scan.Count > 0)
+                                {
+                                    new Z.Dapper.Plus.DapperPlusContext(postConnection).BulkInsert(dapper_invalid_scan);
+                                }
+
+                                if (company.EnableIntegration)
+                                {
+                                    foreach (var model in intgModel)
+                                    {
+                                        await Cyrivel.Core.V1.Logics.Integration.PELVILIX.PelvilixAPI.GoodsReceiving(compId, userId, userName, model, true, "POASNReceiving");
+                                    }
+                                }
+
+                                foreach (var order in orders.Where(x => x.IsReceived))
+                                {
+                                    var changeType = "PO/ASN (Completed)";
+                                    var notifyType = postConnection.QueryFirstOrDefault("select NotificationId from a_notification where Name = @Type and CompanyId = @compId and IsActive", new { Type = changeType, compId = compId });
+                                    if (notifyType != null)
+                                    {
+                                        EmailHelper.SendPOASNReceivingEmail(compId, order.ReceivingId, changeType);
+                                    }
+                                }
+                            }
+                            Logger.Log(TransactionType.Receiving.ToString(), logDescription);
+                        }
+                        catch (Exception e)
+                        {
+                            Logger.Log(TransactionType.Receiving.ToString(), new List<string> { LogHelper.GetExceptionMessage(e) });
+                        }
+                    }
 
                     // Tagged scans appear in both lists: rfidList holds them for per-tag handling,
                     // while nonRfidList groups the whole scan list by item code.

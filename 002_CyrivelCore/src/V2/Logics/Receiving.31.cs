@@ -255,6 +255,7 @@ namespace Cyrivel.Core.V2.Logics
                 {
                     ItemSerialId = x.a_item_serial.ItemSerialId,
                     DestinationBin = x.a_item_serial.BinId,
+                    WarehouseId = receivingList.Warehouse.WarehouseId,
                     ItemMasterId = x.a_item_serial.ItemMasterId,
                     ReceivingDetailId = x.ReceivingDetailId,
                     Serial = x.a_item_serial.Serial,

@@ -267,7 +267,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
             var resp = new JsonResponse();
             // The duplicate check runs before any processing, so it has to see the SubmissionId
             // before the pairing logic does.
-            string submissionStatus = StandardHelper.CheckDuplicateSubmission(requestBody.SubmissionId.ToString());
+            string submissionStatus = StandardHelper.CheckDuplicateSubmission(requestBody.SubmissionId);
 
             // Only the statuses "0" and "3" from the duplicate check lead to the pairing update.
             // Any other status returns success without processing, so a handheld that resends the

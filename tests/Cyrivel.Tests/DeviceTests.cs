@@ -1,0 +1,40 @@
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>RFID readers and gateways that call in with the configured API key instead of a login.</summary>
+    [Collection("Cyrivel")]
+    public class DeviceTests : JobTest
+    {
+        public DeviceTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        [Fact]
+        public async Task Reader_antenna_setting_is_updated_with_the_api_key_and_refused_without_it()
+        {
+            // In cloud mode the key's user is made from the rootadmin user the first time the key is used.
+            if (Scalar("SELECT UserId FROM a_user WHERE Username = 'rootadmin'") == null)
+                Insert("a_user", new { EntityId = 1, WarehouseId = WarehouseId, UserGroupId, Username = "rootadmin", Password = Unique("X"), IsActive = 1, CreatedBy = 1 });
+            string reader = Unique("FX");
+            long readerId = Insert("a_rfid_reader", new { RfidStationId = 1, WarehouseId, Model = reader, ReaderName = reader, IsActive = 1, CreatedBy = 1 });
+            long cfgId = Insert("a_rfid_reader_cfg", new { RfidReaderId = readerId, AntNo = 2, Power = 10, RSSI = -70, IsActive = 1, CreatedBy = 1 });
+            string route = "/api/v2/rfid/Reader/UpdateReaderSetting?readerName=" + reader + "&antNo=2&power=27&rssi=-55.5";
+            HttpClient client = Factory.CreateClient();
+
+            HttpResponseMessage refused = await client.PostAsync(route, null);
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+            Assert.Equal(10L, Count("SELECT Power FROM a_rfid_reader_cfg WHERE RfidReaderCfgId = @cfgId", new { cfgId }));
+
+            client.DefaultRequestHeaders.Add("X-API-Key", ApiKey);
+            JObject updated = await CallAsync(client, HttpMethod.Post, route);
+            Assert.True((bool)updated["success"], updated.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_rfid_reader_cfg WHERE RfidReaderCfgId = @cfgId AND Power = 27 AND RSSI = -55.5", new { cfgId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_user WHERE Username = 'local' AND IsActive = 1"));
+        }
+    }
+}
