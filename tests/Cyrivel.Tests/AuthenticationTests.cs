@@ -18,17 +18,20 @@ namespace Cyrivel.Tests
         public async Task Auto_login_refreshes_the_device_session_and_answers_the_granted_modules_and_warehouses()
         {
             Grant("Receiving", "POST");
-            string device = Unique("HHT");
-            HttpClient client = await LoginAsync();
+            // A user of its own (the admin's password and group), so no other login touches its session row.
+            string device = Unique("HHT"), username = Unique("hht");
+            long userId = Insert("a_user", new { EntityId = 1, WarehouseId, UserGroupId, Username = username, Password = Scalar("SELECT Password FROM a_user WHERE UserId = 1"), IsActive = 1, CreatedBy = 1 });
+            Insert("a_user_warehouse_map", new { CompanyId, UserId = userId, WarehouseId, CreatedBy = 1 });
+            HttpClient client = await LoginAsync(username);
 
-            JObject login = await CallAsync(client, HttpMethod.Put, "/api/v1/Authenticate/UpdateLogin", new { Username = "admin", DeviceName = device, DeviceType = "Android" });
+            JObject login = await CallAsync(client, HttpMethod.Put, "/api/v1/Authenticate/UpdateLogin", new { Username = username, DeviceName = device, DeviceType = "Android" });
 
             Assert.True((bool)login["success"], login.ToString());
             JToken header = login["authHeader"];
             Assert.True((bool)header["enableReceiving"]);
             Assert.Equal("CYRIVEL", (string)header["companyCode"]);
             Assert.Contains(header["locations"], x => (string)x["code"] == "WH01");
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_user_session WHERE UserId = 1 AND DeviceName = @device AND DeviceType = 'Android' AND Token = 'UNKNOWN'", new { device }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_user_session WHERE UserId = @userId AND DeviceName = @device AND DeviceType = 'Android' AND Token = 'UNKNOWN'", new { userId, device }));
         }
 
         [Fact]

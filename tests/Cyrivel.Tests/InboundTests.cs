@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -88,6 +89,23 @@ namespace Cyrivel.Tests
             Assert.True((bool)putaway["success"], putaway.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_receiving_serial r ON r.ItemSerialId = s.ItemSerialId WHERE s.ItemSerialId = @serialId AND s.BinId = @shelf AND r.IsPutaway = 1", new { serialId, shelf }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingId = @receivingId AND r.IsPutaway = 1 AND d.PutawayQty = 1", new { receivingId }));
+        }
+        [Fact]
+        public async Task Putaway_suggestion_offers_the_first_five_active_storage_bins_by_code()
+        {
+            Grant("Receiving", "ReceiveAdd");
+            long warehouseId = Warehouse(Unique("WH"));
+            long zone = Insert("a_zone", new { WarehouseId = warehouseId, Code = "Z", IsActive = 1, CreatedBy = 1 });
+            foreach (string code in new[] { "B6", "B2", "B4", "B1", "B5", "B3" })
+                Insert("a_bin", new { ZoneId = zone, BinTypeId = 1, Code = code, IsActive = 1, CreatedBy = 1 });
+            Insert("a_bin", new { ZoneId = zone, BinTypeId = 1, Code = "A0", IsActive = 1, IsReceivingStaging = 1, CreatedBy = 1 });
+            Insert("a_bin", new { ZoneId = zone, BinTypeId = 1, Code = "A1", IsActive = 0, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject suggested = await CallAsync(client, HttpMethod.Get, "/api/v2/hht/Putaway/GetPutawayBinSuggestion?ItemSerialId=0&IsPallet=false&WarehouseId=" + warehouseId);
+
+            Assert.True((bool)suggested["success"], suggested.ToString());
+            Assert.Equal(new[] { "B1", "B2", "B3", "B4", "B5" }, suggested["bins"].Select(x => (string)x["code"]));
         }
     }
 }

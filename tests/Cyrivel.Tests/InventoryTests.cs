@@ -95,7 +95,7 @@ namespace Cyrivel.Tests
             Assert.True((bool)posted["success"], posted.ToString());
 
             // The count is written by a background thread after the answer.
-            const string entry = "SELECT COUNT(*) FROM a_stock_count_entry WHERE StockCountId = @countId AND ItemSerialId = @serialId AND BinId = @bin AND Count = 1";
+            const string entry = "SELECT COUNT(*) FROM a_stock_count_entry WHERE StockCountId = @countId AND ItemSerialId = @serialId AND BinId = @bin AND Count = 1 AND ScannedBy = 1";
             for (int i = 0; i < 50 && Count(entry, new { countId, serialId, bin }) == 0; i++)
                 await Task.Delay(200);
             Assert.Equal(1L, Count(entry, new { countId, serialId, bin }));
@@ -124,6 +124,42 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_adjustment WHERE CountingReferenceCode = @counting AND WarehouseId = @warehouseId AND CurrentApprovalLevel = 0 AND TotalApprovalLevel = GREATEST((SELECT ApprovalLevel FROM a_adjustment_type WHERE Code = 'SA' AND IsActive = 1 LIMIT 1), 1)", new { counting, warehouseId }));
             Assert.Equal("0,1", Scalar(@"SELECT GROUP_CONCAT(CAST(s.NewQty AS UNSIGNED) ORDER BY s.ItemSerialId) FROM a_adjustment a JOIN a_adjustment_serial s ON s.AdjustmentId = a.AdjustmentId
                 WHERE a.CountingReferenceCode = @counting AND s.ItemSerialId IN (@missing, @found)", new { counting, missing, found }));
+        }
+        [Fact]
+        public async Task Warehouse_delta_sync_sends_only_serials_changed_since_the_last_sync_unless_full()
+        {
+            Grant("Sync", "Read");
+            string wh = Unique("WH"), bin = Unique("BIN"), older = Unique("SN"), newer = Unique("SN");
+            long binId = Bin(bin, Warehouse(wh));
+            var sku = Sku(Unique("SKU"));
+            Insert("a_item_serial", new { Serial = older, EncodedEPC = older, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = binId, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, CreatedDate = new System.DateTime(2020, 1, 1), ReceivedDate = new System.DateTime(2020, 1, 2) });
+            Serial(newer, sku, binId);
+            HttpClient client = await LoginAsync();
+            string route = "/api/v2/pelvilix/Sync/SyncItemSerialByWarehouse?syncTime=2024-01-01T00:00:00&warehouse=" + wh;
+
+            JObject delta = await CallAsync(client, HttpMethod.Get, route + "&fullSync=false");
+            JToken row = delta["serialLists"].Single();
+            Assert.Equal(newer, (string)row["serial"]);
+            Assert.Equal(bin, (string)row["bin"]);
+            Assert.Equal(wh, (string)row["warehouse"]);
+            Assert.Equal("PCS", (string)row["uom"]);
+
+            JObject full = await CallAsync(client, HttpMethod.Get, route + "&fullSync=true");
+            Assert.Equal(new[] { newer, older }.OrderBy(x => x), full["serialLists"].Select(x => (string)x["serial"]).OrderBy(x => x));
+        }
+        [Fact]
+        public async Task Integration_marks_the_listed_disposal_orders_posted_and_leaves_the_others()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            long posted = Insert("a_disposal", new { WarehouseId = warehouseId, RefNo = Unique("DISP"), IsActive = 1, CreatedBy = 1 });
+            long pending = Insert("a_disposal", new { WarehouseId = warehouseId, RefNo = Unique("DISP"), IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject answer = await CallAsync(client, HttpMethod.Post, "/api/v1/Integration/Inventory/UpdateDisposalOrder", new[] { posted });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal("1,0", Scalar("SELECT GROUP_CONCAT(CAST(IsPosted AS UNSIGNED) ORDER BY DisposalId) FROM a_disposal WHERE DisposalId IN (@posted, @pending)", new { posted, pending }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_disposal WHERE DisposalId = @posted AND PostedBy = 1 AND PostedDate IS NOT NULL", new { posted }));
         }
     }
 }

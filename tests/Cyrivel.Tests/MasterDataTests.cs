@@ -57,5 +57,20 @@ namespace Cyrivel.Tests
             Assert.True((bool)answer["success"], answer.ToString());
             Assert.True(login.Headers.Contains("Token"));
         }
+        [Fact]
+        public async Task Warehouse_setup_gives_each_warehouse_without_zones_one_zone_with_its_three_staging_bins()
+        {
+            string bare = Unique("WH"), zoned = Unique("WH");
+            long bareId = Warehouse(bare), zonedId = Warehouse(zoned);
+            Bin(Unique("BIN"), zonedId);
+            HttpClient client = await LoginAsync();
+
+            await CallAsync(client, HttpMethod.Post, "/api/v2/Data/UpdateWarehouseBin");
+
+            Assert.Equal("Issuance Bin,Picking Bin,Receiving Bin", Scalar(@"SELECT GROUP_CONCAT(SUBSTRING(b.Code, LENGTH(@bare) + 2) ORDER BY b.Code) FROM a_zone z JOIN a_bin b ON b.ZoneId = z.ZoneId
+                WHERE z.WarehouseId = @bareId AND z.Code = CONCAT(@bare, ' zone') AND b.IsActive = 1 AND (b.IsReceivingStaging + b.IsPickingStaging + b.IsIssuanceStaging) = 1
+                AND b.IsReceivingStaging = (b.Code LIKE '%Receiving Bin') AND b.IsPickingStaging = (b.Code LIKE '%Picking Bin') AND b.IsIssuanceStaging = (b.Code LIKE '%Issuance Bin')", new { bare, bareId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_zone WHERE WarehouseId = @zonedId", new { zonedId }));
+        }
     }
 }

@@ -184,5 +184,26 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail d ON d.PickingId = p.PickingId WHERE p.PickingId = @pickingId AND p.IsIssued = 1 AND d.IssuedQty = 1", new { pickingId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_delivery_order d ON d.OrderId = o.OrderId WHERE o.OrderId = @orderId AND o.IsIssued = 1 AND d.DeliveryOrderId = @deliveryOrderId AND d.IsIssued = 1", new { orderId, deliveryOrderId }));
         }
+        [Fact]
+        public async Task Bulk_issuance_by_delivery_order_serial_issues_the_serial_its_picking_order_and_delivery_order()
+        {
+            string serial = Unique("SN");
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("STG"), warehouseId, picking: true), Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, CreatedBy = 1 });
+            var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
+            var (deliveryOrderId, deliveryOrderSerialId) = DeliveryOrderFor(Unique("DO"), orderId, sku, serialId, pickingSerialId);
+            HttpClient client = await LoginAsync();
+
+            JObject issued = await CallAsync(client, HttpMethod.Put, "/api/v2/Issuance/UpdateDeliveryOrderBySerials", new
+            {
+                ItemSerialList = new[] { new { DeliveryOrderSerialId = deliveryOrderSerialId, SerialNo = serial } }
+            });
+
+            Assert.True((bool)issued["success"], issued.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_picking_serial p ON p.ItemSerialId = s.ItemSerialId WHERE s.ItemSerialId = @serialId AND s.IsIssued = 1 AND p.IsIssued = 1 AND p.IssuedBy = 1", new { serialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking WHERE PickingId = @pickingId AND IsIssued = 1", new { pickingId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_delivery_order d ON d.OrderId = o.OrderId WHERE o.OrderId = @orderId AND o.IsIssued = 1 AND d.DeliveryOrderId = @deliveryOrderId AND d.IsIssued = 1", new { orderId, deliveryOrderId }));
+        }
     }
 }

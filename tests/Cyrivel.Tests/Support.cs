@@ -38,10 +38,10 @@ namespace Cyrivel.Tests
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant();
         }
 
-        protected async Task<HttpClient> LoginAsync()
+        protected async Task<HttpClient> LoginAsync(string username = "admin")
         {
             HttpClient client = Factory.CreateClient();
-            HttpResponseMessage login = await client.PostAsync("/api/v1/Authenticate/ApiLogin", Json(new { Username = "admin", Password = "Cyrivel#Admin1" }));
+            HttpResponseMessage login = await client.PostAsync("/api/v1/Authenticate/ApiLogin", Json(new { Username = username, Password = "Cyrivel#Admin1" }));
             client.DefaultRequestHeaders.Add("Authorization", "Bearer " + login.Headers.GetValues("Token").Single());
             return client;
         }

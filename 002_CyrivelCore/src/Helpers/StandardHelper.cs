@@ -641,6 +641,24 @@ namespace Cyrivel.Core.Helpers
                 new { SubmissionId = submissionId, UserId = userId, Status = status }));
         }
 
+        /// <summary>
+        /// The same check for the numeric submission ids the handhelds send; 0 stands for no id.
+        /// </summary>
+        public static string CheckDuplicateSubmission(long submissionId)
+        {
+            return CheckDuplicateSubmission(submissionId == 0 ? null : submissionId.ToString());
+        }
+
+        public static string CheckDuplicateSubmission(ulong submissionId)
+        {
+            return CheckDuplicateSubmission(submissionId == 0 ? null : submissionId.ToString());
+        }
+
+        public static void LogSubmission(long submissionId, int userId, string status)
+        {
+            LogSubmission(submissionId == 0 ? null : submissionId.ToString(), userId, status);
+        }
+
         #endregion --Submission--
 
         #region --Picking notification and integration--
@@ -694,6 +712,68 @@ namespace Cyrivel.Core.Helpers
         }
 
         #endregion --Picking notification and integration--
+
+        #region --Transaction log and export--
+
+        /// <summary>
+        /// Writes the log's Transactions as inventory transactions (a_item_tran and its details),
+        /// made by the log's user, address and company, under a transaction id taken from the
+        /// log's CreatedDate (yyyyMMddHHmmssfff).
+        /// </summary>
+        public static async Task CreateTransactionLog(Cyrivel.Core.V2.Models.TransactionModel transactionLog)
+        {
+            if (transactionLog.Transactions == null || transactionLog.Transactions.Count == 0)
+                return;
+
+            await Cyrivel.Core.V2.Helpers.InventoryHelper.UpdateSerialTransactionWithConnAsync(
+                transactionLog.CreatedDate.ToString("yyyyMMddHHmmssfff"),
+                transactionLog.Transactions,
+                transactionLog.CreatedBy,
+                transactionLog.Username,
+                transactionLog.ClientIP,
+                transactionLog.CompanyId,
+                transactionLog.Transactions.First().TransactionType);
+        }
+
+        /// <summary>
+        /// Writes the inventory transactions of one batch (a_item_tran rows whose TransactionId is
+        /// the batch code) to Export/{batchCode}.csv beside the program, one line per serial, for
+        /// the integration to pick up. A batch with no transactions writes no file.
+        /// </summary>
+        public static async Task ExportAndGenerateCSVFile(string batchCode)
+        {
+            var rows = (await WithConnectionAsync(null, conn => conn.QueryAsync(
+                @"SELECT t.TransactionId, t.TranType, t.TransactionDate, w.Code AS WarehouseCode,
+                         m.Code AS ItemCode, s.Serial, d.Qty
+                  FROM a_item_tran t
+                  INNER JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId
+                  INNER JOIN a_item_master m ON m.ItemMasterId = t.ItemMasterId
+                  LEFT JOIN a_item_serial s ON s.ItemSerialId = d.ItemSerialId
+                  LEFT JOIN a_warehouse w ON w.WarehouseId = t.TransactionWarehouseId
+                  WHERE t.TransactionId = @TransactionId
+                  ORDER BY t.ItemTranId, d.ItemTranDetailId", new { TransactionId = batchCode }))).ToList();
+
+            if (rows.Count == 0)
+                return;
+
+            Func<object, string> field = value =>
+            {
+                string text = value is DateTime date ? date.ToString("yyyy-MM-dd HH:mm:ss") : Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
+                return text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
+            };
+
+            var lines = new List<string> { "TransactionId,TranType,TransactionDate,WarehouseCode,ItemCode,Serial,Qty" };
+            foreach (var row in rows)
+            {
+                lines.Add(String.Join(",", new object[] { row.TransactionId, row.TranType, row.TransactionDate, row.WarehouseCode, row.ItemCode, row.Serial, row.Qty }.Select(field)));
+            }
+
+            string folder = System.IO.Path.Combine(AppContext.BaseDirectory, "Export");
+            System.IO.Directory.CreateDirectory(folder);
+            await System.IO.File.WriteAllLinesAsync(System.IO.Path.Combine(folder, $"{batchCode}.csv"), lines);
+        }
+
+        #endregion --Transaction log and export--
     }
 }
 

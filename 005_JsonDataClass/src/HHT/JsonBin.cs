@@ -6,6 +6,8 @@ namespace JsonDataClass.HHT
     {
         public List<JsonDataClass.Standard.BinFormat> Bin { get; set; }
         public int BinId { get; set; }
+        public string Code { get; set; }
+        public string ZoneCode { get; set; }
         public List<JsonOrderSerial> ExistingPalletSerialDetails { get; set; }
     }
 }

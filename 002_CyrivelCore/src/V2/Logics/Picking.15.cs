@@ -315,8 +315,8 @@ namespace Cyrivel.Core.V2.Logics
 							{
 								return new a_order_detail()
 								{
-									ItemMasterId = g.FirstOrDefault().ItemMasterId,
-									ItemUomId = g.FirstOrDefault().ItemUomId,
+									ItemMasterId = g.FirstOrDefault().ItemMasterId.Value,
+									ItemUomId = g.FirstOrDefault().ItemUomId.Value,
 									Qty = decimal.ToInt32(g.Sum(x => x.Qty)),
 									PickedQty = decimal.ToInt32(g.Sum(x => x.Qty)),
 									IssuedDOQty = decimal.ToInt32(g.Sum(x => x.Qty)),

@@ -194,5 +194,19 @@ namespace Cyrivel.Core.V2.Models
         /// <summary>The Valrito receiving notes the receiving detail and serial of the row.</summary>
         public long ReceivingDetailId { get; set; }
         public string Serial { get; set; }
+
+        /// <summary>
+        /// The transaction log of a run is one TransactionModel carrying the run's Transactions,
+        /// with the company, user and address they were made by: ClientIP is IpAddress, CreatedBy
+        /// InsertedBy and CreatedDate InsertedDate under the log's names. Invoice marks a log made
+        /// for an invoice.
+        /// </summary>
+        public string ClientIP { get { return IpAddress; } set { IpAddress = value; } }
+        public int CompanyId { get; set; }
+        public int CreatedBy { get { return InsertedBy; } set { InsertedBy = value; } }
+        public System.DateTime CreatedDate { get { return InsertedDate; } set { InsertedDate = value; } }
+        public string Username { get; set; }
+        public List<TransactionModel> Transactions { get; set; }
+        public bool Invoice { get; set; }
     }
 }

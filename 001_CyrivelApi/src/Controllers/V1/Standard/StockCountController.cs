@@ -336,7 +336,9 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     var compId = wareHouse.a_entity.a_entity_group.CompanyId;
                     if (stockCountSerialList.ItemSerialList != null)
                     {
-                        Thread backgroundThread = new Thread(() => BackgroundProcess(stockCountSerialList.ItemSerialList, compId, wareHouse.WarehouseId, stockCountSerialList.StockCountType, _userService.GetUserId(), _userService.GetUsername(), HttpContext.Connection.RemoteIpAddress.ToString()));
+                        // The user and address are read here, while the request still has them, not on the thread.
+                        int userId = _userService.GetUserId(); string userName = _userService.GetUsername(), ipAddress = HttpContext.Connection.RemoteIpAddress.ToString();
+                        Thread backgroundThread = new Thread(() => BackgroundProcess(stockCountSerialList.ItemSerialList, compId, wareHouse.WarehouseId, stockCountSerialList.StockCountType, userId, userName, ipAddress));
                         backgroundThread.Start();
                         resp.Message = "Data posted for processing...";
                         resp.Success = true;

@@ -185,7 +185,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                     // Serials are loaded without warehouse or status checks, because those states
                     // are judged line by line below. Only active serials with an EPC are kept, and
                     // the first one found wins for duplicate EPCs.
-                    var rcv = await GetItemSerialByEPC(record.Details.Select(s => s.EPC).ToList(), skipWarehouseCheck: true, skipStatusCheck: true);
+                    var rcv = await GetItemSerialByEPC(record.Details.Select(s => s.EPC).ToList(), true, true);
                     Dictionary<string, a_item_serial> serialDict = new Dictionary<string, a_item_serial>();
                     foreach (var widget in rcv)
                     {
@@ -271,7 +271,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     // entity, while other order types must take it from the
                                     // order's own warehouse. This flag controls both the
                                     // already-picked check and the discrepancy path.
-                                    var isSerialInCompanyWarehouse = existOrder.DocType == DocType.ECOM
+                                    var isSerialInCompanyWarehouse = existOrder.DocType == DocType.ECOM.ToString()
                                         ? existSerial.a_bin.a_zone.a_warehouse.EntityId == existOrder.a_warehouse1.EntityId
                                         : existSerial.a_bin.a_zone.WarehouseId == existOrder.WarehouseId;
 
@@ -472,7 +472,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                             // transaction has stock to take out.
                                             if (!isSerialInCompanyWarehouse || status != ItemSerialStatus.MissingFromStockTake)
                                             {
-                                                if (existOrder.DocType == DocType.ECOM)
+                                                if (existOrder.DocType == DocType.ECOM.ToString())
                                                 {
                                                     // An ECOM order moves stock for the whole entity, so
                                                     // the warehouse is chosen through the item brand
@@ -543,7 +543,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 
                                     // ECOM orders get no PCK transaction, so picking stock
                                     // movements are posted only for non-ECOM documents.
-                                    if (existOrder.DocType != DocType.ECOM)
+                                    if (existOrder.DocType != DocType.ECOM.ToString())
                                     {
                                         dapperSerialTransactionsForPicking.Add(new TransactionModel
                                         {
@@ -616,7 +616,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     // An RPO issue clears all status flags and leaves the serial
                                     // active and unreceived. Every other document type marks it
                                     // picked, issued and received.
-                                    if (existOrder.DocType.Equals(DocType.RPO, System.StringComparison.OrdinalIgnoreCase))
+                                    if (existOrder.DocType.Equals(DocType.RPO.ToString(), System.StringComparison.OrdinalIgnoreCase))
                                     {
                                         existSerial.IsActive = true;
                                         existSerial.IsPicked = false;
@@ -656,7 +656,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     // same warehouse that received the IPT. For ECOM this is the
                                     // brand-mapped warehouse, and if there is no mapping no ISS
                                     // transaction is created.
-                                    if (existOrder.DocType == DocType.ECOM)
+                                    if (existOrder.DocType == DocType.ECOM.ToString())
                                     {
                                         var ecomBrandMap = brandWarehouses.Find(s => s.ItemBrandId == existSerial.a_item_master.ItemBrandId);
                                         if (ecomBrandMap != null)
@@ -732,7 +732,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         // Only for STO documents does a DONumber supplied by the caller replace
                         // the delivery reference. Every issuance transaction remark is then
                         // refreshed to the final reference.
-                        if (!string.IsNullOrEmpty(record.DONumber) && existOrder.DocType == DocType.STO)
+                        if (!string.IsNullOrEmpty(record.DONumber) && existOrder.DocType == DocType.STO.ToString())
                         {
                             existDO.DeliveryRefNo = record.DONumber;
                         }
@@ -1064,7 +1064,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     // This time the lookup is run with warehouse and status checks
                                     // on, against the state that was just committed. Serials that
                                     // fail those checks are not received at the destination.
-                                    var rcv2 = await GetItemSerialByEPC(record.Details.Select(s => s.EPC).ToList(), skipWarehouseCheck: false, skipStatusCheck: false);
+                                    var rcv2 = await GetItemSerialByEPC(record.Details.Select(s => s.EPC).ToList(), false, false);
                                     Dictionary<string, a_item_serial> serialDict2 = new Dictionary<string, a_item_serial>();
                                     foreach (var bine in rcv2)
                                     {

@@ -371,6 +371,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
             }
         }
 
+        // Older version of CreateASN (SAPApi.17 holds CreateASN(data, compId, userId)); it needs tables this model lacks.
+#if OTHER_MODEL_VERSION
         public async Task<JsonDataClass.JsonDetailedResponse> CreateASN(int compId, int userId, DorvanixASNJson data)
         {
             var username = AclHelper.GetUserName(userId);
@@ -528,6 +530,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                 }
             }
         }
+#endif
 
         /// <summary>
         /// Same rules as the PO validation for dates, type and unique SKUs. ASN lines need only a

@@ -394,6 +394,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
             }
         }
 
+        // Older version of PostDispatchDeliveryOrders (PetabytesApi.6); it needs tables this model lacks.
+#if OTHER_MODEL_VERSION
         /// <summary>
         /// Sends the serials of each listed order to the external service as one delivery order,
         /// then marks the matching local delivery order as proceeded. It returns null, not a
@@ -543,6 +545,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                 return response;
             }
         }
+#endif
         #endregion Delivery Order
 
         #region Update Serial Status
@@ -686,6 +689,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
             }
         }
 
+        // Older versions of Return and Disposal (PetabytesApi.7) and PostWriteOffOrders (PetabytesApi.8); they need tables this model lacks.
+#if OTHER_MODEL_VERSION
         /// <summary>
         /// Sends returned serials to the service, one post per return order, then flags the
         /// affected return orders as proceeded. An empty or null id list returns an empty response
@@ -1110,6 +1115,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                 return response;
             }
         }
+#endif
 
         #endregion Update Serial Status
 
