@@ -205,5 +205,26 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking WHERE PickingId = @pickingId AND IsIssued = 1", new { pickingId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_delivery_order d ON d.OrderId = o.OrderId WHERE o.OrderId = @orderId AND o.IsIssued = 1 AND d.DeliveryOrderId = @deliveryOrderId AND d.IsIssued = 1", new { orderId, deliveryOrderId }));
         }
+        [Fact]
+        public async Task Sales_return_brings_a_sold_serial_back_into_stock_at_the_receiving_bin()
+        {
+            Grant("MarkSold", "Sales");
+            string wh = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long receivingBin = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("ISS"), warehouseId, issuance: true), Qty = 1, IsActive = 1, IsReceived = 0, IsPicked = 1, IsIssued = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject returned = await CallAsync(client, HttpMethod.Put, "/api/v2/MarkSold/UpdateSalesReturnBySerials", new
+            {
+                Warehouse = new { Code = wh },
+                ItemSerialList = new[] { new { SerialNo = serial } }
+            });
+
+            Assert.True((bool)returned["success"], returned.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 1 AND IsPicked = 0 AND IsIssued = 0 AND BinId = @receivingBin", new { serialId, receivingBin }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran WHERE TranType = 'Sales Return' AND ItemMasterId = @item AND TransactionWarehouseId = @warehouseId", new { item = sku.Item, warehouseId }));
+        }
     }
 }

@@ -70,5 +70,30 @@ namespace Cyrivel.Tests
                 WHERE ps.ItemSerialId = @serialId AND ps.IsPicked = 1 AND pd.PickedQty = 1 AND o.IsTransfer = 1 AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId AND d.IsTransfer = 1 AND d.IsIssued = 1",
                 new { serialId, fromId, toId }));
         }
+        [Fact]
+        public async Task Loan_sends_a_serial_to_the_borrowing_warehouse_on_a_loan_order_and_delivery_order()
+        {
+            Grant("Receiving", "View");
+            string from = Unique("WH"), to = Unique("WH"), serial = Unique("SN");
+            long fromId = Warehouse(from), toId = Warehouse(to);
+            long arrival = Bin(Unique("RCV"), toId, receiving: true);
+            long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), fromId));
+            HttpClient client = await LoginAsync();
+
+            JObject loaned = await CallAsync(client, HttpMethod.Post, "/api/v1/LoanReturn/CreateLoan", new
+            {
+                Warehouse = new { Code = from },
+                DestinationLocation = new { Code = to },
+                ItemSerialList = new[] { new { SerialNo = serial } }
+            });
+
+            Assert.True((bool)loaned["success"], loaned.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsLoanTransit = 1 AND BinId = @arrival", new { serialId, arrival }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_delivery_order_serial ds ON ds.PickingSerialId = ps.PickingSerialId AND ds.IsLoan = 1
+                JOIN a_delivery_order_detail dd ON dd.DeliveryOrderDetailId = ds.DeliveryOrderDetailId JOIN a_delivery_order d ON d.DeliveryOrderId = dd.DeliveryOrderId
+                JOIN a_order o ON o.OrderId = d.OrderId
+                WHERE ps.ItemSerialId = @serialId AND d.IsLoan = 1 AND dd.LoanQty = 1 AND o.IsLoan = 1 AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId",
+                new { serialId, fromId, toId }));
+        }
     }
 }

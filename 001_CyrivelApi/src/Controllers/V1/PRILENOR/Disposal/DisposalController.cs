@@ -45,7 +45,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Disposal
             {
 				// The whole serial list goes to the integration in one call, so one thrown error
 				// fails the entire batch response.
-				resp = await PetabytesApi.UpdatePetabytesDisposalSerial(serialIds, userId, username, compId, debugMode, Logger);
+				resp = await new PetabytesApi().Disposal(serialIds, Logger, compId, userId, debugMode, username);
 
 			}
 			catch (Exception err)

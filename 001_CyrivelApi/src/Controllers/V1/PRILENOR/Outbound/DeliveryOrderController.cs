@@ -111,7 +111,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
 
             try
             {
-                resp = await PetabytesApi.UpdatePetabytesDeliverySerial(orderNos, userId, username, compId, isDebugMode, Logger);
+                resp = await new PetabytesApi().PostDispatchDeliveryOrders(orderNos, Logger, compId, userId, isDebugMode, username);
             }
             catch (Exception ex)
             {
@@ -662,12 +662,12 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                                         else if (tran.TransferType == "DistOrder")
                                         {
                                             await SmartApi.CreateCustomerDeliveryOrders(userId, userName, company.CompanyId, true, (int)tran.DeliveryOrderId, Logger);
-                                            await SmartApi.CreateStockAdjustmentRFIDSimple(userId, userName, company.CompanyId, true, (int)tran.DeliveryOrderId, Logger, half: true);
+                                            await SmartApi.CreateStockAdjustmentRFIDSimple(userId, userName, company.CompanyId, true, (int)tran.DeliveryOrderId, Logger, IsDelivery: true);
                                         }
                                         else if (tran.TransferType == "ECommOrder")
                                         {
                                             await SmartApi.CreateCustomerInvoiceSimple(userId, userName, company.CompanyId, true, (int)tran.DeliveryOrderId, Logger);
-                                            await SmartApi.CreateStockAdjustmentRFIDSimple(userId, userName, company.CompanyId, true, (int)tran.DeliveryOrderId, Logger, half: true);
+                                            await SmartApi.CreateStockAdjustmentRFIDSimple(userId, userName, company.CompanyId, true, (int)tran.DeliveryOrderId, Logger, IsDelivery: true);
                                         }
                                     }
                                 }

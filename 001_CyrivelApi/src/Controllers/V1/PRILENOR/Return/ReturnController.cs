@@ -50,7 +50,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Return
             };
             try
             {
-                resp = await PetabytesApi.UpdatePetabytesReturnStatus(serialIds, userId, userName, userCompanyId, EnableDebugMode, Logger);
+                resp = await new PetabytesApi().Return(serialIds, Logger, userCompanyId, userId, EnableDebugMode, userName);
             }
             catch (Exception ex)
             {

@@ -45,7 +45,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.WriteOff
             };
             try
             {
-                resp = await PetabytesApi.UpdatePetabytesWriteOffSerial(serialIds, userId, userName, userCompanyId, EnableDebugMode, Logger);
+                resp = await new PetabytesApi().PostWriteOffOrders(serialIds, Logger, userCompanyId, userId, EnableDebugMode, userName);
             }
             catch (Exception ex)
             {
