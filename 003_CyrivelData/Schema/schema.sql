@@ -4860,6 +4860,10 @@ ALTER TABLE `a_bin`
   ADD COLUMN IF NOT EXISTS `HtmlPositionTop` decimal(20,6) NULL,
   ADD COLUMN IF NOT EXISTS `HtmlPositionLeft` decimal(20,6) NULL,
   ADD COLUMN IF NOT EXISTS `CompanyId` int NULL;
+-- The code inserts bins naming only zone, type, code and description, then reads them back as active.
+ALTER TABLE `a_bin` ALTER COLUMN `CurrentQty` SET DEFAULT 0, ALTER COLUMN `OccupiedPercentage` SET DEFAULT 0, ALTER COLUMN `CapacityActivated` SET DEFAULT 0,
+  ALTER COLUMN `IsRack` SET DEFAULT 0, ALTER COLUMN `IsReceivingStaging` SET DEFAULT 0, ALTER COLUMN `IsPutawayStaging` SET DEFAULT 0, ALTER COLUMN `IsPickingStaging` SET DEFAULT 0,
+  ALTER COLUMN `IsIssuanceStaging` SET DEFAULT 0, ALTER COLUMN `IsLoan` SET DEFAULT 0, ALTER COLUMN `IsActive` SET DEFAULT 1;
 
 ALTER TABLE `a_bin_ext`
   ADD COLUMN IF NOT EXISTS `BinId` int NOT NULL,

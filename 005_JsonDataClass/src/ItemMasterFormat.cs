@@ -4,7 +4,8 @@ namespace JsonDataClass
     {
         public string Code { get; set; }
         public string Description { get; set; }
-        public string description { get; set; }
+        [System.Text.Json.Serialization.JsonIgnore] // binding is case-insensitive, so "description" fills Description; this is its other caller's spelling
+        public string description { get { return Description; } set { Description = value; } }
         public long? IntegrationKey { get; set; }
         public bool IsBase { get; set; }
         public string ItemBrand { get; set; }

@@ -46,6 +46,16 @@ namespace Cyrivel.Tests
             return client;
         }
 
+        /// <summary>A client that calls with the configured API key (its user is made from rootadmin on first use).</summary>
+        protected HttpClient ApiKeyClient()
+        {
+            if (Scalar("SELECT UserId FROM a_user WHERE Username = 'rootadmin'") == null)
+                Insert("a_user", new { EntityId = 1, WarehouseId = WarehouseId, UserGroupId, Username = "rootadmin", Password = Unique("X"), IsActive = 1, CreatedBy = 1 });
+            HttpClient client = Factory.CreateClient();
+            client.DefaultRequestHeaders.Add("X-API-Key", ApiKey);
+            return client;
+        }
+
         protected static StringContent Json(object body)
         {
             return new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");

@@ -1,0 +1,296 @@
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>Jobs of the smaller customer integrations (APS, DSR, JALNOTO, Valrito, Ocean, GARVONIA, WELVELIA, BRIDENIX, Obrinor, Rennotra) and the POC/demo routes.</summary>
+    [Collection("Cyrivel")]
+    public class OtherCustomerTests : JobTest
+    {
+        public OtherCustomerTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        [Fact]
+        public async Task Aps_item_master_creates_the_item_with_its_base_and_carton_uoms_and_their_barcodes_then_updates_it()
+        {
+            string code = Unique("APS"), group = Unique("MFG"), pcsBarcode = Unique("B"), ctnBarcode = Unique("B");
+            HttpClient client = ApiKeyClient();
+            object Line(string uom, int multiplier, string barcode, string description) => new
+            {
+                ItemCode = code, ItemDescription = description, ItemMfgType = group, TaxCode = "TX", ItemExpiryInMonths = 12,
+                UOM = uom, BaseUOM = "PCS", Multiplier = multiplier, Length = 10 * multiplier, Width = 1, Height = 1, Weight = 2 * multiplier, Barcode = barcode
+            };
+
+            await CallAsync(client, HttpMethod.Post, "/api/v1/aps/ItemMaster/Create", new { Details = new[] { Line("PCS", 1, pcsBarcode, "first"), Line("CTN", 12, ctnBarcode, "first") } });
+
+            long item = Count("SELECT m.ItemMasterId FROM a_item_master m JOIN a_item_group g ON g.ItemGroupId = m.ItemGroupId WHERE m.Code = @code AND g.Code = @group AND m.ShelfLife = 12", new { code, group });
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_uom u JOIN a_sku_barcode_map b ON b.ItemUomId = u.ItemUomId WHERE u.ItemMasterId = @item AND u.Code = 'PCS' AND u.IsBase = 1 AND u.Multiplier = 1 AND u.Length = 10 AND b.Barcode = @pcsBarcode AND b.ItemMasterId = @item", new { item, pcsBarcode }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_uom u JOIN a_sku_barcode_map b ON b.ItemUomId = u.ItemUomId WHERE u.ItemMasterId = @item AND u.Code = 'CTN' AND u.IsBase = 0 AND u.Multiplier = 12 AND b.Barcode = @ctnBarcode", new { item, ctnBarcode }));
+
+            await CallAsync(client, HttpMethod.Post, "/api/v1/aps/ItemMaster/Create", new { Details = new[] { Line("PCS", 1, pcsBarcode, "second") } });
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_master WHERE Code = @code AND Description = 'second'", new { code }));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_uom WHERE ItemMasterId = @item", new { item }));
+        }
+
+        [Fact]
+        public async Task Dsr_store_order_becomes_an_order_with_its_picking_order_and_a_repeated_order_id_is_refused()
+        {
+            string wh = Unique("WH"), sku = Unique("SKU"), orderNo = Unique("DSR");
+            long warehouseId = Warehouse(wh);
+            long item = Sku(sku).Item;
+            HttpClient client = ApiKeyClient();
+            var order = new { orderId = orderNo, orderType = "4", StoreInfo = new { code = wh }, Products = new[] { new { skuCode = sku, quantity = 2 } } };
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/DSR/Order/Create", order);
+            Assert.Equal("0000", (string)created["code"]);
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId
+                JOIN a_picking p ON p.OrderId = o.OrderId JOIN a_picking_detail pd ON pd.PickingId = p.PickingId AND pd.OrderDetailId = d.OrderDetailId
+                WHERE o.RefNo = @orderNo AND o.DocType = '4' AND o.WarehouseId = @warehouseId AND p.WarehouseId = @warehouseId AND d.ItemMasterId = @item AND d.Qty = 2 AND pd.Qty = 2", new { orderNo, warehouseId, item }));
+
+            JObject repeated = await CallAsync(client, HttpMethod.Post, "/api/v1/DSR/Order/Create", order);
+            Assert.Equal("0001", (string)repeated["code"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @orderNo", new { orderNo }));
+        }
+
+        [Fact]
+        public async Task Jalnoto_child_split_makes_one_labelled_serial_per_label_and_refuses_more_than_the_mother_holds()
+        {
+            Grant("JALNOTOMergeSplit", "Post");
+            string wh = Unique("WH"), mother = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long template = Insert("a_printing_template", new { CompanyId, Code = Unique("TPL"), EPCPrefix = "1234567", EPCRef = "123456", EPCDigit = 10, IsActive = 1, CreatedBy = 1 });
+            Scalar("UPDATE a_item_master SET PrintingTemplateId = @template WHERE ItemMasterId = @item", new { template, item = sku.Item });
+            long motherId = Insert("a_item_serial", new { Serial = mother, EncodedEPC = mother, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 10, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject tooMuch = await CallAsync(client, HttpMethod.Post, "/api/v1/jalnoto/MergeSplit/CreateSplitSerial", new { Warehouse = new { Code = wh }, Serial = mother, IsChildSplit = true, LabelQty = 4, Qty = 3 });
+            Assert.False((bool)tooMuch["success"]);
+
+            JObject split = await CallAsync(client, HttpMethod.Post, "/api/v1/jalnoto/MergeSplit/CreateSplitSerial", new { Warehouse = new { Code = wh }, Serial = mother, IsChildSplit = true, LabelQty = 2, Qty = 3 });
+            Assert.True((bool)split["success"], split.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @motherId AND Qty = 4 AND SplitCount = 2", new { motherId }));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE OriginSerialId = @motherId AND Qty = 3 AND BinId = @bin AND Serial IN (@first, @second) AND EncodedEPC LIKE '3014%'",
+                new { motherId, bin, first = mother + "-(1)", second = mother + "-(2)" }));
+        }
+
+        [Fact]
+        public async Task Valrito_epc_query_flags_a_fixed_asset_scanned_for_a_d_location_as_invalid()
+        {
+            Grant("Serials", "GetAll");
+            long warehouseId = Warehouse(Unique("WH"));
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var asset = Sku(Unique("FA"));
+            var stock = Sku(Unique("SKU"));
+            Scalar("UPDATE a_item_master SET isFA = (ItemMasterId = @fa) WHERE ItemMasterId IN (@fa, @item)", new { fa = asset.Item, item = stock.Item });
+            string assetEpc = Unique("E"), stockEpc = Unique("E");
+            Serial(Unique("SN"), asset, bin, assetEpc);
+            Serial(Unique("SN"), stock, bin, stockEpc);
+            HttpClient client = await LoginAsync();
+
+            JObject found = await CallAsync(client, HttpMethod.Post, "/api/v2/valrito/Data/GetSerialByEpcList", new
+            {
+                Warehouse = new { WarehouseId = warehouseId }, EpcList = new[] { assetEpc, stockEpc }, IsReceived = true, LocationType = "D"
+            });
+
+            Assert.True((bool)found["success"], found.ToString());
+            var serials = (JArray)found["serialNos"];
+            Assert.Equal(2, serials.Count);
+            Assert.True((bool)serials.Single(x => (string)x["epcNo"] == assetEpc)["isInvalid"]);
+            Assert.False((bool)serials.Single(x => (string)x["epcNo"] == stockEpc)["isInvalid"]);
+        }
+
+        [Fact]
+        public async Task Ocean_mark_sold_issues_the_serial_and_sales_return_takes_it_back_but_a_serial_of_another_warehouse_is_refused()
+        {
+            string wh = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), warehouseId));
+            HttpClient client = ApiKeyClient();
+            object Body(string warehouse) => new { Listing = new[] { new { WarehouseCode = warehouse, Serials = new[] { serial } } } };
+
+            string otherWh = Unique("WH");
+            Warehouse(otherWh);
+            HttpResponseMessage elsewhere = await client.PostAsync("/api/v1/Ocean/Inbound/MarkSold", Json(Body(otherWh)));
+            Assert.Equal(System.Net.HttpStatusCode.BadRequest, elsewhere.StatusCode);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 1 AND IsIssued = 0", new { serialId }));
+
+            await CallAsync(client, HttpMethod.Post, "/api/v1/Ocean/Inbound/MarkSold", Body(wh));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 0 AND IsIssued = 1 AND IsPicked = 1", new { serialId }));
+
+            await CallAsync(client, HttpMethod.Post, "/api/v1/Ocean/Inbound/SalesReturn", Body(wh));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 1 AND IsIssued = 0 AND IsPicked = 0", new { serialId }));
+        }
+
+        [Fact]
+        public async Task Aps_sales_order_becomes_a_reserved_order_and_picking_order_merging_like_lines_and_refuses_an_unknown_doc_type()
+        {
+            string wh = Unique("WH"), sku = Unique("SKU"), refNo = Unique("SO"), customer = Unique("C");
+            long warehouseId = Warehouse(wh);
+            long item = Sku(sku).Item;
+            HttpClient client = ApiKeyClient();
+            object Order(string docType) => new[] { new
+            {
+                RefNo = refNo, RouteId = "R1", DocType = docType, DocDate = "2026-12-01", WarehouseCode = wh, CustomerCode = customer, CustomerName = customer,
+                Details = new[] { new { ItemCode = sku, UOM = "PCS", Qty = 2, UnitPrice = 5m }, new { ItemCode = sku, UOM = "PCS", Qty = 3, UnitPrice = 5m } }
+            } };
+
+            HttpResponseMessage refused = await client.PostAsync("/api/v1/aps/SalesOrder/Create", Json(Order("RETAIL")));
+            Assert.Equal(System.Net.HttpStatusCode.BadRequest, refused.StatusCode);
+
+            await CallAsync(client, HttpMethod.Post, "/api/v1/aps/SalesOrder/Create", Order("NORMAL"));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId JOIN a_picking p ON p.OrderId = o.OrderId
+                JOIN a_picking_detail pd ON pd.PickingId = p.PickingId AND pd.OrderDetailId = d.OrderDetailId
+                WHERE o.RefNo = @refNo AND o.WarehouseId = @warehouseId AND o.IsReserved = 1 AND o.Remark = 'R1' AND d.ItemMasterId = @item AND d.Qty = 5 AND d.ReservedQty = 5 AND pd.Qty = 5", new { refNo, warehouseId, item }));
+        }
+
+        [Fact]
+        public async Task Sollavan_chassis_number_becomes_the_serial_number_and_is_found_again_by_it()
+        {
+            string chassis = Unique("CH");
+            long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
+            HttpClient client = await LoginAsync();
+
+            JObject updated = await CallAsync(client, HttpMethod.Put, "/api/v2/POC/SOLLAVAN/UpdateChassisNo", new { chassis, serialId });
+            Assert.True((bool)updated["success"], updated.ToString());
+            Assert.Equal(chassis, Scalar("SELECT Serial FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId }));
+
+            JObject found = await CallAsync(client, HttpMethod.Get, "/api/v2/POC/SOLLAVAN/CheckSerial2?serial=" + chassis);
+            Assert.Equal(serialId, (long)found["serial"]["itemSerialId"]);
+        }
+
+        [Fact]
+        public async Task Garvonia_item_master_is_registered_once_with_its_base_unit()
+        {
+            Grant("API_MASTERS", "POST");
+            string code = Unique("GV");
+            HttpClient client = await LoginAsync();
+            var item = new { name = code, description = "netsuite item", unit = "EA" };
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/Master/RegisterItemMaster", item);
+            Assert.True((bool)created["success"], created.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_master m JOIN a_item_uom u ON u.ItemMasterId = m.ItemMasterId
+                WHERE m.Code = @code AND m.Description = 'netsuite item' AND u.Code = 'EA' AND u.IsBase = 1 AND u.Multiplier = 1", new { code }));
+
+            JObject again = await CallAsync(client, HttpMethod.Post, "/api/Master/RegisterItemMaster", item);
+            Assert.False((bool)again["success"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_master WHERE Code = @code", new { code }));
+        }
+
+        [Fact]
+        public async Task Welvelia_receiving_order_merges_lines_of_one_sku_and_refuses_an_unknown_vendor()
+        {
+            Grant("Receiving", "Create");
+            string wh = Unique("WH"), vendor = Unique("V"), sku = Unique("SKU"), refNo = Unique("PO");
+            long warehouseId = Warehouse(wh);
+            long item = Sku(sku).Item;
+            Insert("a_vendor", new { CompanyId, Code = vendor, Description = vendor, IsActive = 1, CreatedBy = 1 });
+            string entity = (string)Scalar("SELECT Code FROM a_entity WHERE EntityId = 1");
+            HttpClient client = await LoginAsync();
+            object Orders(string vendorCode) => new { Orders = new[] { new
+            {
+                RefNo = refNo, DocType = "PO", EntityCode = entity, WarehouseCode = wh, VendorCode = vendorCode,
+                Details = new[] { new { ItemMasterCode = sku, ItemUomCode = "PCS", Quantity = 2 }, new { ItemMasterCode = sku, ItemUomCode = "PCS", Quantity = 3 } }
+            } } };
+
+            JObject refused = await CallAsync(client, HttpMethod.Post, "/api/Receiving/CreateOrders", Orders(Unique("V")));
+            Assert.False((bool)refused["responseDetail"][0]["success"]);
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/Receiving/CreateOrders", Orders(vendor));
+            Assert.True((bool)created["responseDetail"][0]["success"], created.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId JOIN a_vendor v ON v.VendorId = r.VendorId
+                WHERE r.ReceivingRefNo = @refNo AND r.WarehouseId = @warehouseId AND r.DocType = 'PO' AND v.Code = @vendor AND d.ItemMasterId = @item AND d.Qty = 5", new { refNo, warehouseId, vendor, item }));
+        }
+
+        [Fact]
+        public async Task Bridenix_charge_out_issues_the_serial_on_a_new_issued_order_picking_and_delivery_order()
+        {
+            Grant("PickingController", "Put");
+            string wh = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), warehouseId));
+            HttpClient client = await LoginAsync();
+
+            JObject charged = await CallAsync(client, HttpMethod.Post, "/api/v1/bridenix/ChargeOut/CreateChargeOut", new
+            {
+                Warehouse = new { Code = wh }, Remark = "charge", ItemSerialList = new[] { new { SerialNo = serial, Qty = 1 } }
+            });
+
+            Assert.True((bool)charged["success"], charged.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsIssued = 1 AND Qty = 0", new { serialId }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_picking_detail pd ON pd.PickingDetailId = ps.PickingDetailId
+                JOIN a_picking p ON p.PickingId = pd.PickingId JOIN a_order o ON o.OrderId = p.OrderId
+                JOIN a_delivery_order_serial ds ON ds.PickingSerialId = ps.PickingSerialId JOIN a_delivery_order_detail dd ON dd.DeliveryOrderDetailId = ds.DeliveryOrderDetailId
+                JOIN a_delivery_order d ON d.DeliveryOrderId = dd.DeliveryOrderId AND d.OrderId = o.OrderId
+                WHERE ps.ItemSerialId = @serialId AND o.WarehouseId = @warehouseId AND o.DocType = 'Auto' AND o.IsIssued = 1 AND o.Remark = 'charge' AND p.IsIssued = 1 AND d.IsIssued = 1", new { serialId, warehouseId }));
+        }
+
+        [Fact]
+        public async Task Obrinor_gantry_issue_out_issues_the_scanned_serials_for_the_user_and_fails_on_unknown_ids()
+        {
+            long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
+            HttpClient client = Factory.CreateClient();
+
+            JObject unknown = await CallAsync(client, HttpMethod.Post, "/api/v2/obrinor/Outbound/PostValidTransaction", new { UserId = 1, SerialList = new[] { int.MaxValue } });
+            Assert.False((bool)unknown["success"]);
+
+            JObject issued = await CallAsync(client, HttpMethod.Post, "/api/v2/obrinor/Outbound/PostValidTransaction", new { UserId = 1, SerialList = new[] { serialId } });
+            Assert.True((bool)issued["success"], issued.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsPicked = 1 AND IsIssued = 1 AND ReservedInt = 1", new { serialId }));
+        }
+
+        [Fact]
+        public async Task Rennotra_transfer_in_moves_serials_to_the_receiving_staging_bin_of_the_destination_with_a_transfer_in_record()
+        {
+            Grant("Receiving", "Edit");
+            string wh = Unique("WH");
+            long warehouseId = Warehouse(wh);
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN"), Warehouse(Unique("WH"))));
+            HttpClient client = await LoginAsync();
+
+            JObject moved = await CallAsync(client, HttpMethod.Put, "/api/v2/rennotra/MarkSold/UpdateRennotraSerialBin", new
+            {
+                Warehouse = new { WarehouseId = warehouseId, Code = wh }, ItemSerialList = new[] { new { ItemSerialId = serialId } }
+            });
+
+            Assert.True((bool)moved["success"], moved.ToString());
+            Assert.Equal(staging, Count("SELECT BinId FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId WHERE d.ItemSerialId = @serialId AND t.TranType = 'TransferIn'", new { serialId }));
+        }
+
+        [Fact]
+        public async Task Pelrinia_register_serial_creates_a_received_serial_with_its_location_and_then_moves_it_to_another_sku()
+        {
+            string epc = Unique("E");
+            var first = Sku(Unique("SKU"));
+            var second = Sku(Unique("SKU"));
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v2/POC/PELRINIA/RegisterSerial", new { serial = epc, itemMasterId = first.Item, longitude = "101.5", latitude = "3.1" });
+            Assert.True((bool)created["success"], created.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE EncodedEPC = @epc AND Serial = @epc AND ItemMasterId = @item AND ItemUomId = @uom AND IsReceived = 1 AND ReservedString = '101.5' AND ReservedString2 = '3.1'", new { epc, item = first.Item, uom = first.Uom }));
+
+            await CallAsync(client, HttpMethod.Post, "/api/v2/POC/PELRINIA/RegisterSerial", new { serial = epc, itemMasterId = second.Item });
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE EncodedEPC = @epc AND ItemMasterId = @item", new { epc, item = second.Item }));
+        }
+
+        [Fact]
+        public async Task Demo_putaway_by_bin_code_makes_an_unknown_bin_and_moves_the_serials_into_it()
+        {
+            string code = Unique("BIN");
+            long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
+            HttpClient client = await LoginAsync();
+
+            JObject moved = await CallAsync(client, HttpMethod.Put, "/api/v2/demo/General/UpdatePutawayByBinCode", new { BinCode = code, SerialId = new[] { serialId } });
+
+            Assert.True((bool)moved["success"], moved.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_bin b ON b.BinId = s.BinId WHERE s.ItemSerialId = @serialId AND b.Code = @code AND b.IsActive = 1", new { serialId, code }));
+        }
+    }
+}

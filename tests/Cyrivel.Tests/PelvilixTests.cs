@@ -1,0 +1,61 @@
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>Pelvilix jobs.</summary>
+    [Collection("Cyrivel")]
+    public class PelvilixTests : JobTest
+    {
+        public PelvilixTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        [Fact]
+        public async Task Item_master_creates_the_sku_with_its_attributes_pcs_uom_and_upc_and_refuses_one_without_upc()
+        {
+            Grant("Quarovo_Item_Master", "Create");
+            string code = Unique("PX"), brand = Unique("BR"), category = Unique("CAT"), size = Unique("SZ"), color = Unique("CL"), upc = Unique("U");
+            HttpClient client = await LoginAsync();
+            var item = new { ItemCode = code, ItemDescription = "desc", UPC = upc, ItemBrandCode = brand, ItemCategory = category, SizeCode = size, ColorCode = color, ItemFlagVSFA = true };
+
+            JObject noUpc = await CallAsync(client, HttpMethod.Post, "/api/v1/pelvilix/MasterData/ItemMaster", new { ItemCode = code, ItemDescription = "desc", ItemBrandCode = brand, ItemCategory = category });
+            Assert.False((bool)noUpc["responseDetail"][0]["success"]);
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/pelvilix/MasterData/ItemMaster", item);
+            Assert.True((bool)created["responseDetail"][0]["success"], created.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_master m JOIN a_item_brand b ON b.ItemBrandId = m.ItemBrandId JOIN a_item_group g ON g.ItemGroupId = m.ItemGroupId
+                JOIN a_item_size s ON s.ItemSizeId = m.ItemSizeId JOIN a_item_color c ON c.ItemColorId = m.ItemColorId
+                JOIN a_item_uom u ON u.ItemMasterId = m.ItemMasterId AND u.Code = 'PCS' AND u.IsBase = 1 JOIN a_sku_barcode_map bc ON bc.ItemMasterId = m.ItemMasterId AND bc.Barcode = @upc
+                WHERE m.Code = @code AND m.isFA = 1 AND b.Code = @brand AND g.Code = @category AND s.Code = @size AND c.Code = @color", new { code, upc, brand, category, size, color }));
+        }
+
+        [Fact]
+        public async Task Mark_sold_pallet_issues_it_and_its_items_into_the_issuance_bin_and_refuses_it_a_second_time()
+        {
+            Grant("SERIAL", "UPDATE");
+            string wh = Unique("WH"), pallet = Unique("PL");
+            long warehouseId = Warehouse(wh);
+            long issuance = Bin(Unique("ISS"), warehouseId, issuance: true);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long palletId = Insert("a_item_serial", new { Serial = pallet, EncodedEPC = pallet, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 1, Packages = 1, IsPallet = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long itemId = Insert("a_item_serial", new { Serial = Unique("SN"), EncodedEPC = Unique("E"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 1, ParentSerialId = palletId, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+            var sold = new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = pallet } } };
+
+            JObject first = await CallAsync(client, HttpMethod.Put, "/api/v2/pelvilix/MarkSold/UpdateMarkSoldBySerials", sold);
+            Assert.True((bool)first["success"], first.ToString());
+            string issued = "SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @id AND IsIssued = 1 AND IsPicked = 1 AND IsReceived = 0 AND BinId = @issuance";
+            Assert.Equal(1L, Count(issued, new { id = palletId, issuance }));
+            for (int i = 0; i < 50 && Count(issued, new { id = itemId, issuance }) == 0; i++)
+                await Task.Delay(100);
+            Assert.Equal(1L, Count(issued, new { id = itemId, issuance }));
+
+            JObject again = await CallAsync(client, HttpMethod.Put, "/api/v2/pelvilix/MarkSold/UpdateMarkSoldBySerials", sold);
+            Assert.False((bool)again["success"]);
+        }
+    }
+}

@@ -1,0 +1,215 @@
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>PRILENOR jobs: the Petabytes integration calling in, and the middleware putaway.</summary>
+    [Collection("Cyrivel")]
+    public class PrilenorTests : JobTest
+    {
+        public PrilenorTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        [Fact]
+        public async Task Replace_gives_the_serial_its_new_epc_and_refuses_an_unknown_serial()
+        {
+            string serial = Unique("SN"), epc = Unique("EPC");
+            long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN")));
+            HttpClient client = ApiKeyClient();
+
+            JObject replaced = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/Replace/Replace", new { Serial = serial, EPC = epc });
+            Assert.True((bool)replaced["success"], replaced.ToString());
+            Assert.Equal(epc, Scalar("SELECT EncodedEPC FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId }));
+
+            JObject unknown = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/Replace/Replace", new { Serial = Unique("SN"), EPC = epc });
+            Assert.False((bool)unknown["success"]);
+        }
+
+        [Fact]
+        public async Task Serial_status_from_the_trip_marks_the_delivery_order_serial_and_an_unknown_status_rolls_back()
+        {
+            string wh = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(serial, sku, Bin(Unique("STG"), warehouseId, issuance: true));
+            var (orderId, _, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
+            DeliveryOrderFor(Unique("DO"), orderId, sku, serialId, pickingSerialId);
+            Scalar("UPDATE a_order SET IntegrationKey = 77 WHERE OrderId = @orderId", new { orderId });
+            string refNo = (string)Scalar("SELECT RefNo FROM a_order WHERE OrderId = @orderId", new { orderId });
+            HttpClient client = ApiKeyClient();
+
+            JObject bad = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/Outbound/Serial", new
+            {
+                Orders = new[] { new { RefNo = refNo, TripID = 77, Details = new[] { new { Serial = serial, Status = "Lost" } } } }
+            });
+            Assert.False((bool)bad["success"]);
+            Assert.Null(Scalar("SELECT Container FROM a_picking_serial WHERE PickingSerialId = @pickingSerialId", new { pickingSerialId }));
+
+            JObject delivered = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/Outbound/Serial", new
+            {
+                Orders = new[] { new { RefNo = refNo, TripID = 77, Details = new[] { new { Serial = serial, Status = "Delivered" } } } }
+            });
+            Assert.True((bool)delivered["success"], delivered.ToString());
+            Assert.Equal("Delivered", Scalar("SELECT Container FROM a_picking_serial WHERE PickingSerialId = @pickingSerialId", new { pickingSerialId }));
+        }
+
+        [Fact]
+        public async Task Putaway_moves_the_received_serial_to_the_bin_and_refuses_an_unknown_bin()
+        {
+            Grant("Putaway", "Update");
+            string wh = Unique("WH"), serial = Unique("SN"), target = Unique("BIN");
+            long warehouseId = Warehouse(wh);
+            long targetBin = Bin(target, warehouseId);
+            long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("RCV"), warehouseId, receiving: true));
+            HttpClient client = await LoginAsync();
+
+            JObject elsewhere = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Putaway/Putaway/UpdateSerialBin", new
+            {
+                Warehouse = new { Code = wh }, BinCode = Unique("NOBIN"), ItemSerialList = new[] { new { SerialNo = serial } }
+            });
+            Assert.False((bool)elsewhere["success"]);
+
+            JObject moved = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Putaway/Putaway/UpdateSerialBin", new
+            {
+                Warehouse = new { Code = wh }, BinCode = target, ItemSerialList = new[] { new { SerialNo = serial } }
+            });
+            Assert.NotEqual(false, (bool?)moved["success"]);
+            Assert.Equal(targetBin, Count("SELECT BinId FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId }));
+        }
+
+        [Fact]
+        public async Task Item_master_creates_brand_group_item_and_uom_and_one_bad_item_rolls_back_the_batch()
+        {
+            string code = Unique("PI"), brand = Unique("BR"), group = Unique("GR"), other = Unique("PI");
+            HttpClient client = ApiKeyClient();
+
+            JObject bad = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/MasterData/ItemMaster", new
+            {
+                ItemMasters = new object[] { new { Code = other, Description = other, ItemBrand = brand, ItemGroup = group, ItemUOM = "PCS" }, new { Code = code, ItemBrand = brand, ItemGroup = group, ItemUOM = "PCS" } }
+            });
+            Assert.False((bool)bad["success"]);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_master WHERE Code = @other", new { other }) + Count("SELECT COUNT(*) FROM a_item_brand WHERE Code = @brand", new { brand }));
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/MasterData/ItemMaster", new
+            {
+                ItemMasters = new[] { new { Code = code, Description = "desc", ItemBrand = brand, ItemGroup = group, ItemUOM = "CTN", Multiplier = 6, IsBased = false } }
+            });
+            Assert.True((bool)created["success"], created.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_master m JOIN a_item_brand b ON b.ItemBrandId = m.ItemBrandId JOIN a_item_group g ON g.ItemGroupId = m.ItemGroupId
+                JOIN a_item_uom u ON u.ItemMasterId = m.ItemMasterId WHERE m.Code = @code AND m.Description = 'desc' AND b.Code = @brand AND g.Code = @group AND u.Code = 'CTN' AND u.Multiplier = 6 AND u.IsBase = 0",
+                new { code, brand, group }));
+        }
+
+        [Fact]
+        public async Task Delivery_order_from_the_trip_issues_a_numbered_do_for_the_picked_order_once()
+        {
+            foreach (var (name, value) in new[] { ("DELIVERY_PREFIX_REF_NO", "DO"), ("DELIVERY_SUFFIX_REF_NO", "yyMMCCCC") })
+                if (Scalar("SELECT SystemParameterId FROM a_system_parameter WHERE CompanyId = @CompanyId AND Name = @name", new { CompanyId, name }) == null)
+                    Insert("a_system_parameter", new { CompanyId, Name = name, Type = 1, StringValue = value });
+            string wh = Unique("WH");
+            long warehouseId = Warehouse(wh);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(Unique("SN"), sku, Bin(Unique("STG"), warehouseId, issuance: true));
+            var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
+            Scalar("UPDATE a_order SET IntegrationKey = 55 WHERE OrderId = @orderId", new { orderId });
+            var body = new { Orders = new[] { new { RefNo = (string)Scalar("SELECT RefNo FROM a_order WHERE OrderId = @orderId", new { orderId }), TripID = 55, EntityCode = "E", WarehouseCode = wh, Transporter = "LORRY" } } };
+            HttpClient client = ApiKeyClient();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/Outbound/DeliveryOrder", body);
+            Assert.True((bool)created["success"], created.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_delivery_order o JOIN a_delivery_order_detail d ON d.DeliveryOrderId = o.DeliveryOrderId
+                JOIN a_delivery_order_serial s ON s.DeliveryOrderDetailId = d.DeliveryOrderDetailId
+                WHERE o.OrderId = @orderId AND o.DeliveryRefNo LIKE 'DO%' AND LENGTH(o.DeliveryRefNo) = 10 AND d.ItemMasterId = @item AND s.PickingSerialId = @pickingSerialId", new { orderId, item = sku.Item, pickingSerialId }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking p JOIN a_picking_serial s ON s.PickingSerialId = @pickingSerialId
+                WHERE p.PickingId = @pickingId AND p.IsIssuedDO = 1 AND p.Transporter = 'LORRY' AND s.IsIssuedDO = 1 AND s.Container = 'Active'", new { pickingId, pickingSerialId }));
+
+            JObject again = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/Outbound/DeliveryOrder", body);
+            Assert.False((bool)again["success"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order WHERE OrderId = @orderId", new { orderId }));
+        }
+
+        [Fact]
+        public async Task Scanned_serials_bring_their_pallet_when_all_its_children_are_there_and_are_refused_when_some_are_missing()
+        {
+            Grant("Data", "None");
+            string wh = Unique("WH"), first = Unique("SN"), second = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long pallet = Insert("a_item_serial", new { Serial = Unique("PL"), EncodedEPC = Unique("PL"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 2, IsPallet = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            foreach (string child in new[] { first, second })
+                Insert("a_item_serial", new { Serial = child, EncodedEPC = child, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 1, ParentSerialId = pallet, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject partial = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Data/AddPalletSerials", new { Warehouse = new { Code = wh }, SerialList = new[] { new { SerialNo = first } } });
+            Assert.False((bool)partial["success"]);
+
+            JObject whole = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Data/AddPalletSerials", new { Warehouse = new { Code = wh }, SerialList = new[] { new { SerialNo = first }, new { SerialNo = second } } });
+            Assert.True((bool)whole["success"], whole.ToString());
+            var listed = (JArray)whole["serialNos"];
+            Assert.Equal(3, listed.Count);
+            Assert.Equal(pallet, (long)listed[0]["itemSerialId"]);
+            Assert.True((bool)listed[0]["isPallet"]);
+        }
+
+        [Fact]
+        public async Task Palletizing_takes_the_serial_off_its_old_pallet_onto_a_new_one_named_by_the_caller()
+        {
+            Grant("INBOUND_TO_PRILENOR", "INBOUND");
+            string wh = Unique("WH"), serial = Unique("SN"), newPallet = Unique("PL");
+            long warehouseId = Warehouse(wh);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long oldPallet = Insert("a_item_serial", new { Serial = Unique("PL"), EncodedEPC = Unique("PL"), BinId = bin, Qty = 2, Packages = 2, IsPallet = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 1, ParentSerialId = oldPallet, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject palletized = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/Inbound/Pallet/CreatePallet", new
+            {
+                Warehouse = new { Code = wh }, PalletSerial = newPallet, ItemSerialList = new[] { new { SerialNo = serial } }
+            });
+
+            Assert.True((bool)palletized["success"], palletized.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @oldPallet AND Qty = 1 AND Packages = 1", new { oldPallet }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_serial p JOIN a_item_serial c ON c.ParentSerialId = p.ItemSerialId
+                WHERE c.ItemSerialId = @serialId AND p.Serial = @newPallet AND p.EncodedEPC = @newPallet AND p.IsPallet = 1 AND p.Qty = 1 AND p.Packages = 1 AND p.BinId = @bin", new { serialId, newPallet, bin }));
+        }
+
+        [Fact]
+        public async Task Sales_return_brings_a_damaged_delivery_back_to_receiving_staging_and_refuses_a_delivered_one()
+        {
+            Grant("SalesOrder", "Write");
+            string wh = Unique("WH");
+            long warehouseId = Warehouse(wh);
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            long shipped = Bin(Unique("ISS"), warehouseId, issuance: true);
+            var sku = Sku(Unique("SKU"));
+            HttpClient client = await LoginAsync();
+            (string Serial, long SerialId, long PickingSerialId) Delivered(string status)
+            {
+                string serial = Unique("SN");
+                long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = shipped, Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, IsIssued = 1, CreatedBy = 1 });
+                var (orderId, _, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
+                Scalar("UPDATE a_order SET IntegrationKey = 9 WHERE OrderId = @orderId; UPDATE a_picking_serial SET Container = @status WHERE PickingSerialId = @pickingSerialId", new { orderId, status, pickingSerialId });
+                DeliveryOrderFor(Unique("DO"), orderId, sku, serialId, pickingSerialId);
+                return (serial, serialId, pickingSerialId);
+            }
+            var delivered = Delivered("Delivered");
+            var damaged = Delivered("Damaged");
+
+            JObject refused = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Return/Return/PrilenorUpdateSalesReturnBySerials", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = delivered.Serial } } });
+            Assert.False((bool)refused["success"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @SerialId AND IsIssued = 1 AND BinId = @shipped", new { delivered.SerialId, shipped }));
+
+            JObject returned = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Return/Return/PrilenorUpdateSalesReturnBySerials", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = damaged.Serial } } });
+            Assert.True((bool)returned["success"], returned.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @SerialId AND IsIssued = 0 AND IsPicked = 0 AND IsReceived = 1 AND BinId = @staging", new { damaged.SerialId, staging }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial p JOIN a_delivery_order_serial d ON d.PickingSerialId = p.PickingSerialId
+                WHERE p.PickingSerialId = @PickingSerialId AND p.Container = 'Returned (Damaged)' AND d.IsReturn = 1", new { damaged.PickingSerialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_misc_serial WHERE ItemSerialId = @SerialId AND Remark = '9'", new { damaged.SerialId }));
+        }
+    }
+}
