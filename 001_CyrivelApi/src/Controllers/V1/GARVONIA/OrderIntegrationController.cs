@@ -287,7 +287,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                         }
                         else
                         {
-                            resp = await OracleNetSuiteAPI.UpdateReceivingOrder(data: data, compId: compId, userId: userId);
+                            resp = await OracleNetSuiteAPI.CreatePOReceiving(data: data, compId: compId, userId: userId);
                         }
                     }
                     Logger.Log(compId, "Receiving Order", resp.Message, null);
@@ -333,7 +333,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                         }
                         else
                         {
-                            resp = await OracleNetSuiteAPI.UpdateWorkOrder(data: data, compId: compId, userId: userId);
+                            resp = await new OracleNetSuiteAPI().UpdateOrdersDetails(data: data, compId: compId, userId: userId);
                         }
                     }
                     Logger.Log(compId, "Work Order", resp.Message, null);
@@ -378,7 +378,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                         }
                         else
                         {
-                            resp = await OracleNetSuiteAPI.UpdateCustomerReturn(data: data, compId: compId, userId: userId);
+                            resp = await new OracleNetSuiteAPI().CreateCustomerReturnAuth(data: data, compId: compId, userId: userId);
                         }
                     }
                     Logger.Log(compId, "Customer Return Authorization", resp.Message, null);

@@ -89,8 +89,8 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
             };
             try
             {
-                resp = await PetabytesApi.UpdatePetabytesPickingSerial(
-                    orderIds, userId, userName, compId, enableDebugMode, Logger);
+                resp = await new PetabytesApi().UpdatePickingOrder(
+                    orderIds, Logger, compId, userId, enableDebugMode, userName);
             }
             catch (Exception ex)
             {

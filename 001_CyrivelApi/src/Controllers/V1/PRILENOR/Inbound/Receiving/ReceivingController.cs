@@ -97,7 +97,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound.Receiving
 
             try
             {
-                resp = await PetabytesApi.UpdatePetabytesReceivingSerial(orderNos, userId, username, compId, enableDebugMode, Logger);
+                resp = await new PetabytesApi().UpdateReceivingOrder(orderNos, Logger, compId, userId, enableDebugMode, username);
             }
             catch (Exception ex)
             {
