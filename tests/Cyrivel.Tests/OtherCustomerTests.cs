@@ -183,6 +183,40 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Garvonia_purchase_order_creates_a_receiving_then_cancels_it_but_refuses_once_a_serial_is_received()
+        {
+            Grant("API_INTEGRATION", "integration");
+            string wh = Unique("WH"), vendor = Unique("V"), sku = Unique("SKU"), refNo = Unique("PO"), received = Unique("PO");
+            long warehouseId = Warehouse(wh);
+            var item = Sku(sku);
+            Insert("a_vendor", new { CompanyId, Code = vendor, Description = vendor, IsActive = 1, CreatedBy = 1 });
+            string entity = (string)Scalar("SELECT Code FROM a_entity WHERE EntityId = 1");
+            HttpClient client = await LoginAsync();
+            object Order(string poid, string status) => new { ns_poid = poid, status, location = wh, subsidiary = entity, vendor, memo = "ns po", items = new[] { new { name = sku, qty = 4 } } };
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/Receiving/RegisterReceiving?doctype=PO", Order(refNo, "Pending Receipt"));
+            Assert.True((bool)created["success"], created.ToString());
+            long receivingId = Count(@"SELECT r.ReceivingId FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId
+                WHERE r.ReceivingRefNo = @refNo AND r.WarehouseId = @warehouseId AND r.IsActive = 1 AND r.IsCancelled = 0 AND r.Remark = 'ns po' AND d.ItemMasterId = @item AND d.ItemUomId = @uom AND d.Qty = 4 AND d.LineNo = 1 AND d.IsActive = 1",
+                new { refNo, warehouseId, item = item.Item, uom = item.Uom });
+
+            JObject cancelled = await CallAsync(client, HttpMethod.Post, "/api/Receiving/RegisterReceiving?doctype=PO", Order(refNo, "Cancelled"));
+            Assert.True((bool)cancelled["success"], cancelled.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingId = @receivingId AND IsCancelled = 1 AND CancelledBy IS NOT NULL", new { receivingId }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_receiving_detail WHERE ReceivingId = @receivingId AND IsActive = 1", new { receivingId }));
+
+            await CallAsync(client, HttpMethod.Post, "/api/Receiving/RegisterReceiving?doctype=PO", Order(received, null));
+            long detailId = Count("SELECT d.ReceivingDetailId FROM a_receiving_detail d JOIN a_receiving r ON r.ReceivingId = d.ReceivingId WHERE r.ReceivingRefNo = @received", new { received });
+            long serialId = Serial(Unique("SN"), item, Bin(Unique("BIN"), warehouseId));
+            Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+
+            JObject refused = await CallAsync(client, HttpMethod.Post, "/api/Receiving/RegisterReceiving?doctype=PO", Order(received, "Cancelled"));
+            Assert.False((bool)refused["success"], refused.ToString());
+            Assert.Equal("Error! Item has been received!", (string)refused["message"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_detail d JOIN a_receiving r ON r.ReceivingId = d.ReceivingId WHERE r.ReceivingRefNo = @received AND r.IsCancelled = 0 AND d.IsActive = 1", new { received }));
+        }
+
+        [Fact]
         public async Task Welvelia_receiving_order_merges_lines_of_one_sku_and_refuses_an_unknown_vendor()
         {
             Grant("Receiving", "Create");
