@@ -124,6 +124,16 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_adjustment WHERE CountingReferenceCode = @counting AND WarehouseId = @warehouseId AND CurrentApprovalLevel = 0 AND TotalApprovalLevel = GREATEST((SELECT ApprovalLevel FROM a_adjustment_type WHERE Code = 'SA' AND IsActive = 1 LIMIT 1), 1)", new { counting, warehouseId }));
             Assert.Equal("0,1", Scalar(@"SELECT GROUP_CONCAT(CAST(s.NewQty AS UNSIGNED) ORDER BY s.ItemSerialId) FROM a_adjustment a JOIN a_adjustment_serial s ON s.AdjustmentId = a.AdjustmentId
                 WHERE a.CountingReferenceCode = @counting AND s.ItemSerialId IN (@missing, @found)", new { counting, missing, found }));
+
+            // A serial registered after the first adjustment is known to the next one.
+            long later = Serial(Unique("SN"), sku, bin);
+            JObject again = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Adjustment/CreateStockAdjustment", new
+            {
+                WarehouseId = warehouseId,
+                CountingReferenceCode = Unique("CNT"),
+                SerialList = new object[] { new { ItemSerialId = later, Qty = 1, IsDeleted = false } }
+            });
+            Assert.True((bool)again["success"], again.ToString());
         }
         [Fact]
         public async Task Warehouse_delta_sync_sends_only_serials_changed_since_the_last_sync_unless_full()

@@ -1,6 +1,4 @@
 using Newtonsoft.Json;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace Cyrivel.Core.Helpers
 {
@@ -11,21 +9,11 @@ namespace Cyrivel.Core.Helpers
     public static class HashFactory
     {
         /// <summary>
-        /// SHA-256 of the object's JSON form, as lower-case hex.
+        /// SHA-256 of the object's JSON form (UtilitiesHelper.Encrypt).
         /// </summary>
         public static string GetHash(object value)
         {
-            var json = JsonConvert.SerializeObject(value);
-            using (var sha = SHA256.Create())
-            {
-                var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(json));
-                var sb = new StringBuilder(bytes.Length * 2);
-                foreach (var b in bytes)
-                {
-                    sb.Append(b.ToString("x2"));
-                }
-                return sb.ToString();
-            }
+            return UtilitiesHelper.Encrypt(JsonConvert.SerializeObject(value));
         }
     }
 }

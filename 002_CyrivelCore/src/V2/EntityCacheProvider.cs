@@ -9,30 +9,29 @@ using Dapper;
 namespace Cyrivel.Core.V2
 {
     /// <summary>
-    /// Keeps the rows of one table, read as T, in memory for a short time so that checks run in
-    /// a loop do not read the table again for every item. The table is the one named by T's
-    /// [Table] attribute (else T's name); the columns are T's public settable properties.
+    /// Keeps the rows of one table, read as T, for as long as the same connection asks, so that
+    /// checks run in a loop do not read the table again for every item; a call on another
+    /// connection reads it again. The table is the one named by T's [Table] attribute (else T's
+    /// name); the columns are T's public settable properties.
     /// </summary>
     public static class EntityCacheProvider<T>
     {
-        /// <summary>How long a loaded list is served before the table is read again.</summary>
-        private static readonly TimeSpan Lifetime = TimeSpan.FromSeconds(60);
         private static readonly object Sync = new object();
         private static List<T> _data;
-        private static DateTime _loadedAt;
+        private static IDbConnection _loadedFor;
 
         /// <summary>
-        /// The cached rows, read again through the connection (and transaction, when given)
-        /// once the cached list is older than the lifetime.
+        /// The cached rows, read through the connection (and transaction, when given) unless they
+        /// were last read through this same connection.
         /// </summary>
         public static List<T> GetDataList(IDbConnection connection, IDbTransaction transaction)
         {
             lock (Sync)
             {
-                if (_data == null || DateTime.Now - _loadedAt > Lifetime)
+                if (_data == null || !ReferenceEquals(_loadedFor, connection))
                 {
                     _data = connection.Query<T>(SelectSql(), transaction: transaction).ToList();
-                    _loadedAt = DateTime.Now;
+                    _loadedFor = connection;
                 }
                 return _data;
             }
