@@ -592,6 +592,18 @@ namespace Cyrivel.Api
             #endregion
             #endregion --pelvilix--
 
+            #region --Pelvilix functions, print, realtime and alert services--
+            Cyrivel.Core.V2.Helpers.PelvilixFunctionHelper.BaseUri = _configuration["Pelvilix:FunctionSettings:BaseUri"];
+            Cyrivel.Core.V2.Helpers.PelvilixFunctionHelper.CreateSubWarehouseTransferPickingEndpoint = _configuration["Pelvilix:FunctionSettings:CreateSubWarehouseTransferPickingEndpoint"];
+            Cyrivel.Core.V2.Helpers.PelvilixFunctionHelper.RemovePickingOrderEndpoint = _configuration["Pelvilix:FunctionSettings:RemovePickingOrderEndpoint"];
+            Cyrivel.Core.V2.Helpers.PelvilixFunctionHelper.UpdatePickingOrderEndpoint = _configuration["Pelvilix:FunctionSettings:UpdatePickingOrderEndpoint"];
+            Cyrivel.Core.Helpers.StandardHelper.PrintServiceBaseUri = _configuration["PrintService:URISettings:BaseUri"];
+            Cyrivel.Core.Helpers.StandardHelper.PrintTransferDOEndpoint = _configuration["PrintService:URISettings:PrintTransferDOEndpoint"];
+            Cyrivel.Core.V2.Helpers.APIService.BaseUri = _configuration["RealtimeService:URISettings:BaseUri"];
+            Cyrivel.Core.V2.Helpers.AlertHelper.BaseUri = _configuration["AlertService:URISettings:BaseUri"];
+            Cyrivel.Core.V2.Helpers.AlertHelper.NotifyV1Endpoint = _configuration["AlertService:URISettings:NotifyV1Endpoint"];
+            #endregion
+
             #region --Ocean--
             SmartApi.BaseUrI = _configuration["Ocean:URISettings:BaseUri"];
 
@@ -734,6 +746,7 @@ namespace Cyrivel.Api
                 endpoints.MapHub<MobileSyncHub>("/MobileSyncHub");
                 endpoints.MapHub<NotificationHub>("/NotificationHub");
             });
+            Cyrivel.Core.Helpers.SignalRHelper.NotificationClients = app.ApplicationServices.GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<NotificationHub>>().Clients;
             #endregion --SyncHub & NotificationHub--
         }
 

@@ -331,6 +331,7 @@ CREATE TABLE IF NOT EXISTS `a_bin` (
   `HtmlPositionTop` decimal(20,6) NULL,
   `HtmlPositionLeft` decimal(20,6) NULL,
   `CompanyId` int NULL,
+  `ItemMasterId` int NULL,
   PRIMARY KEY (`BinId`),
   KEY `IX_BinTypeId` (`BinTypeId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
@@ -487,6 +488,8 @@ CREATE TABLE IF NOT EXISTS `a_company` (
   `EnableCustomerSku` tinyint(1) NOT NULL,
   `EnableUOMConversion` tinyint(1) NOT NULL,
   `EnableWarehouseSku` tinyint(1) NOT NULL,
+  `IsPrinter2Active` tinyint(1) NOT NULL DEFAULT 0,
+  `CloudApp` tinyint(1) NOT NULL DEFAULT 0,
   PRIMARY KEY (`CompanyId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
   KEY `IX_DeactivatedBy` (`DeactivatedBy`),
@@ -1613,6 +1616,9 @@ CREATE TABLE IF NOT EXISTS `a_item_serial` (
   `ReceivingId` bigint NULL,
   `ReservedStringColumn` varchar(255) NULL,
   `SerialNumber1` varchar(255) NULL,
+  `RegradedFlag` tinyint(1) NULL,
+  `UPC11` varchar(255) NULL,
+  `RefHeadId` bigint NULL,
   PRIMARY KEY (`ItemSerialId`),
   KEY `IX_BinId` (`BinId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
@@ -2447,6 +2453,11 @@ CREATE TABLE IF NOT EXISTS `a_order_detail` (
   `IntegrationKey2` bigint NULL,
   `LocationCode` varchar(255) NULL,
   `ExternLineNo` varchar(255) NULL,
+  `ActualUnitPrice` decimal(20,6) NOT NULL DEFAULT 0,
+  `ActualTotalPrice` decimal(20,6) NOT NULL DEFAULT 0,
+  `BaseUnitPrice` decimal(20,6) NOT NULL DEFAULT 0,
+  `TotalPrice` decimal(20,6) NOT NULL DEFAULT 0,
+  `CarryQty` decimal(20,6) NULL,
   PRIMARY KEY (`OrderDetailId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
   KEY `IX_CustomerSpecialRequestId` (`CustomerSpecialRequestId`),
@@ -2784,6 +2795,32 @@ CREATE TABLE IF NOT EXISTS `a_picking_serial` (
   `PostedDate` datetime(3) NULL,
   `PostedCount` int NULL,
   `LastPostedDate` datetime(3) NULL,
+  `BinId` int NULL,
+  `BinCode` varchar(255) NULL,
+  `IsCancelled` tinyint(1) NOT NULL DEFAULT 0,
+  `IsIssuedDOCancelled` tinyint(1) NOT NULL DEFAULT 0,
+  `IsSelected` tinyint(1) NOT NULL DEFAULT 0,
+  `UpdatedBy` int NULL,
+  `UpdatedDate` datetime(3) NULL,
+  `SerialNo` varchar(255) NULL,
+  `SerialEncode` varchar(255) NULL,
+  `ItemMasterId` int NULL,
+  `DocQty` decimal(20,6) NOT NULL DEFAULT 0,
+  `CountedQty` decimal(20,6) NOT NULL DEFAULT 0,
+  `ReceivedQty` decimal(20,6) NOT NULL DEFAULT 0,
+  `ItemUomId` int NULL,
+  `BrandId` int NULL,
+  `BrandName` varchar(255) NULL,
+  `ModelId` bigint NULL,
+  `ModelName` varchar(255) NULL,
+  `IsClaimed` tinyint(1) NOT NULL DEFAULT 0,
+  `IsSold` tinyint(1) NOT NULL DEFAULT 0,
+  `IsReceived` tinyint(1) NOT NULL DEFAULT 0,
+  `IsTransferTransit` tinyint(1) NOT NULL DEFAULT 0,
+  `IsMissing` tinyint(1) NOT NULL DEFAULT 0,
+  `IsOld` tinyint(1) NOT NULL DEFAULT 0,
+  `WarehouseId` int NULL,
+  `ZoneId` int NULL,
   PRIMARY KEY (`PickingSerialId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
   KEY `IX_DeactivatedBy` (`DeactivatedBy`),
@@ -3109,6 +3146,7 @@ CREATE TABLE IF NOT EXISTS `a_receiving_detail` (
   `RejectedQty` decimal(20,6) NOT NULL DEFAULT 0,
   `RecordStatus` int NOT NULL DEFAULT 0,
   `NsPOLineID` bigint NULL,
+  `FlowNo` smallint NULL,
   PRIMARY KEY (`ReceivingDetailId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
   KEY `IX_DeactivatedBy` (`DeactivatedBy`),
@@ -3854,6 +3892,9 @@ CREATE TABLE IF NOT EXISTS `a_system_log` (
   `Description` longtext NULL,
   `TransactedBy` varchar(255) NULL,
   `TransactedDate` datetime(3) NULL,
+  `RefId` bigint NULL,
+  `Sync` tinyint(1) NOT NULL DEFAULT 0,
+  `Exceptions` longtext NULL,
   PRIMARY KEY (`SystemLogId`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
 
@@ -4217,6 +4258,9 @@ CREATE TABLE IF NOT EXISTS `a_warehouse` (
   `LastSyncDate` datetime(3) NULL,
   `IntegrationKey` bigint NULL,
   `ApkVersion` varchar(255) NULL,
+  `PickingBinLocationId` int NULL,
+  `PickingZoneId` int NULL,
+  `PickingItemMasterId` int NULL,
   PRIMARY KEY (`WarehouseId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
   KEY `IX_DeactivatedBy` (`DeactivatedBy`),
@@ -4859,7 +4903,8 @@ ALTER TABLE `a_bin`
   ADD COLUMN IF NOT EXISTS `DeactivatedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `HtmlPositionTop` decimal(20,6) NULL,
   ADD COLUMN IF NOT EXISTS `HtmlPositionLeft` decimal(20,6) NULL,
-  ADD COLUMN IF NOT EXISTS `CompanyId` int NULL;
+  ADD COLUMN IF NOT EXISTS `CompanyId` int NULL,
+  ADD COLUMN IF NOT EXISTS `ItemMasterId` int NULL;
 -- The code inserts bins naming only zone, type, code and description, then reads them back as active.
 ALTER TABLE `a_bin` ALTER COLUMN `CurrentQty` SET DEFAULT 0, ALTER COLUMN `OccupiedPercentage` SET DEFAULT 0, ALTER COLUMN `CapacityActivated` SET DEFAULT 0,
   ALTER COLUMN `IsRack` SET DEFAULT 0, ALTER COLUMN `IsReceivingStaging` SET DEFAULT 0, ALTER COLUMN `IsPutawayStaging` SET DEFAULT 0, ALTER COLUMN `IsPickingStaging` SET DEFAULT 0,
@@ -4978,7 +5023,9 @@ ALTER TABLE `a_company`
   ADD COLUMN IF NOT EXISTS `EnableIntegration` tinyint(1) NOT NULL,
   ADD COLUMN IF NOT EXISTS `EnableCustomerSku` tinyint(1) NOT NULL,
   ADD COLUMN IF NOT EXISTS `EnableUOMConversion` tinyint(1) NOT NULL,
-  ADD COLUMN IF NOT EXISTS `EnableWarehouseSku` tinyint(1) NOT NULL;
+  ADD COLUMN IF NOT EXISTS `EnableWarehouseSku` tinyint(1) NOT NULL,
+  ADD COLUMN IF NOT EXISTS `CloudApp` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `IsPrinter2Active` tinyint(1) NOT NULL DEFAULT 0;
 
 ALTER TABLE `a_company_ext`
   ADD COLUMN IF NOT EXISTS `CompanyId` int NOT NULL,
@@ -5744,7 +5791,10 @@ ALTER TABLE `a_item_serial`
   ADD COLUMN IF NOT EXISTS `RFIDChipId` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `ReceivingId` bigint NULL,
   ADD COLUMN IF NOT EXISTS `ReservedStringColumn` varchar(255) NULL,
-  ADD COLUMN IF NOT EXISTS `SerialNumber1` varchar(255) NULL;
+  ADD COLUMN IF NOT EXISTS `SerialNumber1` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `RegradedFlag` tinyint(1) NULL,
+  ADD COLUMN IF NOT EXISTS `UPC11` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `RefHeadId` bigint NULL;
 
 ALTER TABLE `a_item_size`
   ADD COLUMN IF NOT EXISTS `CompanyId` int NOT NULL,
@@ -6308,7 +6358,12 @@ ALTER TABLE `a_order_detail`
   ADD COLUMN IF NOT EXISTS `IntegrationKey` bigint NULL,
   ADD COLUMN IF NOT EXISTS `IntegrationKey2` bigint NULL,
   ADD COLUMN IF NOT EXISTS `LocationCode` varchar(255) NULL,
-  ADD COLUMN IF NOT EXISTS `ExternLineNo` varchar(255) NULL;
+  ADD COLUMN IF NOT EXISTS `ExternLineNo` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `ActualUnitPrice` decimal(20,6) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `ActualTotalPrice` decimal(20,6) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `BaseUnitPrice` decimal(20,6) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `TotalPrice` decimal(20,6) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `CarryQty` decimal(20,6) NULL;
 
 ALTER TABLE `a_order_detail_ext`
   ADD COLUMN IF NOT EXISTS `OrderDetailId` bigint NOT NULL,
@@ -6535,7 +6590,33 @@ ALTER TABLE `a_picking_serial`
   ADD COLUMN IF NOT EXISTS `PostedBy` int NULL,
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `PostedCount` int NULL,
-  ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL;
+  ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL,
+  ADD COLUMN IF NOT EXISTS `ZoneId` int NULL,
+  ADD COLUMN IF NOT EXISTS `WarehouseId` int NULL,
+  ADD COLUMN IF NOT EXISTS `IsOld` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `IsMissing` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `IsTransferTransit` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `IsReceived` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `IsSold` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `IsClaimed` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `BinId` int NULL,
+  ADD COLUMN IF NOT EXISTS `UpdatedBy` int NULL,
+  ADD COLUMN IF NOT EXISTS `UpdatedDate` datetime(3) NULL,
+  ADD COLUMN IF NOT EXISTS `BinCode` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `IsCancelled` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `IsIssuedDOCancelled` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `IsSelected` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `SerialNo` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `SerialEncode` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `ItemMasterId` int NULL,
+  ADD COLUMN IF NOT EXISTS `DocQty` decimal(20,6) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `CountedQty` decimal(20,6) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `ReceivedQty` decimal(20,6) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `ItemUomId` int NULL,
+  ADD COLUMN IF NOT EXISTS `BrandId` int NULL,
+  ADD COLUMN IF NOT EXISTS `BrandName` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `ModelId` bigint NULL,
+  ADD COLUMN IF NOT EXISTS `ModelName` varchar(255) NULL;
 
 ALTER TABLE `a_price_type`
   ADD COLUMN IF NOT EXISTS `CompanyId` int NOT NULL,
@@ -6762,7 +6843,8 @@ ALTER TABLE `a_receiving_detail`
   ADD COLUMN IF NOT EXISTS `ExpectedQty` decimal(20,6) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS `RejectedQty` decimal(20,6) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS `RecordStatus` int NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS `NsPOLineID` bigint NULL;
+  ADD COLUMN IF NOT EXISTS `NsPOLineID` bigint NULL,
+  ADD COLUMN IF NOT EXISTS `FlowNo` smallint NULL;
 
 ALTER TABLE `a_receiving_detail_ext`
   ADD COLUMN IF NOT EXISTS `ReceivingDetailId` bigint NOT NULL,
@@ -7255,7 +7337,10 @@ ALTER TABLE `a_system_log`
   ADD COLUMN IF NOT EXISTS `Operation` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `Description` longtext NULL,
   ADD COLUMN IF NOT EXISTS `TransactedBy` varchar(255) NULL,
-  ADD COLUMN IF NOT EXISTS `TransactedDate` datetime(3) NULL;
+  ADD COLUMN IF NOT EXISTS `TransactedDate` datetime(3) NULL,
+  ADD COLUMN IF NOT EXISTS `RefId` bigint NULL,
+  ADD COLUMN IF NOT EXISTS `Sync` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `Exceptions` longtext NULL;
 
 ALTER TABLE `a_system_parameter`
   ADD COLUMN IF NOT EXISTS `CompanyId` int NOT NULL,
@@ -7494,7 +7579,10 @@ ALTER TABLE `a_warehouse`
   ADD COLUMN IF NOT EXISTS `IsDowntimeNotified` tinyint(1) NOT NULL,
   ADD COLUMN IF NOT EXISTS `LastSyncDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `IntegrationKey` bigint NULL,
-  ADD COLUMN IF NOT EXISTS `ApkVersion` varchar(255) NULL;
+  ADD COLUMN IF NOT EXISTS `ApkVersion` varchar(255) NULL,
+  ADD COLUMN IF NOT EXISTS `PickingBinLocationId` int NULL,
+  ADD COLUMN IF NOT EXISTS `PickingZoneId` int NULL,
+  ADD COLUMN IF NOT EXISTS `PickingItemMasterId` int NULL;
 
 ALTER TABLE `a_warehouse_brand_map`
   ADD COLUMN IF NOT EXISTS `WarehouseId` int NOT NULL,

@@ -235,6 +235,21 @@ namespace Cyrivel.Core.Helpers
         }
 
         /// <summary>
+        /// Whether the warehouse of that code is a virtual one: a location that holds no stock of
+        /// its own, i.e. a warehouse left out of inventory tracking (IsTrackInventory off). An
+        /// unknown code is not virtual.
+        /// </summary>
+        public static bool CheckVirtualWh(string warehouseCode)
+        {
+            if (string.IsNullOrWhiteSpace(warehouseCode))
+                return false;
+
+            bool? tracked = WithConnection(null, conn => conn.QueryFirstOrDefault<bool?>(
+                "SELECT IsTrackInventory FROM a_warehouse WHERE Code = @Code ORDER BY IsActive DESC, WarehouseId LIMIT 1", new { Code = warehouseCode.Trim() }));
+            return tracked.HasValue && !tracked.Value;
+        }
+
+        /// <summary>
         /// The warehouse with its entity and entity group, so that callers can reach
         /// warehouse.a_entity.a_entity_group.CompanyId.
         /// </summary>
@@ -712,6 +727,92 @@ namespace Cyrivel.Core.Helpers
         }
 
         #endregion --Picking notification and integration--
+
+        #region --Transfer document printing and integration--
+
+        /// <summary>Base address of the document print service (PrintService:URISettings:BaseUri).</summary>
+        public static string PrintServiceBaseUri;
+
+        /// <summary>Endpoint of the print service for transfer DO documents (PrintService:URISettings:PrintTransferDOEndpoint).</summary>
+        public static string PrintTransferDOEndpoint;
+
+        /// <summary>
+        /// Asks the print service to print the documents of an issued transfer: the picking list
+        /// and the delivery order of the order, on printer 2 when the company has it active,
+        /// otherwise on printer 1. The answer says whether the service took the job; a failed
+        /// call is logged and answered with Success = false.
+        /// </summary>
+        public static async Task<JsonDefaultResponse> CallPrintTransferDODocuments(a_order order, a_picking picking, a_delivery_order deliveryOrder, bool isPrinter2Active)
+        {
+            var resp = new JsonDefaultResponse();
+            var lh = new LogHelper { Controller = "StandardHelper", Action = "CallPrintTransferDODocuments" };
+
+            try
+            {
+                var job = new
+                {
+                    order.OrderId,
+                    order.RefNo,
+                    order.DocType,
+                    order.WarehouseId,
+                    order.DestinationWarehouseId,
+                    picking.PickingId,
+                    deliveryOrder.DeliveryOrderId,
+                    deliveryOrder.DeliveryRefNo,
+                    Printer = isPrinter2Active ? 2 : 1
+                };
+
+                using (var client = new System.Net.Http.HttpClient())
+                {
+                    client.BaseAddress = new Uri(PrintServiceBaseUri);
+
+                    var content = new System.Net.Http.StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(job), System.Text.Encoding.UTF8, "application/json");
+                    var response = await client.PostAsync(PrintTransferDOEndpoint, content);
+
+                    resp.Success = response.IsSuccessStatusCode;
+                    resp.Message = await response.Content.ReadAsStringAsync();
+                }
+
+                if (!resp.Success)
+                {
+                    lh.Log(order.CompanyId, "PRINT_TRANSFER_DO", "Printing of transfer " + order.RefNo + " refused: " + resp.Message);
+                }
+            }
+            catch (Exception ex)
+            {
+                resp.Success = false;
+                resp.Message = ex.Message;
+                lh.ExceptionLog(order.CompanyId, "PRINT_TRANSFER_DO", ex);
+            }
+
+            return resp;
+        }
+
+        /// <summary>
+        /// Sends an issued order to the company's ERP: the picked lines of the order's pickings
+        /// go out as a DO/DN request (see SendPickingIntegrationAsync). index is the order's
+        /// 1-based place in the batch it was issued in, used in the log of a failed send. Only
+        /// an a_order with its a_delivery_order can be sent.
+        /// </summary>
+        public static async Task<JsonDefaultResponse> CallIntegration<TOrder, TDeliveryOrder>(TOrder order, TDeliveryOrder deliveryOrder, int userId, int index, a_company company)
+        {
+            var issuedOrder = (object)order as a_order;
+            if (issuedOrder == null || !((object)deliveryOrder is a_delivery_order))
+                throw new NotSupportedException("No integration for " + typeof(TOrder).Name + " with " + typeof(TDeliveryOrder).Name);
+
+            var lh = new LogHelper { Controller = "StandardHelper", Username = AclHelper.GetUserName(userId), Action = "CallIntegration" };
+            var pickingDetails = issuedOrder.a_picking.SelectMany(x => x.a_picking_detail).ToList();
+
+            var resp = await SendPickingIntegrationAsync(company.CompanyId, issuedOrder, pickingDetails);
+            if (!resp.Success)
+            {
+                lh.Log(company.CompanyId, "INTEGRATION", "Integration of order " + index + " (" + issuedOrder.RefNo + ") failed: " + resp.Message);
+            }
+
+            return resp;
+        }
+
+        #endregion --Transfer document printing and integration--
 
         #region --Transaction log and export--
 

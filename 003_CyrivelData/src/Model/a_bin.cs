@@ -88,6 +88,7 @@ namespace Cyrivel.Data.Model
         /// </summary>
         public Nullable<decimal> HtmlPositionTop { get; set; }
         public Nullable<decimal> HtmlPositionLeft { get; set; }
+        public Nullable<int> ItemMasterId { get; set; }
 
         public virtual System.Collections.Generic.ICollection<a_bin_ext> a_bin_ext { get; set; }
         public virtual System.Collections.Generic.ICollection<a_bin_summary> a_bin_summary { get; set; }

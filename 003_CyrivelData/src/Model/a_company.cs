@@ -156,6 +156,8 @@ namespace Cyrivel.Data.Model
         public bool EnableCustomerSku { get; set; }
         public bool EnableUOMConversion { get; set; }
         public bool EnableWarehouseSku { get; set; }
+        public bool IsPrinter2Active { get; set; }
+        public bool CloudApp { get; set; }
     
         /// <summary>
         /// The collections are virtual so Entity Framework can substitute lazy-loading proxies.

@@ -97,6 +97,9 @@ namespace Cyrivel.Data.Model
         public Nullable<decimal> ReservedInt3 { get; set; }
         public string ReservedDatetime2Column { get; set; }
         public Nullable<long> IntegrationKey { get; set; }
+        public Nullable<bool> RegradedFlag { get; set; }
+        public string UPC11 { get; set; }
+        public Nullable<long> RefHeadId { get; set; }
     
         public virtual ICollection<a_adjustment_serial> a_adjustment_serial { get; set; }
         public virtual ICollection<a_anti_theft_log> a_anti_theft_log { get; set; }

@@ -67,6 +67,11 @@ namespace Cyrivel.Data.Model
         public Nullable<long> IntegrationKey { get; set; }
         public Nullable<long> IntegrationKey2 { get; set; }
         public string ExternLineNo { get; set; }
+        public decimal ActualUnitPrice { get; set; }
+        public decimal ActualTotalPrice { get; set; }
+        public decimal BaseUnitPrice { get; set; }
+        public decimal TotalPrice { get; set; }
+        public Nullable<decimal> CarryQty { get; set; }
     
         public virtual a_customer_special_request a_customer_special_request { get; set; }
         public virtual a_item_master a_item_master { get; set; }

@@ -82,6 +82,32 @@ namespace Cyrivel.Data.Model
         public Nullable<System.DateTime> PostedDate { get; set; }
         public Nullable<int> PostedCount { get; set; }
         public Nullable<System.DateTime> LastPostedDate { get; set; }
+        public Nullable<int> BinId { get; set; }
+        public string BinCode { get; set; }
+        public bool IsCancelled { get; set; }
+        public bool IsIssuedDOCancelled { get; set; }
+        public bool IsSelected { get; set; }
+        public Nullable<int> UpdatedBy { get; set; }
+        public Nullable<System.DateTime> UpdatedDate { get; set; }
+        public string SerialNo { get; set; }
+        public string SerialEncode { get; set; }
+        public Nullable<int> ItemMasterId { get; set; }
+        public decimal DocQty { get; set; }
+        public decimal CountedQty { get; set; }
+        public decimal ReceivedQty { get; set; }
+        public Nullable<int> ItemUomId { get; set; }
+        public Nullable<int> BrandId { get; set; }
+        public string BrandName { get; set; }
+        public Nullable<long> ModelId { get; set; }
+        public string ModelName { get; set; }
+        public Nullable<int> ZoneId { get; set; }
+        public Nullable<int> WarehouseId { get; set; }
+        public bool IsOld { get; set; }
+        public bool IsMissing { get; set; }
+        public bool IsTransferTransit { get; set; }
+        public bool IsReceived { get; set; }
+        public bool IsSold { get; set; }
+        public bool IsClaimed { get; set; }
     
         public virtual ICollection<a_delivery_order_serial> a_delivery_order_serial { get; set; }
         public virtual a_item_serial a_item_serial { get; set; }

@@ -74,6 +74,7 @@ namespace Cyrivel.Data.Model
         public decimal RejectedQty { get; set; }
         public int RecordStatus { get; set; }
         public Nullable<long> NsPOLineID { get; set; }
+        public Nullable<short> FlowNo { get; set; }
     
         public virtual a_item_master a_item_master { get; set; }
         public virtual a_item_uom a_item_uom { get; set; }

@@ -19,5 +19,8 @@ namespace Cyrivel.Data.Model
         /// </summary>
         public string TransactedBy { get; set; }
         public Nullable<System.DateTime> TransactedDate { get; set; }
+        public Nullable<long> RefId { get; set; }
+        public bool Sync { get; set; }
+        public string Exceptions { get; set; }
     }
 }

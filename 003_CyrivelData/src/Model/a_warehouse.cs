@@ -117,6 +117,9 @@ namespace Cyrivel.Data.Model
         /// </summary>
         public Nullable<long> IntegrationKey { get; set; }
         public string ApkVersion { get; set; }
+        public Nullable<int> PickingBinLocationId { get; set; }
+        public Nullable<int> PickingZoneId { get; set; }
+        public Nullable<int> PickingItemMasterId { get; set; }
     
         public virtual ICollection<a_adjustment> a_adjustment { get; set; }
         public virtual ICollection<a_anti_theft_log> a_anti_theft_log { get; set; }

@@ -2,6 +2,7 @@ namespace JsonDataClass.Ocean
 {
     public class JsonOceanGetCustomerSalesOrdersSalesOrderDocumentHeaderBody
     {
+        public string AcCusSalesOrderMID { get; set; }
         public long AcCustomerID { get; set; }
         public string AcLocationID { get; set; }
         public string DeliveryDate { get; set; }

@@ -1227,6 +1227,20 @@ namespace Cyrivel.Core.V2.Helpers
         }
 
         /// <summary>
+        /// The receiving mail of a DO/DN receiving run: one mapped-order mail ("DO/DN Receiving") for
+        /// each delivery order the run received into, to the end isorigin names.
+        /// </summary>
+        public static async Task<bool> SendDOReceivingEmail(int compId, List<a_delivery_order> orders, bool isorigin)
+        {
+            bool sent = true;
+            foreach (var order in orders)
+            {
+                sent &= await SendDODNMappedEmail(compId, order.DeliveryOrderId, isorigin, "DO/DN Receiving");
+            }
+            return sent;
+        }
+
+        /// <summary>
         /// isorigin picks which end of the transfer is the subject and gets the mail: the issuing
         /// warehouse when true, the destination when false. The detail rows always show both ends
         /// taken from the order.

@@ -424,8 +424,8 @@ namespace Cyrivel.Core.V2.Logics
                                                                 IsActive = true,
                                                                 CreatedBy = userId,
                                                                 CreatedDate = DateTime.Now,
-                                                                ItemMasterId = x.FirstOrDefault(y => y.ItemSerialId == x.FirstOrDefault().ItemSerialId).ItemMasterId,
-                                                                ItemUomId = x.FirstOrDefault(y => y.ItemSerialId == x.FirstOrDefault().ItemSerialId).ItemUomId,
+                                                                ItemMasterId = x.FirstOrDefault(y => y.ItemSerialId == x.FirstOrDefault().ItemSerialId).ItemMasterId.Value,
+                                                                ItemUomId = x.FirstOrDefault(y => y.ItemSerialId == x.FirstOrDefault().ItemSerialId).ItemUomId.Value,
                                                                 UpdatedDate = DateTime.Now,
                                                                 UpdatedBy = userId
                                                             };
@@ -457,7 +457,7 @@ namespace Cyrivel.Core.V2.Logics
 
                     foreach (var dtl in newPickingDetails)
                     {
-                        List<a_picking_serial> newPickingSerials = pickedSerials.Where(x => x.ItemSerialId == dtl.a_order_detail.a_picking_detail.First().a_picking_serial.First().ItemSerialId).
+                        List<a_picking_serial> newPickingSerials = pickedSerials.Where(x => x.ItemMasterId == dtl.a_order_detail.ItemMasterId && x.ItemUomId == dtl.a_order_detail.ItemUomId).
                                                  Select(x =>
                                                  {
                                                      var p = new a_picking_serial
@@ -492,7 +492,7 @@ namespace Cyrivel.Core.V2.Logics
                                                      // Entries with a negative quantity are not merged.
                                                      if (x.Qty >= 0)
                                                      {
-                                                         DapperExtensions.pipeline.Execute(() => context.BulkMerge(x));
+                                                         DapperExtensions.pipeline.Execute(() => context.BulkMerge(result.FirstOrDefault(z => z.ItemSerialId == x.ItemSerialId)));
                                                      }
 
                                                      return p;

@@ -414,9 +414,9 @@ namespace Cyrivel.Core.V2.Logics
                     // returned without waiting for it.
                     Task.Run(async () =>
                     {
-                        var jsonPost = new JsonOrderArrivalNotice(order);
+                        var jsonPost = new JsonOrderArrivalNotice { OrderId = order.OrderId, RefNo = order.RefNo, DocType = order.DocType, WarehouseId = order.WarehouseId, SubWarehouseId = order.SubWarehouseId, DestinationSubWarehouseId = order.DestinationSubWarehouseId };
                         var service = new APIService(Logger);
-                        var response = await service.PostAsync<dynamic, JsonResponse>(jsonPost, "api/realtime/order-arrival-notice", true);
+                        var response = await service.PostAsync<dynamic, JsonDataClass.HHT.JsonResponse>(jsonPost, "api/realtime/order-arrival-notice", true);
                     });
                     // The back-office sync also runs in the background, so its outcome never
                     // changes the response already built.

@@ -321,11 +321,12 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             var @do = pckorder.a_order.a_delivery_order
                                 .FirstOrDefault(x => x.OrderId == pckorder.OrderId).a_delivery_order_detail
-                                .FirstOrDefault(x => x.ItemMasterId == detail.ItemMasterId);
+                                .FirstOrDefault(x => x.ItemMasterId == (int)detail.ItemMasterId);
 
                             var selectedSerials = detail.OrderSerialList.Select(x => new a_picking_serial
                             {
-                                ItemSerialId = x.ItemSerialId,
+                                PickingDetailId = (long)detail.DetailId,
+                                ItemSerialId = (long)x.ItemSerialId,
                                 BinId = x.BinId,
                                 ZoneId = x.ZoneId,
                                 WarehouseId = x.WarehouseId,
@@ -345,7 +346,7 @@ namespace Cyrivel.Core.V2.Logics
                                 UpdatedDate = x.UpdatedDate,
                             }).ToList();
 
-                            pckorder.a_picking_detail.FirstOrDefault(x => x.ItemMasterId == detail.ItemMasterId).a_picking_serial
+                            pckorder.a_picking_detail.FirstOrDefault(x => x.a_order_detail.ItemMasterId == (int)detail.ItemMasterId).a_picking_serial
                                 .AddRange(selectedSerials);
 
                             foreach (var serial in selectedSerials)
@@ -439,7 +440,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             var productionInSerials = result.Where(x => x.a_bin.BinId == issuanceStagingBin.BinId
                                                                                                                 && x.a_bin.ZoneId == issuanceStagingBin.ZoneId
-                                                                                                                && x.a_bin.a_zone.WarehouseId == issuanceStagingBin.WarehouseId
+                                                                                                                && x.a_bin.a_zone.WarehouseId == issuanceStagingBin.a_zone.WarehouseId
                                                                                                                 && x.ItemMasterId == issuanceStagingBin.ItemMasterId).ToList();
                             var pickingSerials = result.Where(x => x.a_bin.BinId == warehouse.PickingBinLocationId
                                                                                                && x.a_bin.ZoneId == warehouse.PickingZoneId
@@ -606,6 +607,8 @@ namespace Cyrivel.Core.V2.Logics
 
                             if (transactions.Count > 0)
                             {
+                                // The writer reads each row's own type and warehouse.
+                                transactions.ForEach(t => { t.TransactionType = TransactionType.ISSUANCE; t.WarehouseId = requestBody.WarehouseId; });
                                 await InventoryHelper.UpdateSerialTransactionWithConnAsync(
                                     DateTime.Now.ToString("yyyyMMddHHmmssfff"),
                                     transactions,
@@ -787,6 +790,8 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             if (summaries.Any() && requestBody.ZoneId == 0)
                             {
+                                // The bin, zone and warehouse summaries are recounted for the rows that name a bin.
+                                summaries = summaries.Where(s => s.BinDetail != null).ToList();
                                 var inventorySumary = new InventorySummary();
                                 inventorySumary.BinSummaryList = await InventoryHelper.GetBinSummarySerialCount(summaries, connection).ConfigureAwait(false);
                                 if (inventorySumary.BinSummaryList.Any())

@@ -117,8 +117,14 @@ namespace Cyrivel.Core.V2.Logics
 
                         DapperExtensions.pipeline.Execute(() =>
                         {
-                            rcv_header = conn.Query<a_receiving>(@"select * from a_receiving where ReceivingId = @Id and IsActive",
-                                new { Id = receivingList.DoDnId }, commandTimeout: GlobalVar.connectionTimeOut).ToList();
+                            rcv_header = conn.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_receiving>(@"select * from a_receiving a inner join a_receiving_detail b on a.ReceivingId = b.ReceivingId left join a_receiving_serial c on c.ReceivingDetailId = b.ReceivingDetailId where a.ReceivingId = @Id and a.IsActive",
+                                (header, detail, serial) =>
+                                {
+                                    header.a_receiving_detail.Add(detail);
+                                    if (serial != null)
+                                        detail.a_receiving_serial.Add(serial);
+                                    return header;
+                                }, new { Id = receivingList.DoDnId }, splitOn: "ReceivingDetailId, ReceivingSerialId", commandTimeout: GlobalVar.connectionTimeOut).ToList();
                         });
 
                         if (rcv_header != null)

@@ -256,7 +256,7 @@ namespace Cyrivel.Core.V2.Logics
                             dlvry.a_delivery_order_detail.First().a_delivery_order_serial.Add(serial);
 
                             return dlvry;
-                        }, new { DOs = result.Select(x => x.RefHeadId).Distinct().ToList() }).ToList();
+                        }, new { DOs = result.Select(x => x.RefHeadId).Distinct().ToList() }, splitOn: "DeliveryOrderDetailId, DeliveryOrderSerialId").ToList();
 
                     });
 
@@ -397,7 +397,7 @@ namespace Cyrivel.Core.V2.Logics
                                 {
                                     // Dapper runs the statement once for each element of result,
                                     // binding parameters from that element's properties.
-                                    Dapper.SqlMapper.Execute(connection, "Update a_item_serial set IsReceived = 1, UpdatedDate = @UpdatedDate, ReceivedDate = @ReceivedDate where ItemSerialId = @Id", result);
+                                    Dapper.SqlMapper.Execute(connection, "Update a_item_serial set IsReceived = 1, UpdatedDate = @UpdatedDate, ReceivedDate = @ReceivedDate where ItemSerialId = @ItemSerialId", result);
                                 });
                                 transSerial.Commit();
                             }

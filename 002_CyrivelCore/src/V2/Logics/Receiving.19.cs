@@ -100,6 +100,8 @@ namespace Cyrivel.Core.V2.Logics
 
                 DapperExtensions.pipeline.Execute(delegate
                 {
+                    result = connection.Query<a_item_serial>("select * from a_item_serial where Serial in @Serials",
+                        new { Serials = serialList.ItemSerialList.Select(x => x.SerialNo).Concat(serialList.ItemSerialList.Select(x => x.ItemMasterCode)).Where(x => x != null).Distinct() }).ToList();
                 });
 
                 if (result != null)
@@ -358,7 +360,7 @@ namespace Cyrivel.Core.V2.Logics
                             {
                                 // Upserting the details also cascades to the header and the
                                 // receiving serials through the configured entity graph.
-                                connection.BulkUpsert(dapper_receiving_order.a_receiving_detail);
+                                connection.BulkUpsert(dapper_receiving_order);
                             });
                             DapperExtensions.pipeline.Execute(delegate
                             {
@@ -385,7 +387,7 @@ namespace Cyrivel.Core.V2.Logics
                                     var serialListByItemMaster = serialList.ItemSerialList.Where(x => x.ItemMasterCode == i.Code);
                                     WMSItemSerialListInfo _existData = new WMSItemSerialListInfo
                                     {
-                                        LocationCodeList = new List<string> { receivingBin.BinCode },
+                                        LocationCodeList = new List<string> { receivingBin.Code },
                                         ItemMasterCodeList = new List<string> { i.Code },
                                         SerialList = serialListByItemMaster.Select(x => x.SerialNo).ToList(),
                                         CompanyId = compId,

@@ -45,7 +45,7 @@ namespace Cyrivel.Core.V2.Logics
                 {
                     DapperExtensions.pipeline.Execute(() =>
                     {
-                        serials = connection.Query<a_item_serial>("select * from a_item_serial where itemserialid = any(@param)", new
+                        serials = connection.Query<a_item_serial>("select * from a_item_serial where itemserialid in @param", new
                         {
                             param = receivingList.ReceivedDetail.Select(y => y.ItemSerialList.Where(y => y.IsSelected).Select(y => y.ItemSerialId)).FirstOrDefault().ToArray()
                         }).ToArray();
@@ -109,7 +109,9 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             DapperExtensions.pipeline.Execute(() =>
                             {
-                                receivingOrder.modified(userId);
+                                receivingOrder.UpdatedBy = userId;
+                                receivingOrder.UpdatedDate = System.DateTime.Now;
+                                transaction.BulkUpdate(receivingOrder).AlsoBulkUpdate(x => x.a_receiving_detail);
                             });
 
                             transaction.Commit();
@@ -119,19 +121,19 @@ namespace Cyrivel.Core.V2.Logics
                              if (Convert.ToBoolean(!string.IsNullOrEmpty(ConfigurationManager.AppSettings[Constants.InterCompany])
                        ? ConfigurationManager.AppSettings[Constants.InterCompany] : "False"))
                              {
-                                 using var processor = new ReceivingImpl(receivingOrder.a_warehouse.a_company, "Receiving");
-                                 await processor.ProcessReceiving(DocumentHelper.constructReceiving(receivingOrder.a_warehouse.a_company, receivingOrder, serials, true, true, false));
+                                 using var processor = new ReceivingImpl(company, "Receiving");
+                                 await processor.ProcessReceiving(DocumentHelper.constructReceiving(company, receivingOrder, serials, true, true, false));
                              }
                              await new a_system_log_handler().EnqueueAsync(new a_system_log
                              {
-                                 ClientIp = Logger.ClientIP,
-                                 LogDateTime = System.DateTime.Now,
+                                 ClientIP = Logger.ClientIP,
+                                 TransactedDate = System.DateTime.Now,
                                  CompanyId = company.CompanyId,
                                  RefId = receivingOrder.ReceivingId,
                                  Sync = false,
-                                 Parameters = SystemHelper.constructLog(TransactionId, Logger, receivingList),
-                                 LogUser = userName,
-                                 Exceptions = receivingOrder.a_warehouse.a_company.CloudApp && ConfigurationManager.AppSettings.Get("EnableCloudSync").ToBool() ? "PARTIALLY-HOOKED" : null
+                                 Description = SystemHelper.constructLog(TransactionId, Logger, receivingList),
+                                 TransactedBy = userName,
+                                 Exceptions = company.CloudApp && ConfigurationManager.AppSettings.Get("EnableCloudSync").ToBool() ? "PARTIALLY-HOOKED" : null
                              });
                          });
                         resp.Success = true;

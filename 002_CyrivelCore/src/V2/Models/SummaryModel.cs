@@ -67,6 +67,11 @@ namespace Cyrivel.Core.V2.Models
         public decimal Amt { get; set; }
         public List<int> ContainUomIds { get; set; }
         public decimal PieceQty { get; set; }
+        /// <summary>
+        /// The Dorvanix picking pairing marks item-level rows by their serial count: 1 where each
+        /// serial counts as one piece, 0 where it does not (ECOM).
+        /// </summary>
+        public decimal SerialQty { get; set; }
     }
 
     public class PatchSummaryModel
@@ -194,6 +199,37 @@ namespace Cyrivel.Core.V2.Models
         /// <summary>The Valrito receiving notes the receiving detail and serial of the row.</summary>
         public long ReceivingDetailId { get; set; }
         public string Serial { get; set; }
+
+        /// <summary>
+        /// The Dorvanix picking pairing names the serial of a row by the role it plays in the
+        /// movement (allocated, claimed in/out, issued in, received, missing, old, rolled back,
+        /// package, EPC record, or the plain transaction serial). Whichever role is set, the row's
+        /// ItemSerialId and Qty are that serial's (a Qty set after the role overrides it), which
+        /// the transaction writers read.
+        /// </summary>
+        public a_item_serial AllocatedTransactionSerial { get { return _allocated; } set { _allocated = RoleSerial(value); } }
+        public a_item_serial ClaimedInTransactionSerial { get { return _claimedIn; } set { _claimedIn = RoleSerial(value); } }
+        public a_item_serial ClaimedOutTransactionSerial { get { return _claimedOut; } set { _claimedOut = RoleSerial(value); } }
+        public a_item_serial EPCRecordTransactionSerial { get { return _epcRecord; } set { _epcRecord = RoleSerial(value); } }
+        public a_item_serial IssuedInTransactionSerial { get { return _issuedIn; } set { _issuedIn = RoleSerial(value); } }
+        public a_item_serial MissingTransactionSerial { get { return _missing; } set { _missing = RoleSerial(value); } }
+        public a_item_serial OldTransactionSerial { get { return _old; } set { _old = RoleSerial(value); } }
+        public a_item_serial RolledbackTransactionSerial { get { return _rolledback; } set { _rolledback = RoleSerial(value); } }
+        public a_item_serial PackageSerial { get { return _package; } set { _package = RoleSerial(value); } }
+        public a_item_serial ReceivedTransactionSerial { get { return _received; } set { _received = RoleSerial(value); } }
+        public a_item_serial TransactionSerial { get { return _transaction; } set { _transaction = RoleSerial(value); } }
+
+        private a_item_serial _allocated, _claimedIn, _claimedOut, _epcRecord, _issuedIn, _missing, _old, _rolledback, _package, _received, _transaction;
+
+        private a_item_serial RoleSerial(a_item_serial serial)
+        {
+            if (serial != null)
+            {
+                ItemSerialId = serial.ItemSerialId;
+                Qty = serial.Qty;
+            }
+            return serial;
+        }
 
         /// <summary>
         /// The transaction log of a run is one TransactionModel carrying the run's Transactions,

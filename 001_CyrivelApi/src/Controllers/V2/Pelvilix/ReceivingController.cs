@@ -1329,7 +1329,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             {
                 if (receivingList.IsPairing)
                 {
-                    resp = await Logics.Receiving.UpdatePelvilixPairingSerials_P2(_userService.GetUserCompanyId(), _userService.GetUserId(), _userService.GetUsername(), HttpContext.Connection.RemoteIpAddress.ToString(), receivingList);
+                    resp = await Logics.Receiving.UpdatePelvilixPairingSerials_Dev(_userService.GetUserCompanyId(), _userService.GetUserId(), _userService.GetUsername(), HttpContext.Connection.RemoteIpAddress.ToString(), receivingList);
                 }
                 else
                 {
@@ -2563,7 +2563,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
                 ActionType.Migration.ToString(), ControllerType.Migration.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
-                resp = Logics.Receiving.RegisterSerialNike_Dev(_userService.GetUserCompanyId(), _userService.GetUserId(), _userService.GetUsername(), HttpContext.Connection.RemoteIpAddress.ToString(), putawayList);
+                resp = Logics.Receiving.RegisterSerialIxrovel_Dev(_userService.GetUserCompanyId(), _userService.GetUserId(), _userService.GetUsername(), HttpContext.Connection.RemoteIpAddress.ToString(), putawayList);
             }
             else
             {

@@ -3166,7 +3166,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     $"{JsonDataClass.ActionType.Migrate}",
                     $"{JsonDataClass.ControllerType.Migration}", HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
-                    Cyrivel.Core.V2.Logics.Receiving.RegisterSerial(_userService.GetUserCompanyId(), _userService.GetUserId(), 
+                    Cyrivel.Core.V2.Logics.Receiving.RegisterSerialIxrovel_Dev(_userService.GetUserCompanyId(), _userService.GetUserId(), 
                         _userService.GetUsername(), HttpContext.Connection.RemoteIpAddress.ToString(), putawayList);
 
                     resp.Success = true;

@@ -164,7 +164,7 @@ namespace Cyrivel.Api.Controllers.V1.Dorvanix.SAP
                 .ForContext("RequestMessage", requestMessage, true)
                 .Information("[Incoming] POST ASN Request From SAP, ASN Number: {RefNo1}, PO Number: {RefNo2}", refNo1, refNo2);
 
-            JsonDetailedResponse retval = await _sAPApi.CreateASN(companyId, userId, data);
+            JsonDetailedResponse retval = await _sAPApi.CreateASN(data, companyId, userId);
 
             // Logging
             if (enableDebugMode)

@@ -300,10 +300,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                             });
 
                             // SaveChanges goes through the shared pipeline so that the pending
-                            // Dapper Plus actions run under its execution policy.
+                            // Dapper Plus actions, and the receiving and serial changes tracked by
+                            // db, are written under its execution policy.
                             DapperExtensions.pipeline.Execute(() =>
                             {
                                 context.SaveChanges();
+                                db.SaveChanges();
                             });
 
                             if (dapperSerialTransactions.Count > 0)

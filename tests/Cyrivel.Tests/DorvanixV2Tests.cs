@@ -1,0 +1,100 @@
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>Dorvanix V2 jobs: receiving un-pairing, picking pairing, and the handheld login's locations.</summary>
+    [Collection("Cyrivel")]
+    public class DorvanixV2Tests : JobTest
+    {
+        public DorvanixV2Tests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        [Fact]
+        public async Task Unpairing_a_scanned_serial_deactivates_it_and_recounts_the_receiving_line()
+        {
+            Grant("STOCK_TRANSFER", "FRONT_END_LIST");
+            long warehouseId = Warehouse(Unique("WH"));
+            long stagingBin = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long kept = Serial(Unique("SN"), sku, stagingBin), unpaired = Serial(Unique("SN"), sku, stagingBin);
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("ASN"), DocType = "ASN", IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, GeneratedQty = 2, IsActive = 1, CreatedBy = 1 });
+            foreach (long serial in new[] { kept, unpaired })
+                Insert("a_receiving_serial", new { ReceivingDetailId = detail, ItemSerialId = serial, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject answer = await CallAsync(client, HttpMethod.Post, "/api/v2/dorvanix/Receiving/UpdateReceivingOrder_Retry", new
+            {
+                OrderId = receiving,
+                Warehouse = new { WarehouseId = warehouseId },
+                ReceivedDetail = new[] { new { ItemSerialList = new[] { new { IsSelected = true, ItemSerialId = unpaired } } } },
+                ItemSerialList = new[] { new { ItemSerialId = unpaired } }
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @unpaired AND IsActive", new { unpaired }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_serial WHERE ReceivingDetailId = @detail AND IsActive", new { detail }));
+            Assert.Equal(1m, (decimal)Scalar("SELECT GeneratedQty FROM a_receiving_detail WHERE ReceivingDetailId = @detail", new { detail }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingId = @receiving AND UpdatedBy = 1", new { receiving }));
+            // The system log row is written in the background after the answer.
+            for (int i = 0; i < 50 && Count("SELECT COUNT(*) FROM a_system_log WHERE RefId = @receiving", new { receiving }) == 0; i++)
+                await Task.Delay(100);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_system_log WHERE RefId = @receiving AND CompanyId = @CompanyId AND NOT Sync AND TransactedBy = 'admin'", new { receiving, CompanyId }));
+        }
+
+        [Fact]
+        public async Task Picking_pairing_picks_the_scanned_serial_into_the_issuance_staging_bin_and_links_it_to_the_delivery_order()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            long issuanceBin = Bin(Unique("ISS"), warehouseId, issuance: true);
+            long shelf = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(Unique("SN"), sku, shelf);
+            long order = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("SO"), DocType = "STO", IsActive = 1, IsReserved = 1, CreatedBy = 1 });
+            long orderDetail = Insert("a_order_detail", new { OrderId = order, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, ReservedQty = 1, IsActive = 1, CreatedBy = 1 });
+            long picking = Insert("a_picking", new { WarehouseId = warehouseId, OrderId = order, RefNo = Unique("PK"), DocType = "STO", IsActive = 1, CreatedBy = 1 });
+            long pickingDetail = Insert("a_picking_detail", new { PickingId = picking, OrderDetailId = orderDetail, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            long deliveryOrder = Insert("a_delivery_order", new { OrderId = order, DeliveryRefNo = Unique("DO"), IsActive = 1, CreatedBy = 1 });
+            long deliveryDetail = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 0 });
+            HttpClient client = await LoginAsync();
+
+            JObject answer = await CallAsync(client, HttpMethod.Put, "/api/v2/dorvanix/Picking/UpdatePickingOrder", new
+            {
+                OrderId = picking,
+                WarehouseId = warehouseId,
+                Details = new[] { new { DetailId = pickingDetail, ItemMasterId = sku.Item, ScannedQty = 1, OrderSerialList = new[] {
+                    new { ItemSerialId = serialId, BinId = shelf, WarehouseId = warehouseId, Qty = 1, IsActive = true, IsPicked = true, IsReceived = true } } } }
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking WHERE PickingId = @picking AND IsPicked AND IsIssuedDO", new { picking }));
+            Assert.Equal(1m, (decimal)Scalar("SELECT PickedQty FROM a_picking_detail WHERE PickingDetailId = @pickingDetail", new { pickingDetail }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_delivery_order_serial ds ON ds.PickingSerialId = ps.PickingSerialId
+                WHERE ps.PickingDetailId = @pickingDetail AND ps.ItemSerialId = @serialId AND ps.IsPicked AND ds.DeliveryOrderDetailId = @deliveryDetail", new { pickingDetail, serialId, deliveryDetail }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsPicked AND BinId = @issuanceBin", new { serialId, issuanceBin }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId
+                WHERE d.ItemSerialId = @serialId AND t.TranType = 'ISSUANCE' AND t.TotalQty = 1 AND t.TransactionWarehouseId = @warehouseId", new { serialId, warehouseId }));
+        }
+
+        [Fact]
+        public async Task Handheld_login_marks_a_location_that_tracks_no_inventory_as_virtual()
+        {
+            string real = Unique("WH"), virtualCode = Unique("VWH");
+            long realId = Warehouse(real), virtualId = Warehouse(virtualCode);
+            Scalar("UPDATE a_warehouse SET LocationTypeId = '09', IsTrackInventory = (WarehouseId = @realId) WHERE WarehouseId IN (@realId, @virtualId)", new { realId, virtualId });
+            HttpClient client = Factory.CreateClient();
+
+            JObject login = await CallAsync(client, HttpMethod.Post, "/api/v2/dorvanix/Authenticate/Login", new { Username = "admin", Password = "Cyrivel#Admin1", DeviceType = "Android" });
+
+            Assert.True((bool)login["success"], login.ToString());
+            JToken[] locations = login["authHeader"]["locations"].ToArray();
+            Assert.False((bool)locations.Single(x => (string)x["code"] == real)["isVirtual"]);
+            Assert.True((bool)locations.Single(x => (string)x["code"] == virtualCode)["isVirtual"]);
+        }
+    }
+}

@@ -1,0 +1,83 @@
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>Ocean inbound sales orders: distribution and online-shop orders created, edited and cancelled by the accounting side.</summary>
+    [Collection("Cyrivel")]
+    public class OceanOrderTests : JobTest
+    {
+        public OceanOrderTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        private static object Body(string refNo, string wh, params (string Sku, double Qty)[] lines)
+        {
+            var details = new object[lines.Length];
+            for (int i = 0; i < lines.Length; i++)
+                details[i] = new { AcStockID = lines[i].Sku, AcStockUOMID = "PCS", ItemQuantity = lines[i].Qty, ItemUnitPrice = 150, ItemRemark1 = "line " + (i + 1) };
+            return new
+            {
+                DocumentHeader = new { AcCusSalesOrderMID = refNo, AcCustomerID = 3001, AcLocationID = wh, DeliveryDate = "2026-12-20", DocumentDate = "2026-12-14", DocumentRemark = "from Ocean" },
+                DocumentDetails = details
+            };
+        }
+
+        [Fact]
+        public async Task Distribution_order_is_created_with_its_lines_then_edited_and_cancelled_by_credit()
+        {
+            string wh = Unique("WH"), skuA = Unique("SKU"), skuB = Unique("SKU"), refNo = Unique("SO");
+            long warehouseId = Warehouse(wh);
+            var a = Sku(skuA);
+            var b = Sku(skuB);
+            HttpClient client = ApiKeyClient();
+            const string route = "/api/v1/Ocean/Inbound/DistOrder";
+
+            JObject created = await CallAsync(client, HttpMethod.Post, route, Body(refNo, wh, (skuA, 2), (skuB, 5)));
+            Assert.True(created.Value<bool>("success"));
+            long orderId = (long)Scalar("SELECT OrderId FROM a_order WHERE RefNo = @refNo AND TransferType = 'DistOrder' AND WarehouseId = @warehouseId AND IsCancelled = 0 AND IsActive = 1", new { refNo, warehouseId });
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order_detail WHERE OrderId = @orderId AND LineNo = 1 AND ItemMasterId = @item AND ItemUomId = @uom AND Qty = 2 AND UnitPrice = 150 AND IsActive = 1", new { orderId, item = a.Item, uom = a.Uom }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order_detail WHERE OrderId = @orderId AND LineNo = 2 AND ItemMasterId = @item AND Qty = 5 AND IsActive = 1", new { orderId, item = b.Item }));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_picking_detail d JOIN a_picking p ON p.PickingId = d.PickingId WHERE p.OrderId = @orderId AND p.RefNo = @refNo AND d.IsActive = 1", new { orderId, refNo }));
+
+            // The edit sends one line: line 1 becomes 4 of SKU B, line 2 is no longer sent.
+            await CallAsync(client, HttpMethod.Put, route + "?refno=" + refNo, Body(refNo, wh, (skuB, 4)));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order_detail WHERE OrderId = @orderId AND LineNo = 1 AND ItemMasterId = @item AND Qty = 4 AND IsActive = 1", new { orderId, item = b.Item }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order_detail WHERE OrderId = @orderId AND LineNo = 2 AND IsActive = 0", new { orderId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking_detail d JOIN a_picking p ON p.PickingId = d.PickingId WHERE p.OrderId = @orderId AND d.IsActive = 1 AND d.Qty = 4", new { orderId }));
+
+            await CallAsync(client, HttpMethod.Delete, route + "?refno=" + refNo + "&IsCredit=true");
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE OrderId = @orderId AND IsCancelled = 1 AND Reason = 'Cancelled by credit'", new { orderId }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_order_detail WHERE OrderId = @orderId AND IsActive = 1", new { orderId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking WHERE OrderId = @orderId AND IsCancelled = 1", new { orderId }));
+        }
+
+        [Fact]
+        public async Task Online_shop_order_keeps_its_tag_and_unknown_sku_or_picked_order_is_refused()
+        {
+            string wh = Unique("WH"), sku = Unique("SKU"), refNo = Unique("SO"), badRef = Unique("SO");
+            Warehouse(wh);
+            Sku(sku);
+            HttpClient client = ApiKeyClient();
+
+            HttpResponseMessage unknown = await client.PostAsync("/api/v1/Ocean/Inbound/ECommOrder", Json(Body(badRef, wh, (sku, 1), (Unique("NOSKU"), 1))));
+            Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @badRef", new { badRef }));
+
+            await CallAsync(client, HttpMethod.Post, "/api/v1/Ocean/Inbound/ECommOrder", Body(refNo, wh, (sku, 3)));
+            long orderId = (long)Scalar("SELECT OrderId FROM a_order WHERE RefNo = @refNo AND TransferType = 'ECommOrder'", new { refNo });
+
+            // The distribution route does not reach an online-shop order.
+            HttpResponseMessage otherKind = await client.DeleteAsync("/api/v1/Ocean/Inbound/DistOrder?refno=" + refNo + "&IsCredit=false");
+            Assert.Equal(HttpStatusCode.NotFound, otherKind.StatusCode);
+
+            Scalar("UPDATE a_order_detail SET PickedQty = 1 WHERE OrderId = @orderId", new { orderId });
+            HttpResponseMessage picked = await client.DeleteAsync("/api/v1/Ocean/Inbound/ECommOrder?refno=" + refNo + "&IsCredit=false");
+            Assert.Equal(HttpStatusCode.Conflict, picked.StatusCode);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE OrderId = @orderId AND IsCancelled = 0", new { orderId }));
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>The V2 Pelvilix picking jobs (api/v2/pelvilix/Picking).</summary>
+    [Collection("Cyrivel")]
+    public class PelvilixPickingTests : JobTest
+    {
+        public PelvilixPickingTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        [Fact]
+        public async Task Update_picking_order_picks_the_scanned_serial_onto_its_line_and_completes_the_picking_and_order()
+        {
+            Grant("Order", "Get");
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("ISS"), warehouseId, issuance: true);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            string serial = Unique("SN");
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            long order = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("SO"), IsActive = 1, IsReserved = 1, CreatedBy = 1 });
+            long orderDetail = Insert("a_order_detail", new { OrderId = order, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReservedQty = 2, IsActive = 1, CreatedBy = 1 });
+            long picking = Insert("a_picking", new { WarehouseId = warehouseId, OrderId = order, RefNo = Unique("PK"), IsActive = 1, CreatedBy = 1 });
+            long pickingDetail = Insert("a_picking_detail", new { PickingId = picking, OrderDetailId = orderDetail, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Picking/UpdatePickingOrder", new
+            {
+                IsSerial = false,
+                OrderId = picking,
+                Warehouse = new { WarehouseId = warehouseId },
+                ItemSerialList = new[] { new { SerialNo = serial, Qty = 2, DetailId = pickingDetail, IsRfid = false } }
+            });
+
+            Assert.True((bool)picked["success"], picked.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking_serial WHERE PickingDetailId = @pickingDetail AND ItemSerialId = @serialId AND Qty = 2 AND IsPicked = 1 AND IsActive = 1", new { pickingDetail, serialId }));
+            Assert.Equal(3m, (decimal)Scalar("SELECT Qty FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking_detail WHERE PickingDetailId = @pickingDetail AND PickedQty = 2 AND IssuedQty = 2", new { pickingDetail }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking WHERE PickingId = @picking AND IsPicked = 1 AND IsIssued = 1", new { picking }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.OrderId = @order AND o.IsIssued = 1 AND d.PickedQty = 2", new { order }));
+        }
+
+        [Fact]
+        public async Task Transfer_picking_v2_registers_the_new_serial_and_issues_it_on_a_transfer_order_picking_and_delivery_order()
+        {
+            Grant("Transfer", "Post");
+            long fromId = Warehouse(Unique("WH")), toId = Warehouse(Unique("WH"));
+            long bin = Bin(Unique("BIN"), fromId);
+            var sku = Sku(Unique("SKU"));
+            string serial = Unique("SN");
+            HttpClient client = await LoginAsync();
+
+            JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Picking/CreateTransferPicking_V2", new
+            {
+                Warehouse = new { WarehouseId = fromId },
+                DestinationLocation = new { WarehouseId = toId, IsVSFA = true },
+                ItemSerialList = new[] { new { ItemSerialId = 0, ItemMasterCode = serial, BinId = bin, Qty = 3, ItemMasterId = sku.Item, ItemUomId = sku.Uom } }
+            });
+
+            Assert.True((bool)picked["success"], picked.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_serial s JOIN a_picking_serial ps ON ps.ItemSerialId = s.ItemSerialId
+                JOIN a_picking_detail pd ON pd.PickingDetailId = ps.PickingDetailId JOIN a_picking p ON p.PickingId = pd.PickingId
+                JOIN a_order o ON o.OrderId = p.OrderId JOIN a_order_detail od ON od.OrderDetailId = pd.OrderDetailId
+                JOIN a_delivery_order_serial ds ON ds.PickingSerialId = ps.PickingSerialId JOIN a_delivery_order d ON d.DeliveryOrderId = (SELECT DeliveryOrderId FROM a_delivery_order_detail WHERE DeliveryOrderDetailId = ds.DeliveryOrderDetailId)
+                WHERE s.Serial = @serial AND s.BinId = @bin AND ps.Qty = 3 AND ps.BinId = @bin AND pd.PickedQty = 3 AND od.ItemMasterId = @item AND od.IssuedQty = 3
+                AND o.DocType = 'DODN' AND o.IsTransfer = 1 AND o.IsIssued = 1 AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId AND p.IsIssued = 1 AND d.OrderId = o.OrderId AND d.IsIssued = 1 AND d.IsReceived = 0",
+                new { serial, bin, item = sku.Item, fromId, toId }));
+        }
+    }
+}

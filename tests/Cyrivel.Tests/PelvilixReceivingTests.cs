@@ -1,0 +1,87 @@
+using System;
+using System.Numerics;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Cyrivel.Core.Helpers;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>The V2 Pelvilix receiving and the Valrito register-serial jobs.</summary>
+    [Collection("Cyrivel")]
+    public class PelvilixReceivingTests : JobTest
+    {
+        public PelvilixReceivingTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        /// <summary>A new SGTIN-96 tag (filter 1, partition 5) and the GTIN it decodes to.</summary>
+        private static (string Epc, string Gtin) Tag()
+        {
+            var random = new Random();
+            BigInteger bits = new BigInteger(0x30);
+            bits = (bits << 3) | 1;
+            bits = (bits << 3) | 5;
+            bits = (bits << 24) | random.Next(1000000, 9999999);
+            bits = (bits << 20) | random.Next(100000, 999999);
+            bits = (bits << 38) | random.Next(1, int.MaxValue);
+            string epc = bits.ToString("X24").Substring(bits.ToString("X24").Length - 24);
+            return (epc, new epcDecoder(epc).gtinSerial);
+        }
+
+        [Fact]
+        public async Task Pelvilix_do_dn_receiving_puts_a_new_tag_and_its_item_serial_in_the_staging_bin_and_logs_the_wrong_scans()
+        {
+            Grant("Receiving", "Read");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            long sub = Insert("a_sub_warehouse", new { WarehouseId = warehouseId, Code = "M1APRV", Description = "M1APRV", IsActive = 1, CreatedBy = 1 });
+            string code = Unique("SKU"), epc = Tag().Epc;
+            var sku = Sku(code);
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, DocType = "DN", ReceivingRefNo = Unique("DN"), IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Receiving/UpdateReceivingOrder", new
+            {
+                Warehouse = new { WarehouseId = warehouseId },
+                DoDnId = receivingId,
+                ItemSerialList = new[] { new { IsRfid = true, EpcNo = epc, SerialNo = epc, ItemMasterId = sku.Item, ItemUomId = sku.Uom, ItemMasterCode = code, Qty = 1, DetailId = detailId } },
+                WrongSerialList = new[] { new { IsRfid = false, EpcNo = "WRONG", SerialNo = "WRONG", ItemMasterCode = code, Qty = 2 } }
+            });
+
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(code, (string)received["syncSerial"][0]["itemMasterCode"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE EncodedEPC = @epc AND ItemMasterId = @item AND BinId = @staging AND SubWarehouseId = @sub AND IsReceived = 1 AND ReservedFlag = 1",
+                new { epc, item = sku.Item, staging, sub }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @code AND BinId = @staging AND Qty = 1", new { code, staging }));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_invalid_scan WHERE ReceivingId = @receivingId AND TranType = 'Non-VSFA Receiving' AND Serial = 'WRONG'", new { receivingId }));
+        }
+
+        [Fact]
+        public async Task Valrito_register_serial_puts_decoded_tags_on_the_open_migration_document_with_one_bulk_serial_per_item()
+        {
+            Grant("Migration", "Migrate");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            long sub = Insert("a_sub_warehouse", new { WarehouseId = warehouseId, Code = "M1APRV", Description = "M1APRV", IsActive = 1, CreatedBy = 1 });
+            long brand = Insert("a_item_brand", new { CompanyId, Code = Unique("BR"), Description = "Other", IsActive = 1, CreatedBy = 1 });
+            Scalar("UPDATE a_warehouse SET ItemBrandId = @brand WHERE WarehouseId = @warehouseId", new { brand, warehouseId });
+            var tag = Tag();
+            var sku = Sku(tag.Gtin);
+            HttpClient client = await LoginAsync();
+
+            JObject registered = await CallAsync(client, HttpMethod.Put, "/api/v2/valrito/Receiving/RegisterSerial",
+                new { Warehouse = new { WarehouseId = warehouseId }, ItemSerialList = new[] { new { EpcNo = tag.Epc, Qty = 1 }, new { EpcNo = "NOT-A-TAG", Qty = 1 } } });
+
+            Assert.True((bool)registered["success"], registered.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId
+                JOIN a_receiving_serial rs ON rs.ReceivingDetailId = d.ReceivingDetailId JOIN a_item_serial s ON s.ItemSerialId = rs.ItemSerialId
+                WHERE r.DocType = 'Migration' AND r.WarehouseId = @warehouseId AND d.ItemMasterId = @item AND d.ReceivedQty = 1
+                  AND s.EncodedEPC = @epc AND s.BinId = @staging AND s.SubWarehouseId = @sub AND s.IsReceived = 1", new { warehouseId, item = sku.Item, epc = tag.Epc, staging, sub }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @gtin AND BinId = @staging AND Qty = 100", new { gtin = tag.Gtin, staging }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE EncodedEPC = 'NOT-A-TAG' AND BinId = @staging", new { staging }));
+        }
+    }
+}
