@@ -490,6 +490,7 @@ CREATE TABLE IF NOT EXISTS `a_company` (
   `EnableWarehouseSku` tinyint(1) NOT NULL,
   `IsPrinter2Active` tinyint(1) NOT NULL DEFAULT 0,
   `CloudApp` tinyint(1) NOT NULL DEFAULT 0,
+  `EnableHistoryV2` tinyint(1) NOT NULL DEFAULT 0,
   PRIMARY KEY (`CompanyId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
   KEY `IX_DeactivatedBy` (`DeactivatedBy`),
@@ -787,6 +788,7 @@ CREATE TABLE IF NOT EXISTS `a_delivery_order_detail` (
   `LastPostedDate` datetime(3) NULL,
   `DeliveryRefNo` varchar(255) NULL,
   `OrderId` bigint NULL,
+  `PalletId` bigint NULL,
   PRIMARY KEY (`DeliveryOrderDetailId`),
   KEY `IX_DeliveryOrderId` (`DeliveryOrderId`),
   KEY `IX_ItemMasterId` (`ItemMasterId`),
@@ -2394,6 +2396,8 @@ CREATE TABLE IF NOT EXISTS `a_order` (
   `AreaId` int NULL,
   `TargetOrderNo` varchar(255) NULL,
   `PickerUserId` int NULL,
+  `IsCompleted` tinyint(1) NOT NULL DEFAULT 0,
+  `CompletedDate` datetime(3) NULL,
   PRIMARY KEY (`OrderId`),
   KEY `IX_ApprovalBy` (`ApprovalBy`),
   KEY `IX_CancelledBy` (`CancelledBy`),
@@ -2715,6 +2719,8 @@ CREATE TABLE IF NOT EXISTS `a_picking_detail` (
   `PostedDate` datetime(3) NULL,
   `PostedCount` int NULL,
   `LastPostedDate` datetime(3) NULL,
+  `IsCompleted` tinyint(1) NOT NULL DEFAULT 0,
+  `CompletedDate` datetime(3) NULL,
   PRIMARY KEY (`PickingDetailId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
   KEY `IX_DeactivatedBy` (`DeactivatedBy`),
@@ -4619,9 +4625,52 @@ CREATE TABLE IF NOT EXISTS `a_zone_summary_log` (
   KEY `IX_ZoneSummaryId` (`ZoneSummaryId`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
 
+CREATE TABLE IF NOT EXISTS `a_order_integration` (
+  `OrderIntegrationId` bigint NOT NULL AUTO_INCREMENT,
+  `CompanyId` int NOT NULL,
+  `RefNo` varchar(255) NULL,
+  `JsonString` longtext NULL,
+  `ToBeUpdated` tinyint(1) NOT NULL,
+  `IsPosted` tinyint(1) NOT NULL,
+  PRIMARY KEY (`OrderIntegrationId`),
+  KEY `IX_RefNo` (`RefNo`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
+
+CREATE TABLE IF NOT EXISTS `c_device` (
+  `DeviceId` int NOT NULL AUTO_INCREMENT,
+  `SerialNo` varchar(255) NULL,
+  `IsActive` tinyint(1) NOT NULL,
+  PRIMARY KEY (`DeviceId`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
+
+CREATE TABLE IF NOT EXISTS `a_external_picking` (
+  `ExternalPickingId` bigint NOT NULL AUTO_INCREMENT,
+  `OrderNo` varchar(255) NULL,
+  PRIMARY KEY (`ExternalPickingId`),
+  KEY `IX_OrderNo` (`OrderNo`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
+
+CREATE TABLE IF NOT EXISTS `a_external_picking_detail` (
+  `ExternalPickingDetailId` bigint NOT NULL AUTO_INCREMENT,
+  `ExternalPickingId` bigint NOT NULL,
+  `LineNo` int NOT NULL,
+  `PickedQty` decimal(20,6) NOT NULL,
+  `WaitingQty` decimal(20,6) NOT NULL,
+  PRIMARY KEY (`ExternalPickingDetailId`),
+  KEY `IX_ExternalPickingId` (`ExternalPickingId`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
+
 -- ---------------------------------------------------------------------------------------------
 -- Tables that only the code's own SQL names (no entity class).
 -- ---------------------------------------------------------------------------------------------
+CREATE TABLE IF NOT EXISTS `a_system_transaction_type` (
+  `TransactionTypeId` int NOT NULL,
+  `Description` varchar(255) NULL,
+  `TransactionFlow` int NOT NULL DEFAULT 0,
+  `IsActive` tinyint(1) NOT NULL DEFAULT 1,
+  PRIMARY KEY (`TransactionTypeId`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
+
 CREATE TABLE IF NOT EXISTS `a_order_assignment` (
   `OrderAssignmentId` bigint NOT NULL AUTO_INCREMENT,
   `OrderId` bigint NULL,
@@ -5025,6 +5074,7 @@ ALTER TABLE `a_company`
   ADD COLUMN IF NOT EXISTS `EnableUOMConversion` tinyint(1) NOT NULL,
   ADD COLUMN IF NOT EXISTS `EnableWarehouseSku` tinyint(1) NOT NULL,
   ADD COLUMN IF NOT EXISTS `CloudApp` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `EnableHistoryV2` tinyint(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS `IsPrinter2Active` tinyint(1) NOT NULL DEFAULT 0;
 
 ALTER TABLE `a_company_ext`
@@ -5229,7 +5279,8 @@ ALTER TABLE `a_delivery_order_detail`
   ADD COLUMN IF NOT EXISTS `PostedCount` int NULL,
   ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `DeliveryRefNo` varchar(255) NULL,
-  ADD COLUMN IF NOT EXISTS `OrderId` bigint NULL;
+  ADD COLUMN IF NOT EXISTS `OrderId` bigint NULL,
+  ADD COLUMN IF NOT EXISTS `PalletId` bigint NULL;
 
 ALTER TABLE `a_delivery_order_ext`
   ADD COLUMN IF NOT EXISTS `DeliveryOrderId` bigint NOT NULL,
@@ -6320,7 +6371,9 @@ ALTER TABLE `a_order`
   ADD COLUMN IF NOT EXISTS `VendorId` int NULL,
   ADD COLUMN IF NOT EXISTS `AreaId` int NULL,
   ADD COLUMN IF NOT EXISTS `TargetOrderNo` varchar(255) NULL,
-  ADD COLUMN IF NOT EXISTS `PickerUserId` int NULL;
+  ADD COLUMN IF NOT EXISTS `PickerUserId` int NULL,
+  ADD COLUMN IF NOT EXISTS `IsCompleted` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `CompletedDate` datetime(3) NULL;
 
 ALTER TABLE `a_order_detail`
   ADD COLUMN IF NOT EXISTS `OrderId` bigint NOT NULL,
@@ -6531,7 +6584,9 @@ ALTER TABLE `a_picking_detail`
   ADD COLUMN IF NOT EXISTS `PostedBy` int NULL,
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `PostedCount` int NULL,
-  ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL;
+  ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL,
+  ADD COLUMN IF NOT EXISTS `IsCompleted` tinyint(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS `CompletedDate` datetime(3) NULL;
 
 ALTER TABLE `a_picking_detail_ext`
   ADD COLUMN IF NOT EXISTS `PickingDetailId` bigint NOT NULL,

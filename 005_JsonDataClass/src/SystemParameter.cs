@@ -378,6 +378,8 @@ namespace JsonDataClass
         WHMS_CYDENIA_INTEGRATION,
         WHMS_SMARTAPI_INTEGRATION,
         WMS_API_INTEGRATION,
-        Warehouse_WarehouseCode
+        Warehouse_WarehouseCode,
+        /// <summary>The company's current transaction date (DateTimeValue); today when not set.</summary>
+        CurrentTransactionDate
     }
 }

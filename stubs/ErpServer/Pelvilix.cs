@@ -35,6 +35,8 @@ namespace ErpServer
             // PH lists
             s.Map("GET", Ep("LstDOHeadEndpoint"), c => Authed(c, "LstDOHead", new[] { "MGRORN" }, LstDOHead));
             s.Map("GET", Ep("LstGetDELEndpoint"), c => Authed(c, "LstGetDEL", new[] { "F_RORN" }, LstGetDEL));
+            // picking functions (create / remove / update a picking order), see PelvilixFunction.cs
+            PelvilixFunction.Map(s);
             return s;
         }
 

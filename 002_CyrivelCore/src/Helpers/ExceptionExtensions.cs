@@ -23,5 +23,11 @@ namespace Cyrivel.Core.Helpers
         {
             return value;
         }
+
+        /// <summary>The number as text (a TransactionType number compared with a stored type id).</summary>
+        public static string GetString(this int value)
+        {
+            return value.ToString();
+        }
     }
 }

@@ -726,6 +726,40 @@ namespace Cyrivel.Core.Helpers
             return await Cyrivel.Core.V1.Logics.Integration.PELVILIX.PelvilixAPI.DODNRequest(compId, order.CreatedBy, username, model, true, "TransferIssuance", order.OrderId);
         }
 
+        /// <summary>
+        /// Tells the push service (WaitingOrderPushUrl setting) that the company's waiting orders
+        /// have changed, so it can notify the company's devices. Without the setting nothing is
+        /// sent; a refused or failed call is logged.
+        /// </summary>
+        public static async Task PushWaitingOrderNotification(int companyId)
+        {
+            var lh = new LogHelper { Controller = "StandardHelper", Action = "PushWaitingOrderNotification" };
+            string url = System.Configuration.ConfigurationManager.AppSettings["WaitingOrderPushUrl"];
+            if (string.IsNullOrWhiteSpace(url))
+            {
+                lh.Log(companyId, "PUSH_WAITING_ORDER", "No WaitingOrderPushUrl setting: waiting order notification not sent");
+                return;
+            }
+
+            try
+            {
+                using (var client = new System.Net.Http.HttpClient())
+                {
+                    var body = new { CompanyId = companyId, Event = "WaitingOrder", Date = DateTime.Now };
+                    var content = new System.Net.Http.StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+                    var response = await client.PostAsync(url, content);
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        lh.Log(companyId, "PUSH_WAITING_ORDER", "Waiting order notification refused: " + (int)response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                lh.ExceptionLog(companyId, "PUSH_WAITING_ORDER", ex);
+            }
+        }
+
         #endregion --Picking notification and integration--
 
         #region --Transfer document printing and integration--
@@ -814,7 +848,138 @@ namespace Cyrivel.Core.Helpers
 
         #endregion --Transfer document printing and integration--
 
+        #region --Picking--
+
+        /// <summary>
+        /// The total quantity of a picking list: the sum of its detail lines (0 when it has none).
+        /// </summary>
+        public static decimal GetPickingQty(JsonItemSerialList pickingList)
+        {
+            if (pickingList == null || pickingList.Details == null)
+                return 0;
+            return pickingList.Details.Sum(x => x.Qty);
+        }
+
+        /// <summary>
+        /// The location in a warehouse where picked stock goes: its issuance staging bin, or null
+        /// when the warehouse has none.
+        /// </summary>
+        public static a_bin GetWarehouseLocation(int warehouseId)
+        {
+            return GetStagingBinLocation(warehouseId, null, isIssuance: true);
+        }
+
+        /// <summary>
+        /// The active entity group of that code (the group of entities, and so of warehouses, that
+        /// one company owns), or null.
+        /// </summary>
+        public static a_entity_group GetGroup(string groupCode)
+        {
+            if (string.IsNullOrWhiteSpace(groupCode))
+                return null;
+            return WithConnection(null, conn => conn.QueryFirstOrDefault<a_entity_group>(
+                "SELECT * FROM a_entity_group WHERE Code = @Code AND IsActive = 1 ORDER BY EntityGroupId LIMIT 1", new { Code = groupCode.Trim() }));
+        }
+
+        /// <summary>
+        /// The flow set for a kind of transaction (a_system_transaction_type.TransactionFlow, by the
+        /// TransactionType number); 0 when none is set.
+        /// </summary>
+        public static int GetSystemTransactionType(int transactionType)
+        {
+            return WithConnection(null, conn => conn.QueryFirstOrDefault<int?>(
+                "SELECT TransactionFlow FROM a_system_transaction_type WHERE TransactionTypeId = @TransactionTypeId AND IsActive = 1 LIMIT 1",
+                new { TransactionTypeId = transactionType })) ?? 0;
+        }
+
+        /// <summary>
+        /// The company's current transaction date (system parameter CurrentTransactionDate); today
+        /// when the company has none set.
+        /// </summary>
+        public static DateTime GetCurrentTransactionDate(int companyId)
+        {
+            return GetSystemParameter<DateTime>(companyId, SystemParameter.CurrentTransactionDate, DateTime.Today);
+        }
+
+        /// <summary>
+        /// The unit of measure of an item that one serial of that quantity makes: the item's active
+        /// UOM whose multiplier equals the quantity (12 pieces are one box of 12), or null.
+        /// </summary>
+        public static ItemUomMaster GetItemUomMaster(int itemMasterId, decimal qty)
+        {
+            return WithConnection(null, conn => conn.QueryFirstOrDefault<ItemUomMaster>(
+                "SELECT ItemUomId, Code AS UomCode, Multiplier FROM a_item_uom WHERE ItemMasterId = @ItemMasterId AND Multiplier = @Qty AND IsActive = 1 ORDER BY IsBase DESC, ItemUomId LIMIT 1",
+                new { ItemMasterId = itemMasterId, Qty = qty }));
+        }
+
+        /// <summary>
+        /// The order body sent to the outside system for one picked line: the transaction number as
+        /// the order number, with the line's item, UOM, line number, quantity and EPC.
+        /// </summary>
+        public static JsonIntegrationOrder CreateJsonIntegrationOrderObject(JsonItemSerialListDetail picking, string tranNo)
+        {
+            return new JsonIntegrationOrder
+            {
+                OrderNo = tranNo,
+                OrderDetails = new List<JsonIntegationOrderDetails>
+                {
+                    new JsonIntegationOrderDetails
+                    {
+                        ItemMasterCode = picking.ItemMasterCode,
+                        ItemUomCode = picking.ItemUomCode,
+                        LineNo = picking.LineNo,
+                        OrderQty = picking.Qty,
+                        EpcCode = picking.EpcNo,
+                    }
+                }
+            };
+        }
+
+        #endregion --Picking--
+
         #region --Transaction log and export--
+
+        /// <summary>
+        /// Records a change of order lines in the order history: each listed line (a picking line
+        /// for Picking, an order line for Order) is read again as it stands now and kept as the new
+        /// value beside the old value the caller took before the change. A deleted picking line is
+        /// an unpick; a deleted line of another order is a cancelled document.
+        /// </summary>
+        public static async Task CUSTransaction(Cyrivel.Core.V2.Models.CUSTransactionModel transaction)
+        {
+            if (transaction == null || transaction.TransactionList == null || transaction.TransactionList.Count == 0)
+                return;
+
+            using (var connection = NewConnection())
+            {
+                await connection.OpenAsync();
+                foreach (var tran in transaction.TransactionList)
+                {
+                    foreach (var detail in tran.TransactionDetail)
+                    {
+                        object current = null;
+                        if (tran.OrderType == OrderType.Picking)
+                            current = await connection.QueryFirstOrDefaultAsync<a_picking_detail>("select * from a_picking_detail where PickingDetailId = @Id", new { Id = detail.DetailId });
+                        else if (tran.OrderType == OrderType.Order)
+                            current = await connection.QueryFirstOrDefaultAsync<a_order_detail>("select * from a_order_detail where OrderDetailId = @Id", new { Id = detail.DetailId });
+                        if (current != null)
+                        {
+                            detail.JsonNewValue = Newtonsoft.Json.JsonConvert.SerializeObject(current);
+                            detail.IsEdited = detail.JsonOldValue != detail.JsonNewValue;
+                        }
+                    }
+                }
+            }
+
+            var operation = transaction.TransactionOrderType == OrderType.Picking ? OperationType.UnpickSerial : OperationType.CancelDoc;
+            await Cyrivel.Core.V2.Helpers.InventoryHelper.UpdateOrderTransactionWithConnAsync(
+                transaction.TransactionList,
+                transaction.CreatedBy,
+                null,
+                null,
+                transaction.CompanyId,
+                operation);
+        }
 
         /// <summary>
         /// Writes the log's Transactions as inventory transactions (a_item_tran and its details),

@@ -54,6 +54,10 @@ namespace Cyrivel.Data.Model
         public virtual DbSet<a_api_retry> a_api_retry { get; set; }
         public virtual DbSet<a_area> a_area { get; set; }
         public virtual DbSet<a_area_group> a_area_group { get; set; }
+        public virtual DbSet<a_order_integration> a_order_integration { get; set; }
+        public virtual DbSet<c_device> c_device { get; set; }
+        public virtual DbSet<a_external_picking> a_external_picking { get; set; }
+        public virtual DbSet<a_external_picking_detail> a_external_picking_detail { get; set; }
         public virtual DbSet<a_assistant_conversation> a_assistant_conversation { get; set; }
         public virtual DbSet<a_bin> a_bin { get; set; }
         public virtual DbSet<a_bin_ext> a_bin_ext { get; set; }

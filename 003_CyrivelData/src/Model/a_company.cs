@@ -158,6 +158,7 @@ namespace Cyrivel.Data.Model
         public bool EnableWarehouseSku { get; set; }
         public bool IsPrinter2Active { get; set; }
         public bool CloudApp { get; set; }
+        public bool EnableHistoryV2 { get; set; }
     
         /// <summary>
         /// The collections are virtual so Entity Framework can substitute lazy-loading proxies.

@@ -48,6 +48,10 @@ namespace Cyrivel.Data.Model
         public Nullable<System.DateTime> PostedDate { get; set; }
         public Nullable<int> PostedCount { get; set; }
         public Nullable<System.DateTime> LastPostedDate { get; set; }
+        /// <summary>
+        /// Pallet serial (a_item_serial.ItemSerialId) the line was sent on; null for loose stock.
+        /// </summary>
+        public Nullable<long> PalletId { get; set; }
     
         public virtual a_delivery_order a_delivery_order { get; set; }
         public virtual ICollection<a_delivery_order_serial> a_delivery_order_serial { get; set; }

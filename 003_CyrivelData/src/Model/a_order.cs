@@ -63,6 +63,8 @@ namespace Cyrivel.Data.Model
         public string ShipRemark { get; set; }
         public string Reason { get; set; }
         public bool IsActive { get; set; }
+        public bool IsCompleted { get; set; }
+        public Nullable<System.DateTime> CompletedDate { get; set; }
         /// <summary>
         /// Each stage flag has a matching quantity on a_order_detail, such as ReservedQty or
         /// PickedQty, counted per line.

@@ -40,6 +40,8 @@ namespace Cyrivel.Data.Model
         public string Batch { get; set; }
         public string Remark { get; set; }
         public bool IsActive { get; set; }
+        public bool IsCompleted { get; set; }
+        public Nullable<System.DateTime> CompletedDate { get; set; }
         public int CreatedBy { get; set; }
         public System.DateTime CreatedDate { get; set; }
         public Nullable<int> UpdatedBy { get; set; }

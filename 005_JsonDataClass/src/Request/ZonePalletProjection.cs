@@ -6,6 +6,7 @@ namespace JsonDataClass.Request
     {
         public long ItemSerialId { get; set; }
         public string PalletNo { get; set; }
+        public string ZoneCode { get; set; }
         public List<SerialProjection> Zone_Pallet_Serial { get; set; }
     }
 }

@@ -19,8 +19,9 @@ namespace Cyrivel.Core.V2.Models
         public decimal TotalQty { get; set; }
         public string Batch { get; set; }
 
-        /// <summary>The bin's id, read from Bin (0 when no bin is set).</summary>
-        public int BinId { get { return Bin != null ? Bin.BinId : 0; } }
+        /// <summary>The bin's id, read from Bin (the id set, or 0, when no bin is set).</summary>
+        public int BinId { get { return Bin != null ? Bin.BinId : _binId; } set { _binId = value; } }
+        private int _binId;
         /// <summary>The quantity of the row: the same value as TotalQty.</summary>
         public decimal Qty { get { return TotalQty; } set { TotalQty = value; } }
         /// <summary>Item code and unit of measure, for summaries listed by item.</summary>
@@ -28,6 +29,31 @@ namespace Cyrivel.Core.V2.Models
         public string UOM { get; set; }
         /// <summary>The stock status of the row (Available, Blocked, Booking, Booked).</summary>
         public string Status { get; set; }
+        /// <summary>
+        /// The V1 receiving history reads one row per serial: the serial and its pallet, the
+        /// receiving order and line it came in on, and its stock by zone (bins and pallets).
+        /// </summary>
+        public long ItemSerialId { get; set; }
+        public string PalletNo { get; set; }
+        public long ReceivingId { get; set; }
+        public string ReceivingNo { get; set; }
+        public long ReceivingDetailId { get; set; }
+        public List<JsonDataClass.Request.ZoneProjection> Summary_Zone { get; set; }
+        /// <summary>
+        /// The partial delivery-order posting notes with the row the received serial's item code
+        /// (ItemCode), warehouse, zone, kind of movement, unit price, batch (Batch) and lot, the
+        /// posting's number and the company.
+        /// </summary>
+        public string ItemMasterCode { get { return ItemCode; } set { ItemCode = value; } }
+        public int WarehouseId { get; set; }
+        public a_zone Zone { get; set; }
+        public int ZoneId { get; set; }
+        public JsonDataClass.TransactionType TransactionType { get; set; }
+        public decimal UnitPrice { get; set; }
+        public string BatchNo { get { return Batch; } set { Batch = value; } }
+        public string LotNo { get; set; }
+        public string TransactionId { get; set; }
+        public int CompanyId { get; set; }
     }
 
     /// <summary>

@@ -9,11 +9,15 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Cyrivel.Data.Model;
 using System.Data.Entity;
+using Dapper;
 
 namespace Cyrivel.Api.Controllers.V1.BRIDENIX
 {
     public partial class ReceivingController : ControllerBase
     {
+        [Middleware.Authorize]
+        [Route("UpdateReceivingOrder")]
+        [HttpPut]
         public async Task<JsonResult> UpdateReceivingOrderV1([FromBody] JsonItemSerialList receivingList)
         {
             var json = new JsonBatchResponse();
@@ -281,6 +285,34 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
             }
 
             return new JsonResult(json);
+        }
+
+        /// <summary>
+        /// The receiving notes only which items it received; the summaries of those items are
+        /// worked out again for every bin that holds a received serial of them, under the company
+        /// of the bin's warehouse.
+        /// </summary>
+        private void SaveSummaries(List<SummaryModel> summaries)
+        {
+            var itemMasterIds = summaries.Where(x => x.ItemMasterId.HasValue).Select(x => x.ItemMasterId.Value).Distinct().ToList();
+            if (itemMasterIds.Count == 0)
+                return;
+
+            using (var conn = new CyrivelDataEntities().Database.Connection)
+            {
+                var rows = conn.Query<a_item_serial, a_bin, a_zone, a_entity_group, Tuple<int, a_bin, int>>(
+                    "select distinct s.ItemSerialId, s.ItemMasterId, b.*, z.*, g.* from a_item_serial s inner join a_bin b on b.BinId = s.BinId inner join a_zone z on z.ZoneId = b.ZoneId " +
+                    "inner join a_warehouse w on w.WarehouseId = z.WarehouseId inner join a_entity e on e.EntityId = w.EntityId inner join a_entity_group g on g.EntityGroupId = e.EntityGroupId " +
+                    "where s.ItemMasterId in @ItemMasterIds and s.IsActive and s.IsReceived",
+                    (serial, bin, zone, group) => { bin.a_zone = zone; return Tuple.Create(serial.ItemMasterId.Value, bin, group.CompanyId); },
+                    new { ItemMasterIds = itemMasterIds }, splitOn: "BinId, ZoneId, EntityGroupId").ToList();
+
+                foreach (var company in rows.GroupBy(x => x.Item3))
+                {
+                    var list = company.GroupBy(x => new { x.Item1, x.Item2.BinId }).Select(x => new SummaryModel { ItemMasterId = x.Key.Item1, Bin = x.First().Item2 }).ToList();
+                    Cyrivel.Core.V2.Helpers.InventoryHelper.UpdateSummary2(list, company.Key);
+                }
+            }
         }
     }
 }

@@ -313,10 +313,10 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         if (group != null)
                         {
                             var userId = _userService.GetUserId();
-                            var transactionFlow = StandardHelper.GetSystemTransactionType((int)TransactionTypes.Picking);
+                            var transactionFlow = StandardHelper.GetSystemTransactionType((int)TransactionType.Picking);
                             if(transactionFlow != (int)TransactionFlows.Active)
                             {
-                                return await StandardHelper.ExecutePickingAsync(
+                                return await ExecutePickingAsync(
                                     _userService,
                                     pickingList,
                                     company,
@@ -331,7 +331,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             else
                             {
                                 var currentTranDate = StandardHelper.GetCurrentTransactionDate(company.CompanyId);
-                                return await StandardHelper.ExecutePickingTransactionAsync(
+                                return await ExecutePickingTransactionAsync(
                                     pickingList,
                                     pickingQty,
                                     warehouse,
@@ -410,7 +410,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         if (pickingOrder != null)
                         {
                             var pickingDetail = pickingOrder.a_picking_detail.FirstOrDefault(x =>
-                                x.ItemMasterId == picking.ItemMasterId &&
+                                x.a_order_detail.ItemMasterId == picking.ItemMasterId &&
                                 x.a_order_detail.LineNo == picking.LineNo &&
                                 x.IsActive);
                             if (pickingDetail != null)

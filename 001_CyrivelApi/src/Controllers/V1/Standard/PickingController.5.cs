@@ -17,6 +17,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 {
     public partial class PickingController : ControllerBase
     {
+        private readonly Cyrivel.Core.Helpers.LogHelper Logger = new Cyrivel.Core.Helpers.LogHelper { Controller = "Picking" };
+
         /// <summary>
         /// Refreshes change-history entries for the picked orders, then stock summaries. A failure
         /// in the history step is logged and does not stop the summary refresh.

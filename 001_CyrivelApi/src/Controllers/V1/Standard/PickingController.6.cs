@@ -151,7 +151,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     string batchNo = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                                     foreach (JsonDataClass.JsonItemSerial serial in itemSerial)
                                     {
-                                        a_item_serial sn = lstItemSerials.FirstOrDefault(x => x.SerialNo == serial.SerialNo);
+                                        a_item_serial sn = lstItemSerials.FirstOrDefault(x => x.Serial == serial.SerialNo);
                                         if ( sn != null)
                                         {
 
@@ -160,7 +160,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                                 Logger.Log(compId, "Picking", $"Serial Processing [Serial: {sn.Serial}]");
                                             }
 
-                                            a_picking_detail pklDetail = pklHeader.a_picking_detail.FirstOrDefault(x => x.ItemId == sn.ItemId && x.ItemUOMId == sn.ItemUOMId);
+                                            a_picking_detail pklDetail = pklHeader.a_picking_detail.FirstOrDefault(x => x.a_order_detail.ItemMasterId == sn.ItemMasterId && x.a_order_detail.ItemUomId == sn.ItemUomId);
                                             if (pklDetail != null)
                                             {
                                                 a_picking_serial pklSerial = pklDetail.a_picking_serial.FirstOrDefault(x => x.ItemSerialId == sn.ItemSerialId && x.IsActive == true);

@@ -304,11 +304,12 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         }
                         db.ChangeTracker.DetectChanges();
                         await db.SaveChangesAsync();
+                        var enableHistoryV2 = _userService.GetUserCompany().EnableHistoryV2;
                         Task.Run(async () =>
                         {
                             try
                             {
-                                if (_userService.GetUserCompany().EnableHistoryV2)
+                                if (enableHistoryV2)
                                 {
                                     var serialNos = serialList.Select(x => x.SerialNo).ToList();
 
@@ -527,7 +528,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             }
                             catch (Exception ex)
                             {
-                                logger.Log(compId, JsonDataClass.OperationType.Receiving.Description(false), LogHelper.GetExceptionMessage(ex), null);
+                                logger.Log(compId, Cyrivel.Core.V2.Helpers.EnumHelper.GetEnumDescription(JsonDataClass.OperationType.Receiving), LogHelper.GetExceptionMessage(ex), null);
                             }
                         });
                         batchResponse.Success = true;

@@ -20,7 +20,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 {
     public partial class ReceivingController : ControllerBase
     {
-        private sealed partial class PutawayDiscrepancyTask
+        private sealed partial class PutawayTask
         {
             internal async Task RunAsync()
             {

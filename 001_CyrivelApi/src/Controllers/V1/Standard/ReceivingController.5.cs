@@ -232,7 +232,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                         db.ChangeTracker.DetectChanges();
                         await db.SaveChangesAsync();
-                        _ = Task.Run(async () => await ProcessingTransaction());
+                        _ = Task.Run(async () => await UpdateDeliveryTransactionAndSummaryAsync(receivingList, Logger, orderTran, userId, userName, ipAddress, compId, receivingBin));
 
                         resp.Success = true;
                         resp.Message = "Serials have done receiving";

@@ -203,9 +203,10 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         await db.SaveChangesAsync();
 
                         // Update Execute
+                        string companyCode = _userService.GetUserCompany().Code;
                         Task.Run(async () =>
                         {
-                            await SetDatabaseUpdatedDate(_userService.GetUserCompany().CompanyCode, "UpdateRequireActionList", "UpdateItemStockMovementList","UpdateDOItemPendingList");
+                            await SetDatabaseUpdatedDate(companyCode, "UpdateRequireActionList", "UpdateItemStockMovementList","UpdateDOItemPendingList");
                         });
                         resp.Success = true;
                         resp.Message = "Serials have done putaway";
@@ -318,6 +319,44 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                 if (_userService.GetUserCompany().EnableDebugMode) { }
             }
             return new JsonResult(resp);
+        }
+
+        /// <summary>
+        /// Stamps, for the company with the given code, the date each named list was last changed
+        /// (one a_system_parameter row of date type per list name), so that screens showing those
+        /// lists can tell they must be loaded again.
+        /// </summary>
+        private static async Task SetDatabaseUpdatedDate(string companyCode, params string[] listNames)
+        {
+            using (CyrivelDataEntities db = new CyrivelDataEntities())
+            {
+                a_company company = await db.a_company.FirstOrDefaultAsync(x => x.Code == companyCode);
+                if (company == null)
+                {
+                    return;
+                }
+
+                foreach (string listName in listNames)
+                {
+                    a_system_parameter parameter = await db.a_system_parameter.FirstOrDefaultAsync(x => x.CompanyId == company.CompanyId && x.Name == listName);
+                    if (parameter == null)
+                    {
+                        db.a_system_parameter.Add(new a_system_parameter
+                        {
+                            CompanyId = company.CompanyId,
+                            Name = listName,
+                            Type = (int)SystemParameterType.DateTimeType,
+                            DateTimeValue = DateTime.Now
+                        });
+                    }
+                    else
+                    {
+                        parameter.DateTimeValue = DateTime.Now;
+                        db.Entry(parameter).State = EntityState.Modified;
+                    }
+                }
+                await db.SaveChangesAsync();
+            }
         }
     }
 }

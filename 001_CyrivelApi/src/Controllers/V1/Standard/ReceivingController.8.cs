@@ -100,6 +100,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                                         // values as they were when the request arrived.
                                         orderTran = grouping.Select(x => new OrderTransactionModel {
                                             TransactionId = x.DiscrepancyId,
+                                            OrderType = OrderType.Discrepancy,
                                             TransactionDetail = x.a_discrepancy_detail.Select(d => new OrderTransactionDetailModel {
                                                 DetailId = d.DiscrepancyDetailId,
                                                 JsonOldValue = JsonConvert.SerializeObject(d)

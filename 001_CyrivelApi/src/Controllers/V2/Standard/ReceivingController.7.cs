@@ -53,7 +53,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                     if (this._userService.GetUserCompany().EnableDebugMode)
                         LoggerV1.Log(this._userService.GetUserCompanyId(), "Normal Receiving", "Incoming Receiving: " + JsonConvert.SerializeObject(receivingList));
 
-                    var wareHouse = receivingList.Warehouse.GetWarehouse();
+                    var wareHouse = StandardHelper.GetWarehouse(receivingList.Warehouse);
                     if(wareHouse == null)
                     {
                         json.Success = false;
@@ -259,5 +259,66 @@ where f.WarehouseId = @WarehouseId AND (Serial in @Serial OR EncodedEPC in @EPC)
             return new JsonResult(json);
         }
 
+        /// <summary>
+        /// The work of a receiving that runs after the answer: the serial transactions, the stock
+        /// summaries of the bins received into, and the company's ERP integration, as the
+        /// delivery-order receiving of this controller does.
+        /// </summary>
+        private async Task ProcessReceivingTransactionsAsync(JsonItemSerialList receivingList, Core.Helpers.LogHelper LoggerV1, a_warehouse wareHouse, a_company company, int userId, string userName,
+                                                             string TransactionId, List<TransactionModel> transactions, List<SummaryModel> summaries, List<a_receiving> groupedRcv)
+        {
+            if (transactions.Count > 0)
+            {
+                Core.V2.Helpers.InventoryHelper.UpdateSerialTransaction(TransactionId, transactions, userId);
+            }
+
+            if (summaries.Count > 0)
+            {
+                Core.V2.Helpers.InventoryHelper.UpdateSummary2(summaries, company.CompanyId);
+            }
+
+            if (company.EnableIntegration)
+            {
+                if (StandardHelper.GetSystemParameter<bool>(company.CompanyId, SystemParameter.Smart_B2B_Integration))
+                {
+                    var result = receivingList.ItemSerialList.GroupBy(x => x.OrderId).Select(x => new Cyrivel.Data.Models.ItemReceiptModel()
+                    {
+                        poid = groupedRcv.FirstOrDefault(o => o.ReceivingId == x.Key).ReceivingRefNo,
+                        items = x.GroupBy(e => e.ItemMasterId).Select(e => new Cyrivel.Data.Models.ItemDetailsModel()
+                        {
+                            item_id = e.FirstOrDefault().ItemMasterCode,
+                            location = wareHouse.Code,
+                            qty = e.Sum(s => s.Qty)
+                        }).ToList()
+                    }).ToList();
+
+                    foreach (var item in result)
+                    {
+                        var responseModel = await Core.Helpers.IntegrationHelper.PostDataAsync(new Cyrivel.Data.Models.IntegrationModel()
+                        {
+                            CompId = company.CompanyId,
+                            UserId = userId,
+                            ItemReceiptModel = item
+                        });
+
+                        LoggerV1.Log(company.CompanyId, "API Integration", (responseModel.Success ? "Success" : "Error") + ": [" + responseModel.Message + "], Receipt: [" + responseModel.Receipt_Id + "]");
+                    }
+                }
+                else if (StandardHelper.GetSystemParameter<bool>(company.CompanyId, SystemParameter.Smart_B2B_Integration_v2))
+                {
+                    foreach (var item in transactions)
+                    {
+                        await Cyrivel.Core.V1.Logics.Integration.OCEAN.SmartApi.CreateStockAdjustmentRFIDSimple(userId, userName, company.CompanyId, true, (int)item.ItemSerialId, LoggerV1);
+                    }
+                }
+                else if (StandardHelper.GetSystemParameter<bool>(company.CompanyId, SystemParameter.Smart_Ocean_Integration_v3))
+                {
+                    foreach (var item in groupedRcv)
+                    {
+                        await Cyrivel.Core.V1.Logics.Integration.OCEAN.SmartApi.CreateStockAdjustmentRFIDSimple(userId, userName, company.CompanyId, true, (int)item.ReceivingId, LoggerV1, IsReceive: true);
+                    }
+                }
+            }
+        }
     }
 }

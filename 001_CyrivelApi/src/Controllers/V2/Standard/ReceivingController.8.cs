@@ -172,17 +172,20 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                             var transactions = serials.Select(x => new TransactionModel()
                             {
-                                Bin = x.a_delivery_order_detail.a_delivery_order.a_order.Consignee != null ? x.a_delivery_order_detail.a_delivery_order.a_order.Consignee.ConsigneeRefNo : x.a_picking_serial.a_item_serial.a_bin.a_zone.a_warehouse.Code,
-                                ItemMasterId = x.a_picking_serial.a_item_serial.a_item_master.ItemMasterId,
+                                ItemMasterId = x.a_picking_serial.a_item_serial.ItemMasterId,
                                 ItemSerialId = x.a_picking_serial.a_item_serial.ItemSerialId,
                                 Qty = x.a_picking_serial.Qty,
-                                RefId = x.a_delivery_order_detail.a_delivery_order.DeliveryOrderId,
-                                RefNo = x.a_delivery_order_detail.a_delivery_order.DeliveryRefNo,
-                                RefType = "Delivery Order Number",
-                                OldBin = x.a_picking_serial.a_item_serial.a_bin.Code,
-                                OldBinId = x.a_picking_serial.a_item_serial.BinId,
-                                Serial = x.a_picking_serial.a_item_serial.Serial,
-                                Type = "Update (From)"
+                                WarehouseId = receivingBin.a_zone.WarehouseId,
+                                TransactionId = x.DeliveryOrderSerialId,
+                                TransactionType = TransactionType.WAREHOUSE_TRANSFER_RECEIVE,
+                                OriginBin = x.a_picking_serial.a_item_serial.a_bin.BinId,
+                                OriginBinCode = x.a_picking_serial.a_item_serial.a_bin.Code,
+                                OriginZone = x.a_picking_serial.a_item_serial.a_bin.ZoneId,
+                                OriginWarehouse = x.a_picking_serial.a_item_serial.a_bin.a_zone.WarehouseId,
+                                DestinationBin = receivingBin.BinId,
+                                DestinationZone = receivingBin.ZoneId,
+                                DestinationWarehouse = receivingBin.a_zone.WarehouseId,
+                                Serial = x.a_picking_serial.a_item_serial.Serial
                             }).ToList();
 
                             conn.BulkMerge(deliveryOrders).AlsoBulkMerge(x => x.a_delivery_order_detail);
@@ -243,14 +246,14 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                     {
                                         foreach (var item in receivingList.ItemSerialList)
                                         {
-                                            await Cyrivel.Core.V1.Logics.Integration.OCEAN.SmartApi.CreateStockAdjustmentRFIDSimple(userId, userName, company.CompanyId, true, item.ItemSerialId, LoggerV1);
+                                            await Cyrivel.Core.V1.Logics.Integration.OCEAN.SmartApi.CreateStockAdjustmentRFIDSimple(userId, userName, company.CompanyId, true, (int)item.ItemSerialId, LoggerV1);
                                         }
                                     }
                                     else if (Core.Helpers.StandardHelper.GetSystemParameter<bool>(company.CompanyId, SystemParameter.Smart_Ocean_Integration_v3))
                                     {
                                         foreach (var item in deliveryOrders)
                                         {
-                                            await Cyrivel.Core.V1.Logics.Integration.OCEAN.SmartApi.CreateStockAdjustmentRFIDSimple(userId, userName, company.CompanyId, true, (int)item.DeliveryOrderId, LoggerV1, restoreAlloc: false);
+                                            await Cyrivel.Core.V1.Logics.Integration.OCEAN.SmartApi.CreateStockAdjustmentRFIDSimple(userId, userName, company.CompanyId, true, (int)item.DeliveryOrderId, LoggerV1, IsTransferReceiving: true);
                                         }
                                     }
                                     else if (Core.Helpers.StandardHelper.GetSystemParameter<bool>(company.CompanyId, SystemParameter.EnableGuardianIntegration))

@@ -23,12 +23,12 @@ namespace Cyrivel.Api.Controllers.V2.Standard
         public async Task PartiallyPostDeliveryOrder([FromBody] JsonItemSerialList receivingList)
         {
             var userId = _userService.GetUserId();
-            var userName = _userService.GetUserName();
+            var userName = _userService.GetUsername();
             var company = _userService.GetUserCompany();
             var warehouse = receivingList.Warehouse;
-            var LoggerV1 = _loggerV1;
+            var LoggerV1 = new Core.Helpers.LogHelper { Controller = "Receiving", ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = userName, Action = "PartiallyPostDeliveryOrder" };
 
-            var receivingBin = BinHelper.GetBin(receivingList.Receiving.ReceivingBinId);
+            var receivingBin = StandardHelper.GetBinLocationById(receivingList.Receiving.ReceivingBinId);
 
             var transactions = new List<TransactionModel>();
             var summaries = new List<SummaryModel>();

@@ -1,0 +1,145 @@
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>
+    /// Receiving of the V2 standard controller (receiving order, delivery order, partial posting of a
+    /// delivery order) and the BRIDENIX V1 receiving order.
+    /// </summary>
+    [Collection("Cyrivel")]
+    public class V2ReceivingPiecesTests : JobTest
+    {
+        public V2ReceivingPiecesTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        /// <summary>A receiving order of one line for one printed, not yet received serial; returns (ReceivingId, SerialId).</summary>
+        private static (long Receiving, long Serial) ReceivingOrderFor(string serial, long warehouseId)
+        {
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("RCV"), warehouseId, receiving: true), Qty = 1, IsActive = 1, CreatedBy = 1, EntityId = 1 });
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, GeneratedQty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_serial", new { ReceivingDetailId = detail, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPrinted = 1, CreatedBy = 1 });
+            return (receiving, serialId);
+        }
+
+        private static void AssertReceived(long receiving, long serialId)
+        {
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_serial s JOIN a_receiving_serial rs ON rs.ItemSerialId = s.ItemSerialId JOIN a_receiving_detail d ON d.ReceivingDetailId = rs.ReceivingDetailId
+                JOIN a_receiving r ON r.ReceivingId = d.ReceivingId WHERE s.ItemSerialId = @serialId AND s.IsReceived = 1 AND rs.IsReceived = 1 AND d.ReceivedQty = 1 AND r.ReceivingId = @receiving AND r.IsReceived = 1",
+                new { serialId, receiving }));
+        }
+
+        [Fact]
+        public async Task V2_receiving_order_receives_the_scanned_serial_its_line_and_the_order()
+        {
+            Grant("Serial", "Read");
+            string wh = Unique("WH"), serial = Unique("SN");
+            var order = ReceivingOrderFor(serial, Warehouse(wh));
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v2/Receiving/UpdateReceivingOrder", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = serial, EpcNo = serial } } });
+
+            Assert.True((bool)received["success"], received.ToString());
+            AssertReceived(order.Receiving, order.Serial);
+        }
+
+        [Fact]
+        public async Task V2_delivery_order_receiving_moves_the_serial_to_the_receiving_staging_bin_and_receives_the_order()
+        {
+            Grant("Inbound", "Update");
+            long from = Warehouse(Unique("WH")), to = Warehouse(Unique("WH"));
+            long arrival = Bin(Unique("RCV"), to, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(Unique("SN"), sku, Bin(Unique("ISS"), from));
+            var picking = PickingFor(from, sku, serialId, true);
+            var delivery = DeliveryOrderFor(Unique("DO"), picking.Order, sku, serialId, picking.PickingSerial);
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v2/Receiving/UpdateDeliveryOrderReceiving", new
+            {
+                Warehouse = new { WarehouseId = to },
+                ItemSerialList = new[] { new { DeliveryOrderSerialId = delivery.DeliveryOrderSerial, ItemSerialId = serialId, ItemMasterId = sku.Item, Qty = 1 } }
+            });
+
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND BinId = @arrival AND IsReceived = 1 AND IsPicked = 0", new { serialId, arrival }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_delivery_order d JOIN a_delivery_order_detail dd ON dd.DeliveryOrderId = d.DeliveryOrderId JOIN a_delivery_order_serial ds ON ds.DeliveryOrderDetailId = dd.DeliveryOrderDetailId
+                WHERE d.DeliveryOrderId = @id AND d.IsReceived = 1 AND dd.ReceivedQty = 1 AND ds.IsReceived = 1", new { id = delivery.DeliveryOrder }));
+        }
+
+        [Fact]
+        public async Task Partial_posting_receives_only_the_scanned_serial_of_a_transfer_with_its_transfer_transaction()
+        {
+            long from = Warehouse(Unique("WH")), to = Warehouse(Unique("WH"));
+            long arrival = Bin(Unique("RCV"), to, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long transit = Bin(Unique("ISS"), from);
+            long first = Serial(Unique("SN"), sku, transit), second = Serial(Unique("SN"), sku, transit);
+            long order = Insert("a_order", new { CompanyId, WarehouseId = from, DestinationWarehouseId = to, IsTransfer = 1, RefNo = Unique("TR"), IsActive = 1, CreatedBy = 1 });
+            long deliveryOrder = Insert("a_delivery_order", new { OrderId = order, DeliveryRefNo = Unique("DO"), IsTransfer = 1, IsIssued = 1, IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2 });
+            foreach (long serialId in new[] { first, second })
+                Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = detail, ItemSerialId = serialId,
+                    PickingSerialId = Insert("a_picking_serial", new { ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 }) });
+            string postingNo = Unique("RN");
+            HttpClient client = await LoginAsync();
+
+            HttpResponseMessage posted = await client.PostAsync("/api/v2/Receiving/PartiallyPostDeliveryOrder", Json(new
+            {
+                Warehouse = new { WarehouseId = to, CompanyId },
+                Receiving = new { CyrivelReceivingNumber = postingNo, ReceivedBy = "admin", ReceivingBinId = arrival },
+                ItemSerialList = new[] { new { ItemSerialId = first, OrderId = deliveryOrder, ItemMasterId = sku.Item, BinId = arrival, Qty = 1 } }
+            }));
+
+            Assert.True(posted.IsSuccessStatusCode, await posted.Content.ReadAsStringAsync());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @first AND BinId = @arrival AND IsReceived = 1", new { first, arrival }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @second AND BinId = @transit", new { second, transit }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_delivery_order d JOIN a_delivery_order_detail dd ON dd.DeliveryOrderId = d.DeliveryOrderId
+                WHERE d.DeliveryOrderId = @deliveryOrder AND d.IsReceived = 0 AND dd.ReceivedQty = 1", new { deliveryOrder }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail td ON td.ItemTranId = t.ItemTranId
+                WHERE t.TransactionId = @postingNo AND t.TranType = 'WAREHOUSE_TRANSFER_RECEIVE' AND t.OriginBinId = @transit AND t.DestinationBinId = @arrival AND td.ItemSerialId = @first", new { postingNo, transit, arrival, first }));
+        }
+
+        [Fact]
+        public async Task Bridenix_receiving_order_receives_the_scanned_serial_its_line_and_the_order()
+        {
+            Grant("Receiving", "Update");
+            string wh = Unique("WH"), serial = Unique("SN");
+            var order = ReceivingOrderFor(serial, Warehouse(wh));
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/bridenix/Receiving/UpdateReceivingOrder", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = serial } } });
+
+            Assert.True((bool)received["success"], received.ToString());
+            AssertReceived(order.Receiving, order.Serial);
+        }
+        [Fact]
+        public async Task Bridenix_pairing_makes_the_scanned_serials_on_the_order_line_and_receives_the_order_once_all_are_made()
+        {
+            Grant("Receiving", "Update");
+            string wh = Unique("WH"), code = Unique("SKU"), first = Unique("SN"), second = Unique("SN"), orderNo = Unique("PO");
+            long warehouseId = Warehouse(wh);
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(code);
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject paired = await CallAsync(client, HttpMethod.Put, "/api/v1/bridenix/Receiving/UpdateReceivingOrder", new
+            {
+                Warehouse = new { Code = wh }, IsPairing = true, OrderNo = orderNo, ReceivingDetail = new { ItemMasterCode = code, ItemUomCode = "PCS" },
+                ItemSerialList = new[] { new { SerialNo = first, Qty = 1 }, new { SerialNo = second, Qty = 1 } }
+            });
+
+            Assert.True((bool)paired["success"], paired.ToString());
+            Assert.Equal(2L, Count(@"SELECT COUNT(*) FROM a_item_serial s JOIN a_receiving_serial rs ON rs.ItemSerialId = s.ItemSerialId
+                WHERE rs.ReceivingDetailId = @detail AND s.Serial IN (@first, @second) AND s.BinId = @staging AND s.IsReceived = 1 AND rs.IsReceived = 1", new { detail, first, second, staging }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingId = @receiving AND r.IsReceived = 1 AND d.GeneratedQty = 2", new { receiving }));
+        }
+    }
+}
