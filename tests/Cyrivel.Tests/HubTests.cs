@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 
@@ -18,21 +17,8 @@ namespace Cyrivel.Tests
         [InlineData("MobileSyncHub")]
         public async Task Hub_message_from_a_logged_in_device_is_logged_under_its_user(string hub)
         {
-            string token = (await LoginAsync()).DefaultRequestHeaders.Authorization.Parameter;
             string message = Unique("MSG");
-            HubConnection connection = new HubConnectionBuilder()
-                .WithUrl(Factory.Server.BaseAddress + hub, options =>
-                {
-                    options.Transports = HttpTransportType.WebSockets;
-                    options.SkipNegotiation = true;
-                    options.WebSocketFactory = async (context, cancel) =>
-                    {
-                        var client = Factory.Server.CreateWebSocketClient();
-                        client.ConfigureRequest = request => request.Headers["Authorization"] = "Bearer " + token;
-                        return await client.ConnectAsync(context.Uri, cancel);
-                    };
-                })
-                .Build();
+            HubConnection connection = await HubAsync(hub);
 
             await connection.StartAsync();
             await connection.InvokeAsync("SendMessage", message);

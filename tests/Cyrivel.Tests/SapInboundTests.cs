@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -34,20 +33,7 @@ namespace Cyrivel.Tests
             long poId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = poNumber, DocType = "PO", VendorId = 1, IsActive = 1, CreatedBy = 1 });
             Insert("a_receiving_detail", new { ReceivingId = poId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 5, IsActive = 1, CreatedBy = 1 });
 
-            string token = (await LoginAsync()).DefaultRequestHeaders.Authorization.Parameter;
-            HubConnection hub = new HubConnectionBuilder()
-                .WithUrl(Factory.Server.BaseAddress + "NotificationHub", options =>
-                {
-                    options.Transports = HttpTransportType.WebSockets;
-                    options.SkipNegotiation = true;
-                    options.WebSocketFactory = async (context, cancel) =>
-                    {
-                        var client = Factory.Server.CreateWebSocketClient();
-                        client.ConfigureRequest = request => request.Headers["Authorization"] = "Bearer " + token;
-                        return await client.ConnectAsync(context.Uri, cancel);
-                    };
-                })
-                .Build();
+            HubConnection hub = await HubAsync("NotificationHub");
             var told = new TaskCompletionSource<JsonElement>();
             hub.On<JsonElement>("ActionNotification", n =>
             {

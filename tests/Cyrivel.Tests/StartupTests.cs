@@ -8,6 +8,7 @@ using Cyrivel.Api;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -68,6 +69,17 @@ namespace Cyrivel.Tests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("/api/v1/Authenticate/ApiLogin", body);
             Assert.Contains("/api/v1/PRILENOR/Data/GetSerialByEpcList", body);
+        }
+
+        [Fact]
+        public void No_two_actions_answer_the_same_route_and_verb()
+        {
+            _factory.CreateClient();
+            var pairs = _factory.Services.GetServices<EndpointDataSource>().SelectMany(s => s.Endpoints).OfType<RouteEndpoint>()
+                .SelectMany(e => (e.Metadata.GetMetadata<HttpMethodMetadata>()?.HttpMethods ?? new[] { "ANY" })
+                    .Select(verb => verb + " " + e.RoutePattern.RawText.Trim('/').ToLowerInvariant()));
+
+            Assert.Empty(pairs.GroupBy(x => x).Where(g => g.Count() > 1).Select(g => g.Key));
         }
 
         [Fact]

@@ -5,6 +5,8 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Cyrivel.Data;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.SignalR.Client;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -54,6 +56,25 @@ namespace Cyrivel.Tests
             HttpClient client = Factory.CreateClient();
             client.DefaultRequestHeaders.Add("X-API-Key", ApiKey);
             return client;
+        }
+
+        /// <summary>A SignalR client of the hub that signs in with a login token, as a device does (not started).</summary>
+        protected async Task<HubConnection> HubAsync(string hub)
+        {
+            string token = (await LoginAsync()).DefaultRequestHeaders.Authorization.Parameter;
+            return new HubConnectionBuilder()
+                .WithUrl(Factory.Server.BaseAddress + hub, options =>
+                {
+                    options.Transports = HttpTransportType.WebSockets;
+                    options.SkipNegotiation = true;
+                    options.WebSocketFactory = async (context, cancel) =>
+                    {
+                        var client = Factory.Server.CreateWebSocketClient();
+                        client.ConfigureRequest = request => request.Headers["Authorization"] = "Bearer " + token;
+                        return await client.ConnectAsync(context.Uri, cancel);
+                    };
+                })
+                .Build();
         }
 
         protected static StringContent Json(object body)

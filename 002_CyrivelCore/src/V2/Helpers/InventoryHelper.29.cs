@@ -12,6 +12,8 @@ namespace Cyrivel.Core.V2.Helpers
     public partial class InventoryHelper
     {
 
+        // Reads another product's database (its own EF context, summary query and voucher table); nothing calls it.
+#if OTHER_MODEL_VERSION
         public async Task GetSummaryAsync(int compId)
         {
             var summaries = new List<SummaryModel>();
@@ -60,6 +62,7 @@ namespace Cyrivel.Core.V2.Helpers
                 });
             }
         }
+#endif
 
         /// <summary>
         /// Copies the parent's ItemTranId onto each detail line so the details point at the parent

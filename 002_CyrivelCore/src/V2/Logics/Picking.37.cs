@@ -68,7 +68,7 @@ public static partial class Picking
             // nothing to the store.
             if (transactions.Count != 0)
             {
-                await InventoryHelper.UpdateSerialTransactionWithConnAsync(transactionId, transactions, userId, userName, ipAddress, companyId, TransactionType.OvernightBranchTransfer);
+                await InventoryHelper.UpdateSerialTransactionWithConnAsync(transactionId.ToString(), transactions, userId, userName, ipAddress, companyId, TransactionType.OvernightBranchTransfer);
             }
 
             if (summaries.Count != 0)
@@ -94,7 +94,7 @@ public static partial class Picking
         {
             try
             {
-                loggerV1.Log((int)LogTypeEnum.Integration, TransactionType.OvernightBranchTransfer.ToString(), "Transfer picking integration initiated", null);
+                loggerV1.Log(companyId, TransactionType.OvernightBranchTransfer.ToString(), "Transfer picking integration initiated", null);
 
                 // Dapper multi-mapping splits each row at ItemMasterId, so columns from that one
                 // onward fill the item master that is attached to the order detail.
@@ -128,11 +128,11 @@ public static partial class Picking
                         }).ToList()
                     };
 
-                    loggerV1.Log((int)LogTypeEnum.Integration, TransactionType.OvernightBranchTransfer.ToString(), "M3 DODNRequest initiated", null);
+                    loggerV1.Log(companyId, TransactionType.OvernightBranchTransfer.ToString(), "M3 DODNRequest initiated", null);
                     // reAttemptOnFailure is false, so one failed call ends the flow at the failure
                     // branch below.
-                    var response = await Cyrivel.Core.V1.Logics.Integration.PELVILIX.PelvilixAPI.DODNRequest(companyId, userId, userName, param, true, "TransferIssuance", orderId: order.OrderId, reAttemptOnFailure: false);
-                    loggerV1.Log((int)LogTypeEnum.Integration, TransactionType.OvernightBranchTransfer.ToString(), "M3 DODNRequest completed", null);
+                    var response = await Cyrivel.Core.V1.Logics.Integration.PELVILIX.PelvilixAPI.DODNRequest(companyId, userId, userName, param, true, "TransferIssuance", id: order.OrderId);
+                    loggerV1.Log(companyId, TransactionType.OvernightBranchTransfer.ToString(), "M3 DODNRequest completed", null);
 
                     if (response.Success)
                     {
@@ -165,7 +165,7 @@ public static partial class Picking
                             }
                             else
                             {
-                                loggerV1.Log((int)LogTypeEnum.Integration, TransactionType.OvernightBranchTransfer.ToString(), "Transfer picking (vsfa to non-vsfa) DO number retrieval failed", null);
+                                loggerV1.Log(companyId, TransactionType.OvernightBranchTransfer.ToString(), "Transfer picking (vsfa to non-vsfa) DO number retrieval failed", null);
 
                                 // Returns without sending the email; the adjustment sent earlier
                                 // stays in place.
@@ -175,14 +175,14 @@ public static partial class Picking
                     }
                     else
                     {
-                        loggerV1.Log((int)LogTypeEnum.Integration, TransactionType.OvernightBranchTransfer.ToString(), "Transfer picking integration failed", null);
+                        loggerV1.Log(companyId, TransactionType.OvernightBranchTransfer.ToString(), "Transfer picking integration failed", null);
 
                         return;
                     }
                 }
                 else
                 {
-                    loggerV1.Log((int)LogTypeEnum.Integration, TransactionType.OvernightBranchTransfer.ToString(), "M3 DODNRequest not initiated", null);
+                    loggerV1.Log(companyId, TransactionType.OvernightBranchTransfer.ToString(), "M3 DODNRequest not initiated", null);
                 }
             }
             catch (Exception ex)
@@ -191,7 +191,7 @@ public static partial class Picking
                 // so callers cannot tell success from failure.
                 string exceptionMessage = LogHelper.GetExceptionMessage(ex);
 
-                loggerV1.Log((int)LogTypeEnum.Integration, TransactionType.OvernightBranchTransfer.ToString(), "Transfer picking integration exception occured: " + exceptionMessage, null);
+                loggerV1.Log(companyId, TransactionType.OvernightBranchTransfer.ToString(), "Transfer picking integration exception occured: " + exceptionMessage, null);
             }
         });
     }

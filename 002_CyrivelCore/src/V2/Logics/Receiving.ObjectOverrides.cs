@@ -21,7 +21,7 @@ namespace Cyrivel.Core.V2.Logics
         private static async Task UpdateTransactionNReceivingSummaryForTransferInAsync(List<a_delivery_order> orders, List<JsonItemSerial> nonDuplicateSerials, ReceivingCacheContext sfv, Func<a_delivery_order_serial, TransactionModel> toTransaction)
         {
             // Replaces any earlier transactions, so only the serials of these orders are written.
-            sfv.transactions = orders.SelectMany(x => x.a_delivery_order_serial).Select(serial => toTransaction(serial)).ToList();
+            sfv.transactions = orders.SelectMany(x => x.a_delivery_order_detail.SelectMany(z => z.a_delivery_order_serial)).Select(serial => toTransaction(serial)).ToList();
 
             // With no non-duplicate serials no summaries are added, but transactions are still
             // written.

@@ -252,6 +252,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
             return resp;
         }
 
+        // An older copy of UpdateSalesOrder (it creates a new order); the built one is in OracleNetSuiteAPI.9.cs.
+#if OTHER_MODEL_VERSION
         /// <summary>
         /// Creates an order with one picking and one picking line per item from the incoming
         /// payload. Item masters missing from the system are created on the way. An "Internal"
@@ -528,6 +530,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
         skip:
             return resp;
         }
+#endif
 
         /// <summary>
         /// Same flow as UpdateSalesOrder, except that non-internal orders get DocType SalesOrder

@@ -16,7 +16,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
         /// transfer copy. Both outer catch blocks turn failures into a response with Success =
         /// false, so no exception leaves this method.
         /// </summary>
-        public async Task<JsonDefaultResponse> UpdateSalesOrder(OrderFormat data, int compId, int userId)
+        public static async Task<JsonDefaultResponse> UpdateSalesOrder(OrderFormat data, int compId, int userId)
         {
             var db = new CyrivelDataEntities();
             var response = new JsonDefaultResponse();
@@ -245,7 +245,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                             // Only an active picking of the sale-order type is updated. If there
                             // is none, picking is left as it is.
-                            var so_p = so_issued.a_picking.FirstOrDefault(s => s.IsActive && s.DocType == ReservationOrderType.SaleOrder.ToString());
+                            var so_p = so_issued.a_picking.FirstOrDefault(s => s.IsActive && s.DocType == ReservationOrderType.SOOrder.ToString());
                             // Update issued picking order
                             if (so_p != null)
                             {
@@ -316,14 +316,14 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             {
                                 // Update HQ order
                                 so_hq.WarehouseId = hqLocation.WarehouseId;
-                                so_issued.DestinationWarehouseId = issuingLocation.WarehouseId;
+                                so_hq.DestinationWarehouseId = issuingLocation.WarehouseId;
                                 so_hq.CustomerId = customer.CustomerId;
                                 so_hq.Remark = data.memo;
                                 so_hq.IsActive = true;
 
                                 so_hq.IsTransfer = true;
                                 so_hq.IsApproved = true;
-                                so_issued.TransferType = "IsConverted";
+                                so_hq.TransferType = "IsConverted";
 
                                 so_hq.UpdatedBy = userId;
                                 so_hq.UpdatedDate = DateTime.Now;
@@ -385,7 +385,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                                 // so_p is reused for the HQ picking. The same active sale-order
                                 // filter applies.
-                                so_p = so_hq.a_picking.FirstOrDefault(s => s.IsActive && s.DocType == ReservationOrderType.SaleOrder.ToString());
+                                so_p = so_hq.a_picking.FirstOrDefault(s => s.IsActive && s.DocType == ReservationOrderType.SOOrder.ToString());
                                 // Update HQ picking order
                                 if (so_p != null)
                                 {

@@ -1,0 +1,64 @@
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>The GARVONIA sales-order update (RegisterOrder with doctype SO on an existing order).</summary>
+    [Collection("Cyrivel")]
+    public class GarvoniaSalesOrderTests : JobTest
+    {
+        public GarvoniaSalesOrderTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        [Fact]
+        public async Task Garvonia_sales_order_update_rewrites_the_order_its_picking_and_its_hq_copy_but_not_once_picked()
+        {
+            Grant("API_INTEGRATION", "integration");
+            string sub = Unique("SUB"), wh1 = Unique("WH"), wh2 = Unique("WH"), customer = Unique("C"), a = Unique("SKU"), b = Unique("SKU"), c = Unique("SKU"), soid = Unique("SO");
+            // A subsidiary without an HQ warehouse of its own: its sales orders get a transfer copy from HQ.
+            long entity = Insert("a_entity", new { EntityGroupId = 1, Code = sub, Description = sub, IsActive = 1, CreatedBy = 1 });
+            Insert("a_warehouse", new { EntityId = entity, RegionId = 1, Code = wh1, Description = wh1, IsActive = 1, IsTrackInventory = 1, CreatedBy = 1 });
+            long second = Insert("a_warehouse", new { EntityId = entity, RegionId = 1, Code = wh2, Description = wh2, IsActive = 1, IsTrackInventory = 1, CreatedBy = 1 });
+            Sku(a);
+            Sku(b);
+            Sku(c);
+            HttpClient client = await LoginAsync();
+            object Order(string location, params (string name, int qty)[] items) => new
+            {
+                ns_soid = soid, status = "Pending Fulfillment", location, subsidiary = sub, customer, memo = "ns so", items = items.Select(i => new { i.name, i.qty })
+            };
+            const string route = "/api/Order/RegisterOrder?doctype=SO";
+
+            JObject created = await CallAsync(client, HttpMethod.Post, route, Order(wh1, (a, 2), (b, 3)));
+            Assert.True((bool)created["success"], created.ToString());
+            string hqRef = wh1 + "/" + soid;
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @hqRef AND IsTransfer = 1 AND TransferType = 'IsConverted'", new { hqRef }));
+
+            JObject updated = await CallAsync(client, HttpMethod.Post, route, Order(wh2, (b, 5), (c, 1)));
+            Assert.True((bool)updated["success"], updated.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @soid AND IsTransfer = 0 AND WarehouseId = @second", new { soid, second }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @hqRef AND DestinationWarehouseId = @second", new { hqRef, second }));
+            foreach (string refNo in new[] { soid, hqRef })
+            {
+                // Order lines: a deactivated, b and c numbered by payload order; the picking mirrors them.
+                Assert.Equal(2L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId JOIN a_item_master m ON m.ItemMasterId = d.ItemMasterId
+                    WHERE o.RefNo = @refNo AND d.IsActive = 1 AND ((m.Code = @b AND d.Qty = 5 AND d.LineNo = 1) OR (m.Code = @c AND d.Qty = 1 AND d.LineNo = 2))", new { refNo, b, c }));
+                Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.RefNo = @refNo AND d.IsActive = 1", new { refNo }));
+                Assert.Equal(2L, Count(@"SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail pd ON pd.PickingId = p.PickingId JOIN a_order_detail d ON d.OrderDetailId = pd.OrderDetailId
+                    JOIN a_item_master m ON m.ItemMasterId = d.ItemMasterId JOIN a_order o ON o.OrderId = p.OrderId
+                    WHERE o.RefNo = @refNo AND pd.IsActive = 1 AND ((m.Code = @b AND pd.Qty = 5) OR (m.Code = @c AND pd.Qty = 1))", new { refNo, b, c }));
+                Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail pd ON pd.PickingId = p.PickingId JOIN a_order o ON o.OrderId = p.OrderId WHERE o.RefNo = @refNo AND pd.IsActive = 1", new { refNo }));
+            }
+
+            Scalar("UPDATE a_order_detail d JOIN a_order o ON o.OrderId = d.OrderId SET d.PickedQty = 1 WHERE o.RefNo = @soid AND d.LineNo = 1", new { soid });
+            JObject refused = await CallAsync(client, HttpMethod.Post, route, Order(wh1, (a, 9)));
+            Assert.False((bool)refused["success"], refused.ToString());
+            Assert.Equal("Error! Sales Order {" + soid + "} has been picked. User is not allowed to edit order!", (string)refused["message"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @soid AND WarehouseId = @second", new { soid, second }));
+        }
+    }
+}
