@@ -71,5 +71,67 @@ namespace Cyrivel.Tests
                 AND o.DocType = 'DODN' AND o.IsTransfer = 1 AND o.IsIssued = 1 AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId AND p.IsIssued = 1 AND d.OrderId = o.OrderId AND d.IsIssued = 1 AND d.IsReceived = 0",
                 new { serial, bin, item = sku.Item, fromId, toId }));
         }
+
+        [Fact]
+        public async Task Transfer_picking_issues_the_scanned_serial_on_a_transfer_order_picking_and_delivery_order()
+        {
+            Grant("Transfer", "Post");
+            long fromId = Warehouse(Unique("WH")), toId = Warehouse(Unique("WH"));
+            long bin = Bin(Unique("BIN"), fromId);
+            var sku = Sku(Unique("SKU"));
+            Scalar("UPDATE a_item_master SET TrackByRFID = 0 WHERE ItemMasterId = @Item", new { sku.Item });
+            long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Picking/CreateTransferPicking", new
+            {
+                Warehouse = new { WarehouseId = fromId },
+                DestinationLocation = new { WarehouseId = toId, IsVSFA = true },
+                ItemSerialList = new[] { new { ItemSerialId = serialId, BinId = bin, Qty = 2, ItemMasterId = sku.Item, ItemUomId = sku.Uom } }
+            });
+
+            Assert.True((bool)picked["success"], picked.ToString());
+            Assert.Equal("Successfully picked for transfer", (string)picked["message"]);
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_picking_detail pd ON pd.PickingDetailId = ps.PickingDetailId
+                JOIN a_picking p ON p.PickingId = pd.PickingId JOIN a_order o ON o.OrderId = p.OrderId JOIN a_order_detail od ON od.OrderDetailId = pd.OrderDetailId
+                JOIN a_delivery_order_serial ds ON ds.PickingSerialId = ps.PickingSerialId JOIN a_delivery_order_detail dd ON dd.DeliveryOrderDetailId = ds.DeliveryOrderDetailId
+                JOIN a_delivery_order d ON d.DeliveryOrderId = dd.DeliveryOrderId
+                WHERE ps.ItemSerialId = @serialId AND ps.Qty = 2 AND pd.PickedQty = 2 AND od.ItemMasterId = @item AND od.IssuedQty = 2
+                AND o.DocType = 'DODN' AND o.IsTransfer = 1 AND o.IsIssued = 1 AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId
+                AND p.IsIssued = 1 AND d.OrderId = o.OrderId AND d.IsIssued = 1 AND d.IsReceived = 0",
+                new { serialId, item = sku.Item, fromId, toId }));
+        }
+
+        [Fact]
+        public async Task Sub_warehouse_transfer_picking_writes_a_received_transfer_order_picking_and_delivery_order_between_sub_warehouses()
+        {
+            Grant("Transfer", "Post");
+            long warehouseId = Warehouse(Unique("WH")), fromSub = Warehouse(Unique("SW")), toSub = Warehouse(Unique("SW"));
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            Scalar("UPDATE a_item_master SET TrackByRFID = 0 WHERE ItemMasterId = @Item", new { sku.Item });
+            string serial = Unique("SN");
+            Insert("a_item_serial", new { Serial = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1, SubWarehouseId = fromSub });
+            HttpClient client = await LoginAsync();
+
+            JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Picking/CreateSubWhTransferPicking", new
+            {
+                Warehouse = new { WarehouseId = warehouseId },
+                SubWarehouse = new { WarehouseId = fromSub },
+                DestinationSubWarehouse = new { WarehouseId = toSub },
+                ItemSerialList = new[] { new { SerialNo = serial, BinId = bin, Qty = 2, ItemMasterId = sku.Item, ItemUomId = sku.Uom } }
+            });
+
+            Assert.True((bool)picked["success"], picked.ToString());
+            Assert.Equal("Successfully picked for transfer", (string)picked["message"]);
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_picking_detail pd ON pd.PickingDetailId = ps.PickingDetailId
+                JOIN a_picking p ON p.PickingId = pd.PickingId JOIN a_order o ON o.OrderId = p.OrderId JOIN a_order_detail od ON od.OrderDetailId = pd.OrderDetailId
+                JOIN a_delivery_order_serial ds ON ds.PickingSerialId = ps.PickingSerialId JOIN a_delivery_order_detail dd ON dd.DeliveryOrderDetailId = ds.DeliveryOrderDetailId
+                JOIN a_delivery_order d ON d.DeliveryOrderId = dd.DeliveryOrderId
+                WHERE ps.SerialNo = @serial AND ps.Qty = 2 AND ps.BinId = @bin AND pd.PickedQty = 2 AND od.ItemMasterId = @item AND od.IssuedQty = 2
+                AND o.DocType = 'DODN' AND o.IsIssued = 1 AND o.WarehouseId = @warehouseId AND o.SubWarehouseId = @fromSub AND o.DestinationSubWarehouseId = @toSub
+                AND p.IsIssued = 1 AND d.OrderId = o.OrderId AND d.IsReceived = 1 AND dd.ReceivedQty = 2 AND ds.IsReceived = 1",
+                new { serial, bin, item = sku.Item, warehouseId, fromSub, toSub }));
+        }
     }
 }

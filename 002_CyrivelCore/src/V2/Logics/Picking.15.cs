@@ -5,6 +5,7 @@ using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
+using Dapper;
 using JsonDataClass;
 using LicenseManager;
 using Serilog;
@@ -172,8 +173,9 @@ namespace Cyrivel.Core.V2.Logics
 					}
 				});
 
-				// The pipeline retries this save and the connection open on deadlock, per its
-				// namespace.
+				// The pipeline retries the serial load (each scanned serial with its item master),
+				// this save and the connection open on deadlock, per its namespace.
+				DapperExtensions.pipeline.Execute(() => result = connection.Query<a_item_serial, a_item_master, a_item_serial>("select * from a_item_serial a inner join a_item_master b on a.ItemMasterId = b.ItemMasterId where a.ItemSerialId in @ItemSerialId", (s, m) => { s.a_item_master = m; return s; }, new { ItemSerialId = pickingList.ItemSerialList.Select(x => x.ItemSerialId).Distinct().ToList() }, splitOn: "ItemMasterId").ToList());
 				DapperExtensions.pipeline.Execute(() => context.SaveChanges());
 
 				if (result != null)
@@ -362,6 +364,7 @@ namespace Cyrivel.Core.V2.Logics
 							Qty = x.Qty,
 							CreatedBy = userId,
 							CreatedDate = DateTime.Now,
+							a_picking_detail = dtl,
 						}).ToList();
 
 						foreach (var pickserial in pick_serials)
@@ -411,7 +414,7 @@ namespace Cyrivel.Core.V2.Logics
 					// transaction rolls it back before the response is set.
 					using (DbTransaction transaction = connection.BeginTransaction())
 					{
-						DapperExtensions.pipeline.Execute(() => context.SaveChanges());
+						DapperExtensions.pipeline.Execute(() => DapperPlusContext.Insert(order));
 						transaction.Commit();
 					}
 

@@ -2,6 +2,7 @@ using Cyrivel.Core.V2.DeadlockResilience;
 using Cyrivel.Core.V2.Helpers;
 using Cyrivel.Core.V2.Models;
 using Cyrivel.Data.Model;
+using Dapper;
 using JsonDataClass;
 using MySql.Data.MySqlClient;
 using NPOI.SS.Formula.Functions;
@@ -122,6 +123,7 @@ namespace Cyrivel.Core.V2.Logics
                 });
                 DapperExtensions.pipeline.Execute(() =>
                 {
+                    result = connection.Query<a_item_serial, a_item_master, a_item_serial>("select * from a_item_serial a inner join a_item_master b on a.ItemMasterId = b.ItemMasterId where a.Serial in @Serial", (s, m) => { s.a_item_master = m; return s; }, new { Serial = pickingList.ItemSerialList.Select(x => x.SerialNo).Distinct().ToList() }, splitOn: "ItemMasterId").ToList();
                 });
                 // Every stock adjustment and document below depends on a loaded serial list.
                 // Without one the method still reports success, but with a different message.
@@ -356,6 +358,7 @@ namespace Cyrivel.Core.V2.Logics
                             BrandName = x.BrandName,
                             ModelId = x.ModelId,
                             ModelName = x.ModelName,
+                            a_picking_detail = dtl,
                         }).ToList();
                         foreach (var pcking_serial in pcking_serials.ToList())
                         {
