@@ -161,8 +161,8 @@ namespace Cyrivel.Tests
             JObject again = await CallAsync(client, HttpMethod.Post, "/api/v2/hht/Picking/UpdatePicking", posting);
             Assert.False((bool)again["success"]);
         }
-        [Fact]
-        public async Task Handheld_issuance_issues_the_scanned_serial_its_picking_order_and_delivery_order()
+        /// <summary>A picked serial in a picking staging bin, on its order, picking order and delivery order.</summary>
+        private static (string Serial, long WarehouseId, long SerialId, long OrderId, long PickingId, long DeliveryOrderId, long DeliveryOrderSerialId) PickedSerialOnDeliveryOrder()
         {
             string serial = Unique("SN");
             long warehouseId = Warehouse(Unique("WH"));
@@ -170,6 +170,13 @@ namespace Cyrivel.Tests
             long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("STG"), warehouseId, picking: true), Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, CreatedBy = 1 });
             var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
             var (deliveryOrderId, deliveryOrderSerialId) = DeliveryOrderFor(Unique("DO"), orderId, sku, serialId, pickingSerialId);
+            return (serial, warehouseId, serialId, orderId, pickingId, deliveryOrderId, deliveryOrderSerialId);
+        }
+
+        [Fact]
+        public async Task Handheld_issuance_issues_the_scanned_serial_its_picking_order_and_delivery_order()
+        {
+            var (serial, warehouseId, serialId, orderId, pickingId, deliveryOrderId, deliveryOrderSerialId) = PickedSerialOnDeliveryOrder();
             HttpClient client = await LoginAsync();
 
             JObject issued = await CallAsync(client, HttpMethod.Post, "/api/v2/hht/Issuance/UpdateIssuance", new
@@ -187,12 +194,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Bulk_issuance_by_delivery_order_serial_issues_the_serial_its_picking_order_and_delivery_order()
         {
-            string serial = Unique("SN");
-            long warehouseId = Warehouse(Unique("WH"));
-            var sku = Sku(Unique("SKU"));
-            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("STG"), warehouseId, picking: true), Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, CreatedBy = 1 });
-            var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
-            var (deliveryOrderId, deliveryOrderSerialId) = DeliveryOrderFor(Unique("DO"), orderId, sku, serialId, pickingSerialId);
+            var (serial, warehouseId, serialId, orderId, pickingId, deliveryOrderId, deliveryOrderSerialId) = PickedSerialOnDeliveryOrder();
             HttpClient client = await LoginAsync();
 
             JObject issued = await CallAsync(client, HttpMethod.Put, "/api/v2/Issuance/UpdateDeliveryOrderBySerials", new

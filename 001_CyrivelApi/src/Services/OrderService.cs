@@ -122,16 +122,10 @@ namespace Cyrivel.Api.Services
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
-                    a_order existing = await db.a_order.FirstOrDefaultAsync(s => s.CompanyId == compId && s.RefNo == refno && s.TransferType == orderType && s.IsActive);
-                    if (existing == null)
+                    var (existing, details, refusal) = await FindOpenOrder(db, refno, orderType, compId, logger, "Edit");
+                    if (refusal != null)
                     {
-                        return Answer(logger, compId, "Edit", StatusCodes.Status404NotFound, "Error! " + orderType + " {" + refno + "} is not found!");
-                    }
-                    List<a_order_detail> details = await db.a_order_detail.Where(s => s.OrderId == existing.OrderId && s.IsActive).ToListAsync();
-                    string state = StateError(existing, details, refno);
-                    if (state != null)
-                    {
-                        return Answer(logger, compId, "Edit", StatusCodes.Status409Conflict, state);
+                        return refusal;
                     }
 
                     a_warehouse warehouse = null;
@@ -214,16 +208,10 @@ namespace Cyrivel.Api.Services
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
-                    a_order existing = await db.a_order.FirstOrDefaultAsync(s => s.CompanyId == compId && s.RefNo == refno && s.TransferType == orderType && s.IsActive);
-                    if (existing == null)
+                    var (existing, details, refusal) = await FindOpenOrder(db, refno, orderType, compId, logger, "Cancel");
+                    if (refusal != null)
                     {
-                        return Answer(logger, compId, "Cancel", StatusCodes.Status404NotFound, "Error! " + orderType + " {" + refno + "} is not found!");
-                    }
-                    List<a_order_detail> details = await db.a_order_detail.Where(s => s.OrderId == existing.OrderId && s.IsActive).ToListAsync();
-                    string state = StateError(existing, details, refno);
-                    if (state != null)
-                    {
-                        return Answer(logger, compId, "Cancel", StatusCodes.Status409Conflict, state);
+                        return refusal;
                     }
 
                     using (var transaction = db.Database.BeginTransaction())
@@ -377,22 +365,23 @@ namespace Cyrivel.Api.Services
             }
         }
 
-        /// <summary>Why the order can no longer be changed: closed, cancelled or (partly) picked; null when it can.</summary>
-        private static string StateError(a_order order, List<a_order_detail> details, string refNo)
+        /// <summary>
+        /// The active order of the tag with its active lines, or the refusal: 404 when there is none,
+        /// 409 once it is closed, cancelled or (partly) picked.
+        /// </summary>
+        private static async Task<(a_order Order, List<a_order_detail> Details, IActionResult Refusal)> FindOpenOrder(CyrivelDataEntities db, string refNo, string orderType, int compId, LogHelper logger, string operation)
         {
-            if (order.IsClosed)
+            a_order order = await db.a_order.FirstOrDefaultAsync(s => s.CompanyId == compId && s.RefNo == refNo && s.TransferType == orderType && s.IsActive);
+            if (order == null)
             {
-                return "Error! Order {" + refNo + "} has been closed!";
+                return (null, null, Answer(logger, compId, operation, StatusCodes.Status404NotFound, "Error! " + orderType + " {" + refNo + "} is not found!"));
             }
-            if (order.IsCancelled)
-            {
-                return "Error! Order {" + refNo + "} has been cancelled!";
-            }
-            if (order.IsPicked || details.Any(s => s.PickedQty > 0))
-            {
-                return "Error! Order {" + refNo + "} has been picked. User is not allowed to change the order!";
-            }
-            return null;
+            List<a_order_detail> details = await db.a_order_detail.Where(s => s.OrderId == order.OrderId && s.IsActive).ToListAsync();
+            string state = order.IsClosed ? "has been closed!"
+                : order.IsCancelled ? "has been cancelled!"
+                : order.IsPicked || details.Any(s => s.PickedQty > 0) ? "has been picked. User is not allowed to change the order!"
+                : null;
+            return (order, details, state == null ? null : Answer(logger, compId, operation, StatusCodes.Status409Conflict, "Error! Order {" + refNo + "} " + state));
         }
 
         private static IActionResult Answer(LogHelper logger, int compId, string operation, int statusCode, string message)
