@@ -211,5 +211,30 @@ namespace Cyrivel.Tests
                 WHERE p.PickingSerialId = @PickingSerialId AND p.Container = 'Returned (Damaged)' AND d.IsReturn = 1", new { damaged.PickingSerialId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_misc_serial WHERE ItemSerialId = @SerialId AND Remark = '9'", new { damaged.SerialId }));
         }
+
+        [Fact]
+        public async Task Unpick_takes_the_serial_off_the_picking_and_its_order()
+        {
+            Grant("InventoryPicking", "View");
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(Unique("SN"), sku, Bin(Unique("BIN"), warehouseId));
+            Scalar("UPDATE a_item_serial SET IsPicked = 1 WHERE ItemSerialId = @serialId", new { serialId });
+            var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
+            HttpClient client = await LoginAsync();
+
+            JObject unpicked = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Outbound/Picking/PrilenorUpdatePickingSerial", new
+            {
+                Warehouse = new { WarehouseId = warehouseId }, OrderId = pickingId, ItemSerialList = new[] { new { ItemSerialId = serialId } }
+            });
+
+            Assert.True((bool)unpicked["success"], unpicked.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_item_serial s ON s.ItemSerialId = ps.ItemSerialId
+                JOIN a_picking_detail pd ON pd.PickingDetailId = ps.PickingDetailId JOIN a_picking p ON p.PickingId = pd.PickingId
+                JOIN a_order_detail od ON od.OrderDetailId = pd.OrderDetailId JOIN a_order o ON o.OrderId = p.OrderId
+                WHERE ps.PickingSerialId = @pickingSerialId AND ps.IsPicked = 0 AND s.IsPicked = 0 AND pd.PickedQty = 0 AND p.IsPicked = 0
+                AND od.PickedQty = 0 AND o.IsPicked = 0 AND o.OrderId = @orderId", new { pickingSerialId, orderId }));
+        }
     }
 }

@@ -861,7 +861,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                         HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     using var context = new CyrivelDataEntities();
-                    UnpickPickingOrderSerials(
+                    await UnpickPickingOrderSerials(
                         _userService.GetUserId(),
                         _userService.GetUserCompanyId(),
                         pickingList.Warehouse.WarehouseId,
@@ -909,7 +909,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                 CompId = compId
             };
 
-            using (var scope = new TransactionScope(TransactionScopeOption.Required, txnOptions))
+            using (var scope = new TransactionScope(TransactionScopeOption.Required, txnOptions, TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (var connection = new CyrivelDataEntities().Database.Connection)
                 {
@@ -950,7 +950,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                     var itemMasters = result.Select(s => s.ItemMasterId.Value).Distinct().ToList();
                     
                     // unpallet 
-                    foreach (var t in result)
+                    foreach (var t in result.Where(s => s.ParentSerialId.HasValue))
                     {
                         var IsParent = t.ParentSerialId.HasValue;
                         var parentSerialId = t.ParentSerialId;
