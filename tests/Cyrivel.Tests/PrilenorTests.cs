@@ -236,5 +236,34 @@ namespace Cyrivel.Tests
                 WHERE ps.PickingSerialId = @pickingSerialId AND ps.IsPicked = 0 AND s.IsPicked = 0 AND pd.PickedQty = 0 AND p.IsPicked = 0
                 AND od.PickedQty = 0 AND o.IsPicked = 0 AND o.OrderId = @orderId", new { pickingSerialId, orderId }));
         }
+
+        [Fact]
+        public async Task Disposal_posted_to_petabytes_is_marked_posted_with_its_serials()
+        {
+            long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
+            long disposalId = Insert("a_disposal", new { WarehouseId, RefNo = Unique("DS"), IsActive = 1, CreatedBy = 1 });
+            long disposalSerialId = Insert("a_disposal_serial", new { DisposalId = disposalId, ItemSerialId = serialId, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject posted = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/Disposal/Disposal", new[] { disposalId });
+
+            Assert.True((bool)posted["success"], posted.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_disposal d JOIN a_disposal_serial s ON s.DisposalId = d.DisposalId
+                WHERE d.DisposalId = @disposalId AND d.IsPosted = 1 AND d.PostedBy = 1 AND s.DisposalSerialId = @disposalSerialId AND s.IsPosted = 1", new { disposalId, disposalSerialId }));
+        }
+
+        [Fact]
+        public async Task Write_off_posted_to_petabytes_is_marked_posted()
+        {
+            long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
+            long writeOffId = Insert("a_write_off", new { WarehouseId, RefNo = Unique("WO"), IsActive = 1, CreatedBy = 1 });
+            Insert("a_write_off_serial", new { WriteOffId = writeOffId, ItemSerialId = serialId, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject posted = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/WriteOff/WriteOff", new[] { writeOffId });
+
+            Assert.True((bool)posted["success"], posted.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_write_off WHERE WriteOffId = @writeOffId AND IsPosted = 1 AND PostedBy = 1 AND PostedDate IS NOT NULL", new { writeOffId }));
+        }
     }
 }

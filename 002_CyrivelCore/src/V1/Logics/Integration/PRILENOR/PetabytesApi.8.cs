@@ -51,9 +51,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                                 Details = new List<WriteOffOrderDetail>()
                             };
 
-                            // These posted flags are set on tracked entities but SaveChanges is
-                            // never called here, so they are not written to the database by this
-                            // method.
+                            // These posted flags are set on tracked entities and saved only once
+                            // Petabytes accepts the post.
                             invOutOrder.IsPosted = true;
                             invOutOrder.PostedBy = userId;
                             invOutOrder.PostedDate = DateTime.Now;
@@ -121,6 +120,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                                         Serilog.Log.ForContext("RequestType", method).ForContext("RequestBy", environment).ForContext("RequestUser", username).ForContext("RequestMessage", requestMessage, true).ForContext("Response", jsonObject, true).Information("[Outgoing] POST Write Off Orders To Petabytes");
                                     }
 
+                                    db.SaveChanges();
                                     result.Success = true;
                                     // A message that is not a JSON string makes GetString throw,
                                     // which the catch reports.
