@@ -22,9 +22,11 @@ namespace Cyrivel.Core.Services
 		#region Queries
 
 		/// <summary>
-		/// Retrieves a receiving by its unique identifier asynchronously, optionally with its lines
-		/// (only the active ones when includeactivedetailonly) and their serials. With
-		/// includequeryfilter, only an active receiving is returned.
+		/// Retrieves a receiving by its unique identifier asynchronously, with its warehouse and
+		/// optionally its lines (only the active ones when includeactivedetailonly), each with its
+		/// item and unit, and their serials. With includequeryfilter, only an active receiving is
+		/// returned. All is loaded here: the receiving is read no-tracking and its context is gone
+		/// once this returns.
 		/// </summary>
 		/// <returns>A task representing the asynchronous operation, with the receiving if found.</returns>
 		public async Task<a_receiving> GetReceivingByIdAsync(long receivingId, bool includeactivedetailonly = true, bool includedetail = true, bool includeserial = false, bool includequeryfilter = true)
@@ -40,7 +42,9 @@ namespace Cyrivel.Core.Services
 				if (includequeryfilter)
 					query = query.Where(s => s.IsActive);
 				if (includedetail)
-					query = includeserial ? query.Include("a_receiving_detail.a_receiving_serial") : query.Include("a_receiving_detail");
+					query = (includeserial ? query.Include("a_receiving_detail.a_receiving_serial") : query.Include("a_receiving_detail"))
+						.Include("a_receiving_detail.a_item_master").Include("a_receiving_detail.a_item_uom");
+				query = query.Include("a_warehouse");
 
 				var receiving = await query.FirstOrDefaultAsync();
 				if (receiving != null && includedetail && includeactivedetailonly)

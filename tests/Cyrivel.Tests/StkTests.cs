@@ -1,0 +1,58 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Cyrivel.Tests
+{
+    /// <summary>stk jobs: the Xilnex integration over the running ErpServer stand-in (STK:URISettings:BaseUri).</summary>
+    [Collection("Cyrivel")]
+    public class StkTests : JobTest
+    {
+        public StkTests(CyrivelFactory factory) : base(factory)
+        {
+        }
+
+        private static readonly HttpClient Xilnex = new HttpClient();
+
+        /// <summary>A collection of the STK stand-in: what the program sent it, or what a test puts in.</summary>
+        private string Stub(string collection)
+        {
+            return Factory.Services.GetRequiredService<IConfiguration>()["STK:URISettings:BaseUri"] + "_stub/" + collection;
+        }
+
+        private static long NoteId()
+        {
+            return BitConverter.ToUInt32(Guid.NewGuid().ToByteArray(), 0) + 1000000L;
+        }
+
+        [Fact]
+        public async Task Goods_receiving_posts_the_received_lines_and_marks_them_and_their_serials_posted()
+        {
+            long poId = NoteId();
+            long warehouseId = Warehouse(Unique("WH"));
+            long bin = Bin(Unique("BIN"), warehouseId);
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), IntegrationKey = poId, IsActive = 1, CreatedBy = 1 });
+            var items = new[] { Sku(Unique("SKU")), Sku(Unique("SKU")) };
+            foreach (var sku in items)
+            {
+                long detail = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+                Insert("a_receiving_serial", new { ReceivingDetailId = detail, ItemSerialId = Serial(Unique("SN"), sku, bin), Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            }
+            string[] codes = items.Select(s => (string)Scalar("SELECT Code FROM a_item_master WHERE ItemMasterId = @Item", new { s.Item })).ToArray();
+            (await Xilnex.PostAsync(Stub("purchaseOrders"), Json(new { Id = poId, PoItems = codes.Select(c => new { ItemCode = c, EnterQuantity = 2 }) }))).EnsureSuccessStatusCode();
+
+            JObject posted = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/stk/Receiving/GoodsReceiving/CreateGoodsReceiving?receiveId=" + receivingId);
+
+            Assert.True((bool)posted["success"], posted.ToString());
+            Assert.Equal(2L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId JOIN a_receiving_serial s ON s.ReceivingDetailId = d.ReceivingDetailId
+                WHERE r.ReceivingId = @receivingId AND r.IsPosted = 1 AND d.PostedQty = 1 AND d.IsPosted = 1 AND s.IsPosted = 1", new { receivingId }));
+            var received = JArray.Parse(await Xilnex.GetStringAsync(Stub("goodsReceives"))).Single(r => (string)r["PurchaseOrderId"] == poId.ToString());
+            Assert.Equal(codes, received["ReceivedItems"].Select(i => (string)i["ItemCode"]));
+        }
+    }
+}
