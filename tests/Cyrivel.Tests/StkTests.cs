@@ -54,5 +54,30 @@ namespace Cyrivel.Tests
             var received = JArray.Parse(await Xilnex.GetStringAsync(Stub("goodsReceives"))).Single(r => (string)r["PurchaseOrderId"] == poId.ToString());
             Assert.Equal(codes, received["ReceivedItems"].Select(i => (string)i["ItemCode"]));
         }
+
+        [Fact]
+        public async Task Transfer_note_of_a_known_order_updates_its_line_and_adds_the_new_one()
+        {
+            long noteId = NoteId(), lineId = NoteId();
+            long warehouseId = Warehouse(Unique("WH"));
+            string firstCode = Unique("SKU"), secondCode = Unique("SKU"), firstUom = Unique("U"), secondUom = Unique("U");
+            var first = Sku(firstCode, firstUom);
+            var second = Sku(secondCode, secondUom);
+            long orderId = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("TN"), IntegrationKey = noteId, IsActive = 1, IsReserved = 1, CreatedBy = 1 });
+            long firstLine = Insert("a_order_detail", new { OrderId = orderId, LineNo = 1, ItemMasterId = first.Item, ItemUomId = first.Uom, Qty = 1, IntegrationKey = lineId, IsActive = 1, CreatedBy = 1 });
+            Insert("a_picking", new { WarehouseId = warehouseId, OrderId = orderId, RefNo = Unique("PK"), IsActive = 1, CreatedBy = 1 });
+            (await Xilnex.PostAsync(Stub("transferNotes"), Json(new
+            {
+                Id = noteId,
+                TransferItems = new[] { new { Id = lineId, ItemCode = firstCode, Uom = firstUom, EnterQuantity = 3 }, new { Id = NoteId(), ItemCode = secondCode, Uom = secondUom, EnterQuantity = 2 } }
+            }))).EnsureSuccessStatusCode();
+            long timestamp = (long)JArray.Parse(await Xilnex.GetStringAsync(Stub("transferNotes"))).Single(n => (long)n["Id"] == noteId)["timestamp"];
+
+            JObject read = await CallAsync(ApiKeyClient(), HttpMethod.Get, "/api/v1/stk/Picking/PickingOrder/GetTransferOrder?limit=1&lastTimeStamp=" + (timestamp - 1));
+
+            Assert.True((bool)read["success"], read.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order_detail WHERE OrderDetailId = @firstLine AND Qty = 3 AND IsActive = 1", new { firstLine }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order_detail WHERE OrderId = @orderId AND ItemMasterId = @Item AND ItemUomId = @Uom AND Qty = 2 AND IsActive = 1", new { orderId, second.Item, second.Uom }));
+        }
     }
 }

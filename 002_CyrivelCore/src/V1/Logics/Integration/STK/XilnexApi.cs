@@ -1476,7 +1476,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.STK
                                                 };
                                             }
 
-                                            Logger.Log(compId, "StkXilnexCreate", "Receiving order : [" + existOrder.RefNo + "] - Sku : [" + existOrderDetail.a_item_master.Code + "] successfully created!");
+                                            Logger.Log(compId, "StkXilnexCreate", "Receiving order : [" + existOrder.RefNo + "] - Sku : [" + ItemMaster.Code + "] successfully created!");
                                         }
 
                                         dapperOrderDetail.Add(existOrderDetail);
@@ -1530,6 +1530,16 @@ namespace Cyrivel.Core.V1.Logics.Integration.STK
 
                                         dapperOrders.Add(existOrder);
                                     }
+                                }
+                            }
+
+                            // The page's orders are written in bulk once every note on it has been
+                            // processed, as the purchase orders are.
+                            using (var dapperDb = new CyrivelDataEntities().Database.Connection)
+                            {
+                                if (dapperOrders.Any())
+                                {
+                                    dapperDb.BulkMerge(dapperOrders).AlsoBulkMerge(x => x.a_picking).ThenBulkMerge(x => x.a_order_detail);
                                 }
                             }
                         }
