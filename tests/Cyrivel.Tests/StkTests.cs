@@ -79,5 +79,28 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order_detail WHERE OrderDetailId = @firstLine AND Qty = 3 AND IsActive = 1", new { firstLine }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order_detail WHERE OrderId = @orderId AND ItemMasterId = @Item AND ItemUomId = @Uom AND Qty = 2 AND IsActive = 1", new { orderId, second.Item, second.Uom }));
         }
+
+        [Fact]
+        public async Task Cancel_transfer_order_cancels_the_note_of_the_picking_and_refuses_an_unknown_picking()
+        {
+            long noteId = NoteId(), unknown = int.MaxValue - NoteId() % 1000;
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(Unique("SN"), sku, Bin(Unique("BIN"), warehouseId));
+            var (orderId, pickingId, _, _) = PickingFor(warehouseId, sku, serialId, picked: true);
+            Scalar("UPDATE a_order SET IntegrationKey = @noteId WHERE OrderId = @orderId", new { noteId, orderId });
+            HttpClient client = ApiKeyClient();
+
+            JObject refused = await CallAsync(client, HttpMethod.Get, "/api/v1/stk/Picking/PickingOrder/CancelTransferOrder?pickingId=" + unknown);
+            Assert.False((bool)refused["success"]);
+
+            JObject cancelled = await CallAsync(client, HttpMethod.Get, "/api/v1/stk/Picking/PickingOrder/CancelTransferOrder?pickingId=" + pickingId);
+            Assert.True((bool)cancelled["success"], cancelled.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking p JOIN a_order o ON o.OrderId = p.OrderId JOIN a_order_detail d ON d.OrderId = o.OrderId JOIN a_item_serial s ON s.ItemSerialId = @serialId
+                WHERE p.PickingId = @pickingId AND p.IsCancelled = 1 AND o.DocType = 'Manual' AND d.PickedQty = 0 AND d.ReservedQty = 0 AND s.IsPicked = 0", new { pickingId, serialId }));
+            var sent = JArray.Parse(await Xilnex.GetStringAsync(Stub("cancelledTransferNotes"))).Select(n => (string)n["TransferNoteId"]).ToList();
+            Assert.Contains(noteId.ToString(), sent);
+            Assert.DoesNotContain(unknown.ToString(), sent);
+        }
     }
 }

@@ -1968,7 +1968,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.STK
 
         #region ### CANCEL PICKING ###
         /// <summary>
-        /// Cancels the transfer note remotely using pickingId. Only when that succeeds does it
+        /// Cancels the transfer note remotely by the note id kept on the picking's order
+        /// (IntegrationKey); an unknown picking is refused. Only when that succeeds does it
         /// release the picking's quantities and serials locally and recompute the order flags.
         /// </summary>
         public static async Task<JsonResponse> CancelPickingOrder(int userId, string username, int compId, int pickingId, bool enableDebugMode, LogHelper Logger)
@@ -1978,7 +1979,15 @@ namespace Cyrivel.Core.V1.Logics.Integration.STK
 
             using (var db = new CyrivelDataEntities())
             {
-                restRequest = new RestRequest(String.Format("{0}{1}/{2}/cancel?format=json", BaseUrI, CancelTransferNoteEndPoint, pickingId), Method.Put);
+                var pickingHeader = db.a_picking.Find(pickingId);
+                if (pickingHeader == null)
+                {
+                    resp.Success = false;
+                    resp.Message = "Picking data not found.";
+                    return resp;
+                }
+
+                restRequest = new RestRequest(String.Format("{0}{1}/{2}/cancel?format=json", BaseUrI, CancelTransferNoteEndPoint, pickingHeader.a_order.IntegrationKey), Method.Put);
                 response = restClient.Execute(restRequest);
                 var requestType = "Outgoing";
                 var requestBy = "Xilnex";
@@ -1992,7 +2001,6 @@ namespace Cyrivel.Core.V1.Logics.Integration.STK
                     Response = result
                 };
 
-                var pickingHeader = db.a_picking.Find(pickingId);
                 if (response.IsSuccessful)
                 {
                     var picking_detail = pickingHeader.a_picking_detail.ToList();
