@@ -326,5 +326,23 @@ namespace Cyrivel.Tests
             Assert.True((bool)moved["success"], moved.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_bin b ON b.BinId = s.BinId WHERE s.ItemSerialId = @serialId AND b.Code = @code AND b.IsActive = 1", new { serialId, code }));
         }
+
+        [Fact]
+        public async Task Dsr_inventory_query_answers_the_stock_of_each_listed_sku_in_the_store()
+        {
+            string wh = Unique("WH"), first = Unique("SKU"), second = Unique("SKU");
+            long warehouseId = Warehouse(wh);
+            foreach (var (code, count) in new[] { (first, 5), (second, 3) })
+            {
+                var sku = Sku(code);
+                Insert("a_warehouse_summary", new { WarehouseId = warehouseId, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Count = count, IsActive = 1 });
+            }
+
+            JObject found = await CallAsync(ApiKeyClient(), HttpMethod.Get, "/api/v1/dsr/Data/GetInventory", new { queryType = 1, skuCodes = first + "," + second, StoreInfo = new { code = wh } });
+
+            Assert.Equal("0000", (string)found["code"]);
+            Assert.Equal(new[] { first + "=5", second + "=3" }.OrderBy(x => x), found["data"].Select(d => (string)d["skuCode"] + "=" + (int)d["inventory"]).OrderBy(x => x));
+            Assert.All(found["data"], d => Assert.Equal(wh, (string)d["storeCode"]));
+        }
     }
 }

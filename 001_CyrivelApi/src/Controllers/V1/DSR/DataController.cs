@@ -137,7 +137,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                                     data.skuCode = master.Code;
                                     data.inventory = (int)summary.Count;
                                     return data;
-                                }, new { Listing = record.skuCodes, Code = record.StoreInfo.code }, splitOn: "ItemMasterId, WarehouseId").ToList();
+                                }, new { Listing = record.skuCodes.Split(','), Code = record.StoreInfo.code }, splitOn: "ItemMasterId, WarehouseId").ToList();
                             }
                             else
                             {
@@ -147,7 +147,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                                     data.skuCode = master.Code;
                                     data.inventory = (int)summary.Count;
                                     return data;
-                                }, new { Listing = record.skuCodes }, splitOn: "ItemMasterId, WarehouseId").ToList();
+                                }, new { Listing = record.skuCodes.Split(',') }, splitOn: "ItemMasterId, WarehouseId").ToList();
                             }
 
                             if (string.IsNullOrEmpty(resp.code))
