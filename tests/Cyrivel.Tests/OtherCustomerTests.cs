@@ -344,5 +344,24 @@ namespace Cyrivel.Tests
             Assert.Equal(new[] { first + "=5", second + "=3" }.OrderBy(x => x), found["data"].Select(d => (string)d["skuCode"] + "=" + (int)d["inventory"]).OrderBy(x => x));
             Assert.All(found["data"], d => Assert.Equal(wh, (string)d["storeCode"]));
         }
+
+        [Fact]
+        public async Task Lannedor_report_arrivals_posts_the_received_rows_and_marks_them_and_their_serials_posted()
+        {
+            string refNo = Unique("PO"), deliveryNote = Unique("DN");
+            long warehouseId = Warehouse(Unique("WH"));
+            long bin = Bin(Unique("BIN"), warehouseId);
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = refNo, IsActive = 1, CreatedBy = 1 });
+            foreach (var sku in new[] { Sku(Unique("SKU")), Sku(Unique("SKU")) })
+            {
+                long detail = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 1, IntegrationKey = sku.Item, IsActive = 1, CreatedBy = 1 });
+                Insert("a_receiving_serial", new { ReceivingDetailId = detail, ItemSerialId = Serial(Unique("SN"), sku, bin), Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            }
+
+            await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/lannedor/Sync/post-report-arrivals", new { RefNo = refNo, SupplierDONo = deliveryNote });
+
+            Assert.Equal(2L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId JOIN a_receiving_serial s ON s.ReceivingDetailId = d.ReceivingDetailId
+                WHERE r.ReceivingId = @receivingId AND r.IsPosted = 1 AND d.PostedQty = 1 AND d.IsPosted = 1 AND s.IsPosted = 1 AND s.Remarks = @deliveryNote", new { receivingId, deliveryNote }));
+        }
     }
 }

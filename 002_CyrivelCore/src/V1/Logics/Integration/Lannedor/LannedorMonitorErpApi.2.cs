@@ -223,7 +223,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                     #region Validation
 
                     var receivingService = new ReceivingService(_logger);
-                    var receiving = await receivingService.GetReceivingByIdAsync(receivingId, true, true);
+                    var receiving = await receivingService.GetReceivingByIdAsync(receivingId, true, true, true);
                     if (receiving == null)
                     {
                         response.success = false;
