@@ -363,5 +363,32 @@ namespace Cyrivel.Tests
             Assert.Equal(2L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId JOIN a_receiving_serial s ON s.ReceivingDetailId = d.ReceivingDetailId
                 WHERE r.ReceivingId = @receivingId AND r.IsPosted = 1 AND d.PostedQty = 1 AND d.IsPosted = 1 AND s.IsPosted = 1 AND s.Remarks = @deliveryNote", new { receivingId, deliveryNote }));
         }
+
+        [Fact]
+        public async Task Aps_delivery_order_cancel_rejects_the_order_when_the_po_is_invalid_and_reopens_its_issue_when_valid()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            HttpClient client = ApiKeyClient();
+            async Task<(long Order, long Serial)> Cancel(bool poValid)
+            {
+                long serialId = Serial(Unique("SN"), sku, Bin(Unique("ISS"), warehouseId, issuance: true));
+                var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
+                Scalar(@"UPDATE a_order SET IsIssuedDO = 1, IsIssued = 1 WHERE OrderId = @orderId; UPDATE a_picking SET IsIssuedDO = 1, IsIssued = 1 WHERE PickingId = @pickingId;
+                    UPDATE a_item_serial SET IsPicked = 1, IsIssued = 1 WHERE ItemSerialId = @serialId", new { orderId, pickingId, serialId });
+                string deliveryNo = Unique("DO");
+                DeliveryOrderFor(deliveryNo, orderId, sku, serialId, pickingSerialId);
+                await CallAsync(client, HttpMethod.Post, "/api/v1/aps/DeliveryOrder/Cancel", new { DORefNo = deliveryNo, POValid = poValid });
+                return (orderId, serialId);
+            }
+
+            var rejected = await Cancel(false);
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_picking p ON p.OrderId = o.OrderId JOIN a_item_serial s ON s.ItemSerialId = @Serial
+                WHERE o.OrderId = @Order AND o.IsRejected = 1 AND o.RejectedBy IS NOT NULL AND p.IsCancelled = 1 AND s.IsPicked = 0 AND s.IsIssued = 0", new { rejected.Order, rejected.Serial }));
+
+            var reopened = await Cancel(true);
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_picking p ON p.OrderId = o.OrderId JOIN a_item_serial s ON s.ItemSerialId = @Serial
+                WHERE o.OrderId = @Order AND o.IsRejected = 0 AND o.IsIssuedDO = 0 AND o.IsIssued = 0 AND p.IsIssued = 0 AND p.IsCancelled = 0 AND s.IsPicked = 1 AND s.IsIssued = 0", new { reopened.Order, reopened.Serial }));
+        }
     }
 }

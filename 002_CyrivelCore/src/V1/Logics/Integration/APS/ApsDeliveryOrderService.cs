@@ -268,13 +268,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                         V2.DeadlockResilience.DapperExtensions.pipeline.Execute(() =>
                         {
-                            // The chain writes the delivery, then the pickings with their order,
-                            // then picking detail with order detail, then picking serial and item
-                            // serial. This persists every change made to the graph above in one
-                            // pass.
+                            // The chain writes the delivery with its order (the one the flags
+                            // above are set on), then the pickings, then picking detail with
+                            // order detail, then picking serial and item serial. This persists
+                            // every change made to the graph above in one pass.
                             context.BulkUpdate(delivery)
-                                .BulkUpdate(pickings)
                                 .AlsoBulkUpdate(s => s.a_order)
+                                .BulkUpdate(pickings)
                                 .ThenBulkUpdate(s => s.a_picking_detail)
                                 .AlsoBulkUpdate(s => s.a_order_detail)
                                 .ThenBulkUpdate(s => s.a_picking_serial)
