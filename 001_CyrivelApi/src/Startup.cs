@@ -529,11 +529,11 @@ namespace Cyrivel.Api
             EmailHelper.Port = int.Parse(_configuration["SMTP:SMTPPort"]);
             EmailHelper.EnableSSL = bool.Parse(_configuration["SMTP:SMTPEnabledSMTP"]);
 
-            EmailHelper.Sender = _configuration["SMTP:SMTPAccount"];
-            EmailHelper.Password = _configuration["SMTP:SMTPPassword"];
-            EmailHelper.Host = _configuration["SMTP:SMTPHost"];
-            EmailHelper.Port = int.Parse(_configuration["SMTP:SMTPPort"]);
-            EmailHelper.EnableSSL = bool.Parse(_configuration["SMTP:SMTPEnabledSMTP"]);
+            Cyrivel.Core.Helpers.EmailHelper.Sender = _configuration["SMTP:SMTPAccount"];
+            Cyrivel.Core.Helpers.EmailHelper.Password = _configuration["SMTP:SMTPPassword"];
+            Cyrivel.Core.Helpers.EmailHelper.Host = _configuration["SMTP:SMTPHost"];
+            Cyrivel.Core.Helpers.EmailHelper.Port = int.Parse(_configuration["SMTP:SMTPPort"]);
+            Cyrivel.Core.Helpers.EmailHelper.EnableSSL = bool.Parse(_configuration["SMTP:SMTPEnabledSMTP"]);
 
             AclHelper.UpdateApkOnline = bool.Parse(_configuration["MobileAPP:UpdateOnline"]);
             AclHelper.UpdateApkUrl = _configuration["MobileAPP:ApkUrl"];
