@@ -558,6 +558,7 @@ namespace Cyrivel.Api
             OracleNetSuiteAPI.TokenSecret = _configuration["ABJ:TokenSecret"];
             OracleNetSuiteAPI.ConsumerKey = _configuration["ABJ:ConsumerKey"];
             OracleNetSuiteAPI.ConsumerSecret = _configuration["ABJ:ConsumerSecret"];
+            OracleNetSuiteAPI.BaseUrl = _configuration["ABJ:BaseUrl"];
             #endregion --ABJ--
 
             #region --pelvilix--
@@ -734,7 +735,10 @@ namespace Cyrivel.Api
 
             ServerMode.IsCloud = bool.Parse(_configuration["Mode:IsCloud"]);
 
+            Cyrivel.Core.Helpers.NotificationHelper.PushNotificationUrl = _configuration["FirebaseMessaging:URISettings:SendUrl"];
             Cyrivel.Core.Helpers.NotificationHelper.InitializePushNotification();
+            Cyrivel.Api.Controllers.V1.DSR.OrderController.GeocodeUrl = _configuration["GoogleGeocoding:URISettings:GeocodeUrl"];
+            Cyrivel.Api.Controllers.V1.DSR.OrderController.Google_API_Key = _configuration["GoogleGeocoding:AuthSettings:ApiKey"];
 
             ApiKeyAuthorizeAttribute.ApiKeyAuthenticationList = _configuration.GetSection("ApiKeyAuthentication").Get<List<Middleware.ApiKeyAuthentication>>();
 

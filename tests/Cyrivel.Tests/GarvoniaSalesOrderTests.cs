@@ -1,6 +1,13 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Cyrivel.Core.Logics.Integration.GARVONIA;
+using Cyrivel.Data.Model;
+using Cyrivel.Data.Models;
+using JsonDataClass;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -59,6 +66,40 @@ namespace Cyrivel.Tests
             Assert.False((bool)refused["success"], refused.ToString());
             Assert.Equal("Error! Sales Order {" + soid + "} has been picked. User is not allowed to edit order!", (string)refused["message"]);
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @soid AND WarehouseId = @second", new { soid, second }));
+        }
+
+        [Fact]
+        public async Task Disposal_of_a_garvonia_company_is_posted_signed_to_the_configured_netsuite_address()
+        {
+            Assert.Equal(Factory.Services.GetRequiredService<IConfiguration>()["ABJ:BaseUrl"], OracleNetSuiteAPI.BaseUrl);
+            string sku = Unique("SKU");
+            var item = Sku(sku);
+            long warehouseId = Warehouse(Unique("WH"));
+            using var netSuite = new Recorder(call => (200, "{\"Success\":true,\"Message\":\"adjusted\",\"Receipt_Id\":\"77\"}", ""));
+            string baseUrl = OracleNetSuiteAPI.BaseUrl, code = (string)Scalar("SELECT Code FROM a_company WHERE CompanyId = @CompanyId", new { CompanyId });
+            OracleNetSuiteAPI.BaseUrl = netSuite.Url + "/";
+            Scalar("UPDATE a_company SET Code = 'GARVONIA' WHERE CompanyId = @CompanyId", new { CompanyId });
+            try
+            {
+                var disposed = new a_disposal_serial { DisposeQty = 3, a_item_serial = new a_item_serial { ItemMasterId = (int)item.Item } };
+                var model = new IntegrationModel { CompId = CompanyId, UserId = 1, WarehouseId = (int)warehouseId, TransactionType = TransactionType.Disposal, DisposalSerials = new List<a_disposal_serial> { disposed } };
+
+                ResponseModel response = await Cyrivel.Core.Helpers.IntegrationHelper.PostDataAsync(model);
+
+                Assert.True(response.Success, response.Message);
+                Assert.Equal("77", response.Receipt_Id);
+                Recorder.Call post = Assert.Single(netSuite.Calls);
+                Assert.Equal("/app/site/hosting/restlet.nl?script=171&deploy=1", post.Target);
+                Assert.StartsWith("OAuth ", post.Headers["Authorization"]);
+                JToken line = JObject.Parse(post.Body)["items"].Single();
+                Assert.Equal(sku, (string)line["item_id"]);
+                Assert.Equal(-3m, (decimal)line["adjust_qty"]);
+            }
+            finally
+            {
+                OracleNetSuiteAPI.BaseUrl = baseUrl;
+                Scalar("UPDATE a_company SET Code = @code WHERE CompanyId = @CompanyId", new { code, CompanyId });
+            }
         }
     }
 }

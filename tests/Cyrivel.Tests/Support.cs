@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Cyrivel.Data;
@@ -75,6 +79,90 @@ namespace Cyrivel.Tests
                     };
                 })
                 .Build();
+        }
+
+        /// <summary>
+        /// A plain HTTP/1.1 listener on a free loopback port that keeps each request the program sends it
+        /// and answers what the test's function gives (status, JSON body, extra headers), so a test can see
+        /// which address a call reaches and with what. One request per connection.
+        /// </summary>
+        protected sealed class Recorder : IDisposable
+        {
+            public sealed class Call
+            {
+                public string Method, Target, Body;
+                public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            }
+
+            private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+            private readonly Func<Call, (int Status, string Body, string Headers)> _answer;
+            public readonly ConcurrentQueue<Call> Calls = new ConcurrentQueue<Call>();
+
+            public Recorder(Func<Call, (int Status, string Body, string Headers)> answer)
+            {
+                _answer = answer;
+                _listener.Start();
+                _ = Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        TcpClient client;
+                        try { client = await _listener.AcceptTcpClientAsync(); }
+                        catch (Exception) { return; }
+                        _ = Task.Run(() => Serve(client));
+                    }
+                });
+            }
+
+            public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+            public string Url => "http://127.0.0.1:" + Port;
+
+            private async Task Serve(TcpClient client)
+            {
+                using (client)
+                using (NetworkStream stream = client.GetStream())
+                {
+                    var head = new List<byte>();
+                    while (head.Count < 4 || Encoding.ASCII.GetString(head.GetRange(head.Count - 4, 4).ToArray()) != "\r\n\r\n")
+                    {
+                        int b = stream.ReadByte();
+                        if (b < 0) return;
+                        head.Add((byte)b);
+                    }
+                    string[] lines = Encoding.UTF8.GetString(head.ToArray()).Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+                    var call = new Call { Method = lines[0].Split(' ')[0], Target = Uri.UnescapeDataString(lines[0].Split(' ')[1]) };
+                    foreach (string line in lines.Skip(1))
+                        call.Headers[line.Substring(0, line.IndexOf(':'))] = line.Substring(line.IndexOf(':') + 1).Trim();
+                    var body = new byte[call.Headers.TryGetValue("Content-Length", out string length) ? int.Parse(length) : 0];
+                    for (int read = 0; read < body.Length;)
+                        read += await stream.ReadAsync(body, read, body.Length - read);
+                    call.Body = Encoding.UTF8.GetString(body);
+                    Calls.Enqueue(call);
+                    (int status, string text, string headers) = _answer(call);
+                    byte[] answer = Encoding.UTF8.GetBytes(text ?? "");
+                    byte[] start = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + " X\r\nContent-Type: application/json\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n" + headers + "\r\n");
+                    await stream.WriteAsync(start, 0, start.Length);
+                    await stream.WriteAsync(answer, 0, answer.Length);
+                }
+            }
+
+            /// <summary>The first kept request that matches, waiting up to ten seconds for calls made in the background.</summary>
+            public async Task<Call> WaitFor(Func<Call, bool> match)
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    Call found = Calls.FirstOrDefault(match);
+                    if (found != null)
+                        return found;
+                    await Task.Delay(100);
+                }
+                return null;
+            }
+
+            public void Dispose()
+            {
+                _listener.Stop();
+            }
         }
 
         protected static StringContent Json(object body)

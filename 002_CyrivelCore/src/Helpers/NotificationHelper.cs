@@ -1470,9 +1470,9 @@ namespace Cyrivel.Core.Helpers
                 {
                     string jsonBody = Newtonsoft.Json.JsonConvert.SerializeObject(item);
 
-                    // The call uses the FCM HTTP v1 send endpoint. Each request carries exactly
-                    // one device token.
-                    var request = new RestRequest("https://fcm.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_NUMBER/messages:send", Method.Post);
+                    // The call uses the FCM HTTP v1 send endpoint (PushNotificationUrl). Each
+                    // request carries exactly one device token.
+                    var request = new RestRequest(PushNotificationUrl, Method.Post);
                     // _firebaseToken is set only by GetAccessTokenAsync. It stays empty until
                     // InitializePushNotification has completed.
                     request.AddHeader("Authorization", "Bearer " + _firebaseToken);
@@ -1527,6 +1527,9 @@ namespace Cyrivel.Core.Helpers
 
         private static string _firebaseToken;
         private static RestClient _restClient;
+
+        /// <summary>The FCM HTTP v1 send endpoint (FirebaseMessaging:URISettings:SendUrl).</summary>
+        public static string PushNotificationUrl;
 
         /// <summary>
         /// This method is used to call the Firebase API to generate a token for accessing the server side on Firebase

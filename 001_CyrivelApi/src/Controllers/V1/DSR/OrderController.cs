@@ -28,7 +28,8 @@ namespace Cyrivel.Api.Controllers.V1.DSR
     public class OrderController : ControllerBase
     {
         private readonly IUserService _userService;
-        private const string Google_API_Key = "YOUR_GOOGLE_API_KEY";
+        public static string Google_API_Key;
+        public static string GeocodeUrl;
 
         public OrderController(IUserService userService)
         {
@@ -1160,7 +1161,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
 
             using (var httpClient = new System.Net.Http.HttpClient())
             {
-                var url = "https://maps.googleapis.com/maps/api/geocode/json";
+                var url = GeocodeUrl;
                 var apiKey = "key=" + Google_API_Key;
                 var addressParam = "address=" + Uri.EscapeDataString(address);
                 var requestUrl = $"{url}?{addressParam}&{apiKey}";

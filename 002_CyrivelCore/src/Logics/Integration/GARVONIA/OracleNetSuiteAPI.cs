@@ -29,6 +29,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
         /// Account id. It is used both in the host name and, after normalising, as the OAuth realm.
         /// </summary>
         public static string Realm;
+        /// <summary>Base address of the account's RESTlets (ABJ:BaseUrl), e.g. https://{Realm}.restlets.api.netsuite.com/.</summary>
+        public static string BaseUrl;
         public static string Token;
         public static string TokenSecret;
         public static string ConsumerKey;
@@ -54,15 +56,15 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 string url = "";
                 if (model.TransactionType == TransactionType.PurchaseOrder)
                 {
-                    url = "https://" + Realm + ".restlets.api.netsuite.com/app/site/hosting/restlet.nl?script=164&deploy=9";
+                    url = BaseUrl + "app/site/hosting/restlet.nl?script=164&deploy=9";
                 }
                 else if(model.TransactionType == TransactionType.AdvancedReceiving)
                 {
-                    url = "https://" + Realm + ".restlets.api.netsuite.com/app/site/hosting/restlet.nl?script=164&deploy=1";
+                    url = BaseUrl + "app/site/hosting/restlet.nl?script=164&deploy=1";
                 }
                 else if (model.TransactionType == TransactionType.BatchRecord)
                 {
-                    url = "https://" + Realm + ".restlets.api.netsuite.com/app/site/hosting/restlet.nl?script=273&deploy=1";
+                    url = BaseUrl + "app/site/hosting/restlet.nl?script=273&deploy=1";
                 }
 
                 OAuth1Authenticator auth = OAuth1Authenticator.ForAccessToken(
@@ -207,15 +209,15 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 string url = "";
                 if (model.TransactionType == TransactionType.StockOut || model.TransactionType == TransactionType.StockOutRepack)
                 {
-                    url = "https://" + Realm + ".restlets.api.netsuite.com/app/site/hosting/restlet.nl?script=165&deploy=1";
+                    url = BaseUrl + "app/site/hosting/restlet.nl?script=165&deploy=1";
                 }
                 else if (model.TransactionType == TransactionType.BatchIssue)
                 {
-                    url = "https://" + Realm + ".restlets.api.netsuite.com/app/site/hosting/restlet.nl?script=165&deploy=2";
+                    url = BaseUrl + "app/site/hosting/restlet.nl?script=165&deploy=2";
                 }
                 else if (model.TransactionType == TransactionType.IntraTransfer)
                 {
-                    url = "https://" + Realm + ".restlets.api.netsuite.com/app/site/hosting/restlet.nl?script=165&deploy=3";
+                    url = BaseUrl + "app/site/hosting/restlet.nl?script=165&deploy=3";
                 }
 
                 OAuth1Authenticator auth = OAuth1Authenticator.ForAccessToken(
@@ -318,7 +320,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
             
             try
             {
-                string url = "https://" + Realm + ".restlets.api.netsuite.com/app/site/hosting/restlet.nl?script=171&deploy=1";
+                string url = BaseUrl + "app/site/hosting/restlet.nl?script=171&deploy=1";
 
                 OAuth1Authenticator auth = OAuth1Authenticator.ForAccessToken(
                     ConsumerKey,
