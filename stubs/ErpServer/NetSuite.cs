@@ -2,7 +2,7 @@
 // signed with OAuth 1.0a (HMAC-SHA256, token-based): the consumer key, token and signature are checked against
 // the ABJ settings and a missing or wrong one is refused with 401. Item receipts (script 164/273), fulfilments (165)
 // and adjustments (171) are kept and answered {"Success", "Message", "Receipt_Id"}. The port is NetSuite:Port of
-// this server's settings (5113), as the program names no NetSuite address in its appsettings.
+// this server's settings, else the port of the program's ABJ:BaseUrl (5113).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,7 +21,7 @@ namespace ErpServer
         public static Service Build()
         {
             var s = new Service("GARVONIA NetSuite");
-            s.Ports.Add(int.TryParse(Settings.Get("NetSuite:Port"), out int p) ? p : 5113);
+            s.Ports.Add(int.TryParse(Settings.Get("NetSuite:Port"), out int p) ? p : Settings.Port(null, "ABJ:BaseUrl", 5113));
             s.Map("POST", "app/site/hosting/restlet.nl", Restlet);
             return s;
         }
