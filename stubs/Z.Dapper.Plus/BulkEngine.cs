@@ -83,6 +83,22 @@ namespace Z.Dapper.Plus
             if (seen.Add(item)) result.Add(item);
         }
 
+        /// <summary>
+        /// The property names when every picked value is an anonymous object (x => new { x.A, x.B }) whose
+        /// members are all properties of the row class: the columns a chained action is to write. Else null.
+        /// </summary>
+        public static List<string> ColumnsNamed(Type rowType, List<object> picked)
+        {
+            if (picked.Count == 0 || picked.Any(p => p == null || !IsAnonymous(p.GetType()))) return null;
+            var names = picked[0].GetType().GetProperties().Select(p => p.Name).ToList();
+            return names.Count > 0 && names.All(n => rowType.GetProperty(n) != null) ? names : null;
+        }
+
+        private static bool IsAnonymous(Type t)
+        {
+            return t.IsDefined(typeof(CompilerGeneratedAttribute), false) && t.Name.Contains("AnonymousType");
+        }
+
         /// <summary>The list with each row once (the first time it comes).</summary>
         public static List<T> Distinct<T>(List<T> items)
         {

@@ -9,7 +9,8 @@ namespace Z.Dapper.Plus
     /// The rows an action has just written, to chain more actions on. Each step runs when it is called,
     /// after the steps before it, so identities set by them can be read.
     /// - AlsoBulkX(selectors): writes what the selectors pick from these same rows (or the given list);
-    ///   the chain stays on these rows.
+    ///   the chain stays on these rows. A selector that answers an anonymous object of the row's own
+    ///   properties (x => new { x.A }) names columns instead: these rows are written, those columns only.
     /// - ThenBulkX(selector): writes what the selector picks from these rows (from each row, or from the
     ///   whole list when the selector takes the list) and goes on from the picked rows.
     /// - ThenForEach: runs code on each row. BulkX: a new action on the same connection.
@@ -38,7 +39,10 @@ namespace Z.Dapper.Plus
                 {
                     if (item != null) picked.Add(selector(item));
                 }
-                BulkEngine.Execute(Context, kind, BulkEngine.Flatten(picked), null);
+                // x => new { x.A, x.B } names columns of these same rows: the action writes only those.
+                var columns = BulkEngine.ColumnsNamed(typeof(T), picked);
+                if (columns != null) BulkEngine.Execute(Context, kind, BulkEngine.Flatten(Items), new BulkSettings { ColumnInput = columns });
+                else BulkEngine.Execute(Context, kind, BulkEngine.Flatten(picked), null);
             }
             return this;
         }

@@ -39,6 +39,25 @@ namespace Cyrivel.Tests
                 new { palletId, bin, serial = "A" + palletId.ToString().PadLeft(7, '0') }));
         }
         [Fact]
+        public async Task Aps_generate_pallet_inserts_the_pallet_and_its_print_job_and_links_the_scanned_cartons_to_it()
+        {
+            Grant("Receiving", "POST");
+            if (Scalar("SELECT PrinterId FROM a_printer WHERE Type = 'Pallet' AND IsActive LIMIT 1") == null)
+                Insert("a_printer", new { CompanyId, Code = Unique("PRN"), Description = "pallet printer", Type = "Pallet", IsActive = 1, CreatedBy = 1 });
+            long warehouseId = Warehouse(Unique("WH"));
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long first = Serial(Unique("CTN"), sku, bin), second = Serial(Unique("CTN"), sku, bin);
+
+            JObject made = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v2/aps/Receiving/GeneratePallet", new { SerialList = new[] { first, second }, WarehouseId = warehouseId });
+
+            Assert.True((bool)made["success"], made.ToString());
+            string pallet = (string)made["serial"];
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @pallet AND IsPallet = 1 AND BinId = @bin", new { pallet, bin }));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId IN (@first, @second) AND ParentSerial = @pallet AND ItemMasterId = @item AND Qty = 1", new { first, second, pallet, item = sku.Item }));
+        }
+
+        [Fact]
         public async Task Split_takes_the_qty_off_the_mother_serial_into_the_paired_serial_and_refuses_more_than_it_holds()
         {
             Grant("Split", "C");

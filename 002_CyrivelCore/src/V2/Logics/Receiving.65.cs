@@ -147,7 +147,8 @@ namespace Cyrivel.Core.V2.Logics
                             // has its key; then the ParentSerial of the scanned serials is
                             // written. The AfterAction set up above runs only after these bulk
                             // actions.
-                            context.BulkInsert(palletserial).AlsoBulkInsert(x => x.a_printing_queue).AlsoBulkUpdate(x =>
+                            serials.ForEach(x => x.ParentSerial = palletserial.Serial);
+                            context.BulkInsert(palletserial).AlsoBulkInsert(x => x.a_printing_queue).BulkUpdate(serials, x =>
                             {
                                 return new
                                 {
