@@ -81,6 +81,29 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Ground_putaway_moves_the_pallet_and_its_cartons_to_a_rack_bin_of_the_pallet_warehouse_keeping_their_other_columns()
+        {
+            long otherRack = Bin(Unique("RACK"), Warehouse(Unique("WH")));
+            long warehouseId = Warehouse(Unique("WH"));
+            long rack = Bin(Unique("RACK"), warehouseId);
+            Scalar("UPDATE a_bin SET IsRack = 1 WHERE BinId IN (@otherRack, @rack)", new { otherRack, rack });
+            long staging = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            string pallet = Unique("PL"), carton = Unique("CTN");
+            Serial(pallet, sku, staging);
+            Serial(carton, sku, staging);
+
+            JObject moved = await CallAsync(await LoginAsync(), HttpMethod.Post, "/api/v1/prilenor/middleware/Putaway/UpdateBinGroundPutaway", new
+            {
+                PalletSerial = pallet, AttachedItems = new[] { new { PalletSerial = pallet, Serial = carton } }
+            });
+
+            Assert.True((bool)moved["success"], moved.ToString());
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial IN (@pallet, @carton) AND BinId = @rack AND ItemMasterId = @item AND Qty = 1 AND IsReceived = 1 AND UpdatedDate IS NOT NULL",
+                new { pallet, carton, rack, item = sku.Item }));
+        }
+
+        [Fact]
         public async Task Item_master_creates_brand_group_item_and_uom_and_one_bad_item_rolls_back_the_batch()
         {
             string code = Unique("PI"), brand = Unique("BR"), group = Unique("GR"), other = Unique("PI");

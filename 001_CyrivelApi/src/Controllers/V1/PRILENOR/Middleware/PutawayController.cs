@@ -65,8 +65,10 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                     {
                         var Dapper = new DapperPlusContext(connection);
                         int binItemId = 0;
-                        var sql = "SELECT BinId, Code, Description, IsRack, IsActive FROM a_bin WHERE IsRack AND IsActive";
-                        var binQuery = await connection.QueryAsync<a_bin>(sql).ConfigureAwait(false);
+                        // The bin is taken from the warehouse the pallet is in.
+                        var sql = "SELECT BinId, Code, Description, IsRack, IsActive FROM a_bin WHERE IsRack AND IsActive AND ZoneId IN (SELECT ZoneId FROM a_zone WHERE WarehouseId = " +
+                            "(SELECT z.WarehouseId FROM a_item_serial s JOIN a_bin b ON b.BinId = s.BinId JOIN a_zone z ON z.ZoneId = b.ZoneId WHERE s.Serial = @PalletSerial LIMIT 1))";
+                        var binQuery = await connection.QueryAsync<a_bin>(sql, new { palletItems.PalletSerial }).ConfigureAwait(false);
                         if (binQuery != null && binQuery.Any())
                         {
                             // With several matching bins, the first row returned is used. The
@@ -86,7 +88,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
 
                         // BulkUpdate matches rows on the Serial column, so Serial is mapped as the
                         // key and only BinId and UpdatedDate are written for each row.
-                        DapperPlusManager.Entity<a_item_serial>().Table("a_item_serial").Identity(x => x.Serial);
+                        Dapper.Entity<a_item_serial>().Table("a_item_serial").Key(x => x.Serial).UseBulkOptions(x => x.ColumnInputExpression = c => new { c.BinId, c.UpdatedDate });
 
                         var serial = new List<a_item_serial>();
                         // The pallet itself is moved along with its attached items. For example, a
@@ -110,15 +112,16 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                             });
                         }
 
-                        connection.BulkUpdate(serial);
+                        Dapper.BulkUpdate(serial);
 
-                        // The transaction commits only here. An exception thrown earlier leaves
-                        // the scope without Complete, so disposal rolls back every bin change
-                        // together.
-                        scope.Complete();
                         resp.Success = true;
                         resp.Message = string.Format("Successfully updated {0} serials to ground bin {1}", serial.Count, binItemId);
                         Logger.Log(_userService.GetUserCompanyId(), "Data", string.Format("Success: Updated {0} serials to ground bin {1}", serial.Count, binItemId));
+                        // The transaction commits only here, after the log (whose company is
+                        // read from the database, which a completed scope refuses). An exception
+                        // thrown earlier leaves the scope without Complete, so disposal rolls back
+                        // every bin change together.
+                        scope.Complete();
                     }
                 }
             }
