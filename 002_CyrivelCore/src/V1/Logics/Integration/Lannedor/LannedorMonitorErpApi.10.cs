@@ -185,8 +185,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                                     CreatedDate = DateTime.Now
                                 };
 
-                                // Each picking detail hangs off its order detail, so inserting the
-                                // order graph also writes the picking lines.
+                                // Each picking detail hangs off its order detail, so the insert of
+                                // the order lines goes on to write the picking lines.
                                 order_detail.a_picking_detail.Add(pickingDetail);
                                 newOrder.a_order_detail.Add(order_detail);
                             }
@@ -214,12 +214,34 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                                         // commits them together or not at all.
                                         V2.DeadlockResilience.DapperExtensions.pipeline.Execute(() =>
                                         {
-                                            // Inserting the order graph first lets the identity
-                                            // mapping fill OrderId on newOrder. The reads below
-                                            // depend on that value, and on PickingId from the next
-                                            // insert.
-                                            context.BulkInsert(newOrder);
-                                            context.BulkInsert(newPicking);
+                                            // The order is inserted first so the identity mapping
+                                            // fills OrderId on newOrder; the picking and the order
+                                            // lines then take that OrderId, and the picking lines
+                                            // take their order line's OrderDetailId and the
+                                            // PickingId. The reads below depend on these values.
+                                            context.BulkInsert(newOrder)
+                                                .AlsoBulkInsert(s =>
+                                                {
+                                                    newPicking.OrderId = s.OrderId;
+                                                    return newPicking;
+                                                })
+                                                .ThenBulkInsert(s =>
+                                                {
+                                                    foreach (var orderDetail in s.a_order_detail)
+                                                    {
+                                                        orderDetail.OrderId = s.OrderId;
+                                                    }
+                                                    return s.a_order_detail;
+                                                })
+                                                .ThenBulkInsert(s =>
+                                                {
+                                                    foreach (var pickingDetail in s.a_picking_detail)
+                                                    {
+                                                        pickingDetail.OrderDetailId = s.OrderDetailId;
+                                                        pickingDetail.PickingId = newPicking.PickingId;
+                                                    }
+                                                    return s.a_picking_detail;
+                                                });
                                         });
 
                                         scope.Complete();

@@ -104,7 +104,14 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                                 dapperContext.Entity<a_receiving>().Identity(s => s.ReceivingId);
                                 DapperExtensions.pipeline.Execute(() =>
                                 {
-                                    dapperContext.BulkInsert(newReceiving);
+                                    dapperContext.BulkInsert(newReceiving).ThenBulkInsert(s =>
+                                    {
+                                        foreach (var receivingDetail in s.a_receiving_detail)
+                                        {
+                                            receivingDetail.ReceivingId = s.ReceivingId;
+                                        }
+                                        return s.a_receiving_detail;
+                                    });
                                 });
                                 // Header and details commit together, and only when the scope
                                 // completes; the order transaction step below runs outside this

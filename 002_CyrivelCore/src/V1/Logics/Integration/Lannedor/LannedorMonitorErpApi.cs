@@ -113,6 +113,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
             }
 
             await _logger.LogAsync(_compId, "SyncOrders", "Sync Orders end.");
+            resp.success = true;
             return resp;
         }
 
