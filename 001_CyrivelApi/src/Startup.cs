@@ -529,11 +529,11 @@ namespace Cyrivel.Api
             EmailHelper.Port = int.Parse(_configuration["SMTP:SMTPPort"]);
             EmailHelper.EnableSSL = bool.Parse(_configuration["SMTP:SMTPEnabledSMTP"]);
 
-            EmailHelper.Sender = _configuration["SMTP:SMTPAccount"];
-            EmailHelper.Password = _configuration["SMTP:SMTPPassword"];
-            EmailHelper.Host = _configuration["SMTP:SMTPHost"];
-            EmailHelper.Port = int.Parse(_configuration["SMTP:SMTPPort"]);
-            EmailHelper.EnableSSL = bool.Parse(_configuration["SMTP:SMTPEnabledSMTP"]);
+            Cyrivel.Core.Helpers.EmailHelper.Sender = _configuration["SMTP:SMTPAccount"];
+            Cyrivel.Core.Helpers.EmailHelper.Password = _configuration["SMTP:SMTPPassword"];
+            Cyrivel.Core.Helpers.EmailHelper.Host = _configuration["SMTP:SMTPHost"];
+            Cyrivel.Core.Helpers.EmailHelper.Port = int.Parse(_configuration["SMTP:SMTPPort"]);
+            Cyrivel.Core.Helpers.EmailHelper.EnableSSL = bool.Parse(_configuration["SMTP:SMTPEnabledSMTP"]);
 
             AclHelper.UpdateApkOnline = bool.Parse(_configuration["MobileAPP:UpdateOnline"]);
             AclHelper.UpdateApkUrl = _configuration["MobileAPP:ApkUrl"];
@@ -558,6 +558,7 @@ namespace Cyrivel.Api
             OracleNetSuiteAPI.TokenSecret = _configuration["ABJ:TokenSecret"];
             OracleNetSuiteAPI.ConsumerKey = _configuration["ABJ:ConsumerKey"];
             OracleNetSuiteAPI.ConsumerSecret = _configuration["ABJ:ConsumerSecret"];
+            OracleNetSuiteAPI.BaseUrl = _configuration["ABJ:BaseUrl"];
             #endregion --ABJ--
 
             #region --pelvilix--
@@ -734,7 +735,10 @@ namespace Cyrivel.Api
 
             ServerMode.IsCloud = bool.Parse(_configuration["Mode:IsCloud"]);
 
+            Cyrivel.Core.Helpers.NotificationHelper.PushNotificationUrl = _configuration["FirebaseMessaging:URISettings:SendUrl"];
             Cyrivel.Core.Helpers.NotificationHelper.InitializePushNotification();
+            Cyrivel.Api.Controllers.V1.DSR.OrderController.GeocodeUrl = _configuration["GoogleGeocoding:URISettings:GeocodeUrl"];
+            Cyrivel.Api.Controllers.V1.DSR.OrderController.Google_API_Key = _configuration["GoogleGeocoding:AuthSettings:ApiKey"];
 
             ApiKeyAuthorizeAttribute.ApiKeyAuthenticationList = _configuration.GetSection("ApiKeyAuthentication").Get<List<Middleware.ApiKeyAuthentication>>();
 
