@@ -86,5 +86,43 @@ namespace Cyrivel.Tests
             HttpResponseMessage again = await ApiKeyClient().PostAsync("/api/v1/dorvanix/sap/Inbound/PostOrderStatus", Json(close));
             Assert.Contains("already received/closed", await again.Content.ReadAsStringAsync());
         }
+
+        [Fact]
+        public async Task Cancelling_a_po_saves_it_cancelled_and_takes_its_received_serial_out_of_stock_without_copying_it()
+        {
+            string poNumber = Unique("PO"), serial = Unique("SN");
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(serial, sku, Bin(Unique("RCV"), warehouseId, receiving: true));
+            long poId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = poNumber, DocType = "PO", IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = poId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = poId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+
+            JObject cancelled = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/dorvanix/sap/Inbound/PostOrderStatus", new { DocType = "PO", OrderNumber = poNumber, Status = "", DeletionFlag = "1" });
+
+            Assert.True((bool)cancelled["responseDetail"][0]["success"], cancelled.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingId = @poId AND r.IsCancelled = 1 AND r.CancelledBy IS NOT NULL AND d.DeactivatedBy IS NOT NULL", new { poId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial", new { serial }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 0 AND ReceivedDate IS NULL", new { serialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId WHERE d.ItemSerialId = @serialId AND t.TranType = 'CancelReceiving'", new { serialId }));
+        }
+
+        [Fact]
+        public async Task Contract_for_an_unknown_company_code_makes_its_warehouse_and_answers_with_the_work_order_it_created()
+        {
+            string companyCode = Unique("WH"), storeCode = Unique("EN"), orderId = Unique("WO"), code = Unique("SKU");
+            Sku(code);
+            var contract = new { CompanyCode = companyCode, StoreCode = storeCode, OrderId = orderId, ContractReferenceNumber = "C1", ContractStatus = "OPEN", SupplierDescription = "SUP", VendorDescription = "VEN", VendorId = "V1",
+                OrderDate = "2026-12-14T00:00:00", Details = new[] { new { Sku = code, UOM = "PCS", OrderedQty = 2 } } };
+
+            Task<JObject> call = CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/dorvanix/sap/Contract", contract);
+            Assert.Same(call, await Task.WhenAny(call, Task.Delay(TimeSpan.FromSeconds(30))));
+
+            Assert.Equal(orderId + "-C1", (string)call.Result["data"]["cyrivelRef"]);
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_warehouse w ON w.WarehouseId = r.WarehouseId JOIN a_entity e ON e.EntityId = w.EntityId
+                JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId JOIN a_item_master m ON m.ItemMasterId = d.ItemMasterId
+                WHERE r.ReceivingRefNo = @refNo AND r.ReceivingMode = 'PO' AND w.Code = @companyCode AND e.Code = @storeCode AND m.Code = @code AND d.ExpectedQty = 2",
+                new { refNo = orderId + "-C1", companyCode, storeCode, code }));
+        }
     }
 }

@@ -36,8 +36,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX {
         /// returns a response and never rethrows; failures come back as Success = false.
         /// </summary>
         async private Task<DetailedResponseFormat> CancelPO(Int32 compId, Int32 userId, DorvanixOrderStatusJson data, Cyrivel.Core.V2.Helpers.LogHelper logger, CyrivelDataEntities db, a_receiving existReceiving) {
-            // These header changes are made on the tracked entity only; nothing in this method
-            // saves it, so they persist only if the caller saves the context.
+            // These header changes are made on the tracked entity and saved with the context below.
             existReceiving.IsCancelled = true;
             existReceiving.CancelledBy = userId;
             existReceiving.CancelledDate = DateTime.Now;
@@ -258,10 +257,11 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX {
                                                                                     x.a_bin_summary_log.ToList().ForEach(s => s.BinSummaryId = x.BinSummaryId);
                                                                             });
 
-                            // The serial rows go through BulkInsert inside the shared pipeline,
-                            // which DapperExtensions sets up.
+                            // The serial rows go through BulkUpdate inside the shared pipeline,
+                            // which DapperExtensions sets up, with the receiving changes tracked by db.
                             DapperExtensions.pipeline.Execute(() => {
-                                context.BulkInsert(dapperItemSerial);
+                                context.BulkUpdate(dapperItemSerial);
+                                db.SaveChanges();
                             });
 
                             if (dapperSerialTransactions.Count > 0) {

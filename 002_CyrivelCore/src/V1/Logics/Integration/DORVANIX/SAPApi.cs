@@ -139,7 +139,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                     // CompanyCode as the warehouse code.
                     a_warehouse warehouse = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == data.CompanyCode && s.a_entity.Code == data.StoreCode)
                                         ?? await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == data.CompanyCode)
-                                        ?? new a_warehouse { WarehouseId = await GetWarehouseId(compId, userId, data.StoreCode!, data.CompanyCode!) };
+                                        ?? await db.a_warehouse.FindAsync(await GetWarehouseId(compId, userId, data.StoreCode!, data.CompanyCode!));
 
                     // FirstOrDefaultAsync on an int projection yields 0 when no row matches, so a
                     // missing status silently becomes id 0. FG and MHP are found by the warehouse
@@ -220,7 +220,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                        .ForContext("RequestUser", username)
                        .ForContext("RequestMessage", data)
                        .ForContext("ResponseBody", validation_error)
-                       .Information("[Incoming] Work Order Created, InboundOrder: {@InboundOrder}", exist);
+                       .Information("[Incoming] Work Order Created, InboundOrder: {@InboundOrder}", db.Entry(exist).CurrentValues.ToObject());
 
                     return new JsonDetailedResponse
                     {
