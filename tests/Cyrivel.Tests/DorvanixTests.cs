@@ -54,5 +54,26 @@ namespace Cyrivel.Tests
             JObject closed = await CallAsync(client, HttpMethod.Put, "/api/v2/dorvanix/StockCount/UpdateStockCount", scan);
             Assert.False((bool)closed["success"]);
         }
+
+        [Fact]
+        public async Task Dc_transfer_receiving_matches_the_sap_line_number_of_the_transfer_order_and_receives_its_serial_at_the_destination()
+        {
+            string orderNo = Unique("STO"), from = Unique("WH"), to = Unique("WH"), code = Unique("SKU"), epc = Unique("EPC");
+            long fromId = Warehouse(from), toId = Warehouse(to);
+            long staging = Bin(Unique("RCV"), toId, receiving: true);
+            var sku = Sku(code);
+            JObject created = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/dorvanix/sap/Outbound/PostSTORPODO",
+                new { OrderNumber = orderNo, OrderType = "STO", SupplyingSite = from, ReceivingSite = to, DocumentDate = "20261214", Details = new[] { new { OrderLineNumber = "10", Qty = 1, Sku = code } } });
+            Assert.True((bool)created["responseDetail"][0]["success"], created.ToString());
+            long serialId = Insert("a_item_serial", new { Serial = epc, EncodedEPC = epc, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("BIN"), fromId), Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, IsIssued = 1, IsTransferTransit = 1, CreatedBy = 1, EntityId = 1 });
+            long pickingSerial = Insert("a_picking_serial", new { PickingDetailId = Scalar("SELECT pd.PickingDetailId FROM a_picking_detail pd JOIN a_picking p ON p.PickingId = pd.PickingId WHERE p.RefNo = @orderNo", new { orderNo }), ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+            Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = Scalar("SELECT dd.DeliveryOrderDetailId FROM a_delivery_order_detail dd JOIN a_delivery_order d ON d.DeliveryOrderId = dd.DeliveryOrderId WHERE d.DeliveryRefNo = @orderNo", new { orderNo }), PickingSerialId = pickingSerial, ItemSerialId = serialId });
+
+            JObject received = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/Dorvanix/Dc/Inbound/RDOReceiving",
+                new { CyrivelReferenceNumber = orderNo, ExternRDOKey = Unique("RDO"), StorerKey = to, Details = new[] { new { CartonId = "C1", EPC = epc, ExternLineNo = "10" } } });
+
+            Assert.True((bool)received["responseDetail"][0]["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND BinId = @staging AND IsReceived = 1 AND IsTransferTransit = 0", new { serialId, staging }));
+        }
     }
 }

@@ -169,6 +169,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         {
                             OrderId = newOrder.OrderId,
                             LineNo = orderLineNo,
+                            ExternLineNo = orderDetail.OrderLineNumber,
                             ItemMasterId = itemMasterId,
                             ItemUomId = itemUomId,
                             Qty = orderDetail.Qty,
