@@ -83,5 +83,56 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @gtin AND BinId = @staging AND Qty = 100", new { gtin = tag.Gtin, staging }));
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE EncodedEPC = 'NOT-A-TAG' AND BinId = @staging", new { staging }));
         }
+
+        [Fact]
+        public async Task Pairing_receive_of_an_asn_from_the_erp_registers_each_new_tag_and_links_it_to_the_asn_line()
+        {
+            Grant("POASNReceipt", "Create");
+            Grant("Receiving", "Read");
+            string warehouse = Unique("WH"), asnNo = Unique("ASN"), code = Unique("SKU"), epc = Tag().Epc;
+            long warehouseId = Warehouse(warehouse);
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            Insert("a_sub_warehouse", new { WarehouseId = warehouseId, Code = "M1APRV", Description = "M1APRV", IsActive = 1, CreatedBy = 1 });
+            var sku = Sku(code);
+            HttpClient client = await LoginAsync();
+            JObject asn = await CallAsync(client, HttpMethod.Post, "/api/v1/pelvilix/Receiving/ReceivingOrder", new { WarehouseId = warehouse, DocType = "ASN", ReceivingRefNo = asnNo, DocDate = "20261214", OrderDate = "20261214",
+                VendorId = Unique("VEN"), Details = new[] { new { LineNo = "1", ItemCode = code, Qty = 1, SupplierRefNo = Unique("PO"), CtnNumber = "CTN1" } } });
+            Assert.True((bool)asn["responseDetail"][0]["success"], asn.ToString());
+            long receivingId = (long)Scalar("SELECT ReceivingId FROM a_receiving WHERE ReceivingRefNo = @asnNo", new { asnNo });
+
+            JObject received = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Receiving/UpdateReceivingOrder", new
+            {
+                IsPairing = true,
+                SubmissionId = DateTime.Now.Ticks,
+                ReceivingId = receivingId,
+                Warehouse = new { WarehouseId = warehouseId },
+                ItemSerialList = new[] { new { IsRfid = true, EpcNo = epc, SerialNo = epc, ItemMasterId = sku.Item, ItemUomId = sku.Uom, ItemMasterCode = code, Qty = 1 } }
+            });
+
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId JOIN a_receiving_serial rs ON rs.ReceivingDetailId = d.ReceivingDetailId
+                JOIN a_item_serial s ON s.ItemSerialId = rs.ItemSerialId
+                WHERE r.ReceivingId = @receivingId AND r.IsReceived = 1 AND d.ReceivedQty = 1 AND s.EncodedEPC = @epc AND s.BinId = @staging AND s.IsReceived = 1", new { receivingId, epc, staging }));
+        }
+
+        [Fact]
+        public async Task Putaway_of_pelvilix_valrito_and_rennotra_moves_the_serial_into_the_given_bin()
+        {
+            Grant("Putaway", "Putaway");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true), shelf = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            HttpClient client = await LoginAsync();
+
+            foreach (string customer in new[] { "pelvilix", "valrito", "rennotra" })
+            {
+                long serialId = Serial(Unique("SN"), sku, staging);
+                JObject putaway = await CallAsync(client, HttpMethod.Post, "/api/v2/" + customer + "/Receiving/UpdateSerialBin",
+                    new { BinCode = shelf.ToString(), Warehouse = new { WarehouseId = warehouseId }, ItemSerialList = new[] { new { ItemSerialId = serialId } } });
+
+                Assert.True((bool)putaway["success"], customer + ": " + putaway);
+                Assert.Equal(shelf, Convert.ToInt64(Scalar("SELECT BinId FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId })));
+            }
+        }
     }
 }

@@ -414,6 +414,7 @@ namespace Cyrivel.Core.V2.Logics
                                 };
                                 newreceivingserial.a_item_serial = itemserial;
                                 itemserial.a_receiving_serial.Add(newreceivingserial);
+                                dapper_item_serial.Add(itemserial);
                                 selectedDetail.a_receiving_serial.Add(newreceivingserial);
                                 selectedDetail.ReceivedQty = selectedDetail.a_receiving_serial.Sum(x => x.Qty);
                                 if (intgModel != null && intgModel.Count > 0 && intgModel.Any(x => x.SUDO == orders.FirstOrDefault().ReceivingRefNo))
@@ -537,6 +538,7 @@ namespace Cyrivel.Core.V2.Logics
                         EmailHelper.SendInvalidScanEmail(compId, true, invalidNotif);
                     }
 
+                    pipeline.Execute(() => context.BulkInsert(dapper_item_serial.Where(x => x.ItemSerialId == 0).ToList()));
                     pipeline.Execute(SaveReceivingSerials);
 
                     pipeline.Execute(ReloadReceivingHeaders);

@@ -197,6 +197,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                                         receiving.SyncedDate = order_date;
                                         receiving.VendorId = vendor.VendorId;
                                         receiving.Remark = record.Remark;
+                                        receiving.SourceBin = Core.V2.Models.WarehouseZoneTypeEnum.RECEIVING.ToString();
                                         receiving.IsActive = true;
                                         receiving.CreatedBy = UserId;
                                         receiving.CreatedDate = DateTime.Now;

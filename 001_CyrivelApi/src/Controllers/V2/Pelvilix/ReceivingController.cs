@@ -1703,6 +1703,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
                 ActionType.Putaway.ToString(), ControllerType.Putaway.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
+                Logics.Receiving.UpdateSerialBin(_userService.GetUserCompanyId(), _userService.GetUserId(), _userService.GetUsername(), HttpContext.Connection.RemoteIpAddress.ToString(), int.Parse(putawayList.BinCode), putawayList);
                 resp.Success = true;
                 resp.Message = "Serials have done putaway";
                 _localDataService.SaveLocalData(HttpContext, _userService.GetUserCompanyId(), _userService.GetUserId(), putawayList, _userService.GetUsername(), "UpdateSerialBin");

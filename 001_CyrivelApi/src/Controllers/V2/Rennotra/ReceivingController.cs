@@ -1773,6 +1773,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
 
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Putaway.ToString(), ControllerType.Putaway.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
+                Receiving.UpdateSerialBin(_userService.GetUserCompanyId(), _userService.GetUserId(), _userService.GetUsername(), HttpContext.Connection.RemoteIpAddress.ToString(), int.Parse(putawayList.BinCode), putawayList);
                 resp.Success = true;
                 resp.Message = "Serials have done putaway";
             }

@@ -2141,6 +2141,9 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     $"{JsonDataClass.ActionType.Putaway}",
                     $"{JsonDataClass.ControllerType.Putaway}", HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
+                    Cyrivel.Core.V2.Logics.Receiving.UpdateSerialBin(_userService.GetUserCompanyId(), _userService.GetUserId(),
+                        _userService.GetUsername(), HttpContext.Connection.RemoteIpAddress.ToString(), int.Parse(putawayList.BinCode), putawayList);
+
                     resp.Success = true;
                     resp.Message = "Serials have done putaway";
                 }
