@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -56,6 +57,48 @@ namespace Cyrivel.Tests
 
             JObject again = await CallAsync(client, HttpMethod.Put, "/api/v2/pelvilix/MarkSold/UpdateMarkSoldBySerials", sold);
             Assert.False((bool)again["success"]);
+        }
+
+        [Fact]
+        public async Task Stock_count_by_location_lists_its_bins_and_the_revamped_scan_adds_up_each_serials_count()
+        {
+            Grant("StockTake", "ApiRead");
+            string warehouse = Unique("WH"), bin = Unique("BIN"), epc = Unique("EPC");
+            long warehouseId = Warehouse(warehouse);
+            long countId = Insert("a_stock_count", new { WarehouseId = warehouseId, RefNo = Unique("SC"), Type = "ByLocation", IsActive = 1, CreatedBy = 1 });
+            Insert("a_stock_count_parameter", new { StockCountId = countId, BinId = Bin(bin, warehouseId) });
+            HttpClient client = await LoginAsync();
+
+            JObject count = await CallAsync(client, HttpMethod.Put, "/api/v2/pelvilix/StockCount/GetStockCount", new { Warehouse = new { Code = warehouse }, DocType = "ByLocation" });
+            Assert.True((bool)count["success"], count.ToString());
+            Assert.Equal(bin, (string)count["locations"].Single()["code"]);
+
+            var scan = new { Warehouse = warehouse, ScannedSerialList = new[] { new { Serial = epc, Qty = 1, IsRFID = true } } };
+            JObject first = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/StockCount/UpdateStockCountRevamp", scan);
+            JObject again = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/StockCount/UpdateStockCountRevamp", scan);
+            Assert.True((bool)first["success"] && (bool)again["success"], first.ToString() + again);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_stock_count_entry WHERE StockCountId = @countId AND EPC = @epc AND Count = 2 AND IsRFID = 1 AND WarehouseId = @warehouseId", new { countId, epc, warehouseId }));
+        }
+
+        [Fact]
+        public async Task Sync_sys_logs_stores_the_device_logs_in_the_order_they_happened()
+        {
+            Grant("Sync", "Read");
+            string device = Unique("DEV");
+            HttpClient client = await LoginAsync();
+
+            JObject synced = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Sync/SyncSysLogs", new
+            {
+                SysLogs = new[]
+                {
+                    new { LogId = 2, ErrorCode = "E2", DeviceId = device, Username = "admin", LogDate = new { UtcDateTime = "2026-12-14T02:00:00Z" } },
+                    new { LogId = 1, ErrorCode = "E1", DeviceId = device, Username = "admin", LogDate = new { UtcDateTime = "2026-12-14T01:00:00Z" } }
+                }
+            });
+
+            Assert.True((bool)synced["success"], synced.ToString());
+            Assert.Equal("1", (string)Scalar("SELECT Operation FROM a_system_exception_log WHERE IncomingData LIKE @device ORDER BY SystemExceptionLogId LIMIT 1", new { device = "%" + device + "%" }));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_system_exception_log WHERE IncomingData LIKE @device AND IsHHT = 1", new { device = "%" + device + "%" }));
         }
     }
 }

@@ -106,6 +106,8 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
 
                                 binLocations.Add(loc);
                             }
+                            resp.Locations = binLocations;
+                            resp.Success = true;
                         }
                         else if (master.Type == StockCountType.ByVirtualZone.ToString() || master.Type == StockCountType.ByItemGroup.ToString() || master.Type == StockCountType.BySubGroup.ToString() ||
                             master.Type == StockCountType.BySubGroup2.ToString() || master.Type == StockCountType.ByItem.ToString())
@@ -159,6 +161,8 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                                     binLocations.Add(loc);
                                 }
                             }
+                            resp.Locations = binLocations;
+                            resp.Success = true;
                         }
                     }
                     else
@@ -966,6 +970,56 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
                 DbConnection connection = db.Database.Connection;
+                var sql = $"select * from a_stock_count a left join a_stock_count_entry b on a.StockCountId = b.StockCountId where a.WarehouseId = @Warehouse and a.Isactive and !a.IsCompleted";
+                var stockCountList = connection
+                .Query<a_stock_count, a_stock_count_entry, a_stock_count>(sql, (header, entry) =>
+                 {
+                     header.a_stock_count_entry = header.a_stock_count_entry ?? new List<a_stock_count_entry>();  // initialize if null
+                     if (entry != null)
+                         header.a_stock_count_entry.Add(entry);
+                     return header;
+
+                 }, new { Warehouse = warehouseId }, splitOn: "StockCountEntryId");
+
+                var stockCount = stockCountList
+                    .GroupBy(x => x.StockCountId)
+                    .Select(g =>
+                    {
+                        var theOne = g.First();
+                        if (theOne.a_stock_count_entry.Count != 0)
+                            theOne.a_stock_count_entry = g.Select(b => b.a_stock_count_entry.Single()).ToList();
+                        return theOne;
+                    })
+                    .FirstOrDefault();
+
+                if (stockCount != null)
+                {
+                    foreach (var serial in serialList)
+                    {
+                        var entry = stockCount.a_stock_count_entry.FirstOrDefault(x => x.EPC == serial.Serial);
+
+                        if (entry != null)
+                        {
+                            entry.Count += serial.Qty;
+                        }
+                        else
+                        {
+                            a_stock_count_entry newEntry = new a_stock_count_entry
+                            {
+                                StockCountId = stockCount.StockCountId,
+                                EPC = serial.Serial,
+                                Count = serial.Qty,
+                                IsRFID = serial.IsRFID,
+                                ScannedBy = userId,
+                                ScannedDate = DateTime.Now,
+                                WarehouseId = warehouseId
+                            };
+
+                            stockCount.a_stock_count_entry.Add(newEntry);
+                        }
+                    }
+                    connection.BulkMerge(stockCount).AlsoBulkMerge(x => x.a_stock_count_entry);
+                }
             }
         }
 
