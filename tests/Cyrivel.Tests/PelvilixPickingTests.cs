@@ -1,3 +1,4 @@
+using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -53,13 +54,16 @@ namespace Cyrivel.Tests
             long bin = Bin(Unique("BIN"), fromId);
             var sku = Sku(Unique("SKU"));
             string serial = Unique("SN");
+            var stocked = Sku(Unique("SKU"));
+            long stockedId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = stocked.Item, ItemUomId = stocked.Uom, BinId = bin, Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
             HttpClient client = await LoginAsync();
 
             JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Picking/CreateTransferPicking_V2", new
             {
                 Warehouse = new { WarehouseId = fromId },
                 DestinationLocation = new { WarehouseId = toId, IsVSFA = true },
-                ItemSerialList = new[] { new { ItemSerialId = 0, ItemMasterCode = serial, BinId = bin, Qty = 3, ItemMasterId = sku.Item, ItemUomId = sku.Uom } }
+                ItemSerialList = new[] { new { ItemSerialId = 0L, ItemMasterCode = serial, BinId = bin, Qty = 3, ItemMasterId = sku.Item, ItemUomId = sku.Uom },
+                    new { ItemSerialId = stockedId, ItemMasterCode = "", BinId = bin, Qty = 2, ItemMasterId = stocked.Item, ItemUomId = stocked.Uom } }
             });
 
             Assert.True((bool)picked["success"], picked.ToString());
@@ -70,6 +74,7 @@ namespace Cyrivel.Tests
                 WHERE s.Serial = @serial AND s.BinId = @bin AND ps.Qty = 3 AND ps.BinId = @bin AND pd.PickedQty = 3 AND od.ItemMasterId = @item AND od.IssuedQty = 3
                 AND o.DocType = 'DODN' AND o.IsTransfer = 1 AND o.IsIssued = 1 AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId AND p.IsIssued = 1 AND d.OrderId = o.OrderId AND d.IsIssued = 1 AND d.IsReceived = 0",
                 new { serial, bin, item = sku.Item, fromId, toId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking_serial ps JOIN a_item_serial s ON s.ItemSerialId = ps.ItemSerialId WHERE ps.ItemSerialId = @stockedId AND ps.Qty = 2 AND s.Qty = 3", new { stockedId }));
         }
 
         [Fact]
@@ -100,6 +105,7 @@ namespace Cyrivel.Tests
                 AND o.DocType = 'DODN' AND o.IsTransfer = 1 AND o.IsIssued = 1 AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId
                 AND p.IsIssued = 1 AND d.OrderId = o.OrderId AND d.IsIssued = 1 AND d.IsReceived = 0",
                 new { serialId, item = sku.Item, fromId, toId }));
+            Assert.Equal(3m, (decimal)Scalar("SELECT Qty FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId }));
         }
 
         [Fact]
@@ -112,6 +118,11 @@ namespace Cyrivel.Tests
             Scalar("UPDATE a_item_master SET TrackByRFID = 0 WHERE ItemMasterId = @Item", new { sku.Item });
             string serial = Unique("SN");
             Insert("a_item_serial", new { Serial = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1, SubWarehouseId = fromSub });
+            var tagged = Sku(Unique("SKU"));
+            Scalar("UPDATE a_item_master SET TrackByRFID = 1 WHERE ItemMasterId = @Item", new { tagged.Item });
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 24).ToUpperInvariant();
+            long tagId = Serial(tag, tagged, bin);
+            Scalar("UPDATE a_item_serial SET SubWarehouseId = @fromSub WHERE ItemSerialId = @tagId", new { fromSub, tagId });
             HttpClient client = await LoginAsync();
 
             JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Picking/CreateSubWhTransferPicking", new
@@ -119,7 +130,8 @@ namespace Cyrivel.Tests
                 Warehouse = new { WarehouseId = warehouseId },
                 SubWarehouse = new { WarehouseId = fromSub },
                 DestinationSubWarehouse = new { WarehouseId = toSub },
-                ItemSerialList = new[] { new { SerialNo = serial, BinId = bin, Qty = 2, ItemMasterId = sku.Item, ItemUomId = sku.Uom } }
+                ItemSerialList = new[] { new { SerialNo = serial, BinId = bin, Qty = 2, ItemMasterId = sku.Item, ItemUomId = sku.Uom },
+                    new { SerialNo = tag, BinId = bin, Qty = 1, ItemMasterId = tagged.Item, ItemUomId = tagged.Uom } }
             });
 
             Assert.True((bool)picked["success"], picked.ToString());
@@ -132,6 +144,9 @@ namespace Cyrivel.Tests
                 AND o.DocType = 'DODN' AND o.IsIssued = 1 AND o.WarehouseId = @warehouseId AND o.SubWarehouseId = @fromSub AND o.DestinationSubWarehouseId = @toSub
                 AND p.IsIssued = 1 AND d.OrderId = o.OrderId AND d.IsReceived = 1 AND dd.ReceivedQty = 2 AND ds.IsReceived = 1",
                 new { serial, bin, item = sku.Item, warehouseId, fromSub, toSub }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial AND SubWarehouseId = @fromSub AND Qty = 3", new { serial, fromSub }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial AND SubWarehouseId = @toSub AND Qty = 2 AND BinId = @bin AND IsReceived = 1", new { serial, toSub, bin }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @tagId AND SubWarehouseId = @toSub AND Qty = 1", new { tagId, toSub }));
         }
     }
 }

@@ -415,6 +415,7 @@ namespace Cyrivel.Core.V2.Logics
 					using (DbTransaction transaction = connection.BeginTransaction())
 					{
 						DapperExtensions.pipeline.Execute(() => DapperPlusContext.Insert(order));
+						DapperExtensions.pipeline.Execute(() => DapperPlusContext.BulkUpdate(result));
 						transaction.Commit();
 					}
 

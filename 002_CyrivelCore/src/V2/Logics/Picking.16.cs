@@ -168,6 +168,13 @@ namespace Cyrivel.Core.V2.Logics
 
                 DapperExtensions.pipeline.Execute(() => context.BulkInsert());
 
+                // Registered serials (ItemSerialId above zero) are loaded with their item master.
+                var registeredSerialIds = pickingList.ItemSerialList.Where(x => x.ItemSerialId > 0).Select(x => x.ItemSerialId).Distinct().ToList();
+                if (registeredSerialIds.Any())
+                {
+                    DapperExtensions.pipeline.Execute(() => result = connection.Query<a_item_serial, a_item_master, a_item_serial>("select * from a_item_serial a inner join a_item_master b on a.ItemMasterId = b.ItemMasterId where a.ItemSerialId in @ItemSerialId", (s, m) => { s.a_item_master = m; return s; }, new { ItemSerialId = registeredSerialIds }, splitOn: "ItemMasterId").ToList());
+                }
+
                 // A serial with ItemSerialId zero or below is not registered yet. Only these are
                 // inserted as new a_item_serial rows.
                 var selectedSerials = pickingList.ItemSerialList.Where(x => x.ItemSerialId <= 0).ToList();
@@ -257,8 +264,8 @@ namespace Cyrivel.Core.V2.Logics
                     result.AddRange(newSerials);
                 }
 
-                // result stays null only when no new serials were supplied. In that case nothing
-                // is picked, yet the response still reports success with "Serials not found".
+                // result stays null only when no serials were supplied. In that case nothing is
+                // picked, yet the response still reports success with "Serials not found".
                 if (result != null)
                 {
                     List<a_item_serial> serials = result.ToList();

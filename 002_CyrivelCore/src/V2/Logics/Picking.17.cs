@@ -135,9 +135,9 @@ namespace Cyrivel.Core.V2.Logics
                         // Scanned entries are matched to stock rows by serial number. Only the
                         // first match is used.
                         var serial = result.FirstOrDefault(x => x.Serial == srl.SerialNo);
-                        // RFID-tracked items are matched on EncodedEPC and adjusted by the stock
-                        // row's quantity. Other items are matched on Serial and adjusted by the
-                        // scanned quantity.
+                        // RFID-tracked items are matched on EncodedEPC, other items on Serial; both
+                        // are adjusted by the scanned quantity (the source row may be the scanned
+                        // row itself).
                         if (serial.a_item_master.TrackByRFID.Value)
                         {
                             // Only serials of 24 or more characters have their sub-warehouse moved
@@ -152,19 +152,19 @@ namespace Cyrivel.Core.V2.Logics
                             {
                                 // The quantity is taken off the source row first. For example, a
                                 // source of 10 with 4 moved leaves 6.
-                                oriItemMasterSerial.Qty = oriItemMasterSerial.Qty - serial.Qty;
+                                oriItemMasterSerial.Qty = oriItemMasterSerial.Qty - srl.Qty;
                                 // Removing and re-adding moves the row to the end of the list.
                                 // Later FirstOrDefault lookups in this loop then reach other
                                 // matching rows first.
                                 result.Remove(oriItemMasterSerial);
                                 result.Add(oriItemMasterSerial);
-                                // A row with the same EPC and bin receives the moved quantity. If
-                                // none is found, a new received row is created in the destination
-                                // sub-warehouse.
-                                var toItemMasterSerial = result.FirstOrDefault(x => x.EncodedEPC == serial.EncodedEPC && x.BinId == oriItemMasterSerial.BinId);
+                                // A row with the same EPC and bin in the destination sub-warehouse
+                                // receives the moved quantity. If none is found, a new received row
+                                // is created there.
+                                var toItemMasterSerial = result.FirstOrDefault(x => x.EncodedEPC == serial.EncodedEPC && x.BinId == oriItemMasterSerial.BinId && x.SubWarehouseId == pickingList.DestinationSubWarehouse.WarehouseId);
                                 if (toItemMasterSerial != null)
                                 {
-                                    toItemMasterSerial.Qty = toItemMasterSerial.Qty + serial.Qty;
+                                    toItemMasterSerial.Qty = toItemMasterSerial.Qty + srl.Qty;
                                     result.Remove(toItemMasterSerial);
                                     result.Add(toItemMasterSerial);
                                 }
@@ -176,7 +176,7 @@ namespace Cyrivel.Core.V2.Logics
                                     {
                                         Serial = oriItemMasterSerial.Serial,
                                         EncodedEPC = oriItemMasterSerial.Serial,
-                                        Qty = serial.Qty,
+                                        Qty = srl.Qty,
                                         IsReceived = true,
                                         ReceivedBy = local_userId,
                                         ReceivedDate = DateTime.Now,
@@ -205,7 +205,7 @@ namespace Cyrivel.Core.V2.Logics
                                 oriItemMasterSerial.Qty = oriItemMasterSerial.Qty - srl.Qty;
                                 result.Remove(oriItemMasterSerial);
                                 result.Add(oriItemMasterSerial);
-                                var toItemMasterSerial = result.FirstOrDefault(x => x.Serial == oriItemMasterSerial.Serial && x.BinId == oriItemMasterSerial.BinId);
+                                var toItemMasterSerial = result.FirstOrDefault(x => x.Serial == oriItemMasterSerial.Serial && x.BinId == oriItemMasterSerial.BinId && x.SubWarehouseId == pickingList.DestinationSubWarehouse.WarehouseId);
                                 if (toItemMasterSerial != null)
                                 {
                                     toItemMasterSerial.Qty = toItemMasterSerial.Qty + srl.Qty;
@@ -406,6 +406,7 @@ namespace Cyrivel.Core.V2.Logics
                         DapperExtensions.pipeline.Execute(() =>
                         {
                             context.Insert(order);
+                            context.BulkMerge(result);
                         });
                         trans.Commit();
                     }
