@@ -86,5 +86,19 @@ namespace Cyrivel.Tests
             Assert.True(await EventuallyAsync(() => Count(@"SELECT COUNT(*) FROM a_order_tran t JOIN a_order_tran_detail d ON d.OrderTranId = t.OrderTranId
                 WHERE t.DiscrepancyId = @discrepancyId AND d.DiscrepancyDetailId = @detailId AND d.IsEdited = 1 AND d.JsonNewValue LIKE '%""ReceivedQty"":1.0%'", new { discrepancyId, detailId }) == 1));
         }
+
+        [Fact]
+        public async Task Discrepancy_orders_by_location_list_the_open_discrepancy_for_the_seeded_admin_without_a_grant()
+        {
+            string to = Unique("WH"), discrepancyNo = Unique("DIS");
+            long toId = Warehouse(to);
+            long discrepancyId = Insert("a_discrepancy", new { CompanyId, WarehouseId = toId, DiscrepancyRefNo = discrepancyNo, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject orders = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/GetAllDiscrepancyOrdersByLoc", new { Warehouse = new { Code = to }, IsReceiving = true });
+
+            Assert.True((bool)orders["success"], orders.ToString());
+            Assert.Contains(orders["orders"], x => (long)x["orderId"] == discrepancyId);
+        }
     }
 }
