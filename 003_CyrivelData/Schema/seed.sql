@@ -100,14 +100,26 @@ VALUES
   (4, 1, 4, 1, 1, NOW()), (5, 1, 5, 1, 1, NOW()), (6, 1, 6, 1, 1, NOW()),
   (7, 1, 7, 1, 1, NOW()), (8, 1, 8, 1, 1, NOW()), (9, 1, 9, 1, 1, NOW());
 
--- Users the code looks up by name (no password: none can log in). rootadmin: see "API key" above.
+-- Users the code looks up by name (no password: neither can log in). rootadmin: see "API key" above.
+-- sysadmin: NotificationHelper.SendSystemWebNotification sends system notices as that user.
 INSERT INTO `a_user`
   (`EntityId`, `Username`, `Password`, `FirstName`, `LastName`, `UserGroupId`, `WarehouseId`,
    `AllowUnitCostView`, `AllowUnitPriceView`, `TempPasswordUsed`, `IsSystem`, `IsActive`, `CreatedBy`, `CreatedDate`,
    `NeedReset`, `GlobalApprovalLevel`)
 SELECT 1, n.`Username`, NULL, n.`FirstName`, 'User', 1, 1, 1, 1, 0, 1, 1, 1, NOW(), 0, 0
-FROM (SELECT 'rootadmin' AS `Username`, 'Root' AS `FirstName`) n
+FROM (SELECT 'rootadmin' AS `Username`, 'Root' AS `FirstName` UNION ALL SELECT 'sysadmin', 'System') n
 WHERE NOT EXISTS (SELECT 1 FROM `a_user` u WHERE u.`Username` = n.`Username`);
+
+-- Web notifications: the message type 'System' (SendSystemWebNotification), and the web portal that
+-- NotificationHelper signals at CurrentSystemURL + "/SignalR" (hub UserSessionHub): the portal stand-in.
+INSERT INTO `a_notification` (`CompanyId`, `Name`, `HasApprovalLevel`, `IsActive`)
+SELECT 1, 'System', 0, 1 FROM DUAL
+WHERE NOT EXISTS (SELECT 1 FROM `a_notification` WHERE `Name` = 'System');
+
+INSERT INTO `a_system_parameter` (`CompanyId`, `Name`, `Type`, `StringValue`)
+SELECT 1, 'CurrentSystemURL', 2, 'http://127.0.0.1:5118' FROM DUAL
+WHERE NOT EXISTS (SELECT 1 FROM `a_system_parameter` WHERE `CompanyId` = 1 AND `Name` = 'CurrentSystemURL');
+UPDATE `a_system_parameter` SET `StringValue` = 'http://127.0.0.1:5118' WHERE `CompanyId` = 1 AND `Name` = 'CurrentSystemURL';
 
 -- Rights: every (module Controller, action Name) pair that a built AclHelper.hasApiAccess call checks,
 -- one row each without regard to case. Each module, action and ADMIN right is added when missing
