@@ -4860,6 +4860,8 @@ ALTER TABLE `a_api_queue`
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `CreatedBy` int NOT NULL,
   ADD COLUMN IF NOT EXISTS `CreatedDate` datetime(3) NOT NULL;
+-- The given queue inserts name the request and its creator only; a new entry waits to be processed.
+ALTER TABLE `a_api_queue` ALTER COLUMN `IsProcessing` SET DEFAULT 0, ALTER COLUMN `IsPosted` SET DEFAULT 0;
 
 ALTER TABLE `a_api_retry`
   ADD COLUMN IF NOT EXISTS `TransactionId` varchar(255) NULL,
@@ -5442,6 +5444,9 @@ ALTER TABLE `a_disposal`
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `PostedCount` int NULL,
   ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL;
+-- The expired-serial disposal inserts warehouse, reference and creator only: an active, open order.
+ALTER TABLE `a_disposal` ALTER COLUMN `IsActive` SET DEFAULT 1, ALTER COLUMN `IsCancelled` SET DEFAULT 0, ALTER COLUMN `IsApproved` SET DEFAULT 0,
+  ALTER COLUMN `IsRejected` SET DEFAULT 0, ALTER COLUMN `IsSynced` SET DEFAULT 0, ALTER COLUMN `IsPosted` SET DEFAULT 0;
 
 ALTER TABLE `a_disposal_ext`
   ADD COLUMN IF NOT EXISTS `DisposalId` int NOT NULL,
@@ -5475,6 +5480,9 @@ ALTER TABLE `a_disposal_serial`
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `PostedCount` int NULL,
   ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL;
+-- Disposal serials are inserted with order, serial, reason and creator only.
+ALTER TABLE `a_disposal_serial` ALTER COLUMN `IsActive` SET DEFAULT 1, ALTER COLUMN `IsCompleted` SET DEFAULT 0, ALTER COLUMN `IsSynced` SET DEFAULT 0,
+  ALTER COLUMN `IsPosted` SET DEFAULT 0;
 
 ALTER TABLE `a_disposal_serial_image`
   ADD COLUMN IF NOT EXISTS `DisposalSerialId` int NOT NULL,
@@ -5496,6 +5504,8 @@ ALTER TABLE `a_dispose_reason`
   ADD COLUMN IF NOT EXISTS `UpdatedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `DeactivatedBy` int NULL,
   ADD COLUMN IF NOT EXISTS `DeactivatedDate` datetime(3) NULL;
+-- The EXPIRED reason is inserted with company, code and description only, then used as active.
+ALTER TABLE `a_dispose_reason` ALTER COLUMN `IsActive` SET DEFAULT 1;
 
 ALTER TABLE `a_dispose_reason_ext`
   ADD COLUMN IF NOT EXISTS `DisposeReasonId` int NOT NULL,
@@ -5586,6 +5596,8 @@ ALTER TABLE `a_invalid_scan`
   ADD COLUMN IF NOT EXISTS `StockAdjustmentId` bigint NULL,
   ADD COLUMN IF NOT EXISTS `StockAdjustmentNo` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `WrhsBinId` int NULL;
+-- The VSFA receiving inserts wrong scans without IsNotified: not notified yet.
+ALTER TABLE `a_invalid_scan` ALTER COLUMN `IsNotified` SET DEFAULT 0;
 
 ALTER TABLE `a_item_brand`
   ADD COLUMN IF NOT EXISTS `CompanyId` int NOT NULL,
@@ -5846,6 +5858,14 @@ ALTER TABLE `a_item_serial`
   ADD COLUMN IF NOT EXISTS `RegradedFlag` tinyint(1) NULL,
   ADD COLUMN IF NOT EXISTS `UPC11` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `RefHeadId` bigint NULL;
+-- Given inserts of serials (virtual cartons, containers) name only the item, bin, serial, quantity and a
+-- few flags, and the serials are read back as active stock.
+ALTER TABLE `a_item_serial` ALTER COLUMN `UnitCost` SET DEFAULT 0, ALTER COLUMN `UnitCost2` SET DEFAULT 0, ALTER COLUMN `UnitCost3` SET DEFAULT 0,
+  ALTER COLUMN `Qty` SET DEFAULT 0, ALTER COLUMN `Weight` SET DEFAULT 0, ALTER COLUMN `IsPallet` SET DEFAULT 0, ALTER COLUMN `HasChild` SET DEFAULT 0,
+  ALTER COLUMN `PrintedCount` SET DEFAULT 0, ALTER COLUMN `SplitCount` SET DEFAULT 0, ALTER COLUMN `IsActive` SET DEFAULT 1, ALTER COLUMN `IsReceived` SET DEFAULT 0,
+  ALTER COLUMN `IsQC` SET DEFAULT 0, ALTER COLUMN `IsReserved` SET DEFAULT 0, ALTER COLUMN `IsPicked` SET DEFAULT 0, ALTER COLUMN `IsIssued` SET DEFAULT 0,
+  ALTER COLUMN `IsTransferTransit` SET DEFAULT 0, ALTER COLUMN `IsSold` SET DEFAULT 0, ALTER COLUMN `IsMissing` SET DEFAULT 0, ALTER COLUMN `IsDisposalTransit` SET DEFAULT 0,
+  ALTER COLUMN `IsDisposed` SET DEFAULT 0, ALTER COLUMN `IsWriteOffTransit` SET DEFAULT 0, ALTER COLUMN `IsWriteOff` SET DEFAULT 0, ALTER COLUMN `IsLoanTransit` SET DEFAULT 0;
 
 ALTER TABLE `a_item_size`
   ADD COLUMN IF NOT EXISTS `CompanyId` int NOT NULL,

@@ -279,6 +279,20 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Obrinor_gantry_dispose_expired_puts_the_serials_on_a_new_active_disposal_with_the_expired_reason()
+        {
+            long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
+            HttpClient client = Factory.CreateClient();
+
+            JObject disposed = await CallAsync(client, HttpMethod.Post, "/api/v2/obrinor/Outbound/PostExpiredTransaction", new { UserId = 1, SerialList = new[] { serialId } });
+
+            Assert.True((bool)disposed["success"], disposed.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_disposal_serial s JOIN a_disposal d ON d.DisposalId = s.DisposalId JOIN a_dispose_reason r ON r.DisposeReasonId = s.DisposeReasonId
+                WHERE s.ItemSerialId = @serialId AND s.IsActive = 1 AND s.IsCompleted = 0 AND d.WarehouseId = @WarehouseId AND d.IsActive = 1 AND d.IsApproved = 0 AND d.IsCancelled = 0
+                AND r.Code = 'EXPIRED' AND r.IsActive = 1", new { serialId, WarehouseId }));
+        }
+
+        [Fact]
         public async Task Rennotra_transfer_in_moves_serials_to_the_receiving_staging_bin_of_the_destination_with_a_transfer_in_record()
         {
             Grant("Receiving", "Edit");
@@ -325,6 +339,32 @@ namespace Cyrivel.Tests
 
             Assert.True((bool)moved["success"], moved.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_bin b ON b.BinId = s.BinId WHERE s.ItemSerialId = @serialId AND b.Code = @code AND b.IsActive = 1", new { serialId, code }));
+        }
+
+        [Fact]
+        public async Task Aps_loose_disposal_moves_the_quantity_into_the_item_disposal_carton_and_records_the_adjustment()
+        {
+            string looseType = Unique("LT"), adjustmentType = Unique("ADJ");
+            long warehouseId = Warehouse(Unique("WH"));
+            long zone = Insert("a_zone", new { WarehouseId = warehouseId, Code = Unique("Z"), IsActive = 1, CreatedBy = 1 });
+            long disposalBin = Insert("a_bin", new { ZoneId = zone, BinTypeId = Insert("a_bin_type", new { Code = "DISPOSAL", IsActive = 1, CreatedBy = 1 }), Code = Unique("DSP"), IsActive = 1, CreatedBy = 1, CompanyId });
+            long looseBin = Insert("a_bin", new { ZoneId = zone, BinTypeId = Insert("a_bin_type", new { Code = looseType, IsActive = 1, CreatedBy = 1 }), Code = Unique("LSE"), IsActive = 1, CreatedBy = 1, CompanyId });
+            Insert("a_adjustment_type", new { Code = adjustmentType, IsActive = 1, CreatedBy = 1 });
+            var sku = Sku(Unique("SKU"));
+            long looseId = Insert("a_item_serial", new { Serial = Unique("LS"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = looseBin, Qty = 10, ReservedFlag = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = ApiKeyClient();
+
+            JObject disposed = await CallAsync(client, HttpMethod.Post, "/api/v2/aps/Adjustment/UpdateLooseDisposal", new
+            {
+                AdjustmentTypeCode = adjustmentType, Code = looseType, ItemMasterId = sku.Item, ItemUomId = sku.Uom, NewQty = 3, WarehouseId = warehouseId, Reason = "damaged"
+            });
+
+            Assert.True((bool)disposed["success"], disposed.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @looseId AND Qty = 7", new { looseId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemMasterId = @item AND BinId = @disposalBin AND Qty = 3 AND ReservedFlag = 1 AND IsActive = 1 AND UnitCost = 0",
+                new { item = sku.Item, disposalBin }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_adjustment a JOIN a_adjustment_serial s ON s.AdjustmentId = a.AdjustmentId
+                WHERE a.WarehouseId = @warehouseId AND a.Reason = 'damaged' AND s.ItemSerialId = @looseId AND s.QtyToAdjust = 3", new { warehouseId, looseId }));
         }
     }
 }
