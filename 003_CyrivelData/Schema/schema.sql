@@ -1425,7 +1425,6 @@ CREATE TABLE IF NOT EXISTS `a_item_master` (
   `IntegrationKey` bigint NULL,
   `ItemInfoId` bigint NULL,
   `ItemInfo2Id` bigint NULL,
-  `Barcode` varchar(255) NULL,
   `EntityId` int NULL,
   PRIMARY KEY (`ItemMasterId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
@@ -5718,8 +5717,11 @@ ALTER TABLE `a_item_master`
   ADD COLUMN IF NOT EXISTS `IntegrationKey` bigint NULL,
   ADD COLUMN IF NOT EXISTS `ItemInfoId` bigint NULL,
   ADD COLUMN IF NOT EXISTS `ItemInfo2Id` bigint NULL,
-  ADD COLUMN IF NOT EXISTS `Barcode` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `EntityId` int NULL;
+-- An item's barcodes are the rows of a_sku_barcode_map (the entity has no Barcode of its own): a Barcode
+-- here made `where Barcode = @Code` over the map joined with the item (V2 Pelvilix and Valrito GetUpcDetail)
+-- ambiguous. Only Receiving.74.cs (kept out of the build) named a_item_master.Barcode.
+ALTER TABLE `a_item_master` DROP COLUMN IF EXISTS `Barcode`;
 
 ALTER TABLE `a_item_master_alt`
   ADD COLUMN IF NOT EXISTS `ItemMasterId` int NOT NULL,

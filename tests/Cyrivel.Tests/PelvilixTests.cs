@@ -57,5 +57,25 @@ namespace Cyrivel.Tests
             JObject again = await CallAsync(client, HttpMethod.Put, "/api/v2/pelvilix/MarkSold/UpdateMarkSoldBySerials", sold);
             Assert.False((bool)again["success"]);
         }
+
+        [Fact]
+        public async Task Upc_detail_answers_the_item_of_the_scanned_barcode_in_pelvilix_and_valrito()
+        {
+            string code = Unique("SKU"), upc = Unique("U");
+            var sku = Sku(code);
+            Scalar("UPDATE a_item_master SET TrackByRFID = 1, isFA = 0 WHERE ItemMasterId = @item", new { item = sku.Item });
+            Insert("a_sku_barcode_map", new { ItemMasterId = sku.Item, ItemUomId = sku.Uom, Barcode = upc, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            foreach (string customer in new[] { "pelvilix", "valrito" })
+            {
+                JObject detail = await CallAsync(client, HttpMethod.Get, "/api/v2/" + customer + "/Data/GetUpcDetail?code=" + upc);
+
+                Assert.True((bool)detail["success"], customer + ": " + detail);
+                Assert.Equal(code, (string)detail["sku"]["itemMasterCode"]);
+                Assert.Equal(sku.Item, (long)detail["sku"]["itemMasterId"]);
+                Assert.True((bool)detail["sku"]["isRfid"]);
+            }
+        }
     }
 }
