@@ -4701,17 +4701,6 @@ CREATE TABLE IF NOT EXISTS `a_document_serial` (
   KEY `IX_TransId` (`TransId`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
 
-CREATE TABLE IF NOT EXISTS `a_item_master_uom` (
-  `ItemMasterUomId` int NOT NULL AUTO_INCREMENT,
-  `ItemMasterId` int NULL,
-  `Abbrev` varchar(255) NULL,
-  `Name` varchar(255) NULL,
-  `Description` longtext NULL,
-  `ConversionValue` decimal(20,6) NULL,
-  PRIMARY KEY (`ItemMasterUomId`),
-  KEY `IX_ItemMasterId` (`ItemMasterId`)
-) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
-
 -- Columns added to tables created by an earlier load of this file.
 ALTER TABLE `a_action`
   ADD COLUMN IF NOT EXISTS `CompanyId` int NOT NULL,
@@ -7925,6 +7914,14 @@ SELECT d.`ItemTranDetailId`, d.`ItemTranId`, t.`ItemMasterId`,
 FROM `a_item_tran_detail` d
 INNER JOIN `a_item_tran` t ON t.`ItemTranId` = d.`ItemTranId`
 INNER JOIN `a_receiving_serial` rs ON rs.`ReceivingSerialId` = d.`ReceivingSerialId`;
+
+-- The item's units under the name the V2 Pelvilix DO receiving SQL (Receiving.18.cs) uses: a serial's
+-- ItemUomId is an a_item_uom row. An earlier load made this an empty table, which is dropped first.
+DROP TABLE IF EXISTS `a_item_master_uom`;
+CREATE OR REPLACE VIEW `a_item_master_uom` AS
+SELECT u.`ItemUomId` AS `ItemMasterUomId`, u.`ItemMasterId`, u.`Code` AS `Abbrev`, u.`Code` AS `Name`,
+       u.`Description`, u.`Multiplier` AS `ConversionValue`
+FROM `a_item_uom` u;
 
 -- Serials with the zone of their bin.
 CREATE OR REPLACE VIEW `v_serial_ase` AS

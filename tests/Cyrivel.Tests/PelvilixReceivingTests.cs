@@ -60,6 +60,28 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Pelvilix_delivery_order_receiving_finds_the_scanned_serial_in_transit_and_stamps_it_received()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            string epc = Tag().Epc, upc = Unique("U");
+            long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), EncodedEPC = epc, UPC11 = upc, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("ISS")),
+                Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, IsIssued = 1, IsTransferTransit = 1, UpdatedDate = new System.DateTime(2020, 1, 1), CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Receiving/UpdateDeliveryOrderReceiving", new
+            {
+                Warehouse = new { WarehouseId = warehouseId },
+                ItemSerialList = new[] { new { IsRfid = true, EpcNo = epc, Upc11 = upc, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 } }
+            });
+
+            Assert.True((bool)received["success"], received.ToString());
+            // The serials the job works on are stamped with the receiving time.
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 1 AND UpdatedDate > '2020-01-02'", new { serialId }));
+        }
+
+        [Fact]
         public async Task Valrito_register_serial_puts_decoded_tags_on_the_open_migration_document_with_one_bulk_serial_per_item()
         {
             Grant("Migration", "Migrate");

@@ -256,7 +256,7 @@ namespace Cyrivel.Core.V2.Logics
                             dlvry.a_delivery_order_detail.First().a_delivery_order_serial.Add(serial);
 
                             return dlvry;
-                        }, new { DOs = result.Select(x => x.RefHeadId).Distinct().ToList() }, splitOn: "DeliveryOrderDetailId, DeliveryOrderSerialId").ToList();
+                        }, new { DOs = result.Where(x => x.RefHeadId != null).Select(x => x.RefHeadId).Distinct().ToList() }, splitOn: "DeliveryOrderDetailId, DeliveryOrderSerialId").ToList();
 
                     });
 
