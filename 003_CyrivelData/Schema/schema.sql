@@ -1425,7 +1425,6 @@ CREATE TABLE IF NOT EXISTS `a_item_master` (
   `IntegrationKey` bigint NULL,
   `ItemInfoId` bigint NULL,
   `ItemInfo2Id` bigint NULL,
-  `Barcode` varchar(255) NULL,
   `EntityId` int NULL,
   PRIMARY KEY (`ItemMasterId`),
   KEY `IX_CreatedBy` (`CreatedBy`),
@@ -4702,17 +4701,6 @@ CREATE TABLE IF NOT EXISTS `a_document_serial` (
   KEY `IX_TransId` (`TransId`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
 
-CREATE TABLE IF NOT EXISTS `a_item_master_uom` (
-  `ItemMasterUomId` int NOT NULL AUTO_INCREMENT,
-  `ItemMasterId` int NULL,
-  `Abbrev` varchar(255) NULL,
-  `Name` varchar(255) NULL,
-  `Description` longtext NULL,
-  `ConversionValue` decimal(20,6) NULL,
-  PRIMARY KEY (`ItemMasterUomId`),
-  KEY `IX_ItemMasterId` (`ItemMasterId`)
-) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
-
 -- Columns added to tables created by an earlier load of this file.
 ALTER TABLE `a_action`
   ADD COLUMN IF NOT EXISTS `CompanyId` int NOT NULL,
@@ -4860,6 +4848,8 @@ ALTER TABLE `a_api_queue`
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `CreatedBy` int NOT NULL,
   ADD COLUMN IF NOT EXISTS `CreatedDate` datetime(3) NOT NULL;
+-- The given queue inserts name the request and its creator only; a new entry waits to be processed.
+ALTER TABLE `a_api_queue` ALTER COLUMN `IsProcessing` SET DEFAULT 0, ALTER COLUMN `IsPosted` SET DEFAULT 0;
 
 ALTER TABLE `a_api_retry`
   ADD COLUMN IF NOT EXISTS `TransactionId` varchar(255) NULL,
@@ -5442,6 +5432,9 @@ ALTER TABLE `a_disposal`
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `PostedCount` int NULL,
   ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL;
+-- The expired-serial disposal inserts warehouse, reference and creator only: an active, open order.
+ALTER TABLE `a_disposal` ALTER COLUMN `IsActive` SET DEFAULT 1, ALTER COLUMN `IsCancelled` SET DEFAULT 0, ALTER COLUMN `IsApproved` SET DEFAULT 0,
+  ALTER COLUMN `IsRejected` SET DEFAULT 0, ALTER COLUMN `IsSynced` SET DEFAULT 0, ALTER COLUMN `IsPosted` SET DEFAULT 0;
 
 ALTER TABLE `a_disposal_ext`
   ADD COLUMN IF NOT EXISTS `DisposalId` int NOT NULL,
@@ -5475,6 +5468,9 @@ ALTER TABLE `a_disposal_serial`
   ADD COLUMN IF NOT EXISTS `PostedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `PostedCount` int NULL,
   ADD COLUMN IF NOT EXISTS `LastPostedDate` datetime(3) NULL;
+-- Disposal serials are inserted with order, serial, reason and creator only.
+ALTER TABLE `a_disposal_serial` ALTER COLUMN `IsActive` SET DEFAULT 1, ALTER COLUMN `IsCompleted` SET DEFAULT 0, ALTER COLUMN `IsSynced` SET DEFAULT 0,
+  ALTER COLUMN `IsPosted` SET DEFAULT 0;
 
 ALTER TABLE `a_disposal_serial_image`
   ADD COLUMN IF NOT EXISTS `DisposalSerialId` int NOT NULL,
@@ -5496,6 +5492,8 @@ ALTER TABLE `a_dispose_reason`
   ADD COLUMN IF NOT EXISTS `UpdatedDate` datetime(3) NULL,
   ADD COLUMN IF NOT EXISTS `DeactivatedBy` int NULL,
   ADD COLUMN IF NOT EXISTS `DeactivatedDate` datetime(3) NULL;
+-- The EXPIRED reason is inserted with company, code and description only, then used as active.
+ALTER TABLE `a_dispose_reason` ALTER COLUMN `IsActive` SET DEFAULT 1;
 
 ALTER TABLE `a_dispose_reason_ext`
   ADD COLUMN IF NOT EXISTS `DisposeReasonId` int NOT NULL,
@@ -5586,6 +5584,8 @@ ALTER TABLE `a_invalid_scan`
   ADD COLUMN IF NOT EXISTS `StockAdjustmentId` bigint NULL,
   ADD COLUMN IF NOT EXISTS `StockAdjustmentNo` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `WrhsBinId` int NULL;
+-- The VSFA receiving inserts wrong scans without IsNotified: not notified yet.
+ALTER TABLE `a_invalid_scan` ALTER COLUMN `IsNotified` SET DEFAULT 0;
 
 ALTER TABLE `a_item_brand`
   ADD COLUMN IF NOT EXISTS `CompanyId` int NOT NULL,
@@ -5706,8 +5706,11 @@ ALTER TABLE `a_item_master`
   ADD COLUMN IF NOT EXISTS `IntegrationKey` bigint NULL,
   ADD COLUMN IF NOT EXISTS `ItemInfoId` bigint NULL,
   ADD COLUMN IF NOT EXISTS `ItemInfo2Id` bigint NULL,
-  ADD COLUMN IF NOT EXISTS `Barcode` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `EntityId` int NULL;
+-- An item's barcodes are the rows of a_sku_barcode_map (the entity has no Barcode of its own): a Barcode
+-- here made `where Barcode = @Code` over the map joined with the item (V2 Pelvilix and Valrito GetUpcDetail)
+-- ambiguous. Only Receiving.74.cs (kept out of the build) named a_item_master.Barcode.
+ALTER TABLE `a_item_master` DROP COLUMN IF EXISTS `Barcode`;
 
 ALTER TABLE `a_item_master_alt`
   ADD COLUMN IF NOT EXISTS `ItemMasterId` int NOT NULL,
@@ -5846,6 +5849,14 @@ ALTER TABLE `a_item_serial`
   ADD COLUMN IF NOT EXISTS `RegradedFlag` tinyint(1) NULL,
   ADD COLUMN IF NOT EXISTS `UPC11` varchar(255) NULL,
   ADD COLUMN IF NOT EXISTS `RefHeadId` bigint NULL;
+-- Given inserts of serials (virtual cartons, containers) name only the item, bin, serial, quantity and a
+-- few flags, and the serials are read back as active stock.
+ALTER TABLE `a_item_serial` ALTER COLUMN `UnitCost` SET DEFAULT 0, ALTER COLUMN `UnitCost2` SET DEFAULT 0, ALTER COLUMN `UnitCost3` SET DEFAULT 0,
+  ALTER COLUMN `Qty` SET DEFAULT 0, ALTER COLUMN `Weight` SET DEFAULT 0, ALTER COLUMN `IsPallet` SET DEFAULT 0, ALTER COLUMN `HasChild` SET DEFAULT 0,
+  ALTER COLUMN `PrintedCount` SET DEFAULT 0, ALTER COLUMN `SplitCount` SET DEFAULT 0, ALTER COLUMN `IsActive` SET DEFAULT 1, ALTER COLUMN `IsReceived` SET DEFAULT 0,
+  ALTER COLUMN `IsQC` SET DEFAULT 0, ALTER COLUMN `IsReserved` SET DEFAULT 0, ALTER COLUMN `IsPicked` SET DEFAULT 0, ALTER COLUMN `IsIssued` SET DEFAULT 0,
+  ALTER COLUMN `IsTransferTransit` SET DEFAULT 0, ALTER COLUMN `IsSold` SET DEFAULT 0, ALTER COLUMN `IsMissing` SET DEFAULT 0, ALTER COLUMN `IsDisposalTransit` SET DEFAULT 0,
+  ALTER COLUMN `IsDisposed` SET DEFAULT 0, ALTER COLUMN `IsWriteOffTransit` SET DEFAULT 0, ALTER COLUMN `IsWriteOff` SET DEFAULT 0, ALTER COLUMN `IsLoanTransit` SET DEFAULT 0;
 
 ALTER TABLE `a_item_size`
   ADD COLUMN IF NOT EXISTS `CompanyId` int NOT NULL,
@@ -7903,6 +7914,14 @@ SELECT d.`ItemTranDetailId`, d.`ItemTranId`, t.`ItemMasterId`,
 FROM `a_item_tran_detail` d
 INNER JOIN `a_item_tran` t ON t.`ItemTranId` = d.`ItemTranId`
 INNER JOIN `a_receiving_serial` rs ON rs.`ReceivingSerialId` = d.`ReceivingSerialId`;
+
+-- The item's units under the name the V2 Pelvilix DO receiving SQL (Receiving.18.cs) uses: a serial's
+-- ItemUomId is an a_item_uom row. An earlier load made this an empty table, which is dropped first.
+DROP TABLE IF EXISTS `a_item_master_uom`;
+CREATE OR REPLACE VIEW `a_item_master_uom` AS
+SELECT u.`ItemUomId` AS `ItemMasterUomId`, u.`ItemMasterId`, u.`Code` AS `Abbrev`, u.`Code` AS `Name`,
+       u.`Description`, u.`Multiplier` AS `ConversionValue`
+FROM `a_item_uom` u;
 
 -- Serials with the zone of their bin.
 CREATE OR REPLACE VIEW `v_serial_ase` AS
