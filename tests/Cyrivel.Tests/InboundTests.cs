@@ -38,6 +38,37 @@ namespace Cyrivel.Tests
             Assert.Equal(1, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingRefNo = @orderNo", new { orderNo }));
         }
         [Fact]
+        public async Task Receiving_order_docs_number_their_lines_and_keep_a_repeated_sku_on_one_line()
+        {
+            Grant("Receiving", "Edit");
+            Grant("Receiving", "View");
+            Grant("Receiving", "Create");
+            string wh = Unique("WH"), vendor = Unique("V"), first = Unique("SKU"), second = Unique("SKU");
+            long warehouseId = Warehouse(wh);
+            Insert("a_vendor", new { CompanyId, Code = vendor, Description = vendor, IsActive = 1, CreatedBy = 1 });
+            long firstId = Sku(first).Item, secondId = Sku(second).Item;
+            var details = new[]
+            {
+                new { ItemMasterCode = first, ItemUomCode = "PCS", OrderQty = 2 },
+                new { ItemMasterCode = second, ItemUomCode = "PCS", OrderQty = 3 },
+                new { ItemMasterCode = first, ItemUomCode = "PCS", OrderQty = 1 }
+            };
+            HttpClient client = await LoginAsync();
+
+            // V1 and V2 Standard add the repeated SKU to its line; the integration keeps the last quantity sent.
+            foreach (var (route, docType, firstQty) in new[] { ("/api/v1/Receiving/CreateReceivingOrderDoc", "Purchase", 3m), ("/api/v2/Receiving/CreateReceivingOrderDoc", "Generate", 3m), ("/api/v1/integration/ReceivingIntegration/CreateReceivingOrderDocIntg", "GR", 1m) })
+            {
+                string orderNo = Unique("PO");
+                JObject created = await CallAsync(client, HttpMethod.Post, route, new { OrderNo = orderNo, DocType = docType, Warehouse = new { Code = wh }, WarehouseCode = wh, Vendor = vendor, OrderDetails = details });
+
+                Assert.True((bool)created["success"], route + ": " + created);
+                const string line = "SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @orderNo AND r.WarehouseId = @warehouseId AND d.LineNo = @lineNo AND d.ItemMasterId = @item AND d.Qty = @qty";
+                Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @orderNo", new { orderNo }));
+                Assert.Equal(1L, Count(line, new { orderNo, warehouseId, lineNo = 1, item = firstId, qty = firstQty }));
+                Assert.Equal(1L, Count(line, new { orderNo, warehouseId, lineNo = 2, item = secondId, qty = 3m }));
+            }
+        }
+        [Fact]
         public async Task Handheld_receiving_posts_generated_serials_into_the_order_stock_and_summaries_once()
         {
             string serial = Unique("SN");

@@ -325,14 +325,13 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 														ItemUomId = uomMaster.ItemUomId,
 														Remark = orderDetail.Remarks
 													};
-													db.a_receiving_detail.Add(receivingDetail);
+													receivingOrder.a_receiving_detail.Add(receivingDetail);
 												}
 												else
 												{
 													receivingDetail.Qty = orderDetail.OrderQty;
 													receivingDetail.ItemUomId = uomMaster.ItemUomId;
 													receivingDetail.Remark = orderDetail.Remarks;
-													db.Entry(receivingDetail).State = EntityState.Modified;
 												}
 											}
 										}
@@ -564,14 +563,12 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 												ItemUomId = uomMaster.ItemUomId,
 												Remark = orderDetail.Remarks
 											};
-											db.a_receiving_detail.Add(receivingDetail);
+											receivingOrder.a_receiving_detail.Add(receivingDetail);
 										} else
                                         {
 											receivingDetail.ItemUomId = uomMaster.ItemUomId;
 											receivingDetail.Remark = orderDetail.Remarks;
 											receivingDetail.Qty = orderDetail.OrderQty;
-
-											db.Entry(receivingDetail).State = EntityState.Modified;
 										}
 									}
 								}

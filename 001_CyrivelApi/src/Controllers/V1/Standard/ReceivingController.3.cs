@@ -270,12 +270,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             CreatedDate = DateTime.Now,
                                             CreatedBy = this._userService.GetUserId(),
                                         };
-                                        db.a_receiving_detail.Add(receivingOrderDetail);
+                                        receivingOrder.a_receiving_detail.Add(receivingOrderDetail);
                                     }
                                     else
                                     {
                                         receivingOrderDetail.Qty = receivingOrderDetail.Qty + orderDetail.OrderQty;
-                                        db.Entry(receivingOrderDetail).State = EntityState.Modified;
                                     }
                                 }
                                 await db.SaveChangesAsync();

@@ -280,12 +280,11 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                             CreatedBy = _userService.GetUserId()
                                         };
 
-                                        db.a_receiving_detail.Add(subOrderDetail);
+                                        receivingOrder.a_receiving_detail.Add(subOrderDetail);
                                     }
                                     else
                                     {
                                         orderDetailIfExit.Qty += orderDetail.OrderQty;
-                                        db.Entry(orderDetailIfExit).State = System.Data.Entity.EntityState.Modified;
                                     }
 
                                 }
