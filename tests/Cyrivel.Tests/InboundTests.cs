@@ -69,6 +69,30 @@ namespace Cyrivel.Tests
             }
         }
         [Fact]
+        public async Task Receiving_order_serials_list_the_printed_serials_still_to_receive_and_the_received_ones_to_put_away()
+        {
+            Grant("Receiving", "View");
+            string wh = Unique("WH"), orderNo = Unique("PO"), received = Unique("SN"), waiting = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "Generate", IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+            foreach (var (serial, isReceived) in new[] { (received, 1), (waiting, 0) })
+            {
+                long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, IsReceived = isReceived, CreatedBy = 1, EntityId = 1 });
+                Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPrinted = 1, IsReceived = isReceived, CreatedBy = 1 });
+            }
+            HttpClient client = await LoginAsync();
+
+            JObject receiving = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/GetMultiReceivingOrderSerials", new { OrderList = new[] { orderNo }, IsReceiving = true, Warehouse = new { Code = wh } });
+            JObject putaway = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/GetMultiReceivingOrderSerials", new { OrderList = new[] { orderNo }, IsPutaway = true, Warehouse = new { Code = wh } });
+
+            Assert.True((bool)receiving["success"] && (bool)putaway["success"], receiving.ToString() + putaway);
+            Assert.Equal(new[] { waiting }, receiving["serialNos"].Select(x => (string)x["serialNo"]));
+            Assert.Equal(new[] { received }, putaway["serialNos"].Select(x => (string)x["serialNo"]));
+        }
+        [Fact]
         public async Task Handheld_receiving_posts_generated_serials_into_the_order_stock_and_summaries_once()
         {
             string serial = Unique("SN");

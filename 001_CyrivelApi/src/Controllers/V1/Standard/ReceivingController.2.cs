@@ -173,7 +173,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 							List<a_receiving_detail> orderDetailList = null;
 
 							if (orderQuery.IsReceiving)
-								orderDetailList = order.a_receiving_detail.Where(x => x.IsActive && x.Qty - x.ReceivedQty == 0).ToList();
+								orderDetailList = order.a_receiving_detail.Where(x => x.IsActive && x.Qty - x.ReceivedQty > 0).ToList();
 							else
                             {
 								orderDetailList = order.a_receiving_detail.Where(x => x.IsActive && x.ReceivedQty - x.PutawayQty > 0).ToList();
