@@ -46,12 +46,15 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.RefNo = @refNo AND o.IsRejected = 1 AND o.RejectedRemark = 'no stock' AND d.IsActive = 0", new { refNo }));
         }
         [Fact]
-        public async Task Transfer_picking_sends_a_serial_out_on_a_transfer_order_picking_and_delivery_order()
+        public async Task Transfer_picking_sends_a_serial_out_that_the_destination_receives_and_puts_away()
         {
             Grant("Picking", "Edit");
-            string from = Unique("WH"), to = Unique("WH"), serial = Unique("SN");
+            Grant("Receiving", "UpdateDeliveryOrderReceiving");
+            Grant("Product", "UPDATE");
+            string from = Unique("WH"), to = Unique("WH"), serial = Unique("SN"), shelf = Unique("BIN");
             long fromId = Warehouse(from), toId = Warehouse(to);
             long issuanceBin = Bin(Unique("ISS"), fromId, issuance: true);
+            long arrival = Bin(Unique("RCV"), toId, receiving: true), shelfId = Bin(shelf, toId);
             long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), fromId));
             HttpClient client = await LoginAsync();
 
@@ -63,12 +66,34 @@ namespace Cyrivel.Tests
             });
 
             Assert.True((bool)picked["success"], picked.ToString());
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsPicked = 1 AND BinId = @issuanceBin", new { serialId, issuanceBin }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsPicked = 1 AND IsIssued = 1 AND IsReceived = 0 AND IsTransferTransit = 1 AND BinId = @issuanceBin", new { serialId, issuanceBin }));
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_picking_detail pd ON pd.PickingDetailId = ps.PickingDetailId JOIN a_picking p ON p.PickingId = pd.PickingId
                 JOIN a_order o ON o.OrderId = p.OrderId JOIN a_delivery_order d ON d.DeliveryOrderId = p.DeliveryOrderId AND d.OrderId = o.OrderId
                 JOIN a_delivery_order_detail dd ON dd.DeliveryOrderId = d.DeliveryOrderId JOIN a_delivery_order_serial ds ON ds.DeliveryOrderDetailId = dd.DeliveryOrderDetailId AND ds.PickingSerialId = ps.PickingSerialId
-                WHERE ps.ItemSerialId = @serialId AND ps.IsPicked = 1 AND pd.PickedQty = 1 AND o.IsTransfer = 1 AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId AND d.IsTransfer = 1 AND d.IsIssued = 1",
+                WHERE ps.ItemSerialId = @serialId AND ps.IsPicked = 1 AND ps.IsIssued = 1 AND pd.PickedQty = 1 AND o.IsTransfer = 1 AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId
+                AND o.IssuedDate IS NOT NULL AND d.IsTransfer = 1 AND d.IsIssued = 1 AND d.IssuedDate IS NOT NULL",
                 new { serialId, fromId, toId }));
+            var delivery = (long)Scalar(@"SELECT dd.DeliveryOrderId FROM a_delivery_order_serial ds JOIN a_delivery_order_detail dd ON dd.DeliveryOrderDetailId = ds.DeliveryOrderDetailId
+                JOIN a_picking_serial ps ON ps.PickingSerialId = ds.PickingSerialId WHERE ps.ItemSerialId = @serialId", new { serialId });
+            string deliveryNo = (string)Scalar("SELECT DeliveryRefNo FROM a_delivery_order WHERE DeliveryOrderId = @delivery", new { delivery });
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/UpdateDeliveryOrderReceiving", new
+            {
+                Warehouse = new { Code = to },
+                ItemSerialList = new[] { new { SerialNo = serial, OrderNo = deliveryNo, OrderId = delivery } }
+            });
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 1 AND IsIssued = 0 AND IsTransferTransit = 0 AND BinId = @arrival", new { serialId, arrival }));
+
+            JObject putaway = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/UpdateDeliveryOrderSerialBin", new
+            {
+                Warehouse = new { Code = to },
+                BinCode = shelf,
+                ItemSerialList = new[] { new { SerialNo = serial, ItemSerialId = serialId, OrderId = delivery } }
+            });
+            Assert.True((bool)putaway["success"], putaway.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND BinId = @shelfId", new { serialId, shelfId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order WHERE DeliveryOrderId = @delivery AND IsReceived = 1 AND IsPutaway = 1", new { delivery }));
         }
         [Fact]
         public async Task Loan_sends_a_serial_to_the_borrowing_warehouse_on_a_loan_order_and_delivery_order()

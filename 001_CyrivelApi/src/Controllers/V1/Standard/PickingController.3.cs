@@ -104,6 +104,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 CreatedDate = DateTime.Now,
                                 PickedBy = _userService.GetUserId(),
                                 PickedDate = DateTime.Now,
+                                IssuedBy = _userService.GetUserId(),
+                                IssuedDate = DateTime.Now,
                                 Remark = loanList.Remark
                             };
 
@@ -121,6 +123,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 CreatedDate = DateTime.Now,
                                 PickedBy = _userService.GetUserId(),
                                 PickedDate = DateTime.Now,
+                                IssuedBy = _userService.GetUserId(),
+                                IssuedDate = DateTime.Now,
                             };
 
                             var deliveryorder = new a_delivery_order()
@@ -134,7 +138,9 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 IsReturn = false,
                                 IsClosed = false,
                                 CreatedBy = _userService.GetUserId(),
-                                CreatedDate = DateTime.Now
+                                CreatedDate = DateTime.Now,
+                                IssuedBy = _userService.GetUserId(),
+                                IssuedDate = DateTime.Now
                             };
 
                             string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
@@ -235,8 +241,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         IsActive = true,
                                         IsPicked = true,
                                         IsIssuedDO = true,
+                                        IsIssued = true,
                                         PickedBy = _userService.GetUserId(),
                                         PickedDate = DateTime.Now,
+                                        IssuedBy = _userService.GetUserId(),
+                                        IssuedDate = DateTime.Now,
                                         PickingDetailId = pickingdetail.PickingDetailId,
                                         CreatedBy = _userService.GetUserId(),
                                         CreatedDate = DateTime.Now,
@@ -276,6 +285,9 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, (sn.Qty * -1));
                                     InventoryHelper.UpdateItemMasterSummary(sn.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId, sn.ItemMasterId.Value, sn.ItemUomId.Value, (sn.Qty * -1));
                                     sn.IsPicked = true;
+                                    sn.IsIssued = true;
+                                    sn.IsReceived = false;
+                                    sn.IsTransferTransit = true;
                                     sn.BinId = issuanceBinId.Value;
                                     db.Entry(sn).State = EntityState.Modified;
                                     if (sn.IsPallet == true) { UpdatePalletBin(sn.ItemSerialId, sn.BinId); }
