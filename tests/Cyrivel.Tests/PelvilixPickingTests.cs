@@ -46,6 +46,32 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task V2_standard_and_pelvilix_create_shipment_order_save_the_order_with_its_lines_and_answer_success()
+        {
+            Grant("Picking", "Read");
+            Grant("Order", "Get");
+            string wh = Unique("WH"), first = Unique("SKU"), second = Unique("SKU");
+            long warehouseId = Warehouse(wh);
+            Sku(first);
+            Sku(second);
+            HttpClient client = await LoginAsync();
+
+            foreach (string route in new[] { "/api/v2/Picking/CreateShipmentOrder", "/api/v2/pelvilix/Picking/CreateShipmentOrder" })
+            {
+                string orderNo = Unique("SO");
+                JObject created = await CallAsync(client, HttpMethod.Post, route, new
+                {
+                    OrderNo = orderNo,
+                    Warehouse = new { Code = wh },
+                    OrderDetails = new[] { new { ItemMasterCode = first, ItemUomCode = "PCS", OrderQty = 2 }, new { ItemMasterCode = second, ItemUomCode = "PCS", OrderQty = 1 } }
+                });
+
+                Assert.True((bool)created["success"], route + ": " + created);
+                Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.RefNo = @orderNo AND o.WarehouseId = @warehouseId AND d.LineNo IN (1, 2)", new { orderNo, warehouseId }));
+            }
+        }
+
+        [Fact]
         public async Task Transfer_picking_v2_registers_the_new_serial_and_issues_it_on_a_transfer_order_picking_and_delivery_order()
         {
             Grant("Transfer", "Post");

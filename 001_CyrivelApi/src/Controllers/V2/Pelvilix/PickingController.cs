@@ -864,6 +864,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                     }
 
                                     _localDataService.SaveLocalData(HttpContext, _userService.GetUserCompanyId(), _userService.GetUserId(), order, _userService.GetUsername(), "CreateShipmentOrder");
+                                    resp.Success = true;
                                 }
                                 else
                                 {

@@ -700,6 +700,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                             await db.SaveChangesAsync();
                                         }
                                     }
+                                    resp.Success = true;
                                 }
                                 else
                                 {
