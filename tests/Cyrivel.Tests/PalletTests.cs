@@ -39,6 +39,29 @@ namespace Cyrivel.Tests
                 new { palletId, bin, serial = "A" + palletId.ToString().PadLeft(7, '0') }));
         }
         [Fact]
+        public async Task V2_pallet_update_adds_and_takes_off_the_stored_serial_qty_up_the_pallets_when_only_the_epc_is_sent()
+        {
+            Grant("Pallet", "C");
+            string wh = Unique("WH"), inner = Unique("PL"), epc = Unique("EPC");
+            long warehouseId = Warehouse(wh);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long outerId = Insert("a_item_serial", new { Serial = Unique("PL"), EncodedEPC = Unique("PL"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 0, Packages = 1, IsPallet = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            long innerId = Insert("a_item_serial", new { Serial = inner, EncodedEPC = inner, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 0, Packages = 0, IsPallet = 1, ParentSerialId = outerId, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), EncodedEPC = epc, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 3, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            HttpClient client = await LoginAsync();
+            const string pallets = "SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId IN (@innerId, @outerId) AND Qty = @qty";
+
+            JObject palletized = await CallAsync(client, HttpMethod.Put, "/api/v2/Pallet/UpdatePallet", new { Warehouse = new { Code = wh }, IsPalletize = true, Serial = inner, ItemSerialList = new[] { new { EpcNo = epc } } });
+            Assert.True((bool)palletized["success"], palletized.ToString());
+            Assert.Equal(2L, Count(pallets, new { innerId, outerId, qty = 3 }));
+
+            JObject depalletized = await CallAsync(client, HttpMethod.Put, "/api/v2/Pallet/UpdatePallet", new { Warehouse = new { Code = wh }, IsPalletize = false, Serial = inner, ItemSerialList = new[] { new { EpcNo = epc } } });
+            Assert.True((bool)depalletized["success"], depalletized.ToString());
+            Assert.Equal(2L, Count(pallets, new { innerId, outerId, qty = 0 }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND ParentSerialId IS NULL AND Qty = 3", new { serialId }));
+        }
+        [Fact]
         public async Task Split_takes_the_qty_off_the_mother_serial_into_the_paired_serial_and_refuses_more_than_it_holds()
         {
             Grant("Split", "C");

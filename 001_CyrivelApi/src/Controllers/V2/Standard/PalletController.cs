@@ -290,7 +290,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                         while (hasParent == true)
                                         {
                                             a_item_serial pallet = serials.Where(x => (x.ItemSerialId == parentId)).FirstOrDefault();
-                                            pallet.Qty += serial.Qty;
+                                            pallet.Qty += sn.Qty;
                                             pallet.Packages += 1;
                                             pallet.IsActive = (pallet.Packages == 0) ? false : true;
                                             db.Entry(pallet).State = EntityState.Modified;
@@ -366,7 +366,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                         while (hasParent == true)
                                         {
                                             a_item_serial pallet = serials.Where(x => (x.ItemSerialId == parentId)).FirstOrDefault();
-                                            pallet.Qty -= serial.Qty;
+                                            pallet.Qty -= sn.Qty;
                                             pallet.Packages -= 1;
                                             pallet.IsActive = (pallet.Packages == 0) ? false : true;
                                             db.Entry(pallet).State = EntityState.Modified;
