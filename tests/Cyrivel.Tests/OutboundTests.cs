@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -134,6 +135,35 @@ namespace Cyrivel.Tests
                 JOIN a_picking p ON p.OrderId = o.OrderId JOIN a_picking_detail pd ON pd.PickingId = p.PickingId AND pd.OrderDetailId = d.OrderDetailId
                 WHERE o.RefNo = @orderNo AND o.WarehouseId = @warehouseId AND o.CustomerId = @customerId AND o.IsReserved = 1 AND d.Qty = 3 AND d.ReservedQty = 3 AND pd.Qty = 3 AND p.WarehouseId = @warehouseId",
                 new { orderNo, warehouseId, customerId }));
+        }
+        [Fact]
+        public async Task Integration_reservation_of_two_lines_makes_the_order_and_its_picking_order_line_by_line()
+        {
+            Grant("PICKING", "INTEGRATION");
+            string wh = Unique("WH"), customer = Unique("C"), first = Unique("SKU"), second = Unique("SKU"), refNo = Unique("RS");
+            long warehouseId = Warehouse(wh);
+            Insert("a_customer", new { CompanyId, CustomerGroupId = 1, Code = customer, Description = customer, IsActive = 1, CreatedBy = 1 });
+            long firstId = Sku(first).Item, secondId = Sku(second).Item;
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/Integration/Picking/CreateReservationOrders", new
+            {
+                ReservationOrders = new[]
+                {
+                    new
+                    {
+                        RefNo = refNo, DocType = "reserve", Entity = "HQ", Warehouse = wh, Customer = customer,
+                        ReservationDetails = new[] { new { ItemMaster = first, ItemUOM = "PCS", Quantity = 2 }, new { ItemMaster = second, ItemUOM = "PCS", Quantity = 1 } }
+                    }
+                }
+            });
+
+            Assert.True((bool)created["responseDetail"].Single()["success"], created.ToString());
+            const string line = @"SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId
+                JOIN a_picking p ON p.OrderId = o.OrderId JOIN a_picking_detail pd ON pd.PickingId = p.PickingId AND pd.OrderDetailId = d.OrderDetailId
+                WHERE o.RefNo = @refNo AND o.WarehouseId = @warehouseId AND d.LineNo = @lineNo AND d.ItemMasterId = @item AND d.Qty = @qty AND pd.Qty = @qty";
+            Assert.Equal(1L, Count(line, new { refNo, warehouseId, lineNo = 1, item = firstId, qty = 2 }));
+            Assert.Equal(1L, Count(line, new { refNo, warehouseId, lineNo = 2, item = secondId, qty = 1 }));
         }
         [Fact]
         public async Task Handheld_picking_of_a_reserved_serial_completes_the_picking_and_refuses_a_second_post()

@@ -261,13 +261,13 @@ namespace Cyrivel.Core.Logics
                             //insert picking details
                             if(data.DocType == ReservationOrderType.reserve && picking_order != null)
                             {
-                                var pick_exist_detail = picking_order.a_picking_detail.FirstOrDefault(x => x.PickingId == picking_order.PickingId);
+                                var pick_exist_detail = picking_order.a_picking_detail.FirstOrDefault(x => x.a_order_detail == order_detail);
                                 a_picking_detail pick_order_detail = new a_picking_detail();
                                 if (pick_exist_detail == null)
                                 {
 
                                     pick_order_detail.PickingId = picking_order.PickingId;
-                                    pick_order_detail.OrderDetailId = order_detail.OrderDetailId;
+                                    pick_order_detail.a_order_detail = order_detail;
                                     pick_order_detail.Qty = detail.Quantity;
                                     pick_order_detail.IsActive = true;
                                     pick_order_detail.CreatedBy = userid;
