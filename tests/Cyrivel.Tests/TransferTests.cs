@@ -15,7 +15,7 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
-        public async Task Transfer_reservation_is_created_between_two_warehouses_and_can_then_be_rejected()
+        public async Task Transfer_reservation_is_created_between_two_warehouses_listed_without_a_customer_and_can_then_be_rejected()
         {
             Grant("IntegrationTransfer", "Update");
             string from = Unique("WH"), to = Unique("WH"), sku = Unique("SKU"), refNo = Unique("TR");
@@ -37,6 +37,11 @@ namespace Cyrivel.Tests
             Assert.True((bool)created["responseDetail"].Single()["success"], created.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.RefNo = @refNo AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId AND o.IsTransfer = 1 AND d.Qty = 4 AND d.ReservedQty = 4 AND d.IsActive = 1",
                 new { refNo, fromId, toId }));
+
+            JObject listed = await CallAsync(client, HttpMethod.Get, "/api/v1/Integration/Transfer/GetReservationOrders?order_number=" + refNo);
+            Assert.True((bool)listed["success"], listed.ToString());
+            JToken reservation = listed["reservationListing"].Single();
+            Assert.Equal(new[] { from, to, null }, new[] { (string)reservation["warehouse"], (string)reservation["destinationWarehouse"], (string)reservation["customer"] });
 
             JObject rejected = await CallAsync(client, HttpMethod.Put, "/api/v1/Integration/Transfer/RejectReservationOrders", new
             {

@@ -341,7 +341,7 @@ namespace Cyrivel.Core.Logics
                     {
                         RefNo = s.RefNo,
                         Remarks = s.Remark,
-                        Customer = s.a_customer.Code,
+                        Customer = s.a_customer != null ? s.a_customer.Code : null,
                         Warehouse = s.a_warehouse1.Code,
                         DestinationWarehouse = s.a_warehouse.Code,
                         DocType = s.DocType,
