@@ -39,6 +39,34 @@ namespace Cyrivel.Tests
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_bin WHERE Code = @second", new { second }));
         }
         [Fact]
+        public async Task Integration_item_masters_store_the_unit_multiplier_and_base_flag_sent_on_create_and_on_a_new_unit()
+        {
+            Grant("MasterData", "Api");
+            string group = Unique("G"), brand = Unique("B"), boxed = Unique("SKU"), loose = Unique("SKU");
+            Insert("a_item_group", new { CompanyId, Code = group, Description = group, IsActive = 1, CreatedBy = 1 });
+            Insert("a_item_brand", new { CompanyId, Code = brand, Description = brand, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/Integration/MasterData/ItemMasters", new
+            {
+                ItemMasters = new[]
+                {
+                    new { Code = boxed, Description = boxed, ItemGroup = group, ItemBrand = brand, ItemUOM = "BOX", Multiplier = 12, IsBase = false },
+                    new { Code = loose, Description = loose, ItemGroup = group, ItemBrand = brand, ItemUOM = "PCS", Multiplier = 1, IsBase = true }
+                }
+            });
+            JObject updated = await CallAsync(client, HttpMethod.Put, "/api/v1/Integration/MasterData/ItemMasters", new
+            {
+                ItemMasters = new[] { new { Code = loose, Description = loose, ItemGroup = group, ItemBrand = brand, ItemUOM = "CTN", Multiplier = 24, IsBase = false } }
+            });
+
+            Assert.True(created["responseDetail"].Concat(updated["responseDetail"]).All(x => (bool)x["success"]), created.ToString() + updated);
+            const string unit = "SELECT COUNT(*) FROM a_item_uom u JOIN a_item_master m ON m.ItemMasterId = u.ItemMasterId WHERE m.Code = @code AND u.Code = @uom AND u.Multiplier = @multiplier AND u.IsBase = @isBase";
+            Assert.Equal(1L, Count(unit, new { code = boxed, uom = "BOX", multiplier = 12, isBase = false }));
+            Assert.Equal(1L, Count(unit, new { code = loose, uom = "PCS", multiplier = 1, isBase = true }));
+            Assert.Equal(1L, Count(unit, new { code = loose, uom = "CTN", multiplier = 24, isBase = false }));
+        }
+        [Fact]
         public async Task Integration_user_is_created_with_a_password_it_can_then_log_in_with()
         {
             Grant("TransferIssuanceController", "Create");

@@ -135,6 +135,8 @@ namespace Cyrivel.Core.Logics
                     // description.
                     item_uom.Description = data.ItemUOM;
                     item_uom.ItemMasterId = item_master.ItemMasterId;
+                    item_uom.Multiplier = data.Multiplier;
+                    item_uom.IsBase = data.IsBase;
                     item_uom.IsActive = true;
                     item_uom.CreatedBy = userid;
                     item_uom.CreatedDate = DateTime.Now;
@@ -327,6 +329,8 @@ namespace Cyrivel.Core.Logics
                         item_uom.Code = data.ItemUOM;
                         item_uom.Description = data.ItemUOM;
                         item_uom.ItemMasterId = item_master.ItemMasterId;
+                        item_uom.Multiplier = data.Multiplier;
+                        item_uom.IsBase = data.IsBase;
                         item_uom.IsActive = true;
                         item_uom.CreatedBy = userid;
                         item_uom.CreatedDate = DateTime.Now;
