@@ -36,5 +36,29 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_rfid_reader_cfg WHERE RfidReaderCfgId = @cfgId AND Power = 27 AND RSSI = -55.5", new { cfgId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_user WHERE Username = 'local' AND IsActive = 1"));
         }
+
+        [Fact]
+        public async Task Reader_status_sets_each_reader_and_antenna_as_reported_and_a_reader_error_is_logged_with_success()
+        {
+            string reader = Unique("FX"), ip = Unique("IP");
+            long station = Insert("a_rfid_station", new { WarehouseId, Name = reader, BufferTime = 5, IsActive = 1, CreatedBy = 1 });
+            long readerId = Insert("a_rfid_reader", new { RfidStationId = station, WarehouseId, Model = reader, ReaderName = reader, IpAddress = ip, Port = 5084, IsActive = 1, IsOnline = 1, CreatedBy = 1 });
+            foreach (int antenna in new[] { 1, 2 })
+                Insert("a_rfid_reader_cfg", new { RfidReaderId = readerId, AntNo = antenna, IsActive = 1, IsOnline = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject updated = await CallAsync(client, HttpMethod.Post, "/api/v2/rfid/Reader/UpdateRFIDReaderStatus", new
+            {
+                SyncDate = System.DateTime.Now,
+                Readers = new[] { new { ReaderId = readerId, IsOnline = false, Antennas = new[] { new { AntNo = 1, IsOnline = false }, new { AntNo = 2, IsOnline = true } } } }
+            });
+            Assert.True((bool)updated["success"], updated.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_rfid_reader WHERE RfidReaderId = @readerId AND IsOnline = 0 AND OfflineDate IS NOT NULL", new { readerId }));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_rfid_reader_cfg WHERE RfidReaderId = @readerId AND ((AntNo = 1 AND IsOnline = 0) OR (AntNo = 2 AND IsOnline = 1))", new { readerId }));
+
+            JObject logged = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v2/rfid/Reader/ReaderErrorData?readerIp=" + ip + "&readerPort=5084&errorCode=E42&errorMessage=antenna");
+            Assert.True((bool)logged["success"], logged.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_rfid_reader_log WHERE RfidReaderId = @readerId AND ErrorCode = 'E42' AND ErrorMessage = 'antenna'", new { readerId }));
+        }
     }
 }

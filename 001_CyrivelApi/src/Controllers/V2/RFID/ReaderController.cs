@@ -320,6 +320,12 @@ namespace Cyrivel.Api.Controllers.V2.RFID {
                                 return header;
                             }, new {Readers = postBody.Readers.Select(x => x.ReaderId)},
                             splitOn: "RfidStationId, RfidReaderCfgId").ToList();
+                        getLists = getLists.GroupBy(x => x.RfidReaderId).Select(g =>
+                        {
+                            var reader = g.First();
+                            reader.a_rfid_reader_cfg = g.SelectMany(p => p.a_rfid_reader_cfg).ToList();
+                            return reader;
+                        }).ToList();
 
                         foreach (RfidReaderStatus reader in postBody.Readers)
                         {
@@ -732,6 +738,7 @@ namespace Cyrivel.Api.Controllers.V2.RFID {
                                 };
                                 db.a_rfid_reader_log.Add(rLog);
                                 db.SaveChanges();
+                                result.Success = true;
                             }
                             catch (Exception ex)
                             {
