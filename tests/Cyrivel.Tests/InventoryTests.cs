@@ -171,5 +171,35 @@ namespace Cyrivel.Tests
             Assert.Equal("1,0", Scalar("SELECT GROUP_CONCAT(CAST(IsPosted AS UNSIGNED) ORDER BY DisposalId) FROM a_disposal WHERE DisposalId IN (@posted, @pending)", new { posted, pending }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_disposal WHERE DisposalId = @posted AND PostedBy = 1 AND PostedDate IS NOT NULL", new { posted }));
         }
+        [Fact]
+        public async Task Analytics_process_of_a_day_counts_the_days_orders_and_keeps_the_last_completed_stock_count()
+        {
+            Grant("Picking", "GetAllPickingOrders");
+            string wh = Unique("WH"), sku = Unique("SKU"), countNo = Unique("SC");
+            long warehouseId = Warehouse(wh);
+            var item = Sku(sku);
+            Insert("a_stock_count", new { CompanyId, WarehouseId = warehouseId, RefNo = countNo, Description = countNo, IsActive = 1, IsCompleted = 1, CompletedBy = 1, CompletedDate = System.DateTime.Now, CreatedBy = 1 });
+            Insert("a_stock_count_complete", new { StockCountId = Scalar("SELECT StockCountId FROM a_stock_count WHERE RefNo = @countNo", new { countNo }), ItemMasterIdId = item.Item, ItemUomId = item.Uom, SystemQty = 2, CountedQty = 1 });
+            // The run covers every warehouse: rows left by earlier runs (counts completed by a test without a date,
+            // transfer orders issued before CreateTransferPicking stamped IssuedDate) would stop it.
+            Scalar("UPDATE a_stock_count SET CompletedDate = CreatedDate WHERE IsCompleted AND CompletedDate IS NULL");
+            Scalar("UPDATE a_order SET IssuedDate = CreatedDate WHERE IsIssued AND IssuedDate IS NULL");
+            HttpClient client = await LoginAsync();
+            JObject ordered = await CallAsync(client, HttpMethod.Post, "/api/v1/Picking/CreateShipmentOrder", new
+            {
+                OrderNo = Unique("SO"), Warehouse = new { Code = wh }, OrderDetails = new[] { new { ItemMasterCode = sku, ItemUomCode = "PCS", OrderQty = 1 } }
+            });
+            Assert.True((bool)ordered["success"], ordered.ToString());
+            System.DateTime today = System.DateTime.Now;
+
+            HttpResponseMessage processed = await client.PostAsync($"/api/v1/Analytic/Process?year={today.Year}&month={today.Month}&day={today.Day}", null);
+
+            Assert.True(processed.IsSuccessStatusCode, await processed.Content.ReadAsStringAsync());
+            JObject day = JObject.Parse((string)Scalar("SELECT Data FROM a_analytic WHERE WarehouseId = @warehouseId AND Type = 'Warehouse' AND Year = @Year AND Month = @Month AND Day = @Day", new { warehouseId, today.Year, today.Month, today.Day }));
+            JObject snapshot = JObject.Parse((string)Scalar("SELECT Data FROM a_analytic WHERE WarehouseId = @warehouseId AND Type = 'Warehouse' AND Year = 0 AND Month = 0 AND Day = 0", new { warehouseId }));
+            Assert.Equal(1, (int)day["Backorder"]["TotalOrder"]);
+            Assert.Equal(countNo, (string)snapshot["LastStockCount"]["RefNo"]);
+            Assert.Equal(50m, (decimal)snapshot["LastStockCount"]["AccuracyPercentage"]);
+        }
     }
 }

@@ -36,24 +36,24 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             {
                 DateTime curDate = DateTime.Now;
                 year = curDate.Year; month = curDate.Month; day = 0;
-                processType = AnalyticProcessType.Monthly;
+                processType = AnalyticProcessType.Month;
             }
             else if (year > 0 && month == 0 && day == 0)
             {
                 // A year alone means a whole-year run. Month and day stay 0 and are passed on as
                 // 0.
-                processType = AnalyticProcessType.Yearly;
+                processType = AnalyticProcessType.Year;
             }
             else if (year > 0 && month > 0 && month <= 12 && day == 0)
             {
-                processType = AnalyticProcessType.Monthly;
+                processType = AnalyticProcessType.Month;
             }
             else if (year > 0 && month > 0 && month <= 12 && day > 0 && day <= DateTime.DaysInMonth(year, month))
             {
                 // Day is checked against the real month length, so 2023-02-29 is rejected while
                 // 2024-02-29 is accepted. Month is range-checked first, so DaysInMonth never sees
                 // an invalid month.
-                processType = AnalyticProcessType.Daily;
+                processType = AnalyticProcessType.Day;
             }
             else
             {
