@@ -38,6 +38,61 @@ namespace Cyrivel.Tests
             Assert.Equal(1, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingRefNo = @orderNo", new { orderNo }));
         }
         [Fact]
+        public async Task Receiving_order_docs_number_their_lines_and_keep_a_repeated_sku_on_one_line()
+        {
+            Grant("Receiving", "Edit");
+            Grant("Receiving", "View");
+            Grant("Receiving", "Create");
+            string wh = Unique("WH"), vendor = Unique("V"), first = Unique("SKU"), second = Unique("SKU");
+            long warehouseId = Warehouse(wh);
+            Insert("a_vendor", new { CompanyId, Code = vendor, Description = vendor, IsActive = 1, CreatedBy = 1 });
+            long firstId = Sku(first).Item, secondId = Sku(second).Item;
+            var details = new[]
+            {
+                new { ItemMasterCode = first, ItemUomCode = "PCS", OrderQty = 2 },
+                new { ItemMasterCode = second, ItemUomCode = "PCS", OrderQty = 3 },
+                new { ItemMasterCode = first, ItemUomCode = "PCS", OrderQty = 1 }
+            };
+            HttpClient client = await LoginAsync();
+
+            // V1 and V2 Standard add the repeated SKU to its line; the integration keeps the last quantity sent.
+            foreach (var (route, docType, firstQty) in new[] { ("/api/v1/Receiving/CreateReceivingOrderDoc", "Purchase", 3m), ("/api/v2/Receiving/CreateReceivingOrderDoc", "Generate", 3m), ("/api/v1/integration/ReceivingIntegration/CreateReceivingOrderDocIntg", "GR", 1m) })
+            {
+                string orderNo = Unique("PO");
+                JObject created = await CallAsync(client, HttpMethod.Post, route, new { OrderNo = orderNo, DocType = docType, Warehouse = new { Code = wh }, WarehouseCode = wh, Vendor = vendor, OrderDetails = details });
+
+                Assert.True((bool)created["success"], route + ": " + created);
+                const string line = "SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @orderNo AND r.WarehouseId = @warehouseId AND d.LineNo = @lineNo AND d.ItemMasterId = @item AND d.Qty = @qty";
+                Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @orderNo", new { orderNo }));
+                Assert.Equal(1L, Count(line, new { orderNo, warehouseId, lineNo = 1, item = firstId, qty = firstQty }));
+                Assert.Equal(1L, Count(line, new { orderNo, warehouseId, lineNo = 2, item = secondId, qty = 3m }));
+            }
+        }
+        [Fact]
+        public async Task Receiving_order_serials_list_the_printed_serials_still_to_receive_and_the_received_ones_to_put_away()
+        {
+            Grant("Receiving", "View");
+            string wh = Unique("WH"), orderNo = Unique("PO"), received = Unique("SN"), waiting = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "Generate", IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+            foreach (var (serial, isReceived) in new[] { (received, 1), (waiting, 0) })
+            {
+                long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, IsReceived = isReceived, CreatedBy = 1, EntityId = 1 });
+                Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPrinted = 1, IsReceived = isReceived, CreatedBy = 1 });
+            }
+            HttpClient client = await LoginAsync();
+
+            JObject receiving = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/GetMultiReceivingOrderSerials", new { OrderList = new[] { orderNo }, IsReceiving = true, Warehouse = new { Code = wh } });
+            JObject putaway = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/GetMultiReceivingOrderSerials", new { OrderList = new[] { orderNo }, IsPutaway = true, Warehouse = new { Code = wh } });
+
+            Assert.True((bool)receiving["success"] && (bool)putaway["success"], receiving.ToString() + putaway);
+            Assert.Equal(new[] { waiting }, receiving["serialNos"].Select(x => (string)x["serialNo"]));
+            Assert.Equal(new[] { received }, putaway["serialNos"].Select(x => (string)x["serialNo"]));
+        }
+        [Fact]
         public async Task Handheld_receiving_posts_generated_serials_into_the_order_stock_and_summaries_once()
         {
             string serial = Unique("SN");
