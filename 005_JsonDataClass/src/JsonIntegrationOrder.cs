@@ -7,7 +7,7 @@ namespace JsonDataClass
         public bool Cancelled { get; set; }
         public ReceivingDocType DocType { get; set; }
         public bool IsPosted { get; set; }
-        public List<JsonIntegationOrderDetails> OrderDetails { get; set; }
+        public List<JsonIntegationOrderDetails> OrderDetails { get; set; } = new List<JsonIntegationOrderDetails>();
         public string OrderNo { get; set; }
         public string Remark { get; set; }
         public UpdateType UpdateType { get; set; }

@@ -29,6 +29,6 @@ namespace JsonDataClass
         public decimal ReceivedQty { get; set; }
         public decimal RemainingQty { get; set; }
         public string Remark { get; set; }
-        public List<JsonItemSerial> SuggestedSerials { get; set; }
+        public List<JsonItemSerial> SuggestedSerials { get; set; } = new List<JsonItemSerial>();
     }
 }

@@ -43,7 +43,7 @@ namespace JsonDataClass
         public JsonItemSerialListIssuanceDetail IssuanceDetail { get; set; }
         public List<JsonItemSerial> ItemList { get; set; }
         public JsonItemSerial ItemSerial { get; set; }
-        public List<JsonItemSerial> ItemSerialList { get; set; }
+        public List<JsonItemSerial> ItemSerialList { get; set; } = new List<JsonItemSerial>();
         public object ItemSerials { get; set; }
         public int LabelQty { get; set; }
         public JsonItemSerial Master { get; set; }

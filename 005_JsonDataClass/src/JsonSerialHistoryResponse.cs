@@ -4,7 +4,7 @@ namespace JsonDataClass
 {
     public class JsonSerialHistoryResponse
     {
-        public List<SerialHistories> Details { get; set; }
+        public List<SerialHistories> Details { get; set; } = new List<SerialHistories>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

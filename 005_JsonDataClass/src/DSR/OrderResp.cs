@@ -4,7 +4,7 @@ namespace JsonDataClass.DSR
 {
     public class OrderResp
     {
-        public List<DeliveryTracking> Data { get; set; }
+        public List<DeliveryTracking> Data { get; set; } = new List<DeliveryTracking>();
         public string description { get; set; }
         public int state { get; set; }
     }

@@ -5,7 +5,7 @@ namespace JsonDataClass.HHT
     public class JsonOrdersResponse
     {
         public string Message { get; set; }
-        public List<JsonOrder> Orders { get; set; }
+        public List<JsonOrder> Orders { get; set; } = new List<JsonOrder>();
         public bool Success { get; set; }
     }
 }

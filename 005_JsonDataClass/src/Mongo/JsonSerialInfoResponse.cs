@@ -5,7 +5,7 @@ namespace JsonDataClass.Mongo
     public class JsonSerialInfoResponse
     {
         public string Message { get; set; }
-        public List<JsonDataClass.Sync.JsonSerialInfo> Serials { get; set; }
+        public List<JsonDataClass.Sync.JsonSerialInfo> Serials { get; set; } = new List<JsonDataClass.Sync.JsonSerialInfo>();
         public bool Success { get; set; }
     }
 }

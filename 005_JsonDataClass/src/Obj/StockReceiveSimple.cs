@@ -5,6 +5,6 @@ namespace JsonDataClass.Obj
     public class StockReceiveSimple
     {
         public List<AcStockReceiveDSimple> DocumentDetails { get; set; }
-        public StockReceiveSimpleDocumentHeader DocumentHeader { get; set; }
+        public StockReceiveSimpleDocumentHeader DocumentHeader { get; set; } = new StockReceiveSimpleDocumentHeader();
     }
 }

@@ -5,6 +5,6 @@ namespace JsonDataClass.Obj
     public class StockTransferSimple
     {
         public List<AcStockTransferDSimple> DocumentDetails { get; set; }
-        public StockTransferSimpleDocumentHeader DocumentHeader { get; set; }
+        public StockTransferSimpleDocumentHeader DocumentHeader { get; set; } = new StockTransferSimpleDocumentHeader();
     }
 }

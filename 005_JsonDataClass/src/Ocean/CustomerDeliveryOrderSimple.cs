@@ -4,7 +4,7 @@ namespace JsonDataClass.Ocean
 {
     public class CustomerDeliveryOrderSimple
     {
-        public List<AcCusDeliveryOrderDSimple> DocumentDetails { get; set; }
-        public CustomerDeliveryOrderSimpleDocumentHeader DocumentHeader { get; set; }
+        public List<AcCusDeliveryOrderDSimple> DocumentDetails { get; set; } = new List<AcCusDeliveryOrderDSimple>();
+        public CustomerDeliveryOrderSimpleDocumentHeader DocumentHeader { get; set; } = new CustomerDeliveryOrderSimpleDocumentHeader();
     }
 }

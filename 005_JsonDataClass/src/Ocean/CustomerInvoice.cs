@@ -4,7 +4,7 @@ namespace JsonDataClass.Ocean
 {
     public class CustomerInvoice
     {
-        public List<AcCusInvoiceD> DocumentDetails { get; set; }
-        public CustomerInvoiceDocumentHeader DocumentHeader { get; set; }
+        public List<AcCusInvoiceD> DocumentDetails { get; set; } = new List<AcCusInvoiceD>();
+        public CustomerInvoiceDocumentHeader DocumentHeader { get; set; } = new CustomerInvoiceDocumentHeader();
     }
 }

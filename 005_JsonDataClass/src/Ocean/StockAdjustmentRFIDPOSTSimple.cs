@@ -5,6 +5,6 @@ namespace JsonDataClass.Ocean
     public class StockAdjustmentRFIDPOSTSimple
     {
         public List<AcRFIDCyrivelStockAdjustmentDPOSTSimple> DocumentDetails { get; set; }
-        public StockAdjustmentRFIDPOSTSimpleDocumentHeader DocumentHeader { get; set; }
+        public StockAdjustmentRFIDPOSTSimpleDocumentHeader DocumentHeader { get; set; } = new StockAdjustmentRFIDPOSTSimpleDocumentHeader();
     }
 }

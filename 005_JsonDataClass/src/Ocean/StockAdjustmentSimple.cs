@@ -5,6 +5,6 @@ namespace JsonDataClass.Ocean
     public class StockAdjustmentSimple
     {
         public List<AcStockAdjustmentDSimple> DocumentDetails { get; set; }
-        public StockAdjustmentSimpleDocumentHeader DocumentHeader { get; set; }
+        public StockAdjustmentSimpleDocumentHeader DocumentHeader { get; set; } = new StockAdjustmentSimpleDocumentHeader();
     }
 }

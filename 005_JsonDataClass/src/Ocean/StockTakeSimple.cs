@@ -5,6 +5,6 @@ namespace JsonDataClass.Ocean
     public class StockTakeSimple
     {
         public List<AcStockTakeDSimple> DocumentDetails { get; set; }
-        public StockTakeSimpleDocumentHeader DocumentHeader { get; set; }
+        public StockTakeSimpleDocumentHeader DocumentHeader { get; set; } = new StockTakeSimpleDocumentHeader();
     }
 }

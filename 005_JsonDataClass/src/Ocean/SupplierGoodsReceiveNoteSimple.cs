@@ -5,6 +5,6 @@ namespace JsonDataClass.Ocean
     public class SupplierGoodsReceiveNoteSimple
     {
         public List<AcSupGoodsReceiveNoteDSimple> DocumentDetails { get; set; }
-        public SupplierGoodsReceiveNoteSimpleDocumentHeader DocumentHeader { get; set; }
+        public SupplierGoodsReceiveNoteSimpleDocumentHeader DocumentHeader { get; set; } = new SupplierGoodsReceiveNoteSimpleDocumentHeader();
     }
 }

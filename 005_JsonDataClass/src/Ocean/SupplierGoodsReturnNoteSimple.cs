@@ -5,6 +5,6 @@ namespace JsonDataClass.Ocean
     public class SupplierGoodsReturnNoteSimple
     {
         public List<AcSupGoodsReturnNoteDSimple> DocumentDetails { get; set; }
-        public SupplierGoodsReturnNoteSimpleDocumentHeader DocumentHeader { get; set; }
+        public SupplierGoodsReturnNoteSimpleDocumentHeader DocumentHeader { get; set; } = new SupplierGoodsReturnNoteSimpleDocumentHeader();
     }
 }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Pelvilix
 {
     public class PelvilixJsonDOResponse
     {
-        public List<ResponseList> Details { get; set; }
+        public List<ResponseList> Details { get; set; } = new List<ResponseList>();
         public string Message { get; set; }
         public string RETRIEVAL_STATUS { get; set; }
         public bool Success { get; set; }

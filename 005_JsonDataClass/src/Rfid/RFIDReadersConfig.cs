@@ -7,9 +7,9 @@ namespace JsonDataClass.Rfid
         public bool AlarmOnFault { get; set; }
         public bool AllowClose { get; set; }
         public string Brand { get; set; }
-        public List<AntConfig> Configs { get; set; }
+        public List<AntConfig> Configs { get; set; } = new List<AntConfig>();
         public bool Enable { get; set; }
-        public List<ReaderGpio> Gpios { get; set; }
+        public List<ReaderGpio> Gpios { get; set; } = new List<ReaderGpio>();
         public string IPAddress { get; set; }
         public string MacAddress { get; set; }
         public string Model { get; set; }

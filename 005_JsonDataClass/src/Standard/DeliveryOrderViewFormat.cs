@@ -10,7 +10,7 @@ namespace JsonDataClass.Standard
         public string ClosedDate { get; set; }
         public string CreatedBy { get; set; }
         public string CreatedDate { get; set; }
-        public List<DeliveryDetailsViewFormat> DeliveryDetailsListing { get; set; }
+        public List<DeliveryDetailsViewFormat> DeliveryDetailsListing { get; set; } = new List<DeliveryDetailsViewFormat>();
         public string DeliveryRefNo { get; set; }
         public bool IsActive { get; set; }
         public bool IsCancelled { get; set; }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonBinListing
     {
-        public List<BinViewFormat> BinListing { get; set; }
+        public List<BinViewFormat> BinListing { get; set; } = new List<BinViewFormat>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonCountryListing
     {
-        public List<CountryViewFormat> countryListing { get; set; }
+        public List<CountryViewFormat> countryListing { get; set; } = new List<CountryViewFormat>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonCustomerListing
     {
-        public List<CustomerViewFormat> CustomerListing { get; set; }
+        public List<CustomerViewFormat> CustomerListing { get; set; } = new List<CustomerViewFormat>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

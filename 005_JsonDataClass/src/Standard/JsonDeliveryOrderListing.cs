@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonDeliveryOrderListing
     {
-        public List<DeliveryOrderViewFormat> DeliveryOrderListing { get; set; }
+        public List<DeliveryOrderViewFormat> DeliveryOrderListing { get; set; } = new List<DeliveryOrderViewFormat>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonDisposalReasonListing
     {
-        public List<DisposalReasonViewFormat> DisposalReasonListing { get; set; }
+        public List<DisposalReasonViewFormat> DisposalReasonListing { get; set; } = new List<DisposalReasonViewFormat>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonEntityGroupListing
     {
-        public List<EntityGroupsViewFormat> EntityGroupsListing { get; set; }
+        public List<EntityGroupsViewFormat> EntityGroupsListing { get; set; } = new List<EntityGroupsViewFormat>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonEntityListing
     {
-        public List<EntityViewFormat> EntityListing { get; set; }
+        public List<EntityViewFormat> EntityListing { get; set; } = new List<EntityViewFormat>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

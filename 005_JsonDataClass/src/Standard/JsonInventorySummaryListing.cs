@@ -6,6 +6,6 @@ namespace JsonDataClass.Standard
     {
         public string Message { get; set; }
         public bool Success { get; set; }
-        public List<InventorySummaryViewFormat> Summaries { get; set; }
+        public List<InventorySummaryViewFormat> Summaries { get; set; } = new List<InventorySummaryViewFormat>();
     }
 }

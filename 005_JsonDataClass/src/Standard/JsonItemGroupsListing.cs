@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonItemGroupsListing
     {
-        public List<ItemGroupsViewFormat> ItemGroupListing { get; set; }
+        public List<ItemGroupsViewFormat> ItemGroupListing { get; set; } = new List<ItemGroupsViewFormat>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

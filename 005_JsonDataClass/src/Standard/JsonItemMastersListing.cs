@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonItemMastersListing
     {
-        public List<ItemMastersViewFormat> ItemMasterListing { get; set; }
+        public List<ItemMastersViewFormat> ItemMasterListing { get; set; } = new List<ItemMastersViewFormat>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonItemSizeListing
     {
-        public List<ItemSizeViewFormat> ItemSizeListing { get; set; }
+        public List<ItemSizeViewFormat> ItemSizeListing { get; set; } = new List<ItemSizeViewFormat>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -4,6 +4,6 @@ namespace JsonDataClass.Standard
 {
     public class JsonMarkSold
     {
-        public List<SerialUpdateFormat> Listing { get; set; }
+        public List<SerialUpdateFormat> Listing { get; set; } = new List<SerialUpdateFormat>();
     }
 }

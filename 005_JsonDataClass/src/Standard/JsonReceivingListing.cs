@@ -6,7 +6,7 @@ namespace JsonDataClass.Standard
     {
         public List<ReceivingDetailViewFormat> Details { get; set; }
         public string Message { get; set; }
-        public List<ReceivingViewFormat> Orders { get; set; }
+        public List<ReceivingViewFormat> Orders { get; set; } = new List<ReceivingViewFormat>();
         public bool Success { get; set; }
     }
 }

@@ -5,7 +5,7 @@ namespace JsonDataClass.Standard
     public class JsonRegionListing
     {
         public string Message { get; set; }
-        public List<RegionViewFormat> RegionListing { get; set; }
+        public List<RegionViewFormat> RegionListing { get; set; } = new List<RegionViewFormat>();
         public bool Success { get; set; }
     }
 }

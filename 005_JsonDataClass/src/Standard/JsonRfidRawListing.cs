@@ -5,7 +5,7 @@ namespace JsonDataClass.Standard
     public class JsonRfidRawListing
     {
         public string Message { get; set; }
-        public List<RfidRawViewFormat> RfidRawListing { get; set; }
+        public List<RfidRawViewFormat> RfidRawListing { get; set; } = new List<RfidRawViewFormat>();
         public bool Success { get; set; }
     }
 }

@@ -6,6 +6,6 @@ namespace JsonDataClass.Standard
     {
         public string Message { get; set; }
         public bool Success { get; set; }
-        public List<TransferDeliveryOrderViewFormat> TransferDeliveryOrderListing { get; set; }
+        public List<TransferDeliveryOrderViewFormat> TransferDeliveryOrderListing { get; set; } = new List<TransferDeliveryOrderViewFormat>();
     }
 }

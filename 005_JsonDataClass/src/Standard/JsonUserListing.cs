@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class JsonUserListing
     {
-        public List<UserViewFormat> Listing { get; set; }
+        public List<UserViewFormat> Listing { get; set; } = new List<UserViewFormat>();
         public string Message { get; set; }
         public bool Success { get; set; }
     }

@@ -6,6 +6,6 @@ namespace JsonDataClass.Standard
     {
         public string Message { get; set; }
         public bool Success { get; set; }
-        public List<VehicleViewFormat> VehicleListing { get; set; }
+        public List<VehicleViewFormat> VehicleListing { get; set; } = new List<VehicleViewFormat>();
     }
 }

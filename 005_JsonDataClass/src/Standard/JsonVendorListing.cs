@@ -6,6 +6,6 @@ namespace JsonDataClass.Standard
     {
         public string Message { get; set; }
         public bool Success { get; set; }
-        public List<VendorViewFormat> VendorListing { get; set; }
+        public List<VendorViewFormat> VendorListing { get; set; } = new List<VendorViewFormat>();
     }
 }

@@ -6,6 +6,6 @@ namespace JsonDataClass.Standard
     {
         public string Message { get; set; }
         public bool Success { get; set; }
-        public List<WarehouseViewFormat> WarehouseListing { get; set; }
+        public List<WarehouseViewFormat> WarehouseListing { get; set; } = new List<WarehouseViewFormat>();
     }
 }

@@ -6,6 +6,6 @@ namespace JsonDataClass.Standard
     {
         public string Message { get; set; }
         public bool Success { get; set; }
-        public List<WriteOffReasonViewFormat> WriteOffReasonListing { get; set; }
+        public List<WriteOffReasonViewFormat> WriteOffReasonListing { get; set; } = new List<WriteOffReasonViewFormat>();
     }
 }

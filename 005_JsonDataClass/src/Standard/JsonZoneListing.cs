@@ -6,6 +6,6 @@ namespace JsonDataClass.Standard
     {
         public string Message { get; set; }
         public bool Success { get; set; }
-        public List<ZoneViewFormat> ZoneListing { get; set; }
+        public List<ZoneViewFormat> ZoneListing { get; set; } = new List<ZoneViewFormat>();
     }
 }

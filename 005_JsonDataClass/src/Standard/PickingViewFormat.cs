@@ -23,7 +23,7 @@ namespace JsonDataClass.Standard
         public string IssuedDODate { get; set; }
         public string PickedBy { get; set; }
         public string PickedDate { get; set; }
-        public List<PickingDetailsViewFormat> PickingDetailsListing { get; set; }
+        public List<PickingDetailsViewFormat> PickingDetailsListing { get; set; } = new List<PickingDetailsViewFormat>();
         public string PickingRefNo { get; set; }
         public string Remarks { get; set; }
         public string ReservationRefNo { get; set; }

@@ -6,6 +6,6 @@ namespace JsonDataClass.Standard
     {
         public string ItemMaster { get; set; }
         public decimal Quantity { get; set; }
-        public List<TransferDeliverySerialsViewFormat> TransferDeliverySerialsListing { get; set; }
+        public List<TransferDeliverySerialsViewFormat> TransferDeliverySerialsListing { get; set; } = new List<TransferDeliverySerialsViewFormat>();
     }
 }

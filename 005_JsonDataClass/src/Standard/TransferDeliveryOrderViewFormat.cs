@@ -18,6 +18,6 @@ namespace JsonDataClass.Standard
         public string IssuedBy { get; set; }
         public string IssuedDate { get; set; }
         public string OrderRefNo { get; set; }
-        public List<TransferDeliveryDetailsViewFormat> TransferDeliveryDetailsListing { get; set; }
+        public List<TransferDeliveryDetailsViewFormat> TransferDeliveryDetailsListing { get; set; } = new List<TransferDeliveryDetailsViewFormat>();
     }
 }

@@ -8,7 +8,7 @@ namespace JsonDataClass.V2
         public string Message { get; set; }
         public List<JsonOrder> Orders { get; set; }
         public string Serial { get; set; }
-        public List<JsonSerial> SerialNos { get; set; }
+        public List<JsonSerial> SerialNos { get; set; } = new List<JsonSerial>();
         public List<string> Serials { get; set; }
         public bool Success { get; set; }
     }

@@ -4,6 +4,6 @@ namespace JsonDataClass.Valrito
 {
     public class JsonProductRecords
     {
-        public List<JsonRecord> ProductRecords { get; set; }
+        public List<JsonRecord> ProductRecords { get; set; } = new List<JsonRecord>();
     }
 }

@@ -5,7 +5,7 @@ namespace JsonDataClass.Dorvanix.SAP
 {
     public class DorvanixScanningAmendmentJson
     {
-        public List<DorvanixScanningAmendmentDetailJson> Details { get; set; }
+        public List<DorvanixScanningAmendmentDetailJson> Details { get; set; } = new List<DorvanixScanningAmendmentDetailJson>();
         public string DocType { get; set; }
         public string OrderNumber { get; set; }
         public DateTime ScannedDate { get; set; }

@@ -4,6 +4,6 @@ namespace JsonDataClass.Dorvanix.SAP
 {
     public class DorvanixZoneMovementDetailJson
     {
-        public List<DorvanixZoneMovementJson> MovementDetails { get; set; }
+        public List<DorvanixZoneMovementJson> MovementDetails { get; set; } = new List<DorvanixZoneMovementJson>();
     }
 }

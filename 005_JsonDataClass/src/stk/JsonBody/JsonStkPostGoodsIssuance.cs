@@ -2,6 +2,6 @@ namespace JsonDataClass.stk.JsonBody
 {
     public class JsonStkPostGoodsIssuance
     {
-        public JsonStkPostGoodsIssuanceSalesOrder SalesOrder { get; set; }
+        public JsonStkPostGoodsIssuanceSalesOrder SalesOrder { get; set; } = new JsonStkPostGoodsIssuanceSalesOrder();
     }
 }

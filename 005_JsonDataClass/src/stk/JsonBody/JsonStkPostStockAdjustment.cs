@@ -2,6 +2,6 @@ namespace JsonDataClass.stk.JsonBody
 {
     public class JsonStkPostStockAdjustment
     {
-        public JsonStkPostStockAdjustmentStocksTakeTitle StocksTakeTitle { get; set; }
+        public JsonStkPostStockAdjustmentStocksTakeTitle StocksTakeTitle { get; set; } = new JsonStkPostStockAdjustmentStocksTakeTitle();
     }
 }
