@@ -253,6 +253,9 @@ namespace JsonDataClass
         public int UpdatedBy { get; set; }
         public DateTime UpdatedDate { get; set; }
         public string WarehouseBinCode { get; set; }
+        public string EPC { get; set; }
+        public string ExpiryDate { get; set; }
+        public bool? IsExpired { get; set; }
         public event PropertyChangedEventHandler PropertyChanged;
         /// <summary>
         /// Subclasses may override this to add notifications. The event args carry the name as

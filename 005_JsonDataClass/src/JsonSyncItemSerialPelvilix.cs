@@ -25,5 +25,8 @@ namespace JsonDataClass
         public string TransactionTime { get; set; }
         public string WarehouseCode { get; set; }
         public int? WarehouseId { get; set; }
+        public bool IsIssued { get; set; }
+        public int? ItemUomId { get; set; }
+        public int? SubWarehouseId { get; set; }
     }
 }

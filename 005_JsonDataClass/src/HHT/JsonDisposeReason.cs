@@ -2,5 +2,6 @@ namespace JsonDataClass.HHT
 {
     public class JsonDisposeReason
     {
+        public string DisposeReasonCode { get; set; }
     }
 }

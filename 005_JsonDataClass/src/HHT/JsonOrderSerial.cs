@@ -201,6 +201,7 @@ namespace JsonDataClass.HHT
         public decimal Qty { get; set; }
         public int UpdatedBy { get; set; }
         public DateTime? UpdatedDate { get; set; }
+        public string ItemMasterDesc { get; set; }
         #endregion
 
         #region Event

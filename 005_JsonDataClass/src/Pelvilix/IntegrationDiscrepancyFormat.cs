@@ -10,5 +10,6 @@ namespace JsonDataClass.Pelvilix
         public decimal ReceivedQty { get; set; }
         public string Warehouse { get; set; }
         public int WarehouseId { get; set; }
+        public string SKU { get; set; }
     }
 }

@@ -6,5 +6,6 @@ namespace JsonDataClass.Standard
     {
         public string DeliveryOrderNo { get; set; }
         public List<JsonSqlDeliveryOrderDetails> OrderDetails { get; set; }
+        public string OrderNo { get; set; }
     }
 }

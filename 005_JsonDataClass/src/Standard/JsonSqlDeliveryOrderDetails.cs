@@ -7,5 +7,6 @@ namespace JsonDataClass.Standard
         public long DetailId { get; set; }
         public decimal PendingQty { get; set; }
         public List<JsonSqlDeliveryOrderSerial> SerialList { get; set; }
+        public int DetailKey { get; set; }
     }
 }

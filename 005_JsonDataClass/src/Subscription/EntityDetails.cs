@@ -2,5 +2,6 @@ namespace JsonDataClass.Subscription
 {
     public class EntityDetails
     {
+        public string Code { get; set; }
     }
 }

@@ -11,5 +11,6 @@ namespace JsonDataClass.Subscription
         public string Name { get; set; }
         public bool Success { get; set; }
         public List<UserDetails> UserList { get; set; }
+        public int CompanyId { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace JsonDataClass.Subscription
 {
     public class LocationDetails
     {
+        public string Code { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace JsonDataClass.Subscription
 {
     public class UserDetails
     {
+        public string Username { get; set; }
     }
 }

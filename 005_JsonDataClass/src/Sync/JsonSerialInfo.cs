@@ -13,5 +13,6 @@ namespace JsonDataClass.Sync
         public int Qty { get; set; }
         public string Remark { get; set; }
         public string WarehouseCode { get; set; }
+        public DateTime? UpdatedDate { get; set; }
     }
 }

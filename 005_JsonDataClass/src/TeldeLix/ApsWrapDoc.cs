@@ -18,5 +18,7 @@ namespace JsonDataClass.TeldeLix
         public string Sku { get; set; }
         public string TransporterName { get; set; }
         public string Uom { get; set; }
+        public string DeliveredBy { get; set; }
+        public long PickingSerialId { get; set; }
     }
 }

@@ -57,5 +57,7 @@ namespace JsonDataClass.V2
         public DateTime? TransferDate { get; set; }
         public string TransferOrder { get; set; }
         public decimal Weight { get; set; }
+        public string RegradedSerialNo { get; set; }
+        public string RegradedItemMasterCode { get; set; }
     }
 }

@@ -13,5 +13,12 @@ namespace JsonDataClass.Dorvanix.SAP
         public string Street { get; set; }
         public string Street2 { get; set; }
         public string Street3 { get; set; }
+        public string Purch_org { get; set; }
+        public string Sales_org { get; set; }
+        public string Dist_channel { get; set; }
+        public string Postal_code { get; set; }
+        public string City { get; set; }
+        public string Region { get; set; }
+        public string Country { get; set; }
     }
 }
