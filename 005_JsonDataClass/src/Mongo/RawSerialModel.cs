@@ -1,7 +1,9 @@
 using System;
+using MongoDB.Bson.Serialization.Attributes;
 
 namespace JsonDataClass.Mongo
 {
+    [BsonIgnoreExtraElements]
     public class RawSerialModel
     {
         public DateTime CreatedDate { get; set; }

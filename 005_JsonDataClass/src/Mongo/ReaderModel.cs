@@ -1,5 +1,8 @@
+using MongoDB.Bson.Serialization.Attributes;
+
 namespace JsonDataClass.Mongo
 {
+    [BsonIgnoreExtraElements]
     public class ReaderModel
     {
         public int BufferTime { get; set; }
