@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingAdjustment
-    {
-        public object Adjustments { get; set; }
-    }
-}

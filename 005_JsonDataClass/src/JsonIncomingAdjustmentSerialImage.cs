@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingAdjustmentSerialImage
-    {
-        public object AdjustmentSerialImages { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingAdjustmentType
-    {
-        public object AdjustmentTypes { get; set; }
-    }
-}

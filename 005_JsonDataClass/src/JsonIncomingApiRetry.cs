@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingApiRetry
-    {
-        public object ApiRetries { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingArea
-    {
-        public object Areas { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingAreaGroup
-    {
-        public object AreaGroups { get; set; }
-    }
-}

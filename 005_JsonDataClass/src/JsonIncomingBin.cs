@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingBin
-    {
-        public object Bins { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingBinExt
-    {
-        public object BinExts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingBinSummary
-    {
-        public object BinSummaries { get; set; }
-    }
-}

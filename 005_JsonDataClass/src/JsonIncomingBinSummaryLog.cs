@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingBinSummaryLog
-    {
-        public object BinSummaryLogs { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingBinType
-    {
-        public object BinTypes { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingBloomStatus
-    {
-        public object BloomStatuses { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingCalendar
-    {
-        public object Calendars { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingCompany
-    {
-        public object Companies { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingCompanyExt
-    {
-        public object CompanyExts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingCondition
-    {
-        public object Conditions { get; set; }
-    }
-}

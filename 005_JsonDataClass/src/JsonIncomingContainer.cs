@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingContainer
-    {
-        public object Containers { get; set; }
-    }
-}

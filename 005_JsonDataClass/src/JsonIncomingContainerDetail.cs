@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingContainerDetail
-    {
-        public List<string> ContainerDetails { get; set; }
-    }
-}

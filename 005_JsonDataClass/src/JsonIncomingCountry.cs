@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingCountry
-    {
-        public object Countries { get; set; }
-    }
-}

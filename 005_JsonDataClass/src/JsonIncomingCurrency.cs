@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingCurrency
-    {
-        public object Currencies { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingCustomField
-    {
-        public object CustomFields { get; set; }
-    }
-}

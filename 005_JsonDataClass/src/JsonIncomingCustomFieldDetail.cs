@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingCustomFieldDetail
-    {
-        public List<string> CustomFieldDetails { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingCustomer
-    {
-        public object Customers { get; set; }
-    }
-}

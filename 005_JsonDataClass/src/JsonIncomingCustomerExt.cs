@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingCustomerExt
-    {
-        public object CustomerExts { get; set; }
-    }
-}

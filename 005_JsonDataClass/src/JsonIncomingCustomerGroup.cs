@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingCustomerGroup
-    {
-        public object CustomerGrps { get; set; }
-    }
-}

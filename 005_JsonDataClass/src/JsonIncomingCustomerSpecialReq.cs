@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingCustomerSpecialReq
-    {
-        public object CustomerSpecialReqs { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingDeliveryOrder
-    {
-        public object DeliveryOrders { get; set; }
-    }
-}

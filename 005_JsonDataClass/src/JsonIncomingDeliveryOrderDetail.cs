@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingDeliveryOrderDetail
-    {
-        public List<string> DeliveryOrderDetails { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingDeliveryOrderExt
-    {
-        public object DeliveryOrderExts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingDiscrepancy
-    {
-        public object Discrepancies { get; set; }
-    }
-}

@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingDiscrepancyDetail
-    {
-        public List<string> DiscrepancyDetails { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingDiscrepancyExt
-    {
-        public object DiscrepancyExts { get; set; }
-    }
-}

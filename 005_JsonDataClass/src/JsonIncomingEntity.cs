@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingEntity
-    {
-        public string Entity { get; set; }
-    }
-}

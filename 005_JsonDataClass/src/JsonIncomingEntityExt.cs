@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingEntityExt
-    {
-        public string EntityExt { get; set; }
-    }
-}

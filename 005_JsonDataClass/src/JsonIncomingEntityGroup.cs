@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingEntityGroup
-    {
-        public string EntityGroup { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingEntityGroupExt
-    {
-        public string EntityGroupExt { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingGrower
-    {
-        public object Growers { get; set; }
-    }
-}

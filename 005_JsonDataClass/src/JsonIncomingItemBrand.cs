@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemBrand
-    {
-        public object Brands { get; set; }
-    }
-}

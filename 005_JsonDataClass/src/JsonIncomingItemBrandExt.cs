@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemBrandExt
-    {
-        public object BrandExts { get; set; }
-    }
-}

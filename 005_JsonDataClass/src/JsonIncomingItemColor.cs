@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemColor
-    {
-        public object Colors { get; set; }
-    }
-}

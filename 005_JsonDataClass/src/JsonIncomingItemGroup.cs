@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemGroup
-    {
-        public object ItemGroups { get; set; }
-    }
-}

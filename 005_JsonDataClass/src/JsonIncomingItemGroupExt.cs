@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemGroupExt
-    {
-        public object ItemGroupExts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemMasterAlt
-    {
-        public object ItemMasterAlts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemMasterAltExt
-    {
-        public object ItemMasterAltExts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemMasterBin
-    {
-        public object ItemMasterBins { get; set; }
-    }
-}

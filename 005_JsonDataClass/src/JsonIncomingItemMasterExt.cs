@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemMasterExt
-    {
-        public object ItemMasterExts { get; set; }
-    }
-}

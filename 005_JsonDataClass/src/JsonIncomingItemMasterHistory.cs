@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemMasterHistory
-    {
-        public object ItemMasterHistories { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemMasters
-    {
-        public object ItemMasters { get; set; }
-    }
-}

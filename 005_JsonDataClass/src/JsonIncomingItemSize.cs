@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemSize
-    {
-        public object ItemSizes { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemSubGroup
-    {
-        public object ItemSubGrps { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemSubGroup2
-    {
-        public object ItemSubGrps { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemTran
-    {
-        public object ItemTrans { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemUom
-    {
-        public object Uoms { get; set; }
-    }
-}

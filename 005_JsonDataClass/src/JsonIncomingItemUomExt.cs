@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingItemUomExt
-    {
-        public object UomExts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingMisc
-    {
-        public object Miscs { get; set; }
-    }
-}

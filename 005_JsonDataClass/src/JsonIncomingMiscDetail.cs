@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingMiscDetail
-    {
-        public List<string> MiscDetails { get; set; }
-    }
-}

@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingMiscSerial
-    {
-        public List<string> MiscSerials { get; set; }
-    }
-}

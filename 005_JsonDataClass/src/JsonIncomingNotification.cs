@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingNotification
-    {
-        public object Notifications { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingNotificationExt
-    {
-        public object NotificationExts { get; set; }
-    }
-}

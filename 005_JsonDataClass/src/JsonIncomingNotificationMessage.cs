@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingNotificationMessage
-    {
-        public object NotificationMessages { get; set; }
-    }
-}

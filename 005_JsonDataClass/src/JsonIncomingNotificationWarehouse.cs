@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingNotificationWarehouse
-    {
-        public object NotificationWarehouses { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingNotificationWarehouseRecipient
-    {
-        public object NotificationWarehouseRecipients { get; set; }
-    }
-}

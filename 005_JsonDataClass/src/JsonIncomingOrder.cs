@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingOrder
-    {
-        public object Orders { get; set; }
-    }
-}

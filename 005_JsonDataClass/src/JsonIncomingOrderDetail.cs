@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingOrderDetail
-    {
-        public List<string> OrderDetails { get; set; }
-    }
-}

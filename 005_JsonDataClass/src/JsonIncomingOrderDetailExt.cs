@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingOrderDetailExt
-    {
-        public object OrderDetailExts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingOrderExt
-    {
-        public object OrderExts { get; set; }
-    }
-}

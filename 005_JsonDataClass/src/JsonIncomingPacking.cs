@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingPacking
-    {
-        public object Packings { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingPackingExt
-    {
-        public object PackingExts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingPicking
-    {
-        public object Pickings { get; set; }
-    }
-}

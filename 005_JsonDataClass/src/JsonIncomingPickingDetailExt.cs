@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingPickingDetailExt
-    {
-        public object PickingDetailExts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingPickingExt
-    {
-        public object PickingExts { get; set; }
-    }
-}

@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingPickingSerial
-    {
-        public List<string> PickingSerials { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingPrintQueue
-    {
-        public object PrintQueues { get; set; }
-    }
-}

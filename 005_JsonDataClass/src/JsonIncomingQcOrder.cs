@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingQcOrder
-    {
-        public object QcOrders { get; set; }
-    }
-}

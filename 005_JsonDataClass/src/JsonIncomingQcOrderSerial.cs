@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingQcOrderSerial
-    {
-        public List<string> QcOrderSerials { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingQcReason
-    {
-        public object QcReasons { get; set; }
-    }
-}

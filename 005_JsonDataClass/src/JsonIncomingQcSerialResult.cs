@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingQcSerialResult
-    {
-        public object QcSerialResults { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingReceiving
-    {
-        public object Receivings { get; set; }
-    }
-}

@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingReceivingDetail
-    {
-        public List<string> ReceivingDetails { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingReceivingDetailExt
-    {
-        public object ReceivingDetailExts { get; set; }
-    }
-}

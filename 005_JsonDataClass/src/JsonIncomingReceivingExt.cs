@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingReceivingExt
-    {
-        public object ReceivingExts { get; set; }
-    }
-}

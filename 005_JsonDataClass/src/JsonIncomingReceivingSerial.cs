@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingReceivingSerial
-    {
-        public List<string> ReceivingSerials { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingRegion
-    {
-        public object Regions { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingRegionExt
-    {
-        public object RegionExts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingRfidRaw
-    {
-        public object RfidRaws { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingRfidReader
-    {
-        public object Readers { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingRfidReaderCfg
-    {
-        public object ReaderCfgs { get; set; }
-    }
-}

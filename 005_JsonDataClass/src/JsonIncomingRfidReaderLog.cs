@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingRfidReaderLog
-    {
-        public object ReaderLogs { get; set; }
-    }
-}

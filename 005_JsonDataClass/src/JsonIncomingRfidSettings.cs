@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingRfidSettings
-    {
-        public object RfidSettings { get; set; }
-    }
-}

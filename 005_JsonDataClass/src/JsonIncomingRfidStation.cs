@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingRfidStation
-    {
-        public object RfidStations { get; set; }
-    }
-}

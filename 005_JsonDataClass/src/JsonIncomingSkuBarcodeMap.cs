@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingSkuBarcodeMap
-    {
-        public string SkuBarcodeMap { get; set; }
-    }
-}

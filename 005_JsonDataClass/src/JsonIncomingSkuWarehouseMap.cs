@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingSkuWarehouseMap
-    {
-        public string SkuWarehouseMap { get; set; }
-    }
-}

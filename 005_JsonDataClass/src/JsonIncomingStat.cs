@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingStat
-    {
-        public object Stats { get; set; }
-    }
-}

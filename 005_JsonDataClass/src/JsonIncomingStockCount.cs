@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingStockCount
-    {
-        public object StockCounts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingStockCountComplete
-    {
-        public object StockCountCompletes { get; set; }
-    }
-}

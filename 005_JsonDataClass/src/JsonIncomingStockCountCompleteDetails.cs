@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingStockCountCompleteDetails
-    {
-        public List<string> StockCountCompleteDetails { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingStockCountEntry
-    {
-        public object StockCountEntries { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingStockCountExt
-    {
-        public object StockCountExts { get; set; }
-    }
-}

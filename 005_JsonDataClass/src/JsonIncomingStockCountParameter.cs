@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingStockCountParameter
-    {
-        public object StockCountParams { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingStockCountParameterExt
-    {
-        public object StockCountParamExts { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingStockCountSummary
-    {
-        public object StockCountSummaries { get; set; }
-    }
-}

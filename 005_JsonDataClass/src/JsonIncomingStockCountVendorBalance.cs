@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingStockCountVendorBalance
-    {
-        public object StockCountVendorBals { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingSubWarehouse
-    {
-        public object SubWarehouses { get; set; }
-    }
-}

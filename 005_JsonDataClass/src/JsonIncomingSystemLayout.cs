@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingSystemLayout
-    {
-        public object SystemLayouts { get; set; }
-    }
-}

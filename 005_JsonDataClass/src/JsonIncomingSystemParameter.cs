@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingSystemParameter
-    {
-        public object SystemParams { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingTransferType
-    {
-        public long TransferType { get; set; }
-    }
-}

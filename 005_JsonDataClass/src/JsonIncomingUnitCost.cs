@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingUnitCost
-    {
-        public object UnitCosts { get; set; }
-    }
-}

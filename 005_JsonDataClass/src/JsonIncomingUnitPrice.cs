@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingUnitPrice
-    {
-        public object UnitPrices { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingUserNotification
-    {
-        public object UserNotifications { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingUserSkuMap
-    {
-        public object UserSkuMaps { get; set; }
-    }
-}

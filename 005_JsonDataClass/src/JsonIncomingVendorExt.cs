@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingVendorExt
-    {
-        public object VendorExts { get; set; }
-    }
-}

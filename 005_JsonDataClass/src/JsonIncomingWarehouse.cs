@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingWarehouse
-    {
-        public object Warehouses { get; set; }
-    }
-}

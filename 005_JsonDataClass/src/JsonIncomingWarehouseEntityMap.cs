@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingWarehouseEntityMap
-    {
-        public object WarehouseEntityMaps { get; set; }
-    }
-}

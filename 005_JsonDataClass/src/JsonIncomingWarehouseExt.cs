@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingWarehouseExt
-    {
-        public object WarehouseExts { get; set; }
-    }
-}

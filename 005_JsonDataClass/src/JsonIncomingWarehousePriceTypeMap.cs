@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingWarehousePriceTypeMap
-    {
-        public object WarehousePriceTypeMaps { get; set; }
-    }
-}

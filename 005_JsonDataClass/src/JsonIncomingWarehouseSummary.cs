@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingWarehouseSummary
-    {
-        public object WarehouseSummaries { get; set; }
-    }
-}

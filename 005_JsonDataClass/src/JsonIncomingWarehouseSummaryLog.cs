@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingWarehouseSummaryLog
-    {
-        public object WarehouseSummaryLogs { get; set; }
-    }
-}

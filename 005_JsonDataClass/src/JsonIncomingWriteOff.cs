@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingWriteOff
-    {
-        public object WriteOffs { get; set; }
-    }
-}

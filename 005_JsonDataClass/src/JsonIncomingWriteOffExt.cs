@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingWriteOffExt
-    {
-        public object WriteOffExts { get; set; }
-    }
-}

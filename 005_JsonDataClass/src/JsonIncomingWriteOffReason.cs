@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingWriteOffReason
-    {
-        public object WriteOffReasons { get; set; }
-    }
-}

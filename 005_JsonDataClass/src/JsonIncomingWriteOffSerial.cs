@@ -1,9 +1,0 @@
-using System.Collections.Generic;
-
-namespace JsonDataClass
-{
-    public class JsonIncomingWriteOffSerial
-    {
-        public List<string> WriteOffSerials { get; set; }
-    }
-}

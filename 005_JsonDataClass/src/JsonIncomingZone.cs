@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingZone
-    {
-        public object Zones { get; set; }
-    }
-}

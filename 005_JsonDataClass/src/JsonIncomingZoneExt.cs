@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingZoneExt
-    {
-        public object ZoneExts { get; set; }
-    }
-}

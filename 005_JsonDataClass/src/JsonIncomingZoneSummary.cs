@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingZoneSummary
-    {
-        public object ZoneSummaries { get; set; }
-    }
-}

@@ -1,7 +1,0 @@
-namespace JsonDataClass
-{
-    public class JsonIncomingZoneSummaryLog
-    {
-        public object ZoneSummaryLogs { get; set; }
-    }
-}
