@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -35,6 +36,30 @@ namespace Cyrivel.Tests
             Assert.True((bool)updated["success"], updated.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_rfid_reader_cfg WHERE RfidReaderCfgId = @cfgId AND Power = 27 AND RSSI = -55.5", new { cfgId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_user WHERE Username = 'local' AND IsActive = 1"));
+        }
+        [Fact]
+        public async Task Reader_settings_configs_and_gpios_of_a_station_are_listed()
+        {
+            string station = Unique("ST"), operation = Unique("OP"), reader = Unique("FX");
+            long stationId = Insert("a_rfid_station", new { WarehouseId, Name = station, Description = station, Operation = operation, BufferTime = 3, IsActive = 1, CreatedBy = 1 });
+            Insert("a_rfid_settings", new { RfidStationId = stationId, ConfigName = "Beep", BitValue = 1 });
+            Insert("a_rfid_settings", new { RfidStationId = stationId, ConfigName = "Interval", IntValue = 250 });
+            long readerId = Insert("a_rfid_reader", new { RfidStationId = stationId, WarehouseId, Model = reader, ReaderName = reader, IsActive = 1, CreatedBy = 1 });
+            Insert("a_rfid_reader_cfg", new { RfidReaderId = readerId, AntNo = 1, AntName = "door", Power = 25, RSSI = -60, SeenCount = 2, TagHoldSecond = 4, IsActive = 1, CreatedBy = 1 });
+            Insert("a_rfid_reader_gpio", new { RfidReaderId = readerId, IoNo = 1, IoName = "beam", AntNo = 1, Type = "IN", Action = "START", Enable = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject settings = await CallAsync(client, HttpMethod.Get, "/api/v2/rfid/Reader/GetRfidSettings?stationId=" + stationId);
+            Assert.Equal(new[] { "Beep", "Interval" }, settings["settings"].Select(x => (string)x["configName"]).OrderBy(x => x));
+
+            JObject readers = await CallAsync(ApiKeyClient(), HttpMethod.Get, "/api/v2/rfid/Reader/GetRFIDReadersByStation?station=" + station);
+            JToken config = readers["readers"].Single();
+            Assert.Equal("door", (string)config["configs"].Single()["antName"]);
+            Assert.Equal("beam", (string)config["gpios"].Single()["ioName"]);
+
+            JObject middleware = await CallAsync(client, HttpMethod.Get, "/api/v1/prilenor/middleware/Data/GetReaderSettings?operationMode=" + operation);
+            Assert.Equal(25, (int)middleware["readerSettings"]["power"]);
+            Assert.Equal(4, (int)middleware["readerSettings"]["tagHoldSecond"]);
         }
     }
 }

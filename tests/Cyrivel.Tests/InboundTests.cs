@@ -107,5 +107,37 @@ namespace Cyrivel.Tests
             Assert.True((bool)suggested["success"], suggested.ToString());
             Assert.Equal(new[] { "B1", "B2", "B3", "B4", "B5" }, suggested["bins"].Select(x => (string)x["code"]));
         }
+        [Fact]
+        public async Task Hht_pending_orders_sku_serials_serial_query_and_serial_movement_list_what_they_find()
+        {
+            string wh = Unique("WH"), sku = Unique("SKU"), first = Unique("S"), second = Unique("S"), orderNo = Unique("GEN");
+            long warehouseId = Warehouse(wh);
+            long bin = Bin(Unique("B"), warehouseId);
+            var item = Sku(sku);
+            long firstId = Serial(first, item, bin);
+            Serial(second, item, bin);
+            long receiving = Insert("a_receiving", new { WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "Generate", IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = item.Item, ItemUomId = item.Uom, Qty = 2, GeneratedQty = 2, IsActive = 1, CreatedBy = 1 });
+            long tran = Insert("a_item_tran", new { TranType = "Putaway", ItemMasterId = item.Item, TransactionWarehouseId = warehouseId, DestinationBinId = bin, TransactionBy = 1, TransactionDate = new System.DateTime(2026, 12, 1, 9, 30, 0), TotalQty = 1 });
+            Insert("a_item_tran_detail", new { ItemTranId = tran, ItemSerialId = firstId, Qty = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject pending = await CallAsync(client, HttpMethod.Get, $"/api/v2/hht/Receiving/GetPendingReceivingOrders?WarehouseId={warehouseId}&Type=Generate");
+            Assert.Equal(orderNo, (string)pending["orders"].Single()["orderNo"]);
+
+            JObject skuSerials = await CallAsync(client, HttpMethod.Get, $"/api/v2/hht/General/QuerySkuSerialsByCode?WarehouseId={warehouseId}&Code={sku}");
+            Assert.Equal(new[] { first, second }, skuSerials["details"].Single()["orderSerialList"].Select(x => (string)x["serial"]).OrderBy(x => x == second));
+
+            JObject query = await CallAsync(client, HttpMethod.Get, "/api/v2/hht/General/QuerySerial?Serial=" + first);
+            Assert.Equal(sku, (string)query["detail"]["itemMasterCode"]);
+            Assert.Equal(wh, (string)query["detail"]["warehouseCode"]);
+            Assert.Equal("01-12-2026", (string)query["tranDetail"].Single()["tranDate"]);
+
+            JObject movement = await CallAsync(ApiKeyClient(), HttpMethod.Get, "/api/v1/Data/GetSerialMovement?serial=" + first);
+            JToken history = movement["details"].Single();
+            Assert.Equal("Putaway", (string)history["tranType"]);
+            Assert.Equal(wh, (string)history["transactedLoc"]);
+            Assert.Empty((await CallAsync(ApiKeyClient(), HttpMethod.Get, "/api/v1/Data/GetSerialMovement?serial=" + second))["details"]);
+        }
     }
 }

@@ -72,5 +72,26 @@ namespace Cyrivel.Tests
                 AND b.IsReceivingStaging = (b.Code LIKE '%Receiving Bin') AND b.IsPickingStaging = (b.Code LIKE '%Picking Bin') AND b.IsIssuanceStaging = (b.Code LIKE '%Issuance Bin')", new { bare, bareId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_zone WHERE WarehouseId = @zonedId", new { zonedId }));
         }
+        [Fact]
+        public async Task Integration_zone_vendor_and_user_listings_answer_the_rows_asked_for()
+        {
+            Grant("Warehouse", "Create");
+            Grant("MasterDataRegion", "Access");
+            Grant("TransferIssuanceController", "Create");
+            string wh = Unique("WH"), zone = Unique("Z"), vendor = Unique("VEN"), user = Unique("user");
+            long warehouseId = Warehouse(wh);
+            Insert("a_zone", new { WarehouseId = warehouseId, Code = zone, Description = "zone of " + wh, IsActive = 1, CreatedBy = 1 });
+            Insert("a_vendor", new { CompanyId, Code = vendor, Description = "vendor " + vendor, IsActive = 1, CreatedBy = 1 });
+            Insert("a_user", new { EntityId = 1, WarehouseId = warehouseId, UserGroupId, Username = user, Password = Unique("X"), IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject zones = await CallAsync(client, HttpMethod.Get, "/api/v1/Integration/MasterData/Zones?code=" + zone);
+            Assert.True((bool)zones["success"], zones.ToString());
+            Assert.Equal(wh, (string)zones["zoneListing"].Single()["warehouse"]);
+            JObject vendors = await CallAsync(client, HttpMethod.Get, "/api/v1/Integration/MasterData/Vendors?code=" + vendor);
+            Assert.Equal("vendor " + vendor, (string)vendors["vendorListing"].Single()["description"]);
+            JObject users = await CallAsync(client, HttpMethod.Get, "/api/v1/Integration/User/User?username=" + user);
+            Assert.Equal(wh, (string)users["listing"].Single()["warehouseCode"]);
+        }
     }
 }

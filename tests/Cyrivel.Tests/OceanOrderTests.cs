@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -78,6 +79,54 @@ namespace Cyrivel.Tests
             HttpResponseMessage picked = await client.DeleteAsync("/api/v1/Ocean/Inbound/ECommOrder?refno=" + refNo + "&IsCredit=false");
             Assert.Equal(HttpStatusCode.Conflict, picked.StatusCode);
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE OrderId = @orderId AND IsCancelled = 0", new { orderId }));
+        }
+        [Fact]
+        public async Task Goods_receive_note_stock_transit_and_stock_take_are_posted_to_ocean()
+        {
+            string from = Unique("WH"), to = Unique("WH"), grn = Unique("GRN"), transfer = Unique("TO"), delivery = Unique("DO"), count = Unique("ST");
+            long fromId = Warehouse(from), toId = Warehouse(to);
+            var a = Sku(Unique("SKU"));
+            var b = Sku(Unique("SKU"));
+            string vendor = Unique("VEN");
+            long vendorId = Insert("a_vendor", new { CompanyId, Code = vendor, Description = vendor, IsActive = 1, CreatedBy = 1 });
+            long receiving = Insert("a_receiving", new { WarehouseId = fromId, VendorId = vendorId, ReceivingRefNo = grn, DocType = "PO", IsActive = 1, CreatedBy = 1 });
+            long order = Insert("a_order", new { CompanyId, WarehouseId = fromId, DestinationWarehouseId = toId, RefNo = transfer, IsTransfer = 1, IsActive = 1, CreatedBy = 1 });
+            long deliveryOrder = Insert("a_delivery_order", new { OrderId = order, DeliveryRefNo = delivery, IsTransfer = 1, IsActive = 1, IssuedDate = System.DateTime.Now, CreatedBy = 1 });
+            long stockCount = Insert("a_stock_count", new { CompanyId, WarehouseId = fromId, RefNo = count, Type = "ByItem", IsCompleted = 1, CompletedDate = System.DateTime.Now, IsActive = 1, CreatedBy = 1 });
+            int line = 0;
+            foreach (var sku in new[] { a, b })
+            {
+                line++;
+                Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = line, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = line * 2, IsActive = 1, CreatedBy = 1 });
+                Insert("a_order_detail", new { OrderId = order, LineNo = line, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 3, IsActive = 1, CreatedBy = 1 });
+                Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 3 });
+                Insert("a_stock_count_complete", new { StockCountId = stockCount, ItemMasterIdId = sku.Item, ItemUomId = sku.Uom, CountedQty = line + 4, Attempt = 1 });
+            }
+            HttpClient client = ApiKeyClient();
+            const string route = "/api/v1/Ocean/Outbound/Warehouse/";
+
+            await CallAsync(client, HttpMethod.Get, route + "TestPostReceivingOrderToSmartApi?ReceivingId=" + receiving);
+            await CallAsync(client, HttpMethod.Get, route + "TestPostStockTransitToSmartApi?deliveryOrderId=" + deliveryOrder);
+            await CallAsync(client, HttpMethod.Get, route + "TestPostStockTakeToSmartApi?StockCountId=" + stockCount);
+
+            JToken note = await Posted("SupplierGoodsReceiveNoteSimple", "AcSupGoodsReceiveNoteMID", grn + "001");
+            Assert.Equal(vendor, (string)note["DocumentHeader"]["AcSupplierID"]);
+            Assert.Equal(new[] { 2.0, 4.0 }, note["DocumentDetails"].Select(x => (double)x["ItemQuantity"]));
+            JToken transit = await Posted("StockTransitSimple", "AcStockTransitMID", delivery + "001");
+            Assert.Equal(to, (string)transit["DocumentHeader"]["AcLocationIDTo"]);
+            Assert.Equal(2, transit["DocumentDetails"].Count());
+            JToken take = await Posted("StockTakeSimple", "AcStockTakeMID", count);
+            Assert.Equal(new[] { 5, 6 }, take["DocumentDetails"].Select(x => (int)x["ItemQuantityNew"]));
+        }
+
+        /// <summary>The document the Ocean stand-in keeps whose header field has the value.</summary>
+        private static async Task<JToken> Posted(string collection, string headerField, string value)
+        {
+            using (var ocean = new HttpClient())
+            {
+                JArray kept = JArray.Parse(await ocean.GetStringAsync("http://127.0.0.1:5102/_stub/" + collection));
+                return kept.Single(x => (string)x["DocumentHeader"][headerField] == value);
+            }
         }
     }
 }

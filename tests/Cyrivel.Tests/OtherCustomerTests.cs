@@ -326,5 +326,33 @@ namespace Cyrivel.Tests
             Assert.True((bool)moved["success"], moved.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_bin b ON b.BinId = s.BinId WHERE s.ItemSerialId = @serialId AND b.Code = @code AND b.IsActive = 1", new { serialId, code }));
         }
+        [Fact]
+        public async Task Valrito_pairing_data_is_kept_on_the_receiving_lines_and_adds_to_a_known_record()
+        {
+            string wh = Unique("WH"), stockOrder = Unique("STO");
+            long warehouseId = Warehouse(wh);
+            var first = Sku(Unique("PART"));
+            var second = Sku(Unique("PART"));
+            long order = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = stockOrder, IsTransfer = 1, IsPosted = 1, IsActive = 1, CreatedBy = 1 });
+            long receiving = Insert("a_receiving", new { WarehouseId = warehouseId, ReceivingRefNo = stockOrder, DocType = "Transfer", IsActive = 0, CreatedBy = 1 });
+            foreach (var part in new[] { first, second })
+            {
+                Insert("a_order_detail", new { OrderId = order, LineNo = 1, ItemMasterId = part.Item, ItemUomId = part.Uom, Qty = 3, IsPosted = 1, IsActive = 1, CreatedBy = 1 });
+                Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = part.Item, ItemUomId = part.Uom, Qty = 3, IsActive = 1, CreatedBy = 1 });
+            }
+            string firstCode = (string)Scalar("SELECT Code FROM a_item_master WHERE ItemMasterId = @id", new { id = first.Item });
+            string secondCode = (string)Scalar("SELECT Code FROM a_item_master WHERE ItemMasterId = @id", new { id = second.Item });
+            HttpClient client = await LoginAsync();
+            object Record(int id, string part, int qty) => new { ProductRecordId = id, StockOrderNumber = stockOrder, DeliveryNoteNumber = "DN1", Quantity = qty, BatchNumber = "B" + id, ChargeNumber = "C" + id, PartNumber = part };
+
+            JObject paired = await CallAsync(client, HttpMethod.Post, "/api/valrito/PostPairingData", new { ProductRecords = new[] { Record(1, firstCode, 2), Record(2, secondCode, 1) } });
+            Assert.All(paired["responseDetail"], x => Assert.True((bool)x["success"], paired.ToString()));
+            await CallAsync(client, HttpMethod.Post, "/api/valrito/PostPairingData", new { ProductRecords = new[] { Record(1, firstCode, 5) } });
+
+            string kept = (string)Scalar("SELECT e.StringValue FROM a_receiving_detail_ext e JOIN a_receiving_detail d ON d.ReceivingDetailId = e.ReceivingDetailId WHERE d.ReceivingId = @receiving AND d.ItemMasterId = @item", new { receiving, item = first.Item });
+            Assert.Equal(7, (int)JObject.Parse(kept)["ProductRecords"].Single()["Quantity"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_detail_ext e JOIN a_receiving_detail d ON d.ReceivingDetailId = e.ReceivingDetailId WHERE d.ReceivingId = @receiving AND d.ItemMasterId = @item", new { receiving, item = second.Item }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingId = @receiving AND IsActive = 1", new { receiving }));
+        }
     }
 }

@@ -1,5 +1,10 @@
+using System;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -56,6 +61,53 @@ namespace Cyrivel.Tests
 
             JObject again = await CallAsync(client, HttpMethod.Put, "/api/v2/pelvilix/MarkSold/UpdateMarkSoldBySerials", sold);
             Assert.False((bool)again["success"]);
+        }
+        [Fact]
+        public async Task Pos_details_and_mark_sold_read_and_write_the_serials_kept_in_mongo()
+        {
+            string pos = Unique("POS"), first = Unique("EPC"), second = Unique("EPC"), sku = Unique("SKU");
+            IMongoDatabase mongo = Factory.Services.CreateScope().ServiceProvider.GetRequiredService<IMongoDatabase>();
+            mongo.GetCollection<BsonDocument>("a_rfid_reader").InsertOne(new BsonDocument { { "Model", pos }, { "BufferTime", 600 } });
+            foreach (string epc in new[] { first, second })
+            {
+                mongo.GetCollection<BsonDocument>("a_rfid_raw").InsertOne(new BsonDocument { { "Epc", epc }, { "PosId", pos }, { "CreatedDate", DateTime.UtcNow }, { "WarehouseCode", "WH01" } });
+                mongo.GetCollection<BsonDocument>("a_item_serial").InsertOne(new BsonDocument { { "Epc", epc }, { "ItemMasterCode", sku }, { "ItemUomCode", "PCS" }, { "IsSold", false }, { "UpdatedDate", DateTime.UtcNow.AddDays(-1) }, { "WarehouseCode", "WH01" }, { "CreatedDate", DateTime.UtcNow.AddDays(-1) } });
+            }
+            HttpClient client = await LoginAsync();
+
+            JObject details = await CallAsync(client, HttpMethod.Get, "/api/v1/pelvilix/POSUpdate/GetPOSDetails", new { PosId = pos, StoreCode = "WH01", RefNo = "R1" });
+            Assert.True((bool)details["success"], details.ToString());
+            Assert.Equal(new[] { first, second }, details["details"].Select(x => (string)x["epc"]).OrderBy(x => x == second));
+            Assert.All(details["details"], x => Assert.Equal(sku, (string)x["itemCode"]));
+            Assert.Equal(0L, mongo.GetCollection<BsonDocument>("a_rfid_raw").CountDocuments(new BsonDocument("PosId", pos)));
+
+            JObject sold = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v2/Dorvanix/MarkSold/UpdateItemSerials", new
+            {
+                PosId = pos, Remark = "sale", SalesDate = DateTime.Today,
+                Serials = new[] { new { Epc = first, ItemMasterCode = sku, Qty = 1, ItemWithEpc = 1 } }
+            });
+            Assert.True((bool)sold["success"], sold.ToString());
+            BsonDocument stored = mongo.GetCollection<BsonDocument>("a_item_serial").Find(new BsonDocument("Epc", first)).Single();
+            Assert.True(stored["IsSold"].AsBoolean);
+            JObject byEpc = await CallAsync(ApiKeyClient(), HttpMethod.Get, "/api/v2/Dorvanix/MarkSold/GetEpcInformationsByEpc?epc=" + first + "&posId=" + pos);
+            Assert.Equal(sku, (string)byEpc["serials"].Single()["itemMasterCode"]);
+        }
+        [Fact]
+        public async Task M3_delivery_order_numbers_are_listed_for_the_requisition()
+        {
+            string rorn = Unique("RO");
+            using (var m3 = new HttpClient())
+            {
+                HttpResponseMessage put = await m3.PostAsync("http://127.0.0.1:5101/_stub/Deliveries", Json(new[] { new { RORN = rorn, TRNR = "DO" + rorn, WHLO = "W01", TWLO = "W02" } }));
+                Assert.True(put.IsSuccessStatusCode);
+            }
+            HttpClient client = await LoginAsync();
+
+            JObject answer = await CallAsync(client, HttpMethod.Post, "/api/v1/pelvilix/OutboundApi/GetM3DO", new { MGRORN = rorn });
+            Assert.True((bool)answer["success"], answer.ToString());
+            JToken delivery = answer["details"].Single();
+            Assert.Equal("DO" + rorn, (string)delivery["mgtrnr"]);
+            Assert.Equal("W02", (string)delivery["mgtwlo"]);
         }
     }
 }
