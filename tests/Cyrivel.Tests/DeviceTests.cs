@@ -22,7 +22,8 @@ namespace Cyrivel.Tests
             if (Scalar("SELECT UserId FROM a_user WHERE Username = 'rootadmin'") == null)
                 Insert("a_user", new { EntityId = 1, WarehouseId = WarehouseId, UserGroupId, Username = "rootadmin", Password = Unique("X"), IsActive = 1, CreatedBy = 1 });
             string reader = Unique("FX");
-            long readerId = Insert("a_rfid_reader", new { RfidStationId = 1, WarehouseId, Model = reader, ReaderName = reader, IsActive = 1, CreatedBy = 1 });
+            long station = Insert("a_rfid_station", new { WarehouseId, Name = reader, BufferTime = 5, IsActive = 1, CreatedBy = 1 });
+            long readerId = Insert("a_rfid_reader", new { RfidStationId = station, WarehouseId, Model = reader, ReaderName = reader, IsActive = 1, CreatedBy = 1 });
             long cfgId = Insert("a_rfid_reader_cfg", new { RfidReaderId = readerId, AntNo = 2, Power = 10, RSSI = -70, IsActive = 1, CreatedBy = 1 });
             string route = "/api/v2/rfid/Reader/UpdateReaderSetting?readerName=" + reader + "&antNo=2&power=27&rssi=-55.5";
             HttpClient client = Factory.CreateClient();
