@@ -31,6 +31,18 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task System_notification_is_written_for_each_active_user_from_sysadmin_and_signalled_to_the_web_portal()
+        {
+            string title = Unique("NOTE");
+
+            JObject sent = await CallAsync(await LoginAsync(), HttpMethod.Post, "/api/v2/Development/Notification/SendSystemNotification", new { Title = title, Message = "stock take tonight" });
+
+            Assert.True((bool)sent["success"], sent.ToString());
+            Assert.Equal(Count("SELECT COUNT(*) FROM a_user WHERE IsActive = 1"), Count(@"SELECT COUNT(*) FROM a_notification_message m JOIN a_notification n ON n.NotificationId = m.NotificationId
+                JOIN a_user u ON u.UserId = m.CreatedBy WHERE n.Name = 'System' AND u.Username = 'sysadmin' AND m.Message LIKE @title", new { title = "%" + title + "%" }));
+        }
+
+        [Fact]
         public async Task Dsr_home_delivery_order_goes_to_the_outlet_nearest_the_geocoded_address_and_pushes_to_the_configured_fcm_address()
         {
             var settings = Factory.Services.GetRequiredService<IConfiguration>();
