@@ -913,27 +913,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
                 DbConnection connection = db.Database.Connection;
-                var sql = $"select * from a_stock_count a left join a_stock_count_entry b on a.StockCountId = b.StockCountId where a.WarehouseId = @Warehouse and a.Isactive and !a.IsCompleted";
-                var stockCountList = connection
-                .Query<a_stock_count, a_stock_count_entry, a_stock_count>(sql, (header, entry) =>
-                 {
-                     header.a_stock_count_entry = header.a_stock_count_entry ?? new List<a_stock_count_entry>();  // initialize if null
-                     if (entry != null)
-                         header.a_stock_count_entry.Add(entry);
-                     return header;
-
-                 }, new { Warehouse = warehouseId }, splitOn: "StockCountEntryId");
-
-                var stockCount = stockCountList
-                    .GroupBy(x => x.StockCountId)
-                    .Select(g =>
-                    {
-                        var theOne = g.First();
-                        if (theOne.a_stock_count_entry.Count != 0)
-                            theOne.a_stock_count_entry = g.Select(b => b.a_stock_count_entry.Single()).ToList();
-                        return theOne;
-                    })
-                    .FirstOrDefault();
+                var stockCount = OpenStockCount(connection, warehouseId);
 
                 if (stockCount != null)
                 {
@@ -965,32 +945,39 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
             }
         }
 
+        /// <summary>The warehouse's open stock count with its entries (the first one when there are several).</summary>
+        private static a_stock_count OpenStockCount(DbConnection connection, int warehouseId)
+        {
+            var sql = $"select * from a_stock_count a left join a_stock_count_entry b on a.StockCountId = b.StockCountId where a.WarehouseId = @Warehouse and a.Isactive and !a.IsCompleted";
+            var stockCountList = connection
+            .Query<a_stock_count, a_stock_count_entry, a_stock_count>(sql, (header, entry) =>
+             {
+                 header.a_stock_count_entry = header.a_stock_count_entry ?? new List<a_stock_count_entry>();  // initialize if null
+                 if (entry != null)
+                     header.a_stock_count_entry.Add(entry);
+                 return header;
+
+             }, new { Warehouse = warehouseId }, splitOn: "StockCountEntryId");
+
+            var stockCount = stockCountList
+                .GroupBy(x => x.StockCountId)
+                .Select(g =>
+                {
+                    var theOne = g.First();
+                    if (theOne.a_stock_count_entry.Count != 0)
+                        theOne.a_stock_count_entry = g.Select(b => b.a_stock_count_entry.Single()).ToList();
+                    return theOne;
+                })
+                .FirstOrDefault();
+            return stockCount;
+        }
+
         private void BackgroundProcessNew(List<JsonScannedSerial> serialList, int compId, int warehouseId, string type, int userId, string userName, string ipAddress, bool newAttempt)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
                 DbConnection connection = db.Database.Connection;
-                var sql = $"select * from a_stock_count a left join a_stock_count_entry b on a.StockCountId = b.StockCountId where a.WarehouseId = @Warehouse and a.Isactive and !a.IsCompleted";
-                var stockCountList = connection
-                .Query<a_stock_count, a_stock_count_entry, a_stock_count>(sql, (header, entry) =>
-                 {
-                     header.a_stock_count_entry = header.a_stock_count_entry ?? new List<a_stock_count_entry>();  // initialize if null
-                     if (entry != null)
-                         header.a_stock_count_entry.Add(entry);
-                     return header;
-
-                 }, new { Warehouse = warehouseId }, splitOn: "StockCountEntryId");
-
-                var stockCount = stockCountList
-                    .GroupBy(x => x.StockCountId)
-                    .Select(g =>
-                    {
-                        var theOne = g.First();
-                        if (theOne.a_stock_count_entry.Count != 0)
-                            theOne.a_stock_count_entry = g.Select(b => b.a_stock_count_entry.Single()).ToList();
-                        return theOne;
-                    })
-                    .FirstOrDefault();
+                var stockCount = OpenStockCount(connection, warehouseId);
 
                 if (stockCount != null)
                 {
