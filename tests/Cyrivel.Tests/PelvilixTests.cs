@@ -95,8 +95,8 @@ namespace Cyrivel.Tests
             {
                 SysLogs = new[]
                 {
-                    new { LogId = 2, ErrorCode = "E2", DeviceId = device, Username = "admin", LogDate = new { UtcDateTime = "2026-12-14T02:00:00Z" } },
-                    new { LogId = 1, ErrorCode = "E1", DeviceId = device, Username = "admin", LogDate = new { UtcDateTime = "2026-12-14T01:00:00Z" } }
+                    new { LogId = 2, ErrorCode = "E2", DeviceId = device, Username = "admin", LogDate = "2026-12-14T02:00:00Z" },
+                    new { LogId = 1, ErrorCode = "E1", DeviceId = device, Username = "admin", LogDate = "2026-12-14T01:00:00Z" }
                 }
             });
 

@@ -1,3 +1,5 @@
+using System;
+
 namespace JsonDataClass.Standard
 {
     public class JsonSyncSysLogsSysLogResponse
@@ -12,7 +14,7 @@ namespace JsonDataClass.Standard
         public string DeviceVer { get; set; }
         public string ErrorCode { get; set; }
         public string ErrorMessage { get; set; }
-        public JsonSyncSysLogsSysLogLogDateResponse LogDate { get; set; }
+        public DateTimeOffset LogDate { get; set; }
         public long LogId { get; set; }
         public string Username { get; set; }
         public string Warehouse { get; set; }

@@ -759,7 +759,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     using (var connection = new CyrivelDataEntities().Database.Connection)
                     {
                         var logsToSave = new List<a_system_exception_log>();
-                        foreach (var log in logs.SysLogs.Distinct().OrderBy(s => s.LogDate.UtcDateTime))
+                        foreach (var log in logs.SysLogs.Distinct().OrderBy(s => s.LogDate))
                         {
                             var logtosave = new a_system_exception_log
                             {
