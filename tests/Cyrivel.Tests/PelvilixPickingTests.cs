@@ -174,5 +174,24 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial AND SubWarehouseId = @toSub AND Qty = 2 AND BinId = @bin AND IsReceived = 1", new { serial, toSub, bin }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @tagId AND SubWarehouseId = @toSub AND Qty = 1", new { tagId, toSub }));
         }
+
+        [Fact]
+        public async Task Picking_orders_by_location_to_pack_list_the_picked_picking_on_v2_standard_valrito_and_pelvilix()
+        {
+            Grant("Picking", "View");
+            Grant("Order", "Get");
+            long warehouseId = Warehouse(Unique("WH"));
+            long order = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("SO"), IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+            string refNo = Unique("PK");
+            Insert("a_picking", new { WarehouseId = warehouseId, OrderId = order, RefNo = refNo, IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            foreach (string route in new[] { "/api/v2/Picking", "/api/v2/valrito/Picking", "/api/v2/pelvilix/Picking" })
+            {
+                JObject orders = await CallAsync(client, HttpMethod.Get, route + "/GetAllPickingOrdersByLoc?warehouseId=" + warehouseId + "&IsPack=true&IsUnPick=false&IsTransfer=false");
+                Assert.True((bool)orders["success"], route + ": " + orders);
+                Assert.Equal(refNo, (string)Assert.Single(orders["orders"])["orderNo"]);
+            }
+        }
     }
 }

@@ -21,7 +21,7 @@ namespace Cyrivel.Core.V2.Logics
                 string sql = null;
                 // The flags are checked in order: IsPack wins over UnPick, and IsTransfer only
                 // filters the last branch, the orders still to pick.
-                if (IsPack) sql = "select * from a_picking a inner join a_order b on a.orderid = b.orderid where isactive and ispicked and !isclosed and !isissued and !iscancelled and warehouseid = @warehouseid";
+                if (IsPack) sql = "select * from a_picking a inner join a_order b on a.orderid = b.orderid where a.isactive and a.ispicked and !a.isclosed and !a.isissued and !a.iscancelled and a.warehouseid = @warehouseid";
                 else if (UnPick) sql = "select * from a_picking a inner join a_order b on a.orderid = b.orderid inner join a_picking_detail c on a.pickingid = c.pickingid where !a.isissueddo and !a.isclosed and !a.isissued and !a.iscancelled and a.warehouseid = @warehouseid and c.pickedqty - c.IssuedQty > 0";
                 else sql = "select * from a_picking a inner join a_order b on a.orderid = b.orderid where a.isactive and !a.ispicked and !a.isclosed and !a.isissued and !a.iscancelled and a.warehouseid = @warehouseid and b.istransfer = @IsTransfer";
                 // Columns from OrderId onward are mapped to a_order and attached to the header.
