@@ -194,5 +194,31 @@ namespace Cyrivel.Tests
             Assert.Equal(wh, (string)history["transactedLoc"]);
             Assert.Empty((await CallAsync(ApiKeyClient(), HttpMethod.Get, "/api/v1/Data/GetSerialMovement?serial=" + second))["details"]);
         }
+        [Fact]
+        public async Task Putaway_transfer_orders_list_each_serial_of_a_line_once()
+        {
+            long warehouseId = Warehouse(Unique("WH")), bin = Bin(Unique("BIN"), warehouseId);
+            long from = Insert("a_bin_type", new { Code = Unique("FB"), Description = "from", IsActive = 1, CreatedBy = 1 });
+            long to = Insert("a_bin_type", new { Code = Unique("TB"), Description = "to", IsActive = 1, CreatedBy = 1 });
+            string refNo = Unique("PUT"), sn1 = Unique("SN"), sn2 = Unique("SN");
+            long misc = Insert("a_misc", new { WarehouseId = warehouseId, RefNo = refNo, Type = "PUTAWAY", Remark = to.ToString(), IsActive = 1, CreatedBy = 1 });
+            foreach (var sku in new[] { Sku(Unique("SKU")), Sku(Unique("SKU")) })
+            {
+                long line = Insert("a_misc_detail", new { MiscId = misc, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+                foreach (string sn in new[] { sn1, sn2 })
+                {
+                    long serialId = Insert("a_item_serial", new { Serial = Unique("S"), EncodedEPC = Unique("E"), SupplierSerial = sn, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+                    Insert("a_misc_serial", new { MiscDetailId = line, ItemSerialId = serialId, Qty = 1, IsActive = 1, Remark = from.ToString(), CreatedBy = 1 });
+                }
+            }
+            HttpClient client = await LoginAsync();
+
+            JObject listing = await CallAsync(client, HttpMethod.Get, "/api/v1/Integration/Receiving/GetPutawayTransferOrders");
+
+            Assert.True((bool)listing["success"], listing.ToString());
+            JToken details = listing["orders"].Single(o => (string)o["refNo"] == refNo)["details"];
+            Assert.Equal(2, details.Count());
+            Assert.All(details, d => Assert.Equal(new[] { sn1, sn2 }, d["supplierSerial"].ToObject<string[]>()));
+        }
     }
 }

@@ -1980,13 +1980,6 @@ namespace Cyrivel.Core.Logics
                         if (merged.FirstOrDefault(x => x.ItemMasterCode == selectedItemMasterCode && x.ItemUomCode == selectedItemUomCode && x.Remark == selectedFromBinCode) == null)
                         {
                             merged.Add(order.Details.FirstOrDefault());
-
-                            string serialCheck = order.Details.FirstOrDefault().SupplierSerial.FirstOrDefault();
-
-                            if (!string.IsNullOrEmpty(serialCheck))
-                            {
-                                merged.FirstOrDefault(x => x.ItemMasterCode == selectedItemMasterCode && x.ItemUomCode == selectedItemUomCode && x.Remark == selectedFromBinCode).SupplierSerial.Add(serialCheck);
-                            }
                         }
                         else
                         {
