@@ -125,5 +125,21 @@ namespace Cyrivel.Tests
                 WHERE ps.ItemSerialId = @serialId AND d.IsLoan = 1 AND dd.LoanQty = 1 AND o.IsLoan = 1 AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId",
                 new { serialId, fromId, toId }));
         }
+        [Fact]
+        public async Task Loan_and_transfer_picking_to_an_unknown_destination_are_refused_naming_the_code_sent()
+        {
+            Grant("Receiving", "View");
+            Grant("Picking", "Edit");
+            string to = Unique("WH");
+            HttpClient client = await LoginAsync();
+            var body = new { Warehouse = new { Code = "WH01" }, DestinationLocation = new { Code = to }, ItemSerialList = new[] { new { SerialNo = Unique("SN") } } };
+
+            foreach (var (method, route) in new[] { (HttpMethod.Post, "LoanReturn/CreateLoan"), (HttpMethod.Put, "LoanReturn/UpdateLoan"), (HttpMethod.Post, "Picking/CreateTransferPicking") })
+            {
+                JObject refused = await CallAsync(client, method, "/api/v1/" + route, body);
+                Assert.False((bool)refused["success"]);
+                Assert.Equal("Destination warehouse: " + to + " not found", (string)refused["message"]);
+            }
+        }
     }
 }

@@ -59,7 +59,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     if(destinationWarehouse == null)
                     {
                         resp.Success = false;
-                        resp.Message = string.Format("Destination warehouse: {0} not found", loanList.DestinationLocation);
+                        resp.Message = string.Format("Destination warehouse: {0} not found", loanList.DestinationLocation?.Code);
                         if (_userService.GetUserCompany().EnableDebugMode)
                         {
                         }
@@ -311,7 +311,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     if (destinationWarehouse == null)
                     {
                         resp.Success = false;
-                        resp.Message = string.Format("Destination warehouse: {0} not found", loanList.DestinationLocation);
+                        resp.Message = string.Format("Destination warehouse: {0} not found", loanList.DestinationLocation?.Code);
                         if (_userService.GetUserCompany().EnableDebugMode)
                         {
                             Logger.Log(_userService.GetUserCompanyId(), "Loan Return", "Error: [" + resp.Message + "]");

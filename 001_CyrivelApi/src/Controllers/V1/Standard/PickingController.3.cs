@@ -55,7 +55,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         if (destinationWarehouse == null)
                         {
                             resp.Success = false;
-                            resp.Message = $"Destination warehouse: {loanList.DestinationLocation} not found";
+                            resp.Message = $"Destination warehouse: {loanList.DestinationLocation?.Code} not found";
 
                             if (_userService.GetUserCompany().EnableDebugMode)
                             {
