@@ -45,5 +45,21 @@ namespace Cyrivel.Tests
             Assert.False((bool)renewed["success"], renewed.ToString());
             Assert.Null(Scalar("SELECT LicenseKey FROM a_company WHERE CompanyId = @CompanyId", new { CompanyId }));
         }
+
+        [Fact]
+        public async Task Development_generate_system_parameter_inserts_the_listed_parameters_once_for_the_company()
+        {
+            Grant("DevelopmentGenerateController", "Execute");
+            if (Scalar("SELECT UserId FROM a_user WHERE Username = 'devuser'") == null)
+                Insert("a_user", new { EntityId = 1, WarehouseId, UserGroupId, Username = "devuser", Password = Scalar("SELECT Password FROM a_user WHERE UserId = 1"), IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync("devuser");
+
+            for (int run = 0; run < 2; run++)
+            {
+                JObject generated = await CallAsync(client, HttpMethod.Post, "/api/v1/development/Generate/Generate_SystemParameter");
+                Assert.True((bool)generated["success"], generated.ToString());
+            }
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_system_parameter WHERE CompanyId = @CompanyId AND Name IN ('ReceivingPrefix', 'ReceivingFormat') AND Type = 2 AND StringValue = ''", new { CompanyId }));
+        }
     }
 }

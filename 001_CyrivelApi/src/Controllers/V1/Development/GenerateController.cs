@@ -65,6 +65,11 @@ namespace Cyrivel.Api.Controllers.V1.Development
                         using (var db = new Cyrivel.Data.Model.CyrivelDataEntities().Database.Connection)
                         {
                             var resultDbDS = db.Query<Cyrivel.Data.Model.a_system_parameter>("select * from a_system_parameter").ToList();
+                            int compId = _userService.GetUserCompanyId();
+                            foreach (var p in Parameters.Where(p => !resultDbDS.Any(r => r.CompanyId == compId && r.Name == p.parameterName)))
+                                db.Execute("insert into a_system_parameter (CompanyId, Name, Type, IntValue, StringValue) values (@CompanyId, @Name, @Type, @IntValue, @StringValue)",
+                                    new { CompanyId = compId, Name = p.parameterName, Type = p.valueInt == "" ? (int)SystemParameterType.StringType : 1, IntValue = p.valueInt == "" ? (decimal?)null : decimal.Parse(p.valueInt), StringValue = p.valueString });
+                            jsonResult.Success = true;
                         }
 
                     }
