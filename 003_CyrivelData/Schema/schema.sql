@@ -5857,6 +5857,10 @@ ALTER TABLE `a_item_serial` ALTER COLUMN `UnitCost` SET DEFAULT 0, ALTER COLUMN 
   ALTER COLUMN `IsQC` SET DEFAULT 0, ALTER COLUMN `IsReserved` SET DEFAULT 0, ALTER COLUMN `IsPicked` SET DEFAULT 0, ALTER COLUMN `IsIssued` SET DEFAULT 0,
   ALTER COLUMN `IsTransferTransit` SET DEFAULT 0, ALTER COLUMN `IsSold` SET DEFAULT 0, ALTER COLUMN `IsMissing` SET DEFAULT 0, ALTER COLUMN `IsDisposalTransit` SET DEFAULT 0,
   ALTER COLUMN `IsDisposed` SET DEFAULT 0, ALTER COLUMN `IsWriteOffTransit` SET DEFAULT 0, ALTER COLUMN `IsWriteOff` SET DEFAULT 0, ALTER COLUMN `IsLoanTransit` SET DEFAULT 0;
+-- The V2 mark-sold update (InventoryHelper.24.cs) sets BinId from a sale row's destination, which is
+-- null; a serial keeps its bin then (a BEFORE trigger runs ahead of the NOT NULL check).
+CREATE OR REPLACE TRIGGER `a_item_serial_keep_bin` BEFORE UPDATE ON `a_item_serial` FOR EACH ROW
+  SET NEW.`BinId` = IFNULL(NEW.`BinId`, OLD.`BinId`);
 
 ALTER TABLE `a_item_size`
   ADD COLUMN IF NOT EXISTS `CompanyId` int NOT NULL,

@@ -96,5 +96,28 @@ namespace Cyrivel.Tests
             Assert.False((bool)locations.Single(x => (string)x["code"] == real)["isVirtual"]);
             Assert.True((bool)locations.Single(x => (string)x["code"] == virtualCode)["isVirtual"]);
         }
+
+        [Fact]
+        public async Task Store_mark_sold_of_two_epcs_succeeds_and_the_serials_keep_their_bin()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            Scalar("UPDATE a_warehouse SET LocationTypeId = '04' WHERE WarehouseId = @warehouseId", new { warehouseId });
+            Bin(Unique("ISS"), warehouseId, issuance: true);
+            long shelf = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            string[] epcs = { Unique("EPC"), Unique("EPC") };
+            foreach (string epc in epcs)
+                Serial(epc, sku, shelf);
+            string user = Unique("U");
+            Insert("a_user", new { EntityId = 1, WarehouseId = warehouseId, UserGroupId, Username = user, Password = Scalar("SELECT Password FROM a_user WHERE UserId = 1"), IsActive = 1, CreatedBy = 1 });
+
+            JObject answer = await CallAsync(await LoginAsync(user), HttpMethod.Post, "/api/v2/Dorvanix/MarkSold/UpdateItemSerialsMySql", new
+            {
+                Serials = epcs.Select(epc => new { Epc = epc, Qty = 0, CreatedDate = "2026-12-14T08:30:00", Remark = "sale" })
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemMasterId = @item AND BinId = @shelf AND UpdatedDate IS NOT NULL", new { item = sku.Item, shelf }));
+        }
     }
 }

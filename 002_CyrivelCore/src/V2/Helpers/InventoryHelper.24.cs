@@ -298,7 +298,8 @@ namespace Cyrivel.Core.V2.Helpers
                             // updated in one statement. WO rows set IsSold false and everything
                             // else sets it true. The other status flags are always reset, so a
                             // serial ends received and not picked, missing, in transit or issued.
-                            // A null destination, as on SD rows, is written as a null BinId.
+                            // A null destination, as on SD rows, leaves BinId as it was (the schema's
+                            // BEFORE UPDATE trigger on a_item_serial keeps the old bin).
                             foreach (var groupedTranType in dapper_item_tran.GroupBy(x => new { x.TransactionType, x.DestinationBin }))
                             {
                                 // update each serialItem data for serial item
@@ -406,9 +407,9 @@ namespace Cyrivel.Core.V2.Helpers
                             ItemMasterId = x.Key.ItemMasterId
                         }).ToList();
 
-                        // The destination bin is cast to int, so every serial row reaching this
-                        // point has to carry a destination.
-                        item_summary.AddRange(dapper_item_tran.Where(x => x.ItemSerialId > 0).GroupBy(u => new { u.ItemMasterId, u.DestinationBin }).Select(x => new SummaryModel()
+                        // The destination bin is cast to int, so only serial rows that carry a
+                        // destination add one (SD rows have none).
+                        item_summary.AddRange(dapper_item_tran.Where(x => x.ItemSerialId > 0 && x.DestinationBin != null).GroupBy(u => new { u.ItemMasterId, u.DestinationBin }).Select(x => new SummaryModel()
                         {
                             Bin = StandardHelper.GetBinLocationById((int)x.Key.DestinationBin),
                             ItemMasterId = x.Key.ItemMasterId
