@@ -50,5 +50,63 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_brand WHERE ItemBrandId = @firstId AND Code = @first AND Description = CONCAT('from master ', @first)", new { firstId, first }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_brand WHERE ItemBrandId = @secondId AND Code = @second AND Description = CONCAT('from master ', @second)", new { secondId, second }));
         }
+
+        [Fact]
+        public async Task Remote_rfid_settings_hand_the_settings_rows_that_the_edge_upsert_merges()
+        {
+            long station = Insert("a_rfid_station", new { Name = Unique("ST"), IsActive = 1, CreatedBy = 1 });
+            long first = Insert("a_rfid_settings", new { RfidStationId = station, ConfigName = "Power", StringValue = "old" });
+            long second = Insert("a_rfid_settings", new { RfidStationId = station, ConfigName = "Mode", StringValue = "old" });
+            HttpClient client = await LoginAsync();
+
+            JObject remote = await CallAsync(client, HttpMethod.Get, "/edge/sync/Remote/GetRfidSettings?lastSyncDate=2000-01-01&fullSync=true");
+            JArray rows = new JArray(remote["rfidSettings"].Where(x => (long)x["rfidStationId"] == station));
+            Assert.Equal(2, rows.Count);
+            foreach (JToken row in rows)
+                row["stringValue"] = "from master";
+            Scalar("DELETE FROM a_rfid_settings WHERE ConfigId = @second", new { second });
+
+            await UpsertAsEdge(client, "UpsertRfidSetting", "RfidSettings", rows);
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_rfid_settings WHERE ConfigId IN (@first, @second) AND RfidStationId = @station AND StringValue = 'from master'", new { first, second, station }));
+        }
+
+        [Fact]
+        public async Task Remote_order_tran_detail_hands_the_detail_rows_with_their_ids_to_the_edge_upsert()
+        {
+            long tran = Insert("a_order_tran", new { TransactionDate = DateTime.Now, TransactionBy = 1 });
+            long first = Insert("a_order_tran_detail", new { OrderTranId = tran, JsonNewValue = "old" });
+            long second = Insert("a_order_tran_detail", new { OrderTranId = tran, JsonNewValue = "old" });
+            HttpClient client = await LoginAsync();
+
+            JObject remote = await CallAsync(client, HttpMethod.Get, "/edge/sync/Remote/GetOrderTranDetail?lastSyncDate=2000-01-01&fullSync=true");
+            JArray rows = new JArray(remote["orderTranDtls"].Where(x => (long)x["orderTranId"] == tran));
+            Assert.Equal(new[] { first, second }, rows.Select(x => (long)x["orderTranDetailId"]).OrderBy(x => x));
+            foreach (JToken row in rows)
+                row["jsonNewValue"] = "from master";
+            Scalar("DELETE FROM a_order_tran_detail WHERE OrderTranDetailId = @second", new { second });
+
+            await UpsertAsEdge(client, "UpsertOrderTranDetail", "OrderTranDtls", rows);
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_order_tran_detail WHERE OrderTranId = @tran", new { tran }));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_order_tran_detail WHERE OrderTranDetailId IN (@first, @second) AND JsonNewValue = 'from master'", new { first, second }));
+        }
+
+        /// <summary>Posts the rows gzip/base64 to the Local upsert action as an edge (not master, override allowed) does.</summary>
+        private static async Task UpsertAsEdge(HttpClient client, string action, string member, JArray rows)
+        {
+            string batch = Convert.ToBase64String(CompressionHelper.CompressJson(new JObject { [member] = rows }));
+            bool isMaster = SyncDatabase.IsMaster, allowOverride = SyncDatabase.AllowOverride;
+            SyncDatabase.IsMaster = false;
+            SyncDatabase.AllowOverride = true;
+            try
+            {
+                JObject merged = await CallAsync(client, HttpMethod.Post, "/edge/sync/Local/" + action, new { CompressedBase64Str = batch });
+                Assert.True((bool)merged["success"], merged.ToString());
+            }
+            finally
+            {
+                SyncDatabase.IsMaster = isMaster;
+                SyncDatabase.AllowOverride = allowOverride;
+            }
+        }
     }
 }

@@ -235,15 +235,13 @@ namespace Cyrivel.Core.V2.Logics
             {
                 if (FullSync)
                 {
-                    // Both branches read a_order_tran in full and map its columns onto
-                    // j_order_tran_detail. Properties without a matching column keep their default
-                    // values.
-                    res = await db.QueryAsync<j_order_tran_detail>("select * from a_order_tran");
+                    // Both branches read a_order_tran_detail in full.
+                    res = await db.QueryAsync<j_order_tran_detail>("select * from a_order_tran_detail");
                 }
                 else
                 {
                     res = await db.QueryAsync<j_order_tran_detail>(
-                    @"select * from a_order_tran");
+                    @"select * from a_order_tran_detail");
                 }
 
             }

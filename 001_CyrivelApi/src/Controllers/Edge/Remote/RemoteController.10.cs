@@ -5,6 +5,8 @@ using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
 using Cyrivel.Core.V2.Logics;
+using Cyrivel.Data.Model;
+using Cyrivel.Data.Sync;
 using Cyrivel.Sync.Helpers;
 using Cyrivel.Sync.Model;
 using Microsoft.AspNetCore.Http;
@@ -133,8 +135,8 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
         }
 
         /// <summary>
-        /// Clients calling this endpoint receive an RfidStations list, not a separate settings
-        /// collection.
+        /// Clients calling this endpoint receive the a_rfid_settings rows as RfidSettings, the list
+        /// that the edge's UpsertRfidSetting merges.
         /// </summary>
         [Authorize]
         [SwaggerOperation(Summary = "API to login and retrieve token")]
@@ -143,17 +145,14 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
         [HttpGet]
         public async Task<JsonResult> GetRfidSettings(DateTime lastSyncDate, bool fullSync)
         {
-            // Uses the station reply type and fills it with the same GetRfidReaderStations query
-            // as GetRfidStation, so the two endpoints return the same data; only the empty-result
-            // message differs.
-            JsonSyncRfidStation resp = new JsonSyncRfidStation();
+            JsonIncomingRfidSettings resp = new JsonIncomingRfidSettings();
             var Logger = new LogHelper { Controller = "RemoteApi", ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = "GetRfidSettings" };
 
             try
             {
-                if (await SyncDatabase.GetRfidReaderStations(lastSyncDate, fullSync) is { } result && result.ToList().Count != 0)
+                if (await SyncDatabase.GetRfidSettings(lastSyncDate, fullSync) is { } result && result.ToList().Count != 0)
                 {
-                    resp.RfidStations = result.ToList();
+                    resp.RfidSettings = result.Select(s => new a_rfid_settings { ConfigId = s.ConfigId, RfidStationId = s.RfidStationId, ConfigName = s.ConfigName, StringValue = s.StringValue, IntValue = s.IntValue, DateTimeValue = s.DateTimeValue, BitValue = s.BitValue }).ToList();
                     resp.Success = true;
                 }
                 else
