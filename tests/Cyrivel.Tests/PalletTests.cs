@@ -55,6 +55,7 @@ namespace Cyrivel.Tests
             string pallet = (string)made["serial"];
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @pallet AND IsPallet = 1 AND BinId = @bin", new { pallet, bin }));
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId IN (@first, @second) AND ParentSerial = @pallet AND ItemMasterId = @item AND Qty = 1", new { first, second, pallet, item = sku.Item }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_printing_queue q JOIN a_item_serial s ON s.ItemSerialId = q.ItemSerialId WHERE s.Serial = @pallet AND q.IsPrinted = 0", new { pallet }));
         }
 
         [Fact]

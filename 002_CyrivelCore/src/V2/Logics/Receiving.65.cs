@@ -72,11 +72,17 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             // After each bulk action on a serial, this sets HasChild to true on
                             // rows whose ParentSerial is that row's Serial, and sets it to false
-                            // on the row itself.
+                            // on the row itself. After an insert or merge it also copies the
+                            // generated ItemSerialId onto the serial's printing queue rows.
                             context.Entity<a_item_serial>()
                                 .Identity(x => x.ItemSerialId)
-                                .AfterAction((kind, data) => conn.Execute(@"UPDATE a_item_serial SET HasChild = TRUE WHERE ParentSerial = @Serial AND ItemSerialId <> @Id;UPDATE a_item_serial SET 
-                                HasChild = FALSE WHERE Serial = @Serial AND ItemSerialId = @Id", new { Serial = data.Serial, Id = data.ItemSerialId }));
+                                .AfterAction((kind, data) => { conn.Execute(@"UPDATE a_item_serial SET HasChild = TRUE WHERE ParentSerial = @Serial AND ItemSerialId <> @Id;UPDATE a_item_serial SET 
+                                HasChild = FALSE WHERE Serial = @Serial AND ItemSerialId = @Id", new { Serial = data.Serial, Id = data.ItemSerialId });
+                                    if (kind == DapperPlusActionKind.Insert || kind == DapperPlusActionKind.Merge)
+                                    {
+                                        data.a_printing_queue.ToList().ForEach(queue => queue.ItemSerialId = data.ItemSerialId);
+                                    }
+                                });
 
                             string printerPalletQuery = @"SELECT PrinterId FROM a_printer WHERE Type = 'Pallet' AND IsActive";
 
