@@ -464,9 +464,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         {
                                             using (var context = new DapperPlusContext(connection))
                                             {
-                                                // Discrepancy logs reach the database only through
-                                                // the delivery-order serial AfterAction below, which
-                                                // fills in the parent id once it has been generated.
+                                                // The discrepancy logs of new delivery-order serials
+                                                // get their parent id from the delivery-order serial
+                                                // AfterAction below once it has been generated.
                                                 context.Entity<a_discrepancy_log>().Identity(log => log.DiscrepancyLogId);
                                                 // The navigation to discrepancy logs is ignored for
                                                 // mapping. After an insert or merge, the generated
@@ -536,6 +536,15 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                                 });
                                                 DapperExtensions.pipeline.Execute(() =>
                                                 {
+                                                    context.BulkUpdate(existDO)
+                                                        .ThenBulkUpdate(s => s.a_delivery_order_detail)
+                                                        .ThenBulkUpdate(s => s.a_delivery_order_serial);
+                                                    if (dapperInvalidPickingSerials.Count > 0)
+                                                        context.BulkInsert(dapperInvalidPickingSerials)
+                                                            .ThenBulkInsert(s => s.a_delivery_order_serial)
+                                                            .ThenBulkInsert(s => s.a_discrepancy_log);
+                                                    if (dapperDiscrepancyLog.Count > 0)
+                                                        context.BulkInsert(dapperDiscrepancyLog);
                                                     context.BulkUpdate(dapperItemSerial);
                                                 });
                                                 // The first argument is a timestamp of 17 digits
