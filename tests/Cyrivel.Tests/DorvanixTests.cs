@@ -50,7 +50,7 @@ namespace Cyrivel.Tests
             Assert.True((bool)first["success"] && (bool)again["success"], first.ToString() + again);
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_stock_count_entry WHERE StockCountId = @countId AND ItemSerialId = @serialId AND BinId = @bin AND Count = 1 AND IsRFID = 1 AND ScannedBy = 1", new { countId, serialId, bin }));
 
-            Scalar("UPDATE a_stock_count SET IsCompleted = 1 WHERE StockCountId = @countId", new { countId });
+            Scalar("UPDATE a_stock_count SET IsCompleted = 1, CompletedDate = NOW() WHERE StockCountId = @countId", new { countId });
             JObject closed = await CallAsync(client, HttpMethod.Put, "/api/v2/dorvanix/StockCount/UpdateStockCount", scan);
             Assert.False((bool)closed["success"]);
         }

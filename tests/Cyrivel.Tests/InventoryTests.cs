@@ -180,10 +180,6 @@ namespace Cyrivel.Tests
             var item = Sku(sku);
             Insert("a_stock_count", new { CompanyId, WarehouseId = warehouseId, RefNo = countNo, Description = countNo, IsActive = 1, IsCompleted = 1, CompletedBy = 1, CompletedDate = System.DateTime.Now, CreatedBy = 1 });
             Insert("a_stock_count_complete", new { StockCountId = Scalar("SELECT StockCountId FROM a_stock_count WHERE RefNo = @countNo", new { countNo }), ItemMasterIdId = item.Item, ItemUomId = item.Uom, SystemQty = 2, CountedQty = 1 });
-            // The run covers every warehouse: rows left by earlier runs (counts completed by a test without a date,
-            // transfer orders issued before CreateTransferPicking stamped IssuedDate) would stop it.
-            Scalar("UPDATE a_stock_count SET CompletedDate = CreatedDate WHERE IsCompleted AND CompletedDate IS NULL");
-            Scalar("UPDATE a_order SET IssuedDate = CreatedDate WHERE IsIssued AND IssuedDate IS NULL");
             HttpClient client = await LoginAsync();
             JObject ordered = await CallAsync(client, HttpMethod.Post, "/api/v1/Picking/CreateShipmentOrder", new
             {
@@ -200,6 +196,21 @@ namespace Cyrivel.Tests
             Assert.Equal(1, (int)day["Backorder"]["TotalOrder"]);
             Assert.Equal(countNo, (string)snapshot["LastStockCount"]["RefNo"]);
             Assert.Equal(50m, (decimal)snapshot["LastStockCount"]["AccuracyPercentage"]);
+        }
+        [Fact]
+        public async Task Analytics_process_writes_the_stock_summary_of_a_warehouse_whose_item_has_a_minimum_stock_level()
+        {
+            string sku = Unique("SKU");
+            long warehouseId = Warehouse(Unique("WH"));
+            Scalar("UPDATE a_item_master SET MinStockLevel = 5 WHERE ItemMasterId = @Item", new { Sku(sku).Item });
+            HttpClient client = await LoginAsync();
+            System.DateTime today = System.DateTime.Now;
+
+            HttpResponseMessage processed = await client.PostAsync($"/api/v1/Analytic/Process?year={today.Year}&month={today.Month}&day={today.Day}", null);
+
+            Assert.True(processed.IsSuccessStatusCode, await processed.Content.ReadAsStringAsync());
+            JObject snapshot = JObject.Parse((string)Scalar("SELECT Data FROM a_analytic WHERE WarehouseId = @warehouseId AND Type = 'Warehouse' AND Year = 0", new { warehouseId }));
+            Assert.Contains(sku, snapshot["StockSummary"]["OutOfStock"]["Details"].Select(x => (string)x["Code"]));
         }
     }
 }

@@ -57,6 +57,21 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Dsr_order_update_that_issues_every_line_stamps_the_order_issued_date()
+        {
+            string wh = Unique("WH"), sku = Unique("SKU"), orderNo = Unique("DSR"), epc = Unique("EPC");
+            long warehouseId = Warehouse(wh);
+            Serial(epc, Sku(sku), Bin(Unique("BIN"), warehouseId));
+            HttpClient client = ApiKeyClient();
+            await CallAsync(client, HttpMethod.Post, "/api/v1/DSR/Order/Create", new { orderId = orderNo, orderType = "4", StoreInfo = new { code = wh }, Products = new[] { new { skuCode = sku, quantity = 1 } } });
+
+            JObject updated = await CallAsync(client, HttpMethod.Post, "/api/v1/DSR/Order/Update", new { orderId = orderNo, Products = new[] { new { skuCode = sku, epcCode = epc, quantity = 1 } } });
+
+            Assert.Equal("0000", (string)updated["code"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @orderNo AND IsIssued = 1 AND IssuedDate IS NOT NULL", new { orderNo }));
+        }
+
+        [Fact]
         public async Task Jalnoto_child_split_makes_one_labelled_serial_per_label_and_refuses_more_than_the_mother_holds()
         {
             Grant("JALNOTOMergeSplit", "Post");
@@ -388,7 +403,7 @@ namespace Cyrivel.Tests
             {
                 long serialId = Serial(Unique("SN"), sku, Bin(Unique("ISS"), warehouseId, issuance: true));
                 var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
-                Scalar(@"UPDATE a_order SET IsIssuedDO = 1, IsIssued = 1 WHERE OrderId = @orderId; UPDATE a_picking SET IsIssuedDO = 1, IsIssued = 1 WHERE PickingId = @pickingId;
+                Scalar(@"UPDATE a_order SET IsIssuedDO = 1, IsIssued = 1, IssuedDate = NOW() WHERE OrderId = @orderId; UPDATE a_picking SET IsIssuedDO = 1, IsIssued = 1 WHERE PickingId = @pickingId;
                     UPDATE a_item_serial SET IsPicked = 1, IsIssued = 1 WHERE ItemSerialId = @serialId", new { orderId, pickingId, serialId });
                 string deliveryNo = Unique("DO");
                 DeliveryOrderFor(deliveryNo, orderId, sku, serialId, pickingSerialId);

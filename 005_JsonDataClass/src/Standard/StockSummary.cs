@@ -2,9 +2,9 @@ namespace JsonDataClass.Standard
 {
     public class StockSummary
     {
-        public StockSummaryAgingStock AgingStock { get; set; }
-        public StockSummaryInStock InStock { get; set; }
-        public StockSummaryLowStock LowStock { get; set; }
-        public StockSummaryOutOfStock OutOfStock { get; set; }
+        public StockSummaryAgingStock AgingStock { get; set; } = new StockSummaryAgingStock();
+        public StockSummaryInStock InStock { get; set; } = new StockSummaryInStock();
+        public StockSummaryLowStock LowStock { get; set; } = new StockSummaryLowStock();
+        public StockSummaryOutOfStock OutOfStock { get; set; } = new StockSummaryOutOfStock();
     }
 }

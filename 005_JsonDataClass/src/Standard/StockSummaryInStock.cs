@@ -4,7 +4,7 @@ namespace JsonDataClass.Standard
 {
     public class StockSummaryInStock
     {
-        public List<StockSummaryDetailItem> Details { get; set; }
+        public List<StockSummaryDetailItem> Details { get; set; } = new List<StockSummaryDetailItem>();
         public int Qty { get; set; }
     }
 }

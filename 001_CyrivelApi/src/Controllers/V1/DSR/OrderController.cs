@@ -679,6 +679,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                                     existing.IsPicked = existing.a_order_detail.All(s => s.IsActive && s.Qty == s.PickedQty);
                                     existing.IsIssuedDO = existing.a_order_detail.All(s => s.IsActive && s.Qty == s.IssuedDOQty);
                                     existing.IsIssued = existing.a_order_detail.All(s => s.IsActive && s.Qty == s.IssuedQty);                                    
+                                    if (existing.IsIssued) existing.IssuedDate = DateTime.Now;
 
                                     pickingHeader = existing.a_picking.FirstOrDefault();
 
