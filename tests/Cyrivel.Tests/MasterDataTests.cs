@@ -67,6 +67,21 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count(unit, new { code = loose, uom = "CTN", multiplier = 24, isBase = false }));
         }
         [Fact]
+        public async Task Integration_uploaded_item_gets_its_unit_as_base_unit_of_one_and_an_uploaded_unit_counts_one()
+        {
+            Grant("LOGIN", "READ");
+            string group = Unique("G"), sku = Unique("SKU");
+            Insert("a_item_group", new { CompanyId, Code = group, Description = group, IsActive = 1, CreatedBy = 1 });
+            Insert("a_item_brand", new { CompanyId, Code = group, Description = group, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject item = await CallAsync(client, HttpMethod.Post, "/api/v1/integration/MasterDataIntegration/UploadItemMasters", new { ItemLists = new[] { new { ItemCode = sku, Description = sku, ItemGroup = group, UOM = "PCS" } } });
+            JObject unit = await CallAsync(client, HttpMethod.Post, "/api/v1/integration/MasterDataIntegration/UploadItemUom", new { UomLists = new[] { new { ItemCode = sku, UOM = "BOX", Description = "BOX" } } });
+
+            Assert.True((bool)item["success"] && (bool)unit["success"], item.ToString() + unit);
+            Assert.Equal("PCS 1 1,BOX 1 0", Scalar("SELECT GROUP_CONCAT(CONCAT_WS(' ', u.Code, FLOOR(u.Multiplier), u.IsBase) ORDER BY u.ItemUomId) FROM a_item_uom u JOIN a_item_master m ON m.ItemMasterId = u.ItemMasterId WHERE m.Code = @sku", new { sku }));
+        }
+        [Fact]
         public async Task Integration_user_is_created_with_a_password_it_can_then_log_in_with()
         {
             Grant("TransferIssuanceController", "Create");

@@ -344,6 +344,8 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                                         ItemMasterId = master.ItemMasterId,
                                         Code = m.UOM,
                                         Description = m.UOM,
+                                        IsBase = !db.a_item_uom.Any(x => x.ItemMasterId == master.ItemMasterId && x.IsBase),
+                                        Multiplier = 1,
                                         IsActive = true,
                                         CreatedBy = userId,
                                         CreatedDate = DateTime.Now
@@ -433,6 +435,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                                             CreatedBy = userId,
                                             CreatedDate = DateTime.Now,
                                             Description = m.Description,
+                                            Multiplier = 1,
                                             ItemMasterId = master.ItemMasterId
                                         };
                                         db.a_item_uom.Add(uom);
