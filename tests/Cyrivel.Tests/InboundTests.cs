@@ -146,6 +146,28 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingId = @receivingId AND r.IsPutaway = 1 AND d.PutawayQty = 1", new { receivingId }));
         }
         [Fact]
+        public async Task Hht_putaway_refreshes_the_staging_and_destination_bin_summaries_side_by_side()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true), shelf = Bin(Unique("A1"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long first = Serial(Unique("SN"), sku, staging), second = Serial(Unique("SN"), sku, staging);
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 2, IsActive = 1, CreatedBy = 1 });
+            foreach (long serialId in new[] { first, second })
+                Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject putaway = await CallAsync(client, HttpMethod.Put, "/api/v2/hht/Receiving/UpdateReceivingPutawayDetailsBySerial", new { WarehouseId = warehouseId, BinId = shelf, SerialId = new[] { first, second } });
+
+            Assert.True((bool)putaway["success"], putaway.ToString());
+            // Both summaries are refreshed in the background, each in its own transaction.
+            for (int i = 0; i < 100 && Count("SELECT COUNT(*) FROM a_bin_summary WHERE BinId = @shelf AND ItemMasterId = @item AND Count = 2", new { shelf, item = sku.Item }) == 0; i++)
+                await Task.Delay(100);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_bin_summary WHERE BinId = @shelf AND ItemMasterId = @item AND Count = 2", new { shelf, item = sku.Item }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_warehouse_summary WHERE WarehouseId = @warehouseId AND ItemMasterId = @item AND Count = 2", new { warehouseId, item = sku.Item }));
+        }
+        [Fact]
         public async Task Putaway_suggestion_offers_the_first_five_active_storage_bins_by_code()
         {
             Grant("Receiving", "ReceiveAdd");

@@ -11,6 +11,8 @@ namespace Cyrivel.Core.V2.Helpers
 {
     public partial class InventoryHelper
     {
+        private static readonly object SummaryLock = new object();
+
         public static void UpdateSummary2(IEnumerable<SummaryModel> summaries, int compId)
         {
             // An empty input returns before any connection is opened. This check also guarantees
@@ -22,6 +24,9 @@ namespace Cyrivel.Core.V2.Helpers
             var logger = new LogHelper();
             try
             {
+                // The scope is Serializable, so the reads below hold shared gap locks until the merges: two
+                // calls at once (a putaway's bins left and bins filled) would deadlock on their inserts.
+                lock (SummaryLock)
                 using (var cn = new CyrivelDataEntities().Database.Connection)
                 {
                     // The reads and all four bulk merges run on this connection inside the scope.
