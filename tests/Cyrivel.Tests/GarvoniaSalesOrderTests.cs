@@ -69,6 +69,45 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Garvonia_receiving_posts_the_received_tags_to_netsuite_as_an_item_receipt_of_the_purchase_order()
+        {
+            Grant("Receiving", "POST");
+            string wh = Unique("WH"), sku = Unique("SKU"), orderNo = Unique("PO");
+            long warehouseId = Warehouse(wh), staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var item = Sku(sku);
+            long detail = Insert("a_receiving_detail", new { ReceivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, IsActive = 1, CreatedBy = 1 }),
+                LineNo = 1, ItemMasterId = item.Item, ItemUomId = item.Uom, Qty = 2, GeneratedQty = 2, IsActive = 1, CreatedBy = 1 });
+            string[] tags = { Unique("SN"), Unique("SN") };
+            foreach (string tag in tags)
+                Insert("a_receiving_serial", new { ReceivingDetailId = detail, Qty = 1, IsActive = 1, IsPrinted = 1, CreatedBy = 1,
+                    ItemSerialId = Insert("a_item_serial", new { Serial = tag, EncodedEPC = tag, ItemMasterId = item.Item, ItemUomId = item.Uom, BinId = staging, Qty = 1, IsActive = 1, CreatedBy = 1, EntityId = 1 }) });
+            HttpClient client = await LoginAsync();
+            using var netSuite = new Recorder(call => (200, "{\"Success\":true,\"Message\":\"received\",\"Receipt_Id\":\"88\"}", ""));
+            string baseUrl = OracleNetSuiteAPI.BaseUrl, code = (string)Scalar("SELECT Code FROM a_company WHERE CompanyId = @CompanyId", new { CompanyId });
+            object integration = Scalar("SELECT EnableIntegration FROM a_company WHERE CompanyId = @CompanyId", new { CompanyId });
+            OracleNetSuiteAPI.BaseUrl = netSuite.Url + "/";
+            Scalar("UPDATE a_company SET Code = 'GARVONIA', EnableIntegration = 1 WHERE CompanyId = @CompanyId", new { CompanyId });
+            try
+            {
+                JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/garvonia/Receiving/UpdateReceivingOrder",
+                    new { Warehouse = new { Code = wh }, ItemSerialList = tags.Select(t => new { SerialNo = t }) });
+
+                Assert.True((bool)received["success"], received.ToString());
+                Recorder.Call post = await netSuite.WaitFor(c => true);
+                Assert.Equal("/app/site/hosting/restlet.nl?script=164&deploy=9", post?.Target);
+                JObject receipt = JObject.Parse(post.Body);
+                Assert.Equal(orderNo, (string)receipt["poid"]);
+                JToken line = receipt["items"].Single();
+                Assert.Equal((sku, wh, 2m), ((string)line["item_id"], (string)line["location"], (decimal)line["qty"]));
+            }
+            finally
+            {
+                OracleNetSuiteAPI.BaseUrl = baseUrl;
+                Scalar("UPDATE a_company SET Code = @code, EnableIntegration = @integration WHERE CompanyId = @CompanyId", new { code, integration, CompanyId });
+            }
+        }
+
+        [Fact]
         public async Task Disposal_of_a_garvonia_company_is_posted_signed_to_the_configured_netsuite_address()
         {
             Assert.Equal(Factory.Services.GetRequiredService<IConfiguration>()["ABJ:BaseUrl"], OracleNetSuiteAPI.BaseUrl);

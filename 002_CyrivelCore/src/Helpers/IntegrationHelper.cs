@@ -39,7 +39,7 @@ namespace Cyrivel.Core.Helpers
                     var compCode = db.a_company.Find(model.CompId).Code;
                     if (compCode.ToLower() == "garvonia")
                     {
-                        if (model.TransactionType == TransactionType.PO)
+                        if (model.TransactionType == TransactionType.PurchaseOrder)
                         {
                             response = OracleNetSuiteAPI.PostItemReceipt(model);
                         }

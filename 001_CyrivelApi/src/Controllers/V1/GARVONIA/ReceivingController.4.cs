@@ -163,7 +163,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                 {
                                                     CompId = compId,
                                                     UserId = _userService.GetUserId(),
-                                                    TransactionType = TransactionType.IN,
+                                                    TransactionType = TransactionType.PurchaseOrder,
                                                     ItemReceiptModel = irm
                                                 };
 
