@@ -265,6 +265,31 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Jalnoto_garvonia_and_bridenix_receiving_serial_lists_give_the_printed_serials_still_to_receive()
+        {
+            Grant("Receiving", "View");
+            Grant("Receiving", "READ");
+            Grant("Receiving", "GET");
+            string wh = Unique("WH"), orderNo = Unique("PO");
+            long warehouseId = Warehouse(wh);
+            var sku = Sku(Unique("SKU"));
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "Generate", IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            var serials = new[] { Unique("SN"), Unique("SN") };
+            foreach (string serial in serials)
+                Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, Qty = 1, IsActive = 1, IsPrinted = 1, CreatedBy = 1,
+                    ItemSerialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 }) });
+            HttpClient client = await LoginAsync();
+
+            foreach (string route in new[] { "jalnoto/Receiving/GetMultiReceivingOrderSerials_Old", "garvonia/Receiving/GetMultiReceivingOrderSerials", "bridenix/Receiving/GetMultiReceivingOrderSerials" })
+            {
+                JObject listed = await CallAsync(client, HttpMethod.Put, "/api/v1/" + route, new { OrderList = new[] { orderNo }, IsReceiving = true });
+                Assert.True((bool)listed["success"], route + ": " + listed);
+                Assert.Equal(serials.OrderBy(x => x), listed["serialNos"].Select(x => (string)x["serialNo"]).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
         public async Task Obrinor_gantry_issue_out_issues_the_scanned_serials_for_the_user_and_fails_on_unknown_ids()
         {
             long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));

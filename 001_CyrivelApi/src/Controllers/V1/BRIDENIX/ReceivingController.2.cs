@@ -77,7 +77,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                             List<a_receiving_detail> detailList = null;
                             if (orderQuery.IsReceiving == true)
                             {
-                                detailList = order.a_receiving_detail.Where(x => x.IsActive == true && (x.Qty - x.ReceivedQty) == 0).ToList();
+                                detailList = order.a_receiving_detail.Where(x => x.IsActive == true && (x.Qty - x.ReceivedQty) > 0).ToList();
                             }
                             else
                             {

@@ -169,7 +169,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                 List<a_receiving_detail> detailList = null;
                                 if (orderQuery.IsReceiving)
                                 {
-                                    detailList = order.a_receiving_detail.Where(x => x.IsActive && x.Qty - x.ReceivedQty == 0).ToList();
+                                    detailList = order.a_receiving_detail.Where(x => x.IsActive && x.Qty - x.ReceivedQty > 0).ToList();
                                 }
                                 else
                                 {

@@ -149,7 +149,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                             List <a_receiving_detail> rcvdetails = null;
                             if (orderQuery.IsReceiving)
                             {
-                                rcvdetails = order.a_receiving_detail.Where(x => x.IsActive == true && (x.Qty - x.ReceivedQty) == 0).ToList();
+                                rcvdetails = order.a_receiving_detail.Where(x => x.IsActive == true && (x.Qty - x.ReceivedQty) > 0).ToList();
                             }
                             else
                             {
