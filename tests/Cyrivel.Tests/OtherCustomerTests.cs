@@ -290,6 +290,30 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Garvonia_and_bridenix_receiving_docs_write_new_lines_with_their_unit_and_number_them_in_turn()
+        {
+            Grant("Batch", "ADD");
+            Grant("Receiving", "Add");
+            string wh = Unique("WH"), created = Unique("PO"), garvonia = Unique("PO"), bridenix = Unique("ASN");
+            long warehouseId = Warehouse(wh);
+            string[] codes = { Unique("SKU"), Unique("SKU") };
+            var skus = codes.Select(code => Sku(code)).ToArray();
+            var details = codes.Select(code => new { ItemMasterCode = code, ItemUomCode = "PCS", OrderQty = 2 }).ToArray();
+            Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = garvonia, DocType = "PO", IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = bridenix, DocType = "ASN", IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            foreach (var (route, orderNo, docType, updateType) in new[] { ("garvonia/Receiving/CreateReceivingOrderDoc", created, "PO", "Update"), ("garvonia/Receiving/UpdateReceivingOrderDoc", garvonia, "PO", "Update"), ("bridenix/Receiving/UpdateReceivingOrderDoc", bridenix, "ASN", "Edit") })
+            {
+                JObject written = await CallAsync(client, HttpMethod.Post, "/api/v1/" + route, new { OrderNo = orderNo, DocType = docType, UpdateType = updateType, Warehouse = new { Code = wh }, OrderDetails = details });
+                Assert.True((bool)written["success"], route + ": " + written);
+                for (int i = 0; i < 2; i++)
+                    Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId
+                        WHERE r.ReceivingRefNo = @orderNo AND d.ItemMasterId = @Item AND d.ItemUomId = @Uom AND d.LineNo = @line", new { orderNo, skus[i].Item, skus[i].Uom, line = i + 1 }));
+            }
+        }
+
+        [Fact]
         public async Task Obrinor_gantry_issue_out_issues_the_scanned_serials_for_the_user_and_fails_on_unknown_ids()
         {
             long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));

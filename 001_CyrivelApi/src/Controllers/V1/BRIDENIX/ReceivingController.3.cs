@@ -119,6 +119,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                             {
                                                 ReceivingId = receivingOrder.ReceivingId,
                                                 ItemMasterId = itemMaster.ItemMasterId,
+                                                ItemUomId = uomMaster.ItemUomId,
                                                 Qty = orderDetail.OrderQty,
                                                 LineNo = receivingOrder.a_receiving_detail.Where(x => x.IsActive).ToList().Count + 1,
                                                 IsActive = true,

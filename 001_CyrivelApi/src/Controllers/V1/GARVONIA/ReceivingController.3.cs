@@ -147,7 +147,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                             {
                                                 ReceivingId = receivingOrder.ReceivingId,
                                                 ItemMasterId = itemMaster.ItemMasterId,
-
+                                                ItemUomId = uomMaster.ItemUomId,
                                                 Qty = orderDetail.OrderQty,
                                                 LineNo = receivingOrder.a_receiving_detail.Where(x => x.IsActive == true).ToList().Count + 1,
 
@@ -156,13 +156,11 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                 CreatedBy = _userService.GetUserId()
                                             };
 
-                                            db.a_receiving_detail.Add(recDetail);
+                                            receivingOrder.a_receiving_detail.Add(recDetail);
                                         }
                                         else // update exisitng
                                         {
                                             recDetail.Qty = recDetail.Qty + orderDetail.OrderQty;
-
-                                            db.Entry(recDetail).State = EntityState.Modified;
                                         }
                                     }
 
@@ -370,7 +368,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                 {
                                                     ReceivingId = receivingOrder.ReceivingId,
                                                     ItemMasterId = itemMaster.ItemMasterId,
-
+                                                    ItemUomId = uomMaster.ItemUomId,
                                                     Qty = orderDetail.OrderQty,
                                                     LineNo = receivingOrder.a_receiving_detail.Where(x => x.IsActive == true).ToList().Count + 1,
 
