@@ -179,7 +179,7 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
-        public async Task Palletizing_takes_the_serial_off_its_old_pallet_onto_a_new_one_named_by_the_caller()
+        public async Task Palletizing_takes_the_serial_off_its_old_pallet_onto_a_new_one_named_by_the_caller_that_a_scan_then_brings()
         {
             Grant("INBOUND_TO_PRILENOR", "INBOUND");
             string wh = Unique("WH"), serial = Unique("SN"), newPallet = Unique("PL");
@@ -199,6 +199,12 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @oldPallet AND Qty = 1 AND Packages = 1", new { oldPallet }));
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_serial p JOIN a_item_serial c ON c.ParentSerialId = p.ItemSerialId
                 WHERE c.ItemSerialId = @serialId AND p.Serial = @newPallet AND p.EncodedEPC = @newPallet AND p.IsPallet = 1 AND p.Qty = 1 AND p.Packages = 1 AND p.BinId = @bin", new { serialId, newPallet, bin }));
+
+            // The new pallet has no SKU or unit of its own; scanning its one carton brings it.
+            Grant("Data", "None");
+            JObject scanned = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Data/AddPalletSerials", new { Warehouse = new { Code = wh }, SerialList = new[] { new { SerialNo = serial } } });
+            Assert.True((bool)scanned["success"], scanned.ToString());
+            Assert.Equal(newPallet, (string)scanned["serialNos"][0]["serialNo"]);
         }
 
         [Fact]

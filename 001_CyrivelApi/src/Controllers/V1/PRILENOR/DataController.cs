@@ -508,9 +508,9 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                                         EpcNo = parentSerial.EncodedEPC,
                                         Qty = parentSerial.Qty,
                                         DisplayQty = _userService.GetUserCompany().EnableUOMConversion ?
-                                            (parentSerial.Qty / parentSerial.a_item_uom.Multiplier) : parentSerial.Qty,
+                                            (parentSerial.Qty / (parentSerial.a_item_uom?.Multiplier ?? 1)) : parentSerial.Qty,
                                         ItemMasterCode = null,
-                                        Description = parentSerial.a_item_master.Description,
+                                        Description = parentSerial.a_item_master?.Description,
                                         ItemUomCode = null,
                                         Batch = parentSerial.Batch,
                                         IsPallet = true
