@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -293,6 +295,64 @@ namespace Cyrivel.Tests
 
             Assert.True((bool)posted["success"], posted.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_write_off WHERE WriteOffId = @writeOffId AND IsPosted = 1 AND PostedBy = 1 AND PostedDate IS NOT NULL", new { writeOffId }));
+        }
+
+        [Fact]
+        public async Task Receiving_and_return_posted_to_petabytes_are_saved_as_posted_with_their_lines_and_serials()
+        {
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(Unique("SN"), sku, Bin(Unique("BIN"))), tripId = 41;
+            string refNo = Unique("RC");
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId, ReceivingRefNo = refNo, IntegrationKey = tripId, IsActive = 1, CreatedBy = 1 });
+            long receivingDetailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_serial", new { ReceivingDetailId = receivingDetailId, ReceivingId = receivingId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long miscId = Insert("a_misc", new { WarehouseId, RefNo = Unique("RT"), IsActive = 1, CreatedBy = 1 });
+            long miscDetailId = Insert("a_misc_detail", new { MiscId = miscId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_misc_serial", new { MiscDetailId = miscDetailId, ItemSerialId = serialId, Qty = 1, IsActive = 1, Remark = tripId.ToString(), CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Inbound/Receiving", new[] { refNo });
+            JObject returned = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/Return/Return", new[] { serialId });
+
+            Assert.True((bool)received["success"] && (bool)returned["success"], received.ToString() + returned);
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId JOIN a_receiving_serial s ON s.ReceivingDetailId = d.ReceivingDetailId
+                WHERE r.ReceivingId = @receivingId AND r.IsPosted AND d.IsPosted AND s.IsPosted", new { receivingId }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_misc m JOIN a_misc_detail d ON d.MiscId = m.MiscId JOIN a_misc_serial s ON s.MiscDetailId = d.MiscDetailId
+                WHERE m.MiscId = @miscId AND m.IsPosted AND d.IsPosted AND s.IsPosted", new { miscId }));
+        }
+
+        [Fact]
+        public async Task Pickings_and_delivery_orders_sent_to_or_read_by_petabytes_are_saved_as_posted()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            var orders = new List<(string RefNo, long Order, long Picking, string DeliveryNo, long DeliveryOrder)>();
+            for (int i = 0; i < 2; i++)
+            {
+                long serialId = Serial(Unique("SN"), sku, Bin(Unique("STG"), warehouseId, issuance: true));
+                var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
+                string deliveryNo = Unique("DO");
+                Scalar("UPDATE a_order SET IntegrationKey = OrderId WHERE OrderId = @orderId", new { orderId });
+                orders.Add(((string)Scalar("SELECT RefNo FROM a_order WHERE OrderId = @orderId", new { orderId }), orderId, pickingId, deliveryNo, DeliveryOrderFor(deliveryNo, orderId, sku, serialId, pickingSerialId).DeliveryOrder));
+            }
+            HttpClient client = await LoginAsync(), petabytes = ApiKeyClient();
+
+            JObject[] answers =
+            {
+                await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Outbound/Picking", new[] { orders[0].Picking }),
+                await CallAsync(petabytes, HttpMethod.Get, "/api/v1/PRILENOR/Outbound/Picking", new { orders[1].RefNo, TripID = orders[1].Order }),
+                await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Outbound/DeliveryOrder", new[] { orders[1].DeliveryNo }),
+                await CallAsync(petabytes, HttpMethod.Get, "/api/v1/PRILENOR/Outbound/DeliveryOrder", new { orders[0].RefNo, TripID = orders[0].Order }),
+            };
+
+            Assert.All(answers, answer => Assert.True((bool)answer["success"], answer.ToString()));
+            foreach (var order in orders)
+            {
+                Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail d ON d.PickingId = p.PickingId JOIN a_picking_serial s ON s.PickingDetailId = d.PickingDetailId
+                    WHERE p.PickingId = @Picking AND p.IsPosted AND d.IsPosted AND s.IsPosted", new { order.Picking }));
+                Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_delivery_order o JOIN a_delivery_order_detail d ON d.DeliveryOrderId = o.DeliveryOrderId JOIN a_delivery_order_serial s ON s.DeliveryOrderDetailId = d.DeliveryOrderDetailId
+                    WHERE o.DeliveryOrderId = @DeliveryOrder AND o.IsPosted AND d.IsPosted AND s.IsPosted", new { order.DeliveryOrder }));
+            }
         }
     }
 }

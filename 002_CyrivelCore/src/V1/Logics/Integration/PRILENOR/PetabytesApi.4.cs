@@ -132,6 +132,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                            .Information(@"[Outgoing] Get Picking Orders From Cyrivel To Petabytes]");
                         }
 
+                        db.SaveChanges();
                         response.Success = true;
                         response.Message = "Request completed successfully!";
 
@@ -268,6 +269,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                            .Information(@"[Outgoing] Get Delivery Orders From Cyrivel To Petabytes]");
                         }
 
+                        db.SaveChanges();
                         response.Success = true;
                         response.Message = "Request completed successfully!";
 

@@ -57,7 +57,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                         };
 
                         // The order, its lines and its serials are marked as posted in memory
-                        // before the request is sent, whatever the service answers.
+                        // before the request is sent, and saved only once the service accepts it.
                         obj.IsPosted = true;
                         obj.PostedBy = userId;
                         obj.PostedDate = DateTime.Now;
@@ -140,6 +140,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                         {
                             if (enableDebugMode) Log.ForContext("RequestType", requestType).ForContext("RequestBy", requestBy).ForContext("RequestUser", username).ForContext("RequestMessage", message, true).ForContext("Response", resContent, true).Information("[Outgoing] POST Receiving Orders To Petabytes");
 
+                            db.SaveChanges();
                             response.Success = true;
                             // Message is null when the service sends a non-element value.
                             // GetString throws if the element is not a string or null.
@@ -299,6 +300,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                         {
                             if (enableDebugMode) Log.ForContext("RequestType", requestType).ForContext("RequestBy", requestBy).ForContext("RequestUser", username).ForContext("RequestMessage", message, true).ForContext("Response", resContent, true).Information("[Outgoing] POST Picking Orders To Petabytes");
 
+                            db.SaveChanges();
                             response.Success = true;
                             response.Message = dict["message"] is JsonElement message1 ? message1.GetString() : null;
                             Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message);

@@ -55,7 +55,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                             };
 
                             // These posted flags are set on the tracked entities before the
-                            // request is sent. They do not depend on what the service answers.
+                            // request is sent, and saved only once the service accepts it.
                             deliveryOrder.IsPosted = true;
                             deliveryOrder.PostedBy = userId;
                             deliveryOrder.PostedDate = DateTime.Now;
@@ -166,6 +166,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                                            .Information($"[{direction}] POST Delivery Orders To Petabytes");
                                     }
 
+                                    entity.SaveChanges();
                                     jsonResponse.Success = true;
                                     jsonResponse.Message = jsonResponses["message"] is JsonElement messageElement ? messageElement.GetString() : null;
                                     Logger.Log(compId, "PrilenorPetabytesApiAccess", jsonResponse.Message);

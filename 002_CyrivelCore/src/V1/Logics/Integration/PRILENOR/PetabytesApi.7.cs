@@ -134,6 +134,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 										.ForContext("Response", jsonResponse, destructureObjects: true)
 										.Information("[Outgoing] POST Return Orders To Petabytes");
 
+									dataContext.SaveChanges();
 									response.Success = true;
 									response.Message = responseOBJ["message"] is JsonElement msg1? msg1.GetString() : default;
 
