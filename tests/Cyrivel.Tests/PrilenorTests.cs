@@ -354,5 +354,19 @@ namespace Cyrivel.Tests
                     WHERE o.DeliveryOrderId = @DeliveryOrder AND o.IsPosted AND d.IsPosted AND s.IsPosted", new { order.DeliveryOrder }));
             }
         }
+
+        [Fact]
+        public async Task Picked_orders_are_listed_for_packing_by_warehouse()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long pickingId = PickingFor(warehouseId, sku, Serial(Unique("SN"), sku, Bin(Unique("STG"), warehouseId)), picked: true).Picking;
+            HttpClient client = await LoginAsync();
+
+            JObject listed = await CallAsync(client, HttpMethod.Get, "/api/v1/PRILENOR/Outbound/Picking/PrilenorGetAllPickingOrdersByLoc?IsPack=true&warehouseId=" + warehouseId);
+
+            Assert.True((bool)listed["success"], listed.ToString());
+            Assert.Equal(new[] { pickingId }, listed["orders"].Select(x => (long)x["orderId"]));
+        }
     }
 }

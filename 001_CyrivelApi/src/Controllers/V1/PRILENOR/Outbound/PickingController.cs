@@ -701,7 +701,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
             {
                 query = @"select * from a_picking a
                         inner join a_order b on a.orderid = b.orderid
-                        where isactive and ispicked and !isclosed and !isissued and !iscancelled and warehouseid = @warehouseid";
+                        where a.isactive and a.ispicked and !a.isclosed and !a.isissued and !a.iscancelled and a.warehouseid = @warehouseid";
             }
             else if (UnPick)
             {
