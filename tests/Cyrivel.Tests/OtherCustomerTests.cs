@@ -290,7 +290,7 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
-        public async Task Garvonia_and_bridenix_receiving_docs_write_new_lines_with_their_unit_and_number_them_in_turn()
+        public async Task Garvonia_and_bridenix_receiving_docs_write_new_lines_with_their_unit_numbered_in_turn_and_a_repeated_sku_on_its_line()
         {
             Grant("Batch", "ADD");
             Grant("Receiving", "Add");
@@ -298,7 +298,7 @@ namespace Cyrivel.Tests
             long warehouseId = Warehouse(wh);
             string[] codes = { Unique("SKU"), Unique("SKU") };
             var skus = codes.Select(code => Sku(code)).ToArray();
-            var details = codes.Select(code => new { ItemMasterCode = code, ItemUomCode = "PCS", OrderQty = 2 }).ToArray();
+            var details = new[] { codes[0], codes[1], codes[0] }.Select(code => new { ItemMasterCode = code, ItemUomCode = "PCS", OrderQty = 2 });
             Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = garvonia, DocType = "PO", IsActive = 1, CreatedBy = 1 });
             Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = bridenix, DocType = "ASN", IsActive = 1, CreatedBy = 1 });
             HttpClient client = await LoginAsync();
@@ -307,9 +307,8 @@ namespace Cyrivel.Tests
             {
                 JObject written = await CallAsync(client, HttpMethod.Post, "/api/v1/" + route, new { OrderNo = orderNo, DocType = docType, UpdateType = updateType, Warehouse = new { Code = wh }, OrderDetails = details });
                 Assert.True((bool)written["success"], route + ": " + written);
-                for (int i = 0; i < 2; i++)
-                    Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId
-                        WHERE r.ReceivingRefNo = @orderNo AND d.ItemMasterId = @Item AND d.ItemUomId = @Uom AND d.LineNo = @line", new { orderNo, skus[i].Item, skus[i].Uom, line = i + 1 }));
+                Assert.Equal($"1 {skus[0].Item} {skus[0].Uom} 4,2 {skus[1].Item} {skus[1].Uom} 2", Scalar(@"SELECT GROUP_CONCAT(CONCAT_WS(' ', d.LineNo, d.ItemMasterId, d.ItemUomId, FLOOR(d.Qty)) ORDER BY d.LineNo)
+                    FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @orderNo", new { orderNo }));
             }
         }
 

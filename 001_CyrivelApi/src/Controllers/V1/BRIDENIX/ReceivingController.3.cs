@@ -138,8 +138,6 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                                 orderDetailExists.DeactivatedBy = _userService.GetUserId();
                                                 orderDetailExists.DeactivatedDate = DateTime.Now;
                                             }
-
-                                            db.Entry(orderDetailExists).State = EntityState.Modified;
                                         }
                                     }
                                 }

@@ -391,8 +391,6 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                     recDetail.DeactivatedBy = _userService.GetUserId();
                                                     recDetail.DeactivatedDate = DateTime.Now;
                                                 }
-
-                                                db.Entry(recDetail).State = EntityState.Modified;
                                             }
                                         }
                                     }
