@@ -280,6 +280,54 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Jalnoto_garvonia_and_bridenix_receiving_serial_lists_give_the_printed_serials_still_to_receive()
+        {
+            Grant("Receiving", "View");
+            Grant("Receiving", "READ");
+            Grant("Receiving", "GET");
+            string wh = Unique("WH"), orderNo = Unique("PO");
+            long warehouseId = Warehouse(wh);
+            var sku = Sku(Unique("SKU"));
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "Generate", IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            var serials = new[] { Unique("SN"), Unique("SN") };
+            foreach (string serial in serials)
+                Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, Qty = 1, IsActive = 1, IsPrinted = 1, CreatedBy = 1,
+                    ItemSerialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 }) });
+            HttpClient client = await LoginAsync();
+
+            foreach (string route in new[] { "jalnoto/Receiving/GetMultiReceivingOrderSerials_Old", "garvonia/Receiving/GetMultiReceivingOrderSerials", "bridenix/Receiving/GetMultiReceivingOrderSerials" })
+            {
+                JObject listed = await CallAsync(client, HttpMethod.Put, "/api/v1/" + route, new { OrderList = new[] { orderNo }, IsReceiving = true });
+                Assert.True((bool)listed["success"], route + ": " + listed);
+                Assert.Equal(serials.OrderBy(x => x), listed["serialNos"].Select(x => (string)x["serialNo"]).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
+        public async Task Garvonia_and_bridenix_receiving_docs_write_new_lines_with_their_unit_numbered_in_turn_and_a_repeated_sku_on_its_line()
+        {
+            Grant("Batch", "ADD");
+            Grant("Receiving", "Add");
+            string wh = Unique("WH"), created = Unique("PO"), garvonia = Unique("PO"), bridenix = Unique("ASN");
+            long warehouseId = Warehouse(wh);
+            string[] codes = { Unique("SKU"), Unique("SKU") };
+            var skus = codes.Select(code => Sku(code)).ToArray();
+            var details = new[] { codes[0], codes[1], codes[0] }.Select(code => new { ItemMasterCode = code, ItemUomCode = "PCS", OrderQty = 2 });
+            Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = garvonia, DocType = "PO", IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = bridenix, DocType = "ASN", IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            foreach (var (route, orderNo, docType, updateType) in new[] { ("garvonia/Receiving/CreateReceivingOrderDoc", created, "PO", "Update"), ("garvonia/Receiving/UpdateReceivingOrderDoc", garvonia, "PO", "Update"), ("bridenix/Receiving/UpdateReceivingOrderDoc", bridenix, "ASN", "Edit") })
+            {
+                JObject written = await CallAsync(client, HttpMethod.Post, "/api/v1/" + route, new { OrderNo = orderNo, DocType = docType, UpdateType = updateType, Warehouse = new { Code = wh }, OrderDetails = details });
+                Assert.True((bool)written["success"], route + ": " + written);
+                Assert.Equal($"1 {skus[0].Item} {skus[0].Uom} 4,2 {skus[1].Item} {skus[1].Uom} 2", Scalar(@"SELECT GROUP_CONCAT(CONCAT_WS(' ', d.LineNo, d.ItemMasterId, d.ItemUomId, FLOOR(d.Qty)) ORDER BY d.LineNo)
+                    FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @orderNo", new { orderNo }));
+            }
+        }
+
+        [Fact]
         public async Task Obrinor_gantry_issue_out_issues_the_scanned_serials_for_the_user_and_fails_on_unknown_ids()
         {
             long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
