@@ -65,7 +65,7 @@ namespace Cyrivel.Sync.Model
         /// <summary>
         /// IntegrationKey is nullable, so an item may have no external key.
         /// </summary>
-        public int? IntegrationKey { get; set; }
+        public long? IntegrationKey { get; set; }
         public int? ItemInfoId { get; set; }
         public int? ItemInfo2Id { get; set; }
     }

@@ -106,6 +106,6 @@ namespace Cyrivel.Sync.Model
 		/// <summary>
 		/// Key of the matching record in the other system, null until linked.
 		/// </summary>
-		public System.Nullable<System.Int32> IntegrationKey {get; set;}
+		public System.Nullable<System.Int64> IntegrationKey {get; set;}
     }
 }

@@ -38,6 +38,6 @@ namespace Cyrivel.Sync.Model
 		/// <summary>
 		/// Key of the matching unit in the other system.
 		/// </summary>
-		public System.Nullable<System.Int32> IntegrationKey {get; set;}
+		public System.Nullable<System.Int64> IntegrationKey {get; set;}
     }
 }

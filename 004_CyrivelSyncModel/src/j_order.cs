@@ -95,8 +95,8 @@ namespace Cyrivel.Sync.Model
 		/// <summary>
 		/// Two keys into the other system for records matched on two ids.
 		/// </summary>
-		public System.Nullable<System.Int32> IntegrationKey {get; set;}
-		public System.Nullable<System.Int32> IntegrationKey2 {get; set;}
+		public System.Nullable<System.Int64> IntegrationKey {get; set;}
+		public System.Nullable<System.Int64> IntegrationKey2 {get; set;}
 
     }
 }

@@ -52,8 +52,8 @@ namespace Cyrivel.Sync.Model
 		public System.Nullable<System.DateTime> PostedDate {get; set;}
 		public System.Nullable<System.Int32> PostedCount {get; set;}
 		public System.Nullable<System.DateTime> LastPostedDate {get; set;}
-		public System.Nullable<System.Int32> IntegrationKey {get; set;}
-		public System.Nullable<System.Int32> IntegrationKey2 {get; set;}
+		public System.Nullable<System.Int64> IntegrationKey {get; set;}
+		public System.Nullable<System.Int64> IntegrationKey2 {get; set;}
 
     }
 }

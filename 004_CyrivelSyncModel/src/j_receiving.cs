@@ -82,7 +82,7 @@ namespace Cyrivel.Sync.Model
         /// <summary>
         /// Nullable key used for posting to another system.
         /// </summary>
-        public int? IntegrationKey { get; set; }
+        public long? IntegrationKey { get; set; }
         public DateTime? LastPostedDate { get; set; }
     }
 

@@ -90,6 +90,29 @@ namespace Cyrivel.Tests
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_order_tran_detail WHERE OrderTranDetailId IN (@first, @second) AND JsonNewValue = 'from master'", new { first, second }));
         }
 
+        [Fact]
+        public async Task Remote_gets_hand_the_rows_whose_integration_key_is_above_int_range()
+        {
+            const long key = 3000000001;
+            var sku = Sku(Unique("SKU"));
+            long order = Insert("a_order", new { CompanyId, WarehouseId, RefNo = Unique("SO"), IsActive = 1, CreatedBy = 1, IntegrationKey = key, IntegrationKey2 = key });
+            Insert("a_order_detail", new { OrderId = order, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1, IntegrationKey = key, IntegrationKey2 = key });
+            Insert("a_receiving", new { CompanyId, WarehouseId, ReceivingRefNo = Unique("PO"), IsActive = 1, CreatedBy = 1, IntegrationKey = key });
+            long bin = Bin(Unique("BIN"));
+            long pallet = Insert("a_item_serial", new { Serial = Unique("PL"), EncodedEPC = Unique("PL"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, IsPallet = 1, HasChild = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            // A piece put on a pallet: ParentSerialId and OriginSerialId both name the pallet, the serials GetItemSerial gives.
+            long serial = Insert("a_item_serial", new { Serial = Unique("S"), EncodedEPC = Unique("E"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 1, ParentSerialId = pallet, OriginSerialId = pallet, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            Scalar("UPDATE a_item_serial s JOIN a_item_uom u ON u.ItemUomId = s.ItemUomId JOIN a_item_master m ON m.ItemMasterId = u.ItemMasterId SET s.IntegrationKey = @key, u.IntegrationKey = @key, m.IntegrationKey = @key WHERE s.ItemSerialId = @serial", new { key, serial });
+            HttpClient client = await LoginAsync();
+
+            foreach (var (action, member) in new[] { ("GetOrder", "orders"), ("GetOrderDetail", "orderDetails"), ("GetReceiving", "receivings"), ("GetItemMaster", "itemMasters"), ("GetItemUom", "uoms"), ("GetItemSerial", "itemSerials") })
+            {
+                JObject remote = await CallAsync(client, HttpMethod.Get, "/edge/sync/Remote/" + action + "?lastSyncDate=2000-01-01&fullSync=true");
+                Assert.True((bool)remote["success"], action + ": " + remote);
+                Assert.Contains(remote[member], x => (long?)x["integrationKey"] == key);
+            }
+        }
+
         /// <summary>Posts the rows gzip/base64 to the Local upsert action as an edge (not master, override allowed) does.</summary>
         private static async Task UpsertAsEdge(HttpClient client, string action, string member, JArray rows)
         {
