@@ -119,5 +119,27 @@ namespace Cyrivel.Tests
             Assert.True((bool)answer["success"], answer.ToString());
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemMasterId = @item AND BinId = @shelf AND UpdatedDate IS NOT NULL", new { item = sku.Item, shelf }));
         }
+
+        [Fact]
+        public async Task Store_sale_of_two_in_stock_serials_marks_them_sold_in_the_issuance_staging_bin()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            Scalar("UPDATE a_warehouse SET LocationTypeId = '04' WHERE WarehouseId = @warehouseId", new { warehouseId });
+            long receivingBin = Bin(Unique("RCV"), warehouseId, receiving: true), issuanceBin = Bin(Unique("ISS"), warehouseId, issuance: true);
+            var sku = Sku(Unique("SKU"));
+            string[] epcs = { Unique("EPC"), Unique("EPC") };
+            foreach (string epc in epcs)
+                Serial(epc, sku, receivingBin);
+            string user = Unique("U");
+            Insert("a_user", new { EntityId = 1, WarehouseId = warehouseId, UserGroupId, Username = user, Password = Scalar("SELECT Password FROM a_user WHERE UserId = 1"), IsActive = 1, CreatedBy = 1 });
+
+            JObject answer = await CallAsync(await LoginAsync(user), HttpMethod.Post, "/api/v2/Dorvanix/MarkSold/UpdateItemSerialsMySql", new
+            {
+                Serials = epcs.Select(epc => new { Epc = epc, Qty = 1, CreatedDate = "2026-12-14T08:30:00", Remark = "sale" })
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemMasterId = @item AND IsSold AND BinId = @issuanceBin", new { item = sku.Item, issuanceBin }));
+        }
     }
 }

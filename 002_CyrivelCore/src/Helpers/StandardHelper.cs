@@ -427,7 +427,10 @@ namespace Cyrivel.Core.Helpers
                 + (onlyActive ? " AND b.IsActive = 1" : "") + " ORDER BY b.IsActive DESC, b.BinId LIMIT 1";
             var bin = conn.QueryFirstOrDefault<a_bin>(sql, new { WarehouseId = warehouseId }, transaction);
             if (bin != null)
+            {
                 bin.a_zone = conn.QueryFirstOrDefault<a_zone>("SELECT * FROM a_zone WHERE ZoneId = @ZoneId", new { bin.ZoneId }, transaction);
+                bin.a_zone.a_warehouse = conn.QueryFirstOrDefault<a_warehouse>(WarehouseSelect + " WHERE WarehouseId = @WarehouseId", new { bin.a_zone.WarehouseId }, transaction);
+            }
             return bin;
         }
 

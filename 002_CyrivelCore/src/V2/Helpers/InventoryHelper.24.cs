@@ -106,6 +106,7 @@ namespace Cyrivel.Core.V2.Helpers
                             {
                                 List<a_item_serial> receivingSerialRecords = null;
                                 List<a_item_serial> issuanceSerialRecords = null;
+                                IEnumerable<a_item_serial> sold = Enumerable.Empty<a_item_serial>();
                                 if (isNormal)
                                 {
                                     // A serial that is in neither staging bin ends up in neither
@@ -126,7 +127,7 @@ namespace Cyrivel.Core.V2.Helpers
                                     // missing but not in transit, or picked but neither in transit
                                     // nor issued. The unsold filter below is written separately,
                                     // so a serial can match both and get both kinds of row.
-                                    var sold = receivingSerialRecords.Where(x => (x.IsReceived && !x.IsPicked && !x.IsSold && !x.IsIssued && !x.IsMissing && !x.IsTransferTransit) || (x.IsMissing && !x.IsTransferTransit) || (x.IsPicked && (!x.IsTransferTransit && !x.IsIssued)));
+                                    sold = receivingSerialRecords.Where(x => (x.IsReceived && !x.IsPicked && !x.IsSold && !x.IsIssued && !x.IsMissing && !x.IsTransferTransit) || (x.IsMissing && !x.IsTransferTransit) || (x.IsPicked && (!x.IsTransferTransit && !x.IsIssued)));
                                     var unsold = receivingSerialRecords.Where(x => (x.IsMissing && x.IsTransferTransit) || !(!x.IsTransferTransit && !x.IsIssued && x.IsReceived && !x.IsSold) || (x.IsActive && !x.IsReceived && !x.IsTransferTransit));
 
 
@@ -218,10 +219,10 @@ namespace Cyrivel.Core.V2.Helpers
                                     }).ToList());
                                 }
 
-                                // Every serial found gets a WO row whether or not it also got IS,
-                                // SD or MARP rows above. This runs on the quantity-1 path and also
-                                // on the other path below.
-                                dapper_item_tran.AddRange(serialData.Select(x => new TransactionModel()
+                                // Every serial found that was not sold above (no IS and SD rows)
+                                // gets a WO row, which keeps it unsold in its bin. This runs on the
+                                // quantity-1 path and also on the other path below.
+                                dapper_item_tran.AddRange(serialData.Except(sold).Select(x => new TransactionModel()
                                 {
                                     ItemSerialId = x.ItemSerialId,
                                     InsertedBy = userId,
@@ -271,7 +272,7 @@ namespace Cyrivel.Core.V2.Helpers
                                     }).ToList());
                                 }
 
-                                dapper_item_tran.AddRange(serialData.Select(x => new TransactionModel()
+                                dapper_item_tran.AddRange(serialData.Except(sold).Select(x => new TransactionModel()
                                 {
                                     ItemSerialId = x.ItemSerialId,
                                     InsertedBy = userId,
