@@ -83,13 +83,12 @@ namespace Cyrivel.Tests
             string orderNo = Unique("STO"), from = Unique("WH"), to = Unique("WH"), code = Unique("SKU"), epc = Unique("EPC"), extra = Unique("EPC");
             long fromId = Warehouse(from), toId = Warehouse(to), fromBin = Bin(Unique("BIN"), fromId);
             Bin(Unique("RCV"), toId, receiving: true);
-            var sku = Sku(code);
+            var sku = Sku(code, "EA");
             JObject created = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/dorvanix/sap/Outbound/PostSTORPODO",
                 new { OrderNumber = orderNo, OrderType = "STO", SupplyingSite = from, ReceivingSite = to, DocumentDate = "20261214", Details = new[] { new { OrderLineNumber = "10", Qty = 3, Sku = code } } });
             Assert.True((bool)created["responseDetail"][0]["success"], created.ToString());
             object pickingDetail = Scalar("SELECT pd.PickingDetailId FROM a_picking_detail pd JOIN a_picking p ON p.PickingId = pd.PickingId WHERE p.RefNo = @orderNo", new { orderNo });
             object doDetail = Scalar("SELECT dd.DeliveryOrderDetailId FROM a_delivery_order_detail dd JOIN a_delivery_order d ON d.DeliveryOrderId = dd.DeliveryOrderId WHERE d.DeliveryRefNo = @orderNo", new { orderNo });
-            Scalar("UPDATE a_delivery_order_detail SET ItemUomId = @uom WHERE DeliveryOrderDetailId = @doDetail", new { uom = sku.Uom, doDetail });
             long[] doSerials = new[] { Serial(epc, sku, fromBin), Serial(Unique("EPC"), sku, fromBin) }.Select(serialId => Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = doDetail, ItemSerialId = serialId,
                 PickingSerialId = Insert("a_picking_serial", new { PickingDetailId = pickingDetail, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 }) })).ToArray();
             long extraId = Serial(extra, sku, fromBin);
@@ -98,7 +97,7 @@ namespace Cyrivel.Tests
                 new { CyrivelReferenceNumber = orderNo, ExternRDOKey = Unique("RDO"), StorerKey = to, Details = new[] { new { CartonId = "C1", EPC = epc, ExternLineNo = "10" }, new { CartonId = "C1", EPC = extra, ExternLineNo = "10" } } });
 
             Assert.True((bool)received["responseDetail"][0]["success"], received.ToString());
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order d JOIN a_delivery_order_detail dd ON dd.DeliveryOrderId = d.DeliveryOrderId WHERE d.DeliveryRefNo = @orderNo AND d.IsReceived = 1 AND d.ReceivedBy IS NOT NULL AND dd.ReceivedQty = 2", new { orderNo }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order d JOIN a_delivery_order_detail dd ON dd.DeliveryOrderId = d.DeliveryOrderId WHERE d.DeliveryRefNo = @orderNo AND d.IsReceived = 1 AND d.ReceivedBy IS NOT NULL AND dd.ReceivedQty = 2 AND dd.ItemUomId = @uom", new { orderNo, uom = sku.Uom }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order_serial WHERE DeliveryOrderSerialId = @id AND IsReceived = 1", new { id = doSerials[0] }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_discrepancy_log WHERE DeliveryOrderSerialId = @id AND Description = 'Item Processed Elsewhere'", new { id = doSerials[1] }));
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_delivery_order_serial ds ON ds.PickingSerialId = ps.PickingSerialId AND ds.IsReceived = 1 AND ds.DeliveryOrderDetailId = @doDetail

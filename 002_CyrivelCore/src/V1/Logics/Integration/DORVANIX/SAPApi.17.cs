@@ -298,6 +298,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                 {
                                     s.PickingSerialId,
                                     s.a_item_serial.ItemMasterId,
+                                    s.a_item_serial.ItemUomId,
                                     s.Qty
                                 }).ToListAsync();
 
@@ -320,6 +321,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         new a_delivery_order_detail
                                         {
                                             ItemMasterId = s.Key.Value,
+                                            ItemUomId = s.First().ItemUomId,
                                             Qty = s.Sum(d => d.Qty),
                                             a_delivery_order_serial = s.Select(d =>
                                                 new a_delivery_order_serial
@@ -431,6 +433,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                 {
                                     s.PickingSerialId,
                                     s.a_item_serial.ItemMasterId,
+                                    s.a_item_serial.ItemUomId,
                                     s.Qty
                                 }).ToListAsync();
 
@@ -453,6 +456,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         new a_delivery_order_detail
                                         {
                                             ItemMasterId = s.Key.Value,
+                                            ItemUomId = s.First().ItemUomId,
                                             Qty = s.Sum(d => d.Qty),
                                             a_delivery_order_serial = s.Select(d =>
                                                 new a_delivery_order_serial

@@ -198,6 +198,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         {
                             DeliveryOrderId = delOrder.DeliveryOrderId,
                             ItemMasterId = orderDetailDraft.ItemMasterId,
+                            ItemUomId = orderDetailDraft.ItemUomId,
                             Qty = orderDetail.Qty
                         };
 
