@@ -66,6 +66,8 @@ namespace Cyrivel.Tests
                 Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @orderNo", new { orderNo }));
                 Assert.Equal(1L, Count(line, new { orderNo, warehouseId, lineNo = 1, item = firstId, qty = firstQty }));
                 Assert.Equal(1L, Count(line, new { orderNo, warehouseId, lineNo = 2, item = secondId, qty = 3m }));
+                JObject read = await CallAsync(client, HttpMethod.Get, "/api/v1/Integration/Receiving/GetReceivingOrderDetails?orderno=" + orderNo);
+                Assert.Equal(new[] { first + ":1", second + ":2" }.OrderBy(x => x), read["details"].Select(x => (string)x["itemMasterCode"] + ":" + (int)x["lineNo"]).OrderBy(x => x));
             }
         }
         [Fact]
@@ -166,6 +168,38 @@ namespace Cyrivel.Tests
                 await Task.Delay(100);
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_bin_summary WHERE BinId = @shelf AND ItemMasterId = @item AND Count = 2", new { shelf, item = sku.Item }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_warehouse_summary WHERE WarehouseId = @warehouseId AND ItemMasterId = @item AND Count = 2", new { warehouseId, item = sku.Item }));
+        }
+        [Fact]
+        public async Task Discrepancy_putaway_writes_the_discrepancy_history_and_the_bin_summary_that_the_bin_suggestion_reads()
+        {
+            string wh = Unique("WH"), serial = Unique("SN"), shelf = Unique("BIN");
+            long warehouseId = Warehouse(wh);
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true), shelfId = Bin(shelf, warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(serial, sku, staging);
+            var picking = PickingFor(Warehouse(Unique("WH")), sku, serialId, picked: true);
+            var delivery = DeliveryOrderFor(Unique("DO"), picking.Order, sku, serialId, picking.PickingSerial);
+            long discrepancyId = Insert("a_discrepancy", new { CompanyId, WarehouseId = warehouseId, DeliveryOrderId = delivery.DeliveryOrder, DiscrepancyRefNo = Unique("DIS"), IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long detailId = Insert("a_discrepancy_detail", new { DiscrepancyId = discrepancyId, DeliveryOrderDetailId = Scalar("SELECT DeliveryOrderDetailId FROM a_delivery_order_serial WHERE DeliveryOrderSerialId = @id", new { id = delivery.DeliveryOrderSerial }), DiscrepancyQty = 1, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_discrepancy_serial", new { DiscrepancyDetailId = detailId, DeliveryOrderSerialId = delivery.DeliveryOrderSerial, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject putaway = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/UpdateDiscrepancyOrderSerialBin", new
+            {
+                Warehouse = new { Code = wh },
+                BinCode = shelf,
+                ItemSerialList = new[] { new { SerialNo = serial, OrderId = discrepancyId, ItemMasterId = sku.Item, BinId = staging } }
+            });
+
+            Assert.True((bool)putaway["success"], putaway.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND BinId = @shelfId", new { serialId, shelfId }));
+            // The history, then the summaries, are written after the answer.
+            for (int i = 0; i < 100 && Count("SELECT COUNT(*) FROM a_bin_summary WHERE BinId = @shelfId AND ItemMasterId = @item AND Count = 1", new { shelfId, item = sku.Item }) == 0; i++)
+                await Task.Delay(100);
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order_tran t JOIN a_order_tran_detail d ON d.OrderTranId = t.OrderTranId
+                WHERE t.DiscrepancyId = @discrepancyId AND d.DiscrepancyDetailId = @detailId AND d.IsEdited = 1 AND d.JsonNewValue LIKE '%""PutawayQty"":1.0%'", new { discrepancyId, detailId }));
+            JObject suggested = await CallAsync(client, HttpMethod.Get, $"/api/v1/Receiving/GetPutawayBinSuggestion?Serial={serial}&WarehouseId={warehouseId}");
+            Assert.Equal(shelf, (string)suggested["bins"].Single()["code"]);
         }
         [Fact]
         public async Task Putaway_suggestion_offers_the_first_five_active_storage_bins_by_code()

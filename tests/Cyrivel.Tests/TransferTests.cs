@@ -134,9 +134,10 @@ namespace Cyrivel.Tests
             HttpClient client = await LoginAsync();
             var body = new { Warehouse = new { Code = "WH01" }, DestinationLocation = new { Code = to }, ItemSerialList = new[] { new { SerialNo = Unique("SN") } } };
 
-            foreach (var (method, route) in new[] { (HttpMethod.Post, "LoanReturn/CreateLoan"), (HttpMethod.Put, "LoanReturn/UpdateLoan"), (HttpMethod.Post, "Picking/CreateTransferPicking") })
+            foreach (var (method, route) in new[] { (HttpMethod.Post, "v1/LoanReturn/CreateLoan"), (HttpMethod.Put, "v1/LoanReturn/UpdateLoan"), (HttpMethod.Post, "v1/Picking/CreateTransferPicking"),
+                (HttpMethod.Post, "v2/LoanReturn/CreateLoan"), (HttpMethod.Put, "v2/LoanReturn/UpdateLoan") })
             {
-                JObject refused = await CallAsync(client, method, "/api/v1/" + route, body);
+                JObject refused = await CallAsync(client, method, "/api/" + route, body);
                 Assert.False((bool)refused["success"]);
                 Assert.Equal("Destination warehouse: " + to + " not found", (string)refused["message"]);
             }

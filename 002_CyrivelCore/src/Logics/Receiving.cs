@@ -1340,6 +1340,7 @@ namespace Cyrivel.Core.Logics
                             response.Details = receivingDetaildataList.Select(x => new ReceivingDetailViewFormat
                             {
                                 ItemMasterCode = x.a_item_master.Code,
+                                LineNo = x.LineNo,
                                 Quantity = x.Qty,
                                 GeneratedQty = x.GeneratedQty,
                                 ReceivedQty = x.ReceivedQty,

@@ -125,6 +125,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     orderTran = groupedResults.Select(x => new OrderTransactionModel
                                     {
                                         TransactionId = x.DiscrepancyId,
+                                        OrderType = OrderType.Discrepancy,
                                         TransactionDetail = x.a_discrepancy_detail.Select(d => new OrderTransactionDetailModel
                                         {
                                             DetailId = d.DiscrepancyDetailId,
@@ -230,6 +231,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                         db.ChangeTracker.DetectChanges();
                         await db.SaveChangesAsync();
+                        _ = Task.Run(async () => await RUpdateDiscrepancyPaway(putawayList, Logger, orderTran, userId, userName, ipAddress, compId, bin));
 
                         // push notification jobs
                         _ = Task.Run(async () =>

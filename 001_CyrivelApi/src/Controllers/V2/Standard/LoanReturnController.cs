@@ -65,7 +65,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         if (destinationWarehouse == null)
                         {
                             resp.Success = false;
-                            resp.Message = $"Destination warehouse: {loanList.DestinationLocation} not found";
+                            resp.Message = $"Destination warehouse: {loanList.DestinationLocation?.Code} not found";
 
                             if (_userService.GetUserCompany().EnableDebugMode)
                             {
@@ -442,7 +442,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         if (destinationWarehouse == null)
                         {
                             resp.Success = false;
-                            resp.Message = $"Destination warehouse: {loanList.DestinationLocation} not found";
+                            resp.Message = $"Destination warehouse: {loanList.DestinationLocation?.Code} not found";
 
                             if (_userService.GetUserCompany().EnableDebugMode)
                             {
