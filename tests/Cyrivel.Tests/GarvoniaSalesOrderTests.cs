@@ -108,6 +108,42 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Garvonia_transfer_receiving_with_integration_receives_every_serial_of_an_imported_transfer_order_without_a_transfer_type()
+        {
+            Grant("DeliveryReceiving", "Commit");
+            string to = Unique("WH");
+            long fromId = Warehouse(Unique("WH")), toId = Warehouse(to), issuance = Bin(Unique("ISS"), fromId, issuance: true), staging = Bin(Unique("PUT"), toId, putaway: true);
+            var serials = new[] { Unique("SN"), Unique("SN") }.Select(serial =>
+            {
+                var sku = Sku(Unique("SKU"));
+                long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = issuance, Qty = 1, IsActive = 1, IsIssued = 1, IsTransferTransit = 1, CreatedBy = 1, EntityId = 1 });
+                var picking = PickingFor(fromId, sku, serialId, picked: true);
+                Scalar("UPDATE a_order SET IsTransfer = 1, DestinationWarehouseId = @toId WHERE OrderId = @order", new { toId, order = picking.Order });
+                string deliveryNo = Unique("DO");
+                return new { SerialNo = serial, OrderNo = deliveryNo, DeliveryOrder = DeliveryOrderFor(deliveryNo, picking.Order, sku, serialId, picking.PickingSerial).DeliveryOrder };
+            }).ToArray();
+            HttpClient client = await LoginAsync();
+            object integration = Scalar("SELECT EnableIntegration FROM a_company WHERE CompanyId = @CompanyId", new { CompanyId });
+            Scalar("UPDATE a_company SET EnableIntegration = 1 WHERE CompanyId = @CompanyId", new { CompanyId });
+            try
+            {
+                JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/garvonia/Receiving/UpdateDeliveryOrderReceiving",
+                    new { Warehouse = new { Code = to }, ItemSerialList = serials.Select(s => new { s.SerialNo, s.OrderNo }) });
+
+                Assert.True((bool)received["success"], received.ToString());
+                foreach (var s in serials)
+                {
+                    Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @SerialNo AND IsReceived = 1 AND IsTransferTransit = 0 AND BinId = @staging", new { s.SerialNo, staging }));
+                    Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order WHERE DeliveryOrderId = @DeliveryOrder AND IsReceived = 1", new { s.DeliveryOrder }));
+                }
+            }
+            finally
+            {
+                Scalar("UPDATE a_company SET EnableIntegration = @integration WHERE CompanyId = @CompanyId", new { integration, CompanyId });
+            }
+        }
+
+        [Fact]
         public async Task Disposal_of_a_garvonia_company_is_posted_signed_to_the_configured_netsuite_address()
         {
             Assert.Equal(Factory.Services.GetRequiredService<IConfiguration>()["ABJ:BaseUrl"], OracleNetSuiteAPI.BaseUrl);

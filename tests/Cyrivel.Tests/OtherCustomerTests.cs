@@ -286,14 +286,14 @@ namespace Cyrivel.Tests
             Grant("Receiving", "READ");
             Grant("Receiving", "GET");
             string wh = Unique("WH"), orderNo = Unique("PO");
-            long warehouseId = Warehouse(wh);
+            long warehouseId = Warehouse(wh), staging = Bin(Unique("RCV"), warehouseId, receiving: true);
             var sku = Sku(Unique("SKU"));
             long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "Generate", IsActive = 1, CreatedBy = 1 });
             long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
             var serials = new[] { Unique("SN"), Unique("SN") };
             foreach (string serial in serials)
                 Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, Qty = 1, IsActive = 1, IsPrinted = 1, CreatedBy = 1,
-                    ItemSerialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 }) });
+                    ItemSerialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, CreatedBy = 1 }) });
             HttpClient client = await LoginAsync();
 
             foreach (string route in new[] { "jalnoto/Receiving/GetMultiReceivingOrderSerials_Old", "garvonia/Receiving/GetMultiReceivingOrderSerials", "bridenix/Receiving/GetMultiReceivingOrderSerials" })
@@ -305,7 +305,7 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
-        public async Task Garvonia_and_bridenix_receiving_docs_write_new_lines_with_their_unit_numbered_in_turn_and_a_repeated_sku_on_its_line()
+        public async Task Garvonia_jalnoto_and_bridenix_receiving_docs_write_new_lines_with_their_unit_numbered_in_turn_and_a_repeated_sku_on_its_line()
         {
             Grant("Batch", "ADD");
             Grant("Receiving", "Add");
@@ -318,7 +318,8 @@ namespace Cyrivel.Tests
             Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = bridenix, DocType = "ASN", IsActive = 1, CreatedBy = 1 });
             HttpClient client = await LoginAsync();
 
-            foreach (var (route, orderNo, docType, updateType) in new[] { ("garvonia/Receiving/CreateReceivingOrderDoc", created, "PO", "Update"), ("garvonia/Receiving/UpdateReceivingOrderDoc", garvonia, "PO", "Update"), ("bridenix/Receiving/UpdateReceivingOrderDoc", bridenix, "ASN", "Edit") })
+            foreach (var (route, orderNo, docType, updateType) in new[] { ("garvonia/Receiving/CreateReceivingOrderDoc", created, "PO", "Update"), ("garvonia/Receiving/UpdateReceivingOrderDoc", garvonia, "PO", "Update"), ("bridenix/Receiving/UpdateReceivingOrderDoc", bridenix, "ASN", "Edit"),
+                ("jalnoto/Receiving/CreateReceivingOrderDoc", Unique("PO"), "PO", "Update"), ("bridenix/Receiving/CreateReceivingOrderDoc", Unique("PO"), "NORMAL", "Update") })
             {
                 JObject written = await CallAsync(client, HttpMethod.Post, "/api/v1/" + route, new { OrderNo = orderNo, DocType = docType, UpdateType = updateType, Warehouse = new { Code = wh }, OrderDetails = details });
                 Assert.True((bool)written["success"], route + ": " + written);

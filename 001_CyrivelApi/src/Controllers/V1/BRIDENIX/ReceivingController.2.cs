@@ -395,12 +395,11 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                             CreatedDate = DateTime.Now,
                                             CreatedBy = _userService.GetUserId(),
                                         };
-                                        db.a_receiving_detail.Add(receivingDetail);
+                                        receivingOrder.a_receiving_detail.Add(receivingDetail);
                                     }
                                     else
                                     {
                                         receivingDetail.Qty = receivingDetail.Qty + orderDetail.OrderQty;
-                                        db.Entry(receivingDetail).State = EntityState.Modified;
                                     }
                                 }
                                 await db.SaveChangesAsync();

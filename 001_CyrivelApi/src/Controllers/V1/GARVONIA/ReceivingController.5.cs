@@ -308,7 +308,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                           if (isIntegration)
                           {
-                            if (!deliveryOrder.a_order.TransferType.Equals("IsConverted"))
+                            if (!"IsConverted".Equals(deliveryOrder.a_order.TransferType))
                             {
                               IntegrationModel itemFulfillment = integrationModel.FirstOrDefault(x => x.ItemFullfillmentModel.soid == deliveryOrder.a_order.RefNo);
 

@@ -234,12 +234,11 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                             CreatedBy = _userService.GetUserId()
                                         };
 
-                                        db.a_receiving_detail.Add(receivingDetail);
+                                        receivingOrder.a_receiving_detail.Add(receivingDetail);
                                     }
                                     else
                                     {
                                         receivingDetail.Qty += orderDetail.OrderQty;
-                                        db.Entry(receivingDetail).State = EntityState.Modified;
                                     }
                                 }
 
