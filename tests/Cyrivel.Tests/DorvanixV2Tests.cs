@@ -100,46 +100,40 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Store_mark_sold_of_two_epcs_succeeds_and_the_serials_keep_their_bin()
         {
-            long warehouseId = Warehouse(Unique("WH"));
-            Scalar("UPDATE a_warehouse SET LocationTypeId = '04' WHERE WarehouseId = @warehouseId", new { warehouseId });
-            Bin(Unique("ISS"), warehouseId, issuance: true);
-            long shelf = Bin(Unique("BIN"), warehouseId);
-            var sku = Sku(Unique("SKU"));
-            string[] epcs = { Unique("EPC"), Unique("EPC") };
-            foreach (string epc in epcs)
-                Serial(epc, sku, shelf);
-            string user = Unique("U");
-            Insert("a_user", new { EntityId = 1, WarehouseId = warehouseId, UserGroupId, Username = user, Password = Scalar("SELECT Password FROM a_user WHERE UserId = 1"), IsActive = 1, CreatedBy = 1 });
+            var sale = await SellTwoSerialsInStore(0, inShelf: true);
 
-            JObject answer = await CallAsync(await LoginAsync(user), HttpMethod.Post, "/api/v2/Dorvanix/MarkSold/UpdateItemSerialsMySql", new
-            {
-                Serials = epcs.Select(epc => new { Epc = epc, Qty = 0, CreatedDate = "2026-12-14T08:30:00", Remark = "sale" })
-            });
-
-            Assert.True((bool)answer["success"], answer.ToString());
-            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemMasterId = @item AND BinId = @shelf AND UpdatedDate IS NOT NULL", new { item = sku.Item, shelf }));
+            Assert.True((bool)sale.Answer["success"], sale.Answer.ToString());
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemMasterId = @Item AND BinId = @SerialBin AND UpdatedDate IS NOT NULL", new { sale.Item, sale.SerialBin }));
         }
 
         [Fact]
         public async Task Store_sale_of_two_in_stock_serials_marks_them_sold_in_the_issuance_staging_bin()
         {
+            var sale = await SellTwoSerialsInStore(1, inShelf: false);
+
+            Assert.True((bool)sale.Answer["success"], sale.Answer.ToString());
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemMasterId = @Item AND IsSold AND BinId = @IssuanceBin", new { sale.Item, sale.IssuanceBin }));
+        }
+
+        /// <summary>A store with its staging bins and a user of it sends two of its serials (on a shelf or in the receiving bin) to MarkSold with the given quantity.</summary>
+        private async Task<(JObject Answer, long Item, long SerialBin, long IssuanceBin)> SellTwoSerialsInStore(int qty, bool inShelf)
+        {
             long warehouseId = Warehouse(Unique("WH"));
             Scalar("UPDATE a_warehouse SET LocationTypeId = '04' WHERE WarehouseId = @warehouseId", new { warehouseId });
             long receivingBin = Bin(Unique("RCV"), warehouseId, receiving: true), issuanceBin = Bin(Unique("ISS"), warehouseId, issuance: true);
+            long serialBin = inShelf ? Bin(Unique("BIN"), warehouseId) : receivingBin;
             var sku = Sku(Unique("SKU"));
             string[] epcs = { Unique("EPC"), Unique("EPC") };
             foreach (string epc in epcs)
-                Serial(epc, sku, receivingBin);
+                Serial(epc, sku, serialBin);
             string user = Unique("U");
             Insert("a_user", new { EntityId = 1, WarehouseId = warehouseId, UserGroupId, Username = user, Password = Scalar("SELECT Password FROM a_user WHERE UserId = 1"), IsActive = 1, CreatedBy = 1 });
 
             JObject answer = await CallAsync(await LoginAsync(user), HttpMethod.Post, "/api/v2/Dorvanix/MarkSold/UpdateItemSerialsMySql", new
             {
-                Serials = epcs.Select(epc => new { Epc = epc, Qty = 1, CreatedDate = "2026-12-14T08:30:00", Remark = "sale" })
+                Serials = epcs.Select(epc => new { Epc = epc, Qty = qty, CreatedDate = "2026-12-14T08:30:00", Remark = "sale" })
             });
-
-            Assert.True((bool)answer["success"], answer.ToString());
-            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemMasterId = @item AND IsSold AND BinId = @issuanceBin", new { item = sku.Item, issuanceBin }));
+            return (answer, sku.Item, serialBin, issuanceBin);
         }
     }
 }
