@@ -309,19 +309,25 @@ namespace Cyrivel.Tests
         {
             Grant("Batch", "ADD");
             Grant("Receiving", "Add");
-            string wh = Unique("WH"), created = Unique("PO"), garvonia = Unique("PO"), bridenix = Unique("ASN");
+            string wh = Unique("WH"), created = Unique("PO");
             long warehouseId = Warehouse(wh);
             string[] codes = { Unique("SKU"), Unique("SKU") };
             var skus = codes.Select(code => Sku(code)).ToArray();
             var details = new[] { codes[0], codes[1], codes[0] }.Select(code => new { ItemMasterCode = code, ItemUomCode = "PCS", OrderQty = 2 });
-            Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = garvonia, DocType = "PO", IsActive = 1, CreatedBy = 1 });
-            Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = bridenix, DocType = "ASN", IsActive = 1, CreatedBy = 1 });
+            string Existing(string docType)
+            {
+                string orderNo = Unique("PO");
+                Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = docType, IsActive = 1, CreatedBy = 1 });
+                return orderNo;
+            }
             HttpClient client = await LoginAsync();
 
-            foreach (var (route, orderNo, docType, updateType) in new[] { ("garvonia/Receiving/CreateReceivingOrderDoc", created, "PO", "Update"), ("garvonia/Receiving/UpdateReceivingOrderDoc", garvonia, "PO", "Update"), ("bridenix/Receiving/UpdateReceivingOrderDoc", bridenix, "ASN", "Edit"),
-                ("jalnoto/Receiving/CreateReceivingOrderDoc", Unique("PO"), "PO", "Update"), ("bridenix/Receiving/CreateReceivingOrderDoc", Unique("PO"), "NORMAL", "Update") })
+            foreach (var (route, orderNo, docType, updateType) in new[] { ("v1/garvonia/Receiving/CreateReceivingOrderDoc", created, "PO", "Update"), ("v1/garvonia/Receiving/UpdateReceivingOrderDoc", Existing("PO"), "PO", "Update"), ("v1/bridenix/Receiving/UpdateReceivingOrderDoc", Existing("ASN"), "ASN", "Edit"),
+                ("v1/jalnoto/Receiving/CreateReceivingOrderDoc", Unique("PO"), "PO", "Update"), ("v1/bridenix/Receiving/CreateReceivingOrderDoc", Unique("PO"), "NORMAL", "Update"), ("v1/jalnoto/Receiving/UpdateReceivingOrderDoc", Existing("PO"), "PO", "Update"),
+                ("v2/pelvilix/Receiving/CreateReceivingOrderDoc", Unique("PO"), "Generate", "Update"), ("v2/valrito/Receiving/CreateReceivingOrderDoc", Unique("PO"), "Generate", "Update"), ("v2/rennotra/Receiving/CreateReceivingOrderDoc", Unique("PO"), "Generate", "Update"),
+                ("v2/pelvilix/Receiving/UpdateReceivingOrderDoc", Existing("Generate"), "Generate", "Update"), ("v2/valrito/Receiving/UpdateReceivingOrderDoc", Existing("Generate"), "Generate", "Update"), ("v2/rennotra/Receiving/UpdateReceivingOrderDoc", Existing("Generate"), "Generate", "Update") })
             {
-                JObject written = await CallAsync(client, HttpMethod.Post, "/api/v1/" + route, new { OrderNo = orderNo, DocType = docType, UpdateType = updateType, Warehouse = new { Code = wh }, OrderDetails = details });
+                JObject written = await CallAsync(client, HttpMethod.Post, "/api/" + route, new { OrderNo = orderNo, DocType = docType, UpdateType = updateType, Warehouse = new { Code = wh }, OrderDetails = details });
                 Assert.True((bool)written["success"], route + ": " + written);
                 Assert.Equal($"1 {skus[0].Item} {skus[0].Uom} 4,2 {skus[1].Item} {skus[1].Uom} 2", Scalar(@"SELECT GROUP_CONCAT(CONCAT_WS(' ', d.LineNo, d.ItemMasterId, d.ItemUomId, FLOOR(d.Qty)) ORDER BY d.LineNo)
                     FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @orderNo", new { orderNo }));

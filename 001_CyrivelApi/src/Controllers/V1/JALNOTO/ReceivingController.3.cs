@@ -422,8 +422,6 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                 receivingDetail.DeactivatedBy = _userService.GetUserId();
                                                 receivingDetail.DeactivatedDate = DateTime.Now;
                                             }
-
-                                            db.Entry(receivingDetail).State = EntityState.Modified;
                                         }
                                     }
                                 }

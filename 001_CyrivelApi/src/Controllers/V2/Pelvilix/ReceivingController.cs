@@ -727,13 +727,12 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                             CreatedBy = _userService.GetUserId()
                                         };
 
-                                        db.a_receiving_detail.Add(receivingDetail);
+                                        receivingOrder.a_receiving_detail.Add(receivingDetail);
                                     }
                                     else
                                     {
                                         // update details
                                         receivingDetail.Qty += orderDetail.OrderQty;
-                                        db.Entry(receivingDetail).State = System.Data.Entity.EntityState.Modified;
                                     }
                                 }
                                 await db.SaveChangesAsync();
@@ -913,7 +912,6 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                                 receivingDetail.DeactivatedBy = _userService.GetUserId();
                                                 receivingDetail.DeactivatedDate = DateTime.Now;
                                             }
-                                            db.Entry(receivingDetail).State = System.Data.Entity.EntityState.Modified;
                                         }
                                     }
                                 }

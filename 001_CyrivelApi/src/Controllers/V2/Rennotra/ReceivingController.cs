@@ -778,12 +778,11 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                             CreatedBy = _userService.GetUserId()
                                         };
 
-                                        db.a_receiving_detail.Add(receivingDetail);
+                                        receivingOrder.a_receiving_detail.Add(receivingDetail);
                                     }
                                     else
                                     {
                                         receivingDetail.Qty = receivingDetail.Qty + orderDetail.OrderQty;
-                                        db.Entry(receivingDetail).State = EntityState.Modified;
                                     }
                                 }
 
@@ -976,8 +975,6 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                                 receivingDetail.DeactivatedBy = _userService.GetUserId();
                                                 receivingDetail.DeactivatedDate = DateTime.Now;
                                             }
-
-                                            db.Entry(receivingDetail).State = EntityState.Modified;
                                         }
                                     }
                                 }

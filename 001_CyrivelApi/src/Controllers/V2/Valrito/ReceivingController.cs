@@ -938,12 +938,11 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                                                     CreatedDate = DateTime.Now,
                                                                     CreatedBy = _userService.GetUserId()
                                                                 };
-                                                                db.a_receiving_detail.Add(receivingDetail);
+                                                                receivingOrder.a_receiving_detail.Add(receivingDetail);
                                                             }
                                                             else
                                                             {
                                                                 receivingDetail.Qty += orderDetail.OrderQty;
-                                                                db.Entry(receivingDetail).State = EntityState.Modified;
                                                             }
                                                         }
                                                         else
@@ -1151,7 +1150,6 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                                                         receivingDetail.DeactivatedBy = _userService.GetUserId();
                                                                         receivingDetail.DeactivatedDate = DateTime.Now;
                                                                     }
-                                                                    db.Entry(receivingDetail).State = EntityState.Modified;
                                                                 }
                                                             }
                                                             else
