@@ -122,6 +122,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                             };
 
                                             orderList.Add(io);
+                                            break;
                                         }
                                     }   
                             }
@@ -320,11 +321,11 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                 }
                                 else if (orderQuery.IsReceiving)
                                 {
-                                    serials = detail.a_delivery_order_serial.Where(x => !x.IsReceived && x.a_picking_serial.IsIssued).ToList();
+                                    serials = detail.a_delivery_order_serial.Where(x => !x.IsReceived && (x.PickingSerialId.HasValue ? x.a_picking_serial.IsIssued : x.a_packing_serial.a_picking_serial.IsIssued)).ToList();
                                 }
                                 else
                                 {
-                                    serials = detail.a_delivery_order_serial.Where(x => !x.IsReceived && !x.a_picking_serial.IsIssued).ToList();
+                                    serials = detail.a_delivery_order_serial.Where(x => !x.IsReceived && !(x.PickingSerialId.HasValue ? x.a_picking_serial.IsIssued : x.a_packing_serial.a_picking_serial.IsIssued)).ToList();
                                 }
 
                                 if (serials != null)
@@ -334,7 +335,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                         var serialItem = new JsonItemSerial
                                         {
                                             OrderNo = order.DeliveryRefNo,
-                                            ItemSerialId = serial.a_picking_serial.ItemSerialId,
+                                            ItemSerialId = serial.PickingSerialId.HasValue ? serial.a_picking_serial.ItemSerialId : serial.a_packing_serial.a_picking_serial.ItemSerialId,
                                             ItemMasterId = serial.PickingSerialId.HasValue ? serial.a_picking_serial.a_item_serial.a_item_master.ItemMasterId : serial.a_packing_serial.a_picking_serial.a_item_serial.a_item_master.ItemMasterId,
                                             DeliveryOrderSerialId = serial.DeliveryOrderSerialId,
                                             SerialNo = serial.PickingSerialId.HasValue ? serial.a_picking_serial.a_item_serial.Serial : serial.a_packing_serial.a_picking_serial.a_item_serial.Serial,
@@ -562,6 +563,8 @@ namespace Cyrivel.Api.Controllers.JALNOTO
 
                         db.Entry(order).State = System.Data.Entity.EntityState.Modified;
                         await db.SaveChangesAsync();
+
+                        resp.Success = true;
                     }
                     else
                     {
@@ -739,7 +742,10 @@ namespace Cyrivel.Api.Controllers.JALNOTO
 
                         dapperCtx.BulkUpdate(serialDic).AlsoBulkUpdate(x => x.a_picking_serial, x => x.a_picking_serial.a_item_serial, x => x.a_picking_serial.a_picking_detail, x => x.a_picking_serial.a_picking_detail.a_order_detail);
 
-                        dapperCtx.BulkMerge(container).ThenBulkInsert(x => x.a_container_detail);
+                        if (container != null)
+                        {
+                            dapperCtx.BulkMerge(container).ThenBulkInsert(x => x.a_container_detail);
+                        }
 
                         string getOrders = "select * from a_delivery_order a inner join a_delivery_order_detail b on a.DeliveryOrderId = b.DeliveryOrderId " +
                             "inner join a_delivery_order_serial c on c.DeliveryOrderDetailId = b.DeliveryOrderDetailId inner join a_picking_serial d on d.PickingSerialId = c.PickingSerialId " +
@@ -842,9 +848,10 @@ namespace Cyrivel.Api.Controllers.JALNOTO
 
                         foreach (var deliveryOrder in deliveryOrders)
                         {
+                            deliveryOrder.IsIssued = true;
                             foreach (var det in deliveryOrder.a_delivery_order_detail.ToList())
                             {
-                                deliveryOrder.IsIssued = det.a_delivery_order_serial.All(x => x.a_picking_serial.IsIssued && x.a_picking_serial.IsActive);
+                                deliveryOrder.IsIssued &= det.a_delivery_order_serial.All(x => x.a_picking_serial.IsIssued && x.a_picking_serial.IsActive);
                             }
 
                             if (deliveryOrder.IsIssued)
@@ -916,7 +923,10 @@ namespace Cyrivel.Api.Controllers.JALNOTO
 
                         if (!issueList.IssuanceDetail.IsExport)
                         {
-                            dapperCtx.BulkMerge(vehicle).ThenBulkUpdate(x => x.a_delivery_order);
+                            if (vehicle != null)
+                            {
+                                dapperCtx.BulkMerge(vehicle).ThenBulkUpdate(x => x.a_delivery_order);
+                            }
                         }
                         else
                         {
@@ -1152,7 +1162,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                                 }
                                                 if (serialI.PackingSerialId != null)
                                                 {
-                                                    checkFlag = serialI.a_packing_serial.a_packing.a_picking_serial.Any(x => !x.IsIssued);
+                                                    checkFlag |= serialI.a_packing_serial.a_packing.a_picking_serial.Any(x => !x.IsIssued);
                                                 }
 
                                             }
@@ -1201,7 +1211,8 @@ namespace Cyrivel.Api.Controllers.JALNOTO
 
                                             deliveryOrder.IsIssued = true;
                                             deliveryOrder.IssuedBy = _userService.GetUserId();
-                                            deliveryOrder.IssuedDate = deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().a_picking_serial.IssuedDate;
+                                            deliveryOrder.IssuedDate = deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().PickingSerialId != null ? deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().a_picking_serial.IssuedDate :
+                                                deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().a_packing_serial.a_picking_serial.IssuedDate;
 
                                             Logger.Log(compId, "Issuance",
                                                 $"Delivery Order Issued [Order No: {deliveryOrder.DeliveryRefNo}]", null);
@@ -1304,7 +1315,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                             if (issueList.IssuanceDetail.IsExport)
                                             {
                                                 var container = containerList.FirstOrDefault(
-                                                x => x.IsActive && x.ContainerNo == deliveryOrder.ContainerNo && x.SealNo == deliveryOrder.SealNo);
+                                                x => x.IsActive && x.ContainerNo == issueList.IssuanceDetail.ContainerNo && x.SealNo == issueList.IssuanceDetail.SealNo && x.InternalSealNo == issueList.IssuanceDetail.InnerSealNo);
 
                                                 if (container == null)
                                                 {
@@ -1379,7 +1390,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                             }
                                             if (serialP.PackingSerialId != null)
                                             {
-                                                packFlag = serialP.a_packing_serial.a_packing.a_picking_serial.Any(x => !x.IsIssued);
+                                                packFlag |= serialP.a_packing_serial.a_packing.a_picking_serial.Any(x => !x.IsIssued);
                                             }
 
                                         }
@@ -1428,7 +1439,8 @@ namespace Cyrivel.Api.Controllers.JALNOTO
 
                                         deliveryOrder.IsIssued = true;
                                         deliveryOrder.IssuedBy = _userService.GetUserId();
-                                        deliveryOrder.IssuedDate = deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().a_picking_serial.IssuedDate;
+                                        deliveryOrder.IssuedDate = deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().PickingSerialId != null ? deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().a_picking_serial.IssuedDate :
+                                            deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().a_packing_serial.a_picking_serial.IssuedDate;
 
                                         Logger.Log(compId, "Issuance",
                                             $"Delivery Order Issued [Order No: {deliveryOrder.DeliveryRefNo}]", null);
@@ -1478,11 +1490,11 @@ namespace Cyrivel.Api.Controllers.JALNOTO
             return new JsonResult(resp);
         }
 
-        private async void UpdatePallet(long serialId, bool IsTransfer)
+        private void UpdatePallet(long serialId, bool IsTransfer)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var itemSerialList = await db.a_item_serial.ToListAsync();
+                var itemSerialList = db.a_item_serial.ToList();
                 var childSerials = itemSerialList.Where(x => x.ParentSerialId == serialId).ToList();
 
                 foreach (var childSerial in childSerials.ToList())
@@ -1499,7 +1511,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                     }
 
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
