@@ -338,7 +338,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                     {
                         foreach (var serial in serialList)
                         {
-                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && !x.IsPicked && !x.IsIssued && !x.IsMissing && !x.IsDisposed && !x.IsDisposalTransit && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.ParentSerialId == null);
+                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && !x.IsPicked && !x.IsIssued && !x.IsMissing && !x.IsDisposed && !x.IsDisposalTransit && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.ParentSerialId == null && x.ItemSerialId != existSerial.ItemSerialId && x.ItemMasterId == existSerial.ItemMasterId && x.ItemUomId == existSerial.ItemUomId);
                             if (sn != null)
                             {
                                 if (enableDebug)
@@ -617,7 +617,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                         else
                         {
                             resp.Success = false;
-                            resp.Message = "No valid picking record found for " + serial.SerialNo;
+                            resp.Message = "No valid picking record found for " + sn.Serial;
 
                             return new JsonResult(resp);
                         }
@@ -625,7 +625,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                     else
                     {
                         resp.Success = false;
-                        resp.Message = "Serial: " + serial.SerialNo + " not found or yet to be picked";
+                        resp.Message = "Serial: " + splitSerial.Serial + " not found or yet to be picked";
 
                         return new JsonResult(resp);
                     }
