@@ -62,7 +62,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                     bool found = false;
                                     foreach (var orderDetail in pickingDetails)
                                     {
-                                        found = orderDetail.a_picking_serial.Any(x => !x.IsPacked);
+                                        found = found || orderDetail.a_picking_serial.Any(x => !x.IsPacked);
                                     }
                                     if (found)
                                     {
@@ -215,7 +215,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
 
                                     foreach (var orderDetail in pickingDetails)
                                     {
-                                        found = orderDetail.a_picking_serial.Any(x => !x.IsPacked);
+                                        found = found || orderDetail.a_picking_serial.Any(x => !x.IsPacked);
                                     }
 
                                     if (found)
@@ -715,7 +715,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                             Qty = pickingSerial.a_item_serial.Qty,
                                             ItemMasterCode = pickingSerial.a_item_serial.a_item_master.Code,
                                             Description = pickingSerial.a_item_serial.a_item_master.Description,
-                                            ItemUomCode = pickingSerial.a_item_serial.a_item_uom.Code
+                                            ItemUomCode = pickingSerial.a_item_serial.ItemUomId != null ? pickingSerial.a_item_serial.a_item_uom.Code : null
                                         };
                                         pickedSerials.Add(itemSerial);
                                     }
@@ -1244,6 +1244,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Read.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (var db = new CyrivelDataEntities())
+                using (var transaction = db.Database.BeginTransaction())
                 {
                     var itemMasterList = await db.a_item_master.ToListAsync();
                     var uomMasterList = await db.a_item_uom.ToListAsync();
@@ -1296,6 +1297,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                         {
                                             OrderId = shipmentOrder.OrderId,
                                             ItemMasterId = itemMaster.ItemMasterId,
+                                            ItemUomId = uomMaster.ItemUomId,
                                             Qty = orderDetail.OrderQty,
                                             LineNo = shipmentOrder.a_order_detail.Where(x => x.IsActive).ToList().Count + 1,
                                             IsActive = true,
@@ -1312,6 +1314,8 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                         await db.SaveChangesAsync();
                                     }
                                 }
+                                transaction.Commit();
+                                resp.Success = true;
                             }
                             else
                             {
@@ -1340,18 +1344,18 @@ namespace Cyrivel.Api.Controllers.JALNOTO
             return new JsonResult(resp);
         }
 
-        private async void UpdatePalletBin(Int64 serialId, int binId)
+        private void UpdatePalletBin(Int64 serialId, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var serialList = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in serialList)
                 {
                     childSerial.IsPicked = true;
                     childSerial.BinId = binId;
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
                     if (childSerial.IsPallet)
                     {
                         UpdatePalletBin(childSerial.ItemSerialId, binId);
