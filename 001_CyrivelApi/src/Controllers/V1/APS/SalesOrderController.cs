@@ -155,7 +155,7 @@ namespace Cyrivel.Api.Controllers.V1.APS
                             if (existPicking is not null)
                             {
                                 //Check qty exceed picking
-                                var existPickingDetail = existPicking.a_picking_detail.FirstOrDefault(s => s.a_order_detail.ItemMasterId == existItemMaster.ItemMasterId && s.a_order_detail.ItemUomId == existItemUom.ItemUomId);
+                                var existPickingDetail = existPicking.a_picking_detail.FirstOrDefault(s => s.IsActive && s.a_order_detail.ItemMasterId == existItemMaster.ItemMasterId && s.a_order_detail.ItemUomId == existItemUom.ItemUomId);
                                 if (existPickingDetail is not null)
                                 {
                                     // Lowering a line below what has already been picked is
