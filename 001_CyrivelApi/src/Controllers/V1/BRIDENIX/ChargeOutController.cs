@@ -127,7 +127,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                         var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                         foreach (var serial in serialList)
                         {
-                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && !x.IsReserved && !x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && !x.IsReserved && !x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                             if (sn != null)
                             {
                                 if (_userService.GetUserCompany().EnableDebugMode)
@@ -182,16 +182,16 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                     pickingdetail = orderdetail.a_picking_detail.FirstOrDefault();
                                     #region UPDATE ORDER DETAIL
 
-                                    orderdetail.Qty += sn.Qty;
-                                    orderdetail.PickedQty += sn.Qty;
-                                    orderdetail.IssuedDOQty += sn.Qty;
-                                    orderdetail.IssuedQty += sn.Qty;
+                                    orderdetail.Qty += serial.Qty;
+                                    orderdetail.PickedQty += serial.Qty;
+                                    orderdetail.IssuedDOQty += serial.Qty;
+                                    orderdetail.IssuedQty += serial.Qty;
                                     db.Entry(orderdetail).State = EntityState.Modified;
 
-                                    pickingdetail.Qty += sn.Qty;
-                                    pickingdetail.PickedQty += sn.Qty;
-                                    pickingdetail.IssuedDOQty += sn.Qty;
-                                    pickingdetail.IssuedQty += sn.Qty;
+                                    pickingdetail.Qty += serial.Qty;
+                                    pickingdetail.PickedQty += serial.Qty;
+                                    pickingdetail.IssuedDOQty += serial.Qty;
+                                    pickingdetail.IssuedQty += serial.Qty;
                                     db.Entry(pickingdetail).State = EntityState.Modified;
                                     await db.SaveChangesAsync();
                                     #endregion
@@ -205,10 +205,10 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                         ItemMasterId = sn.ItemMasterId.Value,
                                         ItemUomId = sn.ItemUomId.Value,
                                         LineNo = order.a_order_detail.Count() + 1,
-                                        Qty = sn.Qty,
-                                        PickedQty = sn.Qty,
-                                        IssuedDOQty = sn.Qty,
-                                        IssuedQty = sn.Qty,
+                                        Qty = serial.Qty,
+                                        PickedQty = serial.Qty,
+                                        IssuedDOQty = serial.Qty,
+                                        IssuedQty = serial.Qty,
                                         IsActive = true,
                                         CreatedBy = _userService.GetUserId(),
                                         CreatedDate = DateTime.Now,
@@ -218,10 +218,10 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
 
                                     pickingdetail = new a_picking_detail
                                     {
-                                        Qty = sn.Qty,
-                                        PickedQty = sn.Qty,
-                                        IssuedDOQty = sn.Qty,
-                                        IssuedQty = sn.Qty,
+                                        Qty = serial.Qty,
+                                        PickedQty = serial.Qty,
+                                        IssuedDOQty = serial.Qty,
+                                        IssuedQty = serial.Qty,
                                         IsActive = true,
                                         CreatedBy = _userService.GetUserId(),
                                         CreatedDate = DateTime.Now,
@@ -239,7 +239,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                 var pickingserial = new a_picking_serial
                                 {
                                     ItemSerialId = sn.ItemSerialId,
-                                    Qty = sn.Qty,
+                                    Qty = serial.Qty,
                                     IsActive = true,
                                     IsPicked = true,
                                     PickedBy = _userService.GetUserId(),
@@ -257,9 +257,9 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                 if (deliverydetail != null)
                                 {
                                     #region UPDATE DELIVERY DETAIL
-                                    deliverydetail.Qty += sn.Qty;
-                                    deliverydetail.ReceivedQty += sn.Qty;
-                                    deliverydetail.LoanQty += sn.Qty;
+                                    deliverydetail.Qty += serial.Qty;
+                                    deliverydetail.ReceivedQty += serial.Qty;
+                                    deliverydetail.LoanQty += serial.Qty;
                                     db.Entry(deliverydetail).State = EntityState.Modified;
                                     await db.SaveChangesAsync();
                                     #endregion
@@ -271,8 +271,8 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                     {
                                         DeliveryOrderId = deliveryorder.DeliveryOrderId,
                                         ItemMasterId = sn.ItemMasterId.Value,
-                                        Qty = sn.Qty,
-                                        ReceivedQty = sn.Qty,
+                                        Qty = serial.Qty,
+                                        ReceivedQty = serial.Qty,
                                     };
                                     db.a_delivery_order_detail.Add(deliverydetail);
                                     await db.SaveChangesAsync();
