@@ -118,6 +118,8 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                         log.Log(compId, serial.Reason, $"{serial.Reason} [Serial: {sn.Serial}; CHarged Out Qty: {serial.Qty.ToString()}; SKU: {sn.a_item_master.Code}; UOM: {sn.a_item_uom.Code}]");
 
                         //===== Update Summary Inventory =====
+                        var bin = sn.a_bin;
+                        _ = bin.a_zone;
                         _ = Task.Run(async () =>
                         {
                             try
@@ -125,7 +127,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                 var items = new List<SummaryModel>
                                 {
                                     new SummaryModel{
-                                        Bin = sn.a_bin,
+                                        Bin = bin,
                                         ItemMasterId = sn.ItemMasterId,
                                     }
                                 };
