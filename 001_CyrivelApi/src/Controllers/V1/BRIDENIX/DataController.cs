@@ -47,7 +47,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                 Qty = itemSerial.Qty,
                                 ItemMasterCode = itemSerial.a_item_master.Code,
                                 Description = itemSerial.a_item_master.Description,
-                                ItemUomCode = itemSerial.a_item_uom.Code,
+                                ItemUomCode = itemSerial.ItemUomId == null ? null : itemSerial.a_item_uom.Code,
                                 WarehouseCode = itemSerial.a_bin.a_zone.a_warehouse.Code
                             };
                             serialList.Add(jsonSerial);
@@ -104,7 +104,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                 Qty = itemSerial.Qty,
                                 ItemMasterCode = itemSerial.a_item_master.Code,
                                 Description = itemSerial.a_item_master.Description,
-                                ItemUomCode = itemSerial.a_item_uom.Code
+                                ItemUomCode = itemSerial.ItemUomId == null ? null : itemSerial.a_item_uom.Code
                             };
                             serialList.Add(jsonSerial);
                         }
@@ -154,7 +154,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                             Qty = itemSerial.Qty,
                             ItemMasterCode = itemSerial.a_item_master.Code,
                             Description = itemSerial.a_item_master.Description,
-                            ItemUomCode = itemSerial.a_item_uom.Code
+                            ItemUomCode = itemSerial.ItemUomId == null ? null : itemSerial.a_item_uom.Code
                         };
                         resp.SerialNo = jsonSerial;
                         resp.Success = true;
@@ -315,7 +315,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                     }
                                     else if (query.IsDisposal || query.IsLoanTransit)
                                     {
-                                        if (wareHouse.a_entity.a_entity_group.a_company.EnableNoQtyDisposal && itemSerial.Qty != 0 && query.IsDisposal)
+                                        if (query.IsDisposal && itemSerial.Qty != 0 && wareHouse.a_entity.a_entity_group.a_company.EnableNoQtyDisposal)
                                         {
                                             resp.Success = false;
                                             resp.Message = "Serial: " + itemSerial.Serial + " quantity is more than 0";
@@ -927,7 +927,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                             string printLine1 = "";
                             string printLine2 = "";
                             string printLine3 = "";
-                            if(itemPrint.Description.Length > 150){
+                            if(itemPrint.Description != null && itemPrint.Description.Length > 150){
                                 itemPrint.Description = itemPrint.Description.Substring(0, 150);
                             }
                             List<string> desc = UtilitiesHelper.SplitTheSentenceAtWord(itemPrint.Description, 50);
