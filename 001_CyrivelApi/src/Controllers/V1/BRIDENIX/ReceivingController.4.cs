@@ -65,7 +65,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                         string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                         foreach (var serial in serialList)
                         {
-                            var sn = serials.FirstOrDefault(x => { if (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) { if (x.IsReceived && x.IsActive) return x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId; } return false; });
+                            var sn = serials.FirstOrDefault(x => { if (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) { if (x.IsReceived && x.IsActive) return x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId; } return false; });
 
                             if (sn != null)
                             {
@@ -221,7 +221,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
 
                             if (deliveryOrder != null)
                             {
-                                var sn = serials.FirstOrDefault(x => { if (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) { if (x.IsReceived && x.IsActive) return x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId; } return false; });
+                                var sn = serials.FirstOrDefault(x => { if (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) { if (x.IsReceived && x.IsActive) return x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId; } return false; });
 
                                 if (sn != null)
                                 {
@@ -234,7 +234,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
 
                                     if (pickingDetail != null)
                                     {
-                                        var pickedSerial = pickingDetail.a_delivery_order_serial.FirstOrDefault(y => !serial.IsPackage ? y.IsReceived && !y.IsPutaway && y.a_picking_serial.ItemSerialId == sn.ItemSerialId : y.IsReceived && !y.IsPutaway && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                        var pickedSerial = pickingDetail.a_delivery_order_serial.FirstOrDefault(y => !serial.IsPackage ? y.IsReceived && !y.IsPutaway && y.a_picking_serial != null && y.a_picking_serial.ItemSerialId == sn.ItemSerialId : y.IsReceived && !y.IsPutaway && y.a_packing_serial != null && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
 
                                         if (pickedSerial != null)
                                         {
@@ -271,6 +271,20 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                                 UpdatePalletBin(sn.ItemSerialId, sn.BinId);
                                             }
                                         }
+                                        else
+                                        {
+                                            resp.Success = false;
+                                            resp.Message = "Serial: " + serial.SerialNo + " not found";
+
+                                            return new JsonResult(resp);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        resp.Success = false;
+                                        resp.Message = "Serial: " + serial.SerialNo + " not found";
+
+                                        return new JsonResult(resp);
                                     }
                                 }
                                 else
@@ -295,6 +309,13 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                         }
                                     }
                                 }
+                            }
+                            else
+                            {
+                                resp.Success = false;
+                                resp.Message = "Delivery Order: " + serial.OrderNo + " not found";
+
+                                return new JsonResult(resp);
                             }
                         }
 
@@ -386,6 +407,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                             Remark = order.Remark
                                         };
                                         jOrders.Add(jOrder);
+                                        break;
                                     }
                                 }
                             }
