@@ -198,7 +198,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                 int? stagingBinLocation = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true);
                                 if (stagingBinLocation != null)
                                 {
-                                    a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId);
+                                    a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId);
                                     if (sn != null)
                                     {
                                         a_discrepancy_detail detail = discrepancyOrder.a_discrepancy_detail.FirstOrDefault(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive && x.DiscrepancyQty - x.ReceivedQty > 0);
@@ -207,11 +207,11 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                             a_discrepancy_serial discrepancySerial;
                                             if (!serial.IsPackage)
                                             {
-                                                discrepancySerial = detail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = detail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial != null && x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
                                             else
                                             {
-                                                discrepancySerial = detail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = detail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial != null && x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
                                             
                                             if (discrepancySerial != null)
@@ -249,6 +249,18 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                                     UpdatePalletBin(sn.ItemSerialId, sn.BinId);
                                                 }
                                             }
+                                            else
+                                            {
+                                                resp.Success = false;
+                                                resp.Message = "Serial: " + serial.SerialNo + " not found in order " + serial.OrderNo;
+                                                return new JsonResult(resp);
+                                            }
+                                        }
+                                        else
+                                        {
+                                            resp.Success = false;
+                                            resp.Message = "Serial: " + serial.SerialNo + " not found in order " + serial.OrderNo;
+                                            return new JsonResult(resp);
                                         }
                                     }
                                     else
