@@ -69,7 +69,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                             var discrepancyOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled);
                             if (discrepancyOrder != null)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode)
@@ -81,8 +81,8 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                     {
                                         a_discrepancy_serial discrepancySerial = null;
                                         
-                                        discrepancySerial = !serial.IsPackage ? discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway) :
-                                            discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
+                                        discrepancySerial = !serial.IsPackage ? discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial != null && x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway) :
+                                            discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial != null && x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
                                         
                                         if (discrepancySerial != null)
                                         {
@@ -116,6 +116,18 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                                 UpdatePalletBin(sn.ItemSerialId, sn.BinId);
                                             }
                                         }
+                                        else
+                                        {
+                                            resp.Success = false;
+                                            resp.Message = $"Serial: {serial.SerialNo} not found";
+                                            return new JsonResult(resp);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        resp.Success = false;
+                                        resp.Message = $"Serial: {serial.SerialNo} not found";
+                                        return new JsonResult(resp);
                                     }
                                 }
                                 else
@@ -191,11 +203,11 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
             }
         }
 
-        private async void UpdatePalletBin(long serialId, int binId)
+        private void UpdatePalletBin(long serialId, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                 foreach (var childSerial in childSerials)
@@ -204,7 +216,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                     childSerial.BinId = binId;
 
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
 
                     var putawaySerial = childSerial.a_receiving_serial.FirstOrDefault(x => x.IsReceived && !x.IsPutaway && x.IsActive);
@@ -217,7 +229,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
 
                         db.Entry(putawaySerial).State = EntityState.Modified;
-                        await db.SaveChangesAsync();
+                        db.SaveChanges();
 
                         var receiving = putawaySerial.a_receiving_detail.a_receiving;
                         if(!receiving.IsPutaway)
@@ -233,7 +245,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                     receiving.UpdatedDate = DateTime.Now;
 
                                     db.Entry(receiving).State = EntityState.Modified;
-                                    await db.SaveChangesAsync();
+                                    db.SaveChanges();
                                 }
                             }
                         }
