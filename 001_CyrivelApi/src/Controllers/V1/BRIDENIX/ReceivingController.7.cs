@@ -140,6 +140,12 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                                     }
                                                 }
                                             }
+                                            else
+                                            {
+                                                json.Success = false;
+                                                json.Message = "Item code: " + receivingList.ReceivingDetail.ItemMasterCode + " not found in receiving order: " + receivingList.OrderNo;
+                                                return new JsonResult(json);
+                                            }
                                         }
                                         else
                                         {
@@ -194,6 +200,14 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                             var serialNow = DateTime.Now;
                             var transId = serialNow.ToString("yyyyMMddHHmmssfff");
 
+                            var missingSerial = serialList.FirstOrDefault(s => !lstSerial.Any(i => i.Serial == s.SerialNo));
+                            if (missingSerial is not null)
+                            {
+                                json.Success = false;
+                                json.Message = "Serial: " + missingSerial.SerialNo + " not found";
+                                return new JsonResult(json);
+                            }
+
                             foreach (var serial in serialList)
                             {
                                 var x = lstSerial.FirstOrDefault(x => x.Serial == serial.SerialNo);
@@ -237,9 +251,12 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                         log.Log(compId, "Normal Receiving", "Serial Received [Serial: " + x.Serial + "; Qty: " + x.Qty + "; SKU: " + x.a_item_master.Code + "; UOM: " + x.a_item_uom.Code + "; Receiving Order: " + receiving.ReceivingRefNo + "]");
                                     }
 
-                                    InventoryHelper.UpdateSerialBinTransaction(transId, "Receiving", x.ItemSerialId,
-                                        x.IsPallet ? x.Packages!.Value : 0, null,
-                                        x.BinId, x.Qty, x.a_bin.a_zone.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Receiving, detail.ReceivingSerialId);
+                                    if (detail is not null)
+                                    {
+                                        InventoryHelper.UpdateSerialBinTransaction(transId, "Receiving", x.ItemSerialId,
+                                            x.IsPallet ? x.Packages!.Value : 0, null,
+                                            x.BinId, x.Qty, x.a_bin.a_zone.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Receiving, detail.ReceivingSerialId);
+                                    }
                                 }
                                 else
                                 {
