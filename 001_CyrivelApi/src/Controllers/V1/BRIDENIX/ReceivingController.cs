@@ -180,6 +180,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                         IsPosted = order.IsPosted
                                     };
                                     orderList.Add(orderItem);
+                                    break;
                                 }
                             }
                         }
@@ -378,7 +379,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                             {
                                 var orderDetail = new JsonItemOrderDetails();
                                 orderDetail.OrderNo = order.ReceivingRefNo;
-                                orderDetail.OrderQty = detail.Qty - detail.GeneratedQty;
+                                orderDetail.OrderQty = detail.Qty - detail.ReceivedQty;
                                 orderDetail.GeneratedQty = detail.GeneratedQty;
                                 orderDetail.ReceivedQty = detail.ReceivedQty;
                                 orderDetail.DiscrepancyQty = detail.DiscrepancyQty;
