@@ -461,7 +461,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                                                              {
                                                                  Bin = s.FirstOrDefault().a_bin,
                                                                  ItemMasterId = s.FirstOrDefault().ItemMasterId,
-                                                                 TotalQty = s.Sum(a => a.Qty)
+                                                                 TotalQty = -s.Sum(a => a.Qty)
                                                              }
                                                             ).ToList()
                                                 );
@@ -571,7 +571,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                         {
                             if (!string.IsNullOrEmpty(record.orderId))
                             {
-                                existing = db.a_order.FirstOrDefault(s => s.RefNo == record.orderId);
+                                existing = db.a_order.FirstOrDefault(s => s.RefNo == record.orderId && s.CompanyId == compId);
                                 if (existing == null)
                                 {
                                     resp.code = "0001";
@@ -630,7 +630,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                                         break;
                                     }
 
-                                    if (!existing.a_order_detail.Any(s => s.IsActive && s.ItemMasterId == valid_epc.ItemMasterId))
+                                    if (!(detail.IsActive && detail.ItemMasterId == valid_epc.ItemMasterId))
                                     {
                                         //Mismatch item between SO and EPC
                                         resp.code = "0002";
@@ -680,6 +680,12 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                                     existing.IsIssuedDO = existing.a_order_detail.All(s => s.IsActive && s.Qty == s.IssuedDOQty);
                                     existing.IsIssued = existing.a_order_detail.All(s => s.IsActive && s.Qty == s.IssuedQty);                                    
                                     if (existing.IsIssued) existing.IssuedDate = DateTime.Now;
+
+                                    if (existing.IsIssuedDO && existing.IssuedDODate == null)
+                                    {
+                                        existing.IssuedDODate = DateTime.Now;
+                                        existing.IssuedDOBy = userId;
+                                    }
 
                                     pickingHeader = existing.a_picking.FirstOrDefault();
 
@@ -934,6 +940,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                                                 LineNo = item_count,
                                                 ItemMasterId = master.ItemMasterId,
                                                 ItemUomId = master.a_item_uom.FirstOrDefault().ItemUomId,
+                                                IsActive = true,
                                                 Qty = item.quantity,                                                
                                                 CreatedBy = userId,
                                                 CreatedDate = DateTime.Now
