@@ -370,8 +370,8 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                 // The split columns tell Dapper where each object begins: the
                                 // a_zone object starts at the ZoneId column and the a_warehouse
-                                // object at WarehouseId. Bin 1 is fixed, and every warehouse, zone
-                                // and bin id below comes from it.
+                                // object at WarehouseId. Bin 1 is fixed, and the warehouse id below
+                                // comes from it. Zone and bin ids come from the serials' own bins.
                                 var bin_db = con.Query<a_bin, a_zone, a_warehouse, a_bin>("select * from a_bin a inner join a_zone b on a.ZoneId = b.ZoneId inner join a_warehouse c on b.WarehouseId = c.WarehouseId where a.BinId = 1", (bin, zone, warehouse) =>
                                 {
                                     bin.a_zone = new a_zone();
@@ -386,9 +386,9 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     bin_db.a_zone.WarehouseId
                                 });
 
-                                // Only four columns are selected, so the other a_item_serial
+                                // Only five columns are selected, so the other a_item_serial
                                 // properties keep their defaults, including a_bin.
-                                var a_serials = con.Query<a_item_serial>("select ItemSerialId, ItemMasterId, Serial, Qty from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId where Serial in @Serial and c.WarehouseId = @WarehouseId", new
+                                var a_serials = con.Query<a_item_serial>("select ItemSerialId, ItemMasterId, Serial, Qty, a.BinId from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId where Serial in @Serial and c.WarehouseId = @WarehouseId", new
                                 {
                                     Serial = get_serials,
                                     bin_db.a_zone.WarehouseId
@@ -400,6 +400,10 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                 // ItemMasterId. Distinct keeps one entry per item master for the
                                 // summary loop.
                                 var item_Ids = a_serials.Select(s => (int)s.ItemMasterId).Distinct().ToList();
+                                var serial_bins = con.Query<a_bin>("select * from a_bin where BinId in @Bin", new
+                                {
+                                    Bin = a_serials.Select(s => s.BinId).Distinct().ToList()
+                                }).ToList();
 
                                 // These two updates must run before the query at 336, because that
                                 // query only picks up receiving serials whose IsReceived is
@@ -432,14 +436,20 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     ItemSerialId = a_serialsIds
                                 }, null, true, "ReceivingDetailId, ReceivingSerialId").ToList();
 
-                                foreach (var header in doc_status)
+                                foreach (var header in doc_status.GroupBy(s => s.ReceivingId).Select(g => g.First()).ToList())
                                 {
+                                    var rows = doc_status.Where(s => s.ReceivingId == header.ReceivingId).SelectMany(s => s.a_receiving_detail).ToList();
+                                    header.a_receiving_detail = con.Query<a_receiving_detail>("select * from a_receiving_detail where IsActive and ReceivingId = @ReceivingId", new
+                                    {
+                                        header.ReceivingId
+                                    }).ToList();
+
                                     foreach (var detail in header.a_receiving_detail)
                                     {
-                                        // The detail holds only the one serial from its row, so
-                                        // the sum equals that serial's Qty. For example, a serial
-                                        // with Qty 5 sets ReceivedQty to 5.
-                                        detail.ReceivedQty = detail.a_receiving_serial.Sum(s => s.Qty);
+                                        // The serials received in this run for the detail are added
+                                        // to its stored ReceivedQty. For example, ReceivedQty 10 with
+                                        // serials of Qty 3 and 4 gives 17.
+                                        detail.ReceivedQty = detail.ReceivedQty + rows.Where(s => s.ReceivingDetailId == detail.ReceivingDetailId).SelectMany(s => s.a_receiving_serial).Sum(s => s.Qty);
                                     }
 
                                     // The header counts as received only when no detail in it has
@@ -452,42 +462,60 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                 }
 
                                 //Summary
-                                var whouse_summaries = con.Query<a_warehouse_summary, a_warehouse_summary_log, a_warehouse_summary>("select * from a_warehouse_summary a inner join a_warehouse_summary_log b on a.WarehouseSummaryId = b.WarehouseSummaryId where a.ItemMasterId in @ItemMasterId && a.WarehouseId = @WarehouseId", (summary, summary_log) =>
+                                var whouse_summaries = con.Query<a_warehouse_summary, a_warehouse_summary_log, a_warehouse_summary>("select * from a_warehouse_summary a left join a_warehouse_summary_log b on a.WarehouseSummaryId = b.WarehouseSummaryId where a.ItemMasterId in @ItemMasterId && a.WarehouseId = @WarehouseId", (summary, summary_log) =>
                                 {
                                     summary.a_warehouse_summary_log = new List<a_warehouse_summary_log>();
-                                    summary.a_warehouse_summary_log.Add(summary_log);
+                                    if (summary_log != null)
+                                        summary.a_warehouse_summary_log.Add(summary_log);
                                     return summary;
                                 }, new
                                 {
                                     ItemMasterId = item_Ids,
                                     bin_db.a_zone.WarehouseId
-                                }, null, true, "WarehouseSummaryLogId");
+                                }, null, true, "WarehouseSummaryLogId").GroupBy(s => s.WarehouseSummaryId).Select(g =>
+                                {
+                                    var first = g.First();
+                                    first.a_warehouse_summary_log = g.SelectMany(s => s.a_warehouse_summary_log).ToList();
+                                    return first;
+                                }).ToList();
 
                                 // Zone summaries are filtered by warehouse, not by the zone of bin
-                                // 1. FirstOrDefault at 453 takes the first match for the item.
-                                var zone_summaries = con.Query<a_zone_summary, a_zone_summary_log, a_zone_summary>("select * from a_zone_summary a inner join a_zone b on a.ZoneId = b.ZoneId inner join a_zone_summary_log c on a.ZoneSummaryId = c.ZoneSummaryId where a.ItemMasterId in @ItemMasterId && b.WarehouseId = @WarehouseId", (summary, summary_log) =>
+                                // 1. FirstOrDefault at 453 takes the match for the item and zone.
+                                var zone_summaries = con.Query<a_zone_summary, a_zone_summary_log, a_zone_summary>("select * from a_zone_summary a inner join a_zone b on a.ZoneId = b.ZoneId left join a_zone_summary_log c on a.ZoneSummaryId = c.ZoneSummaryId where a.ItemMasterId in @ItemMasterId && b.WarehouseId = @WarehouseId", (summary, summary_log) =>
                                 {
                                     summary.a_zone_summary_log = new List<a_zone_summary_log>();
-                                    summary.a_zone_summary_log.Add(summary_log);
+                                    if (summary_log != null)
+                                        summary.a_zone_summary_log.Add(summary_log);
                                     return summary;
                                 }, new
                                 {
                                     ItemMasterId = item_Ids,
                                     bin_db.a_zone.WarehouseId
-                                }, null, true, "ZoneSummaryLogId");
+                                }, null, true, "ZoneSummaryLogId").GroupBy(s => s.ZoneSummaryId).Select(g =>
+                                {
+                                    var first = g.First();
+                                    first.a_zone_summary_log = g.SelectMany(s => s.a_zone_summary_log).ToList();
+                                    return first;
+                                }).ToList();
 
                                 // Bin summaries are filtered by warehouse, not by bin 1.
-                                // FirstOrDefault at 500 takes the first match for the item.
-                                var bin_summaries = con.Query<a_bin_summary, a_bin_summary_log, a_bin_summary>("select * from a_bin_summary a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId inner join a_bin_summary_log d on a.BinSummaryId = d.BinSummaryId where a.ItemMasterId in @ItemMasterId && c.WarehouseId = @WarehouseId", (summary, summary_log) =>
+                                // FirstOrDefault at 500 takes the match for the item and bin.
+                                var bin_summaries = con.Query<a_bin_summary, a_bin_summary_log, a_bin_summary>("select * from a_bin_summary a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId left join a_bin_summary_log d on a.BinSummaryId = d.BinSummaryId where a.ItemMasterId in @ItemMasterId && c.WarehouseId = @WarehouseId", (summary, summary_log) =>
                                 {
                                     summary.a_bin_summary_log = new List<a_bin_summary_log>();
-                                    summary.a_bin_summary_log.Add(summary_log);
+                                    if (summary_log != null)
+                                        summary.a_bin_summary_log.Add(summary_log);
                                     return summary;
                                 }, new
                                 {
                                     ItemMasterId = item_Ids,
                                     bin_db.a_zone.WarehouseId
-                                }, null, true, "BinSummaryLogId");
+                                }, null, true, "BinSummaryLogId").GroupBy(s => s.BinSummaryId).Select(g =>
+                                {
+                                    var first = g.First();
+                                    first.a_bin_summary_log = g.SelectMany(s => s.a_bin_summary_log).ToList();
+                                    return first;
+                                }).ToList();
 
                                 var item_ums = con.Query<a_item_uom>("select * from a_item_uom where ItemMasterId in @ItemMasterId && IsBase && IsActive", new
                                 {
@@ -498,7 +526,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                 {
                                     // This is the total Qty of all selected serials of this item
                                     // master. For example, serials of Qty 2, 2 and 5 give 9, which
-                                    // is added to the warehouse, zone and bin figures alike.
+                                    // is added to the warehouse figures.
                                     var serial_qty = a_serials.Where(s => s.ItemMasterId == item_Id).Sum(s => s.Qty);
 
                                     //Warehouse
@@ -560,22 +588,25 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     whouses.Add(summary_wh);
 
                                     //Zone
-                                    var summary_zone = zone_summaries.FirstOrDefault(s => s.ItemMasterId == item_Id);
+                                    foreach (var zone_Id in serial_bins.Where(b => a_serials.Any(s => s.ItemMasterId == item_Id && s.BinId == b.BinId)).Select(b => b.ZoneId).Distinct().ToList())
+                                    {
+                                    var zone_qty = a_serials.Where(s => s.ItemMasterId == item_Id && serial_bins.Any(b => b.BinId == s.BinId && b.ZoneId == zone_Id)).Sum(s => s.Qty);
+                                    var summary_zone = zone_summaries.FirstOrDefault(s => s.ItemMasterId == item_Id && s.ZoneId == zone_Id);
 
                                     if (summary_zone != null)
                                     {
-                                        summary_zone.Count = summary_zone.Count + ((decimal)serial_qty);
+                                        summary_zone.Count = summary_zone.Count + ((decimal)zone_qty);
                                         summary_zone.UpdatedDate = DateTime.Now;
                                     }
                                     else
                                     {
-                                        // A new zone summary is tied to the zone of bin 1.
+                                        // A new zone summary is tied to the zone of the serials' bins.
                                         summary_zone = new a_zone_summary
                                         {
-                                            ZoneId = bin_db.ZoneId,
+                                            ZoneId = zone_Id,
                                             ItemMasterId = item_Id,
                                             ItemUomId = item_ums.Any(s => s.ItemMasterId == item_Id) ? item_ums.FirstOrDefault(s => s.ItemMasterId == item_Id).ItemUomId : 1,
-                                            Count = (decimal)serial_qty,
+                                            Count = (decimal)zone_qty,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };
@@ -585,7 +616,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                     if (summary_zone_log != null)
                                     {
-                                        summary_zone_log.Count = summary_zone_log.Count + ((decimal)serial_qty);
+                                        summary_zone_log.Count = summary_zone_log.Count + ((decimal)zone_qty);
                                         summary_zone_log.UpdatedDate = DateTime.Now;
                                     }
                                     else
@@ -597,7 +628,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                         summary_zone_log = new a_zone_summary_log
                                         {
                                             Date = cur_date,
-                                            Count = (decimal)serial_qty,
+                                            Count = (decimal)zone_qty,
                                             BFFromDate = hist_log?.Date != null ? (DateTime?)hist_log.Date : null,
                                             BFCount = hist_log?.Count != null ? (decimal)hist_log.Count : 0,
                                             IsActive = true,
@@ -608,24 +639,28 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     }
 
                                     zones.Add(summary_zone);
+                                    }
 
                                     //Bin
-                                    var summary_bin = bin_summaries.FirstOrDefault(s => s.ItemMasterId == item_Id);
+                                    foreach (var serial_bin in serial_bins.Where(b => a_serials.Any(s => s.ItemMasterId == item_Id && s.BinId == b.BinId)).ToList())
+                                    {
+                                    var bin_qty = a_serials.Where(s => s.ItemMasterId == item_Id && s.BinId == serial_bin.BinId).Sum(s => s.Qty);
+                                    var summary_bin = bin_summaries.FirstOrDefault(s => s.ItemMasterId == item_Id && s.BinId == serial_bin.BinId);
 
                                     if (summary_bin != null)
                                     {
-                                        summary_bin.Count = summary_bin.Count + ((decimal)serial_qty);
+                                        summary_bin.Count = summary_bin.Count + ((decimal)bin_qty);
                                         summary_bin.UpdatedDate = DateTime.Now;
                                     }
                                     else
                                     {
-                                        // A new bin summary is tied to bin 1.
+                                        // A new bin summary is tied to the serials' bin.
                                         summary_bin = new a_bin_summary
                                         {
-                                            BinId = bin_db.BinId,
+                                            BinId = serial_bin.BinId,
                                             ItemMasterId = item_Id,
                                             ItemUomId = item_ums.Any(s => s.ItemMasterId == item_Id) ? item_ums.FirstOrDefault(s => s.ItemMasterId == item_Id).ItemUomId : 1,
-                                            Count = (decimal)serial_qty,
+                                            Count = (decimal)bin_qty,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };
@@ -635,7 +670,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                     if (summary_bin_log != null)
                                     {
-                                        summary_bin_log.Count = summary_bin_log.Count + ((decimal)serial_qty);
+                                        summary_bin_log.Count = summary_bin_log.Count + ((decimal)bin_qty);
                                         summary_bin_log.UpdatedDate = DateTime.Now;
                                     }
                                     else
@@ -647,7 +682,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                         summary_bin_log = new a_bin_summary_log
                                         {
                                             Date = cur_date,
-                                            Count = (decimal)serial_qty,
+                                            Count = (decimal)bin_qty,
                                             BFFromDate = hist_log?.Date != null ? (DateTime?)hist_log.Date : null,
                                             BFCount = hist_log?.Count != null ? (decimal)hist_log.Count : 0,
                                             IsActive = true,
@@ -658,6 +693,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     }
 
                                     bins.Add(summary_bin);
+                                    }
                                 }
 
                                 foreach (var item in a_serials)
@@ -710,9 +746,8 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     a_logs.Add(a_log);
                                 }
 
-                                // The receiving headers are written together with the single
-                                // detail each one carries, so the ReceivedQty values from 354 are
-                                // stored here.
+                                // The receiving headers are written together with their active
+                                // details, so the ReceivedQty values from 354 are stored here.
                                 DapperPlusExtensions.BulkUpdate(con, rcverways).AlsoBulkUpdate(s => s.a_receiving_detail);
                                 // BulkMerge inserts summaries with id 0 and updates the rest. Its
                                 // logs merge only after the parent action, so the key copy at 256
@@ -1034,7 +1069,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                 // Unlike mode 3, there is no warehouse filter here, so serials
                                 // from any warehouse are taken.
-                                var serials = con.Query<a_item_serial>("select ItemSerialId, ItemMasterId, Serial, Qty from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId where Serial in @Serial", new
+                                var serials = con.Query<a_item_serial>("select ItemSerialId, ItemMasterId, Serial, Qty, a.BinId from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId where Serial in @Serial", new
                                 {
                                     Serial = get_serials
                                 }).ToList();
@@ -1048,7 +1083,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     return bin;
                                 }, new
                                 {
-                                    Bin = serials.Select(x => x.a_bin.BinId).ToList()
+                                    Bin = serials.Select(x => x.BinId).ToList()
                                 }, null, true, "ZoneId, WarehouseId").ToList();
 
                                 var a_serialsIds = serials.Select(s => s.ItemSerialId).ToList();
@@ -1077,11 +1112,17 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     ItemSerialId = a_serialsIds
                                 }, null, true, "ReceivingDetailId, ReceivingSerialId").ToList();
 
-                                foreach (var header in doc_status)
+                                foreach (var header in doc_status.GroupBy(s => s.ReceivingId).Select(g => g.First()).ToList())
                                 {
+                                    var rows = doc_status.Where(s => s.ReceivingId == header.ReceivingId).SelectMany(s => s.a_receiving_detail).ToList();
+                                    header.a_receiving_detail = con.Query<a_receiving_detail>("select * from a_receiving_detail where IsActive and ReceivingId = @ReceivingId", new
+                                    {
+                                        header.ReceivingId
+                                    }).ToList();
+
                                     foreach (var detail in header.a_receiving_detail)
                                     {
-                                        detail.ReceivedQty = detail.a_receiving_serial.Sum(s => s.Qty);
+                                        detail.ReceivedQty = detail.ReceivedQty + rows.Where(s => s.ReceivingDetailId == detail.ReceivingDetailId).SelectMany(s => s.a_receiving_serial).Sum(s => s.Qty);
                                     }
 
                                     header.IsReceived = header.a_receiving_detail.Any(s => (s.Qty - s.ReceivedQty) > 0) ? false : true;
