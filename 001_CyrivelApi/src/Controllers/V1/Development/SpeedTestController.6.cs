@@ -113,7 +113,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                             fn.Success = false;
                             fn.Message = "Duplicated code found!";
                         }
-                        else if (val.Description.Length > 100)
+                        else if (val.Description != null && val.Description.Length > 100)
                         {
                             fn.Success = false;
                             fn.Message = "Description cannot be more than 100 characters";
@@ -146,8 +146,11 @@ namespace Cyrivel.Api.Controllers.V1.Development
             }
             catch (Exception ex)
             {
+                fn = new DetailedResponseFormat();
                 fn.Success = false;
                 fn.Message = LogHelper.GetExceptionMessage(ex);
+                jsonresult.responseDetail.Add(fn);
+                Response.StatusCode = 500;
                 bool flag = _userService.GetUserCompany().EnableDebugMode;
             }
             return new JsonResult(jsonresult);
