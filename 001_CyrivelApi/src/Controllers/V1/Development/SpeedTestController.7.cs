@@ -128,13 +128,22 @@ namespace Cyrivel.Api.Controllers.V1.Development
                         conn.Execute("update a_item_serial set IsReceived = true, ReceivedBy = 1, ReceivedDate = now() where ItemSerialId in @Serial", new { Serial = _serialIdList });
 
                         // Stock Summary
+                        var _whSummaries = new List<a_warehouse_summary>();
+                        var _zoneSummaries = new List<a_zone_summary>();
+                        var _binSummaries = new List<a_bin_summary>();
                         var warehouseSummary = conn.Query<a_warehouse_summary, a_warehouse_summary_log, a_warehouse_summary>
                             ("select * from a_warehouse_summary a inner join a_warehouse_summary_log b on a.WarehouseSummaryId = b.WarehouseSummaryId where a.ItemMasterId in @ItemMasterId && a.WarehouseId = @WarehouseId",
                             (summary, summary_log) =>
                             {
-                                summary.a_warehouse_summary_log = new List<a_warehouse_summary_log>();
-                                summary.a_warehouse_summary_log.Add(summary_log);
-                                return summary;
+                                var existing = _whSummaries.FirstOrDefault(s => s.WarehouseSummaryId == summary.WarehouseSummaryId);
+                                if (existing == null)
+                                {
+                                    existing = summary;
+                                    existing.a_warehouse_summary_log = new List<a_warehouse_summary_log>();
+                                    _whSummaries.Add(existing);
+                                }
+                                existing.a_warehouse_summary_log.Add(summary_log);
+                                return existing;
                             }, new { ItemMasterId = _distinctSkuList, WarehouseId = bin.a_zone.WarehouseId },
                             splitOn: "WarehouseSummaryLogId");
 
@@ -142,9 +151,15 @@ namespace Cyrivel.Api.Controllers.V1.Development
                             ("select * from a_zone_summary a inner join a_zone b on a.ZoneId = b.ZoneId inner join a_zone_summary_log c on a.ZoneSummaryId = c.ZoneSummaryId where a.ItemMasterId in @ItemMasterId && b.WarehouseId = @WarehouseId",
                             (summary, summary_log) =>
                             {
-                                summary.a_zone_summary_log = new List<a_zone_summary_log>();
-                                summary.a_zone_summary_log.Add(summary_log);
-                                return summary;
+                                var existing = _zoneSummaries.FirstOrDefault(s => s.ZoneSummaryId == summary.ZoneSummaryId);
+                                if (existing == null)
+                                {
+                                    existing = summary;
+                                    existing.a_zone_summary_log = new List<a_zone_summary_log>();
+                                    _zoneSummaries.Add(existing);
+                                }
+                                existing.a_zone_summary_log.Add(summary_log);
+                                return existing;
                             }, new { ItemMasterId = _distinctSkuList, WarehouseId = bin.a_zone.WarehouseId },
                             splitOn: "ZoneSummaryLogId");
 
@@ -152,9 +167,15 @@ namespace Cyrivel.Api.Controllers.V1.Development
                             ("select * from a_bin_summary a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId inner join a_bin_summary_log d on a.BinSummaryId = d.BinSummaryId where a.ItemMasterId in @ItemMasterId && c.WarehouseId = @WarehouseId",
                             (summary, summary_log) =>
                             {
-                                summary.a_bin_summary_log = new List<a_bin_summary_log>();
-                                summary.a_bin_summary_log.Add(summary_log);
-                                return summary;
+                                var existing = _binSummaries.FirstOrDefault(s => s.BinSummaryId == summary.BinSummaryId);
+                                if (existing == null)
+                                {
+                                    existing = summary;
+                                    existing.a_bin_summary_log = new List<a_bin_summary_log>();
+                                    _binSummaries.Add(existing);
+                                }
+                                existing.a_bin_summary_log.Add(summary_log);
+                                return existing;
                             }, new { ItemMasterId = _distinctSkuList, WarehouseId = bin.a_zone.WarehouseId },
                             splitOn: "BinSummaryLogId");
 
