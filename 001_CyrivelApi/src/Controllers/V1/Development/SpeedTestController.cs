@@ -85,11 +85,13 @@ namespace Cyrivel.Api.Controllers.V1.Development
                         // Integer division. For 45000 this gives 2.
                         int full_batches = (int)totalrecords / 20000;
 
-                        // The loop runs from 0 up to and including full_batches, so it always adds
-                        // full_batches + 1 entries of 20000. For 45000 that makes 3 batches, or
-                        // 60000 rows. For 100 it still makes one batch of 20000.
-                        for (int i = 0; i <= full_batches; i++)
+                        // The loop adds full_batches entries of 20000, and any remainder becomes
+                        // one smaller batch. For 45000 that makes 20000, 20000 and 5000. For 100
+                        // it makes one batch of 100.
+                        for (int i = 0; i < full_batches; i++)
                             batches.Add(20000);
+                        if (totalrecords % 20000 > 0)
+                            batches.Add(totalrecords % 20000);
 
                         WriteTimer.Start();
 
