@@ -316,15 +316,15 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                             if (orderQuery.IsPutaway)
                             {
-                                order = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == item && x.IsActive && x.IsIssued && x.IsReceived && !x.IsPutaway && !x.IsCancelled);
+                                order = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == item && x.IsActive && x.IsIssued && x.IsReceived && !x.IsPutaway && !x.IsCancelled && StandardHelper.GetWarehouse(x.a_order.WarehouseId).a_entity.a_entity_group.CompanyId == _userService.GetUserCompanyId());
                             }
                             else if (orderQuery.IsReceiving)
                             {
-                                order = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == item && x.IsActive && x.IsIssued && !x.IsReceived && !x.IsPutaway && !x.IsCancelled);
+                                order = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == item && x.IsActive && x.IsIssued && !x.IsReceived && !x.IsPutaway && !x.IsCancelled && StandardHelper.GetWarehouse(x.a_order.WarehouseId).a_entity.a_entity_group.CompanyId == _userService.GetUserCompanyId());
                             }
                             else
                             {
-                                order = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == item && x.IsActive && !x.IsIssued && !x.IsReceived && !x.IsPutaway && !x.IsCancelled);
+                                order = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == item && x.IsActive && !x.IsIssued && !x.IsReceived && !x.IsPutaway && !x.IsCancelled && StandardHelper.GetWarehouse(x.a_order.WarehouseId).a_entity.a_entity_group.CompanyId == _userService.GetUserCompanyId());
                             }                            
 
                             if (order != null)
@@ -358,11 +358,11 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                     }
                                     else if (orderQuery.IsReceiving)
                                     {
-                                        ids = detail.a_delivery_order_serial.Where(x => !x.IsReceived && x.a_picking_serial.IsIssued).ToList();
+                                        ids = detail.a_delivery_order_serial.Where(x => !x.IsReceived && (x.PickingSerialId != null ? x.a_picking_serial.IsIssued : x.a_packing_serial.a_picking_serial.IsIssued)).ToList();
                                     }
                                     else
                                     {
-                                        ids = detail.a_delivery_order_serial.Where(x => !x.IsReceived && !x.a_picking_serial.IsIssued).ToList();
+                                        ids = detail.a_delivery_order_serial.Where(x => !x.IsReceived && !(x.PickingSerialId != null ? x.a_picking_serial.IsIssued : x.a_packing_serial.a_picking_serial.IsIssued)).ToList();
                                     }
 
                                     if (ids != null)
@@ -1004,7 +1004,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                 }
                                                 if (id.PackingSerialId != null)
                                                 {
-                                                    isAnyNotIssued = id.a_packing_serial.a_packing.a_picking_serial.Any(x => !x.IsIssued);
+                                                    isAnyNotIssued |= id.a_packing_serial.a_packing.a_picking_serial.Any(x => !x.IsIssued);
                                                 }
                                             }
                                         }
@@ -1200,11 +1200,11 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
             return new JsonResult(resp);
         }
 
-        private async void UpdatePallet(long serialId, bool IsTransfer)
+        private void UpdatePallet(long serialId, bool IsTransfer)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                var items = await db.a_item_serial.ToListAsync();
+                var items = db.a_item_serial.ToList();
                 var childSerials = items.Where(x => x.ParentSerialId == serialId).ToList();
 
                 foreach (var childSerial in childSerials)
@@ -1221,7 +1221,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                     }
 
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
