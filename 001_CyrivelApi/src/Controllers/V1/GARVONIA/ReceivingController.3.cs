@@ -439,12 +439,12 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                 db.Entry(recSerial).State = EntityState.Modified;
                                             }
                                         }
-
-                                        await db.SaveChangesAsync();
-
-                                        // create order log
-                                        Logger.Log(compId, "Receiving", "Order Closed [Order No: " + receivingOrder.ReceivingRefNo + "]");
                                     }
+
+                                    await db.SaveChangesAsync();
+
+                                    // create order log
+                                    Logger.Log(compId, "Receiving", "Order Closed [Order No: " + receivingOrder.ReceivingRefNo + "]");
                                 }
                                 else if (order.UpdateType == JsonDataClass.UpdateType.Cancel) // cancel 
                                 {
