@@ -74,6 +74,20 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                             foreach (JsonItemSerial serial in serialList)
                             {
+                                if (!serials.Any(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId))
+                                {
+                                    resp.Success = false;
+                                    resp.Message = $"Serial: {serial.SerialNo} not found";
+                                    if (_userService.GetUserCompany().EnableDebugMode)
+                                    {
+                                        Logger.Log(_userService.GetUserCompanyId(), "Normal Receiving", $"Error: [{resp.Message}]");
+                                    }
+                                    return new JsonResult(resp);
+                                }
+                            }
+
+                            foreach (JsonItemSerial serial in serialList)
+                            {
                                 a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                                 if (sn != null)
                                 {
@@ -291,6 +305,16 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                         }
                                                     }
                                                 }
+                                            }
+                                            else
+                                            {
+                                                resp.Success = false;
+                                                resp.Message = $"Item code: {receivingList.ReceivingDetail.ItemMasterCode} with UOM: {receivingList.ReceivingDetail.ItemUomCode} has no open quantity in receiving order: {receivingList.OrderNo}";
+                                                if (_userService.GetUserCompany().EnableDebugMode)
+                                                {
+                                                    Logger.Log(_userService.GetUserCompanyId(), "Pairing Receiving", $"Error: [{resp.Message}]");
+                                                }
+                                                return new JsonResult(resp);
                                             }
                                         }
                                         else
