@@ -243,6 +243,36 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
               foreach (JsonItemSerial serial in serialList)
               {
+                a_delivery_order checkOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled && x.a_order.IsTransfer);
+                if (checkOrder == null)
+                {
+                  resp.Success = false;
+                  resp.Message = "Delivery order " + serial.OrderNo + " not found";
+
+                  if (_userService.GetUserCompany().EnableDebugMode)
+                  {
+                    Logger.Log(_userService.GetUserCompanyId(), "Transfer Receiving", "Error: [" + resp.Message + "]");
+                  }
+
+                  return new JsonResult(resp);
+                }
+
+                if (!serials.Any(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == checkOrder.a_order.WarehouseId))
+                {
+                  resp.Success = false;
+                  resp.Message = "Serial: " + serial.SerialNo + " not found";
+
+                  if (_userService.GetUserCompany().EnableDebugMode)
+                  {
+                    Logger.Log(_userService.GetUserCompanyId(), "Transfer Receiving", "Error: [" + resp.Message + "]");
+                  }
+
+                  return new JsonResult(resp);
+                }
+              }
+
+              foreach (JsonItemSerial serial in serialList)
+              {
                 a_delivery_order deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled && x.a_order.IsTransfer);
 
                 if (deliveryOrder != null)
