@@ -100,6 +100,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                 Remark = order.Remark,
                                             };
                                             listOrders.Add(receivedOrder);
+                                            break;
                                         }
                                     }
                                 }
