@@ -423,11 +423,11 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
             return new JsonResult(resp);
         }
 
-        private async void UpdatePalletReceiving(long serialId)
+        private void UpdatePalletReceiving(long serialId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerials)
                 {
@@ -436,7 +436,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                     childSerial.IsIssued = false;
                     childSerial.IsTransferTransit = false;
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet == true)
                     {
