@@ -378,7 +378,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                                             if (sn.IsPallet)
                                             {
-                                                UpdatePallet(sn.ItemSerialId, false, sn.BinId);
+                                                UpdatePallet(sn.ItemSerialId, false, StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId).Value);
                                             }
 
                                             // update warehouse summary - substract on
@@ -725,11 +725,11 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
             return new JsonResult(resp);
         }
 
-        private async void UpdatePallet(long serialId, bool IsIssued, int binId)
+        private void UpdatePallet(long serialId, bool IsIssued, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
 
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerials)
@@ -744,7 +744,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                         childSerial.IsIssued = true;
                     }
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
