@@ -238,6 +238,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 item = new DetailedResponseFormat();
                 item.Success = false;
                 item.Message = LogHelper.GetExceptionMessage(ex);
+                resp.responseDetail.Add(item);
                 Logger.Log(_userService.GetUserCompanyId(), "Read", item.Message);
             }
 
@@ -333,6 +334,12 @@ namespace Cyrivel.Api.Controllers.V1.Integration
         public async Task<JsonResult> UpdateWriteOffOrder([FromBody] List<long> OrderIdList)
         {
             JsonDefaultResponse result = new JsonDefaultResponse();
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.OVERRIDE.ToString(), ControllerType.WRITEOFFORDER.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                result.Success = false;
+                result.Message = "Unauthenticated access!";
+                return new JsonResult(result);
+            }
             JsonDefaultResponse ret = await Inventory.UpdateWriteOffOrder(OrderIdList, _userService.GetUserId()).ConfigureAwait(false);
             result = ret;
             return new JsonResult(result);
@@ -355,6 +362,12 @@ namespace Cyrivel.Api.Controllers.V1.Integration
         public async Task<JsonResult> UpdateDisposalOrder([FromBody] List<long> OrderIdList)
         {
             JsonDefaultResponse result = new JsonDefaultResponse();
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.GET.ToString(), ControllerType.INVENTORY.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                result.Success = false;
+                result.Message = "Unauthenticated access!";
+                return new JsonResult(result);
+            }
             JsonDefaultResponse ret = await Inventory.UpdateDisposalOrder(OrderIdList, _userService.GetUserId()).ConfigureAwait(false);
             result = ret;
             return new JsonResult(result);
@@ -402,6 +415,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 item = new DetailedResponseFormat();
                 item.Success = false;
                 item.Message = LogHelper.GetExceptionMessage(ex);
+                resp.responseDetail.Add(item);
                 Logger.Log(_userService.GetUserCompanyId(), "Read", item.Message);
             }
 
@@ -450,6 +464,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 item = new DetailedResponseFormat();
                 item.Success = false;
                 item.Message = LogHelper.GetExceptionMessage(ex);
+                resp.responseDetail.Add(item);
                 Logger.Log(_userService.GetUserCompanyId(), "Read", item.Message);
             }
 
