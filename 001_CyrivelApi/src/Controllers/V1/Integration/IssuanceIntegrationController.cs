@@ -60,8 +60,10 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 {
                     if (orderList != null)
                     {
+                        int seen = 0, okCount = 0;
                         foreach (JsonIntegrationDeliveryOrder order in orderList.Orders)
                         {
+                            seen++;
                             if (!String.IsNullOrEmpty(order.OrderNo))
                             {
                                 a_warehouse wareHouse = StandardHelper.GetWarehouse(order.WarehouseCode);
@@ -409,8 +411,12 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                                 }
                                 continue;
                             }
-                            resp.Success = true;
-                            resp.Message = " Order created";
+                            okCount++;
+                            if (okCount == seen)
+                            {
+                                resp.Success = true;
+                                resp.Message = " Order created";
+                            }
                             Logger.Log(_userService.GetUserCompanyId(), "Picking", "Picking Order Created: [" + order.OrderNo + "]");
                         }
                     }
