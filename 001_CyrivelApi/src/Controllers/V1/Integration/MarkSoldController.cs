@@ -79,6 +79,7 @@ dr.Success = false;
 dr.Message = LogHelper.GetExceptionMessage(ex);
 // Exceptions are logged under "Read" although this action writes; log searches must look under
 // both labels.
+resp.responseDetail.Add(dr);
 Logger.Log(_userService.GetUserCompanyId(), "Read", dr.Message);
 }
 return resp;
@@ -124,6 +125,7 @@ catch (System.Exception ex)
 dr = new DetailedResponseFormat();
 dr.Success = false;
 dr.Message = LogHelper.GetExceptionMessage(ex);
+resp.responseDetail.Add(dr);
 Logger.Log(_userService.GetUserCompanyId(), "Read", dr.Message);
 }
 return resp;
@@ -157,12 +159,13 @@ if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompa
 {
 foreach (var x in lists.Listing)
 {
-// resp is replaced on each pass, so with several listings only the last listing's result is
-// returned; earlier results reach the log only.
-resp = await MarkSold.Update2(x, _userService.GetUserId());
-// First() throws if the returned response has no detail entries; the catch then records the error
-// but returns whatever resp held before.
-Logger.Log(_userService.GetUserCompanyId(), "Update", resp.responseDetail.First().Message);
+// The detail entries of each listing are appended to resp, so results of all listings are
+// returned.
+var r = await MarkSold.Update2(x, _userService.GetUserId());
+foreach (var d in r.responseDetail) resp.responseDetail.Add(d);
+// First() throws if the returned response has no detail entries; the catch then adds the error
+// to the results gathered so far.
+Logger.Log(_userService.GetUserCompanyId(), "Update", r.responseDetail.First().Message);
 }
 }
 else
@@ -179,6 +182,7 @@ catch (System.Exception ex)
 dr = new DetailedResponseFormat();
 dr.Success = false;
 dr.Message = LogHelper.GetExceptionMessage(ex);
+resp.responseDetail.Add(dr);
 Logger.Log(_userService.GetUserCompanyId(), "Read", dr.Message);
 }
 return resp;
@@ -230,6 +234,7 @@ catch (System.Exception ex)
 dr = new DetailedResponseFormat();
 dr.Success = false;
 dr.Message = LogHelper.GetExceptionMessage(ex);
+resp.responseDetail.Add(dr);
 Logger.Log(_userService.GetUserCompanyId(), "Read", dr.Message);
 }
 return resp;
