@@ -95,7 +95,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                             int companyId = _userService.GetUserCompanyId();
                             int userId = _userService.GetUserId();
 
-                            var store = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.StoreCode);
+                            var store = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.StoreCode && s.a_entity.a_entity_group.CompanyId == companyId);
                             if (store == null)
                             {
                                 resp.success = false;
@@ -134,8 +134,8 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                                     string query = "select * from a_item_serial serial ";
                                     if (record.IsReturn)
                                     {
-                                        query += "where (serial.EncodedEPC in @Serials or serial.EncodedEPC in @ArticleNo) and serial.IsActive";
-                                        dbSerials = conn.Query<a_item_serial>(query, new { Serials = record.Details.Select(s => s.EPC), ArticleNo = record.Details.Select(s => s.ItemCode) }).ToList();
+                                        query += "where (serial.EncodedEPC in @Serials or serial.EncodedEPC in @ArticleNo) and serial.BinId in (select bin.BinId from a_bin bin inner join a_zone zone on zone.ZoneId = bin.ZoneId inner join a_warehouse wh on wh.WarehouseId = zone.WarehouseId inner join a_entity e on e.EntityId = wh.EntityId inner join a_entity_group eg on eg.EntityGroupId = e.EntityGroupId where eg.CompanyId = @CompanyId) and serial.IsActive";
+                                        dbSerials = conn.Query<a_item_serial>(query, new { CompanyId = companyId, Serials = record.Details.Select(s => s.EPC), ArticleNo = record.Details.Select(s => s.ItemCode) }).ToList();
                                     }
                                     else
                                     {
