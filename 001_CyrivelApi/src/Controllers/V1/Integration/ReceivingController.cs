@@ -450,6 +450,10 @@ namespace Cyrivel.Api.Controllers.V1.Integration
         [HttpPost]
         public async Task<JsonResult> UpdatePutawayTransferOrder(List<long> OrderIdList)
         {
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.CREATE.ToString(), ControllerType.RECEIVING.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                return new JsonResult(new JsonDefaultResponse { Success = false, Message = "Unauthenticated access!" });
+            }
             JsonDefaultResponse update = await Cyrivel.Core.Logics.Receiving.UpdatePutawayTransferOrder(OrderIdList, _userService.GetUserId()).ConfigureAwait(false);
             return new JsonResult(update);
             
