@@ -46,7 +46,8 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 			{
 				if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Create.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
 				{
-					List<a_receiving> orders = await db.a_receiving.Where(x => x.IsActive && x.IsReceived && x.IsGenerated && !x.IsClosed && !x.IsCancelled && !x.IsPosted).ToListAsync();
+					var companyId = _userService.GetUserCompanyId();
+					List<a_receiving> orders = await db.a_receiving.Where(x => x.CompanyId == companyId && x.IsActive && x.IsReceived && x.IsGenerated && !x.IsClosed && !x.IsCancelled && !x.IsPosted).ToListAsync();
 					if (orders != null)
 					{
 						List<JsonItemOrder> orderList = new List<JsonItemOrder>();
@@ -307,7 +308,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 										foreach(JsonIntegationOrderDetails orderDetail in order.OrderDetails)
 										{
 											a_item_master itemMaster = itemMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemMasterCode && x.IsActive);
-											a_item_uom uomMaster = uomMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemUomCode && x.ItemMasterId == itemMaster.ItemMasterId && x.IsActive);
+											a_item_uom uomMaster = itemMaster == null ? null : uomMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemUomCode && x.ItemMasterId == itemMaster.ItemMasterId && x.IsActive);
 											if (itemMaster != null && uomMaster != null)
 											{
 												a_receiving_detail receivingDetail = receivingOrder.a_receiving_detail.FirstOrDefault(x => x.ItemMasterId == itemMaster.ItemMasterId && x.ItemUomId == uomMaster.ItemUomId);
@@ -358,7 +359,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 										foreach (JsonIntegationOrderDetails orderDetail in order.OrderDetails)
 										{
 											a_item_master itemMaster = itemMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemMasterCode && x.IsActive);
-											a_item_uom uomMaster = uomMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemUomCode && x.ItemMasterId == itemMaster.ItemMasterId && x.IsActive);
+											a_item_uom uomMaster = itemMaster == null ? null : uomMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemUomCode && x.ItemMasterId == itemMaster.ItemMasterId && x.IsActive);
 											if (itemMaster != null && uomMaster != null)
 											{
 												a_receiving_detail receivingDetail = receivingOrder.a_receiving_detail.FirstOrDefault(x => x.ItemMasterId == itemMaster.ItemMasterId && x.ItemUomId == uomMaster.ItemUomId);
@@ -390,8 +391,11 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 										await db.SaveChangesAsync();
 										Logger.Log(compId, "Receiving", "Order Updated [Order No: " + receivingOrder.ReceivingRefNo + "]");
 									}
-									resp.Success = true;
-									resp.Message = $" Order created";
+									if (resp.Success || string.IsNullOrEmpty(resp.Message))
+									{
+										resp.Success = true;
+										resp.Message = $" Order created";
+									}
 									Logger.Log(_userService.GetUserCompanyId(), "Receiving", "Receiving Order Created: [" + order.OrderNo + "]");
 								}
 								else
@@ -545,7 +549,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 								foreach (JsonIntegationOrderDetails orderDetail in order.OrderDetails)
 								{
 									a_item_master itemMaster = itemMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemMasterCode && x.IsActive);
-									a_item_uom uomMaster = uomMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemUomCode && x.ItemMasterId == itemMaster.ItemMasterId && x.IsActive);
+									a_item_uom uomMaster = itemMaster == null ? null : uomMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemUomCode && x.ItemMasterId == itemMaster.ItemMasterId && x.IsActive);
 									if (itemMaster != null && uomMaster != null)
 									{
 										a_receiving_detail receivingDetail = receivingOrder.a_receiving_detail.FirstOrDefault(x => x.ItemMasterId == itemMaster.ItemMasterId && x.ItemUomId == uomMaster.ItemUomId);
