@@ -755,7 +755,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                 Qty = serial.Qty,
                                 ItemMasterCode = serial.a_item_master.Code,
                                 Description = serial.a_item_master.Description,
-                                ItemUomCode = serial.a_item_uom.Code,
+                                ItemUomCode = serial.ItemUomId.HasValue ? serial.a_item_uom.Code : null,
                                 WarehouseCode = serial.a_bin.a_zone.a_warehouse.Code
                             };
                             serialList.Add(item);
@@ -821,7 +821,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                 Qty = serial.Qty,
                                 ItemMasterCode = serial.a_item_master.Code,
                                 Description = serial.a_item_master.Description,
-                                ItemUomCode = serial.a_item_uom.Code
+                                ItemUomCode = serial.ItemUomId.HasValue ? serial.a_item_uom.Code : null
                             };
                             serialList.Add(item);
                         }
@@ -892,7 +892,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                             Qty = serial.Qty,
                             ItemMasterCode = serial.a_item_master.Code,
                             Description = serial.a_item_master.Description,
-                            ItemUomCode = serial.a_item_uom.Code
+                            ItemUomCode = serial.ItemUomId.HasValue ? serial.a_item_uom.Code : null
                         };
 
                         resp.SerialNo = item;
@@ -1926,11 +1926,11 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
         #endregion
         #region Utilities
 
-        private async void CheckSerial(long id, int binid)
+        private void CheckSerial(long id, int binid)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                var serialList = await db.a_item_serial.Where(x => x.OriginSerialId == id && x.IsActive == true).ToListAsync();
+                var serialList = db.a_item_serial.Where(x => x.OriginSerialId == id && x.IsActive == true).ToList();
 
                 if (serialList != null)
                 {
@@ -1938,7 +1938,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                     {
                         serial.BinId = binid;
                         db.Entry(serial).State = System.Data.Entity.EntityState.Modified;
-                        await db.SaveChangesAsync();
+                        db.SaveChanges();
 
                         CheckSerial(serial.ItemSerialId, binid);
                     }
@@ -1960,7 +1960,21 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
 
             resp.Success = true;
 
-            Thread thread = new Thread(() => Calculate_All_OutboundQty_Thread(everything));
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    Calculate_All_OutboundQty_Thread(everything);
+                }
+                catch (Exception ex)
+                {
+                    new Cyrivel.Core.Helpers.LogHelper()
+                    {
+                        Controller = "DataController",
+                        Action = "Calculate_All_OutboundQty",
+                    }.Log(0, "Calculate_All_OutboundQty", "Calculation Failed: " + ex.Message);
+                }
+            });
 
             thread.Start();
 
@@ -1968,7 +1982,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
         }
 
         #endregion
-        private async void Calculate_All_OutboundQty_Thread(bool everything)
+        private void Calculate_All_OutboundQty_Thread(bool everything)
         {
             Cyrivel.Core.Helpers.LogHelper Logger = new Cyrivel.Core.Helpers.LogHelper()
             {
@@ -2004,7 +2018,12 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                      }, splitOn: "ReceivingSerialId")
                                     .ToList();
 
-                var serials = serialLookup.ToList();
+                var serials = serialLookup.GroupBy(x => x.ItemSerialId).Select(g =>
+                {
+                    var groupedSerial = g.First();
+                    groupedSerial.a_receiving_serial = g.Select(s => s.a_receiving_serial.Single()).ToList();
+                    return groupedSerial;
+                }).ToList();
 
                 foreach (a_item_serial serial in serials.ToList())
                 {
