@@ -72,7 +72,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                             if (discrepancyOrder != null)
                             {
                                 //find serial  
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (!string.IsNullOrEmpty(serial.EpcNo) && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                                 if (sn != null)
                                 {
                                     var discrepancyDetail = discrepancyOrder.a_discrepancy_detail.FirstOrDefault(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive && (x.ReceivedQty - x.PutawayQty) > 0);
@@ -87,7 +87,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                         }
                                         else
                                         {
-                                            discrepancySerial = discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
+                                            discrepancySerial = discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial != null && x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
                                         }
 
                                         if (discrepancySerial != null)
@@ -112,6 +112,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
 
                                             //update serial bin
                                             sn.BinId = bin.BinId;
+                                            sn.a_bin = db.a_bin.Find(bin.BinId);
 
                                             //update count to new bin
                                             InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -126,10 +127,28 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                 UpdatePalletBin(sn.ItemSerialId, sn.BinId);
                                             }
                                         }
+                                        else
+                                        {
+                                            db.ChangeTracker.DetectChanges();
+                                            await db.SaveChangesAsync();
+                                            resp.Success = false;
+                                            resp.Message = "Serial: " + serial.SerialNo + " not found in order " + discrepancyOrder.DiscrepancyRefNo;
+                                            return new JsonResult(resp);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        db.ChangeTracker.DetectChanges();
+                                        await db.SaveChangesAsync();
+                                        resp.Success = false;
+                                        resp.Message = "Serial: " + serial.SerialNo + " not found in order " + discrepancyOrder.DiscrepancyRefNo;
+                                        return new JsonResult(resp);
                                     }
                                 }
                                 else
                                 {
+                                    db.ChangeTracker.DetectChanges();
+                                    await db.SaveChangesAsync();
                                     resp.Success = false;
                                     resp.Message = "Serial: " + serial.SerialNo + " not found";
                                     return new JsonResult(resp);
@@ -156,6 +175,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                             }
                             else
                             {
+                                db.ChangeTracker.DetectChanges();
+                                await db.SaveChangesAsync();
                                 resp.Success = false;
                                 resp.Message = "Delivery order " + serial.OrderNo + " not found";
                                 return new JsonResult(resp);
