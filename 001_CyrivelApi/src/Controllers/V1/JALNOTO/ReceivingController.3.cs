@@ -451,7 +451,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
 
                                     if (orderDetail.a_receiving_serial != null)
                                     {
-                                        foreach (var serial in orderDetail.a_receiving_serial.Where(x => x.IsReceived).ToList())
+                                        foreach (var serial in orderDetail.a_receiving_serial.Where(x => !x.IsReceived).ToList())
                                         {
                                             serial.IsActive = false;
                                             serial.DeactivatedBy = _userService.GetUserId();
