@@ -54,7 +54,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                             var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (!string.IsNullOrEmpty(serial.EpcNo) && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode) Logger.Log(compId, "Normal Receiving", "Serial Processing [Serial: " + sn.Serial + "]");
@@ -87,7 +87,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                     InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                     InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                     InventoryHelper.UpdateItemMasterSummary(sn.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
-                                    InventoryHelper.UpdateSerialBinTransaction(transactionId, "Receiving", sn.ItemSerialId, (sn.IsPallet) ? sn.Packages.Value : 0, null, sn.BinId, sn.Qty, sn.a_bin.a_zone.WarehouseId, _userService.GetUserId(), String.Empty, TransactionType.NORMAL_RECEIVING, receivingSerial.ReceivingSerialId);
+                                    InventoryHelper.UpdateSerialBinTransaction(transactionId, "Receiving", sn.ItemSerialId, (sn.IsPallet) ? sn.Packages.Value : 0, null, sn.BinId, sn.Qty, sn.a_bin.a_zone.WarehouseId, _userService.GetUserId(), String.Empty, TransactionType.NORMAL_RECEIVING, receivingSerial?.ReceivingSerialId);
                                     sn.IsReceived = true;
                                 }
                                 else
@@ -95,6 +95,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                     resp.Success = false;
                                     resp.Message = "Serial: " + serial.SerialNo + " not found";
                                     if (_userService.GetUserCompany().EnableDebugMode) { }
+                                    db.ChangeTracker.DetectChanges();
+                                    await db.SaveChangesAsync();
                                     return new JsonResult(resp);
                                 }
                             }
@@ -182,6 +184,12 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                         }
                                                     }
                                                 }
+                                            }
+                                            else
+                                            {
+                                                resp.Success = false;
+                                                resp.Message = "Item code: " + receivingList.ReceivingDetail.ItemMasterCode + " not found on receiving order";
+                                                return new JsonResult(resp);
                                             }
                                         }
                                         else
