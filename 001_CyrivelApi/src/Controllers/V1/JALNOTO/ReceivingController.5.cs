@@ -176,20 +176,23 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                         itemSerial.ReceivedBy = _userService.GetUserId();
                                         itemSerial.ReceivedDate = System.DateTime.Now;
 
-                                        TransactionModel t = new TransactionModel()
+                                        if (receivingSerial != null)
                                         {
-                                            ItemSerialId = itemSerial.ItemSerialId,
-                                            TransactionId = receivingSerial.ReceivingSerialId,
-                                            Qty = receivingSerial.Qty,
-                                            ItemMasterId = itemSerial.ItemMasterId,
-                                            WarehouseId = writeWarehouse.WarehouseId,
-                                            OriginBin = itemSerial.a_bin.BinId,
-                                            OriginZone = itemSerial.a_bin.a_zone.ZoneId,
-                                            OriginWarehouse = itemSerial.a_bin.a_zone.WarehouseId,
-                                            TransactionType = TransactionType.Receive
-                                        };
+                                            TransactionModel t = new TransactionModel()
+                                            {
+                                                ItemSerialId = itemSerial.ItemSerialId,
+                                                TransactionId = receivingSerial.ReceivingSerialId,
+                                                Qty = receivingSerial.Qty,
+                                                ItemMasterId = itemSerial.ItemMasterId,
+                                                WarehouseId = writeWarehouse.WarehouseId,
+                                                OriginBin = itemSerial.a_bin.BinId,
+                                                OriginZone = itemSerial.a_bin.a_zone.ZoneId,
+                                                OriginWarehouse = itemSerial.a_bin.a_zone.WarehouseId,
+                                                TransactionType = TransactionType.Receive
+                                            };
 
-                                        transactionList.Add(t);
+                                            transactionList.Add(t);
+                                        }
                                         writeSerial.Add(itemSerial);
                                     }
                                     else
