@@ -79,9 +79,9 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                 return header;
                             });
 
-                        List<a_delivery_order_serial> deliverySerialList = conn.Query(serialSql, serialCbFunc, new { Serials = receivingList.ItemSerialList.Select(x => x.DeliveryOrderSerialId) }, splitOn: "DeliveryOrderDetailId, DeliveryOrderId, PickingSerialId, ItemSerialId, BinId, ZoneId").ToList();
+                        List<a_delivery_order_serial> deliverySerialList = conn.Query(serialSql, serialCbFunc, new { Serials = receivingList.ItemSerialList.Select(x => x.DeliveryOrderSerialId) }, splitOn: "DeliveryOrderDetailId, DeliveryOrderId, PickingSerialId, ItemSerialId, BinId, ZoneId").Where(x => !x.IsReceived).ToList();
 
-                        if (deliverySerialList != null)
+                        if (deliverySerialList.Count > 0)
                         {
                             var receivedSerials = deliverySerialList.ToList();
                             deliverySerialList.ForEach(x =>
@@ -153,10 +153,10 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                             
                             conn.BulkMerge(doList).AlsoBulkMerge(x => x.a_delivery_order_detail);
 
-                            var summaryList = receivingList.ItemSerialList.GroupBy(x => new  { Id = x.ItemMasterId }).Select(s => new SummaryModel() {
+                            var summaryList = receivedSerials.GroupBy(x => new  { Id = x.a_picking_serial.a_item_serial.ItemMasterId }).Select(s => new SummaryModel() {
                                 Bin = receivingBin,
-                                ItemMasterId = s.FirstOrDefault().ItemMasterId,
-                                TotalQty = s.Sum(a => a.Qty)
+                                ItemMasterId = s.FirstOrDefault().a_picking_serial.a_item_serial.ItemMasterId,
+                                TotalQty = s.Sum(a => a.a_picking_serial.Qty)
                             }).ToList();
 
                             var transList = receivedSerials.Select(y => new TransactionModel() {
