@@ -67,7 +67,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                 int? receivingBinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true, false, false);
                                 if (receivingBinId.HasValue == true)
                                 {
-                                    a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == deliveryOrder.a_order.WarehouseId && x.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId == compId);
+                                    a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (!string.IsNullOrEmpty(serial.EpcNo) && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == deliveryOrder.a_order.WarehouseId && x.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId == compId);
                                     if (sn != null)
                                     {
                                         if (this._userService.GetUserCompany().EnableDebugMode == true)
@@ -85,7 +85,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                             }
                                             else
                                             {
-                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived == false && y.IsPutaway == false && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived == false && y.IsPutaway == false && y.a_packing_serial != null && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
 
                                             if (pickedSerial != null)
@@ -103,6 +103,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                 sn.IsReceived = true;
                                                 int currentBinId = sn.BinId;
                                                 sn.BinId = receivingBinId.Value;
+                                                db.ChangeTracker.DetectChanges();
 
                                                 InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                 InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -128,10 +129,29 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                     UpdatePalletBin(sn.ItemSerialId, sn.BinId);
                                                 }
                                             }
+                                            else
+                                            {
+                                                db.ChangeTracker.DetectChanges();
+                                                await db.SaveChangesAsync();
+                                                resp.Success = false;
+                                                resp.Message = "Serial: " + serial.SerialNo + " not found in order " + deliveryOrder.DeliveryRefNo;
+                                                return new JsonResult(resp);
+                                            }
+                                        }
+                                        else
+                                        {
+                                            db.ChangeTracker.DetectChanges();
+                                            await db.SaveChangesAsync();
+                                            resp.Success = false;
+                                            resp.Message = "Serial: " + serial.SerialNo + " not found in order " + deliveryOrder.DeliveryRefNo;
+                                            return new JsonResult(resp);
                                         }
                                     }
                                     else
                                     {
+                                        db.ChangeTracker.DetectChanges();
+                                        await db.SaveChangesAsync();
+
                                         resp.Success = false;
                                         resp.Message = "Serial: " + serial.SerialNo + " not found";
                                         if (this._userService.GetUserCompany().EnableDebugMode == true)
