@@ -79,6 +79,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                     if (serialList != null)
                     {
                         string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                        var dbTran = db.Database.BeginTransaction();
                         //loop thru serial list
                         foreach (var serial in serialList)
                         {
@@ -86,7 +87,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
 
                             if (deliveryOrder != null)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (!string.IsNullOrEmpty(serial.EpcNo) && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode) Logger.Log(compId, "Transfer Putaway", "Serial Processing [Serial: " + sn.Serial + "]");
@@ -101,7 +102,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                         }
                                         else
                                         {
-                                            pickedSerial = detail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                            pickedSerial = detail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial != null && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                         }
 
                                         if (pickedSerial != null)
@@ -143,12 +144,30 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                 UpdatePalletBin(sn.ItemSerialId, sn.BinId);
                                             }
                                         }
+                                        else
+                                        {
+                                            resp.Success = false;
+                                            resp.Message = "Serial: " + serial.SerialNo + " not found in order " + deliveryOrder.DeliveryRefNo;
+                                            dbTran.Rollback();
+                                            dbTran.Dispose();
+                                            return new JsonResult(resp);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        resp.Success = false;
+                                        resp.Message = "Serial: " + serial.SerialNo + " not found in order " + deliveryOrder.DeliveryRefNo;
+                                        dbTran.Rollback();
+                                        dbTran.Dispose();
+                                        return new JsonResult(resp);
                                     }
                                 }
                                 else
                                 {
                                     resp.Success = false;
                                     resp.Message = "Serial: " + serial.SerialNo + " not found";
+                                    dbTran.Rollback();
+                                    dbTran.Dispose();
 
                                     return new JsonResult(resp);
                                 }
@@ -171,6 +190,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
 
                         db.ChangeTracker.DetectChanges();
                         await db.SaveChangesAsync();
+                        dbTran.Commit();
+                        dbTran.Dispose();
 
                         using (var context = new CyrivelDataEntities())
                         {
