@@ -226,7 +226,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
 
                                 if(receivingBinId != null)
                                 {
-                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived == false && x.IsActive == true 
+                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (!string.IsNullOrEmpty(serial.EpcNo) && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == false && x.IsActive == true 
                                                                         && x.a_bin.a_zone.WarehouseId == order.a_delivery_order.a_order.WarehouseId);
 
                                     if(sn != null)
@@ -245,7 +245,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                             {
                                                 // serial is package
 
-                                                discrepancySerial = detail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = detail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial != null && x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
 
                                             if (discrepancySerial != null)
@@ -268,6 +268,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                 int fromWarehouseId = sn.a_bin.a_zone.WarehouseId;
 
                                                 sn.BinId = receivingBinId.Value;
+                                                db.ChangeTracker.DetectChanges();
 
                                                 InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                 InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -283,10 +284,28 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                     UpdatePalletBin(sn.ItemSerialId, sn.BinId);
                                                 }
                                             }
+                                            else
+                                            {
+                                                db.ChangeTracker.DetectChanges();
+                                                await db.SaveChangesAsync();
+                                                resp.Success = false;
+                                                resp.Message = "Serial: " + serial.SerialNo + " not found in order " + order.DiscrepancyRefNo;
+                                                return new JsonResult(resp);
+                                            }
+                                        }
+                                        else
+                                        {
+                                            db.ChangeTracker.DetectChanges();
+                                            await db.SaveChangesAsync();
+                                            resp.Success = false;
+                                            resp.Message = "Serial: " + serial.SerialNo + " not found in order " + order.DiscrepancyRefNo;
+                                            return new JsonResult(resp);
                                         }
                                     }
                                     else
                                     {
+                                        db.ChangeTracker.DetectChanges();
+                                        await db.SaveChangesAsync();
                                         resp.Success = false;
                                         resp.Message = "Serial: " + serial.SerialNo + " not found";
 
@@ -300,6 +319,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                 }
                                 else
                                 {
+                                    db.ChangeTracker.DetectChanges();
+                                    await db.SaveChangesAsync();
                                     resp.Success = false;
                                     resp.Message = "Receiving bin not found";
 
@@ -324,6 +345,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                             }
                             else
                             {
+                                db.ChangeTracker.DetectChanges();
+                                await db.SaveChangesAsync();
                                 resp.Success = false;
                                 resp.Message = "Delivery order " + serial.OrderNo + " not found";
 
