@@ -182,6 +182,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                         };
                                         //Add to the response list
                                         jios.Add(jio);
+                                        break;
                                     }
                                 }
                             }
