@@ -72,9 +72,9 @@ namespace Cyrivel.Api.Controllers.V1.Keysight
                                 int po_line_number = 0;
                                 int releaseNum = 0;
                                 int shipNum = 0;
-                                int.TryParse(o.PO_LINE_NUM.Trim(), out po_line_number);
-                                int.TryParse(o.RELEASE_NUM.Trim(), out releaseNum);
-                                int.TryParse(o.PO_SHIP_NUM.Trim(), out shipNum);
+                                int.TryParse(o.PO_LINE_NUM?.Trim(), out po_line_number);
+                                int.TryParse(o.RELEASE_NUM?.Trim(), out releaseNum);
+                                int.TryParse(o.PO_SHIP_NUM?.Trim(), out shipNum);
 
                                 // process item master
                                 string item_master = string.IsNullOrEmpty(o.ITEM_NUMBER) || o.ITEM_NUMBER.ToLower() == "null" ? db.a_item_master.Any(x => x.IsActive && x.Code.ToLower().Contains("expand")) ? db.a_item_master.FirstOrDefault(x => x.IsActive && x.Code.ToLower().Contains("expand")).Code : "expand" : o.ITEM_NUMBER;
@@ -417,13 +417,10 @@ namespace Cyrivel.Api.Controllers.V1.Keysight
 
                                                 // update inventory
                                                 await db.SaveChangesAsync();
-                                                if (_userService.GetUserCompany().EnableDebugMode)
-                                                {
-                                                    InventoryHelper.UpdateWarehouseSummary(StandardHelper.GetWarehouseIdByBin(newSerial.BinId), (int)newSerial.ItemMasterId, (int)newSerial.ItemUomId, newSerial.Qty);
-                                                    InventoryHelper.UpdateBinSummary(newSerial.BinId, (int)newSerial.ItemMasterId, (int)newSerial.ItemUomId, newSerial.Qty);
-                                                    InventoryHelper.UpdateZoneSummary(StandardHelper.GetZoneIdByBin(newSerial.BinId), (int)newSerial.ItemMasterId, (int)newSerial.ItemUomId, newSerial.Qty);
-                                                    InventoryHelper.UpdateItemMasterSummary(StandardHelper.GetCompanyIdByBin(newSerial.BinId), (int)newSerial.ItemMasterId, (int)newSerial.ItemUomId, newSerial.Qty);
-                                                }
+                                                InventoryHelper.UpdateWarehouseSummary(StandardHelper.GetWarehouseIdByBin(newSerial.BinId), (int)newSerial.ItemMasterId, (int)newSerial.ItemUomId, newSerial.Qty);
+                                                InventoryHelper.UpdateBinSummary(newSerial.BinId, (int)newSerial.ItemMasterId, (int)newSerial.ItemUomId, newSerial.Qty);
+                                                InventoryHelper.UpdateZoneSummary(StandardHelper.GetZoneIdByBin(newSerial.BinId), (int)newSerial.ItemMasterId, (int)newSerial.ItemUomId, newSerial.Qty);
+                                                InventoryHelper.UpdateItemMasterSummary(StandardHelper.GetCompanyIdByBin(newSerial.BinId), (int)newSerial.ItemMasterId, (int)newSerial.ItemUomId, newSerial.Qty);
                                                 // track serial
                                                 InventoryHelper.UpdateSerialTransaction(pairingId, $"Ad-Hoc Pairing", newSerial.ItemSerialId, newSerial.IsPallet ? (int)newSerial.Packages : 0, newSerial.Qty, w.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Receive, newSerial.ItemSerialId);
 
@@ -479,6 +476,8 @@ namespace Cyrivel.Api.Controllers.V1.Keysight
                             {
                                 response.Success = false;
                                 response.Message = "Order number not found";
+                                hasError = true;
+                                message += "Order number not found\n ";
                                 if (_userService.GetUserCompany().EnableDebugMode)
                                 {
                                     lh.Log(_userService.GetUserCompanyId(), "Receiving", $"Error: [{response.Message}]", null);
