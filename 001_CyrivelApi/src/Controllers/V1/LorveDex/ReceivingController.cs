@@ -217,23 +217,26 @@ namespace Cyrivel.Api.Controllers.V1.LorveDex
                                         thisSerial.ReceivedBy = _userService.GetUserId();
                                         thisSerial.ReceivedDate = DateTime.Now;
 
-                                        TransactionModel transaction = new TransactionModel()
+                                        if (receivingSerial != null)
                                         {
-                                            ItemSerialId = thisSerial.ItemSerialId,
-                                            TransactionId = receivingSerial.ReceivingSerialId,
-                                            Qty = receivingSerial.Qty,
-                                            ItemMasterId = thisSerial.ItemMasterId,
-                                            WarehouseId = wareHouse.WarehouseId,
-                                            OriginBin = thisSerial.a_bin.BinId,
-                                            DestinationBin = thisSerial.a_bin.BinId,
-                                            OriginZone = thisSerial.a_bin.a_zone.ZoneId,
-                                            DestinationZone = thisSerial.a_bin.a_zone.ZoneId,
-                                            OriginWarehouse = thisSerial.a_bin.a_zone.WarehouseId,
-                                            DestinationWarehouse = thisSerial.a_bin.a_zone.WarehouseId,
-                                            TransactionType = TransactionType.ReceivingSerial,
-                                            Remark = receivingSerial.a_receiving_detail.a_receiving.ReceivingRefNo
-                                        };
-                                        transactions.Add(transaction);
+                                            TransactionModel transaction = new TransactionModel()
+                                            {
+                                                ItemSerialId = thisSerial.ItemSerialId,
+                                                TransactionId = receivingSerial.ReceivingSerialId,
+                                                Qty = receivingSerial.Qty,
+                                                ItemMasterId = thisSerial.ItemMasterId,
+                                                WarehouseId = wareHouse.WarehouseId,
+                                                OriginBin = thisSerial.a_bin.BinId,
+                                                DestinationBin = thisSerial.a_bin.BinId,
+                                                OriginZone = thisSerial.a_bin.a_zone.ZoneId,
+                                                DestinationZone = thisSerial.a_bin.a_zone.ZoneId,
+                                                OriginWarehouse = thisSerial.a_bin.a_zone.WarehouseId,
+                                                DestinationWarehouse = thisSerial.a_bin.a_zone.WarehouseId,
+                                                TransactionType = TransactionType.ReceivingSerial,
+                                                Remark = receivingSerial.a_receiving_detail.a_receiving.ReceivingRefNo
+                                            };
+                                            transactions.Add(transaction);
+                                        }
 
                                         receivedSerials.Add(thisSerial);
                                     }
@@ -506,7 +509,7 @@ namespace Cyrivel.Api.Controllers.V1.LorveDex
 
                         if (cancelSerialTransactions.Any())
                         {
-                            using (DbConnection conn = db.Database.Connection)
+                            DbConnection conn = db.Database.Connection;
                             {
                                 conn.Open();
                                 // Begin Transaction
@@ -531,6 +534,7 @@ namespace Cyrivel.Api.Controllers.V1.LorveDex
                                         throw;
                                     }
                                 }
+                                conn.Close();
                             }
                         }
                         #endregion
