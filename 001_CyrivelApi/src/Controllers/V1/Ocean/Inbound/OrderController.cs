@@ -138,6 +138,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                             
                             a_delivery_order do_header = null;
                             List<a_delivery_order_detail> do_details = new List<a_delivery_order_detail>();
+                            int lineCompanyId = _userService.GetUserCompanyId();
                             foreach (JsonDataClass.Pelvilix.DODNDetailFormat line in record.Details)
                             {
                                 if (string.IsNullOrEmpty(line.SupplierRefNo))
@@ -158,7 +159,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                 }
                                 else if (line.CtnNumber != "0")
                                 {
-                                    if (db.a_receiving_detail.Any(s => s.IsActive && s.CtnNumber == line.CtnNumber))
+                                    if (db.a_receiving_detail.Any(s => s.IsActive && s.CtnNumber == line.CtnNumber && !db.a_receiving.Any(r => r.ReceivingId == s.ReceivingId && r.ReceivingRefNo == record.ReceivingRefNo && r.CompanyId == lineCompanyId && r.IsActive)))
                                     {
                                         new_response = new DetailedResponseFormat();
                                         new_response.Identifier = line.LineNo;
@@ -226,7 +227,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                 {
                                     if (do_header == null & valid_transaction)
                                     {
-                                        do_header = await db.a_delivery_order.FirstOrDefaultAsync(s => s.DeliveryRefNo == line.LineRemark);
+                                        do_header = await db.a_delivery_order.FirstOrDefaultAsync(s => s.DeliveryRefNo == line.LineRemark && s.a_order.CompanyId == lineCompanyId);
                                     }
                                     if (do_header != null & valid_transaction && line.LineRemark == do_header.DeliveryRefNo)
                                     {
