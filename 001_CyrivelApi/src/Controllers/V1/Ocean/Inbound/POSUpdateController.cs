@@ -141,6 +141,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                             bool valid_transaction = true;
                             a_delivery_order do_header = null;
                             var do_details = new List<a_delivery_order_detail>();
+                            int doCompanyId = _userService.GetUserCompanyId();
 
                             foreach (DODNDetailFormat line in record.Details)
                             {
@@ -160,7 +161,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                     new_response.Message = "Error! CtnNumber cannot be empty!";
                                     resp.responseDetail.Add(new_response);
                                 }
-                                else if (line.CtnNumber != "0" && db.a_receiving_detail.Any(s => s.IsActive && s.CtnNumber == line.CtnNumber))
+                                else if (line.CtnNumber != "0" && db.a_receiving_detail.Any(s => s.IsActive && s.CtnNumber == line.CtnNumber && !db.a_receiving.Any(r => r.ReceivingId == s.ReceivingId && r.ReceivingRefNo == record.ReceivingRefNo && r.CompanyId == doCompanyId && r.IsActive)))
                                 {
                                     //If CtnNumber is provided and not '0' then need to check duplicated CtnNumber
                                     new_response = new DetailedResponseFormat();
@@ -230,7 +231,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                     if (do_header == null && valid_transaction)
                                     {
                                         //If do_header is empty, find and load do_header based on LineRemark = DeliveryRefNo
-                                        do_header = await db.a_delivery_order.FirstOrDefaultAsync(s => s.DeliveryRefNo == line.LineRemark);
+                                        do_header = await db.a_delivery_order.FirstOrDefaultAsync(s => s.DeliveryRefNo == line.LineRemark && s.a_order.CompanyId == doCompanyId);
                                     }
                                     if (do_header != null && valid_transaction && line.LineRemark == do_header.DeliveryRefNo)
                                     {
