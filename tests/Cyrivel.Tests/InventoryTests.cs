@@ -37,6 +37,29 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Bridenix_disposal_refused_for_an_unknown_serial_leaves_the_listed_serial_in_stock()
+        {
+            Grant("Disposal", "Get");
+            string wh = Unique("WH"), serial = Unique("SN"), reason = Unique("RS");
+            long warehouseId = Warehouse(wh);
+            long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), warehouseId));
+            Insert("a_dispose_reason", new { CompanyId, Code = reason, Description = reason, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject refused = await CallAsync(client, HttpMethod.Post, "/api/v1/bridenix/Disposal/CreateDisposalOrder", new
+            {
+                Warehouse = new { Code = wh },
+                Reason = reason,
+                Remark = "broken",
+                ItemSerialList = new[] { new { SerialNo = serial, DisposeQty = 1 }, new { SerialNo = Unique("SN"), DisposeQty = 1 } }
+            });
+
+            Assert.False((bool)refused["success"], refused.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsDisposalTransit = 1", new { serialId }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_disposal_serial WHERE ItemSerialId = @serialId", new { serialId }));
+        }
+
+        [Fact]
         public async Task Sync_lists_every_serial_with_its_bin_and_warehouse()
         {
             Grant("Data", "Synchronize");
