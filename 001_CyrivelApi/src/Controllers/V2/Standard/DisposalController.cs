@@ -522,6 +522,18 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             {
                                 foreach (JsonItemSerial serial in serialList)
                                 {
+                                    if (!serials.Any(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) &&
+                                        x.IsActive && x.IsReceived && !x.IsPicked && !x.IsDisposed && !x.IsTransferTransit && !x.IsDisposalTransit && !x.IsMissing))
+                                    {
+                                        resp.Success = false;
+                                        resp.Message = "Serial: " + serial.SerialNo + " not found";
+                                        if (_userService.GetUserCompany().EnableDebugMode)
+                                            Logger.Log(_userService.GetUserCompanyId(), "Disposal", "Error: [" + resp.Message + "]");
+                                        return new JsonResult(resp);
+                                    }
+                                }
+                                foreach (JsonItemSerial serial in serialList)
+                                {
                                     var sn = serials.LastOrDefault(x =>
                                         x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId &&
                                         (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) &&
