@@ -95,6 +95,105 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Jalnoto_merge_adds_a_serial_of_the_same_sku_to_the_target_and_refuses_one_of_another_sku()
+        {
+            Grant("JALNOTOMergeSplit", "Post");
+            string wh = Unique("WH"), target = Unique("SN"), same = Unique("SN"), other = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            var otherSku = Sku(Unique("SKU"));
+            long targetId = Insert("a_item_serial", new { Serial = target, EncodedEPC = target, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            Insert("a_item_serial", new { Serial = same, EncodedEPC = same, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 3, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long otherId = Insert("a_item_serial", new { Serial = other, EncodedEPC = other, ItemMasterId = otherSku.Item, ItemUomId = otherSku.Uom, BinId = bin, Qty = 2, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject refused = await CallAsync(client, HttpMethod.Put, "/api/v1/jalnoto/MergeSplit/UpdateMergeSerial", new { Warehouse = new { Code = wh }, Serial = target, ItemSerialList = new[] { new { SerialNo = other } } });
+            Assert.False((bool)refused["success"]);
+
+            JObject merged = await CallAsync(client, HttpMethod.Put, "/api/v1/jalnoto/MergeSplit/UpdateMergeSerial", new { Warehouse = new { Code = wh }, Serial = target, ItemSerialList = new[] { new { SerialNo = same } } });
+            Assert.True((bool)merged["success"], merged.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @targetId AND Qty = 8 AND IsActive = 1", new { targetId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @otherId AND Qty = 2 AND IsActive = 1", new { otherId }));
+        }
+
+        [Fact]
+        public async Task Jalnoto_shipment_order_keeps_the_unit_on_its_line_adds_a_repeated_sku_to_it_and_saves_nothing_for_an_unknown_sku()
+        {
+            string wh = Unique("WH"), orderNo = Unique("SO"), refused = Unique("SO"), code = Unique("SKU");
+            Warehouse(wh);
+            var sku = Sku(code);
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/jalnoto/Picking/CreateShipmentOrder", new
+            {
+                OrderNo = orderNo, Warehouse = new { Code = wh }, OrderDetails = new[] { new { ItemMasterCode = code, ItemUomCode = "PCS", OrderQty = 2 }, new { ItemMasterCode = code, ItemUomCode = "PCS", OrderQty = 3 } }
+            });
+            Assert.True((bool)created["success"], created.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.RefNo = @orderNo", new { orderNo }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.RefNo = @orderNo AND d.ItemUomId = @uom AND d.Qty = 5", new { orderNo, uom = sku.Uom }));
+
+            JObject unknown = await CallAsync(client, HttpMethod.Post, "/api/v1/jalnoto/Picking/CreateShipmentOrder", new
+            {
+                OrderNo = refused, Warehouse = new { Code = wh }, OrderDetails = new[] { new { ItemMasterCode = code, ItemUomCode = "PCS", OrderQty = 1 }, new { ItemMasterCode = Unique("SKU"), ItemUomCode = "PCS", OrderQty = 1 } }
+            });
+            Assert.False((bool)unknown["success"]);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @refused", new { refused }));
+        }
+
+        [Fact]
+        public async Task Jalnoto_issuance_by_document_issues_the_delivery_order_and_answers_success()
+        {
+            string wh = Unique("WH"), deliveryNo = Unique("DO");
+            long warehouseId = Warehouse(wh);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(Unique("SN"), sku, Bin(Unique("ISS"), warehouseId, issuance: true));
+            Scalar("UPDATE a_item_serial SET IsPicked = 1 WHERE ItemSerialId = @serialId", new { serialId });
+            var picking = PickingFor(warehouseId, sku, serialId, picked: true);
+            DeliveryOrderFor(deliveryNo, picking.Order, sku, serialId, picking.PickingSerial);
+            HttpClient client = await LoginAsync();
+
+            JObject issued = await CallAsync(client, HttpMethod.Put, "/api/v1/jalnoto/Issuance/UpdateDeliveryOrderByDoc", new { Warehouse = new { Code = wh }, OrderNo = deliveryNo });
+
+            Assert.True((bool)issued["success"], issued.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order d JOIN a_item_serial s ON s.ItemSerialId = @serialId WHERE d.DeliveryRefNo = @deliveryNo AND d.IsIssued = 1 AND s.IsIssued = 1", new { deliveryNo, serialId }));
+        }
+
+        [Fact]
+        public async Task Jalnoto_issuance_by_serials_leaves_the_delivery_order_open_while_an_earlier_line_is_unissued()
+        {
+            string wh = Unique("WH");
+            long warehouseId = Warehouse(wh);
+            var sku = Sku(Unique("SKU"));
+            long bin = Bin(Unique("ISS"), warehouseId, issuance: true);
+            long order = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("SO"), IsActive = 1, IsReserved = 1, IsPicked = 1, CreatedBy = 1 });
+            long orderDetail = Insert("a_order_detail", new { OrderId = order, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReservedQty = 2, PickedQty = 2, IsActive = 1, CreatedBy = 1 });
+            long picking = Insert("a_picking", new { WarehouseId = warehouseId, OrderId = order, RefNo = Unique("PK"), IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+            long pickingDetail = Insert("a_picking_detail", new { PickingId = picking, OrderDetailId = orderDetail, Qty = 2, PickedQty = 2, IsActive = 1, CreatedBy = 1 });
+            long delivery = Insert("a_delivery_order", new { OrderId = order, DeliveryRefNo = Unique("DO"), IsActive = 1, CreatedBy = 1 });
+            long DeliverySerial()
+            {
+                long serialId = Serial(Unique("SN"), sku, bin);
+                Scalar("UPDATE a_item_serial SET IsPicked = 1 WHERE ItemSerialId = @serialId", new { serialId });
+                long pickingSerial = Insert("a_picking_serial", new { PickingDetailId = pickingDetail, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+                long detail = Insert("a_delivery_order_detail", new { DeliveryOrderId = delivery, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 });
+                return Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = detail, PickingSerialId = pickingSerial, ItemSerialId = serialId });
+            }
+            DeliverySerial();
+            long last = DeliverySerial();
+            HttpClient client = await LoginAsync();
+
+            JObject issued = await CallAsync(client, HttpMethod.Put, "/api/v1/jalnoto/Issuance/UpdateDeliveryOrderBySerials", new
+            {
+                Warehouse = new { Code = wh }, ItemSerialList = new[] { new { DeliveryOrderSerialId = last } }, IssuanceDetail = new { IsExport = false, VehicleNo = Unique("V") }
+            });
+
+            Assert.True((bool)issued["success"], issued.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order_serial ds JOIN a_picking_serial ps ON ps.PickingSerialId = ds.PickingSerialId WHERE ds.DeliveryOrderSerialId = @last AND ps.IsIssued = 1", new { last }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order WHERE DeliveryOrderId = @delivery AND IsIssued = 0 AND VehicleId IS NULL", new { delivery }));
+        }
+
+        [Fact]
         public async Task Valrito_epc_query_flags_a_fixed_asset_scanned_for_a_d_location_as_invalid()
         {
             Grant("Serials", "GetAll");
