@@ -305,7 +305,10 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                                         x.IsDisposed == false &&
                                                         x.IsDisposalTransit == false &&
                                                         x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId &&
-                                                        x.ParentSerialId == null);
+                                                        x.ParentSerialId == null &&
+                                                        x.ItemSerialId != existSerial.ItemSerialId &&
+                                                        x.ItemMasterId == existSerial.ItemMasterId &&
+                                                        x.ItemUomId == existSerial.ItemUomId);
 
 
                                 if (sn != null)
