@@ -549,6 +549,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.GetAllPickingOrders.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (var db = new CyrivelDataEntities())
+                using (var transaction = db.Database.BeginTransaction())
                 {
                     var itemMasterList = await db.a_item_master.ToListAsync();
                     var uomMasterList = await db.a_item_uom.ToListAsync();
@@ -621,6 +622,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             return new JsonResult(resp);
                                         }
                                     }
+                                    transaction.Commit();
                                     resp.Success = true;
                                 }
                                 else
