@@ -613,6 +613,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                 if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Read.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     using (var db = new CyrivelDataEntities())
+                    using (var transaction = db.Database.BeginTransaction())
                     {
                         //fetch all sku master list
                         var itemMasterList = await db.a_item_master.ToListAsync();
@@ -700,6 +701,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                             await db.SaveChangesAsync();
                                         }
                                     }
+                                    transaction.Commit();
                                     resp.Success = true;
                                 }
                                 else
