@@ -947,6 +947,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     using (var db = new CyrivelDataEntities())
+                    using (var transaction = db.Database.BeginTransaction())
                     {
                         var itemMasterList = await db.a_item_master.ToListAsync();
                         var uomMasterList = await db.a_item_uom.ToListAsync();
@@ -1032,6 +1033,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                         }
                                     }
 
+                                    transaction.Commit();
                                     resp.Success = true;
                                 }
                                 else
