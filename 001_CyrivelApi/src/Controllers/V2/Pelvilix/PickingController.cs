@@ -786,6 +786,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 if (Core.Helpers.AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Get.ToString(), ControllerType.Order.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     using (var db = new CyrivelDataEntities())
+                    using (var transaction = db.Database.BeginTransaction())
                     {
                         var itemMasterList = await db.a_item_master.ToListAsync();
                         var uomMasterList = await db.a_item_uom.ToListAsync();
@@ -863,6 +864,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                         }
                                     }
 
+                                    transaction.Commit();
                                     _localDataService.SaveLocalData(HttpContext, _userService.GetUserCompanyId(), _userService.GetUserId(), order, _userService.GetUsername(), "CreateShipmentOrder");
                                     resp.Success = true;
                                 }
