@@ -1132,11 +1132,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             return new JsonResult(resp);
         }
 
-        private async void UpdatePallet(long serialId, bool IsTransfer)
+        private void UpdatePallet(long serialId, bool IsTransfer)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
 
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
 
@@ -1155,7 +1155,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     }
 
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
