@@ -816,11 +816,11 @@ namespace Cyrivel.Api.Controllers.V2.Standard
             return new JsonResult(resp);
         }
 
-        private async void UpdatePallet(long serialId, bool IsTransfer)
+        private void UpdatePallet(long serialId, bool IsTransfer)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var itemSerials = await db.a_item_serial.ToListAsync();
+                var itemSerials = db.a_item_serial.ToList();
                 var childSerials = itemSerials.Where(x => x.ParentSerialId == serialId).ToList();
 
                 foreach (a_item_serial childSerial in childSerials)
@@ -838,7 +838,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                     }
 
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
