@@ -610,11 +610,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             return new JsonResult(resp);
         }
 
-        private async void UpdatePallet(long serialId, bool IsTransfer)
+        private void UpdatePallet(long serialId, bool IsTransfer)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var childSerials = (await db.a_item_serial.ToListAsync()).Where(x => x.ParentSerialId == serialId).ToList();
+                var childSerials = db.a_item_serial.ToList().Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerials)
                 {
                     if (!IsTransfer)
@@ -630,7 +630,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
 
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
 
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
                     if (childSerial.IsPallet)
                     {
                         UpdatePallet(childSerial.ItemSerialId, IsTransfer);
