@@ -355,18 +355,18 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             return new JsonResult(resp);
         }
 
-        private async void UpdatePalletBin(long serialId, int binId)
+        private void UpdatePalletBin(long serialId, int binId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerials)
                 {
                     childSerial.IsPicked = true;
                     childSerial.BinId = binId;
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet == true) { UpdatePalletBin(childSerial.ItemSerialId, binId); }
                 }
