@@ -606,9 +606,10 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                 foreach (var header in newDeliveryOrders)
                 {
+                    header.IsIssued = true;
                     foreach (var detail in header.a_delivery_order_detail.ToList())
                     {
-                        header.IsIssued = detail.a_delivery_order_serial.All(x => x.a_picking_serial.IsIssued && x.a_picking_serial.IsActive);
+                        header.IsIssued &= detail.a_delivery_order_serial.All(x => x.a_picking_serial.IsIssued && x.a_picking_serial.IsActive);
                     }
                     if (header.IsIssued)
                     {
