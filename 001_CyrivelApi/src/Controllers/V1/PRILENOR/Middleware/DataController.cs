@@ -909,9 +909,10 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                 //UPDATE IsIssued if all serial is issued
                 foreach (var dev in deliveryOrders)
                 {
+                    dev.IsIssued = true;
                     foreach (var boh in dev.a_delivery_order_detail.ToList())
                     {
-                        dev.IsIssued = boh.a_delivery_order_serial.All(x => (x.a_picking_serial.IsIssued && x.a_picking_serial.IsActive));
+                        dev.IsIssued &= boh.a_delivery_order_serial.All(x => (x.a_picking_serial.IsIssued && x.a_picking_serial.IsActive));
                     }
                     if (dev.IsIssued)
                     {
