@@ -434,6 +434,27 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Jalnoto_closing_a_receiving_order_keeps_the_received_serials_and_deactivates_the_ones_not_received()
+        {
+            Grant("Receiving", "Get");
+            string wh = Unique("WH"), orderNo = Unique("PO");
+            long warehouseId = Warehouse(wh), staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "PO", IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, GeneratedQty = 2, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+            long received = Serial(Unique("SN"), sku, staging), open = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = received, Qty = 1, IsActive = 1, IsPrinted = 1, IsReceived = 1, CreatedBy = 1 });
+            Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = open, Qty = 1, IsActive = 1, IsPrinted = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject closed = await CallAsync(client, HttpMethod.Post, "/api/v1/jalnoto/Receiving/UpdateReceivingOrderDoc", new { OrderNo = orderNo, DocType = "PO", UpdateType = "Close", Warehouse = new { Code = wh } });
+
+            Assert.True((bool)closed["success"], closed.ToString());
+            Assert.Equal("1 1,0 0", Scalar(@"SELECT GROUP_CONCAT(CONCAT_WS(' ', s.IsActive, r.IsActive) ORDER BY s.IsReceived DESC) FROM a_receiving_serial r
+                JOIN a_item_serial s ON s.ItemSerialId = r.ItemSerialId WHERE r.ReceivingDetailId = @detailId", new { detailId }));
+        }
+
+        [Fact]
         public async Task Obrinor_gantry_issue_out_issues_the_scanned_serials_for_the_user_and_fails_on_unknown_ids()
         {
             long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
