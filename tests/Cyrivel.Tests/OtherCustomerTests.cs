@@ -455,6 +455,31 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Jalnoto_delivery_order_receiving_sent_again_leaves_the_received_serial_where_it_was_put_away()
+        {
+            Grant("Receiving", "Update");
+            string to = Unique("WH"), deliveryNo = Unique("DO");
+            long fromId = Warehouse(Unique("WH")), toId = Warehouse(to);
+            long staging = Bin(Unique("RCV"), toId, receiving: true), shelf = Bin(Unique("SHF"), toId);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("ISS"), fromId, issuance: true), Qty = 1, IsActive = 1, IsIssued = 1, IsTransferTransit = 1, CreatedBy = 1, EntityId = 1 });
+            var picking = PickingFor(fromId, sku, serialId, picked: true);
+            var delivery = DeliveryOrderFor(deliveryNo, picking.Order, sku, serialId, picking.PickingSerial);
+            var body = new { Warehouse = new { Code = to, WarehouseId = toId }, ItemSerialList = new[] { new { DeliveryOrderSerialId = delivery.DeliveryOrderSerial, ItemMasterId = sku.Item, Qty = 1, OrderNo = deliveryNo } } };
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/jalnoto/Receiving/UpdateDeliveryOrderReceiving", body);
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 1 AND BinId = @staging", new { serialId, staging }));
+            Scalar("UPDATE a_item_serial SET BinId = @shelf WHERE ItemSerialId = @serialId", new { shelf, serialId });
+
+            await CallAsync(client, HttpMethod.Put, "/api/v1/jalnoto/Receiving/UpdateDeliveryOrderReceiving", body);
+
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND BinId = @shelf", new { serialId, shelf }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran_detail WHERE ItemSerialId = @serialId", new { serialId }));
+        }
+
+        [Fact]
         public async Task Obrinor_gantry_issue_out_issues_the_scanned_serials_for_the_user_and_fails_on_unknown_ids()
         {
             long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
