@@ -480,6 +480,30 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Jalnoto_discrepancy_receiving_counts_the_serial_in_the_receiving_bins_zone()
+        {
+            Grant("JALNOTO_Receiving", "Retrieve");
+            string to = Unique("WH"), serial = Unique("SN"), discrepancyNo = Unique("DIS");
+            long fromId = Warehouse(Unique("WH")), toId = Warehouse(to);
+            long staging = Bin(Unique("RCV"), toId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("ISS"), fromId, issuance: true), Qty = 1, IsActive = 1, IsIssued = 1, IsTransferTransit = 1, CreatedBy = 1, EntityId = 1 });
+            var picking = PickingFor(fromId, sku, serialId, picked: true);
+            var delivery = DeliveryOrderFor(Unique("DO"), picking.Order, sku, serialId, picking.PickingSerial);
+            long discrepancyId = Insert("a_discrepancy", new { CompanyId, WarehouseId = toId, DeliveryOrderId = delivery.DeliveryOrder, DiscrepancyRefNo = discrepancyNo, IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_discrepancy_detail", new { DiscrepancyId = discrepancyId, DeliveryOrderDetailId = Scalar("SELECT DeliveryOrderDetailId FROM a_delivery_order_serial WHERE DeliveryOrderSerialId = @id", new { id = delivery.DeliveryOrderSerial }), DiscrepancyQty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_discrepancy_serial", new { DiscrepancyDetailId = detailId, DeliveryOrderSerialId = delivery.DeliveryOrderSerial, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/jalnoto/Receiving/UpdateDiscrepancyOrderReceiving", new { Warehouse = new { Code = to }, ItemSerialList = new[] { new { SerialNo = serial, OrderNo = discrepancyNo } } });
+
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 1 AND BinId = @staging", new { serialId, staging }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_zone_summary z JOIN a_bin b ON b.ZoneId = z.ZoneId WHERE b.BinId = @staging AND z.ItemMasterId = @item AND z.Count = 1", new { staging, item = sku.Item }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_warehouse_summary WHERE WarehouseId = @toId AND ItemMasterId = @item AND Count = 1", new { toId, item = sku.Item }));
+        }
+
+        [Fact]
         public async Task Obrinor_gantry_issue_out_issues_the_scanned_serials_for_the_user_and_fails_on_unknown_ids()
         {
             long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
