@@ -504,6 +504,29 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Jalnoto_discrepancy_putaway_counts_the_serial_in_the_putaway_bins_zone()
+        {
+            Grant("Discrepancy", "Write");
+            string to = Unique("WH"), serial = Unique("SN"), discrepancyNo = Unique("DIS"), shelfCode = Unique("SHF");
+            long fromId = Warehouse(Unique("WH")), toId = Warehouse(to);
+            long staging = Bin(Unique("RCV"), toId, receiving: true), shelf = Bin(shelfCode, toId);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(serial, sku, staging);
+            var picking = PickingFor(fromId, sku, serialId, picked: true);
+            var delivery = DeliveryOrderFor(Unique("DO"), picking.Order, sku, serialId, picking.PickingSerial);
+            long discrepancyId = Insert("a_discrepancy", new { CompanyId, WarehouseId = toId, DeliveryOrderId = delivery.DeliveryOrder, DiscrepancyRefNo = discrepancyNo, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long detailId = Insert("a_discrepancy_detail", new { DiscrepancyId = discrepancyId, DeliveryOrderDetailId = Scalar("SELECT DeliveryOrderDetailId FROM a_delivery_order_serial WHERE DeliveryOrderSerialId = @id", new { id = delivery.DeliveryOrderSerial }), DiscrepancyQty = 1, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_discrepancy_serial", new { DiscrepancyDetailId = detailId, DeliveryOrderSerialId = delivery.DeliveryOrderSerial, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject putaway = await CallAsync(client, HttpMethod.Put, "/api/v1/jalnoto/Receiving/UpdateDiscrepancyOrderSerialBin", new { Warehouse = new { Code = to }, BinCode = shelfCode, ItemSerialList = new[] { new { SerialNo = serial, OrderNo = discrepancyNo } } });
+
+            Assert.True((bool)putaway["success"], putaway.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND BinId = @shelf", new { serialId, shelf }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_zone_summary z JOIN a_bin b ON b.ZoneId = z.ZoneId WHERE b.BinId = @shelf AND z.ItemMasterId = @item AND z.Count = 1", new { shelf, item = sku.Item }));
+        }
+
+        [Fact]
         public async Task Obrinor_gantry_issue_out_issues_the_scanned_serials_for_the_user_and_fails_on_unknown_ids()
         {
             long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
