@@ -1189,7 +1189,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                                     }
                                                     if (detail.a_receiving_serial != null)
                                                     {
-                                                        foreach (a_receiving_serial serial in detail.a_receiving_serial.Where(x => x.IsReceived).ToList())
+                                                        foreach (a_receiving_serial serial in detail.a_receiving_serial.Where(x => !x.IsReceived).ToList())
                                                         {
                                                             serial.IsActive = false;
                                                             serial.DeactivatedBy = _userService.GetUserId();
