@@ -944,7 +944,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                     if (orderDetail.a_receiving_serial != null)
                                     {
                                         // update serial status and item serial status 
-                                        foreach (var serial in orderDetail.a_receiving_serial.Where(x => x.IsReceived).ToList())
+                                        foreach (var serial in orderDetail.a_receiving_serial.Where(x => !x.IsReceived).ToList())
                                         {
                                             serial.IsActive = false;
                                             serial.DeactivatedBy = _userService.GetUserId();
