@@ -302,7 +302,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                             {
                                 if(StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true, false, false).HasValue)
                                 {
-                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == deliveryOrder.a_order.WarehouseId);
+                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == deliveryOrder.a_order.WarehouseId);
                                     if (sn != null)
                                     {
                                         if (_userService.GetUserCompany().EnableDebugMode)
@@ -318,11 +318,11 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
 
                                             if (!serial.IsPackage)
                                             {
-                                                pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_picking_serial != null && y.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
                                             else
                                             {
-                                                pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_packing_serial != null && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
 
                                             if (pickedSerial != null)
@@ -367,6 +367,18 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                                     UpdatePalletBin(sn.ItemSerialId, sn.BinId);
                                                 }
                                             }
+                                            else
+                                            {
+                                                resp.Success = false;
+                                                resp.Message = $"Serial: {serial.SerialNo} not found";
+                                                return new JsonResult(resp);
+                                            }
+                                        }
+                                        else
+                                        {
+                                            resp.Success = false;
+                                            resp.Message = $"Serial: {serial.SerialNo} not found";
+                                            return new JsonResult(resp);
                                         }
                                     }
                                     else
