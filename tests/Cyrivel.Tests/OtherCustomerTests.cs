@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -12,6 +13,13 @@ namespace Cyrivel.Tests
     {
         public OtherCustomerTests(CyrivelFactory factory) : base(factory)
         {
+        }
+
+        private static async Task<bool> EventuallyAsync(Func<bool> condition)
+        {
+            for (int i = 0; i < 50 && !condition(); i++)
+                await Task.Delay(200);
+            return condition();
         }
 
         [Fact]
@@ -376,6 +384,48 @@ namespace Cyrivel.Tests
                 JOIN a_delivery_order_serial ds ON ds.PickingSerialId = ps.PickingSerialId JOIN a_delivery_order_detail dd ON dd.DeliveryOrderDetailId = ds.DeliveryOrderDetailId
                 JOIN a_delivery_order d ON d.DeliveryOrderId = dd.DeliveryOrderId AND d.OrderId = o.OrderId
                 WHERE ps.ItemSerialId = @serialId AND o.WarehouseId = @warehouseId AND o.DocType = 'Auto' AND o.IsIssued = 1 AND o.Remark = 'charge' AND p.IsIssued = 1 AND d.IsIssued = 1", new { serialId, warehouseId }));
+        }
+
+        [Fact]
+        public async Task Bridenix_charge_out_of_part_of_a_serial_without_epc_issues_that_quantity_of_the_scanned_serial()
+        {
+            Grant("PickingController", "Put");
+            string wh = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh), bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long other = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            long serialId = Insert("a_item_serial", new { Serial = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject charged = await CallAsync(client, HttpMethod.Post, "/api/v1/bridenix/ChargeOut/CreateChargeOut", new
+            {
+                Warehouse = new { Code = wh }, Remark = "part", ItemSerialList = new[] { new { SerialNo = serial, Qty = 2 } }
+            });
+
+            Assert.True((bool)charged["success"], charged.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @other AND Qty = 5", new { other }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND Qty = 3 AND IsIssued = 0", new { serialId }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_picking_detail pd ON pd.PickingDetailId = ps.PickingDetailId JOIN a_order_detail od ON od.OrderDetailId = pd.OrderDetailId
+                JOIN a_delivery_order_serial ds ON ds.PickingSerialId = ps.PickingSerialId JOIN a_delivery_order_detail dd ON dd.DeliveryOrderDetailId = ds.DeliveryOrderDetailId
+                WHERE ps.ItemSerialId = @serialId AND ps.Qty = 2 AND pd.Qty = 2 AND pd.IssuedQty = 2 AND od.Qty = 2 AND od.IssuedQty = 2 AND dd.Qty = 2", new { serialId }));
+        }
+
+        [Fact]
+        public async Task Bridenix_csr_takes_the_quantity_off_the_serial_and_its_bin_summary()
+        {
+            Grant("ReceivingBRIDENIX", "Create");
+            string wh = Unique("WH"), serial = Unique("SN");
+            long bin = Bin(Unique("BIN"), Warehouse(wh));
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject updated = await CallAsync(client, HttpMethod.Put, "/api/v1/bridenix/CsrPcr/UpdateCsrPcrIaBySerial", new { Warehouse = new { Code = wh }, Serial = serial, Qty = 2, Reason = "CSR", Remark = "csr" });
+
+            Assert.True((bool)updated["success"], updated.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND Qty = 3", new { serialId }));
+            // The bin summary is worked out again after the answer.
+            Assert.True(await EventuallyAsync(() => Count("SELECT COUNT(*) FROM a_bin_summary WHERE BinId = @bin AND ItemMasterId = @item AND Count = 3", new { bin, item = sku.Item }) == 1));
         }
 
         [Fact]
