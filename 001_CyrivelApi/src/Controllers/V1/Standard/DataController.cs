@@ -1489,7 +1489,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             var desc2 = "";
                             var desc3 = "";
 
-                            if(sl.Description.Length > 150)
+                            if(sl.Description != null && sl.Description.Length > 150)
                             {
                                 sl.Description = sl.Description.Substring(0, 150);
                             }
