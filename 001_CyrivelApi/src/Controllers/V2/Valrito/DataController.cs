@@ -2197,7 +2197,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                 string desc2 = "";
                                 string desc3 = "";
 
-                                if (item.Description.Length > 150)
+                                if (item.Description != null && item.Description.Length > 150)
                                 {
                                     item.Description = item.Description.Substring(0, 150);
                                 }
