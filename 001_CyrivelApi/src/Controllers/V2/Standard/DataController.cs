@@ -2241,7 +2241,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 var desc1 = "";
                                 var desc2 = "";
                                 var desc3 = "";
-                                if (item.Description.Length > 150)
+                                if (item.Description != null && item.Description.Length > 150)
                                 {
                                     item.Description = item.Description.Substring(0, 150);
                                 }
