@@ -60,9 +60,9 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                                 string desc2 = "";
                                 string desc3 = "";
                                 // Descriptions are capped at 150 characters so that three
-                                // 50-character lines can hold them. A null Description throws here
-                                // before the split is reached.
-                                if(item.Description.Length > 150)
+                                // 50-character lines can hold them. A null Description is left to
+                                // the split, which gives no lines for it.
+                                if(item.Description != null && item.Description.Length > 150)
                                 {
                                     // This writes the truncated description back onto the request
                                     // item itself, not onto a copy.
