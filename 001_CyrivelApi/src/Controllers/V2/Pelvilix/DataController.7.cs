@@ -373,8 +373,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             string line2 = "";
                             string line3 = "";
                             // Descriptions are capped at 150 characters so that three lines of up
-                            // to 50 characters each can hold them; a null Description throws here.
-                            if (li.Description.Length > 150)
+                            // to 50 characters each can hold them; a null Description gives no lines.
+                            if (li.Description != null && li.Description.Length > 150)
                             {
                                 li.Description = li.Description.Substring(0, 150);
                             }
