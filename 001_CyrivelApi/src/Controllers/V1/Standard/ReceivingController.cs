@@ -169,7 +169,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             IsPosted = order.IsPosted
                                         };
                                         orders.Add(itemOrder);
-                                        continue;
+                                        break;
                                     }
                                     else
                                         continue;
