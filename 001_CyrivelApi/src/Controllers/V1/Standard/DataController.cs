@@ -131,7 +131,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 Qty = sl.Qty,
                                 ItemMasterCode = sl.a_item_master.Code,
                                 Description = sl.a_item_master.Description,
-                                ItemUomCode = sl.a_item_uom.Code,
+                                ItemUomCode = sl.ItemUomId.HasValue ? sl.a_item_uom.Code : null,
                                 WarehouseCode = sl.a_bin.a_zone.a_warehouse.Code
                             };
 
@@ -212,7 +212,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 Qty = sl.Qty,
                                 ItemMasterCode = sl.a_item_master.Code,
                                 Description = sl.a_item_master.Description,
-                                ItemUomCode = sl.a_item_uom.Code
+                                ItemUomCode = sl.ItemUomId.HasValue ? sl.a_item_uom.Code : null
                             };
 
                             serials.Add(serialModel);
@@ -351,7 +351,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             Qty = serial.Qty,
                             ItemMasterCode = serial.a_item_master.Code,
                             Description = serial.a_item_master.Description,
-                            ItemUomCode = serial.a_item_uom.Code
+                            ItemUomCode = serial.ItemUomId.HasValue ? serial.a_item_uom.Code : null
                         };
 
                         resp.SerialNo = itemSerial;
