@@ -653,7 +653,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                     ItemMasterCode = sn.a_item_master.Code,
                                     Description = sn.a_item_master.Description,
                                     // Uom
-                                    ItemUomCode = sn.a_item_uom.Code,
+                                    ItemUomCode = sn.ItemUomId == null ? null : sn.a_item_uom.Code,
                                     // Location
                                     WarehouseCode = sn.a_bin.a_zone.a_warehouse.Code
                                 };
@@ -746,7 +746,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                     ItemMasterCode = sn.a_item_master.Code,
                                     Description = sn.a_item_master.Description,
                                     // Uom
-                                    ItemUomCode = sn.a_item_uom.Code,
+                                    ItemUomCode = sn.ItemUomId == null ? null : sn.a_item_uom.Code,
                                 };
                                 serialList.Add(result);
                             }
@@ -825,7 +825,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 Qty = serial.Qty,
                                 ItemMasterCode = serial.a_item_master.Code,
                                 Description = serial.a_item_master.Description,
-                                ItemUomCode = serial.a_item_uom.Code,
+                                ItemUomCode = serial.ItemUomId == null ? null : serial.a_item_uom.Code,
                             };
                             resp.SerialNo = item;
                             resp.Success = true;
