@@ -211,7 +211,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                     Qty = serial.Qty,
                                     ItemMasterCode = serial.a_item_master.Code,
                                     Description = serial.a_item_master.Description,
-                                    ItemUomCode = serial.a_item_uom.Code,
+                                    ItemUomCode = serial.ItemUomId != null ? serial.a_item_uom.Code : null,
                                     WarehouseCode = serial.a_bin.a_zone.a_warehouse.Code
                                 };
 
@@ -307,7 +307,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                     Qty = serial.Qty,
                                     ItemMasterCode = serial.a_item_master.Code,
                                     Description = serial.a_item_master.Description,
-                                    ItemUomCode = serial.a_item_uom.Code,
+                                    ItemUomCode = serial.ItemUomId != null ? serial.a_item_uom.Code : null,
                                 };
 
                                 serialNos.Add(serialNo);
@@ -393,7 +393,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                 Qty = serial.Qty,
                                 ItemMasterCode = serial.a_item_master.Code,
                                 Description = serial.a_item_master.Description,
-                                ItemUomCode = serial.a_item_uom.Code,
+                                ItemUomCode = serial.ItemUomId != null ? serial.a_item_uom.Code : null,
                             };
 
                             resp.SerialNo = serialNo2;
