@@ -347,7 +347,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                 Qty = item.Qty,
                                 ItemMasterCode = item.a_item_master.Code,
                                 Description = item.a_item_master.Description,
-                                ItemUomCode = item.a_item_uom.Code,
+                                ItemUomCode = item.ItemUomId != null ? item.a_item_uom.Code : null,
                                 WarehouseCode = item.a_bin.a_zone.a_warehouse.Code
                             };
                             l.Add(ser);
