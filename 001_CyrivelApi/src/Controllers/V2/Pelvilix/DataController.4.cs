@@ -59,7 +59,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             var itemSerials = itemSerial.Select(serial => new JsonItemSerial
                                 {
                                     SerialNo = serial.Serial, Qty = serial.Qty, ItemMasterCode = serial.a_item_master.Code, 
-                                    Description = serial.a_item_master.Description, ItemUomCode = serial.a_item_uom.Code
+                                    Description = serial.a_item_master.Description, ItemUomCode = serial.ItemUomId != null ? serial.a_item_uom.Code : null
                                 }).ToList();
                             
                             resp.SerialNos = itemSerials;
@@ -123,7 +123,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         var serialResp = new JsonItemSerial
                         {
                             SerialNo = serial.Serial, Qty = serial.Qty, ItemMasterCode = serial.a_item_master.Code, 
-                            Description = serial.a_item_master.Description, ItemUomCode = serial.a_item_uom.Code
+                            Description = serial.a_item_master.Description, ItemUomCode = serial.ItemUomId != null ? serial.a_item_uom.Code : null
                         };
                         
                         resp.SerialNo = serialResp;
