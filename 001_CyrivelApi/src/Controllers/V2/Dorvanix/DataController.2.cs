@@ -378,7 +378,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                                 Qty = itemSerial.Qty,
                                 ItemMasterCode = itemSerial.a_item_master.Code,
                                 Description = itemSerial.a_item_master.Description,
-                                ItemUomCode = itemSerial.a_item_uom.Code,
+                                ItemUomCode = itemSerial.ItemUomId != null ? itemSerial.a_item_uom.Code : null,
                                 WarehouseCode = itemSerial.a_bin.a_zone.a_warehouse.Code
                             };
                             serials.Add(serial);
@@ -462,7 +462,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                                 Qty = itemSerial.Qty,
                                 ItemMasterCode = itemSerial.a_item_master.Code,
                                 Description = itemSerial.a_item_master.Description,
-                                ItemUomCode = itemSerial.a_item_uom.Code
+                                ItemUomCode = itemSerial.ItemUomId != null ? itemSerial.a_item_uom.Code : null
                             };
                             serials.Add(serial);
                         }
