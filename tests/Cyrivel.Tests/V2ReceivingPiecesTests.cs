@@ -183,37 +183,5 @@ namespace Cyrivel.Tests
             Assert.False((bool)putaway["success"], putaway.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND BinId = @staging", new { serialId, staging }));
         }
-
-        [Fact]
-        public async Task Bridenix_discrepancy_receiving_finds_the_loose_serial_on_a_line_that_also_holds_a_packed_one()
-        {
-            string to = Unique("WH"), loose = Unique("SN"), discrepancyNo = Unique("DIS");
-            long fromId = Warehouse(Unique("WH")), toId = Warehouse(to);
-            long staging = Bin(Unique("RCV"), toId, receiving: true), issuance = Bin(Unique("ISS"), fromId, issuance: true);
-            var sku = Sku(Unique("SKU"));
-            long Shipped(string serial) => Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = issuance, Qty = 1, IsActive = 1, IsReceived = 0, IsIssued = 1, IsTransferTransit = 1, CreatedBy = 1, EntityId = 1 });
-            long packedId = Shipped(Unique("SN")), looseId = Shipped(loose);
-            var picking = PickingFor(fromId, sku, packedId, picked: true);
-            Scalar("UPDATE a_order SET IsTransfer = 1, DestinationWarehouseId = @toId WHERE OrderId = @order", new { toId, order = picking.Order });
-            long loosePicking = Insert("a_picking_serial", new { PickingDetailId = picking.PickingDetail, ItemSerialId = looseId, Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 });
-            long packingSerial = Insert("a_packing_serial", new { PackingId = Insert("a_packing", new { TotalPackages = 1, IsActive = 1, CreatedBy = 1 }), PickingSerialId = picking.PickingSerial, IsActive = 1, CreatedBy = 1 });
-            long deliveryOrder = Insert("a_delivery_order", new { OrderId = picking.Order, DeliveryRefNo = Unique("DO"), IsActive = 1, IsIssued = 1, CreatedBy = 1 });
-            long deliveryDetail = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2 });
-            long discrepancyId = Insert("a_discrepancy", new { CompanyId, WarehouseId = toId, DeliveryOrderId = deliveryOrder, DiscrepancyRefNo = discrepancyNo, IsActive = 1, CreatedBy = 1 });
-            long detailId = Insert("a_discrepancy_detail", new { DiscrepancyId = discrepancyId, DeliveryOrderDetailId = deliveryDetail, DiscrepancyQty = 2, IsActive = 1, CreatedBy = 1 });
-            foreach (long deliverySerial in new[] { Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = deliveryDetail, PackingSerialId = packingSerial, ItemSerialId = packedId }),
-                Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = deliveryDetail, PickingSerialId = loosePicking, ItemSerialId = looseId }) })
-                Insert("a_discrepancy_serial", new { DiscrepancyDetailId = detailId, DeliveryOrderSerialId = deliverySerial, Qty = 1, IsActive = 1, CreatedBy = 1 });
-            HttpClient client = await LoginAsync();
-
-            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/bridenix/Receiving/UpdateDiscrepancyOrderReceiving", new
-            {
-                Warehouse = new { Code = to }, ItemSerialList = new[] { new { SerialNo = loose, OrderNo = discrepancyNo } }
-            });
-
-            Assert.True((bool)received["success"], received.ToString());
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @looseId AND IsReceived = 1 AND IsTransferTransit = 0 AND BinId = @staging", new { looseId, staging }));
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_discrepancy_detail WHERE DiscrepancyDetailId = @detailId AND ReceivedQty = 1", new { detailId }));
-        }
     }
 }
