@@ -578,7 +578,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     }
                                     else if (query.IsDisposal || query.IsLoanTransit)
                                     {
-                                        if(wareHouse.a_entity.a_entity_group.a_company.EnableNoQtyDisposal)
+                                        if(query.IsDisposal && wareHouse.a_entity.a_entity_group.a_company.EnableNoQtyDisposal)
                                         {
                                             if (serial.Qty != 0 && query.IsDisposal)
                                             {
