@@ -201,7 +201,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
 
                                         if (query.IsDisposal)
                                         {
-                                            if (wareHouse.a_entity.a_entity_group.a_company.EnableNoQtyDisposal && sn.Qty != 0 && query.IsDisposal)
+                                            if (query.IsDisposal && sn.Qty != 0 && wareHouse.a_entity.a_entity_group.a_company.EnableNoQtyDisposal)
                                             {
                                                 var invalidserial = new JsonItemSerial
                                                 {
