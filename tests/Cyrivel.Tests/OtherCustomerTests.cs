@@ -77,6 +77,40 @@ namespace Cyrivel.Tests
 
             Assert.Equal("0000", (string)updated["code"]);
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @orderNo AND IsIssued = 1 AND IssuedDate IS NOT NULL", new { orderNo }));
+
+            JObject status = await CallAsync(client, HttpMethod.Get, "/api/v1/DSR/Order/GetOrderStatus?Id=" + orderNo);
+            Assert.Equal("0000", (string)status["code"]);
+            Assert.Equal(3, ((JArray)status["data"][0]["data"]).Count);
+        }
+
+        [Fact]
+        public async Task Dsr_mass_order_lines_take_only_their_own_sku_serials_and_the_update_issues_the_order()
+        {
+            string wh = Unique("WH"), skuA = Unique("SKU"), skuB = Unique("SKU"), orderNo = Unique("DSR"), epcA = Unique("EPC"), epcB = Unique("EPC");
+            long warehouseId = Warehouse(wh);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var itemA = Sku(skuA);
+            var itemB = Sku(skuB);
+            Serial(epcA, itemA, bin);
+            long serialB = Serial(epcB, itemB, bin);
+            HttpClient client = ApiKeyClient();
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/DSR/Order/MassCreate", new
+            {
+                orderId = orderNo, deliveryTime = "10:00", deliveryAddress = "1 Main Road", StoreInfo = new { code = wh, address = "1 Main Road", longitude = 2, latitude = 2 },
+                Products = new[] { new { skuCode = skuA, quantity = 1 }, new { skuCode = skuB, quantity = 1 } }
+            });
+            Assert.Equal("0000", (string)created["code"]);
+
+            JObject mixed = await CallAsync(client, HttpMethod.Post, "/api/v1/DSR/Order/Update", new { orderId = orderNo, Products = new[] { new { skuCode = skuA, epcCode = epcB, quantity = 1 } } });
+            Assert.Equal("0002", (string)mixed["code"]);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialB AND IsIssued = 1", new { serialB }));
+
+            JObject updated = await CallAsync(client, HttpMethod.Post, "/api/v1/DSR/Order/Update", new
+            {
+                orderId = orderNo, Products = new[] { new { skuCode = skuA, epcCode = epcA, quantity = 1 }, new { skuCode = skuB, epcCode = epcB, quantity = 1 } }
+            });
+            Assert.Equal("0000", (string)updated["code"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @orderNo AND IsPicked = 1 AND IsIssued = 1", new { orderNo }));
         }
 
         [Fact]
