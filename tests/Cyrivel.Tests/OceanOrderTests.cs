@@ -81,6 +81,32 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE OrderId = @orderId AND IsCancelled = 0", new { orderId }));
         }
         [Fact]
+        public async Task Transfer_order_txr_resent_before_receiving_updates_its_lines_on_both_routes()
+        {
+            string wh = Unique("WH"), sku = Unique("SKU");
+            long warehouseId = Warehouse(wh);
+            Sku(sku);
+            HttpClient client = await LoginAsync();
+            foreach (string route in new[] { "/api/v1/Ocean/Inbound/Order/TransferOrderTXR", "/api/v1/Ocean/Inbound/POSUpdate/TransferOrderTXR" })
+            {
+                string refNo = Unique("TXR"), carton = Unique("CTN");
+                object Txr(int qty) => new
+                {
+                    WarehouseId = wh, DocType = "TXR", ReceivingRefNo = refNo, DocDate = "20261214", OrderDate = "20261214", VendorId = "V1",
+                    Details = new[] { new { LineNo = "1", ItemCode = sku, Qty = qty, CtnNumber = carton, SupplierRefNo = "PO1", LineRemark = "" } }
+                };
+
+                JObject created = await CallAsync(client, HttpMethod.Post, route, Txr(2));
+                Assert.True((bool)created["responseDetail"][0]["success"], created.ToString());
+
+                // The same order sent again with its own carton numbers, before it is received, updates its line.
+                JObject resent = await CallAsync(client, HttpMethod.Post, route, Txr(3));
+                Assert.True((bool)resent["responseDetail"][0]["success"], resent.ToString());
+                Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @refNo AND r.WarehouseId = @warehouseId AND d.CtnNumber = @carton AND d.Qty = 3", new { refNo, warehouseId, carton }));
+            }
+        }
+
+        [Fact]
         public async Task Goods_receive_note_stock_transit_and_stock_take_are_posted_to_ocean()
         {
             string from = Unique("WH"), to = Unique("WH"), grn = Unique("GRN"), transfer = Unique("TO"), delivery = Unique("DO"), count = Unique("ST");
