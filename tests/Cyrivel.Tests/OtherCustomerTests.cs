@@ -611,6 +611,21 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Garvonia_receiving_doc_close_closes_an_order_that_has_no_lines()
+        {
+            Grant("Batch", "ADD");
+            string wh = Unique("WH"), orderNo = Unique("PO");
+            long warehouseId = Warehouse(wh);
+            Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "PO", IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject closed = await CallAsync(client, HttpMethod.Post, "/api/v1/garvonia/Receiving/UpdateReceivingOrderDoc", new { OrderNo = orderNo, DocType = "PO", UpdateType = "Close", Warehouse = new { Code = wh } });
+
+            Assert.True((bool)closed["success"], closed.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingRefNo = @orderNo AND IsClosed = 1 AND ClosedBy IS NOT NULL", new { orderNo }));
+        }
+
+        [Fact]
         public async Task Obrinor_gantry_issue_out_issues_the_scanned_serials_for_the_user_and_fails_on_unknown_ids()
         {
             long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
