@@ -626,6 +626,30 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Keysight_packing_list_receives_its_epcs_into_the_stock_summaries()
+        {
+            Grant("Receiving", "Create");
+            // The packing lists go to the warehouse of code Keysight.
+            long warehouseId = Count("SELECT WarehouseId FROM a_warehouse WHERE Code = 'Keysight' ORDER BY IsActive DESC, WarehouseId LIMIT 1");
+            if (warehouseId == 0)
+            {
+                warehouseId = Warehouse("Keysight");
+                Bin(Unique("RCV"), warehouseId, receiving: true);
+            }
+            string sku = Unique("SKU"), epc = Unique("EPC");
+            HttpClient client = await LoginAsync();
+
+            // The release and ship numbers are optional and left out.
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/keysight/PLRegister/CreateNewPL", new { DODetails = new[] { new { PACKING_SLIP = Unique("PS"),
+                EPC_DETAILS = new[] { new { EPC_CODE = epc, ITEM_NUMBER = sku, PO_LINE_NUM = "1", PO_NUMBER = Unique("PO"), QUANTITY = 1, VENDOR_NAME = Unique("V") } } } } });
+
+            Assert.True((bool)created["success"], created.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE EncodedEPC = @epc AND IsReceived = 1", new { epc }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_warehouse_summary s JOIN a_item_master m ON m.ItemMasterId = s.ItemMasterId
+                WHERE m.Code = @sku AND s.WarehouseId = @warehouseId AND s.Count = 1", new { sku, warehouseId }));
+        }
+
+        [Fact]
         public async Task Obrinor_gantry_issue_out_issues_the_scanned_serials_for_the_user_and_fails_on_unknown_ids()
         {
             long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN")));
