@@ -127,6 +127,12 @@ namespace Cyrivel.Tests
             Scalar("UPDATE a_company SET EnableIntegration = 1 WHERE CompanyId = @CompanyId", new { CompanyId });
             try
             {
+                // A batch with an unknown serial receives none of its serials.
+                JObject refused = await CallAsync(client, HttpMethod.Put, "/api/v1/garvonia/Receiving/UpdateDeliveryOrderReceiving",
+                    new { Warehouse = new { Code = to }, ItemSerialList = new[] { new { serials[0].SerialNo, serials[0].OrderNo }, new { SerialNo = Unique("SN"), serials[1].OrderNo } } });
+                Assert.False((bool)refused["success"], refused.ToString());
+                Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @SerialNo AND IsReceived = 1", new { serials[0].SerialNo }));
+
                 JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/garvonia/Receiving/UpdateDeliveryOrderReceiving",
                     new { Warehouse = new { Code = to }, ItemSerialList = serials.Select(s => new { s.SerialNo, s.OrderNo }) });
 
