@@ -11,11 +11,11 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 {
     public partial class ReceivingController : ControllerBase
     {
-        private async void UpdatePalletBin(long serialId, int binId)
+        private void UpdatePalletBin(long serialId, int binId)
         {
             using var db = new CyrivelDataEntities();
 
-            var serialList = await db.a_item_serial.ToListAsync();
+            var serialList = db.a_item_serial.ToList();
             var serials = serialList.Where(x => x.ParentSerialId == serialId).ToList();
 
             // One ID, taken to the millisecond, groups every bin move logged by this call. A
@@ -30,7 +30,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                 db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
 
-                await db.SaveChangesAsync();
+                db.SaveChanges();
 
                 // Only the first active received serial that is not yet put away is handled per
                 // child.
@@ -46,7 +46,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                     db.Entry(putawaySerial).State = System.Data.Entity.EntityState.Modified;
 
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     var garvoniaDetail = putawaySerial.a_receiving_detail;
                     var garvonia = garvoniaDetail.a_receiving;
@@ -70,7 +70,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                 garvonia.UpdatedDate = DateTime.Now;
                                 db.Entry(garvonia).State = System.Data.Entity.EntityState.Modified;
 
-                                await  db.SaveChangesAsync();
+                                db.SaveChanges();
                             }
                         }
                     }
@@ -84,7 +84,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                 if (childSerial.IsPallet)
                 {
                     // Nested pallets go to the same target bin. Each recursive call opens its own
-                    // context and is not awaited here.
+                    // context.
                     this.UpdatePalletBin(childSerial.ItemSerialId, binId);
                 }
             }
