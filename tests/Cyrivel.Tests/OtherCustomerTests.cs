@@ -303,6 +303,19 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId JOIN a_picking p ON p.OrderId = o.OrderId
                 JOIN a_picking_detail pd ON pd.PickingId = p.PickingId AND pd.OrderDetailId = d.OrderDetailId
                 WHERE o.RefNo = @refNo AND o.WarehouseId = @warehouseId AND o.IsReserved = 1 AND o.Remark = 'R1' AND d.ItemMasterId = @item AND d.Qty = 5 AND d.ReservedQty = 5 AND pd.Qty = 5", new { refNo, warehouseId, item }));
+
+            // At a new price the line is a new picking line beside the inactive old one; once 3 are picked it cannot go below 3.
+            object Repriced(int qty) => new[] { new
+            {
+                RefNo = refNo, RouteId = "R1", DocType = "NORMAL", DocDate = "2026-12-01", WarehouseCode = wh, CustomerCode = customer, CustomerName = customer,
+                Details = new[] { new { ItemCode = sku, UOM = "PCS", Qty = qty, UnitPrice = 6m } }
+            } };
+            await CallAsync(client, HttpMethod.Post, "/api/v1/aps/SalesOrder/Create", Repriced(5));
+            Scalar(@"UPDATE a_picking_detail pd JOIN a_order_detail d ON d.OrderDetailId = pd.OrderDetailId SET pd.PickedQty = 3, d.PickedQty = 3
+                WHERE d.ItemMasterId = @item AND d.UnitPrice = 6 AND pd.IsActive = 1", new { item });
+            HttpResponseMessage lowered = await client.PostAsync("/api/v1/aps/SalesOrder/Create", Json(Repriced(1)));
+            Assert.Equal(System.Net.HttpStatusCode.BadRequest, lowered.StatusCode);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking_detail pd JOIN a_order_detail d ON d.OrderDetailId = pd.OrderDetailId WHERE d.ItemMasterId = @item AND pd.IsActive = 1 AND pd.Qty = 5", new { item }));
         }
 
         [Fact]
