@@ -2458,6 +2458,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                             };
 
                                             orders.Add(jsonOrder);
+                                            break;
                                         }
                                     }
                                 }
