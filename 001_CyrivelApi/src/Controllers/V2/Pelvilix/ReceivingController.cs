@@ -1955,6 +1955,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                             Remark = discrepancy.Remark,
                                         };
                                         orderList.Add(porder);
+                                        break;
                                     }
                                 }
                             }
