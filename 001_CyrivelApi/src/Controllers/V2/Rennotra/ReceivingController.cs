@@ -2037,6 +2037,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                         };
 
                                         orders.Add(newOrder);
+                                        break;
                                     }
                                 }
                             }
