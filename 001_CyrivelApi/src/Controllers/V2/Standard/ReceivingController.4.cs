@@ -69,9 +69,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 }
                                 else
                                 {
-                                    // One entry is added per detail line holding a received but
-                                    // not put-away serial, so an order can appear several times in
-                                    // the list.
+                                    // An order is listed once when one of its detail lines holds a
+                                    // received but not put-away serial.
                                     foreach (a_discrepancy po in discrepancyOrders)
                                     {
                                         foreach (a_discrepancy_detail d in po.a_discrepancy_detail.ToList())
@@ -81,6 +80,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                             {
                                                 JsonItemOrder poj = new JsonItemOrder { OrderNo = po.DiscrepancyRefNo, CreatedDate = po.CreatedDate, Remark = po.Remark };
                                                 pl.Add(poj);
+                                                break;
                                             }
                                         }
                                     }
