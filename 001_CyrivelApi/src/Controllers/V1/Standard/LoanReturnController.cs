@@ -432,11 +432,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             return new JsonResult(resp);
         }
 
-        private async void UpdatePallet(long serialId, bool IsReturn, int binId)
+        private void UpdatePallet(long serialId, bool IsReturn, int binId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                List<a_item_serial> subSerials = await db.a_item_serial.ToListAsync();
+                List<a_item_serial> subSerials = db.a_item_serial.ToList();
                 List<a_item_serial> serials = subSerials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach(a_item_serial childSerial in serials)
                 {
@@ -451,7 +451,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         childSerial.BinId = binId;
                     }
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
