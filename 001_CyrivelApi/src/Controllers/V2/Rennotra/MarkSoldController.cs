@@ -298,11 +298,11 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
         /// for nested pallets, so each level gets the same flags and bin. It opens its own context,
         /// so these saves are separate from the caller's context.
         /// </summary>
-        private async void UpdatePallet(long serialId, bool IsReturn, int binId)
+        private void UpdatePallet(long serialId, bool IsReturn, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerials)
                 {
@@ -317,7 +317,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
                     // Saved per child, so children already handled keep their changes if a later
                     // one fails.
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                         UpdatePallet(childSerial.ItemSerialId, IsReturn, binId);
