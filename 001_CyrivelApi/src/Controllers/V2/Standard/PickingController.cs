@@ -855,19 +855,19 @@ namespace Cyrivel.Api.Controllers.V2.Standard
         }
 
         //Update pallet bin recursively
-        async void UpdatePalletBin(long serialId, int binId)
+        void UpdatePalletBin(long serialId, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
                 //Check child serial
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerials)
                 {
                     childSerial.IsPicked = true;
                     childSerial.BinId = binId;
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     //Recursion if pallet
                     if (childSerial.IsPallet)
