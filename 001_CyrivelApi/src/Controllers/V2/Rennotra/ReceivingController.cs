@@ -2592,11 +2592,11 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
             return new JsonResult(resp);
         }
 
-        private async void UpdatePalletReceiving(long serialId)
+        private void UpdatePalletReceiving(long serialId)
         {
             using (Data.Model.CyrivelDataEntities db = new Data.Model.CyrivelDataEntities())
             {
-                List<a_item_serial> serialList = await db.a_item_serial.ToListAsync();
+                List<a_item_serial> serialList = db.a_item_serial.ToList();
                 List<a_item_serial> palletEmbededSerialList = serialList.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in palletEmbededSerialList)
                 {
@@ -2606,7 +2606,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                     childSerial.IsTransferTransit = false;
 
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
@@ -2616,11 +2616,11 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
             }
         }
 
-        private async void UpdatePalletBin(long serialId, int binId)
+        private void UpdatePalletBin(long serialId, int binId)
         {
             using (Data.Model.CyrivelDataEntities db = new Data.Model.CyrivelDataEntities())
             {
-                List<a_item_serial> serialList = await db.a_item_serial.ToListAsync();
+                List<a_item_serial> serialList = db.a_item_serial.ToList();
                 List<a_item_serial> palletEmbededSerialList = serialList.Where(x => x.ParentSerialId == serialId).ToList();
                 string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                 foreach (var childSerial in palletEmbededSerialList)
@@ -2629,7 +2629,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                     childSerial.BinId = binId;
 
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     a_receiving_serial putawaySerial = childSerial.a_receiving_serial.FirstOrDefault(x => x.IsReceived && !x.IsPutaway && x.IsActive);
                     if (putawaySerial != null)
@@ -2640,7 +2640,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
 
                         db.Entry(putawaySerial).State = EntityState.Modified;
-                        await db.SaveChangesAsync();
+                        db.SaveChanges();
 
                         a_receiving receivingOrder = putawaySerial.a_receiving_detail.a_receiving;
                         if (!receivingOrder.IsPutaway)
@@ -2657,7 +2657,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                     receivingOrder.UpdatedDate = DateTime.Now;
 
                                     db.Entry(receivingOrder).State = EntityState.Modified;
-                                    await db.SaveChangesAsync();
+                                    db.SaveChanges();
                                 }
                             }
                         }
