@@ -20,16 +20,15 @@ namespace Cyrivel.Api.Controllers.V1.Standard
         #region private function
         /// <summary>
         /// Recursively marks every serial nested under the given pallet as received, descending
-        /// into child pallets. async void: callers cannot await it, and exceptions are not returned
-        /// to them.
+        /// into child pallets.
         /// </summary>
-        private async void UpdatePalletReceiving(long serialId)
+        private void UpdatePalletReceiving(long serialId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
                 // Loads the whole serial table into memory and filters by parent in memory; each
                 // recursion level reloads it in its own context.
-                var allSerial = await db.a_item_serial.ToListAsync();
+                var allSerial = db.a_item_serial.ToList();
                 var allChildSerial = allSerial.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in allChildSerial)
                 {
@@ -43,12 +42,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
                     // Saved per child before recursing, so a failure part way leaves earlier
                     // children already updated.
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet == true)
                     {
-                        // Not awaited: nested pallets are processed concurrently with the
-                        // remaining siblings.
+                        // A nested pallet is done before the remaining siblings.
                         UpdatePalletReceiving(childSerial.ItemSerialId);
                     }
                 }
@@ -59,11 +57,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
         /// Moves every serial nested under the pallet to binId, records put-away on its open
         /// receipt line, closes the order when nothing is left, and logs the movement.
         /// </summary>
-        private async void UpdatePalletBin(long serialId, int binId)
+        private void UpdatePalletBin(long serialId, int binId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                var allSerial = await db.a_item_serial.ToListAsync();
+                var allSerial = db.a_item_serial.ToList();
                 var allChildSerial = allSerial.Where(x => x.ParentSerialId == serialId).ToList();
                 // Millisecond timestamp shared by all movements at this level; recursive calls
                 // generate their own.
@@ -75,7 +73,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     var originBin = childSerial.BinId;
                     childSerial.BinId = binId;
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     // Only the first active line that is received but not yet put away is taken; a
                     // serial without one moves bins but logs no movement.
@@ -87,7 +85,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         putawaySerial.PutawayDate = DateTime.Now;
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
                         db.Entry(putawaySerial).State = System.Data.Entity.EntityState.Modified;
-                        await db.SaveChangesAsync();
+                        db.SaveChanges();
 
                         var orderHeader = putawaySerial.a_receiving_detail.a_receiving;
 
@@ -105,7 +103,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 orderHeader.UpdatedBy = _userService.GetUserId();
                                 orderHeader.UpdatedDate = DateTime.Now;
                                 db.Entry(orderHeader).State = System.Data.Entity.EntityState.Modified;
-                                await db.SaveChangesAsync();
+                                db.SaveChanges();
                             }
 
                         }
