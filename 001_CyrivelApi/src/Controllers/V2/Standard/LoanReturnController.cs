@@ -577,11 +577,11 @@ namespace Cyrivel.Api.Controllers.V2.Standard
             return new JsonResult(resp);
         }
 
-        private async void UpdatePallet(long serialId, bool IsReturn, int binId)
+        private void UpdatePallet(long serialId, bool IsReturn, int binId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                List<a_item_serial> allSerials = await db.a_item_serial.ToListAsync();
+                List<a_item_serial> allSerials = db.a_item_serial.ToList();
                 List<a_item_serial> childItemSerials = allSerials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (a_item_serial childSerial in childItemSerials)
                 {
@@ -596,7 +596,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         childSerial.BinId = binId;
                     }
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
