@@ -198,11 +198,11 @@ namespace Cyrivel.Api.Controllers.V2.Standard
             return new JsonResult(resp);
         }
 
-        private async void UpdatePalletReceiving(long serialId)
+        private void UpdatePalletReceiving(long serialId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var serialList = await db.a_item_serial.ToListAsync();
+                var serialList = db.a_item_serial.ToList();
 
                 var childSerialList = serialList.Where(x => x.ParentSerialId == serialId).ToList();
 
@@ -218,7 +218,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                     childSerial.UpdatedDate = DateTime.Now;
                     db.Entry(childSerial).State = EntityState.Modified;
 
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
@@ -228,11 +228,11 @@ namespace Cyrivel.Api.Controllers.V2.Standard
             }
         }
 
-        private async void UpdatePalletBin(long serialId, int binId)
+        private void UpdatePalletBin(long serialId, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var serialList = await db.a_item_serial.ToListAsync();
+                var serialList = db.a_item_serial.ToList();
 
                 var childSerialList = serialList.Where(x => x.ParentSerialId == serialId).ToList();
 
@@ -244,7 +244,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                     db.Entry(childSerial).State = EntityState.Modified;
 
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     var putawaySerial = childSerial.a_receiving_serial.FirstOrDefault(x => x.IsReceived && !x.IsPutaway && x.IsActive);
                     if (putawaySerial != null)
@@ -257,7 +257,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                         db.Entry(putawaySerial).State = EntityState.Modified;
 
-                        await db.SaveChangesAsync();
+                        db.SaveChanges();
 
                         var order = putawaySerial.a_receiving_detail.a_receiving;
 
@@ -274,7 +274,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 order.UpdatedDate = DateTime.Now;
                                 db.Entry(order).State = EntityState.Modified;
 
-                                await db.SaveChangesAsync();
+                                db.SaveChanges();
                             }
                         }
 
