@@ -318,11 +318,11 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Putaway
             return new JsonResult(resp);
         }
 
-        async void UpdatePalletBin(long serialId, int binId)
+        void UpdatePalletBin(long serialId, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 
                 var childSerials = serials.Where(x=>x.ParentSerialId == serialId).ToList();
 
@@ -333,7 +333,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Putaway
                     var originBin = childSerial.BinId;
                     childSerial.BinId = binId;
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     var putawaySerial = childSerial.a_receiving_serial.FirstOrDefault(x => x.IsReceived && !x.IsPutaway && x.IsActive);
                     if (putawaySerial != null)
@@ -343,7 +343,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Putaway
                         putawaySerial.PutawayDate = DateTime.Now;
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
                         db.Entry(putawaySerial).State = System.Data.Entity.EntityState.Modified;
-                        await db.SaveChangesAsync();
+                        db.SaveChanges();
 
                         var rcv = putawaySerial.a_receiving_detail.a_receiving;
                         if (!rcv.IsPutaway)
@@ -359,7 +359,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Putaway
                                     rcv.UpdatedBy = _userService.GetUserId();
                                     rcv.UpdatedDate = DateTime.Now;
                                     db.Entry(rcv).State = System.Data.Entity.EntityState.Modified;
-                                    await db.SaveChangesAsync();
+                                    db.SaveChanges();
                                 }
                             }
                         }
