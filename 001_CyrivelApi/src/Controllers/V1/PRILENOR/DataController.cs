@@ -814,11 +814,11 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
 
             return new JsonResult(resp);
         }
-        private async void UpdatePalletBin(long serialId, int binId)
+        private void UpdatePalletBin(long serialId, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSerialList = serials
                 .Where(x => x.ParentSerialId == serialId)
                 .ToList();
@@ -829,7 +829,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                     var originBin = childSerial.BinId;
                     childSerial.BinId = binId;
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     var putawaySerial = childSerial.a_receiving_serial.FirstOrDefault(x => x.IsReceived && !x.IsPutaway && x.IsActive);
                     if (putawaySerial != null)
@@ -839,7 +839,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                         putawaySerial.PutawayDate = DateTime.Now;
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
                         db.Entry(putawaySerial).State = System.Data.Entity.EntityState.Modified;
-                        await db.SaveChangesAsync();
+                        db.SaveChanges();
 
                         var orderRef = putawaySerial.a_receiving_detail.a_receiving;
                         if (orderRef.IsPutaway == false && (orderRef.IsReceived || orderRef.IsClosed))
@@ -853,7 +853,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                                 orderRef.UpdatedBy = _userService.GetUserId();
                                 orderRef.UpdatedDate = DateTime.Now;
                                 db.Entry(orderRef).State = System.Data.Entity.EntityState.Modified;
-                                await db.SaveChangesAsync();
+                                db.SaveChanges();
                             }
                         }
 
