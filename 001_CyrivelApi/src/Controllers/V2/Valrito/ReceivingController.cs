@@ -3199,11 +3199,11 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
             return new JsonResult(resp);
         }
 
-        private async void UpdatePalletReceiving(long serialId)
+        private void UpdatePalletReceiving(long serialId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                List<a_item_serial> Childserials = await db.a_item_serial.ToListAsync();
+                List<a_item_serial> Childserials = db.a_item_serial.ToList();
                 List<a_item_serial> SerialLists = Childserials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in SerialLists)
                 {
@@ -3213,7 +3213,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     childSerial.IsTransferTransit = false;
 
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
@@ -3223,11 +3223,11 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
             }
         }
 
-        private async void UpdatePalletBin(long serialId, int binId)
+        private void UpdatePalletBin(long serialId, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                List<a_item_serial> Childserials = await db.a_item_serial.ToListAsync();
+                List<a_item_serial> Childserials = db.a_item_serial.ToList();
                 List<a_item_serial> SerialLists = Childserials.Where(x => x.ParentSerialId == serialId).ToList();
 
                 string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
@@ -3237,7 +3237,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
 
                     childSerial.BinId = binId;
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     var putawaySerial = childSerial.a_receiving_serial.FirstOrDefault(x => x.IsReceived == true && x.IsPutaway == false && x.IsActive == true);
                     if (putawaySerial != null)
@@ -3247,7 +3247,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                         putawaySerial.PutawayDate = DateTime.Now;
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
                         db.Entry(putawaySerial).State = EntityState.Modified;
-                        await db.SaveChangesAsync();
+                        db.SaveChanges();
 
                         a_receiving putawayOrder = putawaySerial.a_receiving_detail.a_receiving;
                         if (putawayOrder.IsPutaway == false)
@@ -3264,7 +3264,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                     putawayOrder.UpdatedDate = DateTime.Now;
 
                                     db.Entry(putawayOrder).State = EntityState.Modified;
-                                    await db.SaveChangesAsync();
+                                    db.SaveChanges();
                                 }
                             }
                         }
