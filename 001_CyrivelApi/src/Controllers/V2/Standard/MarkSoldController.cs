@@ -235,11 +235,11 @@ namespace Cyrivel.Api.Controllers.V2.Standard
             }
             return new JsonResult(resp);
         }
-        private async void UpdatePallet(long serialId, bool IsReturn, int binId)
+        private void UpdatePallet(long serialId, bool IsReturn, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerials)
                 {
@@ -248,7 +248,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                     childSerial.IsReceived = IsReturn ? true : false;
                     childSerial.BinId = binId;
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
                     if (childSerial.IsPallet)
                     {
                         UpdatePallet(childSerial.ItemSerialId, IsReturn, binId);
