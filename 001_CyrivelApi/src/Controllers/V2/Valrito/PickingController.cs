@@ -1091,11 +1091,11 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
             return new JsonResult(resp);
         }
 
-        private async void UpdatePalletBin(long serialId, int binId)
+        private void UpdatePalletBin(long serialId, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var itemSerials = await db.a_item_serial.ToListAsync();
+                var itemSerials = db.a_item_serial.ToList();
                 var childSerials = itemSerials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerials)
                 {
@@ -1103,7 +1103,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     childSerial.BinId = binId;
 
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
