@@ -1140,11 +1140,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             return new JsonResult(resp);
         }
 
-        async void UpdatePalletBin(long serialId, int binId)
+        void UpdatePalletBin(long serialId, int binId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var itemSerialList = await db.a_item_serial.ToListAsync();
+                var itemSerialList = db.a_item_serial.ToList();
                 var childSerialList = itemSerialList.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerialList)
                 {
@@ -1152,7 +1152,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     childSerial.BinId = binId;
 
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
