@@ -252,11 +252,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
         }
 
         #region ---- FUNCTIONS ----
-        private async void UpdatePallet(long serialId, bool IsReturn, int binId)
+        private void UpdatePallet(long serialId, bool IsReturn, int binId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                var allSerials = await db.a_item_serial.ToListAsync();
+                var allSerials = db.a_item_serial.ToList();
                 var childSerials = allSerials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerials)
                 {
@@ -265,7 +265,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     childSerial.IsReceived = IsReturn ? true : false;
                     childSerial.BinId = binId;
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
                     if (childSerial.IsPallet)
                     {
                         UpdatePallet(childSerial.ItemSerialId, IsReturn, binId);
