@@ -2581,11 +2581,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
         }
 
         // private methods
-        private async void UpdatePalletReceiving(long serialId)
+        private void UpdatePalletReceiving(long serialId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSNList = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSNList)
                 {
@@ -2594,7 +2594,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     childSerial.IsIssued = false;
                     childSerial.IsTransferTransit = false;
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
                     if (childSerial.IsPallet)
                     {
                         UpdatePalletReceiving(childSerial.ItemSerialId);
@@ -2603,11 +2603,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             }
         }
 
-        private async void UpdatePalletBin(long serialId, int binId)
+        private void UpdatePalletBin(long serialId, int binId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSNList = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
@@ -2616,7 +2616,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     var originBin = childSerial.BinId;
                     childSerial.BinId = binId;
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     // goes into receiving putaway. it will contain in serial order
                     // update receiving order putaway
@@ -2628,7 +2628,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         putawaySerial.PutawayDate = DateTime.Now;
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
                         db.Entry(putawaySerial).State = System.Data.Entity.EntityState.Modified;
-                        await db.SaveChangesAsync();
+                        db.SaveChanges();
 
                         // check put away status
                         var receivingOrder = putawaySerial.a_receiving_detail.a_receiving;
@@ -2647,7 +2647,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                     receivingOrder.UpdatedBy = _userService.GetUserId();
                                     receivingOrder.UpdatedDate = DateTime.Now;
                                     db.Entry(receivingOrder).State = System.Data.Entity.EntityState.Modified;
-                                    await db.SaveChangesAsync();
+                                    db.SaveChanges();
                                 }
                             }
                         }
