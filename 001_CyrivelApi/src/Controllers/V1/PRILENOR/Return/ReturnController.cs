@@ -311,11 +311,11 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Return
             return new JsonResult(resp);
         }
 
-        private async void UpdatePallet(Int64 serialId, Boolean IsReturn, int binId)
+        private void UpdatePallet(Int64 serialId, Boolean IsReturn, int binId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerials)
                 {
@@ -324,7 +324,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Return
                     childSerial.IsReceived = IsReturn ? true : false;
                     childSerial.BinId = binId;
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
                     if (childSerial.IsPallet)
                     {
                         UpdatePallet(childSerial.ItemSerialId, IsReturn, binId);
