@@ -251,15 +251,15 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                         if (orderQuery.IsPutaway)
                         {
-                            deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == orderNo && x.IsActive && x.IsIssued && x.IsReceived && !x.IsPutaway && !x.IsCancelled);
+                            deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == orderNo && x.IsActive && x.IsIssued && x.IsReceived && !x.IsPutaway && !x.IsCancelled && StandardHelper.GetWarehouse(x.a_order.WarehouseId).a_entity.a_entity_group.CompanyId == _userService.GetUserCompanyId());
                         }
                         else if(orderQuery.IsReceiving)
                         {
-                            deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == orderNo && x.IsActive && x.IsIssued && !x.IsReceived && !x.IsPutaway && !x.IsCancelled);
+                            deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == orderNo && x.IsActive && x.IsIssued && !x.IsReceived && !x.IsPutaway && !x.IsCancelled && StandardHelper.GetWarehouse(x.a_order.WarehouseId).a_entity.a_entity_group.CompanyId == _userService.GetUserCompanyId());
                         }
                         else
                         {
-                            deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == orderNo && x.IsActive && !x.IsIssued && !x.IsReceived && !x.IsPutaway && !x.IsCancelled);
+                            deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == orderNo && x.IsActive && !x.IsIssued && !x.IsReceived && !x.IsPutaway && !x.IsCancelled && StandardHelper.GetWarehouse(x.a_order.WarehouseId).a_entity.a_entity_group.CompanyId == _userService.GetUserCompanyId());
                         }
 
                         if(deliveryOrder != null)
@@ -295,11 +295,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 }
                                 else if(orderQuery.IsReceiving)
                                 {
-                                    orderSerials = detail.a_delivery_order_serial.Where(x => !x.IsReceived && x.a_picking_serial.IsIssued).ToList();
+                                    orderSerials = detail.a_delivery_order_serial.Where(x => !x.IsReceived && (x.PickingSerialId != null ? x.a_picking_serial.IsIssued : x.a_packing_serial.a_picking_serial.IsIssued)).ToList();
                                 }
                                 else
                                 {
-                                    orderSerials = detail.a_delivery_order_serial.Where(x => !x.IsReceived && !x.a_picking_serial.IsIssued).ToList();
+                                    orderSerials = detail.a_delivery_order_serial.Where(x => !x.IsReceived && !(x.PickingSerialId != null ? x.a_picking_serial.IsIssued : x.a_packing_serial.a_picking_serial.IsIssued)).ToList();
                                 }
 
                                 if (orderSerials != null)
@@ -310,10 +310,10 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         {
                                             OrderNo = deliveryOrder.DeliveryRefNo,
                                             OrderId = deliveryOrder.DeliveryOrderId,
-                                            PickingId = orderSerial.a_picking_serial.a_picking_detail.PickingId,                                            
+                                            PickingId = orderSerial.PickingSerialId == null ? orderSerial.a_packing_serial.a_picking_serial.a_picking_detail.PickingId : orderSerial.a_picking_serial.a_picking_detail.PickingId,                                            
                                             ItemSerialId = orderSerial.PickingSerialId == null ? 0 : orderSerial.a_picking_serial.a_item_serial.ItemSerialId,
                                             ItemMasterId = orderSerial.PickingSerialId == null ? 0 : orderSerial.a_picking_serial.a_item_serial.ItemMasterId,
-                                            Batch = orderSerial.a_picking_serial.a_item_serial.Batch,
+                                            Batch = orderSerial.PickingSerialId == null ? orderSerial.a_packing_serial.a_picking_serial.a_item_serial.Batch : orderSerial.a_picking_serial.a_item_serial.Batch,
                                             ItemUomId = orderSerial.PickingSerialId == null ? 0 : orderSerial.a_picking_serial.a_item_serial.ItemUomId,
                                             BinId = orderSerial.PickingSerialId == null ? 0 : orderSerial.a_picking_serial.a_item_serial.BinId,
                                             SerialNo = orderSerial.PickingSerialId == null ? orderSerial.a_packing_serial.a_picking_serial.a_item_serial.Serial : orderSerial.a_picking_serial.a_item_serial.Serial,
