@@ -137,6 +137,29 @@ namespace Cyrivel.Tests
                 new { orderNo, warehouseId, customerId }));
         }
         [Fact]
+        public async Task Integration_sales_order_batch_reports_the_order_it_skipped_though_a_later_one_is_created()
+        {
+            Grant("DeliveryOrder", "Create");
+            string wh = Unique("WH"), missing = Unique("WH"), customer = Unique("C"), sku = Unique("SKU"), orderNo = Unique("SO");
+            long warehouseId = Warehouse(wh);
+            Insert("a_customer", new { CompanyId, CustomerGroupId = 1, Code = customer, Description = customer, IsActive = 1, CreatedBy = 1 });
+            Sku(sku);
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/integration/IssuanceIntegration/CreateMultiDeliveryOrderDoc", new
+            {
+                Orders = new[]
+                {
+                    new { OrderNo = Unique("SO"), WarehouseCode = missing, Customer = customer, DocType = "DO", OrderDetails = new[] { new { ItemMasterCode = sku, ItemUomCode = "PCS", OrderQty = 1 } } },
+                    new { OrderNo = orderNo, WarehouseCode = wh, Customer = customer, DocType = "DO", OrderDetails = new[] { new { ItemMasterCode = sku, ItemUomCode = "PCS", OrderQty = 2 } } }
+                }
+            });
+
+            Assert.False((bool)created["success"], created.ToString());
+            Assert.Equal("Warehouse: " + missing + " not found", (string)created["message"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.RefNo = @orderNo AND o.WarehouseId = @warehouseId AND d.Qty = 2", new { orderNo, warehouseId }));
+        }
+        [Fact]
         public async Task Integration_reservation_of_two_lines_makes_the_order_and_its_picking_order_line_by_line()
         {
             Grant("PICKING", "INTEGRATION");
