@@ -71,6 +71,30 @@ namespace Cyrivel.Tests
             }
         }
         [Fact]
+        public async Task Integration_receiving_order_batch_skips_a_line_of_an_unknown_sku_and_reports_the_order_it_skipped()
+        {
+            Grant("Receiving", "Create");
+            string wh = Unique("WH"), missing = Unique("WH"), vendor = Unique("V"), sku = Unique("SKU"), orderNo = Unique("PO");
+            long warehouseId = Warehouse(wh);
+            Insert("a_vendor", new { CompanyId, Code = vendor, Description = vendor, IsActive = 1, CreatedBy = 1 });
+            long item = Sku(sku).Item;
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/integration/ReceivingIntegration/CreateMultiReceivingOrderDoc", new
+            {
+                Orders = new[]
+                {
+                    new { OrderNo = Unique("PO"), WarehouseCode = missing, Vendor = vendor, DocType = "GR", OrderDetails = new[] { new { ItemMasterCode = sku, ItemUomCode = "PCS", OrderQty = 1 } } },
+                    new { OrderNo = orderNo, WarehouseCode = wh, Vendor = vendor, DocType = "GR", OrderDetails = new[] { new { ItemMasterCode = Unique("SKU"), ItemUomCode = "PCS", OrderQty = 5 }, new { ItemMasterCode = sku, ItemUomCode = "PCS", OrderQty = 2 } } }
+                }
+            });
+
+            Assert.False((bool)created["success"], created.ToString());
+            Assert.Equal("Warehouse: " + missing + " not found", (string)created["message"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @orderNo AND r.WarehouseId = @warehouseId", new { orderNo, warehouseId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @orderNo AND d.ItemMasterId = @item AND d.Qty = 2", new { orderNo, item }));
+        }
+        [Fact]
         public async Task Receiving_order_serials_list_the_printed_serials_still_to_receive_and_the_received_ones_to_put_away()
         {
             Grant("Receiving", "View");
