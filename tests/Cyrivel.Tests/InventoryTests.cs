@@ -195,6 +195,30 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_disposal WHERE DisposalId = @posted AND PostedBy = 1 AND PostedDate IS NOT NULL", new { posted }));
         }
         [Fact]
+        public async Task Integration_pos_return_of_an_article_adds_to_the_callers_stock_and_not_to_another_companys()
+        {
+            string store = Unique("WH"), article = Unique("ART");
+            var sku = Sku(article);
+            // Another company stocks the same article code; its row was written first.
+            long otherCompany = Insert("a_company", new { Code = Unique("CO"), Name = "other", IsActive = 1, CreatedBy = 1 });
+            long otherEntity = Insert("a_entity", new { EntityGroupId = Insert("a_entity_group", new { CompanyId = otherCompany, Code = Unique("EG"), Description = "other", IsActive = 1, CreatedBy = 1 }), Code = Unique("EN"), Description = "other", IsActive = 1, CreatedBy = 1 });
+            long otherWarehouse = Insert("a_warehouse", new { EntityId = otherEntity, RegionId = 1, Code = Unique("WH"), Description = "other", IsActive = 1, IsTrackInventory = 1, CreatedBy = 1 });
+            long otherBin = Insert("a_bin", new { ZoneId = Insert("a_zone", new { WarehouseId = otherWarehouse, Code = Unique("Z"), Description = "other", IsActive = 1, CreatedBy = 1 }), BinTypeId = 1, Code = Unique("BIN"), Description = "other", IsActive = 1, CreatedBy = 1, CompanyId = otherCompany });
+            long otherItem = Insert("a_item_master", new { Code = article, Description = article, EntityId = otherEntity, IsActive = 1, IsStockItem = 1, CreatedBy = 1 });
+            long otherUom = Insert("a_item_uom", new { CompanyId = otherCompany, ItemMasterId = otherItem, Code = "PCS", Description = "PCS", Multiplier = 1, IsBase = 1, IsActive = 1, CreatedBy = 1 });
+            long theirs = Insert("a_item_serial", new { Serial = Unique("S"), EncodedEPC = article, ItemMasterId = otherItem, ItemUomId = otherUom, BinId = otherBin, Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = otherEntity });
+            long ours = Insert("a_item_serial", new { Serial = Unique("S"), EncodedEPC = article, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("BIN"), Warehouse(store)), Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+
+            JObject answer = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/integration/POSUpdate/UpdatePOSTransaction", new
+            {
+                StoreCode = store, POSId = "POS1", RefNo = Unique("RT"), SalesDate = System.DateTime.Now.ToString("yyyyMMdd"), SalesTime = "10:00:00", IsReturn = true,
+                Details = new[] { new { EPC = "", ItemCode = article, Quantity = 2 } }
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal("5,7", Scalar("SELECT GROUP_CONCAT(FLOOR(Qty) ORDER BY ItemSerialId) FROM a_item_serial WHERE ItemSerialId IN (@theirs, @ours)", new { theirs, ours }));
+        }
+        [Fact]
         public async Task Analytics_process_of_a_day_counts_the_days_orders_and_keeps_the_last_completed_stock_count()
         {
             Grant("Picking", "GetAllPickingOrders");
