@@ -749,7 +749,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                         {
                             var ccy = _userService.GetUserCompanyId();
                             var pid = _userService.GetUserId();
-                            var wh = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.StoreCode);
+                            var wh = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.StoreCode && s.a_entity.a_entity_group.CompanyId == ccy);
                             if (wh == null)
                             {
                                 resp.success = false;
@@ -791,9 +791,10 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
 
                                     if (record.IsReturn)
                                     {
-                                        sql += "where (serial.EncodedEPC in @Serials or serial.EncodedEPC in @ArticleNo) and serial.IsActive";
+                                        sql += "where (serial.EncodedEPC in @Serials or serial.EncodedEPC in @ArticleNo) and serial.BinId in (select bin.BinId from a_bin bin inner join a_zone zone on zone.ZoneId = bin.ZoneId inner join a_warehouse wh on wh.WarehouseId = zone.WarehouseId inner join a_entity e on e.EntityId = wh.EntityId inner join a_entity_group eg on eg.EntityGroupId = e.EntityGroupId where eg.CompanyId = @CompanyId) and serial.IsActive";
                                         itemSerials = conn.Query<a_item_serial>(sql, new
                                         {
+                                            CompanyId = ccy,
                                             Serials = record.Details.Select(s => s.EPC),
                                             ArticleNo = record.Details.Select(s => s.ItemCode)
                                         }).ToList();
