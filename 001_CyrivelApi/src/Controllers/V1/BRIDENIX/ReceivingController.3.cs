@@ -168,7 +168,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
 
                                     if (detail.a_receiving_serial != null)
                                     {
-                                        foreach (var serial in detail.a_receiving_serial.Where(x => x.IsReceived).ToList())
+                                        foreach (var serial in detail.a_receiving_serial.Where(x => !x.IsReceived).ToList())
                                         {
                                             serial.IsActive = false;
                                             serial.DeactivatedBy = _userService.GetUserId();
