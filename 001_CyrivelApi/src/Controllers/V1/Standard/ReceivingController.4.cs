@@ -231,10 +231,10 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     // enumerated.
                                     if (ordDet.a_receiving_serial != null)
                                     {
-                                        // Closing deactivates only serials already received.
+                                        // Closing deactivates only serials not yet received.
                                         // Cancelling, further down, deactivates every serial on
                                         // the line.
-                                        foreach (var serials in ordDet.a_receiving_serial.Where(x => x.IsReceived).ToList())
+                                        foreach (var serials in ordDet.a_receiving_serial.Where(x => !x.IsReceived).ToList())
                                         {
                                             serials.IsActive = false;
                                             serials.DeactivatedBy = _userService.GetUserId();
