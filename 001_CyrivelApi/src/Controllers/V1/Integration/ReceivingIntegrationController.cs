@@ -776,7 +776,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 
 									if(detail.a_receiving_serial != null)
 									{
-										foreach(a_receiving_serial serial in detail.a_receiving_serial.Where(x => x.IsReceived).ToList())
+										foreach(a_receiving_serial serial in detail.a_receiving_serial.Where(x => !x.IsReceived).ToList())
                                         {
 											serial.IsActive = false;
 											serial.DeactivatedBy = _userService.GetUserId();
