@@ -425,8 +425,8 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                         // action against tk01
                                         if (recDetail.a_receiving_serial != null)
                                         {
-                                            // action against tk01received serial
-                                            foreach (var recSerial in recDetail.a_receiving_serial.Where(x => x.IsReceived == true).ToList())
+                                            // action against tk01 unreceived serial
+                                            foreach (var recSerial in recDetail.a_receiving_serial.Where(x => x.IsReceived == false).ToList())
                                             {
                                                 recSerial.IsActive = false;
 
