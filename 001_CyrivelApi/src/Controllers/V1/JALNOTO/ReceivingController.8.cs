@@ -317,6 +317,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                 Remark = order.Remark
                                             };
                                             orderList.Add(item);
+                                            break;
                                         }
                                     }
                                 }
