@@ -125,6 +125,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         };
 
                                         orders.Add(locItem);
+                                        break;
                                     }    
                                 }    
                             }    
