@@ -137,6 +137,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                 CreatedDate = item.CreatedDate,
                                             };
                                             itemOrder.Add(orderResult);
+                                            break;
                                         }
                                     }
                                 }
