@@ -1862,7 +1862,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                 string desc2 = "";
                                 string desc3 = "";
 
-                                if (print.Description.Length > 150)
+                                if (print.Description != null && print.Description.Length > 150)
                                 {
                                     print.Description = print.Description.Substring(0, 150);
                                 }
