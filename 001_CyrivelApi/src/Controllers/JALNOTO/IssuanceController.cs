@@ -274,17 +274,17 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                         if (orderQuery.IsPutaway)
                         {
                             order = orders.FirstOrDefault(
-                            x => x.DeliveryRefNo == orderNo && x.IsActive && x.IsIssued && x.IsReceived && x.IsPutaway == false && !x.IsCancelled);
+                            x => x.DeliveryRefNo == orderNo && x.IsActive && x.IsIssued && x.IsReceived && x.IsPutaway == false && !x.IsCancelled && StandardHelper.GetWarehouse(x.a_order.WarehouseId).a_entity.a_entity_group.CompanyId == _userService.GetUserCompanyId());
                         }
                         else if (orderQuery.IsReceiving)
                         {
                             order = orders.FirstOrDefault(
-                            x => x.DeliveryRefNo == orderNo && x.IsActive && x.IsIssued && x.IsReceived == false && x.IsPutaway == false && !x.IsCancelled);
+                            x => x.DeliveryRefNo == orderNo && x.IsActive && x.IsIssued && x.IsReceived == false && x.IsPutaway == false && !x.IsCancelled && StandardHelper.GetWarehouse(x.a_order.WarehouseId).a_entity.a_entity_group.CompanyId == _userService.GetUserCompanyId());
                         }
                         else
                         {
                             order = orders.FirstOrDefault(
-                            x => x.DeliveryRefNo == orderNo && x.IsActive && x.IsIssued == false && x.IsReceived == false && x.IsPutaway == false && !x.IsCancelled);
+                            x => x.DeliveryRefNo == orderNo && x.IsActive && x.IsIssued == false && x.IsReceived == false && x.IsPutaway == false && !x.IsCancelled && StandardHelper.GetWarehouse(x.a_order.WarehouseId).a_entity.a_entity_group.CompanyId == _userService.GetUserCompanyId());
 
                         }
 
