@@ -205,11 +205,11 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
             return new JsonResult(resp);
         }
 
-        async void UpdatePalletReceiving(long serialId)
+        void UpdatePalletReceiving(long serialId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
 
                 foreach (var childSerial in childSerials)
@@ -221,7 +221,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                     childSerial.IsTransferTransit = false;
 
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
@@ -231,11 +231,11 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
             }
         }
 
-        async void UpdatePalletBin(long serialId, int binId)
+        void UpdatePalletBin(long serialId, int binId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
@@ -245,7 +245,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                     childSerial.BinId = binId;
 
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     //update putaway flag in receiving
                     var putawaySerial = childSerial.a_receiving_serial.FirstOrDefault(x => x.IsReceived && !x.IsPutaway && x.IsActive);
@@ -258,7 +258,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
 
                         db.Entry(putawaySerial).State = EntityState.Modified;
-                        await db.SaveChangesAsync();
+                        db.SaveChanges();
 
                         var receiving = putawaySerial.a_receiving_detail.a_receiving;
                         //update receiving
@@ -278,7 +278,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                     receiving.UpdatedDate = DateTime.Now;
 
                                     db.Entry(receiving).State = EntityState.Modified;
-                                    await db.SaveChangesAsync();
+                                    db.SaveChanges();
                                 }
                             }
                         }
