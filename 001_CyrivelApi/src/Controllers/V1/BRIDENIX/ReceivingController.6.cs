@@ -179,11 +179,11 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
             return new JsonResult(resp);
         }
 
-        private async void UpdatePalletReceiving(long serialId)
+        private void UpdatePalletReceiving(long serialId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var serials = await db.a_item_serial.ToListAsync();
+                var serials = db.a_item_serial.ToList();
                 var childSerials = serials.Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (var childSerial in childSerials)
                 {
@@ -193,7 +193,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                     childSerial.IsTransferTransit = false;
 
                     db.Entry(childSerial).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if (childSerial.IsPallet)
                     {
