@@ -186,19 +186,19 @@ namespace Cyrivel.Core.Logics
         /// into children that are pallets themselves, so nested pallets are released all the way
         /// down.
         /// </summary>
-        private static async void UpdatePallet(long serialId)
+        private static void UpdatePallet(long serialId)
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
                 // The whole serial table is loaded into memory, and then the children are filtered
                 // out from it.
-                List<a_item_serial> childSerials = (await db.a_item_serial.ToListAsync()).Where(x => x.ParentSerialId == serialId).ToList();
+                List<a_item_serial> childSerials = db.a_item_serial.ToList().Where(x => x.ParentSerialId == serialId).ToList();
                 foreach (a_item_serial childSerial in childSerials)
                 {
                     childSerial.IsReserved = false;
                     db.Entry(childSerial).State = System.Data.Entity.EntityState.Modified;
                     // Each child is saved before its own children are visited.
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
                     if (childSerial.IsPallet == true)
                     {
                         UpdatePallet(childSerial.ItemSerialId);
