@@ -313,7 +313,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                             {
                                 // Only active, uncancelled delivery orders belonging to a transfer
                                 // order are accepted. A scanned entry whose order number matches
-                                // none is passed over without changing the response.
+                                // none fails the request.
                                 a_delivery_order deliveryOrder = deliveryOrders.Where(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled && x.a_order.IsTransfer).FirstOrDefault();
                                 if (deliveryOrder != null)
                                 {
@@ -327,7 +327,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                                         // The first line for the serial's item that still has Qty
                                         // above PutawayQty is used. A serial whose item has no
-                                        // open line is neither moved nor reported as an error.
+                                        // open line fails the request.
                                         a_delivery_order_detail orderLine = deliveryOrder.a_delivery_order_detail.Where(x => x.ItemMasterId == sn.ItemMasterId && x.Qty - x.PutawayQty > 0).FirstOrDefault();
                                         if (orderLine != null)
                                         {
@@ -349,7 +349,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                                             // If no received, not yet stored picked serial
                                             // matches, the serial stays in its current bin and the
-                                            // request still succeeds.
+                                            // request fails.
                                             if (pickedSerial != null)
                                             {
                                                 // Here the line's PutawayQty grows by the item
@@ -394,6 +394,18 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                     UpdatePalletBin(sn.ItemSerialId, sn.BinId);
                                                 }
                                             }
+                                            else
+                                            {
+                                                resp.Success = false;
+                                                resp.Message = "Serial: " + serial.SerialNo + " not found";
+                                                return new JsonResult(resp);
+                                            }
+                                        }
+                                        else
+                                        {
+                                            resp.Success = false;
+                                            resp.Message = "Serial: " + serial.SerialNo + " not found";
+                                            return new JsonResult(resp);
                                         }
                                     }
                                     else
@@ -405,7 +417,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                         return new JsonResult(resp);
                                     }
                                     // The completion check runs after every scanned entry for the
-                                    // order, including entries where nothing was stored.
+                                    // order.
                                     if (!deliveryOrder.IsPutaway)
                                     {
                                         if (deliveryOrder.IsReceived || deliveryOrder.IsClosed)
@@ -423,6 +435,12 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                             }
                                         }
                                     }
+                                }
+                                else
+                                {
+                                    resp.Success = false;
+                                    resp.Message = "Delivery Order: " + serial.OrderNo + " not found";
+                                    return new JsonResult(resp);
                                 }
                             }
                             resp.Success = true;
