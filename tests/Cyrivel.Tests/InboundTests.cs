@@ -300,5 +300,27 @@ namespace Cyrivel.Tests
             Assert.Equal(2, details.Count());
             Assert.All(details, d => Assert.Equal(new[] { sn1, sn2 }, d["supplierSerial"].ToObject<string[]>()));
         }
+        [Fact]
+        public async Task Closing_a_receiving_order_doc_keeps_the_received_serials_and_deactivates_the_ones_not_received()
+        {
+            Grant("Receiving", "POST");
+            string wh = Unique("WH"), orderNo = Unique("PO");
+            long warehouseId = Warehouse(wh), staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "ADJ", IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, GeneratedQty = 2, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+            foreach (int isReceived in new[] { 1, 0 })
+            {
+                long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, IsReceived = isReceived, CreatedBy = 1, EntityId = 1 });
+                Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPrinted = 1, IsReceived = isReceived, CreatedBy = 1 });
+            }
+            HttpClient client = await LoginAsync();
+
+            JObject closed = await CallAsync(client, HttpMethod.Post, "/api/v1/Receiving/UpdateReceivingOrderDoc", new { OrderNo = orderNo, DocType = "ADJ", UpdateType = "CLOSE", Warehouse = new { Code = wh } });
+
+            Assert.True((bool)closed["success"], closed.ToString());
+            Assert.Equal("1 1,0 0", Scalar(@"SELECT GROUP_CONCAT(CONCAT_WS(' ', s.IsActive, r.IsActive) ORDER BY r.IsReceived DESC) FROM a_receiving_serial r
+                JOIN a_item_serial s ON s.ItemSerialId = r.ItemSerialId WHERE r.ReceivingDetailId = @detailId", new { detailId }));
+        }
     }
 }
