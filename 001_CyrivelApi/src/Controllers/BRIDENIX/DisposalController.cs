@@ -398,7 +398,7 @@ namespace Cyrivel.Api.Controllers.BRIDENIX
                         {
                             foreach (var serial in serialList)
                             {
-                                if (!serials.Any(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && !x.IsDisposed && !x.IsTransferTransit && !x.IsDisposalTransit && !x.IsMissing))
+                                if (!serials.Any(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && !x.IsDisposed && !x.IsTransferTransit && !x.IsDisposalTransit && !x.IsMissing))
                                 {
                                     resp.Success = false;
                                     resp.Message = "Serial: " + serial.SerialNo + " not found";
@@ -408,7 +408,7 @@ namespace Cyrivel.Api.Controllers.BRIDENIX
 
                             foreach (var serial in serialList)
                             {
-                                var sn = serials.LastOrDefault(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && !x.IsDisposed && !x.IsTransferTransit && !x.IsDisposalTransit && !x.IsMissing);
+                                var sn = serials.LastOrDefault(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && !x.IsDisposed && !x.IsTransferTransit && !x.IsDisposalTransit && !x.IsMissing);
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode == true)
@@ -572,7 +572,7 @@ namespace Cyrivel.Api.Controllers.BRIDENIX
                         {
                             foreach (var serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsDisposed && !x.IsTransferTransit && !x.IsMissing);
+                                var sn = serials.FirstOrDefault(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsDisposed && !x.IsTransferTransit && !x.IsMissing);
                                 if (sn != null)
                                 {
                                     var disposalSerial = order.a_disposal_serial.FirstOrDefault(x => x.ItemSerialId == sn.ItemSerialId && x.IsActive);
