@@ -1016,7 +1016,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                 if (!serial.IsPackage)
                                 {
                                     var sn = serials.FirstOrDefault(
-                                        x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.IsIssued == false && x.IsPicked == true);
+                                        x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.IsIssued == false && x.IsPicked == true);
                                     if (sn != null)
                                     {
                                         if (_userService.GetUserCompany().EnableDebugMode) Logger.Log(
