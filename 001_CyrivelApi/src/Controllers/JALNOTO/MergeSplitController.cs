@@ -338,7 +338,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                     {
                         foreach (var serial in serialList)
                         {
-                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && !x.IsPicked && !x.IsIssued && !x.IsMissing && !x.IsDisposed && !x.IsDisposalTransit && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.ParentSerialId == null && x.ItemSerialId != existSerial.ItemSerialId && x.ItemMasterId == existSerial.ItemMasterId && x.ItemUomId == existSerial.ItemUomId);
+                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && !x.IsPicked && !x.IsIssued && !x.IsMissing && !x.IsDisposed && !x.IsDisposalTransit && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.ParentSerialId == null && x.ItemSerialId != existSerial.ItemSerialId && x.ItemMasterId == existSerial.ItemMasterId && x.ItemUomId == existSerial.ItemUomId);
                             if (sn != null)
                             {
                                 if (enableDebug)
