@@ -841,7 +841,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                             {
                                 foreach (var serial in serialList)
                                 {
-                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && !x.IsPicked && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && !x.IsDisposed && !x.IsWriteOff && !x.IsDisposalTransit && !x.IsWriteOffTransit);
+                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && !x.IsPicked && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && !x.IsDisposed && !x.IsWriteOff && !x.IsDisposalTransit && !x.IsWriteOffTransit);
                                     if (sn != null)
                                     {
                                         if (_userService.GetUserCompany().EnableDebugMode)
@@ -1070,7 +1070,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                                 var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                                 foreach (var serial in serialList)
                                 {
-                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsDisposed && !x.IsWriteOff && !x.IsDisposalTransit && !x.IsWriteOffTransit);
+                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsDisposed && !x.IsWriteOff && !x.IsDisposalTransit && !x.IsWriteOffTransit);
                                     if (sn != null)
                                     {
                                         if (_userService.GetUserCompany().EnableDebugMode)
