@@ -720,7 +720,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                                         if (!serial.IsPackage)
                                         {
-                                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && 
+                                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && 
                                                 x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && !x.IsIssued && x.IsPicked);
 
                                             if (sn != null)
