@@ -74,7 +74,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                             foreach (JsonItemSerial serial in serialList)
                             {
-                                if (!serials.Any(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId))
+                                if (!serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId))
                                 {
                                     resp.Success = false;
                                     resp.Message = $"Serial: {serial.SerialNo} not found";
@@ -88,7 +88,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                             foreach (JsonItemSerial serial in serialList)
                             {
-                                a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode)
