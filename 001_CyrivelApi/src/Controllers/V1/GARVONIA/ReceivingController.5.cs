@@ -257,7 +257,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                   return new JsonResult(resp);
                 }
 
-                if (!serials.Any(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == checkOrder.a_order.WarehouseId))
+                if (!serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == checkOrder.a_order.WarehouseId))
                 {
                   resp.Success = false;
                   resp.Message = "Serial: " + serial.SerialNo + " not found";
@@ -280,7 +280,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                   int? receivingBin = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, cleared: true);
                   if (receivingBin != null)
                   {
-                    a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == deliveryOrder.a_order.WarehouseId);
+                    a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == deliveryOrder.a_order.WarehouseId);
                     if (sn != null)
                     {
                       if (_userService.GetUserCompany().EnableDebugMode)
