@@ -98,7 +98,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                 // It must be received, active, and currently in a bin of the
                                 // requested warehouse, so moving stock across warehouses is never
                                 // done here. Only the first match is used.
-                                a_item_serial sn = serials.Where(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId).FirstOrDefault();
+                                a_item_serial sn = serials.Where(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId).FirstOrDefault();
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode)
@@ -317,7 +317,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                 a_delivery_order deliveryOrder = deliveryOrders.Where(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled && x.a_order.IsTransfer).FirstOrDefault();
                                 if (deliveryOrder != null)
                                 {
-                                    a_item_serial sn = serials.Where(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId).FirstOrDefault();
+                                    a_item_serial sn = serials.Where(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId).FirstOrDefault();
                                     if (sn != null)
                                     {
                                         if (_userService.GetUserCompany().EnableDebugMode)
