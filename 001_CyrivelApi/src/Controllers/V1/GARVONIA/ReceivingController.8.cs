@@ -81,7 +81,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                     var stgBin = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true, false, false);
                                     if (stgBin != null)
                                     {
-                                        var sn = serials.Where(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId).FirstOrDefault();
+                                        var sn = serials.Where(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId).FirstOrDefault();
                                         if (sn != null)
                                         {
                                             var doDtl = discrepancyOrder.a_discrepancy_detail.Where(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive == true && (x.DiscrepancyQty - x.ReceivedQty) > 0).FirstOrDefault();
@@ -292,7 +292,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                 var discrepancyOrder = discrepancyOrders.Where(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive == true && x.IsCancelled == false).FirstOrDefault();
                                 if (discrepancyOrder != null)
                                 {
-                                    var sn = serials.Where(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived == true && x.IsActive == true && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId).FirstOrDefault();
+                                    var sn = serials.Where(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == true && x.IsActive == true && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId).FirstOrDefault();
                                     if (sn != null)
                                     {
                                         if (_userService.GetUserCompany().EnableDebugMode)
