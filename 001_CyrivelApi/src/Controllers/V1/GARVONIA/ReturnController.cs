@@ -349,7 +349,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                                 foreach (var serial in serialList)
                                 {
-                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                     &&  x.IsActive && x.IsReceived && (!x.IsReserved)  && (!x.IsPicked) && (!x.IsIssued) && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
 
                                     if (sn != null)
@@ -538,7 +538,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                 var deliveryOrder = deliveryOrders.FirstOrDefault(x => x.RefNo == serial.OrderNo && x.IsActive && x.IsPicked.Value);
                                 if (deliveryOrder != null)
                                 {
-                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                     && x.IsActive && x.IsReceived && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (!x.IsIssued) && x.IsPicked);
 
                                     if (sn != null)
