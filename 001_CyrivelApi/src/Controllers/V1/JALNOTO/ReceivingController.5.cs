@@ -155,7 +155,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                     // duplicate scan in the same request, or a rescan of a
                                     // received tag, lands in the not-found branch and ends the
                                     // whole request.
-                                    var itemSerial = serialInDB2.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive);
+                                    var itemSerial = serialInDB2.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive);
                                     if (itemSerial != null)
                                     {
                                         var receivingSerial = itemSerial.a_receiving_serial.FirstOrDefault(x => !x.IsReceived && !x.IsDiscrepancy && x.IsActive);
