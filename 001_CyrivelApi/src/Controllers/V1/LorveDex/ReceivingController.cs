@@ -199,7 +199,7 @@ namespace Cyrivel.Api.Controllers.V1.LorveDex
 
                                 foreach (var serial in serialList)
                                 {
-                                    var thisSerial = serialsx.FirstOrDefault(x => ((x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && (!x.IsReceived && x.IsActive)));
+                                    var thisSerial = serialsx.FirstOrDefault(x => ((x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && (!x.IsReceived && x.IsActive)));
                                     if (thisSerial != null)
                                     {
                                         a_receiving_serial receivingSerial = thisSerial.a_receiving_serial.FirstOrDefault(x => !x.IsReceived && !x.IsDiscrepancy && x.IsActive);
