@@ -469,7 +469,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                         foreach (var serial in serialList)
                         {
                             var foundSn = db.a_item_serial.FirstOrDefault(x =>
-                                (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                 && x.IsReceived == true
                                 && x.IsActive == true
                                 && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
@@ -646,7 +646,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                         foreach (var serial in serialList)
                         {
                             var sn = serials.FirstOrDefault(x =>
-                            (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                            (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                             && x.IsReceived == true
                             && x.IsActive == true
                             && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId
