@@ -225,7 +225,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound
                             // whole table loaded above, so the first row in load order wins.
                             // IsPallet is not filtered, so an existing pallet can be nested as a
                             // child.
-                            var childSerial = serialList.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                            var childSerial = serialList.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                                        && x.IsReceived
                                                        && x.IsActive
                                                        && !x.IsPicked
@@ -451,7 +451,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound
                         string ticks = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                         foreach (var serial in itemSerialList)
                         {
-                            var childSerial = serialList.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                            var childSerial = serialList.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                                        && x.IsReceived
                                                        && x.IsActive
                                                        && !x.IsPicked
