@@ -266,7 +266,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound.Receiving
                                 foreach (var serial in serialList)
                                 {
                                     var selected_item_serial = serialGrouped.FirstOrDefault(x =>
-                                        (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                        (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                         && !x.IsReceived && x.IsActive);
                                     if (selected_item_serial != null)
                                     {
