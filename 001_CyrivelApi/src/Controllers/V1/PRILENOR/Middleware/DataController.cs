@@ -469,7 +469,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                         var TransactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                         foreach (var serial in serials)
                         {
-                            var local = result.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.IsPicked
+                            var local = result.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.IsPicked
                        && !x.IsIssued && !x.IsMissing && !x.IsDisposed && !x.IsWriteOff && !x.IsDisposalTransit && !x.IsWriteOffTransit && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
 
                             if (local != null)
