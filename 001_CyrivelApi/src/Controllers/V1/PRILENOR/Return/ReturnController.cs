@@ -133,7 +133,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Return
                             var i = 0;
                             foreach (JsonItemSerial serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => ((x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsIssued && x.IsPicked));
+                                var sn = serials.FirstOrDefault(x => ((x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsIssued && x.IsPicked));
                                 if (sn != null)
                                 {
                                     var latestDeliveryOrderSerial = db.a_delivery_order_serial.Where(dos => dos.a_picking_serial.a_item_serial.Serial == sn.Serial).OrderByDescending(dos => dos.a_delivery_order_detail.a_delivery_order.CreatedDate).FirstOrDefault();
