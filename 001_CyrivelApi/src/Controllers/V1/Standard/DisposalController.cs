@@ -477,7 +477,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         {
                             foreach (JsonItemSerial serial in serialList)
                             {
-                                if (!serials.Any(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsDisposed && !x.IsTransferTransit && !x.IsDisposalTransit && !x.IsMissing))
+                                if (!serials.Any(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsDisposed && !x.IsTransferTransit && !x.IsDisposalTransit && !x.IsMissing))
                                 {
                                     resp.Success = false;
                                     resp.Message = "Serial: " + serial.SerialNo + " not found";
@@ -488,7 +488,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             foreach (JsonItemSerial serial in serialList)
                             {
                                 var sn = serials.LastOrDefault(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId
-                                                                    && (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                                                    && (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                                                     && x.IsActive
                                                                     && x.IsReceived
                                                                     && !x.IsPicked
@@ -679,7 +679,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             foreach (JsonItemSerial serial in serialList)
                             {
                                 var sn = serials.FirstOrDefault(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId 
-                                                                     && (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                                                     && (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                                                      && x.IsActive
                                                                      && x.IsReceived
                                                                      && !x.IsPicked
