@@ -73,7 +73,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             // enough, and when several records match, the last one in the loaded
                             // list is used.
                             var sn = serials.LastOrDefault(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId
-                                                                && (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                                                && (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                                                 && x.IsActive == true
                                                                 && x.IsReceived == true
                                                                 && x.IsPicked == false
