@@ -686,7 +686,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 {
                                     if (!serial.IsPackage)
                                     {
-                                        var item = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && !x.IsIssued && x.IsPicked);
+                                        var item = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && !x.IsIssued && x.IsPicked);
                                         if (item != null)
                                         {
                                             if (_userService.GetUserCompany().EnableDebugMode)
