@@ -76,7 +76,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                         foreach (var serial in serialList)
                         {
-                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && !x.IsReserved && !x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && !x.IsReserved && !x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                             if (sn != null)
                             {
                                 if (_userService.GetUserCompany().EnableDebugMode)
@@ -325,7 +325,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                         foreach (var serial in serialList)
                         {
-                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsIssued && x.IsLoanTransit && x.a_bin.a_zone.WarehouseId == destinationWarehouse.WarehouseId);
+                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsIssued && x.IsLoanTransit && x.a_bin.a_zone.WarehouseId == destinationWarehouse.WarehouseId);
                             if (sn != null)
                             {
                                 if (_userService.GetUserCompany().EnableDebugMode)
