@@ -77,7 +77,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && !x.IsIssued && !x.IsPicked);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && !x.IsIssued && !x.IsPicked);
                                 if (sn != null)
                                 {
                                     sn.IsPicked = true;
@@ -204,7 +204,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsIssued && x.IsPicked);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsIssued && x.IsPicked);
                                 if (sn != null)
                                 {
                                     sn.IsPicked = false;
