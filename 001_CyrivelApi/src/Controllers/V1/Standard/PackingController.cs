@@ -77,7 +77,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
 
                         foreach (JsonItemSerial serial in serialList) {
 
-                            a_item_serial sn = serials.FirstOrDefault(x => ((x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
+                            a_item_serial sn = serials.FirstOrDefault(x => ((x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
                             if (sn != null)
                             {
                                 if (enableDebug)
@@ -198,7 +198,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                             foreach (JsonItemSerial serial in serialList)
                             {
 
-                                a_item_serial sn = serials.FirstOrDefault(x => ((x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
+                                a_item_serial sn = serials.FirstOrDefault(x => ((x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
                                 if (sn != null)
                                 {
 
