@@ -82,7 +82,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             // Retrieve item master only if the same warehouse, 
                             // in stock, not being deleted
                             a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo
-                                || x.EncodedEPC == serial.EpcNo)
+                                || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                 && x.IsReceived
                                 && x.IsActive
                                 && x.IsPicked == false
@@ -227,7 +227,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         foreach (JsonItemSerial serial in serialList)
                         {
                             a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo
-                                    || x.EncodedEPC == serial.EpcNo)
+                                    || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                     && x.IsReceived
                                     && x.IsActive
                                     && x.IsPicked == false
