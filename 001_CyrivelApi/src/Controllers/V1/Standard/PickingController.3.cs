@@ -147,7 +147,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                             foreach (var serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && (x.IsActive && x.IsReceived == true && x.IsReserved == false && x.IsPicked == false && x.IsIssued == false) && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && (x.IsActive && x.IsReceived == true && x.IsReserved == false && x.IsPicked == false && x.IsIssued == false) && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
 
                                 if (sn != null)
                                 {
