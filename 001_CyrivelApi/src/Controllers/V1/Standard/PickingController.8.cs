@@ -153,7 +153,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                 {
                     foreach (var serial in pickingList.ItemSerialList)
                     {
-                        var pickingSerial = await _entities.a_picking_serial.FirstOrDefaultAsync(x => (x.a_item_serial.Serial == serial.SerialNo || x.a_item_serial.EncodedEPC == serial.EpcNo) &&
+                        var pickingSerial = await _entities.a_picking_serial.FirstOrDefaultAsync(x => (x.a_item_serial.Serial == serial.SerialNo || (serial.EpcNo != null && x.a_item_serial.EncodedEPC == serial.EpcNo)) &&
                                                                                                       x.IsActive == true &&
                                                                                                       x.IsPicked == true &&
                                                                                                       x.IsPacked == false &&
