@@ -260,7 +260,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             // Matches on either the serial number or the EPC, and only when the serial is
             // received, active and in the given warehouse; the bin and its zone must be loaded or
             // this throws.
-            return (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+            return (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                    && x.IsReceived && x.IsActive
                    && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId;
         }
