@@ -170,7 +170,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             {
                 // A serial matches on either its serial number or its encoded EPC, so one of the
                 // two is enough.
-                if (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                if (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                 {
                     if (x.IsReceived && x.IsActive)
                     {
