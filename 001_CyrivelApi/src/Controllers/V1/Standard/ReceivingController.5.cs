@@ -138,7 +138,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 var deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive == true && x.IsCancelled == false && x.a_order.IsTransfer == true);
                                 if (deliveryOrder != null)
                                 {
-                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && (x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == deliveryOrder.a_order.WarehouseId));
+                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && (x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == deliveryOrder.a_order.WarehouseId));
                                     if (sn != null)
                                     {
                                         if (_userService.GetUserCompany().EnableDebugMode)
