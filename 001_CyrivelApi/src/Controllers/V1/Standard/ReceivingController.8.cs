@@ -131,7 +131,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                                     // number. It must not be received yet and must sit in the
                                     // warehouse of the order's delivery order, so the same serial
                                     // in another warehouse is never picked.
-                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId);
+                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId);
                                     if (sn != null) {
                                         // Only a detail for the same item that still has quantity
                                         // left can take the serial. If none is found, the serial
