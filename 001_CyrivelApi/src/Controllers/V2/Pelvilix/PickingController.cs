@@ -695,7 +695,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         {
                             foreach (var serial in serialList)
                             {
-                                var pickingSerial = await db.a_picking_serial.FirstOrDefaultAsync(x => (x.a_item_serial.Serial == serial.SerialNo || x.a_item_serial.EncodedEPC == serial.EpcNo)
+                                var pickingSerial = await db.a_picking_serial.FirstOrDefaultAsync(x => (x.a_item_serial.Serial == serial.SerialNo || (serial.EpcNo != null && x.a_item_serial.EncodedEPC == serial.EpcNo))
                                 && x.IsActive && x.IsPicked && !x.IsPacked && !x.IsIssued && !x.IsIssuedDO && x.a_picking_detail.a_picking.RefNo == order.RefNo);
                                 if (pickingSerial != null)
                                 {
