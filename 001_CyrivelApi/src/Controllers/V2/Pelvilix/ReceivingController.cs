@@ -1772,7 +1772,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             if (deliveryOrder != null)
                             {
                                 // check serials
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode)
@@ -2168,7 +2168,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                 if (StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true, false, false) != null)
                                 {
                                     // check serials
-                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId);
+                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId);
                                     if (sn != null)
                                     {
                                         var orderDetail = discrepancyOrder.a_discrepancy_detail.FirstOrDefault(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive && (x.DiscrepancyQty - x.ReceivedQty) > 0);
@@ -2352,7 +2352,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             var discrepancyOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled);
                             if (discrepancyOrder != null)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode)
