@@ -74,7 +74,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                             // received, active, in this warehouse and not yet issued or picked
                             // qualifies. A serial already marked sold therefore ends the batch
                             // with "not found".
-                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsIssued == false && x.IsPicked == false);
+                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsIssued == false && x.IsPicked == false);
                             if (sn != null)
                             {
                                 sn.IsPicked = true;
@@ -178,7 +178,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                         {
                             // This is the inverse of the sale filter. Only stock that is issued,
                             // picked, not received, active and in this warehouse can be returned.
-                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived == false && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsIssued && x.IsPicked);
+                            var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == false && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsIssued && x.IsPicked);
                             if (sn != null)
                             {
                                 sn.IsPicked = false;
