@@ -1612,7 +1612,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                 int? receivingBinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true);
                                 if (receivingBinId != null)
                                 {
-                                    a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == deliveryOrder.a_order.WarehouseId);
+                                    a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == deliveryOrder.a_order.WarehouseId);
                                     if (sn != null)
                                     {
                                         if (_userService.GetUserCompany().EnableDebugMode)
@@ -1851,7 +1851,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                             a_delivery_order deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled && x.a_order.IsTransfer);
                             if (deliveryOrder != null)
                             {
-                                a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode)
@@ -2268,7 +2268,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                 int? receivingBinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true);
                                 if (receivingBinId != null)
                                 {
-                                    a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId);
+                                    a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId);
                                     if (sn != null)
                                     {
                                         a_discrepancy_detail orderDetail = discrepancyOrder.a_discrepancy_detail.FirstOrDefault(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && (x.IsActive) && (x.DiscrepancyQty - x.ReceivedQty) > 0);
@@ -2468,7 +2468,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                             a_discrepancy discrepancyOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled);
                             if (discrepancyOrder != null)
                             {
-                                a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode)
