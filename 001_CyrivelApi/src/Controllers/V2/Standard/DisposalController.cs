@@ -522,7 +522,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             {
                                 foreach (JsonItemSerial serial in serialList)
                                 {
-                                    if (!serials.Any(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) &&
+                                    if (!serials.Any(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) &&
                                         x.IsActive && x.IsReceived && !x.IsPicked && !x.IsDisposed && !x.IsTransferTransit && !x.IsDisposalTransit && !x.IsMissing))
                                     {
                                         resp.Success = false;
@@ -536,7 +536,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 {
                                     var sn = serials.LastOrDefault(x =>
                                         x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId &&
-                                        (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) &&
+                                        (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) &&
                                         x.IsActive && x.IsReceived && !x.IsPicked && !x.IsDisposed && !x.IsTransferTransit && !x.IsDisposalTransit && !x.IsMissing);
                                     if (sn != null)
                                     {
@@ -719,7 +719,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 {
                                     var sn = serials.FirstOrDefault(x =>
                                         x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId &&
-                                        (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) &&
+                                        (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) &&
                                         x.IsActive && x.IsReceived && !x.IsPicked && !x.IsDisposed && !x.IsTransferTransit && !x.IsMissing);
                                     if (sn != null)
                                     {
