@@ -75,7 +75,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             {
                                  a_item_serial sn = serials.LastOrDefault(x => {
                                     if (x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId) {
-                                        if (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) {
+                                        if (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) {
                                             if (x.IsActive && x.IsReceived && !x.IsPicked && !x.IsDisposed && !x.IsTransferTransit && !x.IsDisposalTransit)
                                                 return !x.IsMissing;
                                         }
