@@ -144,7 +144,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                             foreach (JsonItemSerial serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && !x.IsReserved && !x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && !x.IsReserved && !x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode)
@@ -459,7 +459,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                             foreach (JsonItemSerial serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsIssued && x.IsLoanTransit && x.a_bin.a_zone.WarehouseId == destinationWarehouse.WarehouseId);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsIssued && x.IsLoanTransit && x.a_bin.a_zone.WarehouseId == destinationWarehouse.WarehouseId);
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode)
