@@ -63,7 +63,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && !x.IsIssued && !x.IsPicked);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && !x.IsIssued && !x.IsPicked);
                                 if (sn != null)
                                 {
                                     sn.IsPicked = true;
@@ -168,7 +168,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsIssued && x.IsPicked);
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsIssued && x.IsPicked);
                                 if (sn != null)
                                 {
                                     sn.IsPicked = false;
