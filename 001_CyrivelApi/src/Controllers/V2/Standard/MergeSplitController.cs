@@ -296,7 +296,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         {
                             foreach (var serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) &&
+                                var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) &&
                                                         x.IsReceived == true &&
                                                         x.IsActive == true &&
                                                         x.IsPicked == false &&
