@@ -65,7 +65,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => ((x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
+                                var sn = serials.FirstOrDefault(x => ((x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode) { Logger.Log(compId, "Packing", "Serial Processing [Serial: " + sn.Serial + "]"); }
@@ -161,7 +161,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             var existPackingSerial = await db.a_packing.FirstOrDefaultAsync(x => (x.PackingSerial == packingList.Serial && x.IsActive && x.a_picking_serial.Any(s => !s.IsIssued)));
                             foreach (var serial in serialList)
                             {
-                                var sn = serials.FirstOrDefault(x => ((x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
+                                var sn = serials.FirstOrDefault(x => ((x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
                                 if (sn != null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode) { Logger.Log(compId, "Packing", "Serial Processing [Serial: " + sn.Serial + "]"); }
