@@ -73,7 +73,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (JsonItemSerial serial in serialList)
                             {
-                                a_item_serial sn = serials.Where(x => ((x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                a_item_serial sn = serials.Where(x => ((x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                                         && x.IsReceived
                                                         && x.IsActive
                                                         && x.IsPicked == false
@@ -226,7 +226,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (JsonItemSerial serial in serialList)
                             {
-                                a_item_serial sn = serials.Where(x => ((x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                a_item_serial sn = serials.Where(x => ((x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                                         && x.IsReceived
                                                         && x.IsActive
                                                         && x.IsPicked == false
