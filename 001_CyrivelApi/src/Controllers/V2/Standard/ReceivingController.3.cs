@@ -351,7 +351,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 if (deliveryOrder != null)
                                 {
                                     var sn = serials.FirstOrDefault(x =>
-                                        (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) &&
+                                        (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) &&
                                         (x.IsReceived &&
                                         x.IsActive &&
                                         x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
