@@ -343,7 +343,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                             // encoded EPC, must not already be received, and must
                                             // sit in a bin of the warehouse the delivery order
                                             // came from, not the receiving warehouse.
-                                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId);
+                                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId);
                                             if (sn != null)
                                             {
                                                 // Only a detail line for the same item that still
