@@ -84,7 +84,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 if (discrepancyOrder != null)
                                 {
                                     // serial check
-                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && x.IsReceived && x.IsActive && (x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
+                                    var sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && (x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
                                     if (sn != null)
                                     {
                                         if (_userService.GetUserCompany().EnableDebugMode)
