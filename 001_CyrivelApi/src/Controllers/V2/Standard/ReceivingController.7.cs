@@ -114,7 +114,7 @@ where f.WarehouseId = @WarehouseId AND (Serial in @Serial OR EncodedEPC in @EPC)
 
                             foreach (var serial in serials)
                             {
-                                var itemSerial = itemSerials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo) && !x.IsReceived && x.IsActive);
+                                var itemSerial = itemSerials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive);
                                 if (itemSerial != null)
                                 {
                                     var receivingSerial = itemSerial.a_receiving_serial
