@@ -843,7 +843,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                 {
                                     var pickingSerial = await db.a_picking_serial
                                         .FirstOrDefaultAsync(x =>
-                                            (x.a_item_serial.Serial == serial.SerialNo || x.a_item_serial.EncodedEPC == serial.EpcNo)
+                                            (x.a_item_serial.Serial == serial.SerialNo || (serial.EpcNo != null && x.a_item_serial.EncodedEPC == serial.EpcNo))
                                             && x.IsActive
                                             && x.IsPicked
                                             && !x.IsPacked
