@@ -2221,7 +2221,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
 
                                         if (deliveryOrder != null)
                                         {
-                                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                             && x.IsReceived && x.IsActive
                                             && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
 
@@ -2713,7 +2713,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                     {
                                         if (StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true) != null)
                                         {
-                                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                             && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId);
 
                                             if (sn != null)
@@ -2927,7 +2927,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
 
                                         if (discrepancyOrder != null)
                                         {
-                                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || x.EncodedEPC == serial.EpcNo)
+                                            a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
                                             && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId);
 
                                             if (sn != null)
