@@ -24,6 +24,7 @@ namespace Cyrivel.Tests
             long stockBin = Bin(Unique("BIN"), warehouseId);
             var sku = Sku(Unique("SKU"));
             long serialId = Serial(serial, sku, stockBin);
+            long other = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = stockBin, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
             HttpClient client = await LoginAsync();
 
             JObject sold = await CallAsync(client, HttpMethod.Put, "/api/V1/MarkSold/UpdateMarkSoldBySerials", new
@@ -40,6 +41,7 @@ namespace Cyrivel.Tests
                 ItemSerialList = new[] { new { SerialNo = serial } }
             });
             Assert.False((bool)unknown["success"]);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @other AND IsIssued = 0 AND BinId = @stockBin", new { other, stockBin }));
         }
         [Fact]
         public async Task Picking_a_reserved_serial_moves_it_to_staging_and_completes_the_picking_and_its_order()
