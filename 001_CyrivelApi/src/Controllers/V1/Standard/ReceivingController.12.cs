@@ -111,6 +111,15 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             var transactionNo = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList)
                             {
+                                if (!allSerialList.Any(x => x.Serial == serial.SerialNo))
+                                {
+                                    batchResponse.Success = false;
+                                    batchResponse.Message = "Serial: " + serial.SerialNo + " not found";
+                                    return new JsonResult(batchResponse);
+                                }
+                            }
+                            foreach (var serial in serialList)
+                            {
                                 var item = allSerialList.FirstOrDefault(x => x.Serial == serial.SerialNo);
                                 if (item != null)
                                 {
@@ -154,7 +163,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         logger.Log(compId, "Normal Receiving", "Serial Received [Serial: " + item.Serial + "; Qty: " + item.Qty + "; SKU: " + item.a_item_master.Code + "; UOM: " + item.a_item_uom.Code + "; Receiving Order: " + receiving.ReceivingRefNo + "]", null);
                                     }
 
-                                    InventoryHelper.UpdateSerialBinTransaction(transactionNo, "Receiving", item.ItemSerialId, item.IsPallet == false ? 0 : item.Packages.Value, null, item.BinId, item.Qty, item.a_bin.a_zone.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.None, receivingSerial.ReceivingSerialId);
+                                    InventoryHelper.UpdateSerialBinTransaction(transactionNo, "Receiving", item.ItemSerialId, item.IsPallet == false ? 0 : item.Packages.Value, null, item.BinId, item.Qty, item.a_bin.a_zone.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.None, receivingSerial?.ReceivingSerialId);
                                     receivingSerial = null;
                                 }
                                 else
