@@ -134,6 +134,24 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         {
                             foreach (var serial in serialList)
                             {
+                                var checkOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive == true && x.IsCancelled == false && x.a_order.IsTransfer == true);
+                                if (checkOrder == null)
+                                {
+                                    resp.Success = false;
+                                    resp.Message = "Delivery order " + serial.OrderNo + " not found";
+                                    return new JsonResult(resp);
+                                }
+
+                                if (!serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && (x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == checkOrder.a_order.WarehouseId)))
+                                {
+                                    resp.Success = false;
+                                    resp.Message = "Serial: " + serial.SerialNo + " not found";
+                                    return new JsonResult(resp);
+                                }
+                            }
+
+                            foreach (var serial in serialList)
+                            {
 
                                 var deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive == true && x.IsCancelled == false && x.a_order.IsTransfer == true);
                                 if (deliveryOrder != null)
