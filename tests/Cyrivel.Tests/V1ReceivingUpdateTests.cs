@@ -45,6 +45,33 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task A_batch_with_an_unknown_serial_receives_none_of_its_serials()
+        {
+            Grant("Receiving", "W");
+            string warehouseCode = Unique("WH"), serial = Unique("SN"), unknown = Unique("SN");
+            long warehouseId = Warehouse(warehouseCode);
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, IsReceived = 0, CreatedBy = 1 });
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), DocType = "Purchase", IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            long receivingSerialId = Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPrinted = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Post, "/api/v1/Receiving/UpdateReceivingOrder", new
+            {
+                Warehouse = new { Code = warehouseCode },
+                ItemSerialList = new[] { new { SerialNo = serial, OrderId = receivingId }, new { SerialNo = unknown, OrderId = receivingId } }
+            });
+
+            Assert.False((bool)received["success"], received.ToString());
+            Assert.Equal("Serial: " + unknown + " not found", (string)received["message"]);
+            // The valid serial stays open on its order, so the corrected batch can be received again.
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_serial WHERE ReceivingSerialId = @receivingSerialId AND IsReceived = 0", new { receivingSerialId }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_tran_detail WHERE ItemSerialId = @serialId", new { serialId }));
+        }
+
+        [Fact]
         public async Task Pairing_receiving_creates_the_serials_on_the_order_line()
         {
             Grant("Receiving", "W");
