@@ -119,6 +119,17 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                             // made by this request.
                             var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList) {
+                                var checkOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive == true && x.IsCancelled == false);
+                                if (checkOrder == null || !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == checkOrder.a_delivery_order.a_order.WarehouseId)) {
+                                    resp.Success = false;
+                                    resp.Message = checkOrder == null ? "Delivery order " + serial.OrderNo + " not found" : "Serial: " + serial.SerialNo + " not found";
+                                    if (_userService.GetUserCompany().EnableDebugMode) {
+                                        Logger.Log(_userService.GetUserCompanyId(), "Discrepancy Receiving", "Error: [" + resp.Message + "]", null);
+                                    }
+                                    return new JsonResult(resp);
+                                }
+                            }
+                            foreach (var serial in serialList) {
                                 if (_userService.GetUserCompany().EnableDebugMode) {
                                     Logger.Log(compId, "Discrepancy Receiving", "Serial Processing [Serial: " + serial.SerialNo + "]", null);
                                 }
@@ -158,9 +169,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                                                 db.Entry(discrepancySerial).State = System.Data.Entity.EntityState.Modified;
                                                 // The serial's received flag and the detail's
                                                 // received quantity are saved at once, before the
-                                                // item serial is moved, so an early return for a
-                                                // later serial in the list does not undo the serials
-                                                // already received.
+                                                // item serial is moved.
                                                 await db.SaveChangesAsync();
 
                                                 sn.IsReceived = true;
@@ -234,8 +243,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                         }
 
                         // Change detection is off for this context, so the item serial edits made
-                        // in the loop are only picked up here before the final save. An early
-                        // return skips this point, and those bin moves are then not saved.
+                        // in the loop are only picked up here before the final save.
                         db.ChangeTracker.DetectChanges();
                         await db.SaveChangesAsync();
 
