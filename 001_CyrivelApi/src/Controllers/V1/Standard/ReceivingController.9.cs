@@ -144,6 +144,23 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                         foreach (JsonItemSerial serial in serialList)
                         {
+                            bool orderFound = discrepancyOrders.Any(x => x.DiscrepancyId == serial.OrderId);
+                            if (!orderFound || !serials.Any(x => x.Serial == serial.SerialNo && x.IsReceived && x.IsActive))
+                            {
+                                resp.Success = false;
+                                resp.Message = !orderFound ? "Delivery order " + serial.OrderNo + " not found" : "Serial: " + serial.SerialNo + " not found";
+
+                                if (_userService.GetUserCompany().EnableDebugMode)
+                                {
+                                    Logger.Log(_userService.GetUserCompanyId(), "Discrepancy Putaway", "Error: [" + resp.Message + "]");
+                                }
+
+                                return new JsonResult(resp);
+                            }
+                        }
+
+                        foreach (JsonItemSerial serial in serialList)
+                        {
                             var discrepancyOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyId == serial.OrderId);
                             if (!(discrepancyOrder is null))
                             {
