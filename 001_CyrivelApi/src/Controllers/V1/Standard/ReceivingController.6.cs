@@ -133,6 +133,15 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         string code = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                         foreach (JsonItemSerial serial in serialList)
                         {
+                            if (deliveryOrders.Any(x => x.a_delivery_order_detail.Any(y => y.Qty - y.PutawayQty > 0 && y.PalletId == null && ((!serial.IsPackage && y.a_delivery_order_serial.Any(s => s.PickingSerialId != null && s.a_picking_serial.ItemSerialId == serial.ItemSerialId)) || (serial.IsPackage && y.a_delivery_order_serial.Any(s => s.PackingSerialId != null && s.a_packing_serial.a_picking_serial.ItemSerialId == serial.ItemSerialId))))) && !serials.Any(y => y.Serial == serial.SerialNo))
+                            {
+                                resp.Success = false;
+                                resp.Message = "Serial: " + serial.SerialNo + " not found";
+                                return new JsonResult(resp);
+                            }
+                        }
+                        foreach (JsonItemSerial serial in serialList)
+                        {
                             a_delivery_order deliveryOrder = deliveryOrders.FirstOrDefault(x => x.a_delivery_order_detail.Any(y => y.Qty - y.PutawayQty > 0 && y.PalletId == null && ((!serial.IsPackage && y.a_delivery_order_serial.Any(s => s.PickingSerialId != null && s.a_picking_serial.ItemSerialId == serial.ItemSerialId)) || (serial.IsPackage && y.a_delivery_order_serial.Any(s => s.PackingSerialId != null && s.a_packing_serial.a_picking_serial.ItemSerialId == serial.ItemSerialId)))));
                             if (deliveryOrder != null)
                             {
