@@ -346,6 +346,21 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                             foreach (var serial in serialList)
                             {
+                                if (deliveryOrders.Any(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled && x.a_order.IsTransfer) && !serials.Any(x =>
+                                        (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) &&
+                                        (x.IsReceived &&
+                                        x.IsActive &&
+                                        x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId)))
+                                {
+                                    resp.Success = false;
+                                    resp.Message = "Serial: " + serial.SerialNo + " not found";
+
+                                    return new JsonResult(resp);
+                                }
+                            }
+
+                            foreach (var serial in serialList)
+                            {
                                 var deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled && x.a_order.IsTransfer);
 
                                 if (deliveryOrder != null)
