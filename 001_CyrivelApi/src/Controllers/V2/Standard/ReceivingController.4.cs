@@ -325,6 +325,20 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                                 foreach (JsonItemSerial serial in serialList)
                                 {
+                                    a_discrepancy checkOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyRefNo == serial.OrderNo && x.WarehouseId == wareHouse.WarehouseId && x.IsActive && !x.IsCancelled);
+                                    if (checkOrder == null || !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == checkOrder.a_delivery_order.a_order.WarehouseId))
+                                    {
+                                        resp.Success = false;
+                                        resp.Message = checkOrder == null ? "Delivery order " + serial.OrderNo + " not found" : "Serial: " + serial.SerialNo + " not found";
+                                        if (_userService.GetUserCompany().EnableDebugMode)
+                                        {
+                                            Logger.Log(_userService.GetUserCompanyId(), "Discrepancy Receiving", "Error: [" + resp.Message + "]");
+                                        }
+                                        return new JsonResult(resp);
+                                    }
+                                }
+                                foreach (JsonItemSerial serial in serialList)
+                                {
                                     if (_userService.GetUserCompany().EnableDebugMode)
                                     {
                                         Logger.Log(compId, "Discrepancy Receiving", "Serial Processing [Serial: " + serial.SerialNo + "]");
@@ -332,7 +346,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                                     // Orders are matched by reference, warehouse and active,
                                     // uncancelled state; a missing order stops the whole request
-                                    // with an error, but serials already saved stay saved.
+                                    // with an error before any serial is saved.
                                     a_discrepancy discrepancyOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyRefNo == serial.OrderNo && x.WarehouseId == wareHouse.WarehouseId && x.IsActive && !x.IsCancelled);
                                     if (discrepancyOrder != null)
                                     {
@@ -381,9 +395,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                                         // outstanding.
                                                         discrepancySerial.a_discrepancy_detail.ReceivedQty += sn.Qty;
                                                         db.Entry(discrepancySerial).State = EntityState.Modified;
-                                                        // This save runs per serial, so a failure on a later
-                                                        // serial leaves the earlier discrepancy serials
-                                                        // already marked received.
+                                                        // This save runs per serial.
                                                         await db.SaveChangesAsync();
 
                                                         sn.IsReceived = true;
