@@ -80,6 +80,18 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList)
                             {
+                                var orderFound = discrepancyOrders.Any(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled);
+                                if (!orderFound || !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && (x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId)))
+                                {
+                                    resp.Success = false;
+                                    resp.Message = !orderFound ? $"Delivery order {serial.OrderNo} not found" : $"Serial: {serial.SerialNo} not found";
+                                    if (_userService.GetUserCompany().EnableDebugMode)
+                                        Logger.Log(_userService.GetUserCompanyId(), "Discrepancy Putaway", $"Error: [{resp.Message}]");
+                                    return new JsonResult(resp);
+                                }
+                            }
+                            foreach (var serial in serialList)
+                            {
                                 var discrepancyOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled);
                                 if (discrepancyOrder != null)
                                 {
