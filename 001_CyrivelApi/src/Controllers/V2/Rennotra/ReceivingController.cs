@@ -1606,6 +1606,22 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                         string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                         foreach (JsonItemSerial serial in serialList)
                         {
+                            a_delivery_order checkOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled && x.a_order.IsTransfer);
+                            if (checkOrder == null || !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == checkOrder.a_order.WarehouseId))
+                            {
+                                resp.Success = false;
+                                resp.Message = checkOrder == null ? "Delivery order " + serial.OrderNo + " not found" : "Serial: " + serial.SerialNo + " not found";
+
+                                if (_userService.GetUserCompany().EnableDebugMode)
+                                {
+                                    Logger.Log(_userService.GetUserCompanyId(), "Transfer Receiving", "Error: [" + resp.Message + "]");
+                                }
+
+                                return new JsonResult(resp);
+                            }
+                        }
+                        foreach (JsonItemSerial serial in serialList)
+                        {
                             a_delivery_order deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled && x.a_order.IsTransfer);
                             if (deliveryOrder != null)
                             {
@@ -1846,6 +1862,15 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                     if (serialList != null)
                     {
                         string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                        foreach (JsonItemSerial serial in serialList)
+                        {
+                            if (deliveryOrders.Any(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled && x.a_order.IsTransfer) && !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId))
+                            {
+                                resp.Success = false;
+                                resp.Message = "Serial: " + serial.SerialNo + " not found";
+                                return new JsonResult(resp);
+                            }
+                        }
                         foreach (JsonItemSerial serial in serialList)
                         {
                             a_delivery_order deliveryOrder = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled && x.a_order.IsTransfer);
@@ -2257,6 +2282,22 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                         string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                         foreach (JsonItemSerial serial in serialList)
                         {
+                            a_discrepancy checkOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled);
+                            if (checkOrder == null || !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == checkOrder.a_delivery_order.a_order.WarehouseId))
+                            {
+                                resp.Success = false;
+                                resp.Message = checkOrder == null ? "Delivery order " + serial.OrderNo + " not found" : "Serial: " + serial.SerialNo + " not found";
+
+                                if (_userService.GetUserCompany().EnableDebugMode)
+                                {
+                                    Logger.Log(_userService.GetUserCompanyId(), "Discrepancy Receiving", "Error: [" + resp.Message + "]");
+                                }
+
+                                return new JsonResult(resp);
+                            }
+                        }
+                        foreach (JsonItemSerial serial in serialList)
+                        {
                             if (_userService.GetUserCompany().EnableDebugMode)
                             {
                                 Logger.Log(compId, "Discrepancy Receiving", "Serial Processing [Serial: " + serial.SerialNo + "]");
@@ -2463,6 +2504,22 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                     if (serialList != null)
                     {
                         string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                        foreach (JsonItemSerial serial in serialList)
+                        {
+                            bool orderFound = discrepancyOrders.Any(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled);
+                            if (!orderFound || !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId))
+                            {
+                                resp.Success = false;
+                                resp.Message = !orderFound ? "Delivery order " + serial.OrderNo + " not found" : "Serial: " + serial.SerialNo + " not found";
+
+                                if (_userService.GetUserCompany().EnableDebugMode)
+                                {
+                                    Logger.Log(_userService.GetUserCompanyId(), "Discrepancy Putaway", "Error: [" + resp.Message + "]");
+                                }
+
+                                return new JsonResult(resp);
+                            }
+                        }
                         foreach (JsonItemSerial serial in serialList)
                         {
                             a_discrepancy discrepancyOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive && !x.IsCancelled);
