@@ -139,19 +139,22 @@ where f.WarehouseId = @WarehouseId AND (Serial in @Serial OR EncodedEPC in @EPC)
                                     itemSerial.UpdatedDate = DateTime.Now;
                                     itemSerial.ReceivedDate = DateTime.Now;
 
-                                    var Transaction = new TransactionModel
+                                    if (receivingSerial != null)
                                     {
-                                        ItemSerialId = itemSerial.ItemSerialId,
-                                        TransactionId = receivingSerial.ReceivingSerialId,
-                                        Qty = receivingSerial.Qty,
-                                        ItemMasterId = itemSerial.ItemMasterId,
-                                        WarehouseId = wareHouse.WarehouseId,
-                                        OriginBin = itemSerial.a_bin.BinId,
-                                        OriginZone = itemSerial.a_bin.a_zone.ZoneId,
-                                        OriginWarehouse = itemSerial.a_bin.a_zone.WarehouseId,
-                                        TransactionType = TransactionType.StandardReceiving
-                                    };
-                                    transactions.Add(Transaction);
+                                        var Transaction = new TransactionModel
+                                        {
+                                            ItemSerialId = itemSerial.ItemSerialId,
+                                            TransactionId = receivingSerial.ReceivingSerialId,
+                                            Qty = receivingSerial.Qty,
+                                            ItemMasterId = itemSerial.ItemMasterId,
+                                            WarehouseId = wareHouse.WarehouseId,
+                                            OriginBin = itemSerial.a_bin.BinId,
+                                            OriginZone = itemSerial.a_bin.a_zone.ZoneId,
+                                            OriginWarehouse = itemSerial.a_bin.a_zone.WarehouseId,
+                                            TransactionType = TransactionType.StandardReceiving
+                                        };
+                                        transactions.Add(Transaction);
+                                    }
                                 }
                                 else
                                 {
