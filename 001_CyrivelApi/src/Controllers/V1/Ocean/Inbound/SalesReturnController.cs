@@ -333,8 +333,10 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                 }
                 catch (Exception ex)
                 {
+                    new_response = new JsonDataClass.DetailedResponseFormat();
                     new_response.Success = false;
                     new_response.Message = LogHelper.GetExceptionMessage(ex);
+                    resp.responseDetail.Add(new_response);
                     transaction.Dispose();
                 }
             }
