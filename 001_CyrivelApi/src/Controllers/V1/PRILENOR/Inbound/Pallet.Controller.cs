@@ -101,8 +101,9 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound
                             }
                             List<JsonUomModel> uomList = null;
                             // The alternative UOM list is filled only when the company enables UOM
-                            // conversion; otherwise ItemUomList stays null.
-                            if (wareHouse.a_entity.a_entity_group.a_company.EnableUOMConversion)
+                            // conversion and the serial has an item master; otherwise ItemUomList
+                            // stays null.
+                            if (wareHouse.a_entity.a_entity_group.a_company.EnableUOMConversion && serial.a_item_master != null)
                             {
                                 // Rows are matched by item code, not by id, across the UOM rows
                                 // loaded at the start, and only active rows count.
@@ -247,17 +248,21 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound
                                 if (parentId != null)
                                 {
                                     // The walk goes up the whole chain of enclosing pallets, not
-                                    // just the direct one. Every ancestor loses the child's Qty
-                                    // and one package, and each ancestor is saved on its own.
+                                    // just the direct one. Every ancestor loses the child's Qty,
+                                    // only the direct pallet loses one package, and each ancestor
+                                    // is saved on its own.
                                     // Example: a child of Qty 5 sits in pallet A (Qty 20, 4
                                     // packages), which sits in pallet B (Qty 50, 3 packages).
                                     // Afterwards A has Qty 15 and 3 packages, and B has Qty 45 and
-                                    // 2 packages.
+                                    // 3 packages.
                                     while (haveParent)
                                     {
                                         var parentSerial = serialList.FirstOrDefault(x => x.ItemSerialId == parentId);
                                         parentSerial.Qty -= childSerial.Qty;
-                                        parentSerial.Packages = --parentSerial.Packages;
+                                        if (parentId == childSerial.ParentSerialId)
+                                        {
+                                            parentSerial.Packages = --parentSerial.Packages;
+                                        }
                                         db.Entry(parentSerial).State = EntityState.Modified;
                                         await db.SaveChangesAsync();
 
@@ -302,7 +307,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound
                                         null
                                         );
 
-                                    Logger.Log(companyId, "De-Palletization", "Serial De-Palletization [Pallet Serial: " + subParentSerial.Serial + "; Pallet Qty: " + subParentSerial.Qty.ToString() + " Child Serial: " + childSerial.Serial + "; Child Qty: " + childSerial.Qty.ToString() + "; SKU: " + childSerial.a_item_master.Code + "; UOM: " + childSerial.a_item_uom.Code + "]");
+                                    Logger.Log(companyId, "De-Palletization", "Serial De-Palletization [Pallet Serial: " + subParentSerial.Serial + "; Pallet Qty: " + subParentSerial.Qty.ToString() + " Child Serial: " + childSerial.Serial + "; Child Qty: " + childSerial.Qty.ToString() + "; SKU: " + childSerial.a_item_master?.Code + "; UOM: " + childSerial.a_item_uom?.Code + "]");
 
                                     InventoryHelper.UpdateSerialTransaction(
                                         ticks,
@@ -381,7 +386,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound
                                     palletSerial.ItemSerialId,
                                     null
                                     );
-                                Logger.Log(companyId, "Palletization", "Serial Palletization [Pallet Serial: " + palletSerial.Serial + "; Pallet Qty: " + palletSerial.Qty.ToString() + " Child Serial: " + childSerial.Serial + "; Child Qty: " + childSerial.Qty.ToString() + "; SKU: " + childSerial.a_item_master.Code + "; UOM: " + childSerial.a_item_uom.Code + "]");
+                                Logger.Log(companyId, "Palletization", "Serial Palletization [Pallet Serial: " + palletSerial.Serial + "; Pallet Qty: " + palletSerial.Qty.ToString() + " Child Serial: " + childSerial.Serial + "; Child Qty: " + childSerial.Qty.ToString() + "; SKU: " + childSerial.a_item_master?.Code + "; UOM: " + childSerial.a_item_uom?.Code + "]");
                               
                                
                             }
@@ -490,7 +495,10 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound
                                         {
                                             var parentSerial = serialList.FirstOrDefault(x => x.ItemSerialId == parentId);
                                             parentSerial.Qty -= childSerial.Qty;
-                                            parentSerial.Packages = --parentSerial.Packages;
+                                            if (parentId == childSerial.ParentSerialId)
+                                            {
+                                                parentSerial.Packages = --parentSerial.Packages;
+                                            }
                                             parentSerial.UpdatedDate = DateTime.Now;
                                             db.Entry(parentSerial).State = EntityState.Modified;
                                             await db.SaveChangesAsync();
@@ -524,7 +532,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound
                                             null
                                             );
 
-                                        Logger.Log(companyId, "De-Palletization", "Serial De-Palletization [Pallet Serial: " + subParentSerial.Serial + "; Pallet Qty: " + subParentSerial.Qty.ToString() + " Child Serial: " + childSerial.Serial + "; Child Qty: " + childSerial.Qty.ToString() + "; SKU: " + childSerial.a_item_master.Code + "; UOM: " + childSerial.a_item_uom.Code + "]");
+                                        Logger.Log(companyId, "De-Palletization", "Serial De-Palletization [Pallet Serial: " + subParentSerial.Serial + "; Pallet Qty: " + subParentSerial.Qty.ToString() + " Child Serial: " + childSerial.Serial + "; Child Qty: " + childSerial.Qty.ToString() + "; SKU: " + childSerial.a_item_master?.Code + "; UOM: " + childSerial.a_item_uom?.Code + "]");
 
                                         InventoryHelper.UpdateSerialTransaction(
                                             ticks,
@@ -655,7 +663,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound
                                         null
                                         );
 
-                                    Logger.Log(companyId, "Palletization", "Serial Palletization [Pallet Serial: " + palletSerial.Serial + "; Pallet Qty: " + palletSerial.Qty.ToString() + " Child Serial: " + childSerial.Serial + "; Child Qty: " + childSerial.Qty.ToString() + "; SKU: " + childSerial.a_item_master.Code + "; UOM: " + childSerial.a_item_uom.Code + "]");
+                                    Logger.Log(companyId, "Palletization", "Serial Palletization [Pallet Serial: " + palletSerial.Serial + "; Pallet Qty: " + palletSerial.Qty.ToString() + " Child Serial: " + childSerial.Serial + "; Child Qty: " + childSerial.Qty.ToString() + "; SKU: " + childSerial.a_item_master?.Code + "; UOM: " + childSerial.a_item_uom?.Code + "]");
 
                                     InventoryHelper.UpdateSerialTransaction(
                                         ticks,
@@ -709,7 +717,10 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound
                                         {
                                             var parentSerial = serialList.FirstOrDefault(x => x.ItemSerialId == parentId);
                                             parentSerial.Qty -= childSerial.Qty;
-                                            parentSerial.Packages = --parentSerial.Packages;
+                                            if (parentId == childSerial.ParentSerialId)
+                                            {
+                                                parentSerial.Packages = --parentSerial.Packages;
+                                            }
                                             parentSerial.UpdatedDate = DateTime.Now;
                                             db.Entry(parentSerial).State = EntityState.Modified;
                                             await db.SaveChangesAsync();
@@ -746,7 +757,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound
                                         null
                                         );
 
-                                    Logger.Log(companyId, "De-Palletization", "Serial De-Palletization [Pallet Serial: " + subParentSerial.Serial + "; Pallet Qty: " + subParentSerial.Qty.ToString() + " Child Serial: " + childSerial.Serial + "; Child Qty: " + childSerial.Qty.ToString() + "; SKU: " + childSerial.a_item_master.Code + "; UOM: " + childSerial.a_item_uom.Code + "]");
+                                    Logger.Log(companyId, "De-Palletization", "Serial De-Palletization [Pallet Serial: " + subParentSerial.Serial + "; Pallet Qty: " + subParentSerial.Qty.ToString() + " Child Serial: " + childSerial.Serial + "; Child Qty: " + childSerial.Qty.ToString() + "; SKU: " + childSerial.a_item_master?.Code + "; UOM: " + childSerial.a_item_uom?.Code + "]");
 
                                     InventoryHelper.UpdateSerialTransaction(
                                         ticks,
