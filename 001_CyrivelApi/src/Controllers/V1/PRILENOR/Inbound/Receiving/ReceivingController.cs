@@ -295,6 +295,8 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound.Receiving
                                         selected_item_serial.UpdatedDate = DateTime.Now;
                                         #endregion
                                         #region Transaction datamodel
+                                        if (item != null)
+                                        {
                                         var tmodel = new Cyrivel.Core.V2.Models.TransactionModel
                                         {
                                             ItemSerialId = selected_item_serial.ItemSerialId,
@@ -308,6 +310,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Inbound.Receiving
                                             TransactionType = TransactionType.Inbound
                                         };
                                         transactions.Add(tmodel);
+                                        }
                                         #endregion
 
                                         inventories.Add(selected_item_serial);
