@@ -328,7 +328,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                                 if (parentSerial == null) break;
 
                                 parentSerial.Qty -= itemSerial.Qty;
-                                parentSerial.Packages--;
+                                if (parentId == itemSerial.ParentSerialId) parentSerial.Packages--;
 
                                 if (parentSerial.Qty == decimal.Zero)
                                 {
@@ -599,7 +599,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
 
                         #region Inventory Update
 
-                        _ = Task.Run(async () =>
+                        await Task.Run(async () =>
                         {
                             if (orderTransactionList.Count > 0) await InventoryHelper.UpdateOrderTransactionWithConnAsync(orderTransactionList, userId, User.Identity.Name, HttpContext.Connection.RemoteIpAddress.ToString(), _userService.GetUserCompanyId(), OperationType.CreateDispatch);
 
