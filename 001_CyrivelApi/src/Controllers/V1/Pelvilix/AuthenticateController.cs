@@ -124,6 +124,15 @@ public class AuthenticateController : Controller
             }
             else
             {
+                var user = _userService.GetUser(username, password);
+                if (user is null || !user.SuccessLogin)
+                {
+                    ret.Success = false;
+                    ret.Message = user?.LoginMessage ?? "Failed to login";
+                    Logger.Log(0, "API Login", "User login failed [Username :" + username + "]");
+                    return new JsonResult(ret);
+                }
+
                 DateTime dt = DateTime.Now.AddDays(7);
                 JsonToken _vendortoken = new()
                 {
