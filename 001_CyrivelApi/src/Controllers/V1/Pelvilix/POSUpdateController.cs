@@ -516,7 +516,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                                 var pid = _userService.GetUserId();
                                 var wh_id = _userService.GetUserWarehouseId();
 
-                                if (resp.success && string.IsNullOrEmpty(resp.message))
+                                if (resp.success)
                                 {
                                     // ReSharper disable once DisposeOnUsingVariable
                                     using (DbConnection conn = new CyrivelDataEntities().Database.Connection)
@@ -890,7 +890,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                                                     wh.WarehouseId,
                                                     _userService.GetUserId(),
                                                     record.RefNo,
-                                                    JsonDataClass.TransactionType.MarkSold,
+                                                    JsonDataClass.TransactionType.SalesReturn,
                                                     serial.ItemSerialId
                                                 );
                                             }
