@@ -102,7 +102,8 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                         }
                         else
                         {
-                            a_warehouse warehouse = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.WarehouseId);
+                            int warehouseCompanyId = _userService.GetUserCompanyId();
+                            a_warehouse warehouse = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.WarehouseId && s.a_entity.a_entity_group.CompanyId == warehouseCompanyId);
 
                             if (warehouse == null)
                             {
@@ -156,7 +157,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
 
                                     //SKU List
                                     var sku_list = connection
-                                        .Query<a_item_master, a_item_uom, a_item_master>("select * from a_item_master a inner join a_item_uom b on a.ItemMasterId = b.ItemMasterId where a.IsActive && b.IsActive && a.Code in @Listing",
+                                        .Query<a_item_master, a_item_uom, a_item_master>("select * from a_item_master a inner join a_item_uom b on a.ItemMasterId = b.ItemMasterId where a.IsActive && b.IsActive && b.CompanyId = @CompanyId && a.Code in @Listing",
                                         (sku, uom) =>
                                         {
                                             sku.a_item_uom = new List<a_item_uom>();
@@ -164,7 +165,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
 
                                             return sku;
                                         },
-                                        new { Listing = item_list },
+                                        new { Listing = item_list, CompanyId = CompanyId },
                                         splitOn: "ItemUomId"
                                         );
 
