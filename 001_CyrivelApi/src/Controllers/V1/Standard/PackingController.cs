@@ -56,6 +56,15 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                     int compId = wareHouse.a_entity.a_entity_group.CompanyId;
                     if (serialList != null)
                     {
+                        JsonItemSerial missingSerial = serialList.FirstOrDefault(serial => !serials.Any(x => ((x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId)));
+                        if (missingSerial != null)
+                        {
+                            resp.Success = false;
+                            resp.Message = "Serial: " + missingSerial.SerialNo + " not found";
+
+                            return new JsonResult(resp);
+                        }
+
                         a_packing newpacking = new a_packing
                         {
                             PackingSerial = "",
@@ -195,6 +204,20 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                             string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
                             a_packing existPackingSerial = await db.a_packing.FirstOrDefaultAsync(x => x.PackingSerial == packingList.Serial && x.IsActive && x.a_picking_serial.Any(s => !s.IsIssued));
+
+                            JsonItemSerial missingSerial = serialList.FirstOrDefault(serial => !serials.Any(x => ((x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId)));
+                            if (missingSerial != null)
+                            {
+                                resp.Success = false;
+                                resp.Message = "Serial: " + missingSerial.SerialNo + " not found";
+                                if (_userService.GetUserCompany().EnableDebugMode)
+                                {
+                                    Logger.Log(_userService.GetUserCompanyId(), "Packing", "Error: [" + resp.Message + "]");
+                                }
+
+                                return new JsonResult(resp);
+                            }
+
                             foreach (JsonItemSerial serial in serialList)
                             {
 
