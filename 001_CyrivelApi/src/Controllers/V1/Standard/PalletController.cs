@@ -77,6 +77,33 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         };
                         string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
+                        // Confirm every serial is available before anything is saved
+                        List<a_item_serial> checkedSerials = new List<a_item_serial>();
+                        foreach (JsonItemSerial serial in serialList)
+                        {
+                            a_item_serial found = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo
+                                || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
+                                && x.IsReceived
+                                && x.IsActive
+                                && x.IsPicked == false
+                                && x.IsIssued == false
+                                && x.IsMissing == false
+                                && x.IsDisposed == false
+                                && x.IsWriteOff == false
+                                && x.IsDisposalTransit == false
+                                && x.IsWriteOffTransit == false
+                                && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId
+                                && x.ParentSerialId == null
+                                && !checkedSerials.Contains(x));
+                            if (found == null)
+                            {
+                                resp.Success = false;
+                                resp.Message = "Serial: " + serial.SerialNo + " not found";
+                                return new JsonResult(resp);
+                            }
+                            checkedSerials.Add(found);
+                        }
+
                         foreach (JsonItemSerial serial in serialList)
                         {
                             // Retrieve item master only if the same warehouse, 
@@ -224,6 +251,17 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         var dt = DateTime.Now;
                         string transactionId = dt.ToString("yyyyMMddHHmmssfff");
 
+                        // Confirm every serial is found before anything is saved
+                        JsonItemSerial missingSerial = serialList.FirstOrDefault(serial => !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
+                            && x.IsReceived && x.IsActive && !x.IsPicked && !x.IsIssued && !x.IsMissing && !x.IsDisposed && !x.IsWriteOff && !x.IsDisposalTransit && !x.IsWriteOffTransit
+                            && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
+                        if (missingSerial != null)
+                        {
+                            resp.Success = false;
+                            resp.Message = "Serial: " + missingSerial.SerialNo + " not found";
+                            return new JsonResult(resp);
+                        }
+
                         foreach (JsonItemSerial serial in serialList)
                         {
                             a_item_serial sn = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo
@@ -290,6 +328,19 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             // Log all processes if enabled
                                             Logger.Log(_userService.GetUserCompanyId(), "Palletization", "Error: [" + resp.Message + "]");
                                         }
+                                        return new JsonResult(resp);
+                                    }
+
+                                    // A serial cannot be placed into itself or into a pallet it contains
+                                    long? ancestorId = palletSerial.ItemSerialId;
+                                    while (ancestorId != null && ancestorId != sn.ItemSerialId)
+                                    {
+                                        ancestorId = serials.FirstOrDefault(x => x.ItemSerialId == ancestorId)?.ParentSerialId;
+                                    }
+                                    if (ancestorId != null)
+                                    {
+                                        resp.Success = false;
+                                        resp.Message = "Serial: " + serial.SerialNo + " cannot be palletized into pallet " + palletizeList.Serial;
                                         return new JsonResult(resp);
                                     }
 
