@@ -414,6 +414,36 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                 int compId = trans.CompanyId ?? 0;
                 List<JsonItemSerial> pickingList = new List<JsonItemSerial>();
  
+                var picking_trans = await inventoryTransDao.GetPendingPickingDetailDataListByUser(compId,
+                                                            customerId == null ? 0 : Convert.ToInt32(customerId.BigRemarks),
+                                                            userId);
+
+                foreach (var pt in picking_trans)
+                {
+                    JsonItemSerial pickingItem = new JsonItemSerial();
+                    pickingItem.PickingId = pt.PickingId;
+                    pickingItem.OrderId = Convert.ToInt64(pt.OrderId);
+                    pickingItem.PickingDetailId = pt.PickingDetailId;
+                    pickingItem.ProductId = (int)pt.ProductId;
+                    pickingItem.ProductCode = pt.ProductCode;
+                    pickingItem.ProductBarcode = pt.Barcode;
+                    pickingItem.ProductGroup = pt.ProductGroup;
+                    pickingItem.ProductCategory = pt.ProductCategory;
+                    pickingItem.ProductName = pt.ProductName;
+                    pickingItem.IsLot = pt.IsLot;
+                    pickingItem.IsSerial = pt.IsSerial;
+                    pickingItem.PackingTypeId = (int)pt.PackingTypeId;
+                    pickingItem.PackSize = pt.PackSize;
+                    pickingItem.Qty = pt.Qty - pt.PickedQty;
+
+                    pickingItem.IssuanceBinId = pt.IssuanceBinId == null ? 0 :
+                        (int)pt.IssuanceBinId;
+
+                    pickingItem.IssuanceBinCode = pt.IssuanceBinCode ?? "";
+
+                    pickingList.Add(pickingItem);
+                }
+
                 var orderResult = await GetPendingOrderForPicking(trans.WarehouseId, userId);
 
                 if (orderResult == null || orderResult.Count() <= 0)
