@@ -149,6 +149,22 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 if (issuanceBin != null)
                                 {
                                     string batchNo = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                                    foreach (JsonDataClass.JsonItemSerial checkSerial in itemSerial)
+                                    {
+                                        a_item_serial checkSn = lstItemSerials.FirstOrDefault(x => x.Serial == checkSerial.SerialNo);
+                                        if (checkSn == null)
+                                        {
+                                            result.Success = false;
+                                            result.Message = $"Serial: {checkSerial.SerialNo} not found";
+                                            return new JsonResult(result);
+                                        }
+                                        if (!pklHeader.a_picking_detail.Any(x => x.a_order_detail.ItemMasterId == checkSn.ItemMasterId && x.a_order_detail.ItemUomId == checkSn.ItemUomId))
+                                        {
+                                            result.Success = false;
+                                            result.Message = "Detail not found!";
+                                            return new JsonResult(result);
+                                        }
+                                    }
                                     foreach (JsonDataClass.JsonItemSerial serial in itemSerial)
                                     {
                                         a_item_serial sn = lstItemSerials.FirstOrDefault(x => x.Serial == serial.SerialNo);
@@ -183,6 +199,10 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                                 }
                                                 else
                                                 {
+                                                    if (pklSerial.IsPicked == true)
+                                                    {
+                                                        continue;
+                                                    }
                                                     pklSerial.IsPicked = true;
                                                     pklSerial.PickedBy = userId;
                                                     pklSerial.PickedDate = DateTime.Now;
@@ -197,9 +217,9 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                                 sn.BinId = issuanceBin.BinId;
                                                 InventoryHelper.UpdateSerialBinTransaction(batchNo, "Picking", sn.ItemSerialId, sn.IsPallet == true ? sn.Packages.Value : 0, origBinId, sn.BinId, sn.Qty, wareHouse.WarehouseId, userId, string.Empty,
                                                     JsonDataClass.TransactionType.Picking, pklSerial.PickingSerialId);
-                                                if (sn.a_bin.ZoneId != origZoneId)
+                                                if (issuanceBin.ZoneId != origZoneId)
                                                 {
-                                                    InventoryHelper.UpdateSerialZoneTransaction(batchNo, "Picking", sn.ItemSerialId, sn.IsPallet == true ? sn.Packages.Value : 0, origZoneId, sn.a_bin.ZoneId, sn.Qty, wareHouse.WarehouseId, userId, string.Empty);
+                                                    InventoryHelper.UpdateSerialZoneTransaction(batchNo, "Picking", sn.ItemSerialId, sn.IsPallet == true ? sn.Packages.Value : 0, origZoneId, issuanceBin.ZoneId, sn.Qty, wareHouse.WarehouseId, userId, string.Empty);
                                                 }
 
                                                 if ( sn.IsPallet)
