@@ -102,6 +102,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                         if (pickingdetails != null)
                         {
+                            pickingdetails.PickedQty += 1;
                             isPicked = true;
                             break;
 
