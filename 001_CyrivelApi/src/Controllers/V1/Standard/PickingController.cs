@@ -149,7 +149,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                                 foreach (var detail in details)
                                 {
-                                    allowAdd = detail.a_picking_serial.Any(x => !x.IsPacked);
+                                    allowAdd = allowAdd || detail.a_picking_serial.Any(x => !x.IsPacked);
                                 }
 
                                 if (allowAdd)
@@ -391,10 +391,10 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     DetailId = item.PickingDetailId,
                                     OrderNo = order.RefNo,
                                     OrderQty = item.Qty,
-                                    Multiplier = item.a_order_detail.a_item_uom.Multiplier,
-                                    DisplayQty = _userService.GetUserCompany().EnableUOMConversion ? item.Qty / item.a_order_detail.a_item_uom.Multiplier : item.Qty,
+                                    Multiplier = item.a_order_detail.a_item_uom != null ? item.a_order_detail.a_item_uom.Multiplier : 1,
+                                    DisplayQty = _userService.GetUserCompany().EnableUOMConversion && item.a_order_detail.a_item_uom != null ? item.Qty / item.a_order_detail.a_item_uom.Multiplier : item.Qty,
                                     PickedQty = item.PickedQty,
-                                    DisplayPickedQty = _userService.GetUserCompany().EnableUOMConversion ? item.PickedQty / item.a_order_detail.a_item_uom.Multiplier : item.PickedQty,
+                                    DisplayPickedQty = _userService.GetUserCompany().EnableUOMConversion && item.a_order_detail.a_item_uom != null ? item.PickedQty / item.a_order_detail.a_item_uom.Multiplier : item.PickedQty,
                                     ItemMasterCode = item.a_order_detail.a_item_master.Code,
                                     Description = item.a_order_detail.a_item_master.Description,
                                     ItemUomCode = item.a_order_detail.a_item_uom != null ? item.a_order_detail.a_item_uom.Code : string.Empty,
@@ -461,7 +461,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         {
                             foreach (var item in query.DetailList)
                             {
-                                var orderDetail = order.a_picking_detail.FirstOrDefault(x => x.IsActive && (x.Qty - x.PickedQty) > 0 && x.a_order_detail.a_item_master.Code == item.ItemMasterCode && x.a_order_detail.a_item_uom.Code == item.ItemUomCode && x.a_order_detail.LineNo == item.LineNo);
+                                var orderDetail = order.a_picking_detail.FirstOrDefault(x => x.IsActive && (x.Qty - x.PickedQty) > 0 && x.a_order_detail.a_item_master.Code == item.ItemMasterCode && (x.a_order_detail.a_item_uom != null ? x.a_order_detail.a_item_uom.Code : string.Empty) == item.ItemUomCode && x.a_order_detail.LineNo == item.LineNo);
 
                                 if (orderDetail != null)
                                 {
@@ -472,9 +472,9 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         OrderQty = orderDetail.Qty,
                                         PickedQty = orderDetail.PickedQty,
                                         ItemMasterCode = orderDetail.a_order_detail.a_item_master.Code,
-                                        DisplayQty = _userService.GetUserCompany().EnableUOMConversion ? orderDetail.Qty / orderDetail.a_order_detail.a_item_uom.Multiplier : orderDetail.Qty,
-                                        DisplayPickedQty = _userService.GetUserCompany().EnableUOMConversion ? orderDetail.PickedQty / orderDetail.a_order_detail.a_item_uom.Multiplier : orderDetail.PickedQty,
-                                        Multiplier = orderDetail.a_order_detail.a_item_uom.Multiplier,
+                                        DisplayQty = _userService.GetUserCompany().EnableUOMConversion && orderDetail.a_order_detail.a_item_uom != null ? orderDetail.Qty / orderDetail.a_order_detail.a_item_uom.Multiplier : orderDetail.Qty,
+                                        DisplayPickedQty = _userService.GetUserCompany().EnableUOMConversion && orderDetail.a_order_detail.a_item_uom != null ? orderDetail.PickedQty / orderDetail.a_order_detail.a_item_uom.Multiplier : orderDetail.PickedQty,
+                                        Multiplier = orderDetail.a_order_detail.a_item_uom != null ? orderDetail.a_order_detail.a_item_uom.Multiplier : 1,
                                         Description = orderDetail.a_order_detail.a_item_master.Description,
                                         ItemUomCode = orderDetail.a_order_detail.a_item_uom != null ? orderDetail.a_order_detail.a_item_uom.Code : string.Empty,
                                         Remark = orderDetail.Remark,
@@ -500,7 +500,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                                     EpcNo = serial.EncodedEPC,
                                                     Qty = serial.Qty,
                                                     ItemMasterCode = serial.a_item_master.Code,
-                                                    ItemUomCode = serial.a_item_uom.Code,
+                                                    ItemUomCode = serial.ItemUomId != null ? serial.a_item_uom.Code : null,
                                                     Location = serial.a_bin.Code,
                                                     HasPallet = serial.ParentSerialId != null ? true : false,
                                                     PalletSerial = serial.ParentSerialId != null ? allSerials.FirstOrDefault(x => x.ItemSerialId == serial.ParentSerialId).Serial : null
@@ -520,7 +520,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                                     EpcNo = serial.EncodedEPC,
                                                     Qty = serial.Qty,
                                                     ItemMasterCode = serial.a_item_master.Code,
-                                                    ItemUomCode = serial.a_item_uom.Code,
+                                                    ItemUomCode = serial.ItemUomId != null ? serial.a_item_uom.Code : null,
                                                     Location = serial.a_bin.Code,
                                                     HasPallet = serial.ParentSerialId != null ? true : false,
                                                     PalletSerial = serial.ParentSerialId != null ? allSerials.FirstOrDefault(x => x.ItemSerialId == serial.ParentSerialId).Serial : null
@@ -536,14 +536,14 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                                     details.Add(add);
                                 }
+                            }
 
-                                if (details.Count == 0)
-                                {
-                                    resp.Success = false;
-                                    resp.Message = "Selected details has completed picking / Detail not found";
+                            if (details.Count == 0)
+                            {
+                                resp.Success = false;
+                                resp.Message = "Selected details has completed picking / Detail not found";
 
-                                    return new JsonResult(resp);
-                                }
+                                return new JsonResult(resp);
                             }
                             resp.Success = true;
                             resp.Details = details;
