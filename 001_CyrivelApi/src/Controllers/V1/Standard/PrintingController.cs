@@ -87,8 +87,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                                 {
                                     // If the item has no template, the goto leaves the whole loop.
-                                    // Labels already built stay in the response, and every fetched
-                                    // job is then marked printed, the unprocessed ones included.
+                                    // Labels already built stay in the response, but the fetched
+                                    // jobs are then not marked printed.
                                     if (job.a_item_serial.a_item_master.PrintingTemplateId == null || job.a_item_serial.a_item_master.a_printing_template == null)
                                     {
                                         resp.Success = false;
@@ -173,18 +173,18 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     string SecHalf = "";
                                     string ThirdHalf = "";
 
-                                    // Writing to Description changes the tracked item master
-                                    // entity. The SaveChangesAsync that marks jobs printed then
-                                    // persists the truncated description too.
-                                    if (job.a_item_serial.a_item_master.Description.Length > 150)
+                                    // The description is cut in a local copy, so the tracked item
+                                    // master entity keeps its stored value.
+                                    string descText = job.a_item_serial.a_item_master.Description;
+                                    if (descText.Length > 150)
                                     {
-                                        job.a_item_serial.a_item_master.Description = job.a_item_serial.a_item_master.Description.Substring(0, 150);
+                                        descText = descText.Substring(0, 150);
                                     }
 
                                     // The description, at most 150 characters, is split at word
                                     // breaks into chunks of about 50, and up to three chunks go
                                     // into the template. This layout uses only the first two.
-                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(job.a_item_serial.a_item_master.Description, 50);
+                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(descText, 50);
                                     if (spl != null)
                                     {
 
@@ -253,12 +253,13 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     string SecHalf = "";
                                     string ThirdHalf = "";
 
-                                    if (job.a_item_serial.a_item_master.Description.Length > 150)
+                                    string descText = job.a_item_serial.a_item_master.Description;
+                                    if (descText.Length > 150)
                                     {
-                                        job.a_item_serial.a_item_master.Description = job.a_item_serial.a_item_master.Description.Substring(0, 150);
+                                        descText = descText.Substring(0, 150);
                                     }
 
-                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(job.a_item_serial.a_item_master.Description, 50);
+                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(descText, 50);
                                     if (spl != null)
                                     {
 
@@ -336,13 +337,14 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     // near 35, giving at most three lines. A split into more than
                                     // three pieces leaves all three lines empty, because only
                                     // Count==3 fills them.
-                                    if (job.a_item_serial.a_item_master.Description.Length > 1)
+                                    string descText = job.a_item_serial.a_item_master.Description;
+                                    if (descText.Length > 1)
                                     {
-                                        job.a_item_serial.a_item_master.Description = job.a_item_serial.a_item_master.Description.Substring(0, Math.Min(100, job.a_item_serial.a_item_master.Description.Length));
+                                        descText = descText.Substring(0, Math.Min(100, descText.Length));
 
                                     }
 
-                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(job.a_item_serial.a_item_master.Description, 35);
+                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(descText, 35);
                                     if (spl != null)
                                     {
                                         if (spl.Count == 3)
@@ -452,12 +454,13 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         string SecHalf = "";
                                         string ThirdHalf = "";
 
-                                        if (job.a_item_serial.a_item_master.Description.Length > 150)
+                                        string descText = job.a_item_serial.a_item_master.Description;
+                                        if (descText.Length > 150)
                                         {
-                                            job.a_item_serial.a_item_master.Description = job.a_item_serial.a_item_master.Description.Substring(0, 150);
+                                            descText = descText.Substring(0, 150);
                                         }
 
-                                        List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(job.a_item_serial.a_item_master.Description, 50);
+                                        List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(descText, 50);
                                         if (spl != null)
                                         {
                                             if (spl.Count >= 3)
@@ -626,12 +629,13 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                                     // The description is capped at 40 characters and split at word
                                     // breaks near 20, giving at most two label lines.
-                                    if (job.a_item_serial.a_item_master.Description.Length > 40)
+                                    string descText = job.a_item_serial.a_item_master.Description;
+                                    if (descText.Length > 40)
                                     {
-                                        job.a_item_serial.a_item_master.Description = job.a_item_serial.a_item_master.Description.Substring(0, 40);
+                                        descText = descText.Substring(0, 40);
                                     }
 
-                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(job.a_item_serial.a_item_master.Description, 20);
+                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(descText, 20);
                                     if (spl != null)
                                     {
                                         if (spl.Count >= 2)
@@ -750,12 +754,13 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                                     // The description is capped at 60 characters and split near 30
                                     // into two lines.
-                                    if (job.a_item_serial.a_item_master.Description.Length > 60)
+                                    string descText = job.a_item_serial.a_item_master.Description;
+                                    if (descText.Length > 60)
                                     {
-                                        job.a_item_serial.a_item_master.Description = job.a_item_serial.a_item_master.Description.Substring(0, 60);
+                                        descText = descText.Substring(0, 60);
                                     }
 
-                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(job.a_item_serial.a_item_master.Description, 30);
+                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(descText, 30);
                                     if (spl != null)
                                     {
                                         if (spl.Count >= 2)
@@ -817,12 +822,13 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                                     // The description is capped at 70 characters and split near
                                     // 20. Only the first two pieces reach the template.
-                                    if (job.a_item_serial.a_item_master.Description.Length > 70)
+                                    string descText = job.a_item_serial.a_item_master.Description;
+                                    if (descText.Length > 70)
                                     {
-                                        job.a_item_serial.a_item_master.Description = job.a_item_serial.a_item_master.Description.Substring(0, 70);
+                                        descText = descText.Substring(0, 70);
                                     }
 
-                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(job.a_item_serial.a_item_master.Description, 20);
+                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(descText, 20);
                                     if (spl != null)
                                     {
                                         if (spl.Count >= 3)
@@ -892,12 +898,13 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     string SecHalf = "";
                                     string ThirdHalf = "";
 
-                                    if (job.a_item_serial.a_item_master.Description.Length > 150)
+                                    string descText = job.a_item_serial.a_item_master.Description;
+                                    if (descText.Length > 150)
                                     {
-                                        job.a_item_serial.a_item_master.Description = job.a_item_serial.a_item_master.Description.Substring(0, 150);
+                                        descText = descText.Substring(0, 150);
                                     }
 
-                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(job.a_item_serial.a_item_master.Description, 50);
+                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(descText, 50);
                                     if (spl != null)
                                     {
                                         if (spl.Count >= 3)
@@ -1194,7 +1201,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             }
                                         }                                      
                                     }
-                                    else if (job.a_printer.Type.ToLower() == "pallet")
+                                    else if (job.a_printer.Type != null && job.a_printer.Type.ToLower() == "pallet")
                                     {
                                         //pallet serial
 
@@ -1263,12 +1270,13 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         // The description is cut to 50 characters and split near
                                         // 25. A split into three or more pieces leaves both lines
                                         // empty, because only counts 1 and 2 are handled.
-                                        if (job.a_item_serial.a_item_master.Description.Length > 50)
+                                        string descText = job.a_item_serial.a_item_master.Description;
+                                        if (descText.Length > 50)
                                         {
-                                            job.a_item_serial.a_item_master.Description = job.a_item_serial.a_item_master.Description.Substring(0, 50);
+                                            descText = descText.Substring(0, 50);
                                         }
 
-                                        List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(job.a_item_serial.a_item_master.Description, 25);
+                                        List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(descText, 25);
                                         if (spl != null)
                                         {
                                             if (spl.Count == 2)
@@ -1564,12 +1572,13 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     // The default layout caps the description at 150 characters,
                                     // splits it near 50, and passes {0}=code, {1}-{3}=description
                                     // lines, {4}=uom, {5}=qty, {6}=serial, {7}=EPC.
-                                    if (job.a_item_serial.a_item_master.Description.Length > 150)
+                                    string descText = job.a_item_serial.a_item_master.Description;
+                                    if (descText.Length > 150)
                                     {
-                                        job.a_item_serial.a_item_master.Description = job.a_item_serial.a_item_master.Description.Substring(0, 150);
+                                        descText = descText.Substring(0, 150);
                                     }
 
-                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(job.a_item_serial.a_item_master.Description, 50);
+                                    List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(descText, 50);
                                     if (spl != null)
                                     {
                                         if (spl.Count >= 3)
@@ -1719,8 +1728,6 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 db.Entry(x).State = System.Data.Entity.EntityState.Modified;
                             });
 
-                            // This single save also persists any truncated item master
-                            // descriptions that the label branches wrote.
                             await db.SaveChangesAsync();
                         }
                     }
@@ -2019,7 +2026,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             // fields than arguments, string.Format would throw.
                                             // When splitAddrs is null or empty, no Format runs
                                             // here and the {n} tokens remain in the text.
-                                            if (splitAddrs.Count == 5)
+                                            if (splitAddrs == null)
+                                            {
+                                                // No address lines, so no Format runs.
+                                            }
+                                            else if (splitAddrs.Count == 5)
                                             {
                                                 file_content = string.Format(
                                                 file_content,
@@ -2195,7 +2206,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             }                                            
                                         }                                        
                                     }
-                                    else if (job.a_printer.Type.ToLower() == "pallet")
+                                    else if (job.a_printer.Type != null && job.a_printer.Type.ToLower() == "pallet")
                                     {
                                         //pallet serial
 
@@ -2264,14 +2275,13 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         // The description is cut to 50 characters and split into
                                         // at most two 25-character lines. When the split yields
                                         // three or more pieces, both halves are left empty.
-                                        // Assigning the Description writes to the tracked entity,
-                                        // and the SaveChanges below persists it.
-                                        if (job.a_item_serial.a_item_master.Description.Length > 50)
+                                        string descText = job.a_item_serial.a_item_master.Description;
+                                        if (descText.Length > 50)
                                         {
-                                            job.a_item_serial.a_item_master.Description = job.a_item_serial.a_item_master.Description.Substring(0, 50);
+                                            descText = descText.Substring(0, 50);
                                         }
 
-                                        List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(job.a_item_serial.a_item_master.Description, 25);
+                                        List<string> spl = Cyrivel.Core.Helpers.UtilitiesHelper.SplitTheSentenceAtWord(descText, 25);
                                         if (spl != null)
                                         {
                                             if (spl.Count == 2)
@@ -2396,13 +2406,13 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     //merge with item code
                                     itemCode = itemCode + "(" + adjusteditemdesc + ")";
 
-                                    // This single format feeds the epc into the eighth slot ({7}).
-                                    // The non-IP endpoint passes refNo there instead, so the same
-                                    // template prints different values depending on which endpoint
-                                    // served it.
+                                    // This single format feeds the receiving ref no into the eighth
+                                    // slot ({7}) and the epc into the ninth ({8}), as the non-IP
+                                    // endpoint does.
+                                    string refNo = job.a_item_serial.a_receiving_serial.Any() ? job.a_item_serial.a_receiving_serial.FirstOrDefault().a_receiving_detail.a_receiving.ReceivingRefNo : string.Empty;
                                     Item.PrintCode = string.Format(
                                         job.a_item_serial.a_item_master.a_printing_template.Template,
-                                        serialno, epc, itemCode, supplier_serial, ctn, qty, serialno, epc);
+                                        serialno, epc, itemCode, supplier_serial, ctn, qty, serialno, refNo, epc);
 
 
                                     ItemList.Add(Item);
@@ -2410,13 +2420,12 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             }
                         }
                     // The goto lands here on the first missing template. Items built before that
-                    // point are still returned, and every fetched job, the skipped ones included,
-                    // is marked printed below.
+                    // point are still returned, but the fetched jobs are then not marked printed.
                     OUTER:
                         resp.ItemPrintList = ItemList;
-                        // A list Count can never be negative, so this path always takes the else
-                        // branch and saves.
-                        if (resp.ItemPrintList.Count < 0)
+                        // Any Message set along the way turns the response into a failure and
+                        // skips the printed marking.
+                        if (!string.IsNullOrEmpty(resp.Message))
                         {
                             resp.Success = false;
                         }
@@ -2687,6 +2696,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             {
                 resp.Success = false;
                 resp.Message = e.Message;
+            }
+            finally
+            {
+                connection.Close();
+                db.Dispose();
             }
 
             return new Microsoft.AspNetCore.Mvc.JsonResult(resp);
