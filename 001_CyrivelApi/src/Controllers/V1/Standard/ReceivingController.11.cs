@@ -56,7 +56,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     if (itemSerial.Serial == serial.SerialNo || itemSerial.EncodedEPC == serial.EpcNo)
                         if (itemSerial.IsReceived == false && itemSerial.IsActive == true)
                             if (itemSerial.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId)
-                                ThrowApiExceptionIfSerialEpcAreDuplicate(true);
+                                ThrowApiExceptionIfSerialEpcAreDuplicate(false);
                             else
                                 ThrowApiExceptionIfSerialWarehouseMismatched(true);
                         else
@@ -74,14 +74,10 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                 var itemMaster = await GetTbItemMasterAsync(serial.ItemCode);
                 var uomMaster = await GetTbItemUomAsync(serial.IUom);
 
-                // Every entry in the request gets the ids resolved for the current serial, not
-                // just that one entry. After the loop, all entries hold the ids of the last
-                // serial's item and unit of measure. Lines 356 to 362 group on these values.
-                receivingList.ItemSerialList.ForEach(x =>
-                {
-                    x.ItemMasterId = itemMaster.ItemMasterId;
-                    x.ItemUomId = uomMaster.ItemUomId;
-                });
+                // Each entry in the request gets the ids resolved for its own item and unit of
+                // measure. Lines 356 to 362 group on these values.
+                serial.ItemMasterId = itemMaster.ItemMasterId;
+                serial.ItemUomId = uomMaster.ItemUomId;
 
                 using var context = new CyrivelDataEntities();
 
@@ -384,7 +380,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 {
                                     line = "Outbound",
                                     process = "Outbound",
-                                    EPCs = serialList.Select(x => x.EpcNo).ToList()
+                                    EPCs = serialList.Select(x => x.EncodedEPC).ToList()
                                 });
                         }
                         catch (Exception)
