@@ -213,7 +213,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                 foreach (var serial in itemSerialItems)
                 {
-                  var sn = serialList.FirstOrDefault(s => s.Serial == serial.SerialNo || s.EncodedEPC == serial.EpcNo);
+                  var sn = serialList.FirstOrDefault(s => s.Serial == serial.SerialNo || (!string.IsNullOrEmpty(serial.EpcNo) && s.EncodedEPC == serial.EpcNo));
 
                   if (sn != null)
                   {
