@@ -30,7 +30,14 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
                     a_vendor vendor = await db.a_vendor.FirstOrDefaultAsync(x => x.IsActive && x.Code == orderQuery.Vendor);
-                    List<a_receiving> receivingOrders = await db.a_receiving.Where(x => x.VendorId == vendor.VendorId).ToListAsync<a_receiving>(); ;
+                    if (vendor == null)
+                    {
+                        resp.Success = false;
+                        resp.Message = "Vendor not found";
+                        return new JsonResult(resp);
+                    }
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    List<a_receiving> receivingOrders = await db.a_receiving.Where(x => x.VendorId == vendor.VendorId && x.CompanyId == userCompanyId).ToListAsync<a_receiving>(); ;
                     List<JsonItemSerial> itemSerials = new List<JsonItemSerial>();
                     foreach (var orderNo in orderQuery.OrderList)
                     {
@@ -104,7 +111,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
-                    List<a_receiving> receivingOrders = await db.a_receiving.ToListAsync<a_receiving>();
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    List<a_receiving> receivingOrders = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync<a_receiving>();
                     Dictionary<string, List<JsonItemSerial>> itemSerialsByVendor = new Dictionary<string, List<JsonItemSerial>>();
                     foreach (var orderNo in orderQuery.OrderList)
                     {
