@@ -164,7 +164,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             Logger.Log(compId, "Transfer Receiving", "Serial Processing [Serial: " + sn.Serial + "]", null);
                                         }
 
-                                        var deliveryOrderDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && ((x.Qty - x.PutawayQty) > 0));
+                                        var deliveryOrderDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && ((x.Qty - x.ReceivedQty) > 0));
                                         if (deliveryOrderDetail != null)
                                         {
                                             a_delivery_order_serial pickedSerial;
