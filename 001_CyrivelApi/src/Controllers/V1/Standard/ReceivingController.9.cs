@@ -360,6 +360,14 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 if (!(uomMaster is null))
                                 {
                                     string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                                    var existingSerial = serialList.FirstOrDefault(s => serials.Any(x => x.Serial == s.SerialNo && x.IsActive));
+                                    if (!(existingSerial is null))
+                                    {
+                                        resp.Success = false;
+                                        resp.Message = "Serial: " + existingSerial.SerialNo + " already exists";
+
+                                        return new JsonResult(resp);
+                                    }
                                     foreach (var serial in serialList)
                                     {
                                         if (_userService.GetUserCompany().EnableDebugMode)
