@@ -287,7 +287,7 @@ namespace Cyrivel.Api.Controllers.V1.VALRITO
                     resp.responseDetail.Add(responseDetail);
                     continue;
                 }
-                var existReceivingDetailExt = existReceving.a_receiving_detail_ext.FirstOrDefault();
+                var existReceivingDetailExt = existReceving.a_receiving_detail_ext.FirstOrDefault(s => s.CustomFieldDetailId == existCustomFieldDetail.CustomFieldDetailId);
                 if (existReceivingDetailExt == null)
                 {
                     existReceivingDetailExt = new Data.Model.a_receiving_detail_ext()
