@@ -222,7 +222,7 @@ INSERT INTO `seed_right` (`Controller`, `Action`) VALUES
   ('Palletize', 'PUT'),
   ('PickAndPack', 'PickAndPack'),
   ('Picking', 'Edit'), ('Picking', 'GET'), ('Picking', 'GetAllPickingOrders'), ('Picking', 'INTEGRATION'),
-  ('Picking', 'PickAdd'), ('Picking', 'Picking'), ('Picking', 'PULL'), ('Picking', 'Read'), ('Picking', 'Update'),
+  ('Picking', 'PickAdd'), ('Picking', 'Picking'), ('Picking', 'PULL'), ('Picking', 'PUT'), ('Picking', 'Read'), ('Picking', 'Update'),
   ('Picking', 'UpdatePickingOrder'), ('Picking', 'UpdatePickingSerial'), ('Picking', 'View'),
   ('PickingController', 'Put'),
   ('PickingPairing', 'PICK'),

@@ -126,7 +126,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             JsonResponse resp = new();
             int retryCount = 3;
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                    ActionType.GET.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                    ActionType.PUT.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 while (retryCount > 0)
                 {
@@ -169,7 +169,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             JsonResponse resp = new();
             int retryCount = 3;
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                    ActionType.GET.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                    ActionType.PUT.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 while (retryCount > 0)
                 {
@@ -214,7 +214,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             JsonResponse resp = new();
             int retryCount = 3;
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                    ActionType.GET.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                    ActionType.PUT.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 while (retryCount > 0)
                 {
