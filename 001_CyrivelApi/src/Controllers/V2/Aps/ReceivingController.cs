@@ -275,6 +275,13 @@ namespace Cyrivel.Api.Controllers.V2.Aps
         {
             LogHelper Logger = new();
             JsonResponse resp = new();
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
+                    ActionType.PUT.ToString(), ControllerType.Putaway.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                return new JsonResult(resp);
+            }
             int retryCount = 3;
             while (retryCount > 0)
             {
@@ -311,6 +318,13 @@ namespace Cyrivel.Api.Controllers.V2.Aps
         {
             LogHelper Logger = new();
             JsonResponse resp = new();
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
+                    ActionType.PUT.ToString(), ControllerType.Putaway.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                return new JsonResult(resp);
+            }
             int retryCount = 3;
             while (retryCount > 0)
             {
