@@ -277,7 +277,7 @@ INSERT INTO `seed_right` (`Controller`, `Action`) VALUES
   ('STOCK_PROCESSING', 'FRONT_END_CONFIG'),
   ('Stock_Take', 'GET'),
   ('STOCK_TRANSFER', 'FRONT_END_LIST'),
-  ('StockCount', 'Access'), ('StockCount', 'View'),
+  ('StockCount', 'Access'), ('StockCount', 'Update'), ('StockCount', 'View'),
   ('StockFreePutawayApi', 'Update'),
   ('StockMovement', 'MobileView'),
   ('StockPutawayApi', 'View'),

@@ -79,7 +79,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             var Logger = new LogHelper();
             var resp = new JsonResponse();
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                                        ActionType.View.ToString(), ControllerType.StockCount.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                                        ActionType.Update.ToString(), ControllerType.StockCount.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 var retryCount = 3;
                 while (retryCount > 0)
@@ -125,7 +125,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             var Logger = new LogHelper();
             var resp = new JsonResponse();
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                                        ActionType.View.ToString(), ControllerType.StockCount.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                                        ActionType.Update.ToString(), ControllerType.StockCount.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 var retryCount = 3;
                 while (retryCount > 0)
@@ -171,7 +171,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             var Logger = new LogHelper();
             var resp = new JsonResponse();
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                                        ActionType.View.ToString(), ControllerType.StockCount.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                                        ActionType.Update.ToString(), ControllerType.StockCount.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 var retryCount = 3;
                 while (retryCount > 0)
