@@ -38,7 +38,7 @@ namespace Cyrivel.Api.Controllers.V2.Demo
             return new JsonResult(resp);
         }
 
-        [AllowAnonymous]
+        [Authorize]
         [Route("UpdatePutawayByBinCode")]
         [HttpPut]
         public async Task<JsonResult> UpdatePutawayByBinCode(JsonPutawayPosting requestBody)
