@@ -20,9 +20,9 @@ namespace Cyrivel.Api.Controllers.V2.Development
 {
     [Route("api/v2/Development/[controller]")]
     [ApiController]
+    [Authorize]
     public class LockController : ControllerBase
     {
-        [AllowAnonymous]
         [Route("LockTest")]
         [HttpPost]
         public IActionResult LockTest()
@@ -237,7 +237,6 @@ namespace Cyrivel.Api.Controllers.V2.Development
             return Ok();
         }
 
-        [AllowAnonymous]
         [Route("MappingTest")]
         [HttpPost]
         public IActionResult MappingTest()
@@ -268,13 +267,15 @@ namespace Cyrivel.Api.Controllers.V2.Development
                         });
 
 
+                            context.Entity<Cyrivel.Data.Model.a_item_serial>().Identity(x => x.ItemSerialId).UseBulkOptions(o => o.ColumnInputExpression = x => new { x.Qty });
+
                             Cyrivel.Data.Model.a_item_serial serial = new Cyrivel.Data.Model.a_item_serial()
                             {
                                 ItemSerialId = 931752,
                                 Qty = 40
                             };
 
-                            Task.Run(() => context.BulkUpdate(serial));
+                            context.BulkUpdate(serial);
 
                             Cyrivel.Data.Model.a_adjustment data = new Cyrivel.Data.Model.a_adjustment()
                             {
