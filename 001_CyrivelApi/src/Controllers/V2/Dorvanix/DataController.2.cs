@@ -42,7 +42,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
             {
                 // pull item serials
                 string query = @"select * from a_item_serial a inner join
-                    a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId where a.IsActive AND a.IsReceived AND a.BinId = 3158;";
+                    a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId where a.IsActive AND a.IsReceived;";
 
                 var serials = con.Query<a_item_serial, a_bin, a_zone, a_item_serial>(query,
                     (header, bin, zone) =>
@@ -256,6 +256,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                     Core.V2.Helpers.InventoryHelper.UpdateSummary2(SerialModelList, _userService.GetUserCompanyId());
 
                     // prepare output
+                    resp.Success = true;
                     resp.Message = "Warehouse summary successfully updated!";
                 }
             }
