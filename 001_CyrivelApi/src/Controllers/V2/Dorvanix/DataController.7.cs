@@ -408,6 +408,13 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
         {
             JsonResponse resp = new JsonResponse();
 
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.READ.ToString(), ControllerType.DATA.ToString(), this.HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Unauthorized";
+                return new JsonResult(resp);
+            }
+
             using (var scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (var connection = new CyrivelDataEntities().Database.Connection)
