@@ -102,6 +102,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                         WHERE
                             (@SyncDate IS NULL OR CreatedDate >= @SyncDate)
                             AND IsActive
+                        ORDER BY ItemSerialId ASC
                         LIMIT 1
                     ", new { SyncDate = lastSyncDate });
 
@@ -222,6 +223,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                         WHERE 
                             (@SyncDate IS NULL OR itemserial.CreatedDate >= @SyncDate OR itemserial.UpdatedDate >= @SyncDate)
                             AND itemserial.IsActive
+                        ORDER BY itemserial.ItemSerialId ASC
                         LIMIT 1
                     ", new { SyncDate = lastSyncDate });
 
