@@ -62,6 +62,13 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
         {
             dto.JsonSkuResponse resp = new dto.JsonSkuResponse();
 
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Access.ToString(), ControllerType.StockCount.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                return new JsonResult(resp);
+            }
+
             if (EpcList == null || !EpcList.Any())
             {
                 return new JsonResult(resp);
