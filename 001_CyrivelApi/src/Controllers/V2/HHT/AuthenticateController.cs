@@ -474,8 +474,9 @@ namespace Cyrivel.Api.Controllers.V2.HHT
             {
                 using (var db = new CyrivelDataEntities())
                 {
-                    var session = await db.a_user_session
-                                          .FirstOrDefaultAsync(x => x.a_user.Username == authorize.Username);
+                    var username = _userService.GetUsername();
+                    var session = string.IsNullOrEmpty(username) ? null : await db.a_user_session
+                                          .FirstOrDefaultAsync(x => x.a_user.Username == username);
                     if (session != null)
                     {
                         session.LastSeen = DateTime.Now;
