@@ -139,6 +139,14 @@ namespace Cyrivel.Api.Controllers.V2.HHT
                 return new JsonResult(resp);
             }
 
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), JsonDataClass.ActionType.PickAdd.ToString(), JsonDataClass.ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+
+                return new JsonResult(resp);
+            }
+
             resp = await Picking.GetPendingPickingOrders(WarehouseId, Type).ConfigureAwait(false);
 
             return new JsonResult(resp);
@@ -157,6 +165,14 @@ namespace Cyrivel.Api.Controllers.V2.HHT
                 resp.Message = "Warehouse Id does not exist";
 
                 Response.StatusCode = 400;
+
+                return new JsonResult(resp);
+            }
+
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), JsonDataClass.ActionType.PickAdd.ToString(), JsonDataClass.ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
 
                 return new JsonResult(resp);
             }
@@ -183,6 +199,14 @@ namespace Cyrivel.Api.Controllers.V2.HHT
                 return new JsonResult(resp);
             }
 
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), JsonDataClass.ActionType.PickAdd.ToString(), JsonDataClass.ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+
+                return new JsonResult(resp);
+            }
+
             resp = await Picking.GetPendingPickingDetails(OrderId).ConfigureAwait(false);
 
             return new JsonResult(resp);
@@ -201,6 +225,14 @@ namespace Cyrivel.Api.Controllers.V2.HHT
                 resp.Message = "Selected order does not exist";
 
                 Response.StatusCode = 400;
+
+                return new JsonResult(resp);
+            }
+
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), JsonDataClass.ActionType.PickAdd.ToString(), JsonDataClass.ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
 
                 return new JsonResult(resp);
             }
@@ -229,6 +261,14 @@ namespace Cyrivel.Api.Controllers.V2.HHT
         {
             JsonResponse resp = new JsonResponse();
             var logHelper = new Cyrivel.Core.V2.Helpers.LogHelper();
+
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), JsonDataClass.ActionType.PickAdd.ToString(), JsonDataClass.ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+
+                return new JsonResult(resp);
+            }
 
             int retryCount = 3;
 
