@@ -280,7 +280,7 @@ INSERT INTO `seed_right` (`Controller`, `Action`) VALUES
   ('StockCount', 'Access'), ('StockCount', 'Update'), ('StockCount', 'View'),
   ('StockFreePutawayApi', 'Update'),
   ('StockMovement', 'MobileView'),
-  ('StockPutawayApi', 'View'),
+  ('StockPutawayApi', 'Update'), ('StockPutawayApi', 'View'),
   ('StockReceivingApi', 'Create'),
   ('StockReceivingPairingApi', 'Pair'),
   ('StockTake', 'ApiRead'), ('StockTake', 'Stocktake'),

@@ -240,7 +240,7 @@ namespace Cyrivel.Api.Controllers.V2.HHT
 
             try
             {
-                if (AclHelper.hasApiAccess(userName, compId, ActionType.View.ToString(), ControllerType.StockPutawayApi.ToString(), ipAddress))
+                if (AclHelper.hasApiAccess(userName, compId, ActionType.Update.ToString(), ControllerType.StockPutawayApi.ToString(), ipAddress))
                 {
                     resp = await Receiving.UpdateReceivingPutawayDetailsHHT(compId, requestBody.WarehouseId, requestBody.BinId, userId, userName, ipAddress, requestBody.SerialId).ConfigureAwait(false);
                 }
