@@ -142,14 +142,14 @@ namespace Cyrivel.Api.Controllers.V2.Ocean
                         var miscList = await db.a_misc.Where(x => orderIds.Contains(x.MiscId) && x.IsActive && !x.IsSynced).ToListAsync();
                         if (miscList != null && miscList.Count > 0)
                         {
-                            var miscDetailList = miscList.SelectMany(x => x.a_misc_detail).Where(x => x.IsActive && ((x.Qty - x.PickedQty) ?? 0) > 0).ToList();
+                            var miscDetailList = miscList.SelectMany(x => x.a_misc_detail).Where(x => x.IsActive && (x.Qty - (x.PickedQty ?? 0)) > 0).ToList();
                             if (miscDetailList != null && miscDetailList.Count > 0)
                             {
                                 resp.Details = miscDetailList.Select(x => new JsonDataClass.V2.JsonDetail
                                 {
                                     OrderId = x.MiscId,
                                     DisplayQty = x.Qty,
-                                    PickedQty = x.PickedQty.Value,
+                                    PickedQty = x.PickedQty ?? 0,
                                     ItemMasterCode = x.a_item_master.Code,
                                     Description = x.a_item_master.Description,
                                     ItemUomCode = x.a_item_uom != null ? x.a_item_uom.Code : string.Empty,
@@ -312,7 +312,7 @@ namespace Cyrivel.Api.Controllers.V2.Ocean
 
                         miscList.SelectMany(d => d.a_misc_detail).ToList().ForEach(x =>
                         {
-                            x.PickedQty = x.a_misc_serial.Sum(i => i.Qty);
+                            x.PickedQty = x.a_misc_serial.Where(i => i.IsActive && i.IsSynced).Sum(i => i.Qty);
                         });
 
                         miscList.ForEach(x =>
