@@ -92,7 +92,7 @@ namespace Cyrivel.Api.Controllers.V2.POC
                                                                     Epc
                                                                 FROM
                                                                     a_rfid_raw
-                                                                ORDER BY RfidRawId DESC
+                                                                ORDER BY UpdatedDate DESC, RfidRawId DESC
                                                                 LIMIT 1";
 
                     epc = conn.QueryFirstOrDefault<string>(sql);
