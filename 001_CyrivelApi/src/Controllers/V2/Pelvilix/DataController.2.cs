@@ -56,6 +56,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     var response = await PelvilixAPI.GetDONumber2(_userService.GetUserCompanyId(), _userService.GetUserId(), _userService.GetUsername(), doModel, true, "DONumberRetrieval");
                     if (response.Success)
                     {
+                        resp.Success = true;
+                        resp.Message = "DO number retrieved";
                         var type = "Transfer Out";
                         var template = connection.QueryFirstOrDefault("select NotificationId from a_notification where Name = @Type and CompanyId = @compId and IsActive", new { @Type = type, compId = _userService.GetUserCompanyId() });
                         if (template != null)
@@ -66,6 +68,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     else
                     {
                         Logger.Log(1, TransactionType.PELVILIX_DONumberRetrieval.ToString(), "Transfer picking (vsfa to non-vsfa) DO number retrieval failed");
+                        resp.Success = false;
+                        resp.Message = "DO number retrieval failed";
                     }
                 }
             }
@@ -278,7 +282,7 @@ where a.ReceivedDate > '2023-08-17 23:59:00' and c.DocType != 'DODN' group by b.
                         var model = new IntegrationModel
                         {
                             CompId = _userService.GetUserCompanyId(),
-                            UserId = _userService.GetUserCompanyId(),
+                            UserId = _userService.GetUserId(),
                             AdjustmentId = orderId,
                             TransactionType = TransactionType.SW_AdjustmentPost
                         };
