@@ -232,6 +232,13 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 Username = _userService.GetUsername(),
                 Action = "GenerateSerials",
             };
+            var hasApiAccess = AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.GetData.ToString(), ControllerType.Data.ToString(), HttpContext.Connection.RemoteIpAddress.ToString());
+            if (!hasApiAccess)
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                return new JsonResult(resp);
+            }
             using (var conn = new CyrivelDataEntities().Database.Connection)
             {
                 var l = new List<a_item_serial>();
