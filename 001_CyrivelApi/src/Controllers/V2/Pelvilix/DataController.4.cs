@@ -186,9 +186,9 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             Size = serial.a_item_master.a_item_size.Code + "-" + serial.a_item_master.a_item_size.Description, 
                             Image = serial.a_item_master.Image != null ? System.Convert.ToBase64String(serial.a_item_master.Image) : null,
                             Location = serial.a_bin.a_zone.a_warehouse.Code + "-" +serial.a_bin.a_zone.a_warehouse.Description,
-                            OrderNo = grnSerial.a_receiving_detail.a_receiving.ReceivingRefNo,
-                            ReceivedDate = grnSerial.ReceivedDate,
-                            IsFA = serial.a_item_master.isFA.Value ? "Yes" : "No",
+                            OrderNo = grnSerial?.a_receiving_detail.a_receiving.ReceivingRefNo,
+                            ReceivedDate = grnSerial != null ? grnSerial.ReceivedDate : default,
+                            IsFA = serial.a_item_master.isFA == true ? "Yes" : "No",
                             TransferDate = !serial.IsIssued ? null : serial.a_picking_serial.LastOrDefault().PickedDate,
                             TransferOrder = !serial.IsIssued ? null : serial.a_picking_serial.LastOrDefault().a_picking_detail.a_picking.RefNo,
                             Status = serial.IsIssued ?"Issued" : serial.IsPicked ? "Picked" : serial.IsReceived ? "Received" : "Active"
@@ -258,7 +258,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     {
                         if (!string.IsNullOrEmpty(locationType))
                         {
-                            if (serial.a_item_master.isFA.Value && locationType != "D")
+                            if (serial.a_item_master.isFA == true && locationType != "D")
                             {
                                 resp.SerialNo = new JsonSerial
                                 {
@@ -267,7 +267,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                 };
                                 resp.Success = true;
                             }
-                            else if (!serial.a_item_master.isFA.Value)
+                            else if (serial.a_item_master.isFA != true)
                             {
                                 resp.SerialNo = new JsonSerial
                                 {
