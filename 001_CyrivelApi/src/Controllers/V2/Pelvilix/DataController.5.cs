@@ -265,19 +265,24 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         )
                         .ToList();
 
-                    // Both branches return every requested entry with Qty 1. The query result
-                    // decides only which branch runs and is never copied into the response.
+                    // Only requested entries found by the lookup are returned, with the stored
+                    // item and quantity. Entries the lookup did not find are left out.
                     if (details != null && details.Count > 0)
                     {
                         foreach (var serial in itemSerials)
                         {
+                            var match = details.FirstOrDefault(x => string.Equals(x.Serial, serial.EpcNo, StringComparison.OrdinalIgnoreCase));
+                            if (match == null)
+                            {
+                                continue;
+                            }
                             var item = new JsonSerial
                             {
                                 EpcNo = serial.EpcNo,
                                 SerialNo = serial.EpcNo,
-                                ItemMasterCode = serial.ItemMasterCode,
-                                ItemMasterId = serial.ItemMasterId,
-                                Qty = 1
+                                ItemMasterCode = match.a_item_master.Code,
+                                ItemMasterId = match.ItemMasterId,
+                                Qty = match.Qty
                             };
                             // This adds to SerialNos, which relies on JsonSerialResponse creating
                             // the list. The else branch replaces it instead.
@@ -286,17 +291,10 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     }
                     else
                     {
-                        jsonResult.SerialNos = itemSerials.Select(serial => new JsonSerial
-                        {
-                            EpcNo = serial.EpcNo,
-                            SerialNo = serial.EpcNo,
-                            ItemMasterCode = serial.ItemMasterCode,
-                            ItemMasterId = serial.ItemMasterId,
-                            Qty = 1
-                        }).ToList();
+                        jsonResult.SerialNos = new List<JsonSerial>();
                     }
 
-                    jsonResult.Success = true;
+                    jsonResult.Success = jsonResult.SerialNos.Count > 0;
                 }
             }
             else
