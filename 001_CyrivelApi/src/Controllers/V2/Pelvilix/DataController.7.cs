@@ -110,7 +110,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             ItemMasterId = header.ItemMasterId,
                             IsRfid = itemmaster.TrackByRFID,
                             Description = itemmaster.Description,
-                            IsFA = (bool)itemmaster.isFA
+                            IsFA = itemmaster.isFA ?? false
                         };
                     },
                     new { Code = code }, splitOn: "ItemMasterId").FirstOrDefault();
