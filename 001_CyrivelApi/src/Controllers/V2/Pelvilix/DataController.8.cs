@@ -184,6 +184,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
 
         async private void Verify_Today_Transactions_Thread()
         {
+            try
+            {
             //fg1: DOCTYPE, Warehouse, SKU, OrderQty, ReceivedQty, PostedQty
             CyrivelDataEntities _context = new CyrivelDataEntities();
 
@@ -405,6 +407,17 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             }
 
             _logger.Log(0, "Verify_Today_Transactions", $"Verification Ended");
+            }
+            catch (Exception ex)
+            {
+                try
+                {
+                    new LogHelper { Controller = "DataController", Action = "Verify_Today_Transactions" }.Log(0, "Verify_Today_Transactions", $"Error: [{ex.Message}]");
+                }
+                catch (Exception)
+                {
+                }
+            }
         }
 
     }
