@@ -52,7 +52,6 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
         public async Task<JsonResult> SubWhAdjust()
         {
             var response = new JsonDetailedResponse();
-            var res = new DetailedResponseFormat();
 
             var Logger = new LogHelper()
             {
@@ -77,6 +76,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
 
                 foreach (var wh in res_resp)
                 {
+                    var res = new DetailedResponseFormat();
+                    response.responseDetail.Add(res);
                     var sub_wh = wh.a_sub_warehouse.FirstOrDefault(x => x.Code == "M1APRV");
                     if (sub_wh is not null)
                     {
@@ -307,6 +308,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
 
                 #endregion DODN request
 
+                var integrated = DODNRequestResponse.Success;
+
                 if (DODNRequestResponse.Success)
                 {
                     if (!order.IsTransfer)
@@ -341,6 +344,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         else
                         {
                             Logger.Log(1, TransactionType.COMPLETE.ToString(), $"Transfer picking (vsfa to non-vsfa) DO number retrieval failed", null);
+                            integrated = false;
                         }
                     }
                 }
@@ -349,7 +353,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     Logger.Log(1, TransactionType.COMPLETE.ToString(), $"Transfer picking integration failed", null);
                 }
 
-                resp.Success = true;
+                resp.Success = integrated;
             }
 
             return new JsonResult(resp);
