@@ -106,18 +106,24 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                                 if (picking.IsPicked)
                                 {
-                                    serials = picking.a_picking_detail.SelectMany(x => x.a_picking_serial).OrderByDescending(x => x.CreatedDate) != null ? picking.a_picking_detail.SelectMany(x => x.a_picking_serial).OrderByDescending(x => x.PickedDate).FirstOrDefault() : null;
-                                    picking.PickedBy = serials.PickedBy;
-                                    picking.PickedDate = serials.PickedDate;
+                                    serials = picking.a_picking_detail.SelectMany(x => x.a_picking_serial).OrderByDescending(x => x.PickedDate).FirstOrDefault();
+                                    if (serials != null)
+                                    {
+                                        picking.PickedBy = serials.PickedBy;
+                                        picking.PickedDate = serials.PickedDate;
+                                    }
                                 }
 
                                 picking.IsIssued = picking.a_picking_detail.Where(s => s.IsActive).All(x => x.Qty - x.IssuedQty <= 0);
 
                                 if (picking.IsIssued)
                                 {
-                                    serial2 = picking.a_picking_detail.SelectMany(x => x.a_picking_serial).OrderByDescending(x => x.CreatedDate) != null ? picking.a_picking_detail.SelectMany(x => x.a_picking_serial).OrderByDescending(x => x.IssuedDate).FirstOrDefault() : null;
-                                    picking.IssuedBy = serial2.IssuedBy;
-                                    picking.IssuedDate = serial2.IssuedDate;
+                                    serial2 = picking.a_picking_detail.SelectMany(x => x.a_picking_serial).OrderByDescending(x => x.IssuedDate).FirstOrDefault();
+                                    if (serial2 != null)
+                                    {
+                                        picking.IssuedBy = serial2.IssuedBy;
+                                        picking.IssuedDate = serial2.IssuedDate;
+                                    }
                                 }
 
                                 picking.IsIssuedDO = picking.a_picking_detail.Where(s => s.IsActive).All(x => x.Qty - x.IssuedDOQty <= 0);
@@ -150,9 +156,13 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                             foreach (var order in orders)
                             {
+                                var orderSerials = pickingOrders.Where(p => p.OrderId == order.OrderId).SelectMany(p => p.a_picking_detail).SelectMany(x => x.a_picking_serial).ToList();
+                                serials = orderSerials.OrderByDescending(x => x.PickedDate).FirstOrDefault();
+                                serial2 = orderSerials.OrderByDescending(x => x.IssuedDate).FirstOrDefault();
+
                                 order.IsPicked = order.a_order_detail.Where(s => s.IsActive).All(x => x.Qty - x.PickedQty <= 0);
 
-                                if (order.IsPicked)
+                                if (order.IsPicked && serials != null)
                                 {
                                     order.PickedBy = serials.PickedBy;
                                     order.PickedDate = serials.PickedDate;
@@ -160,7 +170,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                                 order.IsIssued = order.a_order_detail.Where(s => s.IsActive).All(x => x.Qty - x.IssuedQty <= 0);
 
-                                if (order.IsIssued)
+                                if (order.IsIssued && serial2 != null)
                                 {
                                     order.IssuedBy = serial2.IssuedBy;
                                     order.IssuedDate = serial2.IssuedDate;
@@ -249,7 +259,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                             {
                                                 item_id = StandardHelper.GetItemMaster(x.FirstOrDefault().ItemMasterId).Code,
                                                 location = StandardHelper.GetWarehouse(rcv.WarehouseId).Code,
-                                                qty = x.Sum(s => s.Qty)
+                                                qty = x.Sum(s => s.ReceivedQty)
                                             }).ToList()
                                     };
 
@@ -2534,6 +2544,17 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
             try
             {
+                if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.EditData.ToString(), ControllerType.Item.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                {
+                    resp.Success = false;
+                    resp.Message = "Not authenticated!";
+                    if (_userService.GetUserCompany().EnableDebugMode)
+                    {
+                        Logger.Log(_userService.GetUserCompanyId(), "Data", "Error: [" + resp.Message + "]");
+                    }
+                    return new JsonResult(resp);
+                }
+
                 using (DbConnection conn = new CyrivelDataEntities().Database.Connection)
                 {
                     //Execute Sql
