@@ -69,6 +69,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         }
                         int compId = wareHouse.a_entity.a_entity_group.CompanyId;
                         string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                        using (TransactionScope scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
                         if (serialList != null)
                         {
                             foreach (JsonItemSerial serial in serialList)
@@ -110,6 +111,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             }
                             resp.Success = true;
                             resp.Message = "Scanned serials have been adjusted successfully";
+                            scope.Complete();
                         }
                     }
                 }
