@@ -46,7 +46,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                 {
                     using var db = new CyrivelDataEntities();
 
-                    var orders = await db.a_receiving.ToListAsync();
+                    var companyId = _userService.GetUserCompanyId();
+                    var orders = await db.a_receiving.Where(x => x.CompanyId == companyId).ToListAsync();
 
                     Dictionary<string, List<JsonItemSerial>> enabledSerialList = new Dictionary<string, List<JsonItemSerial>>();
 
@@ -503,6 +504,16 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                 Action = "CreateReceivingOrder"
             };
             
+            var isAuthenticated = AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.View.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString());
+
+            if (!isAuthenticated)
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+
+                return new JsonResult(resp);
+            }
+
             JsonBatchResponse processResult = await Logics.Receiving.CreateReceivingOrder(receivingList, _userService.GetUserId(), _userService.GetUsername(), HttpContext.Connection.RemoteIpAddress.ToString(), _userService.GetUserCompanyId());
 
             resp = processResult;
