@@ -386,11 +386,11 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                                             if (!serial.IsPackage)
                                             {
-                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                             }
                                             else
                                             {
-                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
 
                                             if (pickedSerial != null)
@@ -412,6 +412,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                                 InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
 
                                                 sn.BinId = bin.BinId;
+                                                db.ChangeTracker.DetectChanges();
+                                                db.Entry(sn).Reference(x => x.a_bin).Load();
 
                                                 InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                 InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -432,6 +434,9 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                     {
                                         resp.Success = false;
                                         resp.Message = "Serial: " + serial.SerialNo + " not found";
+
+                                        db.ChangeTracker.DetectChanges();
+                                        await db.SaveChangesAsync();
 
                                         return new JsonResult(resp);
                                     }
