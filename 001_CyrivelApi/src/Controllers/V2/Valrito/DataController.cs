@@ -48,6 +48,18 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
             try
             {
 
+                if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
+                    ActionType.GetAll.ToString(), ControllerType.Serials.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                {
+                    resp.Success = false;
+                    resp.Message = "Not authenticated!";
+                    if (_userService.GetUserCompany().EnableDebugMode)
+                    {
+                        Logger.Log(_userService.GetUserCompanyId(), "Data", "Error: [" + resp.Message + "]");
+                    }
+                    return new JsonResult(resp);
+                }
+
                 using (DbConnection conn = new CyrivelDataEntities().Database.Connection)
                 {
                     List<a_item_serial> items = new List<a_item_serial>();
@@ -854,8 +866,8 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                         {
                             foreach (JsonItemSerial serial in serialSelection)
                             { 
-                                a_item_serial checkSerial = serialresult.FirstOrDefault(x => x.EncodedEPC == serial.EpcNo);
-                                if (checkSerial != null || checkSerial == null)
+                                a_item_serial checkSerial = serialresult.FirstOrDefault(x => x.Serial == serial.EpcNo);
+                                if (checkSerial != null)
                                 {
                                     JsonSerial sn = new JsonSerial()
                                     {
