@@ -228,7 +228,8 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                                                 {
                                                     var parentSerial = db.a_item_serial.FirstOrDefault(x => x.ItemSerialId == parentId);
                                                     parentSerial.Qty = parentSerial.Qty - sn.Qty;
-                                                    parentSerial.Packages = parentSerial.Packages == null ? (int?)null : parentSerial.Packages - 1;
+                                                    if (parentId == sn.ParentSerialId)
+                                                        parentSerial.Packages = parentSerial.Packages == null ? (int?)null : parentSerial.Packages - 1;
                                                     parentSerial.UpdatedDate = DateTime.Now;
                                                     db.Entry(parentSerial).State = System.Data.Entity.EntityState.Modified;
                                                     await db.SaveChangesAsync();
@@ -256,7 +257,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                                                     null,
                                                     sn.ParentSerialId);
 
-                                                Logger.Log(compId, "De-Pallatization", "Serial De-Palletization [Pallet Serial: " + Convert.ToString(newParentSn.Serial) + "; Pallet Qty: " + Convert.ToString(newParentSn.Qty) + " Child Serial: " + Convert.ToString(sn.Serial) + "; Child Qty: " + Convert.ToString(sn.Qty) + "; SKU: " + Convert.ToString(sn.a_item_master.Code) + "; UOM: " + Convert.ToString(sn.a_item_uom.Code) + "]");
+                                                Logger.Log(compId, "De-Pallatization", "Serial De-Palletization [Pallet Serial: " + Convert.ToString(newParentSn.Serial) + "; Pallet Qty: " + Convert.ToString(newParentSn.Qty) + " Child Serial: " + Convert.ToString(sn.Serial) + "; Child Qty: " + Convert.ToString(sn.Qty) + "; SKU: " + Convert.ToString(sn.a_item_master?.Code) + "; UOM: " + Convert.ToString(sn.a_item_uom?.Code) + "]");
 
                                                 InventoryHelper.UpdateSerialTransaction(
                                                     transactionId,
@@ -295,7 +296,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                                             SerialNo = sn.Serial,
                                             EpcNo = sn.EncodedEPC,
                                             Qty = sn.Qty,
-                                            DisplayQty = _userService.GetUserCompany().EnableUOMConversion ? (sn.Qty / sn.a_item_uom.Multiplier) : sn.Qty,
+                                            DisplayQty = _userService.GetUserCompany().EnableUOMConversion ? (sn.Qty / (sn.a_item_uom?.Multiplier ?? 1)) : sn.Qty,
                                             ItemMasterCode = sn.IsPallet ? null : sn.a_item_master.Code,
                                             Description = sn.IsPallet ? null : sn.a_item_master.Description,
                                             ItemUomCode = sn.ItemUomId != null ? sn.a_item_uom.Code : null,
@@ -495,8 +496,8 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
 
                             if (parentSerial != null)
                             {
-                                // Check if the number of children matches the parent's qty
-                                if (numberOfChildren == parentSerial.Qty)
+                                // Check if the number of children matches the parent's packages
+                                if (numberOfChildren == (parentSerial.Packages ?? parentSerial.Qty))
                                 {
                                     var serial = new JsonItemSerial
                                     {
@@ -520,7 +521,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                                 else
                                 {
                                     resp.Success = false;
-                                    resp.Message = $"Parent Serial: {parentSerial.Serial} incorrect quantity. Expected: {(int)parentSerial.Qty}, Found: {numberOfChildren}.";
+                                    resp.Message = $"Parent Serial: {parentSerial.Serial} incorrect quantity. Expected: {(int)(parentSerial.Packages ?? parentSerial.Qty)}, Found: {numberOfChildren}.";
                                     return new JsonResult(resp);
                                 }
                             }
