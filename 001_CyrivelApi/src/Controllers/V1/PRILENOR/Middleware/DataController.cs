@@ -134,7 +134,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                                 LEFT JOIN a_item_master im 
                                     ON siblings.ItemMasterId = im.ItemMasterId
 								LEFT JOIN a_item_brand ib
-									ON siblings.ItemMasterId = ib.ItemBrandId
+									ON im.ItemBrandId = ib.ItemBrandId
                                 WHERE (child.EncodedEPC = @encodedEpc OR pallet.EncodedEPC = @encodedEpc)
                                     AND pallet.IsPallet
                                     AND pallet.IsActive
@@ -260,11 +260,11 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                                     BinTypeId,
                                     Code,
                                     Description
-                                   FROM a_bin WHERE IsRack AND IsActive
+                                   FROM a_bin WHERE IsRack AND IsActive AND ZoneId IN (SELECT ZoneId FROM a_zone WHERE WarehouseId = @wid)
                                     
                     ";
 
-                    var raw = await connection.QueryAsync<JsonRack>(QRY).ConfigureAwait(false);
+                    var raw = await connection.QueryAsync<JsonRack>(QRY, new { wid }).ConfigureAwait(false);
                     var result = raw.FirstOrDefault();
                     if (result is not null)
                     {
@@ -491,8 +491,8 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                                         {
                                             var parent = result.FirstOrDefault(x => x.ItemSerialId == parentId);
 
-                                            parent.Qty = 0;
-                                            parent.Packages = parent.Packages - 1;
+                                            parent.Qty -= local.Qty;
+                                            if (parentId == local.ParentSerialId) parent.Packages = parent.Packages - 1;
 
                                             if (parent.Qty == 0)
                                             {
@@ -525,7 +525,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                                         var loc = result.FirstOrDefault(x => (x.ItemSerialId == parentId));
 
                                         Cyrivel.Core.Helpers.InventoryHelper.UpdateSerialTransaction(TransactionId, "De-Palletization", local.ItemSerialId, local.IsPallet ? (int)local.Packages : 0, local.Qty, wareHouse.WarehouseId, this._userService.GetUserId(), "", TransactionType.DePallet, local.ItemSerialId, null, local.ParentSerialId);
-                                        Logger.Log(compId, "De-Pallatization", $"Serial De-Palletization [Pallet Serial: {loc.Serial}; Pallet Qty: {loc.Qty.ToString()} Child Serial: {local.Serial}; Child Qty: {local.Qty.ToString()}; SKU: {local.a_item_master.Code}; UOM: {local.a_item_uom.Code}]");
+                                        Logger.Log(compId, "De-Pallatization", $"Serial De-Palletization [Pallet Serial: {loc.Serial}; Pallet Qty: {loc.Qty.ToString()} Child Serial: {local.Serial}; Child Qty: {local.Qty.ToString()}; SKU: {local.a_item_master?.Code}; UOM: {local.a_item_uom?.Code}]");
                                         Cyrivel.Core.Helpers.InventoryHelper.UpdateSerialTransaction(TransactionId, "De-Palletization", local.ItemSerialId, local.IsPallet ? (int)local.Packages : 0, local.Qty, wareHouse.WarehouseId, this._userService.GetUserId(), "", TransactionType.DePallet, local.ParentSerialId, local.ItemSerialId);
 
                                         local.ParentSerialId = null;
@@ -559,7 +559,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                                     palletSerial.Qty += local.Qty;
 
                                     Cyrivel.Core.Helpers.InventoryHelper.UpdateSerialTransaction(TransactionId, "Palletization", local.ItemSerialId, local.IsPallet ? (int)local.Packages : 0, local.Qty, wareHouse.WarehouseId, this._userService.GetUserId(), "", TransactionType.Pallet, local.ItemSerialId, null, palletSerial.ItemSerialId);
-                                    Logger.Log(compId, "Palletization", $"Serial Palletization [Pallet Serial: {palletSerial.Serial}; Pallet Qty: {palletSerial.Qty.ToString()} Child Serial: {local.Serial}; Child Qty: {local.Qty.ToString()}; SKU: {local.a_item_master.Code}; UOM: {local.a_item_uom.Code}]");
+                                    Logger.Log(compId, "Palletization", $"Serial Palletization [Pallet Serial: {palletSerial.Serial}; Pallet Qty: {palletSerial.Qty.ToString()} Child Serial: {local.Serial}; Child Qty: {local.Qty.ToString()}; SKU: {local.a_item_master?.Code}; UOM: {local.a_item_uom?.Code}]");
                                     Cyrivel.Core.Helpers.InventoryHelper.UpdateSerialTransaction(TransactionId, "Palletization", local.ItemSerialId, local.IsPallet ? (int)local.Packages : 0, local.Qty, wareHouse.WarehouseId, this._userService.GetUserId(), "", TransactionType.Pallet, palletSerial.ItemSerialId, local.ItemSerialId);
 
                                     db.Entry(palletSerial).State = System.Data.Entity.EntityState.Modified;
@@ -593,8 +593,8 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                                     {
                                         var parent = result.FirstOrDefault(x => x.ItemSerialId == parentId);
 
-                                        parent.Qty -= serial.Qty;
-                                        parent.Packages = parent.Packages - 1;
+                                        parent.Qty -= local.Qty;
+                                        if (parentId == local.ParentSerialId) parent.Packages = parent.Packages - 1;
 
                                         if (parent.Qty == 0)
                                         {
@@ -623,7 +623,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                                     var loc = result.FirstOrDefault(x => (x.ItemSerialId == parentId));
 
                                     Cyrivel.Core.Helpers.InventoryHelper.UpdateSerialTransaction(TransactionId, "De-Palletization", local.ItemSerialId, local.IsPallet ? (int)local.Packages : 0, local.Qty, wareHouse.WarehouseId, this._userService.GetUserId(), "", TransactionType.DePallet, local.ItemSerialId, null, local.ParentSerialId);
-                                    Logger.Log(compId, "De-Pallatization", $"Serial De-Palletization [Pallet Serial: {loc.Serial}; Pallet Qty: {loc.Qty.ToString()} Child Serial: {local.Serial}; Child Qty: {local.Qty.ToString()}; SKU: {local.a_item_master.Code}; UOM: {local.a_item_uom.Code}]");
+                                    Logger.Log(compId, "De-Pallatization", $"Serial De-Palletization [Pallet Serial: {loc.Serial}; Pallet Qty: {loc.Qty.ToString()} Child Serial: {local.Serial}; Child Qty: {local.Qty.ToString()}; SKU: {local.a_item_master?.Code}; UOM: {local.a_item_uom?.Code}]");
                                     Cyrivel.Core.Helpers.InventoryHelper.UpdateSerialTransaction(TransactionId, "De-Palletization", local.ItemSerialId, local.IsPallet ? (int)local.Packages : 0, local.Qty, wareHouse.WarehouseId, this._userService.GetUserId(), "", TransactionType.DePallet, local.ParentSerialId, local.ItemSerialId);
 
                                     local.ParentSerialId = null;
@@ -1104,7 +1104,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                             ReservationNo = x.a_order.RefNo,
                             CreatedDate = x.CreatedDate,
                             Transporter = transporters.ContainsKey((int)x.OrderId) ? transporters[(int)x.OrderId] : null,
-                            IntegrationKey = (int)x.a_order.IntegrationKey.Value,
+                            IntegrationKey = (int)x.a_order.IntegrationKey.GetValueOrDefault(),
                             FromLocation = StandardHelper.GetWarehouse(x.a_order.WarehouseId).Code,
                             ToLocation = x.a_order.DestinationWarehouseId != null ? StandardHelper.GetWarehouse((int)x.a_order.DestinationWarehouseId).Code : null
                         }).ToList();
