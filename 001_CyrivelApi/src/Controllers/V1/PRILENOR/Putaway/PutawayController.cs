@@ -193,6 +193,8 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Putaway
                             {
                                 resp.Success = false;
                                 resp.Message = "Serial: " + serial.SerialNo + " not found";
+                                db.ChangeTracker.DetectChanges();
+                                await db.SaveChangesAsync();
                                 return new JsonResult(resp);
                             }
                         }
