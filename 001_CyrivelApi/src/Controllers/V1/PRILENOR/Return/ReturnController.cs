@@ -85,6 +85,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Return
                 int UserId = _userService.GetUserId();
                 DateTimeOffset timestamp = new DateTimeOffset(DateTime.Now);
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
+                using (var tx = db.Database.BeginTransaction())
                 {
                     List<JsonItemSerial> serialList = returnList.ItemSerialList;
                     var serials = await db.a_item_serial.ToListAsync();
@@ -267,6 +268,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Return
                                     return new JsonResult(resp);
                                 }
                             }
+                            tx.Commit();
                             #region update bin summary
                             List<SummaryModel> summaries = serialList
                                 .GroupBy(x => new
