@@ -178,6 +178,15 @@ namespace Cyrivel.Tests
             Assert.Equal(3, listed.Count);
             Assert.Equal(pallet, (long)listed[0]["itemSerialId"]);
             Assert.True((bool)listed[0]["isPallet"]);
+
+            // A pallet of two cartons of 3 pieces each is whole when both cartons are scanned.
+            string third = Unique("SN"), fourth = Unique("SN");
+            long boxes = Insert("a_item_serial", new { Serial = Unique("PL"), EncodedEPC = Unique("PL"), BinId = bin, Qty = 6, Packages = 2, IsPallet = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            foreach (string child in new[] { third, fourth })
+                Insert("a_item_serial", new { Serial = child, EncodedEPC = child, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 3, ParentSerialId = boxes, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            JObject cartons = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Data/AddPalletSerials", new { Warehouse = new { Code = wh }, SerialList = new[] { new { SerialNo = third }, new { SerialNo = fourth } } });
+            Assert.True((bool)cartons["success"], cartons.ToString());
+            Assert.Equal(boxes, (long)cartons["serialNos"][0]["itemSerialId"]);
         }
 
         [Fact]
@@ -234,6 +243,11 @@ namespace Cyrivel.Tests
             JObject refused = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Return/Return/PrilenorUpdateSalesReturnBySerials", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = delivered.Serial } } });
             Assert.False((bool)refused["success"]);
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @SerialId AND IsIssued = 1 AND BinId = @shipped", new { delivered.SerialId, shipped }));
+
+            // One refused serial refuses the whole list: the damaged one listed before it stays out.
+            JObject mixed = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Return/Return/PrilenorUpdateSalesReturnBySerials", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = damaged.Serial }, new { SerialNo = delivered.Serial } } });
+            Assert.False((bool)mixed["success"]);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_misc_serial WHERE ItemSerialId = @SerialId", new { damaged.SerialId }));
 
             JObject returned = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Return/Return/PrilenorUpdateSalesReturnBySerials", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = damaged.Serial } } });
             Assert.True((bool)returned["success"], returned.ToString());
