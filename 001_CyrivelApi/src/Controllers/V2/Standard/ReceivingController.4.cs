@@ -374,11 +374,11 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                                     // IsPackage flag the client sent.
                                                     if (!serial.IsPackage)
                                                     {
-                                                        discrepancySerial = discrepancyOrderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                        discrepancySerial = discrepancyOrderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                                     }
                                                     else
                                                     {
-                                                        discrepancySerial = discrepancyOrderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                        discrepancySerial = discrepancyOrderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                                     }
 
                                                     // When no discrepancy serial links to this item
@@ -416,6 +416,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                                         // same call as the check above, so it is expected to
                                                         // return a value.
                                                         sn.BinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true, false, false).Value;
+                                                        db.ChangeTracker.DetectChanges();
+                                                        db.Entry(sn).Reference(x => x.a_bin).Load();
                                                         //Update warehouse summary
                                                         InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                         //Update bin summary
