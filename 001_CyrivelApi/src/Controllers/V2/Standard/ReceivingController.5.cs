@@ -105,8 +105,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                         var detail = discrepancyOrder.a_discrepancy_detail.FirstOrDefault(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive && (x.ReceivedQty - x.PutawayQty > 0));
                                         if (detail != null)
                                         {
-                                            var discrepancySerial = !serial.IsPackage ? detail.a_discrepancy_serial.FirstOrDefault(x => (x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId) && x.IsReceived && !x.IsPutaway)
-                                                : detail.a_discrepancy_serial.FirstOrDefault(x => (x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId) && x.IsReceived && !x.IsPutaway);
+                                            var discrepancySerial = !serial.IsPackage ? detail.a_discrepancy_serial.FirstOrDefault(x => (x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId) && x.IsReceived && !x.IsPutaway)
+                                                : detail.a_discrepancy_serial.FirstOrDefault(x => (x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId) && x.IsReceived && !x.IsPutaway);
                                             if (discrepancySerial != null)
                                             {
                                                 discrepancySerial.IsPutaway = true;
@@ -127,6 +127,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                                 InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
 
                                                 sn.BinId = bin.BinId;
+                                                db.ChangeTracker.DetectChanges();
+                                                db.Entry(sn).Reference(x => x.a_bin).Load();
 
                                                 InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, (int)sn.ItemMasterId, (int)sn.ItemUomId, sn.Qty);
                                                 InventoryHelper.UpdateBinSummary(sn.BinId, (int)sn.ItemMasterId, (int)sn.ItemUomId, sn.Qty);
