@@ -405,6 +405,18 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                 Action = nameof(UpdateDeliveryOrderBySerials)
             };
 
+            if (!(AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.MOBILE.ToString(), ControllerType.ISSUANCE.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()) ||
+                AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.V2_MOBILE.ToString(), ControllerType.V2_ISSUANCE.ToString(), HttpContext.Connection.RemoteIpAddress.ToString())))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                if (_userService.GetUserCompany().EnableDebugMode)
+                {
+                    Logger.Log(_userService.GetUserCompanyId(), nameof(IssuanceController).Replace("Controller", string.Empty), "Error: [" + resp.Message + "]");
+                }
+                return new JsonResult(resp);
+            }
+
             using (var conn = new CyrivelDataEntities().Database.Connection)
             using (var plusDb = new DapperPlusContext(conn))
             {
