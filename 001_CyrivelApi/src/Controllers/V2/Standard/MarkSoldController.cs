@@ -320,6 +320,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         WHERE
                             (@SyncDate IS NULL OR CreatedDate >= @SyncDate)
                             AND IsActive
+                        ORDER BY ItemSerialId ASC
                         LIMIT 1
                     ", new {
                         SyncDate = lastSyncDate
