@@ -47,6 +47,14 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         int compId = wareHouse.a_entity.a_entity_group.CompanyId;
                         if (serialList != null)
                         {
+                            var missingSerial = serialList.FirstOrDefault(s => !serials.Any(x => ((x.Serial == s.SerialNo || (s.EpcNo != null && x.EncodedEPC == s.EpcNo)) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId)));
+                            if (missingSerial != null)
+                            {
+                                resp.Success = false;
+                                resp.Message = "Serial: " + missingSerial.SerialNo + " not found";
+                                if (_userService.GetUserCompany().EnableDebugMode) { Logger.Log(_userService.GetUserCompanyId(), "Packing", "Error: [" + resp.Message + "]"); }
+                                return new JsonResult(resp);
+                            }
                             a_packing newpacking = new a_packing
                             {
                                 PackingSerial = "",
@@ -159,6 +167,14 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         {
                             var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             var existPackingSerial = await db.a_packing.FirstOrDefaultAsync(x => (x.PackingSerial == packingList.Serial && x.IsActive && x.a_picking_serial.Any(s => !s.IsIssued)));
+                            var missingSerial = serialList.FirstOrDefault(s => !serials.Any(x => ((x.Serial == s.SerialNo || (s.EpcNo != null && x.EncodedEPC == s.EpcNo)) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId)));
+                            if (missingSerial != null)
+                            {
+                                resp.Success = false;
+                                resp.Message = "Serial: " + missingSerial.SerialNo + " not found";
+                                if (_userService.GetUserCompany().EnableDebugMode) { Logger.Log(_userService.GetUserCompanyId(), "Packing", "Error: [" + resp.Message + "]"); }
+                                return new JsonResult(resp);
+                            }
                             foreach (var serial in serialList)
                             {
                                 var sn = serials.FirstOrDefault(x => ((x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsActive && x.IsReceived && x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
