@@ -73,6 +73,34 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task V2_discrepancy_receiving_counts_a_loose_serial_listed_after_a_packed_one_in_the_receiving_warehouse()
+        {
+            string to = Unique("WH"), loose = Unique("SN"), discrepancyNo = Unique("DIS");
+            long from = Warehouse(Unique("WH")), toId = Warehouse(to);
+            long arrival = Bin(Unique("RCV"), toId, receiving: true), transit = Bin(Unique("ISS"), from);
+            var sku = Sku(Unique("SKU"));
+            long packedId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = transit, Qty = 1, IsActive = 1, IsIssued = 1, CreatedBy = 1 });
+            long looseId = Insert("a_item_serial", new { Serial = loose, EncodedEPC = loose, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = transit, Qty = 1, IsActive = 1, IsIssued = 1, CreatedBy = 1 });
+            long order = Insert("a_order", new { CompanyId, WarehouseId = from, DestinationWarehouseId = toId, IsTransfer = 1, RefNo = Unique("TR"), IsActive = 1, CreatedBy = 1 });
+            long deliveryOrder = Insert("a_delivery_order", new { OrderId = order, DeliveryRefNo = Unique("DO"), IsTransfer = 1, IsIssued = 1, IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2 });
+            long packing = Insert("a_packing", new { PackingSerial = Unique("PACK"), TotalPackages = 1, IsActive = 1, CreatedBy = 1 });
+            long packedPick = Insert("a_picking_serial", new { ItemSerialId = packedId, Qty = 1, IsActive = 1, IsPicked = 1, IsPacked = 1, PackingId = packing, CreatedBy = 1 });
+            long packedSerial = Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = detail, ItemSerialId = packedId, PackingSerialId = Insert("a_packing_serial", new { PackingId = packing, PickingSerialId = packedPick, IsActive = 1, CreatedBy = 1 }) });
+            long looseSerial = Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = detail, ItemSerialId = looseId, PickingSerialId = Insert("a_picking_serial", new { ItemSerialId = looseId, Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 }) });
+            long discrepancy = Insert("a_discrepancy", new { CompanyId, WarehouseId = toId, DeliveryOrderId = deliveryOrder, DiscrepancyRefNo = discrepancyNo, IsActive = 1, CreatedBy = 1 });
+            long discrepancyDetail = Insert("a_discrepancy_detail", new { DiscrepancyId = discrepancy, DeliveryOrderDetailId = detail, DiscrepancyQty = 2, IsActive = 1, CreatedBy = 1 });
+            foreach (long deliverySerial in new[] { packedSerial, looseSerial })
+                Insert("a_discrepancy_serial", new { DiscrepancyDetailId = discrepancyDetail, DeliveryOrderSerialId = deliverySerial, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v2/Receiving/UpdateDiscrepancyOrderReceiving", new { Warehouse = new { Code = to }, ItemSerialList = new[] { new { SerialNo = loose, OrderNo = discrepancyNo } } });
+
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @looseId AND BinId = @arrival AND IsReceived = 1", new { looseId, arrival }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_warehouse_summary WHERE WarehouseId = @toId AND ItemMasterId = @item AND Count = 1", new { toId, item = sku.Item }));
+        }
+        [Fact]
         public async Task Partial_posting_receives_only_the_scanned_serial_of_a_transfer_with_its_transfer_transaction()
         {
             long from = Warehouse(Unique("WH")), to = Warehouse(Unique("WH"));
