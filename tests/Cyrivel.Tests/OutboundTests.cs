@@ -117,6 +117,23 @@ namespace Cyrivel.Tests
                 new { packingId, pickingSerialId, no = "PACK#" + packingId.ToString().PadLeft(7, '0') }));
         }
         [Fact]
+        public async Task V2_packing_with_a_serial_not_found_packs_nothing()
+        {
+            string wh = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("STG"), warehouseId, issuance: true), Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, CreatedBy = 1 });
+            long pickingSerialId = PickingFor(warehouseId, sku, serialId, picked: true).PickingSerial;
+            long packings = Count("SELECT COUNT(*) FROM a_packing");
+            HttpClient client = await LoginAsync();
+
+            JObject packed = await CallAsync(client, HttpMethod.Post, "/api/v2/Packing/CreatePacking", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = serial }, new { SerialNo = Unique("SN") } } });
+
+            Assert.False((bool)packed["success"], packed.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_picking_serial WHERE PickingSerialId = @pickingSerialId AND IsPacked = 1", new { pickingSerialId }));
+            Assert.Equal(packings, Count("SELECT COUNT(*) FROM a_packing"));
+        }
+        [Fact]
         public async Task Integration_sales_order_becomes_a_reserved_order_with_its_picking_order()
         {
             Grant("DeliveryOrder", "Create");
