@@ -145,10 +145,9 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             // are always valid.
                             if (!string.IsNullOrEmpty(query.LocationType))
                             {
-                                // isFA.Value throws if the item master's isFA is null.
                                 if (
-                                    (serial.a_item_master.isFA.Value &&
-                                        query.LocationType != "D") || !serial.a_item_master.isFA.Value)
+                                    (serial.a_item_master.isFA == true &&
+                                        query.LocationType != "D") || serial.a_item_master.isFA != true)
                                 {
                                     serialNos.Add(new JsonSerial
                                     {
