@@ -64,6 +64,25 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Mark_sold_takes_the_serial_off_the_summary_of_its_own_bin()
+        {
+            Grant("SERIAL", "UPDATE");
+            string wh = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            Bin(Unique("ISS"), warehouseId, issuance: true);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            Serial(serial, sku, bin);
+            Insert("a_bin_summary", new { BinId = bin, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Count = 1, IsActive = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject sold = await CallAsync(client, HttpMethod.Put, "/api/v2/pelvilix/MarkSold/UpdateMarkSoldBySerials", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = serial } } });
+
+            Assert.True((bool)sold["success"], sold.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_bin_summary WHERE BinId = @bin AND Count > 0", new { bin }));
+        }
+
+        [Fact]
         public async Task Stock_count_by_location_lists_its_bins_and_the_revamped_scan_adds_up_each_serials_count()
         {
             Grant("StockTake", "ApiRead");
