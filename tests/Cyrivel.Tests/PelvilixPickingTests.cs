@@ -193,5 +193,22 @@ namespace Cyrivel.Tests
                 Assert.Equal(refNo, (string)Assert.Single(orders["orders"])["orderNo"]);
             }
         }
+
+        [Fact]
+        public async Task Serial_check_for_picking_answers_only_the_serials_that_can_be_picked()
+        {
+            string free = Unique("SN"), picked = Unique("SN");
+            var sku = Sku(Unique("SKU"));
+            long bin = Bin(Unique("BIN"));
+            Serial(free, sku, bin);
+            Scalar("UPDATE a_item_serial SET IsPicked = 1 WHERE ItemSerialId = @id", new { id = Serial(picked, sku, bin) });
+            HttpClient client = await LoginAsync();
+
+            JObject answer = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Data/GetSerialByEpcListPicking",
+                new { Warehouse = new { WarehouseId }, SerialList = new[] { new { EpcNo = free }, new { EpcNo = picked } } });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(free, (string)Assert.Single(answer["serialNos"])["epcNo"]);
+        }
     }
 }
