@@ -727,6 +727,19 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Poc_rfid_latest_epc_is_the_last_scanned_tag_also_when_it_was_scanned_before()
+        {
+            string first = Unique("E"), second = Unique("E");
+            HttpClient client = ApiKeyClient();
+            foreach (string epc in new[] { first, second, first })
+                await CallAsync(client, HttpMethod.Post, "/api/v2/POC/RFID/PostRfidRaw", new { Serials = new[] { new { Epc = epc } } });
+
+            JObject latest = await CallAsync(client, HttpMethod.Get, "/api/v2/POC/RFID/GetEpc");
+
+            Assert.Equal(first, (string)latest["message"]);
+        }
+
+        [Fact]
         public async Task Demo_putaway_by_bin_code_makes_an_unknown_bin_and_moves_the_serials_into_it()
         {
             string code = Unique("BIN");
