@@ -154,7 +154,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
 							Qty = serial.Qty,
 							ItemMasterCode = serial.a_item_master.Code,
 							Description = serial.a_item_master.Description,
-							ItemUomCode = serial.a_item_uom.Code,
+							ItemUomCode = serial.ItemUomId != null ? serial.a_item_uom.Code : null,
 						};
 
 						resp.SerialNo = jsonSerial;
