@@ -473,6 +473,12 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                 using (Data.Model.CyrivelDataEntities db = new Data.Model.CyrivelDataEntities())
                 {
                     a_vendor vendor = await db.a_vendor.FirstOrDefaultAsync(x => x.IsActive && x.Code == orderQuery.Vendor);
+                    if (vendor == null)
+                    {
+                        resp.Success = false;
+                        resp.Message = "Vendor: " + orderQuery.Vendor + " not found";
+                        return new JsonResult(resp);
+                    }
 
                     List<a_receiving> orderList = await db.a_receiving.Where(x => x.VendorId == vendor.VendorId).ToListAsync();
 
@@ -735,7 +741,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                     ReceivingRefNo = order.OrderNo,
                                     CompanyId = wareHouse.a_entity.a_entity_group.CompanyId,
                                     WarehouseId = wareHouse.WarehouseId,
-                                    DocType = "Generate",
+                                    DocType = order.DocType.ToString(),
                                     IsActive = true,
                                     CreatedDate = DateTime.Now,
                                     CreatedBy = _userService.GetUserId(),
@@ -1668,6 +1674,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                                 int originalZone = sn.a_bin.ZoneId;
                                                 int originalWarehouse = sn.a_bin.a_zone.WarehouseId;
                                                 sn.BinId = receivingBinId.Value;
+                                                ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
                                                 InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                 InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                 InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -1914,6 +1921,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                             InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
 
                                             sn.BinId = bin.BinId;
+                                            ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
                                             InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                             InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                             InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -2345,6 +2353,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                                 int originalZone = sn.a_bin.ZoneId;
                                                 int originalWarehouse = sn.a_bin.a_zone.WarehouseId;
                                                 sn.BinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true).Value;
+                                                ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
                                                 InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                 InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                 InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -2563,6 +2572,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                             InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
 
                                             sn.BinId = bin.BinId;
+                                            ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
                                             InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                             InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                             InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
