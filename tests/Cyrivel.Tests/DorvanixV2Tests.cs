@@ -98,6 +98,21 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Summary_recalculation_counts_a_serial_of_any_bin_and_answers_success()
+        {
+            long bin = Bin(Unique("BIN"));
+            Serial(Unique("SN"), Sku(Unique("SKU")), bin);
+            HttpClient client = await LoginAsync();
+
+            JObject all = await CallAsync(client, HttpMethod.Post, "/api/v2/dorvanix/Data/InventoryCalculateUpdateSummary3");
+            Assert.True((bool)all["success"], all.ToString());
+            Assert.Equal(1m, (decimal)Scalar("SELECT Count FROM a_bin_summary WHERE BinId = @bin", new { bin }));
+
+            JObject standard = await CallAsync(client, HttpMethod.Post, "/api/v2/dorvanix/Data/InventoryCalculateUpdateSummaryStandard");
+            Assert.True((bool)standard["success"], standard.ToString());
+        }
+
+        [Fact]
         public async Task Store_mark_sold_of_two_epcs_succeeds_and_the_serials_keep_their_bin()
         {
             var sale = await SellTwoSerialsInStore(0, inShelf: true);

@@ -711,6 +711,50 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Rennotra_transfer_receiving_and_putaway_count_the_serial_in_the_zones_of_the_destination()
+        {
+            Grant("Picking", "Edit");
+            Grant("Transfer", "Transfer");
+            Grant("Putaway", "Putaway");
+            string from = Unique("WH"), to = Unique("WH"), serial = Unique("SN"), shelf = Unique("BIN");
+            long fromId = Warehouse(from), toId = Warehouse(to);
+            Bin(Unique("ISS"), fromId, issuance: true);
+            long arrival = Bin(Unique("RCV"), toId, receiving: true), shelfId = Bin(shelf, toId);
+            long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), fromId));
+            HttpClient client = await LoginAsync();
+            JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v1/Picking/CreateTransferPicking", new { Warehouse = new { Code = from }, DestinationLocation = new { Code = to }, ItemSerialList = new[] { new { SerialNo = serial } } });
+            Assert.True((bool)picked["success"], picked.ToString());
+            var item = new[] { new { SerialNo = serial, OrderNo = (string)Scalar(@"SELECT d.DeliveryRefNo FROM a_delivery_order d JOIN a_delivery_order_detail dd ON dd.DeliveryOrderId = d.DeliveryOrderId
+                JOIN a_delivery_order_serial ds ON ds.DeliveryOrderDetailId = dd.DeliveryOrderDetailId JOIN a_picking_serial ps ON ps.PickingSerialId = ds.PickingSerialId WHERE ps.ItemSerialId = @serialId", new { serialId }) } };
+            string Zones() => (string)Scalar("SELECT GROUP_CONCAT(FLOOR(s.Count) ORDER BY b.BinId) FROM a_bin b JOIN a_zone_summary s ON s.ZoneId = b.ZoneId WHERE b.BinId IN (@arrival, @shelfId)", new { arrival, shelfId });
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v2/rennotra/Receiving/UpdateDeliveryOrderReceiving", new { Warehouse = new { Code = to }, ItemSerialList = item });
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal("1", Zones());
+
+            JObject putaway = await CallAsync(client, HttpMethod.Put, "/api/v2/rennotra/Receiving/UpdateDeliveryOrderSerialBin", new { Warehouse = new { Code = to }, BinCode = shelf, ItemSerialList = item });
+            Assert.True((bool)putaway["success"], putaway.ToString());
+            Assert.Equal("0,1", Zones());
+        }
+
+        [Fact]
+        public async Task Valrito_picking_serial_query_answers_only_the_serials_found_in_the_warehouse()
+        {
+            Grant("Serials", "GetAll");
+            long warehouseId = Warehouse(Unique("WH"));
+            string serial = Unique("SN");
+            Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), warehouseId), Unique("E"));
+
+            JObject found = await CallAsync(await LoginAsync(), HttpMethod.Post, "/api/v2/valrito/Data/GetSerialByEpcListPicking", new
+            {
+                Warehouse = new { WarehouseId = warehouseId }, SerialList = new[] { new { EpcNo = serial }, new { EpcNo = Unique("SN") } }
+            });
+
+            Assert.True((bool)found["success"], found.ToString());
+            Assert.Equal(new[] { serial }, found["serialNos"].Select(x => (string)x["epcNo"]));
+        }
+
+        [Fact]
         public async Task Pelrinia_register_serial_creates_a_received_serial_with_its_location_and_then_moves_it_to_another_sku()
         {
             string epc = Unique("E");
