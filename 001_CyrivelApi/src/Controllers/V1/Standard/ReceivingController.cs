@@ -219,7 +219,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             {
                 using (var db = new CyrivelDataEntities())
                 {
-                    var order = await db.a_receiving.FirstOrDefaultAsync(x => (x.ReceivingRefNo == orderNo) && (x.IsActive) && (x.IsReceived == false)
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    var order = await db.a_receiving.FirstOrDefaultAsync(x => (x.ReceivingRefNo == orderNo) && (x.CompanyId == userCompanyId) && (x.IsActive) && (x.IsReceived == false)
                                                                     && (x.IsClosed == false) && (x.IsCancelled == false));
                     if (order != null)
                     {
@@ -276,7 +277,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             {
                 using (var db = new CyrivelDataEntities())
                 {
-                    var order = await db.a_receiving.FirstOrDefaultAsync(x => (x.ReceivingRefNo == orderNo));
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    var order = await db.a_receiving.FirstOrDefaultAsync(x => (x.ReceivingRefNo == orderNo) && (x.CompanyId == userCompanyId));
                     if (order != null)
                     {
                         var itemOrder = new JsonItemOrder()
@@ -398,7 +400,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             {
                 using (var db = new CyrivelDataEntities())
                 {
-                    var order = await db.a_receiving.FirstOrDefaultAsync(x => (x.ReceivingRefNo == orderNo) && (x.IsActive) &&
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    var order = await db.a_receiving.FirstOrDefaultAsync(x => (x.ReceivingRefNo == orderNo) && (x.CompanyId == userCompanyId) && (x.IsActive) &&
                                                                     (x.IsClosed == false) && (x.IsCancelled == false));
                     if (order != null)
                     {
@@ -483,7 +486,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             {
                 using (var db = new CyrivelDataEntities())
                 {
-                    var orderList = await db.a_receiving.ToListAsync();
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    var orderList = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync();
                     var detailList = new List<JsonItemOrderDetails>();
                     foreach (var orderNo in orderQuery.OrderList)
                     {
