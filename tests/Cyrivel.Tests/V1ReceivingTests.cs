@@ -59,6 +59,30 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Delivery_order_receiving_takes_the_serial_to_its_open_line_past_a_received_line_of_the_same_item_not_yet_put_away()
+        {
+            Grant("Receiving", "UpdateDeliveryOrderReceiving");
+            string to = Unique("WH"), serial = Unique("SN"), deliveryNo = Unique("DO");
+            long fromId = Warehouse(Unique("WH")), toId = Warehouse(to);
+            Bin(Unique("RCV"), toId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            var transit = InTransit(serial, sku, fromId, toId, deliveryNo);
+            Scalar("UPDATE a_delivery_order_detail SET ReceivedQty = 1 WHERE DeliveryOrderDetailId = @id", new { id = transit.DeliveryOrderDetail });
+            long open = Insert("a_delivery_order_detail", new { DeliveryOrderId = transit.DeliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 });
+            Scalar("UPDATE a_delivery_order_serial SET DeliveryOrderDetailId = @open WHERE DeliveryOrderSerialId = @id", new { open, id = transit.DeliveryOrderSerial });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/UpdateDeliveryOrderReceiving", new
+            {
+                Warehouse = new { Code = to },
+                ItemSerialList = new[] { new { SerialNo = serial, OrderNo = deliveryNo, OrderId = transit.DeliveryOrder } }
+            });
+
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order_serial ds JOIN a_delivery_order_detail dd ON dd.DeliveryOrderDetailId = ds.DeliveryOrderDetailId WHERE ds.DeliveryOrderSerialId = @id AND ds.IsReceived = 1 AND dd.ReceivedQty = 1 AND dd.DeliveryOrderDetailId = @open", new { id = transit.DeliveryOrderSerial, open }));
+        }
+
+        [Fact]
         public async Task Discrepancy_receiving_brings_the_missing_serial_into_staging_and_records_the_line_history()
         {
             Grant("WMS_DiscrepancyReceiving", "Access_Mobile");
