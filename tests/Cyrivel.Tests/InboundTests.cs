@@ -226,6 +226,25 @@ namespace Cyrivel.Tests
             Assert.Equal(shelf, (string)suggested["bins"].Single()["code"]);
         }
         [Fact]
+        public async Task Pairing_a_serial_number_already_in_stock_is_refused_and_adds_no_second_serial()
+        {
+            string wh = Unique("WH"), sku = Unique("SKU"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            Serial(serial, Sku(sku), Bin(Unique("RCV"), warehouseId, receiving: true));
+            HttpClient client = await LoginAsync();
+
+            JObject paired = await CallAsync(client, HttpMethod.Post, "/api/v1/Receiving/CreatePairingSerial", new
+            {
+                Warehouse = new { Code = wh },
+                Master = new { ItemMasterCode = sku, ItemUomCode = "PCS" },
+                ItemSerialList = new[] { new { SerialNo = serial, Qty = 1 } }
+            });
+
+            Assert.False((bool)paired["success"], paired.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial", new { serial }));
+        }
+
+        [Fact]
         public async Task Putaway_suggestion_offers_the_first_five_active_storage_bins_by_code()
         {
             Grant("Receiving", "ReceiveAdd");
