@@ -861,7 +861,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                                             if (orderSerial.PackingSerialId != null)
                                             {
-                                                isPendingIssue = orderSerial.a_packing_serial.a_packing.a_picking_serial.Any(x => !x.IsIssued);
+                                                isPendingIssue |= orderSerial.a_packing_serial.a_packing.a_picking_serial.Any(x => !x.IsIssued);
                                             }
                                         }
                                     }
@@ -870,7 +870,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     {
                                         deliveryOrder.IsIssued = true;
                                         deliveryOrder.IssuedBy = _userService.GetUserId();
-                                        deliveryOrder.IssuedDate = deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().a_picking_serial.IssuedDate;
+                                        deliveryOrder.IssuedDate = (deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().PickingSerialId != null) ? deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().a_picking_serial.IssuedDate : deliveryOrder.a_delivery_order_detail.LastOrDefault().a_delivery_order_serial.LastOrDefault().a_packing_serial.a_picking_serial.IssuedDate;
 
                                         Logger.Log(compId, "Issuance", "Delivery Order Issued [Order No: " + deliveryOrder.DeliveryRefNo + "]");
                                     }
