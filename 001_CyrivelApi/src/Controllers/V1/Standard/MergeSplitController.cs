@@ -172,12 +172,18 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 Logger.Log(compId, "Split", "Serial Split [Mother Serial: " + sn.Serial + "; Qty: " + sn.Qty + " Split Serial: " + newSerial.Serial + "; Split Qty: " + newSerial.Qty + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "]");
                                 InventoryHelper.UpdateSerialTransaction(transactionId, "Split", sn.ItemSerialId, sn.IsPallet ? sn.Packages.Value : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), "Split From", TransactionType.Split, sn.ItemSerialId, newSerial.ItemSerialId);
                             }
+                            else
+                            {
+                                resp.Success = false;
+                                resp.Message = "Serial: " + splitSerial.PairingSerial + " already exists";
+                                return new JsonResult(resp);
+                            }
                         }
                     }
                     else
                     {
                         resp.Success = false;
-                        resp.Message = "Serial: " + serial.SerialNo + " not found";
+                        resp.Message = "Serial: " + splitSerial.Serial + " not found";
                         return new JsonResult(resp);
                     }
 
