@@ -156,5 +156,20 @@ namespace Cyrivel.Tests
                 Assert.Equal(shelf, Convert.ToInt64(Scalar("SELECT BinId FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId })));
             }
         }
+
+        [Fact]
+        public async Task An_asn_line_takes_the_item_of_the_users_company_when_another_company_has_the_same_code()
+        {
+            Grant("POASNReceipt", "Create");
+            string asnNo = Unique("ASN"), code = Unique("SKU");
+            long other = Insert("a_item_master", new { Code = code, Description = code, IsActive = 1, IsStockItem = 1, CreatedBy = 1 });
+            Insert("a_item_uom", new { CompanyId = CompanyId + 1, ItemMasterId = other, Code = "PCS", Description = "PCS", Multiplier = 1, IsBase = 1, IsActive = 1, CreatedBy = 1 });
+            var sku = Sku(code);
+            JObject asn = await CallAsync(await LoginAsync(), HttpMethod.Post, "/api/v1/pelvilix/Receiving/ReceivingOrder", new { WarehouseId = "WH01", DocType = "ASN", ReceivingRefNo = asnNo, DocDate = "20261214", OrderDate = "20261214",
+                VendorId = Unique("VEN"), Details = new[] { new { LineNo = "1", ItemCode = code, Qty = 1, SupplierRefNo = Unique("PO"), CtnNumber = "CTN1" } } });
+
+            Assert.True((bool)asn["responseDetail"][0]["success"], asn.ToString());
+            Assert.Equal(sku.Item, Convert.ToInt64(Scalar("SELECT d.ItemMasterId FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @asnNo", new { asnNo })));
+        }
     }
 }
