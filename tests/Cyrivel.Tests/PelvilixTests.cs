@@ -175,6 +175,25 @@ namespace Cyrivel.Tests
             Assert.Equal(sku, (string)byEpc["serials"].Single()["itemMasterCode"]);
         }
         [Fact]
+        public async Task Pos_update_of_serials_marks_the_serials_of_every_sale_in_the_posting_sold()
+        {
+            Grant("POSUpdate", "InventoryIn");
+            string code = Unique("SKU"), first = Unique("E2800000000000"), second = Unique("E2800000000000");
+            var sku = Sku(code);
+            long bin = Bin(Unique("BIN"));
+            Serial(first, sku, bin);
+            Serial(second, sku, bin);
+
+            JObject answer = await CallAsync(await LoginAsync(), HttpMethod.Post, "/api/v1/pelvilix/POSUpdate/UpdateItemSerials", new
+            {
+                Remark = "sales",
+                Serials = new[] { new { Epc = first, ItemMasterCode = code, Qty = 1, Remark = Unique("S"), CreatedDate = DateTime.Today }, new { Epc = second, ItemMasterCode = code, Qty = 1, Remark = Unique("S"), CreatedDate = DateTime.Today } }
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE EncodedEPC IN (@first, @second) AND IsSold = 1", new { first, second }));
+        }
+        [Fact]
         public async Task M3_delivery_order_numbers_are_listed_for_the_requisition()
         {
             string rorn = Unique("RO");
