@@ -201,12 +201,22 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                         sn.ItemSerialId, (sn.IsPallet ? sn.Packages.Value : 0), sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(),
                                         "Split From", TransactionType.Split, sn.ItemSerialId, newSerial.ItemSerialId);
                                 }
+                                else
+                                {
+                                    resp.Success = false;
+                                    resp.Message = "Serial: " + splitSerial.PairingSerial + " already exists";
+
+                                    if (_userService.GetUserCompany().EnableDebugMode)
+                                        Logger.Log(_userService.GetUserCompanyId(), "Split", "Error: [" + resp.Message + "]");
+
+                                    return new JsonResult(resp);
+                                }
                             }
                         }
                         else
                         {
                             resp.Success = false;
-                            resp.Message = "Serial: " + serial.SerialNo + " not found";
+                            resp.Message = "Serial: " + splitSerial.Serial + " not found";
 
                             if (_userService.GetUserCompany().EnableDebugMode)
                                 Logger.Log(_userService.GetUserCompanyId(), "Split", "Error: [" + resp.Message + "]");
