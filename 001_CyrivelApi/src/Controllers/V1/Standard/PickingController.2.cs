@@ -64,7 +64,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             LineNo = hasPickingDetail.a_order_detail.LineNo,
                                             EpcNo = pickingSerial.a_item_serial.EncodedEPC,
                                             Qty = pickingSerial.Qty,
-                                            DisplayQty = _userService.GetUserCompany().EnableUOMConversion ?
+                                            DisplayQty = _userService.GetUserCompany().EnableUOMConversion && pickingSerial.a_item_serial.a_item_uom != null ?
                                             pickingSerial.Qty / pickingSerial.a_item_serial.a_item_uom.Multiplier : pickingSerial.Qty,
                                             ItemMasterCode = pickingSerial.a_item_serial.a_item_master.Code,
                                             Description = pickingSerial.a_item_serial.a_item_master.Description,
@@ -157,7 +157,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         ItemUomId = pickingSerial.a_item_serial.ItemUomId,
                                         EpcNo = pickingSerial.a_item_serial.EncodedEPC,
                                         Qty = pickingSerial.a_item_serial.Qty,
-                                        DisplayQty = _userService.GetUserCompany().EnableUOMConversion ?
+                                        DisplayQty = _userService.GetUserCompany().EnableUOMConversion && pickingSerial.a_item_serial.a_item_uom != null ?
                                         pickingSerial.Qty / pickingSerial.a_item_serial.a_item_uom.Multiplier : pickingSerial.Qty,
                                        ItemMasterCode = pickingSerial.a_item_serial.a_item_master.Code,
                                        Description = pickingSerial.a_item_serial.a_item_master.Description,
@@ -248,7 +248,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             Qty = pickingSerial.a_item_serial.Qty,
                                             ItemMasterCode = pickingSerial.a_item_serial.a_item_master.Code,
                                             Description = pickingSerial.a_item_serial.a_item_master.Description,
-                                            ItemUomCode = pickingSerial.a_item_serial.a_item_uom.Code,
+                                            ItemUomCode = pickingSerial.a_item_serial.ItemUomId != null ? pickingSerial.a_item_serial.a_item_uom.Code : null,
                                             OrderId = picking.PickingId
                                         };
                                         pickedSerials.Add(newPickingSerial);
@@ -445,9 +445,12 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     pickingDetail.PickedQty = pickedQty;
                                     pickingDetail.IsCompleted = true;
                                     pickingDetail.CompletedDate = DateTime.Now;
-                                    pickingDetail.a_order_detail.a_order.IsCompleted = true;
-                                    pickingDetail.a_order_detail.a_order.CompletedDate = DateTime.Now;
-                                    db.Entry(pickingDetail.a_order_detail.a_order).State = System.Data.Entity.EntityState.Modified;
+                                    if (pickingOrder.a_picking_detail.Where(x => x.IsActive).All(x => x.IsCompleted))
+                                    {
+                                        pickingDetail.a_order_detail.a_order.IsCompleted = true;
+                                        pickingDetail.a_order_detail.a_order.CompletedDate = DateTime.Now;
+                                        db.Entry(pickingDetail.a_order_detail.a_order).State = System.Data.Entity.EntityState.Modified;
+                                    }
                                     db.Entry(pickingDetail.a_order_detail).State = System.Data.Entity.EntityState.Modified;
                                 }
                                 
