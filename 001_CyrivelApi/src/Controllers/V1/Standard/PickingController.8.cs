@@ -151,6 +151,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                 if (order != null)
                 {
+                    response.Success = true;
                     foreach (var serial in pickingList.ItemSerialList)
                     {
                         var pickingSerial = await _entities.a_picking_serial.FirstOrDefaultAsync(x => (x.a_item_serial.Serial == serial.SerialNo || (serial.EpcNo != null && x.a_item_serial.EncodedEPC == serial.EpcNo)) &&
@@ -200,8 +201,10 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         }) ?? null;
                     });
 
-                    response.Success = true;
-                    response.Message = "Scanned serials has been unpicked successfully";
+                    if (response.Success)
+                    {
+                        response.Message = "Scanned serials has been unpicked successfully";
+                    }
                 }
                 else
                 {
