@@ -26,6 +26,10 @@ namespace Cyrivel.Tests
             long firstId = Serial(first, sku, bin), secondId = Serial(second, sku, bin);
             HttpClient client = await LoginAsync();
 
+            JObject refused = await CallAsync(client, HttpMethod.Post, "/api/v1/Pallet/CreatePallet", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = first }, new { SerialNo = Unique("SN") } } });
+            Assert.False((bool)refused["success"]);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @firstId AND ParentSerialId IS NOT NULL", new { firstId }));
+
             JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/Pallet/CreatePallet", new
             {
                 Warehouse = new { Code = wh },
