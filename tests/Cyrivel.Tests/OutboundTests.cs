@@ -105,6 +105,10 @@ namespace Cyrivel.Tests
             long pickingSerialId = PickingFor(warehouseId, sku, serialId, picked: true).PickingSerial;
             HttpClient client = await LoginAsync();
 
+            JObject refused = await CallAsync(client, HttpMethod.Post, "/api/v1/Packing/CreatePacking", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = serial }, new { SerialNo = Unique("SN") } } });
+            Assert.False((bool)refused["success"]);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_picking_serial WHERE PickingSerialId = @pickingSerialId AND IsPacked = 1", new { pickingSerialId }));
+
             JObject packed = await CallAsync(client, HttpMethod.Post, "/api/v1/Packing/CreatePacking", new
             {
                 Warehouse = new { Code = wh },
