@@ -72,6 +72,9 @@ namespace Cyrivel.Tests
                 history = Count("SELECT COUNT(*) FROM a_order_tran t JOIN a_order_tran_detail d ON d.OrderTranId = t.OrderTranId WHERE t.PickingId = @pickingId AND t.TranType = 'Unpicked' AND d.IsEdited = 1", new { pickingId });
             }
             Assert.Equal(1L, history);
+
+            JObject again = await CallAsync(client, HttpMethod.Post, "/api/v1/Picking/Unpick", new { OrderNo = pickingNo, Warehouse = new { Code = wh, Id = warehouseId }, ItemSerialList = new[] { new { SerialNo = serial, OrderId = pickingId } } });
+            Assert.False((bool)again["success"], again.ToString());
         }
 
         [Fact]
