@@ -23,8 +23,9 @@ namespace Cyrivel.Core.V2.Logics
         {
             using (var conn = new CyrivelDataEntities().Database.Connection)
             {
+                var pairingFieldIds = conn.Query<int>("select d.CustomFieldDetailId from a_custom_field_detail d inner join a_custom_field f on f.CustomFieldId = d.CustomFieldId where d.FieldName = @FieldName and f.`Database` = @Table", new { FieldName = "ValritoPairingData", Table = "a_recceiving_detail" }).ToList();
                 var record = conn.Query<a_receiving_detail_ext>("select * from a_receiving_detail_ext where receivingdetailid = @Detail", new { Detail = detailId })
-                    .FirstOrDefault();
+                    .FirstOrDefault(x => pairingFieldIds.Contains(x.CustomFieldDetailId));
                 // Returns null, not an empty list, when the detail has no ext row.
                 if (record != null)
                 {
