@@ -40,7 +40,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 			{
 				using (CyrivelDataEntities db = new CyrivelDataEntities())
 				{
-					var order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsReceived && !x.IsCancelled);
+					var userCompanyId = _userService.GetUserCompanyId();
+					var order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsReceived && !x.IsCancelled);
 					if (order != null)
 					{
 						var orderDetailList = order.a_receiving_detail.Where(x => x.IsActive && x.Qty - x.ReceivedQty > 0).ToList();
@@ -126,7 +127,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 			{
 				using (CyrivelDataEntities db = new CyrivelDataEntities())
 				{
-					var orderListing = await db.a_receiving.ToListAsync();
+					var userCompanyId = _userService.GetUserCompanyId();
+					var orderListing = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync();
 					var masterBinListing = await db.a_item_master_bin.ToListAsync();
 					var binListing = await db.a_bin.ToListAsync();
 					var summaryListing = await db.a_bin_summary.ToListAsync();
@@ -331,7 +333,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 			{
 				using (CyrivelDataEntities db = new CyrivelDataEntities())
 				{
-					var orderListing = await db.a_receiving.ToListAsync();
+					var userCompanyId = _userService.GetUserCompanyId();
+					var orderListing = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync();
 					var jsonSerialNos = new List<JsonItemSerial>();
 
 					foreach (var orderNo in orderQuery.OrderList)
