@@ -170,11 +170,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             a_delivery_order_serial pickedSerial;
                                             if (!serial.IsPackage)
                                             {
-                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived == false && y.IsPutaway == false && y.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived == false && y.IsPutaway == false && y.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                             }
                                             else
                                             {
-                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived == false && y.IsPutaway == false && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived == false && y.IsPutaway == false && y.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
 
                                             if (pickedSerial != null)
@@ -197,6 +197,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                                 var prevZoneId = sn.a_bin.ZoneId;
                                                 var prevWarehouseId = sn.a_bin.a_zone.WarehouseId;
                                                 sn.BinId = receivingBin.BinId;
+                                                db.ChangeTracker.DetectChanges();
+                                                db.Entry(sn).Reference(x => x.a_bin).Load();
                                                 InventoryHelper.UpdateSerialBinTransaction(transactionId, "Receiving", sn.ItemSerialId, sn.IsPallet ? (int)sn.Packages : 0, prevBinId, sn.BinId, sn.Qty, sn.a_bin.a_zone.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Receiving, pickedSerial.DeliveryOrderSerialId);
 
                                                 Logger.Log(compId, "Transfer Receiving", "Serial Received [Serial: " + sn.Serial + "; Qty: " + sn.Qty + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "; Delivery Order: " + deliveryOrder.DeliveryRefNo + "]", null);
