@@ -156,11 +156,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         a_delivery_order_serial serialCheck = null;
                                         if (!serial.IsPackage)
                                         {
-                                            serialCheck = dod.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                            serialCheck = dod.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                         }
                                         else
                                         {
-                                            serialCheck = dod.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                            serialCheck = dod.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                         }
                                         if (serialCheck != null)
                                         {
