@@ -157,9 +157,9 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                                             // link followed depends on the IsPackage flag sent by
                                             // the device.
                                             if (serial.IsPackage == false) {
-                                                discrepancySerial = docket.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = docket.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                             } else {
-                                                discrepancySerial = docket.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = docket.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
                                             if (discrepancySerial != null) {
                                                 discrepancySerial.IsReceived = true;
@@ -183,6 +183,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                                                 var fromZone = sn.a_bin.ZoneId;
                                                 var fromWarehouse = sn.a_bin.a_zone.WarehouseId;
                                                 sn.BinId = receivingBin.BinId;
+                                                db.ChangeTracker.DetectChanges();
+                                                db.Entry(sn).Reference(x => x.a_bin).Load();
                                                 InventoryHelper.UpdateSerialBinTransaction(
                                                     transactionId,
                                                     "Receiving",
