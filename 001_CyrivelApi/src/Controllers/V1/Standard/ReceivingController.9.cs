@@ -180,8 +180,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     if (!(discrepancyOrderDetail is null))
                                     {
                                         var discrepancySerial = serial.IsPackage ?
-                                            discrepancyOrderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway)
-                                            : discrepancyOrderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
+                                            discrepancyOrderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway)
+                                            : discrepancyOrderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
                                         
                                         if (!(discrepancySerial is null))
                                         {
