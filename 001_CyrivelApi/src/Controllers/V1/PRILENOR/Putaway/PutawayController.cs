@@ -343,6 +343,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Putaway
                         putawaySerial.IsPutaway = true;
                         putawaySerial.PutawayBy = _userService.GetUserId();
                         putawaySerial.PutawayDate = DateTime.Now;
+                        db.Entry(putawaySerial.a_receiving_detail).Reload();
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
                         db.Entry(putawaySerial).State = System.Data.Entity.EntityState.Modified;
                         db.SaveChanges();
