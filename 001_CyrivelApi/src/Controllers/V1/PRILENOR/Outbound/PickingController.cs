@@ -966,7 +966,10 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                                 break;
 
                             parentSerial.Qty -= t.Qty;
-                            parentSerial.Packages = parentSerial.Packages - 1;
+                            if (parentSerialId == t.ParentSerialId)
+                            {
+                                parentSerial.Packages = parentSerial.Packages - 1;
+                            }
 
                             connection.Execute(
                                     "UPDATE a_item_serial SET Qty = @Qty, Packages = @Packages, UpdatedDate = @UpdatedDate WHERE ItemSerialId = @ItemSerialId",
