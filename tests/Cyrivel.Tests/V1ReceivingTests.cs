@@ -83,6 +83,37 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Delivery_order_receiving_takes_a_loose_serial_listed_after_a_packed_one_and_records_it_in_the_receiving_warehouse()
+        {
+            Grant("Receiving", "UpdateDeliveryOrderReceiving");
+            string to = Unique("WH"), loose = Unique("SN"), deliveryNo = Unique("DO");
+            long fromId = Warehouse(Unique("WH")), toId = Warehouse(to);
+            long staging = Bin(Unique("RCV"), toId, receiving: true), transit = Bin(Unique("ISS"), fromId, issuance: true);
+            var sku = Sku(Unique("SKU"));
+            long packedId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = transit, Qty = 1, IsActive = 1, IsIssued = 1, IsTransferTransit = 1, CreatedBy = 1, EntityId = 1 });
+            long looseId = Insert("a_item_serial", new { Serial = loose, EncodedEPC = loose, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = transit, Qty = 1, IsActive = 1, IsIssued = 1, IsTransferTransit = 1, CreatedBy = 1, EntityId = 1 });
+            long order = Insert("a_order", new { CompanyId, WarehouseId = fromId, DestinationWarehouseId = toId, IsTransfer = 1, RefNo = Unique("TR"), IsActive = 1, CreatedBy = 1 });
+            long deliveryOrder = Insert("a_delivery_order", new { OrderId = order, DeliveryRefNo = deliveryNo, IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2 });
+            long packing = Insert("a_packing", new { PackingSerial = Unique("PACK"), TotalPackages = 1, IsActive = 1, CreatedBy = 1 });
+            long packedPick = Insert("a_picking_serial", new { ItemSerialId = packedId, Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+            Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = detail, ItemSerialId = packedId, PackingSerialId = Insert("a_packing_serial", new { PackingId = packing, PickingSerialId = packedPick, IsActive = 1, CreatedBy = 1 }) });
+            long looseSerial = Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = detail, ItemSerialId = looseId, PickingSerialId = Insert("a_picking_serial", new { ItemSerialId = looseId, Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 }) });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/UpdateDeliveryOrderReceiving", new
+            {
+                Warehouse = new { Code = to },
+                ItemSerialList = new[] { new { SerialNo = loose, OrderNo = deliveryNo, OrderId = deliveryOrder } }
+            });
+
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order_serial WHERE DeliveryOrderSerialId = @looseSerial AND IsReceived = 1", new { looseSerial }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId
+                WHERE d.ItemSerialId = @looseId AND t.DestinationBinId = @staging AND t.TransactionWarehouseId = @toId", new { looseId, staging, toId }));
+        }
+
+        [Fact]
         public async Task Discrepancy_receiving_brings_the_missing_serial_into_staging_and_records_the_line_history()
         {
             Grant("WMS_DiscrepancyReceiving", "Access_Mobile");
