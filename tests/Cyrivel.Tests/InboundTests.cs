@@ -119,6 +119,31 @@ namespace Cyrivel.Tests
             Assert.Equal(new[] { received }, putaway["serialNos"].Select(x => (string)x["serialNo"]));
         }
         [Fact]
+        public async Task Receiving_order_serials_by_number_list_the_callers_order_and_not_another_companys_of_the_same_number()
+        {
+            Grant("Receiving", "View");
+            string wh = Unique("WH"), orderNo = Unique("PO"), ours = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long otherCompany = Insert("a_company", new { Code = Unique("CO"), Name = "other", IsActive = 1, CreatedBy = 1 });
+            // The other company's order of the same number is written first.
+            foreach (var (companyId, serial) in new[] { (otherCompany, Unique("SN")), ((long)CompanyId, ours) })
+            {
+                long receivingId = Insert("a_receiving", new { CompanyId = companyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "Generate", IsActive = 1, CreatedBy = 1 });
+                long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+                long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, CreatedBy = 1, EntityId = 1 });
+                Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPrinted = 1, CreatedBy = 1 });
+            }
+            HttpClient client = await LoginAsync();
+
+            JObject single = await CallAsync(client, HttpMethod.Get, "/api/v1/Receiving/GetReceivingOrderSerials?orderNo=" + orderNo);
+            JObject multi = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/GetMultiReceivingOrderSerials", new { OrderList = new[] { orderNo }, IsReceiving = true, Warehouse = new { Code = wh } });
+
+            Assert.Equal(new[] { ours }, single["serialNos"].Select(x => (string)x["serialNo"]));
+            Assert.Equal(new[] { ours }, multi["serialNos"].Select(x => (string)x["serialNo"]));
+        }
+        [Fact]
         public async Task Handheld_receiving_posts_generated_serials_into_the_order_stock_and_summaries_once()
         {
             string serial = Unique("SN");
