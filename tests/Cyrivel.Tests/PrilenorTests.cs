@@ -83,6 +83,35 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Putaway_of_a_pallet_holding_a_nested_pallet_counts_every_carton_on_their_shared_receiving_line()
+        {
+            Grant("Putaway", "Update");
+            string wh = Unique("WH"), target = Unique("BIN"), pallet = Unique("PL");
+            long warehouseId = Warehouse(wh);
+            Bin(target, warehouseId);
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), DocType = "Generate", IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long line = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 4, ReceivedQty = 4, IsActive = 1, CreatedBy = 1 });
+            long palletId = Serial(pallet, sku, staging), first = Serial(Unique("SN"), sku, staging), inner = Serial(Unique("PL"), sku, staging), last = Serial(Unique("SN"), sku, staging);
+            long nested1 = Serial(Unique("SN"), sku, staging), nested2 = Serial(Unique("SN"), sku, staging);
+            Scalar("UPDATE a_item_serial SET IsPallet = 1, Packages = IF(ItemSerialId = @palletId, 3, 2) WHERE ItemSerialId IN (@palletId, @inner)", new { palletId, inner });
+            Scalar("UPDATE a_item_serial SET ParentSerialId = @palletId WHERE ItemSerialId IN (@first, @inner, @last)", new { palletId, first, inner, last });
+            Scalar("UPDATE a_item_serial SET ParentSerialId = @inner WHERE ItemSerialId IN (@nested1, @nested2)", new { inner, nested1, nested2 });
+            foreach (long carton in new[] { first, last, nested1, nested2 })
+                Insert("a_receiving_serial", new { ReceivingDetailId = line, ReceivingId = receiving, ItemSerialId = carton, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject moved = await CallAsync(client, HttpMethod.Put, "/api/v1/PRILENOR/Putaway/Putaway/UpdateSerialBin", new
+            {
+                Warehouse = new { Code = wh }, BinCode = target, ItemSerialList = new[] { new { SerialNo = pallet, OrderId = receiving } }
+            });
+
+            Assert.True((bool)moved["success"], moved.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_detail d JOIN a_receiving r ON r.ReceivingId = d.ReceivingId WHERE d.ReceivingDetailId = @line AND d.PutawayQty = 4 AND r.IsPutaway = 1", new { line }));
+        }
+
+        [Fact]
         public async Task Ground_putaway_moves_the_pallet_and_its_cartons_to_a_rack_bin_of_the_pallet_warehouse_keeping_their_other_columns()
         {
             long otherRack = Bin(Unique("RACK"), Warehouse(Unique("WH")));
