@@ -213,7 +213,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                             SerialNo = x.a_item_serial.Serial,
                             EpcNo = x.a_item_serial.EncodedEPC,
                             Qty = x.Qty,
-                            DisplayQty = Cyrivel.Core.V2.Helpers.FormatHelper.FormatDecimal(_userService.GetUserCompany().EnableUOMConversion
+                            DisplayQty = Cyrivel.Core.V2.Helpers.FormatHelper.FormatDecimal(_userService.GetUserCompany().EnableUOMConversion && x.a_item_serial.a_item_uom != null
                                 ? x.Qty / x.a_item_serial.a_item_uom.Multiplier
                                 : x.Qty),
                             ItemMasterId = x.a_item_serial.ItemMasterId,
@@ -764,7 +764,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                             ItemUomId = serial.a_item_serial.ItemUomId,
                             EpcNo = serial.a_item_serial.EncodedEPC,
                             Qty = serial.a_item_serial.Qty,
-                            DisplayQty = Cyrivel.Core.V2.Helpers.FormatHelper.FormatDecimal(_userService.GetUserCompany().EnableUOMConversion
+                            DisplayQty = Cyrivel.Core.V2.Helpers.FormatHelper.FormatDecimal(_userService.GetUserCompany().EnableUOMConversion && serial.a_item_serial.a_item_uom != null
                                 ? serial.Qty / serial.a_item_serial.a_item_uom.Multiplier
                                 : serial.Qty),
                             ItemMasterCode = serial.a_item_serial.a_item_master.Code,
