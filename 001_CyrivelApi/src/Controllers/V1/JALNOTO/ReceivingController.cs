@@ -299,7 +299,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                 using (var db = new CyrivelDataEntities())
                 {
 
-                    var ro = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsReceived && !x.IsClosed && !x.IsCancelled);
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    var ro = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsReceived && !x.IsClosed && !x.IsCancelled);
                     if (ro != null)
                     {
                         //Create Json superclass from data
@@ -443,7 +444,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                 using (var db = new CyrivelDataEntities())
                 {
 
-                    var ro = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsClosed && !x.IsCancelled);
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    var ro = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsClosed && !x.IsCancelled);
                     if (ro != null)
                     {
                         if (!ro.IsReceived)
@@ -545,7 +547,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
             {
                 using (var db = new CyrivelDataEntities())
                 {
-                    var ros = await db.a_receiving.ToListAsync();
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    var ros = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync();
                     //New list for Json response
                     var jios = new System.Collections.Generic.List<JsonItemOrderDetails>();
                     foreach (var orderNo in orderQuery.OrderList)
