@@ -75,13 +75,13 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                             Logger.Log(compId, "Transfer Receiving", "Serial Processing [Serial: " + sn.Serial + "]");
                                         }
 
-                                        a_delivery_order_detail deliveryOrderDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && x.Qty - x.PutawayQty > 0);
+                                        a_delivery_order_detail deliveryOrderDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && x.Qty - x.ReceivedQty > 0);
                                         if (deliveryOrderDetail != null)
                                         {
                                             a_delivery_order_serial pickedSerial;
                                             if (serial.IsPackage == false)
                                             {
-                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived == false && y.IsPutaway == false && y.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived == false && y.IsPutaway == false && y.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                             }
                                             else
                                             {
