@@ -98,7 +98,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                         a_delivery_order_serial pickedSerial;
                                         if (!serial.IsPackage)
                                         {
-                                            pickedSerial = detail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                            pickedSerial = detail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                         }
                                         else
                                         {
