@@ -239,7 +239,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
 
                                             if (!serial.IsPackage)
                                             {
-                                                discrepancySerial = detail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = detail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                             }
                                             else
                                             {
