@@ -83,7 +83,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
 
                                         if (!serial.IsPackage)
                                         {
-                                            discrepancySerial = discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
+                                            discrepancySerial = discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
                                         }
                                         else
                                         {
@@ -255,6 +255,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                         putawaySerial.IsPutaway = true;
                         putawaySerial.PutawayBy = _userService.GetUserId();
                         putawaySerial.PutawayDate = DateTime.Now;
+                        db.Entry(putawaySerial.a_receiving_detail).Reload();
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
 
                         db.Entry(putawaySerial).State = EntityState.Modified;
