@@ -1120,6 +1120,8 @@ namespace Cyrivel.Api.Controllers.JALNOTO
 
                                             sn.IsPicked = true;
                                             sn.BinId = StandardHelper.GetStagingBinLocationId(sn.a_bin.a_zone.WarehouseId, isIssuanceBin: true).Value;
+                                            db.ChangeTracker.DetectChanges();
+                                            db.Entry(sn).Reference(x => x.a_bin).Load();
 
                                             InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                             InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
