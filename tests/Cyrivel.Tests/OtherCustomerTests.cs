@@ -624,6 +624,32 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Jalnoto_transfer_putaway_of_a_pallet_holding_a_pallet_counts_every_child_on_its_receiving_line()
+        {
+            Grant("GoodsReceived", "Update");
+            string to = Unique("WH"), deliveryNo = Unique("DO"), shelfCode = Unique("SHF"), pallet = Unique("SN");
+            long toId = Warehouse(to), staging = Bin(Unique("RCV"), toId, receiving: true);
+            Bin(shelfCode, toId);
+            var sku = Sku(Unique("SKU"));
+            long Child(long parentId, bool isPallet) => Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, IsReceived = 1, IsPallet = isPallet, Packages = 1, ParentSerialId = parentId, CreatedBy = 1, EntityId = 1 });
+            long palletId = Insert("a_item_serial", new { Serial = pallet, EncodedEPC = pallet, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, IsReceived = 1, IsPallet = 1, Packages = 2, CreatedBy = 1, EntityId = 1 });
+            long inner = Child(palletId, true);
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = toId, ReceivingRefNo = Unique("PO"), DocType = "PO", IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 3, GeneratedQty = 3, ReceivedQty = 3, IsActive = 1, CreatedBy = 1 });
+            foreach (long child in new[] { inner, Child(inner, false), Child(palletId, false) })
+                Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = child, Qty = 1, IsActive = 1, IsPrinted = 1, IsReceived = 1, CreatedBy = 1 });
+            var picking = PickingFor(Warehouse(Unique("WH")), sku, palletId, picked: true);
+            var delivery = DeliveryOrderFor(deliveryNo, picking.Order, sku, palletId, picking.PickingSerial);
+            Scalar("UPDATE a_order SET IsTransfer = 1 WHERE OrderId = @order; UPDATE a_delivery_order_serial SET IsReceived = 1 WHERE DeliveryOrderSerialId = @serial", new { order = picking.Order, serial = delivery.DeliveryOrderSerial });
+            HttpClient client = await LoginAsync();
+
+            JObject putaway = await CallAsync(client, HttpMethod.Put, "/api/v1/jalnoto/Receiving/UpdateDeliveryOrderSerialBin", new { Warehouse = new { Code = to }, BinCode = shelfCode, ItemSerialList = new[] { new { SerialNo = pallet, OrderNo = deliveryNo } } });
+
+            Assert.True((bool)putaway["success"], putaway.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_detail WHERE ReceivingDetailId = @detailId AND PutawayQty = 3", new { detailId }));
+        }
+
+        [Fact]
         public async Task Garvonia_receiving_doc_close_closes_an_order_that_has_no_lines()
         {
             Grant("Batch", "ADD");
