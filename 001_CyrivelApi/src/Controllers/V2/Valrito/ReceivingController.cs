@@ -604,8 +604,15 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     using (var db = new CyrivelDataEntities())
                     {
                         a_vendor vendor = await db.a_vendor.FirstOrDefaultAsync(x => x.IsActive && x.Code == orderQuery.Vendor);
+                        if (vendor == null)
+                        {
+                            resp.Success = false;
+                            resp.Message = $"Vendor: {orderQuery.Vendor} not found";
+                            return new JsonResult(resp);
+                        }
+                        int userCompanyId = _userService.GetUserCompanyId();
                         List<a_receiving> receivingOrders = await db.a_receiving
-                            .Where(x => x.VendorId == vendor.VendorId).ToListAsync();
+                            .Where(x => x.VendorId == vendor.VendorId && x.CompanyId == userCompanyId).ToListAsync();
 
                         List<JsonItemSerial> serials = new List<JsonItemSerial>();
 
@@ -735,7 +742,8 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                 {
                     using (var db = new CyrivelDataEntities())
                     {
-                        List<a_receiving> receivingOrders = await db.a_receiving.ToListAsync();
+                        int userCompanyId = _userService.GetUserCompanyId();
+                        List<a_receiving> receivingOrders = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync();
 
                         Dictionary<string, List<JsonItemSerial>> groupSerials = new Dictionary<string, List<JsonItemSerial>>();
 
@@ -902,7 +910,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                                     ReceivingRefNo = order.OrderNo,
                                                     CompanyId = wareHouse.a_entity.a_entity_group.CompanyId,
                                                     WarehouseId = wareHouse.WarehouseId,
-                                                    DocType = "Generate",
+                                                    DocType = order.DocType.ToString(),
                                                     IsActive = true,
                                                     CreatedDate = DateTime.Now,
                                                     CreatedBy = _userService.GetUserId(),
@@ -1939,6 +1947,13 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                         if (uomMaster != null)
                                         {
                                             string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                                            JsonItemSerial existingSerial = serialList.FirstOrDefault(x => serials.Any(y => y.Serial == x.SerialNo && y.IsActive));
+                                            if (existingSerial != null)
+                                            {
+                                                resp.Success = false;
+                                                resp.Message = $"Serial: {existingSerial.SerialNo} already exists";
+                                                return new JsonResult(resp);
+                                            }
 
                                             foreach (JsonItemSerial serial in serialList)
                                             {
@@ -2252,13 +2267,13 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                                     if (serial.IsPackage == false)
                                                     {
                                                         pickedSerial = detail.a_delivery_order_serial
-                                                        .FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial.ItemSerialId == sn.ItemSerialId
+                                                        .FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial?.ItemSerialId == sn.ItemSerialId
                                                         );
                                                     }
                                                     else
                                                     {
                                                         pickedSerial = detail.a_delivery_order_serial
-                                                        .FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId
+                                                        .FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId
                                                         );
                                                     }
 
@@ -2280,6 +2295,8 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                                         InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
 
                                                         sn.BinId = bin.BinId;
+                                                        db.ChangeTracker.DetectChanges();
+                                                        db.Entry(sn).Reference(x => x.a_bin).Load();
                                                         InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                         InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                         InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -2757,12 +2774,12 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                                     if (serial.IsPackage == false)
                                                     {
                                                         discrepancySerial = detail.a_discrepancy_serial
-                                                        .FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                        .FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                                     }
                                                     else
                                                     {
                                                         discrepancySerial = detail.a_discrepancy_serial
-                                                        .FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                        .FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                                     }
 
                                                     if (discrepancySerial != null)
@@ -2784,6 +2801,8 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                                         int originWarehouse = sn.a_bin.a_zone.WarehouseId;
 
                                                         sn.BinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true).Value;
+                                                        db.ChangeTracker.DetectChanges();
+                                                        db.Entry(sn).Reference(x => x.a_bin).Load();
 
                                                         InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                         InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -2993,13 +3012,13 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                                     {
 
                                                         discrepancySerial = detail.a_discrepancy_serial
-                                                        .FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId
+                                                        .FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId
                                                         && x.IsReceived && !x.IsPutaway);
                                                     }
                                                     else
                                                     {
                                                         discrepancySerial = detail.a_discrepancy_serial
-                                                        .FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId
+                                                        .FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId
                                                         && x.IsReceived && !x.IsPutaway);
                                                     }
 
@@ -3020,6 +3039,8 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                                         InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
 
                                                         sn.BinId = bin.BinId;
+                                                        db.ChangeTracker.DetectChanges();
+                                                        db.Entry(sn).Reference(x => x.a_bin).Load();
                                                         InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                         InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                         InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -3290,6 +3311,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                         putawaySerial.IsPutaway = true;
                         putawaySerial.PutawayBy = _userService.GetUserId();
                         putawaySerial.PutawayDate = DateTime.Now;
+                        db.Entry(putawaySerial.a_receiving_detail).Reload();
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
                         db.Entry(putawaySerial).State = EntityState.Modified;
                         db.SaveChanges();
