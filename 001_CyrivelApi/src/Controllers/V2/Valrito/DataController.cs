@@ -734,8 +734,8 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
 
                                 if (!string.IsNullOrEmpty(query.LocationType))
                                 {
-                                    if ((ser.a_item_master.isFA.Value && query.LocationType != "D") ||
-                                        !ser.a_item_master.isFA.Value)
+                                    if ((ser.a_item_master.isFA == true && query.LocationType != "D") ||
+                                        ser.a_item_master.isFA != true)
                                     {
                                         JsonSerial serialNo = new JsonSerial()
                                         {
@@ -1862,7 +1862,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                 ItemMasterId = header.ItemMasterId,
                                 IsRfid = itemmaster.TrackByRFID,
                                 Description = itemmaster.Description,
-                                IsFA = (bool)itemmaster.isFA
+                                IsFA = itemmaster.isFA ?? false
                             };
                             return json;
                         }, new
