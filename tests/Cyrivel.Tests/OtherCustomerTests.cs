@@ -764,6 +764,31 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Valrito_transfer_putaway_of_a_loose_serial_beside_a_packed_one_counts_it_in_the_putaway_bins_zone()
+        {
+            Grant("Putaway", "Putaway");
+            string to = Unique("WH"), loose = Unique("SN"), shelfCode = Unique("SHF"), deliveryNo = Unique("DO");
+            long toId = Warehouse(to);
+            long arrival = Bin(Unique("RCV"), toId, receiving: true), shelf = Bin(shelfCode, toId);
+            var sku = Sku(Unique("SKU"));
+            long packedId = Serial(Unique("SN"), sku, arrival), looseId = Serial(loose, sku, arrival);
+            long order = Insert("a_order", new { CompanyId, WarehouseId = Warehouse(Unique("WH")), DestinationWarehouseId = toId, IsTransfer = 1, RefNo = Unique("TR"), IsActive = 1, CreatedBy = 1 });
+            long deliveryOrder = Insert("a_delivery_order", new { OrderId = order, DeliveryRefNo = deliveryNo, IsTransfer = 1, IsReceived = 1, IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 2 });
+            long packing = Insert("a_packing", new { PackingSerial = Unique("PACK"), TotalPackages = 1, IsActive = 1, CreatedBy = 1 });
+            long packedPick = Insert("a_picking_serial", new { ItemSerialId = packedId, Qty = 1, IsActive = 1, IsPicked = 1, IsPacked = 1, PackingId = packing, CreatedBy = 1 });
+            Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = detail, ItemSerialId = packedId, IsReceived = 1, PackingSerialId = Insert("a_packing_serial", new { PackingId = packing, PickingSerialId = packedPick, IsActive = 1, CreatedBy = 1 }) });
+            Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = detail, ItemSerialId = looseId, IsReceived = 1, PickingSerialId = Insert("a_picking_serial", new { ItemSerialId = looseId, Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 }) });
+            HttpClient client = await LoginAsync();
+
+            JObject putaway = await CallAsync(client, HttpMethod.Put, "/api/v2/valrito/Receiving/UpdateDeliveryOrderSerialBin", new { Warehouse = new { Code = to }, BinCode = shelfCode, ItemSerialList = new[] { new { SerialNo = loose, OrderNo = deliveryNo } } });
+
+            Assert.True((bool)putaway["success"], putaway.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @looseId AND BinId = @shelf", new { looseId, shelf }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_zone_summary z JOIN a_bin b ON b.ZoneId = z.ZoneId WHERE b.BinId = @shelf AND z.ItemMasterId = @item AND z.Count = 1", new { shelf, item = sku.Item }));
+        }
+
+        [Fact]
         public async Task Valrito_picking_serial_query_answers_only_the_serials_found_in_the_warehouse()
         {
             Grant("Serials", "GetAll");
