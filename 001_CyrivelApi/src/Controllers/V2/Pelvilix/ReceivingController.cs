@@ -431,7 +431,14 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
                     var vendor = await db.a_vendor.FirstOrDefaultAsync(x => x.IsActive && x.Code == orderQuery.Vendor);
-                    var allPO = await db.a_receiving.Where(x => x.VendorId == vendor.VendorId).ToListAsync();
+                    if (vendor == null)
+                    {
+                        resp.Success = false;
+                        resp.Message = "Vendor: " + orderQuery.Vendor + " not found";
+                        return new JsonResult(resp);
+                    }
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    var allPO = await db.a_receiving.Where(x => x.VendorId == vendor.VendorId && x.CompanyId == userCompanyId).ToListAsync();
                     List<JsonItemSerial> serialList = new List<JsonItemSerial>();
 
                     foreach (string orderNo in orderQuery.OrderList)
@@ -528,7 +535,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
-                    var allPO = await db.a_receiving.ToListAsync();
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    var allPO = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync();
                     Dictionary<string, List<JsonItemSerial>> jsonItemSerials = new Dictionary<string, List<JsonItemSerial>>();
 
                     foreach (string orderNo in orderQuery.OrderList)
@@ -681,7 +689,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                     ReceivingRefNo = order.OrderNo,
                                     CompanyId = wareHouse.a_entity.a_entity_group.CompanyId,
                                     WarehouseId = wareHouse.WarehouseId,
-                                    DocType = "Generate",
+                                    DocType = order.DocType.ToString(),
                                     IsActive = true,
                                     CreatedDate = DateTime.Now,
                                     CreatedBy = _userService.GetUserId(),
@@ -1513,6 +1521,13 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                 if (uomMaster != null)
                                 {
                                     var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                                    var existingSerial = serialList.FirstOrDefault(s => serials.Any(x => x.Serial == s.SerialNo && x.IsActive));
+                                    if (existingSerial != null)
+                                    {
+                                        resp.Success = false;
+                                        resp.Message = "Serial: " + existingSerial.SerialNo + " already exists";
+                                        return new JsonResult(resp);
+                                    }
 
                                     foreach (var serial in serialList)
                                     {
@@ -1794,11 +1809,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                         a_delivery_order_serial pickedSerial;
                                         if (!serial.IsPackage)
                                         {
-                                            pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                            pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                         }
                                         else
                                         {
-                                            pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                            pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                         }
 
                                         if (pickedSerial != null)
@@ -1821,6 +1836,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                                 sn.ItemUomId.Value, -sn.Qty); // zone
 
                                             sn.BinId = bin.BinId;
+                                            db.ChangeTracker.DetectChanges();
+                                            db.Entry(sn).Reference(x => x.a_bin).Load();
 
                                             InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value,
                                                 sn.ItemUomId.Value, sn.Qty); // warehouse
@@ -2201,11 +2218,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                             a_discrepancy_serial discrepancySerial;
                                             if (!serial.IsPackage)
                                             {
-                                                discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                             }
                                             else
                                             {
-                                                discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
 
                                             if (discrepancySerial != null)
@@ -2225,6 +2242,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                                 var originZone = sn.a_bin.ZoneId;
                                                 var originWarehouse = sn.a_bin.a_zone.WarehouseId;
                                                 sn.BinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true, false, false).Value;
+                                                db.ChangeTracker.DetectChanges();
+                                                db.Entry(sn).Reference(x => x.a_bin).Load();
 
                                                 // update summary
                                                 InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value,
@@ -2404,11 +2423,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                         a_discrepancy_serial discrepancySerial;
                                         if (!serial.IsPackage)
                                         {
-                                            discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
+                                            discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
                                         }
                                         else
                                         {
-                                            discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
+                                            discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
                                         }
 
                                         if (discrepancySerial != null)
@@ -2432,6 +2451,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                                 sn.ItemUomId.Value, -sn.Qty); // zone
 
                                             sn.BinId = bin.BinId;
+                                            db.ChangeTracker.DetectChanges();
+                                            db.Entry(sn).Reference(x => x.a_bin).Load();
 
                                             // update summary
                                             InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value,
@@ -2665,6 +2686,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         putawaySerial.IsPutaway = true;
                         putawaySerial.PutawayBy = _userService.GetUserId();
                         putawaySerial.PutawayDate = DateTime.Now;
+                        db.Entry(putawaySerial.a_receiving_detail).Reload();
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
                         db.Entry(putawaySerial).State = System.Data.Entity.EntityState.Modified;
                         db.SaveChanges();
