@@ -365,7 +365,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                                                                                                                  ItemMasterCode = serial.a_item_serial.a_item_master.Code,
                                                                                                                  ItemUomCode = serial.a_item_serial.a_item_uom.Code,
                                                                                                                  IsPallet = serial.a_item_serial.IsPallet,
-                                                                                                                 IsRfid = serial.a_item_serial.a_item_master.TrackByRFID.Value
+                                                                                                                 IsRfid = serial.a_item_serial.a_item_master.TrackByRFID == true
                                                                                                              }).ToList();
                             }
                             else
