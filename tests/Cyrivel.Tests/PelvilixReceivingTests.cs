@@ -171,5 +171,30 @@ namespace Cyrivel.Tests
             Assert.True((bool)asn["responseDetail"][0]["success"], asn.ToString());
             Assert.Equal(sku.Item, Convert.ToInt64(Scalar("SELECT d.ItemMasterId FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @asnNo", new { asnNo })));
         }
+
+        [Fact]
+        public async Task Pelvilix_transfer_putaway_of_a_loose_serial_beside_a_packed_one_counts_it_in_the_shelfs_zone()
+        {
+            Grant("Putaway", "Putaway");
+            string to = Unique("WH"), serial = Unique("SN"), deliveryNo = Unique("DO"), shelfCode = Unique("SHF");
+            long toId = Warehouse(to), staging = Bin(Unique("RCV"), toId, receiving: true), shelf = Bin(shelfCode, toId);
+            var sku = Sku(Unique("SKU"));
+            long looseId = Serial(serial, sku, staging), packedId = Serial(Unique("SN"), sku, staging);
+            var picking = PickingFor(toId, sku, looseId, picked: true);
+            Scalar("UPDATE a_order SET IsTransfer = 1 WHERE OrderId = @order", new { order = picking.Order });
+            long packedPicking = Insert("a_picking_serial", new { PickingDetailId = picking.PickingDetail, ItemSerialId = packedId, Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+            long packing = Insert("a_packing_serial", new { PackingId = Insert("a_packing", new { PackingSerial = Unique("PKG"), TotalPackages = 1, IsActive = 1, CreatedBy = 1 }), PickingSerialId = packedPicking, IsActive = 1, CreatedBy = 1 });
+            long deliveryOrder = Insert("a_delivery_order", new { OrderId = picking.Order, DeliveryRefNo = deliveryNo, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long detail = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 2 });
+            Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = detail, PackingSerialId = packing, ItemSerialId = packedId, IsReceived = 1 });
+            Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = detail, PickingSerialId = picking.PickingSerial, ItemSerialId = looseId, IsReceived = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject putaway = await CallAsync(client, HttpMethod.Put, "/api/v2/pelvilix/Receiving/UpdateDeliveryOrderSerialBin", new { Warehouse = new { Code = to }, BinCode = shelfCode, ItemSerialList = new[] { new { SerialNo = serial, OrderNo = deliveryNo } } });
+
+            Assert.True((bool)putaway["success"], putaway.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @looseId AND BinId = @shelf", new { looseId, shelf }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_zone_summary z JOIN a_bin b ON b.ZoneId = z.ZoneId WHERE b.BinId = @shelf AND z.ItemMasterId = @item AND z.Count = 1", new { shelf, item = sku.Item }));
+        }
     }
 }
