@@ -289,8 +289,10 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                 {
                     using (var db = new CyrivelDataEntities())
                     {
+                        var userCompanyId = _userService.GetUserCompanyId();
                         var order = await db.a_receiving
                             .FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo &&
+                                                      x.CompanyId == userCompanyId &&
                                                       x.IsActive && 
                                                       !x.IsReceived && 
                                                       !x.IsClosed &&
@@ -469,9 +471,11 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                 {
                     using (var db = new CyrivelDataEntities())
                     {
+                        var userCompanyId = _userService.GetUserCompanyId();
                         var order = await db.a_receiving
                             .FirstOrDefaultAsync(x => 
                                 x.ReceivingRefNo == orderNo &&
+                                x.CompanyId == userCompanyId &&
                                 x.IsActive && 
                                 !x.IsClosed && 
                                 !x.IsCancelled);
@@ -588,7 +592,8 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                 {
                     using (var db = new CyrivelDataEntities())
                     {
-                        var orders = await db.a_receiving.ToListAsync();
+                        var userCompanyId = _userService.GetUserCompanyId();
+                        var orders = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync();
                         var resDetailList = new List<JsonItemOrderDetails>();
                         foreach (var orderNo in orderQuery.OrderList)
                         {
