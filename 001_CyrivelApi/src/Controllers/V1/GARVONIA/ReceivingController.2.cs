@@ -38,7 +38,8 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                 {
                     using (CyrivelDataEntities db = new CyrivelDataEntities())
                     {
-                        a_receiving order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsReceived && !x.IsCancelled);
+                        int userCompanyId = _userService.GetUserCompanyId();
+                        a_receiving order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsReceived && !x.IsCancelled);
                         if (order != null)
                         {
                             List<Cyrivel.Data.Model.a_receiving_detail> detailList = order.a_receiving_detail.Where(x => x.IsActive && x.Qty - x.ReceivedQty > 0).ToList();
@@ -127,7 +128,8 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                 {
                     using (CyrivelDataEntities db = new CyrivelDataEntities())
                     {
-                        List<a_receiving> orderListing = await db.a_receiving.ToListAsync();
+                        int userCompanyId = _userService.GetUserCompanyId();
+                        List<a_receiving> orderListing = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync();
                         List<a_item_master_bin> masterBinListing = await db.a_item_master_bin.ToListAsync();
                         List<a_bin> binListing = await db.a_bin.ToListAsync();
                         List<a_bin_summary> binSumListing = await db.a_bin_summary.ToListAsync();
@@ -324,7 +326,8 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                 {
                     using (CyrivelDataEntities db = new CyrivelDataEntities())
                     {
-                        List<a_receiving> orderListing = await db.a_receiving.ToListAsync();
+                        int userCompanyId = _userService.GetUserCompanyId();
+                        List<a_receiving> orderListing = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync();
 
                         List<JsonDataClass.JsonItemSerial> serialList = new List<JsonDataClass.JsonItemSerial>();
 
