@@ -71,6 +71,14 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                   if (uomMaster != null)
                   {
                     string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                    JsonItemSerial existingSerial = serialList.FirstOrDefault(s => serials.Any(x => x.Serial == s.SerialNo && x.IsActive));
+                    if (existingSerial != null)
+                    {
+                      resp.Success = false;
+                      resp.Message = "Serial: " + existingSerial.SerialNo + " already exists";
+
+                      return new JsonResult(resp);
+                    }
 
                     foreach (JsonItemSerial serial in serialList)
                     {
@@ -288,17 +296,17 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                         Logger.Log(compId, "Transfer Receiving", "Serial Processing [Serial: " + sn.Serial + "]");
                       }
 
-                      a_delivery_order_detail doDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && x.Qty - x.PutawayQty > 0);
+                      a_delivery_order_detail doDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && x.Qty - x.ReceivedQty > 0);
                       if (doDetail != null)
                       {
                         a_delivery_order_serial pickedSerial;
                         if (!serial.IsPackage)
                         {
-                          pickedSerial = doDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                          pickedSerial = doDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                         }
                         else
                         {
-                          pickedSerial = doDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                          pickedSerial = doDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                         }
 
                         if (pickedSerial != null)
