@@ -145,6 +145,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                         putawaySerial.IsPutaway = true;
                                         putawaySerial.PutawayBy = _userService.GetUserId();
                                         putawaySerial.PutawayDate = DateTime.Now;
+                                        await db.Entry(putawaySerial.a_receiving_detail).ReloadAsync();
                                         putawaySerial.a_receiving_detail.PutawayQty = putawaySerial.a_receiving_detail.PutawayQty + putawaySerial.Qty;
                                         db.Entry(putawaySerial).State = EntityState.Modified;
                                         await db.SaveChangesAsync();
@@ -340,11 +341,11 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                             // serial is found.
                                             if (!serial.IsPackage)
                                             {
-                                                pickedSerial = orderLine.a_delivery_order_serial.Where(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
+                                                pickedSerial = orderLine.a_delivery_order_serial.Where(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial?.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
                                             }
                                             else
                                             {
-                                                pickedSerial = orderLine.a_delivery_order_serial.Where(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
+                                                pickedSerial = orderLine.a_delivery_order_serial.Where(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
                                             }
 
                                             // If no received, not yet stored picked serial
