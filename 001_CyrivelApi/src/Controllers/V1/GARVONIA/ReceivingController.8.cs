@@ -89,9 +89,9 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                             {
                                                 a_discrepancy_serial discrepancySerial;
                                                 if (serial.IsPackage == false)
-                                                    discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
+                                                    discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
                                                 else
-                                                    discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
+                                                    discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
 
                                                 if (discrepancySerial != null)
                                                 {
@@ -305,9 +305,9 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                         {
                                             a_discrepancy_serial discrepancySerial;
                                             if (serial.IsPackage == false)
-                                                discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived == true && x.IsPutaway == false).FirstOrDefault();
+                                                discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId && x.IsReceived == true && x.IsPutaway == false).FirstOrDefault();
                                             else
-                                                discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived == true && x.IsPutaway == false).FirstOrDefault();
+                                                discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived == true && x.IsPutaway == false).FirstOrDefault();
 
                                             if (discrepancySerial != null)
                                             {
