@@ -42,6 +42,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                     putawaySerial.PutawayDate = DateTime.Now;
 
                     // For example, a line with PutawayQty 3 and a serial Qty 2 becomes 5.
+                    db.Entry(putawaySerial.a_receiving_detail).Reload();
                     putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
 
                     db.Entry(putawaySerial).State = System.Data.Entity.EntityState.Modified;
