@@ -231,8 +231,9 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                 ControllerType.Api.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using var db = new CyrivelDataEntities();
+                var userCompanyId = _userService.GetUserCompanyId();
                 var order = await db.a_receiving
-                    .FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsReceived && !x.IsClosed && !x.IsCancelled);
+                    .FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsReceived && !x.IsClosed && !x.IsCancelled);
                 if (order != null)
                 {
                     var jsonOrder = new JsonItemOrder
@@ -364,8 +365,9 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                 ControllerType.Api.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using var db = new CyrivelDataEntities();
+                var userCompanyId = _userService.GetUserCompanyId();
                 var order = await db.a_receiving
-                    .FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsClosed && !x.IsCancelled);
+                    .FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsClosed && !x.IsCancelled);
 
                 if (order != null)
                 {
@@ -460,7 +462,8 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                 ControllerType.Api.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using var db = new CyrivelDataEntities();
-                var orders = await db.a_receiving.ToListAsync();
+                var userCompanyId = _userService.GetUserCompanyId();
+                var orders = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync();
 
                 var details = new List<JsonItemOrderDetails>();
                 foreach (var orderNo in orderQuery.OrderList)
@@ -576,8 +579,9 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                 ControllerType.Api.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using var db = new CyrivelDataEntities();
+                var userCompanyId = _userService.GetUserCompanyId();
                 var order = await db.a_receiving
-                    .FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsReceived && !x.IsCancelled);
+                    .FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsReceived && !x.IsCancelled);
                 if (order != null)
                 {
                     var details = order.a_receiving_detail.Where(x => x.IsActive && x.Qty - x.ReceivedQty > 0).ToList();
