@@ -310,7 +310,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                             Logger.Log(compId, "Transfer Receiving", $"Serial Processing [Serial: { sn.Serial }]", null);
                                         }
 
-                                        var orderDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && (x.Qty - x.PutawayQty) > 0);
+                                        var orderDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && (x.Qty - x.ReceivedQty) > 0);
 
                                         if (orderDetail != null)
                                         {
