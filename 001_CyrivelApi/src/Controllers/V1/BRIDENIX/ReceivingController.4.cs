@@ -100,6 +100,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                     putawaySerial.IsPutaway = true;
                                     putawaySerial.PutawayBy = _userService.GetUserId();
                                     putawaySerial.PutawayDate = DateTime.Now;
+                                    await db.Entry(putawaySerial.a_receiving_detail).ReloadAsync();
                                     putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
                                     db.Entry(putawaySerial).State = EntityState.Modified;
                                     await db.SaveChangesAsync();
