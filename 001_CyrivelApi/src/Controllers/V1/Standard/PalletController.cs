@@ -358,8 +358,6 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         var parentSerial = serials.FirstOrDefault(x =>
                                             x.ItemSerialId == parentId);
                                         parentSerial.Qty = parentSerial.Qty + sn.Qty;
-                                        parentSerial.Packages = 0
-                                            + parentSerial.Packages + 1;
                                         parentSerial.IsActive = parentSerial.Packages == 0 ? false : true;
                                         db.Entry(parentSerial).State = EntityState.Modified;
                                         await db.SaveChangesAsync();
@@ -414,12 +412,15 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     }
                                     while (parentId != null)
                                     {
-                                        // Substract from Pallet Qty and Packages
+                                        // Substract from Pallet Qty, and from the direct pallet's Packages
                                         a_item_serial parentSerial = serials.FirstOrDefault(x =>
                                             x.ItemSerialId == parentId);
                                         parentSerial.Qty = parentSerial.Qty - sn.Qty;
-                                        parentSerial.Packages = 0
-                                            + parentSerial.Packages - 1;
+                                        if (parentId == sn.ParentSerialId)
+                                        {
+                                            parentSerial.Packages = 0
+                                                + parentSerial.Packages - 1;
+                                        }
                                         parentSerial.IsActive = parentSerial.Packages == 0 ? false : true;
                                         db.Entry(parentSerial).State = EntityState.Modified;
                                         await db.SaveChangesAsync();
