@@ -693,6 +693,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         var order = await db.a_picking.FirstOrDefaultAsync(x => x.RefNo == pickingList.OrderNo && x.WarehouseId == wareHouse.WarehouseId && !x.IsPicked && x.IsActive && !x.IsCancelled && !x.IsClosed);
                         if (order != null)
                         {
+                            resp.Success = true;
                             foreach (var serial in serialList)
                             {
                                 var pickingSerial = await db.a_picking_serial.FirstOrDefaultAsync(x => (x.a_item_serial.Serial == serial.SerialNo || (serial.EpcNo != null && x.a_item_serial.EncodedEPC == serial.EpcNo))
@@ -724,8 +725,10 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                 }
                             }
 
-                            resp.Success = true;
-                            resp.Message = "Scanned serials has been unpicked successfully";
+                            if (resp.Success)
+                            {
+                                resp.Message = "Scanned serials has been unpicked successfully";
+                            }
                             
                             _localDataService.SaveLocalData(HttpContext, _userService.GetUserCompanyId(), _userService.GetUserId(), pickingList, _userService.GetUsername(), "UpdatePickingSerial");
                         }
