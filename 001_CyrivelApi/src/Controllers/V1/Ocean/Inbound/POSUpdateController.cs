@@ -106,7 +106,8 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                         }
                         else
                         {
-                            var warehouse = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.WarehouseId);
+                            int warehouseCompanyId = _userService.GetUserCompanyId();
+                            var warehouse = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.WarehouseId && s.a_entity.a_entity_group.CompanyId == warehouseCompanyId);
                             if (warehouse == null)
                             {
                                 new_response = new DetailedResponseFormat();
