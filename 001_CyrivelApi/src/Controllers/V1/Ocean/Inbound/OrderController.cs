@@ -103,7 +103,8 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                         }
                         else
                         {
-                            a_warehouse warehouse = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.WarehouseId);
+                            int warehouseCompanyId = _userService.GetUserCompanyId();
+                            a_warehouse warehouse = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.WarehouseId && s.a_entity.a_entity_group.CompanyId == warehouseCompanyId);
                             if (warehouse == null)
                             {
                                 new_response = new DetailedResponseFormat();
