@@ -264,12 +264,12 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                                                      });
 
                                     string filterList = "";
-                                    var lists = connection.Query<a_item_master, a_item_uom, a_item_master>("select * from a_item_master a inner join a_item_uom b on a.ItemMasterId = b.ItemMasterId where a.IsActive && b.IsActive && a.Code in @Listing", (sku, uom) =>
+                                    var lists = connection.Query<a_item_master, a_item_uom, a_item_master>("select * from a_item_master a inner join a_item_uom b on a.ItemMasterId = b.ItemMasterId where a.IsActive && b.IsActive && b.CompanyId = @CompanyId && a.Code in @Listing", (sku, uom) =>
                                     {
                                         sku.a_item_uom = sku.a_item_uom ?? new List<a_item_uom>();
                                         sku.a_item_uom.Add(uom);
                                         return sku;
-                                    }, new { Listing = record.Products.Select(s => s.skuCode) }, splitOn: "ItemUomId").ToList();
+                                    }, new { Listing = record.Products.Select(s => s.skuCode), CompanyId = compId }, splitOn: "ItemUomId").ToList();
 
                                     var epcCodes = new List<a_item_serial>();
 
@@ -890,12 +890,12 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                                                          });
 
 
-                                        var lists = connection.Query<a_item_master, a_item_uom, a_item_master>("select * from a_item_master a inner join a_item_uom b on a.ItemMasterId = b.ItemMasterId where a.IsActive && b.IsActive && a.Code in @Listing", (sku, uom) =>
+                                        var lists = connection.Query<a_item_master, a_item_uom, a_item_master>("select * from a_item_master a inner join a_item_uom b on a.ItemMasterId = b.ItemMasterId where a.IsActive && b.IsActive && b.CompanyId = @CompanyId && a.Code in @Listing", (sku, uom) =>
                                         {
                                             sku.a_item_uom = sku.a_item_uom ?? new List<a_item_uom>();
                                             sku.a_item_uom.Add(uom);
                                             return sku;
-                                        }, new { Listing = record.Products.Select(s => s.skuCode) }, splitOn: "ItemUomId").ToList();                                        
+                                        }, new { Listing = record.Products.Select(s => s.skuCode), CompanyId = compId }, splitOn: "ItemUomId").ToList();                                        
 
                                         var neworder = new a_order
                                         {
