@@ -43,6 +43,30 @@ namespace Cyrivel.Tests
                 new { palletId, bin, serial = "A" + palletId.ToString().PadLeft(7, '0') }));
         }
         [Fact]
+        public async Task Taking_a_serial_off_a_pallet_inside_another_pallet_leaves_the_outer_pallet_its_one_package()
+        {
+            Grant("Standard", "Upd");
+            string wh = Unique("WH"), first = Unique("SN"), second = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            long template = Insert("a_printing_template", new { CompanyId, Code = Unique("TPL"), EPCPrefix = "1234567", EPCRef = "123456", EPCDigit = 10, IsActive = 1, CreatedBy = 1 });
+            var sku = Sku(Unique("SKU"));
+            Scalar("UPDATE a_item_master SET PrintingTemplateId = @template WHERE ItemMasterId = @item", new { template, item = sku.Item });
+            long firstId = Serial(first, sku, bin);
+            Serial(second, sku, bin);
+            HttpClient client = await LoginAsync();
+            await CallAsync(client, HttpMethod.Post, "/api/v1/Pallet/CreatePallet", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = first }, new { SerialNo = second } } });
+            long innerId = (long)Scalar("SELECT ParentSerialId FROM a_item_serial WHERE ItemSerialId = @firstId", new { firstId });
+            string inner = (string)Scalar("SELECT Serial FROM a_item_serial WHERE ItemSerialId = @innerId", new { innerId });
+            await CallAsync(client, HttpMethod.Post, "/api/v1/Pallet/CreatePallet", new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = inner } } });
+
+            JObject taken = await CallAsync(client, HttpMethod.Put, "/api/v1/Pallet/UpdatePallet", new { Warehouse = new { Code = wh }, IsPalletize = false, Serial = inner, ItemSerialList = new[] { new { SerialNo = first } } });
+
+            Assert.True((bool)taken["success"], taken.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial o JOIN a_item_serial i ON i.ParentSerialId = o.ItemSerialId WHERE i.ItemSerialId = @innerId AND i.Packages = 1 AND i.IsActive = 1 AND o.Packages = 1 AND o.IsActive = 1 AND o.Qty = 1", new { innerId }));
+        }
+
+        [Fact]
         public async Task Aps_generate_pallet_inserts_the_pallet_and_its_print_job_and_links_the_scanned_cartons_to_it()
         {
             Grant("Receiving", "POST");
