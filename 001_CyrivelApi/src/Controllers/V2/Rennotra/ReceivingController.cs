@@ -113,7 +113,8 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
             {
                 using (Data.Model.CyrivelDataEntities db = new Data.Model.CyrivelDataEntities())
                 {
-                    a_receiving order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsReceived && !x.IsClosed && !x.IsCancelled);
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    a_receiving order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsReceived && !x.IsClosed && !x.IsCancelled);
                     if (order != null)
                     {
 
@@ -249,7 +250,8 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
             {
                 using (Data.Model.CyrivelDataEntities db = new Data.Model.CyrivelDataEntities())
                 {
-                    a_receiving order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsClosed && !x.IsCancelled);
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    a_receiving order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsClosed && !x.IsCancelled);
                     if (order != null)
                     {
 
@@ -349,7 +351,8 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
             {
                 using (Data.Model.CyrivelDataEntities db = new Data.Model.CyrivelDataEntities())
                 {
-                    a_receiving order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsReceived && !x.IsCancelled);
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    a_receiving order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsReceived && !x.IsCancelled);
                     if (order != null)
                     {
 
@@ -480,7 +483,8 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                         return new JsonResult(resp);
                     }
 
-                    List<a_receiving> orderList = await db.a_receiving.Where(x => x.VendorId == vendor.VendorId).ToListAsync();
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    List<a_receiving> orderList = await db.a_receiving.Where(x => x.VendorId == vendor.VendorId && x.CompanyId == userCompanyId).ToListAsync();
 
                     List<JsonItemSerial> serialNos = new List<JsonItemSerial>();
 
@@ -583,7 +587,8 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
             {
                 using (Data.Model.CyrivelDataEntities db = new Data.Model.CyrivelDataEntities())
                 {
-                    List<a_receiving> orderList = await db.a_receiving.ToListAsync();
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    List<a_receiving> orderList = await db.a_receiving.Where(x => x.CompanyId == userCompanyId).ToListAsync();
 
                     Dictionary<string, List<JsonItemSerial>> serialNos = new Dictionary<string, List<JsonItemSerial>>();
 
@@ -1461,6 +1466,14 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                 if (uomMaster != null)
                                 {
                                     string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                                    JsonItemSerial existingSerial = serialList.FirstOrDefault(s => serialMasters.Any(x => x.Serial == s.SerialNo && x.IsActive));
+                                    if (existingSerial != null)
+                                    {
+                                        resp.Success = false;
+                                        resp.Message = "Serial: " + existingSerial.SerialNo + " already exists";
+
+                                        return new JsonResult(resp);
+                                    }
                                     foreach (var serial in serialList)
                                     {
                                         if (_userService.GetUserCompany().EnableDebugMode)
@@ -1641,17 +1654,17 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                         {
                                             Logger.Log(compId, "Transfer Receiving", "Serial Processing [Serial: " + sn.Serial + "]");
                                         }
-                                        a_delivery_order_detail orderDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && (x.Qty - x.PutawayQty) > 0);
+                                        a_delivery_order_detail orderDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && (x.Qty - x.ReceivedQty) > 0);
                                         if (orderDetail != null)
                                         {
                                             a_delivery_order_serial pickedSerial;
                                             if (!serial.IsPackage)
                                             {
-                                                pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                             }
                                             else
                                             {
-                                                pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => !y.IsReceived && !y.IsPutaway && y.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
 
                                             if (pickedSerial != null)
@@ -1897,11 +1910,11 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                         a_delivery_order_serial pickedSerial;
                                         if (!serial.IsPackage)
                                         {
-                                            pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                            pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                         }
                                         else
                                         {
-                                            pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                            pickedSerial = orderDetail.a_delivery_order_serial.FirstOrDefault(y => y.IsReceived && !y.IsPutaway && y.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                         }
                                         if (pickedSerial != null)
                                         {
@@ -2326,11 +2339,11 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                             a_discrepancy_serial discrepancySerial;
                                             if (!serial.IsPackage)
                                             {
-                                                discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                             }
                                             else
                                             {
-                                                discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
                                             if (discrepancySerial != null)
                                             {
@@ -2547,11 +2560,11 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                         a_discrepancy_serial discrepancySerial;
                                         if (!serial.IsPackage)
                                         {
-                                            discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
+                                            discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
                                         }
                                         else
                                         {
-                                            discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
+                                            discrepancySerial = orderDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived && !x.IsPutaway);
                                         }
 
                                         if (discrepancySerial != null)
@@ -2704,6 +2717,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                         putawaySerial.IsPutaway = true;
                         putawaySerial.PutawayBy = _userService.GetUserId();
                         putawaySerial.PutawayDate = DateTime.Now;
+                        db.Entry(putawaySerial.a_receiving_detail).Reload();
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
 
                         db.Entry(putawaySerial).State = EntityState.Modified;
