@@ -80,6 +80,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                 sn.IsPicked = true;
                                 sn.IsIssued = true;
                                 sn.IsReceived = false;
+                                var originalBin = sn.a_bin;
                                 // The three flags choose which staging bin is used. The return
                                 // path passes a different combination. .Value assumes the
                                 // warehouse has such a bin.
@@ -94,8 +95,8 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                 // quantity. For example, Qty 5 is posted as -5 to the warehouse,
                                 // bin, zone and company totals.
                                 InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
-                                InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
-                                InventoryHelper.UpdateZoneSummary(sn.a_bin.a_zone.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
+                                InventoryHelper.UpdateBinSummary(originalBin.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
+                                InventoryHelper.UpdateZoneSummary(originalBin.a_zone.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
                                 InventoryHelper.UpdateItemMasterSummary(sn.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
                                 // Only pallets report a package count, so Packages must be set on
                                 // any pallet. Loose serials post 0 packages.
