@@ -69,12 +69,13 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                     sn.IsPicked = true;
                                     sn.IsIssued = true;
                                     sn.IsReceived = false;
+                                    var originalBin = sn.a_bin;
                                     sn.BinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, false, false, true).Value;
                                     db.Entry(sn).State = EntityState.Modified;
                                     await db.SaveChangesAsync();
                                     InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
-                                    InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
-                                    InventoryHelper.UpdateZoneSummary(sn.a_bin.a_zone.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
+                                    InventoryHelper.UpdateBinSummary(originalBin.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
+                                    InventoryHelper.UpdateZoneSummary(originalBin.a_zone.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
                                     InventoryHelper.UpdateItemMasterSummary(sn.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
                                     InventoryHelper.UpdateSerialTransaction(transactionId, "Mark Sold", sn.ItemSerialId, sn.IsPallet ? sn.Packages.Value : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(), String.Empty, TransactionType.Pick, sn.ItemSerialId);
                                     Logger.Log(compId, "Mark Sold", "Serial Mark Sold [Serial: " + sn.Serial + "; Qty: " + sn.Qty + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "]");
