@@ -492,6 +492,12 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                     using (CyrivelDataEntities db = new CyrivelDataEntities())
                     {
                         a_vendor vendor = await db.a_vendor.FirstOrDefaultAsync(x => x.IsActive && x.Code == orderQuery.Vendor);
+                        if (vendor == null)
+                        {
+                            resp.Success = false;
+                            resp.Message = "Vendor: " + orderQuery.Vendor + " not found";
+                            return new JsonResult(resp);
+                        }
                         var items = await db.a_receiving.Where(x => x.VendorId == vendor.VendorId).ToListAsync();
                         var Items = new System.Collections.Generic.List<JsonItemSerial>();
 
