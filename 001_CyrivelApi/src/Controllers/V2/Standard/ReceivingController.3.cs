@@ -73,6 +73,15 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                     if (uomMaster != null)
                                     {
                                         var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                                        var existingSerial = serialList.FirstOrDefault(s => serials.Any(x => x.Serial == s.SerialNo && x.IsActive));
+
+                                        if (existingSerial != null)
+                                        {
+                                            resp.Success = false;
+                                            resp.Message = "Serial: " + existingSerial.SerialNo + " already exists";
+
+                                            return new JsonResult(resp);
+                                        }
 
                                         foreach (var serial in serialList)
                                         {
