@@ -267,6 +267,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         putawaySerial.PutawayBy = _userService.GetUserId(); ;
                         putawaySerial.PutawayDate = DateTime.Now;
 
+                        db.Entry(putawaySerial.a_receiving_detail).Reload();
                         putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
 
                         db.Entry(putawaySerial).State = EntityState.Modified;
