@@ -188,8 +188,8 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                         ItemUomCode = serial.a_item_uom.Code,
                         Image = serial.a_item_master.Image != null ? Convert.ToBase64String(serial.a_item_master.Image) : null,
                         Location = serial.a_bin.a_zone.a_warehouse.Code + "-" + serial.a_bin.a_zone.a_warehouse.Description,
-                        OrderNo = receivingSerial.a_receiving_detail.a_receiving.ReceivingRefNo,
-                        ReceivedDate = receivingSerial.ReceivedDate,
+                        OrderNo = receivingSerial?.a_receiving_detail.a_receiving.ReceivingRefNo,
+                        ReceivedDate = receivingSerial?.ReceivedDate,
                         Status = serial.IsIssued ? "Issued" : serial.IsPicked ? "Picked" : serial.IsReceived ? "Received" : "Active"
                     };
 
