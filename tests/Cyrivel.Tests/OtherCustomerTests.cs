@@ -832,6 +832,49 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Rennotra_pairing_a_serial_number_already_in_stock_is_refused_and_adds_no_second_serial()
+        {
+            Grant("Receiving", "Normal");
+            string wh = Unique("WH"), sku = Unique("SKU"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            Serial(serial, Sku(sku), Bin(Unique("RCV"), warehouseId, receiving: true));
+            HttpClient client = await LoginAsync();
+
+            JObject paired = await CallAsync(client, HttpMethod.Post, "/api/v2/rennotra/Receiving/CreatePairingSerial", new
+            {
+                Warehouse = new { Code = wh },
+                Master = new { ItemMasterCode = sku, ItemUomCode = "PCS" },
+                ItemSerialList = new[] { new { SerialNo = serial, Qty = 1 } }
+            });
+
+            Assert.False((bool)paired["success"], paired.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial", new { serial }));
+        }
+
+        [Fact]
+        public async Task Rennotra_transfer_receiving_takes_the_serial_to_its_open_line_past_a_received_line_of_the_same_item_not_yet_put_away()
+        {
+            Grant("Transfer", "Transfer");
+            string to = Unique("WH"), serial = Unique("SN"), deliveryNo = Unique("DO");
+            long fromId = Warehouse(Unique("WH")), toId = Warehouse(to), staging = Bin(Unique("RCV"), toId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("ISS"), fromId, issuance: true), Qty = 1, IsActive = 1, IsIssued = 1, IsTransferTransit = 1, CreatedBy = 1, EntityId = 1 });
+            var picking = PickingFor(fromId, sku, serialId, picked: true);
+            Scalar("UPDATE a_order SET IsTransfer = 1, DestinationWarehouseId = @toId WHERE OrderId = @order", new { toId, order = picking.Order });
+            var delivery = DeliveryOrderFor(deliveryNo, picking.Order, sku, serialId, picking.PickingSerial);
+            Scalar("UPDATE a_delivery_order_detail d JOIN a_delivery_order_serial s ON s.DeliveryOrderDetailId = d.DeliveryOrderDetailId SET d.ReceivedQty = 1 WHERE s.DeliveryOrderSerialId = @id", new { id = delivery.DeliveryOrderSerial });
+            long open = Insert("a_delivery_order_detail", new { DeliveryOrderId = delivery.DeliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 });
+            Scalar("UPDATE a_delivery_order_serial SET DeliveryOrderDetailId = @open WHERE DeliveryOrderSerialId = @id", new { open, id = delivery.DeliveryOrderSerial });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v2/rennotra/Receiving/UpdateDeliveryOrderReceiving", new { Warehouse = new { Code = to }, ItemSerialList = new[] { new { SerialNo = serial, OrderNo = deliveryNo } } });
+
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 1 AND BinId = @staging", new { serialId, staging }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order_detail WHERE DeliveryOrderDetailId = @open AND ReceivedQty = 1", new { open }));
+        }
+
+        [Fact]
         public async Task Valrito_picking_serial_query_answers_only_the_serials_found_in_the_warehouse()
         {
             Grant("Serials", "GetAll");
