@@ -674,8 +674,10 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                                     putawaySerial.IsPutaway = true;
                                     putawaySerial.PutawayBy = _userService.GetUserId();
                                     putawaySerial.PutawayDate = DateTime.Now;
+                                    await db.Entry(putawaySerial.a_receiving_detail).ReloadAsync();
                                     putawaySerial.a_receiving_detail.PutawayQty += putawaySerial.Qty;
                                     db.Entry(putawaySerial).State = System.Data.Entity.EntityState.Modified;
+                                    db.Entry(putawaySerial.a_receiving_detail).State = System.Data.Entity.EntityState.Modified;
                                     await db.SaveChangesAsync();
 
                                     var orderRef = putawaySerial.a_receiving_detail.a_receiving;
