@@ -142,7 +142,9 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                 {
                     using (var db = new CyrivelDataEntities())
                     {
+                        int userCompanyId = _userService.GetUserCompanyId();
                         a_receiving receivingOrder = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo
+                        && x.CompanyId == userCompanyId
                         && x.IsActive
                         && !x.IsReceived && !x.IsClosed && !x.IsCancelled);
 
@@ -316,7 +318,9 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                 {
                     using (var db = new CyrivelDataEntities())
                     {
+                        int userCompanyId = _userService.GetUserCompanyId();
                         a_receiving receivingOrder = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo
+                        && x.CompanyId == userCompanyId
                         && x.IsActive
                         && !x.IsClosed && !x.IsCancelled);
 
@@ -438,7 +442,9 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                 {
                     using (var db = new CyrivelDataEntities())
                     {
+                        int userCompanyId = _userService.GetUserCompanyId();
                         a_receiving receivingOrder = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo
+                        && x.CompanyId == userCompanyId
                         && x.IsActive
                         && !x.IsReceived && !x.IsCancelled);
 
