@@ -103,7 +103,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
-                    var po = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsReceived && !x.IsClosed && !x.IsCancelled);
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    var po = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsReceived && !x.IsClosed && !x.IsCancelled);
                     if (po != null)
                     {
                         JsonItemOrder order = new JsonItemOrder()
@@ -225,7 +226,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
-                    Cyrivel.Data.Model.a_receiving po = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsClosed && !x.IsCancelled);
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    Cyrivel.Data.Model.a_receiving po = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsClosed && !x.IsCancelled);
 
                     if (po != null)
                     {
@@ -319,7 +321,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
-                    Cyrivel.Data.Model.a_receiving po = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.IsActive && !x.IsReceived && !x.IsCancelled);
+                    var userCompanyId = _userService.GetUserCompanyId();
+                    Cyrivel.Data.Model.a_receiving po = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == orderNo && x.CompanyId == userCompanyId && x.IsActive && !x.IsReceived && !x.IsCancelled);
 
                     if (po != null)
                     {
