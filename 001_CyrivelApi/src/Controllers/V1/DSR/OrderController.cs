@@ -157,7 +157,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                                         }
                                         else if (!string.IsNullOrEmpty(record.StoreInfo.code))
                                         {
-                                            warehouse = connection.Query<a_warehouse>("select * from a_warehouse where Code = @Code and IsActive", new { Code = record.StoreInfo.code }).FirstOrDefault();
+                                            warehouse = connection.Query<a_warehouse>("select * from a_warehouse where Code = @Code and IsActive and EntityId in (select e.EntityId from a_entity e inner join a_entity_group g on g.EntityGroupId = e.EntityGroupId where g.CompanyId = @CompanyId)", new { Code = record.StoreInfo.code, CompanyId = compId }).FirstOrDefault();
                                             if (warehouse == null)
                                             {
                                                 resp.code = "0011";
@@ -822,7 +822,7 @@ namespace Cyrivel.Api.Controllers.V1.DSR
                                 {
                                     if (!string.IsNullOrEmpty(record.StoreInfo.code))
                                     {
-                                        warehouse = connection.Query<a_warehouse>("select * from a_warehouse where Code = @Code and IsActive", new { Code = record.StoreInfo.code }).FirstOrDefault();
+                                        warehouse = connection.Query<a_warehouse>("select * from a_warehouse where Code = @Code and IsActive and EntityId in (select e.EntityId from a_entity e inner join a_entity_group g on g.EntityGroupId = e.EntityGroupId where g.CompanyId = @CompanyId)", new { Code = record.StoreInfo.code, CompanyId = compId }).FirstOrDefault();
                                         if (warehouse == null)
                                         {
                                             resp.code = "0011";
