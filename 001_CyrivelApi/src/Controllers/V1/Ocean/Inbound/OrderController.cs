@@ -187,7 +187,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                 }
                                 else
                                 {
-                                    a_item_master sku = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode);
+                                    a_item_master sku = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode && s.a_item_uom.Any(u => u.CompanyId == lineCompanyId));
                                     if (sku == null)
                                     {
                                         new_response = new DetailedResponseFormat();
@@ -378,7 +378,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                             int line_no = 9999;
                                             bool res_lineNo = int.TryParse(line.LineNo, out line_no);
 
-                                            a_item_master sku = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode);
+                                            a_item_master sku = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode && s.a_item_uom.Any(u => u.CompanyId == CompanyId));
                                             a_receiving_detail receiving_detail = new a_receiving_detail
                                             {
                                                 ReceivingId = receiving.ReceivingId,
@@ -445,7 +445,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                                 int line_no = 9999;
                                                 bool res_lineNo = int.TryParse(line.LineNo, out line_no);
 
-                                                a_item_master sku = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode);
+                                                a_item_master sku = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode && s.a_item_uom.Any(u => u.CompanyId == CompanyId));
                                                 a_receiving_detail receiving_detail = await db.a_receiving_detail.FirstOrDefaultAsync(s => s.ReceivingId == receiving.ReceivingId && s.LineNo == line_no);
                                                 if (receiving_detail == null)
                                                 {
