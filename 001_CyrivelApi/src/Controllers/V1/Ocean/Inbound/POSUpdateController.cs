@@ -190,7 +190,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                 else
                                 {
 
-                                    var SKU = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode);
+                                    var SKU = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode && s.a_item_uom.Any(u => u.CompanyId == doCompanyId));
                                     if (SKU == null)
                                     {
                                         new_response = new DetailedResponseFormat();
@@ -387,7 +387,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                             int temp = 9999;
                                             int.TryParse(line.LineNo, out temp);
 
-                                            var SKU = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode);
+                                            var SKU = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode && s.a_item_uom.Any(u => u.CompanyId == CompanyId));
 
                                             var receiving_detail = new a_receiving_detail()
                                             {
@@ -453,7 +453,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                                 int temp = 9999;
                                                 int.TryParse(line.LineNo, out temp);
 
-                                                var SKU = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode);
+                                                var SKU = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode && s.a_item_uom.Any(u => u.CompanyId == CompanyId));
                                                 var receiving_line = await db.a_receiving_detail
                                                     .FirstOrDefaultAsync(s => s.ReceivingId == receiving.ReceivingId && s.LineNo == temp);
                                                 //If no such line, means new line to append, and no need to check duplicated CtnNumber
