@@ -111,6 +111,36 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_detail d JOIN a_receiving r ON r.ReceivingId = d.ReceivingId WHERE d.ReceivingDetailId = @line AND d.PutawayQty = 4 AND r.IsPutaway = 1", new { line }));
         }
 
+        [Theory]
+        [InlineData("/api/v1/PRILENOR/Putaway/Putaway/UpdateSerialBin", "Putaway", "Update")]
+        [InlineData("/api/v1/PRILENOR/Data/PrilenorUpdateSerialBin", "Receiving", "SendSerializedPutaway")]
+        public async Task Putaway_of_a_serial_a_pallet_and_a_serial_counts_all_four_cartons_on_their_shared_receiving_line(string route, string controller, string action)
+        {
+            Grant(controller, action);
+            string wh = Unique("WH"), target = Unique("BIN"), pallet = Unique("PL"), first = Unique("SN"), last = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            Bin(target, warehouseId);
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), DocType = "Generate", IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            long line = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 4, ReceivedQty = 4, IsActive = 1, CreatedBy = 1 });
+            long palletId = Serial(pallet, sku, staging), child1 = Serial(Unique("SN"), sku, staging), child2 = Serial(Unique("SN"), sku, staging);
+            Scalar("UPDATE a_item_serial SET IsPallet = 1, Packages = 2 WHERE ItemSerialId = @palletId", new { palletId });
+            Scalar("UPDATE a_item_serial SET ParentSerialId = @palletId WHERE ItemSerialId IN (@child1, @child2)", new { palletId, child1, child2 });
+            foreach (long carton in new[] { Serial(first, sku, staging), child1, child2, Serial(last, sku, staging) })
+                Insert("a_receiving_serial", new { ReceivingDetailId = line, ReceivingId = receiving, ItemSerialId = carton, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject moved = await CallAsync(client, HttpMethod.Put, route, new
+            {
+                Warehouse = new { Code = wh }, BinCode = target, ItemSerialList = new[] { new { SerialNo = first, OrderId = receiving }, new { SerialNo = pallet, OrderId = receiving }, new { SerialNo = last, OrderId = receiving } }
+            });
+
+            Assert.True((bool)moved["success"], moved.ToString());
+            Assert.Equal(4m, (decimal)Scalar("SELECT d.PutawayQty FROM a_receiving_detail d WHERE d.ReceivingDetailId = @line", new { line }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingId = @receiving AND IsPutaway = 1", new { receiving }));
+        }
+
         [Fact]
         public async Task Ground_putaway_moves_the_pallet_and_its_cartons_to_a_rack_bin_of_the_pallet_warehouse_keeping_their_other_columns()
         {
