@@ -250,15 +250,22 @@ namespace Cyrivel.Tests
             JObject suggested = await CallAsync(client, HttpMethod.Get, $"/api/v1/Receiving/GetPutawayBinSuggestion?Serial={serial}&WarehouseId={warehouseId}");
             Assert.Equal(shelf, (string)suggested["bins"].Single()["code"]);
         }
-        [Fact]
-        public async Task Pairing_a_serial_number_already_in_stock_is_refused_and_adds_no_second_serial()
+        [Theory]
+        [InlineData("/api/v1/Receiving/CreatePairingSerial")]
+        [InlineData("/api/v1/garvonia/Receiving/CreatePairingSerial")]
+        [InlineData("/api/v2/Receiving/CreatePairingSerial")]
+        [InlineData("/api/v2/rennotra/Receiving/CreatePairingSerial")]
+        [InlineData("/api/v2/valrito/Receiving/CreatePairingSerial")]
+        [InlineData("/api/v2/pelvilix/Receiving/CreatePairingSerial")]
+        public async Task Pairing_a_serial_number_already_in_stock_is_refused_and_adds_no_second_serial(string route)
         {
             string wh = Unique("WH"), sku = Unique("SKU"), serial = Unique("SN");
             long warehouseId = Warehouse(wh);
+            Bin(Unique("PUT"), warehouseId, putaway: true);
             Serial(serial, Sku(sku), Bin(Unique("RCV"), warehouseId, receiving: true));
             HttpClient client = await LoginAsync();
 
-            JObject paired = await CallAsync(client, HttpMethod.Post, "/api/v1/Receiving/CreatePairingSerial", new
+            JObject paired = await CallAsync(client, HttpMethod.Post, route, new
             {
                 Warehouse = new { Code = wh },
                 Master = new { ItemMasterCode = sku, ItemUomCode = "PCS" },

@@ -665,26 +665,6 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
-        public async Task Garvonia_pairing_a_serial_number_already_in_stock_is_refused_and_adds_no_second_serial()
-        {
-            Grant("AdHoc", "FullAccess");
-            string wh = Unique("WH"), sku = Unique("SKU"), serial = Unique("SN");
-            long warehouseId = Warehouse(wh);
-            Serial(serial, Sku(sku), Bin(Unique("PUT"), warehouseId, putaway: true));
-            HttpClient client = await LoginAsync();
-
-            JObject paired = await CallAsync(client, HttpMethod.Post, "/api/v1/garvonia/Receiving/CreatePairingSerial", new
-            {
-                Warehouse = new { Code = wh },
-                Master = new { ItemMasterCode = sku, ItemUomCode = "PCS" },
-                ItemSerialList = new[] { new { SerialNo = serial, Qty = 1 } }
-            });
-
-            Assert.False((bool)paired["success"], paired.ToString());
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial", new { serial }));
-        }
-
-        [Fact]
         public async Task Garvonia_delivery_order_receiving_takes_the_serial_to_its_open_line_past_a_received_line_of_the_same_item_not_yet_put_away()
         {
             Grant("DeliveryReceiving", "Commit");
@@ -829,26 +809,6 @@ namespace Cyrivel.Tests
             Assert.True((bool)putaway["success"], putaway.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @looseId AND BinId = @shelf", new { looseId, shelf }));
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_zone_summary z JOIN a_bin b ON b.ZoneId = z.ZoneId WHERE b.BinId = @shelf AND z.ItemMasterId = @item AND z.Count = 1", new { shelf, item = sku.Item }));
-        }
-
-        [Fact]
-        public async Task Rennotra_pairing_a_serial_number_already_in_stock_is_refused_and_adds_no_second_serial()
-        {
-            Grant("Receiving", "Normal");
-            string wh = Unique("WH"), sku = Unique("SKU"), serial = Unique("SN");
-            long warehouseId = Warehouse(wh);
-            Serial(serial, Sku(sku), Bin(Unique("RCV"), warehouseId, receiving: true));
-            HttpClient client = await LoginAsync();
-
-            JObject paired = await CallAsync(client, HttpMethod.Post, "/api/v2/rennotra/Receiving/CreatePairingSerial", new
-            {
-                Warehouse = new { Code = wh },
-                Master = new { ItemMasterCode = sku, ItemUomCode = "PCS" },
-                ItemSerialList = new[] { new { SerialNo = serial, Qty = 1 } }
-            });
-
-            Assert.False((bool)paired["success"], paired.ToString());
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial", new { serial }));
         }
 
         [Fact]

@@ -100,25 +100,6 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @looseId AND BinId = @arrival AND IsReceived = 1", new { looseId, arrival }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_warehouse_summary WHERE WarehouseId = @toId AND ItemMasterId = @item AND Count = 1", new { toId, item = sku.Item }));
         }
-        [Fact]
-        public async Task V2_pairing_a_serial_number_already_in_stock_is_refused_and_adds_no_second_serial()
-        {
-            Grant("Receiving", "Create");
-            string wh = Unique("WH"), sku = Unique("SKU"), serial = Unique("SN");
-            long warehouseId = Warehouse(wh);
-            Serial(serial, Sku(sku), Bin(Unique("RCV"), warehouseId, receiving: true));
-            HttpClient client = await LoginAsync();
-
-            JObject paired = await CallAsync(client, HttpMethod.Post, "/api/v2/Receiving/CreatePairingSerial", new
-            {
-                Warehouse = new { Code = wh },
-                Master = new { ItemMasterCode = sku, ItemUomCode = "PCS" },
-                ItemSerialList = new[] { new { SerialNo = serial, Qty = 1 } }
-            });
-
-            Assert.False((bool)paired["success"], paired.ToString());
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial", new { serial }));
-        }
 
         [Fact]
         public async Task Partial_posting_receives_only_the_scanned_serial_of_a_transfer_with_its_transfer_transaction()
