@@ -78,30 +78,14 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
                         // Confirm every serial is available before anything is saved
-                        List<a_item_serial> checkedSerials = new List<a_item_serial>();
-                        foreach (JsonItemSerial serial in serialList)
+                        JsonItemSerial missingSerial = serialList.FirstOrDefault(serial => !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
+                            && x.IsReceived && x.IsActive && !x.IsPicked && !x.IsIssued && !x.IsMissing && !x.IsDisposed && !x.IsWriteOff && !x.IsDisposalTransit && !x.IsWriteOffTransit
+                            && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.ParentSerialId == null));
+                        if (missingSerial != null)
                         {
-                            a_item_serial found = serials.FirstOrDefault(x => (x.Serial == serial.SerialNo
-                                || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
-                                && x.IsReceived
-                                && x.IsActive
-                                && x.IsPicked == false
-                                && x.IsIssued == false
-                                && x.IsMissing == false
-                                && x.IsDisposed == false
-                                && x.IsWriteOff == false
-                                && x.IsDisposalTransit == false
-                                && x.IsWriteOffTransit == false
-                                && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId
-                                && x.ParentSerialId == null
-                                && !checkedSerials.Contains(x));
-                            if (found == null)
-                            {
-                                resp.Success = false;
-                                resp.Message = "Serial: " + serial.SerialNo + " not found";
-                                return new JsonResult(resp);
-                            }
-                            checkedSerials.Add(found);
+                            resp.Success = false;
+                            resp.Message = "Serial: " + missingSerial.SerialNo + " not found";
+                            return new JsonResult(resp);
                         }
 
                         foreach (JsonItemSerial serial in serialList)
