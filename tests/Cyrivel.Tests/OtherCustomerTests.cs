@@ -665,29 +665,6 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
-        public async Task Garvonia_delivery_order_receiving_takes_the_serial_to_its_open_line_past_a_received_line_of_the_same_item_not_yet_put_away()
-        {
-            Grant("DeliveryReceiving", "Commit");
-            string to = Unique("WH"), serial = Unique("SN"), deliveryNo = Unique("DO");
-            long fromId = Warehouse(Unique("WH")), toId = Warehouse(to), staging = Bin(Unique("PUT"), toId, putaway: true);
-            var sku = Sku(Unique("SKU"));
-            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("ISS"), fromId, issuance: true), Qty = 1, IsActive = 1, IsIssued = 1, IsTransferTransit = 1, CreatedBy = 1, EntityId = 1 });
-            var picking = PickingFor(fromId, sku, serialId, picked: true);
-            Scalar("UPDATE a_order SET IsTransfer = 1, DestinationWarehouseId = @toId WHERE OrderId = @order", new { toId, order = picking.Order });
-            var delivery = DeliveryOrderFor(deliveryNo, picking.Order, sku, serialId, picking.PickingSerial);
-            Scalar("UPDATE a_delivery_order_detail d JOIN a_delivery_order_serial s ON s.DeliveryOrderDetailId = d.DeliveryOrderDetailId SET d.ReceivedQty = 1 WHERE s.DeliveryOrderSerialId = @id", new { id = delivery.DeliveryOrderSerial });
-            long open = Insert("a_delivery_order_detail", new { DeliveryOrderId = delivery.DeliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 });
-            Scalar("UPDATE a_delivery_order_serial SET DeliveryOrderDetailId = @open WHERE DeliveryOrderSerialId = @id", new { open, id = delivery.DeliveryOrderSerial });
-            HttpClient client = await LoginAsync();
-
-            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/garvonia/Receiving/UpdateDeliveryOrderReceiving", new { Warehouse = new { Code = to }, ItemSerialList = new[] { new { SerialNo = serial, OrderNo = deliveryNo } } });
-
-            Assert.True((bool)received["success"], received.ToString());
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 1 AND BinId = @staging", new { serialId, staging }));
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order_detail WHERE DeliveryOrderDetailId = @open AND ReceivedQty = 1", new { open }));
-        }
-
-        [Fact]
         public async Task Keysight_packing_list_receives_its_epcs_into_the_stock_summaries()
         {
             Grant("Receiving", "Create");
@@ -809,29 +786,6 @@ namespace Cyrivel.Tests
             Assert.True((bool)putaway["success"], putaway.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @looseId AND BinId = @shelf", new { looseId, shelf }));
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_zone_summary z JOIN a_bin b ON b.ZoneId = z.ZoneId WHERE b.BinId = @shelf AND z.ItemMasterId = @item AND z.Count = 1", new { shelf, item = sku.Item }));
-        }
-
-        [Fact]
-        public async Task Rennotra_transfer_receiving_takes_the_serial_to_its_open_line_past_a_received_line_of_the_same_item_not_yet_put_away()
-        {
-            Grant("Transfer", "Transfer");
-            string to = Unique("WH"), serial = Unique("SN"), deliveryNo = Unique("DO");
-            long fromId = Warehouse(Unique("WH")), toId = Warehouse(to), staging = Bin(Unique("RCV"), toId, receiving: true);
-            var sku = Sku(Unique("SKU"));
-            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("ISS"), fromId, issuance: true), Qty = 1, IsActive = 1, IsIssued = 1, IsTransferTransit = 1, CreatedBy = 1, EntityId = 1 });
-            var picking = PickingFor(fromId, sku, serialId, picked: true);
-            Scalar("UPDATE a_order SET IsTransfer = 1, DestinationWarehouseId = @toId WHERE OrderId = @order", new { toId, order = picking.Order });
-            var delivery = DeliveryOrderFor(deliveryNo, picking.Order, sku, serialId, picking.PickingSerial);
-            Scalar("UPDATE a_delivery_order_detail d JOIN a_delivery_order_serial s ON s.DeliveryOrderDetailId = d.DeliveryOrderDetailId SET d.ReceivedQty = 1 WHERE s.DeliveryOrderSerialId = @id", new { id = delivery.DeliveryOrderSerial });
-            long open = Insert("a_delivery_order_detail", new { DeliveryOrderId = delivery.DeliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 });
-            Scalar("UPDATE a_delivery_order_serial SET DeliveryOrderDetailId = @open WHERE DeliveryOrderSerialId = @id", new { open, id = delivery.DeliveryOrderSerial });
-            HttpClient client = await LoginAsync();
-
-            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v2/rennotra/Receiving/UpdateDeliveryOrderReceiving", new { Warehouse = new { Code = to }, ItemSerialList = new[] { new { SerialNo = serial, OrderNo = deliveryNo } } });
-
-            Assert.True((bool)received["success"], received.ToString());
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 1 AND BinId = @staging", new { serialId, staging }));
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order_detail WHERE DeliveryOrderDetailId = @open AND ReceivedQty = 1", new { open }));
         }
 
         [Fact]

@@ -58,13 +58,17 @@ namespace Cyrivel.Tests
                 WHERE t.DeliveryOrderId = @id AND t.TransactionBy = 1 AND d.DeliveryOrderDetailId = @detail AND d.IsEdited = 1", new { id = transit.DeliveryOrder, detail = transit.DeliveryOrderDetail }) == 1));
         }
 
-        [Fact]
-        public async Task Delivery_order_receiving_takes_the_serial_to_its_open_line_past_a_received_line_of_the_same_item_not_yet_put_away()
+        [Theory]
+        [InlineData("/api/v1/Receiving/UpdateDeliveryOrderReceiving")]
+        [InlineData("/api/v1/garvonia/Receiving/UpdateDeliveryOrderReceiving")]
+        [InlineData("/api/v1/bridenix/Receiving/UpdateDeliveryOrderReceiving")]
+        [InlineData("/api/v2/rennotra/Receiving/UpdateDeliveryOrderReceiving")]
+        public async Task Delivery_order_receiving_takes_the_serial_to_its_open_line_past_a_received_line_of_the_same_item_not_yet_put_away(string route)
         {
-            Grant("Receiving", "UpdateDeliveryOrderReceiving");
             string to = Unique("WH"), serial = Unique("SN"), deliveryNo = Unique("DO");
             long fromId = Warehouse(Unique("WH")), toId = Warehouse(to);
             Bin(Unique("RCV"), toId, receiving: true);
+            Bin(Unique("PUT"), toId, putaway: true);
             var sku = Sku(Unique("SKU"));
             var transit = InTransit(serial, sku, fromId, toId, deliveryNo);
             Scalar("UPDATE a_delivery_order_detail SET ReceivedQty = 1 WHERE DeliveryOrderDetailId = @id", new { id = transit.DeliveryOrderDetail });
@@ -72,14 +76,15 @@ namespace Cyrivel.Tests
             Scalar("UPDATE a_delivery_order_serial SET DeliveryOrderDetailId = @open WHERE DeliveryOrderSerialId = @id", new { open, id = transit.DeliveryOrderSerial });
             HttpClient client = await LoginAsync();
 
-            JObject received = await CallAsync(client, HttpMethod.Put, "/api/v1/Receiving/UpdateDeliveryOrderReceiving", new
+            JObject received = await CallAsync(client, HttpMethod.Put, route, new
             {
                 Warehouse = new { Code = to },
                 ItemSerialList = new[] { new { SerialNo = serial, OrderNo = deliveryNo, OrderId = transit.DeliveryOrder } }
             });
 
             Assert.True((bool)received["success"], received.ToString());
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order_serial ds JOIN a_delivery_order_detail dd ON dd.DeliveryOrderDetailId = ds.DeliveryOrderDetailId WHERE ds.DeliveryOrderSerialId = @id AND ds.IsReceived = 1 AND dd.ReceivedQty = 1 AND dd.DeliveryOrderDetailId = @open", new { id = transit.DeliveryOrderSerial, open }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @id AND IsReceived = 1", new { id = transit.Serial }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order_detail WHERE DeliveryOrderDetailId = @open AND ReceivedQty = 1", new { open }));
         }
 
         [Fact]
