@@ -444,9 +444,6 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                         resp.Success = false;
                                         resp.Message = "Serial: " + serial.SerialNo + " not found";
 
-                                        db.ChangeTracker.DetectChanges();
-                                        await db.SaveChangesAsync();
-
                                         return new JsonResult(resp);
                                     }
 
