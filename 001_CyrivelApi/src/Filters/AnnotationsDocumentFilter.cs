@@ -29,8 +29,8 @@ namespace Cyrivel.Api.Filters
                 ApplySwaggerTagAttribute(swaggerDoc, attributesPerController.Key, attributesPerController.Value);
             }
 
-            // Reorder tags
-            swaggerDoc.Tags = swaggerDoc.Tags.OrderBy(x => x.Description).ToList();
+            // Drop unused placeholder tags and reorder tags
+            swaggerDoc.Tags = swaggerDoc.Tags.Where(x => x.Name != null).OrderBy(x => x.Description).ToList();
         }
 
         private void ApplySwaggerTagAttribute(OpenApiDocument swaggerDoc, string controllerName, IEnumerable<object> customAttributes)
