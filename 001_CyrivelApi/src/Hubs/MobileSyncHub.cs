@@ -12,7 +12,7 @@ namespace Cyrivel.Api.Hubs
     public class MobileSyncHub : Hub
     {
         private readonly IUserService _userService;
-        private List<ConnectedUser> ConnectedUsers = new List<ConnectedUser>();
+        private static readonly List<ConnectedUser> ConnectedUsers = new List<ConnectedUser>();
         public MobileSyncHub(IUserService userService)
         {
             _userService = userService;
@@ -54,6 +54,8 @@ namespace Cyrivel.Api.Hubs
                 Username = _userService.GetUsername(),
                 Action = nameof(MobileSyncHub)
             };
+            lock (ConnectedUsers)
+            {
             ConnectedUser connectedUser = ConnectedUsers.FirstOrDefault(s => s.Username == _userService.GetUsername());
 
             if (connectedUser == null)
@@ -68,8 +70,10 @@ namespace Cyrivel.Api.Hubs
             }
             else if (connectedUser.ConnectionId != Context.ConnectionId)
             {
-                Groups.RemoveFromGroupAsync(connectedUser.ConnectionId, WarehouseId.ToString());
+                Groups.RemoveFromGroupAsync(connectedUser.ConnectionId, connectedUser.WarehouseId.ToString());
                 connectedUser.ConnectionId = Context.ConnectionId;
+                connectedUser.WarehouseId = WarehouseId;
+            }
             }
             Groups.AddToGroupAsync(Context.ConnectionId, WarehouseId.ToString());
             LogHandler.Log(_userService.GetUserCompanyId(), "HubConnected", "User " + LogHandler.Username + " with ID " + Context.ConnectionId + " is subscribed to the hub", null);
