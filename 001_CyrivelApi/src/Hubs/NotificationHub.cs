@@ -12,7 +12,7 @@ namespace Cyrivel.Api.Hubs
     public class NotificationHub : Hub
     {
         private readonly IUserService _userService;
-        private List<ConnectedUser> ConnectedUsers = new List<ConnectedUser>();
+        private static readonly List<ConnectedUser> ConnectedUsers = new List<ConnectedUser>();
 
         public NotificationHub(IUserService userService)
         {
@@ -55,21 +55,25 @@ namespace Cyrivel.Api.Hubs
                 Username = _userService.GetUsername(),
                 Action = GetType().Name
             };
-            var connectedUser = ConnectedUsers.FirstOrDefault(s => s.Username == _userService.GetUsername());
-            if (connectedUser == null)
+            lock (ConnectedUsers)
             {
-                connectedUser = new ConnectedUser()
+                var connectedUser = ConnectedUsers.FirstOrDefault(s => s.Username == _userService.GetUsername());
+                if (connectedUser == null)
                 {
-                    Username = _userService.GetUsername(),
-                    WarehouseId = WarehouseId,
-                    ConnectionId = Context.ConnectionId
-                };
-                ConnectedUsers.Add(connectedUser);
-            }
-            else if (connectedUser.ConnectionId != Context.ConnectionId)
-            {
-                Groups.RemoveFromGroupAsync(connectedUser.ConnectionId, WarehouseId.ToString());
-                connectedUser.ConnectionId = Context.ConnectionId;
+                    connectedUser = new ConnectedUser()
+                    {
+                        Username = _userService.GetUsername(),
+                        WarehouseId = WarehouseId,
+                        ConnectionId = Context.ConnectionId
+                    };
+                    ConnectedUsers.Add(connectedUser);
+                }
+                else if (connectedUser.ConnectionId != Context.ConnectionId)
+                {
+                    Groups.RemoveFromGroupAsync(connectedUser.ConnectionId, connectedUser.WarehouseId.ToString());
+                    connectedUser.ConnectionId = Context.ConnectionId;
+                    connectedUser.WarehouseId = WarehouseId;
+                }
             }
             Groups.AddToGroupAsync(Context.ConnectionId, WarehouseId.ToString());
             LogHandler.Log(_userService.GetUserCompanyId(), "HubConnected", $"User {LogHandler.Username} with ID {Context.ConnectionId} is subscribed to the hub of Warehouse Id {WarehouseId}", null);
