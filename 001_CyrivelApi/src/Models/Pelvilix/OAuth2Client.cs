@@ -94,7 +94,7 @@ namespace Cyrivel.Api.Models.Pelvilix
                         return null;
                     }
 
-                    StoreTokenResponse(compId, userId, token, DateTime.Now);
+                    await StoreTokenResponse(compId, userId, token, DateTime.Now);
                 }
 
                 return token;
