@@ -22,6 +22,8 @@ namespace Cyrivel.Api.Services
         /// </summary>
         public async void SaveLocalData(HttpContext context, int compId, int userId, object data, string userName, string apiMethod)
         {
+            try
+            {
             if (SyncDatabase.IsMaster)
                 return;
 
@@ -55,7 +57,7 @@ namespace Cyrivel.Api.Services
             pending_data.Scheme = context.Request.Scheme;
             pending_data.Username = userName;
             pending_data.LocalApi = context.Request.Path.HasValue ? context.Request.Path.ToString() : "";
-            pending_data.OriginIpAddress = context.Connection.RemoteIpAddress.ToString();
+            pending_data.OriginIpAddress = context.Connection.RemoteIpAddress?.ToString() ?? "";
             pending_data.SubmitDate = DateTime.Now;
             pending_data.RemoteApi = context.Request.Path.HasValue ? context.Request.Path.ToString() : "";
             pending_data.SubmitBy = userId;
@@ -64,6 +66,10 @@ namespace Cyrivel.Api.Services
             if (pending_data.Body == null)
             {
                 pending_data.Body = "";
+            }
+            }
+            catch (Exception)
+            {
             }
 
         }
