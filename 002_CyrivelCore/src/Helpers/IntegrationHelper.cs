@@ -62,9 +62,9 @@ namespace Cyrivel.Core.Helpers
                             {
                                 var l = new ItemDetailsModel();
                                 l.item_id = detail.a_item_master.Code;
-                                // Each unpicked order line is sent as one item with qty fixed at
-                                // 1, whatever the line's ordered quantity.
-                                l.qty = 1;
+                                // Each unpicked order line is sent as one item with the line's
+                                // ordered quantity.
+                                l.qty = detail.Qty;
                                 l.location = detail.a_order.a_warehouse1.Code;
                                 model.ItemFullfillmentModel.items.Add(l);
                             }
@@ -218,9 +218,9 @@ namespace Cyrivel.Core.Helpers
                                 var detail = new SyncInventoryAdjustmentDetail
                                 {
                                     ITNO = sbuAdjust.SKU,
-                                    ALQT = sbuAdjust.AdjustQty?.ToString("#"),
+                                    ALQT = sbuAdjust.AdjustQty?.ToString("#").Replace("-", ""),
                                     TRTP = sbuAdjust.AdjustQty > 0 ? "STI" : "STO",
-                                    DLQT = sbuAdjust.AdjustQty?.ToString("#")
+                                    DLQT = sbuAdjust.AdjustQty?.ToString("#").Replace("-", "")
                                 };
                                 m.SyncInventoryAdjustmentDetails.Add(detail);
                             }
@@ -354,30 +354,32 @@ namespace Cyrivel.Core.Helpers
                                     response.Success = q.Success;
                                     response.Message = q.Message;
 
-                                    // The short-close is sent regardless of whether the
-                                    // confirmation succeeded, and its result overwrites the
-                                    // confirmation's response, so a failed confirmation can be
-                                    // reported as success.
-                                    var u = new DODNAdjustmentModel()
+                                    // The short-close is sent only after the confirmation
+                                    // succeeds; on failure the confirmation's response is
+                                    // returned and no close is attempted.
+                                    if (q.Success)
                                     {
-                                        WHSL = "M1APRV",
-                                        CUNO = StandardHelper.GetWarehouse(doc.a_order.WarehouseId).Code,
-                                        WHLO = StandardHelper.GetWarehouse(doc.a_order.DestinationWarehouseId.Value).Code,
-                                        RPDT = DateTime.Now.ToString("yyyyMMdd"),
-                                        RORN = doc.DeliveryRefNo,
-                                        MSGN = "",
-                                        DODNAdjustmentDetails = details.Select(s => new DODNAdjustmentDetails()
+                                        var u = new DODNAdjustmentModel()
                                         {
-                                            ITNO = s.a_item_master.Code,
-                                            ALQT = (s.Qty - s.ReceivedQty).ToString("#"),
-                                            DLQT = (s.Qty - s.ReceivedQty).ToString("#"),
-                                            TRTP = "ST3",
-                                        }).ToList()
-                                    };
+                                            WHSL = "M1APRV",
+                                            CUNO = StandardHelper.GetWarehouse(doc.a_order.WarehouseId).Code,
+                                            WHLO = StandardHelper.GetWarehouse(doc.a_order.DestinationWarehouseId.Value).Code,
+                                            RPDT = DateTime.Now.ToString("yyyyMMdd"),
+                                            RORN = doc.DeliveryRefNo,
+                                            MSGN = "",
+                                            DODNAdjustmentDetails = details.Select(s => new DODNAdjustmentDetails()
+                                            {
+                                                ITNO = s.a_item_master.Code,
+                                                ALQT = (s.Qty - s.ReceivedQty).ToString("#"),
+                                                DLQT = (s.Qty - s.ReceivedQty).ToString("#"),
+                                                TRTP = "ST3",
+                                            }).ToList()
+                                        };
 
-                                    var q2 = await PelvilixAPI.DODNRequest(model.CompId, model.UserId, username, u, true, "ShortCloseTransferOrder", doc.DeliveryOrderId, true);
-                                    response.Success = q2.Success;
-                                    response.Message = q2.Message;
+                                        var q2 = await PelvilixAPI.DODNRequest(model.CompId, model.UserId, username, u, true, "ShortCloseTransferOrder", doc.DeliveryOrderId, true);
+                                        response.Success = q2.Success;
+                                        response.Message = q2.Message;
+                                    }
                                 }
                             }
                         }
@@ -385,8 +387,9 @@ namespace Cyrivel.Core.Helpers
                         {
                             var order = db.a_order.FirstOrDefault(s => s.OrderId == model.OrderId);
                             // One shipment adjustment is sent per order line, including inactive
-                            // ones, with no stop on failure; only the last call's result is
-                            // returned. An order with no lines leaves the default response.
+                            // ones, stopping at the first failure, whose result is returned;
+                            // otherwise the last call's result is returned. An order with no
+                            // lines leaves the default response.
                             foreach (var detail in order.a_order_detail.ToList())
                             {
                                 var r = new SyncShipmentModel()
@@ -403,6 +406,10 @@ namespace Cyrivel.Core.Helpers
                                 var q = await PelvilixAPI.SyncShipmentAdjustment(model.CompId, model.UserId, username, r, true, "ClosePickPack", order.OrderId);
                                 response.Success = q.Success;
                                 response.Message = q.Message;
+                                if (!response.Success)
+                                {
+                                    break;
+                                }
                             }
                         }
                     }
