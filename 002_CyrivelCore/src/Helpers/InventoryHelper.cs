@@ -224,7 +224,7 @@ namespace Cyrivel.Core.Helpers
                         // minutes is used.
                         var interval = parameter == null ? 120 : (double)parameter.IntValue;
 
-                        if (!exist.LastAlert.HasValue || (exist.LastAlert.Value.AddMinutes(interval) >= DateTime.Now) || ((exist.LastAlert.Value.Date != DateTime.Now.Date) && (exist.LastAlert.Value.Month != DateTime.Now.Month) && (exist.LastAlert.Value.Year != DateTime.Now.Year)))
+                        if (!exist.LastAlert.HasValue || (exist.LastAlert.Value.AddMinutes(interval) <= DateTime.Now) || ((exist.LastAlert.Value.Date != DateTime.Now.Date) || (exist.LastAlert.Value.Month != DateTime.Now.Month) || (exist.LastAlert.Value.Year != DateTime.Now.Year)))
                         {
                             var need_to_email = entity.a_notification.FirstOrDefault(s => s.Name == "Replenishment" && s.CompanyId == CompanyId);
 
@@ -1005,9 +1005,9 @@ namespace Cyrivel.Core.Helpers
                     if (exist_tran != null)
                     {
                         exist_tran.TotalPackages = exist_tran.TotalPackages + PackageQty;
-                        // An existing header adds the serial's own Qty to its total, while a new
-                        // header and the detail line use the Qty argument.
-                        exist_tran.TotalQty = exist_tran.TotalQty + (serial.Qty);
+                        // An existing header adds the Qty argument to its total, as do a new
+                        // header and the detail line.
+                        exist_tran.TotalQty = exist_tran.TotalQty + (Qty);
                         entity.Entry(exist_tran).State = System.Data.Entity.EntityState.Modified;
 
                         // Only the link field that matches transactType gets id; all the others
