@@ -105,6 +105,7 @@ namespace Cyrivel.Core.Helpers
                     TransactedDate = DateTime.Now,
                 };
 
+                ssc = new Data.Model.CyrivelDataEntities();
                 ssc.a_system_log.Add(logObj);
                 ssc.SaveChanges();
             }
