@@ -23,18 +23,16 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 try
                 {
                     #region existing process
-                    // Loads every line of the order for this company, including inactive ones, so
-                    // an item code can be matched whether or not its line is still active.
+                    // Loads every line of the order for this company, including inactive ones.
                     List<a_order_detail> existing = await db.a_order_detail.Include(i => i.a_item_master).Where(w => w.OrderId == data.id && w.CompId == compId).ToListAsync();
                     List<a_order_detail> existing_NewDT_ToAdd = new List<a_order_detail>();
                     
                     foreach (var details in data.items)
                     {
                         #region Update Existing Detail Inactive 
-                        // Matches on item code against all lines of the order, active or not. A
-                        // previously deactivated line therefore sends control into the update
-                        // path, where the active-only lookup below can return null.
-                        a_order_detail updateExisting = existing.FirstOrDefault(s => s.a_item_master.Code == details.name);
+                        // Matches on item code against the active lines of the order only, so a
+                        // previously deactivated line goes to the add path instead.
+                        a_order_detail updateExisting = existing.FirstOrDefault(s => s.IsActive && s.a_item_master.Code == details.name);
                         if (updateExisting != null)
                         {
                             // Existing Update Detail
@@ -69,7 +67,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             // line with zero quantity stays active in memory until it is reloaded.
                             await db.SaveChangesAsync();
                             // Change detection stays off while the header is reset and is turned
-                            // back on after the second save. Any exception in between leaves it
+                            // back on before the second save. Any exception in between leaves it
                             // off for the rest of this context.
                             db.Configuration.AutoDetectChangesEnabled = false;
 
@@ -102,17 +100,17 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             order.PostingDate = properDate(order.TranDate.Value);
                             order.DeliverDate = properDate(order.PostingDate.Value);
                             
-                            await db.SaveChangesAsync();
                             db.Configuration.AutoDetectChangesEnabled = true;
+                            await db.SaveChangesAsync();
                         }
                         #endregion
 
                         #region Add Item Detail
                         // Runs after the update block on purpose. A line just deactivated for zero
-                        // quantity is no longer active in the database, so this lookup misses it
-                        // and a fresh line is queued for the same item.
+                        // quantity is no longer active in the database, so this lookup misses it;
+                        // the matched-line check keeps a fresh line from being queued for it.
                         a_order_detail existingItem_toAdd = await db.a_order_detail.Include(i => i.a_item_master).FirstOrDefaultAsync(s => s.a_item_master.Code == details.name && s.OrderId == data.id && s.CompId == compId && s.IsActive);
-                        if (existingItem_toAdd == null)
+                        if (existingItem_toAdd == null && updateExisting == null)
                         {
                             existing_NewDT_ToAdd.Add(new a_order_detail
                             {
@@ -140,10 +138,9 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         // Only active orders are matched, so an inactive or missing order gives
                         // null and the next line throws into the catch.
                         a_order order = await db.a_order.FirstOrDefaultAsync(f => f.Id == data.id && f.CompId == compId && f.IsActive);
-                        // Replaces the order's detail collection with only the queued new lines.
-                        // Existing lines are not in this list, so the total below is computed
-                        // against that collection.
-                        order.a_order_detail = existing_NewDT_ToAdd;
+                        // Adds the queued new lines to the order's detail collection alongside the
+                        // existing lines, so the total below is computed against all of them.
+                        existing_NewDT_ToAdd.ForEach(d => order.a_order_detail.Add(d));
 
                         #region HD
                         order.UpdateById = userId;
@@ -204,7 +201,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     {
 
                         #region Update Existing Detail Inactive 
-                        a_order_detail updateExisting = existing.FirstOrDefault(s => s.a_item_master.Code == item.name);
+                        a_order_detail updateExisting = existing.FirstOrDefault(s => s.IsActive && s.a_item_master.Code == item.name);
                         if (updateExisting != null)
                         {
                             // Existing Update Detail
@@ -236,7 +233,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             }
                             await db.SaveChangesAsync();
 
-                            // Turned off here and never turned back on in this method. Changes
+                            // Turned off here and turned back on once the header is set. Changes
                             // made after this point may depend on the explicit saves that follow.
                             db.Configuration.AutoDetectChangesEnabled = false;
                             a_order order = detail.a_order;
@@ -263,6 +260,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             order.UpdateById = userId;
                             order.UpdateDate = DateTime.UtcNow.AddHours(8);
                             #endregion
+                            db.Configuration.AutoDetectChangesEnabled = true;
                         }
                         #endregion
                         #region Add Item Detail
@@ -291,17 +289,17 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         #endregion
                     }
                     // These flags are written to tracked entities, so they persist only if a later
-                    // SaveChanges runs. Here that save happens only when new lines are queued, or
-                    // earlier inside the loop for a matched item.
+                    // SaveChanges runs. That save follows directly below.
                     newDetail_toDelete.ForEach(s => s.IsActive = false);
                     newDetail_toDelete.ForEach(s => s.InactiveReason = "Remove Existing Item From portal. - Line 352");
+                    await db.SaveChangesAsync();
 
                     if (existing_NewDT_ToAdd != null && existing_NewDT_ToAdd.Count > 0)
                     {
                         a_order order = await db.a_order.FirstOrDefaultAsync(f => f.Id == data.id && f.CompId == compId && f.IsActive);
-                        // Replaces the detail collection with only the new lines before the total
-                        // is recalculated.
-                        order.a_order_detail = existing_NewDT_ToAdd;
+                        // Adds the new lines to the detail collection before the total is
+                        // recalculated.
+                        existing_NewDT_ToAdd.ForEach(d => order.a_order_detail.Add(d));
 
                         await UpdateOrder_OrderHDTotalAmount(order, compId, userId);
 
