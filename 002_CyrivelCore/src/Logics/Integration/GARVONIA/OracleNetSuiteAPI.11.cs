@@ -172,6 +172,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             var destWHId = IsWarehouseExist.WarehouseId;
                             var bufferWHId = IsReservationOrderExist.a_warehouse1.EntityId;
                             var srcWHId = IsEntityExist.EntityId;
+                            var transaction = cyrivelEntities.Database.BeginTransaction();
 
                             try
                             {
@@ -260,10 +261,9 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                             var pickingDetailsExist = new a_picking_detail();
 
                                             pickingDetailsExist.PickingId = pickingExist.PickingId;
-                                            // OrderDetailId is still unsaved at this point. The
-                                            // detail row is linked only by this key value, so the
-                                            // link depends on how EF resolves it when
-                                            // SaveChangesAsync runs.
+                                            // The new line is saved first so that OrderDetailId
+                                            // holds its generated key.
+                                            await cyrivelEntities.SaveChangesAsync();
                                             pickingDetailsExist.OrderDetailId = orderDetailExist.OrderDetailId;
                                             pickingDetailsExist.Qty = orderDetailExist.Qty;
                                             pickingDetailsExist.IsActive = true;
@@ -303,8 +303,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                 }
 
                                 // Reservation order changes are saved before the transfer is
-                                // edited. A failure in the transfer step leaves these changes
-                                // saved.
+                                // edited. A failure in the transfer step rolls them back with
+                                // the transaction.
                                 await cyrivelEntities.SaveChangesAsync();
 
                                 if (IsTransferOrderExist != null)
@@ -395,6 +395,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                                 var pickingDetailsExist = new a_picking_detail();
 
                                                 pickingDetailsExist.PickingId = pickingExist.PickingId;
+                                                await cyrivelEntities.SaveChangesAsync();
                                                 pickingDetailsExist.OrderDetailId = orderDetailExist.OrderDetailId;
                                                 pickingDetailsExist.Qty = orderDetailExist.Qty;
                                                 pickingDetailsExist.IsActive = true;
@@ -430,13 +431,14 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                         }
                                     }
                                     // The transfer and its details are saved in a separate call. A
-                                    // failure here is reported as an exception, while the
-                                    // reservation order updates are already stored.
+                                    // failure here is reported as an exception, and the
+                                    // reservation order updates are rolled back.
                                     await cyrivelEntities.SaveChangesAsync();
                                 }
 
                                 // Success is set only after every save inside this try has
                                 // finished.
+                                transaction.Commit();
                                 jsonResponse.Success = true;
                                 jsonResponse.Message = "Sales Order {" + IsReservationOrderExist.RefNo + "} updated successfully!";
                                 pickingExist = null;
@@ -448,6 +450,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                 // from the outer steps report ns_soid instead.
                                 jsonResponse.Message = "Sales Order {" + IsReservationOrderExist.RefNo + "} hit an exception error - " + LogHelper.GetExceptionMessage(ex);
                             }
+                            transaction.Dispose();
                             IsBufferWHExist = null;
                         }
                     }
