@@ -51,16 +51,19 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     }
                     else if (a_order.IsRejected)
                     {
+                        i++;
                         response.Success = false;
                         response.Message = "Error! Transfer Order {" + data.ns_toid + "} has been rejected!";
                     }
                     else if (a_order.IsApproved)
                     {
+                        i++;
                         response.Success = false;
                         response.Message = "Error! Transfer Order {" + data.ns_toid + "} has been approved!";
                     }
                     else if (a_order.IsIssued)
                     {
+                        i++;
                         response.Success = false;
                         response.Message = "Error! Transfer Order {" + data.ns_toid + "} has been issued!";
                     }
@@ -154,6 +157,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         var fromLocation = await model.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.from_location && x.IsActive == true);
                         var toLocation = await model.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.to_location && x.IsActive == true);
 
+                        var transaction = model.Database.BeginTransaction();
                         try
                         {
                             a_order.WarehouseId = fromLocation.WarehouseId;
@@ -164,9 +168,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             a_order.UpdatedBy = userId;
                             a_order.UpdatedDate = DateTime.Now;
                             model.Entry(a_order).State = EntityState.Modified;
-                            // The header is saved on its own before any line changes. If a later
-                            // step throws, the header changes stay committed while the line or
-                            // picking changes may not.
+                            // The header is saved before any line changes, inside the same
+                            // transaction, so a later failure rolls back all changes together.
                             await model.SaveChangesAsync();
 
                             // A line is matched to the payload only by item code. Any existing
@@ -302,14 +305,20 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             // This save commits the picking changes, or nothing when no picking
                             // was found.
                             await model.SaveChangesAsync();
+                            transaction.Commit();
 
                             response.Success = true;
                             response.Message = "Transfer Order {" + a_order.RefNo + "} updated successfully!";
                         }
                         catch (Exception ex)
                         {
+                            transaction.Rollback();
                             response.Success = false;
                             response.Message = "Transfer {" + a_order.RefNo + "} hit an exception error - " + LogHelper.GetExceptionMessage(ex);
+                        }
+                        finally
+                        {
+                            transaction.Dispose();
                         }
                     }
                 }
