@@ -80,13 +80,13 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 				}
 				else
 				{
-					// When a_misc is found, the update runs when its GenNo differs from the
-					// transaction number. It writes to a_order rows matching that transaction
-					// number, which may be none.
-					if (order.GenNo != data.transcation)
+					// When a_misc is found, the update runs when the prefixed a_order for this
+					// transaction number does not yet carry the incoming guid. It writes to
+					// a_order rows matching that prefixed order number.
+					if (await db.a_order.AnyAsync(q => q.o_no == "TRAP_DR_" + data.transcation && q.ao_guid_id != data.co_guid_id))
 					{
 
-						await db.a_order.Where(q => q.o_no == data.transcation).UpdateAsync(o => new a_order
+						await db.a_order.Where(q => q.o_no == "TRAP_DR_" + data.transcation).UpdateAsync(o => new a_order
 						{
 							ao_guid_id = data.co_guid_id,
 						});
@@ -138,9 +138,9 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 // and they hold the product attribute setup used for pricing.
                 var misc_details = await db.a_misc_detail.Where(s => s.IsActive && s.IsEnabled && s.a_misc.TypeRefId == 63).ToListAsync();
 
-                var missing_details = misc_details.Where(s => s.IsActive && s.a_item_master.Code != data.sku);
+                var missing_details = misc_details.Where(s => s.IsActive && s.a_item_master.Code == data.sku);
 
-                if (missing_details.Any())
+                if (!missing_details.Any())
                 {
                     response.ResponseCode = 405;
                     response.ResponseType = JsonDefaultResponse.EResponseType.Error;
@@ -197,6 +197,15 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     if (order == null)
                     {
+
+                        if (item_master == null)
+                        {
+                            response.ResponseCode = 417;
+                            response.ResponseType = JsonDefaultResponse.EResponseType.Error;
+                            response.ResponseMessage = "No item records";
+
+                            return response;
+                        }
 
                         // Every save below runs inside this scope. Any return before
                         // tran.Complete() disposes the scope and rolls back the a_misc,
