@@ -38,7 +38,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 // break always ends it after one pass.
                 var item_master = dbWeb.a_misc_detail.Where(s => s.a_item_master.Code == details.name
                                                 && s.IsActive).FirstOrDefault();
-                if (item_master == null)
+                if (data.order_date is null)
                 {
                     // When order_date is null the current local time is formatted and parsed
                     // again, so this log line always has a timestamp.
@@ -186,16 +186,17 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 }
             }
 
-            // An empty or null order number is stored as "0", so orders without a number all match
-            // the same existing sales order.
-            if (data.order_no == null || data.order_no == "") data.order_no = "0";
+            // An empty or null order number is stored as "0", and such orders are always created
+            // as new sales orders.
+            bool hasOrderNo = !(data.order_no == null || data.order_no == "");
+            if (!hasOrderNo) data.order_no = "0";
             // Finds an existing order through the UDF row with Udf 9 whose DocNo matches order_no.
             // When one is found, the order is updated instead of created.
-            var so = dbWeb.a_salesorder.Where(x => x.a_salesorder_udfs_detail.Any(y => y.DocNo.ToString() == data.order_no && y.Udf == 9) && x.IsActive == true).FirstOrDefault();
+            var so = hasOrderNo ? dbWeb.a_salesorder.Where(x => x.a_salesorder_udfs_detail.Any(y => y.DocNo.ToString() == data.order_no && y.Udf == 9) && x.IsActive == true).FirstOrDefault() : null;
             // Company 31 uses federal tax code "30", and every other company uses "19".
             string federalTaxCode = compId == 31 ? "30" : "19";
-            // order_date is parsed with no fallback here, so a null value throws at this line,
-            // even though the check above allowed for it.
+            // order_date is parsed with no fallback here; a null value is already rejected by
+            // the check above.
             DateTime orderDate = DateTime.Parse(data.order_date);
             if (so == null)
             {
