@@ -112,9 +112,9 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                                     if (!itemMaster)
                                     {
-                                        // The returned count is discarded here, so the update step
-                                        // does not see a failure from CreateItemMaster.
-                                        await CreateItemMaster(compId, userId, context, result, errCount, details.name);
+                                        // CreateItemMaster returns the updated count, so a failure
+                                        // there blocks the update.
+                                        errCount = (await CreateItemMaster(compId, userId, context, result, errCount, details.name)).Item2;
                                     }
                                 }
                             }
