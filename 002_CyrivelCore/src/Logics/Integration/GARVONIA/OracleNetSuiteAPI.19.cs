@@ -143,10 +143,10 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         _db.Entry(vra).State = EntityState.Modified;
                         await _db.SaveChangesAsync();
 
-                        // Deactivates existing lines whose item code and quantity both match a
-                        // payload line. Lines matched by code in the next loop are set active
-                        // again.
-                        foreach (var item in vra.a_misc_detail.Where(s => data.items.Any(x => x.name == s.a_item_master.Code && x.qty == s.Qty)).ToList())
+                        // Deactivates existing lines whose item code and quantity do not both
+                        // match a payload line. Lines matched by code in the next loop are set
+                        // active again.
+                        foreach (var item in vra.a_misc_detail.Where(s => !data.items.Any(x => x.name == s.a_item_master.Code && x.qty == s.Qty)).ToList())
                         {
                             item.IsActive = false;
                             item.DeactivatedBy = userId;
