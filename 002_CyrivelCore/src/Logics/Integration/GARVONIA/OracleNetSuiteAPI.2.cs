@@ -281,7 +281,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                         order.IsPutaway = true;
                         order.PutawayDate = PutawayDate;
-                        order.PutawayBy = userId;
+                        order.PutawayBy = PutawayBy;
                     }
 
                     // Marks the whole entity as modified, so all of its columns are written, not
