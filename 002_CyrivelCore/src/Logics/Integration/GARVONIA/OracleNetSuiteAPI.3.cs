@@ -270,8 +270,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 var error = 0;
 
                 // The validation is an else-if chain, so only the first failing branch runs. When
-                // so_type is "Internal", the Ref No length and empty-items branches are not part
-                // of that path.
+                // so_type is "Internal", the location branch is taken only when a location is
+                // missing; otherwise the remaining checks follow.
                 if (string.IsNullOrEmpty(data.ns_soid))
                 {
                     resp.Success = false;
@@ -279,7 +279,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     goto skip;
                 }
-                else if (data.so_type == "Internal")
+                else if (data.so_type == "Internal" && (string.IsNullOrEmpty(data.from_location) || string.IsNullOrEmpty(data.to_location)))
                 {
                     if (string.IsNullOrEmpty(data.from_location))
                     {
@@ -547,8 +547,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
             {
                 var error = 0;
 
-                // Validation runs as a single else-if chain. For "Internal" orders, only the
-                // location checks in this chain apply.
+                // Validation runs as a single else-if chain. For "Internal" orders, the location
+                // branch is taken only when a location is missing.
                 if (string.IsNullOrEmpty(data.ns_soid))
                 {
                     resp.Success = false;
@@ -556,7 +556,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     goto skip;
                 }
-                else if (data.so_type == "Internal")
+                else if (data.so_type == "Internal" && (string.IsNullOrEmpty(data.from_location) || string.IsNullOrEmpty(data.to_location)))
                 {
                     if (string.IsNullOrEmpty(data.from_location))
                     {
@@ -1255,8 +1255,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     bool any_from_warehouse = await db.a_warehouse.AnyAsync(x => x.Code == data.from_location && x.IsActive);
                     bool any_to_warehouse = await db.a_warehouse.AnyAsync(x => x.Code == data.to_location && x.IsActive);
 
-                    // Warehouse failures are only counted. Execution continues past the chain to
-                    // the order creation below, because error is not checked afterwards.
+                    // Warehouse failures are counted here and checked after the chain, before the
+                    // order creation below.
                     if (!any_from_warehouse)
                     {
                         resp.Success = false;
@@ -1322,6 +1322,9 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                    
                 }
 
+                if (error != 0)
+                    goto skip;
+
                 a_warehouse warehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.from_location && x.IsActive);
                 a_warehouse targetWarehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.to_location && x.IsActive);
 
@@ -1329,8 +1332,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                 try
                 {
-                    // DocType is DeliveryOrder. The picking conditions below test only SalesOrder
-                    // and TransferOrder, so they do not match this type.
+                    // DocType is DeliveryOrder. The picking conditions below test DeliveryOrder
+                    // and TransferOrder, so they match this type.
                     string orderType = ReservationOrderType.DeliveryOrder.ToString();
 
                     // Save the order
@@ -1356,9 +1359,9 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     //Create Picking Order
                     a_picking picking_order = new a_picking();
-                    // The picking header is saved only when DocType is SalesOrder or
+                    // The picking header is saved only when DocType is DeliveryOrder or
                     // TransferOrder. Otherwise picking_order remains an unsaved new instance.
-                    if (order.DocType == ReservationOrderType.SalesOrder.ToString() ||
+                    if (order.DocType == ReservationOrderType.DeliveryOrder.ToString() ||
                         order.DocType == ReservationOrderType.TransferOrder.ToString())
                     {
                         picking_order.WarehouseId = order.WarehouseId;
@@ -1406,7 +1409,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                         // save picking order
 
-                        if (( order.DocType == ReservationOrderType.SalesOrder.ToString() ||
+                        if (( order.DocType == ReservationOrderType.DeliveryOrder.ToString() ||
                        order.DocType == ReservationOrderType.TransferOrder.ToString()) && picking_order != null)
                         {
                             a_picking_detail p = new a_picking_detail();
