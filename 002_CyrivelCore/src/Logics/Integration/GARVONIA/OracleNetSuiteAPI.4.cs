@@ -137,6 +137,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 // sales order that was matched there.
                 var item = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.sales_order && s.IsActive && !s.IsTransfer);
 
+                var transaction = db.Database.BeginTransaction();
                 try
                 {
                     var order = new a_misc();
@@ -151,8 +152,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     db.a_misc.Add(order);
                     // The header is saved first so that MiscId is filled in before the detail line
-                    // points to it. If saving the detail then fails, the header stays stored
-                    // without any lines.
+                    // points to it. If saving the detail then fails, the header save is rolled
+                    // back with the transaction.
                     await db.SaveChangesAsync();
 
                     var item_master = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == data.sku && x.IsActive);
@@ -173,6 +174,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     db.a_misc_detail.Add(details);
 
                     await db.SaveChangesAsync();
+                    transaction.Commit();
 
                     resp.Success = true;
                     resp.Message = "Work Order {" + order_number + "} created successfully!";
@@ -180,6 +182,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 }
                 catch (Exception e)
                 {
+                    transaction.Rollback();
                     resp.Success = false;
                     resp.Message = "Work Order {" + order_number + "} hit an exception error - " + LogHelper.GetExceptionMessage(e);
                     return resp;
@@ -399,6 +402,12 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 {
                     resp.Success = false;
                     resp.Message = "Error!  Customer cannot be empty!";
+                    error++;
+                }
+                else if (string.IsNullOrEmpty(data.ns_raid))
+                {
+                    resp.Success = false;
+                    resp.Message = "Error!  Customer Return Ref No cannot be empty!";
                     error++;
                 }
                 else if (data.ns_raid.Length > 50)
