@@ -47,6 +47,12 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     resp.Message = "Error!  Vendor Return Ref No cannot be more than 50 characters!";
                     error += 1;
                 }
+                else if (await db.a_misc.AnyAsync(x => x.Type == "VR" && x.RefNo == data.ns_vraid && x.IsActive))
+                {
+                    resp.Success = false;
+                    resp.Message = "Error!  Vendor Return {" + data.ns_vraid + "} already exists in system!";
+                    error += 1;
+                }
                 else if (data.items.Count == 0)
                 {
                     resp.Success = false;
@@ -103,7 +109,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             {
                                 // Creates the missing SKU together with a base "Package" unit, so
                                 // the detail loop below can find an active unit for every line.
-                                await CreateItemMaster(compId, userId, db, resp, error, details.name);
+                                error = (await CreateItemMaster(compId, userId, db, resp, error, details.name)).Item2;
                             }
                         }
                     }
@@ -126,6 +132,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     var vendor = await db.a_vendor.FirstOrDefaultAsync(x => x.Code == data.vendor && x.IsActive);
 
                     var order_number = data.ns_vraid;
+                    var transaction = db.Database.BeginTransaction();
 
                     try
                     {
@@ -179,14 +186,15 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             };
 
                             db.a_misc_detail.Add(item_details);
-                            // Each line is saved on its own. If a later line throws, the header
-                            // and the earlier lines stay stored, and the inner catch reports the
-                            // exception message.
+                            // Each line is saved on its own inside the transaction. If a later line
+                            // throws, the inner catch rolls back the header and the earlier lines
+                            // and reports the exception message.
                             await db.SaveChangesAsync();
 
                             counter++;
                         }
 
+                        transaction.Commit();
                         resp.Success = true;
                         resp.Message = "Vendor Return {" + order_number + "} created successfully!";
                         return resp;
@@ -195,6 +203,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     }
                     catch (Exception ex)
                     {
+                        transaction.Rollback();
                         resp.Success = false;
                         resp.Message = "Vendor Return {" + order_number + "} hit an exception error - " + ex.GetExceptionMessage();
                         return resp;
@@ -409,9 +418,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
             {
                 var error = 0;
 
-                // This lookup matches RefNo only and does not filter on Type "VR". The load below
-                // matches the same way.
-                var order_exists = await db.a_misc.AnyAsync(x => x.RefNo == data.ns_vraid && x.IsActive);
+                // This lookup matches RefNo and Type "VR". The load below matches the same way.
+                var order_exists = await db.a_misc.AnyAsync(x => x.Type == "VR" && x.RefNo == data.ns_vraid && x.IsActive);
 
                 if (order_exists == false)
                 {
@@ -487,15 +495,16 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 }
                 else // if pass validation
                 {
-                    var warehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.location && x.IsActive);
+                    var warehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.location && x.IsActive && x.a_entity.Code == data.subsidiary);
                     var vendor = await db.a_vendor.FirstOrDefaultAsync(x => x.Code == data.vendor && x.IsActive);
 
                     var order_number = data.ns_vraid;
+                    var transaction = db.Database.BeginTransaction();
 
                     try
                     {
 
-                        a_misc order = await db.a_misc.FirstOrDefaultAsync(x => x.RefNo == data.ns_vraid && x.IsActive);
+                        a_misc order = await db.a_misc.FirstOrDefaultAsync(x => x.Type == "VR" && x.RefNo == data.ns_vraid && x.IsActive);
                         order.WarehouseId = warehouse.WarehouseId;
                         order.ExternPoNo = data.procurement_id;
                         order.VendorId = vendor.VendorId;
@@ -515,7 +524,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         // quantities on the old lines are not carried over.
                         db.a_misc_detail.RemoveRange(order.a_misc_detail);
 
-                        // One save commits the header changes and the removal of the lines before
+                        // One save writes the header changes and the removal of the lines before
                         // the new lines are added.
                         await db.SaveChangesAsync();
 
@@ -543,14 +552,15 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                 CreatedDate = DateTime.Now
                             };
 
-                            // Same per-line save as in create, so a failure partway leaves only
-                            // some of the new lines stored.
+                            // Same per-line save as in create; a failure partway rolls back the
+                            // whole update.
                             db.a_misc_detail.Add(item_details);
                             await db.SaveChangesAsync();
 
                             counter++;
                         }
 
+                        transaction.Commit();
                         resp.Success = true;
                         resp.Message = "Vendor Return {" + order_number + "} updated successfully!";
                         return resp;
@@ -559,6 +569,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     }
                     catch (Exception ex)
                     {
+                        transaction.Rollback();
                         resp.Success = false;
                         resp.Message = "Vendor Return {" + order_number + "} hit an exception error - " + ex.GetExceptionMessage();
                         return resp;
