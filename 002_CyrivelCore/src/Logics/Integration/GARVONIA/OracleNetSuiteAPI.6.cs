@@ -183,7 +183,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                                         #region //-------------------------------[Create Bin Transaction]-------------------------------
                                         // A null package count is logged as 0.
-                                        var packages = -serial.a_item_serial.Packages != null ? serial.a_item_serial.Packages.Value : 0;
+                                        var packages = serial.a_item_serial.Packages != null ? -serial.a_item_serial.Packages.Value : 0;
 
                                         // The transaction is logged against the staging bin with
                                         // the negated item-serial quantity and the receiving
@@ -214,6 +214,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                     }                                    
                                 }
                             }
+
+                            await db.SaveChangesAsync();
 
                             ret.Success = true;
                             ret.Message = $"Receiving Order {{{order.ReceivingRefNo}}} cancelled successfully!";
