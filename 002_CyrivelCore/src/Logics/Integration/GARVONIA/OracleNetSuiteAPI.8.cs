@@ -159,6 +159,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     string referenceNo = data.ns_poid;
 
+                    DbContextTransaction transaction = entities.Database.BeginTransaction();
                     try
                     {
                         receiving.DocType = ReceivingDocType.PO.ToString();
@@ -170,8 +171,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         receiving.UpdatedDate = DateTime.Now;
                         entities.Entry(receiving).State = EntityState.Modified;
 
-                        // Header changes are saved before line changes, so they persist even if a
-                        // later step throws.
+                        // Header changes are saved before line changes, and are rolled back if a
+                        // later step throws before the commit.
                         await entities.SaveChangesAsync();
 
                         // Every line named in the request is deactivated first, then reactivated
@@ -275,6 +276,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                         entities.Entry(receiving).State = EntityState.Modified;
                         entities.SaveChanges();
+                        transaction.Commit();
 
                         // total counts lines whose SKU appears anywhere in the request, and actual
                         // counts lines whose line id appears. Stock is posted only when they
@@ -290,17 +292,16 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         {
                             foreach (var item in receiving.a_receiving_detail.Where(x => data.items.Any(y => y.name == x.a_item_master.Code)).ToList())
                             {
-                                // Looked up by code only, without the subsidiary filter used in
-                                // validation.
-                                int locId = entities.a_warehouse.Where(s => s.IsActive && s.Code == data.location).FirstOrDefault().WarehouseId;
+                                // Looked up with the same subsidiary filter as in validation.
+                                int locId = entities.a_warehouse.Where(s => s.IsActive && s.Code == data.location && s.a_entity.Code == data.subsidiary).FirstOrDefault().WarehouseId;
                                 // A line without a UOM falls back to 1.
                                 int uomid = item.ItemUomId ?? 1;
                                 // The first active zone of the warehouse is used. With no active
                                 // zone, FirstOrDefault returns null and .ZoneId throws.
                                 int zone = entities.a_zone.Where(x => x.WarehouseId == locId && x.IsActive).ToList().FirstOrDefault(x => x.IsActive && x.WarehouseId == locId).ZoneId;
-                                // The default is the first active bin in any warehouse. It is
-                                // replaced when a zone here has a receiving staging bin.
-                                int binId = entities.a_bin.FirstOrDefault(x => x.IsActive).BinId;
+                                // The default is the first active bin in an active zone of this
+                                // warehouse. It is replaced when a zone here has a receiving staging bin.
+                                int binId = entities.a_bin.FirstOrDefault(x => x.IsActive && entities.a_zone.Any(z => z.ZoneId == x.ZoneId && z.WarehouseId == locId && z.IsActive)).BinId;
 
                                 //check bin valid
                                 foreach (var activeZone in entities.a_zone.Where(x => x.WarehouseId == locId && x.IsActive).ToList())
@@ -347,6 +348,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         result.Message = "Receiving Order {" + referenceNo + "} hit an exception error - " + LogHelper.GetExceptionMessage(x);
                     }
 
+                    transaction.Dispose();
                     referenceNo = null;
                 }
                 else
