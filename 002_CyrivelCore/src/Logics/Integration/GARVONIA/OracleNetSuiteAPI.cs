@@ -89,7 +89,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                   
                 var options = new RestClientOptions(url)
                 {
-                    ThrowOnAnyError = true,
+                    ThrowOnAnyError = false,
                     MaxTimeout = -1,
                     Authenticator = auth
                 };
@@ -127,8 +127,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     try
                     {
                         // The same request object is sent again on every retry. With
-                        // ThrowOnAnyError set, a transport failure may surface as an exception
-                        // instead of a status code. HttpRequestException ends the loop at once
+                        // ThrowOnAnyError off, error statuses come back as status codes instead
+                        // of exceptions. HttpRequestException ends the loop at once
                         // without a retry, and any other exception is caught by the outer handler.
                         RestResponse restResponse = client.Execute(request);
 
