@@ -331,6 +331,7 @@ namespace Cyrivel.Core.Logics
 					if (istransfertransit != null) { serials = serials.Where(s => s.IsTransferTransit == istransfertransit.Value).ToList(); }
 					if (iswriteofftransit != null) { serials = serials.Where(s => s.IsWriteOffTransit == iswriteofftransit.Value).ToList(); }
 					if (iswriteoff != null) { serials = serials.Where(s => s.IsWriteOff == iswriteoff.Value).ToList(); }
+					if (isloantransit != null) { serials = serials.Where(s => s.IsLoanTransit == isloantransit.Value).ToList(); }
 					if (isactive != null) { serials = serials.Where(s => s.IsActive == isactive.Value).ToList(); }
 					if (offset > 0) { serials = serials.Skip(offset).ToList(); }
 					if (limit > 0) { serials = serials.Take(limit).ToList(); }
@@ -420,9 +421,12 @@ namespace Cyrivel.Core.Logics
 
 					if (isdisposed != null)
 					{
-						// The isdisposed argument is compared against IsApproved. The isapproved
-						// argument is not used anywhere.
 						orderListing = orderListing.Where(x => x.IsApproved == isdisposed).ToList();
+					}
+
+					if (isapproved != null)
+					{
+						orderListing = orderListing.Where(x => x.IsApproved == isapproved).ToList();
 					}
 
 					if (isposted != null)
@@ -513,6 +517,11 @@ namespace Cyrivel.Core.Logics
 						orderListing = orderListing.Where(x => x.IsApproved == isdisposed).ToList();
 					}
 
+					if (isapproved != null)
+					{
+						orderListing = orderListing.Where(x => x.IsApproved == isapproved).ToList();
+					}
+
 					if (isposted != null)
 					{
 						orderListing = orderListing.Where(x => x.IsPosted == isposted).ToList();
@@ -594,7 +603,7 @@ namespace Cyrivel.Core.Logics
 					// A serial qualifies only if it is active and received and carries no pick,
 					// reservation, issue, disposal, write-off or any in-transit flag. The first
 					// serial that fails stops the loop with an error.
-					a_item_serial checkserial = serials.FirstOrDefault(x => x.Serial == serial && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsWriteOff && !x.IsDisposed && !x.IsReserved && !x.IsIssued && !x.IsTransferTransit && !x.IsDisposalTransit && !x.IsWriteOffTransit && !x.IsLoanTransit);
+					a_item_serial checkserial = serials.FirstOrDefault(x => x.Serial == serial && x.a_bin.a_zone.WarehouseId == warehouseId && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsWriteOff && !x.IsDisposed && !x.IsReserved && !x.IsIssued && !x.IsTransferTransit && !x.IsDisposalTransit && !x.IsWriteOffTransit && !x.IsLoanTransit);
 					if (checkserial != null)
 					{
 						checkserial.IsActive = false;
