@@ -79,6 +79,19 @@ namespace Cyrivel.Core.Logics
                                     return response;
                                 }
 
+                                List<a_item_serial> item_serial = new List<a_item_serial>();
+                                foreach (IssuanceSerialsFormat serial in picking.IssuanceSerials)
+                                {
+                                    // Only an active, top-level serial that has been received,
+                                    // reserved and picked but not yet issued is accepted.
+                                    a_item_serial serial_id = db.a_item_serial.FirstOrDefault(x => x.Serial == serial.Serials && x.IsActive && x.IsReceived && x.IsReserved && x.IsPicked && x.IsIssued == false && x.ParentSerialId == null);
+                                    if (serial_id == null)
+                                    {
+                                        error++;
+                                    }
+                                    item_serial.Add(serial_id);
+                                }
+
                                 if (error != 0)
                                 {
                                     response.Success = false;
@@ -86,26 +99,20 @@ namespace Cyrivel.Core.Logics
                                     return response;
                                 }
 
-                                delivery_order = new a_delivery_order
+                                if (delivery_order == null)
                                 {
-                                    OrderId = order.OrderId,
-                                    DeliveryRefNo = data.DeliveryRefNo,
-                                    IsActive = true,
-                                    CreatedBy = userid,
-                                    CreatedDate = DateTime.Now
-                                };
-                                db.a_delivery_order.Add(delivery_order);
-                                // This save is done before the details are added because the
-                                // details need the generated DeliveryOrderId.
-                                await db.SaveChangesAsync();
-
-                                List<a_item_serial> item_serial = new List<a_item_serial>();
-                                foreach (IssuanceSerialsFormat serial in picking.IssuanceSerials)
-                                {
-                                    // Only an active, top-level serial that has been received,
-                                    // reserved and picked but not yet issued is accepted.
-                                    a_item_serial serial_id = db.a_item_serial.FirstOrDefault(x => x.Serial == serial.Serials && x.IsActive && x.IsReceived && x.IsReserved && x.IsPicked && x.IsIssued == false && x.ParentSerialId == null);
-                                    item_serial.Add(serial_id);
+                                    delivery_order = new a_delivery_order
+                                    {
+                                        OrderId = order.OrderId,
+                                        DeliveryRefNo = data.DeliveryRefNo,
+                                        IsActive = true,
+                                        CreatedBy = userid,
+                                        CreatedDate = DateTime.Now
+                                    };
+                                    db.a_delivery_order.Add(delivery_order);
+                                    // This save is done before the details are added because the
+                                    // details need the generated DeliveryOrderId.
+                                    await db.SaveChangesAsync();
                                 }
 
                                 // Picked serials are summed per item master, so each item gets one
@@ -119,13 +126,22 @@ namespace Cyrivel.Core.Logics
                                 });
                                 foreach (var bulk in grouposd)
                                 {
-                                    a_delivery_order_detail details = new a_delivery_order_detail
+                                    a_delivery_order_detail details = await db.a_delivery_order_detail.FirstOrDefaultAsync(x => x.DeliveryOrderId == delivery_order.DeliveryOrderId && x.ItemMasterId == bulk.ItemMaster);
+                                    if (details != null)
                                     {
-                                        DeliveryOrderId = delivery_order.DeliveryOrderId,
-                                        ItemMasterId = bulk.ItemMaster.Value,
-                                        Qty = bulk.Qty
-                                    };
-                                    db.a_delivery_order_detail.Add(details);
+                                        details.Qty = details.Qty + bulk.Qty;
+                                        db.Entry(details).State = EntityState.Modified;
+                                    }
+                                    else
+                                    {
+                                        details = new a_delivery_order_detail
+                                        {
+                                            DeliveryOrderId = delivery_order.DeliveryOrderId,
+                                            ItemMasterId = bulk.ItemMaster.Value,
+                                            Qty = bulk.Qty
+                                        };
+                                        db.a_delivery_order_detail.Add(details);
+                                    }
                                     await db.SaveChangesAsync();
                                 }
 
@@ -194,6 +210,12 @@ namespace Cyrivel.Core.Logics
 
                                 response.Success = true;
                                 response.Message = $"Delivery order {{{data.DeliveryRefNo}}} created successfully!";
+                            }
+                            else
+                            {
+                                response.Success = false;
+                                response.Message = $"Error! {Localization.a_picking_RefNo} {{ { picking.PickingRefNo } }} not found!";
+                                return response;
                             }
                         }
                     }
@@ -519,9 +541,8 @@ namespace Cyrivel.Core.Logics
             JsonDefaultResponse response = new JsonDefaultResponse();
             try
             {
-                // The lookup ignores IsActive, so the first delivery order with this reference is
-                // used.
-                a_delivery_order delivery_order = await db.a_delivery_order.FirstOrDefaultAsync(s => s.DeliveryRefNo == data.DeliveryRefNo);
+                // An active delivery order with this reference is preferred over inactive ones.
+                a_delivery_order delivery_order = await db.a_delivery_order.Where(s => s.DeliveryRefNo == data.DeliveryRefNo).OrderByDescending(s => s.IsActive).FirstOrDefaultAsync();
                 if (delivery_order != null)
                 {
                     if (delivery_order.IsIssued)
@@ -638,7 +659,7 @@ namespace Cyrivel.Core.Logics
 
             try
             {
-                a_delivery_order delivery_order = await db.a_delivery_order.FirstOrDefaultAsync(s => s.DeliveryRefNo == data.DeliveryRefNo);
+                a_delivery_order delivery_order = await db.a_delivery_order.Where(s => s.DeliveryRefNo == data.DeliveryRefNo).OrderByDescending(s => s.IsActive).FirstOrDefaultAsync();
                 if (delivery_order != null)
                 {
                     // Only an issued delivery order can have its issuance cancelled. One not yet
