@@ -90,12 +90,15 @@ namespace Cyrivel.Core.Logics
                             && x.IsTransferTransit == false
                             && x.IsDisposalTransit == false
                             && x.IsWriteOffTransit == false
-                            && x.IsLoanTransit == false);
+                            && x.IsLoanTransit == false
+                            && x.a_bin.a_zone.WarehouseId == warehouseId);
                         if (sn != null)
                         {
                             sn.IsPicked = true;
                             sn.IsIssued = true;
                             sn.IsReceived = false;
+                            var originalBinId = sn.BinId;
+                            var originalZone = sn.a_bin.a_zone;
                             // The flag set (false, false, true) selects the staging bin used for
                             // sold items. A missing bin makes .Value throw, which the catch below
                             // reports, but serials saved earlier in this loop stay saved.
@@ -109,10 +112,10 @@ namespace Cyrivel.Core.Logics
                             // Totals fall by the serial's quantity at every level. For example,
                             // Qty 5 subtracts 5 from the warehouse, bin, zone and company item
                             // totals.
-                            InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
-                            InventoryHelper.UpdateBinSummary(sn.BinId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
-                            InventoryHelper.UpdateZoneSummary(sn.a_bin.a_zone.ZoneId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
-                            InventoryHelper.UpdateItemMasterSummary(sn.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
+                            InventoryHelper.UpdateWarehouseSummary(originalZone.WarehouseId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
+                            InventoryHelper.UpdateBinSummary(originalBinId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
+                            InventoryHelper.UpdateZoneSummary(originalZone.ZoneId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
+                            InventoryHelper.UpdateItemMasterSummary(originalZone.a_warehouse.a_entity.a_entity_group.CompanyId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
 
                             // The package count is sent only for pallets; plain serials send 0.
                             // The serial id is passed both as the item and as the reference.
@@ -288,28 +291,35 @@ namespace Cyrivel.Core.Logics
         /// </summary>
         private async static void UpdatePallet(long serialId, bool IsReturn, int binId)
         {
-            var db = new CyrivelDataEntities();
-            // All serials are loaded, then filtered on ParentSerialId in memory. A pallet with no
-            // children does nothing.
-            List<a_item_serial> childSerials = (await db.a_item_serial.ToListAsync()).Where(x => x.ParentSerialId == serialId).ToList();
-
-            foreach (a_item_serial childSerial in childSerials)
+            try
             {
-                childSerial.IsPicked = IsReturn ? false : true;
-                childSerial.IsIssued = IsReturn ? false : true;
-                childSerial.IsReceived = IsReturn ? true : false;
-                childSerial.BinId = binId;
-                db.Entry(childSerial).State = EntityState.Modified;
-                // Each child is saved before its own children are handled, so a failure partway
-                // leaves the earlier children moved.
-                await db.SaveChangesAsync();
+                var db = new CyrivelDataEntities();
+                // All serials are loaded, then filtered on ParentSerialId in memory. A pallet with no
+                // children does nothing.
+                List<a_item_serial> childSerials = (await db.a_item_serial.ToListAsync()).Where(x => x.ParentSerialId == serialId).ToList();
 
-                // Nested pallets recurse, so the whole tree under the top pallet ends up in the
-                // same bin. The recursive call is not awaited either.
-                if (childSerial.IsPallet)
+                foreach (a_item_serial childSerial in childSerials)
                 {
-                    UpdatePallet(childSerial.ItemSerialId, IsReturn, binId);
+                    childSerial.IsPicked = IsReturn ? false : true;
+                    childSerial.IsIssued = IsReturn ? false : true;
+                    childSerial.IsReceived = IsReturn ? true : false;
+                    childSerial.BinId = binId;
+                    db.Entry(childSerial).State = EntityState.Modified;
+                    // Each child is saved before its own children are handled, so a failure partway
+                    // leaves the earlier children moved.
+                    await db.SaveChangesAsync();
+
+                    // Nested pallets recurse, so the whole tree under the top pallet ends up in the
+                    // same bin. The recursive call is not awaited either.
+                    if (childSerial.IsPallet)
+                    {
+                        UpdatePallet(childSerial.ItemSerialId, IsReturn, binId);
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.TraceError(LogHelper.GetExceptionMessage(ex));
             }
         }
 
