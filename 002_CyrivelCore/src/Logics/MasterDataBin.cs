@@ -166,7 +166,7 @@ namespace Cyrivel.Core.Logics
             // The connection is opened by the Dapper queries below, inside the scope, so it
             // enlists in the ambient transaction that the bulk merge also uses.
             using (var connection = new CyrivelDataEntities().Database.Connection)
-            using (var scope = new TransactionScope())
+            using (var scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
             using (var context = new DapperPlusContext(connection))
             {
                 // BinId is the identity key, so inserted rows get their database-generated ids and
@@ -175,7 +175,7 @@ namespace Cyrivel.Core.Logics
                         .Identity(bin => bin.BinId);
 
                 var sqlZone = "SELECT * FROM a_zone WHERE Code IN @zoneCode and IsActive";
-                var existingZone = await connection.QueryAsync<a_zone>(sqlZone, new { zoneCode = data.Select(x => x.Zone).Distinct().ToList() });
+                var existingZone = await connection.QueryAsync<a_zone>(sqlZone, new { zoneCode = data.Select(x => x.Zone).Concat(new[] { "DEFAULT" }).Distinct().ToList() });
 
                 var sql = "SELECT * FROM a_bin WHERE Code IN @binCode and IsActive";
                 var chkRecords = await connection.QueryAsync<a_bin>(sql, new { binCode = data.Select(x => x.Code).Distinct().ToList() });
@@ -365,36 +365,38 @@ namespace Cyrivel.Core.Logics
                 var bin = await db.a_bin.FirstOrDefaultAsync(s => s.Code == data.Code && s.IsActive == true && s.a_zone.Code == data.Zone && s.a_zone.a_warehouse.Code == data.Warehouse && s.a_zone.a_warehouse.a_entity.Code == data.Entity);
                 if (bin != null)
                 {
-                    // When a staging conflict is found, the error message is set, but the method
-                    // does not return. The update still runs, and it overwrites Success and
-                    // Message with a success result.
+                    // When a staging conflict is found, the error message is set and the method
+                    // returns without updating.
                     if (data.Staging == StagingType.Receiving)
                     {
-                        // This check does not exclude the bin being updated, so re-saving the
-                        // current staging bin with its own role also counts as a conflict.
-                        if (await db.a_bin.AnyAsync(x => x.IsReceivingStaging == true && x.IsActive == true && x.a_zone.a_warehouse.Code == data.Warehouse && x.a_zone.a_warehouse.a_entity.Code == data.Entity))
+                        // This check excludes the bin being updated, so re-saving the current
+                        // staging bin with its own role is not a conflict.
+                        if (await db.a_bin.AnyAsync(x => x.IsReceivingStaging == true && x.IsActive == true && x.BinId != bin.BinId && x.a_zone.a_warehouse.Code == data.Warehouse && x.a_zone.a_warehouse.a_entity.Code == data.Entity))
                         {
                             response.Success = false;
                             response.Message = "Error! There is a receiving staging " + Localization.a_bin_Code + " in " + Localization.a_warehouse_Code + " {" + bin.a_zone.a_warehouse.Code + "} !";
+                            return response;
                         }                    
                     }
                     else if (data.Staging == StagingType.Picking)
                     {
-                        if (await db.a_bin.AnyAsync(x => x.IsPickingStaging == true && x.IsActive == true && x.a_zone.a_warehouse.Code == data.Warehouse && x.a_zone.a_warehouse.a_entity.Code == data.Entity))
+                        if (await db.a_bin.AnyAsync(x => x.IsPickingStaging == true && x.IsActive == true && x.BinId != bin.BinId && x.a_zone.a_warehouse.Code == data.Warehouse && x.a_zone.a_warehouse.a_entity.Code == data.Entity))
                         {
                             response.Success = false;
                             response.Message = "Error! There is a picking staging " + Localization.a_bin_Code + " in " + Localization.a_warehouse_Code + " {" + bin.a_zone.a_warehouse.Code + "} !";
+                            return response;
                         }
                     }
                     else if (data.Staging == StagingType.Issuance)
                     {
-                        if (await db.a_bin.AnyAsync(x => x.IsIssuanceStaging == true && x.IsActive == true && x.a_zone.a_warehouse.Code == data.Warehouse && x.a_zone.a_warehouse.a_entity.Code == data.Entity))
+                        if (await db.a_bin.AnyAsync(x => x.IsIssuanceStaging == true && x.IsActive == true && x.BinId != bin.BinId && x.a_zone.a_warehouse.Code == data.Warehouse && x.a_zone.a_warehouse.a_entity.Code == data.Entity))
                         {
                             response.Success = false;
                             response.Message = "Error! There is an issuance staging " + Localization.a_bin_Code + " in " + Localization.a_warehouse_Code + " {" + bin.a_zone.a_warehouse.Code + "} !";
+                            return response;
                         }
                     }
-                    else if (!string.IsNullOrEmpty(data.NewCode))
+                    if (!string.IsNullOrEmpty(data.NewCode))
                     {
                         // The uniqueness of a new code is scoped to the same zone, warehouse and
                         // entity. The same code may exist in another zone.
