@@ -210,7 +210,7 @@ namespace Cyrivel.Core.Logics
                             Description = item_master.Description,
                             ItemBrand = item_master.a_item_brand.Code,
                             ItemGroup = item_master.a_item_group.Code,
-                            ItemUOM = itemUOM.Code,
+                            ItemUOM = itemUOM != null ? itemUOM.Code : string.Empty,
                             IsActive = item_master.IsActive,
                             CreatedBy = item_master.a_user.Username,
                             CreatedDate = item_master.CreatedDate.ToString("dd-MM-yyyy HH:mm:ss"),
@@ -1050,10 +1050,20 @@ namespace Cyrivel.Core.Logics
             {
                 using (DbConnection connection = new CyrivelDataEntities().Database.Connection)
                 {
-                    // This global mapping has no Ignore or AfterAction, so it replaces the one set
-                    // by CreateIMS for a_item_master in this process.
+                    // This global mapping is the same as the one set by CreateIMS for
+                    // a_item_master, so registering it here does not change that mapping.
                     DapperPlusManager.Entity<a_item_master>()
-                            .Identity(item => item.ItemMasterId);
+                            .Identity(item => item.ItemMasterId)
+                            .Ignore(item => item.a_item_uom)
+                            .AfterAction(((Z.Dapper.Plus.DapperPlusActionKind ActionType, a_item_master itemMaster)
+                                => {
+                                            if (ActionType == Z.Dapper.Plus.DapperPlusActionKind.Insert ||
+                                                    ActionType == Z.Dapper.Plus.DapperPlusActionKind.Merge)
+                                        {
+                                            itemMaster.a_item_uom.ToList().ForEach(itemUOM => itemUOM.ItemMasterId = itemMaster.ItemMasterId);
+                                        }
+                                })
+                            );
                     var sql = @"SELECT * FROM a_item_master WHERE IntegrationKey IN @integrationKey";
                     IEnumerable<a_item_master> existingItem = await connection.QueryAsync<a_item_master>(sql, new { integrationKey = data.Select(x => x.IntegrationKey).Distinct().ToList() });
 
