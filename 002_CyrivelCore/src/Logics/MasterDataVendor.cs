@@ -300,7 +300,7 @@ namespace Cyrivel.Core.Logics
             using (var conn = getconn.Database.Connection)
             {
 
-                using (var scope = new System.Transactions.TransactionScope())
+                using (var scope = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled))
                 {
                     using (var context = new DapperPlusContext(conn))
                     {
@@ -333,9 +333,9 @@ namespace Cyrivel.Core.Logics
                                     record.Description = "DEFAULT";
                                 }
 
-                                // A code repeated within the import matches nothing in the
-                                // prefetched rows, so each repeat is queued as a separate insert.
-                                var get_data = datas1.FirstOrDefault(x => x.Code == record.Code);
+                                // A code repeated within the import reuses the row already
+                                // queued for it, so the last description wins.
+                                var get_data = datas1.FirstOrDefault(x => x.Code == record.Code) ?? list.FirstOrDefault(x => x.Code == record.Code);
 
                                 if (get_data == null)
                                 {
@@ -362,7 +362,8 @@ namespace Cyrivel.Core.Logics
                                         get_data.UpdatedBy = userid;
                                         get_data.UpdatedDate = DateTime.Now;
 
-                                        list.Add(get_data);
+                                        if (!list.Contains(get_data))
+                                            list.Add(get_data);
                                     }
                                 }
                             }
