@@ -73,10 +73,9 @@ namespace Cyrivel.Core.Logics
                             }
                             else
                             {
-                                // Every serial on the detail is released, including ones already
-                                // inactive, so their Qty is subtracted again from PickedQty on
-                                // both the detail and the order detail.
-                                foreach (var serial in details.a_picking_serial)
+                                // Every active serial on the detail is released, and its Qty is
+                                // subtracted from PickedQty on both the detail and the order detail.
+                                foreach (var serial in details.a_picking_serial.Where(x => x.IsActive).ToList())
                                 {
                                     details.PickedQty -= serial.Qty;
                                     db.Entry(details).State = System.Data.Entity.EntityState.Modified;
@@ -104,13 +103,16 @@ namespace Cyrivel.Core.Logics
                                 }
 
                                 // Picked flags are set only when every line is fully picked, and
-                                // they are never cleared here, so a picking or order stays marked
-                                // picked after quantity is taken off.
+                                // cleared otherwise.
                                 if (picking.a_picking_detail.All(x => x.PickedQty == x.Qty))
                                 {
                                     picking.IsPicked = true;
                                     picking.PickedBy = userid;
                                     picking.PickedDate = DateTime.Now;
+                                }
+                                else
+                                {
+                                    picking.IsPicked = false;
                                 }
                                 db.Entry(picking).State = System.Data.Entity.EntityState.Modified;
 
@@ -120,6 +122,10 @@ namespace Cyrivel.Core.Logics
                                     order.IsPicked = true;
                                     order.PickedBy = userid;
                                     order.PickedDate = DateTime.Now;
+                                }
+                                else
+                                {
+                                    order.IsPicked = false;
                                 }
                                 db.Entry(order).State = System.Data.Entity.EntityState.Modified;
 
