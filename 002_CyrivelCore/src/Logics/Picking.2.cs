@@ -84,9 +84,9 @@ namespace Cyrivel.Core.Logics
 
                 #region SELECT EXISTING WAREHOUSE
 
-                // Warehouses are matched on any active entity in the batch, not the entity of each
-                // order. Lookups further down match on Code only.
-                var existingWarehouse = await connection.QueryAsync<a_warehouse>("SELECT WarehouseId, Code FROM a_warehouse WHERE Code IN @warehouse AND EntityId IN @entityId AND IsActive",
+                // Warehouses are loaded for any active entity in the batch. Lookups further down
+                // match on Code and the order's own entity.
+                var existingWarehouse = await connection.QueryAsync<a_warehouse>("SELECT WarehouseId, Code, EntityId FROM a_warehouse WHERE Code IN @warehouse AND EntityId IN @entityId AND IsActive",
                     new
                     {
                         warehouse = data.Select(x => x.Warehouse).Distinct().ToList(),
@@ -101,7 +101,7 @@ namespace Cyrivel.Core.Logics
                 var existingCustomer = await connection.QueryAsync<a_customer>("SELECT CustomerId, Code FROM a_customer WHERE Code IN @customer AND IsActive",
                     new
                     {
-                        customer = data.Select(x => x.Customer).Distinct().ToList()
+                        customer = new[] { "DEFAULT" }.Concat(data.Select(x => x.Customer)).Distinct().ToList()
                     }
                 );
 
@@ -196,16 +196,15 @@ namespace Cyrivel.Core.Logics
                     var etyCheck = string.IsNullOrEmpty(order.Entity);
                     var ctmCheck = string.IsNullOrEmpty(order.Customer);
 
-                    // Only PORefNo is compared here. Two incoming orders that share an integration
-                    // key but differ in ship remark will match the same loaded order.
-                    var existOrder = existingOrder.FirstOrDefault(x => x.PORefNo == order.IntegrationKey.ToString());
+                    // PORefNo and ShipRemark are both compared here, as in the query above.
+                    var existOrder = existingOrder.FirstOrDefault(x => x.PORefNo == order.IntegrationKey.ToString() && x.ShipRemark == order.ShipRemark);
 
                     // An order with no warehouse or entity is skipped without any message. So is
                     // one whose warehouse or customer is not found.
                     if (!whCheck && !etyCheck)
                     {
                         // if warehouse code is exist
-                        var existWarehouse = existingWarehouse.FirstOrDefault(x => x.Code == order.Warehouse);
+                        var existWarehouse = existingWarehouse.FirstOrDefault(x => x.Code == order.Warehouse && existingEntity.Any(e => e.Code == order.Entity && e.EntityId == x.EntityId));
                         if (existWarehouse != null)
                         {
                             warehouseId = existWarehouse.WarehouseId;
@@ -281,21 +280,22 @@ namespace Cyrivel.Core.Logics
                                                         {
                                                             itemMasterId = existItem.ItemMasterId;
 
-                                                            // A line is added only when the item has a base UOM.
+                                                            // A line is added only when the item has a base UOM
+                                                            // and the sent UOM is found for it.
                                                             // The line is stored in base units, with the
                                                             // quantity scaled by the multiplier of the UOM it
                                                             // was sent in.
                                                             var baseUom = existItemUOM.FirstOrDefault(x => x.ItemMasterId == itemMasterId && x.IsBase);
+                                                            var sentUom = existItemUOM.FirstOrDefault(x => x.Code == detail.ItemUOM && x.ItemMasterId == itemMasterId);
                                                             decimal multiplier = 1;
-                                                            if (baseUom != null)
+                                                            if (baseUom != null && sentUom != null)
                                                             {
                                                                 itemUomId = baseUom.ItemUomId;
 
                                                                 // This example shows the conversion: 3 of a UOM with
-                                                                // multiplier 12 is stored as Qty 36. If the sent UOM
-                                                                // code is not found for the item, FirstOrDefault
-                                                                // returns null and this line throws.
-                                                                multiplier = existItemUOM.FirstOrDefault(x => x.Code == detail.ItemUOM && x.ItemMasterId == itemMasterId).Multiplier;
+                                                                // multiplier 12 is stored as Qty 36. A line whose sent
+                                                                // UOM code is not found for the item is skipped.
+                                                                multiplier = sentUom.Multiplier;
 
                                                                 var orderDetail = new a_order_detail()
                                                                 {
@@ -440,10 +440,10 @@ namespace Cyrivel.Core.Logics
                                                         if (expoRemarkChecker1)
                                                         {
                                                             itemMasterId = detailItem.ItemMasterId;
-                                                            // Unlike a new order, a line added to an existing
-                                                            // order keeps the UOM it was sent in, not the base
-                                                            // UOM. Its Qty is still multiplied, though.
-                                                            itemUomId = itemuom.ItemUomId;
+                                                            // As for a new order, a line added to an existing
+                                                            // order is stored in the base UOM, with its Qty
+                                                            // multiplied.
+                                                            itemUomId = existItemUOM.FirstOrDefault(x => x.ItemMasterId == itemMasterId && x.IsBase)?.ItemUomId ?? itemuom.ItemUomId;
                                                             var multiplier = existItemUOM.FirstOrDefault(x => x.Code == detail.ItemUOM && x.ItemMasterId == itemMasterId).Multiplier;
                                                             var orderDetail = new a_order_detail()
                                                             {
@@ -474,7 +474,7 @@ namespace Cyrivel.Core.Logics
                                                 else
                                                 {
                                                     itemMasterId = detailItem.ItemMasterId;
-                                                    itemUomId = itemuom.ItemUomId;
+                                                    itemUomId = existItemUOM.FirstOrDefault(x => x.ItemMasterId == itemMasterId && x.IsBase)?.ItemUomId ?? itemuom.ItemUomId;
                                                     bool goingUpdateSame = false;
                                                     bool goingUpdateTrue = false;
                                                     var multiplier = existItemUOM.FirstOrDefault(x => x.Code == detail.ItemUOM && x.ItemMasterId == itemMasterId).Multiplier;
@@ -568,19 +568,18 @@ namespace Cyrivel.Core.Logics
                                                         goingUpdateTrue = true;
                                                     }
 
-                                                    // This compares the incoming quantity, still in sent
-                                                    // units, with the stored Qty, which is already
-                                                    // multiplied. With a multiplier other than 1, a line
-                                                    // is rewritten on every import.
-                                                    if (sameDetail.Qty != detail.Quantity)
+                                                    // This compares the incoming quantity, converted to
+                                                    // base units, with the stored Qty, which is already
+                                                    // multiplied.
+                                                    if (sameDetail.Qty != detail.Quantity * multiplier)
                                                     {
                                                         // Once some quantity is issued, Qty changes only if
-                                                        // the new raw quantity exceeds the issued amount. If
+                                                        // the new base quantity exceeds the issued amount. If
                                                         // not, the stored value is kept.
                                                         if (sameDetail.IssuedQty > 0)
                                                         {
-                                                            sameDetail.Qty = detail.Quantity > sameDetail.IssuedQty ? detail.Quantity * multiplier : sameDetail.Qty;
-                                                            existOrder.a_picking.FirstOrDefault(x => x.OrderId == existOrder.OrderId).a_picking_detail.FirstOrDefault(x => x.OrderDetailId == sameDetail.OrderDetailId).Qty = detail.Quantity > sameDetail.IssuedQty ? detail.Quantity * multiplier : sameDetail.Qty;
+                                                            sameDetail.Qty = detail.Quantity * multiplier > sameDetail.IssuedQty ? detail.Quantity * multiplier : sameDetail.Qty;
+                                                            existOrder.a_picking.FirstOrDefault(x => x.OrderId == existOrder.OrderId).a_picking_detail.FirstOrDefault(x => x.OrderDetailId == sameDetail.OrderDetailId).Qty = detail.Quantity * multiplier > sameDetail.IssuedQty ? detail.Quantity * multiplier : sameDetail.Qty;
                                                         }
                                                         else
                                                         {
