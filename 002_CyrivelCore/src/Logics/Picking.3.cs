@@ -82,6 +82,10 @@ namespace Cyrivel.Core.Logics
                                 }).ToList();
 
                          
+                        var orderIds = pickings.Select(x => x.OrderId).ToList();
+                        List<a_order_detail> orderDetails = (await connection.QueryAsync<a_order_detail>(
+                            "SELECT * FROM a_order_detail WHERE OrderId IN @orderIds", new { orderIds })).ToList();
+
                         List<a_order> updateOrder = new List<a_order>();
                         foreach (ReservationOrderFormat order in data)
                         {
@@ -94,7 +98,7 @@ namespace Cyrivel.Core.Logics
                                 // Only active, uncancelled orders with a total issued quantity of
                                 // zero or less are cancelled. Anything else is left unchanged
                                 // without notice.
-                                if (existOrder.a_order_detail.Select(x => x.IssuedQty).Sum() <= 0 && existOrder.IsActive == true && existOrder.IsCancelled == false)
+                                if (orderDetails.Where(x => x.OrderId == existOrder.OrderId).Select(x => x.IssuedQty).Sum() <= 0 && existOrder.IsActive == true && existOrder.IsCancelled == false)
                                 {
                                     existOrder.IsActive = false;
                                     existOrder.a_picking.FirstOrDefault(x => x.OrderId == existOrder.OrderId).IsActive = false;
