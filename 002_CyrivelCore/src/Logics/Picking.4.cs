@@ -123,7 +123,7 @@ namespace Cyrivel.Core.Logics
                         IsActive = x.IsActive,
                         CreatedBy = x.a_user.Username,
                         CreatedDate = x.CreatedDate.ToString("dd-MM-yyyy HH:mm:ss"),
-                        UpdatedBy = x.UpdatedBy != null ? x.a_user.Username : null,
+                        UpdatedBy = x.UpdatedBy != null ? userListing.Find(y => y.UserId == x.UpdatedBy).Username : null,
                         UpdatedDate = x.UpdatedDate != null ? x.UpdatedDate.Value.ToString("dd-MM-yyyy HH:mm:ss") : null,
                         SupplierSerial = x.IssuedQty > 0m ? 
                                 x.a_picking_detail
@@ -239,9 +239,8 @@ namespace Cyrivel.Core.Logics
                 }
 
 
-                // Only an active order with this RefNo can be updated. The given warehouse and
-                // entity are checked but not compared with the order's own.
-                var order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.RefNo && s.IsActive == true);
+                // Only an active order with this RefNo under the given entity can be updated.
+                var order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.RefNo && s.IsActive == true && s.a_warehouse1.EntityId == entity.EntityId);
                 if (order != null)
                 {
                     // Cancelled is checked before closed, and closed before issued, so an order
