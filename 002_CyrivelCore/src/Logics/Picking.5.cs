@@ -214,10 +214,9 @@ namespace Cyrivel.Core.Logics {
                             return response;
                         }
 
-                        // The new LineNo is the count of all lines plus one. For example, with 3
-                        // existing lines the new line is numbered 4. Deleted lines shrink the
-                        // count, so a number can repeat an existing one.
-                        int lastLineNo = order.a_order_detail.Count();
+                        // The new LineNo is the highest existing LineNo plus one. For example, with
+                        // lines 1, 2 and 4 the new line is numbered 5.
+                        int lastLineNo = order.a_order_detail.Select(x => x.LineNo).DefaultIfEmpty(0).Max();
 
                         var add = new a_order_detail();
 
@@ -230,9 +229,15 @@ namespace Cyrivel.Core.Logics {
                         add.CreatedBy = userid;
                         add.CreatedDate = DateTime.Now;
 
-                        // Order status flags are not recomputed after an add, so an order marked
-                        // reserved or picked stays marked that way with an unfilled new line.
+                        // The new line starts unfilled, so the order can no longer be fully
+                        // reserved, picked or issued to DO.
                         db.a_order_detail.Add(add);
+
+                        order.IsReserved = false;
+                        order.IsPicked = false;
+                        order.IsIssuedDO = false;
+
+                        db.Entry(order).State = EntityState.Modified;
 
                         await db.SaveChangesAsync();
 
