@@ -17,6 +17,7 @@ namespace Cyrivel.Core.Logics
         {
             CyrivelDataEntities db = new CyrivelDataEntities();
             JsonDefaultResponse response = new JsonDefaultResponse();
+            DbContextTransaction transaction = null;
 
             try
             {
@@ -34,7 +35,7 @@ namespace Cyrivel.Core.Logics
                     return response;
                 }
 
-                if (data.Remarks.Length > 100)
+                if (!string.IsNullOrEmpty(data.Remarks) && data.Remarks.Length > 100)
                 {
                     response.Success = false;
                     response.Message = $"Error! {Resources.Localization.a_picking_Remark} cannot be more than 100 characters!";
@@ -88,6 +89,7 @@ namespace Cyrivel.Core.Logics
                         #endregion
 
                         #region Create picking header table
+                        transaction = db.Database.BeginTransaction();
                         picking_order = new a_picking();
                         picking_order.WarehouseId = order.WarehouseId;
                         picking_order.OrderId = order.OrderId;
@@ -202,8 +204,8 @@ namespace Cyrivel.Core.Logics
                                 picking_order_detail.CreatedDate = DateTime.Now;
                                 db.a_picking_detail.Add(picking_order_detail);
                                 // Each detail and its ReservedQty change are saved on their own.
-                                // If a later line fails validation and returns, the header and the
-                                // earlier lines stay in the database.
+                                // If a later line fails validation and returns, the transaction is
+                                // rolled back, so the header and the earlier lines are not kept.
                                 await db.SaveChangesAsync();
 
                                 //update current item qty
@@ -227,6 +229,7 @@ namespace Cyrivel.Core.Logics
                         order.IsReserved = resolve_reserved_qty;
                         db.Entry(order).State = EntityState.Modified;
                         await db.SaveChangesAsync();
+                        transaction.Commit();
 
                         response.Success = true;
                         response.Message = $"{Resources.Localization.a_picking_RefNo} {{{order_number}}} created successfully!";
@@ -247,6 +250,10 @@ namespace Cyrivel.Core.Logics
             {
                 response.Success = false;
                 response.Message = $"{Resources.Localization.a_picking_RefNo} code {{{data.PickingOrderRefNo}}} hit an exception error - {LogHelper.GetExceptionMessage(ex)}";
+            }
+            finally
+            {
+                transaction?.Dispose();
             }
 
             return response;
