@@ -70,6 +70,8 @@ namespace Cyrivel.Core.Logics
                             details.DeactivatedDate = DateTime.Now;
                             db.Entry(details).State = System.Data.Entity.EntityState.Modified;
 
+                            var pickedQty = details.PickedQty;
+
                             // Only active serials are released. ToList loads them first, so the
                             // loop edits entities that are no longer bound to an open query.
                             foreach (var serial in db.a_picking_serial.Where(x => x.PickingDetailId == details.PickingDetailId && x.IsActive).ToList())
@@ -104,10 +106,9 @@ namespace Cyrivel.Core.Logics
                             var orderdetails = db.a_order_detail.FirstOrDefault(x => x.OrderDetailId == details.OrderDetailId && x.IsActive);
                             if (orderdetails.PickedQty != decimal.Zero)
                             {
-                                // This subtracts the detail's PickedQty after the serial loop, so
-                                // only the remainder is taken off the order. Example: detail
-                                // picked 10 by serials, now 0, order PickedQty stays 10.
-                                orderdetails.PickedQty -= details.PickedQty;
+                                // This subtracts the detail's PickedQty as it was before the serial
+                                // loop, so the whole picked quantity is taken off the order.
+                                orderdetails.PickedQty -= pickedQty;
                             }
                             // The closed branch is never taken here because closed pickings are
                             // rejected above, so ReservedQty always drops by the full line Qty.
@@ -126,19 +127,22 @@ namespace Cyrivel.Core.Logics
                         // after the changes above.
                         var order = picking.a_order;
                         var od = picking.a_order.a_order_detail;
-                        // v is computed but not read; IsReserved is set to true whatever it holds.
+                        // IsReserved follows v.
                         var v = od.All(x => x.ReservedQty == x.Qty);
                         var w = od.All(x => x.PickedQty == x.Qty);
                         var issuedDO = od.All(x => x.IssuedDOQty == x.Qty);
                         var y = od.All(x => x.IssuedQty == x.Qty);
-                        order.IsReserved = true;
-                        // The flags are only ever set here, never cleared, so an order already
-                        // marked picked stays marked.
+                        order.IsReserved = v;
+                        // The picked flag is cleared when not every line is fully picked.
                         if (w)
                         {
                             order.IsPicked = true;
                             order.PickedBy = userid;
                             order.PickedDate = DateTime.Now;
+                        }
+                        else
+                        {
+                            order.IsPicked = false;
                         }
                         if (issuedDO)
                         {
