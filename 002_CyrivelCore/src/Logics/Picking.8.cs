@@ -87,10 +87,8 @@ namespace Cyrivel.Core.Logics
 
                     if (data.Type == JsonDataClass.PickingOrderDetailType.Update)
                     {
-                        // This lookup is scoped to the order, not to this pick list, so with
-                        // several pick lists on one order it can return a line from another pick
-                        // list.
-                        var pickingDetails = db.a_picking_detail.FirstOrDefault(x => x.a_order_detail.a_order.OrderId == picking.a_order.OrderId && x.a_order_detail.a_item_master.Code == data.ItemMaster && x.a_order_detail.a_item_uom.Code == data.ItemUOM && x.IsActive);
+                        // This lookup is scoped to this pick list within the order.
+                        var pickingDetails = db.a_picking_detail.FirstOrDefault(x => x.PickingId == picking.PickingId && x.a_order_detail.a_order.OrderId == picking.a_order.OrderId && x.a_order_detail.a_item_master.Code == data.ItemMaster && x.a_order_detail.a_item_uom.Code == data.ItemUOM && x.IsActive);
                         if (pickingDetails != null)
                         {
                             // When the requested quantity is below PickedQty, this branch sets the
@@ -103,16 +101,14 @@ namespace Cyrivel.Core.Logics
                             }
                             else
                             {
-                                List<a_picking_serial> pickingSerial = db.a_picking_serial.Where(x => x.a_picking_detail.a_picking.PickingId == picking.PickingId && x.IsActive == true).ToList();
+                                List<a_picking_serial> pickingSerial = db.a_picking_serial.Where(x => x.a_picking_detail.a_picking.PickingId == picking.PickingId && x.a_picking_detail.OrderDetailId == pickingDetails.OrderDetailId && x.a_picking_detail.IsActive && x.IsActive == true).ToList();
                                 // ToList always returns a list, so the else branch is never
                                 // reached; an empty list sums to 0 and passes the serial check.
                                 if (pickingSerial != null)
                                 {
-                                    // Sum covers every active serial on the whole pick list, not
-                                    // just this line, so the new line quantity is checked against
-                                    // serials picked for all items. Example: serials of 3 and 4 on
-                                    // two different lines give 7, and a request of 5 is refused
-                                    // here.
+                                    // Sum covers the active serials of this line only, so the new
+                                    // line quantity is checked against serials picked for this
+                                    // item and unit.
                                     decimal serialSumQty = pickingSerial.Sum(x => x.Qty);
                                     if (data.Quantity < serialSumQty)
                                     {
@@ -135,14 +131,16 @@ namespace Cyrivel.Core.Logics
 
                                     // These checks read the navigation collection, so the line
                                     // just changed counts with its new Qty. Any inactive lines on
-                                    // the pick list also count. Flags are only ever set to true
-                                    // here and never cleared, so raising a quantity does not undo
-                                    // an earlier picked or issued status.
+                                    // the pick list also count. The picked and DO-issued flags
+                                    // follow these checks, so raising a quantity clears an earlier
+                                    // picked status; the issued flag is only ever set.
                                     var picked = picking.a_picking_detail.All(x => x.PickedQty == x.Qty);
                                     var issueDo = picking.a_picking_detail.All(x => x.IssuedDOQty == x.Qty);
                                     // If this sets IsIssued, later calls for this pick list stop
                                     // at the issued check near the top.
                                     var issued = picking.a_picking_detail.All(x => x.IssuedQty == x.Qty);
+                                    picking.IsPicked = picked;
+                                    picking.IsIssuedDO = issueDo;
                                     if (picked)
                                     {
                                         picking.IsPicked = true;
@@ -166,6 +164,7 @@ namespace Cyrivel.Core.Logics
                                     // The order-level status is worked out the same way over all
                                     // its details, including lines that no other pick list holds.
                                     var order = picking.a_order;
+                                    order.IsReserved = order.a_order_detail.All(x => x.ReservedQty == x.Qty);
                                     var picked2 = order.a_order_detail.All(x => x.PickedQty == x.Qty);
                                     var issueDo2 = order.a_order_detail.All(x => x.IssuedDOQty == x.Qty);
                                     var issued2 = order.a_order_detail.All(x => x.IssuedQty == x.Qty);
@@ -281,11 +280,10 @@ namespace Cyrivel.Core.Logics
                         }
 
                         // FirstOrDefault here has a match, because the Any check above already
-                        // proved an active detail exists for this item and unit. A detail whose
-                        // ReservedQty has reached its Qty cannot receive another picking line.
-                        // Only exact equality is refused; a partly reserved detail still accepts
-                        // any quantity, even one larger than the remainder.
-                        if (picking.a_order.a_order_detail.FirstOrDefault(x => x.a_order.OrderId == picking.a_order.OrderId && x.a_item_master.Code == data.ItemMaster && x.a_item_uom.Code == data.ItemUOM && x.IsActive == true).ReservedQty == picking.a_order.a_order_detail.FirstOrDefault(x => x.a_order.OrderId == picking.a_order.OrderId && x.a_item_master.Code == data.ItemMaster && x.a_item_uom.Code == data.ItemUOM && x.IsActive == true).Qty)
+                        // proved an active detail exists for this item and unit. A detail cannot
+                        // receive a picking line larger than its unreserved remainder, so a fully
+                        // reserved detail accepts none.
+                        if (picking.a_order.a_order_detail.FirstOrDefault(x => x.a_order.OrderId == picking.a_order.OrderId && x.a_item_master.Code == data.ItemMaster && x.a_item_uom.Code == data.ItemUOM && x.IsActive == true).ReservedQty + data.Quantity > picking.a_order.a_order_detail.FirstOrDefault(x => x.a_order.OrderId == picking.a_order.OrderId && x.a_item_master.Code == data.ItemMaster && x.a_item_uom.Code == data.ItemUOM && x.IsActive == true).Qty)
                         {
                             response.Success = false;
                             response.Message = "Error! Reservation details have been fully reserved!";
