@@ -142,7 +142,7 @@ namespace Cyrivel.Core.Logics
 
                     #region 3.2 Account order detail
                     // An order with no lines is refused before anything is saved, because saving
-                    // only happens in the detail loop and below it.
+                    // only happens below the detail loop.
                     if (data.Details != null && data.Details.Count > 0)
                     {
                         // The whole item and UOM tables are loaded once, and each line is matched
@@ -226,7 +226,7 @@ namespace Cyrivel.Core.Logics
                                     CtnNumber = detail.Batch
                                 };
 
-                                db.a_receiving_detail.Add(receivingOrderDetail);
+                                receivingOrder.a_receiving_detail.Add(receivingOrderDetail);
                             }
                             else
                             {
@@ -236,13 +236,10 @@ namespace Cyrivel.Core.Logics
                                 receivingOrderDetail.Qty += detail.Quantity;
                                 receivingOrderDetail.UpdatedBy = userId;
                                 receivingOrderDetail.UpdatedDate = DateTime.Now;
-                                db.Entry(receivingOrderDetail).State = EntityState.Modified;
                             }
 
-                            // Saving inside the loop writes the header together with the first
-                            // line. If a later line fails validation, the method returns with the
-                            // earlier lines already stored.
-                            await db.SaveChangesAsync();
+                            // Lines are kept on the header and written with it by the single save
+                            // below the loop, so a line failing validation leaves nothing stored.
                         }
                     }
                     else
@@ -414,7 +411,7 @@ namespace Cyrivel.Core.Logics
             // back when the scope is disposed.
             using (DbConnection connection = new CyrivelDataEntities().Database.Connection)
             {
-                using (TransactionScope scope = new TransactionScope())
+                using (TransactionScope scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
                 {
                     using (var context = new Z.Dapper.Plus.DapperPlusContext(connection))
                     {
@@ -755,7 +752,7 @@ namespace Cyrivel.Core.Logics
                                                                 }
 
                                                                 // Sync quantity
-                                                                if (existingDetail.Qty != detail.Quantity && detail.Quantity >= existingDetail.GeneratedQty)
+                                                                if (existingDetail.Qty != detail.Quantity * dnUomMulti && detail.Quantity * dnUomMulti >= existingDetail.GeneratedQty)
                                                                 {
                                                                     existingDetail.Qty = detail.Quantity * dnUomMulti;
                                                                     // The order's generated and received flags are
@@ -868,7 +865,7 @@ namespace Cyrivel.Core.Logics
 
                                                         // Find existing detail
                                                         a_receiving_detail existingDetail = existDetailsList.FirstOrDefault(x => x.ItemMasterId == detailItem.ItemMasterId
-                                                        && x.ItemUomId == detailUOM.ItemUomId && x.Qty == detail.Quantity && x.Batch == detail.Batch);
+                                                        && detailUOM != null && x.ItemUomId == detailUOM.ItemUomId && x.Qty == detail.Quantity && x.Batch == detail.Batch);
 
                                                         // Sync data
                                                         if (detailUOM != null && existingDetail == null)
@@ -895,8 +892,8 @@ namespace Cyrivel.Core.Logics
                                                                 else
                                                                 {
                                                                     // With nothing generated yet, the quantity is taken
-                                                                    // as sent, without the UOM multiplier.
-                                                                    foundDetail.Qty = detail.Quantity;
+                                                                    // as sent, in base units by the UOM multiplier.
+                                                                    foundDetail.Qty = detail.Quantity * syncUomMulti;
                                                                 }
 
                                                                 foundDetail.Batch = detail.Batch;
@@ -1089,14 +1086,11 @@ namespace Cyrivel.Core.Logics
                                 };
 
                                 db.a_receiving_detail.Add(receivingOrderDetail);
-                                // Each new line is saved at once, so lines added before a failing
-                                // detail stay stored.
-                                await db.SaveChangesAsync();
+                                // New lines are written by the single save after the loop.
                             }
                             else
                             {
                                 receivingOrderDetail.Qty += detail.Quantity;
-                                db.Entry(receivingOrderDetail).State = EntityState.Modified;
                             }
                         }
 
@@ -1502,6 +1496,7 @@ namespace Cyrivel.Core.Logics
                                         return response;
                                     }
                                     receiving.VendorId = vendor.VendorId;
+                                    receiving.a_vendor = vendor;
                                 }
 
                                 ReceivingViewFormat tagOrder = new ReceivingViewFormat
@@ -2121,7 +2116,7 @@ namespace Cyrivel.Core.Logics
 
             using (DbConnection connection = new CyrivelDataEntities().Database.Connection)
             {
-                using (TransactionScope scope = new TransactionScope())
+                using (TransactionScope scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
                 {
                     using (var context = new Z.Dapper.Plus.DapperPlusContext(connection))
                     {
