@@ -19,6 +19,7 @@ namespace Cyrivel.Core.Logics
         {
             var db = new CyrivelDataEntities();
             var response = new JsonDefaultResponse();
+            DbContextTransaction transaction = null;
 
             try
             {
@@ -85,7 +86,7 @@ namespace Cyrivel.Core.Logics
                     return response;
                 }
 
-                if (data.RefNo.Length > 50)
+                if (!string.IsNullOrEmpty(data.RefNo) && data.RefNo.Length > 50)
                 {
                     response.Success = false;
                     response.Message = "Error! " + Resources.Localization.a_order_RefNo + " cannot be more than 50 characters!";
@@ -140,6 +141,7 @@ namespace Cyrivel.Core.Logics
                     order.IsActive = true;
                     order.CreatedBy = userid;
                     order.CreatedDate = DateTime.Now;
+                    transaction = db.Database.BeginTransaction();
                     db.a_order.Add(order);
                     await db.SaveChangesAsync();
 
@@ -249,6 +251,7 @@ namespace Cyrivel.Core.Logics
                         }
                     }
 
+                    transaction.Commit();
                     response.Success = true;
                     response.Message = Resources.Localization.a_order_RefNo + " {" + order_number + "} created successfully!";
                 }
@@ -262,6 +265,13 @@ namespace Cyrivel.Core.Logics
             {
                 response.Success = false;
                 response.Message = Resources.Localization.a_order_RefNo + " code {" + data.RefNo + "} hit an exception error - " + LogHelper.GetExceptionMessage(e);
+            }
+            finally
+            {
+                if (transaction != null)
+                {
+                    transaction.Dispose();
+                }
             }
 
             return response;
@@ -685,7 +695,7 @@ namespace Cyrivel.Core.Logics
                         }
 
                         var item_master = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == data.ItemMaster && x.IsActive);
-                        var itemUom = await db.a_item_uom.FirstOrDefaultAsync(x => x.Code == data.ItemUOM && x.IsActive);
+                        var itemUom = item_master == null ? null : await db.a_item_uom.FirstOrDefaultAsync(x => x.Code == data.ItemUOM && x.ItemMasterId == item_master.ItemMasterId && x.IsActive);
 
                         if (item_master == null)
                         {
@@ -1680,6 +1690,7 @@ namespace Cyrivel.Core.Logics
                         details.DeactivatedDate = DateTime.Now;
                         db.Entry(details).State = EntityState.Modified;
 
+                        var pickedQty = details.PickedQty;
                         foreach(var serial in db.a_picking_serial.Where(x=>x.PickingDetailId == details.PickingDetailId && x.IsActive).ToList())
                         {
                             serial.IsActive = false;
@@ -1706,7 +1717,7 @@ namespace Cyrivel.Core.Logics
                         var order_detail = db.a_order_detail.FirstOrDefault(x => x.OrderDetailId == details.OrderDetailId && x.IsActive);
                         if(order_detail.PickedQty != 0)
                         {
-                            order_detail.PickedQty -= details.PickedQty;
+                            order_detail.PickedQty -= pickedQty;
                         }
 
                         if(picking.IsClosed)
@@ -1825,15 +1836,16 @@ namespace Cyrivel.Core.Logics
                             }
                             else
                             {
-                               foreach (var serial in pickingDetail.a_picking_serial)
+                               foreach (var serial in pickingDetail.a_picking_serial.Where(x => x.IsActive).ToList())
                                {
+                                    var pickedQty = serial.IsPicked ? serial.Qty : 0;
                                     //Deduct picked qty from picking order details
-                                    pickingDetail.PickedQty -= serial.Qty;
+                                    pickingDetail.PickedQty -= pickedQty;
                                     db.Entry(pickingDetail).State = EntityState.Modified;
 
                                     //Deduct picked qty from reservation order details
                                     var orderDetail = pickingDetail.a_order_detail;
-                                    orderDetail.PickedQty -= serial.Qty;
+                                    orderDetail.PickedQty -= pickedQty;
                                     db.Entry(orderDetail).State = EntityState.Modified;
 
                                     var item_serial = serial.a_item_serial;
@@ -1859,6 +1871,10 @@ namespace Cyrivel.Core.Logics
                                     picking.PickedBy = userid;
                                     picking.PickedDate = DateTime.Now;
                                 }
+                                else
+                                {
+                                    picking.IsPicked = false;
+                                }
                                 db.Entry(picking).State = EntityState.Modified;
 
                                 //Update reservation order header
@@ -1868,6 +1884,10 @@ namespace Cyrivel.Core.Logics
                                     reservationOrder.IsPicked = true;
                                     reservationOrder.PickedBy = userid;
                                     reservationOrder.PickedDate = DateTime.Now;
+                                }
+                                else
+                                {
+                                    reservationOrder.IsPicked = false;
                                 }
                                 db.Entry(reservationOrder).State = EntityState.Modified;
 
@@ -2080,7 +2100,7 @@ namespace Cyrivel.Core.Logics
                     }
 
 
-                    if (data.Type == PickingOrderDetailType.Update)
+                    else if (data.Type == PickingOrderDetailType.Update)
                     {
                         var picking_detail = db.a_picking_detail.FirstOrDefault(x => x.a_order_detail.a_order.OrderId == picking.a_order.OrderId && x.a_order_detail.a_item_master.Code == data.ItemMaster && x.a_order_detail.a_item_uom.Code == data.ItemUOM && x.IsActive);
 
@@ -2097,7 +2117,7 @@ namespace Cyrivel.Core.Logics
                             
                             //If selected serial quantity is more than the selected quantity
                             //Do not allow to update
-                            var serials = db.a_picking_serial.Where(x => x.a_picking_detail.a_picking.PickingId == picking.PickingId && x.IsActive).ToList();
+                            var serials = db.a_picking_serial.Where(x => x.a_picking_detail.a_picking.PickingId == picking.PickingId && x.PickingDetailId == picking_detail.PickingDetailId && x.IsActive).ToList();
                             if (serials != null)
                             {
                                 var sum_serial = serials.Sum(x => x.Qty);
@@ -2499,6 +2519,8 @@ namespace Cyrivel.Core.Logics
                                                 else
                                                 {
                                                     var pickingSerial = new a_picking_serial();
+                                                    serial_id.IsReserved = true;
+                                                    db.Entry(serial_id).State = EntityState.Modified;
                                                     pickingSerial.PickingDetailId = picking_detail.PickingDetailId;
                                                     pickingSerial.ItemSerialId = serial_id.ItemSerialId;
                                                     pickingSerial.Qty = serial_id.Qty;
@@ -2519,6 +2541,8 @@ namespace Cyrivel.Core.Logics
                                     else
                                     {
                                         var pickingSerial = new a_picking_serial();
+                                        serial_id.IsReserved = true;
+                                        db.Entry(serial_id).State = EntityState.Modified;
                                         pickingSerial.PickingDetailId = picking_detail.PickingDetailId;
                                         pickingSerial.ItemSerialId = serial_id.ItemSerialId;
                                         pickingSerial.Qty = serial_id.Qty;
@@ -2563,18 +2587,18 @@ namespace Cyrivel.Core.Logics
             return response;
         }
 
-        private async static void UpdatePallet(long serialId)
+        private static void UpdatePallet(long serialId)
         {
             using (var db = new CyrivelDataEntities())
             {
-                var childSerial = (await db.a_item_serial.ToListAsync()).Where(x => x.ParentSerialId == serialId).ToList();
+                var childSerial = db.a_item_serial.ToList().Where(x => x.ParentSerialId == serialId).ToList();
 
                 foreach(var child in childSerial)
                 {
                     child.IsReserved = false;
 
                     db.Entry(child).State = EntityState.Modified;
-                    await db.SaveChangesAsync();
+                    db.SaveChanges();
 
                     if(child.IsPallet)
                     {
