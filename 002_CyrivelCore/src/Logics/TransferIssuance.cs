@@ -41,32 +41,32 @@ namespace Cyrivel.Core.Logics
                             {
                                 var order = await db.a_order.FirstOrDefaultAsync(x => x.RefNo == data.ReservationRefNo && x.IsActive);
 
-                                // An invalid picking does not stop the loop. The response keeps
-                                // the message from the last picking processed, so an early error
-                                // can be replaced by a later success.
+                                // An invalid picking stops the loop. All pickings are written in one
+                                // transaction that is rolled back when any of them fails.
+                                var transaction = db.Database.BeginTransaction();
                                 foreach (var picking in list_picking)
                                 {
                                     if((await db.a_picking.Where(x => x.RefNo == picking.PickingRefNo && x.OrderId == order.OrderId && x.IsActive).AnyAsync()) is false)
                                     {
                                         response.Success = false;
                                         response.Message = "Error! " + Localization.a_picking_RefNo + " { " + picking.PickingRefNo + " } not found!";
-                                        continue;
+                                        break;
                                     }else if (db.a_picking.FirstOrDefault(x => x.RefNo == picking.PickingRefNo && x.IsActive)?.IsCancelled == true)
                                     {
                                         response.Success = false;
                                         response.Message = "Error! " + Localization.a_picking_RefNo + " { " + picking.PickingRefNo + " } has been cancelled!";
-                                        continue;
+                                        break;
                                     }
                                     else if (db.a_picking.FirstOrDefault(x => x.RefNo == picking.PickingRefNo && x.IsActive)?.IsIssued == true)
                                     {
                                         response.Success = false;
                                         response.Message = "Error! " + Localization.a_picking_RefNo + " { " + picking.PickingRefNo + " } has been issued!";
-                                        continue;
+                                        break;
                                     }else if (db.a_picking.FirstOrDefault(x => x.RefNo == picking.PickingRefNo && x.IsActive)?.IsIssuedDO == true)
                                     {
                                         response.Success = false;
                                         response.Message = "Error! Delivery order for " + Localization.a_picking_RefNo + " { " + picking.PickingRefNo + " } has been generated!";
-                                        continue;
+                                        break;
                                     }
                                     else
                                     {
@@ -75,12 +75,12 @@ namespace Cyrivel.Core.Logics
                                         {
                                             response.Success = false;
                                             response.Message = "Error! " + Localization.a_item_serial_Serial + " cannot be null!";
-                                            continue;
+                                            break;
                                         }
                                         else
                                         {
                                             // Every serial is checked before anything is written.
-                                            // A single failing serial skips the whole picking, so
+                                            // A single failing serial stops the whole request, so
                                             // no partial delivery order is created for it.
                                             int error = 0;
                                             var picking_id = await db.a_picking.FirstOrDefaultAsync(x => x.RefNo == picking.PickingRefNo && x.IsActive);
@@ -118,24 +118,27 @@ namespace Cyrivel.Core.Logics
                                             {
                                                 response.Success = false;
                                                 response.Message = "Error! " + Localization.a_item_serial_Serial + " not found!";
-                                                continue;
+                                                break;
                                             }
                                             else
                                             {
-                                                delivery_order = new a_delivery_order
+                                                if (delivery_order is null)
                                                 {
-                                                    OrderId = order.OrderId,
-                                                    DeliveryRefNo = data.DeliveryRefNo,
-                                                    IsActive = true,
-                                                    CreatedBy = userid,
-                                                    CreatedDate = DateTime.Now,
-                                                };
+                                                    delivery_order = new a_delivery_order
+                                                    {
+                                                        OrderId = order.OrderId,
+                                                        DeliveryRefNo = data.DeliveryRefNo,
+                                                        IsActive = true,
+                                                        CreatedBy = userid,
+                                                        CreatedDate = DateTime.Now,
+                                                    };
 
-                                                db.a_delivery_order.Add(delivery_order);
-                                                // The delivery order is saved first so its generated
-                                                // DeliveryOrderId exists before the detail rows
-                                                // below reference it.
-                                                await db.SaveChangesAsync();
+                                                    db.a_delivery_order.Add(delivery_order);
+                                                    // The delivery order is saved first so its generated
+                                                    // DeliveryOrderId exists before the detail rows
+                                                    // below reference it.
+                                                    await db.SaveChangesAsync();
+                                                }
 
                                                 List<Data.Model.a_item_serial> item_serial = new List<Data.Model.a_item_serial>();
 
@@ -154,6 +157,15 @@ namespace Cyrivel.Core.Logics
 
                                                 foreach (var item_master in group_item_master)
                                                 {
+                                                    var existing_detail = await db.a_delivery_order_detail.FirstOrDefaultAsync(x => x.DeliveryOrderId == delivery_order.DeliveryOrderId && x.ItemMasterId == item_master.ItemMaster.Value);
+                                                    if (existing_detail != null)
+                                                    {
+                                                        existing_detail.Qty += item_master.Qty;
+                                                        db.Entry(existing_detail).State = System.Data.Entity.EntityState.Modified;
+                                                        await db.SaveChangesAsync();
+                                                        continue;
+                                                    }
+
                                                     a_delivery_order_detail delivery_order_detail = new a_delivery_order_detail()
                                                     {
                                                         DeliveryOrderId = delivery_order.DeliveryOrderId,
@@ -240,6 +252,15 @@ namespace Cyrivel.Core.Logics
                                         }
                                     }
                                 }
+                                if (response.Success)
+                                {
+                                    transaction.Commit();
+                                }
+                                else
+                                {
+                                    transaction.Rollback();
+                                }
+                                transaction.Dispose();
                             }
                             else
                             {
@@ -263,6 +284,7 @@ namespace Cyrivel.Core.Logics
             catch (Exception ex)
             {
                 response.Success = false;
+                db.Database.CurrentTransaction?.Dispose();
                 response.Message = " Delivery order number {" + data.DeliveryRefNo + "} hit an exception error - " + LogHelper.GetExceptionMessage(ex);
             }
             return response;
@@ -424,9 +446,9 @@ namespace Cyrivel.Core.Logics
             JsonDefaultResponse response = new JsonDefaultResponse();
             try
             {
-                // The lookup does not filter on IsActive, so an order deactivated elsewhere can
-                // still be found here.
-                var delivery_order = await db.a_delivery_order.FirstOrDefaultAsync(s => s.DeliveryRefNo == data.DeliveryRefNo);
+                // The active order of the number comes first, so an order deactivated elsewhere is
+                // found here only when no active one holds the number.
+                var delivery_order = await db.a_delivery_order.Where(s => s.DeliveryRefNo == data.DeliveryRefNo).OrderByDescending(s => s.IsActive).FirstOrDefaultAsync();
                 if (delivery_order != null)
                 {
                     // Only an order that has not been issued, cancelled or closed can be
@@ -572,7 +594,7 @@ namespace Cyrivel.Core.Logics
             JsonDefaultResponse response = new JsonDefaultResponse();
             try
             {
-                var delivery_order = await db.a_delivery_order.FirstOrDefaultAsync(s => s.DeliveryRefNo == data.DeliveryRefNo);
+                var delivery_order = await db.a_delivery_order.Where(s => s.DeliveryRefNo == data.DeliveryRefNo).OrderByDescending(s => s.IsActive).FirstOrDefaultAsync();
                 if (delivery_order != null)
                 {
                     // Issuance can only be reversed on an order that has been issued, is not
