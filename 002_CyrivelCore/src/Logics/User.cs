@@ -289,9 +289,9 @@ namespace Cyrivel.Core.Logics
                 if (!string.IsNullOrEmpty(userName))
                 {
                     // Unlike Create, this lookup ignores IsActive, so both active and inactive
-                    // users can be found. If several rows share the username, the first match is
-                    // used.
-                    var user = await db.a_user.FirstOrDefaultAsync(x => x.Username == userName);
+                    // users can be found. If several rows share the username, the active one is
+                    // used, otherwise the most recently added one.
+                    var user = await db.a_user.Where(x => x.Username == userName).OrderByDescending(x => x.IsActive).ThenByDescending(x => x.UserId).FirstOrDefaultAsync();
 
                     if (user != null)
                     {
