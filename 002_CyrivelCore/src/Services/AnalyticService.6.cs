@@ -245,7 +245,7 @@ namespace Cyrivel.Core.Services
         private FulfillmentDetail CalculateFulfillment(IEnumerable<a_order> orders, decimal orderLeadTimeHours, a_company company, IEnumerable<a_calendar> calendar)
         {
             var totalOrder = orders.Count();
-            var totalFinisehdOrder = orders.Count(s => s.IsIssued && (GetTotalDuration(s.IssuedDate.Value, DateTime.Now, company, calendar).TotalHours <= (double)orderLeadTimeHours));
+            var totalFinisehdOrder = orders.Count(s => s.IsIssued && (GetTotalDuration(s.CreatedDate, s.IssuedDate.Value, company, calendar).TotalHours <= (double)orderLeadTimeHours));
 
             return new FulfillmentDetail
             {
@@ -346,8 +346,8 @@ namespace Cyrivel.Core.Services
                 }
                 else if (start.Month != end.Month && start.Year == end.Year)
                 {
-                    var diffCal = calander.Count(s => s.Date.Year >= start.Year && s.Date.Month >= start.Month && s.Date.Day >= start.Day && s.Date.Year <= end.Year && s.Date.Month < end.Month);
-                    diffCal += calander.Count(s => s.Date.Year >= start.Year && s.Date.Month > start.Month && s.Date.Year <= end.Year && s.Date.Month <= end.Month && s.Date.Day <= end.Day);
+                    var diffCal = calander.Count(s => s.Date.Date >= start.Date && s.Date.Date < new DateTime(end.Year, end.Month, 1));
+                    diffCal += calander.Count(s => s.Date.Date >= new DateTime(end.Year, end.Month, 1) && s.Date.Date <= end.Date);
                     if (diffCal > 0)
                     {
                         if (totalDays.Days >= diffCal)
@@ -358,8 +358,8 @@ namespace Cyrivel.Core.Services
                 }
                 else
                 {
-                    var diffCal = calander.Count(s => s.Date.Year >= start.Year && s.Date.Month >= start.Month && s.Date.Day >= start.Day && s.Date.Year < end.Year);
-                    diffCal += calander.Count(s => s.Date.Year > start.Year && s.Date.Year <= end.Year && s.Date.Month <= end.Month && s.Date.Day <= end.Day);
+                    var diffCal = calander.Count(s => s.Date.Date >= start.Date && s.Date.Date < new DateTime(end.Year, 1, 1));
+                    diffCal += calander.Count(s => s.Date.Date >= new DateTime(end.Year, 1, 1) && s.Date.Date <= end.Date);
                     if (diffCal > 0)
                     {
                         if (totalDays.Days >= diffCal)
