@@ -689,6 +689,7 @@ namespace Cyrivel.Core.Services
                                 AdjustedInQty = adjustedInQty,
                                 AdjustedOutQty = adjustedOutQty,
                                 CostOfGoodsSoldInQty = costOfGoodsSoldInQty,
+                                AverageInventory = warehouseAverageInventory,
                                 DaysOnHand = costOfGoodsSoldInQty > 0 ? warehouseAverageInventory.Value / costOfGoodsSoldInQty * 30 : 0,
                                 WeeksOnHand = costOfGoodsSoldInQty > 0 ? warehouseAverageInventory.Value / costOfGoodsSoldInQty * 52 / 12 : 0,
                                 TopSellingSku = topSellingSku.Any() ? topSellingSku : null,
