@@ -92,7 +92,7 @@ namespace Cyrivel.Core.Services
                 }
             }
 
-            if (includeItemMaster)
+            if (includeItemMaster && itemSerials.Count > 0)
             {
                 var itemMasterService = new ItemMasterService();
                 // Value throws if any loaded serial has a null ItemMasterId, so this branch
