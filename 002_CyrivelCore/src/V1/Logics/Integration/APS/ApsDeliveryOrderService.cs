@@ -149,8 +149,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                                     pickingSerial.a_item_serial.BinId = dOCancelBin.BinId;
                                 }
 
-                                // Find returns null if no delivery-order serial matches, and
-                                // reading DeliveryOrderSerialId would then throw. That cannot
+                                // Find returns null if no delivery-order serial matches, and the
+                                // record then gets no delivery-order serial id. That cannot
                                 // happen for pickings found through this delivery's own serials,
                                 // but it can for other serials those pickings hold.
                                 dapperSerialTransactionsForCancelIssuance.Add(new TransactionModel
@@ -160,7 +160,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                                     Qty = pickingSerial.a_item_serial.Qty,
                                     WarehouseId = picking.WarehouseId,
                                     TransactionType = TransactionType.DOCancelIssuance,
-                                    TransactionId = allDOSerials.Find(s => s.PickingSerialId == pickingSerial.PickingSerialId).DeliveryOrderSerialId
+                                    TransactionId = allDOSerials.Find(s => s.PickingSerialId == pickingSerial.PickingSerialId)?.DeliveryOrderSerialId ?? 0
                                 });
 
                                 // The extra CancelIssuance record, keyed by picking serial, is
@@ -1019,7 +1019,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
         }
 
         /// <summary>
-        /// Looks up the customer by code only, across all companies. A new customer is added to the
+        /// Looks up the customer by code within the company. A new customer is added to the
         /// first active customer group, and a "Default" group is created when there is none. Each
         /// insert is saved immediately.
         /// </summary>
@@ -1027,7 +1027,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                a_customer existCustomer = await db.a_customer.FirstOrDefaultAsync(s => s.Code == customerCode);
+                a_customer existCustomer = await db.a_customer.FirstOrDefaultAsync(s => s.Code == customerCode && s.CompanyId == compId);
                 if (existCustomer != null)
                 {
                     return existCustomer.CustomerId;
