@@ -131,7 +131,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                 // Call API
                 var responseMessage = await client.PostAsync(uriBuilder.Uri, json);
-                var msg = JsonConvert.DeserializeObject<ApsErpResponseJson>(await responseMessage.Content.ReadAsStringAsync());
+                var msg = responseMessage.IsSuccessStatusCode ? JsonConvert.DeserializeObject<ApsErpResponseJson>(await responseMessage.Content.ReadAsStringAsync()) : null;
                 // Failure is either a non-success HTTP status or a negative ERP Result inside an
                 // otherwise successful response.
                 if (!responseMessage.IsSuccessStatusCode || msg.Result < 0)
@@ -201,7 +201,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                 // Call API
                 var responseMessage = await client.PostAsync(uriBuilder.Uri, json);
-                var msg = JsonConvert.DeserializeObject<ApsErpResponseJson>(await responseMessage.Content.ReadAsStringAsync());
+                var msg = responseMessage.IsSuccessStatusCode ? JsonConvert.DeserializeObject<ApsErpResponseJson>(await responseMessage.Content.ReadAsStringAsync()) : null;
                 // Same failure rule: a non-success status or a negative Result.
                 if (!responseMessage.IsSuccessStatusCode || msg.Result < 0)
                 {
@@ -267,7 +267,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                 // Call API
                 var responseMessage = await client.PostAsync(uriBuilder.Uri, json);
-                var msg = JsonConvert.DeserializeObject<ApsErpResponseJson>(await responseMessage.Content.ReadAsStringAsync());
+                var msg = responseMessage.IsSuccessStatusCode ? JsonConvert.DeserializeObject<ApsErpResponseJson>(await responseMessage.Content.ReadAsStringAsync()) : null;
                 if (!responseMessage.IsSuccessStatusCode || msg.Result < 0)
                 {
                     SerilogHelper.CreateLogContext("Outgoing", "Cyrivel", username, responseMessage.RequestMessage)
