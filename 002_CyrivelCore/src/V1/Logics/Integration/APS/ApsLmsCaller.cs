@@ -333,14 +333,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                 {
                     var delivery = new a_delivery_order();
 
-                    // With id zero or below, no checks run and delivery stays a blank entity. The
-                    // request then sends refNo, and the log lines and the bulk update below work
-                    // on that blank header, not on a loaded row.
-                    if (id > 0)
+                    // With id zero or below, the header is loaded by refNo instead. Only when
+                    // neither is given do no checks run and delivery stays a blank entity.
+                    if (id > 0 || !string.IsNullOrEmpty(refNo))
                     {
-                        var queryHeader = @"SELECT * FROM a_delivery_order WHERE DeliveryOrderId = @Id;";
+                        var queryHeader = id > 0 ? @"SELECT * FROM a_delivery_order WHERE DeliveryOrderId = @Id;" : @"SELECT * FROM a_delivery_order WHERE DeliveryRefNo = @RefNo;";
 
-                        delivery = await connection.QueryFirstOrDefaultAsync<a_delivery_order>(queryHeader, new { Id = id });
+                        delivery = await connection.QueryFirstOrDefaultAsync<a_delivery_order>(queryHeader, new { Id = id, RefNo = refNo });
 
                         if (delivery == null)
                         {
@@ -380,7 +379,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                         // PostedCount records the stage. 1 means the creation has been sent and 2
                         // means the issuance has been sent. This guard and the one above it only
-                        // run when an id is given.
+                        // run when an id or a refNo is given.
                         if (delivery.IsPosted && delivery.PostedCount == 2)
                         {
                             return new JsonSimpleResponse()
