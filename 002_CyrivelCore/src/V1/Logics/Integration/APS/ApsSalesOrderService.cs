@@ -558,6 +558,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                                     // subtracted then, so the full new quantity is added back.
                                     detailExists.a_order_detail.Qty += sumQty;
                                     detailExists.a_order_detail.ReservedQty += sumQty;
+                                    detailExists.a_order_detail.IsActive = true;
+                                    detailExists.a_order_detail.DeactivatedBy = null;
+                                    detailExists.a_order_detail.DeactivatedDate = null;
                                 }
 
                                 detailExists.Qty = sumQty;
