@@ -1113,7 +1113,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                                     deliverySerial.ReceivedBy = userId;
                                                 }
 
-                                                var existDODetail = delivery.a_delivery_order_detail.FirstOrDefault(s => s.DeliveryOrderDetailId == deliverySerial.DeliveryOrderDetailId);
+                                                var existDODetail = delivery.a_delivery_order_detail.FirstOrDefault(s => s.DeliveryOrderDetailId == deliverySerial?.DeliveryOrderDetailId);
                                                 if (existDODetail != null)
                                                 {
                                                     // ReceivedQty is added per serial. For example, two
@@ -1140,7 +1140,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                                 // Only the marketplace destination gets an RDC
                                                 // receipt transaction, and it references the
                                                 // delivery order serial.
-                                                if (isDestZalora)
+                                                if (isDestZalora && deliverySerial != null)
                                                 {
                                                     dapperZaloraSerialTransactions.Add(new TransactionModel
                                                     {
