@@ -165,10 +165,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 								else
 								{
 									// The lookup upper-cases the incoming EPC. An EPC that has no
-									// active serial is skipped without any response entry.
+									// active serial falls back to any serial read for it.
 									if (!IS_dict.TryGetValue(item.EPC.ToUpper(), out var existSerial))
 									{
-										continue;
+										existSerial = itemSerials.FirstOrDefault((a_item_serial s) => s != null && string.Equals(s.EncodedEPC, item.EPC, StringComparison.OrdinalIgnoreCase));
 									}
 									if (existSerial == null)
 									{
@@ -265,11 +265,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 											resp.responseDetail.Add(new_response);
 											continue;
 										}
-										// This match compares the EPC exactly as sent, with no
-										// upper-casing. An EPC that differs only in case therefore
-										// adds a new receiving serial instead of reusing the
-										// existing one.
-										a_receiving_serial existRS = existRD.a_receiving_serial.FirstOrDefault((a_receiving_serial s) => s.a_item_serial.EncodedEPC == item.EPC && s.IsActive);
+										// This match compares the EPC without regard to case, so
+										// an existing receiving serial is reused.
+										a_receiving_serial existRS = existRD.a_receiving_serial.FirstOrDefault((a_receiving_serial s) => string.Equals(s.a_item_serial.EncodedEPC, item.EPC, StringComparison.OrdinalIgnoreCase) && s.IsActive);
 										if (existRS != null)
 										{
 											if (existRS.IsReceived)
@@ -527,8 +525,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 								// Serilog, together with the order key.
 								logger.ExceptionLog(compId, "UpdateDCReceiving", ex);
 								Serilog.Log.ForContext("ExceptionMessage", Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex)).ForContext("ExceptionMessage2", ex, true).Error(ex, "GRN: {RefNo1} hit an exception error", record.ExternPOKey);
-								new_response.Success = true;
-								new_response.Message = "GRN for document [" + record.ExternPOKey + "] updated successfully!";
+								new_response.Success = false;
+								new_response.Message = "Error! GRN for document [" + record.ExternPOKey + "] could not be updated!";
 								resp.responseDetail.Add(new_response);
 								return resp;
 							}
@@ -542,8 +540,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 					// the error through Serilog and through the caller's logger.
 					Serilog.Log.ForContext("ExceptionMessage", Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex3)).ForContext("ExceptionMessage2", ex3, true).Error(ex3, "GRN: {RefNo1} hit an exception error", record.ExternPOKey);
 					new_response = new DetailedResponseFormat();
-					new_response.Success = true;
-					new_response.Message = "GRN for document " + record.ExternPOKey + " updated successfully!";
+					new_response.Success = false;
+					new_response.Message = "Error! GRN for document " + record.ExternPOKey + " could not be updated!";
 					resp.responseDetail.Add(new_response);
 					await logger.LogAsync(compId, "UpdateDCReceiving", Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex3));
 				}
