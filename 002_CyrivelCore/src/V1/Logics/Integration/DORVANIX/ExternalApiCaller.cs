@@ -1649,6 +1649,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                     var dapperWarehouseBrandMap = new List<a_warehouse_brand_map>();
                     var dapperZone = new List<a_zone>();
                     var dapperBin = new List<a_bin>();
+                    var activeWarehouseList = existWarehouseList.Where(s => s.IsActive).ToList();
                     offset = 0;
                     pageSize = 100;
                     while (true)
@@ -1665,7 +1666,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         // Warehouses are paged from the in-memory list 100 at a time. Each page
                         // makes one query per related table, and one site-detail call per
                         // warehouse.
-                        var warehouseList = existWarehouseList.Where(s => s.IsActive).Skip(offset).Take(pageSize);
+                        var warehouseList = activeWarehouseList.Skip(offset).Take(pageSize).ToList();
                         // Dapper expands the IN list from the enumerable. The queries are limited
                         // to this page's warehouses and zones.
                         var existWarehouseExtList = (await connection.QueryAsync<a_warehouse_ext>("SELECT * FROM a_warehouse_ext WHERE WarehouseId IN @WarehouseIdList", new { WarehouseIdList = warehouseList.Select(s => s.WarehouseId) })).AsList();
@@ -1975,8 +1976,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     // Reflection reads a DorvanixSiteDetailJson property with the
                                     // same name as each custom field. Every name in
                                     // DorvanixWarehouseCustomFieldNameList must exist as a
-                                    // property there. value.ToString() also needs a non-null
-                                    // value.
+                                    // property there. A null value is stored as an empty string.
                                     var value = typeof(DorvanixSiteDetailJson).GetProperty(customFieldName).GetValue(dorvanixSiteDetail);
                                     // Every listed field name has a detail id in this dictionary,
                                     // because the loop above created any that were missing and
@@ -1989,12 +1989,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         {
                                             WarehouseId = warehouse.WarehouseId,
                                             CustomFieldDetailId = customFieldDetailId,
-                                            StringValue = value.ToString()
+                                            StringValue = value?.ToString() ?? string.Empty
                                         });
                                     }
                                     else
                                     {
-                                        existWarehouseExt.StringValue = value.ToString();
+                                        existWarehouseExt.StringValue = value?.ToString() ?? string.Empty;
                                         dapperWarehouseExt.Add(existWarehouseExt);
                                     }
                                 }
