@@ -346,13 +346,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     if (Decimal.TryParse(dorvanixItemMaster.RetailPrice, out price))
                                     {
                                         // If a price row for this unit already holds the same
-                                        // price, nothing changes. Otherwise the first active price
-                                        // row is overwritten, and a new row is added only when no
-                                        // active row exists.
+                                        // price, nothing changes. Otherwise the active price row
+                                        // for this unit is overwritten, and a new row is added only
+                                        // when this unit has no active row.
                                         var unitPrice = itemMaster.a_unit_price.FirstOrDefault(s => s.ItemMasterId == detail.ItemMasterId && s.ItemUomId == detail.ItemUomId && s.UnitPrice == price);
                                         if (unitPrice == null)
                                         {
-                                            unitPrice = itemMaster.a_unit_price.FirstOrDefault(x => x.IsActive);
+                                            unitPrice = itemMaster.a_unit_price.FirstOrDefault(x => x.IsActive && x.ItemUomId == detail.ItemUomId);
                                             if (unitPrice != null)
                                             {
                                                 unitPrice.UnitPrice = price;
