@@ -44,6 +44,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX {
                 if (batchSize == 0) {
                     batchSize = 100;
                 }
+                long initialStartId = startId;
 
                 // Reference tables are loaded once and kept in memory for the whole run. Each new
                 // insert is appended to these lists instead of being queried again.
@@ -148,7 +149,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX {
                     // and it is inserted only if no active brand with that code exists.
                     // Substring(0, 2) throws on a code shorter than two characters. Brands are
                     // created from the missing codes even when the category lookup above failed.
-                    List<a_item_brand> dapperItemBrand = missingMCCodeList.Select (s => s.Substring (0, 2)).ToList ().Except (existItemBrandList.Select (s => s.Code)).ToList ().Select (s => new a_item_brand () {
+                    List<a_item_brand> dapperItemBrand = missingMCCodeList.Where (s => s != null).Select (s => s.Substring (0, 2)).ToList ().Except (existItemBrandList.Select (s => s.Code)).ToList ().Select (s => new a_item_brand () {
                         CompanyId = compId,
                             Code = s,
                             Description = s,
@@ -332,11 +333,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX {
                 }
 
                 // Fix mismatched item brand
+                startId = initialStartId;
                 while (true) {
                     List<a_item_master> dapperItemMaster = new List<a_item_master>();
                     // Second pass: finds active items whose brand code differs from the first two
-                    // characters of their category code. It reuses startId, so it begins at the
-                    // first ItemMasterId after the last batch of the first loop.
+                    // characters of their category code. It pages again from the startId the run
+                    // began with.
                     var itemMasterList = (await connection.QueryAsync<a_item_master, a_item_brand, a_item_info, a_item_master>("SELECT * FROM a_item_master im INNER JOIN a_item_brand ib ON ib.ItemBrandId = im.ItemBrandId INNER JOIN a_item_info ii ON ii.ItemInfoId = im.ItemInfoId WHERE im.IsActive AND ib.Code != SUBSTRING(ii.Code, 1, 2) AND im.ItemMasterId >= @StartId LIMIT @BatchSize;", (item_master, item_brand, a_item_info) => {
                         item_master.a_item_brand = item_brand;
                         item_master.a_item_info = a_item_info;
