@@ -111,9 +111,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
             await db.SaveChangesAsync();
 
             var dorvanixCustomFieldIdDict = new Dictionary<string, int>();
-            // Add throws on a duplicate FieldName. That includes an inactive and an active detail
-            // sharing a name, since every detail is copied, not only active ones.
-            foreach (var detail in existCustomField.a_custom_field_detail)
+            // Only active details are copied, so an inactive detail sharing a name with an
+            // active one is skipped.
+            foreach (var detail in existCustomField.a_custom_field_detail.Where(s => s.IsActive == true))
             {
                 dorvanixCustomFieldIdDict.Add(detail.FieldName, detail.CustomFieldDetailId);
             }
@@ -281,8 +281,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
             foreach (var customField in ExternalApiCaller.DorvanixWarehouseCustomFieldNameList)
             {
                 // Each name in the list must be a property of DorvanixSiteDetailJson. A missing
-                // property, or a null value, throws here instead of returning a failure result.
+                // property throws here instead of returning a failure result. A null value adds
+                // no ext row.
                 var fieldValue = typeof(DorvanixSiteDetailJson).GetProperty(customField).GetValue(dorvanixSiteDetail); // Dynamic get value
+                if (fieldValue == null)
+                {
+                    continue;
+                }
                 // The lookup succeeds because every listed name was ensured as a detail above.
                 var fieldId = dorvanixCustomFieldIdDict[customField];
 
