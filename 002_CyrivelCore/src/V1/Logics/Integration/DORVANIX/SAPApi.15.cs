@@ -63,9 +63,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 
                     long receivingId = 0;
 
-                    // OrderId is the matching key. The lookup does not filter by company or by
-                    // IsActive.
-                    var existingReceiving = DB.a_receiving.FirstOrDefault(s => s.SupplierRefNo == data.OrderId);
+                    // OrderId, within the company, is the matching key. The lookup does not
+                    // filter by IsActive.
+                    var existingReceiving = DB.a_receiving.FirstOrDefault(s => s.SupplierRefNo == data.OrderId && s.CompanyId == compId);
 
                     if (existingReceiving == null)
                     {
@@ -230,8 +230,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         }
 
                         // Every active line is deactivated first. The loop below then either
-                        // reactivates nothing or adds new lines, so the request's lines replace
-                        // the old ones.
+                        // reactivates a matched line or adds new lines, so the request's lines
+                        // replace the old ones.
                         foreach (var detail in existingReceiving.a_receiving_detail.Where(s => s.IsActive))
                         {
                             detail.IsActive = false;
@@ -251,7 +251,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                             var itemMasterId = await GetItemMasterId(compId, userId, detail.Sku);
 
                             // The match is by item only, whether the line is active or not. A line
-                            // found this way keeps IsActive = false and only gets a new Qty and
+                            // found this way is made active again and gets a new Qty and
                             // UOM. If the request repeats a SKU, the second entry overwrites the
                             // first.
                             var currentDetail = existingReceiving.a_receiving_detail.FirstOrDefault(s => s.ItemMasterId == itemMasterId);
@@ -277,6 +277,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                             }
                             else
                             {
+                                currentDetail.IsActive = true;
                                 currentDetail.Qty = (decimal)detail.QtyOrdered;
                                 currentDetail.ItemUomId = await GetItemUomId(compId, userId, itemMasterId, detail.UOM);
 
