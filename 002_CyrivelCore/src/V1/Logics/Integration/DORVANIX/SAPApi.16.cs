@@ -157,12 +157,20 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                     {
                         #region From 3PL DO Items
 
-                        var doItemsFrom3pl = data.ItemDetails
+                        var skuGroups = data.ItemDetails
                             .GroupBy(x => new { x.Sku })
-                            .Select(x => new
+                            .ToList();
+                        var skuItemMasterIds = new List<int>();
+                        foreach (var g in skuGroups)
+                        {
+                            skuItemMasterIds.Add(await core.v1.itemTask.getItemMasterFromSku(g.Key.Sku, compId));
+                        }
+
+                        var doItemsFrom3pl = skuGroups
+                            .Select((x, i) => new
                             {
                                 Sku = x.Key.Sku,
-                                itemMasterId = core.v1.itemTask.getItemMasterFromSku(x.Key.Sku, compId).Result,
+                                itemMasterId = skuItemMasterIds[i],
                                 OrderedQty = x.Sum(d => Convert.ToInt32(d.Qty)),
                             })
                             .ToList();
@@ -182,12 +190,18 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         #endregion New DO
 
                         //perform stock in
+                        bool pickedAndStockedIn = false;
                         foreach (var newReceivingDetail in newReceiving.a_receiving_detail)
                         {
                             var matchingItems = doItemsFrom3pl.Where(s => s.itemMasterId == newReceivingDetail.ItemMasterId).FirstOrDefault();
 
                             // update inbound_order_Detail2 item_master_id field
                             await core.v1.inboundTask.UpdateInboundOrderItemMasterDetails(compId, userId, newReceiving.ReceivingId);
+
+                            if (pickedAndStockedIn)
+                            {
+                                continue;
+                            }
 
                             #region DO Pick And Stock In
 
@@ -200,6 +214,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                             }
 
                             await core.v1.inboundTask.autoStockIn(compId: compId, userId: userId, pickings: pickIn);
+                            pickedAndStockedIn = true;
 
                             #endregion DO Pick And Stock In
                         }
@@ -246,12 +261,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 
                     // automatically split pickings based on whether choices
                     List<a_order_detail> picking = await entity.a_order_detail.Where(a => a.DeliveryOrderId.GetValueOrDefault() == existRDO.DeliveryOrderId && a.IsActive && a.ItemLocationId == null).ToListAsync();
-                    picking.ForEach(async x =>
+                    foreach (var x in picking)
                     {
                         await core.v2.outboundTask.SplitPicking(userId, compId, x.order_detail_id);
-                    });
+                    }
 
                     // perform stock in
+                    bool pickedAndStockedIn = false;
                     foreach (var newReceivingDetail in newReceiving.a_receiving_detail)
                     {
                         // update inbound_order_Detail2 item_master_id field
@@ -259,7 +275,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 
                         decimal rdodQtySelected = entity.a_delivery_order_detail.Where(s => s.DeliveryOrderId == existRDO.DeliveryOrderId && s.item_master_id == newReceivingDetail.ItemMasterId && s.IsActive == true).Sum(x => x.Quantity);
 
-                        if (rdodQtySelected > 0)
+                        if (rdodQtySelected > 0 && !pickedAndStockedIn)
                         {
                             #region DO Pick And Stock In
 
@@ -274,6 +290,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                             }
 
                             await core.v1.inboundTask.autoStockIn(compId: compId, userId: userId, pickings: pickIn);
+                            pickedAndStockedIn = true;
 
                             #endregion DO Pick And Stock In
                         }
@@ -578,7 +595,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                 string whParam = Convert.ToString(whId).Null() ? "0" : Convert.ToString(whId);
 
                 var warehouse = await entity.a_warehouse.Where(x => x.comp_id == compId && x.warehouse_id == data.WarehouseId).FirstOrDefaultAsync();
-                if (warehouse != null && (warehouse.WarehouseCode.Contains(data.WarehouseCode)))
+                if (warehouse != null && (warehouse.WarehouseCode == data.WarehouseCode))
                 {
                     entity.a_warehouse.Remove(warehouse);
                     await entity.SaveChangesAsync();
