@@ -485,23 +485,24 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                     // stops at the first SKU.
                     await context.SaveChangesAsync();
 
+                    await logger.LogAsync(compId, nameof(CreateASN), "ASN (" + data.ASNNumber + ") under PO (" + data.PONumber + ") is created.");
+
+                    // Reached only on full success. Every early return or exception before this
+                    // point drops the scope and undoes all saves.
+                    transaction.Complete();
+                    transaction.Dispose();
+
                     using ( var client = new HttpApiClient() )
                     {
                         // Both downstream posts send the same key taken from the incoming request,
                         // so a repeated request can be recognised as the same one.
                         var idempotencyKey = LogHelper.GetIdempotencyKeyFromHttpRequestMessage();
 
-                        // These posts go out before transaction.Complete; if a later step throws,
-                        // the check-in rolls back but the calls have already been made.
+                        // These posts go out only after the transaction has committed, so the
+                        // check-in they refer to is already visible.
                         await client.PostAsync(compId, LogHelper.GetCurrentUrl(), new { ReceivingCheckInId = receiving_checkin.ReceivingCheckInId }, action: nameof(ChargeService.AddASNCheckInJob), controller: nameof(ChargeService), requestId: idempotencyKey);
                         await client.PostAsync(compId, LogHelper.GetCurrentUrl(), new { ReceivingCheckInId = receiving_checkin.ReceivingCheckInId }, action: nameof(XmlIntegrationApiController.ASNCheckIn), controller: nameof(XmlIntegrationApiController), requestId: idempotencyKey);
                     }
-
-                    await logger.LogAsync(compId, nameof(CreateASN), "ASN (" + data.ASNNumber + ") under PO (" + data.PONumber + ") is created.");
-
-                    // Reached only on full success. Every early return or exception before this
-                    // point drops the scope and undoes all saves.
-                    transaction.Complete();
 
                     resp.responseDetail.Add(new JsonDataClass.DetailedResponseFormat
                     {
