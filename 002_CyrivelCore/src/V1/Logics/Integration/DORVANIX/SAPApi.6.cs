@@ -170,13 +170,14 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                 string[] containerList = itemSerialContainerLookup.Values.Distinct().ToArray();
 
                 // Dapper expands the array into an IN list. Pallets that already exist are moved
-                // to staging here. Nothing in this method adds these rows to a bulk merge, so this
-                // BinId change is not persisted by this method.
+                // to staging here and added to the container bulk merge, so this BinId change is
+                // persisted with the other container rows.
                 itemSerialContainerList = (await db.Database.Connection.QueryAsync<a_item_serial>("SELECT * FROM a_item_serial WHERE Serial IN @Serials AND IsPallet;", new { Serials = containerList })).AsList();
 
                 foreach (a_item_serial itemSerial in itemSerialContainerList)
                 {
                     itemSerial.BinId = destReceivingStagingBin.BinId;
+                    dapperItemSerialContainer.Add(itemSerial);
                 }
 
                 // Container names with no matching pallet get a new pallet row with Qty 1. For
