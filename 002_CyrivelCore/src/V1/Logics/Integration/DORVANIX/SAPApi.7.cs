@@ -109,7 +109,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         {
                             ItemSerialId = existSerial.ItemSerialId,
                             ItemMasterId = existSerial.ItemMasterId,
-                            Qty = existSerial.Qty,
+                            Qty = -existSerial.Qty,
                             WarehouseId = existDO.a_order.DestinationWarehouseId.Value,
                             DestinationWarehouse = existDO.a_order.WarehouseId,
                             TransactionType = TransactionType.GoodsTraveller,
