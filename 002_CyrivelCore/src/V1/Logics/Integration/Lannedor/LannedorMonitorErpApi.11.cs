@@ -211,20 +211,30 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                 while (entityChangeLogs.Count >= top);
 
 
-                // The setting is updated only when a row already exists for this company. If no
-                // row exists, nothing is saved and every call starts again from "0".
+                // The setting is updated when a row exists for this company. If no row exists,
+                // one is added so the next call resumes after the saved id.
                 using (var a = new Data.Model.CyrivelDataEntities())
                 {
                     var sp = a.a_system_parameter
                         .FirstOrDefault(s => s.CompanyId == this._compId
                             && s.Name == nameof(SystemParameter.LannedorLastEntityChangeLogId));
 
+                    if (sp == null)
+                    {
+                        sp = a.a_system_parameter.Create();
+                        sp.CompanyId = this._compId;
+                        sp.Name = nameof(SystemParameter.LannedorLastEntityChangeLogId);
+                        sp.Type = 2;
+                        a.a_system_parameter.Add(sp);
+                    }
+
                     if (sp != null)
                     {
                         // When no entries were found, this writes back the id that was read, or
                         // "0" when the setting was missing.
                         sp.StringValue = startingIdStr.ToString();
-                        a.Entry(sp).State = EntityState.Modified;
+                        if (a.Entry(sp).State != EntityState.Added)
+                            a.Entry(sp).State = EntityState.Modified;
                         await a.SaveChangesAsync();
                     }
                 }
