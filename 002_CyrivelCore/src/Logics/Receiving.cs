@@ -799,7 +799,7 @@ namespace Cyrivel.Core.Logics
                                                                 }
 
                                                                 // Sync quantity
-                                                                if (existingDetail.Qty != detail.Quantity)
+                                                                if (existingDetail.Qty != detail.Quantity * dnUomMulti)
                                                                 {
                                                                     existingDetail.Qty = detail.Quantity * dnUomMulti;
                                                                     modifiedDetail = true;
@@ -884,7 +884,7 @@ namespace Cyrivel.Core.Logics
                                                                 // recomputed from the last line processed.
                                                                 if (soGeneratedTotal > 0)
                                                                 {
-                                                                    foundDetail.Qty = (detail.Quantity >= foundDetail.GeneratedQty) ? (detail.Quantity * syncUomMulti) : foundDetail.Qty;
+                                                                    foundDetail.Qty = (detail.Quantity * syncUomMulti >= foundDetail.GeneratedQty) ? (detail.Quantity * syncUomMulti) : foundDetail.Qty;
 
                                                                     OrderExisting.IsGenerated = foundDetail.GeneratedQty == foundDetail.Qty;
                                                                     OrderExisting.IsReceived = foundDetail.ReceivedQty == foundDetail.Qty;
