@@ -328,8 +328,8 @@ namespace Cyrivel.Core.Logics
                         });
 
                         List<a_customer> list = new List<a_customer>();
-                        // Codes repeated within the input are not looked up against each other.
-                        // Each new duplicate is added to the list as a separate row.
+                        // A code repeated within the input reuses the row already queued for it,
+                        // so the last description wins.
                         foreach (var record in data)
                         {
                             var check_code = string.IsNullOrEmpty(record.Code);
@@ -344,7 +344,7 @@ namespace Cyrivel.Core.Logics
                                     record.Description = "DEFAULT";
                                 }
 
-                                a_customer def_value = distinct_value.FirstOrDefault(x => x.Code == record.Code);
+                                a_customer def_value = distinct_value.FirstOrDefault(x => x.Code == record.Code) ?? list.FirstOrDefault(x => x.Code == record.Code);
 
                                 if (def_value == null)
                                 {
@@ -367,7 +367,8 @@ namespace Cyrivel.Core.Logics
                                     def_value.UpdatedBy = userid;
                                     def_value.UpdatedDate = DateTime.Now;
 
-                                    list.Add(def_value);
+                                    if (!list.Contains(def_value))
+                                        list.Add(def_value);
                                 }
                             }
                         }
