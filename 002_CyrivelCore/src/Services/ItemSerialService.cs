@@ -59,7 +59,7 @@ namespace Cyrivel.Core.Services
             }
 
             var itemSerials = (await connection.QueryAsync<a_item_serial>("SELECT * FROM a_item_serial WHERE ItemSerialId IN @Ids;", new { Ids = itemSerialIds })).AsList();
-            if (includeBin)
+            if (includeBin && itemSerials.Count > 0)
             {
                 var binService = new BinService();
                 // Ids are made distinct so a bin shared by many serials is fetched once.
