@@ -395,14 +395,17 @@ namespace Cyrivel.Tests
             Insert("a_vendor", new { CompanyId, Code = vendor, Description = vendor, IsActive = 1, CreatedBy = 1 });
             string entity = (string)Scalar("SELECT Code FROM a_entity WHERE EntityId = 1");
             HttpClient client = await LoginAsync();
-            object Orders(string vendorCode) => new { Orders = new[] { new
+            object Orders(string vendorCode, string second = null) => new { Orders = new[] { new
             {
                 RefNo = refNo, DocType = "PO", EntityCode = entity, WarehouseCode = wh, VendorCode = vendorCode,
-                Details = new[] { new { ItemMasterCode = sku, ItemUomCode = "PCS", Quantity = 2 }, new { ItemMasterCode = sku, ItemUomCode = "PCS", Quantity = 3 } }
+                Details = new[] { new { ItemMasterCode = sku, ItemUomCode = "PCS", Quantity = 2 }, new { ItemMasterCode = second ?? sku, ItemUomCode = "PCS", Quantity = 3 } }
             } } };
 
             JObject refused = await CallAsync(client, HttpMethod.Post, "/api/Receiving/CreateOrders", Orders(Unique("V")));
             Assert.False((bool)refused["responseDetail"][0]["success"]);
+            JObject unknownSku = await CallAsync(client, HttpMethod.Post, "/api/Receiving/CreateOrders", Orders(vendor, Unique("SKU")));
+            Assert.False((bool)unknownSku["responseDetail"][0]["success"]);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingRefNo = @refNo", new { refNo }));
 
             JObject created = await CallAsync(client, HttpMethod.Post, "/api/Receiving/CreateOrders", Orders(vendor));
             Assert.True((bool)created["responseDetail"][0]["success"], created.ToString());
