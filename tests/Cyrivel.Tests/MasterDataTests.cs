@@ -37,6 +37,12 @@ namespace Cyrivel.Tests
             Assert.False((bool)results[1]["success"], created.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_bin WHERE ZoneId = @zoneId AND Code = @first AND IsIssuanceStaging = 1 AND IsActive = 1", new { zoneId, first }));
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_bin WHERE Code = @second", new { second }));
+
+            string other = Unique("B");
+            Bin(other, warehouseId);
+            JObject staged = await CallAsync(client, HttpMethod.Put, "/api/v1/Integration/MasterData/Bins", new { Bin = new[] { new { Code = other, Description = other, Zone = other, Warehouse = wh, Entity = "HQ", Staging = "Issuance", IsActive = true } } });
+            Assert.False((bool)staged["responseDetail"][0]["success"], staged.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_bin b JOIN a_zone z ON z.ZoneId = b.ZoneId WHERE z.WarehouseId = @warehouseId AND b.IsIssuanceStaging = 1", new { warehouseId }));
         }
         [Fact]
         public async Task Integration_item_masters_store_the_unit_multiplier_and_base_flag_sent_on_create_and_on_a_new_unit()
