@@ -993,6 +993,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                             {
                                                 Logger.Log(_userService.GetUserCompanyId(), "Receiving", $"Error: [{resp.Message}]");
                                             }
+                                            return new JsonResult(resp);
                                         }
                                     }
                                     else
@@ -1023,6 +1024,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                 {
                                     Logger.Log(_userService.GetUserCompanyId(), "Receiving", $"Error: [{resp.Message}]");
                                 }
+                                return new JsonResult(resp);
                             }
 
                             resp.Success = true;
@@ -1246,6 +1248,12 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                                 await db.SaveChangesAsync();
                                                 Logger.Log(compId, "Receiving", $"Order Cancelled [Order No: {receivingOrder.ReceivingRefNo}]");
                                             }
+                                            else
+                                            {
+                                                resp.Success = false;
+                                                resp.Message = $"Update type: {order.UpdateType} not found";
+                                                return new JsonResult(resp);
+                                            }
                                         }
                                         else
                                         {
@@ -1256,10 +1264,11 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                                             {
                                                 Logger.Log(_userService.GetUserCompanyId(), "Receiving", $"Error: [{resp.Message}]");
                                             }
+                                            return new JsonResult(resp);
                                         }
 
                                         resp.Success = true;
-                                        resp.Message = " Order created";
+                                        resp.Message = " Order updated";
 
                                         if (_userService.GetUserCompany().EnableDebugMode)
                                         {
