@@ -3266,10 +3266,10 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                resp.Success = true;
-                resp.Message = "Serials succesfully registered";
+                resp.Success = false;
+                resp.Message = e.Message;
 
                 if (_userService.GetUserCompany().EnableDebugMode)
                 {
