@@ -1072,6 +1072,12 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
 
                                 Logger.Log(compId, "Receiving", "Order Cancelled [Order No: " + receivingOrder.ReceivingRefNo + "]");
                             }
+                            else
+                            {
+                                resp.Success = false;
+                                resp.Message = "Update type: " + order.UpdateType + " not found";
+                                return new JsonResult(resp);
+                            }
                         }
                         else
                         {
@@ -1082,6 +1088,8 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                             {
                                 Logger.Log(_userService.GetUserCompanyId(), "Receiving", "Error: [" + resp.Message + "]");
                             }
+
+                            return new JsonResult(resp);
                         }
 
                         resp.Success = true;
