@@ -1004,6 +1004,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                 await db.SaveChangesAsync();
                                 Logger.Log(compId, ControllerType.Receiving.ToString(), "Order Cancelled [Order No: " + receivingOrder.ReceivingRefNo + "]");
                             }
+                            else
+                            {
+                                resp.Success = false;
+                                resp.Message = "Update type: " + order.UpdateType + " not found";
+                            }
                         }
                         else
                         {
