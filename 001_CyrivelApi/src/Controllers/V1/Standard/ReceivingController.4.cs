@@ -106,7 +106,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         // decides between applying UpdateType and the "not found" message.
                         if (!string.IsNullOrEmpty(order.OrderNo))
                         {
-                            // An UpdateType other than UPDATE, CLOSE or CANCEL changes nothing.
+                            // An UpdateType other than UPDATE, CLOSE or CANCEL is refused.
                             if (order.UpdateType == UpdateType.UPDATE)
                             {
                                 // The remark is overwritten even when OrderDetails is null, so
@@ -293,6 +293,12 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 await db.SaveChangesAsync();
                                 Logger.Log(compId, "Receiving", $"Order Cancelled [Order No: {receivingOrder.ReceivingRefNo}]");
                             }
+                            else
+                            {
+                                resp.Success = false;
+                                resp.Message = $"Update type: {order.UpdateType} not found";
+                                return new JsonResult(resp);
+                            }
                         }
                         else
                         {
@@ -302,6 +308,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             if (_userService.GetUserCompany().EnableDebugMode)
                             {
                             }
+
+                            return new JsonResult(resp);
                         }
 
                         resp.Success = true;
