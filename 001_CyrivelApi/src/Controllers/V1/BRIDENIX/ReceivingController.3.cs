@@ -215,6 +215,12 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
 
                                 Logger.Log(compId, nameof(ControllerType.Receiving), $"Order Cancelled [Order No: {receivingOrder.ReceivingRefNo}]", null);
                             }
+                            else
+                            {
+                                resp.Success = false;
+                                resp.Message = $"Update type: {order.UpdateType} not found";
+                                return new JsonResult(resp);
+                            }
                         }
                         else
                         {
@@ -222,6 +228,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                             resp.Message = $"Order number not found";
 
                             var enableDebug = _userService.GetUserCompany().EnableDebugMode;
+                            return new JsonResult(resp);
                         }
 
                         resp.Success = true;
