@@ -501,6 +501,12 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
 
                                 Logger.Log(compId, "Receiving", "Order Cancelled [Order No: " + receivingOrder.ReceivingRefNo + "]");
                             }
+                            else
+                            {
+                                resp.Success = false;
+                                resp.Message = "Update type: " + order.UpdateType + " not found";
+                                return new JsonResult(resp);
+                            }
 
                             resp.Success = true;
                             resp.Message = " Order created";
