@@ -489,6 +489,12 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                     // create order log
                                     Logger.Log(compId, "Receiving", "Order Cancelled [Order No: " + receivingOrder.ReceivingRefNo + "]");
                                 }
+                                else
+                                {
+                                    resp.Success = false;
+                                    resp.Message = "Update type: " + order.UpdateType + " not found";
+                                    return new JsonResult(resp);
+                                }
                             }
                             else
                             {
