@@ -820,6 +820,12 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 								await db.SaveChangesAsync();
 								Logger.Log(compId, "Receiving", "Order Cancelled [Order No: " + receivingOrder.ReceivingRefNo + "]");
 							}
+							else
+							{
+								resp.Success = false;
+								resp.Message = "Update type: " + order.UpdateType + " not found";
+								return new JsonResult(resp);
+							}
 						}
 						else
 						{
@@ -827,6 +833,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 							resp.Message = "Order number not found";
 							if (_userService.GetUserCompany().EnableDebugMode)
 								Logger.Log(_userService.GetUserCompanyId(), "Receiving", "Error: [" + resp.Message + "]");
+							return new JsonResult(resp);
 						}
 						resp.Success = true;
 						resp.Message = $" Order created";
@@ -943,6 +950,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
 							resp.Message = "Order number not found";
 							if (_userService.GetUserCompany().EnableDebugMode)
 								Logger.Log(_userService.GetUserCompanyId(), "Receiving", "Error: [" + resp.Message + "]");
+							return new JsonResult(resp);
 						}
 						resp.Success = true;
 						resp.Message = $" Order created";
