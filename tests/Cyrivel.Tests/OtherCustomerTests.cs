@@ -968,5 +968,30 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_detail_ext e JOIN a_receiving_detail d ON d.ReceivingDetailId = e.ReceivingDetailId WHERE d.ReceivingId = @receiving AND d.ItemMasterId = @item", new { receiving, item = second.Item }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingId = @receiving AND IsActive = 1", new { receiving }));
         }
+
+        [Theory]
+        [InlineData("v2/valrito/Receiving/CreateReceivingOrderDoc", "Generate", "Update")]
+        [InlineData("v2/valrito/Receiving/UpdateReceivingOrderDoc", "Generate", "Cancel")]
+        [InlineData("v2/rennotra/Receiving/UpdateReceivingOrderDoc", "Generate", "Delete")]
+        [InlineData("v2/pelvilix/Receiving/UpdateReceivingOrderDoc", "Generate", "Delete")]
+        [InlineData("v1/Receiving/UpdateReceivingOrderDoc", "ADJ", "Update")]
+        [InlineData("v1/bridenix/Receiving/UpdateReceivingOrderDoc", "ASN", "Update")]
+        [InlineData("v1/jalnoto/Receiving/UpdateReceivingOrderDoc", "PO", "Delete")]
+        [InlineData("v1/garvonia/Receiving/UpdateReceivingOrderDoc", "PO", "Delete")]
+        public async Task Receiving_doc_without_lines_or_with_an_update_type_the_route_does_not_know_is_refused(string route, string docType, string updateType)
+        {
+            Grant("Receiving", "POST");
+            string wh = Unique("WH"), orderNo = Unique("PO");
+            long warehouseId = Warehouse(wh);
+            bool update = route.EndsWith("UpdateReceivingOrderDoc");
+            if (update)
+                Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = docType, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject answer = await CallAsync(client, HttpMethod.Post, "/api/" + route, new { OrderNo = orderNo, DocType = docType, UpdateType = updateType, Warehouse = new { Code = wh }, OrderDetails = (object[])null });
+
+            Assert.False((bool)answer["success"], answer.ToString());
+            Assert.Equal(update ? 1L : 0L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingRefNo = @orderNo", new { orderNo }));
+        }
     }
 }
