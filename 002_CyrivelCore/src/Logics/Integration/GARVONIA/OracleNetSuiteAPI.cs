@@ -236,7 +236,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                 var options = new RestClientOptions(url)
                 {
-                    ThrowOnAnyError = true,
+                    ThrowOnAnyError = false,
                     MaxTimeout = -1,
                     Authenticator = auth
                 };
@@ -336,7 +336,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                 var options = new RestClientOptions(url)
                 {
-                    ThrowOnAnyError = true,
+                    ThrowOnAnyError = false,
                     MaxTimeout = -1,
                     Authenticator = auth
                 };
