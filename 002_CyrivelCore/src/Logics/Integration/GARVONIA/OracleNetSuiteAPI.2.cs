@@ -111,7 +111,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             {
                                 // An unknown SKU is added to the item master so the lookup by code
                                 // further down can find it.
-                                await CreateItemMaster(compId, userId, db, resp, error, details.name);
+                                error = (await CreateItemMaster(compId, userId, db, resp, error, details.name)).Item2;
                             }
                         }
                     }
@@ -405,7 +405,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             }
                             else if (!await db.a_item_master.AnyAsync(x => x.Code == details.name && x.IsActive))
                             {
-                                await CreateItemMaster(compId, userId, db, resp, error, details.name);
+                                error = (await CreateItemMaster(compId, userId, db, resp, error, details.name)).Item2;
                             }
                         }
                     }
