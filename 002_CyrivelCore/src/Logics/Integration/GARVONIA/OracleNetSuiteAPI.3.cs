@@ -652,7 +652,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                             // The missing item master is created now so that the lookup in the
                             // detail loop finds it by Code.
-                            await CreateItemMaster(compId, userId, db, resp, error, details.name);
+                            if ((await CreateItemMaster(compId, userId, db, resp, error, details.name)).Item2 != 0)
+                                goto skip;
                         }
                     }
                 }
@@ -905,7 +906,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             {
                                 // Missing item masters are created even when a later line ends up
                                 // failing. They persist although no order is created.
-                                await CreateItemMaster(compId, userId, db, resp, error, details.name);
+                                error = (await CreateItemMaster(compId, userId, db, resp, error, details.name)).Item2;
                             }
                         }
                     }
@@ -1309,7 +1310,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                                 // Missing masters are created so that the detail loop can resolve
                                 // them by Code.
-                                await CreateItemMaster(compId, userId, db, resp, error, details.name);
+                                error = (await CreateItemMaster(compId, userId, db, resp, error, details.name)).Item2;
                             }
 
 
