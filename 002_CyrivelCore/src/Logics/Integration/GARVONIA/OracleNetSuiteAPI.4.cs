@@ -86,10 +86,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     // CreateItemMaster again.
                     if (!await db.a_item_master.AnyAsync(x => x.Code == data.sku && x.IsActive))
                     {
-                        // The result of CreateItemMaster is not assigned to anything here. If it
-                        // fails, validation still passes, and the later item lookup can come back
-                        // null.
-                        await CreateItemMaster(compId, userId, db, resp, error, data.sku);
+                        // A failure of CreateItemMaster counts as an error of this pass.
+                        error = (await CreateItemMaster(compId, userId, db, resp, error, data.sku)).Item2;
                     }
 
                     if(existSO != null)
@@ -471,9 +469,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             }
                             else if (!await db.a_item_master.AnyAsync(x => x.Code == details.name && x.IsActive))
                             {
-                                // As in the work-order path, the return value is discarded. A
-                                // failed item creation shows up later as a null item_master.
-                                await CreateItemMaster(compId, userId, db, resp, error, details.name);
+                                error = (await CreateItemMaster(compId, userId, db, resp, error, details.name)).Item2;
                             }
                         }
                     }
