@@ -132,7 +132,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             {
                                 // Runs during validation, so an item master may be created even if
                                 // a later line fails validation and the document is never updated.
-                                var itemRecord = await OracleNetSuiteAPI.CreateItemMaster(compId, userId, entities, result, error, item.name);
+                                error = (await OracleNetSuiteAPI.CreateItemMaster(compId, userId, entities, result, error, item.name)).Item2;
                             }
 
                             if (po_details != null)
