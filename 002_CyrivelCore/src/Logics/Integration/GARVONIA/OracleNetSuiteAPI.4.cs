@@ -488,6 +488,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 // Line numbers start at 1 and go up only after each line is saved.
                 var counter = 1;
 
+                var transaction = db.Database.BeginTransaction();
                 try
                 {
                     var order = new a_misc();
@@ -503,7 +504,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     db.a_misc.Add(order);
                     // The header is saved before the lines so that MiscId exists. If a later line
-                    // fails, the header and the lines before it stay stored.
+                    // fails, the transaction rolls back the header and the lines before it.
                     await db.SaveChangesAsync();
 
                     foreach (var details in data.items)
@@ -521,19 +522,20 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         line.CreatedBy = userId;
                         line.CreatedDate = DateTime.Now;
                         db.a_misc_detail.Add(line);
-                        // Each line is saved one by one. The record is left partly written if a
-                        // later line throws.
+                        // Each line is saved one by one inside the transaction.
                         await db.SaveChangesAsync();
 
                         counter++;
                     }
 
+                    transaction.Commit();
                     resp.Success = true;
                     resp.Message = "Customer Return Authorization {" + order_number + "} created successfully!";
                     return resp;
                 }
                 catch (Exception e)
                 {
+                    transaction.Rollback();
                     resp.Success = false;
                     resp.Message = "Customer Return Authorization {" + order_number + "} hit an exception error - " + LogHelper.GetExceptionMessage(e);
                     return resp;
