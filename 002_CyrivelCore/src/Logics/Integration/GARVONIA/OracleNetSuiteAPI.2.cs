@@ -129,6 +129,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 var vendor = await db.a_vendor.FirstOrDefaultAsync(x => x.Code == data.vendor && x.IsActive);
 
                 var order_number = data.ns_poid;
+                var transaction = db.Database.BeginTransaction();
                 try
                 {
                     string docType = ReceivingDocType.PUROrder.ToString();
@@ -170,19 +171,21 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         order_details.CreatedBy = userId;
                         order_details.CreatedDate = DateTime.Now;
                         db.a_receiving_detail.Add(order_details);
-                        // Each line is saved on its own. If a later line throws, the header and
-                        // the lines already saved stay in the database.
+                        // Each line is saved on its own. If a later line throws, the transaction
+                        // rolls back the header and the lines already saved.
                         await db.SaveChangesAsync();
                         counter++;
 
                     }
                     await db.SaveChangesAsync();
+                    transaction.Commit();
 
                     resp.Success = true;
                     resp.Message = "Receiving Order {" + order_number + "} created successfully!";
                 }
                 catch (Exception ex)
                 {
+                    transaction.Rollback();
                     resp.Success = false;
                     // This catch covers the insert phase, and the one below covers lookups and
                     // validation. Both put the ref no in the message so the caller can tell which
@@ -429,6 +432,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 var warehouseHQ = await db.a_warehouse.FirstOrDefaultAsync(x => x.IsHQ == true && x.IsActive == true);
 
                 var order_number = data.ns_soid;
+                var transaction = db.Database.BeginTransaction();
                 try
                 {
                     // Both the main order and the transfer order use this doc type, so the picking
@@ -592,6 +596,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         await db.SaveChangesAsync();
                     }
 
+                    transaction.Commit();
                     resp.Success = true;
                     // The success message names only the sales order ref, even when a transfer
                     // order was also created.
@@ -599,6 +604,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 }
                 catch(Exception ex)
                 {
+                    transaction.Rollback();
                     resp.Success = false;
                     resp.Message = "Sales Order {" + order_number + "} hit an exception error - " + LogHelper.GetExceptionMessage(ex);
                 }
