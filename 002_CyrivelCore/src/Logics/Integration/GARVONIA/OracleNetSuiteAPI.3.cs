@@ -668,6 +668,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                 string order_number = data.ns_soid;
 
+                var transaction = db.Database.BeginTransaction();
                 try
                 {
                     // SalesOrder is the default type here. Internal orders switch to TransferOrder
@@ -777,11 +778,13 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         }
                     }
 
+                    transaction.Commit();
                     resp.Success = true;
                     resp.Message = "Sales Order {" + order_number + "} created successfully!";
                 }
                 catch (Exception ex)
                 {
+                    transaction.Rollback();
                     resp.Success = false;
                     resp.Message = "Sales Order {" + order_number + "} hit an exception error - " + ex.GetExceptionMessage();
                 }
@@ -929,6 +932,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                 string order_number = data.ns_toid;
 
+                var transaction = db.Database.BeginTransaction();
                 try
                 {
                     // The transfer is stored as DocType DeliveryOrder with IsTransfer true. The
@@ -1021,11 +1025,13 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     }
 
+                    transaction.Commit();
                     resp.Success = true;
                     resp.Message = "Transfer Order {" + order_number + "} created successfully!";
                 }
                 catch (Exception ex)
                 {
+                    transaction.Rollback();
                     resp.Success = false;
                     resp.Message = "Transfer Order {" + order_number + "} hit an exception error - " + ex.GetExceptionMessage();
                 }
@@ -1331,6 +1337,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                 string order_number = data.ns_toid;
 
+                var transaction = db.Database.BeginTransaction();
                 try
                 {
                     // DocType is DeliveryOrder. The picking conditions below test DeliveryOrder
@@ -1427,11 +1434,13 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     }
 
+                    transaction.Commit();
                     resp.Success = true;
                     resp.Message = "Transfer Order {" + order_number + "} created successfully!";
                 }
                 catch (Exception ex)
                 {
+                    transaction.Rollback();
                     resp.Success = false;
                     resp.Message = "Transfer Order {" + order_number + "} hit an exception error - " + ex.GetExceptionMessage();
                 }
