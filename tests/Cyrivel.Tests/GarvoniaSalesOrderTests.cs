@@ -175,6 +175,14 @@ namespace Cyrivel.Tests
                 JToken line = JObject.Parse(post.Body)["items"].Single();
                 Assert.Equal(sku, (string)line["item_id"]);
                 Assert.Equal(-3m, (decimal)line["adjust_qty"]);
+
+                // A 5xx answer is retried, then the body is kept for a later resend.
+                using var down = new Recorder(call => (503, "", ""));
+                OracleNetSuiteAPI.BaseUrl = down.Url + "/";
+                ResponseModel failed = await Cyrivel.Core.Helpers.IntegrationHelper.PostDataAsync(model);
+                Assert.Equal("Retry more than 5 times", failed.Message);
+                Assert.Equal(6, down.Calls.Count);
+                Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_api_retry WHERE Action = 'PostItemAdjustment' AND Data LIKE CONCAT('%', @sku, '%')", new { sku }));
             }
             finally
             {
