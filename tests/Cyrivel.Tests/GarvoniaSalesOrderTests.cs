@@ -190,5 +190,25 @@ namespace Cyrivel.Tests
                 Scalar("UPDATE a_company SET Code = @code WHERE CompanyId = @CompanyId", new { code, CompanyId });
             }
         }
+
+        [Fact]
+        public async Task Garvonia_transfer_order_update_writes_its_picking_as_the_create_does()
+        {
+            Grant("API_INTEGRATION", "integration");
+            string from = Unique("WH"), to = Unique("WH"), sku = Unique("SKU"), toid = Unique("TO");
+            Warehouse(from);
+            Warehouse(to);
+            Sku(sku);
+            HttpClient client = await LoginAsync();
+
+            foreach (int qty in new[] { 2, 3 })
+            {
+                JObject answer = await CallAsync(client, HttpMethod.Post, "/api/Order/RegisterOrder?doctype=TO",
+                    new { ns_toid = toid, status = "Pending Fulfillment", from_location = from, to_location = to, memo = "ns to", items = new[] { new { name = sku, qty } } });
+                Assert.True((bool)answer["success"], answer.ToString());
+                Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_picking p ON p.OrderId = o.OrderId JOIN a_picking_detail pd ON pd.PickingId = p.PickingId
+                    WHERE o.RefNo = @toid AND o.IsTransfer = 1 AND pd.Qty = @qty", new { toid, qty }));
+            }
+        }
     }
 }
