@@ -265,7 +265,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         #endregion
                         #region Add Item Detail
                         a_order_detail existingItem_toAdd = await db.a_order_detail.Include(i => i.a_item_master).FirstOrDefaultAsync(s => s.a_item_master.Code == item.name && s.OrderId == data.id && s.CompId == compId && s.IsActive);
-                        if (existingItem_toAdd == null)
+                        if (existingItem_toAdd == null && updateExisting == null)
                         {
                             existing_NewDT_ToAdd.Add(new a_order_detail
                             {
