@@ -61,7 +61,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA {
                                     // received checks run, so it can be created even when the
                                     // request is then rejected.
                                     if (!item_exists) {
-                                        await CreateItemMaster(compId, userId, db, res, err_count, data.sku);
+                                        err_count = (await CreateItemMaster(compId, userId, db, res, err_count, data.sku)).Item2;
                                     }
 
                                     if (sales_order == null) {
