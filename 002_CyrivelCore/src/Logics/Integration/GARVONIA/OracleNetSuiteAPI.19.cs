@@ -125,7 +125,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                 {
                                     // Items missing from the master are created here so that the
                                     // line-building step below can find them by code.
-                                    await CreateItemMaster(compId, userId, _db, reply, error, details.name);
+                                    error = (await CreateItemMaster(compId, userId, _db, reply, error, details.name)).Item2;
                                 }                              
                             }
                         }
