@@ -89,11 +89,6 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA {
                             order.UpdatedBy = userId;
                             order.UpdatedDate = DateTime.Now;
                             db.Entry(order).State = System.Data.Entity.EntityState.Modified;
-                                
-                            // The header is saved on its own, before the line changes. If the line
-                            // save below throws, the header link to the sales order stays
-                            // committed.
-                            await db.SaveChangesAsync();
 
                             //Find First Record and update the data
                             var detail = order.a_misc_detail.Where(s => s.IsActive == true).ToList();
@@ -140,8 +135,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA {
                                 db.a_misc_detail.Add(misc_detail_Info);
                             }
 
-                            // This second save writes the deactivated lines and the new or updated
-                            // line together.
+                            // This save writes the header, the deactivated lines and the new or
+                            // updated line together.
                             await db.SaveChangesAsync();
 
                             res.Success = true;
