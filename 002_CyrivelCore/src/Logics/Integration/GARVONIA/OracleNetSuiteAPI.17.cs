@@ -121,8 +121,6 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         }
                     }
 
-                    // The order header is saved before any line changes, so if the line save below
-                    // throws, the header change stays committed.
                     if (errCount == 0)
                     {
                         order.Remark = data.memo;
@@ -131,7 +129,6 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         order.UpdatedDate = DateTime.Now;
 
                         context.Entry(order).State = EntityState.Modified;
-                        await context.SaveChangesAsync();
 
                         // All active lines are switched off first. Only lines whose SKU appears in
                         // data.items are reactivated below, and any line not listed stays
@@ -202,8 +199,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             }
                         }
 
-                        // A single save commits the deactivations, the updated lines and the new
-                        // lines together.
+                        // A single save commits the header, the deactivations, the updated lines
+                        // and the new lines together.
                         await context.SaveChangesAsync();
 
                         result.Success = true;
