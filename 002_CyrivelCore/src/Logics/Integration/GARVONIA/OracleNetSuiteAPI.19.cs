@@ -134,14 +134,11 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     if (error == 0)
                     {
-                        // The header is saved in its own SaveChangesAsync before any line changes
-                        // are written.
                         vra.Remark = data.memo;
                         vra.IsActive = true;
                         vra.UpdatedBy = userId;
                         vra.UpdatedDate = DateTime.Now;
                         _db.Entry(vra).State = EntityState.Modified;
-                        await _db.SaveChangesAsync();
 
                         // Deactivates existing lines whose item code and quantity do not both
                         // match a payload line. Lines matched by code in the next loop are set
@@ -200,7 +197,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             }
                         }
 
-                        // New and updated lines are saved together in this second call.
+                        // The header, new and updated lines are saved together in this call.
                         await _db.SaveChangesAsync();
 
                         reply.Success = true;
