@@ -203,8 +203,8 @@ namespace Cyrivel.Core.V2.Helpers
                         // interval defaults to 120 minutes.
                         double alertThresholdMinutes = param == null ? 120 : (double)param.IntValue;
 
-                        if (exist.LastAlert == null || exist.LastAlert.Value.AddMinutes(alertThresholdMinutes) >= DateTime.Now || ((exist.LastAlert.Value.Date != DateTime.Now.Date) &&
-                            (exist.LastAlert.Value.Month != DateTime.Now.Month) &&
+                        if (exist.LastAlert == null || exist.LastAlert.Value.AddMinutes(alertThresholdMinutes) <= DateTime.Now || ((exist.LastAlert.Value.Date != DateTime.Now.Date) ||
+                            (exist.LastAlert.Value.Month != DateTime.Now.Month) ||
                             (exist.LastAlert.Value.Year != DateTime.Now.Year)))
                         {
                             var need_to_email = DB.a_notification.FirstOrDefault(s => s.Name == "Replenishment" && s.CompanyId == CompanyId);
