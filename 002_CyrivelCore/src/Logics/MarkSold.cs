@@ -404,22 +404,25 @@ namespace Cyrivel.Core.Logics
                             && x.IsTransferTransit == false
                             && x.IsDisposalTransit == false
                             && x.IsWriteOffTransit == false
-                            && x.IsLoanTransit == false);
+                            && x.IsLoanTransit == false
+                            && x.a_bin.a_zone.WarehouseId == warehouseId);
                         if (sn != null)
                         {
                             sn.IsPicked = true;
                             sn.IsIssued = true;
                             sn.IsReceived = false;
+                            var originalBinId = sn.BinId;
+                            var originalZone = sn.a_bin.a_zone;
                             // The same sold staging bin as in Update.
                             sn.BinId = StandardHelper.GetStagingBinLocationId(warehouseId, false, false, true).Value;
                             db.Entry(sn).State = EntityState.Modified;
                             await db.SaveChangesAsync();
 
                             // Quantities are subtracted just as in Update.
-                            InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
-                            InventoryHelper.UpdateBinSummary(sn.BinId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
-                            InventoryHelper.UpdateZoneSummary(sn.a_bin.a_zone.ZoneId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
-                            InventoryHelper.UpdateItemMasterSummary(sn.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
+                            InventoryHelper.UpdateWarehouseSummary(originalZone.WarehouseId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
+                            InventoryHelper.UpdateBinSummary(originalBinId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
+                            InventoryHelper.UpdateZoneSummary(originalZone.ZoneId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
+                            InventoryHelper.UpdateItemMasterSummary(originalZone.a_warehouse.a_entity.a_entity_group.CompanyId, (int)sn.ItemMasterId, (int)sn.ItemUomId, -sn.Qty);
 
                             InventoryHelper.UpdateSerialTransaction(transactionId, "Mark Sold", sn.ItemSerialId, sn.IsPallet ? (int)sn.Packages : 0, sn.Qty, warehouseId, userid, string.Empty, JsonDataClass.TransactionType.MarkSold, sn.ItemSerialId);
                             
