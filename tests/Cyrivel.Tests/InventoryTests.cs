@@ -259,5 +259,22 @@ namespace Cyrivel.Tests
             JObject snapshot = JObject.Parse((string)Scalar("SELECT Data FROM a_analytic WHERE WarehouseId = @warehouseId AND Type = 'Warehouse' AND Year = 0", new { warehouseId }));
             Assert.Contains(sku, snapshot["StockSummary"]["OutOfStock"]["Details"].Select(x => (string)x["Code"]));
         }
+        [Fact]
+        public async Task Integration_inventory_update_deactivates_a_serial_only_in_the_named_warehouse()
+        {
+            Grant("INVENTORY", "GET");
+            string wh = Unique("WH"), other = Unique("WH"), serial = Unique("SN");
+            long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), Warehouse(wh)));
+            Warehouse(other);
+            HttpClient client = await LoginAsync();
+
+            JObject elsewhere = await CallAsync(client, HttpMethod.Put, "/api/v1/Integration/Inventory/UpdateInventorySerials", new { Updates = new[] { new { WarehouseCode = other, Serials = new[] { serial } } } });
+            Assert.False((bool)elsewhere["responseDetail"][0]["success"], elsewhere.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsActive = 1", new { serialId }));
+
+            JObject updated = await CallAsync(client, HttpMethod.Put, "/api/v1/Integration/Inventory/UpdateInventorySerials", new { Updates = new[] { new { WarehouseCode = wh, Serials = new[] { serial } } } });
+            Assert.True((bool)updated["responseDetail"][0]["success"], updated.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsActive = 1", new { serialId }));
+        }
     }
 }
