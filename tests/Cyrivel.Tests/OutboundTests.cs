@@ -304,5 +304,27 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReceived = 1 AND IsPicked = 0 AND IsIssued = 0 AND BinId = @receivingBin", new { serialId, receivingBin }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran WHERE TranType = 'Sales Return' AND ItemMasterId = @item AND TransactionWarehouseId = @warehouseId", new { item = sku.Item, warehouseId }));
         }
+        [Fact]
+        public async Task Integration_mark_sold_takes_the_serial_off_its_own_bin_and_only_in_the_named_warehouse()
+        {
+            Grant("Integration", "Write");
+            string wh = Unique("WH"), other = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh), stockBin = Bin(Unique("BIN"), warehouseId);
+            Bin(Unique("ISS"), warehouseId, issuance: true);
+            Bin(Unique("ISS"), Warehouse(other), issuance: true);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(serial, sku, stockBin);
+            Insert("a_bin_summary", new { BinId = stockBin, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Count = 1, IsActive = 1 });
+            string entity = (string)Scalar("SELECT Code FROM a_entity WHERE EntityId = 1");
+            HttpClient client = await LoginAsync();
+
+            JObject elsewhere = await CallAsync(client, HttpMethod.Put, "/api/v1/Integration/MarkSold/UpdateMarkSoldBySerials", new { Listing = new[] { new { WarehouseCode = other, EntityCode = entity, Serials = new[] { serial } } } });
+            Assert.False((bool)elsewhere["responseDetail"][0]["success"], elsewhere.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsIssued = 0 AND BinId = @stockBin", new { serialId, stockBin }));
+
+            JObject sold = await CallAsync(client, HttpMethod.Put, "/api/v1/Integration/MarkSold/UpdateMarkSoldBySerials", new { Listing = new[] { new { WarehouseCode = wh, EntityCode = entity, Serials = new[] { serial } } } });
+            Assert.True((bool)sold["responseDetail"][0]["success"], sold.ToString());
+            Assert.Equal(0m, Scalar("SELECT Count FROM a_bin_summary WHERE BinId = @stockBin AND ItemMasterId = @item", new { stockBin, item = sku.Item }));
+        }
     }
 }
