@@ -326,5 +326,26 @@ namespace Cyrivel.Tests
             Assert.True((bool)sold["responseDetail"][0]["success"], sold.ToString());
             Assert.Equal(0m, Scalar("SELECT Count FROM a_bin_summary WHERE BinId = @stockBin AND ItemMasterId = @item", new { stockBin, item = sku.Item }));
         }
+        [Fact]
+        public async Task Integration_delivery_order_refused_for_an_unknown_serial_leaves_its_number_free()
+        {
+            Grant("Issuance", "Create");
+            string serial = Unique("SN"), deliveryNo = Unique("DO");
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(serial, sku, Bin(Unique("BIN")));
+            Scalar("UPDATE a_item_serial SET IsReserved = 1, IsPicked = 1 WHERE ItemSerialId = @serialId", new { serialId });
+            var picking = PickingFor(WarehouseId, sku, serialId, picked: true);
+            object orderNo = Scalar("SELECT RefNo FROM a_order WHERE OrderId = @Order", new { picking.Order }), pickingNo = Scalar("SELECT RefNo FROM a_picking WHERE PickingId = @Picking", new { picking.Picking });
+            object Body(params string[] serials) => new { IssuanceOrders = new[] { new { DeliveryRefNo = deliveryNo, ReservationRefNo = orderNo, IssuanceDetails = new[] { new { PickingRefNo = pickingNo, IssuanceSerials = serials.Select(s => new { Serials = s }) } } } } };
+            HttpClient client = await LoginAsync();
+
+            JObject refused = await CallAsync(client, HttpMethod.Post, "/api/v1/Integration/Issuance/CreateDeliveryOrders", Body(serial, Unique("SN")));
+            Assert.False((bool)refused["responseDetail"][0]["success"], refused.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_delivery_order WHERE DeliveryRefNo = @deliveryNo", new { deliveryNo }));
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/Integration/Issuance/CreateDeliveryOrders", Body(serial));
+            Assert.True((bool)created["responseDetail"][0]["success"], created.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order d JOIN a_delivery_order_detail t ON t.DeliveryOrderId = d.DeliveryOrderId WHERE d.DeliveryRefNo = @deliveryNo AND t.Qty = 1", new { deliveryNo }));
+        }
     }
 }
