@@ -73,15 +73,17 @@ namespace Cyrivel.Core.Logics
                             }
                             else
                             {
-                                // Every active serial on the detail is released, and its Qty is
-                                // subtracted from PickedQty on both the detail and the order detail.
+                                // Every active serial on the detail is released, and the Qty of a
+                                // picked one is subtracted from PickedQty on both the detail and the
+                                // order detail.
                                 foreach (var serial in details.a_picking_serial.Where(x => x.IsActive).ToList())
                                 {
-                                    details.PickedQty -= serial.Qty;
+                                    var pickedQty = serial.IsPicked ? serial.Qty : 0;
+                                    details.PickedQty -= pickedQty;
                                     db.Entry(details).State = System.Data.Entity.EntityState.Modified;
 
                                     var orderdetails = details.a_order_detail;
-                                    orderdetails.PickedQty -= serial.Qty;
+                                    orderdetails.PickedQty -= pickedQty;
                                     db.Entry(orderdetails).State = System.Data.Entity.EntityState.Modified;
 
                                     var itemserial = serial.a_item_serial;
