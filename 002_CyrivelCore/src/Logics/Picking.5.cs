@@ -198,7 +198,7 @@ namespace Cyrivel.Core.Logics {
                         }
 
                         var item_master = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == data.ItemMaster && x.IsActive);
-                        var uom = await db.a_item_uom.FirstOrDefaultAsync(x => x.Code == data.ItemUOM && x.IsActive);
+                        var uom = item_master == null ? null : await db.a_item_uom.FirstOrDefaultAsync(x => x.Code == data.ItemUOM && x.ItemMasterId == item_master.ItemMasterId && x.IsActive);
 
                         if (item_master == null) {
                             response.Success = false;
