@@ -120,6 +120,8 @@ namespace Cyrivel.Core.Logics
                                             else
                                             {
                                                 a_picking_serial picking_serial = new a_picking_serial();
+                                                serial_id.IsReserved = true;
+                                                db.Entry(serial_id).State = EntityState.Modified;
                                                 picking_serial.PickingDetailId = picking_detail.PickingDetailId;
                                                 picking_serial.ItemSerialId = serial_id.ItemSerialId;
                                                 picking_serial.Qty = serial_id.Qty;
@@ -141,6 +143,8 @@ namespace Cyrivel.Core.Logics
                                 else
                                 {
                                     a_picking_serial picking_serial = new a_picking_serial();
+                                    serial_id.IsReserved = true;
+                                    db.Entry(serial_id).State = EntityState.Modified;
                                     picking_serial.PickingDetailId = picking_detail.PickingDetailId;
                                     picking_serial.ItemSerialId = serial_id.ItemSerialId;
                                     picking_serial.Qty = serial_id.Qty;
