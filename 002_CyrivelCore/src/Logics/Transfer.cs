@@ -1209,7 +1209,7 @@ namespace Cyrivel.Core.Logics
                     }
                 }
 
-                if (data.Remarks.Length > 100)
+                if (!string.IsNullOrEmpty(data.Remarks) && data.Remarks.Length > 100)
                 {
                     response.Success = false;
                     response.Message = "Error! " + Resources.Localization.a_picking_Remark + " cannot be more than 100 characters!";
