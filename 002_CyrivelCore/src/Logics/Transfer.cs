@@ -459,7 +459,7 @@ namespace Cyrivel.Core.Logics
                     compId = warehouse.a_entity.a_entity_group.CompanyId;
                 }
 
-                var order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.RefNo  && s.IsActive);
+                var order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.RefNo  && s.IsActive && s.a_warehouse1.EntityId == entityId);
                 if (order != null)
                 {
                     if(order.IsCancelled)
