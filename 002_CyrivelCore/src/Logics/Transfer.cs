@@ -711,7 +711,7 @@ namespace Cyrivel.Core.Logics
                             return response;
                         }
 
-                        var LineNo = order.a_order_detail.Count();
+                        var LineNo = order.a_order_detail.Select(x => x.LineNo).DefaultIfEmpty(0).Max();
                         var add = new a_order_detail();
 
                         add.OrderId = order.OrderId;
