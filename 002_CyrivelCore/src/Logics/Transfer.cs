@@ -723,6 +723,11 @@ namespace Cyrivel.Core.Logics
                         add.CreatedBy = userid;
                         add.CreatedDate = DateTime.Now;
                         db.a_order_detail.Add(add);
+
+                        order.IsReserved = false;
+                        order.IsPicked = false;
+                        order.IsIssuedDO = false;
+                        db.Entry(order).State = EntityState.Modified;
                         await db.SaveChangesAsync();
 
                         response.Success = true;
