@@ -1753,6 +1753,10 @@ namespace Cyrivel.Core.Logics
                         order.PickedBy = userid;
                         order.PickedDate = DateTime.Now;
                     }
+                    else
+                    {
+                        order.IsPicked = false;
+                    }
 
                     if (IsIssuedDO)
                     {
