@@ -2111,7 +2111,7 @@ namespace Cyrivel.Core.Logics
 
                     else if (data.Type == PickingOrderDetailType.Update)
                     {
-                        var picking_detail = db.a_picking_detail.FirstOrDefault(x => x.a_order_detail.a_order.OrderId == picking.a_order.OrderId && x.a_order_detail.a_item_master.Code == data.ItemMaster && x.a_order_detail.a_item_uom.Code == data.ItemUOM && x.IsActive);
+                        var picking_detail = db.a_picking_detail.FirstOrDefault(x => x.PickingId == picking.PickingId && x.a_order_detail.a_order.OrderId == picking.a_order.OrderId && x.a_order_detail.a_item_master.Code == data.ItemMaster && x.a_order_detail.a_item_uom.Code == data.ItemUOM && x.IsActive);
 
                         if (picking_detail != null)
                         {
