@@ -2149,6 +2149,8 @@ namespace Cyrivel.Core.Logics
                                 var IsPicked = picking.a_picking_detail.All(x => x.PickedQty == x.Qty);
                                 var IsIssuedDO = picking.a_picking_detail.All(x => x.IssuedDOQty == x.Qty);
                                 var IsIssued = picking.a_picking_detail.All(x => x.IssuedQty == x.Qty);
+                                picking.IsPicked = IsPicked;
+                                picking.IsIssuedDO = IsIssuedDO;
 
                                 if (IsPicked)
                                 {
@@ -2174,6 +2176,7 @@ namespace Cyrivel.Core.Logics
 
                                 //Update reservation order header
                                 var order = picking.a_order;
+                                order.IsReserved = order.a_order_detail.All(x => x.ReservedQty == x.Qty);
                                 var IsPicked1 = order.a_order_detail.All(x => x.PickedQty == x.Qty);
                                 var IsIssuedDO1 = order.a_order_detail.All(x => x.IssuedDOQty == x.Qty);
                                 var IsIssued1 = order.a_order_detail.All(x => x.IssuedQty == x.Qty);
