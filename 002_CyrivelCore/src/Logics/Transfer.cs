@@ -2283,7 +2283,7 @@ namespace Cyrivel.Core.Logics
                             response.Success = false;
                             response.Message = "Error! Duplicated picking order details found!";
                         }
-                        else if(picking.a_order.a_order_detail.FirstOrDefault(x => x.a_order.OrderId == picking.a_order.OrderId && x.a_item_master.Code == data.ItemMaster && x.a_item_uom.Code == data.ItemUOM && x.IsActive).ReservedQty == picking.a_order.a_order_detail.FirstOrDefault(x => x.a_order.OrderId == picking.a_order.OrderId && x.a_item_master.Code == data.ItemMaster && x.a_item_uom.Code == data.ItemUOM && x.IsActive).Qty)
+                        else if(picking.a_order.a_order_detail.FirstOrDefault(x => x.a_order.OrderId == picking.a_order.OrderId && x.a_item_master.Code == data.ItemMaster && x.a_item_uom.Code == data.ItemUOM && x.IsActive).ReservedQty + data.Quantity > picking.a_order.a_order_detail.FirstOrDefault(x => x.a_order.OrderId == picking.a_order.OrderId && x.a_item_master.Code == data.ItemMaster && x.a_item_uom.Code == data.ItemUOM && x.IsActive).Qty)
                         {
                             response.Success = false;
                             response.Message = "Error! Reservation details have been fully reserved!";
