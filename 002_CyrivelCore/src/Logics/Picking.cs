@@ -88,7 +88,7 @@ namespace Cyrivel.Core.Logics
                     response.Message = "Error! " + Resources.Localization.a_order_DocType + " not found!";
                     return response;
                 }
-                if (data.RefNo.Length > 50)
+                if (!string.IsNullOrEmpty(data.RefNo) && data.RefNo.Length > 50)
                 {
                     response.Success = false;
                     response.Message = "Error! " + Resources.Localization.a_order_RefNo + " cannot be more than 50 characters!";
