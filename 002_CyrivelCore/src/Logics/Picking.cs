@@ -22,6 +22,7 @@ namespace Cyrivel.Core.Logics
         {
             var db = new CyrivelDataEntities();
             JsonDefaultResponse response = new JsonDefaultResponse();
+            DbContextTransaction transaction = null;
             try
             {
                 int customerId = 0;
@@ -144,6 +145,7 @@ namespace Cyrivel.Core.Logics
                     order.CreatedBy = userid;
                     order.CreatedDate = DateTime.Now;
                     order.ShipRemark = data.ShipRemark;
+                    transaction = db.Database.BeginTransaction();
                     db.a_order.Add(order);
                     // This save assigns OrderId, which the picking header and every line read
                     // below. Moving it after the loop would leave them pointing at an unsaved key.
@@ -290,9 +292,10 @@ namespace Cyrivel.Core.Logics
 
                     }
                     // Lines are written by this single save. If a line fails validation, the
-                    // method returns before here, and the header and picking header saved above
-                    // stay stored without lines.
+                    // method returns before here, and the transaction is rolled back, so the
+                    // header and picking header saved above are not kept.
                     await db.SaveChangesAsync();
+                    transaction.Commit();
                     response.RefNo = order_number;
                     response.Success = true;
                     response.Message = Resources.Localization.a_order_RefNo+ " {" + order_number + "} created successfully!";
@@ -311,6 +314,10 @@ namespace Cyrivel.Core.Logics
                 response.RefNo = data.RefNo;
                 response.Success = false;
                 response.Message = Resources.Localization.a_order_RefNo + " code {" + data.RefNo + "} hit an exception error - " + LogHelper.GetExceptionMessage(ex);
+            }
+            finally
+            {
+                transaction?.Dispose();
             }
             return response;
         }
