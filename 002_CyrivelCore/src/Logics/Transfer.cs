@@ -1194,6 +1194,7 @@ namespace Cyrivel.Core.Logics
         {
             var db = new CyrivelDataEntities();
             var response = new JsonDefaultResponse();
+            DbContextTransaction transaction = null;
 
             try
             {
@@ -1262,6 +1263,7 @@ namespace Cyrivel.Core.Logics
                             order_number = order_prefix + order_date + paddedCounter;
                         }
 
+                        transaction = db.Database.BeginTransaction();
                         pickingOrder = new a_picking();
                         pickingOrder.WarehouseId = reservationOrder.WarehouseId;
                         pickingOrder.OrderId = reservationOrder.OrderId;
@@ -1377,6 +1379,7 @@ namespace Cyrivel.Core.Logics
                         reservationOrder.IsReserved = IsReserved;
                         db.Entry(reservationOrder).State = EntityState.Modified;
                         await db.SaveChangesAsync();
+                        transaction.Commit();
 
                         response.Success = true;
                         response.Message = Resources.Localization.a_picking_RefNo + " {" + order_number + "} created successfully!";
@@ -1398,6 +1401,10 @@ namespace Cyrivel.Core.Logics
             {
                 response.Success = false;
                 response.Message = Resources.Localization.a_picking_RefNo + " code {" + data.PickingOrderRefNo + "} hit an exception error - " + LogHelper.GetExceptionMessage(e);
+            }
+            finally
+            {
+                transaction?.Dispose();
             }
 
             return response;
