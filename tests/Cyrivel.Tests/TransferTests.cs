@@ -38,6 +38,14 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.RefNo = @refNo AND o.WarehouseId = @fromId AND o.DestinationWarehouseId = @toId AND o.IsTransfer = 1 AND d.Qty = 4 AND d.ReservedQty = 4 AND d.IsActive = 1",
                 new { refNo, fromId, toId }));
 
+            JObject refused = await CallAsync(client, HttpMethod.Post, "/api/v1/Integration/Transfer/CreateReservationOrders", new
+            {
+                ReservationOrders = new[] { new { RefNo = refNo + "X", DocType = "Auto", Entity = "HQ", Warehouse = from, DestinationWarehouse = to,
+                    ReservationDetails = new[] { new { ItemMaster = sku, ItemUOM = "PCS", Quantity = 4 }, new { ItemMaster = Unique("SKU"), ItemUOM = "PCS", Quantity = 1 } } } }
+            });
+            Assert.False((bool)refused["responseDetail"].Single()["success"]);
+            Assert.Equal(0L, Count("SELECT (SELECT COUNT(*) FROM a_order WHERE RefNo = @r) + (SELECT COUNT(*) FROM a_picking WHERE RefNo = @r)", new { r = refNo + "X" }));
+
             JObject listed = await CallAsync(client, HttpMethod.Get, "/api/v1/Integration/Transfer/GetReservationOrders?order_number=" + refNo);
             Assert.True((bool)listed["success"], listed.ToString());
             JToken reservation = listed["reservationListing"].Single();
