@@ -347,5 +347,24 @@ namespace Cyrivel.Tests
             Assert.True((bool)created["responseDetail"][0]["success"], created.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order d JOIN a_delivery_order_detail t ON t.DeliveryOrderId = d.DeliveryOrderId WHERE d.DeliveryRefNo = @deliveryNo AND t.Qty = 1", new { deliveryNo }));
         }
+        [Fact]
+        public async Task Integration_picking_order_sent_without_remarks_reserves_its_order_line()
+        {
+            Grant("PICKING", "INTEGRATION");
+            string code = Unique("SKU"), orderNo = Unique("SO"), pickingNo = Unique("PK");
+            var sku = Sku(code);
+            long orderId = Insert("a_order", new { CompanyId, WarehouseId, RefNo = orderNo, DocType = "reserve", IsActive = 1, CreatedBy = 1 });
+            Insert("a_order_detail", new { OrderId = orderId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/Integration/Picking/CreatePickingOrders", new
+            {
+                PickingOrders = new[] { new { ReservationOrderRefNo = orderNo, PickingOrderRefNo = pickingNo, PickingDetails = new[] { new { ItemMaster = code, ItemUOM = "PCS", Quantity = 2 } } } }
+            });
+
+            Assert.True((bool)created["responseDetail"].Single()["success"], created.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail d ON d.PickingId = p.PickingId JOIN a_order_detail od ON od.OrderDetailId = d.OrderDetailId
+                JOIN a_order o ON o.OrderId = od.OrderId WHERE p.RefNo = @pickingNo AND o.OrderId = @orderId AND d.Qty = 2 AND od.ReservedQty = 2 AND o.IsReserved = 1", new { pickingNo, orderId }));
+        }
     }
 }
