@@ -366,5 +366,24 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail d ON d.PickingId = p.PickingId JOIN a_order_detail od ON od.OrderDetailId = d.OrderDetailId
                 JOIN a_order o ON o.OrderId = od.OrderId WHERE p.RefNo = @pickingNo AND o.OrderId = @orderId AND d.Qty = 2 AND od.ReservedQty = 2 AND o.IsReserved = 1", new { pickingNo, orderId }));
         }
+        [Fact]
+        public async Task Integration_cancel_of_a_picked_picking_order_releases_its_order_line()
+        {
+            Grant("PICKING", "INTEGRATION");
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("STG"), warehouseId, picking: true), Qty = 1, IsActive = 1, IsReceived = 1, IsReserved = 1, IsPicked = 1, CreatedBy = 1 });
+            var (orderId, pickingId, _, _) = PickingFor(warehouseId, sku, serialId, picked: true);
+            HttpClient client = await LoginAsync();
+
+            JObject cancelled = await CallAsync(client, HttpMethod.Put, "/api/v1/Integration/Picking/CancelPickingOrders", new
+            {
+                CancelPickingOrders = new[] { new { RefNo = (string)Scalar("SELECT RefNo FROM a_picking WHERE PickingId = @pickingId", new { pickingId }) } }
+            });
+
+            Assert.True((bool)cancelled["responseDetail"].Single()["success"], cancelled.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReserved = 0 AND IsPicked = 0", new { serialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.OrderId = @orderId AND d.PickedQty = 0 AND d.ReservedQty = 0 AND o.IsReserved = 0 AND o.IsPicked = 0", new { orderId }));
+        }
     }
 }
