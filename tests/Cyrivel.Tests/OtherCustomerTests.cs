@@ -993,5 +993,25 @@ namespace Cyrivel.Tests
             Assert.False((bool)answer["success"], answer.ToString());
             Assert.Equal(update ? 1L : 0L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingRefNo = @orderNo", new { orderNo }));
         }
+        [Fact]
+        public async Task Welvelia_reservation_without_a_customer_goes_to_the_default_customer_and_skips_a_line_in_an_unknown_unit()
+        {
+            Grant("PICKING", "INTEGRATION");
+            if (Scalar("SELECT CustomerId FROM a_customer WHERE Code = 'DEFAULT' AND IsActive = 1") == null)
+                Insert("a_customer", new { CompanyId, CustomerGroupId = 1, Code = "DEFAULT", Description = "DEFAULT", IsActive = 1, CreatedBy = 1 });
+            string sku = Unique("SKU"), refNo = Unique("WV");
+            Sku(sku);
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/v1/Integration/Picking/CreateReservationOrdersWELVELIA", new
+            {
+                ReservationOrders = new[] { new { RefNo = refNo, IntegrationKey = new Random().Next(1, int.MaxValue), ShipRemark = "SO", DocType = "Auto", Entity = "HQ", Warehouse = "WH01",
+                    ReservationDetails = new[] { new { IntegrationKey = 1, ItemMaster = sku, ItemUOM = "BOX", Quantity = 1, Source = "A", Destination = "B" }, new { IntegrationKey = 2, ItemMaster = sku, ItemUOM = "PCS", Quantity = 2, Source = "A", Destination = "B" } } } }
+            });
+
+            Assert.True((bool)created["responseDetail"].Single()["success"], created.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_customer c ON c.CustomerId = o.CustomerId JOIN a_order_detail d ON d.OrderId = o.OrderId
+                JOIN a_picking_detail pd ON pd.OrderDetailId = d.OrderDetailId WHERE o.RefNo = @refNo AND c.Code = 'DEFAULT' AND d.LineNo = 2 AND d.Qty = 2 AND pd.Qty = 2", new { refNo }));
+        }
     }
 }
