@@ -568,7 +568,7 @@ namespace Cyrivel.Core.Logics
                     compId = warehouse.a_entity.a_entity_group.CompanyId;
                 }
 
-                var order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.RefNo && s.IsActive && s.IsTransfer);
+                var order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.RefNo && s.IsActive && s.IsTransfer && s.a_warehouse1.EntityId == entity.EntityId);
                 if (order != null)
                 {
                     if (order.IsCancelled)
@@ -857,7 +857,7 @@ namespace Cyrivel.Core.Logics
                     compId = warehouse.a_entity.a_entity_group.CompanyId;
                 }
 
-                var order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.RefNo && s.IsActive);
+                var order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.RefNo && s.IsActive && s.a_warehouse1.EntityId == entity.EntityId);
                 if (order != null)
                 {
                     if(order.IsClosed)
