@@ -875,7 +875,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
         }
 
         /// <summary>
-        /// Finds the customer by code only, without CompanyId, and refreshes the name, address and
+        /// Finds the customer by code within the company and refreshes the name, address and
         /// salesman when they differ. If the customer is missing, it is created under the first
         /// active customer group, and a "Default" group is created when none exists.
         /// </summary>
@@ -884,7 +884,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
             using (var db = new CyrivelDataEntities())
             {
                 // Check Customer is Exist or Not
-                var existCustomer = await db.a_customer.FirstOrDefaultAsync(s => s.Code == customerCode);
+                var existCustomer = await db.a_customer.FirstOrDefaultAsync(s => s.Code == customerCode && s.CompanyId == compId);
                 if (existCustomer != null)
                 {
                     if (existCustomer.AddressLine1 != deliveryAddress || existCustomer.Description != customerName || existCustomer.AddressLine2 != salesmanCode)
