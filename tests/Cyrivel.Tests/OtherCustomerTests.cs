@@ -893,10 +893,13 @@ namespace Cyrivel.Tests
             long warehouseId = Warehouse(Unique("WH"));
             var sku = Sku(Unique("SKU"));
             HttpClient client = ApiKeyClient();
-            async Task<(long Order, long Serial)> Cancel(bool poValid)
+            async Task<(long Order, long Serial)> Cancel(bool poValid, bool stray = false)
             {
                 long serialId = Serial(Unique("SN"), sku, Bin(Unique("ISS"), warehouseId, issuance: true));
-                var (orderId, pickingId, _, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
+                var (orderId, pickingId, pickingDetailId, pickingSerialId) = PickingFor(warehouseId, sku, serialId, picked: true);
+                if (stray) // a serial of a picking line dropped before the delivery order was made, so on no delivery order serial
+                    Insert("a_picking_serial", new { PickingDetailId = Insert("a_picking_detail", new { PickingId = pickingId, OrderDetailId = Count("SELECT OrderDetailId FROM a_picking_detail WHERE PickingDetailId = @pickingDetailId", new { pickingDetailId }), Qty = 1, IsActive = 0, CreatedBy = 1 }),
+                        ItemSerialId = Serial(Unique("SN"), sku, Bin(Unique("PK"), warehouseId)), Qty = 1, IsActive = 1, CreatedBy = 1 });
                 Scalar(@"UPDATE a_order SET IsIssuedDO = 1, IsIssued = 1, IssuedDate = NOW() WHERE OrderId = @orderId; UPDATE a_picking SET IsIssuedDO = 1, IsIssued = 1 WHERE PickingId = @pickingId;
                     UPDATE a_item_serial SET IsPicked = 1, IsIssued = 1 WHERE ItemSerialId = @serialId", new { orderId, pickingId, serialId });
                 string deliveryNo = Unique("DO");
@@ -912,6 +915,9 @@ namespace Cyrivel.Tests
             var reopened = await Cancel(true);
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_picking p ON p.OrderId = o.OrderId JOIN a_item_serial s ON s.ItemSerialId = @Serial
                 WHERE o.OrderId = @Order AND o.IsRejected = 0 AND o.IsIssuedDO = 0 AND o.IsIssued = 0 AND p.IsIssued = 0 AND p.IsCancelled = 0 AND s.IsPicked = 1 AND s.IsIssued = 0", new { reopened.Order, reopened.Serial }));
+
+            var strayed = await Cancel(true, stray: true);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE OrderId = @Order AND IsIssuedDO = 0 AND IsIssued = 0", new { strayed.Order }));
         }
 
         [Fact]
