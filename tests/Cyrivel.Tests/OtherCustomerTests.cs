@@ -316,6 +316,14 @@ namespace Cyrivel.Tests
             HttpResponseMessage lowered = await client.PostAsync("/api/v1/aps/SalesOrder/Create", Json(Repriced(1)));
             Assert.Equal(System.Net.HttpStatusCode.BadRequest, lowered.StatusCode);
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking_detail pd JOIN a_order_detail d ON d.OrderDetailId = pd.OrderDetailId WHERE d.ItemMasterId = @item AND pd.IsActive = 1 AND pd.Qty = 5", new { item }));
+
+            // The price-5 line dropped above comes back: its order line is active again with the quantity.
+            await CallAsync(client, HttpMethod.Post, "/api/v1/aps/SalesOrder/Create", new[] { new
+            {
+                RefNo = refNo, RouteId = "R1", DocType = "NORMAL", DocDate = "2026-12-01", WarehouseCode = wh, CustomerCode = customer, CustomerName = customer,
+                Details = new[] { new { ItemCode = sku, UOM = "PCS", Qty = 5, UnitPrice = 6m }, new { ItemCode = sku, UOM = "PCS", Qty = 3, UnitPrice = 5m } }
+            } });
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking_detail pd JOIN a_order_detail d ON d.OrderDetailId = pd.OrderDetailId WHERE d.ItemMasterId = @item AND d.UnitPrice = 5 AND d.IsActive = 1 AND d.Qty = 3 AND pd.IsActive = 1 AND pd.Qty = 3", new { item }));
         }
 
         [Fact]
