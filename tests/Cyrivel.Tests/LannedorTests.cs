@@ -58,6 +58,7 @@ namespace Cyrivel.Tests
                     WHERE p.OrderId = @order AND p.RefNo = @soNo AND d.OrderId = @order AND pd.Qty = d.Qty", new { order, soNo }));
                 Assert.Equal(2L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId
                     WHERE r.ReceivingRefNo = @poNo AND r.WarehouseId = @warehouseId AND ((d.LineNo = 1 AND d.Qty = 4) OR (d.LineNo = 2 AND d.Qty = 5))", new { poNo, warehouseId }));
+                Assert.Equal("2", Scalar("SELECT StringValue FROM a_system_parameter WHERE CompanyId = @CompanyId AND Name = 'LannedorLastEntityChangeLogId'", new { CompanyId }));
             }
             finally
             {
