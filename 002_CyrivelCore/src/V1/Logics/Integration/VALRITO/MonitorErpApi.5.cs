@@ -353,9 +353,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                                         // succeeds, so the next run starts after the last part
                                         // written. It is saved through a separate context from the
                                         // bulk connection. If no ValritoLastPartId row exists for
-                                        // the company, nothing is saved and every run starts again
-                                        // from the configured default.
+                                        // the company, one is added so the next run resumes too.
                                         var lastPartIdSysParam = db.a_system_parameter.FirstOrDefault(s => s.CompanyId == compId && s.Name == nameof(SystemParameter.ValritoLastPartId));
+                                        if (lastPartIdSysParam == null)
+                                        {
+                                            db.a_system_parameter.Add(new a_system_parameter { CompanyId = compId, Name = nameof(SystemParameter.ValritoLastPartId), Type = 2, StringValue = lastPartId.ToString() });
+                                            await db.SaveChangesAsync();
+                                        }
                                         if (lastPartIdSysParam != null)
                                         {
                                             lastPartIdSysParam.StringValue = lastPartId.ToString();
