@@ -1637,7 +1637,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                     // CustomFieldDetailId is populated.
                     await db.SaveChangesAsync();
                     var dorvanixCustomFieldIdDict = new Dictionary<string, int>();
-                    foreach (var customField in existCustomField.a_custom_field_detail)
+                    foreach (var customField in existCustomField.a_custom_field_detail.Where(s => s.IsActive))
                     {
                         // Dictionary.Add throws if two active details share a FieldName.
                         dorvanixCustomFieldIdDict.Add(customField.FieldName, customField.CustomFieldDetailId);
