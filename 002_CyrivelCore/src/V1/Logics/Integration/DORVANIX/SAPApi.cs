@@ -311,13 +311,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     {
                                         // A price that already exists for this item, unit and
                                         // value changes nothing. A different price overwrites the
-                                        // first active price row instead of adding another, so
-                                        // earlier prices are not kept. A new row is added only
-                                        // when no active row exists.
+                                        // active price row of this unit instead of adding another,
+                                        // so earlier prices are not kept. A new row is added only
+                                        // when this unit has no active row.
                                         a_unit_price? exist = itemMaster.a_unit_price!.FirstOrDefault(s => s.ItemMasterId == detail.ItemMasterId && s.ItemUomId == detail.ItemUomId && s.UnitPrice == price);
                                         if (exist == null)
                                         {
-                                            a_unit_price? newRec = itemMaster.a_unit_price!.FirstOrDefault(x => x.IsActive);
+                                            a_unit_price? newRec = itemMaster.a_unit_price!.FirstOrDefault(x => x.IsActive && x.ItemUomId == detail.ItemUomId);
                                             if (newRec != null)
                                             {
                                                 newRec.UnitPrice = price;
