@@ -129,9 +129,11 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         resp.responseDetail.Add(new DetailedResponseFormat() { Identifier = $"Detail Line {lineNo}", Success = false, Message = $"Error! ExternLineNo does not exist in specified DO! (EPC: {item.EPC}, Carton: {item.CartonId})" });
                                     // The incoming EPC is upper-cased before the lookup, so it
                                     // matches only serials whose EncodedEPC is stored in upper
-                                    // case. A line whose EPC matches no indexed serial adds no
-                                    // error and changes nothing.
-                                    if (itemSerials.TryGetValue(item.EPC.ToUpper(), out a_item_serial existSerial))
+                                    // case. A line whose EPC matches no indexed serial is
+                                    // reported as not found.
+                                    if (!itemSerials.TryGetValue(item.EPC.ToUpper(), out a_item_serial existSerial))
+                                        resp.responseDetail.Add(new DetailedResponseFormat() { Identifier = $"Detail Line {lineNo}", Success = false, Message = $"Error! EPC not found! (EPC: {item.EPC}, Carton: {item.CartonId})" });
+                                    else
                                     {
                                         if (existSerial == null)
                                             resp.responseDetail.Add(new DetailedResponseFormat() { Identifier = $"Detail Line {lineNo}", Success = false, Message = $"Error! EPC not found! (EPC: {item.EPC}, Carton: {item.CartonId})" });
@@ -696,7 +698,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     var existReceivingDetail = existReceiving.a_receiving_detail.FirstOrDefault(s => s.LineNo == valid_int);
                                     if (existReceivingDetail == null)
                                         resp.responseDetail.Add(new DetailedResponseFormat() { Identifier = $"Detail Line {lineNo}", Success = false, Message = $"Error! ExternLineNo does not exist in specified PO! (EPC: {item.EPC}, Carton: {item.CartonId})" });
-                                    else if (itemSerials.TryGetValue(item.EPC.ToUpper(), out a_item_serial existSerial))
+                                    else if (!itemSerials.TryGetValue(item.EPC.ToUpper(), out a_item_serial existSerial))
+                                        resp.responseDetail.Add(new DetailedResponseFormat() { Identifier = $"Detail Line {lineNo}", Success = false, Message = $"Error! EPC not found! (EPC: {item.EPC}, Carton: {item.CartonId})" });
+                                    else
                                     {
                                         if (existSerial == null)
                                             resp.responseDetail.Add(new DetailedResponseFormat() { Identifier = $"Detail Line {lineNo}", Success = false, Message = $"Error! EPC not found! (EPC: {item.EPC}, Carton: {item.CartonId})" });
