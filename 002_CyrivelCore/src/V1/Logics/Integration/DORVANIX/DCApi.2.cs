@@ -636,7 +636,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         Serilog.Log.ForContext("ExceptionMessage", Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex))
                                         .ForContext("ExceptionMessage2", ex, true)
                                         .Error(ex, "RDO: {RefNo1} hit an exception error", record.CyrivelReferenceNumber);
-                                        resp.responseDetail.Add(new DetailedResponseFormat() { Success = true, Message = $"RDO for document [{record.CyrivelReferenceNumber}] updated successfully!" });
+                                        resp.responseDetail.Add(new DetailedResponseFormat() { Success = false, Message = $"Error! RDO for document [{record.CyrivelReferenceNumber}] could not be updated!" });
                                     }
                                 }
                             }
@@ -1037,7 +1037,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         Serilog.Log.ForContext("ExceptionMessage", Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex))
                                         .ForContext("ExceptionMessage2", ex, true)
                                         .Error(ex, "RDO: {RefNo1} hit an exception error", record.ExternRDOKey);
-                                        resp.responseDetail.Add(new DetailedResponseFormat() { Success = true, Message = $"RDO for document [{record.ExternRDOKey}] updated successfully!" });
+                                        resp.responseDetail.Add(new DetailedResponseFormat() { Success = false, Message = $"Error! RDO for document [{record.ExternRDOKey}] could not be updated!" });
                                     }
                                 }
                             }
@@ -1049,7 +1049,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         Serilog.Log.ForContext("ExceptionMessage", Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex))
                         .ForContext("ExceptionMessage2", ex, true)
                         .Error(ex, "RDO: {RefNo1} hit an exception error", record.ExternRDOKey);
-                        resp.responseDetail.Add(new DetailedResponseFormat() { Success = true, Message = $"RDO for document [{record.ExternRDOKey}] updated successfully!" });
+                        resp.responseDetail.Add(new DetailedResponseFormat() { Success = false, Message = $"Error! RDO for document [{record.ExternRDOKey}] could not be updated!" });
                         await logger.LogAsync(compId, "UpdateDCTransferReceiving", Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex));
                     }
                 }
