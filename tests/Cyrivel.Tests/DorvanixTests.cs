@@ -103,5 +103,23 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_delivery_order_serial ds ON ds.PickingSerialId = ps.PickingSerialId AND ds.IsReceived = 1 AND ds.DeliveryOrderDetailId = @doDetail
                 JOIN a_discrepancy_log l ON l.DeliveryOrderSerialId = ds.DeliveryOrderSerialId AND l.Description = 'Item Received in Wrong Order' WHERE ps.ItemSerialId = @extraId AND ps.IsReceivedInvalid = 1", new { doDetail, extraId }));
         }
+
+        [Fact]
+        public async Task Dc_receiving_answers_an_unknown_epc_and_a_request_without_details_as_errors_and_leaves_the_po_unreceived()
+        {
+            string poNumber = Unique("PO"), wh = Unique("WH");
+            long warehouseId = Warehouse(wh);
+            Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long poId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = poNumber, DocType = "PO", IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_detail", new { ReceivingId = poId, LineNo = 10, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+
+            foreach (object request in new object[] { new { ExternPOKey = poNumber, StorerKey = wh, Details = new[] { new { CartonId = "C1", EPC = Unique("EPC"), ExternLineNo = "10" } } }, new { ExternPOKey = poNumber, StorerKey = wh } })
+            {
+                HttpResponseMessage answer = await ApiKeyClient().PostAsync("/api/v1/Dorvanix/Dc/Inbound/Receiving", Json(request));
+                Assert.False((bool)JObject.Parse(await answer.Content.ReadAsStringAsync())["responseDetail"][0]["success"]);
+            }
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingId = @poId AND IsReceived = 0", new { poId }));
+        }
     }
 }
