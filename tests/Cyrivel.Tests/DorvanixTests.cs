@@ -121,5 +121,21 @@ namespace Cyrivel.Tests
             }
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingId = @poId AND IsReceived = 0", new { poId }));
         }
+
+        [Fact]
+        public async Task Transfer_order_from_a_site_new_to_the_system_with_blank_sap_fields_makes_its_warehouse()
+        {
+            string orderNo = Unique("STO"), site = Unique("ST"), to = Unique("WH"), code = Unique("SKU");
+            Warehouse(to);
+            Sku(code);
+            using (var sap = new HttpClient())
+                Assert.True((await sap.PostAsync("http://127.0.0.1:5108/_stub/Sites", Json(new { Site = site, Site_code = site, Name = site, Store_type = "01", Store_brand = "AB" }))).IsSuccessStatusCode);
+
+            JObject created = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/dorvanix/sap/Outbound/PostSTORPODO",
+                new { OrderNumber = orderNo, OrderType = "STO", SupplyingSite = site, ReceivingSite = to, DocumentDate = "20261214", Details = new[] { new { OrderLineNumber = "10", Qty = 1, Sku = code } } });
+
+            Assert.True((bool)created["responseDetail"][0]["success"], created.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_warehouse w ON w.WarehouseId = o.WarehouseId WHERE o.RefNo = @orderNo AND w.Code = @site", new { orderNo, site }));
+        }
     }
 }
