@@ -369,7 +369,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     // lookup comes after validation.
                     subsidary = await db.a_entity.FirstOrDefaultAsync(x => x.Code == data.subsidiary && x.IsActive);
                     warehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.location && x.IsActive && x.a_entity.Code == data.subsidiary);
-                    var existing_customer = await db.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.IsActive);
+                    var existing_customer = await db.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.CompanyId == compId && x.IsActive);
 
                     if (warehouse == null)
                     {
@@ -426,7 +426,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 // below.
                 subsidary = await db.a_entity.FirstOrDefaultAsync(x => x.Code == data.subsidiary && x.IsActive && x.a_warehouse.Any(s => s.IsHQ == true && s.IsActive == true));
                 warehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.location && x.IsActive && x.a_entity.Code == data.subsidiary);
-                var customer = await db.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.IsActive);
+                var customer = await db.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.CompanyId == compId && x.IsActive);
                 // Takes the first active HQ warehouse across all entities. It is used as the
                 // source of the transfer order.
                 var warehouseHQ = await db.a_warehouse.FirstOrDefaultAsync(x => x.IsHQ == true && x.IsActive == true);
