@@ -424,7 +424,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 {
                     // Both lookups run before the warehouse test, so a missing subsidiary is
                     // caught only after the location has matched.
-                    var any_customer = await db.a_customer.AnyAsync(x=> x.Code == data.customer && x.IsActive);
+                    var any_customer = await db.a_customer.AnyAsync(x=> x.Code == data.customer && x.CompanyId == compId && x.IsActive);
                     var subsidary = await db.a_entity.FirstOrDefaultAsync(x => x.Code == data.subsidiary && x.IsActive);
 
                     // The location has to belong to the given subsidiary. The same code under
@@ -483,7 +483,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 }
 
                 var warehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.location && x.IsActive && x.a_entity.Code == data.subsidiary);
-                var customer = await db.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.IsActive);
+                var customer = await db.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.CompanyId == compId && x.IsActive);
                 var order_number = data.ns_raid;
                 // Line numbers start at 1 and go up only after each line is saved.
                 var counter = 1;
