@@ -97,7 +97,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     var issuingEntity = await db.a_entity.FirstOrDefaultAsync(x => x.Code == data.subsidiary && x.IsActive);
                     var issuingLocation = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.location && x.IsActive && x.a_entity.Code == data.subsidiary);
-                    var customer = await db.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.IsActive);
+                    var customer = await db.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.CompanyId == compId && x.IsActive);
                     int errors = 0;
 
                     // This is an else-if chain, so only the first failed lookup is reported. A
@@ -121,7 +121,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         errors = await CreateCustomer(data, compId, userId, db, response, errors);
                         // The customer is read again so that CustomerId below points at the newly
                         // created row.
-                        customer = await db.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.IsActive);
+                        customer = await db.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.CompanyId == compId && x.IsActive);
                     }
 
                     if (errors == 0)
