@@ -98,7 +98,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     // The location must belong to the given subsidiary, and both must be active. A
                     // location code that exists only under another subsidiary counts as not found.
                     var IsWarehouseExist = await cyrivelEntities.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.location && x.IsActive == true && x.a_entity.Code == data.subsidiary && x.a_entity.IsActive == true);
-                    var IsCustomerExist = await cyrivelEntities.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.IsActive == true);
+                    var IsCustomerExist = await cyrivelEntities.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.CompanyId == compId && x.IsActive == true);
 
                     // The warehouse is checked before the entity, so when both are missing only
                     // the location error is reported.
@@ -120,7 +120,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             // jsonResponse. After it runs, the customer is read again by code, so
                             // the create must leave an active row with that code.
                             errorCount = await CreateCustomer(data, compId, userId, cyrivelEntities, jsonResponse, errorCount);
-                            IsCustomerExist = await cyrivelEntities.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.IsActive == true);
+                            IsCustomerExist = await cyrivelEntities.a_customer.FirstOrDefaultAsync(x => x.Code == data.customer && x.CompanyId == compId && x.IsActive == true);
                         }
 
                         // Item validation runs only when customer creation reported no errors.
