@@ -79,7 +79,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                                 }
                                 int compId = wareHouse.a_entity.a_entity_group.CompanyId;
 
-                                a_customer customer = await db.a_customer.Where(x => x.Code == order.Customer).FirstOrDefaultAsync();
+                                a_customer customer = await db.a_customer.Where(x => x.Code == order.Customer && x.CompanyId == compId).FirstOrDefaultAsync();
                                 if (customer == null)
                                 {
                                     resp.Success = false;
@@ -489,7 +489,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                             }
                             int compId = wareHouse.a_entity.a_entity_group.CompanyId;
 
-                            a_customer customer = await db.a_customer.Where(x => x.Code == order.Customer).FirstOrDefaultAsync();
+                            a_customer customer = await db.a_customer.Where(x => x.Code == order.Customer && x.CompanyId == compId).FirstOrDefaultAsync();
                             if (customer == null)
                             {
                                 resp.Success = false;
