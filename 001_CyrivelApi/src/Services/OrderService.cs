@@ -310,7 +310,7 @@ namespace Cyrivel.Api.Services
         {
             order.WarehouseId = warehouse.WarehouseId;
             string customerCode = header.AcCustomerID.ToString(CultureInfo.InvariantCulture);
-            a_customer customer = await db.a_customer.FirstOrDefaultAsync(s => s.Code == customerCode && s.IsActive);
+            a_customer customer = await db.a_customer.FirstOrDefaultAsync(s => s.Code == customerCode && s.CompanyId == order.CompanyId && s.IsActive);
             order.CustomerId = customer?.CustomerId;
             order.DeliveryDate2 = header.DeliveryDate;
             order.DeliveryDate = DateTime.TryParse(header.DeliveryDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime deliveryDate) ? deliveryDate : (DateTime?)null;
