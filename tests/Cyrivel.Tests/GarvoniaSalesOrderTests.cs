@@ -33,6 +33,8 @@ namespace Cyrivel.Tests
             Sku(a);
             Sku(b);
             Sku(c);
+            // Another company's customer of the same code, written first.
+            Insert("a_customer", new { CompanyId = Insert("a_company", new { Code = Unique("CO"), Name = "other", IsActive = 1, CreatedBy = 1 }), CustomerGroupId = 1, Code = customer, Description = customer, IsActive = 1, CreatedBy = 1 });
             HttpClient client = await LoginAsync();
             object Order(string location, params (string name, int qty)[] items) => new
             {
@@ -44,11 +46,14 @@ namespace Cyrivel.Tests
             Assert.True((bool)created["success"], created.ToString());
             string hqRef = wh1 + "/" + soid;
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @hqRef AND IsTransfer = 1 AND TransferType = 'IsConverted'", new { hqRef }));
+            const string ours = "SELECT COUNT(*) FROM a_order o JOIN a_customer c ON c.CustomerId = o.CustomerId WHERE o.RefNo IN (@soid, @hqRef) AND c.CompanyId = @CompanyId";
+            Assert.Equal(2L, Count(ours, new { soid, hqRef, CompanyId }));
 
             JObject updated = await CallAsync(client, HttpMethod.Post, route, Order(wh2, (b, 5), (c, 1)));
             Assert.True((bool)updated["success"], updated.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @soid AND IsTransfer = 0 AND WarehouseId = @second", new { soid, second }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @hqRef AND DestinationWarehouseId = @second", new { hqRef, second }));
+            Assert.Equal(2L, Count(ours, new { soid, hqRef, CompanyId }));
             foreach (string refNo in new[] { soid, hqRef })
             {
                 // Order lines: a deactivated, b and c numbered by payload order; the picking mirrors them.
