@@ -197,7 +197,7 @@ namespace Cyrivel.Api.Controllers.V1.APS
                     var identifier = model.RefNo + "/" + model.RouteId;
                     if (existPicking is null)
                     {
-                        (bool isReadyForNextDelivery, a_picking picking) = await IsReadyForNextDelivery(model);
+                        (bool isReadyForNextDelivery, a_picking picking) = await IsReadyForNextDelivery(model, compId);
                         if (isReadyForNextDelivery)
                         {
                             // Create DO - first delivery
@@ -293,16 +293,17 @@ namespace Cyrivel.Api.Controllers.V1.APS
         /// picking has the same RefNo, PORefNo and customer, and its active lines match the request
         /// line for line by item code and quantity.
         /// </summary>
-        private async Task<(bool IsReady, a_picking Picking)> IsReadyForNextDelivery(ApsCreateSalesOrderJson model)
+        private async Task<(bool IsReady, a_picking Picking)> IsReadyForNextDelivery(ApsCreateSalesOrderJson model, int compId)
         {
             using var connection = new CyrivelDataEntities().Database.Connection;
             {
                 var existCustomer = await connection.QueryFirstOrDefaultAsync<a_customer>
                 (
-                    "SELECT * FROM a_customer WHERE Code = @Code;",
+                    "SELECT * FROM a_customer WHERE Code = @Code AND CompanyId = @CompanyId;",
                     new
                     {
-                        Code = model.CustomerCode
+                        Code = model.CustomerCode,
+                        CompanyId = compId
                     }
                 );
 
