@@ -1050,20 +1050,10 @@ namespace Cyrivel.Core.Logics
             {
                 using (DbConnection connection = new CyrivelDataEntities().Database.Connection)
                 {
-                    // This global mapping is the same as the one set by CreateIMS for
-                    // a_item_master, so registering it here does not change that mapping.
+                    // Entity<a_item_master>() returns the one global mapping of the type, so this
+                    // sets its identity and keeps the Ignore and AfterAction that CreateIMS adds.
                     DapperPlusManager.Entity<a_item_master>()
-                            .Identity(item => item.ItemMasterId)
-                            .Ignore(item => item.a_item_uom)
-                            .AfterAction(((Z.Dapper.Plus.DapperPlusActionKind ActionType, a_item_master itemMaster)
-                                => {
-                                            if (ActionType == Z.Dapper.Plus.DapperPlusActionKind.Insert ||
-                                                    ActionType == Z.Dapper.Plus.DapperPlusActionKind.Merge)
-                                        {
-                                            itemMaster.a_item_uom.ToList().ForEach(itemUOM => itemUOM.ItemMasterId = itemMaster.ItemMasterId);
-                                        }
-                                })
-                            );
+                            .Identity(item => item.ItemMasterId);
                     var sql = @"SELECT * FROM a_item_master WHERE IntegrationKey IN @integrationKey";
                     IEnumerable<a_item_master> existingItem = await connection.QueryAsync<a_item_master>(sql, new { integrationKey = data.Select(x => x.IntegrationKey).Distinct().ToList() });
 
