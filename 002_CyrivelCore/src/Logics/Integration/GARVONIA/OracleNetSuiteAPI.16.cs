@@ -33,11 +33,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
             foreach (var details in data.details)
             {
-                // Each product is matched by its Code equal to the order line name, through an
-                // active misc detail row. The first loop only checks the first line, because the
-                // break always ends it after one pass.
-                var item_master = dbWeb.a_misc_detail.Where(s => s.a_item_master.Code == details.name
-                                                && s.IsActive).FirstOrDefault();
+                // The first loop only checks the order date, with the first line's name for the
+                // log, because the break always ends it after one pass.
                 if (data.order_date is null)
                 {
                     // When order_date is null the current local time is formatted and parsed
