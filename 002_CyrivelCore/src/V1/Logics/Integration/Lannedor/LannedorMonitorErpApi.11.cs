@@ -221,11 +221,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 
                     if (sp == null)
                     {
-                        sp = a.a_system_parameter.Create();
-                        sp.CompanyId = this._compId;
-                        sp.Name = nameof(SystemParameter.LannedorLastEntityChangeLogId);
-                        sp.Type = 2;
-                        a.a_system_parameter.Add(sp);
+                        a.a_system_parameter.Add(new Data.Model.a_system_parameter { CompanyId = this._compId, Name = nameof(SystemParameter.LannedorLastEntityChangeLogId), Type = 2, StringValue = startingIdStr.ToString() });
+                        await a.SaveChangesAsync();
                     }
 
                     if (sp != null)
@@ -233,8 +230,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                         // When no entries were found, this writes back the id that was read, or
                         // "0" when the setting was missing.
                         sp.StringValue = startingIdStr.ToString();
-                        if (a.Entry(sp).State != EntityState.Added)
-                            a.Entry(sp).State = EntityState.Modified;
+                        a.Entry(sp).State = EntityState.Modified;
                         await a.SaveChangesAsync();
                     }
                 }
