@@ -268,10 +268,7 @@ namespace Cyrivel.Core.Logics
             }
             finally
             {
-                if (transaction != null)
-                {
-                    transaction.Dispose();
-                }
+                transaction?.Dispose();
             }
 
             return response;
