@@ -143,11 +143,17 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                     // 6 from the third.
                     foreach (PartLocation partLocation in partLocationList)
                     {
+                        // Balance left after amounts already taken from this location by earlier rows
+                        decimal balance = partLocation.Balance - customerOrderRowDict.Values
+                            .SelectMany(l => l)
+                            .Where(l => l.PartLocationId == partLocation.Id)
+                            .Sum(l => l.Quantity);
+
                         // Skip No Balance Part Location
-                        if (partLocation.Balance == 0) continue;
+                        if (balance == 0) continue;
 
                         // If Part Location Balance is sufficient to fulfill the quantity, break the loop
-                        if (partLocation.Balance >= quantity)
+                        if (balance >= quantity)
                         {
                             // TryGetValue overwrites deliveryLocationList, so the list created
                             // above the loop is not used. A row with two parts would append to the
@@ -181,17 +187,17 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 
                         // If Part Location Balance is not sufficient to fulfill the quantity,
                         // minus the quantity with Part Location Balance
-                        if (partLocation.Balance < quantity)
+                        if (balance < quantity)
                         {
                             // The balance is taken before it is added, so quantity stays positive
                             // and only hits zero when balances match exactly.
-                            quantity -= partLocation.Balance;
+                            quantity -= balance;
 
                             if (customerOrderRowDict.TryGetValue(dynDetail.CustomerOrderRowId, out deliveryLocationList))
                             {
                                 deliveryLocationList.Add(new DeliveryReportingLocation
                                 {
-                                    Quantity = partLocation.Balance,
+                                    Quantity = balance,
                                     PartLocationId = partLocation.Id
                                 });
                                 customerOrderRowDict[dynDetail.CustomerOrderRowId] = deliveryLocationList;
@@ -202,7 +208,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                                 {
                                     new DeliveryReportingLocation
                                     {
-                                        Quantity = partLocation.Balance,
+                                        Quantity = balance,
                                         PartLocationId = partLocation.Id
                                     }
                                 };
