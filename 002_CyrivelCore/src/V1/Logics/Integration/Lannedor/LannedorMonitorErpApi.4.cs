@@ -201,9 +201,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                     }
 
                     // Enumerable.All returns true for an empty list, so an adjustment with no
-                    // serial rows is reported as already posted. Any inactive serial makes this
-                    // check false, even if every active serial is posted.
-                    if (adjustment.a_adjustment_serial.All(s => s.IsActive && s.IsPosted))
+                    // serial rows is reported as already posted. Inactive serials are not
+                    // counted, so it is posted once every active serial is.
+                    if (adjustment.a_adjustment_serial.All(s => !s.IsActive || s.IsPosted))
                     {
                         response.success = false;
                         response.message = "Adjustment already posted before.";
@@ -228,8 +228,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                     };
 
                     // Only serials that are not yet posted are selected, so a rerun after a
-                    // partial post sends only the remaining quantities. IsActive is not part of
-                    // this filter.
+                    // partial post sends only the remaining quantities. Only active serials are
+                    // selected.
                     var sql = @"
                 SELECT 
                     ads.AdjustmentSerialId,
@@ -239,7 +239,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                 FROM a_adjustment_serial ads
                 INNER JOIN a_item_serial its ON its.ItemSerialId = ads.ItemSerialId
                 INNER JOIN a_item_master im ON im.ItemMasterId = its.ItemMasterId
-                WHERE ads.AdjustmentId = @AdjustmentId AND !ads.IsPosted;";
+                WHERE ads.AdjustmentId = @AdjustmentId AND ads.IsActive AND !ads.IsPosted;";
 
                     //Group by Part Id
                     var itemList = (await openCon.QueryAsync<AdjustmentSerialsWithPartId>(sql, new { AdjustmentId = adjustmentId })).GroupBy(s => s.PartId).ToList();
@@ -331,9 +331,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                             result = await client.SendAsync(request);
                         }
 
-                        // Returning here skips the database save further down. Serial flags set in
-                        // memory for groups posted earlier in this call are not written, even
-                        // though the ERP accepted them.
+                        // Stopping here still reaches the database save further down, so serial
+                        // flags set for groups posted earlier in this call are written.
                         if (!result.IsSuccessStatusCode)
                         {
                             var responseBody = result.Content.ReadAsStringAsync().Result;
@@ -348,9 +347,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                                     result.StatusCode,
                                     adjustment.RefNo);
 
-                            response.success = false;
-                            response.message = $"Status Code: {result.StatusCode}, Error Message: {responseBody}";
-                            return response;
+                            errorStringBuilder.AppendLine($"Status Code: {result.StatusCode}, Error Message: {responseBody}");
+                            break;
                         }
 
                         var resBody = result.Content.ReadAsStringAsync().Result;
