@@ -248,6 +248,12 @@ namespace Z.Dapper.Plus
             return Run(DapperPlusActionKind.Delete, new List<T>(items), selectors, null);
         }
 
+        /// <summary>Updates with options for this call.</summary>
+        public DapperPlusActionSet<T> BulkUpdate<T>(T item, Action<BulkOperation<T>> options)
+        {
+            return Run(DapperPlusActionKind.Update, new List<T> { item }, null, options);
+        }
+
         /// <summary>Merges with options for this call.</summary>
         public DapperPlusActionSet<T> BulkMerge<T>(T item, Action<BulkOperation<T>> options)
         {

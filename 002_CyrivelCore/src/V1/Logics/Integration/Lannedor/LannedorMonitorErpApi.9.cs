@@ -76,7 +76,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 
                         // New lines are numbered after the highest existing LineNo, inactive lines
                         // included. For example, a max of 4 gives added rows 5 and 6.
-                        int lineNo = existReceiving.a_receiving_detail.Max(s => s.LineNo);
+                        int lineNo = existReceiving.a_receiving_detail.Select(s => s.LineNo).DefaultIfEmpty(0).Max();
 
                         foreach (var purchaseOrderDetail in purchaseOrder.Rows)
                         {
@@ -154,17 +154,17 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                             var context = new DapperPlusContext(conn);
                             DapperExtensions.pipeline.Execute(() =>
                             {
-                                context.BulkUpdateAsync(existReceiving, options => options.ExcludeDefaultColumns());
+                                context.BulkUpdate(existReceiving, options => options.ExcludeDefaultColumns());
 
                                 // The first merge matches details by the ERP row key.
-                                context.BulkMergeAsync(existReceiving.a_receiving_detail, config =>
+                                context.BulkMerge(existReceiving.a_receiving_detail.Where(w => w.IntegrationKey != null).ToList(), config =>
                                 {
                                     config.ColumnPrimaryKeyExpression = p => p.IntegrationKey;
                                     config.ExcludeDefaultColumns();
                                 });
                                 
                                 // The second merge matches details by their own ReceivingDetailId.
-                                context.BulkMergeAsync(existReceiving.a_receiving_detail, config =>
+                                context.BulkMerge(existReceiving.a_receiving_detail, config =>
                                 {
                                     config.ColumnPrimaryKeyExpression = p => p.ReceivingDetailId;
                                     config.ExcludeDefaultColumns();
