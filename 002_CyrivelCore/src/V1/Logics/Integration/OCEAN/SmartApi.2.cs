@@ -25,8 +25,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
             JsonOceanGetAdjustmentTypeBody AdjustmentTypes = new JsonOceanGetAdjustmentTypeBody();
             JsonResponse resp = new JsonResponse();
 
-            restRequest = new RestRequest(GetAdjustmentTypeEndPoint+"?format=json");
-            response = restClient.Execute(restRequest);
+            var restRequest = new RestRequest(GetAdjustmentTypeEndPoint+"?format=json");
+            var response = restClient.Execute(restRequest);
 
             string incomingRequestType = "Incoming";
             string requestBy = "Cyrivel";
@@ -226,12 +226,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                 result.SupplierGoodsReceiveNote = GRN;
                 string jsonString = JsonConvert.SerializeObject(result);
 
-                restRequest = new RestRequest(PostCreateSupplierGoodsReceiveNoteSimpleEndPoint + "?format=json", Method.Post);
+                var restRequest = new RestRequest(PostCreateSupplierGoodsReceiveNoteSimpleEndPoint + "?format=json", Method.Post);
                 // The body is a string that is already serialized, so it is sent as is and not
                 // serialized again.
                 restRequest.AddJsonBody(jsonString);
 
-                response = await restClient.ExecuteAsync(restRequest);
+                var response = await restClient.ExecuteAsync(restRequest);
 
                 string incomingRequestType = "Outgoing";
                 string requestBy = "Smart";
@@ -324,6 +324,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
             JsonOceanPostCreateCustomerDeliveryOrderSimple result = new JsonOceanPostCreateCustomerDeliveryOrderSimple();
             JsonOceanPostCreateCustomerDeliveryOrderSimpleResponse resp = new JsonOceanPostCreateCustomerDeliveryOrderSimpleResponse();
             JsonOceanGetCustomerSalesOrdersBody SO = new JsonOceanGetCustomerSalesOrdersBody();
+            RestRequest restRequest;
+            RestResponse response;
 
             try
             {
