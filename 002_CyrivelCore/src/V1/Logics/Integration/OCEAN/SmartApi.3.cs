@@ -88,7 +88,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                                 // active order line for the same item.
                                 var poDetailInvoice = new JsonDataClass.Ocean.AcCusInvoiceD
                                 {
-                                    AcCusInvoiceMID = DO.DeliveryRefNo,
+                                    AcCusInvoiceMID = DO.DeliveryRefNo + number,
                                     AcStockID = soDetail.AcStockID,
                                     AcStockUOMID = soDetail.AcStockUOMID,
                                     ItemNo = DO.a_order.a_order_detail.FirstOrDefault(x => x.IsActive == true && x.ItemMasterId == detail.ItemMasterId).LineNo,
@@ -129,7 +129,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
 
                                 var soDetailInvoice = new JsonDataClass.Ocean.AcCusInvoiceD
                                 {
-                                    AcCusInvoiceMID = DO.DeliveryRefNo,
+                                    AcCusInvoiceMID = DO.DeliveryRefNo + number,
                                     AcStockID = freeItemToPost.AcStockID,
                                     AcStockUOMID = freeItemToPost.AcStockUOMID,
                                     ItemNo = itemNo,
