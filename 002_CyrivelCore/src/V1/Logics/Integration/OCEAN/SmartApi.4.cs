@@ -65,7 +65,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                         ST.DocumentDetails = DO.a_delivery_order_detail.Select(s => new AcStockTransitDSimple()
                         {
                             AcStockTransitDID = Guid.NewGuid().ToString(),
-                            AcStockTransitMID = DO.DeliveryRefNo,
+                            AcStockTransitMID = DO.DeliveryRefNo + sequenceNo,
                             ItemNo = DO.a_order.a_order_detail.FirstOrDefault(x => x.IsActive == true && x.ItemMasterId == s.ItemMasterId).LineNo,
                             AcStockID = s.a_item_master.Code,
                             AcStockUOMID = DO.a_order.a_order_detail.FirstOrDefault(x => x.IsActive == true && x.ItemMasterId == s.ItemMasterId).a_item_uom.Code,
@@ -118,7 +118,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                                                        .ForContext("RequestBy", RequestBy)
                                                        .ForContext("RequestUser", username)
                                                        .ForContext("RequestMessage", RequestMessage, true)
-                                                       .Information("[Outgoing] POST DO To Smart, DO Number: " + DO.DeliveryRefNo + "]");
+                                                       .Information("[Outgoing] POST DO To Smart, DO Number: " + DO?.DeliveryRefNo + "]");
                 }
 
                 // Both branches log at Information level and parse the body into the same response
@@ -131,7 +131,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                                                        .ForContext("RequestUser", username)
                                                        .ForContext("RequestMessage", RequestMessage, true)
                                                        .ForContext("Response", response.Content, true)
-                                                       .Information("[Outgoing] POST DO To Smart, DO Number: " + DO.DeliveryRefNo + "]");
+                                                       .Information("[Outgoing] POST DO To Smart, DO Number: " + DO?.DeliveryRefNo + "]");
                     jsonOceanPostCreateStockTransitSimpleResponse = JsonConvert.DeserializeObject<JsonOceanPostCreateStockTransitSimpleResponse>(response.Content);
                 }
                 else
@@ -141,7 +141,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                                                        .ForContext("RequestUser", username)
                                                        .ForContext("RequestMessage", RequestMessage, true)
                                                        .ForContext("Response", response.Content, true)
-                                                       .Information("[Outgoing] POST DO To Smart, DO Number: " + DO.DeliveryRefNo + "]");
+                                                       .Information("[Outgoing] POST DO To Smart, DO Number: " + DO?.DeliveryRefNo + "]");
                     jsonOceanPostCreateStockTransitSimpleResponse = JsonConvert.DeserializeObject<JsonOceanPostCreateStockTransitSimpleResponse>(response.Content);
                 }
             }
