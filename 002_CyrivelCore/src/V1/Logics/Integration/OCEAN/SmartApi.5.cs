@@ -68,9 +68,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                     string jsonString = JsonConvert.SerializeObject(result);
 
                     // POST data to OCEAN Smart
-                    restRequest = new RestRequest($"{PostCreateStockTakeSimpleEndPoint}?format=json", Method.Post);
+                    var restRequest = new RestRequest($"{PostCreateStockTakeSimpleEndPoint}?format=json", Method.Post);
                     restRequest.AddJsonBody(jsonString);
-                    response = await restClient.ExecuteAsync(restRequest);
+                    var response = await restClient.ExecuteAsync(restRequest);
 
                     // The direction and system labels and the request snapshot are built once and
                     // shared by all three log entries, so the request and response logs carry the
