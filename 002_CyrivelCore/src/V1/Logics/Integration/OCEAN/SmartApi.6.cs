@@ -479,7 +479,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
 
                     // Local records are marked only after the remote call succeeds. A failure
                     // leaves everything unposted, so a retry picks up the same serials again.
-                    if (IsReceive)
+                    if (IsReceive && Receiving != null && Receiving.IsActive)
                     {
                         // Recomputed from the same loaded entity, so it equals the suffix used in
                         // the document ID.
@@ -503,7 +503,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                         }).ConfigureAwait(false);
                     }
 
-                    if (IsTransferReceiving)
+                    if (IsTransferReceiving && TransferReceiving != null && TransferReceiving.IsActive)
                     {
                         var PostCount = (TransferReceiving.PostedCount is null) ? 1 : TransferReceiving.PostedCount + 1;
 
