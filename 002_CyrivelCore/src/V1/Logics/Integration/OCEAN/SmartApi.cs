@@ -14,9 +14,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
     public partial class SmartApi
     {
         /// <summary>
-        /// These fields are static and shared across every call. Each request overwrites
-        /// restRequest and response, so the values seen after an await belong to whichever call ran
-        /// last.
+        /// These fields are static and shared across every call. Each call keeps its own request
+        /// and response in locals of the same names, so they are not shared between calls.
         /// </summary>
         public static string BaseUrI;
         public static string GetSkuEndPoint;
@@ -54,8 +53,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
             {
                 // editDate is placed into the URL path exactly as given. The page size is fixed at
                 // 1000 records, and the page number starts at 1.
-                restRequest = new RestRequest($"{GetSkuEndPoint}/{editDate}?format=json&RecordsPerPage={recordAmountPerPage}&Page={page}");
-                response = restClient.Execute(restRequest);
+                var restRequest = new RestRequest($"{GetSkuEndPoint}/{editDate}?format=json&RecordsPerPage={recordAmountPerPage}&Page={page}");
+                var response = restClient.Execute(restRequest);
                 string requestType = "Incoming";
                 string requestBy = "Cyrivel";
                 var requestMessage = new
@@ -351,8 +350,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
         {
             JsonOceanGetWarehouseBody clientWarehouseResolvedList = new JsonOceanGetWarehouseBody();
             JsonResponse resp = new JsonResponse();
-            restRequest = new RestRequest($"{GetWarehouseEndPoint}?format=json");
-            response = restClient.Execute(restRequest);
+            var restRequest = new RestRequest($"{GetWarehouseEndPoint}?format=json");
+            var response = restClient.Execute(restRequest);
             string requestType = "Incoming";
             string requestBy = "Cyrivel";
             var requestMessage = new
