@@ -118,8 +118,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                     }
 
                     // The body is parsed whatever the HTTP status, so a non-XML error body throws
-                    // and lands in the outer catch. Because the ErrorMessage test runs last, its
-                    // result is what TRAN_STATUS finally holds.
+                    // and lands in the outer catch. An ErrorMessage reply sets TRAN_STATUS last,
+                    // and any other reply keeps an HTTP error status already set.
                     XDocument xd = XDocument.Parse(await response.Content.ReadAsStringAsync());
                     // The timestamp runs down to ten-thousandths of a second so replies saved in
                     // one loop get distinct names. The numeric prefix orders the steps within a
@@ -142,7 +142,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                         item.TRAN_STATUS = "Error! " + errordescription;
                         resp.Success = false;
                     }
-                    else
+                    else if (response.IsSuccessStatusCode)
                     {
                         item.TRAN_STATUS = "Success";
                     }
@@ -469,9 +469,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                     {
                         string errorMessage = "Failed to get PrcWhsTran";
                         WriteApiRetry(model, Username, errorMessage);
-                        // An HTTP failure here sets only CONF_STATUS. resp.Success is changed only
-                        // by the ErrorMessage check below.
+                        // An HTTP failure here sets CONF_STATUS and marks the response as failed.
                         model.CONF_STATUS = "Error! " + errorMessage;
+                        resp.Success = false;
                     }
                     else
                     {
@@ -497,7 +497,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                         model.CONF_STATUS = "Error! " + errordescription;
                         resp.Success = false;
                     }
-                    else
+                    else if (response.IsSuccessStatusCode)
                     {
                         model.CONF_STATUS = "Success";
                     }
@@ -801,7 +801,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                         item.TRAN_STATUS = "Error! " + errordescription;
                         resp.Success = false;
                     }
-                    else
+                    else if (response.IsSuccessStatusCode)
                     {
                         item.TRAN_STATUS = "Success";
                     }
@@ -859,7 +859,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                     model.CONF_STATUS = "Error! " + errordescription;
                     resp.Success = false;
                 }
-                else
+                else if (response.IsSuccessStatusCode)
                 {
                     model.CONF_STATUS = "Success";
                 }
@@ -1143,7 +1143,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                         model.CONF_STATUS = "Error! " + errordescription;
                         resp.Success = false;
                     }
-                    else
+                    else if (response.IsSuccessStatusCode)
                     {
                         model.CONF_STATUS = "Success";
                     }
