@@ -324,10 +324,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 						{
 							transaction.Rollback();
 							response.Success = false;
-							// The full exception text, stack included, goes into both the response
-							// and the log.
-							response.Message = "An error occurred while processing the request, " + ex;
-							Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message, null);
+							// The full exception text, stack included, goes into the log only; the
+							// response carries a general message.
+							response.Message = "An error occurred while processing the request.";
+							Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex, null);
 							return response;
 						}
 					}
@@ -472,8 +472,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 					catch (Exception ex)
 					{
 						response.Success = false;
-						response.Message = "An error occurred while processing the request, " + ex;
-						Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message, null);
+						response.Message = "An error occurred while processing the request.";
+						Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex, null);
 						return response;
 					}
 				}
