@@ -800,11 +800,17 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                             // This closes the epc array, Body, Response and the outer object.
                             jsonbody += $"]}}}}}}";
 
-                            // The HTTP status is only logged. The return orders are flagged as
-                            // proceeded below even if the service rejects the request.
+                            // The HTTP status is logged. If the service rejects the request, the
+                            // return orders are not flagged as proceeded for this group.
                             HttpResponseMessage postResponse = httpClient.PostAsync("ems/common/epc/update/rejects",
                                 new StringContent(jsonbody, Encoding.UTF8, "application/json")).Result;
                             Logger.Log(compId, "PrilenorPetabytesApiAccess", "Response StatusCode: " + postResponse.StatusCode + ", Content: " + postResponse.Content.ReadAsStringAsync().Result, null);
+                            if (!postResponse.IsSuccessStatusCode)
+                            {
+                                response.Success = false;
+                                response.Message = "Response StatusCode: " + postResponse.StatusCode;
+                                continue;
+                            }
 
                             try
                             {
@@ -928,12 +934,18 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 
                             jsonbody += $"]}}}}}}";
 
-                            // The status code is only logged. The flagging below runs regardless
-                            // of it.
+                            // The status code is logged. The flagging below runs only when it
+                            // indicates success.
                             HttpResponseMessage postResponse = httpClient.PostAsync("ems/civ/v5/Rejects/epc/update/disposal",
                                 new StringContent(jsonbody, Encoding.UTF8, "application/json")).Result;
 
                             Logger.Log(compId, "PrilenorPetabytesApiAccess", "Response StatusCode: " + postResponse.StatusCode + ", Content: " + postResponse.Content.ReadAsStringAsync().Result, null);
+                            if (!postResponse.IsSuccessStatusCode)
+                            {
+                                response.Success = false;
+                                response.Message = "Response StatusCode: " + postResponse.StatusCode;
+                                continue;
+                            }
 
                             try
                             {
@@ -1068,11 +1080,17 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                             HttpResponseMessage postResponse = httpClient.PostAsync("ems/civ/v5/Rejects/epc/update/write-off",
                                 new StringContent(jsonbody, Encoding.UTF8, "application/json")).Result;
                             Logger.Log(compId, "PrilenorPetabytesApiAccess", "Response StatusCode: " + postResponse.StatusCode + ", Content: " + postResponse.Content.ReadAsStringAsync().Result, null);
+                            if (!postResponse.IsSuccessStatusCode)
+                            {
+                                response.Success = false;
+                                response.Message = "Response StatusCode: " + postResponse.StatusCode;
+                                continue;
+                            }
 
                             try
                             {
                                 // Every listed write-off order that has serials is flagged on each
-                                // group's pass, whatever the HTTP status returned.
+                                // group's pass whose HTTP status indicates success.
                                 var write_off_orders = context.a_write_off_order.Where(w => orderIds.Contains(w.OrderId) && w.a_write_off_order_serial.Count > 0).ToList();
                                 foreach (var entity in write_off_orders)
                                 {
