@@ -381,7 +381,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                                 }
 
                                 // Veryify if the warehouse contains a Receiving Staging Bin.
-                                var existStagingBin = existWarehouse.a_zone.FirstOrDefault().a_bin.FirstOrDefault(s => s.IsReceivingStaging == true && s.IsActive == true);
+                                var existStagingBin = existWarehouse.a_zone.SelectMany(z => z.a_bin).FirstOrDefault(s => s.IsReceivingStaging == true && s.IsActive == true);
                                 if (existStagingBin == null)
                                 {
                                     dbtransaction.Rollback();
