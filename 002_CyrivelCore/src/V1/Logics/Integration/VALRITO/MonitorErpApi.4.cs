@@ -249,7 +249,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                 {
                     try
                     {
-                        using (var scope = new TransactionScope())
+                        using (var scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
                         {
                             var context = new DapperPlusContext(conn);
                             // Child collections are ignored so the bulk insert writes only this
@@ -346,8 +346,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                                     }
                                 });
                             // This is a second mapping for a_order, with a different ignored
-                            // collection and child. It is the one that sets OrderId on the picking
-                            // rows.
+                            // collection and child. The mapping below takes over its settings and
+                            // also sets OrderId on the picking rows.
                             context.Entity<a_order>()
                                 .Identity(x => x.OrderId)
                                 .Ignore(x => x.a_picking)
@@ -362,15 +362,25 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                                     }
                                 });
                             // This is a third a_order mapping, and it sets OrderId on the order
-                            // detail rows.
+                            // detail, delivery order and picking rows.
                             context.Entity<a_order>()
                                 .Identity(x => x.OrderId)
                                 .Ignore(x => x.a_order_detail)
+                                .Ignore(x => x.a_delivery_order)
+                                .Ignore(x => x.a_picking)
                                 .AfterAction((DapperPlusActionKind ActionType, a_order x) =>
                                 {
                                     if (ActionType == DapperPlusActionKind.Insert || ActionType == DapperPlusActionKind.Merge)
                                     {
                                         x.a_order_detail.ToList().ForEach(s =>
+                                        {
+                                            s.OrderId = x.OrderId;
+                                        });
+                                        x.a_delivery_order.ToList().ForEach(s =>
+                                        {
+                                            s.OrderId = x.OrderId;
+                                        });
+                                        x.a_picking.ToList().ForEach(s =>
                                         {
                                             s.OrderId = x.OrderId;
                                         });
@@ -421,6 +431,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                     catch (Exception dbEx)
                     {
                         logger.ExceptionLog(compId, "TransactionRollback", dbEx);
+                        throw;
                     }
                 }
                 response.Success = true;
