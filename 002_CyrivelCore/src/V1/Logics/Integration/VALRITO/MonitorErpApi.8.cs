@@ -79,7 +79,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                             quantity = s.Quantity,
                             isSynced = false,
                             serials = s.Serials.Select(d => new {
-                                partLocationId = partLocationIdList[d.PartId.Value],
+                                partLocationId = d.PartId.HasValue ? partLocationIdList[d.PartId.Value] : 0,
                                 productRecordId = d.ProductRecordId,
                                 newSerial = d.NewSerialNumber,
                                 quantity = d.Quantity
@@ -96,6 +96,11 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
 
                             var content = JsonConvert.SerializeObject(syncData);
                             var response = await httpClient.PostAsync(fUrl.Uri, new StringContent(content, Encoding.UTF8, "application/json"));
+                            if (response.IsSuccessStatusCode) {
+                                return new JsonDefaultResponse {
+                                    Success = true
+                                };
+                            }
                         }
                     }
 
