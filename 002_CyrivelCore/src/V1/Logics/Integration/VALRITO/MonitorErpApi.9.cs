@@ -74,9 +74,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                         return response;
                     }
 
-                    // Keyed by part. If two order rows share a part, Add throws on the duplicate
-                    // key and the post fails through the catch.
-                    partLocationIdList.Add(partId.Value, partLocationId.Value);
+                    // Keyed by part. Order rows that share a part share one entry.
+                    partLocationIdList[partId.Value] = partLocationId.Value;
                 }
 
                 // Request Body
