@@ -84,9 +84,19 @@ namespace Cyrivel.Core.V1.Logics
                         postResponse.responseDetail.Add(response);
                     }
 
-                    // Runs once for the whole batch, so a failure here lands in the outer catch
-                    // while every per-item result has already reported success.
-                    conn.BulkInsert(itemsizelist);
+                    // Runs once for the whole batch, so a failure here marks every item that had
+                    // reported success as failed.
+                    try
+                    {
+                        conn.BulkInsert(itemsizelist);
+                    }
+                    catch (Exception ex)
+                    {
+                        foreach (var r in postResponse.responseDetail.Where(x => x.Success == true))
+                        {
+                            r.Success = false; r.Message = "Item size code {" + r.Identifier + "} hit an exception error - " + LogHelper.GetExceptionMessage(ex);
+                        }
+                    }
                 }
             }
             catch (Exception ex) { response.Success = false; response.Message = "Item size creation hit an exception error - " + LogHelper.GetExceptionMessage(ex); }
