@@ -1081,7 +1081,7 @@ namespace Cyrivel.Core.V2.Helpers
                     new Tuple<string, string>("Created By:", AclHelper.GetUserName(order.CreatedBy)),
                     new Tuple<string, string>("Timestamp:", order.CreatedDate.ToString("F")),
                     new Tuple<string, string>("Dest. "+Resources.Localization.a_warehouse_Code+":", sourceWH.Code + " - " + sourceWH.Description),
-                    new Tuple<string, string>("Ori. "+Resources.Localization.a_warehouse_Code+":", order?.a_vendor.Code ?? "")
+                    new Tuple<string, string>("Ori. "+Resources.Localization.a_warehouse_Code+":", order?.a_vendor?.Code ?? "")
                 };
 
                 string subject = "";
