@@ -124,9 +124,9 @@ namespace Cyrivel.Core.V2.Helpers
                                         }
 
 
-                                        a_entity companyEntity = new a_entity();
-                                        a_warehouse warehouseEntity = new a_warehouse();
-                                        a_user_group userGroupEntity = new a_user_group();
+                                        a_entity companyEntity = null;
+                                        a_warehouse warehouseEntity = null;
+                                        a_user_group userGroupEntity = null;
 
 
                                         if (string.IsNullOrEmpty(entity) == false)
