@@ -1,11 +1,12 @@
 using System;
+using System.Threading.Tasks;
 using Cyrivel.Data.Model;
 
 namespace Cyrivel.Core.V2.Helpers
 {
     public class InvalidScanHelper
     {
-        public static async void  CreateInvalidScan(int userId, string tranId, string tranType, string scanData, int? warehouseId, int? itemMasterId
+        public static async Task CreateInvalidScan(int userId, string tranId, string tranType, string scanData, int? warehouseId, int? itemMasterId
             , int? itemSerialId, int? receivingId, int? pickingId)
         {
             using (var db = new CyrivelDataEntities())
