@@ -400,6 +400,7 @@ namespace Cyrivel.Core.V2.Helpers
             }
             catch (Exception)
             {
+                throw;
                 
             }
         }
