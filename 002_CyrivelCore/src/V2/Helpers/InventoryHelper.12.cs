@@ -101,7 +101,8 @@ namespace Cyrivel.Core.V2.Helpers
             {
                 // FirstOrDefault takes the first match if the loaded rows hold more than one
                 // summary for the same triple.
-                var summary = binSummary.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.ItemUomId == model.ItemUomId && x.BinId == model.BinDetail.BinId);
+                var summary = binSummary.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.ItemUomId == model.ItemUomId && x.BinId == model.BinDetail.BinId)
+                    ?? summaryList.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.ItemUomId == model.ItemUomId && x.BinId == model.BinDetail.BinId);
 
                 var count = serialCountList.FirstOrDefault(x =>
                     x.ItemMasterId == model.ItemMasterId &&
@@ -270,7 +271,8 @@ namespace Cyrivel.Core.V2.Helpers
                             x.ItemMasterId == model.ItemMasterId && 
                             x.ItemUomId == model.ItemUomId && 
                             x.BinId == model.BinDetail.BinId &&
-                            x.Batch == model.Batch);
+                            x.Batch == model.Batch)
+                    ?? summaryList.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.ItemUomId == model.ItemUomId && x.BinId == model.BinDetail.BinId && x.Batch == model.Batch);
 
                 // Batch must match here too, so other batches of the same item in the bin do not
                 // count toward this summary.
