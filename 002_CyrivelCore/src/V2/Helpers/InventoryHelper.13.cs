@@ -247,7 +247,7 @@ namespace Cyrivel.Core.V2.Helpers
             // get latest summary in zone and bin
             var zoneSummarySql = $@"
                                     SELECT 
-	                                    *
+	                                    zsum.*, zlog.*
                                     FROM a_zone_summary zsum
                                     INNER JOIN a_zone_summary_log zlog
 	                                    ON zsum.ZoneSummaryId = zlog.ZoneSummaryId
