@@ -250,6 +250,7 @@ namespace Cyrivel.Core.V2.Helpers
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }
