@@ -33,6 +33,8 @@ namespace Cyrivel.Core.V2.Helpers
 
             try
             {
+                DapperExtensions.pipeline.Execute(() =>
+                {
                 using (TransactionScope scope = new TransactionScope())
                 {
                     using (DbConnection conn = new CyrivelDataEntities().Database.Connection)
@@ -173,9 +175,8 @@ namespace Cyrivel.Core.V2.Helpers
                             }
                         }
 
-                        // The pipeline retries the bulk insert on deadlock; a retry reruns both
-                        // inserts on the same connection and scope.
-                        DapperExtensions.pipeline.Execute(() =>
+                        // The pipeline retries on deadlock; a retry builds a new scope, connection
+                        // and rows, then reruns both inserts.
                         {
                             // Detail rows with ItemSerialId of zero or below still add to TotalQty
                             // but are not inserted.
@@ -183,9 +184,10 @@ namespace Cyrivel.Core.V2.Helpers
                             // Complete must run inside the retried block, so it is reached only
                             // after both inserts succeed.
                             scope.Complete();
-                        });
+                        }
                     }
                 }
+                });
             }
             catch (Exception ex)
             {
