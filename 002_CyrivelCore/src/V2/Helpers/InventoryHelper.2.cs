@@ -29,7 +29,7 @@ namespace Cyrivel.Core.V2.Helpers
                 // so it is not treated as a column.
                 DapperPlusManager.Entity<a_warehouse_summary>().Table("a_warehouse_summary").Identity(x => x.WarehouseSummaryId).Ignore(x => x.a_warehouse_summary_log).AfterAction((ActionType, x) =>
                 {
-                    if (ActionType == DapperPlusActionKind.Create || ActionType == DapperPlusActionKind.Update)
+                    if (ActionType == DapperPlusActionKind.Create || ActionType == DapperPlusActionKind.Update || ActionType == DapperPlusActionKind.Merge)
                     {
                         // The child merge depends on this running first; without it, new log rows
                         // would carry a zero parent id.
@@ -39,7 +39,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                 DapperPlusManager.Entity<a_zone_summary>().Table("a_zone_summary").Identity(x => x.ZoneSummaryId).Ignore(x => x.a_zone_summary_log).AfterAction((ActionType, x) =>
                 {
-                    if (ActionType == DapperPlusActionKind.Create || ActionType == DapperPlusActionKind.Update)
+                    if (ActionType == DapperPlusActionKind.Create || ActionType == DapperPlusActionKind.Update || ActionType == DapperPlusActionKind.Merge)
                     {
                         x.a_zone_summary_log.ToList().ForEach(s => s.ZoneSummaryId = x.ZoneSummaryId);
                     }
@@ -47,7 +47,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                 DapperPlusManager.Entity<a_bin_summary>().Table("a_bin_summary").Identity(x => x.BinSummaryId).Ignore(x => x.a_bin_summary_log).AfterAction((ActionType, x) =>
                 {
-                    if (ActionType == DapperPlusActionKind.Create || ActionType == DapperPlusActionKind.Update)
+                    if (ActionType == DapperPlusActionKind.Create || ActionType == DapperPlusActionKind.Update || ActionType == DapperPlusActionKind.Merge)
                     {
                         x.a_bin_summary_log.ToList().ForEach(s => s.BinSummaryId = x.BinSummaryId);
                     }
@@ -55,7 +55,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                 DapperPlusManager.Entity<a_item_master_summary>().Table("a_item_master_summary").Identity(x => x.ItemMasterSummaryId).Ignore(x => x.a_item_master_summary_log).AfterAction((ActionType, x) =>
                 {
-                    if (ActionType == DapperPlusActionKind.Create || ActionType == DapperPlusActionKind.Update)
+                    if (ActionType == DapperPlusActionKind.Create || ActionType == DapperPlusActionKind.Update || ActionType == DapperPlusActionKind.Merge)
                     {
                         x.a_item_master_summary_log.ToList().ForEach(s => s.ItemMasterSummaryId = x.ItemMasterSummaryId);
                     }
@@ -190,9 +190,11 @@ namespace Cyrivel.Core.V2.Helpers
                         // Warehouse, zone and company counts add to the stored value. For example,
                         // bins holding 5 and 3 units of one item in the same warehouse raise the
                         // warehouse count by 8 over two entries.
+                        // Change in this bin's stock since its stored count.
+                        decimal delta = (decimal)qty - (bin_summary != null ? bin_summary.Count : 0);
                         if (warehouse_summary != null)
                         {
-                            warehouse_summary.Count += (decimal)qty;
+                            warehouse_summary.Count += delta;
                             warehouse_summary.UpdatedDate = DateTime.Now;
                         }
                         else
@@ -214,7 +216,7 @@ namespace Cyrivel.Core.V2.Helpers
                         
                         if (warehouse_summary_log != null)
                         {
-                            warehouse_summary_log.Count += (decimal)qty;
+                            warehouse_summary_log.Count += delta;
                             warehouse_summary_log.UpdatedDate = DateTime.Now;
                         }
                         else
@@ -248,7 +250,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                         if (zone_summary != null)
                         {
-                            zone_summary.Count += (decimal)qty;
+                            zone_summary.Count += delta;
                             zone_summary.UpdatedDate = DateTime.Now;
                         }
                         else
@@ -268,7 +270,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                         if (zone_summary_log != null)
                         {
-                            zone_summary_log.Count += (decimal)qty;
+                            zone_summary_log.Count += delta;
                             zone_summary_log.UpdatedDate = DateTime.Now;
                         }
                         else
@@ -348,7 +350,7 @@ namespace Cyrivel.Core.V2.Helpers
                         // the item adds to the same row.
                         if (item_master_summary != null)
                         {
-                            item_master_summary.Count += (decimal)qty;
+                            item_master_summary.Count += delta;
                             item_master_summary.UpdatedDate = DateTime.Now;
                         }
                         else
@@ -368,7 +370,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                         if (item_master_summary_log != null)
                         {
-                            item_master_summary_log.Count += (decimal)qty;
+                            item_master_summary_log.Count += delta;
                             item_master_summary_log.UpdatedDate = DateTime.Now;
                         }
                         else
@@ -411,7 +413,7 @@ namespace Cyrivel.Core.V2.Helpers
             }
             catch(Exception ex)
             {
-
+                throw;
             }
         }
     }
