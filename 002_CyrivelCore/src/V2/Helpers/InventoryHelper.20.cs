@@ -21,8 +21,8 @@ namespace Cyrivel.Core.V2.Helpers
     {
         /// <summary>
         /// Saves each serial movement as a detail line under an a_item_tran header, all inside one
-        /// ambient transaction. Exceptions are logged under compId and type and are not rethrown,
-        /// so callers never see a failure.
+        /// ambient transaction. Exceptions are logged under compId and type and then rethrown,
+        /// so callers see the failure.
         /// </summary>
         public static async Task UpdateMarkSoldSerialTransactionWithConnAsync(IEnumerable<TransactionModel> serials,
             int userId, string username, string ipAddress, int compId, TransactionType type)
@@ -277,8 +277,9 @@ namespace Cyrivel.Core.V2.Helpers
             }
             catch (Exception ex)
             {
-                // Only the message text is written to the log. The method then returns normally.
+                // Only the message text is written to the log. The exception is then rethrown.
                 lh.Log(compId, type.ToString(), "Error Transaction: " + LogHelper.GetExceptionMessage(ex));
+                throw;
             }
         }
     }
