@@ -93,7 +93,8 @@ namespace Cyrivel.Core.V2.Helpers
             }
             catch (Exception ex)
             {
-                return;
+                log.Log(compId, operationType.ToString(), "Error Transaction: " + Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex), null);
+                throw;
             }
         }
         /// <summary>
@@ -157,7 +158,8 @@ namespace Cyrivel.Core.V2.Helpers
             }
             catch (Exception ex)
             {
-                return;
+                log.Log(compId, operationType.ToString(), "Error Transaction: " + Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex), null);
+                throw;
             }
         }
         /// <summary>
