@@ -9,9 +9,9 @@ namespace Cyrivel.Core.V2.Helpers
     {
         /// <summary>
         /// Records one serial's movement between bins as a detail row under a grouped header. The
-        /// method returns nothing, and failures are swallowed, so callers cannot tell whether the
-        /// row was written. Each SaveChanges commits on its own, so a failure after the header save
-        /// in the new-header branch leaves a header with no detail.
+        /// method returns nothing, and failures are rethrown to the caller. In the new-header branch
+        /// the header and detail saves share one database transaction, so a failure after the header
+        /// save rolls the header back.
         /// </summary>
         public static void UpdateSerialBinTransaction(string TransactionId, string TranType, long SerialId, int PackageQty, int? OriginBinId, int? DestinationBinId,
       decimal Qty, int TransactionWarehouseId, int UserId, string Remark, TransactionType transactType, long? id, long? OriginSerialId = null, long? ParentSerialId = null)
@@ -47,7 +47,7 @@ namespace Cyrivel.Core.V2.Helpers
                         // Only the column for the given transactType receives id; the others stay
                         // null. Receiving_Putaway and Receiving_Direct_Put_Away both fill
                         // ReceivingSerialId. Disposal, Write_Off, Discrepancy and Qc_Order cast id
-                        // to int, so a null id throws there, and the catch below swallows it.
+                        // to int, so a null id throws there, and the catch below rethrows it.
                         var detail = new a_item_tran_detail
                         {
                             ItemTranId = transaction.ItemTranId,
@@ -90,37 +90,41 @@ namespace Cyrivel.Core.V2.Helpers
                         // The header is saved before the detail is built so that ItemTranId holds
                         // the database-generated key; building the detail first would link it to
                         // key 0.
-                        transaction = newTransaction;
-                        context.a_item_tran.Add(transaction);
-                        context.SaveChanges();
-
-                        var detail = new a_item_tran_detail
+                        using (var dbTransaction = context.Database.BeginTransaction())
                         {
-                            ItemTranId = transaction.ItemTranId,
-                            ItemSerialId = serial.ItemSerialId,
-                            Package = PackageQty,
-                            Qty = Qty,
-                            ReceivingSerialId = transactType == TransactionType.Receiving_Putaway || transactType == TransactionType.Receiving_Direct_Put_Away ? id : (long?)null,
-                            PickingSerialId = transactType == TransactionType.Picking ? id : (long?)null,
-                            PackingSerialId = transactType == TransactionType.Packing ? id : (long?)null,
-                            DeliveryOrderSerialId = transactType == TransactionType.Delivery_Order ? id : (long?)null,
-                            StockCountEntryId = transactType == TransactionType.StockCount ? id : (long?)null,
-                            DisposalSerialId = transactType == TransactionType.Disposal ? (int)id : (int?)null,
-                            WriteOffSerialId = transactType == TransactionType.Write_Off ? (int)id : (int?)null,
-                            DiscrepancySerialId = transactType == TransactionType.Discrepancy ? (int)id : (int?)null,
-                            QcOrderSerialId = transactType == TransactionType.Qc_Order ? (int)id : (int?)null,
-                            OriginSerialId = OriginSerialId,
-                            ParentSerialId = ParentSerialId,
-                        };
+                            transaction = newTransaction;
+                            context.a_item_tran.Add(transaction);
+                            context.SaveChanges();
 
-                        context.a_item_tran_detail.Add(detail);
-                        context.SaveChanges();
+                            var detail = new a_item_tran_detail
+                            {
+                                ItemTranId = transaction.ItemTranId,
+                                ItemSerialId = serial.ItemSerialId,
+                                Package = PackageQty,
+                                Qty = Qty,
+                                ReceivingSerialId = transactType == TransactionType.Receiving_Putaway || transactType == TransactionType.Receiving_Direct_Put_Away ? id : (long?)null,
+                                PickingSerialId = transactType == TransactionType.Picking ? id : (long?)null,
+                                PackingSerialId = transactType == TransactionType.Packing ? id : (long?)null,
+                                DeliveryOrderSerialId = transactType == TransactionType.Delivery_Order ? id : (long?)null,
+                                StockCountEntryId = transactType == TransactionType.StockCount ? id : (long?)null,
+                                DisposalSerialId = transactType == TransactionType.Disposal ? (int)id : (int?)null,
+                                WriteOffSerialId = transactType == TransactionType.Write_Off ? (int)id : (int?)null,
+                                DiscrepancySerialId = transactType == TransactionType.Discrepancy ? (int)id : (int?)null,
+                                QcOrderSerialId = transactType == TransactionType.Qc_Order ? (int)id : (int?)null,
+                                OriginSerialId = OriginSerialId,
+                                ParentSerialId = ParentSerialId,
+                            };
+
+                            context.a_item_tran_detail.Add(detail);
+                            context.SaveChanges();
+                            dbTransaction.Commit();
+                        }
                     }
                 }
             }
             catch (Exception)
             {
-
+                throw;
             }
         }
 
