@@ -45,8 +45,8 @@ namespace Cyrivel.Core.V2.Helpers
                 // Positional arguments bind in order as @p0 and @p1, so compId stays second to
                 // match @p1 in the filter; TranType 1 counts as receipts and every other type as
                 // payments.
-                var receipts = await db.Database.SqlQuery<decimal>(@"select sum(""TranAmount"") from voucher_tran where ""TranType"" = 1 and ""CompId"" = @p1", code, compId).FirstOrDefaultAsync();
-                var payments = await db.Database.SqlQuery<decimal>(@"select sum(""TranAmount"") from voucher_tran where ""TranType"" != 1 and ""CompId"" = @p1", code, compId).FirstOrDefaultAsync();
+                var receipts = await db.Database.SqlQuery<decimal>(@"select coalesce(sum(""TranAmount""), 0) from voucher_tran where ""TranType"" = 1 and ""CompId"" = @p1", code, compId).FirstOrDefaultAsync();
+                var payments = await db.Database.SqlQuery<decimal>(@"select coalesce(sum(""TranAmount""), 0) from voucher_tran where ""TranType"" != 1 and ""CompId"" = @p1", code, compId).FirstOrDefaultAsync();
                 summaries.Add(new SummaryModel
                 {
                     SummaryCode = "receipts",
