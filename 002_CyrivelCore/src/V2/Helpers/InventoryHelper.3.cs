@@ -327,10 +327,9 @@ namespace Cyrivel.Core.V2.Helpers
                                 }
                             }
 
-                            // Unlike the other levels, this loop walks the raw input without
-                            // grouping. Each input entry is therefore looked up by its own bin and
-                            // item.
-                            foreach (var model in summaries)
+                            // This loop groups the input by item and bin, so each bin summary is
+                            // processed once per item, looked up by that bin and item.
+                            foreach (var model in summaries.GroupBy(x => new { x.ItemMasterId, x.Bin.BinId }).Select(f => f.First()))
                             {
                                 var bin_summary = summaries_bin.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.BinId == model.Bin.BinId);
                                 var item_serial_qty = item_serials_bin.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.BinId == model.Bin.BinId);
