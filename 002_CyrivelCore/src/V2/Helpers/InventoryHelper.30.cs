@@ -265,16 +265,17 @@ namespace Cyrivel.Core.V2.Helpers
                                     .First()
                                 : null;
                             // The new day's entry starts from this movement alone and records the
-                            // previous count as brought forward. For example, if the last log is
-                            // dated the 3rd with Count 40 and TotalQty is 5, the new log has Count
-                            // 5, BFCount 40 and BFFromDate the 3rd. With no earlier log, BFCount
-                            // is 0 and BFFromDate is null.
+                            // previous closing count (its BFCount plus its Count) as brought
+                            // forward. For example, if the last log is dated the 3rd with BFCount
+                            // 10 and Count 30 and TotalQty is 5, the new log has Count 5, BFCount
+                            // 40 and BFFromDate the 3rd. With no earlier log, BFCount is 0 and
+                            // BFFromDate is null.
                             ws_row_log = new a_warehouse_summary_log()
                             {
                                 Date = cur_date,
                                 Count = summary.TotalQty,
                                 BFFromDate = latest_record?.Date,
-                                BFCount = latest_record?.Count ?? 0,
+                                BFCount = (latest_record?.BFCount ?? 0) + (latest_record?.Count ?? 0),
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };
@@ -331,7 +332,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 Date = cur_date,
                                 Count = summary.TotalQty,
                                 BFFromDate = latest_record?.Date,
-                                BFCount = latest_record?.Count ?? 0,
+                                BFCount = (latest_record?.BFCount ?? 0) + (latest_record?.Count ?? 0),
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };
@@ -384,7 +385,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 Date = cur_date,
                                 Count = summary.TotalQty,
                                 BFFromDate = latest_record?.Date,
-                                BFCount = latest_record?.Count ?? 0,
+                                BFCount = (latest_record?.BFCount ?? 0) + (latest_record?.Count ?? 0),
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };
@@ -438,7 +439,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 Date = cur_date,
                                 Count = summary.TotalQty,
                                 BFFromDate = latest_record?.Date,
-                                BFCount = latest_record?.Count ?? 0,
+                                BFCount = (latest_record?.BFCount ?? 0) + (latest_record?.Count ?? 0),
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };
