@@ -102,9 +102,9 @@ namespace Cyrivel.Core.V2.Helpers
                 string sku = "";
                 #region Bin summary
 
-                // This loop runs over the raw input, not a grouped list. A repeated item and bin
-                // pair is loaded and added again, so it appears more than once in the bin list.
-                foreach (var summary in summaries)
+                // This loop runs over one entry per item and bin pair, so a repeated pair is
+                // loaded and added to the bin list only once.
+                foreach (var summary in summaries.GroupBy(x => new { x.ItemMasterId, x.Bin.BinId }).Select(f => f.First()))
                 {
                     // Stock counts only serials that are active and received, and that are not
                     // issued, disposed, written off, sold or pallets. The same filter is repeated
