@@ -139,9 +139,9 @@ namespace Cyrivel.Core.V2.Helpers
                 InventorySummaryModel inventorySummary;
                 string CommandText = "";
 
-                // One bin summary is produced per input row, keyed by bin, item, unit of measure
-                // and batch. Duplicate inputs yield the same entity twice in the list.
-                foreach (var bin in summaries)
+                // One bin summary is produced per distinct key of bin, item, unit of measure
+                // and batch. Duplicate inputs are processed once.
+                foreach (var bin in summaries.GroupBy(x => new { x.Bin.BinId, x.ItemMasterId, x.ItemUomId, x.Batch }).Select(g => g.First()))
                 {
                     //region calculate inventory summary for bin summary
                     CommandText = @$"SELECT ItemMasterId AS ItemMasterId, SUM(Qty) AS TotalQty, BinId AS BinId 
@@ -149,7 +149,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 WHERE ItemMasterId = @ItemMasterId 
                                     AND ItemUomId = @ItemUomId
                                     AND BinId = @BinId
-                                    AND Batch {(!string.IsNullOrEmpty(bin.Batch) ? "=" : "IS")} @Batch
+                                    AND Batch {(bin.Batch != null ? "=" : "IS")} @Batch
                                     AND IsActive 
                                     AND IsReceived 
                                     AND !IsIssued 
@@ -175,7 +175,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 FROM a_bin_summary a
                                 INNER JOIN LatestSummaryLog l ON a.BinSummaryId = l.BinSummaryId
                                 INNER JOIN a_bin_summary_log b ON b.BinSummaryLogId = l.LatestLogId
-                                WHERE a.ItemMasterId = @ItemMasterId AND a.ItemUomId = @ItemUomId AND a.BinId = @BinId AND a.Batch {(!string.IsNullOrEmpty(bin.Batch) ? "=" : "IS")} @Batch AND a.IsActive;";
+                                WHERE a.ItemMasterId = @ItemMasterId AND a.ItemUomId = @ItemUomId AND a.BinId = @BinId AND a.Batch {(bin.Batch != null ? "=" : "IS")} @Batch AND a.IsActive;";
 
                     var binSummary = Dapper.SqlMapper.Query<a_bin_summary, a_bin_summary_log, a_bin_summary>(connection, CommandText,
                                 (summary, summary_log) =>
