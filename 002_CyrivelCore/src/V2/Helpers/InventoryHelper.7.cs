@@ -148,7 +148,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     BinId = summary.Bin.BinId,
                                     ItemMasterId = summary.ItemMasterId.Value,
-                                    ItemUomId = uoms.Any(s => s.ItemMasterId == summary.ItemMasterId.Value) ? uoms.FirstOrDefault(x => x.ItemMasterId == summary.ItemMasterId.Value).ItemUomId : uoms.FirstOrDefault().ItemUomId,
+                                    ItemUomId = uoms.Any(s => s.ItemMasterId == summary.ItemMasterId.Value) ? uoms.FirstOrDefault(x => x.ItemMasterId == summary.ItemMasterId.Value).ItemUomId : 1,
                                     Count = tmpBinSummaryLog.TotalQty,
                                     IsActive = true,
                                     CreatedDate = DateTime.Now,
@@ -305,7 +305,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     ZoneId = summary.Bin.ZoneId,
                                     ItemMasterId = summary.ItemMasterId.Value,
-                                    ItemUomId = uoms.Any(s => s.ItemMasterId == summary.ItemMasterId.Value) ? uoms.FirstOrDefault(x => x.ItemMasterId == summary.ItemMasterId.Value).ItemUomId : uoms.FirstOrDefault().ItemUomId,
+                                    ItemUomId = uoms.Any(s => s.ItemMasterId == summary.ItemMasterId.Value) ? uoms.FirstOrDefault(x => x.ItemMasterId == summary.ItemMasterId.Value).ItemUomId : 1,
                                     Count = tmpZoneSummaryLog.TotalQty,
                                     IsActive = true,
                                     CreatedDate = DateTime.Now,
@@ -441,7 +441,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     WarehouseId = summary.Bin.a_zone.WarehouseId,
                                     ItemMasterId = summary.ItemMasterId.Value,
-                                    ItemUomId = uoms.Any(s => s.ItemMasterId == summary.ItemMasterId.Value) ? uoms.FirstOrDefault(x => x.ItemMasterId == summary.ItemMasterId.Value).ItemUomId : uoms.FirstOrDefault().ItemUomId,
+                                    ItemUomId = uoms.Any(s => s.ItemMasterId == summary.ItemMasterId.Value) ? uoms.FirstOrDefault(x => x.ItemMasterId == summary.ItemMasterId.Value).ItemUomId : 1,
                                     Count = tmpWarehouseSummaryLog.TotalQty,
                                     IsActive = true,
                                     CreatedDate = DateTime.Now,
