@@ -338,9 +338,9 @@ namespace Cyrivel.Core.V2.Helpers
                         zone_summary_toupsert.Add(sum2update);
                     }
                 }
-                // The bin level walks the input entries directly instead of a grouped list. Each
-                // entry's bin and item is looked up on its own.
-                foreach (var model in summaries)
+                // The bin level walks one input entry per bin and item pair. Each pair is looked
+                // up on its own.
+                foreach (var model in summaries.GroupBy(x => new { x.ItemMasterId, x.Bin.BinId }).Select(f => f.First()))
                 {
                     var sum2update = bin_summary_logs.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.BinId == model.Bin.BinId);
                     var cur_sum = bin_cur_qty.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.BinId == model.Bin.BinId);
