@@ -447,9 +447,9 @@ namespace Cyrivel.Core.V2.Helpers
                         }
                     }
 
-                    // The bin level walks the input rows directly rather than a grouped list,
-                    // matching on item and the row's own bin.
-                    foreach (var model in summaries)
+                    // The bin level walks the input rows grouped by item and bin, taking the
+                    // first row of each group and matching on item and that row's bin.
+                    foreach (var model in summaries.GroupBy(x => new { x.ItemMasterId, x.Bin.BinId }).Select(f => f.First()))
                     {
                         var summary = binUserSummariesLogs.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.BinId == model.Bin.BinId);
                         var item = serialsBin.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.BinId == model.Bin.BinId);
@@ -618,12 +618,13 @@ namespace Cyrivel.Core.V2.Helpers
             catch (Exception ex)
             {
 
-                // The exception text is only collected into this local list and the method then
-                // returns normally, so a failure partway through leaves earlier bulk writes, such
-                // as the print queue, in place.
+                // The exception text is collected into this local list and the exception is then
+                // passed on to the caller. A failure partway through still leaves earlier bulk
+                // writes, such as the print queue, in place.
                 List<string> logs = new List<string>();
 
                 logs.Add(LogHelper.GetExceptionMessage(ex));
+                throw;
             }
             finally
             {
