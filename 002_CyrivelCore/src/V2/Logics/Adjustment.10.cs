@@ -31,6 +31,8 @@ namespace Cyrivel.Core.V2.Logics
             // TransactionScopeAsyncFlowOption.Enabled lets the ambient transaction follow the
             // awaits below onto other threads. Any return before scope.Complete() disposes the
             // scope uncommitted, so every write made up to that point is rolled back.
+            Func<Task> sendEmail = null;
+
             using (var scope = new TransactionScope(TransactionScopeOption.Required, opt, TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (DbConnection connection = DBContext.Database.Connection)
@@ -346,22 +348,19 @@ namespace Cyrivel.Core.V2.Logics
                         CompId = compId
                     }).ConfigureAwait(false);
 
-                    // The stored order is read back by its reference number to get the
+                    // The stored order is read back by the identity set on insert to get the
                     // AdjustmentId passed to the email helper.
-                    var sqlGetAdjOrderNum = "SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
+                    var sqlGetAdjOrderNum = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
                     var selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlGetAdjOrderNum, new
                     {
-                        RefNo = adjOrder.RefNo
+                        AdjustmentId = adjOrder.AdjustmentId
                     }).ConfigureAwait(false);
 
                     if (needEmail != null)
                     {
-                        // The email task is started but never awaited, so the response does not
-                        // wait for the email to be sent.
-                        var res = Task.Run(async () =>
-                        {
-                            return await Cyrivel.Core.V2.Helpers.EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type);
-                        });
+                        // The email task is started after commit and never awaited, so the
+                        // response does not wait for the email to be sent.
+                        sendEmail = () => Cyrivel.Core.V2.Helpers.EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type);
                     }
 
                     #endregion
@@ -371,6 +370,12 @@ namespace Cyrivel.Core.V2.Logics
                 // written.
                 scope.Complete();
                 resp.Success = true;
+            }
+
+            if (sendEmail != null)
+            {
+                var res = Task.Run(sendEmail);
+                res.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
             }
 
             return resp;
