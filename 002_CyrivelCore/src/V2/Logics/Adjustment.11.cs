@@ -233,9 +233,9 @@ namespace Cyrivel.Core.V2.Logics
                         var sqlNoti = @"SELECT * FROM a_notification WHERE IsActive AND Name = @Type AND CompanyId = @CompId";
                         var needEmail = await connection.QueryFirstOrDefaultAsync<a_notification>(sqlNoti, new { Type = type, CompId = compId }).ConfigureAwait(false);
 
-                        // The request is read back by RefNo to get its AdjustmentId for the email.
-                        var sqlAdj = @"SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
-                        var selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlAdj, new { RefNo = adjOrder.RefNo }).ConfigureAwait(false);
+                        // The request is read back by its generated AdjustmentId for the email.
+                        var sqlAdj = @"SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
+                        var selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlAdj, new { AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
 
                         if (needEmail != null)
                         {
