@@ -200,10 +200,10 @@ namespace Cyrivel.Core.V2.Logics
                     // this company.
                     var needEmail = await connection.QueryFirstOrDefaultAsync<a_notification>(getSetting, new { Type = type, CompId = compId }).ConfigureAwait(false);
 
-                    const string getSelectedAdj = "SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
-                    // The saved order is read back by RefNo to get its AdjustmentId for the
-                    // e-mail.
-                    var selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(getSelectedAdj, new { RefNo = adjOrder.RefNo }).ConfigureAwait(false);
+                    const string getSelectedAdj = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
+                    // The saved order is read back by the identity set on insert to get its
+                    // AdjustmentId for the e-mail.
+                    var selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(getSelectedAdj, new { AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
 
                     // -- send adjustment email notification
                     if (needEmail != null)
