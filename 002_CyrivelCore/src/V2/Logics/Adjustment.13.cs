@@ -260,9 +260,9 @@ namespace Cyrivel.Core.V2.Logics
                         // exists for this company.
                         var needEmail = await connection.QueryFirstOrDefaultAsync<a_notification>(needEmailQuery, new { Type = type, CompId = compId }).ConfigureAwait(false);
 
-                        var getAdjOrderQuery = "SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
-                        // Reads the order back by RefNo to get the AdjustmentId for the email.
-                        var selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(getAdjOrderQuery, new { RefNo = adjOrder.RefNo }).ConfigureAwait(false);
+                        var getAdjOrderQuery = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
+                        // Reads the order back by the AdjustmentId filled in by the insert, for the email.
+                        var selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(getAdjOrderQuery, new { AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
 
                         if (needEmail != null)
                         {
