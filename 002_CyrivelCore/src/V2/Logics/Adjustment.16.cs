@@ -199,9 +199,8 @@ namespace Cyrivel.Core.V2.Logics
                             ItemMasterId = requestBody.ItemMasterId
                         }).ConfigureAwait(false);
 
-                        // A missing serial stops the conversion. The quantity on the row that is
-                        // found is not checked against NewQty here.
-                        if (selectedEcommVirtualSerial == null)
+                        // A missing serial, or one holding less than NewQty, stops the conversion.
+                        if (selectedEcommVirtualSerial == null || selectedEcommVirtualSerial.Qty < requestBody.NewQty)
                         {
                             resp.Success = false;
                             resp.Message = $"SKU has no available quantity to convert";
@@ -230,8 +229,8 @@ namespace Cyrivel.Core.V2.Logics
                         var adjSerialObj = new a_adjustment_serial
                         {
                             ItemSerialId = selectedEcommVirtualSerial.ItemSerialId,
-                            OriginalQty = requestBody.ItemUomId,
-                            NewQty = requestBody.ItemUomId,
+                            OriginalQty = selectedEcommVirtualSerial.Qty,
+                            NewQty = selectedEcommVirtualSerial.Qty - requestBody.NewQty,
                             Batch = requestBody.BatchNo,
                             QtyToAdjust = requestBody.NewQty,
                             IsActive = true,
