@@ -56,8 +56,8 @@ namespace Cyrivel.Core.V2.Logics
                         {ItemSerialNoBinQueryV2}
                         INNER JOIN dbo.a_bin c
                         INNER JOIN dbo.a_zone d
-                        ON c.BinId = a.BinId
                         ON d.ZoneId = c.ZoneId
+                        ON c.BinId = a.BinId
                         WHERE a.ItemSerialId IN @ids
                         AND a.CompId = @compId
                         AND a.IsActive = 1",
@@ -194,13 +194,13 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             // When the stored counter is zero or empty, the counter is the number
                             // of ADJUST rows in the year taken from the stored RefNo.
-                            var refno = await conn.GetList<a_adjustment>(new { RefNoType = AdjustmentType.ADJUST, year = Convert.ToInt32(currentAdjustment.RefNo.Split('-')[0]) }, tran);
+                            var refno = await conn.GetList<a_adjustment>(new { RefNoType = AdjustmentType.ADJUST, year = Convert.ToInt32(currentAdjustment.RefNo.Split('-')[0].Substring(currentAdjustment.RefNo.Split('-')[0].Length - 4)) }, tran);
                             if (refno == null) { tran.Rollback(); return new JsonBatchResponse { Message = "Serial exceed", Success = false }; }
 
                             reference = refno.Count();
                         }
 
-                        var referenceno = string.Format("{4}{0}-{1}-{2}-{3}", Convert.ToInt32(currentAdjustment.RefNo.Split('-')[0]), currentAdjustment.RefNo.Split('-')[1], currentAdjustment.RefNo.Split('-')[2], "ADJ-" + CommonHelper.ConvertToReference(reference), adjustmentList.CustomerCode);
+                        var referenceno = string.Format("{4}{0}-{1}-{2}-{3}", Convert.ToInt32(currentAdjustment.RefNo.Split('-')[0].Substring(currentAdjustment.RefNo.Split('-')[0].Length - 4)), currentAdjustment.RefNo.Split('-')[1], currentAdjustment.RefNo.Split('-')[2], "ADJ-" + CommonHelper.ConvertToReference(reference), adjustmentList.CustomerCode);
 
                         currentAdjustment.CreatedBy = userId;
                         currentAdjustment.RefNo = referenceno;
