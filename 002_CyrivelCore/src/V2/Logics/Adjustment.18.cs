@@ -176,8 +176,8 @@ namespace Cyrivel.Core.V2.Logics
                 }
                 else
                 {
-                    // Needing approval, the header is inserted here. The bulk insert below also
-                    // runs for this path.
+                    // Needing approval, the header is inserted here. The bulk insert below then adds
+                    // only its serial and image rows for this path.
                     DapperExtensions.pipeline.Execute(() => { context.Insert(adjustment); });
                 }
 
@@ -186,8 +186,12 @@ namespace Cyrivel.Core.V2.Logics
                 using (DbTransaction transaction = connection.BeginTransaction())
                 {
                     // The bulk insert runs inside an explicit transaction on the same connection,
-                    // and the header and its cascaded children commit together.
-                    DapperExtensions.pipeline.Execute(() => { context.BulkInsert(adjustment); });
+                    // and the rows it inserts commit together.
+                    DapperExtensions.pipeline.Execute(() =>
+                    {
+                        if (adjustment.AdjustmentId == 0) { context.BulkInsert(adjustment).ThenBulkInsert(x => x.a_adjustment_serial).ThenBulkInsert(x => x.a_adjustment_serial_image); }
+                        else { context.BulkInsert(adjustment.a_adjustment_serial).ThenBulkInsert(x => x.a_adjustment_serial_image); }
+                    });
 
                     transaction.Commit();
                 }
