@@ -26,6 +26,7 @@ namespace Cyrivel.Core.V2.Logics
             // Everything below runs in one ambient transaction, and async flow must stay enabled
             // so the scope follows each await. Any return before Complete() at the end rolls back
             // every write, and the timeout caps the whole request at one minute.
+            Action sendEmail = null;
             using (var scope = new TransactionScope(TransactionScopeOption.Required, transactionOptions, TransactionScopeAsyncFlowOption.Enabled))
             {
                 // The Dapper queries and the bulk context share this one connection, so all their
@@ -191,6 +192,20 @@ namespace Cyrivel.Core.V2.Logics
                         Serial = requestBody.SerialIdDetails
                     }).ConfigureAwait(false);
 
+                    string sqlCountInStock = @"SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId IN @Serial
+                                                AND IsActive AND NOT IsIssued AND NOT IsSold AND NOT IsDisposed AND NOT IsWriteOff";
+                    var inStockCount = await connection.ExecuteScalarAsync<long>(sqlCountInStock, new
+                    {
+                        Serial = requestBody.SerialIdDetails
+                    }).ConfigureAwait(false);
+
+                    if (inStockCount != requestBody.SerialIdDetails.Distinct().Count())
+                    {
+                        response.Success = false;
+                        response.Message = "Some serials are not available in stock";
+                        return response;
+                    }
+
                     string sqlCheckBin = @"
                                                         SELECT
 	                                                        bin.BinId AS BinId,
@@ -307,8 +322,6 @@ namespace Cyrivel.Core.V2.Logics
                     // item, UOM, batch and source bin, and the disposal side has one row per item,
                     // UOM and batch in the disposal bin. For example, 3 serials of one item and
                     // batch spread over bins A and B give 2 origin rows plus 1 disposal row.
-                    // BinDetail is null when the origin bin was not returned by the in-stock bin
-                    // query.
                     binSummaries = serialTranDetailList.GroupBy(x => new { x.ItemMasterId, x.ItemUomId, x.OriginBin, x.Batch })
                     .Select(y => new Models.SummaryModelSimple
                     {
@@ -370,7 +383,7 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         // The email task is not awaited. The response does not wait for it and
                         // does not report its result or any exception.
-                        _ = Task.Run(async () => { return await Helpers.EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type); });
+                        sendEmail = () => { _ = Task.Run(async () => { return await Helpers.EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type); }); };
                     }
                     #endregion
                     #endregion
@@ -381,6 +394,8 @@ namespace Cyrivel.Core.V2.Logics
                 scope.Complete();
                 response.Success = true;
             }
+
+            sendEmail?.Invoke();
 
             return response;
         }
