@@ -189,8 +189,8 @@ namespace Cyrivel.Core.V2.Logics
                         ";
 
                         // Only serials that are still in stock (active, not issued, sold, disposed
-                        // or written off) give origin bins. A serial outside this set gives a null
-                        // BinDetail in the origin summaries below.
+                        // or written off) give origin bins. A request holding a serial outside this
+                        // set is rejected below.
                         IEnumerable<BinDetailSimple> binDetails = await connection.QueryAsync<BinDetailSimple>
                             (getBinIdSql, new { Serial = requestBody.SerialIdDetails }).ConfigureAwait(false);
 
@@ -260,6 +260,8 @@ namespace Cyrivel.Core.V2.Logics
                                                             BinId AS OriginBin
                                                         FROM a_item_serial
                                                         WHERE ItemSerialId IN @ItemSerialId
+                                                            AND IsActive AND NOT IsIssued AND NOT IsSold
+                                                            AND NOT IsDisposed AND NOT IsWriteOff
                         ";
 
                         // The origin BinId is read before the UPDATE below overwrites it, so this
@@ -270,6 +272,13 @@ namespace Cyrivel.Core.V2.Logics
                             Warehouse = requestBody.WarehouseId,
                             ItemSerialId = requestBody.SerialIdDetails,
                         }).ConfigureAwait(false);
+
+                        if (serialTranDetailList.Count() != requestBody.SerialIdDetails.Distinct().Count())
+                        {
+                            resp.Success = false;
+                            resp.Message = "Some serials are not available for adjustment";
+                            return resp;
+                        }
 
                         // update serial bin to disposal bin but keep current status
                         string updateSqlString = @"UPDATE a_item_serial SET BinId = @BinId, IsDisposalTransit= true, UpdatedDate = @UpdatedDate WHERE ItemSerialId IN @SerialIds";
