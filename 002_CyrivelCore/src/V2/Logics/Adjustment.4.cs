@@ -28,6 +28,9 @@ namespace Cyrivel.Core.V2.Logics
         {
             var resp = new JsonResponse();
             var adjOrder = new a_adjustment();
+            const string type = "Adjustment Request";
+            a_notification needEmail = null;
+            a_adjustment selectedAdj = null;
             // A one-minute limit and read-committed isolation apply to the whole request,
             // including the summary merges.
             var options = new TransactionOptions()
@@ -264,14 +267,14 @@ namespace Cyrivel.Core.V2.Logics
                 var updateVirtualCarton = @"
                                                                     UPDATE 
                                                                         a_item_serial
-                                                                    SET Qty = @Qty, UpdatedDate = @UpdatedDate
+                                                                    SET Qty = Qty + @Qty, UpdatedDate = @UpdatedDate
                                                                     WHERE ItemSerialId = @ItemSerialId
                         ";
                 // Adds to whatever the disposal carton holds. A carton created just above starts
                 // at 0, so NewQty 5 gives 0 + 5 = 5. A carton that already holds 12 goes to 17.
                 await connection.ExecuteAsync(updateVirtualCarton, new
                 {
-                    Qty = resultDispVirtualCarton.BaseQty + requestBody.NewQty,
+                    Qty = requestBody.NewQty,
                     UpdatedDate = DateTime.Now,
                     ItemSerialId = resultDispVirtualCarton.ItemSerialId
                 }).ConfigureAwait(false);
@@ -317,13 +320,19 @@ namespace Cyrivel.Core.V2.Logics
                 }
 
                 // Deduct loose qty
-                var updateSourceVirtualCarton = @"UPDATE a_item_serial SET Qty = @Qty, UpdatedDate = @UpdatedDate WHERE ItemSerialId = @ItemSerialId";
-                await connection.ExecuteAsync(updateSourceVirtualCarton, new
+                var updateSourceVirtualCarton = @"UPDATE a_item_serial SET Qty = Qty - @Qty, UpdatedDate = @UpdatedDate WHERE ItemSerialId = @ItemSerialId AND Qty >= @Qty";
+                int deductedRows = await connection.ExecuteAsync(updateSourceVirtualCarton, new
                 {
-                    Qty = resultSourceVirtualCarton.BaseQty - requestBody.NewQty,
+                    Qty = requestBody.NewQty,
                     UpdatedDate = DateTime.Now,
                     ItemSerialId = resultSourceVirtualCarton.ItemSerialId
                 }).ConfigureAwait(false);
+                if (deductedRows == 0)
+                {
+                    resp.Success = false;
+                    resp.Message = "Loose qty is insufficient (Pending adjustment)";
+                    return resp;
+                }
 
                 // Get Default Source/Destination Location
                 var sqlDefaultBins = @"
@@ -336,13 +345,14 @@ namespace Cyrivel.Core.V2.Logics
 	                                            ON bin.BinTypeId = btype.BinTypeId
                                             INNER JOIN a_zone zone
 	                                            ON bin.ZoneId = zone.ZoneId
-                                            WHERE bin.IsActive AND btype.IsActive AND btype.Code = @BinTypeCode
-	                                            AND zone.WarehouseId = @WarehouseId
+                                            INNER JOIN a_item_serial iserial
+                                                ON iserial.BinId = bin.BinId
+                                            WHERE iserial.ItemSerialId = @ItemSerialId
                         ";
-                // Uses the same bin query as the disposal lookup, but with the bin type code from
-                // the request. This bin is the second entry in the summary refresh.
+                // Looks up the bin of the source carton the stock was deducted from. This bin is
+                // the second entry in the summary refresh.
                 var defaultBin = await connection.QueryFirstOrDefaultAsync<BinDetailSimple>(
-                    sqlDefaultBins, new { WarehouseId = requestBody.WarehouseId, BinTypeCode = requestBody.Code }).ConfigureAwait(false);
+                    sqlDefaultBins, new { ItemSerialId = resultSourceVirtualCarton.ItemSerialId }).ConfigureAwait(false);
 
                 // Adjustment
                 var currentDateStr = new DateTimeOffset(DateTime.Now);
@@ -433,34 +443,34 @@ namespace Cyrivel.Core.V2.Logics
                 }
 
                 // Notification
-                const string type = "Adjustment Request";
                 // An email is sent only when an active notification named "Adjustment Request"
                 // exists for this company.
                 string sqlNotif = "SELECT * FROM a_notification WHERE IsActive AND Name = @Type AND CompanyId = @CompId";
-                var needEmail = await connection.QueryFirstOrDefaultAsync<a_notification>(sqlNotif, new 
+                needEmail = await connection.QueryFirstOrDefaultAsync<a_notification>(sqlNotif, new 
                 { 
                     Type = type,
                     CompId = compId
                 }).ConfigureAwait(false);
-                string sqlSelectedAdj = "SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
-                // Reloads the adjustment by RefNo to get the AdjustmentId the database assigned,
-                // which the email needs.
-                var selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlSelectedAdj, new { RefNo = adjOrder.RefNo }).ConfigureAwait(false);
-                if (needEmail != null)
-                {
-                    // Runs the email without awaiting it. Its result is discarded, and the
-                    // response does not wait for the email to be sent. It is started before
-                    // scope.Complete.
-                    _ = Task.Run(async () =>
-                    {
-                        return await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type);
-                    });
-                }
+                string sqlSelectedAdj = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
+                // Reloads the adjustment by the AdjustmentId the database assigned, which the
+                // email needs.
+                selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlSelectedAdj, new { AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
 
                 // This is the only point where the transaction is committed. Every earlier return
                 // leaves it uncommitted.
                 scope.Complete();
                 resp.Success = true;
+            }
+
+            if (needEmail != null)
+            {
+                // Runs the email without awaiting it. Its result is discarded, and the
+                // response does not wait for the email to be sent. It is started after the
+                // transaction has been committed.
+                _ = Task.Run(async () =>
+                {
+                    return await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type);
+                });
             }
 
             return resp;
