@@ -25,6 +25,7 @@ namespace Cyrivel.Core.V2.Logics
             // Every read and write in this method runs under one ReadCommitted transaction with a
             // one-minute timeout. Async flow is enabled so the ambient transaction follows the
             // awaits. Any return before Complete rolls back whatever was written.
+            Func<Task> sendEmail = null;
             using (var scope = new TransactionScope(TransactionScopeOption.Required, t_options, TransactionScopeAsyncFlowOption.Enabled))
             using (var connection = new CyrivelDataEntities().Database.Connection)
             using (var context = new DapperPlusContext(connection))
@@ -270,27 +271,24 @@ namespace Cyrivel.Core.V2.Logics
                     }
                 ).ConfigureAwait(false);
 
-                // The order is read back by RefNo to get the AdjustmentId used by the e-mail. The
-                // RefNo is built from the current Unix time in seconds, for example
-                // ADJ-1700000000.
-                var qAdj = @"SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
+                // The order is read back by the AdjustmentId filled in by the insert, for use by
+                // the e-mail. The RefNo is built from the current Unix time in seconds, for
+                // example ADJ-1700000000.
+                var qAdj = @"SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
                 var selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(
                     qAdj,
                     new
                     {
-                        RefNo = adjOrder.RefNo,
+                        AdjustmentId = adjOrder.AdjustmentId,
                     }
                 ).ConfigureAwait(false);
 
-                // The e-mail is started on a worker task and not awaited, so the response does not
-                // wait for it to be sent.
+                // The e-mail is prepared here and started on a worker task after the transaction
+                // commits. It is not awaited, so the response does not wait for it to be sent.
                 if (needEmail != null)
                 {
                     // send email
-                    var task = Task.Run(async () =>
-                    {
-                        return await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type);
-                    });
+                    sendEmail = () => EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type);
                 }
 
                 // Marks the transaction to commit when the scope is disposed. Success is set only
@@ -298,6 +296,15 @@ namespace Cyrivel.Core.V2.Logics
                 scope.Complete();
 
                 resp.Success = true;
+            }
+
+            if (sendEmail != null)
+            {
+                var task = Task.Run(async () =>
+                {
+                    await sendEmail();
+                });
+                task.ContinueWith(t => System.Diagnostics.Trace.TraceError(t.Exception.ToString()), TaskContinuationOptions.OnlyOnFaulted);
             }
 
             return resp;
