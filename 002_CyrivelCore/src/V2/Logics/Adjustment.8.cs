@@ -214,8 +214,9 @@ namespace Cyrivel.Core.V2.Logics
                                                                     AND iserial.Batch IS NULL AND iserial.ReservedFlag AND iserial.IsActive AND aserial.IsActive 
                                                                     AND NOT (aserial.IsCompleted OR aserial.IsApproved OR aserial.IsRejected)
                                                                     AND atype.Code IN ('DISP IHL', 'DISP SRL')
+                                                                    AND aserial.ItemSerialId = @ItemSerialId
                                 ";
-                    var reservedQty = await connection.QueryFirstOrDefaultAsync<int>(pendingReservedQtySql, new { ItemMasterId = virtualCarton.ItemMasterId, WarehouseId = requestBody.WarehouseId }).ConfigureAwait(false);
+                    var reservedQty = await connection.QueryFirstOrDefaultAsync<int>(pendingReservedQtySql, new { ItemMasterId = virtualCarton.ItemMasterId, WarehouseId = requestBody.WarehouseId, ItemSerialId = virtualCarton.ItemSerialId }).ConfigureAwait(false);
                     #endregion
 
                     // BaseQty is widened to long so the subtraction is done in 64-bit arithmetic.
