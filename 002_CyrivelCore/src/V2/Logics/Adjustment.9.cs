@@ -177,8 +177,8 @@ namespace Cyrivel.Core.V2.Logics
                         // Creation of new adjustment order
                         var dtOffset = new DateTimeOffset(DateTime.Now);
                         // RefNo is built from Unix seconds, so an order raised at 1,700,000,000
-                        // seconds gets "ADJ-1700000000". The order is read back by this value
-                        // further down.
+                        // seconds gets "ADJ-1700000000". The order is read back by its new
+                        // identity further down.
                         var adjOrder = new a_adjustment
                         {
                             WarehouseId = requestBody.WarehouseId,
@@ -238,12 +238,12 @@ namespace Cyrivel.Core.V2.Logics
                         }).ConfigureAwait(false);
 
                         // get the new transaction ID
-                        var sqlGetID = "SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
-                        // The order is read back by RefNo on the same connection inside the open
+                        var sqlGetID = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
+                        // The order is read back by its identity on the same connection inside the open
                         // transaction, so the uncommitted row is visible here.
                         var db = await dtl.QueryFirstOrDefaultAsync<a_adjustment>(sqlGetID, new
                         {
-                            adjOrder.RefNo
+                            adjOrder.AdjustmentId
                         }).ConfigureAwait(false);
 
                         var selectedAdj = db;
@@ -470,12 +470,12 @@ namespace Cyrivel.Core.V2.Logics
                         }).ConfigureAwait(false);
 
                         // get the new transaction ID
-                        var sqlGetID = "SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
-                        // The order is read back by RefNo inside the transaction to get the
+                        var sqlGetID = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
+                        // The order is read back by its identity inside the transaction to get the
                         // AdjustmentId for the email.
                         var db = await dtl.QueryFirstOrDefaultAsync<a_adjustment>(sqlGetID, new
                         {
-                            adjOrder.RefNo
+                            adjOrder.AdjustmentId
                         }).ConfigureAwait(false);
 
                         var selectedAdj = db;
