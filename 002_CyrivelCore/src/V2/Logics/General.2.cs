@@ -42,10 +42,10 @@ namespace Cyrivel.Core.V2.Logics
 	                                        ON bin.BinTypeId = btype.BinTypeId
                                         LEFT JOIN a_item_uom uom
 	                                        ON bsum.ItemUomId = uom.ItemUomId
-                                        LEFT JOIN a_item_serial iserial
+                                        LEFT JOIN (SELECT DISTINCT BinId FROM a_item_serial
+	                                        WHERE IsPallet AND IsActive AND NOT IsIssued
+                                            AND NOT IsSold AND NOT IsDisposed AND NOT IsWriteOff) iserial
 	                                        ON iserial.BinId = bin.BinId 
-	                                        AND iserial.IsPallet AND iserial.IsActive AND NOT iserial.IsIssued
-                                            AND NOT iserial.IsSold AND NOT iserial.IsDisposed AND NOT iserial.IsWriteOff
                                         WHERE bin.Code = @Bin
 	                                        AND zone.WarehouseId = @Warehouse 
                                         GROUP BY bin.BinId
