@@ -214,7 +214,7 @@ namespace Cyrivel.Core.V2.Logics
 
                                 // Returning here skips scope.Complete, so the serial rows and
                                 // detail updates above are rolled back.
-                                if (receivingStagingBinDetail.BinId <= 0)
+                                if (receivingStagingBinDetail == null || receivingStagingBinDetail.BinId <= 0)
                                 {
                                     resp.Success = false;
                                     resp.Message = "No receiving staging bin setup for this location";
