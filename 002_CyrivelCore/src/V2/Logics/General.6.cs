@@ -179,15 +179,15 @@ namespace Cyrivel.Core.V2.Logics
                     try
                     {
                         transaction.Rollback();
-                        throw;
                     }
                     catch (Exception exrb)
                     {
                         await Logger.LogAsync(0, "PostInvalidTransactionObrinor", "Rollback failed: " + exrb.Message);
                     }
+                    throw;
                 }
             }
-            // After an exception nothing is rethrown to the caller, and Success is left unset.
+            // After an exception the rollback is attempted and the exception is rethrown to the caller.
             return resp;
         }
 
@@ -257,8 +257,7 @@ namespace Cyrivel.Core.V2.Logics
                     // so two calls in the same millisecond share an id.
                     string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                     // The serial transaction update and the summary update run in the background
-                    // and are not awaited, so Success can be true before either finishes.
-                    _ = Task.Run(() => InventoryHelper.UpdateSerialTransaction(transactionId, serialDetailList, userId));
+                    // after Commit and are not awaited, so Success can be true before either finishes.
 
                     // One summary is built per item master and origin bin pair. Bin is looked up
                     // from binDetails, so it is null only if that bin had no zone row.
@@ -267,7 +266,6 @@ namespace Cyrivel.Core.V2.Logics
                         Bin = binDetails.FirstOrDefault(x => x.BinId == y.Key.OriginBin),
                         ItemMasterId = y.Key.ItemMasterId
                     }).ToList();
-                    _ = Task.Run(() => InventoryHelper.UpdateSummary2(summaries, compId));
 
                     string sqlGetSerial = "SELECT Serial FROM a_item_serial WHERE ItemSerialId IN @Serial";
                     var serialList = await connection.QueryAsync<string>(sqlGetSerial, new { Serial = itemSerialList }).ConfigureAwait(false);
@@ -277,6 +275,8 @@ namespace Cyrivel.Core.V2.Logics
                     _ = Task.Run(() => Logger.Log("Gantry Issue Out", logDescription));
 
                     transaction.Commit();
+                    _ = Task.Run(() => InventoryHelper.UpdateSerialTransaction(transactionId, serialDetailList, userId));
+                    _ = Task.Run(() => InventoryHelper.UpdateSummary2(summaries, compId));
                     resp.Success = true;
                 }
                 catch (Exception ex)
@@ -284,12 +284,12 @@ namespace Cyrivel.Core.V2.Logics
                     try
                     {
                         transaction.Rollback();
-                        throw;
                     }
                     catch (Exception exrb)
                     {
                         await Logger.LogAsync(0, "PostValidTransaction", "Rollback failed: " + exrb.Message);
                     }
+                    throw;
                 }
             }
             return resp;
@@ -349,8 +349,8 @@ namespace Cyrivel.Core.V2.Logics
                         sqlInsertDisposal.Append("(WarehouseId, RefNo, CreatedBy, CreatedDate) ");
                         sqlInsertDisposal.Append("VALUES ");
                         sqlInsertDisposal.Append("(@Warehouse, @OrderNo, @User, @Date)");
-                        // The RefNo has one-second resolution. The DisposalId lookup below depends
-                        // on RefNo being unique.
+                        // The RefNo has one-second resolution. The DisposalId below is read from
+                        // the last insert id on this connection.
                         string orderNo = $"DP{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
                         // An array holding one argument object makes Dapper run the insert once.
                         var disposalArgs = new[]{
@@ -364,8 +364,8 @@ namespace Cyrivel.Core.V2.Logics
                         };
                         if ((await connection.ExecuteAsync(sqlInsertDisposal.ToString(), disposalArgs).ConfigureAwait(false)) > 0)
                         {
-                            string sqlGetDisposalId = "SELECT DisposalId FROM a_disposal WHERE RefNo = @Order";
-                            int disposalId = await connection.ExecuteScalarAsync<int>(sqlGetDisposalId, new { Order = orderNo }).ConfigureAwait(false);
+                            string sqlGetDisposalId = "SELECT LAST_INSERT_ID()";
+                            int disposalId = await connection.ExecuteScalarAsync<int>(sqlGetDisposalId).ConfigureAwait(false);
 
                             int disposeReason;
                             string checkReason = "SELECT DisposeReasonId FROM a_dispose_reason WHERE Code = 'EXPIRED'";
@@ -452,12 +452,12 @@ namespace Cyrivel.Core.V2.Logics
                     try
                     {
                         transaction.Rollback();
-                        throw;
                     }
                     catch (Exception exrb)
                     {
                         await Logger.LogAsync(0, "PostExpiredTransaction", "Rollback failed: " + exrb.Message);
                     }
+                    throw;
                 }
             }
             return resp;
