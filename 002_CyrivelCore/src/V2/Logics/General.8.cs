@@ -31,7 +31,7 @@ namespace Cyrivel.Core.V2.Logics
             };
             using (var conn = new CyrivelDataEntities().Database.Connection)
             {
-                using (TransactionScope scope = new TransactionScope())
+                using (TransactionScope scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
                 {
 
                     string checkBin = "SELECT BinId FROM a_bin WHERE Code = @BinCode AND IsActive";
@@ -141,11 +141,15 @@ namespace Cyrivel.Core.V2.Logics
                     // HH mm ss fff concatenated.
                     string TransactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                     // Runs on the thread pool and is not awaited, so the response does not wait
-                    // for the transaction record to be written.
-                    Task.Run(() =>
+                    // for the transaction record to be written. It runs outside this scope's
+                    // transaction.
+                    using (new TransactionScope(TransactionScopeOption.Suppress, TransactionScopeAsyncFlowOption.Enabled))
                     {
-                        InventoryHelper.UpdateSerialTransaction(TransactionId, serialDetailList, (int)InventoryHelper.InventoryDefaultValue.CreatedById);
-                    });
+                        Task.Run(() =>
+                        {
+                            InventoryHelper.UpdateSerialTransaction(TransactionId, serialDetailList, (int)InventoryHelper.InventoryDefaultValue.CreatedById);
+                        });
+                    }
 
                     List<SummaryModel> summaries = new List<SummaryModel>();
 
@@ -194,11 +198,14 @@ namespace Cyrivel.Core.V2.Logics
                     summaries.AddRange(destinationBinDetails);
 
                     // This is also not awaited. It receives both origin and destination summaries
-                    // together.
-                    Task.Run(() =>
+                    // together, and runs outside this scope's transaction.
+                    using (new TransactionScope(TransactionScopeOption.Suppress, TransactionScopeAsyncFlowOption.Enabled))
                     {
-                        InventoryHelper.UpdateSummary2(summaries, compId);
-                    });
+                        Task.Run(() =>
+                        {
+                            InventoryHelper.UpdateSummary2(summaries, compId);
+                        });
+                    }
 
                     scope.Complete();
 
