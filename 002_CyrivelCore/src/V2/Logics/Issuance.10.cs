@@ -410,19 +410,21 @@ namespace Cyrivel.Core.V2.Logics
                                     // The delivery order is closed only when every serial on it
                                     // has an issued picking serial, not just the serials in this
                                     // request.
-                                    var isAllSerialIssued = pckorder.a_order.a_delivery_order.FirstOrDefault((x) => x.OrderId == pckorder.OrderId)
-                                                            .a_delivery_order_detail
-                                                            .SelectMany((d) => d.a_delivery_order_serial)
-                                                            .Select((ds) => ds.a_picking_serial)
-                                                            .All((ps) => ps.IsIssued);
-
-                                    if (isAllSerialIssued)
+                                    // Only a delivery order that is not cancelled is closed.
+                                    foreach (var dlvryorder in pckorder.a_order.a_delivery_order.Where((x) => x.OrderId == pckorder.OrderId && !x.IsCancelled))
                                     {
-                                        // Only a delivery order that is not cancelled is closed.
-                                        var dlvryorder = pckorder.a_order.a_delivery_order.FirstOrDefault((x) => x.OrderId == pckorder.OrderId && !x.IsCancelled);
-                                        dlvryorder.IsIssued = true;
-                                        dlvryorder.IssuedBy = userId;
-                                        dlvryorder.IssuedDate = DateTime.Now;
+                                        var isAllSerialIssued = dlvryorder
+                                                                .a_delivery_order_detail
+                                                                .SelectMany((d) => d.a_delivery_order_serial)
+                                                                .Select((ds) => ds.a_picking_serial)
+                                                                .All((ps) => ps != null && ps.IsIssued);
+
+                                        if (isAllSerialIssued)
+                                        {
+                                            dlvryorder.IsIssued = true;
+                                            dlvryorder.IssuedBy = userId;
+                                            dlvryorder.IssuedDate = DateTime.Now;
+                                        }
                                     }
                                 }
                             }
@@ -431,9 +433,9 @@ namespace Cyrivel.Core.V2.Logics
                             context.BulkMerge(pckorders.SelectMany(x => x.a_picking_detail).Select(x => x.a_order_detail));
 
                             // close order header
-                            context.BulkMerge(pckorders.Select(x => x.a_order));
+                            context.BulkMerge(pckorders.Select(x => x.a_order).Distinct());
 
-                            context.BulkMerge(pckorders.Select(x => x.a_order).SelectMany(o => o.a_delivery_order));
+                            context.BulkMerge(pckorders.Select(x => x.a_order).Distinct().SelectMany(o => o.a_delivery_order));
 
                             context.BulkMerge(pckorders)
                                 .ThenBulkMerge((order) => order.SelectMany((x) => x.a_picking_detail))
@@ -479,7 +481,7 @@ namespace Cyrivel.Core.V2.Logics
                                     ItemUomId = (int)y.ItemUomId,
                                     TransactionId = updatedDeliveryOrderList.SelectMany((x) => x.a_delivery_order_detail)
                                                                             .SelectMany((i) => i.a_delivery_order_serial)
-                                                                            .FirstOrDefault((x) => x.a_picking_serial.ItemSerialId == y.ItemSerialId).DeliveryOrderSerialId,
+                                                                            .FirstOrDefault((x) => x.a_picking_serial != null && x.a_picking_serial.ItemSerialId == y.ItemSerialId).DeliveryOrderSerialId,
                                     Qty = -y.Qty,
                                     TransactionType = TransactionType.Issuance,
                                     WarehouseId = pckorders.FirstOrDefault().WarehouseId,
