@@ -218,7 +218,9 @@ namespace Cyrivel.Core.V2.Logics
                     }
 
                     //Validate orders
-                    if (order.a_order_detail.All(s => s.Qty - s.IssuedQty <= 0 && s.IsActive))
+                    var allOrderDetails = db.Query<a_order_detail>("select * from a_order_detail where OrderId = @OrderId", new { order.OrderId })
+                        .Select(s => order.a_order_detail.FirstOrDefault(x => x.OrderDetailId == s.OrderDetailId) ?? s).ToList();
+                    if (allOrderDetails.All(s => s.Qty - s.IssuedQty <= 0 && s.IsActive))
                     {
                         order.IsIssued = true;
                         order.IssuedBy = userId;
