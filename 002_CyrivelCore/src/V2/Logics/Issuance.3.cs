@@ -92,31 +92,28 @@ namespace Cyrivel.Core.V2.Logics
                         // picking serial
                         item.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList()
                         .Where(x => x.IsPicked).ToList().ForEach(v => { v.IsIssued = true; v.IssuedBy = userId; v.IssuedDate = DateTime.Now; });
-                        // Sums Qty over every serial in the group, picked or not. Example: serials
-                        // of 2 and 3 give IssuedQty 5, even if only the first is picked.
-                        item.IssuedQty = item.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().Sum(v => v.Qty);
+                        // Adds the Qty of the picked serials in the group to the amount already
+                        // issued. Example: serials of 2 and 3 add 2 when only the first is picked.
+                        item.IssuedQty += item.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().Where(v => v.IsPicked).Sum(v => v.Qty);
                         foreach (var pckdtl in item.a_picking_detail.ToList())
                         {
-                            pckdtl.IssuedQty = pckdtl.a_picking_serial.ToList().Sum(x => x.Qty);
+                            pckdtl.IssuedQty += pckdtl.a_picking_serial.ToList().Where(x => x.IsPicked).Sum(x => x.Qty);
                         }
                         // item serial
                         item.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().ForEach(w => { w.a_item_serial.IsIssued = true; });
 
-                        // orderserials holds DeliveryOrderIds, not serial ids, and it is
-                        // reassigned on each pass, so after the loop it has only the last order
-                        // detail's delivery orders. The later delivery order query sees only
-                        // those.
-                        orderserials = item.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().SelectMany(v => v.a_delivery_order_serial).ToList().Select(m => m.a_delivery_order_detail.a_delivery_order.DeliveryOrderId).ToList();
-                        // This is reassigned on each pass too, so only the last order detail's
-                        // pickings are checked for completion.
-                        pickingIds = item.a_picking_detail.Select(x => x.PickingId).ToList();
+                        // orderserials holds DeliveryOrderIds, not serial ids, and collects the
+                        // delivery orders of every order detail for the later delivery order
+                        // query.
+                        orderserials.AddRange(item.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().SelectMany(v => v.a_delivery_order_serial).ToList().Select(m => m.a_delivery_order_detail.a_delivery_order.DeliveryOrderId).ToList());
+                        // Pickings of every order detail are collected for the completion check.
+                        pickingIds.AddRange(item.a_picking_detail.Select(x => x.PickingId).ToList());
 
                         orderIds.Add(item.OrderId);
 
-                        // This is reassigned on each pass too, so the bin lookup covers only the
-                        // last order detail's serials. Warehouse resolution below falls back when
-                        // a bin is not found.
-                        binIds = item.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().Select(z => z.a_item_serial.BinId).ToList();
+                        // Bins of every order detail's serials are collected for the lookup.
+                        // Warehouse resolution below falls back when a bin is not found.
+                        binIds.AddRange(item.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().Select(z => z.a_item_serial.BinId).ToList());
 
                     }
                     // This must run before the completion checks below, which reread picking
