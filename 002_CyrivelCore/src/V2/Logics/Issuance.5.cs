@@ -103,8 +103,8 @@ namespace Cyrivel.Core.V2.Logics
                                                     FROM a_delivery_order
                                                     WHERE DeliveryOrderId = @DeliveryOrderId AND IsActive
                         ";
-                            // Only an active delivery order is accepted. IsCancelled is selected
-                            // but not checked here.
+                            // Only an active delivery order that is not issued, closed or
+                            // cancelled is accepted.
                             var checkOrderResult = await connection.QueryFirstOrDefaultAsync<a_delivery_order>(sqlCheckOrder, new { DeliveryOrderId = requestBody.IssuanceId }).ConfigureAwait(false);
                             if (checkOrderResult == null)
                             {
@@ -119,6 +119,12 @@ namespace Cyrivel.Core.V2.Logics
                                 return resp;
                             }
                             if (checkOrderResult.IsClosed)
+                            {
+                                resp.Success = false;
+                                resp.Message = "Order has been closed";
+                                return resp;
+                            }
+                            if (checkOrderResult.IsCancelled)
                             {
                                 resp.Success = false;
                                 resp.Message = "Order has been cancelled";
