@@ -64,7 +64,7 @@ namespace Cyrivel.Core.V2.Logics
                         .ToList();
 
                     // Collapses duplicate rows: one order detail per OrderDetailId, one picking
-                    // detail per PickingDetailId, one picking serial per PickingSerialId. Single()
+                    // detail per PickingDetailId, one picked picking serial per PickingSerialId. Single()
                     // relies on each mapped row holding exactly one child.
                     headers = headers.GroupBy(a => a.OrderDetailId).Select(b =>
                     {
@@ -72,7 +72,7 @@ namespace Cyrivel.Core.V2.Logics
                         order.a_picking_detail = b.Select(c => c.a_picking_detail.Single()).ToList().GroupBy(d => d.PickingDetailId).Select(e =>
                         {
                             var pckdtl = e.First();
-                            pckdtl.a_picking_serial = e.Select(f => f.a_picking_serial.Single()).GroupBy(g => g.PickingSerialId).Select(i => i.First()).ToList();
+                            pckdtl.a_picking_serial = e.Select(f => f.a_picking_serial.Single()).Where(g => g.IsPicked).GroupBy(g => g.PickingSerialId).Select(i => i.First()).ToList();
                             return pckdtl;
                         }).ToList();
                         return order;
@@ -85,18 +85,18 @@ namespace Cyrivel.Core.V2.Logics
 
                     foreach (var hdr in headers)
                     {
-                        // Only serials already picked are marked issued, but the quantities and
-                        // item-serial flags below include every fetched serial.
+                        // Only serials already picked are kept above, so the quantities and
+                        // item-serial flags below cover just those.
                         hdr.a_picking_detail.SelectMany(x => x.a_picking_serial).Where(x => x.IsPicked).ToList().ForEach(v =>
                         {
                             v.IsIssued = true;
                             v.IssuedBy = userId;
                             v.IssuedDate = DateTime.Now;
                         });
-                        // Issued quantity is the sum over all fetched serials, for example serials
-                        // of 2 and 3 give IssuedQty 5.
-                        hdr.IssuedQty = hdr.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().Sum(v => v.Qty);
-                        hdr.a_picking_detail.ToList().ForEach(l => l.IssuedQty = l.a_picking_serial.ToList().Sum(x => x.Qty));
+                        // Issued quantity grows by the sum over all fetched serials, for example serials
+                        // of 2 and 3 add 5 to IssuedQty.
+                        hdr.IssuedQty += hdr.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().Sum(v => v.Qty);
+                        hdr.a_picking_detail.ToList().ForEach(l => l.IssuedQty += l.a_picking_serial.ToList().Sum(x => x.Qty));
                         hdr.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().ForEach(w => w.a_item_serial.IsIssued = true);
                         // Delivery order, picking and order ids can repeat here; the IN queries
                         // below accept duplicates.
@@ -232,7 +232,7 @@ namespace Cyrivel.Core.V2.Logics
                     summary.AddRange(headers.SelectMany(x => x.a_picking_detail).ToList().SelectMany(v => v.a_picking_serial).ToList().Select(w => w.a_item_serial).GroupBy(m => new { m.BinId, m.ItemMasterId })
                         .Select(s => new SummaryModel
                         {
-                            Bin = s.FirstOrDefault().a_bin,
+                            Bin = bin.FirstOrDefault(b => b.BinId == s.Key.BinId),
                             ItemMasterId = s.FirstOrDefault().ItemMasterId,
                             TotalQty = -s.Sum(a => a.Qty)
                         }).ToList());
@@ -252,12 +252,12 @@ namespace Cyrivel.Core.V2.Logics
                     // Parent flags are saved last, after their states were computed from the
                     // updated children.
                     connection.BulkUpdate(orders).BulkUpdate(picks).BulkUpdate(finalDeliveryOrders);
-                    // The ERP report runs on a background task that is not awaited. It uses this
-                    // connection, which may already be disposed, and its outcome does not affect
-                    // the transaction.
+                    // The ERP report runs on a background task that is not awaited. The integration
+                    // flag is read on this connection beforehand, and the task's outcome does not
+                    // affect the transaction.
+                    var isIntegEnabled = connection.QueryFirstOrDefault<bool>(@"SELECT EnableIntegration FROM a_company where CompanyId = @compid", new { compid = compId });
                     Task.Run(async () =>
                     {
-                        var isIntegEnabled = connection.QueryFirstOrDefault<bool>(@"SELECT EnableIntegration FROM a_company where CompanyId = @compid", new { compid = compId });
                         if (isIntegEnabled)
                         {
                             var api = new LannedorMonitorErpApi(compId, userId, Logger);
