@@ -164,6 +164,18 @@ namespace Cyrivel.Core.V2.Logics
                                                         INNER JOIN a_item_serial iserial
 	                                                        ON pserial.ItemSerialId = iserial.ItemSerialId
                                                         WHERE iserial.ParentSerialId IN @SerialId AND iserial.IsActive AND pserial.IsActive
+                                                            AND NOT pserial.IsIssued AND NOT pserial.IsClosed
+                                                            AND EXISTS (
+                                                                SELECT 1
+                                                                FROM a_delivery_order_detail ddtl
+                                                                INNER JOIN a_delivery_order dord
+                                                                    ON ddtl.DeliveryOrderId = dord.DeliveryOrderId
+                                                                INNER JOIN a_delivery_order_vehicle dvmap
+                                                                    ON dord.DeliveryOrderId = dvmap.DeliveryOrderId
+                                                                WHERE ddtl.DeliveryOrderDetailId = dserial.DeliveryOrderDetailId
+                                                                    AND dvmap.VehicleId = @VehicleId AND dord.IsActive
+                                                                    AND NOT dord.IsIssued AND NOT dord.IsClosed AND NOT dord.IsCancelled
+                                                            )
                         ";
 
                         // If no children match, the list is empty. Dapper expands an empty list
@@ -175,6 +187,7 @@ namespace Cyrivel.Core.V2.Logics
                                 Warehouse = requestBody.WarehouseId,
                                 Type = 12,
                                 SerialId = requestBody.SerialIdDetails,
+                                VehicleId = requestBody.VehicleId,
                             }).ConfigureAwait(false);
 
 
