@@ -55,7 +55,7 @@ namespace Cyrivel.Core.V2.Logics
                         Vehicle = new JsonVehicle { VehicleNo = i.Key, VehicleEpc = JsonSerializer.Deserialize<System.Collections.Generic.List<string>>(i.FirstOrDefault().VehicleDescription) },
                         OrderIds = i.Select(d=>d.OrderId).Distinct().ToList(),
                         OrderNos = i.Select(d=> d.OrderNo).Distinct().ToList(),
-                        ReservationNos = string.Join(",", i.Select(x=> x.ReservationNo)),
+                        ReservationNos = string.Join(",", i.Select(x=> x.ReservationNo).Distinct()),
                         PalletSerials = i.GroupBy(d=>d.PalletSerial).Select(x=>x.Key).ToList()
                     }).ToList();
                 }
@@ -113,7 +113,7 @@ namespace Cyrivel.Core.V2.Logics
                         Vehicle = new JsonVehicle { VehicleNo = i.Key, VehicleEpc = JsonSerializer.Deserialize<System.Collections.Generic.List<string>>(i.FirstOrDefault().VehicleDescription) },
                         OrderIds = i.Select(d => d.OrderId).Distinct().ToList(),
                         OrderNos = i.Select(d => d.OrderNo).Distinct().ToList(),
-                        ReservationNos = string.Join(",", i.Select(x => x.ReservationNo)),
+                        ReservationNos = string.Join(",", i.Select(x => x.ReservationNo).Distinct()),
                         PalletSerials = i.GroupBy(d => d.PalletSerial).Select(x => x.Key).ToList()
                     }).ToList();
                 }
