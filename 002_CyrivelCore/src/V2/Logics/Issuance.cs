@@ -62,13 +62,13 @@ namespace Cyrivel.Core.V2.Logics
                 }
                 else
                 {
-                    // One header row comes back per detail line with ReceivedQty - PutawayQty > 0,
-                    // so an order with three such lines appears three times in the list. This
-                    // branch does not filter on IsTransfer.
+                    // One header row comes back per delivery order that has at least one detail
+                    // line with ReceivedQty - PutawayQty > 0. This branch does not filter on
+                    // IsTransfer.
                     SQL = "select a.*, b.* from a_delivery_order a" +
                         " inner join a_order b on a.OrderId = b.OrderId" +
-                        " inner join a_delivery_order_detail c on a.DeliveryOrderId = c.DeliveryOrderId" +
-                        " where a.isactive and a.isissued and !a.iscancelled and b.DestinationWarehouseId = @warehouseid and c.ReceivedQty - c.PutawayQty > 0";
+                        " where a.isactive and a.isissued and !a.iscancelled and b.DestinationWarehouseId = @warehouseid" +
+                        " and exists (select 1 from a_delivery_order_detail c where c.DeliveryOrderId = a.DeliveryOrderId and c.ReceivedQty - c.PutawayQty > 0)";
                 }
 
 
