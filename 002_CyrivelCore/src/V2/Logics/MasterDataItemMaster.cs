@@ -236,7 +236,7 @@ namespace Cyrivel.Core.V2.Logics
                         // This throws if an item has no UOM in its collection, because
                         // FirstOrDefault returns null there. The outer catch then reports the
                         // whole batch as failed.
-                        var item_uom = connection.QueryFirstOrDefault<a_item_uom>("SELECT * FROM a_item_uom WHERE Code = @uom AND EXISTS (SELECT 1 FROM a_item_master WHERE Code = @code AND IsActive = 1 AND a_item_master.Id = a_item_uom.ItemMasterId) AND IsActive = 1",
+                        var item_uom = connection.QueryFirstOrDefault<a_item_uom>("SELECT * FROM a_item_uom WHERE Code = @uom AND EXISTS (SELECT 1 FROM a_item_master WHERE Code = @code AND IsActive = 1 AND a_item_master.ItemMasterId = a_item_uom.ItemMasterId) AND IsActive = 1",
                             new { uom = item_master.a_item_uom.FirstOrDefault().Code, code = item_master.Code });
                         var item_sub_group2 = connection.QueryFirstOrDefault<a_item_sub_group2>("SELECT * FROM a_item_sub_group2 WHERE ItemSubGroup2Id = @id AND IsActive = 1", new { id = item_master.ItemSubGroup2Id });
                         var item_size = connection.QueryFirstOrDefault<a_item_size>("SELECT * FROM a_item_size WHERE ItemSizeId = @id AND IsActive = 1", new { id = item_master.ItemSizeId });
@@ -307,6 +307,14 @@ namespace Cyrivel.Core.V2.Logics
                         }
                         else
                         {
+                            item_master.CreatedBy = userid;
+                            item_master.CreatedDate = DateTime.Now;
+                            foreach (var itemUOM in item_master.a_item_uom)
+                            {
+                                itemUOM.CompanyId = compid;
+                                itemUOM.CreatedBy = userid;
+                                itemUOM.CreatedDate = DateTime.Now;
+                            }
                             responseDetail.Success = true;
                             responseDetail.Message = Resources.Localization.a_item_master_Code + " code {" + item_master.Code + "} created successfully.";
                         }
@@ -338,6 +346,10 @@ namespace Cyrivel.Core.V2.Logics
                             transaction.Rollback();
                             response.responseDetail.Add(new DetailedResponseFormat { Identifier = "N/A", Success = false, Message = "Creation of " + Resources.Localization.a_item_master_Code + " hit an exception error - " + LogHelper.GetExceptionMessage(ex) + " No item is created." });
                         }
+                    }
+                    else
+                    {
+                        response.responseDetail.Add(new DetailedResponseFormat { Identifier = "N/A", Success = false, Message = "One or more items failed validation. No item is created." });
                     }
                 }
             }
@@ -401,7 +413,7 @@ namespace Cyrivel.Core.V2.Logics
                             Description = item_master.Description,
                             ItemBrand = item_master.a_item_brand.Code,
                             ItemGroup = item_master.a_item_group.Code,
-                            ItemUOM = item_uom.Code,
+                            ItemUOM = item_uom == null ? string.Empty : item_uom.Code,
 
                             IsActive = item_master.IsActive,
                             CreatedBy = item_master.a_user.Username,
@@ -499,7 +511,7 @@ namespace Cyrivel.Core.V2.Logics
                                 Description = item_master.Description,
                                 ItemBrand = item_master.a_item_brand.Code,
                                 ItemGroup = item_master.a_item_group.Code,
-                                ItemUOM = item_uom.Code,
+                                ItemUOM = item_uom == null ? string.Empty : item_uom.Code,
 
                                 IsActive = item_master.IsActive,
                                 CreatedBy = item_master.a_user.Username,
@@ -721,21 +733,25 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             responseDetail.Success = false;
                             responseDetail.Message = "Error! Description cannot be more than 100 characters!";
+                            all_valid_data = false;
                         }
                         else if (item_master.ItemBrandId == -1)
                         {
                             responseDetail.Success = false;
                             responseDetail.Message = "Error! " + Resources.Localization.a_item_brand_Code + " cannot be empty!";
+                            all_valid_data = false;
                         }
                         else if (item_master.ItemGroupId == -1)
                         {
                             responseDetail.Success = false;
                             responseDetail.Message = "Error! " + Resources.Localization.a_item_group_Code + " cannot be empty!";
+                            all_valid_data = false;
                         }
                         else if (string.IsNullOrEmpty(item_master.a_item_uom.FirstOrDefault().Code))
                         {
                             responseDetail.Success = false;
                             responseDetail.Message = "Error! " + Resources.Localization.a_item_uom_Code + " cannot be empty!";
+                            all_valid_data = false;
                         }
                         else if (item_master.Code.Length > 100)
                         {
@@ -808,6 +824,10 @@ namespace Cyrivel.Core.V2.Logics
                             transaction.Rollback();
                             response.responseDetail.Add(new DetailedResponseFormat { Identifier = "N/A", Success = false, Message = "Updating " + Resources.Localization.a_item_master_Code + " hit an exception error - " + LogHelper.GetExceptionMessage(ex) + " No item is updated." });
                         }
+                    }
+                    else
+                    {
+                        response.responseDetail.Add(new DetailedResponseFormat { Identifier = "N/A", Success = false, Message = "One or more items failed validation. No item is updated." });
                     }
                 }
             }
