@@ -183,7 +183,7 @@ namespace Cyrivel.Core.V2.Logics
                         ).ToList();
                 });
 
-                if (serials != null)
+                if (serials != null && serials.Count > 0)
                 {
                     #region Create Order
                     a_picking pckorder = null;
@@ -667,15 +667,24 @@ namespace Cyrivel.Core.V2.Logics
                                     });
                                 }
 
-                                // This gathers delivery serials across the whole picking,
-                                // including serials already present, and appends them to the
-                                // delivery detail of the matching item. The lookup expects that
-                                // delivery detail to exist.
-                                var deliverySn = pckorder.a_picking_detail.SelectMany(x => x.a_picking_serial.SelectMany(v => v.a_delivery_order_serial)).ToList();
+                                // This gathers the delivery serials of this group only and appends
+                                // them to the delivery detail of the matching item, which is
+                                // created when it does not exist yet.
+                                var deliverySn = detailSn.SelectMany(v => v.a_delivery_order_serial).ToList();
 
-                                deliveryorder.a_delivery_order_detail
-                                    .FirstOrDefault(x => x.ItemMasterId == exist.a_order_detail.ItemMasterId)
-                                    .a_delivery_order_serial.AddRange(deliverySn);
+                                var deliveryDetail = deliveryorder.a_delivery_order_detail
+                                    .FirstOrDefault(x => x.ItemMasterId == exist.a_order_detail.ItemMasterId);
+                                if (deliveryDetail == null)
+                                {
+                                    deliveryDetail = new a_delivery_order_detail
+                                    {
+                                        ItemMasterId = exist.a_order_detail.ItemMasterId,
+                                        Qty = exist.a_order_detail.Qty,
+                                        SyncUpdatedDate = DateTime.Now,
+                                    };
+                                    deliveryorder.a_delivery_order_detail.Add(deliveryDetail);
+                                }
+                                deliveryDetail.a_delivery_order_serial.AddRange(deliverySn);
                             }
                         }
                     }
@@ -707,7 +716,7 @@ namespace Cyrivel.Core.V2.Logics
                         IsPickingSerial = true,
                         TransactionType = TransactionType.Picking,
                         WarehouseId = group.First().a_bin.a_zone.WarehouseId,
-                        OriginBin = group.First().BinId,
+                        OriginBin = group.First().a_bin.BinId,
                         DestinationBin = issuanceStagingBin.BinId,
                         OriginZone = group.First().a_bin.ZoneId,
                         DestinationZone = issuanceStagingBin.ZoneId,
@@ -716,7 +725,7 @@ namespace Cyrivel.Core.V2.Logics
                         Remark = pickingList.OrderNo
                     }).ToList();
 
-                    (summaries = serials.GroupBy(x => new { x.ItemMasterId, x.BinId }).Select(y => new SummaryModel
+                    (summaries = serials.GroupBy(x => new { x.ItemMasterId, x.a_bin.BinId }).Select(y => new SummaryModel
                     {
                         Bin = y.FirstOrDefault().a_bin,
                         ItemMasterId = y.FirstOrDefault().ItemMasterId,
