@@ -186,6 +186,7 @@ namespace Cyrivel.Core.V2.Logics
                                     ON pserial.ItemSerialId = iserial.ItemSerialId
                                 WHERE 
                                     pck.PickingId = @OrderId
+                                    AND NOT pck.IsClosed AND NOT pck.IsCancelled
 	                                AND pckdetail.IsActive AND pckdetail.Qty > 0 AND pckdetail.Qty > pckdetail.PickedQty
 	                                AND rsvdetail.IsActive 
                                 ORDER BY sku.Code
@@ -217,6 +218,8 @@ namespace Cyrivel.Core.V2.Logics
                     // serial or null, and nulls are dropped.
                     serials = detailGroup.Select(itemDetail => itemDetail.OrderSerialList.FirstOrDefault())
                                          .Where(orderSerial => orderSerial != null)
+                                         .GroupBy(orderSerial => orderSerial.OrderSerialId)
+                                         .Select(serialGroup => serialGroup.First())
                                          .ToList();
                     // ReservedQty is set only when at least one serial exists. Otherwise it keeps
                     // its default and the empty list from the mapping stays in place. The count is
@@ -299,6 +302,7 @@ namespace Cyrivel.Core.V2.Logics
                                     ON pserial.ItemSerialId = iserial.ItemSerialId
                                 WHERE 
                                     pck.PickingId = @OrderId
+                                    AND NOT pck.IsIssuedDO AND NOT pck.IsIssued AND NOT pck.IsClosed AND NOT pck.IsCancelled
 	                                AND pckdetail.IsActive AND pckdetail.Qty > 0 AND pckdetail.PickedQty > pckdetail.Qty
 	                                AND rsvdetail.IsActive 
                                 ORDER BY sku.Code
@@ -317,7 +321,8 @@ namespace Cyrivel.Core.V2.Logics
                     JsonSKU rsvDetail = detailGroup.First();
                     // Single() throws if a mapped row ever carries anything other than exactly one
                     // serial. The mapping above always adds exactly one.
-                    rsvDetail.OrderSerialList = detailGroup.Select(itemDetail => itemDetail.OrderSerialList.Single()).ToList();
+                    rsvDetail.OrderSerialList = detailGroup.Select(itemDetail => itemDetail.OrderSerialList.Single())
+                        .GroupBy(orderSerial => orderSerial.OrderSerialId).Select(serialGroup => serialGroup.First()).ToList();
                     return rsvDetail;
                 }).ToList();
 
