@@ -149,6 +149,7 @@ public static partial class Picking
                     }).ToList<a_picking_detail>();
                     return first;
                 }).FirstOrDefault<a_picking>();
+                List<a_picking_serial> existingPickingSerials = pickingOrder.a_picking_detail.SelectMany<a_picking_detail, a_picking_serial>((Func<a_picking_detail, IEnumerable<a_picking_serial>>) (x => x.a_picking_serial)).ToList<a_picking_serial>();
                 foreach (JsonItemSerial serial in pickingList.ItemSerialList.ToList<JsonItemSerial>())
                 {
                     a_item_serial existingSerial = itemSerials.FirstOrDefault<a_item_serial>(x => x.Serial == serial.SerialNo);
@@ -213,6 +214,10 @@ public static partial class Picking
                             {
                                 itemSerial.RegradedBy = new int?(userId);
                                 itemSerial.RegradedDate = new DateTime?(DateTime.Now);
+                                itemSerial.IsPicked = true;
+                                itemSerial.IsIssued = true;
+                                itemSerial.BinId = stagingBinLocation.BinId;
+                                itemSerial.UpdatedDate = new DateTime?(DateTime.Now);
                             }
                         }
                         else
@@ -334,7 +339,7 @@ public static partial class Picking
                             }
                         }
                     }
-                    summaries.AddRange(pickingOrder.a_picking_detail.SelectMany<a_picking_detail, a_picking_serial>((Func<a_picking_detail, IEnumerable<a_picking_serial>>) (x => x.a_picking_serial)).GroupBy(x => new
+                    summaries.AddRange(pickingOrder.a_picking_detail.SelectMany<a_picking_detail, a_picking_serial>((Func<a_picking_detail, IEnumerable<a_picking_serial>>) (x => x.a_picking_serial)).Where<a_picking_serial>((Func<a_picking_serial, bool>) (x => !existingPickingSerials.Contains(x))).GroupBy(x => new
                     {
                         Bin = x.a_item_serial.BinId,
                         ItemMasterId = x.a_item_serial.ItemMasterId
