@@ -35,6 +35,7 @@ namespace Cyrivel.Core.V2.Logics
                     var logMessages = new List<string>();
                     var transactions = new List<TransactionModel>();
                     var summaryTransactions = new List<SummaryModel>();
+                    var pickedSerials = new List<a_picking_serial>();
 
                     // Registers the mapping for a_picking_serial so the bulk merge reads back the
                     // generated PickingSerialId and copies it onto the related delivery order
@@ -195,7 +196,7 @@ namespace Cyrivel.Core.V2.Logics
                         var pickingDtl = pckorder.a_picking_detail.FirstOrDefault(x => x.PickingDetailId == serial.DetailId);
                         if (pickingDtl == null)
                             throw new InvalidOperationException("Picking detail " + serial.DetailId + " does not belong to this picking order");
-                        pckorder.a_picking_detail.FirstOrDefault(x => x.PickingDetailId == serial.DetailId).a_picking_serial.Add(new a_picking_serial()
+                        var pickedSerial = new a_picking_serial()
                         {
                             ItemSerialId = itemSerial.ItemSerialId,
                             Qty = serial.Qty,
@@ -207,7 +208,9 @@ namespace Cyrivel.Core.V2.Logics
                             CreatedBy = userId,
                             CreatedDate = DateTime.Now,
                             a_item_serial = itemSerial
-                        });
+                        };
+                        pickingDtl.a_picking_serial.Add(pickedSerial);
+                        pickedSerials.Add(pickedSerial);
 
                         logMessages.Add("Serial Picked [Serial: " + serial.SerialNo + "; Qty: " + serial.Qty);
 
@@ -233,7 +236,7 @@ namespace Cyrivel.Core.V2.Logics
                         ;
 
                     //Log activity
-                    transactions = pckorder.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList()
+                    transactions = pickedSerials.ToList()
                     .Select(y => new TransactionModel()
                     {
                         ItemSerialId = y.ItemSerialId,
@@ -245,13 +248,12 @@ namespace Cyrivel.Core.V2.Logics
                     }).ToList();
 
                     // Each bin and item total is negated to book the pick as an outflow, for
-                    // example serials of 2 and 3 in one bin give -5. The grouping reads BinId
-                    // after the update, so an RFID item is counted under the staging bin.
-                    summaryTransactions.AddRange(pckorder.a_picking_detail
-                        .SelectMany(x => x.a_picking_serial)
+                    // example serials of 2 and 3 in one bin give -5. The grouping reads the bin
+                    // loaded with the serial, so an RFID item is counted under the bin it left.
+                    summaryTransactions.AddRange(pickedSerials
                         .GroupBy(x => new
                         {
-                            x.a_item_serial.BinId, x.a_item_serial.ItemMasterId
+                            x.a_item_serial.a_bin.BinId, x.a_item_serial.ItemMasterId
                         })
                         .Select(s => new SummaryModel
                         {
