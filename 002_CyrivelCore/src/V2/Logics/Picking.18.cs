@@ -127,7 +127,8 @@ namespace Cyrivel.Core.V2.Logics
                     foreach (var srl in pickingList.ItemSerialList)
                     {
                         var serial = result.FirstOrDefault(x => x.Serial == srl.Serial);
-                        if (serial.ReservedFlag.Value)
+                        if (serial == null) continue;
+                        if (serial.ReservedFlag == true)
                         {
                             // A serial of 24 characters or more is a non-bin item
                             if (serial.Serial.Length >= 24)
@@ -137,13 +138,13 @@ namespace Cyrivel.Core.V2.Logics
                             }
 
                             // Add Non-Bin Unreserved In Stock to Destination SubWarehouse
-                            var remainingSerial = result.FirstOrDefault(x => x.Serial == srl.Serial);
+                            var remainingSerial = result.FirstOrDefault(x => x != serial && x.Serial == srl.Serial && x.SubWarehouseId == pickingList.SubWarehouse.WarehouseId);
                             if (remainingSerial != null)
                             {
                                 remainingSerial.Qty = remainingSerial.Qty - serial.Qty;
                                 result.Remove(remainingSerial);
                                 result.Add(remainingSerial);
-                                var updDstSubWarehouseAMS = result.FirstOrDefault(x => x.Serial == srl.Serial);
+                                var updDstSubWarehouseAMS = result.FirstOrDefault(x => x != serial && x != remainingSerial && x.Serial == srl.Serial && x.SubWarehouseId == pickingList.DestinationSubWarehouse.WarehouseId);
                                 if (updDstSubWarehouseAMS != null)
                                 {
                                     updDstSubWarehouseAMS.Qty = updDstSubWarehouseAMS.Qty + serial.Qty;
@@ -158,13 +159,13 @@ namespace Cyrivel.Core.V2.Logics
                         }
                         else
                         {
-                            var oriItemMasterSerial = result.FirstOrDefault(x => x.Serial == srl.Serial);
+                            var oriItemMasterSerial = result.FirstOrDefault(x => x.Serial == srl.Serial && x.SubWarehouseId == pickingList.SubWarehouse.WarehouseId);
                             if (oriItemMasterSerial != null)
                             {
                                 oriItemMasterSerial.Qty = oriItemMasterSerial.Qty - srl.Qty;
                                 result.Remove(oriItemMasterSerial);
                                 result.Add(oriItemMasterSerial);
-                                var itemMasterSerial = result.FirstOrDefault(x => x.Serial == srl.Serial);
+                                var itemMasterSerial = result.FirstOrDefault(x => x != oriItemMasterSerial && x.Serial == srl.Serial && x.SubWarehouseId == pickingList.DestinationSubWarehouse.WarehouseId);
                                 if (itemMasterSerial != null)
                                 {
                                     itemMasterSerial.Qty = itemMasterSerial.Qty + srl.Qty;
@@ -250,6 +251,8 @@ namespace Cyrivel.Core.V2.Logics
                     // STEP 2: Group By and summaries insert order_detail - Picking detail summary
                     var orderDetails = pickingList.ItemSerialList.GroupBy(x => new { x.ItemMasterId, x.ItemUomId }).Select((grp, index) => new a_order_detail
                     {
+                        ItemMasterId = grp.Key.ItemMasterId.Value,
+                        ItemUomId = grp.Key.ItemUomId.Value,
                         Qty = grp.Sum(y => y.Qty),
                         PickedQty = grp.Sum(y => y.Qty),
                         IssuedDOQty = grp.Sum(y => y.Qty),
@@ -322,7 +325,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             if (result != null)
                             {
-                                context.Update(result);
+                                context.BulkMerge(result);
                             }
                             context.Update(order);
                         });
