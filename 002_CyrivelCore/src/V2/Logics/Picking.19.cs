@@ -322,12 +322,13 @@ namespace Cyrivel.Core.V2.Logics
 
                 var spll = pckorder.a_picking_detail.SelectMany(x => x.a_picking_serial.SelectMany(v => v.a_delivery_order_serial)).ToList();
 
-                var dos = dtls.Select(x => new a_delivery_order_detail { ItemMasterId = x.ItemMasterId, Qty = x.OrderQty }).ToList();
+                var dos = dtls.Select(x => new a_delivery_order_detail { ItemMasterId = x.ItemMasterId, ItemUomId = x.ItemUomId, Qty = x.OrderQty }).ToList();
                 foreach (var dtl in dos)
                 {
                     // Delivery-order serials are assigned to a delivery-order detail by
-                    // ItemMasterId alone.
-                    dtl.a_delivery_order_serial = spll.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail.ItemMasterId == dtl.ItemMasterId).ToList();
+                    // ItemMasterId and ItemUomId.
+                    dtl.a_delivery_order_serial = spll.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail.ItemMasterId == dtl.ItemMasterId
+                        && x.a_picking_serial.a_picking_detail.a_order_detail.ItemUomId == dtl.ItemUomId).ToList();
                 }
                 deliveryorder.a_delivery_order_detail = dos.ToList();
 
@@ -377,7 +378,7 @@ namespace Cyrivel.Core.V2.Logics
                     ItemMasterId = y.ItemMasterId,
                     Qty = y.Qty,
                     WarehouseId = order.WarehouseId,
-                    OriginBin = y.BinId,
+                    OriginBin = y.a_bin.BinId,
                     DestinationBin = bin.BinId,
                     OriginZone = y.a_bin.ZoneId,
                     DestinationZone = bin.ZoneId,
@@ -395,7 +396,7 @@ namespace Cyrivel.Core.V2.Logics
                 
                 // Summaries are grouped per bin and item, and the quantity is negated so it is
                 // deducted. For example, serials with Qty 4 and 6 give TotalQty -10.
-                summaries.AddRange(pckorder.a_picking_detail.SelectMany(x => x.a_picking_serial).GroupBy(x => new { x.a_item_serial.BinId, x.a_item_serial.ItemMasterId })
+                summaries.AddRange(pckorder.a_picking_detail.SelectMany(x => x.a_picking_serial).GroupBy(x => new { x.a_item_serial.a_bin.BinId, x.a_item_serial.ItemMasterId })
                     .Select(s => new SummaryModel { Bin = s.FirstOrDefault().a_item_serial.a_bin, ItemMasterId = s.FirstOrDefault().a_item_serial.ItemMasterId, TotalQty = -(s.Sum(a => a.Qty)) })
                     .ToList());
 
