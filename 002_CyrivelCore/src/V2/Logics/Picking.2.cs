@@ -236,14 +236,19 @@ namespace Cyrivel.Core.V2.Logics
                     db.BulkUpdate(updateResult).AlsoBulkUpdate(x => x.a_order_detail);
 
                     // The scope was created without async flow, so this work does not run in the
-                    // ambient transaction. It may start before Complete, and a failure here does
-                    // not roll back the picking updates.
-                    Task.Run(() =>
+                    // ambient transaction. It starts only once the scope has committed, and a
+                    // failure here does not roll back the picking updates.
+                    Transaction.Current.TransactionCompleted += (sender, e) =>
                     {
-                        InventoryHelper.UpdateSerialTransaction(TransactionId, transactions, userId);
-                        InventoryHelper.UpdateSummary2(summaries, compId);
-                        Logger.Log(TransactionType.CustomerOrder.ToString(), logDescription);
-                    });
+                        if (e.Transaction.TransactionInformation.Status != TransactionStatus.Committed)
+                            return;
+                        Task.Run(() =>
+                        {
+                            InventoryHelper.UpdateSerialTransaction(TransactionId, transactions, userId);
+                            InventoryHelper.UpdateSummary2(summaries, compId);
+                            Logger.Log(TransactionType.CustomerOrder.ToString(), logDescription);
+                        }).ContinueWith(t => Logger.Log(TransactionType.CustomerOrder.ToString(), new List<String> { t.Exception.GetBaseException().Message }), TaskContinuationOptions.OnlyOnFaulted);
+                    };
                 }
 
                 // Without this call, disposing the scope rolls back every update above.
