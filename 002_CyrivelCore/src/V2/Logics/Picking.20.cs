@@ -174,7 +174,7 @@ namespace Cyrivel.Core.V2.Logics
                                                 a_picking_serial a
                                             INNER JOIN a_item_serial b ON a.ItemSerialId = b.ItemSerialId
                                             WHERE
-                                                b.EncodedEPC IN @Epc
+                                                (b.EncodedEPC IN @Epc OR b.Serial IN @Epc)
                                             GROUP BY a.ItemSerialId) b ON a.PickingSerialid = b.MaxId) pckserial
                                         ON pckserial.ItemSerialId = serial.ItemSerialId
                                     LEFT JOIN a_picking_detail pckdetail
@@ -238,7 +238,7 @@ namespace Cyrivel.Core.V2.Logics
                                         FROM a_item_serial iserial
                                         INNER JOIN a_picking_serial pserial
                                             ON iserial.ItemSerialId = pserial.ItemSerialId
-                                        WHERE iserial.EncodedEPC IN @Epc
+                                        WHERE (iserial.EncodedEPC IN @Epc OR iserial.Serial IN @Epc)
                                         GROUP BY pserial.ItemSerialId
                                     )
                                 LEFT JOIN a_picking_detail pckdetail
