@@ -122,6 +122,15 @@ namespace Cyrivel.Core.V2.Logics
                         return mapping;
                     }, new { Order = requestBody.OrderId }, splitOn: "PickingDetailId, PickingSerialId").ConfigureAwait(false)).ToList();
 
+                    if (pickingResult.Count == 0)
+                    {
+                        return new JsonResponse
+                        {
+                            Success = false,
+                            Message = "Picking order not found"
+                        };
+                    }
+
                     if (pickingResult != null)
                     {
                         pckorder = pickingResult
