@@ -538,7 +538,9 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         return pckorders.SelectMany(s => s.a_picking_detail)
                             .SelectMany(x => x.a_picking_serial)
-                            .FirstOrDefault(x => (!deactivatedOnly || !x.IsActive) && x.ItemSerialId == itemSerialId)
+                            .Where(x => (!deactivatedOnly || !x.IsActive) && x.ItemSerialId == itemSerialId)
+                            .OrderByDescending(x => x.IsActive)
+                            .FirstOrDefault()
                             .PickingSerialId;
                     }
 
@@ -1176,10 +1178,10 @@ namespace Cyrivel.Core.V2.Logics
 
                             if (!string.IsNullOrEmpty(requestBody.ContainerId))
                             {
-                                // The carton quantity is recounted from active rows matching the
-                                // container Serial after the serials are detached.
+                                // The carton quantity is recounted from the serials still attached
+                                // to the active carton row after the serials are detached.
                                 var cartonQty = await connection.ExecuteScalarAsync<int>(
-                                    "SELECT COUNT(*) FROM a_item_serial WHERE Serial = @Carton AND IsActive",
+                                    "SELECT COUNT(*) FROM a_item_serial WHERE ParentSerialId IN (SELECT ItemSerialId FROM a_item_serial WHERE Serial = @Carton AND IsActive)",
                                     new { Carton = requestBody.ContainerId }).ConfigureAwait(false);
 
                                 const string sqlqty = @" 
@@ -1243,7 +1245,7 @@ namespace Cyrivel.Core.V2.Logics
                                 foreach (var cartonId in cartonIds)
                                 {
                                     var cartonQty = await connection.ExecuteScalarAsync<int>(
-                                        "SELECT COUNT(*) FROM a_item_serial WHERE Serial = @Carton AND IsActive AND IsPallet",
+                                        "SELECT COUNT(*) FROM a_item_serial WHERE ParentSerialId IN (SELECT ItemSerialId FROM a_item_serial WHERE Serial = @Carton AND IsActive AND IsPallet)",
                                         new { Carton = cartonId }).ConfigureAwait(false);
 
                                     const string sqlqty = @" 
@@ -1517,12 +1519,11 @@ namespace Cyrivel.Core.V2.Logics
 
                     if (company.EnableIntegration)
                     {
-                        // This task is started without being awaited, so it runs after the scope
-                        // is completed and disposed and after the method returns. It reads
-                        // pckorders as reloaded below and uses the same connection that the using
-                        // block is disposing. An exception thrown inside it is not seen by the
+                        // This task is awaited, so it finishes before the scope is completed and
+                        // while the connection is still open. It reads pckorders as reloaded above
+                        // and uses the same connection. An exception thrown inside it reaches the
                         // caller.
-                        Task.Run(async () =>
+                        await Task.Run(async () =>
                         {
                             var wmsApi = new ExternalApiCaller();
                             var sbmitems = new List<DorvanixScanningAmendmentJson>();
@@ -1569,7 +1570,7 @@ namespace Cyrivel.Core.V2.Logics
                                     await wmsApi.PostScanningAmendment(connection, compId, userId, sbmitem);
                                 }
                             }
-                        });
+                        }).ConfigureAwait(false);
                     }
                     #endregion
                     #endregion
