@@ -17,6 +17,7 @@ using JsonDataClass.HHT;
 using JsonDataClass.Dorvanix.SAP;
 using System.Runtime.CompilerServices;
 using System.Data;
+using System.Diagnostics;
 
 namespace Cyrivel.Core.V2.Logics
 {
@@ -512,10 +513,10 @@ namespace Cyrivel.Core.V2.Logics
 
                                     if (item != null)
                                     {
-                                        // The first delivery order and the first detail of the
-                                        // order are used whatever the item. This throws when the
-                                        // order has no delivery order.
-                                        var delOrderDtl = item.a_picking.a_order.a_delivery_order.FirstOrDefault().a_delivery_order_detail.FirstOrDefault();
+                                        // The delivery order detail of the line's item is used.
+                                        // This throws when the order has no matching delivery
+                                        // order detail.
+                                        var delOrderDtl = item.a_picking.a_order.a_delivery_order.SelectMany(d => d.a_delivery_order_detail).FirstOrDefault(d => d.ItemMasterId == item.a_order_detail.ItemMasterId);
 
                                         // The container is set only when a carton id was given,
                                         // otherwise it is stored as null. Each serial counts as
@@ -1114,11 +1115,10 @@ namespace Cyrivel.Core.V2.Logics
 
                                     if (!string.IsNullOrEmpty(requestBody.ContainerId))
                                     {
-                                        // This counts the active item serial rows whose Serial
-                                        // equals the carton id, and that count becomes the carton
-                                        // Qty.
+                                        // This counts the active item serials whose parent is
+                                        // the carton, and that count becomes the carton Qty.
                                         var combinedCarton = await connection.ExecuteScalarAsync<int>(
-                                                                        @"SELECT COUNT(*) FROM a_item_serial WHERE Serial = @Carton AND IsActive", 
+                                                                        @"SELECT COUNT(*) FROM a_item_serial WHERE IsActive AND ParentSerialId IN (SELECT ItemSerialId FROM a_item_serial WHERE Serial = @Carton AND IsActive)", 
                                                                         new { Carton = requestBody.ContainerId })
                                                                         .ConfigureAwait(false);
 
@@ -1206,10 +1206,10 @@ namespace Cyrivel.Core.V2.Logics
                                     {
                                         foreach (var cartonId in outContainerIds)
                                         {
-                                            // Here only active pallet rows are counted. That count
-                                            // becomes the old carton's Qty.
+                                            // Here the active serials under the old pallet are
+                                            // counted. That count becomes the old carton's Qty.
                                             var combinedCarton = await connection.ExecuteScalarAsync<int>(
-                                                                                        @"SELECT COUNT(*) FROM a_item_serial WHERE Serial = @Carton AND IsActive AND IsPallet", 
+                                                                                        @"SELECT COUNT(*) FROM a_item_serial WHERE IsActive AND ParentSerialId IN (SELECT ItemSerialId FROM a_item_serial WHERE Serial = @Carton AND IsActive AND IsPallet)", 
                                                                                         new { Carton = cartonId })
                                                                                         .ConfigureAwait(false);
 
@@ -1475,8 +1475,8 @@ namespace Cyrivel.Core.V2.Logics
                         }
                         #endregion
 
-                        // This runs unawaited on the same connection after the scope may already
-                        // be disposed. Failures are not seen by the caller.
+                        // This runs unawaited on its own connection. Failures are traced and
+                        // are not seen by the caller.
                         if (company.EnableIntegration)
                         {                           
                             // update sap
@@ -1525,12 +1525,16 @@ namespace Cyrivel.Core.V2.Logics
 
                                 if (payload.Count > 0)
                                 {
-                                    foreach (var load in payload)
+                                    using (new TransactionScope(TransactionScopeOption.Suppress, TransactionScopeAsyncFlowOption.Enabled))
+                                    using (var apiConnection = new CyrivelDataEntities().Database.Connection)
                                     {
-                                        await wmsApi.PostScanningAmendment(connection, compId, userId, load);
+                                        foreach (var load in payload)
+                                        {
+                                            await wmsApi.PostScanningAmendment(apiConnection, compId, userId, load);
+                                        }
                                     }
                                 }
-                            });
+                            }).ContinueWith(t => Trace.TraceError(t.Exception.ToString()), TaskContinuationOptions.OnlyOnFaulted);
                         }
                         // Nothing is committed until this point, so any throw above rolls back
                         // every write.
