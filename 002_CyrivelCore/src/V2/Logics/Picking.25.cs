@@ -111,7 +111,7 @@ namespace Cyrivel.Core.V2.Logics
                                     var firstDetail = v.First();
                                     if (firstDetail.a_picking_serial.Count() > 0)
                                     {
-                                        firstDetail.a_picking_serial = v.Select(b => b.a_picking_serial.Single()).ToList();
+                                        firstDetail.a_picking_serial = v.Select(b => b.a_picking_serial.Single()).GroupBy(b => b.PickingSerialId).Select(b => b.First()).ToList();
                                     }
                                     return firstDetail;
                                 }).ToList();
@@ -119,7 +119,7 @@ namespace Cyrivel.Core.V2.Logics
                                 first.a_order.a_delivery_order = g.Select(p => p.a_order.a_delivery_order.Single()).ToList().GroupBy(a => a.DeliveryOrderId).Select(v =>
                                 {
                                     var firstDelivery = v.First();
-                                    firstDelivery.a_delivery_order_detail = v.Select(b => b.a_delivery_order_detail.Single()).ToList();
+                                    firstDelivery.a_delivery_order_detail = v.Select(b => b.a_delivery_order_detail.Single()).GroupBy(b => b.DeliveryOrderDetailId).Select(b => b.First()).ToList();
                                     return firstDelivery;
                                 }).ToList();
                                 return first;
@@ -133,17 +133,13 @@ namespace Cyrivel.Core.V2.Logics
                             }
                             else
                             {
-                                oldSerials = pickings.SelectMany(x => x.a_picking_detail).SelectMany(d => d.a_picking_serial).Where(s => s.Container.Equals(requestBody.ContainerId) == false);
+                                oldSerials = pickings.SelectMany(x => x.a_picking_detail).SelectMany(d => d.a_picking_serial).Where(s => s.Container != requestBody.ContainerId);
                             }
 
                             if (oldSerials != null)
                             {
                                 foreach (a_picking_serial serial in oldSerials.ToList())
                                 {
-                                    serial.IsActive = false;
-                                    serial.DeactivatedBy = userId;
-                                    serial.DeactivatedDate = DateTime.Now;
-
                                     IEnumerable<a_picking_serial> oldSerialsWithSameId;
                                     if (string.IsNullOrEmpty(requestBody.ContainerId))
                                     {
@@ -155,6 +151,15 @@ namespace Cyrivel.Core.V2.Logics
                                     }
 
                                     a_picking_detail swapdetail = oldSerialsWithSameId.Select(x => x.a_picking_detail).FirstOrDefault(d => d.a_order_detail.ItemMasterId == serial.a_picking_detail.a_order_detail.ItemMasterId);
+                                    if (swapdetail == null)
+                                    {
+                                        continue;
+                                    }
+
+                                    serial.IsActive = false;
+                                    serial.DeactivatedBy = userId;
+                                    serial.DeactivatedDate = DateTime.Now;
+
                                     var dodetail = pickings.SelectMany(x => x.a_order.a_delivery_order).FirstOrDefault(d => d.OrderId == swapdetail.a_picking.OrderId).a_delivery_order_detail.FirstOrDefault(dd => dd.ItemMasterId == swapdetail.a_order_detail.ItemMasterId);
 
                                     a_picking_serial swapfield = new a_picking_serial()
