@@ -125,10 +125,8 @@ namespace Cyrivel.Core.V2.Logics
 
                         if (result != null && result.Count > 0)
                         {
-                            // Each unit's destination comes from the staging bin of the warehouse
-                            // it currently sits in, while WarehouseId is the requested warehouse,
-                            // so a unit held in another warehouse gets a transfer into its own
-                            // warehouse's staging bin.
+                            // Each unit's destination is the requested warehouse's staging bin,
+                            // the same bin the serial is moved to below.
                             var transList = result.Select(y => new TransactionModel
                             {
                                 ItemSerialId = y.ItemSerialId,
@@ -137,11 +135,11 @@ namespace Cyrivel.Core.V2.Logics
                                 TransactionType = TransactionType.SerialTransfer,
                                 WarehouseId = requestBody.WarehouseId,
                                 OriginBin = y.BinId,
-                                DestinationBin = StandardHelper.GetStagingBinLocation(y.a_bin.a_zone.WarehouseId).BinId,
+                                DestinationBin = destinationBin.BinId,
                                 OriginZone = y.a_bin.ZoneId,
-                                DestinationZone = StandardHelper.GetStagingBinLocation(y.a_bin.a_zone.WarehouseId).ZoneId,
+                                DestinationZone = destinationBin.ZoneId,
                                 OriginWarehouse = y.a_bin.a_zone.WarehouseId,
-                                DestinationWarehouse = StandardHelper.GetStagingBinLocation(y.a_bin.a_zone.WarehouseId).a_zone.WarehouseId,
+                                DestinationWarehouse = destinationBin.a_zone.WarehouseId,
                                 Remark = requestBody.Remark,
                             }).ToList();
 
