@@ -397,14 +397,16 @@ namespace Cyrivel.Core.V2.Logics
                                 var deliveryorderdetails_list = order_details_list.Select(x => new a_delivery_order_detail
                                 {
                                     ItemMasterId = x.ItemMasterId,
+                                    ItemUomId = x.ItemUomId,
                                     Qty = x.Qty,
                                     SyncUpdatedDate = DateTime.Now
                                 }).ToList();
                                 foreach (var dtl in deliveryorderdetails_list)
                                 {
-                                    // Delivery order serials are matched to delivery details by
-                                    // ItemMasterId only, not by UOM.
-                                    dtl.a_delivery_order_serial = deliveryorderserial_list.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail.ItemMasterId == dtl.ItemMasterId).ToList();
+                                    // Delivery order serials are matched to the delivery detail
+                                    // built from the same order line, so item and UOM both match.
+                                    var sourceOrderDetail = order_details_list[deliveryorderdetails_list.IndexOf(dtl)];
+                                    dtl.a_delivery_order_serial = deliveryorderserial_list.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail == sourceOrderDetail).ToList();
                                 }
                                 deliveryorder.a_delivery_order_detail = deliveryorderdetails_list.ToList();
 
@@ -628,7 +630,7 @@ namespace Cyrivel.Core.V2.Logics
                                             {
                                                 Serial = carton.ContainerId,
                                                 EncodedEPC = carton.ContainerId,
-                                                Qty = allSerials.Count,
+                                                Qty = carton.Details.SelectMany(d => d.OrderSerialList).Count(),
                                                 IsReceived = false,
                                                 BinId = receivingStagingBin.BinId,
                                                 ItemMasterId = null,
@@ -644,7 +646,7 @@ namespace Cyrivel.Core.V2.Logics
                                         }
                                         else
                                         {
-                                            existingCarton.Qty += allSerials.Count;
+                                            existingCarton.Qty += carton.Details.SelectMany(d => d.OrderSerialList).Count();
                                         }
                                         // BulkMerge fills ItemSerialId through the identity
                                         // mapping for a newly created carton. The update below
