@@ -185,8 +185,8 @@ namespace Cyrivel.Core.V2.Logics
                     // Suggests bins that hold the oldest batch, taken as MIN(Batch) under the
                     // column's ordering, for each item/UOM in this warehouse. Staging bins are
                     // left out, and only bins of types DEFAULT, SHORTSL and EXPIRING are offered.
-                    // The inner query returns only batch values with no item attached, so a bin
-                    // qualifies when its batch is the minimum of any requested item.
+                    // The inner query returns the minimum batch per item/UOM among eligible bins, and
+                    // a bin qualifies when its item, UOM and batch match one of those rows.
                     string sql2 = @"
                                             SELECT
 	                                            bsummary.ItemMasterId AS ItemMasterId,
@@ -204,13 +204,15 @@ namespace Cyrivel.Core.V2.Logics
                                             WHERE bsummary.IsActive AND bsummary.Count > 0
 	                                            AND bsummary.ItemMasterId IN @ItemMasterId 
                                                 AND bsummary.ItemUomId IN @ItemUomId 
-                                                AND bsummary.Batch IN 
+                                                AND (bsummary.ItemMasterId, bsummary.ItemUomId, bsummary.Batch) IN 
                                                 (
 		                                            SELECT 
-			                                            MIN(bsummary.Batch) AS MinBatch
+			                                            bsummary.ItemMasterId, bsummary.ItemUomId, MIN(bsummary.Batch) AS MinBatch
 		                                            FROM a_bin_summary bsummary
 		                                            INNER JOIN a_bin bin
 			                                            ON bsummary.BinId = bin.BinId
+		                                            INNER JOIN a_bin_type btype
+			                                            ON bin.BinTypeId = btype.BinTypeId
 		                                            INNER JOIN a_zone zone
 			                                            ON bin.ZoneId = zone.ZoneId
 		                                            WHERE bsummary.IsActive 
@@ -218,7 +220,8 @@ namespace Cyrivel.Core.V2.Logics
                                                         AND bsummary.ItemMasterId IN @ItemMasterId
 			                                            AND bsummary.ItemUomId IN @ItemUomId 
 			                                            AND bsummary.Batch IS NOT NULL
-                                                        AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging
+                                                        AND bin.IsActive AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging
+                                                        AND btype.Code IN ('DEFAULT', 'SHORTSL', 'EXPIRING')
 			                                            AND zone.WarehouseId = @WarehouseId 
 		                                            GROUP BY bsummary.ItemMasterId, bsummary.ItemUomId
                                                 )
@@ -293,12 +296,12 @@ namespace Cyrivel.Core.V2.Logics
                                 ORDER BY ItemMasterId, ItemUomId
                 ";
 
-                // Success is never set in this method, so callers receive the flag's default value
-                // even when rows are returned.
                 resp.Details = (await connection.QueryAsync<JsonSKU>(sql, new
                 {
                     OrderId = orderId
                 }).ConfigureAwait(false)).ToList();
+
+                resp.Success = true;
             }
 
             return resp;
