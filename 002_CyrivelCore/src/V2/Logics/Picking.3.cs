@@ -18,8 +18,8 @@ namespace Cyrivel.Core.V2.Logics
     {
         /// <summary>
         /// Moves the requested serials to staging and marks them picked. It then refreshes
-        /// PickedQty on the picking and order lines, and queues inventory and log writes in the
-        /// background.
+        /// PickedQty on the picking and order lines, and writes inventory and log records once the
+        /// transaction has committed.
         /// </summary>
         public static void UpdatePickingOrderSerials_Lannedor(int userId, int compId, int warehouseId, string ipAddress, string userName, JsonItemSerialList pickingList)
         {
@@ -35,6 +35,7 @@ namespace Cyrivel.Core.V2.Logics
                 Action = "UpdatePickingOrderSerials",
                 CompId = compId
             };
+            Action afterCommit = null;
             using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, opts))
             {
 
@@ -255,17 +256,16 @@ namespace Cyrivel.Core.V2.Logics
                     conn.BulkUpdate(orders2)
                         .AlsoBulkUpdate(x => x.a_order_detail);
 
-                    // Runs on a thread-pool thread outside the transaction scope, so it may start
-                    // before the commit. Its failures do not roll back the updates above and are
-                    // not reported back to this method.
-                    Task.Run(() =>
+                    // Runs on the calling thread only after the scope has committed, so it never
+                    // writes for a rolled-back pick, and its failures reach the caller.
+                    afterCommit = () =>
                     {
                         InventoryHelper.UpdateSerialTransaction(TransactionId, transactions, userId);
 
                         InventoryHelper.UpdateSummary2(summaries, compId);
 
                         Logger.Log(TransactionType.Picking.ToString(), logDescription);
-                    });
+                    };
                 }
 
                 
@@ -274,6 +274,8 @@ namespace Cyrivel.Core.V2.Logics
                 // disposing the scope rolls back all the database updates.
                 scope.Complete();
             }
+
+            afterCommit?.Invoke();
 
         }
     }
