@@ -616,7 +616,8 @@ namespace Cyrivel.Core.V2.Logics
                             await db.ExecuteAsync(sqlUpdateDoSerial, new { PickingSerialId = orderDetailResult.SelectMany(x => x.OrderSerialList).Select(x => x.PickingSerialId), UserId = userId, UpdatedDate = DateTime.Now }).ConfigureAwait(false);
 
                             // Sets issued quantity equal to picked quantity on every active
-                            // picking detail of the order, not only this picking.
+                            // picking detail of the order, or only of this picking when the
+                            // order takes multiple delivery notes.
                             string sqlUpdateDoPickingDetail =
                                 @"
                                                                     UPDATE 
@@ -625,14 +626,15 @@ namespace Cyrivel.Core.V2.Logics
                                                                         ON pdtl.PickingId = pck.PickingId
                                                                     SET pdtl.IssuedDOQty = pdtl.PickedQty, pdtl.UpdatedBy = @UserId, pdtl.UpdatedDate = @UpdatedDate 
                                                                     WHERE pck.OrderId = @OrderId AND pck.IsActive AND pdtl.IsActive
+                                                                        AND (NOT @IsMultipleDO OR pck.PickingId = @PickingId)
                             ";
-                            await db.ExecuteAsync(sqlUpdateDoPickingDetail, new { OrderId = checkPickingResult.OrderId, UserId = userId, UpdatedDate = DateTime.Now }).ConfigureAwait(false);
+                            await db.ExecuteAsync(sqlUpdateDoPickingDetail, new { OrderId = checkPickingResult.OrderId, UserId = userId, UpdatedDate = DateTime.Now, IsMultipleDO = isMultipleDO, PickingId = checkPickingResult.PickingId }).ConfigureAwait(false);
 
-                            string sqlUpdateDoPickingOrder = "UPDATE a_picking SET IsIssuedDO = true, IssuedDOBy = @UserId, IssuedDODate = @UpdatedDate, UpdatedBy = @UserId, UpdatedDate = @UpdatedDate WHERE OrderId = @OrderId";
-                            await db.ExecuteAsync(sqlUpdateDoPickingOrder, new { OrderId = checkPickingResult.OrderId, UserId = userId, UpdatedDate = DateTime.Now }).ConfigureAwait(false);
+                            string sqlUpdateDoPickingOrder = "UPDATE a_picking SET IsIssuedDO = true, IssuedDOBy = @UserId, IssuedDODate = @UpdatedDate, UpdatedBy = @UserId, UpdatedDate = @UpdatedDate WHERE OrderId = @OrderId AND (NOT @IsMultipleDO OR PickingId = @PickingId)";
+                            await db.ExecuteAsync(sqlUpdateDoPickingOrder, new { OrderId = checkPickingResult.OrderId, UserId = userId, UpdatedDate = DateTime.Now, IsMultipleDO = isMultipleDO, PickingId = checkPickingResult.PickingId }).ConfigureAwait(false);
 
-                            string sqlUpdateDoOrderDetail = "UPDATE a_order_detail SET IssuedDOQty = PickedQty, UpdatedBy = @UserId, UpdatedDate = @UpdatedDate WHERE OrderId = @OrderId AND IsActive";
-                            await db.ExecuteAsync(sqlUpdateDoOrderDetail, new { OrderId = checkPickingResult.OrderId, UserId = userId, UpdatedDate = DateTime.Now }).ConfigureAwait(false);
+                            string sqlUpdateDoOrderDetail = "UPDATE a_order_detail SET IssuedDOQty = PickedQty, UpdatedBy = @UserId, UpdatedDate = @UpdatedDate WHERE OrderId = @OrderId AND IsActive AND (NOT @IsMultipleDO OR OrderDetailId IN (SELECT OrderDetailId FROM a_picking_detail WHERE PickingId = @PickingId AND IsActive))";
+                            await db.ExecuteAsync(sqlUpdateDoOrderDetail, new { OrderId = checkPickingResult.OrderId, UserId = userId, UpdatedDate = DateTime.Now, IsMultipleDO = isMultipleDO, PickingId = checkPickingResult.PickingId }).ConfigureAwait(false);
 
                             // The order itself is flagged issued only when it was just fully
                             // picked in this call.
