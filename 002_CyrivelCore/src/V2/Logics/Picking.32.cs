@@ -323,14 +323,16 @@ namespace Cyrivel.Core.V2.Logics
 
                             if (virtualSerial != null)
                             {
-                                var selectedSerial = selectedSerialList.FirstOrDefault(x => x.ItemMasterId == detail.ItemMasterId);
+                                var selectedSerial = selectedSerialList.FirstOrDefault(x => x.ItemSerialId == virtualSerial.ItemSerialId);
 
                                 // Example: the serial holds 10, and 4 are picked but not issued,
                                 // so 6 are available. A scan of 7 is refused, while a scan of 6
                                 // passes.
                                 var availableQty = selectedSerial != null ? virtualSerial.BaseQty - selectedSerial.BaseQty : virtualSerial.BaseQty;
+                                // Earlier details of the same item in this request draw on the same serial.
+                                var earlierScannedQty = requestBody.Details.TakeWhile(x => x != detail).Where(x => x.ItemMasterId == detail.ItemMasterId).Sum(x => x.ScannedQty);
 
-                                if (availableQty < detail.ScannedQty)
+                                if (availableQty - earlierScannedQty < detail.ScannedQty)
                                 {
                                     resp.Success = false;
                                     resp.Message = detail.ItemMasterCode + " does not have enough qty for Ecomm";
@@ -452,14 +454,15 @@ namespace Cyrivel.Core.V2.Logics
 
                         var serialTranDetailListResult = serialTranDetailList.ToList();
 
-                        // The stock movement for picking is recorded as a negative quantity equal
-                        // to the scan. A serial whose item was not scanned keeps the Qty returned
-                        // by the query.
+                        // The stock movement for picking is recorded on the chosen serial as a
+                        // negative quantity equal to the scans against it. A serial that was not
+                        // chosen keeps the Qty returned by the query.
                         foreach (var detail in requestBody.Details)
                         {
-                            var stranFound = serialTranDetailListResult.FirstOrDefault(x => x.ItemMasterId == (int)detail.ItemMasterId);
+                            var chosenSerialId = detail.OrderSerialList.FirstOrDefault()?.ItemSerialId;
+                            var stranFound = serialTranDetailListResult.FirstOrDefault(x => x.ItemSerialId == (long?)chosenSerialId);
                             if (stranFound != null)
-                                stranFound.Qty = -detail.ScannedQty;
+                                stranFound.Qty = -requestBody.Details.Where(d => d.OrderSerialList.FirstOrDefault()?.ItemSerialId == chosenSerialId).Sum(d => d.ScannedQty);
                         }
 
                         // Recomputes PickedQty from all active picking serials of the submitted
@@ -598,7 +601,8 @@ namespace Cyrivel.Core.V2.Logics
                                                                 odtl.ItemUomId AS ItemUomId,
                                                                 pdtl.Qty AS OrderQty,
                                                                 pserial.PickingSerialId AS PickingSerialId,
-                                                                pserial.ItemSerialId AS ItemSerialId
+                                                                pserial.ItemSerialId AS ItemSerialId,
+                                                                pserial.Qty AS BaseQty
                                                             FROM a_picking pck
                                                             INNER JOIN a_picking_detail pdtl
 	                                                            ON pck.PickingId = pdtl.PickingId
@@ -693,13 +697,13 @@ namespace Cyrivel.Core.V2.Logics
 
                             foreach (var itemSerial in itemSerialListResult)
                             {
-                                // Each serial is reduced by its item's full ordered quantity.
-                                // Example: the serial holds 10 and the line quantity is 3, leaving
+                                // Each serial is reduced by the quantity picked from it.
+                                // Example: the serial holds 10 and 3 were picked from it, leaving
                                 // 7.
                                 var found = orderDetailResult.FirstOrDefault(x => (long)x.ItemMasterId == itemSerial.ItemMasterId.Value);
                                 if (found != null)
                                 {
-                                    itemSerial.Qty = itemSerial.Qty - found.OrderQty;
+                                    itemSerial.Qty = itemSerial.Qty - orderDetailResult.SelectMany(x => x.OrderSerialList).Where(x => (long)x.ItemSerialId == itemSerial.ItemSerialId).Sum(x => x.BaseQty);
                                     itemSerial.UpdatedDate = DateTime.Now;
                                 }
                             }
@@ -742,10 +746,11 @@ namespace Cyrivel.Core.V2.Logics
                                 UpdatedDate = DateTime.Now
                             }).ConfigureAwait(false);
 
-                            string updateOrderDetailStatusQry = "UPDATE a_order_detail SET IssuedDOQty = PickedQty, IssuedQty = PickedQty, UpdatedBy = @UserId, UpdatedDate = @UpdatedDate WHERE OrderId = @OrderId AND IsActive";
+                            string updateOrderDetailStatusQry = "UPDATE a_order_detail SET IssuedDOQty = PickedQty, IssuedQty = PickedQty, UpdatedBy = @UserId, UpdatedDate = @UpdatedDate WHERE OrderId = @OrderId AND IsActive AND OrderDetailId IN (SELECT OrderDetailId FROM a_picking_detail WHERE PickingId = @PickingId AND IsActive)";
                             await connection.ExecuteAsync(updateOrderDetailStatusQry, new
                             {
                                 OrderId = checkPickingResult.OrderId,
+                                PickingId = checkPickingResult.PickingId,
                                 UserId = userId,
                                 UpdatedDate = DateTime.Now
                             }).ConfigureAwait(false);
