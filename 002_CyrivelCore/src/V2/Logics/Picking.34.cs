@@ -28,7 +28,7 @@ namespace Cyrivel.Core.V2.Logics
                 string outputValue = "";
 
                 // A serial is picked up either by its id or by its serial text compared against
-                // the scanned ItemMasterCode values. Only active serials in the picking warehouse
+                // the scanned Serial values. Only active serials in the picking warehouse
                 // are returned. The inner joins drop any serial whose bin, zone, warehouse,
                 // entity, group, item master or UOM row is missing.
                 var Query = @"select * from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId
@@ -38,7 +38,7 @@ namespace Cyrivel.Core.V2.Logics
                                                 inner join a_item_master g on g.ItemMasterId = a.ItemMasterId 
                                                 inner join a_item_uom h on h.ItemUomId = a.ItemUomId 
                                                 where 
-                                                ( ItemSerialId in @Serials or Serial in @ItemMasterCode ) and d.WarehouseId = @WarehouseId and a.IsActive";
+                                                ( ItemSerialId in @Serials or Serial in @SerialTexts ) and d.WarehouseId = @WarehouseId and a.IsActive";
 
                 // Dapper opens a closed connection by itself for the query. Opening it here keeps
                 // it open for the DapperPlusContext bulk operations that follow on the same
@@ -71,7 +71,7 @@ namespace Cyrivel.Core.V2.Logics
                     a.a_item_master = g;
                     a.a_item_uom = h;
                     return a;
-                }, new {Serials = pickingList.ItemSerialList.Select(x => x.ItemSerialId), WarehouseId = pickingList.Warehouse.WarehouseId, ItemMasterCode = pickingList.ItemSerialList.Select(x => x.ItemMasterCode) }, splitOn: "BinId, ZoneId, WarehouseId, EntityId, EntityGroupId, ItemMasterId, ItemUomId").ToList();
+                }, new {Serials = pickingList.ItemSerialList.Select(x => x.ItemSerialId), WarehouseId = pickingList.Warehouse.WarehouseId, SerialTexts = pickingList.ItemSerialList.Select(x => x.Serial) }, splitOn: "BinId, ZoneId, WarehouseId, EntityId, EntityGroupId, ItemMasterId, ItemUomId").ToList();
 
                 // The bulk chain runs on the query's connection, and no transaction is created
                 // around it here.
