@@ -183,10 +183,9 @@ namespace Cyrivel.Core.V2.Logics
 
             foreach (var dtl in pckorder.a_picking_detail)
             {
-                // Serials are matched to a detail by item and unit only, not by bin. When the same
-                // item is picked from two bins, both details receive every serial of that item,
-                // and quantities, stock movements and bin totals will count those serials twice.
-                dtl.a_picking_serial = pickingList.ItemSerialList.Where(y => y.ItemMasterId == dtl.a_order_detail.ItemMasterId && y.ItemUomId == dtl.a_order_detail.ItemUomId).Select(x => new a_picking_serial
+                // Serials are matched to a detail by the bin and item group that produced its line,
+                // then by unit, so an item picked from two bins is split between both details.
+                dtl.a_picking_serial = pickingList.ItemSerialList.GroupBy(x => new { x.BinId, x.ItemMasterId }).ElementAt((int)dtl.LineNo - 1).Where(y => y.ItemUomId == dtl.a_order_detail.ItemUomId).Select(x => new a_picking_serial
                 {
                     ItemSerialId = x.ItemSerialId,
                     IsIssuedDO = true,
@@ -255,6 +254,14 @@ namespace Cyrivel.Core.V2.Logics
                     }).ToList()
                 }).ToList()
             };
+
+            foreach (var deliveryDetail in deliveryorder.a_delivery_order_detail)
+            {
+                foreach (var deliverySerial in deliveryDetail.a_delivery_order_serial)
+                {
+                    deliverySerial.a_delivery_order_detail = deliveryDetail;
+                }
+            }
 
             Task.Run(() =>
             {
