@@ -193,6 +193,11 @@ namespace Cyrivel.Core.V2.Logics
                         }).ToList();
                     }
 
+                    if (pckorder.a_picking_detail.Any(d => d.a_picking_serial.Any(s => s.a_item_serial == null)))
+                    {
+                        return DefaultResponseHelper.ReturnFailedResult(22);
+                    }
+
                     var deliveryorder = new a_delivery_order
                     {
                         DeliveryDate = pckorder.TransactionDate,
@@ -534,9 +539,9 @@ namespace Cyrivel.Core.V2.Logics
                     ItemMasterId = dtl.ItemMasterId,
                     ItemUomId = dtl.ItemUomId,
                     LineNo = dtl.LineNo,
-                    Qty = result.Where(y => y.ItemMasterId == dtl.ItemMasterId && y.SubWarehouseId == pickingList.SubWarehouse.WarehouseId).Sum(o => o.Qty),
-                    PickedQty = result.Where(y => y.ItemMasterId == dtl.ItemMasterId && y.SubWarehouseId == pickingList.SubWarehouse.WarehouseId).Sum(o => o.Qty),
-                    PackedAmount = result.Where(y => y.ItemMasterId == dtl.ItemMasterId && y.SubWarehouseId == pickingList.SubWarehouse.WarehouseId).Sum(o => o.a_item_uom.Quantity * o.a_item_master.CostPrice),
+                    Qty = dtl.Qty,
+                    PickedQty = dtl.PickedQty,
+                    PackedAmount = result.Where(y => y.ItemMasterId == dtl.ItemMasterId && y.ItemUomId == dtl.ItemUomId && y.SubWarehouseId == pickingList.SubWarehouse.WarehouseId && pickingList.ItemSerialList.Any(s => s.ItemSerialId == y.ItemSerialId)).Sum(o => o.a_item_uom.Quantity * o.a_item_master.CostPrice),
                     IsPacked = true,
                     IsIssuedDO = true,
                     IsIssued = true,
@@ -555,6 +560,10 @@ namespace Cyrivel.Core.V2.Logics
             foreach (var srl in pickingList.ItemSerialList)
             {
                 var serial = result.FirstOrDefault(x => x.ItemSerialId == srl.ItemSerialId);
+                if (serial == null)
+                {
+                    return DefaultResponseHelper.ReturnFailedResult(22);
+                }
                 if (result.Any(x => x.ItemSerialId == serial.ItemSerialId && x.SubWarehouseId == pickingList.SubWarehouse.WarehouseId))
                 {
                     serial.SubWarehouseId = pickingList.DestinationSubWarehouse.WarehouseId;
