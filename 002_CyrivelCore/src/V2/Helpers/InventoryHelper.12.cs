@@ -65,7 +65,7 @@ namespace Cyrivel.Core.V2.Helpers
             // therefore arrives with its single most recent active log, not its full history.
             var stockSummaryQuery = @"
                                     SELECT 
-	                                    *
+	                                    bsum.*, blog.*
                                     FROM a_bin_summary bsum
                                     INNER JOIN a_bin_summary_log blog
 	                                    ON bsum.BinSummaryId = blog.BinSummaryId
@@ -233,7 +233,7 @@ namespace Cyrivel.Core.V2.Helpers
             // and items are loaded and narrowed by batch in memory below.
             var stockSummaryQuery = @"
                                     SELECT 
-	                                    *
+	                                    bsum.*, blog.*
                                     FROM a_bin_summary bsum
                                     INNER JOIN a_bin_summary_log blog
 	                                    ON bsum.BinSummaryId = blog.BinSummaryId
