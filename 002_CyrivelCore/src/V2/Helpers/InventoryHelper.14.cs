@@ -237,7 +237,7 @@ namespace Cyrivel.Core.V2.Helpers
             // log per summary.
             var warehouseSummaryQry = @"
                                     SELECT 
-	                                    *
+	                                    wsum.*, wlog.*
                                     FROM a_warehouse_summary wsum
                                     INNER JOIN a_warehouse_summary_log wlog
 	                                    ON wsum.WarehouseSummaryId = wlog.WarehouseSummaryId
