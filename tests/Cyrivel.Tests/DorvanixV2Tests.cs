@@ -150,5 +150,23 @@ namespace Cyrivel.Tests
             });
             return (answer, sku.Item, serialBin, issuanceBin);
         }
+
+        [Fact]
+        public async Task Summary_patch_run_twice_in_a_day_keeps_one_log_for_today_at_bin_zone_and_warehouse()
+        {
+            long bin = Bin(Unique("BIN"));
+            long zone = Count("SELECT ZoneId FROM a_bin WHERE BinId = @bin", new { bin });
+            var sku = Sku(Unique("SKU"));
+            Serial(Unique("SN"), sku, bin);
+            HttpClient client = await LoginAsync();
+            var body = new { BatchSize = 5, Details = new[] { new { ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinDetail = new { BinId = bin, ZoneId = zone, WarehouseId } } } };
+
+            for (int run = 0; run < 2; run++)
+                Assert.True((bool)(await CallAsync(client, HttpMethod.Post, "/api/v2/dorvanix/Data/PatchSummary", body))["success"]);
+
+            foreach (string level in new[] { "bin", "zone", "warehouse" })
+                Assert.Equal(level + " 1/1", Scalar($"SELECT CONCAT('{level} ', COUNT(*), '/', SUM(l.IsActive AND l.Date = CURDATE())) FROM a_{level}_summary s " +
+                    $"JOIN a_{level}_summary_log l ON l.{level}SummaryId = s.{level}SummaryId WHERE s.ItemMasterId = @Item", new { sku.Item }));
+        }
     }
 }
