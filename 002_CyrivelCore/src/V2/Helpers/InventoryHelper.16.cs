@@ -14,8 +14,8 @@ namespace Cyrivel.Core.V2.Helpers
         /// <summary>
         /// Saves one warehouse transaction as one a_item_tran header per item, each with one
         /// a_item_tran_detail line per serial. Every header gets the TransactionId argument, userId
-        /// as TransactionBy and the current time. Failures are logged and not rethrown, so the
-        /// caller gets no sign that nothing was saved.
+        /// as TransactionBy and the current time. Failures are logged and then rethrown, so the
+        /// caller sees that nothing was saved.
         /// </summary>
         public static void UpdateSerialTransaction(string TransactionId, IEnumerable<TransactionModel> serials, int userId)
         {
@@ -221,9 +221,10 @@ namespace Cyrivel.Core.V2.Helpers
                 }
                 catch (Exception ex)
                 {
-                    // Any exception, including one from the bulk insert, ends up only in the
-                    // "Transaction" log.
+                    // Any exception, including one from the bulk insert, is written to the
+                    // "Transaction" log and then rethrown.
                     log.Log("Transaction", new List<string> { LogHelper.GetExceptionMessage(ex) });
+                    throw;
                 }
             }
         }
