@@ -18,8 +18,8 @@ namespace Cyrivel.Core.V2.Helpers
         /// <summary>
         /// Saves the serial rows as one a_item_tran header per distinct (TranType, ItemMasterId,
         /// IsInventoryTransaction) with one detail row per serial; TransactionId is shared by every
-        /// header. Exceptions are logged and swallowed, so callers never see a failure and nothing
-        /// is committed.
+        /// header. Exceptions are logged and rethrown, so callers see the failure; nothing is
+        /// committed.
         /// </summary>
         public static async Task UpdateSerialTransactionWithConnAsync(string TransactionId, IEnumerable<TransactionModel> serials, int userId, string username, string ipAddress, int compId, TransactionType type)
         {
@@ -194,6 +194,7 @@ namespace Cyrivel.Core.V2.Helpers
                 // The log is keyed by company and the caller's type, not by each serial's
                 // TransactionType.
                 log.Log(compId, type.ToString(), "Error Transaction: " + LogHelper.GetExceptionMessage(ex));
+                throw;
             }
         }
     }
