@@ -375,9 +375,8 @@ namespace Cyrivel.Core.V2.Logics
                     // An email is sent only when an active "Adjustment Request" notification
                     // exists for this company.
                     var needEmail = await connection.QueryFirstOrDefaultAsync<Data.Model.a_notification>("SELECT * FROM a_notification WHERE IsActive AND Name = @Type AND CompanyId = @CompId", new { Type = type, CompId = compId }).ConfigureAwait(false);
-                    // The saved order is read back by RefNo to get its AdjustmentId for the email.
-                    // When several orders share a RefNo, the first row returned is used.
-                    var selectedAdj = await connection.QueryFirstOrDefaultAsync<Data.Model.a_adjustment>("SELECT * FROM a_adjustment WHERE RefNo = @RefNo", new { RefNo = adjOrder.RefNo }).ConfigureAwait(false);
+                    // The saved order is read back by the AdjustmentId set on insert, for the email.
+                    var selectedAdj = await connection.QueryFirstOrDefaultAsync<Data.Model.a_adjustment>("SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId", new { AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
 
                     if (needEmail != null)
                     {
