@@ -31,6 +31,7 @@ namespace Cyrivel.Core.V2.Logics
 
             // TransactionScopeAsyncFlowOption.Enabled lets the ambient transaction flow across the
             // awaits below. A scope that is never completed rolls back every write made in it.
+            Action sendEmail = null;
             using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, txOption, TransactionScopeAsyncFlowOption.Enabled))
             {
                 // The Dapper queries and the DapperPlus bulk actions share this one connection, so
@@ -340,17 +341,16 @@ namespace Cyrivel.Core.V2.Logics
                         string needEmailSql = @"SELECT * FROM a_notification WHERE IsActive AND Name = @Type AND CompanyId = @CompId";
                         a_notification needEmail = await connection.QueryFirstOrDefaultAsync<a_notification>(needEmailSql, new { Type = type, CompId = compId }).ConfigureAwait(false);
 
-                        string selectedAdjSql = @"SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
-                        // The order is read back by RefNo, inside the open transaction, to get its
-                        // AdjustmentId for the e-mail.
-                        a_adjustment selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(selectedAdjSql, new { RefNo = adjOrder.RefNo }).ConfigureAwait(false);
+                        string selectedAdjSql = @"SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
+                        // The order is read back by the AdjustmentId set on insert, inside the open
+                        // transaction, for the e-mail.
+                        a_adjustment selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(selectedAdjSql, new { AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
 
                         if (needEmail != null)
                         {
-                            // The e-mail is fire-and-forget. It is not awaited, so its failures do
-                            // not reach this method and do not roll back the transaction. It may
-                            // also run before the scope commits.
-                            _ = Task.Run(async () =>
+                            // The e-mail is fire-and-forget, started after the scope commits. It is
+                            // not awaited, so its failures do not reach this method.
+                            sendEmail = () => Task.Run(async () =>
                             {
                                 return await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type);
                             });
@@ -364,6 +364,7 @@ namespace Cyrivel.Core.V2.Logics
                 resp.Success = true;
             }
 
+            sendEmail?.Invoke();
             return resp;
         }
     }
