@@ -31,6 +31,7 @@ namespace Cyrivel.Core.V2.Logics
 
             // AsyncFlowOption.Enabled lets the ambient transaction follow the awaits below;
             // without it the scope would not carry across thread switches.
+            Action sendEmail = null;
             using (var scope = new TransactionScope(TransactionScopeOption.Required,
                 transactionOptions, TransactionScopeAsyncFlowOption.Enabled))
             using (var conn = new CyrivelDataEntities().Database.Connection)
@@ -182,19 +183,17 @@ namespace Cyrivel.Core.V2.Logics
                 var emailSql = "SELECT * FROM a_notification WHERE IsActive AND Name = @Type AND CompanyId = @CompId";
                 var needEmail = await conn.QueryFirstOrDefaultAsync<a_notification>(emailSql, new { Type = threadName, CompId = compId }).ConfigureAwait(false);
 
-                var selectSql = "SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
-                // The adjustment is read back by RefNo to get its AdjustmentId; with duplicate
-                // RefNo values this may return another order.
-                var db = await conn.QueryFirstOrDefaultAsync<a_adjustment>(selectSql, new { RefNo = adjOrder.RefNo }).ConfigureAwait(false);
+                var selectSql = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
+                // The adjustment is read back by the AdjustmentId set on insert.
+                var db = await conn.QueryFirstOrDefaultAsync<a_adjustment>(selectSql, new { AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
 
                 var selectedAdj = db;
 
                 if (needEmail != null)
                 {
-                    // The email is fire-and-forget: it is not awaited, runs outside the
-                    // transaction, and may start before scope.Complete, so a send failure never
-                    // affects the response.
-                    Task.Run(async () =>
+                    // The email is fire-and-forget: it is not awaited and starts after the
+                    // transaction commits, so a send failure never affects the response.
+                    sendEmail = () => Task.Run(async () =>
                     {
                         return await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, threadName).ConfigureAwait(false);
                     });
@@ -206,6 +205,7 @@ namespace Cyrivel.Core.V2.Logics
                 resp.Success = true;
             }
 
+            sendEmail?.Invoke();
             return resp;
         }
     }
