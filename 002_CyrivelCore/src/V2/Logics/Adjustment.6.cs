@@ -33,6 +33,7 @@ namespace Cyrivel.Core.V2.Logics
 
             // The scope flows across awaits so every query below joins the same one-minute,
             // read-committed transaction.
+            Action sendEmail = null;
             using (var scope = new TransactionScope(TransactionScopeOption.Required, new TransactionOptions { Timeout = TimeSpan.FromMinutes(1)		, IsolationLevel = IsolationLevel.ReadCommitted }, TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (var dbConnection = new CyrivelDataEntities().Database.Connection)
@@ -193,19 +194,18 @@ namespace Cyrivel.Core.V2.Logics
 
                         #region Send email
 
-                        string sql = "SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
+                        string sql = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
 
-                        // The order is read back by RefNo to get its stored id; with duplicate
-                        // RefNo values this returns the first matching row.
-                        var adjOrd = await dbConnection.QueryFirstOrDefaultAsync<a_adjustment>(sql, new { RefNo = adjOrder.RefNo }).ConfigureAwait(false);
+                        // The order is read back by the AdjustmentId set on insert.
+                        var adjOrd = await dbConnection.QueryFirstOrDefaultAsync<a_adjustment>(sql, new { AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
 
                         var selectedAdj = adjOrd;
 
                         if (needEmail != null)
                         {
-                            // The email runs unawaited on a background task, so the response does
-                            // not wait for it and its failures are not reported here.
-                            Task.Run(async () =>
+                            // The email runs unawaited on a background task started after commit, so
+                            // the response does not wait for it and its failures are not reported here.
+                            sendEmail = () => Task.Run(async () =>
                             {
                                 return await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type);
                             });
@@ -220,9 +220,10 @@ namespace Cyrivel.Core.V2.Logics
                 scope.Complete();
 
                 response.Success = true;
-
-                return response;
             }
+
+            sendEmail?.Invoke();
+            return response;
 
         }
     }
