@@ -33,6 +33,7 @@ namespace Cyrivel.Core.V2.Logics
             // TransactionScopeAsyncFlowOption.Enabled lets the ambient transaction follow the
             // awaits. Without it, the Dapper calls after the first await would run outside the
             // scope.
+            Action sendEmail = null;
             using (var scope = new TransactionScope(TransactionScopeOption.Required, transactionOptions, TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (var connection = new CyrivelDataEntities().Database.Connection)
@@ -231,8 +232,7 @@ namespace Cyrivel.Core.V2.Logics
                     }
 
                     #region INSERT INTO adjustment
-                    // RefNo is built from the current Unix time in seconds and is used again below
-                    // to re-read the inserted row.
+                    // RefNo is built from the current Unix time in seconds.
                     DateTimeOffset nw = new DateTimeOffset(DateTime.Now);
                     a_adjustment adjOrder = new a_adjustment()
                     {
@@ -281,16 +281,15 @@ namespace Cyrivel.Core.V2.Logics
                     // exists for this company.
                     a_notification needEmail = await connection.QueryFirstOrDefaultAsync<a_notification>(sqlNeedEmail, new { Type = type, CompId = compId }).ConfigureAwait(false);
 
-                    string sqlAdj = $"SELECT * FROM a_adjustment WHERE RefNo = @RefNo";
-                    // The header is re-read by RefNo to get an AdjustmentId from the database for
-                    // the email. The query returns the first row with that RefNo.
-                    a_adjustment selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlAdj, new { RefNo = adjOrder.RefNo }).ConfigureAwait(false);
+                    string sqlAdj = $"SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
+                    // The header is re-read by the AdjustmentId set on insert, for the email.
+                    a_adjustment selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlAdj, new { AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
 
                     if (needEmail != null)
                     {
                         // The email task is started and not awaited, so sending does not delay the
                         // response. Any result or exception it produces is not reflected in resp.
-                        _ = Task.Run(async () =>
+                        sendEmail = () => Task.Run(async () =>
                         {
                             return await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type);
                         });
@@ -303,6 +302,7 @@ namespace Cyrivel.Core.V2.Logics
                 resp.Success = true;
 
             }
+            sendEmail?.Invoke();
             return resp;
         }
     }
