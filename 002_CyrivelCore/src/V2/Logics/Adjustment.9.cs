@@ -39,6 +39,7 @@ namespace Cyrivel.Core.V2.Logics
             // Async flow must be enabled so the ambient transaction follows the awaits. If this
             // method returns before scope.Complete, including the early failure returns, nothing
             // written here is committed.
+            Action sendEmail = null;
             using (var scope = new TransactionScope(TransactionScopeOption.Required, options, TransactionScopeAsyncFlowOption.Enabled))
             {
                 // The EF context only supplies the connection. Dapper and Dapper Plus both use
@@ -250,7 +251,7 @@ namespace Cyrivel.Core.V2.Logics
                         if (needEmail != null)
                         {
                             // Send email to related user
-                            _ = Task.Run(async () =>
+                            sendEmail = () => Task.Run(async () =>
                             {
                                 return await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type); ;
                             });
@@ -265,6 +266,7 @@ namespace Cyrivel.Core.V2.Logics
                 }
             }
 
+            sendEmail?.Invoke();
             return resp;
 
         }
@@ -285,6 +287,7 @@ namespace Cyrivel.Core.V2.Logics
             };
             // Same transaction rules as the full adjustment. Early returns before scope.Complete
             // leave nothing committed.
+            Action sendEmail = null;
             using (var scope = new TransactionScope(TransactionScopeOption.Required, options, TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (var dtl = new CyrivelDataEntities().Database.Connection)
@@ -482,7 +485,7 @@ namespace Cyrivel.Core.V2.Logics
                         if (needEmail != null)
                         {
                             // Send email to related user
-                            _ = Task.Run(async () =>
+                            sendEmail = () => Task.Run(async () =>
                             {
                                 return await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type); ;
                             });
@@ -497,6 +500,7 @@ namespace Cyrivel.Core.V2.Logics
                 }
             }
 
+            sendEmail?.Invoke();
             return resp;
         }
 
