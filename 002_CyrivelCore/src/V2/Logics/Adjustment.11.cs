@@ -31,6 +31,7 @@ namespace Cyrivel.Core.V2.Logics
 
             // Async flow is enabled so the ambient transaction follows the awaits below. Disposing
             // the scope without Complete rolls back every write made inside it.
+            Action sendEmail = null;
             using (var transactionScope = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Required, options, System.Transactions.TransactionScopeAsyncFlowOption.Enabled))
             {
                 // The connection comes from the Entity Framework context and is used directly by
@@ -241,7 +242,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             // The email task is not awaited, so the response does not wait for it,
                             // and its exceptions are not observed here.
-                            System.Threading.Tasks.Task.Run(async () => await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type));
+                            sendEmail = () => System.Threading.Tasks.Task.Run(async () => await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type));
                         }
                         #endregion
 
@@ -253,6 +254,7 @@ namespace Cyrivel.Core.V2.Logics
                 }
             }
 
+            sendEmail?.Invoke();
             return result;
         }
     }
