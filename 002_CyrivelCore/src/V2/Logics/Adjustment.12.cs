@@ -30,6 +30,7 @@ namespace Cyrivel.Core.V2.Logics
             // TransactionScopeAsyncFlowOption.Enabled lets the ambient transaction follow the
             // awaits below. Without it, the scope would be lost after the first await resumes on
             // another thread. Any work still running after one minute makes the scope abort.
+            Action sendEmail = null;
             using (var scope = new TransactionScope(TransactionScopeOption.Required, options, TransactionScopeAsyncFlowOption.Enabled))
             {
                 // Dapper queries and the Dapper Plus bulk insert share this one connection, so all
@@ -210,7 +211,7 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         // The e-mail task is not awaited. The response does not wait for it, and
                         // any failure in it is not reported here.
-                        _ = Task.Run(async () =>
+                        sendEmail = () => Task.Run(async () =>
                         {
                             return await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type);
                         });
@@ -223,6 +224,7 @@ namespace Cyrivel.Core.V2.Logics
                 resp.Success = true;
             }
 
+            sendEmail?.Invoke();
             return resp;
         }
     }
