@@ -34,6 +34,7 @@ namespace Cyrivel.Core.V2.Logics
             // Async flow must be enabled so the ambient transaction follows the awaits below;
             // without it the scope would not cover the queries and the bulk insert. The limit is
             // one minute at ReadCommitted.
+            Action sendEmail = null;
             using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, dbTrans, TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (var connection = (new CyrivelDataEntities()).Database.Connection)
@@ -269,7 +270,7 @@ namespace Cyrivel.Core.V2.Logics
                             // The email task is started and not awaited. The response and the
                             // transaction do not wait for it, and its outcome is not reported to
                             // the caller.
-                            Task.Run(async () => await Helpers.EmailHelper.SendAdjustmentEmail(compId: compId, id: selectedAdj.AdjustmentId, type: type));
+                            sendEmail = () => Task.Run(async () => await Helpers.EmailHelper.SendAdjustmentEmail(compId: compId, id: selectedAdj.AdjustmentId, type: type));
                         }
                     }
                 }
@@ -280,6 +281,7 @@ namespace Cyrivel.Core.V2.Logics
                 scope.Complete();
                 resp.Success = true;
             }
+            sendEmail?.Invoke();
             return resp;
         }
 
