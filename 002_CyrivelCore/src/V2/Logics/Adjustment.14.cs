@@ -34,6 +34,7 @@ namespace Cyrivel.Core.V2.Logics
 
             // Async flow is enabled so the ambient transaction follows the awaits below. Without
             // it, the scope would not carry over to the continuations.
+            Action sendEmail = null;
             using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, txOptions, TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (IDbConnection connection = new CyrivelDataEntities().Database.Connection)
@@ -303,7 +304,7 @@ namespace Cyrivel.Core.V2.Logics
                             // The email runs on a separate task that is neither awaited nor
                             // observed. The response does not wait for the email, and any result
                             // or exception from sending it does not reach the caller.
-                            _ = Task.Run(async () =>
+                            sendEmail = () => Task.Run(async () =>
                             {
                                 return await EmailHelper.SendAdjustmentEmail(compId, selectedAdj.AdjustmentId, type);
                             });
@@ -316,6 +317,7 @@ namespace Cyrivel.Core.V2.Logics
                 resp.Success = true;
             }
 
+            sendEmail?.Invoke();
             return resp;
         }
 
