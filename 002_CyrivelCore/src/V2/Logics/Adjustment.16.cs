@@ -211,7 +211,7 @@ namespace Cyrivel.Core.V2.Logics
                         //step 2 adjust stock from ecomm bin
                         DateTimeOffset now = new DateTimeOffset(DateTime.Now);
                         // RefNo has second resolution, for example ADJ-1700000000. Step 3 finds
-                        // this adjustment again by RefNo together with the serial id.
+                        // this adjustment again by its AdjustmentId together with the serial id.
                         var adjOrder = new a_adjustment()
                         {
                             WarehouseId = requestBody.WarehouseId,
@@ -265,7 +265,7 @@ namespace Cyrivel.Core.V2.Logics
                                                         INNER JOIN a_adjustment adj
                                                             ON aserial.AdjustmentId = adj.AdjustmentId
                                                         WHERE iserial.ItemSerialId = @ItemSerialId
-                                                            AND adj.RefNo = @RefNo
+                                                            AND adj.AdjustmentId = @AdjustmentId
                         ";
                         
                         // This runs after the insert in the same transaction, so the uncommitted
@@ -274,7 +274,7 @@ namespace Cyrivel.Core.V2.Logics
                         // adjusted quantity, and WarehouseId and TransactionType come from
                         // parameters.
                         var serialTranDetailList = await connection.QueryAsync<TransactionModel>(adjTranDetailQry,
-                            new { Warehouse = requestBody.WarehouseId, Type = 71, ItemSerialId = selectedEcommVirtualSerial.ItemSerialId, RefNo = adjOrder.RefNo }).ConfigureAwait(false);
+                            new { Warehouse = requestBody.WarehouseId, Type = 71, ItemSerialId = selectedEcommVirtualSerial.ItemSerialId, AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
 
                         //step 4 adjust out serial qty
 
