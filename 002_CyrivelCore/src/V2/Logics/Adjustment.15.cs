@@ -229,9 +229,8 @@ namespace Cyrivel.Core.V2.Logics
                             return resp;
                         }
 
-                        // RefNo carries Unix seconds and is the only link used below to find this
-                        // run's adjustment lines. Two runs in the same second would produce the
-                        // same RefNo and match each other's lines.
+                        // RefNo carries Unix seconds. This run's adjustment lines are found below
+                        // by the AdjustmentId set on insert.
                         var currentDateTimeOffset = new DateTimeOffset(DateTime.Now);
 
                         var adjOrder = new a_adjustment()
@@ -301,7 +300,7 @@ namespace Cyrivel.Core.V2.Logics
                                                         INNER JOIN a_adjustment adj
                                                             ON aserial.AdjustmentId = adj.AdjustmentId
                                                         WHERE iserial.ItemSerialId IN @ItemSerialId
-                                                            AND adj.RefNo = @RefNo
+                                                            AND adj.AdjustmentId = @AdjustmentId
                         ";
                         var serialTranDetailList = await conn.QueryAsync<TransactionModel>(
                             summaryTranQuery,
@@ -309,7 +308,7 @@ namespace Cyrivel.Core.V2.Logics
                                 Warehouse = requestBody.WarehouseId,
                                 Type = 70,
                                 ItemSerialId = selectedSerialIdList,
-                                RefNo = adjOrder.RefNo,
+                                AdjustmentId = adjOrder.AdjustmentId,
                             }
                         ).ConfigureAwait(false);
 
