@@ -1027,5 +1027,51 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_customer c ON c.CustomerId = o.CustomerId JOIN a_order_detail d ON d.OrderId = o.OrderId
                 JOIN a_picking_detail pd ON pd.OrderDetailId = d.OrderDetailId WHERE o.RefNo = @refNo AND c.Code = 'DEFAULT' AND d.LineNo = 2 AND d.Qty = 2 AND pd.Qty = 2", new { refNo }));
         }
+
+        [Fact]
+        public async Task Aps_loose_disposal_refreshes_the_summary_of_the_bin_the_loose_carton_is_taken_from()
+        {
+            string looseType = Unique("LT"), adjustmentType = Unique("ADJ");
+            long warehouseId = Warehouse(Unique("WH"));
+            long zone = Insert("a_zone", new { WarehouseId = warehouseId, Code = Unique("Z"), IsActive = 1, CreatedBy = 1 });
+            Insert("a_bin", new { ZoneId = zone, BinTypeId = Insert("a_bin_type", new { Code = "DISPOSAL", IsActive = 1, CreatedBy = 1 }), Code = Unique("DSP"), IsActive = 1, CreatedBy = 1, CompanyId });
+            long looseTypeId = Insert("a_bin_type", new { Code = looseType, IsActive = 1, CreatedBy = 1 });
+            Insert("a_bin", new { ZoneId = zone, BinTypeId = looseTypeId, Code = Unique("LSE"), IsActive = 1, CreatedBy = 1, CompanyId }); // a second, empty bin of the loose type
+            long looseBin = Insert("a_bin", new { ZoneId = zone, BinTypeId = looseTypeId, Code = Unique("LSE"), IsActive = 1, CreatedBy = 1, CompanyId });
+            Insert("a_adjustment_type", new { Code = adjustmentType, IsActive = 1, CreatedBy = 1 });
+            var sku = Sku(Unique("SKU"));
+            Insert("a_item_serial", new { Serial = Unique("LS"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = looseBin, Qty = 10, ReservedFlag = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+
+            JObject disposed = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v2/aps/Adjustment/UpdateLooseDisposal", new
+            {
+                AdjustmentTypeCode = adjustmentType, Code = looseType, ItemMasterId = sku.Item, ItemUomId = sku.Uom, NewQty = 3, WarehouseId = warehouseId, Reason = "damaged"
+            });
+
+            Assert.True((bool)disposed["success"], disposed.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_bin_summary WHERE BinId = @looseBin AND ItemMasterId = @item AND Count = 7", new { looseBin, item = sku.Item }));
+        }
+
+        [Fact]
+        public async Task Aps_quarantine_conversion_refuses_more_than_the_ecomm_carton_holds_and_records_its_quantities()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            long zone = Insert("a_zone", new { WarehouseId = warehouseId, Code = Unique("Z"), IsActive = 1, CreatedBy = 1 });
+            long ecommBin = Insert("a_bin", new { ZoneId = zone, BinTypeId = Insert("a_bin_type", new { Code = "ECOMM", IsActive = 1, CreatedBy = 1 }), Code = Unique("EC"), IsActive = 1, CreatedBy = 1, CompanyId });
+            Insert("a_bin", new { ZoneId = zone, BinTypeId = Insert("a_bin_type", new { Code = "VIRTUAL_QUARANTINE", IsActive = 1, CreatedBy = 1 }), Code = Unique("VQ"), IsActive = 1, CreatedBy = 1, CompanyId });
+            if (Scalar("SELECT AdjustmentTypeId FROM a_adjustment_type WHERE Code = 'QCON'") == null)
+                Insert("a_adjustment_type", new { Code = "QCON", IsActive = 1, CreatedBy = 1 });
+            var sku = Sku(Unique("SKU"));
+            long ecommId = Insert("a_item_serial", new { Serial = Unique("EC"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = ecommBin, Qty = 10, ReservedFlag = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = ApiKeyClient();
+            object Conversion(int qty) => new { ItemMasterId = sku.Item, ItemUomId = sku.Uom, NewQty = qty, WarehouseId = warehouseId };
+
+            JObject refused = await CallAsync(client, HttpMethod.Post, "/api/v2/aps/Conversion/UpdateQuarConversion", Conversion(12));
+            Assert.False((bool)refused["success"], refused.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @ecommId AND Qty = 10", new { ecommId }));
+
+            JObject converted = await CallAsync(client, HttpMethod.Post, "/api/v2/aps/Conversion/UpdateQuarConversion", Conversion(3));
+            Assert.True((bool)converted["success"], converted.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_adjustment_serial WHERE ItemSerialId = @ecommId AND OriginalQty = 10 AND NewQty = 7 AND QtyToAdjust = 3", new { ecommId }));
+        }
     }
 }
