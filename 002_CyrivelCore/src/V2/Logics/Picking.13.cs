@@ -341,7 +341,7 @@ public static partial class Picking
                     }
                     summaries.AddRange(pickingOrder.a_picking_detail.SelectMany<a_picking_detail, a_picking_serial>((Func<a_picking_detail, IEnumerable<a_picking_serial>>) (x => x.a_picking_serial)).Where<a_picking_serial>((Func<a_picking_serial, bool>) (x => !existingPickingSerials.Contains(x))).GroupBy(x => new
                     {
-                        Bin = x.a_item_serial.BinId,
+                        Bin = x.a_item_serial.a_bin?.BinId,
                         ItemMasterId = x.a_item_serial.ItemMasterId
                     }).Select(s => new SummaryModel()
                     {
