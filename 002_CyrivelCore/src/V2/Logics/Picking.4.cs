@@ -177,11 +177,16 @@ namespace Cyrivel.Core.V2.Logics
                 }).ToList();
 
                 db.BulkUpdate(PickingOrderModified).AlsoBulkUpdate(x => x.a_order_detail);
-                Task.Run(() =>
+                Transaction.Current.TransactionCompleted += (sender, e) =>
                 {
-                    InventoryHelper.UpdateSerialTransaction(TransactionId, transactions, userId);
-                    Logger.Log(TransactionType.DispatchAdvice.ToString(), logDescription);
-                });
+                    if (e.Transaction.TransactionInformation.Status != TransactionStatus.Committed)
+                        return;
+                    Task.Run(() =>
+                    {
+                        InventoryHelper.UpdateSerialTransaction(TransactionId, transactions, userId);
+                        Logger.Log(TransactionType.DispatchAdvice.ToString(), logDescription);
+                    }).ContinueWith(t => Logger.Log(TransactionType.DispatchAdvice.ToString(), new List<String> { t.Exception.GetBaseException().Message }), TaskContinuationOptions.OnlyOnFaulted);
+                };
                 scope.Complete();
             }
         }
