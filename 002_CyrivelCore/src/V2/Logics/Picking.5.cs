@@ -215,14 +215,19 @@ namespace Cyrivel.Core.V2.Logics
                             orderpickingList.Add(ord);
                         }
 
-                        Task.Run(() =>
+                        Transaction.Current.TransactionCompleted += (sender, e) =>
                         {
+                            if (e.Transaction.TransactionInformation.Status != TransactionStatus.Committed)
+                                return;
+                            Task.Run(() =>
+                            {
 
-                            InventoryHelper.UpdateSerialTransaction(TransactionId, transactions, userId);
-                            InventoryHelper.UpdateSummary2(summaries, compId);
+                                InventoryHelper.UpdateSerialTransaction(TransactionId, transactions, userId);
+                                InventoryHelper.UpdateSummary2(summaries, compId);
 
-                            Logger.Log(TransactionType.PickingOrder.ToString(), logDescription);
-                        });
+                                Logger.Log(TransactionType.PickingOrder.ToString(), logDescription);
+                            }).ContinueWith(t => Logger.Log(TransactionType.PickingOrder.ToString(), new List<String> { t.Exception.GetBaseException().Message }), TaskContinuationOptions.OnlyOnFaulted);
+                        };
 
                         conn.BulkUpdate(orderpickingList).AlsoBulkUpdate(x => x.a_order_detail);
                     }
