@@ -223,19 +223,29 @@ namespace Cyrivel.Core.V2.Logics
 
 					}
 
-					// This work runs on a pool thread outside the ambient transaction scope, so it
-					// is not rolled back with the database changes if the scope fails to complete.
-					Task.Run(() =>
+					// This work runs on a pool thread outside the ambient transaction scope, and
+					// only once the scope has committed.
+					Transaction.Current.TransactionCompleted += (sender, e) =>
 
 					{
 
-						InventoryHelper.UpdateSerialTransaction(TransactionId, transactions, userId);
+						if (e.Transaction.TransactionInformation.Status != TransactionStatus.Committed)
 
-						InventoryHelper.UpdateSummary2(summaries, compId);
+							return;
 
-						Logger.Log(nameof(TransactionType.StockOut1), logDescription);
+						Task.Run(() =>
 
-					});
+						{
+
+							InventoryHelper.UpdateSerialTransaction(TransactionId, transactions, userId);
+
+							InventoryHelper.UpdateSummary2(summaries, compId);
+
+							Logger.Log(nameof(TransactionType.StockOut1), logDescription);
+
+						}).ContinueWith(t => Logger.Log(nameof(TransactionType.StockOut1), new List<String> { t.Exception.GetBaseException().Message }), TaskContinuationOptions.OnlyOnFaulted);
+
+					};
 
 					db.BulkUpdate(completedorders).AlsoBulkUpdate(x => x.a_order_detail);
 
