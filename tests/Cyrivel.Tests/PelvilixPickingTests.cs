@@ -210,5 +210,29 @@ namespace Cyrivel.Tests
             Assert.True((bool)answer["success"], answer.ToString());
             Assert.Equal(free, (string)Assert.Single(answer["serialNos"])["epcNo"]);
         }
+
+        [Fact]
+        public async Task Sub_warehouse_transfer_picking_v2_moves_the_picked_quantity_of_a_serial_to_the_destination_sub_warehouse()
+        {
+            Grant("Transfer", "Post");
+            long warehouseId = Warehouse(Unique("WH")), fromSub = Warehouse(Unique("SW")), toSub = Warehouse(Unique("SW"));
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            string serial = Unique("SN");
+            Insert("a_item_serial", new { Serial = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 5, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1, SubWarehouseId = fromSub });
+            HttpClient client = await LoginAsync();
+
+            JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Picking/CreateSubWhTransferPicking_V2", new
+            {
+                Warehouse = new { WarehouseId = warehouseId },
+                SubWarehouse = new { WarehouseId = fromSub },
+                DestinationSubWarehouse = new { WarehouseId = toSub },
+                ItemSerialList = new[] { new { Serial = serial, BinId = bin, Qty = 2, ItemMasterId = sku.Item, ItemUomId = sku.Uom } }
+            });
+
+            Assert.True((bool)picked["success"], picked.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial AND SubWarehouseId = @fromSub AND Qty = 3", new { serial, fromSub }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial AND SubWarehouseId = @toSub AND Qty = 2 AND BinId = @bin", new { serial, toSub, bin }));
+        }
     }
 }

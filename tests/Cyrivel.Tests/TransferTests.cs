@@ -150,5 +150,27 @@ namespace Cyrivel.Tests
                 Assert.Equal("Destination warehouse: " + to + " not found", (string)refused["message"]);
             }
         }
+
+        [Fact]
+        public async Task LorveDex_transfer_picking_of_serials_not_found_is_refused_and_writes_no_picking()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("STG"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long inactiveId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("BIN"), warehouseId), Qty = 1, IsActive = 0, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            string orderNo = Unique("TO");
+            HttpClient client = await LoginAsync();
+
+            JObject refused = await CallAsync(client, HttpMethod.Post, "/api/v2/Picking/CreateLorveDexTransferPicking", new
+            {
+                OrderNo = orderNo,
+                Warehouse = new { WarehouseId = warehouseId },
+                ItemSerialList = new[] { new { ItemSerialId = inactiveId, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 } }
+            });
+
+            Assert.False((bool)refused["success"]);
+            Assert.Equal("Serials not found", (string)refused["message"]);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_picking WHERE RefNo = @orderNo", new { orderNo }));
+        }
     }
 }
