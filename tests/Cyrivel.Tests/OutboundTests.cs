@@ -385,5 +385,21 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsReserved = 0 AND IsPicked = 0", new { serialId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.OrderId = @orderId AND d.PickedQty = 0 AND d.ReservedQty = 0 AND o.IsReserved = 0 AND o.IsPicked = 0", new { orderId }));
         }
+        [Fact]
+        public async Task Handheld_unpick_details_of_an_over_picked_line_succeed_with_the_extra_quantity()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(Unique("SN"), sku, Bin(Unique("STG"), warehouseId, picking: true));
+            var (_, pickingId, pickingDetailId, _) = PickingFor(warehouseId, sku, serialId, picked: true);
+            Insert("a_picking_serial", new { PickingDetailId = pickingDetailId, ItemSerialId = Serial(Unique("SN"), sku, Bin(Unique("STG"), warehouseId, picking: true)), Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+            Scalar("UPDATE a_picking_detail SET PickedQty = 2 WHERE PickingDetailId = @pickingDetailId", new { pickingDetailId });
+            HttpClient client = await LoginAsync();
+
+            JObject details = await CallAsync(client, HttpMethod.Get, "/api/v2/hht/Picking/GetUnpickDetails?OrderId=" + pickingId);
+
+            Assert.True((bool)details["success"], details.ToString());
+            Assert.Equal(1m, (decimal)details["details"].Single()["pendingQty"]);
+        }
     }
 }
