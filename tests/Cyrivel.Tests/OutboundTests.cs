@@ -401,5 +401,31 @@ namespace Cyrivel.Tests
             Assert.True((bool)details["success"], details.ToString());
             Assert.Equal(1m, (decimal)details["details"].Single()["pendingQty"]);
         }
+        [Fact]
+        public async Task Ecomm_picking_refuses_two_lines_of_one_item_that_together_exceed_its_stock()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long binType = Insert("a_bin_type", new { Code = "ECOMM", Description = "ECOMM", IsActive = 1, CreatedBy = 1 });
+            long zone = Insert("a_zone", new { WarehouseId = warehouseId, Code = Unique("EZ"), Description = "ECOMM", IsActive = 1, CreatedBy = 1 });
+            long bin = Insert("a_bin", new { ZoneId = zone, BinTypeId = binType, Code = Unique("EB"), Description = "ECOMM", IsActive = 1, CreatedBy = 1, CompanyId });
+            Insert("a_item_serial", new { Serial = Unique("SN"), EncodedEPC = Unique("EPC"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 3, ReservedFlag = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            long order = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("SO"), IsActive = 1, IsReserved = 1, CreatedBy = 1 });
+            long picking = Insert("a_picking", new { WarehouseId = warehouseId, OrderId = order, RefNo = Unique("PK"), IsActive = 1, CreatedBy = 1 });
+            long[] details = new[] { 1, 2 }.Select(line => Insert("a_picking_detail", new { PickingId = picking, Qty = 2, IsActive = 1, CreatedBy = 1,
+                OrderDetailId = Insert("a_order_detail", new { OrderId = order, LineNo = line, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReservedQty = 2, IsActive = 1, CreatedBy = 1 }) })).ToArray();
+            HttpClient client = await LoginAsync();
+
+            JObject picked = await CallAsync(client, HttpMethod.Put, "/api/v2/aps/Picking/UpdateEcommPicking", new
+            {
+                PickingId = picking,
+                WarehouseId = warehouseId,
+                Details = details.Select(detail => new { DetailId = detail, ItemMasterId = sku.Item, ItemUomId = sku.Uom, ItemMasterCode = "SKU", ScannedQty = 2 })
+            });
+
+            Assert.False((bool)picked["success"], picked.ToString());
+            Assert.Equal("SKU does not have enough qty for Ecomm", (string)picked["message"]);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_picking_serial ps JOIN a_picking_detail pd ON pd.PickingDetailId = ps.PickingDetailId WHERE pd.PickingId = @picking", new { picking }));
+        }
     }
 }
