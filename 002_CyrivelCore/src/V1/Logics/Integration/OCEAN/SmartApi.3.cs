@@ -31,6 +31,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
             var resultObj = new JsonDataClass.Ocean.JsonOceanPostCreateCustomerInvoiceResponse();
 
             JsonDataClass.Ocean.JsonOceanGetCustomerSalesOrdersBody soList = new JsonDataClass.Ocean.JsonOceanGetCustomerSalesOrdersBody();
+            RestSharp.RestRequest restRequest;
+            RestSharp.RestResponse response;
 
             try
             {
@@ -294,9 +296,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
 
                 var jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(result);
 
-                restRequest = new RestSharp.RestRequest(PostCreateStockAdjustmentSimpleEndPoint + "?format=json", RestSharp.Method.Post);
+                var restRequest = new RestSharp.RestRequest(PostCreateStockAdjustmentSimpleEndPoint + "?format=json", RestSharp.Method.Post);
                 restRequest.AddJsonBody(jsonString);
-                response = await restClient.ExecuteAsync(restRequest);
+                var response = await restClient.ExecuteAsync(restRequest);
 
                 var reqType = "Outgoing";
                 var reqBy = "Smart";
@@ -428,9 +430,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                 // sent and logged.
                 var jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(result);
 
-                restRequest = new RestSharp.RestRequest(PostCreateSupplierGoodsReturnNoteSimpleEndPoint + "?format=json", RestSharp.Method.Post);
+                var restRequest = new RestSharp.RestRequest(PostCreateSupplierGoodsReturnNoteSimpleEndPoint + "?format=json", RestSharp.Method.Post);
                 restRequest.AddJsonBody(jsonString);
-                response = await restClient.ExecuteAsync(restRequest);
+                var response = await restClient.ExecuteAsync(restRequest);
 
                 var reqType = "Outgoing";
                 var reqBy = "Smart";
