@@ -81,11 +81,11 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                 var jsonString = JsonConvert.SerializeObject(jsonOceanPostCreateStockTransitSimple);
                 // "?format=json" is part of the resource string, so it also shows up in the logged
                 // Url.
-                restRequest = new RestSharp.RestRequest(PostCreateStockTransitSimpleEndPoint + "?format=json", RestSharp.Method.Post);
+                var restRequest = new RestSharp.RestRequest(PostCreateStockTransitSimpleEndPoint + "?format=json", RestSharp.Method.Post);
                 // The body is a JSON string that is already serialized, not an object for
                 // RestSharp to serialize.
                 restRequest.AddJsonBody(jsonString);
-                response = await restClient.ExecuteAsync(restRequest);
+                var response = await restClient.ExecuteAsync(restRequest);
 
                 string RequestType = "Outgoing";
                 string RequestBy = "Smart";
@@ -218,9 +218,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                     jsonOceanPostCreateStockTransferSimple.StockTransfer = ST;
 
                     var jsonString = JsonConvert.SerializeObject(jsonOceanPostCreateStockTransferSimple);
-                    restRequest = new RestSharp.RestRequest(PostCreateStockTransferSimpleEndPoint + "?format=json", RestSharp.Method.Post);
+                    var restRequest = new RestSharp.RestRequest(PostCreateStockTransferSimpleEndPoint + "?format=json", RestSharp.Method.Post);
                     restRequest.AddJsonBody(jsonString);
-                    response = await restClient.ExecuteAsync(restRequest);
+                    var response = await restClient.ExecuteAsync(restRequest);
 
                     string RequestType = "Outgoing";
                     string RequestBy = "Smart";
@@ -341,9 +341,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                 jsonOceanPostCreateStockReceiveSimple.StockReceive = SR;
 
                 var jsonString = JsonConvert.SerializeObject(jsonOceanPostCreateStockReceiveSimple);
-                restRequest = new RestSharp.RestRequest(PostCreateStockReceiveSimpleEndPoint + "?format=json", RestSharp.Method.Post);
+                var restRequest = new RestSharp.RestRequest(PostCreateStockReceiveSimpleEndPoint + "?format=json", RestSharp.Method.Post);
                 restRequest.AddJsonBody(jsonString);
-                response = await restClient.ExecuteAsync(restRequest);
+                var response = await restClient.ExecuteAsync(restRequest);
 
                 string RequestType = "Outgoing";
                 string RequestBy = "Smart";
