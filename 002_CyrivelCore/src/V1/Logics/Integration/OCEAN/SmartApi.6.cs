@@ -444,10 +444,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                 // The body is serialized here, and the same string is sent and logged, so the log
                 // matches what went out.
                 var jsonString = JsonConvert.SerializeObject(JsonCSOJsonPostItemMaster);
-                // restRequest, response and restClient are shared members of the partial class,
-                // not locals.
-                restRequest = new RestRequest(PostCreateStockAdjustmentRFIDSimpleEndPoint + "?format=json", Method.Post).AddJsonBody(jsonString);
-                response = await restClient.ExecuteAsync(restRequest);
+                // restClient is a shared member of the partial class; restRequest and response
+                // are locals of this call.
+                var restRequest = new RestRequest(PostCreateStockAdjustmentRFIDSimpleEndPoint + "?format=json", Method.Post).AddJsonBody(jsonString);
+                var response = await restClient.ExecuteAsync(restRequest);
 
                 var requestType = "Outgoing";
                 var requestBy = "Smart";
