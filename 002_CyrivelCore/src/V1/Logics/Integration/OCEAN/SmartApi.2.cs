@@ -185,7 +185,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
 
                     // The header ID is the ref number plus the padded sequence, so each repost
                     // sends a distinct document ID. For example, "RCV10" and "003" give
-                    // "RCV10003". The detail lines below carry the bare ref number.
+                    // "RCV10003". The detail lines below carry the same ID.
                     GRN.DocumentHeader.AcSupGoodsReceiveNoteMID = Receiving.ReceivingRefNo + lastSeq;
                     GRN.DocumentHeader.AcSupplierID = Receiving.a_vendor.Code;
                     GRN.DocumentHeader.AcLocationID = Receiving.a_warehouse.Code;
@@ -207,7 +207,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                     // ToList runs the projection now, while the context is still open.
                     GRN.DocumentDetails = Receiving.a_receiving_detail.Select(s => new AcSupGoodsReceiveNoteDSimple
                     {
-                        AcSupGoodsReceiveNoteMID = Receiving.ReceivingRefNo,
+                        AcSupGoodsReceiveNoteMID = Receiving.ReceivingRefNo + lastSeq,
                         ItemNo = s.LineNo,
                         AcStockID = s.a_item_master.Code,
                         AcStockUOMID = s.a_item_uom.Code,
@@ -382,7 +382,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                             {
                                 AcCusDeliveryOrderDSimple CDD = new AcCusDeliveryOrderDSimple()
                                 {
-                                    AcCusDeliveryOrderMID = DO.DeliveryRefNo,
+                                    AcCusDeliveryOrderMID = DO.DeliveryRefNo + lastSeq,
                                     ItemNo = DO.a_order.a_order_detail.FirstOrDefault(x => x.IsActive == true && x.ItemMasterId == detail.ItemMasterId).LineNo,
                                     AcStockID = RefDetail.AcStockID,
                                     AcStockUOMID = RefDetail.AcStockUOMID,
