@@ -254,8 +254,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                             dbtransaction.Rollback();
 
                             response.Success = false;
-                            response.Message = "An error occurred while processing the request, " + ex;
-                            Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message);
+                            response.Message = "An error occurred while processing the request.";
+                            Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex);
                             return response;
                         }
                     }
@@ -593,8 +593,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                             dbtransaction.Rollback();
 
                             response.Success = false;
-                            response.Message = "An error occurred while processing the request, " + ex;
-                            Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message);
+                            response.Message = "An error occurred while processing the request.";
+                            Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex);
                             return response;
                         }
                     }
@@ -712,8 +712,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                     catch (Exception ex)
                     {
                         response.Success = false;
-                        response.Message = "An error occurred while processing the request, " + ex;
-                        Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message);
+                        response.Message = "An error occurred while processing the request.";
+                        Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex);
                         return response;
                     }
                 }
