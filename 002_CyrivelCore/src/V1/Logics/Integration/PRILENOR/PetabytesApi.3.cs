@@ -262,10 +262,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                         {
                             transaction.Rollback();
                             response.Success = false;
-                            // The full exception text, including the stack trace, is returned to
-                            // the caller in Message.
-                            response.Message = "An error occurred while processing the request, " + ex?.ToString();
-                            Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message, null);
+                            // The full exception text, including the stack trace, goes into the
+                            // log only; the caller gets a general Message.
+                            response.Message = "An error occurred while processing the request.";
+                            Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex?.ToString(), null);
                             return response;
                         }
                     }
@@ -378,8 +378,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                         {
                             transaction.Rollback();
                             response.Success = false;
-                            response.Message = "An error occurred while processing the request, " + ex?.ToString();
-                            Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message, null);
+                            response.Message = "An error occurred while processing the request.";
+                            Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex?.ToString(), null);
                             return response;
                         }
                     }
@@ -673,8 +673,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                         {
                             transaction.Rollback();
                             response.Success = false;
-                            response.Message = "An error occurred while processing the request, " + ex?.ToString();
-                            Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message, null);
+                            response.Message = "An error occurred while processing the request.";
+                            Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex?.ToString(), null);
                             return response;
                         }
                     }
@@ -1199,8 +1199,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                     catch (Exception ex)
                     {
                         response.Success = false;
-                        response.Message = "An error occurred while processing the request, " + ex?.ToString();
-                        Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message, null);
+                        response.Message = "An error occurred while processing the request.";
+                        Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex?.ToString(), null);
                         return response;
                     }
                 }
