@@ -143,11 +143,11 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                     catch (Exception ex)
                     {
                         response.Success = false;
-                        // The whole exception text, including the stack trace, is appended to the
-                        // message returned to the caller and written to the access log.
-                        response.Message = "An error occurred while processing the request, " + ex;
+                        // The whole exception text, including the stack trace, is written to the
+                        // access log only; the caller gets a general message.
+                        response.Message = "An error occurred while processing the request.";
 
-                        Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message);
+                        Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex);
 
                         return response;
                     }
@@ -280,10 +280,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                     catch (Exception ex)
                     {
                         response.Success = false;
-                        // The full exception text goes back to the caller and into the access log.
-                        response.Message = "An error occurred while processing the request, " + ex;
+                        // The full exception text goes into the access log only.
+                        response.Message = "An error occurred while processing the request.";
 
-                        Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message);
+                        Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex);
 
                         return response;
                     }
