@@ -159,7 +159,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                     else
                     {
                         // On a transport or HTTP failure the content may be empty or not JSON.
-                        // Deserialize then throws, and the caught exception text becomes the
+                        // Deserialize then throws, and the catch answers with the general
                         // message.
                         string resContent = PetabytesApi.response.Content;
 
@@ -179,10 +179,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                 catch (Exception ex)
                 {
                     response.Success = false;
-                    // The full exception text, including the stack trace, goes into both the
-                    // returned message and the log.
-                    response.Message = "An error occurred while processing the request, " + ex;
-                    Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message);
+                    // The full exception text, including the stack trace, goes into the log
+                    // only; the returned message is general.
+                    response.Message = "An error occurred while processing the request.";
+                    Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex);
                     return response;
                 }
             }
@@ -334,8 +334,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                 catch (Exception ex)
                 {
                     response.Success = false;
-                    response.Message = "An error occurred while processing the request, " + ex;
-                    Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message);
+                    response.Message = "An error occurred while processing the request.";
+                    Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex);
                     return response;
                 }
             }
