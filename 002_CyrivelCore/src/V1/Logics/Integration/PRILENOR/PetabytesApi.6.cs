@@ -245,9 +245,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
             catch (Exception ex)
             {
                 jsonResponse.Success = false;
-                // The returned message includes the full exception text, stack trace included.
-                jsonResponse.Message = $"An error occurred while processing the request, {ex}";
-                Logger.Log(compId, "PrilenorPetabytesApiAccess", jsonResponse.Message);
+                // The full exception text, stack trace included, goes into the log only.
+                jsonResponse.Message = "An error occurred while processing the request.";
+                Logger.Log(compId, "PrilenorPetabytesApiAccess", $"An error occurred while processing the request, {ex}");
             }
 
             return jsonResponse;
