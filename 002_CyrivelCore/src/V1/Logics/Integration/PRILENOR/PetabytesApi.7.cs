@@ -197,9 +197,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 					catch (Exception ex)
 					{
 						response.Success = false;
-						response.Message = "An error occurred while processing the request, " + ex;
+						response.Message = "An error occurred while processing the request.";
 
-						Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message);
+						Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex);
 
 						return response;
 					}
@@ -391,9 +391,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 					catch (Exception ex)
 					{
 						response.Success = false;
-						response.Message = "An error occurred while processing the request, " + ex;
+						response.Message = "An error occurred while processing the request.";
 
-						Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message);
+						Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex);
 
 						return response;
 					}
