@@ -172,10 +172,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                     catch (Exception ex)
                     {
                         result.Success = false;
-                        // The full exception text, stack trace included, goes into the returned
-                        // message and the log.
-                        result.Message = "An error occurred while processing the request, " + ex;
-                        Logger.Log(compId, "PrilenorPetabytesApiAccess", result.Message);
+                        // The full exception text, stack trace included, goes into the log only;
+                        // the returned message is general.
+                        result.Message = "An error occurred while processing the request.";
+                        Logger.Log(compId, "PrilenorPetabytesApiAccess", "An error occurred while processing the request, " + ex);
                         return result;
                     }
                 }
