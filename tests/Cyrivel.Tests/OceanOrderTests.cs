@@ -138,11 +138,29 @@ namespace Cyrivel.Tests
             JToken note = await Posted("SupplierGoodsReceiveNoteSimple", "AcSupGoodsReceiveNoteMID", grn + "001");
             Assert.Equal(vendor, (string)note["DocumentHeader"]["AcSupplierID"]);
             Assert.Equal(new[] { 2.0, 4.0 }, note["DocumentDetails"].Select(x => (double)x["ItemQuantity"]));
+            Assert.All(note["DocumentDetails"], x => Assert.Equal(grn + "001", (string)x["AcSupGoodsReceiveNoteMID"]));
             JToken transit = await Posted("StockTransitSimple", "AcStockTransitMID", delivery + "001");
             Assert.Equal(to, (string)transit["DocumentHeader"]["AcLocationIDTo"]);
             Assert.Equal(2, transit["DocumentDetails"].Count());
+            Assert.All(transit["DocumentDetails"], x => Assert.Equal(delivery + "001", (string)x["AcStockTransitMID"]));
             JToken take = await Posted("StockTakeSimple", "AcStockTakeMID", count);
             Assert.Equal(new[] { 5, 6 }, take["DocumentDetails"].Select(x => (int)x["ItemQuantityNew"]));
+        }
+
+        [Fact]
+        public async Task Rfid_adjustment_of_an_inactive_receipt_marks_neither_the_receipt_nor_its_serials_posted()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long receiving = Insert("a_receiving", new { WarehouseId = warehouseId, ReceivingRefNo = Unique("GRN"), DocType = "PO", IsActive = 0, CreatedBy = 1 });
+            long detail = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            long serialId = Serial(Unique("SN"), sku, Bin(Unique("STG"), warehouseId, receiving: true));
+            Insert("a_receiving_serial", new { ReceivingDetailId = detail, ReceivingId = receiving, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+
+            await CallAsync(ApiKeyClient(), HttpMethod.Get, "/api/v1/Ocean/Outbound/Warehouse/TestPostStockAdjustmentRFIDToSmartApi?Receiving=true&Id=" + receiving);
+
+            Assert.Null(Scalar("SELECT PostedCount FROM a_receiving WHERE ReceivingId = @receiving", new { receiving }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_receiving_serial WHERE ReceivingDetailId = @detail AND IsPosted", new { detail }));
         }
 
         /// <summary>The document the Ocean stand-in keeps whose header field has the value.</summary>

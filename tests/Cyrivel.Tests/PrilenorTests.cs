@@ -441,5 +441,24 @@ namespace Cyrivel.Tests
             Assert.True((bool)listed["success"], listed.ToString());
             Assert.Equal(new[] { pickingId }, listed["orders"].Select(x => (long)x["orderId"]));
         }
+
+        [Fact]
+        public async Task Receiving_order_from_petabytes_puts_its_serial_in_the_staging_bin_of_a_later_zone()
+        {
+            string wh = Unique("WH"), code = Unique("SKU"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            Bin(Unique("RCK"), warehouseId);
+            long staging = Bin(Unique("STG"), warehouseId, receiving: true);
+            Sku(code);
+            long collection = Count("SELECT COALESCE(MAX(IntegrationKey), 0) + 1 FROM a_receiving WHERE IntegrationKey < 2000000000");
+
+            JObject created = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/PRILENOR/Inbound/Receiving", new
+            {
+                Orders = new[] { new { RefNo = Unique("RCV"), CollectionID = collection, EntityCode = "E1", WarehouseCode = wh,
+                    Details = new[] { new { Serial = serial, EPC = serial, Code = code, UOM = "PCS", Quantity = 1 } } } }
+            });
+            Assert.True((bool)created["success"], created.ToString());
+            Assert.Equal(staging, Count("SELECT BinId FROM a_item_serial WHERE Serial = @serial", new { serial }));
+        }
     }
 }
