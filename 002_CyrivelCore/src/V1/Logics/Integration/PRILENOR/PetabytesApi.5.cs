@@ -93,19 +93,19 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                     // this point.
                     string sign = UtilitiesHelper.ComputeMD5Hash(ApiKey + body.Orders.FirstOrDefault().RefNo);
 
-                    restRequest = new(BaseUrI + UpdateReceivingEndPoint + "?format=json", Method.Put);
+                    RestRequest restRequest = new(BaseUrI + UpdateReceivingEndPoint + "?format=json", Method.Put);
                     restRequest.AddJsonBody(jsonBody);
-                    restClientOptions = new(BaseUrI)
+                    RestClientOptions restClientOptions = new(BaseUrI)
                     {
                         MaxTimeout = 180000,
                         Authenticator = new JwtAuthenticator(sign)
                     };
-                    restClient = new(restClientOptions);
+                    RestClient restClient = new(restClientOptions);
                     restClient.AddDefaultHeader("sign", sign);
 
-                    // The result is kept in the class-level response member, and the branches
-                    // below read it from there.
-                    PetabytesApi.response = await restClient.ExecuteAsync(restRequest);
+                    // The result is kept in a local of this call, and the branches below read it
+                    // from there.
+                    var restResponse = await restClient.ExecuteAsync(restRequest);
                     string requestType = "Outgoing";
                     string requestBy = "Cyrivel";
                     // This object is built only for the debug log. It is never sent.
@@ -119,9 +119,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                         Body = jsonBody
                     };
 
-                    if (PetabytesApi.response.IsSuccessful)
+                    if (restResponse.IsSuccessful)
                     {
-                        string resContent = PetabytesApi.response.Content;
+                        string resContent = restResponse.Content;
                         // With object values, System.Text.Json gives each value as a JsonElement.
                         // The indexers below throw KeyNotFoundException when "success", "errors"
                         // or "message" is missing, and that ends in the catch.
@@ -161,7 +161,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                         // On a transport or HTTP failure the content may be empty or not JSON.
                         // Deserialize then throws, and the catch answers with the general
                         // message.
-                        string resContent = PetabytesApi.response.Content;
+                        string resContent = restResponse.Content;
 
                         Dictionary<string, object> dict = JsonSerializer.Deserialize<Dictionary<string, object>>(resContent, new JsonSerializerOptions
                         {
@@ -262,17 +262,17 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                     // Only the first order's RefNo is signed, as for receiving.
                     string sign = UtilitiesHelper.ComputeMD5Hash(ApiKey + body.Orders.FirstOrDefault().RefNo);
 
-                    restRequest = new(BaseUrI + UpdatePickingEndPoint + "?format=json", Method.Put);
+                    RestRequest restRequest = new(BaseUrI + UpdatePickingEndPoint + "?format=json", Method.Put);
                     restRequest.AddJsonBody(jsonBody);
-                    restClientOptions = new(BaseUrI)
+                    RestClientOptions restClientOptions = new(BaseUrI)
                     {
                         MaxTimeout = 180000,
                         Authenticator = new JwtAuthenticator(sign)
                     };
-                    restClient = new(restClientOptions);
+                    RestClient restClient = new(restClientOptions);
                     restClient.AddDefaultHeader("sign", sign);
 
-                    PetabytesApi.response = await restClient.ExecuteAsync(restRequest);
+                    var restResponse = await restClient.ExecuteAsync(restRequest);
                     string requestType = "Outgoing";
                     string requestBy = "Cyrivel";
                     var message = new
@@ -285,9 +285,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                         Body = jsonBody
                     };
 
-                    if (PetabytesApi.response.IsSuccessful)
+                    if (restResponse.IsSuccessful)
                     {
-                        string resContent = PetabytesApi.response.Content;
+                        string resContent = restResponse.Content;
                         Dictionary<string, object> dict = JsonSerializer.Deserialize<Dictionary<string, object>>(resContent, new JsonSerializerOptions
                         {
                             PropertyNameCaseInsensitive = true
@@ -317,7 +317,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                     else
                     {
                         // A failed response body that is not JSON throws and ends in the catch.
-                        string resContent = PetabytesApi.response.Content;
+                        string resContent = restResponse.Content;
                         Dictionary<string, object> dict = JsonSerializer.Deserialize<Dictionary<string, object>>(resContent, new JsonSerializerOptions
                         {
                             PropertyNameCaseInsensitive = true
