@@ -95,19 +95,19 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 
                         // The resource is given as a full URL, with BaseUrI also passed as the
                         // client's base.
-                        restRequest = new RestRequest($"{BaseUrI}{UpdateDeliveryEndPoint}?format=json", Method.Put);
+                        var restRequest = new RestRequest($"{BaseUrI}{UpdateDeliveryEndPoint}?format=json", Method.Put);
                         restRequest.AddJsonBody(json);
 
                         // 180000 ms allows up to three minutes for the service to answer.
-                        restClientOptions = new RestClientOptions(BaseUrI)
+                        var restClientOptions = new RestClientOptions(BaseUrI)
                         {
                             MaxTimeout = 180000,
                             Authenticator = new JwtAuthenticator(signature)
                         };
 
-                        restClient = new RestClient(restClientOptions);
+                        var restClient = new RestClient(restClientOptions);
                         restClient.AddDefaultHeader("sign", signature);
-                        response = await restClient.ExecuteAsync(restRequest);
+                        var response = await restClient.ExecuteAsync(restRequest);
 
                         string direction = "Outgoing";
                         string by = "Cyrivel";
