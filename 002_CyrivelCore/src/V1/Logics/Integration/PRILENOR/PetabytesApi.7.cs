@@ -82,19 +82,19 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 						string jsonParsed = JsonConvert.SerializeObject(root);
 						hashedString = Cyrivel.Core.V2.Helpers.UtilitiesHelper.ComputeMD5Hash(ApiKey + root.Orders.FirstOrDefault().RefNo);
 
-						restRequest = new RestRequest(BaseUrI + UpdateReturnEndPoint + "?format=json", Method.Post)
+						var restRequest = new RestRequest(BaseUrI + UpdateReturnEndPoint + "?format=json", Method.Post)
 							.AddJsonBody(jsonParsed);
 
-						restClientOptions = new RestClientOptions(BaseUrI)
+						var restClientOptions = new RestClientOptions(BaseUrI)
 						{
 							MaxTimeout = 180000,
 							Authenticator = new JwtAuthenticator(hashedString)
 						};
 
-						restClient = new RestClient(restClientOptions);
+						var restClient = new RestClient(restClientOptions);
 						restClient.AddDefaultHeader("sign", hashedString);
 
-						PetabytesApi.response = await PetabytesApi.restClient.ExecuteAsync(PetabytesApi.restRequest);
+						var restResponse = await restClient.ExecuteAsync(restRequest);
 
 						string RequestType = "Outgoing";
 						string RequestBy = "Cyrivel";
@@ -112,9 +112,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 							RequestBody = jsonParsed
 						};
 
-						if (PetabytesApi.response.IsSuccessful)
+						if (restResponse.IsSuccessful)
 						{
-							string jsonResponse = PetabytesApi.response.Content;
+							string jsonResponse = restResponse.Content;
 							var responseOBJ = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(jsonResponse, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
 							bool HttpStatus = responseOBJ["success"] is JsonElement jsonSuccess && jsonSuccess.GetBoolean();
@@ -174,7 +174,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 						}
 						else
 						{
-							string jsonResponse = PetabytesApi.response.Content;
+							string jsonResponse = restResponse.Content;
 
 							var responseOBJ = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(jsonResponse, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
@@ -275,19 +275,19 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 						string jsonParsed = JsonConvert.SerializeObject(root);
 						hashedString = Cyrivel.Core.V2.Helpers.UtilitiesHelper.ComputeMD5Hash(ApiKey + root.Orders.FirstOrDefault().RefNo);
 
-						restRequest = new RestRequest(BaseUrI + UpdateDisposalEndPoint + "?format=json", Method.Post)
+						var restRequest = new RestRequest(BaseUrI + UpdateDisposalEndPoint + "?format=json", Method.Post)
 							.AddJsonBody(jsonParsed);
 
-						restClientOptions = new RestClientOptions(BaseUrI)
+						var restClientOptions = new RestClientOptions(BaseUrI)
 						{
 							MaxTimeout = 180000,
 							Authenticator = new JwtAuthenticator(hashedString)
 						};
 
-						restClient = new RestClient(restClientOptions);
+						var restClient = new RestClient(restClientOptions);
 						restClient.AddDefaultHeader("sign", hashedString);
 
-						PetabytesApi.response = await PetabytesApi.restClient.ExecuteAsync(PetabytesApi.restRequest);
+						var restResponse = await restClient.ExecuteAsync(restRequest);
 
 						string RequestType = "Outgoing";
 						string RequestBy = "Cyrivel";
@@ -305,9 +305,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 							RequestBody = jsonParsed
 						};
 
-						if (PetabytesApi.response.IsSuccessful)
+						if (restResponse.IsSuccessful)
 						{
-							string jsonResponse = PetabytesApi.response.Content;
+							string jsonResponse = restResponse.Content;
 							var responseOBJ = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(jsonResponse, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
 							bool HttpStatus = responseOBJ["success"] is JsonElement jsonSuccess && jsonSuccess.GetBoolean();
@@ -367,7 +367,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 						}
 						else
 						{
-							string jsonResponse = PetabytesApi.response.Content;
+							string jsonResponse = restResponse.Content;
 
 							var responseOBJ = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(jsonResponse, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
