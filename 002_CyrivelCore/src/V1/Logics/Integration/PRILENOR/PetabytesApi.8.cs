@@ -75,20 +75,20 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                         // empty, FirstOrDefault returns null, and the exception is reported
                         // through the catch below.
                         var signOrderContent = UtilitiesHelper.ComputeMD5Hash(ApiKey + postBody.Orders.FirstOrDefault().RefNo);
-                        restRequest = new RestRequest($"{BaseUrI}{UpdateWriteOffEndPoint}?format=json", Method.Post);
+                        var restRequest = new RestRequest($"{BaseUrI}{UpdateWriteOffEndPoint}?format=json", Method.Post);
                         restRequest.AddJsonBody(body);
                         // The client and options are rebuilt on every call; MaxTimeout is in
                         // milliseconds, so 180000 is three minutes.
-                        restClientOptions = new RestClientOptions(BaseUrI)
+                        var restClientOptions = new RestClientOptions(BaseUrI)
                         {
                             MaxTimeout = 180000,
                             Authenticator = new JwtAuthenticator(signOrderContent)
                         };
-                        restClient = new RestClient(restClientOptions);
+                        var restClient = new RestClient(restClientOptions);
                         // The same MD5 value is sent both as the JWT bearer token and as the
                         // "sign" header.
                         restClient.AddDefaultHeader("sign", signOrderContent);
-                        response = await restClient.ExecuteAsync(restRequest);
+                        var response = await restClient.ExecuteAsync(restRequest);
 
                         string method = "Outgoing";
                         string environment = "Cyrivel";
