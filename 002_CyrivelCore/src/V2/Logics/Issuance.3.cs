@@ -269,7 +269,7 @@ namespace Cyrivel.Core.V2.Logics
                         .GroupBy(m => new { binid = m.BinId, master = m.ItemMasterId })
                         .Select(s => new SummaryModel
                         {
-                            Bin = s.FirstOrDefault().a_bin,
+                            Bin = bin.FirstOrDefault(b => b.BinId == s.Key.binid),
                             ItemMasterId = s.FirstOrDefault().ItemMasterId,
                             TotalQty = s.Sum(a => a.Qty) * -1
                         }).ToList()
