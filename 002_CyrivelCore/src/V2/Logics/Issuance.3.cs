@@ -74,10 +74,11 @@ namespace Cyrivel.Core.V2.Logics
                         // Each joined row carries exactly one picking detail and one serial, so
                         // Single() unwraps the row. Grouping by id then merges rows that repeat
                         // the same picking detail or serial across several delivery order serials.
+                        // Only picked serials are kept, so unpicked ones are not issued or deducted.
                         model.a_picking_detail = b.Select(c => c.a_picking_detail.Single()).ToList().GroupBy(d => d.PickingDetailId).Select(e =>
                             {
                                 var add = e.First();
-                                add.a_picking_serial = e.Select(g => g.a_picking_serial.Single()).ToList().GroupBy(h => h.PickingSerialId).Select(i => i.First()).ToList();
+                                add.a_picking_serial = e.Select(g => g.a_picking_serial.Single()).Where(g => g.IsPicked).ToList().GroupBy(h => h.PickingSerialId).Select(i => i.First()).ToList();
                                 return add;
                             }).ToList();
                         return model;
