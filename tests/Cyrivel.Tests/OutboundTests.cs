@@ -427,5 +427,71 @@ namespace Cyrivel.Tests
             Assert.Equal("SKU does not have enough qty for Ecomm", (string)picked["message"]);
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_picking_serial ps JOIN a_picking_detail pd ON pd.PickingDetailId = ps.PickingDetailId WHERE pd.PickingId = @picking", new { picking }));
         }
+        [Fact]
+        public async Task Issuing_an_order_line_serial_by_serial_adds_up_its_issued_quantity_and_completes_the_order()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long binId = Bin(Unique("STG"), warehouseId, picking: true);
+            long orderId = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("SO"), IsActive = 1, IsReserved = 1, IsPicked = 1, CreatedBy = 1 });
+            long orderDetailId = Insert("a_order_detail", new { OrderId = orderId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReservedQty = 2, PickedQty = 2, IsActive = 1, CreatedBy = 1 });
+            long pickingId = Insert("a_picking", new { WarehouseId = warehouseId, OrderId = orderId, RefNo = Unique("PK"), IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+            long pickingDetailId = Insert("a_picking_detail", new { PickingId = pickingId, OrderDetailId = orderDetailId, Qty = 2, PickedQty = 2, IsActive = 1, CreatedBy = 1 });
+            long deliveryOrderId = Insert("a_delivery_order", new { OrderId = orderId, DeliveryRefNo = Unique("DO"), IsActive = 1, CreatedBy = 1 });
+            long deliveryDetailId = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrderId, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2 });
+            var deliverySerialIds = Enumerable.Range(0, 2).Select(_ =>
+            {
+                long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = binId, Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, CreatedBy = 1 });
+                long pickingSerialId = Insert("a_picking_serial", new { PickingDetailId = pickingDetailId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+                return Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = deliveryDetailId, PickingSerialId = pickingSerialId, ItemSerialId = serialId });
+            }).ToList();
+            HttpClient client = await LoginAsync();
+
+            foreach (long deliverySerialId in deliverySerialIds)
+            {
+                JObject issued = await CallAsync(client, HttpMethod.Post, "/api/v2/Issuance/UpdateDeliveryOrderBySerialsOld", new { ItemSerialList = new[] { new { DeliveryOrderSerialId = deliverySerialId } } });
+                Assert.True((bool)issued["success"], issued.ToString());
+            }
+
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail d ON d.PickingId = p.PickingId WHERE p.PickingId = @pickingId AND p.IsIssued = 1 AND d.IssuedQty = 2", new { pickingId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.OrderId = @orderId AND o.IsIssued = 1 AND d.IssuedQty = 2", new { orderId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order WHERE DeliveryOrderId = @deliveryOrderId AND IsIssued = 1", new { deliveryOrderId }));
+        }
+        [Fact]
+        public async Task Handheld_issuance_refuses_a_cancelled_delivery_order_and_issues_nothing()
+        {
+            var (serial, warehouseId, serialId, orderId, pickingId, deliveryOrderId, deliveryOrderSerialId) = PickedSerialOnDeliveryOrder();
+            Scalar("UPDATE a_delivery_order SET IsCancelled = 1 WHERE DeliveryOrderId = @deliveryOrderId", new { deliveryOrderId });
+            HttpClient client = await LoginAsync();
+
+            JObject issued = await CallAsync(client, HttpMethod.Post, "/api/v2/hht/Issuance/UpdateIssuance", new
+            {
+                WarehouseId = warehouseId,
+                IssuanceId = deliveryOrderId,
+                Details = new[] { new { OrderSerialList = new[] { new { ItemSerialId = serialId, OrderSerialId = deliveryOrderSerialId, IsScan = true } } } }
+            });
+
+            Assert.False((bool)issued["success"], issued.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsIssued = 1", new { serialId }));
+        }
+        [Fact]
+        public async Task Truck_loading_a_pallet_twice_records_its_child_serial_leaving_stock_once()
+        {
+            var (serial, warehouseId, childId, orderId, pickingId, deliveryOrderId, deliveryOrderSerialId) = PickedSerialOnDeliveryOrder();
+            long palletId = Insert("a_item_serial", new { Serial = Unique("PLT"), ItemMasterId = Scalar("SELECT ItemMasterId FROM a_item_serial WHERE ItemSerialId = @childId", new { childId }), BinId = Scalar("SELECT BinId FROM a_item_serial WHERE ItemSerialId = @childId", new { childId }), Qty = 1, IsActive = 1, IsReceived = 1, HasChild = 1, CreatedBy = 1 });
+            Scalar("UPDATE a_item_serial SET ParentSerialId = @palletId WHERE ItemSerialId = @childId", new { palletId, childId });
+            long vehicleId = Insert("a_vehicle", new { CompanyId, Code = Unique("VH"), IsActive = 1, CreatedBy = 1 });
+            Insert("a_delivery_order_vehicle", new { DeliveryOrderId = deliveryOrderId, VehicleId = vehicleId, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            foreach (int _ in Enumerable.Range(0, 2))
+            {
+                JObject loaded = await CallAsync(client, HttpMethod.Post, "/api/v2/aps/Issuance/UpdateTruckLoading", new { SerialIdDetails = new[] { palletId }, VehicleId = vehicleId, WarehouseId = warehouseId });
+                Assert.True((bool)loaded["success"], loaded.ToString());
+            }
+
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran_detail WHERE ItemSerialId = @childId", new { childId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order WHERE DeliveryOrderId = @deliveryOrderId AND IsIssued = 1", new { deliveryOrderId }));
+        }
     }
 }
