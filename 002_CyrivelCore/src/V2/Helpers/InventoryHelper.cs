@@ -23,7 +23,7 @@ namespace Cyrivel.Core.V2.Helpers
                 var current_date = DateTime.Today;
                 // DateTime.Today is midnight local time, so every call on the same day finds the
                 // same row.
-                var exist = DB.a_stat.FirstOrDefault(s => s.CompanyId == CompanyId && s.Date == current_date && s.Type == TranType);
+                var exist = DB.a_stat.FirstOrDefault(s => s.CompanyId == CompanyId && s.Date == current_date && s.Type == TranType && s.WarehouseId == null && s.ZoneId == null && s.BinId == null);
                 if (exist != null)
                 {
                     exist.Count = exist.Count + Count;
@@ -323,7 +323,7 @@ namespace Cyrivel.Core.V2.Helpers
                     summaryLog = new a_item_master_summary_log
                     {
                         ItemMasterSummaryId = exist.ItemMasterSummaryId,
-                        Date = DateTime.Now,
+                        Date = current_date,
                         IsActive = true,
                         CreatedDate = DateTime.Now
                     };
