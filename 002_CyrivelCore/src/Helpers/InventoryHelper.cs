@@ -29,7 +29,7 @@ namespace Cyrivel.Core.Helpers
                 // midnight starts a new row.
                 var current_date = DateTime.Today;
 
-                var exist = entity.a_stat.FirstOrDefault(s => s.CompanyId == CompanyId && s.Date == current_date && s.Type == TranType);
+                var exist = entity.a_stat.FirstOrDefault(s => s.CompanyId == CompanyId && s.Date == current_date && s.Type == TranType && s.WarehouseId == null && s.ZoneId == null && s.BinId == null);
 
                 if (exist != null)
                 {
@@ -346,7 +346,7 @@ namespace Cyrivel.Core.Helpers
                     summary_log = new a_item_master_summary_log
                     {
                         ItemMasterSummaryId = exist.ItemMasterSummaryId,
-                        Date = DateTime.Now,
+                        Date = current_date,
 
                         IsActive = true,
                         CreatedDate = DateTime.Now
