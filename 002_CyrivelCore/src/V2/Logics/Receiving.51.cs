@@ -307,7 +307,7 @@ namespace Cyrivel.Core.V2.Logics
                             BinDetailSimple receivingStagingBin = await connection.QueryFirstOrDefaultAsync<BinDetailSimple>(receivingStagingBinQuery, new { WarehouseId = requestBody.WarehouseId })
                                 .ConfigureAwait(false);
                             // BinId <= 0 is treated as no staging bin being set up.
-                            if (receivingStagingBin.BinId <= 0)
+                            if (receivingStagingBin == null || receivingStagingBin.BinId <= 0)
                             {
                                 resp.Success = false;
                                 resp.Message = "No receiving staging bin setup for this location";
