@@ -276,5 +276,25 @@ namespace Cyrivel.Tests
             Assert.True((bool)updated["responseDetail"][0]["success"], updated.ToString());
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsActive = 1", new { serialId }));
         }
+
+        [Fact]
+        public async Task Bin_check_counts_the_weight_of_a_bin_summary_once_whatever_the_pallets_in_the_bin()
+        {
+            string bin = Unique("BIN");
+            long binId = Bin(bin);
+            long binType = Insert("a_bin_type", new { Code = bin, Description = bin, MaxWeight = 100, IsActive = 1, CreatedBy = 1 });
+            Scalar("UPDATE a_bin SET BinTypeId = @binType WHERE BinId = @binId", new { binType, binId });
+            var sku = Sku(Unique("SKU"));
+            long uom = Insert("a_item_uom", new { CompanyId, ItemMasterId = sku.Item, Code = "BOX", Description = "BOX", Multiplier = 1, Weight = 2, IsActive = 1, CreatedBy = 1 });
+            Insert("a_bin_summary", new { BinId = binId, ItemMasterId = sku.Item, ItemUomId = uom, Count = 3, IsActive = 1 });
+            foreach (string pallet in new[] { Unique("PL"), Unique("PL") })
+                Insert("a_item_serial", new { Serial = pallet, EncodedEPC = pallet, BinId = binId, Qty = 1, IsPallet = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject checkedBin = await CallAsync(client, HttpMethod.Get, $"/api/v2/hht/General/CheckBin?WarehouseId={WarehouseId}&Code={bin}");
+
+            Assert.True((bool)checkedBin["success"], checkedBin.ToString());
+            Assert.Equal(6m, (decimal)checkedBin["bins"][0]["currentWeight"]);
+        }
     }
 }
