@@ -707,6 +707,7 @@ namespace Cyrivel.Tests
 
             JObject unknown = await CallAsync(client, HttpMethod.Post, "/api/v2/obrinor/Outbound/PostValidTransaction", new { UserId = 1, SerialList = new[] { int.MaxValue } });
             Assert.False((bool)unknown["success"]);
+            Assert.False(string.IsNullOrEmpty((string)unknown["message"]), unknown.ToString());
 
             JObject issued = await CallAsync(client, HttpMethod.Post, "/api/v2/obrinor/Outbound/PostValidTransaction", new { UserId = 1, SerialList = new[] { serialId } });
             Assert.True((bool)issued["success"], issued.ToString());
