@@ -371,6 +371,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                                     {
                                         transaction.Rollback();
                                         logger.ExceptionLog(compId, "TransactionRollback", ex);
+                                        throw;
                                     }
                                 }
                             }
