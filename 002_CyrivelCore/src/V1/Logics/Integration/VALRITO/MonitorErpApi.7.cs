@@ -73,10 +73,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                         return response;
                     }
 
-                    // Add throws if two purchase-order rows carry the same PartId. That exception
-                    // is caught and reported as a failure, so each part is expected on only one
-                    // row here.
-                    partLocationIdList.Add(partId.Value, valritoPartLocationId.Value);
+                    // Keyed by part. Purchase-order rows that share a part share one entry.
+                    partLocationIdList[partId.Value] = valritoPartLocationId.Value;
                 }
 
                 // Mapping to Monitor's object format
