@@ -285,10 +285,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 
                 var dapperOrderDetail = new List<a_order_detail>();
 
-                // Max throws on an empty sequence, so this assumes the order already has at least
-                // one detail. Inactive rows count too, so a new line number never reuses a
-                // deactivated line's number.
-                var lastLineNo = existOrder.a_order_detail.Max(s => s.LineNo);
+                // An order with no detail yet starts from 0. Inactive rows count too, so a new
+                // line number never reuses a deactivated line's number.
+                var lastLineNo = existOrder.a_order_detail.Select(s => s.LineNo).DefaultIfEmpty(0).Max();
                 foreach (var i in monitorCustomerOrder.Rows)
                 {
                     var customerOrderDetail = i;
