@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Cyrivel.Core.V1.Logics.Integration.Lannedor;
@@ -59,6 +60,92 @@ namespace Cyrivel.Tests
                 Assert.Equal(2L, Count(@"SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId
                     WHERE r.ReceivingRefNo = @poNo AND r.WarehouseId = @warehouseId AND ((d.LineNo = 1 AND d.Qty = 4) OR (d.LineNo = 2 AND d.Qty = 5))", new { poNo, warehouseId }));
                 Assert.Equal("2", Scalar("SELECT StringValue FROM a_system_parameter WHERE CompanyId = @CompanyId AND Name = 'LannedorLastEntityChangeLogId'", new { CompanyId }));
+            }
+            finally
+            {
+                LannedorMonitorErpApi.Port = port;
+            }
+        }
+
+        [Fact]
+        public async Task Sync_orders_adds_the_purchase_order_rows_to_its_receiving_that_had_no_lines_yet()
+        {
+            var random = new Random();
+            long warehouseKey = random.Next(1000000, int.MaxValue), purchaseId = random.Next(1000000, int.MaxValue), vendorKey = random.Next(1000000, int.MaxValue);
+            string poNo = Unique("PO"), sku = Unique("SKU");
+            long warehouseId = Warehouse(Unique("WH"));
+            Scalar("UPDATE a_warehouse SET IntegrationKey = @warehouseKey WHERE WarehouseId = @warehouseId", new { warehouseKey, warehouseId });
+            Sku(sku);
+            Insert("a_vendor", new { CompanyId, Code = Unique("V"), Description = "vendor", IsActive = 1, CreatedBy = 1, IntegrationKey = vendorKey });
+            bool withRows = false;
+            HttpClient client = await LoginAsync();
+            using var monitor = new Recorder(call =>
+            {
+                string path = call.Target.Split('?')[0];
+                if (path.EndsWith("/login"))
+                    return (200, "{}", "X-Monitor-SessionId: test-session\r\n");
+                object answer = path.EndsWith("/EntityChangeLogs") ? new object[] { new { Id = 2, EntityTypeId = "3a8dd78d-902d-4e50-8de6-c0aee4ce582e", EntityId = purchaseId } }
+                    : path.EndsWith("/PurchaseOrders/" + purchaseId) ? new { Id = purchaseId, OrderNumber = poNo, OrderType = new { Description = "RFID Order" }, Status = 1, WarehouseId = warehouseKey, OrderDate = DateTimeOffset.Now, BusinessContactId = vendorKey, OurReferenceName = "CTN" }
+                    : path.EndsWith("/PurchaseOrderRows") ? (withRows ? new object[] { new { Id = purchaseId + 1, OrderRowType = 1, OrderedQuantity = 4, Status = 1, RowStatus = 1, ConversionFactor = 1, Part = new { PartNumber = sku }, Unit = new { Code = "PCS", Description = "PCS" } } } : new object[0])
+                    : null;
+                return answer == null ? (404, "{}", "") : (200, JsonConvert.SerializeObject(answer), "");
+            });
+            string port = LannedorMonitorErpApi.Port;
+            LannedorMonitorErpApi.Port = monitor.Port.ToString();
+            try
+            {
+                await CallAsync(client, HttpMethod.Post, "/api/v1/lannedor/Sync/sync-orders");
+                long receiving = Convert.ToInt64(Scalar("SELECT ReceivingId FROM a_receiving WHERE ReceivingRefNo = @poNo AND IntegrationKey = @purchaseId", new { poNo, purchaseId }));
+                Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_receiving_detail WHERE ReceivingId = @receiving", new { receiving }));
+
+                withRows = true;
+                await CallAsync(client, HttpMethod.Post, "/api/v1/lannedor/Sync/sync-orders");
+
+                Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_detail WHERE ReceivingId = @receiving AND LineNo = 1 AND Qty = 4 AND IntegrationKey = @key", new { receiving, key = purchaseId + 1 }));
+            }
+            finally
+            {
+                LannedorMonitorErpApi.Port = port;
+            }
+        }
+
+        [Fact]
+        public async Task Post_adjustment_withdraws_only_active_serials_and_keeps_the_part_the_erp_accepted_posted_when_it_rejects_the_next()
+        {
+            var random = new Random();
+            long warehouseKey = random.Next(1000000, int.MaxValue), partA = random.Next(1000000, int.MaxValue), partB = random.Next(1000000, int.MaxValue);
+            long warehouseId = Warehouse(Unique("WH")), bin = Bin(Unique("B"), warehouseId);
+            Scalar("UPDATE a_warehouse SET IntegrationKey = @warehouseKey WHERE WarehouseId = @warehouseId", new { warehouseKey, warehouseId });
+            var skuA = Sku(Unique("SKU"));
+            var skuB = Sku(Unique("SKU"));
+            Scalar("UPDATE a_item_master SET IntegrationKey = IF(ItemMasterId = @a, @partA, @partB) WHERE ItemMasterId IN (@a, @b)", new { a = skuA.Item, b = skuB.Item, partA, partB });
+            long type = Insert("a_adjustment_type", new { Code = Unique("AT"), Description = "out", IsAdjustIn = 0, IsActive = 1, CreatedBy = 1, IntegrationKey = 5 });
+            long adjustment = Insert("a_adjustment", new { WarehouseId = warehouseId, AdjustmentTypeId = type, RefNo = Unique("ADJ"), IsActive = 1, IsApproved = 1, CreatedBy = 1 });
+            long postedA = Insert("a_adjustment_serial", new { AdjustmentId = adjustment, LineNo = 1, ItemSerialId = Serial(Unique("S"), skuA, bin), QtyToAdjust = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_adjustment_serial", new { AdjustmentId = adjustment, LineNo = 2, ItemSerialId = Serial(Unique("S"), skuA, bin), QtyToAdjust = 1, IsActive = 0, CreatedBy = 1 });
+            Insert("a_adjustment_serial", new { AdjustmentId = adjustment, LineNo = 3, ItemSerialId = Serial(Unique("S"), skuB, bin), QtyToAdjust = 1, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+            using var monitor = new Recorder(call =>
+            {
+                string path = call.Target.Split('?')[0];
+                if (path.EndsWith("/login"))
+                    return (200, "{}", "X-Monitor-SessionId: test-session\r\n");
+                if (path.EndsWith("/PartLocations"))
+                    return (200, JsonConvert.SerializeObject(new[] { new { Id = 7, WarehouseId = warehouseKey, Name = "L", Balance = 100 } }), "");
+                if (path.EndsWith("/UnplannedWithdrawal"))
+                    return (long)JObject.Parse(call.Body)["PartId"] == partB ? (400, "{\"Message\":\"rejected\"}", "") : (200, "{}", "");
+                return (404, "{}", "");
+            });
+            string port = LannedorMonitorErpApi.Port;
+            LannedorMonitorErpApi.Port = monitor.Port.ToString();
+            try
+            {
+                HttpResponseMessage answer = await client.PostAsync("/api/v1/lannedor/Sync/post-adjustment?id=" + adjustment, null);
+
+                Assert.Equal(400, (int)answer.StatusCode);
+                var sentA = monitor.Calls.Where(c => c.Target.Contains("/UnplannedWithdrawal")).Select(c => JObject.Parse(c.Body)).Single(b => (long)b["PartId"] == partA);
+                Assert.Equal(1m, (decimal)sentA["Quantity"]);
+                Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_adjustment_serial WHERE AdjustmentSerialId = @postedA AND IsPosted", new { postedA }));
             }
             finally
             {
