@@ -1074,5 +1074,23 @@ namespace Cyrivel.Tests
             Assert.True((bool)converted["success"], converted.ToString());
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_adjustment_serial WHERE ItemSerialId = @ecommId AND OriginalQty = 10 AND NewQty = 7 AND QtyToAdjust = 3", new { ecommId }));
         }
+
+        [Fact]
+        public async Task Valrito_decom_serials_issues_the_serial_on_an_order_whose_picking_and_delivery_order_carry_its_id()
+        {
+            Grant("KanbanLending", "Transfer");
+            if (Scalar("SELECT SystemParameterId FROM a_system_parameter WHERE CompanyId = @CompanyId AND Name = 'SalesOrderNumberFormat'", new { CompanyId }) == null)
+                Insert("a_system_parameter", new { CompanyId, Name = "SalesOrderNumberFormat", Type = 2, StringValue = "yyMMcccc" });
+            long warehouseId = Warehouse(Unique("WH"));
+            long serial = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN"), warehouseId));
+
+            JObject answer = await CallAsync(await LoginAsync(), HttpMethod.Post, "/api/v2/valrito/Picking/DecomSerials", new { Warehouse = new { WarehouseId = warehouseId }, ItemSerialList = new[] { new { ItemSerialId = serial } } });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking_serial ps JOIN a_picking_detail pd ON pd.PickingDetailId = ps.PickingDetailId JOIN a_picking p ON p.PickingId = pd.PickingId
+                JOIN a_delivery_order_serial ds ON ds.PickingSerialId = ps.PickingSerialId JOIN a_delivery_order_detail dd ON dd.DeliveryOrderDetailId = ds.DeliveryOrderDetailId
+                JOIN a_delivery_order d ON d.DeliveryOrderId = dd.DeliveryOrderId JOIN a_order o ON o.OrderId = p.OrderId AND o.OrderId = d.OrderId
+                WHERE ps.ItemSerialId = @serial AND p.WarehouseId = @warehouseId", new { serial, warehouseId }));
+        }
     }
 }
