@@ -152,5 +152,55 @@ namespace Cyrivel.Tests
                 LannedorMonitorErpApi.Port = port;
             }
         }
+
+        [Fact]
+        public async Task Post_report_deliveries_draws_two_order_rows_of_one_part_from_what_is_left_at_each_location()
+        {
+            var random = new Random();
+            long warehouseKey = random.Next(1000000, int.MaxValue), part = random.Next(1000000, int.MaxValue);
+            long warehouseId = Warehouse(Unique("WH")), bin = Bin(Unique("B"), warehouseId);
+            Scalar("UPDATE a_warehouse SET IntegrationKey = @warehouseKey WHERE WarehouseId = @warehouseId", new { warehouseKey, warehouseId });
+            var sku = Sku(Unique("SKU"));
+            Scalar("UPDATE a_item_master SET IntegrationKey = @part WHERE ItemMasterId = @item", new { part, item = sku.Item });
+            string deliveryNo = Unique("DO");
+            long order = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("SO"), IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+            long picking = Insert("a_picking", new { WarehouseId = warehouseId, OrderId = order, RefNo = Unique("PK"), IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+            long delivery = Insert("a_delivery_order", new { OrderId = order, DeliveryRefNo = deliveryNo, DeliveredDate = DateTime.Now, IsActive = 1, CreatedBy = 1 });
+            for (int row = 1; row <= 2; row++)
+            {
+                long orderDetail = Insert("a_order_detail", new { OrderId = order, LineNo = row, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, PickedQty = 2, IsActive = 1, CreatedBy = 1, IntegrationKey = part + row });
+                long pickingDetail = Insert("a_picking_detail", new { PickingId = picking, OrderDetailId = orderDetail, Qty = 2, PickedQty = 2, IsActive = 1, CreatedBy = 1 });
+                long deliveryDetail = Insert("a_delivery_order_detail", new { DeliveryOrderId = delivery, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2 });
+                long serial = Serial(Unique("S"), sku, bin);
+                long pickingSerial = Insert("a_picking_serial", new { PickingDetailId = pickingDetail, ItemSerialId = serial, Qty = 2, IsActive = 1, IsPicked = 1, CreatedBy = 1 });
+                Insert("a_delivery_order_serial", new { DeliveryOrderDetailId = deliveryDetail, PickingSerialId = pickingSerial, ItemSerialId = serial });
+            }
+            HttpClient client = await LoginAsync();
+            using var monitor = new Recorder(call =>
+            {
+                string path = call.Target.Split('?')[0];
+                if (path.EndsWith("/login"))
+                    return (200, "{}", "X-Monitor-SessionId: test-session\r\n");
+                if (path.EndsWith("/PartLocations"))
+                    return (200, JsonConvert.SerializeObject(new[] { new { Id = 1, Balance = 3 }, new { Id = 2, Balance = 5 } }), "");
+                if (path.EndsWith("/ReportDeliveries"))
+                    return (200, "{\"CustomerOrderInvoiceIds\":[0]}", "");
+                return (404, "{}", "");
+            });
+            string port = LannedorMonitorErpApi.Port;
+            LannedorMonitorErpApi.Port = monitor.Port.ToString();
+            try
+            {
+                await CallAsync(client, HttpMethod.Post, "/api/v1/lannedor/Sync/post-report-deliveries", new { RefNo = deliveryNo });
+
+                var locations = JObject.Parse(monitor.Calls.Single(c => c.Target.Contains("/ReportDeliveries")).Body)["Rows"].SelectMany(r => r["Locations"]).ToList();
+                Assert.Equal(3m, locations.Where(l => (long)l["PartLocationId"] == 1).Sum(l => (decimal)l["Quantity"]));
+                Assert.Equal(1m, locations.Where(l => (long)l["PartLocationId"] == 2).Sum(l => (decimal)l["Quantity"]));
+            }
+            finally
+            {
+                LannedorMonitorErpApi.Port = port;
+            }
+        }
     }
 }
