@@ -749,7 +749,7 @@ namespace Cyrivel.Core.V2.Logics
                     #region Save Summary
                     if (summaries.Count > 0)
                     {
-                        InventoryHelper.UpdateSummary2(summaries, compId);
+                        InventoryHelper.UpdateSummary2(summaries, compId, conn);
                     }
                     #endregion
 
