@@ -172,5 +172,29 @@ namespace Cyrivel.Tests
             Assert.Equal("Serials not found", (string)refused["message"]);
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_picking WHERE RefNo = @orderNo", new { orderNo }));
         }
+
+        [Fact]
+        public async Task LorveDex_transfer_picking_of_an_existing_serial_writes_its_picking_and_takes_it_out_of_its_own_bin()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("STG"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long sourceBin = Bin(Unique("BIN"), warehouseId);
+            long serialId = Serial(Unique("SN"), sku, sourceBin);
+            string orderNo = Unique("TO");
+            HttpClient client = await LoginAsync();
+
+            JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/Picking/CreateLorveDexTransferPicking", new
+            {
+                OrderNo = orderNo,
+                Warehouse = new { WarehouseId = warehouseId },
+                ItemSerialList = new[] { new { ItemSerialId = serialId, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 } }
+            });
+
+            Assert.True((bool)picked["success"], picked.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_picking p JOIN a_picking_detail d ON d.PickingId = p.PickingId JOIN a_picking_serial s ON s.PickingDetailId = d.PickingDetailId
+                WHERE p.RefNo = @orderNo AND s.ItemSerialId = @serialId", new { orderNo, serialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId WHERE d.ItemSerialId = @serialId AND t.OriginBinId = @sourceBin", new { serialId, sourceBin }));
+        }
     }
 }
