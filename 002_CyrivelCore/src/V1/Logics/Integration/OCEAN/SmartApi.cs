@@ -36,8 +36,6 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
         public static string ApiKey;
         public static RestClientOptions restClientOptions;
         public static RestClient restClient;
-        public static RestRequest restRequest;
-        public static RestResponse response;
 
         public static async Task<JsonResponse> GetSmartEditedSKU(string editDate, int userId, string username, int compId, bool enableDebugMode, LogHelper Logger)
         {

@@ -42,18 +42,6 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
         // Api key to access Petabytes
         public static string ApiKey;
 
-        // Options used to configure the RestClient with basic settings, including base URL and timeout.
-        public static RestClientOptions restClientOptions;
-
-        // Client used to configure the RestClient with robust timeout and error handling settings. a more comprehensive and robust version of the RestClient setup.
-        public static RestClient restClient;
-
-        // RestRequest used to configure the request headers, parameters, and body.
-        public static RestRequest restRequest;
-
-        // Response Json
-        public static RestResponse response;
-
         #endregion
 
         #region Create New Item Master
