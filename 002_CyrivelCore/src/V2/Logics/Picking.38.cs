@@ -75,10 +75,14 @@ namespace Cyrivel.Core.V2.Logics
 
             var result = DataAccess.a_item_serial.Where(connection, x => queries.Contains(x.ItemSerialId)).ToList();
 
+            if (result.Any(r => !pckorder.a_picking_detail.SelectMany(d => d.a_picking_serial).Any(s => s.ItemSerialId == r.ItemSerialId)))
+                throw new ApplicationException("serial not found in picking order");
+
+            var originBinIds = result.ToDictionary(x => x.ItemSerialId, x => x.BinId);
+
             // Each scanned serial is moved to its brand's staging bin and flagged received and
             // picked, and it is detached from any parent serial. The stock-in and stock-out lists
-            // below read BinId after this reassignment, so their OriginBin is already the staging
-            // bin and not the bin the serial was picked from.
+            // below take OriginBin from the bin recorded before this reassignment.
             result.ForEach(x =>
             {
                 x.BinId = StandardHelper.GetStagingLocationByBrand(connection, requestBody.WarehouseId, warehouse.EntityId, x.a_item_master.ItemBrandId, false, false, true).BinId;
@@ -93,9 +97,8 @@ namespace Cyrivel.Core.V2.Logics
 
             DataAccess.a_item_serial.UpdateMany(connection, result);
 
-            // TransactionId looks up the picking serial for each item serial. If the serial is not
-            // on this order, FirstOrDefault returns null and reading PickingSerialId throws, which
-            // stops the whole validation after the serial rows have already been updated.
+            // TransactionId looks up the picking serial for each item serial. Every serial was
+            // checked above to be on this order before the serial rows were updated.
             var stockInList = result.Select(x => new TransactionModel()
             {
                 ItemSerialId = x.ItemSerialId,
@@ -110,7 +113,7 @@ namespace Cyrivel.Core.V2.Logics
 
                 //warehouse location
                 WarehouseId = StandardHelper.GetStagingLocationByBrand(connection, requestBody.WarehouseId, warehouse.EntityId, x.a_item_master.ItemBrandId, true, false, false).a_zone.WarehouseId,
-                OriginBin = x.BinId,
+                OriginBin = originBinIds[x.ItemSerialId],
                 DestinationBin = StandardHelper.GetStagingLocationByBrand(connection, requestBody.WarehouseId, warehouse.EntityId, x.a_item_master.ItemBrandId, true, false, false).BinId,
                 OriginZone = x.a_bin.ZoneId,
                 DestinationZone = StandardHelper.GetStagingLocationByBrand(connection, requestBody.WarehouseId, warehouse.EntityId, x.a_item_master.ItemBrandId, true, false, false).ZoneId,
@@ -154,7 +157,7 @@ namespace Cyrivel.Core.V2.Logics
                 //warehouse location
                 WarehouseId = requestBody.WarehouseId,
 
-                OriginBin = x.BinId,
+                OriginBin = originBinIds[x.ItemSerialId],
                 DestinationBin = receivingStagingBin.BinId,
                 OriginZone = x.a_bin.ZoneId,
                 DestinationZone = receivingStagingBin.ZoneId,
@@ -260,11 +263,9 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         try
                         {
-                            // Serials from the request are paired with database rows by position
-                            // in ItemSerialId order, not by id. Request serials marked Packed are
-                            // excluded from dbLine but still advance i, so a Packed serial in the
-                            // middle of the list shifts the pairing of every later serial.
-                            var itemSerial = dbLine.OrderBy(x => x.ItemSerialId).Skip(i).FirstOrDefault();
+                            // Serials from the request are paired with database rows by
+                            // ItemSerialId. Request serials marked Packed are excluded from dbLine.
+                            var itemSerial = dbLine.FirstOrDefault(x => x.ItemSerialId == serial.ItemSerialInFO.ItemSerialId);
 
                             if (itemSerial != null)
                             {
@@ -311,10 +312,8 @@ namespace Cyrivel.Core.V2.Logics
                                 }).ToList();
 
             // Results are grouped by the detail's SequenceNo, which is returned as
-            // PickingDetailId. Each per-serial Qty is the sum for the whole sequence group, with
-            // OverScannedQty taking the place of Qty wherever it is set, and those sums are then
-            // added again per batch. SerialScanned lists every serial in the sequence, not only
-            // the serials in that batch.
+            // PickingDetailId. Each per-serial Qty is OverScannedQty where it is set, else Qty,
+            // and those are added per batch. SerialScanned lists only the serials in that batch.
             return subquery.GroupBy(x => x.SequenceNo).Select(y => new PickingProcessingJson()
             {
                 PickingDetailId = y.Key,
@@ -322,7 +321,7 @@ namespace Cyrivel.Core.V2.Logics
                 {
                     ItemBatchNo = s.batchno ?? null,
                     ExpiredDate = s.expdate ?? null,
-                    Qty = y.Sum(x=>x.ov.HasValue? (int)x.ov.Value:s.scannedqty),
+                    Qty = s.ov.HasValue ? (int)s.ov.Value : s.scannedqty,
                     OrigBinId = s.origbinid
                 }).GroupBy(x => new { x.ExpiredDate, x.ItemBatchNo }).Select(z => new BatchScannedJsonModel()
                 {
@@ -330,7 +329,7 @@ namespace Cyrivel.Core.V2.Logics
                     ExpiredDate = z.Key.ExpiredDate,
                     Qty = z.Sum(y => y.Qty),
                     OrigBinId = z.FirstOrDefault().OrigBinId,
-                    SerialScanned = y.Select(s => new SerialScannedModel()
+                    SerialScanned = y.Where(s => s.batchno == z.Key.ItemBatchNo && s.expdate == z.Key.ExpiredDate).Select(s => new SerialScannedModel()
                     {
                         ScannedId = 0,
                         ItemSerialId = s.ItemSerialId,
