@@ -56,7 +56,7 @@ namespace Cyrivel.Core.V2.Logics
                 var ItemMasterIds = serials.Select(s => s.ItemMasterId.Value).ToList().Distinct().ToList();
 
                 //update serial
-                db.Execute("update a_item_serial set IsPicked = false where ItemSerialId in @Serial", new { Serial = SerialIds, BinId = bin.BinId });
+                db.Execute("update a_item_serial set IsPicked = false, BinId = @BinId where ItemSerialId in @Serial", new { Serial = SerialIds, BinId = bin.BinId });
 
                 //update picking serial
                 db.Execute("update a_picking_serial set IsPicked = false, IsActive = false, DeactivatedBy = @UserId, " +
