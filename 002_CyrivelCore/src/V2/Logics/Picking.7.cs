@@ -354,23 +354,25 @@ namespace Cyrivel.Core.V2.Logics
                                 .ThenBulkInsert(i => i.a_delivery_order_serial);
                         }
 
-                        // Runs after the method returns and may outlive the using blocks, so it
-                        // shares a connection that can already be disposed, and it sits outside
-                        // the committed scope.
-                        Task.Run(() =>
+                        // Runs on the open connection inside the scope, before the using blocks
+                        // dispose it, so its work is covered by the commit. The log opens its own
+                        // connection, so it is written only once the scope has committed.
                         {
                             //Update transaction
-                            InventoryHelper.UpdateSerialTransactionWithConnAsync(TransactionId, transactions, userId, userName, ipAddress, compId, TransactionType.ReservationPicking, connection);
+                            InventoryHelper.UpdateSerialTransactionWithConnAsync(TransactionId, transactions, userId, userName, ipAddress, compId, TransactionType.ReservationPicking, connection).Wait();
 
                             //Update summary
                             InventoryHelper.UpdateSummary2(summaries, compId, connection);
 
-                            Logger.Log(TransactionType.ReservationPicking.ToString(), logDescription);
-                        });
+                            Transaction.Current.TransactionCompleted += (sender, e) =>
+                            {
+                                if (e.Transaction.TransactionInformation.Status == TransactionStatus.Committed)
+                                    Task.Run(() => Logger.Log(TransactionType.ReservationPicking.ToString(), logDescription));
+                            };
+                        }
                     }
                 }
-                // Commits only if no step threw; the background task's work is not covered by this
-                // commit.
+                // Commits only if no step threw.
                 transaction.Complete();
             }
         }
