@@ -301,7 +301,7 @@ namespace Cyrivel.Core.V2.Logics
                                         new a_delivery_order_detail()
                                         {
                                             ItemMasterId = pckorder.a_picking_detail.FirstOrDefault(x => x.PickingDetailId == detail.Key).a_order_detail.ItemMasterId,
-                                            Qty = detail.Count(),
+                                            Qty = detail.Sum(x => x.Qty),
                                             SyncUpdatedDate = DateTime.Now,
                                             a_delivery_order_serial = detail.Select(x => new a_delivery_order_serial()
                                             {
@@ -347,12 +347,15 @@ namespace Cyrivel.Core.V2.Logics
 
                         // The transactions, summaries and log lines must all be gathered before
                         // this point, because this block reads the lists as they stand.
-                        Task.Run(() =>
+                        Helpers.InventoryHelper.UpdateSerialTransactionWithConnAsync(TransactionId, transactions, userId, userName, ipAddress, compId, TransactionType.IssueDO, conn).GetAwaiter().GetResult();
+                        Helpers.InventoryHelper.UpdateSummary2(summaries, compId, conn);
+                        // The log opens its own connection, so it is written only once the scope
+                        // has committed.
+                        Transaction.Current.TransactionCompleted += (sender, e) =>
                         {
-                            Helpers.InventoryHelper.UpdateSerialTransactionWithConnAsync(TransactionId, transactions, userId, userName, ipAddress, compId, TransactionType.IssueDO, conn);
-                            Helpers.InventoryHelper.UpdateSummary2(summaries, compId, conn);
-                            Logger.Log(TransactionType.IssueDO.ToString(), logDescription);
-                        });
+                            if (e.Transaction.TransactionInformation.Status == TransactionStatus.Committed)
+                                Task.Run(() => Logger.Log(TransactionType.IssueDO.ToString(), logDescription));
+                        };
                     }
                 }
 
