@@ -195,7 +195,7 @@ namespace Cyrivel.Core.V2.Logics
                 });
 
 
-                if (itemSerials != null)
+                if (itemSerials != null && itemSerials.Count > 0)
                 {
                     var jsonSerials = pickingList.ItemSerialList.ToList();
 
@@ -359,7 +359,7 @@ namespace Cyrivel.Core.V2.Logics
 
                     foreach (var dtl in deliveryorderDtls)
                     {
-                        dtl.a_delivery_order_serial = deliveryorderSerials.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail.ItemMasterId == dtl.ItemMasterId).ToList();
+                        dtl.a_delivery_order_serial = deliveryorderSerials.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail == orderDtls[deliveryorderDtls.IndexOf(dtl)]).ToList();
                     }
 
                     deliveryorder1.a_delivery_order_detail = deliveryorderDtls.ToList();
@@ -387,7 +387,7 @@ namespace Cyrivel.Core.V2.Logics
                         IsPickingSerial = true,
                         TransactionType = TransactionType.Picking,
                         WarehouseId = y.a_bin.a_zone.WarehouseId,
-                        OriginBin = y.BinId,
+                        OriginBin = y.a_bin.BinId,
                         DestinationBin = issuanceStagingBin.BinId,
                         OriginZone = y.a_bin.ZoneId,
                         DestinationZone = issuanceStagingBin.ZoneId,
@@ -409,7 +409,7 @@ namespace Cyrivel.Core.V2.Logics
                     summaries = itemSerials.GroupBy(x => new
                     {
                         x.ItemMasterId,
-                        x.BinId
+                        x.a_bin.BinId
                     }).Select(y => new SummaryModel
                     {
                         Bin = y.FirstOrDefault().a_bin,
