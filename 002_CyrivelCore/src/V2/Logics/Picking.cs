@@ -22,7 +22,7 @@ namespace Cyrivel.Core.V2.Logics
                 // The flags are checked in order: IsPack wins over UnPick, and IsTransfer only
                 // filters the last branch, the orders still to pick.
                 if (IsPack) sql = "select * from a_picking a inner join a_order b on a.orderid = b.orderid where a.isactive and a.ispicked and !a.isclosed and !a.isissued and !a.iscancelled and a.warehouseid = @warehouseid";
-                else if (UnPick) sql = "select * from a_picking a inner join a_order b on a.orderid = b.orderid inner join a_picking_detail c on a.pickingid = c.pickingid where !a.isissueddo and !a.isclosed and !a.isissued and !a.iscancelled and a.warehouseid = @warehouseid and c.pickedqty - c.IssuedQty > 0";
+                else if (UnPick) sql = "select * from a_picking a inner join a_order b on a.orderid = b.orderid where !a.isissueddo and !a.isclosed and !a.isissued and !a.iscancelled and a.warehouseid = @warehouseid and exists (select 1 from a_picking_detail c where c.pickingid = a.pickingid and c.pickedqty - c.IssuedQty > 0)";
                 else sql = "select * from a_picking a inner join a_order b on a.orderid = b.orderid where a.isactive and !a.ispicked and !a.isclosed and !a.isissued and !a.iscancelled and a.warehouseid = @warehouseid and b.istransfer = @IsTransfer";
                 // Columns from OrderId onward are mapped to a_order and attached to the header.
                 // Dapper opens the connection if it is closed and the using block disposes it.
@@ -141,7 +141,7 @@ namespace Cyrivel.Core.V2.Logics
                             // a_picking_detail.a_order_detail is not set by this query.
                             header.a_item_serial = itemserial; header.a_picking_detail = pckdetail; itemserial.a_item_master = itemmaster; itemserial.a_item_uom = itemuom;
                             return header;
-                        }, new { Orders = pickingId }, splitOn : "PickingSerialId, PickingDetailId, ItemSerialId, ItemMasterId, ItemUomId").ToList();
+                        }, new { Orders = pickingId }, splitOn : "PickingDetailId, ItemSerialId, ItemMasterId, ItemUomId").ToList();
             }
         }
     }
