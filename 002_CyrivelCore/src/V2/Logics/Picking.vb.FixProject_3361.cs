@@ -325,7 +325,7 @@ namespace Cyrivel.Core.V2.Logics
 
                         if (m3DODNRequest.Success)
                         {
-                            if (!order.IsTransfer)
+                            if (order.IsTransfer)
                             {
                                 var getM3DO = new GetM3DOModel
                                 {
