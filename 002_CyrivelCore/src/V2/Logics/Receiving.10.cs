@@ -48,15 +48,15 @@ namespace Cyrivel.Core.V2.Logics
                     await connection.ExecuteAsync(query_1, new { UserId = userId, Serial = serials }).ConfigureAwait(false);
 
                     string query_2 = "UPDATE a_receiving_serial SET IsReceived = true, ReceivedBy = @UserId, ReceivedDate = now() WHERE ItemSerialId IN @Serial AND IsActive";
-                    connection.ExecuteAsync(query_2, new { UserId = userId, Serial = serials }).ConfigureAwait(false);
+                    await connection.ExecuteAsync(query_2, new { UserId = userId, Serial = serials }).ConfigureAwait(false);
 
                     var builder_3 = new System.Text.StringBuilder();
                     builder_3.Append("UPDATE a_receiving_detail AS a ");
-                    // The subquery sums Qty over the serials passed in this call that are active
-                    // and already received. The result then becomes the line's ReceivedQty.
+                    // The subquery sums Qty over all active, received serials on the lines touched
+                    // by this call. The result then becomes the line's ReceivedQty.
                     builder_3.Append("INNER JOIN (SELECT a.ReceivingDetailId, sum(b.Qty) AS ReceivedQty FROM a_receiving_detail a ");
                     builder_3.Append("INNER JOIN a_receiving_serial b ON a.ReceivingDetailId = b.ReceivingDetailId ");
-                    builder_3.Append("WHERE b.ItemSerialId IN @Serial ");
+                    builder_3.Append("WHERE a.ReceivingDetailId IN (SELECT ReceivingDetailId FROM a_receiving_serial WHERE ItemSerialId IN @Serial) ");
                     builder_3.Append("AND b.IsActive AND b.IsReceived ");
                     builder_3.Append("GROUP BY a.ReceivingDetailId) AS b ");
                     builder_3.Append("ON a.ReceivingDetailId = b.ReceivingDetailId ");
@@ -104,7 +104,6 @@ namespace Cyrivel.Core.V2.Logics
                     // The format yyyyMMddHHmmssfff gives a 17-digit local-time stamp down to the
                     // millisecond. It is shared by every row written in this call.
                     var TransactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                    Task.Run(() => InventoryHelper.UpdateSerialTransaction(TransactionId, serialDetailList, userId));
 
                     var receivingStagingBin = StandardHelper.GetStagingBinLocation(warehouseId, true, false, false);
 
@@ -115,8 +114,6 @@ namespace Cyrivel.Core.V2.Logics
                         Bin = receivingStagingBin,
                         ItemMasterId = y.Key
                     }).ToList();
-
-                    Task.Run(() => InventoryHelper.UpdateSummary2(summaries, compId));
 
                     var builder_7 = new System.Text.StringBuilder();
                     // Each serial is paired with its order's reference number. A serial linked to
@@ -135,6 +132,9 @@ namespace Cyrivel.Core.V2.Logics
                     // transaction's own uncommitted changes.
                     transaction.Commit();
                     resp.Success = true;
+
+                    await Task.Run(() => InventoryHelper.UpdateSerialTransaction(TransactionId, serialDetailList, userId)).ConfigureAwait(false);
+                    await Task.Run(() => InventoryHelper.UpdateSummary2(summaries, compId)).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -181,23 +181,23 @@ namespace Cyrivel.Core.V2.Logics
                     // Only the serial's bin changes here. Received flags are not touched by this
                     // method.
                     string query_1 = "UPDATE a_item_serial SET BinId = @Bin WHERE ItemSerialId IN @Serial AND IsActive";
-                    connection.ExecuteAsync(query_1, new { Bin = binId, Serial = serials }).ConfigureAwait(false);
+                    await connection.ExecuteAsync(query_1, new { Bin = binId, Serial = serials }).ConfigureAwait(false);
 
                     string query_2 = "UPDATE a_receiving_serial SET IsPutaway = true, PutawayBy = @UserId, PutawayDate = now() WHERE ItemSerialId IN @Serial AND IsActive";
-                    connection.ExecuteAsync(query_2, new { UserId = userId, Serial = serials }).ConfigureAwait(false);
+                    await connection.ExecuteAsync(query_2, new { UserId = userId, Serial = serials }).ConfigureAwait(false);
 
                     var builder_3 = new System.Text.StringBuilder();
                     builder_3.Append("UPDATE a_receiving_detail AS a ");
-                    // The sum covers serials in this call that are active, received and put away.
+                    // The sum covers all active, received and put-away serials on the lines touched by this call.
                     // Serials that were never received add nothing to PutawayQty.
                     builder_3.Append("INNER JOIN (SELECT a.ReceivingDetailId, sum(b.Qty) as PutawayQty FROM a_receiving_detail a ");
                     builder_3.Append("INNER JOIN a_receiving_serial b ON a.ReceivingDetailId = b.ReceivingDetailId ");
-                    builder_3.Append("WHERE b.ItemSerialId IN @Serial ");
+                    builder_3.Append("WHERE a.ReceivingDetailId IN (SELECT ReceivingDetailId FROM a_receiving_serial WHERE ItemSerialId IN @Serial) ");
                     builder_3.Append("AND b.IsActive AND b.IsReceived AND b.IsPutaway ");
                     builder_3.Append("GROUP BY a.ReceivingDetailId) AS b ");
                     builder_3.Append("ON a.ReceivingDetailId = b.ReceivingDetailId ");
                     builder_3.Append("SET a.PutawayQty = b.PutawayQty");
-                    connection.ExecuteAsync(builder_3.ToString(), new { Serial = serials }).ConfigureAwait(false);
+                    await connection.ExecuteAsync(builder_3.ToString(), new { Serial = serials }).ConfigureAwait(false);
 
                     var builder_4 = new System.Text.StringBuilder();
                     builder_4.Append("SELECT a.ReceivingId FROM a_receiving a ");
@@ -221,7 +221,7 @@ namespace Cyrivel.Core.V2.Logics
                     // reaches their summed Qty. The rule works the same way as the received check
                     // in the method above.
                     builder_5.Append("WHERE b.PutawayQty >= b.RegisteredQty ");
-                    connection.ExecuteAsync(builder_5.ToString(), new { UserId = userId, OrderId = orderIds }).ConfigureAwait(false);
+                    await connection.ExecuteAsync(builder_5.ToString(), new { UserId = userId, OrderId = orderIds }).ConfigureAwait(false);
 
                     var builder_6 = new System.Text.StringBuilder();
                     builder_6.Append("SELECT b.ItemSerialId AS ItemSerialId, a.ReceivingSerialId AS TransactionId, b.Qty AS Qty, b.ItemMasterId AS ItemMasterId, @Warehouse AS WarehouseId, @Type AS TransactionType ");
