@@ -74,10 +74,12 @@ namespace Cyrivel.Core.V2.Logics
                     // The transaction id is a millisecond timestamp. Two calls in the same
                     // millisecond share one id.
                     var TransactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                    // The following Task.Run calls are fire-and-forget. They are not awaited, they
-                    // run outside the open transaction, and they start before Commit. Their
-                    // exceptions never reach this method's catch.
-                    _ = Task.Run(() =>
+                    // The following background tasks are fire-and-forget. They are not awaited and
+                    // run outside the open transaction. The transaction record and summary updates
+                    // are queued and started only after Commit; the log task starts before Commit.
+                    // Their exceptions never reach this method's catch.
+                    var afterCommit = new List<Action>();
+                    afterCommit.Add(() =>
                     {
                         InventoryHelper.UpdateSerialTransaction(TransactionId, serialDetailList, userId);
                     });
@@ -95,7 +97,7 @@ namespace Cyrivel.Core.V2.Logics
                         ItemMasterId = y.Key.ItemMasterId
                     }).ToList();
 
-                    _ = Task.Run(() =>
+                    afterCommit.Add(() =>
                     {
                         InventoryHelper.UpdateSummary2(summariesFrom, compId);
                     });
@@ -112,7 +114,7 @@ namespace Cyrivel.Core.V2.Logics
                         ItemMasterId = y.Key.ItemMasterId
                     }).ToList();
 
-                    _ = Task.Run(() =>
+                    afterCommit.Add(() =>
                     {
                         InventoryHelper.UpdateSummary2(summariesTo, compId);
                     });
@@ -131,6 +133,7 @@ namespace Cyrivel.Core.V2.Logics
                     });
 
                     transaction.Commit();
+                    afterCommit.ForEach(a => Task.Run(a));
                     resp.Success = true;
                 }
                 catch
@@ -231,6 +234,7 @@ namespace Cyrivel.Core.V2.Logics
 
                 if (!string.IsNullOrEmpty(sql))
                 {
+                    sql += " ORDER BY rorder.ReceivingId";
                     // Within the per-query cap, the limit is written into the SQL text as an int.
                     // Larger values go through the batching branch.
                     if (limit > 0 && limit <= maxLimitPerQuery)
