@@ -121,14 +121,14 @@ namespace Cyrivel.Core.V2.Logics
                             return resp;
                         }
 
-                        // If any submitted EPC already belongs to an active serial, the whole
-                        // request is rejected before anything is written. Each serial is
-                        // registered only once, and no partial batch is stored.
+                        // If any submitted EPC already belongs to an active serial, or is listed
+                        // twice in the request, the whole request is rejected before anything is
+                        // written. Each serial is registered only once, and no partial batch is stored.
                         var serialExistQuery = "SELECT ItemSerialId FROM a_item_serial WHERE EncodedEPC IN @EPC AND IsActive";
 
                         var serialExist = (await connection.QueryAsync<ulong>(serialExistQuery, new { EPC = requestBody.Details.SelectMany(x => x.OrderSerialList).Select(x => x.EPC) })).Any();
 
-                        if (serialExist)
+                        if (serialExist || requestBody.Details.SelectMany(x => x.OrderSerialList).GroupBy(x => x.EPC).Any(g => g.Count() > 1))
                         {
                             resp.Success = false;
                             resp.Message = "Some serials has been regisered before, please clear and try again";
