@@ -160,6 +160,10 @@ namespace Cyrivel.Core.V2.Logics
 
                         // Rejects the whole posting if even one scanned serial is already active
                         // and received, so a serial is never counted into stock twice.
+                        // The scanned serial rows are locked first, so a concurrent posting of the
+                        // same serials waits here until this transaction ends and then sees them received.
+                        string lockSQL = $@"SELECT ItemSerialId FROM a_item_serial WHERE ItemSerialId IN @ItemSerialId FOR UPDATE";
+                        await connection.QueryAsync<ulong>(lockSQL, new { ItemSerialId = itemSerialList }).ConfigureAwait(false);
                         string whSQL = $@"SELECT ItemSerialId FROM a_item_serial WHERE ItemSerialId IN @ItemSerialId AND IsActive AND IsReceived";
                         if ((await connection.QueryAsync<ulong>(whSQL, new { ItemSerialId = itemSerialList })).Any())
                         {
