@@ -74,7 +74,7 @@ namespace Cyrivel.Core.V2.Logics
                     // can only reference their parent once the parent has been merged.
                     context.Entity<a_item_serial>().Identity(x => x.ItemSerialId).AfterAction((ActionType, x) =>
                     {
-                        if (ActionType == DapperPlusActionKind.Insert || ActionType == DapperPlusActionKind.Update)
+                        if (ActionType == DapperPlusActionKind.Insert || ActionType == DapperPlusActionKind.Update || ActionType == DapperPlusActionKind.Merge)
                         {
                             x.a_receiving_serial.ToList().ForEach(s =>
                             {
@@ -317,7 +317,7 @@ namespace Cyrivel.Core.V2.Logics
                                         dapper_item_serial.Add(dbitem_serial);
 
                                         ///start of aggregate
-                                        dbitem_serial = checkedSerials.FirstOrDefault(x => x.Serial == serial.SerialNo);
+                                        dbitem_serial = checkedSerials.FirstOrDefault(x => x.Serial == serial.ItemMasterCode);
                                         if (dbitem_serial != null)
                                         {
                                             dbitem_serial.Qty += serial.Qty;
@@ -326,7 +326,7 @@ namespace Cyrivel.Core.V2.Logics
                                         }
                                         else
                                         {
-                                            dbitem_serial = dapper_item_serial.FirstOrDefault(x => x.Serial == serial.SerialNo);
+                                            dbitem_serial = dapper_item_serial.FirstOrDefault(x => x.Serial == serial.ItemMasterCode);
                                             if (dbitem_serial == null)
                                             {
                                                 a_item_serial its = new a_item_serial
@@ -407,7 +407,7 @@ namespace Cyrivel.Core.V2.Logics
                                         };
 
                                         ///start of aggregate
-                                        var aggregateSerial = checkedSerials.FirstOrDefault(x => x.Serial == serial.EpcNo);
+                                        var aggregateSerial = checkedSerials.FirstOrDefault(x => x.Serial == serial.ItemMasterCode);
                                         if (aggregateSerial != null)
                                         {
                                             aggregateSerial.Qty += serial.Qty;
@@ -416,7 +416,7 @@ namespace Cyrivel.Core.V2.Logics
                                         }
                                         else
                                         {
-                                            aggregateSerial = dapper_item_serial.FirstOrDefault(x => x.Serial == serial.EpcNo);
+                                            aggregateSerial = dapper_item_serial.FirstOrDefault(x => x.Serial == serial.ItemMasterCode);
                                             if (aggregateSerial == null)
                                             {
                                                 a_item_serial srl = new a_item_serial
@@ -483,9 +483,9 @@ namespace Cyrivel.Core.V2.Logics
 
                                         ///start of aggregate
                                         var existSerial = subwh != null ?
-                                            checkedSerials.FirstOrDefault(x => x.Serial == serial.EpcNo && x.ItemMasterId == serial.ItemMasterId && x.ItemUomId == serial.ItemUomId &&
+                                            checkedSerials.FirstOrDefault(x => x.Serial == serial.ItemMasterCode && x.ItemMasterId == serial.ItemMasterId && x.ItemUomId == serial.ItemUomId &&
                                                 x.BinId == newSerial.BinId && x.SubWarehouseId == subwh.SubWarehouseId && x.RegradedFlag != true) :
-                                            checkedSerials.FirstOrDefault(x => x.Serial == serial.EpcNo && x.ItemMasterId == serial.ItemMasterId && x.ItemUomId == serial.ItemUomId &&
+                                            checkedSerials.FirstOrDefault(x => x.Serial == serial.ItemMasterCode && x.ItemMasterId == serial.ItemMasterId && x.ItemUomId == serial.ItemUomId &&
                                                 x.BinId == newSerial.BinId && x.RegradedFlag != true);
 
                                         if (existSerial != null)
@@ -497,9 +497,9 @@ namespace Cyrivel.Core.V2.Logics
                                         else
                                         {
                                             existSerial = subwh != null ?
-                                                dapper_item_serial.FirstOrDefault(x => x.Serial == serial.EpcNo && x.ItemMasterId == serial.ItemMasterId && x.ItemUomId == serial.ItemUomId &&
+                                                dapper_item_serial.FirstOrDefault(x => x.Serial == serial.ItemMasterCode && x.ItemMasterId == serial.ItemMasterId && x.ItemUomId == serial.ItemUomId &&
                                                     x.BinId == newSerial.BinId && x.SubWarehouseId == subwh.SubWarehouseId && x.RegradedFlag != true) :
-                                                dapper_item_serial.FirstOrDefault(x => x.Serial == serial.EpcNo && x.ItemMasterId == serial.ItemMasterId && x.ItemUomId == serial.ItemUomId &&
+                                                dapper_item_serial.FirstOrDefault(x => x.Serial == serial.ItemMasterCode && x.ItemMasterId == serial.ItemMasterId && x.ItemUomId == serial.ItemUomId &&
                                                     x.BinId == newSerial.BinId && x.RegradedFlag != true);
 
                                             if (existSerial == null)
@@ -574,6 +574,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             using (var ctx2 = new DapperPlusContext(conn))
                             {
+                                dapper_receiving_serial = dapper_item_serial.SelectMany(x => x.a_receiving_serial).Distinct().ToList();
                                 ctx2.BulkMerge(dapper_receiving_serial);
                             }
                         });
@@ -639,6 +640,13 @@ namespace Cyrivel.Core.V2.Logics
                                 }
                             });
                             #endregion
+                            DapperExtensions.pipeline.Execute(() =>
+                            {
+                                conn.Execute(@"update a_receiving_detail set FlowNo = @FlowNo where ReceivingDetailId = @ReceivingDetailId",
+                                    orders.SelectMany(o => o.a_receiving_detail).Where(x => (x.Qty - x.ReceivedQty) <= 0).ToList(), commandTimeout: GlobalVar.connectionTimeOut);
+                                conn.Execute(@"update a_receiving set IsReceived = @IsReceived, IsGenerated = @IsGenerated, ReceivedBy = @ReceivedBy, ReceivedDate = @ReceivedDate where ReceivingId = @ReceivingId",
+                                    orders.Where(o => o.IsReceived).ToList(), commandTimeout: GlobalVar.connectionTimeOut);
+                            });
                             var allLines = orders.SelectMany(d => d.a_receiving_detail).ToList();
                             // Only non-duplicate scans whose DetailId matches a line on the loaded
                             // orders survive this join. Their OrderId decides which orders are
