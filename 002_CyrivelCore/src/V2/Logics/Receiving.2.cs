@@ -64,14 +64,15 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         foreach (var m in order.a_receiving_detail.ToList())
                         {
-                            // Only serials from this call reach the sum, so a line partly received
-                            // earlier gets just this batch's total.
-                            m.ReceivedQty = m.a_receiving_serial.Sum(s => s.Qty);
+                            // Only serials from this call reach the sum, so it is added to what the
+                            // line had already received earlier.
+                            m.ReceivedQty = m.ReceivedQty + m.a_receiving_serial.Sum(s => s.Qty);
                             m.a_receiving_serial.ToList().ForEach(y => { logDescription.Add($"Serial [{y.a_item_serial.Serial}] received by {userName}"); });
                         }
                         // An order closes only when no line has Qty above ReceivedQty; a line with
                         // Qty 10 and 10 received from this batch counts as done.
-                        order.IsReceived = order.a_receiving_detail.Any(s => s.Qty - s.ReceivedQty > 0) ? false : true;
+                        var otherDetails = c.Query<a_receiving_detail>("select * from a_receiving_detail where ReceivingId = @Id and IsActive", new { Id = order.ReceivingId }).Where(d => !order.a_receiving_detail.Any(x => x.ReceivingDetailId == d.ReceivingDetailId)).ToList();
+                        order.IsReceived = order.a_receiving_detail.Concat(otherDetails).Any(s => s.Qty - s.ReceivedQty > 0) ? false : true;
                         if (order.IsReceived)
                         {
                             order.ReceivedBy = userId; order.ReceivedDate = DateTime.Now;
