@@ -114,15 +114,15 @@ namespace Cyrivel.Core.V2.Logics
                 // detail holds at most one serial. The grouping below folds the rows back
                 // together. Detail lines with no receiving serial yet are not returned by this
                 // join, so they never take part in matching.
-                DapperExtensions.pipeline.Execute(() => { rcv_header = Dapper.SqlMapper.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_receiving>((IDbConnection)connection, "select a.* from a_receiving a, a_receiving_detail b, a_receiving_serial c where a.Code = @Code and a.ReceivingId = b.ReceivingId and b.ReceivingDetailId = c.ReceivingDetailId",
+                DapperExtensions.pipeline.Execute(() => { rcv_header = Dapper.SqlMapper.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_receiving>((IDbConnection)connection, "select a.*, b.*, c.* from a_receiving a, a_receiving_detail b, a_receiving_serial c where a.Code = @Code and a.ReceivingId = b.ReceivingId and b.ReceivingDetailId = c.ReceivingDetailId",
                                     (rCV, rCVD, rCVS) => {
                                         if(rCVD.a_receiving_serial.Count == 0)
                                             rCVD.a_receiving_serial.Add(rCVS);
                                         rCV.a_receiving_detail.Add(rCVD);
                                         return rCV;
-                                    }, new { Code = receivingList.OrderNo }, splitOn: "ReceivingId").ToList<a_receiving>(); });
+                                    }, new { Code = receivingList.OrderNo }, splitOn: "ReceivingDetailId,ReceivingSerialId").ToList<a_receiving>(); });
 
-                if (rcv_header != null) {
+                if (rcv_header != null && rcv_header.Count > 0) {
                     // Rebuilds one header per ReceivingId and one detail per ReceivingDetailId.
                     // Single() relies on the mapper having attached exactly one detail and one
                     // serial to each row object.
@@ -652,11 +652,11 @@ namespace Cyrivel.Core.V2.Logics
                         orders = rcv_header.GroupBy(x => x.ReceivingId).Select(g =>
                         {
                             var ads = g.First();
-                            ads.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single()).ToList().GroupBy(a => a.ReceivingDetailId).Select(v => {
+                            ads.a_receiving_detail = g.SelectMany(p => p.a_receiving_detail).ToList().GroupBy(a => a.ReceivingDetailId).Select(v => {
                                 var a = v.First();
                                 if (a.a_receiving_serial.Count != 0)
                                 {
-                                    a.a_receiving_serial = v.Select(b => b.a_receiving_serial.Single()).ToList();
+                                    a.a_receiving_serial = v.SelectMany(b => b.a_receiving_serial).Distinct().ToList();
                                 }
                                 return a;
                             }).ToList();
