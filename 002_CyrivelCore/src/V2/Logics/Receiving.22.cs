@@ -122,7 +122,7 @@ namespace Cyrivel.Core.V2.Logics
                             {
                                 serial = receivingList.ItemSerialList.Select(x => x.SerialNo).DefaultIfEmpty("").ToArray(),
                                 epc = receivingList.ItemSerialList.Select(x => x.EpcNo).DefaultIfEmpty("").ToArray()
-                            }, null, true);
+                            }, transaction, true);
                     });
 
                     transaction.Commit();
@@ -216,6 +216,7 @@ namespace Cyrivel.Core.V2.Logics
                                 // Each moved tag also adds its quantity to a SKU-level row whose
                                 // Serial is the item code. For example, a tag of Qty 1 raises a
                                 // SKU row of Qty 4 to 5.
+                                serial.a_item_master = connection.QueryFirst<a_item_master>("select * from a_item_master where ItemMasterId = @ItemMasterId", new { ItemMasterId = serial.ItemMasterId });
                                 var sskus = result.FirstOrDefault(i => i.Serial == serial.a_item_master.Code);
                                 if (sskus != null)
                                 {
@@ -291,8 +292,15 @@ namespace Cyrivel.Core.V2.Logics
 
                         if (query > 0)
                         {
-                            // The update targets ItemSerialId from the in-memory row, not the row
-                            // that the count query matched.
+                            // The update targets ItemSerialId from the in-memory row, which for a
+                            // new row is taken from the row that the count query matched.
+                            if (x.ItemSerialId == 0)
+                            {
+                                var existing = connection.QueryFirst<a_item_serial>(@"SELECT * FROM a_item_serial
+                                    WHERE Serial = @Serial AND EncodedEPC = @EncodedEPC AND ItemMasterId = @ItemMasterId AND ItemUomId = @ItemUomId AND IsActive = @IsActive", new { x.Serial, x.EncodedEPC, x.ItemMasterId, x.ItemUomId, x.IsActive });
+                                x.ItemSerialId = existing.ItemSerialId;
+                                x.Qty += existing.Qty;
+                            }
                             string updateQuery = $@"
                             UPDATE a_item_serial WITH(ROWLOCK) SET
                                 Serial = @Serial,
@@ -384,12 +392,15 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             order.a_delivery_order_detail = new List<a_delivery_order_detail>();
                             detail.a_delivery_order_serial = new List<a_delivery_order_serial>();
-                            odetail.a_order = new a_order();
+                            if (odetail != null)
+                                odetail.a_order = new a_order();
+                            ord = ord ?? new a_order();
                             ord.a_order_detail = new List<a_order_detail>();
 
 
                             detail.a_delivery_order_serial.Add(serial);
-                            ord.a_order_detail.Add(odetail);
+                            if (odetail != null)
+                                ord.a_order_detail.Add(odetail);
 
                             order.a_delivery_order_detail.Add(detail);
 
@@ -397,7 +408,7 @@ namespace Cyrivel.Core.V2.Logics
                             order.a_order = ord;
 
                             return order;
-                        }, new { receivingId = receivingList.ItemSerialList.FirstOrDefault().OrderId }, commandTimeout: 300);
+                        }, new { receivingId = receivingList.ItemSerialList.FirstOrDefault()?.OrderId }, commandTimeout: 300);
 
                         dlvry_header = orders.ToList();
 
@@ -421,7 +432,7 @@ namespace Cyrivel.Core.V2.Logics
 
                             // Order details repeat once per delivery serial row, so they are
                             // reduced to the first per OrderDetailId.
-                            order.a_order.a_order_detail = g.Select(o => o.a_order.a_order_detail.Single()).ToList()
+                            order.a_order.a_order_detail = g.SelectMany(o => o.a_order.a_order_detail).ToList()
                                 .GroupBy(n => n.OrderDetailId)
                                 .Select(s => s.First()).ToList();
 
@@ -437,6 +448,7 @@ namespace Cyrivel.Core.V2.Logics
                                 // outstanding.
                                 detail.ReceivedQty += receivingList.ItemSerialList.Where(x => x.DetailId == detail.DeliveryOrderDetailId).Sum(d => d.Qty);
                             }
+                            connection.Execute("UPDATE a_delivery_order_detail SET ReceivedQty = @ReceivedQty WHERE DeliveryOrderDetailId = @DeliveryOrderDetailId", order.a_delivery_order_detail.Select(d => new { d.ReceivedQty, d.DeliveryOrderDetailId }));
 
 
                             // Over-receipt also counts as complete, because a negative remainder
@@ -446,6 +458,7 @@ namespace Cyrivel.Core.V2.Logics
                                 order.IsReceived = true;
                                 order.ReceivedBy = userId;
                                 order.ReceivedDate = DateTime.Now;
+                                connection.Execute("UPDATE a_delivery_order SET IsReceived = @IsReceived, ReceivedBy = @ReceivedBy, ReceivedDate = @ReceivedDate WHERE DeliveryOrderId = @DeliveryOrderId", new { order.IsReceived, order.ReceivedBy, order.ReceivedDate, order.DeliveryOrderId });
                                 logDescription.Add(
                                                     "Receiving order [" + order.DeliveryRefNo + "] received by " +
                                                     userName + "!");
@@ -523,7 +536,7 @@ namespace Cyrivel.Core.V2.Logics
                                         WHERE DeliveryOrderId IN @Ids
                                          /* UNIQUE_GUID: " + Guid.NewGuid().ToString() + @"*/";
 
-                                        var order_array = connection.Query<a_delivery_order>(query, new { Ids = orders.Select(o => o.DeliveryOrderId).Distinct().ToArray() }, null, true);
+                                        var order_array = connection.Query<a_delivery_order>(query, new { Ids = orders.Select(o => o.DeliveryOrderId).Distinct().ToArray() }, transaction, true);
 
                                         foreach (var order in order_array)
                                             order.DeliveryOrderId = orders.FirstOrDefault(x => x.DeliveryOrderId == order.DeliveryOrderId).DeliveryOrderId;
@@ -548,7 +561,7 @@ namespace Cyrivel.Core.V2.Logics
                                         (ItemMasterId, ItemMasterCode, Serial, WrhsBinId, IsNotified, NotifiedDate, ReceivingId, PickingId, StockAdjustmentId, ReplenishmentId, WarehouseId, TranId, TranType, StockAdjustmentNo, CreatedBy, CreatedDate)
                                         VALUES(@ItemMasterId,@ItemMasterCode,@Serial,@WrhsBinId, @IsNotified,@NotifiedDate,@ReceivingId,@PickingId, @StockAdjustmentId,@ReplenishmentId,@WarehouseId,@TranId,@TranType,@StockAdjustmentNo, @CreatedBy,@CreatedDate);
                                     /* UNIQUE_GUID: " + Guid.NewGuid().ToString() + @"*/";
-                                        connection.Execute(insertSQLLog, dapper_invalid_scan);
+                                        connection.Execute(insertSQLLog, dapper_invalid_scan, transaction);
                                     }
                                 });
 
@@ -566,13 +579,14 @@ namespace Cyrivel.Core.V2.Logics
                         // notification.
                         var nonDuplicateSerials = receivingList.ItemSerialList.Where(x => x.IsDuplicate == false).ToList();
 
-                        // These sends are not awaited, so the response returns before they finish
-                        // and their exceptions do not reach the caller.
+                        // The notification send is not awaited, so the response returns before it
+                        // finishes and its exceptions do not reach the caller. The integration
+                        // send completes before the connection is used again.
                         Task.Run(async () => await sendNotifFirebase()); //send notification to store keeper
 
                         if (currentCompany.EnableIntegration)
                         {
-                            Task.Run(async () => await SendToInventoryMovementAsync()); //send to inventory movement
+                            SendToInventoryMovementAsync().GetAwaiter().GetResult(); //send to inventory movement
                         }
 
                         #region send email notification if receiving is finished
