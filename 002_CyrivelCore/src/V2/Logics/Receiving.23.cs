@@ -245,7 +245,7 @@ namespace Cyrivel.Core.V2.Logics
                                 {
                                     Serial = cyrivelItem.Key,
                                     EncodedEPC = cyrivelItem.Key,
-                                    Qty = 100,
+                                    Qty = cyrivelItem.Sum(x => x.Qty),
                                     IsReceived = true,
                                     ReceivedBy = userId,
                                     ReceivedDate = DateTime.Parse(rcvDate),
@@ -340,6 +340,7 @@ namespace Cyrivel.Core.V2.Logics
                                             // value and the new quantity are added as decimals,
                                             // then truncated, so 3 plus 2.5 gives "5".
                                             receivingDetail.QTY = ((int)(decimal.Parse(receivingDetail.QTY) + receivingSerial.Qty)).ToString();
+                                            receivingDetail.OEND = selectedDetail.Qty - selectedDetail.ReceivedQty <= 0 ? "1" : "0";
                                         }
                                         else
                                         {
