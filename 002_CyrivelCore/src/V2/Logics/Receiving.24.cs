@@ -78,7 +78,7 @@ namespace Cyrivel.Core.V2.Logics
                     // Item masters are read once for every distinct scanned ItemMasterCode. Later
                     // steps look them up in this list instead of querying per tag.
                     var itemmaster = connection.Query<a_item_master>("select * from a_item_master where Code in @Codes", new { Codes = serialList.ItemSerialList.GroupBy(x => x.ItemMasterCode).Select(d => d.FirstOrDefault().ItemMasterCode) }).ToList();
-                    var querySql = @"select * from a_receiving a inner join a_receiving_detail b on a.receivingid = b.receivingid left join a_receiving_serial c on c.receivingdetailid = b.receivingdetailid where doctype = 'Migration' and !a.IsClosed and warehouseid = @Warehouse";
+                    var querySql = @"select * from a_receiving a inner join a_receiving_detail b on a.receivingid = b.receivingid left join a_receiving_serial c on c.receivingdetailid = b.receivingdetailid where doctype = 'Migration' and a.IsClosed = 0 and warehouseid = @Warehouse";
                     // The multi-map callback builds a separate header object for each joined row.
                     // Each of those headers holds exactly one detail, plus one serial when the
                     // left join found one.
@@ -176,17 +176,18 @@ namespace Cyrivel.Core.V2.Logics
                                     detail = new a_receiving_detail
                                     {
                                         ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
-                                        ItemUomId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
+                                        ItemUomId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemUomDefaultId,
                                         CreatedBy = userId,
                                         CreatedDate = DateTime.Now,
                                         IsActive = true,
-                                        LineNo = itemDetails1 + 1,
+                                        LineNo = ++itemDetails1,
                                         ReceivedQty = 1,
                                         GeneratedQty = 1,
                                         UpdatedDate = DateTime.Now,
                                         UpdatedBy = userId,
                                     };
                                     dapper_receiving_order.a_receiving_detail.Add(detail);
+                                    dapper_order_item_details.Add(detail);
 
                                 }
                                 else 
@@ -195,7 +196,7 @@ namespace Cyrivel.Core.V2.Logics
                                     // raised in place. Removing it and adding it again moves it to
                                     // the end of the list, so it is never queued twice. Each
                                     // scanned tag adds 1 to ReceivedQty and GeneratedQty.
-                                    a_receiving_detail? ar = dapper_receiving_order.a_receiving_detail.FirstOrDefault(x => x.ReceivingDetailId == detail.ReceivingDetailId);
+                                    a_receiving_detail? ar = dapper_receiving_order.a_receiving_detail.FirstOrDefault(x => x == detail);
                                     if (ar == null)
                                     {
                                         // This is the first scanned tag for an existing line, so
@@ -226,7 +227,7 @@ namespace Cyrivel.Core.V2.Logics
                                     ReceivedDate = DateTime.Now,
                                     BinId = receivingBin.BinId,
                                     ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
-                                    ItemUomId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
+                                    ItemUomId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemUomDefaultId,
                                     CreatedBy = userId,
                                     CreatedDate = DateTime.Now,
                                     PrintedCount = 0,
@@ -267,7 +268,7 @@ namespace Cyrivel.Core.V2.Logics
                                 {
                                     // Tags for the same item in one scan reuse the queued entry
                                     // and add up its Qty instead of adding another row.
-                                    existing = dapper_item_serial.FirstOrDefault(x => x.Serial.ToLower() == serial.EpcNo.ToLower());
+                                    existing = dapper_item_serial.FirstOrDefault(x => x.Serial.ToLower() == serial.ItemMasterCode.ToLower());
                                     if (existing == null)
                                     {
                                         existing = new a_item_serial
@@ -280,7 +281,7 @@ namespace Cyrivel.Core.V2.Logics
                                             ReceivedDate = DateTime.Now,
                                             BinId = receivingBin.BinId,
                                             ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
-                                            ItemUomId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
+                                            ItemUomId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemUomDefaultId,
                                             CreatedBy = userId,
                                             CreatedDate = DateTime.Now,
                                             PrintedCount = 0,
@@ -323,8 +324,8 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             // Each call goes through the deadlock-resilience pipeline and may take
                             // up to 3600 seconds.
-                            DapperExtensions.pipeline.Execute(() =>  { connection.Execute("USP_InsertReceiving", new { heads = dapper_receiving_order }, commandTimeout: 3600, commandType: CommandType.StoredProcedure); });
-                            DapperExtensions.pipeline.Execute(() => { connection.Execute("USP_InsertSerial_UHF", new { tbl = dapper_item_serial.ToList() }, commandTimeout: 3600, commandType: CommandType.StoredProcedure); });
+                            DapperExtensions.pipeline.Execute(() =>  { connection.Execute("USP_InsertReceiving", new { heads = dapper_receiving_order }, transaction: trans, commandTimeout: 3600, commandType: CommandType.StoredProcedure); });
+                            DapperExtensions.pipeline.Execute(() => { connection.Execute("USP_InsertSerial_UHF", new { tbl = dapper_item_serial.ToList() }, transaction: trans, commandTimeout: 3600, commandType: CommandType.StoredProcedure); });
                             trans.Commit();
                         }
                         // Only entries whose Serial has 24 or more characters are returned to the
@@ -435,6 +436,8 @@ namespace Cyrivel.Core.V2.Logics
                             // join can return one row per serial, and only the first row is used.
                             var rsql = @"select b.receivingdetailid,b.receivingid,itemmasterid,itemuomid,generatedqty from a_receiving a inner join a_receiving_detail b on a.receivingid = b.receivingid left join a_receiving_serial c on c.receivingdetailid = b.receivingdetailid where currentqty > 0 and b.receivingdetailid = @detailid";
                             var receiving_detail = connection.Query<a_receiving_detail>(rsql, new { detailid = item.ReceivingDetailId }).FirstOrDefault();
+                            if (receiving_detail == null)
+                                continue;
                             var itemSerials = itemserials.Where(x => x.ItemMasterId == receiving_detail.ItemMasterId).Select(x => x.Serial).ToList();
                             var generatedqty = 0M;
                             if (receiving_detail.GeneratedQty == null)
@@ -477,7 +480,7 @@ namespace Cyrivel.Core.V2.Logics
                                         if (reqLoc)
                                         {
                                             var soloSerial = new JsonReceiveItemSerial();
-                                            soloSerial.ItemMasterCode = detailsOrd.a_item_master.Tag;
+                                            soloSerial.ItemMasterCode = existingItems.FirstOrDefault(x => x.ItemMasterId == detailsOrd.ItemMasterId)?.Tag;
                                             // A null GeneratedQty is sent as 0.
                                             soloSerial.Quantity = detailsOrd.GeneratedQty == null ? 0 : Convert.ToDecimal(detailsOrd.GeneratedQty);
                                             soloSerial.ItemSerial = item.ItemCode;
