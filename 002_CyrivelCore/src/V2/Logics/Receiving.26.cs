@@ -196,7 +196,8 @@ namespace Cyrivel.Core.V2.Logics
                                         a_item_serial = currentSerial
                                     };
                                 }
-                                currentSerial.a_receiving_serial.Add(rcvSerial);
+                                if (!currentSerial.a_receiving_serial.Contains(rcvSerial))
+                                    currentSerial.a_receiving_serial.Add(rcvSerial);
                             }
                             else
                             {
@@ -244,7 +245,8 @@ namespace Cyrivel.Core.V2.Logics
 
                                 currentSerial.a_receiving_serial.Add(rcvSerial);
                             }
-                            extraSerials.Add(currentSerial);
+                            if (!extraSerials.Contains(currentSerial))
+                                extraSerials.Add(currentSerial);
                             #endregion
                         }
                     }
@@ -263,6 +265,11 @@ namespace Cyrivel.Core.V2.Logics
                             // RFID scans are matched by EPC only. A tag already present in the
                             // warehouse is not received again. It is flagged as a duplicate and
                             // stamped as regraded, and it gets no receiving serial.
+                            if (extraSerials.Any(s => s.EncodedEPC == serial.EpcNo))
+                            {
+                                serial.IsDuplicate = true;
+                                continue;
+                            }
                             var currentSerial = existingSerials.FirstOrDefault(s => s.EncodedEPC == serial.EpcNo);
 
                             if (currentSerial == null)
@@ -357,6 +364,7 @@ namespace Cyrivel.Core.V2.Logics
 
                     //insert extra serials
                     cnn.BulkMerge(extraSerials).ThenBulkMerge(x => x.SelectMany(a => a.a_receiving_serial).ToList());
+                    rcvSerialIds.AddRange(extraSerials.SelectMany(a => a.a_receiving_serial).Select(r => r.ReceivingSerialId));
 
                     #region ORDER UPDATE AND RECEIVING LOG PELVILIX
 
