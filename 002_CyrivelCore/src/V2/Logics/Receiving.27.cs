@@ -179,7 +179,7 @@ namespace Cyrivel.Core.V2.Logics
                             // scanned quantity is added onto the existing stock record rather than
                             // creating a second one. For example, an existing Qty of 5 plus a scan
                             // of 3 gives 8.
-                            var existingItems = serialItemsList.FirstOrDefault(x => x.Serial == serial.SerialNo);
+                            var existingItems = serialItemsList.FirstOrDefault(x => x.Serial == serial.SerialNo) ?? insertSerials.FirstOrDefault(x => x.Serial == serial.SerialNo);
                             var existingRcv = new a_receiving_serial();
                             if (existingItems != null)
                             {
@@ -215,7 +215,10 @@ namespace Cyrivel.Core.V2.Logics
                                         a_item_serial = existingItems
                                     };
                                 }
-                                existingItems.a_receiving_serial.Add(existingRcv);
+                                if (!existingItems.a_receiving_serial.Contains(existingRcv))
+                                {
+                                    existingItems.a_receiving_serial.Add(existingRcv);
+                                }
                             }
                             else
                             {
@@ -253,10 +256,12 @@ namespace Cyrivel.Core.V2.Logics
                                 existingItems.a_receiving_serial.Add(existingRcv);
                             }
 
-                            // Every non-RFID scan adds its record here, so one serial scanned
-                            // twice appears twice in the list. Both entries refer to the same
-                            // object.
-                            insertSerials.Add(existingItems);
+                            // Every non-RFID scan adds its record here once, so one serial
+                            // scanned twice still appears once in the list.
+                            if (!insertSerials.Contains(existingItems))
+                            {
+                                insertSerials.Add(existingItems);
+                            }
                         }
                     }
                     #endregion
@@ -669,8 +674,6 @@ namespace Cyrivel.Core.V2.Logics
                     }
                     #endregion
                     
-                    transactionModels.AddRange(transactionModels);
-
                     InventoryHelper.UpdateSerialTransaction(datenowString, transactionModels, userId);
 
                     #region Update Bin Summary
@@ -727,6 +730,7 @@ namespace Cyrivel.Core.V2.Logics
                             EmailHelper.SendDODNReceivingEmail(compId, order.ReceivingId, type);
                         }
                     }
+                    transaction.Complete();
                     return returnSerials;
                 }
 
