@@ -76,7 +76,7 @@ namespace Cyrivel.Core.V2.Logics
                 });
 
                 // Update into WMS
-                var totalItemSerialSQL = @"select * from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId inner join a_warehouse d on c.warehouseid = d.warehouseid inner join a_entity e on d.entityid = e.entityid inner join a_entity_group f on e.entitygroupid = f.entitygroupid inner join a_item_master g on g.itemmasterid = a.itemmasterid where a.Serial in @Serials";
+                var totalItemSerialSQL = @"select * from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId inner join a_warehouse d on c.warehouseid = d.warehouseid inner join a_entity e on d.entityid = e.entityid inner join a_entity_group f on e.entitygroupid = f.entitygroupid inner join a_item_master g on g.itemmasterid = a.itemmasterid where a.Serial in @Serials or (a.Serial = g.Code and d.WarehouseId = @WarehouseId and g.ItemMasterId in (select s.ItemMasterId from a_item_serial s where s.Serial in @Serials))";
                 // splitOn columns must follow the join order of the SQL. Each name marks where the
                 // next mapped type begins.
                 var totalItemSerial = @conn.Query<Data.Model.a_item_serial, Data.Model.a_bin, Data.Model.a_zone, Data.Model.a_warehouse, Data.Model.a_entity, Data.Model.a_entity_group, Data.Model.a_item_master, Data.Model.a_item_serial>(totalItemSerialSQL,
@@ -194,8 +194,11 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             rfidSerial.IsDuplicate = true;
 
-                            serial.RegradedBy = userId;
-                            serial.RegradedDate = DateTime.Now;
+                            if (serial != null)
+                            {
+                                serial.RegradedBy = userId;
+                                serial.RegradedDate = DateTime.Now;
+                            }
                         }
                     }
                 }
@@ -276,7 +279,7 @@ namespace Cyrivel.Core.V2.Logics
                         first.a_delivery_order_detail = g.Select(p => p.a_delivery_order_detail.Single()).ToList().GroupBy(a => a.DeliveryOrderDetailId).Select(v =>
                         {
                             var firstDetail = v.First();
-                            firstDetail.a_delivery_order_serial = v.Select(b => b.a_delivery_order_serial.Single()).ToList();
+                            firstDetail.a_delivery_order_serial = v.Select(b => b.a_delivery_order_serial.Single()).GroupBy(b => b.DeliveryOrderSerialId).Select(b => b.First()).ToList();
                             return firstDetail;
                         }).ToList();
 
@@ -293,7 +296,7 @@ namespace Cyrivel.Core.V2.Logics
                         // ReceivedQty accumulates across calls, so partial receipts add up. For
                         // example, a detail with Qty 10 receives 6, then 4. It becomes complete on
                         // the second call.
-                        detail.ReceivedQty += receivingList.ItemSerialList.Where(x => x.DetailId == detail.DeliveryOrderDetailId).Sum(d => d.Qty);
+                        detail.ReceivedQty += receivingList.ItemSerialList.Where(x => x.DetailId == detail.DeliveryOrderDetailId && x.IsDuplicate == false).Sum(d => d.Qty);
                     }
 
                     // An order is received only when every detail has been received in full or
@@ -425,7 +428,7 @@ namespace Cyrivel.Core.V2.Logics
                                     WHLO = StandardHelper.GetWarehouse(order.a_order.WarehouseId).Code,
                                     RIDN = order.DeliveryRefNo,
                                     MSGN = "",
-                                    TransferInConfirmationDetails = nonDuplicateSerials.GroupBy(x => x.ItemMasterId).Select(grp => new Cyrivel.Core.Models.Pelvilix.TransferInConfirmationDetail
+                                    TransferInConfirmationDetails = nonDuplicateSerials.Where(x => x.OrderId == order.DeliveryOrderId).GroupBy(x => x.ItemMasterId).Select(grp => new Cyrivel.Core.Models.Pelvilix.TransferInConfirmationDetail
                                     {
                                         RIDI = order.a_delivery_order_detail.FirstOrDefault(x => x.DeliveryOrderDetailId == grp.FirstOrDefault().DetailId).Remarks,
                                         DLIX = order.a_delivery_order_detail.FirstOrDefault(x => x.DeliveryOrderDetailId == grp.FirstOrDefault().DetailId).Remarks,
@@ -466,6 +469,8 @@ namespace Cyrivel.Core.V2.Logics
                         }
                     }
                 }
+
+                scope.Complete();
             }
         }
     }
