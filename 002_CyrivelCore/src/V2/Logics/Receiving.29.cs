@@ -109,13 +109,11 @@ namespace Cyrivel.Core.V2.Logics
 
                         if (putawaySerial != null)
                         {
-                            // Subtracts the on-hand quantity of the fetched rows from their
-                            // current bins, taking only rows whose Serial is at least 24
-                            // characters long. The whole fetched set is added on each matched
-                            // line, so a request that matches several serials adds these negatives
-                            // more than once.
-                            binSummaries.AddRange(putawayBinItems
-                            .Where(x => x.Serial.Length >= 24)
+                            // Subtracts the on-hand quantity of the matched tag from its
+                            // current bin, taking it only if its Serial is at least 24
+                            // characters long.
+                            binSummaries.AddRange(existingSerials
+                            .Where(x => x == putawaySerial && x.Serial.Length >= 24)
                             .GroupBy(x => new { x.BinId, x.ItemMasterId })
                             .Select(s => new SummaryModel
                             {
