@@ -161,7 +161,7 @@ namespace Cyrivel.Core.V2.Logics
                 });
                 // The order is flagged received only when every active line passes the check; a
                 // single open line leaves the header unchanged.
-                if (order.a_receiving_detail.All(x => (x.Qty - x.GeneratedQty) <= 0))
+                if (order.a_receiving_detail.All(x => (x.Qty - x.ReceivedQty) <= 0))
                 {
                     order.IsReceived = true;
                     order.ReceivedBy = userId;
