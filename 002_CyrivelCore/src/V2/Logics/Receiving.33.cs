@@ -101,10 +101,11 @@ namespace Cyrivel.Core.V2.Logics
                     var availableSerial = conn.Query<a_item_serial>(@"select * from a_item_serial a inner join a_receiving_serial b on b.ItemSerialId = a.ItemSerialId 
                                                                         inner join a_receiving_detail c on c.ReceivingDetailId = b.ReceivingDetailId where a.EncodedEPC in @Serials 
                                                                         and a.IsActive and !a.IsReceived and !a.IsPicked and !a.IsIssued and !a.IsTransferTransit and !a.IsMissing 
-                                                                        and !a.IsWriteOff and !a.IsSold and b.ReceivingDetailId in @Detail", 
+                                                                        and !a.IsWriteOff and !a.IsSold and b.ReceivingDetailId in @Detail and c.ReceivingId = @Order and c.IsActive", 
                                                                         new {
                                                                             Serials = receivingList.ItemSerialList.Select(x => x.SerialNo),
-                                                                            Detail = receivingList.ItemSerialList.Select(x => x.DetailId).Distinct()
+                                                                            Detail = receivingList.ItemSerialList.Select(x => x.DetailId).Distinct(),
+                                                                            Order = receivingList.OrderId
                                                                         }).ToList();
                     // Succeeds only when every scanned serial is found free and linked to one of
                     // the selected detail lines. A serial that is unknown, busy, inactive or under
