@@ -78,10 +78,16 @@ namespace Cyrivel.Core.V2.Logics
 
                     if (stagingBin != null)
                     {
-                        // Lookup is by EncodedEPC on active rows only. The result is not used
-                        // again further down, so a rescanned tag is merged as a new item serial
-                        // row.
+                        // Lookup is by EncodedEPC on active rows only. A rescanned tag found here
+                        // refuses the whole scan, as the current pairing does, so no second
+                        // active item serial row is merged for it.
                         var existingSerials = conn.Query<a_item_serial>("select * from a_item_serial a where a.EncodedEPC in @Serials and IsActive", new { Serials = receivingList.ItemSerialList.Select(x => x.SerialNo) }, null, true).ToList();
+                        if (existingSerials.Count > 0)
+                        {
+                            response.Success = false;
+                            response.Message = "Some of the scanned serials are active";
+                            return response;
+                        }
                             foreach (var serial in receivingList.ItemSerialList)
                             {
                                 var mod = new a_item_serial()
@@ -214,12 +220,13 @@ namespace Cyrivel.Core.V2.Logics
                             transactions.AddRange(newTransactions);
 
                             // Everything runs inside the 5-minute TransactionScope. An exception
-                            // before scope.Complete would roll back the merges, but Complete is
-                            // never called here, so these writes only last if an outer scope
-                            // completes them.
+                            // before scope.Complete would roll back the merges; Complete is called
+                            // once all writes have succeeded.
                             InventoryHelper.UpdateSerialTransaction(newBatch, transactions, userId);
 
                             v2LogHelper.Log(TransactionType.ItemPairing.ToString(), systemLogDetails);
+
+                            transScope.Complete();
 
                             response.Success = true;
                             response.Message = "Scanned serials paired successfully";
