@@ -302,12 +302,15 @@ namespace Cyrivel.Core.V2.Logics
                     }
 
                     // Bulk update staging bin data
+                    connection.Open();
                     using (var transaction = connection.BeginTransaction())
                     {
                         // Inserts the new serials with their receiving links; the links need the
                         // generated ItemSerialId, so these rows must be written before the recount
                         // query reads them back.
-                        DapperExtensions.pipeline.Execute(() => connection.BulkInsert(dapper_item_serial));
+                        DapperExtensions.pipeline.Execute(() => context.BulkInsert(dapper_item_serial)
+                            .ThenForEach(x => x.a_receiving_serial.ToList().ForEach(_s => { _s.ItemSerialId = x.ItemSerialId; }))
+                            .ThenBulkInsert(x => x.a_receiving_serial));
 
                         // Commit to database
                         transaction.Commit();
