@@ -444,7 +444,7 @@ namespace Cyrivel.Core.V2.Logics
                                 INNER JOIN a_order_detail odtl
 	                                ON ord.OrderId = odtl.OrderId
                                 INNER JOIN a_item_master sku
-	                                ON odtl.ItemMasterId = sku.ItemMasterId
+	                                ON odtl.ItemMasterId = sku.ItemMasterId AND ddtl.ItemMasterId = sku.ItemMasterId
                                 INNER JOIN a_item_uom uom 
 	                                ON odtl.ItemUomId = uom.ItemUomId
                                 LEFT JOIN a_item_color color
