@@ -187,11 +187,10 @@ namespace Cyrivel.Core.V2.Logics
                         x.ReceivedQty = qty;
                     });
 
-                    // The received status compares Qty with GeneratedQty, not with the ReceivedQty
-                    // just recomputed, so unpairing alone does not change it unless those values
-                    // differ.
+                    // The received status compares Qty with the ReceivedQty just recomputed, so
+                    // unpairing can clear it.
                     var isOrderReceived = order.a_receiving_detail
-                        .All(x => (x.Qty - x.GeneratedQty) <= 0);
+                        .All(x => (x.Qty - x.ReceivedQty) <= 0);
 
                     order.IsReceived = isOrderReceived;
                     // ReceivedBy and ReceivedDate are cleared whenever the order is not fully
