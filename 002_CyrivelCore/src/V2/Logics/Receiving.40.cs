@@ -314,7 +314,7 @@ namespace Cyrivel.Core.V2.Logics
                                             a_misc_serial a
                                         INNER JOIN a_item_serial b ON a.itemserialId = b.ItemSerialId
                                         WHERE
-                                            b.EncodedEPC IN @Epc
+                                            (b.EncodedEPC IN @Epc OR b.Serial IN @Epc)
                                         GROUP BY a.ItemSerialId) b ON a.MiscSerialId = b.MaxId
                                 ) mscsrl
                                     ON mscsrl.ItemSerialId = serial.ItemSerialId
@@ -402,8 +402,14 @@ namespace Cyrivel.Core.V2.Logics
                 // used for the status check. The activity flags of the serial rows are not checked
                 // here.
                 var rcv = await connection.QueryFirstOrDefaultAsync<a_receiving>(sqlQueryOrder, param: new { Container = containerId }).ConfigureAwait(false);
-                // If no receiving row has this container remark, rcv is null and this line throws
-                // a NullReferenceException.
+                // If no receiving row has this container remark, rcv is null and the response is
+                // marked unsuccessful.
+                if (rcv == null)
+                {
+                    resp.Success = false;
+                    resp.Message = $"Container {containerId} has no receiving order";
+                    return resp;
+                }
                 resp.OrderNo = rcv.ReceivingRefNo;
                 // A received or closed order marks the response unsuccessful, but the Details
                 // already loaded are still returned with it.
