@@ -48,6 +48,8 @@ namespace Cyrivel.Core.V2.Logics
 		                                                ON rdtl.ReceivingId = rcv.ReceivingId
 	                                                WHERE rserial.Remarks = @Container
 	                                                GROUP BY rcv.ReceivingId
+	                                                ORDER BY rcv.ReceivingId DESC
+	                                                LIMIT 1
                                                 )
                                                 GROUP BY ItemMasterId, ItemUomId
                                                 ORDER BY ItemMasterCode
@@ -79,6 +81,12 @@ namespace Cyrivel.Core.V2.Logics
 
                 //Grab ID first
                 var orderDetails = await connection.QueryFirstOrDefaultAsync(sqlOrderDetails, new { Container = containerId }).ConfigureAwait(false);
+
+                if (orderDetails == null)
+                {
+                    resp.Success = false;
+                    return resp;
+                }
 
                 // The dynamic row's id is cast explicitly, since the response property expects an
                 // int.
