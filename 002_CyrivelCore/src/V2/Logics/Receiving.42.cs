@@ -81,8 +81,14 @@ namespace Cyrivel.Core.V2.Logics
                 }
 
                 // Only active serials count as duplicates, so an EPC whose earlier serial was
-                // deactivated by unpairing can be registered again. Duplicates within the same
-                // request are not checked here.
+                // deactivated by unpairing can be registered again. An EPC listed more than once
+                // within the same request is rejected first.
+                if (requestBody.Details.SelectMany(x => x.OrderSerialList).GroupBy(x => x.EPC).Any(g => g.Count() > 1))
+                {
+                    resp.Success = false;
+                    resp.Message = "Some serials are submitted more than once";
+                    return resp;
+                }
                 string checkExistSql = @"SELECT ItemSerialId FROM a_item_serial WHERE EncodedEPC IN @EPC AND IsActive";
                 if ((await connection.QueryAsync<ulong>(checkExistSql, new { EPC = requestBody.Details.SelectMany(x => x.OrderSerialList).Select(x => x.EPC) }).ConfigureAwait(false)).Any())
                 {
