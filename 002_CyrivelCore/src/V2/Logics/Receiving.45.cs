@@ -120,14 +120,15 @@ namespace Cyrivel.Core.V2.Logics
                     if (requestBody.AcceptedInvalidSerialList.Any())
                     {
                         var newPickingSerialList = new List<a_picking_serial>();
+                        var handledInvalidSerials = new HashSet<object>();
 
                         // If an item appears on more than one row, each invalid serial for it is
-                        // created once per matching row, giving it one picking serial per row.
+                        // created only once, on the first matching row.
                         foreach (var orderDetail in orderDetailList)
                         {
                             // ItemMasterId arrives from Dapper as a dynamic value and is cast to
                             // ulong to match the request type.
-                            foreach (var invalidSerial in requestBody.AcceptedInvalidSerialList.Where(x => x.ItemMasterId == (ulong)orderDetail.ItemMasterId))
+                            foreach (var invalidSerial in requestBody.AcceptedInvalidSerialList.Where(x => x.ItemMasterId == (ulong)orderDetail.ItemMasterId && handledInvalidSerials.Add(x)))
                             {
                                 newPickingSerialList.Add(new a_picking_serial {
                                     PickingDetailId = (long)orderDetail.PickingDetailId,
