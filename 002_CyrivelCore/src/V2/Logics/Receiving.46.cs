@@ -292,7 +292,7 @@ namespace Cyrivel.Core.V2.Logics
                                 ItemSerialId = y.ItemSerialId,
                                 ItemMasterId = y.ItemMasterId.Value,
                                 ItemUomId = y.ItemUomId.Value,
-                                TransactionId = rcvSerialList.FirstOrDefault(x => x.ItemSerialId == y.ItemSerialId).ReceivingSerialId,
+                                TransactionId = rcvSerialList.Where(x => x.ItemSerialId == y.ItemSerialId).Select(x => x.ReceivingSerialId).FirstOrDefault(),
                                 IsReceivingSerial = true,
                                 Qty = -1,
                                 TransactionType = TransactionType.TransferToReceiving,
