@@ -28,6 +28,7 @@ namespace Cyrivel.Core.V2.Logics
                 List<TransactionModel> serialTranDetailList = new List<TransactionModel>();
                 List<SummaryModelSimple> binSummaries = new List<SummaryModelSimple>();
                 DorvanixZoneMovementDetailJson zoneMovementIntegration = new DorvanixZoneMovementDetailJson();
+                List<Func<Task>> serialMoves = new List<Func<Task>>();
                 // A null or empty SkuDetails list returns Success = false without touching the
                 // database.
                 if (requestBody.SkuDetails == null || !requestBody.SkuDetails.Any())
@@ -88,6 +89,10 @@ namespace Cyrivel.Core.V2.Logics
                                                                                          Serial = itemSerialList,
                                                                                      })
                                                                                     .ConfigureAwait(false);
+                        if (!SerialTranDetailResult.Any())
+                        {
+                            continue;
+                        }
                         serialTranDetailList.AddRange(SerialTranDetailResult);
                         // These are origin-side summary keys, one per item, UOM and origin bin.
                         // Serials of one item that come from two bins give two entries, so both
@@ -121,13 +126,13 @@ namespace Cyrivel.Core.V2.Logics
                             }));
 
                         string queryUpdateSerialToNewZone = @"UPDATE a_item_serial SET BinId = @Bin, UpdatedDate = @UpdatedDate WHERE ItemSerialId IN @SerialId";
-                        await connection.ExecuteAsync(queryUpdateSerialToNewZone, new { Bin = detail.BinId, UpdatedDate = DateTime.Now, SerialId = itemSerialList }).ConfigureAwait(false);
+                        serialMoves.Add(() => connection.ExecuteAsync(queryUpdateSerialToNewZone, new { Bin = detail.BinId, UpdatedDate = DateTime.Now, SerialId = itemSerialList }));
 
-                        // Movements are grouped by origin warehouse code and origin zone code, and
-                        // each detail takes the origin from the first serial row returned. ToZone
-                        // is set only by the detail that creates the entry. Later details with the
-                        // same origin are added under that same ToZone.
-                        var itemMovementResult = zoneMovementIntegration.MovementDetails.FirstOrDefault(x => x.OperatingSite == SerialTranDetailResult.FirstOrDefault().OriginWarehouseCode && x.FromZone == SerialTranDetailResult.FirstOrDefault().OriginZoneCode);
+                        // Movements are grouped by origin warehouse code, origin zone code and
+                        // destination zone code, and each detail takes the origin from the first
+                        // serial row returned. Later details with the same origin and destination
+                        // are added under that same entry.
+                        var itemMovementResult = zoneMovementIntegration.MovementDetails.FirstOrDefault(x => x.OperatingSite == SerialTranDetailResult.FirstOrDefault().OriginWarehouseCode && x.FromZone == SerialTranDetailResult.FirstOrDefault().OriginZoneCode && x.ToZone == detail.ZoneCode);
                         if (itemMovementResult == null)
                         {
                             itemMovementResult = new DorvanixZoneMovementJson()
@@ -194,6 +199,10 @@ namespace Cyrivel.Core.V2.Logics
                     // commit together, or none of them commit.
                     using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew, tranOption, TransactionScopeAsyncFlowOption.Enabled))
                     {
+                        foreach (var move in serialMoves)
+                        {
+                            await move().ConfigureAwait(false);
+                        }
                         // The first argument is a timestamp down to the millisecond, 17 characters
                         // long.
                         transactionList = InventoryHelper.GetItemTran(DateTime.Now.ToString("yyyyMMddHHmmssfff"), serialTranDetailList, false, userId);
