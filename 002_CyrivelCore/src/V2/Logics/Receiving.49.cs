@@ -66,8 +66,8 @@ namespace Cyrivel.Core.V2.Logics
                                                     GROUP BY rserial.Remarks, rdtl.ReceivingDetailId
                         ";
 
-                        // Collects the orders that own the moved serials or the target carton
-                        // before anything is reassigned, so the integration step can still find
+                        // Collects the orders that own the moved serials or the target carton,
+                        // plus the requested order, before anything is reassigned, so the integration step can still find
                         // orders that lose every serial to the move. The query groups by carton
                         // and line, so the same order id can appear more than once; it is used
                         // only as an IN list.
@@ -77,6 +77,8 @@ namespace Cyrivel.Core.V2.Logics
                                 OrderSerialId = requestBody.NewEpcDetails.Select(x => x.OrderSerialId),
                                 Container = requestBody.ContainerId,
                             }).ConfigureAwait(false);
+
+                        affectedRcvOrderId = affectedRcvOrderId.Concat(new[] { Convert.ToInt64(requestBody.OrderId) });
 
                         var skuInCarton = @"
                                                         SELECT 
@@ -149,6 +151,8 @@ namespace Cyrivel.Core.V2.Logics
                             return resp;
                         }
 
+                        var movedSerialId = new List<long>();
+
                         foreach (var detail in requestBody.TargetContainerDetails)
                         {
                             // Remark on each new serial is parsed as an item master id and matched
@@ -162,6 +166,15 @@ namespace Cyrivel.Core.V2.Logics
                                 // one of the listed origin lines are moved. Rerunning the same
                                 // request after it succeeds matches nothing.
                                 var paramQuery = @"UPDATE a_receiving_serial SET ReceivingDetailId = @TargetDetailId, Remarks = @ContainerId WHERE ItemSerialId IN @SerialId AND ReceivingDetailId IN @OriginDetailId AND IsActive AND IsReceived";
+
+                                var movedQuery = @"SELECT ItemSerialId FROM a_receiving_serial WHERE ItemSerialId IN @SerialId AND ReceivingDetailId IN @OriginDetailId AND IsActive AND IsReceived";
+
+                                movedSerialId.AddRange(await connection.QueryAsync<long>(movedQuery,
+                                    new
+                                    {
+                                        SerialId = requestBody.NewEpcDetails.Where(x => long.Parse(x.Remark) == (long)detail.ItemMasterId).Select(x => x.ItemSerialId),
+                                        OriginDetailId = requestBody.NewEpcDetails.Select(x => x.Remark2),
+                                    }).ConfigureAwait(false));
 
                                 await connection.ExecuteAsync(paramQuery,
                                     new
@@ -210,8 +223,8 @@ namespace Cyrivel.Core.V2.Logics
                                 }).ConfigureAwait(false);
 
                         // The LEFT JOIN with ReceivingSerialId IS NULL selects origin lines that
-                        // have no serial rows at all and sets their ReceivedQty to 0. A line that
-                        // still holds only inactive serials is not picked up here.
+                        // have no active, received serial rows and sets their ReceivedQty to 0. A line that
+                        // still holds only inactive or unreceived serials is picked up too.
                         var updateOrigRcvDtlQuery = @"
                                                                 UPDATE
                                                                     a_receiving_detail AS rdtl
@@ -222,7 +235,7 @@ namespace Cyrivel.Core.V2.Logics
 	                                                                    0 AS ReceivedQty
                                                                     FROM a_receiving_detail rdtl
                                                                     LEFT JOIN a_receiving_serial rserial
-	                                                                    ON rdtl.ReceivingDetailId = rserial.ReceivingDetailId 
+	                                                                    ON rdtl.ReceivingDetailId = rserial.ReceivingDetailId AND rserial.IsActive AND rserial.IsReceived
                                                                     WHERE rdtl.ReceivingDetailId IN @OriginDetailId AND rserial.ReceivingSerialId IS NULL
                                                                 ) AS rsummary
                                                                     ON rdtl.ReceivingDetailId = rsummary.ReceivingDetailId
@@ -261,7 +274,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             Warehouse = requestBody.WarehouseId,
                             Type = (int)JsonDataClass.TransactionType.TransferIn,
-                            SerialId = requestBody.NewEpcDetails.Select(x => x.ItemSerialId)
+                            SerialId = movedSerialId
                         }).ConfigureAwait(false)).ToList();
 
                         // The millisecond timestamp string is passed as the first argument to
