@@ -304,9 +304,8 @@ namespace Cyrivel.Core.V2.Logics
                                 UpdatedDate = DateTime.Now
                             }).ConfigureAwait(false);
 
-                        // This update matches on ItemSerialId and NOT IsCompleted. Any pending
-                        // adjustment serial row for these tags is completed and approved, not only
-                        // the rows inserted above.
+                        // This update matches on ItemSerialId, NOT IsCompleted and the adjustment
+                        // inserted above, so only its own serial rows are completed and approved.
                         var updateAdjSerialSql = @"
                                                             UPDATE 
                                                                 a_adjustment_serial 
@@ -314,13 +313,14 @@ namespace Cyrivel.Core.V2.Logics
                                                                 IsCompleted = true, CompletedBy = @UserId, CompletedDate = @UpdatedDate, 
                                                                 IsApproved = true, ApprovedBy = @UserId, ApprovedDate = @UpdatedDate
                                                             WHERE
-                                                                ItemSerialId IN @SerialId AND NOT IsCompleted
+                                                                ItemSerialId IN @SerialId AND NOT IsCompleted AND AdjustmentId = @AdjustmentId
                             ";
                         await connection.ExecuteAsync(updateAdjSerialSql, new
                         {
                             UserId = userId,
                             UpdatedDate = DateTime.Now,
-                            SerialId = requestBody.EpcDetails
+                            SerialId = requestBody.EpcDetails,
+                            AdjustmentId = adjOrder.AdjustmentId
                         }).ConfigureAwait(false);
 
                         var updateAdjSql = "UPDATE a_adjustment SET IsApproved = true, ApprovedBy = @UserId, ApprovedDate = @UpdatedDate WHERE RefNo = @AdjRef";
