@@ -617,7 +617,7 @@ namespace Cyrivel.Core.V2.Logics
 			                                                        INNER JOIN a_bin_type btype
 				                                                        ON bin.BinTypeId = btype.BinTypeId
 			                                                        WHERE zone.WarehouseId = @WarehouseId
-				                                                        AND NOT bin.IsReceivingStaging AND NOT bin.IsPutawayStaging AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging
+				                                                        AND bin.IsActive AND NOT bin.IsReceivingStaging AND NOT bin.IsPutawayStaging AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging
 				                                                        AND btype.Code NOT IN ('ECOMM', 'SALES_RETURN', 'QUARANTINE', 'SHORTSL', 'EXPIRING', 'DMGEXPIRED', 'VIRTUAL_QUARANTINE', 'DO_CANCEL', 'DISPOSAL') 
                                                                         AND zsum.IsActive AND zsum.Count > 0
 			                                                        GROUP BY bin.BinId
@@ -676,7 +676,7 @@ namespace Cyrivel.Core.V2.Logics
 			                                                        INNER JOIN a_bin_type btype
 				                                                        ON bin.BinTypeId = btype.BinTypeId
 			                                                        WHERE zone.WarehouseId = @WarehouseId
-				                                                        AND NOT bin.IsReceivingStaging AND NOT bin.IsPutawayStaging AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging
+				                                                        AND bin.IsActive AND NOT bin.IsReceivingStaging AND NOT bin.IsPutawayStaging AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging
 				                                                        AND btype.Code NOT IN ('ECOMM', 'SALES_RETURN', 'QUARANTINE', 'SHORTSL', 'EXPIRING', 'DMGEXPIRED', 'VIRTUAL_QUARANTINE', 'DO_CANCEL', 'DISPOSAL') 
 			                                                        GROUP BY bin.BinId
 		                                                        )
@@ -1263,7 +1263,7 @@ namespace Cyrivel.Core.V2.Logics
 			                                                        INNER JOIN a_sku_zone_map szmap
 				                                                        ON zone.ZoneId = szmap.ZoneId
 			                                                        WHERE zone.WarehouseId = @WarehouseId
-				                                                        AND NOT bin.IsReceivingStaging AND NOT bin.IsPutawayStaging AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging 
+				                                                        AND bin.IsActive AND NOT bin.IsReceivingStaging AND NOT bin.IsPutawayStaging AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging 
 				                                                        AND btype.Code NOT IN ('ECOMM', 'SALES_RETURN', 'QUARANTINE', 'SHORTSL', 'EXPIRING', 'DMGEXPIRED', 'VIRTUAL_QUARANTINE', 'DO_CANCEL')
                                                                         AND szmap.ItemMasterId = @ItemMasterId
 			                                                        GROUP BY bin.BinId
@@ -1386,7 +1386,7 @@ namespace Cyrivel.Core.V2.Logics
 			                                                        INNER JOIN a_bin_type btype
 				                                                        ON bin.BinTypeId = btype.BinTypeId
 			                                                        WHERE zone.WarehouseId = @WarehouseId
-				                                                        AND NOT bin.IsReceivingStaging AND NOT bin.IsPutawayStaging AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging
+				                                                        AND bin.IsActive AND NOT bin.IsReceivingStaging AND NOT bin.IsPutawayStaging AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging
 				                                                        AND btype.Code NOT IN ('ECOMM', 'SALES_RETURN', 'QUARANTINE', 'SHORTSL', 'EXPIRING', 'DMGEXPIRED', 'VIRTUAL_QUARANTINE', 'DO_CANCEL')
                                                                         AND zsum.ItemMasterId = @ItemMasterId AND zsum.IsActive AND zsum.Count > 0
 			                                                        GROUP BY bin.BinId
@@ -1446,7 +1446,7 @@ namespace Cyrivel.Core.V2.Logics
 			                                                        INNER JOIN a_bin_type btype
 				                                                        ON bin.BinTypeId = btype.BinTypeId
 			                                                        WHERE zone.WarehouseId = @WarehouseId
-				                                                        AND NOT bin.IsReceivingStaging AND NOT bin.IsPutawayStaging AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging
+				                                                        AND bin.IsActive AND NOT bin.IsReceivingStaging AND NOT bin.IsPutawayStaging AND NOT bin.IsPickingStaging AND NOT bin.IsIssuanceStaging
 				                                                        AND btype.Code NOT IN ('ECOMM', 'SALES_RETURN', 'QUARANTINE', 'SHORTSL', 'EXPIRING', 'DMGEXPIRED', 'VIRTUAL_QUARANTINE', 'DO_CANCEL') 
 			                                                        GROUP BY bin.BinId
 		                                                        )
