@@ -122,12 +122,12 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             foreach (var d in o.a_receiving_detail.ToList())
                             {
-                                putawaySerials.AddRange(d.a_receiving_serial.Select(x => x.ItemSerialId).ToList());
+                                putawaySerials.AddRange(d.a_receiving_serial.Where(x => sItem.Exists(s => s.ItemSerialId == x.ItemSerialId)).Select(x => x.ItemSerialId).ToList());
 
-                                // Sum of every pending serial of the detail, which becomes the new
+                                // Sum of the scanned pending serials of the detail, added to the
                                 // PutawayQty.
-                                d.PutawayQty = d.a_receiving_serial.Sum(s => s.Qty);
-                                trx.AddRange(d.a_receiving_serial.Where(x => !x.IsPutaway).Select(y => new TransactionModel
+                                d.PutawayQty += d.a_receiving_serial.Where(x => sItem.Exists(s => s.ItemSerialId == x.ItemSerialId)).Sum(s => s.Qty);
+                                trx.AddRange(d.a_receiving_serial.Where(x => !x.IsPutaway && sItem.Exists(s => s.ItemSerialId == x.ItemSerialId)).Select(y => new TransactionModel
                                 {
                                     ItemSerialId = y.ItemSerialId,
                                     ItemMasterId = d.ItemMasterId,
