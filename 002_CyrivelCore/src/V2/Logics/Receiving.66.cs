@@ -107,7 +107,7 @@ namespace Cyrivel.Core.V2.Logics
                             new
                             {
                                 BinId = bin.BinId,
-                                Serial = putawaySerials.ItemSerialList.Select(x => x.ItemSerialId)
+                                Serial = serials.Select(x => x.ItemSerialId)
                             }, null, null, null);
 
                         // Add into inventory summary list waiting for update
