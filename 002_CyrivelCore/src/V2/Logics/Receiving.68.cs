@@ -64,6 +64,7 @@ namespace Cyrivel.Core.V2.Logics
                     // so any code that reads a_receiving_serial afterwards has to handle null.
                     if (g is not null)
                     {
+                        g.a_item_serial = a2;
                         a2.a_receiving_serial = a2.a_receiving_serial ?? new List<Cyrivel.Data.Model.a_receiving_serial>();
                         a2.a_receiving_serial.Add(g);
                     }
@@ -107,7 +108,7 @@ namespace Cyrivel.Core.V2.Logics
                         Volume = x.Volume,
                         Cost = x.Cost,
                         IsActive = x.IsActive,
-                        a_receiving_serial = x.a_receiving_serial
+                        a_receiving_serial = result.Where(r => r.ItemSerialId == x.ItemSerialId && r.a_receiving_serial != null).SelectMany(r => r.a_receiving_serial).ToList()
                     };
                 }).ToList();
 
@@ -152,7 +153,7 @@ namespace Cyrivel.Core.V2.Logics
                             // Only links that are both received and active count toward the
                             // quantity. For example, quantities 2, 3 and an inactive 5 give
                             // ReceivedQty = GeneratedQty = 5.
-                            decimal receivedQty = x.a_receiving_serial.Where(s => s.IsReceived && s.IsActive).Sum(s => s.Qty);
+                            decimal receivedQty = rcv_header.SelectMany(h => h.a_receiving_detail).Where(d => d.ReceivingDetailId == x.ReceivingDetailId).SelectMany(d => d.a_receiving_serial).Where(s => s.IsReceived && s.IsActive).Sum(s => s.Qty);
 
                             x.ReceivedQty = receivedQty;
                             x.GeneratedQty = receivedQty;
