@@ -92,10 +92,14 @@ namespace Cyrivel.Core.V2.Logics
                 var dbConnection = rzs.rzh.connection;
                 string query = "select * from a_receiving a inner join a_receiving_detail b on a.receivingid = b.receivingid left join a_receiving_serial c on c.receivingdetailid = b.receivingdetailid inner join a_vendor d on d.vendorid = a.vendorid inner join a_item_master e on e.itemmasterid = b.itemmasterid where a.receivingid in @Orders";
 
+                var headers = new List<a_receiving>();
                 var func = new Func<a_receiving, a_receiving_detail, a_receiving_serial, a_vendor, a_item_master, a_receiving>((header, detail, serial, vendor, itemmaster) =>
                 {
+                    var knownHeader = headers.FirstOrDefault(h => h.ReceivingId == header.ReceivingId);
+                    if (knownHeader is null) { headers.Add(header); } else { header = knownHeader; }
                     header.a_receiving_detail = header.a_receiving_detail ?? new List<a_receiving_detail>();
-                    header.a_receiving_detail.Add(detail);
+                    var knownDetail = header.a_receiving_detail.FirstOrDefault(d => d.ReceivingDetailId == detail.ReceivingDetailId);
+                    if (knownDetail is null) { header.a_receiving_detail.Add(detail); } else { detail = knownDetail; }
                     header.a_vendor = vendor;
                     detail.a_item_master = itemmaster;
 
@@ -111,13 +115,13 @@ namespace Cyrivel.Core.V2.Logics
                     return header;
                 });
 
-                // Each row yields its own header instance, so a receiving with several details
-                // appears once per detail row.
+                // Rows of the same receiving and detail are merged into one header and one detail
+                // instance, so each receiving appears once.
                 rcv_header = dbConnection.Query(sql: query, map: func, param: new
                 {
                     Orders = rzs.rzh.rzf.receivingList.OrderNos
                 },
-                splitOn: "ReceivingDetailId, ReceivingSerialId, VendorId, ItemMasterId").ToList();
+                splitOn: "ReceivingDetailId, ReceivingSerialId, VendorId, ItemMasterId").Distinct().ToList();
             }
         }
 
