@@ -103,21 +103,25 @@ namespace Cyrivel.Core.V2.Logics
                         var deliveryOrderQuery = @"select * from a_delivery_order a 
                         inner join a_delivery_order_detail b
                         on a.DeliveryOrderId = b.DeliveryOrderId 
-                        inner join a_delivery_order_serial c
-                        on c.DeliveryOrderDetailId = b.DeliveryOrderDetailId
+                        left join (a_delivery_order_serial c
                         inner join a_picking_serial d
-                        on d.PickingSerialId = c.PickingSerialId
+                        on d.PickingSerialId = c.PickingSerialId)
+                        on c.DeliveryOrderDetailId = b.DeliveryOrderDetailId
                         where a.DeliveryOrderId in @Orders";
 
-                        // Dapper yields one row per serial, so each order header and detail is a
-                        // separate object holding a single child; the grouping below folds them
-                        // back into one order with its details and serials.
+                        // Dapper yields one row per serial (one row with no serial for a line that
+                        // has none yet), so each order header and detail is a separate object holding
+                        // a single child; the grouping below folds them back into one order with its
+                        // details and serials.
                         var deliveryOrders = cn.Query<a_delivery_order, a_delivery_order_detail, a_delivery_order_serial, a_picking_serial, a_delivery_order>(deliveryOrderQuery, (header, dtl, serial, pckserial) => {
                             header.a_delivery_order_detail = header.a_delivery_order_detail ?? new List<a_delivery_order_detail>();
                             header.a_delivery_order_detail.Add(dtl);
                             dtl.a_delivery_order_serial = dtl.a_delivery_order_serial ?? new List<a_delivery_order_serial>();
-                            dtl.a_delivery_order_serial.Add(serial);
-                            serial.a_picking_serial = pckserial;
+                            if (serial != null)
+                            {
+                                dtl.a_delivery_order_serial.Add(serial);
+                                serial.a_picking_serial = pckserial;
+                            }
                             return header;
                         }, new
                         {
@@ -125,8 +129,8 @@ namespace Cyrivel.Core.V2.Logics
                         }, splitOn: "DeliveryOrderDetailId, DeliveryOrderSerialId, PickingSerialId").ToList().GroupBy(x => x.DeliveryOrderId).Select(g =>
                         {
                             var data = g.First();
-                            // Single is valid because each mapped row added exactly one detail and
-                            // one serial to its fresh object.
+                            // Single is valid because each mapped row added exactly one detail, and
+                            // one serial unless its line has none.
                             data.a_delivery_order_detail = g.Select(p => p.a_delivery_order_detail.Single()).GroupBy(a => a.DeliveryOrderDetailId).Select(v =>
                             {
                                 var detail = v.First();
@@ -187,7 +191,7 @@ namespace Cyrivel.Core.V2.Logics
                             WarehouseId = receivingList.Warehouse.WarehouseId,
                             OriginWarehouse = y.a_picking_serial.a_item_serial.a_bin.a_zone.WarehouseId,
                             DestinationWarehouse = receivingBin.a_zone.WarehouseId,
-                            OriginBin = y.a_picking_serial.a_item_serial.BinId,
+                            OriginBin = y.a_picking_serial.a_item_serial.a_bin.BinId,
                             DestinationBin = receivingBin.BinId,
                             OriginZone = y.a_picking_serial.a_item_serial.a_bin.ZoneId,
                             DestinationZone = receivingBin.ZoneId,
