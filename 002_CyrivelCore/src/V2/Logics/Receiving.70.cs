@@ -175,6 +175,7 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         response.IsError = true;
                         response.ErrorMessage = "For Evnenor, barcode length must be 17 Alphanumeric";
+                        connection.Close();
                         return response;
                     }
                 }
@@ -189,6 +190,7 @@ namespace Cyrivel.Core.V2.Logics
                     Console.WriteLine("Validating Serials... ");
                     Console.WriteLine("validation ends (s): " + stopwatch.ElapsedMilliseconds);
                     response.ResultList = data;
+                    connection.Close();
                     return response;
                 }
 
@@ -199,6 +201,7 @@ namespace Cyrivel.Core.V2.Logics
                 var duplicateSerials = _list.Where(x => x.IsDuplicate == true).ToList();
                 var nonDuplicateSerials = _list.Where(x => x.IsDuplicate == false).ToList();
 
+                connection.Close();
                 connection = new SQLDataConnector().GetOpenConnection();
 
                 // Takes the bin from the first scan, so the list must not be empty at this point.
@@ -229,7 +232,7 @@ namespace Cyrivel.Core.V2.Logics
                 var dapperItemSerials = new List<a_item_serial>();
                 var dapper_invalid_scan = new List<a_invalid_scan>();
                 var transactions = new List<TransactionModel>();
-                var rcvSerialIds = default(List<long>);
+                var rcvSerialIds = new List<long>();
                 var logDescription = new List<string>();
                 var context = new DapperPlusContext(connection);
 
@@ -240,6 +243,7 @@ namespace Cyrivel.Core.V2.Logics
                             rcvSerialIds.Add(x.ReceivingSerialId);
                         }
                     };
+                context.Entity<a_receiving_serial>().AfterAction(rcvSerialFilter);
 
                 if ((receivingList.HasItemSerialList() || (autoGenSerial?.AutoGenSerial == true)))
                 {
@@ -261,7 +265,7 @@ namespace Cyrivel.Core.V2.Logics
                     // entity and group chain attached. The splitOn columns must follow the same
                     // order as the type arguments.
                     var result = connection.Query<a_item_serial, a_bin, a_zone, a_warehouse, a_entity, a_entity_group, a_receiving_serial, a_item_serial>(
-                        "select * from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId inner join a_warehouse d on c.warehouseid = d.warehouseid inner join a_entity e on d.entityid = e.entityid inner join a_entity_group f on e.entitygroupid = f.entitygroupid left join a_receiving_serial g on g.ItemSerialId = a.ItemSerialId where ( a.Serial in @Serials or a.Serial in @ItemMasterCode ) and a.IsActive",
+                        "select * from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId inner join a_warehouse d on c.warehouseid = d.warehouseid inner join a_entity e on d.entityid = e.entityid inner join a_entity_group f on e.entitygroupid = f.entitygroupid left join a_receiving_serial g on g.ItemSerialId = a.ItemSerialId where ( a.Serial in @Serials or a.Serial in @ItemMasterCode ) and a.IsActive and d.warehouseid = @WarehouseId",
                         (header, bin, zone, warehouse, entity, entitygroup, rcvserial) =>
                         {
                             header.a_bin = bin;
@@ -350,10 +354,14 @@ namespace Cyrivel.Core.V2.Logics
 
                 #region job for dash board
 
-                // The dashboard is refreshed for the entity of the first scan's bin. This needs
-                // the zone, warehouse and entity chain to be loaded on that bin.
-                var entityList = new List<JsonDataClass.Entity>() { ModelConverter.GetDataFrom<a_entity>(_list[0].Bin.a_zone.a_warehouse.a_entity, true) };
-                BackgroundJob.Enqueue(() => GlobalSetting.GetDashboardStatus(userId, ipAddress, compId, entityList, false, true, true, true, tableName: null)); // receive
+                // The dashboard is refreshed for the entity of the receiving bin. It is skipped
+                // when the zone, warehouse and entity chain is not loaded on that bin.
+                var binEntity = receivingBin?.a_zone?.a_warehouse?.a_entity;
+                if (binEntity != null)
+                {
+                    var entityList = new List<JsonDataClass.Entity>() { ModelConverter.GetDataFrom<a_entity>(binEntity, true) };
+                    BackgroundJob.Enqueue(() => GlobalSetting.GetDashboardStatus(userId, ipAddress, compId, entityList, false, true, true, true, tableName: null)); // receive
+                }
 
                 #endregion
 
@@ -482,15 +490,25 @@ namespace Cyrivel.Core.V2.Logics
         /// </summary>
         private static List<a_receiving> GetReceivingHeaders(IDbConnection connection, List<string> orderNos)
         {
-            // Dapper returns one header object per joined row. A header with two details therefore
-            // comes back twice, each copy holding one detail.
+            // Dapper maps once per joined row. Rows of the same header and detail are folded into
+            // one object each, and each header is returned once.
+            var headers = new List<a_receiving>();
             return connection.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_vendor, a_item_master, a_receiving>(
                 "select * from a_receiving a inner join a_receiving_detail b on a.receivingid = b.receivingid left join a_receiving_serial c on c.receivingdetailid = b.receivingdetailid inner join a_vendor d on d.vendorid = a.vendorid inner join a_item_master e on e.itemmasterid = b.itemmasterid where a.receivingid in @Orders",
                 (header, detail, serial, vendor, itemmaster) =>
                 {
+                    var knownHeader = headers.FirstOrDefault(h => h.ReceivingId == header.ReceivingId);
+                    if (knownHeader == null)
+                        headers.Add(header);
+                    else
+                        header = knownHeader;
                     // Lists are created on first use so that Add never meets null.
                     header.a_receiving_detail = header.a_receiving_detail ?? new List<a_receiving_detail>();
-                    header.a_receiving_detail.Add(detail);
+                    var knownDetail = header.a_receiving_detail.FirstOrDefault(d => d.ReceivingDetailId == detail.ReceivingDetailId);
+                    if (knownDetail == null)
+                        header.a_receiving_detail.Add(detail);
+                    else
+                        detail = knownDetail;
                     header.a_vendor = vendor;
                     detail.a_item_master = itemmaster;
                     detail.a_receiving_serial = detail.a_receiving_serial ?? new List<a_receiving_serial>();
@@ -504,7 +522,7 @@ namespace Cyrivel.Core.V2.Logics
                     return header;
                 },
                 new { Orders = orderNos },
-                splitOn: "ReceivingDetailId, ReceivingSerialId, VendorId, ItemMasterId").ToList();
+                splitOn: "ReceivingDetailId, ReceivingSerialId, VendorId, ItemMasterId").Distinct().ToList();
         }
     }
 }
