@@ -217,6 +217,11 @@ namespace Cyrivel.Core.V2.Logics
             // The joined query returns one row for each combination of detail, serial and order
             // detail. The mapper therefore runs once per row. The types array order must match
             // both the splitOn list and the casts below.
+            var headers = new Dictionary<long, a_delivery_order>();
+            var details = new Dictionary<long, a_delivery_order_detail>();
+            var orders = new Dictionary<long, a_order>();
+            var serials = new HashSet<long>();
+            var orderDetails = new HashSet<long>();
             return connection.Query<a_delivery_order>(
                                 @"select * 
                                   from a_delivery_order a
@@ -259,16 +264,19 @@ namespace Cyrivel.Core.V2.Logics
                                     // The lists are created only when null, so repeated mapping of
                                     // the same instance appends to them rather than replacing
                                     // them.
+                                    if (headers.TryGetValue(header.DeliveryOrderId, out var knownHeader)) header = knownHeader; else headers.Add(header.DeliveryOrderId, header);
                                     header.a_delivery_order_detail = header.a_delivery_order_detail ?? new List<a_delivery_order_detail>();
-                                    header.a_delivery_order_detail.Add(detail);
+                                    if (details.TryGetValue(detail.DeliveryOrderDetailId, out var knownDetail)) detail = knownDetail;
+                                    else { details.Add(detail.DeliveryOrderDetailId, detail); header.a_delivery_order_detail.Add(detail); }
 
                                     detail.a_delivery_order_serial = detail.a_delivery_order_serial ?? new List<a_delivery_order_serial>();
-                                    detail.a_delivery_order_serial.Add(dtl_serial);
+                                    if (serials.Add(dtl_serial.DeliveryOrderSerialId)) detail.a_delivery_order_serial.Add(dtl_serial);
                                     detail.a_item_master = itemmaster;
 
+                                    if (orders.TryGetValue(order.OrderId, out var knownOrder)) order = knownOrder; else orders.Add(order.OrderId, order);
                                     header.a_order = order;
                                     order.a_order_detail = order.a_order_detail ?? new List<a_order_detail>();
-                                    order.a_order_detail.Add(order_detail);
+                                    if (orderDetails.Add(order_detail.OrderDetailId)) order.a_order_detail.Add(order_detail);
 
                                     dtl_serial.a_picking_serial = pckg_serial;
                                     pckg_serial.a_item_serial = item_serial;
@@ -281,7 +289,7 @@ namespace Cyrivel.Core.V2.Logics
                                     return header;
                                 },
                                 new { OrderIds = receivingList.ItemSerialList.Select(x => x.OrderId).Distinct() },
-                                splitOn: "DeliveryOrderDetailId, DeliveryOrderSerialId, PickingSerialId, ItemSerialId, BinId, ZoneId, WarehouseId, EntityId, EntityGroupId, OrderId, OrderDetailId, ItemMasterId").ToList();
+                                splitOn: "DeliveryOrderDetailId, DeliveryOrderSerialId, PickingSerialId, ItemSerialId, BinId, ZoneId, WarehouseId, EntityId, EntityGroupId, OrderId, OrderDetailId, ItemMasterId").Distinct().ToList();
         }
 
         private static bool IsNonRfidSerialInWarehouse(a_item_serial x, JsonItemSerial nonRfidSerial, JsonItemSerialList receivingList)
