@@ -182,7 +182,7 @@ namespace Cyrivel.Core.V2.Logics
                             // A non-RFID serial must already be linked to this detail's receiving
                             // serials. Otherwise itemSerial stays null and only the quantity below
                             // is added.
-                            itemSerial = detail.a_receiving_serial.Where(d => d.a_item_serial.Serial == serial.SerialNo).Select(s => s.a_item_serial).FirstOrDefault();
+                            itemSerial = detail.a_receiving_serial.Where(d => d.a_item_serial != null && d.a_item_serial.Serial == serial.SerialNo).Select(s => s.a_item_serial).FirstOrDefault();
                             if (itemSerial != null)
                             {
                                 var receiving_serial = serial.PrepareReceivingSerial(company, itemSerial, receivingList.Warehouse, userId);
@@ -204,7 +204,10 @@ namespace Cyrivel.Core.V2.Logics
                         }
                             // Quantity is added even when no serial was matched. This means
                             // ReceivedQty can rise above Qty.
-                            detail.ReceivedQty += serial.Qty;
+                            foreach (var sameDetail in rcv_header.SelectMany(s => s.a_receiving_detail).Where(d => d.ReceivingDetailId == detail.ReceivingDetailId))
+                            {
+                                sameDetail.ReceivedQty += serial.Qty;
+                            }
                         dapper_receiving_serial = detail.a_receiving_serial.ToList();
 
                         // Invalid scans are recorded only for manual (admin) non-RFID scans, and
@@ -481,10 +484,13 @@ namespace Cyrivel.Core.V2.Logics
                             receivingList.ItemSerials.Add(itemSerial.a_item_serial);
                             selectedRcvSerial = detail.PrepareReceivingSerial(company, itemSerial, receivingList.Warehouse, userId); // replaces receiving_serial
                         }
-                        detail.ReceivedQty += serial.Qty;
-                        // Example: InTransitQty 5 and ReceivedQty 0 become 3 and 2 after a scan of
-                        // Qty 2.
-                        detail.InTransitQty -= serial.Qty;
+                        foreach (var sameDetail in rcv_header.SelectMany(h => h.a_receiving_detail).Where(d => d.ReceivingDetailId == detail.ReceivingDetailId))
+                        {
+                            sameDetail.ReceivedQty += serial.Qty;
+                            // Example: InTransitQty 5 and ReceivedQty 0 become 3 and 2 after a scan of
+                            // Qty 2.
+                            sameDetail.InTransitQty -= serial.Qty;
+                        }
                         #endregion
                         // Each scan is written with its own bulk calls, so a failure midway leaves
                         // the earlier scans already saved.
