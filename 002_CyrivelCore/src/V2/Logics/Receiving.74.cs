@@ -181,12 +181,22 @@ namespace Cyrivel.Core.V2.Logics
                     // whether only containing serial no, or also containing rfidchipid
                     if (nonRfidSerial != null)
                     {
-                        // GetAll reads the whole item-serial table into memory on every scan, then
-                        // filters it by serial and warehouse in code.
-                        serial = (from x in connection.GetAll<a_item_serial>().ToList()
-                                  where x.Serial == nonRfidSerial.SerialNo &&
-                                  x.a_bin.a_zone.WarehouseId == receivingList.Warehouse.WarehouseId
-                                  select x).FirstOrDefault();
+                        // The serial is looked up within the current warehouse through its bin
+                        // and zone.
+                        serial = connection.Query<a_item_serial>(@"
+                            SELECT 
+                                a.* 
+                            FROM 
+                                a_item_serial a
+                              INNER JOIN
+                                a_bin c on a.BinId = c.BinId
+                              INNER JOIN
+                                a_zone d on c.ZoneId = d.ZoneId
+                            WHERE 
+                                a.Serial = @Serial
+                              AND
+                                d.WarehouseId = @WarehouseId
+                        ", new { Serial = nonRfidSerial.SerialNo, WarehouseId = receivingList.Warehouse.WarehouseId }).FirstOrDefault();
                     }
 
                     // RFID Chip ID
@@ -215,7 +225,7 @@ namespace Cyrivel.Core.V2.Logics
                         // same way.
                         a_item_serial itemserial = connection.Query<a_item_serial, a_item_master, a_bin, a_zone, a_item_serial>(@"
                             SELECT 
-                                * 
+                                a.*, 0 AS SplitItemMaster, b.*, 0 AS SplitBin, c.*, 0 AS SplitZone, d.* 
                             FROM 
                                 a_item_serial a
                               INNER JOIN
@@ -234,14 +244,14 @@ namespace Cyrivel.Core.V2.Logics
                             a.a_bin = c;
                             a.a_bin.a_zone = d;
                             return a;
-                        }, new { Serial = eachserial.ItemMasterBarcode }, splitOn: "ItemSerialId, ItemMasterId").FirstOrDefault();
+                        }, new { Serial = eachserial.ItemMasterBarcode }, splitOn: "SplitItemMaster, SplitBin, SplitZone").FirstOrDefault();
 
                         if (itemserial == null)
                         {
                             // Serial not found, seek ItemMaster code
                             itemserial = connection.Query<a_item_serial, a_item_master, a_bin, a_zone, a_item_serial> (@"
                                 SELECT 
-                                    * 
+                                    a.*, 0 AS SplitItemMaster, b.*, 0 AS SplitBin, c.*, 0 AS SplitZone, d.* 
                                 FROM 
                                     a_item_serial a
                                   INNER JOIN
@@ -258,14 +268,27 @@ namespace Cyrivel.Core.V2.Logics
                                 a.a_bin = c;
                                 a.a_bin.a_zone = d;
                                 return a;
-                            }, new { Serial = eachserial.ItemMasterCode }, splitOn: "ItemSerialId, ItemMasterId").FirstOrDefault();
+                            }, new { Serial = eachserial.ItemMasterCode }, splitOn: "SplitItemMaster, SplitBin, SplitZone").FirstOrDefault();
                         }
 
                         if (itemserial != null)
                         {
                             // The stock row is then found by the item master's code used as a
                             // serial, within the current warehouse.
-                            serial = (from x in connection.GetAll<a_item_serial>() where x.Serial == itemserial.a_item_master.Code && x.a_bin.a_zone.WarehouseId == receivingList.Warehouse.WarehouseId select x).FirstOrDefault();
+                            serial = connection.Query<a_item_serial>(@"
+                                SELECT 
+                                    a.* 
+                                FROM 
+                                    a_item_serial a
+                                  INNER JOIN
+                                    a_bin c on a.BinId = c.BinId
+                                  INNER JOIN
+                                    a_zone d on c.ZoneId = d.ZoneId
+                                WHERE 
+                                    a.Serial = @Serial
+                                  AND
+                                    d.WarehouseId = @WarehouseId
+                            ", new { Serial = itemserial.a_item_master.Code, WarehouseId = receivingList.Warehouse.WarehouseId }).FirstOrDefault();
                         }
                     }
 
@@ -393,12 +416,12 @@ namespace Cyrivel.Core.V2.Logics
                         foreach (var serial in dapper_item_serial)
                         {
                             // Every matched serial is reassigned to the receiving bin before the
-                            // bulk insert.
+                            // bulk update.
                             serial.BinId = receivingBin.BinId;
                         }
                     }
                     // add item serial to bin
-                    connection.BulkInsert(dapper_item_serial);
+                    connection.BulkUpdate(dapper_item_serial);
                     // add invalid scan
                     connection.BulkInsert(dapper_invalid_scan);
                     // Insert a summary model to 
@@ -490,10 +513,11 @@ namespace Cyrivel.Core.V2.Logics
                     }
 
                     #region To save transaction log
-                    // Transactions are built from every delivery-order serial, through its picking
-                    // serial, even when nothing was written above.
+                    // Transactions are built from the non-duplicate delivery-order serials, through
+                    // their picking serial.
                     transactions = orders
                         .SelectMany(x => x.a_delivery_order_detail.SelectMany(y => y.a_delivery_order_serial))
+                        .Where(x => nonDuplicateSerials != null && nonDuplicateSerials.Any(n => n.DeliveryOrderSerialId == x.DeliveryOrderSerialId))
                         .Select(x => x.a_picking_serial.ToTransaction())
                         .ToList();
 
