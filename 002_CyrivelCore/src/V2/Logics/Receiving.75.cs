@@ -24,8 +24,13 @@ namespace Cyrivel.Core.V2.Logics
     {
         public static async Task ProcessCreateNormal(List<JsonItemSerial> decodedSerials, a_receiving order, eSync.Status orderStatus, int userId, string userName, string ipAddress, int compId, Logger Logger, DbConnection connection = null)
         {
-            // The connection is opened only when it is not already open. This overload does not
-            // create a connection when none is given.
+            // The connection is opened only when it is not already open. A null connection is
+            // replaced with a new open connection, which is disposed at the end.
+            var ownsConnection = connection == null;
+            if (ownsConnection)
+            {
+                connection = DbHelper.GetNewOpenConnection();
+            }
             if (connection.State != ConnectionState.Open)
             {
                 connection.Open();
@@ -40,7 +45,7 @@ namespace Cyrivel.Core.V2.Logics
 
             // Serials kept by this filter become new item serial rows in the order's bin, with
             // status Available.
-            foreach (var serial in decodedSerials.Where(x => !decodedSerials.Any(i => i.EpcNo == x.EpcNo)))
+            foreach (var serial in decodedSerials.Where(x => !dapper_item_serial.Any(i => i.EncodedEPC == x.EpcNo)))
             {
                 var newserial = new a_item_serial
                 {
@@ -136,6 +141,11 @@ namespace Cyrivel.Core.V2.Logics
                 // Logged only when descriptions were added, so an empty list writes nothing.
                 await Logger.LogWithConnAsync(TransactionType.GoodsReceiving.ToString(), logDescription);
             }
+
+            if (ownsConnection)
+            {
+                connection.Dispose();
+            }
         }
 
         public static async Task ProcessCreateNormal(int compId, int userId, string userName, string ipAddress, a_bin receivingBin, string TransactionId, a_receiving order, List<JsonItemSerial> nonDuplicateSerials, eSync.StatusReceivingCode orderStatus, Cyrivel.Core.Helpers.LogHelper LoggerV1, DbConnection connection = null)
@@ -151,6 +161,7 @@ namespace Cyrivel.Core.V2.Logics
         {
             // A null connection is replaced with a new open connection. A connection that is
             // passed in is used as it is and must already be open.
+            var ownsConnection = connection == null;
             if (connection == null)
             {
                 connection = DbHelper.GetNewOpenConnection();
@@ -201,6 +212,11 @@ namespace Cyrivel.Core.V2.Logics
             if (dapper_item_serial.Count > 0)
             {
                 context.BulkInsert(dapper_item_serial);
+            }
+
+            if (ownsConnection)
+            {
+                connection.Dispose();
             }
 
             var summaries = new List<SummaryModel>();
@@ -269,6 +285,7 @@ namespace Cyrivel.Core.V2.Logics
 
         public static async Task ProcessCreateNonVSFA(int compId, int userId, string userName, a_bin receivingBin, string TransactionId, a_receiving order, List<JsonItemSerial> nonDuplicateSerials, eSync.StatusReceivingCode orderStatus, Cyrivel.Core.Helpers.LogHelper LoggerV1, DbConnection connection = null)
         {
+            var ownsConnection = connection == null;
             if (connection == null)
             {
                 connection = DbHelper.GetNewOpenConnection();
@@ -325,13 +342,12 @@ namespace Cyrivel.Core.V2.Logics
 
             if (order.ReceivingId == 0 && order.a_receiving_detail.Count() > 0)
             {
-                context.BulkMerge(order).AlsoBulkMerge(x => x.a_receiving_detail);
+                context.BulkMerge(order).AlsoBulkMerge(x => x.a_receiving_detail).ThenBulkMerge(x => x.a_receiving_detail.SelectMany(y => y.a_receiving_serial));
 
                 // For a new order, one transaction is built per line rather than per serial. It
                 // sums the line's serial quantities and takes its ids from the first serial that
-                // has an ItemSerialId. If a line has no such serial, FirstOrDefault returns null
-                // and this throws.
-                transactions.AddRange(order.a_receiving_detail.Select(y => new TransactionModel
+                // has an ItemSerialId. Lines with no such serial are skipped.
+                transactions.AddRange(order.a_receiving_detail.Where(y => y.a_receiving_serial.Any(x => x.ItemSerialId != 0 && x.ReceivingDetailId == y.ReceivingDetailId)).Select(y => new TransactionModel
                 {
                     ItemSerialId = y.a_receiving_serial.FirstOrDefault(x => x.ItemSerialId != 0 && x.ReceivingDetailId == y.ReceivingDetailId).ItemSerialId,
                     ItemMasterId = y.ItemMasterId,
@@ -347,7 +363,7 @@ namespace Cyrivel.Core.V2.Logics
 
                 context.BulkMerge(newRds).AlsoBulkMerge(x => x.a_receiving_serial).ThenBulkMerge(x => x.a_receiving_serial);
 
-                transactions.AddRange(newRds.Where(x => x.ItemMasterId == 0).SelectMany(x => x.a_receiving_serial).Select(y => new TransactionModel
+                transactions.AddRange(newRds.Where(x => x.ItemMasterId != 0).SelectMany(x => x.a_receiving_serial).Select(y => new TransactionModel
                 {
                     ItemSerialId = y.ItemSerialId,
                     ItemMasterId = y.a_receiving_detail.ItemMasterId,
@@ -424,6 +440,11 @@ namespace Cyrivel.Core.V2.Logics
                 await InventoryHelper.UpdateSerialTransactionWithConnAsync(TransactionId, transactions, userId, userName, compId, connection);
             }
 
+            if (ownsConnection)
+            {
+                connection.Dispose();
+            }
+
             if (summaries.Count > 0)
             {
                 InventoryHelper.UpdateSummary2(summaries, compId);
@@ -437,6 +458,7 @@ namespace Cyrivel.Core.V2.Logics
 
         public async static Task ProcessCreateNonVSFA(int compId, int userId, string userName, a_bin receivingBin, string TransactionId, a_receiving order, List<JsonItemSerial> nonDuplicateSerials, eSync.StatusReceivingCode orderStatus, Cyrivel.Core.Helpers.LogHelper LoggerV1, DbConnection connection = null, List<JsonItemSerialList> receivingSerials = null)
         {
+            var ownsConnection = connection == null;
             if (connection == null)
             {
                 connection = DbHelper.GetNewOpenConnection();
@@ -492,9 +514,9 @@ namespace Cyrivel.Core.V2.Logics
 
             if (order.ReceivingId == 0 && order.a_receiving_detail.Count() > 0)
             {
-                context.BulkMerge(order).AlsoBulkMerge(x => x.a_receiving_detail);
+                context.BulkMerge(order).AlsoBulkMerge(x => x.a_receiving_detail).ThenBulkMerge(x => x.a_receiving_detail.SelectMany(y => y.a_receiving_serial));
 
-                transactions.AddRange(order.a_receiving_detail.Select(y => new TransactionModel
+                transactions.AddRange(order.a_receiving_detail.Where(y => y.a_receiving_serial.Any(x => x.ItemSerialId != 0 && x.ReceivingDetailId == y.ReceivingDetailId)).Select(y => new TransactionModel
                 {
                     ItemSerialId = y.a_receiving_serial.FirstOrDefault(x => x.ItemSerialId != 0 && x.ReceivingDetailId == y.ReceivingDetailId).ItemSerialId,
                     ItemMasterId = y.ItemMasterId,
@@ -595,6 +617,11 @@ namespace Cyrivel.Core.V2.Logics
             if (transactions.Count > 0)
             {
                 await InventoryHelper.UpdateSerialTransactionWithConnAsync(TransactionId, transactions, userId, userName, compId, connection);
+            }
+
+            if (ownsConnection)
+            {
+                connection.Dispose();
             }
 
             if (summaries.Count > 0)
