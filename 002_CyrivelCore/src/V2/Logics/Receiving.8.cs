@@ -20,9 +20,8 @@ public static partial class Receiving
 {
   /// <summary>
   /// Receives a batch of scanned RFID serials against receiving order lines in separate steps:
-  /// validation, saving serials, then updating orders, each in its own committed transaction. A
-  /// failure after the serial save leaves those serials stored while the order quantities stay
-  /// unchanged.
+  /// validation in its own committed transaction, then saving serials and updating orders in one
+  /// shared transaction, so a failure after the serial save leaves neither stored.
   /// </summary>
   public static async Task<JsonBatchResponse> UpdateGS1PairingReceiving(
     int compId,
@@ -147,11 +146,8 @@ public static partial class Receiving
           dapper_item_serial.Add(itemSerial);
         }
       }
-      using (DbTransaction transaction = connection.BeginTransaction())
-      {
-        DapperExtensions.pipeline.Execute(() => SaveItemSerials(context, dapper_item_serial));
-        transaction.Commit();
-      }
+      using DbTransaction saveTransaction = connection.BeginTransaction();
+      DapperExtensions.pipeline.Execute(() => SaveItemSerials(context, dapper_item_serial));
       dapper_item_serial.ForEach(itemSerial => BuildReceivingTransaction(itemSerial, transactions, summary, userName, ipAddress, userId, compId, TransactionId, rcvDate));
       List<a_receiving> rcv_header = null;
       DapperExtensions.pipeline.Execute(() => { rcv_header = GetReceivingHeaders(connection, rcvSerialIds); });
@@ -189,11 +185,8 @@ public static partial class Receiving
             logDescription.Add("PO/ASN Receiving: [" + order.ReceivingRefNo + "] received by " + userName + "!");
           }
         }
-        using (DbTransaction transaction = connection.BeginTransaction())
-        {
-          DapperExtensions.pipeline.Execute(() => SaveReceivingOrders(context, orders));
-          transaction.Commit();
-        }
+        DapperExtensions.pipeline.Execute(() => SaveReceivingOrders(context, orders));
+        saveTransaction.Commit();
         // The push runs in the background and is not awaited. The response is returned before it
         // finishes, and any exception it throws is not seen by the caller.
         Task.Run(() => PushReceivingUpdatesAsync(Logger, receivingList, transactions, summary, logDescription, TransactionId));
@@ -202,6 +195,7 @@ public static partial class Receiving
       }
       else
       {
+        saveTransaction.Commit();
         resp.Success = false;
         resp.Message = "Order/orders not found!";
       }
