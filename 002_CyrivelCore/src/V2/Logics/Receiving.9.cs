@@ -272,6 +272,8 @@ namespace Cyrivel.Core.V2.Logics
                     else
                         resp.Message = "Selected order/orders have no pending details";
                 }
+
+                resp.Success = true;
             }
 
             return resp;
