@@ -80,9 +80,9 @@ namespace Cyrivel.Core.V2.Logics
                         // a negative value returns all matching orders with no limit.
                         if (orderPerLoad > 0)
                         {
-                            // The inner join to the detail table returns a header once for each of
-                            // its detail lines, and orders with no detail lines are left out.
-                            sql += "select a.* from a_receiving a ";
+                            // The inner join to the detail table leaves out orders with no detail
+                            // lines, and distinct returns each header once.
+                            sql += "select distinct a.* from a_receiving a ";
                             sql += "inner join a_receiving_detail b on a.receivingid = b.receivingid ";
                             sql += "where warehouseid = @warehouseid and !isputaway and !iscancelled and !isreceived ";
                             // Dapper expands "in @type" into one parameter per list entry.
@@ -121,7 +121,7 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         // type, lastOrderId, filter and iscancelled do not apply here. Only
                         // non-cancelled orders with outstanding put-away quantity are returned.
-                        sql += "select a.* from a_receiving a ";
+                        sql += "select distinct a.* from a_receiving a ";
                         sql += "inner join a_receiving_detail b on a.receivingid = b.receivingid ";
                         // For example, receivedqty 8 and putawayqty 5 leave 3 units to put away,
                         // so the order is included. 8 and 8 leaves 0, so it is excluded.
@@ -189,7 +189,7 @@ namespace Cyrivel.Core.V2.Logics
                                 }
                                 ).ToList()
                                 .GroupBy(x => x.ReceivingDetailId)
-                                .Select(g => g.First())
+                                .Select(g => MergeBarcodeMaps(g))
                                 .ToList();
 
                     return result;
@@ -237,7 +237,7 @@ namespace Cyrivel.Core.V2.Logics
                                 }
                                 ).ToList()
                                 .GroupBy(x => x.ReceivingDetailId)
-                                .Select(g => g.First())
+                                .Select(g => MergeBarcodeMaps(g))
                                 .ToList();
 
                     return result;
@@ -313,7 +313,7 @@ namespace Cyrivel.Core.V2.Logics
                     sql += "inner join a_receiving_detail e on a.receivingdetailid = e.receivingdetailid ";
                     sql += "inner join a_receiving f on e.receivingid = f.receivingid ";
                     sql += "where f.receivingid in @orderid ";
-                    sql += "and a.isactive = @isactive and a.isreceived != @isreceiving and a.isputaway = @isputaway";
+                    sql += "and a.isactive = @isactive and a.isreceived = @isreceived and a.isputaway = @isputaway";
 
                     var result = conn.Query<a_receiving_serial, a_item_serial, a_item_master, a_item_brand, a_item_uom, a_receiving_detail, a_receiving_serial>(sql,
                         (header, itemserial, itemmaster, itembrand, itemuom, rcvdetail) =>
@@ -371,11 +371,24 @@ namespace Cyrivel.Core.V2.Logics
                                 }
                                 ).ToList()
                                 .GroupBy(x => x.ReceivingDetailId)
-                                .Select(g => g.First())
+                                .Select(g => MergeBarcodeMaps(g))
                                 .ToList();
 
                     return detail;
                 }
+            }
+
+            private static a_receiving_detail MergeBarcodeMaps(IEnumerable<a_receiving_detail> rows)
+            {
+                var first = rows.First();
+                foreach (var row in rows.Skip(1))
+                {
+                    foreach (var map in row.a_item_master.a_sku_barcode_map)
+                    {
+                        first.a_item_master.a_sku_barcode_map.Add(map);
+                    }
+                }
+                return first;
             }
     }
 }
