@@ -40,6 +40,7 @@ namespace Cyrivel.Core.V2.Logics
 
 			try
 			{
+				var orderLookup = new List<a_receiving>();
 				// Generic type order must match the join order of the SELECT. Detail and serial
 				// lists are created lazily because each joined row is mapped separately.
 				var rcv_header = connection.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_item_serial, a_vendor, a_item_master, a_receiving>(@"
@@ -61,8 +62,11 @@ namespace Cyrivel.Core.V2.Logics
                             b.ReceivingId IN @Orders
                     ", (header, detail, serial, itemserial, vendor, itemmaster) =>
 				{
+					var existingHeader = orderLookup.FirstOrDefault(h => h.ReceivingId == header.ReceivingId);
+					if (existingHeader == null) { orderLookup.Add(header); } else { header = existingHeader; }
 					header.a_receiving_detail = header.a_receiving_detail ?? new List<a_receiving_detail>();
-					header.a_receiving_detail.Add(detail);
+					var existingDetail = header.a_receiving_detail.FirstOrDefault(dt => dt.ReceivingDetailId == detail.ReceivingDetailId);
+					if (existingDetail == null) { header.a_receiving_detail.Add(detail); } else { detail = existingDetail; }
 
 					detail.a_receiving_serial = detail.a_receiving_serial ?? new List<a_receiving_serial>();
 
@@ -80,7 +84,7 @@ namespace Cyrivel.Core.V2.Logics
 					return header;
 				}, param: new { Orders = receivingList.OrderNos }, splitOn: "ReceivingDetailId, ReceivingSerialId, ItemSerialId, VendorId, ItemMasterId");
 
-				var orders = rcv_header.ToList();
+				var orders = rcv_header.Distinct().ToList();
 
 				// Produces one summary entry per distinct ItemMasterId, all pointing at the
 				// receiving bin.
@@ -138,7 +142,7 @@ namespace Cyrivel.Core.V2.Logics
 				// Order headers are updated first, then their detail lines in the same call.
 				context.BulkUpdate(orders).AlsoBulkUpdate(x => x.SelectMany(rd => rd.a_receiving_detail));
 
-				var result = dapper_item_serial.SelectMany(x => x.a_receiving_serial.Where(d => d.a_item_serial != null && !d.a_item_serial.RegradedDate.HasValue)).ToList();
+				var result = orders.SelectMany(o => o.a_receiving_detail).SelectMany(x => x.a_receiving_serial.Where(d => d.a_item_serial != null && !d.a_item_serial.RegradedDate.HasValue)).ToList();
 
 				List<Cyrivel.Core.V2.Models.TransactionModel> transactions = new List<Cyrivel.Core.V2.Models.TransactionModel>();
 				// A null or empty rcvSerialIds list posts no receiving transactions.
