@@ -872,13 +872,13 @@ namespace Cyrivel.Core.V2.Logics
                         const string sqlUpdateVirtualCartonQty = @"
                                                             UPDATE 
                                                                 a_item_serial
-                                                            SET Qty = @Qty, UpdatedDate = @UpdatedDate
+                                                            SET Qty = IFNULL(Qty, 0) + @Qty, UpdatedDate = @UpdatedDate
                                                             WHERE ItemSerialId = @ItemSerialId
                         ";
                         // Adds the returned quantity to the carton's earlier balance. For example,
-                        // BaseQty 12 plus NewQty 3 writes 15. BaseQty was read before the insert,
-                        // so two returns at once can each start from the same figure.
-                        await connection.ExecuteAsync(sqlUpdateVirtualCartonQty, new { Qty = virtualCarton.BaseQty + requestBody.NewQty, UpdatedDate = DateTime.Now, virtualCarton.ItemSerialId }).ConfigureAwait(false);
+                        // a stored Qty of 12 plus NewQty 3 writes 15. The addition is made on the
+                        // row's current value, so returns at once each add their own quantity.
+                        await connection.ExecuteAsync(sqlUpdateVirtualCartonQty, new { Qty = requestBody.NewQty, UpdatedDate = DateTime.Now, virtualCarton.ItemSerialId }).ConfigureAwait(false);
 
                         #region InsertItemTran
                         // The movement quantity is the returned amount (@Quantity), not the
@@ -1180,12 +1180,12 @@ namespace Cyrivel.Core.V2.Logics
                         const string sqlUpdateVirtualCartonQty = @"
                                                             UPDATE 
                                                                 a_item_serial
-                                                            SET Qty = @Qty, UpdatedDate = @UpdatedDate
+                                                            SET Qty = IFNULL(Qty, 0) + @Qty, UpdatedDate = @UpdatedDate
                                                             WHERE ItemSerialId = @ItemSerialId
                         ";
-                        // Running balance: BaseQty read above plus NewQty. For example, 0 plus 5
+                        // Running balance: the row's current Qty plus NewQty. For example, 0 plus 5
                         // gives 5 on a new carton.
-                        await connection.ExecuteAsync(sqlUpdateVirtualCartonQty, new { Qty = virtualCarton.BaseQty + requestBody.NewQty, UpdatedDate = DateTime.Now, virtualCarton.ItemSerialId }).ConfigureAwait(false);
+                        await connection.ExecuteAsync(sqlUpdateVirtualCartonQty, new { Qty = requestBody.NewQty, UpdatedDate = DateTime.Now, virtualCarton.ItemSerialId }).ConfigureAwait(false);
 
                         #region InsertItemTran
                         const string sqlGetCartonOrigTran = @"
