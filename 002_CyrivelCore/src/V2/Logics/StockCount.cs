@@ -670,8 +670,7 @@ namespace Cyrivel.Core.V2.Logics
                         ";
 
                         // Only the first matching bin is used. If no bin of this type exists at
-                        // the site, QueryFirstOrDefault returns 0, and later steps look up and
-                        // create serials under BinId 0.
+                        // the site, QueryFirstOrDefault returns 0 and the posting is rejected.
                         ulong looseBinId = await connection.QueryFirstOrDefaultAsync<ulong>(
                             looseBinSql,
                             new
@@ -680,6 +679,13 @@ namespace Cyrivel.Core.V2.Logics
                                 WarehouseId = requestBody.WarehouseId
                             })
                             .ConfigureAwait(false);
+
+                        if (looseBinId == 0)
+                        {
+                            resp.Success = false;
+                            resp.Message = "No active bin found for the given bin type";
+                            return resp;
+                        }
 
                         //3. Check if virtual serial has been registered
                         string virtualSerialValidationSql = @"
