@@ -152,9 +152,12 @@ namespace Cyrivel.Core.V2.Logics
                             }
                         }
 
-                        // Complete is reached even after a caught merge failure, so the scope
-                        // still tries to commit.
-                        scope.Complete();
+                        // Complete is reached only after a successful merge; otherwise the scope
+                        // rolls back on dispose.
+                        if (response.Success)
+                        {
+                            scope.Complete();
+                        }
                     }
                 }
                 else
