@@ -525,6 +525,8 @@ namespace Cyrivel.Core.V2.Logics
                         ParentSerialId IS NULL 
                         AND OriginSerialId IS NULL 
                         AND (@SyncDate is null OR itemserial.CreatedDate >= @SyncDate OR itemserial.UpdatedDate >= @SyncDate)
+                    ORDER BY 
+                        itemserial.ItemSerialId
                         LIMIT @OffSet, 100000", new { SyncDate = LastSyncDate, OffSet = offset });
             }
             // An offset at or past the end of the matching rows returns an empty sequence, not an
