@@ -85,7 +85,8 @@ namespace Cyrivel.Core.V2.Logics
 
                         }
 
-                        scope.Complete();
+                        if (result.Success)
+                            scope.Complete();
                     }
                 }
             }
