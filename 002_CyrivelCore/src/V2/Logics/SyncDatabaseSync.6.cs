@@ -476,7 +476,7 @@ namespace Cyrivel.Core.V2.Logics
         }
 
         /// <summary>
-        /// The rows are mapped to j_api_retry from a_system_layout, and columns are matched to
+        /// The rows are mapped to j_api_retry from a_api_retry, and columns are matched to
         /// properties by name. In incremental mode, CreatedDate must be later than LastSyncDate.
         /// </summary>
         public static List<j_api_retry> GetApiRetry(DateTime LastSyncDate, bool FullSync = false)
@@ -487,11 +487,11 @@ namespace Cyrivel.Core.V2.Logics
             {
                 if (FullSync)
                 {
-                    japi_retries = connection.Query<j_api_retry>("select * from a_system_layout").ToList();
+                    japi_retries = connection.Query<j_api_retry>("select * from a_api_retry").ToList();
                 }
                 else
                 {
-                    japi_retries = connection.Query<j_api_retry>("select * from a_system_layout where CreatedDate > @LastSyncDate", new { LastSyncDate }).ToList();
+                    japi_retries = connection.Query<j_api_retry>("select * from a_api_retry where CreatedDate > @LastSyncDate", new { LastSyncDate }).ToList();
                 }
             }
 
