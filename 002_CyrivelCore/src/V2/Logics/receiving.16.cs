@@ -219,9 +219,10 @@ namespace Cyrivel.Core.V2.Logics
 
                                 itemSerial.a_receiving_serial.Add(receivingSerial);
                             }
-                            // The same object can be added more than once. The bulk merge keys on
-                            // Serial plus ItemMasterId, so repeats resolve to one row.
-                            dapper_item_serial.Add(itemSerial);
+                            // Each object is added once. The bulk merge keys on
+                            // Serial plus ItemMasterId.
+                            if (!dapper_item_serial.Contains(itemSerial))
+                                dapper_item_serial.Add(itemSerial);
                         }
                     }
 
@@ -239,7 +240,7 @@ namespace Cyrivel.Core.V2.Logics
                                     (SELECT ItemSerialId FROM a_order_assignment where IsPicked = 0 and ItemSerialId in @Ids)", new
                                 {
                                     Ids = rfidSerials.Select(x => x.OldItemSerialId)
-                                });
+                                }, tran);
                             });
 
                             tran.Commit();
@@ -351,7 +352,8 @@ namespace Cyrivel.Core.V2.Logics
                                 itemSerial.RegradedDate = DateTime.Now;
                             }
 
-                            dapper_item_serial.Add(itemSerial);
+                            if (!dapper_item_serial.Contains(itemSerial))
+                                dapper_item_serial.Add(itemSerial);
                         }
                     }
 
@@ -402,7 +404,7 @@ namespace Cyrivel.Core.V2.Logics
 
                     #endregion
 
-                    if (rcv_header != null)
+                    if (rcv_header != null && rcv_header.Count > 0)
                     {
                         var groupedHeaderOutMost = rcv_header.GroupBy(x => { return x.ReceivingId; }).Select(g =>
                         {
@@ -458,6 +460,7 @@ namespace Cyrivel.Core.V2.Logics
                                 EpcNo = serial.EpcNo,
                                 OrderId = detail.ReceivingId,
                                 ItemMasterId = serial.ItemMasterId,
+                                ItemUomId = serial.ItemUomId,
                                 Qty = serial.Qty,
                                 DetailId = serial.DetailId
                             }).ToList();
@@ -545,10 +548,9 @@ namespace Cyrivel.Core.V2.Logics
 
                         #region response processing
 
-                        // This runs in the background without being awaited, on the same
-                        // connection that the using block disposes when the method returns. Its
-                        // outcome never reaches the response.
-                        Task.Run(() =>
+                        // This runs on a worker thread and is awaited before the using block
+                        // disposes the connection.
+                        await Task.Run(() =>
                         {
                             transactions.AddRange(nonDuplicateSerials.Select(x => new TransactionModel
                             {
@@ -572,7 +574,7 @@ namespace Cyrivel.Core.V2.Logics
 
                         if (company.EnableIntegration)
                         {
-                            Task.Run(() =>
+                            await Task.Run(() =>
                             {
                                 // Only the first completed order is confirmed to the ERP, even if
                                 // several completed in this call.
