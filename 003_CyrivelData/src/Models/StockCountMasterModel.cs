@@ -323,19 +323,19 @@ namespace Cyrivel.Data.Models
         public string SKU { get; set; }
 
         /// <summary>
-        /// N0 also applies in edit mode, so quantities show and post with no fraction digits and
-        /// with group separators. For example, 1234.6 is shown as "1,235".
+        /// N0 applies only in display mode; edit mode keeps the plain value, so quantities post
+        /// back with their fraction digits and no group separators. For example, 1234.6 is displayed as "1,235".
         /// </summary>
-        [DisplayFormat(DataFormatString = "{0:N0}", ApplyFormatInEditMode = true)]
+        [DisplayFormat(DataFormatString = "{0:N0}", ApplyFormatInEditMode = false)]
         public decimal SystemQty { get; set; }
 
-        [DisplayFormat(DataFormatString = "{0:N0}", ApplyFormatInEditMode = true)]
+        [DisplayFormat(DataFormatString = "{0:N0}", ApplyFormatInEditMode = false)]
         public decimal CountQty { get; set; }
 
-        [DisplayFormat(DataFormatString = "{0:N0}", ApplyFormatInEditMode = true)]
+        [DisplayFormat(DataFormatString = "{0:N0}", ApplyFormatInEditMode = false)]
         public decimal Variance { get; set; }
 
-        [DisplayFormat(DataFormatString = "{0:N0}", ApplyFormatInEditMode = true)]
+        [DisplayFormat(DataFormatString = "{0:N0}", ApplyFormatInEditMode = false)]
         public decimal AdjustQty { get; set; }
     }
 
