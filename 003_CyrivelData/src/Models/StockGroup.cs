@@ -25,7 +25,7 @@ namespace Cyrivel.Data.Models
         [Required(ErrorMessage = "* A value is required.")]
         [MaxLength(200, ErrorMessage = "* Value cannot be more than 200 characters.")]
         public string Description { get; set; } 
-        public DateTime ImageBinStr { get; set; }
+        public string ImageBinStr { get; set; }
         public DateTime CreatedDate { get; set; }
         public int CompanyId { get; set; }
     }
