@@ -232,7 +232,6 @@ namespace Cyrivel.Core.V2.Logics
                     var serialDetailList = await connection.QueryAsync<TransactionModel>(builder_6.ToString(), new { Warehouse = warehouseId, Type = 17, Serial = serials }).ConfigureAwait(false);
 
                     var TransactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                    Task.Run(() => InventoryHelper.UpdateSerialTransaction(TransactionId, serialDetailList, userId));
 
                     var receivingStagingBin = StandardHelper.GetStagingBinLocation(warehouseId, true, false, false);
 
@@ -242,8 +241,6 @@ namespace Cyrivel.Core.V2.Logics
                         Bin = receivingStagingBin,
                         ItemMasterId = y.Key
                     }).ToList();
-
-                    Task.Run(() => InventoryHelper.UpdateSummary2(summariesFrom, compId));
 
                     var binLocation = StandardHelper.GetBinLocationById(binId);
 
@@ -255,8 +252,6 @@ namespace Cyrivel.Core.V2.Logics
                         ItemMasterId = y.FirstOrDefault().ItemMasterId
                     }).ToList();
 
-                    Task.Run(() => InventoryHelper.UpdateSummary2(summariesTo, compId));
-                    
                     var builder_7 = new System.Text.StringBuilder();
                     builder_7.Append("SELECT a.ReceivingRefNo AS OrderNo, d.Serial AS Serial FROM a_receiving a ");
                     builder_7.Append("INNER JOIN a_receiving_detail b ON a.ReceivingId = b.ReceivingId ");
@@ -270,6 +265,10 @@ namespace Cyrivel.Core.V2.Logics
 
                     transaction.Commit();
                     resp.Success = true;
+
+                    await Task.Run(() => InventoryHelper.UpdateSerialTransaction(TransactionId, serialDetailList, userId)).ConfigureAwait(false);
+                    await Task.Run(() => InventoryHelper.UpdateSummary2(summariesFrom, compId)).ConfigureAwait(false);
+                    await Task.Run(() => InventoryHelper.UpdateSummary2(summariesTo, compId)).ConfigureAwait(false);
                 }
                 catch
                 {
