@@ -174,6 +174,55 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran WHERE ItemMasterId = @item AND TransactionWarehouseId = @warehouseId", new { item = sku.Item, warehouseId }));
         }
         [Fact]
+        public async Task Handheld_receiving_and_putaway_of_a_line_in_two_batches_count_both_batches_and_complete_the_order()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true), shelf = Bin(Unique("A1"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long first = Serial(Unique("SN"), sku, staging), second = Serial(Unique("SN"), sku, staging);
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), DocType = "Generate", IsActive = 1, IsGenerated = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, GeneratedQty = 2, IsActive = 1, CreatedBy = 1 });
+            foreach (long serialId in new[] { first, second })
+                Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPrinted = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            foreach (long serialId in new[] { first, second })
+            {
+                JObject received = await CallAsync(client, HttpMethod.Put, "/api/v2/hht/Receiving/UpdateGenerateReceivingDetailsBySerial", new { WarehouseId = warehouseId, SerialId = new[] { serialId } });
+                Assert.True((bool)received["success"], received.ToString());
+            }
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingId = @receivingId AND r.IsReceived = 1 AND d.ReceivedQty = 2", new { receivingId }));
+
+            foreach (long serialId in new[] { first, second })
+            {
+                JObject putaway = await CallAsync(client, HttpMethod.Put, "/api/v2/hht/Receiving/UpdateReceivingPutawayDetailsBySerial", new { WarehouseId = warehouseId, BinId = shelf, SerialId = new[] { serialId } });
+                Assert.True((bool)putaway["success"], putaway.ToString());
+            }
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingId = @receivingId AND r.IsPutaway = 1 AND d.PutawayQty = 2", new { receivingId }));
+        }
+        [Fact]
+        public async Task Pairing_receiving_refuses_a_tag_listed_twice_and_registers_nothing()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            string epc = Unique("EPC");
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), DocType = "Pairing", IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Post, "/api/v2/hht/Receiving/UpdatePairingReceiving", new
+            {
+                WarehouseId = warehouseId,
+                OrderId = receivingId,
+                Details = new[] { new { DetailId = detailId, ItemMasterId = sku.Item, ItemUomId = sku.Uom, OrderSerialList = new[] { new { EPC = epc }, new { EPC = epc } } } }
+            });
+
+            Assert.False((bool)received["success"], received.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE EncodedEPC = @epc", new { epc }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_receiving_serial WHERE ReceivingDetailId = @detailId", new { detailId }));
+        }
+        [Fact]
         public async Task Putaway_moves_received_serials_to_the_bin_and_completes_the_order_putaway()
         {
             string serial = Unique("SN");
