@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Numerics;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -57,6 +58,34 @@ namespace Cyrivel.Tests
                 new { epc, item = sku.Item, staging, sub }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @code AND BinId = @staging AND Qty = 1", new { code, staging }));
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_invalid_scan WHERE ReceivingId = @receivingId AND TranType = 'Non-VSFA Receiving' AND Serial = 'WRONG'", new { receivingId }));
+        }
+
+        [Fact]
+        public async Task Pelvilix_do_dn_receiving_counts_each_tag_once_in_the_items_aggregate_and_links_each_tag_to_its_line()
+        {
+            Grant("Receiving", "Read");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true), shelf = Bin(Unique("A1"), warehouseId);
+            string code = Unique("SKU"), known = Tag().Epc, first = Tag().Epc, second = Tag().Epc;
+            var sku = Sku(code);
+            long knownId = Serial(known, sku, shelf);
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, DocType = "DN", ReceivingRefNo = Unique("DN"), IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 3, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Receiving/UpdateReceivingOrder", new
+            {
+                Warehouse = new { WarehouseId = warehouseId },
+                DoDnId = receivingId,
+                ItemSerialList = new[] { known, first, second }.Select(epc => new { IsRfid = true, EpcNo = epc, SerialNo = epc, ItemMasterId = sku.Item, ItemUomId = sku.Uom, ItemMasterCode = code, Qty = 1, DetailId = detailId }).ToArray()
+            });
+
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @knownId AND BinId = @staging AND Qty = 1", new { knownId, staging }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @code", new { code }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @code AND BinId = @staging AND Qty = 3", new { code, staging }));
+            Assert.Equal(3L, Count("SELECT COUNT(*) FROM a_receiving_serial r JOIN a_item_serial s ON s.ItemSerialId = r.ItemSerialId WHERE r.ReceivingDetailId = @detailId AND s.EncodedEPC IN (@known, @first, @second)",
+                new { detailId, known, first, second }));
         }
 
         [Fact]
