@@ -101,6 +101,8 @@ namespace Cyrivel.Core.V2.Logics
                         Codes = putawayList.ItemSerialList.GroupBy(x => x.ItemMasterCode)
                         .Select(d => d.FirstOrDefault().ItemMasterCode).ToList()
                     }).ToList();
+                    var putawayItemUoms = db.Query<a_item_uom>("select * from a_item_uom where ItemMasterId in @Ids and IsBase",
+                        new { Ids = putawayItemMasters.Select(x => x.ItemMasterId).ToList() }).ToList();
 
 
                     foreach (var serial in putawayList.ItemSerialList.ToList())
@@ -164,7 +166,7 @@ namespace Cyrivel.Core.V2.Logics
                                         ReceivedDate = DateTime.Now,
                                         BinId = receivingBin.BinId,
                                         ItemMasterId = putawayItemMasters.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
-                                        ItemUomId = putawayItemMasters.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
+                                        ItemUomId = putawayItemUoms.FirstOrDefault(u => u.ItemMasterId == putawayItemMasters.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId)?.ItemUomId,
                                         CreatedBy = userId,
                                         CreatedDate = DateTime.Now,
                                         PrintedCount = 0,
@@ -197,7 +199,7 @@ namespace Cyrivel.Core.V2.Logics
                                 ReceivedDate = DateTime.Now,
                                 BinId = receivingBin.BinId,
                                 ItemMasterId = putawayItemMasters.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
-                                ItemUomId = putawayItemMasters.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
+                                ItemUomId = putawayItemUoms.FirstOrDefault(u => u.ItemMasterId == putawayItemMasters.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId)?.ItemUomId,
                                 CreatedBy = userId,
                                 CreatedDate = DateTime.Now,
                                 PrintedCount = 0,
@@ -227,7 +229,7 @@ namespace Cyrivel.Core.V2.Logics
                                         ReceivedDate = DateTime.Now,
                                         BinId = receivingBin.BinId,
                                         ItemMasterId = putawayItemMasters.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
-                                        ItemUomId = putawayItemMasters.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
+                                        ItemUomId = putawayItemUoms.FirstOrDefault(u => u.ItemMasterId == putawayItemMasters.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId)?.ItemUomId,
                                         CreatedBy = userId,
                                         CreatedDate = DateTime.Now,
                                         PrintedCount = 0,
