@@ -89,6 +89,86 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Pelvilix_normal_pairing_gives_an_untagged_items_new_bulk_serial_the_scanned_quantity()
+        {
+            Grant("Receiving", "Read");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            Insert("a_sub_warehouse", new { WarehouseId = warehouseId, Code = "M1APRV", Description = "M1APRV", IsActive = 1, CreatedBy = 1 });
+            string code = Unique("SKU");
+            var sku = Sku(code);
+            long vendor = Insert("a_vendor", new { CompanyId, Code = Unique("VEN"), Description = "vendor", IsActive = 1, CreatedBy = 1 });
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, VendorId = vendor, DocType = "PO", ReceivingRefNo = Unique("PO"), IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 5, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Receiving/UpdateReceivingOrder", new
+            {
+                IsNormalPairing = true,
+                SubmissionId = DateTime.Now.Ticks,
+                OrderId = receivingId,
+                Warehouse = new { WarehouseId = warehouseId },
+                ItemSerialList = new[] { new { IsRfid = false, SerialNo = code, EpcNo = code, ItemMasterId = sku.Item, ItemUomId = sku.Uom, ItemMasterCode = code, Qty = 3 } }
+            });
+
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(3m, Convert.ToDecimal(Scalar("SELECT Qty FROM a_item_serial WHERE Serial = @code AND BinId = @staging", new { code, staging })));
+        }
+
+        [Fact]
+        public async Task Pelvilix_order_receiving_v2_finds_the_order_by_its_code_and_logs_its_wrong_scans()
+        {
+            Grant("Receiving", "Read");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            Insert("a_sub_warehouse", new { WarehouseId = warehouseId, Code = "M1APRV", Description = "M1APRV", IsActive = 1, CreatedBy = 1 });
+            string code = Unique("SKU"), orderNo = Unique("PO");
+            var sku = Sku(code);
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, Code = orderNo, DocType = "PO", ReceivingRefNo = orderNo, IsActive = 1, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ItemSerialId = Serial(Unique("SN"), sku, staging), Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Receiving/UpdateReceivingOrder_V2", new
+            {
+                SubmissionId = DateTime.Now.Ticks,
+                OrderNo = orderNo,
+                Warehouse = new { WarehouseId = warehouseId },
+                ItemSerialList = new object[0],
+                WrongSerialList = new[] { new { IsRfid = true, EpcNo = "WRONG", SerialNo = "WRONG", ItemMasterCode = code, Qty = 1 } }
+            });
+
+            Assert.True((bool)received["success"], received.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_invalid_scan WHERE ReceivingId = @receivingId AND TranType = 'Normal Receiving' AND Serial = 'WRONG'", new { receivingId }));
+        }
+
+        [Fact]
+        public async Task Pelvilix_serial_bin_update_takes_each_known_tag_off_its_bin_once_and_gives_a_new_tag_the_items_uom()
+        {
+            Grant("SalesReturn", "SalesReturn");
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("RCV"), warehouseId, receiving: true);
+            long shelf = Bin(Unique("BIN"), warehouseId);
+            string code = Unique("SKU"), first = Tag().Epc, second = Tag().Epc, fresh = Tag().Epc;
+            var sku = Sku(code, "BOX");
+            Scalar("UPDATE a_item_uom SET IsBase = 0 WHERE ItemUomId = @uom", new { uom = sku.Uom });
+            sku.Uom = Insert("a_item_uom", new { CompanyId, ItemMasterId = sku.Item, Code = "PCS", Description = "PCS", Multiplier = 1, IsBase = 1, IsActive = 1, CreatedBy = 1 });
+            Serial(first, sku, shelf);
+            Serial(second, sku, shelf);
+            HttpClient client = await LoginAsync();
+
+            JObject moved = await CallAsync(client, HttpMethod.Put, "/api/v2/pelvilix/Receiving/UpdatePelvilixSerialBin", new
+            {
+                Warehouse = new { WarehouseId = warehouseId },
+                ItemSerialList = new[] { first, second, fresh }.Select(epc => new { SerialNo = epc, EpcNo = epc, ItemMasterCode = code, Qty = 1 })
+            });
+
+            Assert.True((bool)moved["success"], moved.ToString());
+            Assert.Equal(-2m, Convert.ToDecimal(Scalar("SELECT SUM(Count) FROM a_bin_summary WHERE BinId = @shelf AND ItemMasterId = @item", new { shelf, item = sku.Item })));
+            Assert.Equal(sku.Uom, Convert.ToInt64(Scalar("SELECT ItemUomId FROM a_item_serial WHERE Serial = @fresh", new { fresh })));
+        }
+
+        [Fact]
         public async Task Pelvilix_delivery_order_receiving_finds_the_scanned_serial_in_transit_and_stamps_it_received()
         {
             long warehouseId = Warehouse(Unique("WH"));
