@@ -152,6 +152,97 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Zone_putaway_moves_the_found_serials_when_another_line_has_no_serial()
+        {
+            Grant("STOCK_PROCESSING", "FRONT_END_CONFIG");
+            long warehouseId = Warehouse(Unique("WH"));
+            long from = Bin(Unique("BIN"), warehouseId), to = Bin(Unique("BIN"), warehouseId), other = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Serial(Unique("SN"), sku, from);
+            object Line(long bin, long[] serials) => new
+            {
+                BinId = bin, ZoneId = Count("SELECT ZoneId FROM a_bin WHERE BinId = @bin", new { bin }), WarehouseId = warehouseId,
+                ZoneCode = Scalar("SELECT Code FROM a_bin WHERE BinId = @bin", new { bin }), ItemMasterCode = "X", ScannedQty = serials.Length,
+                OrderSerialList = serials.Select(id => new { ItemSerialId = id })
+            };
+
+            JObject answer = await CallAsync(await LoginAsync(), HttpMethod.Put, "/api/v2/dorvanix/Receiving/UpdateZonePutaway", new
+            {
+                WarehouseId = warehouseId,
+                SkuDetails = new[] { Line(to, new[] { serialId }), Line(other, new long[0]) }
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(to, Count("SELECT BinId FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran_detail WHERE ItemSerialId = @serialId", new { serialId }));
+        }
+
+        /// <summary>An order with an origin line holding a moved serial and an inactive one, and an empty target line; the amendment moves the serial to a new carton on the target line.</summary>
+        private async Task<(long Origin, long Serial, object Body)> AmendCarton()
+        {
+            Grant("INVENTORY", "INVENTORY_CONFIG");
+            long warehouseId = Warehouse(Unique("WH"));
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var sku = Sku(Unique("SKU"));
+            long moved = Serial(Unique("SN"), sku, bin), inactive = Serial(Unique("SN"), sku, bin);
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("ASN"), DocType = "ASN", IsActive = 1, CreatedBy = 1 });
+            long origin = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 2, IsActive = 1, CreatedBy = 1 });
+            long target = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 2, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            long movedLink = Insert("a_receiving_serial", new { ReceivingDetailId = origin, ItemSerialId = moved, Qty = 1, Remarks = "CTN1", IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            Insert("a_receiving_serial", new { ReceivingDetailId = origin, ItemSerialId = inactive, Qty = 1, Remarks = "CTN1", IsActive = 0, IsReceived = 1, CreatedBy = 1 });
+            return (origin, moved, new
+            {
+                ContainerId = Unique("CTN"), OrderId = receiving, WarehouseId = warehouseId,
+                NewEpcDetails = new[] { new { OrderSerialId = movedLink, ItemSerialId = moved, Remark = sku.Item.ToString(), Remark2 = origin.ToString() } },
+                TargetContainerDetails = new[] { new { DetailId = target, ItemMasterId = sku.Item } }
+            });
+        }
+
+        [Fact]
+        public async Task Carton_amendment_sets_a_line_left_with_only_inactive_serials_to_zero_received()
+        {
+            var amend = await AmendCarton();
+
+            JObject answer = await CallAsync(await LoginAsync(), HttpMethod.Put, "/api/v2/dorvanix/Receiving/UpdateContainerAmendment", amend.Body);
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(0m, (decimal)Scalar("SELECT ReceivedQty FROM a_receiving_detail WHERE ReceivingDetailId = @Origin", new { amend.Origin }));
+        }
+
+        [Fact]
+        public async Task Carton_amendment_sent_twice_posts_one_transfer_in_for_the_moved_serial()
+        {
+            var amend = await AmendCarton();
+            HttpClient client = await LoginAsync();
+
+            for (int run = 0; run < 2; run++)
+                Assert.True((bool)(await CallAsync(client, HttpMethod.Put, "/api/v2/dorvanix/Receiving/UpdateContainerAmendment", amend.Body))["success"]);
+
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran_detail WHERE ItemSerialId = @Serial", new { amend.Serial }));
+        }
+
+        [Fact]
+        public async Task Tag_conversion_leaves_a_pending_serial_row_of_another_adjustment_pending()
+        {
+            Grant("TAG_CONVERSION", "TAG_CONVERSION_TRANSACTIONS");
+            if (Scalar("SELECT AdjustmentTypeId FROM a_adjustment_type WHERE Code = 'RFID Tag Conversion'") == null)
+                Insert("a_adjustment_type", new { Code = "RFID Tag Conversion", Description = "RFID Tag Conversion", ApprovalLevel = 0, IsActive = 1, CreatedBy = 1 });
+            long warehouseId = Warehouse(Unique("WH"));
+            long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN"), warehouseId));
+            long pendingAdjustment = Insert("a_adjustment", new { WarehouseId = warehouseId, AdjustmentTypeId = 1, RefNo = Unique("ADJ"), IsActive = 1, CreatedBy = 1 });
+            long pending = Insert("a_adjustment_serial", new { AdjustmentId = pendingAdjustment, LineNo = 1, ItemSerialId = serialId, IsActive = 1, CreatedBy = 1 });
+
+            JObject answer = await CallAsync(await LoginAsync(), HttpMethod.Put, "/api/v2/dorvanix/Receiving/UpdateTagConversion", new
+            {
+                EpcDetails = new[] { serialId }, ItemMasterId = Sku(Unique("SKU")).Item, WarehouseId = warehouseId
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_adjustment_serial WHERE ItemSerialId = @serialId AND IsCompleted AND IsApproved", new { serialId }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_adjustment_serial WHERE AdjustmentSerialId = @pending AND (IsCompleted OR IsApproved)", new { pending }));
+        }
+
+        [Fact]
         public async Task Summary_patch_run_twice_in_a_day_keeps_one_log_for_today_at_bin_zone_and_warehouse()
         {
             long bin = Bin(Unique("BIN"));
