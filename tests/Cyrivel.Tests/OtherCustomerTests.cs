@@ -956,6 +956,29 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Aps_pallet_putaway_suggestion_skips_an_inactive_empty_bin_of_a_mapped_zone()
+        {
+            Grant("Putaway", "PUT");
+            long warehouseId = Warehouse(Unique("WH"));
+            long zone = Insert("a_zone", new { WarehouseId = warehouseId, Code = Unique("Z"), IsActive = 1, CreatedBy = 1 });
+            long binType = Insert("a_bin_type", new { Code = Unique("GEN"), IsActive = 1, CreatedBy = 1 });
+            long active = Insert("a_bin", new { ZoneId = zone, BinTypeId = binType, Code = Unique("B"), IsActive = 1, CreatedBy = 1, CompanyId });
+            long inactive = Insert("a_bin", new { ZoneId = zone, BinTypeId = binType, Code = Unique("B"), IsActive = 0, CreatedBy = 1, CompanyId });
+            var sku = Sku(Unique("SKU"));
+            Insert("a_sku_zone_map", new { ItemMasterId = sku.Item, ZoneId = zone, CreatedBy = 1 });
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            long pallet = Serial(Unique("PLT"), sku, staging);
+            Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, ParentSerialId = pallet, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+
+            JObject suggested = await CallAsync(await LoginAsync(), HttpMethod.Get, $"/api/v2/aps/Receiving/GetPutawayBinSuggestion?ItemSerialId={pallet}&WarehouseId={warehouseId}&IsPallet=true");
+
+            Assert.True((bool)suggested["success"], suggested.ToString());
+            var bins = suggested["bins"].Select(b => (long)b["binId"]).ToList();
+            Assert.Contains(active, bins);
+            Assert.DoesNotContain(inactive, bins);
+        }
+
+        [Fact]
         public async Task Valrito_pairing_data_is_kept_on_the_receiving_lines_and_adds_to_a_known_record()
         {
             string wh = Unique("WH"), stockOrder = Unique("STO");
