@@ -124,6 +124,27 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count(entry, new { countId, serialId, bin }));
         }
         [Fact]
+        public async Task Loose_stock_count_is_refused_when_the_warehouse_has_no_bin_of_the_remarks_type_and_writes_nothing()
+        {
+            Grant("StockCount", "Update");
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long countId = Insert("a_stock_count", new { CompanyId, WarehouseId = warehouseId, Type = Unique("T"), RefNo = Unique("SC"), IsActive = 1, PlanEndDate = System.DateTime.Now.AddDays(1), CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject posted = await CallAsync(client, HttpMethod.Post, "/api/v2/aps/StockCount/UpdateLooseStockCount", new
+            {
+                StockCountId = countId,
+                WarehouseId = warehouseId,
+                Remark = "SALES_RETURN",
+                SkuDetailList = new[] { new { ItemMasterId = sku.Item, ItemUomId = sku.Uom, ScannedQty = 3 } }
+            });
+
+            Assert.False((bool)posted["success"], posted.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_stock_count_entry WHERE StockCountId = @countId", new { countId }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemMasterId = @item", new { item = sku.Item }));
+        }
+        [Fact]
         public async Task Stock_adjustment_is_recorded_with_its_serial_lines_under_the_new_adjustment()
         {
             Grant("Stock", "Adjustment");
