@@ -493,5 +493,27 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran_detail WHERE ItemSerialId = @childId", new { childId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order WHERE DeliveryOrderId = @deliveryOrderId AND IsIssued = 1", new { deliveryOrderId }));
         }
+
+        [Fact]
+        public async Task Loose_sales_returns_posted_together_each_add_their_quantity_to_the_virtual_carton()
+        {
+            Grant("SalesReturn", "View");
+            long returnType = Scalar("SELECT BinTypeId FROM a_bin_type WHERE Code = 'SALES_RETURN' AND IsActive = 1 LIMIT 1") is object found
+                ? System.Convert.ToInt64(found) : Insert("a_bin_type", new { Code = "SALES_RETURN", Description = "Sales return", IsActive = 1, CreatedBy = 1 });
+            long warehouseId = Warehouse(Unique("WH"));
+            long returnBin = Bin(Unique("BIN"), warehouseId);
+            Scalar("UPDATE a_bin SET BinTypeId = @returnType WHERE BinId = @returnBin", new { returnType, returnBin });
+            Bin(Unique("BIN"), warehouseId, putaway: true);
+            var sku = Sku(Unique("SKU"));
+            HttpClient client = await LoginAsync();
+            object Return() => new { WarehouseId = warehouseId, ItemMasterId = sku.Item, ItemUomId = sku.Uom, NewQty = 1 };
+
+            JObject first = await CallAsync(client, HttpMethod.Post, "/api/v2/aps/SalesReturn/UpdateLooseNormalSalesReturn", Return());
+            Assert.True((bool)first["success"], first.ToString());
+            JObject[] together = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => CallAsync(client, HttpMethod.Post, "/api/v2/aps/SalesReturn/UpdateLooseNormalSalesReturn", Return())));
+
+            Assert.All(together, r => Assert.True((bool)r["success"], r.ToString()));
+            Assert.Equal(5m, (decimal)Scalar("SELECT SUM(Qty) FROM a_item_serial WHERE ItemMasterId = @item AND BinId = @returnBin AND ReservedFlag", new { item = sku.Item, returnBin }));
+        }
     }
 }
