@@ -985,6 +985,8 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                     WHERE 
                         (@SyncDate is null OR itemserial.CreatedDate >= @SyncDate OR itemserial.UpdatedDate >= @SyncDate)
                         AND itemserial.BinId = @Bin
+                    ORDER BY 
+                        itemserial.ItemSerialId
                         LIMIT @OffSet, 100000", new { SyncDate = lastSyncDate, offSet = offset, Bin = binId });
 
                 if (serials.Count() > 0)
