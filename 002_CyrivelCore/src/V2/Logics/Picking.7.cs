@@ -266,15 +266,15 @@ namespace Cyrivel.Core.V2.Logics
                                 OrderId = pairedOrder.OrderId,
                             };
 
-                            // One delivery-order detail per scanned picking detail; Qty counts
-                            // scanned serials, not their summed Qty. Example: three serials of Qty
-                            // 2 give Qty 3.
+                            // One delivery-order detail per scanned picking detail; Qty is the
+                            // summed Qty of its scanned serials. Example: three serials of Qty 2
+                            // give Qty 6.
                             pickingList.ItemSerialList.GroupBy(x => x.DetailId).ToList().ForEach(detail =>
                             {
                                 delivery_order.a_delivery_order_detail.Add(new a_delivery_order_detail()
                                 {
                                     ItemMasterId = pckorder.a_picking_detail.FirstOrDefault(x => x.PickingDetailId == detail.Key).a_order_detail.ItemMasterId,
-                                    Qty = detail.Count(),
+                                    Qty = detail.Sum(x => x.Qty),
                                     SyncUpdatedDate = DateTime.Now,
                                     a_delivery_order_serial = detail.Select(x => new a_delivery_order_serial()
                                     {
