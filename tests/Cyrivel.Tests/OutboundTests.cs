@@ -70,6 +70,62 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.OrderId = @orderId AND o.IsPicked = 1 AND d.PickedQty = 1", new { orderId }));
         }
         [Fact]
+        public async Task V2_unpick_puts_the_serial_in_the_staging_bin_its_stock_transaction_names()
+        {
+            Grant("Picking", "Read");
+            string wh = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long staging = Bin(Unique("STG"), warehouseId, issuance: true);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("BIN"), warehouseId), Qty = 1, IsActive = 1, IsReceived = 1, IsPicked = 1, CreatedBy = 1 });
+            long pickingId = PickingFor(warehouseId, sku, serialId, picked: true).Picking;
+            HttpClient client = await LoginAsync();
+
+            JObject unpicked = await CallAsync(client, HttpMethod.Put, "/api/v2/Picking/UpdatePickingSerial", new
+            {
+                OrderId = pickingId,
+                Warehouse = new { Code = wh, WarehouseId = warehouseId },
+                ItemSerialList = new[] { new { ItemSerialId = serialId, SerialNo = serial } }
+            });
+
+            Assert.True((bool)unpicked["success"], unpicked.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsPicked = 0 AND BinId = @staging", new { serialId, staging }));
+        }
+        [Fact]
+        public async Task Carton_picking_with_delivery_order_puts_the_scanned_quantity_on_the_delivery_order_line()
+        {
+            Grant("Picking", "Read");
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("STG"), warehouseId, issuance: true);
+            var sku = Sku(Unique("SKU"));
+            long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = Bin(Unique("BIN"), warehouseId), Qty = 3, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });
+            long orderId = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("SO"), IsActive = 1, IsReserved = 1, CreatedBy = 1 });
+            long orderDetail = Insert("a_order_detail", new { OrderId = orderId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 3, ReservedQty = 3, IsActive = 1, CreatedBy = 1 });
+            long pickingId = Insert("a_picking", new { WarehouseId = warehouseId, OrderId = orderId, RefNo = Unique("PK"), IsActive = 1, CreatedBy = 1 });
+            long pickingDetail = Insert("a_picking_detail", new { PickingId = pickingId, OrderDetailId = orderDetail, Qty = 3, IsActive = 1, CreatedBy = 1 });
+            long parameter = Insert("a_system_parameter", new { CompanyId, Name = "EnableCarton", Type = 1, BitValue = 1 });
+            try
+            {
+                HttpClient client = await LoginAsync();
+
+                JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/Picking/UpdatePickingOrder", new
+                {
+                    IsSerial = false,
+                    OrderId = pickingId,
+                    Warehouse = new { WarehouseId = warehouseId },
+                    ItemSerialList = new[] { new { ItemSerialId = serialId, DetailId = pickingDetail, Qty = 3 } }
+                });
+
+                Assert.True((bool)picked["success"], picked.ToString());
+                Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_delivery_order o JOIN a_delivery_order_detail d ON d.DeliveryOrderId = o.DeliveryOrderId
+                    WHERE o.OrderId = @orderId AND d.ItemMasterId = @item AND d.Qty = 3", new { orderId, item = sku.Item }));
+            }
+            finally
+            {
+                Scalar("DELETE FROM a_system_parameter WHERE SystemParameterId = @parameter", new { parameter });
+            }
+        }
+        [Fact]
         public async Task Issuing_a_picked_serial_on_its_delivery_order_issues_the_serial_picking_order_and_delivery_order()
         {
             Grant("issuance", "view");
