@@ -196,5 +196,33 @@ namespace Cyrivel.Tests
                 WHERE p.RefNo = @orderNo AND s.ItemSerialId = @serialId", new { orderNo, serialId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId WHERE d.ItemSerialId = @serialId AND t.OriginBinId = @sourceBin", new { serialId, sourceBin }));
         }
+
+        [Fact]
+        public async Task V2_transfer_picking_of_one_item_in_two_units_lists_each_serial_once_and_books_it_out_of_its_own_bin()
+        {
+            long fromId = Warehouse(Unique("WH")), toId = Warehouse(Unique("WH"));
+            Bin(Unique("STG"), fromId, receiving: true);
+            long shelf = Bin(Unique("BIN"), fromId);
+            var sku = Sku(Unique("SKU"));
+            long carton = Insert("a_item_uom", new { CompanyId, ItemMasterId = sku.Item, Code = "CTN", Description = "CTN", Multiplier = 6, IsActive = 1, CreatedBy = 1 });
+            long pieceId = Serial(Unique("SN"), sku, shelf), cartonId = Serial(Unique("SN"), (sku.Item, carton), shelf);
+            HttpClient client = await LoginAsync();
+
+            JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/Picking/CreateTransferPicking", new
+            {
+                Warehouse = new { WarehouseId = fromId },
+                DestinationLocation = new { WarehouseId = toId },
+                ItemSerialList = new[] { new { ItemSerialId = pieceId, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 },
+                    new { ItemSerialId = cartonId, ItemMasterId = sku.Item, ItemUomId = carton, Qty = 1 } }
+            });
+
+            Assert.True((bool)picked["success"], picked.ToString());
+            Assert.Equal(2L, Count(@"SELECT COUNT(*) FROM a_delivery_order_serial ds JOIN a_picking_serial ps ON ps.PickingSerialId = ds.PickingSerialId
+                WHERE ps.ItemSerialId IN (@pieceId, @cartonId)", new { pieceId, cartonId }));
+            Assert.Equal(2L, Count(@"SELECT COUNT(DISTINCT ds.DeliveryOrderDetailId) FROM a_delivery_order_serial ds JOIN a_picking_serial ps ON ps.PickingSerialId = ds.PickingSerialId
+                WHERE ps.ItemSerialId IN (@pieceId, @cartonId)", new { pieceId, cartonId }));
+            Assert.Equal(2L, Count(@"SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId
+                WHERE d.ItemSerialId IN (@pieceId, @cartonId) AND t.OriginBinId = @shelf", new { pieceId, cartonId, shelf }));
+        }
     }
 }
