@@ -195,6 +195,23 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Picking_orders_to_unpick_list_a_picking_once_though_two_of_its_lines_hold_picked_stock()
+        {
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            var (orderId, pickingId, _, _) = PickingFor(warehouseId, sku, Serial(Unique("SN"), sku, Bin(Unique("BIN"), warehouseId)), picked: true);
+            long orderDetail = Insert("a_order_detail", new { OrderId = orderId, LineNo = 2, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, PickedQty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_picking_detail", new { PickingId = pickingId, OrderDetailId = orderDetail, Qty = 1, PickedQty = 1, IsActive = 1, CreatedBy = 1 });
+            string refNo = (string)Scalar("SELECT RefNo FROM a_picking WHERE PickingId = @pickingId", new { pickingId });
+            HttpClient client = await LoginAsync();
+
+            JObject orders = await CallAsync(client, HttpMethod.Get, "/api/v2/Picking/GetAllPickingOrdersByLoc?warehouseId=" + warehouseId + "&IsPack=false&IsUnPick=true&IsTransfer=false");
+
+            Assert.True((bool)orders["success"], orders.ToString());
+            Assert.Equal(refNo, (string)Assert.Single(orders["orders"])["orderNo"]);
+        }
+
+        [Fact]
         public async Task Serial_check_for_picking_answers_only_the_serials_that_can_be_picked()
         {
             string free = Unique("SN"), picked = Unique("SN");
