@@ -707,8 +707,8 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
             {
                 query = @"select * from a_picking a
                         inner join a_order b on a.orderid = b.orderid
-                        inner join a_picking_detail c on a.pickingid = c.pickingid
-                        where !a.isissueddo and !a.isclosed and !a.isissued and !a.ispicked and !a.iscancelled and a.warehouseid = @warehouseid and c.pickedqty - c.IssuedQty > 0";
+                        where !a.isissueddo and !a.isclosed and !a.isissued and !a.ispicked and !a.iscancelled and a.warehouseid = @warehouseid
+                        and exists (select 1 from a_picking_detail c where c.pickingid = a.pickingid and c.pickedqty - c.IssuedQty > 0)";
             }
             else
             {
@@ -1020,7 +1020,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
 
                     #region Update item serial
                     connection.Execute(
-                        "update a_item_serial set IsPicked = false, UpdatedDate = @UpdatedDate where ItemSerialId in @Serial",
+                        "update a_item_serial set IsPicked = false, BinId = @BinId, UpdatedDate = @UpdatedDate where ItemSerialId in @Serial",
                         new
                         {
                             Serial = serials,
