@@ -499,9 +499,9 @@ namespace Cyrivel.Core.V2.Logics
 
                         foreach (var dtl in deliveryOrderDetails)
                         {
-                            // Delivery details are matched to delivery serials by ItemMasterId
-                            // alone.
-                            dtl.a_delivery_order_serial = pickSn.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail.ItemMasterId == dtl.ItemMasterId).ToList();
+                            // Each delivery detail takes the delivery serials of its own order
+                            // detail (item and UOM).
+                            dtl.a_delivery_order_serial = pickSn.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail == orderDetail[deliveryOrderDetails.IndexOf(dtl)]).ToList();
                         }
 
                         deliveryorder.a_delivery_order_detail = deliveryOrderDetails.ToList();
