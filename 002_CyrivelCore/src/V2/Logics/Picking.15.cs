@@ -396,10 +396,9 @@ namespace Cyrivel.Core.V2.Logics
 
 					foreach (var dtl in delivery_details)
 					{
-						// Delivery serials are matched to a delivery detail by ItemMasterId alone.
-						// Two order details with the same item but different UOMs would both
-						// receive every serial for that item.
-						dtl.a_delivery_order_serial = delivery_serials.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail.ItemMasterId == dtl.ItemMasterId).ToList();
+						// Each delivery detail takes the delivery serials of its own order detail
+						// (item and UOM).
+						dtl.a_delivery_order_serial = delivery_serials.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail == order_details[delivery_details.IndexOf(dtl)]).ToList();
 					}
 
 					deliveryorder.a_delivery_order_detail = delivery_details.ToList();
