@@ -535,10 +535,9 @@ namespace Cyrivel.Core.V2.Logics
 
                     foreach (var dtl in newDeliveryOrderDetails)
                     {
-                        // Delivery order details are matched to serials by ItemMasterId only. If
-                        // an item was picked in two UOMs, each of its details receives every
-                        // serial of that item.
-                        dtl.a_delivery_order_serial = newDeliveryOrderSerials.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail.ItemMasterId == dtl.ItemMasterId).ToList();
+                        // Each delivery order detail takes the serials of its own order detail
+                        // (item and UOM).
+                        dtl.a_delivery_order_serial = newDeliveryOrderSerials.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail == previousOrderDetails[newDeliveryOrderDetails.IndexOf(dtl)]).ToList();
                     }
 
                     // The whole graph must be attached to the order before insert, because
