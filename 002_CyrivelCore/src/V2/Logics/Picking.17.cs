@@ -389,8 +389,8 @@ namespace Cyrivel.Core.V2.Logics
                     foreach (var dtl in delivery_order_details)
                     {
                         // Delivery serials are grouped under a delivery detail by walking back to
-                        // their order detail's item.
-                        dtl.a_delivery_order_serial = delivery_order_serials.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail.ItemMasterId == dtl.ItemMasterId).ToList();
+                        // their own order detail (item and UOM).
+                        dtl.a_delivery_order_serial = delivery_order_serials.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail == ods[delivery_order_details.IndexOf(dtl)]).ToList();
                     }
                     deliveryorder.a_delivery_order_detail = delivery_order_details.ToList();
 
