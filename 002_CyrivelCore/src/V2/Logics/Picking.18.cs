@@ -309,7 +309,7 @@ namespace Cyrivel.Core.V2.Logics
                     }).ToList();
                     foreach (var dtl in deliveryorderDetails)
                     {
-                        dtl.a_delivery_order_serial = deliveryorderSerials.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail.ItemMasterId == dtl.ItemMasterId).ToList();
+                        dtl.a_delivery_order_serial = deliveryorderSerials.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail == orderDetails[deliveryorderDetails.IndexOf(dtl)]).ToList();
                     }
 
                     deliveryorder.a_delivery_order_detail = deliveryorderDetails.ToList();
