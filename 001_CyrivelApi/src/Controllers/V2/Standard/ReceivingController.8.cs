@@ -120,8 +120,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             var doc = conn.Query<a_delivery_order, a_delivery_order_detail, a_delivery_order_serial, a_picking_serial, a_order, a_delivery_order>(
                              "select * from a_delivery_order a " +
                              "inner join a_delivery_order_detail b on a.DeliveryOrderId = b.DeliveryOrderId " +
-                             "inner join a_delivery_order_serial c on c.DeliveryOrderDetailId = b.DeliveryOrderDetailId " +
-                             "inner join a_picking_serial d on d.PickingSerialId = c.PickingSerialId " +
+                             "left join (a_delivery_order_serial c inner join a_picking_serial d on d.PickingSerialId = c.PickingSerialId) " +
+                             "on c.DeliveryOrderDetailId = b.DeliveryOrderDetailId " +
                              "inner join a_order e on a.OrderId = e.OrderId " +
                              "where a.DeliveryOrderId in @Orders",
                              (header, dtl, serial, pckserial, order) =>
@@ -130,9 +130,12 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                  header.a_delivery_order_detail.Add(dtl);
 
                                  dtl.a_delivery_order_serial ??= new List<a_delivery_order_serial>();
-                                 dtl.a_delivery_order_serial.Add(serial);
+                                 if (serial != null)
+                                 {
+                                     dtl.a_delivery_order_serial.Add(serial);
 
-                                 serial.a_picking_serial = pckserial;
+                                     serial.a_picking_serial = pckserial;
+                                 }
 
                                  header.a_order = order;
 
