@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -132,6 +133,163 @@ namespace Cyrivel.Tests
                 WHERE d.DeliveryOrderId = @deliveryOrder AND d.IsReceived = 0 AND dd.ReceivedQty = 1", new { deliveryOrder }));
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail td ON td.ItemTranId = t.ItemTranId
                 WHERE t.TransactionId = @postingNo AND t.TranType = 'WAREHOUSE_TRANSFER_RECEIVE' AND t.OriginBinId = @transit AND t.DestinationBinId = @arrival AND td.ItemSerialId = @first", new { postingNo, transit, arrival, first }));
+        }
+
+        [Fact]
+        public async Task V2_receiving_in_batches_adds_each_batch_to_its_line_and_receives_the_order_only_when_every_line_is()
+        {
+            Grant("Receiving", "View");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), IsActive = 1, CreatedBy = 1 });
+            long first = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, GeneratedQty = 2, IsActive = 1, CreatedBy = 1 });
+            long second = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 2, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, GeneratedQty = 1, IsActive = 1, CreatedBy = 1 });
+            var serials = new[] { first, first, second }.Select(detail =>
+            {
+                long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, CreatedBy = 1, EntityId = 1 });
+                Insert("a_receiving_serial", new { ReceivingDetailId = detail, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPrinted = 1, CreatedBy = 1 });
+                return serialId;
+            }).ToArray();
+            HttpClient client = await LoginAsync();
+            var open = new { receiving, first };
+            const string state = "SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingId = @receiving AND d.ReceivingDetailId = @first AND d.ReceivedQty = 2 AND r.IsReceived = ";
+
+            foreach (long serialId in serials.Take(2))
+                Assert.True((bool)(await CallAsync(client, HttpMethod.Post, "/api/v2/Receiving/UpdateReceivingOrderOld", new { IsReceiving = true, ItemSerialList = new[] { new { ItemSerialId = serialId } } }))["success"]);
+            Assert.Equal(1L, Count(state + "0", open));
+
+            Assert.True((bool)(await CallAsync(client, HttpMethod.Post, "/api/v2/Receiving/UpdateReceivingOrderOld", new { IsReceiving = true, ItemSerialList = new[] { new { ItemSerialId = serials[2] } } }))["success"]);
+            Assert.Equal(1L, Count(state + "1", open));
+        }
+
+        [Fact]
+        public async Task V2_pairing_receives_the_order_once_its_lines_are_paired_and_unpairing_takes_the_received_flag_back()
+        {
+            Grant("Receiving", "View");
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            HttpClient client = await LoginAsync();
+            const string received = "SELECT IsReceived FROM a_receiving WHERE ReceivingId = @receiving";
+            // The first order has no generated tags; the second has its tag generated before pairing.
+            foreach (int generated in new[] { 0, 1 })
+            {
+                long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), IsActive = 1, CreatedBy = 1 });
+                long detail = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, GeneratedQty = generated, IsActive = 1, CreatedBy = 1 });
+                string serial = Unique("SN");
+                var scan = new { SerialNo = serial, Qty = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, DetailId = detail };
+
+                JObject paired = await CallAsync(client, HttpMethod.Post, "/api/v2/Receiving/UpdateReceivingOrderOld", new { IsPairing = true, Warehouse = new { WarehouseId = warehouseId }, OrderId = receiving, ItemSerialList = new[] { scan } });
+                Assert.True((bool)paired["success"], paired.ToString());
+                Assert.Equal(1L, Count(received, new { receiving }));
+
+                if (generated == 1)
+                {
+                    JObject unpaired = await CallAsync(client, HttpMethod.Post, "/api/v2/Receiving/UpdateReceivingOrderOld", new { Warehouse = new { WarehouseId = warehouseId }, OrderId = receiving, ItemSerialList = new[] { scan } });
+                    Assert.True((bool)unpaired["success"], unpaired.ToString());
+                    Assert.Equal(0L, Count(received, new { receiving }));
+                }
+            }
+        }
+
+        [Fact]
+        public async Task V2_delivery_order_receiving_keeps_an_order_open_while_a_line_has_no_serial_yet_and_records_the_bin_it_came_from()
+        {
+            Grant("DeliveryOrder", "Update");
+            Grant("Inbound", "Update");
+            long from = Warehouse(Unique("WH")), to = Warehouse(Unique("WH"));
+            long arrival = Bin(Unique("RCV"), to, receiving: true), issuing = Bin(Unique("ISS"), from);
+            var sku = Sku(Unique("SKU"));
+            HttpClient client = await LoginAsync();
+            foreach (string route in new[] { "UpdateDeliveryOrderReceivingOld", "UpdateDeliveryOrderReceiving" })
+            {
+                long serialId = Serial(Unique("SN"), sku, issuing);
+                var picking = PickingFor(from, sku, serialId, true);
+                var delivery = DeliveryOrderFor(Unique("DO"), picking.Order, sku, serialId, picking.PickingSerial);
+                Insert("a_delivery_order_detail", new { DeliveryOrderId = delivery.DeliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1 });
+
+                JObject received = await CallAsync(client, HttpMethod.Put, "/api/v2/Receiving/" + route, new
+                {
+                    Warehouse = new { WarehouseId = to },
+                    ItemSerialList = new[] { new { DeliveryOrderSerialId = delivery.DeliveryOrderSerial, ItemSerialId = serialId, ItemMasterId = sku.Item, Qty = 1 } }
+                });
+
+                Assert.True((bool)received["success"], route + received);
+                Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND BinId = @arrival AND IsReceived = 1", new { serialId, arrival }));
+                Assert.Equal(0L, Count("SELECT IsReceived FROM a_delivery_order WHERE DeliveryOrderId = @id", new { id = delivery.DeliveryOrder }));
+                Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_delivery_order_detail WHERE DeliveryOrderId = @id AND ReceivedQty = 1", new { id = delivery.DeliveryOrder }));
+                // The second route writes its transaction in the background.
+                const string moved = "SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail td ON td.ItemTranId = t.ItemTranId WHERE td.ItemSerialId = @serialId AND t.OriginBinId = @issuing AND t.DestinationBinId = @arrival";
+                for (int i = 0; i < 100 && Count(moved, new { serialId, issuing, arrival }) == 0; i++)
+                    await Task.Delay(100);
+                Assert.Equal(1L, Count(moved, new { serialId, issuing, arrival }));
+            }
+        }
+
+        [Fact]
+        public async Task V2_putaway_order_list_shows_an_order_of_two_lines_once()
+        {
+            Grant("INBOUND", "READ");
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), IsActive = 1, CreatedBy = 1 });
+            foreach (int line in new[] { 1, 2 })
+                Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = line, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject orders = await CallAsync(client, HttpMethod.Get, $"/api/v2/Receiving/GetAllReceivingOrdersByLoc?WarehouseId={warehouseId}&IsReceiving=false");
+
+            Assert.True((bool)orders["success"], orders.ToString());
+            Assert.Equal(new[] { receiving }, orders["orders"].Select(x => (long)x["orderId"]));
+        }
+
+        [Fact]
+        public async Task V2_receiving_order_details_carry_every_barcode_of_the_item()
+        {
+            Grant("Receiving", "V");
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            string[] barcodes = { Unique("BC"), Unique("BC") };
+            foreach (string barcode in barcodes)
+                Insert("a_sku_barcode_map", new { ItemMasterId = sku.Item, ItemUomId = sku.Uom, Barcode = barcode, CreatedBy = 1 });
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject byOrder = await CallAsync(client, HttpMethod.Put, "/api/v2/Receiving/GetMultiReceivingOrderDetails", new { Orders = receiving.ToString() });
+            JObject byDetail = await CallAsync(client, HttpMethod.Put, "/api/v2/Receiving/GetReceivingOrderDetailsBySku", new { Details = detail.ToString() });
+
+            foreach (JObject found in new[] { byOrder, byDetail })
+            {
+                Assert.True((bool)found["success"], found.ToString());
+                Assert.Equal(barcodes.OrderBy(x => x), found["details"].Single()["skuMapList"].Select(x => (string)x).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
+        public async Task V2_receiving_order_serials_list_the_received_serials_still_to_put_away()
+        {
+            Grant("INBOUND", "READ");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long brand = Insert("a_item_brand", new { CompanyId, Code = Unique("BR"), Description = "brand", IsActive = 1, CreatedBy = 1 });
+            Scalar("UPDATE a_item_master SET ItemBrandId = @brand WHERE ItemMasterId = @item", new { brand, item = sku.Item });
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+            string received = Unique("SN");
+            foreach (var (serial, isReceived) in new[] { (received, 1), (Unique("SN"), 0) })
+            {
+                long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 1, IsActive = 1, IsReceived = isReceived, CreatedBy = 1, EntityId = 1 });
+                Insert("a_receiving_serial", new { ReceivingDetailId = detail, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsPrinted = 1, IsReceived = isReceived, CreatedBy = 1 });
+            }
+            HttpClient client = await LoginAsync();
+
+            JObject serials = await CallAsync(client, HttpMethod.Put, "/api/v2/Receiving/GetMultiReceivingOrderSerials", new { Orders = receiving.ToString(), IsReceived = true });
+
+            Assert.True((bool)serials["success"], serials.ToString());
+            Assert.Equal(new[] { received }, serials["serialNos"].Select(x => (string)x["serialNo"]));
         }
 
         [Fact]
