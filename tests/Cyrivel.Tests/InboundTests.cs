@@ -268,6 +268,24 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_warehouse_summary WHERE WarehouseId = @warehouseId AND ItemMasterId = @item AND Count = 2", new { warehouseId, item = sku.Item }));
         }
         [Fact]
+        public async Task Hht_putaway_pending_details_list_the_received_serials_of_an_order_as_a_success()
+        {
+            Grant("StockPutawayApi", "View");
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            string serial = Unique("SN");
+            long serialId = Serial(serial, sku, Bin(Unique("RCV"), warehouseId, receiving: true));
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("PO"), IsActive = 1, IsReceived = 1, ReceivedDate = System.DateTime.Now, CreatedBy = 1 });
+            long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = receivingId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject pending = await CallAsync(client, HttpMethod.Put, "/api/v2/hht/Receiving/GetReceivingPutawayPendingDetails", new[] { receivingId });
+
+            Assert.True((bool)pending["success"], pending.ToString());
+            Assert.Equal(new[] { serial }, pending["details"].Single()["orderSerialList"].Select(x => (string)x["serial"]));
+        }
+        [Fact]
         public async Task Discrepancy_putaway_writes_the_discrepancy_history_and_the_bin_summary_that_the_bin_suggestion_reads()
         {
             string wh = Unique("WH"), serial = Unique("SN"), shelf = Unique("BIN");
