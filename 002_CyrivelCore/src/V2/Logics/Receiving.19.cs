@@ -109,6 +109,7 @@ namespace Cyrivel.Core.V2.Logics
                     // Item codes are de-duplicated before the IN query. The query result is reused
                     // for all lookups and for the background sync.
                     var itemmaster = connection.Query<a_item_master>("select * from a_item_master where Code in @Codes", new { Codes = serialList.ItemSerialList.GroupBy(x => x.ItemMasterCode).Select(d => d.FirstOrDefault().ItemMasterCode) }).ToList();
+                    var itemUoms = connection.Query<a_item_uom>("select * from a_item_uom where ItemMasterId in @Ids and IsBase", new { Ids = itemmaster.Select(x => x.ItemMasterId).ToList() }).ToList();
                     // The multi-mapping returns one header and one detail per joined row, and each
                     // holds at most one detail or serial. The left join gives a detail with no
                     // serials a null serial, which is skipped. The detail's list is still created,
@@ -179,9 +180,9 @@ namespace Cyrivel.Core.V2.Logics
                         };
                     }
 
-                    // New detail lines are numbered from the existing count plus one. Each new
-                    // detail reads this value unchanged, so several new items in one call get the
-                    // same LineNo.
+                    // New detail lines are numbered on from the existing count, one number per new
+                    // detail, and each new detail joins the lookup list so later serials of its
+                    // item reuse it.
                     receivingDetailLineNo = receivingRow.a_receiving_detail.Count;
                     receivingDetail = receivingRow.a_receiving_detail.ToList();
 
@@ -205,11 +206,11 @@ namespace Cyrivel.Core.V2.Logics
                                     receivingDetailExist = new a_receiving_detail()
                                     {
                                         ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
-                                        ItemUomId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
+                                        ItemUomId = itemUoms.FirstOrDefault(u => u.ItemMasterId == itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId)?.ItemUomId,
                                         CreatedBy = userId,
                                         CreatedDate = DateTime.Now,
                                         IsActive = true,
-                                        LineNo = receivingDetailLineNo + 1,
+                                        LineNo = ++receivingDetailLineNo,
                                         ReceivedQty = 1,
                                         GeneratedQty = 1,
                                         UpdatedDate = DateTime.Now,
@@ -217,6 +218,7 @@ namespace Cyrivel.Core.V2.Logics
                                     };
 
                                     dapper_receiving_order.a_receiving_detail.Add(receivingDetailExist);
+                                    receivingDetail.Add(receivingDetailExist);
                                 }
                                 else
                                 {
@@ -255,7 +257,7 @@ namespace Cyrivel.Core.V2.Logics
                                     ReceivedDate = DateTime.Now,
                                     BinId = receivingBin.BinId,
                                     ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
-                                    ItemUomId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
+                                    ItemUomId = itemUoms.FirstOrDefault(u => u.ItemMasterId == itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId)?.ItemUomId,
                                     CreatedBy = userId,
                                     CreatedDate = DateTime.Now,
                                     PrintedCount = 0,
@@ -315,7 +317,7 @@ namespace Cyrivel.Core.V2.Logics
                                             ReceivedDate = DateTime.Now,
                                             BinId = receivingBin.BinId,
                                             ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
-                                            ItemUomId = itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId,
+                                            ItemUomId = itemUoms.FirstOrDefault(u => u.ItemMasterId == itemmaster.FirstOrDefault(x => x.Code == serial.ItemMasterCode).ItemMasterId)?.ItemUomId,
                                             CreatedBy = userId,
                                             CreatedDate = DateTime.Now,
                                             PrintedCount = 0,
