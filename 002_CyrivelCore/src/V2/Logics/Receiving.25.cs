@@ -189,6 +189,8 @@ namespace Cyrivel.Core.V2.Logics
                             };
                         }
 
+                        var itemUoms = connection.Query<a_item_uom>("select * from a_item_uom where ItemMasterId in @Ids and IsBase", new { Ids = decodedSerials.Select(x => x.ItemMasterId).Distinct().ToList() }).ToList();
+
                         foreach (var serial in decodedSerials)
                         {
                             // A tag counts as already registered only when it exists in this
@@ -207,7 +209,7 @@ namespace Cyrivel.Core.V2.Logics
                                     detail = new a_receiving_detail
                                     {
                                         ItemMasterId = serial.ItemMasterId.Value,
-                                        ItemUomId = serial.ItemMasterId.Value,
+                                        ItemUomId = itemUoms.FirstOrDefault(u => u.ItemMasterId == serial.ItemMasterId)?.ItemUomId,
                                         CreatedBy = userId,
                                         CreatedDate = DateTime.Now,
                                         IsActive = true,
@@ -237,7 +239,7 @@ namespace Cyrivel.Core.V2.Logics
                                     ReceivedDate = DateTime.Now,
                                     BinId = receivingBin.BinId,
                                     ItemMasterId = serial.ItemMasterId,
-                                    ItemUomId = serial.ItemMasterId,
+                                    ItemUomId = itemUoms.FirstOrDefault(u => u.ItemMasterId == serial.ItemMasterId)?.ItemUomId,
                                     CreatedBy = userId,
                                     CreatedDate = DateTime.Now,
                                     PrintedCount = 0,
@@ -301,7 +303,7 @@ namespace Cyrivel.Core.V2.Logics
                                         ReceivedDate = DateTime.Now,
                                         BinId = receivingBin.BinId,
                                         ItemMasterId = resource.ItemMasterId,
-                                        ItemUomId = resource.ItemMasterId,
+                                        ItemUomId = itemUoms.FirstOrDefault(u => u.ItemMasterId == resource.ItemMasterId)?.ItemUomId,
                                         CreatedBy = userId,
                                         CreatedDate = DateTime.Now,
                                         PrintedCount = 0,
