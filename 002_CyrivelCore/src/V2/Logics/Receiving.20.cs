@@ -200,7 +200,7 @@ namespace Cyrivel.Core.V2.Logics
                                 {
                                     Serial = group.Key,
                                     EncodedEPC = group.Key,
-                                    Qty = 100,
+                                    Qty = group.Sum(x => x.Qty),
                                     IsReceived = true,
                                     ReceivedBy = userId,
                                     ReceivedDate = DateTime.Parse(rcvDate),
