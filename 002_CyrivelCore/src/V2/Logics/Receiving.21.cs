@@ -146,7 +146,7 @@ namespace Cyrivel.Core.V2.Logics
 
                     // One code-level item serial is made per scanned item code that has none in
                     // the staging bin yet. Serial and EPC both carry the item code, and the
-                    // quantity is fixed at 100.
+                    // quantity is the sum of the quantities scanned for that code.
                     var codeitems = receivingList.ItemSerialList.GroupBy(x => x.ItemMasterCode).ToList();
 
                     if (codeitems != null && codeitems.Count > 0)
@@ -161,7 +161,7 @@ namespace Cyrivel.Core.V2.Logics
                                 {
                                     Serial = codeitem.Key,
                                     EncodedEPC = codeitem.Key,
-                                    Qty = 100,
+                                    Qty = codeitem.Sum(x => x.Qty),
                                     IsReceived = true,
                                     ReceivedBy = userId,
                                     ReceivedDate = DateTime.Parse(rcvDate),
