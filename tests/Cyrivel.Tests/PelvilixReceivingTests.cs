@@ -216,6 +216,26 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Pelvilix_register_serial_gives_new_migration_lines_and_serials_the_items_base_uom()
+        {
+            Grant("Migration", "Migration");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            string code = Unique("SKU"), first = Tag().Epc, second = Tag().Epc;
+            var sku = Sku(code, "BOX");
+            Scalar("UPDATE a_item_uom SET IsBase = 0 WHERE ItemUomId = @uom", new { uom = sku.Uom });
+            sku.Uom = Insert("a_item_uom", new { CompanyId, ItemMasterId = sku.Item, Code = "PCS", Description = "PCS", Multiplier = 1, IsBase = 1, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject registered = await CallAsync(client, HttpMethod.Put, "/api/v2/pelvilix/Receiving/RegisterSerial",
+                new { Warehouse = new { WarehouseId = warehouseId }, ItemSerialList = new[] { first, second }.Select(epc => new { SerialNo = epc, EpcNo = epc, ItemMasterCode = code, Qty = 1 }) });
+
+            Assert.True((bool)registered["success"], registered.ToString());
+            Assert.Equal(3L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemMasterId = @item AND BinId = @staging AND ItemUomId = @uom", new { item = sku.Item, staging, uom = sku.Uom }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_detail WHERE ItemMasterId = @item AND ItemUomId = @uom AND ReceivedQty = 2", new { item = sku.Item, uom = sku.Uom }));
+        }
+
+        [Fact]
         public async Task Pairing_receive_of_an_asn_from_the_erp_registers_each_new_tag_and_links_it_to_the_asn_line()
         {
             Grant("POASNReceipt", "Create");
