@@ -259,14 +259,15 @@ namespace Cyrivel.Core.V2.Logics
 					{
 						// check is any of the active item serial
 						// check is any of the used
-						var itemSerialExisting = connection.Query<a_item_serial>(@"select a.* from a_item_serial a inner join a_receiving_serial b on b.ItemSerialId = a.ItemSerialId inner join a_receiving_detail c on c.ReceivingDetailId = b.ReceivingDetailId where a.EncodedEPC in @Serials and a.IsActive and !a.IsReceived and !a.IsPicked and !a.IsIssued and !a.IsTransferTransit and !a.IsMissing and !a.IsWriteOff and !a.IsSold and b.ReceivingDetailId in @Detail", new
+						var itemSerialExisting = connection.Query<a_item_serial>(@"select a.* from a_item_serial a inner join a_receiving_serial b on b.ItemSerialId = a.ItemSerialId inner join a_receiving_detail c on c.ReceivingDetailId = b.ReceivingDetailId where a.EncodedEPC in @Serials and a.IsActive and !a.IsReceived and !a.IsPicked and !a.IsIssued and !a.IsTransferTransit and !a.IsMissing and !a.IsWriteOff and !a.IsSold and b.ReceivingDetailId in @Detail and c.ReceivingId = @Order and c.IsActive", new
 						{
 							Serials = receivingList.ItemSerialList.Select(x => x.SerialNo),
 							Detail = receivingList.ItemSerialList.Select(x => x.DetailId).Distinct(),
+							Order = receivingList.OrderId,
 						}).ToList();
 
 						// Equal counts are required: a serial that is missing, already used,
-						// inactive, or linked to a detail outside the request lowers the count and
+						// inactive, or linked to a detail outside the request or its order lowers the count and
 						// rejects the batch.
 						if (itemSerialExisting.Count != receivingList.ItemSerialList.Count )
 						{
