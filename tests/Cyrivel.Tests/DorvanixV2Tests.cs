@@ -48,6 +48,65 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Unpairing_a_serial_of_another_orders_line_is_refused_and_leaves_it_paired()
+        {
+            Grant("STOCK_TRANSFER", "FRONT_END_LIST");
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long pairedOrder = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("ASN"), DocType = "ASN", IsActive = 1, CreatedBy = 1 });
+            long pairedDetail = Insert("a_receiving_detail", new { ReceivingId = pairedOrder, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, GeneratedQty = 2, IsActive = 1, CreatedBy = 1 });
+            long otherOrder = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("ASN"), DocType = "ASN", IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_detail", new { ReceivingId = otherOrder, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            // The current and the V2 un-pairing both check that the scanned serial is under the given order.
+            foreach (string route in new[] { "UpdateReceivingOrder", "UpdateReceivingOrder_V2" })
+            {
+                string epc = Unique("EPC");
+                long serial = Serial(epc, sku, Bin(Unique("BIN"), warehouseId));
+                Scalar("UPDATE a_item_serial SET IsReceived = 0 WHERE ItemSerialId = @serial", new { serial });
+                Insert("a_receiving_serial", new { ReceivingDetailId = pairedDetail, ItemSerialId = serial, Qty = 1, IsActive = 1, CreatedBy = 1 });
+
+                JObject answer = await CallAsync(client, HttpMethod.Post, "/api/v2/dorvanix/Receiving/" + route, new
+                {
+                    OrderId = otherOrder,
+                    Warehouse = new { WarehouseId = warehouseId },
+                    ItemSerialList = new[] { new { SerialNo = epc, DetailId = pairedDetail } }
+                });
+
+                Assert.False((bool)answer["success"], route + ": " + answer);
+                Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_receiving_serial r ON r.ItemSerialId = s.ItemSerialId WHERE s.ItemSerialId = @serial AND s.IsActive AND r.IsActive", new { serial }));
+            }
+        }
+
+        [Fact]
+        public async Task Retry_pairing_inserts_the_serial_with_its_receiving_link_and_counts_it_on_the_line()
+        {
+            Grant("STOCK_TRANSFER", "FRONT_END_LIST");
+            long warehouseId = Warehouse(Unique("WH"));
+            long stagingBin = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("ASN"), DocType = "ASN", IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            string epc = Unique("EPC");
+            HttpClient client = await LoginAsync();
+
+            JObject answer = await CallAsync(client, HttpMethod.Post, "/api/v2/dorvanix/Receiving/UpdateReceivingOrder_Retry", new
+            {
+                IsPairing = true,
+                OrderId = receiving,
+                Warehouse = new { WarehouseId = warehouseId },
+                ItemSerialList = new[] { new { SerialNo = epc, DetailId = detail, Qty = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom } }
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_serial s JOIN a_receiving_serial r ON r.ItemSerialId = s.ItemSerialId
+                WHERE s.EncodedEPC = @epc AND s.IsActive AND s.BinId = @stagingBin AND r.ReceivingDetailId = @detail AND r.IsActive", new { epc, stagingBin, detail }));
+            Assert.Equal(1m, (decimal)Scalar("SELECT GeneratedQty FROM a_receiving_detail WHERE ReceivingDetailId = @detail", new { detail }));
+        }
+
+        [Fact]
         public async Task Picking_pairing_picks_the_scanned_serial_into_the_issuance_staging_bin_and_links_it_to_the_delivery_order()
         {
             long warehouseId = Warehouse(Unique("WH"));
