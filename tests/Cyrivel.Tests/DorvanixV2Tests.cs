@@ -107,6 +107,61 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Container_queries_list_the_newest_receipt_of_a_shared_container_and_refuse_an_unknown_one()
+        {
+            Grant("STOCK_TRANSFER", "FRONT_END_LIST");
+            long warehouseId = Warehouse(Unique("WH"));
+            long bin = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            string container = Unique("CTN"), newestNo = null;
+            long newest = 0;
+            // Two receipts carry serials of the same container.
+            for (int i = 0; i < 2; i++)
+            {
+                newestNo = Unique("ASN");
+                newest = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = newestNo, DocType = "ASN", IsActive = 1, CreatedBy = 1 });
+                long detail = Insert("a_receiving_detail", new { ReceivingId = newest, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = 1, IsActive = 1, CreatedBy = 1 });
+                Insert("a_receiving_serial", new { ReceivingDetailId = detail, ItemSerialId = Serial(Unique("SN"), sku, bin), Qty = 1, Remarks = container, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            }
+            HttpClient client = await LoginAsync();
+
+            JObject shared = await CallAsync(client, HttpMethod.Get, "/api/v2/dorvanix/Receiving/QueryReceivingSkuByContainer?ContainerId=" + container);
+            Assert.True((bool)shared["success"], shared.ToString());
+            Assert.Equal(newest, (long)shared["orderId"]);
+            Assert.Equal(newestNo, (string)shared["orderNo"]);
+            Assert.Equal(1m, (decimal)shared["details"].Single()["pendingQty"]);
+
+            foreach (string route in new[] { "QueryReceivingSkuByContainer", "QueryReceivingContainer" })
+            {
+                JObject unknown = await CallAsync(client, HttpMethod.Get, "/api/v2/dorvanix/Receiving/" + route + "?ContainerId=" + Unique("CTN"));
+                Assert.False((bool)unknown["success"], route + ": " + unknown);
+            }
+        }
+
+        [Fact]
+        public async Task Factory_pairing_refuses_an_epc_listed_twice_and_inserts_no_serial()
+        {
+            Grant("STOCK_TRANSFER", "FRONT_END_LIST");
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("ASN"), DocType = "ASN", IsActive = 1, CreatedBy = 1 });
+            long detail = Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            string epc = Unique("EPC");
+            HttpClient client = await LoginAsync();
+
+            JObject answer = await CallAsync(client, HttpMethod.Put, "/api/v2/dorvanix/Receiving/UpdateFactoryPairing", new
+            {
+                OrderId = receiving,
+                WarehouseId = warehouseId,
+                Details = new[] { new { DetailId = detail, ItemMasterId = sku.Item, ItemUomId = sku.Uom, OrderSerialList = new[] { new { EPC = epc }, new { EPC = epc } } } }
+            });
+
+            Assert.False((bool)answer["success"], answer.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE EncodedEPC = @epc", new { epc }));
+        }
+
+        [Fact]
         public async Task Picking_pairing_picks_the_scanned_serial_into_the_issuance_staging_bin_and_links_it_to_the_delivery_order()
         {
             long warehouseId = Warehouse(Unique("WH"));
