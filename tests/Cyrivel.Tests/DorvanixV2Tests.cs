@@ -162,6 +162,30 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Return_receiving_moves_a_serial_of_a_line_off_the_order_from_another_warehouse_without_failing()
+        {
+            Grant("STOCK_TRANSFER", "FRONT_END_LIST");
+            long warehouseId = Warehouse(Unique("WH")), otherWarehouse = Warehouse(Unique("WH"));
+            long stagingBin = Bin(Unique("RCV"), warehouseId, receiving: true);
+            Bin(Unique("ISS"), otherWarehouse, issuance: true);
+            var ordered = Sku(Unique("SKU")); var offOrder = Sku(Unique("SKU"));
+            long receiving = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = Unique("RTN"), DocType = "RTN", IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_detail", new { ReceivingId = receiving, LineNo = 1, ItemMasterId = ordered.Item, ItemUomId = ordered.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            long serial = Serial(Unique("SN"), offOrder, Bin(Unique("BIN"), otherWarehouse));
+            HttpClient client = await LoginAsync();
+
+            JObject answer = await CallAsync(client, HttpMethod.Put, "/api/v2/dorvanix/Receiving/UpdateReturnReceiving", new
+            {
+                OrderId = receiving,
+                WarehouseId = warehouseId,
+                Details = new[] { new { ItemMasterId = offOrder.Item, ItemUomId = offOrder.Uom, OrderSerialList = new[] { new { ItemSerialId = serial } } } }
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serial AND BinId = @stagingBin", new { serial, stagingBin }));
+        }
+
+        [Fact]
         public async Task Picking_pairing_picks_the_scanned_serial_into_the_issuance_staging_bin_and_links_it_to_the_delivery_order()
         {
             long warehouseId = Warehouse(Unique("WH"));
