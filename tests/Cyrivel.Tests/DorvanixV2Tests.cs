@@ -186,6 +186,37 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Transfer_receiving_counts_an_accepted_invalid_serial_once_when_its_item_has_two_picking_lines()
+        {
+            Grant("STOCK_TRANSFER", "FRONT_END_LIST");
+            long warehouseId = Warehouse(Unique("WH"));
+            var sku = Sku(Unique("SKU"));
+            long serial = Serial(Unique("SN"), sku, Bin(Unique("BIN"), warehouseId));
+            long order = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("STO"), DocType = "STO", IsActive = 1, CreatedBy = 1 });
+            long picking = Insert("a_picking", new { WarehouseId = warehouseId, OrderId = order, RefNo = Unique("PK"), DocType = "STO", IsActive = 1, CreatedBy = 1 });
+            for (int line = 1; line <= 2; line++)
+            {
+                long orderDetail = Insert("a_order_detail", new { OrderId = order, LineNo = line, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+                Insert("a_picking_detail", new { PickingId = picking, OrderDetailId = orderDetail, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            }
+            long deliveryOrder = Insert("a_delivery_order", new { OrderId = order, DeliveryRefNo = Unique("DO"), IsActive = 1, CreatedBy = 1 });
+            long deliveryDetail = Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2 });
+            HttpClient client = await LoginAsync();
+
+            JObject answer = await CallAsync(client, HttpMethod.Put, "/api/v2/dorvanix/Receiving/UpdateTransferReceiving", new
+            {
+                OrderId = deliveryOrder,
+                WarehouseId = warehouseId,
+                OrderSerialList = new object[0],
+                AcceptedInvalidSerialList = new[] { new { ItemSerialId = serial, ItemMasterId = sku.Item } }
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(1m, (decimal)Scalar("SELECT ReceivedQty FROM a_delivery_order_detail WHERE DeliveryOrderDetailId = @deliveryDetail", new { deliveryDetail }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking_serial WHERE ItemSerialId = @serial AND IsReceivedInvalid", new { serial }));
+        }
+
+        [Fact]
         public async Task Picking_pairing_picks_the_scanned_serial_into_the_issuance_staging_bin_and_links_it_to_the_delivery_order()
         {
             long warehouseId = Warehouse(Unique("WH"));
