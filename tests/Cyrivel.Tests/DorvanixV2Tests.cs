@@ -217,6 +217,30 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Transfer_received_summary_lists_each_delivery_line_once_under_its_own_item()
+        {
+            Grant("STOCK_TRANSFER", "FRONT_END_LIST");
+            long warehouseId = Warehouse(Unique("WH"));
+            string codeA = Unique("SKU"), codeB = Unique("SKU");
+            var skuA = Sku(codeA); var skuB = Sku(codeB);
+            long order = Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = Unique("STO"), DocType = "STO", IsActive = 1, CreatedBy = 1 });
+            long deliveryOrder = Insert("a_delivery_order", new { OrderId = order, DeliveryRefNo = Unique("DO"), IsActive = 1, CreatedBy = 1 });
+            int line = 0;
+            foreach (var (sku, received) in new[] { (skuA, 1), (skuB, 2) })
+            {
+                Insert("a_order_detail", new { OrderId = order, LineNo = ++line, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+                Insert("a_delivery_order_detail", new { DeliveryOrderId = deliveryOrder, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, ReceivedQty = received });
+            }
+            HttpClient client = await LoginAsync();
+
+            JObject answer = await CallAsync(client, HttpMethod.Get, "/api/v2/dorvanix/Receiving/GetTransferReceivedDetails?OrderId=" + deliveryOrder);
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            var rows = answer["details"].Select(x => ((string)x["itemMasterCode"], (decimal)x["scannedQty"])).OrderBy(x => x.Item1).ToArray();
+            Assert.Equal(new[] { (codeA, 1m), (codeB, 2m) }.OrderBy(x => x.Item1).ToArray(), rows);
+        }
+
+        [Fact]
         public async Task Picking_pairing_picks_the_scanned_serial_into_the_issuance_staging_bin_and_links_it_to_the_delivery_order()
         {
             long warehouseId = Warehouse(Unique("WH"));
