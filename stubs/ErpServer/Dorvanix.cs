@@ -84,7 +84,7 @@ namespace ErpServer
             List<JsonNode> page;
             lock (c.Store.Lock)
                 page = c.Store.List("Sites").Where(r => string.IsNullOrEmpty(type) || string.Equals(Json.Str(r, "Store_type"), type, StringComparison.OrdinalIgnoreCase))
-                    .Skip(offset).Take(size).Select(r => (JsonNode)r.DeepClone()).ToList();
+                    .Skip(offset).Take(size).Select(r => r.DeepClone()).ToList();
             return c.SendJson(200, new JsonObject { ["Response"] = new JsonObject { ["Site_list"] = new JsonArray(page.ToArray()) }, ["Message"] = "OK" });
         }
 

@@ -571,7 +571,7 @@ namespace MongoServer
             long limit = Math.Abs(BsonUtil.ToLong(cmd.GetValue("limit", 0), 0));
             n = Math.Max(0, n - skip);
             if (limit > 0) n = Math.Min(n, limit);
-            return new BsonDocument("n", n <= int.MaxValue ? (BsonValue)new BsonInt32((int)n) : new BsonInt64(n));
+            return new BsonDocument("n", n <= int.MaxValue ? new BsonInt32((int)n) : new BsonInt64(n));
         }
 
         private BsonDocument Distinct(string db, BsonDocument cmd)

@@ -298,7 +298,7 @@ namespace MongoServer
                 {
                     if (e.Name == "_id") continue;
                     var accSpec = e.Value.AsBsonDocument;
-                    var value = accSpec.GetElement(0).Name == "$count" ? (BsonValue)BsonNull.Value : Expressions.Evaluate(accSpec[0], d);
+                    var value = accSpec.GetElement(0).Name == "$count" ? BsonNull.Value : Expressions.Evaluate(accSpec[0], d);
                     groups[index].Value[e.Name].Add(value, d);
                 }
             }

@@ -97,7 +97,7 @@ namespace MongoServer
                     {
                         bool timestamp = arg.IsBsonDocument && arg.AsBsonDocument.GetValue("$type", "date").AsString == "timestamp";
                         BsonValue now = timestamp
-                            ? (BsonValue)new BsonTimestamp((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 1)
+                            ? new BsonTimestamp((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 1)
                             : new BsonDateTime(DateTime.UtcNow);
                         BsonUtil.SetPath(doc, path, now);
                         break;

@@ -538,7 +538,7 @@ namespace MySql.Data.EntityFramework
             var parameter = new MySqlParameter();
             parameter.ParameterName = name;
             parameter.DbType = MySqlProviderServices.GetDbType(kind);
-            parameter.Value = value == null ? (object)DBNull.Value : MySqlProviderServices.ToStoreValue(value);
+            parameter.Value = value == null ? DBNull.Value : MySqlProviderServices.ToStoreValue(value);
             _parameters.Add(parameter);
             return name;
         }

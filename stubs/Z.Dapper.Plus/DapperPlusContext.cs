@@ -88,19 +88,19 @@ namespace Z.Dapper.Plus
         /// <summary>This context's mapping of T; every call for the same T returns the same mapping.</summary>
         public DapperPlusEntityMapper<T> Entity<T>()
         {
-            return Entity<T>((string)null);
+            return Entity<T>(null);
         }
 
         /// <summary>Another name of Entity&lt;T&gt;().</summary>
         public DapperPlusEntityMapper<T> EntityMap<T>()
         {
-            return Entity<T>((string)null);
+            return Entity<T>(null);
         }
 
         /// <summary>This context's mapping of T, set up by the given callback.</summary>
         public DapperPlusEntityMapper<T> Entity<T>(Action<DapperPlusEntityMapper<T>> configure)
         {
-            var mapper = Entity<T>((string)null);
+            var mapper = Entity<T>(null);
             configure(mapper);
             return mapper;
         }

@@ -128,7 +128,7 @@ namespace Cyrivel.Tests
             var sku = Sku(Unique("SKU"));
             long otherCompany = Insert("a_company", new { Code = Unique("CO"), Name = "other", IsActive = 1, CreatedBy = 1 });
             // The other company's order of the same number is written first.
-            foreach (var (companyId, serial) in new[] { (otherCompany, Unique("SN")), ((long)CompanyId, ours) })
+            foreach (var (companyId, serial) in new[] { (otherCompany, Unique("SN")), (CompanyId, ours) })
             {
                 long receivingId = Insert("a_receiving", new { CompanyId = companyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "Generate", IsActive = 1, CreatedBy = 1 });
                 long detailId = Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });

@@ -209,7 +209,7 @@ namespace Cyrivel.Tests
                     {
                         string column = reader.GetString(0), type = reader.GetString(1);
                         if (!given.ContainsKey(column))
-                            given[column] = type.Contains("date") || type.Contains("time") ? (object)DateTime.Now : type.Contains("char") || type.Contains("text") ? "" : 0;
+                            given[column] = type.Contains("date") || type.Contains("time") ? DateTime.Now : type.Contains("char") || type.Contains("text") ? "" : 0;
                     }
                 }
                 var insert = new MySqlCommand("INSERT INTO `" + table + "` (" + string.Join(", ", given.Keys.Select(k => "`" + k + "`")) + ") VALUES (" + string.Join(", ", given.Keys.Select(k => "@" + k)) + ")", conn);

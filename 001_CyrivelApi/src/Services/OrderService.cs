@@ -313,7 +313,7 @@ namespace Cyrivel.Api.Services
             a_customer customer = await db.a_customer.FirstOrDefaultAsync(s => s.Code == customerCode && s.CompanyId == order.CompanyId && s.IsActive);
             order.CustomerId = customer?.CustomerId;
             order.DeliveryDate2 = header.DeliveryDate;
-            order.DeliveryDate = DateTime.TryParse(header.DeliveryDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime deliveryDate) ? deliveryDate : (DateTime?)null;
+            order.DeliveryDate = DateTime.TryParse(header.DeliveryDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime deliveryDate) ? deliveryDate : null;
             order.Remark = header.DocumentRemark;
         }
 

@@ -224,7 +224,7 @@ namespace Cyrivel.Core.Helpers
                     detailobj.Name = sysarr[i, 0];
                     // Type codes: 1 is an integer, 2 a string, 3 a bit, 4 a date/time. The same
                     // code decides which value column is filled below.
-                    detailobj.Type = (int)short.Parse(sysarr[i, 1]);
+                    detailobj.Type = short.Parse(sysarr[i, 1]);
                     if (detailobj.Type == 4)
                     {
                         // Type 4 defaults are parsed with the server's current culture.
@@ -244,7 +244,7 @@ namespace Cyrivel.Core.Helpers
                     {
                         // Integer defaults are parsed as short, so they must lie between -32768
                         // and 32767. "-1", used for ReceivingCancelThreshold, is valid.
-                        detailobj.IntValue = (decimal)short.Parse(sysarr[i, 2]);
+                        detailobj.IntValue = short.Parse(sysarr[i, 2]);
                     }
                     db.a_system_parameter.Add(detailobj);
                     // Each row is saved at once, so the second ReplenishmentRed entry finds the

@@ -456,7 +456,7 @@ namespace Cyrivel.Core.Helpers
         public static int? GetStagingBinLocationId(int warehouseId, bool isReceiving = false, bool isPutaway = false, bool isIssuanceBin = false, bool isLoanTransit = false, bool cleared = false)
         {
             var bin = WithConnection(null, conn => FindStagingBin(conn, warehouseId, isReceiving, isPutaway || cleared, false, isIssuanceBin, isLoanTransit));
-            return bin != null ? (int?)bin.BinId : null;
+            return bin != null ? bin.BinId : null;
         }
 
         /// <summary>

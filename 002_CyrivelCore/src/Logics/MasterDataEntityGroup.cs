@@ -104,7 +104,7 @@ namespace Cyrivel.Core.Logics
 
                     foreach (a_entity_group rows in cekentitygroup)
                     {
-                        EntityGroupsViewFormat temp = new EntityGroupsViewFormat() { Code = rows.Code, Description = rows.Description, Company = rows.a_company.Code, IsActive = (bool)rows.IsActive, CreatedBy = rows.a_user.Username, CreatedDate = rows.CreatedDate.ToString("dd-MM-yyyy HH:mm:ss"), UpdatedBy = rows.UpdatedBy != null ? rows.a_user2.Username : string.Empty, UpdatedDate = rows.UpdatedDate != null ? rows.UpdatedDate.Value.ToString("dd-MM-yyyy HH:mm:ss") : string.Empty, DeactivatedBy = rows.DeactivatedBy != null ? rows.a_user1.Username : string.Empty, DeactivatedDate = rows.DeactivatedDate != null ? rows.DeactivatedDate.Value.ToString("dd-MM-yyyy HH:mm:ss") : string.Empty };
+                        EntityGroupsViewFormat temp = new EntityGroupsViewFormat() { Code = rows.Code, Description = rows.Description, Company = rows.a_company.Code, IsActive = rows.IsActive, CreatedBy = rows.a_user.Username, CreatedDate = rows.CreatedDate.ToString("dd-MM-yyyy HH:mm:ss"), UpdatedBy = rows.UpdatedBy != null ? rows.a_user2.Username : string.Empty, UpdatedDate = rows.UpdatedDate != null ? rows.UpdatedDate.Value.ToString("dd-MM-yyyy HH:mm:ss") : string.Empty, DeactivatedBy = rows.DeactivatedBy != null ? rows.a_user1.Username : string.Empty, DeactivatedDate = rows.DeactivatedDate != null ? rows.DeactivatedDate.Value.ToString("dd-MM-yyyy HH:mm:ss") : string.Empty };
                         response.EntityGroupsListing.Add(temp);
                     }
 

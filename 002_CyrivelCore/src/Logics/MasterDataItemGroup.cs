@@ -110,7 +110,7 @@ namespace Cyrivel.Core.Logics
 
                     foreach (a_item_group rows in item_group)
                     {
-                        ItemGroupsViewFormat temp = new ItemGroupsViewFormat() { Code = rows.Code, Description = rows.Description, Company = rows.a_company.Code, IsActive = (bool)rows.IsActive, CreatedBy = rows.a_user.Username, CreatedDate = rows.CreatedDate.ToString("dd-MM-yyyy HH:mm:ss"), UpdatedBy = rows.UpdatedBy != null ? rows.a_user2.Username : string.Empty, UpdatedDate = rows.UpdatedDate != null ? rows.UpdatedDate.Value.ToString("dd-MM-yyyy HH:mm:ss") : string.Empty, DeactivatedBy = rows.DeactivatedBy != null ? rows.a_user1.Username : string.Empty, DeactivatedDate = rows.DeactivatedDate != null ? rows.DeactivatedDate.Value.ToString("dd-MM-yyyy HH:mm:ss") : string.Empty };
+                        ItemGroupsViewFormat temp = new ItemGroupsViewFormat() { Code = rows.Code, Description = rows.Description, Company = rows.a_company.Code, IsActive = rows.IsActive, CreatedBy = rows.a_user.Username, CreatedDate = rows.CreatedDate.ToString("dd-MM-yyyy HH:mm:ss"), UpdatedBy = rows.UpdatedBy != null ? rows.a_user2.Username : string.Empty, UpdatedDate = rows.UpdatedDate != null ? rows.UpdatedDate.Value.ToString("dd-MM-yyyy HH:mm:ss") : string.Empty, DeactivatedBy = rows.DeactivatedBy != null ? rows.a_user1.Username : string.Empty, DeactivatedDate = rows.DeactivatedDate != null ? rows.DeactivatedDate.Value.ToString("dd-MM-yyyy HH:mm:ss") : string.Empty };
                         response.ItemGroupListing.Add(temp);
                     }
 

@@ -568,7 +568,7 @@ namespace Cyrivel.Core.Logics
                                 {
                                     CompanyId = compid,
                                     Code = record.ItemUOM,
-                                    Multiplier = (decimal)record.Multiplier,
+                                    Multiplier = record.Multiplier,
                                     IsBase = record.IsBase,
                                     Description = record.ItemUOM,
                                     IsActive = true,
@@ -587,7 +587,7 @@ namespace Cyrivel.Core.Logics
                                 {
                                     CompanyId = compid,
                                     Code = record.ItemUOM,
-                                    Multiplier = (decimal)record.Multiplier,
+                                    Multiplier = record.Multiplier,
                                     IsBase = record.IsBase,
                                     Description = record.ItemUOM,
                                     IsActive = true,
@@ -611,7 +611,7 @@ namespace Cyrivel.Core.Logics
                                 {
                                     CompanyId = compid,
                                     Code = record.ItemUOM,
-                                    Multiplier = (decimal)record.Multiplier,
+                                    Multiplier = record.Multiplier,
                                     IsBase = record.IsBase,
                                     Description = record.ItemUOM,
                                     IsActive = true,
@@ -665,9 +665,9 @@ namespace Cyrivel.Core.Logics
                                     isItemUomUpdated = true;
                                 }
 
-                                if (existUOMDB.Multiplier != (decimal)record.Multiplier)
+                                if (existUOMDB.Multiplier != record.Multiplier)
                                 {
-                                    existUOMDB.Multiplier = (decimal)record.Multiplier;
+                                    existUOMDB.Multiplier = record.Multiplier;
                                     isItemUomUpdated = true;
                                 }
 
@@ -864,7 +864,7 @@ namespace Cyrivel.Core.Logics
                             {
                                 CompanyId = compid,
                                 Code = record.ItemUOM,
-                                Multiplier = (decimal)record.Multiplier,
+                                Multiplier = record.Multiplier,
                                 IsBase = record.IsBase,
                                 Description = record.ItemUOM,
                                 IsActive = true,
@@ -881,7 +881,7 @@ namespace Cyrivel.Core.Logics
                             {
                                 CompanyId = compid,
                                 Code = record.ItemUOM,
-                                Multiplier = (decimal)record.Multiplier,
+                                Multiplier = record.Multiplier,
                                 IsBase = record.IsBase,
                                 Description = record.ItemUOM,
                                 IsActive = true,
@@ -904,7 +904,7 @@ namespace Cyrivel.Core.Logics
                             {
                                 CompanyId = compid,
                                 Code = record.ItemUOM,
-                                Multiplier = (decimal)record.Multiplier,
+                                Multiplier = record.Multiplier,
                                 IsBase = record.IsBase,
                                 Description = record.ItemUOM,
                                 IsActive = true,
@@ -964,9 +964,9 @@ namespace Cyrivel.Core.Logics
                                 isItemUomUpdated = true;
                             }
 
-                            if (existUOMDB.Multiplier != (decimal)record.Multiplier)
+                            if (existUOMDB.Multiplier != record.Multiplier)
                             {
-                                existUOMDB.Multiplier = (decimal)record.Multiplier;
+                                existUOMDB.Multiplier = record.Multiplier;
                                 isItemUomUpdated = true;
                             }
 

@@ -114,7 +114,7 @@ namespace Cyrivel.Core.Logics
                         UnpostedQty = x.IssuedQty > 0m ? Convert.ToDecimal(x.a_picking_detail
                                      .SelectMany(detail => detail.a_picking_serial)
                                      .Select(serial => serial.a_item_serial)
-                                     .Where(or => or.ReservedFlag2 == null && or.IsActive == true && (bool)or.IsIssued).Select(g => g.Qty).Sum()) :
+                                     .Where(or => or.ReservedFlag2 == null && or.IsActive == true && or.IsIssued).Select(g => g.Qty).Sum()) :
                                     0m,
                         ReservedQuantity = x.ReservedQty,
                         PickedQuantity = x.PickedQty,
@@ -129,22 +129,22 @@ namespace Cyrivel.Core.Logics
                                 x.a_picking_detail
                                     .SelectMany(detail => detail.a_picking_serial)
                                     .Select(serial => serial.a_item_serial)
-                                    .Where(h => h.SupplierSerial != null && h.ReservedFlag2 == null && h.IsActive == true && (bool)h.IsIssued).ToList() != null ? 
+                                    .Where(h => h.SupplierSerial != null && h.ReservedFlag2 == null && h.IsActive == true && h.IsIssued).ToList() != null ? 
                                         x.a_picking_detail
                                                 .SelectMany(detail => detail.a_picking_serial)
                                                 .Select(serial => serial.a_item_serial)
-                                                .Where(k => k.SupplierSerial != null && k.ReservedFlag2 == null && k.IsActive == true && (bool)k.IsIssued).Select(m => m.SupplierSerial).ToList() : 
+                                                .Where(k => k.SupplierSerial != null && k.ReservedFlag2 == null && k.IsActive == true && k.IsIssued).Select(m => m.SupplierSerial).ToList() : 
                                                     null : 
                                             null,
                         UnpostedSerial = x.IssuedQty > 0m ? 
                                 x.a_picking_detail
                                     .SelectMany(detail => detail.a_picking_serial)
                                     .Select(serial => serial.a_item_serial)
-                                    .Where(n => n.ReservedFlag2 == null && n.IsActive == true && (bool)n.IsIssued).ToList() != null ? 
+                                    .Where(n => n.ReservedFlag2 == null && n.IsActive == true && n.IsIssued).ToList() != null ? 
                                         x.a_picking_detail
                                                 .SelectMany(detail => detail.a_picking_serial)
                                                 .Select(serial => serial.a_item_serial)
-                                                .Where(p => p.ReservedFlag2 == null && p.IsActive == true && (bool)p.IsIssued).Select(t => t.Serial).ToList() : 
+                                                .Where(p => p.ReservedFlag2 == null && p.IsActive == true && p.IsIssued).Select(t => t.Serial).ToList() : 
                                                     null : 
                                             null
                     }).ToList(),

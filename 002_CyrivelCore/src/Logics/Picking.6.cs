@@ -69,8 +69,8 @@ namespace Cyrivel.Core.Logics
                         else
                         {
                             var companyId = AclHelper.GetCompanyIdByUserId(userid);
-                            var doc_prefix = (string)StandardHelper.GetSystemParameter<string>(companyId, SystemParameter.PickingDocumentPrefix);
-                            var doc_run_no_format = (string)StandardHelper.GetSystemParameter<string>(companyId, SystemParameter.PickingDocumentRunningNoFormat);
+                            var doc_prefix = StandardHelper.GetSystemParameter<string>(companyId, SystemParameter.PickingDocumentPrefix);
+                            var doc_run_no_format = StandardHelper.GetSystemParameter<string>(companyId, SystemParameter.PickingDocumentRunningNoFormat);
 
                             var current_date = DateTime.Now;
                             // The running-number digits are taken only from the count of 'c'

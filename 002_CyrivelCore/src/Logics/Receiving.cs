@@ -267,7 +267,7 @@ namespace Cyrivel.Core.Logics
                     // The update only reactivates the order and resets its vendor.
                     receiving.ReceivingRefNo = data.RefNo;
                     receiving.IsActive = true;
-                    receiving.VendorId = !string.IsNullOrEmpty(data.VendorCode) ? vendorId : (int?)null;
+                    receiving.VendorId = !string.IsNullOrEmpty(data.VendorCode) ? vendorId : null;
 
                     #region 3.2 Account order detail
                     if (data.Details != null && data.Details.Count > 0)

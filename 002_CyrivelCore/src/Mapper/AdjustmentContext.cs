@@ -9,7 +9,7 @@ namespace Cyrivel.Core.Mapper
     /// </summary>
     public class AdjustmentContext : DapperPlusContext
     {
-        public AdjustmentContext() : base((System.Data.IDbConnection)new CyrivelDataEntities().Database.Connection)
+        public AdjustmentContext() : base(new CyrivelDataEntities().Database.Connection)
         {
             // AdjustmentId is the key, and the navigation collection is ignored so only scalar
             // columns are written.

@@ -30,8 +30,8 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                 return false;
             }
 
-            var totalSplitQty = splitSerial.IsChildSplit ? (decimal)splitSerial.Qty * splitSerial.LabelQty : (decimal)splitSerial.Qty;
-            return totalSplitQty <= (decimal)sn.Qty;
+            var totalSplitQty = splitSerial.IsChildSplit ? (decimal)splitSerial.Qty * splitSerial.LabelQty : splitSerial.Qty;
+            return totalSplitQty <= sn.Qty;
         }
 
 

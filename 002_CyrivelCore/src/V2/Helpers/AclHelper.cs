@@ -213,7 +213,7 @@ namespace Cyrivel.Core.V2.Helpers
                     // its type. DateTime and Boolean use their own fields, String is stored as is,
                     // and all other types are parsed as short, so an integer default must lie
                     // between -32768 and 32767.
-                    custom_field.Type = (int)short.Parse(systemParameter[i, 1]);
+                    custom_field.Type = short.Parse(systemParameter[i, 1]);
                     if (custom_field.Type == (int)Cyrivel.Data.Model.SystemParameterType.DateTimeType)
                     {
                         var d = DateTime.Parse(systemParameter[i, 2]);

@@ -27,7 +27,7 @@ namespace Cyrivel.Core.V2.Helpers
             IWorkbook workbook;
             using (FileStream stream = File.OpenRead(filePath))
             {
-                workbook = extension == ".xls" ? (IWorkbook)new HSSFWorkbook(stream) : new XSSFWorkbook(stream);
+                workbook = extension == ".xls" ? new HSSFWorkbook(stream) : new XSSFWorkbook(stream);
             }
 
             ISheet sheet = string.IsNullOrEmpty(sheetName) ? workbook.GetSheetAt(0) : workbook.GetSheet(sheetName);

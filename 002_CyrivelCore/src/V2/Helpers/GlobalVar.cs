@@ -9,6 +9,6 @@ namespace Cyrivel.Core.V2.Helpers
         /// The command timeout (seconds) of the long receiving queries: the ConnectionTimeOut
         /// setting, or the provider's default when it is not set.
         /// </summary>
-        public static int? connectionTimeOut = int.TryParse(ConfigurationManager.AppSettings["ConnectionTimeOut"], out int seconds) ? seconds : (int?)null;
+        public static int? connectionTimeOut = int.TryParse(ConfigurationManager.AppSettings["ConnectionTimeOut"], out int seconds) ? seconds : null;
     }
 }

@@ -85,18 +85,18 @@ namespace Cyrivel.Core.V2.Helpers
                             {
                                 // Each link column gets the id only when its own flag is true, so
                                 // more than one column can be filled if several flags are set.
-                                dtl.ReceivingSerialId = item.IsReceivingSerial == true ? item.TransactionId : (long?)null;
-                                dtl.PickingSerialId = item.IsPickingSerial == true ? item.TransactionId : (long?)null;
-                                dtl.PackingSerialId = item.IsPackingSerial == true ? item.TransactionId : (long?)null;
-                                dtl.DeliveryOrderSerialId = item.IsDeliveryOrderSerial == true ? item.TransactionId : (long?)null;
-                                dtl.StockCountEntryId = item.IsStockCountEntry == true ? item.TransactionId : (long?)null;
+                                dtl.ReceivingSerialId = item.IsReceivingSerial == true ? item.TransactionId : null;
+                                dtl.PickingSerialId = item.IsPickingSerial == true ? item.TransactionId : null;
+                                dtl.PackingSerialId = item.IsPackingSerial == true ? item.TransactionId : null;
+                                dtl.DeliveryOrderSerialId = item.IsDeliveryOrderSerial == true ? item.TransactionId : null;
+                                dtl.StockCountEntryId = item.IsStockCountEntry == true ? item.TransactionId : null;
                                 // Disposal, write-off, discrepancy and QC order links are int
                                 // columns, so the long TransactionId is narrowed here.
                                 dtl.DisposalSerialId = item.IsDisposalSerial == true ? (int?)item.TransactionId : null;
                                 dtl.WriteOffSerialId = item.IsWriteOffSerial == true ? (int?)item.TransactionId : null;
                                 dtl.DiscrepancySerialId = item.IsDiscrepancySerial == true ? (int?)item.TransactionId : null;
                                 dtl.QcOrderSerialId = item.IsQcOrderSerial == true ? (int?)item.TransactionId : null;
-                                dtl.AdjustmentSerialId = item.IsAdjustmentSerial == true ? item.TransactionId : (long?)null;
+                                dtl.AdjustmentSerialId = item.IsAdjustmentSerial == true ? item.TransactionId : null;
                             }
                             else
                             {
@@ -105,21 +105,21 @@ namespace Cyrivel.Core.V2.Helpers
                                                         item.TransactionType == TransactionType.SupplierReturn ||
                                                          item.TransactionType == TransactionType.UnPickPickingList ||
                                                          item.TransactionType == TransactionType.RevertedPicking ||
-                                                         item.TransactionType == TransactionType.PickToVoid) ? item.TransactionId : (long?)null;
+                                                         item.TransactionType == TransactionType.PickToVoid) ? item.TransactionId : null;
 
                                 dtl.PickingSerialId = (item.TransactionType == TransactionType.InventoryPicking ||
-                                                         item.TransactionType == TransactionType.InventoryPickConsignment) ? item.TransactionId : (long?)null;
+                                                         item.TransactionType == TransactionType.InventoryPickConsignment) ? item.TransactionId : null;
 
-                                dtl.PackingSerialId = (item.TransactionType == TransactionType.PackingList) ? (long?)item.TransactionId : null;
+                                dtl.PackingSerialId = (item.TransactionType == TransactionType.PackingList) ? item.TransactionId : null;
 
                                 // Customer returns and multi-transfers in or out are linked
                                 // through the delivery order serial column.
                                 dtl.DeliveryOrderSerialId = (item.TransactionType == TransactionType.DeliveryOrder ||
                                                             item.TransactionType == TransactionType.CustomerReturn ||
                                                              item.TransactionType == TransactionType.MultiTransferOut ||
-                                                             item.TransactionType == TransactionType.MultiTransferIn) ? item.TransactionId : (long?)null;
+                                                             item.TransactionType == TransactionType.MultiTransferIn) ? item.TransactionId : null;
 
-                                dtl.StockCountEntryId = item.TransactionType == TransactionType.StockCountEntry ? (long?)item.TransactionId : null;
+                                dtl.StockCountEntryId = item.TransactionType == TransactionType.StockCountEntry ? item.TransactionId : null;
 
                                 dtl.DisposalSerialId = (item.TransactionType == TransactionType.DisposalPost || item.TransactionType == TransactionType.DisposalVoid) ? (int?)item.TransactionId : null;
 
@@ -129,7 +129,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                                 dtl.QcOrderSerialId = (item.TransactionType == TransactionType.QcOrderPost) ? (int?)item.TransactionId : null;
 
-                                dtl.AdjustmentSerialId = (item.TransactionType == TransactionType.AdjustmentPlus || item.TransactionType == TransactionType.AdjustmentMinus) ? (long?)item.TransactionId : null;
+                                dtl.AdjustmentSerialId = (item.TransactionType == TransactionType.AdjustmentPlus || item.TransactionType == TransactionType.AdjustmentMinus) ? item.TransactionId : null;
                             }
                         }
 
@@ -156,12 +156,12 @@ namespace Cyrivel.Core.V2.Helpers
                         // Local server time is used, and each header gets its own timestamp as it
                         // is created.
                         hdr.TransactionDate = DateTime.Now;
-                        hdr.OriginWarehouseId = item.OriginWarehouse.HasValue == false ? (int?)null : item.OriginWarehouse;
-                        hdr.DestinationWarehouseId = item.DestinationWarehouse.HasValue == false ? (int?)null : item.DestinationWarehouse;
-                        hdr.OriginZoneId = item.OriginZone.HasValue == false ? (int?)null : item.OriginZone;
-                        hdr.DestinationZoneId = item.DestinationZone.HasValue == false ? (int?)null : item.DestinationZone;
-                        hdr.OriginBinId = item.OriginBin.HasValue == false ? (int?)null : item.OriginBin;
-                        hdr.DestinationBinId = item.DestinationBin.HasValue == false ? (int?)null : item.DestinationBin;
+                        hdr.OriginWarehouseId = item.OriginWarehouse.HasValue == false ? null : item.OriginWarehouse;
+                        hdr.DestinationWarehouseId = item.DestinationWarehouse.HasValue == false ? null : item.DestinationWarehouse;
+                        hdr.OriginZoneId = item.OriginZone.HasValue == false ? null : item.OriginZone;
+                        hdr.DestinationZoneId = item.DestinationZone.HasValue == false ? null : item.DestinationZone;
+                        hdr.OriginBinId = item.OriginBin.HasValue == false ? null : item.OriginBin;
+                        hdr.DestinationBinId = item.DestinationBin.HasValue == false ? null : item.DestinationBin;
                         hdr.Remark = item.Remark;
 
                         // Picking headers are marked as not being inventory transactions; every
@@ -194,16 +194,16 @@ namespace Cyrivel.Core.V2.Helpers
                                 item.IsQcOrderSerial == true ||
                                 item.IsAdjustmentSerial == true)
                             {
-                                dtl.ReceivingSerialId = item.IsReceivingSerial == true ? item.TransactionId : (long?)null;
-                                dtl.PickingSerialId = item.IsPickingSerial == true ? item.TransactionId : (long?)null;
-                                dtl.PackingSerialId = item.IsPackingSerial == true ? item.TransactionId : (long?)null;
-                                dtl.DeliveryOrderSerialId = item.IsDeliveryOrderSerial == true ? item.TransactionId : (long?)null;
-                                dtl.StockCountEntryId = item.IsStockCountEntry == true ? item.TransactionId : (long?)null;
+                                dtl.ReceivingSerialId = item.IsReceivingSerial == true ? item.TransactionId : null;
+                                dtl.PickingSerialId = item.IsPickingSerial == true ? item.TransactionId : null;
+                                dtl.PackingSerialId = item.IsPackingSerial == true ? item.TransactionId : null;
+                                dtl.DeliveryOrderSerialId = item.IsDeliveryOrderSerial == true ? item.TransactionId : null;
+                                dtl.StockCountEntryId = item.IsStockCountEntry == true ? item.TransactionId : null;
                                 dtl.DisposalSerialId = item.IsDisposalSerial == true ? (int?)item.TransactionId : null;
                                 dtl.WriteOffSerialId = item.IsWriteOffSerial == true ? (int?)item.TransactionId : null;
                                 dtl.DiscrepancySerialId = item.IsDiscrepancySerial == true ? (int?)item.TransactionId : null;
                                 dtl.QcOrderSerialId = item.IsQcOrderSerial == true ? (int?)item.TransactionId : null;
-                                dtl.AdjustmentSerialId = item.IsAdjustmentSerial == true ? item.TransactionId : (long?)null;
+                                dtl.AdjustmentSerialId = item.IsAdjustmentSerial == true ? item.TransactionId : null;
                             }
                             else
                             {
@@ -212,19 +212,19 @@ namespace Cyrivel.Core.V2.Helpers
                                                         item.TransactionType == TransactionType.SupplierReturn ||
                                                         item.TransactionType == TransactionType.UnPickPickingList ||
                                                         item.TransactionType == TransactionType.RevertedPicking ||
-                                                        item.TransactionType == TransactionType.PickToVoid) ? item.TransactionId : (long?)null;
+                                                        item.TransactionType == TransactionType.PickToVoid) ? item.TransactionId : null;
 
                                 dtl.PickingSerialId = (item.TransactionType == TransactionType.InventoryPicking ||
-                                                         item.TransactionType == TransactionType.InventoryPickConsignment) ? item.TransactionId : (long?)null;
+                                                         item.TransactionType == TransactionType.InventoryPickConsignment) ? item.TransactionId : null;
 
-                                dtl.PackingSerialId = (item.TransactionType == TransactionType.PackingList) ? item.TransactionId : (long?)null;
+                                dtl.PackingSerialId = (item.TransactionType == TransactionType.PackingList) ? item.TransactionId : null;
 
                                 dtl.DeliveryOrderSerialId = (item.TransactionType == TransactionType.DeliveryOrder ||
                                                             item.TransactionType == TransactionType.CustomerReturn ||
                                                             item.TransactionType == TransactionType.MultiTransferOut ||
-                                                            item.TransactionType == TransactionType.MultiTransferIn) ? item.TransactionId : (long?)null;
+                                                            item.TransactionType == TransactionType.MultiTransferIn) ? item.TransactionId : null;
 
-                                dtl.StockCountEntryId = item.TransactionType == TransactionType.StockCountEntry ? item.TransactionId : (long?)null;
+                                dtl.StockCountEntryId = item.TransactionType == TransactionType.StockCountEntry ? item.TransactionId : null;
 
                                 dtl.DisposalSerialId = (item.TransactionType == TransactionType.DisposalPost || item.TransactionType == TransactionType.DisposalVoid) ? (int?)item.TransactionId : null;
 
@@ -234,7 +234,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                                 dtl.QcOrderSerialId = (item.TransactionType == TransactionType.QcOrderPost) ? (int?)item.TransactionId : null;
 
-                                dtl.AdjustmentSerialId = (item.TransactionType == TransactionType.AdjustmentPlus || item.TransactionType == TransactionType.AdjustmentMinus) ? item.TransactionId : (long?)null;
+                                dtl.AdjustmentSerialId = (item.TransactionType == TransactionType.AdjustmentPlus || item.TransactionType == TransactionType.AdjustmentMinus) ? item.TransactionId : null;
                             }
                         }
 

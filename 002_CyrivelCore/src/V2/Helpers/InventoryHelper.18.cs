@@ -93,12 +93,12 @@ namespace Cyrivel.Core.V2.Helpers
                             MiscSerialId = tran.TransactionType == TransactionType.auto_production ? (tran.TransactionId > 0 ? tran.TransactionId : null) : null,
                         }
                     },
-                        OriginWarehouseId = tran.OriginWarehouse == null ? (int?)null : tran.OriginWarehouse,
-                        DestinationWarehouseId = tran.DestinationWarehouse == null ? (int?)null : tran.DestinationWarehouse,
-                        OriginZoneId = tran.OriginZone == null ? (int?)null : tran.OriginZone,
-                        DestinationZoneId = tran.DestinationZone == null ? (int?)null : tran.DestinationZone,
-                        OriginBinId = tran.OriginBin == null ? (int?)null : tran.OriginBin,
-                        DestinationBinId = tran.DestinationBin == null ? (int?)null : tran.DestinationBin,
+                        OriginWarehouseId = tran.OriginWarehouse == null ? null : tran.OriginWarehouse,
+                        DestinationWarehouseId = tran.DestinationWarehouse == null ? null : tran.DestinationWarehouse,
+                        OriginZoneId = tran.OriginZone == null ? null : tran.OriginZone,
+                        DestinationZoneId = tran.DestinationZone == null ? null : tran.DestinationZone,
+                        OriginBinId = tran.OriginBin == null ? null : tran.OriginBin,
+                        DestinationBinId = tran.DestinationBin == null ? null : tran.DestinationBin,
                         Remark = tran.Remark
                     });
                 }

@@ -191,7 +191,7 @@ namespace Cyrivel.Core.V2.Helpers
                         // bins holding 5 and 3 units of one item in the same warehouse raise the
                         // warehouse count by 8 over two entries.
                         // Change in this bin's stock since its stored count.
-                        decimal delta = (decimal)qty - (bin_summary != null ? bin_summary.Count : 0);
+                        decimal delta = qty - (bin_summary != null ? bin_summary.Count : 0);
                         if (warehouse_summary != null)
                         {
                             warehouse_summary.Count += delta;
@@ -204,7 +204,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 WarehouseId = summary.Bin.a_zone.WarehouseId,
                                 ItemMasterId = (int)summary.ItemMasterId,
                                 ItemUomId = uoms.Any(s => s.ItemMasterId == summary.ItemMasterId) ? uoms.FirstOrDefault().ItemUomId : 1,
-                                Count = (decimal)qty,
+                                Count = qty,
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };
@@ -231,7 +231,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 Date = cur_date,
                                 BFFromDate = last?.Date,
                                 BFCount = last != null ? last.Count : 0,
-                                Count = (decimal)qty,
+                                Count = qty,
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };
@@ -260,7 +260,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 ZoneId = summary.Bin.ZoneId,
                                 ItemMasterId = (int)summary.ItemMasterId,
                                 ItemUomId = uoms.Any(s => s.ItemMasterId == summary.ItemMasterId) ? uoms.FirstOrDefault().ItemUomId : 1,
-                                Count = (decimal)qty,
+                                Count = qty,
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };
@@ -282,7 +282,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 Date = cur_date,
                                 BFFromDate = last?.Date,
                                 BFCount = last != null ? last.Count : 0,
-                                Count = (decimal)qty,
+                                Count = qty,
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };
@@ -300,7 +300,7 @@ namespace Cyrivel.Core.V2.Helpers
                         // again for the same bin leaves it unchanged rather than doubling it.
                         if (bin_summary != null)
                         {
-                            bin_summary.Count = (decimal)qty;
+                            bin_summary.Count = qty;
                             bin_summary.UpdatedDate = DateTime.Now;
                         }
                         else
@@ -310,7 +310,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 BinId = summary.Bin.BinId,
                                 ItemMasterId = (int)summary.ItemMasterId,
                                 ItemUomId = uoms.Any(s => s.ItemMasterId == summary.ItemMasterId) ? uoms.FirstOrDefault().ItemUomId : 1,
-                                Count = (decimal)qty,
+                                Count = qty,
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };
@@ -321,7 +321,7 @@ namespace Cyrivel.Core.V2.Helpers
                         if (bin_summary_log != null)
                         {
                             // Today's bin log is also overwritten, not added to.
-                            bin_summary_log.Count = (decimal)qty;
+                            bin_summary_log.Count = qty;
                             bin_summary_log.UpdatedDate = DateTime.Now;
                         }
                         else
@@ -333,7 +333,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 Date = cur_date,
                                 BFFromDate = last?.Date,
                                 BFCount = last != null ? last.Count : 0,
-                                Count = (decimal)qty,
+                                Count = qty,
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };
@@ -360,7 +360,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 CompanyId = compId,
                                 ItemMasterId = (int)summary.ItemMasterId,
                                 ItemUomId = uoms.Any(s => s.ItemMasterId == summary.ItemMasterId) ? uoms.FirstOrDefault().ItemUomId : 1,
-                                Count = (decimal)qty,
+                                Count = qty,
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };
@@ -382,7 +382,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 Date = cur_date,
                                 BFFromDate = last?.Date,
                                 BFCount = last != null ? last.Count : 0,
-                                Count = (decimal)qty,
+                                Count = qty,
                                 IsActive = true,
                                 CreatedDate = DateTime.Now
                             };

@@ -107,18 +107,18 @@ namespace Cyrivel.Core.V2.Helpers
                                         item.IsDeliveryOrderSerial || item.IsStockCountEntry || item.IsDisposalSerial ||
                                         item.IsWriteOffSerial || item.IsDiscrepancySerial || item.IsQcOrderSerial || item.IsAdjustmentSerial)
                                     {
-                                        add.ReceivingSerialId = item.IsReceivingSerial ? item.TransactionId.Value : (long?)null;
-                                        add.PickingSerialId = item.IsPickingSerial ? item.TransactionId.Value : (long?)null;
-                                        add.PackingSerialId = item.IsPackingSerial ? item.TransactionId.Value : (long?)null;
-                                        add.DeliveryOrderSerialId = item.IsDeliveryOrderSerial ? item.TransactionId.Value : (long?)null;
-                                        add.StockCountEntryId = item.IsStockCountEntry ? item.TransactionId.Value : (long?)null;
+                                        add.ReceivingSerialId = item.IsReceivingSerial ? item.TransactionId.Value : null;
+                                        add.PickingSerialId = item.IsPickingSerial ? item.TransactionId.Value : null;
+                                        add.PackingSerialId = item.IsPackingSerial ? item.TransactionId.Value : null;
+                                        add.DeliveryOrderSerialId = item.IsDeliveryOrderSerial ? item.TransactionId.Value : null;
+                                        add.StockCountEntryId = item.IsStockCountEntry ? item.TransactionId.Value : null;
                                         // These four columns are int, so the long TransactionId is
                                         // narrowed with a cast.
                                         add.DisposalSerialId = item.IsDisposalSerial ? (int?)item.TransactionId.Value : null;
                                         add.WriteOffSerialId = item.IsWriteOffSerial ? (int?)item.TransactionId.Value : null;
                                         add.DiscrepancySerialId = item.IsDiscrepancySerial ? (int?)item.TransactionId.Value : null;
                                         add.QcOrderSerialId = item.IsQcOrderSerial ? (int?)item.TransactionId.Value : null;
-                                        add.AdjustmentSerialId = item.IsAdjustmentSerial ? item.TransactionId.Value : (long?)null;
+                                        add.AdjustmentSerialId = item.IsAdjustmentSerial ? item.TransactionId.Value : null;
                                     }
                                     else
                                     {
@@ -130,10 +130,10 @@ namespace Cyrivel.Core.V2.Helpers
                                             item.TransactionType == TransactionType.SimpleReceiving ||
                                             item.TransactionType == TransactionType.ReceivingTransfer ||
                                             item.TransactionType == TransactionType.Move
-                                        ) ? item.TransactionId : (long?)null;
+                                        ) ? item.TransactionId : null;
 
-                                        add.PickingSerialId = item.TransactionType == TransactionType.Picking ? item.TransactionId : (long?)null;
-                                        add.PackingSerialId = item.TransactionType == TransactionType.Packing ? item.TransactionId : (long?)null;
+                                        add.PickingSerialId = item.TransactionType == TransactionType.Picking ? item.TransactionId : null;
+                                        add.PackingSerialId = item.TransactionType == TransactionType.Packing ? item.TransactionId : null;
 
                                         // Dispatch, invoicing, credit notes and debit notes all
                                         // link to the delivery order serial.
@@ -142,9 +142,9 @@ namespace Cyrivel.Core.V2.Helpers
                                             item.TransactionType == TransactionType.SalesInvoiced ||
                                             item.TransactionType == TransactionType.CreditNote ||
                                             item.TransactionType == TransactionType.DebitNote
-                                        ) ? item.TransactionId : (long?)null;
+                                        ) ? item.TransactionId : null;
 
-                                        add.StockCountEntryId = item.TransactionType == TransactionType.StockCount ? item.TransactionId : (long?)null;
+                                        add.StockCountEntryId = item.TransactionType == TransactionType.StockCount ? item.TransactionId : null;
 
                                         add.DisposalSerialId = (
                                             item.TransactionType == TransactionType.Disposal ||
@@ -180,12 +180,12 @@ namespace Cyrivel.Core.V2.Helpers
                                     TransactionWarehouseId = item.WarehouseId,
                                     TransactionBy = userId,
                                     TransactionDate = item.Timestamp,
-                                    OriginWarehouseId = (item.OriginWarehouse == null ? (int?)null : item.OriginWarehouse),
-                                    DestinationWarehouseId = (item.DestinationWarehouse == null ? (int?)null : item.DestinationWarehouse),
-                                    OriginZoneId = (item.OriginZone == null ? (int?)null : item.OriginZone),
-                                    DestinationZoneId = (item.DestinationZone == null ? (int?)null : item.DestinationZone),
-                                    OriginBinId = (item.OriginBin == null ? (int?)null : item.OriginBin),
-                                    DestinationBinId = (item.DestinationBin == null ? (int?)null : item.DestinationBin),
+                                    OriginWarehouseId = (item.OriginWarehouse == null ? null : item.OriginWarehouse),
+                                    DestinationWarehouseId = (item.DestinationWarehouse == null ? null : item.DestinationWarehouse),
+                                    OriginZoneId = (item.OriginZone == null ? null : item.OriginZone),
+                                    DestinationZoneId = (item.DestinationZone == null ? null : item.DestinationZone),
+                                    OriginBinId = (item.OriginBin == null ? null : item.OriginBin),
+                                    DestinationBinId = (item.DestinationBin == null ? null : item.DestinationBin),
                                     Remark = item.Remark
                                 };
 
@@ -203,16 +203,16 @@ namespace Cyrivel.Core.V2.Helpers
                                         item.IsDeliveryOrderSerial || item.IsStockCountEntry || item.IsDisposalSerial ||
                                         item.IsWriteOffSerial || item.IsDiscrepancySerial || item.IsQcOrderSerial || item.IsAdjustmentSerial)
                                     {
-                                        add.ReceivingSerialId = item.IsReceivingSerial ? item.TransactionId.Value : (long?)null;
-                                        add.PickingSerialId = item.IsPickingSerial ? item.TransactionId.Value : (long?)null;
-                                        add.PackingSerialId = item.IsPackingSerial ? item.TransactionId.Value : (long?)null;
-                                        add.DeliveryOrderSerialId = item.IsDeliveryOrderSerial ? item.TransactionId.Value : (long?)null;
-                                        add.StockCountEntryId = item.IsStockCountEntry ? item.TransactionId.Value : (long?)null;
+                                        add.ReceivingSerialId = item.IsReceivingSerial ? item.TransactionId.Value : null;
+                                        add.PickingSerialId = item.IsPickingSerial ? item.TransactionId.Value : null;
+                                        add.PackingSerialId = item.IsPackingSerial ? item.TransactionId.Value : null;
+                                        add.DeliveryOrderSerialId = item.IsDeliveryOrderSerial ? item.TransactionId.Value : null;
+                                        add.StockCountEntryId = item.IsStockCountEntry ? item.TransactionId.Value : null;
                                         add.DisposalSerialId = item.IsDisposalSerial ? (int?)item.TransactionId.Value : null;
                                         add.WriteOffSerialId = item.IsWriteOffSerial ? (int?)item.TransactionId.Value : null;
                                         add.DiscrepancySerialId = item.IsDiscrepancySerial ? (int?)item.TransactionId.Value : null;
                                         add.QcOrderSerialId = item.IsQcOrderSerial ? (int?)item.TransactionId.Value : null;
-                                        add.AdjustmentSerialId = item.IsAdjustmentSerial ? item.TransactionId.Value : (long?)null;
+                                        add.AdjustmentSerialId = item.IsAdjustmentSerial ? item.TransactionId.Value : null;
                                     }
                                     else
                                     {
@@ -221,19 +221,19 @@ namespace Cyrivel.Core.V2.Helpers
                                             item.TransactionType == TransactionType.SimpleReceiving ||
                                             item.TransactionType == TransactionType.ReceivingTransfer ||
                                             item.TransactionType == TransactionType.Move
-                                        ) ? item.TransactionId : (long?)null;
+                                        ) ? item.TransactionId : null;
 
-                                        add.PickingSerialId = item.TransactionType == TransactionType.Picking ? item.TransactionId : (long?)null;
-                                        add.PackingSerialId = item.TransactionType == TransactionType.Packing ? item.TransactionId : (long?)null;
+                                        add.PickingSerialId = item.TransactionType == TransactionType.Picking ? item.TransactionId : null;
+                                        add.PackingSerialId = item.TransactionType == TransactionType.Packing ? item.TransactionId : null;
 
                                         add.DeliveryOrderSerialId = (
                                             item.TransactionType == TransactionType.StockDispatch ||
                                             item.TransactionType == TransactionType.SalesInvoiced ||
                                             item.TransactionType == TransactionType.CreditNote ||
                                             item.TransactionType == TransactionType.DebitNote
-                                        ) ? item.TransactionId : (long?)null;
+                                        ) ? item.TransactionId : null;
 
-                                        add.StockCountEntryId = item.TransactionType == TransactionType.StockCount ? item.TransactionId : (long?)null;
+                                        add.StockCountEntryId = item.TransactionType == TransactionType.StockCount ? item.TransactionId : null;
 
                                         add.DisposalSerialId = (
                                             item.TransactionType == TransactionType.Disposal ||

@@ -130,12 +130,12 @@ namespace Cyrivel.Core.V2.Helpers
                                 TransactionWarehouseId = item.WarehouseId,
                                 TransactionBy = userId,
                                 TransactionDate = item.Timestamp,
-                                OriginWarehouseId = item.OriginWarehouse ?? (int?)null,
-                                DestinationWarehouseId = item.DestinationWarehouse ?? (int?)null,
-                                OriginZoneId = item.OriginZone ?? (int?)null,
-                                DestinationZoneId = item.DestinationZone ?? (int?)null,
-                                OriginBinId = item.OriginBin ?? (int?)null,
-                                DestinationBinId = item.DestinationBin ?? (int?)null,
+                                OriginWarehouseId = item.OriginWarehouse ?? null,
+                                DestinationWarehouseId = item.DestinationWarehouse ?? null,
+                                OriginZoneId = item.OriginZone ?? null,
+                                DestinationZoneId = item.DestinationZone ?? null,
+                                OriginBinId = item.OriginBin ?? null,
+                                DestinationBinId = item.DestinationBin ?? null,
                                 Remark = item.Remark,
                                 a_item_tran_detail = new List<a_item_tran_detail>(){
                                     new a_item_tran_detail

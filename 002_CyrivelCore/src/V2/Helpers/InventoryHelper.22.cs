@@ -90,18 +90,18 @@ namespace Cyrivel.Core.V2.Helpers
                                 || item.IsQcOrderSerial
                                 || item.IsAdjustmentSerial)
                             {
-                                detail.ReceivingSerialId = item.IsReceivingSerial ? item.TransactionId : (long?)null;
-                                detail.PickingSerialId = item.IsPickingSerial ? item.TransactionId : (long?)null;
-                                detail.PackingSerialId = item.IsPackingSerial ? item.TransactionId : (long?)null;
-                                detail.DeliveryOrderSerialId = item.IsDeliveryOrderSerial ? item.TransactionId : (long?)null;
-                                detail.StockCountEntryId = item.IsStockCountEntry ? item.TransactionId : (long?)null;
+                                detail.ReceivingSerialId = item.IsReceivingSerial ? item.TransactionId : null;
+                                detail.PickingSerialId = item.IsPickingSerial ? item.TransactionId : null;
+                                detail.PackingSerialId = item.IsPackingSerial ? item.TransactionId : null;
+                                detail.DeliveryOrderSerialId = item.IsDeliveryOrderSerial ? item.TransactionId : null;
+                                detail.StockCountEntryId = item.IsStockCountEntry ? item.TransactionId : null;
                                 // These four link columns are int, so the long TransactionId is
                                 // narrowed before it is stored.
-                                detail.DisposalSerialId = item.IsDisposalSerial ? (int)item.TransactionId.Value : (int?)null;
-                                detail.WriteOffSerialId = item.IsWriteOffSerial ? (int)item.TransactionId.Value : (int?)null;
-                                detail.DiscrepancySerialId = item.IsDiscrepancySerial ? (int)item.TransactionId.Value : (int?)null;
-                                detail.QcOrderSerialId = item.IsQcOrderSerial ? (int)item.TransactionId.Value : (int?)null;
-                                detail.AdjustmentSerialId = item.IsAdjustmentSerial ? item.TransactionId : (long?)null;
+                                detail.DisposalSerialId = item.IsDisposalSerial ? (int)item.TransactionId.Value : null;
+                                detail.WriteOffSerialId = item.IsWriteOffSerial ? (int)item.TransactionId.Value : null;
+                                detail.DiscrepancySerialId = item.IsDiscrepancySerial ? (int)item.TransactionId.Value : null;
+                                detail.QcOrderSerialId = item.IsQcOrderSerial ? (int)item.TransactionId.Value : null;
+                                detail.AdjustmentSerialId = item.IsAdjustmentSerial ? item.TransactionId : null;
                             }
                             else
                             {
@@ -112,20 +112,20 @@ namespace Cyrivel.Core.V2.Helpers
                                 detail.ReceivingSerialId = (item.TransactionType == TransactionType.InventoryAge
                                     || item.TransactionType == TransactionType.ReceiveForward
                                     || item.TransactionType == TransactionType.Receiving
-                                    || item.TransactionType == TransactionType.GoodsReceivingNote) ? item.TransactionId : (long?)null;
-                                detail.PickingSerialId = (item.TransactionType == TransactionType.Picking) ? item.TransactionId : (long?)null;
-                                detail.PackingSerialId = (item.TransactionType == TransactionType.Packing) ? item.TransactionId : (long?)null;
+                                    || item.TransactionType == TransactionType.GoodsReceivingNote) ? item.TransactionId : null;
+                                detail.PickingSerialId = (item.TransactionType == TransactionType.Picking) ? item.TransactionId : null;
+                                detail.PackingSerialId = (item.TransactionType == TransactionType.Packing) ? item.TransactionId : null;
                                 detail.DeliveryOrderSerialId = (item.TransactionType == TransactionType.TransferOut
                                     || item.TransactionType == TransactionType.DeliveryOrder
                                     || item.TransactionType == TransactionType.SalesOrder
-                                    || item.TransactionType == TransactionType.CreditNote) ? item.TransactionId : (long?)null;
-                                detail.StockCountEntryId = (item.TransactionType == TransactionType.StockCount) ? item.TransactionId : (long?)null;
+                                    || item.TransactionType == TransactionType.CreditNote) ? item.TransactionId : null;
+                                detail.StockCountEntryId = (item.TransactionType == TransactionType.StockCount) ? item.TransactionId : null;
                                 detail.DisposalSerialId = (item.TransactionType == TransactionType.Inbound
-                                    || item.TransactionType == TransactionType.DisposalOut) ? (int)item.TransactionId.Value : (int?)null;
+                                    || item.TransactionType == TransactionType.DisposalOut) ? (int)item.TransactionId.Value : null;
                                 detail.WriteOffSerialId = (item.TransactionType == TransactionType.WriteOffIn
-                                    || item.TransactionType == TransactionType.WriteOffOut) ? (int)item.TransactionId.Value : (int?)null;
-                                detail.DiscrepancySerialId = (item.TransactionType == TransactionType.DiscrepancyOut) ? (int)item.TransactionId.Value : (int?)null;
-                                detail.QcOrderSerialId = (item.TransactionType == TransactionType.QcOrder) ? (int)item.TransactionId.Value : (int?)null;
+                                    || item.TransactionType == TransactionType.WriteOffOut) ? (int)item.TransactionId.Value : null;
+                                detail.DiscrepancySerialId = (item.TransactionType == TransactionType.DiscrepancyOut) ? (int)item.TransactionId.Value : null;
+                                detail.QcOrderSerialId = (item.TransactionType == TransactionType.QcOrder) ? (int)item.TransactionId.Value : null;
                             }
                         }
                         entry.a_item_tran_detail.Add(detail);
@@ -144,12 +144,12 @@ namespace Cyrivel.Core.V2.Helpers
                             TransactionWarehouseId = item.WarehouseId,
                             TransactionBy = userId,
                             TransactionDate = date.Value,
-                            OriginWarehouseId = item.OriginWarehouse ?? (int?)null,
-                            DestinationWarehouseId = item.DestinationWarehouse ?? (int?)null,
-                            OriginZoneId = item.OriginZone ?? (int?)null,
-                            DestinationZoneId = item.DestinationZone ?? (int?)null,
-                            OriginBinId = item.OriginBin ?? (int?)null,
-                            DestinationBinId = item.DestinationBin ?? (int?)null,
+                            OriginWarehouseId = item.OriginWarehouse ?? null,
+                            DestinationWarehouseId = item.DestinationWarehouse ?? null,
+                            OriginZoneId = item.OriginZone ?? null,
+                            DestinationZoneId = item.DestinationZone ?? null,
+                            OriginBinId = item.OriginBin ?? null,
+                            DestinationBinId = item.DestinationBin ?? null,
                             Remark = item.Remark
                         };
                         var detail = new a_item_tran_detail
@@ -170,36 +170,36 @@ namespace Cyrivel.Core.V2.Helpers
                                 || item.IsQcOrderSerial
                                 || item.IsAdjustmentSerial)
                             {
-                                detail.ReceivingSerialId = item.IsReceivingSerial ? item.TransactionId : (long?)null;
-                                detail.PickingSerialId = item.IsPickingSerial ? item.TransactionId : (long?)null;
-                                detail.PackingSerialId = item.IsPackingSerial ? item.TransactionId : (long?)null;
-                                detail.DeliveryOrderSerialId = item.IsDeliveryOrderSerial ? item.TransactionId : (long?)null;
-                                detail.StockCountEntryId = item.IsStockCountEntry ? item.TransactionId : (long?)null;
-                                detail.DisposalSerialId = item.IsDisposalSerial ? (int)item.TransactionId.Value : (int?)null;
-                                detail.WriteOffSerialId = item.IsWriteOffSerial ? (int)item.TransactionId.Value : (int?)null;
-                                detail.DiscrepancySerialId = item.IsDiscrepancySerial ? (int)item.TransactionId.Value : (int?)null;
-                                detail.QcOrderSerialId = item.IsQcOrderSerial ? (int)item.TransactionId.Value : (int?)null;
-                                detail.AdjustmentSerialId = item.IsAdjustmentSerial ? item.TransactionId : (long?)null;
+                                detail.ReceivingSerialId = item.IsReceivingSerial ? item.TransactionId : null;
+                                detail.PickingSerialId = item.IsPickingSerial ? item.TransactionId : null;
+                                detail.PackingSerialId = item.IsPackingSerial ? item.TransactionId : null;
+                                detail.DeliveryOrderSerialId = item.IsDeliveryOrderSerial ? item.TransactionId : null;
+                                detail.StockCountEntryId = item.IsStockCountEntry ? item.TransactionId : null;
+                                detail.DisposalSerialId = item.IsDisposalSerial ? (int)item.TransactionId.Value : null;
+                                detail.WriteOffSerialId = item.IsWriteOffSerial ? (int)item.TransactionId.Value : null;
+                                detail.DiscrepancySerialId = item.IsDiscrepancySerial ? (int)item.TransactionId.Value : null;
+                                detail.QcOrderSerialId = item.IsQcOrderSerial ? (int)item.TransactionId.Value : null;
+                                detail.AdjustmentSerialId = item.IsAdjustmentSerial ? item.TransactionId : null;
                             }
                             else
                             {
                                 detail.ReceivingSerialId = (item.TransactionType == TransactionType.InventoryAge
                                     || item.TransactionType == TransactionType.ReceiveForward
                                     || item.TransactionType == TransactionType.Receiving
-                                    || item.TransactionType == TransactionType.GoodsReceivingNote) ? item.TransactionId : (long?)null;
-                                detail.PickingSerialId = (item.TransactionType == TransactionType.Picking) ? item.TransactionId : (long?)null;
-                                detail.PackingSerialId = (item.TransactionType == TransactionType.Packing) ? item.TransactionId : (long?)null;
+                                    || item.TransactionType == TransactionType.GoodsReceivingNote) ? item.TransactionId : null;
+                                detail.PickingSerialId = (item.TransactionType == TransactionType.Picking) ? item.TransactionId : null;
+                                detail.PackingSerialId = (item.TransactionType == TransactionType.Packing) ? item.TransactionId : null;
                                 detail.DeliveryOrderSerialId = (item.TransactionType == TransactionType.TransferOut
                                     || item.TransactionType == TransactionType.DeliveryOrder
                                     || item.TransactionType == TransactionType.SalesOrder
-                                    || item.TransactionType == TransactionType.CreditNote) ? item.TransactionId : (long?)null;
-                                detail.StockCountEntryId = (item.TransactionType == TransactionType.StockCount) ? item.TransactionId : (long?)null;
+                                    || item.TransactionType == TransactionType.CreditNote) ? item.TransactionId : null;
+                                detail.StockCountEntryId = (item.TransactionType == TransactionType.StockCount) ? item.TransactionId : null;
                                 detail.DisposalSerialId = (item.TransactionType == TransactionType.Inbound
-                                    || item.TransactionType == TransactionType.DisposalOut) ? (int)item.TransactionId.Value : (int?)null;
+                                    || item.TransactionType == TransactionType.DisposalOut) ? (int)item.TransactionId.Value : null;
                                 detail.WriteOffSerialId = (item.TransactionType == TransactionType.WriteOffIn
-                                    || item.TransactionType == TransactionType.WriteOffOut) ? (int)item.TransactionId.Value : (int?)null;
-                                detail.DiscrepancySerialId = (item.TransactionType == TransactionType.DiscrepancyOut) ? (int)item.TransactionId.Value : (int?)null;
-                                detail.QcOrderSerialId = (item.TransactionType == TransactionType.QcOrder) ? (int)item.TransactionId.Value : (int?)null;
+                                    || item.TransactionType == TransactionType.WriteOffOut) ? (int)item.TransactionId.Value : null;
+                                detail.DiscrepancySerialId = (item.TransactionType == TransactionType.DiscrepancyOut) ? (int)item.TransactionId.Value : null;
+                                detail.QcOrderSerialId = (item.TransactionType == TransactionType.QcOrder) ? (int)item.TransactionId.Value : null;
                             }
                         }
                         entry.a_item_tran_detail.Add(detail);

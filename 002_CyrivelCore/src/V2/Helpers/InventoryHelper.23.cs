@@ -72,7 +72,7 @@ namespace Cyrivel.Core.V2.Helpers
                             a_item_tran_detail.WriteOffSerialId = item.IsWriteOffSerial ? (int?)item.TransactionId : null;
                             a_item_tran_detail.DiscrepancySerialId = item.IsDiscrepancySerial ? (int?)item.TransactionId : null;
                             a_item_tran_detail.QcOrderSerialId = item.IsQcOrderSerial ? (int?)item.TransactionId : null;
-                            a_item_tran_detail.AdjustmentSerialId = item.IsAdjustmentSerial ? (long?)item.TransactionId : null;
+                            a_item_tran_detail.AdjustmentSerialId = item.IsAdjustmentSerial ? item.TransactionId : null;
                         }
                         else
                         {
@@ -117,12 +117,12 @@ namespace Cyrivel.Core.V2.Helpers
                         TransactionWarehouseId = item.WarehouseId,
                         TransactionBy = userId,
                         TransactionDate = DateTime.Now,
-                        OriginWarehouseId = item.OriginWarehouse == null ? (int?)null : item.OriginWarehouse,
-                        DestinationWarehouseId = item.DestinationWarehouse == null ? (int?)null : item.DestinationWarehouse,
-                        OriginZoneId = item.OriginZone == null ? (int?)null : item.OriginZone,
-                        DestinationZoneId = item.DestinationZone == null ? (int?)null : item.DestinationZone,
-                        OriginBinId = item.OriginBin == null ? (int?)null : item.OriginBin,
-                        DestinationBinId = item.DestinationBin == null ? (int?)null : item.DestinationBin,
+                        OriginWarehouseId = item.OriginWarehouse == null ? null : item.OriginWarehouse,
+                        DestinationWarehouseId = item.DestinationWarehouse == null ? null : item.DestinationWarehouse,
+                        OriginZoneId = item.OriginZone == null ? null : item.OriginZone,
+                        DestinationZoneId = item.DestinationZone == null ? null : item.DestinationZone,
+                        OriginBinId = item.OriginBin == null ? null : item.OriginBin,
+                        DestinationBinId = item.DestinationBin == null ? null : item.DestinationBin,
                         Remark = item.Remark
                     };
 
@@ -144,7 +144,7 @@ namespace Cyrivel.Core.V2.Helpers
                             a_item_tran_detail.WriteOffSerialId = item.IsWriteOffSerial ? (int?)item.TransactionId : null;
                             a_item_tran_detail.DiscrepancySerialId = item.IsDiscrepancySerial ? (int?)item.TransactionId : null;
                             a_item_tran_detail.QcOrderSerialId = item.IsQcOrderSerial ? (int?)item.TransactionId : null;
-                            a_item_tran_detail.AdjustmentSerialId = item.IsAdjustmentSerial ? (long?)item.TransactionId : null;
+                            a_item_tran_detail.AdjustmentSerialId = item.IsAdjustmentSerial ? item.TransactionId : null;
                         }
                         else
                         {

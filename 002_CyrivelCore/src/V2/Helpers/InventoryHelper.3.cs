@@ -392,7 +392,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     item_master_summary = new a_item_master_summary
                                     {
-                                        CompanyId = (int)compId,
+                                        CompanyId = compId,
                                         ItemMasterId = (int)model.ItemMasterId,
                                         ItemUomId = itemMasteruoms.Any(s => s.ItemMasterId == (int)model.ItemMasterId) ? itemMasteruoms.FirstOrDefault(s => s.ItemMasterId == (int)model.ItemMasterId).ItemUomId : 1,
                                         Count = (item_serial_qty.TotalQty),

@@ -178,7 +178,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     Date = cur_date,
                                     Count = tmpBinSummaryLog == null ? 0 : tmpBinSummaryLog.TotalQty,
-                                    BFFromDate = latestSummaryLog == null ? null : (DateTime?)latestSummaryLog.Date,
+                                    BFFromDate = latestSummaryLog == null ? null : latestSummaryLog.Date,
                                     BFCount = latestSummaryLog == null ? 0 : latestSummaryLog.Count,
                                     IsActive = true,
                                     CreatedDate = DateTime.Now,
@@ -327,7 +327,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     Date = cur_date,
                                     Count = tmpZoneSummaryLog == null ? 0 : tmpZoneSummaryLog.TotalQty,
-                                    BFFromDate = latestSummaryLog == null ? null : (DateTime?)latestSummaryLog.Date,
+                                    BFFromDate = latestSummaryLog == null ? null : latestSummaryLog.Date,
                                     BFCount = latestSummaryLog == null ? 0 : latestSummaryLog.Count,
                                     IsActive = true,
                                     CreatedDate = DateTime.Now,
@@ -463,7 +463,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     Date = cur_date,
                                     Count = tmpWarehouseSummaryLog == null ? 0 : tmpWarehouseSummaryLog.TotalQty,
-                                    BFFromDate = latestSummaryLog == null ? null : (DateTime?)latestSummaryLog.Date,
+                                    BFFromDate = latestSummaryLog == null ? null : latestSummaryLog.Date,
                                     BFCount = latestSummaryLog == null ? 0 : latestSummaryLog.Count,
                                     IsActive = true,
                                     CreatedDate = DateTime.Now,

@@ -213,12 +213,12 @@ namespace Cyrivel.Core.V2.Logics
                             BinId = virtualBin.BinId,
                             Serial = $"{prefix}{requestBody.ItemMasterId}W{requestBody.WarehouseId}",
                             EncodedEPC = $"{prefix}{requestBody.ItemMasterId}W{requestBody.WarehouseId}",
-                            ItemUomId = (int)requestBody.ItemUomId,
+                            ItemUomId = requestBody.ItemUomId,
                             Qty = 0,
                             PrintedCount = 1,
                             IsActive = true,
                             IsReceived = true,
-                            ReservedInt = (int)requestBody.ItemUomId,
+                            ReservedInt = requestBody.ItemUomId,
                             CreatedBy = userId,
                             CreatedDate = DateTime.Now,
                             ReceivedBy = userId,
@@ -315,7 +315,7 @@ namespace Cyrivel.Core.V2.Logics
                     var newAdjSerial = new a_adjustment_serial
                     {
                         ItemSerialId = (long)virtualCarton.ItemSerialId,
-                        OriginalQty = (decimal)virtualCarton.BaseQty,
+                        OriginalQty = virtualCarton.BaseQty,
                         NewQty = (decimal)(virtualCarton.BaseQty + requestBody.NewQty),
                         QtyToAdjust = (decimal)requestBody.NewQty,
                         Batch = requestBody.BatchNo,

@@ -169,7 +169,7 @@ namespace Cyrivel.Core.V2.Logics
                         // quantities are not set per serial.
                         var row = new a_adjustment_serial
                         {
-                            ItemSerialId = (long)serialId,
+                            ItemSerialId = serialId,
                             OriginalQty = (decimal)requestBody.OriginalQty,
                             NewQty = (decimal)requestBody.NewQty,
                             QtyToAdjust = (long)(requestBody.OriginalQty - requestBody.NewQty),

@@ -249,7 +249,7 @@ namespace Cyrivel.Core.V2.Logics
                         // wrapping. For example, BaseQty 10, disposal reserved 4 and NewQty 7 give
                         // -1, so the request is refused. Asking for exactly the free amount (10 -
                         // 4 - 6 = 0) is still allowed.
-                        if (((long)virtualCarton.BaseQty - reservedQty - (int)requestBody.NewQty) < 0)
+                        if ((virtualCarton.BaseQty - reservedQty - (int)requestBody.NewQty) < 0)
                         {
                             resp.Success = false;
                             resp.Message = "Loose qty is insufficient";

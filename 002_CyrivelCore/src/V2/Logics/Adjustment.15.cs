@@ -36,7 +36,7 @@ namespace Cyrivel.Core.V2.Logics
             using (var scope = new TransactionScope(
                 TransactionScopeOption.Required, option, TransactionScopeAsyncFlowOption.Enabled))
             {
-                using (var conn = ((DbContext)new CyrivelDataEntities()).Database.Connection)
+                using (var conn = new CyrivelDataEntities().Database.Connection)
                 {
                     using (var context = new DapperPlusContext(conn))
                     {
@@ -345,7 +345,7 @@ namespace Cyrivel.Core.V2.Logics
                             // scans with multiplier 12 plus 3 scans with multiplier 1 gives 27.
                             var newItemSerial =new a_item_serial()
                             {
-                                ItemMasterId = (int)requestBody.ItemMasterId,
+                                ItemMasterId = requestBody.ItemMasterId,
                                 BinId = ecommBin.BinId,
                                 Serial = $"EC{requestBody.ItemMasterId}W{ecommBin.WarehouseId}",
                                 EncodedEPC = $"EC{requestBody.ItemMasterId}W{ecommBin.WarehouseId}",
@@ -528,7 +528,7 @@ namespace Cyrivel.Core.V2.Logics
                         { 
                             new SummaryModelSimple { 
                                 BinDetail = ecommBin, 
-                                ItemMasterId = (int)requestBody.ItemMasterId,
+                                ItemMasterId = requestBody.ItemMasterId,
                                 ItemUomId = (int)itemBaseUom,
                             } 
                         };

@@ -311,16 +311,16 @@ namespace Cyrivel.Core.V2.Logics
                             // gives VQ512W3.
                             var newVirtualQuarantineSerial = new a_item_serial()
                             {
-                                ItemMasterId = (int?)requestBody.ItemMasterId,
+                                ItemMasterId = requestBody.ItemMasterId,
                                 BinId = quarBin.BinId,
                                 Serial = $"VQ{requestBody.ItemMasterId}W{quarBin.WarehouseId}",
                                 EncodedEPC = $"VQ{requestBody.ItemMasterId}W{quarBin.WarehouseId}",
-                                ItemUomId = (int)requestBody.ItemUomId,
+                                ItemUomId = requestBody.ItemUomId,
                                 Qty = (decimal)requestBody.NewQty,
                                 PrintedCount = 1,
                                 IsActive = true,
                                 IsReceived = true,
-                                ReservedInt = (int)requestBody.ItemUomId,
+                                ReservedInt = requestBody.ItemUomId,
                                 CreatedBy = userId,
                                 CreatedDate = DateTime.Now,
                                 ReceivedBy = userId,
@@ -358,13 +358,13 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             BinDetail = ecommBin,
                             ItemMasterId = (int)requestBody.ItemMasterId,
-                            ItemUomId = (int)requestBody.ItemUomId
+                            ItemUomId = requestBody.ItemUomId
                         });
                         binSummaries.Add(new SummaryModelSimple()
                         {
                             BinDetail = quarBin,
                             ItemMasterId = (int)requestBody.ItemMasterId,
-                            ItemUomId = (int)requestBody.ItemUomId
+                            ItemUomId = requestBody.ItemUomId
                         });
 
                         var inventorySumary = new InventorySummary()

@@ -259,7 +259,7 @@ namespace Cyrivel.Core.V2.Logics
                         // The cast relies on each serial id fitting in a signed 64-bit value.
                         adjOrder.a_adjustment_serial.Add(new Data.Model.a_adjustment_serial
                         {
-                            ItemSerialId = (long)serialId,
+                            ItemSerialId = serialId,
                             OriginalQty = adjustVolume,
                             NewQty = 0,
                             QtyToAdjust = adjustVolume,

@@ -312,7 +312,7 @@ namespace Cyrivel.Core.V2.Logics
                 // been increased. A shortfall still undoes that increase because the scope is
                 // never completed. For example, BaseQty 5 and NewQty 8 gives -3 and is rejected.
                 // The long cast keeps the subtraction from overflowing int.
-                if ((long)resultSourceVirtualCarton.BaseQty - (int)requestBody.NewQty < 0)
+                if (resultSourceVirtualCarton.BaseQty - (int)requestBody.NewQty < 0)
                 {
                     resp.Success = false;
                     resp.Message = "Loose qty is insufficient (Pending adjustment)";
@@ -403,14 +403,14 @@ namespace Cyrivel.Core.V2.Logics
                         // and the source-type bin, with no batch.
                         BinDetail = disposalBin,
                         ItemMasterId = (int)requestBody.ItemMasterId,
-                        ItemUomId = (int)requestBody.ItemUomId,
+                        ItemUomId = requestBody.ItemUomId,
                         Batch = null
                     },
                     new SummaryModelSimple()
                     {
                         BinDetail = defaultBin,
                         ItemMasterId = (int)requestBody.ItemMasterId,
-                        ItemUomId = (int)requestBody.ItemUomId,
+                        ItemUomId = requestBody.ItemUomId,
                         Batch = null
                     }
                 };

@@ -154,7 +154,7 @@ namespace Cyrivel.Core.V2.Logics
                 {
                     var data = new a_adjustment_serial()
                     {
-                        ItemSerialId = (long)serial,
+                        ItemSerialId = serial,
                         OriginalQty = stockQty,
                         NewQty = 0,
                         QtyToAdjust = stockQty,

@@ -150,7 +150,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             var adjSerial = new a_adjustment_serial
                             {
-                                ItemSerialId = (long)serialId,
+                                ItemSerialId = serialId,
                                 OriginalQty = requestBody.OriginalQty,
                                 NewQty = requestBody.NewQty,
                                 QtyToAdjust = (decimal)(requestBody.OriginalQty - requestBody.NewQty),

@@ -212,7 +212,7 @@ namespace Cyrivel.Core.V2.Logics
                 // With BaseQty 10 and NewQty 4 the check passes and 6 remains; with NewQty 12 the
                 // difference is -2 and the request is refused. A difference of exactly zero is
                 // allowed.
-                if ((long)virtualCarton.BaseQty - (int)requestBody.NewQty < 0)
+                if (virtualCarton.BaseQty - (int)requestBody.NewQty < 0)
                 {
                     resp.Success = false;
                     resp.Message = $"Loose qty is insufficient";

@@ -224,7 +224,7 @@ namespace Cyrivel.Core.V2.Logics
                     // For example, BaseQty 100 with reservedQty 30 rejects a request of 80 (100 -
                     // 30 - 80 = -10) but accepts a request of 70 (result 0). Zero left over is
                     // still accepted.
-                    if (((long)virtualCarton.BaseQty - reservedQty - (int)requestBody.NewQty) < 0)
+                    if ((virtualCarton.BaseQty - reservedQty - (int)requestBody.NewQty) < 0)
                     {
                         resp.Success = false;
                         resp.Message = "Loose qty is insufficient";

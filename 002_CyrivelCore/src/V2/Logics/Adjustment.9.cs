@@ -197,7 +197,7 @@ namespace Cyrivel.Core.V2.Logics
                             var serial = new a_adjustment_serial
                             {
 
-                                ItemSerialId = (long)item,
+                                ItemSerialId = item,
                                 OriginalQty = 0,
                                 NewQty = sql,
                                 QtyToAdjust = sql,
@@ -436,7 +436,7 @@ namespace Cyrivel.Core.V2.Logics
                             var serial = new a_adjustment_serial
                             {
 
-                                ItemSerialId = (long)item,
+                                ItemSerialId = item,
                                 OriginalQty = requestBody.OriginalQty,
                                 NewQty = requestBody.NewQty,
                                 QtyToAdjust = requestBody.NewQty - requestBody.OriginalQty,

@@ -209,7 +209,7 @@ namespace Cyrivel.Core.V2.Logics
 
                                 BinDetailSimple receivingStagingBinDetail = await ctx.Database.Connection.QueryFirstOrDefaultAsync<BinDetailSimple>(receivingStagingBin, new
                                 {
-                                    WarehouseId = (int)selectedRcv.WarehouseId,
+                                    WarehouseId = selectedRcv.WarehouseId,
                                 }).ConfigureAwait(false);
 
                                 // Returning here skips scope.Complete, so the serial rows and
@@ -228,7 +228,7 @@ namespace Cyrivel.Core.V2.Logics
 
                                 await ctx.Database.Connection.ExecuteAsync(updateSerialQuery, new
                                 {
-                                    BinId = (int)receivingStagingBinDetail.BinId,
+                                    BinId = receivingStagingBinDetail.BinId,
                                     UpdatedDate = DateTime.Now,
                                     SerialId = rcvSerialList.Select(x => x.ItemSerialId)
                                 }).ConfigureAwait(false);

@@ -196,7 +196,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             PickingDetailId = (long)pickingDetail.DetailId,
                             ItemSerialId = (long)pickingSerial.ItemSerialId,
-                            Qty = (decimal)pickingSerial.BaseQty,
+                            Qty = pickingSerial.BaseQty,
                             IsActive = true,
                             IsPicked = true,
                             CreatedBy = userId,
@@ -463,7 +463,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             ItemMasterId = (int)orderDetail.ItemMasterId,
                             ItemUomId = (int)orderDetail.ItemUomId, 
-                            Qty = (decimal)orderDetail.OrderQty
+                            Qty = orderDetail.OrderQty
                         };
 
                         foreach (JsonOrderSerial orderSerial in orderDetail.OrderSerialList)

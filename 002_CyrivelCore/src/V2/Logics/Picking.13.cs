@@ -41,39 +41,39 @@ public static partial class Picking
             Action = "UpdatePelvilixPickingOrderPairing"
         };
         a_company company = StandardHelper.GetCompany(compId);
-        using (IDbConnection connection = (IDbConnection) new CyrivelDataEntities().Database.Connection)
+        using (IDbConnection connection = new CyrivelDataEntities().Database.Connection)
         {
-            DapperExtensions.pipeline.Execute((System.Action) (() =>
+            DapperExtensions.pipeline.Execute(() =>
             {
                 if (connection.State != ConnectionState.Open)
                     connection.Open();
-            }));
+            });
             string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
             List<string> stringList = new List<string>();
             List<TransactionModel> transactions = new List<TransactionModel>();
             List<SummaryModel> summaries = new List<SummaryModel>();
             List<a_order> aOrderList = new List<a_order>();
-            List<a_item_serial> itemSerials = (List<a_item_serial>) null;
-            List<a_picking> pickingOrders = (List<a_picking>) null;
+            List<a_item_serial> itemSerials = null;
+            List<a_picking> pickingOrders = null;
 
             DapperPlusContext context = new DapperPlusContext(connection);
-            context.Entity<a_item_serial>().Identity((Expression<Func<a_item_serial, object>>) (x => (object) x.ItemSerialId));
-            context.Entity<a_receiving_serial>().Identity((Expression<Func<a_receiving_serial, object>>) (x => (object) x.ReceivingSerialId));
-            context.Entity<a_picking_serial>().Identity((Expression<Func<a_picking_serial, object>>) (x => (object) x.PickingSerialId)).AfterAction(new Action<DapperPlusActionKind, a_picking_serial>((ActionType, x) =>
+            context.Entity<a_item_serial>().Identity(x => x.ItemSerialId);
+            context.Entity<a_receiving_serial>().Identity(x => x.ReceivingSerialId);
+            context.Entity<a_picking_serial>().Identity(x => x.PickingSerialId).AfterAction(new Action<DapperPlusActionKind, a_picking_serial>((ActionType, x) =>
             {
                 if (ActionType != DapperPlusActionKind.Insert && ActionType != DapperPlusActionKind.Merge)
                     return;
-                x.a_delivery_order_serial.ToList<a_delivery_order_serial>().ForEach((Action<a_delivery_order_serial>) (s => s.PickingSerialId = new long?(x.PickingSerialId)));
+                x.a_delivery_order_serial.ToList<a_delivery_order_serial>().ForEach(s => s.PickingSerialId = new long?(x.PickingSerialId));
             }));
-            context.Entity<a_item_serial>().Identity((Expression<Func<a_item_serial, object>>) (x => (object) x.ItemSerialId)).AfterAction(new Action<DapperPlusActionKind, a_item_serial>((ActionType, x) =>
+            context.Entity<a_item_serial>().Identity(x => x.ItemSerialId).AfterAction(new Action<DapperPlusActionKind, a_item_serial>((ActionType, x) =>
             {
                 if (ActionType != DapperPlusActionKind.Insert && ActionType != DapperPlusActionKind.Merge)
                     return;
-                x.a_picking_serial.ToList<a_picking_serial>().ForEach((Action<a_picking_serial>) (s => s.ItemSerialId = x.ItemSerialId));
+                x.a_picking_serial.ToList<a_picking_serial>().ForEach(s => s.ItemSerialId = x.ItemSerialId);
             }));
             a_bin stagingBinLocation = StandardHelper.GetStagingBinLocation(warehouseId, false, false, true);
 
-            DapperExtensions.pipeline.Execute((System.Action) (() => itemSerials = connection.Query<a_item_serial, a_bin, a_zone, a_warehouse, a_entity, a_entity_group, a_item_serial>("select * from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId inner join a_warehouse d on c.warehouseid = d.warehouseid inner join a_entity e on d.entityid = e.entityid inner join a_entity_group f on e.entitygroupid = f.entitygroupid and d.WarehouseId = @WarehouseId and a.IsActive", (Func<a_item_serial, a_bin, a_zone, a_warehouse, a_entity, a_entity_group, a_item_serial>) ((header, bin, zone, warehouse, entity, entitygroup) =>
+            DapperExtensions.pipeline.Execute((System.Action) (() => itemSerials = connection.Query<a_item_serial, a_bin, a_zone, a_warehouse, a_entity, a_entity_group, a_item_serial>("select * from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId inner join a_warehouse d on c.warehouseid = d.warehouseid inner join a_entity e on d.entityid = e.entityid inner join a_entity_group f on e.entitygroupid = f.entitygroupid and d.WarehouseId = @WarehouseId and a.IsActive", (header, bin, zone, warehouse, entity, entitygroup) =>
             {
                 header.a_bin = bin;
                 bin.a_zone = zone;
@@ -81,7 +81,7 @@ public static partial class Picking
                 warehouse.a_entity = entity;
                 entity.a_entity_group = entitygroup;
                 return header;
-            }), (object) new
+            }, new
             {
                 WarehouseId = pickingList.Warehouse.WarehouseId
             }, splitOn: "BinId, ZoneId, WarehouseId, EntityId, EntityGroupId").ToList<a_item_serial>()));
@@ -100,21 +100,21 @@ public static partial class Picking
                 typeof (a_entity_group),
                 typeof (a_item_master),
                 typeof (a_item_uom)
-            }, (Func<object[], a_picking>) (objects =>
+            }, objects =>
             {
-                a_picking a_picking = (a_picking) objects[0];
-                a_picking_detail a_picking_detail = (a_picking_detail) objects[1];
-                a_order a_order = (a_order) objects[2];
-                a_order_detail a_order_detail = (a_order_detail) objects[3];
-                a_picking_serial a_picking_serial = (a_picking_serial) objects[4];
-                a_item_serial a_item_serial = (a_item_serial) objects[5];
-                a_bin a_bin = (a_bin) objects[6];
-                a_zone a_zone = (a_zone) objects[7];
-                a_warehouse a_warehouse = (a_warehouse) objects[8];
-                a_entity a_entity = (a_entity) objects[9];
-                a_entity_group a_entity_group = (a_entity_group) objects[10];
-                a_item_master a_item_master = (a_item_master) objects[11];
-                a_item_uom a_item_uom = (a_item_uom) objects[12];
+                a_picking a_picking = (a_picking)objects[0];
+                a_picking_detail a_picking_detail = (a_picking_detail)objects[1];
+                a_order a_order = (a_order)objects[2];
+                a_order_detail a_order_detail = (a_order_detail)objects[3];
+                a_picking_serial a_picking_serial = (a_picking_serial)objects[4];
+                a_item_serial a_item_serial = (a_item_serial)objects[5];
+                a_bin a_bin = (a_bin)objects[6];
+                a_zone a_zone = (a_zone)objects[7];
+                a_warehouse a_warehouse = (a_warehouse)objects[8];
+                a_entity a_entity = (a_entity)objects[9];
+                a_entity_group a_entity_group = (a_entity_group)objects[10];
+                a_item_master a_item_master = (a_item_master)objects[11];
+                a_item_uom a_item_uom = (a_item_uom)objects[12];
                 a_picking result = a_picking;
                 a_picking.a_picking_detail = a_picking.a_picking_detail ?? new List<a_picking_detail>();
                 a_picking.a_picking_detail.Add(a_picking_detail);
@@ -134,22 +134,22 @@ public static partial class Picking
                     a_item_serial.a_item_uom = a_item_uom;
                 }
                 return result;
-            }), (object) new{ OrderId = pickingList.OrderId }, splitOn: "PickingDetailId, OrderId, OrderDetailId, PickingSerialId, ItemSerialId, BinId, ZoneId, WarehouseId, EntityId, EntityGroupId, ItemMasterId, ItemUomId").ToList<a_picking>()));
+            }, new { OrderId = pickingList.OrderId }, splitOn: "PickingDetailId, OrderId, OrderDetailId, PickingSerialId, ItemSerialId, BinId, ZoneId, WarehouseId, EntityId, EntityGroupId, ItemMasterId, ItemUomId").ToList<a_picking>()));
             if (pickingOrders != null && pickingOrders.Count != 0)
             {
                 a_picking pickingOrder = pickingOrders.GroupBy<a_picking, long>(x => x.PickingId).Select<IGrouping<long, a_picking>, a_picking>(g =>
                 {
                     a_picking first = g.First<a_picking>();
-                    first.a_picking_detail = (ICollection<a_picking_detail>) g.Select<a_picking, a_picking_detail>(p => p.a_picking_detail.Single<a_picking_detail>()).ToList<a_picking_detail>().GroupBy<a_picking_detail, long>(a => a.PickingDetailId).Select<IGrouping<long, a_picking_detail>, a_picking_detail>(v =>
+                    first.a_picking_detail = g.Select<a_picking, a_picking_detail>(p => p.a_picking_detail.Single<a_picking_detail>()).ToList<a_picking_detail>().GroupBy<a_picking_detail, long>(a => a.PickingDetailId).Select<IGrouping<long, a_picking_detail>, a_picking_detail>(v =>
                     {
                         a_picking_detail first3 = v.First<a_picking_detail>();
                         if (first3.a_picking_serial.Count != 0)
-                            first3.a_picking_serial = (ICollection<a_picking_serial>) v.Select<a_picking_detail, a_picking_serial>(b => b.a_picking_serial.Single<a_picking_serial>()).ToList<a_picking_serial>();
+                            first3.a_picking_serial = v.Select<a_picking_detail, a_picking_serial>(b => b.a_picking_serial.Single<a_picking_serial>()).ToList<a_picking_serial>();
                         return first3;
                     }).ToList<a_picking_detail>();
                     return first;
                 }).FirstOrDefault<a_picking>();
-                List<a_picking_serial> existingPickingSerials = pickingOrder.a_picking_detail.SelectMany<a_picking_detail, a_picking_serial>((Func<a_picking_detail, IEnumerable<a_picking_serial>>) (x => x.a_picking_serial)).ToList<a_picking_serial>();
+                List<a_picking_serial> existingPickingSerials = pickingOrder.a_picking_detail.SelectMany<a_picking_detail, a_picking_serial>(x => x.a_picking_serial).ToList<a_picking_serial>();
                 foreach (JsonItemSerial serial in pickingList.ItemSerialList.ToList<JsonItemSerial>())
                 {
                     a_item_serial existingSerial = itemSerials.FirstOrDefault<a_item_serial>(x => x.Serial == serial.SerialNo);
@@ -184,7 +184,7 @@ public static partial class Picking
                     }
                     else
                     {
-                        a_item_serial itemSerial = (a_item_serial) null;
+                        a_item_serial itemSerial = null;
                         if (serial.IsRfid)
                         {
                             itemSerial = itemSerials.FirstOrDefault<a_item_serial>(s => s.EncodedEPC == serial.EpcNo);
@@ -257,15 +257,15 @@ public static partial class Picking
                     }
                     stringList.Add("Serial Picked [Serial: " + serial.SerialNo + "; Qty: " + serial.Qty.ToString());
                 }
-                pickingOrder.a_picking_detail.ToList<a_picking_detail>().ForEach((System.Action<a_picking_detail>) (x =>
+                pickingOrder.a_picking_detail.ToList<a_picking_detail>().ForEach(x =>
                 {
-                    Decimal num4 = x.a_picking_serial.Where<a_picking_serial>((Func<a_picking_serial, bool>) (b => b.IsPicked && b.IsActive)).Sum<a_picking_serial>((Func<a_picking_serial, Decimal>) (s => s.Qty));
+                    Decimal num4 = x.a_picking_serial.Where<a_picking_serial>(b => b.IsPicked && b.IsActive).Sum<a_picking_serial>(s => s.Qty);
                     x.PickedQty = num4;
                     x.IssuedDOQty = num4;
                     x.IssuedQty = num4;
-                    x.a_order_detail.PickedQty = x.a_picking_serial.Where<a_picking_serial>((Func<a_picking_serial, bool>) (c => c.IsPicked && c.IsActive)).Sum<a_picking_serial>((Func<a_picking_serial, Decimal>) (s => s.Qty));
-                }));
-                if (pickingOrder.a_picking_detail.All<a_picking_detail>((Func<a_picking_detail, bool>) (s => s.Qty - s.PickedQty <= 0M && s.IsActive)))
+                    x.a_order_detail.PickedQty = x.a_picking_serial.Where<a_picking_serial>(c => c.IsPicked && c.IsActive).Sum<a_picking_serial>(s => s.Qty);
+                });
+                if (pickingOrder.a_picking_detail.All<a_picking_detail>(s => s.Qty - s.PickedQty <= 0M && s.IsActive))
                 {
                     pickingOrder.IsIssued = true;
                     pickingOrder.IssuedBy = new int?(userId);
@@ -280,25 +280,25 @@ public static partial class Picking
                 }
                 using (IDbTransaction dbTransaction = connection.BeginTransaction())
                 {
-                    DapperExtensions.pipeline.Execute((System.Action) (() => context.BulkMerge<a_picking>(pickingOrder, Array.Empty<Func<a_picking, object>>()).AlsoBulkMerge<a_picking>((Func<a_picking, object>) (x => (object) x.a_picking_detail), (Func<a_picking, object>) (x => (object) x.a_picking_detail.Select<a_picking_detail, a_order_detail>((Func<a_picking_detail, a_order_detail>) (s => s.a_order_detail))), (Func<a_picking, object>) (x => (object) x.a_picking_detail.Select<a_picking_detail, IEnumerable<a_item_serial>>((Func<a_picking_detail, IEnumerable<a_item_serial>>) (s => s.a_picking_serial.Select<a_picking_serial, a_item_serial>((Func<a_picking_serial, a_item_serial>) (v => v.a_item_serial))))), (Func<a_picking, object>) (x => (object) x.a_picking_detail.Select<a_picking_detail, ICollection<a_picking_serial>>((Func<a_picking_detail, ICollection<a_picking_serial>>) (s => s.a_picking_serial))))));
+                    DapperExtensions.pipeline.Execute((System.Action) (() => context.BulkMerge<a_picking>(pickingOrder, Array.Empty<Func<a_picking, object>>()).AlsoBulkMerge<a_picking>(x => x.a_picking_detail, x => x.a_picking_detail.Select<a_picking_detail, a_order_detail>(s => s.a_order_detail), x => x.a_picking_detail.Select<a_picking_detail, IEnumerable<a_item_serial>>(s => s.a_picking_serial.Select<a_picking_serial, a_item_serial>(v => v.a_item_serial)), x => x.a_picking_detail.Select<a_picking_detail, ICollection<a_picking_serial>>(s => s.a_picking_serial))));
                     dbTransaction.Commit();
                 }
-                aOrderList = connection.Query<a_order, a_order_detail, a_order>("select * from a_order a inner join a_order_detail b on a.OrderId = b.OrderId where b.OrderId = @OrderId", (Func<a_order, a_order_detail, a_order>) ((header, detail) =>
+                aOrderList = connection.Query<a_order, a_order_detail, a_order>("select * from a_order a inner join a_order_detail b on a.OrderId = b.OrderId where b.OrderId = @OrderId", (header, detail) =>
                 {
                     header.a_order_detail = header.a_order_detail ?? new List<a_order_detail>();
                     header.a_order_detail.Add(detail);
                     return header;
-                }), (object) new
+                }, new
                 {
                     OrderId = pickingOrder.OrderId
                 }, splitOn: "OrderDetailId").ToList<a_order>();
                 a_order order1 = aOrderList.GroupBy<a_order, long>(x => x.OrderId).Select<IGrouping<long, a_order>, a_order>(g =>
                 {
                     a_order first = g.First<a_order>();
-                    first.a_order_detail = (ICollection<a_order_detail>) g.Select<a_order, a_order_detail>(p => p.a_order_detail.Single<a_order_detail>()).ToList<a_order_detail>().GroupBy<a_order_detail, long>(a => a.OrderDetailId).Select<IGrouping<long, a_order_detail>, a_order_detail>(v => v.First<a_order_detail>()).ToList<a_order_detail>();
+                    first.a_order_detail = g.Select<a_order, a_order_detail>(p => p.a_order_detail.Single<a_order_detail>()).ToList<a_order_detail>().GroupBy<a_order_detail, long>(a => a.OrderDetailId).Select<IGrouping<long, a_order_detail>, a_order_detail>(v => v.First<a_order_detail>()).ToList<a_order_detail>();
                     return first;
                 }).FirstOrDefault<a_order>();
-                if (order1.a_order_detail.All<a_order_detail>((Func<a_order_detail, bool>) (s => s.Qty - s.PickedQty <= 0M && s.IsActive)))
+                if (order1.a_order_detail.All<a_order_detail>(s => s.Qty - s.PickedQty <= 0M && s.IsActive))
                 {
                     order1.IsIssued = true;
                     order1.IssuedBy = new int?(userId);
@@ -318,14 +318,14 @@ public static partial class Picking
                 }
                 batchResponse.Success = true;
                 batchResponse.Message = "Picking successfully done";
-                Task.Run((Func<Task>) (async () =>
+                Task.Run(async () =>
                 {
-                    List<JsonItemSerial> list = pickingList.ItemSerialList.Where<JsonItemSerial>((Func<JsonItemSerial, bool>) (x => !x.IsRfid && x.IsAdmin)).ToList<JsonItemSerial>();
+                    List<JsonItemSerial> list = pickingList.ItemSerialList.Where<JsonItemSerial>(x => !x.IsRfid && x.IsAdmin).ToList<JsonItemSerial>();
                     if (list != null)
                     {
                         foreach (JsonItemSerial adminSerial in list)
                         {
-                            a_picking_serial a_picking_serial = pickingOrder.a_picking_detail.SelectMany<a_picking_detail, a_picking_serial>((Func<a_picking_detail, IEnumerable<a_picking_serial>>) (x => x.a_picking_serial)).FirstOrDefault<a_picking_serial>((Func<a_picking_serial, bool>) (x => x.a_item_serial.Serial == adminSerial.SerialNo));
+                            a_picking_serial a_picking_serial = pickingOrder.a_picking_detail.SelectMany<a_picking_detail, a_picking_serial>(x => x.a_picking_serial).FirstOrDefault<a_picking_serial>(x => x.a_item_serial.Serial == adminSerial.SerialNo);
                             if (a_picking_serial != null)
                             {
                                 transactions.Add(new TransactionModel()
@@ -339,7 +339,7 @@ public static partial class Picking
                             }
                         }
                     }
-                    summaries.AddRange(pickingOrder.a_picking_detail.SelectMany<a_picking_detail, a_picking_serial>((Func<a_picking_detail, IEnumerable<a_picking_serial>>) (x => x.a_picking_serial)).Where<a_picking_serial>((Func<a_picking_serial, bool>) (x => !existingPickingSerials.Contains(x))).GroupBy(x => new
+                    summaries.AddRange(pickingOrder.a_picking_detail.SelectMany<a_picking_detail, a_picking_serial>(x => x.a_picking_serial).Where<a_picking_serial>(x => !existingPickingSerials.Contains(x)).GroupBy(x => new
                     {
                         Bin = x.a_item_serial.a_bin?.BinId,
                         ItemMasterId = x.a_item_serial.ItemMasterId
@@ -347,15 +347,15 @@ public static partial class Picking
                     {
                         Bin = s.FirstOrDefault<a_picking_serial>().a_item_serial.a_bin,
                         ItemMasterId = s.FirstOrDefault<a_picking_serial>().a_item_serial.ItemMasterId,
-                        TotalQty = -s.Sum<a_picking_serial>((Func<a_picking_serial, Decimal>) (a => a.Qty))
+                        TotalQty = -s.Sum<a_picking_serial>(a => a.Qty)
                     }).ToList<SummaryModel>());
                     if (transactions.Count != 0)
-                        await InventoryHelper.UpdateSerialTransactionWithConnAsync(transactionId, (IEnumerable<TransactionModel>) transactions, userId, userName, ipAddress, compId, TransactionType.Picking);
+                        await InventoryHelper.UpdateSerialTransactionWithConnAsync(transactionId, transactions, userId, userName, ipAddress, compId, TransactionType.Picking);
                     if (summaries.Count != 0)
                         await InventoryHelper.UpdateBinSummaryWithConnAsync(summaries, compId);
                     if (stringList.Count != 0)
-                        await Logger.LogWithConnAsync(TransactionType.Picking.ToString(), (IEnumerable<string>) stringList);
-                }));
+                        await Logger.LogWithConnAsync(TransactionType.Picking.ToString(), stringList);
+                });
             }
             else
             {

@@ -190,7 +190,7 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         CreatedBy = userId,
                         Serial = pickingItem.ItemMasterCode,
-                        BinId = (int)pickingItem.BinId,
+                        BinId = pickingItem.BinId,
                         Qty = pickingItem.Qty,
                         ReceivedDate = DateTime.Now,
                         ReservedFlag = false,

@@ -335,7 +335,7 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         // This throws when the requested OrderId was not among the loaded
                         // pickings, because FirstOrDefault returns null and is then dereferenced.
-                        unfrag = pckorders.FirstOrDefault(x => x.PickingId == (long)requestBody.OrderId).a_picking_detail.SelectMany(x => x.a_picking_serial).ToList();
+                        unfrag = pckorders.FirstOrDefault(x => x.PickingId == requestBody.OrderId).a_picking_detail.SelectMany(x => x.a_picking_serial).ToList();
                     }
                     #endregion
 
@@ -527,7 +527,7 @@ namespace Cyrivel.Core.V2.Logics
 
                     // mainorder is dereferenced later without a null check. The request's OrderId
                     // must therefore be one of the loaded pickings whenever serials are present.
-                    var mainorder = pckorders.FirstOrDefault(x => x.PickingId == (long)requestBody.OrderId);
+                    var mainorder = pckorders.FirstOrDefault(x => x.PickingId == requestBody.OrderId);
 
                     #endregion
 
@@ -844,7 +844,7 @@ namespace Cyrivel.Core.V2.Logics
                             requestBody.WarehouseId,
                             userId,
                             "Invalid Item Outbound - ",
-                            pckorders.FirstOrDefault(x => x.PickingId == (long)requestBody.OrderId).RefNo,
+                            pckorders.FirstOrDefault(x => x.PickingId == requestBody.OrderId).RefNo,
                             connection);
                     }
 

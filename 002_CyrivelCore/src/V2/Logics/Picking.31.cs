@@ -244,7 +244,7 @@ namespace Cyrivel.Core.V2.Logics
                                 {
                                     PickingDetailId = (long)item.DetailId,
                                     ItemSerialId = (long)serial.ItemSerialId,
-                                    Qty = (decimal)serial.BaseQty,
+                                    Qty = serial.BaseQty,
                                     IsActive = true,
                                     IsPicked = true,
                                     CreatedBy = userId,
@@ -588,7 +588,7 @@ namespace Cyrivel.Core.V2.Logics
                                 {
                                     ItemMasterId = (int)item.ItemMasterId,
                                     ItemUomId = (int)item.ItemUomId,
-                                    Qty = (decimal)item.OrderQty
+                                    Qty = item.OrderQty
                                 };
 
                                 foreach (var serial in item.OrderSerialList)

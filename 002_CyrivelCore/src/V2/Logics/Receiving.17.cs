@@ -620,10 +620,10 @@ namespace Cyrivel.Core.V2.Logics
                                     // FlowNo becomes 1 and a FlowNo of 1 becomes 2.
                                     if ((rcv_lines.Qty - rcv_lines.ReceivedQty) <= 0)
                                     {
-                                        if (rcv_lines.FlowNo == null) { rcv_lines.FlowNo = (short)1; }
+                                        if (rcv_lines.FlowNo == null) { rcv_lines.FlowNo = 1; }
                                         else
                                         {
-                                            rcv_lines.FlowNo += (short)1;
+                                            rcv_lines.FlowNo += 1;
                                         }
                                     }
                                 });

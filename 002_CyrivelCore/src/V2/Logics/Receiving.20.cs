@@ -492,7 +492,7 @@ namespace Cyrivel.Core.V2.Logics
                                     dapper_invalid_scan.Add(new a_invalid_scan()
                                     {
                                         TranId = TransactionId,
-                                        ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode) == null ? (int?)null : itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode).ItemMasterId,
+                                        ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode) == null ? null : itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode).ItemMasterId,
                                         ItemMasterCode = wrongserial.ItemMasterCode,
                                         Serial = wrongserial.EpcNo,
                                         TranType = "Normal Receiving",
@@ -509,7 +509,7 @@ namespace Cyrivel.Core.V2.Logics
                                 dapper_invalid_scan.Add(new a_invalid_scan()
                                 {
                                     TranId = TransactionId,
-                                    ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode) == null ? (int?)null : itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode).ItemMasterId,
+                                    ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode) == null ? null : itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode).ItemMasterId,
                                     ItemMasterCode = wrongserial.ItemMasterCode,
                                     Serial = wrongserial.EpcNo,
                                     TranType = "Normal Receiving",

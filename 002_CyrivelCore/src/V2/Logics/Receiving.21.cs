@@ -114,7 +114,7 @@ namespace Cyrivel.Core.V2.Logics
                 // detail holds at most one serial. The grouping below folds the rows back
                 // together. Detail lines with no receiving serial yet are not returned by this
                 // join, so they never take part in matching.
-                DapperExtensions.pipeline.Execute(() => { rcv_header = Dapper.SqlMapper.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_receiving>((IDbConnection)connection, "select a.*, b.*, c.* from a_receiving a, a_receiving_detail b, a_receiving_serial c where a.Code = @Code and a.ReceivingId = b.ReceivingId and b.ReceivingDetailId = c.ReceivingDetailId",
+                DapperExtensions.pipeline.Execute(() => { rcv_header = Dapper.SqlMapper.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_receiving>(connection, "select a.*, b.*, c.* from a_receiving a, a_receiving_detail b, a_receiving_serial c where a.Code = @Code and a.ReceivingId = b.ReceivingId and b.ReceivingDetailId = c.ReceivingDetailId",
                                     (rCV, rCVD, rCVS) => {
                                         if(rCVD.a_receiving_serial.Count == 0)
                                             rCVD.a_receiving_serial.Add(rCVS);
@@ -360,7 +360,7 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         // Every item code scanned by RFID is flagged as RFID-tracked, whether or
                         // not its tag turns out to be new.
-                        Dapper.SqlMapper.Execute((IDbConnection)connection,
+                        Dapper.SqlMapper.Execute(connection,
                             @"update a_item_master set TrackByRfid = b'1', UpdatedDate = now() where Code in @Masters and ItemMasterId > 0",
                             new { Masters = rfidSerialList.Select(x => x.ItemMasterCode).ToList() });
 
@@ -578,7 +578,7 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         // Item master rows for the mis-scanned codes. A code with no match gives a
                         // null ItemMasterId and the description "Invalid SKU" in the email.
-                        var itemmaster = Dapper.SqlMapper.Query<a_item_master>((IDbConnection)connection, @"select * from a_item_master where Code in @Codes", new { Codes = receivingList.WrongSerialList.GroupBy(x => x.ItemMasterCode).Select(d => d.FirstOrDefault().ItemMasterCode) }, buffered: true).ToList();
+                        var itemmaster = Dapper.SqlMapper.Query<a_item_master>(connection, @"select * from a_item_master where Code in @Codes", new { Codes = receivingList.WrongSerialList.GroupBy(x => x.ItemMasterCode).Select(d => d.FirstOrDefault().ItemMasterCode) }, buffered: true).ToList();
 
                         foreach (var wrongserial in receivingList.WrongSerialList.ToList())
                         {
@@ -594,7 +594,7 @@ namespace Cyrivel.Core.V2.Logics
                                         TranId = TransactionId,
                                         TranType = "Normal Receiving",
                                         WarehouseId = orders.FirstOrDefault().WarehouseId,
-                                        ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode) == null ? (int?)null : itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode).ItemMasterId,
+                                        ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode) == null ? null : itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode).ItemMasterId,
                                         ItemMasterCode = wrongserial.ItemMasterCode,
                                         Serial = wrongserial.EpcNo,
                                         CreatedBy = userId,
@@ -611,7 +611,7 @@ namespace Cyrivel.Core.V2.Logics
                                     TranId = TransactionId,
                                     TranType = "Normal Receiving",
                                     WarehouseId = orders.FirstOrDefault().WarehouseId,
-                                    ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode) == null ? (int?)null : itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode).ItemMasterId,
+                                    ItemMasterId = itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode) == null ? null : itemmaster.FirstOrDefault(x => x.Code == wrongserial.ItemMasterCode).ItemMasterId,
                                     ItemMasterCode = wrongserial.ItemMasterCode,
                                     Serial = wrongserial.EpcNo,
                                     CreatedBy = userId,
@@ -638,7 +638,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             // RegradedBy, RegradedDate and IsDuplicate are never set on these
                             // rows, so their default values are written.
-                            Dapper.SqlMapper.Execute((IDbConnection)connection, @"INSERT INTO a_invalid_scan (TranId,TranType,WarehouseId,RegradedBy,RegradedDate,IsDuplicate,ItemMasterId,ItemMasterCode,Serial,CreatedBy,CreatedDate,ReceivingId,IsNotified)
+                            Dapper.SqlMapper.Execute(connection, @"INSERT INTO a_invalid_scan (TranId,TranType,WarehouseId,RegradedBy,RegradedDate,IsDuplicate,ItemMasterId,ItemMasterCode,Serial,CreatedBy,CreatedDate,ReceivingId,IsNotified)
                             VALUES (@TranId,@TranType,@WarehouseId,@RegradedBy,@RegradedDate,@IsDuplicate,@ItemMasterId,@ItemMasterCode,@Serial,@CreatedBy,@CreatedDate,@ReceivingId,@IsNotified)", dapper_invalid_scan);
                         }
                     });

@@ -101,7 +101,7 @@ namespace Cyrivel.Core.V2.Logics
                             if (serial != null) detail.a_receiving_serial.Add(serial);
                             return header;
                         },
-                        new { OrderId = (long)receivingList.OrderId },
+                        new { OrderId = receivingList.OrderId },
                         splitOn: "ReceivingDetailId, ReceivingSerialId, VendorId, ItemMasterId").ToList();
                 }
 

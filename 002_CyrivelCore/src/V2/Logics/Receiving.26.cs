@@ -385,7 +385,7 @@ namespace Cyrivel.Core.V2.Logics
                         return header;
                     }, new
                     {
-                        OrderId = (long)receivingList.OrderId
+                        OrderId = receivingList.OrderId
                     }, splitOn: "ReceivingDetailId, ReceivingSerialId, VendorId, ItemMasterId").ToList().GroupBy(x => x.ReceivingId)
                         .Select(g =>
                         {

@@ -146,7 +146,7 @@ namespace Cyrivel.Core.V2.Logics
                     // PendingQty is read inside this transaction. If another user received part of
                     // the line after the scan began, the scan can now exceed what is left. For
                     // example, Qty 10, ReceivedQty 7 and ScannedQty 4 is rejected.
-                    if ((long)rcvDetail.PendingQty < sku.ScannedQty)
+                    if (rcvDetail.PendingQty < sku.ScannedQty)
                     {
                         resp.Success = false;
                         resp.Message = "Pending qty of " + sku.ItemMasterCode + " has been updated by other user, please clear all and scan again";

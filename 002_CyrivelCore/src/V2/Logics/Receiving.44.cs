@@ -111,7 +111,7 @@ namespace Cyrivel.Core.V2.Logics
                                 // Rejects a scan that exceeds what is still pending. With 3
                                 // pending, a scanned quantity of 4 fails. This catches another
                                 // user's receipt landing since the handheld loaded the order.
-                                if (rcvDetail.PendingQty < (long)scannedSKU.ScannedQty)
+                                if (rcvDetail.PendingQty < scannedSKU.ScannedQty)
                                 {
                                     resp.Success = false;
                                     resp.Message = $@"Pending qty of {scannedSKU.ItemMasterCode} has been updated by other user, please clear all and scan again";

@@ -159,7 +159,7 @@ namespace Cyrivel.Core.V2.Logics
                             // against the target line's item. A Remark that is not numeric throws
                             // FormatException and rolls back the whole amendment. Serials whose
                             // item has no target line are never moved.
-                            if (requestBody.NewEpcDetails.Where(x => long.Parse(x.Remark) == (long)detail.ItemMasterId).Select(x => x.ItemSerialId).Any())
+                            if (requestBody.NewEpcDetails.Where(x => long.Parse(x.Remark) == detail.ItemMasterId).Select(x => x.ItemSerialId).Any())
                             {
                                 // The IsReceived and IsActive filters plus the origin-detail
                                 // restriction mean only received, active serials still sitting on

@@ -148,11 +148,11 @@ namespace Cyrivel.Core.V2.Logics
                                 {
                                     a_item_serial serialDb = new a_item_serial
                                     {
-                                        ItemMasterId = (int)requestBody.ItemMasterId,
+                                        ItemMasterId = requestBody.ItemMasterId,
                                         BinId = binId,
                                         Serial = newRfid,
                                         EncodedEPC = newRfid,
-                                        ItemUomId = (int)requestBody.ItemUomId,
+                                        ItemUomId = requestBody.ItemUomId,
                                         Qty = 1,
                                         PrintedCount = 1,
                                         IsActive = true,
@@ -326,11 +326,11 @@ namespace Cyrivel.Core.V2.Logics
                                 // stay this way.
                                 a_item_serial serialDb = new a_item_serial
                                 {
-                                    ItemMasterId = (int)requestBody.ItemMasterId,
+                                    ItemMasterId = requestBody.ItemMasterId,
                                     BinId = receivingStagingBin.BinId,
                                     Serial = newRfid,
                                     EncodedEPC = newRfid,
-                                    ItemUomId = (int)requestBody.ItemUomId,
+                                    ItemUomId = requestBody.ItemUomId,
                                     Qty = 1,
                                     PrintedCount = 1,
                                     IsActive = false,
@@ -457,7 +457,7 @@ namespace Cyrivel.Core.V2.Logics
                                 List<SummaryModelSimple> binSummaries = new List<SummaryModelSimple>();
                                 // All tags share one bin, article and UOM, so one summary key
                                 // covers the whole batch.
-                                binSummaries.Add(new SummaryModelSimple { BinDetail = receivingStagingBin, ItemMasterId = (int)requestBody.ItemMasterId, ItemUomId = (int)requestBody.ItemUomId });
+                                binSummaries.Add(new SummaryModelSimple { BinDetail = receivingStagingBin, ItemMasterId = requestBody.ItemMasterId, ItemUomId = requestBody.ItemUomId });
 
                                 InventorySummary inventorySumary = new InventorySummary();
                                 // The bin summary is built from the serial counts first, then the

@@ -27,7 +27,7 @@ namespace Cyrivel.Core.V2.Logics
         public static async Task<JsonSerialResponse> CheckSerialAps(string serialNum)
         {
             var resp = new JsonSerialResponse();
-            using (var connection = (DbConnection)new CyrivelDataEntities().Database.Connection)
+            using (var connection = new CyrivelDataEntities().Database.Connection)
             {
                 var query = @"
                                             SELECT
@@ -78,7 +78,7 @@ namespace Cyrivel.Core.V2.Logics
         public static async Task<JsonSerialResponse> CheckPalletAps(string palletSerial)
         {
             var resp = new JsonSerialResponse();
-            using (var connection = (DbConnection)new CyrivelDataEntities().Database.Connection)
+            using (var connection = new CyrivelDataEntities().Database.Connection)
             {
                 var query = @"
                                             SELECT 
@@ -127,7 +127,7 @@ namespace Cyrivel.Core.V2.Logics
         public static async Task<JsonSkuResponse> QueryPalletContentAps(ulong palletSerialId)
         {
             var resp = new JsonSkuResponse();
-            using (var connection = (DbConnection)new CyrivelDataEntities().Database.Connection)
+            using (var connection = new CyrivelDataEntities().Database.Connection)
             {
                 var query = @"
                                             SELECT 
@@ -202,7 +202,7 @@ namespace Cyrivel.Core.V2.Logics
         public static async Task<List<JsonSKU>> CheckEpcReceivingStatusAps(List<string> epcList)
         {
             var epcDetailResult = new List<JsonSKU>();
-            using (var connection = (DbConnection)new CyrivelDataEntities().Database.Connection)
+            using (var connection = new CyrivelDataEntities().Database.Connection)
             {
                 var query = @"
                                     SELECT
@@ -298,7 +298,7 @@ namespace Cyrivel.Core.V2.Logics
             //default to success as there is no special filtering conditions
             response.Success = true;
             try { 
-                using (var connection = (DbConnection)new CyrivelDataEntities().Database.Connection)
+                using (var connection = new CyrivelDataEntities().Database.Connection)
                 {
 
 

@@ -246,18 +246,18 @@ namespace Cyrivel.Core.V2.Logics
                             // bin.
                             var serial = new a_item_serial
                             {
-                                ItemMasterId = (int)requestBody.ItemMasterId,
+                                ItemMasterId = requestBody.ItemMasterId,
                                 BinId = receivingStagingBin.BinId,
                                 Batch = batchNo,
                                 Serial = "FFAA" + printIdDigit + itemMasterDigit + batchNo + startPoint,
                                 EncodedEPC = "FFAA" + printIdDigit + itemMasterDigit + batchNo + startPoint,
-                                ItemUomId = (int)requestBody.ItemUomId,
+                                ItemUomId = requestBody.ItemUomId,
                                 UnitCost = checkItemCostResult,
                                 Qty = 1M,
                                 PrintedCount = 1,
                                 IsActive = true,
                                 IsReceived = true,
-                                ReservedInt = (int)requestBody.ItemUomId,
+                                ReservedInt = requestBody.ItemUomId,
                                 CreatedBy = userId,
                                 CreatedDate = DateTime.Now,
                                 ReceivedBy = userId,
@@ -332,8 +332,8 @@ namespace Cyrivel.Core.V2.Logics
                         new SummaryModelSimple
                         {
                             BinDetail = receivingStagingBin,
-                            ItemMasterId = (int)requestBody.ItemMasterId,
-                            ItemUomId = (int)requestBody.ItemUomId,
+                            ItemMasterId = requestBody.ItemMasterId,
+                            ItemUomId = requestBody.ItemUomId,
                             Batch = batchNo
                         }
                     };

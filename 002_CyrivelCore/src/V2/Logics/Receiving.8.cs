@@ -56,12 +56,12 @@ public static partial class Receiving
       List<SummaryModel> summary = new List<SummaryModel>();
       List<long> rcvSerialIds = new List<long>();
       List<a_item_serial> result = null;
-      List<a_item_serial> serials = (List<a_item_serial>) null;
-      DapperPlusContext context = new DapperPlusContext((IDbConnection) connection);
+      List<a_item_serial> serials = null;
+      DapperPlusContext context = new DapperPlusContext(connection);
       // After Dapper Plus inserts or merges an item serial, its new identity is copied onto each
       // child receiving serial. This has to happen before the children are saved, or they would
       // carry ItemSerialId 0.
-      context.Entity<a_item_serial>((string) null).Identity(x => x.ItemSerialId).AfterAction((ActionType, x) =>
+      context.Entity<a_item_serial>(null).Identity(x => x.ItemSerialId).AfterAction((ActionType, x) =>
       {
         if (ActionType == DapperPlusActionKind.Insert || ActionType == DapperPlusActionKind.Merge)
           x.a_receiving_serial.ToList<a_receiving_serial>().ForEach(s => s.ItemSerialId = x.ItemSerialId);
@@ -69,7 +69,7 @@ public static partial class Receiving
       // Collects the ids of receiving serials as they are saved. Those ids are the only input used
       // later to find the affected orders, so serials that are not saved never mark an order as
       // received.
-      context.Entity<a_receiving_serial>((string) null).Identity(x => x.ReceivingSerialId).AfterAction((ActionType, x) => OnReceivingSerialSaved(ActionType, x, rcvSerialIds));
+      context.Entity<a_receiving_serial>(null).Identity(x => x.ReceivingSerialId).AfterAction((ActionType, x) => OnReceivingSerialSaved(ActionType, x, rcvSerialIds));
       a_bin receivingBin = await StandardHelper.GetStagingBinLocationWithConnAsync(receivingList.Warehouse.WarehouseId, true, false, false, false);
       List<JsonItemSerial> rfidSerials = receivingList.ItemSerialList;
       DapperExtensions.pipeline.Execute(() => { result = GetExistingItemSerials(connection, rfidSerials); });
@@ -83,7 +83,7 @@ public static partial class Receiving
         {
           a_item_serial first = g.First<a_item_serial>();
           if (first.a_receiving_serial.Count != 0)
-            first.a_receiving_serial = (ICollection<a_receiving_serial>) g.Select<a_item_serial, a_receiving_serial>(p => p.a_receiving_serial.Single<a_receiving_serial>()).ToList<a_receiving_serial>().GroupBy<a_receiving_serial, long>(a => a.ReceivingSerialId).Select<IGrouping<long, a_receiving_serial>, a_receiving_serial>(v => v.First<a_receiving_serial>()).ToList<a_receiving_serial>();
+            first.a_receiving_serial = g.Select<a_item_serial, a_receiving_serial>(p => p.a_receiving_serial.Single<a_receiving_serial>()).ToList<a_receiving_serial>().GroupBy<a_receiving_serial, long>(a => a.ReceivingSerialId).Select<IGrouping<long, a_receiving_serial>, a_receiving_serial>(v => v.First<a_receiving_serial>()).ToList<a_receiving_serial>();
           return first;
         }).ToList<a_item_serial>();
       }
@@ -99,7 +99,7 @@ public static partial class Receiving
           // A tag is matched to a known serial only by EncodedEPC. If nothing matches, a new
           // serial and receiving link are built. If a match exists, the tag is flagged as a
           // duplicate and only the regrade fields are stamped.
-          a_item_serial itemSerial = serials != null && serials.Count > 0 ? serials.FirstOrDefault<a_item_serial>(s => s.EncodedEPC == serial.EpcNo) : (a_item_serial) null;
+          a_item_serial itemSerial = serials != null && serials.Count > 0 ? serials.FirstOrDefault<a_item_serial>(s => s.EncodedEPC == serial.EpcNo) : null;
           if (itemSerial == null)
           {
             itemSerial = new a_item_serial()
@@ -161,12 +161,12 @@ public static partial class Receiving
         List<a_receiving> orders = rcv_header.GroupBy<a_receiving, long>(x => x.ReceivingId).Select<IGrouping<long, a_receiving>, a_receiving>(g =>
         {
           a_receiving header = g.First<a_receiving>();
-          header.a_receiving_detail = (ICollection<a_receiving_detail>) g.Select<a_receiving, a_receiving_detail>(p => p.a_receiving_detail.Single<a_receiving_detail>()).ToList<a_receiving_detail>().GroupBy<a_receiving_detail, long>(a => a.ReceivingDetailId).Select<IGrouping<long, a_receiving_detail>, a_receiving_detail>(v =>
+          header.a_receiving_detail = g.Select<a_receiving, a_receiving_detail>(p => p.a_receiving_detail.Single<a_receiving_detail>()).ToList<a_receiving_detail>().GroupBy<a_receiving_detail, long>(a => a.ReceivingDetailId).Select<IGrouping<long, a_receiving_detail>, a_receiving_detail>(v =>
           {
-            a_receiving_detail detail = v.First<a_receiving_detail>();
-            if (detail.a_receiving_serial.Count != 0)
-              detail.a_receiving_serial = (ICollection<a_receiving_serial>) v.Select<a_receiving_detail, a_receiving_serial>(b => b.a_receiving_serial.Single<a_receiving_serial>()).ToList<a_receiving_serial>();
-            return detail;
+              a_receiving_detail detail = v.First<a_receiving_detail>();
+              if (detail.a_receiving_serial.Count != 0)
+                  detail.a_receiving_serial = v.Select<a_receiving_detail, a_receiving_serial>(b => b.a_receiving_serial.Single<a_receiving_serial>()).ToList<a_receiving_serial>();
+              return detail;
           }).ToList<a_receiving_detail>();
           return header;
         }).ToList<a_receiving>();
@@ -235,9 +235,9 @@ public static partial class Receiving
           break;
       }
       JsonOrdersResponse jsonOrdersResponse = resp;
-      List<JsonOrder> jsonOrderList = (await SqlMapper.QueryAsync<JsonOrder>((IDbConnection) connection, sql, (object) new
+      List<JsonOrder> jsonOrderList = (await SqlMapper.QueryAsync<JsonOrder>(connection, sql, new
       {
-        Warehouse = WarehouseId
+          Warehouse = WarehouseId
       }).ConfigureAwait(false)).ToList<JsonOrder>();
       jsonOrdersResponse.Orders = jsonOrderList;
       resp.Success = true;
@@ -259,9 +259,9 @@ public static partial class Receiving
     {
       string sql = "\r\n                                            SELECT\r\n                                                rcv.ReceivingId AS OrderId,\r\n                                                rcv.ReceivingRefNo AS OrderNo\r\n                                            FROM a_receiving rcv\r\n                                            INNER JOIN a_receiving_detail rdtl\r\n                                                ON rcv.ReceivingId = rdtl.ReceivingId\r\n                                            WHERE rcv.IsActive AND NOT rcv.IsPutaway AND NOT rcv.IsClosed AND NOT rcv.IsCancelled\r\n                                                AND rcv.WarehouseId = @Warehouse\r\n                                                AND rdtl.IsActive AND rdtl.Qty > 0 AND rdtl.ReceivedQty > rdtl.PutawayQty \r\n                                            GROUP BY rcv.ReceivingId\r\n                ";
       JsonOrdersResponse jsonOrdersResponse = resp;
-      List<JsonOrder> jsonOrderList = (await SqlMapper.QueryAsync<JsonOrder>((IDbConnection) connection, sql, (object) new
+      List<JsonOrder> jsonOrderList = (await SqlMapper.QueryAsync<JsonOrder>(connection, sql, new
       {
-        Warehouse = WarehouseId
+          Warehouse = WarehouseId
       }).ConfigureAwait(false)).ToList<JsonOrder>();
       jsonOrdersResponse.Orders = jsonOrderList;
       resp.Success = true;

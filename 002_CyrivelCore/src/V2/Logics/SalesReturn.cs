@@ -838,7 +838,7 @@ namespace Cyrivel.Core.V2.Logics
                         a_misc_detail orderDetail = new()
                         {
                             ItemMasterId = (int)requestBody.ItemMasterId,
-                            ItemUomId = (int)requestBody.ItemUomId,
+                            ItemUomId = requestBody.ItemUomId,
                             Qty = (decimal)requestBody.NewQty,
                             Remark = requestBody.BatchNo,
                             IsActive = true,
@@ -944,7 +944,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             BinDetail = salesReturnBin,
                             ItemMasterId = (int)requestBody.ItemMasterId,
-                            ItemUomId = (int)requestBody.ItemUomId
+                            ItemUomId = requestBody.ItemUomId
                         }];
                         var inventorySumary = new InventorySummary
                         {
@@ -1147,7 +1147,7 @@ namespace Cyrivel.Core.V2.Logics
                         a_misc_detail orderDetail = new()
                         {
                             ItemMasterId = (int)requestBody.ItemMasterId,
-                            ItemUomId = (int)requestBody.ItemUomId,
+                            ItemUomId = requestBody.ItemUomId,
                             Qty = (decimal)requestBody.NewQty,
                             Remark = requestBody.BatchNo,
                             IsActive = true,
@@ -1223,7 +1223,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             BinDetail = salesReturnBin,
                             ItemMasterId = (int)requestBody.ItemMasterId,
-                            ItemUomId = (int)requestBody.ItemUomId
+                            ItemUomId = requestBody.ItemUomId
                         }];
                         var inventorySumary = new InventorySummary
                         {

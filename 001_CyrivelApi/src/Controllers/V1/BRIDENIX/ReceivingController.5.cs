@@ -234,13 +234,13 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                                 db.Entry(sn).State = EntityState.Modified;
                                                 await db.SaveChangesAsync();
 
-                                                InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, (int)sn.ItemMasterId, (int)sn.ItemUomId, (decimal)sn.Qty);
-                                                InventoryHelper.UpdateBinSummary(sn.BinId, (int)sn.ItemMasterId, (int)sn.ItemUomId, (decimal)sn.Qty);
-                                                InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, (int)sn.ItemMasterId, (int)sn.ItemUomId, (decimal)sn.Qty);
-                                                InventoryHelper.UpdateItemMasterSummary(sn.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId, (int)sn.ItemMasterId, (int)sn.ItemUomId, (decimal)sn.Qty);
+                                                InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, (int)sn.ItemMasterId, (int)sn.ItemUomId, sn.Qty);
+                                                InventoryHelper.UpdateBinSummary(sn.BinId, (int)sn.ItemMasterId, (int)sn.ItemUomId, sn.Qty);
+                                                InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, (int)sn.ItemMasterId, (int)sn.ItemUomId, sn.Qty);
+                                                InventoryHelper.UpdateItemMasterSummary(sn.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId, (int)sn.ItemMasterId, (int)sn.ItemUomId, sn.Qty);
                                                 InventoryHelper.UpdateSerialBinTransaction(transactionId, "Receiving",
                                                     sn.ItemSerialId, sn.IsPallet ? (int)sn.Packages : 0,
-                                                    originBin, sn.BinId, sn.Qty, sn.a_bin.a_zone.WarehouseId, _userService.GetUserId(), "", TransactionType.Received,(int)discrepancySerial.DiscrepancySerialId);
+                                                    originBin, sn.BinId, sn.Qty, sn.a_bin.a_zone.WarehouseId, _userService.GetUserId(), "", TransactionType.Received, discrepancySerial.DiscrepancySerialId);
                                                 Logger.Log(compId, "Discrepancy Receiving", "Serial Received [Serial: " + sn.Serial + "; Qty: " + sn.Qty + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "; Discrepancy Order: " + discrepancyOrder.DiscrepancyRefNo + "]", null);
 
                                                 if (sn.IsPallet)

@@ -536,7 +536,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     {
                                         // Adds the day's received quantity to the running count.
                                         // For example, Count 10 plus serials totalling 6 gives 16.
-                                        summary_wh.Count = summary_wh.Count + ((decimal)serial_qty);
+                                        summary_wh.Count = summary_wh.Count + serial_qty;
                                         summary_wh.UpdatedDate = DateTime.Now;
                                     }
                                     else
@@ -549,7 +549,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                             WarehouseId = bin_db.a_zone.WarehouseId,
                                             ItemMasterId = item_Id,
                                             ItemUomId = item_ums.Any(s => s.ItemMasterId == item_Id) ? item_ums.FirstOrDefault(s => s.ItemMasterId == item_Id).ItemUomId : 1,
-                                            Count = (decimal)serial_qty,
+                                            Count = serial_qty,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };
@@ -562,7 +562,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                     if (summary_wh_log != null)
                                     {
-                                        summary_wh_log.Count = summary_wh_log.Count + ((decimal)serial_qty);
+                                        summary_wh_log.Count = summary_wh_log.Count + serial_qty;
                                         summary_wh_log.UpdatedDate = DateTime.Now;
                                     }
                                     else
@@ -575,9 +575,9 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                         summary_wh_log = new a_warehouse_summary_log
                                         {
                                             Date = cur_date,
-                                            Count = (decimal)serial_qty,
-                                            BFFromDate = hist_log?.Date != null ? (DateTime?)hist_log.Date : null,
-                                            BFCount = hist_log?.Count != null ? (decimal)hist_log.Count : 0,
+                                            Count = serial_qty,
+                                            BFFromDate = hist_log?.Date != null ? hist_log.Date : null,
+                                            BFCount = hist_log?.Count != null ? hist_log.Count : 0,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };
@@ -595,7 +595,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                     if (summary_zone != null)
                                     {
-                                        summary_zone.Count = summary_zone.Count + ((decimal)zone_qty);
+                                        summary_zone.Count = summary_zone.Count + zone_qty;
                                         summary_zone.UpdatedDate = DateTime.Now;
                                     }
                                     else
@@ -606,7 +606,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                             ZoneId = zone_Id,
                                             ItemMasterId = item_Id,
                                             ItemUomId = item_ums.Any(s => s.ItemMasterId == item_Id) ? item_ums.FirstOrDefault(s => s.ItemMasterId == item_Id).ItemUomId : 1,
-                                            Count = (decimal)zone_qty,
+                                            Count = zone_qty,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };
@@ -616,7 +616,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                     if (summary_zone_log != null)
                                     {
-                                        summary_zone_log.Count = summary_zone_log.Count + ((decimal)zone_qty);
+                                        summary_zone_log.Count = summary_zone_log.Count + zone_qty;
                                         summary_zone_log.UpdatedDate = DateTime.Now;
                                     }
                                     else
@@ -628,9 +628,9 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                         summary_zone_log = new a_zone_summary_log
                                         {
                                             Date = cur_date,
-                                            Count = (decimal)zone_qty,
-                                            BFFromDate = hist_log?.Date != null ? (DateTime?)hist_log.Date : null,
-                                            BFCount = hist_log?.Count != null ? (decimal)hist_log.Count : 0,
+                                            Count = zone_qty,
+                                            BFFromDate = hist_log?.Date != null ? hist_log.Date : null,
+                                            BFCount = hist_log?.Count != null ? hist_log.Count : 0,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };
@@ -649,7 +649,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                     if (summary_bin != null)
                                     {
-                                        summary_bin.Count = summary_bin.Count + ((decimal)bin_qty);
+                                        summary_bin.Count = summary_bin.Count + bin_qty;
                                         summary_bin.UpdatedDate = DateTime.Now;
                                     }
                                     else
@@ -660,7 +660,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                             BinId = serial_bin.BinId,
                                             ItemMasterId = item_Id,
                                             ItemUomId = item_ums.Any(s => s.ItemMasterId == item_Id) ? item_ums.FirstOrDefault(s => s.ItemMasterId == item_Id).ItemUomId : 1,
-                                            Count = (decimal)bin_qty,
+                                            Count = bin_qty,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };
@@ -670,7 +670,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                     if (summary_bin_log != null)
                                     {
-                                        summary_bin_log.Count = summary_bin_log.Count + ((decimal)bin_qty);
+                                        summary_bin_log.Count = summary_bin_log.Count + bin_qty;
                                         summary_bin_log.UpdatedDate = DateTime.Now;
                                     }
                                     else
@@ -682,9 +682,9 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                         summary_bin_log = new a_bin_summary_log
                                         {
                                             Date = cur_date,
-                                            Count = (decimal)bin_qty,
-                                            BFFromDate = hist_log?.Date != null ? (DateTime?)hist_log.Date : null,
-                                            BFCount = hist_log?.Count != null ? (decimal)hist_log.Count : 0,
+                                            Count = bin_qty,
+                                            BFFromDate = hist_log?.Date != null ? hist_log.Date : null,
+                                            BFCount = hist_log?.Count != null ? hist_log.Count : 0,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };

@@ -83,7 +83,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                         List<int> batches = new List<int>();
                         // Integer division. For 45000 this gives 2.
-                        int full_batches = (int)totalrecords / 20000;
+                        int full_batches = totalrecords / 20000;
 
                         // The loop adds full_batches entries of 20000, and any remainder becomes
                         // one smaller batch. For 45000 that makes 20000, 20000 and 5000. For 100

@@ -574,7 +574,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                             }
                                             db.Entry(sn).State = System.Data.Entity.EntityState.Modified;
                                             await db.SaveChangesAsync();
-                                            Logger.Log(compId, "Vendor Issuance", "Serial Issued [Serial: " + sn.Serial + "; Qty: " + (decimal)sn.Qty + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "; Order: " + deliveryOrder.RefNo + "]", null);
+                                            Logger.Log(compId, "Vendor Issuance", "Serial Issued [Serial: " + sn.Serial + "; Qty: " + sn.Qty + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "; Order: " + deliveryOrder.RefNo + "]", null);
 
                                             //if all detail completed issuing, mark order as issued
                                             if (!deliveryOrder.a_misc_detail.Any(x => x.IsActive && (x.Qty - x.IssuedQty) > 0))

@@ -84,7 +84,7 @@ namespace Cyrivel.Api.Controllers.V1.Keysight
                                 if (newOrderDetail == null)
                                 {
                                     // add order detail
-                                    newOrderDetail = new JsonIntegationOrderDetails { ItemMasterCode = item_master, LineNo = po_line_number, ItemUomCode = "PC", IsCancelled = false, OrderQty = (decimal)o.QUANTITY, Remarks = $"{o.ITEM_NUMBER};{releaseNum};{shipNum}", EpcCode = o.EPC_CODE };
+                                    newOrderDetail = new JsonIntegationOrderDetails { ItemMasterCode = item_master, LineNo = po_line_number, ItemUomCode = "PC", IsCancelled = false, OrderQty = o.QUANTITY, Remarks = $"{o.ITEM_NUMBER};{releaseNum};{shipNum}", EpcCode = o.EPC_CODE };
                                     newOrder.OrderDetails.Add(newOrderDetail);
                                 }
 

@@ -229,7 +229,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                                                     var parentSerial = db.a_item_serial.FirstOrDefault(x => x.ItemSerialId == parentId);
                                                     parentSerial.Qty = parentSerial.Qty - sn.Qty;
                                                     if (parentId == sn.ParentSerialId)
-                                                        parentSerial.Packages = parentSerial.Packages == null ? (int?)null : parentSerial.Packages - 1;
+                                                        parentSerial.Packages = parentSerial.Packages == null ? null : parentSerial.Packages - 1;
                                                     parentSerial.UpdatedDate = DateTime.Now;
                                                     db.Entry(parentSerial).State = System.Data.Entity.EntityState.Modified;
                                                     await db.SaveChangesAsync();
@@ -239,7 +239,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
 
                                                     parentId = parentSerial.ParentSerialId;
                                                     if (!parentSerial.IsActive)
-                                                        parentSerial.ParentSerialId = (long?)null;
+                                                        parentSerial.ParentSerialId = null;
                                                 }
 
                                                 var newParentSn = db.a_item_serial.FirstOrDefault(x => x.ItemSerialId == parentId);

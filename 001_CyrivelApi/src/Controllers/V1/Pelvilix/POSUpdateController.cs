@@ -1211,8 +1211,8 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                                 a_anti_theft_log antiTheft = new a_anti_theft_log()
                                 {
                                     Epc = log.Epc,
-                                    ItemSerialId = item == null ? (long?)null : item.ItemSerialId,
-                                    WarehouseId = warehouse == null ? (int?)null : warehouse.WarehouseId,
+                                    ItemSerialId = item == null ? null : item.ItemSerialId,
+                                    WarehouseId = warehouse == null ? null : warehouse.WarehouseId,
                                     ReaderIdentifier = log.PosId,
                                     CreatedDate = log.CreatedDate,
                                     IsAlarmTriggered = result ? result : false

@@ -312,7 +312,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                                                     LineNo = line_no,
                                                     SupplierRefNo = line.SupplierRefNo,
                                                     ItemMasterId = sku.ItemMasterId,
-                                                    ItemUomId = sku.a_item_uom.Any(s => s.IsActive) == false ? (int?)null : sku.a_item_uom.First(s => s.IsActive).ItemUomId,
+                                                    ItemUomId = sku.a_item_uom.Any(s => s.IsActive) == false ? null : sku.a_item_uom.First(s => s.IsActive).ItemUomId,
                                                     Qty = line.Qty,
                                                     CtnNumber = line.CtnNumber,
                                                     Remark = line.LineRemark,

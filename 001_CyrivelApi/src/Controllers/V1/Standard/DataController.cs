@@ -53,7 +53,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         var module = new a_module
                         {
                             CompanyId = _userService.GetUserCompanyId(),
-                            Name = ((ControllerType)type).GetStringSlow(),
+                            Name = type.GetStringSlow(),
                             Controller = type.ToString(),
                             IsHHT = true,
                             IsActive = true,

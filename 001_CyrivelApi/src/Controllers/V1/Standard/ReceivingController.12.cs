@@ -331,14 +331,14 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             return summary;
                                         }, "ItemSerialId").ToList();
 
-                                        var palletSummaryList = (List<SummaryModel>)multi.Read<SummaryModel>().AsList();
+                                        var palletSummaryList = multi.Read<SummaryModel>().AsList();
 
                                         foreach (var summary in summaryList)
                                         {
                                             var summaryDetails = summary.Summary_Zone;
                                             foreach (var zone in summaryDetails)
                                             {
-                                                var zoneBinDetails = (List<ZoneBinProjection>)multi.Read<ZoneBinProjection, SerialProjection, ZoneBinProjection>((zoneBin, zoneSerial) =>
+                                                var zoneBinDetails = multi.Read<ZoneBinProjection, SerialProjection, ZoneBinProjection>((zoneBin, zoneSerial) =>
                                                 {
                                                     zoneBin.Zone_Bin_Serial = new List<SerialProjection> { zoneSerial };
                                                     return zoneBin;
@@ -350,7 +350,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                                 }
                                                 zone.Zone_Bin = zoneBinDetails;
 
-                                                var zonePalletDetails = (List<ZonePalletProjection>)multi.Read<ZonePalletProjection, SerialProjection, ZonePalletProjection>((zonePallet, palletSerial) =>
+                                                var zonePalletDetails = multi.Read<ZonePalletProjection, SerialProjection, ZonePalletProjection>((zonePallet, palletSerial) =>
                                                 {
                                                     zonePallet.Zone_Pallet_Serial = new List<SerialProjection> { palletSerial };
                                                     return zonePallet;

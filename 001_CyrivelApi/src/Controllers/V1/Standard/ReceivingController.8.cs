@@ -149,7 +149,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                                         // is skipped silently and the loop goes on. For example,
                                         // with DiscrepancyQty 5 and ReceivedQty 5, nothing remains
                                         // and the detail is passed over.
-                                        var docket = discrepancyOrder.a_discrepancy_detail.FirstOrDefault(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive == true && ((decimal)x.DiscrepancyQty - (decimal)x.ReceivedQty) > 0);
+                                        var docket = discrepancyOrder.a_discrepancy_detail.FirstOrDefault(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive == true && (x.DiscrepancyQty - x.ReceivedQty) > 0);
                                         if (docket != null) {
                                             a_discrepancy_serial discrepancySerial;
                                             // A packed serial reaches its picking record through
@@ -219,7 +219,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                                     // This runs even when no matching detail or serial was found
                                     // for this item, so an order whose details are all fully
                                     // received is marked received on any serial sent against it.
-                                    var anyOutstanding = discrepancyOrder.a_discrepancy_detail.Any(x => ((decimal)x.DiscrepancyQty - (decimal)x.ReceivedQty) > 0);
+                                    var anyOutstanding = discrepancyOrder.a_discrepancy_detail.Any(x => (x.DiscrepancyQty - x.ReceivedQty) > 0);
                                     if (anyOutstanding == false) {
                                         discrepancyOrder.IsReceived = true;
                                         discrepancyOrder.ReceivedBy = _userService.GetUserId();

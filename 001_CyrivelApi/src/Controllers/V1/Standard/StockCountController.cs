@@ -222,7 +222,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     {
                                         SerialNo = s.Serial,
                                         EpcNo = s.EncodedEPC,
-                                        PackageQty = s.Packages.HasValue ? (int)s.Packages.Value : 0,
+                                        PackageQty = s.Packages.HasValue ? s.Packages.Value : 0,
                                         Qty = s.Qty,
                                         CountedQty = s.Qty,
                                         ItemMasterCode = s.a_item_master.Code,
@@ -268,7 +268,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             {
                                                 SerialNo = s.Serial,
                                                 EpcNo = s.EncodedEPC,
-                                                PackageQty = s.Packages.HasValue ? (int)s.Packages.Value : 0,
+                                                PackageQty = s.Packages.HasValue ? s.Packages.Value : 0,
                                                 Qty = s.Qty,
                                                 CountedQty = s.Qty,
                                                 ItemMasterCode = s.a_item_master.Code,

@@ -296,7 +296,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                                         WHERE iserial.EncodedEPC IN @EPC AND iserial.IsActive
                     ";
 
-                    resp.Details = (List<JsonSKU>)(await connection.QueryAsync<JsonSKU, JsonOrderSerial, JsonSKU>(serialSql,
+                    resp.Details = (await connection.QueryAsync<JsonSKU, JsonOrderSerial, JsonSKU>(serialSql,
                         (orderDetail, orderSerial) =>
                         {
                             orderDetail.OrderSerialList = new List<JsonOrderSerial>();

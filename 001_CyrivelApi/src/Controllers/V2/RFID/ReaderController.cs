@@ -219,7 +219,7 @@ namespace Cyrivel.Api.Controllers.V2.RFID {
                                             AntNo = item.AntNo,
                                             AntName = item.AntName,
                                             Enable = item.IsActive,
-                                            Power = (decimal)item.Power,
+                                            Power = item.Power,
                                             RSSI = (decimal)item.RSSI,
                                             Mode = item.Mode,
                                             SeenCount = item.SeenCount,
@@ -293,7 +293,7 @@ namespace Cyrivel.Api.Controllers.V2.RFID {
                     try
                     {
                         var param = _userService.GetUserCompanyId();
-                        var AntOfflineAfter = (decimal)StandardHelper.GetSystemParameter<decimal>(param,
+                        var AntOfflineAfter = StandardHelper.GetSystemParameter<decimal>(param,
                             SystemParameter.RfidOfflineTimerInSecond);
                         var warehouseIds = new List<int>();
                         var getLists = dbConnection.Query<a_rfid_reader, a_rfid_station, a_rfid_reader_cfg, a_rfid_reader>(
@@ -497,7 +497,7 @@ namespace Cyrivel.Api.Controllers.V2.RFID {
                                             cf.AntNo = item.AntNo;
                                             cf.AntName = item.AntName;
                                             cf.Enable = item.IsActive;
-                                            cf.Power = (decimal)item.Power;
+                                            cf.Power = item.Power;
                                             cf.RSSI = (decimal)item.RSSI;
                                             cf.TagHoldSecond = item.TagHoldSecond;
                                             config.Configs.Add(cf);
@@ -591,7 +591,7 @@ namespace Cyrivel.Api.Controllers.V2.RFID {
                                         cf.AntNo = item.AntNo;
                                         cf.AntName = item.AntName;
                                         cf.Enable = item.IsActive;
-                                        cf.Power = (decimal)item.Power;
+                                        cf.Power = item.Power;
                                         cf.RSSI = (decimal)item.RSSI;
                                         cf.SeenCount = item.SeenCount;
                                         cf.BinCode = item.a_bin != null ? item.a_bin.Code : "";

@@ -1605,7 +1605,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
             {
                 using (Data.Model.CyrivelDataEntities db = new Data.Model.CyrivelDataEntities())
                 {
-                    ((System.Data.Entity.DbContext)db).Configuration.AutoDetectChangesEnabled = false;
+                    db.Configuration.AutoDetectChangesEnabled = false;
 
                     List<JsonItemSerial> serialList = receivingList.ItemSerialList;
 
@@ -1695,7 +1695,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                                 int originalZone = sn.a_bin.ZoneId;
                                                 int originalWarehouse = sn.a_bin.a_zone.WarehouseId;
                                                 sn.BinId = receivingBinId.Value;
-                                                ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
+                                                db.ChangeTracker.DetectChanges();
                                                 InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                 InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                 InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -1767,7 +1767,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
 
                         }
 
-                        ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
+                        db.ChangeTracker.DetectChanges();
                         await db.SaveChangesAsync();
                         resp.Success = true;
                         resp.Message = "Serials have done receiving";
@@ -1850,7 +1850,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
             {
                 using (Data.Model.CyrivelDataEntities db = new Data.Model.CyrivelDataEntities())
                 {
-                    ((System.Data.Entity.DbContext)db).Configuration.AutoDetectChangesEnabled = false;
+                    db.Configuration.AutoDetectChangesEnabled = false;
 
                     List<JsonItemSerial> serialList = putawayList.ItemSerialList;
 
@@ -1942,7 +1942,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                             InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
 
                                             sn.BinId = bin.BinId;
-                                            ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
+                                            db.ChangeTracker.DetectChanges();
                                             InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                             InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                             InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -1983,7 +1983,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                             }
                         }
 
-                        ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
+                        db.ChangeTracker.DetectChanges();
                         await db.SaveChangesAsync();
                         resp.Success = true;
                         resp.Message = "Serials have done putaway";
@@ -2281,7 +2281,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
             {
                 using (Data.Model.CyrivelDataEntities db = new Data.Model.CyrivelDataEntities())
                 {
-                    ((System.Data.Entity.DbContext)db).Configuration.AutoDetectChangesEnabled = false;
+                    db.Configuration.AutoDetectChangesEnabled = false;
 
                     List<JsonItemSerial> serialList = receivingList.ItemSerialList;
 
@@ -2374,7 +2374,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                                 int originalZone = sn.a_bin.ZoneId;
                                                 int originalWarehouse = sn.a_bin.a_zone.WarehouseId;
                                                 sn.BinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true).Value;
-                                                ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
+                                                db.ChangeTracker.DetectChanges();
                                                 InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                 InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                 InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -2443,7 +2443,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
 
                         }
 
-                        ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
+                        db.ChangeTracker.DetectChanges();
                         await db.SaveChangesAsync();
 
                         resp.Success = true;
@@ -2493,7 +2493,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
             {
                 using (Data.Model.CyrivelDataEntities db = new Data.Model.CyrivelDataEntities())
                 {
-                    ((System.Data.Entity.DbContext)db).Configuration.AutoDetectChangesEnabled = false;
+                    db.Configuration.AutoDetectChangesEnabled = false;
 
                     List<JsonItemSerial> serialList = putawayList.ItemSerialList;
 
@@ -2593,7 +2593,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                                             InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, -sn.Qty);
 
                                             sn.BinId = bin.BinId;
-                                            ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
+                                            db.ChangeTracker.DetectChanges();
                                             InventoryHelper.UpdateWarehouseSummary(sn.a_bin.a_zone.WarehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                             InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                             InventoryHelper.UpdateZoneSummary(sn.a_bin.ZoneId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
@@ -2649,7 +2649,7 @@ namespace Cyrivel.Api.Controllers.V2.Rennotra
                             }
                         }
 
-                        ((System.Data.Entity.DbContext)db).ChangeTracker.DetectChanges();
+                        db.ChangeTracker.DetectChanges();
                         await db.SaveChangesAsync();
                         resp.Success = true;
                         resp.Message = "Serials have done receiving";

@@ -136,7 +136,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                                                 InventoryHelper.UpdateSerialBinTransaction(transactionId, "Putaway", sn.ItemSerialId,
                         sn.IsPallet ? (int)sn.Packages : 0, originalBinId, sn.BinId, sn.Qty, sn.a_bin.a_zone.WarehouseId,
-                        _userService.GetUserId(), string.Empty, TransactionType.DISCREPANCY_RECEIVING, (long)discrepancySerial.DiscrepancySerialId);
+                        _userService.GetUserId(), string.Empty, TransactionType.DISCREPANCY_RECEIVING, discrepancySerial.DiscrepancySerialId);
 
                                                 Logger.Log(compId, "Discrepancy Putaway", $"Serial Putaway [Serial: {sn.Serial}; Location: {sn.a_bin.Code}; Qty: {sn.Qty.ToString()}; SKU: {sn.a_item_master.Code}; UOM: {sn.a_item_uom.Code}; Discrepancy Order: {discrepancyOrder.DiscrepancyRefNo}]");
 

@@ -549,8 +549,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                                     // The line is still active, so only the difference is applied
                                     // to the order line. For example, if the picking line held 5
                                     // and the payload now sends 8, the order line goes up by 3.
-                                    detailExists.a_order_detail.Qty += (decimal)sumQty - detailExists.Qty;
-                                    detailExists.a_order_detail.ReservedQty += (decimal)sumQty - detailExists.Qty;
+                                    detailExists.a_order_detail.Qty += sumQty - detailExists.Qty;
+                                    detailExists.a_order_detail.ReservedQty += sumQty - detailExists.Qty;
                                 }
                                 else
                                 {

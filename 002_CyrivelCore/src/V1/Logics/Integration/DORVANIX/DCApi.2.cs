@@ -293,7 +293,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                                         if (dapperDestBinSummaries.Find(s => s.BinDetail.BinId == destReceivingBin.BinId && s.ItemMasterId == existSerial.ItemMasterId && s.ItemUomId == existSerial.ItemUomId) == null)
                                                             dapperDestBinSummaries.Add(new SummaryModelSimple
                                                             {
-                                                                BinDetail = new BinDetailSimple { BinId = (int)destReceivingBin.BinId, ZoneId = destReceivingBin.a_zone.ZoneId, WarehouseId = destReceivingBin.a_zone.WarehouseId },
+                                                                BinDetail = new BinDetailSimple { BinId = destReceivingBin.BinId, ZoneId = destReceivingBin.a_zone.ZoneId, WarehouseId = destReceivingBin.a_zone.WarehouseId },
                                                                 ItemMasterId = (int)existSerial.ItemMasterId,
                                                                 ItemUomId = (int)existSerial.ItemUomId
                                                             });
@@ -372,7 +372,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                                             if (dapperDestBinSummaries.Find(s => s.BinDetail.BinId == destReceivingBin.BinId && s.ItemMasterId == existSerial.ItemMasterId && s.ItemUomId == existSerial.ItemUomId) == null)
                                                                 dapperDestBinSummaries.Add(new SummaryModelSimple
                                                                 {
-                                                                    BinDetail = new BinDetailSimple { BinId = (int)destReceivingBin.BinId, ZoneId = destReceivingBin.a_zone.ZoneId, WarehouseId = destReceivingBin.a_zone.WarehouseId },
+                                                                    BinDetail = new BinDetailSimple { BinId = destReceivingBin.BinId, ZoneId = destReceivingBin.a_zone.ZoneId, WarehouseId = destReceivingBin.a_zone.WarehouseId },
                                                                     ItemMasterId = (int)existSerial.ItemMasterId,
                                                                     ItemUomId = (int)existSerial.ItemUomId
                                                                 });

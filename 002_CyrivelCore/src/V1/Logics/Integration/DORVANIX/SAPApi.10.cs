@@ -700,7 +700,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                             LineNo = lineno,
                             ItemMasterId = itemMasterId,
                             ItemUomId = itemUomId,
-                            Qty = (decimal)detail.Qty,
+                            Qty = detail.Qty,
                             IsActive = true,
                             CreatedBy = userId,
                             CreatedDate = DateTime.Now

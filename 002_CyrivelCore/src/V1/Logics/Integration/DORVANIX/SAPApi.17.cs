@@ -120,7 +120,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                 ReceivingId = newReceiving.ReceivingId,
                                 LineNo = lineNo,
                                 ItemMasterId = await GetItemMasterId(compId, userId, details.Sku),
-                                Qty = (decimal)details.Qty,
+                                Qty = details.Qty,
                                 IsActive = true,
                                 CreatedBy = userId,
                                 CreatedDate = DateTime.Now
@@ -232,7 +232,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         ReceivingId = newReceiving.ReceivingId,
                                         LineNo = lineNo,
                                         ItemMasterId = await GetItemMasterId(compId, userId, details.Sku),
-                                        Qty = (decimal)details.Qty,
+                                        Qty = details.Qty,
                                         IsActive = true,
                                         CreatedBy = userId,
                                         CreatedDate = DateTime.Now
@@ -559,7 +559,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         ReceivingId = newReceiving.ReceivingId,
                                         LineNo = lineNo,
                                         ItemMasterId = await GetItemMasterId(compId, userId, details.Sku),
-                                        Qty = (decimal)details.Qty,
+                                        Qty = details.Qty,
                                         IsActive = true,
                                         CreatedBy = userId,
                                         CreatedDate = DateTime.Now

@@ -100,7 +100,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         DocType = data.OrderType,
                         IsTransfer = (data.OrderType == "STO" && (data.ReceivingSite != dorvanixStoreId)),
                         PORefNo = data.OrderRef,
-                        CustomerId = data.OrderType == "STO" ? null as int? : await GetCustomerId(compId, userId, data.ReceivingSite, data.ReceivingSite),
+                        CustomerId = data.OrderType == "STO" ? null : await GetCustomerId(compId, userId, data.ReceivingSite, data.ReceivingSite),
                         IsActive = true,
                         IsApproved = true,
                         CreatedBy = userId,

@@ -169,7 +169,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                 LineNo = lineno,
                                 ItemMasterId = itemMasterId,
                                 ItemUomId = itemUomId,
-                                Qty = (decimal)detail.QtyOrdered,
+                                Qty = detail.QtyOrdered,
                                 IsActive = true,
                                 CreatedBy = userId,
                                 CreatedDate = DateTime.Now

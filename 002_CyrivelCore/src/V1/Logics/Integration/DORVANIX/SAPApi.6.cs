@@ -219,7 +219,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         ItemSerialId = serial.ItemSerialId,
                         ItemMasterId = (int)serial.ItemMasterId,
                         Status = null,
-                        OriginWarehouseId = (int)existDO.a_order.WarehouseId,
+                        OriginWarehouseId = existDO.a_order.WarehouseId,
                         IsActive = true,
                         WarehouseId = (int)existDO.a_order.DestinationWarehouseId,
                         CreatedBy = userId,

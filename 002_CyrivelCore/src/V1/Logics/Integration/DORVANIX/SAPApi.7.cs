@@ -90,7 +90,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         // ReceivedDate is cleared only when it equals ReservedDatetime3. Any other
                         // value is kept, and ReservedDatetime3 is nulled right after, so this
                         // comparison has to run before that assignment.
-                        existSerial.ReceivedDate = (existSerial.ReceivedDate == existSerial.ReservedDatetime3 ? (DateTime?)null : existSerial.ReceivedDate);
+                        existSerial.ReceivedDate = (existSerial.ReceivedDate == existSerial.ReservedDatetime3 ? null : existSerial.ReceivedDate);
                         existSerial.ReceivedBy = null;
                         existSerial.ReservedDatetime3 = null;
                         // Only serials received on this delivery lose their parent link. Serials
@@ -169,7 +169,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         existSerial.IsIssued = true;
                         existSerial.IsPicked = true;
                         existSerial.IsReceived = false;
-                        existSerial.ReceivedDate = (existSerial.ReceivedDate == existSerial.ReservedDatetime3 ? (DateTime?)null : existSerial.ReceivedDate);
+                        existSerial.ReceivedDate = (existSerial.ReceivedDate == existSerial.ReservedDatetime3 ? null : existSerial.ReceivedDate);
                         existSerial.ReceivedBy = null;
                         existSerial.ReservedDatetime3 = null;
                         if (deliverySerial.IsReceived)
@@ -254,7 +254,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         existSerial.IsIssued = true;
                         existSerial.IsPicked = true;
                         existSerial.IsReceived = false;
-                        existSerial.ReceivedDate = (existSerial.ReceivedDate == existSerial.ReservedDatetime3 ? (DateTime?)null : existSerial.ReceivedDate);
+                        existSerial.ReceivedDate = (existSerial.ReceivedDate == existSerial.ReservedDatetime3 ? null : existSerial.ReceivedDate);
                         existSerial.ReceivedBy = null;
                         existSerial.ReservedDatetime3 = null;
                         existSerial.IsMissing = false;

@@ -180,7 +180,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                 {
                     // The sequence is 1 on the first post, otherwise PostedCount + 1. For example,
                     // PostedCount 2 gives 3, which padded to a width of 3 becomes "003".
-                    int? seqNo = Receiving.PostedCount == null ? 1 : Receiving.PostedCount == null ? (int?)null : Receiving.PostedCount + 1;
+                    int? seqNo = Receiving.PostedCount == null ? 1 : Receiving.PostedCount == null ? null : Receiving.PostedCount + 1;
                     string lastSeq = seqNo.ToString().PadLeft(numberFormat, '0');
 
                     // The header ID is the ref number plus the padded sequence, so each repost
@@ -352,7 +352,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.OCEAN
                     {
                         // The sequence uses the same rule as the goods receipt: 1 when PostedCount
                         // is null, otherwise PostedCount + 1, padded to numberFormat digits.
-                        int? seqNo = DO.PostedCount == null ? 1 : DO.PostedCount == null ? (int?)null : DO.PostedCount + 1;
+                        int? seqNo = DO.PostedCount == null ? 1 : DO.PostedCount == null ? null : DO.PostedCount + 1;
                         string lastSeq = seqNo.ToString().PadLeft(numberFormat, '0');
 
                         // Only the first returned sales order is used for the header and for the

@@ -1591,7 +1591,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                                     // SyncCount is nullable, so a null count stays null (null + 1
                                     // is null) and a count of 3 becomes 4. The "?? (int?)null"
                                     // does not change either result.
-                                    sql.SyncCount = sql.SyncCount + 1 ?? (int?)null;
+                                    sql.SyncCount = sql.SyncCount + 1 ?? null;
                                     // a_order is assumed non-null here. A null value throws into
                                     // the outer catch and flips Success to false after retrieval
                                     // had succeeded.
@@ -1600,7 +1600,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                                     stk.RefNo = item.MGTRNR;
                                     stk.IsSynced = true;
                                     stk.SyncedDate = DateTime.Now;
-                                    stk.SyncCount = stk.SyncCount + 1 ?? (int?)null;
+                                    stk.SyncCount = stk.SyncCount + 1 ?? null;
 
                                     // Every picking of the order takes the ERP number, and its old
                                     // RefNo moves to Remark first.
@@ -1891,7 +1891,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                                     deliveryorder.IsSynced = true;
                                     deliveryorder.SyncedDate = DateTime.Now;
                                     var sql = deliveryorder;
-                                    sql.SyncCount = sql.SyncCount + 1 ?? (int?)null;
+                                    sql.SyncCount = sql.SyncCount + 1 ?? null;
                                     sql.SyncedBy = UserId;
                                     var stk = deliveryorder.a_order;
                                     stk.Remark = stk.RefNo;
@@ -1899,7 +1899,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                                     stk.PORefNo = item.OQDLIX;
                                     stk.IsSynced = true;
                                     stk.SyncedDate = DateTime.Now;
-                                    stk.SyncCount = stk.SyncCount + 1 ?? (int?)null;
+                                    stk.SyncCount = stk.SyncCount + 1 ?? null;
                                     // This sets SyncedBy on the delivery order again. The order
                                     // row itself gets no SyncedBy.
                                     sql.SyncedBy = UserId;
@@ -2268,7 +2268,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                                 {
                                     adj.IsPosted = true;
                                     // A null PostedCount stays null, and 2 becomes 3.
-                                    adj.PostedCount = adj.PostedCount + 1 ?? (int?)null;
+                                    adj.PostedCount = adj.PostedCount + 1 ?? null;
                                     adj.PostedDate = DateTime.Now;
                                     adj.PostedBy = userId;
                                     details.Add(adj);
