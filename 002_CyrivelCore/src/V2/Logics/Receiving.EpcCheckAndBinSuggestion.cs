@@ -80,7 +80,7 @@ namespace Cyrivel.Core.V2.Logics
 
                 // Each row gets a fresh one-element serial list, which the grouping below relies
                 // on when it calls Single() on every row's list.
-                Func<JsonSKU, JsonOrderSerial, JsonSKU> orderOrder = (orderDetail, orderSerial) =>
+                Func<JsonSKU, JsonOrderSerial, JsonSKU> mapSerialRow = (orderDetail, orderSerial) =>
                 {
                     orderDetail.OrderSerialList = new List<JsonOrderSerial>();
                     orderDetail.OrderSerialList.Add(orderSerial);
@@ -91,7 +91,7 @@ namespace Cyrivel.Core.V2.Logics
                 // column. Rows are then grouped by item and unit, so one JsonSKU is returned per
                 // item and unit, carrying all of its scanned serials. Serials come back in query
                 // order within each group.
-                resp = (await connection.QueryAsync(sql, orderOrder, new { Epc = epcList }, splitOn: "ItemSerialId").ConfigureAwait(false))
+                resp = (await connection.QueryAsync(sql, mapSerialRow, new { Epc = epcList }, splitOn: "ItemSerialId").ConfigureAwait(false))
                                         .GroupBy(detail => new { detail.ItemMasterId, detail.ItemUomId })
                                         .Select(detailGroup =>
                                         {

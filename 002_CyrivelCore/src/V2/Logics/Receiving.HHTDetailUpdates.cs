@@ -123,8 +123,8 @@ namespace Cyrivel.Core.V2.Logics
                     builder_7.Append("INNER JOIN a_receiving_serial c ON b.ReceivingDetailId = c.ReceivingDetailId ");
                     builder_7.Append("INNER JOIN a_item_serial d ON c.ItemSerialId = d.ItemSerialId ");
                     builder_7.Append("WHERE d.ItemSerialId IN @Serial");
-                    var aclSerials = await connection.QueryAsync<GenerateReceivingLoggingModel>(builder_7.ToString(), new { Serial = serials }).ConfigureAwait(false);
-                    var logDescription = aclSerials.Select(x => "Received Serial: " + x.Serial + " > Order: " + x.OrderNo).AsList();
+                    var serialOrderRows = await connection.QueryAsync<GenerateReceivingLoggingModel>(builder_7.ToString(), new { Serial = serials }).ConfigureAwait(false);
+                    var logDescription = serialOrderRows.Select(x => "Received Serial: " + x.Serial + " > Order: " + x.OrderNo).AsList();
 
                     Task.Run(() => Logger.Log(TransactionType.Receiving.ToString(), logDescription));
 
@@ -258,8 +258,8 @@ namespace Cyrivel.Core.V2.Logics
                     builder_7.Append("INNER JOIN a_receiving_serial c ON b.ReceivingDetailId = c.ReceivingDetailId ");
                     builder_7.Append("INNER JOIN a_item_serial d ON c.ItemSerialId = d.ItemSerialId ");
                     builder_7.Append("WHERE d.ItemSerialId IN @Serial");
-                    var aclSerials = await connection.QueryAsync<GenerateReceivingLoggingModel>(builder_7.ToString(), new { Serial = serials }).ConfigureAwait(false);
-                    var logDescription = aclSerials.Select(x => "Receiving Putaway Serial: " + x.Serial + " > Order: " + x.OrderNo);
+                    var serialOrderRows = await connection.QueryAsync<GenerateReceivingLoggingModel>(builder_7.ToString(), new { Serial = serials }).ConfigureAwait(false);
+                    var logDescription = serialOrderRows.Select(x => "Receiving Putaway Serial: " + x.Serial + " > Order: " + x.OrderNo);
 
                     Task.Run(() => Logger.Log(TransactionType.ReceivingPutaway.ToString(), logDescription));
 

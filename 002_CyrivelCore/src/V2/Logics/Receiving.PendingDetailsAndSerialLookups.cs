@@ -84,12 +84,12 @@ namespace Cyrivel.Core.V2.Logics
                 resp.Details = orderDetails.GroupBy(detail => detail.OrderDetailId)
                     .Select(detailGroup =>
                     {
-                        var orderDetai = detailGroup.First();
+                        var orderDetail = detailGroup.First();
                         // Single() cannot throw here, because the mapping above always puts
                         // exactly one serial in each list.
-                        orderDetai.OrderSerialList = detailGroup.Select(itemDetail => itemDetail.OrderSerialList.Single()).ToList();
+                        orderDetail.OrderSerialList = detailGroup.Select(itemDetail => itemDetail.OrderSerialList.Single()).ToList();
 
-                        return orderDetai;
+                        return orderDetail;
                     }).ToList();
 
                 // An empty result does not say why it is empty. A second, cheaper query tells a
@@ -252,10 +252,10 @@ namespace Cyrivel.Core.V2.Logics
                 resp.Details = orderDetails.GroupBy(detail => detail.OrderDetailId)
                     .Select(detailGroup =>
                     {
-                        var orderDetai = detailGroup.First();
-                        orderDetai.OrderSerialList = detailGroup.Select(itemDetail => itemDetail.OrderSerialList.Single()).ToList();
+                        var orderDetail = detailGroup.First();
+                        orderDetail.OrderSerialList = detailGroup.Select(itemDetail => itemDetail.OrderSerialList.Single()).ToList();
 
-                        return orderDetai;
+                        return orderDetail;
                     }).ToList();
 
                 // Same missing-versus-nothing-pending check as above.
@@ -347,10 +347,10 @@ namespace Cyrivel.Core.V2.Logics
                 var result = serialDetails.GroupBy(detail => new { detail.ItemMasterId, detail.ItemUomId })
                     .Select(detailGroup =>
                     {
-                        var orderDetai = detailGroup.First();
-                        orderDetai.OrderSerialList = detailGroup.Select(itemDetail => itemDetail.OrderSerialList.Single()).ToList();
+                        var orderDetail = detailGroup.First();
+                        orderDetail.OrderSerialList = detailGroup.Select(itemDetail => itemDetail.OrderSerialList.Single()).ToList();
 
-                        return orderDetai;
+                        return orderDetail;
                     }).ToList();
 
                 orderDetails = result;
@@ -394,10 +394,10 @@ namespace Cyrivel.Core.V2.Logics
                 // Random.Next excludes its upper bound and returns the lower bound when both are
                 // equal. For example, min 1, max 100 and quantity 10 give a max of 90 and a start
                 // from 1 to 89.
-                int threshold1 = random.Next(minSerialId, maxSerialId);
+                int startSerialId = random.Next(minSerialId, maxSerialId);
                 // Both ends of the range are inclusive in the query, so the block spans quantity +
                 // 1 ids. For example, a start of 40 with quantity 10 covers 40 to 50.
-                int threshold2 = threshold1 + quantity;
+                int endSerialId = startSerialId + quantity;
 
                 // Gaps in the ids, inactive serials and serials without a bin, item, unit, zone or
                 // warehouse all drop out. The number returned can therefore be smaller than the
@@ -449,8 +449,8 @@ namespace Cyrivel.Core.V2.Logics
                 },
                  new
                  {
-                     StartSerialId = threshold1,
-                     EndSerialId = threshold2
+                     StartSerialId = startSerialId,
+                     EndSerialId = endSerialId
                  }, transaction: null, buffered: true, splitOn: "ItemSerialId", commandTimeout: null, commandType: null).ConfigureAwait(false);
 
                 // Grouping by item and unit means the returned list counts item-unit pairs, not
@@ -458,10 +458,10 @@ namespace Cyrivel.Core.V2.Logics
                 var result = serialDetails.GroupBy(detail => new { detail.ItemMasterId, detail.ItemUomId })
                     .Select(detailGroup =>
                     {
-                        var orderDetai = detailGroup.First();
-                        orderDetai.OrderSerialList = detailGroup.Select(itemDetail => itemDetail.OrderSerialList.Single()).ToList();
+                        var orderDetail = detailGroup.First();
+                        orderDetail.OrderSerialList = detailGroup.Select(itemDetail => itemDetail.OrderSerialList.Single()).ToList();
 
-                        return orderDetai;
+                        return orderDetail;
                     }).ToList();
 
                 orderDetails = result;

@@ -110,13 +110,13 @@ namespace Cyrivel.Core.V2.Logics
                     }
 
                     //deactivate serials
-                    const string _reserveSerialSql =
+                    const string _deactivateSerialSql =
                         @"update a_item_serial set IsActive = b'0' where ItemSerialId in @Serials;
                                 update a_receiving_serial set IsActive = b'0' where ItemSerialId in @Serials";
 
                     // Runs only after every scanned serial is matched; the earlier early-return
                     // leaves the scope uncompleted, so nothing is written.
-                    conn.Execute(_reserveSerialSql, new
+                    conn.Execute(_deactivateSerialSql, new
                     {
                         Serials = from x in existingSerial select x.ItemSerialId
                     });
@@ -152,8 +152,8 @@ namespace Cyrivel.Core.V2.Logics
                             // Dapper's multi-map returns one header object per joined row, each
                             // carrying a single detail, so rows are regrouped by order and then by
                             // detail to rebuild one graph.
-                            var db = g.First();
-                            db.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single())
+                            var header = g.First();
+                            header.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single())
                                 .ToList()
                                 .GroupBy(a => a.ReceivingDetailId)
                                 .Select(v =>
@@ -172,7 +172,7 @@ namespace Cyrivel.Core.V2.Logics
                                     }
                                     return a;
                                 }).ToList();
-                            return db;
+                            return header;
                         })
                         .FirstOrDefault();
 

@@ -164,8 +164,8 @@ namespace Cyrivel.Core.V2.Logics
                         // same serials waits here until this transaction ends and then sees them received.
                         string lockSQL = $@"SELECT ItemSerialId FROM a_item_serial WHERE ItemSerialId IN @ItemSerialId FOR UPDATE";
                         await connection.QueryAsync<ulong>(lockSQL, new { ItemSerialId = itemSerialList }).ConfigureAwait(false);
-                        string whSQL = $@"SELECT ItemSerialId FROM a_item_serial WHERE ItemSerialId IN @ItemSerialId AND IsActive AND IsReceived";
-                        if ((await connection.QueryAsync<ulong>(whSQL, new { ItemSerialId = itemSerialList })).Any())
+                        string receivedCheckSQL = $@"SELECT ItemSerialId FROM a_item_serial WHERE ItemSerialId IN @ItemSerialId AND IsActive AND IsReceived";
+                        if ((await connection.QueryAsync<ulong>(receivedCheckSQL, new { ItemSerialId = itemSerialList })).Any())
                         {
                             resp.Success = false;
                             resp.Message = "Some serials has been received before, please clear and try again";

@@ -127,15 +127,15 @@ namespace Cyrivel.Core.V2.Logics
                     // Single() relies on the mapper having attached exactly one detail and one
                     // serial to each row object.
                     orders = rcv_header.GroupBy(x => x.ReceivingId).Select(g => {
-                        var ads = g.First();
-                        ads.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single()).ToList().GroupBy(a => a.ReceivingDetailId).Select(v => {
+                        var header = g.First();
+                        header.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single()).ToList().GroupBy(a => a.ReceivingDetailId).Select(v => {
                             var a = v.First();
                             if(a.a_receiving_serial.Count != 0) {
                                 a.a_receiving_serial = v.Select(b => b.a_receiving_serial.Single()).ToList();
                             }
                             return a;
                         }).ToList();
-                        return ads;
+                        return header;
                     }).ToList();
 
 
@@ -651,8 +651,8 @@ namespace Cyrivel.Core.V2.Logics
                         // check.
                         orders = rcv_header.GroupBy(x => x.ReceivingId).Select(g =>
                         {
-                            var ads = g.First();
-                            ads.a_receiving_detail = g.SelectMany(p => p.a_receiving_detail).ToList().GroupBy(a => a.ReceivingDetailId).Select(v => {
+                            var header = g.First();
+                            header.a_receiving_detail = g.SelectMany(p => p.a_receiving_detail).ToList().GroupBy(a => a.ReceivingDetailId).Select(v => {
                                 var a = v.First();
                                 if (a.a_receiving_serial.Count != 0)
                                 {
@@ -660,7 +660,7 @@ namespace Cyrivel.Core.V2.Logics
                                 }
                                 return a;
                             }).ToList();
-                            return ads;
+                            return header;
                         }).ToList();
 
                         foreach (var order in orders)

@@ -136,8 +136,8 @@ namespace Cyrivel.Core.V2.Logics
                             orders = rcv_header.GroupBy(x => x.ReceivingId)
                                   .Select(g =>
                                   {
-                                      var ps = g.First();
-                                      ps.a_receiving_detail = g
+                                      var header = g.First();
+                                      header.a_receiving_detail = g
 
                                           .Select(p => p.a_receiving_detail.Single()).GroupBy(a => a.ReceivingDetailId)
                                           .Select(v =>
@@ -149,7 +149,7 @@ namespace Cyrivel.Core.V2.Logics
                                               }
                                               return a;
                                           }).ToList();
-                                      return ps;
+                                      return header;
                                   }).ToList();
                         }
 
@@ -594,8 +594,8 @@ namespace Cyrivel.Core.V2.Logics
                             orders = rcv_header.GroupBy(x => x.ReceivingId)
                                   .Select(g =>
                                   {
-                                      var rd = g.First();
-                                      rd.a_receiving_detail = g
+                                      var header = g.First();
+                                      header.a_receiving_detail = g
                                           .Select(p => p.a_receiving_detail.Single()).GroupBy(a => a.ReceivingDetailId)
                                           .Select(v =>
                                           {
@@ -606,7 +606,7 @@ namespace Cyrivel.Core.V2.Logics
                                               }
                                               return a;
                                           }).ToList();
-                                      return rd;
+                                      return header;
                                   }).ToList();
 
                             #region update FlowNo for Ref 1099

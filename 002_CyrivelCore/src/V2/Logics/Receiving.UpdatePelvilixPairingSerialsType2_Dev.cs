@@ -113,17 +113,17 @@ namespace Cyrivel.Core.V2.Logics
                     // no serial keeps its empty list.
                     List<a_receiving> orders = rcv_header.GroupBy(x => x.ReceivingId).Select(g =>
                     {
-                        var h = g.First();
-                        h.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single()).GroupBy(a => a.ReceivingDetailId).Select(v =>
+                        var header = g.First();
+                        header.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single()).GroupBy(a => a.ReceivingDetailId).Select(v =>
                         {
-                            var o = v.First();
-                            if (o.a_receiving_serial.Count > 0)
+                            var detail = v.First();
+                            if (detail.a_receiving_serial.Count > 0)
                             {
-                                o.a_receiving_serial = v.Select(b => b.a_receiving_serial.Single()).ToList();
+                                detail.a_receiving_serial = v.Select(b => b.a_receiving_serial.Single()).ToList();
                             }
-                            return o;
+                            return detail;
                         }).ToList();
-                        return h;
+                        return header;
                     }).ToList();
 
                     // A line still short of its quantity for the scanned item.
@@ -445,17 +445,17 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         orders = rcv_header.GroupBy(x => x.ReceivingId).Select(g =>
                         {
-                            var h = g.First();
-                            h.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single()).GroupBy(a => a.ReceivingDetailId).Select(v =>
+                            var header = g.First();
+                            header.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single()).GroupBy(a => a.ReceivingDetailId).Select(v =>
                             {
-                                var o = v.First();
-                                if (o.a_receiving_serial.Count > 0)
+                                var detail = v.First();
+                                if (detail.a_receiving_serial.Count > 0)
                                 {
-                                    o.a_receiving_serial = v.Select(b => b.a_receiving_serial.Single()).ToList();
+                                    detail.a_receiving_serial = v.Select(b => b.a_receiving_serial.Single()).ToList();
                                 }
-                                return o;
+                                return detail;
                             }).ToList();
-                            return h;
+                            return header;
                         }).ToList();
                         foreach (var order in orders)
                         {

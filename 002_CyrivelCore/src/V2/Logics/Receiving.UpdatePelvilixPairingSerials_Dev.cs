@@ -102,13 +102,13 @@ namespace Cyrivel.Core.V2.Logics
                                     (x.IsNotified == null || x.IsNotified == false)).ToList();
                     rcv_bulkmargin.ForEach(x =>
                     {
-                        var r = x.a_receiving_detail.Select(y => y.ReceivingDetailId).ToList();
-                        var rd = x.a_receiving_detail.Select(y => y.Qty).ToList();
-                        var sc = new CyrivelDataEntities().a_receiving_serial.Where(z => r.Contains(z.ReceivingDetailId) && z.IsActive).Select(n => n.Qty).ToList();
-                        var qt = rd.Sum();
-                        var qs = sc.Sum();
+                        var detailIds = x.a_receiving_detail.Select(y => y.ReceivingDetailId).ToList();
+                        var detailQtys = x.a_receiving_detail.Select(y => y.Qty).ToList();
+                        var serialQtys = new CyrivelDataEntities().a_receiving_serial.Where(z => detailIds.Contains(z.ReceivingDetailId) && z.IsActive).Select(n => n.Qty).ToList();
+                        var orderedQty = detailQtys.Sum();
+                        var scannedQty = serialQtys.Sum();
                         
-                        if (qt <= qs)
+                        if (orderedQty <= scannedQty)
                         {
                             x.IsNotified = true;
                             x.UpdatedDate = DateTime.Today;
@@ -130,8 +130,8 @@ namespace Cyrivel.Core.V2.Logics
                 {
                     var orders = rcv_header.GroupBy(x => x.ReceivingId).Select(g =>
                     {
-                        var user = g.First();
-                        user.a_receiving_detail = g.SelectMany(p => p.a_receiving_detail)
+                        var header = g.First();
+                        header.a_receiving_detail = g.SelectMany(p => p.a_receiving_detail)
                             .GroupBy(a => a.ReceivingDetailId)
                             .Select(v =>
                             {
@@ -142,7 +142,7 @@ namespace Cyrivel.Core.V2.Logics
                                 }
                                 return a;
                             }).ToList();
-                        return user;
+                        return header;
                     }).ToList();
 
                     // The item serials created for item codes with none at the staging bin.
@@ -314,10 +314,10 @@ namespace Cyrivel.Core.V2.Logics
 
                                     if (ir != null)
                                     {
-                                        var id = ir.GoodsReceivingDetails.FirstOrDefault(x => x.ITNO == selectedDetail.a_item_master.Code);
-                                        if (id != null)
+                                        var goodsReceivingDetail = ir.GoodsReceivingDetails.FirstOrDefault(x => x.ITNO == selectedDetail.a_item_master.Code);
+                                        if (goodsReceivingDetail != null)
                                         {
-                                            id.QTY = (int.Parse(id.QTY) + (int)qty).ToString();
+                                            goodsReceivingDetail.QTY = (int.Parse(goodsReceivingDetail.QTY) + (int)qty).ToString();
                                         }
                                         else
                                         {
@@ -423,10 +423,10 @@ namespace Cyrivel.Core.V2.Logics
 
                                     if (ir != null)
                                     {
-                                        var id = ir.GoodsReceivingDetails.FirstOrDefault(x => x.ITNO == selectedDetail.a_item_master.Code);
-                                        if (id != null)
+                                        var goodsReceivingDetail = ir.GoodsReceivingDetails.FirstOrDefault(x => x.ITNO == selectedDetail.a_item_master.Code);
+                                        if (goodsReceivingDetail != null)
                                         {
-                                            id.QTY = ((int)(decimal.Parse(id.QTY) + newreceivingserial.Qty)).ToString();
+                                            goodsReceivingDetail.QTY = ((int)(decimal.Parse(goodsReceivingDetail.QTY) + newreceivingserial.Qty)).ToString();
                                         }
                                         else
                                         {
@@ -547,8 +547,8 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         orders = rcv_header.GroupBy(x => x.ReceivingId).Select(g =>
                         {
-                            var user = g.First();
-                            user.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single())
+                            var header = g.First();
+                            header.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single())
                                 .GroupBy(a => a.ReceivingDetailId)
                                 .Select(v =>
                                 {
@@ -559,7 +559,7 @@ namespace Cyrivel.Core.V2.Logics
                                     }
                                     return a;
                                 }).ToList();
-                            return user;
+                            return header;
                         }).ToList();
 
                         foreach (var order in orders)

@@ -83,10 +83,10 @@ namespace Cyrivel.Core.V2.Logics
                             " inner join a_entity e on d.entityid = e.entityid" +
                             " inner join a_entity_group f on e.entitygroupid = f.entitygroupid" +
                             " where itemserialid in @Serial",
-                            (header, id, zone, warehouse, entity, entitygroup) =>
+                            (header, serialBin, zone, warehouse, entity, entitygroup) =>
                             {
-                                header.a_bin = id;
-                                id.a_zone = zone;
+                                header.a_bin = serialBin;
+                                serialBin.a_zone = zone;
                                 zone.a_warehouse = warehouse;
                                 warehouse.a_entity = entity;
                                 entity.a_entity_group = entitygroup;

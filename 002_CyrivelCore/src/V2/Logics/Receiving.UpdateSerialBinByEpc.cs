@@ -22,7 +22,7 @@ namespace Cyrivel.Core.V2.Logics
         public static void UpdateSerialBinByEpc(int compId, int userId, string userName, string ipAddress, int binId, List<int> orderId, List<string> serials)
         {
             var option = new TransactionOptions { Timeout = TimeSpan.FromMinutes(5) };
-            var li = new LogHelper { Controller = "Receiving", ClientIP = ipAddress, Username = userName, Action = "UpdateSerialBin", CompId = compId };
+            var log = new LogHelper { Controller = "Receiving", ClientIP = ipAddress, Username = userName, Action = "UpdateSerialBin", CompId = compId };
 
             // Every read and write below runs in this one ambient transaction, so nothing is kept
             // unless scope.Complete() is reached; an exception anywhere rolls the whole putaway
@@ -180,7 +180,7 @@ namespace Cyrivel.Core.V2.Logics
                     InventoryHelper.UpdateSerialTransaction(trxId, trx, userId);
                     InventoryHelper.UpdateBinSummary(summary, compId);
 
-                    li.Log(TransactionType.Putaway.ToString(), logDescription);
+                    log.Log(TransactionType.Putaway.ToString(), logDescription);
                 }
 
                 scope.Complete();

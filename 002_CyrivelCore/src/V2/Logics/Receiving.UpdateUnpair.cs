@@ -192,8 +192,8 @@ namespace Cyrivel.Core.V2.Logics
                         #region [Update Receiving Serial]
                         // The receiving serial rows are deactivated before the detail
                         // recalculation, which counts only active rows.
-                        string UpdateRefreivingSerialQuery = "UPDATE a_receiving_serial SET IsActive = false, IsReceived = false, DeactivatedBy = @UserId, DeactivatedDate = @UpdatedDate WHERE ItemSerialId IN @SerialId";
-                        await connection.ExecuteAsync(UpdateRefreivingSerialQuery, new
+                        string UpdateReceivingSerialQuery = "UPDATE a_receiving_serial SET IsActive = false, IsReceived = false, DeactivatedBy = @UserId, DeactivatedDate = @UpdatedDate WHERE ItemSerialId IN @SerialId";
+                        await connection.ExecuteAsync(UpdateReceivingSerialQuery, new
                         {
                             SerialId = requestBody.Details.SelectMany(x => x.OrderSerialList).Select(x => x.ItemSerialId),
                             UpdatedDate = DateTime.Now,

@@ -229,11 +229,11 @@ namespace Cyrivel.Core.V2.Logics
                     },
                     objects =>
                     {
-                        var did = (Data.Model.a_delivery_order)objects[0];
+                        var deliveryOrder = (Data.Model.a_delivery_order)objects[0];
                         var d = (Data.Model.a_delivery_order_detail)objects[1];
                         var ds = (Data.Model.a_delivery_order_serial)objects[2];
                         var pd = (Data.Model.a_picking_serial)objects[3];
-                        var id = (Data.Model.a_item_serial)objects[4];
+                        var itemSerial = (Data.Model.a_item_serial)objects[4];
                         var bin = (Data.Model.a_bin)objects[5];
                         var zs = (Data.Model.a_zone)objects[6];
                         var w = (Data.Model.a_warehouse)objects[7];
@@ -243,25 +243,25 @@ namespace Cyrivel.Core.V2.Logics
                         var od = (Data.Model.a_order_detail)objects[11];
                         var i = (Data.Model.a_item_master)objects[12];
 
-                        did.a_delivery_order_detail = did.a_delivery_order_detail ?? new List<Data.Model.a_delivery_order_detail>();
-                        did.a_delivery_order_detail.Add(d);
+                        deliveryOrder.a_delivery_order_detail = deliveryOrder.a_delivery_order_detail ?? new List<Data.Model.a_delivery_order_detail>();
+                        deliveryOrder.a_delivery_order_detail.Add(d);
 
                         d.a_delivery_order_serial = d.a_delivery_order_serial ?? new List<Data.Model.a_delivery_order_serial>();
                         d.a_delivery_order_serial.Add(ds);
                         d.a_item_master = i;
 
-                        did.a_order = o;
+                        deliveryOrder.a_order = o;
                         o.a_order_detail = o.a_order_detail ?? new List<Data.Model.a_order_detail>();
                         o.a_order_detail.Add(od);
 
                         ds.a_picking_serial = pd;
-                        pd.a_item_serial = id;
-                        id.a_bin = bin;
+                        pd.a_item_serial = itemSerial;
+                        itemSerial.a_bin = bin;
                         bin.a_zone = zs;
                         zs.a_warehouse = w;
                         w.a_entity = e;
                         e.a_entity_group = eg;
-                        return did;
+                        return deliveryOrder;
                     }, new
                     {
                         OrderIds = receivingList.ItemSerialList.Select(x => x.OrderId)

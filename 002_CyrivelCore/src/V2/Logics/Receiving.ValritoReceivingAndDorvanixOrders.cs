@@ -128,31 +128,31 @@ namespace Cyrivel.Core.V2.Logics
                 .GroupBy(x => x.ReceivingId)
                 .Select(g =>
                 {
-                    var t = g.First();
+                    var header = g.First();
 
-                    t.a_receiving_detail = g.ToList()
+                    header.a_receiving_detail = g.ToList()
                     .Select(p => p.a_receiving_detail.Single())
                     .GroupBy(x => x.ReceivingDetailId)
                     .Select(v =>
                     {
-                        var u = v.First();
+                        var detail = v.First();
 
-                        u.a_receiving_detail_ext = v.Select(a => a.a_receiving_detail_ext.Single())
+                        detail.a_receiving_detail_ext = v.Select(a => a.a_receiving_detail_ext.Single())
                         .ToList();
 
                         // The serial list is rebuilt only when the joined rows carried a serial. A
                         // left join with no serial leaves the detail without added serials.
-                        if (u.a_receiving_serial.Count != 0)
+                        if (detail.a_receiving_serial.Count != 0)
                         {
-                            u.a_receiving_serial = v.Select(b => b.a_receiving_serial.Single())
+                            detail.a_receiving_serial = v.Select(b => b.a_receiving_serial.Single())
                             .ToList();
                         }
 
-                        return u;
+                        return detail;
                     })
                     .ToList();
 
-                    return t;
+                    return header;
                 }).ToList();
 
                 order = summary.FirstOrDefault();
