@@ -257,8 +257,7 @@ namespace Cyrivel.Core.V2.Logics
                             // the sum over every active link on the line, not just the serials
                             // scanned now. Example: active links of 5 and 3 plus an inactive 2
                             // give 8.
-                            var generatedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
-                            x.GeneratedQty = generatedQty;
+                            x.GeneratedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
                         });
 
                         // Header and detail rows are written back together with the recomputed

@@ -155,8 +155,7 @@ namespace Cyrivel.Core.V2.Logics
                         // unpaired give 7.
                         order.a_receiving_detail.ToList().ForEach(x =>
                         {
-                            var generatedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
-                            x.GeneratedQty = generatedQty;
+                            x.GeneratedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
                         });
 
                         // Update database
@@ -364,8 +363,7 @@ namespace Cyrivel.Core.V2.Logics
                     // including the serials inserted above.
                     order.a_receiving_detail.ToList().ForEach(x =>
                     {
-                        var generatedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
-                        x.GeneratedQty = generatedQty;
+                        x.GeneratedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
                     });
 
                     // Update database

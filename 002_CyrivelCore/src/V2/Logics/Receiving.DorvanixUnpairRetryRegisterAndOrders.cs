@@ -101,8 +101,7 @@ namespace Cyrivel.Core.V2.Logics
 
                         receivingOrder.a_receiving_detail.ToList().ForEach(x =>
                         {
-                            var generatedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
-                            x.GeneratedQty = generatedQty;
+                            x.GeneratedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
                         });
 
                         using (DbTransaction transaction = connection.BeginTransaction())
@@ -316,8 +315,7 @@ namespace Cyrivel.Core.V2.Logics
                                                             AND rdtl.IsActive AND rdtl.Qty > 0 AND rdtl.Qty > rdtl.ReceivedQty 
                                                         GROUP BY rcv.ReceivingId
                             ";
-                            var getAsn = await connection.QueryAsync<JsonOrder>(queryAsn, new { Warehouse = warehouseId }).ConfigureAwait(false);
-                            orders = getAsn.ToList();
+                            orders = (await connection.QueryAsync<JsonOrder>(queryAsn, new { Warehouse = warehouseId }).ConfigureAwait(false)).ToList();
                             break;
 
                         case "RETURN":
@@ -356,8 +354,7 @@ namespace Cyrivel.Core.V2.Logics
                             var getAsnManual = await connection.QueryAsync<JsonOrder>(queryAsnManual, new { Warehouse = warehouseId }).ConfigureAwait(false);
                             orders.AddRange(getAsnManual.ToList());
 
-                            var getRdoRecv = await connection.QueryAsync<JsonOrder>(queryRdoRecv, new { Warehouse = warehouseId }).ConfigureAwait(false);
-                            orders.AddRange(getRdoRecv.ToList());
+                            orders.AddRange((await connection.QueryAsync<JsonOrder>(queryRdoRecv, new { Warehouse = warehouseId }).ConfigureAwait(false)).ToList());
 
                             break;
                     }
@@ -380,8 +377,7 @@ namespace Cyrivel.Core.V2.Logics
                                                             AND rdtl.IsActive AND rdtl.Qty > 0 AND rdtl.Qty > rdtl.ReceivedQty 
                                                         GROUP BY rcv.ReceivingId
                             ";
-                            var po = await connection.QueryAsync<JsonOrder>(queryPo, new { Warehouse = warehouseId }).ConfigureAwait(false);
-                            orders = po.ToList();
+                            orders = (await connection.QueryAsync<JsonOrder>(queryPo, new { Warehouse = warehouseId }).ConfigureAwait(false)).ToList();
 
                             break;
 
@@ -414,8 +410,7 @@ namespace Cyrivel.Core.V2.Logics
                                                                 AND ddtl.Qty > ddtl.ReceivedQty
                                                         GROUP BY dord.DeliveryOrderId
                             ";
-                            var gi = await connection.QueryAsync<JsonOrder>(queryGi, new { Warehouse = warehouseId, DocType = type }).ConfigureAwait(false);
-                            orders.AddRange(gi.ToList());
+                            orders.AddRange((await connection.QueryAsync<JsonOrder>(queryGi, new { Warehouse = warehouseId, DocType = type }).ConfigureAwait(false)).ToList());
                             if (type.Trim().ToUpper() == "GI")
                             {
                                 string queryAsnManual =

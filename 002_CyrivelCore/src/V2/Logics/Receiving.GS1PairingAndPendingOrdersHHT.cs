@@ -234,12 +234,10 @@ public static partial class Receiving
           sql = "\r\n                                        SELECT\r\n                                            rcv.ReceivingId AS OrderId,\r\n                                            rcv.ReceivingRefNo AS OrderNo\r\n                                        FROM a_receiving rcv\r\n                                        INNER JOIN a_receiving_detail rdtl\r\n                                            ON rcv.ReceivingId = rdtl.ReceivingId\r\n                                        WHERE rcv.IsActive AND NOT rcv.IsReceived AND NOT rcv.IsClosed AND NOT rcv.IsCancelled\r\n                                            AND rcv.WarehouseId = @Warehouse AND rcv.DocType = 'Pairing'\r\n                                            AND rdtl.IsActive AND rdtl.Qty > 0 AND rdtl.Qty > rdtl.ReceivedQty\r\n                                        GROUP BY rcv.ReceivingId\r\n                        ";
           break;
       }
-      JsonOrdersResponse jsonOrdersResponse = resp;
-      List<JsonOrder> jsonOrderList = (await SqlMapper.QueryAsync<JsonOrder>(connection, sql, new
+      resp.Orders = (await SqlMapper.QueryAsync<JsonOrder>(connection, sql, new
       {
           Warehouse = WarehouseId
       }).ConfigureAwait(false)).ToList<JsonOrder>();
-      jsonOrdersResponse.Orders = jsonOrderList;
       resp.Success = true;
       // An empty list is still a success. Only the message changes.
       if (!resp.Orders.Any<JsonOrder>())
@@ -258,12 +256,10 @@ public static partial class Receiving
     using (DbConnection connection = new CyrivelDataEntities().Database.Connection)
     {
       string sql = "\r\n                                            SELECT\r\n                                                rcv.ReceivingId AS OrderId,\r\n                                                rcv.ReceivingRefNo AS OrderNo\r\n                                            FROM a_receiving rcv\r\n                                            INNER JOIN a_receiving_detail rdtl\r\n                                                ON rcv.ReceivingId = rdtl.ReceivingId\r\n                                            WHERE rcv.IsActive AND NOT rcv.IsPutaway AND NOT rcv.IsClosed AND NOT rcv.IsCancelled\r\n                                                AND rcv.WarehouseId = @Warehouse\r\n                                                AND rdtl.IsActive AND rdtl.Qty > 0 AND rdtl.ReceivedQty > rdtl.PutawayQty \r\n                                            GROUP BY rcv.ReceivingId\r\n                ";
-      JsonOrdersResponse jsonOrdersResponse = resp;
-      List<JsonOrder> jsonOrderList = (await SqlMapper.QueryAsync<JsonOrder>(connection, sql, new
+      resp.Orders = (await SqlMapper.QueryAsync<JsonOrder>(connection, sql, new
       {
           Warehouse = WarehouseId
       }).ConfigureAwait(false)).ToList<JsonOrder>();
-      jsonOrdersResponse.Orders = jsonOrderList;
       resp.Success = true;
       if (!resp.Orders.Any<JsonOrder>())
         resp.Message = "No Orders Found";

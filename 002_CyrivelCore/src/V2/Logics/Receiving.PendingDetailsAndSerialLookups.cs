@@ -344,7 +344,7 @@ namespace Cyrivel.Core.V2.Logics
 
                 // Serials of the same item and unit are merged under the first row's item header.
                 // Each group ends up holding every scanned serial of that pair.
-                var result = serialDetails.GroupBy(detail => new { detail.ItemMasterId, detail.ItemUomId })
+                orderDetails = serialDetails.GroupBy(detail => new { detail.ItemMasterId, detail.ItemUomId })
                     .Select(detailGroup =>
                     {
                         var orderDetail = detailGroup.First();
@@ -352,8 +352,6 @@ namespace Cyrivel.Core.V2.Logics
 
                         return orderDetail;
                     }).ToList();
-
-                orderDetails = result;
             }
 
             return orderDetails;
@@ -455,7 +453,7 @@ namespace Cyrivel.Core.V2.Logics
 
                 // Grouping by item and unit means the returned list counts item-unit pairs, not
                 // serials.
-                var result = serialDetails.GroupBy(detail => new { detail.ItemMasterId, detail.ItemUomId })
+                orderDetails = serialDetails.GroupBy(detail => new { detail.ItemMasterId, detail.ItemUomId })
                     .Select(detailGroup =>
                     {
                         var orderDetail = detailGroup.First();
@@ -463,8 +461,6 @@ namespace Cyrivel.Core.V2.Logics
 
                         return orderDetail;
                     }).ToList();
-
-                orderDetails = result;
             }
 
             return orderDetails;

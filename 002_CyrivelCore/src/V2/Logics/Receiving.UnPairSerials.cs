@@ -183,8 +183,7 @@ namespace Cyrivel.Core.V2.Logics
                         // Inactive serials, including the ones just deactivated above, are left
                         // out, so ReceivedQty drops by the unpaired quantities; a detail with no
                         // active serials gets zero.
-                        var qty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
-                        x.ReceivedQty = qty;
+                        x.ReceivedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
                     });
 
                     // The received status compares Qty with the ReceivedQty just recomputed, so

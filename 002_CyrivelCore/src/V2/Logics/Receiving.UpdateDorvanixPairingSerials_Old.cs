@@ -179,8 +179,7 @@ namespace Cyrivel.Core.V2.Logics
                             // of the total.
                             order.a_receiving_detail.ToList().ForEach(x =>
                             {
-                                var gQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
-                                x.GeneratedQty = gQty;
+                                x.GeneratedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
                             });
 
                             //update summary

@@ -197,8 +197,7 @@ namespace Cyrivel.Core.V2.Logics
                             // Inactive links, including the ones just deactivated, drop out of the
                             // total. For example, serials with Qty 5, 3 and 2 where the 3 was
                             // un-paired give GeneratedQty 7.
-                            var sum = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
-                            x.GeneratedQty = sum;
+                            x.GeneratedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
                         });
 
                         using (var dbTran = conn.BeginTransaction())

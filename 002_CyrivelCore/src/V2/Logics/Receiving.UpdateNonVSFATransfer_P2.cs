@@ -234,8 +234,7 @@ namespace Cyrivel.Core.V2.Logics
                                         SubWarehouseId = subwh?.SubWarehouseId,
                                         UpdatedDate = DateTime.Now
                                     };
-                                    a_item_serial item_serial = its;
-                                    dbitem_serial = item_serial;
+                                    dbitem_serial = its;
 
                                     dbrcv_serial = new a_receiving_serial
                                     {
@@ -347,8 +346,7 @@ namespace Cyrivel.Core.V2.Logics
                                                     SubWarehouseId = subwh?.SubWarehouseId,
                                                     UpdatedDate = DateTime.Now
                                                 };
-                                                a_item_serial item_serial = its;
-                                                dbitem_serial = item_serial;
+                                                dbitem_serial = its;
                                                 dapper_item_serial.Add(dbitem_serial);
                                             }
                                             else
@@ -437,8 +435,7 @@ namespace Cyrivel.Core.V2.Logics
                                                     SubWarehouseId = subwh?.SubWarehouseId,
                                                     UpdatedDate = DateTime.Now
                                                 };
-                                                a_item_serial stk = srl;
-                                                aggregateSerial = stk;
+                                                aggregateSerial = srl;
                                                 dapper_item_serial.Add(aggregateSerial);
                                             }
                                             else
@@ -522,8 +519,7 @@ namespace Cyrivel.Core.V2.Logics
                                                     SubWarehouseId = subwh?.SubWarehouseId,
                                                     UpdatedDate = DateTime.Now
                                                 };
-                                                a_item_serial stk = srl;
-                                                existSerial = stk;
+                                                existSerial = srl;
                                                 dapper_item_serial.Add(existSerial);
                                             }
                                             else

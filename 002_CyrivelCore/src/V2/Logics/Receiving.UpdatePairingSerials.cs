@@ -156,8 +156,7 @@ namespace Cyrivel.Core.V2.Logics
                 order.a_receiving_detail.ToList().ForEach(x => {
                     // ReceivedQty is rebuilt from all active serials of the line rather than
                     // incremented. Serials with 5 and 3 give 8 whatever the line held before.
-                    var totalReceivedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
-                    x.ReceivedQty = totalReceivedQty;
+                    x.ReceivedQty = x.a_receiving_serial.Where(b => b.IsActive).Sum(s => s.Qty);
                 });
                 // The order is flagged received only when every active line passes the check; a
                 // single open line leaves the header unchanged.

@@ -68,8 +68,7 @@ namespace Cyrivel.Core.V2.Logics
                     // One timestamp string, to the millisecond, is used as TranId for the invalid
                     // scan rows and as the batch key for UpdateSerialTransaction, which ties both
                     // records to this call.
-                    var dtn = DateTime.Now;
-                    var now = dtn.ToString("yyyyMMddHHmmssfff");
+                    var now = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
                     #endregion
 

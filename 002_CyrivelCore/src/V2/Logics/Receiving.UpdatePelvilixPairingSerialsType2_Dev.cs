@@ -72,8 +72,7 @@ namespace Cyrivel.Core.V2.Logics
                 List<a_receiving> rcv_header = null;
                 // The staging bin is both the lookup bin for existing serials and the bin new
                 // serials are placed in.
-                a_bin stageType = StandardHelper.GetStagingBinLocationWithConn(receivingList.Warehouse.WarehouseId, connection, true, false, false);
-                a_bin receivingBin = stageType;
+                a_bin receivingBin = StandardHelper.GetStagingBinLocationWithConn(receivingList.Warehouse.WarehouseId, connection, true, false, false);
                 a_sub_warehouse subWareHouseReceived = StandardHelper.GetSubWarehouse("M1APRV", receivingList.Warehouse.WarehouseId, connection);
                 DapperExtensions.pipeline.Execute(LoadReceivingHeaders);
 

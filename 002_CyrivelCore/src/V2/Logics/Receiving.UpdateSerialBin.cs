@@ -265,7 +265,7 @@ namespace Cyrivel.Core.V2.Logics
                         transactions.AddRange(
                             baseSerials.Select(y =>
                             {
-                                TransactionModel m = new TransactionModel
+                                return new TransactionModel
                                 {
                                     ItemSerialId = y.ItemSerialId,
                                     ItemMasterId = y.ItemMasterId,
@@ -280,8 +280,6 @@ namespace Cyrivel.Core.V2.Logics
                                     DestinationWarehouse = bin.a_zone.WarehouseId,
                                     TransactionType = TransactionType.SerialBin
                                 };
-
-                                return m;
                             })
                             .ToList()
                         );
