@@ -99,7 +99,7 @@ namespace Cyrivel.Core.V2.Logics
                     builder_6.Append("INNER JOIN a_item_serial b ");
                     builder_6.Append("ON a.ItemSerialId = b.ItemSerialId ");
                     builder_6.Append("WHERE b.ItemSerialId IN @Serial ");
-                    var serialDetailList = await connection.QueryAsync<TransactionModel>(builder_6.ToString(), new { Warehouse = warehouseId, Type = 0, Serial = serials }).ConfigureAwait(false);
+                    var serialDetailList = await connection.QueryAsync<TransactionModel>(builder_6.ToString(), new { Warehouse = warehouseId, Type = (int)TransactionType.Receiving, Serial = serials }).ConfigureAwait(false);
 
                     // The format yyyyMMddHHmmssfff gives a 17-digit local-time stamp down to the
                     // millisecond. It is shared by every row written in this call.
@@ -229,7 +229,7 @@ namespace Cyrivel.Core.V2.Logics
                     builder_6.Append("INNER JOIN a_item_serial b ");
                     builder_6.Append("ON a.ItemSerialId = b.ItemSerialId ");
                     builder_6.Append("WHERE b.ItemSerialId IN @Serial ");
-                    var serialDetailList = await connection.QueryAsync<TransactionModel>(builder_6.ToString(), new { Warehouse = warehouseId, Type = 17, Serial = serials }).ConfigureAwait(false);
+                    var serialDetailList = await connection.QueryAsync<TransactionModel>(builder_6.ToString(), new { Warehouse = warehouseId, Type = (int)TransactionType.Putaway, Serial = serials }).ConfigureAwait(false);
 
                     var TransactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 

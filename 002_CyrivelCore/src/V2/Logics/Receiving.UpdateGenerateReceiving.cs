@@ -269,7 +269,7 @@ namespace Cyrivel.Core.V2.Logics
                         }).ConfigureAwait(false);
 
                         // Each returned row becomes one stock transaction line keyed by its
-                        // receiving serial, with the request warehouse and transaction type 0.
+                        // receiving serial, with the request warehouse and transaction type Receiving.
                         string getItemTranSerialSQL = $@"
                                                         SELECT
                                                             iserial.ItemSerialId AS ItemSerialId,
@@ -288,7 +288,7 @@ namespace Cyrivel.Core.V2.Logics
                         IEnumerable<TransactionModel> transactionModels = await connection.QueryAsync<TransactionModel>(getItemTranSerialSQL, new
                         {
                             Warehouse = requestBody.WarehouseId,
-                            Type = 0,
+                            Type = (int)JsonDataClass.TransactionType.Receiving,
                             ItemSerialId = itemSerialList
                         }).ConfigureAwait(false);
 

@@ -252,7 +252,7 @@ namespace Cyrivel.Core.V2.Logics
 
                         // The inserted serials are read back by EPC to get their generated ids.
                         // Each ReceivingSerialId becomes the TransactionId, and every row is
-                        // tagged with the warehouse and transaction type 30.
+                        // tagged with the warehouse and transaction type Pairing.
                         var getTransactionListQuery = @"
                                                         SELECT
                                                             iserial.ItemSerialId AS ItemSerialId,
@@ -268,7 +268,7 @@ namespace Cyrivel.Core.V2.Logics
                                                         WHERE iserial.EncodedEPC IN @EPC AND rserial.IsActive AND rserial.IsReceived AND iserial.IsActive AND iserial.IsReceived
                         ";
 
-                        var transactionList = await connection.QueryAsync<TransactionModel>(getTransactionListQuery, new { Warehouse = requestBody.WarehouseId, Type = 30, EPC = requestBody.Details.SelectMany(x => x.OrderSerialList).Select(x => x.EPC) }).ConfigureAwait(false);
+                        var transactionList = await connection.QueryAsync<TransactionModel>(getTransactionListQuery, new { Warehouse = requestBody.WarehouseId, Type = (int)JsonDataClass.TransactionType.Pairing, EPC = requestBody.Details.SelectMany(x => x.OrderSerialList).Select(x => x.EPC) }).ConfigureAwait(false);
 
                         // The millisecond timestamp string is passed as the first argument for the
                         // transaction records built from the rows read back.

@@ -172,7 +172,7 @@ namespace Cyrivel.Core.V2.Logics
                         var serialTranDetailList = await connection.QueryAsync<TransactionModel>(GetItemSerialTransactionQuery, new
                         {
                             Warehouse = requestBody.WarehouseId,
-                            Type = 43,
+                            Type = (int)JsonDataClass.TransactionType.UnPair,
                             EPC = requestBody.Details.SelectMany(x => x.OrderSerialList).Select(x => x.EPC)
                         }).ConfigureAwait(false);
 
