@@ -605,7 +605,7 @@ namespace Cyrivel.Core.V2.Logics
                                       return header;
                                   }).ToList();
 
-                            #region update FlowNo for Ref 1099
+                            #region update FlowNo
                             orders.ForEach(order =>
                             {
                                 order.a_receiving_detail.ToList().ForEach(rcv_lines =>
