@@ -168,7 +168,7 @@ namespace Cyrivel.Core.V2.Logics
                             var tranModel = await connection.QueryAsync<TransactionModel>(query.ToString(), new
                             {
                                 Warehouse = requestBody.WarehouseId,
-                                Type = 53,
+                                Type = (int)JsonDataClass.TransactionType.ContainerTransfer,
                                 SerialId = requestBody.Serials,
                                 Container = $"FROM: {originCarton.Serial}, TO: {requestBody.Carton}"
                             }).ConfigureAwait(false);

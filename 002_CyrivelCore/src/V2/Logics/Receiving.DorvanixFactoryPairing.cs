@@ -200,7 +200,7 @@ namespace Cyrivel.Core.V2.Logics
                         ";
                 // Transaction type 30 is used for pairing; the unpair path uses 43 for the
                 // reversal.
-                IEnumerable<TransactionModel> serialTranDetailList = await connection.QueryAsync<TransactionModel>(getSerialTranDetailSql, new { Warehouse = requestBody.WarehouseId, Type = 30, EPC = requestBody.Details.SelectMany(x => x.OrderSerialList).Select(x => x.EPC) }).ConfigureAwait(false);
+                IEnumerable<TransactionModel> serialTranDetailList = await connection.QueryAsync<TransactionModel>(getSerialTranDetailSql, new { Warehouse = requestBody.WarehouseId, Type = (int)TransactionType.Pairing, EPC = requestBody.Details.SelectMany(x => x.OrderSerialList).Select(x => x.EPC) }).ConfigureAwait(false);
 
                 // The timestamp string down to milliseconds is passed as the first argument, and
                 // nothing is inserted when the query returned no rows.
@@ -275,7 +275,7 @@ namespace Cyrivel.Core.V2.Logics
                                                         WHERE iserial.EncodedEPC IN @EPC AND iserial.IsActive AND rserial.IsActive
                         ";
                 // Type 43 marks the reversal of the pairing transaction of type 30.
-                IEnumerable<TransactionModel> serialTranDetailList = await connection.QueryAsync<TransactionModel>(getSerialTranDetailSql, new { Warehouse = requestBody.WarehouseId, Type = 43, EPC = requestBody.Details.SelectMany(x => x.OrderSerialList).Select(x => x.EPC) }).ConfigureAwait(false);
+                IEnumerable<TransactionModel> serialTranDetailList = await connection.QueryAsync<TransactionModel>(getSerialTranDetailSql, new { Warehouse = requestBody.WarehouseId, Type = (int)TransactionType.UnPair, EPC = requestBody.Details.SelectMany(x => x.OrderSerialList).Select(x => x.EPC) }).ConfigureAwait(false);
 
                 // Update item serial (delete)
                 string updateItemSerialSql = @"UPDATE a_item_serial SET IsActive = false, UpdatedDate = @UpdatedDate WHERE ItemSerialId IN @SerialId";

@@ -263,7 +263,7 @@ namespace Cyrivel.Core.V2.Logics
                                 // This must run before the UPDATE below, because BinId is read
                                 // here as OriginBin, the bin each serial sat in before receiving.
                                 // Type 51 is stamped on every row as the transaction type.
-                                IEnumerable<TransactionModel> serialTranDetailList = await connection.QueryAsync<TransactionModel>(sbInvTran.ToString(), new { @Warehouse = detail.WarehouseId, @Type = 51, @SerialId = detail.SerialIdList }).ConfigureAwait(false);
+                                IEnumerable<TransactionModel> serialTranDetailList = await connection.QueryAsync<TransactionModel>(sbInvTran.ToString(), new { @Warehouse = detail.WarehouseId, @Type = (int)JsonDataClass.TransactionType.Migration, @SerialId = detail.SerialIdList }).ConfigureAwait(false);
 
                                 //// get bin before receiving
                                 string queryGetOriginBin = "SELECT ItemSerialId FROM a_item_serial WHERE ItemSerialId IN @SerialId AND IsActive";

@@ -479,7 +479,7 @@ namespace Cyrivel.Core.V2.Logics
                     var transactions = await connection.QueryAsync<TransactionModel>(query3.ToString(), new
                     {
                         Warehouse = requestBody.WarehouseId,
-                        Type = 53,
+                        Type = (int)JsonDataClass.TransactionType.ContainerTransfer,
                         Container = "FROM: " + originCarton.Serial +", TO: " + requestBody.Carton,
                         SerialId = requestBody.Serials
                     }).ConfigureAwait(false);

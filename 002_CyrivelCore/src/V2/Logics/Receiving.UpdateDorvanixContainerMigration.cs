@@ -251,7 +251,7 @@ namespace Cyrivel.Core.V2.Logics
                                     new
                                     {
                                         Warehouse = detail.WarehouseId,
-                                        Type = 52,
+                                        Type = (int)JsonDataClass.TransactionType.ContainerMigration,
                                         Container = requestBody.Container,
                                         SerialId = detail.SerialIdList
                                     }

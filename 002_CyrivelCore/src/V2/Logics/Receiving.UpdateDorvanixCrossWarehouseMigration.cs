@@ -156,7 +156,7 @@ namespace Cyrivel.Core.V2.Logics
                                 var serialTranDetailList = await connection.QueryAsync<TransactionModel>(transactionSerialSql.ToString(), new
                                 {
                                     Warehouse = detail.WarehouseId,
-                                    Type = 51,
+                                    Type = (int)JsonDataClass.TransactionType.Migration,
                                     SerialId = detail.SerialIdList
                                 }).ConfigureAwait(false);
 

@@ -153,7 +153,7 @@ namespace Cyrivel.Core.V2.Logics
                             new
                             {
                                 Warehouse = requestBody.WarehouseId,
-                                Type = 51,
+                                Type = (int)JsonDataClass.TransactionType.Migration,
                                 SerialId = requestBody.SerialIdDetails
                             }).ConfigureAwait(false);
 

@@ -111,7 +111,7 @@ namespace Cyrivel.Core.V2.Logics
                         IEnumerable<TransactionModel> serialTranDetailList = await connection.QueryAsync<TransactionModel>(sql, new
                         {
                             Warehouse = requestBody.WarehouseId,
-                            Type = 17,
+                            Type = (int)JsonDataClass.TransactionType.Putaway,
                             Destination = requestBody.DestinationBinId,
                             Serial = requestBody.EpcDetails
                         }).ConfigureAwait(false);

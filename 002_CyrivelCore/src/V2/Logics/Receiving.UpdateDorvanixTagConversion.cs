@@ -227,7 +227,7 @@ namespace Cyrivel.Core.V2.Logics
                         // negative movements and the old-variant bin totals depend on.
                         var serialDetailList = await connection.QueryAsync<TransactionModel>(originBinDetailsSql, new {
                             Warehouse = requestBody.WarehouseId,
-                            Type = 50,
+                            Type = (int)JsonDataClass.TransactionType.SkuConversion,
                             SerialId = requestBody.EpcDetails,
                             AdjRef = adjOrder.RefNo
                         }).ConfigureAwait(false);
@@ -261,7 +261,7 @@ namespace Cyrivel.Core.V2.Logics
                         var serialReceivedDetailList = await connection.QueryAsync<TransactionModel>(serialReceivedDetailsSql, new
                         {
                             Warehouse = requestBody.WarehouseId,
-                            Type = 50,
+                            Type = (int)JsonDataClass.TransactionType.SkuConversion,
                             SerialId = requestBody.EpcDetails,
                             AdjRef = adjOrder.RefNo
                         }).ConfigureAwait(false);

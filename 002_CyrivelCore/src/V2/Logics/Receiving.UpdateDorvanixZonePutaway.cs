@@ -84,7 +84,7 @@ namespace Cyrivel.Core.V2.Logics
                                                                                      new
                                                                                      {
                                                                                          Warehouse = requestBody.WarehouseId,
-                                                                                         Type = 17,
+                                                                                         Type = (int)JsonDataClass.TransactionType.Putaway,
                                                                                          Destination = detail.BinId,
                                                                                          Serial = itemSerialList,
                                                                                      })

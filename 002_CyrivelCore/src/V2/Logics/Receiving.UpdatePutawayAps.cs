@@ -106,7 +106,7 @@ namespace Cyrivel.Core.V2.Logics
                         var serialTranDetailList = await conn.QueryAsync<TransactionModel>(serialTranDetailQuery, new
                         {
                             Warehouse = requestBody.WarehouseId,
-                            Type = 17,
+                            Type = (int)JsonDataClass.TransactionType.Putaway,
                             Destination = requestBody.BinId,
                             Serial = requestBody.SerialId
                         }).ConfigureAwait(false);

@@ -201,7 +201,7 @@ namespace Cyrivel.Core.V2.Logics
                         var parameters = new
                         {
                             Warehouse = requestBody.WarehouseId,
-                            Type = 17, // * TransactionTypeEnum
+                            Type = (int)TransactionType.Putaway,
                             Destination = putawayStagingBin.BinId, // * Destination Bin
                             Serial = requestBody.SerialId // * Serial Ids to receive (List<ulong>) used in @Serial
                         };

@@ -312,7 +312,7 @@ namespace Cyrivel.Core.V2.Logics
                     var inTransactionSerial = await connection.QueryAsync<TransactionModel>(queryinTransactionSerial, new
                     {
                         Warehouse = requestBody.WarehouseId,
-                        Type = 29,
+                        Type = (int)JsonDataClass.TransactionType.Register,
                         Serial = itemSerialList.Select(x => x.Serial)
                     }).ConfigureAwait(false);
 
