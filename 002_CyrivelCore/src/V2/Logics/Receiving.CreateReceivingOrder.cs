@@ -98,9 +98,9 @@ namespace Cyrivel.Core.V2.Logics
 
                         var groupedItems = receivingList.ItemSerialList.GroupBy(x => x.ItemMasterId);
 
-                        a_receiving temp = null;
+                        a_receiving receivingOrder = null;
 
-                        #region get temp PO header
+                        #region get PO header
                         // Dapper builds a fresh header and detail object for every joined row. The
                         // splitOn names must follow the table order of the join, because each name
                         // marks where the next object's columns begin.
@@ -156,7 +156,7 @@ namespace Cyrivel.Core.V2.Logics
                             // becomes 1 header with 1 detail and 3 serials. Single holds because
                             // each row object holds exactly one detail and at most one serial. If
                             // several headers share the order number, only the first is kept.
-                            temp = data.GroupBy(x => x.ReceivingId)
+                            receivingOrder = data.GroupBy(x => x.ReceivingId)
                                 .Select(g =>
                                 {
                                     var ordersGroup = g.First();
@@ -178,10 +178,10 @@ namespace Cyrivel.Core.V2.Logics
                         }
                         // When no order with this reference number exists, a new Pairing order is
                         // started. VendorId is fixed at 1 on this path.
-                        if (temp is null)
+                        if (receivingOrder is null)
                         {
                             // new receiving order
-                            temp = new a_receiving()
+                            receivingOrder = new a_receiving()
                             {
                                 CompanyId = compId,
                                 WarehouseId = receivingList.Warehouse.WarehouseId,
@@ -197,14 +197,14 @@ namespace Cyrivel.Core.V2.Logics
                         else
                         {
                             // modify existing receiving order
-                            temp.UpdatedDate = rcvDate;
+                            receivingOrder.UpdatedDate = rcvDate;
                         }
                         #endregion
 
                         foreach (var item in groupedItems)
                         {
                             #region Detail
-                            var lstDetail = temp.a_receiving_detail;
+                            var lstDetail = receivingOrder.a_receiving_detail;
                             var detail = lstDetail.FirstOrDefault(x => x.ItemMasterId == item.Key);
 
                             if (detail is null)
@@ -288,12 +288,12 @@ namespace Cyrivel.Core.V2.Logics
                         // then receiving serials. Each step relies on ids filled in by the step
                         // before it. Merge rather than insert lets an existing order and its
                         // loaded lines be updated in place.
-                        context.BulkMerge(temp).ThenBulkMerge(x => x.a_receiving_detail).AlsoBulkMerge(x => x.a_receiving_serial.Select(s => s.a_item_serial), x => x.a_receiving_serial);
+                        context.BulkMerge(receivingOrder).ThenBulkMerge(x => x.a_receiving_detail).AlsoBulkMerge(x => x.a_receiving_serial.Select(s => s.a_item_serial), x => x.a_receiving_serial);
 
                         // This is deferred, and it is enumerated only after the merge has set
                         // ReceivingSerialId and ItemSerialId. It covers every serial on the order,
                         // including any loaded from an earlier receipt, not just this batch.
-                        var transList = temp.a_receiving_detail
+                        var transList = receivingOrder.a_receiving_detail
                         .SelectMany(x => x.a_receiving_serial)
                         .Select(y => new TransactionModel()
                         {

@@ -391,13 +391,13 @@ namespace Cyrivel.Core.V2.Logics
 
                             await connection.ExecuteAsync(updateParentQuery, new { Serials = requestBody.Details.SelectMany(x => x.OrderSerialList).Select(x => x.ItemSerialId), CartonSerial = destCartonSerial.ItemSerialId }).ConfigureAwait(false);
 
-                            List<a_misc_serial> list1 = new List<a_misc_serial>();
+                            List<a_misc_serial> miscSerials = new List<a_misc_serial>();
 
                             foreach (JsonSKU detail in requestBody.Details)
                             {
                                 // Each serial becomes one a_misc_serial row with Qty 1 under its
                                 // detail. The DetailId and ItemSerialId values are cast to long.
-                                list1.AddRange(from i in detail.OrderSerialList
+                                miscSerials.AddRange(from i in detail.OrderSerialList
                                                select new a_misc_serial
                                                {
                                                    MiscDetailId = (long)detail.DetailId,
@@ -409,9 +409,9 @@ namespace Cyrivel.Core.V2.Logics
                                                });
                             }
 
-                            if (list1.Any())
+                            if (miscSerials.Any())
                             {
-                                context.BulkInsert(list1);
+                                context.BulkInsert(miscSerials);
                             }
 
                             // The serial rows are inserted before this read, so the counts below
@@ -462,11 +462,11 @@ namespace Cyrivel.Core.V2.Logics
                                                 .GroupBy(a => a.MiscDetailId)
                                                 .Select(v =>
                                                 {
-                                                    var a = v.First();
-                                                    if (a.a_misc_serial.Count > 0)
-                                                        a.a_misc_serial = v.Select(b => b.a_misc_serial.Single()).ToList();
+                                                    var firstDetail = v.First();
+                                                    if (firstDetail.a_misc_serial.Count > 0)
+                                                        firstDetail.a_misc_serial = v.Select(b => b.a_misc_serial.Single()).ToList();
 
-                                                    return a;
+                                                    return firstDetail;
                                                 }).ToList();
 
                                         return header;

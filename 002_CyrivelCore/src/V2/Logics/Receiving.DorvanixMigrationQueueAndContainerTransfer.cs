@@ -451,16 +451,16 @@ namespace Cyrivel.Core.V2.Logics
                     // re-parenting, rather than subtracting, so its Qty matches the actual links.
                     var count = connection.ExecuteScalar<int>(@"SELECT COUNT(*) FROM a_item_serial WHERE ParentSerialId = @Carton AND IsActive", new { Carton = originCarton.ItemSerialId });
 
-                    var query2 = @"
+                    var updateOriginQtyQuery = @"
                                                                 UPDATE a_item_serial 
                                                                 SET 
                                                                     Qty = @Qty
                                                                 WHERE 
                                                                     ItemSerialId = @Carton 
                                                                     AND IsActive";
-                    connection.Execute(query2, new { Carton = originCarton.ItemSerialId, Qty = count });
+                    connection.Execute(updateOriginQtyQuery, new { Carton = originCarton.ItemSerialId, Qty = count });
 
-                    var query3 = @"
+                    var transactionQuery = @"
                                                         SELECT 
                                                             ItemSerialId,
                                                             0 AS TransactionId,
@@ -476,7 +476,7 @@ namespace Cyrivel.Core.V2.Logics
                     // Builds one transaction row per active moved serial. The remark records the
                     // origin and destination cartons, and TransactionId is a placeholder 0 in the
                     // query.
-                    var transactions = await connection.QueryAsync<TransactionModel>(query3.ToString(), new
+                    var transactions = await connection.QueryAsync<TransactionModel>(transactionQuery.ToString(), new
                     {
                         Warehouse = requestBody.WarehouseId,
                         Type = (int)JsonDataClass.TransactionType.ContainerTransfer,

@@ -33,7 +33,7 @@ namespace Cyrivel.Core.V2.Logics
         /// including a missing order or detail match, is caught and logged. That stops the loop, so
         /// orders after the failing one are not sent in this call.
         /// </summary>
-        private static async Task NonVSFATransferInIntegration(ScopeContext scc, List<a_receiving> orders, List<JsonItemSerial> nonDuplicateSerials, IEnumerable<long> orderids)
+        private static async Task NonVSFATransferInIntegration(ScopeContext scopeContext, List<a_receiving> orders, List<JsonItemSerial> nonDuplicateSerials, IEnumerable<long> orderids)
         {
             try
             {
@@ -72,25 +72,25 @@ namespace Cyrivel.Core.V2.Logics
                         };
                         // The log call is not awaited, so the ERP call starts without waiting for
                         // the log write.
-                        scc.Logger.LogWithConnAsync(TransactionType.TransferInIntegration.ToString(), new List<string>() { "Non VSFA transfer receiving integration initiated" });
+                        scopeContext.Logger.LogWithConnAsync(TransactionType.TransferInIntegration.ToString(), new List<string>() { "Non VSFA transfer receiving integration initiated" });
                         // Orders are sent one at a time, and each is awaited before the next order
                         // is built.
-                        await PelvilixAPI.TransferInConfirmation(scc.compId, scc.userId, scc.userName, model, true, "NonVSFAReceiving", orderid, false);
+                        await PelvilixAPI.TransferInConfirmation(scopeContext.compId, scopeContext.userId, scopeContext.userName, model, true, "NonVSFAReceiving", orderid, false);
                     }
                 }
                 else
                 {
-                    scc.Logger.LogWithConnAsync(TransactionType.TransferInIntegration.ToString(), new List<string>() { "Non VSFA transfer receiving integration not initiated" });
+                    scopeContext.Logger.LogWithConnAsync(TransactionType.TransferInIntegration.ToString(), new List<string>() { "Non VSFA transfer receiving integration not initiated" });
                 }
             }
             catch (Exception ex)
             {
                 var message = LogHelper.GetExceptionMessage(ex);
-                scc.Logger.LogWithConnAsync(TransactionType.TransferInIntegration.ToString(), new List<string>() { "Non VSFA transfer receiving exception occured: " + message });
+                scopeContext.Logger.LogWithConnAsync(TransactionType.TransferInIntegration.ToString(), new List<string>() { "Non VSFA transfer receiving exception occured: " + message });
             }
         }
 
-        private static void UpdateReceivedQty(ScopeContext scc, string rcvDate, a_receiving order, a_receiving_detail detail)
+        private static void UpdateReceivedQty(ScopeContext scopeContext, string rcvDate, a_receiving order, a_receiving_detail detail)
         {
             // ReceivedQty is recalculated from every serial on the detail rather than added to, so
             // repeated calls give the same value. A detail with no serials gets 0.
@@ -104,7 +104,7 @@ namespace Cyrivel.Core.V2.Logics
             {
                 // DateTime.Parse throws if rcvDate cannot be parsed under the current culture.
                 order.UpdatedDate = DateTime.Parse(rcvDate);
-                order.UpdatedBy = scc.userId;
+                order.UpdatedBy = scopeContext.userId;
             }
         }
 
@@ -113,15 +113,15 @@ namespace Cyrivel.Core.V2.Logics
         /// the picking serial, but the warehouse is the receiving warehouse, not the serial's
         /// current bin.
         /// </summary>
-        private static TransactionModel ToTransaction(a_delivery_order_serial y, JsonItemSerialList receivingList)
+        private static TransactionModel ToTransaction(a_delivery_order_serial orderSerial, JsonItemSerialList receivingList)
         {
             return new TransactionModel()
             {
-                ItemSerialId = y.a_picking_serial.ItemSerialId,
-                ItemMasterId = y.a_picking_serial.a_item_serial.ItemMasterId,
-                Qty = y.a_picking_serial.Qty,
+                ItemSerialId = orderSerial.a_picking_serial.ItemSerialId,
+                ItemMasterId = orderSerial.a_picking_serial.a_item_serial.ItemMasterId,
+                Qty = orderSerial.a_picking_serial.Qty,
                 WarehouseId = receivingList.Warehouse.WarehouseId,
-                TransactionId = y.DeliveryOrderSerialId,
+                TransactionId = orderSerial.DeliveryOrderSerialId,
                 TransactionType = TransactionType.AddReceiving
             };
         }

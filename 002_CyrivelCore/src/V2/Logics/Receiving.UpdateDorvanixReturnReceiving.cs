@@ -140,7 +140,7 @@ namespace Cyrivel.Core.V2.Logics
                         if (!string.IsNullOrEmpty(requestBody.ContainerId))
                         {
                             //check container id first
-                            string sqldd = @"
+                            string checkContainerSql = @"
                                                             SELECT
                                                                 rcv.ReceivingId AS OrderId,
                                                                 rcv.ReceivingRefNo AS OrderNo
@@ -155,7 +155,7 @@ namespace Cyrivel.Core.V2.Logics
                                                             LIMIT 1
                             ";
 
-                            var orderContId = await connection.QueryAsync(sqldd, new
+                            var orderContId = await connection.QueryAsync(checkContainerSql, new
                             {
                                 Container = requestBody.ContainerId,
                             }).ConfigureAwait(false);

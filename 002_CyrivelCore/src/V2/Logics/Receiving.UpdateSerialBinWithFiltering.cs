@@ -46,10 +46,10 @@ namespace Cyrivel.Core.V2.Logics
 
                         // Filter out those putaway transactions where the same serials are still at the same bin
                         var serials = connection.Query<a_item_serial, a_bin, a_zone, a_warehouse, a_entity, a_entity_group, a_item_serial>("select * from a_item_serial a inner join a_bin b on a.BinId = b.BinId inner join a_zone c on b.ZoneId = c.ZoneId inner join a_warehouse d on c.warehouseid = d.warehouseid inner join a_entity e on d.entityid = e.entityid inner join a_entity_group f on e.entitygroupid = f.entitygroupid where a.ItemSerialId in @Serial and a.IsActive and a.IsReceived",
-                        (header, q, zone, warehouse, entity, entitygroup) =>
+                        (header, serialBin, zone, warehouse, entity, entitygroup) =>
                         {
-                            header.a_bin = q;
-                            q.a_zone = zone;
+                            header.a_bin = serialBin;
+                            serialBin.a_zone = zone;
                             zone.a_warehouse = warehouse;
                             warehouse.a_entity = entity;
                             entity.a_entity_group = entitygroup;
