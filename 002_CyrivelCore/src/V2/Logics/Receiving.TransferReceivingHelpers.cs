@@ -94,8 +94,7 @@ namespace Cyrivel.Core.V2.Logics
         {
             // ReceivedQty is recalculated from every serial on the detail rather than added to, so
             // repeated calls give the same value. A detail with no serials gets 0.
-            var receivedQty = detail.a_receiving_serial.Sum(s => s.Qty);
-            detail.ReceivedQty = receivedQty;
+            detail.ReceivedQty = detail.a_receiving_serial.Sum(s => s.Qty);
 
             // Dates are compared as strings, so rcvDate must be in the same format that
             // ReceivedDate.ToString() produces under the current culture. Otherwise nothing

@@ -132,12 +132,10 @@ namespace Cyrivel.Core.V2.Logics
                                             GROUP BY bin.BinId
                         ";
 
-                        var bdetails = await connection.QueryAsync<BinDetailSimple>(sql2, new
+                        IEnumerable<BinDetailSimple> binDetails = await connection.QueryAsync<BinDetailSimple>(sql2, new
                         {
                             Serial = requestBody.EpcDetails
                         }).ConfigureAwait(false);
-
-                        IEnumerable<BinDetailSimple> binDetails = bdetails;
 
                         // This runs after the reads above, since once BinId points to the
                         // destination bin the origin bins can no longer be found for the
