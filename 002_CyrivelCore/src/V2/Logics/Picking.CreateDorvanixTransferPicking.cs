@@ -223,22 +223,22 @@ namespace Cyrivel.Core.V2.Logics
                             // starts a new object at each named key, so an added join needs both a
                             // type and a split column in the same position.
                             allSerials.AddRange(connection.Query<a_item_serial>(sql, mappedTypes, objects => {
-                                var iu = (a_item_serial)objects[0];
-                                var l = (a_bin)objects[1];
-                                var z = (a_zone)objects[2];
-                                var ws = (a_warehouse)objects[3];
-                                var d = (a_entity)objects[4];
-                                var by = (a_entity_group)objects[5];
-                                var ds = (a_item_master)objects[6];
-                                var id = (a_item_uom)objects[7];
-                                iu.a_bin = l;
-                                l.a_zone = z;
-                                z.a_warehouse = ws;
-                                ws.a_entity = d;
-                                d.a_entity_group = by;
-                                iu.a_item_master = ds;
-                                iu.a_item_uom = id;
-                                return iu;
+                                var serial = (a_item_serial)objects[0];
+                                var bin = (a_bin)objects[1];
+                                var zone = (a_zone)objects[2];
+                                var warehouse = (a_warehouse)objects[3];
+                                var entity = (a_entity)objects[4];
+                                var entityGroup = (a_entity_group)objects[5];
+                                var itemMaster = (a_item_master)objects[6];
+                                var itemUom = (a_item_uom)objects[7];
+                                serial.a_bin = bin;
+                                bin.a_zone = zone;
+                                zone.a_warehouse = warehouse;
+                                warehouse.a_entity = entity;
+                                entity.a_entity_group = entityGroup;
+                                serial.a_item_master = itemMaster;
+                                serial.a_item_uom = itemUom;
+                                return serial;
                              }, new { Serials = requestBody.Cartons.SelectMany(x => x.Details).SelectMany(d => d.OrderSerialList).Select(x => x.ItemSerialId), Warehouse = requestBody.WarehouseId }, null, true, "BinId, ZoneId, WarehouseId, EntityId, EntityGroupId, ItemMasterId, ItemUomId").ToList());
                             #endregion
 

@@ -159,7 +159,7 @@ namespace Cyrivel.Core.V2.Logics
                         new[] { typeof(a_item_serial), typeof(a_bin), typeof(a_zone), typeof(a_warehouse), typeof(a_entity), typeof(a_entity_group), typeof(a_item_master), typeof(a_item_uom) },
                         objects =>
                         {
-                            var westock = (a_item_serial)objects[0];
+                            var serial = (a_item_serial)objects[0];
                             var bin = (a_bin)objects[1];
                             var zone = (a_zone)objects[2];
                             var warehouse = (a_warehouse)objects[3];
@@ -168,15 +168,15 @@ namespace Cyrivel.Core.V2.Logics
                             var item = (a_item_master)objects[6];
                             var itemuom = (a_item_uom)objects[7];
 
-                            westock.a_bin = bin;
+                            serial.a_bin = bin;
                             bin.a_zone = zone;
                             zone.a_warehouse = warehouse;
                             warehouse.a_entity = company;
                             company.a_entity_group = entitygroup;
-                            westock.a_item_master = item;
-                            westock.a_item_uom = itemuom;
+                            serial.a_item_master = item;
+                            serial.a_item_uom = itemuom;
 
-                            return westock;
+                            return serial;
                         },
                         param: new { Serials = pickingList.ItemSerialList.Select(x => x.ItemSerialId) },
                         splitOn: "BinId, ZoneId, WarehouseId, EntityId, EntityGroupId, ItemMasterId, ItemUomId"

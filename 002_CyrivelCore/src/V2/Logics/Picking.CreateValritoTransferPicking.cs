@@ -153,16 +153,16 @@ namespace Cyrivel.Core.V2.Logics
                   new[] { typeof(a_item_serial), typeof(a_bin), typeof(a_zone), typeof(a_item_master), typeof(a_item_uom) },
                   objects =>
                   {
-                      var ca = (a_item_serial)objects[0];
-                      var cb = (a_bin)objects[1];
-                      var d = (a_zone)objects[2];
-                      var e = (a_item_master)objects[3];
-                      var f = (a_item_uom)objects[4];
-                      ca.a_bin = cb;
-                      cb.a_zone = d;
-                      ca.a_item_master = e;
-                      ca.a_item_uom = f;
-                      return ca;
+                      var serial = (a_item_serial)objects[0];
+                      var bin = (a_bin)objects[1];
+                      var zone = (a_zone)objects[2];
+                      var itemMaster = (a_item_master)objects[3];
+                      var itemUom = (a_item_uom)objects[4];
+                      serial.a_bin = bin;
+                      bin.a_zone = zone;
+                      serial.a_item_master = itemMaster;
+                      serial.a_item_uom = itemUom;
+                      return serial;
                   },
                   new { Serials = pickingList.ItemSerialList.Select(x => x.ItemSerialId) }, splitOn: "BinId, ZoneId, ItemMasterId, ItemUomId"
               ).ToList();
@@ -184,24 +184,24 @@ namespace Cyrivel.Core.V2.Logics
                 // Left joins keep an order that has no earlier pickings. In that case cc and cd
                 // arrive as null and are skipped.
                 var sql1 = @"select * from a_order a inner join a_order_detail b on a.OrderId = b.OrderId left join a_picking c on a.orderid = c.orderid left join a_picking_detail d on d.PickingId = c.PickingId  where a.RefNo = @OrderNo";
-                var orderss = (await connection.QueryAsync<a_order, a_order_detail, a_picking, a_picking_detail, a_order>(
+                var orderRows = (await connection.QueryAsync<a_order, a_order_detail, a_picking, a_picking_detail, a_order>(
                 sql1,
-                (ca, cb, cc, cd) =>
+                (header, detail, picking, pickingDetail) =>
                 {
-                    ca.a_order_detail = ca.a_order_detail ?? new List<a_order_detail>();
-                    ca.a_order_detail.Add(cb);
-                    if (cc != null)
+                    header.a_order_detail = header.a_order_detail ?? new List<a_order_detail>();
+                    header.a_order_detail.Add(detail);
+                    if (picking != null)
                     {
-                        ca.a_picking = ca.a_picking ?? new List<a_picking>();
-                        ca.a_picking.Add(cc);
-                        if(cd != null)
+                        header.a_picking = header.a_picking ?? new List<a_picking>();
+                        header.a_picking.Add(picking);
+                        if(pickingDetail != null)
                         {
-                            cc.a_picking_detail = cc.a_picking_detail ?? new List<a_picking_detail>();
-                            cc.a_picking_detail.Add(cd);
+                            picking.a_picking_detail = picking.a_picking_detail ?? new List<a_picking_detail>();
+                            picking.a_picking_detail.Add(pickingDetail);
                         }
                        
                     }
-                    return ca;
+                    return header;
                 },
                 new { OrderNo = pickingList.OrderNo  }, splitOn: "OrderDetailId, PickingId, PickingDetailId"
             ).ConfigureAwait(false)).ToList();
@@ -210,34 +210,34 @@ namespace Cyrivel.Core.V2.Logics
                 // and at most one picking and picking detail, so rows are grouped by OrderId and
                 // the child lists are merged and de-duplicated by key. Single() depends on each
                 // row object holding exactly one entry.
-                var order = orderss.GroupBy(x => x.OrderId).Select(g =>
+                var order = orderRows.GroupBy(x => x.OrderId).Select(g =>
                 {
-                    var itemm = g.First();
-                    itemm.a_order_detail = g.Select(f => f.a_order_detail.Single()).GroupBy(l => l.OrderDetailId)
+                    var mergedOrder = g.First();
+                    mergedOrder.a_order_detail = g.Select(f => f.a_order_detail.Single()).GroupBy(l => l.OrderDetailId)
                                             .Select(c => c.First()).ToList();
 
-                    if (itemm.a_picking.Count > 0)
+                    if (mergedOrder.a_picking.Count > 0)
                     {
-                        itemm.a_picking = g.Select(p => p.a_picking.Single()).ToList().GroupBy(a => a.PickingId).Select(v =>
+                        mergedOrder.a_picking = g.Select(p => p.a_picking.Single()).ToList().GroupBy(a => a.PickingId).Select(v =>
                         {
-                            var born = v.First();
-                            if (born.a_picking_detail.Count > 0)
+                            var mergedPicking = v.First();
+                            if (mergedPicking.a_picking_detail.Count > 0)
                             {
-                                born.a_picking_detail = v.Select(o => o.a_picking_detail.Single())
+                                mergedPicking.a_picking_detail = v.Select(o => o.a_picking_detail.Single())
                                     .ToList().GroupBy(n => n.PickingDetailId).Select(s => s.First()).ToList();
                             }
-                            return born;
+                            return mergedPicking;
                         }).ToList();
                     }
-                    return itemm;
+                    return mergedOrder;
                 }).FirstOrDefault();
 
                 // One number serves as both the picking RefNo and the DeliveryRefNo, so the two
                 // documents share a reference.
-                string h = StandardHelper.GetOrderNumber(true, false, true);
+                string refNo = StandardHelper.GetOrderNumber(true, false, true);
                 var pckorder = new a_picking
                 {
-                    RefNo = h,
+                    RefNo = refNo,
                     WarehouseId = pickingList.Warehouse.WarehouseId,
                     DocType = "DODN",
                     IsActive = true,
@@ -257,7 +257,7 @@ namespace Cyrivel.Core.V2.Logics
 
                 deliveryorder = new a_delivery_order
                 {
-                    DeliveryRefNo = h,
+                    DeliveryRefNo = refNo,
                     IsTransfer = order.IsTransfer,
                     IsActive = true,
                     IsIssued = true,
@@ -320,17 +320,17 @@ namespace Cyrivel.Core.V2.Logics
                 }
                 pckorder.a_picking_detail = picks.ToList();
 
-                var spll = pckorder.a_picking_detail.SelectMany(x => x.a_picking_serial.SelectMany(v => v.a_delivery_order_serial)).ToList();
+                var deliveryOrderSerials = pckorder.a_picking_detail.SelectMany(x => x.a_picking_serial.SelectMany(v => v.a_delivery_order_serial)).ToList();
 
-                var dos = dtls.Select(x => new a_delivery_order_detail { ItemMasterId = x.ItemMasterId, ItemUomId = x.ItemUomId, Qty = x.OrderQty }).ToList();
-                foreach (var dtl in dos)
+                var deliveryOrderDetails = dtls.Select(x => new a_delivery_order_detail { ItemMasterId = x.ItemMasterId, ItemUomId = x.ItemUomId, Qty = x.OrderQty }).ToList();
+                foreach (var dtl in deliveryOrderDetails)
                 {
                     // Delivery-order serials are assigned to a delivery-order detail by
                     // ItemMasterId and ItemUomId.
-                    dtl.a_delivery_order_serial = spll.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail.ItemMasterId == dtl.ItemMasterId
+                    dtl.a_delivery_order_serial = deliveryOrderSerials.Where(x => x.a_picking_serial.a_picking_detail.a_order_detail.ItemMasterId == dtl.ItemMasterId
                         && x.a_picking_serial.a_picking_detail.a_order_detail.ItemUomId == dtl.ItemUomId).ToList();
                 }
-                deliveryorder.a_delivery_order_detail = dos.ToList();
+                deliveryorder.a_delivery_order_detail = deliveryOrderDetails.ToList();
 
                 order.a_picking.Add(pckorder);
                 order.a_delivery_order.Add(deliveryorder);

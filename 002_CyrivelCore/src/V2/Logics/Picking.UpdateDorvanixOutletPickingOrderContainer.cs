@@ -756,9 +756,9 @@ namespace Cyrivel.Core.V2.Logics
                                     if (result != null && result.Count > 0)
                                     {
                                         #region activate from staging
-                                        // Despite its name, this list holds serials located in a
-                                        // different warehouse from the request.
-                                        var fromthisWh = result.Where(x => x.a_bin.a_zone.WarehouseId != requestBody.WarehouseId).ToList();
+                                        // This list holds serials located in a different
+                                        // warehouse from the request.
+                                        var fromOtherWarehouse = result.Where(x => x.a_bin.a_zone.WarehouseId != requestBody.WarehouseId).ToList();
                                         // These are serials already in this warehouse whose state
                                         // is missing and in transit, or not plain received stock,
                                         // or active but not received.
@@ -768,25 +768,25 @@ namespace Cyrivel.Core.V2.Logics
                                                                             (x.IsActive && !x.IsReceived && !x.IsTransferTransit))
                                                                             )).ToList();
 
-                                        if (fromthisWh.Count > 0)
+                                        if (fromOtherWarehouse.Count > 0)
                                         {
                                             // For items from another warehouse in plain received,
                                             // missing, or picked and not issued state, an
                                             // issue-out from the origin is recorded and then an
                                             // in-outbound entry.
-                                            var render = fromthisWh.Where(x => x.IsReceived && !x.IsPicked && !x.IsSold && !x.IsIssued && !x.IsMissing && !x.IsTransferTransit ||
+                                            var issueOutSerials = fromOtherWarehouse.Where(x => x.IsReceived && !x.IsPicked && !x.IsSold && !x.IsIssued && !x.IsMissing && !x.IsTransferTransit ||
                                                                            x.IsMissing && !x.IsTransferTransit || x.IsPicked && !x.IsTransferTransit && !x.IsIssued);
 
                                             // Other-warehouse items in transit or in irregular
                                             // states get only the in-outbound entry, with no
                                             // issue-out from the origin.
-                                            var permanent = fromthisWh.Where(x => x.IsMissing && x.IsTransferTransit ||
+                                            var inOutboundOnlySerials = fromOtherWarehouse.Where(x => x.IsMissing && x.IsTransferTransit ||
                                                                                   !(!x.IsTransferTransit && !x.IsIssued && x.IsReceived && !x.IsSold) ||
                                                                                   (x.IsActive && !x.IsReceived && !x.IsTransferTransit));
 
-                                            if (render.Count() > 0)
+                                            if (issueOutSerials.Count() > 0)
                                             {
-                                                transactions.AddRange(render.Select(y => new TransactionModel()
+                                                transactions.AddRange(issueOutSerials.Select(y => new TransactionModel()
                                                 {
                                                     ItemSerialId = y.ItemSerialId,
                                                     ItemMasterId = y.ItemMasterId.Value,
@@ -804,7 +804,7 @@ namespace Cyrivel.Core.V2.Logics
                                                     Remark = mainorder.RefNo
                                                 }));
 
-                                                transactions.AddRange(render.Select(y => new TransactionModel()
+                                                transactions.AddRange(issueOutSerials.Select(y => new TransactionModel()
                                                 {
                                                     ItemSerialId = y.ItemSerialId,
                                                     ItemMasterId = y.ItemMasterId.Value,
@@ -823,9 +823,9 @@ namespace Cyrivel.Core.V2.Logics
                                                 }));
                                             }
 
-                                            if (permanent.Count() > 0)
+                                            if (inOutboundOnlySerials.Count() > 0)
                                             {
-                                                transactions.AddRange(permanent.Select(y => new TransactionModel()
+                                                transactions.AddRange(inOutboundOnlySerials.Select(y => new TransactionModel()
                                                 {
                                                     ItemSerialId = y.ItemSerialId,
                                                     ItemMasterId = y.ItemMasterId.Value,

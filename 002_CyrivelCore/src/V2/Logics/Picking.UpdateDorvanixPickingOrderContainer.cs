@@ -135,7 +135,7 @@ namespace Cyrivel.Core.V2.Logics
 
                 var warehouse = StandardHelper.GetWarehouse(requestBody.WarehouseId, connection);
 
-                var unfrag = new List<a_picking_serial>();
+                var candidateSerials = new List<a_picking_serial>();
 
                 var sql = @"
                                         SELECT *
@@ -150,10 +150,10 @@ namespace Cyrivel.Core.V2.Logics
 
                 // Only active serials are joined in this first load. Every later decision about
                 // what is unpicked or moved works from active rows only.
-                var pding = await connection.QueryAsync<a_picking, a_picking_detail, a_picking_serial, a_picking>(sql,
+                var pickingRows = await connection.QueryAsync<a_picking, a_picking_detail, a_picking_serial, a_picking>(sql,
                 (header, detail, serial) =>
                 {
-                    var oopsie = header;
+                    var row = header;
 
                     detail.a_picking = header;
 
@@ -165,7 +165,7 @@ namespace Cyrivel.Core.V2.Logics
 
                     header.a_picking_detail.Add(detail);
 
-                    return oopsie;
+                    return row;
                 },
                 new
                 {
@@ -174,7 +174,7 @@ namespace Cyrivel.Core.V2.Logics
                 },
                 splitOn: "PickingDetailId, PickingSerialId").ConfigureAwait(false);
 
-                var pckgs = pding.ToList();
+                var pckgs = pickingRows.ToList();
 
                 if (pckgs != null)
                 {
@@ -221,12 +221,12 @@ namespace Cyrivel.Core.V2.Logics
                     var od = await connection.QueryAsync<a_order, a_order_detail, a_order>(sql,
                         (header, detail) =>
                         {
-                            var oopsie = header;
+                            var row = header;
 
                             detail.a_order = header;
                             header.a_order_detail.Add(detail);
 
-                            return oopsie;
+                            return row;
                         },
                         new
                         {
@@ -258,12 +258,12 @@ namespace Cyrivel.Core.V2.Logics
                             sql,
                             (header, detail) =>
                             {
-                                var oopsie = header;
+                                var row = header;
 
                                 detail.a_delivery_order = header;
                                 header.a_delivery_order_detail.Add(detail);
 
-                                return oopsie;
+                                return row;
                             },
                             new
                             {
@@ -326,7 +326,7 @@ namespace Cyrivel.Core.V2.Logics
                         // In carton mode the candidates come from every loaded picking, but only
                         // those whose Container equals the scanned carton. Without a container,
                         // all serials of the main picking are candidates.
-                        unfrag = pckorders.SelectMany(x => x.a_picking_detail)
+                        candidateSerials = pckorders.SelectMany(x => x.a_picking_detail)
                             .SelectMany(x => x.a_picking_serial)
                             .Where(x => x.Container == requestBody.ContainerId)
                             .ToList();
@@ -335,14 +335,14 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         // This throws when the requested OrderId was not among the loaded
                         // pickings, because FirstOrDefault returns null and is then dereferenced.
-                        unfrag = pckorders.FirstOrDefault(x => x.PickingId == requestBody.OrderId).a_picking_detail.SelectMany(x => x.a_picking_serial).ToList();
+                        candidateSerials = pckorders.FirstOrDefault(x => x.PickingId == requestBody.OrderId).a_picking_detail.SelectMany(x => x.a_picking_serial).ToList();
                     }
                     #endregion
 
-                    if (unfrag.Count > 0)
+                    if (candidateSerials.Count > 0)
                     {
                         //remove duplication
-                        unpickedSerials = unfrag.Where(x => x.IsActive && !requestBody.Serials.Where(a => !a.IsNew).Any(y => y.ItemSerialId == (ulong)x.ItemSerialId)).ToList();
+                        unpickedSerials = candidateSerials.Where(x => x.IsActive && !requestBody.Serials.Where(a => !a.IsNew).Any(y => y.ItemSerialId == (ulong)x.ItemSerialId)).ToList();
 
                         #region Deactivate Same Carton Unscanned Serials
 
@@ -1299,7 +1299,7 @@ namespace Cyrivel.Core.V2.Logics
                     var reloaded = await connection.QueryAsync<a_picking, a_picking_detail, a_picking_serial, a_picking>(sql,
                     (header, detail, serial) =>
                     {
-                        var oopsie = header;
+                        var row = header;
 
                         detail.a_picking = header;
 
@@ -1311,7 +1311,7 @@ namespace Cyrivel.Core.V2.Logics
 
                         header.a_picking_detail.Add(detail);
 
-                        return oopsie;
+                        return row;
                     },
                     new
                     {
@@ -1363,12 +1363,12 @@ namespace Cyrivel.Core.V2.Logics
                         var od = await connection.QueryAsync<a_order, a_order_detail, a_order>(sql,
                             (header, detail) =>
                             {
-                                var oopsie = header;
+                                var row = header;
 
                                 detail.a_order = header;
                                 header.a_order_detail.Add(detail);
 
-                                return oopsie;
+                                return row;
                             },
                             new
                             {
@@ -1399,12 +1399,12 @@ namespace Cyrivel.Core.V2.Logics
                                 sql,
                                 (header, detail) =>
                                 {
-                                    var oopsie = header;
+                                    var row = header;
 
                                     detail.a_delivery_order = header;
                                     header.a_delivery_order_detail.Add(detail);
 
-                                    return oopsie;
+                                    return row;
                                 },
                                 new
                                 {
