@@ -44,9 +44,9 @@ namespace Cyrivel.Core.V2.Logics
             {
                 // The EF context only supplies the connection. Dapper and Dapper Plus both use
                 // this same connection, so every statement below shares the transaction.
-                using (var dtl = new CyrivelDataEntities().Database.Connection)
+                using (var connection = new CyrivelDataEntities().Database.Connection)
                 {
-                    using (var context = new DapperPlusContext(dtl))
+                    using (var context = new DapperPlusContext(connection))
                     {
                         context.Entity<a_adjustment_serial>()
                             .Identity(serial => serial.AdjustmentSerialId);
@@ -136,7 +136,7 @@ namespace Cyrivel.Core.V2.Logics
                         // The type row supplies both the type id and the number of approval
                         // levels. A missing row stops the request with a message rather than an
                         // exception.
-                        var adjType = await dtl.QueryFirstOrDefaultAsync<a_adjustment_type>(sqlAdi).ConfigureAwait(false);
+                        var adjType = await connection.QueryFirstOrDefaultAsync<a_adjustment_type>(sqlAdi).ConfigureAwait(false);
                         if (adjType == null)
                         {
                             resp.Success = false;
@@ -163,7 +163,7 @@ namespace Cyrivel.Core.V2.Logics
                         // blocked only while its order is active and not cancelled, approved or
                         // rejected, and its own line is not completed, approved or rejected. Any
                         // match rejects the whole request, not just the matching serials.
-                        var hasPendingOrderAdi = await dtl.QueryAsync<ulong>(itemActiveAdi, new
+                        var hasPendingOrderAdi = await connection.QueryAsync<ulong>(itemActiveAdi, new
                         {
                             SerialIds = requestBody.SerialIdDetails
                         }).ConfigureAwait(false);
@@ -214,7 +214,7 @@ namespace Cyrivel.Core.V2.Logics
                         // The serials are flagged as in transit before the order is inserted. Both
                         // steps share the scope, so if the bulk insert throws, these flags roll
                         // back too.
-                        await dtl.ExecuteAsync(updSql, new
+                        await connection.ExecuteAsync(updSql, new
                         {
                             UpdatedDate = DateTime.Now,
                             SerialIds = requestBody.SerialIdDetails
@@ -232,7 +232,7 @@ namespace Cyrivel.Core.V2.Logics
                         var needSendEmailSql = "SELECT * FROM a_notification WHERE IsActive AND Name = @Type AND CompanyId = @CompId";
                         // Email is sent only when an active notification named "Adjustment
                         // Request" exists for this company.
-                        var needEmail = await dtl.QueryFirstOrDefaultAsync<a_notification>(needSendEmailSql, new
+                        var needEmail = await connection.QueryFirstOrDefaultAsync<a_notification>(needSendEmailSql, new
                         {
                             Type = type,
                             CompId = compId
@@ -242,7 +242,7 @@ namespace Cyrivel.Core.V2.Logics
                         var sqlGetID = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
                         // The order is read back by its identity on the same connection inside the open
                         // transaction, so the uncommitted row is visible here.
-                        var db = await dtl.QueryFirstOrDefaultAsync<a_adjustment>(sqlGetID, new
+                        var db = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlGetID, new
                         {
                             adjOrder.AdjustmentId
                         }).ConfigureAwait(false);
@@ -290,10 +290,10 @@ namespace Cyrivel.Core.V2.Logics
             Action sendEmail = null;
             using (var scope = new TransactionScope(TransactionScopeOption.Required, options, TransactionScopeAsyncFlowOption.Enabled))
             {
-                using (var dtl = new CyrivelDataEntities().Database.Connection)
+                using (var connection = new CyrivelDataEntities().Database.Connection)
                 {
 
-                    using (var context = new DapperPlusContext(dtl))
+                    using (var context = new DapperPlusContext(connection))
                     {
                         context.Entity<a_adjustment_serial>()
                                                             .Identity(serial => serial.AdjustmentSerialId);
@@ -379,7 +379,7 @@ namespace Cyrivel.Core.V2.Logics
                         // check if adjust in partial reason is configured
                         var sqlAdj = "SELECT * FROM a_adjustment_type WHERE Code = 'ADJI IHP'";
                         // Without the partial type row, no order can be raised.
-                        var adjType = await dtl.QueryFirstOrDefaultAsync<a_adjustment_type>(sqlAdj).ConfigureAwait(false);
+                        var adjType = await connection.QueryFirstOrDefaultAsync<a_adjustment_type>(sqlAdj).ConfigureAwait(false);
                         if (adjType == null)
                         {
                             resp.Success = false;
@@ -404,7 +404,7 @@ namespace Cyrivel.Core.V2.Logics
                         ";
                         // The same blocking rule as the full adjustment applies: any serial on a
                         // still-open line of an open order rejects the whole request.
-                        var hasPendingOrder = await dtl.QueryAsync<ulong>(itemActive, new
+                        var hasPendingOrder = await connection.QueryAsync<ulong>(itemActive, new
                         {
                             SerialIds = requestBody.SerialIdDetails
                         }).ConfigureAwait(false);
@@ -452,7 +452,7 @@ namespace Cyrivel.Core.V2.Logics
                         var updSql = "UPDATE a_item_serial SET IsDisposalTransit= true, IsWriteOffTransit= true, UpdatedDate = @UpdatedDate WHERE ItemSerialId IN @SerialIds";
                         // The in-transit flags are set before the insert, inside the same scope,
                         // so they commit or roll back together with the order.
-                        await dtl.ExecuteAsync(updSql, new
+                        await connection.ExecuteAsync(updSql, new
                         {
                             UpdatedDate = DateTime.Now,
                             SerialIds = requestBody.SerialIdDetails
@@ -466,7 +466,7 @@ namespace Cyrivel.Core.V2.Logics
                         /** send email **/
                         const string type = "Adjustment Request";
                         var needSendEmailSql = "SELECT * FROM a_notification WHERE IsActive AND Name = @Type AND CompanyId = @CompId";
-                        var needEmail = await dtl.QueryFirstOrDefaultAsync<a_notification>(needSendEmailSql, new
+                        var needEmail = await connection.QueryFirstOrDefaultAsync<a_notification>(needSendEmailSql, new
                         {
                             Type = type,
                             CompId = compId
@@ -476,7 +476,7 @@ namespace Cyrivel.Core.V2.Logics
                         var sqlGetID = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
                         // The order is read back by its identity inside the transaction to get the
                         // AdjustmentId for the email.
-                        var db = await dtl.QueryFirstOrDefaultAsync<a_adjustment>(sqlGetID, new
+                        var db = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlGetID, new
                         {
                             adjOrder.AdjustmentId
                         }).ConfigureAwait(false);

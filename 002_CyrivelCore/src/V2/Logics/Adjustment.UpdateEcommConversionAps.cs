@@ -23,7 +23,7 @@ namespace Cyrivel.Core.V2.Logics
         /// </summary>
         public static async Task<JsonResponse> UpdateEcommConversionAps(JsonDetailPosting requestBody, int userId)
         {
-            var amjv = 1;
+            var qtyToAdjust = 1;
             var resp = new JsonResponse();
             var option = new TransactionOptions
             {
@@ -254,7 +254,7 @@ namespace Cyrivel.Core.V2.Logics
                                     ItemSerialId = (long)serial.ItemSerialId,
                                     OriginalQty = sku.ItemUomId,
                                     NewQty = itemBaseUom,
-                                    QtyToAdjust = amjv,
+                                    QtyToAdjust = qtyToAdjust,
                                     Batch = serial.Batch,
                                     IsActive = true,
                                     CreatedBy = userId,

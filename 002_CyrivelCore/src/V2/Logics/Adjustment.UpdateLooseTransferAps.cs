@@ -236,11 +236,11 @@ namespace Cyrivel.Core.V2.Logics
 
                 // The serial id is converted to long to fit the ItemSerialId field of the
                 // adjustment line.
-                var todZero = (long)virtualCarton.ItemSerialId;
+                var virtualCartonSerialId = (long)virtualCarton.ItemSerialId;
 
                 var adjSerial = new a_adjustment_serial
                 {
-                    ItemSerialId = todZero,
+                    ItemSerialId = virtualCartonSerialId,
                     OriginalQty = virtualCarton.BaseQty,
                     NewQty = virtualCarton.BaseQty - requestBody.NewQty,
                     QtyToAdjust = requestBody.NewQty,
