@@ -242,12 +242,10 @@ namespace Cyrivel.Core.V2.Logics
                         var sqlGetID = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
                         // The order is read back by its identity on the same connection inside the open
                         // transaction, so the uncommitted row is visible here.
-                        var db = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlGetID, new
+                        var selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlGetID, new
                         {
                             adjOrder.AdjustmentId
                         }).ConfigureAwait(false);
-
-                        var selectedAdj = db;
                         if (needEmail != null)
                         {
                             // Send email to related user
@@ -476,12 +474,10 @@ namespace Cyrivel.Core.V2.Logics
                         var sqlGetID = "SELECT * FROM a_adjustment WHERE AdjustmentId = @AdjustmentId";
                         // The order is read back by its identity inside the transaction to get the
                         // AdjustmentId for the email.
-                        var db = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlGetID, new
+                        var selectedAdj = await connection.QueryFirstOrDefaultAsync<a_adjustment>(sqlGetID, new
                         {
                             adjOrder.AdjustmentId
                         }).ConfigureAwait(false);
-
-                        var selectedAdj = db;
                         if (needEmail != null)
                         {
                             // Send email to related user

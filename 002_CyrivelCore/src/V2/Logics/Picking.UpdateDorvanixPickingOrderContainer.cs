@@ -835,8 +835,7 @@ namespace Cyrivel.Core.V2.Logics
 
                     // Discrepancies are logged from the request flags, not from what was saved, so
                     // serials that were skipped above are still logged.
-                    var skuCount = requestBody.Serials;
-                    var acceptInvalidSkuByOrder = skuCount.Where(serial => serial.IsAcceptInvalid).ToList();
+                    var acceptInvalidSkuByOrder = requestBody.Serials.Where(serial => serial.IsAcceptInvalid).ToList();
                     if (acceptInvalidSkuByOrder != null && acceptInvalidSkuByOrder.Count > 0)
                     {
                         LogHelper.LogDiscrepancy(acceptInvalidSkuByOrder,
