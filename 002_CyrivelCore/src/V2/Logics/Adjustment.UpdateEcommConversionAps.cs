@@ -306,7 +306,7 @@ namespace Cyrivel.Core.V2.Logics
                             summaryTranQuery,
                             new {
                                 Warehouse = requestBody.WarehouseId,
-                                Type = 70,
+                                Type = (int)JsonDataClass.TransactionType.UomConversion,
                                 ItemSerialId = selectedSerialIdList,
                                 AdjustmentId = adjOrder.AdjustmentId,
                             }

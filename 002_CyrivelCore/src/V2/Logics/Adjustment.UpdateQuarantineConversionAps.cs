@@ -274,7 +274,7 @@ namespace Cyrivel.Core.V2.Logics
                         // adjusted quantity, and WarehouseId and TransactionType come from
                         // parameters.
                         var serialTranDetailList = await connection.QueryAsync<TransactionModel>(adjTranDetailQry,
-                            new { Warehouse = requestBody.WarehouseId, Type = 71, ItemSerialId = selectedEcommVirtualSerial.ItemSerialId, AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
+                            new { Warehouse = requestBody.WarehouseId, Type = (int)JsonDataClass.TransactionType.QuarantineConversion, ItemSerialId = selectedEcommVirtualSerial.ItemSerialId, AdjustmentId = adjOrder.AdjustmentId }).ConfigureAwait(false);
 
                         //step 4 adjust out serial qty
 

@@ -448,7 +448,7 @@ namespace Cyrivel.Core.V2.Logics
                         var serialTranDetailList = await connection.QueryAsync<TransactionModel>(serialTranDetailListQry, new
                         {
                             Warehouse = requestBody.WarehouseId,
-                            Type = 2,
+                            Type = (int)JsonDataClass.TransactionType.Picking,
                             SerialId = selectedSerialIdList,
                         }).ConfigureAwait(false);
 
@@ -798,7 +798,7 @@ namespace Cyrivel.Core.V2.Logics
                             var issuedTODetailList = await connection.QueryAsync<TransactionModel>(issuedTODetailListQry, new
                             {
                                 Warehouse = requestBody.WarehouseId,
-                                Type = 12,
+                                Type = (int)JsonDataClass.TransactionType.Issuance,
                                 DeliveryRefNo = deliveryOrder.DeliveryRefNo
                             }).ConfigureAwait(false);
 

@@ -319,7 +319,7 @@ namespace Cyrivel.Core.V2.Logics
 	                                                        ON pserial.ItemSerialId = iserial.ItemSerialId
                                                         WHERE iserial.ItemSerialId IN @SerialId AND pserial.IsActive AND iserial.IsActive
                         ";
-                        IEnumerable<TransactionModel> serialTranDetailList = await db.QueryAsync<TransactionModel>(sqlGetSerialTran, new { Warehouse = requestBody.WarehouseId, Type = 2, SerialId = selectedSerialList }).ConfigureAwait(false);
+                        IEnumerable<TransactionModel> serialTranDetailList = await db.QueryAsync<TransactionModel>(sqlGetSerialTran, new { Warehouse = requestBody.WarehouseId, Type = (int)JsonDataClass.TransactionType.Picking, SerialId = selectedSerialList }).ConfigureAwait(false);
 
                         // Update Picking Detail
                         string sqlUpdatePickingDetail = @"

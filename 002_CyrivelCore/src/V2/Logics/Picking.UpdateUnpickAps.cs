@@ -98,7 +98,7 @@ namespace Cyrivel.Core.V2.Logics
                         var serialTranDetailList = await connection.QueryAsync<TransactionModel>(serialQuery, new
                         {
                             Warehouse = requestBody.WarehouseId,
-                            Type = 42,
+                            Type = (int)JsonDataClass.TransactionType.Unpick,
                             SerialId = requestBody.Details.Select(x => x.ItemSerialId)
                         }).ConfigureAwait(false);
 
