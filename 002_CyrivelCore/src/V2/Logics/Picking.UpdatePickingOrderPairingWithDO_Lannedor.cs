@@ -157,8 +157,8 @@ namespace Cyrivel.Core.V2.Logics
 
                         var pckorder = pck.GroupBy(x => x.PickingId).Select(g =>
                         {
-                            var db = g.First();
-                            db.a_picking_detail = g.Select(p => p.a_picking_detail.Single()).GroupBy(a => a.PickingDetailId).Select(v =>
+                            var mergedPicking = g.First();
+                            mergedPicking.a_picking_detail = g.Select(p => p.a_picking_detail.Single()).GroupBy(a => a.PickingDetailId).Select(v =>
                             {
                                 var a = v.First();
                                 // Details with no serial rows keep their empty list, so Single()
@@ -168,7 +168,7 @@ namespace Cyrivel.Core.V2.Logics
                                 return a;
                             }).ToList();
 
-                            return db;
+                            return mergedPicking;
                         }).FirstOrDefault();
 
                         // Scanned serials are attached to the picking detail named by their
@@ -247,7 +247,7 @@ namespace Cyrivel.Core.V2.Logics
                         // The query runs after the picking details were merged, so PickedQty read
                         // here already includes this scan. Only order details that have a picking
                         // detail come back, because of the inner join.
-                        var pck1 = conn.Query<a_order, a_order_detail, a_picking_detail, a_order>(q1, (header, detail, pickingdtl) =>
+                        var orderRows = conn.Query<a_order, a_order_detail, a_picking_detail, a_order>(q1, (header, detail, pickingdtl) =>
                         {
                             header.a_order_detail = header.a_order_detail ?? new List<a_order_detail>();
                             detail.a_picking_detail.Add(pickingdtl);
@@ -259,27 +259,27 @@ namespace Cyrivel.Core.V2.Logics
                         },
                          null, true, "OrderDetailId, PickingDetailId");
 
-                        var pckheader = pck1.GroupBy(x => x.OrderId).Select(g =>
+                        var order = orderRows.GroupBy(x => x.OrderId).Select(g =>
                         {
-                            var db = g.First();
-                            db.a_order_detail = g.Select(p => p.a_order_detail.Single()).GroupBy(a => a.OrderDetailId).Select(v =>
+                            var mergedOrder = g.First();
+                            mergedOrder.a_order_detail = g.Select(p => p.a_order_detail.Single()).GroupBy(a => a.OrderDetailId).Select(v =>
                             {
                                 var a = v.First();
                                 a.a_picking_detail = v.Select(i => i.a_picking_detail.Single()).ToList();
                                 return a;
                             }).ToList();
 
-                            return db;
+                            return mergedOrder;
                         }).FirstOrDefault();
-                        // pckheader is null when the order has no details with picking details. In
+                        // order is null when it has no details with picking details. In
                         // that case no delivery order is created and the reservation order is not
                         // updated.
-                        if (pckheader != null)
+                        if (order != null)
                         {
-                            var pck_header = new a_delivery_order()
+                            var deliveryOrder = new a_delivery_order()
                             {
                                 DeliveryRefNo = "DO " + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(),
-                                IsTransfer = pckheader.IsTransfer,
+                                IsTransfer = order.IsTransfer,
                                 IsActive = true,
                                 IsIssued = true,
                                 IsReceived = false,
@@ -291,13 +291,13 @@ namespace Cyrivel.Core.V2.Logics
                                 CreatedDate = DateTime.Now,
                                 IssuedBy = userId,
                                 IssuedDate = DateTime.Now,
-                                OrderId = pckheader.OrderId,
+                                OrderId = order.OrderId,
                             };
                             pickingList.ItemSerialList.GroupBy(x => x.DetailId).ToList().ForEach
                             (
                                 detail =>
                                 {
-                                    pck_header.a_delivery_order_detail.Add(
+                                    deliveryOrder.a_delivery_order_detail.Add(
                                         new a_delivery_order_detail()
                                         {
                                             ItemMasterId = pckorder.a_picking_detail.FirstOrDefault(x => x.PickingDetailId == detail.Key).a_order_detail.ItemMasterId,
@@ -312,7 +312,7 @@ namespace Cyrivel.Core.V2.Logics
                                     );
                                 });
 
-                            pckheader.a_order_detail.Where(x => x.IsActive).ToList().ForEach(detail =>
+                            order.a_order_detail.Where(x => x.IsActive).ToList().ForEach(detail =>
                             {
                                 // Order-level picked quantity is the total across all active
                                 // picking details of that order line. For example, picking details
@@ -325,24 +325,24 @@ namespace Cyrivel.Core.V2.Logics
 
                             // The same completion rule as the picking order, applied to the active
                             // order details.
-                            pckheader.IsPicked = pckheader.a_order_detail.Where(s => s.IsActive).All(x => x.Qty - x.PickedQty <= 0);
-                            if (pckheader.IsPicked)
+                            order.IsPicked = order.a_order_detail.Where(s => s.IsActive).All(x => x.Qty - x.PickedQty <= 0);
+                            if (order.IsPicked)
                             {
-                                pckheader.IssuedBy = userId;
-                                pckheader.IssuedDate = DateTime.Now;
-                                pckheader.IssuedDOBy = userId;
-                                pckheader.IssuedDODate = DateTime.Now;
-                                pckheader.PickedBy = userId;
-                                pckheader.PickedDate = DateTime.Now;
+                                order.IssuedBy = userId;
+                                order.IssuedDate = DateTime.Now;
+                                order.IssuedDOBy = userId;
+                                order.IssuedDODate = DateTime.Now;
+                                order.PickedBy = userId;
+                                order.PickedDate = DateTime.Now;
 
-                                logDescription.Add("Reservation order [" + pckheader.RefNo + "] picking completed by " + userName + "!");
+                                logDescription.Add("Reservation order [" + order.RefNo + "] picking completed by " + userName + "!");
                             }
 
-                            conn.BulkUpdate(pckheader).AlsoBulkUpdate(x => x.a_order_detail);
+                            conn.BulkUpdate(order).AlsoBulkUpdate(x => x.a_order_detail);
 
                             // Header, then details, then serials. This order relies on the
                             // AfterAction handlers to carry the generated keys down each level.
-                            context.BulkInsert(pck_header).ThenBulkInsert(x => x.a_delivery_order_detail).ThenBulkInsert(i => i.a_delivery_order_serial);
+                            context.BulkInsert(deliveryOrder).ThenBulkInsert(x => x.a_delivery_order_detail).ThenBulkInsert(i => i.a_delivery_order_serial);
                         }
 
                         // The transactions, summaries and log lines must all be gathered before
