@@ -71,7 +71,7 @@ namespace Cyrivel.Core.V2.Helpers
                             // master and the inventory flag. Otherwise each item starts a new
                             // header.
                             string TransactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                            var success = dapper_item_tran.FirstOrDefault(s =>
+                            var existingHeader = dapper_item_tran.FirstOrDefault(s =>
                                 s.TransactionId == TransactionId &&
                                 s.TranType == item.TransactionType.ToString() &&
                                 s.ItemMasterId == item.ItemMasterId &&
@@ -81,12 +81,12 @@ namespace Cyrivel.Core.V2.Helpers
                             // A matching header already exists, so this item adds only quantity
                             // and a detail line. The header keeps its warehouse, zone, bin, remark
                             // and date from the first item of the group.
-                            if (success != null)
+                            if (existingHeader != null)
                             {
                                 // For example, two merged items of Qty 1 and Qty 3 give TotalQty
                                 // 4. This counts even when the detail is later left out because
                                 // its serial id is not positive.
-                                success.TotalQty += item.Qty;
+                                existingHeader.TotalQty += item.Qty;
 
                                 var add = new a_item_tran_detail()
                                 {
@@ -164,13 +164,13 @@ namespace Cyrivel.Core.V2.Helpers
                                     }
                                 }
 
-                                success.a_item_tran_detail.Add(add);
+                                existingHeader.a_item_tran_detail.Add(add);
                             }
                             else
                             {
                                 // ItemMasterId.Value throws when the item master is null. The
                                 // catch block then logs the error and nothing is saved.
-                                var err = new a_item_tran()
+                                var newHeader = new a_item_tran()
                                 {
                                     TransactionId = TransactionId,
                                     TranType = item.TransactionType.ToString(),
@@ -255,8 +255,8 @@ namespace Cyrivel.Core.V2.Helpers
 
                                 // The new header is added to the list, so later items in this loop
                                 // can merge into it.
-                                err.a_item_tran_detail.Add(add);
-                                dapper_item_tran.Add(err);
+                                newHeader.a_item_tran_detail.Add(add);
+                                dapper_item_tran.Add(newHeader);
                             }
                         }
 

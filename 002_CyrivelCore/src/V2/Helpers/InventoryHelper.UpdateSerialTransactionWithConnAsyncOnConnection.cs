@@ -28,11 +28,11 @@ namespace Cyrivel.Core.V2.Helpers
             };
             // The mapping is registered on a context bound to this connection, so it applies only
             // to this call's inserts.
-            DapperPlusContext cc = new DapperPlusContext(connection);
+            DapperPlusContext context = new DapperPlusContext(connection);
             // Copies the header identity into each detail after the header row is inserted or
             // merged. The chained detail insert depends on this, so the headers must be inserted
             // first or every detail is left without its ItemTranId.
-            cc.Entity<a_item_tran>().Table("a_item_tran").Identity(x => x.ItemTranId).AfterAction((ActionType, x) =>
+            context.Entity<a_item_tran>().Table("a_item_tran").Identity(x => x.ItemTranId).AfterAction((ActionType, x) =>
             {
                 if (ActionType == DapperPlusActionKind.Insert || ActionType == DapperPlusActionKind.Merge)
                 {
@@ -180,7 +180,7 @@ namespace Cyrivel.Core.V2.Helpers
                 // Headers go in first so the AfterAction above can stamp their keys onto the
                 // details. Details whose ItemSerialId is zero or less are not inserted, but their
                 // Qty still counts in the header TotalQty.
-                cc.BulkInsert(dapper_item_tran)
+                context.BulkInsert(dapper_item_tran)
                     .AlsoBulkInsert(s => s.a_item_tran_detail.Where(x => x.ItemSerialId > 0));
             });
             

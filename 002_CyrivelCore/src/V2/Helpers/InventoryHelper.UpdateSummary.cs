@@ -67,7 +67,7 @@ namespace Cyrivel.Core.V2.Helpers
                 List<a_item_master_summary> item_master_summaries = new List<a_item_master_summary>();
 
                 // One connection is shared by all queries and bulk merges in the loop.
-                using (var dtl = new CyrivelDataEntities().Database.Connection)
+                using (var connection = new CyrivelDataEntities().Database.Connection)
                 {
                     foreach (SummaryModel summary in summaries)
                     {
@@ -88,7 +88,7 @@ namespace Cyrivel.Core.V2.Helpers
                         
                         // splitOn names the first log column, so the fields before it map to the
                         // summary and the rest map to the log.
-                        List<a_warehouse_summary> list = dtl.Query(query, add, new { ItemMasterId = summary.ItemMasterId, WarehouseId = summary.Bin.a_zone.WarehouseId }, splitOn: "WarehouseSummaryLogId").ToList();
+                        List<a_warehouse_summary> list = connection.Query(query, add, new { ItemMasterId = summary.ItemMasterId, WarehouseId = summary.Bin.a_zone.WarehouseId }, splitOn: "WarehouseSummaryLogId").ToList();
                         
                         string query1 = "select * from a_zone_summary a inner join a_zone_summary_log b on a.ZoneSummaryId = b.ZoneSummaryId where a.ItemMasterId = @ItemMasterId and a.ZoneId = @ZoneId and a.IsActive";
 
@@ -99,7 +99,7 @@ namespace Cyrivel.Core.V2.Helpers
                             return z;
                         });
 
-                        List<a_zone_summary> list1 = dtl.Query(query1, add1, new { ItemMasterId = summary.ItemMasterId, ZoneId = summary.Bin.ZoneId }, splitOn: "ZoneSummaryLogId").ToList();
+                        List<a_zone_summary> list1 = connection.Query(query1, add1, new { ItemMasterId = summary.ItemMasterId, ZoneId = summary.Bin.ZoneId }, splitOn: "ZoneSummaryLogId").ToList();
 
                         string query2 = "select * from a_bin_summary a inner join a_bin_summary_log b on a.BinSummaryId = b.BinSummaryId where a.ItemMasterId = @ItemMasterId and a.BinId = @BinId and a.IsActive";
 
@@ -110,7 +110,7 @@ namespace Cyrivel.Core.V2.Helpers
                             return z;
                         });
 
-                        var list2 = dtl.Query(query2, add2, new { ItemMasterId = summary.ItemMasterId, BinId = summary.Bin.BinId }, splitOn: "BinSummaryLogId").ToList();
+                        var list2 = connection.Query(query2, add2, new { ItemMasterId = summary.ItemMasterId, BinId = summary.Bin.BinId }, splitOn: "BinSummaryLogId").ToList();
 
                         string query3 = "select * from a_item_master_summary a inner join a_item_master_summary_log b on a.ItemMasterSummaryId = b.ItemMasterSummaryId where a.ItemMasterId = @ItemMasterId and a.CompanyId = @CompId and a.IsActive";
 
@@ -121,7 +121,7 @@ namespace Cyrivel.Core.V2.Helpers
                             return z;
                         });
 
-                        var list3 = dtl.Query(query3, add3, new { ItemMasterId = summary.ItemMasterId, CompId = compId }, splitOn: "ItemMasterSummaryLogId").ToList();
+                        var list3 = connection.Query(query3, add3, new { ItemMasterId = summary.ItemMasterId, CompId = compId }, splitOn: "ItemMasterSummaryLogId").ToList();
 
 
                         #region warehouse
@@ -131,7 +131,7 @@ namespace Cyrivel.Core.V2.Helpers
                         // single bin quantity is used at all four levels.
                         string sql = "select sum(Qty) from a_item_serial where ItemMasterId = @ItemMasterId ";
                         sql += "and BinId = @BinId and IsActive and IsReceived and not IsIssued and not IsDisposed and not IsWriteOff and not IsSold and not IsPallet";
-                        int qty = dtl.ExecuteScalar<int>(sql, new { ItemMasterId = summary.ItemMasterId, BinId = summary.Bin.BinId });
+                        int qty = connection.ExecuteScalar<int>(sql, new { ItemMasterId = summary.ItemMasterId, BinId = summary.Bin.BinId });
 
                         #region pick from db
 
@@ -181,7 +181,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                         // Only base units are fetched. With none, new summaries fall back to
                         // ItemUomId 1.
-                        var uoms = dtl.Query<a_item_uom>("select * from a_item_uom where ItemMasterId = @ItemMasterId && IsBase && IsActive", new { ItemMasterId = summary.ItemMasterId }, buffered: true).ToList();
+                        var uoms = connection.Query<a_item_uom>("select * from a_item_uom where ItemMasterId = @ItemMasterId && IsBase && IsActive", new { ItemMasterId = summary.ItemMasterId }, buffered: true).ToList();
 
                         #endregion
 
@@ -398,10 +398,10 @@ namespace Cyrivel.Core.V2.Helpers
                         // the loop would make later entries start from stale rows. Parents are
                         // merged before their logs so the AfterAction above has identities to
                         // copy.
-                        dtl.BulkMerge(warehouse_summaries).AlsoBulkMerge(s => s.a_warehouse_summary_log);
-                        dtl.BulkMerge(zone_summaries).AlsoBulkMerge(s => s.a_zone_summary_log);
-                        dtl.BulkMerge(bin_summaries).AlsoBulkMerge(s => s.a_bin_summary_log);
-                        dtl.BulkMerge(item_master_summaries).AlsoBulkMerge(s => s.a_item_master_summary_log);
+                        connection.BulkMerge(warehouse_summaries).AlsoBulkMerge(s => s.a_warehouse_summary_log);
+                        connection.BulkMerge(zone_summaries).AlsoBulkMerge(s => s.a_zone_summary_log);
+                        connection.BulkMerge(bin_summaries).AlsoBulkMerge(s => s.a_bin_summary_log);
+                        connection.BulkMerge(item_master_summaries).AlsoBulkMerge(s => s.a_item_master_summary_log);
 
                         // Clearing keeps earlier entries from being merged again on the next pass.
                         warehouse_summaries.Clear();

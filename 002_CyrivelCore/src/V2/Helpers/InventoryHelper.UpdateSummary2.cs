@@ -101,14 +101,14 @@ namespace Cyrivel.Core.V2.Helpers
                             // This groups the input by item and zone, so each zone summary is
                             // processed once per item. The first entry's Bin represents the group
                             // and supplies the ZoneId used for lookups.
-                            var _summaries = summaries.GroupBy(x => new { x.ItemMasterId, x.Bin.ZoneId }).Select(f => new SummaryModel { ItemMasterId = f.FirstOrDefault().ItemMasterId, Bin = f.FirstOrDefault().Bin }).ToList();
+                            var zone_groups = summaries.GroupBy(x => new { x.ItemMasterId, x.Bin.ZoneId }).Select(f => new SummaryModel { ItemMasterId = f.FirstOrDefault().ItemMasterId, Bin = f.FirstOrDefault().Bin }).ToList();
                             // This groups the input by item and warehouse. The Bin of the first
                             // entry is kept only to reach the WarehouseId through a_zone, so every
                             // entry's Bin and its a_zone must be loaded.
-                            var sbm = summaries.GroupBy(x => new { x.ItemMasterId, x.Bin.a_zone.WarehouseId }).Select(f => new SummaryModel { ItemMasterId = f.FirstOrDefault().ItemMasterId, Bin = f.FirstOrDefault().Bin }).ToList();
+                            var warehouse_groups = summaries.GroupBy(x => new { x.ItemMasterId, x.Bin.a_zone.WarehouseId }).Select(f => new SummaryModel { ItemMasterId = f.FirstOrDefault().ItemMasterId, Bin = f.FirstOrDefault().Bin }).ToList();
                             // Company-level summaries are keyed by item alone, because the company
                             // is the single compId passed to this method.
-                            var sym = summaries.GroupBy(x => new { x.ItemMasterId }).Select(f => new SummaryModel { ItemMasterId = f.FirstOrDefault().ItemMasterId }).ToList();
+                            var item_groups = summaries.GroupBy(x => new { x.ItemMasterId }).Select(f => new SummaryModel { ItemMasterId = f.FirstOrDefault().ItemMasterId }).ToList();
                             // Only active base units are loaded. They supply ItemUomId for
                             // summaries created below.
                             var itemMasteruoms = cn.Query<a_item_uom>($"select * from a_item_uom where ItemMasterId in @ItemMasterIds && IsBase && IsActive", new { ItemMasterIds = summaries.Select(x => x.ItemMasterId) }).ToList();
@@ -213,7 +213,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 , (summary, summary_log) => { summary.a_item_master_summary_log = new List<a_item_master_summary_log>(); summary.a_item_master_summary_log.Add(summary_log); return summary; }
                                 , new { ItemMasterIds = summaries.Select(x => x.ItemMasterId), CompId = compId }, splitOn: "ItemMasterSummaryLogId").ToList();
 
-                            foreach (var model in sbm)
+                            foreach (var model in warehouse_groups)
                             {
                                 a_warehouse_summary warehouse_summary = summaries_warehouse.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.WarehouseId == model.Bin.a_zone.WarehouseId);
                                 var item_serial_qty = item_serials_wsh.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.WarehouseId == model.Bin.a_zone.WarehouseId);
@@ -280,7 +280,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 }
                             }
 
-                            foreach (var model in _summaries)
+                            foreach (var model in zone_groups)
                             {
                                 var zone_summary = summaries_zon.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.ZoneId == model.Bin.ZoneId);
                                 var item_serial_qty = item_serials_zon.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.ZoneId == model.Bin.ZoneId);
@@ -379,7 +379,7 @@ namespace Cyrivel.Core.V2.Helpers
                             // The company summary is matched on compId. Only summaries for compId
                             // are loaded, so a summary that belongs to another company is never
                             // touched.
-                            foreach (var model in sym)
+                            foreach (var model in item_groups)
                             {
                                 var item_master_summary = summaries_item.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.CompanyId == compId);
                                 var item_serial_qty = item_serials.FirstOrDefault(x => x.ItemMasterId == model.ItemMasterId && x.CompanyId == compId);

@@ -20,7 +20,7 @@ namespace Cyrivel.Core.V2.Helpers
             {
                 return;
             }
-            using (var planner = new DapperPlusContext(connection))
+            using (var context = new DapperPlusContext(connection))
             {
                 // One date is taken for the whole run, so all log rows written in this call share
                 // the same Date even across midnight.
@@ -29,7 +29,7 @@ namespace Cyrivel.Core.V2.Helpers
                 // onto its log rows. The BulkMerge calls at the end rely on this, because they
                 // merge the parent summaries first and the logs afterwards. New summaries get
                 // their id only from the insert or merge.
-                planner.Entity<a_warehouse_summary>()
+                context.Entity<a_warehouse_summary>()
                     .Table("a_warehouse_summary")
                     .Identity(x => x.WarehouseSummaryId)
                     .Ignore(x => x.a_warehouse_summary_log)
@@ -43,7 +43,7 @@ namespace Cyrivel.Core.V2.Helpers
                             });
                         }
                     });
-                planner.Entity<a_zone_summary>()
+                context.Entity<a_zone_summary>()
                     .Table("a_zone_summary")
                     .Identity(x => x.ZoneSummaryId)
                     .Ignore(x => x.a_zone_summary_log)
@@ -57,7 +57,7 @@ namespace Cyrivel.Core.V2.Helpers
                             });
                         }
                     });
-                planner.Entity<a_bin_summary>()
+                context.Entity<a_bin_summary>()
                     .Table("a_bin_summary")
                     .Identity(x => x.BinSummaryId)
                     .Ignore(x => x.a_bin_summary_log)
@@ -71,7 +71,7 @@ namespace Cyrivel.Core.V2.Helpers
                             });
                         }
                     });
-                planner.Entity<a_item_master_summary>()
+                context.Entity<a_item_master_summary>()
                     .Table("a_item_master_summary")
                     .Identity(x => x.ItemMasterSummaryId)
                     .Ignore(x => x.a_item_master_summary_log)
@@ -453,19 +453,19 @@ namespace Cyrivel.Core.V2.Helpers
                 // logs so the AfterAction id copy is in place when the logs are written.
                 if (wh_summary_toupsert.Count > 0)
                 {
-                    planner.BulkMerge(wh_summary_toupsert).AlsoBulkMerge(s => s.a_warehouse_summary_log);
+                    context.BulkMerge(wh_summary_toupsert).AlsoBulkMerge(s => s.a_warehouse_summary_log);
                 }
                 if (zone_summary_toupsert.Count > 0)
                 {
-                    planner.BulkMerge(zone_summary_toupsert).AlsoBulkMerge(s => s.a_zone_summary_log);
+                    context.BulkMerge(zone_summary_toupsert).AlsoBulkMerge(s => s.a_zone_summary_log);
                 }
                 if (bin_summary_toupsert.Count > 0)
                 {
-                    planner.BulkMerge(bin_summary_toupsert).AlsoBulkMerge(s => s.a_bin_summary_log);
+                    context.BulkMerge(bin_summary_toupsert).AlsoBulkMerge(s => s.a_bin_summary_log);
                 }
                 if (im_summary_toupsert.Count > 0)
                 {
-                    planner.BulkMerge(im_summary_toupsert).AlsoBulkMerge(s => s.a_item_master_summary_log);
+                    context.BulkMerge(im_summary_toupsert).AlsoBulkMerge(s => s.a_item_master_summary_log);
                 }
             }
         }

@@ -144,7 +144,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                     // This loads the active base unit for each item. New summaries use its
                     // ItemUomId, or 1 when an item has no active base unit.
-                    var furomList = connection.Query<a_item_uom>("select * from a_item_uom where ItemMasterId in @ItemMasterIds && IsBase && IsActive", new
+                    var baseUomList = connection.Query<a_item_uom>("select * from a_item_uom where ItemMasterId in @ItemMasterIds && IsBase && IsActive", new
                     {
                         ItemMasterIds = summaries.Select(x => x.ItemMasterId)
                     }).ToList();
@@ -324,7 +324,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     WarehouseId = locId,
                                     ItemMasterId = model.ItemMasterId.Value,
-                                    ItemUomId = furomList.Any(s => s.ItemMasterId == model.ItemMasterId.Value) ? furomList.FirstOrDefault(s => s.ItemMasterId == model.ItemMasterId.Value).ItemUomId : 1,
+                                    ItemUomId = baseUomList.Any(s => s.ItemMasterId == model.ItemMasterId.Value) ? baseUomList.FirstOrDefault(s => s.ItemMasterId == model.ItemMasterId.Value).ItemUomId : 1,
                                     Count = item.TotalQty,
                                     IsActive = true,
                                     CreatedDate = DateTime.Now,
@@ -359,15 +359,15 @@ namespace Cyrivel.Core.V2.Helpers
                                         // source. For example, a last log dated on an earlier day
                                         // with Count 12, and 15 on hand now, gives a new row with
                                         // BFFromDate set to that day, BFCount 12 and Count 15.
-                                        var _lastsrlog = summary.a_warehouse_summary_log.Any() ? 
+                                        var lastSummaryLog = summary.a_warehouse_summary_log.Any() ? 
                                         summary.a_warehouse_summary_log.OrderByDescending(s => s.WarehouseSummaryLogId).FirstOrDefault() : null;
 
                                         summary_log = new a_warehouse_summary_log
                                         {
                                             Date = cur_date,
                                             Count = item == null ? 0 : item.TotalQty,
-                                            BFFromDate = _lastsrlog?.Date,
-                                            BFCount = _lastsrlog != null ? _lastsrlog.Count : 0,
+                                            BFFromDate = lastSummaryLog?.Date,
+                                            BFCount = lastSummaryLog != null ? lastSummaryLog.Count : 0,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };
@@ -402,7 +402,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     ZoneId = model.Bin.ZoneId,
                                     ItemMasterId = model.ItemMasterId.Value,
-                                    ItemUomId = furomList.Any(s => s.ItemMasterId == model.ItemMasterId.Value) ? furomList.FirstOrDefault(s => s.ItemMasterId == model.ItemMasterId.Value).ItemUomId : 1,
+                                    ItemUomId = baseUomList.Any(s => s.ItemMasterId == model.ItemMasterId.Value) ? baseUomList.FirstOrDefault(s => s.ItemMasterId == model.ItemMasterId.Value).ItemUomId : 1,
                                     Count = item.TotalQty,
                                     IsActive = true,
                                     CreatedDate = DateTime.Now
@@ -425,15 +425,15 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     if (item.TotalQty > 0)
                                     {
-                                        var _lastsrlog = summary.a_zone_summary_log.Any() ?
+                                        var lastSummaryLog = summary.a_zone_summary_log.Any() ?
                                         summary.a_zone_summary_log.OrderByDescending(s => s.ZoneSummaryLogId).FirstOrDefault() : null;
 
                                         summary_log = new a_zone_summary_log
                                         {
                                             Date = cur_date,
                                             Count = item == null ? 0 : item.TotalQty,
-                                            BFFromDate = _lastsrlog?.Date,
-                                            BFCount = _lastsrlog != null ? _lastsrlog.Count : 0,
+                                            BFFromDate = lastSummaryLog?.Date,
+                                            BFCount = lastSummaryLog != null ? lastSummaryLog.Count : 0,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };
@@ -467,7 +467,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     BinId = model.Bin.BinId,
                                     ItemMasterId = model.ItemMasterId.Value,
-                                    ItemUomId = furomList.Any(s => s.ItemMasterId == model.ItemMasterId.Value) ? furomList.FirstOrDefault(s => s.ItemMasterId == model.ItemMasterId.Value).ItemUomId : 1,
+                                    ItemUomId = baseUomList.Any(s => s.ItemMasterId == model.ItemMasterId.Value) ? baseUomList.FirstOrDefault(s => s.ItemMasterId == model.ItemMasterId.Value).ItemUomId : 1,
                                     Count = item.TotalQty,
                                     IsActive = true,
                                     CreatedDate = DateTime.Now
@@ -491,15 +491,15 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     if (item.TotalQty > 0)
                                     {
-                                        var _lastsrlog = summary.a_bin_summary_log.Any() ? 
+                                        var lastSummaryLog = summary.a_bin_summary_log.Any() ? 
                                         summary.a_bin_summary_log.OrderByDescending(s => s.BinSummaryLogId).FirstOrDefault() : null;
 
                                         summary_log = new a_bin_summary_log
                                         {
                                             Date = cur_date,
                                             Count = item == null ? 0 : item.TotalQty,
-                                            BFFromDate = _lastsrlog?.Date,
-                                            BFCount = _lastsrlog != null ? _lastsrlog.Count : 0,
+                                            BFFromDate = lastSummaryLog?.Date,
+                                            BFCount = lastSummaryLog != null ? lastSummaryLog.Count : 0,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };
@@ -535,7 +535,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     CompanyId = compId,
                                     ItemMasterId = model.ItemMasterId.Value,
-                                    ItemUomId = furomList.Any(s => s.ItemMasterId == model.ItemMasterId.Value) ? furomList.FirstOrDefault(s => s.ItemMasterId == model.ItemMasterId.Value).ItemUomId : 1,
+                                    ItemUomId = baseUomList.Any(s => s.ItemMasterId == model.ItemMasterId.Value) ? baseUomList.FirstOrDefault(s => s.ItemMasterId == model.ItemMasterId.Value).ItemUomId : 1,
                                     Count = item.TotalQty,
                                     IsActive = true,
                                     CreatedDate = DateTime.Now
@@ -558,7 +558,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 {
                                     if (item.TotalQty > 0)
                                     {
-                                        var _lastsrlog =
+                                        var lastSummaryLog =
                                         summary.a_item_master_summary_log.Any() ?
                                         summary.a_item_master_summary_log.OrderByDescending(s => s.ItemMasterSummaryId).FirstOrDefault() : null;
 
@@ -566,8 +566,8 @@ namespace Cyrivel.Core.V2.Helpers
                                         {
                                             Date = cur_date,
                                             Count = item.TotalQty,
-                                            BFFromDate = _lastsrlog?.Date,
-                                            BFCount = _lastsrlog != null ? _lastsrlog.Count : 0,
+                                            BFFromDate = lastSummaryLog?.Date,
+                                            BFCount = lastSummaryLog != null ? lastSummaryLog.Count : 0,
                                             IsActive = true,
                                             CreatedDate = DateTime.Now
                                         };

@@ -99,7 +99,7 @@ namespace Cyrivel.Core.V2.Helpers
                 // and they are used when a new summary row is created.
                 var uoms = connection.Query<a_item_uom>("select * from a_item_uom where ItemMasterId in @ItemMasterIds && IsBase && IsActive", new { ItemMasterIds = summaries.Select(x => x.ItemMasterId) }).ToList();
 
-                string sku = "";
+                string sql = "";
                 #region Bin summary
 
                 // This loop runs over one entry per item and bin pair, so a repeated pair is
@@ -110,7 +110,7 @@ namespace Cyrivel.Core.V2.Helpers
                     // issued, disposed, written off, sold or pallets. The same filter is repeated
                     // at every level, so the four totals agree only while these conditions stay
                     // identical.
-                    sku = "SELECT ItemMasterId AS ItemMasterId, SUM(Qty) AS TotalQty, BinId AS BinId \r\n" +
+                    sql = "SELECT ItemMasterId AS ItemMasterId, SUM(Qty) AS TotalQty, BinId AS BinId \r\n" +
                                 "                                FROM a_item_serial\r\n" +
                                 "                                WHERE ItemMasterId = @ItemMasterId \r\n" +
                                 "                                    AND BinId = @BinId \r\n" +
@@ -123,11 +123,11 @@ namespace Cyrivel.Core.V2.Helpers
                                 "                                    AND !IsPallet\r\n" +
                                 "                                GROUP BY ItemMasterId, BinId;";
                     // A null result means no qualifying serials exist in this bin.
-                    var bins_data = connection.QueryFirstOrDefault<InventorySummaryModel>(sku, new { ItemMasterId = summary.ItemMasterId, BinId = summary.Bin.BinId });
+                    var bins_data = connection.QueryFirstOrDefault<InventorySummaryModel>(sql, new { ItemMasterId = summary.ItemMasterId, BinId = summary.Bin.BinId });
                     // Only the newest log row of each summary is joined. The summary's log list
                     // therefore holds at most one entry, its latest log. A summary with no log row
                     // at all does not match the inner join and is treated as absent.
-                    sku = "WITH LatestSummaryLog AS (\r\n" +
+                    sql = "WITH LatestSummaryLog AS (\r\n" +
                                 "                                    SELECT BinSummaryId, MAX(BinSummaryLogId) AS LatestLogId\r\n" +
                                 "                                    FROM a_bin_summary_log\r\n" +
                                 "                                    GROUP BY BinSummaryId\r\n" +
@@ -139,7 +139,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 "                                WHERE a.ItemMasterId = @ItemMasterId AND a.BinId = @BinId AND a.IsActive;";
                     // Dapper splits each row at BinSummaryLogId into the summary and its latest
                     // log. The list is rebuilt for every row, and only the first row is kept.
-                    a_bin_summary b_summary = connection.Query<a_bin_summary, a_bin_summary_log, a_bin_summary>(sku,
+                    a_bin_summary b_summary = connection.Query<a_bin_summary, a_bin_summary_log, a_bin_summary>(sql,
                     (o, summary_log) =>
                     {
                         o.a_bin_summary_log = new List<a_bin_summary_log>();
@@ -206,7 +206,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                 foreach (var summary in zones)
                 {
-                    sku = "SELECT a.ItemMasterId AS ItemMasterId, SUM(a.Qty) AS TotalQty, b.ZoneId AS ZoneId \r\n" +
+                    sql = "SELECT a.ItemMasterId AS ItemMasterId, SUM(a.Qty) AS TotalQty, b.ZoneId AS ZoneId \r\n" +
                                 "                                FROM a_item_serial a\r\n" +
                                 "                                INNER JOIN a_bin b ON a.BinId = b.BinId\r\n" +
                                 "                                WHERE a.ItemMasterId = @ItemMasterId \r\n" +
@@ -221,8 +221,8 @@ namespace Cyrivel.Core.V2.Helpers
                                 "                                GROUP BY a.ItemMasterId, b.ZoneId;";
                     // The zone comes from the group's first bin. Any bin in the group has the same
                     // ZoneId.
-                    var zones_data = connection.QueryFirstOrDefault<InventorySummaryModel>(sku, new { ItemMasterId = summary.ItemMasterId, ZoneId = summary.Bin.ZoneId });
-                    sku = "WITH LatestSummaryLog AS (\r\n" +
+                    var zones_data = connection.QueryFirstOrDefault<InventorySummaryModel>(sql, new { ItemMasterId = summary.ItemMasterId, ZoneId = summary.Bin.ZoneId });
+                    sql = "WITH LatestSummaryLog AS (\r\n" +
                                 "                                    SELECT ZoneSummaryId, MAX(ZoneSummaryLogId) AS LatestLogId\r\n" +
                                 "                                    FROM a_zone_summary_log\r\n" +
                                 "                                    GROUP BY ZoneSummaryId\r\n" +
@@ -234,7 +234,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 "                                WHERE a.ItemMasterId = @ItemMasterId AND a.ZoneId = @ZoneId AND a.IsActive;";
                     // This is the same latest-log-only load as for bins, split at
                     // ZoneSummaryLogId.
-                    var z_summary = connection.Query<a_zone_summary, a_zone_summary_log, a_zone_summary>(sku,
+                    var z_summary = connection.Query<a_zone_summary, a_zone_summary_log, a_zone_summary>(sql,
                     (y, summary_log) =>
                     {
                         y.a_zone_summary_log = new List<a_zone_summary_log>();
@@ -291,7 +291,7 @@ namespace Cyrivel.Core.V2.Helpers
 
                 foreach (var summary in warehouses)
                 {
-                    sku = "SELECT a.ItemMasterId AS ItemMasterId, SUM(a.Qty) AS TotalQty, c.WarehouseId AS WarehouseId\r\n" +
+                    sql = "SELECT a.ItemMasterId AS ItemMasterId, SUM(a.Qty) AS TotalQty, c.WarehouseId AS WarehouseId\r\n" +
                                 "                                FROM a_item_serial a\r\n" +
                                 "                                INNER JOIN a_bin b ON a.BinId = b.BinId\r\n" +
                                 "                                INNER JOIN a_zone c ON b.ZoneId = c.ZoneId\r\n" +
@@ -307,9 +307,9 @@ namespace Cyrivel.Core.V2.Helpers
                                 "                                GROUP BY a.ItemMasterId, c.WarehouseId;";
                     // Serials are joined through bin to zone, so a bin whose zone is missing adds
                     // nothing to any warehouse total.
-                    var warehouses_data = connection.QueryFirstOrDefault<InventorySummaryModel>(sku, new { ItemMasterId = summary.ItemMasterId, WarehouseId = summary.Bin.a_zone.WarehouseId });
+                    var warehouses_data = connection.QueryFirstOrDefault<InventorySummaryModel>(sql, new { ItemMasterId = summary.ItemMasterId, WarehouseId = summary.Bin.a_zone.WarehouseId });
 
-                    sku = "WITH LatestSummaryLog AS (\r\n" +
+                    sql = "WITH LatestSummaryLog AS (\r\n" +
                                 "                                    SELECT WarehouseSummaryId, MAX(WarehouseSummaryLogId) AS LatestLogId\r\n" +
                                 "                                    FROM a_warehouse_summary_log\r\n" +
                                 "                                    GROUP BY WarehouseSummaryId\r\n" +
@@ -319,7 +319,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 "                                INNER JOIN LatestSummaryLog l ON a.WarehouseSummaryId = l.WarehouseSummaryId\r\n" +
                                 "                                INNER JOIN a_warehouse_summary_log b ON b.WarehouseSummaryLogId = l.LatestLogId\r\n" +
                                 "                                WHERE a.ItemMasterId = @ItemMasterId AND a.WarehouseId = @WarehouseId AND a.IsActive;";
-                    var w_summary = connection.Query<a_warehouse_summary, a_warehouse_summary_log, a_warehouse_summary>(sku,
+                    var w_summary = connection.Query<a_warehouse_summary, a_warehouse_summary_log, a_warehouse_summary>(sql,
                     (ea, summary_log) =>
                     {
                         ea.a_warehouse_summary_log = new List<a_warehouse_summary_log>();
@@ -377,7 +377,7 @@ namespace Cyrivel.Core.V2.Helpers
                 {
                     // The company id is only echoed back as a column. The serial rows are matched
                     // by item alone.
-                    sku = "SELECT ItemMasterId, SUM(Qty) AS TotalQty, @compId AS CompanyId \r\n" +
+                    sql = "SELECT ItemMasterId, SUM(Qty) AS TotalQty, @compId AS CompanyId \r\n" +
                                 "                                FROM a_item_serial \r\n" +
                                 "                                WHERE ItemMasterId = @ItemMasterId \r\n" +
                                 "                                    AND IsActive \r\n" +
@@ -388,9 +388,9 @@ namespace Cyrivel.Core.V2.Helpers
                                 "                                    AND !IsSold\r\n" +
                                 "                                    AND !IsPallet\r\n" +
                                 "                                GROUP BY ItemMasterId";
-                    var items_data = connection.QueryFirstOrDefault<InventorySummaryModel>(sku, new { ItemMasterId = summary.ItemMasterId, compId = compId });
+                    var items_data = connection.QueryFirstOrDefault<InventorySummaryModel>(sql, new { ItemMasterId = summary.ItemMasterId, compId = compId });
 
-                    sku = "WITH LatestSummaryLog AS (\r\n" +
+                    sql = "WITH LatestSummaryLog AS (\r\n" +
                                 "                                    SELECT ItemMasterSummaryId, MAX(ItemMasterSummaryLogId) AS LatestLogId\r\n" +
                                 "                                    FROM a_item_master_summary_log\r\n" +
                                 "                                    GROUP BY ItemMasterSummaryId\r\n" +
@@ -402,7 +402,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 "                                WHERE a.ItemMasterId = @ItemMasterId AND a.IsActive;";
                     // Only ItemMasterId and IsActive select the row. If several active rows match,
                     // the first one returned is used.
-                    var i_summary = connection.Query<a_item_master_summary, a_item_master_summary_log, a_item_master_summary>(sku,
+                    var i_summary = connection.Query<a_item_master_summary, a_item_master_summary_log, a_item_master_summary>(sql,
                     (or, summary_log) =>
                     {
                         or.a_item_master_summary_log = new List<a_item_master_summary_log>();

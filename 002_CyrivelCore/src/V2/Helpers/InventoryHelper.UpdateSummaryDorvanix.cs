@@ -30,7 +30,7 @@ namespace Cyrivel.Core.V2.Helpers
             try
             {
                 using (var con = new CyrivelDataEntities().Database.Connection)
-                using (var bcp = new DapperPlusContext(con))
+                using (var context = new DapperPlusContext(con))
                 {
                     // Captured once so every log entry written in this run uses the same date,
                     // even if the run crosses midnight.
@@ -40,7 +40,7 @@ namespace Cyrivel.Core.V2.Helpers
                     // After each insert or merge, the generated identity is copied onto the child
                     // log rows so ThenBulkMerge writes them with the right parent id. The log
                     // collection is ignored on the parent table because it is written separately.
-                    bcp.Entity<a_warehouse_summary>()
+                    context.Entity<a_warehouse_summary>()
                         .Table("a_warehouse_summary")
                         .Identity(x => x.WarehouseSummaryId)
                         .Ignore(x => x.a_warehouse_summary_log)
@@ -49,7 +49,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 x.a_warehouse_summary_log.ToList().ForEach(s => s.WarehouseSummaryId = x.WarehouseSummaryId);
                         });
 
-                    bcp.Entity<a_zone_summary>()
+                    context.Entity<a_zone_summary>()
                         .Table("a_zone_summary")
                         .Identity(x => x.ZoneSummaryId)
                         .Ignore(x => x.a_zone_summary_log)
@@ -58,7 +58,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 x.a_zone_summary_log.ToList().ForEach(s => s.ZoneSummaryId = x.ZoneSummaryId);
                         });
 
-                    bcp.Entity<a_bin_summary>()
+                    context.Entity<a_bin_summary>()
                         .Table("a_bin_summary")
                         .Identity(x => x.BinSummaryId)
                         .Ignore(x => x.a_bin_summary_log)
@@ -201,13 +201,13 @@ namespace Cyrivel.Core.V2.Helpers
                         if (n % 3000 == 0)
                         {
                             int batch = n / 3000;
-                            using (var sbm = con.BeginTransaction())
+                            using (var transaction = con.BeginTransaction())
                             {
                                 try
                                 {
-                                    bcp.BulkMerge(binSummaries)
+                                    context.BulkMerge(binSummaries)
                                         .ThenBulkMerge(x => x.a_bin_summary_log);
-                                    sbm.Commit();
+                                    transaction.Commit();
                                     _log.Log("Bulk Merge Bin Summary", new List<string> { string.Format("Bin summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, batch * 3000) });
                                     // The list is reset only after a successful commit, so later
                                     // batches do not resend rows already saved.
@@ -218,7 +218,7 @@ namespace Cyrivel.Core.V2.Helpers
                                     // A failed batch is rolled back and the method returns at
                                     // once; earlier committed batches stay saved and later levels
                                     // are not processed.
-                                    sbm.Rollback();
+                                    transaction.Rollback();
                                     _log.Log("Bulk Merge Bin Summary", new List<string> { string.Format("Bin summary bulk merge failed at batch {0}. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, batch * 3000) });
                                     ret.success = false;
                                     ret.message = LogHelper.GetExceptionMessage(ex);
@@ -232,12 +232,12 @@ namespace Cyrivel.Core.V2.Helpers
                     if (binSummaries.Count > 0)
                     {
                         int batch = (n / 3000) + 1;
-                        using (var db2 = con.BeginTransaction())
+                        using (var transaction = con.BeginTransaction())
                         {
                             try
                             {
-                                bcp.BulkMerge(binSummaries).ThenBulkMerge(x => x.a_bin_summary_log);
-                                db2.Commit();
+                                context.BulkMerge(binSummaries).ThenBulkMerge(x => x.a_bin_summary_log);
+                                transaction.Commit();
                                 _log.Log("Bulk Merge Bin Summary", new List<string> {
                                     string.Format("Bin summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, ((batch - 1) * 3000) + binSummaries.Count),
                                     "All bin summary committed successfully.",
@@ -246,7 +246,7 @@ namespace Cyrivel.Core.V2.Helpers
                             }
                             catch (Exception ex)
                             {
-                                db2.Rollback();
+                                transaction.Rollback();
                                 _log.Log("Bulk Merge Bin Summary", new List<string> { string.Format("Bin summary bulk merge failed at batch {0}. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, ((batch - 1) * 3000) + binSummaries.Count) });
                                 ret.success = false;
                                 ret.message = LogHelper.GetExceptionMessage(ex);
@@ -342,19 +342,19 @@ namespace Cyrivel.Core.V2.Helpers
                         if (n % 3000 == 0)
                         {
                             int batch = n / 3000;
-                            using (var sbm = con.BeginTransaction())
+                            using (var transaction = con.BeginTransaction())
                             {
                                 try
                                 {
-                                    bcp.BulkMerge(zoneSummaries)
+                                    context.BulkMerge(zoneSummaries)
                                         .ThenBulkMerge(x => x.a_zone_summary_log);
-                                    sbm.Commit();
+                                    transaction.Commit();
                                     _log.Log("Bulk Merge Zone Summary", new List<string> { string.Format("Zone summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, batch * 3000) });
                                     zoneSummaries = new List<a_zone_summary>();
                                 }
                                 catch (Exception ex)
                                 {
-                                    sbm.Rollback();
+                                    transaction.Rollback();
                                     _log.Log("Bulk Merge Zone Summary", new List<string> { string.Format("Zone summary bulk merge failed at batch {0}. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, batch * 3000) });
                                     ret.success = false;
                                     ret.message = LogHelper.GetExceptionMessage(ex);
@@ -366,12 +366,12 @@ namespace Cyrivel.Core.V2.Helpers
                     if (zoneSummaries.Count > 0)
                     {
                         int batch = (n / 3000) + 1;
-                        using (var db2 = con.BeginTransaction())
+                        using (var transaction = con.BeginTransaction())
                         {
                             try
                             {
-                                bcp.BulkMerge(zoneSummaries).ThenBulkMerge(x => x.a_zone_summary_log);
-                                db2.Commit();
+                                context.BulkMerge(zoneSummaries).ThenBulkMerge(x => x.a_zone_summary_log);
+                                transaction.Commit();
                                 _log.Log("Bulk Merge Zone Summary", new List<string> {
                                     string.Format("Zone summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, ((batch - 1) * 3000) + zoneSummaries.Count),
                                     "All zone summary committed successfully.",
@@ -380,7 +380,7 @@ namespace Cyrivel.Core.V2.Helpers
                             }
                             catch (Exception ex)
                             {
-                                db2.Rollback();
+                                transaction.Rollback();
                                 _log.Log("Bulk Merge Zone Summary", new List<string> { string.Format("Zone summary bulk merge failed at batch {0}. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, ((batch - 1) * 3000) + zoneSummaries.Count) });
                                 ret.success = false;
                                 ret.message = LogHelper.GetExceptionMessage(ex);
@@ -478,19 +478,19 @@ namespace Cyrivel.Core.V2.Helpers
                         if (n % 3000 == 0)
                         {
                             int batch = n / 3000;
-                            using (var sbm = con.BeginTransaction())
+                            using (var transaction = con.BeginTransaction())
                             {
                                 try
                                 {
-                                    bcp.BulkMerge(whSummaries)
+                                    context.BulkMerge(whSummaries)
                                         .ThenBulkMerge(x => x.a_warehouse_summary_log);
-                                    sbm.Commit();
+                                    transaction.Commit();
                                     _log.Log("Bulk Merge Warehouse Summary", new List<string> { string.Format("Warehouse summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, batch * 3000) });
                                     whSummaries = new List<a_warehouse_summary>();
                                 }
                                 catch (Exception ex)
                                 {
-                                    sbm.Rollback();
+                                    transaction.Rollback();
                                     _log.Log("Bulk Merge Warehouse Summary", new List<string> { string.Format("Warehouse summary bulk merge failed at batch {0}. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, batch * 3000) });
                                     ret.success = false;
                                     ret.message = LogHelper.GetExceptionMessage(ex);
@@ -502,12 +502,12 @@ namespace Cyrivel.Core.V2.Helpers
                     if (whSummaries.Count > 0)
                     {
                         int batch = (n / 3000) + 1;
-                        using (var db2 = con.BeginTransaction())
+                        using (var transaction = con.BeginTransaction())
                         {
                             try
                             {
-                                bcp.BulkMerge(whSummaries).ThenBulkMerge(x => x.a_warehouse_summary_log);
-                                db2.Commit();
+                                context.BulkMerge(whSummaries).ThenBulkMerge(x => x.a_warehouse_summary_log);
+                                transaction.Commit();
                                 _log.Log("Bulk Merge Warehouse Summary", new List<string> {
                                     string.Format("Warehouse summary batch {0} committed. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, ((batch - 1) * 3000) + whSummaries.Count),
                                     "All warehouse summary committed successfully.",
@@ -516,7 +516,7 @@ namespace Cyrivel.Core.V2.Helpers
                             }
                             catch (Exception ex)
                             {
-                                db2.Rollback();
+                                transaction.Rollback();
                                 _log.Log("Bulk Merge Warehouse Summary", new List<string> { string.Format("Warehouse summary bulk merge failed at batch {0}. ({1} - {2})", batch, ((batch - 1) * 3000) + 1, ((batch - 1) * 3000) + whSummaries.Count) });
                                 ret.success = false;
                                 ret.message = LogHelper.GetExceptionMessage(ex);

@@ -190,32 +190,32 @@ namespace Cyrivel.Core.V2.Helpers
                         // item and warehouse is updated.
                         var ws_row = ws.GroupBy(x => x.WarehouseSummaryId).Select(g =>
                         {
-                            var gg = g.First();
-                            gg.a_warehouse_summary_log = g.Select(p => p.a_warehouse_summary_log.Single()).ToList();
-                            return gg;
+                            var grouped = g.First();
+                            grouped.a_warehouse_summary_log = g.Select(p => p.a_warehouse_summary_log.Single()).ToList();
+                            return grouped;
                         }).FirstOrDefault();
 
                         var zone_row = zone.GroupBy(x => x.ZoneSummaryId).Select(g =>
                         {
-                            var gg = g.First();
-                            gg.a_zone_summary_log = g.Select(p => p.a_zone_summary_log.Single())
+                            var grouped = g.First();
+                            grouped.a_zone_summary_log = g.Select(p => p.a_zone_summary_log.Single())
                                 .ToList();
-                            return gg;
+                            return grouped;
                         }).FirstOrDefault();
 
                         var bin_row = bin.GroupBy(x => x.BinSummaryId).Select(g =>
                         {
-                            var gg = g.First();
-                            gg.a_bin_summary_log = g.Select(p => p.a_bin_summary_log.Single()).ToList();
-                            return gg;
+                            var grouped = g.First();
+                            grouped.a_bin_summary_log = g.Select(p => p.a_bin_summary_log.Single()).ToList();
+                            return grouped;
                         }).FirstOrDefault();
 
                         var item_row = item.GroupBy(x => x.ItemMasterSummaryId).Select(g =>
                         {
-                            var gg = g.First();
-                            gg.a_item_master_summary_log = g.Select(p => p.a_item_master_summary_log.Single())
+                            var grouped = g.First();
+                            grouped.a_item_master_summary_log = g.Select(p => p.a_item_master_summary_log.Single())
                                 .ToList();
-                            return gg;
+                            return grouped;
                         }).FirstOrDefault();
 
                         // Only the base, active unit is wanted. It becomes the unit of any summary
@@ -454,7 +454,7 @@ namespace Cyrivel.Core.V2.Helpers
                         // Each entry is saved in its own transaction before the next is read. This
                         // lets a later entry for the same item or location find the rows and
                         // today's log written by an earlier one, rather than creating duplicates.
-                        using (var dtr = dbcon.BeginTransaction())
+                        using (var transaction = dbcon.BeginTransaction())
                         {
                             // The pipeline retries the four bulk merges on deadlock. Parent tables
                             // are merged before their logs so that new logs carry the new parent
@@ -473,7 +473,7 @@ namespace Cyrivel.Core.V2.Helpers
                                 context.BulkMerge(dapper_item_summary)
                                     .AlsoBulkMerge(s => s.a_item_master_summary_log);
                             });
-                            dtr.Commit();
+                            transaction.Commit();
                         }
 
                         // The lists are emptied after each commit so the next entry does not merge
