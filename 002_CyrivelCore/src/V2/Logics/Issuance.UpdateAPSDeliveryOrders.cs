@@ -29,12 +29,12 @@ namespace Cyrivel.Core.V2.Logics
             // Reads and writes share one ambient transaction with a five-minute timeout, so a slow
             // bulk merge can abort and roll back the whole issuance.
             var transOptions = new TransactionOptions { Timeout = TimeSpan.FromMinutes(5), IsolationLevel = IsolationLevel.ReadCommitted };
-            var stocktake = new LogHelper();
-            stocktake.Controller = "Issuance";
-            stocktake.ClientIP = ipAddress;
-            stocktake.Username = userName;
-            stocktake.Action = "UpdateDeliveryOrderBySerials";
-            stocktake.CompId = compId;
+            var log = new LogHelper();
+            log.Controller = "Issuance";
+            log.ClientIP = ipAddress;
+            log.Username = userName;
+            log.Action = "UpdateDeliveryOrderBySerials";
+            log.CompId = compId;
 
             var selectedDeliveryOrderIdList = new List<long>(); // use to call void 
             // Async flow must stay enabled because the method awaits inside the scope. Without it

@@ -19,7 +19,7 @@ namespace Cyrivel.Core.V2.Logics
             TransactionOptions transactionoption = new TransactionOptions();
             transactionoption.Timeout = TimeSpan.FromMinutes(5);
 
-            LogHelper l = new LogHelper
+            LogHelper log = new LogHelper
             {
                 Controller = "Issuance",
                 ClientIP = ipAddress,
@@ -282,7 +282,7 @@ namespace Cyrivel.Core.V2.Logics
                     // Totals are negated, so bin stock goes down. Example: two serials of 5 in one
                     // bin and item give TotalQty -10.
                     InventoryHelper.UpdateBinSummary(summaries, compId);
-                    l.Log(Enum.GetName(typeof(TransactionType), TransactionType.Issuance), messages);
+                    log.Log(Enum.GetName(typeof(TransactionType), TransactionType.Issuance), messages);
 
                     // Headers are saved last, after the completion flags are set in memory.
                     // tr.Complete then commits every write together.

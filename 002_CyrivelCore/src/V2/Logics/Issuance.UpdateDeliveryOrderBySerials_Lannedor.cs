@@ -78,9 +78,9 @@ namespace Cyrivel.Core.V2.Logics
                         return order;
                     }).ToList();
 
-                    List<long> ctrl = new List<long>();
-                    List<long> ctrl2 = new List<long>();
-                    List<long> ctrl3 = new List<long>();
+                    List<long> pickingIds = new List<long>();
+                    List<long> deliveryOrderIds = new List<long>();
+                    List<long> orderIds = new List<long>();
                     List<int> binids = new List<int>();
 
                     foreach (var hdr in headers)
@@ -100,10 +100,10 @@ namespace Cyrivel.Core.V2.Logics
                         hdr.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().ForEach(w => w.a_item_serial.IsIssued = true);
                         // Delivery order, picking and order ids can repeat here; the IN queries
                         // below accept duplicates.
-                        ctrl2.AddRange(hdr.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().SelectMany(v => v.a_delivery_order_serial).ToList()
+                        deliveryOrderIds.AddRange(hdr.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().SelectMany(v => v.a_delivery_order_serial).ToList()
                                                                           .Select(m => m.a_delivery_order_detail.a_delivery_order.DeliveryOrderId).ToList());
-                        ctrl.AddRange(hdr.a_picking_detail.Select(x => x.PickingId).ToList());
-                        ctrl3.Add(hdr.OrderId);
+                        pickingIds.AddRange(hdr.a_picking_detail.Select(x => x.PickingId).ToList());
+                        orderIds.Add(hdr.OrderId);
                         binids.AddRange(hdr.a_picking_detail.SelectMany(x => x.a_picking_serial).ToList().Select(z => z.a_item_serial.BinId).ToList());
                     }
 
@@ -133,20 +133,20 @@ namespace Cyrivel.Core.V2.Logics
                         dtl.a_delivery_order_serial.Add(serial);
                         serial.a_picking_serial = pckserial;
                         return header;
-                    }, new { OrderId = ctrl2 }, null, true, "DeliveryOrderDetailId, DeliveryOrderSerialId, PickingSerialId").ToList();
+                    }, new { OrderId = deliveryOrderIds }, null, true, "DeliveryOrderDetailId, DeliveryOrderSerialId, PickingSerialId").ToList();
 
                     // Same merge as above: one detail per DeliveryOrderDetailId and one serial per
                     // DeliveryOrderSerialId under each delivery.
                     var finalDeliveryOrders = dos.GroupBy(x => x.DeliveryOrderId).Select(v =>
                     {
-                        var dele = v.First();
-                        dele.a_delivery_order_detail = v.Select(x => x.a_delivery_order_detail.Single()).ToList().GroupBy(x => x.DeliveryOrderDetailId).Select(q =>
+                        var deliveryOrder = v.First();
+                        deliveryOrder.a_delivery_order_detail = v.Select(x => x.a_delivery_order_detail.Single()).ToList().GroupBy(x => x.DeliveryOrderDetailId).Select(q =>
                         {
                             var add = q.First();
                             add.a_delivery_order_serial = q.Select(s => s.a_delivery_order_serial.Single()).ToList().GroupBy(w => w.DeliveryOrderSerialId).Select(u => u.First()).ToList();
                             return add;
                         }).ToList();
-                        return dele;
+                        return deliveryOrder;
                     }).ToList();
 
                     // Picking details are read back from the database, so IssuedQty reflects the
@@ -155,7 +155,7 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         header.a_picking_detail = header.a_picking_detail ?? new List<a_picking_detail>();
                         header.a_picking_detail.Add(dtl); return header;
-                    }, new { OrderId = ctrl }, null, true, "PickingDetailId").ToList();
+                    }, new { OrderId = pickingIds }, null, true, "PickingDetailId").ToList();
                     picks = picks.GroupBy(x => x.PickingId).Select(v =>
                     {
                         var add = v.First();
@@ -167,7 +167,7 @@ namespace Cyrivel.Core.V2.Logics
                     {
                         header.a_order_detail = header.a_order_detail ?? new List<a_order_detail>();
                         header.a_order_detail.Add(dtl); return header;
-                    }, new { OrderId = ctrl3 }, null, true, "OrderDetailId").ToList();
+                    }, new { OrderId = orderIds }, null, true, "OrderDetailId").ToList();
                     orders = orders.GroupBy(x => x.OrderId).Select(v =>
                     {
                         var add = v.First();

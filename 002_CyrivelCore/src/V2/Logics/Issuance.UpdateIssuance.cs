@@ -358,8 +358,8 @@ namespace Cyrivel.Core.V2.Logics
 
                             // Millisecond timestamp passed to the transaction builder; two
                             // postings within the same millisecond get the same value.
-                            string countDetail = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                            var itemTranList = InventoryHelper.GetItemTran(countDetail, serialTranDetailList, true, userId,"");
+                            string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                            var itemTranList = InventoryHelper.GetItemTran(transactionId, serialTranDetailList, true, userId,"");
                             if (itemTranList.Any())
                             {
                                 // Inserting the headers first lets the AfterAction hook copy each
