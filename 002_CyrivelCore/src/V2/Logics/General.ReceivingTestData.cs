@@ -106,8 +106,8 @@ namespace Cyrivel.Core.V2.Logics
                                                                 GROUP BY ItemMasterId, ItemUomId ORDER BY RAND() LIMIT @OrderLineNumLimit
                                 ";
 
-                                var rcvDeatisSql = await connection.QueryAsync<JsonSKU>(strDetail, new { ReceivingId = selectedRcv.ReceivingId, OrderLineNumLimit = orderLineNumLimit }).ConfigureAwait(false);
-                                var rcvDetails = rcvDeatisSql.ToList();
+                                var rcvDetailRows = await connection.QueryAsync<JsonSKU>(strDetail, new { ReceivingId = selectedRcv.ReceivingId, OrderLineNumLimit = orderLineNumLimit }).ConfigureAwait(false);
+                                var rcvDetails = rcvDetailRows.ToList();
 
 
                                 List<a_receiving_serial> rcvSerialList = new List<a_receiving_serial>();
@@ -354,7 +354,7 @@ namespace Cyrivel.Core.V2.Logics
                         // Seconds since the Unix epoch keep the ref unique per second and match
                         // the TEST prefix searched above. Two calls within one second give the
                         // same ref.
-                        var rand = new DateTimeOffset(DateTime.Now);
+                        var now = new DateTimeOffset(DateTime.Now);
 
                         // Company 1 and warehouse 1736 are fixed. Receiving later needs a staging
                         // bin in that warehouse.
@@ -363,7 +363,7 @@ namespace Cyrivel.Core.V2.Logics
                             CompanyId = 1,
                             WarehouseId = 1736,
                             DocType = "ASN",
-                            ReceivingRefNo = $"TEST{rand.ToUnixTimeSeconds()}",
+                            ReceivingRefNo = $"TEST{now.ToUnixTimeSeconds()}",
                             IsActive = true,
                             CreatedDate = DateTime.Now,
                             CreatedBy = userId,
