@@ -227,8 +227,7 @@ namespace Cyrivel.Core.V2.Logics
                     new System.Data.Entity.Core.EntityClient.EntityConnectionStringBuilder(constr);
                 constr = efBuilder.ProviderConnectionString;
             }
-            MySqlConnection con = new MySqlConnection(constr);
-            return con;
+            return new MySqlConnection(constr);
         }
     }
 }
