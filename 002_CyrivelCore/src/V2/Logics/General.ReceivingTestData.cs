@@ -225,7 +225,7 @@ namespace Cyrivel.Core.V2.Logics
 
                                     // Builds one stock movement per serial. MAX picks the newest
                                     // receiving row when a serial was received before, and
-                                    // OriginBin is the staging bin just set. Type 0 is passed
+                                    // OriginBin is the staging bin just set. Receiving is passed
                                     // through as the transaction type unchanged.
                                     string strSerial2 = $@"
                                                                     SELECT
@@ -244,7 +244,7 @@ namespace Cyrivel.Core.V2.Logics
                                                                     GROUP BY iserial.ItemSerialId
                                     ";
 
-                                    var listRcv = await connection.QueryAsync<TransactionModel>(strSerial2, new { Warehouse = selectedRcv.WarehouseId, Type = 0, SerialId = rcvSerialList.Select(x => x.ItemSerialId) }).ConfigureAwait(false);
+                                    var listRcv = await connection.QueryAsync<TransactionModel>(strSerial2, new { Warehouse = selectedRcv.WarehouseId, Type = (int)JsonDataClass.TransactionType.Receiving, SerialId = rcvSerialList.Select(x => x.ItemSerialId) }).ConfigureAwait(false);
                                     // The timestamp string down to milliseconds is handed to the
                                     // helper alongside the rows. Two runs inside the same
                                     // millisecond would pass the same value.

@@ -276,12 +276,12 @@ namespace Cyrivel.Core.V2.Logics
 
                                 // This reads back after the bin update, so OriginBin is the
                                 // staging bin. MAX picks one receiving serial id per item serial
-                                // when a serial has several receiving rows. Type 0 is passed as
+                                // when a serial has several receiving rows. Receiving is passed as
                                 // the transaction type.
                                 IEnumerable<TransactionModel> fromSerialList = await connection.QueryAsync<TransactionModel>(serialQ, new
                                 {
                                     Warehouse = selectedRcv.WarehouseId,
-                                    Type = 0,
+                                    Type = (int)JsonDataClass.TransactionType.Receiving,
                                     SerialId = rcvSerialList.Select(x => x.ItemSerialId),
                                 }).ConfigureAwait(false);
 

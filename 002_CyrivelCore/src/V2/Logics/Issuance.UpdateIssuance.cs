@@ -166,7 +166,7 @@ namespace Cyrivel.Core.V2.Logics
 
                             // Builds one outbound stock movement per scanned serial. The quantity
                             // is negated so the serial's full quantity is deducted, with
-                            // transaction type 12 and the warehouse from the request.
+                            // transaction type Issuance and the warehouse from the request.
                             string sqlTranDetail = @"
                                                         SELECT
 	                                                        iserial.ItemSerialId AS ItemSerialId,
@@ -185,7 +185,7 @@ namespace Cyrivel.Core.V2.Logics
                                                         WHERE iserial.ItemSerialId IN @SerialId AND iserial.IsActive AND pserial.IsActive
                         ";
                             IEnumerable<TransactionModel> serialTranDetailList = await connection.QueryAsync<TransactionModel>
-                                (sqlTranDetail, new { Warehouse = requestBody.WarehouseId, Type = 12, SerialId = selectedSerialList }).ConfigureAwait(false);
+                                (sqlTranDetail, new { Warehouse = requestBody.WarehouseId, Type = (int)JsonDataClass.TransactionType.Issuance, SerialId = selectedSerialList }).ConfigureAwait(false);
                             // Delivery order serial ids come from the same scanned entries as the
                             // item serial ids, so both lists describe the same set of serials.
                             var selectedOrderSerialList = requestBody.Details.SelectMany(x => x.OrderSerialList).Where(x => x.IsScan).Select(x => x.OrderSerialId).ToList();

@@ -185,7 +185,7 @@ namespace Cyrivel.Core.V2.Logics
                             , new
                             {
                                 Warehouse = requestBody.WarehouseId,
-                                Type = 12,
+                                Type = (int)TransactionType.Issuance,
                                 SerialId = requestBody.SerialIdDetails,
                                 VehicleId = requestBody.VehicleId,
                             }).ConfigureAwait(false);
