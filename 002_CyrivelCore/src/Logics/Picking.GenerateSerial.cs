@@ -99,11 +99,11 @@ namespace Cyrivel.Core.Logics
                                     // active serial on this picking. Serials of the same item
                                     // under a different unit of measure therefore count toward the
                                     // total compared with this line's quantity.
-                                    List<dg<int, decimal>> groupResult = serialList.GroupBy(x => x.a_item_serial.a_item_master.ItemMasterId)
-                                           .Select(s => new dg<int, decimal>(s.Key, s.Sum(x => x.Qty)))
+                                    List<ItemQtyTotal<int, decimal>> groupResult = serialList.GroupBy(x => x.a_item_serial.a_item_master.ItemMasterId)
+                                           .Select(s => new ItemQtyTotal<int, decimal>(s.Key, s.Sum(x => x.Qty)))
                                            .ToList();
 
-                                    foreach (dg<int, decimal> group in groupResult)
+                                    foreach (ItemQtyTotal<int, decimal> group in groupResult)
                                     {
                                         if (serial_id.ItemMasterId == group.ItemMaster)
                                         {

@@ -4,9 +4,9 @@ namespace Cyrivel.Core.Logics
     /// One grouped total: the group's item master and the quantity summed over the group
     /// (used where picked serials are totalled per item master).
     /// </summary>
-    public class dg<TKey, TValue>
+    public class ItemQtyTotal<TKey, TValue>
     {
-        public dg(TKey itemMaster, TValue qty)
+        public ItemQtyTotal(TKey itemMaster, TValue qty)
         {
             ItemMaster = itemMaster;
             Qty = qty;
