@@ -71,19 +71,19 @@ namespace Cyrivel.Core.Logics
                         // parent serial. It must also sit in a bin whose zone belongs to the
                         // picking's warehouse. If the same serial text matches several rows, the
                         // first one found is used.
-                        a_item_serial serial_id = await db.a_item_serial.FirstOrDefaultAsync(x => x.Serial == serial.Serial && x.IsActive && x.IsReceived && x.IsReserved == false && x.IsPicked == false && x.ParentSerialId == null && x.IsIssued == false && x.IsMissing == false && x.IsTransferTransit == false && x.IsDisposalTransit == false && x.IsDisposed == false && x.IsWriteOff == false && x.IsWriteOffTransit == false && x.a_bin.a_zone.a_warehouse.WarehouseId == picking.WarehouseId);
-                        if (serial_id != null)
+                        a_item_serial item_serial = await db.a_item_serial.FirstOrDefaultAsync(x => x.Serial == serial.Serial && x.IsActive && x.IsReceived && x.IsReserved == false && x.IsPicked == false && x.ParentSerialId == null && x.IsIssued == false && x.IsMissing == false && x.IsTransferTransit == false && x.IsDisposalTransit == false && x.IsDisposed == false && x.IsWriteOff == false && x.IsWriteOffTransit == false && x.a_bin.a_zone.a_warehouse.WarehouseId == picking.WarehouseId);
+                        if (item_serial != null)
                         {
                             // The line is matched on both item master and unit of measure. A
                             // serial whose unit differs from every line on the order is reported
                             // as having no picking detail.
-                            a_picking_detail picking_detail = await db.a_picking_detail.FirstOrDefaultAsync(x => x.PickingId == picking.PickingId && x.a_order_detail.ItemMasterId == serial_id.ItemMasterId && x.a_order_detail.ItemUomId == serial_id.ItemUomId && x.IsActive);
+                            a_picking_detail picking_detail = await db.a_picking_detail.FirstOrDefaultAsync(x => x.PickingId == picking.PickingId && x.a_order_detail.ItemMasterId == item_serial.ItemMasterId && x.a_order_detail.ItemUomId == item_serial.ItemUomId && x.IsActive);
                             if (picking_detail != null)
                             {
                                 // This single serial already exceeds the line, so it cannot fit
                                 // whatever has been picked before. It is skipped, and the loop
                                 // moves on to the next scanned serial.
-                                if (serial_id.Qty > picking_detail.Qty)
+                                if (item_serial.Qty > picking_detail.Qty)
                                 {
                                     response.Success = false;
                                     response.Message = "Error! Selected " + Localization.a_item_serial_Serial + " exceed " + Localization.a_picking_detail_Qty + " !";
@@ -93,7 +93,7 @@ namespace Cyrivel.Core.Logics
                                 // This is read again for each scanned serial, so the totals
                                 // include serials saved earlier in the same request.
                                 List<a_picking_serial> serialList = db.a_picking_serial.Where(x => x.a_picking_detail.a_picking.PickingId == picking.PickingId && x.IsActive).ToList();
-                                if (serialList != null && serialList.Any(x => x.a_item_serial.a_item_master.ItemMasterId == serial_id.ItemMasterId))
+                                if (serialList != null && serialList.Any(x => x.a_item_serial.a_item_master.ItemMasterId == item_serial.ItemMasterId))
                                 {
                                     // The totals are grouped by item master only, across every
                                     // active serial on this picking. Serials of the same item
@@ -105,13 +105,13 @@ namespace Cyrivel.Core.Logics
 
                                     foreach (ItemQtyTotal<int, decimal> group in groupResult)
                                     {
-                                        if (serial_id.ItemMasterId == group.ItemMaster)
+                                        if (item_serial.ItemMasterId == group.ItemMaster)
                                         {
                                             // Worked example: a line quantity of 10 with 6 already
                                             // linked for this item leaves room for 4. A new serial
                                             // of 5 gives 11, which exceeds 10, so it is rejected.
                                             // A serial of 4 gives exactly 10, which is accepted.
-                                            if (group.Qty + serial_id.Qty > picking_detail.Qty)
+                                            if (group.Qty + item_serial.Qty > picking_detail.Qty)
                                             {
                                                 response.Success = false;
                                                 response.Message = "Error! Selected " + Localization.a_item_serial_Serial + " exceed " + Localization.a_picking_detail_Qty + " !";
@@ -120,11 +120,11 @@ namespace Cyrivel.Core.Logics
                                             else
                                             {
                                                 a_picking_serial picking_serial = new a_picking_serial();
-                                                serial_id.IsReserved = true;
-                                                db.Entry(serial_id).State = EntityState.Modified;
+                                                item_serial.IsReserved = true;
+                                                db.Entry(item_serial).State = EntityState.Modified;
                                                 picking_serial.PickingDetailId = picking_detail.PickingDetailId;
-                                                picking_serial.ItemSerialId = serial_id.ItemSerialId;
-                                                picking_serial.Qty = serial_id.Qty;
+                                                picking_serial.ItemSerialId = item_serial.ItemSerialId;
+                                                picking_serial.Qty = item_serial.Qty;
                                                 picking_serial.IsActive = true;
                                                 picking_serial.CreatedBy = userid;
                                                 picking_serial.CreatedDate = DateTime.Now;
@@ -143,11 +143,11 @@ namespace Cyrivel.Core.Logics
                                 else
                                 {
                                     a_picking_serial picking_serial = new a_picking_serial();
-                                    serial_id.IsReserved = true;
-                                    db.Entry(serial_id).State = EntityState.Modified;
+                                    item_serial.IsReserved = true;
+                                    db.Entry(item_serial).State = EntityState.Modified;
                                     picking_serial.PickingDetailId = picking_detail.PickingDetailId;
-                                    picking_serial.ItemSerialId = serial_id.ItemSerialId;
-                                    picking_serial.Qty = serial_id.Qty;
+                                    picking_serial.ItemSerialId = item_serial.ItemSerialId;
+                                    picking_serial.Qty = item_serial.Qty;
                                     picking_serial.IsActive = true;
                                     picking_serial.CreatedBy = userid;
                                     picking_serial.CreatedDate = DateTime.Now;
