@@ -127,14 +127,14 @@ namespace Cyrivel.Core.Logics
                         // after the changes above.
                         var order = picking.a_order;
                         var od = picking.a_order.a_order_detail;
-                        // IsReserved follows v.
-                        var v = od.All(x => x.ReservedQty == x.Qty);
-                        var w = od.All(x => x.PickedQty == x.Qty);
+                        // IsReserved always takes the computed value.
+                        var isReserved = od.All(x => x.ReservedQty == x.Qty);
+                        var isPicked = od.All(x => x.PickedQty == x.Qty);
                         var issuedDO = od.All(x => x.IssuedDOQty == x.Qty);
-                        var y = od.All(x => x.IssuedQty == x.Qty);
-                        order.IsReserved = v;
+                        var isIssued = od.All(x => x.IssuedQty == x.Qty);
+                        order.IsReserved = isReserved;
                         // The picked flag is cleared when not every line is fully picked.
-                        if (w)
+                        if (isPicked)
                         {
                             order.IsPicked = true;
                             order.PickedBy = userid;
@@ -150,7 +150,7 @@ namespace Cyrivel.Core.Logics
                             order.IssuedDOBy = userid;
                             order.IssuedDODate = DateTime.Now;
                         }
-                        if (y)
+                        if (isIssued)
                         {
                             order.IsIssued = true;
                             order.IssuedBy = userid;
