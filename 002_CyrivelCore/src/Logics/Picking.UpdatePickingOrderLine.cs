@@ -387,11 +387,11 @@ namespace Cyrivel.Core.Logics
                         var order = picking.a_order;
                         // IsReserved is assigned outright, so it can go back to false, unlike the
                         // picked and issued flags which are only ever set.
-                        var picked2 = order.a_order_detail.All(x => x.ReservedQty == x.Qty);
+                        var reserved = order.a_order_detail.All(x => x.ReservedQty == x.Qty);
                         var picked3 = order.a_order_detail.All(x => x.PickedQty == x.Qty);
                         var issueDo2 = order.a_order_detail.All(x => x.IssuedDOQty == x.Qty);
                         var issued2 = order.a_order_detail.All(x => x.IssuedQty == x.Qty);
-                        order.IsReserved = picked2;
+                        order.IsReserved = reserved;
                         if (picked3)
                         {
                             order.IsPicked = true;
