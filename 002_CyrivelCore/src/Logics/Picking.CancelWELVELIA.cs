@@ -57,7 +57,7 @@ namespace Cyrivel.Core.Logics
                         // Dapper expands each list into an IN parameter list.
                         sql += "WHERE A.PORefNo IN @integrationKey AND A.ShipRemark IN @orderType";
 
-                        List<a_order> pickings = (await connection.QueryAsync<a_order, a_picking, a_order>(sql,
+                        List<a_order> orders = (await connection.QueryAsync<a_order, a_picking, a_order>(sql,
                         (order, picking) =>
                         {
                         order.a_picking = new List<a_picking>();
@@ -82,7 +82,7 @@ namespace Cyrivel.Core.Logics
                                 }).ToList();
 
                          
-                        var orderIds = pickings.Select(x => x.OrderId).ToList();
+                        var orderIds = orders.Select(x => x.OrderId).ToList();
                         List<a_order_detail> orderDetails = (await connection.QueryAsync<a_order_detail>(
                             "SELECT * FROM a_order_detail WHERE OrderId IN @orderIds", new { orderIds })).ToList();
 
@@ -92,7 +92,7 @@ namespace Cyrivel.Core.Logics
                             // Matching is by PORefNo alone and the first hit wins. A repeated key
                             // in the input finds the same order, which is already cancelled by
                             // then and so is skipped.
-                            var existOrder = pickings.FirstOrDefault(x => x.PORefNo == order.IntegrationKey.ToString());
+                            var existOrder = orders.FirstOrDefault(x => x.PORefNo == order.IntegrationKey.ToString());
                         if (existOrder != null)
                             {
                                 // Only active, uncancelled orders with a total issued quantity of
