@@ -491,11 +491,11 @@ namespace Cyrivel.Core.Logics
                                                         sameDetail.ItemUomId = itemUomId;
                                                         goingUpdateSame = true;
                                                     }
-                                                    var batch = existOrder.a_picking.FirstOrDefault(x => x.OrderId == existOrder.OrderId).a_picking_detail
+                                                    var samePickDetail = existOrder.a_picking.FirstOrDefault(x => x.OrderId == existOrder.OrderId).a_picking_detail
                                                         .FirstOrDefault(x => x.OrderDetailId == sameDetail.OrderDetailId);
-                                                    if (batch != null)
+                                                    if (samePickDetail != null)
                                                     {
-                                                        if (batch.Batch != detail.Batch)
+                                                        if (samePickDetail.Batch != detail.Batch)
                                                         {
                                                             existOrder.a_picking.FirstOrDefault(x => x.OrderId == existOrder.OrderId).a_picking_detail
                                                             .FirstOrDefault(x => x.OrderDetailId == sameDetail.OrderDetailId).Batch = detail.Batch;
