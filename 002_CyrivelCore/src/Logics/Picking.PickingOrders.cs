@@ -225,8 +225,7 @@ namespace Cyrivel.Core.Logics
                         // The order's lines are read through the same context, so they include the
                         // ReservedQty values just updated above. IsReserved is true only when
                         // every line is fully reserved.
-                        var resolve_reserved_qty = order.a_order_detail.All(x => x.ReservedQty == x.Qty);
-                        order.IsReserved = resolve_reserved_qty;
+                        order.IsReserved = order.a_order_detail.All(x => x.ReservedQty == x.Qty);
                         db.Entry(order).State = EntityState.Modified;
                         await db.SaveChangesAsync();
                         transaction.Commit();

@@ -125,8 +125,7 @@ namespace Cyrivel.Core.Logics
                         // all companies, plus one. With a mask holding four 'c' and six orders
                         // already this month, the counter is "0007". PadLeft never shortens the
                         // value, so a counter wider than the mask keeps all its digits.
-                        var x = db.a_order.Where(s => s.CreatedDate.Year == current_date.Year && s.CreatedDate.Month == current_date.Month).Count() + 1;
-                        var order_counter = x.ToString().PadLeft(mask_count, '0');
+                        var order_counter = (db.a_order.Where(s => s.CreatedDate.Year == current_date.Year && s.CreatedDate.Month == current_date.Month).Count() + 1).ToString().PadLeft(mask_count, '0');
                         // The number is the prefix, then the yyyyMM stamp of the current local
                         // time, then the padded counter.
                         order_number = prefix + order_num_date_combine + order_counter;
