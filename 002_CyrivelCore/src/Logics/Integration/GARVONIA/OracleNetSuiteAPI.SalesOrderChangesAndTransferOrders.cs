@@ -196,8 +196,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         await db.SaveChangesAsync();
 
                         //Close all related picking
-                        List<a_picking> eol = order.a_picking.Where(s => s.IsActive && !s.IsPicked && !s.IsIssued).ToList();
-                        foreach (a_picking k in eol)
+                        List<a_picking> pickings_to_close = order.a_picking.Where(s => s.IsActive && !s.IsPicked && !s.IsIssued).ToList();
+                        foreach (a_picking k in pickings_to_close)
                         {
                             k.IsClosed = true;
                             k.ClosedBy = userId;
@@ -219,8 +219,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                             await db.SaveChangesAsync();
 
                             //Close all related picking
-                            eol = converted_order.a_picking.Where(s => s.IsActive && !s.IsPicked && !s.IsIssued).ToList();
-                            foreach (a_picking k in eol)
+                            pickings_to_close = converted_order.a_picking.Where(s => s.IsActive && !s.IsPicked && !s.IsIssued).ToList();
+                            foreach (a_picking k in pickings_to_close)
                             {
                                 k.IsClosed = true;
                                 k.ClosedBy = userId;
@@ -1176,8 +1176,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         await db.SaveChangesAsync();
 
                         //Close all related picking
-                        List<a_picking> eol = order.a_picking.Where(s => s.IsActive && !s.IsPicked && !s.IsIssued).ToList();
-                        foreach (a_picking k in eol)
+                        List<a_picking> pickings_to_close = order.a_picking.Where(s => s.IsActive && !s.IsPicked && !s.IsIssued).ToList();
+                        foreach (a_picking k in pickings_to_close)
                         {
                             k.IsClosed = true;
                             k.ClosedBy = userId;
