@@ -217,13 +217,13 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                 else
                                 {
                                     // Add
-                                    var _m = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == item.name && x.IsActive);
+                                    var item_master = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == item.name && x.IsActive);
                                     // A new line takes the first active UOM found for the item.
-                                    var uom = await db.a_item_uom.FirstOrDefaultAsync(x => x.ItemMasterId == _m.ItemMasterId && x.IsActive);
+                                    var uom = await db.a_item_uom.FirstOrDefaultAsync(x => x.ItemMasterId == item_master.ItemMasterId && x.IsActive);
                                     a_order_detail d = new a_order_detail()
                                     {
                                         OrderId = so_issued.OrderId,
-                                        ItemMasterId = _m.ItemMasterId,
+                                        ItemMasterId = item_master.ItemMasterId,
                                         ItemUomId = uom.ItemUomId,
                                         Qty = item.qty,
                                         ReservedQty = item.qty,
@@ -288,8 +288,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                     else
                                     {
                                         // Add
-                                        var _m = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == item.name && x.IsActive);
-                                        var pdsku = await db.a_item_uom.FirstOrDefaultAsync(x => x.ItemMasterId == _m.ItemMasterId && x.IsActive);
+                                        var item_master = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == item.name && x.IsActive);
+                                        var uom = await db.a_item_uom.FirstOrDefaultAsync(x => x.ItemMasterId == item_master.ItemMasterId && x.IsActive);
                                         a_picking_detail nd = new a_picking_detail()
                                         {
                                             PickingId = so_p.PickingId,
@@ -358,12 +358,12 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                     else
                                     {
                                         // Add
-                                        var _m = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == item.name && x.IsActive);
-                                        var uom = await db.a_item_uom.FirstOrDefaultAsync(x => x.ItemMasterId == _m.ItemMasterId && x.IsActive);
+                                        var item_master = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == item.name && x.IsActive);
+                                        var uom = await db.a_item_uom.FirstOrDefaultAsync(x => x.ItemMasterId == item_master.ItemMasterId && x.IsActive);
                                         a_order_detail d = new a_order_detail()
                                         {
                                             OrderId = so_hq.OrderId,
-                                            ItemMasterId = _m.ItemMasterId,
+                                            ItemMasterId = item_master.ItemMasterId,
                                             ItemUomId = uom.ItemUomId,
                                             Qty = item.qty,
                                             ReservedQty = item.qty,
@@ -423,8 +423,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                         else
                                         {
                                             // Add
-                                            var _m = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == item.name && x.IsActive);
-                                            var uom = await db.a_item_uom.FirstOrDefaultAsync(x => x.ItemMasterId == _m.ItemMasterId && x.IsActive);
+                                            var item_master = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == item.name && x.IsActive);
+                                            var uom = await db.a_item_uom.FirstOrDefaultAsync(x => x.ItemMasterId == item_master.ItemMasterId && x.IsActive);
                                             a_picking_detail nd = new a_picking_detail()
                                             {
                                                 PickingId = so_p.PickingId,
