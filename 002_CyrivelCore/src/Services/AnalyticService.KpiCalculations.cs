@@ -277,21 +277,19 @@ namespace Cyrivel.Core.Services
         /// </summary>
         private static TimeSpan GetTotalDuration(DateTime start, DateTime end, a_company company, IEnumerable<a_calendar> calander)
         {
-            // This value is built from StartTime despite its name; the one below is built from
-            // EndTime.
-            var companyClosingTime = new DateTime(start.Year, start.Month, start.Day, company.StartTime.Hours, company.StartTime.Minutes, 0, DateTimeKind.Local);
-            var companyOpeningTime = new DateTime(end.Year, end.Month, end.Day, company.EndTime.Hours, company.EndTime.Minutes, 0, DateTimeKind.Local);
+            var companyOpeningTime = new DateTime(start.Year, start.Month, start.Day, company.StartTime.Hours, company.StartTime.Minutes, 0, DateTimeKind.Local);
+            var companyClosingTime = new DateTime(end.Year, end.Month, end.Day, company.EndTime.Hours, company.EndTime.Minutes, 0, DateTimeKind.Local);
 
             //1. set start or end target within company opening and closing time
             if (start.Hour < company.StartTime.Hours)
             {
-                TimeSpan diff = companyClosingTime - start;
+                TimeSpan diff = companyOpeningTime - start;
                 start = start.Add(diff);
             }
             else if (start.Hour >= company.EndTime.Hours)
             {
-                companyClosingTime = companyClosingTime.AddDays(1);
-                TimeSpan diff = companyClosingTime - start;
+                companyOpeningTime = companyOpeningTime.AddDays(1);
+                TimeSpan diff = companyOpeningTime - start;
                 start = start.Add(diff);
             }
 
@@ -299,13 +297,13 @@ namespace Cyrivel.Core.Services
             // moves back to the previous day's closing.
             if (end.Hour >= company.EndTime.Hours)
             {
-                TimeSpan diff = end - companyOpeningTime;
+                TimeSpan diff = end - companyClosingTime;
                 end = end.Subtract(diff);
             }
             else if (end.Hour < company.StartTime.Hours)
             {
-                companyOpeningTime = companyOpeningTime.AddDays(-1);
-                TimeSpan diff = end - companyOpeningTime;
+                companyClosingTime = companyClosingTime.AddDays(-1);
+                TimeSpan diff = end - companyClosingTime;
                 end = end.Subtract(diff);
             }
 
