@@ -298,7 +298,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                 int uomid = item.ItemUomId ?? 1;
                                 // The first active zone of the warehouse is used. With no active
                                 // zone, FirstOrDefault returns null and .ZoneId throws.
-                                int zone = entities.a_zone.Where(x => x.WarehouseId == locId && x.IsActive).ToList().FirstOrDefault(x => x.IsActive && x.WarehouseId == locId).ZoneId;
+                                int zoneId = entities.a_zone.Where(x => x.WarehouseId == locId && x.IsActive).ToList().FirstOrDefault(x => x.IsActive && x.WarehouseId == locId).ZoneId;
                                 // The default is the first active bin in an active zone of this
                                 // warehouse. It is replaced when a zone here has a receiving staging bin.
                                 int binId = entities.a_bin.FirstOrDefault(x => x.IsActive && entities.a_zone.Any(z => z.ZoneId == x.ZoneId && z.WarehouseId == locId && z.IsActive)).BinId;
@@ -323,7 +323,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                     // they are not part of this context's SaveChanges and are not
                                     // rolled back with it.
                                     InventoryHelper.UpdateBinSummary(binId, item.ItemMasterId, uomid, item.Qty - item.ReceivedQty);
-                                    InventoryHelper.UpdateZoneSummary(zone, item.ItemMasterId, uomid, item.Qty - item.ReceivedQty);
+                                    InventoryHelper.UpdateZoneSummary(zoneId, item.ItemMasterId, uomid, item.Qty - item.ReceivedQty);
                                     InventoryHelper.UpdateWarehouseSummary(locId, item.ItemMasterId, uomid, item.Qty - item.ReceivedQty);
                                     InventoryHelper.UpdateItemMasterSummary(compId, item.ItemMasterId, uomid, item.Qty - item.ReceivedQty);
                                 }
