@@ -185,13 +185,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                     // Serials are loaded without warehouse or status checks, because those states
                     // are judged line by line below. Only active serials with an EPC are kept, and
                     // the first one found wins for duplicate EPCs.
-                    var rcv = await GetItemSerialByEPC(record.Details.Select(s => s.EPC).ToList(), true, true);
+                    var itemSerials = await GetItemSerialByEPC(record.Details.Select(s => s.EPC).ToList(), true, true);
                     Dictionary<string, a_item_serial> serialDict = new Dictionary<string, a_item_serial>();
-                    foreach (var widget in rcv)
+                    foreach (var itemSerial in itemSerials)
                     {
-                        if (widget is not null && widget.IsActive && !string.IsNullOrEmpty(widget.EncodedEPC) && !serialDict.ContainsKey(widget.EncodedEPC))
+                        if (itemSerial is not null && itemSerial.IsActive && !string.IsNullOrEmpty(itemSerial.EncodedEPC) && !serialDict.ContainsKey(itemSerial.EncodedEPC))
                         {
-                            serialDict.Add(widget.EncodedEPC, widget);
+                            serialDict.Add(itemSerial.EncodedEPC, itemSerial);
                         }
                     }
 
@@ -202,10 +202,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                     var brandWarehouses = (await connection
                         .QueryAsync<a_warehouse_brand_map>(sql, new { existWarehouse.EntityId })).ToList();
 
-                    var headers = 0;
+                    var detailLineNo = 0;
                     foreach (var item in record.Details)
                     {
-                        headers++;
+                        detailLineNo++;
 
                         // If ExternLineNo is empty or not numeric, 9999 stays the line number used
                         // for lookup, or TryParse sets it to 0. An error has already been recorded
@@ -214,7 +214,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         if (string.IsNullOrEmpty(item.ExternLineNo))
                         {
                             new_response = new JsonDataClass.DetailedResponseFormat();
-                            new_response.Identifier = $"Detail Line {headers}";
+                            new_response.Identifier = $"Detail Line {detailLineNo}";
                             new_response.Success = false;
                             new_response.Message = $"Error! ExternLineNo cannot be empty! (EPC: {item.EPC}, Carton: {item.CartonId})";
                             resp.responseDetail.Add(new_response);
@@ -222,7 +222,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         else if (!int.TryParse(item.ExternLineNo, out valid_int))
                         {
                             new_response = new JsonDataClass.DetailedResponseFormat();
-                            new_response.Identifier = $"Detail Line {headers}";
+                            new_response.Identifier = $"Detail Line {detailLineNo}";
                             new_response.Success = false;
                             new_response.Message = $"Error! Invalid ExternLineNo! (EPC: {item.EPC}, Carton: {item.CartonId})";
                             resp.responseDetail.Add(new_response);
@@ -233,7 +233,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         if (existOrderDetail == null)
                         {
                             new_response = new JsonDataClass.DetailedResponseFormat();
-                            new_response.Identifier = $"Detail Line {headers}";
+                            new_response.Identifier = $"Detail Line {detailLineNo}";
                             new_response.Success = false;
                             new_response.Message = $"Error! ExternLineNo does not exist in specified order! (EPC: {item.EPC}, Carton: {item.CartonId})";
                             resp.responseDetail.Add(new_response);
@@ -246,7 +246,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                             if (string.IsNullOrEmpty(item.CartonId))
                             {
                                 new_response = new JsonDataClass.DetailedResponseFormat();
-                                new_response.Identifier = $"Detail Line {headers}";
+                                new_response.Identifier = $"Detail Line {detailLineNo}";
                                 new_response.Success = false;
                                 new_response.Message = $"Error! CartonId cannot be empty! (EPC: {item.EPC}, Carton: {item.CartonId})";
                                 resp.responseDetail.Add(new_response);
@@ -258,7 +258,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                 if (existSerial == null)
                                 {
                                     new_response = new JsonDataClass.DetailedResponseFormat();
-                                    new_response.Identifier = $"Detail Line {headers}";
+                                    new_response.Identifier = $"Detail Line {detailLineNo}";
                                     new_response.Success = false;
                                     new_response.Message = $"Error! EPC not found! (EPC: {item.EPC}, Carton: {item.CartonId})";
                                     resp.responseDetail.Add(new_response);
@@ -282,7 +282,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     if (existSerial.IsPicked && isSerialInCompanyWarehouse)
                                     {
                                         new_response = new JsonDataClass.DetailedResponseFormat();
-                                        new_response.Identifier = $"Detail Line {headers}";
+                                        new_response.Identifier = $"Detail Line {detailLineNo}";
                                         new_response.Success = false;
                                         new_response.Message = $"Error! EPC is picked for delivery! (EPC: {item.EPC}, Carton: {item.CartonId})";
                                         resp.responseDetail.Add(new_response);
@@ -293,7 +293,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     if (!existSerial.IsActive)
                                     {
                                         new_response = new JsonDataClass.DetailedResponseFormat();
-                                        new_response.Identifier = $"Detail Line {headers}";
+                                        new_response.Identifier = $"Detail Line {detailLineNo}";
                                         new_response.Success = false;
                                         new_response.Message = $"Error! EPC is deactivated! (EPC: {item.EPC}, Carton: {item.CartonId})";
                                         resp.responseDetail.Add(new_response);
@@ -304,7 +304,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     if (existSerial.IsDisposalTransit)
                                     {
                                         new_response = new JsonDataClass.DetailedResponseFormat();
-                                        new_response.Identifier = $"Detail Line {headers}";
+                                        new_response.Identifier = $"Detail Line {detailLineNo}";
                                         new_response.Success = false;
                                         new_response.Message = $"Error! EPC is being disposed in transit! (EPC: {item.EPC}, Carton: {item.CartonId})";
                                         resp.responseDetail.Add(new_response);
@@ -315,7 +315,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     if (existSerial.IsDisposed)
                                     {
                                         new_response = new JsonDataClass.DetailedResponseFormat();
-                                        new_response.Identifier = $"Detail Line {headers}";
+                                        new_response.Identifier = $"Detail Line {detailLineNo}";
                                         new_response.Success = false;
                                         new_response.Message = $"Error! EPC is disposed! (EPC: {item.EPC}, Carton: {item.CartonId})";
                                         resp.responseDetail.Add(new_response);
@@ -326,7 +326,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     if (existSerial.IsWriteOffTransit)
                                     {
                                         new_response = new JsonDataClass.DetailedResponseFormat();
-                                        new_response.Identifier = $"Detail Line {headers}";
+                                        new_response.Identifier = $"Detail Line {detailLineNo}";
                                         new_response.Success = false;
                                         new_response.Message = $"Error! EPC is being written off in transit! (EPC: {item.EPC}, Carton: {item.CartonId})";
                                         resp.responseDetail.Add(new_response);
@@ -337,7 +337,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     if (existSerial.IsWriteOff)
                                     {
                                         new_response = new JsonDataClass.DetailedResponseFormat();
-                                        new_response.Identifier = $"Detail Line {headers}";
+                                        new_response.Identifier = $"Detail Line {detailLineNo}";
                                         new_response.Success = false;
                                         new_response.Message = $"Error! EPC is written-off! (EPC: {item.EPC}, Carton: {item.CartonId})";
                                         resp.responseDetail.Add(new_response);
@@ -351,7 +351,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         if (existSerial.ItemMasterId != existOrderDetail.ItemMasterId)
                                         {
                                             new_response = new JsonDataClass.DetailedResponseFormat();
-                                            new_response.Identifier = $"Detail Line {headers}";
+                                            new_response.Identifier = $"Detail Line {detailLineNo}";
                                             new_response.Success = false;
                                             new_response.Message = $"Error! EPC's article no. does not match with PO line's article no.! (EPC: {item.EPC}, Carton: {item.CartonId})";
                                             resp.responseDetail.Add(new_response);
@@ -369,7 +369,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         if (existItemSerial.IsIssued)
                                         {
                                             new_response = new JsonDataClass.DetailedResponseFormat();
-                                            new_response.Identifier = $"Detail Line {headers}";
+                                            new_response.Identifier = $"Detail Line {detailLineNo}";
                                             new_response.Success = false;
                                             new_response.Message = $"Error! EPC already issued! (EPC: {item.EPC}, Carton: {item.CartonId})";
                                             resp.responseDetail.Add(new_response);
@@ -586,7 +586,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     if (existOrderDetail.IssuedQty > existOrderDetail.Qty)
                                     {
                                         new_response = new JsonDataClass.DetailedResponseFormat();
-                                        new_response.Identifier = $"Detail Line {headers}";
+                                        new_response.Identifier = $"Detail Line {detailLineNo}";
                                         new_response.Success = false;
                                         new_response.Message = $"Error! The qty of EPC exceeds the allowed outbound order qty. (EPC: {item.EPC}, Carton: {item.CartonId})";
                                         resp.responseDetail.Add(new_response);
@@ -691,7 +691,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                             else
                             {
                                 new_response = new JsonDataClass.DetailedResponseFormat();
-                                new_response.Identifier = $"Detail Line {headers}";
+                                new_response.Identifier = $"Detail Line {detailLineNo}";
                                 new_response.Success = false;
                                 new_response.Message = $"Error! EPC not found! (EPC: {item.EPC}, Carton: {item.CartonId})";
                                 resp.responseDetail.Add(new_response);
@@ -738,9 +738,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                         }
 
                         existPickingOrder.Remark = existDO.DeliveryRefNo;
-                        foreach (var widget in dapperSerialTransactionsForIssuance)
+                        foreach (var issuanceTransaction in dapperSerialTransactionsForIssuance)
                         {
-                            widget.Remark = existDO.DeliveryRefNo;
+                            issuanceTransaction.Remark = existDO.DeliveryRefNo;
                         }
 
                         try
@@ -1050,27 +1050,27 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     delivery.IsReceived = true;
                                     var deliverySerials = delivery.a_delivery_order_detail.SelectMany(s => s.a_delivery_order_serial);
                                     Dictionary<long, a_delivery_order_serial> deliverySerialDict = new Dictionary<long, a_delivery_order_serial>();
-                                    foreach (var bine in deliverySerials)
+                                    foreach (var doSerial in deliverySerials)
                                     {
                                         // Delivery serials are indexed by item serial id, and the
                                         // first one found wins, so each scanned serial maps to a
                                         // single delivery order serial.
-                                        if (bine is not null && bine.a_picking_serial is not null && deliverySerialDict.ContainsKey(bine.a_picking_serial.ItemSerialId) == false)
+                                        if (doSerial is not null && doSerial.a_picking_serial is not null && deliverySerialDict.ContainsKey(doSerial.a_picking_serial.ItemSerialId) == false)
                                         {
-                                            deliverySerialDict.Add(bine.a_picking_serial.ItemSerialId, bine);
+                                            deliverySerialDict.Add(doSerial.a_picking_serial.ItemSerialId, doSerial);
                                         }
                                     }
 
                                     // This time the lookup is run with warehouse and status checks
                                     // on, against the state that was just committed. Serials that
                                     // fail those checks are not received at the destination.
-                                    var rcv2 = await GetItemSerialByEPC(record.Details.Select(s => s.EPC).ToList(), false, false);
+                                    var reloadedSerials = await GetItemSerialByEPC(record.Details.Select(s => s.EPC).ToList(), false, false);
                                     Dictionary<string, a_item_serial> serialDict2 = new Dictionary<string, a_item_serial>();
-                                    foreach (var bine in rcv2)
+                                    foreach (var itemSerial in reloadedSerials)
                                     {
-                                        if (bine is not null && bine.IsActive && !string.IsNullOrEmpty(bine.EncodedEPC) && !serialDict2.ContainsKey(bine.EncodedEPC))
+                                        if (itemSerial is not null && itemSerial.IsActive && !string.IsNullOrEmpty(itemSerial.EncodedEPC) && !serialDict2.ContainsKey(itemSerial.EncodedEPC))
                                         {
-                                            serialDict2.Add(bine.EncodedEPC, bine);
+                                            serialDict2.Add(itemSerial.EncodedEPC, itemSerial);
                                         }
                                     }
 

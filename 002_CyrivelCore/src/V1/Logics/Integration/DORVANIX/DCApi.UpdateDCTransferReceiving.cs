@@ -406,14 +406,14 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     // from the source warehouse, it is flagged missing with "Item
                                     // Not Received". Otherwise it has already moved on and is
                                     // logged as "Item Processed Elsewhere".
-                                    foreach (var dd in existDOSerial.Where(s => !s.IsReceived && s.a_picking_serial.IsActive))
+                                    foreach (var deliverySerial in existDOSerial.Where(s => !s.IsReceived && s.a_picking_serial.IsActive))
                                     {
-                                        var serial = dd.a_picking_serial.a_item_serial;
+                                        var serial = deliverySerial.a_picking_serial.a_item_serial;
                                         if (!serial.IsTransferTransit || (serial.IsTransferTransit && serial.a_bin.a_zone.WarehouseId != order.WarehouseId))
                                         {
                                             dapperDiscrepancyLog.Add(new a_discrepancy_log
                                             {
-                                                DeliveryOrderSerialId = dd.DeliveryOrderSerialId,
+                                                DeliveryOrderSerialId = deliverySerial.DeliveryOrderSerialId,
                                                 Operation = "Inbound",
                                                 Description = "Item Processed Elsewhere",
                                                 ItemSerialId = serial.ItemSerialId,
@@ -433,7 +433,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                             dapperItemSerial.Add(serial);
                                             dapperDiscrepancyLog.Add(new a_discrepancy_log
                                             {
-                                                DeliveryOrderSerialId = dd.DeliveryOrderSerialId,
+                                                DeliveryOrderSerialId = deliverySerial.DeliveryOrderSerialId,
                                                 Operation = "Inbound",
                                                 Description = "Item Not Received",
                                                 ItemSerialId = serial.ItemSerialId,
