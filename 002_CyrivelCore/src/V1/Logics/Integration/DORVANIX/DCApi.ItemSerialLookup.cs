@@ -135,8 +135,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                     // Codes with no matching row are left out, so the result can be shorter than
                     // epcList. Duplicate codes in epcList that fall into the same chunk give one
                     // row.
-                    var item_serial = await connection.QueryAsync<a_item_serial>(serialQuery, new { Listing = miniList });
-                    serialList.AddRange(item_serial);
+                    serialList.AddRange(await connection.QueryAsync<a_item_serial>(serialQuery, new { Listing = miniList }));
                 }
 
                 var itemMasterList = new List<a_item_master>();

@@ -124,8 +124,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                             var existReceiving = await context.a_receiving.AsNoTracking()
                                                                         .FirstOrDefaultAsync(s => s.ReceivingId == newReceiving.ReceivingId);
 
-                            var logList = await InventoryHelper.UpdateOrderTransactionStep1Async(existReceiving);
-                            purchaseReceiving.Add(logList);
+                            purchaseReceiving.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(existReceiving));
                             if (purchaseReceiving.Any())
                             {
                                 await InventoryHelper.UpdateOrderTransactionWithConnAsync(purchaseReceiving, _userId, _logger.Username, _logger.ClientIP, _compId, OperationType.Create);

@@ -48,8 +48,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                 {
                     List<long> batchIds = itemSerialIdList.Skip(i).Take(batchIdSize).ToList();
 
-                    List<a_item_serial> tmpSerialList = db.a_item_serial.Where(s=>batchIds.Contains(s.ItemSerialId)).ToList();
-                    itemSerialList.AddRange(tmpSerialList);
+                    itemSerialList.AddRange(db.a_item_serial.Where(s=>batchIds.Contains(s.ItemSerialId)).ToList());
                 }
                 // One order number is shared as the reference of the order, the picking and the
                 // delivery order.

@@ -194,8 +194,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                 // PadLeft only widens the number. Once the count has more digits than there are
                 // 'c' slots, the number simply grows longer and is never cut.
                 var nextOrderNumber = currentMonthOrderCount.ToString().PadLeft(digit_by_format, '0');
-                var orderNumber = delimiter + orderNoDateFormat + nextOrderNumber;
-                return orderNumber;
+                return delimiter + orderNoDateFormat + nextOrderNumber;
             }
         }
 
