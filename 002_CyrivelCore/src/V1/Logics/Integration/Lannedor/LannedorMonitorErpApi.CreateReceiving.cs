@@ -33,7 +33,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                 var purchaseOrderDetail = await GetMonitorPurchaseOrder(id);
                 // Orders typed "Non-RFID Order" and orders in status 8 or 9 are skipped without
                 // logging anything.
-                if (purchaseOrderDetail != null && purchaseOrderDetail.OrderType.Description != "Non-RFID Order" && (purchaseOrderDetail.Status != 8 && purchaseOrderDetail.Status != 9))
+                if (purchaseOrderDetail != null && purchaseOrderDetail.OrderType.Description != "Non-RFID Order" && (purchaseOrderDetail.Status != (int)PurchaseOrderStatus.Declined && purchaseOrderDetail.Status != (int)PurchaseOrderStatus.History))
                 {
                     var warehouse = await GetWarehouseByIntegrationKey(purchaseOrderDetail.WarehouseId);
                     // With no warehouse matched by integration key, nothing is created and nothing
@@ -67,7 +67,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                         {
                             // Rows in status 9 are dropped, so with rows of status 0, 9, 0 the
                             // saved lines get LineNo 1 and 2 with no gap.
-                            if (row.RowStatus != 9)
+                            if (row.RowStatus != (int)PurchaseOrderRowStatus.History)
                             {
                                 // A part or unit that cannot be matched makes item or uom null;
                                 // the exception then goes to the catch and no receiving is saved.

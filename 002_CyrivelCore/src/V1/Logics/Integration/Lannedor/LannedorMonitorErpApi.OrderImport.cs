@@ -98,7 +98,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                     // Only orders that are not "Non-RFID Order" type, not status 9 and not
                     // life-cycle state 99 are imported. Any other order returns without logging
                     // anything.
-                    if (customerOrder.OrderType.Description != "Non-RFID Order" && customerOrder.Status != 9 && customerOrder.LifeCycleState != 99)
+                    if (customerOrder.OrderType.Description != "Non-RFID Order" && customerOrder.Status != (int)CustomerOrderStatus.History && customerOrder.LifeCycleState != (int)LifeCycleState.RemovableCandidate)
                     {
                         var warehouse = await GetWarehouseByIntegrationKey(customerOrder.WarehouseId);
 
@@ -150,7 +150,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                                 // Rows with status 9 are skipped and take no line number. For
                                 // example, with rows of status 1, 9 and 1, the lines are numbered
                                 // 1 and 2.
-                                if (row.Status == 9)
+                                if (row.Status == (int)CustomerOrderRowStatus.History)
                                     continue;
 
                                 var itemMaster = await GetItemMaster(row.Part);

@@ -41,7 +41,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 
                         // A status of 9 closes the receiving and returns at once, so no vendor or
                         // line sync happens for that order.
-                        if (purchaseOrder.Status == 9)
+                        if (purchaseOrder.Status == (int)PurchaseOrderStatus.History)
                         {
                             await CloseReceiving(existReceiving);
                             return;
@@ -82,7 +82,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                         {
                             // Rows with RowStatus 9 are neither added nor updated. A matching
                             // existing detail keeps its current values.
-                            if (purchaseOrderDetail.RowStatus != 9)
+                            if (purchaseOrderDetail.RowStatus != (int)PurchaseOrderRowStatus.History)
                             {
                                 var itemMaster = await GetItemMaster(purchaseOrderDetail.Part);
                                 var itemUom = await GetItemUom(itemMaster.ItemMasterId, purchaseOrderDetail.Unit, purchaseOrderDetail.ConversionFactor);
