@@ -221,7 +221,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 
                     if (sp == null)
                     {
-                        a.a_system_parameter.Add(new Data.Model.a_system_parameter { CompanyId = this._compId, Name = nameof(SystemParameter.LannedorLastEntityChangeLogId), Type = 2, StringValue = startingIdStr.ToString() });
+                        a.a_system_parameter.Add(new Data.Model.a_system_parameter { CompanyId = this._compId, Name = nameof(SystemParameter.LannedorLastEntityChangeLogId), Type = (int)Data.Model.SystemParameterType.StringType, StringValue = startingIdStr.ToString() });
                         await a.SaveChangesAsync();
                     }
 

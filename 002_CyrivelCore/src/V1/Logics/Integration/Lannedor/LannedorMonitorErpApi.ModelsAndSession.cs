@@ -373,7 +373,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                 {
                     CompanyId = compId,
                     Name = "LannedorMonitorSessionId",
-                    Type = 2,
+                    Type = (int)SystemParameterType.StringType,
                     StringValue = data,
                     DateTimeValue = DateTime.UtcNow,
                 });

@@ -356,7 +356,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                                         var lastPartIdSysParam = db.a_system_parameter.FirstOrDefault(s => s.CompanyId == compId && s.Name == nameof(SystemParameter.ValritoLastPartId));
                                         if (lastPartIdSysParam == null)
                                         {
-                                            db.a_system_parameter.Add(new a_system_parameter { CompanyId = compId, Name = nameof(SystemParameter.ValritoLastPartId), Type = 2, StringValue = lastPartId.ToString() });
+                                            db.a_system_parameter.Add(new a_system_parameter { CompanyId = compId, Name = nameof(SystemParameter.ValritoLastPartId), Type = (int)SystemParameterType.StringType, StringValue = lastPartId.ToString() });
                                             await db.SaveChangesAsync();
                                         }
                                         if (lastPartIdSysParam != null)
@@ -504,7 +504,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                     {
                         CompanyId = compId,
                         Name = nameof(SystemParameter.ValritoMonitorSessionId),
-                        Type = 2,
+                        Type = (int)SystemParameterType.StringType,
                         StringValue = sessionId,
                         DateTimeValue = DateTime.UtcNow
                     };
