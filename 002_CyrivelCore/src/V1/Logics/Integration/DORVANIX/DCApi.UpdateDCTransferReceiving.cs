@@ -934,19 +934,19 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                                         context.BulkUpdate(existReceiving)
                                                             .ThenBulkUpdate(s => s.a_receiving_detail)
                                                             .ThenBulkMerge(s => s.a_receiving_serial)
-                                                            .ThenForEach(receiv_seri => {
+                                                            .ThenForEach(receivingSerial => {
                                                                 // The match is made on ItemSerialId alone, so only
                                                                 // the first transaction for a given serial receives
                                                                 // the id.
-                                                                var x = dapperSerialTransactions.Find(d => d.ItemSerialId == receiv_seri.ItemSerialId);
-                                                                if (x != null)
+                                                                var serialTransaction = dapperSerialTransactions.Find(d => d.ItemSerialId == receivingSerial.ItemSerialId);
+                                                                if (serialTransaction != null)
                                                                 {
-                                                                    x.TransactionId = receiv_seri.ReceivingSerialId;
+                                                                    serialTransaction.TransactionId = receivingSerial.ReceivingSerialId;
                                                                 }
-                                                                var y = dapperSerialTransactionsForDiscrepancyAutoIssuance.Find(d => d.ItemSerialId == receiv_seri.ItemSerialId);
-                                                                if (y != null)
+                                                                var autoIssuanceTransaction = dapperSerialTransactionsForDiscrepancyAutoIssuance.Find(d => d.ItemSerialId == receivingSerial.ItemSerialId);
+                                                                if (autoIssuanceTransaction != null)
                                                                 {
-                                                                    y.TransactionId = receiv_seri.ReceivingSerialId;
+                                                                    autoIssuanceTransaction.TransactionId = receivingSerial.ReceivingSerialId;
                                                                 }
                                                             });
                                                         // Serial updates run after the receipt rows because
