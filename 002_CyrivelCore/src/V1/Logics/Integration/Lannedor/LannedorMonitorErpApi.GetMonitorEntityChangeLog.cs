@@ -213,16 +213,16 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 
                 // The setting is updated when a row exists for this company. If no row exists,
                 // one is added so the next call resumes after the saved id.
-                using (var a = new Data.Model.CyrivelDataEntities())
+                using (var db = new Data.Model.CyrivelDataEntities())
                 {
-                    var sp = a.a_system_parameter
+                    var sp = db.a_system_parameter
                         .FirstOrDefault(s => s.CompanyId == this._compId
                             && s.Name == nameof(SystemParameter.LannedorLastEntityChangeLogId));
 
                     if (sp == null)
                     {
-                        a.a_system_parameter.Add(new Data.Model.a_system_parameter { CompanyId = this._compId, Name = nameof(SystemParameter.LannedorLastEntityChangeLogId), Type = (int)Data.Model.SystemParameterType.StringType, StringValue = startingIdStr.ToString() });
-                        await a.SaveChangesAsync();
+                        db.a_system_parameter.Add(new Data.Model.a_system_parameter { CompanyId = this._compId, Name = nameof(SystemParameter.LannedorLastEntityChangeLogId), Type = (int)Data.Model.SystemParameterType.StringType, StringValue = startingIdStr.ToString() });
+                        await db.SaveChangesAsync();
                     }
 
                     if (sp != null)
@@ -230,8 +230,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                         // When no entries were found, this writes back the id that was read, or
                         // "0" when the setting was missing.
                         sp.StringValue = startingIdStr.ToString();
-                        a.Entry(sp).State = EntityState.Modified;
-                        await a.SaveChangesAsync();
+                        db.Entry(sp).State = EntityState.Modified;
+                        await db.SaveChangesAsync();
                     }
                 }
                 
