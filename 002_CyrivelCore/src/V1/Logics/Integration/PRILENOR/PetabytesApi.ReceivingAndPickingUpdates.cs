@@ -40,8 +40,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                         // Only active receivings are matched. If any reference in the batch is
                         // missing, the whole call stops and nothing is sent. Success stays at its
                         // default value.
-                        var obj = db.a_receiving.FirstOrDefault(r => r.ReceivingRefNo == order && r.IsActive);
-                        if (obj is null)
+                        var receiving = db.a_receiving.FirstOrDefault(r => r.ReceivingRefNo == order && r.IsActive);
+                        if (receiving is null)
                         {
                             response.Identifier = "";
                             response.Message = "Invalid Receiving Order Id.";
@@ -51,18 +51,18 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 
                         ReceivingOrder data = new()
                         {
-                            RefNo = obj.ReceivingRefNo,
-                            CollectionID = (int)obj.IntegrationKey.Value,
+                            RefNo = receiving.ReceivingRefNo,
+                            CollectionID = (int)receiving.IntegrationKey.Value,
                             Details = new(),
                         };
 
                         // The order, its lines and its serials are marked as posted in memory
                         // before the request is sent, and saved only once the service accepts it.
-                        obj.IsPosted = true;
-                        obj.PostedBy = userId;
-                        obj.PostedDate = DateTime.Now;
+                        receiving.IsPosted = true;
+                        receiving.PostedBy = userId;
+                        receiving.PostedDate = DateTime.Now;
 
-                        foreach (var detail in obj.a_receiving_detail)
+                        foreach (var detail in receiving.a_receiving_detail)
                         {
                             detail.IsPosted = true;
                             detail.PostedBy = userId;
@@ -213,8 +213,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
                     {
                         // Find looks up by primary key and applies no IsActive filter, unlike the
                         // receiving lookup.
-                        var obj = db.a_picking.Find(id);
-                        if (obj is null)
+                        var picking = db.a_picking.Find(id);
+                        if (picking is null)
                         {
                             response.Identifier = "";
                             response.Message = "Invalid Picking Order Id.";
@@ -224,17 +224,17 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 
                         PickingOrder data = new()
                         {
-                            RefNo = obj.RefNo,
-                            TripID = (int)obj.a_order.IntegrationKey.Value,
+                            RefNo = picking.RefNo,
+                            TripID = (int)picking.a_order.IntegrationKey.Value,
                             Details = new(),
                         };
 
                         // Posted flags are set before sending, as for receiving.
-                        obj.IsPosted = true;
-                        obj.PostedBy = userId;
-                        obj.PostedDate = DateTime.Now;
+                        picking.IsPosted = true;
+                        picking.PostedBy = userId;
+                        picking.PostedDate = DateTime.Now;
 
-                        foreach (var detail in obj.a_picking_detail)
+                        foreach (var detail in picking.a_picking_detail)
                         {
                             detail.IsPosted = true;
                             detail.PostedBy = userId;
