@@ -97,16 +97,16 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         List<a_discrepancy> queryResults;
                         try
                         {
-                            using (System.Data.Common.DbConnection db1 = new CyrivelDataEntities().Database.Connection)
+                            using (System.Data.Common.DbConnection connection = new CyrivelDataEntities().Database.Connection)
                             {
-                                var sp = @"select * from a_discrepancy a inner join a_discrepancy_detail b on a.discrepancyid = b.discrepancyid where a.discrepancyid in @Orders";
+                                var sql = @"select * from a_discrepancy a inner join a_discrepancy_detail b on a.discrepancyid = b.discrepancyid where a.discrepancyid in @Orders";
                                 Func<a_discrepancy, a_discrepancy_detail, a_discrepancy> map = (header, detail) =>
                                 {
                                     header.a_discrepancy_detail = header.a_discrepancy_detail ?? new List<a_discrepancy_detail>();
                                     header.a_discrepancy_detail.Add(detail);
                                     return header;
                                 };
-                                queryResults = db1.Query(sp, map, new { Orders = putawayList.ItemSerialList.Select(x => x.OrderId) }, splitOn: "DiscrepancyDetailId").ToList();
+                                queryResults = connection.Query(sql, map, new { Orders = putawayList.ItemSerialList.Select(x => x.OrderId) }, splitOn: "DiscrepancyDetailId").ToList();
                             }
                             if (!(queryResults is null))
                             {

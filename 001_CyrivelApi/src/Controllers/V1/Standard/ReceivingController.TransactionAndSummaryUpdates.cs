@@ -74,17 +74,17 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 if (transaction == null)
                                     continue;
 
-                                foreach (var packingDetail in order.a_receiving_detail.ToList())
+                                foreach (var receivingDetail in order.a_receiving_detail.ToList())
                                 {
                                     var detail =
                                         transaction.TransactionDetail.FirstOrDefault(x =>
-                                            x.DetailId == packingDetail.ReceivingDetailId);
+                                            x.DetailId == receivingDetail.ReceivingDetailId);
                                     if (detail != null)
                                     {
                                         // The serialized detail is compared as a raw string, so
                                         // any change in property order or formatting also counts
                                         // as an edit.
-                                        detail.JsonNewValue = JsonConvert.SerializeObject(packingDetail);
+                                        detail.JsonNewValue = JsonConvert.SerializeObject(receivingDetail);
                                         // JsonOldValue must be non-null here; a null throws and
                                         // sends the whole order history update to the catch, which
                                         // only logs.
@@ -139,7 +139,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                 // One summary per distinct item for the staging bin, so stock taken out of staging
                 // is also recounted. Example: three serials of item 5 put into bins 10 and 11 give
                 // summaries (5,10), (5,11) and (5,staging).
-                var epcs = putawayList.ItemSerialList.GroupBy(x => new {x.ItemMasterId})
+                var stagingSummaries = putawayList.ItemSerialList.GroupBy(x => new {x.ItemMasterId})
                     .Select(f => new SummaryModel()
                     {
                         Bin = stagingBin,
@@ -147,7 +147,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     })
                     .ToList();
 
-                summaries.AddRange(epcs);
+                summaries.AddRange(stagingSummaries);
 
                 // The summary refresh runs on the thread pool without being awaited; its
                 // exceptions are not observed or logged here, and it may still be running when the

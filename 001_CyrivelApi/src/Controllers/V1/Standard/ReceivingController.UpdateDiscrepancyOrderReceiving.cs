@@ -44,7 +44,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                     var serials = await db.a_item_serial.ToListAsync();
                     var discrepancyOrders = await db.a_discrepancy.ToListAsync();
                     var packingOrders = await db.a_packing.ToListAsync();
-                    var pickingOrders = await db.a_picking_serial.ToListAsync();
+                    var pickingSerials = await db.a_picking_serial.ToListAsync();
                     var warehouse = StandardHelper.GetWarehouse(receivingList.Warehouse);
                     var orderTran = new List<OrderTransactionModel>();
                     var userId = _userService.GetUserId();
@@ -70,7 +70,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                         // snapshotted for those orders.
                         try {
                             using (DbConnection cn = new CyrivelDataEntities().Database.Connection) {
-                                var events = cn.Query<a_discrepancy, a_discrepancy_detail, a_discrepancy>(
+                                var discrepancies = cn.Query<a_discrepancy, a_discrepancy_detail, a_discrepancy>(
                                 $@"select * from a_discrepancy a inner join a_discrepancy_detail b on a.discrepancyid = b.discrepancyid where a.discrepancyid in @Orders",
                                 (header, detail) => {
                                     header.a_discrepancy_detail = header.a_discrepancy_detail ?? new List<a_discrepancy_detail>();
@@ -81,24 +81,24 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                                 splitOn: "DiscrepancyDetailId"
                                 )
                                 .ToList();
-                                if (events != null) {
-                                    var grouping = events.GroupBy(x => x.DiscrepancyId).Select(g => {
-                                        var group = g.First();
+                                if (discrepancies != null) {
+                                    var groupedDiscrepancies = discrepancies.GroupBy(x => x.DiscrepancyId).Select(g => {
+                                        var discrepancy = g.First();
                                         // The join yields one header row per detail row, each
                                         // holding exactly one detail; this folds them back into
                                         // one header per order with each detail kept once, keyed
                                         // by DiscrepancyDetailId.
-                                        group.a_discrepancy_detail = g.Select(p => p.a_discrepancy_detail.Single()).GroupBy(a => a.DiscrepancyDetailId).Select(v => {
+                                        discrepancy.a_discrepancy_detail = g.Select(p => p.a_discrepancy_detail.Single()).GroupBy(a => a.DiscrepancyDetailId).Select(v => {
                                             var retv = v.First();
                                             return retv;
                                         }).ToList();
-                                        return group;
+                                        return discrepancy;
                                     }).ToList();
-                                    if (grouping.Count > 0) {
+                                    if (groupedDiscrepancies.Count > 0) {
                                         // Each detail's state is serialized here, before any
                                         // receiving change, so the transaction record keeps the
                                         // values as they were when the request arrived.
-                                        orderTran = grouping.Select(x => new OrderTransactionModel {
+                                        orderTran = groupedDiscrepancies.Select(x => new OrderTransactionModel {
                                             TransactionId = x.DiscrepancyId,
                                             OrderType = OrderType.Discrepancy,
                                             TransactionDetail = x.a_discrepancy_detail.Select(d => new OrderTransactionDetailModel {
@@ -149,17 +149,17 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                                         // is skipped silently and the loop goes on. For example,
                                         // with DiscrepancyQty 5 and ReceivedQty 5, nothing remains
                                         // and the detail is passed over.
-                                        var docket = discrepancyOrder.a_discrepancy_detail.FirstOrDefault(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive == true && (x.DiscrepancyQty - x.ReceivedQty) > 0);
-                                        if (docket != null) {
+                                        var discrepancyDetail = discrepancyOrder.a_discrepancy_detail.FirstOrDefault(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive == true && (x.DiscrepancyQty - x.ReceivedQty) > 0);
+                                        if (discrepancyDetail != null) {
                                             a_discrepancy_serial discrepancySerial;
                                             // A packed serial reaches its picking record through
                                             // the packing serial, and a loose one directly, so the
                                             // link followed depends on the IsPackage flag sent by
                                             // the device.
                                             if (serial.IsPackage == false) {
-                                                discrepancySerial = docket.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId);
                                             } else {
-                                                discrepancySerial = docket.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                                discrepancySerial = discrepancyDetail.a_discrepancy_serial.FirstOrDefault(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId);
                                             }
                                             if (discrepancySerial != null) {
                                                 discrepancySerial.IsReceived = true;

@@ -325,9 +325,9 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     using (Dapper.SqlMapper.GridReader multi = new CyrivelDataEntities().Database.Connection.QueryMultiple("select a.ItemSerialId, a.BinId, a.ItemMasterId, a.ItemUomId, a.Qty, a.Packages, a.Weight, a.ZoneId, a.IsPallet from v_serial_ase a where a.ItemSerialId in ( select s.ItemSerialId from a_item_serial s where s.Serial in @SerialNos ); " +
                                         " select b.ItemSerialId, b.ContainerId as PalletId, b.ContainerRefNo as PalletNo from a_item_serial b where b.Serial in @SerialNos;", new { SerialNos = serialNos }))
                                     {
-                                        var summaryList = multi.Read<SummaryModel, ZoneProjection, SummaryModel>((summary, qty) =>
+                                        var summaryList = multi.Read<SummaryModel, ZoneProjection, SummaryModel>((summary, zone) =>
                                         {
-                                            summary.Summary_Zone = new List<ZoneProjection> { qty };
+                                            summary.Summary_Zone = new List<ZoneProjection> { zone };
                                             return summary;
                                         }, "ItemSerialId").ToList();
 
