@@ -115,8 +115,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     var discrepancy = g.First();
                                     discrepancy.a_discrepancy_detail = g.Select(p => p.a_discrepancy_detail.Single()).ToList().GroupBy(a => a.DiscrepancyDetailId).Select(v =>
                                     {
-                                        var discrepancyDetail = v.First();
-                                        return discrepancyDetail;
+                                        return v.First();
                                     }).ToList();
                                     return discrepancy;
                                 }).ToList();

@@ -99,7 +99,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     {
                                         var orders = g.First();
                                         orders.a_delivery_order_detail = g.Select(p => p.a_delivery_order_detail.Single()).ToList().GroupBy(a => a.DeliveryOrderDetailId)
-                                           .Select(v => { var a = v.First(); return a; }).ToList();
+                                           .Select(v => { return v.First(); }).ToList();
                                         return orders;
                                     }).ToList();
 

@@ -89,8 +89,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                                         // one header per order with each detail kept once, keyed
                                         // by DiscrepancyDetailId.
                                         discrepancy.a_discrepancy_detail = g.Select(p => p.a_discrepancy_detail.Single()).GroupBy(a => a.DiscrepancyDetailId).Select(v => {
-                                            var retv = v.First();
-                                            return retv;
+                                            return v.First();
                                         }).ToList();
                                         return discrepancy;
                                     }).ToList();

@@ -131,8 +131,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     item.ReceivedBy = _userService.GetUserId();
                                     item.ReceivedDate = DateTime.Now;
 
-                                    var itemSerial = item.a_receiving_serial;
-                                    var receivingSerial = itemSerial.FirstOrDefault(x => !x.IsReceived && !x.IsDiscrepancy && x.IsActive);
+                                    var receivingSerial = item.a_receiving_serial.FirstOrDefault(x => !x.IsReceived && !x.IsDiscrepancy && x.IsActive);
                                     if (receivingSerial != null)
                                     {
                                         receivingSerial.IsReceived = true;
