@@ -30,9 +30,9 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                 try
                 {
                     #region Update Order Transactions Pickings
-                    var _Picking = "select * from a_picking a inner join a_picking_detail b on a.pickingid = b.pickingid where a.pickingid in @Orders";
+                    var pickingSql = "select * from a_picking a inner join a_picking_detail b on a.pickingid = b.pickingid where a.pickingid in @Orders";
 
-                    var pickings = connection.Query<a_picking, a_picking_detail, a_picking>(_Picking, (header, detail) =>
+                    var pickings = connection.Query<a_picking, a_picking_detail, a_picking>(pickingSql, (header, detail) =>
                     {
                         header.a_picking_detail = header.a_picking_detail ?? new List<a_picking_detail>();
                         header.a_picking_detail.Add(detail);
@@ -83,34 +83,34 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 }
                             }
                         }
-                        var _Order = "select * from a_order a inner join a_order_detail b on a.orderid = b.orderid where a.orderid in @Orders";
+                        var orderSql = "select * from a_order a inner join a_order_detail b on a.orderid = b.orderid where a.orderid in @Orders";
 
                         // Order ids come from the picking headers, so sales orders are looked up
                         // only for pickings found above.
-                        var orders2 = connection.Query<a_order, a_order_detail, a_order>(_Order, (header, detail) =>
+                        var salesOrderRows = connection.Query<a_order, a_order_detail, a_order>(orderSql, (header, detail) =>
                         {
                             header.a_order_detail = header.a_order_detail ?? new List<a_order_detail>();
                             header.a_order_detail.Add(detail);
                             return header;
                         }, new { Orders = pickings.Select(x => x.OrderId) }, splitOn: "OrderDetailId").ToList();
-                        if (orders2 != null)
+                        if (salesOrderRows != null)
                         {
                             // The same folding as for pickings: one header per OrderId with its
                             // distinct details.
-                            var orders3 = orders2.GroupBy(x => x.OrderId).Select(g =>
+                            var salesOrders = salesOrderRows.GroupBy(x => x.OrderId).Select(g =>
                             {
-                                var groupedOrder2 = g.First();
-                                groupedOrder2.a_order_detail = g.Select(p => p.a_order_detail.Single())
+                                var groupedSalesOrder = g.First();
+                                groupedSalesOrder.a_order_detail = g.Select(p => p.a_order_detail.Single())
                                                                         .GroupBy(a => a.OrderDetailId).Select(v =>
                                                                         {
                                                                             var a = v.First();
                                                                             return a;
                                                                         }).ToList();
-                                return groupedOrder2;
+                                return groupedSalesOrder;
                             }).ToList();
-                            if (orders3.Count > 0)
+                            if (salesOrders.Count > 0)
                             {
-                                foreach (var order in orders3)
+                                foreach (var order in salesOrders)
                                 {
                                     // Order lines are matched only against SO-typed transactions.
                                     var salesTran = orderTran.Where(x => x.TransactionId == order.OrderId && x.OrderType == OrderType.SO).FirstOrDefault();

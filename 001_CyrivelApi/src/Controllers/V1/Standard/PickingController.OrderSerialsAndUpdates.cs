@@ -45,14 +45,14 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         {
                             foreach (var queryDetail in query.DetailList)
                             {
-                                var hasPickingDetail = picking.a_picking_detail.FirstOrDefault(x =>
+                                var pickingDetail = picking.a_picking_detail.FirstOrDefault(x =>
                                         x.IsActive && 
                                         x.Qty - x.PickedQty > 0 && 
                                         x.a_order_detail.a_item_master.Code == queryDetail.ItemMasterCode && 
                                         x.a_order_detail.LineNo == queryDetail.LineNo);
-                                if (hasPickingDetail != null)
+                                if (pickingDetail != null)
                                 {
-                                    foreach (var pickingSerial in hasPickingDetail.a_picking_serial.Where(x => !x.IsPicked && x.IsActive).ToList())
+                                    foreach (var pickingSerial in pickingDetail.a_picking_serial.Where(x => !x.IsPicked && x.IsActive).ToList())
                                     {
                                         var newPickingSerial = new JsonItemSerial
                                         {
@@ -61,7 +61,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             BinId = pickingSerial.a_item_serial.BinId,
                                             ItemMasterId = pickingSerial.a_item_serial.ItemMasterId,
                                             ItemUomId = pickingSerial.a_item_serial.ItemUomId,
-                                            LineNo = hasPickingDetail.a_order_detail.LineNo,
+                                            LineNo = pickingDetail.a_order_detail.LineNo,
                                             EpcNo = pickingSerial.a_item_serial.EncodedEPC,
                                             Qty = pickingSerial.Qty,
                                             DisplayQty = _userService.GetUserCompany().EnableUOMConversion && pickingSerial.a_item_serial.a_item_uom != null ?
@@ -492,9 +492,9 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         var externalPickingDetail = externalPicking.a_external_picking_detail.FirstOrDefault(x => x.LineNo == picking.LineNo);
                                         if (externalPickingDetail != null)
                                         {
-                                            var doubPickedQty = pickingSerial.Qty;
-                                            externalPickingDetail.PickedQty += doubPickedQty;
-                                            externalPickingDetail.WaitingQty -= doubPickedQty;
+                                            var pickedSerialQty = pickingSerial.Qty;
+                                            externalPickingDetail.PickedQty += pickedSerialQty;
+                                            externalPickingDetail.WaitingQty -= pickedSerialQty;
 
                                             db.Entry(externalPickingDetail).State = System.Data.Entity.EntityState.Modified;
                                         }
@@ -587,8 +587,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             var uomMaster = uomMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemUomCode && x.ItemMasterId == itemMaster.ItemMasterId && x.IsActive);
                                             if (uomMaster != null)
                                             {
-                                                var hasDetail = shipmentOrder.a_order_detail.FirstOrDefault(x => x.ItemMasterId == itemMaster.ItemMasterId && x.ItemUomId == uomMaster.ItemUomId);
-                                                if (hasDetail == null)
+                                                var existingDetail = shipmentOrder.a_order_detail.FirstOrDefault(x => x.ItemMasterId == itemMaster.ItemMasterId && x.ItemUomId == uomMaster.ItemUomId);
+                                                if (existingDetail == null)
                                                 {
                                                     var shipmentOrderDetail = new a_order_detail
                                                     {
@@ -606,8 +606,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                                 }
                                                 else
                                                 {
-                                                    hasDetail.Qty += orderDetail.OrderQty;
-                                                    db.Entry(hasDetail).State = System.Data.Entity.EntityState.Modified;
+                                                    existingDetail.Qty += orderDetail.OrderQty;
+                                                    db.Entry(existingDetail).State = System.Data.Entity.EntityState.Modified;
                                                     await db.SaveChangesAsync();
                                                 }
                                             }

@@ -66,16 +66,16 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     using (System.Data.Common.DbConnection conn = new CyrivelDataEntities().Database.Connection)
                     {
                         const string sql = @"select * from a_picking a inner join a_picking_detail b on a.pickingid = b.pickingid where a.pickingid in @Orders";
-                        var O = conn.Query<a_picking, a_picking_detail, a_picking>(sql, (header, detail) =>
+                        var pickingRows = conn.Query<a_picking, a_picking_detail, a_picking>(sql, (header, detail) =>
                         {
                             header.a_picking_detail = header.a_picking_detail ?? new List<a_picking_detail>();
                             header.a_picking_detail.Add(detail);
                             return header;
                         }, new { Orders = pickingList.ItemSerialList.Select(x => x.OrderId) }, splitOn: "PickingDetailId").ToList();
 
-                        if (O != null)
+                        if (pickingRows != null)
                         {
-                            var pickings = O.GroupBy(x => x.PickingId).Select(g =>
+                            var pickings = pickingRows.GroupBy(x => x.PickingId).Select(g =>
                             {
                                 var p = g.First();
                                 p.a_picking_detail = g.Select(p => p.a_picking_detail.Single()).ToList().GroupBy(a => a.PickingDetailId).Select(v =>
@@ -101,16 +101,16 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             }
 
                             const string sql2 = @"select * from a_order a inner join a_order_detail b on a.orderid = b.orderid where a.orderid in @Orders";
-                            var dtl = conn.Query<a_order, a_order_detail, a_order>(sql2, (header, detail) =>
+                            var orderRows = conn.Query<a_order, a_order_detail, a_order>(sql2, (header, detail) =>
                             {
                                 header.a_order_detail = header.a_order_detail ?? new List<a_order_detail>();
                                 header.a_order_detail.Add(detail);
                                 return header;
                             }, new { Orders = pickings.Select(x => x.OrderId) }, splitOn: "OrderDetailId").ToList();
 
-                            if (dtl != null)
+                            if (orderRows != null)
                             {
-                                var orders = dtl.GroupBy(x => x.OrderId).Select(g =>
+                                var orders = orderRows.GroupBy(x => x.OrderId).Select(g =>
                                 {
                                     var p = g.First();
                                     p.a_order_detail = g.Select(p => p.a_order_detail.Single()).ToList().GroupBy(a => a.OrderDetailId).Select(v =>

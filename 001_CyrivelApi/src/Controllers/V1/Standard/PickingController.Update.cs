@@ -57,10 +57,10 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         {
                             try
                             {
-                                using (DbConnection db = new CyrivelDataEntities().Database.Connection)
+                                using (DbConnection connection = new CyrivelDataEntities().Database.Connection)
                                 {
                                     string sql = "select * from a_picking a inner join a_picking_detail b on a.pickingid = b.pickingid where a.pickingid in @Orders";
-                                    var data = (db.Query<a_picking, a_picking_detail, a_picking>(sql, (header, detail) =>
+                                    var data = (connection.Query<a_picking, a_picking_detail, a_picking>(sql, (header, detail) =>
                                     {
                                         header.a_picking_detail = header.a_picking_detail ?? new List<a_picking_detail>();
                                         header.a_picking_detail.Add(detail);
@@ -69,10 +69,10 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
                                     if (data != null)
                                     {
-                                        var query = data.GroupBy(x => x.PickingId).Select(g =>
+                                        var pickings = data.GroupBy(x => x.PickingId).Select(g =>
                                         {
-                                            var wh = g.First();
-                                            wh.a_picking_detail = g.Select(p => p.a_picking_detail.Single())
+                                            var picking = g.First();
+                                            picking.a_picking_detail = g.Select(p => p.a_picking_detail.Single())
                                             .GroupBy(a => a.PickingDetailId)
                                             .Select(v =>
                                             {
@@ -81,11 +81,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
 
                                             }).ToList();
-                                            return wh;
+                                            return picking;
                                         }).ToList();
-                                        if (query.Count > 0)
+                                        if (pickings.Count > 0)
                                         {
-                                            orderTran = query.Select(x => new OrderTransactionModel
+                                            orderTran = pickings.Select(x => new OrderTransactionModel
                                             {
                                                 TransactionId = x.PickingId,
                                                 OrderType = JsonDataClass.OrderType.Picking,
@@ -98,30 +98,30 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         }
 
                                         string shipmentSQL = "select * from a_order a inner join a_order_detail b on a.orderid = b.orderid where a.orderid in @Orders";
-                                        var shipmentData = (db.Query<a_order, a_order_detail, a_order>(shipmentSQL, (header, detail) =>
+                                        var shipmentData = (connection.Query<a_order, a_order_detail, a_order>(shipmentSQL, (header, detail) =>
                                         {
                                             header.a_order_detail = header.a_order_detail ?? new List<a_order_detail>();
                                             header.a_order_detail.Add(detail);
                                             return header;
-                                        }, new { Orders = query.Select(x => x.OrderId) }, splitOn: "OrderDetailId")).ToList();
+                                        }, new { Orders = pickings.Select(x => x.OrderId) }, splitOn: "OrderDetailId")).ToList();
 
                                         if (shipmentData != null)
                                         {
-                                            var query1 = shipmentData.GroupBy(x => x.OrderId).Select(g =>
+                                            var shipmentOrders = shipmentData.GroupBy(x => x.OrderId).Select(g =>
                                             {
-                                                var cus = g.First();
-                                                cus.a_order_detail = g.Select(p => p.a_order_detail.Single())
+                                                var order = g.First();
+                                                order.a_order_detail = g.Select(p => p.a_order_detail.Single())
                                                 .GroupBy(a => a.OrderDetailId)
                                                 .Select(v =>
                                                 {
                                                     var a = v.First();
                                                     return a;
                                                 }).ToList();
-                                                return cus;
+                                                return order;
                                             }).ToList();
-                                            if (query1.Count > 0)
+                                            if (shipmentOrders.Count > 0)
                                             {
-                                                orderTran.AddRange(query1.Select(x => new OrderTransactionModel
+                                                orderTran.AddRange(shipmentOrders.Select(x => new OrderTransactionModel
                                                 {
                                                     TransactionId = x.OrderId,
                                                     OrderType = JsonDataClass.OrderType.Shipment,
