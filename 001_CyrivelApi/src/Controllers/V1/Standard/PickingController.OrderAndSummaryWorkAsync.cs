@@ -52,8 +52,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             groupedOrder.a_picking_detail = g.Select(p => p.a_picking_detail.Single())
                                                                     .GroupBy(a => a.PickingDetailId).Select(v =>
                                                                     {
-                                                                        var a = v.First();
-                                                                        return a;
+                                                                        return v.First();
                                                                     }).ToList();
                             return groupedOrder;
                         }).ToList();
@@ -103,8 +102,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 groupedSalesOrder.a_order_detail = g.Select(p => p.a_order_detail.Single())
                                                                         .GroupBy(a => a.OrderDetailId).Select(v =>
                                                                         {
-                                                                            var a = v.First();
-                                                                            return a;
+                                                                            return v.First();
                                                                         }).ToList();
                                 return groupedSalesOrder;
                             }).ToList();

@@ -80,8 +80,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 var p = g.First();
                                 p.a_picking_detail = g.Select(p => p.a_picking_detail.Single()).ToList().GroupBy(a => a.PickingDetailId).Select(v =>
                                 {
-                                    var a = v.First();
-                                    return a;
+                                    return v.First();
                                 }).ToList();
                                 return p;
                             }).ToList();
@@ -115,8 +114,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     var p = g.First();
                                     p.a_order_detail = g.Select(p => p.a_order_detail.Single()).ToList().GroupBy(a => a.OrderDetailId).Select(v =>
                                     {
-                                        var a = v.First();
-                                        return a;
+                                        return v.First();
                                     }).ToList();
                                     return p;
                                 }).ToList();

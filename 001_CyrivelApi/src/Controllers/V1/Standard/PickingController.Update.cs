@@ -76,8 +76,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             .GroupBy(a => a.PickingDetailId)
                                             .Select(v =>
                                             {
-                                                var a = v.First();
-                                                return a;
+                                                return v.First();
 
 
                                             }).ToList();
@@ -114,8 +113,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                                 .GroupBy(a => a.OrderDetailId)
                                                 .Select(v =>
                                                 {
-                                                    var a = v.First();
-                                                    return a;
+                                                    return v.First();
                                                 }).ToList();
                                                 return order;
                                             }).ToList();
