@@ -41,7 +41,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                     List<a_item_serial> serials = await db.a_item_serial.ToListAsync();
                     List<a_delivery_order> deliveryOrders = await db.a_delivery_order.ToListAsync();
                     List<a_packing> packings = await db.a_packing.ToListAsync();
-                    List<a_picking_serial> pickings = await db.a_picking_serial.ToListAsync();
+                    List<a_picking_serial> pickingSerials = await db.a_picking_serial.ToListAsync();
 
                     a_warehouse wareHouse = StandardHelper.GetWarehouse(receivingList.Warehouse);
 
@@ -172,8 +172,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                     return new JsonResult(resp);
                                 }
 
-                                bool isCompletedReceiving = deliveryOrder.a_delivery_order_detail.Any(x => x.Qty - x.ReceivedQty > 0);
-                                if (isCompletedReceiving == false)
+                                bool hasPendingQty = deliveryOrder.a_delivery_order_detail.Any(x => x.Qty - x.ReceivedQty > 0);
+                                if (hasPendingQty == false)
                                 {
                                     deliveryOrder.IsReceived = true;
                                     deliveryOrder.ReceivedBy = this._userService.GetUserId();

@@ -184,9 +184,9 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                 }
                                                 else
                                                 {
-                                                    var oc = order.a_warehouse.Code;
+                                                    var warehouseCode = order.a_warehouse.Code;
                                                     var binByItemSummary = masterBinListing.Where(x => x.ItemMasterId == rcvserial.a_receiving_detail.ItemMasterId
-                                                                               && x.a_bin.a_zone.a_warehouse.Code == oc)
+                                                                               && x.a_bin.a_zone.a_warehouse.Code == warehouseCode)
                                                                            .GroupBy(x => x.a_bin.Code, y => y, (y, s) => new BinModel()
                                                                            {
                                                                                Code = s.FirstOrDefault().a_bin.Code,
@@ -195,7 +195,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                                            }).ToList();
 
                                                     var binListProc = binListing.Where(x => x.IsActive == true
-                                                                                && x.a_zone.a_warehouse.Code == oc
+                                                                                && x.a_zone.a_warehouse.Code == warehouseCode
                                                                                 && x.IsReceivingStaging == false && x.IsPickingStaging == false && x.IsIssuanceStaging == false)
                                                                            .GroupBy(x => x.Code, y => y, (y, s) => new BinModel()
                                                                            {
@@ -334,8 +334,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                             AND rcvsrl.IsPutaway = @isputaway 
                               ";
                     
-                    var serialno = connection.Query<JsonSerial>(sql, new { orderid = orderQuery.Orders.Split(',').Select(int.Parse).ToList(), isactive = true, isreceiving = orderQuery.IsReceived, isputaway = orderQuery.IsPutaway });
-                    var itemSerials = serialno.ToList();
+                    var serials = connection.Query<JsonSerial>(sql, new { orderid = orderQuery.Orders.Split(',').Select(int.Parse).ToList(), isactive = true, isreceiving = orderQuery.IsReceived, isputaway = orderQuery.IsPutaway });
+                    var itemSerials = serials.ToList();
                     resp.SerialNos = itemSerials;
                     resp.Success = true;
                 }

@@ -52,7 +52,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                     var packings = await db.a_packing.ToListAsync();
 
                     var transactions = new List<TransactionModel>();
-                    var env = _userService.GetUserCompany().EnableDebugMode;
+                    var enableDebugMode = _userService.GetUserCompany().EnableDebugMode;
 
                     //GET WAREHOUSE
                     var wareHouse = StandardHelper.GetWarehouse(putawayList.Warehouse);
@@ -329,14 +329,14 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                         {
                             resp.Success = false;
                             resp.Message = "No orders found";
-                            var env = _userService.GetUserCompany().EnableDebugMode;
+                            var enableDebugMode = _userService.GetUserCompany().EnableDebugMode;
                         }
                     }
                     else
                     {
                         resp.Success = false;
                         resp.Message = "Warehouse: " + query.Warehouse.Code + " not found";
-                        var env = _userService.GetUserCompany().EnableDebugMode;
+                        var enableDebugMode = _userService.GetUserCompany().EnableDebugMode;
                     }
                 }
             }
@@ -344,7 +344,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
             {
                 resp.Success = false;
                 resp.Message = "Not authenticated!";
-                var env = _userService.GetUserCompany().EnableDebugMode;
+                var enableDebugMode = _userService.GetUserCompany().EnableDebugMode;
             }
 
             return new JsonResult(resp);

@@ -40,8 +40,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                     var serialList = putawayList.ItemSerialList;
                     var serials = await db.a_item_serial.ToListAsync();
                     var discrepancyOrders = await db.a_discrepancy.ToListAsync();
-                    var details = await db.a_packing.ToListAsync();
-                    var binTransactions = await db.a_picking_serial.ToListAsync();
+                    var packings = await db.a_packing.ToListAsync();
+                    var pickingSerials = await db.a_picking_serial.ToListAsync();
 
                     var wareHouse = StandardHelper.GetWarehouse(putawayList.Warehouse);
 

@@ -70,8 +70,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                         var order = receivingSerial.a_receiving_detail.a_receiving;
                                         if (!order.IsReceived)
                                         {
-                                            var isFullyReceived = order.a_receiving_detail.Any(x => x.Qty - x.ReceivedQty > 0 && x.IsActive);
-                                            if (!isFullyReceived)
+                                            var hasPendingQty = order.a_receiving_detail.Any(x => x.Qty - x.ReceivedQty > 0 && x.IsActive);
+                                            if (!hasPendingQty)
                                             {
                                                 order.IsReceived = true;
                                                 order.ReceivedBy = _userService.GetUserId();
@@ -171,8 +171,8 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                     await db.SaveChangesAsync();
                                                     if (!order.IsReceived)
                                                     {
-                                                        var isFullyReceived = order.a_receiving_detail.Any(x => x.Qty - x.ReceivedQty > 0 && x.Qty - x.GeneratedQty > 0 && x.IsActive);
-                                                        if (!isFullyReceived)
+                                                        var hasPendingQty = order.a_receiving_detail.Any(x => x.Qty - x.ReceivedQty > 0 && x.Qty - x.GeneratedQty > 0 && x.IsActive);
+                                                        if (!hasPendingQty)
                                                         {
                                                             order.IsReceived = true;
                                                             order.IsGenerated = true;

@@ -86,7 +86,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                             return new JsonResult(jsonResponse);
                         }
 
-                        var enableD4 = _userService.GetUserCompany().EnableDebugMode;
+                        var enableDebug = _userService.GetUserCompany().EnableDebugMode;
                         var serials = receivingList.ItemSerialList;
 
                         // Matches by serial number or encoded EPC, limited to bins whose zone
@@ -125,7 +125,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                         // The join returns one row per receiving-serial link, so an item serial
                         // with several links appears several times with one link each; grouping by
                         // ItemSerialId folds them back into one serial holding all its links.
-                        var serialInDB2 = serialInDB.GroupBy(x => x.ItemSerialId)
+                        var groupedSerials = serialInDB.GroupBy(x => x.ItemSerialId)
                                     .Select(g =>
                                     {
                                         var v = g.First();
@@ -155,7 +155,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                     // duplicate scan in the same request, or a rescan of a
                                     // received tag, lands in the not-found branch and ends the
                                     // whole request.
-                                    var itemSerial = serialInDB2.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive);
+                                    var itemSerial = groupedSerials.FirstOrDefault(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && !x.IsReceived && x.IsActive);
                                     if (itemSerial != null)
                                     {
                                         var receivingSerial = itemSerial.a_receiving_serial.FirstOrDefault(x => !x.IsReceived && !x.IsDiscrepancy && x.IsActive);
@@ -202,7 +202,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                         // serial rejects the whole batch.
                                         jsonResponse.Success = false;
                                         jsonResponse.Message = $"Serial: {serial.SerialNo} not found";
-                                        if (enableD4)
+                                        if (enableDebug)
                                             return new JsonResult(jsonResponse);
                                         else
                                             return new JsonResult(jsonResponse);
@@ -213,7 +213,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                 // warehouse query, not only those written in the loop, keyed by
                                 // bin and item master; e.g. serials of Qty 2 and 3 of the same
                                 // item in one bin give one entry with TotalQty 5.
-                                summary = serialInDB2.GroupBy(x => new { x.BinId, x.ItemMasterId })
+                                summary = groupedSerials.GroupBy(x => new { x.BinId, x.ItemMasterId })
                                         .Select(s => new SummaryModel()
                                         {
                                             Bin = s.FirstOrDefault().a_bin,
@@ -231,7 +231,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                 // One order can be touched by many scanned serials, so its ids are
                                 // deduplicated before the lookup.
                                 var ids = affectedOrder.Distinct().Select(s => s);
-                                var order = conn.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_receiving>("select * from a_receiving a inner join a_receiving_detail b on a.receivingid = b.receivingid " +
+                                var orderRows = conn.Query<a_receiving, a_receiving_detail, a_receiving_serial, a_receiving>("select * from a_receiving a inner join a_receiving_detail b on a.receivingid = b.receivingid " +
                                     "inner join a_receiving_serial c on b.receivingdetailid = c.receivingdetailid where a.ReceivingId in @ReceivingId",
                                     (rcv_header, rcv_detail, rcv_serial) =>
                                     {
@@ -249,7 +249,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                 // Same flattening as for serials, done twice: rows are grouped by
                                 // order, then each order's details by ReceivingDetailId, so every
                                 // detail holds all of its serial links.
-                                var orders = order.GroupBy(x => x.ReceivingId)
+                                var orders = orderRows.GroupBy(x => x.ReceivingId)
                                             .Select(g =>
                                             {
                                                 var v = g.First();
@@ -311,7 +311,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
             {
                 jsonResponse.Success = false;
                 jsonResponse.Message = "Not authenticated!";
-                var enableD = _userService.GetUserCompany().EnableDebugMode;
+                var enableDebug = _userService.GetUserCompany().EnableDebugMode;
             }
 
             // Runs for both the access-denied path and the completed path.
