@@ -335,8 +335,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                               ";
                     
                     var serials = connection.Query<JsonSerial>(sql, new { orderid = orderQuery.Orders.Split(',').Select(int.Parse).ToList(), isactive = true, isreceiving = orderQuery.IsReceived, isputaway = orderQuery.IsPutaway });
-                    var itemSerials = serials.ToList();
-                    resp.SerialNos = itemSerials;
+                    resp.SerialNos = serials.ToList();
                     resp.Success = true;
                 }
             }

@@ -141,8 +141,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                                                     };
                                                     db.a_item_serial.Add(sn);
                                                     await db.SaveChangesAsync();
-                                                    var warehouseId = StandardHelper.GetWarehouseIdByBin(sn.BinId);
-                                                    InventoryHelper.UpdateWarehouseSummary(warehouseId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
+                                                    InventoryHelper.UpdateWarehouseSummary(StandardHelper.GetWarehouseIdByBin(sn.BinId), sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                     InventoryHelper.UpdateBinSummary(sn.BinId, sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                     InventoryHelper.UpdateZoneSummary(StandardHelper.GetZoneIdByBin(sn.BinId), sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
                                                     InventoryHelper.UpdateItemMasterSummary(StandardHelper.GetCompanyIdByBin(sn.BinId), sn.ItemMasterId.Value, sn.ItemUomId.Value, sn.Qty);
