@@ -84,14 +84,14 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                         var sn = serials.Where(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == discrepancyOrder.a_delivery_order.a_order.WarehouseId).FirstOrDefault();
                                         if (sn != null)
                                         {
-                                            var doDtl = discrepancyOrder.a_discrepancy_detail.Where(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive == true && (x.DiscrepancyQty - x.ReceivedQty) > 0).FirstOrDefault();
-                                            if (doDtl != null)
+                                            var discrepancyDetail = discrepancyOrder.a_discrepancy_detail.Where(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive == true && (x.DiscrepancyQty - x.ReceivedQty) > 0).FirstOrDefault();
+                                            if (discrepancyDetail != null)
                                             {
                                                 a_discrepancy_serial discrepancySerial;
                                                 if (serial.IsPackage == false)
-                                                    discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
+                                                    discrepancySerial = discrepancyDetail.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
                                                 else
-                                                    discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
+                                                    discrepancySerial = discrepancyDetail.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId).FirstOrDefault();
 
                                                 if (discrepancySerial != null)
                                                 {
@@ -300,14 +300,14 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                             Logger.Log(compId, "Discrepancy Putaway", "Serial Processing [Serial: " + sn.Serial + "]");
                                         }
 
-                                        var doDtl = discrepancyOrder.a_discrepancy_detail.Where(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive == true && (x.ReceivedQty - x.PutawayQty) > 0).FirstOrDefault();
-                                        if (doDtl != null)
+                                        var discrepancyDetail = discrepancyOrder.a_discrepancy_detail.Where(x => x.a_delivery_order_detail.ItemMasterId == sn.ItemMasterId && x.IsActive == true && (x.ReceivedQty - x.PutawayQty) > 0).FirstOrDefault();
+                                        if (discrepancyDetail != null)
                                         {
                                             a_discrepancy_serial discrepancySerial;
                                             if (serial.IsPackage == false)
-                                                discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId && x.IsReceived == true && x.IsPutaway == false).FirstOrDefault();
+                                                discrepancySerial = discrepancyDetail.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_picking_serial?.ItemSerialId == sn.ItemSerialId && x.IsReceived == true && x.IsPutaway == false).FirstOrDefault();
                                             else
-                                                discrepancySerial = doDtl.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived == true && x.IsPutaway == false).FirstOrDefault();
+                                                discrepancySerial = discrepancyDetail.a_discrepancy_serial.Where(x => x.a_delivery_order_serial.a_packing_serial?.a_picking_serial.ItemSerialId == sn.ItemSerialId && x.IsReceived == true && x.IsPutaway == false).FirstOrDefault();
 
                                             if (discrepancySerial != null)
                                             {

@@ -221,7 +221,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
             List<a_item_serial> serials = await db.a_item_serial.ToListAsync();
             List<a_delivery_order> deliveryOrders = await db.a_delivery_order.ToListAsync();
             List<a_packing> packings = await db.a_packing.ToListAsync();
-            List<a_picking_serial> pickings = await db.a_picking_serial.ToListAsync();
+            List<a_picking_serial> pickingSerials = await db.a_picking_serial.ToListAsync();
 
             if (_userService.GetUserCompany().EnableDebugMode)
             {
@@ -352,22 +352,22 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                               if (itemFulfillment != null)
                               {
-                                ItemDetailsModel items = itemFulfillment.ItemFullfillmentModel.items.FirstOrDefault(x => x.item_id == sn.a_item_master.Code);
-                                if (items != null)
+                                ItemDetailsModel itemDetail = itemFulfillment.ItemFullfillmentModel.items.FirstOrDefault(x => x.item_id == sn.a_item_master.Code);
+                                if (itemDetail != null)
                                 {
-                                  items.qty += sn.Qty;
-                                  itemFulfillment.ItemFullfillmentModel.items.Remove(items);
-                                  itemFulfillment.ItemFullfillmentModel.items.Add(items);
+                                  itemDetail.qty += sn.Qty;
+                                  itemFulfillment.ItemFullfillmentModel.items.Remove(itemDetail);
+                                  itemFulfillment.ItemFullfillmentModel.items.Add(itemDetail);
                                 }
                                 else
                                 {
-                                  items = new ItemDetailsModel
+                                  itemDetail = new ItemDetailsModel
                                   {
                                     item_id = sn.a_item_master.Code,
                                     location = wareHouse.Code,
                                     qty = sn.Qty
                                   };
-                                  itemFulfillment.ItemFullfillmentModel.items.Add(items);
+                                  itemFulfillment.ItemFullfillmentModel.items.Add(itemDetail);
                                 }
                               }
                               else

@@ -208,16 +208,16 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                                                     if (result != null && result.Count > 0)
                                                     {
-                                                        foreach (BinModel gen in result)
+                                                        foreach (BinModel itemBin in result)
                                                         {
-                                                            if (gen.TotalCount == 0)
+                                                            if (itemBin.TotalCount == 0)
                                                             {
-                                                                suggestedLocations = gen.Code;
+                                                                suggestedLocations = itemBin.Code;
                                                                 break;
                                                             }
-                                                            else if (gen.MaxQty > gen.TotalCount)
+                                                            else if (itemBin.MaxQty > itemBin.TotalCount)
                                                             {
-                                                                suggestedLocations = gen.Code;
+                                                                suggestedLocations = itemBin.Code;
                                                                 break;
                                                             }
                                                         }
@@ -343,9 +343,9 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                         List<a_receiving_detail> detailList = order.a_receiving_detail.Where(x => x.IsActive && x.Qty - x.ReceivedQty > 0 && x.a_item_master.Code == detail.ItemMasterCode && x.a_item_uom.Code == detail.ItemUomCode).ToList();
                                         if (detailList != null)
                                         {
-                                            foreach (a_receiving_detail _detail in detailList)
+                                            foreach (a_receiving_detail receivingDetail in detailList)
                                             {
-                                                List<a_receiving_serial> tagList = _detail.a_receiving_serial.Where(x => x.IsActive && !x.IsDiscrepancy && !x.IsPutaway && !x.IsReceived && x.IsPrinted).ToList();
+                                                List<a_receiving_serial> tagList = receivingDetail.a_receiving_serial.Where(x => x.IsActive && !x.IsDiscrepancy && !x.IsPutaway && !x.IsReceived && x.IsPrinted).ToList();
                                                 if (tagList != null)
                                                 {
                                                     foreach (a_receiving_serial tag in tagList)

@@ -15,14 +15,14 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
         {
             using var db = new CyrivelDataEntities();
 
-            var serialList = db.a_item_serial.ToList();
-            var serials = serialList.Where(x => x.ParentSerialId == serialId).ToList();
+            var allSerials = db.a_item_serial.ToList();
+            var childSerials = allSerials.Where(x => x.ParentSerialId == serialId).ToList();
 
             // One ID, taken to the millisecond, groups every bin move logged by this call. A
             // nested pallet gets its own ID from its own call.
             var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
-            foreach (var childSerial in serials)
+            foreach (var childSerial in childSerials)
             {
                 var originBin = childSerial.BinId;
 
@@ -49,27 +49,27 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                     db.SaveChanges();
 
-                    var garvoniaDetail = putawaySerial.a_receiving_detail;
-                    var garvonia = garvoniaDetail.a_receiving;
+                    var receivingDetail = putawaySerial.a_receiving_detail;
+                    var receiving = receivingDetail.a_receiving;
 
-                    if (!garvonia.IsPutaway)
+                    if (!receiving.IsPutaway)
                     {
                         // Open documents are never marked put away here, even if every line
                         // balances.
-                        if (garvonia.IsReceived || garvonia.IsClosed)
+                        if (receiving.IsReceived || receiving.IsClosed)
                         {
                             // The document counts as fully put away only when no active line still
                             // has more received than put away. For example, received 10 and put
                             // away 10 passes, but 10 and 8 does not.
-                            var putawayDetailQty = garvonia.a_receiving_detail.Any(x => x.ReceivedQty - x.PutawayQty > 0 && x.IsActive);
-                            if (!putawayDetailQty)
+                            var hasPendingPutaway = receiving.a_receiving_detail.Any(x => x.ReceivedQty - x.PutawayQty > 0 && x.IsActive);
+                            if (!hasPendingPutaway)
                             {
-                                garvonia.IsPutaway = true;
-                                garvonia.PutawayBy = _userService.GetUserId();
-                                garvonia.PutawayDate = DateTime.Now;
-                                garvonia.UpdatedBy = _userService.GetUserId();
-                                garvonia.UpdatedDate = DateTime.Now;
-                                db.Entry(garvonia).State = System.Data.Entity.EntityState.Modified;
+                                receiving.IsPutaway = true;
+                                receiving.PutawayBy = _userService.GetUserId();
+                                receiving.PutawayDate = DateTime.Now;
+                                receiving.UpdatedBy = _userService.GetUserId();
+                                receiving.UpdatedDate = DateTime.Now;
+                                db.Entry(receiving).State = System.Data.Entity.EntityState.Modified;
 
                                 db.SaveChanges();
                             }
