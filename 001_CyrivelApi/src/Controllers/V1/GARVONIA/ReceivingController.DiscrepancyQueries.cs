@@ -60,13 +60,11 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                         }
                         if (query.IsReceiving)
                         {
-                            var discrepancyOrders = await db.a_discrepancy.Where(x => x.WarehouseId == wareHouse.WarehouseId && x.IsActive && !x.IsReceived && !x.IsPutaway && !x.IsClosed && !x.IsCancelled).ToListAsync();
-                            orders = discrepancyOrders;
+                            orders = await db.a_discrepancy.Where(x => x.WarehouseId == wareHouse.WarehouseId && x.IsActive && !x.IsReceived && !x.IsPutaway && !x.IsClosed && !x.IsCancelled).ToListAsync();
                         }
                         else
                         {
-                            var discrepancyOrders = await db.a_discrepancy.Where(x => x.WarehouseId == wareHouse.WarehouseId && x.IsActive && !x.IsPutaway && !x.IsCancelled).ToListAsync();
-                            orders = discrepancyOrders;
+                            orders = await db.a_discrepancy.Where(x => x.WarehouseId == wareHouse.WarehouseId && x.IsActive && !x.IsPutaway && !x.IsCancelled).ToListAsync();
                         }
                         
                         if (orders != null)

@@ -49,8 +49,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                     db.SaveChanges();
 
-                    var receivingDetail = putawaySerial.a_receiving_detail;
-                    var receiving = receivingDetail.a_receiving;
+                    var receiving = putawaySerial.a_receiving_detail.a_receiving;
 
                     if (!receiving.IsPutaway)
                     {

@@ -233,7 +233,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                     {
                                                         Logger.Log(compId, "Pairing Receiving", $"Serial Processing [Serial: {serial.SerialNo}]");
                                                     }
-                                                    a_item_serial adzm = new()
+                                                    a_item_serial sn = new()
                                                     {
                                                         Serial = serial.SerialNo,
                                                         EncodedEPC = serial.SerialNo,
@@ -249,8 +249,6 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                                         PrintedCount = 0,
                                                         IsActive = true,
                                                     };
-
-                                                    a_item_serial sn = adzm;
 
                                                     db.a_item_serial.Add(sn);
                                                     await db.SaveChangesAsync();
