@@ -111,11 +111,11 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                             return new JsonResult(resp);
                                         }
 
-                                        var orderDetailExists = receivingOrder.a_receiving_detail.FirstOrDefault(x => x.ItemMasterId == itemMaster.ItemMasterId && x.ItemUomId == uomMaster.ItemUomId);
+                                        var receivingDetail = receivingOrder.a_receiving_detail.FirstOrDefault(x => x.ItemMasterId == itemMaster.ItemMasterId && x.ItemUomId == uomMaster.ItemUomId);
 
-                                        if (orderDetailExists == null)
+                                        if (receivingDetail == null)
                                         {
-                                            orderDetailExists = new a_receiving_detail
+                                            receivingDetail = new a_receiving_detail
                                             {
                                                 ReceivingId = receivingOrder.ReceivingId,
                                                 ItemMasterId = itemMaster.ItemMasterId,
@@ -126,17 +126,17 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                                 CreatedDate = DateTime.Now,
                                                 CreatedBy = _userService.GetUserId()
                                             };
-                                            db.a_receiving_detail.Add(orderDetailExists);
+                                            db.a_receiving_detail.Add(receivingDetail);
                                         }
                                         else
                                         {
-                                            orderDetailExists.Qty += orderDetail.OrderQty;
+                                            receivingDetail.Qty += orderDetail.OrderQty;
 
                                             if (orderDetail.IsCancelled)
                                             {
-                                                orderDetailExists.IsActive = false;
-                                                orderDetailExists.DeactivatedBy = _userService.GetUserId();
-                                                orderDetailExists.DeactivatedDate = DateTime.Now;
+                                                receivingDetail.IsActive = false;
+                                                receivingDetail.DeactivatedBy = _userService.GetUserId();
+                                                receivingDetail.DeactivatedDate = DateTime.Now;
                                             }
                                         }
                                     }

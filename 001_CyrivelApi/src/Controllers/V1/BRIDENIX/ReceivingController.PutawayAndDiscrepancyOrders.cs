@@ -186,7 +186,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                     var serialList = putawayList.ItemSerialList;
                     var serials = await db.a_item_serial.ToListAsync();
                     var deliveryOrders = await db.a_delivery_order.ToListAsync();
-                    var pickings = await db.a_packing.ToListAsync();
+                    var packings = await db.a_packing.ToListAsync();
                     var wareHouse = StandardHelper.GetWarehouse(putawayList.Warehouse);
 
                     if (wareHouse == null)
@@ -231,11 +231,11 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                         Logger.Log(compId, "Transfer Putaway", "Serial Processing [Serial: " + sn.Serial + "]");
                                     }
 
-                                    var pickingDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && (x.Qty - x.PutawayQty) > 0);
+                                    var deliveryOrderDetail = deliveryOrder.a_delivery_order_detail.FirstOrDefault(x => x.ItemMasterId == sn.ItemMasterId && (x.Qty - x.PutawayQty) > 0);
 
-                                    if (pickingDetail != null)
+                                    if (deliveryOrderDetail != null)
                                     {
-                                        var pickedSerial = pickingDetail.a_delivery_order_serial.FirstOrDefault(y => !serial.IsPackage ? y.IsReceived && !y.IsPutaway && y.a_picking_serial != null && y.a_picking_serial.ItemSerialId == sn.ItemSerialId : y.IsReceived && !y.IsPutaway && y.a_packing_serial != null && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
+                                        var pickedSerial = deliveryOrderDetail.a_delivery_order_serial.FirstOrDefault(y => !serial.IsPackage ? y.IsReceived && !y.IsPutaway && y.a_picking_serial != null && y.a_picking_serial.ItemSerialId == sn.ItemSerialId : y.IsReceived && !y.IsPutaway && y.a_packing_serial != null && y.a_packing_serial.a_picking_serial.ItemSerialId == sn.ItemSerialId);
 
                                         if (pickedSerial != null)
                                         {

@@ -140,8 +140,8 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
 
                                 if (!discrepancyOrder.IsPutaway && (discrepancyOrder.IsReceived || discrepancyOrder.IsClosed))
                                 {
-                                    var isReceivable = discrepancyOrder.a_discrepancy_detail.Any(x => x.ReceivedQty - x.PutawayQty > 0);
-                                    if (!isReceivable)
+                                    var hasPendingPutaway = discrepancyOrder.a_discrepancy_detail.Any(x => x.ReceivedQty - x.PutawayQty > 0);
+                                    if (!hasPendingPutaway)
                                     {
                                         discrepancyOrder.IsPutaway = true;
                                         discrepancyOrder.PutawayDate = DateTime.Now;

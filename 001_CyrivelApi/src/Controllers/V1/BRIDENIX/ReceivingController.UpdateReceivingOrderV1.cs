@@ -29,10 +29,10 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
 
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
-                using (var dbx = new CyrivelDataEntities())
+                using (var db = new CyrivelDataEntities())
                 {
                     var serialList = receivingList.ItemSerialList;
-                    var lstSerial = await dbx.a_item_serial.ToListAsync();
+                    var lstSerial = await db.a_item_serial.ToListAsync();
 
                     var wareHouse = StandardHelper.GetWarehouse(receivingList.Warehouse);
                     var summaries = new List<SummaryModel>();
@@ -58,17 +58,17 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                             var receivingBinId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId);
                             if (receivingBinId.HasValue)
                             {
-                                var receiving = await dbx.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == receivingList.OrderNo && x.IsActive == true && x.IsReceived == false && x.IsCancelled == false && x.IsClosed == false);
+                                var receiving = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == receivingList.OrderNo && x.IsActive == true && x.IsReceived == false && x.IsCancelled == false && x.IsClosed == false);
                                 if (receiving is not null)
                                 {
-                                    var item = await dbx.a_item_master.FirstOrDefaultAsync(x => x.Code == receivingList.ReceivingDetail.ItemMasterCode && x.IsActive == true);
+                                    var item = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == receivingList.ReceivingDetail.ItemMasterCode && x.IsActive == true);
                                     if (item is not null)
                                     {
-                                        var uom = await dbx.a_item_uom.FirstOrDefaultAsync(x => x.Code == receivingList.ReceivingDetail.ItemUomCode && x.IsActive == true && x.ItemMasterId == item.ItemMasterId);
+                                        var uom = await db.a_item_uom.FirstOrDefaultAsync(x => x.Code == receivingList.ReceivingDetail.ItemUomCode && x.IsActive == true && x.ItemMasterId == item.ItemMasterId);
                                         if (uom is not null)
                                         {
-                                            var rd = receiving.a_receiving_detail.FirstOrDefault(x => x.ItemMasterId == item.ItemMasterId && x.ItemUomId == uom.ItemUomId && x.IsActive == true);
-                                            if (rd is not null)
+                                            var receivingDetail = receiving.a_receiving_detail.FirstOrDefault(x => x.ItemMasterId == item.ItemMasterId && x.ItemUomId == uom.ItemUomId && x.IsActive == true);
+                                            if (receivingDetail is not null)
                                             {
                                                 var serialNow = DateTime.Now;
                                                 var transId = serialNow.ToString("yyyyMMddHHmmssfff");
@@ -97,12 +97,12 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                                         IsActive = true
                                                     };
                                                     summaries.Add(new SummaryModel() { ItemMasterId = item.ItemMasterId });
-                                                    dbx.a_item_serial.Add(sn);
-                                                    await dbx.SaveChangesAsync();
+                                                    db.a_item_serial.Add(sn);
+                                                    await db.SaveChangesAsync();
 
-                                                    var rds = new a_receiving_serial
+                                                    var receivingSerial = new a_receiving_serial
                                                     {
-                                                        ReceivingDetailId = rd.ReceivingDetailId,
+                                                        ReceivingDetailId = receivingDetail.ReceivingDetailId,
                                                         ItemSerialId = sn.ItemSerialId,
                                                         Qty = serial.Qty,
                                                         IsActive = true,
@@ -113,16 +113,16 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                                         ReceivedDate = sn.ReceivedDate,
                                                         ReceivedBy = _userService.GetUserId(),
                                                     };
-                                                    dbx.a_receiving_serial.Add(rds);
-                                                    await dbx.SaveChangesAsync();
+                                                    db.a_receiving_serial.Add(receivingSerial);
+                                                    await db.SaveChangesAsync();
 
                                                     InventoryHelper.UpdateSerialBinTransaction(transId, "Receiving", sn.ItemSerialId,
                                                         sn.IsPallet ? sn.Packages!.Value : 0, null,
-                                                        sn.BinId, sn.Qty, StandardHelper.GetWarehouseIdByBin(sn.BinId), _userService.GetUserId(), string.Empty, TransactionType.Receiving, rds.ReceivingSerialId);
+                                                        sn.BinId, sn.Qty, StandardHelper.GetWarehouseIdByBin(sn.BinId), _userService.GetUserId(), string.Empty, TransactionType.Receiving, receivingSerial.ReceivingSerialId);
 
                                                     log.Log(compId, "Pairing Receiving", "Serial Received [Serial: " + sn.Serial + "; Qty: " + sn.Qty + "; SKU: " + sn.a_item_master.Code + "; UOM: " + sn.a_item_uom.Code + "; Receiving Order: " + receiving.ReceivingRefNo + "]");
 
-                                                    rd.GeneratedQty += serial.Qty;
+                                                    receivingDetail.GeneratedQty += serial.Qty;
 
                                                     if (!receiving.IsReceived)
                                                     {
@@ -132,7 +132,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                                             receiving.IsReceived = true;
                                                             receiving.IsGenerated = true;
                                                             receiving.ReceivedBy = _userService.GetUserId();
-                                                            receiving.ReceivedDate = rds.ReceivedDate;
+                                                            receiving.ReceivedDate = receivingSerial.ReceivedDate;
                                                             receiving.UpdatedBy = null;
                                                             receiving.UpdatedDate = DateTime.Now;
                                                             log.Log(compId, "Pairing Receiving", "Order Received [Order No: " + receiving.ReceivingRefNo + "]");
@@ -210,31 +210,31 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
 
                             foreach (var serial in serialList)
                             {
-                                var x = lstSerial.FirstOrDefault(x => x.Serial == serial.SerialNo);
-                                if (x is not null)
+                                var itemSerial = lstSerial.FirstOrDefault(x => x.Serial == serial.SerialNo);
+                                if (itemSerial is not null)
                                 {
                                     if (_userService.GetUserCompany().EnableDebugMode)
                                     {
-                                        log.Log(compId, "Normal Receiving", "Serial Processing [Serial: " + x.Serial + "]");
+                                        log.Log(compId, "Normal Receiving", "Serial Processing [Serial: " + itemSerial.Serial + "]");
                                     }
 
-                                    x.IsReceived = true;
-                                    x.ReceivedBy = _userService.GetUserId();
-                                    x.ReceivedDate = DateTime.Now;
-                                    summaries.Add(new SummaryModel() { ItemMasterId = x.ItemMasterId });
+                                    itemSerial.IsReceived = true;
+                                    itemSerial.ReceivedBy = _userService.GetUserId();
+                                    itemSerial.ReceivedDate = DateTime.Now;
+                                    summaries.Add(new SummaryModel() { ItemMasterId = itemSerial.ItemMasterId });
 
-                                    var detail = x.a_receiving_serial.FirstOrDefault(x => x.IsReceived == false && x.IsDiscrepancy == false && x.IsActive == true);
-                                    if (detail is not null)
+                                    var receivingSerial = itemSerial.a_receiving_serial.FirstOrDefault(x => x.IsReceived == false && x.IsDiscrepancy == false && x.IsActive == true);
+                                    if (receivingSerial is not null)
                                     {
-                                        detail.IsReceived = true;
-                                        detail.ReceivedBy = _userService.GetUserId();
-                                        detail.ReceivedDate = DateTime.Now;
-                                        detail.a_receiving_detail.ReceivedQty += detail.Qty;
+                                        receivingSerial.IsReceived = true;
+                                        receivingSerial.ReceivedBy = _userService.GetUserId();
+                                        receivingSerial.ReceivedDate = DateTime.Now;
+                                        receivingSerial.a_receiving_detail.ReceivedQty += receivingSerial.Qty;
 
-                                        dbx.Entry(detail).State = EntityState.Modified;
-                                        await dbx.SaveChangesAsync();
+                                        db.Entry(receivingSerial).State = EntityState.Modified;
+                                        await db.SaveChangesAsync();
 
-                                        var receiving = detail.a_receiving_detail.a_receiving;
+                                        var receiving = receivingSerial.a_receiving_detail.a_receiving;
                                         if (!receiving.IsReceived)
                                         {
                                             var hasNotReceived = receiving.a_receiving_detail.Any(x => x.Qty - x.ReceivedQty > 0 && x.IsActive == true);
@@ -242,20 +242,20 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                             {
                                                 receiving.IsReceived = true;
                                                 receiving.ReceivedBy = _userService.GetUserId();
-                                                receiving.ReceivedDate = detail.ReceivedDate;
+                                                receiving.ReceivedDate = receivingSerial.ReceivedDate;
                                                 receiving.UpdatedBy = null;
-                                                receiving.UpdatedDate = x.ReceivedDate;
+                                                receiving.UpdatedDate = itemSerial.ReceivedDate;
                                                 log.Log(compId, "Normal Receiving", "Order Received [Order No: " + receiving.ReceivingRefNo + "]");
                                             }
                                         }
-                                        log.Log(compId, "Normal Receiving", "Serial Received [Serial: " + x.Serial + "; Qty: " + x.Qty + "; SKU: " + x.a_item_master.Code + "; UOM: " + x.a_item_uom.Code + "; Receiving Order: " + receiving.ReceivingRefNo + "]");
+                                        log.Log(compId, "Normal Receiving", "Serial Received [Serial: " + itemSerial.Serial + "; Qty: " + itemSerial.Qty + "; SKU: " + itemSerial.a_item_master.Code + "; UOM: " + itemSerial.a_item_uom.Code + "; Receiving Order: " + receiving.ReceivingRefNo + "]");
                                     }
 
-                                    if (detail is not null)
+                                    if (receivingSerial is not null)
                                     {
-                                        InventoryHelper.UpdateSerialBinTransaction(transId, "Receiving", x.ItemSerialId,
-                                            x.IsPallet ? x.Packages!.Value : 0, null,
-                                            x.BinId, x.Qty, x.a_bin.a_zone.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Receiving, detail.ReceivingSerialId);
+                                        InventoryHelper.UpdateSerialBinTransaction(transId, "Receiving", itemSerial.ItemSerialId,
+                                            itemSerial.IsPallet ? itemSerial.Packages!.Value : 0, null,
+                                            itemSerial.BinId, itemSerial.Qty, itemSerial.a_bin.a_zone.WarehouseId, _userService.GetUserId(), string.Empty, TransactionType.Receiving, receivingSerial.ReceivingSerialId);
                                     }
                                 }
                                 else
@@ -271,8 +271,8 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                 }
                             }
                         }
-                        dbx.ChangeTracker.DetectChanges();
-                        await dbx.SaveChangesAsync();
+                        db.ChangeTracker.DetectChanges();
+                        await db.SaveChangesAsync();
                         _ = Task.Run(() => SaveSummaries(summaries));
 
                         json.Success = true;
