@@ -70,8 +70,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                                             var receivingDetail = receiving.a_receiving_detail.FirstOrDefault(x => x.ItemMasterId == item.ItemMasterId && x.ItemUomId == uom.ItemUomId && x.IsActive == true);
                                             if (receivingDetail is not null)
                                             {
-                                                var serialNow = DateTime.Now;
-                                                var transId = serialNow.ToString("yyyyMMddHHmmssfff");
+                                                var transId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
                                                 foreach (var serial in serialList)
                                                 {
@@ -197,8 +196,7 @@ namespace Cyrivel.Api.Controllers.V1.BRIDENIX
                         }
                         else
                         {
-                            var serialNow = DateTime.Now;
-                            var transId = serialNow.ToString("yyyyMMddHHmmssfff");
+                            var transId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
                             var missingSerial = serialList.FirstOrDefault(s => !lstSerial.Any(i => i.Serial == s.SerialNo));
                             if (missingSerial is not null)
