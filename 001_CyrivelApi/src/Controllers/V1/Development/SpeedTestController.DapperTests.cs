@@ -227,17 +227,17 @@ namespace Cyrivel.Api.Controllers.V1.Development
                             query,
                             (serial, master, bin, zone, warehouse, uom) =>
                             {
-                                Json_Serial mit_jsnm = new Json_Serial();
-                                mit_jsnm.Serial = serial.Serial;
-                                mit_jsnm.SKU = master.Code;
-                                mit_jsnm.Description = master.Description;
-                                mit_jsnm.Bin = bin.Code;
-                                mit_jsnm.Zone = zone.Code;
-                                mit_jsnm.Warehouse = warehouse.Code;
+                                Json_Serial jsonSerial = new Json_Serial();
+                                jsonSerial.Serial = serial.Serial;
+                                jsonSerial.SKU = master.Code;
+                                jsonSerial.Description = master.Description;
+                                jsonSerial.Bin = bin.Code;
+                                jsonSerial.Zone = zone.Code;
+                                jsonSerial.Warehouse = warehouse.Code;
                                 // Missing unit gives null here, while mode 3 gives an empty string
                                 // for the same case.
-                                mit_jsnm.Uom = uom != null ? uom.Code : null;
-                                return mit_jsnm;
+                                jsonSerial.Uom = uom != null ? uom.Code : null;
+                                return jsonSerial;
                             },
                             splitOn: "ItemMasterId, BinId, ZoneId, WarehouseId, ItemUomId"
                             ).ToList();
@@ -275,7 +275,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                             ).ToList();
                         foreach (var val in trial.ToList())
                         {
-                            Json_Serial mit_jsnm = new Json_Serial()
+                            Json_Serial jsonSerial = new Json_Serial()
                             {
                                 Serial = val.Serial,
                                 SKU = val.a_item_master.Code,
@@ -287,7 +287,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                             };
                             // Json_Listing is added to directly, so Query_Serial must create that
                             // list itself.
-                            jsonresult.Json_Listing.Add(mit_jsnm);
+                            jsonresult.Json_Listing.Add(jsonSerial);
                         }
                     }
                     jsonresult.Success = true;

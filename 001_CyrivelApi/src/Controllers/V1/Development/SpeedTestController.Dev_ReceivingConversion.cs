@@ -178,7 +178,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                 SW_REC.Start();
 
                                 var a_serials = new List<a_item_serial>();
-                                var rcverways = new List<a_receiving>();
+                                var receivingHeaders = new List<a_receiving>();
                                 var rcv_dtls = new List<a_receiving_detail>();
                                 var rcv_serials = new List<a_receiving_serial>();
                                 var a_log = new List<a_system_log>();
@@ -237,14 +237,14 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                                 // write several copies, and the last one would win.
                                                 // For example, detail ReceivedQty 10 with serials of
                                                 // Qty 3 and 4 gives 17.
-                                                var dbgx = rcv_dtls.FirstOrDefault(s => s.ReceivingDetailId == receiving_detail.ReceivingDetailId);
+                                                var collectedDetail = rcv_dtls.FirstOrDefault(s => s.ReceivingDetailId == receiving_detail.ReceivingDetailId);
 
-                                                if (dbgx != null)
+                                                if (collectedDetail != null)
                                                 {
                                                     // The detail was already collected, so this serial's
                                                     // Qty is added to the collected copy and the freshly
                                                     // queried row is dropped.
-                                                    dbgx.ReceivedQty = dbgx.ReceivedQty + rcv_serial.Qty;
+                                                    collectedDetail.ReceivedQty = collectedDetail.ReceivedQty + rcv_serial.Qty;
                                                 }
                                                 else
                                                 {
@@ -257,7 +257,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                             }
                                         }
 
-                                        var scsc = new a_system_log
+                                        var serialLog = new a_system_log
                                         {
                                             Controller = "Receiving",
                                             Action = "UpdateReceivingOrder",
@@ -265,7 +265,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                             Operation = "Normal Receiving",
                                             Description = "Serial Processing [Serial: " + serial.Serial + "]"
                                         };
-                                        a_log.Add(scsc);
+                                        a_log.Add(serialLog);
                                     }
                                 }
 
@@ -360,7 +360,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                 SW_REC.Start();
 
-                                var rcverways = new List<a_receiving>();
+                                var receivingHeaders = new List<a_receiving>();
                                 var item_masters = new List<a_item_master_summary>();
                                 var whouses = new List<a_warehouse_summary>();
                                 var zones = new List<a_zone_summary>();
@@ -458,7 +458,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     // gives false.
                                     header.IsReceived = header.a_receiving_detail.Any(s => (s.Qty - s.ReceivedQty) > 0) ? false : true;
 
-                                    rcverways.Add(header);
+                                    receivingHeaders.Add(header);
                                 }
 
                                 //Summary
@@ -748,7 +748,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                 // The receiving headers are written together with their active
                                 // details, so the ReceivedQty values from 354 are stored here.
-                                DapperPlusExtensions.BulkUpdate(con, rcverways).AlsoBulkUpdate(s => s.a_receiving_detail);
+                                DapperPlusExtensions.BulkUpdate(con, receivingHeaders).AlsoBulkUpdate(s => s.a_receiving_detail);
                                 // BulkMerge inserts summaries with id 0 and updates the rest. Its
                                 // logs merge only after the parent action, so the key copy at 256
                                 // has run first.
@@ -774,7 +774,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                 SW_REC.Start();
 
                                 var a_serials = new List<a_item_serial>();
-                                var rcverways = new List<a_receiving>();
+                                var receivingHeaders = new List<a_receiving>();
                                 var rcv_dtls = new List<a_receiving_detail>();
                                 var rcv_serials = new List<a_receiving_serial>();
                                 var a_log = new List<a_system_log>();
@@ -788,7 +788,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                 // Mode 4 reads two fixed samples and writes nothing, so its
                                 // processing time covers only those reads and the warehouse and
                                 // company lookups.
-                                var dbgsdgs = con.Query<a_item_serial, a_receiving_serial, a_item_serial>("select * from a_item_serial a inner join a_receiving_serial b on a.ItemSerialId = b.ItemSerialId where a.ItemSerialid = 1",
+                                var sampleSerials = con.Query<a_item_serial, a_receiving_serial, a_item_serial>("select * from a_item_serial a inner join a_receiving_serial b on a.ItemSerialId = b.ItemSerialId where a.ItemSerialid = 1",
                                     (serial, rcv_serial) =>
                                     {
                                         serial.a_receiving_serial = new List<a_receiving_serial>();
@@ -799,7 +799,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                 // Bins 1 and 2 are loaded with their zones, and the columns split
                                 // into the zone object at ZoneId.
-                                var dbgsdggs = con.Query<a_bin, a_zone, a_bin>("select * from a_bin a inner join a_zone b on a.ZoneId = b.ZoneId where a.BinId = 1 or a.BinId = 2",
+                                var sampleBins = con.Query<a_bin, a_zone, a_bin>("select * from a_bin a inner join a_zone b on a.ZoneId = b.ZoneId where a.BinId = 1 or a.BinId = 2",
                                     (bin, zone) =>
                                     {
                                         bin.a_zone = zone;
@@ -1055,7 +1055,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                 SW_REC.Start();
 
-                                var rcverways = new List<a_receiving>();
+                                var receivingHeaders = new List<a_receiving>();
                                 var item_masters = new List<a_item_master_summary>();
                                 var whouses = new List<a_warehouse_summary>();
                                 var zones = new List<a_zone_summary>();
@@ -1127,7 +1127,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
 
                                     header.IsReceived = header.a_receiving_detail.Any(s => (s.Qty - s.ReceivedQty) > 0) ? false : true;
 
-                                    rcverways.Add(header);
+                                    receivingHeaders.Add(header);
                                 }
 
                                 //Summary
@@ -1192,7 +1192,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                 // The writes here follow the same order as in mode 3, so the
                                 // parent keys copied by the AfterActions at 817–853 reach the
                                 // child rows.
-                                DapperPlusExtensions.BulkUpdate(con, rcverways).AlsoBulkUpdate(s => s.a_receiving_detail);
+                                DapperPlusExtensions.BulkUpdate(con, receivingHeaders).AlsoBulkUpdate(s => s.a_receiving_detail);
                                 DapperPlusExtensions.BulkMerge(con, whouses).AlsoBulkMerge(s => s.a_warehouse_summary_log);
                                 DapperPlusExtensions.BulkMerge(con, zones).AlsoBulkMerge(s => s.a_zone_summary_log);
                                 DapperPlusExtensions.BulkMerge(con, bins).AlsoBulkMerge(s => s.a_bin_summary_log);

@@ -68,7 +68,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                             string uom = "";
                             string brand = "";
                             string category = "";
-                            string ii = "";
+                            string itemTranDetail = "";
                             string receiving = "";
                             string pick = "";
                             string delivery = "";
@@ -164,7 +164,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                         // The message is kept only in a local. The response still
                                         // reports success with the times measured up to the
                                         // failure.
-                                        string ee = LogHelper.GetExceptionMessage(ex);
+                                        string exceptionMessage = LogHelper.GetExceptionMessage(ex);
                                     }
                                 }
                                 // timed query with lambda expression
@@ -208,7 +208,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     }
                                     catch (Exception ex)
                                     {
-                                        string ee = LogHelper.GetExceptionMessage(ex);
+                                        string exceptionMessage = LogHelper.GetExceptionMessage(ex);
                                     }
                                 }
                                 // custom field lookup and timed bulk read
@@ -229,7 +229,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     }
                                     catch (Exception ex)
                                     {
-                                        string ee = LogHelper.GetExceptionMessage(ex);
+                                        string exceptionMessage = LogHelper.GetExceptionMessage(ex);
                                     }
                                 }
                                 #endregion
@@ -311,7 +311,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                             {
                                                 while (rdr.Read())
                                                 {
-                                                    ii = rdr["ItemTranDetailId"].ToString();
+                                                    itemTranDetail = rdr["ItemTranDetailId"].ToString();
                                                 }
                                             }
 
@@ -363,7 +363,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     }
                                     catch (Exception ex)
                                     {
-                                        string ee = LogHelper.GetExceptionMessage(ex);
+                                        string exceptionMessage = LogHelper.GetExceptionMessage(ex);
                                     }
                                 }
                                 // normal query with mysql
@@ -435,7 +435,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                             {
                                                 while (rdr.Read())
                                                 {
-                                                    ii = rdr["ItemTranDetailId"].ToString();
+                                                    itemTranDetail = rdr["ItemTranDetailId"].ToString();
                                                 }
                                             }
 
@@ -479,7 +479,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     }
                                     catch (Exception ex)
                                     {
-                                        string ee = LogHelper.GetExceptionMessage(ex);
+                                        string exceptionMessage = LogHelper.GetExceptionMessage(ex);
                                     }
                                 }
                                 #endregion
@@ -505,7 +505,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                             // actually updated. It can be larger when the table holds fewer rows,
                             // or when mode 4 updates none.
                             response.Message = String.Format("Mode {0}: Processed under {1}; {2} inserted under {3} with data {4}; {5}; {6}; {7}; {8}; {9}; {10}; {11}; {12}",
-                                mode, queryTime, totalrecords, elapsedTime, sku, bin, uom, brand, category, ii, receiving, pick, delivery);
+                                mode, queryTime, totalrecords, elapsedTime, sku, bin, uom, brand, category, itemTranDetail, receiving, pick, delivery);
 
                             // The result is logged only when the caller's company has debug mode
                             // enabled. The JSON reply is returned either way.
