@@ -182,19 +182,18 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
     [HttpGet]
     public async Task<JsonResult> GetStockCountVendorBalance(DateTime lastSyncDate, bool fullSync)
     {
-      // Same flow, for vendor balances. The local variable name reuses StockCountSummary, but it
-      // holds vendor balance records.
+      // Same flow, for vendor balances.
       var resp = new JsonSyncStockCountVendorBalance();
       var Logger = new LogHelper() { Controller = "RemoteApi", ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = "GetStockCountVendorBalance" };
 
       try
       {
-        var StockCountSummary = await SyncDatabase.GetStockCountVendorBalances(lastSyncDate, fullSync);
-        if (StockCountSummary != null && StockCountSummary.ToList().Count != 0)
+        var StockCountVendorBalance = await SyncDatabase.GetStockCountVendorBalances(lastSyncDate, fullSync);
+        if (StockCountVendorBalance != null && StockCountVendorBalance.ToList().Count != 0)
         {
           // The envelope property is StockCountVendorBals. Clients deserialize by this name, so
           // renaming it changes the wire format.
-          resp.StockCountVendorBals = StockCountSummary.ToList();
+          resp.StockCountVendorBals = StockCountVendorBalance.ToList();
           resp.Success = true;
         }
         else
@@ -326,10 +325,10 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       try
       {
-        var zoneSummariesy = await SyncDatabase.GetZoneSummaries(lastSyncDate, fullSync);
-        if (zoneSummariesy != null && zoneSummariesy.ToList().Count != 0)
+        var zoneSummaries = await SyncDatabase.GetZoneSummaries(lastSyncDate, fullSync);
+        if (zoneSummaries != null && zoneSummaries.ToList().Count != 0)
         {
-          resp.ZoneSummaries = zoneSummariesy.ToList();
+          resp.ZoneSummaries = zoneSummaries.ToList();
           resp.Success = true;
         }
         else
@@ -371,10 +370,10 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       try
       {
-        var zoneSummariesyLogs = await SyncDatabase.GetZoneSummaryLogs(lastSyncDate, fullSync);
-        if (zoneSummariesyLogs != null && zoneSummariesyLogs.ToList().Count != 0)
+        var zoneSummaryLogs = await SyncDatabase.GetZoneSummaryLogs(lastSyncDate, fullSync);
+        if (zoneSummaryLogs != null && zoneSummaryLogs.ToList().Count != 0)
         {
-          resp.ZoneSummaryLogs = zoneSummariesyLogs.ToList();
+          resp.ZoneSummaryLogs = zoneSummaryLogs.ToList();
           resp.Success = true;
         }
         else

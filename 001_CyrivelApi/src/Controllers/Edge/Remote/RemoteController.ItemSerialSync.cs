@@ -47,13 +47,13 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // lastSyncDate and fullSync are passed on unchanged. Which rows come back for a
                 // given pair depends only on SyncDatabase.
-                var temp = await SyncDatabase.GetItemIndependentSerials(lastSyncDate, fullSync);
+                var serials = await SyncDatabase.GetItemIndependentSerials(lastSyncDate, fullSync);
                 // A null result and an empty result are both treated as "nothing to send". An
                 // empty sync therefore replies with Success false, not with an empty list. A
                 // caller must read the message to tell this apart from a thrown error.
-                if (temp != null && temp.ToList().Count != 0)
+                if (serials != null && serials.ToList().Count != 0)
                 {
-                    resp.ItemSerials = temp.ToList();
+                    resp.ItemSerials = serials.ToList();
                     resp.Success = true;
                 }
                 else
@@ -113,10 +113,10 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetItemParentSerials(lastSyncDate, fullSync);
-                if (temp != null && temp.ToList().Count != 0)
+                var serials = await SyncDatabase.GetItemParentSerials(lastSyncDate, fullSync);
+                if (serials != null && serials.ToList().Count != 0)
                 {
-                    resp.ItemSerials = temp.ToList();
+                    resp.ItemSerials = serials.ToList();
                     resp.Success = true;
                 }
                 else
@@ -167,10 +167,10 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetItemOriginSerials(lastSyncDate, fullSync);
-                if (temp != null && temp.ToList().Count != 0)
+                var serials = await SyncDatabase.GetItemOriginSerials(lastSyncDate, fullSync);
+                if (serials != null && serials.ToList().Count != 0)
                 {
-                    resp.ItemSerials = temp.ToList();
+                    resp.ItemSerials = serials.ToList();
                     resp.Success = true;
                 }
                 else
@@ -221,10 +221,10 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetItemSerials(lastSyncDate, fullSync);
-                if (temp != null && temp.ToList().Count != 0)
+                var serials = await SyncDatabase.GetItemSerials(lastSyncDate, fullSync);
+                if (serials != null && serials.ToList().Count != 0)
                 {
-                    resp.ItemSerials = temp.ToList();
+                    resp.ItemSerials = serials.ToList();
                     resp.Success = true;
                 }
                 else
@@ -323,10 +323,10 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetItemIndependentSerials(lastSyncDate, fullSync);
+                var serials = await SyncDatabase.GetItemIndependentSerials(lastSyncDate, fullSync);
                 // count is the number of records left from startIdx onward. For example, with 250
                 // records and startIdx 200, count is 50.
-                int count = temp.ToList().Count - startIdx;
+                int count = serials.ToList().Count - startIdx;
                 // The page size is capped at the number of remaining records. With 250 records,
                 // startIdx 200 and size 100, count 50 is not greater than 100, so 50 records are
                 // returned. With startIdx 0 it would be size, which is 100. When startIdx equals
@@ -334,14 +334,14 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
                 // past the end, or either argument is negative, GetRange throws. The catch block
                 // then returns that message with Success false.
                 if (count > size)
-                    temp = temp.ToList().GetRange(startIdx, size);
+                    serials = serials.ToList().GetRange(startIdx, size);
                 else
-                    temp = temp.ToList().GetRange(startIdx, count);
-                // After slicing, temp is a list and is never null. This check only matters for an
+                    serials = serials.ToList().GetRange(startIdx, count);
+                // After slicing, serials is a list and is never null. This check only matters for an
                 // empty page.
-                if (temp != null && temp.ToList().Count != 0)
+                if (serials != null && serials.ToList().Count != 0)
                 {
-                    resp.ItemSerials = temp.ToList();
+                    resp.ItemSerials = serials.ToList();
                     resp.Success = true;
                 }
                 else
@@ -439,19 +439,19 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetItemParentSerials(lastSyncDate, fullSync);
+                var serials = await SyncDatabase.GetItemParentSerials(lastSyncDate, fullSync);
                 // For example, 40 parent records and startIdx 30 leave a count of 10. With size
                 // 25, only those 10 are returned.
-                int count = temp.ToList().Count - startIdx;
+                int count = serials.ToList().Count - startIdx;
                 // A startIdx beyond the list end makes count negative, so GetRange throws and the
                 // reply carries the exception message.
                 if (count > size)
-                    temp = temp.ToList().GetRange(startIdx, size);
+                    serials = serials.ToList().GetRange(startIdx, size);
                 else
-                    temp = temp.ToList().GetRange(startIdx, count);
-                if (temp != null && temp.ToList().Count != 0)
+                    serials = serials.ToList().GetRange(startIdx, count);
+                if (serials != null && serials.ToList().Count != 0)
                 {
-                    resp.ItemSerials = temp.ToList();
+                    resp.ItemSerials = serials.ToList();
                     resp.Success = true;
                 }
                 else
@@ -547,17 +547,17 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetItemOriginSerials(lastSyncDate, fullSync);
+                var serials = await SyncDatabase.GetItemOriginSerials(lastSyncDate, fullSync);
                 // For example, 1000 origin records, startIdx 900 and size 200 give a count of 100,
                 // so the last 100 records are returned.
-                int count = temp.ToList().Count - startIdx;
+                int count = serials.ToList().Count - startIdx;
                 if (count > size)
-                    temp = temp.ToList().GetRange(startIdx, size);
+                    serials = serials.ToList().GetRange(startIdx, size);
                 else
-                    temp = temp.ToList().GetRange(startIdx, count);
-                if (temp != null && temp.ToList().Count != 0)
+                    serials = serials.ToList().GetRange(startIdx, count);
+                if (serials != null && serials.ToList().Count != 0)
                 {
-                    resp.ItemSerials = temp.ToList();
+                    resp.ItemSerials = serials.ToList();
                     resp.Success = true;
                 }
                 else
@@ -655,17 +655,17 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetItemSerials(lastSyncDate, fullSync);
+                var serials = await SyncDatabase.GetItemSerials(lastSyncDate, fullSync);
                 // For example, 7 records, startIdx 5 and size 5 give a count of 2, so the last 2
                 // records are returned.
-                int count = temp.ToList().Count - startIdx;
+                int count = serials.ToList().Count - startIdx;
                 if (count > size)
-                    temp = temp.ToList().GetRange(startIdx, size);
+                    serials = serials.ToList().GetRange(startIdx, size);
                 else
-                    temp = temp.ToList().GetRange(startIdx, count);
-                if (temp != null && temp.ToList().Count != 0)
+                    serials = serials.ToList().GetRange(startIdx, count);
+                if (serials != null && serials.ToList().Count != 0)
                 {
-                    resp.ItemSerials = temp.ToList();
+                    resp.ItemSerials = serials.ToList();
                     resp.Success = true;
                 }
                 else
@@ -716,12 +716,12 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetMiscs(lastSyncDate, fullSync);
+                var miscs = await SyncDatabase.GetMiscs(lastSyncDate, fullSync);
                 // As with the serial actions, an empty misc set replies with Success false and a
                 // message, not an empty list.
-                if (temp != null && temp.ToList().Count != 0)
+                if (miscs != null && miscs.ToList().Count != 0)
                 {
-                    resp.Miscs = temp.ToList();
+                    resp.Miscs = miscs.ToList();
                     resp.Success = true;
                 }
                 else

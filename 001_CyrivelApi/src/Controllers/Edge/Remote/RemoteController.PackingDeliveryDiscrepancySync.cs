@@ -39,12 +39,12 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
                 // The query runs inside the try block, so any exception it raises, including one
                 // raised later while the result is enumerated by ToList, becomes a failed response
                 // instead of an HTTP error.
-                var mts = await SyncDatabase.GetWriteOffExts(lastSyncDate, fullSync);
+                var writeOffExts = await SyncDatabase.GetWriteOffExts(lastSyncDate, fullSync);
                 // A null result and an empty result are handled the same way. Both produce Success
                 // = false, with the "not found" text in Message.
-                if (mts != null && mts.ToList().Count != 0)
+                if (writeOffExts != null && writeOffExts.ToList().Count != 0)
                 {
-                    resp.WriteOffExts = mts.ToList();
+                    resp.WriteOffExts = writeOffExts.ToList();
                     resp.Success = true;
                 }
                 else
@@ -110,11 +110,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetWriteOffReasons(lastSyncDate, fullSync);
+                var writeOffReasons = await SyncDatabase.GetWriteOffReasons(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (writeOffReasons != null && writeOffReasons.ToList().Count != 0)
                 {
-                    resp.WriteOffReasons = mts.ToList();
+                    resp.WriteOffReasons = writeOffReasons.ToList();
                     resp.Success = true;
                 }
                 else
@@ -165,11 +165,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetWriteOffSerials(lastSyncDate, fullSync);
+                var writeOffSerials = await SyncDatabase.GetWriteOffSerials(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (writeOffSerials != null && writeOffSerials.ToList().Count != 0)
                 {
-                    resp.WriteOffSerials = mts.ToList();
+                    resp.WriteOffSerials = writeOffSerials.ToList();
                     resp.Success = true;
                 }
                 else
@@ -221,11 +221,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetPacking(lastSyncDate, fullSync);
+                var packings = await SyncDatabase.GetPacking(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (packings != null && packings.ToList().Count != 0)
                 {
-                    resp.Packings = mts.ToList();
+                    resp.Packings = packings.ToList();
                     resp.Success = true;
                 }
                 else
@@ -276,11 +276,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetPackingExts(lastSyncDate, fullSync);
+                var packingExts = await SyncDatabase.GetPackingExts(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (packingExts != null && packingExts.ToList().Count != 0)
                 {
-                    resp.PackingExts = mts.ToList();
+                    resp.PackingExts = packingExts.ToList();
                     resp.Success = true;
                 }
                 else
@@ -331,11 +331,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetPackingSerials(lastSyncDate, fullSync);
+                var packingSerials = await SyncDatabase.GetPackingSerials(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (packingSerials != null && packingSerials.ToList().Count != 0)
                 {
-                    resp.PackingSerials = mts.ToList();
+                    resp.PackingSerials = packingSerials.ToList();
                     resp.Success = true;
                 }
                 else
@@ -388,11 +388,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetDeliveryOrders(lastSyncDate, fullSync);
+                var deliveryOrders = await SyncDatabase.GetDeliveryOrders(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (deliveryOrders != null && deliveryOrders.ToList().Count != 0)
                 {
-                    resp.DeliveryOrders = mts.ToList();
+                    resp.DeliveryOrders = deliveryOrders.ToList();
                     resp.Success = true;
                 }
                 else
@@ -443,11 +443,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetDeliveryOrderExts(lastSyncDate, fullSync);
+                var deliveryOrderExts = await SyncDatabase.GetDeliveryOrderExts(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (deliveryOrderExts != null && deliveryOrderExts.ToList().Count != 0)
                 {
-                    resp.DeliveryOrderExts = mts.ToList();
+                    resp.DeliveryOrderExts = deliveryOrderExts.ToList();
                     resp.Success = true;
                 }
                 else
@@ -498,11 +498,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetDeliveryOrderDetails(lastSyncDate, fullSync);
+                var deliveryOrderDetails = await SyncDatabase.GetDeliveryOrderDetails(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (deliveryOrderDetails != null && deliveryOrderDetails.ToList().Count != 0)
                 {
-                    resp.DeliveryOrderDetails = mts.ToList();
+                    resp.DeliveryOrderDetails = deliveryOrderDetails.ToList();
                     resp.Success = true;
                 }
                 else
@@ -553,11 +553,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetDeliveryOrderSerials(lastSyncDate, fullSync);
+                var deliveryOrderSerials = await SyncDatabase.GetDeliveryOrderSerials(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (deliveryOrderSerials != null && deliveryOrderSerials.ToList().Count != 0)
                 {
-                    resp.DeliveryOrderSerials = mts.ToList();
+                    resp.DeliveryOrderSerials = deliveryOrderSerials.ToList();
                     resp.Success = true;
                 }
                 else
@@ -609,11 +609,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetDiscrepancies(lastSyncDate, fullSync);
+                var discrepancies = await SyncDatabase.GetDiscrepancies(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (discrepancies != null && discrepancies.ToList().Count != 0)
                 {
-                    resp.Discrepancies = mts.ToList();
+                    resp.Discrepancies = discrepancies.ToList();
                     resp.Success = true;
                 }
                 else
@@ -664,11 +664,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetDiscrepancyExts(lastSyncDate, fullSync);
+                var discrepancyExts = await SyncDatabase.GetDiscrepancyExts(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (discrepancyExts != null && discrepancyExts.ToList().Count != 0)
                 {
-                    resp.DiscrepancyExts = mts.ToList();
+                    resp.DiscrepancyExts = discrepancyExts.ToList();
                     resp.Success = true;
                 }
                 else
@@ -719,11 +719,11 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Any exception here or during ToList is caught below and turned into a failed
                 // response.
-                var mts = await SyncDatabase.GetDiscrepancyDetails(lastSyncDate, fullSync);
+                var discrepancyDetails = await SyncDatabase.GetDiscrepancyDetails(lastSyncDate, fullSync);
                 // Null or empty both lead to the "not found" branch with Success = false.
-                if (mts != null && mts.ToList().Count != 0)
+                if (discrepancyDetails != null && discrepancyDetails.ToList().Count != 0)
                 {
-                    resp.DiscrepancyDetails = mts.ToList();
+                    resp.DiscrepancyDetails = discrepancyDetails.ToList();
                     resp.Success = true;
                 }
                 else

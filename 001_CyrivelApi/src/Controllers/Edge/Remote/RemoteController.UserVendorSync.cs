@@ -131,10 +131,10 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             try
             {
                 //Delta Sync
-                var jUserExts = await SyncDatabase.GetUsers(lastSyncDate, fullSync);
-                if (jUserExts != null && jUserExts.ToList().Count != 0)
+                var jUsers = await SyncDatabase.GetUsers(lastSyncDate, fullSync);
+                if (jUsers != null && jUsers.ToList().Count != 0)
                 {
-                    resp.Users = jUserExts.ToList();
+                    resp.Users = jUsers.ToList();
                     resp.Success = true;
                 }
                 else
