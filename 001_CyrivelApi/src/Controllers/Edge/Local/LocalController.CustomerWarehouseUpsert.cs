@@ -124,13 +124,13 @@ namespace Cyrivel.Api.Controllers.Edge.Local
                 // The decode order is fixed: base64 to bytes, then decompression and
                 // deserialization into JsonIncomingCondition. Invalid input stops here, before any
                 // database work.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingCondition>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // Only the Conditions list of the decoded batch is merged. Other data in the
                 // payload is ignored.
-                resp = SyncDatabase.BulkMergeTableData(curr.Conditions);
+                resp = SyncDatabase.BulkMergeTableData(incoming.Conditions);
             }
             catch (Exception ex)
             {
@@ -178,12 +178,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             {
                 // The batch is deserialized as JsonIncomingTransferType. Invalid base64 or
                 // compressed data throws here, before the merge.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingTransferType>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // The merge reads the singular TransferType property of the decoded batch.
-                resp = SyncDatabase.BulkMergeTableData(curr.TransferType);
+                resp = SyncDatabase.BulkMergeTableData(incoming.TransferType);
             }
             catch (Exception ex)
             {
@@ -231,12 +231,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             {
                 // The batch is decoded as JsonIncomingItemGroup. Any decoding error skips the
                 // merge.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingItemGroup>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // Only the ItemGroups list is passed to the bulk merge.
-                resp = SyncDatabase.BulkMergeTableData(curr.ItemGroups);
+                resp = SyncDatabase.BulkMergeTableData(incoming.ItemGroups);
             }
             catch (Exception ex)
             {
@@ -284,12 +284,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             {
                 // The batch is decoded as JsonIncomingItemGroupExt. Invalid input stops before the
                 // database step.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingItemGroupExt>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // The ItemGroupExts list is merged as one batch.
-                resp = SyncDatabase.BulkMergeTableData(curr.ItemGroupExts);
+                resp = SyncDatabase.BulkMergeTableData(incoming.ItemGroupExts);
             }
             catch (Exception ex)
             {
@@ -336,12 +336,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             {
                 // The batch is decoded as JsonIncomingItemSize. A decoding error means the merge
                 // is never called.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingItemSize>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // Only the ItemSizes list is merged.
-                resp = SyncDatabase.BulkMergeTableData(curr.ItemSizes);
+                resp = SyncDatabase.BulkMergeTableData(incoming.ItemSizes);
             }
             catch (Exception ex)
             {
@@ -387,13 +387,13 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             {
                 // The batch is decoded as JsonIncomingItemSubGroup. Decoding must succeed before
                 // the merge runs.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingItemSubGroup>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // This list is merged as a whole. The outcome is whatever BulkMergeTableData
                 // returns for the batch.
-                resp = SyncDatabase.BulkMergeTableData(curr.ItemSubGrps);
+                resp = SyncDatabase.BulkMergeTableData(incoming.ItemSubGrps);
             }
             catch (Exception ex)
             {
@@ -435,7 +435,7 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             {
                 // A payload built for UpsertItemSubGroup may not deserialize the same way here,
                 // because the target type differs from the one on the other sub-group route.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingItemSubGroup2>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
@@ -443,7 +443,7 @@ namespace Cyrivel.Api.Controllers.Edge.Local
                 // with the same name, ItemSubGrps, as UpsertItemSubGroup. The payload shape is
                 // chosen by the incoming type, so the two routes are not interchangeable for the
                 // same batch.
-                resp = SyncDatabase.BulkMergeTableData(curr.ItemSubGrps);
+                resp = SyncDatabase.BulkMergeTableData(incoming.ItemSubGrps);
             }
             catch (Exception ex)
             {
@@ -488,12 +488,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             try
             {
                 // The batch is decoded as JsonIncomingCustomerGroup.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingCustomerGroup>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // The merge reads the CustomerGrps property.
-                resp = SyncDatabase.BulkMergeTableData(curr.CustomerGrps);
+                resp = SyncDatabase.BulkMergeTableData(incoming.CustomerGrps);
             }
             catch (Exception ex)
             {
@@ -540,12 +540,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             {
                 // The batch is decoded as JsonIncomingCustomer. Invalid input stops here, before
                 // the merge.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingCustomer>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // Only the Customers list is merged.
-                resp = SyncDatabase.BulkMergeTableData(curr.Customers);
+                resp = SyncDatabase.BulkMergeTableData(incoming.Customers);
             }
             catch (Exception ex)
             {
@@ -591,12 +591,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             try
             {
                 // The batch is decoded as JsonIncomingCustomerExt.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingCustomerExt>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // The CustomerExts list is merged as one batch.
-                resp = SyncDatabase.BulkMergeTableData(curr.CustomerExts);
+                resp = SyncDatabase.BulkMergeTableData(incoming.CustomerExts);
             }
             catch (Exception ex)
             {
@@ -643,12 +643,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             {
                 // The batch is decoded as JsonIncomingCustomerSpecialReq. The route name says
                 // Request, but the type and property use the shorter form.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingCustomerSpecialReq>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // Only the CustomerSpecialReqs list is merged.
-                resp = SyncDatabase.BulkMergeTableData(curr.CustomerSpecialReqs);
+                resp = SyncDatabase.BulkMergeTableData(incoming.CustomerSpecialReqs);
             }
             catch (Exception ex)
             {
@@ -694,12 +694,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             try
             {
                 // The batch is decoded as JsonIncomingWarehouse. A decoding error skips the merge.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingWarehouse>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // Only the Warehouses list is merged.
-                resp = SyncDatabase.BulkMergeTableData(curr.Warehouses);
+                resp = SyncDatabase.BulkMergeTableData(incoming.Warehouses);
             }
             catch (Exception ex)
             {
@@ -745,12 +745,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             try
             {
                 // The batch is decoded as JsonIncomingWarehouseExt.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingWarehouseExt>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // The WarehouseExts list is merged.
-                resp = SyncDatabase.BulkMergeTableData(curr.WarehouseExts);
+                resp = SyncDatabase.BulkMergeTableData(incoming.WarehouseExts);
             }
             catch (Exception ex)
             {
@@ -797,12 +797,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             {
                 // The batch is decoded as JsonIncomingWarehouseEntityMap. Invalid input stops
                 // before the database step.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingWarehouseEntityMap>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // Only the WarehouseEntityMaps list is merged.
-                resp = SyncDatabase.BulkMergeTableData(curr.WarehouseEntityMaps);
+                resp = SyncDatabase.BulkMergeTableData(incoming.WarehouseEntityMaps);
             }
             catch (Exception ex)
             {
@@ -847,12 +847,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             try
             {
                 // The batch is decoded as JsonIncomingSubWarehouse.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingSubWarehouse>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // The SubWarehouses list is merged as one batch.
-                resp = SyncDatabase.BulkMergeTableData(curr.SubWarehouses);
+                resp = SyncDatabase.BulkMergeTableData(incoming.SubWarehouses);
             }
             catch (Exception ex)
             {
@@ -899,12 +899,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             {
                 // The batch is decoded as JsonIncomingZone. A decoding error means the merge is
                 // never reached.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingZone>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // Only the Zones list is merged.
-                resp = SyncDatabase.BulkMergeTableData(curr.Zones);
+                resp = SyncDatabase.BulkMergeTableData(incoming.Zones);
             }
             catch (Exception ex)
             {
@@ -950,12 +950,12 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             try
             {
                 // The batch is decoded as JsonIncomingZoneExt.
-                var curr =
+                var incoming =
                     CompressionHelper.DecompressJson<JsonIncomingZoneExt>(Convert.FromBase64String(data
                         .CompressedBase64Str));
 
                 // The ZoneExts list is merged.
-                resp = SyncDatabase.BulkMergeTableData(curr.ZoneExts);
+                resp = SyncDatabase.BulkMergeTableData(incoming.ZoneExts);
             }
             catch (Exception ex)
             {
