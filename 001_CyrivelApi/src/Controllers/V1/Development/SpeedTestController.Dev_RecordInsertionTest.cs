@@ -302,11 +302,11 @@ namespace Cyrivel.Api.Controllers.V1.Development
                                     {
                                         var itemSerialidList = db.Query<long>("select ItemSerialId from a_item_serial limit " + totalrecords.ToString()).ToList();
 
-                                        foreach (var cus in itemSerialidList)
+                                        foreach (var itemSerialId in itemSerialidList)
                                         {
                                             // One round trip per Id. This is the per-row baseline
                                             // that the bulk modes compare against.
-                                            var affectedRecord = db.Execute("insert into a_system_log set Description = @ItemSerialId", new {  ItemSerialId = cus });
+                                            var affectedRecord = db.Execute("insert into a_system_log set Description = @ItemSerialId", new {  ItemSerialId = itemSerialId });
                                         }
                                     }
                                 }
