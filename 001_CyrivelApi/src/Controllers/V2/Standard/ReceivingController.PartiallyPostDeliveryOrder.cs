@@ -124,9 +124,9 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         if (list2.Count > 0)
                             foreach (var item in list2)
                             {
-                                var oid = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == item.soid).a_order.TransferType;
+                                var transferType = deliveryOrders.FirstOrDefault(x => x.DeliveryRefNo == item.soid).a_order.TransferType;
 
-                                if (!oid.Equals("IsConverted"))
+                                if (!transferType.Equals("IsConverted"))
                                 {
                                     ResponseModel results = await IntegrationHelper.PostDataAsync(new IntegrationModel
                                     {
