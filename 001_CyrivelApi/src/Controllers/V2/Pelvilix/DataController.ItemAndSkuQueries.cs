@@ -565,10 +565,10 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         {
                             // The serial row is matched on the item code, not on a serial number,
                             // and limited to bins whose zone belongs to the given warehouse. If no
-                            // row matches, serchseral is null and building the response below
+                            // row matches, skuSerial is null and building the response below
                             // throws, which the catch turns into a failed response carrying the
                             // exception message.
-                            var serchseral = db.a_item_serial.FirstOrDefault(x => x.Serial == sku.Code && x.a_bin.a_zone.WarehouseId == warehouseId);
+                            var skuSerial = db.a_item_serial.FirstOrDefault(x => x.Serial == sku.Code && x.a_bin.a_zone.WarehouseId == warehouseId);
 
                             var serial = new JsonSerial
                             {
@@ -578,10 +578,10 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                 ItemCategory = sku.a_item_group.Code,
                                 NormalPrice1 = sku.LongRemark,
                                 PromoPrice1 = sku.LongRemark2,
-                                NormalPrice2 = serchseral.Batch,
-                                PromoPrice2 = serchseral.SupplierSerial,
-                                NormalPrice3 = serchseral.ReservedString,
-                                PromoPrice3 = serchseral.ReservedString2
+                                NormalPrice2 = skuSerial.Batch,
+                                PromoPrice2 = skuSerial.SupplierSerial,
+                                NormalPrice3 = skuSerial.ReservedString,
+                                PromoPrice3 = skuSerial.ReservedString2
 
                             };
                             resp.SerialNo = serial;

@@ -119,7 +119,7 @@ where a.ReceivedDate > '2023-08-17 23:59:00' and c.DocType != 'DODN' group by b.
                         return header;
                     }, splitOn: "RIDL").ToList();
 
-                var defaultt = result.GroupBy(x => new { x.SUDO, x.WHLO })
+                var receivingHeaders = result.GroupBy(x => new { x.SUDO, x.WHLO })
                                           .Select(g =>
                                           {
                                               var first = g.First();
@@ -128,7 +128,7 @@ where a.ReceivedDate > '2023-08-17 23:59:00' and c.DocType != 'DODN' group by b.
                                           })
                                           .ToList();
 
-                foreach (var order in defaultt)
+                foreach (var order in receivingHeaders)
                 {
                     var receivingId = connection.ExecuteScalar<long>("select ReceivingId from a_receiving a inner join a_warehouse b on a.warehouseid = b.warehouseid where a.ReceivingRefNo = @RefNo and b.Code = @Code and a.IsActive", new { RefNo = order.SUDO, Code = order.WHLO });
 

@@ -67,14 +67,14 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                             inner join a_sub_warehouse b on a.WarehouseId = b.WarehouseId 
                                             where a.IsActive";
 
-                var res_resp = connection.Query<a_warehouse, a_sub_warehouse, a_warehouse>(query,
+                var warehouses = connection.Query<a_warehouse, a_sub_warehouse, a_warehouse>(query,
                     (header, subwh) =>
                     {
                         header.a_sub_warehouse.Add(subwh);
                         return header;
                     }, splitOn: "SubWarehouseId").ToList();
 
-                foreach (var wh in res_resp)
+                foreach (var wh in warehouses)
                 {
                     var res = new DetailedResponseFormat();
                     response.responseDetail.Add(res);
@@ -314,7 +314,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 {
                     if (!order.IsTransfer)
                     {
-                        var v_2_nv = new GetM3DOModel()
+                        var doNumberRequest = new GetM3DOModel()
                         {
                             MGRORN = order.RefNo,
                             F_RORN = order.RefNo,
@@ -323,7 +323,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         };
 
                         PelvilixJsonDOResponse vsfa_2_non_vsfa = await PelvilixAPI.GetDONumber2(CompId: _userService.GetUserCompanyId(), UserId: _userService.GetUserId(), Username: _userService.GetUsername(),
-                                model: v_2_nv, EnableDebugMode: true, type: "DONumberRetrieval");
+                                model: doNumberRequest, EnableDebugMode: true, type: "DONumberRetrieval");
 
                         if (vsfa_2_non_vsfa.Success)
                         {
