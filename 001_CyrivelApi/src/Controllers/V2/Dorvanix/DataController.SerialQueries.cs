@@ -327,7 +327,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
 
 					string query = "select * from a_item_serial a inner join a_item_master b on a.ItemMasterId = b.ItemMasterId inner join a_item_uom c on c.ItemUomId = a.ItemUomId inner join a_bin d on d.BinId = a.BinId inner join a_zone e on e.ZoneId = d.ZoneId where EncodedEPC in @Serials and e.WarehouseId = @Warehouse and a.IsReceived = @IsReceived and a.IsPicked = @IsPicked and a.IsIssued = @IsIssued and a.IsLoanTransit = @IsLoanTransit and a.IsTransferTransit= @IsTransferTransit and !a.IsDisposed and !a.IsDisposalTransit and !a.IsMissing and !a.IsWriteOff and !a.IsWriteOffTransit and !a.IsReserved ";
 
-					var by = ((Func<a_item_serial, a_item_master, a_item_uom, a_bin, a_zone, a_item_serial>)((header, itemmaster, itemuom, bin, zone) =>
+					var mapSerial = ((Func<a_item_serial, a_item_master, a_item_uom, a_bin, a_zone, a_item_serial>)((header, itemmaster, itemuom, bin, zone) =>
 					{
 						header.a_item_master = itemmaster;
 						header.a_item_uom = itemuom;
@@ -336,7 +336,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
 						return header;
 					}));
 
-					var db = new
+					var queryParams = new
 					{
 						Serials = serialList,
 						Warehouse = ToWarehouse,
@@ -349,7 +349,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
 
 					bool buffered = true;
 					string spKeys = "ItemMasterId, ItemUomId, BinId, ZoneId";
-					List<a_item_serial> serialItem = dbConn.Query(query, by, db, buffered: buffered, splitOn: spKeys).ToList();
+					List<a_item_serial> serialItem = dbConn.Query(query, mapSerial, queryParams, buffered: buffered, splitOn: spKeys).ToList();
 
 					if (serialItem != null && serialItem.Count > 0)
 					{

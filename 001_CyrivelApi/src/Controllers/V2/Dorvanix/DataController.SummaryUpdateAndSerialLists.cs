@@ -80,31 +80,31 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                         Logger.Log(_userService.GetUserCompany().CompanyId, "InventoryCalculate", $"WarehouseSummary: {summaries.WarehouseSummary.Count}, ZoneSummary: {summaries.ZoneSummary.Count}, BinSummary: {summaries.BinSummary.Count}");
 
                         // update warehouse summary
-                        var temp = 0;
+                        var offset = 0;
                         var batchNum = 3000;
-                        while (temp < summaries.WarehouseSummary.Count)
+                        while (offset < summaries.WarehouseSummary.Count)
                         {
-                            var warehouseSummary = summaries.WarehouseSummary.Skip(temp).Take(batchNum).ToList();
+                            var warehouseSummary = summaries.WarehouseSummary.Skip(offset).Take(batchNum).ToList();
                             context.BulkMerge(warehouseSummary).ThenBulkMerge(x => x.a_warehouse_summary_log);
-                            temp += batchNum;
+                            offset += batchNum;
                         }
 
                         // update zone summary
-                        temp = 0;
-                        while (temp < summaries.ZoneSummary.Count)
+                        offset = 0;
+                        while (offset < summaries.ZoneSummary.Count)
                         {
-                            var zoneSummary = summaries.ZoneSummary.Skip(temp).Take(batchNum).ToList();
+                            var zoneSummary = summaries.ZoneSummary.Skip(offset).Take(batchNum).ToList();
                             context.BulkMerge(zoneSummary).ThenBulkMerge(x => x.a_zone_summary_log);
-                            temp += batchNum;
+                            offset += batchNum;
                         }
 
                         // update bin summary
-                        temp = 0;
-                        while (temp < summaries.BinSummary.Count)
+                        offset = 0;
+                        while (offset < summaries.BinSummary.Count)
                         {
-                            var binSummary = summaries.BinSummary.Skip(temp).Take(batchNum).ToList();
+                            var binSummary = summaries.BinSummary.Skip(offset).Take(batchNum).ToList();
                             context.BulkMerge(binSummary).ThenBulkMerge(x => x.a_bin_summary_log);
-                            temp += batchNum;
+                            offset += batchNum;
                         }
 
                         // save

@@ -326,14 +326,14 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                         }, splitOn: "BinId, ZoneId");
                     // One summary per item master and bin. The bin and its zone are taken from the
                     // first serial in each group.
-                    var ck = data.GroupBy(x => new { x.ItemMasterId, x.BinId }).Select(y => new SummaryModel
+                    var summaries = data.GroupBy(x => new { x.ItemMasterId, x.BinId }).Select(y => new SummaryModel
                     {
                         Bin = y.FirstOrDefault().a_bin,
                         ItemMasterId = y.FirstOrDefault().ItemMasterId
 
                     }).ToList();
 
-                    InventoryHelper.UpdateSummary2(ck, _userService.GetUserCompanyId());
+                    InventoryHelper.UpdateSummary2(summaries, _userService.GetUserCompanyId());
                     resp.Success = true;
                     resp.Message = "Updated";
                 }
