@@ -83,8 +83,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
                 // The compressed form replaces the typed wrapper as the JSON payload. A client
                 // must know the compression setting, or detect the format, before reading any
                 // field.
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             // Without compression the wrapper is serialised as-is, so its property names become
             // the JSON contract the edge sites rely on.
@@ -133,8 +132,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -179,8 +177,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -225,8 +222,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -272,8 +268,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -318,8 +313,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -364,8 +358,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -410,8 +403,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -456,8 +448,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -502,8 +493,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -548,8 +538,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -594,8 +583,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -640,8 +628,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }

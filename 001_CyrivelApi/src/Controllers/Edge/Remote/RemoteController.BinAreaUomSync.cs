@@ -84,8 +84,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
                 // The compressed form replaces the typed object. The JSON body is then whatever
                 // CompressJson returns, not the JsonSync shape, and clients have to undo it before
                 // they can read Success.
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -136,8 +135,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -187,8 +185,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -236,8 +233,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -285,8 +281,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -334,8 +329,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -383,8 +377,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -433,8 +426,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -482,8 +474,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -532,8 +523,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -581,8 +571,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -633,8 +622,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -684,8 +672,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                var res = CompressionHelper.CompressJson(resp);
-                return new JsonResult(res);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);

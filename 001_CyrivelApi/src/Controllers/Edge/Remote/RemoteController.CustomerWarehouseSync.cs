@@ -84,8 +84,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // whatever CompressJson returns instead of the plain response object.
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedData = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedData);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -141,8 +140,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedData = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedData);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -198,8 +196,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedData = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedData);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -254,8 +251,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedData = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedData);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -310,8 +306,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedData = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedData);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -360,8 +355,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedData = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedData);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -413,8 +407,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedData = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedData);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -469,8 +462,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedData = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedData);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -519,8 +511,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedData = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedData);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
@@ -576,8 +567,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var compressedData = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedData);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }

@@ -80,8 +80,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
                 // The JSON formatter writes a byte array as a single base64 string, so the body is
                 // a quoted base64 value rather than a response object. The client must decode that
                 // string and then decompress it to get the JSON.
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -139,8 +138,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -199,8 +197,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -255,8 +252,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -311,8 +307,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -367,8 +362,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -423,8 +417,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -479,8 +472,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -535,8 +527,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -591,8 +582,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -647,8 +637,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -707,8 +696,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -766,8 +754,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] objAsBytes = Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp);
-                return new JsonResult(objAsBytes);
+                return new JsonResult(Cyrivel.Sync.Helpers.CompressionHelper.CompressJson(resp));
             }
             else
             {

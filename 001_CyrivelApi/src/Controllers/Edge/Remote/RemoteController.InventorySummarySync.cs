@@ -77,8 +77,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
         // Compressing changes the payload shape. The JsonResult then wraps whatever CompressJson
         // returns and not the envelope, so the client must decompress before it can read Success
         // or the record list.
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -123,8 +122,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -168,8 +166,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -215,8 +212,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -260,8 +256,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -305,8 +300,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -350,8 +344,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -395,8 +388,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -441,8 +433,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -486,8 +477,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -531,8 +521,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -576,8 +565,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);
@@ -621,8 +609,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
       if (SyncDatabase.CompressedTransmission)
       {
-        var json = CompressionHelper.CompressJson(resp);
-        return new JsonResult(json);
+        return new JsonResult(CompressionHelper.CompressJson(resp));
       }
 
       return new JsonResult(resp);

@@ -100,8 +100,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 				// the whole response instead of the response object. JsonResult writes a byte
 				// array as a base64 string, so the client must decode base64 and then decompress
 				// before it can read Success or Message.
-				byte[] compressedByte = CompressionHelper.CompressJson(resp);
-				return new JsonResult(compressedByte);
+				return new JsonResult(CompressionHelper.CompressJson(resp));
 			}
 
 			return new JsonResult(resp);
@@ -153,8 +152,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
 			if (SyncDatabase.CompressedTransmission == true)
 			{
-				byte[] compressedByte = CompressionHelper.CompressJson(resp);
-				return new JsonResult(compressedByte);
+				return new JsonResult(CompressionHelper.CompressJson(resp));
 			}
 
 			return new JsonResult(resp);
@@ -211,8 +209,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
 			if (SyncDatabase.CompressedTransmission == true)
 			{
-				byte[] compressedByte = CompressionHelper.CompressJson(resp);
-				return new JsonResult(compressedByte);
+				return new JsonResult(CompressionHelper.CompressJson(resp));
 			}
 
 			return new JsonResult(resp);
@@ -263,8 +260,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
 			if (SyncDatabase.CompressedTransmission == true)
 			{
-				byte[] compressedByte = CompressionHelper.CompressJson(resp);
-				return new JsonResult(compressedByte);
+				return new JsonResult(CompressionHelper.CompressJson(resp));
 			}
 
 			return new JsonResult(resp);
@@ -322,8 +318,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
 			if (SyncDatabase.CompressedTransmission == true)
 			{
-				byte[] compressedByte = CompressionHelper.CompressJson(resp);
-				return new JsonResult(compressedByte);
+				return new JsonResult(CompressionHelper.CompressJson(resp));
 			}
 
 			return new JsonResult(resp);
@@ -374,8 +369,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
 			if (SyncDatabase.CompressedTransmission == true)
 			{
-				byte[] compressedByte = CompressionHelper.CompressJson(resp);
-				return new JsonResult(compressedByte);
+				return new JsonResult(CompressionHelper.CompressJson(resp));
 			}
 
 			return new JsonResult(resp);
@@ -431,8 +425,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
 			if (SyncDatabase.CompressedTransmission == true)
 			{
-				byte[] compressedByte = CompressionHelper.CompressJson(resp);
-				return new JsonResult(compressedByte);
+				return new JsonResult(CompressionHelper.CompressJson(resp));
 			}
 
 			return new JsonResult(resp);
@@ -488,8 +481,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
 			if (SyncDatabase.CompressedTransmission == true)
 			{
-				byte[] compressedByte = CompressionHelper.CompressJson(resp);
-				return new JsonResult(compressedByte);
+				return new JsonResult(CompressionHelper.CompressJson(resp));
 			}
 
 			return new JsonResult(resp);
@@ -547,8 +539,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
 			if (SyncDatabase.CompressedTransmission == true)
 			{
-				byte[] compressedByte = CompressionHelper.CompressJson(resp);
-				return new JsonResult(compressedByte);
+				return new JsonResult(CompressionHelper.CompressJson(resp));
 			}
 
 			return new JsonResult(resp);
@@ -604,8 +595,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
 			if (SyncDatabase.CompressedTransmission == true)
 			{
-				byte[] compressedByte = CompressionHelper.CompressJson(resp);
-				return new JsonResult(compressedByte);
+				return new JsonResult(CompressionHelper.CompressJson(resp));
 			}
 
 			return new JsonResult(resp);
@@ -656,8 +646,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
 			if (SyncDatabase.CompressedTransmission == true)
 			{
-				byte[] compressedByte = CompressionHelper.CompressJson(resp);
-				return new JsonResult(compressedByte);
+				return new JsonResult(CompressionHelper.CompressJson(resp));
 			}
 
 			return new JsonResult(resp);

@@ -77,8 +77,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // response object, and clients must decompress to read Success and Message.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                byte[] compressedResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -133,8 +132,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission == true)
             {
-                byte[] compressedResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -189,8 +187,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission == true)
             {
-                byte[] compressedResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {

@@ -83,8 +83,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // must decode every reply according to this flag, not only the successful ones.
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -137,8 +136,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -191,8 +189,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -245,8 +242,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -276,9 +272,8 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetItemIndependentSerialsCount(lastSyncDate, fullSync);
                 // A zero count is still a success. Only an exception sets Success to false here.
-                resp.CountInt = temp;
+                resp.CountInt = await SyncDatabase.GetItemIndependentSerialsCount(lastSyncDate, fullSync);
                 resp.Success = true;
             }
             catch (Exception e)
@@ -293,8 +288,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -362,8 +356,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -392,9 +385,8 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetItemParentSerialsCount(lastSyncDate, fullSync);
                 // A zero count is reported as a success, just as in the independent count.
-                resp.CountInt = temp;
+                resp.CountInt = await SyncDatabase.GetItemParentSerialsCount(lastSyncDate, fullSync);
                 resp.Success = true;
             }
             catch (Exception e)
@@ -409,8 +401,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -472,8 +463,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -502,8 +492,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetItemOriginSerialsCount(lastSyncDate, fullSync);
-                resp.CountInt = temp;
+                resp.CountInt = await SyncDatabase.GetItemOriginSerialsCount(lastSyncDate, fullSync);
                 resp.Success = true;
             }
             catch (Exception e)
@@ -518,8 +507,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -578,8 +566,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -608,8 +595,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                var temp = await SyncDatabase.GetItemSerialsCount(lastSyncDate, fullSync);
-                resp.CountInt = temp;
+                resp.CountInt = await SyncDatabase.GetItemSerialsCount(lastSyncDate, fullSync);
                 resp.Success = true;
             }
             catch (Exception e)
@@ -624,8 +610,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -686,8 +671,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -742,8 +726,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var ret = CompressionHelper.CompressJson(resp);
-                return new JsonResult(ret);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {

@@ -72,8 +72,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
                 // base64 string, not as an object. A compressed reply is one JSON string that the
                 // edge site must base64-decode and then decompress before it can read Success,
                 // Message or the records.
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -119,8 +118,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             }
 
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -158,8 +156,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             }
 
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -197,8 +194,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             }
 
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -236,8 +232,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             }
 
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -279,8 +274,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             }
 
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -318,8 +312,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             }
 
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -362,8 +355,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             }
 
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -401,8 +393,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             }
 
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -440,8 +431,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             }
 
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -479,8 +469,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             }
 
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -522,8 +511,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             }
 
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 
@@ -570,8 +558,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote {
             // Compression applies here exactly as in the other actions, including to the "No sku
             // barcode map found" reply.
             if (SyncDatabase.CompressedTransmission) {
-                byte[] l = CompressionHelper.CompressJson(resp);
-                return new JsonResult(l);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             } else
                 return new JsonResult(resp);
 

@@ -80,8 +80,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Whatever CompressJson returns is serialised again as JSON, so the body is the
                 // compressed form wrapped in JSON, not the plain response object.
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             // With compression off, the response object is serialised directly, with the record
@@ -137,8 +136,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -192,8 +190,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -248,8 +245,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -303,8 +299,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -358,8 +353,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -415,8 +409,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -470,8 +463,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -525,8 +517,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -580,8 +571,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -636,8 +626,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -691,8 +680,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -746,8 +734,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // Compression covers every outcome, including the "not found" and error replies.
             if (SyncDatabase.CompressedTransmission == true)
             {
-                var jsonCompressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonCompressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);

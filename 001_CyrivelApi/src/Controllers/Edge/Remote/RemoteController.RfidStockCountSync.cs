@@ -75,8 +75,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // Runs outside the try block, so a failure while compressing is not caught and not
                 // logged by this action.
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -125,8 +124,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -175,8 +173,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -224,8 +221,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -273,8 +269,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -323,8 +318,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -373,8 +367,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -423,8 +416,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -473,8 +465,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -522,8 +513,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -572,8 +562,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -620,8 +609,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -672,8 +660,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             //Compress transmission json string first before sending
             if (SyncDatabase.CompressedTransmission)
             {
-                var comp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(comp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {

@@ -57,8 +57,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -109,8 +108,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -154,8 +152,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -199,8 +196,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -244,8 +240,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -289,8 +284,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -334,8 +328,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -379,8 +372,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -424,8 +416,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -469,8 +460,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -514,8 +504,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -559,8 +548,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             if (SyncDatabase.CompressedTransmission)
             {
                 //Compressed Transmit
-                var compressed = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressed);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {

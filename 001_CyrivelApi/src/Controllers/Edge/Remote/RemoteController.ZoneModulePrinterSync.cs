@@ -58,9 +58,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] bt = CompressionHelper.CompressJson(resp);
-
-                return new JsonResult(bt);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -115,9 +113,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] bt = CompressionHelper.CompressJson(resp);
-
-                return new JsonResult(bt);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -164,9 +160,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] bt = CompressionHelper.CompressJson(resp);
-
-                return new JsonResult(bt);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -221,9 +215,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] bt = CompressionHelper.CompressJson(resp);
-
-                return new JsonResult(bt);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -271,9 +263,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] bt = CompressionHelper.CompressJson(resp);
-
-                return new JsonResult(bt);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -328,9 +318,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] bt = CompressionHelper.CompressJson(resp);
-
-                return new JsonResult(bt);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -384,9 +372,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] bt = CompressionHelper.CompressJson(resp);
-
-                return new JsonResult(bt);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -440,9 +426,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] bt = CompressionHelper.CompressJson(resp);
-
-                return new JsonResult(bt);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -497,9 +481,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] bt = CompressionHelper.CompressJson(resp);
-
-                return new JsonResult(bt);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -553,9 +535,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] bt = CompressionHelper.CompressJson(resp);
-
-                return new JsonResult(bt);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {

@@ -114,8 +114,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // The reply object is passed whole to CompressionHelper, and the JsonResult then
                 // carries its output in place of the plain reply.
-                var jsonResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -168,8 +167,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var jsonResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -221,8 +219,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var jsonResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -274,8 +271,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var jsonResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -336,8 +332,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var jsonResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -389,8 +384,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var jsonResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -451,8 +445,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var jsonResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -504,8 +497,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var jsonResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -566,8 +558,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var jsonResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -628,8 +619,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var jsonResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -681,8 +671,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                var jsonResult = CompressionHelper.CompressJson(resp);
-                return new JsonResult(jsonResult);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             
             return new JsonResult(resp);
