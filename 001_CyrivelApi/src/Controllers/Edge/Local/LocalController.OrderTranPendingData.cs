@@ -237,8 +237,7 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             // same flag to decode it; when on, the compressed bytes are wrapped in a JsonResult.
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] data = CompressionHelper.CompressJson(resp);
-                return new JsonResult(data);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {
@@ -295,8 +294,7 @@ namespace Cyrivel.Api.Controllers.Edge.Local
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] data = CompressionHelper.CompressJson(resp);
-                return new JsonResult(data);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             else
             {

@@ -50,8 +50,7 @@ namespace Cyrivel.Api.Controllers.Edge.Local
                     var user = await db.a_user.FirstOrDefaultAsync(x => x.UserId == userId);
                     if (user != null)
                     {
-                        var auth = new JsonAuth { Username = user.Username, Password = user.Password };                       
-                        resp.AuthHeader = auth;
+                        resp.AuthHeader = new JsonAuth { Username = user.Username, Password = user.Password };
                         resp.Success = true;
                         resp.Message = string.Format("User id: {0}", _userService.GetUserId());
                     }
@@ -75,8 +74,7 @@ namespace Cyrivel.Api.Controllers.Edge.Local
             }
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedResp = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedResp);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
             return new JsonResult(resp);
         }
