@@ -43,8 +43,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                 var csBuilder = new EntityConnectionStringBuilder(connectionString);
                 connectionString = csBuilder.ProviderConnectionString;
             }
-            MySqlConnection conn = new MySqlConnection(@connectionString);
-            return conn;
+            return new MySqlConnection(@connectionString);
 
         }
 
@@ -60,8 +59,7 @@ namespace Cyrivel.Api.Controllers.V1.Development
                 var csBuilder = new EntityConnectionStringBuilder(connectionString);
                 connectionString = csBuilder.ProviderConnectionString;
             }
-            MySqlDbConnectionFactory conn = new MySqlDbConnectionFactory(@connectionString);
-            return conn;
+            return new MySqlDbConnectionFactory(@connectionString);
         }
         #endregion
 
