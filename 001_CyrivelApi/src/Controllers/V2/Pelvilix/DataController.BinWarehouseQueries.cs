@@ -57,8 +57,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     // in LINQ to Objects. This is why navigation properties such as a_bin and
                     // a_item_master are read through lazy loading inside the loop, while the
                     // context is still open.
-                    var serialAll = await db.a_item_serial.ToListAsync();
-                    var binSerial = serialAll;
+                    var binSerial = await db.a_item_serial.ToListAsync();
 
                     var wareHouse = StandardHelper.GetWarehouse(query.Warehouse);
                     if (wareHouse == null)
