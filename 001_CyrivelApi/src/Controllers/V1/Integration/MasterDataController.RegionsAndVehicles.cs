@@ -53,11 +53,11 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                         // loop. An exception does stop it: the entries already added are kept, one
                         // exception entry is appended, and the remaining records are not
                         // attempted.
-                        foreach (RegionFormat h in data.Regions)
+                        foreach (RegionFormat record in data.Regions)
                         {
                             // Create receives the company id as well as the user id. Update and
                             // Delete below pass only the user id.
-                            JsonDefaultResponse sResp = await MasterDataRegion.Create(h, _userService.GetUserId(), _userService.GetUserCompanyId());
+                            JsonDefaultResponse sResp = await MasterDataRegion.Create(record, _userService.GetUserId(), _userService.GetUserCompanyId());
 
                             // A fresh instance is needed on each pass because responseDetail
                             // stores references. Reusing one object would make every entry show
@@ -65,7 +65,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                             detResp = new DetailedResponseFormat();
                             // The record's Code is echoed back so the caller can match each result
                             // to the record it sent.
-                            detResp.Identifier = h.Code;
+                            detResp.Identifier = record.Code;
                             detResp.Success = sResp.Success;
                             detResp.Message = sResp.Message;
                             resp.responseDetail.Add(detResp);
@@ -186,13 +186,13 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                         // Updates run one after another. A failed record is reported and the loop
                         // moves on. An exception ends the loop, leaving the earlier entries in
                         // place.
-                        foreach (RegionFormat h in data.Regions)
+                        foreach (RegionFormat record in data.Regions)
                         {
                             // Only the user id goes to Update. No company id is passed from here.
-                            JsonDefaultResponse sResp = await MasterDataRegion.Update(h, _userService.GetUserId());
+                            JsonDefaultResponse sResp = await MasterDataRegion.Update(record, _userService.GetUserId());
 
                             detResp = new DetailedResponseFormat();
-                            detResp.Identifier = h.Code;
+                            detResp.Identifier = record.Code;
                             detResp.Success = sResp.Success;
                             detResp.Message = sResp.Message;
                             resp.responseDetail.Add(detResp);
@@ -331,13 +331,13 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                     {
                         // Vehicles are created sequentially. Each result is added and logged
                         // before the next vehicle is sent.
-                        foreach (VehicleFormat h in data.Vehicles)
+                        foreach (VehicleFormat record in data.Vehicles)
                         {
                             // The company id is passed on create, as it is for regions.
-                            JsonDefaultResponse sResp = await MasterDataVehicle.Create(h, _userService.GetUserId(), _userService.GetUserCompanyId());
+                            JsonDefaultResponse sResp = await MasterDataVehicle.Create(record, _userService.GetUserId(), _userService.GetUserCompanyId());
 
                             detResp = new DetailedResponseFormat();
-                            detResp.Identifier = h.Code;
+                            detResp.Identifier = record.Code;
                             detResp.Success = sResp.Success;
                             detResp.Message = sResp.Message;
                             resp.responseDetail.Add(detResp);
@@ -448,13 +448,13 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                     {
                         // An exception from any update ends the loop, and the vehicles after it
                         // are not attempted.
-                        foreach (VehicleFormat h in data.Vehicles)
+                        foreach (VehicleFormat record in data.Vehicles)
                         {
                             // Only the user id is passed on update.
-                            JsonDefaultResponse sResp = await MasterDataVehicle.Update(h, _userService.GetUserId());
+                            JsonDefaultResponse sResp = await MasterDataVehicle.Update(record, _userService.GetUserId());
 
                             detResp = new DetailedResponseFormat();
-                            detResp.Identifier = h.Code;
+                            detResp.Identifier = record.Code;
                             detResp.Success = sResp.Success;
                             detResp.Message = sResp.Message;
                             resp.responseDetail.Add(detResp);
@@ -589,13 +589,13 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                     {
                         // Vendors are created one at a time. A failed vendor does not block the
                         // ones after it unless an exception is thrown.
-                        foreach (VendorFormat h in data.Vendors)
+                        foreach (VendorFormat record in data.Vendors)
                         {
                             // The company id is passed on create.
-                            JsonDefaultResponse sResp = await MasterDataVendor.Create(h, _userService.GetUserId(), _userService.GetUserCompanyId());
+                            JsonDefaultResponse sResp = await MasterDataVendor.Create(record, _userService.GetUserId(), _userService.GetUserCompanyId());
 
                             detResp = new DetailedResponseFormat();
-                            detResp.Identifier = h.Code;
+                            detResp.Identifier = record.Code;
                             detResp.Success = sResp.Success;
                             detResp.Message = sResp.Message;
                             resp.responseDetail.Add(detResp);
