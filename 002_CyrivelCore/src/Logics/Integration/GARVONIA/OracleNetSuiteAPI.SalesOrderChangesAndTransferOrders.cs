@@ -252,7 +252,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
             return resp;
         }
 
-        // An older copy of UpdateSalesOrder (it creates a new order); the built one is in OracleNetSuiteAPI.9.cs.
+        // An older copy of UpdateSalesOrder (it creates a new order); the built one is in OracleNetSuiteAPI.UpdateSalesOrder.cs.
 #if OTHER_MODEL_VERSION
         /// <summary>
         /// Creates an order with one picking and one picking line per item from the incoming

@@ -371,7 +371,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
             }
         }
 
-        // Older version of CreateASN (SAPApi.17 holds CreateASN(data, compId, userId)); it needs tables this model lacks.
+        // Older version of CreateASN (SAPApi.CreateASN.cs holds CreateASN(data, compId, userId)); it needs tables this model lacks.
 #if OTHER_MODEL_VERSION
         public async Task<JsonDataClass.JsonDetailedResponse> CreateASN(int compId, int userId, DorvanixASNJson data)
         {

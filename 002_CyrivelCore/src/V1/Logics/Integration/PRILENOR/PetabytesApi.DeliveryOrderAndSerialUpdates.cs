@@ -394,7 +394,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
             }
         }
 
-        // Older version of PostDispatchDeliveryOrders (PetabytesApi.6); it needs tables this model lacks.
+        // Older version of PostDispatchDeliveryOrders (PetabytesApi.PostDispatchDeliveryOrders.cs); it needs tables this model lacks.
 #if OTHER_MODEL_VERSION
         /// <summary>
         /// Sends the serials of each listed order to the external service as one delivery order,
@@ -689,7 +689,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
             }
         }
 
-        // Older versions of Return and Disposal (PetabytesApi.7) and PostWriteOffOrders (PetabytesApi.8); they need tables this model lacks.
+        // Older versions of Return and Disposal (PetabytesApi.ReturnAndDisposal.cs) and PostWriteOffOrders (PetabytesApi.PostWriteOffOrders.cs); they need tables this model lacks.
 #if OTHER_MODEL_VERSION
         /// <summary>
         /// Sends returned serials to the service, one post per return order, then flags the
