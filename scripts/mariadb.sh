@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs Debian's mariadb-server when missing, starts it on 127.0.0.1:3306,
-# creates the database and its user, and loads the schema (and seed) of 003_CyrivelData.
+# creates the database and its user, and loads the schema (and seed) of Cyrivel.Data.
 # Usage: scripts/mariadb.sh [database]   (default: cyrivel)
 set -euo pipefail
 here=$(cd "$(dirname "$0")/.." && pwd)
@@ -22,7 +22,7 @@ GRANT ALL PRIVILEGES ON *.* TO 'cyrivel'@'localhost';
 GRANT ALL PRIVILEGES ON *.* TO 'cyrivel'@'127.0.0.1';
 FLUSH PRIVILEGES;
 SQL
-for f in "$here/003_CyrivelData/Schema/schema.sql" "$here/003_CyrivelData/Schema/seed.sql"; do
+for f in "$here/Cyrivel.Data/Schema/schema.sql" "$here/Cyrivel.Data/Schema/seed.sql"; do
   [ -f "$f" ] && mysql -uroot "$db" < "$f"
 done
 echo "MariaDB ready: database $db on 127.0.0.1:3306"

@@ -5,6 +5,6 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")/.." && pwd)
 bash "$here/scripts/mariadb.sh" cyrivel
-dotnet build "$here/001_CyrivelApi/Cyrivel.Api.csproj" -nologo -v q
-cd "$here/001_CyrivelApi/bin/Debug/net10.0"
+dotnet build "$here/Cyrivel.Api/Cyrivel.Api.csproj" -nologo -v q
+cd "$here/Cyrivel.Api/bin/Debug/net10.0"
 exec dotnet Cyrivel.Api.dll --urls http://127.0.0.1:5000

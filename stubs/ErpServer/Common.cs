@@ -338,7 +338,7 @@ namespace ErpServer
             return fallback;
         }
 
-        /// <summary>Looks for 001_CyrivelApi/appsettings.json from the working folder and this program's folder upward.</summary>
+        /// <summary>Looks for Cyrivel.Api/appsettings.json from the working folder and this program's folder upward.</summary>
         public static string FindProgramSettings()
         {
             foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
@@ -346,7 +346,7 @@ namespace ErpServer
                 var d = new DirectoryInfo(start);
                 while (d != null)
                 {
-                    var f = Path.Combine(d.FullName, "001_CyrivelApi", "appsettings.json");
+                    var f = Path.Combine(d.FullName, "Cyrivel.Api", "appsettings.json");
                     if (File.Exists(f)) return f;
                     d = d.Parent;
                 }

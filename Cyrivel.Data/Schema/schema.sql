@@ -1,7 +1,7 @@
 -- Cyrivel schema for MariaDB (utf8mb4): every table and view that the entity classes of
 -- Cyrivel.Data.Model and the code's own SQL name. Loadable repeatedly: tables are created only when
 -- missing, columns added later are added to existing tables, views are replaced.
--- The EF6 model metadata (003_CyrivelData/Metadata) maps the entity classes onto these tables.
+-- The EF6 model metadata (Cyrivel.Data/Metadata) maps the entity classes onto these tables.
 SET NAMES utf8mb4;
 SET FOREIGN_KEY_CHECKS = 0;
 
