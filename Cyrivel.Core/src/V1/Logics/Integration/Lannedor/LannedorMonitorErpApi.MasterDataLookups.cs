@@ -430,7 +430,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                     {
                         CompanyId = _compId,
                         Code = "Serial",
-                        Template = "^XA\r\n~TA-038\r\n~JSN\r\n^LT0\r\n^MNW\r\n^PRILENOR\r\n^PON\r\n^PMN\r\n^LH0,60\r\n^JMA\r\n^PR6,6\r\n~SD25\r\n^JUS\r\n^LRN\r\n^CI0\r\n^RR6\r\n^RS8,,,3\r\n^XZ\r\n^XA\r\n^MD30\r\n^MMT\r\n^PW583\r\n^LL0689\r\n^LS50\r\n^LT0\r\n^FT50,25^A0N,20,20^FH\\^CI28^FDSerial : {0}^FS\r\n^FT50,50^A0N,20,20^FH\\^CI28^FDDesc : {1}^FS\r\n^FT50,75^A0N,20,20^FH\\^CI28^FD{2}^FS\r\n^FT50,100^A0N,20,20^FH\\^CI28^FDUom : {3}^FS\r\n^FT50,125^A0N,20,20^FH\\^CI28^FDBatch : {4}^FS\r\n^FT420,135^BQN,2,5^FH\\^FDLA,{5}^FS\r\n^RFW,H^FD{5}^FS\r\n^PQ1,0,1,Y^XZ",
+                        Template = "^XA\r\n~TA-038\r\n~JSN\r\n^LT0\r\n^MNW\r\n^MTT\r\n^PON\r\n^PMN\r\n^LH0,60\r\n^JMA\r\n^PR6,6\r\n~SD25\r\n^JUS\r\n^LRN\r\n^CI0\r\n^RR6\r\n^RS8,,,3\r\n^XZ\r\n^XA\r\n^MD30\r\n^MMT\r\n^PW583\r\n^LL0689\r\n^LS50\r\n^LT0\r\n^FT50,25^A0N,20,20^FH\\^CI28^FDSerial : {0}^FS\r\n^FT50,50^A0N,20,20^FH\\^CI28^FDDesc : {1}^FS\r\n^FT50,75^A0N,20,20^FH\\^CI28^FD{2}^FS\r\n^FT50,100^A0N,20,20^FH\\^CI28^FDUom : {3}^FS\r\n^FT50,125^A0N,20,20^FH\\^CI28^FDBatch : {4}^FS\r\n^FT420,135^BQN,2,5^FH\\^FDLA,{5}^FS\r\n^RFW,H^FD{5}^FS\r\n^PQ1,0,1,Y^XZ",
                         EPCPrefix = "3999000",
                         EPCRef = "000001",
                         EPCDigit = 10,
