@@ -59,14 +59,14 @@ namespace Cyrivel.Core.Logics
                     else
                     {
                         // The country is loaded again to get its key; if it were deactivated
-                        // between this and the check above, tr would be null and the exception
+                        // between this and the check above, country would be null and the exception
                         // path would report it.
-                        var tr = await db.a_country.FirstOrDefaultAsync(x => x.Code == data.Country && x.IsActive == true);
+                        var country = await db.a_country.FirstOrDefaultAsync(x => x.Code == data.Country && x.IsActive == true);
                         getdata = new a_region
                         {
                             Code = data.Code,
                             Description = data.Description,
-                            CountryId = tr.CountryId,
+                            CountryId = country.CountryId,
                             CompanyId = compid,
                             IsActive = true,
                             CreatedBy = userid,
@@ -186,9 +186,9 @@ namespace Cyrivel.Core.Logics
                     }
                     else
                     {
-                        var tr = await db.a_country.FirstOrDefaultAsync(x => x.Code == data.Country && x.IsActive == true);
+                        var country = await db.a_country.FirstOrDefaultAsync(x => x.Code == data.Country && x.IsActive == true);
                         getdata.Description = data.Description;
-                        getdata.CountryId = tr.CountryId;
+                        getdata.CountryId = country.CountryId;
                         // Saving always leaves the region active; the region code itself is never
                         // changed here.
                         getdata.IsActive = true;
