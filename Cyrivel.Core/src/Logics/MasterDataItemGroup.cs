@@ -139,8 +139,8 @@ namespace Cyrivel.Core.Logics
 
             try
             {
-                var cekentitygroup = await db.a_item_group.FirstOrDefaultAsync(s => s.Code == data.Code && s.IsActive == true);
-                if (cekentitygroup != null)
+                var item_group = await db.a_item_group.FirstOrDefaultAsync(s => s.Code == data.Code && s.IsActive == true);
+                if (item_group != null)
                 {
                     if (data.Description.Length > 100)
                     {
@@ -149,11 +149,11 @@ namespace Cyrivel.Core.Logics
                         return response;
                     }
 
-                    cekentitygroup.Description = data.Description;
-                    cekentitygroup.IsActive = true;
-                    cekentitygroup.UpdatedBy = userid;
-                    cekentitygroup.UpdatedDate = DateTime.Now;
-                    db.Entry(cekentitygroup).State = EntityState.Modified;
+                    item_group.Description = data.Description;
+                    item_group.IsActive = true;
+                    item_group.UpdatedBy = userid;
+                    item_group.UpdatedDate = DateTime.Now;
+                    db.Entry(item_group).State = EntityState.Modified;
 
                     await db.SaveChangesAsync();
 
