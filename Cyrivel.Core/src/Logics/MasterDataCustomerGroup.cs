@@ -25,8 +25,8 @@ namespace Cyrivel.Core.Logics
             {
                 // An inactive group with the same code does not block a new one. Only an active
                 // match counts as a duplicate.
-                a_customer_group d = await db.a_customer_group.FirstOrDefaultAsync(s => s.Code == data.Code && s.IsActive == true);
-                if (d == null)
+                a_customer_group customer_group = await db.a_customer_group.FirstOrDefaultAsync(s => s.Code == data.Code && s.IsActive == true);
+                if (customer_group == null)
                 {
                     if (string.IsNullOrEmpty(data.Code))
                     {
@@ -45,14 +45,14 @@ namespace Cyrivel.Core.Logics
                     }
                     else
                     {
-                        d = new a_customer_group();
-                        d.Code = data.Code;
-                        d.Description = data.Description;
-                        d.IsActive = true;
-                        d.CreatedBy = userid;
-                        d.CreatedDate = DateTime.Now;
+                        customer_group = new a_customer_group();
+                        customer_group.Code = data.Code;
+                        customer_group.Description = data.Description;
+                        customer_group.IsActive = true;
+                        customer_group.CreatedBy = userid;
+                        customer_group.CreatedDate = DateTime.Now;
 
-                        db.a_customer_group.Add(d);
+                        db.a_customer_group.Add(customer_group);
                         await db.SaveChangesAsync();
 
                         response.Success = true;
@@ -153,8 +153,8 @@ namespace Cyrivel.Core.Logics
             JsonDefaultResponse response = new JsonDefaultResponse();
             try
             {
-                a_customer_group d = await db.a_customer_group.FirstOrDefaultAsync(s => s.Code == data.Code && s.IsActive == true);
-                if (d != null)
+                a_customer_group customer_group = await db.a_customer_group.FirstOrDefaultAsync(s => s.Code == data.Code && s.IsActive == true);
+                if (customer_group != null)
                 {
                     if (data.Description.Length > 100)
                     {
@@ -163,11 +163,11 @@ namespace Cyrivel.Core.Logics
                     }
                     else
                     {
-                        d.Description = data.Description;
-                        d.IsActive = true;
-                        d.UpdatedBy = userid;
-                        d.UpdatedDate = DateTime.Now;
-                        db.Entry(d).State = System.Data.Entity.EntityState.Modified;
+                        customer_group.Description = data.Description;
+                        customer_group.IsActive = true;
+                        customer_group.UpdatedBy = userid;
+                        customer_group.UpdatedDate = DateTime.Now;
+                        db.Entry(customer_group).State = System.Data.Entity.EntityState.Modified;
                         await db.SaveChangesAsync();
 
                         response.Success = true;
