@@ -34,8 +34,8 @@ namespace Cyrivel.Core.Logics
             {
                 // The duplicate lookup runs before the empty-code check, so an empty code still
                 // costs one query before it is rejected.
-                a_customer d = await db.a_customer.FirstOrDefaultAsync(s => s.Code == data.Code && s.IsActive == true);
-                if (d == null)
+                a_customer customer = await db.a_customer.FirstOrDefaultAsync(s => s.Code == data.Code && s.IsActive == true);
+                if (customer == null)
                 {
                     if (string.IsNullOrEmpty(data.Code))
                     {
@@ -73,16 +73,16 @@ namespace Cyrivel.Core.Logics
                         // here unless the group is deactivated between the two calls.
                         a_customer_group customer_group = await db.a_customer_group.FirstOrDefaultAsync(x => x.Code == data.CustomerGroup && x.IsActive == true);
 
-                        d = new a_customer();
-                        d.Code = data.Code;
-                        d.Description = data.Description;
-                        d.CompanyId = compid;
-                        d.CustomerGroupId = customer_group.CustomerGroupId;
-                        d.IsActive = true;
-                        d.CreatedBy = userid;
-                        d.CreatedDate = DateTime.Now;
+                        customer = new a_customer();
+                        customer.Code = data.Code;
+                        customer.Description = data.Description;
+                        customer.CompanyId = compid;
+                        customer.CustomerGroupId = customer_group.CustomerGroupId;
+                        customer.IsActive = true;
+                        customer.CreatedBy = userid;
+                        customer.CreatedDate = DateTime.Now;
 
-                        db.a_customer.Add(d);
+                        db.a_customer.Add(customer);
                         await db.SaveChangesAsync();
 
                         response.Success = true;
@@ -344,11 +344,11 @@ namespace Cyrivel.Core.Logics
                                     record.Description = "DEFAULT";
                                 }
 
-                                a_customer def_value = distinct_value.FirstOrDefault(x => x.Code == record.Code) ?? list.FirstOrDefault(x => x.Code == record.Code);
+                                a_customer customer = distinct_value.FirstOrDefault(x => x.Code == record.Code) ?? list.FirstOrDefault(x => x.Code == record.Code);
 
-                                if (def_value == null)
+                                if (customer == null)
                                 {
-                                    def_value = new a_customer
+                                    customer = new a_customer
                                     {
                                         Code = record.Code,
                                         Description = record.Description,
@@ -359,16 +359,16 @@ namespace Cyrivel.Core.Logics
                                         CreatedDate = DateTime.Now
                                     };
 
-                                    list.Add(def_value);
+                                    list.Add(customer);
                                 }
-                                else if (def_value.Description != record.Description)
+                                else if (customer.Description != record.Description)
                                 {
-                                    def_value.Description = record.Description;
-                                    def_value.UpdatedBy = userid;
-                                    def_value.UpdatedDate = DateTime.Now;
+                                    customer.Description = record.Description;
+                                    customer.UpdatedBy = userid;
+                                    customer.UpdatedDate = DateTime.Now;
 
-                                    if (!list.Contains(def_value))
-                                        list.Add(def_value);
+                                    if (!list.Contains(customer))
+                                        list.Add(customer);
                                 }
                             }
                         }
