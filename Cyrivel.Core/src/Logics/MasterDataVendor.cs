@@ -293,11 +293,11 @@ namespace Cyrivel.Core.Logics
         {
             var response = new JsonDefaultResponse();
 
-            var getconn = new CyrivelDataEntities();
+            var db = new CyrivelDataEntities();
 
             // The context's own connection is used for both the Dapper query and the bulk merge,
             // so both run inside the same transaction scope.
-            using (var conn = getconn.Database.Connection)
+            using (var conn = db.Database.Connection)
             {
 
                 using (var scope = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled))
@@ -312,7 +312,7 @@ namespace Cyrivel.Core.Logics
                         // inactive is inserted as a new row.
                         string sql1 = "SELECT * FROM a_vendor WHERE Code IN @vendorCode AND IsActive";
 
-                        var datas1 = (await conn.QueryAsync<a_vendor>(sql1, new
+                        var existing_vendors = (await conn.QueryAsync<a_vendor>(sql1, new
                         {
                             vendorCode = data.Select(x => x.Code).ToList()
                         }));
@@ -335,7 +335,7 @@ namespace Cyrivel.Core.Logics
 
                                 // A code repeated within the import reuses the row already
                                 // queued for it, so the last description wins.
-                                var get_data = datas1.FirstOrDefault(x => x.Code == record.Code) ?? list.FirstOrDefault(x => x.Code == record.Code);
+                                var get_data = existing_vendors.FirstOrDefault(x => x.Code == record.Code) ?? list.FirstOrDefault(x => x.Code == record.Code);
 
                                 if (get_data == null)
                                 {
