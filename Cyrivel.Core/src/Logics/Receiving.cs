@@ -530,9 +530,8 @@ namespace Cyrivel.Core.Logics
 
                             bool emptyFromWarehouse = string.IsNullOrEmpty(order.WarehouseCode);
                             bool emptyEntity = string.IsNullOrEmpty(order.EntityCode);
-                            // Despite its name, this flag tests VendorCode. An empty vendor code
-                            // falls back to the vendor coded "DEFAULT".
-                            bool emptyToWarehouse = string.IsNullOrEmpty(order.VendorCode);
+                            // An empty vendor code falls back to the vendor coded "DEFAULT".
+                            bool emptyVendor = string.IsNullOrEmpty(order.VendorCode);
 
                             // int.Parse throws if Remark is not numeric. The exception is not
                             // caught in this method, so the scope is disposed uncompleted and no
@@ -546,19 +545,19 @@ namespace Cyrivel.Core.Logics
                                 if (resultFromWarehouse != null)
                                 {
                                     fromWarehouseId = resultFromWarehouse.WarehouseId;
-                                    if (emptyToWarehouse)
+                                    if (emptyVendor)
                                     {
                                         order.VendorCode = "DEFAULT";
                                     }
 
                                     // Validate vendor
-                                    var resulttowarehouse = existingVendor.FirstOrDefault(x => x.Code == order.VendorCode);
+                                    var resultVendor = existingVendor.FirstOrDefault(x => x.Code == order.VendorCode);
                                     // Orders whose warehouse or vendor cannot be resolved are
                                     // skipped without any message. The batch still reports
                                     // success.
-                                    if (resulttowarehouse != null)
+                                    if (resultVendor != null)
                                     {
-                                        tovendorId = resulttowarehouse.VendorId;
+                                        tovendorId = resultVendor.VendorId;
 
                                         #region Create
                                         if (OrderExisting == null)
