@@ -709,17 +709,17 @@ namespace Cyrivel.Core.Logics
                         }
 
                         var LineNo = order.a_order_detail.Select(x => x.LineNo).DefaultIfEmpty(0).Max();
-                        var add = new a_order_detail();
+                        var order_detail = new a_order_detail();
 
-                        add.OrderId = order.OrderId;
-                        add.LineNo = ++LineNo;
-                        add.ItemMasterId = item_master.ItemMasterId;
-                        add.ItemUomId = itemUom.ItemUomId;
-                        add.Qty = data.Quantity;
-                        add.IsActive = true;
-                        add.CreatedBy = userid;
-                        add.CreatedDate = DateTime.Now;
-                        db.a_order_detail.Add(add);
+                        order_detail.OrderId = order.OrderId;
+                        order_detail.LineNo = ++LineNo;
+                        order_detail.ItemMasterId = item_master.ItemMasterId;
+                        order_detail.ItemUomId = itemUom.ItemUomId;
+                        order_detail.Qty = data.Quantity;
+                        order_detail.IsActive = true;
+                        order_detail.CreatedBy = userid;
+                        order_detail.CreatedDate = DateTime.Now;
+                        db.a_order_detail.Add(order_detail);
 
                         order.IsReserved = false;
                         order.IsPicked = false;
