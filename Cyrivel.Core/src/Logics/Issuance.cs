@@ -119,12 +119,12 @@ namespace Cyrivel.Core.Logics
                                 // delivery detail row. For example, serials of item 5 with Qty 10
                                 // and 4 and a serial of item 7 with Qty 1 give two details, 14 and
                                 // 1.
-                                var grouposd = item_serial.GroupBy(x => x.ItemMasterId).Select(s => new
+                                var item_qty_totals = item_serial.GroupBy(x => x.ItemMasterId).Select(s => new
                                 {
                                     ItemMaster = s.Key,
                                     Qty = s.Sum(x => x.Qty)
                                 });
-                                foreach (var bulk in grouposd)
+                                foreach (var bulk in item_qty_totals)
                                 {
                                     a_delivery_order_detail details = await db.a_delivery_order_detail.FirstOrDefaultAsync(x => x.DeliveryOrderId == delivery_order.DeliveryOrderId && x.ItemMasterId == bulk.ItemMaster);
                                     if (details != null)
@@ -569,18 +569,18 @@ namespace Cyrivel.Core.Logics
                     delivery_order.CancelledDate = DateTime.Now;
                     db.Entry(delivery_order).State = System.Data.Entity.EntityState.Modified;
 
-                    var data_serial = db.a_delivery_order_serial.Where(x => x.a_delivery_order_detail.a_delivery_order.DeliveryOrderId == delivery_order.DeliveryOrderId).ToList();
-                    foreach (var serials in data_serial)
+                    var delivery_serials = db.a_delivery_order_serial.Where(x => x.a_delivery_order_detail.a_delivery_order.DeliveryOrderId == delivery_order.DeliveryOrderId).ToList();
+                    foreach (var serials in delivery_serials)
                     {
                         var picking_serial = serials.a_picking_serial;
                         picking_serial.IsIssuedDO = false;
                         db.Entry(picking_serial).State = System.Data.Entity.EntityState.Modified;
 
-                        var picking_qty = serials.a_picking_serial.a_picking_detail;
+                        var picking_detail = serials.a_picking_serial.a_picking_detail;
                         // The serial's quantity is subtracted from the picking detail and, below,
                         // from the order detail. This reverses what Create added.
-                        picking_qty.IssuedDOQty = picking_qty.IssuedDOQty - serials.a_picking_serial.Qty;
-                        db.Entry(picking_qty).State = EntityState.Modified;
+                        picking_detail.IssuedDOQty = picking_detail.IssuedDOQty - serials.a_picking_serial.Qty;
+                        db.Entry(picking_detail).State = EntityState.Modified;
 
                         // Only the serial's own picking detail is checked here, so the picking
                         // flag is decided from that one detail.
@@ -600,9 +600,9 @@ namespace Cyrivel.Core.Logics
                         }
                         db.Entry(picking_id).State = System.Data.Entity.EntityState.Modified;
 
-                        var order_qty = serials.a_picking_serial.a_picking_detail.a_order_detail;
-                        order_qty.IssuedDOQty = order_qty.IssuedDOQty - serials.a_picking_serial.Qty;
-                        db.Entry(order_qty).State = EntityState.Modified;
+                        var order_detail = serials.a_picking_serial.a_picking_detail.a_order_detail;
+                        order_detail.IssuedDOQty = order_detail.IssuedDOQty - serials.a_picking_serial.Qty;
+                        db.Entry(order_detail).State = EntityState.Modified;
                     }
 
                     var orders = delivery_order.a_order;
