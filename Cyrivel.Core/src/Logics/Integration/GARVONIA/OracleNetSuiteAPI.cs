@@ -412,7 +412,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
         {
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
-                a_api_retry o = new a_api_retry()
+                a_api_retry api_retry = new a_api_retry()
                 {
                     TranType = model.TransactionType.ToString(),
                     Action = memberName,
@@ -421,7 +421,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     CreatedDate = DateTime.Now
                 };
 
-                db.a_api_retry.Add(o);
+                db.a_api_retry.Add(api_retry);
                 db.SaveChanges();
             }
         }
