@@ -133,7 +133,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                 // This repeats the lookup that ended the loop, so the order found is the same
                 // sales order that was matched there.
-                var item = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.sales_order && s.IsActive && !s.IsTransfer);
+                var sales_order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.sales_order && s.IsActive && !s.IsTransfer);
 
                 var transaction = db.Database.BeginTransaction();
                 try
@@ -143,7 +143,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     order.WarehouseId = warehouseHQ.WarehouseId;
                     order.Type = "WO";
                     order.RefNo = order_number;
-                    order.OrderId = item.OrderId;
+                    order.OrderId = sales_order.OrderId;
                     order.IsActive = true;
                     order.CreatedBy = userId;
                     order.CreatedDate = DateTime.Now;
