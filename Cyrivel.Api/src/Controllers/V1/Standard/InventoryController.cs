@@ -120,7 +120,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                             var summaryModelList = new List<SummaryModel>();
                             // Dapper expands BinIds into an IN list. The columns from ZoneId
                             // onward are mapped to the zone, which is then attached to its bin.
-                            var binss = dbConnx.Query<a_bin, a_zone, a_bin>(@"select * from a_bin a inner join a_zone b on a.zoneid = b.zoneid where a.BinId in @BinIds", (bin, zone) => {
+                            var bins = dbConnx.Query<a_bin, a_zone, a_bin>(@"select * from a_bin a inner join a_zone b on a.zoneid = b.zoneid where a.BinId in @BinIds", (bin, zone) => {
                             bin.a_zone = zone;
                             return bin;
                         }, new { BinIds = updateList.ItemSerialList.Select(x => x.BinId) }, splitOn: "ZoneId").ToList();
@@ -131,7 +131,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         {
                             x.ItemMasterId,
                             x.BinId
-                        }).Select(f => new SummaryModel { Bin = binss.FirstOrDefault(x => x.BinId == f.FirstOrDefault().BinId), ItemMasterId = f.FirstOrDefault().ItemMasterId }).ToList()));
+                        }).Select(f => new SummaryModel { Bin = bins.FirstOrDefault(x => x.BinId == f.FirstOrDefault().BinId), ItemMasterId = f.FirstOrDefault().ItemMasterId }).ToList()));
                             
                     
                             // The summary helper is called only when there is at least one pair.

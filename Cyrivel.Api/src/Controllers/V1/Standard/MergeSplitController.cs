@@ -139,8 +139,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         }
                         else
                         {
-                            var y = await db.a_item_serial.FirstOrDefaultAsync(x => x.Serial == splitSerial.PairingSerial && x.IsActive == true);
-                            if (y == null)
+                            var existingSerial = await db.a_item_serial.FirstOrDefaultAsync(x => x.Serial == splitSerial.PairingSerial && x.IsActive == true);
+                            if (existingSerial == null)
                             {
                                 a_item_serial newSerial = new a_item_serial
                                 {
