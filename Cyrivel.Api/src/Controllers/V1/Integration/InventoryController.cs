@@ -323,8 +323,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
         public async Task<JsonResult> GetAllWriteOffOrder()
         {
             JsonDisposalListing result = new JsonDisposalListing();
-            JsonDisposalListing ret = await Inventory.GetAllWriteOffOrder();
-            result = ret;
+            result = await Inventory.GetAllWriteOffOrder();
             return new JsonResult(result);
         }
 
@@ -340,8 +339,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 result.Message = "Unauthenticated access!";
                 return new JsonResult(result);
             }
-            JsonDefaultResponse ret = await Inventory.UpdateWriteOffOrder(OrderIdList, _userService.GetUserId()).ConfigureAwait(false);
-            result = ret;
+            result = await Inventory.UpdateWriteOffOrder(OrderIdList, _userService.GetUserId()).ConfigureAwait(false);
             return new JsonResult(result);
         }
 
@@ -351,8 +349,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
         public async Task<JsonResult> GetAllDisposalOrder()
         {
             JsonDisposalListing result = new JsonDisposalListing();
-            JsonDisposalListing ret = await Inventory.GetAllDisposalOrder();
-            result = ret;
+            result = await Inventory.GetAllDisposalOrder();
             return new JsonResult(result);
         }
 
@@ -368,8 +365,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                 result.Message = "Unauthenticated access!";
                 return new JsonResult(result);
             }
-            JsonDefaultResponse ret = await Inventory.UpdateDisposalOrder(OrderIdList, _userService.GetUserId()).ConfigureAwait(false);
-            result = ret;
+            result = await Inventory.UpdateDisposalOrder(OrderIdList, _userService.GetUserId()).ConfigureAwait(false);
             return new JsonResult(result);
         }
 

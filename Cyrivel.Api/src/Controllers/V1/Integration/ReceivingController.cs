@@ -454,8 +454,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
             {
                 return new JsonResult(new JsonDefaultResponse { Success = false, Message = "Unauthenticated access!" });
             }
-            JsonDefaultResponse update = await Cyrivel.Core.Logics.Receiving.UpdatePutawayTransferOrder(OrderIdList, _userService.GetUserId()).ConfigureAwait(false);
-            return new JsonResult(update);
+            return new JsonResult(await Cyrivel.Core.Logics.Receiving.UpdatePutawayTransferOrder(OrderIdList, _userService.GetUserId()).ConfigureAwait(false));
             
         }
 

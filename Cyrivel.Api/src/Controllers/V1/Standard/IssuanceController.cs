@@ -63,29 +63,24 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     {
                         if (query.IsTransfer)
                         {
-                            var doFromDb = await db.a_delivery_order.Where(x => x.a_order.WarehouseId == wareHouse.WarehouseId && x.a_order.IsTransfer && !x.IsCancelled && !x.IsIssued && !x.IsReceived ).ToListAsync();
-                            deliveryOrders = doFromDb;
+                            deliveryOrders = await db.a_delivery_order.Where(x => x.a_order.WarehouseId == wareHouse.WarehouseId && x.a_order.IsTransfer && !x.IsCancelled && !x.IsIssued && !x.IsReceived ).ToListAsync();
                         }
                         else
                         {
-                            var doFromDb = await db.a_delivery_order.Where(x => x.a_order.WarehouseId == wareHouse.WarehouseId && !x.a_order.IsTransfer && !x.IsCancelled && !x.IsIssued && !x.IsReceived).ToListAsync();
-                            deliveryOrders = doFromDb;
+                            deliveryOrders = await db.a_delivery_order.Where(x => x.a_order.WarehouseId == wareHouse.WarehouseId && !x.a_order.IsTransfer && !x.IsCancelled && !x.IsIssued && !x.IsReceived).ToListAsync();
                         }
                     }
                     else if (query.IsDeliver)
                     {
-                        var doFromDb = await db.a_delivery_order.Where(x => x.a_order.WarehouseId == wareHouse.WarehouseId && !x.a_order.IsTransfer && !x.IsCancelled && x.IsIssued && !x.IsReceived && !x.IsDelivered).ToListAsync();
-                        deliveryOrders = doFromDb;
+                        deliveryOrders = await db.a_delivery_order.Where(x => x.a_order.WarehouseId == wareHouse.WarehouseId && !x.a_order.IsTransfer && !x.IsCancelled && x.IsIssued && !x.IsReceived && !x.IsDelivered).ToListAsync();
                     }
                     else if (query.IsReceiving)
                     {
-                        var doFromDb = await db.a_delivery_order.Where(x => x.a_order.DestinationWarehouseId == wareHouse.WarehouseId && !x.IsCancelled && x.IsIssued && x.a_order.IsTransfer && !x.IsClosed && !x.IsReceived).ToListAsync();
-                        deliveryOrders = doFromDb;
+                        deliveryOrders = await db.a_delivery_order.Where(x => x.a_order.DestinationWarehouseId == wareHouse.WarehouseId && !x.IsCancelled && x.IsIssued && x.a_order.IsTransfer && !x.IsClosed && !x.IsReceived).ToListAsync();
                     }
                     else
                     {
-                        var doFromDb = await db.a_delivery_order.Where(x => x.a_order.DestinationWarehouseId == wareHouse.WarehouseId && !x.IsCancelled && x.IsIssued && x.a_order.IsTransfer ).ToListAsync();
-                        deliveryOrders = doFromDb;
+                        deliveryOrders = await db.a_delivery_order.Where(x => x.a_order.DestinationWarehouseId == wareHouse.WarehouseId && !x.IsCancelled && x.IsIssued && x.a_order.IsTransfer ).ToListAsync();
                     }
 
                     if (deliveryOrders != null)

@@ -72,13 +72,11 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                 List<int> lstA = null;
                                 if (master.ScanPallet)
                                 {
-                                    var lst = await db.a_item_serial.Where(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.ItemMasterId == param.ItemMasterId && x.IsActive && x.IsReceived && !x.IsDisposed && !x.IsMissing && !x.IsIssued && x.ParentSerialId == null).Select(s => s.BinId).ToListAsync();
-                                    lstA = lst;
+                                    lstA = await db.a_item_serial.Where(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.ItemMasterId == param.ItemMasterId && x.IsActive && x.IsReceived && !x.IsDisposed && !x.IsMissing && !x.IsIssued && x.ParentSerialId == null).Select(s => s.BinId).ToListAsync();
                                 }
                                 else
                                 {
-                                    var lst = await db.a_item_serial.Where(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.ItemMasterId == param.ItemMasterId && x.IsActive && x.IsReceived && !x.IsDisposed && !x.IsMissing && !x.IsIssued && !x.IsPallet).Select(s => s.BinId).ToListAsync();
-                                    lstA = lst;
+                                    lstA = await db.a_item_serial.Where(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.ItemMasterId == param.ItemMasterId && x.IsActive && x.IsReceived && !x.IsDisposed && !x.IsMissing && !x.IsIssued && !x.IsPallet).Select(s => s.BinId).ToListAsync();
                                 }
                                 if (lstA != null)
                                 {
@@ -103,8 +101,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                         }
                         else if (master.Type == StockCountType.FULL.ToString())
                         {
-                            var result = await db.a_item_serial.Where(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsActive && x.IsReceived && !x.IsDisposed && !x.IsMissing && !x.IsIssued).Select(s => s.BinId).Distinct().ToListAsync();
-                            var lst = result;
+                            var lst = await db.a_item_serial.Where(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsActive && x.IsReceived && !x.IsDisposed && !x.IsMissing && !x.IsIssued).Select(s => s.BinId).Distinct().ToListAsync();
                             foreach (var binId in lst)
                             {
                                 var bin = new JsonLocation
