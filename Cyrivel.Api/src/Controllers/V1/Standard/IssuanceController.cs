@@ -608,7 +608,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     var orderList = orders.GroupBy(x => x.DeliveryOrderId).Select(g =>
                                     {
                                         var grp = g.First();
-                                        grp.a_delivery_order_detail = g.Select(p => p.a_delivery_order_detail.Single()).GroupBy(a => a.DeliveryOrderDetailId).Select(v => { var a = v.First(); return a; }).ToList();
+                                        grp.a_delivery_order_detail = g.Select(p => p.a_delivery_order_detail.Single()).GroupBy(a => a.DeliveryOrderDetailId).Select(v => { return v.First(); }).ToList();
                                         return grp;
                                     }).ToList();
 
@@ -630,7 +630,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         var pickingList = pickings.GroupBy(x => x.PickingId).Select(g =>
                                         {
                                             var grp = g.First();
-                                            grp.a_picking_detail = g.Select(p => p.a_picking_detail.Single()).GroupBy(a => a.PickingDetailId).Select(v => { var a = v.First(); return a; }).ToList();
+                                            grp.a_picking_detail = g.Select(p => p.a_picking_detail.Single()).GroupBy(a => a.PickingDetailId).Select(v => { return v.First(); }).ToList();
                                             return grp;
                                         }).ToList();
 
@@ -652,7 +652,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             var orders2 = sOrders.GroupBy(x => x.OrderId).Select(g =>
                                             {
                                                 var grp = g.First();
-                                                grp.a_order_detail = g.Select(p => p.a_order_detail.Single()).GroupBy(a => a.OrderDetailId).Select(v => { var a = v.First(); return a; }).ToList();
+                                                grp.a_order_detail = g.Select(p => p.a_order_detail.Single()).GroupBy(a => a.OrderDetailId).Select(v => { return v.First(); }).ToList();
                                                 return grp;
                                             }).ToList();
 
@@ -910,7 +910,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         var orderList = orders.GroupBy(x => x.DeliveryOrderId).Select(g =>
                                         {
                                             var grp = g.First();
-                                            grp.a_delivery_order_detail = g.Select(p => p.a_delivery_order_detail.Single()).GroupBy(a => a.DeliveryOrderDetailId).Select(v => { var a = v.First(); return a; }).ToList();
+                                            grp.a_delivery_order_detail = g.Select(p => p.a_delivery_order_detail.Single()).GroupBy(a => a.DeliveryOrderDetailId).Select(v => { return v.First(); }).ToList();
                                             return grp;
                                         }).ToList();
 
@@ -947,7 +947,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                             var pickingList = pickings.GroupBy(x => x.PickingId).Select(g =>
                                             {
                                                 var grp = g.First();
-                                                grp.a_picking_detail = g.Select(p => p.a_picking_detail.Single()).GroupBy(a => a.PickingDetailId).Select(v => { var a = v.First(); return a; }).ToList();
+                                                grp.a_picking_detail = g.Select(p => p.a_picking_detail.Single()).GroupBy(a => a.PickingDetailId).Select(v => { return v.First(); }).ToList();
                                                 return grp;
                                             }).ToList();
 
@@ -984,7 +984,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                                 var orders2 = sOrders.GroupBy(x => x.OrderId).Select(g =>
                                                 {
                                                     var grp = g.First();
-                                                    grp.a_order_detail = g.Select(p => p.a_order_detail.Single()).GroupBy(a => a.OrderDetailId).Select(v => { var a = v.First(); return a; }).ToList();
+                                                    grp.a_order_detail = g.Select(p => p.a_order_detail.Single()).GroupBy(a => a.OrderDetailId).Select(v => { return v.First(); }).ToList();
                                                     return grp;
                                                 }).ToList();
 
