@@ -71,11 +71,11 @@ namespace Cyrivel.Api.Controllers.V2.Aps
                         if (retryCount > 1)
                         {
                             retryCount--;
-                            var delayRand = 500;
+                            var delayMs = 500;
                             var delayRandom = new System.Random();
                             
                             Logger.Log(_userService.GetUserCompanyId(), "UpdateEcommConversion", ex.Message + ": " + ex.StackTrace);
-                            await Task.Delay(delayRandom.Next(1, 5) * delayRand);
+                            await Task.Delay(delayRandom.Next(1, 5) * delayMs);
                         }
                         else
                         {
@@ -115,11 +115,11 @@ namespace Cyrivel.Api.Controllers.V2.Aps
                         if (retryCount > 1)
                         {
                             retryCount--;
-                            var delayRand = 500;
+                            var delayMs = 500;
                             var delayRandom = new System.Random();
                             
                             Logger.Log(_userService.GetUserCompanyId(), "UpdateEcommConversion", ex.Message + ": " + ex.StackTrace);
-                            await Task.Delay(delayRandom.Next(1, 5) * delayRand);
+                            await Task.Delay(delayRandom.Next(1, 5) * delayMs);
                         }
                         else
                         {

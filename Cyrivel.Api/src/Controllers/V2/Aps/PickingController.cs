@@ -140,10 +140,10 @@ namespace Cyrivel.Api.Controllers.V2.Aps
                         if (retryCount > 1)
                         {
                             retryCount -= 1;
-                            int v = 500;
+                            int delayMs = 500;
                             System.Random r = new();
                             Logger.Log(_userService.GetUserCompanyId(), "UpdatePicking", e.Message + ": " + e.StackTrace);
-                            await Task.Delay(r.Next(1, 5) * v);
+                            await Task.Delay(r.Next(1, 5) * delayMs);
                         }
                         else
                         {
@@ -185,10 +185,10 @@ namespace Cyrivel.Api.Controllers.V2.Aps
                         if (retryCount > 1)
                         {
                             retryCount -= 1;
-                            int v = 500;
+                            int delayMs = 500;
                             System.Random r = new();
                             Logger.Log(_userService.GetUserCompanyId(), "UpdatePicking", e.Message + ": " + e.StackTrace);
-                            await Task.Delay(r.Next(1, 5) * v);
+                            await Task.Delay(r.Next(1, 5) * delayMs);
                         }
                         else
                         {
@@ -230,10 +230,10 @@ namespace Cyrivel.Api.Controllers.V2.Aps
                         if (retryCount > 1)
                         {
                             retryCount -= 1;
-                            int v = 500;
+                            int delayMs = 500;
                             System.Random r = new();
                             Logger.Log(_userService.GetUserCompanyId(), "UpdateUnpick", e.Message + ": " + e.StackTrace);
-                            await Task.Delay(r.Next(1, 5) * v);
+                            await Task.Delay(r.Next(1, 5) * delayMs);
                         }
                         else
                         {

@@ -119,10 +119,10 @@ namespace Cyrivel.Api.Controllers.V2.Aps
                         if (retryCount > 1)
                         {
                             retryCount -= 1;
-                            int v = 500;
+                            int delayMs = 500;
                             System.Random r = new();
                             Logger.Log(_userService.GetUserCompanyId(), "UpdateTagRegister", e.Message + ": " + e.StackTrace);
-                            await Task.Delay(r.Next(1, 5) * v);
+                            await Task.Delay(r.Next(1, 5) * delayMs);
                         }
                         else
                         {
@@ -162,10 +162,10 @@ namespace Cyrivel.Api.Controllers.V2.Aps
                         if (retryCount > 1)
                         {
                             retryCount -= 1;
-                            int v = 500;
+                            int delayMs = 500;
                             System.Random r = new();
                             Logger.Log(_userService.GetUserCompanyId(), "UpdatePalletize", e.Message + ": " + e.StackTrace);
-                            await Task.Delay(r.Next(1, 5) * v);
+                            await Task.Delay(r.Next(1, 5) * delayMs);
                         }
                         else
                         {
@@ -205,10 +205,10 @@ namespace Cyrivel.Api.Controllers.V2.Aps
                         if (retryCount > 1)
                         {
                             retryCount -= 1;
-                            int v = 500;
+                            int delayMs = 500;
                             System.Random r = new();
                             Logger.Log(_userService.GetUserCompanyId(), "UpdateDePalletize", e.Message + ": " + e.StackTrace);
-                            await Task.Delay(r.Next(1, 5) * v);
+                            await Task.Delay(r.Next(1, 5) * delayMs);
                         }
                         else
                         {
@@ -248,10 +248,10 @@ namespace Cyrivel.Api.Controllers.V2.Aps
                         if (retryCount > 1)
                         {
                             retryCount -= 1;
-                            int v = 500;
+                            int delayMs = 500;
                             Random r = new();
                             Logger.Log(_userService.GetUserCompanyId(), "UpdatePutaway", e.Message + ": " + e.StackTrace);
-                            await Task.Delay(r.Next(1, 5) * v);
+                            await Task.Delay(r.Next(1, 5) * delayMs);
                         }
                         else
                         {
@@ -297,10 +297,10 @@ namespace Cyrivel.Api.Controllers.V2.Aps
                     if (retryCount > 1)
                     {
                         retryCount -= 1;
-                        int v = 500;
+                        int delayMs = 500;
                         Random r = new();
                         Logger.Log(_userService.GetUserCompanyId(), "UpdateReceivingPutaway", e.Message + ": " + e.StackTrace);
-                        await Task.Delay(r.Next(1, 5) * v);
+                        await Task.Delay(r.Next(1, 5) * delayMs);
                     }
                     else
                     {
@@ -340,10 +340,10 @@ namespace Cyrivel.Api.Controllers.V2.Aps
                     if (retryCount > 1)
                     {
                         retryCount -= 1;
-                        int v = 500;
+                        int delayMs = 500;
                         Random r = new();
                         Logger.Log(_userService.GetUserCompanyId(), "UpdateReceivingPutaway", e.Message + ": " + e.StackTrace);
-                        await Task.Delay(r.Next(1, 5) * v);
+                        await Task.Delay(r.Next(1, 5) * delayMs);
                     }
                     else
                     {
