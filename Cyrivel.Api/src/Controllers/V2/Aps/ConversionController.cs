@@ -32,8 +32,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
         public async Task<JsonResult> GetConversionBinSuggestion(ulong ItemMasterId, ulong ItemUomId, int WarehouseId)
         {
             var resp = new JsonBinResponse();
-            var response = await Core.V2.Logics.Adjustment.GetConversionBinSuggestionAps(ItemMasterId, WarehouseId).ConfigureAwait(false);
-            resp = response;
+            resp = await Core.V2.Logics.Adjustment.GetConversionBinSuggestionAps(ItemMasterId, WarehouseId).ConfigureAwait(false);
             return new JsonResult(resp);
         }
         
@@ -44,8 +43,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
         public async Task<JsonResult> QueryQuarConversionSkuByBarcode(string Barcode, int WarehouseId)
         {
             var resp = new JsonSkuResponse();
-            var response = await Core.V2.Logics.Adjustment.QueryQuarConversionSkuByBarcodeAps(Barcode, WarehouseId).ConfigureAwait(false);
-            resp = response;
+            resp = await Core.V2.Logics.Adjustment.QueryQuarConversionSkuByBarcodeAps(Barcode, WarehouseId).ConfigureAwait(false);
             return new JsonResult(resp);
         }
         

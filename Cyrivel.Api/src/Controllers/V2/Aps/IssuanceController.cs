@@ -30,8 +30,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
                 ActionType.Query.ToString(), ControllerType.Receiving.ToString(), Request.HttpContext.Connection.RemoteIpAddress.ToString()))
             {
-                var response = await Issuance.GetPendingDeliveryOrderTruckAps(WarehouseId).ConfigureAwait(false);
-                resp = response;
+                resp = await Issuance.GetPendingDeliveryOrderTruckAps(WarehouseId).ConfigureAwait(false);
             }
             else
             {
@@ -51,8 +50,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
                 ActionType.Query.ToString(), ControllerType.Receiving.ToString(), Request.HttpContext.Connection.RemoteIpAddress.ToString()))
             {
-                var response = await Issuance.GetTruckLoadingDetailsAps(VehicleId, WarehouseId).ConfigureAwait(false);
-                resp = response;
+                resp = await Issuance.GetTruckLoadingDetailsAps(VehicleId, WarehouseId).ConfigureAwait(false);
             }
             else
             {
@@ -72,8 +70,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
                 ActionType.Query.ToString(), ControllerType.Receiving.ToString(), Request.HttpContext.Connection.RemoteIpAddress.ToString()))
             {
-                var response = await Issuance.UpdateTruckLoadingAps(requestBody, _userService.GetUserId(), _userService.GetUserCompanyId()).ConfigureAwait(false);
-                resp = response;
+                resp = await Issuance.UpdateTruckLoadingAps(requestBody, _userService.GetUserId(), _userService.GetUserCompanyId()).ConfigureAwait(false);
             }
             else
             {
@@ -90,8 +87,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
         public async Task<JsonResult> GetDeliveryOrders()
         {
             var resp = new JsonDataClass.V2.JsonOrderResponse();
-            var response = await Issuance.GetAPSDeliveryOrders_V2().ConfigureAwait(false);
-            resp = response;
+            resp = await Issuance.GetAPSDeliveryOrders_V2().ConfigureAwait(false);
             return new JsonResult(resp);
         }
         
@@ -113,8 +109,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
         public async Task<JsonResult> UpdateDeliveryOrders(JsonDataClass.V2.JsonSerialPosting request)
         {
             var resp = new JsonPostingResponse();
-            var response = await Issuance.UpdateAPSDeliveryOrders(_userService.GetUserId(), _userService.GetUsername(), _userService.GetUserCompanyId(), Request.HttpContext.Connection.RemoteIpAddress.ToString(), request);
-            resp = response;
+            resp = await Issuance.UpdateAPSDeliveryOrders(_userService.GetUserId(), _userService.GetUsername(), _userService.GetUserCompanyId(), Request.HttpContext.Connection.RemoteIpAddress.ToString(), request);
             return new JsonResult(resp);
         }
     }
