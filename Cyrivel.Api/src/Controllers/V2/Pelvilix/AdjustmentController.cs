@@ -117,9 +117,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
 
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Adjustment.ToString(), ControllerType.Stock.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
-                JsonBatchResponse result = await Logic.Adjustment.CreateStockAdjustmentAsync(_userService.GetUserId(), _userService.GetUserCompanyId(),
+                resp = await Logic.Adjustment.CreateStockAdjustmentAsync(_userService.GetUserId(), _userService.GetUserCompanyId(),
                                                 HttpContext.Connection.RemoteIpAddress.ToString(), _userService.GetUsername(), adjustmentList);
-                resp = result;
             }
             else
             {

@@ -157,8 +157,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             }
                             else
                             {
-                                var foundPairing = await db.a_item_serial.FirstOrDefaultAsync(x => x.Serial == splitSerial.PairingSerial && x.IsActive == true);
-                                var existingPairing = foundPairing;
+                                var existingPairing = await db.a_item_serial.FirstOrDefaultAsync(x => x.Serial == splitSerial.PairingSerial && x.IsActive == true);
 
                                 if (existingPairing == null)
                                 {
