@@ -189,8 +189,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                         a_picking header = serial.a_picking_serial.a_picking_detail.a_picking;
                                         if (!header.IsIssued)
                                         {
-                                            var TotalPickedDetail = header.a_picking_detail.Any(x => x.Qty - x.IssuedQty > 0);
-                                            if (!TotalPickedDetail)
+                                            var hasUnissuedPickingDetail = header.a_picking_detail.Any(x => x.Qty - x.IssuedQty > 0);
+                                            if (!hasUnissuedPickingDetail)
                                             {
                                                 header.IsIssued = true;
                                                 header.IssuedBy = _userService.GetUserId();
@@ -201,8 +201,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                                         if (!header.a_order.IsIssued)
                                         {
-                                            var isAllIssued = header.a_order.a_order_detail.Any(x => x.Qty - x.IssuedQty > 0);
-                                            if (!isAllIssued)
+                                            var hasUnissuedOrderDetail = header.a_order.a_order_detail.Any(x => x.Qty - x.IssuedQty > 0);
+                                            if (!hasUnissuedOrderDetail)
                                             {
                                                 header.a_order.IsIssued = true;
                                                 header.a_order.IssuedBy = _userService.GetUserId();
@@ -245,8 +245,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                         a_picking header = serial.a_packing_serial.a_picking_serial.a_picking_detail.a_picking;
                                         if (!header.IsIssued)
                                         {
-                                            var TotalPickedDetail = header.a_picking_detail.Any(x => x.Qty - x.IssuedQty > 0);
-                                            if (!TotalPickedDetail)
+                                            var hasUnissuedPickingDetail = header.a_picking_detail.Any(x => x.Qty - x.IssuedQty > 0);
+                                            if (!hasUnissuedPickingDetail)
                                             {
                                                 header.IsIssued = true;
                                                 header.IssuedBy = _userService.GetUserId();
@@ -257,8 +257,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                                         if (!header.a_order.IsIssued)
                                         {
-                                            var isAllPicked = header.a_order.a_order_detail.Any(x => x.Qty - x.IssuedQty > 0);
-                                            if (!isAllPicked)
+                                            var hasUnissuedOrderDetail = header.a_order.a_order_detail.Any(x => x.Qty - x.IssuedQty > 0);
+                                            if (!hasUnissuedOrderDetail)
                                             {
                                                 header.a_order.IsIssued = true;
                                                 header.a_order.IssuedBy = _userService.GetUserId();
@@ -599,8 +599,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 detail.IssuedQty = TotalSerialPicked;
                                 order.a_order_detail.FirstOrDefault(x => x.OrderDetailId == detail.OrderDetailId).IssuedQty = TotalSerialPicked;
                             }
-                            var TotalPickedDetail = picking.a_picking_detail.Where(x => x.IsActive).All(x => x.Qty - x.IssuedQty <= 0);
-                            if (TotalPickedDetail)
+                            var isAllDetailIssued = picking.a_picking_detail.Where(x => x.IsActive).All(x => x.Qty - x.IssuedQty <= 0);
+                            if (isAllDetailIssued)
                             {
                                 picking.IsIssued = true;
                                 picking.IssuedBy = _userService.GetUserId();
