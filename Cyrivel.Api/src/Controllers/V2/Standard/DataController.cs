@@ -65,8 +65,8 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                     using (var db = new CyrivelDataEntities())
                     {
-                        a_picking_serial serials = null;
-                        a_picking_serial serial2 = null;
+                        a_picking_serial lastPickedSerial = null;
+                        a_picking_serial lastIssuedSerial = null;
                         var sql = "select * from a_picking a inner join a_picking_detail b on a.PickingId = b.PickingId left join a_picking_serial d on d.PickingDetailId = b.PickingDetailId where a.CreatedDate >= '2024-04-29' and a.CreatedDate < '2024-05-21' and a.IsActive";
                         var results = conn.Query<a_picking, a_picking_detail, a_picking_serial, a_picking>(sql, (header, detail, pckserial) =>
                         {
@@ -106,11 +106,11 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                                 if (picking.IsPicked)
                                 {
-                                    serials = picking.a_picking_detail.SelectMany(x => x.a_picking_serial).OrderByDescending(x => x.PickedDate).FirstOrDefault();
-                                    if (serials != null)
+                                    lastPickedSerial = picking.a_picking_detail.SelectMany(x => x.a_picking_serial).OrderByDescending(x => x.PickedDate).FirstOrDefault();
+                                    if (lastPickedSerial != null)
                                     {
-                                        picking.PickedBy = serials.PickedBy;
-                                        picking.PickedDate = serials.PickedDate;
+                                        picking.PickedBy = lastPickedSerial.PickedBy;
+                                        picking.PickedDate = lastPickedSerial.PickedDate;
                                     }
                                 }
 
@@ -118,11 +118,11 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                                 if (picking.IsIssued)
                                 {
-                                    serial2 = picking.a_picking_detail.SelectMany(x => x.a_picking_serial).OrderByDescending(x => x.IssuedDate).FirstOrDefault();
-                                    if (serial2 != null)
+                                    lastIssuedSerial = picking.a_picking_detail.SelectMany(x => x.a_picking_serial).OrderByDescending(x => x.IssuedDate).FirstOrDefault();
+                                    if (lastIssuedSerial != null)
                                     {
-                                        picking.IssuedBy = serial2.IssuedBy;
-                                        picking.IssuedDate = serial2.IssuedDate;
+                                        picking.IssuedBy = lastIssuedSerial.IssuedBy;
+                                        picking.IssuedDate = lastIssuedSerial.IssuedDate;
                                     }
                                 }
 
@@ -157,23 +157,23 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             foreach (var order in orders)
                             {
                                 var orderSerials = pickingOrders.Where(p => p.OrderId == order.OrderId).SelectMany(p => p.a_picking_detail).SelectMany(x => x.a_picking_serial).ToList();
-                                serials = orderSerials.OrderByDescending(x => x.PickedDate).FirstOrDefault();
-                                serial2 = orderSerials.OrderByDescending(x => x.IssuedDate).FirstOrDefault();
+                                lastPickedSerial = orderSerials.OrderByDescending(x => x.PickedDate).FirstOrDefault();
+                                lastIssuedSerial = orderSerials.OrderByDescending(x => x.IssuedDate).FirstOrDefault();
 
                                 order.IsPicked = order.a_order_detail.Where(s => s.IsActive).All(x => x.Qty - x.PickedQty <= 0);
 
-                                if (order.IsPicked && serials != null)
+                                if (order.IsPicked && lastPickedSerial != null)
                                 {
-                                    order.PickedBy = serials.PickedBy;
-                                    order.PickedDate = serials.PickedDate;
+                                    order.PickedBy = lastPickedSerial.PickedBy;
+                                    order.PickedDate = lastPickedSerial.PickedDate;
                                 }
 
                                 order.IsIssued = order.a_order_detail.Where(s => s.IsActive).All(x => x.Qty - x.IssuedQty <= 0);
 
-                                if (order.IsIssued && serial2 != null)
+                                if (order.IsIssued && lastIssuedSerial != null)
                                 {
-                                    order.IssuedBy = serial2.IssuedBy;
-                                    order.IssuedDate = serial2.IssuedDate;
+                                    order.IssuedBy = lastIssuedSerial.IssuedBy;
+                                    order.IssuedDate = lastIssuedSerial.IssuedDate;
                                 }
 
                                 order.IsIssuedDO = order.a_order_detail.Where(s => s.IsActive).All(x => x.Qty - x.IssuedDOQty <= 0);
@@ -263,15 +263,15 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                             }).ToList()
                                     };
 
-                                    var model2 = new IntegrationModel()
+                                    var integrationModel = new IntegrationModel()
                                     {
                                         CompId = 1, //company 1 HQ
                                         UserId = 1, // admin
                                         ItemReceiptModel = model
                                     };
 
-                                    var resp2 = await IntegrationHelper.PostDataAsync(model2);
-                                    bool response_garvonia = resp2.Success;
+                                    var integrationResponse = await IntegrationHelper.PostDataAsync(integrationModel);
+                                    bool response_garvonia = integrationResponse.Success;
                                 }
                             }
                         }
@@ -1095,7 +1095,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         }
                         List<string> serialList = serials.Split(",").ToList();
 
-                        var serial = conn.Query<a_item_serial, a_item_master, a_item_uom, a_bin, a_zone, a_item_serial>("select * from a_item_serial a inner join a_item_master b on a.ItemMasterId = b.ItemMasterId inner join a_item_uom c on c.ItemUomId = a.ItemUomId inner join a_bin d on d.BinId = a.BinId inner join a_zone e on e.ZoneId = d.ZoneId where EncodedEPC in @Serials and e.WarehouseId = @Warehouse and a.IsReceived = @IsReceived and a.IsPicked = @IsPicked and a.IsIssued = @IsIssued and a.IsLoanTransit = @IsLoanTransit and a.IsTransferTransit= @IsTransferTransit and !a.IsDisposed and !a.IsDisposalTransit and !a.IsMissing and !a.IsWriteOff and !a.IsWriteOffTransit and !a.IsReserved ", (header, itemmaster, itemuom, bin, zone) =>
+                        var itemSerials = conn.Query<a_item_serial, a_item_master, a_item_uom, a_bin, a_zone, a_item_serial>("select * from a_item_serial a inner join a_item_master b on a.ItemMasterId = b.ItemMasterId inner join a_item_uom c on c.ItemUomId = a.ItemUomId inner join a_bin d on d.BinId = a.BinId inner join a_zone e on e.ZoneId = d.ZoneId where EncodedEPC in @Serials and e.WarehouseId = @Warehouse and a.IsReceived = @IsReceived and a.IsPicked = @IsPicked and a.IsIssued = @IsIssued and a.IsLoanTransit = @IsLoanTransit and a.IsTransferTransit= @IsTransferTransit and !a.IsDisposed and !a.IsDisposalTransit and !a.IsMissing and !a.IsWriteOff and !a.IsWriteOffTransit and !a.IsReserved ", (header, itemmaster, itemuom, bin, zone) =>
                         {
                             header.a_item_master = itemmaster;
                             header.a_item_uom = itemuom;
@@ -1104,10 +1104,10 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             return header;
                         }, new { Serials = serialList, Warehouse = warehouseQueryId, IsReceived = isReceived, IsPicked = isPicked, IsIssued = isIssued, IsLoanTransit = isLoanTransit, IsTransferTransit = isTransferTransit }, splitOn: "ItemMasterId, ItemUomId, BinId, ZoneId").ToList();
 
-                        if (serial != null && serial.Count != 0)
+                        if (itemSerials != null && itemSerials.Count != 0)
                         {
                             var serialListResult = new List<JsonItemSerial>();
-                            foreach (var sn in serial)
+                            foreach (var sn in itemSerials)
                             {
                                 if (isPalletize | isPicking | isMarkSold)
                                 {
@@ -1251,14 +1251,14 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 var serialListResult = new List<JsonItemSerial>();
                                 var invalidSerialResult = new List<JsonItemSerial>();
 
-                                var temp = serialNos.FirstOrDefault(x => x.BinId == bin.BinId && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsIssued && !x.IsLoanTransit && !x.IsTransferTransit && !x.IsDisposed && !x.IsDisposalTransit && !x.IsMissing && !x.IsWriteOff && !x.IsWriteOffTransit && !x.IsReserved);
+                                var binSerial = serialNos.FirstOrDefault(x => x.BinId == bin.BinId && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsIssued && !x.IsLoanTransit && !x.IsTransferTransit && !x.IsDisposed && !x.IsDisposalTransit && !x.IsMissing && !x.IsWriteOff && !x.IsWriteOffTransit && !x.IsReserved);
 
                                 foreach (var epc in query.EpcList)
                                 {
                                     var serial = serialNos.FirstOrDefault(x => x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && (x.Serial == epc || x.EncodedEPC == epc) && x.IsReceived && !x.IsPicked && !x.IsIssued && !x.IsLoanTransit && !x.IsTransferTransit && !x.IsDisposed && !x.IsDisposalTransit && !x.IsMissing && !x.IsWriteOff && !x.IsWriteOffTransit && !x.IsReserved && x.ItemMasterId != null);
                                     if (serial != null)
                                     {
-                                        if (temp == null)
+                                        if (binSerial == null)
                                         {
                                             var item = new JsonItemSerial
                                             {
@@ -1273,7 +1273,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                         }
                                         else
                                         {
-                                            if (temp.ItemMasterId != serial.ItemMasterId)
+                                            if (binSerial.ItemMasterId != serial.ItemMasterId)
                                             {
                                                 resp.Success = false;
                                                 resp.Message = "Bin SKU doesn't match " + serial.Serial + "'s SKU";
@@ -1381,10 +1381,10 @@ namespace Cyrivel.Api.Controllers.V2.Standard
             {
                 using (DbConnection conn = new CyrivelDataEntities().Database.Connection)
                 {
-                    var serial = new List<a_item_serial>();
+                    var itemSerials = new List<a_item_serial>();
                     var sql = "select * from a_item_serial a inner join a_item_master b on a.ItemMasterId = b.ItemMasterId inner join a_item_uom c on c.ItemUomId = a.ItemUomId where EncodedEPC in @Serials and (a.IsActive OR a.IsWriteOff)";
 
-                    serial = conn.Query<a_item_serial, a_item_master, a_item_uom, a_item_serial>(sql, (header, itemmaster, itemuom) =>
+                    itemSerials = conn.Query<a_item_serial, a_item_master, a_item_uom, a_item_serial>(sql, (header, itemmaster, itemuom) =>
                     {
                         header.a_item_master = itemmaster;
                         header.a_item_uom = itemuom;
@@ -1392,9 +1392,9 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                     }, new { Serials = query.EpcList }, splitOn: "ItemMasterId, ItemUomId")
                     .ToList();
 
-                    if (serial != null && serial.Count > 0)
+                    if (itemSerials != null && itemSerials.Count > 0)
                     {
-                        resp.SerialNos = serial.Select(sn => new JsonDataClass.V2.JsonSerial
+                        resp.SerialNos = itemSerials.Select(sn => new JsonDataClass.V2.JsonSerial
                         {
                             SerialNo = sn.Serial,
                             ItemMasterId = sn.ItemMasterId,
@@ -1773,10 +1773,10 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                             }
                             return new JsonResult(resp);
                         }
-                        var binListing = await db.a_warehouse.Where(x => x.IsActive && x.EntityId == wareHouse.EntityId).ToListAsync();
-                        if (binListing != null)
+                        var warehouseListing = await db.a_warehouse.Where(x => x.IsActive && x.EntityId == wareHouse.EntityId).ToListAsync();
+                        if (warehouseListing != null)
                         {
-                            resp.Locations = binListing.Select(sl => new JsonLocation
+                            resp.Locations = warehouseListing.Select(sl => new JsonLocation
                             {
                                 // Location
                                 Code = sl.Code,
@@ -2096,12 +2096,12 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                 {
                     using (var db = new CyrivelDataEntities())
                     {
-                        var itemMasterListing = await db.a_item_uom.Where(x => x.IsActive).ToListAsync();
+                        var itemUomListing = await db.a_item_uom.Where(x => x.IsActive).ToListAsync();
 
-                        if (itemMasterListing != null)
+                        if (itemUomListing != null)
                         {
                             var itemList = new List<JsonItemMaster>();
-                            foreach (var item in itemMasterListing)
+                            foreach (var item in itemUomListing)
                             {
                                 var result = new JsonItemMaster
                                 {
@@ -2479,7 +2479,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                 {
                     using (DbConnection conn = new CyrivelDataEntities().Database.Connection)
                     {
-                        var serial = conn.Query<JsonOrderSerial>(@"
+                        var serials = conn.Query<JsonOrderSerial>(@"
                                 SELECT 
                                     serial.EncodedEPC AS EPC,
                                     serial.Serial AS Serial,
@@ -2496,9 +2496,9 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                 WHERE serial.CreatedDate >= @Date
                             ", new { Date = dateTime }).ToList();
 
-                        if (serial.Count > 0)
+                        if (serials.Count > 0)
                         {
-                            resp.Serials = serial;
+                            resp.Serials = serials;
                             resp.Success = true;
                         }
                     }
@@ -2736,7 +2736,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                             (Serial IN @Serials OR EncodedEPC IN @Serials)
                                         AND serial.IsActive = true
                                     ";
-                    var serial = conn.Query<a_item_serial, a_item_master, a_item_uom, a_item_serial>(sql, (header, itemmaster, itemuom) =>
+                    var itemSerials = conn.Query<a_item_serial, a_item_master, a_item_uom, a_item_serial>(sql, (header, itemmaster, itemuom) =>
                     {
                         header.a_item_master = itemmaster;
                         header.a_item_uom = itemuom;
@@ -2744,7 +2744,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                     }, new { Serials = queryReq.EpcList, WarehouseId = queryReq.Warehouse.WarehouseId }, splitOn: "ItemMasterId, ItemUomId")
                     .ToList();
 
-                    resp.SerialNos = serial.Select(x => new JsonDataClass.V2.JsonSerial
+                    resp.SerialNos = itemSerials.Select(x => new JsonDataClass.V2.JsonSerial
                     {
                         EpcNo = x.EncodedEPC,
                         SerialNo = x.Serial,
@@ -2815,7 +2815,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                                         WHERE
                                             (Serial IN @Serials OR EncodedEPC IN @Serials)
                                     ";
-                    var serial = conn.Query<a_item_serial, a_item_master, a_item_uom, a_item_serial>(sql, (header, itemmaster, itemuom) =>
+                    var itemSerials = conn.Query<a_item_serial, a_item_master, a_item_uom, a_item_serial>(sql, (header, itemmaster, itemuom) =>
                     {
                         header.a_item_master = itemmaster;
                         header.a_item_uom = itemuom;
@@ -2823,7 +2823,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                     }, new { Serials = queryReq.EpcList, WarehouseId = queryReq.Warehouse.WarehouseId }, splitOn: "ItemMasterId, ItemUomId")
                     .ToList();
 
-                    resp.SerialNos = serial.Select(x => new JsonDataClass.V2.JsonSerial
+                    resp.SerialNos = itemSerials.Select(x => new JsonDataClass.V2.JsonSerial
                     {
                         EpcNo = x.EncodedEPC,
                         SerialNo = x.Serial,
