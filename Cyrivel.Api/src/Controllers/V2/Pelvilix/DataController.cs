@@ -271,7 +271,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             {
                 var order = connection.QueryFirstOrDefault<a_order>("select * from a_order where OrderId = @Order", new { Order = orderId });
 
-                var detail = connection.Query<a_order_detail, a_item_master, a_order_detail>(@"select * from a_order_detail a 
+                var details = connection.Query<a_order_detail, a_item_master, a_order_detail>(@"select * from a_order_detail a 
                                                                                 inner join a_item_master b on a.ItemMasterId = b.ItemMasterId
                                                                                 where a.OrderId = @Order",
                         (header, itemmaster) =>
@@ -289,7 +289,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                     RPDT = DateTime.Now.ToString("yyyyMMdd"),
                     RORN = order.RefNo,
                     MSGN = "",
-                    DODNAdjustmentDetails = detail.Select(x => new DODNAdjustmentDetails()
+                    DODNAdjustmentDetails = details.Select(x => new DODNAdjustmentDetails()
                     {
                         ITNO = x.a_item_master.Code,
                         ALQT = ((int)x.Qty).ToString(), //Cast to int to formater to remove decimal part
