@@ -65,8 +65,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 {
                     if (itemMasterSyncTime != DateTime.MinValue)
                     {
-                        var temp = connection.Query<a_item_master>("select * from a_item_master where UpdatedDate > @SyncTime or CreatedDate > @SyncTime", new { SyncTime = itemMasterSyncTime }).ToList();
-                        if(temp != null && temp.Count > 0)
+                        var updatedItemMasters = connection.Query<a_item_master>("select * from a_item_master where UpdatedDate > @SyncTime or CreatedDate > @SyncTime", new { SyncTime = itemMasterSyncTime }).ToList();
+                        if(updatedItemMasters != null && updatedItemMasters.Count > 0)
                             response.ItemMasterSuccess = true;
                     }
                 }
