@@ -281,11 +281,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             if (Core.Helpers.AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Get.ToString(),
                 ControllerType.Order.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
-                var pickingOrderList = Picking.GetPickingDetails(orderNo);
-                if (pickingOrderList != null && pickingOrderList.Count != 0)
+                var pickingDetailList = Picking.GetPickingDetails(orderNo);
+                if (pickingDetailList != null && pickingDetailList.Count != 0)
                 {
                     resp.Success = true;
-                    resp.Details = pickingOrderList.Select(x => new JsonDetail()
+                    resp.Details = pickingDetailList.Select(x => new JsonDetail()
                     {
                         DetailId = x.PickingDetailId,
                         OrderQty = x.Qty,
@@ -465,16 +465,16 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             List<JsonItemSerial> pickedSerials = new List<JsonItemSerial>();
                             foreach (var orderDetail in orderDetails)
                             {
-                                foreach (var picker in orderDetail.a_picking_serial.Where(x => x.IsPicked == IsPicked).ToList())
+                                foreach (var pickingSerial in orderDetail.a_picking_serial.Where(x => x.IsPicked == IsPicked).ToList())
                                 {
                                     JsonItemSerial serial = new JsonItemSerial
                                     {
-                                        SerialNo = picker.a_item_serial.Serial,
-                                        EpcNo = picker.a_item_serial.EncodedEPC,
-                                        Qty = picker.a_item_serial.Qty,
-                                        ItemUomCode = picker.a_item_serial.ItemUomId != null ? picker.a_item_serial.a_item_uom.Code : null,
-                                        ItemMasterCode = picker.a_item_serial.a_item_master.Code,
-                                        Description = picker.a_item_serial.a_item_master.Description,
+                                        SerialNo = pickingSerial.a_item_serial.Serial,
+                                        EpcNo = pickingSerial.a_item_serial.EncodedEPC,
+                                        Qty = pickingSerial.a_item_serial.Qty,
+                                        ItemUomCode = pickingSerial.a_item_serial.ItemUomId != null ? pickingSerial.a_item_serial.a_item_uom.Code : null,
+                                        ItemMasterCode = pickingSerial.a_item_serial.a_item_master.Code,
+                                        Description = pickingSerial.a_item_serial.a_item_master.Description,
                                         
                                     };
                                     pickedSerials.Add(serial);
@@ -544,16 +544,16 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             {
                                 foreach (var orderDetail in orderDetails)
                                 {
-                                    foreach (var picker in orderDetail.a_picking_serial.Where(x => x.IsPicked == orderQuery.IsPicked && x.IsPacked == orderQuery.IsPacked).ToList())
+                                    foreach (var pickingSerial in orderDetail.a_picking_serial.Where(x => x.IsPicked == orderQuery.IsPicked && x.IsPacked == orderQuery.IsPacked).ToList())
                                     {
                                         JsonItemSerial serial = new JsonItemSerial
                                         {
-                                            SerialNo = picker.a_item_serial.Serial,
-                                            EpcNo = picker.a_item_serial.EncodedEPC,
-                                            Qty = picker.a_item_serial.Qty,
-                                            ItemMasterCode = picker.a_item_serial.a_item_master.Code,
-                                            Description = picker.a_item_serial.a_item_master.Description,
-                                            ItemUomCode = picker.a_item_serial.a_item_uom.Code
+                                            SerialNo = pickingSerial.a_item_serial.Serial,
+                                            EpcNo = pickingSerial.a_item_serial.EncodedEPC,
+                                            Qty = pickingSerial.a_item_serial.Qty,
+                                            ItemMasterCode = pickingSerial.a_item_serial.a_item_master.Code,
+                                            Description = pickingSerial.a_item_serial.a_item_master.Description,
+                                            ItemUomCode = pickingSerial.a_item_serial.a_item_uom.Code
                                         };
                                         pickedSerials.Add(serial);
                                     }
