@@ -43,12 +43,12 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
-                    var pickingOrders = await db.a_receiving.Where(x => x.IsActive && !x.IsReceived && !x.IsClosed && !x.IsCancelled).ToListAsync();
-                    if (pickingOrders != null)
+                    var receivingOrders = await db.a_receiving.Where(x => x.IsActive && !x.IsReceived && !x.IsClosed && !x.IsCancelled).ToListAsync();
+                    if (receivingOrders != null)
                     {
                         List<JsonItemOrder> orderList = new List<JsonItemOrder>();
 
-                        foreach (Cyrivel.Data.Model.a_receiving po in pickingOrders)
+                        foreach (Cyrivel.Data.Model.a_receiving po in receivingOrders)
                         {
                             JsonItemOrder porder = new JsonItemOrder()
                             {
@@ -1066,10 +1066,10 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
                 ActionType.Read.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
-                var pickingOrders = Logics.Receiving.GetReceivingOrders(WarehouseId, IsReceiving, type, lastOrderId, orderPerLoad, true, null, false);
-                if (pickingOrders != null)
+                var receivingOrders = Logics.Receiving.GetReceivingOrders(WarehouseId, IsReceiving, type, lastOrderId, orderPerLoad, true, null, false);
+                if (receivingOrders != null)
                 {
-                    resp.Orders = pickingOrders.Select(x => new JsonOrder()
+                    resp.Orders = receivingOrders.Select(x => new JsonOrder()
                     {
                         OrderId = x.ReceivingId,
                         OrderNo = x.ReceivingRefNo,
@@ -1116,11 +1116,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
                 ActionType.Read.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
-                var pickingOrderDetails = Logics.Receiving.GetReceivingOrderDetails(query, true, true, false, false, false);
+                var receivingOrderDetails = Logics.Receiving.GetReceivingOrderDetails(query, true, true, false, false, false);
 
-                if (pickingOrderDetails != null && pickingOrderDetails.Count != 0)
+                if (receivingOrderDetails != null && receivingOrderDetails.Count != 0)
                 {
-                    resp.Details = pickingOrderDetails.Select(x => new JsonDetail()
+                    resp.Details = receivingOrderDetails.Select(x => new JsonDetail()
                     {
                         DetailId = x.ReceivingDetailId,
                         OrderQty = x.Qty - x.ReceivedQty,
@@ -1173,12 +1173,12 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
                 ActionType.Read.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
-                var pickingOrderDetails = Logics.Receiving.GetDetailsByCode(details.Details.Split(",").Select(int.Parse).ToList());
+                var receivingOrderDetails = Logics.Receiving.GetDetailsByCode(details.Details.Split(",").Select(int.Parse).ToList());
 
-                if (pickingOrderDetails != null & pickingOrderDetails.Count != 0)
+                if (receivingOrderDetails != null & receivingOrderDetails.Count != 0)
                 {
                     resp.Success = true;
-                    resp.Details = pickingOrderDetails.Select(x => new JsonDetail()
+                    resp.Details = receivingOrderDetails.Select(x => new JsonDetail()
                     {
                         DetailId = x.ReceivingDetailId,
                         OrderQty = x.Qty - x.ReceivedQty,
@@ -2041,23 +2041,23 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
 
                     foreach (string orderNo in orderQuery.OrderList)
                     {
-                        a_discrepancy receivingOrder = allDiscrepancyOrder.FirstOrDefault(x => x.DiscrepancyRefNo == orderNo && x.IsActive && !x.IsCancelled);
+                        a_discrepancy discrepancyOrder = allDiscrepancyOrder.FirstOrDefault(x => x.DiscrepancyRefNo == orderNo && x.IsActive && !x.IsCancelled);
 
                         if (orderQuery.IsReceiving)
                         {
-                            receivingOrder = allDiscrepancyOrder.FirstOrDefault(x => x.DiscrepancyRefNo == orderNo && x.IsActive && !x.IsPutaway && !x.IsClosed && !x.IsCancelled);
+                            discrepancyOrder = allDiscrepancyOrder.FirstOrDefault(x => x.DiscrepancyRefNo == orderNo && x.IsActive && !x.IsPutaway && !x.IsClosed && !x.IsCancelled);
                         }
                         else
                         {
-                            receivingOrder = allDiscrepancyOrder.FirstOrDefault(x => x.DiscrepancyRefNo == orderNo && x.IsActive && !x.IsPutaway && !x.IsCancelled);
+                            discrepancyOrder = allDiscrepancyOrder.FirstOrDefault(x => x.DiscrepancyRefNo == orderNo && x.IsActive && !x.IsPutaway && !x.IsCancelled);
                         }
 
-                        if (receivingOrder != null)
+                        if (discrepancyOrder != null)
                         {
                             // discrepancyReceiving validation
                             if (orderQuery.IsReceiving)
                             {
-                                if (receivingOrder.IsReceived)
+                                if (discrepancyOrder.IsReceived)
                                 {
                                     resp.Success = false;
                                     resp.Message = "Selected order/orders completed receiving";
@@ -2067,7 +2067,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             // discrepancyPutaway validation
                             else
                             {
-                                if (receivingOrder.IsPutaway)
+                                if (discrepancyOrder.IsPutaway)
                                 {
                                     resp.Success = false;
                                     resp.Message = "Selected order/orders completed putaway";
@@ -2079,11 +2079,11 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                             List<a_discrepancy_detail> pod = null;
                             if (orderQuery.IsReceiving)
                             {
-                                pod = receivingOrder.a_discrepancy_detail.Where(x => x.IsActive && ((x.DiscrepancyQty - x.ReceivedQty) > 0)).ToList();
+                                pod = discrepancyOrder.a_discrepancy_detail.Where(x => x.IsActive && ((x.DiscrepancyQty - x.ReceivedQty) > 0)).ToList();
                             }
                             else
                             {
-                                pod = receivingOrder.a_discrepancy_detail.Where(x => x.IsActive && ((x.ReceivedQty - x.PutawayQty) > 0)).ToList();
+                                pod = discrepancyOrder.a_discrepancy_detail.Where(x => x.IsActive && ((x.ReceivedQty - x.PutawayQty) > 0)).ToList();
                             }
 
                             if (pod != null)
@@ -2106,7 +2106,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                         {
                                             JsonItemSerial serial = new JsonItemSerial
                                             {
-                                                OrderNo = receivingOrder.DiscrepancyRefNo,
+                                                OrderNo = discrepancyOrder.DiscrepancyRefNo,
                                                 SerialNo = sn.a_delivery_order_serial.PickingSerialId != null ? sn.a_delivery_order_serial.a_picking_serial.a_item_serial.Serial : sn.a_delivery_order_serial.a_packing_serial.a_picking_serial.a_item_serial.Serial,
                                                 EpcNo = sn.a_delivery_order_serial.PickingSerialId != null ? sn.a_delivery_order_serial.a_picking_serial.a_item_serial.EncodedEPC : sn.a_delivery_order_serial.a_packing_serial.a_picking_serial.a_item_serial.EncodedEPC,
                                                 Qty = sn.a_delivery_order_serial.PickingSerialId != null ? sn.a_delivery_order_serial.a_picking_serial.a_item_serial.Qty : sn.a_delivery_order_serial.a_packing_serial.a_picking_serial.a_item_serial.Qty,
