@@ -61,7 +61,7 @@ namespace Cyrivel.Core.Helpers
         /// </summary>
         public void Log(int compId, string operation, string description, string textpath = null)
         {
-            var ssc = new Data.Model.CyrivelDataEntities();
+            var db = new Data.Model.CyrivelDataEntities();
 
             try
             {
@@ -77,8 +77,8 @@ namespace Cyrivel.Core.Helpers
                     TransactedDate = DateTime.Now,
                 };
 
-                ssc.a_system_log.Add(logObj);
-                ssc.SaveChanges();
+                db.a_system_log.Add(logObj);
+                db.SaveChanges();
 
                 if (string.IsNullOrEmpty(textpath) == false)
                 {
@@ -105,15 +105,15 @@ namespace Cyrivel.Core.Helpers
                     TransactedDate = DateTime.Now,
                 };
 
-                ssc = new Data.Model.CyrivelDataEntities();
-                ssc.a_system_log.Add(logObj);
-                ssc.SaveChanges();
+                db = new Data.Model.CyrivelDataEntities();
+                db.a_system_log.Add(logObj);
+                db.SaveChanges();
             }
         }
 
         public async Task LogAsync(int compId, string operation, string description)
         {
-            var ssc = new Data.Model.CyrivelDataEntities();
+            var db = new Data.Model.CyrivelDataEntities();
 
             var logObj = new Data.Model.a_system_log()
             {
@@ -127,8 +127,8 @@ namespace Cyrivel.Core.Helpers
                 TransactedDate = DateTime.Now,
             };
 
-            ssc.a_system_log.Add(logObj);
-            await ssc.SaveChangesAsync();
+            db.a_system_log.Add(logObj);
+            await db.SaveChangesAsync();
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace Cyrivel.Core.Helpers
         /// </summary>
         public void ExceptionLog(int compId, string operation, Exception ex)
         {
-            var ssc = new Data.Model.CyrivelDataEntities();
+            var db = new Data.Model.CyrivelDataEntities();
 
             //Before logging exception to the log table, detect and get detail message if its validation exception..
             StringBuilder desc = new StringBuilder();
@@ -192,13 +192,13 @@ namespace Cyrivel.Core.Helpers
                 TransactedDate = DateTime.Now,
             };
 
-            ssc.a_system_log.Add(logObj);
-            ssc.SaveChanges();
+            db.a_system_log.Add(logObj);
+            db.SaveChanges();
         }
 
         public static string GetExceptionMessage(Exception ex)
         {
-            var ssc = new Data.Model.CyrivelDataEntities();
+            var db = new Data.Model.CyrivelDataEntities();
 
             //Before logging exception to the log table, detect and get detail message if its validation exception..
             StringBuilder desc = new StringBuilder();
