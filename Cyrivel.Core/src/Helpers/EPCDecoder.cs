@@ -75,7 +75,7 @@ namespace Cyrivel.Core.Helpers
             ulong val = 0;
             ulong tmp;
             int diff = 0;
-            int tmp2 = 0;
+            int lowBitsMask = 0;
 
             if (this.partition[this.part][0] % 8 > 0)
             {
@@ -107,8 +107,8 @@ namespace Cyrivel.Core.Helpers
                     if (i == 0)
                     {
 
-                        tmp2 = (int)System.Math.Pow(2, remain) - 1;
-                        tmp = (ulong)(hexCode[pos++] & tmp2) << diff;
+                        lowBitsMask = (int)System.Math.Pow(2, remain) - 1;
+                        tmp = (ulong)(hexCode[pos++] & lowBitsMask) << diff;
                         val += tmp;
 
                     }
@@ -171,8 +171,8 @@ namespace Cyrivel.Core.Helpers
                 {
                     if (i == 0)
                     {
-                        tmp2 = (int)System.Math.Pow(2, remain) - 1;
-                        tmp = (ulong)(hexCode[pos++] & tmp2) << diff;
+                        lowBitsMask = (int)System.Math.Pow(2, remain) - 1;
+                        tmp = (ulong)(hexCode[pos++] & lowBitsMask) << diff;
                         val += tmp;
                     }
                     else
@@ -326,8 +326,7 @@ namespace Cyrivel.Core.Helpers
             // Odd positions weigh 3; e.g. digits summing to sum1=20 and sum2=15 give 75 % 10 = 5
             // and a check digit of 5.
             int sum3 = (3 * sum1 + sum2) % 10;
-            int d14 = (10 - sum3) % 10;
-            return d14;
+            return (10 - sum3) % 10;
         }
     }
 }
