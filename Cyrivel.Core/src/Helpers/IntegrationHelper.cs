@@ -164,7 +164,7 @@ namespace Cyrivel.Core.Helpers
                             // property reads that follow then throw, ending in the catch.
                             var adjustment = db.a_adjustment.FirstOrDefault(s => s.AdjustmentId == model.AdjustmentId);
 
-                            SyncInventoryAdjustmentModel r = new SyncInventoryAdjustmentModel()
+                            SyncInventoryAdjustmentModel adjustmentModel = new SyncInventoryAdjustmentModel()
                             {
                                 WHSL = adjustment.a_sub_warehouse.Code,
                                 WHLO = adjustment.a_warehouse.Code,
@@ -173,26 +173,26 @@ namespace Cyrivel.Core.Helpers
                                 RPDT = DateTime.Now.ToString("yyyyMMdd"),
                             };
 
-                            var adjjustType = adjustment.a_adjustment_type.Code;
+                            var adjustType = adjustment.a_adjustment_type.Code;
 
                             // Only active, not yet posted serials are included, grouped by item
                             // code; each group's quantity is the sum of NewQty - OriginalQty, e.g.
                             // serials going 10→7 and 5→4 give -4.
-                            foreach (var sbuAdjust in adjustment.a_adjustment_serial.Where(s => s.IsActive && !s.IsPosted).GroupBy(s => s.a_item_serial.a_item_master.Code).Select(s => new { SKU = s.FirstOrDefault().a_item_serial.a_item_master.Code, AdjustQty = s.Sum(d => d.NewQty - d.OriginalQty) }).ToList())
+                            foreach (var skuAdjust in adjustment.a_adjustment_serial.Where(s => s.IsActive && !s.IsPosted).GroupBy(s => s.a_item_serial.a_item_master.Code).Select(s => new { SKU = s.FirstOrDefault().a_item_serial.a_item_master.Code, AdjustQty = s.Sum(d => d.NewQty - d.OriginalQty) }).ToList())
                             {
                                 var detail = new SyncInventoryAdjustmentDetail
                                 {
-                                    ITNO = sbuAdjust.SKU,
-                                    ALQT = sbuAdjust.AdjustQty?.ToString("#").Replace("-", ""),
-                                    TRTP = adjjustType,
-                                    DLQT = sbuAdjust.AdjustQty?.ToString("#").Replace("-", "")
+                                    ITNO = skuAdjust.SKU,
+                                    ALQT = skuAdjust.AdjustQty?.ToString("#").Replace("-", ""),
+                                    TRTP = adjustType,
+                                    DLQT = skuAdjust.AdjustQty?.ToString("#").Replace("-", "")
                                 };
-                                r.SyncInventoryAdjustmentDetails.Add(detail);
+                                adjustmentModel.SyncInventoryAdjustmentDetails.Add(detail);
                             }
 
                             // The final argument names the source record so the Pelvilix call can
                             // relate its result back to this adjustment.
-                            var q = await PelvilixAPI.SyncInventoryAdjustment(model.CompId, model.UserId, username, r, true, "Adjustment", adjustment.AdjustmentId);
+                            var q = await PelvilixAPI.SyncInventoryAdjustment(model.CompId, model.UserId, username, adjustmentModel, true, "Adjustment", adjustment.AdjustmentId);
                             response.Success = q.Success;
                             response.Message = q.Message;
                         }
@@ -202,10 +202,10 @@ namespace Cyrivel.Core.Helpers
                             // Only completed-count detail rows with a non-zero AdjustQty are
                             // taken; the query stays deferred and runs during the grouping below.
                             var skus = db.a_stock_count_complete_detail.Where(s => s.a_stock_count_complete.StockCountId == model.StockCountId && s.AdjustQty.HasValue && s.AdjustQty.Value != 0);
-                            var r = db.a_sub_warehouse.FirstOrDefault(s => s.SubWarehouseId == model.SubWarehouseId);
-                            SyncInventoryAdjustmentModel m = new SyncInventoryAdjustmentModel()
+                            var subWarehouse = db.a_sub_warehouse.FirstOrDefault(s => s.SubWarehouseId == model.SubWarehouseId);
+                            SyncInventoryAdjustmentModel adjustmentModel = new SyncInventoryAdjustmentModel()
                             {
-                                WHSL = r.Code,
+                                WHSL = subWarehouse.Code,
                                 WHLO = count.a_warehouse.Code,
                                 CUNO = count.a_warehouse.Code,
                                 RORN = count.RefNo,
@@ -213,18 +213,18 @@ namespace Cyrivel.Core.Helpers
                             };
                             // Groups by item code and drops SKUs whose adjustments net to zero,
                             // e.g. +2 and -2 on two serials of one item produce no line at all.
-                            foreach (var sbuAdjust in skus.GroupBy(s => s.a_item_serial.a_item_master.Code).Select(s => new { SKU = s.FirstOrDefault().a_item_serial.a_item_master.Code, AdjustQty = s.Sum(d => d.AdjustQty) }).ToList().Where(s => s.AdjustQty != 0))
+                            foreach (var skuAdjust in skus.GroupBy(s => s.a_item_serial.a_item_master.Code).Select(s => new { SKU = s.FirstOrDefault().a_item_serial.a_item_master.Code, AdjustQty = s.Sum(d => d.AdjustQty) }).ToList().Where(s => s.AdjustQty != 0))
                             {
                                 var detail = new SyncInventoryAdjustmentDetail
                                 {
-                                    ITNO = sbuAdjust.SKU,
-                                    ALQT = sbuAdjust.AdjustQty?.ToString("#").Replace("-", ""),
-                                    TRTP = sbuAdjust.AdjustQty > 0 ? "STI" : "STO",
-                                    DLQT = sbuAdjust.AdjustQty?.ToString("#").Replace("-", "")
+                                    ITNO = skuAdjust.SKU,
+                                    ALQT = skuAdjust.AdjustQty?.ToString("#").Replace("-", ""),
+                                    TRTP = skuAdjust.AdjustQty > 0 ? "STI" : "STO",
+                                    DLQT = skuAdjust.AdjustQty?.ToString("#").Replace("-", "")
                                 };
-                                m.SyncInventoryAdjustmentDetails.Add(detail);
+                                adjustmentModel.SyncInventoryAdjustmentDetails.Add(detail);
                             }
-                            var q = await PelvilixAPI.SyncInventoryAdjustment(model.CompId, model.UserId, username, m, true, "StockCountAdjustment", count.StockCountId);
+                            var q = await PelvilixAPI.SyncInventoryAdjustment(model.CompId, model.UserId, username, adjustmentModel, true, "StockCountAdjustment", count.StockCountId);
                             response.Success = q.Success;
                             response.Message = q.Message;
                         }
@@ -245,7 +245,7 @@ namespace Cyrivel.Core.Helpers
                                     if (details.Count > 0)
                                     {
                                         //Confirmation
-                                        var h = new TransferInConfirmationModel()
+                                        var confirmation = new TransferInConfirmationModel()
                                         {
                                             SUNO = doc.a_vendor.Code,
                                             WHLO = StandardHelper.GetWarehouse(doc.WarehouseId).Code,
@@ -262,14 +262,14 @@ namespace Cyrivel.Core.Helpers
                                             }).ToList()
                                         };
 
-                                        var q = await PelvilixAPI.TransferInConfirmation(model.CompId, model.UserId, username, h, true, "NonVSFAReceiving", doc.ReceivingId, true);
+                                        var q = await PelvilixAPI.TransferInConfirmation(model.CompId, model.UserId, username, confirmation, true, "NonVSFAReceiving", doc.ReceivingId, true);
                                         // The short-close request is sent only after the
                                         // confirmation succeeds; on failure the confirmation's
                                         // message is returned and no close is attempted.
                                         if (q.Success)
                                         {
                                             //Close
-                                            var u = new DODNAdjustmentModel()
+                                            var shortClose = new DODNAdjustmentModel()
                                             {
                                                 WHSL = "M1APRV",
                                                 CUNO = doc.a_vendor.Code,
@@ -286,7 +286,7 @@ namespace Cyrivel.Core.Helpers
                                                 }).ToList()
                                             };
 
-                                            var q2 = await PelvilixAPI.DODNRequest(model.CompId, model.UserId, username, u, true, "ShortCloseNonVSFAReceiving", doc.ReceivingId, true);
+                                            var q2 = await PelvilixAPI.DODNRequest(model.CompId, model.UserId, username, shortClose, true, "ShortCloseNonVSFAReceiving", doc.ReceivingId, true);
                                             response.Success = q2.Success;
                                             response.Message = q2.Message;
                                         }
@@ -305,12 +305,12 @@ namespace Cyrivel.Core.Helpers
 
                                     foreach (var batch in batches)
                                     {
-                                        var l = new POCloseModel()
+                                        var poClose = new POCloseModel()
                                         {
                                             PUNO = batch
                                         };
 
-                                        var q = await PelvilixAPI.POClose(model.CompId, model.UserId, username, l, true, "ClosePOASNReceiving", doc.ReceivingId);
+                                        var q = await PelvilixAPI.POClose(model.CompId, model.UserId, username, poClose, true, "ClosePOASNReceiving", doc.ReceivingId);
                                         response.Success = q.Success;
                                         response.Message = q.Message;
                                         // Stops at the first failed close; POs already closed stay
@@ -334,7 +334,7 @@ namespace Cyrivel.Core.Helpers
                                 var details = doc.a_delivery_order_detail.Where(s => s.Qty - s.ReceivedQty > 0).ToList();
                                 if (details.Count > 0)
                                 {
-                                    var p = new TransferInConfirmationModel()
+                                    var confirmation = new TransferInConfirmationModel()
                                     {
                                         SUNO = StandardHelper.GetWarehouse(doc.a_order.WarehouseId).Code,
                                         WHLO = StandardHelper.GetWarehouse(doc.a_order.DestinationWarehouseId.Value).Code,
@@ -350,7 +350,7 @@ namespace Cyrivel.Core.Helpers
                                             RPDT = DateTime.Now.ToString("yyyyMMdd"),
                                         }).ToList()
                                     };
-                                    var q = await PelvilixAPI.TransferInConfirmation(model.CompId, model.UserId, username, p, true, "VSFATransferReceiving", doc.DeliveryOrderId, true);
+                                    var q = await PelvilixAPI.TransferInConfirmation(model.CompId, model.UserId, username, confirmation, true, "VSFATransferReceiving", doc.DeliveryOrderId, true);
                                     response.Success = q.Success;
                                     response.Message = q.Message;
 
@@ -359,7 +359,7 @@ namespace Cyrivel.Core.Helpers
                                     // returned and no close is attempted.
                                     if (q.Success)
                                     {
-                                        var u = new DODNAdjustmentModel()
+                                        var shortClose = new DODNAdjustmentModel()
                                         {
                                             WHSL = "M1APRV",
                                             CUNO = StandardHelper.GetWarehouse(doc.a_order.WarehouseId).Code,
@@ -376,7 +376,7 @@ namespace Cyrivel.Core.Helpers
                                             }).ToList()
                                         };
 
-                                        var q2 = await PelvilixAPI.DODNRequest(model.CompId, model.UserId, username, u, true, "ShortCloseTransferOrder", doc.DeliveryOrderId, true);
+                                        var q2 = await PelvilixAPI.DODNRequest(model.CompId, model.UserId, username, shortClose, true, "ShortCloseTransferOrder", doc.DeliveryOrderId, true);
                                         response.Success = q2.Success;
                                         response.Message = q2.Message;
                                     }
@@ -392,7 +392,7 @@ namespace Cyrivel.Core.Helpers
                             // lines leaves the default response.
                             foreach (var detail in order.a_order_detail.ToList())
                             {
-                                var r = new SyncShipmentModel()
+                                var shipment = new SyncShipmentModel()
                                 {
                                     WHLO = StandardHelper.GetWarehouse(order.WarehouseId).Code,
                                     RIDN = order.RefNo,
@@ -403,7 +403,7 @@ namespace Cyrivel.Core.Helpers
                                     RIDI = detail.Remark.Split(';')[1].Trim(),
                                     OEND = "1",
                                 };
-                                var q = await PelvilixAPI.SyncShipmentAdjustment(model.CompId, model.UserId, username, r, true, "ClosePickPack", order.OrderId);
+                                var q = await PelvilixAPI.SyncShipmentAdjustment(model.CompId, model.UserId, username, shipment, true, "ClosePickPack", order.OrderId);
                                 response.Success = q.Success;
                                 response.Message = q.Message;
                                 if (!response.Success)
