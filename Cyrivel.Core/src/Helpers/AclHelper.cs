@@ -225,18 +225,18 @@ namespace Cyrivel.Core.Helpers
                     // Type codes: 1 is an integer, 2 a string, 3 a bit, 4 a date/time. The same
                     // code decides which value column is filled below.
                     detailobj.Type = short.Parse(sysarr[i, 1]);
-                    if (detailobj.Type == 4)
+                    if (detailobj.Type == (int)SystemParameterType.DateTimeType)
                     {
                         // Type 4 defaults are parsed with the server's current culture.
                         DateTime dt = DateTime.Parse(sysarr[i, 2]);
                         detailobj.DateTimeValue = dt;
                     }
-                    else if (detailobj.Type == 3)
+                    else if (detailobj.Type == (int)SystemParameterType.BooleanType)
                     {
                         // Only the exact text "1" gives true. Any other text stores false.
                         detailobj.BitValue = (sysarr[i, 2] == "1" ? 1 : 0) == 1 ? true : false;
                     }
-                    else if (detailobj.Type == 2)
+                    else if (detailobj.Type == (int)SystemParameterType.StringType)
                     {
                         detailobj.StringValue = sysarr[i, 2];
                     }
@@ -257,38 +257,38 @@ namespace Cyrivel.Core.Helpers
         public static List<string> GetModuleParent(string activeLink)
         {
             CyrivelDataEntities db = new CyrivelDataEntities();
-            List<string> p = new List<string>();
+            List<string> moduleNames = new List<string>();
             // The lookup is by controller name only, not by company, so the first match across
             // companies is used.
-            a_module v = db.a_module.Where(x => x.Controller == activeLink).FirstOrDefault();
-            if (v != null)
+            a_module module = db.a_module.Where(x => x.Controller == activeLink).FirstOrDefault();
+            if (module != null)
             {
                 // The list runs from the module itself up to the root. The parent chain must not
                 // loop, or the recursion never ends.
-                p.Add(v.Name);
-                if (v.ParentModuleId != null && v.ParentModuleId > 0)
+                moduleNames.Add(module.Name);
+                if (module.ParentModuleId != null && module.ParentModuleId > 0)
                 {
-                    p.AddRange(GetModuleParent(v.ParentModuleId.Value));
+                    moduleNames.AddRange(GetModuleParent(module.ParentModuleId.Value));
                 }
             }
-            return p;
+            return moduleNames;
         }
 
         public static List<string> GetModuleParent(int parentId)
         {
             CyrivelDataEntities db = new CyrivelDataEntities();
-            List<string> p = new List<string>();
-            a_module v = db.a_module.Find(parentId);
-            if (v != null)
+            List<string> moduleNames = new List<string>();
+            a_module module = db.a_module.Find(parentId);
+            if (module != null)
             {
-                p.Add(v.Name);
+                moduleNames.Add(module.Name);
                 // A parent id of 0 or null ends the chain.
-                if (v.ParentModuleId != null && v.ParentModuleId > 0)
+                if (module.ParentModuleId != null && module.ParentModuleId > 0)
                 {
-                    p.AddRange(GetModuleParent(v.ParentModuleId.Value));
+                    moduleNames.AddRange(GetModuleParent(module.ParentModuleId.Value));
                 }
             }
-            return p;
+            return moduleNames;
         }
 
         public static bool IsPaidCompany(int companyID)
@@ -967,63 +967,63 @@ namespace Cyrivel.Core.Helpers
         public static string GetWarehouseCode(int? WarehouseId)
         {
             var db = new CyrivelDataEntities();
-            string wid = "";
+            string code = "";
             // Null, zero or negative ids skip the query and return an empty string.
             if (WarehouseId > 0)
             {
                 // The using block disposes the context's own connection after the Dapper query.
                 using (var sqlConnection = db.Database.Connection)
                 {
-                    wid = sqlConnection.QueryFirstOrDefault<string>(@"select Code from a_warehouse where WarehouseId = @Warehouse",
+                    code = sqlConnection.QueryFirstOrDefault<string>(@"select Code from a_warehouse where WarehouseId = @Warehouse",
                         new { Warehouse = WarehouseId });
                 }
             }
-            return wid;
+            return code;
         }
 
         public static string GetZoneCode(int? ZoneId)
         {
             var db = new CyrivelDataEntities();
-            string wid = "";
+            string code = "";
             if (ZoneId > 0)
             {
-                var bin = db.a_zone.FirstOrDefault(e => e.ZoneId == ZoneId);
-                if (bin != null)
+                var zone = db.a_zone.FirstOrDefault(e => e.ZoneId == ZoneId);
+                if (zone != null)
                 {
-                    wid = bin.Code;
+                    code = zone.Code;
                 }
             }
-            return wid;
+            return code;
         }
 
         public static string GetUOMCode(int? UomId)
         {
             var db = new CyrivelDataEntities();
-            string wid = "";
+            string code = "";
             if (UomId > 0)
             {
                 var uom = db.a_item_uom.FirstOrDefault(e => e.ItemUomId == UomId);
                 if (uom != null)
                 {
-                    wid = uom.Code;
+                    code = uom.Code;
                 }
             }
-            return wid;
+            return code;
         }
 
         public static string GetBinCode(int? BinId)
         {
             var db = new CyrivelDataEntities();
-            string wid = "";
+            string code = "";
             if (BinId > 0)
             {
                 var bin = db.a_bin.FirstOrDefault(e => e.BinId == BinId);
                 if (bin != null)
                 {
-                    wid = bin.Code;
+                    code = bin.Code;
                 }
             }
-            return wid;
+            return code;
         }
 
         public static string GetItemUOM(int itemMasterId)
@@ -1057,16 +1057,16 @@ namespace Cyrivel.Core.Helpers
         public static string GetPrinterCode(int PrinterId)
         {
             var db = new CyrivelDataEntities();
-            string wid = "";
+            string code = "";
             if (PrinterId > 0)
             {
                 var printer = db.a_printer.FirstOrDefault(e => e.PrinterId == PrinterId);
                 if (printer != null)
                 {
-                    wid = printer.Code;
+                    code = printer.Code;
                 }
             }
-            return wid;
+            return code;
         }
 
         public static int GetUserDefaultPrinter(int UserId)
@@ -1088,13 +1088,13 @@ namespace Cyrivel.Core.Helpers
         public static string GetVehicleNumber(int? vehicleId)
         {
             var db = new CyrivelDataEntities();
-            string wid = "";
+            string code = "";
             var vehicle = System.Linq.Queryable.FirstOrDefault<Cyrivel.Data.Model.a_vehicle>(System.Linq.Queryable.Where<Cyrivel.Data.Model.a_vehicle>(db.a_vehicle, (std => std.VehicleId == vehicleId)));
             if (vehicle != null)
             {
-                wid = vehicle.Code;
+                code = vehicle.Code;
             }
-            return wid;
+            return code;
         }
 
         public static bool AllowReceivingWarehouseChange(long ReceivingId)
@@ -1406,8 +1406,7 @@ namespace Cyrivel.Core.Helpers
         {
             var db = new CyrivelDataEntities();
             // An unknown zone id throws, unlike GetZoneCode, which returns an empty string.
-            string name = db.a_zone.FirstOrDefault(e => e.ZoneId == zoneId).Code;
-            return name;
+            return db.a_zone.FirstOrDefault(e => e.ZoneId == zoneId).Code;
         }
 
         public static string GetEntityName(int entityId)
@@ -1643,7 +1642,7 @@ namespace Cyrivel.Core.Helpers
                 var obj = new a_system_parameter();
                 obj.CompanyId = compId;
                 obj.Name = systemparametername;
-                obj.Type = 2;
+                obj.Type = (int)SystemParameterType.StringType;
                 // Names containing "PelvilixTransferReceivingDocType" default to "dodn", names
                 // containing "PelvilixPickPackDocType" default to "pp", and everything else
                 // defaults to "po".
