@@ -121,16 +121,14 @@ namespace Cyrivel.Core.Helpers
         /// </summary>
         public static string Inform(string message)
         {
-            var modal = prefixinfo + contentinfo + message + suffixinfo + openModalInfo;
-            return modal;
+            return prefixinfo + contentinfo + message + suffixinfo + openModalInfo;
         }
         /// <summary>
         /// This is the warning counterpart of Inform, using the fixed id modal-warning.
         /// </summary>
         public static string Warning(string message)
         {
-            var modal = prefixwarn + contentwarn + message + suffixwarn + openModalWarn;
-            return modal;
+            return prefixwarn + contentwarn + message + suffixwarn + openModalWarn;
         }
 
         /// <summary>
@@ -138,8 +136,7 @@ namespace Cyrivel.Core.Helpers
         /// </summary>
         public static string Error(string message)
         {
-            var modal = prefixerror + contenterror + message + suffixerror + openModalError;
-            return modal;
+            return prefixerror + contenterror + message + suffixerror + openModalError;
         }
 
         /// <summary>
