@@ -136,7 +136,7 @@ namespace Cyrivel.Core.Models.Pelvilix
                     a_system_parameter NewParam = new a_system_parameter();
                     NewParam.CompanyId = compId;
                     NewParam.Name = "OAuth2TokenResponse";
-                    NewParam.Type = 2;
+                    NewParam.Type = (int)SystemParameterType.StringType;
                     // Stores the receive time alongside the token because the token response only
                     // carries a relative lifetime.
                     NewParam.StringValue = JsonConvert.SerializeObject(new { tokenResponse, receivedTime });
