@@ -206,33 +206,33 @@ namespace Cyrivel.Core.V2.Helpers
                 var parameter_name = systemParameter[i, 0];
                 if (!db.a_system_parameter.Any(m => m.Name == parameter_name && m.CompanyId == compId))
                 {
-                    var custom_field = new a_system_parameter();
-                    custom_field.CompanyId = compId;
-                    custom_field.Name = parameter_name;
+                    var parameter = new a_system_parameter();
+                    parameter.CompanyId = compId;
+                    parameter.Name = parameter_name;
                     // The type code must parse as a short; the value then goes to the field for
                     // its type. DateTime and Boolean use their own fields, String is stored as is,
                     // and all other types are parsed as short, so an integer default must lie
                     // between -32768 and 32767.
-                    custom_field.Type = short.Parse(systemParameter[i, 1]);
-                    if (custom_field.Type == (int)Cyrivel.Data.Model.SystemParameterType.DateTimeType)
+                    parameter.Type = short.Parse(systemParameter[i, 1]);
+                    if (parameter.Type == (int)Cyrivel.Data.Model.SystemParameterType.DateTimeType)
                     {
                         var d = DateTime.Parse(systemParameter[i, 2]);
-                        custom_field.DateTimeValue = d;
+                        parameter.DateTimeValue = d;
                     }
-                    else if (custom_field.Type == (int)Cyrivel.Data.Model.SystemParameterType.BooleanType)
+                    else if (parameter.Type == (int)Cyrivel.Data.Model.SystemParameterType.BooleanType)
                     {
                         // Boolean defaults are true only for the exact text "1".
-                        custom_field.BitValue = systemParameter[i, 2] == "1" ? true : false;
+                        parameter.BitValue = systemParameter[i, 2] == "1" ? true : false;
                     }
-                    else if (custom_field.Type == (int)Cyrivel.Data.Model.SystemParameterType.StringType)
+                    else if (parameter.Type == (int)Cyrivel.Data.Model.SystemParameterType.StringType)
                     {
-                        custom_field.StringValue = systemParameter[i, 2];
+                        parameter.StringValue = systemParameter[i, 2];
                     }
                     else
                     {
-                        custom_field.IntValue = short.Parse(systemParameter[i, 2]);
+                        parameter.IntValue = short.Parse(systemParameter[i, 2]);
                     }
-                    db.a_system_parameter.Add(custom_field);
+                    db.a_system_parameter.Add(parameter);
                     db.SaveChanges();
                 }
             }
@@ -1229,11 +1229,11 @@ namespace Cyrivel.Core.V2.Helpers
         public static List<a_entity> GetUserEntityList(int userId)
         {
             var db = new CyrivelDataEntities();
-            var wlist = new List<a_entity>();
+            var entityList = new List<a_entity>();
 
             if (db.a_system_admin.Any(s => s.UserId == userId))
             {
-                wlist.AddRange(db.a_entity.Where(s => s.IsActive == true).ToList());
+                entityList.AddRange(db.a_entity.Where(s => s.IsActive == true).ToList());
             }
             else
             {
@@ -1244,10 +1244,10 @@ namespace Cyrivel.Core.V2.Helpers
                 {
                     // Entities are those owning at least one of the user's mapped warehouses; the
                     // filter runs in one database query.
-                    wlist.AddRange(db.a_entity.Where(s => s.IsActive == true && user_warehouse_map.Any(x => x.a_warehouse.EntityId == s.EntityId)));
+                    entityList.AddRange(db.a_entity.Where(s => s.IsActive == true && user_warehouse_map.Any(x => x.a_warehouse.EntityId == s.EntityId)));
                 }
             }
-            return wlist;
+            return entityList;
         }
 
         public static List<a_warehouse> GetEntityWarehouseList(int EntId, int userId)
@@ -1277,7 +1277,7 @@ namespace Cyrivel.Core.V2.Helpers
         public static List<a_item_master> GetUserSKUList(int userId, bool IncludeInactive = false)
         {
             var db = new CyrivelDataEntities();
-            var wlist = new List<a_item_master>();
+            var skuList = new List<a_item_master>();
 
             var user = db.a_user.Find(userId);
             if (user != null)
@@ -1288,21 +1288,21 @@ namespace Cyrivel.Core.V2.Helpers
                 {
                     if (db.a_system_admin.Any(s => s.UserId == userId))
                     {
-                        wlist = IncludeInactive ? db.a_item_master.ToList() : db.a_item_master.Where(x => x.IsActive).ToList();
+                        skuList = IncludeInactive ? db.a_item_master.ToList() : db.a_item_master.Where(x => x.IsActive).ToList();
                     }
                     else
                     {
                         // Mapped SKUs are returned whether active or not; IncludeInactive is
                         // ignored for this path.
-                        wlist.AddRange(db.a_user_sku_map.Where(s => s.UserId == user.UserId).Select(s => s.a_item_master));
+                        skuList.AddRange(db.a_user_sku_map.Where(s => s.UserId == user.UserId).Select(s => s.a_item_master));
                     }
                 }
                 else
                 {
-                    wlist = IncludeInactive ? db.a_item_master.ToList() : db.a_item_master.Where(x => x.IsActive).ToList();
+                    skuList = IncludeInactive ? db.a_item_master.ToList() : db.a_item_master.Where(x => x.IsActive).ToList();
                 }
             }
-            return wlist;
+            return skuList;
         }
 
         /// <summary>
