@@ -87,8 +87,7 @@ namespace Cyrivel.Core.V2.Helpers
             }
 
             // A string that was not wrapped is used as it stands.
-            var con = new MySqlConnection(conct_string);
-            return con;
+            return new MySqlConnection(conct_string);
 
         }
 
