@@ -1802,7 +1802,7 @@ namespace Cyrivel.Core.V2.Helpers
             {
                 int warehouseId = 0;
                 int destWarehouseId = 0;
-                string posecmd = "";
+                string transferFlow = "";
                 string subject = "";
                 List<Tuple<string, string>> list = new List<Tuple<string, string>>();
                 // Any failure while loading a document is swallowed, so the mail is still
@@ -1844,9 +1844,9 @@ namespace Cyrivel.Core.V2.Helpers
 
                         // The "MLB" code prefix only chooses between two wording variants in the
                         // subject. It does not change who receives the mail.
-                        posecmd = outletWH.Code.StartsWith("MLB") ? "WTS to STS" : "Non-VSFA to VSFA";
+                        transferFlow = outletWH.Code.StartsWith("MLB") ? "WTS to STS" : "Non-VSFA to VSFA";
                         warehouseId = outletWH.WarehouseId;
-                        subject = ("Short Close " + posecmd + " Receiving M3 Integration Error | " + order.ReceivingRefNo + " | " + outletWH.Code + " - " + outletWH.Description);
+                        subject = ("Short Close " + transferFlow + " Receiving M3 Integration Error | " + order.ReceivingRefNo + " | " + outletWH.Code + " - " + outletWH.Description);
                         list.Add(new Tuple<string, string>("Ref No:", order.ReceivingRefNo));
                         list.Add(new Tuple<string, string>("Doc Type:", order.DocType));
                         list.Add(new Tuple<string, string>("Created By: ", AclHelper.GetUserName(order.CreatedBy)));
@@ -1861,13 +1861,13 @@ namespace Cyrivel.Core.V2.Helpers
                         var sourceWH = StandardHelper.GetWarehouse(order.a_order.WarehouseId);
                         var destinationWH = StandardHelper.GetWarehouse((int)order.a_order.DestinationWarehouseId);
 
-                        posecmd = sourceWH.Code.StartsWith("MLB") ? "STS to STS" : "VSFA to VSFA";
+                        transferFlow = sourceWH.Code.StartsWith("MLB") ? "STS to STS" : "VSFA to VSFA";
                         warehouseId = sourceWH.WarehouseId;
                         // Transfer errors set a destination as well, so both warehouses are
                         // notified. Receiving and adjustment errors keep 0, which SendEmail treats
                         // as no destination.
                         destWarehouseId = destinationWH.WarehouseId;
-                        subject = ("Short Close " + posecmd + " Transfer Receiving M3 Integration Error | " + order.DeliveryRefNo + " | " + sourceWH.Code + " - " + sourceWH.Description);
+                        subject = ("Short Close " + transferFlow + " Transfer Receiving M3 Integration Error | " + order.DeliveryRefNo + " | " + sourceWH.Code + " - " + sourceWH.Description);
                         list.Add(new Tuple<string, string>("Ref No:", order.DeliveryRefNo));
                         list.Add(new Tuple<string, string>("Doc Type:", order.a_order.DocType));
                         list.Add(new Tuple<string, string>("Created By: ", AclHelper.GetUserName(order.CreatedBy)));
@@ -1882,10 +1882,10 @@ namespace Cyrivel.Core.V2.Helpers
                         var sourceWH = StandardHelper.GetWarehouse(order.WarehouseId);
                         var destinationWH = StandardHelper.GetWarehouse((int)order.DestinationWarehouseId);
 
-                        posecmd = sourceWH.Code.StartsWith("MLB") ? "STS to STS" : "VSFA to VSFA";
+                        transferFlow = sourceWH.Code.StartsWith("MLB") ? "STS to STS" : "VSFA to VSFA";
                         warehouseId = sourceWH.WarehouseId;
                         destWarehouseId = destinationWH.WarehouseId;
-                        subject = (posecmd + " Transfer Issuance M3 Integration Error | " + order.RefNo + " | " + sourceWH.Code + " - " + sourceWH.Description);
+                        subject = (transferFlow + " Transfer Issuance M3 Integration Error | " + order.RefNo + " | " + sourceWH.Code + " - " + sourceWH.Description);
                         list.Add(new Tuple<string, string>("Ref No:", order.RefNo));
                         list.Add(new Tuple<string, string>("Doc Type:", order.DocType));
                         list.Add(new Tuple<string, string>("Created By: ", AclHelper.GetUserName(order.CreatedBy)));
@@ -1899,9 +1899,9 @@ namespace Cyrivel.Core.V2.Helpers
                         var order = db.a_receiving.FirstOrDefault(s => s.ReceivingId == id);
                         var outletWH = StandardHelper.GetWarehouse(order.WarehouseId);
 
-                        posecmd = outletWH.Code.StartsWith("MLB") ? "WTS to STS" : "Non-VSFA to VSFA";
+                        transferFlow = outletWH.Code.StartsWith("MLB") ? "WTS to STS" : "Non-VSFA to VSFA";
                         warehouseId = outletWH.WarehouseId;
-                        subject = (posecmd + " Transfer Receiving M3 Integration Error | " + order.ReceivingRefNo + " | " + outletWH.Code + " - " + outletWH.Description);
+                        subject = (transferFlow + " Transfer Receiving M3 Integration Error | " + order.ReceivingRefNo + " | " + outletWH.Code + " - " + outletWH.Description);
                         list.Add(new Tuple<string, string>("Ref No:", order.ReceivingRefNo));
                         list.Add(new Tuple<string, string>("Doc Type:", order.DocType));
                         list.Add(new Tuple<string, string>("Created By: ", AclHelper.GetUserName(order.CreatedBy)));
@@ -1916,10 +1916,10 @@ namespace Cyrivel.Core.V2.Helpers
                         var sourceWH = StandardHelper.GetWarehouse(order.a_order.WarehouseId);
                         var destinationWH = StandardHelper.GetWarehouse((int)order.a_order.DestinationWarehouseId);
 
-                        posecmd = sourceWH.Code.StartsWith("MLB") ? "STS to STS" : "VSFA to VSFA";
+                        transferFlow = sourceWH.Code.StartsWith("MLB") ? "STS to STS" : "VSFA to VSFA";
                         warehouseId = sourceWH.WarehouseId;
                         destWarehouseId = destinationWH.WarehouseId;
-                        subject = (posecmd + " Transfer Receiving M3 Integration Error | " + order.DeliveryRefNo + " | " + sourceWH.Code + " - " + sourceWH.Description);
+                        subject = (transferFlow + " Transfer Receiving M3 Integration Error | " + order.DeliveryRefNo + " | " + sourceWH.Code + " - " + sourceWH.Description);
                         list.Add(new Tuple<string, string>("Ref No:", order.DeliveryRefNo));
                         list.Add(new Tuple<string, string>("Doc Type:", order.a_order.DocType));
                         list.Add(new Tuple<string, string>("Created By: ", AclHelper.GetUserName(order.CreatedBy)));
