@@ -50,9 +50,7 @@ namespace Cyrivel.Core.V2.Helpers
                                     SKUwithQty package = new SKUwithQty();
                                     package.ItemMasterId = serial.a_item_serial.ItemMasterId.Value;
                                     package.Qty = serial.a_item_serial.Qty;
-                                    var fixpackage = package;
-
-                                    disposalSKUwithQty.Add(fixpackage);
+                                    disposalSKUwithQty.Add(package);
                                 }
                                 else
                                 {
@@ -93,9 +91,7 @@ namespace Cyrivel.Core.V2.Helpers
                                     SKUwithQty package = new SKUwithQty();
                                     package.ItemMasterId = serial.a_item_serial.ItemMasterId.Value;
                                     package.Qty = serial.a_item_serial.Qty;
-                                    var fixpackage = package;
-
-                                    woSKUwithQty.Add(fixpackage);
+                                    woSKUwithQty.Add(package);
                                 }
                                 else
                                 {
