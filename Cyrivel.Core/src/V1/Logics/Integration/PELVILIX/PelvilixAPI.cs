@@ -1587,20 +1587,20 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                                     deliveryorder.DeliveryRefNo = item.MGTRNR;
                                     deliveryorder.IsSynced = true;
                                     deliveryorder.SyncedDate = DateTime.Now;
-                                    var sql = deliveryorder;
+                                    var deliveryOrderRow = deliveryorder;
                                     // SyncCount is nullable, so a null count stays null (null + 1
                                     // is null) and a count of 3 becomes 4. The "?? (int?)null"
                                     // does not change either result.
-                                    sql.SyncCount = sql.SyncCount + 1 ?? null;
+                                    deliveryOrderRow.SyncCount = deliveryOrderRow.SyncCount + 1 ?? null;
                                     // a_order is assumed non-null here. A null value throws into
                                     // the outer catch and flips Success to false after retrieval
                                     // had succeeded.
-                                    var stk = deliveryorder.a_order;
-                                    stk.Remark = stk.RefNo;
-                                    stk.RefNo = item.MGTRNR;
-                                    stk.IsSynced = true;
-                                    stk.SyncedDate = DateTime.Now;
-                                    stk.SyncCount = stk.SyncCount + 1 ?? null;
+                                    var order = deliveryorder.a_order;
+                                    order.Remark = order.RefNo;
+                                    order.RefNo = item.MGTRNR;
+                                    order.IsSynced = true;
+                                    order.SyncedDate = DateTime.Now;
+                                    order.SyncCount = order.SyncCount + 1 ?? null;
 
                                     // Every picking of the order takes the ERP number, and its old
                                     // RefNo moves to Remark first.
@@ -1890,19 +1890,19 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                                     deliveryorder.ContainerNo = item.OQDLIX;
                                     deliveryorder.IsSynced = true;
                                     deliveryorder.SyncedDate = DateTime.Now;
-                                    var sql = deliveryorder;
-                                    sql.SyncCount = sql.SyncCount + 1 ?? null;
-                                    sql.SyncedBy = UserId;
-                                    var stk = deliveryorder.a_order;
-                                    stk.Remark = stk.RefNo;
-                                    stk.RefNo = item.MGTRNR;
-                                    stk.PORefNo = item.OQDLIX;
-                                    stk.IsSynced = true;
-                                    stk.SyncedDate = DateTime.Now;
-                                    stk.SyncCount = stk.SyncCount + 1 ?? null;
+                                    var deliveryOrderRow = deliveryorder;
+                                    deliveryOrderRow.SyncCount = deliveryOrderRow.SyncCount + 1 ?? null;
+                                    deliveryOrderRow.SyncedBy = UserId;
+                                    var order = deliveryorder.a_order;
+                                    order.Remark = order.RefNo;
+                                    order.RefNo = item.MGTRNR;
+                                    order.PORefNo = item.OQDLIX;
+                                    order.IsSynced = true;
+                                    order.SyncedDate = DateTime.Now;
+                                    order.SyncCount = order.SyncCount + 1 ?? null;
                                     // This sets SyncedBy on the delivery order again. The order
                                     // row itself gets no SyncedBy.
-                                    sql.SyncedBy = UserId;
+                                    deliveryOrderRow.SyncedBy = UserId;
 
                                     foreach (a_picking p in deliveryorder.a_order.a_picking.ToList())
                                     {
