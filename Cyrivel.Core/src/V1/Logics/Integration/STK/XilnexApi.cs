@@ -1588,15 +1588,15 @@ namespace Cyrivel.Core.V1.Logics.Integration.STK
                 var zeroPadding = dateFormat.ToLower().Count(s => s == 'c');
 
                 dateFormat = Regex.Replace(dateFormat, "[Cc]", string.Empty);
-                var d = current_date.ToString(dateFormat);
+                var datePart = current_date.ToString(dateFormat);
                 // The sequence is this month's picking count plus 1 plus number. With 12 pickings
                 // and number 2, it gives 15, padded to "015". Passing number lets one caller
                 // reserve several numbers before any are saved.
                 var count = db.a_picking.Where(s => s.CreatedDate.Year == current_date.Year && s.CreatedDate.Month == current_date.Month).Count() + 1 + number;
 
-                var x = count.ToString().PadLeft(zeroPadding, '0');
+                var sequence = count.ToString().PadLeft(zeroPadding, '0');
 
-                return prefixes + d + x;
+                return prefixes + datePart + sequence;
             }
         }
         #endregion
@@ -1610,21 +1610,21 @@ namespace Cyrivel.Core.V1.Logics.Integration.STK
         {
             using (var db = new CyrivelDataEntities())
             {
-                var strRegLogin = db.a_system_parameter.FirstOrDefault(x => x.Name == parameter);
-                if (strRegLogin != null)
+                var parameterRow = db.a_system_parameter.FirstOrDefault(x => x.Name == parameter);
+                if (parameterRow != null)
                 {
                     if (updateValue is string)
                     {
                         string updateUserString = (string)updateValue;
-                        strRegLogin.StringValue = updateUserString;
+                        parameterRow.StringValue = updateUserString;
                     }
                     else if (updateValue is int)
                     {
                         int updateUserInt = (int)updateValue;
-                        strRegLogin.IntValue = updateUserInt;
+                        parameterRow.IntValue = updateUserInt;
                     }
 
-                    db.Entry(strRegLogin).State = EntityState.Modified;
+                    db.Entry(parameterRow).State = EntityState.Modified;
                     db.SaveChanges();
                 }
             }
@@ -2163,7 +2163,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.STK
                 var zeroPadding = dateFormat.ToLower().Count(s => s == 'c');
 
                 dateFormat = Regex.Replace(dateFormat, "[Cc]", string.Empty);
-                var d = current_date.ToString(dateFormat);
+                var datePart = current_date.ToString(dateFormat);
                 var count = 0;
 
                 if (IsReceiving) 
@@ -2175,9 +2175,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.STK
                     count = db.a_order.Where(s => s.CreatedDate.Year == current_date.Year && s.CreatedDate.Month == current_date.Month).Count() + 1;
                 }
 
-                var x = count.ToString().PadLeft(zeroPadding, '0');
+                var sequence = count.ToString().PadLeft(zeroPadding, '0');
 
-                return prefixes + d + x;
+                return prefixes + datePart + sequence;
             }
         }
         #endregion
