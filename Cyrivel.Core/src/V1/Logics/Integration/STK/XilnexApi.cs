@@ -1615,13 +1615,11 @@ namespace Cyrivel.Core.V1.Logics.Integration.STK
                 {
                     if (updateValue is string)
                     {
-                        string updateUserString = (string)updateValue;
-                        parameterRow.StringValue = updateUserString;
+                        parameterRow.StringValue = (string)updateValue;
                     }
                     else if (updateValue is int)
                     {
-                        int updateUserInt = (int)updateValue;
-                        parameterRow.IntValue = updateUserInt;
+                        parameterRow.IntValue = (int)updateValue;
                     }
 
                     db.Entry(parameterRow).State = EntityState.Modified;
