@@ -225,13 +225,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
 
                 // The ERP status is checked before the life cycle state, so an order that is both
                 // status 9 and state 99 is closed, not cancelled.
-                if (monitorCustomerOrder.Status == 9)
+                if (monitorCustomerOrder.Status == (int)CustomerOrderStatus.History)
                 {
                     await CloseOrder(existOrder);
                     return;
                 }
 
-                if (monitorCustomerOrder.LifeCycleState == 99)
+                if (monitorCustomerOrder.LifeCycleState == (int)LifeCycleState.RemovableCandidate)
                 {
                     await CancelOrder(existOrder);
                     return;
@@ -295,7 +295,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                     #region cancelled row
                     // ERP rows with status 9 are neither inserted nor updated. An existing local
                     // row for them stays as it is unless its id has disappeared from the row list.
-                    if (customerOrderDetail.Status == 9)
+                    if (customerOrderDetail.Status == (int)CustomerOrderRowStatus.History)
                     {
                         continue;
                     }
