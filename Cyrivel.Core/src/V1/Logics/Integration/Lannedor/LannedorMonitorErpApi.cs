@@ -86,9 +86,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
             // does not stop the rest.
             var ordersToUpdate = await GetMonitorEntityChangeLog(cutoffDateTime);
 
-            foreach (var i in ordersToUpdate.PurchaseOrderIdList)
+            foreach (var id in ordersToUpdate.PurchaseOrderIdList)
             {
-                var id = i;
                 var existReceiving = await GetReceivingByIntegrationKey(id);
                 if (existReceiving == null)
                 {
@@ -99,9 +98,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                 await UpdateReceiving(id, existReceiving);
             }
 
-            foreach (var i in ordersToUpdate.CustomerOrderIdList)
+            foreach (var id in ordersToUpdate.CustomerOrderIdList)
             {
-                var id = i;
                 var existOrder = await GetOrderByIntegrationKey(id);
                 if (existOrder == null)
                 {
@@ -261,9 +259,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                 // Local rows whose integration key no longer appears in the ERP order have been
                 // removed upstream. Rows with no integration key were not created by this sync and
                 // are left alone.
-                foreach (var i in existOrder.a_order_detail.Where(s => s.IntegrationKey != null && !customerOrderRowIds.Contains(s.IntegrationKey.Value)).ToList())
+                foreach (var orderDetail in existOrder.a_order_detail.Where(s => s.IntegrationKey != null && !customerOrderRowIds.Contains(s.IntegrationKey.Value)).ToList())
                 {
-                    var orderDetail = i;
                     // The order row is deactivated only when nothing has been picked or issued
                     // against it, so stock that has already moved keeps its line. The matching
                     // picking detail is deactivated either way.
@@ -288,10 +285,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.Lannedor
                 // An order with no detail yet starts from 0. Inactive rows count too, so a new
                 // line number never reuses a deactivated line's number.
                 var lastLineNo = existOrder.a_order_detail.Select(s => s.LineNo).DefaultIfEmpty(0).Max();
-                foreach (var i in monitorCustomerOrder.Rows)
+                foreach (var customerOrderDetail in monitorCustomerOrder.Rows)
                 {
-                    var customerOrderDetail = i;
-
                     #region cancelled row
                     // ERP rows with status 9 are neither inserted nor updated. An existing local
                     // row for them stays as it is unless its id has disappeared from the row list.
