@@ -2063,8 +2063,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                         foreach (GoodsReceivingDetails item in model.GoodsReceivingDetails)
                         {
                             // LineNo is compared as text with RIDL, so "01" does not match line 1.
-                            var rtn = receiving.a_receiving_detail.FirstOrDefault(s => s.LineNo.ToString() == item.RIDL && s.IsActive == true);
-                            if (rtn != null)
+                            var receivingDetail = receiving.a_receiving_detail.FirstOrDefault(s => s.LineNo.ToString() == item.RIDL && s.IsActive == true);
+                            if (receivingDetail != null)
                             {
                                 if (item.TRAN_STATUS == "Success")
                                 {
@@ -2072,8 +2072,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                                     // written with an unchanged PostedQty. For example, PostedQty
                                     // 5 with QTY "2.5" becomes 7.5.
                                     decimal qty; decimal.TryParse(item.QTY, out qty);
-                                    rtn.PostedQty = rtn.PostedQty + qty;
-                                    details.Add(rtn);
+                                    receivingDetail.PostedQty = receivingDetail.PostedQty + qty;
+                                    details.Add(receivingDetail);
                                 }
                             }
                             else
@@ -2124,14 +2124,14 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
 
                         foreach (TransferInConfirmationDetail item in model.TransferInConfirmationDetails)
                         {
-                            var rtn = receiving.a_receiving_detail.FirstOrDefault(s => s.LineNo.ToString() == item.RIDL && s.IsActive == true);
-                            if (rtn != null)
+                            var receivingDetail = receiving.a_receiving_detail.FirstOrDefault(s => s.LineNo.ToString() == item.RIDL && s.IsActive == true);
+                            if (receivingDetail != null)
                             {
                                 if (item.TRAN_STATUS == "Success")
                                 {
                                     decimal qty; decimal.TryParse(item.RVQA, out qty);
-                                    rtn.PostedQty = rtn.PostedQty + qty;
-                                    details.Add(rtn);
+                                    receivingDetail.PostedQty = receivingDetail.PostedQty + qty;
+                                    details.Add(receivingDetail);
                                 }
                             }
                             else
@@ -2151,14 +2151,14 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                         {
                             // Delivery lines are matched by item code only. With two lines for one
                             // item, the first gets the whole quantity each time.
-                            var rtn = delivery.a_delivery_order_detail.FirstOrDefault(s => s.a_item_master.Code == item.ITNO);
-                            if (rtn != null)
+                            var deliveryDetail = delivery.a_delivery_order_detail.FirstOrDefault(s => s.a_item_master.Code == item.ITNO);
+                            if (deliveryDetail != null)
                             {
                                 if (item.TRAN_STATUS == "Success")
                                 {
                                     decimal qty; decimal.TryParse(item.RVQA, out qty);
-                                    rtn.PostedQty = rtn.PostedQty + qty;
-                                    details.Add(rtn);
+                                    deliveryDetail.PostedQty = deliveryDetail.PostedQty + qty;
+                                    details.Add(deliveryDetail);
                                 }
                             }
                             else
@@ -2209,14 +2209,14 @@ namespace Cyrivel.Core.V1.Logics.Integration.PELVILIX
                             {
                                 // Lines are matched by item code among active lines. Repeated
                                 // items add to the first match.
-                                var rtn = order.a_order_detail.FirstOrDefault(s => s.a_item_master.Code == item.ITNO && s.IsActive == true);
-                                if (rtn != null)
+                                var orderDetail = order.a_order_detail.FirstOrDefault(s => s.a_item_master.Code == item.ITNO && s.IsActive == true);
+                                if (orderDetail != null)
                                 {
                                     if (item.TRAN_STATUS == "Success")
                                     {
                                         decimal qty; decimal.TryParse(item.DLQT, out qty);
-                                        rtn.PostedQty = rtn.PostedQty + qty;
-                                        details.Add(rtn);
+                                        orderDetail.PostedQty = orderDetail.PostedQty + qty;
+                                        details.Add(orderDetail);
                                     }
                                 }
                                 else
