@@ -55,9 +55,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
             string Username = _userService.GetUsername();
 
             // "POASNReceiving" and 1 are fixed here and are not taken from the client.
-            var json = await PelvilixAPI.GoodsReceiving(CompId, UserId, Username, model, true, "POASNReceiving", 1);
-
-            return json;
+            return await PelvilixAPI.GoodsReceiving(CompId, UserId, Username, model, true, "POASNReceiving", 1);
         }
 
         /// <summary>
@@ -73,9 +71,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
             string Username = _userService.GetUsername();
 
             // The trailing true is passed the same way by every endpoint in this controller.
-            var json = await PelvilixAPI.POClose(CompId, UserId, Username, model, true);
-
-            return json;
+            return await PelvilixAPI.POClose(CompId, UserId, Username, model, true);
         }
 
         /// <summary>
@@ -90,9 +86,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
             int UserId = _userService.GetUserId();
             string Username = _userService.GetUsername();
 
-            var json = await PelvilixAPI.DODNRequest(CompId, UserId, Username, model, true);
-
-            return json;
+            return await PelvilixAPI.DODNRequest(CompId, UserId, Username, model, true);
         }
 
         /// <summary>
@@ -107,9 +101,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
             int UserId = _userService.GetUserId();
             string Username = _userService.GetUsername();
 
-            var json = await PelvilixAPI.TransferInConfirmation(CompId, UserId, Username, model, true);
-
-            return json;
+            return await PelvilixAPI.TransferInConfirmation(CompId, UserId, Username, model, true);
         }
 
         /// <summary>
@@ -124,9 +116,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
             int UserId = _userService.GetUserId();
             string Username = _userService.GetUsername();
 
-            var json = await PelvilixAPI.SyncInventoryAdjustment(CompId, UserId, Username, model, true);
-
-            return json;
+            return await PelvilixAPI.SyncInventoryAdjustment(CompId, UserId, Username, model, true);
         }
 
         /// <summary>
@@ -141,9 +131,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
             int UserId = _userService.GetUserId();
             string Username = _userService.GetUsername();
 
-            var json = await PelvilixAPI.SyncShipmentAdjustment(CompId, UserId, Username, model, true);
-
-            return json;
+            return await PelvilixAPI.SyncShipmentAdjustment(CompId, UserId, Username, model, true);
         }
 
         /// <summary>
@@ -160,9 +148,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
 
             // Force fetch is on only when ANTZDOId is positive. Zero or a negative id leaves it
             // off.
-            var json = await PelvilixAPI.GetDONumber(CompId, UserId, Username, model, true, "DONumberRetrieval", UpdateCYRIVEL: model.ANTZDOId > 0 ? true : false);
-
-            return json;
+            return await PelvilixAPI.GetDONumber(CompId, UserId, Username, model, true, "DONumberRetrieval", UpdateCYRIVEL: model.ANTZDOId > 0 ? true : false);
         }
 
         /// <summary>
@@ -179,9 +165,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
             string Username = _userService.GetUsername();
 
             // Multiple-destination variant of GetM3DO, with the same force-fetch rule on ANTZDOId.
-            var json = await PelvilixAPI.GetDONumber2(CompId, UserId, Username, model, true, "DONumberRetrieval", UpdateCYRIVEL: model.ANTZDOId > 0 ? true : false);
-
-            return json;
+            return await PelvilixAPI.GetDONumber2(CompId, UserId, Username, model, true, "DONumberRetrieval", UpdateCYRIVEL: model.ANTZDOId > 0 ? true : false);
         }
 
         /// <summary>
