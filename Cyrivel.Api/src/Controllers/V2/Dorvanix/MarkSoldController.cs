@@ -81,8 +81,7 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
 
                 resp.Message = ex.Message;
             }
-            var jsonResult = new JsonResult(resp);
-            return jsonResult;
+            return new JsonResult(resp);
         }
 
         [Authorize]
