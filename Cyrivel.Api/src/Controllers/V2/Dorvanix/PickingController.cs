@@ -145,12 +145,10 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
         [HttpGet]
         public async Task<JsonResult> CheckPickingContainer(string containerId, ulong pickingId)
         {
-            var a = new JsonSkuResponse();
             // The logic layer builds the whole response, including Success and Message, and it is
             // returned unchanged.
             var resp = await Picking.CheckDorvanixPickingContainer(containerId, pickingId).ConfigureAwait(false);
-            a = resp;
-            return new JsonResult(a);
+            return new JsonResult(resp);
         }
 
         /// <summary>
@@ -164,12 +162,10 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
         [HttpGet]
         public async Task<JsonResult> CheckTransferReceivingContainer(string ContainerId, ulong OrderId)
         {
-            var a = new JsonDataClass.HHT.JsonResponse();
             // The response type here is the HHT JsonResponse, not the Dorvanix V2 one aliased at
             // the top of the file.
             var resp = await Picking.CheckDorvanixTransferReceivingContainer(ContainerId, OrderId).ConfigureAwait(false);
-            a = resp;
-            return new JsonResult(a);
+            return new JsonResult(resp);
         }
 
         /// <summary>
@@ -184,10 +180,8 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
         [HttpGet]
         public async Task<JsonResult> QueryPickingContainer(string containerId, int warehouseId, string type)
         {
-            var a = new JsonSkuResponse();
             var resp = await Picking.QueryDorvanixPickingContainer(containerId, warehouseId, type).ConfigureAwait(false);
-            a = resp;
-            return new JsonResult(a);
+            return new JsonResult(resp);
         }
 
         /// <summary>
@@ -228,10 +222,8 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
         [HttpGet]
         public async Task<JsonResult> QueryPickingOrder(string orderNo, string type, int warehouseId)
         {
-            var a = new JsonSkuResponse();
             var resp = await Picking.QueryDorvanixPickingOrder(orderNo, type, warehouseId).ConfigureAwait(false);
-            a = resp;
-            return new JsonResult(a);
+            return new JsonResult(resp);
         }
 
         /// <summary>
