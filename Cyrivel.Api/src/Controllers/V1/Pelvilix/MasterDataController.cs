@@ -270,8 +270,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
 
                                 if (!String.IsNullOrEmpty(record.UPC))
                                 {
-                                    var barCode = await db.a_sku_barcode_map.FirstOrDefaultAsync(s => s.Barcode == record.UPC);
-                                    a_sku_barcode_map barCodeMap = barCode;
+                                    a_sku_barcode_map barCodeMap = await db.a_sku_barcode_map.FirstOrDefaultAsync(s => s.Barcode == record.UPC);
                                     if(barCodeMap == null)
                                     {
                                         barCodeMap = new a_sku_barcode_map
@@ -312,8 +311,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
 
                                 if (!String.IsNullOrEmpty(record.UPC))
                                 {
-                                    var barCode = await db.a_sku_barcode_map.FirstOrDefaultAsync(s => s.Barcode == record.UPC);
-                                    a_sku_barcode_map barCodeMap = barCode;
+                                    a_sku_barcode_map barCodeMap = await db.a_sku_barcode_map.FirstOrDefaultAsync(s => s.Barcode == record.UPC);
                                     if (barCodeMap == null)
                                     {
                                         barCodeMap = new a_sku_barcode_map
@@ -502,8 +500,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
 
                                 #region Item Unit Price
 
-                                var skuPrice = await db.a_unit_price.FirstOrDefaultAsync(s => s.ItemMasterId == sku_record.ItemMasterId && s.ItemUomId == default_uom.ItemUomId && s.CurrencyId == currency.CurrencyId && s.UnitPrice == record.Price && s.PriceTypeId == price_type.PriceTypeId && s.EffectiveDateFrom == effective_date);
-                                a_unit_price unit_price = skuPrice;
+                                a_unit_price unit_price = await db.a_unit_price.FirstOrDefaultAsync(s => s.ItemMasterId == sku_record.ItemMasterId && s.ItemUomId == default_uom.ItemUomId && s.CurrencyId == currency.CurrencyId && s.UnitPrice == record.Price && s.PriceTypeId == price_type.PriceTypeId && s.EffectiveDateFrom == effective_date);
                                 if (unit_price == null)
                                 {
                                     unit_price = new a_unit_price
@@ -930,12 +927,10 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                             #endregion
 
                             #region Warehouse Price Type
-                            var type = await db.a_price_type.FirstOrDefaultAsync(s => s.Code == record.PriceType && s.a_currency.Code == record.Currency && s.IsActive);
-                            a_price_type price_type2 = type;
+                            a_price_type price_type2 = await db.a_price_type.FirstOrDefaultAsync(s => s.Code == record.PriceType && s.a_currency.Code == record.Currency && s.IsActive);
                             if(price_type2 != null)
                             {
-                                var warehousetype = await db.a_warehouse_price_type_map.FirstOrDefaultAsync(s => s.WarehouseId == warehouse.WarehouseId && s.PriceTypeId == price_type2.PriceTypeId);
-                                a_warehouse_price_type_map warehouse_pricr_type_map = warehousetype;
+                                a_warehouse_price_type_map warehouse_pricr_type_map = await db.a_warehouse_price_type_map.FirstOrDefaultAsync(s => s.WarehouseId == warehouse.WarehouseId && s.PriceTypeId == price_type2.PriceTypeId);
                                 if(warehouse_pricr_type_map == null)
                                 {
                                     warehouse_pricr_type_map = new a_warehouse_price_type_map
