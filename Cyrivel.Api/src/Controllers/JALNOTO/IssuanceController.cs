@@ -652,30 +652,30 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                             new Type[] { typeof(a_delivery_order_serial), typeof(a_delivery_order_detail), typeof(a_picking_serial), typeof(a_picking_detail), typeof(a_order_detail), typeof(a_order), typeof(a_item_serial), typeof(a_bin), typeof(a_zone) },
                             (objects) =>
                             {
-                                var q1 = (a_delivery_order_serial)objects[0];
-                                var q2 = (a_delivery_order_detail)objects[1];
+                                var deliveryOrderSerial = (a_delivery_order_serial)objects[0];
+                                var deliveryOrderDetail = (a_delivery_order_detail)objects[1];
 
-                                var q3 = (a_picking_serial)objects[2];
-                                var q4 = (a_picking_detail)objects[3];
+                                var pickingSerial = (a_picking_serial)objects[2];
+                                var pickingDetail = (a_picking_detail)objects[3];
 
-                                var q5 = (a_order_detail)objects[4];
-                                var q6 = (a_order)objects[5];
+                                var orderDetail = (a_order_detail)objects[4];
+                                var order = (a_order)objects[5];
 
-                                var q7 = (a_item_serial)objects[6];
-                                var q8 = (a_bin)objects[7];
-                                var q9 = (a_zone)objects[8];
+                                var itemSerial = (a_item_serial)objects[6];
+                                var bin = (a_bin)objects[7];
+                                var zone = (a_zone)objects[8];
 
-                                var buildResults = q1;
-                                buildResults.a_delivery_order_detail = q2;
+                                var buildResults = deliveryOrderSerial;
+                                buildResults.a_delivery_order_detail = deliveryOrderDetail;
 
-                                buildResults.a_picking_serial = q3;
-                                q3.a_picking_detail = q4;
-                                q3.a_item_serial = q7;
-                                q7.a_bin = q8;
-                                q8.a_zone = q9;
+                                buildResults.a_picking_serial = pickingSerial;
+                                pickingSerial.a_picking_detail = pickingDetail;
+                                pickingSerial.a_item_serial = itemSerial;
+                                itemSerial.a_bin = bin;
+                                bin.a_zone = zone;
 
-                                q4.a_order_detail = q5;
-                                q5.a_order = q6;
+                                pickingDetail.a_order_detail = orderDetail;
+                                orderDetail.a_order = order;
 
                                 return buildResults;
                             }, new
