@@ -1699,13 +1699,13 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
 
                             foreach (a_item_master item in itemMaster)
                             {
-                                JsonItemMaster serialNo = new JsonItemMaster()
+                                JsonItemMaster jsonItemMaster = new JsonItemMaster()
                                 {
                                     ItemMasterCode = item.Code,
                                     Description = item.Description
                                 };
 
-                                items.Add(serialNo);
+                                items.Add(jsonItemMaster);
                             }
 
                             resp.Items = items;
@@ -1780,13 +1780,13 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
 
                             foreach (a_item_uom uom in itemUom)
                             {
-                                JsonUom serialNo = new JsonUom()
+                                JsonUom jsonUom = new JsonUom()
                                 {
                                     ItemCode = uom.Code,
                                     Description = uom.Description
                                 };
 
-                                items.Add(serialNo);
+                                items.Add(jsonUom);
                             }
 
                             resp.Uoms = items;
@@ -1942,13 +1942,13 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
 
                             foreach (a_item_master item in itemMaster)
                             {
-                                JsonItemMaster serialNo = new JsonItemMaster()
+                                JsonItemMaster jsonItemMaster = new JsonItemMaster()
                                 {
                                     ItemMasterCode = item.Code,
                                     Description = item.Description
                                 };
 
-                                items.Add(serialNo);
+                                items.Add(jsonItemMaster);
                             }
 
                             resp.ItemMasters = items;
@@ -2055,14 +2055,14 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
 
                             foreach (a_item_uom item in itemUom)
                             {
-                                JsonItemMaster serialNo = new JsonItemMaster()
+                                JsonItemMaster jsonItemMaster = new JsonItemMaster()
                                 {
                                     ItemMasterCode = item.a_item_master.Code,
                                     Description = item.a_item_master.Description,
                                     ItemUomCode = item.Code
                                 };
 
-                                items.Add(serialNo);
+                                items.Add(jsonItemMaster);
                             }
 
                             resp.Items = items;
