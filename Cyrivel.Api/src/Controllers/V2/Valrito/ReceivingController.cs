@@ -545,10 +545,10 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     $"{JsonDataClass.ActionType.Receive}",
                     $"{JsonDataClass.ControllerType.Receiving}", HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
-                    List<a_receiving_serial> receivingDetails = Cyrivel.Core.V2.Logics.Receiving.GetReceivingOrderSerials(query, true);
+                    List<a_receiving_serial> receivingSerials = Cyrivel.Core.V2.Logics.Receiving.GetReceivingOrderSerials(query, true);
 
                     resp.Success = true;
-                    resp.SerialNos = receivingDetails.Select(x => new JsonItemSerial
+                    resp.SerialNos = receivingSerials.Select(x => new JsonItemSerial
                     {
                         ItemSerialId = x.a_item_serial.ItemSerialId,
                         SerialNo = x.a_item_serial.Serial,
@@ -1612,12 +1612,12 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     $"{JsonDataClass.ActionType.Receive}",
                     $"{JsonDataClass.ControllerType.Receiving}", HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
-                    List<a_receiving_serial> receivingDetails = Cyrivel.Core.V2.Logics.Receiving.GetReceivingOrderSerialsByDetail(query, true);
+                    List<a_receiving_serial> receivingSerials = Cyrivel.Core.V2.Logics.Receiving.GetReceivingOrderSerialsByDetail(query, true);
 
-                    if (receivingDetails.Count() != 0)
+                    if (receivingSerials.Count() != 0)
                     {
                         resp.Success = true;
-                        resp.SerialNos = receivingDetails.Select(x => new JsonSerial
+                        resp.SerialNos = receivingSerials.Select(x => new JsonSerial
                         {
                             DetailId = x.ReceivingDetailId,
                             ItemSerialId = x.a_item_serial.ItemSerialId,
@@ -1756,12 +1756,12 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     $"{JsonDataClass.ActionType.Receive}",
                     $"{JsonDataClass.ControllerType.Receiving}", HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
-                    List<a_item_serial> receivingDetails = Cyrivel.Core.V2.Logics.Receiving.GetStockOrderSerials(orderId);
+                    List<a_item_serial> stockOrderSerials = Cyrivel.Core.V2.Logics.Receiving.GetStockOrderSerials(orderId);
 
-                    if (receivingDetails != null && receivingDetails.Count > 0)
+                    if (stockOrderSerials != null && stockOrderSerials.Count > 0)
                     {
                         resp.Success = true;
-                        resp.SerialNos = receivingDetails.Select(x => new JsonSerial
+                        resp.SerialNos = stockOrderSerials.Select(x => new JsonSerial
                         {
                             ItemSerialId = x.ItemSerialId,
                             SerialNo = x.Serial,
@@ -3284,9 +3284,9 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
         {
             using (var db = new CyrivelDataEntities())
             {
-                List<a_item_serial> Childserials = db.a_item_serial.ToList();
-                List<a_item_serial> SerialLists = Childserials.Where(x => x.ParentSerialId == serialId).ToList();
-                foreach (var childSerial in SerialLists)
+                List<a_item_serial> allSerials = db.a_item_serial.ToList();
+                List<a_item_serial> childSerials = allSerials.Where(x => x.ParentSerialId == serialId).ToList();
+                foreach (var childSerial in childSerials)
                 {
                     childSerial.IsReceived = true;
                     childSerial.IsPicked = false;
@@ -3308,11 +3308,11 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
         {
             using (var db = new CyrivelDataEntities())
             {
-                List<a_item_serial> Childserials = db.a_item_serial.ToList();
-                List<a_item_serial> SerialLists = Childserials.Where(x => x.ParentSerialId == serialId).ToList();
+                List<a_item_serial> allSerials = db.a_item_serial.ToList();
+                List<a_item_serial> childSerials = allSerials.Where(x => x.ParentSerialId == serialId).ToList();
 
                 string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                foreach (var childSerial in SerialLists)
+                foreach (var childSerial in childSerials)
                 {
                     int originBin = childSerial.BinId;
 
