@@ -512,8 +512,8 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                             }
                             else
                             {
-                                var ccy = _userService.GetUserCompanyId();
-                                var pid = _userService.GetUserId();
+                                var companyId = _userService.GetUserCompanyId();
+                                var userId = _userService.GetUserId();
                                 var wh_id = _userService.GetUserWarehouseId();
 
                                 if (resp.success)
@@ -747,9 +747,9 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                         }
                         else
                         {
-                            var ccy = _userService.GetUserCompanyId();
-                            var pid = _userService.GetUserId();
-                            var wh = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.StoreCode && s.a_entity.a_entity_group.CompanyId == ccy);
+                            var companyId = _userService.GetUserCompanyId();
+                            var userId = _userService.GetUserId();
+                            var wh = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.StoreCode && s.a_entity.a_entity_group.CompanyId == companyId);
                             if (wh == null)
                             {
                                 resp.success = false;
@@ -794,7 +794,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                                         sql += "where (serial.EncodedEPC in @Serials or serial.EncodedEPC in @ArticleNo) and serial.BinId in (select bin.BinId from a_bin bin inner join a_zone zone on zone.ZoneId = bin.ZoneId inner join a_warehouse wh on wh.WarehouseId = zone.WarehouseId inner join a_entity e on e.EntityId = wh.EntityId inner join a_entity_group eg on eg.EntityGroupId = e.EntityGroupId where eg.CompanyId = @CompanyId) and serial.IsActive";
                                         itemSerials = conn.Query<a_item_serial>(sql, new
                                         {
-                                            CompanyId = ccy,
+                                            CompanyId = companyId,
                                             Serials = record.Details.Select(s => s.EPC),
                                             ArticleNo = record.Details.Select(s => s.ItemCode)
                                         }).ToList();
@@ -992,8 +992,8 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                         }
                         else
                         {
-                            var ccy = _userService.GetUserCompanyId();
-                            var pid = _userService.GetUserId();
+                            var companyId = _userService.GetUserCompanyId();
+                            var userId = _userService.GetUserId();
                             var wh = await db.a_warehouse.FirstOrDefaultAsync(s => s.Code == record.StoreCode);
                             if (wh == null)
                             {
