@@ -52,18 +52,18 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     using (var db = new CyrivelDataEntities())
                     {
 
-                        var o = await db.a_picking
+                        var pickingOrders = await db.a_picking
                             .Where(x => x.IsActive
                             && x.IsPicked == IsPicked
                             && !x.IsClosed
                             && !x.IsCancelled)
                             .ToListAsync();
 
-                        if (o != null)
+                        if (pickingOrders != null)
                         {
 
                             var orders = new List<JsonItemOrder>();
-                            foreach (var order in o)
+                            foreach (var order in pickingOrders)
                             {
                                 var jsonOrder = new JsonItemOrder
                                 {
@@ -192,20 +192,20 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                     using (var db = new CyrivelDataEntities())
                     {
 
-                        var o = await db.a_picking
+                        var pickingOrder = await db.a_picking
                             .FirstOrDefaultAsync(x => x.RefNo == orderNo
                             && x.IsActive
                             && x.IsPicked == IsPicked
                             && !x.IsClosed
                             && !x.IsCancelled);
 
-                        if (o != null)
+                        if (pickingOrder != null)
                         {
                             var jsonOrder = new JsonItemOrder
                             {
-                                OrderNo = o.RefNo,
-                                CreatedDate = o.CreatedDate,
-                                Remark = o.Remark
+                                OrderNo = pickingOrder.RefNo,
+                                CreatedDate = pickingOrder.CreatedDate,
+                                Remark = pickingOrder.Remark
                             };
 
                             resp.Order = jsonOrder;
@@ -278,7 +278,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                             return new JsonResult(resp);
                         }
 
-                        var o = await db.a_picking
+                        var pickingOrder = await db.a_picking
                             .FirstOrDefaultAsync(x => x.RefNo == query.OrderNo
                             && x.IsActive
                             && x.IsPicked == query.IsPicked
@@ -286,13 +286,13 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                             && !x.IsCancelled
                             && x.WarehouseId == wareHouse.WarehouseId);
 
-                        if (o != null)
+                        if (pickingOrder != null)
                         {
                             var jsonOrder = new JsonItemOrder
                             {
-                                OrderNo = o.RefNo,
-                                CreatedDate = o.CreatedDate,
-                                Remark = o.Remark
+                                OrderNo = pickingOrder.RefNo,
+                                CreatedDate = pickingOrder.CreatedDate,
+                                Remark = pickingOrder.Remark
                             };
 
                             resp.Order = jsonOrder;
@@ -562,15 +562,15 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
                 {
                     using (var db = new CyrivelDataEntities())
                     {
-                        var o = await db.a_picking
+                        var pickingOrder = await db.a_picking
                             .FirstOrDefaultAsync(x => x.RefNo == orderNo
                             && x.IsActive
                             && !x.IsClosed
                             && !x.IsCancelled);
 
-                        if (o != null)
+                        if (pickingOrder != null)
                         {
-                            var pickingDetails = o.a_picking_detail.Where(x => x.IsActive && x.PickedQty > 0).ToList();
+                            var pickingDetails = pickingOrder.a_picking_detail.Where(x => x.IsActive && x.PickedQty > 0).ToList();
 
                             if (pickingDetails != null)
                             {
