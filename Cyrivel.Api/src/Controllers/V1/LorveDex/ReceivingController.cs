@@ -165,8 +165,8 @@ namespace Cyrivel.Api.Controllers.V1.LorveDex
                         var serialList = receivingList.ItemSerialList;
 
                         var dtl = conn;
-                        var env = "select * from a_item_serial a inner join a_receiving_serial b on a.ItemSerialId = b.ItemSerialId inner join a_receiving_detail c on c.ReceivingDetailId = b.ReceivingDetailId inner join a_receiving d on d.ReceivingId = c.ReceivingId inner join a_bin e on e.BinId = a.BinId inner join a_zone f on f.ZoneId = e.ZoneId inner join a_item_master g on g.ItemMasterId = a.ItemMasterId where f.WarehouseId = @WarehouseId AND (Serial in @Serial OR EncodedEPC in @EPC)";
-                        var epc = new Func<a_item_serial, a_receiving_serial, a_receiving_detail, a_receiving, a_bin, a_zone, a_item_master, a_item_serial>((serial, rcv_serial, rcv_detail, rcv, bin, zone, itemmaster) => {
+                        var serialSQL = "select * from a_item_serial a inner join a_receiving_serial b on a.ItemSerialId = b.ItemSerialId inner join a_receiving_detail c on c.ReceivingDetailId = b.ReceivingDetailId inner join a_receiving d on d.ReceivingId = c.ReceivingId inner join a_bin e on e.BinId = a.BinId inner join a_zone f on f.ZoneId = e.ZoneId inner join a_item_master g on g.ItemMasterId = a.ItemMasterId where f.WarehouseId = @WarehouseId AND (Serial in @Serial OR EncodedEPC in @EPC)";
+                        var serialMap = new Func<a_item_serial, a_receiving_serial, a_receiving_detail, a_receiving, a_bin, a_zone, a_item_master, a_item_serial>((serial, rcv_serial, rcv_detail, rcv, bin, zone, itemmaster) => {
                             serial.a_receiving_serial = serial.a_receiving_serial ?? new List<a_receiving_serial>();
                             serial.a_receiving_serial.Add(rcv_serial);
                             rcv_serial.a_receiving_detail = rcv_detail;
@@ -177,7 +177,7 @@ namespace Cyrivel.Api.Controllers.V1.LorveDex
                             return serial;
                         });
 
-                        var serials = dtl.Query(env, epc, new { WarehouseId = wareHouse.WarehouseId, Serial = receivingList.ItemSerialList.Select(s => s.SerialNo), EPC = receivingList.ItemSerialList.Select(s => s.EpcNo) }, splitOn: "ReceivingSerialId, ReceivingDetailId, ReceivingId, BinId, ZoneId, ItemMasterId");
+                        var serials = dtl.Query(serialSQL, serialMap, new { WarehouseId = wareHouse.WarehouseId, Serial = receivingList.ItemSerialList.Select(s => s.SerialNo), EPC = receivingList.ItemSerialList.Select(s => s.EpcNo) }, splitOn: "ReceivingSerialId, ReceivingDetailId, ReceivingId, BinId, ZoneId, ItemMasterId");
 
                         List<a_item_serial> serialsx = serials.GroupBy(x => x.ItemSerialId).Select(g => {
                             var groupedItemSerial = g.First();
@@ -258,8 +258,8 @@ namespace Cyrivel.Api.Controllers.V1.LorveDex
                                 dtl.BulkUpdate(receivedSerials).ThenBulkUpdate(s => s.a_receiving_serial).ThenBulkUpdate(s => s.a_receiving_detail);
 
                                 List<a_receiving> groupedRcv = new List<a_receiving>();
-                                var env2 = "select * from a_receiving a inner join a_receiving_detail b on a.receivingid = b.receivingid left join a_receiving_serial c on b.receivingdetailid = c.receivingdetailid where a.ReceivingId in @ReceivingId";
-                                var epc2 = new Func<a_receiving, a_receiving_detail, a_receiving_serial, a_receiving>((rcv_header, rcv_detail, rcv_serial) => {
+                                var receivingSQL = "select * from a_receiving a inner join a_receiving_detail b on a.receivingid = b.receivingid left join a_receiving_serial c on b.receivingdetailid = c.receivingdetailid where a.ReceivingId in @ReceivingId";
+                                var receivingMap = new Func<a_receiving, a_receiving_detail, a_receiving_serial, a_receiving>((rcv_header, rcv_detail, rcv_serial) => {
                                     rcv_header.a_receiving_detail = rcv_header.a_receiving_detail ?? new List<a_receiving_detail>();
                                     rcv_header.a_receiving_detail.Add(rcv_detail);
                                     rcv_detail.a_receiving_serial = rcv_detail.a_receiving_serial ?? new List<a_receiving_serial>();
@@ -270,12 +270,12 @@ namespace Cyrivel.Api.Controllers.V1.LorveDex
                                     return rcv_header;
                                 });
 
-                                var rcvOrders = dtl.Query(env2, epc2, new { ReceivingId = rcvIds.Distinct().Select(s => s) }, splitOn: "ReceivingDetailId, ReceivingSerialId");
+                                var rcvOrders = dtl.Query(receivingSQL, receivingMap, new { ReceivingId = rcvIds.Distinct().Select(s => s) }, splitOn: "ReceivingDetailId, ReceivingSerialId");
 
                                 groupedRcv = rcvOrders.GroupBy(p => p.ReceivingId).Select(g =>
                                 {
-                                    var groupedItemSerial = g.First();
-                                    groupedItemSerial.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single()).GroupBy(a => a.ReceivingDetailId).Select(v =>
+                                    var groupedReceiving = g.First();
+                                    groupedReceiving.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single()).GroupBy(a => a.ReceivingDetailId).Select(v =>
                                     {
                                         var grpRcv = v.First();
                                         if (grpRcv.a_receiving_serial.Count > 0)
@@ -284,7 +284,7 @@ namespace Cyrivel.Api.Controllers.V1.LorveDex
                                         }
                                         return grpRcv;
                                     }).ToList();
-                                    return groupedItemSerial;
+                                    return groupedReceiving;
                                 }).ToList();
 
                                 if (StandardHelper.GetSystemParameter<bool>(company.CompanyId, SystemParameter.EnableCloseRcvToRecvdQty))
