@@ -907,18 +907,18 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
 
 
                 //UPDATE IsIssued if all serial is issued
-                foreach (var dev in deliveryOrders)
+                foreach (var deliveryOrder in deliveryOrders)
                 {
-                    dev.IsIssued = true;
-                    foreach (var boh in dev.a_delivery_order_detail.ToList())
+                    deliveryOrder.IsIssued = true;
+                    foreach (var deliveryOrderDetail in deliveryOrder.a_delivery_order_detail.ToList())
                     {
-                        dev.IsIssued &= boh.a_delivery_order_serial.All(x => (x.a_picking_serial.IsIssued && x.a_picking_serial.IsActive));
+                        deliveryOrder.IsIssued &= deliveryOrderDetail.a_delivery_order_serial.All(x => (x.a_picking_serial.IsIssued && x.a_picking_serial.IsActive));
                     }
-                    if (dev.IsIssued)
+                    if (deliveryOrder.IsIssued)
                     {
-                        dev.IssuedBy = this._userService.GetUserId();
-                        dev.IssuedDate = System.DateTime.Now;
-                        trace_msg.Add("Delivery order [" + dev.DeliveryRefNo + "] issuance completed by " + this._userService.GetUsername() + "!");
+                        deliveryOrder.IssuedBy = this._userService.GetUserId();
+                        deliveryOrder.IssuedDate = System.DateTime.Now;
+                        trace_msg.Add("Delivery order [" + deliveryOrder.DeliveryRefNo + "] issuance completed by " + this._userService.GetUsername() + "!");
                     }
                 }
 
