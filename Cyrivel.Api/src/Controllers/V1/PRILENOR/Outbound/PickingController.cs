@@ -386,10 +386,10 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                                   inner join a_entity_group f on e.entitygroupid = f.entitygroupid
                                   where itemserialid in @Serial";
                     var result = connection.Query<a_item_serial, a_bin, a_zone, a_warehouse, a_entity, a_entity_group, a_item_serial>(
-                        serialquery, map: (header, id, zone, warehouse, entity, entitygroup) =>
+                        serialquery, map: (header, bin, zone, warehouse, entity, entitygroup) =>
                         {
-                            header.a_bin = id;
-                            id.a_zone = zone;
+                            header.a_bin = bin;
+                            bin.a_zone = zone;
                             zone.a_warehouse = warehouse;
                             warehouse.a_entity = entity;
                             entity.a_entity_group = entitygroup;
@@ -934,10 +934,10 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                         a_item_master,
                         a_item_uom,
                         a_item_serial>(
-                        serialquery, map: (header, id, zone, warehouse, itemMaster, itemUom) =>
+                        serialquery, map: (header, bin, zone, warehouse, itemMaster, itemUom) =>
                         {
-                            header.a_bin = id;
-                            id.a_zone = zone;
+                            header.a_bin = bin;
+                            bin.a_zone = zone;
                             zone.a_warehouse = warehouse;
                             header.a_item_master = itemMaster;
                             header.a_item_uom = itemUom;
@@ -994,7 +994,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                             }
                         } 
                         
-                        var dbt = connection.QueryFirstOrDefault<a_item_serial>(
+                        var palletSerial = connection.QueryFirstOrDefault<a_item_serial>(
                                 "SELECT * FROM a_item_serial WHERE ItemSerialId = @ParentId",
                                 new { ParentId = parentSerialId });
                         
@@ -1002,7 +1002,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                         t.ItemSerialId, t.IsPallet == true ? (int)t.Packages! : 0, t.Qty, warehouseId,
                         userId, String.Empty, TransactionType.AdjustmentOut, t.ItemSerialId, null, t.ParentSerialId);
                         
-                        Logger.Log("De-Pallatization", "Serial De-Palletization [Pallet Serial: " + dbt!.Serial + "; Pallet Qty: " + dbt.Qty.ToString() + " Child Serial: " + t.Serial + "; Child Qty: " + t.Qty.ToString() + "; SKU: " + t.a_item_master.Code + "; UOM: " + t.a_item_uom.Code + "]");
+                        Logger.Log("De-Pallatization", "Serial De-Palletization [Pallet Serial: " + palletSerial!.Serial + "; Pallet Qty: " + palletSerial.Qty.ToString() + " Child Serial: " + t.Serial + "; Child Qty: " + t.Qty.ToString() + "; SKU: " + t.a_item_master.Code + "; UOM: " + t.a_item_uom.Code + "]");
 
                         InventoryHelper.UpdateSerialTransaction(TransactionId2, "De-Palletization",
                         t.ItemSerialId, t.IsPallet == true ? (int)t.Packages! : 0, t.Qty, warehouseId,
