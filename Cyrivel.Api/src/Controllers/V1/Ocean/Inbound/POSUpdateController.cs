@@ -208,8 +208,8 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                     new_response.Message = "Error! Qty must be larger than 0!";
                                     resp.responseDetail.Add(new_response);
                                 }
-                                int temp = 9999;
-                                bool isNumeric = int.TryParse(line.LineNo, out temp);
+                                int lineNo = 9999;
+                                bool isNumeric = int.TryParse(line.LineNo, out lineNo);
 
                                 if (!isNumeric)
                                 {
@@ -219,7 +219,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                     new_response.Message = "Error! Invalid LineNo!";
                                     resp.responseDetail.Add(new_response);
                                 }
-                                else if (temp <= 0)
+                                else if (lineNo <= 0)
                                 {
                                     new_response = new DetailedResponseFormat();
                                     new_response.Identifier = line.LineNo;
@@ -384,15 +384,15 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
 
                                         foreach (DODNDetailFormat line in record.Details)
                                         {
-                                            int temp = 9999;
-                                            int.TryParse(line.LineNo, out temp);
+                                            int lineNo = 9999;
+                                            int.TryParse(line.LineNo, out lineNo);
 
                                             var SKU = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode && s.a_item_uom.Any(u => u.CompanyId == CompanyId));
 
                                             var receiving_detail = new a_receiving_detail()
                                             {
                                                 ReceivingId = receiving.ReceivingId,
-                                                LineNo = temp,
+                                                LineNo = lineNo,
                                                 SupplierRefNo = line.SupplierRefNo,
                                                 ItemMasterId = SKU.ItemMasterId,
                                                 ItemUomId = !SKU.a_item_uom.Any(s => s.IsActive) ? null : SKU.a_item_uom.FirstOrDefault(s => s.IsActive).ItemUomId,
@@ -450,12 +450,12 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
 
                                             foreach (DODNDetailFormat line in record.Details)
                                             {
-                                                int temp = 9999;
-                                                int.TryParse(line.LineNo, out temp);
+                                                int lineNo = 9999;
+                                                int.TryParse(line.LineNo, out lineNo);
 
                                                 var SKU = await db.a_item_master.FirstOrDefaultAsync(s => s.Code == line.ItemCode && s.a_item_uom.Any(u => u.CompanyId == CompanyId));
                                                 var receiving_line = await db.a_receiving_detail
-                                                    .FirstOrDefaultAsync(s => s.ReceivingId == receiving.ReceivingId && s.LineNo == temp);
+                                                    .FirstOrDefaultAsync(s => s.ReceivingId == receiving.ReceivingId && s.LineNo == lineNo);
                                                 //If no such line, means new line to append, and no need to check duplicated CtnNumber
                                                 //As for TXR from Pelvilix, where they only have CtnNumber possibly containing empty string or '0' for every line
                                                 if (receiving_line == null)
@@ -463,7 +463,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                                                     var receiving_detail = new a_receiving_detail()
                                                     {
                                                         ReceivingId = receiving.ReceivingId,
-                                                        LineNo = temp,
+                                                        LineNo = lineNo,
                                                         SupplierRefNo = line.SupplierRefNo,
                                                         ItemMasterId = SKU.ItemMasterId,
                                                         ItemUomId = !SKU.a_item_uom.Any(s => s.IsActive) ? null : SKU.a_item_uom.FirstOrDefault(s => s.IsActive).ItemUomId,
