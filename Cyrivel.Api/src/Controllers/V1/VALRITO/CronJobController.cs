@@ -175,7 +175,7 @@ namespace Cyrivel.Api.Controllers.V1.VALRITO
                 {
                     CustomFieldId = existCustomField.CustomFieldId,
                     FieldName = "ValritoPairingData",
-                    FieldType = 1,
+                    FieldType = (int)Data.Model.CustomFieldDetailType.TextField,
                     ToDisplay = false,
                     IsActive = true,
                     CreatedDate = DateTime.Now,
