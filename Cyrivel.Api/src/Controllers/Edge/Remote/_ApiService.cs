@@ -85,8 +85,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             // read Success or Message.
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -140,8 +139,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -195,8 +193,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -249,8 +246,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -312,8 +308,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -367,8 +362,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -420,8 +414,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -473,8 +466,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -527,8 +519,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -581,8 +572,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -633,8 +623,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -686,8 +675,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
 
             if (SyncDatabase.CompressedTransmission)
             {
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
@@ -744,8 +732,7 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             {
                 // The compressed form is produced from the full response object, so Success and
                 // Message are inside the compressed bytes and are not readable beside them.
-                byte[] compressedMessage = CompressionHelper.CompressJson(resp);
-                return new JsonResult(compressedMessage);
+                return new JsonResult(CompressionHelper.CompressJson(resp));
             }
 
             return new JsonResult(resp);
