@@ -136,8 +136,7 @@ namespace Cyrivel.Api
             {
                 var mongoClient = sp.GetRequiredService<IMongoClient>();
                 var mongoDatabaseName = _configuration["MongoDb:DB"];
-                var mongoDatabase = mongoClient.GetDatabase(mongoDatabaseName);
-                return mongoDatabase;
+                return mongoClient.GetDatabase(mongoDatabaseName);
             });
             #endregion --Mongo--
 
@@ -256,8 +255,7 @@ namespace Cyrivel.Api
 
             services.AddHttpClient("MonitorErpApi").ConfigurePrimaryHttpMessageHandler(() =>
             {
-                var handler = new HttpClientHandler();
-                return handler;
+                return new HttpClientHandler();
             }).ConfigureHttpClient(client =>
             {
                 client.DefaultRequestHeaders.Host = _configuration["Valrito:URISettings:Host"] + ":" + _configuration["Valrito:URISettings:Port"];
@@ -398,8 +396,7 @@ namespace Cyrivel.Api
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             }).ConfigurePrimaryHttpMessageHandler(() =>
             {
-                var handler = new HttpClientHandler();
-                return handler;
+                return new HttpClientHandler();
             });
             LannedorMonitorErpApi.Username = _configuration["Lannedor:AuthSettings:Username"];
             LannedorMonitorErpApi.Password = _configuration["Lannedor:AuthSettings:Password"];

@@ -255,8 +255,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                         var grp = v.First();
                         grp.a_picking_detail = v.Select(d => d.a_picking_detail.Single()).ToList().GroupBy(c => c.PickingDetailId).Select(m =>
                         {
-                            var msg = m.First();
-                            return msg;
+                            return m.First();
                         }).ToList();
                         return grp;
                     }).ToList();
@@ -489,8 +488,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                         var grp = v.First();
                         grp.a_picking_detail = v.Select(d => d.a_picking_detail.Single()).ToList().GroupBy(c => c.PickingDetailId).Select(m =>
                         {
-                            var msg = m.First();
-                            return msg;
+                            return m.First();
                         }).ToList();
                         return grp;
                     }).ToList();

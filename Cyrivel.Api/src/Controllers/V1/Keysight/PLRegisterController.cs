@@ -439,8 +439,7 @@ namespace Cyrivel.Api.Controllers.V1.Keysight
                                                 {
                                                     lh.Log(_userService.GetUserCompanyId(), "Pairing Receiving", $"Error: [{response.Message}]", null);
                                                 }
-                                                var res = new JsonResult(response);
-                                                return res;
+                                                return new JsonResult(response);
                                             }
                                             itemMaster = null;
                                             itemBrand = null;

@@ -616,8 +616,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                                     orderRef.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single())
                                                 .GroupBy(a => a.ReceivingDetailId)
                                                 .Select(v => {
-                                                    var a = v.First();
-                                                    return a;
+                                                    return v.First();
                                                 })
                                                 .ToList();
                                     return orderRef;
@@ -741,8 +740,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR
                                         orderRef.a_receiving_detail = g.Select(p => p.a_receiving_detail.Single())
                                                     .GroupBy(a => a.ReceivingDetailId)
                                                     .Select(v => {
-                                                        var a = v.First();
-                                                        return a;
+                                                        return v.First();
                                                     })
                                                     .ToList();
                                         return orderRef;

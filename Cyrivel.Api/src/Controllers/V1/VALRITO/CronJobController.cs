@@ -34,8 +34,7 @@ namespace Cyrivel.Api.Controllers.V1.VALRITO
             var compId = _userService.GetUserCompanyId();
             var userId = _userService.GetUserId();
             var me = new MonitorErpApi();
-            JsonDefaultResponse resp = await me.GetValritoSku(compId, userId);
-            return new JsonResult(resp);
+            return new JsonResult(await me.GetValritoSku(compId, userId));
         }
 
         [Authorize]
@@ -47,8 +46,7 @@ namespace Cyrivel.Api.Controllers.V1.VALRITO
             var compId = _userService.GetUserCompanyId();
             var userId = _userService.GetUserId();
             var me = new MonitorErpApi();
-            JsonDefaultResponse resp = await me.PostIssuance(compId, userId);
-            return new JsonResult(resp);
+            return new JsonResult(await me.PostIssuance(compId, userId));
         }
 
         [Authorize]

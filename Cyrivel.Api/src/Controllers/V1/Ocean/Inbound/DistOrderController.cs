@@ -46,8 +46,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
             };
             // The "DistOrder" tag is how the shared OrderService tells distribution orders apart
             // from online-shop orders.
-            var result = await _orderService.Create(Order, Logger, "DistOrder", compId, userId);
-            return result;
+            return await _orderService.Create(Order, Logger, "DistOrder", compId, userId);
         }
 
         /// <summary>
@@ -68,8 +67,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                 Username = _userService.GetUsername(),
                 Action = "Put"
             };
-            var result = await _orderService.Edit(refno, Order, Logger, "DistOrder", compId, userId);
-            return result;
+            return await _orderService.Edit(refno, Order, Logger, "DistOrder", compId, userId);
         }
 
         /// <summary>
@@ -92,8 +90,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                 Action = "Delete"
             };
 
-            var result = await _orderService.Cancel(refno, IsCredit, Logger, "DistOrder", compId, userId);
-            return result;
+            return await _orderService.Cancel(refno, IsCredit, Logger, "DistOrder", compId, userId);
         }
     }
 }

@@ -46,8 +46,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
             };
             // The order type string picks the online-shop branch in the shared service, so it must
             // match what OrderService expects.
-            var result = await _orderService.Create(Order, Logger, "ECommOrder", compId, userId);
-            return result;
+            return await _orderService.Create(Order, Logger, "ECommOrder", compId, userId);
         }
 
         /// <summary>
@@ -67,8 +66,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                 Username = _userService.GetUsername(),
                 Action = "Put"
             };
-            var result = await _orderService.Edit(refno, Order, Logger, "ECommOrder", compId, userId);
-            return result;
+            return await _orderService.Edit(refno, Order, Logger, "ECommOrder", compId, userId);
         }
 
         /// <summary>
@@ -90,8 +88,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                 Action = "Delete"
             };
 
-            var result = await _orderService.Cancel(refno, IsCredit, Logger, "ECommOrder", compId, userId);
-            return result;
+            return await _orderService.Cancel(refno, IsCredit, Logger, "ECommOrder", compId, userId);
         }
     }
 }

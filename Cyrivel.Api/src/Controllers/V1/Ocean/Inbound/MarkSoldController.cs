@@ -41,8 +41,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Inbound
                 Username = _userService.GetUsername(),
                 Action = "Post"
             };
-            var result = await StockService.UpdateTransactionAndSummary(Logger, requestBody, userId, userCompanyId, Controller);
-            return result;
+            return await StockService.UpdateTransactionAndSummary(Logger, requestBody, userId, userCompanyId, Controller);
         }
     }
 }

@@ -83,8 +83,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Outbound
             };
 
             // The raw response object from the accounting call is returned as the body unchanged.
-            JsonDataClass.Ocean.JsonOceanPostCreateSupplierGoodsReceiveNoteSimpleResponse response = await SmartApi.CreateSupplierGoodsReceiveNoteSimple(userId, username, userCompanyId, IsDebugMode, ReceivingId, Logger);
-            return response;
+            return await SmartApi.CreateSupplierGoodsReceiveNoteSimple(userId, username, userCompanyId, IsDebugMode, ReceivingId, Logger);
         }
 
         /// <summary>
@@ -109,8 +108,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Outbound
                 Action = "GetWarehouse"
             };
 
-            JsonDataClass.Ocean.JsonOceanPostCreateCustomerDeliveryOrderSimpleResponse response = await SmartApi.CreateCustomerDeliveryOrders(userId, username, userCompanyId, IsDebugMode, deliveryOrderId, Logger);
-            return response;
+            return await SmartApi.CreateCustomerDeliveryOrders(userId, username, userCompanyId, IsDebugMode, deliveryOrderId, Logger);
         }
 
         /// <summary>
@@ -136,8 +134,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Outbound
                 Action = "GetWarehouse"
             };
 
-            JsonDataClass.Ocean.JsonOceanPostCreateCustomerInvoiceResponse response = await SmartApi.CreateCustomerInvoiceSimple(userId, username, userCompanyId, IsDebugMode, deliveryOrderId, Logger);
-            return response;
+            return await SmartApi.CreateCustomerInvoiceSimple(userId, username, userCompanyId, IsDebugMode, deliveryOrderId, Logger);
         }
 
         /// <summary>
@@ -163,8 +160,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Outbound
             };
             // The row id is fixed, so every call pushes the same adjustment row.
             int RowId = 1;
-            JsonDataClass.Ocean.JsonOceanPostCreateStockAdjustmentSimpleResponse response = await SmartApi.CreateStockAdjustmentSimple(userId, username, userCompanyId, IsDebugMode, RowId, Logger);
-            return response;
+            return await SmartApi.CreateStockAdjustmentSimple(userId, username, userCompanyId, IsDebugMode, RowId, Logger);
         }
 
         /// <summary>
@@ -190,8 +186,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Outbound
                 Action = "GetWarehouse"
             };
 
-            JsonDataClass.Ocean.JsonOceanPostCreateSupplierGoodsReturnNoteSimpleResponse response = await SmartApi.CreateSupplierGoodsReturnNoteSimple(userId, username, userCompanyId, IsDebugMode, AdjustmentId, Logger);
-            return response;
+            return await SmartApi.CreateSupplierGoodsReturnNoteSimple(userId, username, userCompanyId, IsDebugMode, AdjustmentId, Logger);
         }
         /// <summary>
         /// Test call: pushes a stock transit document for the given delivery order id.
@@ -215,8 +210,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Outbound
                 Action = "GetWarehouse"
             };
 
-            JsonDataClass.Ocean.JsonOceanPostCreateStockTransitSimpleResponse response = await SmartApi.CreateStockTransitSimple(userId, username, userCompanyId, IsDebugMode, deliveryOrderId, Logger);
-            return response;
+            return await SmartApi.CreateStockTransitSimple(userId, username, userCompanyId, IsDebugMode, deliveryOrderId, Logger);
         }
 
         /// <summary>
@@ -241,8 +235,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Outbound
                 Action = "GetWarehouse"
             };
 
-            JsonDataClass.Ocean.JsonOceanPostCreateStockTransferSimpleResponse response = await SmartApi.CreateStockTransferSimple(userId, username, userCompanyId, IsDebugMode, deliveryOrderId, Logger);
-            return response;
+            return await SmartApi.CreateStockTransferSimple(userId, username, userCompanyId, IsDebugMode, deliveryOrderId, Logger);
         }
 
         /// <summary>
@@ -267,8 +260,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Outbound
                 Action = "GetWarehouse"
             };
 
-            JsonDataClass.Ocean.JsonOceanPostCreateStockReceiveSimpleResponse response = await SmartApi.CreateStockReceiveSimple(userId, username, userCompanyId, IsDebugMode, deliveryOrderId, Logger);
-            return response;
+            return await SmartApi.CreateStockReceiveSimple(userId, username, userCompanyId, IsDebugMode, deliveryOrderId, Logger);
         }
 
         /// <summary>
@@ -293,8 +285,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Outbound
                 Action = "GetWarehouse"
             };
 
-            JsonDataClass.Ocean.JsonOceanPostCreateStockTakeSimpleResponse response = await SmartApi.CreateStockTakeSimple(userId, username, userCompanyId, IsDebugMode, StockCountId, Logger);
-            return response;
+            return await SmartApi.CreateStockTakeSimple(userId, username, userCompanyId, IsDebugMode, StockCountId, Logger);
         }
 
         /// <summary>
@@ -332,8 +323,7 @@ namespace Cyrivel.Api.Controllers.V1.Ocean.Outbound
 
             // The flags are passed in a different order from the action's parameters, Disposal
             // first and Receiving fourth, so match them by name when editing.
-            JsonDataClass.Ocean.JsonOceanPostCreateStockAdjustmentRFIDSimpleResponse response = await SmartApi.CreateStockAdjustmentRFIDSimple(userId, username, userCompanyId, IsDebugMode, Id, Logger, Disposal, WriteOff, Adjustment, Receiving, delivery, TransferReceiving, TransferIssuance, StockCount);
-            return response;
+            return await SmartApi.CreateStockAdjustmentRFIDSimple(userId, username, userCompanyId, IsDebugMode, Id, Logger, Disposal, WriteOff, Adjustment, Receiving, delivery, TransferReceiving, TransferIssuance, StockCount);
         }
     }
 }

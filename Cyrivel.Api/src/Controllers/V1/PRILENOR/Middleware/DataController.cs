@@ -841,8 +841,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                     var header = g.First();
                     header.a_order_detail = g.Select(l => l.a_order_detail.Single()).GroupBy(k => k.OrderDetailId).Select(c =>
                     {
-                        var dtl = c.First();
-                        return dtl;
+                        return c.First();
                     }).ToList();
 
                     header.a_picking = g.Select(f => f.a_picking.Single()).GroupBy(a => a.PickingId).Select(v =>

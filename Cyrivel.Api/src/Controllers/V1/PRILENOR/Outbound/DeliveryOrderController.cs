@@ -412,8 +412,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                                           header.a_order.a_order_detail = g.SelectMany(p => p.a_order.a_order_detail).GroupBy(d => d.ItemMasterId)
                                                                                           .Select(v =>
                                                                                           {
-                                                                                              var orddtl = v.First();
-                                                                                              return orddtl;
+                                                                                              return v.First();
                                                                                           }).ToList();
                                           return header;
                                       }).ToList();
@@ -451,8 +450,7 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                                                                    .GroupBy(l => l.OrderDetailId)
                                                                    .Select(c =>
                                                                    {
-                                                                       var dtl = c.First();
-                                                                       return dtl;
+                                                                       return c.First();
                                                                    }).ToList();
                                           header.a_picking = g.Select(p => p.a_picking.Single())
                                                       .GroupBy(a => a.PickingId)
