@@ -351,39 +351,39 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
 
                                 foreach (var detail in order.a_delivery_order_detail.ToList())
                                 {
-                                    List<a_delivery_order_serial> ids = null;
+                                    List<a_delivery_order_serial> deliverySerials = null;
 
                                     if (orderQuery.IsPutaway)
                                     {
-                                        ids = detail.a_delivery_order_serial.Where(x => x.IsReceived && !x.IsPutaway).ToList();
+                                        deliverySerials = detail.a_delivery_order_serial.Where(x => x.IsReceived && !x.IsPutaway).ToList();
                                     }
                                     else if (orderQuery.IsReceiving)
                                     {
-                                        ids = detail.a_delivery_order_serial.Where(x => !x.IsReceived && (x.PickingSerialId != null ? x.a_picking_serial.IsIssued : x.a_packing_serial.a_picking_serial.IsIssued)).ToList();
+                                        deliverySerials = detail.a_delivery_order_serial.Where(x => !x.IsReceived && (x.PickingSerialId != null ? x.a_picking_serial.IsIssued : x.a_packing_serial.a_picking_serial.IsIssued)).ToList();
                                     }
                                     else
                                     {
-                                        ids = detail.a_delivery_order_serial.Where(x => !x.IsReceived && !(x.PickingSerialId != null ? x.a_picking_serial.IsIssued : x.a_packing_serial.a_picking_serial.IsIssued)).ToList();
+                                        deliverySerials = detail.a_delivery_order_serial.Where(x => !x.IsReceived && !(x.PickingSerialId != null ? x.a_picking_serial.IsIssued : x.a_packing_serial.a_picking_serial.IsIssued)).ToList();
                                     }
 
-                                    if (ids != null)
+                                    if (deliverySerials != null)
                                     {
                                         
-                                        foreach (var id in ids)
+                                        foreach (var deliverySerial in deliverySerials)
                                         {
                                             var itemResult = new JsonItemSerial()
                                             {
                                                 OrderNo = order.DeliveryRefNo,
-                                                SerialNo = id.PickingSerialId != null ? id.a_picking_serial.a_item_serial.Serial : id.a_packing_serial.a_picking_serial.a_item_serial.Serial,
-                                                RegradedSerialNo = id.PickingSerialId != null ? (id.a_picking_serial.a_item_serial.RegradedSerialNo != null ? id.a_picking_serial.a_item_serial.RegradedSerialNo : id.a_picking_serial.a_item_serial.Serial) : (id.a_packing_serial.a_picking_serial.a_item_serial.RegradedSerialNo != null ? id.a_packing_serial.a_picking_serial.a_item_serial.RegradedSerialNo : id.a_packing_serial.a_picking_serial.a_item_serial.Serial),
-                                                EpcNo = id.PickingSerialId != null ? id.a_picking_serial.a_item_serial.EncodedEPC : id.a_packing_serial.a_picking_serial.a_item_serial.EncodedEPC,
-                                                Qty = id.PickingSerialId != null ? id.a_picking_serial.a_item_serial.Qty : id.a_packing_serial.a_picking_serial.a_item_serial.Qty,
-                                                ItemMasterCode = id.PickingSerialId != null ? id.a_picking_serial.a_item_serial.a_item_master.Code : id.a_packing_serial.a_picking_serial.a_item_serial.a_item_master.Code,
-                                                RegradedItemMasterCode = id.PickingSerialId != null ? (id.a_picking_serial.a_item_serial.RegradedItemMasterId != null ? id.a_picking_serial.a_item_serial.a_item_master1.Code : id.a_picking_serial.a_item_serial.a_item_master.Code) : (id.a_packing_serial.a_picking_serial.a_item_serial.RegradedItemMasterId != null ? id.a_packing_serial.a_picking_serial.a_item_serial.a_item_master1.Code : id.a_packing_serial.a_picking_serial.a_item_serial.a_item_master.Code),
-                                                Description = id.PickingSerialId != null ? id.a_picking_serial.a_item_serial.a_item_master.Description : id.a_packing_serial.a_picking_serial.a_item_serial.a_item_master.Description,
-                                                ItemUomCode = id.PickingSerialId != null ? id.a_picking_serial.a_item_serial.a_item_uom.Code : id.a_packing_serial.a_picking_serial.a_item_serial.a_item_uom.Code,
-                                                IsPackage = id.PackingSerialId != null ? true : false,
-                                                PackageSerial = id.PackingSerialId != null ? id.a_packing_serial.a_packing.PackingSerial : null
+                                                SerialNo = deliverySerial.PickingSerialId != null ? deliverySerial.a_picking_serial.a_item_serial.Serial : deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.Serial,
+                                                RegradedSerialNo = deliverySerial.PickingSerialId != null ? (deliverySerial.a_picking_serial.a_item_serial.RegradedSerialNo != null ? deliverySerial.a_picking_serial.a_item_serial.RegradedSerialNo : deliverySerial.a_picking_serial.a_item_serial.Serial) : (deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.RegradedSerialNo != null ? deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.RegradedSerialNo : deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.Serial),
+                                                EpcNo = deliverySerial.PickingSerialId != null ? deliverySerial.a_picking_serial.a_item_serial.EncodedEPC : deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.EncodedEPC,
+                                                Qty = deliverySerial.PickingSerialId != null ? deliverySerial.a_picking_serial.a_item_serial.Qty : deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.Qty,
+                                                ItemMasterCode = deliverySerial.PickingSerialId != null ? deliverySerial.a_picking_serial.a_item_serial.a_item_master.Code : deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.a_item_master.Code,
+                                                RegradedItemMasterCode = deliverySerial.PickingSerialId != null ? (deliverySerial.a_picking_serial.a_item_serial.RegradedItemMasterId != null ? deliverySerial.a_picking_serial.a_item_serial.a_item_master1.Code : deliverySerial.a_picking_serial.a_item_serial.a_item_master.Code) : (deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.RegradedItemMasterId != null ? deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.a_item_master1.Code : deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.a_item_master.Code),
+                                                Description = deliverySerial.PickingSerialId != null ? deliverySerial.a_picking_serial.a_item_serial.a_item_master.Description : deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.a_item_master.Description,
+                                                ItemUomCode = deliverySerial.PickingSerialId != null ? deliverySerial.a_picking_serial.a_item_serial.a_item_uom.Code : deliverySerial.a_packing_serial.a_picking_serial.a_item_serial.a_item_uom.Code,
+                                                IsPackage = deliverySerial.PackingSerialId != null ? true : false,
+                                                PackageSerial = deliverySerial.PackingSerialId != null ? deliverySerial.a_packing_serial.a_packing.PackingSerial : null
                                             };
 
                                             itemSerials.Add(itemResult);
