@@ -270,7 +270,8 @@ namespace Cyrivel.Core.V2.Logics
 
                     // Reads current quantity and item master from a_item_serial for the serials
                     // found above, tagging every row with the request warehouse and transaction
-                    // type 10; TransactionId is a placeholder that the loop below does not read.
+                    // type Writeoff (10); TransactionId is a placeholder that the loop below does
+                    // not read.
                     string sqlTran = @"
                                                         SELECT
                                                             ItemSerialId,
@@ -283,7 +284,7 @@ namespace Cyrivel.Core.V2.Logics
                                                         WHERE ItemSerialId IN @Serial AND IsActive
                         ";
                     IEnumerable<TransactionModel>  tranDetailList =
-                        await connection.QueryAsync<TransactionModel>(sqlTran, new { Warehouse = requestBody.WarehouseId, Type = 10, Serial = itemSerialList }).ConfigureAwait(false);
+                        await connection.QueryAsync<TransactionModel>(sqlTran, new { Warehouse = requestBody.WarehouseId, Type = (int)TransactionType.Writeoff, Serial = itemSerialList }).ConfigureAwait(false);
 
                     // One transaction id is shared by every a_item_tran row of this call,
                     // formatted to the millisecond, e.g. 20240131142507123. Two calls in the same
