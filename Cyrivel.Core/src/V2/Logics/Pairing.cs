@@ -22,7 +22,7 @@ namespace Cyrivel.Core.V2.Logics
         {
             var pairingDetails = new List<JsonItemDetail>();
 
-            using (var cmd = new CyrivelDataEntities().Database.Connection)
+            using (var connection = new CyrivelDataEntities().Database.Connection)
             {
                 // Build your query string
                 var sb = new StringBuilder();
@@ -45,7 +45,7 @@ namespace Cyrivel.Core.V2.Logics
                 sb.Append("AND b.Qty > 0 AND (b.Qty > b.ReceivedQty)");
 
                 // Execute query
-                var result = await cmd.QueryAsync<JsonItemDetail>(sb.ToString(), new { OrderId = orderId }).ConfigureAwait(false);
+                var result = await connection.QueryAsync<JsonItemDetail>(sb.ToString(), new { OrderId = orderId }).ConfigureAwait(false);
 
                 // Convert to List
                 pairingDetails = result.AsList();
