@@ -41,7 +41,7 @@ namespace Cyrivel.Core.V2.Logics
                     sql += "and isclosed = @isclosed and isprinted = @isprinted";
 
                     // Dapper binds each SQL parameter by name from this anonymous object.
-                    var result = conn.Query<a_receiving>(sql,
+                    return conn.Query<a_receiving>(sql,
                         new
                         {
                             warehouseid,
@@ -54,8 +54,6 @@ namespace Cyrivel.Core.V2.Logics
                             isprinted,
                         })
                         .ToList();
-
-                    return result;
                 }
             }
             /// <summary>
@@ -165,7 +163,7 @@ namespace Cyrivel.Core.V2.Logics
 
                     // The type order must match the column order of a, c, d, e in the select.
                     // splitOn names the first column of each following table.
-                    var result = conn.Query<a_receiving_detail, a_item_master, a_item_uom, a_sku_barcode_map, a_receiving_detail>(sql,
+                    return conn.Query<a_receiving_detail, a_item_master, a_item_uom, a_sku_barcode_map, a_receiving_detail>(sql,
                                 (header, itemmaster, itemuom, skumap) =>
                                 {
                                     // Because of the left join, skumap is null when the item has
@@ -191,8 +189,6 @@ namespace Cyrivel.Core.V2.Logics
                                 .GroupBy(x => x.ReceivingDetailId)
                                 .Select(g => MergeBarcodeMaps(g))
                                 .ToList();
-
-                    return result;
                 }
             }
 
@@ -215,7 +211,7 @@ namespace Cyrivel.Core.V2.Logics
                     sql += "where b.receivingid in @orderid and b.isactive = @isactiveOrder and b.iscancelled = @iscancelled ";
                     sql += "and a.isactive = @isactiveDetail";
 
-                    var result = conn.Query<a_receiving_detail, a_item_master, a_item_uom, a_sku_barcode_map, a_receiving_detail>(sql,
+                    return conn.Query<a_receiving_detail, a_item_master, a_item_uom, a_sku_barcode_map, a_receiving_detail>(sql,
                                 (header, itemmaster, itemuom, skumap) =>
                                 {
                                     if (skumap != null)
@@ -239,8 +235,6 @@ namespace Cyrivel.Core.V2.Logics
                                 .GroupBy(x => x.ReceivingDetailId)
                                 .Select(g => MergeBarcodeMaps(g))
                                 .ToList();
-
-                    return result;
                 }
             }
 
@@ -268,7 +262,7 @@ namespace Cyrivel.Core.V2.Logics
 
                     // The select returns a.* followed by b.* through e.*. splitOn must list each
                     // table's first column in that same order.
-                    var result = conn.Query<a_receiving_serial, a_receiving_detail, a_item_serial, a_item_master, a_item_uom, a_receiving_serial>(sql,
+                    return conn.Query<a_receiving_serial, a_receiving_detail, a_item_serial, a_item_master, a_item_uom, a_receiving_serial>(sql,
                         (header, detail, itemserial, itemmaster, itemuom) =>
                         {
                             header.a_item_serial = itemserial;
@@ -286,8 +280,6 @@ namespace Cyrivel.Core.V2.Logics
                             isreceived = query.IsReceived,
                             isputaway = query.IsPutaway
                         }).ToList();
-
-                    return result;
                 }
             }
 
@@ -315,7 +307,7 @@ namespace Cyrivel.Core.V2.Logics
                     sql += "where f.receivingid in @orderid ";
                     sql += "and a.isactive = @isactive and a.isreceived = @isreceived and a.isputaway = @isputaway";
 
-                    var result = conn.Query<a_receiving_serial, a_item_serial, a_item_master, a_item_brand, a_item_uom, a_receiving_detail, a_receiving_serial>(sql,
+                    return conn.Query<a_receiving_serial, a_item_serial, a_item_master, a_item_brand, a_item_uom, a_receiving_detail, a_receiving_serial>(sql,
                         (header, itemserial, itemmaster, itembrand, itemuom, rcvdetail) =>
                         {
                             header.a_item_serial = itemserial;
@@ -334,8 +326,6 @@ namespace Cyrivel.Core.V2.Logics
                             isreceived = query.IsReceived,
                             isputaway = query.IsPutaway
                         }).ToList();
-
-                    return result;
                 }
             }
 
@@ -352,7 +342,7 @@ namespace Cyrivel.Core.V2.Logics
                     // depends on it not appearing in the joined item, unit or barcode tables.
                     var sql = @"select * from a_receiving_detail a inner join a_item_master b on b.ItemMasterId = a.ItemMasterId inner join a_item_uom c on c.ItemUomId = a.ItemUomId left join a_sku_barcode_map d on d.ItemMasterId = b.ItemMasterId where receivingdetailid in @DetailId  and (a.qty - a.receivedqty) > 0";
 
-                    var detail = conn.Query<a_receiving_detail, a_item_master, a_item_uom, a_sku_barcode_map, a_receiving_detail>(sql,
+                    return conn.Query<a_receiving_detail, a_item_master, a_item_uom, a_sku_barcode_map, a_receiving_detail>(sql,
                                 (header, itemmaster, itemuom, skumap) =>
                                 {
                                     if (skumap != null)
@@ -373,8 +363,6 @@ namespace Cyrivel.Core.V2.Logics
                                 .GroupBy(x => x.ReceivingDetailId)
                                 .Select(g => MergeBarcodeMaps(g))
                                 .ToList();
-
-                    return detail;
                 }
             }
 
