@@ -910,11 +910,9 @@ namespace Cyrivel.Core.V2.Logics
                 using (IDbConnection connection = GetConnection())
                 {
                     // Dapper expands "IN @code" into one parameter per list element.
-                    var item_master = await connection.QueryAsync<a_item_master>("SELECT * FROM a_item_master WHERE Code IN @code AND IsActive = 1", new { code = codeList });
-                    var item_masterList = item_master.ToList();
+                    var item_masterList = (await connection.QueryAsync<a_item_master>("SELECT * FROM a_item_master WHERE Code IN @code AND IsActive = 1", new { code = codeList })).ToList();
                     var itemMasterIdList = item_masterList.Select(i => i.ItemMasterId).ToList();
-                    var item_uom = await connection.QueryAsync<a_item_uom>("SELECT * FROM a_item_uom WHERE ItemMasterId IN @id", new { id = itemMasterIdList });
-                    var item_uomList = item_uom.ToList();
+                    var item_uomList = (await connection.QueryAsync<a_item_uom>("SELECT * FROM a_item_uom WHERE ItemMasterId IN @id", new { id = itemMasterIdList })).ToList();
 
                     // When no listed code matches an active item, including when the list is
                     // empty, only a single "N/A" error is returned.
