@@ -237,20 +237,20 @@ namespace Cyrivel.Core.V2.Logics
         }
         public static List<j_bin_summary_log> GetBinSummaryLogs(DateTime LastSyncDate, bool FullSync = false)
         {
-            var _bin_summaries = new List<Cyrivel.Sync.Model.j_bin_summary_log>();
+            var _bin_summary_logs = new List<Cyrivel.Sync.Model.j_bin_summary_log>();
             using (DbConnection connection = new CyrivelDataEntities().Database.Connection)
             {
                 if (FullSync)
                 {
-                    _bin_summaries = connection.Query<Cyrivel.Sync.Model.j_bin_summary_log>("select * from a_bin_summary_log where 1").ToList();
+                    _bin_summary_logs = connection.Query<Cyrivel.Sync.Model.j_bin_summary_log>("select * from a_bin_summary_log where 1").ToList();
                 }
                 else
                 {
-                    _bin_summaries = connection.Query<Cyrivel.Sync.Model.j_bin_summary_log>("select * from a_bin_summary_log where 1 and UpdatedDate > @LastSyncDate", new { LastSyncDate }).ToList();
+                    _bin_summary_logs = connection.Query<Cyrivel.Sync.Model.j_bin_summary_log>("select * from a_bin_summary_log where 1 and UpdatedDate > @LastSyncDate", new { LastSyncDate }).ToList();
                 }
             }
 
-            return _bin_summaries;
+            return _bin_summary_logs;
         }
         public static List<j_bin_type> GetBinTypes(DateTime LastSyncDate, bool FullSync = false)
         {
