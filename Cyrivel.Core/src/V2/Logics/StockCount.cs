@@ -148,11 +148,11 @@ namespace Cyrivel.Core.V2.Logics
                 .GroupBy(detail => new { Sku = detail.ItemMasterId, Uom = detail.ItemUomId })
                 .Select(detailGroup =>
                 {
-                    var group = detailGroup.First();
-                    group.OrderSerialList = detailGroup
+                    var orderDetail = detailGroup.First();
+                    orderDetail.OrderSerialList = detailGroup
                         .Select(itemDetail => itemDetail.OrderSerialList.Single())
                         .ToList();
-                    return group;
+                    return orderDetail;
                 })
                 .ToList();
             }
@@ -443,11 +443,11 @@ namespace Cyrivel.Core.V2.Logics
                 .GroupBy(detail => new { Sku = detail.ItemMasterId, Uom = detail.ItemUomId })
                 .Select(detailGroup =>
                 {
-                    var group = detailGroup.First();
-                    group.OrderSerialList = detailGroup
+                    var orderDetail = detailGroup.First();
+                    orderDetail.OrderSerialList = detailGroup
                         .Select(itemDetail => itemDetail.OrderSerialList.Single())
                         .ToList();
-                    return group;
+                    return orderDetail;
                 })
                 .ToList();
             }
@@ -510,11 +510,11 @@ namespace Cyrivel.Core.V2.Logics
                 .GroupBy(detail => new { Sku = detail.ItemMasterId, Uom = detail.ItemUomId })
                 .Select(detailGroup =>
                 {
-                    var group = detailGroup.First();
-                    group.OrderSerialList = detailGroup
+                    var orderDetail = detailGroup.First();
+                    orderDetail.OrderSerialList = detailGroup
                         .Select(itemDetail => itemDetail.OrderSerialList.Single())
                         .ToList();
-                    return group;
+                    return orderDetail;
                 })
                 .ToList();
             }
