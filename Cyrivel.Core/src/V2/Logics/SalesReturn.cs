@@ -1486,8 +1486,7 @@ namespace Cyrivel.Core.V2.Logics
                                                                 WHERE misc.MiscId = @OrderId AND mdtl.IsActive AND mserial.IsActive AND mreason.Type = 'SALES_RETURN'
                                                                 GROUP BY iserial.ItemMasterId, iserial.ItemUomId, iserial.UnitCost, mreason.Code
                             ";
-                            IEnumerable<JsonDataClass.APS.APSSalesReturnDetailJson> result = await connection.QueryAsync<JsonDataClass.APS.APSSalesReturnDetailJson>(sqlGetSalesReturnDetail, new { OrderId = requestBody.OrderId }).ConfigureAwait(false);
-                            List<JsonDataClass.APS.APSSalesReturnDetailJson> integrationDetails = result.ToList();
+                            List<JsonDataClass.APS.APSSalesReturnDetailJson> integrationDetails = (await connection.QueryAsync<JsonDataClass.APS.APSSalesReturnDetailJson>(sqlGetSalesReturnDetail, new { OrderId = requestBody.OrderId }).ConfigureAwait(false)).ToList();
 
                             // The integration switch is checked per company and endpoint key. When
                             // it is off, a system log row is written instead.
@@ -1802,8 +1801,7 @@ namespace Cyrivel.Core.V2.Logics
                                                                 WHERE misc.MiscId = @OrderId AND mdtl.IsActive AND mserial.IsActive AND mreason.Type = 'SALES_RETURN'
                                                                 GROUP BY iserial.ItemMasterId, iserial.ItemUomId, iserial.UnitCost, mreason.Code
                             ";
-                            IEnumerable<JsonDataClass.APS.APSSalesReturnDetailJson> result = await connection.QueryAsync<JsonDataClass.APS.APSSalesReturnDetailJson>(sqlGetSalesReturnDetail, new { OrderId = requestBody.OrderId }).ConfigureAwait(false);
-                            List<JsonDataClass.APS.APSSalesReturnDetailJson> integrationDetails = result.ToList();
+                            List<JsonDataClass.APS.APSSalesReturnDetailJson> integrationDetails = (await connection.QueryAsync<JsonDataClass.APS.APSSalesReturnDetailJson>(sqlGetSalesReturnDetail, new { OrderId = requestBody.OrderId }).ConfigureAwait(false)).ToList();
 
                             if (await IntegrationHelper.EnableIntegrationAps(compId, "ErpSalesReturnEndpoint").ConfigureAwait(false))
                             {
