@@ -251,8 +251,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                     foreach (a_picking picking in pickings)
                     {
                         a_picking _p = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
-                        var found = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, _p);
-                        pickingTranList.Add(found);
+                        pickingTranList.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, _p));
                     }
 
                     a_delivery_order _d = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == delivery.DeliveryOrderId);
@@ -522,15 +521,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                             foreach (long orderId in dapperOrder.Select(s => s.OrderId))
                             {
                                 a_order _o = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == orderId);
-                                var found = await InventoryHelper.UpdateOrderTransactionStep1Async(null, _o);
-                                orderTranListForUnpick.Add(found);
+                                orderTranListForUnpick.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, _o));
                             }
 
                             foreach (long pickingId in dapperPicking.Select(s => s.PickingId))
                             {
                                 a_picking _p = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == pickingId);
-                                var found = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, _p);
-                                pickingTranListUnpick.Add(found);
+                                pickingTranListUnpick.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, _p));
                             }
 
                             // This scope uses the default options and no async-flow setting,
@@ -950,8 +947,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                     foreach (long deliveryOrderId in existDOList.Select(s => s.DeliveryOrderId))
                     {
                         a_delivery_order _d = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == deliveryOrderId);
-                        var found = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, null, _d);
-                        deliveryTranList.Add(found);
+                        deliveryTranList.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, null, _d));
                     }
 
                     var scopeOptions = new TransactionOptions() { Timeout = TimeSpan.FromMinutes(5) };
