@@ -250,12 +250,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                     foreach (a_picking picking in pickings)
                     {
-                        a_picking _p = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
-                        pickingTranList.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, _p));
+                        a_picking pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
+                        pickingTranList.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingFromDb));
                     }
 
-                    a_delivery_order _d = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == delivery.DeliveryOrderId);
-                    var deliveryTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, null, _d);
+                    a_delivery_order deliveryFromDb = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == delivery.DeliveryOrderId);
+                    var deliveryTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, null, deliveryFromDb);
 
                     // The scope lasts up to five minutes and flows across awaits. Each bulk write
                     // goes through the deadlock-retry pipeline, so the whole set commits or rolls
@@ -319,19 +319,19 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                     foreach (a_picking picking in pickings)
                     {
-                        a_picking _p = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
+                        a_picking pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
                         // Matched by TransactionId. A picking whose step 1 snapshot does not match
                         // is left out of the history.
                         OrderTransactionModel foundTran = pickingTranList.Find(s => s.TransactionId == picking.PickingId);
                         if (foundTran != null)
                         {
-                            foundTran = await InventoryHelper.UpdateOrderTransactionStep2Async(foundTran, null, null, _p);
+                            foundTran = await InventoryHelper.UpdateOrderTransactionStep2Async(foundTran, null, null, pickingFromDb);
                             dapperOrderTran.Add(foundTran);
                         }
                     }
 
-                    _d = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == delivery.DeliveryOrderId);
-                    deliveryTran = await InventoryHelper.UpdateOrderTransactionStep2Async(deliveryTran, null, null, null, _d);
+                    deliveryFromDb = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == delivery.DeliveryOrderId);
+                    deliveryTran = await InventoryHelper.UpdateOrderTransactionStep2Async(deliveryTran, null, null, null, deliveryFromDb);
                     dapperOrderTran.Add(deliveryTran);
 
                     await InventoryHelper.UpdateOrderTransactionWithConnAsync(dapperOrderTran, userId, logger.Username, logger.ClientIP, compId, OperationType.Unclosed);
@@ -374,14 +374,14 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                         List<long> pickingSerialIds = new List<long>();
                         foreach (a_item_serial palletItemSerial in palletItemSerials)
                         {
-                            List<a_delivery_order_serial> tempList = deliveryOrderSerials.Where(s => s.a_picking_serial.a_item_serial.ParentSerialId == palletItemSerial.ItemSerialId).ToList();
-                            if (tempList.Any())
+                            List<a_delivery_order_serial> palletChildDOSerials = deliveryOrderSerials.Where(s => s.a_picking_serial.a_item_serial.ParentSerialId == palletItemSerial.ItemSerialId).ToList();
+                            if (palletChildDOSerials.Any())
                             {
                                 // The pallet's child serials are grouped by delivery order.
                                 // Grouping is by object reference, and each row built by Dapper
                                 // gets its own instance, so groups may split per row. Each
                                 // condition below is checked against every group.
-                                var grp = tempList.GroupBy(s => s.a_delivery_order_detail.a_delivery_order).ToList();
+                                var grp = palletChildDOSerials.GroupBy(s => s.a_delivery_order_detail.a_delivery_order).ToList();
                                 // Proceeds only if every delivery order touching this pallet is
                                 // cancelled, and the orders are a mix: at least one rejected and
                                 // at least one not. Only the picked serials of such a pallet are
@@ -392,7 +392,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                                     {
                                         if (!grp.TrueForAll(s => s.Key.a_order.IsRejected))
                                         {
-                                            pickingSerialIds.AddRange(tempList.Where(s => s.a_picking_serial.IsPicked).Select(s => s.PickingSerialId.Value));
+                                            pickingSerialIds.AddRange(palletChildDOSerials.Where(s => s.a_picking_serial.IsPicked).Select(s => s.PickingSerialId.Value));
                                         }
                                     }
                                 }
@@ -520,14 +520,14 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                             // the second write.
                             foreach (long orderId in dapperOrder.Select(s => s.OrderId))
                             {
-                                a_order _o = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == orderId);
-                                orderTranListForUnpick.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, _o));
+                                a_order orderFromDb = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == orderId);
+                                orderTranListForUnpick.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, orderFromDb));
                             }
 
                             foreach (long pickingId in dapperPicking.Select(s => s.PickingId))
                             {
-                                a_picking _p = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == pickingId);
-                                pickingTranListUnpick.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, _p));
+                                a_picking pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == pickingId);
+                                pickingTranListUnpick.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingFromDb));
                             }
 
                             // This scope uses the default options and no async-flow setting,
@@ -589,8 +589,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                                 if (existOrderTran != null)
                                 {
-                                    a_order _o = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == orderId);
-                                    existOrderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(existOrderTran, null, _o);
+                                    a_order orderFromDb = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == orderId);
+                                    existOrderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(existOrderTran, null, orderFromDb);
                                     dapperOrderTranForUnpick.Add(existOrderTran);
                                 }
                             }
@@ -602,8 +602,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                                 if (existOrderTran != null)
                                 {
-                                    a_picking _p = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == pickingId);
-                                    existOrderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(existOrderTran, null, null, _p);
+                                    a_picking pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == pickingId);
+                                    existOrderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(existOrderTran, null, null, pickingFromDb);
                                     dapperOrderTranForUnpick.Add(existOrderTran);
                                 }
                             }
@@ -722,8 +722,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                     var dapperOrderTran = new List<OrderTransactionModel>();
                     a_order order = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == picking.OrderId);
                     var orderTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, order);
-                    a_picking _p = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
-                    var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, _p);
+                    a_picking pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
+                    var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingFromDb);
 
                     var scopeOptions = new TransactionOptions() { Timeout = TimeSpan.FromMinutes(5) };
                     using (var scope = new TransactionScope(TransactionScopeOption.Required, scopeOptions, TransactionScopeAsyncFlowOption.Enabled))
@@ -771,17 +771,17 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                         scope.Complete();
                     }
 
-                    a_order _o = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == picking.OrderId);
-                    orderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(orderTran, null, _o);
+                    a_order orderFromDb = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == picking.OrderId);
+                    orderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(orderTran, null, orderFromDb);
                     dapperOrderTran.Add(orderTran);
-                    _p = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
-                    pickingTran = await InventoryHelper.UpdateOrderTransactionStep2Async(pickingTran, null, null, _p);
+                    pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
+                    pickingTran = await InventoryHelper.UpdateOrderTransactionStep2Async(pickingTran, null, null, pickingFromDb);
                     dapperOrderTran.Add(pickingTran);
 
-                    a_delivery_order _d = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == newDelivery.DeliveryOrderId);
+                    a_delivery_order deliveryFromDb = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == newDelivery.DeliveryOrderId);
                     // The delivery order has no step 1 snapshot because it did not exist before.
                     // Step 2 is given null as its earlier state.
-                    var deliveryOrderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(null, null, null, null, _d);
+                    var deliveryOrderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(null, null, null, null, deliveryFromDb);
                     dapperOrderTran.Add(deliveryOrderTran);
 
                     if (dapperOrderTran.Any())
@@ -892,13 +892,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                             {
                                 VehicleId = existVehicle.VehicleId
                             });
-                        List<a_delivery_order_vehicle> tempList = resultList.ToList();
+                        List<a_delivery_order_vehicle> linkedDeliveryVehicles = resultList.ToList();
 
                         foreach (a_delivery_order delivery in existDOList)
                         {
                             // Delivery orders already linked to an existing vehicle are skipped so
                             // that no duplicate link is created.
-                            if (tempList.Find(s => s.DeliveryOrderId == delivery.DeliveryOrderId) == null)
+                            if (linkedDeliveryVehicles.Find(s => s.DeliveryOrderId == delivery.DeliveryOrderId) == null)
                             {
                                 existVehicle.a_delivery_order_vehicle.Add(new a_delivery_order_vehicle
                                 {
@@ -946,8 +946,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                     var deliveryTranList = new List<OrderTransactionModel>();
                     foreach (long deliveryOrderId in existDOList.Select(s => s.DeliveryOrderId))
                     {
-                        a_delivery_order _d = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == deliveryOrderId);
-                        deliveryTranList.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, null, _d));
+                        a_delivery_order deliveryFromDb = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == deliveryOrderId);
+                        deliveryTranList.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, null, deliveryFromDb));
                     }
 
                     var scopeOptions = new TransactionOptions() { Timeout = TimeSpan.FromMinutes(5) };
@@ -996,8 +996,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                         if (existDeliveryTran != null)
                         {
-                            a_delivery_order _d = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == deliveryOrderId);
-                            existDeliveryTran = await InventoryHelper.UpdateOrderTransactionStep2Async(existDeliveryTran, null, null, null, _d);
+                            a_delivery_order deliveryFromDb = await db.a_delivery_order.AsNoTracking().FirstOrDefaultAsync(s => s.DeliveryOrderId == deliveryOrderId);
+                            existDeliveryTran = await InventoryHelper.UpdateOrderTransactionStep2Async(existDeliveryTran, null, null, null, deliveryFromDb);
                             dapperOrderTran.Add(existDeliveryTran);
                         }
                     }
