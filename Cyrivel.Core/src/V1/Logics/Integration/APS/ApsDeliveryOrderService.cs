@@ -842,13 +842,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                 using (DbConnection connection = db.Database.Connection)
                 {
                     // Refs that match no delivery order are ignored and not reported.
-                    var tempDelivery = await connection.QueryAsync<a_delivery_order>(
+                    existDOList = (await connection.QueryAsync<a_delivery_order>(
                        "SELECT * FROM a_delivery_order WHERE DeliveryRefNo IN @DeliveryRefNoList;",
                        new
                        {
                            DeliveryRefNoList = model.DORefNo.ToArray()
-                       });
-                    existDOList = tempDelivery.ToList();
+                       })).ToList();
 
                     existVehicle = await connection.QueryFirstOrDefaultAsync<a_vehicle>(
                         "SELECT * FROM a_vehicle WHERE Code = @Code AND CompanyId = @CompanyId;",
@@ -886,13 +885,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                         existVehicle.UpdatedDate = DateTime.Now;
                         existVehicle.Description = JsonConvert.SerializeObject(model.TagEPC);
 
-                        var resultList = await connection.QueryAsync<a_delivery_order_vehicle>(
+                        List<a_delivery_order_vehicle> linkedDeliveryVehicles = (await connection.QueryAsync<a_delivery_order_vehicle>(
                             "SELECT * FROM a_delivery_order_vehicle WHERE VehicleId = @VehicleId;",
                             new
                             {
                                 VehicleId = existVehicle.VehicleId
-                            });
-                        List<a_delivery_order_vehicle> linkedDeliveryVehicles = resultList.ToList();
+                            })).ToList();
 
                         foreach (a_delivery_order delivery in existDOList)
                         {
@@ -923,13 +921,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                             });
                         if (oldVehicle != null)
                         {
-                            var existDeliveryVehicleResult = await connection.QueryAsync<a_delivery_order_vehicle>(
+                            List<a_delivery_order_vehicle> existDeliveryVehicleList = (await connection.QueryAsync<a_delivery_order_vehicle>(
                                 "SELECT * FROM a_delivery_order_vehicle WHERE VehicleId = @VehicleId;",
                                 new
                                 {
                                     VehicleId = oldVehicle.VehicleId
-                                });
-                            List<a_delivery_order_vehicle> existDeliveryVehicleList = existDeliveryVehicleResult.ToList();
+                                })).ToList();
 
                             foreach (a_delivery_order delivery in existDOList)
                             {
