@@ -364,8 +364,6 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
         /// </summary>
         private async Task<string> GetSessionIdFromLoginApiAsync()
         {
-            string sessionId;
-
             try
             {
                 var client = _httpClientFactory.CreateClient("ApsErpApi");
@@ -400,8 +398,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                 {
                     if (!string.IsNullOrWhiteSpace(apsErpLoginResponseJson.Data[0].FSessionId))
                     {
-                        sessionId = apsErpLoginResponseJson.Data[0].FSessionId;
-                        return sessionId;
+                        return apsErpLoginResponseJson.Data[0].FSessionId;
                     }
                 }
                 return string.Empty;
@@ -425,14 +422,13 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
             if (sessionRow == null)
             {
                 // Insert
-                var tmp = sessionId;
                 // New session rows are stored with Type 2.
                 var apsErpSessionPara = new a_system_parameter
                 {
                     CompanyId = compId,
                     Name = paraName,
                     Type = 2,
-                    StringValue = tmp,
+                    StringValue = sessionId,
                     DateTimeValue = DateTime.UtcNow
                 };
                 db.a_system_parameter.Add(apsErpSessionPara);
