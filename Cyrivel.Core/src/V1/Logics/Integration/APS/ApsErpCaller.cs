@@ -422,12 +422,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
             if (sessionRow == null)
             {
                 // Insert
-                // New session rows are stored with Type 2.
+                // New session rows are stored with Type StringType (2).
                 var apsErpSessionPara = new a_system_parameter
                 {
                     CompanyId = compId,
                     Name = paraName,
-                    Type = 2,
+                    Type = (int)SystemParameterType.StringType,
                     StringValue = sessionId,
                     DateTimeValue = DateTime.UtcNow
                 };
