@@ -75,7 +75,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                     // several UOMs or barcodes comes back on several rows. The dictionary folds
                     // those rows into a single a_item_master instance per ItemMasterId, and every
                     // row returns that same instance.
-                    var p = await connection.QueryAsync<a_item_master, a_item_uom, a_sku_barcode_map, a_item_master>(@"
+                    var itemMasterRows = await connection.QueryAsync<a_item_master, a_item_uom, a_sku_barcode_map, a_item_master>(@"
                         SELECT * FROM a_item_master im
                         LEFT JOIN a_item_uom iu ON iu.ItemMasterId = im.ItemMasterId
                         LEFT JOIN a_sku_barcode_map sbm ON sbm.ItemUomId = iu.ItemUomId
@@ -113,7 +113,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                     // The query yields the shared instance once per joined row. Distinct compares
                     // by reference here, so it collapses those repeats into one entry per item.
-                    existItemMasterList = p.Distinct().ToList();
+                    existItemMasterList = itemMasterRows.Distinct().ToList();
 
                     var newCount = 0;
                     var updCount = 0;
@@ -385,8 +385,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
         {
             using var db = new CyrivelDataEntities();
 
-            var itemBrandId = db.a_item_brand.FirstOrDefault(s => s.CompanyId == compId && s.Code == code);
-            if (itemBrandId != null) return itemBrandId.ItemBrandId;
+            var itemBrand = db.a_item_brand.FirstOrDefault(s => s.CompanyId == compId && s.Code == code);
+            if (itemBrand != null) return itemBrand.ItemBrandId;
 
             var newRec = new a_item_brand
             {
