@@ -447,7 +447,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                         .Information("[Outgoing] Post DO Issuance to LMS, Ref No {DeliveryRefNo}, Status Code: {StatusCode}",
                             delivery.DeliveryRefNo, responseMessage.StatusCode);
 
-                    var pickingSerials = new List<a_delivery_order_serial>();
+                    var deliveryOrderSerials = new List<a_delivery_order_serial>();
 
                     // The same id or refNo that chose the header also picks which serials get
                     // marked as posted. On the refNo path the match is made through DeliveryRefNo
@@ -460,7 +460,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                         WHERE dod.DeliveryOrderId = @Id
                     ";
 
-                        pickingSerials = (await connection.QueryAsync<a_delivery_order_serial>(queryDetail, new { Id = id })).ToList();
+                        deliveryOrderSerials = (await connection.QueryAsync<a_delivery_order_serial>(queryDetail, new { Id = id })).ToList();
                     }
                     else
                     {
@@ -470,7 +470,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                         WHERE dod.DeliveryRefNo = @RefNo
                     ";
 
-                        pickingSerials = (await connection.QueryAsync<a_delivery_order_serial>(queryDetail, new { RefNo = refNo })).ToList();
+                        deliveryOrderSerials = (await connection.QueryAsync<a_delivery_order_serial>(queryDetail, new { RefNo = refNo })).ToList();
                     }
 
                     var now = DateTime.Now;
@@ -482,7 +482,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                     // "already posted" check.
                     delivery.PostedCount = 2;
 
-                    foreach (var serial in pickingSerials)
+                    foreach (var serial in deliveryOrderSerials)
                     {
                         serial.IsPosted = true;
                         serial.PostedBy = userId;
@@ -494,7 +494,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                     // unchanged. The creation step, by contrast, also marks every detail as
                     // posted.
                     connection.BulkUpdate(delivery)
-                        .BulkUpdate(pickingSerials);
+                        .BulkUpdate(deliveryOrderSerials);
 
                     await logger.LogAsync(compId, nameof(PostDOIssuance), "Post DO Issuance to LMS successful, Ref No " + delivery.DeliveryRefNo);
 
@@ -528,7 +528,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
         {
             var json = JsonConvert.SerializeObject(model);
 
-            using (var dummy = new CyrivelDataEntities())
+            using (var db = new CyrivelDataEntities())
             {
                 // Remove linebreaks
                 errorMessage = Regex.Replace(errorMessage, @"\s+", " ");
@@ -543,9 +543,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                     CreatedDate = DateTime.Now
                 };
 
-                dummy.a_api_retry.Add(item);
+                db.a_api_retry.Add(item);
 
-                dummy.SaveChanges();
+                db.SaveChanges();
             }
         }
     }
