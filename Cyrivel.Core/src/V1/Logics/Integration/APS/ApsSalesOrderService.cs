@@ -53,8 +53,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                         {
                             // When parsing fails, the delivery date becomes DateTime.MinValue, not
                             // null.
-                            DateTime.TryParse(model.ExpDeliveryDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime tmpDeliveryDate);
-                            deliveryDate = tmpDeliveryDate;
+                            DateTime.TryParse(model.ExpDeliveryDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedExpDeliveryDate);
+                            deliveryDate = parsedExpDeliveryDate;
                         }
 
                         // An existing RefNo means the planning system is sending another route for
@@ -227,12 +227,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
             // Transaction history is written after the commit and reads the rows back from the
             // database, so it records the ids and values as stored.
             List<OrderTransactionModel> dapperOrderTran = new List<OrderTransactionModel>();
-            var newOrderId = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == newOrder.OrderId);
-            var orderTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, newOrderId, null);
+            var newOrderFromDb = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == newOrder.OrderId);
+            var orderTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, newOrderFromDb, null);
             dapperOrderTran.Add(orderTran);
 
-            var pickingIdFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == newPicking.PickingId);
-            var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingIdFromDb);
+            var pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == newPicking.PickingId);
+            var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingFromDb);
             dapperOrderTran.Add(pickingTran);
 
             if (dapperOrderTran.Any())
@@ -376,10 +376,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
             }
 
             List<OrderTransactionModel> dapperOrderTran = new List<OrderTransactionModel>();
-            var orderIdFromDb = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == existOrder.OrderId);
+            var orderFromDb = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == existOrder.OrderId);
             // The order state is captured before the update, so step 2 can record the before and
             // after difference.
-            var orderTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, orderIdFromDb);
+            var orderTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, orderFromDb);
 
             // Call Transaction and create new Picking order after DataBase insert success
             TransactionOptions options = new TransactionOptions
@@ -416,12 +416,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                 trans.Complete();
             }
 
-            var orderIdFromDbPostUpdate = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == existOrder.OrderId);
-            orderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(orderTran, null, orderIdFromDbPostUpdate);
+            var orderFromDbPostUpdate = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == existOrder.OrderId);
+            orderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(orderTran, null, orderFromDbPostUpdate);
             dapperOrderTran.Add(orderTran);
 
-            var pickingIdFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == newPicking.PickingId);
-            var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingIdFromDb);
+            var pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == newPicking.PickingId);
+            var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingFromDb);
             dapperOrderTran.Add(pickingTran);
 
             if (dapperOrderTran.Any())
@@ -458,8 +458,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                         DateTime? deliveryDate = null;
                         if (!string.IsNullOrEmpty(model.ExpDeliveryDate))
                         {
-                            DateTime.TryParse(model.ExpDeliveryDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime tmpDeliveryDate);
-                            deliveryDate = tmpDeliveryDate;
+                            DateTime.TryParse(model.ExpDeliveryDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsedExpDeliveryDate);
+                            deliveryDate = parsedExpDeliveryDate;
                         }
 
                         // Start Detail Edit Lines
@@ -638,12 +638,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                         List<OrderTransactionModel> dapperOrderTran = new List<OrderTransactionModel>();
                         // Before-images of the order and the picking are read without tracking,
                         // before the write, for the transaction history.
-                        var orderIdFromDb = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == existPicking.OrderId);
-                        var orderTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, orderIdFromDb);
+                        var orderFromDb = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == existPicking.OrderId);
+                        var orderTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, orderFromDb);
 
                         // Start Update Transaction
-                        var pickingIdFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == existPicking.PickingId);
-                        var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingIdFromDb);
+                        var pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == existPicking.PickingId);
+                        var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingFromDb);
 
                         TransactionOptions options = new TransactionOptions
                         {
@@ -690,12 +690,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                             trans.Complete();
                         }
 
-                        var orderIdFromDbPostUpdate = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == existPicking.OrderId);
-                        orderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(orderTran, null, orderIdFromDbPostUpdate);
+                        var orderFromDbPostUpdate = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == existPicking.OrderId);
+                        orderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(orderTran, null, orderFromDbPostUpdate);
                         dapperOrderTran.Add(orderTran);
 
-                        var pickingIdFromDbPostUpdate = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == existPicking.PickingId);
-                        pickingTran = await InventoryHelper.UpdateOrderTransactionStep2Async(pickingTran, null, null, pickingIdFromDbPostUpdate);
+                        var pickingFromDbPostUpdate = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == existPicking.PickingId);
+                        pickingTran = await InventoryHelper.UpdateOrderTransactionStep2Async(pickingTran, null, null, pickingFromDbPostUpdate);
                         dapperOrderTran.Add(pickingTran);
 
                         if (dapperOrderTran.Any())
@@ -787,8 +787,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                         {
                             // Loads the parent pallet serials by id, limited to active ones, and
                             // clears only their picked flag.
-                            var palletChildItemSerial = (await connection.QueryAsync<a_item_serial>("SELECT * FROM a_item_serial WHERE IsActive AND ItemSerialId IN @Ids;", new { Ids = palletParentIds.ToArray() })).ToList();
-                            foreach (var itemSerial in palletChildItemSerial)
+                            var palletItemSerials = (await connection.QueryAsync<a_item_serial>("SELECT * FROM a_item_serial WHERE IsActive AND ItemSerialId IN @Ids;", new { Ids = palletParentIds.ToArray() })).ToList();
+                            foreach (var itemSerial in palletItemSerials)
                             {
                                 itemSerial.IsPicked = false;
                                 dapperPalletItemSerial.Add(itemSerial);
@@ -807,10 +807,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                         // Start Update Order Transaction
                         List<OrderTransactionModel> dapperOrderTran = new List<OrderTransactionModel>();
-                        var orderIdFromDb = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == picking.OrderId);
-                        var orderTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, orderIdFromDb);
-                        var pickingIdFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
-                        var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingIdFromDb);
+                        var orderFromDb = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == picking.OrderId);
+                        var orderTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, orderFromDb);
+                        var pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
+                        var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingFromDb);
 
                         // Update Our Tables
                         TransactionOptions options = new TransactionOptions
@@ -850,12 +850,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
                             trans.Complete();
                         }
 
-                        var orderIdFromDbPostUpdate = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == picking.OrderId);
-                        orderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(orderTran, null, orderIdFromDbPostUpdate);
+                        var orderFromDbPostUpdate = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == picking.OrderId);
+                        orderTran = await InventoryHelper.UpdateOrderTransactionStep2Async(orderTran, null, orderFromDbPostUpdate);
                         dapperOrderTran.Add(orderTran);
 
-                        var pickingIdFromDbPostUpdate = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
-                        pickingTran = await InventoryHelper.UpdateOrderTransactionStep2Async(pickingTran, null, null, pickingIdFromDbPostUpdate);
+                        var pickingFromDbPostUpdate = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == picking.PickingId);
+                        pickingTran = await InventoryHelper.UpdateOrderTransactionStep2Async(pickingTran, null, null, pickingFromDbPostUpdate);
                         dapperOrderTran.Add(pickingTran);
 
                         if (dapperOrderTran.Any())
