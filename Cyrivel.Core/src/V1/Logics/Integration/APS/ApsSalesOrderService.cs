@@ -228,12 +228,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
             // database, so it records the ids and values as stored.
             List<OrderTransactionModel> dapperOrderTran = new List<OrderTransactionModel>();
             var newOrderFromDb = await db.a_order.AsNoTracking().FirstOrDefaultAsync(s => s.OrderId == newOrder.OrderId);
-            var orderTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, newOrderFromDb, null);
-            dapperOrderTran.Add(orderTran);
+            dapperOrderTran.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, newOrderFromDb, null));
 
             var pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == newPicking.PickingId);
-            var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingFromDb);
-            dapperOrderTran.Add(pickingTran);
+            dapperOrderTran.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingFromDb));
 
             if (dapperOrderTran.Any())
                 await InventoryHelper.UpdateOrderTransactionWithConnAsync(dapperOrderTran, userId, logger.Username, logger.ClientIP, compId, OperationType.Create);
@@ -421,8 +419,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
             dapperOrderTran.Add(orderTran);
 
             var pickingFromDb = await db.a_picking.AsNoTracking().FirstOrDefaultAsync(s => s.PickingId == newPicking.PickingId);
-            var pickingTran = await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingFromDb);
-            dapperOrderTran.Add(pickingTran);
+            dapperOrderTran.Add(await InventoryHelper.UpdateOrderTransactionStep1Async(null, null, pickingFromDb));
 
             if (dapperOrderTran.Any())
                 await InventoryHelper.UpdateOrderTransactionWithConnAsync(dapperOrderTran, userId, logger.Username, logger.ClientIP, compId, OperationType.Create);
