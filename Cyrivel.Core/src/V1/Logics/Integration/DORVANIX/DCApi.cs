@@ -116,25 +116,25 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 						// Only active serials with a non-empty EncodedEPC are indexed. When two
 						// serials share an EPC, the first one read is kept.
 						Dictionary<string, a_item_serial> IS_dict = new Dictionary<string, a_item_serial>();
-						foreach (a_item_serial s2 in itemSerials)
+						foreach (a_item_serial itemSerial in itemSerials)
 						{
-							if (s2 != null && s2.IsActive && !string.IsNullOrEmpty(s2.EncodedEPC) && !IS_dict.ContainsKey(s2.EncodedEPC))
+							if (itemSerial != null && itemSerial.IsActive && !string.IsNullOrEmpty(itemSerial.EncodedEPC) && !IS_dict.ContainsKey(itemSerial.EncodedEPC))
 							{
-								IS_dict.Add(s2.EncodedEPC, s2);
+								IS_dict.Add(itemSerial.EncodedEPC, itemSerial);
 							}
 						}
 						int i = 0;
-						using (List<GRNDetails>.Enumerator enumerator2 = record.Details.GetEnumerator())
+						using (List<GRNDetails>.Enumerator detailEnumerator = record.Details.GetEnumerator())
 						{
-							while (enumerator2.MoveNext())
+							while (detailEnumerator.MoveNext())
 							{
-								GRNDetails item = enumerator2.Current;
+								GRNDetails item = detailEnumerator.Current;
 								i++;
 								// An empty ExternLineNo leaves this at 9999. When TryParse fails
 								// it sets this to 0. In both cases the line lookup below still
 								// runs, so the same detail can get a second error for a missing
 								// line.
-								int valid_int = 9999;
+								int externLineNo = 9999;
 								if (string.IsNullOrEmpty(item.ExternLineNo))
 								{
 									new_response = new DetailedResponseFormat();
@@ -143,7 +143,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 									new_response.Message = "Error! ExternLineNo cannot be empty! (EPC: " + item.EPC + ", Carton: " + item.CartonId + ")";
 									resp.responseDetail.Add(new_response);
 								}
-								else if (!int.TryParse(item.ExternLineNo, out valid_int))
+								else if (!int.TryParse(item.ExternLineNo, out externLineNo))
 								{
 									new_response = new DetailedResponseFormat();
 									new_response.Identifier = "Detail Line " + i;
@@ -153,7 +153,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 								}
 								// Order lines are matched by their numeric LineNo, not by the text
 								// sent.
-								a_receiving_detail existRD = existReceiving.a_receiving_detail.FirstOrDefault((a_receiving_detail s) => s.LineNo == valid_int);
+								a_receiving_detail existRD = existReceiving.a_receiving_detail.FirstOrDefault((a_receiving_detail s) => s.LineNo == externLineNo);
 								if (existRD == null)
 								{
 									new_response = new DetailedResponseFormat();
@@ -253,10 +253,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 									else
 									{
 										int? itemMasterId = existSerial.ItemMasterId;
-										int itemMasterId2 = existRD.ItemMasterId;
+										int lineItemMasterId = existRD.ItemMasterId;
 										// A serial with no ItemMasterId counts as a mismatch,
 										// because HasValue must be true as well.
-										if (!(itemMasterId.GetValueOrDefault() == itemMasterId2 && itemMasterId.HasValue))
+										if (!(itemMasterId.GetValueOrDefault() == lineItemMasterId && itemMasterId.HasValue))
 										{
 											new_response = new DetailedResponseFormat();
 											new_response.Identifier = "Detail Line " + i;
@@ -339,7 +339,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 										if (dapperBinSummaries.Find((SummaryModelSimple s) => s.BinDetail.BinId == receivingBin.BinId && s.ItemMasterId == existSerial.ItemMasterId && s.ItemUomId == existSerial.ItemUomId) == null)
 										{
 											List<SummaryModelSimple> list = dapperBinSummaries;
-											SummaryModelSimple obj2 = new SummaryModelSimple
+											SummaryModelSimple binSummaryKey = new SummaryModelSimple
 											{
 												BinDetail = new BinDetailSimple
 												{
@@ -352,10 +352,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 											// ItemMasterId is known to be non-null here, because
 											// of the match check above. ItemUomId gets no such
 											// check, so Value throws if it is null.
-											obj2.ItemMasterId = itemMasterId3.Value;
+											binSummaryKey.ItemMasterId = itemMasterId3.Value;
 											itemMasterId3 = existSerial.ItemUomId;
-											obj2.ItemUomId = itemMasterId3.Value;
-											list.Add(obj2);
+											binSummaryKey.ItemUomId = itemMasterId3.Value;
+											list.Add(binSummaryKey);
 										}
 										dapperSerialTransactions.Add(new TransactionModel
 										{
@@ -456,10 +456,10 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 													.ThenBulkMerge((a_receiving_detail s) => s.a_receiving_serial)
 													.ThenForEach(delegate(a_receiving_serial s)
 													{
-														TransactionModel val2 = dapperSerialTransactions.Find((TransactionModel d) => d.ItemSerialId == s.ItemSerialId);
-														if (val2 != null)
+														TransactionModel serialTransaction = dapperSerialTransactions.Find((TransactionModel d) => d.ItemSerialId == s.ItemSerialId);
+														if (serialTransaction != null)
 														{
-															val2.TransactionId = s.ReceivingSerialId;
+															serialTransaction.TransactionId = s.ReceivingSerialId;
 														}
 													});
 												context.BulkUpdate(dapperItemSerial);
@@ -534,16 +534,16 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 						return resp;
 					}
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
 					// This catch handles anything thrown outside the transaction block. It logs
 					// the error through Serilog and through the caller's logger.
-					Serilog.Log.ForContext("ExceptionMessage", Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex3)).ForContext("ExceptionMessage2", ex3, true).Error(ex3, "GRN: {RefNo1} hit an exception error", record.ExternPOKey);
+					Serilog.Log.ForContext("ExceptionMessage", Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex)).ForContext("ExceptionMessage2", ex, true).Error(ex, "GRN: {RefNo1} hit an exception error", record.ExternPOKey);
 					new_response = new DetailedResponseFormat();
 					new_response.Success = false;
 					new_response.Message = "Error! GRN for document " + record.ExternPOKey + " could not be updated!";
 					resp.responseDetail.Add(new_response);
-					await logger.LogAsync(compId, "UpdateDCReceiving", Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex3));
+					await logger.LogAsync(compId, "UpdateDCReceiving", Cyrivel.Core.Helpers.LogHelper.GetExceptionMessage(ex));
 				}
 			}
 			finally
