@@ -1720,8 +1720,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                 }
                                 else
                                 {
-                                    var dapperItemBrand2 = dapperItemBrand.Find(s => s.Code == dorvanixSiteDetail.Store_brand);
-                                    if (dapperItemBrand2 == null)
+                                    var queuedItemBrand = dapperItemBrand.Find(s => s.Code == dorvanixSiteDetail.Store_brand);
+                                    if (queuedItemBrand == null)
                                     {
                                         dapperItemBrand.Add(new a_item_brand
                                         {
@@ -1745,7 +1745,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                     }
                                     else
                                     {
-                                        dapperItemBrand2.a_warehouse_brand_map.Add(new a_warehouse_brand_map
+                                        queuedItemBrand.a_warehouse_brand_map.Add(new a_warehouse_brand_map
                                         {
                                             WarehouseId = warehouse.WarehouseId,
                                             IsActive = true,
@@ -2029,7 +2029,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                             context.BulkInsert(dapperItemBrand).ThenBulkInsert(itemBrand => itemBrand.a_warehouse_brand_map);
                             existItemBrandList.AddRange(dapperItemBrand);
 
-                            var warehouseList2 = new List<a_warehouse>();
+                            var brandUpdatedWarehouses = new List<a_warehouse>();
                             foreach (var item in warehouseIdWithBrandCodeDict)
                             {
                                 var existWarehouse = dapperWarehouse.Find(s => s.WarehouseId == item.Key);
@@ -2042,15 +2042,15 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                         if (existItemBrand != null)
                                         {
                                             existWarehouse.ItemBrandId = existItemBrand.ItemBrandId;
-                                            warehouseList2.Add(existWarehouse);
+                                            brandUpdatedWarehouses.Add(existWarehouse);
                                         }
                                     }
                                 }
                             }
 
-                            if (warehouseList2.Count > 0)
+                            if (brandUpdatedWarehouses.Count > 0)
                             {
-                                context.BulkUpdate(warehouseList2);
+                                context.BulkUpdate(brandUpdatedWarehouses);
                             }
                         }
 
