@@ -338,7 +338,6 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 										// single entry to recount.
 										if (dapperBinSummaries.Find((SummaryModelSimple s) => s.BinDetail.BinId == receivingBin.BinId && s.ItemMasterId == existSerial.ItemMasterId && s.ItemUomId == existSerial.ItemUomId) == null)
 										{
-											List<SummaryModelSimple> list = dapperBinSummaries;
 											SummaryModelSimple binSummaryKey = new SummaryModelSimple
 											{
 												BinDetail = new BinDetailSimple
@@ -355,7 +354,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 											binSummaryKey.ItemMasterId = itemMasterId3.Value;
 											itemMasterId3 = existSerial.ItemUomId;
 											binSummaryKey.ItemUomId = itemMasterId3.Value;
-											list.Add(binSummaryKey);
+											dapperBinSummaries.Add(binSummaryKey);
 										}
 										dapperSerialTransactions.Add(new TransactionModel
 										{
@@ -518,9 +517,8 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
 								}
 								await logger.LogAsync(compId, "UpdateDCReceiving", "Dorvanix DC GRN Updated Successfully [" + record.ExternPOKey + "]");
 							}
-							catch (Exception ex2)
+							catch (Exception ex)
 							{
-								Exception ex = ex2;
 								// The failure is written both to the caller's logger and to
 								// Serilog, together with the order key.
 								logger.ExceptionLog(compId, "UpdateDCReceiving", ex);
