@@ -2035,8 +2035,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                 var existWarehouse = dapperWarehouse.Find(s => s.WarehouseId == item.Key);
                                 if (existWarehouse != null)
                                 {
-                                    var existItemBrandId = existWarehouse.ItemBrandId;
-                                    if (existItemBrandId == null)
+                                    if (existWarehouse.ItemBrandId == null)
                                     {
                                         var existItemBrand = dapperItemBrand.Find(s => s.Code == item.Value);
                                         if (existItemBrand != null)
