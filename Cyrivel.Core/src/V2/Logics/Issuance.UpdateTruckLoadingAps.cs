@@ -641,13 +641,12 @@ namespace Cyrivel.Core.V2.Logics
             // stops the calls for the remaining ids in the list.
             _ = Task.Run(async () =>
             {
-                // Despite the loop variable's name, each id here is a DeliveryOrderId taken from
-                // selectedDeliveryOrderIdList. Each id is reported once, in the order it was first
-                // seen.
-                foreach (var pickingId in selectedDeliveryOrderIdList)
+                // Each DeliveryOrderId of selectedDeliveryOrderIdList is reported once, in the order
+                // it was first seen.
+                foreach (var deliveryOrderId in selectedDeliveryOrderIdList)
                 {
                     // call to the external web service
-                    await callApsLMS.PostDOIssuance(compId, userId, (long)pickingId, "").ConfigureAwait(false);
+                    await callApsLMS.PostDOIssuance(compId, userId, (long)deliveryOrderId, "").ConfigureAwait(false);
                 }
             });
 

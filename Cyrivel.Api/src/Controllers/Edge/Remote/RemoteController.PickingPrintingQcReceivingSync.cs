@@ -336,12 +336,10 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                // The variable is named for orders but holds the QC reasons returned by
-                // GetQcReasons.
-                var qcOrders = await SyncDatabase.GetQcReasons(lastSyncDate, fullSync);
-                if (qcOrders != null && qcOrders.ToList().Count != 0)
+                var qcReasons = await SyncDatabase.GetQcReasons(lastSyncDate, fullSync);
+                if (qcReasons != null && qcReasons.ToList().Count != 0)
                 {
-                    resp.QcReasons = qcOrders.ToList();
+                    resp.QcReasons = qcReasons.ToList();
                     resp.Success = true;
                 }
                 else
@@ -493,12 +491,10 @@ namespace Cyrivel.Api.Controllers.Edge.Remote
             };
             try
             {
-                // The variable is named for order serials but holds the results from
-                // GetQcSerialResults.
-                var qcOrderSerials = await SyncDatabase.GetQcSerialResults(lastSyncDate, fullSync);
-                if (qcOrderSerials != null && qcOrderSerials.ToList().Count != 0)
+                var qcSerialResults = await SyncDatabase.GetQcSerialResults(lastSyncDate, fullSync);
+                if (qcSerialResults != null && qcSerialResults.ToList().Count != 0)
                 {
-                    resp.QcSerialResults = qcOrderSerials.ToList();
+                    resp.QcSerialResults = qcSerialResults.ToList();
                     resp.Success = true;
                 }
                 else
