@@ -77,6 +77,26 @@ namespace Cyrivel.Tests
             Assert.Equal(wh, (string)row["warehouseCode"]);
         }
         [Fact]
+        public async Task V2_sync_lists_the_callers_serials_and_not_another_companys()
+        {
+            Grant("v2_Standard_Sync", "GET");
+            string ours = Unique("SN"), theirs = Unique("SN");
+            Serial(ours, Sku(Unique("SKU")), Bin(Unique("BIN"), Warehouse(Unique("WH"))));
+            long otherCompany = Insert("a_company", new { Code = Unique("CO"), Name = "other", IsActive = 1, CreatedBy = 1 });
+            long otherEntity = Insert("a_entity", new { EntityGroupId = Insert("a_entity_group", new { CompanyId = otherCompany, Code = Unique("EG"), Description = "other", IsActive = 1, CreatedBy = 1 }), Code = Unique("EN"), Description = "other", IsActive = 1, CreatedBy = 1 });
+            long otherWarehouse = Insert("a_warehouse", new { EntityId = otherEntity, RegionId = 1, Code = Unique("WH"), Description = "other", IsActive = 1, IsTrackInventory = 1, CreatedBy = 1 });
+            long otherBin = Insert("a_bin", new { ZoneId = Insert("a_zone", new { WarehouseId = otherWarehouse, Code = Unique("Z"), Description = "other", IsActive = 1, CreatedBy = 1 }), BinTypeId = 1, Code = Unique("BIN"), Description = "other", IsActive = 1, CreatedBy = 1, CompanyId = otherCompany });
+            long otherItem = Insert("a_item_master", new { Code = Unique("SKU"), Description = "other", EntityId = otherEntity, IsActive = 1, IsStockItem = 1, CreatedBy = 1 });
+            Insert("a_item_serial", new { Serial = theirs, EncodedEPC = theirs, ItemMasterId = otherItem, BinId = otherBin, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = otherEntity });
+            HttpClient client = await LoginAsync();
+
+            JObject synced = await CallAsync(client, HttpMethod.Get, "/api/v2/Sync/SyncAllSerials");
+
+            Assert.True((bool)synced["success"], synced.ToString());
+            Assert.Contains(synced["serials"], x => (string)x["serial"] == ours);
+            Assert.DoesNotContain(synced["serials"], x => (string)x["serial"] == theirs);
+        }
+        [Fact]
         public async Task Inventory_update_sets_the_counted_qty_and_records_an_adjustment()
         {
             Grant("Inventory", "UpdateInventory");
