@@ -74,6 +74,45 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task V2_delivery_order_receiving_takes_no_serial_of_another_company_nor_into_another_companys_warehouse()
+        {
+            Grant("Inbound", "Update");
+            long from = Warehouse(Unique("WH")), to = Warehouse(Unique("WH"));
+            Bin(Unique("RCV"), to, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long ourSerial = Serial(Unique("SN"), sku, Bin(Unique("ISS"), from));
+            var ourPicking = PickingFor(from, sku, ourSerial, true);
+            var ourDelivery = DeliveryOrderFor(Unique("DO"), ourPicking.Order, sku, ourSerial, ourPicking.PickingSerial);
+            long otherCompany = Insert("a_company", new { Code = Unique("CO"), Name = "other", IsActive = 1, CreatedBy = 1 });
+            long otherEntity = Insert("a_entity", new { EntityGroupId = Insert("a_entity_group", new { CompanyId = otherCompany, Code = Unique("EG"), Description = "other", IsActive = 1, CreatedBy = 1 }), Code = Unique("EN"), Description = "other", IsActive = 1, CreatedBy = 1 });
+            long otherWarehouse = Insert("a_warehouse", new { EntityId = otherEntity, RegionId = 1, Code = Unique("WH"), Description = "other", IsActive = 1, IsTrackInventory = 1, CreatedBy = 1 });
+            long otherBin = Insert("a_bin", new { ZoneId = Insert("a_zone", new { WarehouseId = otherWarehouse, Code = Unique("Z"), Description = "other", IsActive = 1, CreatedBy = 1 }), BinTypeId = 1, Code = Unique("RCV"), Description = "other", IsActive = 1, CreatedBy = 1, CompanyId = otherCompany, IsReceivingStaging = 1 });
+            long otherItem = Insert("a_item_master", new { Code = Unique("SKU"), Description = "other", EntityId = otherEntity, IsActive = 1, IsStockItem = 1, CreatedBy = 1 });
+            (long Item, long Uom) theirSku = (otherItem, Insert("a_item_uom", new { CompanyId = otherCompany, ItemMasterId = otherItem, Code = "PCS", Description = "PCS", Multiplier = 1, IsBase = 1, IsActive = 1, CreatedBy = 1 }));
+            long theirSerial = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = otherItem, ItemUomId = theirSku.Uom, BinId = otherBin, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = otherEntity });
+            var theirPicking = PickingFor(otherWarehouse, theirSku, theirSerial, true);
+            Scalar("UPDATE a_order SET CompanyId = @otherCompany WHERE OrderId = @order", new { otherCompany, order = theirPicking.Order });
+            var theirDelivery = DeliveryOrderFor(Unique("DO"), theirPicking.Order, theirSku, theirSerial, theirPicking.PickingSerial);
+            HttpClient client = await LoginAsync();
+
+            JObject theirs = await CallAsync(client, HttpMethod.Put, "/api/v2/Receiving/UpdateDeliveryOrderReceiving", new
+            {
+                Warehouse = new { WarehouseId = to },
+                ItemSerialList = new[] { new { DeliveryOrderSerialId = theirDelivery.DeliveryOrderSerial, ItemSerialId = theirSerial, ItemMasterId = otherItem, Qty = 1 } }
+            });
+            JObject intoTheirs = await CallAsync(client, HttpMethod.Put, "/api/v2/Receiving/UpdateDeliveryOrderReceiving", new
+            {
+                Warehouse = new { WarehouseId = otherWarehouse },
+                ItemSerialList = new[] { new { DeliveryOrderSerialId = ourDelivery.DeliveryOrderSerial, ItemSerialId = ourSerial, ItemMasterId = sku.Item, Qty = 1 } }
+            });
+
+            Assert.Equal("Delivery serials not found!", (string)theirs["message"]);
+            Assert.Equal("Delivery serials not found!", (string)intoTheirs["message"]);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_delivery_order_serial WHERE DeliveryOrderSerialId IN (@a, @b) AND IsReceived = 1", new { a = theirDelivery.DeliveryOrderSerial, b = ourDelivery.DeliveryOrderSerial }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @theirSerial AND BinId = @otherBin", new { theirSerial, otherBin }));
+        }
+
+        [Fact]
         public async Task V2_discrepancy_receiving_counts_a_loose_serial_listed_after_a_packed_one_in_the_receiving_warehouse()
         {
             string to = Unique("WH"), loose = Unique("SN"), discrepancyNo = Unique("DIS");

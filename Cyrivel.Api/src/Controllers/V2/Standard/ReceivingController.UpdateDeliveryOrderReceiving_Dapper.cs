@@ -78,7 +78,9 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                          "inner join a_item_serial e on e.ItemSerialId = d.ItemSerialId " +
                          "inner join a_bin f on f.BinId = e.BinId " +
                          "inner join a_zone g on g.ZoneId = f.ZoneId " +
-                         "where a.DeliveryOrderSerialId in @Serials",
+                         "where a.DeliveryOrderSerialId in @Serials " +
+                         "and g.WarehouseId in (select h.WarehouseId from a_warehouse h inner join a_entity i on i.EntityId = h.EntityId inner join a_entity_group j on j.EntityGroupId = i.EntityGroupId where j.CompanyId = @CompanyId) " +
+                         "and @WarehouseId in (select h.WarehouseId from a_warehouse h inner join a_entity i on i.EntityId = h.EntityId inner join a_entity_group j on j.EntityGroupId = i.EntityGroupId where j.CompanyId = @CompanyId)",
                          (header, dtl, order, pckserial, serial, bin, zone) =>
                          {
                              header.a_delivery_order_detail = dtl;
@@ -91,7 +93,9 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                          },
                         new
                         {
-                            Serials = receivingList.ItemSerialList.Select(x => x.DeliveryOrderSerialId)
+                            Serials = receivingList.ItemSerialList.Select(x => x.DeliveryOrderSerialId),
+                            CompanyId = _userService.GetUserCompanyId(),
+                            WarehouseId = receivingList.Warehouse.WarehouseId
                         },
                         splitOn: "DeliveryOrderDetailId, DeliveryOrderId, PickingSerialId, ItemSerialId, BinId, ZoneId");
 
