@@ -76,10 +76,13 @@ namespace Cyrivel.Tests
             Assert.Equal(bin, (string)row["binCode"]);
             Assert.Equal(wh, (string)row["warehouseCode"]);
         }
-        [Fact]
-        public async Task V2_sync_lists_the_callers_serials_and_not_another_companys()
+        [Theory]
+        [InlineData("/api/v2/Sync/SyncAllSerials", "v2_Standard_Sync", "GET")]
+        [InlineData("/api/v1/Sync/SyncAllSerials", "Data", "Synchronize")]
+        [InlineData("/api/v2/pelvilix/Sync/SyncAllSerials", "Sync", "Read")]
+        public async Task Sync_lists_the_callers_serials_and_not_another_companys(string route, string module, string action)
         {
-            Grant("v2_Standard_Sync", "GET");
+            Grant(module, action);
             string ours = Unique("SN"), theirs = Unique("SN");
             Serial(ours, Sku(Unique("SKU")), Bin(Unique("BIN"), Warehouse(Unique("WH"))));
             long otherCompany = Insert("a_company", new { Code = Unique("CO"), Name = "other", IsActive = 1, CreatedBy = 1 });
@@ -90,7 +93,7 @@ namespace Cyrivel.Tests
             Insert("a_item_serial", new { Serial = theirs, EncodedEPC = theirs, ItemMasterId = otherItem, BinId = otherBin, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = otherEntity });
             HttpClient client = await LoginAsync();
 
-            JObject synced = await CallAsync(client, HttpMethod.Get, "/api/v2/Sync/SyncAllSerials");
+            JObject synced = await CallAsync(client, HttpMethod.Get, route);
 
             Assert.True((bool)synced["success"], synced.ToString());
             Assert.Contains(synced["serials"], x => (string)x["serial"] == ours);

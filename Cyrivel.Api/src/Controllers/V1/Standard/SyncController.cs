@@ -56,7 +56,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     
                     Logger.Log(_userService.GetUserCompanyId(), "Data", "A");
 
-                    var serials = await db.a_item_serial.Select(serial => new JsonItemSerialModel
+                    int compId = _userService.GetUserCompanyId();
+                    var serials = await db.a_item_serial.Where(serial => serial.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId == compId).Select(serial => new JsonItemSerialModel
                         {
                             ItemSerialId = serial.ItemSerialId,
                             ItemMasterId = serial.ItemMasterId,

@@ -102,7 +102,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 {
                     stopwatch.Start();
                     Logger.Log(this._userService.GetUserCompanyId(), "Sync", "A");
-                    var serialLists = await db.a_item_serial.Select(serial => new JsonItemSerialModel
+                    int compId = this._userService.GetUserCompanyId();
+                    var serialLists = await db.a_item_serial.Where(serial => serial.a_bin.a_zone.a_warehouse.a_entity.a_entity_group.CompanyId == compId).Select(serial => new JsonItemSerialModel
                     {
                         ItemSerialId = serial.ItemSerialId,
                         ItemMasterId = serial.ItemMasterId,
