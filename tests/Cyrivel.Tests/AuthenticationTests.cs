@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -32,6 +33,20 @@ namespace Cyrivel.Tests
             Assert.Equal("CYRIVEL", (string)header["companyCode"]);
             Assert.Contains(header["locations"], x => (string)x["code"] == "WH01");
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_user_session WHERE UserId = @userId AND DeviceName = @device AND DeviceType = 'Android' AND Token = 'UNKNOWN'", new { userId, device }));
+        }
+
+        [Theory]
+        [InlineData("/api/v1/Authenticate/GetToken")]
+        public async Task Server_token_login_takes_the_credentials_as_form_fields(string route)
+        {
+            // A user of its own, so no other login touches its session row.
+            string username = Unique("srv");
+            Insert("a_user", new { EntityId = 1, WarehouseId, UserGroupId, Username = username, Password = Scalar("SELECT Password FROM a_user WHERE UserId = 1"), IsActive = 1, CreatedBy = 1 });
+
+            HttpResponseMessage response = await Factory.CreateClient().PostAsync(route, new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = username, ["password"] = "Cyrivel#Admin1" }));
+            JObject login = JObject.Parse(await response.Content.ReadAsStringAsync());
+
+            Assert.True((bool)login["success"], login.ToString());
         }
 
         [Fact]

@@ -177,7 +177,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
         [ProducesResponseType(201)]
         [ProducesResponseType(400)]
         [HttpPost]
-        public async Task<JsonResult> GetToken(string username, string password)
+        public async Task<JsonResult> GetToken([FromForm] string username, [FromForm] string password)
         {
             JsonApiLoginResponseWithToken resp = new JsonApiLoginResponseWithToken();
             LogHelper Logger = new LogHelper();
