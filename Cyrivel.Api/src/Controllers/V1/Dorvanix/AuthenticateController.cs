@@ -35,7 +35,7 @@ namespace Cyrivel.Api.Controllers.V1.Dorvanix
         [SwaggerOperation(Summary = "Retrieve Token")]
         [Route("APILogin")]
         [HttpPost]
-        public async Task<JsonResult> APILogin(string username, string password)
+        public async Task<JsonResult> APILogin([FromForm] string username, [FromForm] string password)
         {
             var resp = new PelvilixJsonAuthenticate();
             var Logger = new LogHelper();
