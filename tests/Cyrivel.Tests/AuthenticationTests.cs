@@ -38,6 +38,7 @@ namespace Cyrivel.Tests
         [Theory]
         [InlineData("/api/v1/Authenticate/GetToken")]
         [InlineData("/api/v1/Dorvanix/Authenticate/APILogin")]
+        [InlineData("/api/v2/Authenticate/GetToken")]
         public async Task Server_token_login_takes_the_credentials_as_form_fields(string route)
         {
             // A user of its own, so no other login touches its session row.

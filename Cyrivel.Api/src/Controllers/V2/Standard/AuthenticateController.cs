@@ -154,7 +154,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
 
         /// <summary>
-        /// Same flow as ApiLogin, but the credentials arrive as separate parameters and the body
+        /// Same flow as ApiLogin, but the credentials arrive as separate form fields and the body
         /// has no ValidTill or WarehouseCode. The expiry is in the Valid-Till header only.
         /// </summary>
         [AllowAnonymous]
@@ -162,7 +162,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
         [ProducesResponseType(StatusCodes.Status400BadRequest)]
         [Route("GetToken")]
         [HttpPost]
-        public async Task<JsonResult> GetToken(string username, string password)
+        public async Task<JsonResult> GetToken([FromForm] string username, [FromForm] string password)
         {
             JsonApiLoginResponseWithToken resp = new JsonApiLoginResponseWithToken();
             LogHelper Logger = new LogHelper();
@@ -170,7 +170,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
-                    // Credentials come as plain parameters instead of a JsonAuth body. Null values
+                    // Credentials come as form fields instead of a JsonAuth body. Null values
                     // go straight to GetUser.
                     var user = _userService.GetUser(username, password);
                     if (user != null)
