@@ -38,6 +38,8 @@ namespace Cyrivel.Tests
         [Theory]
         [InlineData("/api/v1/Authenticate/GetToken")]
         [InlineData("/api/v1/Dorvanix/Authenticate/APILogin")]
+        [InlineData("/api/v1/pelvilix/Authenticate/APILogin")]
+        [InlineData("/api/v2/pelvilix/Authenticate/GetToken")]
         [InlineData("/api/v2/Authenticate/GetToken")]
         public async Task Server_token_login_takes_the_credentials_as_form_fields(string route)
         {

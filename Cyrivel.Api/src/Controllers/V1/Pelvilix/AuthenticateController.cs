@@ -35,7 +35,7 @@ public class AuthenticateController : Controller
     [SwaggerOperation(Summary = "Retrieve Token")]
     [Route("APILogin")]
     [HttpPost]
-    public async Task<JsonResult> APILogin(string username, string password)
+    public async Task<JsonResult> APILogin([FromForm] string username, [FromForm] string password)
     {
         PelvilixJsonAuthenticate ret = new()
         {

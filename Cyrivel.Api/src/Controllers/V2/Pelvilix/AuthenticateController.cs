@@ -153,7 +153,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
         [ProducesResponseType(201)]
         [ProducesResponseType(400)]
         [HttpPost]
-        public async Task<JsonResult> GetToken(string username, string password)
+        public async Task<JsonResult> GetToken([FromForm] string username, [FromForm] string password)
         {
             JsonApiLoginResponseWithToken resp = new JsonApiLoginResponseWithToken();
             Cyrivel.Core.Helpers.LogHelper Logger = new Cyrivel.Core.Helpers.LogHelper();
