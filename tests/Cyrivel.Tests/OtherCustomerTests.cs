@@ -834,6 +834,18 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Pelrinia_register_serial_without_a_token_is_refused_and_writes_no_serial()
+        {
+            string epc = Unique("E");
+            var sku = Sku(Unique("SKU"));
+
+            HttpResponseMessage refused = await Factory.CreateClient().PostAsync("/api/v2/POC/PELRINIA/RegisterSerial", Json(new { serial = epc, itemMasterId = sku.Item, longitude = "101.5", latitude = "3.1" }));
+
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, refused.StatusCode);
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE EncodedEPC = @epc", new { epc }));
+        }
+
+        [Fact]
         public async Task Poc_rfid_latest_epc_is_the_last_scanned_tag_also_when_it_was_scanned_before()
         {
             string first = Unique("E"), second = Unique("E");

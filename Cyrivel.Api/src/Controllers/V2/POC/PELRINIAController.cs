@@ -59,7 +59,7 @@ namespace Cyrivel.Api.Controllers.V2.POC
             return new JsonResult(resp);
         }
 
-        [AllowAnonymous]
+        [Authorize]
         [Route(@"ReportSerial")]
         [HttpPost]
         public async Task<JsonResult> ReportSerial([FromBody] dynamic body)
@@ -146,7 +146,7 @@ namespace Cyrivel.Api.Controllers.V2.POC
             return new JsonResult(responseItem);
         }
         
-        [AllowAnonymous]
+        [Authorize]
         [Route(@"RegisterSerial")]
         [HttpPost]
         public async Task<JsonResult> RegisterSerial([FromBody] dynamic body)
