@@ -184,6 +184,30 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Jalnoto_data_admin_routes_and_generate_modules_refuse_a_group_without_the_data_right_and_change_nothing()
+        {
+            Grant("Data", "DataApi");
+            string user = Unique("user");
+            long group = Insert("a_user_group", new { CompanyId, Code = Unique("G"), Description = "no data right", IsActive = 1, CreatedBy = 1 });
+            Insert("a_user", new { EntityId = 1, WarehouseId, UserGroupId = group, Username = user, Password = Scalar("SELECT Password FROM a_user WHERE UserId = 1"), IsActive = 1, CreatedBy = 1 });
+            var sku = Sku(Unique("SKU"));
+            long summary = Insert("a_bin_summary", new { BinId = Bin(Unique("BIN")), ItemMasterId = sku.Item, ItemUomId = sku.Uom, Count = 1, IsActive = 1 });
+            HttpClient client = await LoginAsync(user);
+
+            foreach (string route in new[] { "v1/jalnoto/Data/AdjustOrders", "v1/jalnoto/Data/AdjustOrders2", "v1/jalnoto/Data/RecalculateInventory", "v1/jalnoto/Data/RelocateSerials",
+                "v1/jalnoto/Data/GenerateModules", "v1/Data/GenerateModules", "v2/Data/GenerateModules", "v2/valrito/Data/GenerateModules", "v2/dorvanix/Data/GenerateModules", "v2/pelvilix/Data/GenerateModules" })
+            {
+                JObject refused = await CallAsync(client, HttpMethod.Post, "/api/" + route);
+                Assert.False((bool)refused["success"], route + ": " + refused);
+                Assert.Equal("Not authenticated!", (string)refused["message"]);
+            }
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_bin_summary WHERE BinSummaryId = @summary AND IsActive = 1", new { summary }));
+
+            JObject generated = await CallAsync(await LoginAsync(), HttpMethod.Post, "/api/v1/jalnoto/Data/GenerateModules");
+            Assert.True((bool)generated["success"], generated.ToString());
+        }
+
+        [Fact]
         public async Task Jalnoto_issuance_by_document_issues_the_delivery_order_and_answers_success()
         {
             string wh = Unique("WH"), deliveryNo = Unique("DO");

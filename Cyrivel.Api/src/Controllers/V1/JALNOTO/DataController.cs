@@ -61,6 +61,13 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                 Action = "AdjustOrders",
             };
 
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.DataApi.ToString(), ControllerType.Data.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                response.Success = false;
+                response.Message = "Not authenticated!";
+                return new JsonResult(response);
+            }
+
             using (var dapperContext = new CyrivelDataEntities().Database.Connection)
             {
                 #region Serial Locations
@@ -406,6 +413,13 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                 Action = "AdjustOrders2",
             };
 
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.DataApi.ToString(), ControllerType.Data.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                response.Success = false;
+                response.Message = "Not authenticated!";
+                return new JsonResult(response);
+            }
+
             using (var dapperContext = new CyrivelDataEntities().Database.Connection)
             {
                 #region Serial Locations
@@ -545,6 +559,13 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                 Action = "AdjustOrders",
             };
 
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.DataApi.ToString(), ControllerType.Data.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                response.Success = false;
+                response.Message = "Not authenticated!";
+                return new JsonResult(response);
+            }
+
             using (var dapperContext = new CyrivelDataEntities().Database.Connection)
             {
                 dapperContext.Execute(@"update a_item_master_summary set IsActive = false where itemmastersummaryid > 0");
@@ -611,6 +632,13 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                 Action = "RelocateSerials",
             };
 
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.DataApi.ToString(), ControllerType.Data.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                return new JsonResult(resp);
+            }
+
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {
                 int compId = 1;
@@ -672,6 +700,13 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                 Username = _userService.GetUsername(),
                 Action = "GenerateModules",
             };
+
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.DataApi.ToString(), ControllerType.Data.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                return new JsonResult(resp);
+            }
 
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {

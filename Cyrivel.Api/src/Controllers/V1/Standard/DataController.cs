@@ -42,6 +42,17 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                 Action = "GenerateModules"
             };
 
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), 
+                                        _userService.GetUserCompanyId(), 
+                                        ActionType.DataApi.ToString(), 
+                                        ControllerType.Data.ToString(), 
+                                        HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                return new JsonResult(resp);
+            }
+
             using (var db = new CyrivelDataEntities())
             {
                 var moduleListing = await db.a_module.ToListAsync();

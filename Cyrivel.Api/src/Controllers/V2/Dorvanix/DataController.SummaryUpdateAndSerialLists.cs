@@ -288,6 +288,14 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                 Action = "GenerateModules"
             };
 
+            // check and validate current request
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.DataApi.ToString(), ControllerType.Data.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                return new JsonResult(resp);
+            }
+
             // construct database instance
             using (CyrivelDataEntities db = new CyrivelDataEntities())
             {

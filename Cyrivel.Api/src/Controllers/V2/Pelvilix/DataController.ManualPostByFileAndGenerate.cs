@@ -282,6 +282,13 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 Username = _userService.GetUsername(),
                 Action = "GenerateModules",
             };
+            var hasApiAccess = AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.DataApi.ToString(), ControllerType.Data.ToString(), HttpContext.Connection.RemoteIpAddress.ToString());
+            if (!hasApiAccess)
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                return new JsonResult(resp);
+            }
             using (var db = new CyrivelDataEntities())
             {
                 var moduleListing = await db.a_module.ToListAsync();
