@@ -221,6 +221,7 @@ INSERT INTO `seed_right` (`Controller`, `Action`) VALUES
   ('Pallet', 'C'), ('Pallet', 'Pallet'),
   ('Palletize', 'PUT'),
   ('PickAndPack', 'PickAndPack'),
+  ('Picking', 'CreateShipmentOrder'),
   ('Picking', 'Edit'), ('Picking', 'GET'), ('Picking', 'GetAllPickingOrders'), ('Picking', 'INTEGRATION'),
   ('Picking', 'PickAdd'), ('Picking', 'Picking'), ('Picking', 'PULL'), ('Picking', 'PUT'), ('Picking', 'Read'), ('Picking', 'Update'),
   ('Picking', 'UpdatePickingOrder'), ('Picking', 'UpdatePickingSerial'), ('Picking', 'View'),

@@ -118,6 +118,7 @@ namespace JsonDataClass
         ContainerMigration,
         Create,
         CreateOrUpdate,
+        CreateShipmentOrder,
         CrossWarehouseMigration,
         CsrPcr,
         DISPOSE,

@@ -549,7 +549,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                 Action = nameof(GetAllPickingOrders)
             };
 
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.GetAllPickingOrders.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.CreateShipmentOrder.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (var db = new CyrivelDataEntities())
                 using (var transaction = db.Database.BeginTransaction())
