@@ -265,7 +265,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Analytics_process_of_a_day_counts_the_days_orders_and_keeps_the_last_completed_stock_count()
         {
-            Grant("Picking", "GetAllPickingOrders");
+            Grant("Picking", "CreateShipmentOrder");
             string wh = Unique("WH"), sku = Unique("SKU"), countNo = Unique("SC");
             long warehouseId = Warehouse(wh);
             var item = Sku(sku);

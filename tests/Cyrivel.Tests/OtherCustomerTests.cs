@@ -195,7 +195,7 @@ namespace Cyrivel.Tests
             HttpClient client = await LoginAsync(user);
 
             foreach (string route in new[] { "v1/jalnoto/Data/AdjustOrders", "v1/jalnoto/Data/AdjustOrders2", "v1/jalnoto/Data/RecalculateInventory", "v1/jalnoto/Data/RelocateSerials",
-                "v1/jalnoto/Data/GenerateModules", "v1/Data/GenerateModules", "v2/Data/GenerateModules", "v2/valrito/Data/GenerateModules", "v2/dorvanix/Data/GenerateModules", "v2/pelvilix/Data/GenerateModules" })
+                "v1/jalnoto/Data/GenerateModules", "v1/jalnoto/Data/Calculate_All_OutboundQty", "v1/Data/GenerateModules", "v2/Data/GenerateModules", "v2/valrito/Data/GenerateModules", "v2/dorvanix/Data/GenerateModules", "v2/pelvilix/Data/GenerateModules" })
             {
                 JObject refused = await CallAsync(client, HttpMethod.Post, "/api/" + route);
                 Assert.False((bool)refused["success"], route + ": " + refused);

@@ -1991,6 +1991,13 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
             CyrivelDataEntities db = new CyrivelDataEntities();
             JsonDefaultResponse resp = new JsonDefaultResponse();
 
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.DataApi.ToString(), ControllerType.Data.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                return new JsonResult(resp);
+            }
+
             resp.Success = true;
 
             Thread thread = new Thread(() =>
