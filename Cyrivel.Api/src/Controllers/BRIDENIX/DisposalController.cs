@@ -352,7 +352,7 @@ namespace Cyrivel.Api.Controllers.BRIDENIX
                 Username = _userService.GetUsername(),
                 Action = nameof(CreateDisposalOrder)
             };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Get.ToString(), ControllerType.Disposal.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Create.ToString(), ControllerType.Disposal.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (var db = new CyrivelDataEntities())
                 {
