@@ -548,7 +548,7 @@ namespace Cyrivel.Api.Controllers.BRIDENIX
                 Username = _userService.GetUsername(),
                 Action = nameof(UpdateDisposalOrder)
             };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Get.ToString(), ControllerType.Disposal.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.Disposal.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (var db = new CyrivelDataEntities())
                 {
