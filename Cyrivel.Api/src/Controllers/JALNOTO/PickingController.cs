@@ -817,7 +817,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                 Username = _userService.GetUsername(),
                 Action = "Update"
             };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Read.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (var db = new CyrivelDataEntities())
                 {
@@ -994,7 +994,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                 Username = _userService.GetUsername(),
                 Action = "Update"
             };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Read.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 if (pickingList.IsSerial == false)
                 {
@@ -1044,7 +1044,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                 Username = _userService.GetUsername(),
                 Action = "Update"
             };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Read.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (var db = new CyrivelDataEntities())
                 {
@@ -1243,7 +1243,7 @@ namespace Cyrivel.Api.Controllers.JALNOTO
                 Action = "GetAllPickingOrders"
 
             };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Read.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Create.ToString(), ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (var db = new CyrivelDataEntities())
                 using (var transaction = db.Database.BeginTransaction())
