@@ -115,10 +115,9 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                     Logger.Log(_userService.GetUserCompanyId(), LogHelper.SUBMIT_ACTION.Create.ToString(), $"Incoming API [Total Data Count: {data.Bin.Count}]", null);
                 }
 
-                // Every endpoint in this controller checks the same Rfid_Raw_API controller type,
-                // so one access entry grants or denies bins, brands, countries and raw readings
-                // together.
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.API.ToString(), ControllerType.Rfid_Raw_API.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                // The writes in this file (bins, brands, countries) check the MasterData Update
+                // right; its reads (bins, brands, raw readings) check the Rfid_Raw_API right.
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     // An empty list is answered with a single "No data!" entry without an
                     // identifier, rather than an empty response list.
@@ -257,7 +256,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                     Logger.Log(_userService.GetUserCompanyId(), LogHelper.SUBMIT_ACTION.Update.ToString(), $"Incoming API [Total Data Count: {data.Bin.Count}]", null);
                 }
 
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.API.ToString(), ControllerType.Rfid_Raw_API.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     if ((data != null) && (data.Bin.Count > 0))
                     {
@@ -334,7 +333,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                     Logger.Log(_userService.GetUserCompanyId(), LogHelper.SUBMIT_ACTION.Delete.ToString(), $"Incoming API [Code: {code}]", null);
                 }
 
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.API.ToString(), ControllerType.Rfid_Raw_API.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     // Only the code is required. warehouse and entity may be null or empty and are
                     // passed through as given.
@@ -410,7 +409,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                     Logger.Log(_userService.GetUserCompanyId(), LogHelper.SUBMIT_ACTION.Create.ToString(), $"Incoming API [Total Data Count: {data.Brands.Count}]", null);
                 }
 
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.API.ToString(), ControllerType.Rfid_Raw_API.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     if ((data != null) && (data.Brands.Count > 0))
                     {
@@ -530,7 +529,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                     Logger.Log(_userService.GetUserCompanyId(), LogHelper.SUBMIT_ACTION.Update.ToString(), $"Incoming API [Total Data Count: {data.Brands.Count}]", null);
                 }
 
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.API.ToString(), ControllerType.Rfid_Raw_API.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     if ((data != null) && (data.Brands.Count > 0))
                     {
@@ -603,7 +602,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                     Logger.Log(_userService.GetUserCompanyId(), LogHelper.SUBMIT_ACTION.Delete.ToString(), $"Incoming API [Code: {code}]", null);
                 }
 
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.API.ToString(), ControllerType.Rfid_Raw_API.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     if (!String.IsNullOrEmpty(code))
                     {
@@ -673,7 +672,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                     Logger.Log(_userService.GetUserCompanyId(), LogHelper.SUBMIT_ACTION.Create.ToString(), $"Incoming API [Total Data Count: {data.Countries.Count}]", null);
                 }
 
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.API.ToString(), ControllerType.Rfid_Raw_API.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     if ((data != null) && (data.Countries.Count > 0))
                     {
