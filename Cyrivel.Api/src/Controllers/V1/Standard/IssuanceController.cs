@@ -366,7 +366,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             JsonBatchResponse resp = new JsonBatchResponse();
 
             var Logger = new LogHelper { Controller = "Issuance", ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = "UpdateDeliveryOrderByDoc" };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.view.ToString(), ControllerType.issuance.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.issuance.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
@@ -559,7 +559,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             JsonBatchResponse resp = new JsonBatchResponse();
 
             var Logger = new LogHelper { Controller = "Issuance", ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = "UpdateDeliveryOrderBySerials" };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.view.ToString(), ControllerType.issuance.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.issuance.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
@@ -1076,7 +1076,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             JsonBatchResponse resp = new JsonBatchResponse();
 
             var Logger = new LogHelper { Controller = "Issuance", ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = "CompleteDeliveryOrderByDoc" };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.view.ToString(), ControllerType.issuance.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.issuance.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
