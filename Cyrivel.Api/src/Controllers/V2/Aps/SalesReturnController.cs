@@ -74,7 +74,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             var Logger = new LogHelper();
             var resp = new JsonResponse();
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                                        ActionType.View.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                                        ActionType.Update.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 var retryCount = 3;
                 while (retryCount > 0)
@@ -120,7 +120,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             var Logger = new LogHelper();
             var resp = new JsonResponse();
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                                        ActionType.View.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                                        ActionType.Update.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 var retryCount = 3;
                 while (retryCount > 0)
@@ -166,7 +166,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             var Logger = new LogHelper();
             var resp = new JsonResponse();
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                                        ActionType.View.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                                        ActionType.Update.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 var retryCount = 3;
                 while (retryCount > 0)
@@ -212,7 +212,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             var Logger = new LogHelper();
             var resp = new JsonResponse();
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                                        ActionType.View.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                                        ActionType.Update.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 var retryCount = 3;
                 while (retryCount > 0)
@@ -258,7 +258,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             var Logger = new LogHelper();
             var resp = new JsonResponse();
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                                        ActionType.View.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                                        ActionType.Update.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 var retryCount = 3;
                 while (retryCount > 0)
@@ -303,7 +303,7 @@ namespace Cyrivel.Api.Controllers.V2.Aps
             var Logger = new LogHelper();
             var resp = new JsonResponse();
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                                        ActionType.View.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                                        ActionType.Update.ToString(), ControllerType.SalesReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 var retryCount = 3;
                 while (retryCount > 0)
