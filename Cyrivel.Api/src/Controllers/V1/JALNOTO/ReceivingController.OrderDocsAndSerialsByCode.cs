@@ -139,7 +139,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                 Action = "CreateReceivingOrderDoc"
             };
 
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Get.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Create.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (var db = new CyrivelDataEntities())
                 {
@@ -312,7 +312,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                 Action = "UpdateReceivingOrderDoc"
             };
 
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Get.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (var db = new CyrivelDataEntities())
                 {
