@@ -174,7 +174,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
             Logger.Username = _userService.GetUsername();
             Logger.Action = "UpdateDiscrepancyOrderReceiving";
 
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Retrieve.ToString(), ControllerType.JALNOTO_Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.JALNOTO_Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
