@@ -313,7 +313,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
         {
             JsonBatchResponse resp = new JsonBatchResponse();
             LogHelper Logger = new LogHelper { Controller = "StockTake", ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = "UpdateStockCount" };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.GET.ToString(), ControllerType.Stock_Take.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.Stock_Take.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
