@@ -46,7 +46,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
             {
                 int companyId = _userService!.GetUserCompanyId();
                 int userId = _userService!.GetUserId();
-                if (AclHelper.hasApiAccess(this._userService!.GetUsername(), this._userService!.GetUserCompanyId(), ActionType.READ.ToString(), ControllerType.LOGIN.ToString(), HttpContext.Connection.RemoteIpAddress!.ToString()))
+                if (AclHelper.hasApiAccess(this._userService!.GetUsername(), this._userService!.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress!.ToString()))
                 {
                     if (customerList!=null)
                     {
@@ -138,7 +138,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
             {
                 int companyId = _userService!.GetUserCompanyId();
                 int userId = _userService!.GetUserId();
-                if (AclHelper.hasApiAccess(this._userService!.GetUsername(), this._userService!.GetUserCompanyId(), ActionType.READ.ToString(), ControllerType.LOGIN.ToString(), HttpContext.Connection.RemoteIpAddress!.ToString()))
+                if (AclHelper.hasApiAccess(this._userService!.GetUsername(), this._userService!.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress!.ToString()))
                 {
                     if (vendorList != null)
                     {
@@ -213,7 +213,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
             {
                 int companyId = _userService!.GetUserCompanyId();
                 int userId = _userService!.GetUserId();
-                if (AclHelper.hasApiAccess(this._userService!.GetUsername(), this._userService!.GetUserCompanyId(), ActionType.READ.ToString(), ControllerType.LOGIN.ToString(), HttpContext.Connection.RemoteIpAddress!.ToString()))
+                if (AclHelper.hasApiAccess(this._userService!.GetUsername(), this._userService!.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress!.ToString()))
                 {
                     if (stockGroupList != null)
                     {
@@ -290,7 +290,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
             {
                 int companyId = _userService!.GetUserCompanyId();
                 int userId = _userService!.GetUserId();
-                if (AclHelper.hasApiAccess(this._userService!.GetUsername(), this._userService!.GetUserCompanyId(), ActionType.READ.ToString(), ControllerType.LOGIN.ToString(), HttpContext.Connection.RemoteIpAddress!.ToString()))
+                if (AclHelper.hasApiAccess(this._userService!.GetUsername(), this._userService!.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress!.ToString()))
                 {
                     if (itemMasterList != null)
                     {
@@ -405,7 +405,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
             {
                 int companyId = _userService!.GetUserCompanyId();
                 int userId = _userService!.GetUserId();
-                if (AclHelper.hasApiAccess(this._userService!.GetUsername(), this._userService!.GetUserCompanyId(), ActionType.READ.ToString(), ControllerType.LOGIN.ToString(), HttpContext.Connection.RemoteIpAddress!.ToString()))
+                if (AclHelper.hasApiAccess(this._userService!.GetUsername(), this._userService!.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.MasterData.ToString(), HttpContext.Connection.RemoteIpAddress!.ToString()))
                 {
                     if (uomList != null)
                     {
