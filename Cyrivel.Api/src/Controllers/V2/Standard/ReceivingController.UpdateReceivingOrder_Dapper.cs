@@ -44,7 +44,7 @@ namespace Cyrivel.Api.Controllers.V2.Standard
             List<string> logs = new List<string>();
 
             JsonBatchResponse json = new JsonBatchResponse();
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Read.ToString(),
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(),
                                             ControllerType.Serial.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities ctx = new CyrivelDataEntities())
