@@ -2,12 +2,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Cyrivel.Core.Helpers;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Cyrivel.Tests
 {
-    /// <summary>Device sign-in beyond the first login, and the licence the company runs under.</summary>
+    /// <summary>Device sign-in beyond the first login, the licence the company runs under, and the rights a group holds.</summary>
     [Collection("Cyrivel")]
     public class AuthenticationTests : JobTest
     {
@@ -79,6 +80,34 @@ namespace Cyrivel.Tests
                 Assert.True((bool)generated["success"], generated.ToString());
             }
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_system_parameter WHERE CompanyId = @CompanyId AND Name IN ('ReceivingPrefix', 'ReceivingFormat') AND Type = 2 AND StringValue = ''", new { CompanyId }));
+        }
+
+        [Theory]
+        [InlineData("POST", "/api/v1/bridenix/Disposal/CreateDisposalOrder", "Disposal", "Get", "Not authenticated!")]
+        [InlineData("POST", "/api/v1/bridenix/Disposal/UpdateDisposalOrder", "Disposal", "Get", "Not authenticated!")]
+        [InlineData("POST", "/api/v1/jalnoto/Picking/UpdatePickingOrder", "Picking", "Read", "Not authenticated!")]
+        [InlineData("POST", "/api/v1/Integration/MasterData/Bins", "Rfid_Raw_API", "API", "Unauthenticated access!")]
+        [InlineData("PUT", "/api/v1/Issuance/UpdateDeliveryOrderBySerials", "Issuance", "view", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/aps/SalesReturn/UpdateFullNormalSalesReturn", "SalesReturn", "View", "Not authenticated!")]
+        [InlineData("POST", "/api/v1/bridenix/Receiving/CreateReceivingOrderDoc", "Receiving", "GET", "Not authenticated!")]
+        [InlineData("POST", "/api/v1/integration/MasterDataIntegration/UploadCustomers", "LOGIN", "READ", "Unauthenticated Access!")]
+        [InlineData("POST", "/api/v1/jalnoto/Receiving/CreateReceivingOrderDoc", "Receiving", "Get", "Not authenticated!")]
+        [InlineData("PUT", "/api/v1/jalnoto/Receiving/UpdateDiscrepancyOrderReceiving", "JALNOTO_Receiving", "Retrieve", "Not authenticated!")]
+        [InlineData("POST", "/api/v1/StockCount/UpdateStockCount", "Stock_Take", "GET", "Not authenticated!")]
+        [InlineData("PUT", "/api/v2/Receiving/UpdateReceivingOrder", "SERIAL", "Read", "Not authenticated!")]
+        public async Task A_group_holding_only_the_read_right_of_a_piece_is_refused_its_writes(string method, string route, string module, string readAction, string refusal)
+        {
+            long groupId = Insert("a_user_group", new { CompanyId, Code = Unique("RO"), Description = module + " " + readAction, IsActive = 1, CreatedBy = 1 });
+            Insert("a_user_action", new { UserGroupId = groupId, ActionId = Scalar("SELECT a.ActionId FROM a_action a INNER JOIN a_module m ON m.ModuleId = a.ModuleId WHERE m.CompanyId = @CompanyId AND m.IsActive AND m.Controller = @module AND a.Name = @readAction LIMIT 1", new { CompanyId, module, readAction }), IsActive = 1, CreatedBy = 1 });
+            string username = Unique("ro");
+            Insert("a_user", new { EntityId = 1, WarehouseId, UserGroupId = groupId, Username = username, Password = UtilitiesHelper.Encrypt("Cyrivel#Admin1"), IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync(username);
+
+            JObject answer = await CallAsync(client, new HttpMethod(method), route, new { Warehouse = new { Code = "WH01" } });
+
+            JToken refused = answer["responseDetail"]?[0] ?? answer;
+            Assert.False((bool)refused["success"], answer.ToString());
+            Assert.Equal(refusal, (string)refused["message"]);
         }
     }
 }
