@@ -39,7 +39,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Bridenix_disposal_refused_for_an_unknown_serial_leaves_the_listed_serial_in_stock()
         {
-            Grant("Disposal", "Get");
+            Grant("Disposal", "Create");
             string wh = Unique("WH"), serial = Unique("SN"), reason = Unique("RS");
             long warehouseId = Warehouse(wh);
             long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), warehouseId));
@@ -124,7 +124,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Stock_count_records_an_entry_for_a_counted_serial_of_the_open_count()
         {
-            Grant("Stock_Take", "GET");
+            Grant("Stock_Take", "Update");
             string wh = Unique("WH"), serial = Unique("SN"), type = Unique("T");
             long warehouseId = Warehouse(wh);
             long bin = Bin(Unique("BIN"), warehouseId);

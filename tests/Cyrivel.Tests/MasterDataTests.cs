@@ -17,7 +17,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Integration_bins_are_created_in_their_zone_with_one_issuance_staging_bin_a_warehouse()
         {
-            Grant("Rfid_Raw_API", "API");
+            Grant("MasterData", "Update");
             string wh = Unique("WH"), zone = Unique("Z"), first = Unique("B"), second = Unique("B");
             long warehouseId = Warehouse(wh);
             long zoneId = Insert("a_zone", new { WarehouseId = warehouseId, Code = zone, Description = zone, IsActive = 1, CreatedBy = 1 });
@@ -75,7 +75,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Integration_uploaded_item_gets_its_unit_as_base_unit_of_one_and_an_uploaded_unit_counts_one()
         {
-            Grant("LOGIN", "READ");
+            Grant("MasterData", "Update");
             string group = Unique("G"), sku = Unique("SKU");
             Insert("a_item_group", new { CompanyId, Code = group, Description = group, IsActive = 1, CreatedBy = 1 });
             Insert("a_item_brand", new { CompanyId, Code = group, Description = group, IsActive = 1, CreatedBy = 1 });

@@ -568,7 +568,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Jalnoto_closing_a_receiving_order_keeps_the_received_serials_and_deactivates_the_ones_not_received()
         {
-            Grant("Receiving", "Get");
+            Grant("Receiving", "Update");
             string wh = Unique("WH"), orderNo = Unique("PO");
             long warehouseId = Warehouse(wh), staging = Bin(Unique("RCV"), warehouseId, receiving: true);
             var sku = Sku(Unique("SKU"));
@@ -614,7 +614,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Jalnoto_discrepancy_receiving_counts_the_serial_in_the_receiving_bins_zone()
         {
-            Grant("JALNOTO_Receiving", "Retrieve");
+            Grant("JALNOTO_Receiving", "Update");
             string to = Unique("WH"), serial = Unique("SN"), discrepancyNo = Unique("DIS");
             long fromId = Warehouse(Unique("WH")), toId = Warehouse(to);
             long staging = Bin(Unique("RCV"), toId, receiving: true);

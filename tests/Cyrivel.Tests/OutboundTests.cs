@@ -128,7 +128,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Issuing_a_picked_serial_on_its_delivery_order_issues_the_serial_picking_order_and_delivery_order()
         {
-            Grant("issuance", "view");
+            Grant("issuance", "Update");
             string wh = Unique("WH"), serial = Unique("SN"), doNo = Unique("DO");
             long warehouseId = Warehouse(wh);
             var sku = Sku(Unique("SKU"));
@@ -553,7 +553,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Loose_sales_returns_posted_together_each_add_their_quantity_to_the_virtual_carton()
         {
-            Grant("SalesReturn", "View");
+            Grant("SalesReturn", "Update");
             long returnType = Scalar("SELECT BinTypeId FROM a_bin_type WHERE Code = 'SALES_RETURN' AND IsActive = 1 LIMIT 1") is object found
                 ? System.Convert.ToInt64(found) : Insert("a_bin_type", new { Code = "SALES_RETURN", Description = "Sales return", IsActive = 1, CreatedBy = 1 });
             long warehouseId = Warehouse(Unique("WH"));

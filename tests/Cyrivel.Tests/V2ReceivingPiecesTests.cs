@@ -38,7 +38,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task V2_receiving_order_receives_the_scanned_serial_its_line_and_the_order()
         {
-            Grant("Serial", "Read");
+            Grant("Serial", "Update");
             string wh = Unique("WH"), serial = Unique("SN");
             var order = ReceivingOrderFor(serial, Warehouse(wh));
             HttpClient client = await LoginAsync();
