@@ -88,6 +88,7 @@ namespace Cyrivel.Tests
         [InlineData("POST", "/api/v1/jalnoto/Picking/UpdatePickingOrder", "Picking", "Read", "Not authenticated!")]
         [InlineData("POST", "/api/v1/Integration/MasterData/Bins", "Rfid_Raw_API", "API", "Unauthenticated access!")]
         [InlineData("PUT", "/api/v1/Issuance/UpdateDeliveryOrderBySerials", "Issuance", "view", "Not authenticated!")]
+        [InlineData("POST", "/api/v1/Picking/CreateShipmentOrder", "Picking", "GetAllPickingOrders", "Not authenticated!")]
         [InlineData("POST", "/api/v2/aps/SalesReturn/UpdateFullNormalSalesReturn", "SalesReturn", "View", "Not authenticated!")]
         [InlineData("POST", "/api/v1/bridenix/Receiving/CreateReceivingOrderDoc", "Receiving", "GET", "Not authenticated!")]
         [InlineData("POST", "/api/v1/integration/MasterDataIntegration/UploadCustomers", "LOGIN", "READ", "Unauthenticated Access!")]

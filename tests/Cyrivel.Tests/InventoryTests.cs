@@ -85,12 +85,8 @@ namespace Cyrivel.Tests
             Grant(module, action);
             string ours = Unique("SN"), theirs = Unique("SN");
             Serial(ours, Sku(Unique("SKU")), Bin(Unique("BIN"), Warehouse(Unique("WH"))));
-            long otherCompany = Insert("a_company", new { Code = Unique("CO"), Name = "other", IsActive = 1, CreatedBy = 1 });
-            long otherEntity = Insert("a_entity", new { EntityGroupId = Insert("a_entity_group", new { CompanyId = otherCompany, Code = Unique("EG"), Description = "other", IsActive = 1, CreatedBy = 1 }), Code = Unique("EN"), Description = "other", IsActive = 1, CreatedBy = 1 });
-            long otherWarehouse = Insert("a_warehouse", new { EntityId = otherEntity, RegionId = 1, Code = Unique("WH"), Description = "other", IsActive = 1, IsTrackInventory = 1, CreatedBy = 1 });
-            long otherBin = Insert("a_bin", new { ZoneId = Insert("a_zone", new { WarehouseId = otherWarehouse, Code = Unique("Z"), Description = "other", IsActive = 1, CreatedBy = 1 }), BinTypeId = 1, Code = Unique("BIN"), Description = "other", IsActive = 1, CreatedBy = 1, CompanyId = otherCompany });
-            long otherItem = Insert("a_item_master", new { Code = Unique("SKU"), Description = "other", EntityId = otherEntity, IsActive = 1, IsStockItem = 1, CreatedBy = 1 });
-            Insert("a_item_serial", new { Serial = theirs, EncodedEPC = theirs, ItemMasterId = otherItem, BinId = otherBin, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = otherEntity });
+            var other = OtherCompany();
+            Insert("a_item_serial", new { Serial = theirs, EncodedEPC = theirs, ItemMasterId = other.Sku.Item, ItemUomId = other.Sku.Uom, BinId = other.Bin, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = other.Entity });
             HttpClient client = await LoginAsync();
 
             JObject synced = await CallAsync(client, HttpMethod.Get, route);

@@ -297,6 +297,20 @@ namespace Cyrivel.Tests
         }
 
         /// <summary>A received serial of one piece in a bin (in stock); returns its ItemSerialId.</summary>
+        /// <summary>
+        /// A second company with its own entity group and entity, a warehouse with a receiving staging bin,
+        /// and an item with its base unit.
+        /// </summary>
+        protected static (long Company, long Entity, long Warehouse, long Bin, (long Item, long Uom) Sku) OtherCompany()
+        {
+            long company = Insert("a_company", new { Code = Unique("CO"), Name = "other", IsActive = 1, CreatedBy = 1 });
+            long entity = Insert("a_entity", new { EntityGroupId = Insert("a_entity_group", new { CompanyId = company, Code = Unique("EG"), Description = "other", IsActive = 1, CreatedBy = 1 }), Code = Unique("EN"), Description = "other", IsActive = 1, CreatedBy = 1 });
+            long warehouse = Insert("a_warehouse", new { EntityId = entity, RegionId = 1, Code = Unique("WH"), Description = "other", IsActive = 1, IsTrackInventory = 1, CreatedBy = 1 });
+            long bin = Insert("a_bin", new { ZoneId = Insert("a_zone", new { WarehouseId = warehouse, Code = Unique("Z"), Description = "other", IsActive = 1, CreatedBy = 1 }), BinTypeId = 1, Code = Unique("RCV"), Description = "other", IsActive = 1, CreatedBy = 1, CompanyId = company, IsReceivingStaging = 1 });
+            long item = Insert("a_item_master", new { Code = Unique("SKU"), Description = "other", EntityId = entity, IsActive = 1, IsStockItem = 1, CreatedBy = 1 });
+            return (company, entity, warehouse, bin, (item, Insert("a_item_uom", new { CompanyId = company, ItemMasterId = item, Code = "PCS", Description = "PCS", Multiplier = 1, IsBase = 1, IsActive = 1, CreatedBy = 1 })));
+        }
+
         protected static long Serial(string serial, (long Item, long Uom) sku, long binId, string epc = null)
         {
             return Insert("a_item_serial", new { Serial = serial, EncodedEPC = epc ?? serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = binId, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = 1 });

@@ -125,28 +125,5 @@ namespace Cyrivel.Tests
                 WHERE o.RefNo = @orderNo AND o.WarehouseId = @warehouseId AND o.CompanyId = @CompanyId AND o.DocType = 'Generate' AND d.Qty = 3 AND d.LineNo = 1",
                 new { orderNo, warehouseId, CompanyId }));
         }
-
-        [Fact]
-        public async Task Create_shipment_order_is_refused_to_a_group_that_may_only_list_picking_orders()
-        {
-            Grant("Picking", "GetAllPickingOrders");
-            string wh = Unique("WH"), sku = Unique("SKU"), orderNo = Unique("SO"), user = Unique("user");
-            Warehouse(wh);
-            Sku(sku);
-            long group = Insert("a_user_group", new { CompanyId, Code = Unique("G"), Description = "picking list only", IsActive = 1, CreatedBy = 1 });
-            Insert("a_user_action", new { UserGroupId = group, ActionId = Scalar("SELECT ua.ActionId FROM a_user_action ua JOIN a_action a ON a.ActionId = ua.ActionId JOIN a_module m ON m.ModuleId = a.ModuleId WHERE ua.UserGroupId = @UserGroupId AND ua.IsActive = 1 AND m.Controller = 'Picking' AND a.Name = 'GetAllPickingOrders' LIMIT 1", new { UserGroupId }), IsActive = 1, CreatedBy = 1 });
-            Insert("a_user", new { EntityId = 1, WarehouseId, UserGroupId = group, Username = user, Password = Scalar("SELECT Password FROM a_user WHERE UserId = 1"), IsActive = 1, CreatedBy = 1 });
-            HttpClient client = await LoginAsync(user);
-
-            JObject refused = await CallAsync(client, HttpMethod.Post, "/api/v1/Picking/CreateShipmentOrder", new
-            {
-                OrderNo = orderNo,
-                Warehouse = new { Code = wh },
-                OrderDetails = new[] { new { ItemMasterCode = sku, ItemUomCode = "PCS", OrderQty = 3 } }
-            });
-
-            Assert.False((bool)refused["success"], refused.ToString());
-            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo = @orderNo", new { orderNo }));
-        }
     }
 }

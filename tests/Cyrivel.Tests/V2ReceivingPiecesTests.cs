@@ -83,33 +83,28 @@ namespace Cyrivel.Tests
             long ourSerial = Serial(Unique("SN"), sku, Bin(Unique("ISS"), from));
             var ourPicking = PickingFor(from, sku, ourSerial, true);
             var ourDelivery = DeliveryOrderFor(Unique("DO"), ourPicking.Order, sku, ourSerial, ourPicking.PickingSerial);
-            long otherCompany = Insert("a_company", new { Code = Unique("CO"), Name = "other", IsActive = 1, CreatedBy = 1 });
-            long otherEntity = Insert("a_entity", new { EntityGroupId = Insert("a_entity_group", new { CompanyId = otherCompany, Code = Unique("EG"), Description = "other", IsActive = 1, CreatedBy = 1 }), Code = Unique("EN"), Description = "other", IsActive = 1, CreatedBy = 1 });
-            long otherWarehouse = Insert("a_warehouse", new { EntityId = otherEntity, RegionId = 1, Code = Unique("WH"), Description = "other", IsActive = 1, IsTrackInventory = 1, CreatedBy = 1 });
-            long otherBin = Insert("a_bin", new { ZoneId = Insert("a_zone", new { WarehouseId = otherWarehouse, Code = Unique("Z"), Description = "other", IsActive = 1, CreatedBy = 1 }), BinTypeId = 1, Code = Unique("RCV"), Description = "other", IsActive = 1, CreatedBy = 1, CompanyId = otherCompany, IsReceivingStaging = 1 });
-            long otherItem = Insert("a_item_master", new { Code = Unique("SKU"), Description = "other", EntityId = otherEntity, IsActive = 1, IsStockItem = 1, CreatedBy = 1 });
-            (long Item, long Uom) theirSku = (otherItem, Insert("a_item_uom", new { CompanyId = otherCompany, ItemMasterId = otherItem, Code = "PCS", Description = "PCS", Multiplier = 1, IsBase = 1, IsActive = 1, CreatedBy = 1 }));
-            long theirSerial = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = otherItem, ItemUomId = theirSku.Uom, BinId = otherBin, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = otherEntity });
-            var theirPicking = PickingFor(otherWarehouse, theirSku, theirSerial, true);
-            Scalar("UPDATE a_order SET CompanyId = @otherCompany WHERE OrderId = @order", new { otherCompany, order = theirPicking.Order });
-            var theirDelivery = DeliveryOrderFor(Unique("DO"), theirPicking.Order, theirSku, theirSerial, theirPicking.PickingSerial);
+            var other = OtherCompany();
+            long theirSerial = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = other.Sku.Item, ItemUomId = other.Sku.Uom, BinId = other.Bin, Qty = 1, IsActive = 1, IsReceived = 1, CreatedBy = 1, EntityId = other.Entity });
+            var theirPicking = PickingFor(other.Warehouse, other.Sku, theirSerial, true);
+            Scalar("UPDATE a_order SET CompanyId = @company WHERE OrderId = @order", new { company = other.Company, order = theirPicking.Order });
+            var theirDelivery = DeliveryOrderFor(Unique("DO"), theirPicking.Order, other.Sku, theirSerial, theirPicking.PickingSerial);
             HttpClient client = await LoginAsync();
 
             JObject theirs = await CallAsync(client, HttpMethod.Put, "/api/v2/Receiving/UpdateDeliveryOrderReceiving", new
             {
                 Warehouse = new { WarehouseId = to },
-                ItemSerialList = new[] { new { DeliveryOrderSerialId = theirDelivery.DeliveryOrderSerial, ItemSerialId = theirSerial, ItemMasterId = otherItem, Qty = 1 } }
+                ItemSerialList = new[] { new { DeliveryOrderSerialId = theirDelivery.DeliveryOrderSerial, ItemSerialId = theirSerial, ItemMasterId = other.Sku.Item, Qty = 1 } }
             });
             JObject intoTheirs = await CallAsync(client, HttpMethod.Put, "/api/v2/Receiving/UpdateDeliveryOrderReceiving", new
             {
-                Warehouse = new { WarehouseId = otherWarehouse },
+                Warehouse = new { WarehouseId = other.Warehouse },
                 ItemSerialList = new[] { new { DeliveryOrderSerialId = ourDelivery.DeliveryOrderSerial, ItemSerialId = ourSerial, ItemMasterId = sku.Item, Qty = 1 } }
             });
 
             Assert.Equal("Delivery serials not found!", (string)theirs["message"]);
             Assert.Equal("Delivery serials not found!", (string)intoTheirs["message"]);
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_delivery_order_serial WHERE DeliveryOrderSerialId IN (@a, @b) AND IsReceived = 1", new { a = theirDelivery.DeliveryOrderSerial, b = ourDelivery.DeliveryOrderSerial }));
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @theirSerial AND BinId = @otherBin", new { theirSerial, otherBin }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @theirSerial AND BinId = @bin", new { theirSerial, bin = other.Bin }));
         }
 
         [Fact]
