@@ -225,6 +225,18 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
                 Action = "UpdateSkuImage"
             };
 
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.EditData.ToString(), ControllerType.Item.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+                if (_userService.GetUserCompany().EnableDebugMode)
+                {
+                    Logger.Log(_userService.GetUserCompanyId(), Logger.Controller, $"Error: [{resp.Message}]");
+                }
+
+                return new JsonResult(resp);
+            }
+
             using (var connection = new CyrivelDataEntities().Database.Connection)
             {
                 connection.Execute("update a_item_master set Image = @Image where ItemMasterId = @ItemMaster", new { Image = Convert.FromBase64String(master.Image), ItemMaster = master.ItemMasterId });
