@@ -97,6 +97,7 @@ namespace Cyrivel.Tests
         [InlineData("POST", "/api/v1/StockCount/UpdateStockCount", "Stock_Take", "GET", "Not authenticated!")]
         [InlineData("PUT", "/api/v2/Receiving/UpdateReceivingOrder", "SERIAL", "Read", "Not authenticated!")]
         [InlineData("PUT", "/api/v2/dorvanix/Data/UpdateSkuImage", "Item", "Read", "Not authenticated!")]
+        [InlineData("PUT", "/api/v2/dorvanix/Receiving/UpdateReverseSorting", "Receiving", "Read", "Not authenticated!")]
         public async Task A_group_holding_only_the_read_right_of_a_piece_is_refused_its_writes(string method, string route, string module, string readAction, string refusal)
         {
             long groupId = Insert("a_user_group", new { CompanyId, Code = Unique("RO"), Description = module + " " + readAction, IsActive = 1, CreatedBy = 1 });

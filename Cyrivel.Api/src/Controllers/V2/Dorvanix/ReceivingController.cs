@@ -1871,7 +1871,16 @@ namespace Cyrivel.Api.Controllers.V2.Dorvanix
         public async Task<JsonResult> UpdateReverseSorting(JsonSerialPosting requestBody)
         {
             JsonResponse resp = new JsonResponse();
-            resp = await Cyrivel.Core.V2.Logics.Receiving.UpdateDorvanixReverseSorting(requestBody, this._userService.GetUserId(), this._userService.GetUserCompanyId()).ConfigureAwait(false);
+            if (AclHelper.hasApiAccess(this._userService.GetUsername(), this._userService.GetUserCompanyId(), ActionType.FRONT_END_LIST.ToString(),
+                ControllerType.STOCK_TRANSFER.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            {
+                resp = await Cyrivel.Core.V2.Logics.Receiving.UpdateDorvanixReverseSorting(requestBody, this._userService.GetUserId(), this._userService.GetUserCompanyId()).ConfigureAwait(false);
+            }
+            else
+            {
+                resp.Success = false;
+                resp.Message = "Not authenticated!";
+            }
 
             return new JsonResult(resp);
         }
