@@ -98,6 +98,9 @@ namespace Cyrivel.Tests
         [InlineData("PUT", "/api/v2/Receiving/UpdateReceivingOrder", "SERIAL", "Read", "Not authenticated!")]
         [InlineData("PUT", "/api/v2/dorvanix/Data/UpdateSkuImage", "Item", "Read", "Not authenticated!")]
         [InlineData("PUT", "/api/v2/dorvanix/Receiving/UpdateReverseSorting", "Receiving", "Read", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/valrito/Picking/UpdatePickingOrder", "Picking", "View", "Not authenticated!")]
+        [InlineData("PUT", "/api/v2/valrito/Picking/UpdatePickingSerial", "Picking", "View", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/valrito/Picking/CreateShipmentOrder", "Picking", "View", "Not authenticated!")]
         public async Task A_group_holding_only_the_read_right_of_a_piece_is_refused_its_writes(string method, string route, string module, string readAction, string refusal)
         {
             long groupId = Insert("a_user_group", new { CompanyId, Code = Unique("RO"), Description = module + " " + readAction, IsActive = 1, CreatedBy = 1 });

@@ -749,7 +749,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
 
             try
             {
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.View.ToString(),
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(),
                     ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     if (!pickingList.IsSerial)
@@ -807,7 +807,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
 
             try
             {
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.View.ToString(),
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(),
                     ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     using (var db = new CyrivelDataEntities())
@@ -943,7 +943,7 @@ namespace Cyrivel.Api.Controllers.V2.Valrito
 
             try
             {
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.View.ToString(),
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Create.ToString(),
                     ControllerType.Picking.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     using (var db = new CyrivelDataEntities())
