@@ -101,6 +101,9 @@ namespace Cyrivel.Tests
         [InlineData("POST", "/api/v2/valrito/Picking/UpdatePickingOrder", "Picking", "View", "Not authenticated!")]
         [InlineData("PUT", "/api/v2/valrito/Picking/UpdatePickingSerial", "Picking", "View", "Not authenticated!")]
         [InlineData("POST", "/api/v2/valrito/Picking/CreateShipmentOrder", "Picking", "View", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/pelvilix/Picking/UpdatePickingOrder", "Order", "Get", "Not authenticated!")]
+        [InlineData("PUT", "/api/v2/pelvilix/Picking/UpdatePickingSerial", "Order", "Get", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/pelvilix/Picking/CreateShipmentOrder", "Order", "Get", "Not authenticated!")]
         public async Task A_group_holding_only_the_read_right_of_a_piece_is_refused_its_writes(string method, string route, string module, string readAction, string refusal)
         {
             long groupId = Insert("a_user_group", new { CompanyId, Code = Unique("RO"), Description = module + " " + readAction, IsActive = 1, CreatedBy = 1 });

@@ -17,7 +17,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Update_picking_order_picks_the_scanned_serial_onto_its_line_and_completes_the_picking_and_order()
         {
-            Grant("Order", "Get");
+            Grant("Order", "Update");
             long warehouseId = Warehouse(Unique("WH"));
             Bin(Unique("ISS"), warehouseId, issuance: true);
             long bin = Bin(Unique("BIN"), warehouseId);
@@ -50,7 +50,7 @@ namespace Cyrivel.Tests
         public async Task V2_standard_and_pelvilix_create_shipment_order_save_the_order_with_its_lines_and_answer_success()
         {
             Grant("Picking", "Read");
-            Grant("Order", "Get");
+            Grant("Order", "Create");
             string wh = Unique("WH"), first = Unique("SKU"), second = Unique("SKU");
             long warehouseId = Warehouse(wh);
             Sku(first);

@@ -621,7 +621,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 });
             }
 
-            if (Core.Helpers.AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Get.ToString(),
+            if (Core.Helpers.AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(),
                 ControllerType.Order.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 if (!pickingList.IsSerial)
@@ -670,7 +670,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 Action = "Update"
             };
 
-            if (Core.Helpers.AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Get.ToString(),
+            if (Core.Helpers.AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(),
              ControllerType.Order.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (var db = new CyrivelDataEntities())
@@ -786,7 +786,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
 
             try
             {
-                if (Core.Helpers.AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Get.ToString(), ControllerType.Order.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                if (Core.Helpers.AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Create.ToString(), ControllerType.Order.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     using (var db = new CyrivelDataEntities())
                     using (var transaction = db.Database.BeginTransaction())
