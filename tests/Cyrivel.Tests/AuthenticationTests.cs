@@ -104,6 +104,12 @@ namespace Cyrivel.Tests
         [InlineData("POST", "/api/v2/pelvilix/Picking/UpdatePickingOrder", "Order", "Get", "Not authenticated!")]
         [InlineData("PUT", "/api/v2/pelvilix/Picking/UpdatePickingSerial", "Order", "Get", "Not authenticated!")]
         [InlineData("POST", "/api/v2/pelvilix/Picking/CreateShipmentOrder", "Order", "Get", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/pelvilix/Receiving/CreateReceivingOrderDoc", "Receiving", "Read", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/pelvilix/Receiving/UpdateReceivingOrderDoc", "Receiving", "Read", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/pelvilix/Receiving/UpdateReceivingOrder_Old", "Receiving", "Read", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/pelvilix/Receiving/UpdateReceivingOrder", "Receiving", "Read", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/pelvilix/Receiving/UpdateReceivingOrder_V2", "Receiving", "Read", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/pelvilix/Receiving/CreatePairingSerial", "Receiving", "Read", "Not authenticated!")]
         public async Task A_group_holding_only_the_read_right_of_a_piece_is_refused_its_writes(string method, string route, string module, string readAction, string refusal)
         {
             long groupId = Insert("a_user_group", new { CompanyId, Code = Unique("RO"), Description = module + " " + readAction, IsActive = 1, CreatedBy = 1 });

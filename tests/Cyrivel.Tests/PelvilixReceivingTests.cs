@@ -34,7 +34,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Pelvilix_do_dn_receiving_puts_a_new_tag_and_its_item_serial_in_the_staging_bin_and_logs_the_wrong_scans()
         {
-            Grant("Receiving", "Read");
+            Grant("Receiving", "Update");
             long warehouseId = Warehouse(Unique("WH"));
             long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
             long sub = Insert("a_sub_warehouse", new { WarehouseId = warehouseId, Code = "M1APRV", Description = "M1APRV", IsActive = 1, CreatedBy = 1 });
@@ -63,7 +63,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Pelvilix_do_dn_receiving_counts_each_tag_once_in_the_items_aggregate_and_links_each_tag_to_its_line()
         {
-            Grant("Receiving", "Read");
+            Grant("Receiving", "Update");
             long warehouseId = Warehouse(Unique("WH"));
             long staging = Bin(Unique("RCV"), warehouseId, receiving: true), shelf = Bin(Unique("A1"), warehouseId);
             string code = Unique("SKU"), known = Tag().Epc, first = Tag().Epc, second = Tag().Epc;
@@ -91,7 +91,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Pelvilix_normal_pairing_gives_an_untagged_items_new_bulk_serial_the_scanned_quantity()
         {
-            Grant("Receiving", "Read");
+            Grant("Receiving", "Update");
             long warehouseId = Warehouse(Unique("WH"));
             long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
             Insert("a_sub_warehouse", new { WarehouseId = warehouseId, Code = "M1APRV", Description = "M1APRV", IsActive = 1, CreatedBy = 1 });
@@ -118,7 +118,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Pelvilix_order_receiving_v2_finds_the_order_by_its_code_and_logs_its_wrong_scans()
         {
-            Grant("Receiving", "Read");
+            Grant("Receiving", "Update");
             long warehouseId = Warehouse(Unique("WH"));
             long staging = Bin(Unique("RCV"), warehouseId, receiving: true);
             Insert("a_sub_warehouse", new { WarehouseId = warehouseId, Code = "M1APRV", Description = "M1APRV", IsActive = 1, CreatedBy = 1 });
@@ -239,7 +239,7 @@ namespace Cyrivel.Tests
         public async Task Pairing_receive_of_an_asn_from_the_erp_registers_each_new_tag_and_links_it_to_the_asn_line()
         {
             Grant("POASNReceipt", "Create");
-            Grant("Receiving", "Read");
+            Grant("Receiving", "Update");
             string warehouse = Unique("WH"), asnNo = Unique("ASN"), code = Unique("SKU"), epc = Tag().Epc;
             long warehouseId = Warehouse(warehouse);
             long staging = Bin(Unique("RCV"), warehouseId, receiving: true);

@@ -643,7 +643,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             JsonBatchResponse resp = new JsonBatchResponse();
             LogHelper Logger = new LogHelper() { Controller = ControllerType.Receiving.ToString(), ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = "CreateReceivingOrderDoc" };
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                ActionType.Read.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                ActionType.Create.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
@@ -812,7 +812,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             JsonBatchResponse resp = new JsonBatchResponse();
             LogHelper Logger = new LogHelper() { Controller = ControllerType.Receiving.ToString(), ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = "UpdateReceivingOrderDoc" };
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                ActionType.Read.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                ActionType.Update.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
@@ -1339,7 +1339,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 });
             }
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                ActionType.Read.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                ActionType.Update.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 if (receivingList.IsPairing)
                 {
@@ -1385,7 +1385,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 });
             }
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                ActionType.Read.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                ActionType.Update.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 var isDuplicate = Core.V2.Helpers.StandardHelper.CheckDuplicateSubmission(receivingList.SubmissionId);
                 if (isDuplicate == "0" || isDuplicate == "3")
@@ -1445,7 +1445,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 });
             }
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                ActionType.Read.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                ActionType.Update.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 var isDuplicate = Core.V2.Helpers.StandardHelper.CheckDuplicateSubmission(receivingList.SubmissionId);
                 if (isDuplicate == "0" || isDuplicate == "3")
@@ -1497,7 +1497,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             JsonBatchResponse resp = new JsonBatchResponse();
             LogHelper Logger = new LogHelper() { Controller = ControllerType.Receiving.ToString(), ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = "CreatePairingSerial" };
             if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(),
-                ActionType.Read.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                ActionType.Create.ToString(), ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
