@@ -207,7 +207,7 @@ INSERT INTO `seed_right` (`Controller`, `Action`) VALUES
   ('MovementStockTake', 'STQUERY'),
   ('Nike', 'Nike'),
   ('OldStockTake', 'STOCKTAKE'),
-  ('Order', 'Get'), ('Order', 'Retrieve'),
+  ('Order', 'Create'), ('Order', 'Get'), ('Order', 'Retrieve'), ('Order', 'Update'),
   ('OrderManagement', 'Retrieve'),
   ('Orders', 'Receiving'),
   ('OutboundTransfer', 'Transfer'),
