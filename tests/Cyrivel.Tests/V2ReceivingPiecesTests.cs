@@ -387,6 +387,42 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Jalnoto_pairing_takes_no_warehouse_order_or_item_of_another_company()
+        {
+            Grant("RECEIVING", "ADD");
+            string wh = Unique("WH"), lone = Unique("SKU"), orderNo = Unique("PO"), theirOrderNo = Unique("PO");
+            long warehouseId = Warehouse(wh), staging = Bin(Unique("RCV"), warehouseId, receiving: true);
+            var other = OtherCompany();
+            string theirWh = (string)Scalar("SELECT Code FROM a_warehouse WHERE WarehouseId = @w", new { w = other.Warehouse });
+            string code = (string)Scalar("SELECT Code FROM a_item_master WHERE ItemMasterId = @i", new { i = other.Sku.Item });
+            var sku = Sku(code);
+            var loneSku = Sku(lone);
+            long ours = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, IsActive = 1, CreatedBy = 1 });
+            long ourLine = Insert("a_receiving_detail", new { ReceivingId = ours, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_detail", new { ReceivingId = ours, LineNo = 2, ItemMasterId = loneSku.Item, ItemUomId = loneSku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            long theirs = Insert("a_receiving", new { CompanyId = other.Company, WarehouseId = other.Warehouse, ReceivingRefNo = theirOrderNo, IsActive = 1, CreatedBy = 1 });
+            Insert("a_receiving_detail", new { ReceivingId = theirs, LineNo = 1, ItemMasterId = other.Sku.Item, ItemUomId = other.Sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            string intoTheirWarehouse = Unique("SN"), ontoTheirOrder = Unique("SN"), ourSerial = Unique("SN");
+            HttpClient client = await LoginAsync();
+            Task<JObject> Pair(string warehouse, string order, string item, string serial) => CallAsync(client, HttpMethod.Put, "/api/v1/jalnoto/Receiving/UpdateReceivingOrder_Old", new
+            {
+                Warehouse = new { Code = warehouse }, IsPairing = true, OrderNo = order, ReceivingDetail = new { ItemMasterCode = item, ItemUomCode = "PCS" },
+                ItemSerialList = new[] { new { SerialNo = serial, Qty = 1 } }
+            });
+
+            JObject theirWarehouse = await Pair(theirWh, orderNo, lone, intoTheirWarehouse);
+            JObject theirOrder = await Pair(wh, theirOrderNo, code, ontoTheirOrder);
+            JObject paired = await Pair(wh, orderNo, code, ourSerial);
+
+            Assert.Equal("Warehouse: " + theirWh + " not found", (string)theirWarehouse["message"]);
+            Assert.Equal("Receiving order: " + theirOrderNo + " not found", (string)theirOrder["message"]);
+            Assert.True((bool)paired["success"], paired.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial IN (@intoTheirWarehouse, @ontoTheirOrder)", new { intoTheirWarehouse, ontoTheirOrder }));
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_item_serial s JOIN a_receiving_serial rs ON rs.ItemSerialId = s.ItemSerialId
+                WHERE rs.ReceivingDetailId = @ourLine AND s.Serial = @ourSerial AND s.ItemMasterId = @item AND s.BinId = @staging AND rs.IsReceived = 1", new { ourLine, ourSerial, item = sku.Item, staging }));
+        }
+
+        [Fact]
         public async Task Bridenix_transfer_putaway_of_a_serial_on_no_delivery_order_fails_and_leaves_the_serial_in_its_bin()
         {
             Grant("Receiving", "AppAccess");

@@ -39,7 +39,7 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                     var serialList = receivingList.ItemSerialList;
                     var serials = await db.a_item_serial.ToListAsync();
                     var wareHouse = StandardHelper.GetWarehouse(receivingList.Warehouse);
-                    if (wareHouse == null)
+                    if (wareHouse == null || wareHouse.a_entity.a_entity_group.CompanyId != _userService.GetUserCompanyId())
                     {
                         resp.Success = false;
                         resp.Message = "Warehouse: " + receivingList.Warehouse.Code + " not found";
@@ -108,10 +108,10 @@ namespace Cyrivel.Api.Controllers.V1.JALNOTO
                             var stagingId = StandardHelper.GetStagingBinLocationId(wareHouse.WarehouseId, true);                           
                             if(stagingId != null)
                             {
-                                var order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == receivingList.OrderNo && x.IsActive && x.IsReceived == false && x.IsCancelled == false && x.IsClosed == false);
+                                var order = await db.a_receiving.FirstOrDefaultAsync(x => x.ReceivingRefNo == receivingList.OrderNo && x.CompanyId == compId && x.IsActive && x.IsReceived == false && x.IsCancelled == false && x.IsClosed == false);
                                 if(order != null)
                                 {
-                                    var itemMaster = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == receivingList.ReceivingDetail.ItemMasterCode && x.IsActive == true);
+                                    var itemMaster = await db.a_item_master.FirstOrDefaultAsync(x => x.Code == receivingList.ReceivingDetail.ItemMasterCode && x.IsActive == true && x.a_item_uom.Any(u => u.CompanyId == compId));
                                     if(itemMaster != null)
                                     {
                                         var uomMaster = await db.a_item_uom.FirstOrDefaultAsync(x => x.Code == receivingList.ReceivingDetail.ItemUomCode && x.IsActive == true && x.ItemMasterId == itemMaster.ItemMasterId);
