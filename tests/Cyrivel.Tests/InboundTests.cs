@@ -419,6 +419,27 @@ namespace Cyrivel.Tests
             Assert.All(details, d => Assert.Equal(new[] { sn1, sn2 }, d["supplierSerial"].ToObject<string[]>()));
         }
         [Fact]
+        public async Task A_receiving_order_doc_line_takes_the_callers_item_and_no_item_of_another_company()
+        {
+            Grant("Receiving", "POST");
+            string wh = Unique("WH"), orderNo = Unique("PO");
+            long warehouseId = Warehouse(wh);
+            var other = OtherCompany();
+            string code = (string)Scalar("SELECT Code FROM a_item_master WHERE ItemMasterId = @i", new { i = other.Sku.Item });
+            string theirsOnly = (string)Scalar("SELECT Code FROM a_item_master WHERE ItemMasterId = @i", new { i = OtherCompany().Sku.Item });
+            var sku = Sku(code);
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = orderNo, DocType = "ADJ", IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject refused = await CallAsync(client, HttpMethod.Post, "/api/v1/Receiving/UpdateReceivingOrderDoc", new { OrderNo = orderNo, DocType = "ADJ", UpdateType = "UPDATE", Warehouse = new { Code = wh }, OrderDetails = new[] { new { ItemMasterCode = theirsOnly, ItemUomCode = "PCS", OrderQty = 2 } } });
+            JObject updated = await CallAsync(client, HttpMethod.Post, "/api/v1/Receiving/UpdateReceivingOrderDoc", new { OrderNo = orderNo, DocType = "ADJ", UpdateType = "UPDATE", Warehouse = new { Code = wh }, OrderDetails = new[] { new { ItemMasterCode = code, ItemUomCode = "PCS", OrderQty = 2 } } });
+
+            Assert.Equal("SKU: " + theirsOnly + " not found", (string)refused["message"]);
+            Assert.True((bool)updated["success"], updated.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_detail WHERE ReceivingId = @receivingId", new { receivingId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving_detail WHERE ReceivingId = @receivingId AND ItemMasterId = @item AND ItemUomId = @uom AND Qty = 2", new { receivingId, item = sku.Item, uom = sku.Uom }));
+        }
+        [Fact]
         public async Task Closing_a_receiving_order_doc_keeps_the_received_serials_and_deactivates_the_ones_not_received()
         {
             Grant("Receiving", "POST");

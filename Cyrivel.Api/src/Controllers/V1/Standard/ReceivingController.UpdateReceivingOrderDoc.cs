@@ -129,7 +129,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                         // Returning here happens before SaveChangesAsync, so
                                         // nothing from this request is persisted, including detail
                                         // lines already handled in earlier iterations.
-                                        var itemMaster = itemMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemMasterCode && x.IsActive);
+                                        var itemMaster = itemMasterList.FirstOrDefault(x => x.Code == orderDetail.ItemMasterCode && x.IsActive && x.a_item_uom.Any(u => u.CompanyId == compId));
 
                                         if (itemMaster == null)
                                         {
