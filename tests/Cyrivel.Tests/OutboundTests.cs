@@ -239,6 +239,33 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.RefNo = @orderNo AND o.WarehouseId = @warehouseId AND d.Qty = 2", new { orderNo, warehouseId }));
         }
         [Fact]
+        public async Task Integration_sales_orders_take_no_warehouse_of_another_company_and_write_nothing_there()
+        {
+            Grant("DeliveryOrder", "Create");
+            Grant("StockMovement", "MobileView");
+            var other = OtherCompany();
+            string theirWh = (string)Scalar("SELECT Code FROM a_warehouse WHERE WarehouseId = @w", new { w = other.Warehouse });
+            string customer = Unique("C"), sku = (string)Scalar("SELECT Code FROM a_item_master WHERE ItemMasterId = @i", new { i = other.Sku.Item }), single = Unique("SO"), multi = Unique("SO"), theirRef = Unique("SO"), theirDo = Unique("DO");
+            Insert("a_customer", new { CompanyId = other.Company, CustomerGroupId = 1, Code = customer, Description = customer, IsActive = 1, CreatedBy = 1 });
+            long theirOrder = Insert("a_order", new { CompanyId = other.Company, WarehouseId = other.Warehouse, RefNo = theirRef, DocType = "DO", IsActive = 1, CreatedBy = 1 });
+            Insert("a_delivery_order", new { OrderId = theirOrder, DeliveryRefNo = theirDo, IsActive = 1, IsIssued = 1, CreatedBy = 1 });
+            var line = new[] { new { ItemMasterCode = sku, ItemUomCode = "PCS", OrderQty = 1 } };
+            HttpClient client = await LoginAsync();
+
+            JObject[] answers =
+            {
+                await CallAsync(client, HttpMethod.Post, "/api/v1/integration/IssuanceIntegration/CreateDeliveryOrderDocIntg", new { OrderNo = single, WarehouseCode = theirWh, Customer = customer, DocType = "DO", OrderDetails = line }),
+                await CallAsync(client, HttpMethod.Post, "/api/v1/integration/IssuanceIntegration/CreateMultiDeliveryOrderDoc", new { Orders = new[] { new { OrderNo = multi, WarehouseCode = theirWh, Customer = customer, DocType = "DO", OrderDetails = line } } }),
+                await CallAsync(client, HttpMethod.Post, "/api/v1/integration/IssuanceIntegration/UpdateDeliveryOrderDocIntg", new { OrderNo = theirRef, WarehouseCode = theirWh, DocType = "DO", UpdateType = "OrderHeader", Remark = "ours" }),
+                await CallAsync(client, HttpMethod.Post, "/api/v1/integration/IssuanceIntegration/UpdateDeliveryOrderPosting", new { OrderNo = theirDo, WarehouseCode = theirWh, DocType = "DO", UpdateType = "Posting", IsPosted = true }),
+                await CallAsync(client, HttpMethod.Get, "/api/v1/integration/IssuanceIntegration/GetAllDeliveryOrdersIntg?warehouseCode=" + theirWh)
+            };
+
+            Assert.All(answers, a => Assert.Equal("Warehouse: " + theirWh + " not found", (string)a["message"]));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_order WHERE RefNo IN (@single, @multi)", new { single, multi }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_delivery_order d ON d.OrderId = o.OrderId WHERE o.OrderId = @theirOrder AND o.Remark IS NULL AND d.IsPosted = 0", new { theirOrder }));
+        }
+        [Fact]
         public async Task Integration_reservation_of_two_lines_makes_the_order_and_its_picking_order_line_by_line()
         {
             Grant("PICKING", "INTEGRATION");

@@ -67,7 +67,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                             if (!String.IsNullOrEmpty(order.OrderNo))
                             {
                                 a_warehouse wareHouse = StandardHelper.GetWarehouse(order.WarehouseCode);
-                                if (wareHouse == null)
+                                if (wareHouse == null || wareHouse.a_entity.a_entity_group.CompanyId != _userService.GetUserCompanyId())
                                 {
                                     resp.Success = false;
                                     resp.Message = "Warehouse: " + order.WarehouseCode + " not found";
@@ -477,7 +477,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                         if (!String.IsNullOrEmpty(order.OrderNo))
                         {
                             a_warehouse wareHouse = StandardHelper.GetWarehouse(order.WarehouseCode);
-                            if (wareHouse == null)
+                            if (wareHouse == null || wareHouse.a_entity.a_entity_group.CompanyId != _userService.GetUserCompanyId())
                             {
                                 resp.Success = false;
                                 resp.Message = "Warehouse: " + order.WarehouseCode + " not found";
@@ -729,7 +729,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                         if (order != null)
                         {
                             a_warehouse wareHouse = StandardHelper.GetWarehouse(order.WarehouseCode);
-                            if (wareHouse == null)
+                            if (wareHouse == null || wareHouse.a_entity.a_entity_group.CompanyId != _userService.GetUserCompanyId())
                             {
                                 resp.Success = false;
                                 resp.Message = "Warehouse: " + order.WarehouseCode + " not found";
@@ -918,7 +918,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                         if (order != null)
                         {
                             a_warehouse wareHouse = StandardHelper.GetWarehouse(order.WarehouseCode);
-                            if (wareHouse == null)
+                            if (wareHouse == null || wareHouse.a_entity.a_entity_group.CompanyId != _userService.GetUserCompanyId())
                             {
                                 resp.Success = false;
                                 resp.Message = "Warehouse: " + order.WarehouseCode + " not found";
@@ -1058,7 +1058,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                     if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.MobileView.ToString(), ControllerType.StockMovement.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                     {
                         a_warehouse wareHouse = StandardHelper.GetWarehouse(warehouseCode);
-                        if (wareHouse == null)
+                        if (wareHouse == null || wareHouse.a_entity.a_entity_group.CompanyId != _userService.GetUserCompanyId())
                         {
                             resp.Success = false;
                             resp.Message = "Warehouse: " + warehouseCode + " not found";
