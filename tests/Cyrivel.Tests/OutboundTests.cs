@@ -266,6 +266,35 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_order o JOIN a_delivery_order d ON d.OrderId = o.OrderId WHERE o.OrderId = @theirOrder AND o.Remark IS NULL AND d.IsPosted = 0", new { theirOrder }));
         }
         [Fact]
+        public async Task Integration_sales_orders_make_and_change_the_callers_order_and_item_though_another_company_uses_the_same_numbers_and_code()
+        {
+            Grant("DeliveryOrder", "Create");
+            string wh = Unique("WH"), customer = Unique("C"), single = Unique("SO"), multi = Unique("SO"), ours = Unique("SO");
+            long warehouseId = Warehouse(wh);
+            long customerId = Insert("a_customer", new { CompanyId, CustomerGroupId = 1, Code = customer, Description = customer, IsActive = 1, CreatedBy = 1 });
+            var other = OtherCompany();
+            string code = (string)Scalar("SELECT Code FROM a_item_master WHERE ItemMasterId = @i", new { i = other.Sku.Item });
+            var sku = Sku(code);
+            foreach (string refNo in new[] { single, multi })
+                Insert("a_order", new { CompanyId = other.Company, WarehouseId = other.Warehouse, RefNo = refNo, DocType = "DO", IsActive = 1, CreatedBy = 1 });
+            Insert("a_order", new { CompanyId, WarehouseId = warehouseId, RefNo = ours, DocType = "DO", IsActive = 1, CreatedBy = 1 });
+            var line = new[] { new { ItemMasterCode = code, ItemUomCode = "PCS", OrderQty = 2 } };
+            HttpClient client = await LoginAsync();
+
+            JObject[] answers =
+            {
+                await CallAsync(client, HttpMethod.Post, "/api/v1/integration/IssuanceIntegration/CreateDeliveryOrderDocIntg", new { OrderNo = single, WarehouseCode = wh, Customer = customer, DocType = "DO", OrderDetails = line }),
+                await CallAsync(client, HttpMethod.Post, "/api/v1/integration/IssuanceIntegration/CreateMultiDeliveryOrderDoc", new { Orders = new[] { new { OrderNo = multi, WarehouseCode = wh, Customer = customer, DocType = "DO", OrderDetails = line } } }),
+                await CallAsync(client, HttpMethod.Post, "/api/v1/integration/IssuanceIntegration/UpdateDeliveryOrderDocIntg", new { OrderNo = ours, WarehouseCode = wh, DocType = "DO", UpdateType = "OrderHeader", OrderDetails = line })
+            };
+
+            Assert.All(answers, a => Assert.True((bool)a["success"], a.ToString()));
+            Assert.Equal(3L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_order_detail d ON d.OrderId = o.OrderId
+                WHERE o.RefNo IN (@single, @multi, @ours) AND o.CompanyId = @CompanyId AND o.WarehouseId = @warehouseId AND d.ItemMasterId = @item AND d.ItemUomId = @uom AND d.Qty = 2",
+                new { single, multi, ours, CompanyId, warehouseId, item = sku.Item, uom = sku.Uom }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_order o LEFT JOIN a_order_detail d ON d.OrderId = o.OrderId WHERE o.CompanyId = @company AND (o.CustomerId IS NOT NULL OR d.OrderDetailId IS NOT NULL)", new { company = other.Company }));
+        }
+        [Fact]
         public async Task Integration_reservation_of_two_lines_makes_the_order_and_its_picking_order_line_by_line()
         {
             Grant("PICKING", "INTEGRATION");

@@ -105,7 +105,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                                     List<a_item_master> itemMasterList = await db.a_item_master.ToListAsync();
                                     List<a_item_uom> uomMasterList = await db.a_item_uom.ToListAsync();
 
-                                    a_order dorder = await db.a_order.Where(x => x.RefNo == order.OrderNo && x.IsActive == true).FirstOrDefaultAsync();
+                                    a_order dorder = await db.a_order.Where(x => x.RefNo == order.OrderNo && x.CompanyId == compId && x.IsActive == true).FirstOrDefaultAsync();
                                     if (dorder == null)
                                     {
                                         dorder = new a_order()
@@ -189,7 +189,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                                         int sortingCount = order.OrderDetails.Count;
                                         foreach (JsonIntegationDeliveryOrderDetails orderDetail in order.OrderDetails)
                                         {
-                                            a_item_master itemMaster = itemMasterList.Where(x => x.Code == orderDetail.ItemMasterCode && x.IsActive == true).FirstOrDefault();
+                                            a_item_master itemMaster = itemMasterList.Where(x => x.Code == orderDetail.ItemMasterCode && x.IsActive == true && x.a_item_uom.Any(u => u.CompanyId == compId)).FirstOrDefault();
                                             a_item_uom uomMaster = uomMasterList.Where(x => x.Code == orderDetail.ItemUomCode && itemMaster != null && x.ItemMasterId == itemMaster.ItemMasterId && x.IsActive == true).FirstOrDefault();
                                             if (itemMaster != null && uomMaster != null)
                                             {
@@ -336,7 +336,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                                         int sortingCount = order.OrderDetails.Count;
                                         foreach (JsonIntegationDeliveryOrderDetails orderDetail in order.OrderDetails)
                                         {
-                                            a_item_master itemMaster = itemMasterList.Where(x => x.Code == orderDetail.ItemMasterCode && x.IsActive == true).FirstOrDefault();
+                                            a_item_master itemMaster = itemMasterList.Where(x => x.Code == orderDetail.ItemMasterCode && x.IsActive == true && x.a_item_uom.Any(u => u.CompanyId == compId)).FirstOrDefault();
                                             a_item_uom uomMaster = uomMasterList.Where(x => x.Code == orderDetail.ItemUomCode && itemMaster != null && x.ItemMasterId == itemMaster.ItemMasterId && x.IsActive == true).FirstOrDefault();
                                             if (itemMaster != null && uomMaster != null)
                                             {
@@ -507,7 +507,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                                 List<a_item_master> itemMasterList = await db.a_item_master.ToListAsync();
                                 List<a_item_uom> uomMasterList = await db.a_item_uom.ToListAsync();
 
-                                a_order dorder = await db.a_order.Where(x => x.RefNo == order.OrderNo && x.IsActive == true).FirstOrDefaultAsync();
+                                a_order dorder = await db.a_order.Where(x => x.RefNo == order.OrderNo && x.CompanyId == compId && x.IsActive == true).FirstOrDefaultAsync();
                                 if (dorder != null)
                                 {
                                     resp.Success = false;
@@ -592,7 +592,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                                 int sortingCount = order.OrderDetails.Count;
                                 foreach (JsonIntegationDeliveryOrderDetails orderDetail in order.OrderDetails)
                                 {
-                                    a_item_master itemMaster = itemMasterList.Where(x => x.Code == orderDetail.ItemMasterCode && x.IsActive == true).FirstOrDefault();
+                                    a_item_master itemMaster = itemMasterList.Where(x => x.Code == orderDetail.ItemMasterCode && x.IsActive == true && x.a_item_uom.Any(u => u.CompanyId == compId)).FirstOrDefault();
                                     a_item_uom uomMaster = uomMasterList.Where(x => x.Code == orderDetail.ItemUomCode && itemMaster != null && x.ItemMasterId == itemMaster.ItemMasterId && x.IsActive == true).FirstOrDefault();
                                     if (itemMaster != null && uomMaster != null)
                                     {
@@ -785,7 +785,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
                                         List<a_item_uom> uomMasterList = await db.a_item_uom.ToListAsync();
                                         foreach (JsonIntegationDeliveryOrderDetails orderDetail in order.OrderDetails)
                                         {
-                                            a_item_master itemMaster = itemMasterList.Where(x => x.Code == orderDetail.ItemMasterCode && x.IsActive == true).FirstOrDefault();
+                                            a_item_master itemMaster = itemMasterList.Where(x => x.Code == orderDetail.ItemMasterCode && x.IsActive == true && x.a_item_uom.Any(u => u.CompanyId == compId)).FirstOrDefault();
                                             if (itemMaster == null)
                                             {
 
