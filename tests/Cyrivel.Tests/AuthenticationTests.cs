@@ -110,6 +110,9 @@ namespace Cyrivel.Tests
         [InlineData("POST", "/api/v2/pelvilix/Receiving/UpdateReceivingOrder", "Receiving", "Read", "Not authenticated!")]
         [InlineData("POST", "/api/v2/pelvilix/Receiving/UpdateReceivingOrder_V2", "Receiving", "Read", "Not authenticated!")]
         [InlineData("POST", "/api/v2/pelvilix/Receiving/CreatePairingSerial", "Receiving", "Read", "Not authenticated!")]
+        [InlineData("PUT", "/api/v1/Integration/Inventory/UpdateInventorySerials", "INVENTORY", "GET", "Unauthenticated access!")]
+        [InlineData("PUT", "/api/v1/Integration/Inventory/UpdateDisposalOrderWELVELIA", "INVENTORY", "GET", "Unauthenticated access!")]
+        [InlineData("PUT", "/api/v1/Integration/Inventory/UpdateWriteOffOrderWELVELIA", "INVENTORY", "GET", "Unauthenticated access!")]
         public async Task A_group_holding_only_the_read_right_of_a_piece_is_refused_its_writes(string method, string route, string module, string readAction, string refusal)
         {
             long groupId = Insert("a_user_group", new { CompanyId, Code = Unique("RO"), Description = module + " " + readAction, IsActive = 1, CreatedBy = 1 });

@@ -302,7 +302,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Integration_inventory_update_deactivates_a_serial_only_in_the_named_warehouse()
         {
-            Grant("INVENTORY", "GET");
+            Grant("INVENTORY", "Update");
             string wh = Unique("WH"), other = Unique("WH"), serial = Unique("SN");
             long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), Warehouse(wh)));
             Warehouse(other);

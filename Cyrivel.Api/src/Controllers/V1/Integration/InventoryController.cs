@@ -212,7 +212,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
             {
                 _ = _userService.GetUserCompany().EnableDebugMode;
 
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.GET.ToString(), ControllerType.INVENTORY.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.INVENTORY.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     foreach (InventoryUpdateFormat update in updates.Updates)
                     {
@@ -359,7 +359,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
         public async Task<JsonResult> UpdateDisposalOrder([FromBody] List<long> OrderIdList)
         {
             JsonDefaultResponse result = new JsonDefaultResponse();
-            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.GET.ToString(), ControllerType.INVENTORY.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (!AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.INVENTORY.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 result.Success = false;
                 result.Message = "Unauthenticated access!";
@@ -384,7 +384,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
             {
                 _ = _userService.GetUserCompany().EnableDebugMode;
 
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.GET.ToString(), ControllerType.INVENTORY.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.INVENTORY.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     foreach (DisposalUpdateOrderFormat order in orders.Orders)
                     {
@@ -433,7 +433,7 @@ namespace Cyrivel.Api.Controllers.V1.Integration
             {
                 _ = _userService.GetUserCompany().EnableDebugMode;
 
-                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.GET.ToString(), ControllerType.INVENTORY.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+                if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.INVENTORY.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
                 {
                     foreach (DisposalUpdateOrderFormat order in orders.Orders)
                     {
