@@ -17,7 +17,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Disposal_order_is_created_for_a_serial_in_stock()
         {
-            Grant("Disposal", "Enquiry");
+            Grant("Disposal", "Create");
             string wh = Unique("WH"), serial = Unique("SN"), reason = Unique("RS");
             long warehouseId = Warehouse(wh);
             long serialId = Serial(serial, Sku(Unique("SKU")), Bin(Unique("BIN"), warehouseId));

@@ -423,7 +423,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
             if (AclHelper.hasApiAccess(_userService.GetUsername(),
                                        _userService.GetUserCompanyId(),
-                                       ActionType.Enquiry.ToString(),
+                                       ActionType.Create.ToString(),
                                        ControllerType.Disposal.ToString(),
                                        HttpContext.Connection.RemoteIpAddress.ToString()))
             {
@@ -649,7 +649,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
             if (AclHelper.hasApiAccess(_userService.GetUsername(),
                                        _userService.GetUserCompanyId(),
-                                       ActionType.Enquiry.ToString(),
+                                       ActionType.Update.ToString(),
                                        ControllerType.Disposal.ToString(),
                                        HttpContext.Connection.RemoteIpAddress.ToString()))
             {
