@@ -111,7 +111,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Loan_sends_a_serial_to_the_borrowing_warehouse_on_a_loan_order_and_delivery_order()
         {
-            Grant("Receiving", "View");
+            Grant("LoanReturn", "Update");
             string from = Unique("WH"), to = Unique("WH"), serial = Unique("SN");
             long fromId = Warehouse(from), toId = Warehouse(to);
             long arrival = Bin(Unique("RCV"), toId, receiving: true);
@@ -136,7 +136,7 @@ namespace Cyrivel.Tests
         [Fact]
         public async Task Loan_and_transfer_picking_to_an_unknown_destination_are_refused_naming_the_code_sent()
         {
-            Grant("Receiving", "View");
+            Grant("LoanReturn", "Update");
             Grant("Picking", "Edit");
             string to = Unique("WH");
             HttpClient client = await LoginAsync();

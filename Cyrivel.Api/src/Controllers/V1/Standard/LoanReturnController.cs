@@ -34,7 +34,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
         {
             JsonBatchResponse resp = new JsonBatchResponse();
             LogHelper Logger = new LogHelper() { Controller = "LoanReturn", ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = "CreateLoan" };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), JsonDataClass.ActionType.View.ToString(), JsonDataClass.ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), JsonDataClass.ActionType.Update.ToString(), JsonDataClass.ControllerType.LoanReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
@@ -285,7 +285,7 @@ namespace Cyrivel.Api.Controllers.V1.Standard
         {
             JsonBatchResponse resp = new JsonBatchResponse();
             LogHelper Logger = new LogHelper() { Controller = "LoanReturn", ClientIP = HttpContext.Connection.RemoteIpAddress.ToString(), Username = _userService.GetUsername(), Action = "UpdateLoan" };
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), JsonDataClass.ActionType.View.ToString(), JsonDataClass.ControllerType.Receiving.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), JsonDataClass.ActionType.Update.ToString(), JsonDataClass.ControllerType.LoanReturn.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
