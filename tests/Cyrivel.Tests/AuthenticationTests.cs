@@ -117,6 +117,8 @@ namespace Cyrivel.Tests
         [InlineData("POST", "/api/v1/Disposal/UpdateDisposalOrder", "Disposal", "Enquiry", "Not authenticated!")]
         [InlineData("POST", "/api/v1/LoanReturn/CreateLoan", "Receiving", "View", "Not authenticated!")]
         [InlineData("PUT", "/api/v1/LoanReturn/UpdateLoan", "Receiving", "View", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/pelvilix/StockCount/UpdateStockCount", "StockTake", "ApiRead", "Not authenticated!")]
+        [InlineData("POST", "/api/v2/pelvilix/StockCount/UpdateStockCountOld", "StockTake", "ApiRead", "Not authenticated!")]
         public async Task A_group_holding_only_the_read_right_of_a_piece_is_refused_its_writes(string method, string route, string module, string readAction, string refusal)
         {
             long groupId = Insert("a_user_group", new { CompanyId, Code = Unique("RO"), Description = module + " " + readAction, IsActive = 1, CreatedBy = 1 });

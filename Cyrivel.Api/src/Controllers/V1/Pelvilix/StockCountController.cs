@@ -739,7 +739,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                 Action = $"UpdateStockCount"
             };
 
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.ApiRead.ToString(), ControllerType.StockTake.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.StockTake.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
@@ -797,7 +797,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                 Action = $"UpdateStockCount"
             };
 
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.ApiRead.ToString(), ControllerType.StockTake.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.StockTake.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
@@ -859,7 +859,7 @@ namespace Cyrivel.Api.Controllers.V1.Pelvilix
                 Action = $"UpdateStockCount"
             };
 
-            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.ApiRead.ToString(), ControllerType.StockTake.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
+            if (AclHelper.hasApiAccess(_userService.GetUsername(), _userService.GetUserCompanyId(), ActionType.Update.ToString(), ControllerType.StockTake.ToString(), HttpContext.Connection.RemoteIpAddress.ToString()))
             {
                 using (CyrivelDataEntities db = new CyrivelDataEntities())
                 {
