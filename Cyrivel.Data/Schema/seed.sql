@@ -284,7 +284,7 @@ INSERT INTO `seed_right` (`Controller`, `Action`) VALUES
   ('StockPutawayApi', 'Update'), ('StockPutawayApi', 'View'),
   ('StockReceivingApi', 'Create'),
   ('StockReceivingPairingApi', 'Pair'),
-  ('StockTake', 'ApiRead'), ('StockTake', 'Stocktake'),
+  ('StockTake', 'ApiRead'), ('StockTake', 'Stocktake'), ('StockTake', 'Update'),
   ('STOIssuance', 'STOIssuance'),
   ('SubWhTransfer', 'SubWhTransfer'),
   ('Sync', 'LocalSync'), ('Sync', 'Read'), ('Sync', 'SYNC'),
