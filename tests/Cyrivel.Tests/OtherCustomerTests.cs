@@ -699,6 +699,35 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingRefNo = @orderNo AND IsClosed = 1 AND ClosedBy IS NOT NULL", new { orderNo }));
         }
 
+        [Theory]
+        [InlineData("v1/garvonia/Receiving/CreateReceivingOrderDoc", "v1/garvonia/Receiving/UpdateReceivingOrderDoc", "PO")]
+        [InlineData("v1/garvonia/Receiving/CreateReceivingOrderDoc", "v1/garvonia/Receiving/UpdateReceivingOrderDoc", "Transfer")]
+        [InlineData("v1/jalnoto/Receiving/CreateReceivingOrderDoc", "v1/jalnoto/Receiving/UpdateReceivingOrderDoc", "ASN")]
+        [InlineData("v1/integration/ReceivingIntegration/CreateReceivingOrderDocIntg", "v1/integration/ReceivingIntegration/UpdateReceivingOrderDocIntg", "GR")]
+        [InlineData("v1/integration/ReceivingIntegration/CreateMultiReceivingOrderDoc", "v1/integration/ReceivingIntegration/UpdateReceivingOrderDocIntg", "GRN")]
+        public async Task A_receiving_doc_made_by_the_create_action_is_found_by_the_update_action_of_its_type(string createRoute, string updateRoute, string docType)
+        {
+            Grant("Batch", "ADD");
+            Grant("Receiving", "Create");
+            Grant("Receiving", "Update");
+            string wh = Unique("WH"), orderNo = Unique("PO"), vendor = Unique("V");
+            Warehouse(wh);
+            Insert("a_vendor", new { CompanyId, Code = vendor, Description = vendor, IsActive = 1, CreatedBy = 1 });
+            string[] codes = { Unique("SKU"), Unique("SKU") };
+            foreach (string code in codes)
+                Sku(code);
+            var order = new { OrderNo = orderNo, DocType = docType, Warehouse = new { Code = wh }, WarehouseCode = wh, Vendor = vendor, OrderDetails = codes.Select(code => new { ItemMasterCode = code, ItemUomCode = "PCS", OrderQty = 2 }) };
+            HttpClient client = await LoginAsync();
+
+            JObject created = await CallAsync(client, HttpMethod.Post, "/api/" + createRoute, createRoute.Contains("Multi") ? new { Orders = new[] { order } } : (object)order);
+            Assert.True((bool)created["success"], created.ToString());
+
+            JObject updated = await CallAsync(client, HttpMethod.Post, "/api/" + updateRoute, new { OrderNo = orderNo, DocType = docType, UpdateType = "Update", Remark = "changed", Warehouse = new { Code = wh }, WarehouseCode = wh });
+
+            Assert.True((bool)updated["success"], updated.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingRefNo = @orderNo AND DocType = @docType AND Remark = 'changed'", new { orderNo, docType }));
+        }
+
         [Fact]
         public async Task Keysight_packing_list_receives_its_epcs_into_the_stock_summaries()
         {

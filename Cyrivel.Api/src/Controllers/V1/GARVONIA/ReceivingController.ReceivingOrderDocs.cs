@@ -102,7 +102,7 @@ namespace Cyrivel.Api.Controllers.V1.GARVONIA
                                         CompanyId = wareHouse.a_entity.a_entity_group.CompanyId,
                                         WarehouseId = wareHouse.WarehouseId,
 
-                                        DocType = "Generate",
+                                        DocType = order.DocType.ToString(),
                                         IsActive = true,
                                         CreatedDate = DateTime.Now,
                                         CreatedBy = _userService.GetUserId(),
