@@ -784,7 +784,10 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Middleware
                                                                     .AlsoBulkUpdate(x => x.a_picking_serial.a_picking_detail)
                                                                     .AlsoBulkUpdate(x => x.a_picking_serial.a_picking_detail.a_order_detail);
                
-                connection.BulkMerge(container).ThenBulkInsert(x => x.a_container_detail);
+                if (container != null)
+                {
+                    connection.BulkMerge(container).ThenBulkInsert(x => x.a_container_detail);
+                }
 
                 var orders = await connection.QueryAsync<a_delivery_order, a_delivery_order_detail, a_delivery_order_serial, a_picking_serial, a_delivery_order>(
                                                             "select * from a_delivery_order a inner join a_delivery_order_detail b on a.DeliveryOrderId = b.DeliveryOrderId inner join a_delivery_order_serial c on c.DeliveryOrderDetailId = b.DeliveryOrderDetailId inner join a_picking_serial d on d.PickingSerialId = c.PickingSerialId where a.DeliveryOrderId in @OrderId",
