@@ -501,7 +501,10 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                 }
 
                 conn.BulkUpdate(deliveryserials).AlsoBulkUpdate(x => x.a_picking_serial, x => x.a_picking_serial.a_item_serial, x => x.a_picking_serial.a_picking_detail, x => x.a_picking_serial.a_picking_detail.a_order_detail);
-                conn.BulkMerge(container).ThenBulkInsert(x => x.a_container_detail);
+                if (container != null)
+                {
+                    conn.BulkMerge(container).ThenBulkInsert(x => x.a_container_detail);
+                }
 
 
                 var deliveryOrders = conn.Query<a_delivery_order, a_delivery_order_detail, a_delivery_order_serial, a_picking_serial, a_delivery_order>

@@ -369,7 +369,10 @@ namespace Cyrivel.Api.Controllers.V1.PRILENOR.Outbound
                                                                .AlsoBulkUpdate(x => x.a_picking_serial.a_picking_detail)
                                                                .AlsoBulkUpdate(x => x.a_picking_serial.a_picking_detail.a_order_detail);
 
-                        connection.BulkMerge(ctnr).ThenBulkInsert(x => x.a_container_detail);
+                        if (ctnr != null)
+                        {
+                            connection.BulkMerge(ctnr).ThenBulkInsert(x => x.a_container_detail);
+                        }
 
                         #endregion
 
