@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Cyrivel.Sync.Helpers;
 using Microsoft.Extensions.DependencyInjection;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -209,6 +210,27 @@ namespace Cyrivel.Tests
             JToken delivery = answer["details"].Single();
             Assert.Equal("DO" + rorn, (string)delivery["mgtrnr"]);
             Assert.Equal("W02", (string)delivery["mgtwlo"]);
+        }
+
+        [Theory]
+        [InlineData("SyncSkuBarcode?startId=0&fullSync=true&workingLocId=")]
+        [InlineData("SyncItemMaster?startId=0&fullSync=true&workingLocId=")]
+        [InlineData("GetSyncSummary?workingLocId=")]
+        public async Task Sync_by_location_answers_not_found_for_a_location_without_a_brand(string route)
+        {
+            Grant("Sync", "Read");
+            long warehouseId = Warehouse(Unique("WH"));
+            HttpClient client = await LoginAsync();
+
+            HttpResponseMessage response = await client.GetAsync("/api/v2/pelvilix/Sync/" + route + warehouseId);
+            string text = await response.Content.ReadAsStringAsync();
+
+            Assert.True(response.IsSuccessStatusCode, text);
+            JToken answer = JToken.Parse(text);
+            if (answer.Type == JTokenType.String)
+                answer = CompressionHelper.DecompressJson<JObject>(Convert.FromBase64String((string)answer));
+            Assert.False((bool)((JObject)answer).GetValue("success", StringComparison.OrdinalIgnoreCase), text);
+            Assert.Equal("Warehouse brand not found", (string)((JObject)answer).GetValue("message", StringComparison.OrdinalIgnoreCase));
         }
     }
 }

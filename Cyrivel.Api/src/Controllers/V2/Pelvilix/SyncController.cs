@@ -219,6 +219,12 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         WarehouseId = warehouseId
                     }, 
                     splitOn: "ItemBrandId").FirstOrDefault();
+                    if (warehouse == null)
+                    {
+                        resp.Success = false;
+                        resp.Message = "Warehouse brand not found";
+                        return new JsonResult(resp.GzipCompress());
+                    }
 
                     var brandCode = warehouse.a_item_brand.Description.Substring(0, 1) + "%";
 
@@ -285,6 +291,12 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         WarehouseId = warehouseId
                     }, 
                     splitOn: "ItemBrandId").FirstOrDefault();
+                    if (warehouse == null)
+                    {
+                        resp.Success = false;
+                        resp.Message = "Warehouse brand not found";
+                        return new JsonResult(resp.GzipCompress());
+                    }
 
                     var brandCode = warehouse.a_item_brand.Description.Substring(0, 1) + "%";
                     var brandList = connection.Query<a_item_brand>("SELECT \r\n                                                    ItemBrandId\r\n                                                FROM\r\n                                                    a_item_brand\r\n                                                WHERE\r\n                                                    Description LIKE @brand_char", new { brand_char = brandCode })
@@ -714,6 +726,12 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                         WarehouseId = warehouseId
                     }, 
                     splitOn: "ItemBrandId").FirstOrDefault();
+                    if (warehouse == null)
+                    {
+                        resp.Success = false;
+                        resp.Message = "Warehouse brand not found";
+                        return new JsonResult(resp);
+                    }
                     
                     var brandCode = warehouse.a_item_brand.Description.Substring(0, 1) + "%";
                     var brandList = connection.Query<a_item_brand>("SELECT \r\n                                                    ItemBrandId\r\n                                                FROM\r\n                                                    a_item_brand\r\n                                                WHERE\r\n                                                    Description LIKE @brand_char", new { brand_char = brandCode })
