@@ -1,6 +1,9 @@
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -141,6 +144,27 @@ namespace Cyrivel.Tests
             Assert.Equal("vendor " + vendor, (string)vendors["vendorListing"].Single()["description"]);
             JObject users = await CallAsync(client, HttpMethod.Get, "/api/v1/Integration/User/User?username=" + user);
             Assert.Equal(wh, (string)users["listing"].Single()["warehouseCode"]);
+        }
+
+        [Fact]
+        public async Task File_upload_saves_every_file_of_a_multipart_post()
+        {
+            string uploads = Path.Combine(Factory.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "uploads");
+            string first = Unique("UP") + ".txt", second = Unique("UP") + ".txt";
+            using var form = new MultipartFormDataContent { { new StringContent("one"), "first", first }, { new StringContent("two"), "second", second } };
+            try
+            {
+                HttpResponseMessage posted = await Factory.CreateClient().PostAsync("/api/v2/File", form);
+
+                Assert.True(posted.IsSuccessStatusCode, posted.StatusCode.ToString());
+                Assert.Equal("one", File.ReadAllText(Path.Combine(uploads, first)));
+                Assert.True(File.Exists(Path.Combine(uploads, second)), second + " was not saved");
+            }
+            finally
+            {
+                File.Delete(Path.Combine(uploads, first));
+                File.Delete(Path.Combine(uploads, second));
+            }
         }
     }
 }

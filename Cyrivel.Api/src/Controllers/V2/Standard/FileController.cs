@@ -59,9 +59,9 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                         await System.IO.File.WriteAllBytesAsync(Path.Combine(filePath, Path.GetFileName(postedFile.FileName)), memoryStream.ToArray());
                     }
-
-                    return Ok();
                 }
+
+                return Ok();
             }
             
             return BadRequest();
