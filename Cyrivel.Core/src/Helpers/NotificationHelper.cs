@@ -1333,10 +1333,15 @@ namespace Cyrivel.Core.Helpers
                 try
                 {
                     // Pushes go out one user at a time. An exception stops the remaining users and
-                    // marks the handheld channel as failed.
+                    // marks the handheld channel as failed; a push that fails is kept as the result.
                     foreach (var recipientId in recipients.HHTRecipients)
                     {
-                        await PushNotification(recipientId, newmessage.Title, newmessage.Message);
+                        var pushResponse = await PushNotification(recipientId, newmessage.Title, newmessage.Message);
+                        if (response.HHTSuccess || response.HHTMessage == null)
+                        {
+                            response.HHTSuccess = pushResponse.HHTSuccess;
+                            response.HHTMessage = pushResponse.HHTMessage;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -1487,7 +1492,7 @@ namespace Cyrivel.Core.Helpers
                     if (result.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         await GetAccessTokenAsync();
-                        await PushNotification(userId, title, body, type);
+                        return await PushNotification(userId, title, body, type);
                     }
                     else if (!result.IsSuccessful)
                     {
