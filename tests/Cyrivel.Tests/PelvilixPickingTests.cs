@@ -251,5 +251,33 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial AND SubWarehouseId = @fromSub AND Qty = 3", new { serial, fromSub }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial = @serial AND SubWarehouseId = @toSub AND Qty = 2 AND BinId = @bin", new { serial, toSub, bin }));
         }
+
+        [Fact]
+        public async Task Update_picking_order_by_serials_picks_the_scanned_serials_and_answers_success()
+        {
+            Grant("Order", "Update");
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("ISS"), warehouseId, issuance: true);
+            long bin = Bin(Unique("BIN"), warehouseId);
+            var first = Sku(Unique("SKU"));
+            var second = Sku(Unique("SKU"));
+            long firstSerial = Serial(Unique("SN"), first, bin), secondSerial = Serial(Unique("SN"), second, bin);
+            var (orderId, picking, _, _) = PickingFor(warehouseId, first, firstSerial, picked: false);
+            long orderDetail = Insert("a_order_detail", new { OrderId = orderId, LineNo = 2, ItemMasterId = second.Item, ItemUomId = second.Uom, Qty = 1, ReservedQty = 1, IsActive = 1, CreatedBy = 1 });
+            long pickingDetail = Insert("a_picking_detail", new { PickingId = picking, OrderDetailId = orderDetail, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            Insert("a_picking_serial", new { PickingDetailId = pickingDetail, ItemSerialId = secondSerial, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject picked = await CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Picking/UpdatePickingOrder", new
+            {
+                IsSerial = true,
+                OrderId = picking,
+                Warehouse = new { WarehouseId = warehouseId },
+                ItemSerialList = new[] { new { ItemSerialId = firstSerial }, new { ItemSerialId = secondSerial } }
+            });
+
+            Assert.True((bool)picked["success"], picked.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_picking WHERE PickingId = @picking AND IsPicked = 1", new { picking }));
+        }
     }
 }

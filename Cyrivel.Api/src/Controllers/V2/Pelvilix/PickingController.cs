@@ -633,6 +633,8 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 {
                     Picking.UpdatePickingOrderSerials(_userService.GetUserId(), _userService.GetUserCompanyId(),
                         pickingList.Warehouse.WarehouseId, HttpContext.Connection.RemoteIpAddress.ToString(), _userService.GetUsername(), pickingList);
+                    resp.Success = true;
+                    resp.Message = "Picking successfully done";
                 }
             }
             else
