@@ -215,5 +215,31 @@ namespace Cyrivel.Tests
                     WHERE o.RefNo = @toid AND o.IsTransfer = 1 AND pd.Qty = @qty", new { toid, qty }));
             }
         }
+
+        [Theory]
+        [InlineData("Pending Fulfillment")]
+        [InlineData("Cancelled")]
+        [InlineData("Closed")]
+        public async Task Garvonia_sales_order_update_cancel_and_close_reach_its_own_hq_copy_not_another_whose_ref_holds_its_number(string status)
+        {
+            Grant("API_INTEGRATION", "integration");
+            string sub = Unique("SUB"), wh = Unique("WH"), sku = Unique("SKU"), soid = Unique("SO");
+            // A subsidiary without an HQ warehouse of its own, so each sales order gets an HQ copy "wh/soid".
+            Insert("a_warehouse", new { EntityId = Insert("a_entity", new { EntityGroupId = 1, Code = sub, Description = sub, IsActive = 1, CreatedBy = 1 }), RegionId = 1, Code = wh, Description = wh, IsActive = 1, IsTrackInventory = 1, CreatedBy = 1 });
+            Sku(sku);
+            HttpClient client = await LoginAsync();
+            object Order(string id, string state) => new { ns_soid = id, status = state, location = wh, subsidiary = sub, customer = "C" + soid, memo = "ns so", items = new[] { new { name = sku, qty = 2 } } };
+            const string route = "/api/Order/RegisterOrder?doctype=SO";
+            // Another order whose number holds this one's, made first.
+            foreach (string id in new[] { soid + "9", soid })
+                Assert.True((bool)(await CallAsync(client, HttpMethod.Post, route, Order(id, "Pending Fulfillment")))["success"]);
+
+            JObject answer = await CallAsync(client, HttpMethod.Post, route, Order(soid, status));
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            const string touched = "SELECT COUNT(*) FROM a_order WHERE RefNo = @refNo AND IsTransfer = 1 AND (UpdatedDate IS NOT NULL OR IsCancelled = 1 OR IsClosed = 1)";
+            Assert.Equal(0L, Count(touched, new { refNo = wh + "/" + soid + "9" }));
+            Assert.Equal(1L, Count(touched, new { refNo = wh + "/" + soid }));
+        }
     }
 }

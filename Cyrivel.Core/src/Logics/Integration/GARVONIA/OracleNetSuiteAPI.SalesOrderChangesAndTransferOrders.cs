@@ -31,11 +31,10 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                 // Only active, non-transfer orders qualify. A transfer order with the same RefNo
                 // is never treated as the sales order.
                 a_order order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.ns_soid && s.IsActive && !s.IsTransfer);
-                // The converted transfer is matched by RefNo containing the sales order id, not by
-                // equality. Only the first active match with TransferType "IsConverted" is taken,
-                // so a second converted transfer whose RefNo also contains the id is neither
-                // checked nor cancelled.
-                a_order converted_order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo.Contains(data.ns_soid) && s.IsTransfer && s.IsActive && s.TransferType == "IsConverted");
+                // The converted transfer is matched by the RefNo CreateSalesOrder gives it,
+                // location + "/" + ns_soid, so another order's transfer whose RefNo merely
+                // contains the id is neither checked nor cancelled.
+                a_order converted_order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo.EndsWith("/" + data.ns_soid) && s.IsTransfer && s.IsActive && s.TransferType == "IsConverted");
 
                 if (order != null)
                 {
@@ -153,7 +152,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
             try
             {
                 a_order order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.ns_soid && s.IsActive && !s.IsTransfer);
-                a_order converted_order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo.Contains(data.ns_soid) && s.IsTransfer && s.IsActive && s.TransferType == "IsConverted");
+                a_order converted_order = await db.a_order.FirstOrDefaultAsync(s => s.RefNo.EndsWith("/" + data.ns_soid) && s.IsTransfer && s.IsActive && s.TransferType == "IsConverted");
 
                 if (order != null)
                 {

@@ -27,10 +27,10 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
             try
             {
                 var IsReservationOrderExist = await cyrivelEntities.a_order.FirstOrDefaultAsync(s => s.RefNo == data.ns_soid && !s.IsTransfer);
-                // This is a substring match, so any active converted transfer whose RefNo contains
-                // ns_soid can be picked. With ns_soid "SO12", a transfer with RefNo "SO123-T" also
-                // matches, and only the first match is used.
-                var IsTransferOrderExist = await cyrivelEntities.a_order.FirstOrDefaultAsync(s => s.RefNo.Contains(data.ns_soid) && s.IsTransfer && s.IsActive && s.TransferType == "IsConverted");
+                // The converted transfer is matched by the RefNo CreateSalesOrder gives it,
+                // location + "/" + ns_soid, so "WH2/SO12" matches ns_soid "SO12" but "WH2/SO123"
+                // does not.
+                var IsTransferOrderExist = await cyrivelEntities.a_order.FirstOrDefaultAsync(s => s.RefNo.EndsWith("/" + data.ns_soid) && s.IsTransfer && s.IsActive && s.TransferType == "IsConverted");
 
                 if (IsReservationOrderExist != null)
                 {

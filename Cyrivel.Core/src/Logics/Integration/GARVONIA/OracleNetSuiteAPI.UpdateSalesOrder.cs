@@ -23,12 +23,12 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
             try
             {
                 // The issued order is matched on an exact RefNo and must not be a transfer. The HQ
-                // copy is matched when its RefNo contains ns_soid, so a RefNo such as "HQ-1234"
-                // matches ns_soid "1234". Only the first match is used.
+                // copy is matched by the RefNo CreateSalesOrder gives it, location + "/" + ns_soid,
+                // so "WH2/SO100" matches ns_soid "SO100" but "WH2/SO1000" does not.
                 var so_issued = await db.a_order.FirstOrDefaultAsync(s => s.RefNo == data.ns_soid && !s.IsTransfer);
                 // A missing HQ copy is not an error. Every HQ step below runs only when this
                 // lookup finds one.
-                var so_hq = await db.a_order.FirstOrDefaultAsync(s => s.RefNo.Contains(data.ns_soid) && s.IsTransfer && s.IsActive && s.TransferType == "IsConverted");
+                var so_hq = await db.a_order.FirstOrDefaultAsync(s => s.RefNo.EndsWith("/" + data.ns_soid) && s.IsTransfer && s.IsActive && s.TransferType == "IsConverted");
 
                 if (so_issued != null)
                 {
