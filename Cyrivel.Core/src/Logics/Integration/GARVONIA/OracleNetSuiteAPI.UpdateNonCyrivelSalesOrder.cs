@@ -311,16 +311,13 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                 {
                                     ///edit transferOrder
                                     IsTransferOrderExist.WarehouseId = IsBufferWHExist.WarehouseId;
-                                    // DestinationWarehouseId and TransferType are set on the
-                                    // reservation order, not on the transfer. They persist through
-                                    // the save at the end of this block.
-                                    IsReservationOrderExist.DestinationWarehouseId = IsWarehouseExist.WarehouseId;
+                                    IsTransferOrderExist.DestinationWarehouseId = IsWarehouseExist.WarehouseId;
                                     IsTransferOrderExist.CustomerId = IsCustomerExist.CustomerId;
                                     IsTransferOrderExist.Remark = data.memo;
                                     IsTransferOrderExist.IsActive = true;
                                     IsTransferOrderExist.IsTransfer = true;
                                     IsTransferOrderExist.IsApproved = true;
-                                    IsReservationOrderExist.TransferType = "IsConverted";
+                                    IsTransferOrderExist.TransferType = "IsConverted";
                                     IsTransferOrderExist.UpdatedBy = userId;
                                     IsTransferOrderExist.UpdatedDate = DateTime.Now;
                                     cyrivelEntities.Entry(IsTransferOrderExist).State = EntityState.Modified;
