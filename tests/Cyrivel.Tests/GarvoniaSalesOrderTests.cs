@@ -241,5 +241,24 @@ namespace Cyrivel.Tests
             Assert.Equal(0L, Count(touched, new { refNo = wh + "/" + soid + "9" }));
             Assert.Equal(1L, Count(touched, new { refNo = wh + "/" + soid }));
         }
+
+        [Fact]
+        public async Task Garvonia_so2_update_of_a_non_internal_sales_order_makes_its_order_in_the_given_location()
+        {
+            Grant("API_INTEGRATION", "integration");
+            string wh = Unique("WH"), sku = Unique("SKU"), soid = Unique("SO"), customer = Unique("C");
+            long warehouseId = Warehouse(wh);
+            Sku(sku);
+            string entity = (string)Scalar("SELECT Code FROM a_entity WHERE EntityId = 1");
+            HttpClient client = await LoginAsync();
+            object Order(string soType) => new { ns_soid = soid, so_type = soType, status = "Pending Fulfillment", location = wh, subsidiary = entity, customer, memo = "ns so2", items = new[] { new { name = sku, qty = 2 } } };
+            Assert.True((bool)(await CallAsync(client, HttpMethod.Post, "/api/Order/RegisterOrder?doctype=SO2", Order(null)))["success"]);
+
+            JObject updated = await CallAsync(client, HttpMethod.Post, "/api/Order/RegisterOrder?doctype=SO2", Order("Sales"));
+
+            Assert.True((bool)updated["success"], updated.ToString());
+            Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_picking p ON p.OrderId = o.OrderId JOIN a_picking_detail pd ON pd.PickingId = p.PickingId
+                WHERE o.RefNo = @soid AND o.DocType = 'SalesOrder' AND o.IsTransfer = 0 AND o.WarehouseId = @warehouseId AND pd.Qty = 2", new { soid, warehouseId }));
+        }
     }
 }

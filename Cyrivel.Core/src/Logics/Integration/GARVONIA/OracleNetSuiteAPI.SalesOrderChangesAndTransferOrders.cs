@@ -381,8 +381,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     }
                 }
                 
-                // Both warehouses stay null unless so_type is "Internal". The order below reads
-                // warehouse.WarehouseId directly.
+                // An "Internal" order goes from from_location to to_location; any other order is
+                // made in its location, and only the target warehouse stays null.
                 a_warehouse warehouse = null;
                 a_warehouse targetWarehouse = null;
                 if (data.so_type == "Internal")
@@ -390,6 +390,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     warehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.from_location && x.IsActive);
                     targetWarehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.to_location && x.IsActive);
                 }
+                else
+                    warehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.location && x.IsActive);
 
                 string order_number = data.ns_soid;
 
@@ -664,6 +666,8 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                     warehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.from_location && x.IsActive);
                     targetWarehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.to_location && x.IsActive);
                 }
+                else
+                    warehouse = await db.a_warehouse.FirstOrDefaultAsync(x => x.Code == data.location && x.IsActive);
 
                 string order_number = data.ns_soid;
 
