@@ -260,5 +260,32 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_order o JOIN a_picking p ON p.OrderId = o.OrderId JOIN a_picking_detail pd ON pd.PickingId = p.PickingId
                 WHERE o.RefNo = @soid AND o.DocType = 'SalesOrder' AND o.IsTransfer = 0 AND o.WarehouseId = @warehouseId AND pd.Qty = 2", new { soid, warehouseId }));
         }
+
+        [Fact]
+        public async Task Garvonia_purchase_order_update_sent_twice_unchanged_posts_the_open_quantity_of_its_new_line_once()
+        {
+            Grant("API_INTEGRATION", "integration");
+            string wh = Unique("WH"), vendor = Unique("V"), first = Unique("SKU"), added = Unique("SKU"), poid = Unique("PO");
+            long warehouseId = Warehouse(wh), bin = Bin(Unique("RCV"), warehouseId, receiving: true);
+            Sku(first);
+            long item = Sku(added).Item;
+            Insert("a_vendor", new { CompanyId, Code = vendor, Description = vendor, IsActive = 1, CreatedBy = 1 });
+            string entity = (string)Scalar("SELECT Code FROM a_entity WHERE EntityId = 1");
+            HttpClient client = await LoginAsync();
+            object Order(string sku, long line) => new { ns_poid = poid, status = "Pending Receipt", location = wh, subsidiary = entity, vendor, memo = "ns po", items = new[] { new { name = sku, qty = 3, ns_line_id = line } } };
+            const string route = "/api/Receiving/RegisterReceiving?doctype=PO";
+            Assert.True((bool)(await CallAsync(client, HttpMethod.Post, route, Order(first, 1)))["success"]);
+
+            // The order gains a line, and the same update comes again.
+            foreach (int call in new[] { 1, 2 })
+            {
+                JObject updated = await CallAsync(client, HttpMethod.Post, route, Order(added, 2));
+                Assert.True((bool)updated["success"], updated.ToString());
+            }
+
+            Assert.Equal(3m, (decimal)Scalar("SELECT Count FROM a_bin_summary WHERE BinId = @bin AND ItemMasterId = @item", new { bin, item }));
+            Assert.Equal(3m, (decimal)Scalar("SELECT Count FROM a_warehouse_summary WHERE WarehouseId = @warehouseId AND ItemMasterId = @item", new { warehouseId, item }));
+            Assert.Equal(3m, (decimal)Scalar("SELECT Count FROM a_item_master_summary WHERE ItemMasterId = @item", new { item }));
+        }
     }
 }

@@ -316,7 +316,9 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                                 // Posts only the open quantity. Example: Qty 10 with ReceivedQty 4
                                 // adds 6 to the bin, zone, warehouse and item totals. A negative
-                                // difference lowers them.
+                                // difference lowers them. The posted quantity is then counted as
+                                // received, as a scanned receipt counts it, and the line's serials
+                                // are logged with it, so an unchanged update posts nothing again.
                                 if (item.Qty != item.ReceivedQty)
                                 {
                                     // These four summary updates take no entities argument, so
@@ -326,15 +328,17 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                                     InventoryHelper.UpdateZoneSummary(zoneId, item.ItemMasterId, uomid, item.Qty - item.ReceivedQty);
                                     InventoryHelper.UpdateWarehouseSummary(locId, item.ItemMasterId, uomid, item.Qty - item.ReceivedQty);
                                     InventoryHelper.UpdateItemMasterSummary(compId, item.ItemMasterId, uomid, item.Qty - item.ReceivedQty);
-                                }
+                                    item.ReceivedQty = item.Qty;
+                                    entities.SaveChanges();
 
-                                foreach (var itemSerial in item.a_receiving_serial.Where(s => s.IsActive).ToList())
-                                {
-                                    // A serial with no package count is recorded as 0 packages.
-                                    int pkg = itemSerial.a_item_serial.Packages ?? 0;
+                                    foreach (var itemSerial in item.a_receiving_serial.Where(s => s.IsActive).ToList())
+                                    {
+                                        // A serial with no package count is recorded as 0 packages.
+                                        int pkg = itemSerial.a_item_serial.Packages ?? 0;
 
-                                    InventoryHelper.UpdateSerialBinTransaction(tradeDate, "Receiving", itemSerial.ItemSerialId, pkg,
-                                    null, binId, itemSerial.a_item_serial.Qty, locId, userId, "Edit Process Auto Complete Order", TransactionType.Adjust, itemSerial.ReceivingSerialId);
+                                        InventoryHelper.UpdateSerialBinTransaction(tradeDate, "Receiving", itemSerial.ItemSerialId, pkg,
+                                        null, binId, itemSerial.a_item_serial.Qty, locId, userId, "Edit Process Auto Complete Order", TransactionType.Adjust, itemSerial.ReceivingSerialId);
+                                    }
                                 }
                             }
                         }
