@@ -1,5 +1,9 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Cyrivel.Api.Controllers.V1.DSR;
 using Cyrivel.Core.Helpers;
@@ -87,6 +91,44 @@ namespace Cyrivel.Tests
             {
                 OrderController.GeocodeUrl = geocodeUrl;
                 NotificationHelper.PushNotificationUrl = pushUrl;
+            }
+        }
+
+        [Fact]
+        public async Task Warehouse_sync_downtime_mail_is_built_from_the_shipped_templates_with_the_last_sync_date()
+        {
+            string code = Unique("WH");
+            long warehouse = Warehouse(code);
+            Scalar("UPDATE a_warehouse SET LastSyncDate = '2020-01-02 03:04:05' WHERE WarehouseId = @warehouse", new { warehouse });
+            object notification = Scalar("SELECT NotificationId FROM a_notification WHERE Name = 'Warehouse Sync Downtime'")
+                ?? Insert("a_notification", new { CompanyId, Name = "Warehouse Sync Downtime", HasApprovalLevel = 0, IsActive = 1 });
+            if (Scalar("SELECT SystemParameterId FROM a_system_parameter WHERE CompanyId = @CompanyId AND Name = 'EnableDowntimeNotification'", new { CompanyId }) == null)
+                Insert("a_system_parameter", new { CompanyId, Name = "EnableDowntimeNotification", Type = 1, BitValue = 1 });
+            long recipient = Insert("a_notification_recipient", new { WarehouseId = warehouse, Name = "store lead", Email = "lead@example.com", IsActive = 1, CreatedBy = 1 });
+            long cfg = Insert("a_notification_cfg", new { NotificationRecipientId = recipient, EnableEmailNotification = 1, CreatedBy = 1 });
+            Insert("a_notification_cfg_dtl", new { NotificationCfgId = cfg, NotificationId = notification, ApprovalLevel = 0, CreatedBy = 1 });
+            // The SMTP stand-in's own session code, on a free port, keeping the mail in a folder of this test.
+            var smtp = new TcpListener(IPAddress.Loopback, 0);
+            smtp.Start();
+            string folder = Directory.CreateTempSubdirectory().FullName, host = EmailHelper.Host;
+            int port = EmailHelper.Port;
+            _ = Task.Run(async () => { while (true) _ = new SmtpServer.SmtpSession(await smtp.AcceptTcpClientAsync(), folder, false).Run(); });
+            EmailHelper.Host = "127.0.0.1";
+            EmailHelper.Port = ((IPEndPoint)smtp.LocalEndpoint).Port;
+            try
+            {
+                HttpResponseMessage checkedSync = await Factory.CreateClient().PostAsync("/api/v2/Dorvanix/MarkSold/WarehouseSyncStatusCheck", null);
+
+                Assert.True(checkedSync.IsSuccessStatusCode);
+                string mail = Directory.GetFiles(folder).Select(File.ReadAllText).Single(m => m.Contains(code)).Replace("=\r\n", "");
+                Assert.Contains("since 2020-01-02 03:04:05", mail);
+            }
+            finally
+            {
+                EmailHelper.Host = host;
+                EmailHelper.Port = port;
+                smtp.Stop();
+                Directory.Delete(folder, true);
             }
         }
     }
