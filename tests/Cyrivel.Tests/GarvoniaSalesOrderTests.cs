@@ -287,5 +287,28 @@ namespace Cyrivel.Tests
             Assert.Equal(3m, (decimal)Scalar("SELECT Count FROM a_warehouse_summary WHERE WarehouseId = @warehouseId AND ItemMasterId = @item", new { warehouseId, item }));
             Assert.Equal(3m, (decimal)Scalar("SELECT Count FROM a_item_master_summary WHERE ItemMasterId = @item", new { item }));
         }
+
+        [Fact]
+        public async Task Garvonia_purchase_order_sent_again_unchanged_keeps_one_line_per_sku_and_posts_its_quantity_once()
+        {
+            Grant("API_INTEGRATION", "integration");
+            string wh = Unique("WH"), vendor = Unique("V"), sku = Unique("SKU"), poid = Unique("PO");
+            long warehouseId = Warehouse(wh), bin = Bin(Unique("RCV"), warehouseId, receiving: true);
+            long item = Sku(sku).Item;
+            Insert("a_vendor", new { CompanyId, Code = vendor, Description = vendor, IsActive = 1, CreatedBy = 1 });
+            string entity = (string)Scalar("SELECT Code FROM a_entity WHERE EntityId = 1");
+            HttpClient client = await LoginAsync();
+            object order = new { ns_poid = poid, status = "Pending Receipt", location = wh, subsidiary = entity, vendor, memo = "ns po", items = new[] { new { name = sku, qty = 4, ns_line_id = 10L } } };
+
+            // The create, then the same order as an update.
+            foreach (int call in new[] { 1, 2 })
+            {
+                JObject answer = await CallAsync(client, HttpMethod.Post, "/api/Receiving/RegisterReceiving?doctype=PO", order);
+                Assert.True((bool)answer["success"], answer.ToString());
+            }
+
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving r JOIN a_receiving_detail d ON d.ReceivingId = r.ReceivingId WHERE r.ReceivingRefNo = @poid AND d.IsActive = 1", new { poid }));
+            Assert.Equal(4m, (decimal)Scalar("SELECT Count FROM a_bin_summary WHERE BinId = @bin AND ItemMasterId = @item", new { bin, item }));
+        }
     }
 }

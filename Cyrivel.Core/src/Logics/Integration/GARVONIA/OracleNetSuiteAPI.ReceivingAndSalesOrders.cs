@@ -165,6 +165,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
                         order_details.LineNo = counter;
                         order_details.ItemMasterId = item_master.ItemMasterId;
                         order_details.ItemUomId = item_uom.ItemUomId;
+                        order_details.NsPOLineID = details.ns_line_id;
                         order_details.Qty = details.qty;
 
                         order_details.IsActive = true;
