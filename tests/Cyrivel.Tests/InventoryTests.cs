@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Cyrivel.Core.V2.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -336,5 +338,18 @@ namespace Cyrivel.Tests
             Assert.True((bool)checkedBin["success"], checkedBin.ToString());
             Assert.Equal(6m, (decimal)checkedBin["bins"][0]["currentWeight"]);
         }
-    }
+
+        [Fact]
+        public void Failed_summary_update_is_logged_with_its_summaries_in_chunks_of_five_or_a_hundred()
+        {
+            _ = Factory.Services;
+            string action = Unique("ACT");
+            var logger = new Cyrivel.Core.V2.Helpers.LogHelper { Action = action, Username = "admin" };
+
+            logger.LogUpdateSummaryException(new System.Exception("summary failed"), Enumerable.Range(1, 7).Select(i => new SummaryModel { ItemMasterId = i, TotalQty = 1 }).ToList());
+            logger.LogUpdateSummaryException(new System.Exception("summary failed"), new List<SummaryModelSimple> { new SummaryModelSimple { ItemMasterId = 1, TotalQty = 1 } });
+
+            Assert.Equal(3L, Count("SELECT COUNT(*) FROM a_system_exception_log WHERE `Function` = @action AND Operation = 'UpdateSummary' AND Error LIKE '%summary failed%'", new { action }));
+        }
+}
 }

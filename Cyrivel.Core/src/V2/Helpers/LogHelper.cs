@@ -779,7 +779,7 @@ namespace Cyrivel.Core.V2.Helpers
 
             var log = new List<a_system_exception_log>();
 
-            if (log.Any())
+            if (summaries.Any())
             {
                 using (var connection = new CyrivelDataEntities().Database.Connection)
                 {
@@ -843,7 +843,7 @@ namespace Cyrivel.Core.V2.Helpers
 
             var log = new List<a_system_exception_log>();
 
-            if (log.Any())
+            if (summaries.Any())
             {
                 using (var connection = new CyrivelDataEntities().Database.Connection)
                 {
