@@ -4,6 +4,8 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
+using Cyrivel.Core.V2.Logics;
+using JsonDataClass.Standard;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -167,4 +169,20 @@ namespace Cyrivel.Tests
             }
         }
     }
+        public async Task Item_master_dapper_listing_names_the_brand_group_unit_and_users_of_each_item()
+        {
+            _ = Factory.Services;
+            string code = Unique("SKU"), brand = Unique("BRD"), group = Unique("GRP");
+            long brandId = Insert("a_item_brand", new { CompanyId, Code = brand, Description = brand, IsActive = 1, CreatedBy = 1 });
+            long groupId = Insert("a_item_group", new { CompanyId, Code = group, Description = group, IsActive = 1, CreatedBy = 1 });
+            long item = Insert("a_item_master", new { Code = code, Description = code, EntityId = 1, ItemBrandId = brandId, ItemGroupId = groupId, IsActive = 1, IsStockItem = 1, CreatedBy = 1, UpdatedBy = 1, UpdatedDate = System.DateTime.Now });
+            Insert("a_item_uom", new { CompanyId, ItemMasterId = item, Code = "PCS", Description = "PCS", Multiplier = 1, IsBase = 1, IsActive = 1, CreatedBy = 1 });
+
+            JsonItemMastersListing listing = await MasterDataItemMaster.Read_Dapper(code, true);
+
+            Assert.True(listing.Success, listing.Message);
+            var view = Assert.Single(listing.ItemMasterListing);
+            Assert.Equal((brand, group, "PCS", "admin", "admin", ""), (view.ItemBrand, view.ItemGroup, view.ItemUOM, view.CreatedBy, view.UpdatedBy, view.DeactivatedBy));
+        }
+}
 }

@@ -509,17 +509,17 @@ namespace Cyrivel.Core.V2.Logics
                             {
                                 Code = item_master.Code,
                                 Description = item_master.Description,
-                                ItemBrand = item_master.a_item_brand.Code,
-                                ItemGroup = item_master.a_item_group.Code,
+                                ItemBrand = await connection.QueryFirstOrDefaultAsync<string>("SELECT Code FROM a_item_brand WHERE ItemBrandId = @ItemBrandId", new { ItemBrandId = item_master.ItemBrandId }),
+                                ItemGroup = await connection.QueryFirstOrDefaultAsync<string>("SELECT Code FROM a_item_group WHERE ItemGroupId = @ItemGroupId", new { ItemGroupId = item_master.ItemGroupId }),
                                 ItemUOM = item_uom == null ? string.Empty : item_uom.Code,
 
                                 IsActive = item_master.IsActive,
-                                CreatedBy = item_master.a_user.Username,
+                                CreatedBy = await connection.QueryFirstOrDefaultAsync<string>("SELECT Username FROM a_user WHERE UserId = @UserId", new { UserId = item_master.CreatedBy }),
 
                                 CreatedDate = item_master.CreatedDate.ToString("dd-MM-yyyy HH:mm:ss"),
-                                UpdatedBy = item_master.UpdatedBy == null ? string.Empty : item_master.a_user2.Username,
+                                UpdatedBy = item_master.UpdatedBy == null ? string.Empty : await connection.QueryFirstOrDefaultAsync<string>("SELECT Username FROM a_user WHERE UserId = @UserId", new { UserId = item_master.UpdatedBy }),
                                 UpdatedDate = item_master.UpdatedDate == null ? string.Empty : ((DateTime)item_master.UpdatedDate).ToString("dd-MM-yyyy HH:mm:ss"),
-                                DeactivatedBy = item_master.DeactivatedBy == null ? string.Empty : item_master.a_user1.Username,
+                                DeactivatedBy = item_master.DeactivatedBy == null ? string.Empty : await connection.QueryFirstOrDefaultAsync<string>("SELECT Username FROM a_user WHERE UserId = @UserId", new { UserId = item_master.DeactivatedBy }),
                                 DeactivatedDate = item_master.DeactivatedDate == null ? string.Empty : ((DateTime)item_master.DeactivatedDate).ToString("dd-MM-yyyy HH:mm:ss"),
                             };
 
