@@ -14,7 +14,7 @@ namespace Cyrivel.Core.V2.Helpers
 
         // Reads another product's database (its own EF context, summary query and voucher table); nothing calls it.
 #if OTHER_MODEL_VERSION
-        public async Task GetSummaryAsync(int compId)
+        public async Task<List<SummaryModel>> GetSummaryAsync(int compId)
         {
             var summaries = new List<SummaryModel>();
 
@@ -61,6 +61,8 @@ namespace Cyrivel.Core.V2.Helpers
                     SumValue = payments
                 });
             }
+
+            return summaries;
         }
 #endif
 
