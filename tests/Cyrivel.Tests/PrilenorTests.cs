@@ -460,5 +460,23 @@ namespace Cyrivel.Tests
             Assert.True((bool)created["success"], created.ToString());
             Assert.Equal(staging, Count("SELECT BinId FROM a_item_serial WHERE Serial = @serial", new { serial }));
         }
-    }
+
+        [Fact]
+        public async Task Return_of_two_serials_of_one_sales_return_is_posted_to_petabytes_once_with_both()
+        {
+            var sku = Sku(Unique("SKU"));
+            long binId = Bin(Unique("BIN"));
+            long first = Serial(Unique("SN"), sku, binId), second = Serial(Unique("SN"), sku, binId);
+            string refNo = Unique("RT");
+            long miscDetailId = Insert("a_misc_detail", new { MiscId = Insert("a_misc", new { WarehouseId, RefNo = refNo, IsActive = 1, CreatedBy = 1 }), LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 2, IsActive = 1, CreatedBy = 1 });
+            foreach (long serialId in new[] { first, second })
+                Insert("a_misc_serial", new { MiscDetailId = miscDetailId, ItemSerialId = serialId, Qty = 1, IsActive = 1, Remark = "41", CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject returned = await CallAsync(client, HttpMethod.Post, "/api/v1/PRILENOR/Return/Return", new[] { first, second });
+
+            Assert.True((bool)returned["success"], returned.ToString());
+            Assert.Equal($"Returns: 1 order(s) updated ({refNo}), 4 serial value(s)", (string)returned["message"]);
+        }
+}
 }

@@ -29,6 +29,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 					{
 						string hashedString;
 						root.Orders = new List<ReturnReceivingOrder>();
+						HashSet<long> miscIds = new HashSet<long>();
 
 						foreach (var id in serialIds)
 						{
@@ -41,6 +42,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.PRILENOR
 								Logger.Log(compId, "PrilenorPetabytesApiAccess", response.Message);
 
 								return response;
+							}
+
+							//Serials of one return share its order, which is sent once with all its serials
+							if (!miscIds.Add(data.MiscId))
+							{
+								continue;
 							}
 
 							ReturnReceivingOrder order = new ReturnReceivingOrder
