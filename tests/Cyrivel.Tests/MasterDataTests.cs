@@ -168,7 +168,8 @@ namespace Cyrivel.Tests
                 File.Delete(Path.Combine(uploads, second));
             }
         }
-    }
+
+        [Fact]
         public async Task Item_master_dapper_listing_names_the_brand_group_unit_and_users_of_each_item()
         {
             _ = Factory.Services;
@@ -184,5 +185,5 @@ namespace Cyrivel.Tests
             var view = Assert.Single(listing.ItemMasterListing);
             Assert.Equal((brand, group, "PCS", "admin", "admin", ""), (view.ItemBrand, view.ItemGroup, view.ItemUOM, view.CreatedBy, view.UpdatedBy, view.DeactivatedBy));
         }
-}
+    }
 }
