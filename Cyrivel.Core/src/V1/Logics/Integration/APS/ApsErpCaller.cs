@@ -371,7 +371,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 
                 var data = new ApsErpLoginRequestJson
                 {
-                    Data =
+                    Data = new List<ApsErpLoginRequestDetailJson>
                     {
                         new ApsErpLoginRequestDetailJson
                         {
