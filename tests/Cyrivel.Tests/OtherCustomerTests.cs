@@ -1180,5 +1180,28 @@ namespace Cyrivel.Tests
                 JOIN a_delivery_order d ON d.DeliveryOrderId = dd.DeliveryOrderId JOIN a_order o ON o.OrderId = p.OrderId AND o.OrderId = d.OrderId
                 WHERE ps.ItemSerialId = @serial AND p.WarehouseId = @warehouseId", new { serial, warehouseId }));
         }
+
+        [Fact]
+        public async Task Aps_erp_caller_posts_with_its_own_companys_settings_when_a_caller_of_another_company_is_made_after_it()
+        {
+            Factory.CreateClient(); // the started program sets the HTTP client factory the caller takes
+            using var erpA = new Recorder(call => (200, call.Target == "/Login" ? "{\"Data\":[{\"fSessionId\":\"session-a\"}]}" : "{\"Result\":1}", ""));
+            using var erpB = new Recorder(call => (200, call.Target == "/Login" ? "{\"Data\":[{\"fSessionId\":\"session-b\"}]}" : "{\"Result\":1}", ""));
+            long companyA = OtherCompany().Company, companyB = OtherCompany().Company;
+            foreach (var (company, erp) in new[] { (companyA, erpA), (companyB, erpB) })
+            {
+                Insert("a_system_layout", new { CompanyId = company, Name = "ErpAuthEndpoint", StringValue = erp.Url + "/Login" });
+                Insert("a_system_layout", new { CompanyId = company, Name = "ErpReceivingEndpoint", StringValue = erp.Url + "/Receipts" });
+            }
+
+            var callerA = new Cyrivel.Core.V1.Logics.Integration.APS.ApsErpCaller((int)companyA, 1);
+            new Cyrivel.Core.V1.Logics.Integration.APS.ApsErpCaller((int)companyB, 1);
+            var posted = await callerA.PostReceiving((int)companyA, 1, new { DocNo = Unique("RCV") });
+
+            Assert.True(posted.success, posted.message);
+            Assert.Contains(erpA.Calls, c => c.Target == "/Receipts" && c.Headers["fSessionId"] == "session-a");
+            Assert.Empty(erpB.Calls);
+            Assert.Equal("session-a", Scalar("SELECT StringValue FROM a_system_parameter WHERE CompanyId = @companyA AND Name = 'ApsErpSessionId'", new { companyA }));
+        }
     }
 }

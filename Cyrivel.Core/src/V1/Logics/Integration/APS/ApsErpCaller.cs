@@ -22,25 +22,24 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
 {
     /// <summary>
     /// Posts receipts, stock transfers and sales returns to the ERP, logging each call and saving
-    /// failed posts for retry. Settings are static, so all instances share them.
+    /// failed posts for retry. Each instance holds the settings of the company it was made for.
     /// </summary>
     public class ApsErpCaller
     {
         private readonly IHttpClientFactory _httpClientFactory;
 
-        public static string ErpReceivingEndpoint { get; set; }
-        public static string ErpRCVTransferEndpoint { get; set; }
-        public static string ErpSalesReturnEndpoint { get; set; }
+        public string ErpReceivingEndpoint { get; set; }
+        public string ErpRCVTransferEndpoint { get; set; }
+        public string ErpSalesReturnEndpoint { get; set; }
 
-        public static string ErpCompanyId { get; set; }
-        public static string ErpAuthEndpoint { get; set; }
-        public static string ErpUsername { get; set; }
-        public static string ErpPassword { get; set; }
-        public static string ErpGetSessionIdIntervalMinutes { get; set; }
+        public string ErpCompanyId { get; set; }
+        public string ErpAuthEndpoint { get; set; }
+        public string ErpUsername { get; set; }
+        public string ErpPassword { get; set; }
+        public string ErpGetSessionIdIntervalMinutes { get; set; }
 
         /// <summary>
-        /// Each construction reloads the static settings for compId, so they hold the values of the
-        /// most recently constructed company.
+        /// Each construction loads the settings of compId into this instance.
         /// </summary>
         public ApsErpCaller(int compId, int userId)
         {
@@ -52,7 +51,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.APS
         /// Reads the company's a_system_layout rows and creates any missing setting with its
         /// default, so later calls always find every name.
         /// </summary>
-        private static void UpdateIntegrationDetails(int compId, int userId)
+        private void UpdateIntegrationDetails(int compId, int userId)
         {
             using var conn = new CyrivelDataEntities().Database.Connection;
             var dapperSystemLayout = new List<a_system_layout>();
