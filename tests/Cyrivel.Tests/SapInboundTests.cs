@@ -107,6 +107,31 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId WHERE d.ItemSerialId = @serialId AND t.TranType = 'CancelReceiving'", new { serialId }));
         }
 
+        [Theory]
+        [InlineData("PO")]
+        [InlineData("RDO")]
+        public async Task Closing_an_asn_puts_the_cartons_of_its_received_serials_as_pallets_in_the_receiving_staging_bin(string asnType)
+        {
+            string asnNumber = Unique("ASN"), newCarton = Unique("CT"), oldCarton = Unique("CT");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true), printed = Bin(Unique("PRN"), warehouseId);
+            Insert("a_item_serial", new { Serial = oldCarton, BinId = printed, Qty = 1, IsPallet = 1, HasChild = 1, IsActive = 1, CreatedBy = 1 });
+            long asnId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = asnNumber, DocType = "ASN", IsActive = 1, CreatedBy = 1 });
+            foreach (string carton in new[] { newCarton, oldCarton })
+            {
+                var sku = Sku(Unique("SKU"));
+                long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = printed, Qty = 1, IsActive = 1, CreatedBy = 1, EntityId = 1 });
+                long detailId = Insert("a_receiving_detail", new { ReceivingId = asnId, LineNo = 1, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+                Insert("a_receiving_serial", new { ReceivingDetailId = detailId, ReceivingId = asnId, ItemSerialId = serialId, Qty = 1, IsActive = 1, IsReceived = 1, ReceivedBy = 1, Remarks = carton, CreatedBy = 1 });
+            }
+
+            JObject closed = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/dorvanix/sap/Inbound/PostOrderStatus", new { DocType = "ASN", ASNType = asnType, OrderNumber = asnNumber, Status = "CL", DeletionFlag = "0" });
+
+            Assert.True((bool)closed["responseDetail"][0]["success"], closed.ToString());
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_receiving_serial r ON r.ItemSerialId = s.ItemSerialId WHERE r.ReceivingId = @asnId AND s.IsReceived = 1 AND s.BinId = @staging", new { asnId, staging }));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial IN (@newCarton, @oldCarton) AND IsPallet = 1 AND BinId = @staging", new { newCarton, oldCarton, staging }));
+        }
+
         [Fact]
         public async Task Contract_for_an_unknown_company_code_makes_its_warehouse_and_answers_with_the_work_order_it_created()
         {

@@ -299,11 +299,12 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                                 }
                             });
 
-                            // SaveChanges goes through the shared pipeline so that the pending
-                            // Dapper Plus actions, and the receiving and serial changes tracked by
-                            // db, are written under its execution policy.
+                            // The pallets, and the receiving and serial changes tracked by db,
+                            // are written through the shared pipeline under its execution policy.
                             DapperExtensions.pipeline.Execute(() =>
                             {
+                                context.BulkMerge(itemSerialContainerList);
+                                context.BulkMerge(dapperItemSerialContainer);
                                 context.SaveChanges();
                                 db.SaveChanges();
                             });
