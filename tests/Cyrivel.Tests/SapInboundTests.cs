@@ -110,14 +110,14 @@ namespace Cyrivel.Tests
         [Theory]
         [InlineData("PO")]
         [InlineData("RDO")]
-        public async Task Closing_an_asn_puts_the_cartons_of_its_received_serials_as_pallets_in_the_receiving_staging_bin(string asnType)
+        public async Task Closing_an_asn_puts_the_cartons_of_its_received_serials_as_pallets_in_the_receiving_staging_bin_and_a_serial_without_one_on_none(string asnType)
         {
             string asnNumber = Unique("ASN"), newCarton = Unique("CT"), oldCarton = Unique("CT");
             long warehouseId = Warehouse(Unique("WH"));
             long staging = Bin(Unique("RCV"), warehouseId, receiving: true), printed = Bin(Unique("PRN"), warehouseId);
             Insert("a_item_serial", new { Serial = oldCarton, BinId = printed, Qty = 1, IsPallet = 1, HasChild = 1, IsActive = 1, CreatedBy = 1 });
             long asnId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, ReceivingRefNo = asnNumber, DocType = "ASN", IsActive = 1, CreatedBy = 1 });
-            foreach (string carton in new[] { newCarton, oldCarton })
+            foreach (string carton in new[] { null, newCarton, oldCarton })
             {
                 var sku = Sku(Unique("SKU"));
                 long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = printed, Qty = 1, IsActive = 1, CreatedBy = 1, EntityId = 1 });
@@ -128,8 +128,9 @@ namespace Cyrivel.Tests
             JObject closed = await CallAsync(ApiKeyClient(), HttpMethod.Post, "/api/v1/dorvanix/sap/Inbound/PostOrderStatus", new { DocType = "ASN", ASNType = asnType, OrderNumber = asnNumber, Status = "CL", DeletionFlag = "0" });
 
             Assert.True((bool)closed["responseDetail"][0]["success"], closed.ToString());
-            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_receiving_serial r ON r.ItemSerialId = s.ItemSerialId WHERE r.ReceivingId = @asnId AND s.IsReceived = 1 AND s.BinId = @staging", new { asnId, staging }));
+            Assert.Equal(3L, Count("SELECT COUNT(*) FROM a_item_serial s JOIN a_receiving_serial r ON r.ItemSerialId = s.ItemSerialId WHERE r.ReceivingId = @asnId AND s.IsReceived = 1 AND s.BinId = @staging", new { asnId, staging }));
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE Serial IN (@newCarton, @oldCarton) AND IsPallet = 1 AND BinId = @staging", new { newCarton, oldCarton, staging }));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_serial WHERE IsPallet = 1 AND BinId = @staging", new { staging }));
         }
 
         [Fact]

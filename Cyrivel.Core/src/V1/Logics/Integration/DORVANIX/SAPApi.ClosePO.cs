@@ -125,8 +125,9 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                     if (itemSerialContainerLookup.Count > 0)
                     {
                         // Several serials can share one pallet. The distinct codes are looked up
-                        // once, and only the codes not found as pallets are created below.
-                        var containerList = itemSerialContainerLookup.Values.Distinct().ToArray();
+                        // once, and only the codes not found as pallets are created below. A
+                        // serial received without a code goes on no pallet.
+                        var containerList = itemSerialContainerLookup.Values.Where(s => !string.IsNullOrEmpty(s)).Distinct().ToArray();
 
                         // Only existing rows flagged IsPallet count as containers. A non-pallet
                         // serial with the same code does not stop a new pallet from being created.
@@ -226,7 +227,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.DORVANIX
                     // from the same Remarks lookup.
                     if (itemSerialContainerLookup.Count > 0)
                     {
-                        var containerList = itemSerialContainerLookup.Values.Distinct().ToArray();
+                        var containerList = itemSerialContainerLookup.Values.Where(s => !string.IsNullOrEmpty(s)).Distinct().ToArray();
 
                         var itemSerialContainersInDB = await connection.QueryAsync<a_item_serial>("SELECT * FROM a_item_serial WHERE Serial IN @Serials AND IsPallet;", new { Serials = containerList });
                         itemSerialContainerList = itemSerialContainersInDB.AsList();
