@@ -1182,6 +1182,42 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Valrito_post_issuance_finds_the_erp_customer_by_the_code_of_the_warehouses_customer()
+        {
+            long customerKey = new Random().Next(1000000, int.MaxValue);
+            string code = Unique("WH");
+            long warehouseId = Warehouse(code);
+            Scalar("UPDATE a_warehouse SET IntegrationKey = @customerKey WHERE WarehouseId = @warehouseId", new { customerKey, warehouseId });
+            long customerId = Insert("a_customer", new { CompanyId, Code = code, Description = "Store " + code, IsActive = 1, CreatedBy = 1 });
+            var sku = Sku(Unique("SKU"));
+            long serial = Serial(Unique("SN"), sku, Bin(Unique("BIN"), warehouseId));
+            long pickingSerial = PickingFor(warehouseId, sku, serial, picked: true).PickingSerial;
+            Scalar(@"UPDATE a_item_serial s JOIN a_item_master m ON m.ItemMasterId = s.ItemMasterId JOIN a_picking_serial p ON p.ItemSerialId = s.ItemSerialId
+                SET s.IntegrationKey = @customerKey, m.IntegrationKey = @customerKey, p.IsIssued = 1 WHERE p.PickingSerialId = @pickingSerial", new { customerKey, pickingSerial });
+            HttpClient client = await LoginAsync();
+            using var monitor = new Recorder(call =>
+            {
+                if (call.Target.Split('?')[0].EndsWith("/login"))
+                    return (200, "{}", "X-Monitor-SessionId: test-session\r\n");
+                if (!call.Target.Split('?')[0].EndsWith("/Customers"))
+                    return (200, "[]", "");
+                return (200, "[{\"Id\":" + (call.Target.Contains("'" + code + "'") ? customerKey : 1) + "}]", "");
+            });
+            string port = Cyrivel.Core.V1.Logics.Integration.VALRITO.MonitorErpApi.Port;
+            Cyrivel.Core.V1.Logics.Integration.VALRITO.MonitorErpApi.Port = monitor.Port.ToString();
+            try
+            {
+                await CallAsync(client, HttpMethod.Get, "/api/valrito/PostIssuance");
+
+                Assert.Equal(customerKey, Convert.ToInt64(Scalar("SELECT IntegrationKey FROM a_customer WHERE CustomerId = @customerId", new { customerId })));
+            }
+            finally
+            {
+                Cyrivel.Core.V1.Logics.Integration.VALRITO.MonitorErpApi.Port = port;
+            }
+        }
+
+        [Fact]
         public async Task Aps_erp_caller_posts_with_its_own_companys_settings_when_a_caller_of_another_company_is_made_after_it()
         {
             Factory.CreateClient(); // the started program sets the HTTP client factory the caller takes

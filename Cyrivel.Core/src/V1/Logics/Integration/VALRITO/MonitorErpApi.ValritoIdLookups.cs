@@ -285,7 +285,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
 
                 var queryParams = new Dictionary<string, string>
                 {
-                    { "$filter", string.Format("Code eq '{0}'", EscapeFilterValue(customer.Description)) },
+                    { "$filter", string.Format("Code eq '{0}'", EscapeFilterValue(customer.Code)) },
                     { "$select", "Id" }
                 };
 
@@ -302,7 +302,7 @@ namespace Cyrivel.Core.V1.Logics.Integration.VALRITO
                         .ForContext("RequestUser", username)
                         .ForContext("RequestMessage", responseMessage.RequestMessage, true)
                         .ForContext("ResponseBody", responseMessage.Content.ReadAsStringAsync().Result)
-                        .Error("[Outgoing] Get Customers From Monitor ERP, Code: {CustomerCode}, Status Code: {StatusCode}", customer.Description, responseMessage.StatusCode);
+                        .Error("[Outgoing] Get Customers From Monitor ERP, Code: {CustomerCode}, Status Code: {StatusCode}", customer.Code, responseMessage.StatusCode);
 
                     return null;
                 }
