@@ -325,5 +325,35 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @looseId AND BinId = @shelf", new { looseId, shelf }));
             Assert.Equal(1L, Count(@"SELECT COUNT(*) FROM a_zone_summary z JOIN a_bin b ON b.ZoneId = z.ZoneId WHERE b.BinId = @shelf AND z.ItemMasterId = @item AND z.Count = 1", new { shelf, item = sku.Item }));
         }
+
+        [Theory]
+        [InlineData(false, "1,2")]
+        [InlineData(true, "1,1")]
+        public async Task Pairing_receive_fills_each_open_line_of_the_item_before_putting_the_rest_on_the_last(bool rfid, string received)
+        {
+            Grant("Receiving", "Update");
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("RCV"), warehouseId, receiving: true);
+            Insert("a_sub_warehouse", new { WarehouseId = warehouseId, Code = "M1APRV", Description = "M1APRV", IsActive = 1, CreatedBy = 1 });
+            string code = Unique("SKU");
+            var sku = Sku(code);
+            long receivingId = Insert("a_receiving", new { CompanyId, WarehouseId = warehouseId, VendorId = Insert("a_vendor", new { CompanyId, Code = Unique("VEN"), Description = "vendor", IsActive = 1, CreatedBy = 1 }),
+                DocType = "PO", ReceivingRefNo = Unique("PO"), SourceBin = "RECEIVING", IsActive = 1, CreatedBy = 1 });
+            foreach (int line in new[] { 1, 2 })
+                Insert("a_receiving_detail", new { ReceivingId = receivingId, LineNo = line, ItemMasterId = sku.Item, ItemUomId = sku.Uom, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            var scans = (rfid ? new[] { Tag().Epc, Tag().Epc } : new[] { code }).Select(serial => new { IsRfid = rfid, SerialNo = serial, EpcNo = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, ItemMasterCode = code, Qty = rfid ? 1 : 3 });
+            HttpClient client = await LoginAsync();
+
+            Task<JObject> call = Task.Run(() => CallAsync(client, HttpMethod.Post, "/api/v2/pelvilix/Receiving/UpdateReceivingOrder", new
+            {
+                IsPairing = true, SubmissionId = DateTime.Now.Ticks, ReceivingId = receivingId, Warehouse = new { WarehouseId = warehouseId }, ItemSerialList = scans
+            }));
+
+            Assert.Same(call, await Task.WhenAny(call, Task.Delay(TimeSpan.FromSeconds(30)))); // the job ends
+            JObject answer = await call;
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(received, (string)Scalar("SELECT GROUP_CONCAT(FLOOR(ReceivedQty) ORDER BY LineNo) FROM a_receiving_detail WHERE ReceivingId = @receivingId AND IsActive = 1", new { receivingId }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_receiving WHERE ReceivingId = @receivingId AND IsReceived = 1", new { receivingId }));
+        }
     }
 }

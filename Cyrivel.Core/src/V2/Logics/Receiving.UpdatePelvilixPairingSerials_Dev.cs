@@ -235,7 +235,7 @@ namespace Cyrivel.Core.V2.Logics
 
                                 bool isOld = false;
                                 var selectedDetail = orders
-                                    .SelectMany(x => x.a_receiving_detail).FirstOrDefault(x => x.a_item_master.Code == serial.ItemMasterCode && x.IsActive);
+                                    .SelectMany(x => x.a_receiving_detail).FirstOrDefault(x => x.a_item_master.Code == serial.ItemMasterCode && x.IsActive && x.Qty - x.ReceivedQty > 0);
                                 if (selectedDetail == null)
                                 {
                                     selectedDetail = orders
@@ -373,7 +373,7 @@ namespace Cyrivel.Core.V2.Logics
                             if (itemserial == null)
                             {
                                 var selectedDetail = orders
-                                    .SelectMany(x => x.a_receiving_detail).FirstOrDefault(x => x.a_item_master.Code == serial.ItemMasterCode);
+                                    .SelectMany(x => x.a_receiving_detail).FirstOrDefault(x => x.a_item_master.Code == serial.ItemMasterCode && x.Qty - x.ReceivedQty > 0);
                                 if (selectedDetail == null)
                                 {
                                     selectedDetail = orders
