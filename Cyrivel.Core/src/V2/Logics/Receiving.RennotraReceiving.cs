@@ -83,7 +83,7 @@ namespace Cyrivel.Core.V2.Logics
                         ItemSerialId = y.ItemSerialId,
                         ItemMasterId = y.ItemMasterId,
                         Qty = y.Qty,
-                        WarehouseId = y.a_bin.a_zone.WarehouseId,
+                        WarehouseId = putawayList.Warehouse.WarehouseId,
                         TransactionType = TransactionType.TransferIn
                     }));
 
