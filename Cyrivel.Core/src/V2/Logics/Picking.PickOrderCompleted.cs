@@ -86,8 +86,8 @@ namespace Cyrivel.Core.V2.Logics
                     //Sum up all quantity in the serial
                     result.ForEach(x => x.BaseQty = (long)(x.a_item_serialrevision.Sum(y => y.DestinationBaseQty) + (-x.a_item_serialrevision.Sum(y => y.OriginalBaseQty))));
 
-                    //All zero quantities after the summary result returned
-                    result.ToList().ForEach(x => x.BaseQty = 0);
+                    //Take the picked quantity off each serial's sum; a serial picked in full comes to zero
+                    result.ToList().ForEach(x => x.BaseQty -= (long)pickingList.ItemSerialList.Where(y => y.ItemSerialId == x.ItemSerialId || y.Serial == x.Serial).Sum(y => y.Qty));
 
                     var pckorder = new a_picking();
                     a_delivery_order deliveryorder = new a_delivery_order();
