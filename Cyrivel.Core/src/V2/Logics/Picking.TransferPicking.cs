@@ -83,7 +83,8 @@ namespace Cyrivel.Core.V2.Logics
 
             // A submitted item counts as known when either its serial id or its code matches a row
             // found in this warehouse. Only items with neither match are created, each placed in
-            // the staging bin with Qty 100 and marked as received.
+            // the staging bin with Qty 100 and marked as received, and then joined to the found
+            // serials with the bin, item and UOM that the log and bin summary read.
             var newSerials = pickingList.ItemSerialList.Where(submittedItem => !result.Any(resultItem => resultItem.ItemSerialId == submittedItem.ItemSerialId || resultItem.Serial == submittedItem.ItemMasterCode)).Select(item => new a_item_serial
             {
                 Serial = item.ItemMasterCode,
@@ -99,12 +100,16 @@ namespace Cyrivel.Core.V2.Logics
                 IsReceived = true,
                 ReceivedDate = DateTime.Now,
                 ReservedFlag = false,
+                a_bin = StandardHelper.GetStagingBinLocation(pickingList.Warehouse.WarehouseId, true, false, false),
+                a_item_master = Core.Helpers.StandardHelper.GetItemMaster(item.ItemMasterId.Value),
+                a_item_uom = StandardHelper.GetItemUom(item.ItemMasterId.Value),
             }).ToList();
 
             Task.Run(() =>
             {
                 context.BulkInsert(newSerials);
             }).Wait();
+            result.AddRange(newSerials);
 
             var transactions = new List<TransactionModel>();
             var logDescription = new List<string>();
@@ -184,10 +189,11 @@ namespace Cyrivel.Core.V2.Logics
             foreach (var dtl in pckorder.a_picking_detail)
             {
                 // Serials are matched to a detail by the bin and item group that produced its line,
-                // then by unit, so an item picked from two bins is split between both details.
+                // then by unit, so an item picked from two bins is split between both details. Each
+                // links to its serial as the item was known above: by serial id, else by code.
                 dtl.a_picking_serial = pickingList.ItemSerialList.GroupBy(x => new { x.BinId, x.ItemMasterId }).ElementAt((int)dtl.LineNo - 1).Where(y => y.ItemUomId == dtl.a_order_detail.ItemUomId).Select(x => new a_picking_serial
                 {
-                    ItemSerialId = x.ItemSerialId,
+                    ItemSerialId = (result.FirstOrDefault(v => v.ItemSerialId == x.ItemSerialId) ?? result.FirstOrDefault(v => v.Serial == x.ItemMasterCode)).ItemSerialId,
                     IsIssuedDO = true,
                     IsIssued = true,
                     Qty = x.Qty,
@@ -198,7 +204,7 @@ namespace Cyrivel.Core.V2.Logics
                     CreatedBy = userId,
                     CreatedDate = DateTime.Now,
                     a_picking_detail = dtl,
-                    a_item_serial = result.FirstOrDefault(v => v.ItemSerialId == x.ItemSerialId),
+                    a_item_serial = result.FirstOrDefault(v => v.ItemSerialId == x.ItemSerialId) ?? result.FirstOrDefault(v => v.Serial == x.ItemMasterCode),
                     LastSyncedDate = DateTime.Now
                 }).ToList();
             }
