@@ -799,6 +799,7 @@ namespace Cyrivel.Tests
             Assert.True((bool)moved["success"], moved.ToString());
             Assert.Equal(staging, Count("SELECT BinId FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId }));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId WHERE d.ItemSerialId = @serialId AND t.TranType = 'TransferIn'", new { serialId }));
+            Assert.Equal(warehouseId, Count("SELECT t.TransactionWarehouseId FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId WHERE d.ItemSerialId = @serialId AND t.TranType = 'TransferIn'", new { serialId }));
         }
 
         [Fact]
@@ -1238,21 +1239,6 @@ namespace Cyrivel.Tests
             Assert.Contains(erpA.Calls, c => c.Target == "/Receipts" && c.Headers["fSessionId"] == "session-a");
             Assert.Empty(erpB.Calls);
             Assert.Equal("session-a", Scalar("SELECT StringValue FROM a_system_parameter WHERE CompanyId = @companyA AND Name = 'ApsErpSessionId'", new { companyA }));
-        public async Task Rennotra_transfer_in_from_another_warehouse_records_the_transfer_in_against_the_destination()
-        {
-            Grant("Receiving", "Edit");
-            string wh = Unique("WH");
-            long warehouseId = Warehouse(wh);
-            Bin(Unique("RCV"), warehouseId, receiving: true);
-            long serialId = Serial(Unique("SN"), Sku(Unique("SKU")), Bin(Unique("BIN"), Warehouse(Unique("WH"))));
-
-            JObject moved = await CallAsync(await LoginAsync(), HttpMethod.Put, "/api/v2/rennotra/MarkSold/UpdateRennotraSerialBin", new
-            {
-                Warehouse = new { WarehouseId = warehouseId, Code = wh }, ItemSerialList = new[] { new { ItemSerialId = serialId } }
-            });
-
-            Assert.True((bool)moved["success"], moved.ToString());
-            Assert.Equal(warehouseId, Count("SELECT t.TransactionWarehouseId FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId WHERE d.ItemSerialId = @serialId AND t.TranType = 'TransferIn'", new { serialId }));
         }
     }
 }
