@@ -326,8 +326,8 @@ namespace Cyrivel.Core.Logics
                                                                 orderDetail.a_picking_detail.Add(pickDetail);
 
                                                                 // The same picking object is added once for every
-                                                                // valid line. The merge may then see it more than
-                                                                // once in a single batch.
+                                                                // valid line; a_picking is a set, so the order
+                                                                // holds it, and the merge sees it, once.
                                                                 ordr.a_picking.Add(pick);
                                                             }
                                                         }
