@@ -1240,5 +1240,34 @@ namespace Cyrivel.Tests
             Assert.Empty(erpB.Calls);
             Assert.Equal("session-a", Scalar("SELECT StringValue FROM a_system_parameter WHERE CompanyId = @companyA AND Name = 'ApsErpSessionId'", new { companyA }));
         }
+
+        [Fact]
+        public async Task Aps_tag_registrations_one_after_another_each_post_their_receipt_and_transfer_once_when_the_erp_session_is_renewed()
+        {
+            Grant("Receiving", "POST");
+            using var erp = new Recorder(call => (200, call.Target == "/Login" ? "{\"Data\":[{\"fSessionId\":\"session\"}]}" : "{\"Result\":1}", ""));
+            var other = OtherCompany();
+            string user = Unique("U");
+            Insert("a_user", new { EntityId = other.Entity, WarehouseId = other.Warehouse, UserGroupId, Username = user, Password = Scalar("SELECT Password FROM a_user WHERE UserId = 1"), IsActive = 1, CreatedBy = 1 });
+            Insert("a_bin", new { ZoneId = Insert("a_zone", new { WarehouseId = other.Warehouse, Code = Unique("Z"), IsActive = 1, CreatedBy = 1 }), BinTypeId = 1, Code = Unique("PAS"), IsActive = 1, CreatedBy = 1, CompanyId = other.Company, IsPutawayStaging = 1 });
+            long printer = Insert("a_printer", new { CompanyId = other.Company, Code = Unique("PR"), IsActive = 1, CreatedBy = 1 });
+            foreach (var (name, path) in new[] { ("ErpAuthEndpoint", "/Login"), ("ErpReceivingEndpoint", "/Receipts"), ("ErpRCVTransferEndpoint", "/Transfers") })
+                Insert("a_system_layout", new { CompanyId = other.Company, Name = name, StringValue = erp.Url + path, BitValue = 1 });
+            HttpClient client = await LoginAsync(user);
+
+            for (int i = 0; i < 10; i++)
+            {
+                // the stored ERP session has run out, as it has between registrations more than 15 minutes apart
+                Scalar("UPDATE a_system_parameter SET DateTimeValue = UTC_TIMESTAMP() - INTERVAL 1 HOUR WHERE CompanyId = @Company AND Name = 'ApsErpSessionId'", new { other.Company });
+                JObject registered = await CallAsync(client, HttpMethod.Post, "/api/v2/aps/Receiving/UpdateTagRegister", new
+                {
+                    IsAutoReceived = true, ItemMasterId = other.Sku.Item, ItemUomId = other.Sku.Uom, PrinterId = printer, SerialCount = 2, WarehouseId = other.Warehouse
+                });
+                Assert.True((bool)registered["success"], registered.ToString());
+            }
+
+            Assert.True(await EventuallyAsync(() => erp.Calls.Count(c => c.Target != "/Login") == 20), string.Join(", ", erp.Calls.Select(c => c.Target)));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_system_log WHERE CompanyId = @Company AND Operation IN ('UpdateTagRegister', 'PostReceiving', 'PostRCVTransfer') AND Description NOT LIKE '%successful'", new { other.Company }));
+        }
     }
 }

@@ -31,6 +31,7 @@ namespace Cyrivel.Core.V2.Logics
                 Timeout = TimeSpan.FromMinutes(1),
                 IsolationLevel = System.Transactions.IsolationLevel.ReadCommitted
             };
+            Action postToErp = null;
             using (var scope = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Required, tranOp, System.Transactions.TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (var conn = new CyrivelDataEntities().Database.Connection)
@@ -391,10 +392,10 @@ namespace Cyrivel.Core.V2.Logics
                                 var integrationDetails = new { apsIntegrationDetails };
 
                                 var erpCaller = new ApsErpCaller(compId, userId);
-                                // The call is fire-and-forget: it is not awaited, runs outside the
-                                // transaction scope, and may start before the local writes commit;
-                                // its failure does not roll back this posting.
-                                Task.Run(async () => await erpCaller.PostRCVTransfer(compId, userId, integrationDetails));
+                                // The call is fire-and-forget: it is not awaited and is started
+                                // only after the scope has committed, so it runs outside the
+                                // transaction; its failure does not roll back this posting.
+                                postToErp = () => Task.Run(async () => await erpCaller.PostRCVTransfer(compId, userId, integrationDetails));
                             }
                             else
                             {
@@ -438,6 +439,7 @@ namespace Cyrivel.Core.V2.Logics
                 scope.Complete();
                 resp.Success = true;
             }           
+            postToErp?.Invoke();
                         
             return resp;
         }

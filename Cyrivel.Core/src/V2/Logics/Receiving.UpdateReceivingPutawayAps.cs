@@ -35,6 +35,7 @@ namespace Cyrivel.Core.V2.Logics
             // joins this ambient scope, so they commit together or not at all. Async flow must
             // stay enabled, or the ambient transaction would not follow the awaits below. Writes
             // are limited to one minute at ReadCommitted.
+            Action postToErp = null;
             using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, transactionOptions, TransactionScopeAsyncFlowOption.Enabled))
             {
                 // The connection comes from the Entity Framework context, and Dapper and Dapper
@@ -356,10 +357,10 @@ namespace Cyrivel.Core.V2.Logics
                                 };
 
                                 var erpCaller = new ApsErpCaller(compId, userId);
-                                // The ERP call is started without being awaited. The response
-                                // returns without waiting for it, and its outcome does not change
-                                // resp.Success.
-                                var _ = Task.Run(() => erpCaller.PostRCVTransfer(compId, userId, integrationDetails));
+                                // The ERP call is started without being awaited, after the scope
+                                // has committed. The response returns without waiting for it, and
+                                // its outcome does not change resp.Success.
+                                postToErp = () => Task.Run(() => erpCaller.PostRCVTransfer(compId, userId, integrationDetails));
                             }
                             else
                             {
@@ -396,6 +397,7 @@ namespace Cyrivel.Core.V2.Logics
                 scope.Complete();
                 resp.Success = true;
             }
+            postToErp?.Invoke();
 
             return resp;
         }

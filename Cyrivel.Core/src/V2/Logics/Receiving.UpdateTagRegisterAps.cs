@@ -34,6 +34,7 @@ namespace Cyrivel.Core.V2.Logics
             // Async flow is enabled so the ambient transaction follows the awaits below. Every
             // early return leaves the scope without Complete, so anything written in it is rolled
             // back. The whole method must finish within the one-minute timeout.
+            Action postToErp = null;
             using (var scope = new TransactionScope(TransactionScopeOption.Required, txOption, TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (var connection = new CyrivelDataEntities().Database.Connection)
@@ -403,9 +404,10 @@ namespace Cyrivel.Core.V2.Logics
                             };
 
                             // The ERP call runs in the background and is not awaited. Its outcome
-                            // does not affect the response or the transaction, and it may start
-                            // before the scope completes.
-                            _ = Task.Run(() => erpCaller.PostReceiving(compId, userId, integrationDetails));
+                            // does not affect the response or the transaction. It is started only
+                            // after the scope has committed, so its own database calls do not
+                            // join this transaction.
+                            postToErp += () => Task.Run(() => erpCaller.PostReceiving(compId, userId, integrationDetails));
                         }
                         else
                         {
@@ -461,8 +463,9 @@ namespace Cyrivel.Core.V2.Logics
                                 }
                             };
 
-                            // Also fire-and-forget. Its result is not awaited or reported back.
-                            _ = Task.Run(() => erpCaller.PostRCVTransfer(compId, userId, integrationDetails));
+                            // Also fire-and-forget, started after the commit. Its result is not
+                            // awaited or reported back.
+                            postToErp += () => Task.Run(() => erpCaller.PostRCVTransfer(compId, userId, integrationDetails));
                         }
                         else
                         {
@@ -491,6 +494,7 @@ namespace Cyrivel.Core.V2.Logics
                 resp.SerialId = (ulong)itemSerialList.FirstOrDefault().ItemSerialId;
                 resp.ReceivedDate = DateTime.Now;
             }
+            postToErp?.Invoke();
 
             return resp;
         }

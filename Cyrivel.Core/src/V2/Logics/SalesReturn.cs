@@ -1271,6 +1271,7 @@ namespace Cyrivel.Core.V2.Logics
 
             TransactionOptions transactionOption = new TransactionOptions() { Timeout = TimeSpan.FromMinutes(1), IsolationLevel = IsolationLevel.ReadCommitted };
 
+            Action postToErp = null;
             using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, transactionOption, TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (var connection = new CyrivelDataEntities().Database.Connection)
@@ -1517,10 +1518,10 @@ namespace Cyrivel.Core.V2.Logics
                                         }
                                     }
                                 };
-                                // The post runs on its own task without being awaited. The
-                                // response and the commit do not wait for it, and its outcome does
-                                // not affect this transaction.
-                                _ = Task.Run(async () =>
+                                // The post runs on its own task without being awaited, started
+                                // after the commit. The response does not wait for it, and its
+                                // outcome does not affect this transaction.
+                                postToErp = () => Task.Run(async () =>
                                     await erpCaller.PostSalesReturn(compId, userId, salesReturnIntegration)
                                 );
                             }
@@ -1551,11 +1552,12 @@ namespace Cyrivel.Core.V2.Logics
                     }
                 }
 
-                // Commits the serial, line, order and movement updates. This can happen before the
-                // background post finishes.
+                // Commits the serial, line, order and movement updates. The background post is
+                // started only after this commit.
                 scope.Complete();
                 resp.Success = true;
             }
+            postToErp?.Invoke();
 
             return resp;
         }
@@ -1570,6 +1572,7 @@ namespace Cyrivel.Core.V2.Logics
 
             TransactionOptions transactionOption = new TransactionOptions() { Timeout = TimeSpan.FromMinutes(1), IsolationLevel = IsolationLevel.ReadCommitted };
 
+            Action postToErp = null;
             using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, transactionOption, TransactionScopeAsyncFlowOption.Enabled))
             {
                 using (var connection = new CyrivelDataEntities().Database.Connection)
@@ -1826,9 +1829,9 @@ namespace Cyrivel.Core.V2.Logics
                                         }
                                     }
                                 };
-                                // Fire-and-forget post. Its failure is not seen by this call and
-                                // does not roll back the sorting.
-                                _ = Task.Run(async () =>
+                                // Fire-and-forget post, started after the commit. Its failure is
+                                // not seen by this call and does not roll back the sorting.
+                                postToErp = () => Task.Run(async () =>
                                     await erpCaller.PostSalesReturn(compId, userId, salesReturnIntegration)
                                 );
                             }
@@ -1860,6 +1863,7 @@ namespace Cyrivel.Core.V2.Logics
                 scope.Complete();
                 resp.Success = true;
             }
+            postToErp?.Invoke();
 
             return resp;
         }
