@@ -351,5 +351,5 @@ namespace Cyrivel.Tests
 
             Assert.Equal(3L, Count("SELECT COUNT(*) FROM a_system_exception_log WHERE `Function` = @action AND Operation = 'UpdateSummary' AND Error LIKE '%summary failed%'", new { action }));
         }
-}
+    }
 }

@@ -478,5 +478,5 @@ namespace Cyrivel.Tests
             Assert.True((bool)returned["success"], returned.ToString());
             Assert.Equal($"Returns: 1 order(s) updated ({refNo}), 4 serial value(s)", (string)returned["message"]);
         }
-}
+    }
 }
