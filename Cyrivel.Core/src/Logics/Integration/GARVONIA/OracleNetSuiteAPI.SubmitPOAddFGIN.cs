@@ -41,7 +41,7 @@ namespace Cyrivel.Core.Logics.Integration.GARVONIA
 
                     // Any active settings detail whose item code is missing from the order's item
                     // names rejects the whole request. The check runs again for every item.
-                    var item_details = context.a_misc_detail.AsEnumerable().Where(s => s.IsActive && !data.items.Any(x => x.name == s.a_item_master.Code))
+                    var item_details = setting.a_misc_detail.Where(s => s.IsActive && !data.items.Any(x => x.name == s.a_item_master.Code))
                     .ToList();
                     
                     // Returning here also skips every remaining item, so nothing more from this
