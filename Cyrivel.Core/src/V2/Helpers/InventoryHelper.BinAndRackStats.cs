@@ -88,7 +88,7 @@ namespace Cyrivel.Core.V2.Helpers
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
 
@@ -124,6 +124,7 @@ namespace Cyrivel.Core.V2.Helpers
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -169,6 +170,7 @@ namespace Cyrivel.Core.V2.Helpers
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
     }
