@@ -120,6 +120,28 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Inventory_update_refused_for_a_later_unknown_serial_keeps_the_earlier_serials_qty()
+        {
+            Grant("Inventory", "UpdateInventory");
+            string wh = Unique("WH"), serial = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            var sku = Sku(Unique("SKU"));
+            long bin = Bin(Unique("BIN"), warehouseId);
+            long serialId = Insert("a_item_serial", new { Serial = serial, EncodedEPC = serial, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = bin, Qty = 10, IsActive = 1, IsReceived = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            JObject refused = await CallAsync(client, HttpMethod.Put, "/api/v1/Inventory/UpdateInventory", new
+            {
+                Warehouse = new { Code = wh },
+                ItemSerialList = new[] { new { SerialNo = serial, AdjustedQty = 7, ItemMasterId = sku.Item, BinId = bin }, new { SerialNo = Unique("SN"), AdjustedQty = 1, ItemMasterId = sku.Item, BinId = bin } }
+            });
+
+            Assert.False((bool)refused["success"], refused.ToString());
+            Assert.Equal(10m, Scalar("SELECT Qty FROM a_item_serial WHERE ItemSerialId = @serialId", new { serialId }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_tran WHERE TranType = 'Inventory Adjustment' AND ItemMasterId = @item", new { item = sku.Item }));
+        }
+
+        [Fact]
         public async Task Stock_count_records_an_entry_for_a_counted_serial_of_the_open_count()
         {
             Grant("Stock_Take", "Update");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Transactions;
 using Cyrivel.Api.Middleware;
 using Cyrivel.Api.Services;
 using Cyrivel.Core.Helpers;
@@ -66,51 +67,55 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                     
                     if (serialList != null)
                     {
-                        foreach (var serial in serialList)
+                        using (TransactionScope scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
                         {
-                            // Only stock that is received, active and sitting in a bin of this
-                            // warehouse can be adjusted. A serial number or an EPC match is
-                            // enough, and when several records match, the last one in the loaded
-                            // list is used.
-                            var sn = serials.LastOrDefault(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId
-                                                                && (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
-                                                                && x.IsActive == true
-                                                                && x.IsReceived == true
-                                                                && x.IsPicked == false
-                                                                && x.IsDisposed == false
-                                                                && x.IsTransferTransit == false
-                                                                && x.IsDisposalTransit == false
-                                                                && x.IsMissing == false);
-
-                            if (sn != null)
+                            foreach (var serial in serialList)
                             {
-                                var oldQty = sn.Qty;
-                                // The counted value replaces the stored quantity rather than being
-                                // added to it. For example, an old Qty of 10 and an AdjustedQty of
-                                // 7 give a new Qty of 7.
-                                sn.Qty = serial.AdjustedQty;
-                                db.Entry(sn).State = System.Data.Entity.EntityState.Modified;
-                                // Each adjustment is saved on its own, before the next serial is
-                                // looked at. If a later serial is not found, the early return
-                                // keeps the adjustments already saved and skips the summary
-                                // refresh.
-                                await db.SaveChangesAsync();
+                                // Only stock that is received, active and sitting in a bin of this
+                                // warehouse can be adjusted. A serial number or an EPC match is
+                                // enough, and when several records match, the last one in the loaded
+                                // list is used.
+                                var sn = serials.LastOrDefault(x => x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId
+                                                                    && (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo))
+                                                                    && x.IsActive == true
+                                                                    && x.IsReceived == true
+                                                                    && x.IsPicked == false
+                                                                    && x.IsDisposed == false
+                                                                    && x.IsTransferTransit == false
+                                                                    && x.IsDisposalTransit == false
+                                                                    && x.IsMissing == false);
+
+                                if (sn != null)
+                                {
+                                    var oldQty = sn.Qty;
+                                    // The counted value replaces the stored quantity rather than being
+                                    // added to it. For example, an old Qty of 10 and an AdjustedQty of
+                                    // 7 give a new Qty of 7.
+                                    sn.Qty = serial.AdjustedQty;
+                                    db.Entry(sn).State = System.Data.Entity.EntityState.Modified;
+                                    // Each adjustment is saved on its own, before the next serial is
+                                    // looked at, inside the scope. If a later serial is not found, the
+                                    // early return leaves the scope uncompleted, so the adjustments
+                                    // already saved are rolled back and the summary is not refreshed.
+                                    await db.SaveChangesAsync();
                         
-                                // Only pallet records report a package count. All other records
-                                // pass 0.
-                                Cyrivel.Core.Helpers.InventoryHelper.UpdateSerialTransaction(transactionId, "Inventory Adjustment",
-                                sn.ItemSerialId, sn.IsPallet ? sn.Packages.Value : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(),
-                                string.IsNullOrEmpty(updateList.Remark) ? string.Empty : updateList.Remark, JsonDataClass.TransactionType.InventoryAdjustment, sn.ItemSerialId);
+                                    // Only pallet records report a package count. All other records
+                                    // pass 0.
+                                    Cyrivel.Core.Helpers.InventoryHelper.UpdateSerialTransaction(transactionId, "Inventory Adjustment",
+                                    sn.ItemSerialId, sn.IsPallet ? sn.Packages.Value : 0, sn.Qty, wareHouse.WarehouseId, _userService.GetUserId(),
+                                    string.IsNullOrEmpty(updateList.Remark) ? string.Empty : updateList.Remark, JsonDataClass.TransactionType.InventoryAdjustment, sn.ItemSerialId);
 
-                                Logger.Log(compId, "Inventory Adjustment", "Serial Adjustment [Serial: " + sn.Serial + "; Adjust Qty: " + serial.AdjustedQty + "; Old Qty: " + oldQty + "; New Qty: " + sn.Qty + "]");
+                                    Logger.Log(compId, "Inventory Adjustment", "Serial Adjustment [Serial: " + sn.Serial + "; Adjust Qty: " + serial.AdjustedQty + "; Old Qty: " + oldQty + "; New Qty: " + sn.Qty + "]");
+                                }
+                                else
+                                {
+                                    // The whole request stops at the first serial that is not found.
+                                    resp.Success = false;
+                                    resp.Message = "Serial: " + serial.SerialNo + " not found";
+                                    return new JsonResult(resp);
+                                }
                             }
-                            else
-                            {
-                                // The whole request stops at the first serial that is not found.
-                                resp.Success = false;
-                                resp.Message = "Serial: " + serial.SerialNo + " not found";
-                                return new JsonResult(resp);
-                            }
+                            scope.Complete();
                         }
                         resp.Success = true;
                         resp.Message = "Scanned serials have been adjusted successfully";
