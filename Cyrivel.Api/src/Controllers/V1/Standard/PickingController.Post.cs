@@ -79,6 +79,87 @@ namespace Cyrivel.Api.Controllers.V1.Standard
 
             var orderTran = new List<OrderTransactionModel>();
 
+            // keep each picking's and order's lines as they are before the picking, for the transaction history
+            try
+            {
+                using (System.Data.Common.DbConnection conn = new CyrivelDataEntities().Database.Connection)
+                {
+                    const string sql = @"select * from a_picking a inner join a_picking_detail b on a.pickingid = b.pickingid where a.pickingid in @Orders";
+                    var pickingRows = conn.Query<a_picking, a_picking_detail, a_picking>(sql, (header, detail) =>
+                    {
+                        header.a_picking_detail = header.a_picking_detail ?? new List<a_picking_detail>();
+                        header.a_picking_detail.Add(detail);
+                        return header;
+                    }, new { Orders = pickingList.ItemSerialList.Select(x => x.OrderId) }, splitOn: "PickingDetailId").ToList();
+
+                    if (pickingRows != null)
+                    {
+                        var pickings = pickingRows.GroupBy(x => x.PickingId).Select(g =>
+                        {
+                            var p = g.First();
+                            p.a_picking_detail = g.Select(p => p.a_picking_detail.Single()).ToList().GroupBy(a => a.PickingDetailId).Select(v =>
+                            {
+                                return v.First();
+                            }).ToList();
+                            return p;
+                        }).ToList();
+
+                        if (pickings.Count > 0)
+                        {
+                            orderTran = pickings.Select(x => new OrderTransactionModel
+                            {
+                                TransactionId = x.PickingId,
+                                OrderType = OrderType.Picking,
+                                TransactionDetail = x.a_picking_detail.Select(d => new OrderTransactionDetailModel
+                                {
+                                    DetailId = d.PickingDetailId,
+                                    JsonOldValue = JsonConvert.SerializeObject(d)
+                                }).ToList()
+                            }).ToList();
+                        }
+
+                        const string sql2 = @"select * from a_order a inner join a_order_detail b on a.orderid = b.orderid where a.orderid in @Orders";
+                        var orderRows = conn.Query<a_order, a_order_detail, a_order>(sql2, (header, detail) =>
+                        {
+                            header.a_order_detail = header.a_order_detail ?? new List<a_order_detail>();
+                            header.a_order_detail.Add(detail);
+                            return header;
+                        }, new { Orders = pickings.Select(x => x.OrderId) }, splitOn: "OrderDetailId").ToList();
+
+                        if (orderRows != null)
+                        {
+                            var orders = orderRows.GroupBy(x => x.OrderId).Select(g =>
+                            {
+                                var p = g.First();
+                                p.a_order_detail = g.Select(p => p.a_order_detail.Single()).ToList().GroupBy(a => a.OrderDetailId).Select(v =>
+                                {
+                                    return v.First();
+                                }).ToList();
+                                return p;
+                            }).ToList();
+
+                            if (orders.Count > 0)
+                            {
+                                orderTran.AddRange(orders.Select(x => new OrderTransactionModel
+                                {
+                                    TransactionId = x.OrderId,
+                                    OrderType = OrderType.Order,
+                                    TransactionDetail = x.a_order_detail.Select(d => new OrderTransactionDetailModel
+                                    {
+                                        DetailId = d.OrderDetailId,
+                                        JsonOldValue = JsonConvert.SerializeObject(d)
+                                    }).ToList()
+                                }).ToList());
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(cId, "Discrepancy Putaway", LogHelper.GetExceptionMessage(ex), null);
+            }
+
 
             foreach(var serial in pickingList.ItemSerialList)
             {
