@@ -59,9 +59,9 @@ namespace Cyrivel.Api.Controllers.V1.Standard
   public partial class ReceivingController : ControllerBase
   {
     /// <summary>
-    /// Moves every listed serial into one bin of the named warehouse. The first serial that is not
-    /// found ends the request with a failure, but any receipt lines already saved for earlier
-    /// serials stay saved.
+    /// Moves every listed serial into one bin of the named warehouse. Every serial is looked up
+    /// first, so a serial that is not found ends the request with a failure before anything is
+    /// saved.
     /// </summary>
     private async Task<JsonResult> UpdatePutawayBatch(JsonItemSerialList putawayList)
     {
@@ -209,6 +209,16 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                   putawayMisc.Remark = bin.BinTypeId.ToString();
                   putawayMisc.CreatedBy = userId;
                   putawayMisc.CreatedDate = DateTime.Now;
+                }
+
+                foreach (var serial in itemSerialItems)
+                {
+                  if (!serialList.Any(s => s.Serial == serial.SerialNo || (!string.IsNullOrEmpty(serial.EpcNo) && s.EncodedEPC == serial.EpcNo)))
+                  {
+                    jsonResult.Success = false;
+                    jsonResult.Message = $"Serial: {serial.SerialNo} not found";
+                    return new JsonResult(jsonResult);
+                  }
                 }
 
                 foreach (var serial in itemSerialItems)
