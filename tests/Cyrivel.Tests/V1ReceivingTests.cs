@@ -147,6 +147,41 @@ namespace Cyrivel.Tests
                 WHERE t.DiscrepancyId = @discrepancyId AND d.DiscrepancyDetailId = @detailId AND d.IsEdited = 1 AND d.JsonNewValue LIKE '%""ReceivedQty"":1.0%'", new { discrepancyId, detailId }) == 1));
         }
 
+        [Theory]
+        [InlineData("/api/v1/Receiving/UpdateDeliveryOrderReceiving", false)]
+        [InlineData("/api/v1/Receiving/UpdateDiscrepancyOrderReceiving", true)]
+        public async Task A_serial_listed_twice_is_refused_before_anything_is_received(string route, bool discrepancy)
+        {
+            Grant("Receiving", "UpdateDeliveryOrderReceiving");
+            Grant("WMS_DiscrepancyReceiving", "Access_Mobile");
+            string to = Unique("WH"), serial = Unique("SN"), orderNo = Unique("DO");
+            long fromId = Warehouse(Unique("WH")), toId = Warehouse(to);
+            Bin(Unique("RCV"), toId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            var transit = InTransit(serial, sku, fromId, toId, orderNo);
+            // Two to receive, so the order is still open after the serial's first pass.
+            Scalar("UPDATE a_delivery_order_detail SET Qty = 2 WHERE DeliveryOrderDetailId = @id", new { id = transit.DeliveryOrderDetail });
+            if (discrepancy)
+            {
+                orderNo = Unique("DIS");
+                long discrepancyId = Insert("a_discrepancy", new { CompanyId, WarehouseId = toId, DeliveryOrderId = transit.DeliveryOrder, DiscrepancyRefNo = orderNo, IsActive = 1, CreatedBy = 1 });
+                long detailId = Insert("a_discrepancy_detail", new { DiscrepancyId = discrepancyId, DeliveryOrderDetailId = transit.DeliveryOrderDetail, DiscrepancyQty = 2, IsActive = 1, CreatedBy = 1 });
+                Insert("a_discrepancy_serial", new { DiscrepancyDetailId = detailId, DeliveryOrderSerialId = transit.DeliveryOrderSerial, Qty = 1, IsActive = 1, CreatedBy = 1 });
+            }
+            HttpClient client = await LoginAsync();
+
+            JObject received = await CallAsync(client, HttpMethod.Put, route, new
+            {
+                Warehouse = new { Code = to },
+                ItemSerialList = new[] { new { SerialNo = serial, OrderNo = orderNo }, new { SerialNo = serial, OrderNo = orderNo } }
+            });
+
+            Assert.False((bool)received["success"], received.ToString());
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_delivery_order_serial WHERE DeliveryOrderSerialId = @id AND IsReceived = 1", new { id = transit.DeliveryOrderSerial })
+                + Count("SELECT COUNT(*) FROM a_discrepancy_serial WHERE DeliveryOrderSerialId = @id AND IsReceived = 1", new { id = transit.DeliveryOrderSerial }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_tran_detail WHERE ItemSerialId = @id", new { id = transit.Serial }));
+        }
+
         [Fact]
         public async Task Discrepancy_orders_by_location_list_the_open_discrepancy_for_the_seeded_admin_without_a_grant()
         {

@@ -142,7 +142,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard
                                     return new JsonResult(resp);
                                 }
 
-                                if (!serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && (x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == checkOrder.a_order.WarehouseId)))
+                                // A serial listed twice is refused here: once its first pass has received it, its second pass would not find it.
+                                if (serialList.Count(x => x.SerialNo == serial.SerialNo && x.EpcNo == serial.EpcNo) > 1 || !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && (x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == checkOrder.a_order.WarehouseId)))
                                 {
                                     resp.Success = false;
                                     resp.Message = "Serial: " + serial.SerialNo + " not found";

@@ -119,7 +119,8 @@ namespace Cyrivel.Api.Controllers.V1.Standard {
                             var transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList) {
                                 var checkOrder = discrepancyOrders.FirstOrDefault(x => x.DiscrepancyRefNo == serial.OrderNo && x.IsActive == true && x.IsCancelled == false);
-                                if (checkOrder == null || !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == checkOrder.a_delivery_order.a_order.WarehouseId)) {
+                                // A serial listed twice is refused here: once its first pass has received it, its second pass would not find it.
+                                if (checkOrder == null || serialList.Count(x => x.SerialNo == serial.SerialNo && x.EpcNo == serial.EpcNo) > 1 || !serials.Any(x => (x.Serial == serial.SerialNo || (serial.EpcNo != null && x.EncodedEPC == serial.EpcNo)) && x.IsReceived == false && x.IsActive == true && x.a_bin.a_zone.WarehouseId == checkOrder.a_delivery_order.a_order.WarehouseId)) {
                                     resp.Success = false;
                                     resp.Message = checkOrder == null ? "Delivery order " + serial.OrderNo + " not found" : "Serial: " + serial.SerialNo + " not found";
                                     if (_userService.GetUserCompany().EnableDebugMode) {
