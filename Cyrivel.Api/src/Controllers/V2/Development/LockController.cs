@@ -217,10 +217,12 @@ namespace Cyrivel.Api.Controllers.V2.Development
                         {
                             try
                             {
+                                context.Transaction = transaction;
                                 context
                                     .BulkInsert(data)
                                     .AlsoBulkInsert(x => x.a_picking_detail)
                                     .ThenBulkInsert(x => deliveryorder);
+                                transaction.Commit();
                             }
                             catch
                             {
