@@ -1,12 +1,16 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Cyrivel.Sync.Helpers;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
 using Xunit;
 
 namespace Cyrivel.Tests
@@ -231,6 +235,43 @@ namespace Cyrivel.Tests
                 answer = CompressionHelper.DecompressJson<JObject>(Convert.FromBase64String((string)answer));
             Assert.False((bool)((JObject)answer).GetValue("success", StringComparison.OrdinalIgnoreCase), text);
             Assert.Equal("Warehouse brand not found", (string)((JObject)answer).GetValue("message", StringComparison.OrdinalIgnoreCase));
+        }
+
+        [Theory]
+        [InlineData("POASN")]
+        [InlineData("DODN")]
+        public async Task Manual_post_by_file_reads_the_file_uploaded_for_the_order(string kind)
+        {
+            Grant("POASNReceipt", "Create");
+            string asnNo = Unique("ASN"), code = Unique("SKU");
+            Sku(code);
+            HttpClient client = await LoginAsync();
+            JObject asn = await CallAsync(client, HttpMethod.Post, "/api/v1/pelvilix/Receiving/ReceivingOrder", new { WarehouseId = "WH01", DocType = "ASN", ReceivingRefNo = asnNo, DocDate = "20261214", OrderDate = "20261214",
+                VendorId = Unique("VEN"), Details = new[] { new { LineNo = "1", ItemCode = code, Qty = 2, SupplierRefNo = Unique("PO"), CtnNumber = "CTN1" } } });
+            Assert.True((bool)asn["responseDetail"][0]["success"], asn.ToString());
+            long receivingId = (long)Scalar("SELECT ReceivingId FROM a_receiving WHERE ReceivingRefNo = @asnNo", new { asnNo });
+            var workbook = new XSSFWorkbook();
+            ISheet sheet = workbook.CreateSheet("Sheet1");
+            string[][] rows = { new[] { "Order", "Line", "Item", "Package", "", "", "", "Qty" }, new[] { asnNo, "1", code, "CTN1", "", "", "", "2" } };
+            for (int r = 0; r < rows.Length; r++)
+                for (int c = 0; c < rows[r].Length; c++)
+                    (sheet.GetRow(r) ?? sheet.CreateRow(r)).CreateCell(c).SetCellValue(rows[r][c]);
+            using var file = new MemoryStream();
+            workbook.Write(file, true);
+            string name = kind + "_" + receivingId + ".xlsx", uploads = Path.Combine(Factory.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "uploads");
+            using var form = new MultipartFormDataContent { { new ByteArrayContent(file.ToArray()), "file", name } };
+            try
+            {
+                Assert.True((await client.PostAsync("/api/v2/File", form)).IsSuccessStatusCode);
+
+                HttpResponseMessage posted = await client.PostAsync("/api/v2/pelvilix/Data/Manual" + kind + "PostByFile?sht=Sheet1&orderId=" + receivingId, null);
+
+                Assert.True(posted.IsSuccessStatusCode, await posted.Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                File.Delete(Path.Combine(uploads, name));
+            }
         }
     }
 }

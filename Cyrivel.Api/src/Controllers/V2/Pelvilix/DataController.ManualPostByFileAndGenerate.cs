@@ -8,13 +8,16 @@ using Cyrivel.Core.V1.Logics.Integration.PELVILIX;
 using Cyrivel.Data.Model;
 using Dapper;
 using JsonDataClass;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
 using Swashbuckle.AspNetCore.Annotations;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Entity;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Z.Dapper.Plus;
@@ -42,7 +45,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             using (var conn = new CyrivelDataEntities().Database.Connection)
             {
                 var excel = new ExcelHelper();
-                var xlist = excel.Parser("C:/Users/operator/Downloads/DODN_245.xlsx", null, sht, 1);
+                var xlist = excel.Parser(Path.Combine(HttpContext.RequestServices.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "uploads", $"DODN_{orderId}.xlsx"), null, sht, 1);
                 dynamic ret = conn.QueryFirstOrDefault(@"select a.ReceivingRefNo as OrderNo, b.SupplierRefNo as Supplier, c.Code as Vendor, d.Code as WarehouseCode from a_receiving a
                         inner join a_receiving_detail b on a.ReceivingId = b.ReceivingId
                         inner join a_vendor c on c.VendorId = a.VendorId
@@ -115,7 +118,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
             using (var conn = new CyrivelDataEntities().Database.Connection)
             {
                 var excel = new ExcelHelper();
-                var xlist = excel.Parser("C:/Users/operator/Downloads/1000435801_220_0000091386_218.xlsx", null, sht, 1);
+                var xlist = excel.Parser(Path.Combine(HttpContext.RequestServices.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "uploads", $"POASN_{orderId}.xlsx"), null, sht, 1);
                 dynamic ret = conn.QueryFirstOrDefault(@"select a.ReceivingRefNo as OrderNo, b.SupplierRefNo as Supplier, c.Code as Vendor, d.Code as WarehouseCode from a_receiving a
                         inner join a_receiving_detail b on a.ReceivingId = b.ReceivingId
                         inner join a_vendor c on c.VendorId = a.VendorId
