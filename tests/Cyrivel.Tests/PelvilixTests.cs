@@ -240,7 +240,7 @@ namespace Cyrivel.Tests
         [Theory]
         [InlineData("POASN")]
         [InlineData("DODN")]
-        public async Task Manual_post_by_file_reads_the_file_uploaded_for_the_order(string kind)
+        public async Task Manual_post_by_file_posts_the_file_uploaded_for_the_order_and_answers_success(string kind)
         {
             Grant("POASNReceipt", "Create");
             string asnNo = Unique("ASN"), code = Unique("SKU");
@@ -260,16 +260,21 @@ namespace Cyrivel.Tests
             workbook.Write(file, true);
             string name = kind + "_" + receivingId + ".xlsx", uploads = Path.Combine(Factory.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath, "uploads");
             using var form = new MultipartFormDataContent { { new ByteArrayContent(file.ToArray()), "file", name } };
+            object integration = Scalar("SELECT EnableIntegration FROM a_company WHERE CompanyId = @CompanyId", new { CompanyId });
+            Scalar("UPDATE a_company SET EnableIntegration = 1 WHERE CompanyId = @CompanyId", new { CompanyId });
             try
             {
                 Assert.True((await client.PostAsync("/api/v2/File", form)).IsSuccessStatusCode);
 
                 HttpResponseMessage posted = await client.PostAsync("/api/v2/pelvilix/Data/Manual" + kind + "PostByFile?sht=Sheet1&orderId=" + receivingId, null);
 
-                Assert.True(posted.IsSuccessStatusCode, await posted.Content.ReadAsStringAsync());
+                string text = await posted.Content.ReadAsStringAsync();
+                Assert.True(posted.IsSuccessStatusCode, text);
+                Assert.True((bool)JObject.Parse(text)["success"], text);
             }
             finally
             {
+                Scalar("UPDATE a_company SET EnableIntegration = @integration WHERE CompanyId = @CompanyId", new { integration, CompanyId });
                 File.Delete(Path.Combine(uploads, name));
             }
         }

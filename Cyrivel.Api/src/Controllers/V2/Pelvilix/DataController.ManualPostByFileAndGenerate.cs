@@ -90,6 +90,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                 Logger.Log(1, TransactionType.OutboundPutawayReceiving.ToString(), $"Non VSFA transfer receiving exception occured: {message}");
                             }
                         });
+                        resp.Success = true;
                     }
                     else
                     {
@@ -164,6 +165,7 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                                 Logger.Log(1, TransactionType.OutboundPutawayReceiving.ToString(), $"Normal receiving integration exception occured: {message}");
                             }
                         });
+                        resp.Success = true;
                     }
                     else
                     {
