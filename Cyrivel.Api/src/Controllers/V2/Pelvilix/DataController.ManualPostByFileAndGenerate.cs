@@ -74,9 +74,10 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 {
                     if (intgModel.TransferInConfirmationDetails.Count != 0)
                     {
+                        int compId = _userService.GetUserCompanyId();
                         _ = Task.Run(async () =>
                         {
-                            Logger.Log(_userService.GetUserCompanyId(), "ManualDODN", Newtonsoft.Json.JsonConvert.SerializeObject(intgModel));
+                            Logger.Log(compId, "ManualDODN", Newtonsoft.Json.JsonConvert.SerializeObject(intgModel));
                             try
                             {
                                 Logger.Log(1, TransactionType.OutboundPutawayReceiving.ToString(), "Non VSFA transfer receiving integration initiated");
@@ -149,9 +150,10 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 {
                     if (intgModel.GoodsReceivingDetails.Count != 0)
                     {
+                        int compId = _userService.GetUserCompanyId();
                         _ = Task.Run(async () =>
                         {
-                            Logger.Log(_userService.GetUserCompanyId(), "ManualPOASN", Newtonsoft.Json.JsonConvert.SerializeObject(intgModel));
+                            Logger.Log(compId, "ManualPOASN", Newtonsoft.Json.JsonConvert.SerializeObject(intgModel));
                             try
                             {
                                 Logger.Log(1, TransactionType.OutboundPutawayReceiving.ToString(), "Normal receiving integration initiated");
@@ -196,9 +198,10 @@ namespace Cyrivel.Api.Controllers.V2.Pelvilix
                 {
                     if (intgModel.TransferInConfirmationDetails.Count != 0)
                     {
+                        int compId = _userService.GetUserCompanyId();
                         _ = Task.Run(async () =>
                         {
-                            Logger.Log(_userService.GetUserCompanyId(), "ManualDODN", Newtonsoft.Json.JsonConvert.SerializeObject(intgModel));
+                            Logger.Log(compId, "ManualDODN", Newtonsoft.Json.JsonConvert.SerializeObject(intgModel));
                             try
                             {
                                 Logger.Log(1, TransactionType.OutboundPutawayReceiving.ToString(), "Non VSFA transfer receiving integration initiated");
