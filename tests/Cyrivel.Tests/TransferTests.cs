@@ -152,6 +152,32 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task V2_loan_and_loan_return_with_a_later_serial_not_found_move_no_serial()
+        {
+            Grant("LoanReturn", "Update");
+            string from = Unique("WH"), to = Unique("WH"), serial = Unique("SN");
+            long fromId = Warehouse(from), toId = Warehouse(to);
+            long LoanBin(long warehouseId) => Insert("a_bin", new { ZoneId = Insert("a_zone", new { WarehouseId = warehouseId, Code = Unique("Z"), Description = "loan", IsActive = 1, CreatedBy = 1 }),
+                BinTypeId = 1, Code = Unique("LOAN"), Description = "loan", IsActive = 1, CreatedBy = 1, CompanyId, IsLoan = 1 });
+            long stockBin = Bin(Unique("BIN"), fromId), transitBin = LoanBin(toId);
+            LoanBin(fromId);
+            long serialId = Serial(serial, Sku(Unique("SKU")), stockBin);
+            HttpClient client = await LoginAsync();
+            object Body(params string[] serials) => new { Warehouse = new { Code = from }, DestinationLocation = new { Code = to }, ItemSerialList = serials.Select(s => new { SerialNo = s }) };
+
+            JObject loaned = await CallAsync(client, HttpMethod.Post, "/api/v2/LoanReturn/CreateLoan", Body(serial, Unique("SN")));
+            Assert.False((bool)loaned["success"], loaned.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsLoanTransit = 0 AND BinId = @stockBin", new { serialId, stockBin }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_order WHERE WarehouseId = @fromId", new { fromId }));
+
+            Assert.True((bool)(await CallAsync(client, HttpMethod.Post, "/api/v2/LoanReturn/CreateLoan", Body(serial)))["success"]);
+            JObject returned = await CallAsync(client, HttpMethod.Put, "/api/v2/LoanReturn/UpdateLoan", Body(serial, Unique("SN")));
+            Assert.False((bool)returned["success"], returned.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND IsLoanTransit = 1 AND BinId = @transitBin", new { serialId, transitBin }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_delivery_order_serial ds JOIN a_picking_serial ps ON ps.PickingSerialId = ds.PickingSerialId WHERE ps.ItemSerialId = @serialId AND ds.IsReturn = 1", new { serialId }));
+        }
+
+        [Fact]
         public async Task LorveDex_transfer_picking_of_serials_not_found_is_refused_and_writes_no_picking()
         {
             long warehouseId = Warehouse(Unique("WH"));

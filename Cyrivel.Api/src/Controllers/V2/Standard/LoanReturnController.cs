@@ -78,6 +78,14 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                         if (serialList != null)
                         {
+                            var missingSerial = serialList.FirstOrDefault(s => !serials.Any(x => (x.Serial == s.SerialNo || (s.EpcNo != null && x.EncodedEPC == s.EpcNo)) && x.IsActive && x.IsReceived && !x.IsReserved && !x.IsPicked && !x.IsIssued && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId));
+                            if (missingSerial != null)
+                            {
+                                resp.Success = false;
+                                resp.Message = "Serial: " + missingSerial.SerialNo + " not found";
+                                if (_userService.GetUserCompany().EnableDebugMode) { Logger.Log(_userService.GetUserCompanyId(), "Loan", $"Error: [{resp.Message}]"); }
+                                return new JsonResult(resp);
+                            }
                             a_order order = new a_order()
                             {
                                 CompanyId = compId,
@@ -455,6 +463,14 @@ namespace Cyrivel.Api.Controllers.V2.Standard
 
                         if (serialList != null)
                         {
+                            var missingSerial = serialList.FirstOrDefault(s => !serials.Any(x => (x.Serial == s.SerialNo || (s.EpcNo != null && x.EncodedEPC == s.EpcNo)) && x.IsActive && x.IsReceived && !x.IsPicked && !x.IsIssued && x.IsLoanTransit && x.a_bin.a_zone.WarehouseId == destinationWarehouse.WarehouseId));
+                            if (missingSerial != null)
+                            {
+                                resp.Success = false;
+                                resp.Message = "Serial: " + missingSerial.SerialNo + " not found";
+                                if (_userService.GetUserCompany().EnableDebugMode) { Logger.Log(_userService.GetUserCompanyId(), "Return Loan", $"Error: [{resp.Message}]"); }
+                                return new JsonResult(resp);
+                            }
                             string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
                             foreach (JsonItemSerial serial in serialList)
