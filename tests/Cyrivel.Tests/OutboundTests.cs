@@ -417,6 +417,29 @@ namespace Cyrivel.Tests
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran WHERE TranType = 'Sales Return' AND ItemMasterId = @item AND TransactionWarehouseId = @warehouseId", new { item = sku.Item, warehouseId }));
         }
         [Fact]
+        public async Task V2_mark_sold_and_sales_return_with_a_later_serial_not_found_move_no_serial()
+        {
+            Grant("MarkSold", "Sales");
+            string wh = Unique("WH"), inStock = Unique("SN"), sold = Unique("SN");
+            long warehouseId = Warehouse(wh);
+            long stockBin = Bin(Unique("BIN"), warehouseId), issuanceBin = Bin(Unique("ISS"), warehouseId, issuance: true);
+            Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            long inStockId = Serial(inStock, sku, stockBin);
+            long soldId = Insert("a_item_serial", new { Serial = sold, EncodedEPC = sold, ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = issuanceBin, Qty = 1, IsActive = 1, IsReceived = 0, IsPicked = 1, IsIssued = 1, CreatedBy = 1 });
+            HttpClient client = await LoginAsync();
+
+            foreach (var (route, serial) in new[] { ("UpdateMarkSoldBySerials", inStock), ("UpdateSalesReturnBySerials", sold) })
+            {
+                JObject refused = await CallAsync(client, HttpMethod.Put, "/api/v2/MarkSold/" + route, new { Warehouse = new { Code = wh }, ItemSerialList = new[] { new { SerialNo = serial }, new { SerialNo = Unique("SN") } } });
+                Assert.False((bool)refused["success"], refused.ToString());
+            }
+
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @inStockId AND IsIssued = 0 AND BinId = @stockBin", new { inStockId, stockBin }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @soldId AND IsIssued = 1 AND BinId = @issuanceBin", new { soldId, issuanceBin }));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM a_item_tran WHERE ItemMasterId = @item", new { item = sku.Item }));
+        }
+        [Fact]
         public async Task Integration_mark_sold_takes_the_serial_off_its_own_bin_and_only_in_the_named_warehouse()
         {
             Grant("Integration", "Write");

@@ -60,6 +60,14 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         var compId = wareHouse.a_entity.a_entity_group.CompanyId;
                         if (serialList != null)
                         {
+                            var missingSerial = serialList.FirstOrDefault(s => !serials.Any(x => (x.Serial == s.SerialNo || (s.EpcNo != null && x.EncodedEPC == s.EpcNo)) && x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && !x.IsIssued && !x.IsPicked));
+                            if (missingSerial != null)
+                            {
+                                resp.Success = false;
+                                resp.Message = "Serial: " + missingSerial.SerialNo + " not found";
+                                if (this._userService.GetUserCompany().EnableDebugMode) { Logger.Log(_userService.GetUserCompanyId(), "Issuance", "Error: [" + resp.Message + "]"); }
+                                return new JsonResult(resp);
+                            }
                             string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList)
                             {
@@ -166,6 +174,14 @@ namespace Cyrivel.Api.Controllers.V2.Standard
                         var compId = wareHouse.a_entity.a_entity_group.CompanyId;
                         if (serialList != null)
                         {
+                            var missingSerial = serialList.FirstOrDefault(s => !serials.Any(x => (x.Serial == s.SerialNo || (s.EpcNo != null && x.EncodedEPC == s.EpcNo)) && !x.IsReceived && x.IsActive && x.a_bin.a_zone.WarehouseId == wareHouse.WarehouseId && x.IsIssued && x.IsPicked));
+                            if (missingSerial != null)
+                            {
+                                resp.Success = false;
+                                resp.Message = "Serial: " + missingSerial.SerialNo + " not found";
+                                if (this._userService.GetUserCompany().EnableDebugMode) { Logger.Log(_userService.GetUserCompanyId(), "Issuance", "Error: [" + resp.Message + "]"); }
+                                return new JsonResult(resp);
+                            }
                             string transactionId = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                             foreach (var serial in serialList)
                             {
