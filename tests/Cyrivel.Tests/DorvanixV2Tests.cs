@@ -436,6 +436,27 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Tag_registration_with_no_approval_writes_a_stock_transaction_for_each_tag()
+        {
+            Grant("UTILITIES", "UTILITIES_TRANSACTIONS");
+            if (Scalar("SELECT AdjustmentTypeId FROM a_adjustment_type WHERE Code = 'RFID Tag Registration'") == null)
+                Insert("a_adjustment_type", new { Code = "RFID Tag Registration", Description = "RFID Tag Registration", ApprovalLevel = 0, IsActive = 1, CreatedBy = 1 });
+            long warehouseId = Warehouse(Unique("WH"));
+            Bin(Unique("RCV"), warehouseId, receiving: true);
+            var sku = Sku(Unique("SKU"));
+            string first = Unique("EPC"), second = Unique("EPC");
+
+            JObject answer = await CallAsync(await LoginAsync(), HttpMethod.Put, "/api/v2/dorvanix/Receiving/UpdateTagRegister", new
+            {
+                EpcDetails = new[] { first, second }, ItemMasterId = sku.Item, ItemUomId = sku.Uom, WarehouseId = warehouseId
+            });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM a_item_tran_detail d JOIN a_item_tran t ON t.ItemTranId = d.ItemTranId JOIN a_item_serial i ON i.ItemSerialId = d.ItemSerialId " +
+                "WHERE i.EncodedEPC IN (@first, @second) AND t.TranType = 'AdjustmentPlus' AND t.TotalQty = 2", new { first, second }));
+        }
+
+        [Fact]
         public async Task Summary_patch_run_twice_in_a_day_keeps_one_log_for_today_at_bin_zone_and_warehouse()
         {
             long bin = Bin(Unique("BIN"));

@@ -424,6 +424,10 @@ namespace Cyrivel.Core.V2.Logics
                                     serial.ApprovedDate = adjOrder.CreatedDate;
                                 }
 
+                                // The adjustment is written here, before the query below joins
+                                // its lines, so that each line has its AdjustmentSerialId.
+                                context.BulkInsert(adjOrder).AlsoBulkInsert(order => order.a_adjustment_serial);
+
                                 // The adjustment line id is used as the TransactionId, linking
                                 // each stock transaction to its adjustment line. Rows are matched
                                 // through the adjustment RefNo.
@@ -485,10 +489,10 @@ namespace Cyrivel.Core.V2.Logics
 
                             }
 
-                            // The adjustment is written in both branches. When approval is
-                            // required, it is stored with CurrentApprovalLevel 0 and the tags stay
-                            // inactive and reserved.
-                            context.BulkInsert(adjOrder).AlsoBulkInsert(order => order.a_adjustment_serial);
+                            // When approval is required, the adjustment is written here, with
+                            // CurrentApprovalLevel 0, and the tags stay inactive and reserved.
+                            if (adjType.ApprovalLevel > 0)
+                                context.BulkInsert(adjOrder).AlsoBulkInsert(order => order.a_adjustment_serial);
 
                             #endregion
                         }
