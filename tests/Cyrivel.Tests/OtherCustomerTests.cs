@@ -1045,6 +1045,23 @@ namespace Cyrivel.Tests
         }
 
         [Fact]
+        public async Task Aps_receiving_putaway_moves_the_serial_to_the_putaway_staging_bin_with_its_transaction_and_bin_summary()
+        {
+            Grant("Putaway", "PUT");
+            long warehouseId = Warehouse(Unique("WH"));
+            long staging = Bin(Unique("RCV"), warehouseId, receiving: true), putaway = Bin(Unique("PAS"), warehouseId, putaway: true);
+            var sku = Sku(Unique("SKU"), "CTN");
+            long serialId = Insert("a_item_serial", new { Serial = Unique("SN"), ItemMasterId = sku.Item, ItemUomId = sku.Uom, BinId = staging, Qty = 3, UnitCost = 2.5m, IsActive = 1, CreatedBy = 1 });
+
+            JObject moved = await CallAsync(await LoginAsync(), HttpMethod.Put, "/api/v2/aps/Receiving/UpdateReceivingPutaway", new { WarehouseId = warehouseId, SerialId = new[] { serialId } });
+
+            Assert.True((bool)moved["success"], moved.ToString());
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_serial WHERE ItemSerialId = @serialId AND BinId = @putaway AND IsReceived", new { serialId, putaway }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_item_tran t JOIN a_item_tran_detail d ON d.ItemTranId = t.ItemTranId WHERE d.ItemSerialId = @serialId AND t.TranType = 'Putaway' AND t.OriginBinId = @staging AND t.DestinationBinId = @putaway", new { serialId, staging, putaway }));
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM a_bin_summary WHERE BinId = @putaway AND ItemMasterId = @item AND Count = 3", new { putaway, item = sku.Item }));
+        }
+
+        [Fact]
         public async Task Valrito_pairing_data_is_kept_on_the_receiving_lines_and_adds_to_a_known_record()
         {
             string wh = Unique("WH"), stockOrder = Unique("STO");

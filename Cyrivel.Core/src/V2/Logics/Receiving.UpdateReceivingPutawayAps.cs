@@ -258,7 +258,7 @@ namespace Cyrivel.Core.V2.Logics
                         {
                             // Moved rows are aggregated per item, UOM and batch for the bin and
                             // zone summaries. PieceQty converts to the base unit. For example, 3
-                            // units with a BaseConversion of 12 gives a PieceQty of 36. Qty, Value
+                            // units with a Multiplier of 12 gives a PieceQty of 36. Qty, Value
                             // and PieceQty are rounded to 2 decimals.
                             binSummaries = serialTranDetailList.GroupBy(x => new { x.ItemMasterId, x.ItemUomId, x.Batch })
                                 .Select(ugf =>
