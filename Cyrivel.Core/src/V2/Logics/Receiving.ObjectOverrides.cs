@@ -30,10 +30,10 @@ namespace Cyrivel.Core.V2.Logics
                 // The join keeps only serials whose DeliveryOrderSerialId is also in
                 // nonDuplicateSerials. Quantities come from the picking serial and are grouped by
                 // its bin and item, so two picked serials of qty 3 and 2 for one item in one bin
-                // give a single summary of 5.
+                // give a single summary of 5. Every summary is booked against the receiving bin.
                 sfv.summaries.AddRange(orders.SelectMany(x => x.a_delivery_order_detail.SelectMany(z => z.a_delivery_order_serial)).Join(nonDuplicateSerials, d => d.DeliveryOrderSerialId, k => k.DeliveryOrderSerialId, (d, k) => d).Select(s => s.a_picking_serial).GroupBy(grp => new { grp.BinId, grp.ItemMasterId }).Select(g => new SummaryModel
                 {
-                    Bin = null,
+                    Bin = sfv.receivingBin,
                     ItemMasterId = g.First().ItemMasterId,
                     TotalQty = g.Sum(p => p.Qty)
                 }).ToList());
