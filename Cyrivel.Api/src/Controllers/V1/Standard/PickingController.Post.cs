@@ -84,75 +84,19 @@ namespace Cyrivel.Api.Controllers.V1.Standard
             {
                 using (System.Data.Common.DbConnection conn = new CyrivelDataEntities().Database.Connection)
                 {
-                    const string sql = @"select * from a_picking a inner join a_picking_detail b on a.pickingid = b.pickingid where a.pickingid in @Orders";
-                    var pickingRows = conn.Query<a_picking, a_picking_detail, a_picking>(sql, (header, detail) =>
+                    var pickingLines = conn.Query<a_picking_detail>("select * from a_picking_detail where pickingid in @Orders", new { Orders = pickingList.ItemSerialList.Select(x => x.OrderId) });
+                    var orderLines = conn.Query<a_order_detail>("select * from a_order_detail where orderid in (select orderid from a_picking where pickingid in @Orders)", new { Orders = pickingList.ItemSerialList.Select(x => x.OrderId) });
+                    orderTran = pickingLines.GroupBy(d => d.PickingId).Select(g => new OrderTransactionModel
                     {
-                        header.a_picking_detail = header.a_picking_detail ?? new List<a_picking_detail>();
-                        header.a_picking_detail.Add(detail);
-                        return header;
-                    }, new { Orders = pickingList.ItemSerialList.Select(x => x.OrderId) }, splitOn: "PickingDetailId").ToList();
-
-                    if (pickingRows != null)
+                        TransactionId = g.Key,
+                        OrderType = OrderType.Picking,
+                        TransactionDetail = g.Select(d => new OrderTransactionDetailModel { DetailId = d.PickingDetailId, JsonOldValue = JsonConvert.SerializeObject(d) }).ToList()
+                    }).Concat(orderLines.GroupBy(d => d.OrderId).Select(g => new OrderTransactionModel
                     {
-                        var pickings = pickingRows.GroupBy(x => x.PickingId).Select(g =>
-                        {
-                            var p = g.First();
-                            p.a_picking_detail = g.Select(p => p.a_picking_detail.Single()).ToList().GroupBy(a => a.PickingDetailId).Select(v =>
-                            {
-                                return v.First();
-                            }).ToList();
-                            return p;
-                        }).ToList();
-
-                        if (pickings.Count > 0)
-                        {
-                            orderTran = pickings.Select(x => new OrderTransactionModel
-                            {
-                                TransactionId = x.PickingId,
-                                OrderType = OrderType.Picking,
-                                TransactionDetail = x.a_picking_detail.Select(d => new OrderTransactionDetailModel
-                                {
-                                    DetailId = d.PickingDetailId,
-                                    JsonOldValue = JsonConvert.SerializeObject(d)
-                                }).ToList()
-                            }).ToList();
-                        }
-
-                        const string sql2 = @"select * from a_order a inner join a_order_detail b on a.orderid = b.orderid where a.orderid in @Orders";
-                        var orderRows = conn.Query<a_order, a_order_detail, a_order>(sql2, (header, detail) =>
-                        {
-                            header.a_order_detail = header.a_order_detail ?? new List<a_order_detail>();
-                            header.a_order_detail.Add(detail);
-                            return header;
-                        }, new { Orders = pickings.Select(x => x.OrderId) }, splitOn: "OrderDetailId").ToList();
-
-                        if (orderRows != null)
-                        {
-                            var orders = orderRows.GroupBy(x => x.OrderId).Select(g =>
-                            {
-                                var p = g.First();
-                                p.a_order_detail = g.Select(p => p.a_order_detail.Single()).ToList().GroupBy(a => a.OrderDetailId).Select(v =>
-                                {
-                                    return v.First();
-                                }).ToList();
-                                return p;
-                            }).ToList();
-
-                            if (orders.Count > 0)
-                            {
-                                orderTran.AddRange(orders.Select(x => new OrderTransactionModel
-                                {
-                                    TransactionId = x.OrderId,
-                                    OrderType = OrderType.Order,
-                                    TransactionDetail = x.a_order_detail.Select(d => new OrderTransactionDetailModel
-                                    {
-                                        DetailId = d.OrderDetailId,
-                                        JsonOldValue = JsonConvert.SerializeObject(d)
-                                    }).ToList()
-                                }).ToList());
-                            }
-                        }
-                    }
+                        TransactionId = g.Key,
+                        OrderType = OrderType.Order,
+                        TransactionDetail = g.Select(d => new OrderTransactionDetailModel { DetailId = d.OrderDetailId, JsonOldValue = JsonConvert.SerializeObject(d) }).ToList()
+                    })).ToList();
                 }
             }
             catch (Exception ex)
